@@ -1,0 +1,742 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using ValteTor.Core;
+using ValteTor.Core.World;
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private sealed partial class yb
+    {
+        internal (int, int) gdj(int x, int y, ref xz view)
+        {
+            // Maps a panel-local point to a viewport pixel. x runs 0..1000 across the panel and y
+            // runs 0..GamesHeight() down it. The panel edges are NDC values, and y is flipped
+            // because NDC grows upward. For example, with Left = -0.5, Width = 1.0 and a 1920 px
+            // viewport, x = 1000 gives 480 + 960 = 1440. Results are clamped into the viewport, so
+            // points outside it collapse onto the edge.
+            return (Math.Clamp((int)(((1f + refusalPanel.Left) * view.size.Item3 / 2f) + ((float)x * refusalPanel.Width * (float)view.size.Item3 / 2000f)), 0, view.size.Item3 - 1), Math.Clamp((int)(((1f - refusalPanel.Bottom) * view.size.Item4 / 2f) + ((float)y * refusalPanel.Height * (float)view.size.Item4 / (float)(2 * GamesHeight()))), 0, view.size.Item4 - 1));
+        }
+
+        internal int gdk(int left, int top, int right, int bottom, ref xz view)
+        {
+            int changed = 0;
+            var (startX, startY) = gdj(left, top, ref view);
+            var (endX, endY) = gdj(right, bottom, ref view);
+            // The end coordinates are exclusive. If both corners clamp to the same edge, the loop
+            // runs zero times and the result is 0.
+            for (int y = startY; y < endY; y++)
+            {
+                for (int x = startX; x < endX; x++)
+                {
+                    // Both buffers are assumed to be tightly packed RGBA with a row stride of the
+                    // viewport width.
+                    int index = ((y * view.size.Item3) + x) * 4;
+                    if (Math.Abs(afterRefusal[index] - beforeRefusal[index]) > VK_UP || Math.Abs(afterRefusal[index + 1] - beforeRefusal[index + 1]) > VK_UP || Math.Abs(afterRefusal[index + 2] - beforeRefusal[index + 2]) > VK_UP)
+                    {
+                        changed++;
+                    }
+                }
+            }
+            return changed;
+        }
+
+        internal byte[] gdl()
+        {
+            return BuildGamesImage(gcq.sim, 1000, GamesHeight(), out ow, out oh);
+        }
+
+        internal byte[] gdm()
+        {
+            return BuildCollectionImage(gcq.sim, 1010, CollectionHeight(1010), out ow, out oh);
+        }
+
+        internal byte[] gdn()
+        {
+            return BuildStatsImage(gcq.sim, 1100, 760, out ow, out oh);
+        }
+
+        internal byte[] gdo()
+        {
+            return BuildQuestsImage(gcq.sim, 1100, QuestsHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdp()
+        {
+            return BuildAchievementsImage(gcq.sim, 1100, AchievementsHeight(1100), out ow, out oh);
+        }
+
+        internal byte[] gdq()
+        {
+            return BuildRecipesImage(gcq.sim, 1200, RecipesHeight(), out ow, out oh);
+        }
+
+        internal byte[] gdr()
+        {
+            return BuildBlockBookImage(gcq.sim, 1100, BlockBookHeight(), out ow, out oh);
+        }
+
+        internal byte[] gds()
+        {
+            return BuildCraftPickerImage(gcq.sim, 1100, CraftPickerHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdt()
+        {
+            return BuildChestImage(gcq.sim, 1100, ChestHeight(), out ow, out oh);
+        }
+
+        internal byte[] gdu()
+        {
+            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdv()
+        {
+            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdw()
+        {
+            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdx()
+        {
+            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gdy()
+        {
+            return BuildBestiaryImage(gcq.sim, 1100, BestiaryHeight(gcq.sim, 1100), out ow, out oh);
+        }
+
+        internal byte[] gdz()
+        {
+            return BuildWelcomeImage(0, 1100, WelcomeHeight(), out ow, out oh, gcq.sim);
+        }
+
+        internal byte[] gea()
+        {
+            return BuildAdventureBookImage(gcq.sim, 1100, AdventureBookHeight(), out ow, out oh);
+        }
+
+        internal byte[] geb()
+        {
+            return BuildLanLobbyImage(gcq.sim, 1100, LanLobbyHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gec()
+        {
+            return BuildDiaryImage(gcq.sim, 1000, DiaryHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] ged()
+        {
+            return BuildChatImage(gcq.sim, 1000, ChatHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gee()
+        {
+            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out ow, out oh, photos, 0, gcq.sim);
+        }
+
+        internal void gef()
+        {
+            gcq.sim.PhotoGalleryOpen = true;
+            MemoryPanels.GetOrCreateValue(gcq.sim).SelectedPhoto = photos.FirstOrDefault();
+        }
+
+        internal byte[] geg()
+        {
+            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out ow, out oh, photos, 0, gcq.sim);
+        }
+
+        internal byte[] geh()
+        {
+            return BuildCharacterEditorImage(gcq.sim, CharacterEditorWidth, CharacterEditorHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal byte[] gei()
+        {
+            return BuildCharacterEditorImage(gcq.sim, CharacterEditorWidth, CharacterEditorHeight(gcq.sim), out ow, out oh);
+        }
+
+        internal void gej(ref xz view, ref yi layout, ref ya hud)
+        {
+            // Players 1 to 4. Any index other than 2, 3 or 4 falls back to the first player's
+            // hotbar slot.
+            for (int i = 1; i <= 4; i++)
+            {
+                // The same hotbar index both picks the placeable and labels it. Compact chrome is
+                // used when the logical UI height is below 800; in split layout that height is
+                // half the viewport.
+                byte[] image = BuildSelectedItemHudImage(PlaceableRegistry.All[i switch
+                {
+                    2 => gcq.sim.HotbarIndex2,
+                    3 => gcq.sim.HotbarIndex3,
+                    4 => gcq.sim.HotbarIndex4,
+                    _ => gcq.sim.HotbarIndex,
+                }], i switch
+                {
+                    2 => gcq.sim.HotbarIndex2,
+                    3 => gcq.sim.HotbarIndex3,
+                    4 => gcq.sim.HotbarIndex4,
+                    _ => gcq.sim.HotbarIndex,
+                }, i, out ow, out oh, WorldRenderer.LogicalUiHeight(layout.split ? (view.size.Item4 / 2) : view.size.Item4) < 800f, WorldEdition.BrickVerse);
+                gcq.renderer.SetSelectedItemImage(i, image, ow, oh);
+                // Only player 1's image size is kept in the HUD. Later rectangle maths uses that
+                // size as the reference.
+                if (i == 1)
+                {
+                    hud.selectedW = ow;
+                    hud.selectedH = oh;
+                }
+            }
+        }
+
+        internal void gek(string name, ref xz view, ref yi layout)
+        {
+            gcw(layout.split, ref view);
+            byte[] pixels = surface.Capture();
+            int w = view.size.Item3;
+            int h = view.size.Item4;
+            string profileDirectory = this.profileDirectory;
+            // The file name encodes the layout and resolution, for example
+            // "pause-split4-1920x1080.png", so captures of different sizes do not overwrite each
+            // other.
+            SaveRgbaAsPng(pixels, w, h, Path.Combine(profileDirectory, $"{name}{(layout.split ? "-split4" : "")}-{view.size.Item3}x{view.size.Item4}.png"));
+        }
+    }
+
+    private sealed class yf
+    {
+        public int shown;
+
+        public yb geo;
+
+        internal void gep()
+        {
+            geo.gcq.sim.SettingsOpen = true;
+            _kitSettingsPage = shown;
+            geo.gcq.sim.SettingsDirty = true;
+        }
+    }
+
+    private sealed class yg
+    {
+        public int selected;
+
+        public yb geq;
+
+        internal void ger()
+        {
+            geq.gcq.sim.GamesOpen = true;
+            geq.gcq.sim.GamesTab = 1;
+            // The catalog shows six entries per page. For example, selected = 13 lands on page 2.
+            geq.gcq.sim.GamesPage = selected / 6;
+            GameCatalogStates.GetOrCreateValue(geq.gcq.sim).Selected = selected;
+        }
+    }
+
+    private sealed class yh
+    {
+        public int selectedPage;
+
+        public yb ges;
+
+        internal void geu()
+        {
+            ges.gcq.sim.PauseOpen = true;
+            ges.gcq.sim.PausePage = selectedPage;
+        }
+    }
+
+    private sealed class yk
+    {
+        public List<VehicleFinderRow> rows;
+
+        public Simulation sim;
+
+        internal void gex(bool alive, int index, string name, Vector3 position, bool riding, bool occupied, string detail = "", float yaw = 0f, int kind = 0, bool alternate = false)
+        {
+            // If any coordinate is NaN or infinite, the sum is not finite, so vehicles with a bad
+            // position never become rows.
+            if (alive && float.IsFinite(position.X + position.Y + position.Z))
+            {
+                // A vehicle also counts as occupied when another local player is in it. rows.Count
+                // records the insertion order before any sorting.
+                rows.Add(new VehicleFinderRow(index, name, position, riding, occupied || sim.IsVehicleOccupiedByOtherPlayer(index), detail, yaw, kind, rows.Count, alternate));
+            }
+        }
+
+        internal float gey(VehicleFinderRow row)
+        {
+            return Vector3.DistanceSquared(sim.Player.Position, row.Position);
+        }
+    }
+
+    private sealed class zf
+    {
+        public MethodInfo updateHint;
+
+        public Simulation sim;
+
+        public Vector3 origin;
+
+        public byte[] toggle;
+
+        public int sw;
+
+        public int sh;
+
+        public byte[] interaction;
+
+        public byte[] finder;
+
+        public int fw;
+
+        public int fh;
+
+        public int vw;
+
+        public int vh;
+
+        public OffscreenSurface surface;
+
+        public string folder;
+
+        internal void gfn()
+        {
+            updateHint.Invoke(sim, null);
+        }
+
+        /// <summary>
+        /// Resets every vehicle to a known layout. near picks which one is moved next to the
+        /// player: 0 helicopter, 1 rocket, 2 balloon, 3 boat, 4 train cart, 5 plane, 6 tier-2
+        /// plane. Any other value leaves all of them in the distant line.
+        /// </summary>
+        internal void gfo(int near = 5)
+        {
+            // Clears every riding flag and split driver first, so no earlier scenario leaves a
+            // player seated.
+            sim.InBoat = (sim.InAirplane = (sim.InTrain = (sim.InHelicopter = (sim.InRocket = (sim.InBalloon = false)))));
+            sim.HeliSplitDriver = (sim.RocketSplitDriver = (sim.BalloonSplitDriver = (sim.BoatSplitDriver = (sim.TrainSplitDriver = (sim.PlaneSplitDriver = 0)))));
+            sim.HelicopterVelocity = (sim.RocketVelocity = (sim.BalloonVelocity = (sim.AirplaneVelocity = (sim.BoatVelocity = Vector3.Zero))));
+            sim.RocketPitch = 0f;
+            sim.RocketFiring = false;
+            sim.AirplaneAlive = (sim.AirplaneTier2Alive = (sim.BoatAlive = (sim.TrainCartAlive = (sim.HelicopterAlive = (sim.RocketAlive = (sim.BalloonAlive = true))))));
+            // The vehicles are spread 6 units apart along X, from 30 to 66 from the origin, so
+            // distance order is deterministic.
+            sim.AirplanePos = origin + new Vector3(30f, 0f, 0f);
+            sim.AirplaneTier2Pos = origin + new Vector3(36f, 0f, 0f);
+            sim.BoatPos = origin + new Vector3(42f, 0f, 0f);
+            sim.BoatYaw = 0f;
+            sim.BoatKind = 1;
+            sim.TrainCartPos = origin + new Vector3(48f, 0f, 0f);
+            sim.HelicopterPos = origin + new Vector3(54f, 0f, 0f);
+            sim.RocketPos = origin + new Vector3(60f, 0f, 0f);
+            sim.BalloonPos = origin + new Vector3(66f, 0f, 0f);
+            // The chosen vehicle sits 3 units from the player. That places it well inside the
+            // others and makes it the nearest row.
+            Vector3 nearby = sim.Player.Position + new Vector3(3f, 0f, 0f);
+            switch (near)
+            {
+                case 0:
+                    sim.HelicopterPos = nearby;
+                    break;
+                case 1:
+                    sim.RocketPos = nearby;
+                    break;
+                case 2:
+                    sim.BalloonPos = nearby;
+                    break;
+                case 3:
+                    sim.BoatPos = nearby;
+                    break;
+                case 4:
+                    sim.TrainCartPos = nearby;
+                    break;
+                case 5:
+                    sim.AirplanePos = nearby;
+                    break;
+                case 6:
+                    sim.AirplaneTier2Pos = nearby;
+                    break;
+            }
+            sim.Camera.Eye = sim.Player.Eye;
+            // The yaw is a quarter turn in radians, with a slight downward pitch, so every run
+            // sees the same view.
+            sim.Camera.Yaw = 1.5707964f;
+            sim.Camera.Pitch = -0.16f;
+            sim.Camera2.Eye = sim.Player2.Eye;
+            sim.Camera3.Eye = sim.Player3.Eye;
+            sim.Camera4.Eye = sim.Player4.Eye;
+            sim.LastCraft = "";
+            // The hint is recomputed last, so InteractHint reflects the positions set above.
+            gfn();
+        }
+
+        internal void gfp(ref zc scene, ref ze screen)
+        {
+            // Split labels exist only for players 2 to 4.
+            for (int i = 2; i <= 4; i++)
+            {
+                scene.renderer.SetSplitLabelImage(i, BuildSplitLabelImage(i, out var labelWidth, out var labelHeight, sim), labelWidth, labelHeight);
+            }
+            scene.renderer.SetMenuButtonImage(BuildHudMenuUpdateImage(sim.PointerMode, out var width, out var height), width, height);
+            scene.renderer.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out width, out height), width, height);
+            toggle = BuildVehicleFinderToggleImage(sim.VehicleFinderOpen, sim.LocalPlayers, out width, out height);
+            scene.renderer.SetVehicleFinderButtonImage(toggle, width, height);
+            scene.renderer.SetScoreImage(BuildScoreBadgeImage(sim.Score, 0f, 0, 360, VK_F9, out width, out height), width, height);
+            scene.renderer.SetCompactScoreImage(BuildCompactScoreImage(sim.Score, out width, out height), width, height);
+            scene.renderer.SetQuestTrackerImage(BuildQuestsTrackerImage(sim, 460, QuestTrackerHeight(sim), out width, out height), width, height);
+            scene.renderer.SetCompactQuestTrackerImage(BuildCompactQuestTrackerImage(sim, out width, out height), width, height);
+            // With two or more local players, each viewport gets half the screen height. Compact
+            // chrome is then judged on that half.
+            bool compactChrome = WorldRenderer.LogicalUiHeight((sim.LocalPlayers >= 2) ? (screen.profile.Item3 / 2) : screen.profile.Item3) < 800f;
+            for (int i = 1; i <= 4; i++)
+            {
+                Placeable placeable = ((i != 2) ? ((i != 3) ? ((i != 4) ? sim.Selected : sim.Selected4) : sim.Selected3) : sim.Selected2);
+                int hotbarIndex = ((i != 2) ? ((i != 3) ? ((i != 4) ? sim.HotbarIndex : sim.HotbarIndex4) : sim.HotbarIndex3) : sim.HotbarIndex2);
+                scene.renderer.SetSelectedItemImage(i, BuildSelectedItemHudImage(placeable, hotbarIndex, i, out width, out height, compactChrome, WorldEdition.BrickVerse), width, height);
+                if (i == 1)
+                {
+                    // Player 1's selected-item size is kept in sw and sh. The finder and hint
+                    // rectangle checks are measured against it.
+                    sw = width;
+                    sh = height;
+                }
+            }
+            interaction = BuildInteractHintImage(sim.InteractHint, 900, P, out width, out height, sim.CanBoardBoatNow, sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim));
+            scene.renderer.SetInteractHintImage(interaction, width, height);
+            if (sim.HasFigureTarget)
+            {
+                scene.renderer.SetCompassStatusImage(BuildFigureNavigationImage(sim, out width, out height), width, height);
+            }
+            scene.renderer.SetCollectionHintImage(BuildCollectionHintImage(sim, out width, out height), width, height);
+            // The finder image and fw/fh are rebuilt only while the finder is open. Otherwise they
+            // keep their last values.
+            if (sim.VehicleFinderOpen)
+            {
+                finder = BuildVehicleFinderImage(sim, out fw, out fh);
+                scene.renderer.SetVehicleFinderImage(finder, fw, fh);
+            }
+            else
+            {
+                scene.renderer.ClearVehicleFinderImage();
+            }
+        }
+
+        internal byte[] gfq([Optional][DefaultParameterValue(null)] string name, [Optional][DefaultParameterValue(true)] bool hud, ref zc scene, ref ze screen)
+        {
+            if (hud)
+            {
+                gfp(ref scene, ref screen);
+            }
+            // Four players form a 2x2 grid with half width. Two or three players keep full width
+            // and only halve the height.
+            vw = ((sim.LocalPlayers == 4) ? (screen.profile.Item2 / 2) : screen.profile.Item2);
+            vh = ((sim.LocalPlayers >= 2) ? (screen.profile.Item3 / 2) : screen.profile.Item3);
+            int pass = 0;
+            byte[] pixels;
+            while (true)
+            {
+                // A capture is read only after two full render passes.
+                if (pass >= 2)
+                {
+                    pixels = surface.Capture();
+                    if (name != null)
+                    {
+                        SaveRgbaAsPng(pixels, screen.profile.Item2, screen.profile.Item3, Path.Combine(folder, name + ".png"));
+                    }
+                    return pixels;
+                }
+                // Cloud time is pinned so that sky pixels repeat between runs.
+                scene.renderer.SetCloudTimeForHarness(40f);
+                if (sim.LocalPlayers == 1)
+                {
+                    scene.renderer.RenderPass(surface, sim, hud, 0, 0, screen.profile.Item2, screen.profile.Item3, true, true);
+                    pass++;
+                    continue;
+                }
+                // The renderer reads sim.Camera and sim.Target, so these are swapped per viewport.
+                // The finally block restores player 1's values even if a pass throws.
+                Camera camera = sim.Camera;
+                RayHit target = sim.Target;
+                int columns = ((sim.LocalPlayers == 4) ? 2 : 1);
+                try
+                {
+                    for (int i = 0; i < sim.LocalPlayers; i++)
+                    {
+                        sim.Camera = i switch
+                        {
+                            1 => sim.Camera2,
+                            2 => sim.Camera3,
+                            3 => sim.Camera4,
+                            _ => camera,
+                        };
+                        sim.Target = i switch
+                        {
+                            1 => sim.Target2,
+                            2 => sim.Target3,
+                            3 => sim.Target4,
+                            _ => target,
+                        };
+                        // Viewport origin: for example, with 4 players, i = 3 gives (vw, vh). Only
+                        // the first viewport gets both leading flags.
+                        scene.renderer.RenderPass(surface, sim, hud, i % columns * vw, i / columns * vh, vw, vh, i == 0, i == 0, i + 1);
+                    }
+                }
+                finally
+                {
+                    sim.Camera = camera;
+                    sim.Target = target;
+                }
+                if (hud)
+                {
+                    // The modal overlay is drawn once over the whole surface, after all viewports.
+                    scene.renderer.RenderModalOverlay(surface, sim);
+                }
+                pass++;
+            }
+        }
+
+        internal (int, int) gfr(byte[] actual, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, ref ze screen)
+        {
+            int matched = 0;
+            int total = 0;
+            // Every second pixel is sampled, starting one pixel in, to keep the cost down.
+            for (int i = area.Top + 1; i < area.Bottom; i += 2)
+            {
+                for (int j = area.Left + 1; j < area.Right; j += 2)
+                {
+                    int sourceIndex = ((i * w) + j) * 4;
+                    // A source pixel counts as glyph only if it is nearly opaque (alpha ≥ 240) and
+                    // light: every channel ≥ 125 and at least one ≥ 165.
+                    if (source[sourceIndex + 3] >= 240 && Math.Min(source[sourceIndex], Math.Min(source[sourceIndex + 1], source[sourceIndex + 2])) >= 125 && Math.Max(source[sourceIndex], Math.Max(source[sourceIndex + 1], source[sourceIndex + 2])) >= 165)
+                    {
+                        total++;
+                        // Maps the source pixel centre through the NDC rectangle into the
+                        // viewport. Item1/Item3 are left/right and Item2/Item4 are bottom/top.
+                        int screenX = (int)((((rect.Item1 + 1f) * (float)vw / 2f) + ((float)j + 0.5f) * (rect.Item3 - rect.Item1) * (float)vw / (float)(2 * w)));
+                        int screenY = (int)(((1f - rect.Item4) * (float)vh / 2f) + ((float)i + 0.5f) * (rect.Item4 - rect.Item2) * (float)vh / (float)(2 * h));
+                        bool found = false;
+                        // A 5x5 neighbourhood absorbs scaling and rounding offsets.
+                        for (int dy = -2; dy <= 2 && !found; dy++)
+                        {
+                            for (int dx = -2; dx <= 2; dx++)
+                            {
+                                if (screenX + dx < 0 || screenY + dy < 0 || screenX + dx >= vw || screenY + dy >= vh)
+                                {
+                                    continue;
+                                }
+                                // Bounds are checked against the viewport, but the index uses the
+                                // full capture width. This holds only for a viewport at the
+                                // top-left.
+                                int actualIndex = ((((screenY + dy) * screen.profile.Item2) + screenX + dx) * 4);
+                                // A match needs every RGB channel within 55.
+                                if (Enumerable.Max(Enumerable.Range(0, 3), (int c) => Math.Abs(actual[actualIndex + c] - source[sourceIndex + c])) <= 55)
+                                {
+                                    found = true;
+                                    break;
+                                }
+                            }
+                        }
+                        if (found)
+                        {
+                            matched++;
+                        }
+                    }
+                }
+            }
+            return (matched, total);
+        }
+
+        internal void gfs(byte[] pixels, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, string name, ref zb results, ref ze screen)
+        {
+            var (matched, total) = gfr(pixels, source, w, h, area, rect, ref screen);
+            // Passes only with more than 30 glyph pixels and at least 75% found. For example, 40
+            // sampled pixels need 30 matches.
+            biv(total > 30 && (float)matched >= (float)total * 0.75f, $"{name}/glyphs={matched}/{total}", ref results);
+        }
+
+        internal ValueTuple<float, float, float, float> gft()
+        {
+            // The finder is pushed up by the interact hint's height when a hint is shown. It is
+            // pushed further by the compass height plus a 16 px scaled gap when a figure target is
+            // tracked and the compass is on.
+            float offset = (string.IsNullOrEmpty(sim.InteractHint) ? 0f : WorldRenderer.CornerNdc(900, P, vw, vh, 0.96f, 0.4f).Item2);
+            if (sim.HasFigureTarget && sim.CompassEnabled)
+            {
+                offset += WorldRenderer.CornerNdc(560, L, vw, vh, 0.8f, 0.16f).Item2 + 16f * WorldRenderer.UiCanvasScale / (float)vh;
+            }
+            return WorldRenderer.VehicleFinderHudRect(fw, fh, vw, vh, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh), offset);
+        }
+
+        internal void gfu(byte[] pixels, string prefix, ref zb results, ref zc scene, ref ze screen)
+        {
+            ValueTuple<float, float, float, float> finderRect = gft();
+            List<VehicleFinderRow> rows = VehicleFinderRows(sim);
+            // Number of rows that fit below the 150 px of chrome, at 64 px per row. For example,
+            // fh = 406 gives 4.
+            int compactRows = (fh - 150) / 64;
+            biv(biw(finderRect) && !HudRectsOverlap(finderRect, scene.renderer.LastInteractHintRectNdc), prefix + "/finder-clears-X", ref results);
+            // On-screen height of the 15.33 px detail text, in canvas units. For example, with a
+            // scale factor of 0.5 between the finder texture and canvas units, the result is 7.67,
+            // which fails the 12 px threshold.
+            float detailPixels = 15.333333f * (finderRect.Item4 - finderRect.Item2) * (float)vh / (float)(2 * fh) / WorldRenderer.UiCanvasScale;
+            biv(detailPixels >= 12f, prefix + "/readable-detail-pixels=" + detailPixels.ToString("F2"), ref results);
+            gfs(pixels, finder, fw, fh, new Rectangle(18, 10, fw - VK_HOME, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
+            gfs(pixels, finder, fw, fh, new Rectangle(22, Z, fw - VK_NUMPAD4, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
+            gfs(pixels, finder, fw, fh, new Rectangle(BuildBookMaterialsPerPage, fh - 55, fw - VK_DOWN, VK_INSERT), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
+            // Adjacent pairs must be ordered by full 3D distance. An empty or single-row list
+            // passes.
+            biv(rows.Zip(rows.Skip(1), (VehicleFinderRow h, VehicleFinderRow i) => Vector3.DistanceSquared(sim.Player.Position, h.Position) <= Vector3.DistanceSquared(sim.Player.Position, i.Position)).All((bool x) => x), prefix + "/nearest-first-full-3d-distance", ref results);
+            // At least one row must fit, and no more rows may fit than there are vehicles.
+            biv(compactRows > 0 && compactRows <= rows.Count, prefix + "/compact-rows=" + compactRows, ref results);
+        }
+
+        internal void gfw(string state, ref zb results, ref zc scene, ref ze screen, ref zj setup, ref zl flight, ref zd labels)
+        {
+            // The hint is refreshed before its text is read, so it matches the current flight
+            // state.
+            gfn();
+            string[] lines = sim.InteractHint.Split('\n');
+            // The hint must be exactly two lines: the exit instruction first and the camera
+            // control second.
+            biv(lines.Length == 2 && lines[0].Contains(sim.VehicleExitInstruction(flight.flyingVehicle)) && lines[1].Contains("C camera"), labels.flightPrefix + "/" + state + "/actual-two-line-instructions", ref results);
+            // When landed, the exit line must offer the safe exit. In any other state it must ask
+            // to land first and must not offer the exit.
+            biv((state == "landed") ? lines[0].Contains("X = veilig uitstappen") : (lines[0].Contains("Land eerst") && !lines[0].Contains("X = veilig uitstappen")), labels.flightPrefix + "/" + state + "/exit-label-matches-state", ref results);
+            byte[] pixels = gfq("p" + setup.players + "-" + labels.vehicleName + "-" + state + "-landing-hint", true, ref scene, ref screen);
+            ValueTuple<float, float, float, float> lastInteractHintRectNdc = scene.renderer.LastInteractHintRectNdc;
+            // The hint must be on screen and must not overlap player 1's selected-item box.
+            biv(biw(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
+            // The two bands check the first and second text lines of the 900-wide hint image
+            // separately.
+            gfs(pixels, interaction, 900, P, new Rectangle(18, 3, 864, VK_LEFT), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
+            gfs(pixels, interaction, 900, P, new Rectangle(18, 43, 864, VK_PGDN), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-descent-stop-and-camera-controls", ref results, ref screen);
+        }
+
+        internal bool gfx(VehicleFinderRow r)
+        {
+            // Matches only the alternate vehicle placed exactly 3 units along X from the origin.
+            return r.AlternateVehicle && r.Position == origin + new Vector3(3f, 0f, 0f);
+        }
+
+        internal bool gfy(VehicleFinderRow r)
+        {
+            // Matches only an occupied alternate vehicle whose full-length instruction is the
+            // exact "in use, wait" text.
+            return r.AlternateVehicle && r.Occupied && VehicleFinderRowInstruction(sim, r, compact: false) == "Andere boot in gebruik · wacht tot het vrij is";
+        }
+    }
+
+    private sealed class zk
+    {
+        public int selected;
+
+        public List<VehicleFinderRow> rows;
+
+        public zf ggc;
+
+        internal bool ggd(VehicleFinderRow row)
+        {
+            return VehicleFinderRowBoardable(ggc.sim, row, selected, rows);
+        }
+    }
+
+    private sealed class zm
+    {
+        public BrickRealTownPlan.Building[] plan;
+
+        public int b;
+
+        internal bool ggf(string p)
+        {
+            return plan[b].Model.StartsWith(p, StringComparison.Ordinal);
+        }
+    }
+
+    private sealed class zn
+    {
+        public int v;
+
+        public zm ggg;
+
+        internal bool ggh(RealTownCar c)
+        {
+            return c.Building == ggg.b && c.Vehicle == v;
+        }
+    }
+
+    private sealed partial class zs
+    {
+        public Simulation sim;
+
+        public Settings settings;
+
+        public WorldBackupInfo chosen;
+
+        public WorldBackupSession session;
+
+        public WorldRenderer renderer;
+
+        public List<WorldBackupInfo> fixtures;
+
+        public Action ggk;
+
+        public Action ggl;
+
+        public Action ggm;
+
+        public Action ggn;
+
+        public Action ggo;
+
+        public Action ggp;
+
+        public Action ggq;
+
+        internal void ggr()
+        {
+            // Rebuilding the pause image discards the size outputs. It is called only for its side
+            // effects on the panel state.
+            BuildPauseImage(sim, 1100, PauseHeight(sim), out var _, out var _);
+        }
+
+        internal bool ggs(string label)
+        {
+            // Returns false when no button set is active or when no label matches exactly. Only
+            // the first exact match is invoked.
+            if (!UiRouter.TryGetActiveButtons(sim, out var buttons, out var _, out var _))
+            {
+                return false;
+            }
+
+            UiButton uiButton = buttons.FirstOrDefault((UiButton candidate) => candidate.Label == label);
+            if (uiButton == null)
+            {
+                return false;
+            }
+
+            UiRouter.InvokeButton(sim, settings, uiButton);
+            return true;
+        }
+
+        internal bool ggt(UiButton button)
+        {
+            // The button label must begin with the chosen backup's date, compared ordinally.
+            return button.Label.StartsWith(WorldBackupDate(chosen), StringComparison.Ordinal);
+        }
+    }
+}

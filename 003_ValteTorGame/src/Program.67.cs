@@ -1,0 +1,315 @@
+using ValteTor.Core;
+using ValteTor.Render;
+using SixLabors.ImageSharp.Formats.Png;
+using SixLabors.ImageSharp.PixelFormats;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace ValteTor.Game; static partial class Program {
+
+    // === BESTIARIUM + STATISTIEKEN ===
+
+    static byte[] BuildBestiaryImage(Simulation sim, int w, int h, out int outW, out int outH) {
+        // The caller receives the requested size unchanged; both screens render at exactly w by h.
+        outW = w;
+        outH = h;
+        _uiHighContrast = sim.HighContrastUi;
+        _infoButtons.Clear();
+        // Buttons drawn below land in _infoButtons, which was just emptied, so only this frame's
+        // buttons stay clickable.
+        _knopDoel = _infoButtons;
+        _infoImgW = w;
+        _infoImgH = h;
+        using var img = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(img)) {
+            PanelBackground(g, w, h);
+            // Editions without ordinary live animals keep the Bestiary available but describe LEGO play spaces instead.
+            if (!sim.EditionRules.AllowOrdinaryAnimals) {
+                InfoPanelHeader(g, sim, w, "LEGO-speelgebouwen", "Deze editie heeft geen gewone levende dieren of dierenspawner.");
+                PanelText(g, "Dierenopvang en kliniek zijn speelgebouwen. Ontdek de gebieden of bouw zelf met echte LEGO-onderdelen.", VK_PGDN, 140, w - 68, 20, false, false, 120, false);
+                DrawButton(g, VK_SPACE, 290, w - 0x40, 0x3A, "Bekijk LEGO-themagebieden →", true, (s, _) => OpenPartDistricts(s), BuildBookMaterialsPerPage);
+                return EindInfoScherm(ScreenId.Bestiary, img, w, h);
+            }
+            InfoPanelHeader(g, sim, w, "Dierenboek", "Ontmoet levende dieren en bouw je eigen dieren in de wereld.");
+            var discovered = new List<Model>();
+            foreach (var m in Models.WildlifeAnimals)
+                if (sim.Encountered.Contains(m.Name)) discovered.Add(m);
+            discovered.Sort((a, b) => StringComparer.OrdinalIgnoreCase.Compare(a.Name, b.Name));
+            int totalAnimals = Models.WildlifeAnimals.Count;
+            int owned = 0;
+            foreach (var e in sim.Entities)
+                if (e?.Tamed == true) owned++;
+            HudPanel(g, VK_SPACE, VK_F7, w - 0x40, 72, HudAccent);
+            PanelText(g, $"{discovered.Count} / {totalAnimals} ontdekt", 0x30, 0x80, (w - 100) / 2, 24, true, false, 42, false);
+            // Max keeps the remaining count from going negative if Encountered somehow holds more
+            // matching names than the total.
+            PanelText(g, $"{owned} huisdier{(owned == 1 ? "" : "en")} · {Math.Max(0, totalAnimals - discovered.Count)} nog te vinden", w / 2, 0x8E, w / 2 - 48, 17, false, true, VK_SPACE, true);
+            HudPanel(g, VK_SPACE, 0xCC, w - 0x40, 150, Color.FromArgb(220, 140, 218, 132));
+            var buildable = sim.SelectedBuildableAnimal;
+            PanelText(g, "DIERENBOUWER", 0x30, 0xD6, 0x258, 15, false, true, 24, false);
+            PanelText(g,
+                buildable is null ? "Geen diersoort beschikbaar"
+                    : $"{buildable.Name} · {sim.AnimalBuilderIndex + 1}/{sim.BuildableAnimalModels.Count}",
+                0x30, 0xF0, w - 0x19A, 22, true, false, VK_DOWN, true);
+            string animalHint = buildable is null ? "Kies een soort in het bouwboek."
+                : Models.HabitatOf(buildable) switch {
+                    AnimalHabitat.Air => "Vliegend dier: richt naar een vrije plek op land.",
+                    AnimalHabitat.Water => "Zeedier: richt naar water om hem daar te bouwen.",
+                    _ => "Landdier: richt naar een vrije plek op de grond."
+                };
+            var builderFeedback = AnimalBuilderMessages.GetOrCreateValue(sim);
+            // A pending network request is resolved once no capture is outstanding any more; a LAN
+            // client then shows the server's reply and other sessions clear the hint.
+            if (builderFeedback.NetworkPending && !sim.CaptureNetworkAnimalBuildRequest().HasValue) {
+                builderFeedback.Message = sim.LanClientActive ? sim.LastNetworkAnimalBuildMessage : null;
+                builderFeedback.NetworkPending = false;
+            }
+            // Feedback is shown only for the species it was produced for, so cycling to another
+            // species falls back to the habitat hint.
+            if (builderFeedback.Index == sim.AnimalBuilderIndex && !string.IsNullOrEmpty(builderFeedback.Message)) animalHint = builderFeedback.Message;
+            PanelText(g, animalHint, 0x30, 0x116, w - VK_NUMPAD4, 16, false, true, 28, true);
+            DrawButton(g, w - 346, 226, 0x12A, 0x36, "Alle soorten kiezen", false, (s, _) => {
+                s.BestiaryOpen = false;
+                s.SetBlockBookFilter(6);
+                s.BlockBookOpen = true;
+            }, 18);
+            int buildButtonW = (w - 96) / 3;
+            // Cycling clears the stored message so an old failure reason does not reappear for a
+            // different species.
+            DrawButton(g, 44, 0x132, buildButtonW, 0x2C, "← Vorige soort", false, (s, _) => { s.CycleBuildableAnimal(-1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
+            DrawButton(g, 56 + buildButtonW, 0x132, buildButtonW, 0x2C, "Dier bouwen", true, (s, _) => {
+                if (s.TryBuildSelectedAnimal(out _, out var message)) UiRouter.ResumeGameplay(s);
+                else {
+                    s.LastCraft = message;
+                    var feedback = AnimalBuilderMessages.GetOrCreateValue(s);
+                    feedback.Index = s.AnimalBuilderIndex;
+                    feedback.Message = message;
+                    // When the build was handed to the network, the hint waits for the reply
+                    // instead of keeping the local message.
+                    feedback.NetworkPending = s.CaptureNetworkAnimalBuildRequest().HasValue;
+                }
+                s.BestiaryDirty = true;
+            }, 18);
+            // Marks the most recently added button, "Dier bouwen", as the default focus; this must
+            // stay directly after that DrawButton call.
+            _infoButtons[_infoButtons.Count - 1].DefaultFocus = true;
+            DrawButton(g, 68 + buildButtonW * 2, 0x132, buildButtonW, 0x2C, "Volgende soort →", false, (s, _) => { s.CycleBuildableAnimal(1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
+            // Slice clamps the stored page, and writing it back keeps later Move calls starting
+            // from a valid page; six cards fit as two rows of three.
+            var page = UiPagination.Slice(discovered.Count, sim.BestiaryPage, 6);
+            sim.BestiaryPage = page.Page;
+            PanelText(g, $"Ontdekte dieren · blad {page.Page + 1} / {page.PageCount}", VK_PGDN, 0x170, w - 68, 18, true, false, VK_PGDN, false);
+            int bestiaryCardW = (w - 88) / 3;
+            for (int index = 0; index < page.Count; index++) {
+                var model = discovered[page.FirstVisible + index];
+                // Cards wrap every three: index 4 sits in column 1, row 1, at y 0x19A + 90.
+                int cardX = VK_SPACE + (index % 3) * (bestiaryCardW + 12), cardY = 0x19A + (index / 3) * 90;
+                Entity? tamedPet = null;
+                int tamedPetLevel = -1;
+                // Among several tamed animals of the same species, the card shows the one with the
+                // highest friendship level; ties keep the first found.
+                foreach (var e in sim.Entities)
+                    if (e?.Tamed == true && e.Model?.Name == model.Name) {
+                        int level = sim.PetFriendshipLevel(e);
+                        if (level > tamedPetLevel) { tamedPet = e; tamedPetLevel = level; }
+                    }
+                HudPanel(g, cardX, cardY, bestiaryCardW, 82, tamedPet is null ? HudAccent : Color.FromArgb(235, 244, 148, 188));
+                PanelText(g, model.Name, cardX + 14, cardY + 8, bestiaryCardW - 28, 18, true, false, 30, true);
+                string info = tamedPet is null ? CreatureTip(model.Name) : (tamedPetLevel switch {
+                    0 => "Net getemd",
+                    1 => "Vriend",
+                    2 => "Beste vriend",
+                    _ => "Familie"
+                }) + " · " + sim.GetPetName(tamedPet);
+                // The behaviour text is a fallback for when CreatureTip returns nothing for this
+                // species.
+                if (string.IsNullOrEmpty(info)) info = model.Behavior switch {
+                    Behavior.Fly => "Vliegt rond",
+                    Behavior.Swim => "Zwemt in water",
+                    Behavior.Climb => "Klimt",
+                    Behavior.Dig => "Graaft",
+                    Behavior.Hop => "Huppelt",
+                    _ => "Loopt rond"
+                };
+                PanelText(g, info, cardX + 14, cardY + 44, bestiaryCardW - 28, 15, false, true, VK_SPACE, true);
+            }
+            if (discovered.Count == 0) {
+                HudPanel(g, VK_SPACE, 0x19A, w - 0x40, 166, HudAccent);
+                PanelText(g, "Loop eropuit en ontmoet je eerste dier", 50, 0x1AE, w - 100, 22, true, false, 0, false);
+                PanelText(g, "Dieren die je tegenkomt verschijnen vanzelf in dit boek. Je kunt hierboven ook dieren bouwen: ze lopen, vliegen of zwemmen echt rond.", 50, 0x1E8, w - 100, 18, false, true, J, false);
+            }
+            void Page(int x, string label, int delta) {
+                // The click handler recounts the discoveries from the session it is given rather
+                // than reusing the discovered list captured at draw time.
+                DrawButton(g, x, 594, 0xC0, 48, label, false, (s, _) => { s.BestiaryPage = UiPagination.Move(s.BestiaryPage, delta, BestiaryDiscoveredCount(s), 6); s.BestiaryDirty = true; }, 18);
+                _infoButtons[_infoButtons.Count - 1].PageDelta = delta;
+            }
+            Page(VK_SPACE, "← Vorige", -1);
+            Page(236, "Volgende →", 1);
+            // With five discoveries on page 1 of 6-per-page, this reads "1–5 van 5".
+            string pageSummary = discovered.Count == 0 ? "Nog geen dieren ontdekt" : $"{page.FirstVisible + 1}–{page.FirstVisible + page.Count} van {discovered.Count} ontdekte dieren";
+            PanelText(g, pageSummary, 0x1BE, 0x25C, w - 478, 16, false, true, VK_SPACE, true);
+            // Four or more local players have no key of their own for taming, so they are pointed
+            // to the help menu action.
+            PanelText(g, sim.LocalPlayers >= 4 ? "Temmen: kies in Hulp → Wat kan ik doen? de actie Dier temmen." :
+                "Temmen: ga naar een dier en druk op T. Geef je vriend aandacht om de band te versterken.", VK_PGDN, 0x284, w - 68, 15, false, true, VK_SPACE, true);
+            AddPlayScreenTabs(g, w, 0x2A6, "🐾 Dieren");
+            PanelText(g, "Scroll / PageUp / PageDown bladeren · Esc terug · Sluiten = verder spelen", VK_PGDN, 0x2DA, w - 68, 14, false, true, 28, true);
+            return EindInfoScherm(ScreenId.Bestiary, img, w, h);
+        }
+    }
+
+    /// <summary>
+    /// Special hints apply only while the quest has no active target, which tells the player where
+    /// the next target will appear.
+    /// </summary>
+    static string QuestHintForWorld(Simulation sim, string title, int left) {
+        // A story quest has its own field guidance.
+        var storyHint = sim.StoryMissionHint(title);
+        if (storyHint is not null) return storyHint;
+        if (title == "Volg de glittersporen" && sim.TrailCompleted == 0 && sim.QuestTargetForActive(title) is null) return "Ga aan land; je glitterspoor wordt daar hersteld.";
+        if (title == "Vang een vallende ster" && sim.QuestTargetForActive(title) is null) return "Zoek vrij land; daar verschijnt de volgende gouden ster.";
+        return QuestHintFor(title, left);
+    }
+
+    // === STATISTIEKEN + MIJLPALEN + OPDRACHTEN ===
+
+    static int AchievementsHeight(int w) => 760;
+
+    static int QuestsHeight(Simulation sim) => 760;
+
+    /// <summary>
+    /// The order is positional: the overview tab reads indices 0, 1, 4, 6, 8, 10 and 11, so
+    /// inserting or reordering entries changes that tab.
+    /// </summary>
+    static (string, string)[] ProgressCounters(Simulation sim) => new[]
+    {
+        ("Dagen gespeeld", sim.DayNumber.ToString()),
+        ("Blokken geplaatst", sim.PlaceCount.ToString()),
+        ("Blokken weggehaald", sim.BreakCount.ToString()),
+        ("Blokken geverfd", sim.PaintStrokes.ToString()),
+        ("Recepten ontdekt", $"{sim.Discovered.Count} / 210"),
+        ("Combinaties gemaakt", sim.CraftCount.ToString()),
+        ("Afstand gelopen", $"{(int)sim.DistanceWalked} m"),
+        ("Sneeuwballen gegooid", sim.SnowballsThrown.ToString()),
+        ("Vissen gevangen", sim.FishCaught.ToString()),
+        ("Foto's gemaakt", sim.PhotosTaken.ToString()),
+        ("Huisdieren", sim.Entities.Count(e => e.Tamed).ToString()),
+        ("Mijlpalen behaald", UnlockedAchievements(sim).ToString()),
+        ("Verjaardagsfeestjes", sim.BirthdayParties.ToString()),
+        ("Schatten gezocht", sim.TreasureHunts.ToString()),
+        ("Fluitsignalen", sim.PetWhistles.ToString()),
+        ("Huisdieren gevoerd", sim.PetFeedings.ToString()),
+        ("Knuffels gegeven", sim.CuddleEvents.ToString()),
+        ("Wolkstuiters", sim.CloudBounces.ToString()),
+        ("Aurora's gezien", sim.AuroraEvents.ToString()),
+        ("Dagboekverhalen", sim.DiaryEntries.ToString()),
+        ("Vliegtuigvluchten", sim.AirplaneFlights.ToString()),
+        ("Afstand gevlogen", $"{(int)sim.AirplaneDistance} m"),
+        ("Mooie landingen", sim.AirplaneLandings.ToString()),
+        ("Sterren-sprintrecord", sim.SprintBest.ToString()),
+        ("Blaadjesrecord", sim.LeafBest.ToString()),
+        ("Verzamelracerecord", sim.CollectRaceBest.ToString())
+    };
+
+    /// <summary>
+    /// Handlers receive delta -1 or +1 and are responsible for clamping and redrawing.
+    /// </summary>
+    static void ProgressPager(Graphics g, int w, int y, int page, int pageCount, Action<Simulation, int> move) {
+        DrawPageButton(g, VK_SPACE, y, VK_OEM_5, 54, "← Vorige pagina", false, (s, _) => move(s, -1), -1);
+        DrawPageButton(g, w - 252, y, VK_OEM_5, 54, "Volgende pagina →", false, (s, _) => move(s, 1), 1);
+        PanelText(g, $"Pagina {page + 1} van {pageCount}", w / 2 - 180, y + 0xC, 360, 17, false, true, VK_SPACE, true);
+    }
+
+    static byte[] BuildStatsImage(Simulation sim, int w, int h, out int outW, out int outH) {
+        outW = w;
+        outH = h;
+        _infoButtons.Clear();
+        _knopDoel = _infoButtons;
+        _infoImgW = w;
+        _infoImgH = h;
+        _uiHighContrast = sim.HighContrastUi;
+        using var img = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(img)) {
+            PanelBackground(g, w, h);
+            InfoPanelHeader(g, sim, w, "Mijn voortgang", $"{sim.Score} punten · {sim.Stars} sterren · dag {sim.DayNumber}");
+            var panel = PanelStates.GetOrCreateValue(sim);
+            // Focused progress sheets: each tab can be paged through completely.
+            string[] tabs = { "Overzicht", "Alle tellers", "Wat kan ik sparen?" };
+            int tabW = (w - 88) / 3;
+            for (int ti = 0; ti < tabs.Length; ti++) {
+                // Copies the loop variable so each button's handler keeps its own tab index.
+                int tab = ti;
+                DrawButton(g, VK_SPACE + ti * (tabW + 12), VK_F9, tabW, 56, tabs[ti], panel.StatsTab == tab,
+                    (s, _) => { var state = PanelStates.GetOrCreateValue(s); state.StatsTab = tab; state.StatsPage = 0; s.StatsDirty = true; }, 18);
+            }
+            var counters = ProgressCounters(sim);
+            if (panel.StatsTab == 2) {
+                // Grouped collection destinations.
+                var collections = new[] {
+                    ("Schattenalbum", $"{sim.TreasuresFound} / {sim.TreasuresTotal}", "Zoek glinsteringen. Kies een sticker voor een hint.", (Action<Simulation>)(s => { s.CollectionOpen = true; s.CollectionDirty = true; })),
+                    ("Dierenboek", $"{BestiaryDiscoveredCount(sim)} / {Models.WildlifeAnimals.Count}", "Loop dichtbij dieren om nieuwe soorten te ontdekken.", (Action<Simulation>)(s => { s.BestiaryOpen = true; s.BestiaryDirty = true; })),
+                    ("Receptenboek", $"{sim.Discovered.Count} / 210", "Combineer twee grondstoffen bij een werkbank.", (Action<Simulation>)(s => { s.RecipesOpen = true; s.RecipesDirty = true; })),
+                    ("Mijlpalen", $"{UnlockedAchievements(sim)} / {AllAchievements.Count(a => sim.Edition.AchievementAllowed(a.Name))}", "Onder elke mijlpaal staat hoe je hem behaalt.", (Action<Simulation>)(s => { s.AchievementsOpen = true; s.AchievementsDirty = true; })),
+                    ("Verrassingen", sim.SurprisesOpened.ToString(), "Graaf glimmende stenen op. Elke vijfde geeft een jackpot.", (Action<Simulation>)(s => { s.OpenGames(true, 6); s.GamesFilter = 1; })),
+                    ("Fotoalbum", sim.PhotosTaken.ToString(), "Druk tijdens het spelen op P bij iets moois.", (Action<Simulation>)(s => { s.PhotoGalleryOpen = true; s.PhotoGalleryDirty = true; })),
+                    ("Feestjes", sim.DanceParties.ToString(), "Laat het hele liedje van een muziekdoos spelen.", (Action<Simulation>)(s => { s.BlockBookOpen = true; s.BlockBookFilter = 2; s.BlockBookPage = 0; s.BlockBookDirty = true; })),
+                    ("Sterren", sim.Stars.ToString(), "Voltooi opdrachten en zoek verrassingen.", (Action<Simulation>)(s => { s.QuestsOpen = true; s.QuestsDirty = true; }))
+                };
+                // Editions without ordinary animals drop the animal book card, so the page count
+                // is based on the filtered array.
+                if (!sim.EditionRules.AllowOrdinaryAnimals) collections = collections.Where(collection => collection.Item1 != "Dierenboek").ToArray();
+                var page = UiPagination.Slice(collections.Length, panel.StatsPage, 6);
+                panel.StatsPage = page.Page;
+                int collectionW = (w - 76) / 2;
+                for (int index = 0; index < page.Count; index++) {
+                    // With two columns, index 3 lands in column 1, row 1, at y 198 + 134.
+                    var collection = collections[page.FirstVisible + index]; // Local copy for the delegated button.
+                    ActivityCard(g, VK_SPACE + (index % 2) * (collectionW + 12), 198 + (index / 2) * 134, collectionW, VK_F11,
+                        collection.Item1 + " · " + collection.Item2, collection.Item3, "Klik om te bekijken", false, false,
+                        (s, _) => { s.StatsOpen = false; collection.Item4(s); });
+                }
+                ProgressPager(g, w, 610, page.Page, page.PageCount, (s, delta) =>
+                {
+                    var state = PanelStates.GetOrCreateValue(s);
+                    // Moves against the filtered collection count captured here, matching what was
+                    // drawn.
+                    state.StatsPage = UiPagination.Move(state.StatsPage, delta, collections.Length, 6);
+                    s.StatsDirty = true;
+                });
+            } else {
+                // The overview shows a selection of the counters; each page holds twelve stats.
+                if (panel.StatsTab == 0) counters = new[] { counters[0], counters[1], counters[4], counters[6], counters[8], counters[10],
+                    ("Schatten gevonden", $"{sim.TreasuresFound} / {sim.TreasuresTotal}"), ("Opdrachten voltooid", sim.QuestsCompleted.ToString()), counters[11] };
+                var page = UiPagination.Slice(counters.Length, panel.StatsPage, 12);
+                panel.StatsPage = page.Page;
+                int counterW = (w - 88) / 3;
+                for (int index = 0; index < page.Count; index++) {
+                    var counter = counters[page.FirstVisible + index];
+                    // Three columns: index 7 lands in column 1, row 2, at y 198 + 196.
+                    int x = VK_SPACE + (index % 3) * (counterW + 12), y = 198 + (index / 3) * 98;
+                    HudPanel(g, x, y, counterW, 88, HudAccent);
+                    PanelText(g, counter.Item2, x + 16, y + 5, counterW - 32, 24, true, false, 42, true);
+                    PanelText(g, counter.Item1, x + 16, y + 48, counterW - 32, 16, false, true, VK_PGDN, true);
+                }
+                // The pager is only drawn when there is more than one page.
+                if (page.PageCount > 1) ProgressPager(g, w, 610, page.Page, page.PageCount, (s, delta) =>
+                {
+                    var state = PanelStates.GetOrCreateValue(s);
+                    // This recounts the full counter list, which is correct for "Alle tellers";
+                    // the overview never reaches this handler because it has one page.
+                    state.StatsPage = UiPagination.Move(state.StatsPage, delta, ProgressCounters(s).Length, 12);
+                    s.StatsDirty = true;
+                });
+            }
+            AddPlayScreenTabs(g, w, h - 82, "Voortgang");
+            return EindInfoScherm(ScreenId.Stats, img, w, h);
+        }
+    }
+}

@@ -1,0 +1,475 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ValteTor.Core;
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private sealed partial class dl
+    {
+        internal void eef(Simulation s, ValteTor.Core.Settings st, int i)
+        {
+            // Steps view distance by one: i == 0 lowers it and any other value raises it. The
+            // result stays within 3..28, so a press at either end leaves it unchanged. Clamping,
+            // applying and saving happen in that order so the saved value is the one in use.
+            st.ViewDistance = System.Math.Clamp(st.ViewDistance + (i == 0 ? -1 : 1), 3, 28);
+            s.SetViewDistance(st.ViewDistance);
+            st.Save(ValteTor.Core.Settings.DefaultPath);
+        }
+
+        internal bool eeg(int a) => false;
+        internal void eeh(Simulation s, ValteTor.Core.Settings a, int i)
+        {
+            if (i == 0) ++s.ActionTimeShiftBack;
+            else ++s.ActionTimeShiftFwd;
+        }
+
+        internal void eei(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMount; UiRouter.ResumeGameplay(s); }
+        internal void eej(Simulation s, ValteTor.Core.Settings a) { ++s.ActionTame; UiRouter.ResumeGameplay(s); }
+        internal void eek(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHouse; UiRouter.ResumeGameplay(s); }
+        internal void eel(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFish; UiRouter.ResumeGameplay(s); }
+        internal void eem(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSnowball; UiRouter.ResumeGameplay(s); }
+        internal void een(Simulation s, ValteTor.Core.Settings a) { ++s.ActionParty; UiRouter.ResumeGameplay(s); }
+        internal void eeo(Simulation s, ValteTor.Core.Settings a) { ++s.ActionPhoto; UiRouter.ResumeGameplay(s); }
+        internal void eep(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFly; UiRouter.ResumeGameplay(s); }
+        internal void eeq(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMagicWand; UiRouter.ResumeGameplay(s); }
+        /// <summary>
+        /// Menu pages like this one open a panel and mark it dirty without resuming play. The
+        /// action entries instead bump a counter and return to the game.
+        /// </summary>
+        internal void eer(Simulation s, ValteTor.Core.Settings a) { s.GamesOpen = true; s.GamesDirty = true; }
+        internal void ees(Simulation s, ValteTor.Core.Settings a) { s.BlockBookOpen = true; s.SetBlockBookFilter(5); }
+        internal void eet(Simulation s, ValteTor.Core.Settings a) { s.CollectionOpen = true; s.CollectionDirty = true; }
+        internal void eeu(Simulation s, ValteTor.Core.Settings a) { ++s.ActionWaypoint; UiRouter.ResumeGameplay(s); }
+        internal void eev(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSleep; UiRouter.ResumeGameplay(s); }
+        internal void eew(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHunt; UiRouter.ResumeGameplay(s); }
+        internal void eex(Simulation s, ValteTor.Core.Settings a) { ++s.ActionCraft; UiRouter.ResumeGameplay(s); }
+        internal void eey(Simulation s, ValteTor.Core.Settings a) { s.RecipesOpen = true; s.RecipesDirty = true; }
+        internal void eez(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimap; UiRouter.ResumeGameplay(s); }
+        internal void efa(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomIn; UiRouter.ResumeGameplay(s); }
+        internal void efb(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomOut; UiRouter.ResumeGameplay(s); }
+        internal bool efc(int a) => false;
+        internal void efd(Simulation s, ValteTor.Core.Settings st) => Program.ApplyPanelProfile(s, st, "photo-mode");
+        internal void efe(Simulation s) => s.HudQuestTrackerEnabled = !s.HudQuestTrackerEnabled;
+        internal void eff(Simulation s) => s.HudMinimapEnabled = !s.HudMinimapEnabled;
+        internal void efg(Simulation s) => s.HudScoreBadgeEnabled = !s.HudScoreBadgeEnabled;
+        internal void efh(Simulation s) => s.HudControlsHintEnabled = !s.HudControlsHintEnabled;
+        internal void efi(Simulation s) => s.HudInventoryEnabled = !s.HudInventoryEnabled;
+        internal void efj(Simulation s) => s.CompassEnabled = !s.CompassEnabled;
+        internal void efk(Simulation s, ValteTor.Core.Settings a) { s.CharacterEditorOpen = true; s.CharacterEditorDirty = true; }
+        internal void efl(Simulation s, ValteTor.Core.Settings a) => s.DiscoveryHelperEnabled = !s.DiscoveryHelperEnabled;
+        /// <summary>
+        /// Leaves the places view of the part book and marks the book for redraw.
+        /// </summary>
+        internal void egc(Simulation s, ValteTor.Core.Settings a) { Program.PanelStates.GetOrCreateValue(s).PartBookPlaces = false; s.BlockBookDirty = true; }
+        internal void egd(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
+        internal void ege(Simulation s, ValteTor.Core.Settings a) => Program.OpenPartDistricts(s);
+        internal bool egf(ValteTor.Core.BrickWorldSet set) => set.Id.StartsWith("friends", System.StringComparison.Ordinal);
+        /// <summary>
+        /// Goes back one page of places in the part book.
+        /// </summary>
+        internal void egg(Simulation s, ValteTor.Core.Settings a)
+        {
+            // Place-Seite zurueck
+            Program.PanelState ps = Program.PanelStates.GetOrCreateValue(s);
+            // Never goes below page 0, so "back" on the first page stays there.
+            ps.PartBookPlacePage = System.Math.Max(0, ps.PartBookPlacePage - 1);
+            s.BlockBookDirty = true;
+        }
+
+        internal void eiz(Simulation s, ValteTor.Core.Settings a)
+        {
+            UiRouter.BackActive(s);
+        }
+
+        internal void eja(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
+        internal void ejb(Simulation s, ValteTor.Core.Settings a) => Program.RecipeSelectFilter(s, 0, 0);
+        internal void ejc(Simulation s, ValteTor.Core.Settings a) => Program.RecipeTakeWorkbench(s);
+        internal void ejd(Simulation s, ValteTor.Core.Settings a) => Program.RecipeOpenMaterials(s);
+        /// <summary>
+        /// Pause and settings menus report the size of their own backing image.
+        /// </summary>
+        internal (int Width, int Height) ejg() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) ejh() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) eji() => (Program._settingsImgW, Program._settingsImgH);
+        internal (int Width, int Height) ejj() => (Program._pauseImgW, Program._pauseImgH);
+
+        internal (int Width, int Height) ejl() => (Program._settingsImgW, Program._settingsImgH);
+
+        internal (int Width, int Height) ejm() => (Program._settingsImgW, Program._settingsImgH);
+
+        internal (int Width, int Height) ejn() => (Program._pauseImgW, Program._pauseImgH);
+
+        internal void ejo() { }
+        internal int ejp(Simulation s) => s.PlaceCount;
+        internal bool eld(ValteTor.Core.BrickRealTownPlan.Building building) => building.Model == "veh-manege";
+    }
+
+    private sealed partial class dn
+    {
+        public int cx;
+        public int cz;
+        public int floor;
+        public List<NetBlockDelta> hostEdits;
+        public bool captureGuestEdits;
+        public List<NetBlockDelta> guestEdits;
+        public Simulation guest;
+        public NetClient client;
+        public NetServer server;
+        public Simulation host;
+        public IReadOnlyList<(int, string, NetInput)> currentPeerInputs;
+        public int guestNaturalStars;
+        public string probe;
+        public NetBlockDelta? lastGuestBuild;
+        public int sequence;
+        public int acceptedEdits;
+        public int acceptedBuildPlacements;
+        public bool guestOwnSecondaryMetadata;
+        public int guestApplyStars;
+        public System.Action observeNetworkStep;
+        public WorldRenderer renderer;
+        public ValteTor.Core.Settings settings;
+        public OffscreenSurface fullhd;
+        public OffscreenSurface fivek;
+        public HashSet<int> capturedPages;
+        public int stone;
+        public System.Func<(int, string, NetInput), bool> emk;
+        public System.Func<NetBlockDelta, bool> eml;
+        public System.Func<(int, int, int), bool> emm;
+        public System.Func<(int, string, NetInput), bool> emn;
+
+        /// <summary>
+        /// Strips the simulation to a fixed state so network frames are repeatable: no weather
+        /// change, noon, no entities, quests, vehicles or rings.
+        /// </summary>
+        internal void emo(Simulation sim, int players)
+        {
+            Program.AuditAllesDicht(sim);
+            sim.SetLocalPlayers(players);
+            sim.WelcomeOpen = sim.DistantTerrain = sim.DiscoveryHelperEnabled = false;
+            sim.HudEssentialsMode = true;
+            sim.HudControlsHintEnabled = false;
+            sim.BuildAssistEnabled = false;
+            sim.MiniGamesEnabled = false;
+            sim.Quests.Clear();
+            sim.Entities.Clear();
+            sim.Particles.Clear();
+            sim.Weather.ForceState(ValteTor.Core.Weather.Kind.Clear);
+            sim.Weather.Locked = true;
+            sim.Time.Day = 0.5f;
+            sim.AirplaneAlive = sim.AirplaneTier2Alive = sim.HelicopterAlive = sim.RocketAlive = false;
+            sim.BalloonAlive = sim.BoatAlive = sim.TrainCartAlive = false;
+            sim.DockedBoats.Clear();
+            sim.ChallengeRings.Clear();
+            sim.SkyRings.Clear();
+            // Loads the square from cx - L to cx + L on both axes before writing, so every Set
+            // below lands in a generated area.
+            sim.World.EnsureArea(cx - L, cz - L, cx + L, cz + L);
+            // Each column of that square gets one Stone layer at floor - 1 and Air from floor up
+            // to the world height. Both peers then start from the same flat ground.
+            for (int z = cz - L; z <= cz + L; z++)
+                for (int x = cx - L; x <= cx + L; x++)
+                    for (int y = floor - 1; y < sim.World.Height; y++)
+                        sim.World.Set(x, y, z, y == floor - 1 ? BlockType.Stone : BlockType.Air);
+        }
+
+        internal void emp(int x, int y, int z, BlockType block) => hostEdits.Add(new NetBlockDelta(x, y, z, block));
+
+        /// <summary>
+        /// Only records edits made while emt is running the guest update. Edits from any other
+        /// source are ignored.
+        /// </summary>
+        internal void emq(int x, int y, int z, BlockType block)
+        {
+            if (captureGuestEdits)
+                guestEdits.Add(guest.CreateLocalBlockDelta(x, y, z, block));
+        }
+
+        /// <summary>
+        /// Ready when the guest has a slot of 2 or more, because the host player holds slot 1, and
+        /// the server sees exactly one connection.
+        /// </summary>
+        internal bool emr() => client.Connected && client.MySlot >= 2 && server.ConnectedCount == 1;
+
+        internal NetSnapshot ems()
+        {
+            var snapshot = new NetSnapshot
+            {
+                HasWorldIdentity = true,
+                ProtocolVersion = 45,
+                WorldSeed = host.World.Seed,
+                WorldHeight = host.World.Height,
+                WorldBaselineFingerprint = host.World.GeneratedBaselineFingerprint,
+                HasCompetitionState = true,
+                RaceRoundId = host.RaceRoundId,
+                RaceActive = host.RaceActive,
+                RaceStart = host.RaceStart,
+                RaceFinish = host.RaceFinish,
+                RaceCountdown = host.RaceCountdown,
+                RaceElapsed = host.RaceElapsed,
+                RaceWinner = host.RaceWinner,
+                HasCoopState = true,
+                CoopActive = host.CoopChallengeActive,
+                CoopGoal = host.CoopGoal,
+                CoopCollected = host.CoopCollected,
+                CoopTimer = host.CoopTimer,
+                CoopWon = host.CoopWon,
+            };
+            snapshot.CoopGems.AddRange(host.CoopGems);
+            // Host edits are moved into this snapshot and then cleared, so each delta is broadcast
+            // exactly once.
+            snapshot.BlockDeltas.AddRange(hostEdits);
+            hostEdits.Clear();
+            // The host's own figure is always sent as slot 1, ahead of the remote players.
+            snapshot.Players.Add(new NetRemotePlayer
+            {
+                Slot = 1,
+                PeerSlot = 1,
+                LocalSlot = 1,
+                Name = host.PlayerName,
+                Pos = host.Player.Position,
+                Yaw = host.Camera.Yaw,
+                Pitch = host.Camera.Pitch,
+            });
+            snapshot.Players.AddRange(host.RemotePlayers);
+            foreach (var (peerSlot, peerName, peerInput) in currentPeerInputs)
+            {
+                // Inputs for another world, or without finders, add no secondary figures.
+                if (!peerInput.MatchesWorld(host.World) || peerInput.LocalFigureFinders == null)
+                    continue;
+                foreach (NetFigureFinder finder in peerInput.LocalFigureFinders)
+                {
+                    // Only local slots 2 to 4 become extra players. Slot 1 is the peer itself,
+                    // already in RemotePlayers.
+                    if (finder.LocalSlot < 2 || finder.LocalSlot > 4)
+                        continue;
+                    snapshot.Players.Add(new NetRemotePlayer
+                    {
+                        Slot = Simulation.SecondaryPlayerNetworkSlot(peerSlot, finder.LocalSlot),
+                        PeerSlot = peerSlot,
+                        LocalSlot = finder.LocalSlot,
+                        Name = peerName + " · P" + finder.LocalSlot,
+                        Pos = finder.Pos,
+                        Yaw = finder.Yaw,
+                        Pitch = finder.Pitch,
+                    });
+                }
+            }
+            host.CaptureSeating(snapshot);
+            host.PopulatePlayerPosture(snapshot, currentPeerInputs);
+            host.CaptureMultiplayerMiniGame(snapshot);
+            host.CaptureCoopSwitches(snapshot);
+            host.CaptureSharedActivity(snapshot);
+            return snapshot;
+        }
+
+        /// <summary>
+        /// Runs one lock-step TCP frame in this order: guest update, input send, host apply, host
+        /// update, snapshot broadcast, guest apply. Either wait throws IOException after 1500 ms.
+        /// </summary>
+        internal void emt(FrameInput hostInput, FrameInput guestInput, FrameInput guest2Input,
+            [System.Runtime.InteropServices.Optional] NetMiniGameRequest? replayRequest,
+            [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool replayBuild,
+            ref Program.dm state)
+        {
+            var waits = new Program.dp();
+            waits.enk = this;
+            Program.aya(ref state);
+
+            int starsBefore = guest.Stars;
+            // The capture flag is on only around the two guest updates, so guestEdits holds
+            // exactly this frame's local edits.
+            captureGuestEdits = true;
+            guest.Update(guestInput, 0.1f);
+            guest.UpdatePlayer2(ref guest2Input, 0.1f);
+            captureGuestEdits = false;
+            // The star change during the guest's own update counts as ambient reward. It is
+            // tracked apart from stars that come from the snapshot.
+            int ambientStars = guest.Stars - starsBefore;
+            guestNaturalStars += ambientStars;
+            if (ambientStars != 0)
+                state.report.AppendLine($"ambient/{probe}: delta={ambientStars}; day={guest.DayNumber}; clock={guest.Time.Day:0.000000}; craft={guest.LastCraft}; achievement={guest.LastAchievement}");
+
+            // Copies the edits before clearing, so the sent list is not emptied under the input.
+            var edits = new List<NetBlockDelta>(guestEdits);
+            guestEdits.Clear();
+            // With replayBuild, the last stone placement is sent again, to check the host's
+            // handling of a repeated delta.
+            if (replayBuild && lastGuestBuild.HasValue)
+                edits.Add(lastGuestBuild.Value);
+
+            var input = new NetInput
+            {
+                HotbarSet = -1,
+                Pos = guest.Player.Position,
+                CamYaw = guest.Camera.Yaw,
+                CamPitch = guest.Camera.Pitch,
+                LocalFigureFinders = guest.CaptureLocalFigureFinders(),
+                BlockDeltas = edits,
+                HasWorldIdentity = true,
+                ProtocolVersion = 45,
+                WorldSeed = guest.World.Seed,
+                WorldBaselineFingerprint = guest.World.GeneratedBaselineFingerprint,
+                EntityActionSequence = ++sequence,
+                MiniGameRequest = replayRequest.HasValue ? replayRequest : guest.CaptureNetworkMiniGameRequest(),
+            };
+            if (!client.SendInput(input))
+                throw new IOException("TCP guest input was not sent.");
+
+            // The batch is reset first so the wait only succeeds on input that arrived for this
+            // frame.
+            waits.batch = null;
+            if (!SpinWait.SpinUntil(waits.enl, 1500))
+                throw new IOException("TCP host did not receive the current frame.");
+            currentPeerInputs = waits.batch;
+            host.SyncClientFigureFinders(waits.batch);
+            host.RemotePlayers.Clear();
+            // RemotePlayers is rebuilt each frame from this batch, skipping peers whose input is
+            // for another world.
+            foreach (var (peerSlot, peerName, peerInput) in waits.batch)
+            {
+                if (!peerInput.MatchesWorld(host.World))
+                    continue;
+                host.RemotePlayers.Add(new NetRemotePlayer
+                {
+                    Slot = peerSlot,
+                    PeerSlot = peerSlot,
+                    LocalSlot = 1,
+                    Name = peerName,
+                    Pos = peerInput.Pos,
+                    Yaw = peerInput.CamYaw,
+                    Pitch = peerInput.CamPitch,
+                });
+                if (peerInput.MiniGameRequest.HasValue)
+                    host.HandleNetworkMiniGameRequest(peerSlot, peerInput.MiniGameRequest.Value);
+
+                // Build cells are chosen before the deltas are applied, because emv needs the cell
+                // still Air or Water. Distinct stops one cell from counting twice.
+                var buildCells = (peerInput.BlockDeltas ?? new List<NetBlockDelta>())
+                    .Where(emv)
+                    .Select(Program.dl.bsu.dco)
+                    .Distinct()
+                    .ToArray();
+                acceptedEdits += LanWorldAuthority.ApplyClientBlockDeltas(host, peerInput.BlockDeltas, hostEdits,
+                    peerInput.Pos, peerSlot, peerInput.LocalFigureFinders);
+                // After apply, only chosen cells that now hold Stone count as accepted placements.
+                acceptedBuildPlacements += buildCells.Count(emw);
+
+                // The build is only remembered on normal frames, so a replay resends the original
+                // delta and not itself.
+                if (!replayBuild && peerInput.BlockDeltas != null)
+                {
+                    foreach (NetBlockDelta delta in peerInput.BlockDeltas)
+                        if (delta.Block == BlockType.Stone)
+                            lastGuestBuild = delta;
+                }
+            }
+
+            // The host updates after the peer edits and requests are applied, so the snapshot
+            // carries this frame's results.
+            host.Update(hostInput, 0.1f);
+            server.Broadcast(ems());
+
+            // Cleared so the wait only succeeds on the snapshot broadcast just above.
+            waits.received = null;
+            if (!SpinWait.SpinUntil(waits.enm, 1500))
+                throw new IOException("TCP guest did not receive the current snapshot.");
+            guest.RemotePlayers.Clear();
+            // Records whether the guest's own P2 came back with its peer slot and " · P2" name.
+            // Entries with the guest's own peer slot are then left out of its remote players, so
+            // it does not draw itself.
+            guestOwnSecondaryMetadata = waits.received.Players.Any(emx);
+            guest.RemotePlayers.AddRange(waits.received.Players.Where(emy));
+            waits.received.ApplyBlockDeltas(guest);
+
+            // Stars are re-baselined here so snapshot rewards are measured apart from the ambient
+            // change above.
+            starsBefore = guest.Stars;
+            waits.received.ApplySharedMiniGames(guest, client.MySlot);
+            int snapshotStars = guest.Stars - starsBefore;
+            guestApplyStars += snapshotStars;
+            if (snapshotStars != 0)
+                state.report.AppendLine($"snapshot-reward/{probe}: delta={snapshotStars}; stars={starsBefore}->{guest.Stars}; active={guest.ActiveMiniGameId}");
+
+            state.tcpFrames++;
+            // A frame counts as movement if any of the three inputs has forward motion.
+            if (hostInput.MoveF != 0f || guestInput.MoveF != 0f || guest2Input.MoveF != 0f)
+                state.movementFrames++;
+            observeNetworkStep?.Invoke();
+        }
+
+        /// <summary>
+        /// A delta counts as a build placement only with a nonzero build slot, the host's current
+        /// mini-game round and Stone. The target cell must still be Air or Water.
+        /// </summary>
+        internal bool emv(NetBlockDelta delta)
+        {
+            if (delta.BuildLocalSlot == 0 || delta.BuildRoundId != host.MultiplayerMiniGameRoundId || delta.Block != BlockType.Stone)
+                return false;
+            BlockType existing = host.World.Get(delta.X, delta.Y, delta.Z);
+            return existing == BlockType.Air || existing == BlockType.Water;
+        }
+
+        internal bool emw((int, int, int) cell) => host.World.Get(cell.Item1, cell.Item2, cell.Item3) == BlockType.Stone;
+
+        internal bool emx(NetRemotePlayer player) =>
+            player.PeerSlot == client.MySlot && player.LocalSlot == 2 && player.Name == guest.PlayerName + " · P2";
+
+        internal bool emy(NetRemotePlayer player) => player.PeerSlot != client.MySlot;
+
+        /// <summary>
+        /// A frame where none of the three players gives input.
+        /// </summary>
+        internal void emz(ref Program.dm state)
+        {
+            emt(Program.ayb(), Program.ayb(), Program.ayb(), null, false, ref state);
+        }
+
+        internal void ena(Simulation sim)
+        {
+            UiRouter.EnforceExclusive(sim);
+            var image = Program.BuildGamesImage(sim, 1000, Program.GamesHeight(), out int width, out int height);
+            renderer.SetGamesImage(image, width, height);
+        }
+
+        /// <summary>
+        /// Checks that a menu button found by label is hit again when its centre is mapped to
+        /// screen pixels and back, then clicks it. Returns false if the button is not visible or
+        /// the mapped point hits nothing.
+        /// </summary>
+        internal bool enb(Simulation sim, string label, ref Program.dm state)
+        {
+            // A fixed 1920x1080 viewport at 96 DPI makes the mapping the same on every run.
+            WorldRenderer.SetUiViewportContext(1920, 1080, 1920, 1080, 96);
+            ena(sim);
+            UiButton? target = Program.PickActiveScreenButtons(sim, out List<UiButton> buttons, out int menuWidth, out int menuHeight)
+                ? buttons.FirstOrDefault(button => button.Label == label)
+                : null;
+            Program.axz(target != null, "menu/visible/" + label, ref state);
+            if (target == null)
+                return false;
+
+            System.Drawing.Rectangle bounds = Program.MenuScreenBounds(UiRouter.Active(sim), menuWidth, menuHeight, 1920, 1080);
+            // The button centre is scaled from menu to screen space. The cast to long keeps the
+            // product from overflowing int. Example: left 100, width 200 gives centre 200; with
+            // menuWidth 1000 and bounds 0..1920 that is 200 * 1920 / 1000 = 384.
+            int screenX = bounds.Left + (int)((long)(target.Rect.Left + target.Rect.Width / 2) * bounds.Width / menuWidth);
+            int screenY = bounds.Top + (int)((long)(target.Rect.Top + target.Rect.Height / 2) * bounds.Height / menuHeight);
+            UiButton? hit = Program.MenuPointToOverlay(sim, screenX, screenY, menuWidth, menuHeight, 1920, 1080, out int overlayX, out int overlayY)
+                ? buttons.FirstOrDefault(button => button.Rect.Contains(overlayX, overlayY))
+                : null;
+            // Passes only if the pixel maps back to the same button object, not just one with the
+            // same label.
+            Program.axz(ReferenceEquals(target, hit), "menu/pixel-mapping/" + label, ref state);
+            if (hit == null)
+                return false;
+
+            UiRouter.InvokeButton(sim, settings, hit);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace ValteTor.Render;
+
+public sealed partial class SceneGeometryWriter
+{
+}

@@ -1,0 +1,19 @@
+namespace ValteTor.Core;
+
+/// <summary>
+/// Values are implicit integers in declaration order, so inserting a member renumbers every later
+/// one.
+/// </summary>
+public enum TownMiniStoryPrimitive { Move, Face, Use, Stand, Maintain }
+
+/// <summary>
+/// Omitted optional arguments give Target Station, a zero duration and an empty Prop, so a step
+/// built from only Kind and Action gets these values.
+/// </summary>
+public readonly record struct TownMiniStoryStep(TownMiniStoryPrimitive Kind, TownStoryAction Action,
+    TownMiniStoryTarget Target = TownMiniStoryTarget.Station, float DurationSeconds = 0f, string Prop = "");
+
+/// <summary>Definition for a small town activity and its steps.</summary>
+public sealed record TownMiniStoryDefinition(string Id, string Title, TownMiniStoryActivity Activity,
+    TownMiniStoryCapability RequiredCapabilities, float DurationSeconds, TownMiniStoryStep[] Steps,
+    string[]? Districts = null, string[]? Jobs = null);

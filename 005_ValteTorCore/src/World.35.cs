@@ -1,0 +1,270 @@
+using System.Numerics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using static ValteTor.CityStructureLayout;
+
+namespace ValteTor.Core;
+
+public sealed partial class World : IBlockSink
+{
+    private sealed partial class ol
+    {
+        /// <summary>
+        /// Merges prop bindings first, then story bindings, into one binding per (Model, Torso); a
+        /// later binding wins each field it actually sets, the earlier one fills the rest.
+        /// </summary>
+        internal Dictionary<(string Model, int Torso), TownMiniStoryBinding> flv()
+        {
+            var result = new Dictionary<(string Model, int Torso), TownMiniStoryBinding>();
+            foreach (var binding in BrickRealTownPlan.MiniStoryPropBindings.Concat(BrickRealTownPlan.MiniStoryBindings))
+            {
+                var key = (binding.Model, binding.Torso);
+                if (!result.TryGetValue(key, out var current))
+                {
+                    result.Add(key, binding);
+                    continue;
+                }
+                // Props are merged by name, so a later prop with the same name replaces the
+                // earlier one rather than adding a duplicate.
+                var props = new Dictionary<string, TownMiniStoryOwnedProp>();
+                foreach (var prop in current.Props)
+                {
+                    props[prop.Name] = prop;
+                }
+                foreach (var prop in binding.Props)
+                {
+                    props[prop.Name] = prop;
+                }
+                // A field counts as set when it is non-negative, non-empty, or, for Route, has
+                // more than one point; Outside and Inside follow DoorKey so a door keeps its own
+                // pair of sides.
+                result[key] = binding with
+                {
+                    Vehicle = binding.Vehicle >= 0 ? binding.Vehicle : current.Vehicle,
+                    Name = binding.Name.Length > 0 ? binding.Name : current.Name,
+                    StoryId = binding.StoryId.Length > 0 ? binding.StoryId : current.StoryId,
+                    Props = props.Values.ToArray(),
+                    PropFloorDrop = MathF.Max(binding.PropFloorDrop, current.PropFloorDrop),
+                    RideOutOfReach = binding.RideOutOfReach || current.RideOutOfReach,
+                    Job = binding.Job.Length > 0 ? binding.Job : current.Job,
+                    Route = binding.Route.Length > 1 ? binding.Route : current.Route,
+                    Outside = binding.DoorKey >= 0 ? binding.Outside : current.Outside,
+                    Inside = binding.DoorKey >= 0 ? binding.Inside : current.Inside,
+                    DoorKey = binding.DoorKey >= 0 ? binding.DoorKey : current.DoorKey,
+                    Provenance = current.Provenance + "; " + binding.Provenance,
+                };
+            }
+            return result;
+        }
+    }
+
+    private sealed class pe
+    {
+        public PlacedTownSet @set;
+        internal bool fmg(int key)
+    {
+        return key / 1024 == @set.Building;
+    }
+        internal void fmh(HashSet<long> values, ref pd a)
+    {
+        // The predicate here uses key >> 24 for the building, while fmg uses key / 1024, so the
+        // two treat keys in different layouts.
+        var rows = values.Where(key => key >> 24 == @set.Building).OrderBy(key => key).ToArray();
+        // The count is written before the rows, and rows are sorted so the same set always writes
+        // the same bytes.
+        a.writer.Write(rows.Length);
+        foreach (var row in rows)
+        {
+            a.writer.Write(row);
+        }
+    }
+    }
+
+    private sealed class pi
+    {
+        public Vector3 feet;
+        public Predicate<Vector3> fmn;
+        internal bool fmo(Vector3 spot, float reach)
+    {
+        // Reach is measured flat on X and Z; the height gap must separately be under 4, so a spot
+        // 3 above and 1 across at reach 5 counts as near.
+        return Vector2.Distance(new Vector2(spot.X, spot.Z), new Vector2(feet.X, feet.Z)) < reach && MathF.Abs(spot.Y - feet.Y) < 4f;
+    }
+        internal bool fmp(Vector3 p)
+    {
+        return fmo(p, 5f);
+    }
+    }
+
+    private sealed class pn
+    {
+        public MiniStoryState state;
+        internal bool fmu(RideState r)
+    {
+        return r.Building == state.RideBuilding;
+    }
+    }
+
+    private sealed class rf
+    {
+        public BrickRealTownPlan.Building[] plan;
+        public IReadOnlyDictionary<string, RealTownVehicle[]> vehicles;
+        public World fol;
+        /// <summary>
+        /// Does nothing when the model has no building in the plan or no vehicle poses; actors
+        /// beyond the roster, the poses or MaximumTownStoryPosesPerView are dropped.
+        /// </summary>
+        internal void fom(string model, TownLifeActor[] roster)
+    {
+        var index = Array.FindIndex(plan, x => x.Model == model);
+        if (index < 0 || !vehicles.TryGetValue(model, out var poses))
+        {
+            return;
+        }
+        for (int i = 0; i < roster.Length && i < poses.Length && i < MaximumTownStoryPosesPerView; i++)
+        {
+            if (poses[i].Kind != PropVehicle)
+            {
+                continue;
+            }
+            // Index is taken from _life.Count before the add, so it equals the actor's position in
+            // _life.
+            var actor = new LifeActor { Building = index, Vehicle = i, Index = fol._life.Count, Info = roster[i], HomeYaw = poses[i].HomeYaw };
+            fol._life.Add(actor);
+            switch (roster[i].Role)
+            {
+                // Playground walkers are not added to _lifeWalkers and fall through to _lifeFixed.
+                case TownLifeRole.Walker when roster[i].Job != TownLifeJob.Playground:
+                    fol._lifeWalkers.Add(actor);
+                    break;
+                case TownLifeRole.Dog:
+                    fol._lifeDogs.Add(actor);
+                    break;
+                case TownLifeRole.Pigeon:
+                    fol._lifePigeons.Add(actor);
+                    break;
+                case TownLifeRole.Duck or TownLifeRole.Duckling:
+                    fol._lifeDucks.Add(actor);
+                    break;
+                case TownLifeRole.Balloon:
+                    fol._lifeBalloons.Add(actor);
+                    // Balloons start hidden.
+                    actor.Hidden = true;
+                    break;
+                case TownLifeRole.Roundabout or TownLifeRole.SlideKid or TownLifeRole.SpinKid:
+                    fol.AddPlayActor(actor);
+                    break;
+                default:
+                    fol._lifeFixed.Add(actor);
+                    break;
+            }
+        }
+    }
+    }
+
+    private sealed class rg
+    {
+        public string model;
+        internal bool fon(BrickRealTownPlan.Building x)
+    {
+        return x.Model == model;
+    }
+    }
+
+    public enum TownRobberNews
+    {
+        Started,
+        PoliceArrive,
+        PoliceCaught,
+        Jailed,
+        Released,
+    }
+
+    private enum Visit
+    {
+        None,
+        Stopping,
+        ToDoor,
+        Inside,
+        FromDoor,
+    }
+
+    private static class ok
+    {
+        public static Func<int, int, bool>? fgq;
+        public static Func<CityOwnModelColliderDefinition, CityOwnModelColliderDefinition>? fgr;
+        public static Func<int, float>? fgs;
+        public static Predicate<LifeActor>? fgt;
+        public static Predicate<LifeActor>? fgu;
+        public static Predicate<LifeActor>? fgv;
+        public static Predicate<LifeActor>? fgw;
+        public static Predicate<LifeActor>? fgx;
+        public static Predicate<LifeActor>? fgy;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ou
+    {
+        public World fmb;
+        public Vector3 feet;
+        public float best;
+        public RealTownResidentPurpose nearest;
+        public float bestBehindGlass;
+        public RealTownResidentPurpose behindGlass;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct ow
+    {
+        public BinaryReader reader;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct pc
+    {
+        public Vector3 r1;
+        public Vector3 r0;
+        public Vector3 u1;
+        public Vector3 u0;
+        public Vector3 f1;
+        public Vector3 f0;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct pd
+    {
+        public BinaryWriter writer;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct pm
+    {
+        public LifeLane lane;
+        public float from;
+        public float to;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct rb
+    {
+        public BinaryReader reader;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct re
+    {
+        public BinaryReader reader;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct ri
+    {
+        public (string City, bool Local, float CenterX, float CenterZ, Vector2[] Points) line;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct rj
+    {
+        public int count;
+        public Vector2[] smooth;
+    }
+    [StructLayout(LayoutKind.Auto)]
+    private struct rk
+    {
+        public List<(int Slot, int Kind, Vector2 Point)> sideSegments;
+    }
+}
