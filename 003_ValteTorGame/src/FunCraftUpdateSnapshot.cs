@@ -9,4 +9,4 @@ public sealed record FunCraftUpdateSnapshot(
     string Status,
     int ProgressPercent,
     bool CanInstall,
-    string InstallUnavailableReason);
+    string InstallUnavailableReason = "");

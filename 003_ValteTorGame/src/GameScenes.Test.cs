@@ -17,6 +17,10 @@ internal sealed record NativeTrailerShot(string Name, float Seconds,
     float EyeHeight = float.NaN, float AnimationTime = float.NaN,
     bool Linear = false, NativeStreetPlan Street = null, float AnimationOffset = 0.0f);
 
+/// <summary>
+/// Street shot plan: camera feet move from Feet to EndFeet while yaw and pitch blend; RiseAt is the
+/// fraction of the shot before height starts rising.
+/// </summary>
 internal sealed record NativeStreetPlan(
     Vector3 Feet, Vector3 EndFeet, float Yaw, float EndYaw,
     float Pitch, float EndPitch, float RiseAt, float LateTilt, float ApproachPitch,

@@ -158,7 +158,7 @@ internal static class NativeRenderAudit {
 				Film = NativeFilmScene.Read(scene, pack, hashBefore);
 				if (Film.Fps != Fps) throw new InvalidDataException("Native film frame rate differs from the scene contract.");
 			}
-			using var device = new GraphicsDevice(new TextureAtlas(), xbox360EraLighting: false);
+			using var device = new GraphicsDevice(new TextureAtlas(), software: false);
 			using var surface = new OffscreenSurface(device, Width, Height);
 			WorldRenderer.SetUiViewportContext(Width, Height, Width, Height, 96);
 			WorldRenderer.UiScale = 1f;
@@ -278,7 +278,7 @@ internal static class NativeRenderAudit {
 	}
 
 	static void RenderChurchWorld(GraphicsDevice device, OffscreenSurface surface) {
-		Simulation sim = new(94071, WorldHeight: 256, ViewDistance: View, edition: WorldEdition.ClassicExtended);
+		Simulation sim = new(94071, 256, View, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion);
 		Configure(sim);
 		sim.EnablePlanetaryRoundWorld();
 		string planPath = StreetPlan ?? Path.Combine(AppContext.BaseDirectory, "scenes", "church-trailer.json");
@@ -307,7 +307,7 @@ internal static class NativeRenderAudit {
 			RealTownPack.Shared!.Models[building.Model].Height * .5f - 2.9f,
 			MathF.Sqrt(140 * 140 * 2));
 		var pose = new NativeTrailerPose(building.X - 140, building.Z - 140, 0, MathF.PI / 4, farEye, 25);
-		Simulation sim = new(94071, WorldHeight: 256, ViewDistance: View, edition: WorldEdition.ClassicExtended);
+		Simulation sim = new(94071, 256, View, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion);
 		Configure(sim);
 		sim.EnablePlanetaryRoundWorld();
 		using var renderer = Renderer(device);
@@ -321,7 +321,7 @@ internal static class NativeRenderAudit {
 		// The seed, height, edition and layout are read from the save before it loads, falling
 		// back to the default world where the save is silent.
 		Simulation sim = new(SaveGame.PeekSeed(Save) ?? 94071, SaveGame.PeekWorldHeight(Save) ?? 256,
-			View, null, SaveGame.PeekWorldEdition(Save) ?? WorldEdition.ClassicExtended,
+			View, null, SaveGame.PeekWorldEdition(Save) ?? WorldEdition.Parts,
 			SaveGame.PeekPartsLayoutVersion(Save).GetValueOrDefault(), CityLandscapeTemplate.Starter);
 		if (!SaveGame.TryLoad(sim, Save, out string? status)) throw new Exception("Read-only scene load failed: " + status);
 		Configure(sim);
@@ -424,7 +424,7 @@ internal static class NativeRenderAudit {
 		var cam = Camera.Default;
 		cam.Eye = eye; cam.Far = 3000f; cam.FovY = pose.Lens * MathF.PI / 180f; cam.Yaw = pose.Yaw; cam.Pitch = tilt;
 		sim.Camera = cam;
-		sim.Planetary.AdoptCompatibilityPose(1, descendFromSky: true);
+		sim.Planetary.AdoptCompatibilityPose(1, preserveCamera: true);
 		sim.Planetary.SyncCompatibility(1);
 		// A reference shot streams around its recorded focus point instead of the camera target.
 		if (shot.Name == "reference" && ReferenceFocus is { } active) {
@@ -457,7 +457,7 @@ internal static class NativeRenderAudit {
 		renderer.PrewarmPlanetary(sim, _ => {
 			if (++warmSteps % 128 == 0)
 				Console.WriteLine($"warm {shot.Name}: {warmSteps} captures; {renderer.LastPlanetaryPendingChunks} near pending; {renderer.LastPlanetaryGpuBytes / 1048576} MiB GPU; {Process.GetCurrentProcess().PrivateMemorySize64 / 1048576} MiB process");
-		}, synchronizeGeometry: true);
+		}, includeDistant: true);
 		Console.WriteLine($"warm {shot.Name} completed: {Process.GetCurrentProcess().PrivateMemorySize64 / 1048576} MiB process");
 		if (sim.World.CustomLandscape && (renderer.NativeCityModelRowCount("foto-plek") == 0
 			|| renderer.NativeCityModelRowCount("foto-molenvelden~m") == 0 || renderer.LastNativeCityModelError is not null))
@@ -468,7 +468,7 @@ internal static class NativeRenderAudit {
 		// Four complete passes in a row are required, so a single pass that only briefly reports
 		// no pending work does not end warming; the loop gives up after 90 seconds.
 		while (stable < 4) {
-			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height);
+			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height, true);
 			bool complete = renderer.LastPlanetaryPendingChunks == 0 && renderer.LastPlanetaryPendingDistantRegions == 0
 				&& !renderer.NativeWaterPending && !renderer.NativeLandPending && renderer.NativeSurfacePending == 0;
 			stable = complete ? stable + 1 : 0;
@@ -477,7 +477,7 @@ internal static class NativeRenderAudit {
 	}
 
 	static void Png(byte[] rgba, string name) {
-		using Image<Rgba32> image = Image.LoadPixelData<Rgba32>(rgba, Width, Height);
+		using Image<Rgba32> image = SixLabors.ImageSharp.Image.LoadPixelData<Rgba32>(rgba, Width, Height);
 		image.SaveAsPng(Path.Combine(Out, name + ".png"));
 	}
 
@@ -547,7 +547,7 @@ internal static class NativeRenderAudit {
 			CameraAt(sim, shot, time, farm);
 			ApplyFilmFocus(sim, renderer, time);
 			long start = Stopwatch.GetTimestamp();
-			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height);
+			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height, true);
 			var wait = Stopwatch.StartNew();
 			// A frame is rendered again every 5 ms until no terrain, water, land or profile work
 			// is pending, and gives up after 30 seconds, so streaming is never captured half done.
@@ -556,7 +556,7 @@ internal static class NativeRenderAudit {
 				if (wait.Elapsed.TotalSeconds > 30)
 					throw new Exception($"Frame did not settle at {shot.Name}/{time}: near={renderer.LastPlanetaryPendingChunks}; far={renderer.LastPlanetaryPendingDistantRegions}; water={renderer.NativeWaterPending}; land={renderer.NativeLandPending}; profiles={renderer.NativeSurfacePending}.");
 				Thread.Sleep(5);
-				renderer.RenderPass(surface, sim, false, 0, 0, Width, Height);
+				renderer.RenderPass(surface, sim, false, 0, 0, Width, Height, true);
 			}
 			// The frame time includes the settle loop, so it measures the time until the frame was
 			// complete, not a single pass.
@@ -687,7 +687,7 @@ internal static class NativeRenderAudit {
 		(RealTownPack.Model Model, bool Mirrored)? Resolve(string id) {
 			if (ownModels.TryResolve(id, out var own, out bool mirrored)) return (own.Model, mirrored);
 			CityModelVariants.Recipe recipe = default;
-			return CityModelVariants.TryParse(id, ref recipe) && pack.Models.TryGetValue(recipe.Source, out RealTownPack.Model? source)
+			return CityModelVariants.TryParse(id, out recipe) && pack.Models.TryGetValue(recipe.Source, out RealTownPack.Model? source)
 				? (source, recipe.Mirrored) : null;
 		}
 		// Each slice is "model:start:count", with at most 4 slices of 1 to 512 rows that stay
@@ -709,7 +709,7 @@ internal static class NativeRenderAudit {
 		var occluders = new List<object>();
 		Vector3 min = default, max = default;
 		foreach (var set in sim.World.PlacedTownSets)
-			if (World.TryGetPlacedTownSetBox(set.Model, set.Position, set.QuarterTurns, ref min, ref max)
+			if (World.TryGetPlacedTownSetBox(set.Model, set.Position, set.QuarterTurns, out min, out max)
 				&& max.X - min.X <= 110 && max.Z - min.Z <= 110) {
 				min -= origin; max -= origin;
 				occluders.Add(new { minX = min.X, minY = min.Y, minZ = min.Z, maxX = max.X, maxY = max.Y, maxZ = max.Z, marker = "", skip = false });
@@ -740,7 +740,7 @@ internal static class NativeRenderAudit {
 	}
 	static void RenderFilmWorld(GraphicsDevice device, OffscreenSurface surface) {
 		Simulation sim = Film!.Street
-			? new(94071, WorldHeight: 256, ViewDistance: View, edition: WorldEdition.ClassicExtended,
+			? new(94071, 256, View, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion,
 				landscapeTemplate: CityLandscapeTemplate.Starter)
 			: LoadOwn();
 		Configure(sim);
@@ -828,7 +828,7 @@ internal static class NativeRenderAudit {
 		float viewYaw = MathF.Atan2(focus.X - eyePoint.X, focus.Y - eyePoint.Y);
 		var motionPose = new NativeTrailerPose(eyePoint.X, eyePoint.Y, 0, viewYaw, -.12f, 56);
 		view = new NativeTrailerShot("live", 4, motionPose, motionPose, false, true,
-			eyeHeight: lane.Position.Y + (LiveWalker ? 2.5f : 3.2f));
+			EyeHeight: lane.Position.Y + (LiveWalker ? 2.5f : 3.2f));
 		// A supplied still reference replaces the automatic first-traffic view.
 		if (ReferenceFile is not null) view = ReferenceShot();
 		// Prepare the exact camera before measuring the moving renderer, then
@@ -847,7 +847,7 @@ internal static class NativeRenderAudit {
 			long cpu = Stopwatch.GetTimestamp();
 			Step(view);
 			cpuMs.Add(Stopwatch.GetElapsedTime(cpu).TotalMilliseconds);
-			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height);
+			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height, true);
 			if (life.LastFrame.Actors.Length > 128 || life.LastFrame.Parts > 16384 || life.LastFrame.Triangles > 2000000) throw new Exception("Live actor budget exceeded.");
 			foreach (var a in life.LastFrame.Actors) {
 				// An actor counts as moving only after it has moved more than .001 since its
@@ -876,7 +876,7 @@ internal static class NativeRenderAudit {
 		for (int i = 0; i < 5; ++i) {
 			sim.Update(new FrameInput { HotbarSet = -1 }, 0);
 			life.Update(sim, renderer, 0);
-			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height);
+			renderer.RenderPass(surface, sim, false, 0, 0, Width, Height, true);
 		}
 		if (life.Clock != before || renderer.NativeCinematicSeconds != beforeCinematic
 		 || renderer.LastNativeCinematicJointSignature != beforeSignature)
@@ -895,7 +895,7 @@ internal static class NativeRenderAudit {
 		if (life.Rebuilds <= beforeRestart || life.SourceMasks.Contains(old))
 			throw new Exception("A removed source figure retained its old live mask.");
 		int beforeCameraMove = life.Rebuilds;
-		Simulation sim2 = new(123, WorldHeight: 96, ViewDistance: 3, edition: WorldEdition.ClassicExtended);
+		Simulation sim2 = new(123, 96, 3, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion);
 		// Switching to an unrelated world must drop every live actor and hidden part.
 		life.Update(sim2, renderer, 1f / Fps);
 		if (life.Ready || life.HiddenParts != 0 || renderer.LastNativeCinematicActors != 0)

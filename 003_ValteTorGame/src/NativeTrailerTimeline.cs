@@ -8,16 +8,6 @@ using ValteTor.Core;
 using ValteTor.Render;
 namespace ValteTor.Game;
 // Native trailer schedule: camera shots read from JSON recipes and sampled over time.
-internal readonly record struct NativeTrailerPose(float X,float Z,float Zoom,float Yaw,float Tilt,float Lens,float Depth,
-    Vector2? FocusPoint);
-/// <summary>
-/// Street shot plan: camera feet move from Feet to EndFeet while yaw and pitch blend; RiseAt is the
-/// fraction of the shot before height starts rising.
-/// </summary>
-internal sealed record NativeStreetPlan(Vector3 Feet,Vector3 EndFeet,float Yaw,float EndYaw,float Pitch,float EndPitch,
-    float RiseAt,float LateTilt,float ApproachPitch,bool Linear);
-internal sealed record NativeTrailerShot(string Anchor,float Seconds,NativeTrailerPose From,NativeTrailerPose To,
-    bool FarmNear,bool IsStreet,float Street0,float Street1,bool Linear,NativeStreetPlan? Street,float AnimationOffset);
 internal static class NativeTrailerTimeline {
     /// <summary>
     /// Copies the stream in 4 KiB reads and rejects anything over 65536 bytes before parsing, so an

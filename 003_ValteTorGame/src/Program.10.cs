@@ -28,6 +28,14 @@ internal static partial class Program
         int checks = 0;
         int failures = 0;
 
+        // Every check is one line of the report; a failed one is counted.
+        void Enu(bool ok, string label)
+        {
+            checks++;
+            if (!ok) failures++;
+            report.AppendLine(label + ": " + (ok ? "OK" : "FAIL"));
+        }
+
         try
         {
             var sim = new Simulation(20261021, 96, 1);
@@ -67,7 +75,7 @@ internal static partial class Program
             // The cake sits at y 41, on top of this block at y 40.
             sim.World.Set(DeskX, 40, DeskZ, BlockType.CakeDelivery);
 
-            var graphics = new GraphicsDevice(new TextureAtlas(), preferHardware: false);
+            var graphics = new GraphicsDevice(new TextureAtlas(), software: false);
             try
             {
                 var renderer = new WorldRenderer(graphics) { ShowFirstPersonHand = false, FarBoats = false };
@@ -313,6 +321,114 @@ internal static partial class Program
                         }
 
                         ReviewCakeCarry(graphics, renderer, surface, profile.Item2, profile.Item3, folder, profile.Item1, Enu);
+
+                        // One coarse step of the world (a third of a second, so the 8 s bake is
+                        // done within 28 of them and an eating pause has passed), then a frame
+                        // drawn from the observer.
+                        void RenderFrame()
+                        {
+                            sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 3f);
+                            Draw(observer, 1);
+                        }
+
+                        // Draws the given camera's view with the HUD of that local player over
+                        // the whole surface (twice, cloud time pinned).
+                        void Draw(Camera view, int player)
+                        {
+                            var saved = sim.Camera;
+                            var savedTarget = sim.Target;
+                            sim.Camera = view;
+                            if (player != 1) sim.Target = player switch { 2 => sim.Target2, 3 => sim.Target3, _ => sim.Target4 };
+                            try
+                            {
+                                renderer.Prewarm(sim.World, view.Eye, view.Far);
+                                for (int pass = 0; pass < 2; pass++)
+                                {
+                                    renderer.SetCloudTimeForHarness(40f);
+                                    renderer.RenderPass(surface, sim, true, 0, 0, profile.Item2, profile.Item3, true, true, player == 1 ? 0 : player);
+                                }
+                            }
+                            finally
+                            {
+                                sim.Camera = saved;
+                                sim.Target = savedTarget;
+                            }
+                        }
+
+                        // The local player looks from their eyes at what is left of the cake on
+                        // the desk (or at the desk top) and one idle frame of theirs runs, so
+                        // their target and context hint follow the current cake.
+                        void StepHeldGameplayInputPhase(int player)
+                        {
+                            var body = player switch { 2 => sim.Player2, 3 => sim.Player3, 4 => sim.Player4, _ => sim.Player };
+                            var block = sim.World.Get(DeskX, 41, DeskZ);
+                            var aim = new Vector3(DeskX, 41, DeskZ) + (CakeEating.IsEdible(block) ? CakeEating.BiteTarget(block) : new Vector3(0.5f, 0.05f, 0.5f));
+                            var look = aim - body.Eye;
+                            var camera = player switch { 2 => sim.Camera2, 3 => sim.Camera3, 4 => sim.Camera4, _ => sim.Camera };
+                            camera.Eye = body.Eye;
+                            camera.Yaw = MathF.Atan2(look.X, look.Z);
+                            camera.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
+                            var idle = new FrameInput { HotbarSet = -1 };
+                            switch (player)
+                            {
+                                case 2: sim.Camera2 = camera; sim.UpdatePlayer2(in idle, 1f / 60f); break;
+                                case 3: sim.Camera3 = camera; sim.UpdatePlayer3(in idle, 1f / 60f); break;
+                                case 4: sim.Camera4 = camera; sim.UpdatePlayer4(in idle, 1f / 60f); break;
+                                default: sim.Camera = camera; sim.Update(idle, 1f / 60f); break;
+                            }
+                        }
+
+                        // Player 1's shots are taken from the observer, another player's from
+                        // their own eyes; saved as label.png in the profile folder.
+                        byte[] CaptureSnapshot(string label, int player)
+                        {
+                            var view = player switch { 2 => sim.Camera2, 3 => sim.Camera3, 4 => sim.Camera4, _ => observer };
+                            Draw(view, player);
+                            var pixels = surface.Capture();
+                            SaveRgbaAsPng(pixels, profile.Item2, profile.Item3, Path.Combine(folder, label + ".png"));
+                            return pixels;
+                        }
+
+                        // Pixels of the whole frame whose summed RGB difference exceeds 40.
+                        int CountChangedPixels(byte[] first, byte[] second)
+                        {
+                            int changed = 0;
+                            for (int p = 0; p + 2 < first.Length && p + 2 < second.Length; p += 4)
+                                if (Math.Abs(first[p] - second[p]) + Math.Abs(first[p + 1] - second[p + 1]) + Math.Abs(first[p + 2] - second[p + 2]) > 40)
+                                    changed++;
+                            return changed;
+                        }
+
+                        // The light glyph pixels of the text area (nearly opaque, every channel 125
+                        // or more and one 165 or more), sampled every second pixel and projected
+                        // through the NDC rectangle the picture was drawn at, are found in the
+                        // frame: more than 15 of them, 75% within 55 per channel (5x5 neighbourhood).
+                        bool SnapshotMatches(byte[] frame, byte[] image, int imageW, int imageH, (float X0, float Y0, float X1, float Y1) rect, Rectangle text, string label)
+                        {
+                            int width = profile.Item2, height = profile.Item3, expected = 0, matched = 0;
+                            for (int y = text.Top + 1; y < text.Bottom && y < imageH; y += 2)
+                                for (int x = text.Left + 1; x < text.Right && x < imageW; x += 2)
+                                {
+                                    int p = (y * imageW + x) * 4;
+                                    int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
+                                    if (image[p + 3] < 240 || low < 125 || high < 165) continue;
+                                    expected++;
+                                    int sx = (int)((rect.X0 + 1f) * width / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * width / (2f * imageW));
+                                    int sy = (int)((1f - rect.Y1) * height / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * height / (2f * imageH));
+                                    bool found = false;
+                                    for (int dy = -2; dy <= 2 && !found; dy++)
+                                        for (int dx = -2; dx <= 2 && !found; dx++)
+                                        {
+                                            int fx = sx + dx, fy = sy + dy;
+                                            if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
+                                            int q = (fy * width + fx) * 4;
+                                            found = Math.Abs(frame[q] - image[p]) <= 55 && Math.Abs(frame[q + 1] - image[p + 1]) <= 55 && Math.Abs(frame[q + 2] - image[p + 2]) <= 55;
+                                        }
+                                    if (found) matched++;
+                                }
+                            report.AppendLine($"{profile.Item1}/{label}: glyphs {matched}/{expected}");
+                            return expected > 15 && matched >= expected * 0.75f;
+                        }
                     }
                 }
                 finally

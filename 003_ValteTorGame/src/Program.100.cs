@@ -7,7 +7,7 @@ using System.Numerics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using ValteTor.Core;
-using ValteTor.Core.World;
+using static ValteTor.Core.World;
 using ValteTor.Render;
 
 namespace ValteTor.Game;
@@ -191,7 +191,7 @@ internal static partial class Program
                     3 => gcq.sim.HotbarIndex3,
                     4 => gcq.sim.HotbarIndex4,
                     _ => gcq.sim.HotbarIndex,
-                }, i, out ow, out oh, WorldRenderer.LogicalUiHeight(layout.split ? (view.size.Item4 / 2) : view.size.Item4) < 800f, WorldEdition.BrickVerse);
+                }, i, out ow, out oh, WorldRenderer.LogicalUiHeight(layout.split ? (view.size.Item4 / 2) : view.size.Item4) < 800f, gcq.sim.Edition);
                 gcq.renderer.SetSelectedItemImage(i, image, ow, oh);
                 // Only player 1's image size is kept in the HUD. Later rectangle maths uses that
                 // size as the reference.
@@ -407,7 +407,7 @@ internal static partial class Program
             {
                 Placeable placeable = ((i != 2) ? ((i != 3) ? ((i != 4) ? sim.Selected : sim.Selected4) : sim.Selected3) : sim.Selected2);
                 int hotbarIndex = ((i != 2) ? ((i != 3) ? ((i != 4) ? sim.HotbarIndex : sim.HotbarIndex4) : sim.HotbarIndex3) : sim.HotbarIndex2);
-                scene.renderer.SetSelectedItemImage(i, BuildSelectedItemHudImage(placeable, hotbarIndex, i, out width, out height, compactChrome, WorldEdition.BrickVerse), width, height);
+                scene.renderer.SetSelectedItemImage(i, BuildSelectedItemHudImage(placeable, hotbarIndex, i, out width, out height, compactChrome, sim.Edition), width, height);
                 if (i == 1)
                 {
                     // Player 1's selected-item size is kept in sw and sh. The finder and hint
@@ -566,7 +566,7 @@ internal static partial class Program
             var (matched, total) = gfr(pixels, source, w, h, area, rect, ref screen);
             // Passes only with more than 30 glyph pixels and at least 75% found. For example, 40
             // sampled pixels need 30 matches.
-            biv(total > 30 && (float)matched >= (float)total * 0.75f, $"{name}/glyphs={matched}/{total}", ref results);
+            RecordCheck(total > 30 && (float)matched >= (float)total * 0.75f, $"{name}/glyphs={matched}/{total}", ref results);
         }
 
         internal ValueTuple<float, float, float, float> gft()
@@ -589,20 +589,20 @@ internal static partial class Program
             // Number of rows that fit below the 150 px of chrome, at 64 px per row. For example,
             // fh = 406 gives 4.
             int compactRows = (fh - 150) / 64;
-            biv(biw(finderRect) && !HudRectsOverlap(finderRect, scene.renderer.LastInteractHintRectNdc), prefix + "/finder-clears-X", ref results);
+            RecordCheck(OnScreen(finderRect) && !HudRectsOverlap(finderRect, scene.renderer.LastInteractHintRectNdc), prefix + "/finder-clears-X", ref results);
             // On-screen height of the 15.33 px detail text, in canvas units. For example, with a
             // scale factor of 0.5 between the finder texture and canvas units, the result is 7.67,
             // which fails the 12 px threshold.
             float detailPixels = 15.333333f * (finderRect.Item4 - finderRect.Item2) * (float)vh / (float)(2 * fh) / WorldRenderer.UiCanvasScale;
-            biv(detailPixels >= 12f, prefix + "/readable-detail-pixels=" + detailPixels.ToString("F2"), ref results);
+            RecordCheck(detailPixels >= 12f, prefix + "/readable-detail-pixels=" + detailPixels.ToString("F2"), ref results);
             gfs(pixels, finder, fw, fh, new Rectangle(18, 10, fw - VK_HOME, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
             gfs(pixels, finder, fw, fh, new Rectangle(22, Z, fw - VK_NUMPAD4, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
             gfs(pixels, finder, fw, fh, new Rectangle(BuildBookMaterialsPerPage, fh - 55, fw - VK_DOWN, VK_INSERT), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
             // Adjacent pairs must be ordered by full 3D distance. An empty or single-row list
             // passes.
-            biv(rows.Zip(rows.Skip(1), (VehicleFinderRow h, VehicleFinderRow i) => Vector3.DistanceSquared(sim.Player.Position, h.Position) <= Vector3.DistanceSquared(sim.Player.Position, i.Position)).All((bool x) => x), prefix + "/nearest-first-full-3d-distance", ref results);
+            RecordCheck(rows.Zip(rows.Skip(1), (VehicleFinderRow h, VehicleFinderRow i) => Vector3.DistanceSquared(sim.Player.Position, h.Position) <= Vector3.DistanceSquared(sim.Player.Position, i.Position)).All((bool x) => x), prefix + "/nearest-first-full-3d-distance", ref results);
             // At least one row must fit, and no more rows may fit than there are vehicles.
-            biv(compactRows > 0 && compactRows <= rows.Count, prefix + "/compact-rows=" + compactRows, ref results);
+            RecordCheck(compactRows > 0 && compactRows <= rows.Count, prefix + "/compact-rows=" + compactRows, ref results);
         }
 
         internal void gfw(string state, ref zb results, ref zc scene, ref ze screen, ref zj setup, ref zl flight, ref zd labels)
@@ -613,14 +613,14 @@ internal static partial class Program
             string[] lines = sim.InteractHint.Split('\n');
             // The hint must be exactly two lines: the exit instruction first and the camera
             // control second.
-            biv(lines.Length == 2 && lines[0].Contains(sim.VehicleExitInstruction(flight.flyingVehicle)) && lines[1].Contains("C camera"), labels.flightPrefix + "/" + state + "/actual-two-line-instructions", ref results);
+            RecordCheck(lines.Length == 2 && lines[0].Contains(sim.VehicleExitInstruction(flight.flyingVehicle)) && lines[1].Contains("C camera"), labels.flightPrefix + "/" + state + "/actual-two-line-instructions", ref results);
             // When landed, the exit line must offer the safe exit. In any other state it must ask
             // to land first and must not offer the exit.
-            biv((state == "landed") ? lines[0].Contains("X = veilig uitstappen") : (lines[0].Contains("Land eerst") && !lines[0].Contains("X = veilig uitstappen")), labels.flightPrefix + "/" + state + "/exit-label-matches-state", ref results);
+            RecordCheck((state == "landed") ? lines[0].Contains("X = veilig uitstappen") : (lines[0].Contains("Land eerst") && !lines[0].Contains("X = veilig uitstappen")), labels.flightPrefix + "/" + state + "/exit-label-matches-state", ref results);
             byte[] pixels = gfq("p" + setup.players + "-" + labels.vehicleName + "-" + state + "-landing-hint", true, ref scene, ref screen);
             ValueTuple<float, float, float, float> lastInteractHintRectNdc = scene.renderer.LastInteractHintRectNdc;
             // The hint must be on screen and must not overlap player 1's selected-item box.
-            biv(biw(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
+            RecordCheck(OnScreen(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
             // The two bands check the first and second text lines of the 900-wide hint image
             // separately.
             gfs(pixels, interaction, 900, P, new Rectangle(18, 3, 864, VK_LEFT), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
@@ -637,7 +637,7 @@ internal static partial class Program
         {
             // Matches only an occupied alternate vehicle whose full-length instruction is the
             // exact "in use, wait" text.
-            return r.AlternateVehicle && r.Occupied && VehicleFinderRowInstruction(sim, r, compact: false) == "Andere boot in gebruik · wacht tot het vrij is";
+            return r.AlternateVehicle && r.Occupied && VehicleFinderRowInstruction(sim, r, boardable: false) == "Andere boot in gebruik · wacht tot het vrij is";
         }
     }
 

@@ -7,6 +7,12 @@ internal static partial class Program
 {
     private sealed partial class WorldBackupPauseScope
     {
+        public Simulation sim;
+        public WorldRenderer renderer;
+        public WorldBackupSession session;
+        public WorldBackupInfo chosen;
+        public List<WorldBackupInfo> fixtures;
+
         internal void CaptureScreen(string name, Action arrange, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(1)] int players, ref zr tally, ref zv scope, ref zw output)
         {
             AuditAllesDicht(sim);
@@ -20,18 +26,18 @@ internal static partial class Program
             var image = BuildPauseImage(sim, 1100, PauseHeight(sim), out var imageWidth, out var imageHeight);
             renderer.SetPauseImage(image, imageWidth, imageHeight);
             var buttons = _pauseButtons.ToArray();
-            bja(scope.profile.Item1 + "/" + name + "-buttons-in-bounds",
+            RecordBackupCheck(scope.profile.Item1 + "/" + name + "-buttons-in-bounds",
                 buttons.All(button => button.Rect.Left >= 0 && button.Rect.Top >= 0 && button.Rect.Right <= imageWidth && button.Rect.Bottom <= imageHeight),
                 ref tally);
             // Every unordered pair is checked once, because Skip(i + 1) pairs each button only
             // with those after it.
-            bja(scope.profile.Item1 + "/" + name + "-buttons-no-overlap",
+            RecordBackupCheck(scope.profile.Item1 + "/" + name + "-buttons-no-overlap",
                 !buttons.SelectMany((button, i) => buttons.Skip(i + 1).Select(other => (button, other))).Any(pair => pair.button.Rect.IntersectsWith(pair.other.Rect)),
                 ref tally);
             using (var bitmap = new System.Drawing.Bitmap(imageWidth, imageHeight))
             using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
             {
-                bja(scope.profile.Item1 + "/" + name + "-button-labels-fit", buttons.All(button =>
+                RecordBackupCheck(scope.profile.Item1 + "/" + name + "-button-labels-fit", buttons.All(button =>
                 {
                     // Buttons without their own label size are measured at 18 pt. The 12 px of
                     // width and 6 px of height leave room for padding.
@@ -120,7 +126,7 @@ internal static partial class Program
                 if (Enumerable.Range(0, 3).Max(channel => Math.Abs(pixels[actual + channel] - image[expected + channel])) <= 38)
                     matchingSamples++;
             }
-            bja(scope.profile.Item1 + "/" + name + "-modal-visible",
+            RecordBackupCheck(scope.profile.Item1 + "/" + name + "-modal-visible",
                 matchingSamples == 4 && (focus == null || HasFocusBorder(pixels, scope.profile.Item4, scope.profile.Item5, sim.HoveredButtonRectNdc)),
                 ref tally);
         }
@@ -204,6 +210,15 @@ internal static partial class Program
             return box.Max.X >= lanes.ox + bounds[0] - 2 && box.Min.X <= lanes.ox + bounds[2] + 2
                 && box.Max.Z >= lanes.oz + bounds[1] - 2 && box.Min.Z <= lanes.oz + bounds[3] + 2;
         }
+    }
+
+    private static void azc(bool ok, string name, ref aan tally)
+    {
+        tally.checks++;
+        if (!ok) tally.failures++;
+        string line = name + ": " + (ok ? "OK" : "FAIL");
+        tally.report.AppendLine(line);
+        Console.WriteLine(line);
     }
 
     private sealed class MenuClickScene

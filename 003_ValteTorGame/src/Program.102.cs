@@ -12,7 +12,6 @@ using System.Threading.Channels;
 using ValteTor.Common;
 using ValteTor.Core;
 using ValteTor.Render;
-using CoreMth = ValteTor.Core.Mth;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using NAudio.Wave;

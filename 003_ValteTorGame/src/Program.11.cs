@@ -188,6 +188,44 @@ internal static partial class Program
             _ => "Maak de bewegingsroute vrij: er staat een speler, grond of blok in de weg."
         };
 
+    /// <summary>The remembered tab and catalogue page of the device settings panel for this world.</summary>
+    private static CircuitDevicePanelState CircuitDevicePanel(Simulation sim) => CircuitDevicePanels.GetOrCreateValue(sim);
+
+    /// <summary>
+    /// A catalogue card: turns the configured device into the chosen kind, keeping its direction and
+    /// length, and goes back to the controls tab when that succeeds.
+    /// </summary>
+    private static void SelectCircuitCatalogDevice(Simulation sim, CircuitDeviceDefinition choice)
+    {
+        if (!sim.TryGetCircuitDevice(sim.CircuitSettingsX, sim.CircuitSettingsY, sim.CircuitSettingsZ, out var device)) return;
+        int span = Math.Max(0, Array.IndexOf(CircuitDevices.Spans, device.Span));
+        if (sim.TrySetCircuitDeviceSettings(choice.Kind, device.Rotation, span))
+        {
+            CircuitDevicePanel(sim).Catalog = false;
+            sim.LastCraft = choice.Name + " gekozen.";
+        }
+        sim.CircuitSettingsDirty = true;
+    }
+
+    /// <summary>A panel button whose action needs only the simulation.</summary>
+    private static void Btn(Graphics g, string label, int x, int y, int w, int h, float fontPt, bool selected, Action<Simulation> action) =>
+        DrawButton(g, x, y, w, h, label, selected, (s, _) => action(s), fontPt);
+
+    /// <summary>Kinds whose reach, height or length is read from the device span, so the panel offers the length buttons.</summary>
+    private static bool CircuitDeviceHasAdjustableSpan(CircuitDeviceKind kind) => kind is CircuitDeviceKind.Drawbridge
+        or CircuitDeviceKind.Conveyor or CircuitDeviceKind.BombLauncher or CircuitDeviceKind.RocketPad or CircuitDeviceKind.Elevator
+        or CircuitDeviceKind.MovingPlatform or CircuitDeviceKind.RetractableBridge or CircuitDeviceKind.Piston or CircuitDeviceKind.Fan
+        or CircuitDeviceKind.WaterPump or CircuitDeviceKind.Drain or CircuitDeviceKind.BubbleLift or CircuitDeviceKind.WindTunnel
+        or CircuitDeviceKind.Magnet or CircuitDeviceKind.FireworkLauncher or CircuitDeviceKind.FruitCollector or CircuitDeviceKind.FruitLift;
+
+    /// <summary>The block a point lies in, as "(x, y, z)".</summary>
+    private static string FormatGridPosition(Vector3 p) =>
+        $"({(int)MathF.Floor(p.X)}, {(int)MathF.Floor(p.Y)}, {(int)MathF.Floor(p.Z)})";
+
+    /// <summary>A point to one decimal, as "(x, y, z)".</summary>
+    private static string FormatPosition(Vector3 p) =>
+        string.Create(System.Globalization.CultureInfo.InvariantCulture, $"({p.X:0.0}, {p.Y:0.0}, {p.Z:0.0})");
+
     private static void DrawCircuitDeviceSettings(Graphics g, Simulation sim, CircuitDeviceView device, int w, int h)
     {
         var definition = CircuitDevices.Definitions[(byte)device.Kind];

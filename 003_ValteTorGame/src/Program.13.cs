@@ -75,7 +75,7 @@ internal static partial class Program
                 byte[] Capture(string name)
                 {renderer.Prewarm(sim.World,observer.Eye,observer.Far);return surface.CaptureBgra(outPath:Path.Combine(folderForProfile,name+".png"));}
                 byte[] CapturePanel(string name,out byte[] screen)
-                {var panel=BuildActiveScreenImage(sim,settings,out int panelWidth,out int panelHeight);renderer.SetInfoImage(panel,panelWidth,panelHeight);screen=Capture(name);return panel;}
+                {var panel=BuildActiveScreenImage(sim,settings,out int panelWidth,out int panelHeight);SetActiveScreenImage(renderer,UiRouter.Active(sim),panel,panelWidth,panelHeight);screen=Capture(name);return panel;}
                 renderer.Prewarm(sim.World,observer.Eye,observer.Far);
                 //  Use the real gameplay/API path.
                 sim.TrySetSwitchPower(200,41,200,false);
@@ -310,21 +310,21 @@ internal static partial class Program
                 UiRouter.ResumeGameplay(sim);sim.TryGetCircuitDevice(220,41,200,out var statused);
                 //  The status text tells Off apart from Blocked.
                 var view=statused;
-                view.Powered=false;view.Blocked=false;
+                view=view with{Powered=false,Blocked=false};
                 bool off=CircuitDeviceStatus(view).StartsWith("UIT",StringComparison.Ordinal);
                 view=statused;
-                view.Powered=true;view.Blocked=true;
+                view=view with{Powered=true,Blocked=true};
                 bool blocked=CircuitDeviceStatus(view).Contains("geblokkeerd",StringComparison.Ordinal);
                 AssertSmoke(off&&blocked,profile.Item1+"/device-status-distinguishes-off-from-obstruction",ref checks,ref failures);
                 //  Every rocket phase has its own label.
                 var rocketPhases=new[]{"UIT · klaar voor vertrek","Aftellen · 2 s","Stijgt op","Keert terug","Herlaadt"};
                 AssertSmoke(Enumerable.Range(0,5).All(phase=>RocketStatusMatchesPhase(statused,rocketPhases,phase)),profile.Item1+"/all-five-rocket-phase-labels-match-state",ref checks,ref failures);
                 view=statused;
-                view.Kind=CircuitDeviceKind.Rocket;view.Powered=false;view.Blocked=false;view.Phase=2;
+                view=view with{Kind=CircuitDeviceKind.Rocket,Powered=false,Blocked=false,Phase=2};
                 // A rocket in phase 2 still shows its running cycle even though the power is off.
                 bool countdown=CircuitDeviceStatus(view)=="Bom onderweg";
                 view=statused;
-                view.Kind=CircuitDeviceKind.Cannon;view.Powered=false;view.Blocked=false;view.Phase=4;
+                view=view with{Kind=CircuitDeviceKind.Cannon,Powered=false,Blocked=false,Phase=4};
                 bool liveCycle=CircuitDeviceStatus(view)=="Herlaadt";
                 AssertSmoke(countdown&&liveCycle,profile.Item1+"/launchers-display-active-cycle-after-switch-off",ref checks,ref failures);
                 //  The device hint persists without a transient interact text.
@@ -384,4 +384,80 @@ internal static partial class Program
         // Exit code 1 on any failure, 0 only when every check passed.
         return failures!=0?1:0;
     }
+
+    /// <summary>Counts one smoke check and prints a failing one.</summary>
+    static void AssertSmoke(bool ok, string name, ref int checks, ref int failures)
+    {
+        checks++;
+        if (ok) return;
+        failures++;
+        Console.WriteLine("FAIL " + name);
+    }
+
+    /// <summary>
+    /// Clicks the button of the open panel with this label through the router, then paints the
+    /// open screen again so the next lookup sees the new state. False when no such button exists.
+    /// </summary>
+    static bool ClickCircuitSettingsButton(Simulation sim, Settings settings, string label)
+    {
+        if (!PickActiveScreenButtons(sim, out var buttons, out _, out _)) return false;
+        var button = buttons.FirstOrDefault(b => b.Label == label && b.OnClick != null);
+        if (button == null) return false;
+        UiRouter.InvokeButton(sim, settings, button);
+        if (UiRouter.Active(sim) != ScreenId.None) BuildActiveScreenImage(sim, settings, out _, out _);
+        return true;
+    }
+
+    /// <summary>
+    /// True when the bright, opaque pixels of a panel region (text and icons) appear on the captured
+    /// BGRA screen where the centred panel is drawn: more than 25 samples and at least three in four
+    /// of them found within two pixels and 55 per channel.
+    /// </summary>
+    static bool PixelNear(byte[] screen, int screenW, int screenH, byte[] panel, int panelW, int panelH, System.Drawing.Rectangle region)
+    {
+        var centered = CenterRect(panelW, panelH, screenW, screenH);
+        return PixelNear(screen, screenW, screenH, panel, panelW, panelH, region,
+            (centered.Left, centered.Top, centered.Right, centered.Bottom));
+    }
+
+    /// <summary>
+    /// Same check for an image the renderer drew at an explicit NDC rectangle
+    /// (x0, y0 = bottom-left; x1, y1 = top-right), such as a hint chip or the selected-item HUD.
+    /// </summary>
+    static bool PixelNear(byte[] screen, int screenW, int screenH, byte[] panel, int panelW, int panelH, System.Drawing.Rectangle region,
+        (float X0, float Y0, float X1, float Y1) ndc)
+    {
+        var rect = new System.Drawing.RectangleF(ndc.X0, ndc.Y0, ndc.X1 - ndc.X0, ndc.Y1 - ndc.Y0);
+        if (rect.Width <= 0 || rect.Height <= 0) return false;
+        int strong = 0, matched = 0;
+        for (int y = region.Top; y < region.Bottom && y < panelH; y += 2)
+            for (int x = region.Left; x < region.Right && x < panelW; x += 2)
+            {
+                int p = (y * panelW + x) * 4;
+                if (panel[p + 3] < 220 || Math.Max(panel[p], Math.Max(panel[p + 1], panel[p + 2])) < 205) continue;
+                strong++;
+                int sx = (int)((rect.Left + 1) * screenW * .5f + (x + .5f) * rect.Width * screenW / (2f * panelW));
+                int sy = (int)((1 - rect.Bottom) * screenH * .5f + (y + .5f) * rect.Height * screenH / (2f * panelH));
+                bool found = false;
+                for (int dy = -2; dy <= 2 && !found; dy++)
+                    for (int dx = -2; dx <= 2 && !found; dx++)
+                    {
+                        int px = sx + dx, py = sy + dy;
+                        if (px < 0 || py < 0 || px >= screenW || py >= screenH) continue;
+                        int o = (py * screenW + px) * 4;
+                        found = Math.Abs(screen[o + 2] - panel[p]) <= 55 && Math.Abs(screen[o + 1] - panel[p + 1]) <= 55 && Math.Abs(screen[o] - panel[p + 2]) <= 55;
+                    }
+                if (found) matched++;
+            }
+        return strong > 25 && matched >= strong * .75f;
+    }
+
+    /// <summary>Height in pixels that a device text needs when wrapped in the 932 px text column of the 1000 px panel.</summary>
+    static int WrapCircuitDeviceText(string text, System.Drawing.Font font, System.Drawing.Graphics graphics) =>
+        (int)Math.Ceiling(graphics.MeasureString(SafeUiText(text), font, 932).Height);
+
+    /// <summary>The status of the device shown as a rocket in the given phase starts with that phase's label.</summary>
+    static bool RocketStatusMatchesPhase(CircuitDeviceView device, string[] labels, int phase) =>
+        CircuitDeviceStatus(device with { Kind = CircuitDeviceKind.Rocket, Phase = phase, Powered = false, Blocked = false })
+            .StartsWith(labels[phase], StringComparison.Ordinal);
 }

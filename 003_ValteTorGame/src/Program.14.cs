@@ -6,9 +6,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using ValteTor.Audio;
 using ValteTor.Core;
-using ValteTor.Online;
 using ValteTor.Render;
 
 namespace ValteTor.Game;
@@ -185,6 +183,43 @@ internal static partial class Program
         return widgetLines;
     }
 
+    /// <summary>
+    /// The fixed widget contract of the three quiet HUD modes: what each keeps and hides, and
+    /// whether the lists agree (no widget both kept and hidden in one mode).
+    /// </summary>
+    private static List<string> BuildWidgetStatusLines()
+    {
+        var modes = new (string Key, string Keeps, string Hides)[]
+        {
+            ("Essential", WidgetEssentialKeepsCsv, WidgetEssentialHidesCsv),
+            ("QuietHud", WidgetQuietHudKeepsCsv, WidgetQuietHudHidesCsv),
+            ("Compact", WidgetCompactKeepsCsv, WidgetCompactHidesCsv),
+        };
+        var lines = new List<string>();
+        bool allOk = true;
+        foreach (var (key, keeps, hides) in modes)
+        {
+            var kept = keeps.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            bool ok = !kept.Intersect(hides.Split(',', StringSplitOptions.RemoveEmptyEntries)).Any() && kept.Contains("crosshair");
+            allOk &= ok;
+            lines.Add($"widget{key}Keeps={keeps}");
+            lines.Add($"widget{key}Hides={hides}");
+            lines.Add($"widget{key}ContractStatus={(ok ? "OK" : "FAIL")}");
+        }
+        lines.Add("widgetContractStatus=" + (allOk ? "OK" : "FAIL"));
+        return lines;
+    }
+
+    /// <summary>Prints the widget contract lines, with a readable line per mode when asked.</summary>
+    private static void PrintWidgetContractStatus(bool printLabels)
+    {
+        foreach (var line in BuildWidgetStatusLines()) Console.WriteLine(line);
+        if (!printLabels) return;
+        Console.WriteLine($"HUD focus: houdt {WidgetEssentialKeepsCsv} · verbergt {WidgetEssentialHidesCsv}");
+        Console.WriteLine($"HUD rustig: houdt {WidgetQuietHudKeepsCsv} · verbergt {WidgetQuietHudHidesCsv}");
+        Console.WriteLine($"HUD compact: houdt {WidgetCompactKeepsCsv} · verbergt {WidgetCompactHidesCsv}");
+    }
+
     private static int PrintWidgetStatusCli(Settings settings)
     {
         SetConsoleUtf8BestEffort();
@@ -241,7 +276,7 @@ internal static partial class Program
         // The view distance passed to the simulation is never below 3.
         var sim = new Simulation(settings.Seed, 256, Math.Max(3, settings.ViewDistance));
         ApplyPersistentSettingsToSim(sim, settings);
-        sim.OpenGames(announce: true, distance: 6);
+        sim.OpenGames(true, 6);
         // An out-of-range games filter is treated as 0 (all), so counts and names below always use
         // a known filter.
         int filter = sim.GamesFilter is >= 0 and <= 3 ? sim.GamesFilter : 0;

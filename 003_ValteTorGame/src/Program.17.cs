@@ -6,11 +6,6 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private const string QuickHelpReportFile = "snelle-hulp-laatste-run.md";
-
-    private static readonly string LogFile = Path.Combine(
-        AppContext.BaseDirectory, "valtetor-debug.log");
-
     /// <summary>
     /// Logging must never break a command, so every write error is swallowed.
     /// </summary>

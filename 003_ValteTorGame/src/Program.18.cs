@@ -7,7 +7,11 @@ namespace ValteTor.Game
     static partial class Program
     {
         [STAThread]
-        static void Main(string[] args)
+        static void Main(string[] args) => new GameLoop().Run(args);
+
+        private sealed partial class GameLoop
+        {
+        internal void Run(string[] args)
         {
             // This check runs before anything else, so the native render audit never installs the
             // town colliders and ignores every other option on the command line.
@@ -759,7 +763,7 @@ namespace ValteTor.Game
                 return;
             }
 
-            // This state is static and is cleared here before the window and game loop start.
+            // This state is cleared here before the window and game loop start.
             fatalMsg = null;
             // This object is disposed in the outermost finally, so it is released even when
             // startup fails or ends early.
@@ -840,7 +844,7 @@ namespace ValteTor.Game
               // The texture quality setting picks the size of the atlas.
               var atlasDesc = new TextureAtlas(settings.TextureQuality);
               // WARP is not preferred here. The log below records which device was actually used.
-              gd = new GraphicsDevice(atlasDesc, preferWarp: false);
+              gd = new GraphicsDevice(atlasDesc, software: false);
               try
               {
                 Log($"device {(gd.IsWarp ? "WARP (software)" : "Hardware")}  atlas {atlasDesc.Width}×{atlasDesc.Height} (×{atlasDesc.UpscaleFactor})");
@@ -889,7 +893,7 @@ namespace ValteTor.Game
                         WorldEdition worldEdition = (SaveGame.PeekWorldEdition(SaveGame.DefaultPath)
                             ?? ((File.Exists(SaveGame.DefaultPath) || File.Exists(SaveGame.DefaultPath + ".bak"))
                                 ? throw new IOException("De opgeslagen wereldeditie is onbekend of beschadigd.")
-                                : WorldEdition.Legacy));
+                                : WorldEdition.Classic));
                         // Non-Parts editions always use the fixed layout value shown. A Parts save
                         // must state its own layout, or startup stops with an IOException.
                         int partsLayoutVersion = worldEdition != WorldEdition.Parts
@@ -903,15 +907,11 @@ namespace ValteTor.Game
                         {
                             var built = new Simulation(worldSeed, worldHeight, 6, loadProg.Set, worldEdition, partsLayoutVersion);
                             string loadedSave = null;
-                            // Load only when no LAN host snapshot bundle exists;
-                            // otherwise the host save remains the sole authority.
-                            if (!SaveGame.HasLanHostSnapshotBundle()
-                                && SaveGame.TryLoad(SaveGame.DefaultPath, built, out loadedSave) && loadedSave != null)
-                                Log($"loaded save ({loadedSave}, score {built.Score})");
+                            // The local save, when there is one, is loaded into the fresh world.
+                            if (SaveGame.TryLoad(built, SaveGame.DefaultPath, out loadedSave))
+                                Log($"loaded save ({SaveGame.DefaultPath}, score {built.Score})");
                             else if (loadedSave != null)
                                 Log($"save fout: {loadedSave}");
-                            // When a LAN host snapshot exists, the freshly generated world is
-                            // returned without loading the local save.
                             return built;
                         });
                         // Keep UI/input alive while the simulation completes. Its
@@ -1009,7 +1009,7 @@ namespace ValteTor.Game
                             netServer.Start();
                             // Only the host records block changes into blockChanges, so they can
                             // be sent out to clients.
-                            sim.World.OnBlockChanged = blockChanges.Record;
+                            sim.World.OnBlockChanged = QueueHostBlock;
                             var ips = NetServer.GetLocalIPs();
                             Log($"🌐 HOST: {netServer.Status}  IPs: {String.Join(", ", ips)}");
                             sim.LastCraft = $"🌐 Host AAN — poort {portCli}";
@@ -1032,7 +1032,7 @@ namespace ValteTor.Game
                             sim.LanLastJoinAddress = host + ":" + p;
                             // A client records its own edits into the client queue, so they can be
                             // sent to the host.
-                            sim.World.OnBlockChanged = clientBlockChanges.Record;
+                            sim.World.OnBlockChanged = QueueClientBlock;
                             Log($"🌐 JOIN: {netClient.Status}");
                             sim.LastCraft = $"🌐 Connecting → {host}:{p}";
                             form.Text = $"FunCraft - CLIENT -> {host}:{p}";
@@ -1127,7 +1127,7 @@ namespace ValteTor.Game
                             try
                             {
                                 while (clock.Elapsed.TotalSeconds - last < 1.0 / 60.0) Thread.Sleep(1);  // 60 Hz
-                                Loop();
+                                RunFrame();
                             }
                             catch (Exception ex)
                             {
@@ -1154,6 +1154,8 @@ namespace ValteTor.Game
                             // device chain disposes.
                             if (onIdle != null) System.Windows.Forms.Application.Idle -= onIdle;
                         };
+                        // Closing the window keeps the progress made since the last save.
+                        form.FormClosed += new WorldLoad { onIdle = onIdle, session = this }.OnFormClosed;
                         // Hoge resolutiefrequentie voor nauwkeurigere timing (belangrijk met het 60 FPS-plafond).
                         bool fine = BeginFineTimer();
                         try { System.Windows.Forms.Application.Run(form); } finally { EndFineTimer(fine); }
@@ -1184,6 +1186,7 @@ namespace ValteTor.Game
             if (fatalMsg != null) { try { MessageBox.Show(fatalMsg, "FunCraft", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch { } }
             }
             finally { liveCityLife?.Dispose(); }
+        }
         }
     }
 }

@@ -8,10 +8,6 @@ namespace ValteTor.Game;
 
 static partial class Program
 {
-    static bool _uiHighContrast;
-
-    internal static Settings? KitSettings;
-
     /// <summary>
     /// Apply every persisted <see cref="Settings"/> value onto a live
     /// <see cref="Simulation"/>.

@@ -12,6 +12,9 @@ using ValteTor.Render;
 
 namespace ValteTor.Game {
 internal static partial class Program {
+    /// <summary>Half the side of the flat, dry arena the LAN probes play on, in blocks.</summary>
+    private const int LaneProbeCollisionRadius = 76;
+
     /// <summary>
     /// Runs two simulations joined by a loopback TCP server and client, plays every shared
     /// mini-game as the guest's P2, and writes report.txt into the output directory. Returns 0 when
@@ -59,9 +62,19 @@ internal static partial class Program {
             report.AppendLine("coverage=all 17 guest catalog requests and shared start/state; full Build and seven shared activities here. The companion multiplayer-workflow and coop-switch probes verify the other nine complete play routes.");
             Emotes(host, 1); Emotes(guest, 2);
             var hostEdits = new List<NetBlockDelta>(); var guestEdits = new List<NetBlockDelta>(); bool captureGuestEdits = false;
+            // State of the lock-step frames: what the host accepted, the guest's last build, the
+            // inputs the host last read and an optional observer called after every frame.
+            int acceptedEdits = 0, acceptedBuildPlacements = 0;
+            bool guestOwnSecondaryMetadata = false;
+            NetBlockDelta? lastGuestBuild = null;
+            Action? observeNetworkStep = null;
+            IReadOnlyList<(int Slot, string Name, NetInput Input)> currentPeerInputs = Array.Empty<(int Slot, string Name, NetInput Input)>();
+            HashSet<int> capturedPages = new();
+            List<int> simonRemembered = new();
+            int simonSerial = 0;
             // Host edits are only recorded while captureGuestEdits is set, and each one is tagged
             // as slot 2, so only the operations accepted from the guest's P2 are counted.
-            host.World.OnBlockChanged += (x, y, z, block) => { if (captureGuestEdits) hostEdits.Add(new NetBlockDelta(x, y, z, block, PlayerSlot: 2)); };
+            host.World.OnBlockChanged += (x, y, z, block) => { if (captureGuestEdits) hostEdits.Add(new NetBlockDelta(x, y, z, block) { BuildLocalSlot = 2 }); };
             guest.World.OnBlockChanged += (x, y, z, block) => guestEdits.Add(new NetBlockDelta(x, y, z, block));
             // Port 0 lets the operating system choose a free port; the client connects to
             // BoundPort, so parallel runs do not collide.
@@ -368,12 +381,302 @@ internal static partial class Program {
             // while the round waits for a partner.
             for (int i = 0; i < 10; i++) host.Update(Idle(), 0.1f);
             Check(host.SharedActivityActive && host.SharedActivityWaitingForPartner && host.SharedActivityTimer == oldTimer && host.SharedActivityProgress == oldProgress, "lifecycle/shared-round-waits-with-clock-and-progress-paused", ref checks, ref failures, report);
-            guest.SetLanRaceRole(false, false);
+            guest.SetLanRaceRole(false, false, 1);
             Check(!guest.AnyMiniGameActive && !guest.SharedActivityControlled, "lifecycle/disconnected-guest-clears-shared-control", ref checks, ref failures, report);
             // Deliberately exercised require both layers; a routing-only run is not considered successful.
             Check(tcpFrames > 100 && movementFrames > 50, "coverage/ordinary-input-and-real-tcp-frames", ref checks, ref failures, report);
             report.AppendLine($"real-tcp-frames={tcpFrames}; ordinary-movement-frames={movementFrames}; accepted-guest-world-operations={acceptedEdits}; fresh-accepted-guest-contest-placements={acceptedBuildPlacements}; elapsed-seconds={clock.Elapsed.TotalSeconds:0.00}");
             report.AppendLine("coverage-limit=controlled arena and start translations; no physical Windows input, human two-computer session or every possible terrain. Other nine full outcomes are required companion probes, not claimed from this probe's start-request checks.");
+
+            FrameInput Idle() => new FrameInput { HotbarSet = -1 };
+
+            void Check(bool ok, string name, ref int checks, ref int failures, StringBuilder report)
+            {
+                checks++;
+                if (!ok) failures++;
+                string line = name + ": " + (ok ? "OK" : "FAIL");
+                report.AppendLine(line);
+                if (!ok) Console.WriteLine(line);
+            }
+
+            // Flattens a dry arena around the spawn and strips everything that could change a
+            // frame on its own, so both peers start from identical ground.
+            void Emotes(Simulation sim, int players)
+            {
+                AuditAllesDicht(sim);
+                sim.SetLocalPlayers(players);
+                sim.WelcomeOpen = sim.DistantTerrain = sim.DiscoveryHelperEnabled = false;
+                sim.HudEssentialsMode = true;
+                sim.HudControlsHintEnabled = false;
+                sim.BuildAssistEnabled = false;
+                sim.Quests.Clear(); sim.Entities.Clear(); sim.Particles.Clear();
+                sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true;
+                sim.Time.Day = 0.5f;
+                sim.AirplaneAlive = sim.AirplaneTier2Alive = sim.HelicopterAlive = sim.RocketAlive = false;
+                sim.BalloonAlive = sim.BoatAlive = sim.TrainCartAlive = false;
+                sim.DockedBoats.Clear(); sim.ChallengeRings.Clear(); sim.SkyRings.Clear();
+                int r = LaneProbeCollisionRadius;
+                sim.World.EnsureArea(cx - r, cz - r, cx + r, cz + r);
+                for (int z = cz - r; z <= cz + r; z++)
+                    for (int x = cx - r; x <= cx + r; x++)
+                        for (int y = floor - 1; y < sim.World.Height; y++)
+                            sim.World.Set(x, y, z, y == floor - 1 ? BlockType.Stone : BlockType.Air);
+            }
+
+            // Puts a local player on its feet at a spot, level and facing +Z.
+            void Stage(Simulation sim, int local, Vector3 feet, bool flying) => bdw(sim, local, feet, flying);
+
+            // Ordinary walking input for one local player: the view turns to the target and the
+            // player walks forward, jumping up steps and flying up when the target is higher.
+            FrameInput InputAtTarget(Simulation sim, int local, Vector3 target)
+            {
+                var player = bdt(sim, local);
+                var camera = bdu(sim, local);
+                var delta = target - player.Position;
+                camera.Yaw = MathF.Atan2(delta.X, delta.Z);
+                camera.Pitch = 0f;
+                bdv(sim, local, camera);
+                float flat = new Vector2(delta.X, delta.Z).Length();
+                return new FrameInput { HotbarSet = -1, MoveF = flat > 0.2f ? 1f : 0f, Jump = delta.Y > 0.6f };
+            }
+
+            // The host's authoritative snapshot of this frame, as the LAN host sends it.
+            NetSnapshot HostSnapshot()
+            {
+                var snapshot = new NetSnapshot
+                {
+                    HasWorldIdentity = true, ProtocolVersion = 45, WorldSeed = host.World.Seed, WorldHeight = host.World.Height,
+                    WorldBaselineFingerprint = host.World.GeneratedBaselineFingerprint,
+                    HasCompetitionState = true, RaceRoundId = host.RaceRoundId, RaceActive = host.RaceActive, RaceStart = host.RaceStart,
+                    RaceFinish = host.RaceFinish, RaceCountdown = host.RaceCountdown, RaceElapsed = host.RaceElapsed, RaceWinner = host.RaceWinner,
+                    HasCoopState = true, CoopActive = host.CoopChallengeActive, CoopGoal = host.CoopGoal, CoopCollected = host.CoopCollected,
+                    CoopTimer = host.CoopTimer, CoopWon = host.CoopWon,
+                };
+                snapshot.CoopGems.AddRange(host.CoopGems);
+                // Host edits go out exactly once.
+                snapshot.BlockDeltas.AddRange(hostEdits);
+                hostEdits.Clear();
+                snapshot.Players.Add(new NetRemotePlayer { Slot = 1, PeerSlot = 1, LocalSlot = 1, Name = host.PlayerName, Pos = host.Player.Position, Yaw = host.Camera.Yaw, Pitch = host.Camera.Pitch });
+                snapshot.Players.AddRange(host.RemotePlayers);
+                foreach (var (peerSlot, peerName, peerInput) in currentPeerInputs)
+                {
+                    if (!peerInput.MatchesWorld(host.World) || peerInput.LocalFigureFinders == null) continue;
+                    foreach (NetFigureFinder finder in peerInput.LocalFigureFinders)
+                    {
+                        if (finder.LocalSlot < 2 || finder.LocalSlot > 4) continue;
+                        snapshot.Players.Add(new NetRemotePlayer
+                        {
+                            Slot = Simulation.SecondaryPlayerNetworkSlot(peerSlot, finder.LocalSlot), PeerSlot = peerSlot, LocalSlot = finder.LocalSlot,
+                            Name = peerName + " · P" + finder.LocalSlot, Pos = finder.Pos, Yaw = finder.Yaw, Pitch = finder.Pitch,
+                        });
+                    }
+                }
+                host.CaptureSeating(snapshot);
+                host.PopulatePlayerPosture(snapshot, currentPeerInputs);
+                host.CaptureMultiplayerMiniGame(snapshot);
+                host.CaptureCoopSwitches(snapshot);
+                host.CaptureSharedActivity(snapshot);
+                return snapshot;
+            }
+
+            // One lock-step TCP frame: guest update, guest input sent, host reads it and applies
+            // it, host update, snapshot broadcast, guest applies it. replayBuild sends the last
+            // accepted guest build again. A frame that times out counts as a failure.
+            void RunNetworkStep(FrameInput hostInput, FrameInput guestInput, FrameInput guest2Input, NetMiniGameRequest? replayRequest,
+                bool hotbar, ref int failures)
+            {
+                bool replayBuild = hotbar;
+                try
+                {
+                    int starsBefore = guest.Stars;
+                    captureGuestEdits = true;
+                    guest.Update(guestInput, 0.1f);
+                    guest.UpdatePlayer2(in guest2Input, 0.1f);
+                    captureGuestEdits = false;
+                    int ambientStars = guest.Stars - starsBefore;
+                    guestNaturalStars += ambientStars;
+                    if (ambientStars != 0)
+                        report.AppendLine($"ambient/{probe}: delta={ambientStars}; day={guest.DayNumber}; clock={guest.Time.Day:0.000000}; craft={guest.LastCraft}; achievement={guest.LastAchievement}");
+                    var edits = new List<NetBlockDelta>(guestEdits);
+                    guestEdits.Clear();
+                    if (replayBuild && lastGuestBuild.HasValue) edits.Add(lastGuestBuild.Value);
+                    var input = new NetInput
+                    {
+                        HotbarSet = -1, Pos = guest.Player.Position, CamYaw = guest.Camera.Yaw, CamPitch = guest.Camera.Pitch,
+                        LocalFigureFinders = guest.CaptureLocalFigureFinders(), BlockDeltas = edits,
+                        HasWorldIdentity = true, ProtocolVersion = 45, WorldSeed = guest.World.Seed,
+                        WorldBaselineFingerprint = guest.World.GeneratedBaselineFingerprint,
+                        EntityActionSequence = ++sequence,
+                        MiniGameRequest = replayRequest.HasValue ? replayRequest : guest.CaptureNetworkMiniGameRequest(),
+                    };
+                    if (!client.SendInput(input)) throw new IOException("TCP guest input was not sent.");
+                    List<(int, string, NetInput)> batch = null;
+                    // Only the batch holding this frame's sequence counts, so the host never
+                    // updates on stale input.
+                    if (!SpinWait.SpinUntil(() =>
+                        {
+                            var inputs = server.ReadAllInputs();
+                            if (!inputs.Any(peer => peer.Item1 == client.MySlot && peer.Item3.EntityActionSequence == sequence)) return false;
+                            batch = inputs;
+                            return true;
+                        }, 1500))
+                        throw new IOException("TCP host did not receive the current frame.");
+                    currentPeerInputs = batch.Select(peer => (peer.Item1, peer.Item2, peer.Item3)).ToArray();
+                    host.SyncClientFigureFinders(batch);
+                    host.RemotePlayers.Clear();
+                    foreach (var (peerSlot, peerName, peerInput) in batch)
+                    {
+                        if (!peerInput.MatchesWorld(host.World)) continue;
+                        host.RemotePlayers.Add(new NetRemotePlayer { Slot = peerSlot, PeerSlot = peerSlot, LocalSlot = 1, Name = peerName, Pos = peerInput.Pos, Yaw = peerInput.CamYaw, Pitch = peerInput.CamPitch });
+                        if (peerInput.MiniGameRequest.HasValue) host.HandleNetworkMiniGameRequest(peerSlot, peerInput.MiniGameRequest.Value);
+                        // Build cells are chosen while they are still Air or Water, before the
+                        // deltas are applied.
+                        var buildCells = (peerInput.BlockDeltas ?? new List<NetBlockDelta>())
+                            .Where(d => d.BuildLocalSlot != 0 && d.BuildRoundId == host.MultiplayerMiniGameRoundId && d.Block == BlockType.Stone
+                                && host.World.Get(d.X, d.Y, d.Z) is BlockType.Air or BlockType.Water)
+                            .Select(d => (d.X, d.Y, d.Z)).Distinct().ToArray();
+                        acceptedEdits += LanWorldAuthority.ApplyClientBlockDeltas(host, peerInput.BlockDeltas, hostEdits, peerInput.Pos, peerSlot, peerInput.LocalFigureFinders);
+                        acceptedBuildPlacements += buildCells.Count(cell => host.World.Get(cell.X, cell.Y, cell.Z) == BlockType.Stone);
+                        if (!replayBuild && peerInput.BlockDeltas != null)
+                            foreach (NetBlockDelta delta in peerInput.BlockDeltas)
+                                if (delta.Block == BlockType.Stone) lastGuestBuild = delta;
+                    }
+                    host.Update(hostInput, 0.1f);
+                    server.Broadcast(HostSnapshot());
+                    NetSnapshot received = null;
+                    if (!SpinWait.SpinUntil(() => (received = client.ConsumeLatest()) != null, 1500))
+                        throw new IOException("TCP guest did not receive the current snapshot.");
+                    guest.RemotePlayers.Clear();
+                    guestOwnSecondaryMetadata = received.Players.Any(player =>
+                        player.PeerSlot == client.MySlot && player.LocalSlot == 2 && player.Name == guest.PlayerName + " · P2");
+                    guest.RemotePlayers.AddRange(received.Players.Where(player => player.PeerSlot != client.MySlot));
+                    received.ApplyBlockDeltas(guest);
+                    starsBefore = guest.Stars;
+                    received.ApplySharedMiniGames(guest, client.MySlot);
+                    int snapshotStars = guest.Stars - starsBefore;
+                    guestApplyStars += snapshotStars;
+                    if (snapshotStars != 0)
+                        report.AppendLine($"snapshot-reward/{probe}: delta={snapshotStars}; stars={starsBefore}->{guest.Stars}; active={guest.ActiveMiniGameId}");
+                    tcpFrames++;
+                    if (hostInput.MoveF != 0f || guestInput.MoveF != 0f || guest2Input.MoveF != 0f) movementFrames++;
+                    observeNetworkStep?.Invoke();
+                }
+                catch (IOException error)
+                {
+                    failures++;
+                    report.AppendLine($"network-frame/{probe}: FAIL {error.Message}");
+                }
+            }
+
+            // A frame in which nobody gives input.
+            void Send(ref int frameSequence) => RunNetworkStep(Idle(), Idle(), Idle(), null, false, ref failures);
+
+            // Walks guest P2 by ordinary input until it stands within tolerance of the target.
+            void WalkGuestP2To(Vector3 target, float tolerance, int maxFrames, ref int failures)
+            {
+                for (int frame = 0; frame < maxFrames; frame++)
+                {
+                    var feet = guest.Player2.Position;
+                    if (new Vector2(target.X - feet.X, target.Z - feet.Z).Length() <= tolerance) return;
+                    RunNetworkStep(Idle(), Idle(), InputAtTarget(guest, 2, target), null, false, ref failures);
+                }
+                failures++;
+                report.AppendLine($"walk-P2/{probe}: FAIL target={target} feet={guest.Player2.Position}");
+            }
+
+            // Ends every round on both computers and lets the end reach the guest.
+            void EndActiveGames(ref int failures)
+            {
+                host.EndActiveMiniGames();
+                for (int frame = 0; frame < 3; frame++) RunNetworkStep(Idle(), Idle(), Idle(), null, false, ref failures);
+                guest.EndActiveMiniGames();
+                if (host.AnyMiniGameActive || guest.AnyMiniGameActive)
+                {
+                    failures++;
+                    report.AppendLine($"end-games/{probe}: FAIL host={host.ActiveMiniGameId} guest={guest.ActiveMiniGameId}");
+                }
+            }
+
+            // A fresh round of one game, asked for by guest P2 through the real catalogue
+            // request: both players stand at the arena, the request travels over TCP and the
+            // round must run on both computers. Returns the request so it can be replayed.
+            NetMiniGameRequest? ReseatVisibleRoundStart(string id, bool allowWrongOpeningAnswer, ref int failures)
+            {
+                EndActiveGames(ref failures);
+                probe = "start-" + id;
+                Stage(host, 1, new Vector3(cx + 0.5f, floor, cz + 0.5f), false);
+                Stage(guest, 2, new Vector3(cx + 8.5f, floor, cz + 0.5f), false);
+                guest.FollowGameVenue(id);
+                var request = guest.CaptureNetworkMiniGameRequest();
+                if (request.HasValue) RunNetworkStep(Idle(), Idle(), Idle(), request, false, ref failures);
+                for (int frame = 0; frame < 30 && !(host.ActiveMiniGameId == id && guest.ActiveMiniGameId == id); frame++)
+                    RunNetworkStep(Idle(), Idle(), Idle(), null, false, ref failures);
+                // Build and simon may open with a wrong first answer; any other game must not
+                // show progress before P2 has moved.
+                bool started = request.HasValue && host.ActiveMiniGameId == id && guest.ActiveMiniGameId == id
+                    && (allowWrongOpeningAnswer || host.SharedActivityProgress == 0);
+                Check(started, $"start/guest-P2-request-starts-on-both/{id}", ref checks, ref failures, report);
+                return request;
+            }
+
+            // Renders guest P2's own view (or P1's) to both surfaces and saves both pictures.
+            void CaptureScreen(Simulation sim, bool secondPlayer, string name, bool hud, ref int failures)
+            {
+                int local = secondPlayer ? 2 : 1;
+                foreach (var (surface, suffix) in new[] { (fullhd, "fullhd"), (fivek, "5k") })
+                {
+                    try
+                    {
+                        var camera = bdu(sim, local);
+                        renderer.Prewarm(sim.World, camera.Eye, camera.Far);
+                        renderer.SetCloudTimeForHarness(40f);
+                        renderer.RenderPass(surface, sim, true, 0, 0, surface.Width, surface.Height, hud, hud, local);
+                        SaveRgbaAsPng(surface.Capture(), surface.Width, surface.Height, Path.Combine(directory, $"{name}-{suffix}.png"));
+                    }
+                    catch (Exception error) { failures++; report.AppendLine($"capture/{name}-{suffix}: FAIL {error.Message}"); }
+                }
+                capturedPages.Add(name.GetHashCode());
+            }
+
+            // Places one stone block by ordinary input: the local player stands beside the cell,
+            // looks down at the floor there and presses place with stone in hand.
+            void PlaceBuildBlock(Simulation sim, int local, int x, int z, ref int failures)
+            {
+                Stage(sim, local, new Vector3(x + 0.5f, floor, z - 1.5f), false);
+                var camera = bdu(sim, local);
+                bcs(ref camera, camera.Eye, new Vector3(x + 0.5f, floor - 0.01f, z + 0.5f));
+                bdv(sim, local, camera);
+                var place = new FrameInput { HotbarSet = stone, Place = true };
+                if (ReferenceEquals(sim, host)) RunNetworkStep(place, Idle(), Idle(), null, false, ref failures);
+                else if (local == 2) RunNetworkStep(Idle(), Idle(), place, null, false, ref failures);
+                else RunNetworkStep(Idle(), place, Idle(), null, false, ref failures);
+                RunNetworkStep(Idle(), Idle(), Idle(), null, false, ref failures);
+                if (sim.World.Get(x, floor, z) != BlockType.Stone)
+                {
+                    failures++;
+                    report.AppendLine($"build-place/{probe}: FAIL P{local} at {x},{floor},{z}");
+                }
+            }
+
+            // Paints the open screen so its buttons are routed.
+            void PaintActiveOverlay(Simulation sim) => BuildActiveScreenImage(sim, settings, out _, out _);
+
+            // Clicks a button of the open screen through the router, as a player would.
+            void PressButton(Simulation sim, string label, ref int failures)
+            {
+                PaintActiveOverlay(sim);
+                if (PickActiveScreenButtons(sim, out var buttons, out _, out _) && buttons.FirstOrDefault(b => b.Label == label) is { } button)
+                    UiRouter.InvokeButton(sim, settings, button);
+                else { failures++; report.AppendLine($"press/{label}: FAIL button missing"); }
+            }
+
+            // Records every pad the guest sees flash while P2 keeps moving.
+            void ObserveSimonNetworkStep()
+            {
+                if (guest.SharedSimonFlashSerial == simonSerial) return;
+                simonSerial = guest.SharedSimonFlashSerial;
+                if (guest.SharedSimonFlashPad >= 0) simonRemembered.Add(guest.SharedSimonFlashPad);
+            }
         } catch (Exception ex) { failures++; string text = "exception: " + ex; report.AppendLine(text); Console.WriteLine(text); }
         string summary = $"allGamesLanPlaytest: checks={checks} failures={failures} status={(failures == 0 ? "OK" : "FAIL")}";
         report.AppendLine(summary); Console.WriteLine(summary);

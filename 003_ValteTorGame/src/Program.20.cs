@@ -103,6 +103,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
         PrintWidgetContractStatus(printLabels: true);
     }
 
+
     // Builds a 3-column sheet of thumbnails from the saved samples, writes it as a PNG together
     // with a text manifest, and prints the same keys to the console.
     void SaveUiSampleContactSheet()
@@ -383,6 +384,82 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     var sim = new Simulation(seed, hgt, viewDist);
     var set = Settings.Load(Settings.DefaultPath);
 
+    // The catalogue card whose label holds the game's name, as collected from the catalogue pages.
+    UiButton? FindGamesButton(string label, Dictionary<string, UiButton> buttons) =>
+        buttons.FirstOrDefault(pair => pair.Key.Contains(label, StringComparison.OrdinalIgnoreCase)).Value;
+
+    // Chooses a game from its catalogue card and presses the screen's primary action. The start
+    // counts when the card selected that game and the action either started it or sent the
+    // player to its play spot; the game's own state is compared before and after.
+    bool ClickGamesStartButton(string label, string id, Func<Simulation, string> snapshot,
+        bool preserveGamesNavigationForTests, Dictionary<string, UiButton> buttons)
+    {
+        var card = FindGamesButton(label, buttons);
+        int tab0 = sim.GamesTab, page0 = sim.GamesPage;
+        string before = snapshot(sim);
+        if (card?.OnClick == null)
+        {
+            Console.WriteLine($"gamesStart {label}: kaart ontbreekt status=FAIL");
+            return false;
+        }
+        sim.GamesOpen = true;
+        sim.GamesTab = 1;
+        card.OnClick(sim, set);
+        bool selected = GameCatalogStates.GetOrCreateValue(sim).Selected == Array.IndexOf(GameCatalogIds, id);
+        BuildGamesImage(sim, 1000, GamesHeight(), out tc.outW, out tc.outH);
+        var primary = _infoButtons.FirstOrDefault(b => b.DefaultFocus);
+        primary?.OnClick?.Invoke(sim, set);
+        string after = snapshot(sim);
+        bool started = sim.ActiveMiniGameId == id || sim.WaypointFollowMiniGameTarget || after != before;
+        Console.WriteLine($"gamesStart {label}: gekozen={selected} gestart={started} status={(selected && started ? "OK" : "FAIL")}");
+        if (preserveGamesNavigationForTests)
+        {
+            sim.GamesTab = tab0;
+            sim.GamesPage = page0;
+        }
+        sim.GamesOpen = true;
+        return selected && started;
+    }
+
+    // Walks one screen from the pause hub: some hub button must open it, and its own close button
+    // must close it again. Counts the screen and every hub button tried.
+    void WalkHub(string name, Action close, Func<bool> isOpen, Action reopen, ref TestContext tc)
+    {
+        bool reached = false;
+        for (int page = 0; page <= 3 && !reached; page++)
+        {
+            AuditAllesDicht(sim); reopen(); sim.PausePage = page;
+            BuildPauseImage(sim, 1100, PauseHeight(sim), out _, out _);
+            int count = _pauseButtons.Count;
+            for (int i = 0; i < count && !reached; i++)
+            {
+                AuditAllesDicht(sim); reopen(); sim.PausePage = page;
+                BuildPauseImage(sim, 1100, PauseHeight(sim), out _, out _);
+                if (i >= _pauseButtons.Count) break;
+                var hub = _pauseButtons[i];
+                if (hub.Label is "Spel afsluiten" || hub.Label.StartsWith("BEVESTIG", StringComparison.Ordinal)) continue;
+                tc.walkedButtons++;
+                UiRouter.InvokeButton(sim, set, hub);
+                reached = isOpen();
+            }
+        }
+        bool closes = false;
+        if (reached)
+        {
+            BuildActiveScreenImage(sim, set, out _, out _);
+            if (PickActiveScreenButtons(sim, out var screenButtons, out _, out _))
+            {
+                var closeButton = screenButtons.FirstOrDefault(b => b.Label == "Sluiten");
+                if (closeButton != null) { tc.walkedButtons++; UiRouter.InvokeButton(sim, set, closeButton); closes = !isOpen(); }
+            }
+        }
+        close();
+        AuditAllesDicht(sim);
+        tc.walkedScreens++;
+        Console.WriteLine($"  {name}: bereikbaar={reached} sluitknop={closes} status={(reached && closes ? "OK" : "FAIL")}");
+        if (!reached || !closes) tc.failures++;
+    }
+
     Console.WriteLine("--- BUTTON COVERAGE TEST ---");
     {
         // The LAN screen must be one that frees the mouse cursor. The flag is reset right after so
@@ -570,7 +647,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     var recommendedTarget = default(Simulation.PointOfInterest);
     // A waypoint is only set when a recommended target exists for the current filter. Without one
     // the status is WARN, and the click check below is expected to fail.
-    bool activeFromPause = sim.TryGetRecommendedActionTarget(sim.GamesFilter, ref recommendedTarget);
+    bool activeFromPause = sim.TryGetRecommendedActionTarget(sim.GamesFilter, out recommendedTarget);
     if (activeFromPause)
     {
         sim.Waypoint = recommendedTarget.Pos;
@@ -591,13 +668,13 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
         // stops after it.
         if (!b.Label.Contains("Actieve pijl", StringComparison.Ordinal)) continue;
         sim.PauseOpen = true;
-        bool beforeTarget = sim.TryGetActiveActionTarget(ref beforeActive);
+        bool beforeTarget = sim.TryGetActiveActionTarget(out beforeActive);
         b.OnClick?.Invoke(sim, set);
         // The click must open Games on tab 0 and keep the same active target. Name, kind, position
         // and remote slot must all match the target read before the click.
         pauseActiveClicked = beforeTarget
             && sim.GamesOpen && sim.GamesTab == 0
-            && sim.TryGetActiveActionTarget(ref afterActive)
+            && sim.TryGetActiveActionTarget(out afterActive)
             && beforeActive.Name == afterActive.Name
             && beforeActive.Kind == afterActive.Kind
             && beforeActive.Pos == afterActive.Pos
@@ -809,7 +886,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     var pointerStatusSettings = new Settings();
     ApplyGamesHudToggleProfile(sim, pointerStatusSettings);
     var hudAutoPickTarget = default(Simulation.PointOfInterest);
-    bool hudAutoPickHasTarget = sim.TryGetActiveActionTarget(ref hudAutoPickTarget);
+    bool hudAutoPickHasTarget = sim.TryGetActiveActionTarget(out hudAutoPickTarget);
     // Uses a non-short-circuit & so both conditions are evaluated. The result is only a warning
     // and never adds a failure.
     bool hudAutoPickVisible = IsGamesHudFocused(sim) & hudAutoPickHasTarget;
@@ -865,7 +942,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     sim.LastCraft = savedLastCraft;
     // A second Games page exists only when there are more than 8 action targets, so that sample is
     // conditional.
-    if (sim.GetActionTargets().Count > 8)
+    if (sim.GetActionTargets(-1).Count > 8)
     {
         sim.GamesPage = 1;
         byte[] pxGamesPage2 = BuildGamesImage(sim, 1000, GamesHeight(), out tc.outW, out tc.outH);
@@ -1146,7 +1223,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     Save(interactHint, tc.outW, tc.outH, "hud-interact-hint", ref tc);
     var interactHintBoat = BuildInteractHintImage(
         "⛵ Boot  ·  [X] Instappen",
-        900, 80, out tc.outW, out tc.outH, boatHint: true);
+        900, 80, out tc.outW, out tc.outH, canBoardBoat: true);
     Save(interactHintBoat, tc.outW, tc.outH, "hud-boat-instappen", ref tc);
     var toastImg = BuildMessageToastImage("✨ Nieuw recept ontdekt: Ladder!", out tc.outW, out tc.outH);
     Save(toastImg, tc.outW, tc.outH, "hud-toast", ref tc);
@@ -1397,7 +1474,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     {
         // Covers two Games pages only when there are more than 8 targets, matching the page-2
         // sample above.
-        int gpn = sim.GetActionTargets().Count <= 8 ? 1 : 2;
+        int gpn = sim.GetActionTargets(-1).Count <= 8 ? 1 : 2;
     for (int gp = 0; gp < gpn; gp++)
     {
         sim.GamesOpen = true;
@@ -1503,4 +1580,314 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
         return 2;
     }
 }
+
+/// <summary>Saves one RGBA sample as ui-samples/{name}.png when the run keeps samples.</summary>
+static void Save(byte[] px, int w, int h, string name, ref TestContext tc)
+{
+    if (!tc.saveSamples || px == null || w <= 0 || h <= 0) return;
+    try { SaveRgbaAsPng(px, w, h, Path.Combine("ui-samples", name + ".png")); }
+    catch (Exception e) { Console.WriteLine($"  FAIL: sample {name} niet bewaard: {e.Message}"); tc.failures++; }
+}
+
+/// <summary>
+/// Every settings button needs a label and an action, lies inside the settings image and covers
+/// no other button.
+/// </summary>
+static void CheckSettingsButtonActions(string name, List<UiButton> buttons, ref TestContext tc)
+{
+    int problems = 0;
+    for (int i = 0; i < buttons.Count; i++)
+    {
+        var b = buttons[i];
+        bool ok = b.OnClick != null && !string.IsNullOrWhiteSpace(b.Label) && b.Rect.Width > 0 && b.Rect.Height > 0
+            && b.Rect.Left >= 0 && b.Rect.Top >= 0 && b.Rect.Right <= _settingsImgW && b.Rect.Bottom <= _settingsImgH;
+        for (int j = i + 1; j < buttons.Count && ok; j++) ok = !b.Rect.IntersectsWith(buttons[j].Rect);
+        if (!ok) { problems++; Console.WriteLine($"  FAIL {name}: knop '{b.Label}' mist een actie, valt buiten beeld of overlapt"); }
+    }
+    if (problems > 0) tc.failures++;
+}
+
+/// <summary>Navigation bounds of painted buttons; only buttons with an action can take focus.</summary>
+static MenuBounds[] NavigationBounds(List<UiButton> buttons) =>
+    buttons.Select(b => new MenuBounds(b.Rect.X, b.Rect.Y, b.Rect.Width, b.Rect.Height, b.OnClick != null, b.DefaultFocus)).ToArray();
+
+/// <summary>
+/// Tab on a gamepad or keyboard must visit every button with an action, and Enter must activate
+/// the focused one. Strict screens count a miss as a failure; the others only warn.
+/// </summary>
+static void CheckGamepadNavigation(string name, List<UiButton> buttons, bool strict, ref TestContext tc)
+{
+    var bounds = NavigationBounds(buttons);
+    int focusable = bounds.Count(b => b.CanFocus);
+    var state = new MenuNavigationState();
+    var released = default(MenuNavigationInput);
+    var tab = new MenuNavigationInput(false, false, false, false, true, false, false, false, false);
+    var enter = new MenuNavigationInput(false, false, false, false, false, false, false, false, true);
+    state.Update(1, bounds, released);
+    var visited = new HashSet<int>();
+    if (state.FocusIndex >= 0) visited.Add(state.FocusIndex);
+    for (int step = 0; step < focusable; step++)
+    {
+        state.Update(1, bounds, tab);
+        state.Update(1, bounds, released);
+        if (state.FocusIndex >= 0) visited.Add(state.FocusIndex);
+    }
+    int activated = state.Update(1, bounds, enter);
+    state.Update(1, bounds, released);
+    bool ok = visited.Count == focusable && (focusable == 0 || activated == state.FocusIndex);
+    Console.WriteLine($"gamepad {name}: bereikt={visited.Count}/{focusable} enter={(activated >= 0 ? "ok" : "geen")} status={(ok ? "OK" : strict ? "FAIL" : "WARN")}");
+    if (!ok && strict) tc.failures++;
+}
+
+/// <summary>
+/// Arrow keys must reach every button with an action from the starting focus, and no arrow
+/// press from a focusable button may lose the focus.
+/// </summary>
+static void CheckGamepadActionGridNavigation(string name, List<UiButton> buttons, bool strict, ref TestContext tc)
+{
+    var bounds = NavigationBounds(buttons);
+    int focusable = bounds.Count(b => b.CanFocus);
+    int start = MenuNav.ReadingFocus(-1, bounds, int.MinValue);
+    var reached = new HashSet<int>();
+    var queue = new Queue<int>();
+    bool lost = false;
+    if (start >= 0) { reached.Add(start); queue.Enqueue(start); }
+    while (queue.Count > 0)
+    {
+        int at = queue.Dequeue();
+        foreach (var (dx, dy) in new[] { (-1, 0), (1, 0), (0, -1), (0, 1) })
+        {
+            int next = MenuNav.MoveFocus(at, bounds, dx, dy);
+            if (next < 0) { lost = true; continue; }
+            if (reached.Add(next)) queue.Enqueue(next);
+        }
+    }
+    bool ok = !lost && reached.Count == focusable;
+    Console.WriteLine($"pijltjes {name}: bereikt={reached.Count}/{focusable} status={(ok ? "OK" : strict ? "FAIL" : "WARN")}");
+    if (!ok && strict) tc.failures++;
+}
+
+/// <summary>
+/// The contract every information screen keeps with the router: labelled buttons with actions,
+/// inside the screen width and image, without overlaps, at most one default focus, and the same
+/// buttons handed to the router as painted.
+/// </summary>
+static void CheckInfoScreenButtonContract(string name, Simulation sim, int width, ref TestContext tc)
+{
+    var problems = new List<string>();
+    for (int i = 0; i < _infoButtons.Count; i++)
+    {
+        var b = _infoButtons[i];
+        if (b.OnClick == null) problems.Add($"'{b.Label}' zonder actie");
+        if (string.IsNullOrWhiteSpace(b.Label)) problems.Add($"knop {i} zonder naam");
+        if (b.Rect.Left < 0 || b.Rect.Top < 0 || b.Rect.Right > width || b.Rect.Bottom > _infoImgH) problems.Add($"'{b.Label}' buiten beeld");
+        for (int j = i + 1; j < _infoButtons.Count; j++)
+            if (b.Rect.IntersectsWith(_infoButtons[j].Rect)) problems.Add($"'{b.Label}' overlapt '{_infoButtons[j].Label}'");
+    }
+    if (_infoButtons.Count(b => b.DefaultFocus) > 1) problems.Add("meer dan één startfocus");
+    var screen = UiRouter.Active(sim) == ScreenId.None ? ScreenId.Games : UiRouter.Active(sim);
+    if (UiRouter.Peek(screen).Count != _infoButtons.Count) problems.Add("router kent andere knoppen dan getekend");
+    Console.WriteLine($"infoContract {name}: knoppen={_infoButtons.Count} status={(problems.Count == 0 ? "OK" : "FAIL")}");
+    foreach (var problem in problems) Console.WriteLine($"  FAIL {name}: {problem}");
+    if (problems.Count > 0) tc.failures++;
+}
+
+/// <summary>
+/// Horizontal layout pixel of a point in the 900x80 boat prompt, which is centred on the screen,
+/// with the same integer mapping the hit test inverts.
+/// </summary>
+static int BoatHintToScreenX(float x, int viewportW, int viewportH, float hintW, float hintH)
+{
+    int left = (int)((-hintW / 2f + 1f) * 0.5f * viewportW);
+    int width = (int)(hintW * 0.5f * viewportW);
+    return left + (int)(x * width / 900f);
+}
+
+/// <summary>Vertical layout pixel of a point in the boat prompt, whose top edge sits at NDC 0.78.</summary>
+static int BoatHintToScreenY(float y, int viewportW, int viewportH, float hintW, float hintH)
+{
+    int top = (int)((1f - 0.78f) * 0.5f * viewportH);
+    int height = (int)(hintH * 0.5f * viewportH);
+    return top + (int)(y * height / 80f);
+}
+
+/// <summary>Help buttons that open a file or folder in Windows are not clicked by the coverage run.</summary>
+static bool IsCoverageSkippedHelpButton(string label) => label is "Open health" or "Open tekst" or "Open map";
+
+/// <summary>
+/// Emoji check: every label and text the menus use must be drawable, so no label may contain a
+/// replacement character, a lone surrogate or a control character.
+/// </summary>
+static IEnumerable<string> ControleerEmoji()
+{
+    var labels = new List<(string Where, string Text)>();
+    foreach (var (label, _) in PlayScreens) labels.Add(("speelschermen", label));
+    foreach (var achievement in AllAchievements) labels.Add(("mijlpalen", achievement.Item3 + " " + achievement.Item2));
+    foreach (var b in _pauseButtons.Concat(_settingsButtons).Concat(_helpButtons).Concat(_infoButtons)) labels.Add(("knoppen", b.Label));
+    foreach (var (where, text) in labels)
+    {
+        if (string.IsNullOrEmpty(text)) continue;
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            bool lone = char.IsHighSurrogate(c) ? i + 1 >= text.Length || !char.IsLowSurrogate(text[i + 1])
+                : char.IsLowSurrogate(c) && (i == 0 || !char.IsHighSurrogate(text[i - 1]));
+            if (c == '\uFFFD' || lone || char.IsControl(c) && c != '\n')
+            {
+                yield return $"{where}: '{text}' bevat een teken dat niet getekend kan worden (U+{(int)c:X4})";
+                break;
+            }
+        }
+    }
+}
+
+/// <summary>The screens the audits open, each with the flag that opens it.</summary>
+static readonly (ScreenId Screen, Action<Simulation> Open)[] AuditScreens =
+{
+    (ScreenId.Stats, s => s.StatsOpen = true), (ScreenId.Quests, s => s.QuestsOpen = true),
+    (ScreenId.Bestiary, s => s.BestiaryOpen = true), (ScreenId.Collection, s => s.CollectionOpen = true),
+    (ScreenId.Achievements, s => s.AchievementsOpen = true), (ScreenId.Recipes, s => s.RecipesOpen = true),
+    (ScreenId.PhotoGallery, s => s.PhotoGalleryOpen = true), (ScreenId.BlockBook, s => s.BlockBookOpen = true),
+    (ScreenId.Games, s => s.GamesOpen = true), (ScreenId.LanLobby, s => s.LanLobbyOpen = true),
+    (ScreenId.Diary, s => s.DiaryOpen = true), (ScreenId.AdventureBook, s => s.AdventureBookOpen = true),
+    (ScreenId.Help, s => s.HelpOpen = true), (ScreenId.Pause, s => s.PauseOpen = true),
+};
+
+/// <summary>Closes everything, opens one screen as the only one and paints it for the router.</summary>
+static bool OpenAuditScreen(Simulation sim, Settings set, ScreenId screen, Action<Simulation> open)
+{
+    AuditAllesDicht(sim);
+    open(sim);
+    UiRouter.EnforceExclusive(sim);
+    BuildActiveScreenImage(sim, set, out _, out _);
+    return UiRouter.Active(sim) == screen;
+}
+
+/// <summary>
+/// Click on what you see: the centre of every registered button, mapped to a 1920x1080 screen
+/// and back through the real pointer mapping, must hit that same button.
+/// </summary>
+static int RunClickAudit(Simulation sim, Settings set)
+{
+    int failures = 0, checkedButtons = 0;
+    WorldRenderer.SetUiViewportContext(1920, 1080, 1920, 1080, 96);
+    foreach (var (screen, open) in AuditScreens)
+    {
+        if (!OpenAuditScreen(sim, set, screen, open) || !PickActiveScreenButtons(sim, out var buttons, out int w, out int h)) continue;
+        var bounds = MenuScreenBounds(screen, w, h, 1920, 1080);
+        foreach (var button in buttons)
+        {
+            int x = bounds.Left + (int)((long)(button.Rect.Left + button.Rect.Width / 2) * bounds.Width / w);
+            int y = bounds.Top + (int)((long)(button.Rect.Top + button.Rect.Height / 2) * bounds.Height / h);
+            var hit = MenuPointToOverlay(sim, x, y, w, h, 1920, 1080, out int ox, out int oy)
+                ? buttons.FirstOrDefault(b => b.Rect.Contains(ox, oy)) : null;
+            checkedButtons++;
+            if (ReferenceEquals(hit, button)) continue;
+            failures++;
+            Console.WriteLine($"  FAIL klik-audit {screen}: '{button.Label}' wordt op het scherm niet geraakt (wel: '{hit?.Label ?? "niets"}')");
+        }
+    }
+    AuditAllesDicht(sim);
+    Console.WriteLine($"klikAudit: knoppen={checkedButtons} status={(failures == 0 ? "OK" : "FAIL")}");
+    return failures;
+}
+
+/// <summary>
+/// No stale screens: after each screen is painted the router must route to its own buttons and
+/// size, and once everything is closed no buttons may be routed at all.
+/// </summary>
+static int RunStaleScreenAudit(Simulation sim, Settings set)
+{
+    int failures = 0;
+    foreach (var (screen, open) in AuditScreens)
+    {
+        if (!OpenAuditScreen(sim, set, screen, open)) continue;
+        var (count, w, h) = UiRouter.Peek(screen);
+        if (!UiRouter.TryGetActiveButtons(sim, out var routed, out int rw, out int rh) || routed.Count != count || rw != w || rh != h)
+        {
+            failures++;
+            Console.WriteLine($"  FAIL verouderd scherm {screen}: de route kent {routed?.Count ?? -1} knoppen op {rw}x{rh}, getekend {count} op {w}x{h}");
+        }
+    }
+    AuditAllesDicht(sim);
+    if (UiRouter.TryGetActiveButtons(sim, out _, out _, out _))
+    {
+        failures++;
+        Console.WriteLine("  FAIL verouderd scherm: na sluiten worden nog knoppen gerouteerd");
+    }
+    Console.WriteLine($"verouderdeSchermen: status={(failures == 0 ? "OK" : "FAIL")}");
+    return failures;
+}
+
+/// <summary>
+/// Events: with a screen open, movement and action keys are suppressed; page events on a screen
+/// with page buttons move to another page and back.
+/// </summary>
+static int RunEventAudit(Simulation sim, Settings set)
+{
+    int failures = 0;
+    var held = new FrameInput { MoveF = 1, MoveS = 1, Jump = true, Place = true, Break = true, HotbarScroll = 1 };
+    UiRouter.SuppressGameplayKeys(ref held);
+    if (held.MoveF != 0 || held.MoveS != 0 || held.Jump || held.Place || held.Break || held.HotbarScroll != 0)
+    {
+        failures++;
+        Console.WriteLine("  FAIL gebeurtenissen: spelinvoer komt door terwijl een scherm open is");
+    }
+    foreach (var (screen, open) in AuditScreens)
+    {
+        if (!OpenAuditScreen(sim, set, screen, open) || !PickActiveScreenButtons(sim, out var buttons, out _, out _)) continue;
+        if (!buttons.Any(b => b.PageDelta > 0 && b.OnClick != null)) continue;
+        long before = UiRouter.NavigationContext(sim, PanelNavigationContext(sim));
+        bool moved = UiRouter.NavigatePage(sim, set, buttons, 1);
+        BuildActiveScreenImage(sim, set, out _, out _);
+        long after = UiRouter.NavigationContext(sim, PanelNavigationContext(sim));
+        PickActiveScreenButtons(sim, out var paged, out _, out _);
+        UiRouter.NavigatePage(sim, set, paged, -1);
+        BuildActiveScreenImage(sim, set, out _, out _);
+        long back = UiRouter.NavigationContext(sim, PanelNavigationContext(sim));
+        // A one-page list may stay where it is, but a page event must never leave the screen.
+        if (!moved || UiRouter.Active(sim) != screen || after != before && back != before)
+        {
+            failures++;
+            Console.WriteLine($"  FAIL gebeurtenissen {screen}: bladeren werkt niet heen en terug");
+        }
+    }
+    AuditAllesDicht(sim);
+    Console.WriteLine($"gebeurtenissen: status={(failures == 0 ? "OK" : "FAIL")}");
+    return failures;
+}
+
+/// <summary>
+/// The shared look of every modern panel: themed background at the panel's size, a Back and a
+/// Close button at the top right, and the screen registered with the router.
+/// </summary>
+static int RunModernUiContractAudit(int seed)
+{
+    var sim = new Simulation(seed, 96, 3) { WelcomeOpen = false };
+    var set = new Settings();
+    int failures = 0;
+    foreach (var (screen, open) in AuditScreens)
+    {
+        if (screen is ScreenId.Pause or ScreenId.Help) continue;
+        if (!OpenAuditScreen(sim, set, screen, open)) continue;
+        var (count, w, h) = UiRouter.Peek(screen);
+        bool close = _infoButtons.Any(b => b.Label == "Sluiten" && b.Rect.Right <= w && b.Rect.Top < 100);
+        bool back = _infoButtons.Any(b => b.Label.StartsWith("←", StringComparison.Ordinal) && b.Rect.Top < 100);
+        bool ok = count > 0 && w > 0 && h > 0 && close && back;
+        if (!ok)
+        {
+            failures++;
+            Console.WriteLine($"  FAIL modernUi {screen}: knoppen={count} maat={w}x{h} sluiten={close} terug={back}");
+        }
+    }
+    Console.WriteLine($"modernUiContract: status={(failures == 0 ? "OK" : "FAIL")}");
+    return failures;
+}
+
+/// <summary>A fingerprint of what the balloon game owns, so a start shows up as a change.</summary>
+static string SimulationOwnedGameSnapshot(Simulation sim) => $"balloon:{sim.BalloonPopActive}:{sim.PopBalloons.Count}:{sim.Waypoint}";
+static string SimulationHopGameSnapshot(Simulation sim) => $"hop:{sim.HopPathActive}:{sim.HopPads.Count}:{sim.Waypoint}";
+static string SimulationFireflyGameSnapshot(Simulation sim) => $"firefly:{sim.FireflyHuntActive}:{sim.Fireflies.Count}:{sim.Waypoint}";
+static string SimulationTreasureHuntSnapshot(Simulation sim) => $"treasure:{sim.TreasureHuntActive}:{sim.TreasureHuntProximity}:{sim.Waypoint}";
+static string SimulationSimonGameSnapshot(Simulation sim) => $"simon:{sim.SimonActive}:{sim.SimonInInput}:{sim.Waypoint}";
 }

@@ -47,7 +47,7 @@ namespace ValteTor.Game
         };
 
         [SupportedOSPlatform("windows")]
-        private static byte[]? BuildSelectedItemHudImage(Placeable? selected, int selectedIndex, int player, out int outW, out int outH, bool compact = false, WorldEdition edition = WorldEdition.Origineel)
+        private static byte[]? BuildSelectedItemHudImage(Placeable selected, int selectedIndex, int player, out int outW, out int outH, bool compact = false, WorldEdition edition = WorldEdition.Classic)
         {
             // Compact mode hands off entirely to the smaller 560x80 layout, which sets the output
             // size itself.
@@ -65,7 +65,7 @@ namespace ValteTor.Game
             using var muted = new SolidBrush(HudMuted);
             using var text = new SolidBrush(HudText);
             using var accent = new SolidBrush(HudAccent);
-            var hints = SplitControls.HotbarHintsFor(player);
+            (string using_, string hud) hints = SplitControls.HotbarHintsFor(player);
             g.DrawString($"P{player}  {hints.using_}", small, muted, 14f, 6f);
             int currentCat = PlaceableRegistry.HotbarCategoryOf(selectedIndex);
             int catCount = PlaceableRegistry.HotbarCategoryNames.Length;
@@ -102,7 +102,7 @@ namespace ValteTor.Game
         }
 
         [SupportedOSPlatform("windows")]
-        private static byte[]? BuildCompactSelectedItemHudImage(Placeable? selected, int selectedIndex, int player, out int outW, out int outH, WorldEdition edition = WorldEdition.Origineel)
+        private static byte[]? BuildCompactSelectedItemHudImage(Placeable selected, int selectedIndex, int player, out int outW, out int outH, WorldEdition edition = WorldEdition.Classic)
         {
             outW = 560; outH = 80;
             using var bmp = new Bitmap(outW, outH, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -117,7 +117,7 @@ namespace ValteTor.Game
             using var muted = new SolidBrush(HudMuted);
             using var text = new SolidBrush(HudText);
             using var accent = new SolidBrush(HudAccent);
-            var hints = SplitControls.HotbarHintsFor(player);
+            (string using_, string hud) hints = SplitControls.HotbarHintsFor(player);
             string? actionHint = CircuitSelectedDeviceBuildHint(selected, true, player);
             // A device action hint replaces the player's usage hint and is shortened to leave room
             // for the controls hint drawn at x 417.
@@ -252,6 +252,101 @@ namespace ValteTor.Game
             g.DrawString(Kort(g, treasureInstruction ?? "F2 = ander doel  ·  Esc = menu", small, outW - 28), small, brushMuted, 14f, 34f);
             return BitmapToRgba(bmp, outW, outH);
         }
+        /// <summary>
+        /// A 1000x640 sample of one HUD mode: a plain sky-and-grass scene with a placeholder chip
+        /// for every widget the mode keeps, each at its place on the game screen, and the mode name.
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildHudModeSample(string title, string keepsCsv, out int outW, out int outH)
+        {
+            outW = 1000; outH = 640;
+            var keeps = keepsCsv.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            using var bmp = new Bitmap(outW, outH, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using var g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            using (var sky = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, outW, 420), Color.FromArgb(255, 118, 176, 228), Color.FromArgb(255, 196, 226, 246), 90f))
+                g.FillRectangle(sky, 0, 0, outW, 420);
+            using (var grass = new SolidBrush(Color.FromArgb(255, 92, 156, 76))) g.FillRectangle(grass, 0, 420, outW, outH - 420);
+            using var small = new Font("Segoe UI", 12f, FontStyle.Bold);
+            using var text = new SolidBrush(HudText);
+            void Chip(string id, int x, int y, int w, int h)
+            {
+                if (!keeps.Contains(id)) return;
+                HudPanel(g, x, y, w, h, HudAccent, 10);
+                g.DrawString(Kort(g, id, small, w - 20), small, text, x + 12, y + (h - 20) / 2f);
+            }
+            if (keeps.Contains("crosshair"))
+            {
+                using var pen = new Pen(Color.White, 3f);
+                g.DrawLine(pen, 490, 320, 510, 320); g.DrawLine(pen, 500, 310, 500, 330);
+            }
+            Chip("hotbar", 320, 570, 360, 54);
+            Chip("waypoint-arrow", 430, 24, 140, 44);
+            Chip("quest-tracker", 760, 90, 220, 120);
+            Chip("score-badge", 860, 24, 120, 48);
+            Chip("inventory", 20, 500, 260, 120);
+            Chip("minimap", 20, 20, 160, 160);
+            Chip("controls-hints", 720, 570, 260, 54);
+            HudPanel(g, 330, 470, 340, 60, HudAccent, 12);
+            using var head = new Font(EmojiFontFamily, 17f, FontStyle.Bold);
+            g.DrawString(Kort(g, title, head, 310), head, text, 346f, 486f);
+            return BitmapToRgba(bmp, outW, outH);
+        }
+
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildHudEssentialsImage(out int outW, out int outH) =>
+            BuildHudModeSample("HUD focus · alleen het nodige", WidgetEssentialKeepsCsv, out outW, out outH);
+
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildHudCompactImage(out int outW, out int outH) =>
+            BuildHudModeSample("HUD compact · opdrachten en score", WidgetCompactKeepsCsv, out outW, out outH);
+
+        /// <summary>Smart hints keep the ordinary widgets and drop only the permanent key strip.</summary>
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildHudSmartHintsImage(out int outW, out int outH) =>
+            BuildHudModeSample("Slimme hints · toetsen alleen bij acties", "crosshair,hotbar,waypoint-arrow,quest-tracker,score-badge,inventory,minimap", out outW, out outH);
+
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildHudPhotoModeImage(out int outW, out int outH) =>
+            BuildHudModeSample("Fotomodus · rustig beeld", WidgetQuietHudKeepsCsv, out outW, out outH);
+
+        /// <summary>
+        /// Compass panel of the figure hunt: the figure and the distance on the top line, the hint
+        /// below. The top line is clipped to the first 30 rows, so hiding the distance during the
+        /// search rest changes nothing in the rows below it.
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        private static byte[] BuildFigureNavigationImage(Simulation sim, out int outW, out int outH)
+        {
+            outW = 560; outH = 76;
+            using var bmp = new Bitmap(outW, outH, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using var g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            g.Clear(Color.Transparent);
+            HudPanel(g, 0, 0, outW, outH, Color.FromArgb(255, 210, 147, 235));
+            using var bold = new Font(EmojiFontFamily, 14.5f, FontStyle.Bold);
+            using var small = new Font("Segoe UI", 11.5f, FontStyle.Bold);
+            using var brushMain = new SolidBrush(HudText);
+            using var brushMuted = new SolidBrush(HudMuted);
+            string name = sim.HasFigureTarget ? sim.FigureTargetName : "Figuren zoeken";
+            string distance = sim.FigureTargetDistanceText;
+            g.SetClip(new Rectangle(0, 0, outW, 30));
+            g.DrawString(Kort(g, "🧭 " + name + (distance.Length > 0 ? " · " + distance : ""), bold, outW - 28), bold, brushMain, 14f, 3f);
+            g.ResetClip();
+            string hint = sim.HasFigureTarget ? sim.FigureTargetHint : "Esc → Boeken & doelen → Figuren vinden";
+            g.DrawString(Kort(g, hint, small, outW - 28), small, brushMuted, 14f, 40f);
+            return BitmapToRgba(bmp, outW, outH);
+        }
+
+        /// <summary>The status line of a figure card on the local player's own saving card.</summary>
+        private static string FigureEncounterCardText(Simulation sim, int figure)
+        {
+            int count = sim.FigureEncounterCountForLocal(figure);
+            return count > 0 ? $"✓ Gevonden · {count}×" : "Nog zoeken";
+        }
+
         [SupportedOSPlatform("windows")]
         private static byte[] BuildMapLegendImage(out int outW, out int outH)
         {

@@ -483,4 +483,96 @@ static partial class Program
             MarkHelpAction(simulation, "Supportpakket mislukt: " + ex.Message);
         }
     }
+
+    /// <summary>
+    /// Two-line context hint with an action chip: the first line (name and state) in white, the
+    /// second (the mouse actions) muted, both fitted to the text column left of the chip. The chip
+    /// fills the fixed 222 px strip at the right edge, like the boarding chip.
+    /// </summary>
+    private static void DrawCircuitInteractionHint(Graphics g, string label, int w, int h, string chip)
+    {
+        var parts = label.Split('\n', 2);
+        int textWidth = w - 266;
+        for (int k = 0; k < parts.Length; k++)
+        {
+            float size = k == 0 ? 19f : 14f;
+            using var measure = new Font(EmojiFontFamily, size, FontStyle.Bold);
+            float fitted = Math.Clamp(size * textWidth / Math.Max(1f, g.MeasureString(parts[k], measure).Width), 11f, size);
+            using var font = new Font(EmojiFontFamily, fitted, FontStyle.Bold);
+            using var brush = new SolidBrush(k == 0 ? Color.White : HudMuted);
+            g.DrawString(Kort(g, parts[k], font, textWidth), font, brush, 22, k == 0 ? 9 : 45);
+        }
+        FillRoundedRect(g, Color.FromArgb(255, 43, 122, 91), w - 235, 10, 222, h - 20, 17);
+        using var chipFont = new Font("Segoe UI", 15f, FontStyle.Bold);
+        float chipSize = Math.Clamp(15f * 200f / Math.Max(1f, g.MeasureString(chip, chipFont).Width), 10f, 15f);
+        using var fittedChip = new Font("Segoe UI", chipSize, FontStyle.Bold);
+        using var white = new SolidBrush(Color.White);
+        using var centred = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        g.DrawString(chip, fittedChip, white, new RectangleF(w - 235, 10, 222, h - 20), centred);
+    }
+
+    /// <summary>
+    /// The hint for a figure the player looks at: its first line as the title, then the three
+    /// actions side by side. Each slot is a third of width - 44 wide and starts at x 22 with its
+    /// white number key (rows 45 and below), followed by the action name.
+    /// </summary>
+    private static void DrawNearbyFigureActionHint(Graphics g, string label, int width)
+    {
+        var lines = label.Split('\n');
+        using (var titleMeasure = new Font(EmojiFontFamily, 18f, FontStyle.Bold))
+        {
+            float size = Math.Clamp(18f * (width - 44f) / Math.Max(1f, g.MeasureString(lines[0], titleMeasure).Width), 12f, 18f);
+            using var title = new Font(EmojiFontFamily, size, FontStyle.Bold);
+            using var white = new SolidBrush(Color.White);
+            g.DrawString(Kort(g, lines[0], title, width - 44), title, white, 20, 6);
+        }
+        int stride = (width - 44) / 3;
+        using var keyFont = new Font("Segoe UI", 15f, FontStyle.Bold);
+        using var keyBrush = new SolidBrush(Color.White);
+        using var keyChip = new SolidBrush(Color.FromArgb(255, 43, 122, 91));
+        for (int slot = 0; slot < 3 && slot + 1 < lines.Length; slot++)
+        {
+            string line = lines[slot + 1];
+            int space = line.IndexOf(' ');
+            string key = space > 0 ? line[..space] : line;
+            string action = space > 0 ? line[(space + 1)..] : "";
+            int x = 22 + slot * stride;
+            FillRoundedRect(g, keyChip.Color, x - 4, 42, 29, 31, 7);
+            g.DrawString(key, keyFont, keyBrush, x - 2, 44);
+            float actionWidth = stride - 38;
+            float size = Math.Clamp(14f * actionWidth / Math.Max(1f, g.MeasureString(action, keyFont).Width), 10f, 14f);
+            using var actionFont = new Font(EmojiFontFamily, size, FontStyle.Bold);
+            using var muted = new SolidBrush(HudMuted);
+            g.DrawString(Kort(g, action, actionFont, actionWidth), actionFont, muted, x + 30, 47);
+        }
+    }
+
+    /// <summary>
+    /// The action hint for the found figure this local player looks at, or null when no screen is
+    /// open; the first line names the figure, then one line per action: its number key and name.
+    /// </summary>
+    private static string? NearbyFigureActionLabel(Simulation sim, int localSlot)
+    {
+        if (UiRouter.Active(sim) != ScreenId.None || sim.AnyMiniGameActive) return null;
+        int index = sim.GetNearbyFigureActionIndex(localSlot);
+        if (index < 0) return null;
+        string name = Models.WorldFigureNames[index];
+        string title = sim.CanPerformFigureAction(index) ? name + " · kies een actie" : name + " · " + sim.FigureActionUnavailableReason(index);
+        return title + "\n1 " + sim.FigureActionLabel(index, 0) + "\n2 " + sim.FigureActionLabel(index, 1) + "\n3 " + sim.FigureActionLabel(index, 2);
+    }
+
+    /// <summary>
+    /// Number keys 1 to 3 belong to the looked-at found figure instead of the hotbar: the key
+    /// requests that action for this local player. True when the figure took the key, also while it
+    /// is still busy (the request then reports why); false with an open screen or no figure in view.
+    /// </summary>
+    private static bool TryHandleNearbyFigureActionKey(Simulation sim, int key, int localSlot)
+    {
+        if (key < 1 || key > 3) return false;
+        if (UiRouter.Active(sim) != ScreenId.None || sim.AnyMiniGameActive) return false;
+        int index = sim.GetNearbyFigureActionIndex(localSlot);
+        if (index < 0) return false;
+        sim.RequestFigureAction(index, key - 1, out _, localSlot);
+        return true;
+    }
 }

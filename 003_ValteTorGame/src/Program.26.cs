@@ -173,7 +173,7 @@ static partial class Program
                 AdvanceTime(sim,ref updateSeconds,25f,()=>ObserveLiftAndFall(sim,ref lifted,ref naturallyFell));
                 CaptureScreenshot(sim,surface,settings,folder,"06-real-fruit-lift-completes-upper-floor",renderer,profile,ref state);
                 LogFactoryState(sim,"completed-lines",profile,ref state);
-                state.report.AppendLine(Id(profile,$"factory-state/cakes={sim.FruitCakesBaked}/trainCargo={Enumerable.Range(20,4).Sum(id=>TrainCargoCount(sim,id))}/fruit={sim.FruitViews.Count}/lifted={lifted}/naturallyFell={naturallyFell}/menu={UiRouter.Active(sim)}"));
+                state.report.AppendLine(Id(profile,$"factory-state/cakes={sim.FruitCakesBaked}/trainCargo={Enumerable.Range(20,4).Sum(id=>LoadedTrainFruitCount(sim,id))}/fruit={sim.FruitViews.Count}/lifted={lifted}/naturallyFell={naturallyFell}/menu={UiRouter.Active(sim)}"));
                 foreach (var entry in sim.SaveFruitLogisticsLines().Where(line=>line.Key is "fruitDrop" or "fruitChest" or "fruitBake" or "fruitCargo"))
                     state.report.AppendLine(Id(profile,"factory-detail/"+entry.Key+"="+entry.Value));
                 Check(naturallyFell && ChestCount(sim,208,41,210,-1)>0,Id(profile,"FruitCollector-catches-naturally-fallen-tree-fruit-and-stores-it"),ref state);
@@ -204,7 +204,7 @@ static partial class Program
                     // The collector may stay blocked only while it is still holding a source
                     // fruit. Every other machine must be powered and unblocked once its work is
                     // done.
-                    Check(sim.TryGetCircuitDevice(x,41,208,ref device) && device.Powered && (collector ? ChestCount(sim,x,41,210,-1)>0 && (!device.Blocked || sourceHeld) : !device.Blocked),
+                    Check(sim.TryGetCircuitDevice(x,41,208,out device) && device.Powered && (collector ? ChestCount(sim,x,41,210,-1)>0 && (!device.Blocked || sourceHeld) : !device.Blocked),
                         Id(profile,(collector?"real-built-collector-delivered-fruit-and-retains-obstructed-source/":"real-built-machine-ready-after-completing-work/")+devices[i]),ref state);
                 }
             }
@@ -223,5 +223,164 @@ static partial class Program
         // by line.
         File.WriteAllText(Path.Combine(root,"factory-workflow-playtest.txt"),state.report.ToString(),new UTF8Encoding(false));
         return state.failures!=0 ? 1 : 0;
+    }
+
+    /// <summary>A check name within one screen profile.</summary>
+    static string Id((string, int, int, int) profile, string name) => profile.Item1 + "/" + name;
+
+    /// <summary>Counts one factory check; the report lists every check with its outcome.</summary>
+    static void Check(bool ok, string name, ref (StringBuilder report, int checks, int failures) state)
+    {
+        state.checks++;
+        if (!ok) state.failures++;
+        state.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
+    }
+
+    /// <summary>
+    /// Puts the player on its feet at a spot and turns its view to a point, then aims the block
+    /// target from the eye as gameplay does.
+    /// </summary>
+    static void AimCamera(Simulation sim, Vector3 feet, Vector3 target)
+    {
+        sim.Player.Spawn(feet);
+        var camera = sim.Camera;
+        bcs(ref camera, sim.Player.Eye, target);
+        sim.Camera = camera;
+        sim.Target = VoxelRay.Cast(sim.World, sim.Player.Eye, camera.Forward, sim.Reach);
+    }
+
+    /// <summary>
+    /// Builds one item at a cell the normal way: the item is taken in hand, the player looks down
+    /// at the top of the block below from two blocks away and presses place.
+    /// </summary>
+    static void PlaceBlock(Simulation sim, int x, int y, int z, Placeable item, WorldRenderer renderer,
+        (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        int index = PlaceableRegistry.All.FindIndex(p => item.IsDevice ? p.IsDevice && p.DeviceKind == item.DeviceKind
+            : item.IsStructure ? p.IsStructure && p.StructIndex == item.StructIndex : p.IsBlock && !p.IsDevice && p.Block == item.Block);
+        AimCamera(sim, new Vector3(x + 0.5f, y, z - 2.5f), new Vector3(x + 0.5f, y - 0.01f, z + 0.5f));
+        sim.Update(new FrameInput { HotbarSet = index, Place = true }, 1f / 60f);
+        bool placed = item.IsDevice ? sim.TryGetCircuitDevice(x, y, z, out var device) && device.Kind == item.DeviceKind
+            : sim.World.Get(x, y, z) != BlockType.Air;
+        Check(index >= 0 && placed, Id(profile, $"place/{item.Name}/{x},{y},{z}"), ref state);
+    }
+
+    /// <summary>Right-clicks a block from just in front of it; shift is the settings modifier.</summary>
+    static bool RightClickBlock(Simulation sim, int x, int y, int z, bool shift, (string, int, int, int) profile,
+        ref (StringBuilder report, int checks, int failures) state)
+    {
+        AimCamera(sim, new Vector3(x + 0.5f, y, z - 2.5f), new Vector3(x + 0.5f, y + 0.5f, z + 0.5f));
+        bool used = TryHandleWorldUseClick(sim, shift, false);
+        state.report.AppendLine(Id(profile, $"rightclick/{x},{y},{z}/shift={shift}: {(used ? "used" : "nothing")} · {UiRouter.Active(sim)}"));
+        return used;
+    }
+
+    /// <summary>Clicks the button with this text on the open screen through the router.</summary>
+    static bool ClickUiText(Simulation sim, OffscreenSurface surface, Settings settings, string text, WorldRenderer renderer,
+        (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        BuildActiveScreenImage(sim, settings, out _, out _);
+        if (!PickActiveScreenButtons(sim, out var buttons, out _, out _) || buttons.FirstOrDefault(b => b.Label == text) is not { } button)
+        {
+            state.report.AppendLine(Id(profile, $"click/{text}: button missing on {UiRouter.Active(sim)}"));
+            return false;
+        }
+        UiRouter.InvokeButton(sim, settings, button);
+        return true;
+    }
+
+    /// <summary>Renders the game view with the HUD and whatever screen is open over it.</summary>
+    static void RenderFrame(Simulation sim, OffscreenSurface surface, Settings settings, WorldRenderer renderer)
+    {
+        if (UiRouter.Active(sim) != ScreenId.None)
+        {
+            var panel = BuildActiveScreenImage(sim, settings, out int w, out int h);
+            SetActiveScreenImage(renderer, UiRouter.Active(sim), panel, w, h);
+        }
+        renderer.Prewarm(sim.World, sim.Camera.Eye, 60f);
+        for (int pass = 0; pass < 2; pass++)
+            renderer.RenderPass(surface, sim, true, 0, 0, surface.Width, surface.Height, true, true, 1);
+    }
+
+    /// <summary>Renders the current frame and saves it into the profile folder.</summary>
+    static void CaptureScreenshot(Simulation sim, OffscreenSurface surface, Settings settings, string folder, string name,
+        WorldRenderer renderer, (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        RenderFrame(sim, surface, settings, renderer);
+        string file = Path.Combine(folder, name + ".png");
+        SaveRgbaAsPng(surface.Capture(), surface.Width, surface.Height, file);
+        state.report.AppendLine(Id(profile, "screenshot=" + file));
+    }
+
+    /// <summary>Runs ordinary game updates for the given seconds, calling the observer after each one.</summary>
+    static void AdvanceTime(Simulation sim, ref float updateSeconds, float seconds, Action? observe)
+    {
+        const float step = 1f / 30f;
+        for (float done = 0f; done < seconds; done += step)
+        {
+            sim.Update(new FrameInput { HotbarSet = -1 }, step);
+            updateSeconds += step;
+            observe?.Invoke();
+        }
+    }
+
+    /// <summary>Writes the state of every factory machine to the report.</summary>
+    static void LogFactoryState(Simulation sim, string label, (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        foreach (var device in sim.CaptureCircuitDevices().Where(v => CircuitDevices.IsFactory(v.Kind)))
+            state.report.AppendLine(Id(profile, $"{label}/{device.Kind}@{device.X},{device.Y},{device.Z}: powered={device.Powered} blocked={device.Blocked} phase={device.Phase} progress={device.Progress:0.00}"));
+    }
+
+    /// <summary>
+    /// Opens a machine's input chest at floor level with a normal click and stores picked fruit in
+    /// it: a listed item id, or any fruit from the bag for -1.
+    /// </summary>
+    static void LoadInputChest(Simulation sim, OffscreenSurface surface, Settings settings, int x, int z, int[] items,
+        WorldRenderer renderer, (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        int before = ChestCount(sim, x, 41, z, -1);
+        bool opened = RightClickBlock(sim, x, 41, z, false, profile, ref state) && sim.ChestOpen;
+        foreach (int wanted in items)
+        {
+            int item = wanted >= 0 ? wanted : Enumerable.Range(20, 4).FirstOrDefault(id => InventoryCount(sim, id) > 0, -1);
+            if (item >= 0) sim.ChestDepositOne(item);
+        }
+        UiRouter.ResumeGameplay(sim);
+        Check(opened && ChestCount(sim, x, 41, z, -1) == before + items.Length, Id(profile, $"load-input-chest/{x},{z}"), ref state);
+    }
+
+    /// <summary>How many of an item (or of everything, for -1) a chest holds.</summary>
+    static int ChestCount(Simulation sim, int x, int y, int z, int item) =>
+        sim.ChestInventories.TryGetValue(Simulation.PackPos(x, y, z), out var chest)
+            ? item < 0 ? chest.Values.Sum() : chest.GetValueOrDefault(item) : 0;
+
+    /// <summary>How many of one fruit the self-built train carries.</summary>
+    static int LoadedTrainFruitCount(Simulation sim, int item) => sim.TrainFruitCargo.GetValueOrDefault(item);
+
+    static int InventoryCount(Simulation sim, int item) => sim.Inventory.GetValueOrDefault(item);
+
+    static bool IsCollectorSourceFruit(FruitView fruit, HashSet<int> sources) => sources.Contains(fruit.Id);
+
+    /// <summary>A source fruit lying on the collector, which keeps it from reporting itself free.</summary>
+    static bool IsHeldCollectorSource(Simulation sim, HashSet<int> sources, FruitView fruit) =>
+        sources.Contains(fruit.Id) && fruit.Grounded && sim.CaptureCircuitDevices().Any(device =>
+            device.Kind == CircuitDeviceKind.FruitCollector
+            && Vector2.Distance(new Vector2(device.X + 0.5f, device.Z + 0.5f), new Vector2(fruit.Position.X, fruit.Position.Z)) < 2.5f);
+
+    /// <summary>Opens a machine's settings, saves a picture of them and closes them again.</summary>
+    static void CaptureDeviceSettings(Simulation sim, OffscreenSurface surface, Settings settings, string folder, int x, int y, int z, string name,
+        WorldRenderer renderer, (string, int, int, int) profile, ref (StringBuilder report, int checks, int failures) state)
+    {
+        bool opened = sim.TryOpenCircuitSettings(x, y, z);
+        Check(opened && UiRouter.Active(sim) == ScreenId.CircuitSettings, Id(profile, "device-settings-open/" + name), ref state);
+        CaptureScreenshot(sim, surface, settings, folder, name, renderer, profile, ref state);
+        UiRouter.ResumeGameplay(sim);
+    }
+
+    /// <summary>Notes, while time runs, a fruit carried up by the lift and a fruit falling by itself near the collector.</summary>
+    static void ObserveLiftAndFall(Simulation sim, ref bool lifted, ref bool naturallyFell)
+    {
+        lifted |= sim.FruitViews.Any(f => MathF.Abs(f.Position.X - 232.5f) < 1.5f && f.Position.Y > 42f && !f.Falling);
+        naturallyFell |= sim.FruitViews.Any(f => f.Falling && f.Position.X < 210f && f.Position.Z < 212f);
     }
 }

@@ -27,7 +27,6 @@ using ValteTor.Render;
 using NAudio.Wave;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using static ValteTor.Game.Win32;
 
 namespace ValteTor.Game;
 

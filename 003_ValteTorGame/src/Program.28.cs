@@ -31,7 +31,7 @@ private static int RunFigureActionsRenderSmoke(string outputDirectory)
                 try
                 {
                         var scene = new FigureActionSmokeScene();
-                        using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.ThreeDee), headless: false);
+                        using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.ThreeDee), software: false);
                         var renderer = new WorldRenderer(device) { FarBoats = false, ShowFirstPersonHand = false };
                         scene.renderer = renderer;
                         try

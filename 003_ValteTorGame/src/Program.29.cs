@@ -177,7 +177,7 @@ internal static partial class Program
                         int colouredCards = 0;
                         int greyMatches = 0;
                         int colourMatches = 0;
-                        Rectangle modalRect = CenterRect(1010, 760, profile.Width, profile.Height);
+                        RectangleF modalRect = CenterRect(1010, 760, profile.Width, profile.Height);
                         // Cards sit on a 4-column grid, 239 pixels apart horizontally and P apart
                         // vertically, starting at (41, 223) inside the album. Card 5, for example,
                         // is at (280, 223 + P).
@@ -488,7 +488,7 @@ internal static partial class Program
                         // instead of hitting the busy state.
                         FinishFigureActions(sim, advanceActions);
                         Check(TryHandleNearbyFigureActionKey(sim, key, 1)
-                            && sim.TryGetFigureAction(figure, ref figureAction)
+                            && sim.TryGetFigureAction(figure, out figureAction)
                             && figureAction.ActionIndex == key - 1
                             && sim.Selected.Equals(selectedBefore)
                             && UiRouter.Active(sim) == default
@@ -610,14 +610,14 @@ internal static partial class Program
                 AimLocalCamera(sim, sim.Player2.Eye, splitFigure.Pos + Vector3.UnitY, 2);
                 Check(!TryHandleNearbyFigureActionKey(sim, 1, 1)
                     && TryHandleNearbyFigureActionKey(sim, 2, 2)
-                    && sim.TryGetFigureAction(splitFigure, ref splitAction)
+                    && sim.TryGetFigureAction(splitFigure, out splitAction)
                     && splitAction.ActionIndex == 1,
                     "split-p2-number-key-uses-own-facing-position");
                 FinishFigureActions(sim, advanceActions);
                 sim.Player4.Spawn(splitFigure.Pos + Vector3.UnitX * 2.7f);
                 AimLocalCamera(sim, sim.Player4.Eye, splitFigure.Pos + Vector3.UnitY, 4);
                 Check(TryHandleNearbyFigureActionKey(sim, 3, 4)
-                    && sim.TryGetFigureAction(splitFigure, ref splitAction)
+                    && sim.TryGetFigureAction(splitFigure, out splitAction)
                     && splitAction.ActionIndex == 2,
                     "split-p4-number-key-uses-own-facing-position");
                 FinishFigureActions(sim, advanceActions);
@@ -645,5 +645,298 @@ internal static partial class Program
         if (failures != 0)
             return 2;
         return 0;
+    }
+
+    /// <summary>
+    /// Ends every running figure action and its cooldown: the simulation's own action clock is
+    /// advanced one second at a time for longer than the longest action plus its 0.6 s cooldown.
+    /// </summary>
+    private static void FinishFigureActions(Simulation sim, MethodInfo advanceActions)
+    {
+        int seconds = (int)MathF.Ceiling(Models.MaximumFigureActionDuration) + 1;
+        for (int second = 0; second < seconds; second++)
+            advanceActions.Invoke(sim, new object[] { 1f });
+    }
+
+    // ---- Helpers of the figure-series UI self-test ----
+
+    /// <summary>
+    /// The pixel rectangle of a local player's view in a frame of width by height: one player gets
+    /// the whole frame, four players a 2x2 grid, two or three players half-height rows.
+    /// </summary>
+    private static Rectangle LocalViewport(Simulation sim, int width, int height, int localPlayer)
+    {
+        int columns = sim.LocalPlayers == 4 ? 2 : 1;
+        int viewH = sim.LocalPlayers >= 2 ? height / 2 : height;
+        int slot = Math.Clamp(localPlayer, 1, 4) - 1;
+        return new Rectangle(slot % columns * width / columns, slot / columns * viewH, width / columns, viewH);
+    }
+
+    private static Player LocalPlayerEntity(Simulation sim, int localPlayer) => sim.LocalPlayer(localPlayer);
+
+    private static Camera LocalCamera(Simulation sim, int localPlayer) => localPlayer switch
+    {
+        2 => sim.Camera2,
+        3 => sim.Camera3,
+        4 => sim.Camera4,
+        _ => sim.Camera,
+    };
+
+    private static void SetLocalCamera(Simulation sim, int localPlayer, Camera camera)
+    {
+        if (localPlayer == 2) sim.Camera2 = camera;
+        else if (localPlayer == 3) sim.Camera3 = camera;
+        else if (localPlayer == 4) sim.Camera4 = camera;
+        else sim.Camera = camera;
+    }
+
+    /// <summary>Puts a local player's camera at eye, looking straight at target.</summary>
+    private static void AimLocalCamera(Simulation sim, Vector3 eye, Vector3 target, int localPlayer)
+    {
+        var camera = LocalCamera(sim, localPlayer);
+        var look = target - eye;
+        camera.Eye = eye;
+        camera.Yaw = MathF.Atan2(look.X, look.Z);
+        camera.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
+        SetLocalCamera(sim, localPlayer, camera);
+    }
+
+    /// <summary>
+    /// A camera is safe when its eye is a finite point and neither the eye nor any point one near
+    /// plane away from it along the axes lies inside a solid block, so no terrain is clipped into
+    /// the view.
+    /// </summary>
+    private static bool LocalCameraIsSafe(Simulation sim, int localPlayer)
+    {
+        var camera = LocalCamera(sim, localPlayer);
+        var eye = camera.Eye;
+        if (!float.IsFinite(eye.X + eye.Y + eye.Z)) return false;
+        float near = MathF.Max(0.05f, camera.Near);
+        foreach (var offset in new[] { Vector3.Zero, Vector3.UnitX, -Vector3.UnitX, Vector3.UnitY, -Vector3.UnitY, Vector3.UnitZ, -Vector3.UnitZ })
+        {
+            var point = eye + offset * near;
+            if (sim.World.IsSolid((int)MathF.Floor(point.X), (int)MathF.Floor(point.Y), (int)MathF.Floor(point.Z))) return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// One game frame of 1/60 s in which only the given local player acts: player 1 gets the input
+    /// through the main update, any other player through its own update while player 1 idles. As
+    /// in the game, gameplay keys are masked while a screen is open and the current settings stay
+    /// the ones the menus read.
+    /// </summary>
+    private static void StepLocalPlayer(Simulation sim, Settings settings, int localPlayer, FrameInput input)
+    {
+        KitSettings = settings;
+        if (UiRouter.Active(sim) != ScreenId.None) UiRouter.SuppressGameplayKeys(ref input);
+        float dt = GameFramePolicy.SimulationDelta(1f / 60f, false, sim.LanHostActive || sim.LanClientActive);
+        if (localPlayer <= 1)
+        {
+            sim.Update(input, dt);
+            return;
+        }
+        sim.Update(new FrameInput { HotbarSet = -1 }, dt);
+        if (localPlayer == 2) sim.UpdatePlayer2(in input, dt);
+        else if (localPlayer == 3) sim.UpdatePlayer3(in input, dt);
+        else sim.UpdatePlayer4(in input, dt);
+    }
+
+    /// <summary>
+    /// Renders the current state in every local view (twice, with the cloud time pinned) and
+    /// returns the frame as RGBA; an open collection book is rebuilt first so the frame shows its
+    /// current state. With a name the frame is saved as name.png in folder.
+    /// </summary>
+    private static byte[] CaptureSmokeFrame(WorldRenderer renderer, Simulation sim, OffscreenSurface surface, string folder, string? name, bool hud)
+    {
+        int width = surface.Width, height = surface.Height;
+        if (hud && UiRouter.Active(sim) == ScreenId.Collection)
+        {
+            var book = BuildCollectionImage(sim, 1010, CollectionHeight(1010), out int bookW, out int bookH);
+            renderer.SetCollectionImage(book, bookW, bookH);
+        }
+        for (int pass = 0; pass < 2; pass++)
+        {
+            renderer.SetCloudTimeForHarness(40f);
+            if (sim.LocalPlayers <= 1)
+            {
+                renderer.RenderPass(surface, sim, hud, 0, 0, width, height, true, true);
+                continue;
+            }
+            var camera = sim.Camera;
+            var target = sim.Target;
+            try
+            {
+                for (int player = 1; player <= Math.Min(4, sim.LocalPlayers); player++)
+                {
+                    var view = LocalViewport(sim, width, height, player);
+                    sim.Camera = player == 1 ? camera : LocalCamera(sim, player);
+                    sim.Target = player switch { 2 => sim.Target2, 3 => sim.Target3, 4 => sim.Target4, _ => target };
+                    renderer.RenderPass(surface, sim, hud, view.X, view.Y, view.Width, view.Height, player == 1, player == 1, player);
+                }
+            }
+            finally
+            {
+                sim.Camera = camera;
+                sim.Target = target;
+            }
+            if (hud) renderer.RenderModalOverlay(surface, sim);
+        }
+        var pixels = surface.Capture();
+        if (name != null) SaveRgbaAsPng(pixels, width, height, Path.Combine(folder, name + ".png"));
+        return pixels;
+    }
+
+    /// <summary>
+    /// Where the first-person hand of a local player is drawn: the renderer's hand box (0.15 wide,
+    /// 0.68 ahead, 0.4 right and 0.34 below the eye, tilted by the current swing) projected into
+    /// that player's view, with a 3 px margin and clipped to the view.
+    /// </summary>
+    private static Rectangle FirstPersonHandBounds(Simulation sim, int width, int height, int localPlayer)
+    {
+        var view = LocalViewport(sim, width, height, localPlayer);
+        var camera = LocalCamera(sim, localPlayer);
+        Vector3 forward = camera.Forward, right = camera.Right;
+        Vector3 up = Vector3.Normalize(Vector3.Cross(forward, right));
+        Vector3 centre = camera.Eye + forward * 0.68f + right * 0.4f - up * 0.34f;
+        float swing = localPlayer switch { 2 => sim.HandSwing2, 3 => sim.HandSwing3, 4 => sim.HandSwing4, _ => sim.HandSwing };
+        float tiltAngle = MathF.Sin(MathF.Min(swing, 1f) * MathF.PI) * 0.7f;
+        Vector3 tilt = forward * MathF.Cos(tiltAngle) + up * MathF.Sin(tiltAngle);
+        Vector3 side = -forward * MathF.Sin(tiltAngle) + up * MathF.Cos(tiltAngle);
+        var viewProjection = camera.View * camera.Proj((float)view.Width / Math.Max(1, view.Height));
+        float minX = float.PositiveInfinity, minY = float.PositiveInfinity, maxX = float.NegativeInfinity, maxY = float.NegativeInfinity;
+        for (int corner = 0; corner < 8; corner++)
+        {
+            var offset = right * ((corner & 4) == 0 ? -0.075f : 0.075f) + side * ((corner & 2) == 0 ? -0.075f : 0.075f) + tilt * ((corner & 1) == 0 ? -0.075f : 0.075f);
+            var clip = Vector4.Transform(new Vector4(centre + offset, 1f), viewProjection);
+            if (clip.W <= 0f) continue;
+            float x = view.Left + (1f + clip.X / clip.W) * view.Width * 0.5f;
+            float y = view.Top + (1f - clip.Y / clip.W) * view.Height * 0.5f;
+            minX = MathF.Min(minX, x); maxX = MathF.Max(maxX, x);
+            minY = MathF.Min(minY, y); maxY = MathF.Max(maxY, y);
+        }
+        if (!float.IsFinite(minX + maxX + minY + maxY)) return Rectangle.Empty;
+        return Rectangle.Intersect(view, Rectangle.FromLTRB((int)MathF.Floor(minX) - 3, (int)MathF.Floor(minY) - 3,
+            (int)MathF.Ceiling(maxX) + 3, (int)MathF.Ceiling(maxY) + 3));
+    }
+
+    /// <summary>
+    /// Pixels whose summed RGB difference exceeds 40, inside the region (clipped to the local
+    /// player's view) or, without a region, in that whole view.
+    /// </summary>
+    private static int CountChangedPixels(byte[] first, byte[] second, Simulation sim, int width, int height, int localPlayer, Rectangle? region)
+    {
+        var view = LocalViewport(sim, width, height, localPlayer);
+        var bounds = region.HasValue ? Rectangle.Intersect(view, region.Value) : view;
+        int changed = 0;
+        for (int y = bounds.Top; y < bounds.Bottom; y++)
+            for (int x = bounds.Left; x < bounds.Right; x++)
+            {
+                int p = (y * width + x) * 4;
+                if (Math.Abs(first[p] - second[p]) + Math.Abs(first[p + 1] - second[p + 1]) + Math.Abs(first[p + 2] - second[p + 2]) > 40)
+                    changed++;
+            }
+        return changed;
+    }
+
+    /// <summary>
+    /// Saves name-hand-probe.png: the frame with every pixel that the hand changed painted red and
+    /// the expected hand rectangle outlined in cyan, within the local player's view.
+    /// </summary>
+    private static void SaveHandProbe(byte[] withHand, byte[] withoutHand, Simulation sim, int width, int height, int localPlayer, Rectangle hand, string name, string folder)
+    {
+        var view = LocalViewport(sim, width, height, localPlayer);
+        var marked = (byte[])withHand.Clone();
+        for (int y = view.Top; y < view.Bottom; y++)
+            for (int x = view.Left; x < view.Right; x++)
+            {
+                int p = (y * width + x) * 4;
+                if (Math.Abs(withHand[p] - withoutHand[p]) + Math.Abs(withHand[p + 1] - withoutHand[p + 1]) + Math.Abs(withHand[p + 2] - withoutHand[p + 2]) > 40)
+                { marked[p] = 255; marked[p + 1] = 0; marked[p + 2] = 0; }
+                if (hand.Contains(x, y) && (x == hand.Left || x == hand.Right - 1 || y == hand.Top || y == hand.Bottom - 1))
+                { marked[p] = 0; marked[p + 1] = 255; marked[p + 2] = 255; }
+            }
+        SaveRgbaAsPng(marked, width, height, Path.Combine(folder, name + "-hand-probe.png"));
+    }
+
+    /// <summary>Builds the open figure album at 1010x760 (which also lists its buttons) and returns its RGBA pixels.</summary>
+    private static byte[] RenderFigureAlbumPixels(Simulation sim, Settings settings)
+    {
+        KitSettings = settings;
+        return BuildCollectionImage(sim, 1010, CollectionHeight(1010), out _, out _);
+    }
+
+    /// <summary>
+    /// Clicks an album button where the window shows it: the button's centre is mapped to window
+    /// pixels, back through the screen's own hit test, and only a hit on that very button is
+    /// invoked. The album is rebuilt afterwards, as the game does on its next frame.
+    /// </summary>
+    private static bool ClickAlbumButton(Simulation sim, int width, int height, string label)
+    {
+        if (UiRouter.Active(sim) != ScreenId.Collection) return false;
+        var buttons = _infoButtons;
+        int imageW = _infoImgW, imageH = _infoImgH;
+        var target = buttons.FirstOrDefault(b => b.Label == label);
+        if (target == null || imageW <= 0 || imageH <= 0) return false;
+        var bounds = MenuScreenBounds(ScreenId.Collection, imageW, imageH, width, height);
+        int px = bounds.Left + (int)((target.Rect.Left + target.Rect.Width / 2f) * bounds.Width / imageW);
+        int py = bounds.Top + (int)((target.Rect.Top + target.Rect.Height / 2f) * bounds.Height / imageH);
+        if (!MenuPointToOverlay(sim, px, py, imageW, imageH, width, height, out int ox, out int oy)) return false;
+        var hit = buttons.FirstOrDefault(b => b.Rect.Contains(ox, oy));
+        if (!ReferenceEquals(hit, target)) return false;
+        UiRouter.InvokeButton(sim, KitSettings, target);
+        if (UiRouter.Active(sim) == ScreenId.Collection) BuildCollectionImage(sim, 1010, CollectionHeight(1010), out _, out _);
+        return true;
+    }
+
+    /// <summary>A card of the series is clickable through the window and selects exactly its figure.</summary>
+    private static bool CardHasWindowHitbox(Simulation sim, int width, int height, FigureSeriesDefinition series, int card)
+    {
+        int figure = series.Start + card;
+        return ClickAlbumButton(sim, width, height, Models.WorldFigureNames[figure])
+            && PanelStates.GetOrCreateValue(sim).FigureSelection == figure;
+    }
+
+    private static bool HasFigureCardButton(UiButton[] buttons, int figure) =>
+        buttons.Count(b => b.Label == Models.WorldFigureNames[figure]) == 1;
+
+    private static bool HasNoFigureCardButtons(UiButton[] buttons, FigureSeriesDefinition series) =>
+        Enumerable.Range(series.Start, series.Count).All(figure => buttons.All(b => b.Label != Models.WorldFigureNames[figure]));
+
+    /// <summary>For button index i: whether it overlaps each later button (every pair is tested once).</summary>
+    private static IEnumerable<bool> FigureCardOverlaps(UiButton[] buttons, UiButton button, int index) =>
+        buttons.Skip(index + 1).Select(other => button.Rect.IntersectsWith(other.Rect));
+
+    /// <summary>
+    /// A card portrait reached the window: the album pixels under the portrait's opaque pixels
+    /// (1 px border left out) are projected through the modal's NDC rectangle into the frame, and
+    /// at least 75% of at least 150 of them must be found there (each channel within 55, in a 5x5
+    /// neighbourhood).
+    /// </summary>
+    private static bool PortraitMatchesFrame(byte[] frame, byte[] album, Bitmap portrait, int cardX, int cardY, RectangleF modalRect, int width)
+    {
+        int height = frame.Length / 4 / Math.Max(1, width);
+        int expected = 0, matched = 0;
+        for (int py = 1; py < portrait.Height - 1; py++)
+            for (int px = 1; px < portrait.Width - 1; px++)
+            {
+                if (portrait.GetPixel(px, py).A < 250) continue;
+                int x = cardX + px, y = cardY + py;
+                int source = (y * 1010 + x) * 4;
+                expected++;
+                int screenX = (int)((modalRect.Left + 1f) * width / 2f + (x + 0.5f) * modalRect.Width * width / 2020f);
+                int screenY = (int)((1f - modalRect.Bottom) * height / 2f + (y + 0.5f) * modalRect.Height * height / 1520f);
+                bool found = false;
+                for (int dy = -2; dy <= 2 && !found; dy++)
+                    for (int dx = -2; dx <= 2 && !found; dx++)
+                    {
+                        int sx = screenX + dx, sy = screenY + dy;
+                        if (sx < 0 || sy < 0 || sx >= width || sy >= height) continue;
+                        int q = (sy * width + sx) * 4;
+                        found = Math.Abs(frame[q] - album[source]) <= 55 && Math.Abs(frame[q + 1] - album[source + 1]) <= 55 && Math.Abs(frame[q + 2] - album[source + 2]) <= 55;
+                    }
+                if (found) matched++;
+            }
+        return expected >= 150 && matched >= expected * 0.75f;
     }
 }

@@ -26,6 +26,12 @@ internal static partial class Program
         Directory.CreateDirectory(folder);
         var report = new StringBuilder();
         int checks = 0, failures = 0;
+        void Check(bool ok, string label, ref int checks, ref int failures)
+        {
+            checks++;
+            if (!ok) failures++;
+            report.AppendLine(label + ": " + (ok ? "OK" : "FAIL"));
+        }
         try
         {
             // Hardware D3D11 is requested, but a WARP fallback is still reported and counted as a
@@ -114,7 +120,8 @@ internal static partial class Program
                 WorldRenderer.UiScale = 1f;
                 using var surface = new OffscreenSurface(device, width, height);
                 // These fields are shared with the local render helpers and are reset per profile.
-                viewportW = width; viewportH = height; primaryCompassArrows = selectedW = selectedH = 0;
+                int viewportW = width, viewportH = height, primaryCompassArrows = 0, selectedW = 0, selectedH = 0;
+                MethodInfo? advanceActions = null;
                 for (int i = 2; i <= 4; i++)
                 {
                     var bytes = BuildSplitLabelImage(i, out int lw, out int lh);
@@ -681,7 +688,7 @@ internal static partial class Program
                         NearbyFigureActionLabel(sim, 1), null, null, null, null);
                     var (greetMatched, greetExpected) = MatchProjectedPixels(greetingFrame, hintImage, hintW, hintH, new Rectangle(18, 8, 864, 62), hintRect, true, null, false);
                     Check(!pointerAfterTab && !sim.PointerMode && IsVisibleRect(hintRect) && greetExpected > 30 && greetMatched >= greetExpected * 0.75f
-                        && UiRouter.Active(sim) == default(ScreenId) && sim.TryGetFigureAction(figures[1], ref greeting) && greeting.Remaining > 0f,
+                        && UiRouter.Active(sim) == default(ScreenId) && sim.TryGetFigureAction(figures[1], out greeting) && greeting.Remaining > 0f,
                         name + "/p" + players + "/quiet-passive-greeting-starts-without-Tab-or-click", ref checks, ref failures);
                     FinishFigureActions();
                     OpenFigureAlbum(sim);
@@ -733,7 +740,7 @@ internal static partial class Program
                     if (activated >= 0 && context == UiRouter.NavigationContext(sim, PanelNavigationContext(sim)))
                         UiRouter.InvokeButton(sim, settings, screenButtons[activated]);
                     Check(arrowsSelect && activated == firstAction + 1 && UiRouter.Active(sim) == default(ScreenId) && !sim.PointerMode
-                        && sim.TryGetFigureAction(figures[1], ref flight) && flight.ActionIndex == 1,
+                        && sim.TryGetFigureAction(figures[1], out flight) && flight.ActionIndex == 1,
                         name + "/p" + players + "/actual-arrows-select-three-actions-and-Enter-starts-Buzz-flight", ref checks, ref failures);
                     FinishFigureActions();
                     sim.HoveredButtonRectNdc = default;
@@ -771,7 +778,7 @@ internal static partial class Program
                     var card = BuildCollectionImage(sim, 1010, 760, out int cardW, out int cardH);
                     renderer.SetCollectionImage(card, cardW, cardH);
                     Check(ClickCollectionButton(sim.FigureActionLabel(i, action)) && UiRouter.Active(sim) == default(ScreenId) && !sim.PointerMode
-                        && sim.TryGetFigureAction(figures[i], ref performed) && performed.FigureIndex == i && performed.ActionIndex == action && performed.Remaining > 0f,
+                        && sim.TryGetFigureAction(figures[i], out performed) && performed.FigureIndex == i && performed.ActionIndex == action && performed.Remaining > 0f,
                         name + "/actual-card-action-click/" + figures[i].Model.Name + "/" + sim.FigureActionLabel(i, action), ref checks, ref failures);
                     if (before != null)
                     {
@@ -811,6 +818,352 @@ internal static partial class Program
                     }
                 }
                 sim.Camera = savedCamera;
+
+                // ---- Local render and UI helpers of this profile ----
+
+                // Places the observer camera at eye, looking straight at target.
+                void AimAt(Vector3 eye, Vector3 target)
+                {
+                    var look = target - eye;
+                    sim.Camera.Eye = eye;
+                    sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+                    sim.Camera.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
+                    sim.Camera.Roll = 0f;
+                }
+
+                // Builds every HUD picture the game loop would show for the current state.
+                void PrepareHud()
+                {
+                    renderer.SetMenuButtonImage(BuildHudMenuUpdateImage(sim.PointerMode, out int w, out int h), w, h);
+                    renderer.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out w, out h), w, h);
+                    renderer.SetVehicleFinderButtonImage(BuildVehicleFinderToggleImage(sim.VehicleFinderOpen, sim.LocalPlayers, out w, out h), w, h);
+                    renderer.SetScoreImage(BuildScoreBadgeImage(sim.Score, 0f, 0, 360, 120, out w, out h), w, h);
+                    renderer.SetCompactScoreImage(BuildCompactScoreImage(sim.Score, out w, out h), w, h);
+                    renderer.SetQuestTrackerImage(BuildQuestsTrackerImage(sim, 460, QuestTrackerHeight(sim), out w, out h), w, h);
+                    renderer.SetCompactQuestTrackerImage(BuildCompactQuestTrackerImage(sim, out w, out h), w, h);
+                    bool compact = WorldRenderer.LogicalUiHeight(sim.LocalPlayers >= 2 ? height / 2 : height) < 800f;
+                    for (int player = 1; player <= 4; player++)
+                    {
+                        var selected = player switch { 2 => sim.Selected2, 3 => sim.Selected3, 4 => sim.Selected4, _ => sim.Selected };
+                        int index = player switch { 2 => sim.HotbarIndex2, 3 => sim.HotbarIndex3, 4 => sim.HotbarIndex4, _ => sim.HotbarIndex };
+                        var image = BuildPlayerSelectedItemHudImage(sim, selected, index, player, out w, out h, compact);
+                        if (image == null) continue;
+                        renderer.SetSelectedItemImage(player, image, w, h);
+                        if (player == 1) { selectedW = w; selectedH = h; }
+                    }
+                    renderer.SetInteractHintImage(BuildInteractHintImage(sim.InteractHint, 900, P, out w, out h, sim.CanBoardBoatNow,
+                        sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim), NearbyFigureActionLabel(sim, 1)), w, h);
+                    if (sim.HasFigureTarget)
+                        renderer.SetCompassStatusImage(BuildFigureNavigationImage(sim, out w, out h), w, h);
+                    else if (sim.HasAlbumTreasureTarget)
+                    {
+                        var compass = BuildCompassStatusImage(sim.AlbumTreasureTargetName, sim.AlbumTreasureTargetMeters, out w, out h, sim.AlbumTreasureTargetInstruction);
+                        if (compass != null) renderer.SetCompassStatusImage(compass, w, h);
+                    }
+                    var collectionHint = BuildCollectionHintImage(sim, out w, out h);
+                    if (collectionHint != null) renderer.SetCollectionHintImage(collectionHint, w, h);
+                    if (sim.LastCraftVisible)
+                        renderer.SetMessageImage(BuildMessageToastImage(sim.LastCraft, out w, out h), w, h, UiRouter.MessageAboveModal(sim));
+                    else renderer.ClearMessageImage();
+                    if (sim.VehicleFinderOpen) renderer.SetVehicleFinderImage(BuildVehicleFinderImage(sim, out w, out h), w, h);
+                    else renderer.ClearVehicleFinderImage();
+                }
+
+                // Renders the current state twice with the cloud time pinned and returns the second
+                // frame as RGBA; player 1's viewport size is kept in viewportW and viewportH. With a
+                // name the frame is also saved in the profile folder.
+                byte[] RenderCurrentScene(string? file, bool hud)
+                {
+                    if (hud) PrepareHud();
+                    int players = Math.Clamp(sim.LocalPlayers, 1, 4);
+                    int halfX = width / 2, halfY = height / 2;
+                    viewportW = players == 4 ? halfX : width;
+                    viewportH = players >= 2 ? halfY : height;
+                    renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
+                    for (int pass = 0; pass < 2; pass++)
+                    {
+                        renderer.SetCloudTimeForHarness(40f);
+                        if (players == 1)
+                        {
+                            renderer.RenderPass(surface, sim, hud, 0, 0, width, height, true, true);
+                            continue;
+                        }
+                        var views = players switch
+                        {
+                            2 => new[] { (0, 0, width, halfY), (0, halfY, width, height - halfY) },
+                            3 => new[] { (0, 0, width, halfY), (0, halfY, halfX, height - halfY), (halfX, halfY, width - halfX, height - halfY) },
+                            _ => new[] { (0, 0, halfX, halfY), (halfX, 0, width - halfX, halfY), (0, halfY, halfX, height - halfY), (halfX, halfY, width - halfX, height - halfY) },
+                        };
+                        var camera = sim.Camera;
+                        var target = sim.Target;
+                        try
+                        {
+                            for (int view = 0; view < views.Length; view++)
+                            {
+                                sim.Camera = view switch { 1 => sim.Camera2, 2 => sim.Camera3, 3 => sim.Camera4, _ => camera };
+                                sim.Target = view switch { 1 => sim.Target2, 2 => sim.Target3, 3 => sim.Target4, _ => target };
+                                var (vx, vy, vw, vh) = views[view];
+                                renderer.RenderPass(surface, sim, hud, vx, vy, vw, vh, view == 0, view == 0, view + 1);
+                            }
+                        }
+                        finally
+                        {
+                            sim.Camera = camera;
+                            sim.Target = target;
+                        }
+                        // An open screen is drawn once over the whole surface, after all views.
+                        if (hud && UiRouter.Active(sim) != ScreenId.None) renderer.RenderModalOverlay(surface, sim);
+                    }
+                    primaryCompassArrows = renderer.LastHudCompassArrowCount;
+                    var pixels = surface.Capture();
+                    if (file != null) SaveRgbaAsPng(pixels, width, height, Path.Combine(profileFolder, file + ".png"));
+                    return pixels;
+                }
+
+                // Builds the open screen, hands it to the renderer and draws one frame with it.
+                void RenderActivePanel()
+                {
+                    var panel = BuildActiveScreenImage(sim, settings, out int w, out int h);
+                    SetActiveScreenImage(renderer, UiRouter.Active(sim), panel, w, h);
+                    RenderCurrentScene(null, true);
+                }
+
+                // Builds the collection book (treasure or figure album) at 1010x760 and hands it to
+                // the renderer; returns its RGBA pixels.
+                byte[] RenderActualCollection()
+                {
+                    var book = BuildCollectionImage(sim, 1010, 760, out int w, out int h);
+                    renderer.SetCollectionImage(book, w, h);
+                    return book;
+                }
+
+                // Clicks the button with this label where the open screen shows it: its centre is
+                // mapped to window pixels and back through the screen's hit test, and only a hit on
+                // that same button invokes it.
+                bool AssignUiButton(string label)
+                {
+                    var screen = UiRouter.Active(sim);
+                    if (!PickActiveScreenButtons(sim, out var buttons, out int imgW, out int imgH) || buttons == null || imgW <= 0 || imgH <= 0) return false;
+                    var button = buttons.FirstOrDefault(b => b.Label == label);
+                    if (button == null) return false;
+                    var bounds = MenuScreenBounds(screen, imgW, imgH, width, height);
+                    int px = bounds.Left + (int)((button.Rect.Left + button.Rect.Width / 2f) * bounds.Width / imgW);
+                    int py = bounds.Top + (int)((button.Rect.Top + button.Rect.Height / 2f) * bounds.Height / imgH);
+                    if (!MenuPointToOverlay(sim, px, py, imgW, imgH, width, height, out int ox, out int oy)) return false;
+                    var hit = buttons.LastOrDefault(b => b.Rect.Contains(ox, oy));
+                    if (!ReferenceEquals(hit, button)) return false;
+                    UiRouter.InvokeButton(sim, settings, button);
+                    return true;
+                }
+
+                // The same physical click, only while the collection book is the open screen.
+                bool ClickCollectionButton(string label) =>
+                    UiRouter.Active(sim) == ScreenId.Collection && AssignUiButton(label);
+
+                // Runs the simulation for dt (also zero) with idle input, so the player's swimming
+                // state, the aimed-at target and the interaction hint are current.
+                void UpdateInteraction(float dt) =>
+                    sim.Update(new ValteTor.Core.FrameInput { HotbarSet = -1 }, dt);
+
+                // Ends every running figure action and its cooldown.
+                void FinishFigureActions() => Program.FinishFigureActions(sim, advanceActions!);
+
+                bool IsVisibleRect((float X0, float Y0, float X1, float Y1) rect) => OnScreen(rect);
+
+                // Counts pixels in the NDC rectangle whose summed RGB difference exceeds 30, in player
+                // 1's viewport or in the whole frame.
+                int ChangedModelPixels(byte[] first, byte[] second, (float X0, float Y0, float X1, float Y1) rect, bool inViewport)
+                {
+                    int vw = inViewport ? viewportW : width, vh = inViewport ? viewportH : height;
+                    int left = Math.Clamp((int)MathF.Floor((rect.X0 + 1f) * vw / 2f), 0, vw), right = Math.Clamp((int)MathF.Ceiling((rect.X1 + 1f) * vw / 2f), 0, vw);
+                    int top = Math.Clamp((int)MathF.Floor((1f - rect.Y1) * vh / 2f), 0, vh), bottom = Math.Clamp((int)MathF.Ceiling((1f - rect.Y0) * vh / 2f), 0, vh);
+                    int changed = 0;
+                    for (int y = top; y < bottom; y++)
+                        for (int x = left; x < right; x++)
+                        {
+                            int index = (y * width + x) * 4;
+                            if (Math.Abs(first[index] - second[index]) + Math.Abs(first[index + 1] - second[index + 1]) + Math.Abs(first[index + 2] - second[index + 2]) > 30)
+                                changed++;
+                        }
+                    return changed;
+                }
+
+                // Projects source pixels of an overlay through the NDC rectangle it was drawn at and
+                // counts how many reappear in the frame (each channel within 55, in a 5x5
+                // neighbourhood). Expected pixels are the masked pixels (mask alpha 250 or more) or,
+                // without a mask, the glyph pixels: nearly opaque and light, or dark when asked.
+                (int matched, int expected) MatchProjectedPixels(byte[] frame, byte[] source, int sourceW, int sourceH, Rectangle area,
+                    (float X0, float Y0, float X1, float Y1) rect, bool inViewport, byte[]? mask, bool darkGlyphs)
+                {
+                    int vw = inViewport ? viewportW : width, vh = inViewport ? viewportH : height;
+                    int matched = 0, expected = 0, step = mask != null ? 1 : 2;
+                    for (int y = area.Top + (mask != null ? 0 : 1); y < area.Bottom && y < sourceH; y += step)
+                        for (int x = area.Left + (mask != null ? 0 : 1); x < area.Right && x < sourceW; x += step)
+                        {
+                            if (x < 0 || y < 0) continue;
+                            int s = (y * sourceW + x) * 4;
+                            if (mask != null)
+                            {
+                                int m = ((y - area.Top) * area.Width + (x - area.Left)) * 4;
+                                if (mask[m + 3] < 250) continue;
+                            }
+                            else
+                            {
+                                int low = Math.Min(source[s], Math.Min(source[s + 1], source[s + 2]));
+                                int high = Math.Max(source[s], Math.Max(source[s + 1], source[s + 2]));
+                                bool glyph = source[s + 3] >= 240 && (darkGlyphs ? high <= 90 : low >= 125 && high >= 165);
+                                if (!glyph) continue;
+                            }
+                            expected++;
+                            int screenX = (int)((rect.X0 + 1f) * vw / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * vw / (2f * sourceW));
+                            int screenY = (int)((1f - rect.Y1) * vh / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * vh / (2f * sourceH));
+                            bool found = false;
+                            for (int dy = -2; dy <= 2 && !found; dy++)
+                                for (int dx = -2; dx <= 2 && !found; dx++)
+                                {
+                                    int fx = screenX + dx, fy = screenY + dy;
+                                    if (fx < 0 || fy < 0 || fx >= vw || fy >= vh) continue;
+                                    int f = (fy * width + fx) * 4;
+                                    found = Math.Abs(frame[f] - source[s]) <= 55 && Math.Abs(frame[f + 1] - source[s + 1]) <= 55 && Math.Abs(frame[f + 2] - source[s + 2]) <= 55;
+                                }
+                            if (found) matched++;
+                        }
+                    return (matched, expected);
+                }
+
+                // An RGBA buffer as a bitmap (Format32bppArgb keeps its bytes as BGRA).
+                Bitmap RgbaToBitmap(byte[] rgba, int w, int h)
+                {
+                    var bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                    var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                    var bgra = (byte[])rgba.Clone();
+                    for (int i = 0; i + 3 < bgra.Length; i += 4) (bgra[i], bgra[i + 2]) = (bgra[i + 2], bgra[i]);
+                    System.Runtime.InteropServices.Marshal.Copy(bgra, 0, data.Scan0, Math.Min(bgra.Length, w * h * 4));
+                    bitmap.UnlockBits(data);
+                    return bitmap;
+                }
+
+                // Saves the rendered book beside its source picture and checks that the book's text
+                // really reached the frame.
+                void RenderAndCollectionImage(byte[] frame, byte[] book, string label, ref int checks, ref int failures)
+                {
+                    var body = CenterRect(1010, 760, width, height);
+                    var (matched, expected) = MatchProjectedPixels(frame, book, 1010, 760, new Rectangle(0, 0, 1010, 760),
+                        (body.Left, body.Top, body.Right, body.Bottom), false, null, false);
+                    int left = Math.Clamp((int)((body.Left + 1f) * width / 2f), 0, width - 1);
+                    int top = Math.Clamp((int)((1f - body.Bottom) * height / 2f), 0, height - 1);
+                    int shownW = Math.Clamp((int)(body.Width * width / 2f), 1, width - left);
+                    int shownH = Math.Clamp((int)(body.Height * height / 2f), 1, height - top);
+                    using (var sheet = new Bitmap(1010 * 2 + 12, 760))
+                    using (var graphics = Graphics.FromImage(sheet))
+                    using (var rendered = RgbaToBitmap(frame, width, height))
+                    using (var source = RgbaToBitmap(book, 1010, 760))
+                    {
+                        graphics.Clear(Color.FromArgb(22, 28, 44));
+                        graphics.DrawImage(rendered, new Rectangle(0, 0, 1010, 760), new Rectangle(left, top, shownW, shownH), GraphicsUnit.Pixel);
+                        graphics.DrawImage(source, new Rectangle(1022, 0, 1010, 760));
+                        sheet.Save(Path.Combine(profileFolder, label.Replace('/', '-') + "-rendered-and-source.png"), ImageFormat.Png);
+                    }
+                    Check(expected > 100 && matched >= expected * 0.75f, label + $"/book-glyphs-in-frame={matched}/{expected}", ref checks, ref failures);
+                }
+
+                // Opens the player's own saving card of the first series and checks that every card
+                // shows the right state (coloured portrait when this player met the figure, grey
+                // otherwise), that the count line matches and that the rendered frame shows the card.
+                void CheckSavingCard(string label, ref int checks, ref int failures)
+                {
+                    var series = FigureCatalog.GetSeries(default);
+                    bool wasOpen = UiRouter.Active(sim) == ScreenId.Collection;
+                    var savedSeries = sim.SelectedFigureSeries;
+                    OpenFigureAlbum(sim);
+                    SelectFigureAlbumSeries(sim, series.Series);
+                    var book = RenderActualCollection();
+                    var frame = RenderCurrentScene("saving-card-" + label, true);
+                    int rightCards = 0, own = 0;
+                    for (int card = 0; card < series.Count; card++)
+                    {
+                        int figure = series.Start + card;
+                        bool found = sim.IsFigureFoundForLocal(figure);
+                        if (found) own++;
+                        using var expectedPortrait = new Bitmap(43, 58);
+                        using (var g = Graphics.FromImage(expectedPortrait))
+                            DrawFigurePortrait(g, ValteTor.Core.Models.WorldFigures[figure], new Rectangle(0, 0, 43, 58), found);
+                        int cardX = 32 + card % 4 * 239 + 9, cardY = 214 + card / 4 * P + 9, pixels = 0, same = 0;
+                        for (int y = 0; y < 58; y++)
+                            for (int x = 0; x < 43; x++)
+                            {
+                                var want = expectedPortrait.GetPixel(x, y);
+                                if (want.A < 250) continue;
+                                pixels++;
+                                int index = ((cardY + y) * 1010 + cardX + x) * 4;
+                                if (Math.Abs(book[index] - want.R) <= 8 && Math.Abs(book[index + 1] - want.G) <= 8 && Math.Abs(book[index + 2] - want.B) <= 8)
+                                    same++;
+                            }
+                        if (pixels > 0 && same >= pixels * 0.9f) rightCards++;
+                    }
+                    var body = CenterRect(1010, 760, width, height);
+                    var (matched, expected) = MatchProjectedPixels(frame, book, 1010, 760, new Rectangle(0, 0, 1010, 760),
+                        (body.Left, body.Top, body.Right, body.Bottom), false, null, false);
+                    Check(rightCards == series.Count && own == sim.FigureSeriesFoundForLocal(series.Series)
+                        && _infoButtons.Any(b => b.Label == "Zoek deze figuur" || b.Label == "Ga naar deze figuur")
+                        && expected > 100 && matched >= expected * 0.75f,
+                        name + "/saving-card/" + label + $"/own={own}/{series.Count}-world={sim.FigureSeriesFound(series.Series)}/{series.Count}-cards={rightCards}-glyphs={matched}/{expected}",
+                        ref checks, ref failures);
+                    sim.SelectFigureSeries(savedSeries);
+                    if (!wasOpen) UiRouter.ResumeGameplay(sim);
+                }
+
+                // Renders one HUD situation and checks what the player must see there: the hint
+                // panel when one is expected, the figure route card with its real glyphs while a
+                // figure is followed, the vehicle finder when it is open, no overlap between hint,
+                // route card and toast, and the figure search arrow resting or showing.
+                void CheckHudScene(string prefix, string scene, bool pointer, bool hintExpected, bool finderExpected, bool? searchArrow,
+                    ref int checks, ref int failures)
+                {
+                    bool savedPointer = sim.PointerMode;
+                    sim.PointerMode = pointer;
+                    var frame = RenderCurrentScene(prefix.Replace('/', '-') + "-" + scene, true);
+                    var hintRect = renderer.LastInteractHintRectNdc;
+                    var statusRect = renderer.LastTreasureStatusRectNdc;
+                    var messageRect = renderer.LastMessageRectNdc;
+                    int arrows = primaryCompassArrows;
+                    bool hintOk = true;
+                    string detail = "";
+                    if (hintExpected)
+                    {
+                        var hintImage = BuildInteractHintImage(sim.InteractHint, 900, P, out int hintW, out int hintH, sim.CanBoardBoatNow,
+                            sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim), NearbyFigureActionLabel(sim, 1));
+                        var (hm, he) = MatchProjectedPixels(frame, hintImage, hintW, hintH, new Rectangle(18, 6, hintW - 36, hintH - 12), hintRect, true, null, false);
+                        hintOk = IsVisibleRect(hintRect) && he > 30 && hm >= he * 0.75f;
+                        detail += $"-hint={hm}/{he}";
+                    }
+                    bool statusOk = true;
+                    if (sim.HasFigureTarget && sim.CompassEnabled)
+                    {
+                        var navigation = BuildFigureNavigationImage(sim, out int navW, out int navH);
+                        var (sm, se) = MatchProjectedPixels(frame, navigation, navW, navH, new Rectangle(14, 4, navW - 28, 30), statusRect, true, null, false);
+                        statusOk = renderer.LastFigureTargetStatusDrawn && IsVisibleRect(statusRect) && se > 30 && sm >= se * 0.75f;
+                        detail += $"-route={sm}/{se}";
+                    }
+                    bool finderOk = true;
+                    if (finderExpected)
+                    {
+                        sim.VehicleFinderOpen = false;
+                        var withoutFinder = RenderCurrentScene(null, true);
+                        sim.VehicleFinderOpen = true;
+                        int finderPixels = ChangedModelPixels(frame, withoutFinder, (-1f, -1f, 1f, 1f), true);
+                        finderOk = finderPixels > 1000;
+                        detail += $"-finder-pixels={finderPixels}";
+                    }
+                    var shown = new List<(float X0, float Y0, float X1, float Y1)>();
+                    foreach (var rect in new[] { hintRect, statusRect, messageRect })
+                        if (IsVisibleRect(rect)) shown.Add(rect);
+                    bool apart = !shown.SelectMany((a, i) => shown.Skip(i + 1).Select(b => HudRectsOverlap(a, b))).Any(v => v);
+                    bool arrowOk = searchArrow is null || (sim.FigureSearchArrowVisible == searchArrow.Value && (arrows > 0) == searchArrow.Value);
+                    if (searchArrow is not null) detail += $"-arrows={arrows}";
+                    Check(hintOk && statusOk && finderOk && apart && arrowOk, prefix + "/hud-" + scene + detail, ref checks, ref failures);
+                    sim.PointerMode = savedPointer;
+                }
             }
         }
         catch (Exception error)
@@ -832,5 +1185,18 @@ internal static partial class Program
         File.WriteAllText(Path.Combine(folder, "report.txt"), report.ToString(), new UTF8Encoding(false));
         Console.WriteLine(report.ToString());
         return failures != 0 ? 1 : 0;
+    }
+
+    /// <summary>
+    /// The focus highlight for a button of the open screen: the button's rectangle in the screen
+    /// picture, mapped to where the screen is drawn, as NDC (left, bottom, right, top).
+    /// </summary>
+    private static (float X, float Y, float W, float H) MenuButtonHighlight(ValteTor.Core.Simulation sim, Rectangle button, int imageW, int imageH, int screenW, int screenH)
+    {
+        if (imageW <= 0 || imageH <= 0 || screenW <= 0 || screenH <= 0) return default;
+        var bounds = MenuScreenBounds(UiRouter.Active(sim), imageW, imageH, screenW, screenH);
+        float x0 = bounds.Left + (float)button.Left * bounds.Width / imageW, x1 = bounds.Left + (float)button.Right * bounds.Width / imageW;
+        float y0 = bounds.Top + (float)button.Top * bounds.Height / imageH, y1 = bounds.Top + (float)button.Bottom * bounds.Height / imageH;
+        return (x0 / screenW * 2f - 1f, 1f - y1 / screenH * 2f, x1 / screenW * 2f - 1f, 1f - y0 / screenH * 2f);
     }
 }

@@ -12,7 +12,7 @@ using Rectangle = System.Drawing.Rectangle;
 namespace ValteTor.Game {
     internal static partial class Program {
         private static void ReviewFruitFactoryHall(GraphicsDevice device, WorldRenderer renderer, OffscreenSurface surface, int width, int height, string folder, string profile, Action<bool, string> check) {
-            var sim = new Simulation(20261025, VK_NUMPAD0);
+            var sim = new Simulation(20261025, VK_NUMPAD0, 1);
             var settings = new Settings();
             AuditAllesDicht(sim);
             // Welcome screens, far terrain and helpers are turned off so screenshots show only the
@@ -70,7 +70,7 @@ namespace ValteTor.Game {
             if (hallButton != null) check(ShowsImageRegion(bookScene, hallBook, bookW, bookH, hallButton.Rect), "hall-name-and-walk-in-instruction-visible");
             // This goes through the real button and then confirms that the book has closed to
             // gameplay with the hall selected.
-            check(ClickUiButton("Fruitfabriekhal") && UiRouter.Active(sim) == UiPage.Gameplay && IsFruitFactoryHall(sim.Selected), "actual-card-chooses-self-buildable-hall");
+            check(ClickUiButton("Fruitfabriekhal") && UiRouter.Active(sim) == ScreenId.None && IsFruitFactoryHall(sim.Selected), "actual-card-chooses-self-buildable-hall");
             check(sim.LastCraft.Contains("loop binnen", StringComparison.Ordinal), "selected-hall-explains-entry-and-own-transport");
             ObserveWorld(ref observation, new Vector3(208.5f, 39.99f, 208.5f));
             // NY 40 is the air cell directly above the dirt layer, so the ray must land on the
@@ -148,6 +148,123 @@ namespace ValteTor.Game {
             check(ClickUiButton("Bouw je fabriek") && sim.BlockBookOpen && sim.BlockBookFilter == 7, "factory-help-opens-real-factory-buildbook");
             // Gameplay resumes so the shared UI state does not carry over into later reviews.
             UiRouter.ResumeGameplay(sim);
+
+            // Puts the observation camera at eye looking at target, or, given one point, at the
+            // player's eyes looking at it. It becomes the game's view, so the player's aim and
+            // target follow it.
+            void ObserveWorld(ref Camera camera, Vector3 first, Vector3? second = null)
+            {
+                var eye = second.HasValue ? first : sim.Player.Eye;
+                var target = second ?? first;
+                var look = target - eye;
+                camera.Eye = eye;
+                camera.Yaw = MathF.Atan2(look.X, look.Z);
+                camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+                sim.Camera = camera;
+                sim.Target = VoxelRay.Cast(sim.World, sim.Player.Eye, Vector3.Normalize(target - sim.Player.Eye),
+                    MathF.Max(sim.Reach, Vector3.Distance(sim.Player.Eye, target) + 1f));
+            }
+
+            // Renders what the observation camera sees with the HUD and any open screen (twice,
+            // cloud time pinned), saves it as fabriekshal-name.png and returns it. The world around
+            // the view is loaded first unless only a full screen is reviewed; with contextHint the
+            // hint panel is built from the cake, fruit or device prompt, as the game shows it.
+            byte[] ReviewFrame(GraphicsDevice graphics, WorldRenderer view, OffscreenSurface target, int frameW, int frameH, Settings frameSettings,
+                string directory, string name, bool loadWorld = true, bool contextHint = false)
+            {
+                KitSettings = frameSettings;
+                if (contextHint)
+                {
+                    string? cake = CakeContextHintLabel(sim, 1), fruit = FruitContextHintLabel(sim, 1), circuit = CircuitSettingsHintLabel(sim);
+                    var hint = BuildInteractHintImage("", 900, P, out int hintW, out int hintH, false, false, null, null, circuit, cake, fruit);
+                    view.SetInteractHintImage(hint, hintW, hintH);
+                }
+                sim.Camera = observation;
+                if (loadWorld) view.Prewarm(sim.World, observation.Eye, observation.Far);
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    view.SetCloudTimeForHarness(40f);
+                    view.RenderPass(target, sim, true, 0, 0, frameW, frameH, true, true);
+                }
+                var frame = target.Capture();
+                _reviewFrameSize = (frameW, frameH);
+                SaveRgbaAsPng(frame, frameW, frameH, System.IO.Path.Combine(directory, "fabriekshal-" + name + ".png"));
+                return frame;
+            }
+
+            // Clicks a button of the open screen where the window shows it: its centre is mapped
+            // to window pixels and back through the screen's hit test; only a hit on that button
+            // is invoked.
+            bool ClickUiButton(string label)
+            {
+                var screen = UiRouter.Active(sim);
+                if (!PickActiveScreenButtons(sim, out var buttons, out int imageW, out int imageH) || buttons == null || imageW <= 0 || imageH <= 0) return false;
+                var button = buttons.FirstOrDefault(b => b.Label == label && b.OnClick != null);
+                if (button == null) return false;
+                var bounds = MenuScreenBounds(screen, imageW, imageH, width, height);
+                int px = bounds.Left + (int)((button.Rect.Left + button.Rect.Width / 2f) * bounds.Width / imageW);
+                int py = bounds.Top + (int)((button.Rect.Top + button.Rect.Height / 2f) * bounds.Height / imageH);
+                if (!MenuPointToOverlay(sim, px, py, imageW, imageH, width, height, out int ox, out int oy)) return false;
+                if (!ReferenceEquals(buttons.FirstOrDefault(b => b.Rect.Contains(ox, oy)), button)) return false;
+                UiRouter.InvokeButton(sim, settings, button);
+                return true;
+            }
+
+            // A button of the open screen lies inside its picture and, where the picture is drawn,
+            // inside the window.
+            bool ButtonFitsScreen(UiButton button)
+            {
+                if (!PickActiveScreenButtons(sim, out _, out int imageW, out int imageH) || imageW <= 0 || imageH <= 0) return false;
+                if (button.Rect.Left < 0 || button.Rect.Top < 0 || button.Rect.Right > imageW || button.Rect.Bottom > imageH) return false;
+                var bounds = MenuScreenBounds(UiRouter.Active(sim), imageW, imageH, width, height);
+                return bounds.Left >= 0 && bounds.Top >= 0 && bounds.Right <= width && bounds.Bottom <= height;
+            }
         }
-    }
+    
+        /// <summary>Width and height of the last frame a review rendered; the frames handed to ShowsImageRegion come from it.</summary>
+        private static (int Width, int Height) _reviewFrameSize;
+
+        /// <summary>A region of a screen picture (drawn centred, as screens are) is readable in the review frame.</summary>
+        private static bool ShowsImageRegion(byte[] scene, byte[] image, int imageW, int imageH, Rectangle region)
+        {
+            var (width, height) = _reviewFrameSize;
+            var centred = CenterRect(imageW, imageH, width, height);
+            return ShowsImageRegion(scene, image, imageW, imageH, (centred.Left, centred.Top, centred.Right, centred.Bottom), region);
+        }
+
+        /// <summary>
+        /// A region of a HUD picture drawn at an NDC rectangle (x0, y0 bottom-left; x1, y1
+        /// top-right) is readable in the review frame: its light glyph pixels (nearly opaque, every
+        /// channel 125 or more and one 165 or more), sampled every second pixel, are found there,
+        /// more than 15 of them and 75% within 55 per channel in a 5x5 neighbourhood.
+        /// </summary>
+        private static bool ShowsImageRegion(byte[] scene, byte[] image, int imageW, int imageH, (float X0, float Y0, float X1, float Y1) rect, Rectangle region)
+        {
+            var (width, height) = _reviewFrameSize;
+            if (width <= 0 || height <= 0 || scene.Length < width * height * 4) return false;
+            int expected = 0, matched = 0;
+            for (int y = region.Top + 1; y < region.Bottom && y < imageH; y += 2)
+                for (int x = region.Left + 1; x < region.Right && x < imageW; x += 2)
+                {
+                    if (x < 0 || y < 0) continue;
+                    int p = (y * imageW + x) * 4;
+                    int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
+                    if (image[p + 3] < 240 || low < 125 || high < 165) continue;
+                    expected++;
+                    int sx = (int)((rect.X0 + 1f) * width / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * width / (2f * imageW));
+                    int sy = (int)((1f - rect.Y1) * height / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * height / (2f * imageH));
+                    bool found = false;
+                    for (int dy = -2; dy <= 2 && !found; dy++)
+                        for (int dx = -2; dx <= 2 && !found; dx++)
+                        {
+                            int fx = sx + dx, fy = sy + dy;
+                            if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
+                            int q = (fy * width + fx) * 4;
+                            found = Math.Abs(scene[q] - image[p]) <= 55 && Math.Abs(scene[q + 1] - image[p + 1]) <= 55 && Math.Abs(scene[q + 2] - image[p + 2]) <= 55;
+                        }
+                    if (found) matched++;
+                }
+            return expected > 15 && matched >= expected * 0.75f;
+        }
+}
 }

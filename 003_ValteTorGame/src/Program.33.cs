@@ -80,7 +80,7 @@ namespace ValteTor.Game
                     // Twelve fruit views are expected across the five registered sites, all still
                     // unripe and hanging.
                     Check($"{profile.Item1}/all-four-crops-have-real-growing-fruit", sim.FruitViews.Count == 12 && sim.FruitViews.All(f=>!f.Ripe && !f.Falling && !f.Grounded), ref checks, ref failures, report);
-                    Draw(0f, camera, sim, surface);
+                    Draw(0f, ref camera, sim, surface);
                     byte[] grow = Capture(root, "01-fruit-groeit", true, rgr, profile, sim, surface, camera);
 
                     // One 35-second step must be enough to ripen every hanging fruit without any
@@ -91,7 +91,7 @@ namespace ValteTor.Game
                     // The player stands 2.35 below and 1.2 behind the apple, so the click ray
                     // meets the fruit itself and no voxel.
                     sim.Player.Spawn(apple.Position + new Vector3(0, -(2.35f), -1.2f));
-                    Draw(0f, camera, sim, surface, apple.Position);
+                    Draw(0f, ref camera, sim, surface, apple.Position);
                     string hint = FruitContextHintLabel(sim, 1);
                     Check($"{profile.Item1}/ripe-fruit-has-real-picking-instructions", hint?.Contains("rijp", StringComparison.OrdinalIgnoreCase) == true, ref checks, ref failures, report);
                     byte[] ripe = Capture(root, "02-fruit-rijp-plukhint", true, rgr, profile, sim, surface, camera);
@@ -138,7 +138,7 @@ namespace ValteTor.Game
                     {
                         var fruit = sim.FruitViews.First(f=>f.Grounded);
                         bool clicked = false;
-                        int before = sim.FruitCollected;
+                        int collectedBefore = sim.FruitCollected;
                         int groundedBefore = sim.FruitViews.Count(f => f.Grounded);
                         // First four axis-aligned spots one block away are tried, then four
                         // diagonal spots 0.8 away. The first clear spot from which a click removes
@@ -152,7 +152,7 @@ namespace ValteTor.Game
                             // A pick only counts if FruitCollected rose by exactly one and exactly
                             // one grounded fruit disappeared. A double pick or a miss leaves
                             // clicked false.
-                            if (sim.FruitCollected==before+1 && sim.FruitViews.Count(f=>f.Grounded)==groundedBefore-1) { clicked = true; break; }
+                            if (sim.FruitCollected==collectedBefore+1 && sim.FruitViews.Count(f=>f.Grounded)==groundedBefore-1) { clicked = true; break; }
                         }
                         Check($"{profile.Item1}/actual-world-click-picks-one-fruit-from-a-clear-standing-point/{CraftingDb.ItemNames[fruit.ItemId]}-{fruit.Id}", clicked, ref checks, ref failures, report);
                         if (!clicked) break; actualClicks++;
@@ -161,7 +161,7 @@ namespace ValteTor.Game
                     Check($"{profile.Item1}/picked-fruit-removed-from-world", !sim.FruitViews.Any(f => f.Grounded), ref checks, ref failures, report);
 
                     sim.Player.Spawn(sim.TrainCartPos + new Vector3(-1.2f, 0, 0));
-                    Draw(0f, camera, sim, surface, sim.TrainCartPos + new Vector3(0f, 0.25f, -0.65f), sim.TrainCartPos + new Vector3(3f, 2.7f, -4.4f));
+                    Draw(0f, ref camera, sim, surface, sim.TrainCartPos + new Vector3(0f, 0.25f, -0.65f), sim.TrainCartPos + new Vector3(3f, 2.7f, -4.4f));
                     byte[] emptyChest = Capture(root, "05-treinkist-leeg", true, rgr, profile, sim, surface, camera);
                     Check($"{profile.Item1}/actual-main-world-rightclick-opens-empty-train-chest-with-no-voxel-hit",
                         ClickFruit(sim, surface, camera, sim.TrainCartPos + new Vector3(0,.5f,0), "empty-train-main-world-click", profile) && sim.ChestOpen && sim.ChestPosKey == -24L, ref checks, ref failures, report);
@@ -188,7 +188,7 @@ namespace ValteTor.Game
                     // the next check then fails on drive reaching 700.
                     while (drive<700 && Vector3.DistanceSquared(sim.TrainCartPos,new Vector3(220.5f,41.5f,216.5f))>6.3f*6.3f) { sim.Update(new FrameInput{HotbarSet=-1,MoveF=1}, 1/60f); drive++; }
                     Check($"{profile.Item1}/real-train-physics-transports-fruit-along-real-rails", drive>0 && drive<700 && Vector3.DistanceSquared(before,sim.TrainCartPos)>5, ref checks, ref failures, report);
-                    Draw(0f, camera, sim, surface, sim.TrainCartPos + new Vector3(0f, 0.25f, -0.65f), sim.TrainCartPos + new Vector3(3f, 2.7f, -4.4f));
+                    Draw(0f, ref camera, sim, surface, sim.TrainCartPos + new Vector3(0f, 0.25f, -0.65f), sim.TrainCartPos + new Vector3(3f, 2.7f, -4.4f));
                     Capture(root, "08-fruittrein-onderweg", true, rgr, profile, sim, surface, camera);
                     // The cargo centre must move by more than sqrt(5) while keeping its distance
                     // to the cart within 0.01. Fruit left behind would break that fixed offset.
@@ -201,8 +201,8 @@ namespace ValteTor.Game
                     for (int brake = 0; brake < 360 && MathF.Abs(sim.TrainCartSpeed) > .05f; brake++) sim.Update(new FrameInput { HotbarSet = -1 }, 1/60f);
                     sim.InTrain = false;
                     sim.Player.Spawn(new Vector3(222f, 41f, 216.5f));
-                    ResetWorldView(sim, camera);
-                    Draw(0f, camera, sim, surface, new Vector3(220.5f,41.5f,216.5f));
+                    ResetWorldView(sim, ref camera);
+                    Draw(0f, ref camera, sim, surface, new Vector3(220.5f,41.5f,216.5f));
                     hint = FruitContextHintLabel(sim, 1);
                     Check($"{profile.Item1}/factory-hint-names-direct-click-and-free-cursor", hint?.Contains("Rechtsklik: gebruiken", StringComparison.Ordinal) == true && hint.Contains("Tab: muis vrij", StringComparison.Ordinal), ref checks, ref failures, report);
                     // The mode is computed the same way as a real Tab press. The flag passed says
@@ -317,6 +317,210 @@ namespace ValteTor.Game
             report.AppendLine(result); Console.WriteLine(result); File.WriteAllText(Path.Combine(folder, "fruit-render-smoke.txt"), report.ToString(), new UTF8Encoding(false));
             // The process exit code is 0 only when every check passed.
             return failures == 0 ? 0 : 1;
+
+            // ---- Helpers of the fruit self-test ----
+
+            static void Check(string label, bool ok, ref int checks, ref int failures, StringBuilder report)
+            {
+                checks++;
+                if (!ok) failures++;
+                report.AppendLine(label + ": " + (ok ? "OK" : "FAIL"));
+            }
+            // Looks from eye (or, without one, from the player's own eyes) at target (or, without
+            // one, at the middle of the test orchard) and makes that view the game's camera, so the
+            // player's aim and target follow it; dt first runs the fruit clock.
+            static void Draw(float dt, ref Camera camera, Simulation sim, OffscreenSurface surface, Vector3? target = null, Vector3? eye = null)
+            {
+                if (dt > 0f) sim.UpdateFruitLogistics(dt);
+                var from = eye ?? sim.Player.Eye;
+                var at = target ?? new Vector3(210.5f, 42.5f, 210.5f);
+                var look = at - from;
+                camera.Eye = from;
+                camera.Yaw = MathF.Atan2(look.X, look.Z);
+                camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.25f, new Vector2(look.X, look.Z).Length()));
+                sim.Camera = camera;
+                // The aim of a player standing at the eye reaches at least the looked-at point.
+                sim.Target = eye is null
+                    ? VoxelRay.Cast(sim.World, camera.Eye, camera.Forward, MathF.Max(sim.Reach, look.Length() + 1f))
+                    : VoxelRay.Cast(sim.World, sim.Player.Eye, Vector3.Normalize(at - sim.Player.Eye), MathF.Max(sim.Reach, Vector3.Distance(sim.Player.Eye, at) + 1f));
+            }
+
+            // A plain camera (far plane 45) at the player's eyes becomes the game's view again.
+            static void ResetWorldView(Simulation sim, ref Camera camera)
+            {
+                camera = Camera.Default;
+                camera.Far = 45f;
+                camera.Eye = sim.Player.Eye;
+                sim.Camera = camera;
+                sim.Target = VoxelRay.Cast(sim.World, camera.Eye, camera.Forward, sim.Reach);
+            }
+            // Renders the scene as the observer camera sees it (twice, cloud time pinned) and saves
+            // root/name.png. With the HUD, the selected item, the toast and the context hint are
+            // built as the game shows them: a cake, fruit or device prompt takes the place of the
+            // plain hint text. The game's own camera is restored afterwards.
+            static byte[] Capture(string root, string name, bool hud, WorldRenderer renderer, (string, int, int, int) profile,
+                Simulation sim, OffscreenSurface surface, Camera camera)
+            {
+                if (hud)
+                {
+                    var selected = BuildPlayerSelectedItemHudImage(sim, sim.Selected, sim.HotbarIndex, 1, out int sw, out int sh);
+                    if (selected != null) renderer.SetSelectedItemImage(1, selected, sw, sh);
+                    string? cake = CakeContextHintLabel(sim, 1), fruit = FruitContextHintLabel(sim, 1), circuit = CircuitSettingsHintLabel(sim);
+                    bool prompt = cake != null || fruit != null || circuit != null;
+                    var hint = BuildInteractHintImage(prompt ? string.Empty : sim.InteractHint, 900, P, out int hw, out int hh, false, false, null, null, circuit, cake, fruit, null);
+                    renderer.SetInteractHintImage(hint, hw, hh);
+                    if (sim.LastCraftVisible) renderer.SetMessageImage(BuildMessageToastImage(sim.LastCraft, out int mw, out int mh), mw, mh, UiRouter.MessageAboveModal(sim));
+                    else renderer.ClearMessageImage();
+                }
+                var gameCamera = sim.Camera;
+                sim.Camera = camera;
+                try
+                {
+                    renderer.Prewarm(sim.World, camera.Eye, camera.Far);
+                    for (int pass = 0; pass < 2; pass++)
+                    {
+                        renderer.SetCloudTimeForHarness(40f);
+                        renderer.RenderPass(surface, sim, hud, 0, 0, profile.Item2, profile.Item3, true, true);
+                    }
+                }
+                finally { sim.Camera = gameCamera; }
+                var pixels = surface.Capture();
+                SaveRgbaAsPng(pixels, profile.Item2, profile.Item3, Path.Combine(root, name + ".png"));
+                return pixels;
+            }
+
+            // Builds the open screen (storage menu or book), hands it to the renderer and captures the frame.
+            static byte[] CaptureMenu(string root, string name, WorldRenderer renderer, (string, int, int, int) profile,
+                Simulation sim, OffscreenSurface surface, Camera camera)
+            {
+                UiRouter.EnforceExclusive(sim);
+                var screen = BuildActiveScreenImage(sim, KitSettings, out int w, out int h);
+                SetActiveScreenImage(renderer, UiRouter.Active(sim), screen, w, h);
+                return Capture(root, name, true, renderer, profile, sim, surface, camera);
+            }
+
+            // The block book is a screen like any other: built, handed over and captured.
+            static byte[] CaptureBook(string root, string name, WorldRenderer renderer, (string, int, int, int) profile,
+                Simulation sim, OffscreenSurface surface, Camera camera) =>
+                CaptureMenu(root, name, renderer, profile, sim, surface, camera);
+
+            // Pixels inside the region whose summed RGB difference exceeds 40.
+            static int DifferentPixels(byte[] first, byte[] second, Rectangle region, (string, int, int, int) profile)
+            {
+                var area = Rectangle.Intersect(region, new Rectangle(0, 0, profile.Item2, profile.Item3));
+                int changed = 0;
+                for (int y = area.Top; y < area.Bottom; y++)
+                    for (int x = area.Left; x < area.Right; x++)
+                    {
+                        int p = (y * profile.Item2 + x) * 4;
+                        if (Math.Abs(first[p] - second[p]) + Math.Abs(first[p + 1] - second[p + 1]) + Math.Abs(first[p + 2] - second[p + 2]) > 40) changed++;
+                    }
+                return changed;
+            }
+
+            // The window rectangle that a world box covers in the camera's view, clipped to the frame.
+            static Rectangle FruitCenterScreenRegion(Vector3 min, Vector3 max, Camera camera, (string, int, int, int) profile)
+            {
+                var viewProjection = camera.View * camera.Proj((float)profile.Item2 / profile.Item3);
+                float left = float.PositiveInfinity, top = float.PositiveInfinity, right = float.NegativeInfinity, bottom = float.NegativeInfinity;
+                for (int corner = 0; corner < 8; corner++)
+                {
+                    var point = new Vector3((corner & 1) == 0 ? min.X : max.X, (corner & 2) == 0 ? min.Y : max.Y, (corner & 4) == 0 ? min.Z : max.Z);
+                    var clip = Vector4.Transform(new Vector4(point, 1f), viewProjection);
+                    if (clip.W <= 0.01f) continue;
+                    float x = (1f + clip.X / clip.W) * profile.Item2 * 0.5f, y = (1f - clip.Y / clip.W) * profile.Item3 * 0.5f;
+                    left = MathF.Min(left, x); right = MathF.Max(right, x);
+                    top = MathF.Min(top, y); bottom = MathF.Max(bottom, y);
+                }
+                if (!float.IsFinite(left + right + top + bottom)) return Rectangle.Empty;
+                return Rectangle.Intersect(Rectangle.FromLTRB((int)MathF.Floor(left), (int)MathF.Floor(top), (int)MathF.Ceiling(right), (int)MathF.Ceiling(bottom)),
+                    new Rectangle(0, 0, profile.Item2, profile.Item3));
+            }
+            // The player turns from where they stand to look at the point and right-clicks as in the
+            // game (cake, fruit, then block use). The observer camera is left as it was. Returns
+            // whether the click did something; the attempt is logged under its name.
+            static bool ClickFruit(Simulation sim, OffscreenSurface surface, Camera camera, Vector3 point, string name, (string, int, int, int) profile)
+            {
+                var look = Camera.Default;
+                look.Far = camera.Far;
+                look.Eye = sim.Player.Eye;
+                var direction = point - look.Eye;
+                look.Yaw = MathF.Atan2(direction.X, direction.Z);
+                look.Pitch = MathF.Atan2(direction.Y, MathF.Max(0.001f, new Vector2(direction.X, direction.Z).Length()));
+                sim.Camera = look;
+                sim.Target = VoxelRay.Cast(sim.World, look.Eye, look.Forward, sim.Reach);
+                bool handled = UiRouter.Active(sim) == ScreenId.None && TryHandleWorldUseClick(sim);
+                UiRouter.EnforceExclusive(sim);
+                Console.WriteLine($"{profile.Item1}/click {name}: distance={direction.Length():F2} voxel-hit={sim.Target.Hit} handled={handled}");
+                return handled;
+            }
+            // Clicks the button with exactly this label where the open screen shows it: its centre is
+            // mapped to window pixels and back through the screen's hit test; only a hit on that
+            // button is invoked.
+            static bool Click(Simulation sim, string label, (string, int, int, int) profile) =>
+                ClickScreenButton(sim, profile, button => button.Label == label);
+
+            // The same physical click on the first button whose label contains the text.
+            static bool ClickContaining(Simulation sim, string text, (string, int, int, int) profile) =>
+                ClickScreenButton(sim, profile, button => button.Label != null && button.Label.Contains(text, StringComparison.OrdinalIgnoreCase));
+
+            static bool ClickScreenButton(Simulation sim, (string, int, int, int) profile, Func<UiButton, bool> wanted)
+            {
+                var screen = UiRouter.Active(sim);
+                BuildActiveScreenImage(sim, KitSettings, out _, out _);
+                if (!PickActiveScreenButtons(sim, out var buttons, out int imageW, out int imageH) || buttons == null || imageW <= 0 || imageH <= 0) return false;
+                var target = buttons.FirstOrDefault(button => button.OnClick != null && wanted(button));
+                if (target == null) return false;
+                var bounds = MenuScreenBounds(screen, imageW, imageH, profile.Item2, profile.Item3);
+                int px = bounds.Left + (int)((target.Rect.Left + target.Rect.Width / 2f) * bounds.Width / imageW);
+                int py = bounds.Top + (int)((target.Rect.Top + target.Rect.Height / 2f) * bounds.Height / imageH);
+                if (!MenuPointToOverlay(sim, px, py, imageW, imageH, profile.Item2, profile.Item3, out int ox, out int oy)) return false;
+                var hit = buttons.FirstOrDefault(button => button.Rect.Contains(ox, oy));
+                if (!ReferenceEquals(hit, target)) return false;
+                UiRouter.InvokeButton(sim, KitSettings, target);
+                return true;
+            }
+
+            // The player's body fits standing at this spot: free at feet and head height, on solid ground.
+            static bool StandingSpotClear(Simulation sim, Vector3 feet)
+            {
+                foreach (var (dx, dz) in new[] { (-Player.HalfW, -Player.HalfW), (Player.HalfW, -Player.HalfW), (-Player.HalfW, Player.HalfW), (Player.HalfW, Player.HalfW) })
+                {
+                    int x = (int)MathF.Floor(feet.X + dx), z = (int)MathF.Floor(feet.Z + dz), y = (int)MathF.Floor(feet.Y);
+                    if (sim.World.IsSolid(x, y, z) || sim.World.IsSolid(x, y + 1, z)) return false;
+                }
+                return sim.World.IsSolid((int)MathF.Floor(feet.X), (int)MathF.Floor(feet.Y) - 1, (int)MathF.Floor(feet.Z));
+            }
+            // The hint text in the region reached the frame: its bright pixels (nearly opaque, every
+            // channel 125 or more and one 165 or more), sampled every second pixel, are projected
+            // through the hint's NDC rectangle; more than 15 of them, 75% found within 55 per channel.
+            static bool FruitFactoryMessageIsActuallyReadable(byte[] frame, byte[] image, int imageW, int imageH,
+                (float X0, float Y0, float X1, float Y1) rect, Rectangle region, (string, int, int, int) profile)
+            {
+                int width = profile.Item2, height = profile.Item3, expected = 0, matched = 0;
+                for (int y = region.Top + 1; y < region.Bottom && y < imageH; y += 2)
+                    for (int x = region.Left + 1; x < region.Right && x < imageW; x += 2)
+                    {
+                        int p = (y * imageW + x) * 4;
+                        int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
+                        if (image[p + 3] < 240 || low < 125 || high < 165) continue;
+                        expected++;
+                        int sx = (int)((rect.X0 + 1f) * width / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * width / (2f * imageW));
+                        int sy = (int)((1f - rect.Y1) * height / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * height / (2f * imageH));
+                        bool found = false;
+                        for (int dy = -2; dy <= 2 && !found; dy++)
+                            for (int dx = -2; dx <= 2 && !found; dx++)
+                            {
+                                int fx = sx + dx, fy = sy + dy;
+                                if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
+                                int q = (fy * width + fx) * 4;
+                                found = Math.Abs(frame[q] - image[p]) <= 55 && Math.Abs(frame[q + 1] - image[p + 1]) <= 55 && Math.Abs(frame[q + 2] - image[p + 2]) <= 55;
+                            }
+                        if (found) matched++;
+                    }
+                return expected > 15 && matched >= expected * 0.75f;
+            }
         }
-    }
+    
+}
 }

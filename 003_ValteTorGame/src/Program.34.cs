@@ -33,7 +33,7 @@ internal static partial class Program
         // The town colliders must install before any camera or action test runs; otherwise the
         // smoke fails at once.
         if (!RealTownPack.InstallColliders()) throw new InvalidOperationException("Real LEGO town metadata unavailable."); // PUSH-GREEN-NO: production smoke fails before camera/action tests if the LEGO town did not install.
-        var sim = new Simulation(94071, 128, 1, edition: WorldEdition.PlanetaryAllProps, planetaryBodyCount: 9)
+        var sim = new Simulation(94071, 128, 1, edition: WorldEdition.Parts, partsLayoutVersion: 9)
         { WelcomeOpen = false };
         AuditAllesDicht(sim); // PUSH-GREEN-NO: prove before rendering that every required catalog family is in the real world.
         sim.EnablePlanetaryRoundWorld();
@@ -41,7 +41,7 @@ internal static partial class Program
         sim.Weather.ForceState(Weather.Kind.Clear);
         sim.Weather.Locked = true; // stay clear for the whole smoke run
 
-        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.PlanetaryAllProps), preferHardware: false);
+        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts), software: false);
         using var renderer = new WorldRenderer(graphics) { FarBoats = false };
         using var surface = new OffscreenSurface(graphics, 1280, 720);
         foreach (var venue in GardenVenuePlan.All)
@@ -102,7 +102,7 @@ internal static partial class Program
             renderer.PrewarmPlanetary(sim);
             // Renders three passes before capturing the screenshot.
             for (int i = 0; i < 3; i++)
-                renderer.RenderPass(surface, sim, firstPerson: true, 0, 0, 1280, 720, upscale: true, worldUi: true);
+                renderer.RenderPass(surface, sim, hud: true, 0, 0, 1280, 720, clearTarget: true, isPrimaryViewport: true);
             SaveRgbaAsPng(surface.Capture(), 1280, 720, Path.Combine(directory, venue.Id + "-3D.png"));
             evidence.AppendLine($"{venue.Id}: F1 route, X at the station, action held " +
                 $"(style {played.Style}, charging {earlyCharging}, meter {earlyPower:0.00}), production 3D scene OK · {sim.GardenProgressFor(1)} · {sim.LastCraft}");
@@ -207,7 +207,7 @@ internal static partial class Program
         try
         {
         if (!RealTownPack.InstallColliders()) throw new InvalidOperationException("Published LEGO town metadata unavailable.");
-        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.PlanetaryAllProps), false);
+        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts), false);
         using var renderer = new WorldRenderer(graphics) { FarBoats = false };
         using var surface = new OffscreenSurface(graphics, 1280, 720);
         WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, 96);
@@ -216,15 +216,15 @@ internal static partial class Program
         {
             try
             {
-            var spec = BrickRealTownPlan.ImportedTrains.Single(train => train.ModelId == modelId);
-            var sim = new Simulation(94071, 128, 2, edition: WorldEdition.PlanetaryAllProps, planetaryBodyCount: 9) { WelcomeOpen = false };
+            var spec = BrickRealTownPlan.ImportedTrains.Single(train => train.Model == modelId);
+            var sim = new Simulation(94071, 128, 2, edition: WorldEdition.Parts, partsLayoutVersion: 9) { WelcomeOpen = false };
             AuditAllesDicht(sim);
             sim.MiniGamesEnabled = false; sim.SelectEmptyHands(1);
             sim.Time.Day = 0.45f; sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true;
             sim.EnablePlanetaryRoundWorld();
             sim.Update(new FrameInput { HotbarSet = -1 }, 0.05f);
             var world = sim.World; var pack = RealTownPack.Shared;
-            int building = Array.FindIndex(BrickRealTownPlan.Buildings, item => item.ModelId == modelId && item.Role == "imported-fixed-train");
+            int building = Array.FindIndex(BrickRealTownPlan.Buildings, item => item.Model == modelId);
             // The model must have both an imported-fixed-train placement and a registered ride;
             // without either there is nothing to board.
             if (building < 0 || !world.TryGetRealTownRide(modelId, out int rideIndex, out var stationAt, out var movingRails))
@@ -237,7 +237,15 @@ internal static partial class Program
             if (moving.Count == 0 || moving.Any(i => (uint)i >= cad.Instances.Length)) throw new InvalidOperationException("Invalid original car ownership.");
             var fixedSources = FixedSources(modelId, spec.Family, moving);
             ulong fixedBefore = FixedHash(fixedSources), sourceBefore = SourceHash(cad);
-            World.RealTownRideCarPose[] Orders() => world.RealTownRideCarOrder(rideIndex, sim.Time.Elapsed);
+            var scene = new lj { sim = sim, world = world, pack = pack, cad = cad, source = source, spec = spec, building = building, partnerBuilding = -1 };
+            var receipt = new lg { directory = run.directory, json = run.json }; var frames = new lh { renderer = renderer, surface = surface };
+            World.RealTownRideCarPose[] Orders() => scene.fcv();
+            Vector3 At(Vector3 target) => scene.fcy(target);
+            void Act(bool x, bool c) => scene.fcu(x, c);
+            ulong FrameHash(World.RealTownRideCarPose[] cars) => scene.fdf(cars);
+            object TestObserverState() => scene.fdd();
+            object OutsideObserverState() => scene.fda(ref receipt, ref frames);
+            string WriteObserverFrame(string tag) => scene.fcz(tag, ref receipt, ref frames);
             var first = Orders()[0];
             var stationWorld = At(stationAt);
             var frontOpenRail = first.Position + Vector3.UnitY;
@@ -262,8 +270,9 @@ internal static partial class Program
             // Maps the occupied seat code to a car slot: for example a code of 42 gives (42 % 64 -
             // 32) % 8 = 10 % 8 = 2, so the rider sits in car 2 of the first train.
             int carIndex = (occupied % 64 - 32) % 8;
-            var boardedRider = Orders().Single(order => order.Rider == 1);
+            var boardedRider = Orders().Single(order => order.Train == 0 && order.Car == carIndex);
             var boardedCar = source.Trains[0][carIndex];
+            scene.carIndex = carIndex; scene.carSource = boardedCar;
             var move = Move(boardedCar, boardedRider);
             // Picks the source seat whose authored position, carried by the car's current move,
             // lands nearest the actual seated point; the distance check below then rejects
@@ -271,6 +280,7 @@ internal static partial class Program
             int ownedSeat = Enumerable.Range(0, boardedCar.Seats.Length).OrderBy(seat =>
                 Vector3.Distance(Vector3.Transform(boardedCar.Seats[seat].At, move), seatedAt)).First();
             float chairDistance = Vector3.Distance(Vector3.Transform(boardedCar.Seats[ownedSeat].At, move), seatedAt);
+            scene.seatIndex = ownedSeat;
             // Boarding must use a free chair: a seat already taken in the source or marked
             // occupied in the spec means an authored passenger was displaced.
             if (boardedCar.Seats[ownedSeat].Taken || spec.Cars[carIndex].Seats[ownedSeat].Occupied || chairDistance > 0.025f)
@@ -279,7 +289,8 @@ internal static partial class Program
             // A coupled departure may share a body point at the platform, so the
             // seat has to travel at least 0.75 m: PUSH-GREEN-NO.
             string partner = modelId == "library-10020-1" ? "library-10022-1" : modelId == "library-10022-1" ? "library-10020-1" : null;
-            int partnerBuilding = partner == null ? -1 : Array.FindIndex(BrickRealTownPlan.Buildings, item => item.ModelId == partner && item.Role == "imported-fixed-train");
+            int partnerBuilding = partner == null ? -1 : Array.FindIndex(BrickRealTownPlan.Buildings, item => item.Model == partner);
+            scene.fcn = (modelId, partner); scene.partnerBuilding = partnerBuilding;
             Vector3? partnerStation = partnerBuilding < 0 ? null : world.RealTownRideCars.First(c => c.Building == partnerBuilding).Position;
             var observerBefore = TestObserverState();
             Vector3 seatBaseline = seatedAt;
@@ -376,15 +387,18 @@ internal static partial class Program
         catch (Exception error) { run.failures.Add(error.ToString()); File.WriteAllText(Path.Combine(run.directory, "failure.txt"), error.ToString()); return 1; }
     }
 
-    /// <summary>Complete fixed rail/platform geometry, captured beside the train.</summary>
-    private struct ImportedTrainSmokeFixedSource
+    private static void WriteEvidence(ref ImportedTrainSmokeRun run)
     {
-        public string Model; public int Building; public int[] Instances;
+        var receipt = new lg { directory = run.directory, json = run.json, complete = run.complete, failures = run.failures,
+            subjects = new List<object>(run.subjects), evidence = run.evidence };
+        bdd(ref receipt);
     }
 
     private static ImportedTrainSmokeFixedSource[] FixedSources(string model, string family, HashSet<int> moving)
     {
         var pack = RealTownPack.Shared; var result = new System.Collections.Generic.List<ImportedTrainSmokeFixedSource>();
+        var state = new lk { pack = pack, result = result };
+        void AddFixedSource(string id, HashSet<int> skip) => bde(id, skip, ref state);
         AddFixedSource(model, moving);
         // These families get one shared scenery rail; santa-fe gets its railway and station. The
         // train model itself is always added first, so result is never empty after that call.
@@ -421,9 +435,9 @@ internal static partial class Program
     private static void Mix(ref ulong hash, int index, RealTownPack.Instance instance, Matrix4x4 m)
     {
         // The instance index is hashed too, so swapping two identical instances changes the hash.
-        MixUInt(ref hash, (uint)index); MixUInt(ref hash, (uint)instance.Part); MixUInt(ref hash, instance.Colour);
-        MixFloat(ref hash, m.M11); MixFloat(ref hash, m.M12); MixFloat(ref hash, m.M13); MixFloat(ref hash, m.M21);
-        MixFloat(ref hash, m.M22); MixFloat(ref hash, m.M23); MixFloat(ref hash, m.M31); MixFloat(ref hash, m.M32);
-        MixFloat(ref hash, m.M33); MixFloat(ref hash, m.M41); MixFloat(ref hash, m.M42); MixFloat(ref hash, m.M43);
+        bdf(ref hash, (uint)index); bdf(ref hash, (uint)instance.Part); bdf(ref hash, instance.Colour);
+        bdg(ref hash, m.M11); bdg(ref hash, m.M12); bdg(ref hash, m.M13); bdg(ref hash, m.M21);
+        bdg(ref hash, m.M22); bdg(ref hash, m.M23); bdg(ref hash, m.M31); bdg(ref hash, m.M32);
+        bdg(ref hash, m.M33); bdg(ref hash, m.M41); bdg(ref hash, m.M42); bdg(ref hash, m.M43);
     }
 }

@@ -6,7 +6,7 @@ using System.Numerics;
 using System.Reflection;
 using System.Windows.Forms;
 using ValteTor.Core;
-using ValteTor.Core.World;
+using static ValteTor.Core.World;
 using ValteTor.Render;
 
 namespace ValteTor.Game;
@@ -78,7 +78,7 @@ static partial class Program
         renderer.SetInteractHintImage(new byte[4], 1, 1);
         foreach (var (block, name) in new (BlockType Block, string Name)[]
         {
-            (BlockType.Grass, "01-gras"), (BlockType.OakPlanks, "02-eikenhout"), (BlockType.Table, "03-tafel")
+            (BlockType.Grass, "01-gras"), (BlockType.OakPlanks, "02-eikenhout"), (BlockType.Tafel, "03-tafel")
         })
         {
             sim.Update(new FrameInput { HotbarSet = PlaceableRegistry.IndexOfBlock(block) }, 1f / 60f);
@@ -110,7 +110,7 @@ static partial class Program
             // The player must own the table before TakeCraftedToHand can select it.
             sim.Inventory[table] = 2;
             check(sim.TakeCraftedToHand(table), "actual-inventory-action-selects-owned-crafted-table");
-            ReviewItem("06-zelfgemaakte-tafel", sim.SelectedCraftedName, ChunkMesher.BuildItemPreview(BlockType.Table, device.Atlas).OpaqueIdx.Count, false);
+            ReviewItem("06-zelfgemaakte-tafel", sim.SelectedCraftedName, ChunkMesher.BuildItemPreview(BlockType.Tafel, device.Atlas).OpaqueIdx.Count, false);
             sim.ClearCraftedHand();
         }
 
@@ -121,6 +121,19 @@ static partial class Program
             string expected = name.Split('-')[1];
             check(selectedName != null && selectedName.Contains(expected, StringComparison.OrdinalIgnoreCase) && indices > 0, "real-" + name + "-model-visible-in-builder");
             Capture(folder, profile, name, surface, renderer, sim, width, height, rendering3D: rendering3D);
+        }
+
+        // Draws the player's own view (twice, cloud time pinned) and saves it as profile-name.png;
+        // a 3D build plan is shown with the HUD, the others as the bare view of the hand.
+        static void Capture(string folder, string profile, string name, OffscreenSurface surface, WorldRenderer renderer, Simulation sim, int width, int height, bool rendering3D)
+        {
+            renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
+            for (int pass = 0; pass < 2; pass++)
+            {
+                renderer.SetCloudTimeForHarness(40f);
+                renderer.RenderPass(surface, sim, rendering3D, 0, 0, width, height, true, true);
+            }
+            SaveRgbaAsPng(surface.Capture(), width, height, Path.Combine(folder, profile + "-" + name + ".png"));
         }
     }
 

@@ -66,7 +66,7 @@ internal static partial class Program
                 World.InstallRealTownColliders(new MemoryStream(File.ReadAllBytes(colliders)));
                 Phase("town colliders");
             }
-            session.InitializeRoundState(94071, 256, 3, WorldEdition.MetropolisLinked, 9);
+            session.InitializeRoundState(94071, 256, 3, WorldEdition.Parts, 9);
             Phase("parts world");
             Simulation.ReleaseAttractionShapes();
             session.CaptureForLocal(1);

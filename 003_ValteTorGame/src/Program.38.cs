@@ -38,7 +38,7 @@ static partial class Program
 
         try
         {
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Smooth));
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Classic));
             using var renderer = new WorldRenderer(graphics) { FarBoats = false };
             Check(!graphics.IsWarp, "hardware-d3d11");
             // A land the renderer can draw; the surface only has to exist.
@@ -159,13 +159,13 @@ static partial class Program
             if (!RealTownPack.InstallColliders())
                 throw new InvalidOperationException("Real LEGO town metadata unavailable.");
 
-            var sim = new Simulation(94071, 128, 3, null, WorldEdition.Real, 0, CityLandscapeTemplate.Hills);
+            var sim = new Simulation(94071, 128, 3, null, WorldEdition.Parts, 0, CityLandscapeTemplate.Hills);
             var land = sim.World.Landscape;
             var spawn = sim.SpawnPos;
 
             // 10185 (Grand Hotel) in the open, south of the spawn.
             Vector3 hmin = default, hmax = default;
-            if (!World.TryGetRealTownModelBounds("10185", ref hmin, ref hmax))
+            if (!World.TryGetRealTownModelBounds("10185", out hmin, out hmax))
                 throw new InvalidOperationException("10185 is not in the model pack.");
             // The set is offset so the centre of its bounds lies on the spawn's X and 32 units
             // further along Z. Rounding keeps its origin on a whole unit.
@@ -194,22 +194,22 @@ static partial class Program
 
             // Any reason the spot is blocked is read before placing, so it appears in the check
             // label if the placement fails.
-            string blocked = sim.World.PlacedTownSetBlocked("10185", hotelOrigin);
+            string blocked = sim.World.PlacedTownSetBlocked("10185", hotelOrigin, 0);
             var lastSet = sim.World.PlaceTownSet("10185", hotelOrigin, 0);
             Check(World.IsPlacedTownSetBuilding(lastSet), $"built/set 10185 placed at {hotelOrigin} {blocked}");
 
             (float, float, CityPropKind, int)[] propAt =
             {
-                (-15f, -9f, CityPropKind.Oak, 2), (15f, -8f, CityPropKind.Pumpkin, 2),
-                (-18f, 6f, CityPropKind.Conifer, 2), (17f, 7f, CityPropKind.Farm, 1),
-                (7f, -16f, CityPropKind.Triumph, 0),
+                (-15f, -9f, CityPropKind.TreeRound, 2), (15f, -8f, CityPropKind.TreeAutumn, 2),
+                (-18f, 6f, CityPropKind.TreeFir, 2), (17f, 7f, CityPropKind.TreeFruit, 1),
+                (7f, -16f, CityPropKind.TreePoplar, 0),
             };
             // `why` is shared by all five props; each label shows the reason left by that TryAdd
             // call.
             string why = null;
             foreach (var (px, pz, t, v) in propAt)
                 Check(sim.World.Scenery.TryAdd(new CityProp(0, t, (byte)v,
-                    (int)((hotelCenter.X + px) * 2), -1, (int)((hotelCenter.Y + pz) * 2)), ref why), $"built/{t} {why}");
+                    (int)((hotelCenter.X + px) * 2), -1, (int)((hotelCenter.Y + pz) * 2), 0), out why), $"built/{t} {why}");
 
             var firstSave = Path.Combine(directory, "own-city.save");
             Check(SaveGame.TrySave(sim, firstSave, out string savedWhy), $"save/written {savedWhy}");
@@ -277,7 +277,7 @@ static partial class Program
             BuildPartPlacesImage(reopened, 1100, BlockBookHeight(), out _, out _);
             Check(true, "ui/parts-guide-draws");
 
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Real),
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts),
                 Environment.GetEnvironmentVariable("FUNCRAFT_SMOKE_WARP") == "1");
             using var renderer = new WorldRenderer(graphics) { ShowFirstPersonHand = false, FarBoats = false };
             using var surface = new OffscreenSurface(graphics, 1600, 900);
@@ -286,6 +286,26 @@ static partial class Program
             string device = $"D3D11={(graphics.IsWarp ? "WARP" : "hardware")}; adapter {graphics.AdapterDescription}";
             Console.WriteLine(device);
             report.AppendLine(device);
+            Simulation shot = null;
+            void Shoot(Simulation world, string name, bool hud)
+            {
+                shot = world;
+                renderer.PrepareWorldEdition(world);
+                renderer.SetCloudTimeForHarness(40f);
+                renderer.PrewarmPlanetary(world);
+                for (int pass = 0; pass < 3; pass++) renderer.RenderPass(surface, world, hud, 0, 0, 1600, 900, true, true);
+                SaveRgbaAsPng(surface.Capture(), 1600, 900, Path.Combine(directory, name + ".png"));
+                report.AppendLine($"shot {name}: town prototypes {renderer.RealTownPrototypeCount}, instances {renderer.LastRealTownInstances}, draws {renderer.LastRealTownDrawCalls}, triangles {renderer.LastRealTownTriangles}");
+            }
+            // Times four more frames of the last shot's view, so a slow frame shows in the report.
+            void ShootSlow(string tag)
+            {
+                var clock = Stopwatch.StartNew();
+                for (int frame = 0; frame < 4; frame++) renderer.RenderPass(surface, shot, false, 0, 0, 1600, 900, true, true);
+                report.AppendLine($"{tag}/frame-ms {clock.Elapsed.TotalMilliseconds / 4:0.0}");
+            }
+            Vector3 WalkedPosition() => reopened.Planetary.Legacy.TryToOriginal(reopened.Planetary.Actor(1).Walker.Feet, out var feet, out _)
+                ? feet : new Vector3(float.NaN);
 
             // The hotel's floor top, used as the expected standing height.
             float slabAfter = baseH + 1;
@@ -306,7 +326,7 @@ static partial class Program
             // The hotel's walk gate: the surface is standable and the bricks
             // block the player in front of the set.
             Vector3 setMin = default, setMax = default;
-            World.TryGetPlacedTownSetBox("10185", hotelOrigin, 0, ref setMin, ref setMax);
+            World.TryGetPlacedTownSetBox("10185", hotelOrigin, 0, out setMin, out setMax);
             // The player starts 6 units before the set's low-Z face, 0.2 above the floor, so it
             // drops a little and lands.
             var walkPos = new Vector3(hotelCenter.X, slabAfter + 0.2f, setMin.Z - 6f);
@@ -351,7 +371,7 @@ static partial class Program
             if (only != "own")
             {
                 // ---- The Real town world, rendered with the same renderer.
-                var prime = new Simulation(94071, 128, 3, edition: WorldEdition.Real)
+                var prime = new Simulation(94071, 128, 3, edition: WorldEdition.Parts)
                 {
                     WelcomeOpen = false,
                     DiscoveryHelperEnabled = false,
@@ -406,7 +426,7 @@ static partial class Program
         Memory("start");
         if (!RealTownPack.InstallColliders()) throw new InvalidOperationException("Real LEGO town metadata unavailable.");
         Memory("colliders");
-        var sim = new Simulation(94071, 128, 3, edition: WorldEdition.Real)
+        var sim = new Simulation(94071, 128, 3, edition: WorldEdition.Parts)
         {
             WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false
         };
@@ -418,7 +438,7 @@ static partial class Program
         sim.Weather.Locked = true;
         sim.Time.Day = 0.42f;
         Memory("round-world");
-        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Real),
+        using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts),
             Environment.GetEnvironmentVariable("FUNCRAFT_SMOKE_WARP") == "1");
         using var renderer = new WorldRenderer(graphics) { ShowFirstPersonHand = false, FarBoats = false };
         using var surface = new OffscreenSurface(graphics, 1600, 900);

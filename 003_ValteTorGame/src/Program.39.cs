@@ -61,7 +61,7 @@ internal static partial class Program
             sim.Weather.Locked = true;
             sim.Time.Day = 0.4f;
 
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), allowWarp: false);
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), software: false);
             // Large enough that the smallest parts remain legible even if a future
             // headless target disables the renderer's favourable high-resolution bias.
             using var surface = new OffscreenSurface(graphics, 1600, 1000);
@@ -141,7 +141,7 @@ internal static partial class Program
                 var saved = sim.World.PartWorld.CaptureSave();
                 var restored = new BrickPartWorld(sim.WorldSeed, static (_, _) =>
                     Array.Empty<BrickPartPlacement>(), 256);
-                Record(restored.TryRestore(saved, ref restoreError) &&
+                Record(restored.TryRestore(saved, out restoreError) &&
                     restored.CaptureSave().Edits.Length == definition.PartCount,
                     definition.Id + "/save-restore", restoreError, ref checks, ref failures);
 
@@ -246,6 +246,68 @@ internal static partial class Program
             new { version = FunCraftVersion, failures, checks },
             new JsonSerializerOptions { WriteIndented = true }));
         return failures == 0 ? 0 : 1;
+
+        // Every check is one entry of check.json, with its detail (the game's own message or
+        // reason) when one is given.
+        static void Record(bool passed, string name, string? detail, ref List<object> checks, ref int failures)
+        {
+            if (!passed) failures++;
+            checks.Add(new { name, passed, detail = detail ?? "" });
+        }
+
+        // Puts the camera exactly at eye, looking at target, and loads the world around it.
+        static void Point(Vector3 eye, Vector3 target, Simulation sim, OffscreenSurface surface, WorldRenderer renderer)
+        {
+            var look = target - eye;
+            sim.Camera.Eye = eye;
+            sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+            sim.Camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+            renderer.Prewarm(sim.World, eye, sim.Camera.Far);
+        }
+
+        // Renders one frame of the current state, so the renderer's ghost and hand readings
+        // follow what the player now sees.
+        static void Draw(Simulation sim, OffscreenSurface surface, WorldRenderer renderer)
+        {
+            renderer.SetCloudTimeForHarness(40f);
+            renderer.RenderPass(surface, sim, true, 0, 0, surface.Width, surface.Height, true, true);
+        }
+
+        // The player stands on the ground at the world's spawn and looks down at the ground the
+        // given distance ahead (+Z), where a build target is wanted; one frame is drawn.
+        static void Capture(float distance, Simulation sim, OffscreenSurface surface, WorldRenderer renderer)
+        {
+            sim.Player.Spawn(sim.SpawnPos);
+            sim.Player.Flying = false;
+            sim.Planetary?.AdoptCompatibilityAction(1);
+            var feet = sim.Player.Position;
+            Point(sim.Player.Eye, feet + new Vector3(0f, 0f, distance), sim, surface, renderer);
+            Draw(sim, surface, renderer);
+        }
+
+        // One game frame of this input (the hotbar slot is never picked by it), then one frame
+        // drawn.
+        static void Tick(FrameInput input, Simulation sim, OffscreenSurface surface, WorldRenderer renderer)
+        {
+            input.HotbarSet = -1;
+            sim.Update(input, 1f / 60f);
+            Draw(sim, surface, renderer);
+        }
+
+        // Renders the view with the HUD (twice, cloud time pinned), saves name.png beside
+        // check.json and records whether the frame really shows something: more than 64
+        // different colours.
+        void CapturePreview(string name, Simulation sim, OffscreenSurface surface, WorldRenderer renderer, ref List<object> checks, ref int failures)
+        {
+            Draw(sim, surface, renderer);
+            Draw(sim, surface, renderer);
+            var pixels = surface.Capture();
+            SaveRgbaAsPng(pixels, surface.Width, surface.Height, Path.Combine(directory, name + ".png"));
+            var colours = new HashSet<int>();
+            for (int p = 0; p + 3 < pixels.Length && colours.Count <= 64; p += 4 * 97)
+                colours.Add(pixels[p] << 16 | pixels[p + 1] << 8 | pixels[p + 2]);
+            Record(colours.Count > 64, name + "/rendered-frame", colours.Count + " colours", ref checks, ref failures);
+        }
     }
 
     private static int RunPartsWorldSmoke(string outputDirectory)
@@ -272,7 +334,7 @@ internal static partial class Program
 
         try
         {
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), allowWarp: false);
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), software: false);
             using var surface = new OffscreenSurface(graphics, 1280, 720);
             using var renderer = new WorldRenderer(graphics)
             {
@@ -365,14 +427,14 @@ internal static partial class Program
                     definition.PartId, first,
                     (int)start.X * 2 + i * 48, 500,
                     (int)start.Z * 2,
-                    0, ref origin, ref reason);
+                    0, out origin, out reason);
                 Record(placed, "prototype-" + definition.PartId + "/ordinary-component-placement " + reason,
                     ref checks, ref failures);
                 if (!placed) continue;
-                float extent = MathF.Max(definition.BodyWidthWorld,
-                    MathF.Max(definition.BodyDepthWorld, definition.BodyHeightWorld));
+                float extent = MathF.Max((float)definition.BodyWidthWorld,
+                    MathF.Max((float)definition.BodyDepthWorld, (float)definition.BodyHeightWorld));
                 Vector3 looking = origin.ModelOrigin + new Vector3(0,
-                    definition.BodyHeightWorld * 0.5f, 0);
+                    (float)definition.BodyHeightWorld * 0.5f, 0);
                 sim.Player.Spawn(looking + new Vector3(0, 0, 4));
                 sim.Player.Flying = true;
                 Point(looking + new Vector3(extent * 0.9f + 1f,
@@ -486,7 +548,7 @@ internal static partial class Program
                 // The follow button on a page is expected to choose the first set of that page.
                 string expectedName = BrickWorldSets.All[guideIndex * 4].Name;
                 Record(!sim.BlockBookOpen &&
-                    sim.GetPointsOfInterest().Any(p => p.Kind == "destination" &&
+                    sim.GetPointsOfInterest().Any(p => p.Kind == Simulation.PoiKind.Nature &&
                         p.Name == expectedName),
                     "guide/page-" + guideIndex + "/chooses-real-core-destination",
                     ref checks, ref failures);
@@ -499,6 +561,27 @@ internal static partial class Program
             Record(File.Exists(savePath) && File.ReadAllText(savePath).Contains("parts",
                     StringComparison.OrdinalIgnoreCase),
                 "save/new-edition-preserved", ref checks, ref failures);
+
+            // Renders the view (with or without HUD, twice, cloud time pinned) as name.png and lists
+            // it among the shots with the number of checks made before it. A frame with hardly any
+            // different colours is a failed shot.
+            void Snap(string name, bool hud, List<object> shotList, int checksSoFar, ref int failures)
+            {
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    renderer.SetCloudTimeForHarness(40f);
+                    renderer.RenderPass(surface, sim, hud, 0, 0, surface.Width, surface.Height, true, true);
+                }
+                var pixels = surface.Capture();
+                string file = Path.Combine(directory, name + ".png");
+                SaveRgbaAsPng(pixels, surface.Width, surface.Height, file);
+                var colours = new HashSet<int>();
+                for (int p = 0; p + 3 < pixels.Length && colours.Count <= 64; p += 4 * 97)
+                    colours.Add(pixels[p] << 16 | pixels[p + 1] << 8 | pixels[p + 2]);
+                bool shown = colours.Count > 64;
+                if (!shown) { failures++; report.AppendLine(name + ": FAIL (blank frame)"); }
+                shotList.Add(new { name, file = Path.GetFileName(file), hud, afterChecks = checksSoFar, colours = colours.Count, shown });
+            }
         }
         catch (Exception exception)
         {
@@ -512,6 +595,25 @@ internal static partial class Program
             new { checks, failures, shots }, new JsonSerializerOptions { WriteIndented = true }));
         Console.WriteLine($"Parts smoke: {checks} checks, {failures} failures. Proof: {directory}");
         return failures == 0 ? 0 : 1;
+
+        // Every check is one line of report.txt.
+        void Record(bool passed, string name, ref int checks, ref int failures)
+        {
+            checks++;
+            if (!passed) failures++;
+            report.AppendLine(name + ": " + (passed ? "OK" : "FAIL"));
+        }
+
+        // Puts the camera exactly at eye, looking at target, and loads the world around it.
+        static void Point(Vector3 eye, Vector3 target, Simulation sim, OffscreenSurface surface, WorldRenderer renderer)
+        {
+            var look = target - eye;
+            sim.Camera.Eye = eye;
+            sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+            sim.Camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+            renderer.Prewarm(sim.World, eye, sim.Camera.Far);
+        }
+
     }
 
     private static void EnsurePlanetaryLan(Simulation sim, NetServer? server, NetClient? client)

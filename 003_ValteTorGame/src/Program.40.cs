@@ -66,7 +66,7 @@ internal static partial class Program
             // block actions are cleared to keep it from acting from there.
             if (!hasPosition)
             {
-                data.EntityActionKind = NetEntityAction.None;
+                data.EntityActionKind = 0;
                 data.MoveF = data.MoveS = 0f; data.Jump = data.Crouch = data.Sprint = data.ToggleFly = data.Break = data.Place = data.Pick = false;
             }
             translated.Add((peer, name, data));
@@ -122,7 +122,7 @@ internal static partial class Program
             using var graphics = new ValteTor.Render.GraphicsDevice(new TextureAtlas(), false);
             using var surface = new ValteTor.Render.OffscreenSurface(graphics, 1280, 720);
             report.AppendLine("device=" + (graphics.IsWarp ? "WARP" : "hardware"));
-            ValteTor.Render.WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720);
+            ValteTor.Render.WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, 96);
             ValteTor.Render.WorldRenderer.UiScale = 1f;
 
             (string Name, SpaceBody Body, float Height)[] cases = {
@@ -140,7 +140,7 @@ internal static partial class Program
                 {
                     // Non-Earth bodies need a reserved legacy region; without one the whole run
                     // ends in the catch below and counts as one failure.
-                    if (!sim.World.TryReserveSpaceRegion(item.Body, out PlanetVector region))
+                    if (!sim.World.TryReserveSpaceRegion(item.Body, out Vector3 region))
                         throw new InvalidOperationException("Geen oude planeetregio beschikbaar.");
                     sim.World.EnsureArea((int)region.X - 8, (int)region.Z - 8, (int)region.X + 8, (int)region.Z + 8);
                     spawn = new Vector3(region.X, sim.World.GroundHeight((int)region.X, (int)region.Z) + 1f, region.Z);
@@ -171,7 +171,7 @@ internal static partial class Program
                 renderer.PrewarmPlanetary(sim);
                 // The position is read before rendering so check 144 can show that rendering does
                 // not move the physical actor.
-                PlanetVector before = sim.Planetary!.Actor(PlanetaryActors.Yourself(1)).Position;
+                PlanetVector before = sim.Planetary!.Actor(1).Position;
                 // Five passes give streaming a chance to finish before the pending-chunk check.
                 for (int i = 0; i < 5; i++) renderer.RenderPass(surface, sim, false, 0, 0, 1280, 720, true, true, 0);
                 byte[] pixels = surface.Capture();
@@ -179,7 +179,7 @@ internal static partial class Program
                 SaveRgbaAsPng(pixels, 1280, 720, outputPath);
                 Check(renderer.LastPlanetaryGpuMeshes >= 3, item.Name + "/three-physical-body-meshes");
                 Check(renderer.LastPlanetaryTriangles > 1_000L, item.Name + "/non-empty-physical-terrain");
-                Check(before == sim.Planetary!.Actor(PlanetaryActors.Yourself(1)).Position, item.Name + "/render-does-not-change-physical-position");
+                Check(before == sim.Planetary!.Actor(1).Position, item.Name + "/render-does-not-change-physical-position");
                 Check(renderer.LastPlanetaryPendingChunks == 0, item.Name + "/near-coverage-fully-warm");
                 var colours = new HashSet<uint>();
                 // Takes every fourth RGBA pixel (16 bytes) and packs RGB into one value; more than
@@ -189,7 +189,7 @@ internal static partial class Program
                 report.AppendLine($"{item.Name}: meshes={renderer.LastPlanetaryGpuMeshes}; triangles={renderer.LastPlanetaryTriangles}; draws={renderer.LastDrawCalls}; pixelColours={colours.Count}; physicalPosition={before}");
                 if (item.Name == "earth-ground")
                 {
-                    report.AppendLine($"earth sample eye={sim.Planetary.Universe.Sample(sim.Planetary.Actor(PlanetaryActors.Yourself(1)).ViewEye)}; above={sim.Planetary.Universe.Sample(before + PlanetVector.UnitY * 10)}; ground={sim.Gen.GroundAt((int)spawn.X, (int)spawn.Z)}; sea={SeaLevel.Level(sim.World.Edition)}");
+                    report.AppendLine($"earth sample eye={sim.Planetary.Universe.Sample(sim.Planetary.Actor(1).ViewEye)}; above={sim.Planetary.Universe.Sample(before + PlanetVector.UnitY * 10)}; ground={sim.Gen.GroundAt((int)spawn.X, (int)spawn.Z)}; sea={World.SeaLevel}");
                     foreach (string part in new[] { "far", "blend", "clouds" })
                     {
                         // Each pass turns off exactly one layer, so "earth-without-far" shows
@@ -221,7 +221,7 @@ internal static partial class Program
         // In check mode the skyline frame budget is zero so timing cannot change the hashed state.
         PlanetaryVisualCapture.SkylineFrameBudgetMilliseconds = check ? 0 : 6;
         var session = new BrowserGameSession();
-        session.InitializeRound(94_071, 256, 3, WorldEdition.Years111_190, 9);
+        session.InitializeRound(94_071, 256, 3, WorldEdition.Parts, 9);
         string[]? parts = Environment.GetEnvironmentVariable("FUNCRAFT_PLAY_AT")?.Split(',');
         if (parts is not null && parts.Length == 3)
         {
@@ -242,6 +242,7 @@ internal static partial class Program
                 : null;
         var json = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
         var still = new BrowserInput { DeltaSeconds = 1f / 60f };
+        var bench = new mt { session = session, check = check, json = json, hash = hash, restHash = restHash, trace = trace, traced = traced, ticks = ticks, still = still };
         int rest = 0, count = 0;
         // Idles until distant regions have stayed at zero pending for 30 ticks in a row, up to
         // 6000 ticks; these ticks are hashed into the main hash as well.
@@ -264,13 +265,7 @@ internal static partial class Program
         if (check) Console.WriteLine("play bench checksum " + Convert.ToHexString(hash.GetCurrentHash())[..16] + " rest " + Convert.ToHexString(restHash.GetCurrentHash())[..16]);
         return 0;
 
-        Simulation Step(BrowserInput input)
-        {
-            session.StepInternal(input, false);
-            byte[] bytes = BrowserBridge.Serialize(session, json);
-            hash.AppendData(bytes);
-            return session.Simulation;
-        }
+        BrowserFrame Step(BrowserInput input) => bench.fgd(input);
 
         void Phase(string name, Func<int, BrowserInput> input)
         {

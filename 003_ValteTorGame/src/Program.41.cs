@@ -62,6 +62,7 @@ internal static partial class Program
             // lets the LAN meshes be compared vertex by vertex with the local ones.
             var host = new Simulation(20261013, 96, 1, null, default, 9, default);
             var guest = new Simulation(20261013, 96, 1, null, default, 9, default);
+            var settings = new Settings();
             Prime(host);
             Prime(guest);
             host.LocalPlayers = 4;
@@ -116,6 +117,70 @@ internal static partial class Program
                 var hint = (chair + new Vector3(0, .9f, .5f) - observer.Eye);
                 observer.Yaw = MathF.Atan2(hint.X, hint.Z); observer.Pitch = MathF.Atan2(hint.Y, new Vector2(hint.X, hint.Z).Length());
                 renderer.Prewarm(host.World, observer.Eye, observer.Far); renderer.Prewarm(guest.World, observer.Eye, observer.Far);
+                // Aims a host player's own camera from its eye at the chair, so its seat is the one in reach.
+                void Prime(int slot) => AimLocalCamera(host, PlayerForSlot(host, slot).Eye, chair + new Vector3(0, .5f, 0), slot);
+                // One host frame of this local player's own input, through the game's own local-player step.
+                void Step(int slot, FrameInput input) { input.HotbarSet = -1; StepLocalPlayer(host, settings, slot, input); }
+                // Draws the world through the viewport of local player `viewer`, seen from the observer
+                // camera, and returns the frame with the world vertices of the last drawn player avatar.
+                (byte[] Pixels, Vector3[] Mesh) RenderWorld(Simulation world, int viewer, string? file, bool hud)
+                {
+                    var own = LocalCamera(world, viewer);
+                    SetLocalCamera(world, viewer, observer);
+                    try
+                    {
+                        for (int pass = 0; pass < 2; pass++)
+                        {
+                            renderer.SetCloudTimeForHarness(40f);
+                            renderer.RenderPass(profileSurface, world, hud, 0, 0, profile.Item2, profile.Item3, true, true, viewer);
+                        }
+                    }
+                    finally { SetLocalCamera(world, viewer, own); }
+                    var pixels = profileSurface.Capture();
+                    var mesh = ((List<Vertex>)meshField.GetValue(renderer)!).Skip(renderer.LastPlayerAvatarVertexStart)
+                        .Take(renderer.LastPlayerAvatarVertexCount).Select(vertex => vertex.Pos).ToArray();
+                    if (file != null) SaveRgbaAsPng(pixels, profile.Item2, profile.Item3, file);
+                    return (pixels, mesh);
+                }
+                // The pixel rectangle around the avatar vertices as the observer camera sees them, with a
+                // margin of a 35th of the height (at least 15 px).
+                SdRect VisibleFigureBounds(Vector3[] mesh)
+                {
+                    if (mesh.Length == 0) return SdRect.Empty;
+                    var viewProjection = observer.View * observer.Proj((float)profile.Item2 / profile.Item3);
+                    float minX = float.PositiveInfinity, minY = float.PositiveInfinity, maxX = float.NegativeInfinity, maxY = float.NegativeInfinity;
+                    foreach (var point in mesh)
+                    {
+                        var clip = Vector4.Transform(new Vector4(point, 1f), viewProjection);
+                        float x = (1f + clip.X / clip.W) * profile.Item2 * .5f, y = (1f - clip.Y / clip.W) * profile.Item3 * .5f;
+                        minX = Math.Min(minX, x); maxX = Math.Max(maxX, x); minY = Math.Min(minY, y); maxY = Math.Max(maxY, y);
+                    }
+                    int margin = Math.Max(15, profile.Item3 / 35);
+                    return SdRect.FromLTRB((int)MathF.Floor(minX) - margin, (int)MathF.Floor(minY) - margin, (int)MathF.Ceiling(maxX) + margin, (int)MathF.Ceiling(maxY) + margin);
+                }
+                // The host's LAN picture with this local player facing `yaw`, written and read back through
+                // the real wire format; the guest takes the players it carries.
+                NetSnapshot RoundTrip(int slot, float yaw)
+                {
+                    var snapshot = BuildLanSnapshot(host, null);
+                    var who = PlayerForSlot(host, slot);
+                    snapshot.Players.RemoveAll(p => p.PeerSlot == 1 && p.LocalSlot == slot);
+                    snapshot.Players.Add(new NetRemotePlayer { Slot = 1, PeerSlot = 1, LocalSlot = slot, Name = host.PlayerName, Pos = who.Position, Yaw = yaw,
+                        Crouching = who.Crouching, Sitting = who.Sitting });
+                    using var wire = new MemoryStream();
+                    using (var writer = new BinaryWriter(wire, Encoding.UTF8, true)) writeSnapshot.Invoke(null, new object[] { writer, snapshot });
+                    wire.Position = 0;
+                    using var reader = new BinaryReader(wire, Encoding.UTF8);
+                    var received = (NetSnapshot)readSnapshot.Invoke(null, new object[] { reader })!;
+                    guest.RemotePlayers.Clear();
+                    guest.RemotePlayers.AddRange(received.Players);
+                    return received;
+                }
+                bool VisibleHudTextOverHudBackground(byte[] pixels, byte[] source, int iw, int ih, (float L, float B, float R, float T) rect, SdRect region)
+                {
+                    var frame = new la { width = profile.Item2, height = profile.Item3 };
+                    return bcw(pixels, source, iw, ih, rect, region, ref frame);
+                }
                 // An image of the scene with no posed body, used as the baseline for ActorChanges.
                 var empty = RenderWorld(host, 1, null, false).Item1;
                 foreach (int slot in Enumerable.Range(1, 4))
@@ -134,7 +199,7 @@ internal static partial class Program
                         if (pose == "crouching") { var crouch = new FrameInput { Crouch = true }; if (slot == 2) LocalPlayerInput.ApplyPlayerTwoModifier(ref crouch, true, false, false); Step(slot, crouch); }
                         else if (pose == "sitting") { int chairMount = slot; Step(chairMount, new FrameInput()); Prime(slot); int chairSeat = slot; Step(chairSeat, new FrameInput { MountToggle = true }); }
                         CheckResult(body.Crouching == (pose == "crouching") && body.Sitting == (pose == "sitting") && host.IsLocalPlayerSeated(slot) == (pose == "sitting"), $"{profile.Item1}/p{slot}/real-input-{pose}");
-                        bool fpv = Vector3.Distance(FirstPersonWorldEye(host, slot).Eye, body.Eye) < .01f && MathF.Abs(body.Eye.Y - body.Position.Y - body.EyeHeight) < .001f;
+                        bool fpv = Vector3.Distance(LocalCamera(host, slot).Eye, body.Eye) < .01f && MathF.Abs(body.Eye.Y - body.Position.Y - body.EyeHeight) < .001f;
                         CheckResult(fpv, $"{profile.Item1}/p{slot}/{pose}/own-camera-follows-real-eye-height={body.EyeHeight}");
                         string localFile = IoPath.Combine(profileDirectory, $"local-p{slot}-{pose}.png");
                         var (localPixels, localMesh) = RenderWorld(host, observer2, localFile, false);
@@ -217,8 +282,8 @@ internal static partial class Program
                     body.Spawn(far + Vector3.UnitX * slot * 2.0f);
                 }
                 // The shoes must rest on Y 40 whatever block type stands at the chair cell,
-                // including water and lava.
-                foreach (var blockForChair in new[] { BlockType.Stone, BlockType.Brick, BlockType.Wood, BlockType.Water, BlockType.Lava })
+                // including water and a glowing block.
+                foreach (var blockForChair in new[] { BlockType.Stone, BlockType.Bricks, BlockType.OakLog, BlockType.Water, BlockType.Gloeiblok })
                 {
                     host.World.Set(200, 40, 200, blockForChair); guest.World.Set(200, 40, 200, blockForChair);
                     host.Player2.Spawn(hintBoatOrigin); Prime(2); int chairLow = 2; Step(chairLow, new FrameInput { MountToggle = true });
@@ -234,8 +299,8 @@ internal static partial class Program
                     CheckResult(actual.Sitting && lowLan.Length > 500 && lowLan.Min(p => p.Y) >= 39.985f && MathF.Abs(lowLanShoeBottom - 40) <= .015f, $"{profile.Item1}/low-seat-{blockForChair}/actual-LAN-shoes-rest-on-support-floor={lowLanShoeBottom}");
                     int chairCleanup = 2; Step(chairCleanup, new FrameInput { MountToggle = true }); host.Player2.Spawn(far);
                 }
-                // Puts planks back at the chair cell for the hint checks.
-                host.World.Set(200, 40, 200, BlockType.Planks); guest.World.Set(200, 40, 200, BlockType.Planks);
+                // Puts the chair back at the chair cell for the hint checks.
+                host.World.Set(200, 40, 200, BlockType.Stoel); guest.World.Set(200, 40, 200, BlockType.Stoel);
                 host.Player.Spawn(hintBoatOrigin); Prime(1); int chairMountOne = 1; Step(chairMountOne, new FrameInput());
                 // A boat is placed 9 units away so that the chair hint has to win over the boat
                 // hint.
@@ -296,5 +361,24 @@ internal static partial class Program
         File.WriteAllText(IoPath.Combine(output, "player-posture-render-smoke.txt"), report.ToString(), Encoding.UTF8);
         Console.Write(report.ToString());
         return failures == 0 ? 0 : 1;
+    }
+
+    /// <summary>
+    /// Readies a posture-smoke world: no dialogs, helpers, animals or vehicles, clear noon weather,
+    /// the essentials HUD, and a flat stone yard with its top at 40 around the chair at 200,40,200
+    /// and the parking spot at 270,270.
+    /// </summary>
+    private static void Prime(Simulation sim)
+    {
+        AuditAllesDicht(sim);
+        sim.WelcomeOpen = sim.DistantTerrain = sim.DiscoveryHelperEnabled = false;
+        sim.HudEssentialsMode = true; sim.HudControlsHintEnabled = false;
+        sim.Entities.Clear(); sim.Particles.Clear(); sim.DockedBoats.Clear();
+        sim.AirplaneAlive = sim.HelicopterAlive = sim.RocketAlive = sim.BalloonAlive = sim.TrainCartAlive = sim.BoatAlive = false;
+        sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.5f;
+        sim.World.EnsureArea(184, 184, 290, 290);
+        for (int z = 184; z <= 290; z++) for (int x = 184; x <= 290; x++) for (int y = 0; y < sim.World.Height; y++)
+            sim.World.Set(x, y, z, y < 40 ? BlockType.Stone : BlockType.Air);
+        sim.World.Set(200, 40, 200, BlockType.Stoel);
     }
 }

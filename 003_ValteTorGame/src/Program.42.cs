@@ -13,7 +13,7 @@ internal static partial class Program
     private static int RunRealTownAudit()
     {
         SetConsoleUtf8BestEffort();
-        var sim = new Simulation(seed: 94071, radius: 128, npcs: 4)
+        var sim = new Simulation(94071, 128, 4)
         { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         sim.Weather.ForceState(Weather.Kind.Clear);
         sim.Weather.Locked = true;
@@ -224,7 +224,7 @@ internal static partial class Program
 
         Vector3 runwayStart = default;
         float heading = 0, ignoredA = 0, ignoredB = 0;
-        world.TryGetDrivenRealTownVehicle(1, ref runwayStart, ref heading, ref ignoredA, ref ignoredB);
+        world.TryGetDrivenRealTownVehicle(1, out runwayStart, out heading, out ignoredA, out ignoredB);
         // IEEERemainder wraps the difference into -π..π, so a heading of -π counts as facing π as
         // well.
         check(MathF.Abs(MathF.IEEERemainder(heading - MathF.PI, MathF.Tau)) < .05f, $"fly/the ground crew turns it to the runway (heading {heading:0.00})");
@@ -250,20 +250,20 @@ internal static partial class Program
         var climbing = RealTownFlightPosition(sim, out var climbSpeed);
         check(liftOffAfter >= 0f && roll > 25f && climbing.Y > runwayStart.Y + 8f && climbSpeed > 10f, $"fly/S rotates and clears the runway (after {liftOffAfter:0.0} s, roll {roll:0} m, {climbing.Y - runwayStart.Y:0} m up, {climbSpeed:0} m/s)");
         float pitchBefore = 0, pitchAfter = 0, bank = 0;
-        world.TryGetDrivenRealTownAircraftAttitude(1, ref pitchBefore, ref ignoredB);
+        world.TryGetDrivenRealTownAircraftAttitude(1, out pitchBefore, out ignoredB);
         RunFrames(sim, 30, default);
         RealTownFlightPosition(sim, out var cruiseSpeed);
-        world.TryGetDrivenRealTownAircraftAttitude(1, ref pitchAfter, ref ignoredB);
+        world.TryGetDrivenRealTownAircraftAttitude(1, out pitchAfter, out ignoredB);
         // With neutral stick the pitch must drop but stay nose-up, and the speed must stay at 8
         // m/s or more.
         check(OnRealTownFlight(sim) && cruiseSpeed >= 8f && pitchAfter < pitchBefore && pitchAfter > 0f, $"fly/neutral stick keeps momentum and eases pitch gradually ({pitchBefore:0.00} to {pitchAfter:0.00}, {cruiseSpeed:0} m/s)");
         RealTownFlight(sim, "plane");
         Vector3 centre = default;
         float headingBefore = 0, headingAfter = 0;
-        world.TryGetDrivenRealTownVehicle(1, ref centre, ref headingBefore, ref ignoredB, ref ignoredA);
+        world.TryGetDrivenRealTownVehicle(1, out centre, out headingBefore, out ignoredB, out ignoredA);
         RunFrames(sim, 150, new FrameInput { MoveS = -1f });
-        world.TryGetDrivenRealTownVehicle(1, ref centre, ref headingAfter, ref ignoredA, ref ignoredB);
-        world.TryGetDrivenRealTownAircraftAttitude(1, ref ignoredB, ref bank);
+        world.TryGetDrivenRealTownVehicle(1, out centre, out headingAfter, out ignoredA, out ignoredB);
+        world.TryGetDrivenRealTownAircraftAttitude(1, out ignoredB, out bank);
         // The heading change is wrapped the same way, so a turn across ±π still counts; 0.3 rad is
         // about 17 degrees.
         check(MathF.Abs(MathF.IEEERemainder(headingAfter - headingBefore, MathF.Tau)) > .3f && bank > .1f && OnRealTownFlight(sim), $"fly/A banks and turns the plane in the air ({headingBefore:0.00} to {headingAfter:0.00}, bank {bank:0.00})");
@@ -306,19 +306,19 @@ internal static partial class Program
             Step(sim, 1, true);
             float minimum = float.MaxValue, maximum = float.MinValue;
             int ticks = 0;
-            while (ticks < 1800 && world.RealTownLiftState(i).TopStop != top)
+            while (ticks < 1800 && world.RealTownLiftState(i).At != top)
             {
                 Step(sim, 1);
                 float shaftFloor = world.RealTownLiftAt(i).Item2.Y, figureFloor = feet().Y;
                 // The band is only tracked while TopStop is negative, that is while the cab is
                 // between stops. Feet must stay between -0.1 m and 0.4 m of the shaft floor.
-                if (world.RealTownLiftState(i).TopStop < 0) { minimum = MathF.Min(minimum, figureFloor - shaftFloor); maximum = MathF.Max(maximum, figureFloor - shaftFloor); }
+                if (world.RealTownLiftState(i).At < 0) { minimum = MathF.Min(minimum, figureFloor - shaftFloor); maximum = MathF.Max(maximum, figureFloor - shaftFloor); }
                 ticks++;
             }
             Step(sim, 10);   // the doors finish opening
             var above = feet();
-            check(onFloorWhileWaiting && world.RealTownLiftState(i).TopStop == top && MathF.Abs(above.Y - stops[top]) < .1f && minimum > -.1f && maximum < .4f, $"lifts/{model}: up to {world.RealTownLiftStopName(i, top)} ({stops[top] - stops[0]:0.0} m in {ticks / 30f:0.0} s), standing on the cab's floor ({minimum:0.00}..{maximum:0.00} m), out at {above.Y - stops[top]:0.00} m");
-            for (int t = 0; t < 90 && world.RealTownLiftState(i).Answer < 1; t++) Step(sim, 1);   // until the doors are fully open
+            check(onFloorWhileWaiting && world.RealTownLiftState(i).At == top && MathF.Abs(above.Y - stops[top]) < .1f && minimum > -.1f && maximum < .4f, $"lifts/{model}: up to {world.RealTownLiftStopName(i, top)} ({stops[top] - stops[0]:0.0} m in {ticks / 30f:0.0} s), standing on the cab's floor ({minimum:0.00}..{maximum:0.00} m), out at {above.Y - stops[top]:0.00} m");
+            for (int t = 0; t < 90 && world.RealTownLiftState(i).Door < 1; t++) Step(sim, 1);   // until the doors are fully open
             Step(sim, 45, false, 1);
             var outside = feet();
             // This is the distance walked out from the shaft, measured along inward on the ground
@@ -333,13 +333,13 @@ internal static partial class Program
             Step(sim, 10);
             var call = sim.InteractHint; Step(sim, 1, true);
             int arrived = 0;
-            while (arrived < 1800 && (world.RealTownLiftState(i).TopStop != far || !(world.RealTownLiftState(i).Answer >= 1))) { Step(sim, 1); arrived++; }
+            while (arrived < 1800 && (world.RealTownLiftState(i).At != far || !(world.RealTownLiftState(i).Door >= 1))) { Step(sim, 1); arrived++; }
             check(call == "🛗 Lift  ·  [X] roepen" && arrived < 1800 && MathF.Abs(feet().Y - stops[far]) < .1f, $"lifts/{model}: called at {world.RealTownLiftStopName(i, far)} (hint '{call}'), there and open after {arrived / 30f:0.0} s");
             // and sent back down to the ground stop
             world.CallRealTownLift(i, 0);
             // The lift is driven directly here until it rests at stop 0 with Shaft negative, for
             // up to 1800 steps (60 s), so the next tower starts with this one idle.
-            for (int t = 0; t < 1800 && (world.RealTownLiftState(i).TopStop != 0 || world.RealTownLiftState(i).Shaft >= 0); t++) world.UpdateRealTownLifts(1 / 30f, Array.Empty<Vector3>());
+            for (int t = 0; t < 1800 && (world.RealTownLiftState(i).At != 0 || world.RealTownLiftState(i).Target >= 0); t++) world.UpdateRealTownLifts(1 / 30f, Array.Empty<Vector3>());
         }
 
         // The office's fire stair: walk up its first flight from just inside the wall.
@@ -359,5 +359,142 @@ internal static partial class Program
                 check(climbed.Y - startY > 1.6f, $"stairs/kantoor: up the fire stair's first flight {climbed.Y - startY:0.00} m (at {climbed.X - office.X:0.0}, {climbed.Z - office.Z:0.0})");
             }
         }
+    }
+
+    // ---- Helpers of the real-town audits ----
+
+    /// <summary>Runs frames of 1/30 s with this input for player 1; the audit never picks a hotbar slot.</summary>
+    private static void RunFrames(Simulation sim, int frames, FrameInput input)
+    {
+        input.HotbarSet = -1;
+        for (int frame = 0; frame < frames; frame++) sim.Update(input, 1f / 30f);
+    }
+
+    /// <summary>Frames of 1/30 s for player 1: X pressed on the first one when asked, walking forward at the given strength.</summary>
+    private static void Step(Simulation sim, int frames, bool pressX = false, float forward = 0f)
+    {
+        for (int frame = 0; frame < frames; frame++)
+            sim.Update(new FrameInput { HotbarSet = -1, MountToggle = pressX && frame == 0, MoveF = forward }, 1f / 30f);
+    }
+
+    /// <summary>The town's car, bus, boat or aircraft with this building and vehicle number, as traffic has it now (Building -1 when none).</summary>
+    private static World.RealTownCar RealTownCarOf(Simulation sim, int building, int vehicle) =>
+        sim.World.RealTownCars.FirstOrDefault(car => car.Building == building && car.Vehicle == vehicle,
+            new World.RealTownCar(-1, -1, default, 0f));
+
+    /// <summary>The installed model vehicle behind a traffic car.</summary>
+    private static World.RealTownVehicle RealTownVehicleOf(World.RealTownCar car) =>
+        World.RealTownModelVehicles![BrickRealTownPlan.Buildings[car.Building].Model][car.Vehicle];
+
+    /// <summary>A flying model that is not a helicopter: the airport's passenger plane.</summary>
+    private static bool IsRealTownPassengerPlane(World.RealTownCar car)
+    {
+        if (car.Building < 0 || World.RealTownModelVehicles == null) return false;
+        if (!World.RealTownModelVehicles.TryGetValue(BrickRealTownPlan.Buildings[car.Building].Model, out var fleet) || car.Vehicle >= fleet.Length) return false;
+        var vehicle = fleet[car.Vehicle];
+        return vehicle.Flies && vehicle.Kind == World.RealTownVehicle.Plane;
+    }
+
+    /// <summary>The plane stands still on the ground at its stand: within its own half length (plus 4 m) of the stand point and less than 2 m above the town's ground.</summary>
+    private static bool RealTownJetAtStand(Simulation sim, World.RealTownCar jet, Vector2 stand)
+    {
+        var now = RealTownCarOf(sim, jet.Building, jet.Vehicle);
+        if (now.Building < 0) return false;
+        var size = RealTownVehicleOf(now).Size;
+        float reach = MathF.Max(size.X, size.Z) * 0.5f + 4f;
+        return Vector2.Distance(new Vector2(now.Position.X, now.Position.Z), stand) < reach && now.Position.Y < 41f + 2f;
+    }
+
+    /// <summary>Player 1 pilots a town aircraft that is off the ground.</summary>
+    private static bool OnRealTownFlight(Simulation sim) =>
+        sim.InTownVehicle && sim.World.IsFlyingRealTownVehicle(1, out bool airborne) && airborne;
+
+    /// <summary>Where player 1's town vehicle is and how fast it goes; the player's own feet and 0 when not driving one.</summary>
+    private static Vector3 RealTownFlightPosition(Simulation sim, out float speed)
+    {
+        if (sim.World.TryGetDrivenRealTownVehicle(1, out var position, out _, out _, out float signed))
+        {
+            speed = MathF.Abs(signed);
+            return position;
+        }
+        speed = 0f;
+        return sim.Player.Position;
+    }
+
+    /// <summary>The speed of player 1's town vehicle through the air (0 when not driving one).</summary>
+    private static float RealTownAirspeed(Simulation sim)
+    {
+        RealTownFlightPosition(sim, out float speed);
+        return speed;
+    }
+
+    /// <summary>Writes the flight state of player 1's aircraft to the console under its label.</summary>
+    private static void RealTownFlight(Simulation sim, string label)
+    {
+        var at = RealTownFlightPosition(sim, out float speed);
+        sim.World.TryGetDrivenRealTownVehicle(1, out _, out float heading, out _, out _);
+        sim.World.TryGetDrivenRealTownAircraftAttitude(1, out float pitch, out float roll);
+        Console.WriteLine($"fly/{label}: at {at.X - BrickRealTownPlan.OriginX:0.0},{at.Y - 41f:0.0},{at.Z - BrickRealTownPlan.OriginZ:0.0}, heading {heading:0.00}, {speed:0.0} m/s, pitch {pitch:0.00}, roll {roll:0.00}, airborne {OnRealTownFlight(sim)}");
+    }
+
+    /// <summary>The first lift standing in the building with this model, or -1.</summary>
+    private static int RealTownByModel(Simulation sim, string model)
+    {
+        for (int lift = 0; lift < sim.World.RealTownLiftCount; lift++)
+        {
+            int building = sim.World.RealTownLiftAt(lift).Building;
+            if (building >= 0 && building < BrickRealTownPlan.Buildings.Length && BrickRealTownPlan.Buildings[building].Model == model) return lift;
+        }
+        return -1;
+    }
+
+    private static bool RealTownHasLift(Simulation sim, string model) => RealTownByModel(sim, model) >= 0;
+
+    /// <summary>
+    /// Puts the figure at from, facing to, and walks it forward for the given frames of 1/30 s.
+    /// Furthest is how far it got towards to along the ground, Highest the highest its feet
+    /// came; the walk stops once it is past to.
+    /// </summary>
+    private static (float Furthest, float Highest, Vector3 From, Vector3 Direction, Vector3 Reached) WalkedThroughDoor(Vector3 from, Vector3 to, int frames, ref Simulation sim)
+    {
+        var flat = new Vector3(to.X - from.X, 0f, to.Z - from.Z);
+        float length = flat.Length();
+        var direction = length > 0.0001f ? flat / length : Vector3.UnitZ;
+        sim.Player.Spawn(from);
+        sim.Player.Flying = false;
+        sim.Camera.Yaw = MathF.Atan2(direction.X, direction.Z);
+        sim.Camera.Pitch = 0f;
+        sim.Planetary?.AdoptCompatibilityAction(1);
+        float furthest = 0f, highest = sim.Player.Position.Y;
+        for (int frame = 0; frame < frames; frame++)
+        {
+            sim.Update(new FrameInput { HotbarSet = -1, MoveF = 1f }, 1f / 30f);
+            var feet = sim.Player.Position;
+            furthest = MathF.Max(furthest, Vector3.Dot(new Vector3(feet.X - from.X, 0f, feet.Z - from.Z), direction));
+            highest = MathF.Max(highest, feet.Y);
+            if (furthest >= length) break;
+        }
+        return (furthest, highest, from, direction, sim.Player.Position);
+    }
+
+    /// <summary>
+    /// What stopped a walk: the town part right in front of where the figure stood, looked for at
+    /// knee and chest height along the walking direction, named by its building model and part
+    /// file; otherwise the ground itself.
+    /// </summary>
+    private static string HitName((float Furthest, float Highest, Vector3 From, Vector3 Direction, Vector3 Reached) walk, ref Simulation sim)
+    {
+        var pack = Render.RealTownPack.Shared;
+        foreach (float height in new[] { 0.4f, 1.2f })
+        {
+            var hit = sim.World.RaycastRealTown(walk.Reached + Vector3.UnitY * height, walk.Direction, 1.5f);
+            if (!hit.Hit || hit.Building < 0 || hit.Building >= BrickRealTownPlan.Buildings.Length) continue;
+            string model = BrickRealTownPlan.Buildings[hit.Building].Model;
+            string part = pack != null && pack.Models.TryGetValue(model, out var townModel) && hit.Instance >= 0 && hit.Instance < townModel.Instances.Length
+                ? pack.Parts[townModel.Instances[hit.Instance].Part].Name
+                : "part " + hit.Instance;
+            return $"{model} {part} at {hit.Distance:0.00} m, {height:0.0} m up";
+        }
+        return "no town part in front (the ground or a step)";
     }
 }

@@ -22,7 +22,7 @@ internal static partial class Program
         // Seats and benches are printed only as counts because they are numerous; every other spot
         // lists its text, building model and position.
         foreach (var group in spots.GroupBy(s => s.Kind).OrderBy(g => g.Key))
-            Console.WriteLine($"  (spots {group.Key}: {group.Count()}{(group.Key == "seat" || group.Key == "bench" ? "" : " " + string.Join(" ", group.Select(s => (s.Text.Length > 0 ? s.Text + "@" : "") + BrickRealTownPlan.Buildings[s.Building].Model + Short(s.At))))})");
+            Console.WriteLine($"  (spots {group.Key}: {group.Count()}{(group.Key == "seat" || group.Key == "bench" ? "" : " " + string.Join(" ", group.Select(s => (s.Text.Length > 0 ? s.Text + "@" : "") + BrickRealTownPlan.Buildings[s.Building].Model + LocalText(s.At))))})");
         check(spots.Count(s => s.Kind is "seat" or "bench") >= 40, $"spots/chairs and benches to sit on ({spots.Count(s => s.Kind is "seat" or "bench")})");
         check(spots.Count(s => s.Kind == "sign") >= 40 && spots.Any(s => s.Text == "IJS") && spots.Any(s => s.Text == "HOTDOG") && spots.Any(s => s.Text == "SUIKERSPIN"), "spots/lettered stalls (ice cream, hot dog, candy floss...)");
         check(spots.Count(s => s.Kind is "liftstop" or "lift") >= 12 && spots.Any(s => s.Kind == "fountain") && spots.Count(s => s.Kind == "balloon") >= 2, "spots/lifts, a fountain and balloon sellers");
@@ -84,7 +84,7 @@ internal static partial class Program
                 if (sim.OnTownRide) world.LeaveRealTownRide(1, out _);
             }
             else if (hint.Contains("[X]") && sim.LastCraft != craft && sim.LastCraft.Length > 0) { /* entered */ }
-            else quiet.Add($"{word} ('{hint}' at {Pi(feet())})");
+            else quiet.Add($"{word} ('{hint}' at {LocalText(feet())})");
         }
         check(quiet.Count == 0, $"spots/every district's lettered places answer X ({letterPlaces.Length} words{(stepIn.Count > 0 ? $"; by a vehicle or ride: {string.Join(", ", stepIn)}" : "")}{(quiet.Count > 0 ? $"; quiet: {string.Join(", ", quiet)}" : "")})");
 
@@ -238,13 +238,13 @@ internal static partial class Program
                 toward(parkX + 3.2f, parkZ + 5.2f, 4);
                 toward(parkX + 3.2f, parkZ + 2.6f, 4);
                 var up = toward(parkX + 1.6f, parkZ + 1.4f, 4);
-                check(up.Y > parkEnd.Y - 1, $"cable car/up the steps onto the bottom platform (at {Pi(up + new Vector3(BrickRealTownPlan.OriginX, 0, BrickRealTownPlan.OriginZ))}, walkway {lower.Y:0.0})");
+                check(up.Y > parkEnd.Y - 1, $"cable car/up the steps onto the bottom platform (at {LocalText(up + new Vector3(BrickRealTownPlan.OriginX, 0, BrickRealTownPlan.OriginZ))}, walkway {lower.Y:0.0})");
                 bool gotOn = stand(out string atFoot);
                 check(gotOn, $"cable car/X on the bottom platform boards a gondola ({sim.LastCraft}) hint '{atFoot}'");
                 if (!gotOn)
                 {
                     var cable = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Model == "area-cablecar");
-                    Console.WriteLine($"  (cable car: stops {string.Join(" ", stops.Select(Pi))}, feet {Pi(feet())}, gondolas {string.Join(" ", world.RealTownRideCars.Where(c => c.Building == cable).Select(c => Pi(c.Position)))})");
+                    Console.WriteLine($"  (cable car: stops {string.Join(" ", stops.Select(LocalText))}, feet {LocalText(feet())}, gondolas {string.Join(" ", world.RealTownRideCars.Where(c => c.Building == cable).Select(c => LocalText(c.Position)))})");
                 }
                 if (gotOn)
                 {

@@ -318,6 +318,9 @@ internal static partial class Program
                 var ok = World.RealTownModelRides != null && World.RealTownModelRides.ContainsKey(n);
                 Fail(ok, $"park ride/{n} installed");
                 if (!ok) continue;
+                // Where this ride's first car is now (the origin while the ride shows no car).
+                Vector3 WorldPosition() => coaster.RealTownRideCars.Where(pose => pose.Building == b && pose.Car == 0)
+                    .Select(pose => pose.Position).DefaultIfEmpty(Vector3.Zero).First();
                 var travelled = 0f;
                 var minY = float.MaxValue;
                 var maxY = float.MinValue;
@@ -1079,5 +1082,84 @@ internal static partial class Program
         }
         Console.WriteLine(failures == 0 ? $"REAL TOWN SMOKE: PASS{(skipAudit ? " (without the door audit)" : "")}" : $"REAL TOWN SMOKE: {failures} FAILED");
         return failures != 0 ? 1 : 0;
+
+        // A fresh real town on the round world: parts edition, layout 9, clear locked weather at
+        // a bright hour, no welcome screen, distant terrain or helpers.
+        static Simulation NewSimulation()
+        {
+            var fresh = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9, default)
+            { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
+            fresh.Weather.ForceState(Weather.Kind.Clear);
+            fresh.Weather.Locked = true;
+            fresh.Time.Day = 0.45f;
+            fresh.EnablePlanetaryRoundWorld();
+            return fresh;
+        }
+
+        // Walks from (x, z) off the town origin, facing yaw, until the player stops (at most 10 s)
+        // and returns where: x and z off the origin, y as it is.
+        Vector3 Walk(float x, float z, float yaw)
+        {
+            Teleport(new Vector3(BrickRealTownPlan.OriginX + x, BrickRealTownPlan.Spawn.Y + 0.3f, BrickRealTownPlan.OriginZ + z), yaw);
+            for (var i = 0; i < 10; i++) sim.Update(new FrameInput(), FixedStep);
+            var last = Here();
+            for (var i = 0; i < 300; i++)
+            {
+                sim.Update(new FrameInput { MoveF = 1f }, FixedStep);
+                // Half a second without a centimetre of progress means the walk has stopped.
+                if (i % 15 == 14)
+                {
+                    if (Vector2.Distance(new Vector2(Here().X, Here().Z), new Vector2(last.X, last.Z)) < 0.01f) break;
+                    last = Here();
+                }
+            }
+            for (var i = 0; i < 10; i++) sim.Update(new FrameInput(), FixedStep);
+            var at = Here();
+            return new Vector3(at.X - BrickRealTownPlan.OriginX, at.Y, at.Z - BrickRealTownPlan.OriginZ);
+        }
+
+        // On the pet shop's pavement in front of its front door, offset metres nearer to (or, when
+        // negative, further from) the front and turned by yaw. Facing the front the player looks
+        // at the front 1.2 m up; turned away, at the pavement 1.5 m ahead.
+        void StandAtShopFront(float offset, float yaw)
+        {
+            var shop = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Model == "10218");
+            var at = BrickRealTownPlan.WorldPosition(BrickRealTownPlan.Buildings[shop]);
+            float frontZ = at.Z, doorX = at.X;
+            if (World.RealTownModelDoors != null && World.RealTownModelDoors.TryGetValue("10218", out var shopDoors) && shopDoors.Length > 0)
+            {
+                var nearest = shopDoors.OrderBy(d => MathF.Abs(0.5f * (d.Min.X + d.Max.X)) + MathF.Abs(0.5f * (d.Min.Z + d.Max.Z))).First();
+                frontZ = at.Z + nearest.Min.Z;
+                // Beside the doorway, so the aim falls on the front itself.
+                doorX = at.X + nearest.Max.X + 0.8f;
+            }
+            Teleport(new Vector3(doorX, 41.5f, frontZ - 1.2f + offset), yaw);
+            for (var i = 0; i < 6; i++) sim.Update(new FrameInput(), FixedStep);
+            var eye = sim.Player.Eye;
+            var target = yaw == 0f
+                ? new Vector3(eye.X, sim.Player.Position.Y + 1.2f, frontZ)
+                : eye + new Vector3(MathF.Sin(yaw) * 1.5f, -(eye.Y - sim.Player.Position.Y), MathF.Cos(yaw) * 1.5f);
+            var look = target - eye;
+            sim.Camera.Eye = eye;
+            sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+            sim.Camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+            sim.Planetary?.AdoptCompatibilityAction(LocalPlayer);
+        }
+
+        // The street-life actor with this name, or -1.
+        int FindActor(string name) =>
+            Enumerable.Range(0, sim.World.TownLifeActorCount).FirstOrDefault(i => sim.World.TownLifeActorState(i).Info.Name == name, -1);
+
+        // Puts the player the given distance from the actor, round from its facing by the angle,
+        // facing the actor, and lets three frames pass so the hint is current.
+        void StandBy(int actor, float distance, float angle)
+        {
+            var at = sim.World.TownLifeActorState(actor).At;
+            float around = sim.World.TownLifeActorFacing(actor) + angle;
+            var spot = at + new Vector3(MathF.Sin(around), 0f, MathF.Cos(around)) * distance;
+            var look = at - spot;
+            Teleport(spot + new Vector3(0f, 0.3f, 0f), MathF.Atan2(look.X, look.Z));
+            for (var i = 0; i < 3; i++) sim.Update(new FrameInput(), FixedStep);
+        }
     }
 }

@@ -32,7 +32,7 @@ internal static partial class Program
             // the surface instead of spawning inside it. The 20 idle frames that follow let the
             // player settle.
             var start = LocalSpawn(path[0], height + 0.5f);
-            place(start, FacingYawTo(start, LocalSpawn(path[1], height)));
+            place(start, LaneHeading(start, LocalSpawn(path[1], height)));
             for (int i = 0; i < 20; i++)
                 sim.Update(new FrameInput(), 1.0f / 30.0f);
             // The camera's spin sign against the wanted turn is measured once, on the first walk,
@@ -63,7 +63,7 @@ internal static partial class Program
                 // Arrival compares only X and Z, so the goal's height of 0 plays no part.
                 if (XZ(eye, goal) < 1.2f) { arrived = true; break; }
                 // Wrap keeps the turn within -π..π, so the player turns the short way round.
-                float yaw = Wrap(FacingYawTo(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
+                float yaw = Wrap(LaneHeading(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
                 sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(yaw) < 0.7f ? 1f : 0f,
@@ -93,6 +93,8 @@ internal static partial class Program
 
         float Wrap(float day) => MathF.IEEERemainder(day, 2f * MathF.PI);
         float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        // A walk point, relative to the town origin, at height y.
+        static Vector3 LocalSpawn((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);
     }
 
     /// <summary>The beach town: the resort's models stand and collide, the resort is a region, the bay, the pools and the
@@ -131,7 +133,7 @@ internal static partial class Program
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)minX - 24, BrickRealTownPlan.OriginZ + (int)minZ - 24,
                 BrickRealTownPlan.OriginX + (int)maxX + 24, BrickRealTownPlan.OriginZ + (int)maxZ + 24);
             var start = LocalSpawn(path[0], height + 0.5f);
-            place(start, FacingYawTo(start, LocalSpawn(path[1], height)));
+            place(start, LaneHeading(start, LocalSpawn(path[1], height)));
             for (int i = 0; i < 20; i++)
                 sim.Update(new FrameInput(), 1.0f / 30.0f);
             // The camera's spin sign, against world -X, is the rig's own; find it once.
@@ -158,7 +160,7 @@ internal static partial class Program
                 // The bend points advance as each one is reached.
                 while (leg < path.Length - 1 && XZ(eye, LocalSpawn(path[leg], 0)) < 1.2f) leg++;
                 if (XZ(eye, goal) < 1.2f) { arrived = true; break; }
-                float yaw = Wrap(FacingYawTo(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
+                float yaw = Wrap(LaneHeading(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
                 sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(yaw) < 0.7f ? 1f : 0f,
@@ -186,6 +188,11 @@ internal static partial class Program
 
         float Wrap(float day) => MathF.IEEERemainder(day, 2f * MathF.PI);
         float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        // A walk point, relative to the town origin, at height y.
+        static Vector3 LocalSpawn((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);
+        // Whether the terrain holds water at this point, relative to the town origin.
+        static bool WaterDepthAt(float x, float z, BrickPartsTerrainSource terrain) =>
+            terrain.HasWater(BrickRealTownPlan.OriginX + (int)MathF.Floor(x), BrickRealTownPlan.OriginZ + (int)MathF.Floor(z));
 
         // You swim in the bay.
         sim.World.EnsureArea(BrickRealTownPlan.OriginX + 660, BrickRealTownPlan.OriginZ + 170, BrickRealTownPlan.OriginX + 740, BrickRealTownPlan.OriginZ + 240);
@@ -208,13 +215,15 @@ internal static partial class Program
             if (!free) continue;
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)plan[index].X - 60, BrickRealTownPlan.OriginZ + (int)plan[index].Z - 60,
                 BrickRealTownPlan.OriginX + (int)plan[index].X + 60, BrickRealTownPlan.OriginZ + (int)plan[index].Z + 60);
-            // Ninety seconds of the loop: how far a piece travels, and how low and high it goes.
-            var before = PieceCorners(384);
+            // Ninety seconds of the loop: how far its first car travels, and how low and high it goes.
+            Vector3 FirstCar() => sim.World.RealTownRideCars.Where(pose => pose.Building == index && pose.Train == 0 && pose.Car == 0)
+                .Select(pose => pose.Position).DefaultIfEmpty().First();
+            var before = FirstCar();
             float travelled = 0f, lowest = float.MaxValue, highest = float.MinValue;
             for (int i = 0; i < 900; i++)
             {
                 sim.World.UpdateRealTownRides(0.1f);
-                var now = PieceCorners(384);
+                var now = FirstCar();
                 travelled += Vector3.Distance(before, now);
                 before = now;
                 lowest = MathF.Min(lowest, now.Y);

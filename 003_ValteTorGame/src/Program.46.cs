@@ -114,6 +114,11 @@ internal static partial class Program
         {
             return MathF.Sqrt((vh.X - vk.X) * (vh.X - vk.X) + (vh.Z - vk.Z) * (vh.Z - vk.Z));
         }
+        // A path point, relative to the town origin, at height y.
+        static System.Numerics.Vector3 bfv((float, float) point, float y) =>
+            new(BrickRealTownPlan.OriginX + point.Item1, y, BrickRealTownPlan.OriginZ + point.Item2);
+        // The yaw that faces from a towards b, measured from +Z towards +X.
+        static float bfw(System.Numerics.Vector3 a, System.Numerics.Vector3 b) => LaneHeading(a, b);
         // Each ride: installed, running round its track, boardable, and carrying the rider.
         var world = sim.World;
         foreach (string model in new[] {
@@ -136,19 +141,21 @@ internal static partial class Program
                     BrickRealTownPlan.OriginZ + (int)park[index].Z - 60,
                     BrickRealTownPlan.OriginX + (int)park[index].X + 60,
                     BrickRealTownPlan.OriginZ + (int)park[index].Z + 60);
-                // Seat 1 is the one followed for travel; its summed movement over 90 s of ride
-                // time must exceed 40 m, a test skipped for gliding boats.
-                var before = world.RealTownRideSeat(1)!.Value.Position;
+                // The first car of the first train is the one followed for travel; its summed
+                // movement over 90 s of ride time must exceed 40 m, a test skipped for gliding boats.
+                System.Numerics.Vector3 FirstCar() => world.RealTownRideCars.Where(pose => pose.Building == index && pose.Train == 0 && pose.Car == 0)
+                    .Select(pose => pose.Position).DefaultIfEmpty().First();
+                var before = FirstCar();
                 float travel = 0;
                 for (int frames = 0; frames < 900; frames++)
                 {
                     // 900 world ticks of 0.1 s: 90 seconds of the park's clock.
                     world.UpdateRealTownRides(.1f);
-                    var now = world.RealTownRideSeat(1)!.Value.Position;
+                    var now = FirstCar();
                     travel += System.Numerics.Vector3.Distance(before, now);
                     before = now;
                 }
-                bool boat = World.RealTownModelRides[model].Mode == World.TownRideMount.Glide;
+                bool boat = World.RealTownModelRides[model].Mode == World.RealTownRide.Cruise;
                 if (!boat) check(travel > 40, $"disney ride/{model} runs round its track ({travel:0} m in 90 s)");
                 world.TryGetRealTownRide(model, out cell, out mount, out pathOfRide);
                 bool boardable = false;

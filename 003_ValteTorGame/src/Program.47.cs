@@ -44,13 +44,13 @@ namespace ValteTor.Game
                 // Each fire is sprayed from the same offset for up to 200 goes. The loop stops as
                 // soon as no fires are left, so later fires may get no spray.
                 for (int t = 0; t < 200 && world.RealTownFires.Count > 0; t++)
-                    world.SprayRealTownFire(f.Position + new Vector3(6f, -6f, 0f), 0.1f, ref hit, ref doused);
+                    world.SprayRealTownFire(f.Position + new Vector3(6f, -6f, 0f), 0.1f, out hit, out doused);
             }
 
             // Lets the street life settle for 10 s of game time before the actors are counted.
             for (int s = 0; s < 100; s++) world.UpdateRealTownLife(0.1f, ReadOnlySpan<World.TownLifePerson>.Empty, 0.45f);
             int[] live = Enumerable.Range(0, world.TownLifeActorCount)
-                .Where(i => BrickRealTownPlan.FriendsExtraLife.Any(a => a.Name == world.TownLifeActorState(i).Actor.Name)).ToArray();
+                .Where(i => BrickRealTownPlan.FriendsExtraLife.Any(a => a.Name == world.TownLifeActorState(i).Info.Name)).ToArray();
             check(live.Length == BrickRealTownPlan.FriendsExtraLife.Length,
                 "friends-oost/" + live.Length + " of " + BrickRealTownPlan.FriendsExtraLife.Length + " mini-dolls in the street life");
             // Lane summaries are read as "id ...: members" entries joined by "; ". A lane counts
@@ -61,15 +61,15 @@ namespace ValteTor.Game
             check(laneIds.Length == BrickRealTownPlan.FriendsExtraLaneLines.Length,
                 "friends-oost/its lanes are laid out (" + string.Join(", ", laneIds) + ")");
 
-            var walkers = live.Where(i => world.TownLifeActorState(i).Actor.Role == TownLifeRole.Local).ToArray();
-            var starts = walkers.Select(i => world.TownLifeActorState(i).Position).ToArray();
+            var walkers = live.Where(i => world.TownLifeActorState(i).Info.Role == TownLifeRole.Walker).ToArray();
+            var starts = walkers.Select(i => world.TownLifeActorState(i).At).ToArray();
             float[] walked = new float[walkers.Length];
             for (int step = 0; step < 300; step++)
             {
                 world.UpdateRealTownLife(0.1f, ReadOnlySpan<World.TownLifePerson>.Empty, 0.45f);
                 for (int w = 0; w < walkers.Length; w++)
                 {
-                    var p = world.TownLifeActorState(walkers[w]).Position;
+                    var p = world.TownLifeActorState(walkers[w]).At;
                     // Adds the step-by-step path length rather than the straight distance from the
                     // start, so a doll walking a loop still counts as moved.
                     walked[w] += Vector2.Distance(new Vector2(p.X, p.Z), new Vector2(starts[w].X, starts[w].Z));
@@ -83,7 +83,7 @@ namespace ValteTor.Game
                 "friends-oost/" + moved + " of " + walkers.Length + " walking mini-dolls went 10 m or more in 30 s");
 
             // Talk to the hospital's nurse: the chat line carries her name.
-            int nurse = live.FirstOrDefault(i => world.TownLifeActorState(i).Actor.Job == "vriend-verpleegster", -1);
+            int nurse = live.FirstOrDefault(i => world.TownLifeActorState(i).Info.Job == "vriend-verpleegster", -1);
             if (nurse < 0)
             {
                 check(false, "friends-oost/no nurse at the hospital");
@@ -91,7 +91,7 @@ namespace ValteTor.Game
             }
 
             // Stand beside her, facing her, on the first spot from which she is found.
-            Vector3 nurseAt = world.TownLifeActorState(nurse).Position;
+            Vector3 nurseAt = world.TownLifeActorState(nurse).At;
             float nurseFacing = world.TownLifeActorFacing(nurse);
             int found = default;
             TownLifeActor foundActor = default;
@@ -102,7 +102,7 @@ namespace ValteTor.Game
             {
                 float bearing = nurseFacing + k * MathF.PI / 8f;
                 var spot = nurseAt + new Vector3(MathF.Sin(bearing), 0f, MathF.Cos(bearing)) * 1.4f;
-                if (world.TryFindTownLifeActor(spot, 2.4f, ref found, ref foundActor) && found == nurse)
+                if (world.TryFindTownLifeActor(spot, 2.4f, out found, out foundActor) && found == nurse)
                 {
                     var toward = nurseAt - spot;
                     place(spot + new Vector3(0f, 0.3f, 0f), MathF.Atan2(toward.X, toward.Z));
@@ -114,7 +114,7 @@ namespace ValteTor.Game
             for (int k = 0; k < 3; k++) sim.Update(new FrameInput(), 1f / 30f);
             int robotIndex = default;
             TownLifeActor actor = default;
-            world.TryFindTownLifeActor(sim.Player.Position, 2.4f, ref robotIndex, ref actor);
+            world.TryFindTownLifeActor(sim.Player.Position, 2.4f, out robotIndex, out actor);
             // The mount toggle doubles as the talk key on foot. The chat line must begin with the
             // speech mark and the found actor's name.
             sim.Update(new FrameInput { MountToggle = true }, 1f / 30f);
@@ -177,7 +177,7 @@ namespace ValteTor.Game
             if (!world.IsRidingRealTownHorse(1)) return;
             Vector3 start = default;
             float atY = default, throttle = default, speed = default;
-            world.TryGetDrivenRealTownVehicle(1, ref start, ref atY, ref throttle, ref speed);
+            world.TryGetDrivenRealTownVehicle(1, out start, out atY, out throttle, out speed);
 
             // Walk, watching the legs swing.
             float maxRoll = 0f;
@@ -192,7 +192,7 @@ namespace ValteTor.Game
                         maxRoll = MathF.Max(maxRoll, MathF.Abs(car.Rolled));
             }
             Vector3 walked = default;
-            world.TryGetDrivenRealTownVehicle(1, ref walked, ref atY, ref throttle, ref speed);
+            world.TryGetDrivenRealTownVehicle(1, out walked, out atY, out throttle, out speed);
             // Three seconds at walking pace must cover more than 4 m, at a speed between 1.5 and 3
             // m/s.
             check(Vector3.Distance(walked, start) > 4f && speed > 1.5f && speed < 3f,
@@ -206,12 +206,12 @@ namespace ValteTor.Game
             for (int i = 0; i < 45; i++) sim.Update(new FrameInput { MoveF = 1f, Sprint = true }, 1f / 30f);
             Vector3 trotted = default;
             float trotY = default;
-            world.TryGetDrivenRealTownVehicle(1, ref trotted, ref trotY, ref throttle, ref speed);
+            world.TryGetDrivenRealTownVehicle(1, out trotted, out trotY, out throttle, out speed);
             check(speed > 4f, "horse/Shift+W trots (" + speed.ToString("0.0") + " m/s, "
                 + Vector3.Distance(trotted, start).ToString("0") + " m from its place)");
             for (int i = 0; i < 30; i++) sim.Update(new FrameInput { MoveF = 0.6f, MoveS = -1f }, 1f / 30f);
             Vector3 turned = default;
-            world.TryGetDrivenRealTownVehicle(1, ref turned, ref gaitY, ref throttle, ref speed);
+            world.TryGetDrivenRealTownVehicle(1, out turned, out gaitY, out throttle, out speed);
             // The heading change is wrapped into minus pi to pi, so a turn across the 0/2π seam is
             // not read as nearly a full circle.
             check(MathF.Abs(MathF.IEEERemainder(gaitY - trotY, MathF.Tau)) > 0.4f,
@@ -224,7 +224,7 @@ namespace ValteTor.Game
             // A second and a half without input lets the horse come to a stop before the toggle.
             for (int i = 0; i < 45; i++) sim.Update(new FrameInput(), 1f / 30f);
             Vector3 stopped = default;
-            world.TryGetDrivenRealTownVehicle(1, ref stopped, ref gaitY, ref throttle, ref speed);
+            world.TryGetDrivenRealTownVehicle(1, out stopped, out gaitY, out throttle, out speed);
             sim.Update(new FrameInput { MountToggle = true }, 1f / 30f);
             var pos = sim.Player.Position;
             // Getting off must place the player within 3.5 m of the horse on the ground and within
@@ -241,7 +241,7 @@ namespace ValteTor.Game
             {
                 int trafficCount = 0;
                 foreach (var c in world.RealTownCars)
-                    if (BrickRealTownPlan.TryVehicleTraffic(plan[c.Building].Model, ref role, ref share)
+                    if (BrickRealTownPlan.TryVehicleTraffic(plan[c.Building].Model, out role, out share)
                         && role == district.Item1) trafficCount++;
                 check(trafficCount > 0, "district/the " + district.Item2 + " has traffic (" + trafficCount + ")");
             }
@@ -310,10 +310,13 @@ namespace ValteTor.Game
 
             // The bus and a traffic car drive across the joins from one town into the next.
             var vehicles = sim.World.RealTownTrafficVehicles;
+            // Whether a traffic car is of this vehicle kind (bus, car, ...).
+            bool KindIs(World.RealTownCar c, int kind) => vehicles is { } fleet && fleet.TryGetValue(plan[c.Building].Model, out var kinds)
+                && c.Vehicle < kinds.Length && kinds[c.Vehicle].Kind == kind;
             void Drives(string why, Func<World.RealTownCar, bool> isIt, Vector2 end, Func<Vector2, Vector2[]> routeFrom,
                 bool needsOutward)
             {
-                int[] taken = Enumerable.Range(0, world.RealTownCarCount).Where(i => isIt(world.RealTownCarState(i))).ToArray();
+                int[] taken = Enumerable.Range(0, world.RealTownCars.Count).Where(i => isIt(world.RealTownCars[i])).ToArray();
                 int leaveAt = -1;
                 Vector3 bAt = default;
                 // Gives the car up to 1200 steps of 0.1 s, 120 s in all, to reach its end.
@@ -322,12 +325,12 @@ namespace ValteTor.Game
                     world.UpdateRealTownLife(0.1f, ReadOnlySpan<World.TownLifePerson>.Empty, 0.25f);
                     for (int i = 0; i < taken.Length && leaveAt < 0; i++)
                     {
-                        var car = world.RealTownCarState(taken[i]);
+                        var car = world.RealTownCars[taken[i]];
                         // Skips a car that no longer matches between updates.
                         if (!isIt(car)) continue;
-                        bAt = plan[car.Building].Position;
+                        bAt = car.Position - new Vector3(BrickRealTownPlan.OriginX, 0, BrickRealTownPlan.OriginZ);
                         // 4200 is a squared distance, so the car counts as at its end within about
-                        // 65 m of the point, measured from its building's position.
+                        // 65 m of the point, measured in town coordinates.
                         if (Vector2.DistanceSquared(new Vector2(bAt.X, bAt.Z), end) >= 4200) continue;
                         leaveAt = taken[i];
                     }
@@ -347,32 +350,69 @@ namespace ValteTor.Game
                     check(now >= wait - 0.01f, "joins/" + why + " drives off with its lights on (" + now.ToString("0.00") + ")");
                     wait = now;
                 }
-                var start = world.RealTownCarState(leaveAt);
+                var start = world.RealTownCars[leaveAt];
+                var passes = new List<float>();
                 check(start.Speed > 1f, "joins/" + why + " drives off at speed (" + start.Speed.ToString("0.0") + ")");
                 for (int steps = 0; steps < 20; steps++)
                 {
                     sim.Update(new FrameInput(), 0.25f);
                     world.UpdateRealTownLife(0.25f, ReadOnlySpan<World.TownLifePerson>.Empty, 0.25f);
+                    passes.Add(world.RealTownCars[leaveAt].Speed);
                     // Every quarter-second step for 5 s must stay past 0.45, so the car never
                     // falls back into waiting at its own stop.
                     check(world.RealTownCarWait01(leaveAt) > 0.45f,
                         "joins/" + why + " keeps driving past its own stop (" + world.RealTownCarWait01(leaveAt).ToString("0.00") + ")");
                 }
-                // The average pass speed and the starting speed are compared as text to one
-                // decimal, so 12.34 and 12.26 both match as "12.3".
-                check(vehicles[leaveAt].Passes.Select(q => q.Speed).Average().ToString("00.0")
+                // The average speed over the quarter-second steps and the starting speed are
+                // compared as text to one decimal, so 12.34 and 12.26 both match as "12.3".
+                check(passes.Average().ToString("00.0")
                     == start.Speed.ToString("00.0"),
                     "joins/" + why + " holds its own speed across the join "
-                    + string.Join("->", vehicles[leaveAt].Passes.Select(q => q.Speed.ToString("00.0"))));
+                    + string.Join("->", passes.Select(q => q.ToString("00.0"))));
             }
             Drives("the bus drives from the avenue up the driveway into Sprookjesland's north car park",
-                c => c.Building == Array.FindIndex(plan, b => b.Model == Areas.Vrienden2BusModel),
+                c => KindIs(c, World.RealTownVehicle.Bus),
                 new Vector2(820, -226), p => new[] { new Vector2(862, -226.5f), new Vector2(870, -214),
                     new Vector2(870, -196), new Vector2(870, -166) }, needsOutward: false);
             Drives("a car drives from the City street down the Havenweg onto the harbour's Kadeweg",
-                c => c.Building == BrickRealTownPlan.RealTownTrafficCarIndex,
+                c => KindIs(c, World.RealTownVehicle.Car),
                 new Vector2(40, 213), p => new[] { new Vector2(55f, 212.8f), new Vector2(59, 206), new Vector2(59, 196),
                     new Vector2(59, 186), new Vector2(59, 177.5f), new Vector2(84, 176) }, needsOutward: true);
+        }
+
+        /// <summary>
+        /// The stops of a walk in world space at its ground height, each facing on to the next
+        /// stop; the area round each stop is loaded before it is handed out.
+        /// </summary>
+        private static IEnumerable<(Vector3 At, float Facing)> TownLifeWalk(World world, string name, float height, (float X, float Z)[] stops)
+        {
+            for (int i = 0; i < stops.Length; i++)
+            {
+                var at = new Vector3(BrickRealTownPlan.OriginX + stops[i].X, height, BrickRealTownPlan.OriginZ + stops[i].Z);
+                var next = stops[Math.Min(i + 1, stops.Length - 1)];
+                var back = stops[Math.Max(i - 1, 0)];
+                // The last stop keeps the heading of the leg that reached it.
+                float facing = i + 1 < stops.Length ? MathF.Atan2(next.X - stops[i].X, next.Z - stops[i].Z) : MathF.Atan2(stops[i].X - back.X, stops[i].Z - back.Z);
+                world.EnsureArea((int)at.X - 24, (int)at.Z - 24, (int)at.X + 24, (int)at.Z + 24);
+                yield return (at, facing);
+            }
+        }
+
+        /// <summary>
+        /// Lets the placed player settle, then presses X beside the nearest town walker: true when
+        /// the chat line carries that walker's name. With nobody in reach it fails the check under
+        /// the label, unless <paramref name="allowFar"/> lets an empty stretch pass.
+        /// </summary>
+        private static bool AssertChatCrossing(Simulation sim, World world, string label, Action<Vector3, float> place, Action<bool, string> check, bool allowFar = false)
+        {
+            for (int k = 0; k < 3; k++) sim.Update(new FrameInput(), 1f / 30f);
+            if (!world.TryFindTownLifeActor(sim.Player.Position, 2.4f, out _, out var walker))
+            {
+                if (!allowFar) check(false, label + "/nobody in reach to talk to");
+                return allowFar;
+            }
+            sim.Update(new FrameInput { MountToggle = true }, 1f / 30f);
+            return sim.LastCraft.StartsWith("💬 " + walker.Name + ":", StringComparison.Ordinal);
         }
     }
 }

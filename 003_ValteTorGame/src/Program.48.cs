@@ -4,8 +4,6 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using ValteTor.Core;
-using ValteTor.Core.Defaults;
-using ValteTor.Core.Textures;
 using ValteTor.Render;
 
 namespace ValteTor.Game;
@@ -27,9 +25,12 @@ internal static partial class Program
         };
         // A model counts only when the world has built it and the plan also places it; an id that
         // is in the plan but was never built fails the check.
-        int ninjagoBuilt = ninjago.Count(id => world.RealTownModels!.ContainsKey(id) && plan.Any(b => b.Model == id));
+        int ninjagoBuilt = ninjago.Count(id => World.RealTownModelBoxes!.ContainsKey(id) && plan.Any(b => b.Model == id));
         check(ninjagoBuilt == ninjago.Length, $"ninjago/{ninjagoBuilt} of {ninjago.Length} Ninjago City models stand and collide");
         var ninjagoSand = world.PartsTerrainSource;
+        // Town plan coordinates to the world column they fall in.
+        static int RealTownX(float x) => BrickRealTownPlan.OriginX + (int)MathF.Floor(x);
+        static int RealTownZ(float z) => BrickRealTownPlan.OriginZ + (int)MathF.Floor(z);
         // Block 31 is expected at both canal points and block 37 on the quay. The quay point sits
         // 11 units north of the first canal point and must be dry.
         bool canals = ninjagoSand.SurfaceBlock(RealTownX(330f), RealTownZ(601f)) == 31
@@ -58,10 +59,10 @@ internal static partial class Program
         check(ninjagoLanes.Length >= 6, $"ninjago/Ninjago City's lanes are laid out ({string.Join(", ", ninjagoLanes)})");
         // Only these roles are taken as walkers; the other actors in folk are left out of the
         // travel count.
-        var ninjagoWalker = folk.Where(a => world.TryGetTownLifeActor(a, out var z) && z.Role is TownLifeRole.Child or TownLifeRole.Boy or TownLifeRole.Girl or TownLifeRole.Bruin).ToArray();
+        var ninjagoWalker = folk.Where(a => world.TryGetTownLifeActor(a, out var z) && z.Role is TownLifeRole.Child or TownLifeRole.Walker).ToArray();
         // This holds the start position of each walker, and after every step it holds the latest
         // one, so each distance is measured against the previous step only.
-        var last = ninjagoWalker.Select(a => world.TownLifeActorState(a).Position).ToArray();
+        var last = ninjagoWalker.Select(a => world.TownLifeActorState(a).At).ToArray();
         var ninjagoTravel = new float[ninjagoWalker.Length];
         int ninjagoSteps = 300;
         for (int step = 0; step < ninjagoSteps; step++)
@@ -71,7 +72,7 @@ internal static partial class Program
             world.UpdateRealTownLife(0.1f, ReadOnlySpan<World.TownLifePerson>.Empty, 0.45f);
             for (int index = 0; index < ninjagoWalker.Length; index++)
             {
-                var position = world.TownLifeActorState(ninjagoWalker[index]).Position;
+                var position = world.TownLifeActorState(ninjagoWalker[index]).At;
                 // Only the horizontal distance counts, so the walkers' vertical bobbing on stairs
                 // and bridges adds nothing to the total.
                 ninjagoTravel[index] += Vector2.Distance(new Vector2(position.X, position.Z), new Vector2(last[index].X, last[index].Z));
@@ -84,6 +85,16 @@ internal static partial class Program
         // division.
         check(ninjagoLong >= ninjagoWalker.Length * 3 / 4, $"ninjago/{ninjagoLong} of {ninjagoWalker.Length} walkers went 12 m or more in 30 s");
 
+        // The first of the district's folk with this name who is out in the street; -1 when none is.
+        int StandingAbout(string name, int[] among) => among.FirstOrDefault(a => world.TownLifeActorState(a) is var state && !state.Hidden && state.Info.Name == name, -1);
+        // Puts the player 1.2 m beside an actor, facing it, and lets the hint settle.
+        void PlaceTownLifeActorBeside(int index)
+        {
+            var at = world.TownLifeActorState(index).At;
+            var stand = at + new Vector3(1.2f, 0.05f, 0f);
+            place(stand, MathF.Atan2(at.X - stand.X, at.Z - stand.Z));
+            for (int step = 0; step < 3; step++) sim.Update(new FrameInput(), 1f / 30);
+        }
         // X standing beside a ninja opens a chat with him.
         int ninjagoTalker = StandingAbout("Kai", folk);
         if (ninjagoTalker >= 0)
@@ -106,7 +117,7 @@ internal static partial class Program
         place(ninjagoGongStand, 0f);
         // These three frames let the interaction hint settle at the new stand before it is read.
         for (int step = 0; step < 3; step++) sim.Update(new FrameInput(), 1f / 30);
-        var ninjagoGongHint = sim.TownInteractionHint(playerId: 1) ?? "";
+        var ninjagoGongHint = sim.TownInteractionHint(local: 1) ?? "";
         sim.Update(new FrameInput { MountToggle = true }, 1f / 30);
         // The six frames after the strike give the ninja time to take on the "bij de gong"
         // destination.
@@ -181,12 +192,12 @@ internal static partial class Program
                         sim.Update(new FrameInput(), 1f / 30);
                         // From frame 20 on, the wait ends early once the simulation's hint matches
                         // the town hint for player 1, up to 120 frames in all.
-                        if (step >= 20 && sim.TownInteractionHint(playerId: 1) is { } hint && sim.InteractHint == hint) break;
+                        if (step >= 20 && sim.TownInteractionHint(local: 1) is { } hint && sim.InteractHint == hint) break;
                     }
                     saidHint = sim.InteractHint ?? "";
                     // If the hints still differ, the player is not at this sign, so the next
                     // candidate is tried.
-                    if (sim.TownInteractionHint(playerId: 1) != saidHint) continue;
+                    if (sim.TownInteractionHint(local: 1) != saidHint) continue;
                     string before = sim.LastCraft;
                     // LastCraft is cleared so that an answer can only come from this interaction.
                     sim.LastCraft = "";
@@ -219,9 +230,9 @@ internal static partial class Program
         int authored = 0, purposeful = 0;
         for (int index = 0; index < sim.World.TownLifeActorCount; index++)
         {
-            var actor = sim.World.TownLifeActorState(index).Actor;
-            // Cars, buses and bikes are not authored characters and are left out of both counts.
-            if (actor.Role is TownLifeRole.Car or TownLifeRole.Bus or TownLifeRole.Bike)
+            var actor = sim.World.TownLifeActorState(index).Info;
+            // Vehicles (cars and buses) and cyclists are not authored characters and are left out of both counts.
+            if (actor.Role is TownLifeRole.Vehicle or TownLifeRole.Cyclist)
             {
                 continue;
             }
@@ -256,6 +267,23 @@ internal static partial class Program
             && cup.Doing.Contains("beker"),
             "residents/Aliya sits at the cloud table with her cup");
         var pack = RealTownPack.Shared;
+        // How many instances of a part file stand loose in a published model: not one of its
+        // figures' torsos, rest markers or limbs.
+        static int CountLoosePart(RealTownPack pack, string model, string part)
+        {
+            var source = pack.Models[model];
+            var figures = new HashSet<int>();
+            foreach (var figure in source.Figures)
+            {
+                figures.Add(figure.Torso);
+                foreach (var marker in figure.Rest) figures.Add(marker);
+                foreach (var joint in figure.Joints) foreach (var marker in joint.Instances) figures.Add(marker);
+            }
+            int count = 0;
+            for (int i = 0; i < source.Instances.Length; i++)
+                if (!figures.Contains(i) && string.Equals(pack.Parts[source.Instances[i].Part].Name, part, StringComparison.OrdinalIgnoreCase)) count++;
+            return count;
+        }
         foreach (var case_ in new[] { new { id = "vrienden-eenhoorncafe", mugs = 2, glasses = 6 }, new { id = "vrienden-plein", mugs = 4, glasses = 4 } })
         {
             bool exists = pack != null && pack.Models.TryGetValue(case_.id, out _);

@@ -41,7 +41,7 @@ internal static partial class Program
             // Starts half a block above the route height so the player drops onto the ground and
             // does not start inside it.
             var p = TownPoint(path[0], toY + 0.5f, ox, oz);
-            place(p, TownYaw(p, TownPoint(path[1], toY, ox, oz)));
+            place(p, LaneHeading(p, TownPoint(path[1], toY, ox, oz)));
             // Twenty idle frames let the player land before the turn probe and the walk start.
             for (int i = 0; i < 20; i++) sim.Update(default, 1f / 30f);
             if (turnSign == 0f)
@@ -74,7 +74,7 @@ internal static partial class Program
                 var here = sim.Player.Position;
                 while (leg < path.Length - 1 && XZ(here, TownPoint(path[leg], 0f, ox, oz)) < 1.2f) leg++;
                 if (XZ(here, goal) < 1.2f) { arrived = true; break; }
-                float turn = Wrap(TownYaw(here, TownPoint(path[leg], 0f, ox, oz)) - sim.Camera.Yaw);
+                float turn = Wrap(LaneHeading(here, TownPoint(path[leg], 0f, ox, oz)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {
                     MoveF = MathF.Abs(turn) < 0.7f ? 1f : 0f,
@@ -113,6 +113,8 @@ internal static partial class Program
         static float Wrap(float a) => MathF.IEEERemainder(a, 2 * MathF.PI);
         static float XZ(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
             MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        // A route point of the region at height y; routes are written relative to the region origin.
+        static System.Numerics.Vector3 TownPoint((float X, float Z) at, float y, int ox, int oz) => new(ox + at.X, y, oz + at.Z);
         // The Sorting Hat: X at the hat chooses a house.
         place(new System.Numerics.Vector3(ox + 1185f, 57.6f, oz + 518), MathF.PI / 2);
         for (int i = 0; i < 20; i++) sim.Update(default, 1f / 30f);
@@ -233,7 +235,7 @@ internal static partial class Program
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)minX - 24, BrickRealTownPlan.OriginZ + (int)minZ - 24,
                 BrickRealTownPlan.OriginX + (int)maxX + 24, BrickRealTownPlan.OriginZ + (int)maxZ + 24);
             var p = Pt(path[0], toY + 0.5f);
-            place(p, TownYaw(p, Pt(path[1], toY)));
+            place(p, LaneHeading(p, Pt(path[1], toY)));
             for (int i = 0; i < 20; i++) sim.Update(default, 1f / 30f);
             if (turnSign == 0f)
             {
@@ -256,7 +258,7 @@ internal static partial class Program
                 var here = sim.Player.Position;
                 while (leg < path.Length - 1 && XZ(here, Pt(path[leg], 0f)) < 1.2f) leg++;
                 if (XZ(here, goal) < 1.2f) { arrived = true; break; }
-                float turn = Wrap(TownYaw(here, Pt(path[leg], 0f)) - sim.Camera.Yaw);
+                float turn = Wrap(LaneHeading(here, Pt(path[leg], 0f)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {
                     MoveF = MathF.Abs(turn) < 0.7f ? 1f : 0f,
@@ -287,6 +289,8 @@ internal static partial class Program
         static float Wrap(float a) => MathF.IEEERemainder(a, 2 * MathF.PI);
         static float XZ(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
             MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        // A route point at height y; routes are written relative to the town origin.
+        static System.Numerics.Vector3 Pt((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);
 
         // The KERSTMAN sign: X at Santa's gives a present and a star.
         var workshopWorld = sim.World;

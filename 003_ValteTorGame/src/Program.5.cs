@@ -37,6 +37,29 @@ internal static partial class Program
             var brick = new Simulation(94071, 128, 1, null, WorldEdition.BrickHouses) { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
             foreach (var sim in new[] { classic, brick }) { AuditAllesDicht(sim); sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.35f; sim.SetViewDistance(1); }
             var pos = classic.SpawnPos; classic.Player.Spawn(pos);
+            // Every check is one line of the report; a failed one is counted.
+            void Check(bool ok, string label)
+            {
+                checks++;
+                if (!ok) failures++;
+                report.AppendLine(label + ": " + (ok ? "OK" : "FAIL"));
+            }
+            // Renders the simulation's own camera view (twice, cloud time pinned) as name.png and
+            // lists it among the screenshots.
+            byte[] Shot(Simulation sim, string name, bool hud = false)
+            {
+                renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    renderer.SetCloudTimeForHarness(40f);
+                    renderer.RenderPass(surface, sim, hud, 0, 0, 1280, 720, true, true);
+                }
+                var pixels = surface.Capture();
+                string file = Path.Combine(directory, name + ".png");
+                SaveRgbaAsPng(pixels, 1280, 720, file);
+                shots.Add(new { name, file = Path.GetFileName(file), hud, edition = sim.Edition.ToString() });
+                return pixels;
+            }
             static void LookAt(Simulation sim, System.Numerics.Vector3 eye, System.Numerics.Vector3 target)
             {
                 var direction = target - eye;
@@ -59,6 +82,16 @@ internal static partial class Program
             Check(CacheCount(renderer, "_mesh") == 0 && CacheCount(renderer, "_planetGpu") == 0 && CacheCount(renderer, "_selectedHandPreviews") == 0, "switch-to-brick/clears-world-planet-hand-caches");
             Check(brick.WorldAttractions.Count == BrickWorldSets.ForEdition(WorldEdition.BrickHouses).Count && brick.WorldAttractions.All(s => BrickWorldSets.Find(s.Id) is not null), "brick/all-real-play-sites");
             var assets = ValteTor.Common.Browser.BrowserVisualAssets.Create(device.Atlas);
+            // A catalogued part reaches the shared browser assets as real geometry: at least one
+            // of its documented colours has a mesh with whole triangles and finite vertices.
+            bool FullOneOrientedComponentPartIsVisible(BrickPartDefinition part) =>
+                part.AllowedColours.Any(colour =>
+                {
+                    string key = colour.LegoColourId == 40
+                        ? "brick:preview:" + part.PartId + ":40"
+                        : ValteTor.Render.BrickPartMeshBuilder.AssetKey(part.PartId, colour.LegoColourId);
+                    return assets.Meshes.Any(mesh => mesh.Key == key && mesh.Indices.Length >= 3 && mesh.Indices.Length % 3 == 0 && mesh.Vertices.All(float.IsFinite));
+                });
             // Each vertex is eleven floats, so the vertex array length must divide by 11 and every
             // index must stay below length / 11.
             Check(assets.Meshes.All(m => m.Vertices.Length % 11 == 0 && m.Indices.All(i => i < m.Vertices.Length / 11) && m.Vertices.All(float.IsFinite)), "shared-assets/finite-valid-indexed-geometry");

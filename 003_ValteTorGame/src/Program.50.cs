@@ -16,11 +16,20 @@ internal static partial class Program
     static int RunRealTownSurvey()
     {
         SetConsoleUtf8BestEffort();
-        var sim = new Simulation(94071, 128, 4, null, EdWorld, EdYears)
+        var sim = new Simulation(94071, 128, 4, null, WorldEdition.Parts, 9)
         {   // no title screen, plain (tutorial off) world
             WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         sim.EnablePlanetaryRoundWorld();
         var origin = new Vector3(BrickRealTownPlan.OriginX, 41f, BrickRealTownPlan.OriginZ);
+        static string V(Vector3 p) => FormattableString.Invariant($"({p.X:0.0}, {p.Y:0.0}, {p.Z:0.0})");
+        // Sets the time of day, lets the world run a second in it and prints the light it gives.
+        void Shot(string name, float day)
+        {
+            sim.Time.Day = day;
+            for (int i = 0; i < 60; i++) sim.Update(new(), 1f / 60f);
+            var sky = sim.Time.SkyColor();
+            Console.WriteLine(FormattableString.Invariant($"{name}: day {sim.Time.Day:0.00} sky ({sky.X:0.00}, {sky.Y:0.00}, {sky.Z:0.00}) sun {V(sim.Time.SunDir())} daylight {sim.Time.DayLight():0.00}"));
+        }
         Console.WriteLine("spawn " + V(sim.SpawnPos));
         Console.WriteLine($"airplane alive={sim.AirplaneAlive} at {V(sim.AirplanePos)}");
         Console.WriteLine($"airplane2 alive={sim.AirplaneTier2Alive} at {V(sim.AirplaneTier2Pos)}");
@@ -31,7 +40,7 @@ internal static partial class Program
         if (sim.Planetary.Legacy.TryToOriginal(sim.Planetary.SharedRocket.Position, out var rocketSurvey, out var rocketSurveyBody))
             Console.WriteLine("rocket at " + V(rocketSurvey));
         foreach (var g in sim.Entities.Where(e => e.Model.Name.Contains("erie") || e.Model.Name.Contains("ram") || e.Model.Name.Contains("Fiets") || e.Model.Name.Contains("Lowrider") || e.Model.Name.Contains("Schaak") || e.Model.Name.Contains("Kerstboom") || e.Model.Name.Contains("Gemaal") || e.Model.Name.Contains("achine")).GroupBy(e => e.Model.Name).OrderBy(g => g.Key))
-            Console.WriteLine($"entity {g.Key} x{g.Count()}: " + string.Join("; ", g.Take(4).Select(e => V(e.Position))));
+            Console.WriteLine($"entity {g.Key} x{g.Count()}: " + string.Join("; ", g.Take(4).Select(e => V(e.Pos))));
         Console.WriteLine("quests: " + string.Join(" | ", sim.Quests.Select(q => q.Title)));
         // Simulation timing: how long does one 60 Hz tick cost while standing,
         // walking and strafing?
@@ -79,6 +88,7 @@ internal static partial class Program
             .Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         float eyeUp0 = ValteTor.Core.World.RideEyeUp;
+        void Step(int frames, FrameInput input) { for (int f = 0; f < frames; f++) sim.Update(input, 1f / 30f); }
         foreach (var model in models)
         {
             if (!world.TryGetRealTownRide(model, out int slots, out Vector3 at, out _)) { Console.WriteLine($"ride look: {model} has no ride"); continue; }
@@ -169,7 +179,7 @@ internal static partial class Program
             var (a, _, kn, _) = world.TownLifeActorState(i);
             // Only an actor that is not knocked out and is in the fleeing role supplies the
             // facing. When none exists, the yaw defaults to 0, which faces +Z.
-            if (!kn && a.Role == TownLifeRole.RobberFleeing) { id = i; break; }
+            if (!kn && a.Role == TownLifeRole.Robber) { id = i; break; }
         }
         float fYaw = id >= 0 ? world.TownLifeActorFacing(id) : 0f;
         var fwd = new Vector3(MathF.Sin(fYaw), 0, MathF.Cos(fYaw));

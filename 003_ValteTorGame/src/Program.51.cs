@@ -25,7 +25,7 @@ static partial class Program
         {
             using var device = new GraphicsDevice(new TextureAtlas(1));
             using var renderer = new WorldRenderer(device) { FarBoats = false, ShowFirstPersonHand = false };
-            var sim = new Simulation(20261024, parts ? 256 : 96, 1, worldEdition: parts ? WorldEdition.StepByStep : 0) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
+            var sim = new Simulation(20261024, parts ? 256 : 96, 1, edition: parts ? WorldEdition.Parts : 0) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
             void Tick(FrameInput input)
             {
                 input.HotbarSet = -1;
@@ -40,7 +40,7 @@ static partial class Program
             sim.Entities.Clear(); sim.DockedBoats.Clear(); sim.SkyRings.Clear();
             sim.AirplaneAlive = sim.HelicopterAlive = sim.RocketAlive = sim.BalloonAlive = sim.TrainCartAlive = sim.BoatAlive = false;
             sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = .45f;
-            sim.PlayerColor = (Tile)BuildBookMaterialsPerPage; sim.PlayerHair = Tile.Gold; sim.PlayerHat = null; sim.PlayerCape = Tile.Log;
+            sim.PlayerColor = (Tile)BuildBookMaterialsPerPage; sim.PlayerHair = Tile.Gold; sim.PlayerHat = null; sim.PlayerCape = Tile.LogSide;
             if (!parts)
             {
                 sim.World.EnsureArea(170, 170, 236, 236);
@@ -165,7 +165,7 @@ static partial class Program
     static void DrawStoryMissionCatalogue(Graphics g, Simulation sim, int w, int h, StoryMissionMenuState state)
     {
         var stories = Simulation.StoryMissionCatalogue;
-        var page = UiPagination.Slice(stories.Count, state.Page, 3);
+        (int Page, int Pages, int Start, int Count) page = UiPagination.Slice(stories.Count, state.Page, 3);
         // The page is written back as Slice returns it, so a stored page that is out of range is
         // corrected here.
         state.Page = page.Page;
@@ -207,7 +207,7 @@ static partial class Program
             // Starts the first story mission from the menu and plays it through in the real LEGO town,
             // saving a screenshot of each step.
             if (!RealTownPack.InstallColliders()) throw new InvalidOperationException("Real LEGO town data unavailable.");
-            var root = new Simulation(94071, 128, 2, worldEdition: WorldEdition.StepByStep) { WelcomeOpen = false };
+            var root = new Simulation(94071, 128, 2, edition: WorldEdition.Parts) { WelcomeOpen = false };
             AuditAllesDicht(root);
             root.EnablePlanetaryRoundWorld();
             root.Time.Day = .45f; root.Weather.ForceState(Weather.Kind.Clear); root.Weather.Locked = true;
@@ -220,7 +220,7 @@ static partial class Program
             button.OnClick(root, new Settings());
             var storyTitle = Simulation.StoryMissionCatalogue[0].Title;
             if (!root.Quests.Any(q => q.Title == storyTitle)) throw new InvalidOperationException(root.LastCraft);
-            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.StepByStep));
+            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts));
             using var renderer = new WorldRenderer(device) { FarBoats = false };
             using var surface = new OffscreenSurface(device, 1280, 720);
             void Shot(string name)
@@ -228,14 +228,16 @@ static partial class Program
                 renderer.RenderPass(surface, root, false, 0, 0, 1280, 720, true, true);
                 var p = surface.Capture(); var f = Path.Combine(directory, name + ".png"); SaveRgbaAsPng(p, 1280, 720, f); evidence.Add(new { name, path = f, bytes = File.ReadAllBytes(f).Length });
             }
+            // The town's ground cell: the first whole cell above its play floor.
+            int surfaceY = (int)MathF.Ceiling(BrickRealTownPlan.GroundY);
             (int X, int Z) CityPassage()
             {
                 // The search covers z 8–14 and x 135–219. It takes the first column with two air
                 // blocks of headroom above ground that is not water.
                 foreach (int z in Enumerable.Range(8, 7))
                     foreach (int x in Enumerable.Range(135, 85))
-                        if (root.World.Get(x, FlatCity.SurfaceY + 1, z) == BlockType.Air && root.World.Get(x, FlatCity.SurfaceY + 2, z) == BlockType.Air
-                            && root.World.Get(x, FlatCity.SurfaceY, z) != BlockType.Water) return (x, z);
+                        if (root.World.Get(x, surfaceY + 1, z) == BlockType.Air && root.World.Get(x, surfaceY + 2, z) == BlockType.Air
+                            && root.World.Get(x, surfaceY, z) != BlockType.Water) return (x, z);
                 throw new InvalidOperationException("No legal safe Z-observer position");
             }
             // Puts the players and the observer on a safe spot and presses X once.
@@ -248,20 +250,20 @@ static partial class Program
                 // Clears two tiles around the observer so it stands on bare legal terrain.
                 for (int x = passage.X - 2; x <= passage.X + 2; x++)
                     for (int z = passage.Z - 2; z <= passage.Z + 2; z++)
-                        for (int y = FlatCity.SurfaceY + 1; y <= FlatCity.SurfaceY + 2; y++) if (root.World.InBounds(x, y, z)) root.World.Set(x, y, z, BlockType.Air);
+                        for (int y = surfaceY + 1; y <= surfaceY + 2; y++) if (root.World.InBounds(x, y, z)) root.World.Set(x, y, z, BlockType.Air);
                 // The preferred school site is unset only while player one spawns and is restored
                 // straight after.
                 var preferred = root.PreferredSchoolSite; root.PreferredSchoolSite = null;
-                root.Player.Spawn(new Vector3(passage.X + 0.5f, FlatCity.SurfaceY + 0.25f, passage.Z + 0.5f));
+                root.Player.Spawn(new Vector3(passage.X + 0.5f, surfaceY + 0.25f, passage.Z + 0.5f));
                 root.PreferredSchoolSite = preferred;
-                root.Player2.Spawn(new Vector3(passage.X + 2.5f, FlatCity.SurfaceY + 0.25f, passage.Z + 2.5f));
-                root.Player.Yaw = 0; root.Player.Pitch = 0; root.DebugCameraEye = null;
-                root.DebugCameraEyeAbsolute = new Vector3(passage.X + 2, FlatCity.SurfaceY + 5, passage.Z + 9);
+                root.Player2.Spawn(new Vector3(passage.X + 2.5f, surfaceY + 0.25f, passage.Z + 2.5f));
+                root.Camera.Yaw = 0; root.Camera.Pitch = 0; root.DebugCameraEye = null;
+                root.DebugCameraEyeAbsolute = new Vector3(passage.X + 2, surfaceY + 5, passage.Z + 9);
                 // The debug camera looks from its fixed eye toward player one, so each step's shot
                 // frames the player.
                 root.DebugCameraLook = root.Player.Position - root.DebugCameraEyeAbsolute!.Value;
                 renderer.Prewarm(root.World, root.DebugCameraEyeAbsolute.Value, 64);
-                root.Update(new FrameInput { HotbarSet = -1, PickUp = true }, .05f);
+                root.Update(new FrameInput { HotbarSet = -1, MountToggle = true }, .05f);
             }
             // The carrying check comes only after the second press.
             PressX();
@@ -291,7 +293,7 @@ static partial class Program
     static int RunTownLifeTool(string argument)
     {
         SetConsoleUtf8BestEffort();
-        var sim = new Simulation(94071, 128, 4, worldEdition: WorldEdition.StepByStep)
+        var sim = new Simulation(94071, 128, 4, edition: WorldEdition.Parts)
             { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true;
         sim.EnablePlanetaryRoundWorld();
@@ -311,7 +313,7 @@ static partial class Program
     // world built without them.
     static int TownLifeBench(Simulation sim)
     {
-        var without = new Simulation(94071, 128, 4, worldEdition: WorldEdition.StepByStep)
+        var without = new Simulation(94071, 128, 4, edition: WorldEdition.Parts)
             { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         without.Weather.ForceState(Weather.Kind.Clear); without.Weather.Locked = true;
         without.EnablePlanetaryRoundWorld();
@@ -329,10 +331,14 @@ static partial class Program
         }
         var built = Build(sim);
         int actors = built.actors; double buildMs = built.ElapsedMilliseconds;
-        var offBuild = WithoutTheTownsfolk(() => Build(without));
+        var offBuild = WithoutTownLifeGoals(() => Build(without));
         int townsfolk = offBuild.actors; double offBuildMs = offBuild.ElapsedMilliseconds;
         var near = new[] { new World.TownLifePerson(feet, Vector3.Zero) };
         var far = new[] { new World.TownLifePerson(feet + new Vector3(3000, 0, 3000), Vector3.Zero) };
+        var bench = new TownLifeBenchmark { watch = watch, feet = feet, without = without, near = near, far = far };
+        // Microseconds per town life update and milliseconds per whole game tick, each timed over many frames.
+        double NeedsTickMicroseconds(Simulation town, World.TownLifePerson[] people) => bench.TimeTownLife(town, people);
+        double WholeTickMilliseconds(Simulation town) => bench.TimeUpdate(town);
         // Each figure is the fastest of five runs, so the values start at MaxValue and are lowered
         // by Math.Min.
         double needsOn = double.MaxValue, needsOff = double.MaxValue;
@@ -343,11 +349,11 @@ static partial class Program
             needsOn = Math.Min(needsOn, NeedsTickMicroseconds(sim, near));
             // The comparison world is always measured inside WithoutTheTownsfolk, with no people
             // near it.
-            needsOff = Math.Min(needsOff, WithoutTheTownsfolk(() => NeedsTickMicroseconds(without, [])));
+            needsOff = Math.Min(needsOff, WithoutTownLifeGoals(() => NeedsTickMicroseconds(without, [])));
             farOn = Math.Min(farOn, NeedsTickMicroseconds(sim, far));
-            farOff = Math.Min(farOff, WithoutTheTownsfolk(() => NeedsTickMicroseconds(without, [])));
+            farOff = Math.Min(farOff, WithoutTownLifeGoals(() => NeedsTickMicroseconds(without, [])));
             tickOn = Math.Min(tickOn, WholeTickMilliseconds(sim));
-            tickOff = Math.Min(tickOff, WithoutTheTownsfolk(() => WholeTickMilliseconds(without)));
+            tickOff = Math.Min(tickOff, WithoutTownLifeGoals(() => WholeTickMilliseconds(without)));
         }
         int outside = 0;
         // Only actors above y −500 count as out in the town.
@@ -355,7 +361,7 @@ static partial class Program
         // The count is read again after the timing runs, so the printed figure is the current one
         // rather than the first read.
         actors = sim.World.TownLifeActorCount;
-        int trafficActors = WithoutTheTownsfolk(() => without.World.TownLifeActorCount);
+        int trafficActors = WithoutTownLifeGoals(() => without.World.TownLifeActorCount);
         Console.WriteLine($"town life bench: {actors} actors ({outside} out) with the townsfolk with goals, {trafficActors} without; built in {buildMs:0.0} / {offBuildMs:0.0} ms");
         Console.WriteLine($"  life update per tick, player on the square: {needsOn:0.0} us with them, {needsOff:0.0} us without (+{needsOn - needsOff:0.0})");
         Console.WriteLine($"  life update per tick, nobody near: {farOn:0.0} us with them, {farOff:0.0} us without (+{farOn - farOff:0.0})");

@@ -74,6 +74,9 @@ internal static partial class Program
         File.WriteAllText(path, json.ToString());
         Console.WriteLine($"town life places: {buildings.Length} sets -> {path}");
         return 0;
+
+        // A number as JSON: invariant culture, at most three decimals.
+        static string J(float value) => value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>What each TownLifeGoal line must be true of: the walkers get there and come
@@ -150,7 +153,7 @@ internal static partial class Program
                 // Home counts only for a walker already seen at stage 3, so someone starting at
                 // stage 4 does not pass.
                 if (stage == 4 && there.Contains(g)) home.Add(g);
-                if (g == shopperActor && carrying && !world.TownLifeActorState(world.TownLifeGoalShown(g)).inside) shopperOut = true;
+                if (g == shopperActor && carrying && !world.TownLifeActorState(world.TownLifeGoalShown(g)).Hidden) shopperOut = true;
             }
         }
         foreach (int g in walkers.Where(i => !there.Contains(i)).Take(5))
@@ -334,6 +337,102 @@ internal static partial class Program
         }
         check(bus.Length >= 3 && boarded.Count > 0 && alighted.Count > 0,
             $"goals/the bus takes {boarded.Count} of {bus.Length} passengers and lets {alighted.Count} off at the next stop");
+
+        // A place in the town, relative to its origin, for the console lines.
+        static string V(Vector3 at) => LocalText(at);
+
+        TownLifeGoal TownLifeGoalOf(int index)
+        {
+            world.TryGetTownLifeGoal(index, out var goal, out _, out _, out _);
+            return goal;
+        }
+
+        int TownLifeStage(int index)
+        {
+            world.TryGetTownLifeGoal(index, out _, out int stage, out _, out _);
+            return stage;
+        }
+
+        // The goal person with this name, or -1.
+        int TownLifePersonNamed(string name) =>
+            goals.FirstOrDefault(i => world.TownLifeActorState(i).Info.Name == name, -1);
+
+        // Who a goal person is and what the goal is about: name, kind and place.
+        string TownHouse(int index)
+        {
+            var goal = TownLifeGoalOf(index);
+            return world.TownLifeActorState(index).Info.Name + " (" + goal.Kind + (string.IsNullOrEmpty(goal.Place) ? "" : " to " + goal.Place) + ")";
+        }
+
+        // Whether the person a goal shows is indoors now; null for a goal nobody shows.
+        bool? TownLifeInside(int index)
+        {
+            int shown = world.TownLifeGoalShown(index);
+            if (shown < 0 || shown >= world.TownLifeActorCount) return null;
+            return world.TownLifeActorState(shown).Hidden;
+        }
+
+        // An indoor goal person is put on the way of their goal so they are outside.
+        bool GoalOutdoor(int index)
+        {
+            if (TownLifeInside(index) is true) world.PutTownLifeGoalOnItsWay(index, 6f);
+            return TownLifeInside(index) is false;
+        }
+
+        // In daylight (a few frames at day 0.4) the person is out.
+        bool GoalByDay(int index)
+        {
+            sim.Time.Day = 0.4f;
+            Free(2);
+            return GoalOutdoor(index);
+        }
+
+        // The player is put in front of the person: sixteen spots 1.5 m around them, starting at
+        // their facing, until one where this very person is the nearest within 2.4 m and no door
+        // offers itself instead after twelve frames.
+        bool GoalVisible(int index)
+        {
+            int actor = world.TownLifeGoalShown(index);
+            for (int step = 0; step < 16; step++)
+            {
+                var at = world.TownLifeActorState(actor).At;
+                float angle = world.TownLifeActorFacing(actor) + step * MathF.PI / 8f;
+                var spot = at + new Vector3(MathF.Sin(angle), 0f, MathF.Cos(angle)) * 1.5f;
+                if (!world.TryFindTownLifeActor(spot, 2.4f, out int found, out _) || found != actor) continue;
+                var look = at - spot;
+                place(spot + new Vector3(0f, 0.3f, 0f), MathF.Atan2(look.X, look.Z));
+                Free(12);
+                if (!sim.TryRealTownDoorForInteract(out _)) return true;
+            }
+            return false;
+        }
+
+        // X: talk to whoever stands in front.
+        void Solid() => sim.Update(new FrameInput { MountToggle = true }, 1 / 30f);
+
+        // Lets the town run on for the given frames of 1/30 s.
+        void Free(int frames)
+        {
+            for (int frame = 0; frame < frames; frame++) sim.Update(new FrameInput(), 1 / 30f);
+        }
+
+        // Talks to the named person and checks their task: one more task done, at least one more
+        // star, and the task's own result after the given frames.
+        void TownGoalCheck(string name, string what, int frames, Func<bool> done)
+        {
+            int index = TownLifePersonNamed(name);
+            if (index < 0) { check(false, "goals/" + what + ": nobody called " + name); return; }
+            sim.Time.Day = 0.4f;
+            Free(2);
+            if (TownLifeGoalOf(index).Kind == "walk") GoalOutdoor(index);
+            if (!GoalVisible(index)) { check(false, "goals/" + what + ": nowhere to stand before " + name); return; }
+            int stars = sim.Stars, tasksDone = sim.TownGoalTasksDone;
+            Solid();
+            string craftBefore = sim.LastCraft;
+            Free(frames);
+            check(sim.TownGoalTasksDone == tasksDone + 1 && sim.Stars >= stars + 1 && done(),
+                "goals/" + what + ": +1 star ('" + craftBefore + "' / '" + sim.LastCraft + "')");
+        }
     }
 
     /// <summary>The look shots FUNCRAFT_LOOK_LIFE asks for: an actor (or several) by name,
@@ -358,10 +457,10 @@ internal static partial class Program
             // Names match without regard to case; a name not found is reported and skipped, not
             // fatal.
             int a = Enumerable.Range(0, world.TownLifeActorCount)
-                .FirstOrDefault(i => world.TownLifeActorState(i).actor.Name.Equals(name, StringComparison.OrdinalIgnoreCase), -1);
+                .FirstOrDefault(i => world.TownLifeActorState(i).Info.Name.Equals(name, StringComparison.OrdinalIgnoreCase), -1);
             if (a < 0) { Console.WriteLine("no street-life actor " + name); continue; }
             // someone who is indoors is first put on the way to their goal, so they are out to be shot
-            if (world.TownLifeActorState(a).inside) world.PutTownLifeGoalOnItsWay(a, 25);
+            if (world.TownLifeActorState(a).Hidden) world.PutTownLifeGoalOnItsWay(a, 25);
             var (actor, pos, _, _) = world.TownLifeActorState(a);
             float heading = world.TownLifeActorFacing(a);
             // the camera does not always sit to their front: FUNCRAFT_LOOK_LIFE_SIDE puts it

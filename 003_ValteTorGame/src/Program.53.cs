@@ -88,7 +88,7 @@ static partial class Program
             else if (waypoints.Count == 1)
             {
                 var cell = grid.Nearest(waypoints[0], out var moved);
-                if (moved) notes.Add($"way 0 moved to {Num(grid.X(cell))},{Num(grid.Z(cell))}");
+                if (moved) notes.Add($"way 0 moved to {Decimals3(grid.X(cell))},{Decimals3(grid.Z(cell))}");
                 if (!grid.Stands(cell)) notes.Add("no way: nowhere to stand within 5 m of way 0");
                 track.Add(grid.Point(cell));
                 leaves.Add(0);
@@ -104,8 +104,8 @@ static partial class Program
                     notes.Add($"no way: nowhere to stand within 5 m of way {(grid.Stands(start) ? (leg + 1) % waypoints.Count : leg)}");
                 // Only the first leg reports its start moving, since every later start is the
                 // previous leg's end, which was already reported.
-                if (startMoved && leg == 0) notes.Add($"way {leg} moved to {Num(grid.X(start))},{Num(grid.Z(start))}");
-                if (endMoved) notes.Add($"way {(leg + 1) % waypoints.Count} moved to {Num(grid.X(end))},{Num(grid.Z(end))}");
+                if (startMoved && leg == 0) notes.Add($"way {leg} moved to {Decimals3(grid.X(start))},{Decimals3(grid.Z(start))}");
+                if (endMoved) notes.Add($"way {(leg + 1) % waypoints.Count} moved to {Decimals3(grid.X(end))},{Decimals3(grid.Z(end))}");
                 var row = grid.Path(start, end);
                 // No connected floor between the two points: cross straight
                 // rather than stay frozen at the start for the whole leg.
@@ -135,7 +135,7 @@ static partial class Program
             first = false;
             // Points are written relative to the town origin while Y stays absolute; keys and
             // notes are written without JSON escaping.
-            output.Append($"\"{key}\":{{\"points\":[{string.Join(",", track.Select(p => $"[{Num(p.X - BrickRealTownPlan.OriginX)},{Num(p.Y)},{Num(p.Z - BrickRealTownPlan.OriginZ)}]"))}],");
+            output.Append($"\"{key}\":{{\"points\":[{string.Join(",", track.Select(p => $"[{Decimals3(p.X - BrickRealTownPlan.OriginX)},{Decimals3(p.Y)},{Decimals3(p.Z - BrickRealTownPlan.OriginZ)}]"))}],");
             output.Append($"\"ways\":[{string.Join(",", leaves)}],\"notes\":[{string.Join(",", notes.Select(n => $"\"{n}\""))}]}}");
             var meters = 0f;
             for (var p = 1; p < track.Count; p++) meters += Vector3.Distance(track[p - 1], track[p]);
@@ -163,10 +163,10 @@ static partial class Program
             if (!RealTownPack.InstallColliders()) throw new InvalidOperationException("Published town metadata unavailable.");
             // The seed is repeated in the report; weather, time of day and mini-games are pinned
             // below so captures come from a fixed scene.
-            var sim = new Simulation(94071, 128, 2, null, WorldEdition.RealTown, 9, default(CityLandscapeTemplate)) { WelcomeOpen = false };
+            var sim = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9, default(CityLandscapeTemplate)) { WelcomeOpen = false };
             AuditAllesDicht(sim);
             sim.MiniGamesEnabled = false;
-            sim.Weather.ForceState(Weather.Kind.None);
+            sim.Weather.ForceState(Weather.Kind.Clear);
             sim.Weather.Locked = true;
             sim.Time.Day = 0.5f;
             sim.SelectEmptyHands(1);
@@ -186,7 +186,7 @@ static partial class Program
             var poses = new List<TownStoryFigurePose>();
             var props = new List<TownStoryPropPose>();
             var music = new List<TownStoryMusicEvent>();
-            using var device = new GraphicsDevice(new TextureAtlas(worldSeed: 1, WorldEdition.RealTown), false);
+            using var device = new GraphicsDevice(new TextureAtlas(upscaleFactor: 1, WorldEdition.Parts), false);
             using var renderer = new WorldRenderer(device) { ShowFirstPersonHand = false, FarBoats = false };
             using var surface = new OffscreenSurface(device, 1600, 1000);
             SetUiViewportContext(1600, 1000, 1600, 1000, VK_NUMPAD0); UiScale = 1f;
@@ -195,33 +195,33 @@ static partial class Program
             // 3600 ticks of 0.1 s bound the run at six simulated minutes.
             for (var tick = 0; tick < 3600; tick++)
             {
-                for (var c = 0; c < driven.Length; c++) pair[c] = new(Member<Vector3>(driven[c], "At") + Vector3.UnitY * 3f, Vector3.Zero);
+                for (var c = 0; c < driven.Length; c++) pair[c] = new(FieldOf<Vector3>(driven[c], "At") + Vector3.UnitY * 3f, Vector3.Zero);
                 world.UpdateRealTownRides(0.1f); world.UpdateRealTownLife(0.1f, pair, 0.45f);
-                if (Member<TownStoryAction>(wim, "Action") == TownStoryAction.Washing && world.TownStorySeconds - Member<double>(wim, "Started") > 1) Save("01-wim-washes-window", wim);
-                if (Member<TownStoryStage>(lars, "Stage") == TownStoryStage.Entering && Member<bool>(lars, "Visible"))
+                if (FieldOf<TownStoryAction>(wim, "Action") == TownStoryAction.Wash && world.TownStorySeconds - FieldOf<double>(wim, "Started") > 1) Save("01-wim-washes-window", wim);
+                if (FieldOf<TownStoryStage>(lars, "Stage") == TownStoryStage.Entering && FieldOf<bool>(lars, "Visible"))
                 {
-                    Vector3 outside = Member<Vector3>(lars, "PortalOutside"), inside = Member<Vector3>(lars, "PortalInside");
+                    Vector3 outside = FieldOf<Vector3>(lars, "PortalOutside"), inside = FieldOf<Vector3>(lars, "PortalInside");
                     // Captures the doorway only within 0.7 m of the portal midpoint, so the shot
                     // shows the figure in the door rather than approaching it.
-                    if (Vector3.Distance(Member<Vector3>(lars, "At"), (outside + inside) * .5f) < .7f) Save("02-lars-max-enter-open-door", lars, outside, inside);
+                    if (Vector3.Distance(FieldOf<Vector3>(lars, "At"), (outside + inside) * .5f) < .7f) Save("02-lars-max-enter-open-door", lars, outside, inside);
                 }
-                if (!Member<bool>(lars, "Visible") && !walkDoorCrossed)
+                if (!FieldOf<bool>(lars, "Visible") && !walkDoorCrossed)
                 {
-                    walkDoorCrossed = true; var dog = Member<object>(lars, "Dog"); Vector3 o = Member<Vector3>(lars, "PortalOutside"), i = Member<Vector3>(lars, "PortalInside");
+                    walkDoorCrossed = true; var dog = FieldOf<object>(lars, "Dog"); Vector3 o = FieldOf<Vector3>(lars, "PortalOutside"), i = FieldOf<Vector3>(lars, "PortalInside");
                     // Positive when the dog is past the door midpoint toward the inside; it must
                     // exceed 0.1 m while the dog is hidden.
-                    var sign = Vector3.Dot(Member<Vector3>(dog, "At") - (o + i) * .5f, Vector3.Normalize(i - o));
-                    records.Add(new { label = "lars-max-crossed-inside-proof", seconds = world.TownStorySeconds, stage = Member<TownStoryStage>(lars, "Stage").ToString(), maxHidden = Member<bool>(dog, "Hidden"), side = sign });
-                    if (!Member<bool>(dog, "Hidden") || sign <= .1f) failures.Add("Max hidden before actual inside-door crossing");
+                    var sign = Vector3.Dot(FieldOf<Vector3>(dog, "At") - (o + i) * .5f, Vector3.Normalize(i - o));
+                    records.Add(new { label = "lars-max-crossed-inside-proof", seconds = world.TownStorySeconds, stage = FieldOf<TownStoryStage>(lars, "Stage").ToString(), maxHidden = FieldOf<bool>(dog, "Hidden"), side = sign });
+                    if (!FieldOf<bool>(dog, "Hidden") || sign <= .1f) failures.Add("Max hidden before actual inside-door crossing");
                 }
-                if (Member<TownStoryStage>(wheel, "Stage") == TownStoryStage.Queuing) Save("03-ride-queue-before-boarding", wheel);
+                if (FieldOf<TownStoryStage>(wheel, "Stage") == TownStoryStage.Queue) Save("03-ride-queue-before-boarding", wheel);
                 // The first riding position is kept, and the capture waits until the figure has
                 // moved more than 0.35 m from it, proving it travels with the car.
-                if (Member<TownStoryStage>(wheel, "Stage") == TownStoryStage.Riding) { var now = Member<Vector3>(wheel, "At"); if (wheelEnd == null) wheelEnd = now; if (Vector3.Distance(wheelEnd.Value, now) > .35f) Save("04-ride-seated-moving-with-car", wheel); }
-                if (Member<TownStoryStage>(jan, "Stage") == TownStoryStage.Performing) Save("05-band-performs-with-instrument", jan);
+                if (FieldOf<TownStoryStage>(wheel, "Stage") == TownStoryStage.Riding) { var now = FieldOf<Vector3>(wheel, "At"); if (wheelEnd == null) wheelEnd = now; if (Vector3.Distance(wheelEnd.Value, now) > .35f) Save("04-ride-seated-moving-with-car", wheel); }
+                if (FieldOf<TownStoryStage>(jan, "Stage") == TownStoryStage.Performance) Save("05-band-performs-with-instrument", jan);
                 // The break shot is taken only once stock index 16 appears among the captured
                 // props near the figure.
-                if (Member<TownStoryStage>(jan, "Stage") == TownStoryStage.Crumbling) { world.CaptureTownStoryProps(new[] { Member<Vector3>(jan, "At") }, props, 16); if (props.Any(p => (int)p.StockIndex == 16)) Save("06-band-real-break-instrument-down", jan); }
+                if (FieldOf<TownStoryStage>(jan, "Stage") == TownStoryStage.Break) { world.CaptureTownStoryProps(new[] { FieldOf<Vector3>(jan, "At") }, props, 16); if (props.Any(p => p.PropIndex == 16)) Save("06-band-real-break-instrument-down", jan); }
                 // Stops early once all six labels are saved and the doorway crossing was checked.
                 if (saved.Count == 6 && walkDoorCrossed) break;
             }
@@ -230,17 +230,17 @@ static partial class Program
             // ok is false under the WARP software renderer even when no failures were recorded.
             File.WriteAllText(Path.Combine(directory, "native-story-visual-qa.json"), JsonSerializer.Serialize(new { ok = !device.IsWarp, seed = 94071, distinctRealMeshes = RealTownPack.Shared.Models.Count, decisionMetrics = world.TownStoryMetrics, captures = records, failures, authority = "Actual World clock/poses and published FTF/FTR mesh ownership; observer camera only. No injected NPC poses." }, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true }));
             return failures.Count == 0 ? 0 : 1;
-            unsafe void Save(string label, object mini, Vector3? outside = null, Vector3? inside = null)
+            void Save(string label, object mini, Vector3? outside = null, Vector3? inside = null)
             {
                 // Each label is captured once; later ticks in the same stage return here.
                 if (saved.Contains(label)) return;
-                saved.Add(label); Vector3 player = PlayerPosition;
+                saved.Add(label); Vector3 player = sim.Player.Position;
                 // The camera sits 15 m above the figure and yaws toward the player position.
-                CameraPosition = Member<Vector3>(mini, "At") + Vector3.UnitY * 15f; Yaw = MathF.Atan2(player.X - CameraPosition.X, player.Z - CameraPosition.Z); Pitch = -.62f; RenderOverlay = false;
-                device.BeginFrame(new Vector4(.13f, .23f, .41f, 1), new Vector3(-.30f, .90f, .25f)); renderer.Draw(surface.Size.Width, surface.Size.Height, world);
-                device.CopyToScreen(surface); device.XYRingDoorAtlas.WriteBitmap((IntPtr)device.CurrentTargetData.RowPitch, (byte*)device.CurrentTargetData.DataPointer, Path.Combine(directory, label + ".png"));
-                var always = Member<bool>(mini, "Always");
-                poses.Clear(); world.CaptureTownStoryBodies(new[] { Member<Vector3>(mini, "At") }, poses); records.Add(new { label, seconds = world.TownStorySeconds, stage = Member<TownStoryStage>(mini, "Stage").ToString(), alwaysVisible = always, parts = poses.Count, headY = poses.Max(p => p.APosition.Y), renderWarp = device.IsWarp });
+                var camera = sim.Camera; camera.Eye = FieldOf<Vector3>(mini, "At") + Vector3.UnitY * 15f; camera.Yaw = MathF.Atan2(player.X - camera.Eye.X, player.Z - camera.Eye.Z); camera.Pitch = -.62f; sim.Camera = camera;
+                renderer.Prewarm(world, camera.Eye, camera.Far); for (int pass = 0; pass < 2; pass++) { renderer.SetCloudTimeForHarness(40f); renderer.RenderPass(surface, sim, false, 0, 0, surface.Width, surface.Height, true, true); }
+                SaveRgbaAsPng(surface.Capture(), surface.Width, surface.Height, Path.Combine(directory, label + ".png"));
+                var always = FieldOf<bool>(mini, "Always");
+                poses.Clear(); world.CaptureTownStoryPoses(new[] { FieldOf<Vector3>(mini, "At") }, poses); records.Add(new { label, seconds = world.TownStorySeconds, stage = FieldOf<TownStoryStage>(mini, "Stage").ToString(), alwaysVisible = always, parts = poses.Count, headY = poses.Max(p => p.WorldFoot.Y), renderWarp = device.IsWarp });
                 // Only always-visible figures are held to the 30-part minimum.
                 if (always && poses.Count < 30) failures.Add($"{label}: story body captured only {poses.Count} real/procedural parts");
             }

@@ -5,7 +5,7 @@ internal static partial class Program
     private static byte[] BuildBlockBookImage(ValteTor.Core.Simulation sim, int w, int h, out int outW, out int outH)
     {
         // The brick-part edition has its own page layout, which sets the output size itself.
-        if (sim.Edition == ValteTor.Core.WorldEdition.LegoPartBrickBuilders)
+        if (sim.Edition == ValteTor.Core.WorldEdition.Parts)
             return BuildPartBookImage(sim, w, h, out outW, out outH);
         outW = w; outH = h;
         // The high-contrast flag is copied into shared state before any panel or text is drawn, so
@@ -66,13 +66,13 @@ internal static partial class Program
                 bool doel = false; foreach (var punt in sim.GetPointsOfInterest()) if (punt.Name == set.Name) { doel = sim.IsActiveActionTarget(punt); break; }
                 HudPanel(g, x, y, breedte, 156, doel ? HudAccent : System.Drawing.Color.FromArgb(115, 176, 196, 236), 12);
                 ValteTor.Core.BrickSpectacleBuilding gebouw = default;
-                RecipeText(g, (ValteTor.Core.BrickSpectacleBuildingPlan.TryFind(set.Id, ref gebouw) ? "🚪 " : sim.BrickSetCompleted(set.Id) ? "✓ " : "○ ") + set.Name.Replace("LEGO ", ""), x + 12, y + 7, breedte - 24, 30, 18f, true, false, doel, true);
+                RecipeText(g, (ValteTor.Core.BrickSpectacleBuildingPlan.TryFind(set.Id, out gebouw) ? "🚪 " : sim.BrickSetCompleted(set.Id) ? "✓ " : "○ ") + set.Name.Replace("LEGO ", ""), x + 12, y + 7, breedte - 24, 30, 18f, true, false, doel, true);
                 RecipeText(g, set.Instruction, x + 12, y + 40, breedte - 24, 65, 15f);
-                RecipeText(g, set.SetNumber > 0 ? $"Inspiratie: set {set.SetNumber}" : "Eigen speelplek · echte onderdelen", x + 12, y + 116, breedte - 192, 30, 13f, practical: true);
+                RecipeText(g, set.SetNumber > 0 ? $"Inspiratie: set {set.SetNumber}" : "Eigen speelplek · echte onderdelen", x + 12, y + 116, breedte - 192, 30, 13f, muted: true);
                 string id = set.Id;
                 DrawButton(g, x + breedte - 168, y + 111, 156, 36, doel ? "Gekozen doel →" : "Volg deze plek →", doel, (app, _) => {
                     var gekozen = ValteTor.Core.BrickWorldSets.Find(id); if (gekozen is null) return;
-                    foreach (var punt in app.GetActionTargets())
+                    foreach (var punt in app.GetActionTargets(-1))
                         if (punt.Name == gekozen.Name) { if (!app.ChoosePointOfInterest(punt)) break; ValteTor.Game.UiRouter.ResumeGameplay(app); return; }
                 }, fontPt: 15f);
             }
@@ -103,7 +103,7 @@ internal static partial class Program
                 int inTas = sim.Inventory.TryGetValue(index, out int count) ? Math.Max(0, count) : 0;
                 // Indexes from perPagina on are the fruit entries, which show a shorter text with
                 // their source; indexes 20 and 22 grow on trees, the rest on plants.
-                RecipeText(g, $"{(index >= perPagina ? $"Tas: {inTas} · {(index == 20 || index == 22 ? "boom" : "plant")}" : $"In tas: {inTas}")}", x + 12, y + 43, breedte - 56, 29, index < perPagina ? 16 : 14, practical: true);
+                RecipeText(g, $"{(index >= perPagina ? $"Tas: {inTas} · {(index == 20 || index == 22 ? "boom" : "plant")}" : $"In tas: {inTas}")}", x + 12, y + 43, breedte - 56, 29, index < perPagina ? 16 : 14, muted: true);
                 BuildBookIcon(g, ValteTor.Core.CraftingDb.ItemIcons[index], x + breedte - 36, y + 42, 26);
                 if (chosen >= 0)
                 {
@@ -143,7 +143,7 @@ internal static partial class Program
                 HudPanel(g, x, y, breedte, 74, randkleur, 12);
                 BuildBookIcon(g, pl.Icon, x + 12, y + 17, 32);
                 RecipeText(g, BuildBookDisplayName(pl, sim.Edition), x + 54, y + 7, breedte - 66, 34, 18f, true, false, focus, true);
-                RecipeText(g, ValteTor.Core.WorldEditions.UsesBrickParts(sim.Edition) ? ValteTor.Core.BrickEditionPlaceables.Description(pl) : BuildBookExplanation(pl), x + 54, y + 42, breedte - 66, 28, 15f, practical: true);
+                RecipeText(g, ValteTor.Core.WorldEditions.UsesBrickParts(sim.Edition) ? ValteTor.Core.BrickEditionPlaceables.Description(pl) : BuildBookExplanation(pl), x + 54, y + 42, breedte - 66, 28, 15f, muted: true);
                 // The value is copied into a local so the click lambda keeps this card's item and
                 // not a later one.
                 int selected = k;
@@ -153,14 +153,14 @@ internal static partial class Program
         DrawButton(g, 32, 614, 170, 56, "← Vorige", action: (s, _) => BuildBookPage(s, -1), fontPt: 18f);
         DrawButton(g, 214, 614, 170, 56, "Volgende →", action: (s, _) => BuildBookPage(s, 1), fontPt: 18f);
         RecipeText(g, $"Blad {sim.BlockBookPage + 1} / {aantalPaginas}", 402, 644, w - 700, 35, 18f);
-        RecipeText(g, "In je hand: " + BuildBookDisplayName(sim.Selected, sim.Edition), 402, 680, w - 700, 24, 14f, practical: true);
+        RecipeText(g, "In je hand: " + BuildBookDisplayName(sim.Selected, sim.Edition), 402, 680, w - 700, 24, 14f, muted: true);
         // The label names where the click leads: on a part page it offers "Speelplekken" and jumps
         // to the first play-spot page; on a play-spot page it offers "Onderdelen" and returns to
         // page 0. The page count (Count + 15) / 16 must stay in step with perPagina = 16 above.
         DrawButton(g, w - 246, 644, 214, 56, ValteTor.Core.WorldEditions.UsesBrickParts(sim.Edition) ? materialen && sim.BlockBookPage >= (ValteTor.Core.BrickPartCatalog.Parts.Count + 15) / 16 ? "Onderdelen" : "Speelplekken" : "Receptenboek", action: (s, _) => { if (ValteTor.Core.WorldEditions.UsesBrickParts(s.Edition)) { int aantalOnderdeelPaginas = (ValteTor.Core.BrickPartCatalog.Parts.Count + 15) / 16; int pagina = s.BlockBookFilter == 5 && s.BlockBookPage >= aantalOnderdeelPaginas ? 0 : aantalOnderdeelPaginas; s.SetBlockBookFilter(5); s.BlockBookPage = pagina; s.BlockBookDirty = true; } else { s.BlockBookOpen = false; s.RecipesOpen = true; s.RecipesDirty = true; } }, fontPt: 18f);
         DrawButton(g, 32, 714, 240, 56, "Ongedaan maken", sim.BuildUndoAvailable > 0, (s, _) => UndoBuildFromBook(s), fontPt: 18f);
         RecipeText(g, $"{(sim.BuildUndoAvailable > 0 ? $"Laatste: {sim.BuildUndoLastLabel}" : "Nog niets om ongedaan te maken")}", 288, 708, w - 320, 34, 18f, sim.BuildUndoAvailable > 0, false, sim.BuildUndoAvailable > 0, true);
-        RecipeText(g, $"Ctrl+Z · {sim.BuildUndoAvailable} van 12 bouwacties · een bouwwerk telt als één actie", 288, 746, w - 320, 28, 16f, practical: true);
+        RecipeText(g, $"Ctrl+Z · {sim.BuildUndoAvailable} van 12 bouwacties · een bouwwerk telt als één actie", 288, 746, w - 320, 28, 16f, muted: true);
         RecipeText(g, sim.BlockBookFilter == 7 ? "Hal: loop binnen · 3 fruit = taart · rails: ankers 4 vakken uit elkaar · X: trein · Tab: muis vrij" : "Sluit het boek en rechtsklik om te plaatsen · scroll om te bladeren · Esc = terug", 34, 790, w - 68, 32, 16f);
         return EindInfoScherm(ScreenId.BlockBook, bmp, w, h);
     }
@@ -191,9 +191,9 @@ internal static partial class Program
     private static void DrawBuildBookModes(System.Drawing.Graphics g, ValteTor.Core.Simulation sim, int w)
     {
         var v = BuildBookViews.GetOrCreateValue(sim);
-        DrawButton(g, 32, 108, 240, 36, "Losse onderdelen", !v.Models, (s, _) => SetBuildBookMode(s, false, false), fontPt: 17f);
-        DrawButton(g, 284, 108, 240, 36, "Bouwmodellen", v.Models, (s, _) => SetBuildBookMode(s, true, false), fontPt: 17f);
-        DrawButton(g, w - 350, 108, 318, 36, "Ontdek de wereld →", action: (s, _) => SetBuildBookMode(s, false, true), fontPt: 17f);
+        DrawButton(g, 32, 108, 240, 36, "Losse onderdelen", !v.Models, (s, _) => OpenBuildBook(s, false, false), fontPt: 17f);
+        DrawButton(g, 284, 108, 240, 36, "Bouwmodellen", v.Models, (s, _) => OpenBuildBook(s, true, false), fontPt: 17f);
+        DrawButton(g, w - 350, 108, 318, 36, "Ontdek de wereld →", action: (s, _) => OpenBuildBook(s, false, true), fontPt: 17f);
     }
 
     private static void DrawBuildBookSearch(System.Drawing.Graphics g, ValteTor.Core.Simulation sim, int w, int y)
@@ -203,5 +203,115 @@ internal static partial class Program
         // Clearing also resets both pages, as a new search does, so no empty out-of-range page is
         // left behind.
         DrawButton(g, w - 226, y, 194, 38, "Zoekopdracht wissen", action: (s, _) => { var state = BuildBookViews.GetOrCreateValue(s); state.Query = ""; state.ModelPage = 0; PanelStates.GetOrCreateValue(s).PartBookPage = 0; s.BlockBookDirty = true; }, fontPt: 14f);
+    }
+
+    /// <summary>Draws the atlas tile of an item as a crisp square icon; an unknown tile draws nothing.</summary>
+    private static void BuildBookIcon(System.Drawing.Graphics g, ValteTor.Core.Tile icon, int x, int y, int size)
+    {
+        var bitmap = BlockBookTileIcon(icon);
+        if (bitmap == null) return;
+        var interpolation = g.InterpolationMode; var offset = g.PixelOffsetMode;
+        // Nearest-neighbour keeps the 16 px pixel-art tile sharp at any size.
+        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+        g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
+        g.DrawImage(bitmap, new System.Drawing.Rectangle(x, y, size, size));
+        g.InterpolationMode = interpolation; g.PixelOffsetMode = offset;
+    }
+
+    /// <summary>Takes the chosen book card into the hand and returns to the game.</summary>
+    private static void BuildBookChoose(ValteTor.Core.Simulation sim, int placeableIndex)
+    {
+        if (sim.SelectFromBlockBook(placeableIndex)) ValteTor.Game.UiRouter.ResumeGameplay(sim);
+        else sim.BlockBookDirty = true;
+    }
+
+    /// <summary>
+    /// Placeable indices shown for a book filter: 1 furniture, 2 interactive, 3 loose blocks,
+    /// 4 structures, 6 living animals, 7 the factory chain (walk-in hall first), anything else
+    /// everything. Only items the edition allows are listed.
+    /// </summary>
+    private static List<int> BuildBookCatalog(int filter, ValteTor.Core.WorldEdition edition = default)
+    {
+        var profile = ValteTor.Core.GameEditionRules.For(edition);
+        bool bricks = ValteTor.Core.WorldEditions.UsesBrickParts(edition);
+        var result = new List<int>();
+        for (int i = 0; i < ValteTor.Core.PlaceableRegistry.All.Count; i++)
+        {
+            var p = ValteTor.Core.PlaceableRegistry.All[i];
+            bool allowed = bricks ? ValteTor.Core.BrickEditionPlaceables.AvailableInEdition(i, edition)
+                : (!p.IsAnimal || profile.AllowOrdinaryAnimals) && (!p.IsStructure || profile.AllowVoxelPrefabs);
+            if (!allowed) continue;
+            bool factory = IsFruitFactoryHall(p) || p.IsBlock && ValteTor.Core.FruitLogistics.IsAnchor(p.Block)
+                || p.IsDevice && (ValteTor.Core.CircuitDevices.IsFactory(p.DeviceKind) || ValteTor.Core.CircuitDevices.IsTransport(p.DeviceKind));
+            bool keep = filter switch
+            {
+                1 => p.IsFurniture,
+                2 => p.IsInteractive && !p.IsFurniture,
+                3 => p.IsBlock && !p.IsFurniture && !p.IsInteractive,
+                4 => p.IsStructure && !p.IsFurniture && !p.IsInteractive,
+                6 => p.IsAnimal,
+                7 => factory,
+                _ => true,
+            };
+            if (keep) result.Add(i);
+        }
+        // The walk-in hall leads the factory page, so the first card is the one to start with.
+        if (filter == 7) result.Sort((a, b) => IsFruitFactoryHall(ValteTor.Core.PlaceableRegistry.All[b]).CompareTo(IsFruitFactoryHall(ValteTor.Core.PlaceableRegistry.All[a])));
+        return result;
+    }
+
+    /// <summary>The card name of an item: brick editions use their brick labels, the compact oven is named apart from the hall.</summary>
+    private static string BuildBookDisplayName(ValteTor.Core.Placeable p, ValteTor.Core.WorldEdition edition = default)
+    {
+        if (p.IsBlock && p.Block == ValteTor.Core.BlockType.FruitBakkerij) return "Taartoven · compact";
+        return ValteTor.Core.WorldEditions.UsesBrickParts(edition) ? ValteTor.Core.BrickEditionPlaceables.Label(p) : p.Name;
+    }
+
+    /// <summary>The one-line explanation of a book card (<see cref="BlokUitleg"/>).</summary>
+    private static string BuildBookExplanation(ValteTor.Core.Placeable p) => BlokUitleg(p);
+
+    /// <summary>
+    /// The placeable a material card puts in the hand: the first block that yields the material,
+    /// or for fruit the tree or plant it grows on; -1 when there is none.
+    /// </summary>
+    private static int BuildBookMaterialIndex(int item)
+    {
+        for (int i = 0; i < ValteTor.Core.PlaceableRegistry.All.Count; i++)
+        {
+            var p = ValteTor.Core.PlaceableRegistry.All[i];
+            if (!p.IsBlock) continue;
+            if (ValteTor.Core.FruitLogistics.IsFruit(item) ? ValteTor.Core.FruitLogistics.ItemOf(p.Block) == item
+                : (int?)ValteTor.Core.CraftingDb.FromBlock(p.Block) == item) return i;
+        }
+        return -1;
+    }
+
+    /// <summary>The walk-in fruit factory hall structure.</summary>
+    private static bool IsFruitFactoryHall(ValteTor.Core.Placeable p) =>
+        p.IsStructure && p.StructIndex >= 0 && ValteTor.Core.StructureRegistry.All[p.StructIndex].Name == ValteTor.Core.FruitFactoryHall.Name;
+
+    /// <summary>
+    /// Turns the book page by delta, wrapping at both ends; the page count follows what the book
+    /// shows for the current filter (parts and play spots, materials, or the item catalogue).
+    /// </summary>
+    private static void BuildBookPage(ValteTor.Core.Simulation sim, int delta)
+    {
+        int pages;
+        if (sim.BlockBookFilter == 5 && ValteTor.Core.WorldEditions.UsesBrickParts(sim.Edition))
+            pages = (ValteTor.Core.BrickPartCatalog.Parts.Count + 15) / 16 + (ValteTor.Core.BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion).Count + 3) / 4;
+        else if (sim.BlockBookFilter == 5)
+            pages = (ValteTor.Core.CraftingDb.ItemNames.Length + BuildBookMaterialsPerPage - 1) / BuildBookMaterialsPerPage;
+        else
+            pages = (BuildBookCatalog(sim.BlockBookFilter, sim.Edition).Count + 11) / 12;
+        pages = Math.Max(1, pages);
+        sim.BlockBookPage = ((Math.Clamp(sim.BlockBookPage, 0, pages - 1) + delta) % pages + pages) % pages;
+        sim.BlockBookDirty = true;
+    }
+
+    /// <summary>Undoes the last build action from the open book and redraws it.</summary>
+    private static void UndoBuildFromBook(ValteTor.Core.Simulation sim)
+    {
+        if (!sim.UndoLastBuild()) sim.LastCraft = "Nog niets om ongedaan te maken.";
+        sim.BlockBookDirty = true;
     }
 }

@@ -14,11 +14,6 @@ using SystemIcons = System.Drawing.SystemIcons;
 using PointF = System.Drawing.PointF;
 using Brushes = System.Drawing.Brushes;
 using Pens = System.Drawing.Pens;
-using static ValteTor.Game.Short;
-using static ValteTor.Game.Art;
-using static ValteTor.Game.SettingsStore;
-using static ValteTor.Game.DrawHelp;
-using static ValteTor.Game.Gfx;
 
 namespace ValteTor.Game
 {
@@ -36,7 +31,10 @@ private static Bitmap BuildModelPreview(BrickPartPrefabDefinition model)
     {
         if (!meshes.TryGetValue((partPlacement.PartId, partPlacement.Colour), out var mesh)) meshes[(partPlacement.PartId, partPlacement.Colour)]=mesh=ValteTor.Render.BrickPartMeshBuilder.Build(_partBookAtlas,partPlacement.PartId,partPlacement.Colour,false,false);
         var rgb = ValteTor.Core.BrickPartCatalog.GetColour(partPlacement.Colour).Rgb24;
-        Add(mesh.Opaque, mesh.OpaqueIdx,false); Add(mesh.Blend, mesh.BlendIdx,true);
+        // Each part's mesh is local; its model origin places it in the model (the bounds recentre the preview).
+        var origin = partPlacement.ModelOrigin;
+        Add(System.Runtime.InteropServices.MemoryMarshal.AsBytes(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(mesh.Opaque)), System.Runtime.InteropServices.CollectionsMarshal.AsSpan(mesh.OpaqueIdx),false);
+        Add(System.Runtime.InteropServices.MemoryMarshal.AsBytes(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(mesh.Blend)), System.Runtime.InteropServices.CollectionsMarshal.AsSpan(mesh.BlendIdx),true);
 
         void Add(Span<byte> vertices, ReadOnlySpan<uint> indices, bool blend)
         {
@@ -50,9 +48,9 @@ private static Bitmap BuildModelPreview(BrickPartPrefabDefinition model)
                 // which normalises to NaN, so they are skipped.
                 var a = indices[t]; var b = indices[t + 1 + vertex]; var c = indices[t + 2 - vertex]; if (a == b || b == c || a == c) continue;
                 var pa = ReadVertex(vertices, (int)a); var pb = ReadVertex(vertices, (int)b); var pc = ReadVertex(vertices, (int)c);
-                var p = new[] { new PointF((partPlacement.X + pa.X / 256f - partPlacement.X) * 18, (partPlacement.Z + pa.Z / 256f - partPlacement.X - (partPlacement.Y + pa.Y / 256f - partPlacement.Y) * 1.65f) * 19),
-                    new PointF((partPlacement.X + pb.X / 256f - partPlacement.X) * 18, (partPlacement.Z + pb.Z / 256f - partPlacement.X - (partPlacement.Y + pb.Y / 256f - partPlacement.Y) * 1.65f) * 19),
-                    new PointF((partPlacement.X + pc.X / 256f - partPlacement.X) * 18, (partPlacement.Z + pc.Z / 256f - partPlacement.X - (partPlacement.Y + pc.Y / 256f - partPlacement.Y) * 1.65f) * 19) };
+                var p = new[] { new PointF((origin.X + pa.X / 256f) * 18, (origin.Z + pa.Z / 256f - (origin.Y + pa.Y / 256f) * 1.65f) * 19),
+                    new PointF((origin.X + pb.X / 256f) * 18, (origin.Z + pb.Z / 256f - (origin.Y + pb.Y / 256f) * 1.65f) * 19),
+                    new PointF((origin.X + pc.X / 256f) * 18, (origin.Z + pc.Z / 256f - (origin.Y + pc.Y / 256f) * 1.65f) * 19) };
                 // Both edge vectors lie in the screen plane, so the normal is always ±Z. Only its
                 // sign changes between the two windings.
                 var ab = Vector3.Normalize(Vector3.Cross(new Vector3(p[1].X - p[0].X, p[1].Y - p[0].Y, 0), new Vector3(p[2].X - p[0].X, p[2].Y - p[0].Y, 0)));
@@ -89,6 +87,17 @@ private static Bitmap BuildModelPreview(BrickPartPrefabDefinition model)
     BuildModelPreviews[model.Id]=preview;
     return preview;
 }
+
+/// <summary>
+/// Position of one mesh vertex in 1/256 block units, the fixed-point scale the preview projection
+/// divides by.
+/// </summary>
+private static Vector3 ReadVertex(ReadOnlySpan<byte> vertices, int index) =>
+    System.Runtime.InteropServices.MemoryMarshal.Read<ValteTor.Render.Vertex>(vertices[(index * System.Runtime.CompilerServices.Unsafe.SizeOf<ValteTor.Render.Vertex>())..]).Pos * 256f;
+
+/// <summary>How many source parts the converted real set holds; 0 when the pack lacks it.</summary>
+private static int RealSetPartCount(string model) =>
+    ValteTor.Render.RealTownPack.Shared is { } pack && pack.Models.TryGetValue(model, out var definition) ? definition.Instances.Length : 0;
 
 private static Bitmap RealSetPreview(string model, int w, int h)
 {
@@ -176,7 +185,7 @@ private static void DrawRealSetBook(Graphics g, Simulation sim, int w, BuildBook
     {
         g.DrawImage(RealSetPreview(sets.Model, 160, 112), 44, 278, 160, 112);
         RecipeText(g, $"{sets.Name} · {sets.SetNumber} ({sets.Year})", 216, 270, w - 454, 34, 22, true, false, true);
-        RecipeText(g, $"{RealSetPartCount(sets.Model)} echte onderdelen · {RealSetFootprint(sets.Model, selection.QuarterTurns)} · {selection.QuarterTurns * 90}°", 216, 308, w - 454, 30, 16);
+        RecipeText(g, $"{RealSetPartCount(sets.Model)} echte onderdelen · {FootprintText(sets.Model, selection.QuarterTurns)} · {selection.QuarterTurns * 90}°", 216, 308, w - 454, 30, 16);
         RecipeText(g, "Het echte LDraw-model uit de OMR, heel geplaatst. Sloop er daarna losse stukjes uit; hurk en sloop om de hele set weg te halen.", 216, 344, w - 454, 52, 15);
         DrawButton(g, w - 226, 278, 182, 44, "↻ Draai set", false, (s,_) => {s.RotateRealTownSet();s.BlockBookDirty=true;}, 16);
         DrawButton(g, w - 226, 334, 182, 44, "Plaatsen →", true, (s,_) => UiRouter.ResumeGameplay(s), 17);

@@ -88,16 +88,16 @@ internal static partial class Program
             // show their own state rather than a key that would pretend to change them.
             string status = bt switch
             {
-                BlockType.SignalSwitchOff => "Schakelaar: UIT",
-                BlockType.SignalSwitchOn => "Schakelaar: AAN",
-                BlockType.PressureButtonOff => "Drukknop: UIT · rechtsklik geeft even een signaal",
-                BlockType.PressureButtonOn => "Drukknop: AAN · kort signaal",
-                BlockType.PressurePlateOff => "Drukplaat: UIT · stap erop voor een signaal",
-                BlockType.PressurePlateOn => "Drukplaat: AAN · er staat iemand op",
-                BlockType.NightSensor => "Nachtsensor: gaat aan als het donker wordt",
-                BlockType.RainSensor => "Regensensor: gaat aan tijdens regen",
-                BlockType.MotionDetector => "Bewegingsmelder: ziet spelers binnen 4 meter",
-                BlockType.BlinkTimer => "Knippertimer: wisselt vanzelf aan en uit",
+                BlockType.Schakelaar => "Schakelaar: UIT",
+                BlockType.SchakelaarAan => "Schakelaar: AAN",
+                BlockType.Knop => "Drukknop: UIT · rechtsklik geeft even een signaal",
+                BlockType.KnopIngedrukt => "Drukknop: AAN · kort signaal",
+                BlockType.Drukplaat => "Drukplaat: UIT · stap erop voor een signaal",
+                BlockType.DrukplaatIngedrukt => "Drukplaat: AAN · er staat iemand op",
+                BlockType.Nachtsensor => "Nachtsensor: gaat aan als het donker wordt",
+                BlockType.Regensensor => "Regensensor: gaat aan tijdens regen",
+                BlockType.Bewegingsmelder => "Bewegingsmelder: ziet spelers binnen 4 meter",
+                BlockType.Knippertimer => "Knippertimer: wisselt vanzelf aan en uit",
                 _ => "Signaalverlenger: geeft een binnenkomend signaal door",
             };
             PanelText(g, status, 32, 164,
@@ -105,7 +105,7 @@ internal static partial class Program
             if (CircuitBlocks.IsSwitch(bt))
             {
                 AddForwardingButton(g, w - 270, 210, 238,
-                    bt == BlockType.SignalSwitchOn ? "Zet uit" : "Zet aan",
+                    bt == BlockType.SchakelaarAan ? "Zet uit" : "Zet aan",
                     true, s => s.TryToggleSwitchState(cx, cy, cz));
             }
             PanelText(g, $"Bereik: {range} meter rondom dit apparaat", 32, 218,
@@ -131,12 +131,12 @@ internal static partial class Program
             PanelText(g, "Nog verder? Leg signaalverlengers tussen de schakelaar en je apparaten. Draad leggen is niet nodig.",
                 32, 623, w - 64, 18f, false, true, 76, false);
         }
-        else if (bt == BlockType.Builder || bt == BlockType.SignalDelay)
+        else if (bt == BlockType.Bouwer || bt == BlockType.Vertrager)
         {
             // A machine with no stored setting is treated as choice 0, so the first option is
             // highlighted.
             int current = sim.MachineSettings.TryGetValue(Simulation.PackPos(cx, cy, cz), out int stored) ? stored : 0;
-            bool isBuilder = bt == BlockType.Builder;
+            bool isBuilder = bt == BlockType.Bouwer;
             PanelText(g, isBuilder ? "Welk blok moet de bouwer plaatsen?" : "Hoe lang moet het signaal wachten?",
                 32, 174, w - 64, 21f, true, false, 44, false);
             int choices = isBuilder ? Simulation.BuilderBlocks.Length : Simulation.DelaySeconds.Length;
@@ -166,12 +166,12 @@ internal static partial class Program
                 32, 174, w - 64, 21f, false, false, 90, false);
             string behaviour = bt switch
             {
-                BlockType.Conveyor or BlockType.ConveyorDetour or BlockType.ConveyorDown or
-                BlockType.ConveyorUp =>
+                BlockType.BandNoord or BlockType.BandOost or BlockType.BandZuid or
+                BlockType.BandWest =>
                     "Zonder besturing binnen bereik loopt de band vanzelf. Met een schakelaar of sensor bepaal je wanneer hij loopt en wanneer hij stopt.",
-                BlockType.Door or BlockType.DoorOpen =>
+                BlockType.Deur or BlockType.DeurOpen =>
                     "De deur opent als een schakelaar of sensor binnen bereik een signaal geeft. Zonder signaal sluit hij weer.",
-                BlockType.Destructor =>
+                BlockType.Sloper =>
                     "Stel het bereik op de schakelaar of sensor in. De sloper haalt maximaal acht blokken boven zichzelf weg.",
                 _ => "Stel het bereik op de schakelaar of sensor in om te bepalen welke apparaten samen reageren.",
             };
@@ -185,6 +185,13 @@ internal static partial class Program
     }
 
     #endregion
+
+    /// <summary>
+    /// A settings-panel button whose action changes the circuit and then redraws the panel, so the
+    /// new state shows at once.
+    /// </summary>
+    private static void AddForwardingButton(Graphics g, int x, int y, int w, string label, bool selected, Action<Simulation> action) =>
+        DrawButton(g, x, y, w, 64, label, selected, (s, _) => { action(s); s.CircuitSettingsDirty = true; }, 18f);
 
     /// <summary>
     /// This returns every (page, section, actions page) the settings screen can show. It builds
@@ -211,7 +218,7 @@ internal static partial class Program
             {
                 SetSettingsAuditLocation(sim, (page, 0, 0));
                 _ = BuildSettingsImage(
-                    sim, sim.WorldSeed, settings, width: 1100, height: SettingsHeight(sim), out _, out _);
+                    sim, sim.WorldSeed, settings, w: 1100, h: SettingsHeight(sim), out _, out _);
                 // Section tabs are identified purely by their top edge at y = 192; if the tab row
                 // moves, this count drops to zero and that page contributes no locations.
                 int sections = _settingsButtons.Count(button => button.Rect.Y == 192);
@@ -229,7 +236,7 @@ internal static partial class Program
                         // section records just action page 0.
                         if (page != 2 || section != 0) break;
                         _ = BuildSettingsImage(
-                            sim, sim.WorldSeed, settings, width: 1100, height: SettingsHeight(sim),
+                            sim, sim.WorldSeed, settings, w: 1100, h: SettingsHeight(sim),
                             out _, out _);
                         // The button with a positive PageDelta is taken as the forward pager.
                         // Without one, or without a handler, that section yields only the pages

@@ -4,7 +4,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ValteTor.Core;
-using ValteTor.Game.Platform;
 using ValteTor.Render;
 using NAudio.Wave;
 using System.Drawing;
@@ -12,7 +11,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using Drawing = System.Drawing;
-using static ValteTor.Game.Ui;
 
 namespace ValteTor.Game;
 
@@ -25,8 +23,8 @@ internal static partial class Program
         outH = h;
         var localPage = page;
         var sim = simulation;
-        // With no simulation the Fun edition's rules decide which cards and texts appear.
-        var profile = GameEditionRules.For(sim?.Edition ?? WorldEdition.Fun);
+        // With no simulation the Classic edition's rules decide which cards and texts appear.
+        var profile = GameEditionRules.For(sim?.Edition ?? WorldEdition.Classic);
         if (sim != null)
         {
             // This is set before any drawing so the whole panel uses the simulation's contrast
@@ -230,7 +228,7 @@ internal static partial class Program
                 // example, i = 4 lands in column 1 of row 1 at y = 434.
                 DrawButton(g, 32 + (i % 3) * (toolW + 12), 370 + (i / 3) * 64, toolW, 54, tools[i].Label, false, tools[i].Run, 17f);
             }
-            PanelText(g, $"FunCraft {BuildMetadata.Version} · gebouwd {BuildStamp}", 34, 578, w - 68, 17f, true);
+            PanelText(g, $"FunCraft {FunCraftVersion} · gebouwd {BuildStamp}", 34, 578, w - 68, 17f, true);
             PanelText(g, "Supportpakket: instellingen, save- en backupstatus, logs en beeldrapporten.", 34, 618, w - 68, 15f, muted: true);
         }
 
@@ -256,6 +254,27 @@ internal static partial class Program
         // The pixel data is read before bmp and g are disposed at the end of the method.
         return BitmapToRgba(bmp, w, h);
 
+        // One action card per call, filling two columns row by row below the section row. A card
+        // with an action is also a button; a card whose key is held down right now is lit.
+        void Card(string key, string title, string text, Action<Simulation, Settings> action = null, int hotkey = 0)
+        {
+            int x = 32 + cardIndex % 2 * (columnWidth + 12);
+            int y = 260 + cardIndex / 2 * (rowHeight + 8);
+            cardIndex++;
+            bool held = hotkey != 0 && Key(hotkey);
+            HudPanel(g, x, y, columnWidth, rowHeight, held || action != null ? HudAccent : Color.FromArgb(150, 150, 180, 222), 12);
+            using var keyFont = new Font(EmojiFontFamily, 15f, FontStyle.Bold);
+            int keyW = Math.Min(150, Math.Max(70, (int)MeasureStringSafe(g, key, keyFont).Width + 22));
+            FillRoundedRect(g, held ? HudAccent : Color.FromArgb(200, 52, 64, 96), x + 14, y + 12, keyW, 34, 8);
+            using (var keyBrush = new SolidBrush(held ? Color.FromArgb(255, 30, 24, 12) : HudText))
+            using (var centered = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap })
+                g.DrawString(SafeUiText(key), keyFont, keyBrush, new RectangleF(x + 14, y + 12, keyW, 34), centered);
+            PanelText(g, title, x + keyW + 28, y + 14, columnWidth - keyW - 42, 17f, true, false, 30, true);
+            PanelText(g, text, x + 14, y + 52, columnWidth - 28, rowHeight > 100 ? 15f : 13f, false, true, rowHeight - 56, false);
+            if (action != null)
+                _helpButtons.Add(new UiButton { Rect = new Rectangle(x, y, columnWidth, rowHeight), Label = SafeUiText(title), LabelFontPt = 17f, OnClick = action });
+        }
+
         // Gameplay is resumed before the action runs, so the action applies to a running game and
         // not to the help screen.
         Action<Simulation, Settings> Play(Action<Simulation> action)
@@ -278,6 +297,79 @@ internal static partial class Program
                 action(s);
             };
         }
+    }
+
+    /// <summary>
+    /// Height of a help page: the diagnosis page ends with its report lines, the card pages need
+    /// room for four rows of cards, the player hint and the page buttons.
+    /// </summary>
+    private static int HelpHeight(int page) => NormalizeHelpPage(page) == 2 ? 700 : 720;
+
+    /// <summary>Chooses the section shown on help page 0 (controls) or 1 (activities).</summary>
+    private static void SetHelpSection(Simulation sim, int page, int section)
+    {
+        var state = HelpPanels.GetOrCreateValue(sim);
+        page = NormalizeHelpPage(page);
+        if (page == 0) state.ControlsSection = section;
+        else if (page == 1) state.ActivitiesSection = section;
+        sim.HelpPage = page;
+        sim.HelpDirty = true;
+    }
+
+    /// <summary>Opens a report or folder with the program Windows associates with it.</summary>
+    private static bool HelpShellOpen(Simulation simulation, string path, string label)
+    {
+        try
+        {
+            if (!File.Exists(path) && !Directory.Exists(path))
+            {
+                MarkHelpAction(simulation, label + " bestaat nog niet.");
+                return false;
+            }
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true });
+            MarkHelpAction(simulation, label + " geopend.");
+            return true;
+        }
+        catch (Exception ex)
+        {
+            MarkHelpAction(simulation, label + " openen mislukt: " + ex.Message);
+            return false;
+        }
+    }
+
+    /// <summary>Opens the health report, writing it first when there is none yet.</summary>
+    static void HelpOpenHealthReport(Simulation simulation, Settings settings)
+    {
+        if (!File.Exists(HealthReportPath)) HelpWriteHealthReport(simulation, settings);
+        HelpShellOpen(simulation, HealthReportPath, "Healthrapport");
+    }
+
+    /// <summary>Opens the support text, writing it first when there is none yet.</summary>
+    static void HelpOpenSupportSummary(Simulation simulation, Settings settings)
+    {
+        if (!File.Exists(SupportSummaryPath)) HelpWriteSupportSummary(simulation, settings);
+        HelpShellOpen(simulation, SupportSummaryPath, "Supporttekst");
+    }
+
+    /// <summary>Opens the folder with the support packages, creating it when needed.</summary>
+    static void HelpOpenSupportDirectory(Simulation simulation, Settings settings)
+    {
+        try { Directory.CreateDirectory(SupportBundleDirPath); } catch { }
+        HelpShellOpen(simulation, SupportBundleDirPath, "Supportmap");
+    }
+
+    /// <summary>"Rustige HUD": applies the action-focus profile and says so on the help page.</summary>
+    static void HelpApplyActionFocus(Simulation simulation, Settings settings)
+    {
+        ApplyPanelProfile(simulation, settings, "action-focus");
+        MarkHelpAction(simulation, Settings.ProfileDescription("action-focus"));
+    }
+
+    /// <summary>"Toegankelijk": applies the accessibility profile and says so on the help page.</summary>
+    static void HelpApplyAccessibilityProfile(Simulation simulation, Settings settings)
+    {
+        ApplyPanelProfile(simulation, settings, "accessibility");
+        MarkHelpAction(simulation, Settings.ProfileDescription("accessibility"));
     }
 
     private static string CompactQuestInstruction(Simulation sim, string title)
@@ -319,6 +411,51 @@ internal static partial class Program
             "Richt je kamer in (3 meubels)" => "Bouw 3 soorten meubels",
             _ => "Tab + klik voor opdrachten"
         };
+    }
+
+    /// <summary>Height of the HUD quest list: a header row plus one row per shown quest (at most three).</summary>
+    private static int QuestTrackerHeight(Simulation sim) => 56 + Math.Clamp(sim.Quests.Count, 1, 3) * 62 + 10;
+
+    /// <summary>
+    /// The HUD quest list: up to three quests, the focused one first, each with its progress bar
+    /// and a short instruction; finished quests show a tick.
+    /// </summary>
+    private static byte[] BuildQuestsTrackerImage(Simulation sim, int w, int h, out int outW, out int outH)
+    {
+        outW = w; outH = h;
+        using var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        using var g = Graphics.FromImage(bmp);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.TextRenderingHint = TextRenderingHint.AntiAlias;
+        g.Clear(Color.Transparent);
+        HudPanel(g, 0, 0, w - 1, h - 1, HudAccent, 14);
+        using var headFont = new Font(EmojiFontFamily, 17f, FontStyle.Bold);
+        using var titleFont = new Font(EmojiFontFamily, 15f, FontStyle.Bold);
+        using var detailFont = new Font("Segoe UI", 12f);
+        using var accent = new SolidBrush(HudAccent);
+        using var text = new SolidBrush(HudText);
+        using var muted = new SolidBrush(HudMuted);
+        g.DrawString(Kort(g, $"📋 Opdrachten · {sim.QuestsCompleted} klaar", headFont, w - 32f), headFont, accent, 16f, 12f);
+        var focused = sim.FocusedQuest;
+        var shown = sim.Quests.OrderBy(q => q == focused ? 0 : q.Done ? 2 : 1).Take(3).ToList();
+        if (shown.Count == 0)
+            g.DrawString(Kort(g, "Tab + klik voor opdrachten", detailFont, w - 32f), detailFont, muted, 16f, 64f);
+        for (int i = 0; i < shown.Count; i++)
+        {
+            var quest = shown[i];
+            int y = 56 + i * 62;
+            string title = (quest.Done ? "✓ " : quest == focused ? "➜ " : "") + quest.Title;
+            g.DrawString(Kort(g, title, titleFont, w - 110f), titleFont, quest.Done ? accent : text, 16f, y);
+            g.DrawString($"{Math.Min(quest.Progress, quest.Target)}/{quest.Target}", titleFont, muted, w - 86f, y);
+            // The bar fills in proportion to the progress, at least a sliver once started.
+            int barW = w - 32;
+            FillRoundedRect(g, Color.FromArgb(190, 42, 50, 68), 16, y + 27, barW, 8, 4);
+            int done = quest.Target <= 0 ? barW : (int)((long)barW * Math.Clamp(quest.Progress, 0, quest.Target) / quest.Target);
+            if (done > 0) FillRoundedRect(g, HudAccent, 16, y + 27, Math.Max(8, done), 8, 4);
+            string detail = quest.Done ? "Behaald · beloning verdiend" : CompactQuestInstruction(sim, quest.Title);
+            g.DrawString(Kort(g, detail, detailFont, w - 32f), detailFont, muted, 16f, y + 37);
+        }
+        return BitmapToRgba(bmp, w, h);
     }
 
     private static byte[] BuildCompactQuestTrackerImage(Simulation sim, out int outW, out int outH)

@@ -18,11 +18,11 @@ namespace ValteTor.Game
     internal static partial class Program
     {
         internal static void KitRun(Simulation sim, Settings st, UiBox box) {
-            if (box.Kind == UiBoxKind.BackLabel) { UiRouter.BackActive(sim); return; }
+            if (box.Kind == UiBoxKind.Back) { UiRouter.BackActive(sim); return; }
             if (box.SetsBinding) {
                 // A selector writes its own value. Any other binding box toggles, so 0 becomes 1
                 // and every non-zero value becomes 0.
-                int binding = box.Kind == UiBoxKind.Selector ? box.Value : KitGet(sim, st, box.Binding) == 0 ? 1 : 0;
+                int binding = box.Kind == UiBoxKind.Option ? box.Value : KitGet(sim, st, box.Binding) == 0 ? 1 : 0;
                 KitSet(sim, st, box.Binding, binding);
                 return;
             }
@@ -136,11 +136,11 @@ namespace ValteTor.Game
             // Only worlds marked to start new can be switched to from here. Unknown ids do
             // nothing.
             if (world == null || world.Start != "new") return;
-            // An edition other than classic or brick gets OwnCreation.
+            // An edition other than classic or brick gets Parts.
             sim.NewWorldEditionRequested = world.Edition switch {
-                "classic" => WorldEdition.ClassicVoxel,
-                "brick" => WorldEdition.BrickBlock,
-                _ => WorldEdition.OwnCreation
+                "classic" => WorldEdition.Classic,
+                "brick" => WorldEdition.Brick,
+                _ => WorldEdition.Parts
             };
             sim.RequestNewWorld();
             sim.PauseDirty = true;
@@ -203,9 +203,9 @@ namespace ValteTor.Game
         private static void KitApplyLook(Simulation sim, Settings st, string id) {
             var look = Kit.Looks.FirstOrDefault(candidate => candidate.Id == id);
             if (look == null) return;
-            // A figure value of 1 selects Long; any other value selects Classic. With no figure,
+            // A figure value of 1 selects Friends; any other value selects Minifigure. With no figure,
             // the style is left unchanged.
-            if (look.Figure is { } fig) sim.SetPlayerFigureStyle(sim.EditingPlayerSlot, fig == 1 ? PlayerFigureStyle.Long : PlayerFigureStyle.Classic);
+            if (look.Figure is { } fig) sim.SetPlayerFigureStyle(sim.EditingPlayerSlot, fig == 1 ? PlayerFigureStyle.Friends : PlayerFigureStyle.Minifigure);
             foreach (var (key, part) in KitLookParts) {
                 if (!look.Parts.TryGetValue(key, out var label)) continue;
                 var labels = KitAppearanceLabels(part);
@@ -317,6 +317,13 @@ namespace ValteTor.Game
             _kitQualityLayout = qualityLayout;
             byte[] qualityPixels = KitPaint(qualityLayout, theme, sim, st, _kitQualityButtons, true, "", null);
             rend.SetQualityWindowImage(qualityPixels, qualityLayout.Width, qualityLayout.Height);
+        }
+        /// <summary>Routes a click at an NDC point to the kit layout drawn in rect (<see cref="HandleKitLayoutClick"/>).</summary>
+        private static bool KitClickFirst(ValteTor.Ui.UiLayoutResult layout, (float L, float T, float R, float B) rect, List<UiButton> buttons,
+            float ndcX, float ndcY, Simulation sim, Settings st)
+        {
+            var scope = new uj { ndcX = ndcX, ndcY = ndcY, sim = sim, st = st };
+            return HandleKitLayoutClick(layout, rect, buttons, ref scope);
         }
         internal static bool KitHudClick(WorldRenderer rend, Simulation sim, Settings st, float ndcX, float ndcY) {
             if (KitClickFirst(_kitBarLayout, sim.HudMenuRectNdc, _kitBarButtons, ndcX, ndcY, sim, st)) return true;

@@ -24,8 +24,8 @@ internal static partial class Program
         // A null sim counts as normal contrast, because the comparison with true is false for
         // null.
         bool highContrast = sim?.HighContrastUi == true;
-        var text = highContrast ? Color.White : KitColour(theme, "text"), muted = highContrast ? Color.FromArgb(230, 235, 240, 235) : KitColour(theme, "muted");
-        var accent = KitColour(theme, "accent"), primaryText = KitColour(theme, "accentText"), tile = highContrast ? Color.Black : KitColour(theme, "tile"), tileBorder = highContrast ? Color.White : KitColour(theme, "tileBorder");
+        Color text = highContrast ? Color.White : KitColour(theme, "text"), muted = highContrast ? Color.FromArgb(230, 235, 240, 235) : KitColour(theme, "muted");
+        Color accent = KitColour(theme, "accent"), primaryText = KitColour(theme, "accentText"), tile = highContrast ? Color.Black : KitColour(theme, "tile"), tileBorder = highContrast ? Color.White : KitColour(theme, "tileBorder");
         // Panel mode fills the whole image, then draws the border inset by one pixel so the
         // 2-pixel pen is not clipped at the bitmap edge.
         if (panel)
@@ -43,6 +43,7 @@ internal static partial class Program
         using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap, LineAlignment = StringAlignment.Center };
         using var formatCenter = new StringFormat(format) { Alignment = StringAlignment.Center };
         using var formatEllipsis = new StringFormat { Trimming = StringTrimming.EllipsisWord, LineAlignment = StringAlignment.Near };
+        var scope = new uk { g = graphics, accent = accent, tile = tile, radius = radius };
         foreach (var box in layout.Boxes)
         {
             // When a label delegate is given, it decides the text for every box; box.Text is used
@@ -50,23 +51,23 @@ internal static partial class Program
             var r = box.Rect; var shown = label is null ? box.Text : label(box); var color = box.Enabled ? text : KitWithAlpha(text, 120);
             switch (box.Kind)
             {
-                case ValteTor.Ui.UiBoxKind.SettingHeader: Text(shown, tinyFont, primaryText, r, format); break;
-                case ValteTor.Ui.UiBoxKind.ButtonContent: Text(shown, titleFont, text, r, format); break;
-                case ValteTor.Ui.UiBoxKind.ButtonSecondary: Text(shown, iconBig, text, r, format); break;
-                case ValteTor.Ui.UiBoxKind.TextBody: Text(shown, tinyFont, muted, r, format); break;
-                case ValteTor.Ui.UiBoxKind.TextCaption: Text(shown, smallFont, muted, r, format); break;
-                case ValteTor.Ui.UiBoxKind.TextPath: Text(shown, smallFont, muted, r, formatEllipsis); break;
+                case ValteTor.Ui.UiBoxKind.Eyebrow: Text(shown, tinyFont, primaryText, r, format); break;
+                case ValteTor.Ui.UiBoxKind.Title: Text(shown, titleFont, text, r, format); break;
+                case ValteTor.Ui.UiBoxKind.PanelTitle: Text(shown, iconBig, text, r, format); break;
+                case ValteTor.Ui.UiBoxKind.Heading: Text(shown, tinyFont, muted, r, format); break;
+                case ValteTor.Ui.UiBoxKind.Hint: Text(shown, smallFont, muted, r, format); break;
+                case ValteTor.Ui.UiBoxKind.Note: Text(shown, smallFont, muted, r, formatEllipsis); break;
                 // The tooltip box ignores its own text and shows the caller's focus tooltip, or
                 // nothing when that is null.
-                case ValteTor.Ui.UiBoxKind.FocusTooltip: Text(focusTooltip ?? "", smallFont, primaryText, r, format); break;
-                case ValteTor.Ui.UiBoxKind.ButtonPrimary:
+                case ValteTor.Ui.UiBoxKind.Footer: Text(focusTooltip ?? "", smallFont, primaryText, r, format); break;
+                case ValteTor.Ui.UiBoxKind.Primary:
                     FillRoundedRect(graphics, KitColour(theme, "primary"), r.X, r.Y, r.Width, r.Height, radius);
                     // The label leaves 80 pixels on the right for the icon, which sits in a
                     // 40-pixel slot 56 pixels from the right edge.
                     Text(shown, iconBig, KitColour(theme, "primaryText"), new ValteTor.Ui.UiRect(r.X + 20, r.Y, r.Width - 80, r.Height), format);
                     Text(box.Icon, iconBig, KitColour(theme, "primaryText"), new ValteTor.Ui.UiRect(r.Right - 56, r.Y, 40, r.Height), formatCenter);
                     break;
-                case ValteTor.Ui.UiBoxKind.ButtonChoice:
+                case ValteTor.Ui.UiBoxKind.Tile:
                     // Checkbox tiles never take the accent border, because the filled check square
                     // already shows their state.
                     KitTile(box, box.Pressed && !box.Checkbox ? accent : tileBorder, box.Pressed && !box.Checkbox);
@@ -90,32 +91,32 @@ internal static partial class Program
                     // pixels, so a 300-pixel box with a key leaves 300 - 48 - 26 = 226.
                     Text(shown, labelFont, color, new ValteTor.Ui.UiRect(contentX + 32, r.Y, r.Width - 48 - (box.Key.Length > 0 ? 26 : 0), r.Height), format);
                     break;
-                case ValteTor.Ui.UiBoxKind.TextPath2:
+                case ValteTor.Ui.UiBoxKind.RowLabel:
                     Text(shown, labelFont, color, r, format);
                     break;
-                case ValteTor.Ui.UiBoxKind.ButtonSecondariesAlt2:
+                case ValteTor.Ui.UiBoxKind.ChoiceLabel:
                     KitTile(box, tileBorder, false);
                     Text(shown, labelFont, color, new ValteTor.Ui.UiRect(r.X + 14, r.Y, 130, r.Height), format);
                     break;
-                case ValteTor.Ui.UiBoxKind.ButtonSegment:
+                case ValteTor.Ui.UiBoxKind.Option:
                     FillRoundedRect(graphics, box.Pressed ? KitWithAlpha(accent, 70) : KitWithAlpha(text, 18), r.X, r.Y, r.Width, r.Height, radius - 2);
                     DrawRoundedRect(graphics, box.Pressed ? accent : tileBorder, box.Pressed ? 2 : 1, r.X, r.Y, r.Width, r.Height, radius - 2);
                     Text(shown, labelLight, color, new ValteTor.Ui.UiRect(r.X + 4, r.Y, r.Width - 8, r.Height), formatCenter);
                     break;
-                case ValteTor.Ui.UiBoxKind.ButtonCta:
+                case ValteTor.Ui.UiBoxKind.Tab:
                     FillRoundedRect(graphics, box.Pressed ? KitWithAlpha(accent, 56) : tile, r.X, r.Y, r.Width, r.Height, radius);
                     DrawRoundedRect(graphics, box.Pressed ? accent : tileBorder, box.Pressed ? 2 : 1, r.X, r.Y, r.Width, r.Height, radius);
                     Text(shown, box.Pressed ? labelFont : labelLight, box.Pressed ? primaryText : color, new ValteTor.Ui.UiRect(r.X + 6, r.Y, r.Width - 12, r.Height), formatCenter);
                     break;
-                case ValteTor.Ui.UiBoxKind.SettingControl:
-                case ValteTor.Ui.UiBoxKind.RepeatedAlt:
-                case ValteTor.Ui.UiBoxKind.ButtonSecondariesAlt1:
+                case ValteTor.Ui.UiBoxKind.Back:
+                case ValteTor.Ui.UiBoxKind.Action:
+                case ValteTor.Ui.UiBoxKind.Close:
                     KitTile(box, tileBorder, false);
-                    // Only a secondary-alt1 box whose text is exactly "×" gets the larger icon
+                    // Only a close box whose text is exactly "×" gets the larger icon
                     // font.
-                    Text(shown, box.Kind == ValteTor.Ui.UiBoxKind.ButtonSecondariesAlt1 && shown == "×" ? iconBig : labelFont, color, new ValteTor.Ui.UiRect(r.X + 6, r.Y, r.Width - 12, r.Height), formatCenter);
+                    Text(shown, box.Kind == ValteTor.Ui.UiBoxKind.Close && shown == "×" ? iconBig : labelFont, color, new ValteTor.Ui.UiRect(r.X + 6, r.Y, r.Width - 12, r.Height), formatCenter);
                     break;
-                case ValteTor.Ui.UiBoxKind.ButtonComponent:
+                case ValteTor.Ui.UiBoxKind.Switch:
                 {
                     KitTile(box, box.Pressed ? accent : tileBorder, false);
                     Text(shown, labelFont, color, new ValteTor.Ui.UiRect(r.X + 14, r.Y, r.Width - 90, r.Height), format);
@@ -130,7 +131,7 @@ internal static partial class Program
                     graphics.FillEllipse(knobBrush, knobX, track.Y + 3, 20, 20);
                     break;
                 }
-                case ValteTor.Ui.UiBoxKind.ButtonWizardSession:
+                case ValteTor.Ui.UiBoxKind.Card:
                 {
                     // The card accent comes from the box key, so each world card keeps its own
                     // colour whether or not it is pressed.
@@ -146,18 +147,18 @@ internal static partial class Program
                     Text(box.Tooltip, smallFont, muted, new ValteTor.Ui.UiRect(r.X + 16, r.Y + 114, r.Width - 32, 44), formatEllipsis);
                     break;
                 }
-                case ValteTor.Ui.UiBoxKind.MaterialIcon:
+                case ValteTor.Ui.UiBoxKind.CardChip:
                     FillRoundedRect(graphics, KitWithAlpha(text, 24), r.X, r.Y, r.Width, r.Height, 12);
                     Text(shown, tinyFont, muted, new ValteTor.Ui.UiRect(r.X + 8, r.Y, r.Width - 16, r.Height), formatCenter);
                     break;
-                case ValteTor.Ui.UiBoxKind.MaterialLabel:
+                case ValteTor.Ui.UiBoxKind.CardAction:
                 {
                     var available = box.Enabled ? KitColour(theme, "primary") : KitWithAlpha(text, 24);
                     FillRoundedRect(graphics, available, r.X, r.Y, r.Width, r.Height, radius);
                     Text(shown, labelFont, box.Enabled ? KitColour(theme, "primaryText") : KitWithAlpha(text, 130), new ValteTor.Ui.UiRect(r.X + 6, r.Y, r.Width - 12, r.Height), formatCenter);
                     break;
                 }
-                case ValteTor.Ui.UiBoxKind.FooterChip:
+                case ValteTor.Ui.UiBoxKind.TopButton:
                 {
                     FillRoundedRect(graphics, KitColour(theme, "chip"), r.X, r.Y, r.Width, r.Height, radius);
                     DrawRoundedRect(graphics, box.Pressed ? accent : tileBorder, box.Pressed ? 2 : 1, r.X, r.Y, r.Width, r.Height, radius);
@@ -182,9 +183,13 @@ internal static partial class Program
             var captured = emitted;
             // Label and tooltip fall back on each other, so an icon-only button still has a name.
             // Primary buttons, and CTA buttons that are pressed, receive default focus.
-            buttons.Add(new UiButton { Rect = new Rectangle(emitted.Rect.X, emitted.Rect.Y, emitted.Rect.Width, emitted.Rect.Height), Label = emitted.Text.Length > 0 ? emitted.Text : emitted.Tooltip, Tooltip = emitted.Tooltip.Length > 0 ? emitted.Tooltip : emitted.Text, LabelFontPt = labelSize, DefaultFocus = emitted.Kind == ValteTor.Ui.UiBoxKind.ButtonPrimary || (emitted.Kind == ValteTor.Ui.UiBoxKind.ButtonCta && emitted.Pressed), OnClick = (s, st) => KitRun(s, st, captured) });
+            buttons.Add(new UiButton { Rect = new Rectangle(emitted.Rect.X, emitted.Rect.Y, emitted.Rect.Width, emitted.Rect.Height), Label = emitted.Text.Length > 0 ? emitted.Text : emitted.Tooltip, Tooltip = emitted.Tooltip.Length > 0 ? emitted.Tooltip : emitted.Text, LabelFontPt = labelSize, DefaultFocus = emitted.Kind == ValteTor.Ui.UiBoxKind.Primary || (emitted.Kind == ValteTor.Ui.UiBoxKind.Tab && emitted.Pressed), OnClick = (s, st) => KitRun(s, st, captured) });
         }
         return BitmapToRgba(bitmap, width, height);
+
+        // Box text and the plain tile behind a box, drawn by the shared kit painters.
+        void Text(string value, Font font, Color colour, ValteTor.Ui.UiRect rect, StringFormat format) => DrawKitText(value, font, colour, rect, format, ref scope);
+        void KitTile(ValteTor.Ui.UiBox box, Color border, bool filled) => DrawKitBox(box, border, filled, ref scope);
     }
 
     internal static void KitFocus(Simulation sim, List<UiButton> list, int highlighted)
@@ -200,7 +205,7 @@ internal static partial class Program
     }
 
     static ValteTor.Ui.UiLayoutResult KitMenuLayout(Simulation sim, ValteTor.Core.Settings st)
-        => ValteTor.Ui.UiLayout.Menu(Kit, KitTheme(st), KitContext(sim, st), (sim.World?.CustomLandscape ?? false) ? "Eigen stad" : (sim.Edition == WorldEdition.Brick ? "LEGO-stenenwereld" : sim.Edition == WorldEdition.Lego ? "LEGO-stad" : "Klassieke wereld"));
+        => ValteTor.Ui.UiLayout.Menu(Kit, KitTheme(st), KitContext(sim, st), (sim.World?.CustomLandscape ?? false) ? "Eigen stad" : (sim.Edition == WorldEdition.Brick ? "LEGO-stenenwereld" : sim.Edition == WorldEdition.Parts ? "LEGO-stad" : "Klassieke wereld"));
 
     static ValteTor.Ui.UiLayoutResult KitWorldCardsLayout(Simulation sim, ValteTor.Core.Settings st)
     {
@@ -210,7 +215,7 @@ internal static partial class Program
         // matches that card's edition. All other keys fall through to the original value lookup.
         ctx.Value = b => b.StartsWith("world.confirm.", StringComparison.Ordinal)
             ? (Kit.Worlds.FirstOrDefault(candidate => "world.confirm." + candidate.Id == b) is { } selected
-                && (selected.Edition == "brick" ? WorldEdition.Brick : selected.Edition == "classic" ? WorldEdition.Classic : WorldEdition.Lego) is var edition
+                && (selected.Edition == "brick" ? WorldEdition.Brick : selected.Edition == "classic" ? WorldEdition.Classic : WorldEdition.Parts) is var edition
                 && selected is not null && sim.NewWorldConfirmTimer > 0f && sim.NewWorldEditionRequested == edition ? 1 : 0)
             : inherited(b);
         return ValteTor.Ui.UiLayout.WorldCards(Kit, KitTheme(st), ctx, KitCurrentWorldId(sim));
@@ -225,7 +230,7 @@ internal static partial class Program
         var layout = sim.PausePage == 8 ? KitWorldCardsLayout(sim, st) : KitMenuLayout(sim, st);
         // On page 8 a world-switch label reads as a confirmation prompt while that world's confirm
         // is pending; on other pages box text is shown unchanged.
-        var image = KitPaint(layout, KitTheme(st), sim, st, _pauseButtons, true, ValteTor.Ui.UiKit.Problems.Count > 0 ? "Let op: " + ValteTor.Ui.UiKit.Problems[0] : _kitFocusTooltip, sim.PausePage == 8 ? box => box.Kind == ValteTor.Ui.UiBoxKind.MaterialLabel && box.Command.StartsWith("world.switch:", StringComparison.Ordinal) && KitWorldCardsConfirm(sim, box.Command["world.switch:".Length..]) ? "Bevestig: nieuwe wereld" : box.Text : null);
+        var image = KitPaint(layout, KitTheme(st), sim, st, _pauseButtons, true, ValteTor.Ui.UiKit.Problems.Count > 0 ? "Let op: " + ValteTor.Ui.UiKit.Problems[0] : _kitFocusTooltip, sim.PausePage == 8 ? (ValteTor.Ui.UiBox box) => box.Kind == ValteTor.Ui.UiBoxKind.CardAction && box.Command.StartsWith("world.switch:", StringComparison.Ordinal) && KitWorldCardsConfirm(sim, box.Command["world.switch:".Length..]) ? "Bevestig: nieuwe wereld" : box.Text : null);
         w = layout.Width; h = layout.Height; _pauseImgW = w; _pauseImgH = h;
         // The router snapshot is taken after painting, so it sees the rebuilt button list and the
         // final size.
@@ -234,13 +239,14 @@ internal static partial class Program
     }
     /// <summary>
     /// A world confirms only if its id exists, the timer is still above zero, and the requested
-    /// edition matches. Any edition other than brick or classic counts as Lego.
+    /// edition matches. Any edition other than brick or classic counts as Parts.
     /// </summary>
-    static bool KitWorldCardsConfirm(Simulation sim, string id) { var selected = Kit.Worlds.FirstOrDefault(candidate => candidate.Id == id); if (selected is null || sim.NewWorldConfirmTimer <= 0f) return false; var edition = selected.Edition == "brick" ? WorldEdition.Brick : selected.Edition == "classic" ? WorldEdition.Classic : WorldEdition.Lego; return sim.NewWorldEditionRequested == edition; }
+    static bool KitWorldCardsConfirm(Simulation sim, string id) { var selected = Kit.Worlds.FirstOrDefault(candidate => candidate.Id == id); if (selected is null || sim.NewWorldConfirmTimer <= 0f) return false; var edition = selected.Edition == "brick" ? WorldEdition.Brick : selected.Edition == "classic" ? WorldEdition.Classic : WorldEdition.Parts; return sim.NewWorldEditionRequested == edition; }
     /// <summary>
     /// This clamps like KitSettingsImage but does not store the result. With no pages, Math.Clamp
     /// throws, because the maximum would be below the minimum.
     /// </summary>
+    static int SettingsHeight(Simulation sim) => KitSettingsHeight(sim);
     static int KitSettingsHeight(Simulation sim) { return ValteTor.Ui.UiLayout.Settings(Kit, KitTheme(KitSettings), KitContext(sim, KitSettings), Math.Clamp(_kitSettingsPage, 0, Kit.Settings.Pages.Count - 1)).Height; }
     /// <summary>
     /// Page 8 is measured with the world-card layout so that the height agrees with what

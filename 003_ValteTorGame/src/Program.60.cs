@@ -30,7 +30,7 @@ namespace ValteTor.Game
             PanelBackground(g, w, h);
             InfoPanelHeader(g, sim, w, "Samen spelen", "Open een wereld of sluit aan bij iemand op hetzelfde netwerk.");
 
-            void EmptyPlayersCard(int top, int height) => FillRoundedRect(g, HudPanelBg, VK_SPACE, top, w - VK_SPACE * 2, height);
+            void EmptyPlayersCard(int top, int height) => FillRoundedRect(g, HudGlass, VK_SPACE, top, w - VK_SPACE * 2, height, 16);
             void BackToGameButton(int top) => DrawButton(g, VK_SPACE, top, w - VK_SPACE * 2, VK_SPACE, "Terug naar het spel", false, (sim2, _) => UiRouter.ResumeGameplay(sim2), 19f);
 
             var s = LanPanelStates.GetOrCreateValue(sim);
@@ -72,7 +72,7 @@ namespace ValteTor.Game
                 {
                     // Pages the remote players three at a time; the clamped page is stored back so
                     // a shrinking list never leaves an out-of-range page.
-                    var slice = UiPagination.Slice(remoteCount, s.PlayersPage, 3);
+                    (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(remoteCount, s.PlayersPage, 3);
                     s.PlayersPage = slice.Page;
                     for (int slot = 0; slot < slice.Shown; slot++)
                     {
@@ -289,7 +289,7 @@ namespace ValteTor.Game
                     s.SelectedDiary = selected;
                     s.DiaryText = selectedEntry;
                 }
-                var slice = UiPagination.Slice(total, s.DiaryPage, 6);
+                (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(total, s.DiaryPage, 6);
                 s.DiaryPage = slice.Page;
                 int historyWidth = 294, detailX = 344, detailWidth = w - detailX - VK_SPACE;
                 PanelText(g, $"{total} herinneringen", VK_SPACE, 138, historyWidth, 21f, true, false, 38, false);
@@ -381,7 +381,7 @@ namespace ValteTor.Game
             List<(string Text, int Index)> options = (sim.ChatOptions ?? Array.Empty<string>())
                         .Select((text, index) => (Text: text, Index: index))
                         .Where(o => !string.IsNullOrWhiteSpace(o.Text)).ToList();
-            var slice = UiPagination.Slice(options.Count, s.ChatOptionsPage, 4);
+            (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(options.Count, s.ChatOptionsPage, 4);
             s.ChatOptionsPage = slice.Page;
             PanelText(g, sim.ChatWaitingForLlm ? "Je kunt weer kiezen zodra het antwoord er is." : "Wat wil je zeggen? Klik een keuze of druk op het cijfer.",
               VK_PGDN, 370, w - 68, 18f, false, true, VK_HOME, false);

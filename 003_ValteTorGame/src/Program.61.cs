@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using ValteTor.Core;
 using ValteTor.Render;
-using FunCraft.Content;
 
 namespace ValteTor.Game;
 
@@ -61,7 +60,7 @@ internal static partial class Program
 		{
 			// The slice's page is stored rather than `pagina`, so later Move calls start from the
 			// page that was actually drawn.
-			var page = UiPagination.Slice(photos.Length, pagina, 6); if (sim is not null) sim.PhotoPage = page.Page;
+			(int Page, int Pages, int Start, int Count) page = UiPagination.Slice(photos.Length, pagina, 6); if (sim is not null) sim.PhotoPage = page.Page;
 			int columnWidth = (w - 0x58) / 3;
 			for (int row = 0; row < page.Count; row++)
 			{
@@ -91,14 +90,14 @@ internal static partial class Program
 	{
 		var sim = new Simulation(seed, 96, 3) { WelcomeOpen = false }; int checkedActions = 0, failures = 0;
 		// Each call counts two actions. Opening must set the expected resume label, and going back
-		// must return to Adventure with the label cleared. The screen is then reopened and
+		// must return to gameplay with the label cleared. The screen is then reopened and
 		// refreshed before the close step runs.
 		void Check(string label, Action open, Action close, string action, Func<Simulation, bool>? state = null)
 		{
 			// `&&` binds tighter than `||`, so the state predicate only counts when
 			// ExplicitResumeActionState is set.
-			open(); if (UiRouter.Active(sim) == ScreenId.Adventure || sim.ExplicitResumeAction != action || sim.ExplicitResumeActionState is not null && !sim.ExplicitResumeActionState(sim)) failures++; checkedActions++;
-			UiRouter.BackActive(sim); if (UiRouter.Active(sim) != ScreenId.Adventure || sim.ExplicitResumeAction is not null || sim.ExplicitResumeActionState is not null) failures++;
+			open(); if (UiRouter.Active(sim) == ScreenId.None || sim.ExplicitResumeAction != action || sim.ExplicitResumeActionState is not null && !sim.ExplicitResumeActionState(sim)) failures++; checkedActions++;
+			UiRouter.BackActive(sim); if (UiRouter.Active(sim) != ScreenId.None || sim.ExplicitResumeAction is not null || sim.ExplicitResumeActionState is not null) failures++;
 			open(); if (!UiRouter.RefreshActive(sim)) failures++; close(); checkedActions++;
 			Console.WriteLine($"{label}: opened=true returns=true");
 		}
@@ -112,10 +111,50 @@ internal static partial class Program
 		flyBefore = sim.ActionFly;
 		Check("settings-fly", () => OpenSettingsScreen(sim, settings, 4), () => UiRouter.BackActive(sim), "Vliegen aan / uit", s => s.ActionFly == 16f && Math.Abs(flyBefore - 8) < 0.001f);
 		Check("buildbook-choice", () => { sim.BuildBookMaterialsPage = 1; OpenBuildBookScreen(sim); }, () => UiRouter.BackActive(sim), "Gras", s => s.Selected.IsBlock && s.Selected.Block == BlockType.Grass);
-		Check("recipe-workbench", () => { sim.Recipes.Add(new CraftRecipe { Name = "Werkbank", Cost = new() { [BlockType.Wood] = 4 }, Output = BlockType.Workbench }); EquipRecipe(sim); sim.Recipes.Clear(); }, () => UiRouter.BackActive(sim), "Pak een werkbank", s => s.Selected.IsBlock && s.Selected.Block == BlockType.Workbench);
+		Check("recipe-workbench", () => { sim.Recipes.Add(new CraftRecipe { Name = "Werkbank", Cost = new() { [BlockType.OakLog] = 4 }, Output = BlockType.Werkbank }); EquipRecipe(sim); sim.Recipes.Clear(); }, () => UiRouter.BackActive(sim), "Pak een werkbank", s => s.Selected.IsBlock && s.Selected.Block == BlockType.Werkbank);
 		Check("welcome-play", () => UiRouter.OpenActive(sim), () => { sim.WelcomeOpen = false; sim.WelcomeResumePage = 0; }, "Spelen");
 		Console.WriteLine($"explicitResumeActions: actions={checkedActions} failures={failures} status={(failures == 0 ? "OK" : "FAIL")}");
 		return failures;
+	}
+
+	/// <summary>Opens one screen, settles which screen stays open, and paints it so the router knows its buttons.</summary>
+	private static void OpenScreen(Simulation sim, Settings settings, Action<Simulation> open)
+	{
+		open(sim);
+		UiRouter.EnforceExclusive(sim);
+		BuildActiveScreenImage(sim, settings, out _, out _);
+	}
+
+	private static void OpenHelpScreen(Simulation sim) => OpenScreen(sim, KitSettings, s => { s.HelpOpen = true; s.HelpDirty = true; });
+
+	private static void OpenGamesScreen(Simulation sim) => OpenScreen(sim, KitSettings, s => { s.GamesOpen = true; s.GamesDirty = true; });
+
+	/// <summary>Opens the settings on a page; the kit menus read their values from these settings.</summary>
+	private static void OpenSettingsScreen(Simulation sim, Settings settings, int page)
+	{
+		KitSettings = settings;
+		OpenScreen(sim, settings, s => { s.SettingsPage = page; s.SettingsOpen = true; s.SettingsDirty = true; });
+	}
+
+	/// <summary>Opens the build book on its materials.</summary>
+	private static void OpenBuildBookScreen(Simulation sim) => OpenScreen(sim, KitSettings, s => { s.SetBlockBookFilter(5); s.BlockBookOpen = true; s.BlockBookDirty = true; });
+
+	/// <summary>
+	/// Puts the output block of the first recipe that the build book holds in hand, and opens the
+	/// recipe book beside it.
+	/// </summary>
+	private static void EquipRecipe(Simulation sim)
+	{
+		foreach (var recipe in sim.Recipes)
+		{
+			int index = -1;
+			for (int i = 0; i < PlaceableRegistry.All.Count && index < 0; i++)
+				if (PlaceableRegistry.All[i].IsBlock && PlaceableRegistry.All[i].Block == recipe.Output) index = i;
+			if (index < 0) continue;
+			sim.SelectFromBlockBook(index);
+			break;
+		}
+		OpenScreen(sim, KitSettings, s => { s.RecipesOpen = true; s.RecipesDirty = true; });
 	}
 
 	private static int CheckQuestMenuTransitions(int seed, Settings settings)
@@ -199,7 +238,7 @@ internal static partial class Program
 		sim.PointerMode = sim.PointerVisible = true;
 		// The new quests must be fresh: no progress, none completed, and none keeping an old
 		// title.
-		Check("replacement-confirm", FindAndClick("Vervang opdrachten") && UiRouter.Active(sim) == ScreenId.Adventure && !sim.PointerMode && !sim.PointerVisible && sim.Quests.Count == 3 && !sim.Quests.Any(existing => existing.Progress != 0 || existing.Completed || existing.Title == "Plaats 10 blokken"));
+		Check("replacement-confirm", FindAndClick("Vervang opdrachten") && UiRouter.Active(sim) == ScreenId.None && !sim.PointerMode && !sim.PointerVisible && sim.Quests.Count == 3 && !sim.Quests.Any(existing => existing.Progress != 0 || existing.Completed || existing.Title == "Plaats 10 blokken"));
 		Console.WriteLine($"questMenuTransitions: checks={checks} failures={failures} status={(failures == 0 ? "OK" : "FAIL")}");
 		return failures;
 	}
@@ -310,7 +349,7 @@ internal static partial class Program
 		DrawButton(g, w - 346, 0xDC, 298, 52, AdventureBook.SuggestedActionLabel(sim), true, (s, _) => { ResumeActivityFromMenu(s); s.PerformAdventureBookSuggestion(); s.AdventureBookDirty = true; }, 18);
 		_infoButtons[^1].DefaultFocus = true;
 
-		var pagination = UiPagination.Slice(chapters.Count, AdventurePanels.GetOrCreateValue(sim).Page, 6);
+		(int Page, int Pages, int Start, int Count) pagination = UiPagination.Slice(chapters.Count, AdventurePanels.GetOrCreateValue(sim).Page, 6);
 		AdventurePanels.GetOrCreateValue(sim).Page = pagination.Page;
 		int columnWidth = (w - 0x58) / 3;
 		for (int i = 0; i < pagination.Count; ++i)

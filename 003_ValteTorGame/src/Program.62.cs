@@ -68,7 +68,7 @@ internal static partial class Program
         };
         // In the real-parts edition the first two cards of pages 0 and 1 are replaced. The other
         // cards stay the same.
-        if (simulation?.Edition == WorldEdition.Part)
+        if (simulation?.Edition == WorldEdition.Parts)
         {
             if (page == 0)
             {
@@ -145,8 +145,8 @@ internal static partial class Program
 
     private static string WorldEditionLabel(WorldEdition edition) => edition switch
     {
-        WorldEdition.Lego => "LEGO-stenenwereld",
-        WorldEdition.Part => "LEGO-stad (echte onderdelen)",
+        WorldEdition.Brick => "LEGO-stenenwereld",
+        WorldEdition.Parts => "LEGO-stad (echte onderdelen)",
         _ => "Gewone FunCraft-wereld"
     };
 
@@ -156,7 +156,7 @@ internal static partial class Program
         if (sim.World.CustomLandscape) return "Eigen stad";
         // Part-edition regions saved with a layout version below 9 are labelled as a kept layout
         // rather than the current city.
-        if (sim.Edition == WorldEdition.Part && sim.World.PartsLayoutVersion < 9)
+        if (sim.Edition == WorldEdition.Parts && sim.World.PartsLayoutVersion < 9)
             return "LEGO-onderdelenwereld (bewaarde indeling)";
         return WorldEditionLabel(sim.Edition);
     }
@@ -166,9 +166,9 @@ internal static partial class Program
     {
         sim.NewWorldEditionRequested = sim.NewWorldEditionRequested switch
         {
-            WorldEdition.Normal => WorldEdition.Lego,
-            WorldEdition.Lego => WorldEdition.Part,
-            _ => WorldEdition.Normal
+            WorldEdition.Classic => WorldEdition.Brick,
+            WorldEdition.Brick => WorldEdition.Parts,
+            _ => WorldEdition.Classic
         };
         // Changing the selection resets the confirm timer, so any confirmation still pending must
         // be given again.
@@ -186,7 +186,7 @@ internal static partial class Program
         if (sim.CharacterEditorOpen)
             return $"appearance:{state.AppearancePart}:{state.ExtraColors}:{sim.EditingPlayerSlot}";
         if (sim.CircuitSettingsOpen) return CircuitDeviceNavigationContext(sim);
-        if (sim.BlockBookOpen && sim.Edition == WorldEdition.Part)
+        if (sim.BlockBookOpen && sim.Edition == WorldEdition.Parts)
             return $"parts:{state.PartBookDistricts}:{state.PartBookDistrictPage}:" +
                 $"{state.PartBookPlaces}:{state.PartBookCategory}:{state.PartBookPage}:" +
                 $"{state.PartBookPlacePage}:{state.PartBookPlaceGroup}{BuildBookNavigationSuffix(sim)}";
@@ -214,6 +214,90 @@ internal static partial class Program
         return string.Empty;
     }
 
+    /// <summary>
+    /// Builds the image of whichever screen is open now, at the size the game draws it, so its
+    /// buttons are registered for the router; an empty image of size 0 when no screen is open.
+    /// </summary>
+    internal static byte[] BuildActiveScreenImage(Simulation sim, Settings settings, out int w, out int h)
+    {
+        switch (UiRouter.Active(sim))
+        {
+            case ScreenId.Welcome: return BuildWelcomeImage(sim.WelcomePage, 1100, WelcomeHeight(), out w, out h, sim);
+            case ScreenId.Pause: return BuildPauseImage(sim, 1100, PauseHeight(sim), out w, out h);
+            case ScreenId.PhotoGallery: return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out w, out h, null, sim.PhotoPage, sim);
+            case ScreenId.BlockBook: return BuildBlockBookImage(sim, 1100, BlockBookHeight(), out w, out h);
+            case ScreenId.AdventureBook: return BuildAdventureBookImage(sim, AdventureBookWidth, AdventureBookHeight(), out w, out h);
+            case ScreenId.LanLobby: return BuildLanLobbyImage(sim, LanLobbyWidth, LanLobbyHeight(sim), out w, out h);
+            case ScreenId.Games: return BuildGamesImage(sim, 1000, GamesHeight(), out w, out h);
+            case ScreenId.Achievements: return BuildAchievementsImage(sim, 1100, AchievementsHeight(1100), out w, out h);
+            case ScreenId.Stats: return BuildStatsImage(sim, ProgressWidth, ProgressHeight, out w, out h);
+            case ScreenId.Quests: return BuildQuestsImage(sim, 1100, QuestsHeight(sim), out w, out h);
+            case ScreenId.Bestiary: return BuildBestiaryImage(sim, BestiaryWidth, BestiaryHeight(sim, BestiaryWidth), out w, out h);
+            case ScreenId.Collection: return BuildCollectionImage(sim, 1010, CollectionHeight(1010), out w, out h);
+            case ScreenId.Recipes: return BuildRecipesImage(sim, 1200, RecipesHeight(), out w, out h);
+            case ScreenId.Settings: return BuildSettingsImage(sim, sim.WorldSeed, settings, SettingsWidth, SettingsHeight(sim), out w, out h);
+            case ScreenId.CircuitSettings: return BuildCircuitSettingsImage(sim, CircuitSettingsWidth, CircuitSettingsHeight, out w, out h);
+            case ScreenId.Help: return BuildHelpImage(sim.HelpPage, HelpWidth, HelpHeight(sim.HelpPage), out w, out h, sim);
+            case ScreenId.CraftPicker: return BuildCraftPickerImage(sim, 1100, CraftPickerHeight(sim), out w, out h);
+            case ScreenId.Chest: return BuildChestImage(sim, 1100, ChestHeight(), out w, out h);
+            case ScreenId.CharacterEditor: return BuildCharacterEditorImage(sim, CharacterEditorWidth, CharacterEditorHeight(sim), out w, out h);
+            case ScreenId.Diary: return BuildDiaryImage(sim, 1000, DiaryHeight(sim), out w, out h);
+            case ScreenId.Chat: return BuildChatImage(sim, 1000, ChatHeight(sim), out w, out h);
+            default: w = h = 0; return Array.Empty<byte>();
+        }
+    }
+
+    /// <summary>
+    /// Hands a screen picture to the renderer slot that draws that screen. An empty picture or
+    /// ScreenId.None leaves every slot as it is.
+    /// </summary>
+    private static void SetActiveScreenImage(WorldRenderer renderer, ScreenId screen, byte[] rgba, int w, int h)
+    {
+        if (rgba.Length == 0 || w <= 0 || h <= 0) return;
+        switch (screen)
+        {
+            case ScreenId.Welcome: renderer.SetWelcomeImage(rgba, w, h); break;
+            case ScreenId.Pause: renderer.SetPauseImage(rgba, w, h); break;
+            case ScreenId.PhotoGallery: renderer.SetPhotoGalleryImage(rgba, w, h); break;
+            case ScreenId.BlockBook: renderer.SetBlockBookImage(rgba, w, h); break;
+            case ScreenId.AdventureBook: renderer.SetAdventureBookImage(rgba, w, h); break;
+            case ScreenId.LanLobby: renderer.SetLanLobbyImage(rgba, w, h); break;
+            case ScreenId.Games: renderer.SetGamesImage(rgba, w, h); break;
+            case ScreenId.Achievements: renderer.SetAchievementsImage(rgba, w, h); break;
+            case ScreenId.Stats: renderer.SetStatsImage(rgba, w, h); break;
+            case ScreenId.Quests: renderer.SetQuestsImage(rgba, w, h); break;
+            case ScreenId.Bestiary: renderer.SetBestiaryImage(rgba, w, h); break;
+            case ScreenId.Collection: renderer.SetCollectionImage(rgba, w, h); break;
+            case ScreenId.Recipes: renderer.SetRecipesImage(rgba, w, h); break;
+            case ScreenId.Settings: renderer.SetSettingsImage(rgba, w, h); break;
+            case ScreenId.CircuitSettings: renderer.SetCircuitSettingsImage(rgba, w, h); break;
+            case ScreenId.Help: renderer.SetHelpImage(rgba, w, h); break;
+            case ScreenId.CraftPicker: renderer.SetCraftPickerImage(rgba, w, h); break;
+            case ScreenId.Chest: renderer.SetChestImage(rgba, w, h); break;
+            case ScreenId.CharacterEditor: renderer.SetCharacterEditorImage(rgba, w, h); break;
+            case ScreenId.Diary: renderer.SetDiaryImage(rgba, w, h); break;
+            case ScreenId.Chat: renderer.SetChatImage(rgba, w, h); break;
+        }
+    }
+
+    /// <summary>History key of the device panel: the configured block, its tab and catalogue page.</summary>
+    private static string CircuitDeviceNavigationContext(Simulation sim)
+    {
+        var panel = CircuitDevicePanel(sim);
+        return $"circuit:{sim.CircuitSettingsX}:{sim.CircuitSettingsY}:{sim.CircuitSettingsZ}:{panel.Catalog}:{panel.Page}";
+    }
+
+    /// <summary>History key of the games catalogue: its page and the selected game.</summary>
+    private static string GamesCatalogNavigationContext(Simulation sim) =>
+        $"games:{sim.GamesPage}:{GameCatalogStates.GetOrCreateValue(sim).Selected}";
+
+    /// <summary>History key of the help screen: its page and the section shown on each card page.</summary>
+    private static string HelpNavigationContext(Simulation sim)
+    {
+        var state = HelpPanels.GetOrCreateValue(sim);
+        return $"help:{sim.HelpPage}:{state.ControlsSection}:{state.ActivitiesSection}";
+    }
+
     private static void PanelText(Graphics g, string text, int x, int y, int width, float size = 18,
         bool heading = false, bool muted = false, int height = 0, bool singleLine = false)
     {
@@ -223,6 +307,104 @@ internal static partial class Program
         // Without an explicit height the text box is 50 px tall for headings and 68 px for body
         // text. Overflow is cut off with an ellipsis.
         g.DrawString(SafeUiText(text), font, brush, new RectangleF(x, y, width, height > 0 ? height : (heading ? 50 : 68)), format);
+    }
+
+    /// <summary>
+    /// Text as GDI+ can draw it: null becomes empty, control characters other than line breaks and
+    /// tabs are dropped, and a variation selector or joiner left at either edge (the remains of a
+    /// cut-off emoji) is trimmed so no empty box is shown.
+    /// </summary>
+    private static string SafeUiText(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return string.Empty;
+        var clean = new System.Text.StringBuilder(text.Length);
+        foreach (char c in text)
+            if (!char.IsControl(c) || c == '\n' || c == '\t') clean.Append(c);
+        char[] loose = { '\uFE0F', '\uFE0E', '\u200D' };
+        return clean.ToString().TrimStart(loose).TrimEnd('\uFE0F', '\u200D');
+    }
+
+    /// <summary>
+    /// Measures the sanitised text; a GDI+ failure on an unusual glyph run falls back to an estimate
+    /// of one font height per line and about half an em per character.
+    /// </summary>
+    private static SizeF MeasureStringSafe(Graphics g, string text, Font font)
+    {
+        string safe = SafeUiText(text);
+        try { return g.MeasureString(safe, font); }
+        catch (Exception ex) when (ex is ArgumentException or ExternalException)
+        {
+            var lines = safe.Split('\n');
+            return new SizeF(lines.Max(line => line.Length) * font.Size * 0.6f, lines.Length * font.GetHeight(g));
+        }
+    }
+
+    /// <summary>
+    /// Themed rounded button that also registers a click target with the same rectangle in the
+    /// current button list (<see cref="_knopDoel"/>). The label is sanitised once, so what is drawn
+    /// and what is stored match.
+    /// </summary>
+    private static void DrawButton(Graphics g, int x, int y, int w, int h, string label, bool selected = false,
+        Action<Simulation, Settings> action = null, float fontPt = 18f)
+    {
+        label = SafeUiText(label);
+        Color fill = _uiHighContrast ? (selected ? Color.FromArgb(255, 255, 230, 0) : Color.Black)
+            : selected ? KitHudColour("accent", Color.FromArgb(255, 255, 205, 108), 235) : KitHudColour("tile", Color.FromArgb(230, 42, 52, 80));
+        Color border = _uiHighContrast ? Color.White
+            : selected ? KitHudColour("accent", Color.FromArgb(255, 255, 205, 108)) : KitHudColour("tileBorder", Color.FromArgb(120, 176, 196, 236));
+        Color text = _uiHighContrast ? (selected ? Color.Black : Color.White)
+            : selected ? KitHudColour("accentText", Color.FromArgb(255, 30, 24, 12)) : KitHudColour("text", Color.FromArgb(255, 240, 245, 255));
+        var smoothing = g.SmoothingMode;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        // The radius shrinks with small buttons so a 36 px high button stays a pill, not a circle.
+        int radius = Math.Max(4, Math.Min(14, h / 3));
+        FillRoundedRect(g, fill, x, y, w, h, radius);
+        DrawRoundedRect(g, border, selected || _uiHighContrast ? 2 : 1, x, y, w, h, radius);
+        g.SmoothingMode = smoothing;
+        using var font = new Font(EmojiFontFamily, fontPt, FontStyle.Bold);
+        using var brush = new SolidBrush(text);
+        using var format = new StringFormat
+        {
+            Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center,
+            Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap,
+        };
+        g.DrawString(label, font, brush, new RectangleF(x + 6, y + 2, w - 12, h - 4), format);
+        (_knopDoel ?? _settingsButtons).Add(new UiButton { Rect = new Rectangle(x, y, w, h), Label = label, LabelFontPt = fontPt, OnClick = action });
+    }
+
+    /// <summary>Title, grey intro line and the Back/Close pair that every information screen shares.</summary>
+    private static void InfoPanelHeader(Graphics g, Simulation sim, int w, string title, string subtitle)
+    {
+        PanelText(g, title, 32, 20, w - 360, 28f, true);
+        PanelText(g, subtitle, 34, 78, w - 68, 17f, false, true);
+        DrawButton(g, w - 300, 26, 130, 56, "← Terug", false, (s, _) => UiRouter.BackActive(s), 18);
+        DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false, (s, _) => UiRouter.ResumeGameplay(s), 18);
+    }
+
+    /// <summary>
+    /// Clickable card: title, detail and an optional hint at the bottom. An accent card gets the
+    /// accent stripe; a first card is where keyboard focus starts.
+    /// </summary>
+    private static void ActivityCard(Graphics g, int x, int y, int w, int h, string title, string detail, string hint,
+        bool accent, bool first, Action<Simulation, Settings> action)
+    {
+        HudPanel(g, x, y, w, h, accent ? HudAccent : Color.FromArgb(150, 150, 180, 222), 12);
+        bool roomy = h >= 90;
+        PanelText(g, title, x + 16, y + (roomy ? 10 : 4), w - 32, roomy ? 18f : 16f, true, false, roomy ? 32 : 26, true);
+        int hintH = hint is null ? 0 : 26;
+        PanelText(g, detail, x + 16, y + (roomy ? 44 : 29), w - 32, roomy ? 15f : 13f, false, true, Math.Max(18, h - (roomy ? 48 : 30) - hintH), !roomy);
+        if (hint is not null) PanelText(g, hint, x + 16, y + h - hintH - 2, w - 32, 13f, false, false, hintH, true);
+        (_knopDoel ?? _infoButtons).Add(new UiButton { Rect = new Rectangle(x, y, w, h), Label = SafeUiText(title), LabelFontPt = roomy ? 18f : 16f, DefaultFocus = first, OnClick = action });
+    }
+
+    /// <summary>
+    /// Finishes an information screen: the painted buttons are handed to the router for this screen
+    /// and the bitmap is returned as RGBA.
+    /// </summary>
+    private static byte[] EindInfoScherm(ScreenId screen, Bitmap bmp, int w, int h)
+    {
+        UiRouter.Snapshot(screen, _infoButtons, w, h);
+        return BitmapToRgba(bmp, w, h);
     }
 
     /// <summary>Dark rounded backdrop used by new or simple panels.</summary>
@@ -384,7 +566,7 @@ internal static partial class Program
             EyeTile = Value(AppearancePart.Eyes),
             AccessoryTile = Value(AppearancePart.Glasses),
             CapeTile = Value(AppearancePart.Cape),
-            ExtraKind = (byte)(sim.EditingPlayerSlot == 1 ? (int)sim.PlayerExtraKind : (int)ExtraKind.None),
+            ExtraKind = (byte)(sim.EditingPlayerSlot == 1 ? (int)sim.PlayerExtraKind : (int)Simulation.PlayerExtra.Geen),
             ExtraTile = (byte)sim.PlayerExtraTile
         };
     }

@@ -31,9 +31,9 @@ static partial class Program
         PanelText(g, "Figuur: LEGO minifiguur of LEGO Friends", 30, 52, w - 60, 15, false, true, 22, true);
         PlayerFigureStyle figStyle = sim.FigureStyleFor(sim.EditingPlayerSlot);
         DrawButton(g, 28, J, (w - D) / 2, 44, "LEGO minifiguur",
-            figStyle == PlayerFigureStyle.LegoMinifigure, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.LegoMinifigure), VK_CTRL);
+            figStyle == PlayerFigureStyle.Minifigure, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Minifigure), VK_CTRL);
         DrawButton(g, w / 2 + 6, J, (w - D) / 2, 44, "LEGO Friends",
-            figStyle == PlayerFigureStyle.LegoFriend, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.LegoFriend), VK_CTRL);
+            figStyle == PlayerFigureStyle.Friends, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Friends), VK_CTRL);
         int l = (w - P) / 4;
         // Spelerkeuzes
         for (int iSlot = 1; iSlot <= 4; iSlot++)
@@ -144,7 +144,7 @@ static partial class Program
     /// <summary>
     /// Half plates get a fixed label, and every other shape shows its height in plates.
     /// </summary>
-    private static string PartBookHeight(BrickPartDefinition part) => part.Shape == BrickPartShape.HalfPlate ? "½ plaat" : $"{part.HeightPlates} platen";
+    private static string PartBookHeight(BrickPartDefinition part) => part.Shape == BrickPartShape.Baseplate ? "½ plaat" : $"{part.HeightPlates} platen";
     /// <summary>
     /// This gives -1 when the part's build group is not among PartBookCategories.
     /// </summary>

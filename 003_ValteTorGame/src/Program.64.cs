@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using ValteTor.Common;
 using ValteTor.Render;
-using static ValteTor.Common.WindowsInterop;
-using static ValteTor.Common.Forms;
 
 namespace ValteTor.Game;
 
@@ -117,11 +115,11 @@ internal static partial class Program
 
         const int GlassColourId = 40;
         // The last category is treated as the glass category. It matches parts that support colour
-        // 40 or have the window shape, in addition to the usual category match.
+        // 40 or have the panel shape, in addition to the usual category match.
         bool glass = state.PartBookCategory == PartBookCategories.Length - 1;
         var filtered = BrickPartCatalog.Parts.Where(p =>
             (state.PartBookCategory == 0 ||
-                (glass && (p.SupportsColour(GlassColourId) || p.Shape == BrickPartShape.Window)) ||
+                (glass && (p.SupportsColour(GlassColourId) || p.Shape == BrickPartShape.Panel)) ||
                 PartBookCategory(p) == state.PartBookCategory) &&
             BuildBookSearch.PartMatches(p, view.Query)).ToArray();
         // Nine cards per page with a ceiling. For example, 10 matches give (10 + 8) / 9 = 2 pages,
@@ -196,10 +194,22 @@ internal static partial class Program
 
         var sets = BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion);
         var state = PanelStates.GetOrCreateValue(sim);
-        int iconicCount = sets.Count(ThemeRules.ThemeRules.IsIconic);
+        int iconicCount = sets.Count(ThemeRules.IsIconic);
         // The iconic group has no cards when no iconic sets exist for this edition and layout, so
         // the view falls back to group 0.
         if (state.PartBookPlaceGroup == 1 && iconicCount == 0) state.PartBookPlaceGroup = 0;
+        // A place belongs to the chosen group; adventure and vehicles holds everything no other
+        // group claims.
+        bool PlaceMatchesFilter(BrickWorldSet set) => state.PartBookPlaceGroup switch
+        {
+            1 => ThemeRules.IsIconic(set),
+            2 => ThemeRules.IsSetBuilding(set),
+            3 => ThemeRules.IsFriends(set),
+            4 => !ThemeRules.IsIconic(set) && !ThemeRules.IsSetBuilding(set) && !ThemeRules.IsFriends(set) && !ThemeRules.IsTownSquare(set),
+            5 => ThemeRules.Theme(set) is "2025–2026" or "2026",
+            6 => ThemeRules.IsTownSquare(set),
+            _ => true,
+        };
         var filteredSets = sets.Where(PlaceMatchesFilter).ToArray();
         // Four cards per page with a ceiling. For example, 5 sets give (5 + 3) / 4 = 2 pages.
         int pages = Math.Max(1, (filteredSets.Length + 3) / 4);
@@ -235,7 +245,7 @@ internal static partial class Program
 
         var filters = new List<(int Group, string Label)> { (0, "Alle plekken") };
         if (sim.PartsLayoutVersion >= 7) filters.Add((6, "Stadsplein"));
-        if (sets.Any(set => ThemeRules.ThemeRules.Theme(set) is "2025–2026" or "2026")) filters.Add((5, "Nieuw · 2025–2026"));
+        if (sets.Any(set => ThemeRules.Theme(set) is "2025–2026" or "2026")) filters.Add((5, "Nieuw · 2025–2026"));
         if (iconicCount > 0) filters.Add((1, $"Iconische sets · {iconicCount}"));
         if (sets.Any(set => set.Id is "castle" or "ninja-lair" or "pirate-isle" or "dragon-isle" or "dino-buildable" or "city-skyscraper" or "airport"))
             filters.Add((2, "Setgebouwen"));
@@ -270,7 +280,7 @@ internal static partial class Program
             int x = 32 + (slot % 2) * (cardWidth + 12);
             int y = 174 + (slot / 2) * 258;
             HudPanel(g, x, y, cardWidth, 242, chosen ? HudAccent : Color.FromArgb(115, 176, 196, 236), 12);
-            RecipeText(g, $"{(ThemeRules.ThemeRules.IsAirport(set) ? "🚪 " : sim.BrickSetCompleted(set.Id) ? "✓ " : "○ ")}{set.Name.Replace("LEGO ", "")}",
+            RecipeText(g, $"{(ThemeRules.IsAirport(set) ? "🚪 " : sim.BrickSetCompleted(set.Id) ? "✓ " : "○ ")}{set.Name.Replace("LEGO ", "")}",
                 x + 14, y + 10, cardWidth - 28, 36, 20, true, false, chosen, true);
             RecipeText(g, set.Instruction, x + 14, y + 52, cardWidth - 28, 104, 16, false, true, false, false);
             int releaseYear = BrickRecentSetPlan.ReleaseYear(set.Id);

@@ -192,6 +192,14 @@ static partial class Program
         UiRouter.Snapshot(ScreenId.Pause, _pauseButtons, w, h);
         return BitmapToRgba(bmp, w, h);
 
+        // One action card per call: cards fill two columns left to right below the title, then
+        // wrap to a new row.
+        void bio(string name, string detail, Action<Simulation, Settings> action, bool selected, bool preferred)
+        {
+            PauseActionCard(g, margin + cardIndex % 2 * (colW + gap), 146 + cardIndex / 2 * (cardH + gap), colW, cardH, name, detail, action, selected, preferred);
+            cardIndex++;
+        }
+
         // Closes the menu first, then runs the action, so effects such as warping or saving happen
         // with gameplay live.
         Action<Simulation, Settings> Resume(Action<Simulation> action) => (s, _) => { UiRouter.ResumeGameplay(s); action(s); };

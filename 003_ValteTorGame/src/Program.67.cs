@@ -84,7 +84,7 @@ namespace ValteTor.Game; static partial class Program {
             // different species.
             DrawButton(g, 44, 0x132, buildButtonW, 0x2C, "← Vorige soort", false, (s, _) => { s.CycleBuildableAnimal(-1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
             DrawButton(g, 56 + buildButtonW, 0x132, buildButtonW, 0x2C, "Dier bouwen", true, (s, _) => {
-                if (s.TryBuildSelectedAnimal(out _, out var message)) UiRouter.ResumeGameplay(s);
+                if (s.TryBuildSelectedAnimal(out var _, out var message)) UiRouter.ResumeGameplay(s);
                 else {
                     s.LastCraft = message;
                     var feedback = AnimalBuilderMessages.GetOrCreateValue(s);
@@ -102,7 +102,7 @@ namespace ValteTor.Game; static partial class Program {
             DrawButton(g, 68 + buildButtonW * 2, 0x132, buildButtonW, 0x2C, "Volgende soort →", false, (s, _) => { s.CycleBuildableAnimal(1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
             // Slice clamps the stored page, and writing it back keeps later Move calls starting
             // from a valid page; six cards fit as two rows of three.
-            var page = UiPagination.Slice(discovered.Count, sim.BestiaryPage, 6);
+            (int Page, int PageCount, int FirstVisible, int Count) page = UiPagination.Slice(discovered.Count, sim.BestiaryPage, 6);
             sim.BestiaryPage = page.Page;
             PanelText(g, $"Ontdekte dieren · blad {page.Page + 1} / {page.PageCount}", VK_PGDN, 0x170, w - 68, 18, true, false, VK_PGDN, false);
             int bestiaryCardW = (w - 88) / 3;
@@ -177,6 +177,72 @@ namespace ValteTor.Game; static partial class Program {
         if (title == "Vang een vallende ster" && sim.QuestTargetForActive(title) is null) return "Zoek vrij land; daar verschijnt de volgende gouden ster.";
         return QuestHintFor(title, left);
     }
+
+    /// <summary>
+    /// Where or how to meet a species: working animals can be tamed to help, sea animals live by
+    /// the water and fliers in the air. Other land animals get no tip, so the card shows how they
+    /// move instead.
+    /// </summary>
+    static string CreatureTip(string name)
+    {
+        var model = Models.WildlifeAnimals.FirstOrDefault(m => m.Name == name);
+        if (model is null) return "";
+        if (model.Worker) return "Werkdier · tem hem met T, dan helpt hij mee";
+        return Models.HabitatOf(model) switch
+        {
+            AnimalHabitat.Water => "Zoek hem in het water",
+            AnimalHabitat.Air => "Kijk omhoog · hij vliegt rond",
+            _ => "",
+        };
+    }
+
+    /// <summary>How many wild species this player has met.</summary>
+    static int BestiaryDiscoveredCount(Simulation sim) => Models.WildlifeAnimals.Count(m => sim.Encountered.Contains(m.Name));
+
+    /// <summary>Achievements this edition offers that the player has reached.</summary>
+    static int UnlockedAchievements(Simulation sim) =>
+        AllAchievements.Count(a => GameEditionRules.AchievementAllowed(sim.Edition, a.Item1) && sim.Achieved.Contains(a.Item1));
+
+    /// <summary>
+    /// The row of play-screen tabs at the bottom of the play books; the tab whose label contains
+    /// active is lit. Each tab opens its screen, which replaces the current one.
+    /// </summary>
+    static void AddPlayScreenTabs(Graphics g, int w, int y, string active)
+    {
+        int gap = 8, tabW = (w - 64 - gap * (PlayScreens.Length - 1)) / PlayScreens.Length;
+        for (int i = 0; i < PlayScreens.Length; i++)
+        {
+            var (label, open) = PlayScreens[i];
+            DrawButton(g, 32 + i * (tabW + gap), y, tabW, 50, label, label.Contains(active, StringComparison.Ordinal), (s, _) => open(s), 15f);
+        }
+    }
+
+    /// <summary>Full-sentence hint for a quest with left steps still to go.</summary>
+    static string QuestHintFor(string title, int left) => title switch
+    {
+        "Plaats 10 blokken" => $"Rechtsklik om een blok te bouwen. Nog {left} te gaan.",
+        "Verzamel 5 sterren" => $"Loop tegen de gouden sterren die in de wereld zweven. Nog {left}.",
+        "Ontdek 5 recepten" => $"Combineer bij een werkbank met C twee grondstoffen die je nog niet probeerde. Nog {left}.",
+        "Combineer 3 grondstoffen" => $"Ga naar een werkbank en druk C om te combineren. Nog {left} keer.",
+        "Gooi 5 sneeuwballen" => $"Druk G om een sneeuwbal te gooien. Nog {left}.",
+        "Loop 50 meter" => $"Loop met WASD op verkenning. Nog {left} meter.",
+        "Tem 1 dier" or "Tem 3 verschillende dieren" => $"Volg de pijl naar een dier en druk T. Nog {left}.",
+        "Maak 1 foto" => "Druk P om een foto te maken.",
+        "Vis 1 keer" => "Ga bij water staan en druk L om te vissen.",
+        "Bouw een toren tot de wolken" => $"Bouw een toren recht omhoog. Nog {left} blokken hoger.",
+        "Volg de glittersporen" => $"Loop naar de glinstering bij de pijl. Nog {left} sporen.",
+        "Red het diertje uit de grot" => "Volg de pijl en graaf je een weg naar het diertje.",
+        "Vind de regenboog-bloem" => "Volg de pijl naar de regenboogbloem.",
+        "Vind de verstopte schatkist" => "Volg de pijl naar de verstopte schatkist.",
+        "Vang 5 vlinders" => $"Loop tegen een vlinder om hem te vangen. Nog {left}.",
+        "Plant 5 boompjes" => $"Bouw boompjes bij de pijl. Nog {left}.",
+        "Verzamel 4 bloem-kleuren" => $"Linksklik op bloemen in andere kleuren. Nog {left} kleuren.",
+        "Slaap 3 nachten" => $"Druk 's nachts N bij een slaapzak. Nog {left} nachten.",
+        "Verzamel alle 4 edelstenen" => $"Linksklik op glinsterende edelstenen. Nog {left}.",
+        "Vang een vallende ster" => "Volg de pijl en raak de gouden ster voor hij verdwijnt.",
+        "Richt je kamer in (3 meubels)" => $"Bouw verschillende soorten meubels. Nog {left}.",
+        _ => left > 0 ? $"Nog {left} te gaan. Tab en klik voor alle opdrachten." : "Tab en klik voor alle opdrachten.",
+    };
 
     // === STATISTIEKEN + MIJLPALEN + OPDRACHTEN ===
 
@@ -256,7 +322,7 @@ namespace ValteTor.Game; static partial class Program {
                     ("Schattenalbum", $"{sim.TreasuresFound} / {sim.TreasuresTotal}", "Zoek glinsteringen. Kies een sticker voor een hint.", (Action<Simulation>)(s => { s.CollectionOpen = true; s.CollectionDirty = true; })),
                     ("Dierenboek", $"{BestiaryDiscoveredCount(sim)} / {Models.WildlifeAnimals.Count}", "Loop dichtbij dieren om nieuwe soorten te ontdekken.", (Action<Simulation>)(s => { s.BestiaryOpen = true; s.BestiaryDirty = true; })),
                     ("Receptenboek", $"{sim.Discovered.Count} / 210", "Combineer twee grondstoffen bij een werkbank.", (Action<Simulation>)(s => { s.RecipesOpen = true; s.RecipesDirty = true; })),
-                    ("Mijlpalen", $"{UnlockedAchievements(sim)} / {AllAchievements.Count(a => sim.Edition.AchievementAllowed(a.Name))}", "Onder elke mijlpaal staat hoe je hem behaalt.", (Action<Simulation>)(s => { s.AchievementsOpen = true; s.AchievementsDirty = true; })),
+                    ("Mijlpalen", $"{UnlockedAchievements(sim)} / {AllAchievements.Count(a => GameEditionRules.AchievementAllowed(sim.Edition, a.Item1))}", "Onder elke mijlpaal staat hoe je hem behaalt.", (Action<Simulation>)(s => { s.AchievementsOpen = true; s.AchievementsDirty = true; })),
                     ("Verrassingen", sim.SurprisesOpened.ToString(), "Graaf glimmende stenen op. Elke vijfde geeft een jackpot.", (Action<Simulation>)(s => { s.OpenGames(true, 6); s.GamesFilter = 1; })),
                     ("Fotoalbum", sim.PhotosTaken.ToString(), "Druk tijdens het spelen op P bij iets moois.", (Action<Simulation>)(s => { s.PhotoGalleryOpen = true; s.PhotoGalleryDirty = true; })),
                     ("Feestjes", sim.DanceParties.ToString(), "Laat het hele liedje van een muziekdoos spelen.", (Action<Simulation>)(s => { s.BlockBookOpen = true; s.BlockBookFilter = 2; s.BlockBookPage = 0; s.BlockBookDirty = true; })),
@@ -265,7 +331,7 @@ namespace ValteTor.Game; static partial class Program {
                 // Editions without ordinary animals drop the animal book card, so the page count
                 // is based on the filtered array.
                 if (!sim.EditionRules.AllowOrdinaryAnimals) collections = collections.Where(collection => collection.Item1 != "Dierenboek").ToArray();
-                var page = UiPagination.Slice(collections.Length, panel.StatsPage, 6);
+                (int Page, int PageCount, int FirstVisible, int Count) page = UiPagination.Slice(collections.Length, panel.StatsPage, 6);
                 panel.StatsPage = page.Page;
                 int collectionW = (w - 76) / 2;
                 for (int index = 0; index < page.Count; index++) {
@@ -287,7 +353,7 @@ namespace ValteTor.Game; static partial class Program {
                 // The overview shows a selection of the counters; each page holds twelve stats.
                 if (panel.StatsTab == 0) counters = new[] { counters[0], counters[1], counters[4], counters[6], counters[8], counters[10],
                     ("Schatten gevonden", $"{sim.TreasuresFound} / {sim.TreasuresTotal}"), ("Opdrachten voltooid", sim.QuestsCompleted.ToString()), counters[11] };
-                var page = UiPagination.Slice(counters.Length, panel.StatsPage, 12);
+                (int Page, int PageCount, int FirstVisible, int Count) page = UiPagination.Slice(counters.Length, panel.StatsPage, 12);
                 panel.StatsPage = page.Page;
                 int counterW = (w - 88) / 3;
                 for (int index = 0; index < page.Count; index++) {

@@ -40,7 +40,7 @@ internal static partial class Program
             simulation.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f);
             // Hardware is not preferred here, so output should not depend on the GPU. The report's
             // first line records whether WARP or hardware was actually used.
-            using var graphics = new GraphicsDevice(new TextureAtlas(), preferHardware: false);
+            using var graphics = new GraphicsDevice(new TextureAtlas(), software: true);
             using var renderer = new WorldRenderer(graphics);
             WorldRenderer.UiScale = 1f;
             var report = new StringBuilder();
@@ -86,9 +86,10 @@ internal static partial class Program
 
                     void RenderGameplay(bool split) => DrawGameplayFrame(renderer, surface, simulation, split);
 
-                    // Audit forwards to UiKit.Render with this profile's surface, folder and size.
-                    // It adds to failures by reference, so kit checks count toward the same exit
-                    // code.
+                    // Audit sets the scene up, builds the panel, hands it to the renderer, renders the
+                    // frame (split four ways when complete) and saves it as id.png in this profile's
+                    // folder. The panel must hold the pixels of the size it reports and fit the
+                    // surface whole; a failure counts toward the same exit code.
                     void Audit(
                         string id,
                         Action draw,
@@ -96,19 +97,22 @@ internal static partial class Program
                         Action<byte[], int, int> upload,
                         Func<(int, int)> imageSize,
                         bool complete)
-                        => UiKit.Render(
-                            id,
-                            draw,
-                            image,
-                            upload,
-                            imageSize,
-                            surface,
-                            Path.Combine(profileDirectory, id + ".png"),
-                            graphics,
-                            ref failures,
-                            report,
-                            complete,
-                            size);
+                    {
+                        draw();
+                        byte[] pixels = image();
+                        var (imageW, imageH) = imageSize();
+                        upload(pixels, imageW, imageH);
+                        RenderGameplay(complete);
+                        SaveRgbaAsPng(surface.Capture(), size.physicalWidth, size.physicalHeight, Path.Combine(profileDirectory, id + ".png"));
+                        var panel = CenterRect(imageW, imageH, size.physicalWidth, size.physicalHeight);
+                        Check(imageW > 0 && imageH > 0 && pixels.Length == imageW * imageH * 4 && panel.Width <= 2f && panel.Height <= 2f, id);
+                    }
+
+                    // Opens one screen as the only one (on the given pause or settings page) so the
+                    // rendered frame shows it.
+                    void OpenPause(int page) => OpenAuditScreen(simulation, settings, ScreenId.Pause, s => { s.PausePage = page; s.PauseOpen = true; });
+                    void StartSettingsMenu(int page, Settings st) { KitSettings = st; _kitSettingsPage = page; OpenAuditScreen(simulation, st, ScreenId.Settings, s => s.SettingsOpen = true); }
+                    byte[] Settings_BuildSettingsImage() => KitSettingsImage(simulation, settings, out _, out _);
 
                     // characterEditor is accepted but not passed on. Panel size is fixed by the
                     // width and height given here, not by the size the built image reports.
@@ -139,24 +143,24 @@ internal static partial class Program
                     for (int theme = 0; theme < 2; theme++)
                     {
                         settings.UiTheme = theme; string name = theme == 0 ? "groen" : "blauwgoud";
-                        Audit("kit-menu-" + name, () => DrawMenuPanel(surface), () => BuildPauseImage(simulation), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
-                        Audit("kit-wereldkaarten-" + name, () => DrawBestiaryPanel(surface), () => BuildBestiaryImage(simulation, 1000, BestiaryHeight(simulation, 1000)), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
+                        Audit("kit-menu-" + name, () => OpenPause(0), () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
+                        Audit("kit-wereldkaarten-" + name, () => OpenPause(8), () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
                         simulation.PausePage = 0;
                         // The page index is captured by the lambda. This is safe only because
                         // Audit runs draw synchronously before the loop advances.
                         for (int shown = 0; shown < Kit.Settings.Pages.Count; shown++)
-                            Audit("kit-instellingen-" + Kit.Settings.Pages[shown].Id + "-" + name, () => StartSettingsMenu(shown, Res), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), false);
+                            Audit("kit-instellingen-" + Kit.Settings.Pages[shown].Id + "-" + name, () => StartSettingsMenu(shown, settings), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), false);
                     }
                     // ChristmasMode is set on both settings and simulation. Setting only one would
                     // leave the two disagreeing during the Christmas render.
                     settings.UiTheme = 0; settings.ChristmasMode = simulation.ChristmasMode = "aan";
-                    Audit("kit-menu-kerst", () => DrawMenuPanel(surface), () => BuildPauseImage(simulation), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
-                    Audit("kit-instellingen-kerst", () => StartSettingsMenu(0, Res), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), false);
+                    Audit("kit-menu-kerst", () => OpenPause(0), () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), false);
+                    Audit("kit-instellingen-kerst", () => StartSettingsMenu(0, settings), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), false);
                     // Christmas mode, page and theme are restored so the split4 audits and
                     // everything after them see the default look.
                     settings.ChristmasMode = simulation.ChristmasMode = "uit"; simulation.PausePage = 0; settings.UiTheme = 0;
-                    Audit("kit-instellingen-split4", () => StartSettingsMenu(0, Res), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), true);
-                    Audit("kit-menu-split4", () => DrawMenuPanel(surface), () => BuildPauseImage(simulation), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), true);
+                    Audit("kit-instellingen-split4", () => StartSettingsMenu(0, settings), Settings_BuildSettingsImage, renderer.SetSettingsImage, () => (_settingsImgW, _settingsImgH), true);
+                    Audit("kit-menu-split4", () => OpenPause(0), () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), renderer.SetPauseImage, () => (_pauseImgW, _pauseImgH), true);
                     simulation.LocalPlayers = 1;
                     AuditHud("kit-hud-balk", () => { }, () => WorldRenderer.HudBarLogicalSize.Item1 > 0);
                     AuditHud("kit-hud-aanwijs", () => renderer.QualityWindowVisible = false, () => !renderer.QualityWindowVisible);
@@ -170,8 +174,8 @@ internal static partial class Program
                     // whatever the HUD audits left behind.
                     WorldRenderer.HudBarLogicalSize = (180, 48);
                     settings.UiTheme = 0; _kitSettingsPage = 0;
-                    AuditPanel("help", () => StartHelpOverlay(HelpHeight(0), Res), () => BuildHelpImage(0, out _, out _), 1000, HelpHeight(0), renderer.SetHelpImage, false, false);
-                    AuditPanel("games", () => DrawBestiaryPanel(surface), () => BuildGamesImage(simulation, 1000, GamesHeight(), out _, out _), 1000, GamesHeight(), renderer.SetGamesImage, false, false);
+                    AuditPanel("help", () => OpenAuditScreen(simulation, settings, ScreenId.Help, s => { s.HelpPage = 0; s.HelpOpen = true; }), () => BuildHelpImage(0, 1000, HelpHeight(0), out _, out _, simulation), 1000, HelpHeight(0), renderer.SetHelpImage, false, false);
+                    AuditPanel("games", () => OpenAuditScreen(simulation, settings, ScreenId.Games, s => s.GamesOpen = true), () => BuildGamesImage(simulation, 1000, GamesHeight(), out _, out _), 1000, GamesHeight(), renderer.SetGamesImage, false, false);
                     {
                         // The real quests are copied and restored at the end of this block, so
                         // later panels still show the original quest list.
@@ -201,8 +205,8 @@ internal static partial class Program
                         // 100 pixels. The header strip (y from BuildBookMaterialsPerPage, height
                         // 100) must not change at all.
                         var refusalPanel = CenterRect(1000, GamesHeight(), size.physicalWidth, size.physicalHeight);
-                        int changedPixels = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 32, 204, 968, 310);
-                        int headerChanges = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 32, BuildBookMaterialsPerPage, 968, 100);
+                        int changedPixels = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 1000, GamesHeight(), 32, 204, 968, 310);
+                        int headerChanges = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 1000, GamesHeight(), 32, BuildBookMaterialsPerPage, 968, 100);
                         bool refusalOk = refused && simulation.GamesOpen && simulation.Quests.Count == 3 && changedPixels > 100 && headerChanges == 0 && !UiRouter.MessageAboveModal(simulation);
                         if (!refusalOk) failures++;
                         string refusalLine = $"quest-full-set-refusal-{size.physicalWidth}x{size.physicalHeight}: {(refusalOk ? "OK" : "FAIL")} changedPixels={changedPixels} headerChanges={headerChanges} players=4";
@@ -218,54 +222,54 @@ internal static partial class Program
                     foreach (int selected in new[] { 6, 9, 10, 14 })
                         AuditPanel("game-rules-" + GameCatalogIds[selected], () => simulation.SelectedGame = selected, () => BuildGamesImage(simulation, 1000, GamesHeight(), out _, out _), 1000, GamesHeight(), renderer.SetGamesImage, false, false);
 
-                    AuditPanel("album", () => { }, () => BuildCollectionImage(simulation, 1010, CollectionHeight(1010)), 1010, CollectionHeight(1010), renderer.SetCollectionImage, false, false);
-                    AuditPanel("progress", () => { }, () => BuildStatsImage(simulation, 1100, 760), 1100, 760, renderer.SetStatsImage, false, false);
-                    AuditPanel("quests", () => { }, () => BuildQuestsImage(simulation, 1100), 1100, QuestsHeight(simulation), renderer.SetQuestsImage, false, false);
-                    AuditPanel("milestones", () => { }, () => BuildAchievementsImage(simulation, 1100), 1100, AchievementsHeight(1100), renderer.SetAchievementsImage, false, false);
-                    AuditPanel("recipes", () => { }, () => BuildRecipesImage(simulation, 1200), 1200, RecipesHeight(), renderer.SetRecipesImage, false, false);
-                    AuditPanel("buildbook", () => { }, () => BuildBlockBookImage(simulation, 1100), 1100, BlockBookHeight(), renderer.SetBlockBookImage, false, false);
+                    AuditPanel("album", () => { }, () => BuildCollectionImage(simulation, 1010, CollectionHeight(1010), out _, out _), 1010, CollectionHeight(1010), renderer.SetCollectionImage, false, false);
+                    AuditPanel("progress", () => { }, () => BuildStatsImage(simulation, 1100, 760, out _, out _), 1100, 760, renderer.SetStatsImage, false, false);
+                    AuditPanel("quests", () => { }, () => BuildQuestsImage(simulation, 1100, QuestsHeight(simulation), out _, out _), 1100, QuestsHeight(simulation), renderer.SetQuestsImage, false, false);
+                    AuditPanel("milestones", () => { }, () => BuildAchievementsImage(simulation, 1100, AchievementsHeight(1100), out _, out _), 1100, AchievementsHeight(1100), renderer.SetAchievementsImage, false, false);
+                    AuditPanel("recipes", () => { }, () => BuildRecipesImage(simulation, 1200, RecipesHeight(), out _, out _), 1200, RecipesHeight(), renderer.SetRecipesImage, false, false);
+                    AuditPanel("buildbook", () => { }, () => BuildBlockBookImage(simulation, 1100, BlockBookHeight(), out _, out _), 1100, BlockBookHeight(), renderer.SetBlockBookImage, false, false);
                     // Four of each material on the first page gives the craft picker items it can
                     // show.
                     for (int material = 0; material < BuildBookMaterialsPerPage; material++) simulation.Inventory[material] = 4;
-                    AuditPanel("craft-picker", () => { }, () => BuildCraftPickerImage(simulation, 1100), 1100, CraftPickerHeight(simulation), renderer.SetCraftPickerImage, false, false);
-                    AuditPanel("chest", () => { }, () => BuildChestImage(simulation, 1100), 1100, ChestHeight(), renderer.SetChestImage, false, false);
+                    AuditPanel("craft-picker", () => { }, () => BuildCraftPickerImage(simulation, 1100, CraftPickerHeight(simulation), out _, out _), 1100, CraftPickerHeight(simulation), renderer.SetCraftPickerImage, false, false);
+                    AuditPanel("chest", () => { }, () => BuildChestImage(simulation, 1100, ChestHeight(), out _, out _), 1100, ChestHeight(), renderer.SetChestImage, false, false);
 
                     simulation.PausePage = 1;
-                    AuditPanel("pause-playing", () => { }, () => BuildPauseImage(simulation), 1100, PauseHeight(simulation), renderer.SetPauseImage, false, false);
+                    AuditPanel("pause-playing", () => { }, () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), 1100, PauseHeight(simulation), renderer.SetPauseImage, false, false);
                     // selectedPage copies the loop value so each draw lambda sets its own page.
                     foreach (int visiblePage in new[] { 2, 5 })
                     {
                         simulation.PausePage = visiblePage;
                         int selectedPage = visiblePage;
-                        AuditPanel("pause-quests-p" + visiblePage, () => simulation.PausePage = selectedPage, () => BuildPauseImage(simulation), 1100, PauseHeight(simulation), renderer.SetPauseImage, true, false);
+                        AuditPanel("pause-quests-p" + visiblePage, () => simulation.PausePage = selectedPage, () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), 1100, PauseHeight(simulation), renderer.SetPauseImage, true, false);
                     }
                     simulation.PausePage = 0;
                     // A LAN race role is set only for this one screenshot and cleared right after,
                     // so later pause renders show the single-player state.
                     simulation.SetLanRaceRole(true, false, 1, 0);
-                    AuditPanel("pause-lan-continues", () => { }, () => BuildPauseImage(simulation), 1100, PauseHeight(simulation), renderer.SetPauseImage, false, false);
+                    AuditPanel("pause-lan-continues", () => { }, () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), 1100, PauseHeight(simulation), renderer.SetPauseImage, false, false);
                     simulation.SetLanRaceRole(false, false, 1, 0);
                     simulation.PausePage = 3;
-                    AuditPanel("pause-world-split4", () => { }, () => BuildPauseImage(simulation), 1100, PauseHeight(simulation), renderer.SetPauseImage, true, false);
+                    AuditPanel("pause-world-split4", () => { }, () => BuildPauseImage(simulation, 1100, PauseHeight(simulation), out _, out _), 1100, PauseHeight(simulation), renderer.SetPauseImage, true, false);
 
-                    AuditPanel("animals", () => { }, () => BuildBestiaryImage(simulation, 1100, BestiaryHeight(simulation, 1100)), 1100, BestiaryHeight(simulation, 1100), renderer.SetBestiaryImage, false, false);
-                    AuditPanel("welcome", () => { }, () => BuildWelcomeImage(simulation, 1100), 1100, WelcomeHeight(), renderer.SetWelcomeImage, false, false);
-                    AuditPanel("adventure", () => { }, () => BuildAdventureBookImage(simulation, 1100), 1100, AdventureBookHeight(), renderer.SetAdventureBookImage, false, false);
-                    AuditPanel("lan", () => { }, () => BuildLanLobbyImage(simulation, 1100), 1100, LanLobbyHeight(simulation), renderer.SetLanLobbyImage, false, false);
+                    AuditPanel("animals", () => { }, () => BuildBestiaryImage(simulation, 1100, BestiaryHeight(simulation, 1100), out _, out _), 1100, BestiaryHeight(simulation, 1100), renderer.SetBestiaryImage, false, false);
+                    AuditPanel("welcome", () => { }, () => BuildWelcomeImage(simulation.WelcomePage, 1100, WelcomeHeight(), out _, out _, simulation), 1100, WelcomeHeight(), renderer.SetWelcomeImage, false, false);
+                    AuditPanel("adventure", () => { }, () => BuildAdventureBookImage(simulation, 1100, AdventureBookHeight(), out _, out _), 1100, AdventureBookHeight(), renderer.SetAdventureBookImage, false, false);
+                    AuditPanel("lan", () => { }, () => BuildLanLobbyImage(simulation, 1100, LanLobbyHeight(simulation), out _, out _), 1100, LanLobbyHeight(simulation), renderer.SetLanLobbyImage, false, false);
                     simulation.SetLanRaceRole(false, false, 1, 0); simulation.RemotePlayers = null;
-                    AuditPanel("diary", () => { }, () => BuildDiaryImage(simulation, 1000, DiaryHeight(simulation)), 1000, DiaryHeight(simulation), renderer.SetDiaryImage, false, false);
-                    AuditPanel("chat", () => { }, () => BuildChatImage(simulation, 1000, ChatHeight(simulation)), 1000, ChatHeight(simulation), renderer.SetChatImage, false, false);
+                    AuditPanel("diary", () => { }, () => BuildDiaryImage(simulation, 1000, DiaryHeight(simulation), out _, out _), 1000, DiaryHeight(simulation), renderer.SetDiaryImage, false, false);
+                    AuditPanel("chat", () => { }, () => BuildChatImage(simulation, 1000, ChatHeight(simulation), out _, out _), 1000, ChatHeight(simulation), renderer.SetChatImage, false, false);
 
                     // Only files saved earlier in this profile with this profile's size suffix are
                     // picked up, and at most 8 of them, so the gallery shows real captures.
                     // Profiles without a subfolder also share the folder with other sizes, which
                     // is why the suffix is needed.
                     string[] photos = Directory.GetFiles(profileDirectory, $"*-{size.physicalWidth}x{size.physicalHeight}.png").Take(8).ToArray();
-                    AuditPanel("photos", () => { }, () => BuildPhotoGalleryImage(simulation, 1000, PhotoGalleryHeight(), photos), 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, false, false);
-                    AuditPanel("photo-large", () => { }, () => BuildPhotoGalleryImage(simulation, 1000, PhotoGalleryHeight(), photos), 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, false, false);
+                    AuditPanel("photos", () => { }, () => BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out _, out _, photos, 0, simulation), 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, false, false);
+                    AuditPanel("photo-large", () => { }, () => BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out _, out _, photos, 0, simulation), 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, false, false);
 
-                    AuditPanel("character-studio", () => { }, () => BuildCharacterEditorImage(simulation), CharacterEditorWidth, CharacterEditorHeight(simulation), renderer.SetCharacterEditorImage, false, true);
-                    AuditPanel("character-looks", () => PanelStates.GetOrCreateValue(simulation).AppearancePart = 1, () => BuildCharacterEditorImage(simulation), CharacterEditorWidth, CharacterEditorHeight(simulation), renderer.SetCharacterEditorImage, false, true);
+                    AuditPanel("character-studio", () => { }, () => BuildCharacterEditorImage(simulation, CharacterEditorWidth, CharacterEditorHeight(simulation), out _, out _), CharacterEditorWidth, CharacterEditorHeight(simulation), renderer.SetCharacterEditorImage, false, true);
+                    AuditPanel("character-looks", () => PanelStates.GetOrCreateValue(simulation).AppearancePart = 1, () => BuildCharacterEditorImage(simulation, CharacterEditorWidth, CharacterEditorHeight(simulation), out _, out _), CharacterEditorWidth, CharacterEditorHeight(simulation), renderer.SetCharacterEditorImage, false, true);
                     PanelStates.GetOrCreateValue(simulation).AppearancePart = 0;
                     AuditAllesDicht(simulation);
                     simulation.HoveredButtonRectNdc = (0, 0, 0, 0);
@@ -301,8 +305,8 @@ internal static partial class Program
 
                         void RefreshHud()
                         {
-                            RefreshInventoryHelp(new FrameInput { HotbarSet = 2, Words = WordButton.Categories }, 0);
-                            renderer.SetSelectedItemImage(BuildSelectedItemImage(simulation, split, out selectedW, out selectedH), selectedW, selectedH);
+                            simulation.Update(new FrameInput { HotbarSet = 2 }, 0f);
+                            renderer.SetSelectedItemImage(1, BuildSelectedItemHudImage(simulation.Selected, simulation.HotbarIndex, 1, out selectedW, out selectedH, split, simulation.Edition), selectedW, selectedH);
                         }
 
                         void CaptureHud(string name)
@@ -353,7 +357,7 @@ internal static partial class Program
                             var rect = WorldRenderer.SelectedCategoryPixelRect(selectedW, selectedH, category, categoryCount);
                             var point = ToPhysical(rect.Left + rect.Width / 2f, rect.Top + rect.Height / 2f);
                             // Each chip's centre must hit that chip, and only that chip.
-                            Check(renderer.TryHitSelectedCategoryHud(point.x, point.y, viewportW, viewportH, ref hitCategory) && hitCategory == category, "selectedCategoryChip" + category);
+                            Check(renderer.TryHitSelectedCategoryHud(point.x, point.y, viewportW, viewportH, out hitCategory) && hitCategory == category, "selectedCategoryChip" + category);
                         }
                         var firstCategory = WorldRenderer.SelectedCategoryPixelRect(selectedW, selectedH, 0, categoryCount);
                         var gapCategory = WorldRenderer.SelectedCategoryPixelRect(selectedW, selectedH, 1, categoryCount);
@@ -361,8 +365,8 @@ internal static partial class Program
                         // bottom of the image, on the item name, must hit no category.
                         var gap = ToPhysical((firstCategory.Right + gapCategory.Left) / 2f, firstCategory.Top + firstCategory.Height / 2f);
                         var name = ToPhysical(selectedW / 2, selectedH - 8);
-                        Check(!renderer.TryHitSelectedCategoryHud(gap.x, gap.y, viewportW, viewportH, ref otherCategory), "selectedCategoryGapDoesNotActivate");
-                        Check(!renderer.TryHitSelectedCategoryHud(name.x, name.y, viewportW, viewportH, ref otherCategory), "selectedItemNameDoesNotActivateCategory");
+                        Check(!renderer.TryHitSelectedCategoryHud(gap.x, gap.y, viewportW, viewportH, out otherCategory), "selectedCategoryGapDoesNotActivate");
+                        Check(!renderer.TryHitSelectedCategoryHud(name.x, name.y, viewportW, viewportH, out otherCategory), "selectedItemNameDoesNotActivateCategory");
                         simulation.VehicleFinderOpen = true;
                         renderer.SetVehicleFinderImage(BuildVehicleFinderImage(simulation, out imageW, out imageH), imageW, imageH);
                         CaptureHud("vehicle-finder");
@@ -414,7 +418,7 @@ internal static partial class Program
                         }
                         WorldRenderer.UiScale = 1f; RefreshHud();
                         simulation.PointerMode = false; simulation.InteractHint = ""; simulation.LastCraft = ""; renderer.ClearMessageImage(); simulation.MinimapOpen = false;
-                        foreach (var (code, run) in new (string, Action)[] { ("simon", () => ForceSimon(simulation)), ("treasure", () => ForceTreasure(simulation)), ("collect", () => ForceCollect(simulation)) })
+                        foreach (var (code, run) in new (string, Action)[] { ("simon", () => simulation.StartSimon()), ("treasure", () => simulation.StartTreasureHunt()), ("collect", () => simulation.StartCollectRace()) })
                         {
                             run();
                             simulation.InteractHint = simulation.MiniGameProgressText + "\n" + simulation.MiniGameInstruction + " · F1 uitleg";
@@ -472,6 +476,66 @@ internal static partial class Program
             WorldRenderer.SetUiViewportContext(0, 0, 0, 0, 96);
             WorldRenderer.UiScale = 1f;
         }
+    }
+
+    /// <summary>
+    /// Renders one gameplay frame with the HUD: player one's view over the whole surface, or, split,
+    /// four local players in a 2x2 grid with any open screen drawn once over all of them.
+    /// </summary>
+    private static void DrawGameplayFrame(WorldRenderer renderer, OffscreenSurface surface, Simulation sim, bool split)
+    {
+        int width = surface.Width, height = surface.Height;
+        if (split) sim.LocalPlayers = 4;
+        for (int pass = 0; pass < 2; pass++)
+        {
+            renderer.SetCloudTimeForHarness(40f);
+            if (!split)
+            {
+                renderer.RenderPass(surface, sim, true, 0, 0, width, height, true, true, 1);
+                continue;
+            }
+            var camera = sim.Camera;
+            var target = sim.Target;
+            try
+            {
+                for (int player = 1; player <= 4; player++)
+                {
+                    var view = LocalViewport(sim, width, height, player);
+                    sim.Camera = LocalCamera(sim, player);
+                    sim.Target = player switch { 2 => sim.Target2, 3 => sim.Target3, 4 => sim.Target4, _ => target };
+                    renderer.RenderPass(surface, sim, true, view.X, view.Y, view.Width, view.Height, player == 1, player == 1, player);
+                }
+            }
+            finally
+            {
+                sim.Camera = camera;
+                sim.Target = target;
+            }
+            if (UiRouter.Active(sim) != ScreenId.None) renderer.RenderModalOverlay(surface, sim);
+        }
+    }
+
+    /// <summary>
+    /// Pixels whose summed RGB difference exceeds 40 inside a region of a centred panel: the region
+    /// is given in the panel's own pixels (x, y, width, height) and mapped through the panel's
+    /// overlay rectangle (in NDC) onto the surface.
+    /// </summary>
+    private static int CountChangedPixels(byte[] first, byte[] second, int width, int height, RectangleF panel,
+        int imageW, int imageH, int x, int y, int regionW, int regionH)
+    {
+        float left = (panel.Left + 1f) * 0.5f * width, top = (1f - panel.Bottom) * 0.5f * height;
+        float scaleX = panel.Width * 0.5f * width / imageW, scaleY = panel.Height * 0.5f * height / imageH;
+        var bounds = Rectangle.Intersect(new Rectangle(0, 0, width, height), Rectangle.FromLTRB(
+            (int)(left + x * scaleX), (int)(top + y * scaleY), (int)(left + (x + regionW) * scaleX), (int)(top + (y + regionH) * scaleY)));
+        int changed = 0;
+        for (int py = bounds.Top; py < bounds.Bottom; py++)
+            for (int px = bounds.Left; px < bounds.Right; px++)
+            {
+                int p = (py * width + px) * 4;
+                if (Math.Abs(first[p] - second[p]) + Math.Abs(first[p + 1] - second[p + 1]) + Math.Abs(first[p + 2] - second[p + 2]) > 40)
+                    changed++;
+            }
+        return changed;
     }
 #endregion
 }

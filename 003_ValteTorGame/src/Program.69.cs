@@ -14,14 +14,6 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private sealed class UpdatesPageState
-    {
-        public FunCraftUpdateSnapshot LastSeen;
-        public bool RestartRequested;
-        public string RestartError = "";
-        public Task? HelperStart;
-    }
-
     /// <summary>
     /// Open-interval test: rectangles that only share an edge do not count as overlapping.
     /// </summary>
@@ -29,6 +21,20 @@ internal static partial class Program
                                         (float X0, float Y0, float X1, float Y1) b)
     {
         return a.X0 < b.X1 && a.X1 > b.X0 && a.Y0 < b.Y1 && a.Y1 > b.Y0;
+    }
+
+    /// <summary>
+    /// Audit set-up: closes every open screen ("alles dicht") and the vehicle finder, and hands the
+    /// mouse back, so a scene starts with only the game world in view.
+    /// </summary>
+    internal static void AuditAllesDicht(Simulation sim)
+    {
+        // Each CloseActive closes the first open screen; there are never more open screens than
+        // screen ids, so the loop is bounded.
+        for (int i = 0; i < Enum.GetValues<ScreenId>().Length && UiRouter.CloseActive(sim); i++) { }
+        sim.VehicleFinderOpen = false;
+        sim.PointerMode = false;
+        sim.PointerVisible = false;
     }
 
     private static RectangleF CenterRect(int imageW, int imageH, int screenW, int screenH)
@@ -80,7 +86,7 @@ internal static partial class Program
             RayHit splitTarget = player == 2 ? sim.Target2 : player == 3 ? sim.Target3 : sim.Target4;
             BlockType splitBlock = splitTarget.Hit ? (BlockType)sim.World.Get(splitTarget.X, splitTarget.Y, splitTarget.Z)
                                                : BlockType.Air;
-            int eating = CakeEating.Portions(splitBlock) | (splitBlock == BlockType.Candle ? 8 : 0)
+            int eating = CakeEating.Portions(splitBlock) | (splitBlock == BlockType.Kaarsenstandaard ? 8 : 0)
                          | (CakeEating.IsFruitCake(splitBlock) ? 16 : 0);
             int hint = string.IsNullOrEmpty(sim.FruitInteractionHint(player)) ? 0 : 1;
             packed |= (eating << (12 + (player - 2) * 5)) | (hint << (28 + player - 2));
@@ -227,7 +233,7 @@ internal static partial class Program
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
         g.Clear(Color.Transparent);
-        HudPanel(g, 0, 0, 500, boxH, accent, r: 10);
+        HudPanel(g, 0, 0, 500, boxH, accent, radius: 10);
         using var f1 = new Font("Segoe UI", 15f, FontStyle.Bold);
         using var brush = new SolidBrush(Color.White);
         using var brush2 = new SolidBrush(Color.FromArgb(240, 218, 229, 244));
@@ -258,10 +264,10 @@ internal static partial class Program
 
         const int baseW = 200;
         const int baseH = 52;
-        HudPanel(g, 0, 0, baseW, baseH, HudAccent, r: 12);
-        PanelText(g, pointerMode ? "≡ Menu" : "Menu · Esc", 10, 12, 132, 15, bold: true, sub: false, yoff: 35, centered: true);
+        HudPanel(g, 0, 0, baseW, baseH, HudAccent, radius: 12);
+        PanelText(g, pointerMode ? "≡ Menu" : "Menu · Esc", 10, 12, 132, 15, heading: true, muted: false, height: 35, singleLine: true);
 
-        HudPanel(g, 151, 4, 45, 44, Color.FromArgb(255, 126, 212, 211), r: 8);
+        HudPanel(g, 151, 4, 45, 44, Color.FromArgb(255, 126, 212, 211), radius: 8);
         using var iconFont = new Font("Segoe UI", 22, FontStyle.Bold);
         using var iconBrush = new SolidBrush(HudText);
         g.DrawString("↻", iconFont, iconBrush, 157, 7);
@@ -345,24 +351,24 @@ internal static partial class Program
         using var bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb);
         using var g = Graphics.FromImage(bitmap);
         PanelBackground(g, w, h);
-        PanelText(g, "Spel bijwerken", 32, 20, w - 370, 30, bold: true);
-        PanelText(g, "Jij kiest wanneer je zoekt, downloadt en herstart.", 34, 80, w - 68, 17, sub: true, yoff: 40, centered: true);
+        PanelText(g, "Spel bijwerken", 32, 20, w - 370, 30, heading: true);
+        PanelText(g, "Jij kiest wanneer je zoekt, downloadt en herstart.", 34, 80, w - 68, 17, muted: true, height: 40, singleLine: true);
         DrawButton(g, w - 300, 26, 130, 56, "← Terug", false, (s, _) => UiRouter.BackActive(s), 18f);
         DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false, (s, _) => UiRouter.ResumeGameplay(s), 18f);
 
         const int gap = 12;
         int half = (w - 64 - gap) / 2;
-        HudPanel(g, 32, 137, half, 104, HudAccent, r: 12);
-        HudPanel(g, 32 + half + gap, 137, half, 104, Color.FromArgb(160, 150, 180, 222), r: 12);
-        PanelText(g, "Jouw versie", 48, 149, half - 32, 17, sub: true, yoff: 28);
-        PanelText(g, snap.CurrentVersion, 48, 180, half - 32, 24, bold: true, yoff: 44);
-        PanelText(g, "Beschikbaar op funcraft.example", 32 + half + gap + 16, 149, half - 32, 16, sub: true, yoff: 28, centered: true);
+        HudPanel(g, 32, 137, half, 104, HudAccent, radius: 12);
+        HudPanel(g, 32 + half + gap, 137, half, 104, Color.FromArgb(160, 150, 180, 222), radius: 12);
+        PanelText(g, "Jouw versie", 48, 149, half - 32, 17, muted: true, height: 28);
+        PanelText(g, snap.CurrentVersion, 48, 180, half - 32, 24, heading: true, height: 44);
+        PanelText(g, "Beschikbaar op funcraft.example", 32 + half + gap + 16, 149, half - 32, 16, muted: true, height: 28, singleLine: true);
         PanelText(g, string.IsNullOrEmpty(snap.AvailableVersion) ? "Nog niet gezocht" : snap.AvailableVersion,
-            32 + half + gap + 16, 180, half - 32, 24, bold: true, yoff: 44);
+            32 + half + gap + 16, 180, half - 32, 24, heading: true, height: 44);
 
         var statusAccent = page.RestartError.Length > 0 || snap.Phase == FunCraftUpdatePhase.Error
             ? Color.FromArgb(255, 0xEA, 0x91, 0x7C) : HudAccent;
-        HudPanel(g, 32, 255, w - 64, 162, statusAccent, r: 12);
+        HudPanel(g, 32, 255, w - 64, 162, statusAccent, radius: 12);
         // The message priority is: helper running, then restart pending, then an error, then the
         // updater's own status.
         string statusText = page.HelperStart != null
@@ -370,7 +376,7 @@ internal static partial class Program
             : page.RestartRequested
                 ? "Je wereld wordt opgeslagen…"
                 : page.RestartError.Length > 0 ? page.RestartError : snap.Status;
-        PanelText(g, statusText, 48, 270, w - 96, 19, bold: true, sub: false, yoff: 70);
+        PanelText(g, statusText, 48, 270, w - 96, 19, heading: true, muted: false, height: 70);
         // While busy, only cancel (during a download) or a waiting message is offered in place of
         // the main action.
         bool busy = snap.Phase is FunCraftUpdatePhase.Checking or FunCraftUpdatePhase.Downloading
@@ -381,11 +387,11 @@ internal static partial class Program
             int percent = Math.Clamp(snap.ProgressPercent, 0, 100);
             // The bar is drawn only above 0% so a zero-width rounded rectangle is never filled.
             if (percent > 0) FillRoundedRect(g, HudAccent, 48, 354, (w - 200) * percent / 100, 20, 8);
-            PanelText(g, $"{percent}%", w - 137, 346, 89, 17, sub: false, yoff: 36, centered: true);
+            PanelText(g, $"{percent}%", w - 137, 346, 89, 17, muted: false, height: 36, singleLine: true);
         }
         else
         {
-            PanelText(g, "Bron: https://funcraft.example/version.json", 48, 356, w - 96, 15, sub: true, yoff: 38, centered: true);
+            PanelText(g, "Bron: https://funcraft.example/version.json", 48, 356, w - 96, 15, muted: true, height: 38, singleLine: true);
         }
 
         if (!busy && snap.Phase == FunCraftUpdatePhase.Available && snap.CanInstall)
@@ -418,7 +424,7 @@ internal static partial class Program
         }
         else
         {
-            PanelText(g, "Je kunt ondertussen verder spelen.", 48, 449, w - 96, 20, sub: true, yoff: 45);
+            PanelText(g, "Je kunt ondertussen verder spelen.", 48, 449, w - 96, 20, muted: true, height: 45);
         }
         DrawButton(g, 32, 515, half, 56, "Verder spelen", false,
             (s, _) => UiRouter.ResumeGameplay(s), 18f);
@@ -430,13 +436,13 @@ internal static partial class Program
         string blockedText = string.IsNullOrEmpty(snap.InstallUnavailableReason)
             ? "Downloaden verandert je spel nog niet. Installeren bewaart je wereld en herstart het spel."
             : snap.InstallUnavailableReason;
-        PanelText(g, blockedText, 34, 586, w - 68, 16, sub: true, yoff: 48);
+        PanelText(g, blockedText, 34, 586, w - 68, 16, muted: true, height: 48);
         PanelText(g,
             sim.LanHostActive || sim.LanClientActive
                 ? "LAN: installeren verbreekt deze sessie. Laat iedereen dezelfde nieuwe versie installeren."
                 : "Samen spelen via LAN? Iedereen moet dezelfde versie gebruiken. Een herstart verbreekt de verbinding.",
-            34, 640, w - 68, 16, sub: true, yoff: 56);
-        PanelText(g, "Tab / pijltjes kiezen · Enter openen · Esc terug · Sluiten = verder spelen", 34, h - 42, w - 68, 15, sub: true, yoff: 32, centered: true);
+            34, 640, w - 68, 16, muted: true, height: 56);
+        PanelText(g, "Tab / pijltjes kiezen · Enter openen · Esc terug · Sluiten = verder spelen", 34, h - 42, w - 68, 15, muted: true, height: 32, singleLine: true);
         UiRouter.Snapshot(ScreenId.Pause, _pauseButtons, w, h);
         return BitmapToRgba(bitmap, w, h);
     }

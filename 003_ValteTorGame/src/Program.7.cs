@@ -1,7 +1,5 @@
 using ValteTor.Core;
 using ValteTor.Render;
-using ValteTor.Audio;
-using ValteTor.Game.Automation;
 using NAudio.Wave;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
@@ -186,7 +184,7 @@ internal static partial class Program
             int fireBuilding = Array.FindIndex(
                 BrickRealTownPlan.Buildings,
                 b => b.Model == fireModel);
-            sim.World.StartRealTownFire(fireBuilding, seed: 1f);
+            sim.World.StartRealTownFire(fireBuilding, 1f);
         }
         float townOrigin = 8192f;
         float townBase = 40f;
@@ -551,5 +549,51 @@ internal static partial class Program
             }
         }
         return 0;
+
+        // A plate is taken when no selection is given ("all" or empty) or when a comma-separated
+        // selection names it or a group it belongs to.
+        bool Wants(string name)
+        {
+            var selection = only.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return selection.Length == 0 || selection.Any(token => token.Equals("all", StringComparison.OrdinalIgnoreCase)
+                || name.StartsWith(token, StringComparison.OrdinalIgnoreCase)
+                || token.Contains(name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // A point of a reference block: close is the block's distance east of the town origin,
+        // x and z are offsets from it and y the height above the town base.
+        Vector3 E(int close, float x, float y, float z) => new(townOrigin + close + x, townBase + y, townOrigin + z);
+
+        // A point of the moon port, as an offset from the moon base centre.
+        Vector3 MoonEye(float x, float y, float z) => BrickRealTownPlan.MoonBaseCentre + new Vector3(x, y, z);
+
+        // One plate from eye towards target: the camera is aimed, the world around the eye is
+        // loaded and the frame is rendered without HUD and saved as name.png.
+        void Capture(string name, Vector3 eye, Vector3 target)
+        {
+            if (!Wants(name)) return;
+            var camera = sim.Camera;
+            bcs(ref camera, eye, target);
+            sim.Camera = camera;
+            RenderPlate(name);
+        }
+
+        // One plate of the game's own current camera, as a flight, ride or drive leaves it.
+        void CaptureView(string name)
+        {
+            if (!Wants(name)) return;
+            RenderPlate(name);
+        }
+
+        void RenderPlate(string name)
+        {
+            renderer.PrewarmActiveWorld(sim);
+            // Two passes let streamed geometry arrive before the saved frame.
+            for (int pass = 0; pass < 2; pass++)
+                renderer.RenderPass(surface, sim, true, 0, 0, width, height, false, false, 1);
+            string file = Path.Combine(directory, name + ".png");
+            SaveRgbaAsPng(surface.Capture(), width, height, file);
+            Console.WriteLine("look-plate=" + file);
+        }
     }
 }

@@ -105,7 +105,7 @@ internal static partial class Program
                     sim.LocalPlayers = players;
                     AuditAllesDicht(sim);
                     sim.PointerMode = true; Render();
-                    var badgeStatic = sim.HudMenuRectNdc;
+                    (float L, float T, float R, float B) badgeStatic = sim.HudMenuRectNdc;
                     // Probes at 90% of the badge width and expects a hit, then probes at 25% and
                     // expects a miss. This proves that only the right-hand badge part is
                     // clickable, not the whole menu button.

@@ -80,9 +80,9 @@ internal static partial class Program
         // Stand beside the horse and mount it before advancing.
         sim.Player.Spawn(center - horseSide * (horse.Size.Z * 0.5f + 0.9f) + new Vector3(0f, 0.3f, 0f));
         sim.Player.Flying = false;
-        // Switch the town's composition to ride mode before mounting.
-        sim.Planetary.AdoptCompatibilityAction(PlanetaryComposition.RealTownMode.Ride);
-        sim.Planetary.SyncCompatibility(PlanetaryComposition.RealTownMode.Ride);
+        // Hand player 1's pose to the planetary runtime before mounting.
+        sim.Planetary.AdoptCompatibilityAction(1);
+        sim.Planetary.SyncCompatibility(1);
         for (var settle = 0; settle < 6; settle++)
             sim.Update(new FrameInput(), 1f / 30f);
         sim.Update(new FrameInput { MountToggle = true }, 1f / 30f);
@@ -97,7 +97,7 @@ internal static partial class Program
         {
             for (var step = 0; step < steps; step++)
                 sim.Update(new FrameInput { MoveF = 1f, Sprint = true }, 1f / 30f);
-            if (!world.TryGetDrivenRealTownVehicle(1, ref driven, ref drivenYaw, ref spare1, ref spare2))
+            if (!world.TryGetDrivenRealTownVehicle(1, out driven, out drivenYaw, out spare1, out spare2))
                 break;
             var forward = new Vector3(MathF.Sin(drivenYaw), 0f, MathF.Cos(drivenYaw));
             var side = new Vector3(forward.Z, 0f, -forward.X);
@@ -122,7 +122,7 @@ internal static partial class Program
         var outPath = arguments.ElementAtOrDefault(0) is { Length: > 0 } path ? path : ".";
         var scale = arguments.Length > 1 && float.TryParse(arguments[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var given)
             ? given : 1.5f;
-        var sim = new Simulation(94071, 256, 4, null, WorldEdition.Brick, 9, CityLandscapeTemplate.Inland)
+        var sim = new Simulation(94071, 256, 4, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Flat)
         {
             WelcomeOpen = false,
             DiscoveryHelperEnabled = false,

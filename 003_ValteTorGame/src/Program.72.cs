@@ -76,7 +76,7 @@ static int RunWorldHeights(string argument)
     var values = argument.Split('=', 2)[1].Split(',')
         .Select(text => float.Parse(text, CultureInfo.InvariantCulture))
         .ToArray();
-    var source = new Simulation(94071, 128, 4, null, WorldEdition.BlockIsland, 9, default)
+    var source = new Simulation(94071, 128, 4, null, WorldEdition.Parts, 9, default)
     {
         WelcomeOpen = false,
         DiscoveryHelperEnabled = false,

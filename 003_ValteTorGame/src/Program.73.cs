@@ -23,7 +23,7 @@ static partial class Program
         // The argument has the form key=file;network or key=file;x0,z0,x1,z1;..., so parts[0] is
         // the output file and the rest pick the mode; with no '=' the [1] index throws.
         var parts = argument.Split('=', 2)[1].Split(';');
-        var preview = new Simulation(94071, 128, 4) { WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
+        var preview = new Simulation(94071, 128, 4, null, WorldEdition.Parts) { WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         var source = preview.World.PartsTerrainSource;
         int ox = BrickRealTownPlan.OriginX, oz = BrickRealTownPlan.OriginZ;
         var boxes = preview.World.RealTownBoxesNear(new(ox + 300, 41f, oz), 2600f);
@@ -100,7 +100,7 @@ static partial class Program
                         for (int i = 0; i < path.Length; i++) path[i] = new(r[i * 3], r[i * 3 + 2]);
                         Lane(path, goal.Kind == "loop");
                     }
-            foreach (var way in BrickRealTownPlan.AllWays) Lane([.. way.Line.Select(p => new Vector2(p.Item1, p.Item2))], false);
+            foreach (var way in BrickRealTownPlan.AllWays) Lane([.. way.Line.Select(p => new Vector2(p.X, p.Z))], false);
             foreach (var route in BrickRealTownPlan.JoinRoutes) Lane([.. route.Item2.Select(p => new Vector2(p.Item1, p.Item2))], false);
             for (int street = 0; street < World.RealTownStreetCount; street++)
                 for (float distance = 0; distance < 4000; distance++)
@@ -140,7 +140,7 @@ static partial class Program
         // passed in lets the segment split decide where the lane is wet.
         void Lane(Vector2[] path, bool wrap)
         {
-            foreach (var line in ValteTor.Core.World.LivedLaneSegments(path, wrap, v => source.Water((int)MathF.Round(v.X), (int)MathF.Round(v.Z))))
+            foreach (var line in ValteTor.Core.World.LivedLaneSegments(path, wrap, v => source.HasWater((int)MathF.Round(v.X), (int)MathF.Round(v.Z))))
                 output.WriteLine($"lane {line.Start.X - ox:0.0} {line.Start.Z - oz:0.0} {line.End.X - ox:0.0} {line.End.Z - oz:0.0}");
         }
     }
@@ -165,7 +165,7 @@ static partial class Program
         float scale = parts.Length > 1 && float.TryParse(parts[1], CultureInfo.InvariantCulture, out var metresPerSample) ? metresPerSample : 1f;
         int left = -470, bottom = -400, right = 1560, top = 400;
         if (parts.Length >= 6) { left = int.Parse(parts[2]); bottom = int.Parse(parts[3]); right = int.Parse(parts[4]); top = int.Parse(parts[5]); }
-        var preview = new Simulation(94071, 128, 4) { WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
+        var preview = new Simulation(94071, 128, 4, null, WorldEdition.Parts) { WelcomeOpen = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
         var world = preview.World;
         var source = world.PartsTerrainSource;
         const int centre = 8192;
@@ -347,6 +347,42 @@ static partial class Program
     static string VisualCheckReportPath => Path.Combine(AppContext.BaseDirectory, VisualCheckReportFile);
     static string ActionTargetReportPath => Path.Combine(AppContext.BaseDirectory, "action-target-status-laatste-run.txt");
     static string HudStatusReportPath => Path.Combine(AppContext.BaseDirectory, "hud-status-laatste-run.txt");
+
+    static string FirewallReportPath => Path.Combine(AppContext.BaseDirectory, "firewall-laatste-run.txt");
+
+    /// <summary>
+    /// The running executable, or the entry assembly when the process path is unknown; "" when
+    /// neither can be read.
+    /// </summary>
+    static string CurrentExecutablePathBestEffort()
+    {
+        try
+        {
+            var path = Environment.ProcessPath;
+            if (!string.IsNullOrWhiteSpace(path)) return path;
+            return System.Reflection.Assembly.GetEntryAssembly()?.Location ?? "";
+        }
+        catch { return ""; }
+    }
+
+    /// <summary>Quotes one command-line argument for a child process, escaping inner quotes.</summary>
+    static string QuoteCliArg(string value)
+    {
+        value ??= "";
+        // Backslashes directly before a quote (or at the end, before the closing quote) are
+        // doubled, so the argument parser reads them back unchanged.
+        var quoted = new System.Text.StringBuilder("\"");
+        int slashes = 0;
+        foreach (char c in value)
+        {
+            if (c == '\\') { slashes++; continue; }
+            quoted.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
+            slashes = 0;
+            quoted.Append(c);
+        }
+        quoted.Append('\\', slashes * 2).Append('"');
+        return quoted.ToString();
+    }
 
     // Batch-quoted paths can reach argv with edge quotes: "e:\games\brickcraft.exe".
     static string NormalizeCliPathArg(string? value)

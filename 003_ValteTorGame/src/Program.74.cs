@@ -200,6 +200,22 @@ namespace ValteTor.Game
             return fallback;
         }
 
+        /// <summary>
+        /// Reads the first value of key from the report file at path; a missing or unreadable file
+        /// gives the fallback, like a missing key.
+        /// </summary>
+        private static string ReportValueOr(string path,string key,string fallback)
+        {
+            try
+            {
+                if(string.IsNullOrWhiteSpace(path)||!File.Exists(path))return fallback;
+                return ReportValueFromLines(File.ReadAllLines(path),key,fallback);
+            }
+            catch{ return fallback; }
+        }
+
+        private static string VisualReportValueOr(string key,string fallback)=>ReportValueOr(VisualCheckReportPath,key,fallback);
+
         private static string PngDimensionsFromBytes(byte[] bytes)
         {
             // Fewer than 24 bytes cannot hold the signature plus both IHDR size fields, so the

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Windows.Forms;

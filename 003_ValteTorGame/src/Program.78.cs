@@ -140,6 +140,48 @@ internal static partial class Program
         return exitCode;
     }
 
+    /// <summary>True when the current Windows user runs with administrator rights; false elsewhere.</summary>
+    private static bool IsWindowsAdministrator()
+    {
+        if (!OperatingSystem.IsWindows()) return false;
+        try
+        {
+            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            return new System.Security.Principal.WindowsPrincipal(identity)
+                .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        }
+        catch { return false; }
+    }
+
+    /// <summary>
+    /// Runs netsh with the given arguments, waits at most 15 s and returns its exit code with the
+    /// trimmed standard output and error; a timeout kills netsh and returns -1.
+    /// </summary>
+    private static int RunNetshFirewall(string[] arguments, out string output, out string error)
+    {
+        using var process = new Process();
+        process.StartInfo.FileName = "netsh";
+        foreach (var argument in arguments) process.StartInfo.ArgumentList.Add(argument);
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.CreateNoWindow = true;
+        process.StartInfo.RedirectStandardOutput = true;
+        process.StartInfo.RedirectStandardError = true;
+        process.Start();
+        // Both streams are read asynchronously, so a full error pipe cannot block the output read.
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(15000))
+        {
+            try { process.Kill(true); } catch { }
+            output = "";
+            error = "netsh timeout";
+            return -1;
+        }
+        output = stdout.Result.Trim();
+        error = stderr.Result.Trim();
+        return process.ExitCode;
+    }
+
     private static string RequestFirewallAllowFromGame(int port)
     {
         int r = PrintFirewallAllowCli(port, CurrentExecutablePathBestEffort(), true);

@@ -120,13 +120,13 @@ static partial class Program
     /// "oprit-noord" starting where "sprookjesland-parkeren-zuid" ends at (870, -226), join into
     /// one path only while both coordinates stay equal.
     /// </summary>
-    static readonly (string, float, (float, float)[])[] BeachWalks =
+    static readonly (string, float, (float X, float Z)[])[] BeachWalks =
     {
         ("weg-naar-strand", 41f, new[] { (537f, 240f), (556f, 245f), (570f, 248f), (580f, 249f), (596f, 250f), (597f, 257f), (597f, 262f), (597f, 268f) }),
         ("waterpark-poort", 35f, new[] { (724f, 250f), (724f, 256f), (724f, 260f), (724f, 266f), (724f, 272f), (730f, 279f) }),
     };
 
-    static readonly (string, float, (float, float)[])[] ConnectionWalks =
+    static readonly (string, float, (float X, float Z)[])[] ConnectionWalks =
     {
         ("ridderpad-oost", 53f, new[] { (69f, 452f), (69f, 469f), (100f, 472f), (128f, 471f), (146f, 466f), (158f, 457f), (162f, 446f), (166f, 434f), (184f, 433f), (200f, 430f) }),
         ("ridderpad-west", 53f, new[] { (69f, 452f), (69f, 469f), (30f, 472f), (-20f, 472f), (-62f, 470f), (-88f, 466f), (-106f, 458f), (-120f, 448f), (-128f, 438f), (-128f, 330f), (-136f, 325f) }),
@@ -155,13 +155,13 @@ static partial class Program
         ("havenweg", 41f, new[] { (59f, 207f), (59f, 196f), (59f, 186f), (59f, 177f), (46f, 176f), (46f, 171.4f), (44f, 169.2f) }),
     };
 
-    static readonly (string, float, (float, float)[])[] ToverWalks =
+    static readonly (string, float, (float X, float Z)[])[] ToverWalks =
     {
         ("poort-plein", 45f, new[] { (1046f, 258f), (1046f, 266f), (1046f, 280f), (1046f, 289f), (1070f, 290f), (1070f, 305f), (1070f, 318f), (1090f, 332f) }),
         ("kasteelpad", 45f, new[] { (1070f, 364f), (1070f, 400f), (1070f, 422f), (1070f, 440f), (1070f, 458f), (1069f, 468f), (1070f, 482f), (1077f, 492f), (1085f, 499f), (1094f, 505f), (1100f, 507f), (1110f, 512f), (1125f, 513f), (1134f, 513f), (1140f, 513f), (1150f, 513f), (1170f, 513f) }),
     };
 
-    static readonly (string, float, (float, float)[])[] WinterWalks =
+    static readonly (string, float, (float X, float Z)[])[] WinterWalks =
     {
         ("winterweg", 41f, new[] { (560f, -394f), (560f, -430f), (560f, -470f), (560f, -500f), (560f, -548f) }),
         ("bakkerij", 61f, new[] { (560f, -494f), (552f, -494f), (547f, -494f), (545f, -496f) }),
@@ -248,7 +248,7 @@ static partial class Program
     /// </summary>
     static readonly Weather.Kind[] KitWeather =
     {
-        Weather.Kind.Clear, Weather.Kind.Rain, Weather.Kind.Snow, Weather.Kind.Storm,
+        Weather.Kind.Clear, Weather.Kind.Rain, Weather.Kind.Snow, Weather.Kind.Rainbow,
     };
 
     /// <summary>

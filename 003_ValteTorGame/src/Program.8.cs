@@ -82,7 +82,7 @@ internal static partial class Program
                 Directory.CreateDirectory(folder);
                 // A fixed seed keeps terrain and logistics repeatable between runs, so the pixel
                 // and position thresholds below stay stable.
-                var sim = new Simulation(20261026, 96);
+                var sim = new Simulation(20261026, 96, 1);
                 sim.BuildAssistEnabled = false;
                 sim.SelectedCraftedId = -1;
                 AuditAllesDicht(sim);
@@ -327,7 +327,7 @@ internal static partial class Program
 
         try
         {
-            var sim = new Simulation(20261015, 96);
+            var sim = new Simulation(20261015, 96, 1);
             var settings = new Settings();
             AuditAllesDicht(sim);
             sim.WelcomeOpen = false;
@@ -471,12 +471,100 @@ internal static partial class Program
                     $"{profile.Item1}/help-card-invokes-undo");
                 // The help action has to close the help screen and return to play without pointer
                 // mode, while undoing every cell of the house.
-                Check(UiRouter.Active(sim) == ScreenId.Play && !sim.PointerMode && sim.BuildUndoAvailable == 0 &&
+                Check(UiRouter.Active(sim) == ScreenId.None && !sim.PointerMode && sim.BuildUndoAvailable == 0 &&
                         ObservableCellDifferences(beforePlaceable) == 0,
                     $"{profile.Item1}/help-action-returns-to-game-and-restores-entire-building");
                 sim.World.Set(200, 41, 204, BlockType.Air);
                 RenderPair("huisje-helemaal-teruggedraaid", renderer, sim, observer, surface, settings,
                     profile.Item1, folder);
+
+                // Invokes the button with this label on the given screen's current button list,
+                // as a click on it does; recorded as a check of its own.
+                bool ActivateInfoButtonByLabel(string label, ScreenId screen, ref StringBuilder report, ref int checks, ref int failures)
+                {
+                    var buttons = screen switch
+                    {
+                        ScreenId.Help => _helpButtons,
+                        ScreenId.Settings => _settingsButtons,
+                        ScreenId.Pause => _pauseButtons,
+                        ScreenId.Chest => _chestButtons,
+                        _ => _infoButtons,
+                    };
+                    var button = buttons.FirstOrDefault(b => b.Label == label);
+                    bool clicked = button?.OnClick != null;
+                    if (clicked) UiRouter.InvokeButton(sim, settings, button!);
+                    checks++;
+                    if (!clicked) failures++;
+                    report.AppendLine((clicked ? "OK " : "FAIL ") + $"{profile.Item1}/{screen}/button '{label}'");
+                    return clicked;
+                }
+
+                // Every block of the build yard from the ground layer up to 24 above it, as the
+                // observer could see it.
+                BlockType[] ObservableBuildCellMap()
+                {
+                    var cells = new List<BlockType>();
+                    for (int z = 182; z <= 226; z++)
+                        for (int x = 182; x <= 218; x++)
+                            for (int y = 38; y <= 63 && y < sim.World.Height; y++)
+                                cells.Add(sim.World.Get(x, y, z));
+                    return cells.ToArray();
+                }
+
+                // How many yard cells differ from the snapshot.
+                int ObservableCellDifferences(BlockType[] snapshot)
+                {
+                    var now = ObservableBuildCellMap();
+                    int differences = 0;
+                    for (int i = 0; i < now.Length && i < snapshot.Length; i++)
+                        if (now[i] != snapshot[i]) differences++;
+                    return differences + Math.Abs(now.Length - snapshot.Length);
+                }
+
+                // A book button lies inside the book picture and, where the book is drawn, inside
+                // the window.
+                bool PanelContains(UiButton button)
+                {
+                    if (button.Rect.Left < 0 || button.Rect.Top < 0 || button.Rect.Right > bookW || button.Rect.Bottom > bookH) return false;
+                    var bounds = MenuScreenBounds(ScreenId.BlockBook, bookW, bookH, profile.Item2, profile.Item3);
+                    return bounds.Left >= 0 && bounds.Top >= 0 && bounds.Right <= profile.Item2 && bounds.Bottom <= profile.Item3;
+                }
+
+                // The light glyph pixels of a region of a centred screen picture (nearly opaque,
+                // every channel 125 or more and one 165 or more), sampled every second pixel, are
+                // found in the frame: more than 15, 75% within 55 per channel. The counts go into
+                // the report as a check of their own.
+                bool AssetPackGlyphVisible(byte[] frame, byte[] image, int imageW, int imageH, Drawing.Rectangle region,
+                    ref StringBuilder report, ref int checks, ref int failures)
+                {
+                    var centred = CenterRect(imageW, imageH, profile.Item2, profile.Item3);
+                    int width = profile.Item2, height = profile.Item3, expected = 0, matched = 0;
+                    for (int y = region.Top + 1; y < region.Bottom && y < imageH; y += 2)
+                        for (int x = region.Left + 1; x < region.Right && x < imageW; x += 2)
+                        {
+                            int p = (y * imageW + x) * 4;
+                            int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
+                            if (image[p + 3] < 240 || low < 125 || high < 165) continue;
+                            expected++;
+                            int sx = (int)((centred.Left + 1f) * width / 2f + (x + 0.5f) * centred.Width * width / (2f * imageW));
+                            int sy = (int)((1f - centred.Bottom) * height / 2f + (y + 0.5f) * centred.Height * height / (2f * imageH));
+                            bool found = false;
+                            for (int dy = -2; dy <= 2 && !found; dy++)
+                                for (int dx = -2; dx <= 2 && !found; dx++)
+                                {
+                                    int fx = sx + dx, fy = sy + dy;
+                                    if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
+                                    int q = (fy * width + fx) * 4;
+                                    found = Math.Abs(frame[q] - image[p]) <= 55 && Math.Abs(frame[q + 1] - image[p + 1]) <= 55 && Math.Abs(frame[q + 2] - image[p + 2]) <= 55;
+                                }
+                            if (found) matched++;
+                        }
+                    bool visible = expected > 15 && matched >= expected * 0.75f;
+                    checks++;
+                    if (!visible) failures++;
+                    report.AppendLine((visible ? "OK " : "FAIL ") + $"{profile.Item1}/glyphs {region.X},{region.Y} {region.Width}x{region.Height}: {matched}/{expected}");
+                    return visible;
+                }
             }
 
             return FinishRender(failures == 0 ? 0 : 1);
@@ -490,4 +578,98 @@ internal static partial class Program
         }
     }
 
+
+    // ---- Helpers of the transport and undo self-tests ----
+
+    /// <summary>
+    /// Picks the circuit device of this kind in the hotbar through an ordinary hotbar frame and
+    /// shows it in the selected-item HUD; recorded as a check.
+    /// </summary>
+    static void SelectTransportPiece(CircuitDeviceKind kind, WorldRenderer renderer, Simulation sim, string profile,
+        ref StringBuilder report, ref int checks, ref int failures)
+    {
+        int index = PlaceableRegistry.All.FindIndex(p => p.IsDevice && p.DeviceKind == kind);
+        if (index >= 0) sim.Update(new FrameInput { HotbarSet = index }, 1 / 60f);
+        bool selected = index >= 0 && sim.HotbarIndex == index;
+        if (selected)
+        {
+            var hud = BuildSelectedItemHudImage(sim.Selected, sim.HotbarIndex, 1, out int w, out int h);
+            if (hud != null) renderer.SetSelectedItemImage(1, hud, w, h);
+        }
+        checks++;
+        if (!selected) failures++;
+        report.AppendLine((selected ? "OK " : "FAIL ") + $"{profile}/select-{kind}");
+    }
+
+    /// <summary>
+    /// The player hovers just behind the spot, looks at the top of the ground block there and
+    /// presses the ordinary place button with the build rotation set; recorded as a check that the
+    /// held device now stands at (x, 41, z).
+    /// </summary>
+    static void PlaceTransportPiece(int x, int z, int rotation, Simulation sim, string profile,
+        ref StringBuilder report, ref int checks, ref int failures)
+    {
+        var kind = sim.Selected.DeviceKind;
+        sim.BuildRotation = rotation;
+        sim.Player.Spawn(new Vector3(x + 0.5f, 42.5f, z - 3.5f));
+        sim.Player.Flying = true;
+        var target = new Vector3(x + 0.5f, 41f, z + 0.5f);
+        var look = target - sim.Player.Eye;
+        sim.Camera.Eye = sim.Player.Eye;
+        sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+        sim.Camera.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
+        sim.Target = VoxelRay.Cast(sim.World, sim.Camera.Eye, sim.Camera.Forward, MathF.Max(sim.Reach, look.Length() + 1f));
+        sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 1 / 60f);
+        bool placed = sim.Selected.IsDevice && sim.TryGetCircuitDevice(x, 41, z, out var device) && device.Kind == kind;
+        checks++;
+        if (!placed) failures++;
+        report.AppendLine((placed ? "OK " : "FAIL ") + $"{profile}/player-places-{kind}-at-{x},{z}-turn-{rotation} ({sim.LastCraft})");
+    }
+
+    /// <summary>
+    /// Renders the scene twice, once from the observer and once through the player's own eyes
+    /// (each twice with the cloud time pinned, HUD and any open screen included), saved as
+    /// name.png and name-speler.png; returns the observer frame.
+    /// </summary>
+    static byte[] RenderPair(string name, WorldRenderer renderer, Simulation sim, Camera observer, OffscreenSurface surface,
+        Settings settings, string profile, string folder)
+    {
+        KitSettings = settings;
+        byte[] Render(Camera view)
+        {
+            var saved = sim.Camera;
+            sim.Camera = view;
+            try
+            {
+                renderer.Prewarm(sim.World, view.Eye, view.Far);
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    renderer.SetCloudTimeForHarness(40f);
+                    renderer.RenderPass(surface, sim, true, 0, 0, surface.Width, surface.Height, true, true);
+                }
+            }
+            finally { sim.Camera = saved; }
+            return surface.Capture();
+        }
+        var seen = Render(observer);
+        SaveRgbaAsPng(seen, surface.Width, surface.Height, Path.Combine(folder, name + ".png"));
+        var own = Render(sim.Camera);
+        SaveRgbaAsPng(own, surface.Width, surface.Height, Path.Combine(folder, name + "-speler.png"));
+        return seen;
+    }
+
+    /// <summary>Invokes the storage-menu button with this label, as a click on it does; recorded as a check.</summary>
+    static bool ClickChestButton(string label, Simulation sim, string profile, ref StringBuilder report, ref int checks, ref int failures)
+    {
+        var button = _chestButtons.FirstOrDefault(b => b.Label == label);
+        bool clicked = button?.OnClick != null;
+        if (clicked) UiRouter.InvokeButton(sim, KitSettings, button!);
+        checks++;
+        if (!clicked) failures++;
+        report.AppendLine((clicked ? "OK " : "FAIL ") + $"{profile}/storage-button '{label}'");
+        return clicked;
+    }
+
+    /// <summary>Closes the block book, the help and every other screen so the game is played again.</summary>
+    static void CloseBuildPanels(Simulation sim) => AuditAllesDicht(sim);
 }

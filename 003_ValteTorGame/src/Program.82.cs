@@ -600,6 +600,25 @@ internal static partial class Program
                 ? MathF.Max(heights[heights.Count / 2], float.IsNaN(area.g.Water[cells / 2]) ? float.MinValue : area.g.Base)
                 : area.g.Base;
             return area.g;
+
+            // The cells whose centres a box covers once it is widened by the body's radius,
+            // clamped to the grid; false when the widened box misses the grid.
+            static bool bqt((Vector3 Lo, Vector3 Hi, int Ref) box, out int fromX, out int toX, out int fromZ, out int toZ, ref abm area)
+            {
+                fromX = Math.Max(0, (int)MathF.Ceiling((box.Lo.X - Radius - area.g.X0) / Cell - 0.5f));
+                toX = Math.Min(area.g.NX - 1, (int)MathF.Floor((box.Hi.X + Radius - area.g.X0) / Cell - 0.5f));
+                fromZ = Math.Max(0, (int)MathF.Ceiling((box.Lo.Z - Radius - area.g.Z0) / Cell - 0.5f));
+                toZ = Math.Min(area.g.NZ - 1, (int)MathF.Floor((box.Hi.Z + Radius - area.g.Z0) / Cell - 0.5f));
+                return box.Lo.X - Radius < area.x1 && box.Hi.X + Radius > area.g.X0 &&
+                    box.Lo.Z - Radius < area.z1 && box.Hi.Z + Radius > area.g.Z0;
+            }
+        }
+
+        /// <summary>The grid being built and its far edges, shared with the box rasteriser.</summary>
+        private struct abm
+        {
+            public Grid g;
+            public float x1, z1;
         }
     }
 }

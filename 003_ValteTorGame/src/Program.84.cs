@@ -18,8 +18,8 @@ internal static partial class Program
             if (_count[b] == 0) { row.Verdict = "scenery"; row.Note = "no colliders (a vehicle set)"; return row; }
 
             var carPartBounds = _bounds[b];
-            var min = carPartBounds.Min;
-            var max = carPartBounds.Max;
+            var min = carPartBounds.Lo;
+            var max = carPartBounds.Hi;
             var placement = BrickRealTownPlan.WorldPosition(bld);
             // Anything under 1.5 m tall is treated as flat ground cover.
             if (max.Y - min.Y < 1.5f) { row.Verdict = "scenery"; row.Note = $"flat ({max.Y - min.Y:0.0} m high: a road, plate or low fence)"; return row; }
@@ -30,8 +30,8 @@ internal static partial class Program
             var ground = g.Ground;
             // Reaches every floor once with all doors shut and once with them open; comparing the
             // two shows what only a door opens.
-            var shut = BuildPass(g, open: false); Reach(g, shut);
-            var open = BuildPass(g, open: true); Reach(g, open);
+            var shut = BuildPass(g, doorsOpen: false); Reach(g, shut);
+            var open = BuildPass(g, doorsOpen: true); Reach(g, open);
             int[] roomOf;
             float cell;
             (roomOf, var rooms) = FindRooms(g, open);
@@ -55,14 +55,14 @@ internal static partial class Program
             {
                 // Rooms under 4 m² at 0.25 m cells (under 64 cells) are not counted as rooms at
                 // all.
-                if (rooms[i].Cells * cell * cell < 4f) continue;
+                if (rooms[i].States * cell * cell < 4f) continue;
                 row.Rooms++;
                 if (gotOpen[i]) row.RoomsReached++;
                 bool onGround = rooms[i].Floor <= ground + 2.5f;
                 // Prefers any ground-floor room over an upper one, and between rooms on the same
                 // side of that line, the one with more cells.
                 if (main < 0 || onGround && !(rooms[main].Floor <= ground + 2.5f)
-                    || onGround == (rooms[main].Floor <= ground + 2.5f) && rooms[i].Cells > rooms[main].Cells) main = i;
+                    || onGround == (rooms[main].Floor <= ground + 2.5f) && rooms[i].States > rooms[main].States) main = i;
             }
 
             var notes = new List<string>();
@@ -144,7 +144,7 @@ internal static partial class Program
                         var into2 = center - into * (penetration + MathF.Min(size.X, size.Z) * 0.5f);
                         int c = g.CellAt(into2.X, into2.Z); if (c < 0) break;
                         for (int i = open.FStart[c]; i < open.FStart[c] + open.FCount[c]; i++)
-                            if (roomOf[i] >= 0 && rooms[roomOf[i]].Cells * cell * cell >= 4f && MathF.Abs(open.FY[i] - wMin.Y) <= 1.15f)
+                            if (roomOf[i] >= 0 && rooms[roomOf[i]].States * cell * cell >= 4f && MathF.Abs(open.FY[i] - wMin.Y) <= 1.15f)
                             { landing = roomOf[i]; throughAt = penetration; break; }
                     }
                     // Looks 0.6 m past the far face of the leaf to name what blocks the way.
@@ -156,8 +156,8 @@ internal static partial class Program
                         notes.Add(tag + " dead door (no room behind it: " + block + ")"); row.DeadDoors++; row.Entrances--;
                     }
                     // A door into a LEGO set's play floor condemns nothing: the set was designed that way.
-                    else if (LegoSet(bld.Model)) { notes.Add(tag + $" set's design: opens onto {block} ({rooms[landing].Cells * cell * cell:0} m² room {throughAt:0.0} m in)"); row.SetDoors++; row.Entrances--; }
-                    else { notes.Add("!" + tag + $" blocked inside: {block}, before a room of {rooms[landing].Cells * cell * cell:0} m² {throughAt:0.0} m in"); row.DoorProblems++; }
+                    else if (LegoSet(bld.Model)) { notes.Add(tag + $" set's design: opens onto {block} ({rooms[landing].States * cell * cell:0} m² room {throughAt:0.0} m in)"); row.SetDoors++; row.Entrances--; }
+                    else { notes.Add("!" + tag + $" blocked inside: {block}, before a room of {rooms[landing].States * cell * cell:0} m² {throughAt:0.0} m in"); row.DoorProblems++; }
                     continue;
                 }
                 reachable.Add((d, path, into, center));
@@ -165,7 +165,7 @@ internal static partial class Program
 
             if (main >= 0)
             {
-                row.MainArea = rooms[main].Cells * cell * cell;
+                row.MainArea = rooms[main].States * cell * cell;
                 row.MainFloor = rooms[main].Floor - ground;
                 row.MainReached = gotOpen[main];
                 row.MainViaDoor = gotOpen[main] && !needsDoor[main];
@@ -179,11 +179,11 @@ internal static partial class Program
                     var walked = FollowPath(Simplify(path.Select(c => g.Centre(c, open.FY[c])).ToList()), b, d);
                     // Measures how far the walker ended past the door centre along the inward
                     // direction; 0.6 m or more counts as having got through.
-                    var outward = Vector2.Dot(new Vector2(walked.End.X - center.X, walked.End.Z - center.Z), -new Vector2(normal.X, normal.Z));
-                    if (walked.Reached || outward >= 0.6f) row.EntrancesOk++;
+                    var outward = Vector2.Dot(new Vector2(walked.stopped.X - center.X, walked.stopped.Z - center.Z), -new Vector2(normal.X, normal.Z));
+                    if (walked.arrived || outward >= 0.6f) row.EntrancesOk++;
                     // A hatch: the bot cannot climb, so it stops short; that is no door fault.
-                    else if (walked.Hatch) { row.EntrancesOk++; notes.Add($"#{d} walk: {walked.What} stood in the way"); }
-                    else { row.DoorProblems++; notes.Add($"!#{d} walk: {(walked.Opened ? "opened" : "did not open")}, {outward:0.0} m in; stopped by {walked.What}"); }
+                    else if (walked.hard) { row.EntrancesOk++; notes.Add($"#{d} walk: {walked.ahead} stood in the way"); }
+                    else { row.DoorProblems++; notes.Add($"!#{d} walk: {(walked.opened ? "opened" : "did not open")}, {outward:0.0} m in; stopped by {walked.ahead}"); }
                     // A two-leaf pair is ONE opening: check it once.
                     var leaves = RealTownDoorLeaves(b * 1024 + d);
                     // Any leaf already checked means the pair was done with its other leaf.
@@ -191,9 +191,9 @@ internal static partial class Program
                     foreach (int e2 in leaves) coveredEdges.Add(e2);
                     var straight = StraightApproach(g, shut, b, leaves, normal);
                     row.Straight++;
-                    if (straight.Walked) row.StraightOk++;
-                    else if (!straight.Item2) notes.Add($"#{d} straight: {straight.What}");
-                    else { row.DoorProblems++; notes.Add($"!#{d} straight: {straight.What}"); }
+                    if (straight.passed) row.StraightOk++;
+                    else if (!straight.Item2) notes.Add($"#{d} straight: {straight.why}");
+                    else { row.DoorProblems++; notes.Add($"!#{d} straight: {straight.why}"); }
                 }
 
                 // The whole chain: stand in the MAIN room and walk back the way it was reached.
@@ -209,8 +209,9 @@ internal static partial class Program
                     // Averages the room's floor cells to pick the cell nearest its middle as the
                     // walk target; the room is known to have been reached, so the list is not
                     // empty.
-                    var mid = inside.Aggregate(Vector2.Zero, (s, i) => s + new Vector2(room.FX[i], room.FZ[i])) / inside.Count;
-                    var start = inside.OrderBy(i => (room.FX[i] - mid.X) * (room.FX[i] - mid.X) + (room.FZ[i] - mid.Y) * (room.FZ[i] - mid.Y)).First();
+                    Vector2 Flat(int i) { var c = g.Centre(room.FCell[i], room.FY[i]); return new Vector2(c.X, c.Z); }
+                    var mid = inside.Aggregate(Vector2.Zero, (s, i) => s + Flat(i)) / inside.Count;
+                    var start = inside.OrderBy(i => Vector2.DistanceSquared(Flat(i), mid)).First();
                     var mainPath = new List<Vector3>();
                     // Walks the predecessor chain back from the room centre; Reached minus one is
                     // the previous cell, so the loop ends at a start cell, where Reached is 0 or
@@ -221,7 +222,7 @@ internal static partial class Program
                     mainPath.Reverse();
                     row.WalkTried = true; var endOn = FollowPath(Simplify(mainPath), b, -1);
                     // Failing that, try another path into the main room.
-                    if (!endOn.Reached && !endOn.Hatch)
+                    if (!endOn.arrived && !endOn.hard)
                     {
                         // Accepts any cell of the main room's floors as a goal.
                         var pick = PathTo(g, room, i => roomFloors.Contains((room.FCell[i], MathF.Round(room.FY[i], 2))), 0.45f);
@@ -229,12 +230,12 @@ internal static partial class Program
                         {
                             var alt = FollowPath(Simplify(pick.Select(c => g.Centre(c, room.FY[c])).ToList()), b, -1);
                             // The second path replaces the first only if it does better.
-                            if (alt.Reached || alt.Hatch) endOn = alt;
+                            if (alt.arrived || alt.hard) endOn = alt;
                         }
                     }
                     // A stop at a hatch counts as walked, since the bot cannot climb.
-                    row.Walked = endOn.Reached || endOn.Hatch;
-                    if (!endOn.Reached) notes.Add($"walk to the main room stopped {endOn.Left:0.0} m short at {endOn.End.X - placement.X:0.0},{endOn.End.Y - g.Ground:0.0},{endOn.End.Z - placement.Z:0.0}: {endOn.What}");
+                    row.Walked = endOn.arrived || endOn.hard;
+                    if (!endOn.arrived) notes.Add($"walk to the main room stopped {endOn.left:0.0} m short at {endOn.stopped.X - placement.X:0.0},{endOn.stopped.Y - g.Ground:0.0},{endOn.stopped.Z - placement.Z:0.0}: {endOn.ahead}");
                 }
             }
             else row.EntrancesOk = reachable.Count;
@@ -279,7 +280,7 @@ internal static partial class Program
             if (MapDirectory != null) WriteMap(g, shut, open, roomOf, main, doors, Path.Combine(MapDirectory, $"{b:000}-{bld.Model}.txt"), row);
 
             if (Walks != null)
-                foreach (var (box, pos, rise) in Walks) WalkStraight(b, box, pos, rise, trace: true);
+                foreach (var (box, pos, rise) in Walks) WalkStraight(b, box, pos, rise, log: true);
             return row;
         }
 
@@ -330,5 +331,31 @@ internal static partial class Program
         // head is clearance, not an overlap.
         internal static bool DoorCrossingOverlapsBody(float feetY, float bodyHeight, float bottom, float top)
             => feetY + bodyHeight - 0.05f > bottom && feetY + 0.05f < top;
+
+        /// <summary>
+        /// Whether a leaf stands across the wall of another leaf of the same model: the two face
+        /// different ways (each faces across its thin side) and their placed boxes overlap. The
+        /// leaf box is the union of its collider boxes, or the door's span when the model has none.
+        /// </summary>
+        private static bool LeafCrossesWall(string model, World.RealTownDoor door, World.RealTownDoor other, int quarterTurns, Vector3 placement)
+        {
+            (Vector3 Min, Vector3 Max) Placed(World.RealTownDoor leaf)
+            {
+                var min = leaf.Min; var max = leaf.Max;
+                if (World.RealTownModelBoxes != null && World.RealTownModelBoxes.TryGetValue(model, out var boxes) && leaf.Boxes.Length > 0)
+                {
+                    min = new Vector3(float.MaxValue); max = new Vector3(float.MinValue);
+                    foreach (int box in leaf.Boxes) { min = Vector3.Min(min, boxes[box].Min); max = Vector3.Max(max, boxes[box].Max); }
+                }
+                var p = BrickPartPlacement.Rotate(min, quarterTurns);
+                var q = BrickPartPlacement.Rotate(max, quarterTurns);
+                return (Vector3.Min(p, q) + placement, Vector3.Max(p, q) + placement);
+            }
+            var a = Placed(door); var o = Placed(other);
+            var sa = a.Max - a.Min; var so = o.Max - o.Min;
+            if (sa.X < sa.Z == so.X < so.Z) return false;
+            return a.Min.X < o.Max.X && a.Max.X > o.Min.X && a.Min.Y < o.Max.Y && a.Max.Y > o.Min.Y
+                && a.Min.Z < o.Max.Z && a.Max.Z > o.Min.Z;
+        }
     }
 }

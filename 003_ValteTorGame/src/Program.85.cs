@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using ValteTor.Core;
-using ValteTor.Core.World;
 using ValteTor.Render;
 using Vortice.Direct3D11;
 

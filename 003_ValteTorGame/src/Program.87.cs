@@ -44,18 +44,18 @@ internal static partial class Program
     }
 
 
-    private readonly partial struct AlbumReturnSelection : IEquatable<AlbumReturnSelection>
+    private readonly partial record struct AlbumReturnSelection : IEquatable<AlbumReturnSelection>
     {
         /// <summary>
         /// Equality is written out member by member; the series goes through the default comparer,
         /// so a FigureSeries with its own Equals is honored here.
         /// </summary>
         public bool Equals(AlbumReturnSelection other) =>
-            brf == other.brf &&
-            brg == other.brg &&
-            brh == other.brh &&
-            EqualityComparer<FigureSeries>.Default.Equals(bri, other.bri) &&
-            brj == other.brj;
+            Figures == other.Figures &&
+            Treasure == other.Treasure &&
+            Figure == other.Figure &&
+            EqualityComparer<FigureSeries>.Default.Equals(Series, other.Series) &&
+            SeriesPage == other.SeriesPage;
 
         /// <summary>
         /// Deconstruct yields the public properties in the same order the equality check compares

@@ -9,8 +9,30 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
+    private static void axz(bool ok, string name, ref dm a)
+    {
+        a.checks++; if (!ok) a.failures++;
+        a.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
+    }
+
+    /// <summary>
+    /// Every TCP frame checks the proof's time budget first, so a stuck proof aborts at 175 s
+    /// instead of hanging.
+    /// </summary>
+    private static void aya(ref dm a)
+    {
+        if (a.clock.Elapsed.TotalSeconds > 175d)
+            throw new System.TimeoutException("The bounded LAN proof exceeded 175 seconds.");
+    }
+
+    private static FrameInput ayb() => new() { HotbarSet = -1 };
+
     private sealed partial class dl
     {
+        public static readonly dl bsu = new();
+
+        internal (int, int, int) dco(NetBlockDelta delta) => (delta.X, delta.Y, delta.Z);
+
         internal void eef(Simulation s, ValteTor.Core.Settings st, int i)
         {
             // Steps view distance by one: i == 0 lowers it and any other value raises it. The

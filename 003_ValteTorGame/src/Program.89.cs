@@ -18,6 +18,87 @@ internal static partial class Program
 {
 private sealed partial class NetworkCatalogHarness
 {
+    public Simulation host;
+    public Simulation guest;
+    public NetServer server;
+    public NetClient client;
+    public WorldRenderer renderer;
+    public OffscreenSurface fullhd;
+    public OffscreenSurface fivek;
+    public Settings settings;
+    public int cx, cz, floor, stone;
+    public int sequence;
+    public string probe;
+    public HashSet<int> capturedPages = new();
+
+    internal void Check(bool passed, string label, ref HarnessReport a)
+    {
+        a.checks++;
+        if (!passed) a.failures++;
+        string line = label + ": " + (passed ? "OK" : "FAIL");
+        a.report.AppendLine(line);
+        Console.WriteLine(line);
+    }
+
+    /// <summary>Every capture starts from both worlds in step, so the guest shows the host's state.</summary>
+    internal void BeginCapture(ref HarnessReport a) => Sync(ref a);
+
+    /// <summary>Presses a button of the screen that is open on this side, by its label.</summary>
+    internal void Press(Simulation sim, string label, ref HarnessReport a)
+    {
+        UiButton button = PickActiveScreenButtons(sim, out List<UiButton> buttons, out _, out _)
+            ? buttons.FirstOrDefault(b => b.Label == label)
+            : null;
+        Check(button != null, "visible-button/" + label + "/" + probe, ref a);
+        if (button != null) UiRouter.InvokeButton(sim, settings, button);
+    }
+
+    /// <summary>
+    /// One real TCP round trip: the guest's frame reaches the host, the host steps and its
+    /// snapshot comes back and is applied by the guest.
+    /// </summary>
+    internal void Sync(ref HarnessReport a)
+    {
+        sequence++;
+        if (!client.SendInput(BuildLanInput(guest, null, sequence)))
+        {
+            Check(false, "tcp/guest-input-sent/" + probe, ref a);
+            return;
+        }
+        var wait = new InputBatchWait { harness = this };
+        if (!SpinWait.SpinUntil(wait.ReadOwnBatch, 1500))
+        {
+            Check(false, "tcp/host-receives-current-guest-frame/" + probe, ref a);
+            return;
+        }
+        var players = HostApplyPeerInputs(host, wait.batch);
+        host.RemotePlayers.Clear();
+        host.RemotePlayers.AddRange(players);
+        host.Update(bds(), 0.05f);
+        server.Broadcast(BuildLanSnapshot(host, null));
+        if (!SpinWait.SpinUntil(wait.ReceiveSnapshot, 1500))
+        {
+            Check(false, "tcp/guest-receives-host-snapshot/" + probe, ref a);
+            return;
+        }
+        ClientApplySnapshot(guest, wait.received, client.MySlot);
+        guest.RemotePlayers.Clear();
+        guest.RemotePlayers.AddRange(wait.received.PlayersExceptSlot(client.MySlot));
+    }
+
+    /// <summary>
+    /// One tenth of a second of ordinary input for the host and both guest seats, then an optional
+    /// step of the caller's and an optional network round trip.
+    /// </summary>
+    internal void Advance(FrameInput hostInput, FrameInput guestOne, FrameInput guestTwo, Action afterStep, bool sync, ref HarnessReport a)
+    {
+        host.Update(hostInput, 0.1f);
+        guest.Update(guestOne, 0.1f);
+        guest.UpdatePlayer2(in guestTwo, 0.1f);
+        afterStep?.Invoke();
+        if (sync) Sync(ref a);
+    }
+
     internal void CaptureProfiles(Simulation sim, bool split, string file, bool bothProfiles, ref HarnessReport a)
     {
         foreach ((string label, int width, int height, int capture, OffscreenSurface surface) in new (string, int, int, int, OffscreenSurface)[]
@@ -79,7 +160,7 @@ private sealed partial class NetworkCatalogHarness
                 sim.Target = portrait == 2 ? sim.Target2 : initialTarget;
                 // Eye and far plane are forced so both portraits render the same distance, and
                 // Prewarm loads chunks within that range before the pass.
-                sim.Camera.Eye = ViewCamera(sim, portrait).Eye;
+                sim.Camera.Eye = CameraForSlot(sim, portrait).Eye;
                 sim.Camera.Far = 55f;
                 renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
                 int halfHeight = split ? height / 2 : height;
@@ -98,7 +179,7 @@ private sealed partial class NetworkCatalogHarness
                     portrait);
                 // A personal record/lobby belongs to one half of split-screen; its HUD
                 // window must be drawn for that player.
-                if (sim.AnyMiniGameActive && UiRouter.Active(sim) == UiScreen.None)
+                if (sim.AnyMiniGameActive && UiRouter.Active(sim) == ScreenId.None)
                 {
                     // The HUD counts as drawn only if the renderer last drew it for this portrait
                     // and its NDC rectangle has positive width (Right > Left).
@@ -206,9 +287,9 @@ private sealed partial class NetworkCatalogHarness
         AuditAllesDicht(guest);
         // The guest's first seat is placed 55 blocks away on both axes so later venue checks start
         // from a known spot away from the host.
-        TeleportSeat(host, 1, new Vector3(cx + .5f, floor, cz + .5f), false);
-        TeleportSeat(guest, 1, new Vector3(cx + 55, floor, cz + 55), false);
-        TeleportSeat(guest, 2, new Vector3(cx + 8.5f, floor, cz + .5f), false);
+        bdw(host, 1, new Vector3(cx + .5f, floor, cz + .5f), false);
+        bdw(guest, 1, new Vector3(cx + 55, floor, cz + 55), false);
+        bdw(guest, 2, new Vector3(cx + 8.5f, floor, cz + .5f), false);
         // Sync runs after the teleports so both sides see the stopped state before the check.
         Sync(ref a);
         Check(!host.AnyMiniGameActive && !guest.AnyMiniGameActive, "lifecycle/host-stop-clears-both", ref a);
@@ -255,15 +336,15 @@ private sealed partial class NetworkCatalogHarness
         Vector3 beforeHost = host.Player.Position, beforeGuest = guest.Player.Position, beforeSeat = guest.Player2.Position;
         // All three seats are placed at the venue so the mount input below starts the game there;
         // positions are restored afterwards so the next row starts from where this one did.
-        TeleportSeat(guest, 1, expected, false);
+        bdw(guest, 1, expected, false);
         // Occupy the venue with both guest seats and the host.
-        TeleportSeat(guest, 2, expected + Vector3.UnitX * 2f, false);
-        TeleportSeat(host, 1, expected + Vector3.UnitZ * 2f, false);
+        bdw(guest, 2, expected + Vector3.UnitX * 2f, false);
+        bdw(host, 1, expected + Vector3.UnitZ * 2f, false);
         Sync(ref a);
         guest.Update(new FrameInput { HotbarSet = -1, MountToggle = true }, .1f);
-        TeleportSeat(guest, 1, beforeGuest, false);
-        TeleportSeat(guest, 2, beforeSeat, false);
-        TeleportSeat(host, 1, beforeHost, false);
+        bdw(guest, 1, beforeGuest, false);
+        bdw(guest, 2, beforeSeat, false);
+        bdw(host, 1, beforeHost, false);
         // The request is read after the positions are restored; the guest must not start the game
         // locally, only ask the host.
         NetMiniGameRequest? request = guest.CaptureNetworkMiniGameRequest();
@@ -293,7 +374,7 @@ private sealed partial class NetworkCatalogHarness
         while (new Vector2(guest.Player2.Position.X - target.X,
             guest.Player2.Position.Z - target.Z).Length() > tolerance && guard++ < limit)
         {
-            Advance(NoInput(), NoInput(), WalkInput(guest, 2, target), null, false, ref a);
+            Advance(bds(), bds(), JumpTo(guest, 2, target), null, false, ref a);
         }
         // guard is one past limit only when the walk ran out of steps, so this fails exactly then.
         Check(guard <= limit, "guest-P2/ordinary-walking-reaches-target/" + probe, ref a);
@@ -308,8 +389,8 @@ private sealed partial class NetworkCatalogHarness
     {
         // The seat stands three blocks up and 2.5 blocks before the block's centre, so the view
         // looks down onto the target's top face.
-        TeleportSeat(sim, local, new Vector3(x + .5f, floor + 3, z - 2.5f), true);
-        Camera view = GetSeatCamera(sim, local);
+        bdw(sim, local, new Vector3(x + .5f, floor + 3, z - 2.5f), true);
+        Camera view = bdu(sim, local);
         Vector3 direction = new Vector3(x + .5f, floor - .5f, z + .5f) - view.Eye;
         // Yaw uses atan2(X, Z) and pitch uses atan2(rise, horizontal distance), aiming the ray at
         // the centre of the block below (floor - .5).
@@ -318,12 +399,12 @@ private sealed partial class NetworkCatalogHarness
         FrameInput q;
         Vector2 horizontal = new Vector2(direction.X, direction.Z);
         view.Pitch = MathF.Atan2(rise, horizontal.Length());
-        SetSeatCamera(sim, local, view);
+        bdv(sim, local, view);
         q = new FrameInput { HotbarSet = stone, Place = true };
         // Only the chosen seat gets the place input; the other two seats get empty input this
         // frame.
-        Advance(sim == host ? q : NoInput(),
-            sim == guest && local == 1 ? q : NoInput(), sim == guest && local == 2 ? q : NoInput(), null, false, ref a);
+        Advance(sim == host ? q : bds(),
+            sim == guest && local == 1 ? q : bds(), sim == guest && local == 2 ? q : bds(), null, false, ref a);
         // Three syncs give the host time to accept the edit and send it back to the guest before
         // both worlds are checked.
         for (int frame = 0; frame < 3; frame++)
@@ -404,6 +485,25 @@ private sealed class SimonFlashRecorder
         }
     }
 
+}
+
+/// <summary>
+/// Puts the player in front of the cake spot at 208/41/208, looking at it, so the interaction
+/// hint is worked out from the real ray target in the current world.
+/// </summary>
+private static void PrepareCakeScene(int player, ref CakeScene a)
+{
+    var body = bdt(a.sim, player);
+    body.Spawn(new Vector3(208.5f, 41f, 206.3f));
+    body.Flying = false;
+    var view = bdu(a.sim, player);
+    bcs(ref view, body.Eye, new Vector3(208.5f, 41.4f, 208.5f));
+    bdv(a.sim, player, view);
+    if (player == 1)
+        a.sim.Target = VoxelRay.Cast(a.sim.World, view.Eye, view.Forward, a.sim.Reach);
+    else
+        a.sim.Target2 = VoxelRay.Cast(a.sim.World, view.Eye, view.Forward, a.sim.Reach);
+    a.renderer.PrepareWorldEdition(a.sim);
 }
 
 private sealed class CakeHintHarness
@@ -498,7 +598,7 @@ private sealed class CakeHintHarness
         Record(name is not null == CakeEating.IsEdible(a.sim.World.Get(208, 41, 208)),
             $"{b.profile.Name}/{file}/context-follows-actual-ray-target-and-current-world");
         byte[] overlay = BuildInteractHintImage("", 900, P,
-            out int overlayWidth, out int overlayHeight, hintName: name);
+            out int overlayWidth, out int overlayHeight, cakeHintLabel: name);
         a.renderer.SetInteractHintImage(overlay, overlayWidth, overlayHeight);
         a.renderer.Prewarm(a.sim.World, c.observer.Eye, c.observer.Far);
         // The pass runs twice with pinned cloud time; only the second frame is captured.

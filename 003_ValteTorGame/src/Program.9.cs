@@ -65,7 +65,7 @@ internal static partial class Program
         check(CakeContextHintLabel(sim, 1)?.Contains("Shift+rechtsklik: meenemen", StringComparison.Ordinal) == true, "factory-cake-explains-real-pickup-gesture");
         // After two bites the whole rest must move to the hand as FruitCakeBitten2, leaving air
         // behind.
-        check(TryHandleWorldUseClick(sim, shift: false, primary: true) && sim.World.Get(cx, cy, cz) == BlockType.Air && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCakeBitten2,
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: true) && sim.World.Get(cx, cy, cz) == BlockType.Air && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCakeBitten2,
             "actual-Shift-rightclick-picks-up-exact-four-point-cake");
         Shot("01-vier-punten-in-je-hand", 1, false);
 
@@ -80,7 +80,7 @@ internal static partial class Program
         // space above the tabletop.
         Focus(new(cx + 5.5f, cy - 0.01f, cz + 0.5f), 1);
         check(sim.Target.Hit && sim.Target.NX == cx + 5 && sim.Target.NY == cy && sim.Target.NZ == cz, "ordinary-ray-selects-free-tabletop");
-        check(TryHandleWorldUseClick(sim, shift: false, primary: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten2 && !sim.HasCarriedCake(1), "ordinary-rightclick-places-carried-four-point-cake-before-building");
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten2 && !sim.HasCarriedCake(1), "ordinary-rightclick-places-carried-four-point-cake-before-building");
         var tableMesh = ChunkMesher.BuildItemPreview(BlockType.Table, device.Atlas); var placedMesh = ChunkMesher.BuildItemPreview(BlockType.FruitCakeBitten2, device.Atlas);
         // The table's top face sits at 1.0 and the cake plate starts at 0.01, so they are 0.01
         // apart.
@@ -88,14 +88,14 @@ internal static partial class Program
             "real-tabletop-meets-cake-plate-with-only-one-centimetre-render-clearance");
         Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten2), 1);
         Shot("03-neergezet-op-andere-tafel", 1, false);
-        check(TryHandleWorldUseClick(sim, shift: false, primary: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten3,
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten3,
             "placed-cake-still-eats-one-point-at-a-time");
         Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten3), 1); Shot("04-na-volgende-hap", 1, false);
         sim.Update(new FrameInput { HotbarSet = -1 }, 0.31f);
         Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten3), 1);
         // Shift here goes through the adjust route and must still eat a bite rather than pick the
         // cake up.
-        check(TryHandleWorldUseClick(sim, shift: true, primary: false) && !sim.HasCarriedCake(1) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten4,
+        check(TryHandleWorldUseClick(sim, adjusting: true, cakePickupModifier: false) && !sim.HasCarriedCake(1) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten4,
             "Ctrl-adjusting-route-does-not-become-Shift-pickup");
 
         // Each further local player picks up a cake with their own input.
@@ -133,5 +133,52 @@ internal static partial class Program
         }
         ReviewSelectedItemsInHand(device, renderer, surface, sim, width, height, folder, profile, check);
         renderer.ShowFirstPersonHand = oldHand;
+
+        // The local player looks from their eyes at the point; their aim (target) follows the
+        // same ray, reaching at least the point.
+        void Focus(System.Numerics.Vector3 point, int player)
+        {
+            var body = player switch { 2 => sim.Player2, 3 => sim.Player3, 4 => sim.Player4, _ => sim.Player };
+            var camera = player switch { 2 => sim.Camera2, 3 => sim.Camera3, 4 => sim.Camera4, _ => sim.Camera };
+            var eye = body.Eye;
+            var look = point - eye;
+            camera.Eye = eye;
+            camera.Yaw = MathF.Atan2(look.X, look.Z);
+            camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.25f, new System.Numerics.Vector2(look.X, look.Z).Length()));
+            var hit = VoxelRay.Cast(sim.World, camera.Eye, camera.Forward, MathF.Max(sim.Reach, look.Length() + 1f));
+            switch (player)
+            {
+                case 2: sim.Camera2 = camera; sim.Target2 = hit; break;
+                case 3: sim.Camera3 = camera; sim.Target3 = hit; break;
+                case 4: sim.Camera4 = camera; sim.Target4 = hit; break;
+                default: sim.Camera = camera; sim.Target = hit; break;
+            }
+        }
+
+        // The local player's own view over the whole surface (twice, cloud time pinned), with or
+        // without the HUD, saved as profile-taart-dragen-name.png.
+        void Shot(string name, int player, bool hud)
+        {
+            var camera = player switch { 2 => sim.Camera2, 3 => sim.Camera3, 4 => sim.Camera4, _ => sim.Camera };
+            var savedCamera = sim.Camera;
+            var savedTarget = sim.Target;
+            sim.Camera = camera;
+            if (player != 1) sim.Target = player switch { 2 => sim.Target2, 3 => sim.Target3, _ => sim.Target4 };
+            try
+            {
+                renderer.Prewarm(sim.World, camera.Eye, camera.Far);
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    renderer.SetCloudTimeForHarness(40f);
+                    renderer.RenderPass(surface, sim, hud, 0, 0, width, height, true, true, player == 1 ? 0 : player);
+                }
+            }
+            finally
+            {
+                sim.Camera = savedCamera;
+                sim.Target = savedTarget;
+            }
+            SaveRgbaAsPng(surface.Capture(), width, height, System.IO.Path.Combine(folder, profile + "-taart-dragen-" + name + ".png"));
+        }
     }
 }

@@ -14,7 +14,7 @@ namespace ValteTor.Game
 {
     static partial class Program
     {
-        private sealed partial class SessionState
+        private sealed partial class GameLoop
         {
             internal void QueueClientBlockChange(int x, int y, int z, BlockType b)
             {
@@ -65,7 +65,7 @@ namespace ValteTor.Game
             public WorldEdition worldEdition;
             public int partsLayoutVersion;
             public EventHandler onIdle;
-            public SessionState session;
+            public GameLoop session;
 
             internal Simulation BuildWorld()
             {
@@ -187,6 +187,31 @@ namespace ValteTor.Game
                     && (!geenDoelpijl || !simulation.Waypoint.HasValue);
                 Console.WriteLine("gamesCatalogStart " + deel + ": status=" + (ok ? "OK" : "FAIL"));
                 return ok;
+            }
+
+            /// <summary>
+            /// The catalog card of the game whose name holds <paramref name="deel"/>: the games
+            /// screen is opened on its catalog tab and paged until the card shows.
+            /// </summary>
+            internal UiButton FindGameButton(string deel, ref CatalogRun a)
+            {
+                simulation.GamesOpen = true;
+                BuildGamesImage(simulation, 1000, GamesHeight(), out _, out _);
+                _infoButtons.Find(b => b.Label == "Spelletjes starten")?.OnClick?.Invoke(simulation, settings);
+                for (int page = 0; page <= GameCatalogIds.Length / GamesCatalogPageSize; page++)
+                {
+                    BuildGamesImage(simulation, 1000, GamesHeight(), out _, out _);
+                    UiButton card = _infoButtons.Find(b => b.Label.Contains(deel, StringComparison.OrdinalIgnoreCase));
+                    if (card != null)
+                        return card;
+                    UiButton next = _infoButtons.Find(b => b.Label == "Meer spellen →");
+                    if (next == null)
+                        break;
+                    next.OnClick?.Invoke(simulation, settings);
+                }
+                a.missing++;
+                Console.WriteLine("  FAIL gamesCatalogStart " + deel + ": geen kaart in de catalogus");
+                return null;
             }
 
             internal bool IsBalloonPopActive() => simulation.BalloonPopActive;
@@ -409,7 +434,7 @@ namespace ValteTor.Game
                 CircuitDeviceView current = default;
                 // The device may be gone by the time the choice is clicked. In that case nothing
                 // changes.
-                if (!s.TryGetCircuitDevice(device.X, device.Y, device.Z, ref current))
+                if (!s.TryGetCircuitDevice(device.X, device.Y, device.Z, out current))
                     return;
                 // IndexOf returns -1 when the current span is not in the table, and Math.Max below
                 // turns that into 0.
@@ -430,7 +455,7 @@ namespace ValteTor.Game
             internal void Choose(Simulation s)
             {
                 CircuitDeviceView current = default;
-                if (s.TryGetCircuitDevice(painter.device.X, painter.device.Y, painter.device.Z, ref current))
+                if (s.TryGetCircuitDevice(painter.device.X, painter.device.Y, painter.device.Z, out current))
                 {
                     s.TrySetCircuitDeviceSettings(painter.device.X, painter.device.Y, painter.device.Z, current.Kind, chosen,
                         Math.Max(0, Array.IndexOf(CircuitDeviceLengths, current.Span)));
@@ -446,7 +471,7 @@ namespace ValteTor.Game
             internal void Choose(Simulation s)
             {
                 CircuitDeviceView current = default;
-                if (s.TryGetCircuitDevice(painter.device.X, painter.device.Y, painter.device.Z, ref current))
+                if (s.TryGetCircuitDevice(painter.device.X, painter.device.Y, painter.device.Z, out current))
                 {
                     // Keep kind and rotation and change only the length index.
                     s.TrySetCircuitDeviceSettings(painter.device.X, painter.device.Y, painter.device.Z, current.Kind, current.Rotation, chosen);
@@ -487,12 +512,14 @@ namespace ValteTor.Game
 
             internal bool RocketPhaseMatches(int phase)
             {
-                CircuitDeviceView probe = statusDevice;
-                probe.Kind = CircuitDeviceKind.Rocket;
-                probe.Powered = false;
-                probe.Blocked = false;
-                probe.Progress = 0f;
-                probe.Phase = phase;
+                CircuitDeviceView probe = statusDevice with
+                {
+                    Kind = CircuitDeviceKind.RocketPad,
+                    Powered = false,
+                    Blocked = false,
+                    Progress = 0f,
+                    Phase = phase,
+                };
                 // The phase is used as an index into rocketPhases, so it must be within that
                 // array.
                 return CircuitDeviceStatus(probe) == rocketPhases[phase];

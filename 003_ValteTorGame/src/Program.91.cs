@@ -20,8 +20,23 @@ namespace ValteTor.Game;
 
 static partial class Program
 {
+    private static void requireTrue(bool ok, string label, ref visualEvidence a)
+    {
+        a.checks++;
+        if (!ok) a.failures++;
+        string line = label + ": " + (ok ? "OK" : "FAIL");
+        a.report.AppendLine(line);
+        Console.WriteLine(line);
+    }
+
     private sealed partial class RenderHarness
     {
+        public Simulation sim;
+        public WorldRenderer renderer;
+        public Vector3 stage;
+        public MethodInfo advance;
+        public FieldInfo meshField;
+
         /// <summary>
         /// The seed and network id are derived from i, so each actor index gives a repeatable,
         /// distinct entity. For example, i = 2 gives seed 20263006 and NetworkId 202.
@@ -34,7 +49,7 @@ static partial class Program
             // remainder from causing an extra near-zero step.
             while (seconds > 0.00001f)
             {
-                float step = M.Min(1f, seconds);
+                float step = Math.Min(1f, seconds);
                 advance.Invoke(sim, [step]);
                 seconds -= step;
             }
@@ -52,8 +67,8 @@ static partial class Program
             // are restored.
             sim.RestoreFigureCollectionSave(274877906943ul.ToString(CL.InvariantCulture));
             requireTrue(sim.RestoreFigureEncounterSave(
-                $"1|{EQ.Sum(worldCounts)}|{encounterCounts(worldCounts)}"), "fixture/world-encounter-counts", ref a);
-            requireTrue(sim.RestoreLocalFigureEncounterSave(encounterCounts(localCounts), localSlot),
+                $"1|{EQ.Sum(worldCounts)}|{bch(worldCounts)}"), "fixture/world-encounter-counts", ref a);
+            requireTrue(sim.RestoreLocalFigureEncounterSave(bch(localCounts), localSlot),
                 $"fixture/p{localSlot}-encounter-counts", ref a);
         }
         internal void FrameActor(Entity actor, bool flight = false)
@@ -66,7 +81,7 @@ static partial class Program
             max *= actor.Scale;
             // Flight framing uses a fixed distance. Otherwise the distance grows with height and
             // footprint and is never below 4.
-            float distance = flight ? 9f : M.Max(4f, M.Max(max.Y * 2.1f, M.Max((max.X - min.X) * 2.4f, (max.Z - min.Z) * 2.1f)));
+            float distance = flight ? 9f : Math.Max(4f, Math.Max(max.Y * 2.1f, Math.Max((max.X - min.X) * 2.4f, (max.Z - min.Z) * 2.1f)));
             Vector3 focus = stage + Vector3.UnitY * (flight ? 2.8f : max.Y * .55f);
             // The eye is offset right and up relative to its distance, so the figure is seen from
             // a front three-quarter angle.
@@ -103,13 +118,13 @@ static partial class Program
     {
         public int q;
         public ToastPixel pixel;
-        internal int ChannelDelta(int c) => M.Abs(pixel.capture.toastFrame[q + c] - pixel.capture.toastImage[pixel.p + c]);
+        internal int ChannelDelta(int c) => Math.Abs(pixel.capture.toastFrame[q + c] - pixel.capture.toastImage[pixel.p + c]);
     }
 
     private sealed class SeriesTileFilter
     {
         public FigureSeriesDefinition series;
-        internal bool Holds(ValueTuple<int, int, string, string, C.Rectangle> tile) => series.Contains(tile.Item1);
+        internal bool Holds(ValueTuple<int, int, string, string, System.Drawing.Rectangle> tile) => series.Contains(tile.Item1);
     }
 
     private sealed class ProjectionHarness
@@ -117,9 +132,9 @@ static partial class Program
         public ValueTuple<string, int, int, int> profile;
         public RenderHarness harness;
 
-        internal C.Rectangle ProjectBounds(Vector3[] mesh)
+        internal System.Drawing.Rectangle ProjectBounds(Vector3[] mesh)
         {
-            if (mesh.Length == 0) return C.Rectangle.Empty;
+            if (mesh.Length == 0) return System.Drawing.Rectangle.Empty;
             // The aspect ratio comes from the profile's width and height. It has to match the
             // renderer's or the bounds will drift.
             Matrix4x4 viewProj = harness.sim.Camera.View * harness.sim.Camera.Proj((float)profile.Item2 / profile.Item3);
@@ -134,20 +149,20 @@ static partial class Program
                 // top.
                 float u = (1 + clip.X / clip.W) * profile.Item2 * .5f;
                 float v = (1 - clip.Y / clip.W) * profile.Item3 * .5f;
-                minU = M.Min(minU, u);
-                minV = M.Min(minV, v);
-                maxU = M.Max(maxU, u);
-                maxV = M.Max(maxV, v);
+                minU = Math.Min(minU, u);
+                minV = Math.Min(minV, v);
+                maxU = Math.Max(maxU, u);
+                maxV = Math.Max(maxV, v);
             }
             // Padding scales with frame height: 15 px minimum, for example 1080 / 35 = 30 px at
             // 1080p.
-            int margin = M.Max(15, profile.Item3 / 35);
-            return C.Rectangle.FromLTRB(
+            int margin = Math.Max(15, profile.Item3 / 35);
+            return System.Drawing.Rectangle.FromLTRB(
                 (int)MF.Floor(minU) - margin, (int)MF.Floor(minV) - margin,
                 (int)MF.Ceiling(maxU) + margin, (int)MF.Ceiling(maxV) + margin);
         }
 
-        internal bool FitsFrame(C.Rectangle crop) =>
+        internal bool FitsFrame(System.Drawing.Rectangle crop) =>
             crop.Width > 0 && crop.Height > 0 && crop.Left >= 0 && crop.Top >= 0 &&
             crop.Right <= profile.Item2 && crop.Bottom <= profile.Item3;
     }
@@ -238,7 +253,7 @@ static partial class Program
         public int[] ownCounts;
         public int bw;
         public byte[] ownBook;
-        public C.RectangleF rect;
+        public System.Drawing.RectangleF rect;
         public int bh;
         public byte[] nativeBook;
         public BuzzHarness buzzHarness;
@@ -246,7 +261,7 @@ static partial class Program
         internal bool IsFoundCard(int i) =>
             FigureEncounterCardText(buzzHarness.projection.harness.sim, i) == $"✓ Gevonden · {ownCounts[i]}×";
 
-        internal bool MatchesNative(C.Rectangle area)
+        internal bool MatchesNative(System.Drawing.Rectangle area)
         {
             int width = buzzHarness.projection.profile.Item2;
             int height = buzzHarness.projection.profile.Item3;
@@ -259,7 +274,7 @@ static partial class Program
                 int p = (y * bw + x) * 4;
                 // Only bright book pixels (all of RGB at least 160) are compared. Darker pixels
                 // are skipped, so they neither match nor fail.
-                if (M.Min(ownBook[p], M.Min(ownBook[p + 1], ownBook[p + 2])) < 160) continue;
+                if (Math.Min(ownBook[p], Math.Min(ownBook[p + 1], ownBook[p + 2])) < 160) continue;
                 bright++;
                 // Maps book pixel (x, y) to the screen through rect, an NDC rectangle: the left
                 // edge is (rect.Left + 1) * width / 2 and each book pixel spans rect.Width * width
@@ -279,7 +294,7 @@ static partial class Program
                     int sx = screenX + dx, sy = screenY + dy;
                     if (sx < 0 || sx >= width || sy < 0 || sy >= height) continue;
                     int q = (sy * width + sx) * 4;
-                    if (EQ.Range(0, 3).Max(c => M.Abs(nativeBook[q + c] - ownBook[p + c])) <= 55)
+                    if (EQ.Range(0, 3).Max(c => Math.Abs(nativeBook[q + c] - ownBook[p + c])) <= 55)
                     {
                         found = true;
                         break;
@@ -293,7 +308,7 @@ static partial class Program
         }
 
         internal bool MatchesCell(int cell) =>
-            MatchesNative(new C.Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * P, 155, VK_ESC));
+            MatchesNative(new System.Drawing.Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * P, 155, VK_ESC));
     }
 
     private sealed class FigureScenarioHarness
@@ -310,7 +325,7 @@ static partial class Program
             float seconds = EQ.DefaultIfEmpty(EQ.Select(sim.CaptureFigureActionStates(), action => action.Remaining), 0f).Max() + 1f;
             while (seconds > 0f)
             {
-                float step = M.Min(1f, seconds);
+                float step = Math.Min(1f, seconds);
                 advanceActions.Invoke(sim, [step]);
                 seconds -= step;
             }
@@ -416,7 +431,7 @@ static partial class Program
     {
         public int q;
         public HintPixel pixel;
-        internal int ChannelDelta(int c) => M.Abs(pixel.capture.hintFrame[q + c] - pixel.capture.hintImage[pixel.p + c]);
+        internal int ChannelDelta(int c) => Math.Abs(pixel.capture.hintFrame[q + c] - pixel.capture.hintImage[pixel.p + c]);
     }
 
     private sealed class ViewportHarness
@@ -432,7 +447,7 @@ static partial class Program
             scenario.renderer.SetCloudTimeForHarness(40);
             if (scenario.sim.LocalPlayers == 1)
                 scenario.renderer.RenderPass(a.surface, scenario.sim, hud, 0, 0, profile.Item2, profile.Item3,
-                    clearBackdrop: true, clearDepthCapture: true);
+                    clearTarget: true, isPrimaryViewport: true);
             else
             {
                 Camera mainCamera = scenario.sim.Camera;
@@ -465,8 +480,8 @@ static partial class Program
                         // Only the first viewport clears the backdrop and depth capture, so later
                         // viewports draw over it without erasing earlier ones.
                         scenario.renderer.RenderPass(a.surface, scenario.sim, hud, slot % cols * viewportWidth,
-                            slot / cols * viewportHeight, viewportWidth, viewportHeight, clearBackdrop: slot == 0,
-                            clearDepthCapture: slot == 0, viewportSlot: slot + 1);
+                            slot / cols * viewportHeight, viewportWidth, viewportHeight, clearTarget: slot == 0,
+                            isPrimaryViewport: slot == 0, splitPlayerIndex: slot + 1);
                     }
                 }
                 finally
@@ -489,7 +504,7 @@ static partial class Program
             if (target == null) return false;
             // Aim at the button's centre and map that screen point back through the
             // same screen-to-overlay conversion as a real cursor.
-            C.RectangleF cover = CenterRect(uiW, uiH, profile.Item2, profile.Item3);
+            System.Drawing.RectangleF cover = CenterRect(uiW, uiH, profile.Item2, profile.Item3);
             // This is the same NDC-to-screen mapping as the book comparison, applied to the
             // button's centre in overlay units of uiW by uiH.
             int screenX = (int)((cover.Left + 1f) * profile.Item2 / 2f +
@@ -509,7 +524,7 @@ static partial class Program
             return true;
         }
 
-        internal C.Rectangle ViewportFor(int slot)
+        internal System.Drawing.Rectangle ViewportFor(int slot)
         {
             int cols = scenario.sim.LocalPlayers == 4 ? 2 : 1;
             // This must match the layout in Capture, with slots numbered from 1. A single player
@@ -519,9 +534,9 @@ static partial class Program
                        profile.Item2 / cols, scenario.sim.LocalPlayers >= 2 ? profile.Item3 / 2 : profile.Item3);
         }
 
-        internal C.Rectangle HandBounds(int slot)
+        internal System.Drawing.Rectangle HandBounds(int slot)
         {
-            C.Rectangle viewport = ViewportFor(slot);
+            System.Drawing.Rectangle viewport = ViewportFor(slot);
             Camera camera = scenario.CameraFor(slot);
             Vector3 forward = camera.Forward;
             Vector3 right = camera.Right;
@@ -556,41 +571,41 @@ static partial class Program
                 Vector4 clip = Vector4.Transform(new Vector4(centre + offset, 1), viewProj);
                 float u = viewport.Left + (1 + clip.X / clip.W) * viewport.Width * .5f;
                 float v = viewport.Top + (1 - clip.Y / clip.W) * viewport.Height * .5f;
-                minU = M.Min(minU, u);
-                maxU = M.Max(maxU, u);
-                minV = M.Min(minV, v);
-                maxV = M.Max(maxV, v);
+                minU = Math.Min(minU, u);
+                maxU = Math.Max(maxU, u);
+                minV = Math.Min(minV, v);
+                maxV = Math.Max(maxV, v);
             }
             // A 3 px margin is added and the result is clipped to the slot's viewport.
-            return C.Rectangle.Intersect(viewport, C.Rectangle.FromLTRB(
+            return System.Drawing.Rectangle.Intersect(viewport, System.Drawing.Rectangle.FromLTRB(
                 (int)MF.Floor(minU) - 3, (int)MF.Floor(minV) - 3,
                 (int)MF.Ceiling(maxU) + 3, (int)MF.Ceiling(maxV) + 3));
         }
 
-        internal int CountChanged(byte[] rendered, byte[] empty, int slot, C.Rectangle? region = null)
+        internal int CountChanged(byte[] rendered, byte[] empty, int slot, System.Drawing.Rectangle? region = null)
         {
-            C.Rectangle viewport = ViewportFor(slot);
-            C.Rectangle bounds = region.HasValue ? C.Rectangle.Intersect(viewport, region.Value) : viewport;
+            System.Drawing.Rectangle viewport = ViewportFor(slot);
+            System.Drawing.Rectangle bounds = region.HasValue ? System.Drawing.Rectangle.Intersect(viewport, region.Value) : viewport;
             int changed = 0;
             for (int y = bounds.Top; y < bounds.Bottom; y++)
             for (int x = bounds.Left; x < bounds.Right; x++)
             {
                 int p = (y * profile.Item2 + x) * 4;
-                if (pixelDiffers(rendered, empty, p)) changed++;
+                if (bci(rendered, empty, p)) changed++;
             }
             return changed;
         }
 
-        internal void SaveHandProbe(byte[] rendered, byte[] empty, int slot, C.Rectangle hand, string name,
+        internal void SaveHandProbe(byte[] rendered, byte[] empty, int slot, System.Drawing.Rectangle hand, string name,
             ref scenarioEvidence a)
         {
-            C.Rectangle viewport = ViewportFor(slot);
+            System.Drawing.Rectangle viewport = ViewportFor(slot);
             byte[] marked = (byte[])rendered.Clone();
             for (int y = viewport.Top; y < viewport.Bottom; y++)
             for (int x = viewport.Left; x < viewport.Right; x++)
             {
                 int p = (y * profile.Item2 + x) * 4;
-                if (pixelDiffers(rendered, empty, p))
+                if (bci(rendered, empty, p))
                 {
                     // Changed pixels are painted red. The hand rectangle's border is drawn cyan
                     // after that, so it stays visible on top.
@@ -634,7 +649,7 @@ static partial class Program
     private sealed partial class FigureButtonHarness
     {
         public UiButton[] buttons;
-        public C.RectangleF modalRect;
+        public System.Drawing.RectangleF modalRect;
         public FigureSeriesHarness seriesHarness;
 
         internal bool HasSingleButton(int i) => buttons.Count(b => b.Label == Models.WorldFigureNames[i]) == 1;

@@ -18,6 +18,20 @@ namespace ValteTor.Game;
 internal static partial class Program {
     private sealed partial class VehicleShotScope
     {
+        public Simulation sim;
+        public World world;
+        public BrickRealTownPlan.Building[] plan;
+        public IReadOnlyDictionary<string, World.RealTownVehicle[]> models;
+        public Action<string> gameShot;
+
+        /// <summary>Runs the given number of frames at 30 per second with the same input.</summary>
+        internal void ezu(int frames, FrameInput input)
+        {
+            input.HotbarSet = -1;
+            for (int i = 0; i < frames; i++)
+                sim.Update(input, 1f / 30f);
+        }
+
         internal IEnumerable<string> FlyingVehicleKeys(IGrouping<string, (string Model, int Index)> g)
         {
             return from x in models[g.Key].Select((World.RealTownVehicle v, int i) => (Vehicle: v, Index: i))
@@ -33,7 +47,7 @@ internal static partial class Program {
             {
                 if (c.Vehicle < src.Length)
                 {
-                    return src[c.Vehicle].Kind == World.RealTownVehicleKind.Glider && !src[c.Vehicle].Parked;
+                    return src[c.Vehicle].Kind == World.RealTownVehicle.Plane && !src[c.Vehicle].Parked;
                 }
                 return false;
             }
@@ -219,7 +233,7 @@ internal static partial class Program {
                 renderer.SetCloudTimeForHarness(40f);
                 // The cloud time is fixed before each pass so both frames and repeated runs give
                 // the same sky.
-                renderer.RenderPass(surface, sim, persistChunkDeltas: true, 0, 0, width, height, markInteraction: true, renderMenus: true, 1);
+                renderer.RenderPass(surface, sim, hud: true, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true, 1);
             }
             byte[] result = surface.Capture();
             Program.SaveRgbaAsPng(result, width, height, Path.Combine(folder, "hal-" + name + ".png"));
@@ -478,7 +492,7 @@ internal static partial class Program {
             for (int i = 0; i < 2; i++)
             {
                 a.renderer.SetCloudTimeForHarness(40f);
-                a.renderer.RenderPass(surface, sim, persistChunkDeltas: true, 0, 0, b.profile.Item2, b.profile.Item3, markInteraction: true, renderMenus: true, 1);
+                a.renderer.RenderPass(surface, sim, hud: true, 0, 0, b.profile.Item2, b.profile.Item3, clearTarget: true, isPrimaryViewport: true, 1);
             }
             byte[] array = surface.Capture();
             Program.SaveRgbaAsPng(array, b.profile.Item2, b.profile.Item3, Path.Combine(folder, file + ".png"));
@@ -489,7 +503,7 @@ internal static partial class Program {
             if (text != null)
             {
                 bool flag = UiRouter.Active(sim) == ScreenId.None;
-                bool flag2 = a.renderer.LastInteractHintRectNdc.XMax > a.renderer.LastInteractHintRectNdc.XMin;
+                bool flag2 = a.renderer.LastInteractHintRectNdc.X1 > a.renderer.LastInteractHintRectNdc.X0;
                 // With no menu open the hint rectangle must be non-empty; with a menu open it must
                 // be empty. A zero-width rectangle means it was not drawn.
                 results.Check(flag2 == flag, b.profile.Item1 + "/" + file + ((!flag) ? "/world-context-hint-correctly-hidden-under-menu" : "/persistent-real-context-hint-drawn"));

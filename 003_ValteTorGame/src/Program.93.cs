@@ -3,9 +3,7 @@ using System.Diagnostics;
 using ValteTor.Common;
 using ValteTor.Common.Browser;
 using ValteTor.Core;
-using ValteTor.Core.Editor;
 using ValteTor.Render;
-using ValteTor.Render.Server;
 using NAudio.Wave;
 using System.IO.Compression;
 using System.Text.Json;
@@ -13,8 +11,6 @@ using System.Numerics;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using static ValteTor.Core.BlockType;
-using static ValteTor.Core.ServerProtocol;
-using static ValteTor.Game.Native;
 
 namespace ValteTor.Game;
 
@@ -22,6 +18,19 @@ internal static partial class Program
 {
     private sealed partial class lj
     {
+        public Simulation sim;
+        public World world;
+        public RealTownPack pack;
+        public RealTownPack.Model cad;
+        public World.RealTownRide source;
+        public World.RealTownRideCar carSource;
+        public BrickRealTownPlan.ImportedTrainDefinition spec;
+        public (string modelId, string partner) fcn;
+        public int building;
+        public int partnerBuilding;
+        public int carIndex;
+        public int seatIndex;
+
         internal bool fcs(World.RealTownRideCarPose c)
         { return c.Building == partnerBuilding; }
 
@@ -97,7 +106,7 @@ internal static partial class Program
             }
             // The pre-increment numbers files from 01 upward within one run.
             string name = $"{++b.ordinal:00}-{fcn.modelId}-{tag}.png";
-            Program.SaveRgbaAsPng(b.surface.Capture(), 1280, 720, Path.Combine(a.directory, name));
+            Program.SaveRgbaAsPng(b.surface.Capture(), 1280, 720, System.IO.Path.Combine(a.directory, name));
             return name;
         }
 
@@ -218,7 +227,7 @@ internal static partial class Program
                 viewerBlockRejections = screenRejected == 0, samples = diagnostics };
             // The diagnostics are written before the checks below, so the JSON exists even when
             // the test throws.
-            File.WriteAllText(Path.Combine(a.directory, fcn.modelId + "-outside-visibility.json"),
+            File.WriteAllText(System.IO.Path.Combine(a.directory, fcn.modelId + "-outside-visibility.json"),
                 JsonSerializer.Serialize(result, a.json));
             if (diagnostics.Count == 0)
             {
@@ -447,11 +456,11 @@ internal static partial class Program
             for (int i = 0; i < 2; i++)
             {
                 a.renderer.SetCloudTimeForHarness(40);
-                a.renderer.RenderPass(surface, sim, firstPerson: true, 0, 0, b.profile.Item2,
-                    b.profile.Item3, eyeCenteredFirstPerson: true, drawOverlays: true, 0);
+                a.renderer.RenderPass(surface, sim, hud: true, 0, 0, b.profile.Item2,
+                    b.profile.Item3, clearTarget: true, isPrimaryViewport: true, 0);
             }
             byte[] pixels = surface.Capture();
-            Program.SaveRgbaAsPng(pixels, b.profile.Item2, b.profile.Item3, Path.Combine(folder, name + ".png"));
+            Program.SaveRgbaAsPng(pixels, b.profile.Item2, b.profile.Item3, System.IO.Path.Combine(folder, name + ".png"));
             return pixels;
         }
 
@@ -502,7 +511,7 @@ internal static partial class Program
                 sim.Target.Z == 206, scope + "/real-switch-ray", ref a);
             // Clicks only when the block state differs from the requested one, so a repeated call
             // does not toggle it back.
-            if ((sim.World.Get(205, 41, 206) == Switch) != on)
+            if ((sim.World.Get(205, 41, 206) == SchakelaarAan) != on)
             {
                 Program.bdm(Program.TryHandleWorldUseClick(sim, false, false), scope + "/normal-rightclick-switch", ref a);
             }
@@ -511,7 +520,7 @@ internal static partial class Program
             {
                 sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60);
             }
-            Program.bdm(sim.World.Get(205, 41, 206) == (on ? Switch : SwitchOff),
+            Program.bdm(sim.World.Get(205, 41, 206) == (on ? SchakelaarAan : Schakelaar),
                 scope + "/switch-really-" + (on ? "on" : "off"), ref a);
             Program.bdm(fdm().Powered == on, scope + "/receiver-follows-switch-within-one-normal-scan/" +
                 Program.CircuitDeviceStatus(fdm()), ref a);
@@ -559,7 +568,7 @@ internal static partial class Program
             sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 1f / 60);
             Program.bdm(sim.TryGetCircuitDevice(208, 41, 208, out var built) && built.Kind == kind, scope +
                 "/normal-rightclick-build/" + sim.LastCraft, ref a);
-            sim.World.Set(205, 41, 206, SwitchOff);
+            sim.World.Set(205, 41, 206, Schakelaar);
             Program.bdm(sim.TrySetCircuitRange(205, 41, 206, 18), scope + "/real-switch-range", ref a);
             sim.RequestCircuitRefresh();
         }
@@ -574,7 +583,7 @@ internal static partial class Program
             UiRouter.ResumeGameplay(sim);
             sim.Update(new FrameInput { ToggleBlockBook = true, HotbarSet = -1 }, 1 / 60f);
             sim.SetBlockBookFilter(2);
-            int catalogIndex = Program.BuildBookCatalog(2, WorldEdition.Legacy)
+            int catalogIndex = Program.BuildBookCatalog(2, sim.Edition)
                 .FindIndex(i => PlaceableRegistry.All[i].IsBlock &&
                     PlaceableRegistry.All[i].Block == block);
             Program.bdm(catalogIndex >= 0, scope + "/real-interactive-book-contains/" + block,
@@ -587,7 +596,7 @@ internal static partial class Program
                 out int bw, out int bh);
             b.renderer.SetBlockBookImage(book, bw, bh);
             fdq("automation-book-" + block, null, ref b, ref c);
-            string card = Program.BuildBookDisplayName(new Placeable(block), WorldEdition.Legacy);
+            string card = Program.BuildBookDisplayName(new Placeable(block), sim.Edition);
             Program.bdm(fdr(card, scope, ref a, ref c) && sim.Selected.IsBlock &&
                 sim.Selected.Block == block, scope + "/real-book-card-selects/" + card, ref a);
         }

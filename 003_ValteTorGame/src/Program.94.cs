@@ -382,7 +382,7 @@ namespace ValteTor.Game
                 // afterwards, so running out of frames logs a failure instead of throwing.
                 while (!until() && frames++ < limit)
                 {
-                    FrameInput input = bdx(sim, local, target);
+                    FrameInput input = JumpTo(sim, local, target);
                     Step(local == 1 ? input : bds(), local == 2 ? input : bds());
                 }
                 log.Check(until(), "local/ordinary-movement-reaches-goal/P" + local);
@@ -674,6 +674,15 @@ namespace ValteTor.Game
             {
                 return server.ConnectedCount == 0;
             }
+        }
+
+        private static void bek(bool ok, string name, ref mn shots)
+        {
+            shots.checks++;
+            if (!ok) shots.failures++;
+            string line = name + ": " + (ok ? "OK" : "FAIL");
+            shots.report.AppendLine(line);
+            Console.WriteLine(line);
         }
 
         private sealed class ShotCamera

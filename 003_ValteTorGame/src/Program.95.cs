@@ -619,17 +619,17 @@ namespace ValteTor.Game
             internal int fif(string name)
             {
                 // Returns the first actor with that name, or −1 when none has it.
-                return Enumerable.Range(0, actors).FirstOrDefault(i => world.TownLifeActorState(i).Actor.Name == name, -1);
+                return Enumerable.Range(0, actors).FirstOrDefault(i => world.TownLifeActorState(i).Item1.Name == name, -1);
             }
 
             internal bool fig(int i)
             {
-                return world.TownLifeActorState(i).Actor.Role == global::ValteTor.Core.TownLifeRole.Resident;
+                return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Resident;
             }
 
             internal Vector3 fih(int i)
             {
-                return world.TownLifeActorState(i).Position;
+                return world.TownLifeActorState(i).Item2;
             }
 
             /// <summary>
@@ -639,7 +639,7 @@ namespace ValteTor.Game
             /// </summary>
             internal void fii(int index, float distance, float side = 0)
             {
-                Vector3 position = world.TownLifeActorState(index).Position, away = position, blockedAway = position;
+                Vector3 position = world.TownLifeActorState(index).Item2, away = position, blockedAway = position;
                 bool found = false, fallback = false;
                 foreach (float ideal in new[] { distance, distance * .8f, distance * 1.25f })
                     for (int step = 0; step < 16 && !found; step++)
@@ -684,57 +684,57 @@ namespace ValteTor.Game
                 // Because is binds tighter than &&, this reads as role in {Resident, Visitor},
                 // lane empty or "square", not an errand giver, not seated, and not standing on a
                 // drivable vehicle.
-                return (state.Actor.Role is global::ValteTor.Core.TownLifeRole.Resident or global::ValteTor.Core.TownLifeRole.Visitor) && state.Actor.Lane is "" or "square" && !Simulation.IsTownErrandGiver(state.Actor.Name) && !world.TownLifeActorState(i).Seated && !world.TryFindDrivableRealTownVehicle(world.TownLifeActorState(i).Position, out _, out _, out _);
+                return (state.Item1.Role is global::ValteTor.Core.TownLifeRole.Resident or global::ValteTor.Core.TownLifeRole.Visitor) && state.Item1.Lane is "" or "square" && !Simulation.IsTownErrandGiver(state.Item1.Name) && !world.TownLifeActorState(i).Item3 && !world.TryFindDrivableRealTownVehicle(world.TownLifeActorState(i).Item2, out _, out _, out _);
             }
 
             internal bool fik(int i)
             {
                 // Tests bit 2, value 4, of the actor's flags.
-                return (world.TownLifeActorState(i).Flags & 4) != 0;
+                return (world.TownLifeActorState(i).Item4 & 4) != 0;
             }
 
             internal bool fil(int i)
             {
-                return world.TownLifeActorState(i).Actor.Role == global::ValteTor.Core.TownLifeRole.Holiday;
+                return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Holiday;
             }
 
             internal bool fim(int i)
             {
                 var state = world.TownLifeActorState(i);
-                return state.Actor.Role == global::ValteTor.Core.TownLifeRole.Worker && !state.Seated;
+                return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Worker && !state.Item3;
             }
 
             internal bool fin(int i)
             {
-                return world.TownLifeActorState(i).Actor.Role == global::ValteTor.Core.TownLifeRole.Watcher;
+                return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Watcher;
             }
 
             internal bool fio(int i)
             {
                 var state = world.TownLifeActorState(i);
                 // Matches a watcher within 3.5 units of the player.
-                return state.Actor.Role == global::ValteTor.Core.TownLifeRole.Watcher && Vector3.Distance(state.Position, fid.sim.Player.Position) < 3.5f;
+                return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Watcher && Vector3.Distance(state.Item2, fid.sim.Player.Position) < 3.5f;
             }
 
             internal bool fip(int i)
             {
-                return world.TownLifeActorState(i).Actor.Role == global::ValteTor.Core.TownLifeRole.Bell;
+                return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Bell;
             }
 
             internal bool fiq(int i)
             {
-                return world.TownLifeActorState(i).Seated;
+                return world.TownLifeActorState(i).Item3;
             }
 
             internal bool fir(int i)
             {
-                return !world.TownLifeActorState(i).Seated;
+                return !world.TownLifeActorState(i).Item3;
             }
 
             internal bool fis(int i)
             {
                 var state = world.TownLifeActorState(i);
-                return state.Actor.Role == global::ValteTor.Core.TownLifeRole.Trio && state.Actor.Job == "sit";
+                return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Trio && state.Item1.Job == "sit";
             }
         }
 

@@ -7,8 +7,8 @@ internal static partial class Program
 {
     private static void RealTownJoinProof(Simulation sim, Action<Vector3, float> place, Action<bool, string> check)
     {
-        var plan = BrickRealTownPlan.Buildings();
-        var vehicles = World.RealTownVehicles;
+        var plan = BrickRealTownPlan.Buildings;
+        var vehicles = World.RealTownModelVehicles!;
         // Zero means the camera's turn direction has not been measured yet; it is measured once
         // and reused by later cases.
         var yawSign = 0f;
@@ -23,15 +23,15 @@ internal static partial class Program
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)minX - 24, BrickRealTownPlan.OriginZ + (int)minZ - 24, BrickRealTownPlan.OriginX + (int)maxX + 24, BrickRealTownPlan.OriginZ + (int)maxZ + 24);
             // The start is lifted half a metre above the given height so the player settles onto
             // the ground rather than spawning inside it.
-            var start = Pt(points[0], startY + 0.5f);
-            place(start, Bearing(start, Pt(points[1], startY)));
+            var start = RoutePoint(points[0], startY + 0.5f);
+            place(start, RouteHeading(start, RoutePoint(points[1], startY)));
             for (var i = 0; i < BuildBookMaterialsPerPage; i++) sim.Update(new(), 1f / 30f);
             // Each case reads the camera's own response to a turn instead of assuming one.
             if (yawSign == 0)
             {
                 var before = sim.Camera.Yaw;
                 sim.Update(new() { LookYaw = .2f }, 1f / 30f);
-                var response = AngleDiff(sim.Camera.Yaw - before);
+                var response = RouteWrap(sim.Camera.Yaw - before);
                 // A response under 0.05 rad is treated as no reading and defaults to a positive
                 // sign.
                 yawSign = MathF.Abs(response) > .05f ? MathF.Sign(response) : 1f;
@@ -40,23 +40,23 @@ internal static partial class Program
             for (var i = 1; i < points.Length; i++) length += Vector2.Distance(new(points[i - 1].x, points[i - 1].z), new(points[i].x, points[i].z));
             // The frame budget is the route length at 4.5 m/s, 30 frames per second, with 80%
             // slack; a 420 m route gets 5040 frames before the added constant.
-            var frames = (int)(length / 4.5f * 30f * 1.8f) + Brickiness;
+            var frames = (int)(length / 4.5f * 30f * 1.8f) + K;
             var target = 1;
             var parted = 0;
             var strafes = 0;
             var arrived = false;
             var swam = false;
             var stalled = sim.Player.Position;
-            var finish = Pt(points[^1], 0f);
+            var finish = RoutePoint(points[^1], 0f);
             // Every 30 frames the player is checked for progress; under 0.15 m of movement counts
             // as stalled.
             for (var i = 0; i < frames && !arrived; i++)
             {
                 var at = sim.Player.Position;
                 // Advance to the next waypoint as it passes rather than chasing one that keeps receding around the bend.
-                while (target < points.Length - 1 && Dist(at, Pt(points[target], 0f)) < 1.2f) target++;
-                if (Dist(at, finish) < 1.2f) { arrived = true; break; }
-                var turn = AngleDiff(Bearing(at, Pt(points[target], 0f)) - sim.Camera.Yaw);
+                while (target < points.Length - 1 && RouteDistance(at, RoutePoint(points[target], 0f)) < 1.2f) target++;
+                if (RouteDistance(at, finish) < 1.2f) { arrived = true; break; }
+                var turn = RouteWrap(RouteHeading(at, RoutePoint(points[target], 0f)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {
                     MoveF = MathF.Abs(turn) < .7f ? 1 : 0,
@@ -97,16 +97,33 @@ internal static partial class Program
         JoinCase("the reverse loop Havenrand", 5.7f, ring[6..]);
         JoinCase("the serpent the sides curve the other way on", -106f, [(-160f, -142f), (-160f, -120f), (-190f, -120f), (-260f, -120f), (-190f, -120f), (-80f, -120f), (-50f, -120f), (-20f, -120f), (50f, -120f), (90f, -120f), (125f, -150f), (125f, -190f), (160f, -200f), (200f, -190f), (200f, -150f), (165f, -120f), (125f, -120f), (90f, -120f), (0f, -120f), (-120f, -120f), (-160f, -142f)]);
 
-        DriveJoinCase("a bus from the east", c => plan[c.Building].Model == "veh-bus-geel" && c.Position.X is > 790 and < 850 && c.Position.Z is < -224 and > -230 && MathF.Sin(c.Yaw) > .9f, new(850, -227), p => BrickRealTownPlan.RealTownRoadPath(1, p, "veh-bus-geel"));
-        DriveJoinCase("the Havenrand shuttle from the east", c => c.Position.X is > 25 and < 48 && c.Position.Z is > 211 and < 214.5f && MathF.Sin(c.Yaw) > .9f && vehicles[plan[c.Building].Model][c.Vehicle].Kind == 0 && vehicles[plan[c.Building].Model][c.Vehicle].Size.Z <= 2.5f && vehicles[plan[c.Building].Model][c.Vehicle].Size.X <= 7f, new(48, 213), p => BrickRealTownPlan.RealTownRoadPath(1, p, "veh-bus-geel"));
+        DriveJoinCase("a bus from the east", c => plan[c.Building].Model == "veh-bus-geel" && c.Position.X is > 790 and < 850 && c.Position.Z is < -224 and > -230 && MathF.Sin(c.Yaw) > .9f, new(850, -227), p => StreetRoute(1, p));
+        DriveJoinCase("the Havenrand shuttle from the east", c => c.Position.X is > 25 and < 48 && c.Position.Z is > 211 and < 214.5f && MathF.Sin(c.Yaw) > .9f && vehicles[plan[c.Building].Model][c.Vehicle].Kind == 0 && vehicles[plan[c.Building].Model][c.Vehicle].Size.Z <= 2.5f && vehicles[plan[c.Building].Model][c.Vehicle].Size.X <= 7f, new(48, 213), p => StreetRoute(1, p));
 
         static Vector2 Flat(Vector3 v) => new(v.X, v.Z);
+        // The road ahead along a street's traffic loop, in town coordinates: the lane and the
+        // distance along the loop whose pose lies nearest the start are searched for, then the
+        // loop is sampled every 4 m for the next 240 m.
+        static Vector2[] StreetRoute(int street, Vector2 from)
+        {
+            float bestLane = 4f, bestDistance = 0f, best = float.MaxValue;
+            for (var lane = 1f; lane <= 12f; lane += .25f)
+                for (var d = 0f; d < 4000f; d += 1f)
+                {
+                    var pose = World.RealTownLoopPose(street, lane, d).Item1;
+                    var gap = Vector2.DistanceSquared(pose, from);
+                    if (gap < best) { best = gap; bestLane = lane; bestDistance = d; }
+                    // Once the lap has come round to its start again, the rest repeats it.
+                    if (d > 8f && Vector2.DistanceSquared(pose, World.RealTownLoopPose(street, lane, 0f).Item1) < .25f) break;
+                }
+            return Enumerable.Range(1, 60).Select(i => World.RealTownLoopPose(street, bestLane, bestDistance + i * 4f).Item1).ToArray();
+        }
         void DriveJoinCase(string what, Func<World.RealTownCar, bool> candidate, Vector2 near, Func<Vector2, Vector2[]> route, bool freshTraffic = false)
         {
             var traffic = sim.World;
             if (freshTraffic)
             {
-                var fresh = new Simulation(94071, 128) { WelcomeOpen = false };
+                var fresh = new Simulation(94071, 128, 2) { WelcomeOpen = false };
                 fresh.EnablePlanetaryRoundWorld();
                 traffic = fresh.World;
             }

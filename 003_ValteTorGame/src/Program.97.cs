@@ -12,8 +12,24 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
+    /// <summary>
+    /// Reads a field or property of an object by name, public or not; the simulation's private
+    /// pose and seat records are checked this way.
+    /// </summary>
+    private static T ReadMember<T>(object source, string name)
+    {
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        var type = source.GetType();
+        object value = type.GetField(name, flags)?.GetValue(source)
+            ?? type.GetProperty(name, flags)?.GetValue(source)
+            ?? throw new MissingMemberException(type.Name, name);
+        return (T)value;
+    }
+
     private sealed partial class PersonContract
     {
+        public RealTownPack pack;
+
         /// <summary>
         /// Counts instances of the named part in the model indexed by riding.id; a ride that does
         /// not exist counts as zero without touching the pack.
@@ -527,7 +543,7 @@ internal static partial class Program
         internal string DescribeActor(int index)
         {
             return ActorName(index) + " stage " + Stage(index).ToString()
-                + (world.TownLifeActorState(index).Item3 ? " (in)" : " at " + FormatVector(world.TownLifeActorState(index).Item2));
+                + (world.TownLifeActorState(index).Item3 ? " (in)" : " at " + LocalText(world.TownLifeActorState(index).Item2));
         }
     }
 

@@ -23,6 +23,13 @@ internal static partial class Program
 {
     private sealed partial class HelpCardContext
     {
+        public Graphics g;
+        public Simulation simulation;
+        public int page;
+        public int columnWidth;
+        public int rowHeight;
+        public int cardIndex;
+
         /// <summary>
         /// Lays out one help card in a two-column grid and advances the shared card counter, so
         /// cards must be drawn in display order. Only cards with an action become clickable
@@ -213,7 +220,7 @@ internal static partial class Program
             }
             // A check passes only if the button was found, the active screen is gameplay, both
             // pointer flags are cleared, no free mouse is required, and the optional check holds.
-            bool ok = match != null && UiRouter.Active(sim) == UiRouter.Screen.Gameplay && !sim.PointerMode && !sim.PointerVisible && !RequiresFreeMouse(sim) && (actionApplied == null || actionApplied(sim));
+            bool ok = match != null && UiRouter.Active(sim) == ScreenId.None && !sim.PointerMode && !sim.PointerVisible && !RequiresFreeMouse(sim) && (actionApplied == null || actionApplied(sim));
             checkedActions++;
             if (!ok)
             {
@@ -441,10 +448,10 @@ internal static partial class Program
 
         internal void Heading(string title, int x, int y, string hint = null)
         {
-            PanelText(g, title, x, y, colW, 21f, bold: true);
+            PanelText(g, title, x, y, colW, 21f, heading: true);
             if (hint != null)
             {
-                PanelText(g, hint, x, y + 42, colW, 17f, bold: false, muted: true);
+                PanelText(g, hint, x, y + 42, colW, 17f, heading: false, muted: true);
             }
         }
 
@@ -680,6 +687,15 @@ internal static partial class Program
         }
     }
 
+    /// <summary>The middle value of the samples (the mean of the two middle ones for an even count).</summary>
+    private static double Median(List<double> values)
+    {
+        if (values.Count == 0) return double.NaN;
+        var sorted = values.OrderBy(v => v).ToList();
+        int middle = sorted.Count / 2;
+        return sorted.Count % 2 == 1 ? sorted[middle] : (sorted[middle - 1] + sorted[middle]) / 2.0;
+    }
+
     private sealed partial class LookHarness
     {
         public string fireModel;
@@ -749,7 +765,7 @@ internal static partial class Program
             // Renders three passes before capturing, so feedback and recorded state settle first.
             for (int j = 0; j < 3; j++)
             {
-                renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
             }
             SaveRgbaAsPng(surface.Capture(), width, height, Path.Combine(directory, name + ".png"));
             if (Environment.GetEnvironmentVariable("FUNCRAFT_LOOK_PIXEL_PAIR") == "1")
@@ -763,7 +779,7 @@ internal static partial class Program
                     renderer.PlanetarySpatialCulling = k == 1;
                     for (int l = 0; l < 2; l++)
                     {
-                        renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                        renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
                     }
                     frames[k] = surface.Capture();
                     SaveRgbaAsPng(frames[k], width, height, Path.Combine(directory, name + ((k == 1) ? "-culling-on.png" : "-culling-off.png")));
@@ -795,7 +811,7 @@ internal static partial class Program
                 // Restores the caller's culling setting and renders once more so the surface
                 // matches it again.
                 renderer.PlanetarySpatialCulling = cullingBefore;
-                renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
             }
             if (renderer.LastChurchQuads > 0)
             {
@@ -808,7 +824,7 @@ internal static partial class Program
                 long figureTicks = 0L;
                 for (int frame = 0; frame < frameCount; frame++)
                 {
-                    renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                    renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
                     surface.Capture();
                     packTicks += renderer.LastRealTownPackTicks;
                     figureTicks += renderer.LastRealTownFigureTicks;
@@ -823,12 +839,12 @@ internal static partial class Program
                 Stopwatch withoutTown = Stopwatch.StartNew();
                 for (int frame = 0; frame < frameCount; frame++)
                 {
-                    renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                    renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
                     surface.Capture();
                 }
                 withoutTown.Stop();
                 renderer.RealTownDrawDistance = drawDistanceBefore;
-                renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
                 if (renderer.LastChurchQuads > 0)
                 {
                     List<double> wallWith = new List<double>();
@@ -851,7 +867,7 @@ internal static partial class Program
                         Stopwatch roundWatch = Stopwatch.StartNew();
                         for (int frame = 0; frame < framesPerRound; frame++)
                         {
-                            renderer.RenderPass(surface, sim, withWorld: false, 0, 0, width, height, recordGeneration: true, withFeedback: true);
+                            renderer.RenderPass(surface, sim, hud: false, 0, 0, width, height, clearTarget: true, isPrimaryViewport: true);
                             surface.Capture();
                             if (lightOn)
                             {

@@ -15,6 +15,14 @@ internal static partial class Program
 {
     private sealed partial class we
     {
+        public Simulation sim;
+        public WorldRenderer renderer;
+        public OffscreenSurface surface;
+        public int width;
+        public int height;
+        public string directory;
+        public string only;
+
         internal bool fxh(string area)
         {
             // An empty filter lets every area through; otherwise a match in either direction
@@ -97,8 +105,8 @@ internal static partial class Program
             {
                 1 => fyb(set),
                 2 => fyd(set) && !fyb(set) && !fyc(set),
-                3 => Program.bin(set),
-                4 => !fyd(set) && !Program.bin(set),
+                3 => Program.IsFriendsSet(set),
+                4 => !fyd(set) && !Program.IsFriendsSet(set),
                 5 => fyc(set),
                 6 => set.Id.StartsWith("quality", StringComparison.Ordinal),
                 _ => true,

@@ -1,6 +1,4 @@
 using ValteTor.Core;
-using ValteTor.Platform;
-using FunCraft.Interop;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System;
@@ -13,8 +11,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text.Json;
 using ValteTor.Render;
-using FunCraft.Game.Systems;
-using Cpu = ValteTor.Render.D3D11Renderer;
 
 namespace ValteTor.Game;
 
@@ -229,9 +225,9 @@ internal static partial class Program
 
     static int RecipeIngredientGroup(Item item) => item switch
     {
-        Item.Hout or Item.Kant or Item.Stroom or Item.Wbank or Item.Sneeuw or Item.Koraal or Item.Ijs => 1,
-        Item.Titanium or Item.Goud or Item.Grafeen or Item.Diamond => 3,
-        Item.Koper or Item.Ader => 4,
+        Item.Hout or Item.Steen or Item.Zand or Item.Glas or Item.Baksteen or Item.Marmer or Item.Plank => 1,
+        Item.Smaragd or Item.Goud or Item.Robijn or Item.Diamant => 3,
+        Item.Taart or Item.Pompoen => 4,
         _ => 2
     };
 
@@ -267,15 +263,6 @@ internal static partial class Program
         return result;
     }
 
-    sealed class RecipePanelState
-    {
-        /// <summary>
-        /// Selected = -1 means no recipe is chosen.
-        /// </summary>
-        public int Filter = 0, Group = 0, Selected = -1;
-        public HashSet<int> RevealedHints = new();
-    }
-
     static void RecipeSelectFilter(Simulation sim, int? filter = null, int? group = null)
     {
         var state = RecipePanelStates.GetOrCreateValue(sim);
@@ -303,7 +290,7 @@ internal static partial class Program
         for (int i = 0; i < PlaceableRegistry.All.Count; i++)
         {
             var placeable = PlaceableRegistry.All[i];
-            if (!placeable.IsBlock || placeable.Block != BlockType.Workbench) continue;
+            if (!placeable.IsBlock || placeable.Block != BlockType.Werkbank) continue;
             sim.SelectFromBlockBook(i);
             UiRouter.ResumeGameplay(sim);
             sim.LastCraft = "Werkbank gekozen: plaats hem met rechtsklik, ga ernaast staan en druk C.";
@@ -321,6 +308,9 @@ internal static partial class Program
         if (singleLine) format.FormatFlags |= StringFormatFlags.NoWrap;
         g.DrawString(SafeUiText(text), font, brush, new RectangleF(x, y, width, height), format);
     }
+
+    /// <summary>The recipe book uses the fixed 760 px panel height; its last line ends at 746.</summary>
+    static int RecipesHeight() => 760;
 
     static byte[] BuildRecipesImage(Simulation sim, int w, int h, out int outW, out int outH)
     {
@@ -460,7 +450,7 @@ internal static partial class Program
             // Away from a workbench it offers to fetch one even if ingredients are missing.
             string action = !showHint ? "Toon recept-hint" : !sim.NearWerkbank ? "Pak een werkbank" : RecipeCanMake(sim, selected) ? "Combineren" : "Verzamel grondstoffen";
             DrawButton(g, sideX + 18, sideY + 298, sideW - 36, 44, action, true,
-                (s, _) => _ = ActivateRecipeToolScreen(s), 18);
+                (s, _) => ActivateRecipeToolScreen(s), 18);
         }
         else
         {
@@ -476,5 +466,44 @@ internal static partial class Program
         RecipeText(g, "Klik een recept · scroll om te bladeren · R sluit · Esc = terug",
             34, 714, w - 68, 32, 16, muted: true);
         return EindInfoScherm(ScreenId.Recipes, bmp, w, h);
+
+        // Page buttons below the list; paging wraps and follows the recipe count drawn here.
+        void PagerButton(int x, string label, int delta)
+        {
+            DrawButton(g, x, pagerY, 170, 56, label, false, (s, _) =>
+            {
+                s.RecipePage = UiPagination.Move(s.RecipePage, delta, recipes.Count, perPage);
+                s.RecipesDirty = true;
+            }, 18);
+            _infoButtons[^1].PageDelta = delta;
+        }
+    }
+
+    /// <summary>
+    /// The detail panel's action for the selected recipe, in the order the panel explains it: show
+    /// the hint, fetch a workbench, open the combine screen with both ingredients, or open the
+    /// materials book to collect what is missing. False when no recipe is selected.
+    /// </summary>
+    static bool ActivateRecipeToolScreen(Simulation sim)
+    {
+        var state = RecipePanelStates.GetOrCreateValue(sim);
+        int selected = state.Selected;
+        if (selected < 0 || !RecipeBook.IngredientsOf(selected, out Item first, out Item second)) return false;
+        if (!sim.Discovered.Contains(selected) && state.RevealedHints.Add(selected))
+        {
+            sim.RecipesDirty = true;
+            return true;
+        }
+        if (!sim.NearWerkbank) RecipeTakeWorkbench(sim);
+        else if (RecipeCanMake(sim, selected))
+        {
+            sim.CraftPickerA = (int)first;
+            sim.CraftPickerB = (int)second;
+            sim.RecipesOpen = false;
+            sim.CraftPickerOpen = true;
+            sim.CraftPickerDirty = true;
+        }
+        else RecipeOpenMaterials(sim);
+        return true;
     }
 }

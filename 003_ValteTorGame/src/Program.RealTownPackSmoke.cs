@@ -239,7 +239,7 @@ internal static partial class Program
         int horses = RealTownModelVehicles
                         is { } onModels
             && onModels.TryGetValue("vrienden-manege", out RealTownVehicle[]? gear)
-                ? gear.Count(v => v.Kind == RealTownModelJson.Horse) : 0;
+                ? gear.Count(v => v.Kind == RealTownVehicle.Horse) : 0;
         check(horses >= 3, $"friends/the riding centre has {horses} horses to ride");
 
         // De ambulance rijdt: meer dan vijf meter van waar hij stond
@@ -273,12 +273,12 @@ internal static partial class Program
             && oc.TryGetValue("vrienden-camper", out RealTownVehicle[]? c2) ? c2 : [];
         int campBuilding = Array.FindIndex(plan, b => b.Model == "vrienden-camper");
         check(campBuilding >= 0 && onCamp.Length == 1
-              && onCamp[0].Kind == RealTownModelJson.Car && onCamp[0].Parked
+              && onCamp[0].Kind == RealTownVehicle.Car && onCamp[0].Parked
               && RealTownVehicleName(campBuilding, onCamp[0]) == "de camper",
               "friends/Mia's camper stands at the campsite, ready to drive");
 
         // --- helpers ---
-        static bool IsAmbulance(RealTownCar car) => car.Model == "vrienden-ambulance";
+        static bool IsAmbulance(RealTownCar car) => car.Building >= 0 && BrickRealTownPlan.Buildings[car.Building].Model == "vrienden-ambulance";
 
         // Searches only the actors picked as Friends; -1 means not found, and each scene above is
         // then skipped.

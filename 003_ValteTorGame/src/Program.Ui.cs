@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using ValteTor.Core;
-using ValteTor.Core.Weather;
 using ValteTor.Render;
 using ValteTor.Ui;
 
@@ -10,12 +9,6 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    /// <summary>
-    /// Per-simulation page numbers kept outside Simulation; the weak table lets an entry go away
-    /// with its Simulation, and GetOrCreateValue makes a fresh state on first use.
-    /// </summary>
-    private static readonly ConditionalWeakTable<Simulation, PanelState> PanelStates = new();
-
     /// <summary>Every craftable material with its count, ordered by name so
     /// choices stay predictable while the player works (Program.Ui).</summary>
     private static List<(int id, int count)> InventoryMaterials(Dictionary<int, int> inventory) =>
@@ -79,7 +72,7 @@ internal static partial class Program
             // Slice clamps the stored page into range, and the clamped page is written back. This
             // matters when the material list shrinks after crafting: the panel should not stay on
             // a page that no longer exists.
-            var page = UiPagination.Slice(materials.Count, state.CraftPage, 12);
+            (int Page, int Pages, int Start, int Count) page = UiPagination.Slice(materials.Count, state.CraftPage, 12);
             state.CraftPage = page.Page;
             // The detail column is 340 wide, right-aligned with a 32-pixel margin. For example, w
             // = 1280 gives rightX = 908 and detailX = 852, so each of the 3 material cards is (852
@@ -202,7 +195,7 @@ internal static partial class Program
             var paging = PanelStates.GetOrCreateValue(sim);
             // Both columns share one page number. The page count follows the longer list, 6 rows
             // per page; the shorter column stops early.
-            var slice = UiPagination.Slice(
+            (int Page, int Pages, int Start, int Count) slice = UiPagination.Slice(
                 Math.Max(myItems.Count, chestItems.Count),
                 paging.ChestPage, 6);
             paging.ChestPage = slice.Page;
@@ -221,7 +214,7 @@ internal static partial class Program
                     HudPanel(g, x, y, cardW, cardH, Color.FromArgb(130, 150, 181, 218));
                     string name = CraftingDb.ItemNames[id];
                     int nameW = cardW - 180;
-                    PanelText(g, name, x + 12, y + 13, nameW, 18f, bold: true);
+                    PanelText(g, name, x + 12, y + 13, nameW, 18f, heading: true);
                     // The count sits at the left edge in the bag column and at the right edge in
                     // the chest column, so the move buttons stay on the side facing the other
                     // column.
@@ -230,16 +223,16 @@ internal static partial class Program
                     DrawIconButton(g, btnX, y + 10, 32, 32, mine ? IconGlyph.ChestOut : IconGlyph.ChestIn,
                         mine ? "←" : "→", mine ? "Opslaan in " + sim.OpenStorageName.ToLowerInvariant() : "Meenemen", !mine,
                         mine
-                            ? (s, _) => s.ChestDeposit(id, 1)
-                            : (s, _) => s.ChestWithdraw(id, 1));
+                            ? (s, _) => s.ChestDepositOne(id)
+                            : (s, _) => s.ChestWithdrawOne(id));
                     // In the chest column this button takes up to 10 at once, for example min(10,
                     // 4) = 4. In the bag column it stays 1, the same as the single button.
                     var qty = mine ? 1 : Math.Min(10, count);
                     DrawIconButton(g, btnX + 37, y + 10, 32, 32, mine ? IconGlyph.ChestOut : IconGlyph.ChestIn,
                         mine ? $"{qty}" : $"{qty}", mine ? "Stapel opslaan" : "Stapel meenemen", !mine,
                         mine
-                            ? (s, _) => s.ChestDeposit(id, qty)
-                            : (s, _) => s.ChestWithdraw(id, qty));
+                            ? (s, _) => { for (int n = 0; n < qty; n++) s.ChestDepositOne(id); }
+                            : (s, _) => { for (int n = 0; n < qty; n++) s.ChestWithdrawOne(id); });
                 }
             }
             column(myItems, leftX, true);
@@ -262,6 +255,32 @@ internal static partial class Program
         }
     }
 
+    /// <summary>
+    /// A small square button: its text in the middle and a chest glyph in the lower corner, with
+    /// the arrow pointing out of or into the chest. The button is registered under label, so the
+    /// router, focus and tests read a real name rather than the arrow.
+    /// </summary>
+    private static void DrawIconButton(Graphics g, int x, int y, int w, int h, IconGlyph glyph, string text, string label,
+        bool accent, Action<Simulation, Settings> action)
+    {
+        FillRoundedRect(g, accent ? KitHudColour("accent", Color.FromArgb(255, 255, 205, 108), 200) : KitHudColour("tile", Color.FromArgb(230, 42, 52, 80)), x, y, w, h, 8);
+        DrawRoundedRect(g, accent ? HudAccent : HudEdge, 1, x, y, w, h, 8);
+        Color ink = accent ? Color.FromArgb(255, 30, 24, 12) : HudText;
+        using (var font = new Font(EmojiFontFamily, h * 0.36f, FontStyle.Bold))
+        using (var brush = new SolidBrush(ink))
+        using (var centered = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap })
+            g.DrawString(SafeUiText(text), font, brush, new RectangleF(x, y - h * 0.08f, w, h * 0.8f), centered);
+        // The chest: a 10x6 box in the lower right corner with an arrow above it.
+        using var pen = new Pen(ink, 1.5f);
+        float bx = x + w - 13, by = y + h - 9;
+        g.DrawRectangle(pen, bx, by, 10, 6);
+        float ax = bx + 5, top = by - 7, bottom = by - 1;
+        g.DrawLine(pen, ax, top, ax, bottom);
+        if (glyph == IconGlyph.ChestOut) { g.DrawLine(pen, ax - 2.5f, top + 2.5f, ax, top); g.DrawLine(pen, ax + 2.5f, top + 2.5f, ax, top); }
+        else { g.DrawLine(pen, ax - 2.5f, bottom - 2.5f, ax, bottom); g.DrawLine(pen, ax + 2.5f, bottom - 2.5f, ax, bottom); }
+        (_knopDoel ?? _chestButtons).Add(new UiButton { Rect = new Rectangle(x, y, w, h), Label = SafeUiText(label), Tooltip = SafeUiText(label), LabelFontPt = 12f, OnClick = action });
+    }
+
     private static UiKitData Kit => UiKit.Data;
 
     private static Color KitHudColour(string name, Color fallback, int? alpha = null)
@@ -279,11 +298,11 @@ internal static partial class Program
         Kit.Themes[Math.Clamp(settings?.UiTheme ?? 0, 0, Kit.Themes.Count - 1)];
     private static bool KitCondition(Simulation sim, string condition) => condition switch
     {
-        "parts" => sim.Edition == WorldEdition.FigureWorld,
+        "parts" => sim.Edition == WorldEdition.Parts,
         "animals" => sim.EditionRules.AllowOrdinaryAnimals,
         "lan" => !sim.LanClientActive || sim.LanHostActive,
         "figureWorld" => true,
-        "streetLife" => sim.World is { } w && w.CustomLandscape && sim.Edition == WorldEdition.FigureWorld,
+        "streetLife" => sim.World is { } w && w.CustomLandscape && sim.Edition == WorldEdition.Parts,
         "christmas" => KitChristmasAvailable,
         _ => false
     };
@@ -296,8 +315,8 @@ internal static partial class Program
     /// <summary>The id of the world being played: the legacy world, the bay area or the large world.</summary>
     private static string KitCurrentWorldId(Simulation sim) => sim.Edition switch
     {
-        WorldEdition.Default => "legacy",
-        WorldEdition.FigureWorld => sim.World.CustomLandscape ? "bay-area" : "large-world",
+        WorldEdition.Classic => "legacy",
+        WorldEdition.Parts => sim.World.CustomLandscape ? "bay-area" : "large-world",
         _ => ""
     };
 

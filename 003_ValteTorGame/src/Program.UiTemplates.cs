@@ -78,7 +78,7 @@ internal static partial class Program
             for (int localIndex = 0; localIndex < countOnPage; localIndex++)
             {
                 int selected = firstGame + localIndex;
-                var item = games[selected];
+                (string naam, string uitleg, Action<Simulation> start, bool deltaDuringLan) item = games[selected];
                 string progress = selected == activeIndex ? "Nu actief · klik voor regels en bediening"
                                : item.deltaDuringLan ? "2 spelers nodig · splitscreen of LAN"
                                : sim.LanClientActive || sim.LanHostActive ? "Samen via LAN · klik voor uitleg"
@@ -101,7 +101,7 @@ internal static partial class Program
                     });
             }
 
-            var chosen = games[state.Selected];
+            (string naam, string uitleg, Action<Simulation> start, bool deltaDuringLan) chosen = games[state.Selected];
             bool chosenActive = state.Selected == activeIndex && sim.AnyMiniGameActive;
             // A stored start failure belongs to the game that was selected when it happened. Once
             // another game is selected, or the chosen game is already running, the old message is
@@ -198,7 +198,7 @@ internal static partial class Program
         else
         {
             Simulation.PointOfInterest active = default;
-            bool hasActive = sim.TryGetActiveActionTarget(ref active);
+            bool hasActive = sim.TryGetActiveActionTarget(out active);
             bool hasChoiceFailure = !string.IsNullOrWhiteSpace(sim.GamesChoiceFailureMessage);
             HudPanel(g, VK_SPACE, 204, w - 64, 106, hasChoiceFailure ? Color.FromArgb(255, 248, 186, 104)
                 : hasActive ? HudAccent : Color.FromArgb(120, 122, 192, 219));
@@ -356,6 +356,246 @@ internal static partial class Program
         return EindInfoScherm(ScreenId.Collection, bmp, w, h);
     }
 
+    /// <summary>Opens the collection book on the figure album.</summary>
+    private static void OpenFigureAlbum(Simulation sim)
+    {
+        PanelStates.GetOrCreateValue(sim).FigureAlbum = true;
+        sim.CollectionOpen = true;
+        sim.CollectionDirty = true;
+        UiRouter.EnforceExclusive(sim);
+    }
+
+    /// <summary>
+    /// Shows another saving card. The figure chosen on the card being left is remembered, and the
+    /// new card shows its own remembered figure, or its first one.
+    /// </summary>
+    private static void SelectFigureAlbumSeries(Simulation sim, FigureSeries series)
+    {
+        var state = PanelStates.GetOrCreateValue(sim);
+        var current = FigureCatalog.GetSeries(sim.SelectedFigureSeries);
+        if (current.Contains(state.FigureSelection)) state.FigureSelections[current.Series] = state.FigureSelection;
+        sim.SelectFigureSeries(series);
+        var chosen = FigureCatalog.GetSeries(series);
+        state.FigureSelection = state.FigureSelections.TryGetValue(series, out int remembered) && chosen.Contains(remembered) ? remembered : chosen.Start;
+        sim.CollectionDirty = true;
+    }
+
+    /// <summary>The button that switches the collection book to its other album.</summary>
+    private static void DrawAlbumSwitch(Graphics g, Simulation sim, int w)
+    {
+        bool figures = PanelStates.GetOrCreateValue(sim).FigureAlbum;
+        DrawButton(g, w - 290, 120, 258, 50, figures ? "Schattenalbum →" : "Figuren vinden →", false, (s, _) =>
+        {
+            PanelStates.GetOrCreateValue(s).FigureAlbum = !figures;
+            s.CollectionDirty = true;
+        }, 17f);
+    }
+
+    /// <summary>
+    /// Marks the open figure album dirty only when what its action buttons show changed: the
+    /// selected figure, its encounter count or the reason its actions are locked.
+    /// </summary>
+    private static void RefreshFigureAlbumActionAvailability(Simulation sim)
+    {
+        var panel = PanelStates.GetOrCreateValue(sim);
+        var ui = FigureActionUiStates.GetOrCreateValue(sim);
+        int selection = panel.FigureSelection;
+        int encounters = sim.FigureEncounterCountForLocal(selection);
+        string reason = sim.FigureActionUnavailableReason(selection);
+        if (ui.Selection == selection && ui.Encounters == encounters && ui.Reason == reason) return;
+        ui.Selection = selection; ui.Encounters = encounters; ui.Reason = reason;
+        if (sim.CollectionOpen && panel.FigureAlbum) sim.CollectionDirty = true;
+    }
+
+    /// <summary>
+    /// The figure album: the personal count and the shared world count, one tab per saving card,
+    /// four columns of cards (portrait, name and own encounter count) for the chosen series, the
+    /// selected figure with its hint, its three actions (locked with a reason while unavailable)
+    /// and the ways to find it, hunt them all, stop the arrow or visit everyone again.
+    /// Cards sit 239 px apart horizontally and P px apart vertically from (32, 214); each portrait
+    /// is 43x58 at the card's (9, 9). The selection text fills rows 546 to 623, the actions the row
+    /// at 624 and the last row ends at 718.
+    /// </summary>
+    private static byte[] BuildFigureAlbumImage(Simulation sim, int w, int h, out int outW, out int outH)
+    {
+        outW = w; outH = h;
+        _infoButtons.Clear(); _knopDoel = _infoButtons;
+        _infoImgW = w; _infoImgH = h;
+        _uiHighContrast = sim.HighContrastUi;
+        using var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        using var g = Graphics.FromImage(bmp);
+        PanelBackground(g, w, h);
+        InfoPanelHeader(g, sim, w, "Figuren vinden", FigureAlbumHeaderHint);
+        var state = PanelStates.GetOrCreateValue(sim);
+        var series = FigureCatalog.GetSeries(sim.SelectedFigureSeries);
+        if (!series.Contains(state.FigureSelection)) state.FigureSelection = series.Start;
+        int selection = state.FigureSelection;
+        int own = sim.FigureSeriesFoundForLocal(series.Series);
+        int world = sim.FigureSeriesFound(series.Series);
+        PanelText(g, $"Jij: {own}/{series.Count} · Samen in deze wereld: {world}/{series.Count} · pijl 5 s / rust 30 s · dichtbij precies",
+            34, 106, w - 68, 13f, false, true, 21, true);
+        PanelText(g, $"{own} / {series.Count} zelf gevonden", 36, 130, w - 340, 20f, true, false, 34, true);
+        DrawAlbumSwitch(g, sim, w);
+
+        int tabW = (w - 64 - (FigureCatalog.Series.Count - 1) * 12) / FigureCatalog.Series.Count;
+        for (int i = 0; i < FigureCatalog.Series.Count; i++)
+        {
+            var tab = FigureCatalog.Series[i];
+            string tabName = tab.Series == FigureSeries.Nijntje ? "Nijntje" : tab.Name;
+            DrawButton(g, 32 + i * (tabW + 12), 172, tabW, 38, $"{tabName} · {sim.FigureSeriesFoundForLocal(tab.Series)}/{tab.Count}",
+                tab.Series == series.Series, (s, _) => SelectFigureAlbumSeries(s, tab.Series), 15f);
+        }
+
+        const int columns = 4, columnStride = 239, cardH = P - 6;
+        int cardW = columnStride - 12;
+        using var nameFont = new Font(EmojiFontFamily, 11f, FontStyle.Bold);
+        using var countFont = new Font(EmojiFontFamily, 10f, FontStyle.Bold);
+        for (int n = 0; n < series.Count; n++)
+        {
+            int figure = series.Start + n;
+            int x = 32 + n % columns * columnStride, y = 214 + n / columns * P;
+            bool found = sim.IsFigureFoundForLocal(figure);
+            bool chosen = figure == selection;
+            FillRoundedRect(g, found ? Color.FromArgb(255, 239, 230, 204) : Color.FromArgb(255, 54, 61, 80), x, y, cardW, cardH, 10);
+            DrawRoundedRect(g, chosen ? HudAccent : Color.FromArgb(150, 165, 180, 210), chosen ? 3 : 1, x, y, cardW, cardH, 10);
+            // Unfound figures show their real shape in grey; a figure met by this player shows its
+            // real colours.
+            DrawFigurePortrait(g, Models.WorldFigures[figure], new Rectangle(x + 9, y + 9, 43, 58), found);
+            using var ink = new SolidBrush(found ? Color.FromArgb(255, 70, 49, 40) : Color.White);
+            using var muted = new SolidBrush(found ? Color.FromArgb(255, 112, 88, 66) : HudMuted);
+            using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter };
+            string name = Models.WorldFigureNames[figure];
+            g.DrawString(SafeUiText(name), nameFont, ink, new RectangleF(x + 60, y + 8, cardW - 68, 38), format);
+            g.DrawString(SafeUiText(FigureEncounterCardText(sim, figure)), countFont, muted, new RectangleF(x + 60, y + 48, cardW - 68, 20), format);
+            int chosenFigure = figure;
+            _infoButtons.Add(new UiButton
+            {
+                Rect = new Rectangle(x, y, cardW, cardH), Label = name, LabelFontPt = 11f, DefaultFocus = chosen,
+                OnClick = (s, _) => { PanelStates.GetOrCreateValue(s).FigureSelection = chosenFigure; s.CollectionDirty = true; },
+            });
+        }
+
+        bool selectedFound = sim.IsFigureFoundForLocal(selection);
+        HudPanel(g, 32, 540, w - 64, 80, HudAccent, 12);
+        PanelText(g, Models.WorldFigureNames[selection] + " · " + FigureEncounterCardText(sim, selection), 48, 544, w - 96, 18f, true, false, 28, true);
+        PanelText(g, sim.FigureHint(selection), 48, 573, w - 96, 14f, false, false, 26, true);
+        PanelText(g, selectedFound ? FigureEncounterReturnHint : "Zoekgebied: " + sim.FigureSearchAreaName(selection), 48, 601, w - 96, 13f, false, true, 22, true);
+
+        // The three actions are always listed; while they are unavailable they carry a lock and
+        // clicking explains why instead of starting anything.
+        bool available = sim.CanPerformFigureAction(selection);
+        int actionW = (w - 64 - 24) / 3;
+        for (int action = 0; action < 3; action++)
+        {
+            int chosenAction = action;
+            string label = sim.FigureActionLabel(selection, action);
+            DrawButton(g, 32 + action * (actionW + 12), 624, actionW, 40, available ? label : "🔒 " + label, false, (s, _) =>
+            {
+                if (!s.CanPerformFigureAction(selection))
+                {
+                    s.LastCraft = s.FigureActionUnavailableReason(selection);
+                    s.CollectionDirty = true;
+                }
+                else if (s.RequestFigureAction(selection, chosenAction, out string reason)) UiRouter.ResumeGameplay(s);
+                else { s.LastCraft = reason; s.CollectionDirty = true; }
+            }, 15f);
+        }
+
+        var row = new List<(string Label, bool Accent, Action<Simulation, Settings> Click)>
+        {
+            (selectedFound ? "Ga naar deze figuur" : "Zoek deze figuur", true, (s, _) =>
+            {
+                bool following = s.IsFigureFoundForLocal(selection) ? s.VisitFigure(selection) : s.FollowFigure(selection);
+                if (following) ResumeActivityFromMenu(s);
+                else s.CollectionDirty = true;
+            }),
+        };
+        if (own == series.Count && selectedFound)
+            row.Add(("Bezoek iedereen opnieuw", false, (s, _) =>
+            {
+                // The visit tour starts at the card's first figure; the chosen figure stays chosen.
+                if (s.VisitFigure(series.Start)) ResumeActivityFromMenu(s);
+                else s.CollectionDirty = true;
+            }));
+        else
+            row.Add(("Zoek ze allemaal", false, (s, _) =>
+            {
+                if (s.StartFigureHunt()) ResumeActivityFromMenu(s);
+                else s.CollectionDirty = true;
+            }));
+        if (sim.HasFigureTarget)
+            row.Add(("Pijl uit", false, (s, _) => { s.StopFigureHunt(); UiRouter.ResumeGameplay(s); }));
+        int rowW = (w - 64 - (row.Count - 1) * 12) / row.Count;
+        for (int i = 0; i < row.Count; i++)
+            DrawButton(g, 32 + i * (rowW + 12), 672, rowW, 46, row[i].Label, row[i].Accent, row[i].Click, 17f);
+        return EindInfoScherm(ScreenId.Collection, bmp, w, h);
+    }
+
+    private static readonly Dictionary<Tile, Color> _figurePortraitColours = new();
+
+    /// <summary>The average opaque colour of a tile's atlas texture, cached per tile.</summary>
+    private static Color FigurePortraitColour(Tile tile)
+    {
+        if (_figurePortraitColours.TryGetValue(tile, out var known)) return known;
+        var icon = BlockBookTileIcon(tile);
+        long r = 0, gr = 0, b = 0, n = 0;
+        if (icon != null)
+            for (int y = 0; y < icon.Height; y++)
+                for (int x = 0; x < icon.Width; x++)
+                {
+                    var pixel = icon.GetPixel(x, y);
+                    if (pixel.A < 128) continue;
+                    r += pixel.R; gr += pixel.G; b += pixel.B; n++;
+                }
+        var colour = n == 0 ? Color.FromArgb(255, 150, 150, 150) : Color.FromArgb(255, (int)(r / n), (int)(gr / n), (int)(b / n));
+        _figurePortraitColours[tile] = colour;
+        return colour;
+    }
+
+    /// <summary>
+    /// Draws a figure's real model seen from the front into the rectangle: every box is projected
+    /// on the X/Y plane, scaled to fit and filled with its tile's colour, far boxes first. Without
+    /// colour each box gets its grey value (equal R, G and B). Pixels are drawn without
+    /// antialiasing, so the same model at the same size always covers the same fully opaque
+    /// pixels, whatever the offset.
+    /// </summary>
+    private static void DrawFigurePortrait(Graphics g, Model model, Rectangle area, bool colour)
+    {
+        if (model.Boxes.Length == 0 || area.Width <= 0 || area.Height <= 0) return;
+        float minX = model.Boxes.Min(box => box.Min.X), maxX = model.Boxes.Max(box => box.Max.X);
+        float minY = model.Boxes.Min(box => box.Min.Y), maxY = model.Boxes.Max(box => box.Max.Y);
+        float scale = MathF.Min((area.Width - 2) / MathF.Max(0.01f, maxX - minX), (area.Height - 2) / MathF.Max(0.01f, maxY - minY));
+        float centreX = area.X + area.Width / 2f, bottom = area.Y + area.Height - 1;
+        var previousSmoothing = g.SmoothingMode;
+        var previousPixelOffset = g.PixelOffsetMode;
+        g.SmoothingMode = SmoothingMode.None;
+        g.PixelOffsetMode = PixelOffsetMode.Half;
+        // The viewer stands in front of the figure (+Z) looking back, so the figure's +X is on the
+        // viewer's left and boxes nearer to the viewer (larger Z) are drawn last.
+        foreach (var box in model.Boxes.OrderBy(box => box.Max.Z))
+        {
+            var tint = FigurePortraitColour(box.Tile);
+            if (!colour)
+            {
+                int grey = (int)Math.Round(tint.R * 0.299 + tint.G * 0.587 + tint.B * 0.114);
+                tint = Color.FromArgb(255, grey, grey, grey);
+            }
+            int left = (int)MathF.Round(centreX - (box.Max.X - (minX + maxX) / 2f) * scale);
+            int right = (int)MathF.Round(centreX - (box.Min.X - (minX + maxX) / 2f) * scale);
+            int top = (int)MathF.Round(bottom - (box.Max.Y - minY) * scale);
+            int low = (int)MathF.Round(bottom - (box.Min.Y - minY) * scale);
+            if (right <= left) right = left + 1;
+            if (low <= top) low = top + 1;
+            using var fill = new SolidBrush(tint);
+            g.FillRectangle(fill, left, top, right - left, low - top);
+        }
+        g.SmoothingMode = previousSmoothing;
+        g.PixelOffsetMode = previousPixelOffset;
+    }
+
+    /// <summary>The treasure album has a fixed layout whose last line ends near 750 px, at any width.</summary>
+    private static int CollectionHeight(int w) => 760;
+
     /// <summary>V&F-check: focusregels werken met de echte eerste-knop-focus.</summary>
     private static int CheckFocusedSettingsActions(int seed, int height, int viewDistance, Settings settings)
     {
@@ -405,9 +645,9 @@ internal static partial class Program
 
         foreach (var (label, page, value) in new (string, int, Func<int>)[]
         {
-            ("Mini-kaart aan / uit", 1, () => HudSettingsLijst().First(item => item.key == "HudMinimapEnabled").waarde()),
-            ("Kaart inzoomen", 2, () => HudSettingsLijst().First(item => item.key == "HudMinimapZoom").waarde()),
-            ("Kaart uitzoomen", 2, () => HudSettingsLijst().First(item => item.key == "HudMinimapZoom").waarde())
+            ("Mini-kaart aan / uit", 1, () => HudSettingsLijst(sim).First(item => item.key == "HudMinimapEnabled").waarde()),
+            ("Kaart inzoomen", 2, () => HudSettingsLijst(sim).First(item => item.key == "HudMinimapZoom").waarde()),
+            ("Kaart uitzoomen", 2, () => HudSettingsLijst(sim).First(item => item.key == "HudMinimapZoom").waarde())
         })
         {
             sim.SettingsOpen = true; sim.SettingsPage = 2; sim.SettingsActionsSection = 0; PanelStates.GetOrCreateValue(sim).ActionsPage = page;
@@ -434,6 +674,59 @@ internal static partial class Program
         return failures;
     }
 
+    /// <summary>
+    /// The minimap entries of the HUD actions page with the counters their buttons raise, so a
+    /// check can see that one press did one thing.
+    /// </summary>
+    private static List<(string key, Func<int> waarde)> HudSettingsLijst(Simulation sim) => new()
+    {
+        ("HudMinimapEnabled", () => sim.ActionMinimap),
+        ("HudMinimapZoom", () => sim.ActionMinimapZoomIn + sim.ActionMinimapZoomOut),
+    };
+
+    /// <summary>
+    /// Writes the public state of an object graph as "path: value" lines, four levels deep and at
+    /// most 64 items per collection. An object reached twice is written once and then named as
+    /// seen, so cycles end.
+    /// </summary>
+    private static void AddObjectGraph(object graph, string path, int depth, StringBuilder state, HashSet<object> visited)
+    {
+        string name = path.Length == 0 ? graph?.GetType().Name ?? "null" : path;
+        if (graph is null) { state.Append(name).AppendLine(": null"); return; }
+        var type = graph.GetType();
+        if (type.IsPrimitive || type.IsEnum || graph is string or decimal or System.Numerics.Vector2 or System.Numerics.Vector3 or System.Numerics.Vector4 or DateTime)
+        {
+            state.Append(name).Append(": ").Append(Convert.ToString(graph, System.Globalization.CultureInfo.InvariantCulture)).AppendLine();
+            return;
+        }
+        if (!type.IsValueType && !visited.Add(graph)) { state.Append(name).AppendLine(": (gezien)"); return; }
+        if (depth >= 4 || graph is Delegate) { state.Append(name).Append(": ").AppendLine(type.Name); return; }
+        if (graph is System.Collections.IEnumerable items)
+        {
+            int index = 0;
+            foreach (var item in items)
+            {
+                if (index == 64) { state.Append(name).AppendLine("[…]"); break; }
+                AddObjectGraph(item, $"{name}[{index++}]", depth + 1, state, visited);
+            }
+            state.Append(name).Append(".count: ").Append(index).AppendLine();
+            return;
+        }
+        foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+        {
+            object value;
+            try { value = field.GetValue(graph); } catch { continue; }
+            AddObjectGraph(value, name + "." + field.Name, depth + 1, state, visited);
+        }
+        foreach (var property in type.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+        {
+            if (!property.CanRead || property.GetIndexParameters().Length > 0) continue;
+            object value;
+            try { value = property.GetValue(graph); } catch { continue; }
+            AddObjectGraph(value, name + "." + property.Name, depth + 1, state, visited);
+        }
+    }
+
     private static string ObservableUiState(Simulation simulation, Settings settings)
     {
         var state = new StringBuilder();
@@ -450,5 +743,57 @@ internal static partial class Program
         AddLabel("time", simulation.Time.Day); AddLabel("speed", simulation.Time.SpeedMul);
         AddLabel("weather", simulation.Weather.State); AddLabel("weatherLocked", simulation.Weather.Locked);
         return state.ToString();
+    }
+
+    /// <summary>
+    /// F1 for the running game: the games screen on its catalogue tab with the running game
+    /// selected, so its rules and the restart and stop buttons are shown.
+    /// </summary>
+    private static void OpenActiveGameInstructions(Simulation sim)
+    {
+        int active = Array.IndexOf(GameCatalogIds, sim.ActiveMiniGameId);
+        if (active >= 0)
+        {
+            GameCatalogStates.GetOrCreateValue(sim).Selected = active;
+            sim.GamesPage = active / 6;
+        }
+        sim.GamesTab = 1;
+        sim.GamesOpen = true;
+        sim.GamesDirty = true;
+        UiRouter.EnforceExclusive(sim);
+    }
+
+    /// <summary>Closes the menu stack and hands the mouse back to the running game or activity.</summary>
+    private static void ResumeActivityFromMenu(Simulation sim) => UiRouter.ResumeGameplay(sim);
+
+    /// <summary>Stops the running round from a menu and says so.</summary>
+    private static void StopMiniGameFromMenu(Simulation sim)
+    {
+        string label = sim.MiniGameLabel;
+        sim.EndActiveMiniGames();
+        sim.LastCraft = string.IsNullOrWhiteSpace(label) ? "Spel gestopt." : SafeUiText(label) + " gestopt.";
+        sim.GamesDirty = true;
+        sim.PauseDirty = true;
+    }
+
+    /// <summary>On a LAN client the host owns the running round; the client cannot restart or stop it.</summary>
+    private static bool MiniGameControlledByHost(Simulation sim) =>
+        sim.LanClientActive && !sim.LanHostActive && sim.AnyMiniGameActive;
+
+    /// <summary>
+    /// The largest rules font (15 pt down to 11 pt in half points) at which the complete rules of a
+    /// game fit the 216 px high rules box of the games screen, whose text column is 345 px wide.
+    /// </summary>
+    private static float GameRulesFontSize(string id)
+    {
+        string rules = SafeUiText(Simulation.MiniGameRules(id));
+        using var bitmap = new Bitmap(1, 1);
+        using var graphics = Graphics.FromImage(bitmap);
+        for (float size = 15f; size > 11f; size -= 0.5f)
+        {
+            using var font = new Font(EmojiFontFamily, size);
+            if (graphics.MeasureString(rules, font, 345).Height <= 216f) return size;
+        }
+        return 11f;
     }
 }

@@ -20,7 +20,6 @@ using SixLabors.ImageSharp.Formats.Bmp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
-using ValteTor.Audio;
 using ValteTor.Core;
 using ValteTor.Ui;
 using WinFormsTimer = System.Windows.Forms.Timer;

@@ -16,15 +16,15 @@ internal static partial class Program
 {
     internal static FrameInput JumpTo(Simulation world, int local, Vector3 target)
     {
-        Vector3 offset = target - Body(world, local).Position;
-        Camera camera = Eye(world, local);
+        Vector3 offset = target - bdt(world, local).Position;
+        Camera camera = bdu(world, local);
         // IEEERemainder by 2π wraps the yaw difference into [-π, π], so the returned turn is the
         // shortest rotation; a raw difference could ask for nearly a full spin the wrong way.
         float turn = MathF.IEEERemainder(MathF.Atan2(offset.X, offset.Z) - camera.Yaw, MathF.PI * 2f);
         // Forward motion stops within 0.25 blocks horizontally; vertical steering only applies
         // while flying, with a 0.35 dead band so the body does not oscillate around the target
         // height.
-        return new FrameInput { HotbarSet = -1, LookYaw = turn, MoveF = new Vector2(offset.X, offset.Z).Length() > .25f ? 1 : 0, Jump = Body(world, local).Flying && offset.Y > .35f, Crouch = Body(world, local).Flying && offset.Y < -.35f };
+        return new FrameInput { HotbarSet = -1, LookYaw = turn, MoveF = new Vector2(offset.X, offset.Z).Length() > .25f ? 1 : 0, Jump = bdt(world, local).Flying && offset.Y > .35f, Crouch = bdt(world, local).Flying && offset.Y < -.35f };
     }
     static void Check(bool passed, string label, ref Options options) { if (!passed) options.failures++; string line = label + ": " + (passed ? "OK" : "FAIL"); Console.WriteLine(line); options.report.AppendLine(line); }
     static int RenderView(Simulation world, string name, bool hud, ref Options options, ref Resources resources)
@@ -122,15 +122,15 @@ internal static partial class Program
         // Fills the 35×35 area with stone up to y 38, grass at y 39 and air above, giving a flat,
         // predictable floor for appearance comparisons.
         for (int x = 184; x <= 218; x++) for (int z = 184; z <= 218; z++) for (int y = 0; y < sim.World.Height; y++) sim.World.Set(x, y, z, y < 39 ? BlockType.Stone : y == 39 ? BlockType.Grass : BlockType.Air);
-        sim.World.Set(200, 40, 200, BlockType.Quartz);
+        sim.World.Set(200, 40, 200, BlockType.Marble);
         // Each slot spawns two blocks further along X from the far point, so the four bodies never
         // overlap.
         for (int slot = 1; slot <= 4; slot++) PlayerForSlot(sim, slot).Spawn(state.far + Vector3.UnitX * slot * 2);
-        sim.PlayerColor = sim.Player2Color = sim.Player3Color = sim.Player4Color = Tile.Iron;
-        sim.PlayerSkin = sim.Player2Skin = sim.Player3Skin = sim.Player4Skin = Tile.Peach;
+        sim.PlayerColor = sim.Player2Color = sim.Player3Color = sim.Player4Color = Tile.Slate;
+        sim.PlayerSkin = sim.Player2Skin = sim.Player3Skin = sim.Player4Skin = Tile.Sand;
         sim.PlayerHat = sim.Player2Hat = sim.Player3Hat = sim.Player4Hat = null; sim.PlayerHair = sim.Player2Hair = sim.Player3Hair = sim.Player4Hair = null;
         sim.PlayerAccessory = sim.Player2Accessory = sim.Player3Accessory = sim.Player4Accessory = null; sim.PlayerCape = sim.Player2Cape = sim.Player3Cape = sim.Player4Cape = null;
-        sim.PlayerEyes = sim.Player2Eyes = sim.Player3Eyes = sim.Player4Eyes = Tile.Crossed;
+        sim.PlayerEyes = sim.Player2Eyes = sim.Player3Eyes = sim.Player4Eyes = Tile.Stone;
         sim.PlayerExtraKind = 0; sim.ActiveEmote = sim.Player2ActiveEmote = sim.Player3ActiveEmote = sim.Player4ActiveEmote = 0;
     }
     static void MoveGuest(int slot, FrameInput input, ref P4AAppearanceWorld state)
@@ -282,7 +282,7 @@ internal static partial class Program
         {
             // The hint is polled every tenth tick; once boarding is offered, a single mount toggle
             // is sent and success is read from OnTownRide. The loop gives up after 4500 ticks.
-            state.sim.Update(new()); if (tick % 10 == 0) { hint = state.sim.InteractHint; if (hint.Contains("[X] Instappen")) { state.sim.Update(new() { MountToggle = true }); return state.sim.OnTownRide; } }
+            state.sim.Update(new(), 1f / 30f); if (tick % 10 == 0) { hint = state.sim.InteractHint; if (hint.Contains("[X] Instappen")) { state.sim.Update(new() { MountToggle = true }, 1f / 30f); return state.sim.OnTownRide; } }
         }
         return false;
     }
@@ -295,7 +295,7 @@ internal static partial class Program
         // e.g. 150 ticks gives 5.0.
         for (; tick < 30 * seconds && state.sim.OnTownRide; ++tick)
         {
-            state.sim.Update();
+            state.sim.Update(new(), 1f / 30f);
             if (state.world.TryGetRealTownRideSeat(1, out Vector3 seat, out _, out _))
             {
                 reach = MathF.Max(reach, Vector3.Distance(seat, start));
@@ -318,9 +318,9 @@ internal static partial class Program
             // The facing is re-aimed at the target every 15 ticks by re-placing the feet 0.05 up;
             // walking ends within 0.6 blocks.
             if (d.Length() < .6f) break; if (tick % 15 == 0) state.place(feet + new Vector3(0, .05f, 0), MathF.Atan2(d.X, d.Y));
-            state.sim.Update(new() { MoveF = 1 });
+            state.sim.Update(new() { MoveF = 1 }, 1f / 30f);
         }
-        for (int settle = 0; settle < 6; ++settle) state.sim.Update();
+        for (int settle = 0; settle < 6; ++settle) state.sim.Update(new(), 1f / 30f);
         // Result is returned in town coordinates, relative to the plan origin on X and Z, with Y
         // left absolute.
         Vector3 at = state.feet(); at.X -= BrickRealTownPlan.OriginX; at.Z -= BrickRealTownPlan.OriginZ; return at;
@@ -328,7 +328,7 @@ internal static partial class Program
 
     internal static Simulation P4JWorld()
     {
-        Simulation sim = new(94071, spawnRadius: 128, hotbarCount: 4, world: WorldEdition.MegaEarth, seedMax: 9, cityTemplate: CityLandscapeTemplate.Mountains)
+        Simulation sim = new(94071, 128, 4, null, WorldEdition.Classic, 9, CityLandscapeTemplate.MountainValley)
         {
             WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false,
         };

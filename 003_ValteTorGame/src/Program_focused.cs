@@ -61,7 +61,7 @@ internal static partial class Program
         {
             // Prompt clicks count only while the pointer is free and gameplay is the active
             // screen. Otherwise the click belongs to a menu or to normal aiming.
-            if (!sim.PointerMode || UiRouter.Active(sim) != UiScreen.Gameplay) return false;
+            if (!sim.PointerMode || UiRouter.Active(sim) != ScreenId.None) return false;
             string cakePrompt = CakeContextHintLabel(sim);
             string fruitPrompt = FruitContextHintLabel(sim);
             string circuitPrompt = CircuitSettingsHintLabel(sim);
@@ -106,6 +106,10 @@ internal static partial class Program
             // The chest entry can be missing, in which case the stored count for every fruit falls
             // back to 0.
             sim.ChestInventories.TryGetValue(sim.ChestPosKey, out chest);
+            var storage = new StorageButtons { g = g, sim = sim, chest = chest };
+            void FruitBakeryButton(string label, int x, int y, int bw, int bh, bool available, string reason,
+                Action<Simulation, Settings> action, bool primary = false) =>
+                storage.DrawStorageButton(x, y, bw, bh, label, available, reason, action, primary);
             var workflow = sim.GetFruitBakeryWorkflow(
                 sim.ChestPos.X, sim.ChestPos.Y, sim.ChestPos.Z,
                 localSlot);
@@ -211,7 +215,7 @@ internal static partial class Program
         {
             UiButton Button(string label) => _chestButtons.FirstOrDefault(b => b.Label == label);
             // A fixed seed keeps the screenshots reproducible from run to run.
-            var sim = new Simulation(20261028, VK_NUMPAD0);
+            var sim = new Simulation(20261028, VK_NUMPAD0, 1);
             var settings = new Settings();
             bool priorHand = renderer.ShowFirstPersonHand;
             renderer.ShowFirstPersonHand = true;
@@ -228,15 +232,26 @@ internal static partial class Program
             // nothing blocks rays or the oven counter.
             for (int z = 196; z <= VK_OEM_5; z++) for (int x = 196; x <= VK_OEM_7; x++) for (int y = 0; y < sim.World.Height; y++)
                     sim.World.Set(x, y, z, y < 40 ? BlockType.Dirt : y == 40 ? BlockType.Grass : BlockType.Air);
-            sim.World.Set(208, 41, 208, BlockType.STEEL_FRUIT_BAKERY_OVEN); sim.RegisterFruitSite(208, 41, 208);
-            sim.World.Set(213, 41, 209, BlockType.Table); sim.Player.Spawn(new Vector3(210, 41, 211.5f)); sim.Player.Flying = false;
+            sim.World.Set(208, 41, 208, BlockType.FruitBakkerij); sim.RegisterFruitSite(208, 41, 208);
+            sim.World.Set(213, 41, 209, BlockType.Tafel); sim.Player.Spawn(new Vector3(210, 41, 211.5f)); sim.Player.Flying = false;
             sim.HotbarIndex = PlaceableRegistry.IndexOfBlock(BlockType.Lamp);
             // A 1×1 hint image clears any hint image left by earlier renders.
             byte[] oldHint = new byte[4]; renderer.SetInteractHintImage(oldHint, 1, 1);
             // The player is placed offset from the target point and then yaw and pitch are
             // computed toward it. The horizontal distance is floored at 0.25 to avoid a steep
             // angle right above the target.
-            void Aim(Vector3 p, int m) { sim.Player.Spawn(p - new Vector3(8, 0.8f, 12.5f)); sim.Player.Yaw = MathF.Atan2(p.X - sim.Player.Position.X, p.Z - sim.Player.Position.Z); sim.Player.Pitch = MathF.Atan2(p.Y - sim.Player.Eye.Y, MathF.Max(0.25f, Vector2.Distance(new Vector2(sim.Player.Position.X, sim.Player.Position.Z), new Vector2(p.X, p.Z)))); sim.UpdateBlockPicker((uint)m); }
+            void Aim(Vector3 p, int m)
+            {
+                sim.Player.Spawn(p - new Vector3(8, 0.8f, 12.5f));
+                // Slot m looks from its own player's eye; the ray reaches at least the aim point.
+                var eye = (m == 2 ? sim.Player2 : sim.Player).Eye;
+                var view = m == 2 ? sim.Camera2 : sim.Camera;
+                view.Eye = eye;
+                view.Yaw = MathF.Atan2(p.X - eye.X, p.Z - eye.Z);
+                view.Pitch = MathF.Atan2(p.Y - eye.Y, MathF.Max(0.25f, Vector2.Distance(new Vector2(eye.X, eye.Z), new Vector2(p.X, p.Z))));
+                var hit = VoxelRay.Cast(sim.World, view.Eye, view.Forward, MathF.Max(sim.Reach, Vector3.Distance(eye, p) + 1f));
+                if (m == 2) { sim.Camera2 = view; sim.Target2 = hit; } else { sim.Camera = view; sim.Target = hit; }
+            }
             Aim(new Vector3(208.5f, 41.5f, 208.5f), 1);
             check(TryHandleWorldUseClick(sim) && sim.FruitStorageOpen, "rightclick-opens-real-oven-menu");
             check(FruitStorageShortReason("Geen fruit") == "Geen fruit", "empty-eat-reason-stays-short-for-narrow-button");
@@ -285,26 +300,26 @@ internal static partial class Program
             check(Button("Taart bakken · 3 fruit")?.OnClick == null, "blocked-output-button-is-unavailable");
             // Clearing the counter lets the held cake appear within one frame.
             sim.World.Set(208, 42, 209, BlockType.Air); Step(1, false);
-            check(Model().OutputBlock == BlockType.FruitCake6 && !Model().Running, "freeing-counter-finishes-real-six-point-cake");
+            check(Model().OutputBlock == BlockType.FruitCake && !Model().Running, "freeing-counter-finishes-real-six-point-cake");
             Aim(new Vector3(208.5f, 41.5f, 208.5f), 1);
             check(FruitContextHintLabel(sim)?.Contains("6 punten", StringComparison.Ordinal) ?? false, "world-hint-explains-ready-cake");
             Review("04-klaar-taart-meenemen", true);
-            check(Activate("Taart meenemen") && UiRouter.Active(sim) == UiScreen.Gameplay && !sim.PointerMode &&
-                sim.CakeCarryBlockForLocal() == BlockType.FruitCake6 && sim.World.Get(208, 42, 209) == BlockType.Air,
+            check(Activate("Taart meenemen") && UiRouter.Active(sim) == ScreenId.None && !sim.PointerMode &&
+                sim.CakeCarryBlockForLocal() == BlockType.FruitCake && sim.World.Get(208, 42, 209) == BlockType.Air,
                 "actual-ready-button-closes-menu-and-carries-exact-cake");
             Review("05-rechtstreeks-in-je-hand", false);
             Aim(sim.Player.Eye + Vector3.UnitZ * 10f, 1);
             // 45 frames of walking check that the carried cake survives ordinary movement.
             for (int i = 0; i < 45; i++) sim.Update(new FrameInput { HotbarSet = -1, MoveS = 1 }, 1f / 60f);
-            check(Vector3.Distance(bakePlayer, sim.Player.Position) > 2f && sim.CakeCarryBlockForLocal() == BlockType.FruitCake6, "ordinary-walking-preserves-cake-in-hand");
+            check(Vector3.Distance(bakePlayer, sim.Player.Position) > 2f && sim.CakeCarryBlockForLocal() == BlockType.FruitCake, "ordinary-walking-preserves-cake-in-hand");
             Aim(new Vector3(213.5f, 41.99f, 209.5f), 1);
             check(sim.Target.Hit && sim.Target.NX == 213 && sim.Target.NY == 42 && sim.Target.NZ == 209,
                 "ordinary-ray-selects-own-tabletop");
-            check(TryHandleWorldUseClick(sim) && sim.World.Get(213, 42, 209) == BlockType.FruitCake6 && !sim.HasCarriedCake(),
+            check(TryHandleWorldUseClick(sim) && sim.World.Get(213, 42, 209) == BlockType.FruitCake && !sim.HasCarriedCake(),
                 "ordinary-rightclick-places-cake-on-own-real-table");
             // Aiming at the bite target of the placed cake makes the next use a bite and not a
             // pickup.
-            Aim(new Vector3(213, 42, 209) + CakeEating.BiteTarget(BlockType.FruitCake6), 1);
+            Aim(new Vector3(213, 42, 209) + CakeEating.BiteTarget(BlockType.FruitCake), 1);
             Review("06-op-je-eigen-tafel", false);
             check(TryHandleWorldUseClick(sim) && sim.World.Get(213, 42, 209) == BlockType.FruitCake5,
                 "table-cake-eats-one-real-point-at-a-time");
@@ -332,7 +347,7 @@ internal static partial class Program
                 WorldBaselineFingerprint = sim.World.GeneratedBaselineFingerprint,
                 HasCakeCarryState = true, CakeCarryRevision = 1 };
             empty.CakeCarryStates.Add(new NetCakeCarryState(sim.FigureVisitorIdentity, 2, 0,
-                BlockType.Air, BlockType.Air, BlockType.Air, BlockType.Air));
+                BlockType.Air, BlockType.Air, BlockType.Air, BlockType.Air, ""));
             check(sim.ApplyNetworkCakeCarrySnapshot(empty), "guest-receives-authoritative-empty-hand");
             Aim(new Vector3(213, 42, 209) + CakeEating.BiteTarget(BlockType.FruitCake5), 1);
             check(TryHandleWorldUseClick(sim, false, cakePickupModifier: true) && sim.CakeCarryAwaitingHost(1) && !sim.HasCarriedCake(),
@@ -356,15 +371,19 @@ internal static partial class Program
             }
             void Review(string step, bool menu)
             {
+                // The storage panel is the chest screen's picture; without a menu the frame is
+                // the game alone.
+                bool wasOpen = sim.ChestOpen;
                 if (menu)
                 {
                     var raw = BuildFruitStorageImage(sim, width, height, out int iw, out int ih);
-                    renderer.SetHelpOverlayRgba(raw, iw, ih);
+                    renderer.SetChestImage(raw, iw, ih);
                 }
-                surface.Clear(); surface.ResetState(device);
-                renderer.RenderPreview(sim, settings, 0f, width, height, 1);
-                renderer.SetHelpOverlayRgba(null, 0, 0);
-                OutputScreenshot.WritePng(device, surface, Path.Combine(folder, $"{profile}-{step}.png"));
+                sim.ChestOpen = menu;
+                for (int pass = 0; pass < 2; pass++)
+                    renderer.RenderPass(surface, sim, true, 0, 0, width, height, true, true, 1);
+                sim.ChestOpen = wasOpen;
+                SaveRgbaAsPng(surface.Capture(), width, height, Path.Combine(folder, $"{profile}-{step}.png"));
             }
             bool Activate(string label)
             {
@@ -375,6 +394,15 @@ internal static partial class Program
             }
             // The model always reads slot 1, the only player in most steps.
             FruitBakeryWorkflow Model() => sim.GetFruitBakeryWorkflow(sim.ChestPos.X, sim.ChestPos.Y, sim.ChestPos.Z, 1);
-            void Step(int count, bool paused) { for (int i = 0; i < count; i++) sim.Update(new FrameInput { HotbarSet = -1, MoveS = 1f }, 1f / 60f, paused); }
+            // Frames as the game loop runs them: the world holds still under the open storage
+            // panel while the oven keeps baking, unless the game is explicitly paused.
+            void Step(int count, bool paused)
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    sim.Update(new FrameInput { HotbarSet = -1, MoveS = 1f }, GameFramePolicy.SimulationDelta(1f / 60f, sim.FruitStorageOpen, false));
+                    sim.AdvancePausedFruitStorage(GameFramePolicy.BakeryMenuDelta(1f / 60f, true, paused, sim.FruitStorageOpen, false));
+                }
+            }
         }
 }

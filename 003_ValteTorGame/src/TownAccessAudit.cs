@@ -209,7 +209,7 @@ internal static partial class Program
             bool opened = false;
             // Any growth in the open-door count during the walk counts as a door opening. That
             // includes doors other than this building's.
-            int openedBefore = _sim.World.OpenRealTownDoors.Count;
+            int openedBefore = _sim.World.OpenRealTownDoors.Count();
             var previous = Feet();
             int stuckFrames = 0;
             for (int f = 0; f < (int)(seconds * 30f); f++)
@@ -218,12 +218,12 @@ internal static partial class Program
                 _sim.Update(new FrameInput { MoveF = 1f, LookYaw = Math.Clamp(turn, -0.6f, 0.6f) * _yawSign }, 1f / 30f);
                 var now = Feet();
                 high = MathF.Max(high, now.Y);
-                if (_sim.World.OpenRealTownDoors.Count > openedBefore)
+                if (_sim.World.OpenRealTownDoors.Count() > openedBefore)
                     opened = true;
                 if (closed == null && ClosedDoorOverlap(now) is string inIt)
                     closed = $"{inIt} at {ToLocal(building, now).X:0.00},{ToLocal(building, now).Z:0.00}";
                 if (log && f % 5 == 0)
-                    Log($"    walk f{f} local ({ToLocal(building, now).X:0.00},{now.Y - ground:0.00},{ToLocal(building, now).Z:0.00}) ground {_sim.Player.OnGround} crouch {_sim.Player.Crouching} doors open {_sim.World.OpenRealTownDoors.Count}");
+                    Log($"    walk f{f} local ({ToLocal(building, now).X:0.00},{now.Y - ground:0.00},{ToLocal(building, now).Z:0.00}) ground {_sim.Player.OnGround} crouch {_sim.Player.Crouching} doors open {_sim.World.OpenRealTownDoors.Count()}");
                 if (Vector3.DistanceSquared(now, previous) < 1e-6f)
                 {
                     if (++stuckFrames >= BuildBookMaterialsPerPage)
@@ -525,7 +525,7 @@ internal static partial class Program
             }
 
             CloseAllDoors();
-            Place(points[0], YawTowards(points[0], points[Math.Min(1, points.Count - 1)]));
+            Place(points[0], Circle(points[0], points[Math.Min(1, points.Count - 1)]));
             for (int i = 0; i < 6; i++)
                 _sim.Update(default, 1f / 30f);
             // This probes once which way a positive look input turns the camera. Turns under 0.05
@@ -572,7 +572,7 @@ internal static partial class Program
                     CheckDoor();
                     return (true, feet, 0f, opened, "", hardStop);
                 }
-                float turn = Wrap(YawTowards(feet, points[next]) - _sim.Camera.Yaw);
+                float turn = Wrap(Circle(feet, points[next]) - _sim.Camera.Yaw);
                 _sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(turn) < 0.7f ? 1 : 0,

@@ -488,6 +488,35 @@ public static class UiRouter
     sealed record ChatReturnContext(Entity Npc, string Name, string Reply, string PlayerLine,
                                     string[] Options, bool WasInWorld);
 
+    /// <summary>Opent het Pauzemenu op de hoofdpagina.</summary>
+    public static void OpenPause(Simulation s)
+    {
+        s.PauseOpen = true;
+        s.PausePage = 0;
+        s.PauseDirty = true;
+        EnforceExclusive(s);
+    }
+
+    /// <summary>Opent het startscherm (Welkom) weer op zijn hervatpagina.</summary>
+    public static void OpenActive(Simulation s)
+    {
+        s.WelcomeOpen = true;
+        s.WelcomeDirty = true;
+        EnforceExclusive(s);
+    }
+
+    /// <summary>Tekent het open scherm opnieuw zodat zijn knoppen actueel zijn; false zonder open scherm.</summary>
+    public static bool RefreshActive(Simulation s)
+    {
+        if (Active(s) == ScreenId.None) return false;
+        Program.BuildActiveScreenImage(s, Program.KitSettings, out int w, out int h);
+        return w > 0 && h > 0;
+    }
+
+    /// <summary>De knop met dit label op het laatst getekende open scherm, of null.</summary>
+    public static UiButton? FindButtonInActiveScreen(Simulation s, string label)
+        => TryGetActiveButtons(s, out var buttons, out _, out _) ? buttons.FirstOrDefault(b => b.Label == label) : null;
+
     /// <summary>Test-hook: geeft de knoptelling en afmetingen van een scherm.</summary>
     public static (int Count, int W, int H) Peek(ScreenId id)
     {

@@ -19,9 +19,17 @@ internal static class WebWorldMapPresentation
         return model == "toystory-district-walks" &&
             owners != null && owners.Length == boxCount &&
             (uint)boxIndex < (uint)owners.Length &&
-            BrickRealTownPlan.IsToyStoryPresentationFloor(model,
+            IsToyStoryPresentationFloor(model,
                 owners[boxIndex]);
     }
+
+    /// <summary>
+    /// Whether a part instance of the district walks is the sand-coloured floor sheet that the
+    /// renderer paints with the landscape (LDraw direct colour 0x2D7BA8C).
+    /// </summary>
+    static bool IsToyStoryPresentationFloor(string model, int instance) =>
+        ValteTor.Render.RealTownPack.Shared is { } pack && pack.Models.TryGetValue(model, out var definition)
+            && (uint)instance < (uint)definition.Instances.Length && definition.Instances[instance].Colour == 0x02d7ba8cu;
 
     internal static IEnumerable<(Vector3 Min, Vector3 Max)> ModelBoxes(
         string model)

@@ -1,7 +1,5 @@
 using System.Numerics;
 namespace ValteTor.Core;
-public enum AmbientLifeKind { Fish, Bird, Cat, Car }
-public enum AmbientLifeActivity { Idle, Walking, Standing, Sitting, Swimming, Perching, Eating, Drinking, Slumped, Tumbling, Leaning, Driving }
 /// <summary>
 /// End defaults to the zero vector when omitted.
 /// </summary>

@@ -1,4 +1,3 @@
-using ValteTor.Core.UI;
 
 namespace ValteTor.Core;
 

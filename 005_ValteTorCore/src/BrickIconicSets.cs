@@ -10,7 +10,7 @@ namespace ValteTor.Core;
 /// and its front is two units short of the far Z edge.
 /// </summary>
 public readonly record struct BrickIconicRoom(
-    int X, int Z, int Width, int Depth, int Storeys)
+    int X, int Z, int Width, int Depth, int Storeys = 1)
 {
     /// <summary>
     /// For style 0 (X -6, Z -12, width 12, depth 10): CentreX is 0, StairX is -5, StairFront is -4

@@ -11,7 +11,7 @@ public readonly record struct BrickPartPlacement(
     int StudX,
     int PlateY,
     int StudZ,
-    int QuarterTurns,
+    int QuarterTurns = 0,
     byte SubPlateY = 0)
 {
     /// <summary>

@@ -820,6 +820,16 @@ namespace ValteTor.Core
             finally { ReturnParts(parts); }
         }
 
+        /// <summary>
+        /// Whether a collidable part fills the middle of the unit cell at x, y, z; a thin plate
+        /// lying at the bottom of the cell does not count.
+        /// </summary>
+        public bool HasCollidableCell(int x, int y, int z)
+        {
+            var centre = new Vector3(x + .5f, y + .5f, z + .5f);
+            return OverlapsAabb(centre - new Vector3(.01f), centre + new Vector3(.01f), includeStuds: false);
+        }
+
         public float? SupportHeight(Vector2 min, Vector2 max, float maximumY, float minimumY = -100)
         {
             if (!float.IsFinite(maximumY) || !float.IsFinite(minimumY) || minimumY > maximumY)

@@ -49,10 +49,10 @@ public sealed partial class BrickPartsTerrainSource
         // A short stone path in front.
         for (int x = 5; x <= 9; x++)
         {
-            Part(s, "3022", 26, x, 0.8, 6, 0, BlockType.StoneBrick);
-            Part(s, "3062b", 194, x + 0.25, 1, 6.25, 0, BlockType.StoneBrick, (x, 0, 6));
+            Part(s, "3022", 26, x, 0.8, 6, 0, BlockType.StoneBricks);
+            Part(s, "3062b", 194, x + 0.25, 1, 6.25, 0, BlockType.StoneBricks, (x, 0, 6));
         }
-        Part(s, "3003", Apple, 6, 1, 8, 0, BlockType.StoneBrickSmooth);
+        Part(s, "3003", Apple, 6, 1, 8, 0, BlockType.Marble);
 
         FriendsAwning(s, -18, 19, 4, 6.4);
         FriendsHeart(s, 0, 3, 7.6);

@@ -69,8 +69,8 @@ public sealed partial class BrickPartsTerrainSource
 
         BrickIconicRoom open = new BrickIconicRoom(-7, -9, 14, 14, 1);
 
-        IconRoomFloor(s, open, 1.2, accent: false, Bark);
-        IconRoomWalls(s, open, 1.2, 28, posts: true, windows: false);
+        IconRoomFloor(s, open, 1.2, hole: false, Bark);
+        IconRoomWalls(s, open, 1.2, 28, door: true);
         IconRoof(s, -8, -10, 16, 16, 4.4, 26);
         IconStoreys(s, p.MainRoom, 28, 28);
         IconRoof(s, 7, -10, ChessBenchZ, 14, 7.6, 26);
@@ -90,7 +90,7 @@ public sealed partial class BrickPartsTerrainSource
         for (int dock = -8; dock < 8; dock += 3)
         foreach (int post in new[] { -9, 17 }) IconPart(s, "3062b", Bark, post, 0.6, dock);
         IconSign(s, "FISH", 5, 3.4);
-        IconTree(s, -13, 10, 1.2, JungleTreeSpecies.Maple);
+        IconTree(s, -13, 10, 1.2, 8);
     }
 
     private static float IndyOutside(float lx, float lz)
@@ -364,7 +364,7 @@ public sealed partial class BrickPartsTerrainSource
         if (!TownLandmarksEnabled) return;
         foreach (var l in BrickRealTownPlan.TownLandmarks)
         {
-            s.BaseY = BrickRealTownPlan.LandmarkGround(l.X, l.Z);
+            s = s with { BaseY = BrickRealTownPlan.LandmarkGround(l.X, l.Z) };
             var f = new LandmarkFrame(s, l.X, l.Z, l.Turns);
             // The hash is shifted 4 bits and masked to 0..65535 to form the per-landmark variant
             // seed.

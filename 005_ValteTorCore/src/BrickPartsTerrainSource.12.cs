@@ -90,7 +90,7 @@ public sealed partial class BrickPartsTerrainSource
         // south and north outer walls as the two entrances.
         var gap = n / 2 * 4;
         for (var k = 1; k < 4; k++) { raster[gap + k, 0] = 0; raster[gap + k, n * 4] = 0; }
-        LRaster(in f, raster, 0, 0, 1, 2.4, solid: true);
+        LRaster(in f, raster, 0, 0, 1, 2.4, tall: true);
 
         // Centre meeting point.
         var centreU = n / 2 * 4 + 1.5;
@@ -296,15 +296,15 @@ public sealed partial class BrickPartsTerrainSource
         var win = d - 2 - 1 & ~1;
         // The keep callbacks mark the cells left empty: a four-wide door in the centre of the
         // front wall, and two-wide window openings in courses 3 and 4.
-        LBlock(in f, u0, v0, u0 + w, v0 + 1, y, 3.6, wall, solid: false,
-            keep: (i, _, c) => (door && c < 6 && i >= cw / 2 - 2 && i < cw / 2 + 2)
+        LBlock(in f, u0, v0, u0 + w, v0 + 1, y, 3.6, wall, tall: false,
+            hole: (i, _, c) => (door && c < 6 && i >= cw / 2 - 2 && i < cw / 2 + 2)
                 || ((c == 3 || c == 4) && ((i is >= 2 and <= 3) || (i >= cw - 4 && i <= cw - 3))));
-        LBlock(in f, u0, v0 + d - 1, u0 + w, v0 + d, y, 3.6, wall, solid: false,
-            keep: (i, _, c) => (c == 3 || c == 4) && ((i is >= 2 and <= 3) || (i >= cw - 4 && i <= cw - 3)));
-        LBlock(in f, u0, v0 + 1, u0 + 1, v0 + d - 1, y, 3.6, wall, solid: false,
-            keep: (_, j, c) => (c == 3 || c == 4) && j >= win && j < win + 2);
-        LBlock(in f, u0 + w - 1, v0 + 1, u0 + w, v0 + d - 1, y, 3.6, wall, solid: false,
-            keep: (_, j, c) => (c == 3 || c == 4) && j >= win && j < win + 2);
+        LBlock(in f, u0, v0 + d - 1, u0 + w, v0 + d, y, 3.6, wall, tall: false,
+            hole: (i, _, c) => (c == 3 || c == 4) && ((i is >= 2 and <= 3) || (i >= cw - 4 && i <= cw - 3)));
+        LBlock(in f, u0, v0 + 1, u0 + 1, v0 + d - 1, y, 3.6, wall, tall: false,
+            hole: (_, j, c) => (c == 3 || c == 4) && j >= win && j < win + 2);
+        LBlock(in f, u0 + w - 1, v0 + 1, u0 + w, v0 + d - 1, y, 3.6, wall, tall: false,
+            hole: (_, j, c) => (c == 3 || c == 4) && j >= win && j < win + 2);
     }
 
     private void LHouse(in LandmarkFrame f, double u0, double v0, int w, int d, int wall, int roof, int trim,
@@ -470,7 +470,7 @@ public sealed partial class BrickPartsTerrainSource
             if ((u < 1 || v < 1 || u >= m - 1 || v >= m - 1) && ((u >= 3 && u < m - 3) || (v >= 3 && v < m - 3))) mat[u, v] = BARK;
         // A four-wide gate in the front wall; the crenels below skip the same columns.
         for (var x = m / 2 - 2; x < m / 2 + 2; x++) mat[x, 0] = 0;
-        LRaster(in f, mat, 0, 0, 1, 3.6, solid: true);
+        LRaster(in f, mat, 0, 0, 1, 3.6, tall: true);
         // Crenels along every wall, leaving the gate clear.
         for (var u = 4; u < m - 3; u += 2)
         {

@@ -238,7 +238,7 @@ public sealed partial class BrickPartsTerrainSource
             // On a wide trail, a cell missing any of its four neighbours is an edge cell and is paved.
             bool tarmac = pave && (!claimed.ContainsKey((cx + 1, cz)) || !claimed.ContainsKey((cx - 1, cz))
                 || !claimed.ContainsKey((cx, cz + 1)) || !claimed.ContainsKey((cx, cz - 1)));
-            var ss = s; ss.BaseY = BrickRealTownPlan.LandmarkGround(cx * 2, cz * 2); // hill-roads ride the surface, not sea level
+            var ss = s with { BaseY = BrickRealTownPlan.LandmarkGround(cx * 2, cz * 2) }; // hill-roads ride the surface, not sea level
             Part(ss, "3031", tarmac ? 194 : colour, cx * 2, 1, cz * 2);
         }
     }
@@ -457,7 +457,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         if (_world.PartsLayoutVersion < 9) return original;
         float distance = NewDistrictDistance(x - BrickRealTownPlan.OriginX, z - BrickRealTownPlan.OriginZ);
-        if (distance >= 48f || _world.SpaceBodyAt(x, z) != SpaceBodyKind.Empty
+        if (distance >= 48f || _world.SpaceBodyAt(x, z) != SpaceBody.Earth
             || BrickRealTownPlan.PublishedTerrainContainsWorld(x, z))
             return original;
         int lx = x - BrickRealTownPlan.OriginX, lz = z - BrickRealTownPlan.OriginZ; // lagoons keep their water depth (33)
@@ -625,8 +625,7 @@ public sealed partial class BrickPartsTerrainSource
         if (ground < 34)
             for (int i = 0; i < 2; i++) for (int j = 0; j < 2; j++)
                 {
-                    var g = new BrickPartPlacement(0L, "3022", 23, sx + i * 2, 174, sz + j * 2, 0, 0);
-                    g.Collidable = false;
+                    var g = new BrickPartPlacement(0L, "3022", 23, sx + i * 2, 174, sz + j * 2, 0, 0) { Collidable = false };
                     parts.Add(g);
                 }
     }

@@ -84,7 +84,7 @@ public sealed partial class BrickPartsTerrainSource
     /// <summary>Each own-city cell becomes 2x2 columns of ordinary blocks: stone, the ground's far block and water.</summary>
     internal bool GenerateOwnCityColumns(Chunk chunk)
     {
-        if (_ownCity is null || _world.SpaceBodyAt(chunk.OriginX, chunk.OriginZ) != WorldSpaceBody.Earth) return false;
+        if (_ownCity is null || _world.SpaceBodyAt(chunk.OriginX, chunk.OriginZ) != SpaceBody.Earth) return false;
         // One own-city cell spans two blocks, so chunk origins are halved. The 8x8 cells scanned
         // here fill the 16x16 columns of the chunk.
         int city = chunk.OriginX >> 1, block = chunk.OriginZ >> 1;
@@ -137,7 +137,7 @@ public sealed partial class BrickPartsTerrainSource
             {
                 // Parts stop being added once the chunk's dynamic part limit is reached, so the
                 // remaining props are dropped.
-                if (result.Count >= BrickPartWorld.MaxDynamicChunkParts) return;
+                if (result.Count >= BrickPartWorld.MaximumPartsPerChunk) return;
                 // A prop can spill into a neighbouring chunk. Only the parts inside this chunk are
                 // kept, so no part is added twice.
                 if (BrickPartWorld.ChunkOfStud(q.StudX) != chunkX || BrickPartWorld.ChunkOfStud(q.StudZ) != chunkZ) continue;

@@ -275,9 +275,9 @@ public sealed partial class BrickPartsTerrainSource {
         // TreeMix variant each test asks for.
         uint blossom=Seed(n => TreeMix(n,1)%3!=0), star=Seed(n => TreeMix(n,1)%3==0), fruit=Seed(n => TreeMix(n,5)%3!=2);
         (int z, TreeSpec[] row)[] arcs= [
-            (44, [new(TreeKind.Round,11,0,true),new(TreeKind.Round,12,1,true,z:1),new(TreeKind.Round,13,2,true,z:2),new(TreeKind.Fruit,fruit,1,true,z:-1),new(TreeKind.Blossom,blossom,1,true,z:-1),new(TreeKind.Blossom,star,1,true,z:-1),new(TreeKind.Round,14,1,true,z:4)]),
-            (4, [new(TreeKind.Round,21,0,false,z:3),new(TreeKind.Round,22,1,false,z:-1),new(TreeKind.Round,23,2,false),new(TreeKind.Autumn,24,1,false,z:-1),new(TreeKind.Birch,25,1,false,z:-1),new(TreeKind.Poplar,26,1,false,z:-1),new(TreeKind.Fruit,fruit,1,false,z:-1)]),
-            (-36, [new(TreeKind.Fir,31,0,false,z:-1),new(TreeKind.Fir,32,1,false,z:-1),new(TreeKind.Fir,33,2,false,2,-1),new(TreeKind.Palm,34,1,false,z:-1),new(TreeKind.Willow,35,1,true,z:-1),new(TreeKind.Bush,36,0,false,z:-1),new(TreeKind.Bush,37,1,false,z:-1),new(TreeKind.Bush,38,2,false,z:-1)])];
+            (44, [new(TreeKind.Round,11,0,true),new(TreeKind.Round,12,1,true,Z:1),new(TreeKind.Round,13,2,true,Z:2),new(TreeKind.Fruit,fruit,1,true,Z:-1),new(TreeKind.Blossom,blossom,1,true,Z:-1),new(TreeKind.Blossom,star,1,true,Z:-1),new(TreeKind.Round,14,1,true,Z:4)]),
+            (4, [new(TreeKind.Round,21,0,false,Z:3),new(TreeKind.Round,22,1,false,Z:-1),new(TreeKind.Round,23,2,false),new(TreeKind.Autumn,24,1,false,Z:-1),new(TreeKind.Birch,25,1,false,Z:-1),new(TreeKind.Poplar,26,1,false,Z:-1),new(TreeKind.Fruit,fruit,1,false,Z:-1)]),
+            (-36, [new(TreeKind.Fir,31,0,false,Z:-1),new(TreeKind.Fir,32,1,false,Z:-1),new(TreeKind.Fir,33,2,false,2,-1),new(TreeKind.Palm,34,1,false,Z:-1),new(TreeKind.Willow,35,1,true,Z:-1),new(TreeKind.Bush,36,0,false,Z:-1),new(TreeKind.Bush,37,1,false,Z:-1),new(TreeKind.Bush,38,2,false,Z:-1)])];
         // Trees in a row are 8 apart and centred on x=0; a row of 7 runs from -24 to 24, a row of
         // 8 from -28 to 28.
         foreach (var (z, row) in arcs) for (int i = 0; i < row.Length; i++) PlantTree(s, (i - (row.Length - 1) * .5) * 8, 1, z, row[i]);

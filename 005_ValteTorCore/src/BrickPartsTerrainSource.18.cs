@@ -142,7 +142,7 @@ public sealed partial class BrickPartsTerrainSource
         }
         for (var i = 0; i < 6; i++)
         {
-            RefFir(s, -30 + i * 12, 12 + (i % 2) * 4, 13);
+            RefFir(s, -30 + i * 12, 12 + (i % 2) * 4, 13, false);
         }
 
         // Mast of eight round bricks, ringed with foliage.

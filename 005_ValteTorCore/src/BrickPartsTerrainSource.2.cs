@@ -15,13 +15,13 @@ public sealed partial class BrickPartsTerrainSource
         if (_world.PartsLayoutVersion < 9) return original;
         // Baked columns are keyed on even coordinates, so both columns of a two-wide pair look up
         // the same entry. They only apply where the space body is Ground.
-        if (BakedFigureGroundColumns.TryGetValue((x & ~1, z & ~1), out int baked) && _world.SpaceBodyAt(x, z) == SpaceBody.Ground) return Math.Min(original, baked);
+        if (BakedFigureGroundColumns.TryGetValue((x & ~1, z & ~1), out int baked) && _world.SpaceBodyAt(x, z) == SpaceBody.Earth) return Math.Min(original, baked);
         // Coordinates are snapped to even before the half is added, so both columns of a pair
         // sample the same centre. For example, a plan-relative x of 7 or 6 both give dx 6.5.
         float dx = (x - BrickRealTownPlan.OriginX & ~1) + 0.5f, dz = (z - BrickRealTownPlan.OriginZ & ~1) + 0.5f;
         bool figure = MathF.Abs(dx + 318f) < 4f && MathF.Abs(dz + 736f) < 4f;
         bool run = dx > 65f && dx < 112f && dz >= -350f && dz < -342f;
-        if (!figure && !run || _world.SpaceBodyAt(x, z) != SpaceBody.Ground) return original;
+        if (!figure && !run || _world.SpaceBodyAt(x, z) != SpaceBody.Earth) return original;
         // The figure pad is capped at 78 and also kept below the world height minus the foundation
         // depth.
         if (figure) return Math.Min(_world.Height - IndyFoundationStudDepth, 78);
@@ -76,7 +76,7 @@ public sealed partial class BrickPartsTerrainSource
         _authoredFigureGroundRetired.TryGetValue((cx, cz), out var retired) && slot / 64 < retired.Length &&
         (retired[slot / 64] & 1UL << (slot & 63)) != 0;
 
-    public static IReadOnlyList<(int StartX, int StartZ, int EndX, int EndZ)> CanyonVenueGroundCuts { get; } = CanyonVenueCuts;
+    public static IReadOnlyList<(int X0, int Z0, int X1, int Z1)> CanyonVenueGroundCuts => CanyonVenueCuts;
 
     private bool CanyonVenueColumn(int x, int z) => _world.PartsLayoutVersion >= 9 && CanyonVenueColumnWorld(x, z);
     private static bool CanyonVenueColumnWorld(int x, int z)
@@ -267,7 +267,7 @@ public sealed partial class BrickPartsTerrainSource
         for (int x = ox; x < ox + 32; x += 4) for (int z = oz; z < oz + 32; z += 4)
         {
             int sx = x / 2, sz = z / 2;
-            if (_world.SpaceBodyAt(sx, sz) != SpaceBody.Ground || !CanyonShapesWorld(sx, sz)) continue;
+            if (_world.SpaceBodyAt(sx, sz) != SpaceBody.Earth || !CanyonShapesWorld(sx, sz)) continue;
             int own = LegacySurfaceBlock(sx, sz), w = LegacySurfaceBlock(sx - 2, sz), e = LegacySurfaceBlock(sx + 2, sz), n = LegacySurfaceBlock(sx, sz - 2), s = LegacySurfaceBlock(sx, sz + 2);
             int lowestCliff = Math.Min(Math.Min(w, e), Math.Min(n, s));
             int oldTop = (own + 1) * 5 - 1, cliffTop = (lowestCliff + 1) * 5;

@@ -1,4 +1,3 @@
-using ValteTor.Protocol;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 

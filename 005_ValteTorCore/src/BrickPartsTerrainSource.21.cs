@@ -45,7 +45,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         // Newer layouts plant a generated fir; the brick-by-brick version below stays for older
         // layouts so their worlds keep the same parts.
-        if (_world.PartsLayoutVersion >= BrickPartsLayout.HandStampedLandmarks)
+        if (_world.PartsLayoutVersion >= BrickCityPlan.DetailLayoutVersion)
         {
             PlantTree(s, x, 1, z, new(TreeKind.Fir,
                 Hash(s.X + x * 3, s.Z + z * 5), 0, true, 2));
@@ -106,7 +106,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         var h = Hash(s.X + x, s.Z + z);
         // Same layout gate as the snow tree; older layouts keep the stacked-part tree below.
-        if (_world.PartsLayoutVersion >= BrickPartsLayout.HandStampedLandmarks)
+        if (_world.PartsLayoutVersion >= BrickCityPlan.DetailLayoutVersion)
         {
             // Non-blossom trees come out six oaks, two black-trunk oaks, one light-wood and one
             // fir per ten hash values.
@@ -280,7 +280,7 @@ public sealed partial class BrickPartsTerrainSource
             if (s.Id == "brickski") SetSkiVillage(s);
             else if (s.Id == "brickpark") SetFairground(s);
         // The western canyon belongs only to layouts older than MicroMetropolis.
-        if (_world.PartsLayoutVersion < BrickPartsLayout.MicroMetropolis)
+        if (_world.PartsLayoutVersion < BrickCityPlan.CompactLayoutVersion)
             SetWesternCanyon();
     }
     WorldAttractionSite SetLocalSite(WorldAttractionSite parent, string id, int x, int z, int turn = 0, int raise = 0)

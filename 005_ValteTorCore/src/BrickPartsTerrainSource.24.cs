@@ -21,7 +21,7 @@ public sealed partial class BrickPartsTerrainSource
         // cell -1 lands in region -1 rather than 0 as plain integer division would give.
         foreach(var p in _sites.Concat(_toyStoryLandscape))foreach(var placement in p.Value)
         {
-            (int X,int Z) region=((int)Math.Floor(p.Key.X/2d),(int)Math.Floor(p.Key.Z/2d));
+            (int X,int Z) region=((int)Math.Floor(p.Key.Item1/2d),(int)Math.Floor(p.Key.Item2/2d));
             var b=placement.Bounds;
             // Foundations take every placement that passes ExposedSkylineHeight, even when it
             // stays at ground level, so that named buildings can still claim ground-only regions.

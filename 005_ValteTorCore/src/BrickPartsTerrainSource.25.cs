@@ -68,8 +68,8 @@ public sealed partial class BrickPartsTerrainSource
             slot>=start && slot<start+anchored.Count) return part;
         // The plate must lie at the current surface block of its column, so buried steps of the
         // same colour keep Bark.
-        if (_world.SpaceBodyAt(x,z)!=SpaceBody.World || SurfaceBlock(x,z)!=s) return part;
-        var copy=part; copy.Colour=28; return copy;
+        if (_world.SpaceBodyAt(x,z)!=SpaceBody.Earth || SurfaceBlock(x,z)!=s) return part;
+        return part with { Colour = 28 };
     }
 
     void CollectToyStoryLandscape(BrickPartPlacement part)
@@ -108,7 +108,7 @@ public sealed partial class BrickPartsTerrainSource
         int colour=BrickRealTownPlan.ToyStoryLandscapeColour(x,z);
         if (colour is 0 or 28)
             return part;
-        var copy=part; copy.Colour=colour; return copy;
+        return part with { Colour = colour };
     }
 
     void BuildToyStoryLandscape()
@@ -300,7 +300,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         bool Barred(int wx,int wz)
         {
-            if (_world.SpaceBodyAt(wx,wz)!=SpaceBody.World || CityContainsWorld(wx,wz) || PublishedHasWater(wx,wz) ||
+            if (_world.SpaceBodyAt(wx,wz)!=SpaceBody.Earth || CityContainsWorld(wx,wz) || PublishedHasWater(wx,wz) ||
                 BrickRealTownPlan.PublishedTerrainContainsWorld(wx,wz) || InGrandCanyonWorld(wx,wz))
                 return true;
             if (ReferenceScenes && ReferenceGround(wx,wz).HasValue) return true;
@@ -356,7 +356,7 @@ public sealed partial class BrickPartsTerrainSource
         int kind=(int)((h>>16)%100),variant=(int)((h>>12)%10);variant=variant<3?0:variant<8?1:2;
         // High relief always gives a fir and skips the beach and water checks; from 65 up it is
         // deferred by 2 instead of 1.
-        if (relief>=50) return new TreeSpec(TreeKind.Fir,h,variant,defer:relief>=65?2:1);
+        if (relief>=50) return new TreeSpec(TreeKind.Fir,h,variant,Defer:relief>=65?2:1);
         if (BrickRealTownPlan.CountryBeachAtWorld(x,z)) return new TreeSpec(TreeKind.Palm,h,variant);
         if (kind<45 && BrickRealTownPlan.CountryWaterDistance(x-BrickRealTownPlan.OriginX+.5f,z-BrickRealTownPlan.OriginZ+.5f)<36)
             return new TreeSpec(TreeKind.Willow,h,Math.Min(variant,1));
@@ -390,17 +390,17 @@ public sealed partial class BrickPartsTerrainSource
     {
         int style=(int)((seed>>8)%100);
         // Any kind other than 0 gives a hard-surface bush.
-        if (kind!=0) return new TreeSpec(TreeKind.Bush,seed,style%2,hardSurface:true);
+        if (kind!=0) return new TreeSpec(TreeKind.Bush,seed,style%2,HardSurface:true);
         if (z < -60)
         {
             // These four positions use fixed species, and the checks run in order, so the first
             // match decides.
-            if (MathF.Abs(x-136)<1 || MathF.Abs(x-152)<1) return new TreeSpec(TreeKind.Round,seed,1,hardSurface:true,upright:1);
-            if (MathF.Abs(x-75)<1 || MathF.Abs(x-325)<1) return new TreeSpec(TreeKind.Poplar,seed,1,hardSurface:true);
-            if (x>=280 && z>-110) return new TreeSpec(style<35?TreeKind.Round:style<55?TreeKind.Hero:style<75?TreeKind.Weeping:TreeKind.Acacia,seed,1+style%2,hardSurface:true);
-            return new TreeSpec(style<80?TreeKind.Round:TreeKind.Maple,seed,1+style%2,hardSurface:true);
+            if (MathF.Abs(x-136)<1 || MathF.Abs(x-152)<1) return new TreeSpec(TreeKind.Round,seed,1,HardSurface:true,Upright:1);
+            if (MathF.Abs(x-75)<1 || MathF.Abs(x-325)<1) return new TreeSpec(TreeKind.Poplar,seed,1,HardSurface:true);
+            if (x>=280 && z>-110) return new TreeSpec(style<35?TreeKind.Round:style<55?TreeKind.Hero:style<75?TreeKind.Weeping:TreeKind.Acacia,seed,1+style%2,HardSurface:true);
+            return new TreeSpec(style<80?TreeKind.Round:TreeKind.Maple,seed,1+style%2,HardSurface:true);
         }
-        return new TreeSpec(style<25?TreeKind.Stilted:style<50?TreeKind.Maple:style<65?TreeKind.Hero:TreeKind.Round,seed,1+style%2,hardSurface:true);
+        return new TreeSpec(style<25?TreeKind.Stilted:style<50?TreeKind.Maple:style<65?TreeKind.Hero:TreeKind.Round,seed,1+style%2,HardSurface:true);
     }
 
     static void TownBush(List<BrickPartPlacement> result,int sx,int plate,int sz,uint kind)

@@ -171,7 +171,7 @@ public sealed partial class BrickPartsTerrainSource
         if (sr < 10.5f) return 26;
         if (r >= 107f) return 0;
         // The vent edge wobbles by ±1.25 around radius 15.
-        if (r < 15f + (VolcanoNoise.Fractal(lx * .3f, lz * .3f, 1) - .5f) * 2.5f) return LavaColour(lh);
+        if (r < 15f + (VolcanoNoise.Fractal(lx * .3f, lz * .3f, 1, 1f) - .5f) * 2.5f) return LavaColour(lh);
         var lavaDistance = BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.LavaStream, lx, lz, out _);
         if (lavaDistance < LavaHalf) return LavaColour(lh);
         if (lavaDistance < 4.6f) return (lh & 3) != 0 ? 26 : 199; // its dusty two-brick banks
@@ -179,7 +179,7 @@ public sealed partial class BrickPartsTerrainSource
         // A lookout stripe at radius 21 to 29, within 0.2 radians of LookoutBearing.
         if (r is < 29f and > 21f && AngleBetween(MathF.Atan2(lz - -650f, lx - -410f), LookoutBearing) < .2f) return 194;
         if (r < 24f) return (lh & 7) != 0 ? 26 : 199; // the cooled crater floor
-        var n = VolcanoNoise.Fractal(lx * .08f + 300f, lz * .08f - 700f, 2);
+        var n = VolcanoNoise.Fractal(lx * .08f + 300f, lz * .08f - 700f, 2, 1f);
         if (r > 91f + n * 10f) return n > .55f ? Bark : 0;  // the summit, worn through in wide bands
         if (r > 71f + n * 14f) return n > .5f ? Bark : (lh & 3) != 0 ? 199 : 26; // the steep middle
         return n > .62f ? 26 : (lh & 15) != 0 ? 199 : Bark; // the gentle shoulder
@@ -243,10 +243,10 @@ public sealed partial class BrickPartsTerrainSource
         var sdx = lx - -338f;
         var sdz = lz - -736f;
         var sr = MathF.Sqrt(sdx * sdx + sdz * sdz);
-        if (sr < 8f) return BlockType.Basalt;
+        if (sr < 8f) return BlockType.Leisteen;
         if (r >= 95f) return null;
-        if (r < 15f || BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.LavaStream, lx, lz, out _) < LavaHalf) return BlockType.Basalt;
-        return BlockType.CalcStone;
+        if (r < 15f || BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.LavaStream, lx, lz, out _) < LavaHalf) return BlockType.Leisteen;
+        return BlockType.Graniet;
     }
     private static float WinterOutside(float lx, float lz)
     {
@@ -284,6 +284,6 @@ public sealed partial class BrickPartsTerrainSource
     {
         var lx = (float)(x - BrickRealTownPlan.OriginX) + .5f;
         var lz = (float)(z - BrickRealTownPlan.OriginZ) + .5f;
-        return WinterOutside(lx, lz) < 26f ? BlockType.WhiteStone : null;
+        return WinterOutside(lx, lz) < 26f ? BlockType.Snow : null;
     }
 }

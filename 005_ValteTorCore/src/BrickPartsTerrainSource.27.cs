@@ -19,6 +19,4 @@ public sealed partial class BrickPartsTerrainSource
     }
 
     private readonly record struct SitePlatform(WorldAttractionSite Site, int RadiusX, int RadiusZ, int Front);
-
-    private readonly record struct PlatformReach(int X, int Z, int Turns, int RadiusX, int RadiusZ, int FarZ);
 }

@@ -53,5 +53,5 @@ public sealed partial class BrickPartsTerrainSource
     }
 
     public readonly record struct TreeSpec(TreeKind Kind, uint Seed, int Size = 1, bool Lush = false,
-        int Snow = 0, int Green = -1);
+        int Snow = 0, int Green = -1, int Z = 0, int Defer = 0, bool HardSurface = false, int Upright = 0);
 }

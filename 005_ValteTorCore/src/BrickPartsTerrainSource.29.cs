@@ -6,7 +6,8 @@ namespace ValteTor.Core;
 public sealed partial class BrickPartsTerrainSource
 {
     /// <summary>Tree species.</summary>
-    public enum TreeKind { Round, Birch, Blossom, Autumn, Poplar, Fir, Palm, Fruit, Willow, Bush }
+    public enum TreeKind { Round, Birch, Blossom, Autumn, Poplar, Fir, Palm, Fruit, Willow, Bush,
+        Acacia, BlackTrunkOak, CherryBlossom, Hero, LeafOak, LightWood, Maple, Stilted, Weeping }
 
     private delegate void TreeEmit(string id, int colour, double x, double y, double z, double yaw);
 

@@ -590,7 +590,7 @@ public sealed partial class BrickPartsTerrainSource
                 // dressing; without a city there is no snow.
                 int snowDress = _ownCity is null ? 0 :
                     (_ownCity!.Cell(prop.StudX >> 1, prop.StudZ >> 1)
-                        .Ground == CityGround.Snow ? 2 : 0);
+                        .Ground == global::ValteTor.Core.CityGround.Snow ? 2 : 0);
                 GrowTree(new TreeEmit(np.eqy),
                     new TreeSpec(kind, Hash(prop.StudX, prop.StudZ),
                         prop.Variant, false, snowDress, -1),

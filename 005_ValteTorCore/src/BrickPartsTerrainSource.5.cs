@@ -28,10 +28,10 @@ public sealed partial class BrickPartsTerrainSource
     private readonly Dictionary<(int, int), int> _scenerySuffix = new(CellComparer.Instance);
     private readonly Dictionary<int, CityLantern> _sceneryLights = new();
     private readonly Dictionary<(int, int), List<BrickPartPlacement>> _sites = new(CellComparer.Instance);
-    private readonly Dictionary<(int, int), List<(int Lx, int Lz, int Baseplate, int Flooring, BlockType Paint)>> _localBindings =
+    private readonly Dictionary<(int, int), List<(int Slot, int X, int Y, int Z, BlockType Original)>> _localBindings =
         new(CellComparer.Instance);
-    private readonly Dictionary<long, (int Lx, int Lz, int Flooring, BlockType Paint)> _bindings = new();
-    private readonly Dictionary<(int X, int Lx, int Lz), int> _floorSlots = new();
+    private readonly Dictionary<long, (int X, int Y, int Z, BlockType Original)> _bindings = new();
+    private readonly Dictionary<(int StudX, int PlateY, int StudZ), int> _floorSlots = new();
     private readonly Dictionary<(int, int), List<SitePlatform>> _platforms = new(CellComparer.Instance);
     private readonly List<SitePlatform> _allPlatforms = new();
     private readonly Dictionary<(int, int), List<BrickCityPlan.Bounds>> _compactPads = new(CellComparer.Instance);
@@ -303,7 +303,7 @@ public sealed partial class BrickPartsTerrainSource
         return best;
     }
 
-    private readonly record struct PlatformReach(
+    private readonly partial record struct PlatformReach(
         int X, int Z, int Turns, int RadiusX, int RadiusZ, int FarZ);
 
     private Dictionary<long, List<PlatformReach>> BuildPlatformCells()

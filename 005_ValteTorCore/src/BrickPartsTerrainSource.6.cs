@@ -165,7 +165,7 @@ public sealed partial class BrickPartsTerrainSource
         // floating brick behind.
         if (bind.Original == BlockType.Air && CakeEating.IsCake(now)) return null;
         int colour;
-        if (bind.Original == BlockType.Knop && now is BlockType.GrasBloemrijk or BlockType.EikBoom)
+        if (bind.Original == BlockType.Knop && now is BlockType.TallGrass or BlockType.Leaves)
         {
             // Authored grass bunches and tree canopies replace the LEGO tile's green top only.
             colour = LayoutColour(part.Definition,

@@ -202,7 +202,7 @@ public sealed partial class BrickPartsTerrainSource
             var z = baseZ + 5 + (int)((suggestionHash >> 7) % 22);
             // Placement cells are half-size, so world checks use x / 2 and z / 2.
             var wx = x / 2; var wz = z / 2;
-            if (_world.SpaceBodyAt(wx, wz) != SpaceBodyKind.None || !CityContainsWorld(wx, wz) || HasWater(wx, wz)) continue;
+            if (_world.SpaceBodyAt(wx, wz) != SpaceBody.Earth || !CityContainsWorld(wx, wz) || HasWater(wx, wz)) continue;
             // Vegetation is not authored on the asphalt layout.  Retain the
             // original dressing pattern in older layouts.
             if (_world.PartsLayoutVersion >= 9 && BrickRealTownPlan.OnRoadsMoreWorld(wx, wz)) continue;
@@ -439,7 +439,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         // Only usable chairs attach a seat block and standing point to their parts; the bottom is
         // truncated to whole blocks.
-        BlockType? seat = usable ? BlockType.RedWool : null;
+        BlockType? seat = usable ? BlockType.WoolRed : null;
         (int X, int Y, int Z)? standing = usable ? (x, (int)bottom, z) : null;
         Part(s, "3003", colour, x, bottom, z, 0, seat, standing);
         Part(s, "3022", 1, x, bottom + 0.6, z, 0, seat, standing);

@@ -22,8 +22,8 @@ public sealed partial class BrickPartsTerrainSource
             Part(s, "3068b", 1, x + i, 1.8, z);
         }
         // These two top pieces use Air collision, so they can be seen but not stood on.
-        Part(s, "3003", Apple, x, 2, z, quarterTurns: 0, collision: BlockType.Air);
-        Part(s, "3022", Apple, x, 2.6, z, quarterTurns: 0, collision: BlockType.Air);
+        Part(s, "3003", Apple, x, 2, z, turn: 0, bound: BlockType.Air);
+        Part(s, "3022", Apple, x, 2.6, z, turn: 0, bound: BlockType.Air);
     }
 
     private void FriendsFence(WorldAttractionSite s, int x0, int z0, int x1, int z1)
@@ -44,7 +44,7 @@ public sealed partial class BrickPartsTerrainSource
             for (int z = z0; z <= z1; z += 3)
                 Pillar(s, x0, z, 3, 1);
             for (int z = z0; z < z1; z += 2)
-                Part(s, "3010", 1, x0, 2.2, z, quarterTurns: 1);
+                Part(s, "3010", 1, x0, 2.2, z, turn: 1);
         }
     }
 
@@ -52,7 +52,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         // This block carries the PlanetOfFriends collision type at (6, 8), just inside the door
         // posts at x = 4 and 6.
-        Part(s, "3003", Apple, 6, 1, 8, quarterTurns: 0, collision: BlockType.PlanetOfFriends);
+        Part(s, "3003", Apple, 6, 1, 8, turn: 0, bound: BlockType.Deurbel);
         foreach (int x in new[] { 4, 6 })
             Pillar(s, x, 9, 5, 1);
         Part(s, "3659", 1, 4, 4, 9);
@@ -60,9 +60,9 @@ public sealed partial class BrickPartsTerrainSource
         // between the door posts apart from the rest of the site.
         for (int height = 1; height <= 3; height++)
         {
-            Part(s, "3003", 322, 5, height, 9, collision: (BlockType)SnowRelief);
-            Part(s, "3022", 1, 5, height + 0.6, 9, collision: (BlockType)SnowRelief);
-            Part(s, "3022", 1, 5, height + 0.8, 9, collision: (BlockType)SnowRelief);
+            Part(s, "3003", 322, 5, height, 9, bound: (BlockType)SnowRelief);
+            Part(s, "3022", 1, 5, height + 0.6, 9, bound: (BlockType)SnowRelief);
+            Part(s, "3022", 1, 5, height + 0.8, 9, bound: (BlockType)SnowRelief);
         }
     }
 
@@ -103,7 +103,7 @@ public sealed partial class BrickPartsTerrainSource
         // above the top shelf at 3.4.
         foreach (int dx in new[] { 0, 2 })
             for (int i = 0; i < 6; i++)
-                Part(s, "3004", 1, x + dx, 1 + i * 0.6, z, quarterTurns: 1);
+                Part(s, "3004", 1, x + dx, 1 + i * 0.6, z, turn: 1);
     }
 
     private void FriendsCafe(WorldAttractionSite s)
@@ -119,8 +119,8 @@ public sealed partial class BrickPartsTerrainSource
                 // The arguments are passed in swapped order, so the outer loop's values go to X
                 // and the inner loop's to Z.
                 FriendsTable(s, z, x);
-                FriendsChair(s, z - 3, x, 222, face: false);
-                FriendsChair(s, z + 3, x, 322, face: false);
+                FriendsChair(s, z - 3, x, 222);
+                FriendsChair(s, z + 3, x, 322);
             }
         for (int z = -14; z <= 12; z += 2)
         {
@@ -239,12 +239,12 @@ public sealed partial class BrickPartsTerrainSource
         FriendsHeart(s, 0, -18, 5.2);
         foreach (int x in new[] { -16, -8, 6, 14 })
             for (int z = 3; z <= 7; z += 4)
-                FriendsChair(s, x, z, 222, face: false);
+                FriendsChair(s, x, z, 222);
         foreach (int x in new[] { -6, 6 })
         {
             // Barrier collision blocks the way at these two seats even though the parts are small.
-            Part(s, "3003", 222, x, 1, 11, collision: BlockType.Barrier);
-            Part(s, "4150", 1, x, 1.6, 11, collision: BlockType.Barrier);
+            Part(s, "3003", 222, x, 1, 11, bound: BlockType.Glass);
+            Part(s, "4150", 1, x, 1.6, 11, bound: BlockType.Glass);
         }
     }
 
@@ -370,8 +370,8 @@ public sealed partial class BrickPartsTerrainSource
                 }
                 // quarterTurns 3 and 1 turn the two slopes to face opposite ways, toward the
                 // eaves.
-                Part(s, "3039", 1, x - 8 + y, 5.2 + y * 0.6, z + side, quarterTurns: 3);
-                Part(s, "3039", 1, x + 7 - y, 5.2 + y * 0.6, z + side, quarterTurns: 1);
+                Part(s, "3039", 1, x - 8 + y, 5.2 + y * 0.6, z + side, turn: 3);
+                Part(s, "3039", 1, x + 7 - y, 5.2 + y * 0.6, z + side, turn: 1);
             }
         foreach (int off in new[] { -4, 3 })
             Floor(s, x + off, z - 3, x + off + 3, z + 1, 23, 1.6);
@@ -516,7 +516,7 @@ public sealed partial class BrickPartsTerrainSource
             foreach (double x in new[] { 0, 0.5 })
                 foreach (double z in new[] { 0, 0.5 })
                     Part(s, "3005", x == z ? Apple : 24, 5 + x, height, 9 + z,
-                        collision: (BlockType)SnowRelief);
+                        bound: (BlockType)SnowRelief);
         FriendsTable(s, -10, 0);
         FriendsTable(s, 8, 0);
     }
@@ -530,7 +530,7 @@ public sealed partial class BrickPartsTerrainSource
                     z, 2 + y * 0.6, -17);
         foreach (int y in new[] { -9, -4, 1 })
             foreach (int x in new[] { -14, -9, 8, 13 })
-                FriendsChair(s, x, y, 222, face: false);
+                FriendsChair(s, x, y, 222);
         FriendsAwning(s, -18, 19, 5, 6.4);
         foreach (int x in new[] { -16, -12, -8, 8, 12, 16 })
             Part(s, "6141", Apple, x, 6.2, 6);

@@ -2,20 +2,20 @@ namespace ValteTor.Core;
 
 public sealed partial class BrickPartsTerrainSource
 {
-	static readonly int[] FacadeAccents;
-	static readonly float AuthoredSkiRunLength;
-	static readonly Dictionary<(int, int), int> BakedFigureGroundColumns;
-	static readonly (int, int, int, int)[] CanyonVenueCuts;
+	static readonly int[] FacadeAccents = [21, 23, 24, 28, 192, 222, 322, 324];
+	static readonly float AuthoredSkiRunLength = RunLength(BrickRealTownPlan.SkiRun);
+	static readonly Dictionary<(int, int), int> BakedFigureGroundColumns = new();
+	static readonly (int X0, int Z0, int X1, int Z1)[] CanyonVenueCuts = [];
 	public static readonly int[] ChessBenchX = [-9, -5, -1, 3, 7];
 	public const int ChessBenchZ = 10;
 	bool _nextIsLantern;
-	static readonly string[] GentleRegionIds;
-	static readonly BrickCityPlan.Bounds[] GentleRegions;
+	static readonly string[] GentleRegionIds = [.. BrickRealTownPlan.Regions.Where(r => r.Ground == 40).Select(r => r.Id)];
+	static readonly BrickCityPlan.Bounds[] GentleRegions = [.. BrickRealTownPlan.Regions.Where(r => GentleRegionIds.Contains(r.Id)).Select(r => r.Bounds)];
 	const float HillsideFade = 200f;
-	static readonly BrickCityPlan.Bounds[] RaisedRegions;
+	static readonly BrickCityPlan.Bounds[] RaisedRegions = [.. BrickRealTownPlan.Regions.Where(r => r.Ground > 40).Select(r => r.Bounds)];
 	const float QuayEast = 522f;
 	const float QuayTop = 196f;
-	static readonly BrickCityPlan.Bounds[] SandyRegions;
+	static readonly BrickCityPlan.Bounds[] SandyRegions = [.. BrickRealTownPlan.Regions.Where(r => r.Colour == 5 || r.Id == "strandresort").Select(r => r.Bounds)];
 
 	readonly int _seed;
 	readonly Noise _noise;
@@ -46,12 +46,12 @@ public sealed partial class BrickPartsTerrainSource
 	public const float CanyonLakeRadius = 26f;
 	static readonly (int y, int block)[] CanyonStrata =
 	[
-		(92, Blocks.BRICK), (72, Blocks.BRICK), (54, Blocks.BRICK), (38, Blocks.BRICK), (20, Blocks.BRICK),
-		(108, Blocks.SANDLIGHT), (86, Blocks.SANDLIGHT), (66, Blocks.SANDLIGHT), (48, Blocks.SANDLIGHT), (28, Blocks.SANDLIGHT),
-		(56, Blocks.STONE), (40, Blocks.STONE),
+		(92, Apple), (72, Apple), (54, Apple), (38, Apple), (20, Apple),
+		(108, 5), (86, 5), (66, 5), (48, 5), (28, 5),
+		(56, 194), (40, 194),
 	];
 	static readonly Noise CanyonNoise = new(950_233);
-	static readonly (float x0, float z0, float x1, float z1) CanyonRoadBox = CityRegions[ManufacturingRegionIndex];
+	static readonly (float x0, float z0, float x1, float z1) CanyonRoadBox = RoadBox();
 
 	const int IndyFoundationX = -1436, IndyFoundationZ = -72, IndyFoundationColumns = 3, IndyFoundationRows = 5;
 	const int IndyFoundationStudWidth = 24, IndyFoundationStudDepth = 12, IndyFoundationPlate = 169;
@@ -61,15 +61,15 @@ public sealed partial class BrickPartsTerrainSource
 	static readonly (string shape, int w, int l)[] PlateFill = [("3034", 2, 8), ("3034", 2, 6), ("3034", 2, 4), ("3034", 2, 3), ("3623", 2, 2), ("3623", 1, 2), ("3024", 1, 1)];
 
 	const float FaceZ0 = -234, FaceZ1 = -340;
-	static readonly float SkiRunLength;
-	static readonly float TrailLength;
-	static readonly float CreekLength;
-	static readonly (float, float, float, float)[] CastleStreets;
-	static readonly (float, float)[][] ForestPaths;
+	static readonly float SkiRunLength = RunLength(BrickRealTownPlan.SkiRun);
+	static readonly float TrailLength = RunLength(BrickRealTownPlan.ForestTrail);
+	static readonly float CreekLength = RunLength(BrickRealTownPlan.ForestCreek);
+	static readonly (float, float, float, float)[] CastleStreets = [];
+	static readonly (float, float)[][] ForestPaths = [];
 	const float NewDistrictFade = 48f;
-	static readonly (int, int)[] NeighbourColumns;
+	static readonly (int, int)[] NeighbourColumns = [(2, 0), (-2, 0), (0, 2), (0, -2)];
 	const int OvergangCell = 32;
-	static readonly (float, float, float)[] OvergangClearList;
+	static readonly (float, float, float)[] OvergangClearList = [];
 	static Dictionary<long, int[]>? _overgangCells;
 	const int RiserPlates = 9;
 	const int SandRiserPlates = 3;
@@ -91,19 +91,21 @@ public sealed partial class BrickPartsTerrainSource
 		['Y'] = ["#.#", "#.#", ".#.", ".#.", ".#."], ['Z'] = ["###", "..#", ".#.", "#..", "###"], [' '] = [".", ".", ".", ".", ".",],
 		['!'] = [".", "#", "#", ".", "#"], ['’'] = [".", "#", "#", ".", "."],
 	};
-	static readonly (int x, int z, int sourceBand)[] RidderburchtCells =
-		[.. Enumerable.Range(0, RidderburchtGrid.Length).Where(i => RidderburchtGrid[i] >= 0).Select(i => (RidderburchtX0 + i % RidderburchtW, RidderburchtZ0 + i / RidderburchtW, RidderburchtGrid[i]))];
-	const int RidderburchtX0 = -7, RidderburchtZ0 = 220, RidderburchtW = 24, RidderburchtD = 7;
-	static readonly sbyte[] RidderburchtGrid =
+	/// <summary>The castle hill's underground ground levels, row by row from Z0, columns from X0; -1 is no cell.</summary>
+	static readonly sbyte[][] RidderburchtRows =
 	[
-		12, 13, 14, 15, 16, 17, 18, 19, 20,
-		-1, -1, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23,
-		-1, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23,
-		9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23,
-		8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22,
-		8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 21, 22, 23,
-		-1, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 19, 20, 21,
+		[12, 13, 14, 15, 16, 17, 18, 19, 20],
+		[-1, -1, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23],
+		[-1, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23],
+		[9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22, 23],
+		[8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 21, 22],
+		[8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 21, 22, 23],
+		[-1, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 19, 20, 21],
 	];
+	static readonly (int X, int Z, int U)[] RidderburchtCells =
+		[.. RidderburchtRows.SelectMany((row, r) => row.Select((u, c) => (X: RidderburchtX0 + c, Z: RidderburchtZ0 + r, U: (int)u))).Where(cell => cell.U >= 0)];
+	static readonly sbyte[] RidderburchtGrid = BuildRidderburchtGrid();
+	const int RidderburchtX0 = -7, RidderburchtZ0 = 220, RidderburchtW = 24, RidderburchtD = 7;
 
 	const float ScienceNorth = 440f;
 	const float ScienceRise = 220f;
@@ -113,32 +115,34 @@ public sealed partial class BrickPartsTerrainSource
 	IReadOnlyList<BrickAuthoredSkylineRegion>? _skylineRegions;
 	IReadOnlyList<BrickAuthoredSkylineBuilding>? _skylineBuildings;
 	Dictionary<(int, int), float>? _skylineGroundTops;
-	static readonly Dictionary<char, string[]> SetLetters;
+	static readonly Dictionary<char, string[]> SetLetters = BuildSetLetters();
 
-	static readonly BrickCityPlan.Street[] CityStreets, SpectacleStreets, IconicStreets;
-	static readonly BrickCityPlan.Street[] RecentStreets;
+	static readonly BrickCityPlan.Street[] CityStreets = [.. BrickCityPlan.Streets];
+	static readonly BrickCityPlan.Street[] SpectacleStreets = [.. CityStreets, .. BrickSpectacleBuildingPlan.Roads];
+	static readonly BrickCityPlan.Street[] IconicStreets = [.. SpectacleStreets, .. BrickIconicSetPlan.Roads];
+	static readonly BrickCityPlan.Street[] RecentStreets = [.. IconicStreets, .. BrickRecentSetPlan.Roads];
 
 	bool _collectToyStoryLandscape;
-	static readonly TreePalette[] LeafGreens;
-	static readonly TreePalette[] AutumnLeaves;
-	static readonly TreePalette PinkBlossom;
-	static readonly TreePalette PaleBlossom;
+	static readonly TreePalette[] LeafGreens = [new(141, 28, 37, 119), new(28, 37, 119, 24), new(141, 28, 119, 37)];
+	static readonly TreePalette[] AutumnLeaves = [new(154, 106, 24, 21), new(192, 21, 106, 24), new(308, 192, 106, 24)];
+	static readonly TreePalette PinkBlossom = new(28, 222, 9, 1);
+	static readonly TreePalette PaleBlossom = new(28, 9, 1, 222);
 	const int Bark = 192;
 	const int DarkBark = 308;
 	const int Apple = 21;
-	static readonly Noise VolcanoNoise;
+	static readonly Noise VolcanoNoise = new(731_409);
 	const float VolcanoAreaX0 = -860f;
 	const float VolcanoAreaX1 = -240f;
 	const float VolcanoAreaZ0 = -810f;
 	const float VolcanoAreaZ1 = -280f;
-	static readonly float VolcanoPathLength;
-	static readonly float VolcanoPathFlat;
-	static readonly float ResortRoadLength;
-	static readonly float LookoutBearing;
+	static readonly float VolcanoPathLength = RunLength(BrickRealTownPlan.VolcanoPath);
+	static readonly float VolcanoPathFlat = VolcanoPathApron();
+	static readonly float ResortRoadLength = RunLength(BrickRealTownPlan.ResortRoad);
+	static readonly float LookoutBearing = VolcanoLookoutBearing();
 	const float PathHalf = 2.2f;
 	const float LavaHalf = 2.6f;
 	const float RoadHalf = 5f;
-	static readonly BrickCityPlan.Bounds WinterBounds;
+	static readonly BrickCityPlan.Bounds WinterBounds = BrickRealTownPlan.Regions[BrickRealTownPlan.WinterRegion].Bounds;
 	const float WinterFringe = 26f;
 
 	static bool ArcadeClearingTree(float localX, float localZ) =>

@@ -140,14 +140,14 @@ public sealed partial class BrickPartsTerrainSource
     {
       // Sites without a set entry get no controls.
       var set=BrickWorldSets.Find(s.Id);if(set==null)return;int f=set.Front;
-      Part(s,"3003",21,0,1,f,0,BlockType.WhiteWool);Part(s,"3003",1,1,1,f,0,BlockType.Stone);
+      Part(s,"3003",21,0,1,f,0,BlockType.WoolWhite);Part(s,"3003",1,1,1,f,0,BlockType.Stone);
       foreach(int x in new[]{-3,3}){Pillar(s,x,f,2);Part(s,"3003",26,x,2,f,0,BlockType.Glass);}
       // Four strips step down 0.2 each as they move toward the set front, forming a ramp.
       for(int z=0;z<4;z++)Strip(s,-3,f+5-z,4,f+6-z,5,.8-z*.2);
     }
     private void Button(WorldAttractionSite s, int x, int y, int z) =>
-      Part(s, "3003", 24, x, y, z, 0, BlockType.StoneButton);
-    private void SiteGate(WorldAttractionSite s,int x,int z,int colour=1){foreach(int d in new[]{-1,1})Pillar(s,x+d,z,5,colour);Part(s,"3659",1,x-1,4,z);for(int y=1;y<=3;y++){Part(s,"3003",23,x,y,z,0,BlockType.BrickYellowId);Part(s,"3022",23,x,y+.6,z,0,BlockType.BrickYellowId);Part(s,"3022",23,x,y+.8,z,0,BlockType.BrickYellowId);}}
+      Part(s, "3003", 24, x, y, z, 0, BlockType.Knop);
+    private void SiteGate(WorldAttractionSite s,int x,int z,int colour=1){foreach(int d in new[]{-1,1})Pillar(s,x+d,z,5,colour);Part(s,"3659",1,x-1,4,z);for(int y=1;y<=3;y++){Part(s,"3003",23,x,y,z,0,BlockType.Deur);Part(s,"3022",23,x,y+.6,z,0,BlockType.Deur);Part(s,"3022",23,x,y+.8,z,0,BlockType.Deur);}}
     /// <summary>
     /// Unlisted ids fall back to (22,23).
     /// </summary>

@@ -15,7 +15,7 @@ public static partial class BrickRealTownPlan
     }
     public sealed record ImportedTrainSeat(Vector3 At, Vector3 Facing, float EyeUp, float RoofClearance, int SourcePart, bool Occupied);
     public readonly record struct Way(string Id, (float X, float Y, float Z)[] Line, float Half, int Colour);
-    public readonly record struct Building(string Model, float X, float Z, int QuarterTurns)
+    public readonly record struct Building(string Model, float X, float Z, int QuarterTurns = 0)
     {
         public float Level { get; init; }
     }
@@ -38,4 +38,6 @@ public static partial class BrickRealTownPlan
     /// </summary>
     static void CheckSlot(int slot, string expected, ref oa state) { if (slot < 0 || slot >= state.published.Length || !state.used.Add(slot) || state.published[slot].Model != expected || !IsLivingDistrictSlot(slot) ||
         IsProtectedToyStoryModel(expected)) throw new InvalidOperationException($"Living district layout does not match published placement {slot} ({expected})."); }
+    private struct ny { public TownLandmark l; public List<IReadOnlyList<(float X, float Z)>> routes; }
+    private struct oa { public Building[] published; public HashSet<int> used; }
 }

@@ -229,6 +229,18 @@ public static partial class BrickRealTownPlan
     /// <summary>Every way: the town's streets followed by the joins.</summary>
     public static Way[] AllWays => _allWays ??= [.. Ways, .. JoinWays];
 
+    /// <summary>The joins' routed paths: each join way's id and its stops on the ground plane.</summary>
+    public static IEnumerable<(string Route, (float X, float Z)[] Stops)> JoinRoutes =>
+        JoinWays.Select(way => (way.Id, way.Line.Select(point => (point.X, point.Z)).ToArray()));
+
+    /// <summary>The Toy Story district's span in plan blocks: the sheet its landscape surface covers.</summary>
+    public static readonly BrickCityPlan.Bounds ToyStoryBounds = new(1920, 200, 2520, 780);
+
+    /// <summary>The Toy Story district's walking paths (its "toystory" ways) on the ground plane.</summary>
+    public static IEnumerable<IReadOnlyList<(float X, float Z)>> ToyStoryScenicPaths =>
+        AllWays.Where(way => way.Id.StartsWith("toystory", StringComparison.Ordinal))
+            .Select(way => (IReadOnlyList<(float X, float Z)>)way.Line.Select(point => (point.X, point.Z)).ToArray());
+
     /// <summary>The Jungle and forest cluster's real span, for the static spawn guard and tests.</summary>
     public static bool IsJunglePlacement(int building)
     {

@@ -408,8 +408,8 @@ public static partial class BrickRealTownPlan
     }
 
     /// <summary>
-    /// Each trail lists its waypoints in order, then its width, its colour and the stall kinds it
-    /// holds, with "-" for none; the two seasonal trails share the same path.
+    /// Each trail lists its waypoints in order, then its width in sixteenths of a block, its colour
+    /// and the stall kinds it holds, with "-" for none; the two seasonal trails share the same path.
     /// </summary>
     public static IReadOnlyList<TownTrail> TownTrails { get; } =
     [
@@ -436,9 +436,9 @@ public static partial class BrickRealTownPlan
         new("Disney history", [(2190, -240), (2300, -210), (2440, -260), (2605, -230), (2710, -33), (2890, -150)],
             88, "#D4C8F0", "-"),
         new("Chess", [(1915, 152), (1915, 196), (1942, 218)], 80, "#F3E3B2", "-"),
-        new("Seasonal Christmas shopping", [(In.FrameX + 72, In.FrameZ + 54), (800, 300), (800, -300),
+        new("Seasonal Christmas shopping", [(800, 300), (800, -300),
             (1600, -300), (1600, 300)], 210, "#C83F48", "ChristmasStalls,HatStall,FoodStall"),
-        new("Seasonal Halloween night market", [(In.FrameX + 72, In.FrameZ + 54), (800, 300), (800, -300),
+        new("Seasonal Halloween night market", [(800, 300), (800, -300),
             (1600, -300), (1600, 300)], 210, "#172238", "HalloweenStalls,SweetsStall,FoodStall"),
     ];
 }

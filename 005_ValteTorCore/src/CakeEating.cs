@@ -22,8 +22,8 @@ public static class CakeEating
         => block >= BlockType.FruitCake && block <= BlockType.FruitCake5;
 
     public static bool IsPartialCake(BlockType block)
-        => block is >= BlockType.Cake1 and <= BlockType.Cake5
-            or >= BlockType.FruitCake1 and <= BlockType.FruitCake5;
+        => block is >= BlockType.Cake5 and <= BlockType.Cake1
+            or >= BlockType.FruitCake5 and <= BlockType.FruitCake1;
 
     public static bool IsCake(BlockType block)
         => block == BlockType.Cake || IsPartialCake(block) || IsFruitCake(block);

@@ -551,10 +551,10 @@ public sealed class ChessGame
                     if (_cells[capture] * sign < 0)
                     {
                         if (ahead == promote) Promotions(from, capture, capture);
-                        else Try(new ChessMove(from, capture, capturedSquare: capture));
+                        else Try(new ChessMove(from, capture, CapturedSquare: capture));
                     }
                     else if (capture == _enPassant)
-                        Try(new ChessMove(from, capture, capturedSquare: capture - 8 * sign, enPassant: true));
+                        Try(new ChessMove(from, capture, CapturedSquare: capture - 8 * sign, EnPassant: true));
                 }
             }
         }
@@ -572,7 +572,7 @@ public sealed class ChessGame
             int code = _cells[to] * sign;
             // In capture-only mode, moves to empty squares are dropped. Own pieces always block.
             if (code > 0 || capturesOnly && code == 0) return;
-            Try(new ChessMove(from, to, capturedSquare: code < 0 ? to : -1));
+            Try(new ChessMove(from, to, CapturedSquare: code < 0 ? to : -1));
         }
 
         void Slide(int from, int rank, int file, (int dRank, int dFile)[] directions)
@@ -585,7 +585,7 @@ public sealed class ChessGame
                     int to = r * 8 + f;
                     int code = _cells[to] * sign;
                     if (code > 0) break;
-                    if (code < 0 || !capturesOnly) Try(new ChessMove(from, to, capturedSquare: code < 0 ? to : -1));
+                    if (code < 0 || !capturesOnly) Try(new ChessMove(from, to, CapturedSquare: code < 0 ? to : -1));
                     if (code < 0) break;
                     r += dRank;
                     f += dFile;
@@ -606,12 +606,12 @@ public sealed class ChessGame
             if ((_castling & shortBit) != 0
                 && _cells[home + 1] == 0 && _cells[home + 2] == 0
                 && !Attacked(home + 1, !white) && !Attacked(home + 2, !white))
-                moves.Add(new ChessMove(home, home + 2, castle: true));
+                moves.Add(new ChessMove(home, home + 2, Castle: true));
 
             if ((_castling & longBit) != 0
                 && _cells[home - 1] == 0 && _cells[home - 2] == 0 && _cells[home - 3] == 0
                 && !Attacked(home - 1, !white) && !Attacked(home - 2, !white))
-                moves.Add(new ChessMove(home, home - 2, castle: true));
+                moves.Add(new ChessMove(home, home - 2, Castle: true));
         }
 
         // Legality test: make the move, check whether the mover's king is attacked, and undo.

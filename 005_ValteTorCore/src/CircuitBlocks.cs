@@ -50,7 +50,7 @@ public static class CircuitBlocks {
     /// Off variants count too, because the check runs on the lit model.
     /// </summary>
     public static bool IsAlwaysOnLight(BlockType b) => LightModel(b) is BlockType.Lantern or BlockType.Gloeiblok or BlockType.Feestlampion;
-    public static bool IsSwitch(BlockType b) => b is BlockType.Hefboom or BlockType.DrukknopUit;
+    public static bool IsSwitch(BlockType b) => b is BlockType.Schakelaar or BlockType.SchakelaarAan;
     public static bool IsReceiver(BlockType b) => IsLight(b) || b is BlockType.BandNoord or BlockType.BandOost or BlockType.BandZuid or BlockType.BandWest or
         BlockType.Deur or BlockType.DeurOpen or BlockType.Bouwer or BlockType.Sloper or BlockType.CircuitDevice;
     /// <summary>

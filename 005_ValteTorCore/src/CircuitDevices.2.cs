@@ -252,10 +252,10 @@ public static class CircuitDevices
                 yield return B(new(-1.2f,0,-1.2f),new(1.2f,.2f,1.2f),Tile.Slate);yield return B(new(-1.15f,.2f,-1.15f),new(-.9f,2.7f,-.9f),Tile.Koper);yield return B(new(.9f,.2f,-1.15f),new(1.15f,2.7f,-.9f),Tile.Koper);
                 break;
             case CircuitDeviceKind.Teleporter:
-                yield return B(new(-1.15f,0,-1.15f),new(1.15f,.2f,1.15f),Tile.Rainbow);yield return B(new(-.95f,.2f,-.95f),new(.95f,.23f,.95f),v.Powered?Tile.Gloeiblok:Tile.Stone,false);
+                yield return B(new(-1.15f,0,-1.15f),new(1.15f,.2f,1.15f),Tile.Rainbow);yield return B(new(-.95f,.2f,-.95f),new(.95f,.23f,.95f),v.Powered?Tile.LampAanTile:Tile.Stone,false);
                 break;
             case CircuitDeviceKind.Fan: case CircuitDeviceKind.Springboard: case CircuitDeviceKind.BubbleLift:
-                yield return B(new(-.8f,0,-.8f),new(.8f,.25f,.8f),v.Kind==CircuitDeviceKind.Springboard?Tile.Springpad:Tile.Badeend);
+                yield return B(new(-.8f,0,-.8f),new(.8f,.25f,.8f),v.Kind==CircuitDeviceKind.Springboard?Tile.SpringpadTile:Tile.WoolYellow);
                 yield return B(new(-.55f,.25f,-.55f),new(.55f,.3f,.55f),Tile.Koper,false);
                 break;
             case CircuitDeviceKind.WaterPump: case CircuitDeviceKind.Drain:
@@ -273,13 +273,13 @@ public static class CircuitDevices
                 yield return B(new(-.36f,.3f,-.2f),new(.36f,.9f,1.25f),Tile.Slate);yield return B(new(-.45f,.9f,.7f),new(.45f,1.15f,1.4f),Tile.Koper);
                 // ProjectilePosition already returns a world position, so this box is built
                 // directly instead of through B, which would rotate and offset it again.
-                if(v.Phase==2&&v.Kind!=CircuitDeviceKind.ConfettiCannon){var pr=ProjectilePosition(v);yield return new CircuitDeviceBox(pr-new Numerics.Vector3(.15f),pr+new Numerics.Vector3(.15f),v.Kind==CircuitDeviceKind.BombLauncher?Tile.WoolBlue:Tile.Gloeiblok,false);}
+                if(v.Phase==2&&v.Kind!=CircuitDeviceKind.ConfettiCannon){var pr=ProjectilePosition(v);yield return new CircuitDeviceBox(pr-new Numerics.Vector3(.15f),pr+new Numerics.Vector3(.15f),v.Kind==CircuitDeviceKind.BombLauncher?Tile.WoolBlue:Tile.LampAanTile,false);}
                 break;
             case CircuitDeviceKind.Alarm:
-                yield return B(new(-.5f,0,-.5f),new(.5f,.45f,.5f),Tile.Planks);yield return B(new(-.45f,.45f,-.45f),new(.45f,1.15f,.45f),v.Powered?Tile.WoolBlue:Tile.Deurbel,true);
+                yield return B(new(-.5f,0,-.5f),new(.5f,.45f,.5f),Tile.Planks);yield return B(new(-.45f,.45f,-.45f),new(.45f,1.15f,.45f),v.Powered?Tile.WoolBlue:Tile.Gold,true);
                 break;
             case CircuitDeviceKind.Beacon:
-                yield return B(new(-.5f,0,-.5f),new(.5f,1.7f,.5f),Tile.StoneBricks);yield return B(new(-.7f,1.7f,-.7f),new(.7f,2.2f,.7f),v.Powered?Tile.Gloeiblok:Tile.Bookshelf);
+                yield return B(new(-.5f,0,-.5f),new(.5f,1.7f,.5f),Tile.StoneBricks);yield return B(new(-.7f,1.7f,-.7f),new(.7f,2.2f,.7f),v.Powered?Tile.LampAanTile:Tile.Bookshelf);
                 break;
             case CircuitDeviceKind.MusicBox:
                 yield return B(new(-.65f,0,-.45f),new(.65f,1,.45f),Tile.Planks);

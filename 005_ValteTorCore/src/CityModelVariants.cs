@@ -120,7 +120,7 @@ public static class CityModelVariants
     public static bool MayMirror(string source) => !SpellsWords.Contains(source);
 
     /// <summary>Past het recept toe op een omhullende doos: gespiegeld wordt de X‑as omgeklapt.</summary>
-    public static (System.Numerics.Vector3, System.Numerics.Vector3) Apply(
+    public static (System.Numerics.Vector3 Min, System.Numerics.Vector3 Max) Apply(
         in Recipe recipe, System.Numerics.Vector3 min, System.Numerics.Vector3 max)
     {
         // Without mirroring the box is returned unchanged. Y and Z are never changed in either

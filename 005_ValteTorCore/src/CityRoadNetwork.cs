@@ -1467,8 +1467,9 @@ internal sealed class CityRoadNetwork
         {
             int plate = PlateAt(centre);
             // With the wider walk, a grey part does not go over the road's photo pavement plot.
+            Vector2 lo = default, hi = default;
             bool stretched = network._widerWalk && colour == Grey && own >= 0
-                && source.TryPhotoPavementPlot(in network._strokes[own].Road, out Vector2 lo, out Vector2 hi);
+                && source.TryPhotoPavementPlot(in network._strokes[own].Road, out lo, out hi);
             if (stretched)
             {
                 BrickPartPlacement tile = TurnedTile(id, colour, centre, angle, plate);

@@ -42,8 +42,8 @@ public sealed class CityRoads
     public int PlazaCount => _plazas?.Count ?? 0;
     public bool IsEmpty => RoadCount == 0 && PlazaCount == 0;
 
-    public IEnumerable<CityRoad> Roads => _roads?.Values ?? System.Array.Empty<CityRoad>();
-    public IEnumerable<CityPlaza> Plazas => _plazas?.Values ?? System.Array.Empty<CityPlaza>();
+    public IEnumerable<CityRoad> Roads => (IEnumerable<CityRoad>?)_roads?.Values ?? System.Array.Empty<CityRoad>();
+    public IEnumerable<CityPlaza> Plazas => (IEnumerable<CityPlaza>?)_plazas?.Values ?? System.Array.Empty<CityPlaza>();
 
     internal CityRoads(World world)
     {
@@ -98,8 +98,8 @@ public sealed class CityRoads
         }
         // The space-body check runs even when there is no landscape, so both corners must lie on
         // the playfield.
-        if (_world.SpaceBodyAt(minX, minZ) != SpaceBody.Playfield
-            || _world.SpaceBodyAt(maxX, maxZ) != SpaceBody.Playfield)
+        if (_world.SpaceBodyAt(minX, minZ) != SpaceBody.Earth
+            || _world.SpaceBodyAt(maxX, maxZ) != SpaceBody.Earth)
         {
             reason = "Dit ligt buiten je bouwgebied.";
             return false;

@@ -6,7 +6,11 @@ public enum CityRoadKind
 
     Street = 1,
 
-    Country = 2
+    Country = 2,
+
+    Alley = 3,
+
+    Track = 4
 }
 
 public enum CityRoadShape
@@ -15,7 +19,11 @@ public enum CityRoadShape
 
     Curve = 1,
 
-    Ring = 2
+    Ring = 2,
+
+    SignalArm = 3,
+
+    Straight = Line
 }
 
 /// <summary>
@@ -32,7 +40,36 @@ public readonly record struct CityRoad(
     int Z1,
     int BendX = 0,
     int BendZ = 0,
-    bool Green = false);
+    bool Green = false)
+{
+    /// <summary>
+    /// The road in its stored form: a line keeps no bend, and a ring (centre and radius) keeps
+    /// neither a bend, a second coordinate nor a green verge.
+    /// </summary>
+    public CityRoad Normalized() => Shape switch
+    {
+        CityRoadShape.Line => this with { BendX = 0, BendZ = 0 },
+        CityRoadShape.Ring => this with { Z1 = 0, BendX = 0, BendZ = 0, Green = false },
+        _ => this,
+    };
+
+    /// <summary>
+    /// Whether a ground point, in metres, lies on the road or within a margin of its edge.
+    /// </summary>
+    public bool Contains(System.Numerics.Vector2 point, float margin = 0f)
+    {
+        var line = CityRoadNetwork.Flatten(in this);
+        float reach = CityRoadNetwork.HalfWidth(in this) + margin;
+        for (int i = 1; i < line.Length; i++)
+        {
+            var d = line[i] - line[i - 1];
+            float length = d.LengthSquared();
+            var closest = line[i - 1] + d * (length > 0f ? Math.Clamp(System.Numerics.Vector2.Dot(point - line[i - 1], d) / length, 0f, 1f) : 0f);
+            if (System.Numerics.Vector2.DistanceSquared(point, closest) <= reach * reach) return true;
+        }
+        return line.Length == 1 && System.Numerics.Vector2.DistanceSquared(point, line[0]) <= reach * reach;
+    }
+}
 
 public static class CityRoadNames
 {

@@ -74,7 +74,7 @@ public sealed class CityScenery
         // limit in Sensible.
         float x = prop.StudX * 0.5f, z = prop.StudZ * 0.5f;
         if (!(x >= 0 && z >= 0 && x < 16384f && z < 16384f)
-            || _world.SpaceBodyAt(x, z) != SpaceBodyKind.None) { reason = "Hier kun je geen landschap neerzetten."; return false; }
+            || _world.SpaceBodyAt(x, z) != SpaceBody.Earth) { reason = "Hier kun je geen landschap neerzetten."; return false; }
         var landscape = _world.Landscape;
         if (landscape is not null && !landscape.InBuildArea(x, z)) { reason = "Dit ligt buiten je bouwgebied."; return false; }
         // an underwater slot must not stand in water

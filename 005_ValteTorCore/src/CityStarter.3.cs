@@ -76,7 +76,7 @@ public static partial class CityStarter
                     for (int gx = CellOf(x1); gx <= CellOf(x2 - 0.01f); gx++)
                     {
                         var t = TagAt(gx, gz);
-                        if (t is CityTags.Sidewalk or CityTags.Road
+                        if (t is TagRoad
                             && _land.CellAt(gx, gz).Height != h)
                         {
                             return false;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using ValteTor.Core.World;
+using static ValteTor.Core.World;
 
 namespace ValteTor.Core;
 
@@ -173,7 +173,7 @@ public static partial class CityStarter
                             if (InPhotoRoom(ox - CentreF, oz - CentreF, ox + w - CentreF, oz + d - CentreF)) continue;
                             // A half-metre margin on every side keeps neighbouring buildings from
                             // touching.
-                            if (!Free(ox - 0.5f, oz - 0.5f, ox + w + 0.5f, oz + d + 0.5f)) continue;
+                            if (!Free(ox - 0.5f, oz - 0.5f, ox + w + 0.5f, oz + d + 0.5f, false)) continue;
 
                             // The floor is sampled at the pavement point, not at the pushed
                             // footprint, so a whole frontage sits at street level.
@@ -283,16 +283,14 @@ public static partial class CityStarter
                     CityStarterDistrict.HarbourQuarter);
             }
 
-            foreach (var (model, series, u, v, yaw) in SouthAfloat)
+            foreach (var (model, series, u, v, lift) in SouthAfloat)
             {
                 if (!Extent(model, series, out var lo, out var hi)) continue;
 
-                // Afloat models are centred on (u, v), and their yaw is turned into the 90 minus
-                // yaw convention Put expects.
+                // Afloat models are centred on (u, v) and float their lift above the canal water.
                 Put(model, series,
                     CentreF + u - (hi.X - lo.X) * 0.5f, CentreF + v - (hi.Z - lo.Z) * 0.5f,
-                    CityStarterDistrict.Canals,
-                    yaw: 90f - yaw);
+                    CityStarterDistrict.Canals, null, 35f + lift, true);
             }
 
             // The bar against Wijzonderweg.
@@ -324,13 +322,13 @@ public static partial class CityStarter
                 foreach (var a in new[] { 1, -1 })
                     Front(way, a,
                         WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
-                        spareDepth: BridgeWidth);
+                        spareGap: BridgeWidth);
 
             _room = HarbourH;
             foreach (var way in new[] { _works4 })
                 foreach (var a in new[] { 1, -1 })
                     Front(way, a, WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
-                        spareDepth: BridgeWidth);
+                        spareGap: BridgeWidth);
         }
 
         private void HillQuarter()

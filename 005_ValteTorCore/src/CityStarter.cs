@@ -24,7 +24,7 @@ public static partial class CityStarter
         var helper = road;
         // Id is zeroed on a copy so the comparison below ignores which id the road was loaded
         // under.
-        helper.Id = 0;
+        helper = helper with { Id = 0 };
 
         // All control points are offsets from the same center, so the match is exact. Moving any
         // point by one unit makes this return false.

@@ -25,19 +25,19 @@ public static class CityTransportCatalog
     public static readonly Model BusModel = new(
         BusName,
         new[] { new ModelBox(new(-1f, 0f, -3f), new(1f, 2.5f, 3f), Tile.WoolYellow) },
-        Behavior: Behavior.Walk);
+        false, behavior: Behavior.Walk);
 
     /// <summary>The fire engine, in red.</summary>
     public static readonly Model FireEngineModel = new(
         FireEngineName,
         new[] { new ModelBox(new(-1f, 0f, -2f), new(1f, 2.5f, 2f), Tile.WoolRed) },
-        Behavior: Behavior.Walk);
+        false, behavior: Behavior.Walk);
 
     /// <summary>The moon rover, in white.</summary>
     public static readonly Model RoverModel = new(
         RoverName,
         new[] { new ModelBox(new(-1f, 0f, -1.5f), new(1f, 2.1f, 1.5f), Tile.WoolWhite) },
-        Behavior: Behavior.Walk);
+        false, behavior: Behavior.Walk);
 
     /// <summary>
     /// Identity, not name: only the shared bus instance counts. A separate model with the same name

@@ -158,9 +158,9 @@ public sealed class ContinuousPlanetaryFlight
             var drift = PlanetVector.Zero;
             if (Altitude < 80 && throttle == 0)
             {
-                var up = NearestBody.Up(Position);
-                drift = -up * 3;
-                Orientation = Quaternion.Slerp(Orientation, Upright(up), (float)Math.Min(1, dt * 2.5));
+                var bodyUp = NearestBody.Up(Position);
+                drift = -bodyUp * 3;
+                Orientation = Quaternion.Slerp(Orientation, Upright(bodyUp), (float)Math.Min(1, dt * 2.5));
             }
             var correction = drift - Velocity;
             double correctionLength = correction.Length;

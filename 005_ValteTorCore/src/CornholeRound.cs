@@ -329,7 +329,7 @@ public sealed class CornholeRound : GardenRound
             for (int i = 0; i < _left[side]; i++)
                 parts.Part("3024", side == 0 ? 21 : 23, side == 0 ? -4.2f : 4.2f, 0, 9 + i * BoardTop, 0, 0, 0);
         if (ShowAim && !Idle)
-            AimDots(parts, new Vector2(FeetLocal.X, FeetLocal.Z), AimDirection, Charging ? RangeOfPower(Power) : 10, active: Charging ? 24 : 1);
+            AimDots(parts, new Vector2(FeetLocal.X, FeetLocal.Z), AimDirection, Charging ? RangeOfPower(Power) : 10, colour: Charging ? 24 : 1);
     }
 
     public override void Spots(List<Vector3> spots)

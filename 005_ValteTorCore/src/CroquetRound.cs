@@ -297,7 +297,7 @@ public sealed class CroquetRound : GardenRound
         {
             float speed = Charging ? SpeedOfPower(Power) : SpeedOfPower(0.3f);
             // Same v²/(2·a) stopping distance as the computer uses, capped at 14 for the aim dots.
-            AimDots(parts, _balls[Turn].P, AimDirection, MathF.Min(speed * speed / (2 * Friction), 14), active: Charging ? 24 : 1);
+            AimDots(parts, _balls[Turn].P, AimDirection, MathF.Min(speed * speed / (2 * Friction), 14), colour: Charging ? 24 : 1);
         }
     }
 

@@ -387,7 +387,7 @@ public sealed class Entity
             : model.Name == "Kind" ? 0.65f + NextRand() * 0.1f
             : model.Worker ? 0.95f + NextRand() * 0.1f : 0.85f + NextRand() * 0.35f;
         PhaseSpeed = 0.85f + NextRand() * 0.3f;
-        Primary = model.Variants.Length != 0 ? (Tile)model.Variants[(int)(NextRand() * model.Variants.Length) % model.Variants.Length] : Tile.Air;
+        Primary = model.Variants.Length != 0 ? (Tile)model.Variants[(int)(NextRand() * model.Variants.Length) % model.Variants.Length] : default;
         SwimDepth = PreferredSwimDepth(model, rngSeed);
 
         float modelHeight = 1.8f;

@@ -326,7 +326,7 @@ public readonly struct FigureActionPose
             // Prop size is scaled by the fade, so props grow in and shrink out with the action. At
             // Blend 0 they would have zero size.
             Vector3 half = size * (.5f * fade);
-            boxes.Add(new ModelBox(center - half, center + half, tile, Joint: joint, JointPivot: pivot));
+            boxes.Add(new ModelBox(center - half, center + half, tile, joint: joint, jointPivot: pivot));
         }
         void Ring(Vector3 center, float radius, Tile tile, bool vertical = false, ModelJoint joint = ModelJoint.Body, Vector3 pivot = default)
         {

@@ -95,7 +95,7 @@ public static class FigureCatalog
     /// Entries are ordered by FigureSeries value so GetSeries can index this list directly by the
     /// enum.
     /// </summary>
-    public static IReadOnlyList<FigureSeriesDefinition> Series { get; } = Array.AsReadOnly([
+    public static IReadOnlyList<FigureSeriesDefinition> Series { get; } = Array.AsReadOnly<FigureSeriesDefinition>([
         new(FigureSeries.Disney, "disney", "Disney", DisneyStart, DisneyCount),
         new(FigureSeries.Nijntje, "nijntje", "Nijntje en vriendjes", NijntjeStart, NijntjeCount),
         new(FigureSeries.Cars, "cars", "Cars", CarsStart, CarsCount)

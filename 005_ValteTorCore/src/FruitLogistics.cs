@@ -20,13 +20,13 @@ public static class FruitLogistics
     /// </summary>
     public static int ItemOf(BlockType block)=>block switch { BlockType.Appelboom=>20, BlockType.Meloenplant=>21, BlockType.Sinaasappelboom=>22, BlockType.Aardbeiplant=>23, _=>-1 };
     /// <summary>
-    /// Opsteltuin blocks hang 4 fruits; every other block hangs 2.
+    /// Fruit trees hang 4 fruits; every other block hangs 2.
     /// </summary>
-    public static int Slots(BlockType block)=>block is BlockType.OpsteltuinOost or BlockType.OpsteltuinWest ? 4 : 2;
+    public static int Slots(BlockType block)=>block is BlockType.Appelboom or BlockType.Sinaasappelboom ? 4 : 2;
     public static Vector3 HangingOffset(BlockType block,int slot)
     {
         // Any slot above 2 falls to the fourth position.
-        if(block is BlockType.OpsteltuinOost or BlockType.OpsteltuinWest) return slot switch {0=>new Vector3(-.72f,2.35f,-.48f),1=>new Vector3(.68f,2.7f,-.35f),2=>new Vector3(-.35f,2.95f,.65f),_=>new Vector3(.7f,2.45f,.6f)};
+        if(block is BlockType.Appelboom or BlockType.Sinaasappelboom) return slot switch {0=>new Vector3(-.72f,2.35f,-.48f),1=>new Vector3(.68f,2.7f,-.35f),2=>new Vector3(-.35f,2.95f,.65f),_=>new Vector3(.7f,2.45f,.6f)};
         float height=block==BlockType.Meloenplant?.6f:.36f;
         // Slot 0 gets the first position and every other slot the second.
         return slot==0 ? new Vector3(-.28f,height,.18f) : new Vector3(.3f,height,-.2f);

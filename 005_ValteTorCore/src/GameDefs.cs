@@ -37,7 +37,8 @@ public enum NetMiniGameKind : byte
     /// <summary>
     /// The byte value travels across the network, so members are only ever added at the end.
     /// </summary>
-    None, Tag, Hide, Parcours, Top, Collect, King, Switches, Race, Coop, Restart, Stop, Build, Sprint, Leaf, Balloon, Hop, Firefly, Treasure, Simon, Chess
+    None, Tag, Hide, Parcours, Top, Collect, King, Switches, Race, Coop, Restart, Stop, Build, Sprint, Leaf, Balloon, Hop, Firefly, Treasure, Simon, Chess,
+    GravityBird, WindmillFlight, CityGo, CityStop
 }
 
 /// <summary>Wire message kinds. Values are fixed — they are the binary protocol.</summary>
@@ -48,7 +49,9 @@ public enum NetMsg : byte
     /// and snapshots 20 and up.
     /// </summary>
     Hello = 1, Welcome = 2, PlayerName = 3, Input = 10, PlanetaryInput = 11,
-    Snapshot = 20, PlanetarySnapshot = 21, Bye = 99
+    Snapshot = 20, PlanetarySnapshot = 21, Bye = 99,
+    /// <summary>A part-editor input; it may be as large as an ordinary input.</summary>
+    PartEditor = 12
 }
 
 public struct NetRemotePlayer
@@ -151,9 +154,10 @@ public enum FigureActionMotion
     EarWiggle, Waddle, Flap, Bark, TailWag, Roar, HairSway, Joke, CarRev, CarHorn, CarTurn
 }
 
-public enum AmbientLifeActivity { Walking, Waving, Sitting, Sweeping, Shopping, Riding, Skiing, Waiting }
+public enum AmbientLifeActivity { Walking, Waving, Sitting, Sweeping, Shopping, Riding, Skiing, Waiting, Standing, Freefall, Painting, Conducting }
 
-public enum AmbientLifeKind { Person, Airplane, Helicopter, SkiChair, SkiLift, Bench, Skier, Balloon, CoasterRider }
+public enum AmbientLifeKind { Person, Airplane, Helicopter, SkiChair, SkiLift, Bench, Skier, Balloon, CoasterRider,
+    Cableway, Musician, Aircraft, VirtualAircraftPilot, Pedestrian, Seated, Fighter, Omnibus, ParkTram, Zip }
 
 public enum AnimalHabitat { Land, Air, Water }
 

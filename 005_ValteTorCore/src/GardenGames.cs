@@ -32,7 +32,7 @@ namespace ValteTor.Core
 
         public void Part(string id, int colour, float x, float y, float z, float yaw = 0, float rx = 0, float rz = 0)
         {
-            Pose pose = Venue.Pose(x, y, z, yaw, rx, rz);
+            Matrix4x4 pose = Venue.Pose(x, y, z, yaw, rx, rz);
             Parts.Add(new GardenPart(id, colour, pose));
         }
 

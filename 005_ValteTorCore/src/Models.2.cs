@@ -26,7 +26,7 @@ public static partial class Models
         CharacterEyes(.09f, 1.2f, .18f, Tile.Chocolate);
         // Add comes after every part of this figure. Placing a part below it would move that part
         // out of this call's figure.
-        Add("Pip the Field Mouse", [], Behavior.Walk);
+        Add("Mickey Mouse", [], Behavior.Walk);
     }
     private static void RegisterMinnieMouse()
     {
@@ -43,7 +43,7 @@ public static partial class Models
         B(0, 1.1f, .2f, .05f, .04f, .03f, Tile.WoolPink);
         CharacterEyes(.1f, 1.22f, .19f, Tile.Chocolate);
         B(0, 1.4f, 0, .46f, .08f, .4f, Tile.WoolWhite); CharacterRound(0, 1.5f, 0, .34f, .16f, .3f, Tile.WoolWhite);
-        Add("Juniper the Baker", [], Behavior.Walk);
+        Add("Minnie Mouse", [], Behavior.Walk);
     }
     private static void RegisterElsa()
     {
@@ -59,7 +59,7 @@ public static partial class Models
         B(0, 1.4f, .16f, .24f, .06f, .02f, Tile.Slate);
         CharacterEyes(.06f, 1.4f, .17f, Tile.Diamond);
         B(0, 1.6f, 0, .06f, .14f, .3f, Tile.Diamond);
-        Add("Frost Warden", [], Behavior.Walk);
+        Add("Elsa", [], Behavior.Walk);
     }
     private static void RegisterOlaf()
     {
@@ -95,6 +95,6 @@ public static partial class Models
         // visible on that surface.
         CharacterRound(0, .96f, .19f, .2f, .2f, .04f, Tile.WoolWhite); B(0, .96f, .215f, .08f, .08f, .02f, Tile.Slate);
         B(0, .8f, .2f, .16f, .03f, .02f, Tile.Slate);
-        Add("Zib the Star Hopper", [], Behavior.Walk);
+        Add("Stitch", [], Behavior.Walk);
     }
 }

@@ -13,7 +13,7 @@ public static partial class Models
     public static readonly List<Model> Props = [];
 
     public static readonly string[] FeaturedAnimalNames =
-        ["Bee", "Fox", "Dog", "Zombie", "Slime", "Frog", "Bear", "Tiger", "Panda", "Lion", "Raccoon", "Horse", "Chicken", "Cow", "Sheep", "Walrus"];
+        ["Bij", "Vos", "Hond", "Zombie", "Slijm", "Kikker", "Beer", "Tijger", "Panda", "Leeuw", "Wasbeer", "Paard", "Kip", "Koe", "Schaap", "Walrus", "Olifant", "Giraffe"];
 
     private static List<Model>? _buildableAnimals;
     private static HashSet<string>? _buildableAnimalNames;
@@ -36,9 +36,69 @@ public static partial class Models
     private static readonly IReadOnlyList<FigureActionDefinition>[] FigureActions;
     public static readonly string[] WorldFigureNames;
     public static readonly string[] WorldFigureIds;
+    public const int WorldFigureCount = FigureCatalog.TotalCount;
     private static List<Model>? _worldFigures;
     private static readonly object _worldFigureLock = new();
     private static readonly Dictionary<string, Model> _figureSeriesModels = new();
+
+    /// <summary>
+    /// Registers every creature, person, popular character and prop, then fills the world-figure
+    /// tables. Names, ids and actions are read by the same figure index as FigureCatalog's series:
+    /// Disney 0..15 in RegisterPopularCharacters order, Nijntje 16..25 and Cars 26..37 in
+    /// EnsureFigureSeriesModels order. Each figure offers three actions.
+    /// </summary>
+    static Models()
+    {
+        RegisterAnimals();
+        RegisterPeople();
+        RegisterPopularCharacters();
+        RegisterProps();
+        WorldFigureNames =
+        [
+            "Woody", "Buzz Lightyear", "Mickey Mouse", "Minnie Mouse", "Elsa", "Pebble the Snowman", "Stitch", "Donald Duck",
+            "Goofy", "Pluto", "Simba", "Ariel", "Rapunzel", "Vaiana", "Mike Wazowski", "Sulley",
+            "Nijntje", "Nina", "Snuffie", "Boris", "Barbara", "Knorretje", "Vader Pluis", "Moeder Pluis", "Opa Pluis", "Oma Pluis",
+            "Bliksem McQueen", "Takel", "Sally", "Doc Hudson", "Luigi", "Guido", "Fillmore", "Sarge", "Chick Hicks",
+            "Cruz Ramirez", "Jackson Storm", "Mack"
+        ];
+        WorldFigureIds = Array.ConvertAll(WorldFigureNames, name => name.ToLowerInvariant().Replace(' ', '-'));
+        var wave = Action("Zwaaien", FigureActionMotion.Wave);
+        var dance = Action("Dansen", FigureActionMotion.Dance);
+        var jump = Action("Springen", FigureActionMotion.Jump);
+        var hug = Action("Knuffelen", FigureActionMotion.Hug);
+        IReadOnlyList<FigureActionDefinition> car =
+            [Action("Motor laten brullen", FigureActionMotion.CarRev), Action("Toeteren", FigureActionMotion.CarHorn), Action("Rondje draaien", FigureActionMotion.CarTurn, 4.8f)];
+        FigureActions =
+        [
+            [wave, Action("Lasso zwaaien", FigureActionMotion.Lasso, 4.4f), dance],
+            [Action("Vliegen", FigureActionMotion.Fly, 7f), Action("Heldenpose", FigureActionMotion.HeroPose), Action("Salueren", FigureActionMotion.Salute)],
+            [wave, Action("Oren wiebelen", FigureActionMotion.EarWiggle), dance],
+            [wave, Action("Buigen", FigureActionMotion.Bow), dance],
+            [Action("IJstoverij", FigureActionMotion.Magic, 4.8f), Action("Pirouette", FigureActionMotion.Spin), wave],
+            [hug, Action("Waggelen", FigureActionMotion.Waddle), wave],
+            [Action("Oren wiebelen", FigureActionMotion.EarWiggle), jump, Action("Rondtollen", FigureActionMotion.Spin)],
+            [Action("Waggelen", FigureActionMotion.Waddle), Action("Fladderen", FigureActionMotion.Flap), wave],
+            [dance, wave, jump],
+            [Action("Blaffen", FigureActionMotion.Bark), Action("Kwispelen", FigureActionMotion.TailWag), jump],
+            [Action("Brullen", FigureActionMotion.Roar), Action("Kwispelen", FigureActionMotion.TailWag), jump],
+            [Action("Haar zwieren", FigureActionMotion.HairSway), wave, dance],
+            [Action("Haar zwieren", FigureActionMotion.HairSway), Action("Gloeiend haar", FigureActionMotion.Magic, 4.8f), dance],
+            [Action("Oceaanmagie", FigureActionMotion.Magic, 4.8f), Action("Haar zwieren", FigureActionMotion.HairSway), wave],
+            [Action("Grapje vertellen", FigureActionMotion.Joke, 4.2f), wave, jump],
+            [Action("Brullen", FigureActionMotion.Roar), hug, wave],
+            [wave, Action("Oren wiebelen", FigureActionMotion.EarWiggle), jump],
+            [Action("Touwtjespringen", FigureActionMotion.Jump, 4.2f), Action("Oren wiebelen", FigureActionMotion.EarWiggle), wave],
+            [Action("Blaffen", FigureActionMotion.Bark), Action("Kwispelen", FigureActionMotion.TailWag), jump],
+            [wave, dance, hug],
+            [wave, dance, Action("Buigen", FigureActionMotion.Bow)],
+            [wave, dance, jump],
+            [wave, Action("Oren wiebelen", FigureActionMotion.EarWiggle), hug],
+            [wave, hug, dance],
+            [Action("Voorlezen", FigureActionMotion.Joke, 4.2f), wave, Action("Buigen", FigureActionMotion.Bow)],
+            [Action("Bloemendans", FigureActionMotion.Dance, 4.2f), wave, hug],
+            car, car, car, car, car, car, car, car, car, car, car, car
+        ];
+    }
 
     private static void RegisterPopularCharacters()
     {

@@ -694,7 +694,7 @@ internal static partial class NetIO
         }
         // Cell -1 is allowed and travels as a signed byte. The upper bound is MaxSnapshotCoopGems.
         if (chess.Sequence <= 0 || chess.Cell is < -1 or >= MaxSnapshotCoopGems
-            || chess.Kind is < ChessInputKind.Take or > ChessInputKind.Promote)
+            || chess.Kind is < ChessInputKind.Act or > ChessInputKind.PutBack)
         {
             throw new InvalidDataException("invalid chess input");
         }
@@ -720,7 +720,7 @@ internal static partial class NetIO
         // values.
         var chess = new NetChessInput(reader.ReadInt32(), reader.ReadSByte(), (ChessInputKind)reader.ReadByte());
         if (chess.Sequence <= 0 || chess.Cell is < -1 or >= MaxSnapshotCoopGems
-            || chess.Kind is < ChessInputKind.Take or > ChessInputKind.Promote)
+            || chess.Kind is < ChessInputKind.Act or > ChessInputKind.PutBack)
         {
             throw new InvalidDataException("invalid chess input");
         }
@@ -831,10 +831,10 @@ internal static partial class NetIO
 
     internal static bool ValidMiniGameKind(NetMiniGameKind kind, bool request)
     {
-        // Requests are limited to the Chess to Blocklands range, while other uses accept values up
-        // to 6 or Build.
+        // Requests may name any game from Tag to CityStop, while other uses accept values up to 6
+        // or Build.
         return request
-            ? kind >= NetMiniGameKind.Chess && kind <= NetMiniGameKind.Blocklands
+            ? kind >= NetMiniGameKind.Tag && kind <= NetMiniGameKind.CityStop
             : (byte)kind <= 6 || kind == NetMiniGameKind.Build;
     }
 

@@ -5,7 +5,7 @@ using System.IO.Compression;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
-using ValteTor.Core.Simulation;
+using static ValteTor.Core.Simulation;
 
 namespace ValteTor.Core;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Numerics;
-using ValteTor.Simulation;
 
 namespace ValteTor.Core;
 
@@ -24,12 +23,15 @@ internal static partial class NetIO
         return text;
     }
 
+    /// <summary>The shared vehicles every snapshot carries, by network index 0..5.</summary>
+    private const int SharedVehicles = 6;
+
     internal static bool ValidVehicleSnapshot(NetSnapshot snapshot)
     {
         if (snapshot.SpaceRegions?.Length > MaxSnapshotPlayers ||
             snapshot.RocketSpaceFlight?.Length > 512)
             return false;
-        if (snapshot.Vehicles is null || snapshot.Vehicles.Count != (int)VehicleIndex.Count ||
+        if (snapshot.Vehicles is null || snapshot.Vehicles.Count != SharedVehicles ||
             snapshot.DockedVehicles.Count > MaxDockedVehicleStates ||
             snapshot.ClaimedBoatKeys.Count > MaxClaimedBoatKeys ||
             snapshot.VehicleTrainTrack.Count > MaxVehicleTrackPoints ||
@@ -42,7 +44,7 @@ internal static partial class NetIO
         {
             // The seen bitmask rejects a repeated Index. With exactly Count entries, each in range
             // and none repeated, every vehicle slot appears once.
-            if (vehicle.Index < 0 || vehicle.Index > (int)VehicleIndex.Train || (seen & 1 << vehicle.Index) != 0 ||
+            if (vehicle.Index < 0 || vehicle.Index > SharedVehicles - 1 || (seen & 1 << vehicle.Index) != 0 ||
                 !IsFinitePose(vehicle.Pos, vehicle.Yaw, vehicle.Pitch) ||
                 !IsFinitePose(vehicle.Velocity, vehicle.Roll, 0f) || !VehicleFloat(vehicle.Progress) ||
                 !VehicleFloat(vehicle.Speed) || vehicle.OwnerSlot < 0 || vehicle.OwnerSlot > MaxSnapshotPlayers ||
@@ -67,7 +69,7 @@ internal static partial class NetIO
             // Reply slots start at 2. VehicleIndex -1 is allowed, and each (Slot, LocalSlot) may
             // reply only once per snapshot.
             if (reply.Slot < 2 || reply.Slot > MaxSnapshotPlayers || reply.LocalSlot < 1 || reply.LocalSlot > 4 ||
-                reply.ActionSequence < 0 || reply.VehicleIndex is < -1 or > (int)VehicleIndex.Train ||
+                reply.ActionSequence < 0 || reply.VehicleIndex is < -1 or > SharedVehicles - 1 ||
                 !IsFinitePose(reply.Pos, 0f, 0f) || !replyActors.Add((reply.Slot, reply.LocalSlot)))
                 return false;
         }
@@ -157,7 +159,7 @@ internal static partial class NetIO
         }
         // Exactly Count vehicles are always read. Their indices and order are checked only by the
         // final validation.
-        for (var i = 0; i < (int)VehicleIndex.Count; i++)
+        for (var i = 0; i < SharedVehicles; i++)
         {
             snapshot.Vehicles.Add(new()
             {

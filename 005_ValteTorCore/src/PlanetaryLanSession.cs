@@ -94,7 +94,7 @@ public sealed partial class PlanetaryLanSession : IDisposable
                                         ? _pilots[index].Local
                                         : _occupants.Where(a => a.Peer == OwnPeer && ShipIndex(a) == index
                                                                 && _simulation.IsLocalPlayerActive(a.Local))
-                                                    .Select(a => a.Local).DefaultIfEmpty(0).First());
+                                                    .Select(a => a.Local).DefaultIfEmpty((byte)0).First());
     }
 
     public void PrepareLocalInput(int slot, ref FrameInput input)
@@ -187,9 +187,9 @@ public sealed partial class PlanetaryLanSession : IDisposable
             View(actor), flags, _localActions[slot], _localControls[slot], remote) { RocketIndex = actor.RocketIndex };
         // The host sends its own placement count. A client echoes the highest placement it has
         // applied, which tells the host it caught up.
-        walker.PlacementSequence = Host ? _placements.GetValueOrDefault(id) : _appliedPlacements[slot];
+        walker = walker with { PlacementSequence = Host ? _placements.GetValueOrDefault(id) : _appliedPlacements[slot] };
         // Up is left null while mounted. Receivers then take up from the nearest body.
-        walker.Up = actor.Mounted ? null : actor.Walker.Snapshot.Up;
+        walker = walker with { Up = actor.Mounted ? null : actor.Walker.Snapshot.Up };
         return walker;
     }
 

@@ -303,9 +303,9 @@ public sealed class PlanetaryLegacyTerrain
                    relativeY >= parts.GroundTop(x, z) &&
                    relativeY <= parts.WaterLayer(x, z) ? BlockType.Water : BlockType.Air;
         }
-        // Below the original world a normal world reports Bedrock, unlike the Stone used by bulk
-        // filling.
-        if (relativeY < 0) return BlockType.Bedrock;
+        // Below the original world a normal world reports granite, the deep rock, unlike the
+        // Stone used by bulk filling.
+        if (relativeY < 0) return BlockType.Graniet;
         if (relativeY >= _world.Height) return BlockType.Air;
         // Missing chunks are generated first, so Get never reads an unloaded area as Air.
         if (_world.ChunkAt(x >> 4, z >> 4) == null) _world.EnsureArea(x, z, x, z);

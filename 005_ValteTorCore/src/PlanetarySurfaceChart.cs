@@ -143,7 +143,7 @@ public readonly record struct PlanetarySurfaceChart(
                 x.X, x.Y, x.Z, 0, y.X, y.Y, y.Z, 0, z.X, z.Y, z.Z, 0, 0, 0, 0, 1));
         }
     }
-    public (PlanetVector Minimum, PlanetVector Maximum) Bounds(int height)
+    public (PlanetVector Min, PlanetVector Max) Bounds(int height)
     {
         // Face mappings only permute and negate axes, so two opposite corners give the full
         // axis-aligned box.

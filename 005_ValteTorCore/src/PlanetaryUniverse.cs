@@ -377,6 +377,29 @@ public sealed class PlanetaryUniverse
         return true;
     }
 
+    /// <summary>
+    /// Sets several cells as one edit: when any entry is invalid, names a cell twice, or would push
+    /// the stored edits past MaxEdits, nothing is changed and false is returned.
+    /// </summary>
+    public bool TrySetCells(ReadOnlySpan<PlanetEdit> edits)
+    {
+        var seen = new HashSet<PlanetCell>();
+        int added = 0;
+        foreach (PlanetEdit edit in edits)
+        {
+            if (!ValidEdit(edit.Cell, edit.Block) || !seen.Add(edit.Cell)) return false;
+            bool stored = _edits.ContainsKey(edit.Cell), generated = edit.Block == GeneratedCell(edit.Cell);
+            if (!stored && !generated) added++;
+            else if (stored && generated) added--;
+        }
+        if (_edits.Count + added > MaxEdits) return false;
+        // Edits that return cells to their generated block go first, so the stored count never
+        // passes MaxEdits part way through.
+        foreach (PlanetEdit edit in edits) if (edit.Block == GeneratedCell(edit.Cell)) SetCell(edit.Cell, edit.Block);
+        foreach (PlanetEdit edit in edits) if (edit.Block != GeneratedCell(edit.Cell)) SetCell(edit.Cell, edit.Block);
+        return true;
+    }
+
     public event Action<PlanetCell, BlockType, BlockType>? CellChanged;
     private void MarkChanged(PlanetCell cell)
     {
@@ -617,7 +640,7 @@ public sealed class PlanetaryUniverse
                     start + (motion * to), radius, ref budget);
                 if (pieceHit.Hit)
                 {
-                    pieceHit.Fraction = from + ((to - from) * pieceHit.Fraction);
+                    pieceHit = pieceHit with { Fraction = from + ((to - from) * pieceHit.Fraction) };
                     return pieceHit;
                 }
             }

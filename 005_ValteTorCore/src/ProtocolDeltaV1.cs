@@ -90,10 +90,10 @@ public sealed class NetSharedActivityState {
         Active && ((Kind == NetMiniGameKind.Simon && (Total is < 2 or > 16 || Targets.Count != 3)) ||
             (Kind == NetMiniGameKind.Treasure && (Total != 1 || Targets.Count != 1)) ||
             (Kind == NetMiniGameKind.Hop && Targets.Count != Total) ||
-            (Kind is NetMiniGameKind.Shotgun or NetMiniGameKind.SquirrelHunt or NetMiniGameKind.FoxHunt ||
+            (Kind is NetMiniGameKind.Sprint or NetMiniGameKind.Leaf or NetMiniGameKind.Balloon ||
                 Kind == NetMiniGameKind.Firefly) &&
                 (Targets.Count == 0 || Targets.Count > Total - Progress)) ||
-        Won && Progress < (Kind is NetMiniGameKind.Frog or NetMiniGameKind.Bubble ? (Total + 1) / 2 : Total) ||
+        Won && Progress < (Kind is NetMiniGameKind.Leaf or NetMiniGameKind.Balloon ? (Total + 1) / 2 : Total) ||
         Targets.Any(target => !ValidPosition(target.Position) ||
             !float.IsFinite(target.Velocity.X) || !float.IsFinite(target.Velocity.Y) ||
             !float.IsFinite(target.Velocity.Z) || target.Velocity.LengthSquared() > 100 ||

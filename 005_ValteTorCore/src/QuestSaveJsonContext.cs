@@ -1,6 +1,6 @@
 namespace ValteTor.Core
 {
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::Simulation.ActiveQuestSave))]
+    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::ValteTor.Core.Simulation.ActiveQuestSave))]
     internal partial class QuestSaveJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

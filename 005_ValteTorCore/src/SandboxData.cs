@@ -17,7 +17,7 @@ public enum ChessInputKind : byte { None, Act, NextPromotion, ConfirmPromotion, 
 /// <summary>
 /// Explicit values are fixed; add new actions at the end instead of renumbering.
 /// </summary>
-public enum FruitAction : byte { Collect = 1, Eat = 2, LoadTrain = 3, UnloadTrain = 4, ChestDeposit = 5, ChestWithdraw = 6, DeliverTrain = 7, StartBake = 8 }
+public enum FruitAction : byte { Collect = 1, Eat = 2, LoadTrain = 3, UnloadTrain = 4, ChestDeposit = 5, ChestWithdraw = 6, DeliverTrain = 7, StartBake = 8, SelectCargo = 9, TakeCargo = 10 }
 public enum GardenActionStyle : byte { Tap, Charge, Hold }
 public enum BoardGameKind : byte { None, Draughts, FourInRow }
 /// <summary>
@@ -32,4 +32,5 @@ public enum CircuitDeviceKind : byte
     TrainLoader, RailStraight, RailCorner, FreightTrain
 }
 
-public enum GardenGameKind : byte { None, GiantDraughts, GiantFourInRow, Tower, Boules, Bowling, MiniGolf, RingToss, Sjoelen, Cornhole, Croquet }
+public enum GardenGameKind : byte { None, GiantDraughts, GiantFourInRow, Tower, Boules, Bowling, MiniGolf, RingToss, Sjoelen, Cornhole, Croquet,
+    LongJump, HighJump, PenaltyShooters, FreeKickBowling, BasketballChallenge, TwoPlayerFootball, RcCarGp, BilliardNumbered }

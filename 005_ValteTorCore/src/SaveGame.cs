@@ -937,14 +937,8 @@ public static class SaveGame
                 byte savedType = sim.TryGetOriginalSimonBlock(e.x, e.y, e.z, out BlockType original)
                     ? (byte)original
                     : e.type;
-                // Flowers are stored as Grass and MiniGameFloor as QuartzBlock, so these block
-                // types never appear in a save's edit lines.
-                byte stableType = savedType switch
-                {
-                    (byte)BlockType.Flowers => (byte)BlockType.Grass,
-                    (byte)BlockType.MiniGameFloor => (byte)BlockType.QuartzBlock,
-                    _ => savedType
-                };
+                // Every block type is saved as it is; no block stands in for another here.
+                byte stableType = savedType;
                 lines.Add($"b={e.x},{e.y},{e.z},{stableType}");
             }
             // This must stay the last line added. The checksum covers every line before it, and
@@ -1186,7 +1180,7 @@ public static class SaveGame
             sim.CircuitSettingsOpen = false;
             sim.CircuitSettingsDirty = true;
             sim.ClearBuildUndoHistory();
-            sim.ClearSeatingState(keepCamera: false);
+            sim.ClearSeatingState();
             sim.Player.ClearSeatedPose();
             sim.ResetPlayerFigureStylesForLoad();
             // Clear before restoring so a save without arcade scores never
@@ -1672,7 +1666,7 @@ public static class SaveGame
                     sim.AirplaneYaw = MathF.PI;
                     sim.AirplaneAlive = true;
                     // If no safe spot is found, the earlier position and yaw are put back.
-                    if (!sim.PlaceAirplaneOnSafeGround(safeFlightLift: false))
+                    if (!sim.PlaceAirplaneOnSafeGround(second: false))
                     { sim.AirplanePos = previousPos; sim.AirplaneYaw = previousYaw; }
                     sim.LastCraft = "✈️ Je vliegtuig staat op een droge startplek. Zoek het op de kaart en stap in met X!";
                 }

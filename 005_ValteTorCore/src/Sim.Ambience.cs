@@ -17,7 +17,7 @@ namespace ValteTor.Core
             }
 
             // Alleen op de gewone bovenwereld.
-            if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBodyType.Overworld)
+            if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBody.Earth)
             {
                 return;
             }
@@ -141,7 +141,7 @@ namespace ValteTor.Core
                 // The car starts 14 blocks back and moves at 9 per second for 3.5 s, about 31
                 // blocks, so it crosses past the player.
                 var carStart = new Vector3(Player.Position.X - carDir.X * 14f, carY, Player.Position.Z - carDir.Z * 14f);
-                Tile carColor = Rnd() < 0.5f ? Tile.WoolRed : Tile.WoolGrey;
+                Tile carColor = Rnd() < 0.5f ? Tile.WoolRed : Tile.BrickDarkStone;
                 for (int k = 0; k < 8; k++)
                 {
                     Spawn(carStart + new Vector3(0f, 0.4f + k * 0.18f, 0f), carDir * 9f, 3.5f, 0.22f, carColor);
@@ -238,7 +238,7 @@ namespace ValteTor.Core
                     for (int k = 0; k < 6; k++)
                     {
                         Spawn(b.Pos + new Vector3(0f, 1.6f, 0f), new Vector3(0f, 1.5f + Rnd() * 0.5f, 0f), 1.2f, 0.12f,
-                            k % 2 == 0 ? Tile.WoolGrey : Tile.WoolLightGrey);
+                            k % 2 == 0 ? Tile.BrickDarkStone : Tile.StoneBricks);
                     }
                     WolfHowls++;
                     RecordAmbientMessage("🐺 Wolf jankt in de nacht...");
@@ -626,7 +626,7 @@ namespace ValteTor.Core
                     {
                         float a = Rnd() * MathF.PI * 2f;
                         Spawn(woolPos, new Vector3(MathF.Cos(a) * 0.9f, 1f + Rnd() * 0.4f, MathF.Sin(a) * 0.9f), 0.9f, 0.13f,
-                            k % 2 == 0 ? Tile.WoolLightGrey : Tile.WoolWhite);
+                            k % 2 == 0 ? Tile.StoneBricks : Tile.WoolWhite);
                     }
                     LastCraft = "🐑 Schaap geeft een plukje wol! +1 ⭐";
                     _schaapWoolTimer = 150f + Rnd() * 90f;
@@ -661,7 +661,7 @@ namespace ValteTor.Core
                         float a = Rnd() * MathF.PI * 2f;
                         Spawn(b.Pos + new Vector3(MathF.Cos(a) * 0.4f, 1.4f + Rnd() * 0.3f, MathF.Sin(a) * 0.4f),
                             new Vector3((Rnd() - 0.5f) * 0.3f, 0.5f + Rnd() * 0.2f, (Rnd() - 0.5f) * 0.3f), 1.2f, 0.1f,
-                            k % 2 == 0 ? Tile.WoolPink : Tile.WoolGrey);
+                            k % 2 == 0 ? Tile.WoolPink : Tile.BrickDarkStone);
                         PetMusicNotes++;
                     }
                 }

@@ -307,7 +307,7 @@ public sealed partial class Simulation
     }
     public float LastFigureFoundTimer{get;private set;}
     public string LastFigureFoundTitle=>string.IsNullOrEmpty(LastFigureFound)?"":
-        _lastFoundGrantedCompletionBonus?$"Spaarkaart compleet! {FigureSeriesBonusTitle(_lastCompletedFigureSeries)} · +{FigureCollectionBonusStars} ⭐":
+        _lastFoundGrantedCompletionBonus?$"Spaarkaart compleet! {FigureSeriesBonusTitle(_lastCompletedFigureSeries.GetValueOrDefault())} · +{FigureCollectionBonusStars} ⭐":
         _lastFigureEncounterCount<=1?$"{LastFigureFound} gevonden!":$"{LastFigureFound} · voor de {_lastFigureEncounterCount}e keer ontmoet!";
     public int FigureLastFinderSlot{get;private set;}public int FigureFoundEventSequence{get;private set;}
     public List<NetFigureFinder> CaptureLocalFigureFinders()

@@ -72,7 +72,7 @@ public sealed partial class Simulation
                 for (int i = 0; i < 60; i++)
                 {
                     float angle = i * MathF.PI * 2f / 60f;
-                    Spawn(position, new Vector3(MathF.Cos(angle) * 4f, 1f + (i % 7 * .6f), MathF.Sin(angle) * 4f), 1.2f, .14f, i % 3 == 0 ? Tile.GoldBlock : i % 3 == 1 ? Tile.EmeraldBlock : Tile.DiamondBlock);
+                    Spawn(position, new Vector3(MathF.Cos(angle) * 4f, 1f + (i % 7 * .6f), MathF.Sin(angle) * 4f), 1.2f, .14f, i % 3 == 0 ? Tile.Gold : i % 3 == 1 ? Tile.Emerald : Tile.Diamond);
                 }
                 FanfareEvents++;
             }
@@ -113,7 +113,7 @@ public sealed partial class Simulation
             // Melody stays ahead of the note it just played, and the modulo wraps it around the
             // tune.
             case CircuitDeviceKind.MusicBox: state.Cooldown = .5f; LastNoteHz = DeviceMelody[state.Melody++ % DeviceMelody.Length]; NoteHits++; CircuitDeviceActions++; break;
-            case CircuitDeviceKind.ConfettiCannon: state.Cooldown = 2f; for (int i = 0; i < 20; i++) Spawn(origin + forward + new Vector3(0, 1, 0), forward * (2f + Rnd() * 2f) + new Vector3((Rnd() - .5f) * 3f, 3f + Rnd() * 3f, (Rnd() - .5f) * 3f), 1.4f, .12f, i % 3 == 0 ? Tile.GoldBlock : i % 3 == 1 ? Tile.MagentaDye : Tile.RedDye); CircuitDeviceActions++; break;
+            case CircuitDeviceKind.ConfettiCannon: state.Cooldown = 2f; for (int i = 0; i < 20; i++) Spawn(origin + forward + new Vector3(0, 1, 0), forward * (2f + Rnd() * 2f) + new Vector3((Rnd() - .5f) * 3f, 3f + Rnd() * 3f, (Rnd() - .5f) * 3f), 1.4f, .12f, i % 3 == 0 ? Tile.Gold : i % 3 == 1 ? Tile.WoolPink : Tile.WoolRed); CircuitDeviceActions++; break;
         }
     }
 

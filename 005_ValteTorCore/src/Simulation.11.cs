@@ -605,6 +605,51 @@ namespace ValteTor.Core
             return true;
         }
 
+        /// <summary>Sets a new range in metres on the source at a position; see TrySetCircuitRange.</summary>
+        public bool SetSourceRange(int x, int y, int z, int meters) => TrySetCircuitRange(x, y, z, meters);
+
+        /// <summary>Picks a machine's choice by index; see TrySetCircuitMachineSetting.</summary>
+        public bool SetMachineSetting(int x, int y, int z, int index) => TrySetCircuitMachineSetting(x, y, z, index);
+
+        /// <summary>Turns a lamp on or off by hand; see TryToggleCircuitLight.</summary>
+        public bool TryToggleCircuitControl(int x, int y, int z) => TryToggleCircuitLight(x, y, z);
+
+        /// <summary>Flips a switch; see ToggleSwitch.</summary>
+        public bool TryToggleSwitchState(int x, int y, int z) => ToggleSwitch(x, y, z);
+
+        /// <summary>
+        /// Turns the device whose settings are open to a new direction, keeping its kind and
+        /// length. The message says what changed or why it could not.
+        /// </summary>
+        public bool TrySetDeviceRotation(int rotation, out string message)
+        {
+            if (!TryGetCircuitDevice(CircuitSettingsX, CircuitSettingsY, CircuitSettingsZ, out CircuitDeviceView view))
+            {
+                message = "Kies eerst een apparaat.";
+                return false;
+            }
+            bool done = TrySetCircuitDeviceSettings(view.Kind, rotation, Array.IndexOf(CircuitDevices.Spans, view.Span));
+            message = done ? "Richting aangepast." : LastCraft;
+            return done;
+        }
+
+        /// <summary>
+        /// Gives the device whose settings are open a new length by index into CircuitDevices.Spans,
+        /// keeping its kind and direction.
+        /// </summary>
+        public bool TrySetDeviceSpan(int spanIndex, out string message)
+        {
+            if (!TryGetCircuitDevice(CircuitSettingsX, CircuitSettingsY, CircuitSettingsZ, out CircuitDeviceView view))
+            {
+                message = "Kies eerst een apparaat.";
+                return false;
+            }
+            bool done = TrySetCircuitDeviceSettings(view.Kind, view.Rotation, spanIndex);
+            message = done && (uint)spanIndex < (uint)CircuitDevices.Spans.Length
+                ? $"Lengte ingesteld op {CircuitDevices.Spans[spanIndex]}." : LastCraft;
+            return done;
+        }
+
         public bool TrySetCircuitDeviceSettings(
             CircuitDeviceKind kind, int rotation, int spanIndex)
         {
@@ -733,7 +778,7 @@ namespace ValteTor.Core
 
         private float CityGroundTop(float x, float z)
         {
-            PartsWorldSource terrain = World.PartsTerrainSource;
+            BrickPartsTerrainSource terrain = World.PartsTerrainSource;
             return terrain?.GroundTop(
                 (int)MathF.Floor(x), (int)MathF.Floor(z))
                 ?? Player.Position.Y;

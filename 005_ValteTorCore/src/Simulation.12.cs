@@ -335,7 +335,7 @@ public sealed partial class Simulation
         => World.Roads is { RoadCount: > 0 } roads && roads.RoadAt(x, z, out _)
             || (World.Landscape is { } land
                 ? land.Cell((int)MathF.Floor(x), (int)MathF.Floor(z)).Ground
-                    is CityGround.Road or CityGround.Footpath or CityGround.Plaza
+                    is CityGround.Asphalt or CityGround.Paving
                 : BrickRealTownPlan.PavedAtWorld((int)x, (int)z) || CityTownRoadAt(x, z));
 
     string? CityRoadInWay(Vector3 min, Vector3 max)
@@ -389,7 +389,7 @@ public sealed partial class Simulation
         camera.ExplicitForward = -Vector3.UnitY;
         camera.ExplicitUp = Vector3.UnitZ;
         camera.Eye = point + Vector3.UnitY * 2f;
-        var target = PrefabTargetFromCamera(1, prefab, turns & 3, camera, round: false);
+        var target = PrefabTargetFromCamera(1, prefab, turns & 3, camera, force: false);
         return new CityGhost("prefab", prefab, target.Valid,
             target.Valid ? "" : target.Reason, turns & 3,
             target.Position, target.Min, target.Max);
@@ -412,11 +412,11 @@ public sealed partial class Simulation
             var plus = CityClearGreen(ghost.Min, ghost.Max);
             // The lot is levelled first and the building only afterwards.
             var level = CityLevelFor(ghost.Model, ghost.Position, ghost.Turns);
-            var id = World.PlaceTownSet(ghost.Model, ghost.Position, ghost.Turns, important: true);
+            var id = World.PlaceTownSet(ghost.Model, ghost.Position, ghost.Turns, true);
             if (id < 0)
             {
                 c.Message = World.PlacedTownSetBlocked(ghost.Model, ghost.Position,
-                    ghost.Turns, important: true) ?? "Hier past het niet.";
+                    ghost.Turns, true) ?? "Hier past het niet.";
                 if (level is not null) World.UndoLandscape(level);
                 CityPlantBack(plus);
                 return;
@@ -489,7 +489,7 @@ public sealed partial class Simulation
         camera.ExplicitUp = Vector3.UnitZ;
         camera.Eye = c.GhostPoint + Vector3.UnitY * 2f;
         // Rounding is on here, unlike in the ghost, so the parts land on whole positions.
-        var target = PrefabTargetFromCamera(1, ghost.Model, ghost.Turns, camera, round: true);
+        var target = PrefabTargetFromCamera(1, ghost.Model, ghost.Turns, camera, force: true);
         if (!target.Valid)
         {
             CityPlantBack(plus);
@@ -499,7 +499,7 @@ public sealed partial class Simulation
         var setDown = BrickPartPrefabCatalog.Find(ghost.Model).PlaceAt(
             target.StudX, target.PlateY, target.StudZ, target.QuarterTurns, target.SubPlateY);
         if (!World.PartWorld.TryPlaceBatch(setDown, out var placed, out var problem,
-            connectToWorld: false))
+            false))
         {
             CityPlantBack(plus);
             c.Message = problem;
@@ -579,7 +579,7 @@ public sealed partial class Simulation
         World.TryGetPlacedTownSetBox(set.Model, set.Position, turned, out var lo, out var hi);
         var plus = CityClearGreen(lo, hi);
         var level = CityLevelFor(set.Model, set.Position, turned);
-        var id = World.PlaceTownSet(set.Model, set.Position, turned, important: true);
+        var id = World.PlaceTownSet(set.Model, set.Position, turned, true);
         // On failure everything is put back in reverse order: land, greenery, the building, then
         // its removed parts again.
         if (id < 0)
@@ -662,7 +662,7 @@ public sealed partial class Simulation
         // when it was picked up.
         if (c.Moving is { } lifted)
         {
-            World.RestorePlacedTownSet(lifted, restoreEnvironment: false, restoreNonAir: false);
+            World.RestorePlacedTownSet(lifted, false, false);
             c.Moving = null;
         }
         if (c.MovingProp is { } carried)

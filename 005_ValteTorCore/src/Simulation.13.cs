@@ -1,5 +1,4 @@
 using System.Numerics;
-using ValteTor.Core.Generation;
 
 namespace ValteTor.Core;
 
@@ -302,7 +301,7 @@ public sealed partial class Simulation
         var landscape = World.Landscape;
         // Outside a landscape, any point on a space body counts as outside the build area.
         if (landscape is not null ? !landscape.InBuildArea(point.X, point.Z)
-                : World.SpaceBodyAt(point.X, point.Z) != SpaceBody.None)
+                : World.SpaceBodyAt(point.X, point.Z) != SpaceBody.Earth)
             return "Dit ligt buiten je bouwgebied.";
         // The water test uses the whole cell under the point: X -0.5 floors to -1, not 0.
         if (World.PartsTerrainSource.HasWater((int)MathF.Floor(point.X), (int)MathF.Floor(point.Z)))
@@ -413,6 +412,84 @@ public sealed partial class Simulation
         var plan = new CityBridgePlan { Key = key, Stamp = stamp };
         plan.Reason = CityDraftBridge(plan, kind, alongX, crossing, lo, rows);
         return plan;
+    }
+
+    /// <summary>
+    /// Drafts the parts of a bridge or tunnel over rows of one metre, each sampled at its centre
+    /// line: the ground, the lowest ground across the 16-stud width, the water surface and the
+    /// river bed, and whether a road or track runs underneath. A bridge deck starts and ends on
+    /// the ground, climbs at most one plate a row and clears water by a metre and roads by 2.4
+    /// metres. Returns why it cannot be made, or null.
+    /// </summary>
+    private string? CityDraftBridge(CityBridgePlan plan, CityBridgeKind kind, bool alongX, int crossing, int lo, int rows)
+    {
+        if (rows < 4) return "Sleep een langere brug: minstens 4 meter.";
+        if (rows > 160) return "Deze brug is te lang. Maak hem korter.";
+        var landscape = World.Landscape;
+        var land = new float[rows];
+        var lowest = new float[rows];
+        var water = new float[rows];
+        var bed = new float[rows];
+        var under = new bool[rows];
+        var across = crossing * 0.5f;
+        for (var row = 0; row < rows; row++)
+        {
+            var along = lo * 0.5f + row + 0.5f;
+            float X(float a, float c) => alongX ? a : c;
+            float Z(float a, float c) => alongX ? c : a;
+            land[row] = CityGroundTop(X(along, across), Z(along, across));
+            lowest[row] = float.MaxValue;
+            for (var offset = -4f; offset <= 4f; offset += 1f)
+                lowest[row] = MathF.Min(lowest[row], CityGroundTop(X(along, across + offset), Z(along, across + offset)));
+            var cell = landscape?.Cell((int)X(along, across), (int)Z(along, across)) ?? default;
+            water[row] = landscape != null && cell.Water > cell.Height ? cell.Water : float.MinValue;
+            bed[row] = landscape != null ? MathF.Min(cell.Height, land[row]) : land[row];
+            var probe = new Vector3(X(along, across), 0f, Z(along, across));
+            under[row] = World.Roads?.Network.RoadAt(probe.X, probe.Z, out _) == true
+                || CityRailInTheWay(probe - new Vector3(0.5f, 0f, 0.5f), probe + new Vector3(0.5f, 0f, 0.5f)) != null;
+        }
+        if (kind == CityBridgeKind.Tunnel)
+            return CityDraftTunnel(plan, alongX, crossing, lo, land, lowest, water);
+
+        const byte sub = 0;
+        const float offsetY = 0f;
+        int PlateOver(float y) => (int)MathF.Ceiling((y - offsetY) / 0.2f - 0.02f);
+        var rampA = PlateOver(land[0]);
+        var rampB = PlateOver(land[rows - 1]);
+        var plates = new int[rows];
+        for (var row = 0; row < rows; row++)
+        {
+            // The highest the deck can climb from either end, one plate a row.
+            plates[row] = Math.Min(rampA + row, rampB + (rows - 1 - row));
+            var needed = PlateOver(land[row]);
+            if (water[row] > float.MinValue) needed = Math.Max(needed, PlateOver(water[row]) + 5);
+            if (under[row]) needed = Math.Max(needed, PlateOver(land[row]) + 12);
+            if (row > 0 && row < rows - 1 && plates[row] < needed)
+                return water[row] > float.MinValue || under[row]
+                    ? "Te steil: de brug kan niet hoog genoeg komen boven het water of de weg. Maak hem langer."
+                    : "Hier zit de grond in de weg. Kies een andere plek of maak de brug langer.";
+        }
+        var parts = plan.Parts;
+        var feet = new List<int>();
+        CityEmitDeck(parts, alongX, crossing, lo, plates, sub, land, offsetY, kind == CityBridgeKind.Piers);
+        string? reason = kind switch
+        {
+            CityBridgeKind.Arch => CityEmitArches(parts, feet, alongX, crossing, lo, plates, sub, land, bed, under, offsetY),
+            CityBridgeKind.Stone => CityEmitStoneArches(parts, feet, alongX, crossing, lo, plates, sub, land, bed, under, offsetY),
+            _ => null,
+        };
+        if (kind == CityBridgeKind.Piers)
+            CityEmitPiers(parts, feet, alongX, crossing, lo, plates, sub, land, bed, under, offsetY);
+        if (reason != null) return reason;
+        if (parts.Count > 4096)
+            return "Deze brug vraagt te veel onderdelen. Maak hem korter.";
+        if (!CityPartsApart(parts))
+            return "Deze brug past hier niet. Kies een andere plek of lengte.";
+        var low = float.MaxValue;
+        foreach (var part in parts)
+            low = MathF.Min(low, part.ModelOrigin.Y);
+        plan.Bridge = new CityBridge(0, kind, alongX, crossing, lo, sub, plates, feet.ToArray(), 0, parts.Count, low);
+        return CityPartsInTheWay(plan);
     }
 
     /// <summary>What in the way of a draft bridge: a building (hardest, a bridge never cuts

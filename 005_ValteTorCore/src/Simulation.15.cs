@@ -79,7 +79,7 @@ public sealed partial class Simulation
             pieces.Clear();
             parts.EmitProp(prop, pieces);
             foreach (var part in pieces)
-                if (BrickPartCollision.Overlaps(part, lo, hi, alsoFoundations: false))
+                if (BrickPartCollision.Overlaps(part, lo, hi, false))
                 {
                     found.Add(prop);
                     break;

@@ -421,8 +421,7 @@ public sealed partial class Simulation
         // Lengths are compared in studs: an extent over 1024 metres along either axis is refused.
         if (ghost.Valid && MathF.Max(MathF.Abs(end.X - start.X), MathF.Abs(end.Z - start.Z)) * 2f > 2048f)
         {
-            ghost.Valid = false;
-            ghost.Reason = "Dit is een erg lange weg. Leg hem in stukken.";
+            ghost = ghost with { Valid = false, Reason = "Dit is een erg lange weg. Leg hem in stukken." };
         }
         return ghost;
     }
@@ -452,7 +451,7 @@ public sealed partial class Simulation
             max = Vector3.Max(max, new Vector3(p.X + margin, ground + 0.5f, p.Z + margin));
             // With a landscape the build area decides; without one, any space body under the point
             // counts as outside.
-            if (World.Landscape is { } outside ? !outside.InBuildArea(p.X, p.Z) : World.SpaceBodyAt(p.X, p.Z) != SpaceBody.None)
+            if (World.Landscape is { } outside ? !outside.InBuildArea(p.X, p.Z) : World.SpaceBodyAt(p.X, p.Z) != SpaceBody.Earth)
                 reason = "Dit ligt buiten je bouwgebied.";
             else if (World.Landscape == null && PartWaterOverlaps(new Vector3(p.X - margin, ground - 0.4f, p.Z - margin),
                                                            new Vector3(p.X + margin, ground + 0.4f, p.Z + margin)))

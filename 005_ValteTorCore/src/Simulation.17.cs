@@ -136,7 +136,7 @@ public sealed partial class Simulation
         if (!restored)
         {
             error = World.PlacedTownSetBlocked(id, set.Position, set.QuarterTurns, false,
-                exactPosition: null) ?? "Zo past het hier niet.";
+                null) ?? "Zo past het hier niet.";
             // The error text is taken before the original is put back, so it describes why the new
             // variant is blocked.
             World.RestorePlacedTownSet(set, false, false);   // undo the withdrawal
@@ -249,6 +249,7 @@ public sealed partial class Simulation
     public CityBuildingSwapReport ApplyCityBuildingSwaps(
         CityBuildingSwapRecipe recipe, string contentHash)
     {
+        static CityBuildingSwapReport Report(string reason) => BuildingSwapFailure(reason);
         string unavailable = BuildingSwapAvailable();
         if (unavailable != null) return Report(unavailable);
         // The content hash must be exactly 64 hex digits. At most 8 swaps are accepted.
@@ -332,12 +333,10 @@ public sealed partial class Simulation
             if (!BuildingSwapPose(from[i], recipe.Swaps[i].Expected,
                     recipe.Swaps[i].Expected.Model))
                 return Report("Het oorspronkelijke gebouw of zijn positie is intussen veranderd; niets is vervangen.");
+        // Each new building takes the old one's place and turn.
         var to = from.Select((set, i) => set with
         {
             Model = recipe.Swaps[i].Model,
-            QuarterTurns = (byte)recipe.Swaps[i].Target.Turns,
-            Position = new Vector3((float)recipe.Swaps[i].Target.X,
-                (float)recipe.Swaps[i].Target.Y, (float)recipe.Swaps[i].Target.Z)
         }).ToArray();
         // All targets are checked together here, before the world is changed.
         if (!BuildingSwapCheck(from, to, out string checkError))
@@ -495,7 +494,7 @@ public sealed partial class Simulation
             // Only other town buildings and unrelated live edits matter; the
             // buildings being replaced are left out of the overlap check.
             if (World.BuildingSwapOverlapsOtherTown(innerLo, innerHi, migratingOriginals) ||
-                World.PartWorld.OverlapsAabb(innerLo, innerHi, 0L, excludeTerrainEdits: false))
+                World.PartWorld.OverlapsAabb(innerLo, innerHi, 0L))
             { error = "Hier staan andere gebouwen of onderdelen; niets is vervangen."; return false; }
             // New footprints are tested pairwise, so two replacements in one recipe cannot
             // overlap.

@@ -8,6 +8,26 @@ namespace ValteTor.Core;
 public sealed partial class Simulation
 {
     /// <summary>
+    /// Whether a dressing cell would stand more than four metres above or below a neighbouring
+    /// cell of the current land that no patch covers, leaving a wall where the plateau meets it.
+    /// Cells are two metres wide and neighbours covered by a patch are judged with that patch.
+    /// </summary>
+    private bool DressingJuncture(CityDressingCell cell, IReadOnlyDictionary<(int X, int Z), CityDressingCell> candidate)
+    {
+        var land = World.Landscape;
+        if (land == null) return false;
+        foreach (var (dx, dz) in new[] { (2, 0), (-2, 0), (0, 2), (0, -2) })
+        {
+            int x = cell.X + dx, z = cell.Z + dz;
+            int neighbour = candidate.TryGetValue((x, z), out var covered)
+                ? covered.Height
+                : land.Cell(x + DressingMaximumCells, z + DressingMaximumCells).Height;
+            if (Math.Abs(neighbour - cell.Height) > 4) return true;
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Applies one explicitly approved coast/parks recipe. Terrain, props, decks and new
     /// overhang are all added through the existing checked edit/placement paths and share
     /// one undo record. Existing generated/player work is never overwritten.
@@ -442,8 +462,8 @@ public sealed partial class Simulation
             new(maximumX, World.Height, maximumZ)) is not null) return "Hier ligt een spoorbaan.";
         // Scenery within five units of the region blocks the terrain change, so existing objects
         // do not end up floating or buried.
-        if (World.Scenery?.Query(new(minimumX - 5, minimumZ - 5),
-            new(maximumX + 5, maximumZ + 5)).Count > 0)
+        if (World.Scenery?.Query(new Vector2(minimumX - 5, minimumZ - 5),
+            new Vector2(maximumX + 5, maximumZ + 5)).Count > 0)
             return "Hier staan bestaande groenobjecten.";
         var forest = new List<CityProp>();
         land.CollectForest(regionX, regionZ, forest);
@@ -465,8 +485,8 @@ public sealed partial class Simulation
             return "Hier moet de weg of stoep vrij blijven.";
         var rail = CityRailInTheWay(min, max);
         if (rail is not null) return rail;
-        if (World.Scenery?.Query(new(min.X - 2, min.Z - 2),
-            new(max.X + 2, max.Z + 2)).Count > 0) return "Hier staan al groenobjecten.";
+        if (World.Scenery?.Query(new Vector2(min.X - 2, min.Z - 2),
+            new Vector2(max.X + 2, max.Z + 2)).Count > 0) return "Hier staan al groenobjecten.";
         var forest = new List<CityProp>();
         // Forest is collected from every region within five units of the box. It is filtered more
         // tightly to three units below.

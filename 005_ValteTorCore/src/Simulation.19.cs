@@ -16,10 +16,10 @@ public sealed partial class Simulation
         float x = prop.StudX * .5f, z = prop.StudZ * .5f;
         float ground = CityGroundTop(x, z);
         var size = CityPropSize(prop.Kind);
-        var objectMin = new Vector3(x - size.Radius, ground + .06f, z - size.Radius);
+        var objectMin = new Vector3(x - size.Major, ground + .06f, z - size.Major);
         // The envelope starts just above the ground and is at least one unit tall, even for flat
         // props.
-        var objectMax = new Vector3(x + size.Radius, ground + Math.Max(1, size.Height), z + size.Radius);
+        var objectMax = new Vector3(x + size.Major, ground + Math.Max(1, size.Minor), z + size.Major);
         string? blocked = DressingObjectsBlocked(objectMin, objectMax, VergeDepth, true);
         if (blocked != null) return blocked;
         blocked = CityPropBlocked(prop);
@@ -125,7 +125,7 @@ public sealed partial class Simulation
         if (replacements.Length > 4096 || expectedRoads.Length > 256) return false;
         foreach (var road in expectedRoads)
         {
-            if (road == null || road.Id <= 0 || !road.Green || !CityRoadNames.TryParse(road.Shape, out var shape) || shape == CityRoadShape.Ring || !CityRoadNames.TryParse(road.Kind, out var kind) ||
+            if (road == null || road.Id <= 0 || !road.Green || !CityRoadNames.TryParse(road.Shape, out CityRoadShape shape) || shape == CityRoadShape.Ring || !CityRoadNames.TryParse(road.Kind, out CityRoadKind kind) ||
                 road.X0 is < -2048 or > 2048 || road.X1 is < -2048 or > 2048 || road.Z0 is < -2048 or > 2048 || road.Z1 is < -2048 or > 2048 || road.BendX is < -2048 or > 2048 || road.BendZ is < -2048 or > 2048 ||
                 shape == CityRoadShape.Straight && (road.BendX != 0 || road.BendZ != 0)) return false;
             const int center = 16384;
@@ -378,13 +378,21 @@ public sealed partial class Simulation
         // replacements, that either affects rockets or stands within its footprint plus one of a
         // replacement.
         if (landscape.Any(p => (ownReplacements == null || !ownReplacements.TryGetValue(p.Id, out var owned) || owned != p) &&
-            (ownReplacements?.Values.Any(o => Cell.Chebyshev(p.StudX, p.StudZ, o.StudX, o.StudZ) <= p.Kind.Footprint() + 1) == true ||
-            CityPropCatalog.AffectsRocket(p))))
+            (ownReplacements?.Values.Any(o => Math.Max(Math.Abs(p.StudX - o.StudX), Math.Abs(p.StudZ - o.StudZ)) <= CityPropFootprint(p.Kind) + 1) == true ||
+            CityPropAffectsRocket(p))))
             return "Hier staan bestaande landschapsbomen.";
         return DressingStreetCapacity(before, parts, ignoredParts);
     }
+    /// <summary>
+    /// A prop's reach in studs from its centre stud, from its radius in metres.
+    /// </summary>
+    static int CityPropFootprint(CityPropKind kind) => (int)MathF.Ceiling(CityPropSize(kind).Major * 2f);
+    /// <summary>
+    /// Trees stand tall enough to reach into a rocket's flight path.
+    /// </summary>
+    static bool CityPropAffectsRocket(CityProp prop) => (byte)prop.Kind <= (byte)CityPropKind.TreeWillow;
     internal static bool DressingVergeKind(CityPropKind kind) => kind is
-        <= CityPropKind.CarIconic or >= CityPropKind.FlowerRed and <= CityPropKind.FlowerBlue;
+        <= CityPropKind.TreeWillow or >= CityPropKind.FlowerRed and <= CityPropKind.FlowerBlue;
     /// <summary>
     /// Coordinates must be finite, lie within [-1024, 1024) and be whole multiples of 0.5.
     /// </summary>

@@ -10,7 +10,7 @@ public sealed partial class Simulation
     /// scale with the kind, for example scale 2 gives (1.22, 2.2, 0.53). The +0.020 offset is not
     /// scaled.
     /// </summary>
-    public (float Width, float Length, float DeckContact) BoatDeckProfile(int kind)
+    public (float halfWidth, float halfLength, float surfaceOffset) BoatDeckProfile(int kind)
     {
         if (Edition == WorldEdition.Parts)
         {

@@ -20,8 +20,8 @@ public sealed partial class Simulation
         // per-piece checks.
         if (roads.Lift(x, z) != 2)
             return "Een bermobject staat op de stoep: niet op de rijbaan, een hoek of plein, en niet naast de stoep.";
-        string rail = CityRailInTheWay(new Vector3(x - radii.X, 0, z - radii.X),
-            new Vector3(x + radii.X, 0, z + radii.X));
+        string rail = CityRailInTheWay(new Vector3(x - radii.Major, 0, z - radii.Major),
+            new Vector3(x + radii.Major, 0, z + radii.Major));
         if (rail != null) return rail;
         if (!World.CanAddProp(prop, out string why)) return why;
         var pieces = new List<BrickPartPlacement>();
@@ -64,7 +64,7 @@ public sealed partial class Simulation
             return "Te dicht bij een kruispunt, zebrapad of wegeinde.";
         // The door search radius grows with the prop: 2.5 plus the prop radius, measured 0.2 above
         // the ground.
-        if (World.TryFindRealTownDoor(new Vector3(x, ground + 0.2f, z), 2.5f + radii.X,
+        if (World.TryFindRealTownDoor(new Vector3(x, ground + 0.2f, z), 2.5f + radii.Major,
             out _, out _))
             return "Te dicht bij een ingang.";
         why = DressingObjectsBlocked(min, max, 0);
@@ -79,8 +79,8 @@ public sealed partial class Simulation
         op is "raise" or "river" or "lower" or "paint" or "beach" or "smooth" or "remove" or "lake" or "sea";
 
     private static bool LandscapeOpsGround(CityGround ground) =>
-        ground is CityGround.Grass or CityGround.Earth or CityGround.Cliff or CityGround.Gravel or
-        CityGround.Waterbank or CityGround.Sand;
+        ground is CityGround.Grass or CityGround.Earth or CityGround.Rock or CityGround.Gravel or
+        CityGround.Sand;
 
     private string LandscapeOpsUnavailable()
     {

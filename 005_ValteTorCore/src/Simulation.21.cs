@@ -43,7 +43,7 @@ public sealed partial class Simulation {
                 return CityOwnModelColliderOperationFailed("Ongeldig eigen model of onderdeelvingerafdruk.");
             }
             if (model.Owners!=null && (model.Owners.Length!=model.Boxes.Length ||
-                    model.Owners.Any(owner => owner is<BrickPartWorld.OwnershipAuthored or>BrickPartWorld.OwnershipSimulated))) {
+                    model.Owners.Any(owner => owner<-1 || owner>=model.RowCount))) {
                 return CityOwnModelColliderOperationFailed("Ongeldige onderdeeladressen bij de modelvormen.");
             }
             // Row and box totals are summed across all models, so the limits cap the whole
@@ -72,9 +72,8 @@ public sealed partial class Simulation {
         // cheaply before the costlier per-set part lookups.
         foreach (CityOwnModelColliderDefinition model in requested) {
             if (World.RemovedRealTownParts.Any(encoded => World.PlacedTownSets.Any(set =>
-                    string.Equals(set.Model,model.Id,StringComparison.Ordinal) &&
-                    CityParts.TownSetLocalPartIndex(set.Slot,set.Model,World.SimulationLandscapeMatrix(set.Position,set.QuarterTurns),
-                        encoded,out _)))) {
+                    string.Equals(CityModelVariants.SourceOf(set.Model),model.Id,StringComparison.Ordinal) &&
+                    encoded>>24==set.Building && (encoded&0xFFFFFF)>=model.RowCount))) {
                 return CityOwnModelColliderOperationFailed("Een bestaand onderdeeladres zou verdwijnen.");
             }
         }
@@ -84,30 +83,29 @@ public sealed partial class Simulation {
         if (revision==World.CityOwnModelColliderRevision) {
             return CityOwnModelCollidersState() with { Message="Deze eigen modelvormen zijn al geladen." };
         }
-        int[] changed=World.OwnColliderChangedModels(request.Models);
+        HashSet<string> changed=World.OwnColliderChangedModels(request.Models);
         Dictionary<string,CityOwnModelColliderDefinition> proposed=request.Models.ToDictionary(
             model=>model.Id,StringComparer.Ordinal);
         Dictionary<string,CityOwnModelColliderDefinition> current=World.OwnColliderDefinitions().ToDictionary(
             model=>model.Id,StringComparer.Ordinal);
         // Only placed sets whose model is among the changed definitions need the neighbour and
         // player checks below.
-        World.PlacedTownSet[] sets=World.PlacedTownSets.Where(set=>changed.Any(i=>
-            string.Equals(set.Model,request.Models[i].Id,StringComparison.Ordinal))).ToArray();
+        World.PlacedTownSet[] sets=World.PlacedTownSets.Where(set=>
+            changed.Contains(CityModelVariants.SourceOf(set.Model))).ToArray();
         if (sets.Length>64) {
             return CityOwnModelColliderOperationFailed("Te veel geplaatste exemplaren om deze modelvorm veilig ineens te wijzigen.");
         }
         // World-space boxes of every player edit, computed once and shared by all sets checked
         // below.
         ValueTuple<Vector3,Vector3>[] worldEdits=World.PartWorld.CaptureSave().Edits
-            .Where(edit=>edit.Behavior=="Edit")
+            .Where(edit=>edit.Part.HasValue)
             .Select(edit=>{
-                CityParts.LandscapeMatrixToWorld(edit.Px,edit.Pz,edit.Model,edit.Rotation,out Vector3 position,out int quarterTurns);
-                return CityParts.TownSetWorldBox(edit.Px,edit.Pz,edit.Model,edit.Rotation,
-                    CityParts.TownSetLocalPartIndex(-1,edit.Model,CityParts.TownSetLandscapeMatrix(position,quarterTurns),edit.GetHashCode(),out _));
+                var (lower,upper)=edit.Part!.Value.Bounds;
+                return ValueTuple.Create(lower,upper);
             }).ToArray();
         int totalPlacedBoxes=0;
         foreach (World.PlacedTownSet set in sets) {
-            if (!CityModelVariants.TryParse(set.Model,out CityModelRecipe recipe)) {
+            if (!CityModelVariants.TryParse(set.Model,out CityModelVariants.Recipe recipe)) {
                 continue;
             }
             current.TryGetValue(recipe.Source,out CityOwnModelColliderDefinition? oldDefinition);
@@ -121,25 +119,21 @@ public sealed partial class Simulation {
             // Collects the local part index of every removed real-town part that belongs to this
             // placed set.
             int[] removedParts=World.RemovedRealTownParts
-                .Where(encoded=>CityParts.TownSetLocalPartIndex(set.Slot,set.Model,
-                    World.SimulationLandscapeMatrix(set.Position,set.QuarterTurns),encoded,out _))
-                .Select(encoded=>CityParts.TownSetLocalPartIndex(set.Slot,set.Model,
-                    World.SimulationLandscapeMatrix(set.Position,set.QuarterTurns),encoded,
-                    out int localPart) ? localPart : -1).ToArray();
+                .Where(encoded=>encoded>>24==set.Building)
+                .Select(encoded=>(int)(encoded&0xFFFFFF)).ToArray();
             if (removedParts.Length>0) {
-                // A part may already be removed only if its box is owned as naturally modelled; a
-                // removed authored or simulated part would be lost, so the change is refused.
+                // A part may already be removed only if it owns boxes of the definition; a removed
+                // part without its own boxes would be lost, so the change is refused.
                 CityOwnModelColliderDefinition? binding=newDefinition ?? oldDefinition;
                 if (binding?.Owners==null || removedParts.Any(i=>
-                        i<0 || i>=binding.Owners.Length ||
-                        binding.Owners[i]!=(byte)BrickPartWorld.OwnershipNaturallyModelled)) {
+                        i>=binding.RowCount || !binding.Owners.Contains(i))) {
                     return CityOwnModelColliderOperationFailed("Bewerkte onderdelen van dit model blijven behouden.");
                 }
                 // After dropping the removed parts, the remaining boxes must equal the source
                 // model box for box and in order, so removing parts can never change the fixed
                 // base shape.
                 ValueTuple<Vector3,Vector3>[] originalRetained=binding.Boxes
-                    .Where((_,index)=>!removedParts.Contains(index))
+                    .Where((_,index)=>!removedParts.Contains(binding.Owners[index]))
                     .Select(box=>ValueTuple.Create(new Vector3(box.Min.X-1,box.Min.Y,box.Min.Z-1),
                         new Vector3(box.Max.X-1,box.Max.Y,box.Max.Z-1))).ToArray();
                 ValueTuple<Vector3,Vector3>[] sourceBoxes=OwnColliderSourceBoxes(recipe.Source);
@@ -153,10 +147,11 @@ public sealed partial class Simulation {
             if (totalPlacedBoxes>32768) {
                 return CityOwnModelColliderOperationFailed("Te veel geplaatste botsingsvormen om tegelijk te wijzigen.");
             }
-            ValueTuple<Vector3,Vector3>[] proposedBoxes=CityOwnModelCollider.TransformBoxes(
-                local,newDefinition?.Owners);
-            ValueTuple<Vector3,Vector3>[] currentBoxes=CityOwnModelCollider.TransformBoxes(
-                World.OwnColliderLocalBoxes(recipe.Source),oldDefinition?.Owners);
+            // Both shapes are compared in the source frame that the definition boxes were shifted
+            // into above.
+            ValueTuple<Vector3,Vector3>[] proposedBoxes=local;
+            ValueTuple<Vector3,Vector3>[] currentBoxes=OwnColliderSourceFrame(
+                World.OwnColliderLocalBoxes(recipe.Source));
             ValueTuple<Vector3,Vector3>[] proposedWorld=proposedBoxes
                 .Select(box=>OwnColliderToWorld(set,box)).ToArray();
             // Boxes present now but absent from the proposal; anything resting in them would lose
@@ -237,6 +232,47 @@ public sealed partial class Simulation {
         World.InstallOwnColliderDefinitions(requested,revision,changed);
         return CityOwnModelCollidersState() with { Changed=true,
             Message="Eigen modelvormen zijn geladen." };
+    }
+
+    /// <summary>
+    /// A refused collider change: the current state with the reason as its message and nothing
+    /// marked changed.
+    /// </summary>
+    private CityOwnModelColliderState CityOwnModelColliderOperationFailed(string message) =>
+        CityOwnModelCollidersState() with { Ok=false, Changed=false, Message=message };
+
+    private static bool OwnColliderFinite(Vector3 v) =>
+        float.IsFinite(v.X) && float.IsFinite(v.Y) && float.IsFinite(v.Z);
+
+    /// <summary>
+    /// Shifts model boxes by -1 on X and Z into the source frame used for comparing shapes.
+    /// </summary>
+    private static ValueTuple<Vector3,Vector3>[] OwnColliderSourceFrame(ValueTuple<Vector3,Vector3>[] boxes) =>
+        boxes.Select(box=>ValueTuple.Create(new Vector3(box.Item1.X-1,box.Item1.Y,box.Item1.Z-1),
+            new Vector3(box.Item2.X-1,box.Item2.Y,box.Item2.Z-1))).ToArray();
+
+    /// <summary>
+    /// The built-in boxes of an own model in the source frame; empty for an unknown model.
+    /// </summary>
+    private static ValueTuple<Vector3,Vector3>[] OwnColliderSourceBoxes(string source) =>
+        CityOwnModels.TryGetBoxes(source,out (Vector3 Min,Vector3 Max)[] boxes) && boxes!=null
+            ? OwnColliderSourceFrame(boxes.Select(box=>ValueTuple.Create(box.Min,box.Max)).ToArray())
+            : [];
+
+    /// <summary>
+    /// Places a source-frame box of a placed set in the world the way the world places the set's
+    /// own boxes: back to the model frame, through the variant recipe, turned and moved to the
+    /// set position.
+    /// </summary>
+    private static ValueTuple<Vector3,Vector3> OwnColliderToWorld(World.PlacedTownSet set,ValueTuple<Vector3,Vector3> box) {
+        Vector3 lower=new(box.Item1.X+1,box.Item1.Y,box.Item1.Z+1);
+        Vector3 upper=new(box.Item2.X+1,box.Item2.Y,box.Item2.Z+1);
+        if (CityModelVariants.TryParse(set.Model,out CityModelVariants.Recipe recipe)) {
+            (lower,upper)=CityModelVariants.Apply(in recipe,lower,upper);
+        }
+        Vector3 a=BrickPartPlacement.Rotate(lower,set.QuarterTurns);
+        Vector3 b=BrickPartPlacement.Rotate(upper,set.QuarterTurns);
+        return ValueTuple.Create(Vector3.Min(a,b)+set.Position,Vector3.Max(a,b)+set.Position);
     }
 
     /// <summary>

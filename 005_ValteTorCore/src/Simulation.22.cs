@@ -272,6 +272,20 @@ public sealed partial class Simulation
          (a.X0 == b.X1 && a.Z0 == b.Z1 && a.X1 == b.X0 && a.Z1 == b.Z0));
 
     /// <summary>
+    /// The existing road that already runs between the same two ends as a requested road, paired
+    /// with the normalised request, or null when no road lies there.
+    /// </summary>
+    CityRoad[]? RoadBuildNormalize(CityRoad road)
+    {
+        var normal = road.Normalized();
+        foreach (var existing in World.Roads.Roads)
+            if (existing.X0 == normal.X0 && existing.Z0 == normal.Z0 && existing.X1 == normal.X1 && existing.Z1 == normal.Z1 ||
+                existing.X0 == normal.X1 && existing.Z0 == normal.Z1 && existing.X1 == normal.X0 && existing.Z1 == normal.Z0)
+                return [existing, normal];
+        return null;
+    }
+
+    /// <summary>
     /// Atomically adds validated new roads from a road file.
     /// A rejection after clearing starter scenery restores the removed props; success is one undo entry.
     /// </summary>
@@ -318,13 +332,13 @@ public sealed partial class Simulation
         // int overflow.
         if (World.Roads.NextRoadId > int.MaxValue - request.Roads.Length) return Fail("Er zijn geen vrije wegnummers meer.");
 
-        // New roads get consecutive IDs; an unknown or None kind becomes Avenue and an unknown
-        // shape becomes Straight.
+        // New roads get consecutive IDs; an unknown kind becomes Avenue and an unknown shape
+        // becomes Straight.
         var expected = request.Roads.Select((road, index) => road with
         {
             Id = World.Roads.NextRoadId + index,
-            Kind = Enum.IsDefined(typeof(RoadKind), road.Kind) && road.Kind != RoadKind.None ? road.Kind : RoadKind.Avenue,
-            Shape = Enum.IsDefined(typeof(RoadShape), road.Shape) ? road.Shape : RoadShape.Straight
+            Kind = Enum.IsDefined(typeof(CityRoadKind), road.Kind) ? road.Kind : CityRoadKind.Avenue,
+            Shape = Enum.IsDefined(typeof(CityRoadShape), road.Shape) ? road.Shape : CityRoadShape.Straight
         }).ToArray();
         // Input that Normalized() would change is refused instead of being silently adjusted.
         if (request.Roads.Any(road => road != road.Normalized()) || expected.Any(road => road.Normalized() != road))
@@ -336,8 +350,8 @@ public sealed partial class Simulation
         // The footprint counts every 2 m cell within the road width plus 1 m of each sample, and
         // stops as soon as the cell limit is passed.
         foreach (var sample in RoadEditSamples(expected))
-            for (int z = (int)MathF.Floor((sample.Point.Y - sample.Width - 1f) / 2f); z <= (int)MathF.Floor((sample.Point.Y + sample.Width + 1f) / 2f); z++)
-            for (int x = (int)MathF.Floor((sample.Point.X - sample.Width - 1f) / 2f); x <= (int)MathF.Floor((sample.Point.X + sample.Width + 1f) / 2f); x++)
+            for (int z = (int)MathF.Floor((sample.Point.Y - sample.Reach - 1f) / 2f); z <= (int)MathF.Floor((sample.Point.Y + sample.Reach + 1f) / 2f); z++)
+            for (int x = (int)MathF.Floor((sample.Point.X - sample.Reach - 1f) / 2f); x <= (int)MathF.Floor((sample.Point.X + sample.Reach + 1f) / 2f); x++)
                 if (footprint.Add((x, z)) && footprint.Count > RoadEditMaximumCells)
                     return Fail("Dit wegenbestand bestrijkt te veel grond.");
         if (!RoadBuildConnected(expected)) return Fail("Alle nieuwe wegen moeten via echte kruispunten met het bestaande wegennet verbonden zijn.");

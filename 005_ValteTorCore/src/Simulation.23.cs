@@ -33,7 +33,7 @@ public sealed partial class Simulation
             return true;
         }
 
-        float roadHalf = CityRoadNetwork.HalfWidth(CityRoadKind.Street);
+        float roadHalf = CityRoadNetwork.HalfWidth(CityRoadKind.Street, false);
         float wallHalf = roadHalf + 3f;
         var network = World.Roads.Roads.ToArray();
         var made = new List<CityRoad>();
@@ -355,6 +355,127 @@ public sealed partial class Simulation
                 && distances.TryGetValue(ArmIndex(direct[1]), out float sealed1) && sealed1 < DistanceToFarmscape(direct[1])
                 && distances.TryGetValue(ArmIndex(direct[2]), out float sealed2) && Math.Abs(sealed2 - DistanceToFarmscape(direct[2])) < 0.01f;
         }
+
+        CityRoad StreetRoad(Vector2 a, Vector2 b) =>
+            new(0, CityRoadKind.Street, CityRoadShape.Line, CityStud(a.X), CityStud(a.Y), CityStud(b.X), CityStud(b.Y), 0, 0, false);
+
+        // Two roads share a lane when both ends lie within the tolerance of each other's ends, in
+        // either direction.
+        static bool SameLane(CityRoad a, CityRoad b, float tolerance = 1f)
+        {
+            var a0 = new Vector2(a.X0, a.Z0) * 0.5f; var a1 = new Vector2(a.X1, a.Z1) * 0.5f;
+            var b0 = new Vector2(b.X0, b.Z0) * 0.5f; var b1 = new Vector2(b.X1, b.Z1) * 0.5f;
+            float t = tolerance * tolerance;
+            return a.Kind == b.Kind && a.Shape == b.Shape &&
+                (Vector2.DistanceSquared(a0, b0) <= t && Vector2.DistanceSquared(a1, b1) <= t ||
+                 Vector2.DistanceSquared(a0, b1) <= t && Vector2.DistanceSquared(a1, b0) <= t);
+        }
+
+        // Distance from a point to the farm yard, which reaches 72 to either side of the centre
+        // and from 122 before it to 72 behind it.
+        float DistanceToFarmscape(Vector2 point)
+        {
+            var local = point - center;
+            float side = Math.Max(0f, Math.Abs(local.X) - 72f);
+            float pastWall = Math.Max(0f, Math.Max(-122f - local.Y, local.Y - 72f));
+            return MathF.Sqrt(side * side + pastWall * pastWall);
+        }
+
+        // Open ground: inside the build area, dry, and free of roads and town buildings.
+        bool UnreachableOpen(Vector2 point)
+        {
+            var land = World.Landscape;
+            if (land == null || !land.InBuildArea(point.X, point.Y)) return false;
+            var cell = land.Cell((int)point.X, (int)point.Y);
+            if (cell.Water > cell.Height || World.Roads.Network.RoadAt(point.X, point.Y, out _)) return false;
+            return !World.OverlapsRealTown(new Vector3(point.X - 1f, cell.Height + 0.05f, point.Y - 1f), new Vector3(point.X + 1f, cell.Height + 4.8f, point.Y + 1f));
+        }
+
+        // Every point of a route moved to the middle of its stud, repeated studs dropped.
+        static Vector2[] CityStudRoute(Vector2[] points)
+        {
+            var route = new List<Vector2>(points.Length);
+            foreach (var point in points)
+            {
+                var stud = new Vector2(CityStudMiddle(point.X), CityStudMiddle(point.Y));
+                if (route.Count == 0 || route[^1] != stud) route.Add(stud);
+            }
+            return route.ToArray();
+        }
+
+        // A straight open-ground path from the nearest loop corner to the target, checked every
+        // 2 units.
+        bool TrySmoothPath(Vector2 target, out Vector2[] path)
+        {
+            var start = corners.OrderBy(c => Vector2.DistanceSquared(c, target)).First();
+            path = new[] { start, target };
+            float length = Vector2.Distance(start, target);
+            for (float along = 2f; along < length; along += 2f)
+                if (!UnreachableOpen(Vector2.Lerp(start, target, along / length))) return false;
+            return true;
+        }
+
+        // The point of a path nearest the target, relative to the plot centre.
+        Vector2 ClosestOnPath(Vector2 target, Vector2[] path)
+        {
+            var best = path[0];
+            for (int i = 1; i < path.Length; i++)
+            {
+                var point = ClosestOnSegment(target, path[i - 1], path[i]);
+                if (Vector2.DistanceSquared(point, target) < Vector2.DistanceSquared(best, target)) best = point;
+            }
+            return best - center;
+        }
+
+        // A route may not cross the town's buildings.
+        bool ClearOfLiveTown(Vector2[] pts)
+        {
+            for (int i = 1; i < pts.Length; i++)
+            {
+                float length = Vector2.Distance(pts[i - 1], pts[i]);
+                for (float along = 0f; along <= length; along += 2f)
+                {
+                    var point = length > 0f ? Vector2.Lerp(pts[i - 1], pts[i], along / length) : pts[i];
+                    float ground = CityGroundTop(point.X, point.Y);
+                    if (World.OverlapsRealTown(new Vector3(point.X - roadHalf, ground + 0.05f, point.Y - roadHalf),
+                        new Vector3(point.X + roadHalf, ground + 4.8f, point.Y + roadHalf))) return false;
+                }
+            }
+            return true;
+        }
+
+        // Grid cells are the 2-unit landscape cells.
+        static int ArmIndex(Vector2 point) => ((int)MathF.Floor(point.X / 2f) << 14) ^ (int)MathF.Floor(point.Y / 2f);
+
+        // Spreads over open ground from a start cell, nearest cells first. Each cell keeps the
+        // smallest farm distance met on the way to it, so a cell reached along the yard wall
+        // scores lower than its own distance.
+        bool TryReachOpen(Vector2 start, out Dictionary<int, float> distances)
+        {
+            distances = new Dictionary<int, float>();
+            if (!UnreachableOpen(start)) return false;
+            var open = new Queue<(Vector2 Point, float Value)>();
+            float first = DistanceToFarmscape(start);
+            distances[ArmIndex(start)] = first;
+            open.Enqueue((start, first));
+            while (open.Count > 0 && distances.Count < 20000)
+            {
+                var item = open.Dequeue();
+                foreach (var step in new[] { new Vector2(2f, 0f), new Vector2(-2f, 0f), new Vector2(0f, 2f), new Vector2(0f, -2f) })
+                {
+                    var next = item.Point + step;
+                    int key = ArmIndex(next);
+                    if (distances.ContainsKey(key) || Vector2.Distance(next, start) > 320f) continue;
+                    // The yard itself counts as open, so the walk may run along its wall.
+                    float own = DistanceToFarmscape(next);
+                    if (own > 0f && !UnreachableOpen(next)) continue;
+                    float value = Math.Min(item.Value, own);
+                    distances[key] = value;
+                    open.Enqueue((next, value));
+                }
+            }
+            return true;
+        }
     }
 
     public bool DebugCityView(float x, float z, float zoom, float yaw, float tilt)
@@ -458,8 +579,7 @@ public sealed partial class Simulation
         {
             foreach (var prop in scenery.All)
             {
-                bool streetFurniture = prop.Kind is >= CityPropKind.StreetLamp and <= CityPropKind.Planter
-                    || prop.Kind == CityPropKind.Bench;
+                bool streetFurniture = prop.Kind is CityPropKind.Lantern or CityPropKind.Bench;
                 if (!streetFurniture) continue;
                 // At most 4096 furniture props are written.
                 if (values[4] >= 4096f) break;

@@ -202,6 +202,8 @@ public sealed partial class Simulation
     private static float ClassicAirplaneDepartureFloor(float ground, float distance) =>
         ground + ClassicAirplaneClimb.Value[Math.Clamp((int)MathF.Floor(distance), 0, 64)];
 
+    private static readonly Lazy<float[]> ClassicAirplaneClimb = new(BuildClassicAirplaneClimb);
+
     /// <summary>Lowest corner height per block of forward distance along a simulated take-off run.</summary>
     private static float[] BuildClassicAirplaneClimb()
     {
@@ -322,8 +324,8 @@ public sealed partial class Simulation
     }
     private bool ClassicAirplaneDepartureNeedsRepair(Vector3 position, float yaw)
     {
-        // Only Copper-edition worlds without a part world are ever repaired.
-        if (Edition != WorldEdition.Copper || World.PartWorld is not null) return false;
+        // Only Classic-edition worlds without a part world are ever repaired.
+        if (Edition != WorldEdition.Classic || World.PartWorld is not null) return false;
         int x = (int)MathF.Floor(position.X), z = (int)MathF.Floor(position.Z);
 
         // Only a parked pose, half a block above the surface within eye-rise tolerance, is considered.
@@ -469,7 +471,7 @@ public sealed partial class Simulation
         // A repeated slot keeps its first entry. People with non-finite feet are left out of the
         // count.
         foreach (var person in _miniGameParticipantScratch)
-            if (_coopSwitchSeenSlots.Add(person.Slot) && float.IsFinite(person.Feet.X) && float.IsFinite(person.Feet.Y) && float.IsFinite(person.Feet.Z))
+            if (_coopSwitchSeenSlots.Add(person.Id) && float.IsFinite(person.Pos.X) && float.IsFinite(person.Pos.Y) && float.IsFinite(person.Pos.Z))
                 _coopSwitchPeople.Add(person);
     }
     private static bool CoopSwitchOnPad(Vector3 feet, Vector3 pad, float radius)

@@ -217,6 +217,9 @@ public sealed partial class Simulation
     /// A message shows for 5 seconds after its last change.
     /// </summary>
     public bool LastCraftVisible => !string.IsNullOrEmpty(_lastCraftMsg) && LastCraftAge < 5f;
+    /// <summary>Shows a message to the player, the same way any other LastCraft message shows.</summary>
+    public void ShowMessage(string message) => LastCraft = message;
+
     public string LastCraft
     {
         get => _lastCraftMsg;

@@ -452,10 +452,10 @@ public sealed partial class Simulation
         if (World.Get(x, y, z) == BlockType.FruitBakkerij) return true;
         var t = World.Get(x, y, z);
         // This range test depends on the enum order. Every type that UseFurniture handles must lie
-        // between FruurkaastIngang and FLaad. Adding or moving enum members changes what both this
-        // method and TryInteractBlock accept.
-        return t is >= BlockType.FruurkaastIngang and <= BlockType.FLaad ||
-               t is BlockType.FruitBoomstam or BlockType.FruitBladeren ||
+        // between Kroonluchter and Koffiehoek, or between KroonluchterUit and KaarsenstandaardUit.
+        // Adding or moving enum members changes what both this method and TryInteractBlock accept.
+        return t is >= BlockType.Kroonluchter and <= BlockType.Koffiehoek ||
+               t is >= BlockType.KroonluchterUit and <= BlockType.KaarsenstandaardUit ||
                t is BlockType.Knop or BlockType.KnopIngedrukt ||
                t is BlockType.Luik or BlockType.LuikOpen ||
                t is BlockType.Stoel or BlockType.Kast or BlockType.Oven or BlockType.OvenAan ||
@@ -545,7 +545,8 @@ public sealed partial class Simulation
             BlockType.Muziekdoos => PlayMusicBox(x, y, z),
             BlockType.BedHoofd or BlockType.BedVoet => TryUseBed(x, y, z),
             BlockType.Stoel or BlockType.Bank or BlockType.Troon or BlockType.Kruk or BlockType.Schommelstoel or BlockType.Hangmat or BlockType.Zitzak or BlockType.Picknicktafel => TryUseSeat(x, y, z),
-            >= BlockType.FruurkaastIngang and <= BlockType.FLaad => UseFurniture(x, y, z),
+            >= BlockType.Kroonluchter and <= BlockType.Koffiehoek => UseFurniture(x, y, z),
+            >= BlockType.KroonluchterUit and <= BlockType.KaarsenstandaardUit => UseFurniture(x, y, z),
             BlockType.BomBrandend or BlockType.Tafel or BlockType.Nachtsensor or BlockType.Knippertimer or BlockType.Regensensor or BlockType.Bewegingsmelder or BlockType.Signaalblok or BlockType.Sterrentrofee or BlockType.Regenboogkristal or BlockType.Feestlampion or BlockType.Verrassingssteen => false,
             BlockType.Bouwer or BlockType.Vertrager => CycleMachineSetting(x, y, z),
             _ => false

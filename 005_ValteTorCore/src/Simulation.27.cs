@@ -163,7 +163,7 @@ public sealed partial class Simulation
             if (Rnd() < 0.5f)
                 Spawn(new Vector3(jx + 0.5f, jy + 1.2f, jz + 0.5f),
                     new Vector3((Rnd() - 0.5f) * 0.3f, 0.6f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f),
-                    0.6f, 0.080f, Rnd() < 0.5f ? Tile.Fire : Tile.Lava);
+                    0.6f, 0.080f, Rnd() < 0.5f ? Tile.WoolOrange : Tile.WoolRed);
 
             if (nt <= 0f) done.Add(key);
         }
@@ -230,7 +230,7 @@ public sealed partial class Simulation
                 MathF.Cos(th) * MathF.Cos(ph) * spd,
                 MathF.Sin(ph) * spd + 1f,
                 MathF.Sin(th) * MathF.Cos(ph) * spd);
-            var tile = Rnd() < 0.35f ? Tile.Fire : (Rnd() < 0.6f ? Tile.Lava : Tile.Leaf);
+            var tile = Rnd() < 0.35f ? Tile.WoolOrange : (Rnd() < 0.6f ? Tile.WoolRed : Tile.Leaves);
             Spawn(center, v, 1.5f + Rnd() * 0.8f, 0.16f + Rnd() * 0.1f, tile);
         }
 
@@ -381,7 +381,7 @@ public sealed partial class Simulation
                     // running splash count, so splashes fan out instead of piling up.
                     float a = WaterSplashes * 1.3f % (MathF.PI * 2f);
                     Spawn(at, new Vector3(MathF.Cos(a) * 0.5f, BoatFoamEvery, MathF.Sin(a) * 0.5f), 0.5f, 0.09f,
-                        splashes % 2 == 0 ? Tile.WaterCube : Tile.Waves);
+                        splashes % 2 == 0 ? Tile.Water : Tile.RainDrop);
                     WaterSplashes++;
                     splashes++;
                 }
@@ -428,7 +428,7 @@ public sealed partial class Simulation
             World.PartWorld.OverlapsAabb(
                 new Vector3(x + 0.01f, y + 0.01f, z + 0.01f),
                 new Vector3(x + 0.99f, y + 0.99f, z + 0.99f),
-                skipEntityId: 0, ignoreStandable: true))
+                ignoreId: 0, includeStuds: false))
             return false;
         long k = PackPos(x, y, z);
         // A cell already at this level or higher is left alone, which stops the flood fill from
@@ -538,7 +538,7 @@ public sealed partial class Simulation
     }
 
     private static bool IsNaturalAnimalFloor(BlockType block) =>
-        block is BlockType.Grass or BlockType.Meadow or BlockType.Sand or BlockType.Grind;
+        block is BlockType.Grass or BlockType.Dirt or BlockType.Sand or BlockType.Grind;
 
     private Vector3 HeadlineAnimalAim(Vector3 center, float side, float ahead) =>
         center + Camera.Right * side + Camera.FlatForward * ahead;
@@ -559,8 +559,8 @@ public sealed partial class Simulation
             {
                 if (!TryFindAnimalFloor(_pandaModel,
                         target.X + place.X, target.Z + place.Z, 2, out var pos,
-                        anchor: spawn, facing: forward, range: 22f, minimumDistance: 12f,
-                        requireDryLand: true, dryLandWithin: 8f) ||
+                        visibleFrom: spawn, facing: forward, maxAhead: 22f, minimumDistance: 12f,
+                        naturalFloorOnly: true, maxVerticalDifference: 8f) ||
                     Entities.Exists(other => other?.Model?.Name == "Panda" &&
                         Vector3.DistanceSquared(other.Pos, pos) < 2.5f * 2.5f))
                     continue;
@@ -706,7 +706,7 @@ public sealed partial class Simulation
             float a = i / 16f * MathF.PI * 2f;
             Spawn(Player.Position + new Vector3(0f, 1.6f, 0f),
                 new Vector3(MathF.Cos(a) * 2.4f, 1.4f, MathF.Sin(a) * 2.4f),
-                1.2f, 0.15f, i % 2 == 0 ? Tile.WoolYellow : Tile.Flower);
+                1.2f, 0.15f, i % 2 == 0 ? Tile.WoolYellow : Tile.FlowerRed);
         }
         LastCraft = $"🗺️ Schatkaart! Volg de pijl naar de schat ({dist} m).";
     }

@@ -36,7 +36,7 @@ public sealed partial class Simulation
         // && binds tighter than ||: this returns on custom landscapes, or when the edition
         // scenario is set up and forbids ordinary animals.
         if (World.CustomLandscape || _editionScenarioInitialized && !EditionRules.AllowOrdinaryAnimals) return;
-        if (World.SpaceBodyAt(center.X, center.Z) != SpaceBodyKind.Earth) return;
+        if (World.SpaceBodyAt(center.X, center.Z) != SpaceBody.Earth) return;
         Vector3 forward = Camera.FlatForward;
         void Ensure(int slot, string name, float offsetX, float offsetZ, int seedOffset)
         {
@@ -123,7 +123,7 @@ public sealed partial class Simulation
         float absCos = MathF.Abs(cos), absSin = MathF.Abs(sin), diagonal = (absCos + absSin) * 0.5f;
         foreach (var box in swimmer.Model.Boxes)
         {
-            var center = (box.Min + box.Max) * (0.5f * swimmer.Scale), extents = (box.Max - box.Min) * (0.5f * swimmer.Scale);
+            var center = (box.Min + box.Max) * (0.5f * swimmer.Scale); var extents = (box.Max - box.Min) * (0.5f * swimmer.Scale);
             float worldX = position.X + center.X * cos + center.Z * sin;
             float worldZ = position.Z + center.Z * cos - center.X * sin;
             float halfX = extents.X * absCos + extents.Z * absSin, halfZ = extents.Z * absCos + extents.X * absSin;

@@ -162,7 +162,7 @@ public sealed partial class Simulation
         return slot >= 1 && slot <= 4 && slot <= LocalPlayers && (ActiveLocalPlayerMask & (1 << (slot - 1))) != 0;
     }
     /// <summary>Player for a local slot (P1..P4).</summary>
-    public Player LocalPlayer(int slot)
+    public Player LocalPlayer(int slot = 1)
     {
         if (slot < 1 || slot > 4) throw new ArgumentOutOfRangeException(nameof(slot));
         return PlayerByIndex(slot);
@@ -508,7 +508,7 @@ public sealed partial class Simulation
         float roll = vehicle == 0 ? HelicopterRoll : AirplaneRoll;
         // When Edition is its default value, fixed boxes are rotated here; otherwise the profile
         // supplies the bounds already tilted.
-        var bounds = (Edition != default(EngineEdition))
+        var bounds = (Edition != default(WorldEdition))
             ? BrickAircraftProfile.Bounds(vehicle, pitch, roll)
             : RotateCameraBounds(vehicle == 0
                   ? new BrickAircraftBounds(new(-1.26f, -0.30f, -1.85f), new(1.26f, 1.03f, CoopSwitchPadRadius))

@@ -326,7 +326,7 @@ public sealed partial class Simulation
         {
             Vector3 tailEnd = AirplanePos - fwd * 1.4f + new Vector3(0, -.2f, 0);
             Spawn(tailEnd, -AirplaneVelocity * .2f + new Vector3((Rnd() - .5f) * .5f, 0, (Rnd() - .5f) * .5f),
-                  StoryMissionReceiverTop, .12f, Rnd() < .5f ? Tile.WoolWhite : Tile.WoolLightGray);
+                  StoryMissionReceiverTop, .12f, Rnd() < .5f ? Tile.WoolWhite : Tile.Stone);
             if (AirplaneTier >= 1)
             {
                 Spawn(tailEnd, -AirplaneVelocity * .2f, 0.7f, .1f, Tile.Gold);
@@ -458,11 +458,11 @@ public sealed partial class Simulation
         // In fruit-storage mode only fruit moves. Raw items stay where they are.
         if (FruitStorageOpen)
         {
-            TransferAllOpenChestFruit(toChest: true);
+            TransferAllOpenChestFruit(deposit: true);
             return;
         }
         // Fruit is transferred first, and its count is included in the reported total.
-        int fruitMoved = TransferAllOpenChestFruit(toChest: true);
+        int fruitMoved = TransferAllOpenChestFruit(deposit: true);
         if (!ChestInventories.TryGetValue(ChestPosKey, out var chest)) return;
         int moved = fruitMoved;
         // The loop runs over a copy of the keys, so Inventory can be written during it.
@@ -489,10 +489,10 @@ public sealed partial class Simulation
         if (!ChestOpen) return;
         if (FruitStorageOpen)
         {
-            TransferAllOpenChestFruit(toChest: false);
+            TransferAllOpenChestFruit(deposit: false);
             return;
         }
-        int fruitMoved = TransferAllOpenChestFruit(toChest: false);
+        int fruitMoved = TransferAllOpenChestFruit(deposit: false);
         if (!ChestInventories.TryGetValue(ChestPosKey, out var chest)) return;
         int moved = fruitMoved;
         foreach (var id in new List<int>(chest.Keys))
@@ -525,7 +525,7 @@ public sealed partial class Simulation
         if (!ChestOpen) return;
         if (FruitLogistics.IsFruit(itemId))
         {
-            TransferOpenChestFruit(itemId, 1, toChest: true);
+            TransferOpenChestFruit(itemId, 1, deposit: true);
             return;
         }
         // While fruit storage is open, non-fruit items are refused.
@@ -544,7 +544,7 @@ public sealed partial class Simulation
         if (!ChestOpen) return;
         if (FruitLogistics.IsFruit(itemId))
         {
-            TransferOpenChestFruit(itemId, 1, toChest: false);
+            TransferOpenChestFruit(itemId, 1, deposit: false);
             return;
         }
         if (FruitStorageOpen) return;

@@ -673,7 +673,7 @@ public sealed partial class Simulation
             return true;
         }
 
-        if (chapter.Value.Kind == AdventureChapterKind.Home)
+        if (chapter.Value.Kind == AdventureChapterKind.Build)
         {
             bool ok = ChooseAdventure(0);
             BuildAssistEnabled = true;

@@ -2,27 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using ValteTor.Economy;
-using ValteTor.EvenementenPlugin;
-using ValteTor.Evenementen;
-using ValteTor.Kerkdorp;
-using ValteTor.Rotterspel;
-using ValteTor.Kassawedloop;
-using ValteTor.Config;
-using ValteTor.Combat;
 using ValteTor.Core;
-using ValteTor.GameState;
-using ValteTor.Memory;
-using ValteTor.Nature;
-using ValteTor.Network;
-using ValteTor.Planet;
-using ValteTor.Player;
-using ValteTor.Settlement;
-using ValteTor.Shared;
-using ValteTor.Sim;
-using ValteTor.Town;
-using ValteTor.UI;
-using ValteTor.World;
 
 namespace ValteTor.Core;
 public sealed partial class Simulation
@@ -505,12 +485,12 @@ public sealed partial class Simulation
 
     public NetBlockDelta CreateLocalBlockDelta(int x, int y, int z, BlockType block)
     {
-        // The delta for a cake bite carries the bite's slot and its previous device setting, so
+        // The delta for a cake bite carries the bite's slot and its previous block, so
         // the receiver can replay the bite.
         if (_currentCakeBite is { } biteTicket && biteTicket.X == x && biteTicket.Y == y &&
             biteTicket.Z == z && biteTicket.After == block)
         {
-            return new NetBlockDelta(x, y, z, block, biteTicket.BeforeDeviceSetting)
+            return new NetBlockDelta(x, y, z, block, biteTicket.Before)
             { CakeLocalSlot = biteTicket.LocalSlot };
         }
         // A cell covered by the current undo entry sends the expected and restore circuit settings
@@ -652,6 +632,10 @@ public sealed partial class Simulation
     }
     public void RequestLanFirewall() { LanFirewallRequests++; LanStatus = "Firewall toestaan aangevraagd..."; LanLobbyDirty = true; }
     public void RefreshLanStatus(string[] ips) { LanStatus = LanInviteStatus(ips); LanLobbyDirty = true; }
+    /// <summary>Asks to open this world for LAN play; see RequestLanHost.</summary>
+    public void RequestLanHostArmed() => RequestLanHost();
+    /// <summary>Asks to stop LAN play; see RequestLanDisconnect.</summary>
+    public void RequestLanStop() => RequestLanDisconnect();
     public void RequestLanDisconnect() { LanDisconnectRequests++; LanStatus = "LAN stoppen aangevraagd..."; LanLobbyDirty = true; }
     public bool FollowNearestLanPlayer()
     {

@@ -277,8 +277,8 @@ namespace ValteTor.Core
             {
                 this.BlockBookDirty=this.AdventureBookDirty=true;return UndoPlanetaryBuild(local);
             }
-            var result=_buildUndo.UndoDetailed(World,allow:null,
-                canRestoreBlock:CanRestoreBuildUndoBlock);
+            var result=_buildUndo.UndoDetailed(World,onRestored:null,
+                canRestore:CanRestoreBuildUndoBlock);
             // The order entry is removed only when the undo actually restored something, which
             // keeps the list aligned with the history.
             if(result.HasAction&&_worldBuildingOrder.Count>0)
@@ -500,7 +500,7 @@ namespace ValteTor.Core
                 var planets=Planetary;
                 if(planets!=null&&IsLocalPlayerActive(local)&&!planets.Actor(local).Mounted
                     &&planets.Actor(local).IsLegacyCompatible&&!LegacyPlanetaryVehicle(local))
-                    planets.AdoptCompatibilityPose(local,off:false);
+                    planets.AdoptCompatibilityPose(local,false);
             }
             Carry(Player,1);
             if(LocalPlayers>=2)Carry(Player2,2);

@@ -426,7 +426,7 @@ public sealed partial class Simulation
     }
 
     /// <summary>Geeft de fallback terug als de vector niet eindig is.</summary>
-    private static Vector3 SanitizeVec(Vector3 v, Vector3 fallback) =>
+    private static Vector3 SanitizeVec(Vector3 v, Vector3 fallback = default) =>
         (float.IsFinite(v.X) && float.IsFinite(v.Y) && float.IsFinite(v.Z)) ? v : fallback;
 
     // ---------- bloemenbouquet ----------

@@ -33,7 +33,7 @@ namespace ValteTor.Core
             // the category bookkeeping below.
             if (WorldEditions.UsesBrickParts(this.Edition))
             {
-                HotbarIndex = BrickStep(HotbarIndex, steps, cycle: true);
+                HotbarIndex = BrickStep(HotbarIndex, steps, true);
                 ClearCraftedHand();
                 return;
             }
@@ -128,6 +128,12 @@ namespace ValteTor.Core
                     return;
             }
         }
+
+        /// <summary>
+        /// The playful emotes a LAN player can cycle through, in turn.
+        /// </summary>
+        public static readonly Simulation.Emote[] SillyLanEmotes =
+            [Simulation.Emote.Dance, Simulation.Emote.Laugh, Simulation.Emote.Magic, Simulation.Emote.Surprise, Simulation.Emote.Shrug];
 
         public static bool IsSillyLanEmote(Simulation.Emote emote) => Array.IndexOf(Simulation.SillyLanEmotes, emote) >= 0;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using ValteTor.Core.Ambient;
 
 namespace ValteTor.Core;
 
@@ -101,7 +100,7 @@ public sealed partial class Simulation
     /// Each cell position keeps one saved device state and progress pair. Restoring a cell again
     /// overwrites it.
     /// </summary>
-    private readonly Dictionary<long, (int State, float Progress)> _restoredCircuitDeviceProgress = [];
+    private readonly Dictionary<long, (int Setting, float Progress)> _restoredCircuitDeviceProgress = [];
     private readonly Dictionary<int, RemoteDeviceSupport> _remoteDeviceSupports = [];
     /// <summary>
     /// A cooldown is tracked per device position and player, so players do not block each other on
@@ -191,7 +190,7 @@ public sealed partial class Simulation
     /// <summary>
     /// Initial capacity 8, which also grows if needed.
     /// </summary>
-    private readonly List<(int Slot, Vector3 Position)> _coopSwitchPeople = new(8);
+    private readonly List<(int Slot, Vector3 Feet)> _coopSwitchPeople = new(8);
     private readonly HashSet<int> _coopSwitchSeenSlots = [];
 
     private readonly Player _primaryPlayer = new();
@@ -241,7 +240,7 @@ public sealed partial class Simulation
     private readonly HashSet<long> _flowed = [];
     private readonly Dictionary<long, int> _waterLevel = [];
     private readonly Queue<long> _waterFrontier = new();
-    private readonly List<(int X, int Y, int Z, float Radius)> _remoteFlowCenters = [];
+    private readonly List<(int X, int Y, int Z, float TTL)> _remoteFlowCenters = [];
 
     // Crafting "Toonbank" slots (two input tiles)
     public int CraftPickerA = -1;
@@ -661,13 +660,13 @@ public sealed partial class Simulation
     /// <summary>
     /// Keyed by visitor identity and slot, so each visitor keeps separate progress per figure slot.
     /// </summary>
-    private readonly Dictionary<(string Visitor, int Slot), FigureVisitorProgress> _figureVisitorProfiles = [];
+    private readonly Dictionary<(string Identity, int Slot), FigureVisitorProgress> _figureVisitorProfiles = [];
     private readonly Dictionary<int, string> _figureEncounterPeerIdentities = [];
     /// <summary>
     /// A visitor, owner and index triple identifies one encounter visit. The same visitor can hold
     /// several at once.
     /// </summary>
-    private readonly Dictionary<(int Visitor, int Owner, int Index), FigureEncounterVisit> _figureEncounterVisits = [];
+    private readonly Dictionary<(int Peer, int Local, int Index), FigureEncounterVisit> _figureEncounterVisits = [];
     private readonly List<(int Visitor, int Owner, Vector3 Center, bool Car, string Name)> _figureEncounterVisitors = [];
     private readonly HashSet<(int Visitor, int Owner)> _figureEncounterActiveVisitors = [];
     private readonly List<(int visitor, int owner, int Index)> _figureEncounterExpiredVisitors = [];
@@ -675,7 +674,7 @@ public sealed partial class Simulation
     private readonly Dictionary<long, float> _figureGreetingDwell = [];
     private readonly HashSet<long> _figureGreetedEncounters = [];
     private readonly HashSet<long> _figurePresentEncounters = [];
-    private readonly Dictionary<long, (Vector3 Center, bool Car)> _figureGreetingVisitAnchors = [];
+    private readonly Dictionary<long, (Vector3 Feet, bool VisitReady)> _figureGreetingVisitAnchors = [];
     private readonly List<long> _figureExpiredEncounters = [];
     /// <summary>
     /// Fixed buffer of 1028 entries that is reused instead of reallocating.
@@ -717,7 +716,7 @@ public sealed partial class Simulation
     private readonly List<NetFruitRequest> _pendingFruitRequests = [];
     private readonly Dictionary<int, int> _lastPeerFruitSequence = [];
     private readonly Dictionary<string, Dictionary<int, int>> _visitorFruitBags = [];
-    private readonly Dictionary<string, (int Sequence, string Text)> _fruitReplies = [];
+    private readonly Dictionary<string, (int Sequence, string Message)> _fruitReplies = [];
     public int FruitStorageLocalSlot { get; private set; } = 1;
 
     private string _gardenSaid = "";
@@ -763,7 +762,7 @@ public sealed partial class Simulation
     private readonly Dictionary<int, NetMiniGameRequestResult> _miniGameRequestResults = [];
     private readonly HashSet<int> _miniGameParticipants = [];
     private readonly HashSet<int> _coopRoundParticipants = [];
-    private readonly List<(int Slot, Vector3 Position)> _miniGameParticipantScratch = [];
+    private readonly List<(int Id, Vector3 Pos)> _miniGameParticipantScratch = [];
     private readonly Dictionary<int, float> _tagSurvival = [];
     public int HideSeekSeekerId = 1;
 
@@ -896,8 +895,8 @@ public sealed partial class Simulation
 
     private readonly string[] _townSetIds = new string[4];
     private readonly int[] _townSetTurns = new int[4];
-    private readonly Dictionary<long, (int Operations, World.PlacedTownSet Set, long[] Blocks)> _townSetRestores = [];
-    private readonly Dictionary<long, (int Group, int Extra, long Expires)> _townSetPlacements = [];
+    private readonly Dictionary<long, (int Local, World.PlacedTownSet Set, long[] Removed)> _townSetRestores = [];
+    private readonly Dictionary<long, (int Local, int Building, long Generation)> _townSetPlacements = [];
     private readonly Dictionary<long, int> _residentConversations = new();
 
     private readonly float[] _townRideOrbitYaw = new float[MaxLocalPlayers];
@@ -935,14 +934,14 @@ public sealed partial class Simulation
     // Rocket, seats and shared activities
     private readonly bool[] _secondaryRocketCockpit = [true, true, true, true, true];
     private readonly Dictionary<SpaceBody, Vector3> _rocketNavigationSites = [];
-    private readonly Dictionary<(int Slot, int Seat), SeatOccupant> _seatOccupants = [];
+    private readonly Dictionary<(int Peer, int Local), SeatOccupant> _seatOccupants = [];
     private readonly Dictionary<(int Peer, int Player), NetSeatReply> _seatReplies = [];
     private readonly Dictionary<int, int> _seatPeerSamples = [];
     private readonly NetSeatInput[] _localSeatInputs = new NetSeatInput[4];
     private readonly int[] _seatReceivedReplies = new int[4];
     private readonly List<NetSeatState> _receivedSeats = [];
     private readonly HashSet<int> _sharedActivityPeers = new();
-    private readonly List<(int Slot, Vector3 Position)> _sharedActivityPeople = new();
+    private readonly List<(int Player, Vector3 Position)> _sharedActivityPeople = new();
     private readonly List<float> _sharedActivityFloors = new(), _sharedActivityCeilings = new();
     private readonly Dictionary<int, int> _sharedSimonPreviousPad = new();
     private readonly Dictionary<int, string> _sharedTreasureBands = new();
@@ -988,7 +987,7 @@ public sealed partial class Simulation
     private int _lastFigureFoundIndex = -1;
     private int _followFigureIndex = -1;
     private readonly List<(int Slot, Vector3 Pos)> _clientFigureFinders = [];
-    private readonly List<(int player, int owner, Vector3 position, float yaw, float pitch, bool riding)> _validatedFigureSeekers = [];
+    private readonly List<(int Peer, int LocalSlot, Vector3 Pos, float Yaw, float Pitch, bool HasFacing)> _validatedFigureSeekers = [];
     /// <summary>
     /// long.MinValue means no world-map travel has been attempted for that slot. One entry per slot
     /// for five slots.
@@ -1018,7 +1017,7 @@ public sealed partial class Simulation
         _pandaModel = Models.Creatures.Find(m => m.Name == "Panda");
         // FindAll returns a new list, empty rather than null when nothing matches. Workers,
         // non-ground animals and world figures are left out.
-        _groundWalkers = Models.Creatures.FindAll(m => !m.Worker && m.Behavior == AnimalBehavior.Ground
+        _groundWalkers = Models.Creatures.FindAll(m => !m.Worker && m.Behavior == Behavior.Walk
                                                           && !Models.IsWorldFigure(m));
     }
 }

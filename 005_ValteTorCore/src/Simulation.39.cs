@@ -18,6 +18,19 @@ public sealed partial class Simulation
         return sim;
     }
 
+    /// <summary>
+    /// A new own city on the starter landscape gets its starter town: land, streets, buildings and
+    /// props, one step at a time. The buildings it places are remembered as the starting city.
+    /// </summary>
+    IEnumerable<string> CityStarterSteps()
+    {
+        if (!World.CustomLandscape || World.Landscape is not { Template: CityLandscapeTemplate.Starter } || World.PlacedTownSets.Any())
+            yield break;
+        foreach (var _ in CityStarter.Build(World, WorldSeed))
+            yield return "De startstad bouwen…";
+        CityMarkStarter();
+    }
+
     IEnumerable<string> ConstructionSteps(int viewChunks, Action<float, string>? onProgress)
     {
         int seed   = WorldSeed;
@@ -346,7 +359,7 @@ public sealed partial class Simulation
         }
         else if (behavior != Behavior.Fly &&
             !TryFindAnimalFloor(model, e.Pos.X, e.Pos.Z, 0, out Vector3 floorPos,
-                maxDrop: 5, preferredFeetY: spawnY))
+                maxVerticalDifference: 5, preferredFeetY: spawnY))
             return;
         Entities.Add(e);
     }
@@ -534,7 +547,7 @@ public sealed partial class Simulation
         Player.Flying = false;
         // The world around the arrival point is streamed straight away so the player lands on
         // loaded ground.
-        StreamLocalPlayerWorld(forceTickCadence: true);
+        StreamLocalPlayerWorld(force: true);
         _portalCooldown = 2.0f;
         PortalTraversals++;
         SparkleBurst(from + new Vector3(0, 1, 0));
@@ -548,8 +561,8 @@ public sealed partial class Simulation
     public bool PaintBlock(int x, int y, int z, BlockType color)
     {
         if (World is null || !World.InBounds(x, y, z)) return false;
-        // Only colours from Stone to Asphalt in the block enum order count as paint.
-        if (color < BlockType.Stone || color > BlockType.Asphalt) return false;
+        // Only solid colours from Stone to WoolPink in the block enum order count as paint.
+        if (color < BlockType.Stone || color > BlockType.WoolPink || !BlockRegistry.IsSolid(color)) return false;
         var current = World.Get(x, y, z);
         // Painting a block with its own colour returns false and is not counted as a stroke.
         if (current == color) return false;

@@ -417,7 +417,7 @@ public sealed partial class Simulation
               {
                   MaxZ = AircraftHull(5, 0f, 0f).MaxZ + 6f
               }
-            : new FlyingHull(1.42f, -1.25f, Edition == WorldEdition.Zero ? 24.25f : 7.25f, -0.49f, 0.75f);
+            : new FlyingHull(1.42f, -1.25f, Edition == WorldEdition.Classic ? 24.25f : 7.25f, -0.49f, 0.75f);
 
     private FlyingHull AirplaneParkedHull => Edition == WorldEdition.Parts
         ? AircraftHull(5, 0f, 0f)
@@ -471,15 +471,15 @@ public sealed partial class Simulation
             if (!FlyingVehicleCellOverlaps(candidate, yaw, AirplaneParkingHull, x2, z2)) continue;
             int th = World.GroundHeight(x2, z2);
             // Ground under the footprint may be at most one lower than the centre, or level in
-            // Edition Zero, never higher, and must be solid and not leaves or cloud.
-            if (th < (Edition == WorldEdition.Zero ? ground : ground - 1) || th > ground
+            // the Classic edition, never higher, and must be solid and not leaves or cloud.
+            if (th < (Edition == WorldEdition.Classic ? ground : ground - 1) || th > ground
                 || !World.IsSolid(x2, th - 1, z2)
                 || World.Get(x2, th - 1, z2) is BlockType.Leaves or BlockType.Cloud) return false;
             // Eight rows above the ground must be free of water and solids across the footprint.
             for (int y = Math.Max(0, th); y < Math.Min(World.Height, ground + 8); y++)
                 if (World.Get(x2, y, z2) == BlockType.Water || World.IsSolid(x2, y, z2)) return false;
         }
-        if (Edition == WorldEdition.Zero && !ClassicAirplaneDepartureIsClear(candidate, yaw)) return false;
+        if (Edition == WorldEdition.Classic && !ClassicAirplaneDepartureIsClear(candidate, yaw)) return false;
         if (!AirplaneHullIsClear(candidate, yaw)
             || !IsSafeStandingPosition(new Vector3(candidate.X, ground, candidate.Z))) return false;
         bool hasExit = false;
@@ -549,6 +549,23 @@ public sealed partial class Simulation
         }
         parked = desired; return false;
     }
+    /// <summary>
+    /// A classic parking spot with a clear take-off run: the requested heading is tried first,
+    /// then the four compass headings.
+    /// </summary>
+    private bool TryFindClassicAirplaneDeparture(Vector3 requested, float requestedYaw, out Vector3 found, out float yaw)
+    {
+        foreach (float heading in new[] { requestedYaw, 0f, MathF.PI / 2f, MathF.PI, -MathF.PI / 2f })
+        {
+            if (!TryFindAirplaneParkingSite(requested, heading, out found)) continue;
+            yaw = heading;
+            return true;
+        }
+        found = requested;
+        yaw = requestedYaw;
+        return false;
+    }
+
     internal bool PlaceAirplaneOnSafeGround(bool second)
     {
         // LAN clients never move aircraft; the first plane is also left alone while anyone is
@@ -556,9 +573,9 @@ public sealed partial class Simulation
         if (World is null || LanClientActive || !second && (VehicleLocalOwner(5) != 0 || VehicleIsRemotelyOccupied(5))) return false;
         Vector3 requested = second ? AirplaneTier2Pos : AirplanePos;
         float requestedYaw = second ? AirplaneTier2Yaw : AirplaneYaw;
-        // Classic Edition 0 worlds use their own departure search.
+        // Classic (edition 0) worlds use their own departure search.
         Vector3 found;
-        if (Edition == WorldEdition.Zero && World.PartWorld == null)
+        if (Edition == WorldEdition.Classic && World.PartWorld == null)
         {
             if (!TryFindClassicAirplaneDeparture(requested, requestedYaw, out found, out requestedYaw)) return false;
         }

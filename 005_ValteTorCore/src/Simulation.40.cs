@@ -928,7 +928,7 @@ public sealed partial class Simulation
                     for (int k = 0; k < 14; k++)
                     {
                         float a = Rnd() * MathF.PI * 2f;
-                        Spawn(g + new Vector3(0, 0.6f, 0), new Vector3(MathF.Cos(a) * 1.8f, 1.4f + Rnd() * 1.3f, MathF.Sin(a) * 1.8f), 1.0f, 0.15f, k % 2 == 0 ? Tile.Glow : Tile.Leaves);
+                        Spawn(g + new Vector3(0, 0.6f, 0), new Vector3(MathF.Cos(a) * 1.8f, 1.4f + Rnd() * 1.3f, MathF.Sin(a) * 1.8f), 1.0f, 0.15f, k % 2 == 0 ? Tile.LampAanTile : Tile.Leaves);
                     }
                 }
             }

@@ -56,7 +56,7 @@ public sealed partial class Simulation
             }
         }
 
-        var outside = World.SpaceBodyAt((float)Player.Position.X, Player.Position.Z) == StellarBody.Surface &&
+        var outside = World.SpaceBodyAt((float)Player.Position.X, Player.Position.Z) == SpaceBody.Earth &&
                       IsPlayerUnderSky();
         // ---- rain & snow ----
         if (Weather.Strength > 0.05f && outside && EditionRules.ShowSkyParticles)
@@ -188,7 +188,7 @@ public sealed partial class Simulation
                 Player.Position.Y + 14 + Rnd() * 6,
                 Player.Position.Z + MathF.Sin(ang) * rad);
             Spawn(at, new Vector3((Rnd() - 0.5f) * 1.4f, -1.2f, (Rnd() - 0.5f) * 1.4f),
-                4f, 0.13f, Rnd() < 0.5f ? Tile.CherryBlossomLeaves : Tile.CherryPetal);
+                4f, 0.13f, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
         }
 
         // ---- fairy dust before dawn and at dusk ----
@@ -227,7 +227,7 @@ public sealed partial class Simulation
             var at = Player.Position + new Vector3(MathF.Cos(ang) * rad, 8 + Rnd() * 10f,
                 MathF.Sin(ang) * rad);
             Spawn(at, Vector3.Zero,
-                0.45f + Rnd() * 0.3f, 0.08f, Rnd() < 0.5f ? Tile.WoolYellow : Tile.Glowstone);
+                0.45f + Rnd() * 0.3f, 0.08f, Rnd() < 0.5f ? Tile.WoolYellow : Tile.LampAanTile);
         }
 
         // ---- puffs of cold breath drift from the player's face in winter
@@ -276,7 +276,7 @@ public sealed partial class Simulation
                      new Vector3(MathF.Cos(ang) * rad, 14 + Rnd() * 10f, MathF.Sin(ang) * rad);
             Spawn(at, new Vector3((Rnd() - 0.5f) * 0.4f, 0.05f, (Rnd() - 0.5f) * 0.4f),
                 4.5f, 0.45f,
-                Rnd() < 0.5f ? Tile.Lantern : Tile.CherryBlossomLeaves);
+                Rnd() < 0.5f ? Tile.Lantern : Tile.FlowerPink);
         }
 
         // ---- integrate ----

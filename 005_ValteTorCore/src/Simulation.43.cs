@@ -306,7 +306,7 @@ namespace ValteTor.Core;
                     var under = World.Get(lx, ly, lz);
                     LandPuff(Player.Position, under);
                     // Wool bounces only in block worlds. A non-null PartWorld turns this off.
-                    bool woollenBounce = World.PartWorld == null && under >= BlockType.WoolWhite && under <= BlockType.WoolBlack;
+                    bool woollenBounce = World.PartWorld == null && under >= BlockType.WoolWhite && under <= BlockType.WoolPink;
                     // Extra bounce on snow — Earth only
                     bool snowBounceFloor = under == BlockType.Snow && World.SpaceBodyAt(Player.Position.X, Player.Position.Z) == (byte)SpaceBody.Earth;
                     // Snow bounces only when the floor column is on Earth and, if a planetary
@@ -328,7 +328,7 @@ namespace ValteTor.Core;
                         for (int i = 0; i < bounceParticles; i++)
                         {
                             float a = Rnd() * MathF.PI * 2;
-                            var bounceTile = cloudBounce ? (i % 2 == 0 ? Tile.CloudPuff : Tile.CloudCream) : BlockRegistry.Get(under).Top;
+                            var bounceTile = cloudBounce ? (i % 2 == 0 ? Tile.Cloud : Tile.WoolWhite) : BlockRegistry.Get(under).Top;
                             Spawn(Player.Position + new Vector3(0, 0.05f, 0), new Vector3(MathF.Cos(a) * (cloudBounce ? 3f : 2f), cloudBounce ? 2.4f : FootCameraMinDistance, MathF.Sin(a) * (cloudBounce ? 3f : 2f)), cloudBounce ? StoryMissionReceiverTop : 0.5f, 0.14f, bounceTile);
                         }
                         if (cloudBounce) { LastCraft = "☁️ MEGA-bounce op een wolk!"; FanfareEvents++; }
@@ -616,7 +616,7 @@ namespace ValteTor.Core;
                     {
                         Stars += 2; ShellsFound++;
                         var sp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
-                        for (int i=0;i<12;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*1.2f, 1.4f+Rnd()*0.4f, MathF.Sin(a)*1.2f), 1.0f, 0.13f, i%2==0?Tile.WoolPink:Tile.CloudCream); }
+                        for (int i=0;i<12;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*1.2f, 1.4f+Rnd()*0.4f, MathF.Sin(a)*1.2f), 1.0f, 0.13f, i%2==0?Tile.WoolPink:Tile.WoolWhite); }
                         LastCraft = "🐚 Een schelp gevonden! +2 ⭐";
                     }
                 }
@@ -927,7 +927,7 @@ namespace ValteTor.Core;
                         }
                         BlockPlacePuffs++;
                         // Dyed-wool rainbow bonus: place wool next to at least two other wool colours 🌈
-                        if (selected.Block >= BlockType.WoolWhite && selected.Block <= BlockType.WoolBlack)
+                        if (selected.Block >= BlockType.WoolWhite && selected.Block <= BlockType.WoolPink)
                         {
                             // The set starts with the placed colour. Two other distinct wool
                             // neighbours make three colours.
@@ -939,7 +939,7 @@ namespace ValteTor.Core;
                                 if (World.InBounds(px+dx,py+dy,pz+dz))
                                 {
                                     var n = World.Get(px+dx,py+dy,pz+dz);
-                                    if (n >= BlockType.WoolWhite && n <= BlockType.WoolBlack) colours.Add(n);
+                                    if (n >= BlockType.WoolWhite && n <= BlockType.WoolPink) colours.Add(n);
                                 }
                             }
                             if (colours.Count >= 3)
@@ -1330,7 +1330,7 @@ namespace ValteTor.Core;
                     float ga = Rnd() * MathF.PI * 2f;
                     float gr = 0.5f + Rnd() * 0.4f;
                     var gp = Player.Position + new Vector3(MathF.Cos(ga)*gr, -0.2f - Rnd()*0.15f, MathF.Sin(ga)*gr);
-                    Spawn(gp, new Vector3(0, -0.2f, 0), BoatFoamEvery, 0.10f, Rnd()<0.5f ? Tile.CloudCream : Tile.CloudPuff);
+                    Spawn(gp, new Vector3(0, -0.2f, 0), BoatFoamEvery, 0.10f, Rnd()<0.5f ? Tile.WoolWhite : Tile.Cloud);
                 }
             }
             // Walking on wool kicks up little tufts
@@ -1344,7 +1344,7 @@ namespace ValteTor.Core;
                         if (fy >= 0 && World.InBounds(fx, fy, fz))
                         {
                             var fb = World.Get(fx, fy, fz);
-                            if (fb >= BlockType.WoolWhite && fb <= BlockType.WoolBlack)
+                            if (fb >= BlockType.WoolWhite && fb <= BlockType.WoolPink)
                             {
                                 Tile fTile = BlockRegistry.Get(fb).Top;
                                 Spawn(Player.Position + new Vector3(0, FirstPersonEyeRise, 0), new Vector3((Rnd()-0.5f)*1.0f, 0.6f, (Rnd()-0.5f)*1.0f), 0.35f, 0.10f, fTile);
@@ -2519,8 +2519,8 @@ namespace ValteTor.Core;
                     string name = BlockRegistry.Get(Target.Block).Name;
                     string hint = Target.Block switch
                     {
-                        >= BlockType.FruitPie and <= BlockType.FruitPie + 5 => " · rechtsklik: stukje fruittaart eten · " + CakeEating.Portions(Target.Block) + " van 6 stukjes over",
-                        >= BlockType.CakeSlice and <= BlockType.CakeSlice + 4 => " · rechtsklik: stukje eten · " + CakeEating.Portions(Target.Block) + " stukjes over",
+                        >= BlockType.FruitCake and <= BlockType.FruitCake + 5 => " · rechtsklik: stukje fruittaart eten · " + CakeEating.Portions(Target.Block) + " van 6 stukjes over",
+                        >= BlockType.Cake5 and <= BlockType.Cake5 + 4 => " · rechtsklik: stukje eten · " + CakeEating.Portions(Target.Block) + " stukjes over",
                         BlockType.Star => " · klik om sterren te verzamelen!",
                         BlockType.GiftBox => " · klik om het cadeau open te maken!",
                         BlockType.OakLog => " · klik om hout te krijgen",

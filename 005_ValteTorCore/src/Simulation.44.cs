@@ -27,6 +27,188 @@ public sealed partial class Simulation
         UpdateSplitPlayerFrame(idx, prepared, dt);
     }
 
+    /// <summary>
+    /// Keeps a split-screen player's own camera out of the blocks between its eye and the player,
+    /// as player one's camera is kept; an aircraft chase camera solves its own collision.
+    /// </summary>
+    private void ProtectLocalCamera(int local)
+    {
+        if (local is < 2 or > 4 || LocalPlayers < local || HasAircraftChaseCamera(local)) return;
+        ref Camera camera = ref TownDriveCamera(local);
+        camera.Eye = CameraCollision.Resolve(World, PlayerByIndex(local).Eye, camera.Eye);
+    }
+
+    private ref RayHit SplitTarget(int idx)
+    {
+        if (idx == 3) return ref Target3;
+        return ref Target4;
+    }
+
+    private ref int SplitHotbarIndex(int idx)
+    {
+        if (idx == 3) return ref HotbarIndex3;
+        return ref HotbarIndex4;
+    }
+
+    private ref float SplitHandSwing(int idx)
+    {
+        if (idx == 3) return ref HandSwing3;
+        return ref HandSwing4;
+    }
+
+    private ref long SplitMiningKey(int idx)
+    {
+        if (idx == 3) return ref _miningKey3;
+        return ref _miningKey4;
+    }
+
+    private ref int SplitMiningHits(int idx)
+    {
+        if (idx == 3) return ref _miningHits3;
+        return ref _miningHits4;
+    }
+
+    /// <summary>
+    /// One frame of split-screen player three or four: the same steps as player two's frame,
+    /// on that player's own body, camera, aim, hotbar and mining state.
+    /// </summary>
+    private void UpdateSplitPlayerFrame(int idx, FrameInput inp, float dt)
+    {
+        AdvanceCakeCooldown(idx, dt);
+        if (idx is < 3 or > 4 || LocalPlayers < idx) return;
+        Player player = PlayerByIndex(idx);
+        ref Camera camera = ref TownDriveCamera(idx);
+        ref RayHit target = ref SplitTarget(idx);
+        ref int hotbar = ref SplitHotbarIndex(idx);
+        ref float swing = ref SplitHandSwing(idx);
+
+        StreamLocalPlayerWorld(false);
+        HandleBrickPartBuilding(idx, ref inp, dt, false);
+        HandleBrickEditionFrame(idx, ref inp, dt);
+        HandleBrickActivityFrame(idx, ref inp, dt);
+        if (IsBrickSkiing(idx)) return;
+        UseRealTownDoorForX(idx, ref inp);
+        HandleSeatFrame(idx, ref inp, dt);
+        bool localPetReady = HandleLocalPetMountFrame(idx, ref inp, dt);
+        if (!localPetReady && SplitVehicleUpdate(idx, in inp, dt)) return;
+        if (!localPetReady && inp.ToggleFly && ToggleRealTownDoorByPlayer(idx))
+            inp.ToggleFly = false;
+        if (!localPetReady)
+        {
+            Vector3 flatF = camera.FlatForward;
+            Vector3 wish = camera.Right * inp.MoveS + flatF * inp.MoveF;
+            if (wish.LengthSquared() > 0.0001f) wish = Vector3.Normalize(wish);
+            Vector3 beforeMove = player.Position;
+            if (!_planetaryOwnsMotion)
+                player.Update(World, wish, inp.Jump && !player.Flying, inp.Sprint, player.Flying && inp.Jump, inp.Crouch, dt, 1f, 1f, flatF);
+            SupportPlayerOnBoatDeck(player, beforeMove, inp.Jump && !inp.Crouch);
+            camera.AddLook(inp.LookYaw, inp.LookPitch);
+            if (inp.ToggleFly) { player.Flying = !player.Flying; player.Velocity = Vector3.Zero; }
+            camera.Eye = player.Eye;
+            PushRealTownDoor(idx, inp, dt);
+        }
+        RestorePlanetaryChartAimCamera(idx, ref camera);
+        target = VoxelRay.Cast(World, camera.Eye, camera.Forward, Reach);
+
+        int hotbarLen = PlaceableRegistry.All.Count;
+        if (!WorldEditions.UsesBrickParts(Edition))
+        {
+            bool switchedHotbar = (inp.HotbarSet >= 0 && inp.HotbarSet < hotbarLen)
+                               || inp.HotbarCategoryScroll != 0 || inp.HotbarScroll != 0;
+            if (switchedHotbar) ResumeBuilding(idx);
+        }
+        if (inp.HotbarSet >= 0 && inp.HotbarSet < hotbarLen) hotbar = inp.HotbarSet;
+        if (inp.HotbarCategoryScroll != 0)
+            hotbar = PlaceableRegistry.StepHotbarCategory(hotbar, inp.HotbarCategoryScroll);
+        if (inp.HotbarScroll != 0)
+            hotbar = PlaceableRegistry.StepWithinHotbarCategory(hotbar, inp.HotbarScroll);
+        if (inp.Pick && target.Hit)
+        {
+            int index = IndexOfTargetBlock(target);
+            if (index >= 0)
+            {
+                hotbar = index;
+                ResumeBuilding(idx);
+            }
+        }
+
+        ref long miningKey = ref SplitMiningKey(idx);
+        ref int miningHits = ref SplitMiningHits(idx);
+        if (miningKey != -1L && (!target.Hit || PackPos(target.X, target.Y, target.Z) != miningKey))
+        { miningKey = -1L; miningHits = 0; }
+        if (inp.Break && target.Hit && TransportRemovalAllowed(target.X, target.Y, target.Z))
+        {
+            swing = 1f;
+            if (MineGate(ref miningKey, ref miningHits, target.X, target.Y, target.Z, target.Block))
+            {
+                BlockType broken = target.Block;
+                BreakBurst(target.X, target.Y, target.Z, broken);
+                World.Set(target.X, target.Y, target.Z, BlockType.Air);
+                BreakCount++;
+                Item? mined = CraftingDb.FromBlock(broken);
+                if (mined.HasValue) AddItem((int)mined.Value);
+                if (broken == BlockType.Glass || broken == BlockType.Ice)
+                    ShatterBurst(broken, new Vector3(target.X + 0.5f, target.Y + 0.5f, target.Z + 0.5f));
+                CollectAlbumTreasureAtBrokenBlock(target.X, target.Y, target.Z);
+            }
+        }
+
+        if (inp.Place && HandleCakeCarryPlace(target, idx, pickUp: inp.Sprint || inp.Crouch)) inp.Place = false;
+        if (inp.Place && HandleCakePlace(target, idx)) inp.Place = false;
+        if (inp.Place && HandleFruitPlace(target, idx)) inp.Place = false;
+        if (EmptyHandsForLocal(idx)) inp.Place = false;
+        if (inp.Place && PlaceCraftedForLocal(idx, target)) inp.Place = false;
+        if (inp.Place)
+        {
+            Placeable sel = idx == 3 ? Selected3 : Selected4;
+            if (sel.IsDevice)
+            {
+                if (TryBuildHotbarDevice(sel, target, idx)) swing = 1f;
+            }
+            else if (sel.IsAnimal)
+            {
+                if (TryBuildHotbarAnimal(sel, target, player, camera, out _, out string animalMessage)) swing = 1f;
+                else LastCraft = animalMessage;
+            }
+            else if (sel.IsStructure)
+            {
+                if (TryBuildHotbarStructure(sel, target)) swing = 1f;
+            }
+            else if (target.Hit && sel.IsBlock &&
+                     World.InBounds(target.NX, target.NY, target.NZ) &&
+                     (byte)World.Get(target.NX, target.NY, target.NZ) == 0 &&
+                     !BlockOverlapsLocalPlayers(sel.Block, target.NX, target.NY, target.NZ))
+            {
+                using var buildScope = BeginBuildContestEdit(idx);
+                BuildUndoHistory.Snapshot buildSnapshot = CaptureBlockUndoSnapshot(
+                    BlockRegistry.Get(sel.Block).Name, target.NX, target.NY, target.NZ);
+                World.Set(target.NX, target.NY, target.NZ, sel.Block);
+                PushBuildUndoChanges(buildSnapshot);
+                swing = 1f;
+                PlaceCount++;
+                RecordLocalBuildContestPlacement(idx, buildSnapshot);
+            }
+        }
+        swing = MathF.Max(0f, swing - dt * 5f);
+    }
+
+    /// <summary>
+    /// Whether a solid block in a cell would overlap the body of any active local player.
+    /// </summary>
+    private bool BlockOverlapsLocalPlayers(BlockType b, int x, int y, int z)
+    {
+        if (!BlockRegistry.IsSolid(b)) return false;
+        for (int local = 1; local <= LocalPlayers; local++)
+        {
+            if (!IsLocalPlayerActive(local)) continue;
+            Vector3 p = PlayerByIndex(local).Position;
+            if (p.X + CakeBiteCooldown > x && p.X - CakeBiteCooldown < x + 1 &&
+                p.Z + CakeBiteCooldown > z && p.Z - CakeBiteCooldown < z + 1 &&
+                p.Y + 1.8f > y && p.Y < y + 1) return true;
+        }
+        return false;
+    }
+
     private bool SplitVehicleUpdate(int idx, in FrameInput inp, float dt)
     {
         // Theme-park rides are handled before boarding and town vehicles.
@@ -34,7 +216,7 @@ public sealed partial class Simulation
         {
             // Ride cameras still take look input so the rider can look around while the cockpit
             // view sets the eye position. Any index other than 2 or 3 falls through to Camera4.
-            ref FirstPersonCamera rideCamera =
+            ref Camera rideCamera =
                 ref idx == 2 ? ref Camera2 : ref idx == 3 ? ref Camera3 : ref Camera4;
             rideCamera.AddLook(inp.LookYaw, inp.LookPitch);
             SetThemeParkRideCamera(idx, ThemeParkRideCockpitView(idx));
@@ -48,7 +230,7 @@ public sealed partial class Simulation
         FrameInput local = inp;
         if (HandleTownRideFrame(idx, ref local, dt))
         {
-            ref FirstPersonCamera rideCamera =
+            ref Camera rideCamera =
                 ref idx == 2 ? ref Camera2 : ref idx == 3 ? ref Camera3 : ref Camera4;
             rideCamera.AddLook(inp.LookYaw, inp.LookPitch);
             FollowTownRide(idx, false, 0f, 0f);
@@ -57,7 +239,7 @@ public sealed partial class Simulation
 
         if (HandleTownVehicleFrame(idx, ref local, dt))
         {
-            ref FirstPersonCamera driveCamera =
+            ref Camera driveCamera =
                 ref idx == 2 ? ref Camera2 : ref idx == 3 ? ref Camera3 : ref Camera4;
             driveCamera.AddLook(inp.LookYaw, inp.LookPitch);
             FollowTownVehicle(idx);
@@ -457,7 +639,7 @@ public sealed partial class Simulation
                 World.Set(Target2.X, Target2.Y, Target2.Z, BlockType.Air);
                 BreakCount++;
                 Item? mined = CraftingDb.FromBlock(broken);
-                if (mined.HasValue) AddItem(mined.Value);
+                if (mined.HasValue) AddItem((int)mined.Value);
                 if (broken == BlockType.Glass || broken == BlockType.Ice)
                     ShatterBurst(broken, new Vector3(Target2.X + 0.5f, Target2.Y + 0.5f, Target2.Z + 0.5f));
                 CollectAlbumTreasureAtBrokenBlock(Target2.X, Target2.Y, Target2.Z);
@@ -468,7 +650,7 @@ public sealed partial class Simulation
         if (inp.Place)
         {
             if (HandleCakeCarryPlace(Target2, 2,
-                    sprinting: inp.Sprint || inp.Crouch))
+                    pickUp: inp.Sprint || inp.Crouch))
                 inp.Place = false;
         }
         // Each handler that uses the place press clears it, so exactly one action happens per
@@ -646,6 +828,12 @@ public sealed partial class Simulation
     /// <summary>The complete finite story-plus-side-mission catalogue.  The
     /// public quest command still chooses only three of these at a time.</summary>
     private Quest[] CreateQuestPool(bool includeDisallowed = false)
+        => CreateMixedQuestPool(SideMissions(), includeDisallowed);
+
+    /// <summary>
+    /// Side missions, also read without a world to build <see cref="QuestCatalog"/>.
+    /// </summary>
+    private static Quest[] SideMissions()
     {
         var sideMissions = new[]
         {
@@ -686,8 +874,33 @@ public sealed partial class Simulation
             MakeQuest("Richt je kamer in (3 meubels)", 3, 8,
                 s => s.NearbyFurnitureKinds(), s => { }, late: true)
         };
-        return CreateMixedQuestPool(sideMissions, includeDisallowed);
+        return sideMissions;
     }
+
+    /// <summary>
+    /// Late missions read a total that the world already holds (recipes found, colours, species,
+    /// gems, furniture), so they count from zero instead of from the moment they are chosen.
+    /// </summary>
+    private static Quest MakeQuest(string title, int target, int reward, Func<Simulation, int> read,
+        Action<Simulation> setup = null, bool late = false)
+        => new() { Title = title, Target = target, Reward = reward, Read = read, Setup = setup, AbsoluteProgress = late };
+
+    /// <summary>
+    /// Side missions followed by the story missions; quests the edition does not allow are left
+    /// out unless includeDisallowed is set.
+    /// </summary>
+    private Quest[] CreateMixedQuestPool(Quest[] sideMissions, bool includeDisallowed)
+        => sideMissions.Concat(StoryMissionQuests())
+            .Where(q => includeDisallowed || GameEditionRules.QuestAllowed(Edition, q.Title))
+            .ToArray();
+
+    /// <summary>
+    /// Every quest title with its target and reward: the side missions and then the story
+    /// missions.
+    /// </summary>
+    public static readonly QuestCatalogEntry[] QuestCatalog =
+        SideMissions().Select(q => new QuestCatalogEntry(q.Title, q.Target, q.Reward))
+            .Concat(StoryMissionBook.Entries).ToArray();
 
     private string CurrentQuestTitle()
     {

@@ -1,5 +1,4 @@
 using System.Numerics;
-using ValteTor.Core.Minecraft;
 
 namespace ValteTor.Core;
 

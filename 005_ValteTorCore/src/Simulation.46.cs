@@ -11,7 +11,7 @@ public sealed partial class Simulation
         // on space bodies or with a non-positive dt every ambient timer stays frozen rather than
         // firing late.
         if (WorldEditions.UsesBrickParts(Edition)) return;
-        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBodyKind.None)
+        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBody.Earth)
             return;
         // A zero or negative dt would make the countdown timers stand still or run backwards and
         // would let the stargazer counter grow without real time passing.
@@ -29,7 +29,7 @@ public sealed partial class Simulation
             // listed falls back to sand.
             Tile step = Time.SeasonNow switch
             {
-                Season.Autumn => Rnd() < 0.5f ? Tile.Leaves : Tile.OakPlanks,
+                Season.Autumn => Rnd() < 0.5f ? Tile.Leaves : Tile.Planks,
                 Season.Winter => Tile.SnowTop,
                 Season.Spring => Tile.WoolPink,
                 _ => Tile.Sand,

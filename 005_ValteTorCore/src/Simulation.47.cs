@@ -436,7 +436,7 @@ public sealed partial class Simulation
             return false;
         var device = new CircuitDeviceView(
             x, y, z, kind, runLevel, 2 + hills * 2,
-            Emitting: false, Live: false, CycleRemaining: 0f, CycleIndex: 0);
+            Powered: false, Blocked: false, Progress: 0f, Phase: 0);
         long me = PackPos(x, y, z);
         EnsureCircuitDeviceRuntime(false);
         if (!ValidateTransportPlacement(device, me, out _)) return false;
@@ -535,7 +535,7 @@ public sealed partial class Simulation
             float ang = k * (MathF.PI * 2f / 10f) + Rnd() * 0.4f;
             Spawn(p.Position + new Vector3(0f, 0.15f, 0f),
                   new Vector3(MathF.Cos(ang) * 1.8f, -0.6f - Rnd() * 1.0f, MathF.Sin(ang) * 1.8f),
-                  0.45f, 0.09f, k % 3 == 0 ? Tile.GoldTop : Tile.SparkleTop);
+                  0.45f, 0.09f, k % 3 == 0 ? Tile.Gold : Tile.Star);
         }
     }
 

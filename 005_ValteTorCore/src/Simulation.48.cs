@@ -309,7 +309,7 @@ public sealed partial class Simulation
                     FactoryDeposit(fruit, view);
             }
         }
-        if (state.Cooldown <= 0 && view.Kind is CircuitDeviceKind.FruitFeeder or CircuitDeviceKind.FruitMachine)
+        if (state.Cooldown <= 0 && view.Kind is CircuitDeviceKind.FruitFeeder or CircuitDeviceKind.FruitCollector)
         {
             // After a successful intake the device rests for 0.8 s.
             if (FactorySpawnInput(view, out bool inputBlocked)) { state.Cooldown = .8f; moved = true; }

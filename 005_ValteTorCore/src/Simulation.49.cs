@@ -465,7 +465,7 @@ namespace ValteTor.Core
             for (int p = 1; p <= LocalPlayers; p++) if (pilot.Peer != 1 || pilot.Local != p) avatars.Add(PlayerByIndex(p).Position);
             foreach (var other in _figureCarPilots.Values) if (other.Peer != 1 && other != pilot) avatars.Add(other.Actor.Position);
             foreach (var remote in _validatedFigureSeekers)
-                if (remote.Peer != pilot.Peer || remote.Local != pilot.Local) avatars.Add(remote.Position);
+                if (remote.Peer != pilot.Peer || remote.LocalSlot != pilot.Local) avatars.Add(remote.Pos);
             entity.SetPlayerObstacles(avatars.ToArray(), avatars.Count, false);
             // A turn is refused when the new heading would hit ground, a car or a player.
             if (entity.IsGroundPoseSafe(World, entity.Pos, targetYaw, cliffDrop)
@@ -506,6 +506,40 @@ namespace ValteTor.Core
         private static float MoveTowards(float value, float target, float delta)
         {
             return value < target ? MathF.Min(value + delta, target) : MathF.Max(value - delta, target);
+        }
+
+        /// <summary>
+        /// Model-space envelopes of the figure-car models, built once per model.
+        /// </summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Model, FigureCarModelBounds> FigureCarModelEnvelopes = new();
+
+        /// <summary>
+        /// On boarding, the view turns to the car's heading and looks slightly down.
+        /// </summary>
+        private void AlignFigureCarCamera(int local, Entity? car)
+        {
+            if (car == null) return;
+            ref Camera camera = ref TownDriveCamera(local);
+            camera.Yaw = car.Yaw;
+            camera.Pitch = -0.2f;
+            camera.Roll = 0f;
+        }
+
+        /// <summary>
+        /// Puts the view at the driver's eyes in the cockpit view, or behind and above the car,
+        /// along the current view direction, in the chase view.
+        /// </summary>
+        private void SetFigureCarCamera(int local, Entity car)
+        {
+            ref Camera camera = ref TownDriveCamera(local);
+            camera.Roll = 0f;
+            if (FigureCarCockpitForLocal(local))
+            {
+                camera.Eye = PlayerByIndex(local).Eye;
+                return;
+            }
+            Vector3 target = car.Pos + Vector3.UnitY * 1.2f;
+            camera.Eye = target - camera.Forward * 6f + Vector3.UnitY * StoryMissionReceiverTop;
         }
 
         private void FollowFigureCar(int local, float dt, in FrameInput frame)

@@ -90,7 +90,7 @@ public sealed partial class Simulation
         if (Vector3.DistanceSquared(feet + new Vector3(0, .65f, 0), point) > 3.6f * 3.6f) return false;
         var cell = BrickSiteCell(site, (int)BrickStationLocal(station).X, (int)BrickStationLocal(station).Y, (int)BrickStationLocal(station).Z);
         // The station only counts while its button block is present, lit or pressed.
-        if (!World.TryGetKnownBlock(cell.X, cell.Y, cell.Z, out var block) || block is not (BlockType.OpLicht or BlockType.KnopIngedrukt)) return false;
+        if (!World.TryGetKnownBlock(cell.X, cell.Y, cell.Z, out var block) || block is not (BlockType.Knop or BlockType.KnopIngedrukt)) return false;
         if (!lineOfSight) return true;
         // Eye sits 1.74 above the feet; when it is at the button already, sight is granted.
         var eye = feet + new Vector3(0, 1.74f, 0); var direction = point - eye; var length = direction.Length(); if (length < .01f) return true;

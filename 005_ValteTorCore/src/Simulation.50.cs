@@ -212,7 +212,7 @@ public sealed partial class Simulation {
 	static float HorizontalDistanceSquared(Vector3 a, Vector3 b) { float x = a.X - b.X, z = a.Z - b.Z; return x * x + z * z; }
 
 	Vector3 FigureSeriesOrigin(FigureSeries series) {
-		if (series == FigureSeries.Original) return _figureHuntOrigin;
+		if (series == FigureSeries.Disney) return _figureHuntOrigin;
 		float xSide = _figureHuntOrigin.X < World.SizeX / 2f ? 2300f : -2300f;
 		float zSide = _figureHuntOrigin.Z < World.SizeZ / 2f ? 2300f : -2300f;
 		return new Vector3(Math.Clamp(_figureHuntOrigin.X + (series == FigureSeries.Nijntje ? xSide : 0f), 1100f, World.SizeX - 1100f), _figureHuntOrigin.Y,

@@ -2,9 +2,6 @@ using System.Numerics;
 using System.Data.Common;
 using System.Globalization;
 using static ValteTor.Core.Models;
-using static ValteTor.Core.Billboards;
-using static ValteTor.Core.Vegetation;
-using static ValteTor.Core.BrickPartsCatalogue;
 using static ValteTor.Core.Mathx;
 
 namespace ValteTor.Core;
@@ -62,7 +59,7 @@ public sealed partial class Simulation
                     EnsureFigureTerrain(ground);
                     // The floor found can differ from the ground point, so the 260-block spacing
                     // is checked again against the final position.
-                    if (!TryFindFigureFloor(figure, x, z, 2, _figureHuntOrigin, out position, constructionLimit: ground.Y))
+                    if (!TryFindFigureFloor(figure, x, z, 2, _figureHuntOrigin, out position, preferredFeetY: ground.Y))
                         continue;
                     bool clear = true;
                     for (int other = 0; other < FiguresTotal; other++)
@@ -289,7 +286,7 @@ public sealed partial class Simulation
         ResetFigureHuntNetworkSession();
         if (string.IsNullOrEmpty(saved) || saved.Length > DressingMaximumCells) { InitialiseFigureHunt(Player.Position); return false; }
         var parts = saved.Split('|');
-        if (parts.Length != 4 || !int.TryParse(parts[0], out int version) || !TryParseVector3(parts[1], out Vector3 origin) ||
+        if (parts.Length != 4 || !int.TryParse(parts[0], out int version) || !TryParseVector(parts[1], out Vector3 origin) ||
             !ulong.TryParse(parts[2], out ulong placed))
         {
             InitialiseFigureHunt(Player.Position);
@@ -375,11 +372,6 @@ public sealed partial class Simulation
         // The lift stops 0.0125 of the sweep fraction short of the hit, clamped to the range 0 to
         // 1.
         return rise * (sweep.Hit ? Math.Clamp(sweep.Fraction - .0125f, 0, 1) : 1);
-    }
-
-    private readonly struct FlyingHull(float halfWidth, float minZ, float maxZ, float minY, float maxY)
-    {
-        public readonly float HalfWidth = halfWidth, MinZ = minZ, MaxZ = maxZ, MinY = minY, MaxY = maxY;
     }
 
     private static FlyingHull AircraftHull(int index, float pitch = 0f, float roll = 0f)
@@ -563,7 +555,7 @@ public sealed partial class Simulation
         if (World.PartWorld is not null)
         {
             var bounds = PartVehicleBounds(position, FlyingVehicleYaw(index), hull);
-            return PartWaterOverlaps(bounds.Min - new Vector3(0, .01f, 0), bounds.Max);
+            return PartWaterOverlaps(bounds.min - new Vector3(0, .01f, 0), bounds.max);
         }
         // The bottom is checked from 0.01 below the hull, so water directly under a resting
         // vehicle counts.

@@ -300,6 +300,50 @@ public sealed partial class Simulation
     private static bool FruitFinite(Vector3 p) => float.IsFinite(p.X) && float.IsFinite(p.Y) && float.IsFinite(p.Z);
     private bool FruitActorWithin(Vector3 feet, Vector3 target, float distance) =>
         FruitFinite(feet) && Vector3.DistanceSquared(feet + new Vector3(0f, StoryMissionReceiverTop, 0f), target) <= distance * distance;
+    private static float FruitDistanceSquared(Vector3 target, Vector3 feet) =>
+        Vector3.DistanceSquared(feet + new Vector3(0f, StoryMissionReceiverTop, 0f), target);
+
+    /// <summary>
+    /// Puts three fruit of one kind in the pick-up basket at a cell, unless fruit still lies there
+    /// or the fruit limits are reached.
+    /// </summary>
+    private bool TryFillFruitBasket((int X, int Y, int Z) basket, int item)
+    {
+        var center = new Vector3(basket.X + .5f, basket.Y, basket.Z + .5f);
+        if (_fruitDrops.Values.Any(f => Vector3.DistanceSquared(f.Pos, center) < 1.5f * 1.5f))
+        {
+            LastCraft = "Raap eerst het fruit van de afhaalmand op. Daarna kun je opnieuw bestellen.";
+            return false;
+        }
+        if (_fruitDrops.Count + 3 > 512 || _nextFruitId > int.MaxValue - 3) return false;
+        for (var slot = 0; slot < 3; slot++)
+        {
+            var id = _nextFruitId++;
+            _fruitDrops[id] = new FruitState { Id = id, Item = item, Slot = slot, Site = 0, Pos = new Vector3(basket.X + .25f + slot * .25f, basket.Y + FruitLogistics.FullScale(item), basket.Z + .5f), Age = GardenLeaveDistance, Grounded = true };
+        }
+        RefreshFruitViews();
+        return true;
+    }
+
+    /// <summary>
+    /// Whether a local or remote player's body stands in the cell at the given level above the
+    /// door's lowest cell.
+    /// </summary>
+    private bool DoorwayBlocked((int X, int Y, int Z) door, int level)
+    {
+        var min = new Vector3(door.X, door.Y + level, door.Z);
+        var max = min + Vector3.One;
+        var half = new Vector3(0.3f, 0f, 0.3f);
+        for (int local = 1; local <= LocalPlayers; local++)
+        {
+            if (!IsLocalPlayerActive(local)) continue;
+            Player player = PlayerByIndex(local);
+            if (BoxesOverlap(player.Position - half, player.Position + half + new Vector3(0f, player.BodyHeight, 0f), min, max)) return true;
+        }
+        foreach (NetRemotePlayer remote in RemotePlayers ?? [])
+            if (BoxesOverlap(remote.Pos - half, remote.Pos + half + new Vector3(0f, 1.8f, 0f), min, max)) return true;
+        return false;
+    }
 
     private bool FruitSightLine(Vector3 feet, Vector3 target, float distance, Vector3? viewEye = null)
     {
@@ -317,7 +361,7 @@ public sealed partial class Simulation
         // The ray stops 0.12 short of the target so the target cell itself is not the blocker. A
         // hit still passes if it is the fruit plant in the target cell.
         RayHit hit = VoxelRay.Cast(World, eye, toTarget, MathF.Max(0f, length - 0.12f));
-        return !hit.Hit || (hit.Block is BlockType.FruitBoom or BlockType.FruitStruik) &&
+        return !hit.Hit || (hit.Block is BlockType.Appelboom or BlockType.Sinaasappelboom or BlockType.Meloenplant or BlockType.Aardbeiplant) &&
                hit.X == tx && hit.Y == (int)MathF.Floor(target.Y) && hit.Z == tz;
     }
 

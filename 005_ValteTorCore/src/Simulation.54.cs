@@ -632,6 +632,38 @@ public sealed partial class Simulation
         lines.Add("importedTrainPassengers=" + Convert.ToBase64String(memory.ToArray()));
     }
 
+    /// <summary>
+    /// Reads the passenger line that WriteImportedTrainLines writes. The passengers are kept
+    /// until FinishImportedTrainLoad seats them; a damaged line refuses the save.
+    /// </summary>
+    internal bool ReadImportedTrainLine(string key, string value)
+    {
+        if (key != "importedtrainpassengers") return false;
+        var passengers = new List<World.ImportedTrainPassenger>();
+        try
+        {
+            using var binary = new BinaryReader(new MemoryStream(Convert.FromBase64String(value)), Encoding.UTF8);
+            if (binary.ReadUInt32() != 827348041u) throw new InvalidDataException("Unknown train passenger data");
+            int count = binary.ReadByte();
+            for (int i = 0; i < count; i++)
+            {
+                int local = binary.ReadByte();
+                string model = Encoding.UTF8.GetString(binary.ReadBytes(binary.ReadByte()));
+                int train = binary.ReadByte(), car = binary.ReadByte(), seat = binary.ReadByte();
+                bool moved = binary.ReadBoolean(), outside = binary.ReadBoolean();
+                if (local is < 1 or > 4 || model.Length == 0) throw new InvalidDataException("Unknown local train passenger");
+                passengers.Add(new World.ImportedTrainPassenger(local, model, train, car, seat, moved, outside));
+            }
+            if (binary.BaseStream.Position != binary.BaseStream.Length) throw new InvalidDataException("Trailing train passenger data");
+        }
+        catch (Exception e) when (e is FormatException or EndOfStreamException)
+        {
+            throw new InvalidDataException("De treinreizigers in de opslag zijn beschadigd.");
+        }
+        _pendingImportedTrainPassengers = passengers;
+        return true;
+    }
+
     internal void FinishImportedTrainLoad()
     {
         if (_pendingImportedTrainPassengers == null) return;

@@ -519,8 +519,7 @@ public sealed partial class Simulation
         // At most 4 inputs wait unsent; further presses are dropped until the host acknowledges
         // some.
         if (_chessOutgoing.Count >= 4 || _chessNextInput == int.MaxValue) return;
-        input.Sequence = ++_chessNextInput;
-        _chessOutgoing.Enqueue(input);
+        _chessOutgoing.Enqueue(input with { Sequence = ++_chessNextInput });
     }
 
     /// <summary>

@@ -150,7 +150,7 @@ public sealed partial class Simulation
     /// Moves the mounted pet one frame and pins the rider's eye above it. When the pet has
     /// vanished, the stale mount is cleared and false is returned.
     /// </summary>
-    private bool UpdateLocalPetRide(int slot, in FrameInput input, float dt, bool addLook)
+    private bool UpdateLocalPetRide(int slot, in FrameInput input, float dt, bool addLook = false)
     {
         var pet = GetLocalPetMount(slot);
         if (pet == null)

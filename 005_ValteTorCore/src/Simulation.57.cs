@@ -2,8 +2,6 @@ using System.Text.Json;
 using System.Numerics;
 using System.Buffers;
 using System.Collections.Concurrent;
-using ValteTor.Core.Games;
-using ValteTor.Core.PhysicalLegoWorld;
 
 namespace ValteTor.Core;
 // ValteTor's headless multiplayer simulation. It deliberately contains no Raylib
@@ -12,8 +10,8 @@ public sealed partial class Simulation
 {
     void DispatchUiPaint(FrameInput inp) { if (inp.Paint)
         { if (!Target.Hit) { LastCraft = "🎨 Wijs een blok aan om te verven"; return; }
-            // Painting only accepts block types ordered between Planks and Coal.
-            if (Selected.Block < BlockType.Planks || Selected.Block > BlockType.Coal) { LastCraft = "🎨 Kies eerst een wol-kleur in je balk, dan verf je met de '.'-toets"; return; }
+            // Painting only accepts the wool colours, ordered from WoolWhite to WoolPink.
+            if (Selected.Block < BlockType.WoolWhite || Selected.Block > BlockType.WoolPink) { LastCraft = "🎨 Kies eerst een wol-kleur in je balk, dan verf je met de '.'-toets"; return; }
             if (PaintBlock(Target.X, Target.Y, Target.Z, Selected.Block)) { LastNoteHz = 523.25f; NoteHits++; LastCraft = "🎨 Geverfd!"; HandSwing = 1f; }
             else LastCraft = "🎨 Dat blok kun je niet verven"; } }
     void DispatchUiPhotoTaken(FrameInput inp) { if (inp.PhotoTaken) { PhotosTaken++; StatsDirty = true; LightningFlash = System.MathF.Max(LightningFlash, 0.85f); LastCraft = "📸 Klik! Foto opgeslagen";

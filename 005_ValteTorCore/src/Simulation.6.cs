@@ -45,7 +45,7 @@ public sealed partial class Simulation
             course.Best = course.Best == 0 ? course.Elapsed : Math.Min(course.Best, course.Elapsed);
             string line = clear ? $"Slalom klaar in {course.Elapsed:0.0} s · alle 3 poorten!" : "Poort gemist · probeer de slalom nog eens";
             // Only the host records results; a LAN client just shows the line.
-            if (!LanClientActive) SetBrickResult((byte)ActivityRequest.BrickSki, clear ? 3 : course.Gate, 3, line);
+            if (!LanClientActive) SetBrickResult((byte)BrickStation.Ski, clear ? 3 : course.Gate, 3, line);
             LastCraft = line;
         }
         // This check runs after the finish test, so leaving the piste on the same frame overwrites
@@ -89,8 +89,8 @@ public sealed partial class Simulation
                 if (!LanClientActive) for (int x = -8; x <= 8; x += 4) for (int z = -10; z <= 2; z += 4)
                         {
                             var cell = BrickSiteCell(disco, x, 0, z);
-                            if (World.TryGetKnownBlock(cell.x, cell.y, cell.z, out var old) && old is BlockType.WoolRed or >= BlockType.WoolWhite and <= BlockType.WoolPink)
-                                World.SetKnownCircuitBlock(cell.x, cell.y, cell.z, ((x + z + step) % 3) switch { 0 => BlockType.WoolYellow, 1 => BlockType.WoolBlue, _ => BlockType.WoolRed });
+                            if (World.TryGetKnownBlock(cell.X, cell.Y, cell.Z, out var old) && old is BlockType.WoolRed or >= BlockType.WoolWhite and <= BlockType.WoolPink)
+                                World.SetKnownCircuitBlock(cell.X, cell.Y, cell.Z, ((x + z + step) % 3) switch { 0 => BlockType.WoolYellow, 1 => BlockType.WoolBlue, _ => BlockType.WoolRed });
                         }
             }
         }
@@ -193,7 +193,7 @@ public sealed partial class Simulation
         if (key!="brickactivityscore") return false; var fields=value.Split('|'); if(fields.Length!=4) return true;
         // A score is accepted only when every field is in range and the best value is at least the
         // score. Stations 3 and below with attempts get a bowling reset on load.
-        if (byte.TryParse(fields[0],out var station)&&station>=(byte)ActivityRequest.BrickPinball&&station<=28&&station!=(byte)ActivityRequest.ParachuteTower&&FriendsEditionStation(station)&&int.TryParse(fields[1],out int attempts)&&attempts>=0&&attempts<=999999&&int.TryParse(fields[2],out int score)&&score>=0&&score<=CityRailMostRoadSamples&&int.TryParse(fields[3],out int pins)&&pins>=score&&pins<=CityRailMostRoadSamples){_brickActivityResults[station]=new(station,attempts,score,pins,$"Beste score {pins} · {attempts} pogingen");if(station<=3&&attempts>0)_brickBowlingNeedsReset.Add(station);}return true;
+        if (byte.TryParse(fields[0],out var station)&&station>=(byte)BrickStation.BowlingLane1&&station<=28&&station!=(byte)BrickStation.SkiStop&&FriendsEditionStation(station)&&int.TryParse(fields[1],out int attempts)&&attempts>=0&&attempts<=999999&&int.TryParse(fields[2],out int score)&&score>=0&&score<=CityRailMostRoadSamples&&int.TryParse(fields[3],out int pins)&&pins>=score&&pins<=CityRailMostRoadSamples){_brickActivityResults[station]=new(station,attempts,score,pins,$"Beste score {pins} · {attempts} pogingen");if(station<=3&&attempts>0)_brickBowlingNeedsReset.Add(station);}return true;
     }
     /// <summary>
     /// Every wheel contact must return a surface height above zero for the plane to count as
@@ -260,7 +260,7 @@ public sealed partial class Simulation
             {
                 if(FxRand()>.38f*amount)continue;
                 var p=lights[i].Position;
-                SpawnFx(p+new Vector3((FxRand()-.5f)*.5f,-.15f+FxRand()*CakeBiteCooldown,(FxRand()-.5f)*.5f),new Vector3((FxRand()-.5f)*.35f,.45f+FxRand()*.4f,(FxRand()-.5f)*.35f),2.2f+FxRand()*FootCameraMinDistance,.1f+FxRand()*.07f,FxRand()<CakeBiteCooldown?Tile.GlowRing:Tile.GlowParticle,10.2f);
+                SpawnFx(p+new Vector3((FxRand()-.5f)*.5f,-.15f+FxRand()*CakeBiteCooldown,(FxRand()-.5f)*.5f),new Vector3((FxRand()-.5f)*.35f,.45f+FxRand()*.4f,(FxRand()-.5f)*.35f),2.2f+FxRand()*FootCameraMinDistance,.1f+FxRand()*.07f,FxRand()<CakeBiteCooldown?Tile.LampAanTile:Tile.WoolYellow,10.2f);
             }
         }
         _brickFxTrail-=dt;
@@ -270,7 +270,7 @@ public sealed partial class Simulation
             foreach(var p in _brickFxPoses){var back=new Vector3(-MathF.Sin(p.Yaw),0,-MathF.Cos(p.Yaw));switch(p.Kind){
             case AmbientLifeKind.Airplane:if(p.Moving)SpawnFx(p.Position+back*3.2f,back*.6f+new Vector3(0,.15f,0),CityUnderRoom,1.05f+FxRand()*.5f,Tile.Cloud,11);break;
             case AmbientLifeKind.Helicopter:if(p.Moving)SpawnFx(p.Position+back*1.8f+new Vector3(0,CakeBiteCooldown,0),back*.5f,2.6f,VergeDepth+FxRand()*.4f,Tile.Cloud,11);break;
-            case AmbientLifeKind.Balloon:for(int i=0;i<3;i++)SpawnFx(p.Position+new Vector3((FxRand()-.5f)*.4f,IndyBoulderSeconds,(FxRand()-.5f)*.4f),new Vector3((FxRand()-.5f)*.6f,1.4f+FxRand()*1.2f,(FxRand()-.5f)*.6f),StoryMissionReceiverTop+FxRand()*.5f,.14f+FxRand()*.1f,FxRand()<.5f?Tile.GlowRing:Tile.GlowParticle,9);break;
+            case AmbientLifeKind.Balloon:for(int i=0;i<3;i++)SpawnFx(p.Position+new Vector3((FxRand()-.5f)*.4f,IndyBoulderSeconds,(FxRand()-.5f)*.4f),new Vector3((FxRand()-.5f)*.6f,1.4f+FxRand()*1.2f,(FxRand()-.5f)*.6f),StoryMissionReceiverTop+FxRand()*.5f,.14f+FxRand()*.1f,FxRand()<.5f?Tile.LampAanTile:Tile.WoolYellow,9);break;
             case AmbientLifeKind.Skier:if(p.Moving)for(int i=0;i<2;i++)SpawnFx(p.Position+back*.6f+new Vector3(0,.15f,0),new Vector3((FxRand()-.5f)*1.2f,StoryMissionReceiverTop+FxRand()*StoryMissionReceiverTop,(FxRand()-.5f)*1.2f)+back*StoryMissionReceiverTop,1.1f,CakeBiteCooldown+FxRand()*.2f,Tile.SnowTop,9.5f);break;}}
         }
         _brickFxCoaster-=dt;
@@ -330,7 +330,7 @@ public sealed partial class Simulation
         // - 3) % 5 = -2, and (-2 + 5) % 5 = 3.
         return list.Count == 0 ? FirstBrickItem() : list[((found + steps) % list.Count + list.Count) % list.Count];
     }
-    private static (int x, int y, int z) BrickSiteCell(WorldAttractionSite site, int x, int y, int z)
+    private static (int X, int Y, int Z) BrickSiteCell(WorldAttractionSite site, int x, int y, int z)
     {
         (x, z) = (site.QuarterTurns & 3) switch { 1 => (-z, x), 2 => (-x, -z), 3 => (z, -x), _ => (x, z) };
         return (site.X + x, site.BaseY + y, site.Z + z);
@@ -342,7 +342,7 @@ public sealed partial class Simulation
             {
                 var cell = BrickSiteCell(site, 1, 1, set.Front);
                 // A set counts as complete when the cell at the front offset holds yellow wool.
-                return World.TryGetKnownBlock(cell.x, cell.y, cell.z, out var block) && block == BlockType.WoolYellow;
+                return World.TryGetKnownBlock(cell.X, cell.Y, cell.Z, out var block) && block == BlockType.WoolYellow;
             }
         return false;
     }
@@ -362,17 +362,17 @@ public sealed partial class Simulation
             var candidateSet = BrickWorldSets.FindForWorld(candidate.Id, Edition, this.PartsLayoutVersion);
             if (candidateSet is null) continue;
             var cell = BrickSiteCell(candidate, 0, 1, candidateSet.Front);
-            float dist = Vector3.DistanceSquared(player.Position, new(cell.x + .5f, cell.y, cell.z + .5f));
+            float dist = Vector3.DistanceSquared(player.Position, new(cell.X + .5f, cell.Y, cell.Z + .5f));
             if (dist >= best) continue;
-            var block = World.Get(cell.x, cell.y, cell.z);
-            if (block is not (BlockType.SchakelaarUit or BlockType.SchakelaarAan)) continue;
+            var block = World.Get(cell.X, cell.Y, cell.Z);
+            if (block is not (BlockType.Schakelaar or BlockType.SchakelaarAan)) continue;
             var eye = player.Eye;
-            var toBlock = new Vector3(cell.x + .5f, cell.y + .5f, cell.z + .5f) - eye;
+            var toBlock = new Vector3(cell.X + .5f, cell.Y + .5f, cell.Z + .5f) - eye;
             if (toBlock.LengthSquared() < .01f) continue;
             var ray = VoxelRay.Cast(World, eye, Vector3.Normalize(toBlock), toBlock.Length() + .05f);
             // The ray from the eye must reach the switch cell itself, so a switch behind a wall is
             // not offered.
-            if (ray.Hit && (ray.X != cell.x || ray.Y != cell.y || ray.Z != cell.z)) continue;
+            if (ray.Hit && (ray.X != cell.X || ray.Y != cell.Y || ray.Z != cell.Z)) continue;
             best = dist; site = candidate; set = candidateSet;
         }
         return set is not null;
@@ -381,7 +381,7 @@ public sealed partial class Simulation
     {
         if (!TryBrickControl(local, out var site, out var set)) return null;
         var cell = BrickSiteCell(site, 0, 1, set.Front);
-        bool on = World.Get(cell.x, cell.y, cell.z) == BlockType.SchakelaarAan;
+        bool on = World.Get(cell.X, cell.Y, cell.Z) == BlockType.SchakelaarAan;
         return $"X: {set.Name.Replace("LEGO ", "")} {(on ? "uit" : "aan")} · {set.Instruction} · Bouwpaspoort {BrickPassportCount}/{BrickWorldSets.ForEdition(Edition).Count}";
     }
 }

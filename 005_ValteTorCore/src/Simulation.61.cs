@@ -139,8 +139,8 @@ public sealed partial class Simulation
         if (!CakeEating.IsCake(cake)) return false;
         foreach (var seeker in _validatedFigureSeekers)
         {
-            var origin = seeker.Feet - new Vector3(CakeBiteCooldown, 0, CakeBiteCooldown);
-            var max = seeker.Feet + new Vector3(CakeBiteCooldown, 1.8f, CakeBiteCooldown);
+            var origin = seeker.Pos - new Vector3(CakeBiteCooldown, 0, CakeBiteCooldown);
+            var max = seeker.Pos + new Vector3(CakeBiteCooldown, 1.8f, CakeBiteCooldown);
             if (CakeEating.Overlaps(cake, x, y, z, origin, max)) return true;
         }
         return false;

@@ -457,7 +457,7 @@ namespace ValteTor.Core
                             yield return (x, y, z, BlockType.Stone);
                 }
                 foreach (var cell in shape.Cells)
-                    yield return (site.X + cell.Key.X, site.BaseY + cell.Key.Y, site.Z + cell.Key.Z, cell.Value);
+                    yield return (site.X + cell.Key.x, site.BaseY + cell.Key.y, site.Z + cell.Key.z, cell.Value);
             }
         }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 using System.Text;
-using ValteTor.Core.Sprites;
-using ValteTor.Miniblox.Runtime.Worlds;
 
 namespace ValteTor.Core;
 
@@ -102,7 +100,7 @@ public sealed partial class Simulation
         {
             if (World.Landscape == null || value.Length > 1048 || _pendingCityRegions.Count >= 65536) return true;
             string[] region = value.Split('|');
-            if (region.Length == 3 && TryParseInt(region[0], out int regionX) && TryParseInt(region[1], out int regionZ))
+            if (region.Length == 3 && TryParseWhole(region[0], out int regionX) && TryParseWhole(region[1], out int regionZ))
                 _pendingCityRegions.Add((regionX, regionZ, region[2]));
             return true;
         }
@@ -364,6 +362,7 @@ public sealed partial class Simulation
         {
             UpdateViewBob(1, dt);
             UpdateFootCamera(1, dt);
+            ApplyDebugCamera();
         }
         DoubleJumpFeedback(1);
         RefreshArcadeStationHint();
@@ -422,7 +421,7 @@ public sealed partial class Simulation
         bool aircraftAimed =
             World.PartWorld != null && !actor.Mounted && actor.IsLegacyCompatible &&
             (!World.TryGetSurfaceChart(actor.CompatibilityPosition.X, actor.CompatibilityPosition.Z, out var surfaceForMount) ||
-                surfaceForMount.Half != PlanetarySurfaceHalf.Nearby) &&
+                surfaceForMount.Half != 0) &&  // a nearby landing chart keeps the default Half of 0
             (!input.MountToggle || !planetary.CanMountRocket(slot));
         // && binds tighter than ||, so an aimed aircraft forces the legacy path even when the
         // actor is mounted.
@@ -453,7 +452,7 @@ public sealed partial class Simulation
             pedestrianJumpBefore = planetaryInput.Jump && !planetaryInput.Crouch;
             planetary.Advance(slot, planetaryInput, dt);
             planetary.SyncCompatibility(slot);
-            HandleBrickPartBuilding(slot, ref input, dt, allowsGardenBuilding: true);
+            HandleBrickPartBuilding(slot, ref input, dt, lookAlreadyApplied: true);
             HandlePlanetaryBuilding(slot, ref input);
             // The planetary step has already used movement, look and jump, so they are zeroed
             // before the shared legacy update runs and cannot move the player a second time.
@@ -496,7 +495,7 @@ public sealed partial class Simulation
                     Vector3.DistanceSquared(compatibilityBefore, LocalPlayer(slot).Position) > 1e-6f ||
                     Vector3.DistanceSquared(velocityBefore, LocalPlayer(slot).Velocity) > 1e-6f ||
                     flyingBefore != LocalPlayer(slot).Flying || onGroundBefore != LocalPlayer(slot).OnGround))
-                planetary.AdoptCompatibilityPose(slot, legacyVehicle: LegacyPlanetaryVehicle(slot));
+                planetary.AdoptCompatibilityPose(slot, LegacyPlanetaryVehicle(slot));
         }
         finally
         {
@@ -526,7 +525,7 @@ public sealed partial class Simulation
             return default;
         var actor = Planetary.Actor(slot);
         return Planetary.Universe.Raycast(
-            actor.ViewEye, actor.ViewForward, Reach, includeFluids: true);
+            actor.ViewEye, actor.ViewForward, Reach);
     }
 
     public float PlanetaryMiningProgressFor(int slot = 1)

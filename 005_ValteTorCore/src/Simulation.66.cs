@@ -242,6 +242,49 @@ public sealed partial class Simulation
             : name + " niet gebouwd: " + error;
     }
 
+    /// <summary>
+    /// Builds a structure into the planetary universe as one edit. The structure is laid out in the
+    /// origin cell's face frame, so its up axis follows the planet surface there. Nothing is
+    /// written unless every cell can be set; the whole build becomes one undo step.
+    /// </summary>
+    private bool TryBuildPlanetaryStructure(int slot, int structureIndex, PlanetCell origin, int quarterTurns, out string error)
+    {
+        error = "";
+        if (Planetary is null) { error = "er is hier geen planeet om op te bouwen."; return false; }
+        if (structureIndex < 0 || structureIndex >= StructureRegistry.All.Count) { error = "onbekend bouwwerk."; return false; }
+        Structure structure = StructureRegistry.All[structureIndex];
+        var plan = new FruitHallPlan();
+        try { StructureRegistry.BuildRotated(structure, plan, 0, 0, 0, quarterTurns); }
+        catch { error = "het bouwwerk kon niet worden uitgerekend."; return false; }
+        PlanetaryUniverse universe = Planetary.Universe;
+        PlanetaryCellFrame frame = universe.CellFrame(origin);
+        var edits = new List<PlanetEdit>(plan.Cells.Count);
+        var undo = new List<PlanetBuildUndo>(plan.Cells.Count);
+        foreach (KeyValuePair<(int X, int Y, int Z), BlockType> pair in plan.Cells)
+        {
+            // Face frames are exact quarter turns, so rounding the rotated offset gives whole cells.
+            Vector3 offset = frame.ToWorldDirection(new Vector3(pair.Key.X, pair.Key.Y, pair.Key.Z));
+            PlanetCell cell = origin with
+            {
+                X = origin.X + (int)MathF.Round(offset.X),
+                Y = origin.Y + (int)MathF.Round(offset.Y),
+                Z = origin.Z + (int)MathF.Round(offset.Z),
+            };
+            if (!PlanetaryUniverse.CanEditCell(cell) || (byte)pair.Value >= 251) { error = "een deel valt buiten de bouwgrens van deze planeet."; return false; }
+            BlockType before = universe.SampleCell(cell);
+            if (before == pair.Value) continue;
+            if (PlanetaryPlacementOverlaps(pair.Value, cell)) { error = "hier staat iemand in de weg. Kies een vrije plek."; return false; }
+            edits.Add(new PlanetEdit(cell, pair.Value));
+            undo.Add(new PlanetBuildUndo(cell, before, pair.Value));
+        }
+        if (edits.Count == 0) { error = "dit bouwwerk staat hier al."; return false; }
+        if (!universe.TrySetCells(edits.ToArray())) { error = "de grens van deze wereld is bereikt."; return false; }
+        PushPlanetaryBuildUndo(slot, structure.Name, undo.ToArray());
+        PlaceCount++;
+        PlanetarySwing(slot);
+        return true;
+    }
+
     private bool StructureFitsSurfaceChart(int structureIndex, int x, int y, int z, int quarterTurns)
     {
         // Without a surface chart there are no chart limits, so any origin fits.

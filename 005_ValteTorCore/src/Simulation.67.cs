@@ -32,7 +32,7 @@ public sealed partial class Simulation
 
         // Validate and build the complete replacement state before touching the
         // live world. A malformed save must not leave a half-restored session.
-        var pool = CreateQuestPool(includeOptional: true);
+        var pool = CreateQuestPool(includeDisallowed: true);
         var restored = new List<Quest>(snapshot.Quests.Count);
         var titles = new HashSet<string>(StringComparer.Ordinal);
         foreach (var entry in snapshot.Quests)
@@ -175,10 +175,10 @@ public sealed partial class Simulation
             SetupFallingStarMission();
         if (HasActiveQuest("Vang 5 vlinders") && NearestQuestEntity("Vlinder") == null)
             SetupButterflyMission();
-        if (HasActiveQuest("Tem 1 dier") && NearestQuestAnimal(requireDifferent: false) == null)
+        if (HasActiveQuest("Tem 1 dier") && NearestQuestAnimal(requireNewSpecies: false) == null)
             SetupAnimalTamingMission(1, false);
         if (HasActiveQuest("Tem 3 verschillende dieren") &&
-            NearestQuestAnimal(requireDifferent: true) == null)
+            NearestQuestAnimal(requireNewSpecies: true) == null)
             SetupAnimalTamingMission(3, true);
 
         QuestsDirty = true;
@@ -398,7 +398,7 @@ public sealed partial class Simulation
             SpawnFx(at + new Vector3((FxRand() - 0.5f) * .8f, .3f, (FxRand() - 0.5f) * .8f),
                 new Vector3((FxRand() - 0.5f) * 1.6f, 1.5f + FxRand() * 1.5f, (FxRand() - 0.5f) * 1.6f),
                 .7f + FxRand() * 0.4f, .08f + FxRand() * .05f,
-                FxRand() < .7f ? Tile.SandBlock : Tile.SandstoneBlock, 9f);
+                FxRand() < .7f ? Tile.Sand : Tile.Zandsteen, 9f);
     }
 
     // Each local player can ride a beach slide; landing in the pool gives a
@@ -443,7 +443,7 @@ public sealed partial class Simulation
                     SpawnFx(lift + new Vector3(MathF.Sin(a2) * .6f, .1f, MathF.Cos(a2) * .6f),
                         new Vector3(MathF.Sin(a2) * sp, 3.5f + FxRand() * 4f, MathF.Cos(a2) * sp),
                         1f + FxRand() * .6f, .14f + FxRand() * .1f,
-                        FxRand() < .65f ? Tile.WaterBlock : Tile.SunYellow, 0f);
+                        FxRand() < .65f ? Tile.Water : Tile.WoolYellow, 0f);
                 }
                 // Only player 1 changes the message and the counter, so split-screen landings do
                 // not overwrite each other's text.

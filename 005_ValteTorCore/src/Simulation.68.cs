@@ -239,7 +239,7 @@ public sealed partial class Simulation
                     new Vector3((FxRand() - .5f) * 2.4f, 1.6f + FxRand() * 2f,
                         (FxRand() - .5f) * 2.4f),
                     0.55f + FxRand() * 0.25f, 0.13f + FxRand() * 0.08f,
-                    FxRand() < 0.6f ? Tile.Wax : Tile.Pearl);
+                    FxRand() < 0.6f ? Tile.WoolWhite : Tile.Pearl, 0f);
         }
         if (speed < 0.8f) return;
         // The accumulator fills with distance travelled, so foam spawns every 0.7 units sailed
@@ -262,7 +262,7 @@ public sealed partial class Simulation
                     new Vector3(beam.X * pod * foam + f.Velocity.X * 0.06f, 0f,
                         beam.Y * pod * foam + f.Velocity.Y * 0.06f),
                     1.3f + FxRand() * 0.7f, size * (0.8f + FxRand() * 0.5f),
-                    FxRand() < 0.8f ? Tile.Wax : Tile.Pearl, gravity: 11f, spray: true);
+                    FxRand() < 0.8f ? Tile.WoolWhite : Tile.Pearl, lift: 11f, flat: true);
         }
         // Spray only starts at speed 4, with its own accumulator, spaced every 1.2 units sailed.
         if (speed < 4f) return;
@@ -277,7 +277,7 @@ public sealed partial class Simulation
                 new Vector3(beam.X * pod * (0.8f + 0.15f * speed) + f.Velocity.X * 0.5f,
                     1.2f + 0.18f * speed, beam.Y * pod * (0.8f + 0.15f * speed) + f.Velocity.Y * 0.5f),
                 0.45f + FxRand() * 0.2f, 0.12f + FxRand() * 0.06f,
-                FxRand() < 0.7f ? Tile.Wax : Tile.Pearl);
+                FxRand() < 0.7f ? Tile.WoolWhite : Tile.Pearl, 0f);
     }
 
     /// <summary>Puts back every removed part of the unicorn café, unless the

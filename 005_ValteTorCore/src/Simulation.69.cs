@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using ValteTor.Core.Assets;
 
 namespace ValteTor.Core;
 

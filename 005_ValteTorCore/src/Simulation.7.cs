@@ -434,7 +434,7 @@ public sealed partial class Simulation
                 }
                 else if (World.PartWorld.TryPlace(s.PartId, s.Colour, target.StudX, target.PlateY,
                     target.StudZ, target.QuarterTurns, out var placed, out string result,
-                    replayingHistory: false, target.SubPlateY))
+                    recordUndo: true, subPlateY: target.SubPlateY))
                 {
                     // A placement is saved without a part, so undo removes it by id.
                     PushPartUndo(local, new BrickPartEdit(placed.Id, null));

@@ -1,6 +1,4 @@
 using System.Numerics;
-using ValteTor.Core.Net;
-using ValteTor.Core.Recipes;
 
 namespace ValteTor.Core;
 
@@ -205,7 +203,7 @@ public sealed partial class Simulation
                         float spread = 1.5f + FxRand() * (1f + drop * 0.15f);
                         SpawnFx(at + new Vector3(MathF.Sin(angle) * 0.4f, 0.1f, MathF.Cos(angle) * 0.4f),
                             new Vector3(MathF.Sin(angle) * spread, 2.5f + FxRand() * (2f + drop * 0.25f), MathF.Cos(angle) * spread),
-                            0.8f + FxRand() * 0.5f, 0.12f + FxRand() * 0.1f, FxRand() < 0.6f ? Tile.Water : Tile.White, 0f, false);
+                            0.8f + FxRand() * 0.5f, 0.12f + FxRand() * 0.1f, FxRand() < 0.6f ? Tile.Water : Tile.WoolWhite, 0f, false);
                     }
 
                     // Only player 1 gets the message and melody, and only for drops over 6, so
@@ -269,7 +267,7 @@ public sealed partial class Simulation
                     SpawnFx(fire.Position + new Vector3(fx, FxRand() * 0.3f, fz),
                         new Vector3((FxRand() - 0.5f) * 0.5f, 1.2f + (1f + col) * FxRand() * 1.8f * fire.Heat, (FxRand() - 0.5f) * 0.5f),
                         0.5f + FxRand() * 0.6f, (0.26f + FxRand() * 0.3f) * (0.6f + fire.Heat),
-                        color < 0.45f ? Tile.Swordlightning : color < 0.8f ? Tile.DarkGray : Tile.Wooden,
+                        color < 0.45f ? Tile.WoolOrange : color < 0.8f ? Tile.Cobble : Tile.Planks,
                         11.7f, false);
                 }
             }
@@ -282,7 +280,7 @@ public sealed partial class Simulation
                     float color = FxRand();
                     SpawnFx(at, new Vector3(0.7f + (FxRand() - 0.5f) * 0.5f, 1.3f + FxRand(), 0.3f + (FxRand() - 0.5f) * 0.5f),
                         6f + FxRand() * 3f, (0.8f + FxRand() * 0.9f) * (0.5f + fire.Heat),
-                        color < 0.35f ? Tile.Snow : color < 0.8f ? Tile.LightGray : Tile.Cloud,
+                        color < 0.35f ? Tile.SnowTop : color < 0.8f ? Tile.Stone : Tile.Cloud,
                         11.2f, false);
                 }
             }
@@ -327,7 +325,7 @@ public sealed partial class Simulation
         for (int i = 0; i < 2; i++)
             SpawnFx(nozzle + new Vector3((FxRand() - 0.5f) * 0.2f, (FxRand() - 0.5f) * 0.2f, (FxRand() - 0.5f) * 0.2f),
                 velocity + new Vector3((FxRand() - 0.5f) * 0.8f, (FxRand() - 0.5f) * 0.6f, (FxRand() - 0.5f) * 0.8f),
-                speed + 0.3f, 0.12f + FxRand() * 0.08f, FxRand() < 0.7f ? Tile.Water : Tile.White, 0, false);
+                speed + 0.3f, 0.12f + FxRand() * 0.08f, FxRand() < 0.7f ? Tile.Water : Tile.WoolWhite, 0, false);
         if (fire is { } f && FxRand() < 0.5f)
             SpawnFx(f + new Vector3((FxRand() - 0.5f) * 2f, 0.5f, (FxRand() - 0.5f) * 2f),
                 new Vector3(0, 1.2f + FxRand(), 0), 2.2f, 0.8f + FxRand() * 0.6f, Tile.Cloud, 11.4f, false);
@@ -379,7 +377,7 @@ public sealed partial class Simulation
             _brigadeFlash = !_brigadeFlash;
             bool left = _brigadeFlash;
             SpawnFx(pos + Vector3.UnitY * (height + 0.25f) + ahead * 0.5f + side * (left ? -0.45f : 0.45f),
-                Vector3.Zero, 0.16f, 0.32f, left ? Tile.Team1 : Tile.White, 11f, false);
+                Vector3.Zero, 0.16f, 0.32f, left ? Tile.WoolRed : Tile.WoolWhite, 11f, false);
         }
     }
 

@@ -281,7 +281,7 @@ public sealed partial class Simulation
                 }
                 // Only the vertical speed is set; the sideways motion is kept.
                 player.Velocity = new Vector3(player.Velocity.X, 9.5f, player.Velocity.Z);
-                LastCraft = k % 3 switch
+                LastCraft = (k % 3) switch
                 {
                     0 => "🏰 Boing! Hoog de lucht in!",
                     1 => "🏰 Boing, boing! Wat een sprong!",
@@ -333,7 +333,7 @@ public sealed partial class Simulation
             if (fire && i % 2 == 0)
                 SpawnFx(at + new Vector3(FxRand() - 0.5f, 0.2f, FxRand() - 0.5f),
                     new Vector3((FxRand() - 0.5f) * 0.8f, 3f + FxRand() * 3f, (FxRand() - 0.5f) * 0.8f),
-                    0.9f + FxRand() * 0.5f, 0.12f + FxRand() * 0.08f, i % 4 == 0 ? Tile.Lava : Tile.Fire, 9f);
+                    0.9f + FxRand() * 0.5f, 0.12f + FxRand() * 0.08f, i % 4 == 0 ? Tile.WoolRed : Tile.WoolOrange, 9f);
         }
     }
     /// <summary>Opspattend water.</summary>

@@ -6,7 +6,7 @@ public sealed partial class Simulation
 {
     private string TalkToTownsperson(int local, int index, Vector3 from)
     {
-        var actor = World.TownLifeActorState(index).Actor;
+        var actor = World.TownLifeActorState(index).Info;
         var line = World.TalkToTownLife(index, from);
         // Capitalises only the first character for display; an empty actor name would throw here.
         var name = char.ToUpperInvariant(actor.Name[0]) + actor.Name[1..];
@@ -19,7 +19,7 @@ public sealed partial class Simulation
             case TownLifeRole.Goal: return TalkToGoalActor(local, index, actor, line);
             case TownLifeRole.Dog:
                 PlayMelody([196f, 233.08f]); // G3, A#3 - zacht blafgeluidje
-                return line % 3 switch
+                return (line % 3) switch
                 {
                     0 => "🐶 Woef! " + name + " kwispelt blij met zijn staart.",
                     1 => "🐶 " + name + " springt vrolijk omhoog. Woef woef!",
@@ -40,7 +40,7 @@ public sealed partial class Simulation
                 TownIceCreams++;
                 // The counter is raised first, so the first ice cream is aardbei, the fourth
                 // citroen, and the fifth aardbei again.
-                var flavor = TownIceCreams % 4 switch { 1 => "aardbei", 2 => "vanille", 3 => "chocolade", _ => "citroen" };
+                var flavor = (TownIceCreams % 4) switch { 1 => "aardbei", 2 => "vanille", 3 => "chocolade", _ => "citroen" };
                 PlayMelody([659.25f, 783.99f, 1046.5f]);
                 return WithTownPurpose(TownIceCreams == 1
                     ? $"🍦 {name}: Een ijsje voor jou, smaakje {flavor}! Smakelijk eten!"
@@ -187,7 +187,7 @@ public sealed partial class Simulation
                 "Instappen alstublieft, de trein vertrekt!",
                 "Heb je al met de bus door de woonstraat gereden? Wacht maar bij een halte.",
             ],
-            _ => actor.Role is TownLifeRole.PlayKid or TownLifeRole.Skater ? PlayKidLines
+            _ => actor.Role is TownLifeRole.SlideKid or TownLifeRole.SpinKid ? PlayKidLines
                 : actor.Role == TownLifeRole.Sitter ? actor.Kid ? KidSitterLines : actor.Old ? OldSitterLines : SitterLines
                 : actor.Kid ? KidLines : actor.Old ? OldLines : WalkerLines,
         };

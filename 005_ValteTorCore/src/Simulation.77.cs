@@ -45,7 +45,7 @@ public sealed partial class Simulation
                 // pose.
                 if (pr?.Actor(p).Mounted == false && pr.Actor(p).IsLegacyCompatible && !LegacyPlanetaryVehicle(p))
                 {
-                    pr.AdoptCompatibilityPose(p, flying: false);
+                    pr.AdoptCompatibilityPose(p, false);
                 }
             }
         }
@@ -55,7 +55,7 @@ public sealed partial class Simulation
         {
             // Only the feet position of the lift is used here, as the point to measure waiting
             // players from.
-            Vector3 floorAt = World.RealTownLiftAt(lift).feet;
+            Vector3 floorAt = World.RealTownLiftAt(lift).Foot;
             bool aboard = false, waiting = false;
             for (int p = 1; p <= 4; p++)
             {
@@ -208,6 +208,19 @@ public sealed partial class Simulation
     /// tables next.
     /// </summary>
     static TownSign? LivingDistrictSignFor(string word) => LivingDistrictSigns.Value.TryGetValue(word, out var sign) ? sign : null;
+    static readonly Lazy<IReadOnlyDictionary<string, TownSign>> LivingDistrictSigns = new(BuildLivingDistrictSigns);
+
+    /// <summary>
+    /// Moon-base missions handed out in turn: what Commander Nova asks, the moon-place key where it
+    /// is done and the line shown when it is done.
+    /// </summary>
+    static readonly MoonMissionStep[] MoonMissions =
+    [
+        new("RADAR", "Luister of de radar nog signalen van de aarde opvangt. Loop naar de RADAR!", "📡 Piep piep! De radar vangt de aarde weer op."),
+        new("MAANSTENEN", "We hebben maanstenen nodig voor het lab. Pak er een bij de MAANSTENEN!", "🪨 Een echte maansteen! Het lab is er blij mee."),
+        new("ZONNEPANELEN", "Er ligt stof op de zonnepanelen. Poets ze schoon bij de ZONNEPANELEN!", "☀️ Blinkend schoon! De basis heeft weer volop stroom."),
+        new("LANDINGSPLAATS", "Er komt een raket aan. Controleer de lichten op de LANDINGSPLAATS!", "🛬 Alle lichten branden. De raket kan veilig landen."),
+    ];
 
     public int MoonMissionsDone { get; private set; }
 

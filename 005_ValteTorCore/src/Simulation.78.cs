@@ -139,6 +139,12 @@ public sealed partial class Simulation
         return true;
     }
 
+    /// <summary>Picks a real set for a local player; see SelectTownSet.</summary>
+    public bool SelectRealTownSet(int local, string model, int quarterTurns = 0) => SelectTownSet(local, model, quarterTurns);
+
+    /// <summary>Turns the chosen real set a quarter; see RotateTownSet.</summary>
+    public bool RotateRealTownSet(int local = 1) => RotateTownSet(local);
+
     public void ClearTownSetSelection(int local = 1) { if (local is >= 1 and <= 4) _townSetIds[local - 1] = null; }
 
     public bool RotateTownSet(int local = 1)

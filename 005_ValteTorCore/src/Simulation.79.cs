@@ -363,7 +363,7 @@ public sealed partial class Simulation
         return null;
     }
 
-    private (string Senses, string Hint) TownRideRidingHints(int local)
+    private (string Hints, string Controls) TownRideRidingHints(int local)
     {
         var words = World.RealTownRideWordsOf(local);
         if (World.IsOnTownSeat(local))
@@ -628,7 +628,7 @@ public sealed partial class Simulation
         Planetary?.AdoptCompatibilityAction(local);
     }
 
-    private void FollowTownRide(int local, bool align, float lookYaw = 0f, float lookPitch = 0f)
+    private void FollowTownRide(int local, bool align = false, float lookYaw = 0f, float lookPitch = 0f)
     {
         if (!World.TryGetRealTownRideSeat(local, out var seatFeet, out var forward,
                 out var skyShip))
@@ -777,7 +777,7 @@ public sealed partial class Simulation
                 SpawnFx(siren + new Vector3(tint + (FxRand() - 0.5f) * 0.15f, FxRand() * 0.1f,
                         (FxRand() - 0.5f) * 0.15f), new Vector3(0f, 0.4f, 0f),
                     0.2f, FootCameraClearance,
-                    _townSirenColour == 0 ? Tile.Slag : Tile.Flower, 0f, false);
+                    _townSirenColour == 0 ? Tile.WoolBlue : Tile.FlowerRed, 0f, false);
             }
         }
     }

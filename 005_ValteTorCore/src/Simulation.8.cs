@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
@@ -23,11 +24,13 @@ public bool RotateBrickPrefab(int local=1)
 
  public BrickPartPrefabBuildTarget GetBrickPrefabTarget(int local=1)
  {
-  if(ArcadeActive)return default;var s=SelectedBrickPrefab(local);if(s.Id==null||World.PartWorld==null)return new(false,default,"Kies eerst een bouwmodel.");
+  if(ArcadeActive)return default;var s=SelectedBrickPrefab(local);if(s.Id==null||World.PartWorld==null)return new(false,default,"Kies eerst een bouwmodel.",0,0,0,0,s.QuarterTurns,default,default,0L);
   return PrefabTargetFromCamera(local,s.Id,s.QuarterTurns,LocalCamera(local),false);
  }
- BrickPartPrefabBuildTarget PrefabTargetFromCamera(int local,string id,int turn,Camera camera,bool force)
+ BrickPartPrefabBuildTarget PrefabTargetFromCamera(int local,string id,int turn,Camera camera,bool force=false)
  {
+  var aim=new PrefabAimScope{local=local,turn=turn};
+  BrickPartPrefabBuildTarget PrefabBad(string reason,Vector3 point=default)=>FailPrefabTarget(reason,point,ref aim);
   var d=BrickPartPrefabCatalog.Find(id);
   if(d==null)return default;
   float longSide=(d.WidthStuds>d.DepthStuds?d.WidthStuds:d.DepthStuds);
@@ -42,7 +45,7 @@ public bool RotateBrickPrefab(int local=1)
   if(normal.Y<0.45f&&!partTop)return PrefabBad("Zet een heel bouwmodel op een vlakke vloer; richt op de bovenkant.",hit);
   float reference=hit.Y;
   if(!useTown&&World.PartWorld.TryGet(part.PartId,out var referenceBase))
-   reference=referenceBase.ModelOrigin.Y+referenceBase.Definition.BodyHeightWorld;
+   reference=referenceBase.ModelOrigin.Y+(float)referenceBase.Definition.BodyHeightWorld;
   int wx=(turn&1)==0?d.WidthStuds:d.DepthStuds,wz=(turn&1)==0?d.DepthStuds:d.WidthStuds;
   int x=(int)MathF.Round(hit.X*2f-(wx*0.5f)),z=(int)MathF.Round(hit.Z*2f-(wz*0.5f));
   int targetHeight=(int)MathF.Ceiling((reference/ViewBobRise)-0.05f);
@@ -113,7 +116,7 @@ public bool RotateBrickPrefab(int local=1)
   var bounds=PartVehicleBounds(position,yaw,hull);var min=new Vector2(bounds.min.X,bounds.min.Z);var max=new Vector2(bounds.max.X,bounds.max.Z);
   maximumY=Math.Clamp(maximumY,0f,PartWorldMaximumBodyY);var support=World.PartSupportHeight(min,max,maximumY,0f)??0;water=false;
   foreach(var p in World.PartWorld.QueryParts(new(min.X,0,min.Y),new(max.X,maximumY+.001f,max.Y)))if(p.Collidable==false&&p.PartId=="3022"&&p.Colour==CityTubePlates){
-   var y=p.ModelOrigin.Y+p.Definition.BodyHeightWorld;if(y<=maximumY+.001f&&y>=support){support=y;water=true;}
+   var y=p.ModelOrigin.Y+(float)p.Definition.BodyHeightWorld;if(y<=maximumY+.001f&&y>=support){support=y;water=true;}
   }
   return support;
  }
@@ -121,14 +124,30 @@ public bool RotateBrickPrefab(int local=1)
   var b=PartVehicleBounds(position,yaw,hull);var min=new Vector3(b.min.X,ground+ViewBobSway,b.min.Z);var max=new Vector3(b.max.X,PartWorldMaximumBodyY+1,b.max.Z);
   return !World.PartWorld.OverlapsAabb(min,max)&&!PartWaterOverlaps(min-new Vector3(0,.03f,0),max);
  }
+ /// <summary>
+ /// Highest body a part world holds: its top plate row in world units.
+ /// </summary>
+ const float PartWorldMaximumBodyY=BrickPartWorld.MaximumPlateY*(float)BrickPartCatalog.WorldUnitsPerPlate;
+ /// <summary>
+ /// How far a standing exit may sit below the walkable height found for it: one plate.
+ /// </summary>
+ const float FlyingVehicleStandingLift=(float)BrickPartCatalog.WorldUnitsPerPlate;
+ /// <summary>
+ /// An exit spot outside the vehicle's own cell stands in the middle of its cell; a spot that
+ /// would land back in the vehicle's cell keeps its position.
+ /// </summary>
+ static Vector3 WithBalloonCell(Vector3 v,int vehicleX,int vehicleZ){
+  int x=(int)MathF.Floor(v.X),z=(int)MathF.Floor(v.Z);
+  return x==vehicleX&&z==vehicleZ?v:new Vector3(x+.5f,v.Y,z+.5f);
+ }
  bool TryPartVehicleDismount(Vector3 vehicle,out Vector3 feet,FlyingHull? avoidHull=null,float vehicleYaw=0){
   feet=vehicle;int bx=(int)MathF.Floor(vehicle.X),bz=(int)MathF.Floor(vehicle.Z);Vector3 Good(Vector3 v)=>bx!=(int)MathF.Floor(v.X)||bz!=(int)MathF.Floor(v.Z)?WithBalloonCell(v,bx,bz):v;
   bool Consider(int dx,int dz,out Vector3 found){
    found=default;var candidate=Good(vehicle+new Vector3(dx,0,dz));
    float h=World.PartWalkableHeight(new Vector2(candidate.X,candidate.Z),candidate.Y+8.0001f,0);
    var actual=new Vector3(candidate.X,h,candidate.Z);
-   int cellX=(int)MathF.Floor(actual.X),cellZ=(int)MathF.Floor(actual.Z),cellY=(int)MathF.Floor(MathF.Min(actual.Y-0.1f,BrickPartWorldConstants.MaximumBodyY));
-   if(cellY<0||World.PartWorld.HasCollidableCell(cellX,cellY,cellZ)||(avoidHull!=null&&FlyingVehicleCellIntersects(actual,-vehicleYaw,avoidHull.Value,cellX,cellZ))||!TrySupportedPartExit(actual,FlyingVehicleStandingLift+.05f,BrickPartWorldConstants.WorldPlateHeight+.001f,out var candidateFeet))return false;
+   int cellX=(int)MathF.Floor(actual.X),cellZ=(int)MathF.Floor(actual.Z),cellY=(int)MathF.Floor(MathF.Min(actual.Y-0.1f,PartWorldMaximumBodyY));
+   if(cellY<0||World.PartWorld.HasCollidableCell(cellX,cellY,cellZ)||(avoidHull!=null&&FlyingVehicleCellOverlaps(actual,-vehicleYaw,avoidHull.Value,cellX,cellZ))||!TrySupportedPartExit(actual,FlyingVehicleStandingLift+.05f,(float)BrickPartCatalog.WorldUnitsPerPlate+.001f,out var candidateFeet))return false;
    found=candidateFeet;return true;
   }
   for(int radius=2;radius<=8;radius++)
@@ -223,6 +242,43 @@ public bool RotateBrickPrefab(int local=1)
  void BeginPartWorldLoad()
  {
   _pendingPartSave=null;_pendingPartEdits.Clear();_pendingPartChoices.Clear();_loadedUnicornCafeRevision=false;World.LoadRemovedRealTownParts(null);World.LoadPlacedTownSets(null);BeginCityLoad();
+ }
+ /// <summary>
+ /// Reads back what WritePartWorldLines writes: the part-world header and edits, each local
+ /// player's chosen part, the removed town parts and placed town sets, then the city lines.
+ /// </summary>
+ bool ReadPartWorldLine(string key,string value)
+ {
+  var p=value.Split('|');var c=CultureInfo.InvariantCulture;
+  switch(key)
+  {
+   case "partslayoutversion":return true;
+   case "towncaferevision":_loadedUnicornCafeRevision=value=="42684";return true;
+   case "partworld":
+    if(p.Length!=3||!int.TryParse(p[0],NumberStyles.Integer,c,out int version)||!int.TryParse(p[1],NumberStyles.Integer,c,out int seed)||!long.TryParse(p[2],NumberStyles.Integer,c,out long next))
+     throw new InvalidDataException("De onderdelenopslag heeft een ongeldige kopregel.");
+    _pendingPartSave=new BrickPartWorldSave(version,seed,next,[]);return true;
+   case "partedit":
+    if(p.Length==1&&long.TryParse(p[0],NumberStyles.Integer,c,out long removed)){_pendingPartEdits.Add(new BrickPartEdit(removed,null));return true;}
+    if(p.Length!=8||!long.TryParse(p[0],NumberStyles.Integer,c,out long id)||!int.TryParse(p[2],NumberStyles.Integer,c,out int colour)||
+       !int.TryParse(p[3],NumberStyles.Integer,c,out int sx)||!int.TryParse(p[4],NumberStyles.Integer,c,out int py)||!int.TryParse(p[5],NumberStyles.Integer,c,out int sz)||
+       !int.TryParse(p[6],NumberStyles.Integer,c,out int turns)||!byte.TryParse(p[7],NumberStyles.Integer,c,out byte sub))
+     throw new InvalidDataException("Een opgeslagen onderdeel is ongeldig.");
+    _pendingPartEdits.Add(new BrickPartEdit(id,new BrickPartPlacement(id,p[1],colour,sx,py,sz,turns,sub)));return true;
+   case "partchoice":
+    if(p.Length!=4||!int.TryParse(p[0],NumberStyles.Integer,c,out int local)||local is<1 or>4||!int.TryParse(p[2],NumberStyles.Integer,c,out int choiceColour)||!int.TryParse(p[3],NumberStyles.Integer,c,out int choiceTurns))
+     throw new InvalidDataException("De gekozen steen is ongeldig.");
+    _pendingPartChoices.Add((local,p[1],choiceColour,choiceTurns));return true;
+   case "townpart":
+    if(!long.TryParse(value,NumberStyles.Integer,c,out long part))throw new InvalidDataException("Een weggehaald stadsonderdeel is ongeldig.");
+    World.LoadRemovedRealTownParts(World.RemovedRealTownParts.Append(part).ToArray());return true;
+   case "townset":
+    if(p.Length!=6||!int.TryParse(p[0],NumberStyles.Integer,c,out int slot)||!float.TryParse(p[2],NumberStyles.Float,c,out float x)||
+       !float.TryParse(p[3],NumberStyles.Float,c,out float y)||!float.TryParse(p[4],NumberStyles.Float,c,out float z)||!int.TryParse(p[5],NumberStyles.Integer,c,out int quarter))
+     throw new InvalidDataException("Een geplaatst stadsgebouw is ongeldig.");
+    World.LoadPlacedTownSets(World.PlacedTownSets.Concat(World.ParkedPlacedTownSets).Append(new World.PlacedTownSet(slot,p[1],new Vector3(x,y,z),quarter)).ToArray());return true;
+   default:return ReadCityLine(key,value);
+  }
  }
  void WritePartWorldLines(List<string> lines)
  {

@@ -160,6 +160,7 @@ public sealed partial class Simulation
     /// Returns null for any word not in the table, including a differently cased one.
     /// </summary>
     static TownSign? SetExpansionSignFor(string word) => SetExpansionSigns.Value.TryGetValue(word,out var sign)?sign:null;
+    static readonly System.Lazy<System.Collections.Generic.IReadOnlyDictionary<string,TownSign>> SetExpansionSigns = new(BuildSetExpansionSigns);
     /// <summary>
     /// Maps a shop code to its sign; unknown codes give null. Book entries carry an empty text, and
     /// "eat" and "drink" entries carry the item name instead of a sentence.

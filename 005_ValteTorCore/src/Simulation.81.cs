@@ -310,9 +310,9 @@ public sealed partial class Simulation
         var seen = new HashSet<int>();
         foreach (var person in _miniGameParticipantScratch)
         {
-            if (!seen.Add(person.Player)) continue;
-            if (!NetSharedActivityState.ValidPosition(person.Position) ||
-                !World.InBounds((int)person.Position.X, (int)person.Position.Y, (int)person.Position.Z))
+            if (!seen.Add(person.Id)) continue;
+            if (!NetSharedActivityState.ValidPosition(person.Pos) ||
+                !World.InBounds((int)person.Pos.X, (int)person.Pos.Y, (int)person.Pos.Z))
                 continue;
             _sharedActivityPeople.Add(person);
         }
@@ -573,7 +573,7 @@ public sealed partial class Simulation
 
     private void FlashSharedSimon(int pad)
     {
-        SimonFlash(pad, remote: false);
+        SimonFlash(pad, false);
     }
 
     private void UpdateSharedTreasure(float dt)
@@ -759,7 +759,7 @@ public sealed partial class Simulation
                 break;
         }
         Stars += 5;
-        GameWinBurst(fanfare: true);
+        GameWinBurst(youWon: true);
         LastCraft = SharedActivityResultText;
     }
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Numerics;
 
 namespace ValteTor.Core;
 
@@ -132,6 +133,85 @@ public sealed partial class Simulation
         if (input.RocketTravelConfirm)
             LastCraft = "Vlieg zelf naar je doelpijl: W/R gas, A/D sturen, Spatie/Ctrl draaien. S/F remt.";
         EnsureRocketNavigationTarget();
+    }
+
+    /// <summary>
+    /// Steering with nose and throttle works in space and over another body; over Earth below
+    /// the space height the rocket flies straight up and down.
+    /// </summary>
+    public bool RocketSpaceSteeringActive => RocketAlive &&
+        (RocketInSpace || World != null && World.SpaceBodyAt(RocketPos.X, RocketPos.Z) != SpaceBody.Earth);
+
+    /// <summary>
+    /// A touchdown counts only with the nose within about six degrees of straight up.
+    /// </summary>
+    public bool RocketIsUprightForLanding => MathF.Abs(MathF.IEEERemainder(RocketPitch, MathF.Tau)) < 0.1f;
+
+    /// <summary>
+    /// Turns the nose back towards straight up at the steering rate, and returns exactly 0 once it
+    /// gets there.
+    /// </summary>
+    private static float RocketLandingPitch(float pitch, float dt)
+    {
+        float current = MathF.IEEERemainder(pitch, MathF.Tau);
+        float step = 1.3f * dt;
+        return MathF.Abs(current) <= step ? 0f : current - MathF.Sign(current) * step;
+    }
+
+    private void EmitRocketExhaust()
+    {
+        Vector3 axis = RocketThrustDirection;
+        Vector3 nozzle = RocketPos - axis * 0.4f;
+        for (int i = 0; i < 3; i++)
+            Spawn(nozzle + new Vector3((Rnd() - 0.5f) * 0.3f, 0f, (Rnd() - 0.5f) * 0.3f),
+                -axis * (4f + Rnd() * 3f) + new Vector3((Rnd() - 0.5f) * 0.8f, 0f, (Rnd() - 0.5f) * 0.8f),
+                0.5f + Rnd() * 0.3f, 0.14f + Rnd() * 0.08f, i == 0 ? Tile.WoolYellow : i == 1 ? Tile.WoolOrange : Tile.Cloud);
+    }
+
+    /// <summary>
+    /// Gives the chosen destination a marker once: Earth's is where the trip started (or the
+    /// spawn), another body's is the centre of its reserved region.
+    /// </summary>
+    private void EnsureRocketNavigationTarget()
+    {
+        var body = RocketSelectedDestination;
+        if (World == null || _rocketNavigationSites.ContainsKey(body)) return;
+        if (body == SpaceBody.Earth)
+        {
+            _rocketNavigationSites[body] = _rocketEarthReturn ?? SpawnPos;
+            return;
+        }
+        if (!SpaceWorlds.IsDestination(body) || !World.TryReserveSpaceRegion(body, out Vector3 center)) return;
+        _rocketNavigationSites[body] = center;
+    }
+
+    /// <summary>
+    /// The flight readout towards the destination marker: distance and compass bearing over the
+    /// ground, how far the nose is off course, height above the ground and the flight phase.
+    /// </summary>
+    public RocketNavigationState CaptureRocketNavigation()
+    {
+        const float Degrees = 180f / MathF.PI;
+        float altitude = RocketAlive ? VehicleAltitudeAboveGround(1) : 0f;
+        bool landed = RocketAlive && altitude < .002f && RocketVelocity.LengthSquared() < .25f && !RocketFiring;
+        bool hasTarget = _rocketNavigationSites.TryGetValue(RocketSelectedDestination, out Vector3 target);
+        Vector3 to = hasTarget ? target - RocketPos : Vector3.Zero;
+        float distance = new Vector2(to.X, to.Z).Length();
+        float bearing = hasTarget ? (MathF.Atan2(to.X, to.Z) * Degrees + 360f) % 360f : 0f;
+        float heading = (RocketYaw * Degrees % 360f + 360f) % 360f;
+        float headingError = hasTarget ? MathF.IEEERemainder(bearing - heading, 360f) : 0f;
+        // Far from the marker the nose should lie level towards it; close by, straight up to land.
+        float wantedPitch = hasTarget && distance > 80f ? MathF.PI / 2f : 0f;
+        float pitchError = (wantedPitch - MathF.IEEERemainder(RocketPitch, MathF.Tau)) * Degrees;
+        float alignment = hasTarget && to.LengthSquared() > 0.0001f
+            ? MathF.Acos(Math.Clamp(Vector3.Dot(Vector3.Normalize(to), RocketThrustDirection), -1f, 1f)) * Degrees
+            : 0f;
+        string phase = landed ? "Geland · " + SpaceWorlds.Name(CurrentSpaceBodyForLocal(1))
+            : !RocketSpaceSteeringActive ? "Opstijgen · gas geven tot 420 m"
+            : altitude < 80f ? "Landen · rechtop en rustig omlaag"
+            : "Ruimtevlucht · vlieg naar de marker";
+        return new RocketNavigationState(hasTarget, target, distance, bearing, headingError, pitchError, alignment,
+            altitude, RocketVelocity.Y, landed, phase);
     }
 
     public string RocketTravelHint(int local)

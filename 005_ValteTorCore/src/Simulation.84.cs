@@ -456,7 +456,7 @@ public sealed partial class Simulation
     {
         // Other viewers, or a player who can see their own figure, get the world-space carry
         // frame. Only slot 1 in first person gets the scaled view held in front of the camera.
-        if (viewerSlot != 1 || SeesOwnFigure())
+        if (viewerSlot != 1 || SeesOwnFigure(viewerSlot))
             return StoryMissionCarryFrame();
         var t = Camera.Eye + Camera.Forward * 1f + Camera.Right * StoryMissionBatteryBase - Vector3.UnitY * 0.32f;
         return Matrix4x4.CreateScale(0.68f) * Matrix4x4.CreateRotationY(Camera.Yaw) * Matrix4x4.CreateTranslation(t);

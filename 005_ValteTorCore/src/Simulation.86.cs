@@ -473,6 +473,45 @@ public sealed partial class Simulation
         }
     }
 
+    /// <summary>
+    /// Keeps some swimming animals in the water around a point: open water surfaces within
+    /// WaterWildlifeRadius are collected in a widening spiral, and swimmers are added at them until
+    /// NearbyWaterWildlifeLimit swim nearby or AmbientWaterWildlifeLimit swim in the whole world.
+    /// </summary>
+    public void EnsureWaterWildlifeNear(Vector3 center)
+    {
+        _waterWildlifeRetry = 2f;
+        if (World == null || World.CustomLandscape || LanClientActive || !EditionRules.AllowOrdinaryAnimals) return;
+        if (World.SpaceBodyAt(center.X, center.Z) != SpaceBody.Earth || Models.Swimmers.Count == 0) return;
+        int near = 0, total = 0;
+        foreach (var e in Entities)
+        {
+            if (e?.Model?.Behavior != Behavior.Swim) continue;
+            total++;
+            float dx = e.Pos.X - center.X, dz = e.Pos.Z - center.Z;
+            if (dx * dx + dz * dz <= WaterWildlifeRadius * WaterWildlifeRadius) near++;
+        }
+        if (near >= NearbyWaterWildlifeLimit || total >= AmbientWaterWildlifeLimit) return;
+        _waterWildlifeSites.Clear();
+        for (int i = 0; i < 96 && _waterWildlifeSites.Count < 24; i++)
+        {
+            // A golden-angle spiral from 6 out to the radius spreads the probes evenly.
+            float angle = i * 2.39996323f, radius = 6f + (WaterWildlifeRadius - 6f) * i / 96f;
+            AddWaterWildlifeSite((int)MathF.Floor(center.X + MathF.Cos(angle) * radius), (int)MathF.Floor(center.Z + MathF.Sin(angle) * radius));
+        }
+        for (int i = 0; i < _waterWildlifeSites.Count && near < NearbyWaterWildlifeLimit && total < AmbientWaterWildlifeLimit; i++)
+        {
+            var (x, z, surface) = _waterWildlifeSites[i];
+            var model = Models.Swimmers[(int)((uint)(x * 73856093 ^ z * 19349663) % (uint)Models.Swimmers.Count)];
+            var animal = new Entity(new Vector3(x + 0.5f, surface + 0.72f, z + 0.5f), model, _rng + x * 31 + z);
+            animal.Pos.Y = animal.SwimYForSurface(World, x, z, surface);
+            if (!SwimmingAnimalSiteIsClear(animal, animal.Pos, surface)) continue;
+            Entities.Add(animal);
+            near++;
+            total++;
+        }
+    }
+
     private bool AddWaterWildlifeSite(int x, int z)
     {
         // x>>4 is the 16-wide chunk column. Sites in chunks that are not loaded are skipped.
@@ -514,6 +553,58 @@ public sealed partial class Simulation
     }
 
     public static bool IsKnownWorldAttractionId(string id) => AttractionDefinitions.Any(d => d.Item1 == id);
+
+    /// <summary>
+    /// Built attraction shapes by id and quarter turn, and the buffer a shape is built into.
+    /// </summary>
+    static readonly Dictionary<(string, int), AttractionShape> AttractionShapes = new();
+    static Dictionary<(int x, int y, int z), BlockType> AttractionShapeWork = new();
+
+    /// <summary>
+    /// Every world attraction: its id, the structure that builds it, its name, and the offset from
+    /// the spawn where a classic world looks for room first. Brick and friends attractions take the
+    /// offset of their lot in the brick city plan.
+    /// </summary>
+    static readonly (string id, string pattern, string name, int x, int z)[] AttractionDefinitions = BuildAttractionDefinitions();
+
+    static (string id, string pattern, string name, int x, int z)[] BuildAttractionDefinitions()
+    {
+        var definitions = new List<(string id, string pattern, string name, int x, int z)>
+        {
+            ("eiffel", "Eiffeltoren", "Eiffeltoren", 60, -40),
+            ("ski", "Skigebied", "Skigebied", -80, 60),
+            ("park", "Pretpark", "Pretpark", 90, 70),
+            ("pool", "Avonturenzwembad", "Avonturenzwembad", -60, -70),
+            ("station", "Avonturenstation", "Avonturenstation", 0, 0),
+            ("picnic", "Picknickpark", "Picknickpark", 30, 90),
+            ("lighthouse", "Ronde vuurtoren", "Ronde vuurtoren", -110, -20),
+            ("observatory", "Sterrenkoepel", "Sterrenkoepel", 120, -10),
+            ("pavilion", "Achthoekig paviljoen", "Achthoekig paviljoen", -30, 110),
+            ("mushroom", "Paddenstoelenhuis", "Paddenstoelenhuis", 40, -100),
+            ("archhall", "Booghal", "Booghal", -120, 100),
+            ("workshop", "L-vormige werkplaats", "L-vormige werkplaats", 110, -90),
+        };
+        (string Id, string Name)[] brick =
+        [
+            ("brickhome", "LEGO Home Alone-speelhuis"), ("brickpark", "LEGO Pretpark"), ("brickice", "LEGO Schaatswereld"),
+            ("brickairport", "LEGO Luchthaven"), ("brickfire", "LEGO Brandweerkazerne"), ("brickpolice", "LEGO Politiebureau"),
+            ("bricktrain", "LEGO Treinstation"), ("brickspace", "LEGO Ruimtebasis"), ("brickheli", "LEGO Helikopterhaven"),
+            ("brickski", "LEGO Skihelling"), ("brickrace", "LEGO Race- en botsautopark"), ("brickshops", "LEGO Winkelstraat"),
+            ("brickdisco", "LEGO Feestdisco"), ("brickbowling", "LEGO Bowlingbaan"), ("brickarchery", "LEGO Boogschietpark"),
+        ];
+        foreach (var (id, name) in brick)
+        {
+            var lot = BrickCityPlan.Lots.FirstOrDefault(l => l.Id == id);
+            definitions.Add((id, name, name, lot.X, lot.Z));
+        }
+        foreach (var set in BrickWorldSets.All)
+        {
+            if (!set.Id.StartsWith("friends", StringComparison.Ordinal)) continue;
+            var lot = BrickCityPlan.Lots.FirstOrDefault(l => l.Id == set.Id);
+            definitions.Add((set.Id, set.Name, set.Name, lot.X, lot.Z));
+        }
+        return definitions.ToArray();
+    }
 
     /// <summary>
     /// Custom landscapes never have attractions. The id prefix decides the edition: "friends"

@@ -44,7 +44,7 @@ public sealed partial class Simulation
         if (MathF.Abs(d) > MathF.Abs(a.displacement)) a.displacement = d;
     }
     private Vector3 SlopePoint(float x, float y, float z, ref SlopeScope a) { Vector3 b = BrickPartPlacement.Rotate(new Vector3(x, y, z), a.slope.QuarterTurns); return b + new Vector3(a.slope.X, a.slope.BaseY, a.slope.Z); }
-    private static Vector3 ParkPoint(float x, float z, ref ParkScope a) { return new(a.park.X + 0.5f, a.park.BaseY + 1.1f, a.park.Z + 0.5f) + BrickPartPlacement.Rotate(new Vector3(x, 0f, z), a.park.QuarterTurns); }
+    private static Vector3 ParkPoint(float x, float z, ref ParkScope a) { return new Vector3(a.park.X + 0.5f, a.park.BaseY + 1.1f, a.park.Z + 0.5f) + BrickPartPlacement.Rotate(new Vector3(x, 0f, z), a.park.QuarterTurns); }
     private void AddAmbientRoute(string key, AmbientLifeKind kind, Vector3 a, Vector3 b, float offset, AmbientLifeActivity stopA, AmbientLifeActivity stopB, [Optional, DefaultParameterValue(0f)] float facing, ref SlopeScope c)
     {
         // The cap on routes is 64 in the Parts edition and 32 otherwise; further routes are
@@ -58,7 +58,7 @@ public sealed partial class Simulation
         float phase = offset + (seed & 1023u) / 1024f * 23f;
         // Colours cycle through five wools by insertion order, so routes six apart in the list
         // share a colour.
-        Tile colour = _ambientLifeRoutes.Count % 5 switch { 0 => Tile.WoolRed, 1 => Tile.WoolBlue, 2 => Tile.WoolGreen, 3 => Tile.WoolPurple, _ => Tile.WoolYellow };
+        Tile colour = (_ambientLifeRoutes.Count % 5) switch { 0 => Tile.WoolRed, 1 => Tile.WoolBlue, 2 => Tile.WoolGreen, 3 => Tile.WoolPurple, _ => Tile.WoolYellow };
         _ambientLifeRoutes.Add(new AmbientLifeRoute(key, kind, a, b, phase, stopA, stopB, colour, facing));
     }
     private readonly record struct AmbientGroundRoute(long Revision, BrickPartWorld Parts, long PartRevision, AmbientLifeRoute Route, bool Clear);
@@ -100,9 +100,10 @@ public sealed partial class Simulation
     /// float error, from rounding up into the next layer.
     /// </summary>
     private static int PaintLayer(float y, ref PaintScope a) { return (int)MathF.Ceiling((y - a.offset) / 0.2f - .02f); }
+    private void CityDebugStreet(CityLandscape land, float left, float along) { var edit = new LandEditScope { land = land, left = left }; PaveCrossRoad(along, ref edit); }
     private void PaveCrossRoad(float along, ref LandEditScope a) { var b = a.land.BeginEdit(); b.Road(a.left, along, a.left + 640, along, 6, CityGround.Asphalt); World.ApplyLandscape(b.DirtyRegions); b.Commit(); }
     private void PlacePropAlong(float s, int side, CityPropKind kind, float from, float nudge, ref PropStrokeScope a) { var p = a.stroke.Point(s); var t = a.stroke.Tangent(s); var at = p + new Vector2(-t.Y, t.X) * (side * from); CityProp c = CityPropAt(at.X - nudge, at.Y - nudge, kind, 1, 0); if (CityPropBlocked(in c) == null && a.scenery.TryAdd(c, out CityProp r, out _)) a.added.Add(r); else a.left++; }
-    private bool RoadExists(CityRoad r) { return World.Roads.Roads.Contains(r); } private CityRoad[] SameShapeRoads(CityRoad row) { return World.Roads.Roads.Where(road => RoadBuildSameShape(row, road)).ToArray(); } private CityRoad RenumberRoad(CityRoad r, int i) { var c = r; c.Id = World.Roads.NextRoadId + i; return c; } private bool RoadRecordInvalid(CityRoad r) { return !RoadEditRecordValid(r); } private bool IsStarterProp(CityProp p) { return _dressingStarterProps.TryGetValue(p.Id, out CityProp r) && r == p; } private bool PropRemoved(CityProp q) { return !World.Scenery.TryGet(q.Id, out _); }
+    private bool RoadExists(CityRoad r) { return World.Roads.Roads.Contains(r); } private CityRoad[] SameShapeRoads(CityRoad row) { return World.Roads.Roads.Where(road => RoadBuildSameShape(row, road)).ToArray(); } private CityRoad RenumberRoad(CityRoad r, int i) { return r with { Id = World.Roads.NextRoadId + i }; } private bool RoadRecordInvalid(CityRoad r) { return !RoadEditRecordValid(r); } private bool IsStarterProp(CityProp p) { return _dressingStarterProps.TryGetValue(p.Id, out CityProp r) && r == p; } private bool PropRemoved(CityProp q) { return !World.Scenery.TryGet(q.Id, out _); }
     internal static CityRoad CountryCurve(Vector2 a, Vector2 b, Vector2 bend) { return new CityRoad(0, CityRoadKind.Country, CityRoadShape.Curve, CityStud(a.X), CityStud(a.Y), CityStud(b.X), CityStud(b.Y), CityStud(bend.X), CityStud(bend.Y), false); }
     internal static CityRoad CountryLine(Vector2 a, Vector2 b) { return new CityRoad(0, CityRoadKind.Country, CityRoadShape.Line, CityStud(a.X), CityStud(a.Y), CityStud(b.X), CityStud(b.Y), 0, 0, false); }
     internal static bool SameRoadEnds(CityRoad a, CityRoad b) { return a.Kind == b.Kind && a.Shape == b.Shape && (a.X0 == b.X0 && a.Z0 == b.Z0 && a.X1 == b.X1 && a.Z1 == b.Z1 || a.X0 == b.X1 && a.Z0 == b.Z1 && a.X1 == b.X0 && a.Z1 == b.Z0); }
@@ -113,7 +114,7 @@ public sealed partial class Simulation
         if (!a.charted) return true;
         // The parked hull is lengthened to a MaxZ of 64.25 before the fit test, so space is kept
         // well ahead of the plane.
-        FlyingHull hull = AirplaneParkedHull; hull.MaxZ = 64.25f;
+        FlyingHull hull = AirplaneParkedHull with { MaxZ = 64.25f };
         return SurfaceChartVehicleFits(a.chart, new Vector3(x + 0.5f, 0f, z + 0.5f), heading, hull, false);
     }
     internal static CityBuildingSwapReport BuildingSwapFailure(string reason) { return new CityBuildingSwapReport(false, false, false, reason, 0); }
@@ -194,6 +195,8 @@ public sealed partial class Simulation
     }
     private bool PartEditGone(BrickPartEdit e) { return !e.Part.HasValue && !World.PartWorld.TryGet(e.Id, out _); } private bool SeatNotReceived(NetSeatState s) { return !_receivedSeats.Contains(s); }
     internal static bool TryParseWhole(string text, out int number) { return int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out number); }
+    internal static bool TryParseInt(string text, out int number) => TryParseWhole(text, out number);
+    internal static bool TryParseVector3(string value, out Vector3 p) => TryParseVector(value, out p);
     internal static RealTownSetTarget RealTownSetFailure(string reason, Vector3 point = default, int q = 0) { return new RealTownSetTarget(false, point, reason, q, point, point); }
     private static float FlatDistanceFromFeet(Vector3 at, ref FeetScope a) { return Vector2.Distance(new Vector2(a.feet.X, a.feet.Z), new Vector2(at.X, at.Z)); }
     private static bool PartHitsBox(string id, Vector3 at, [Optional, DefaultParameterValue(false)] bool turned, ref BoxScope a, ref PartFrame b)
@@ -202,5 +205,30 @@ public sealed partial class Simulation
         // A turned part swaps its width and depth axes by a quarter turn, with right becoming
         // forward and forward becoming minus right.
         return CoasterBoxOverlaps(a.min, a.max, b.position + b.right * at.X + b.up * (at.Y + h.Y) + b.forward * at.Z, h, turned ? b.forward : b.right, b.up, turned ? -b.right : b.forward);
+    }
+    private static bool ThemeParkRidePartOverlaps(string id, Vector3 at, bool turned, Vector3 min, Vector3 max, Vector3 position, Vector3 forward, Vector3 right, Vector3 up)
+    {
+        var box = new BoxScope { min = min, max = max };
+        var frame = new PartFrame { position = position, right = right, up = up, forward = forward };
+        return PartHitsBox(id, at, turned, ref box, ref frame);
+    }
+    private static bool PlayerOccupiesBlock(Vector3 feet, float height, BlockType block, int x, int y, int z)
+    {
+        var bite = new BiteScope { before = block, x = x, y = y, z = z };
+        return OverlapsBite(feet, height, ref bite);
+    }
+    /// <summary>
+    /// The target nearest to the player, or null when there is none.
+    /// </summary>
+    private static Vector3? ArrowTarget(Vector3 from, IReadOnlyList<Vector3> targets)
+    {
+        Vector3? best = null;
+        float bestDistance = float.MaxValue;
+        foreach (Vector3 target in targets)
+        {
+            float distance = Vector3.DistanceSquared(from, target);
+            if (distance < bestDistance) { bestDistance = distance; best = target; }
+        }
+        return best;
     }
 }

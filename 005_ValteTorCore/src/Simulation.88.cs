@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
 using System.Numerics;
-using ValteTor.Core.BrickParts;
-using ValteTor.Core.BrickModels;
 
 namespace ValteTor.Core;
 
@@ -16,7 +14,7 @@ public sealed partial class Simulation
         /// <summary>
         /// This is a size estimate for the history: a fixed 64 plus 8 per packed entry.
         /// </summary>
-        public override long Bytes => 64 + cxs.Length * 8;
+        public override long Bytes => 64 + _removed.Length * 8;
         public override bool Undo(Simulation sim, out string error)
         {
             // The blocker reason is read before the restore is tried, so a failed restore can
@@ -31,7 +29,7 @@ public sealed partial class Simulation
             sim.World.TryGetPlacedTownSet(_set.Building, out _set);
             // Each entry packs two numbers: the high bits hold the first argument and the low 24
             // bits the second. For example, (5 << 24) | 300 gives 5 and 300.
-            foreach (var c in cxs)
+            foreach (var c in _removed)
                 sim.World.RemoveRealTownPart((int)(c >> 24), (int)(c & 0xFFFFFF));
             return true;
         }

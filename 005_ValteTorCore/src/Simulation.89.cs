@@ -423,44 +423,44 @@ public sealed partial class Simulation
         public override bool Undo(Simulation sim, out string error)
         {
             error = "Deze aanvulling hoort bij een andere wereld.";
-            if ((object)sim.World != (object)this.cyu)
+            if ((object)sim.World != (object)this._world)
                 return false;
-            if (!this.Matches(this.cyv.After))
+            if (!this.Matches(this._terrain.After))
             {
                 error = "Het aangevulde terrein is intussen gewijzigd.";
                 return false;
             }
-            foreach (World.PlacedTownSet building in this.cyx)
+            foreach (World.PlacedTownSet building in this._sets)
             {
                 World.PlacedTownSet currentSet;
-                // With cza set, a building that has the same model, position and turns but was
+                // With _protectBuildings set, a building that has the same model, position and turns but was
                 // removed and placed again counts as different; the generation recorded at redo
                 // must still match.
-                if (!this.cyu.TryGetPlacedTownSet(building.Building, out currentSet) || currentSet.Model != building.Model || currentSet.Position != building.Position || currentSet.QuarterTurns != building.QuarterTurns || this.cza && !this.cyu.PlacedTownSetSameIdentity(currentSet.Generation, this.setGenerations[building.Building]))
+                if (!this._world.TryGetPlacedTownSet(building.Building, out currentSet) || currentSet.Model != building.Model || currentSet.Position != building.Position || currentSet.QuarterTurns != building.QuarterTurns || this._protectBuildings && !this._world.PlacedTownSetSameIdentity(currentSet.Generation, this.setGenerations[building.Building]))
                 {
                     error = "Een toegevoegd gebouw is intussen gewijzigd.";
                     return false;
                 }
             }
-            foreach (CityProp cityProp1 in this.cyw)
+            foreach (CityProp cityProp1 in this._props)
             {
                 CityProp cityProp2;
-                if (!this.cyu.Scenery.TryGet(cityProp1.Id, out cityProp2) || cityProp2 != cityProp1)
+                if (!this._world.Scenery.TryGet(cityProp1.Id, out cityProp2) || cityProp2 != cityProp1)
                 {
                     error = "Een toegevoegd groenobject is intussen gewijzigd.";
                     return false;
                 }
             }
-            HashSet<(int, int)> hashSet1 = sim.DressingAuthoredRegions(this.cyu.PartWorld.CaptureSave().Edits);
-            HashSet<int> hashSet2 = Enumerable.ToHashSet<int>(Enumerable.Select<CityProp, int>((IEnumerable<CityProp>)this.cyw, (Func<CityProp, int>)(p => p.Id)));
-            if (this.cza)
+            HashSet<(int, int)> hashSet1 = sim.DressingAuthoredRegions(this._world.PartWorld.CaptureSave().Edits);
+            HashSet<int> hashSet2 = Enumerable.ToHashSet<int>(Enumerable.Select<CityProp, int>((IEnumerable<CityProp>)this._props, (Func<CityProp, int>)(p => p.Id)));
+            if (this._protectBuildings)
             {
-                foreach (World.PlacedTownSet building in this.cyx)
+                foreach (World.PlacedTownSet building in this._sets)
                 {
                     // A removed real town part whose key, shifted right by FigureCarFreeSpotReach,
                     // equals this building means the player has taken parts off it. Undo refuses
                     // so it does not delete a building that was changed.
-                    if (Enumerable.Any<long>((IEnumerable<long>)this.cyu.RemovedRealTownParts, (Func<long, bool>)(key => key >> FigureCarFreeSpotReach == building.Building)))
+                    if (Enumerable.Any<long>((IEnumerable<long>)this._world.RemovedRealTownParts, (Func<long, bool>)(key => key >> FigureCarFreeSpotReach == building.Building)))
                     {
                         error = "Een toegevoegd gebouw is intussen verbouwd.";
                         return false;
@@ -477,23 +477,23 @@ public sealed partial class Simulation
             // Original neighbours come first and each swapped tree's After value then overwrites
             // its own entry, giving the neighbourhood as it stands now for the replacement checks.
             Dictionary<int, CityProp> dictionary = new Dictionary<int, CityProp>();
-            foreach (Simulation.DressingStreetSwap streetSwap in this.cyy)
+            foreach (Simulation.DressingStreetSwap streetSwap in this._replaced)
             {
                 foreach (CityProp originalNeighbour in streetSwap.OriginalNeighbours)
                     dictionary[originalNeighbour.Id] = originalNeighbour;
             }
-            foreach (Simulation.DressingStreetSwap streetSwap in this.cyy)
+            foreach (Simulation.DressingStreetSwap streetSwap in this._replaced)
             {
                 CityProp cityProp;
-                if (!this.cyu.Scenery.TryGet(streetSwap.After.Id, out cityProp) || cityProp != streetSwap.After)
+                if (!this._world.Scenery.TryGet(streetSwap.After.Id, out cityProp) || cityProp != streetSwap.After)
                 {
                     error = "Een aangepaste straatboom is intussen gewijzigd.";
                     return false;
                 }
                 dictionary[streetSwap.After.Id] = streetSwap.After;
             }
-            Dictionary<(int, int), List<BrickPartPlacement>> dictionary1 = sim.DressingStreetRemovedParts(this.cyw);
-            foreach (Simulation.DressingStreetSwap streetSwap in this.cyy)
+            Dictionary<(int, int), List<BrickPartPlacement>> dictionary1 = sim.DressingStreetRemovedParts(this._props);
+            foreach (Simulation.DressingStreetSwap streetSwap in this._replaced)
             {
                 string blocked = sim.DressingStreetReplacementBlocked(streetSwap.After, streetSwap.Before, streetSwap.Road, hashSet1, true, hashSet2, dictionary, dictionary1, (Dictionary<int, CityProp>)null);
                 if (blocked != null)
@@ -504,7 +504,7 @@ public sealed partial class Simulation
             }
             // The swaps are checked together as one batch because per-swap checks alone can pass
             // while the total does not fit.
-            string str = sim.DressingStreetBatchCapacity(Enumerable.Select<Simulation.DressingStreetSwap, CityProp>((IEnumerable<Simulation.DressingStreetSwap>)this.cyy, (Func<Simulation.DressingStreetSwap, CityProp>)(p => p.After)), Enumerable.Select<Simulation.DressingStreetSwap, CityProp>((IEnumerable<Simulation.DressingStreetSwap>)this.cyy, (Func<Simulation.DressingStreetSwap, CityProp>)(p => p.Before)), dictionary1);
+            string str = sim.DressingStreetBatchCapacity(Enumerable.Select<Simulation.DressingStreetSwap, CityProp>((IEnumerable<Simulation.DressingStreetSwap>)this._replaced, (Func<Simulation.DressingStreetSwap, CityProp>)(p => p.After)), Enumerable.Select<Simulation.DressingStreetSwap, CityProp>((IEnumerable<Simulation.DressingStreetSwap>)this._replaced, (Func<Simulation.DressingStreetSwap, CityProp>)(p => p.Before)), dictionary1);
             if (str != null)
             {
                 error = str;
@@ -512,20 +512,20 @@ public sealed partial class Simulation
             }
             // Every check runs before the first removal. From here only ReplaceExpected can fail,
             // and it returns without rolling back the buildings and props already removed.
-            foreach (World.PlacedTownSet building in this.cyx)
-                this.cyu.RemovePlacedTownSet(building.Building);
-            foreach (CityProp cityProp in this.cyw)
-                this.cyu.Scenery.Remove(cityProp.Id);
-            foreach (Simulation.DressingStreetSwap streetSwap in this.cyy)
+            foreach (World.PlacedTownSet building in this._sets)
+                this._world.RemovePlacedTownSet(building.Building);
+            foreach (CityProp cityProp in this._props)
+                this._world.Scenery.Remove(cityProp.Id);
+            foreach (Simulation.DressingStreetSwap streetSwap in this._replaced)
             {
-                CityScenery scenery = this.cyu.Scenery;
+                CityScenery scenery = this._world.Scenery;
                 CityProp after = streetSwap.After;
                 CityProp before = streetSwap.Before;
                 if (!scenery.ReplaceExpected(in after, in before, out error))
                     return false;
             }
-            this.cyu.UndoLandscape(this.cyv);
-            this.cyz.Active = false;
+            this._world.UndoLandscape(this._terrain);
+            this._stamp.Active = false;
             error = "Kustaanvulling ongedaan gemaakt.";
             return true;
         }
@@ -533,16 +533,16 @@ public sealed partial class Simulation
         public override bool Redo(Simulation sim, out string error)
         {
             error = "Deze aanvulling hoort bij een andere wereld.";
-            if ((object)sim.World != (object)this.cyu)
+            if ((object)sim.World != (object)this._world)
                 return false;
-            if (!this.Matches(this.cyv.Before))
+            if (!this.Matches(this._terrain.Before))
             {
                 error = "Het terrein is intussen gewijzigd.";
                 return false;
             }
-            HashSet<(int, int)> hashSet = sim.DressingAuthoredRegions(this.cyu.PartWorld.CaptureSave().Edits);
+            HashSet<(int, int)> hashSet = sim.DressingAuthoredRegions(this._world.PartWorld.CaptureSave().Edits);
             // Regions the player has edited since are refused before any terrain is reapplied.
-            foreach ((int RegionX, int RegionZ) region in this.cyv.Regions)
+            foreach ((int RegionX, int RegionZ) region in this._terrain.Regions)
             {
                 string blocked = sim.DressingTerrainRegionBlocked(region.RegionX, region.RegionZ, hashSet);
                 if (blocked != null)
@@ -551,7 +551,7 @@ public sealed partial class Simulation
                     return false;
                 }
             }
-            this.cyu.RedoLandscape(this.cyv);
+            this._world.RedoLandscape(this._terrain);
             List<CityProp> addedProps = new List<CityProp>();
             List<World.PlacedTownSet> addedSets = new List<World.PlacedTownSet>();
             List<Simulation.DressingStreetSwap> appliedReplacements = new List<Simulation.DressingStreetSwap>();
@@ -562,29 +562,29 @@ public sealed partial class Simulation
             void Rollback()
             {
                 foreach (World.PlacedTownSet placedTownSet in addedSets)
-                    this.cyu.RemovePlacedTownSet(placedTownSet.Building);
+                    this._world.RemovePlacedTownSet(placedTownSet.Building);
                 foreach (CityProp cityProp in addedProps)
-                    this.cyu.Scenery.Remove(cityProp.Id);
+                    this._world.Scenery.Remove(cityProp.Id);
                 foreach (Simulation.DressingStreetSwap streetSwap in Enumerable.Reverse<Simulation.DressingStreetSwap>(Enumerable.AsEnumerable<Simulation.DressingStreetSwap>((IEnumerable<Simulation.DressingStreetSwap>)appliedReplacements)))
                 {
-                    CityScenery scenery = this.cyu.Scenery;
+                    CityScenery scenery = this._world.Scenery;
                     string ignored;
                     CityProp after = streetSwap.After;
                     CityProp before = streetSwap.Before;
                     scenery.ReplaceExpected(in after, in before, out ignored);
                 }
-                this.cyu.UndoLandscape(this.cyv);
+                this._world.UndoLandscape(this._terrain);
             }
 
             Dictionary<int, CityProp> replacements = new Dictionary<int, CityProp>();
-            foreach (Simulation.DressingStreetSwap streetSwap in this.cyy)
+            foreach (Simulation.DressingStreetSwap streetSwap in this._replaced)
             {
                 // Trees replaced earlier in this batch are passed in, so later swaps are checked
                 // against the new trees and not the old ones.
                 error = sim.DressingStreetReplacementBlocked(streetSwap.Before, streetSwap.After, streetSwap.Road, hashSet, false, (HashSet<int>)null, (Dictionary<int, CityProp>)null, (Dictionary<(int, int), List<BrickPartPlacement>>)null, replacements);
                 CityProp before = streetSwap.Before;
                 CityProp after = streetSwap.After;
-                if (error != null || !this.cyu.Scenery.ReplaceExpected(in before, in after, out error))
+                if (error != null || !this._world.Scenery.ReplaceExpected(in before, in after, out error))
                 {
                     Rollback();
                     return false;
@@ -592,16 +592,16 @@ public sealed partial class Simulation
                 appliedReplacements.Add(streetSwap);
                 replacements[streetSwap.After.Id] = streetSwap.After;
             }
-            // Without cza the props are placed before the buildings. With cza they are placed
+            // Without _protectBuildings the props are placed before the buildings. With _protectBuildings they are placed
             // after the buildings, from the loop below, so the buildings are already in place when
             // the props are checked.
-            if (!this.cza)
+            if (!this._protectBuildings)
             {
-                foreach (CityProp cityProp1 in this.cyw)
+                foreach (CityProp cityProp1 in this._props)
                 {
                     error = this.Blocked(sim, cityProp1, hashSet);
                     CityProp cityProp2;
-                    if (error != null || !this.cyu.Scenery.TryAdd(cityProp1, out cityProp2, out error))
+                    if (error != null || !this._world.Scenery.TryAdd(cityProp1, out cityProp2, out error))
                     {
                         Rollback();
                         return false;
@@ -609,7 +609,7 @@ public sealed partial class Simulation
                     addedProps.Add(cityProp2);
                 }
             }
-            foreach (World.PlacedTownSet building in this.cyx)
+            foreach (World.PlacedTownSet building in this._sets)
             {
                 Vector3 min;
                 Vector3 max;
@@ -619,9 +619,9 @@ public sealed partial class Simulation
                     Rollback();
                     return false;
                 }
-                // With cza the blocking box grows by 0.5 on X and Z; for min (10, 5, 10) it checks
+                // With _protectBuildings the blocking box grows by 0.5 on X and Z; for min (10, 5, 10) it checks
                 // from (9.5, 5, 9.5).
-                error = sim.DressingObjectsBlocked(this.cza ? min - new Vector3(0.5f, 0f, 0.5f) : min, this.cza ? max + new Vector3(0.5f, 0f, 0.5f) : max, this.cza ? 1 : 0, true);
+                error = sim.DressingObjectsBlocked(this._protectBuildings ? min - new Vector3(0.5f, 0f, 0.5f) : min, this._protectBuildings ? max + new Vector3(0.5f, 0f, 0.5f) : max, this._protectBuildings ? 1 : 0, true);
                 if (error == null && Simulation.DressingHasAuthoredRegion(min, max, hashSet))
                     error = "Hier staan onderdelen van de speler.";
                 // Cells are sampled every 2 units over the footprint. Each must be dry, and its
@@ -631,12 +631,12 @@ public sealed partial class Simulation
                 {
                     for (int cx = (int)MathF.Floor(min.X); error == null && cx <= MathF.Ceiling(max.X); cx += 2)
                     {
-                        CityCell cell = this.cyu.Landscape.Cell(cx, cz);
+                        CityCell cell = this._world.Landscape.Cell(cx, cz);
                         if (cell.Water > cell.Height || Math.Abs(cell.Height + 1 - min.Y) > 0.01f)
                             error = "Het monument heeft hier geen vlakke droge ondersteuning meer.";
                     }
                 }
-                if (error != null || !this.cyu.RestorePlacedTownSet(building, this.cza, false))
+                if (error != null || !this._world.RestorePlacedTownSet(building, this._protectBuildings, false))
                 {
                     if (error == null)
                         error = "Het monument past hier niet meer.";
@@ -647,16 +647,16 @@ public sealed partial class Simulation
                 World.PlacedTownSet outSet;
                 // The generation is stored after placement so a later undo can detect a building
                 // that was replaced with an identical one.
-                if (this.cyu.TryGetPlacedTownSet(building.Building, out outSet))
+                if (this._world.TryGetPlacedTownSet(building.Building, out outSet))
                     this.setGenerations[building.Building] = outSet.Generation;
             }
-            if (this.cza)
+            if (this._protectBuildings)
             {
-                foreach (CityProp cityProp1 in this.cyw)
+                foreach (CityProp cityProp1 in this._props)
                 {
                     error = this.Blocked(sim, cityProp1, hashSet);
                     CityProp cityProp2;
-                    if (error != null || !this.cyu.Scenery.TryAdd(cityProp1, out cityProp2, out error))
+                    if (error != null || !this._world.Scenery.TryAdd(cityProp1, out cityProp2, out error))
                     {
                         Rollback();
                         return false;
@@ -664,7 +664,7 @@ public sealed partial class Simulation
                     addedProps.Add(cityProp2);
                 }
             }
-            this.cyz.Active = true;
+            this._stamp.Active = true;
             error = "Kustaanvulling opnieuw toegepast.";
             return true;
         }
@@ -672,9 +672,9 @@ public sealed partial class Simulation
         private bool Matches(CityCell[][] expected)
         {
             int index = 0;
-            foreach ((int RegionX, int RegionZ) region in this.cyv.Regions)
+            foreach ((int RegionX, int RegionZ) region in this._terrain.Regions)
             {
-                CityCell[] cityCellArray = this.cyu.Landscape.RegionOf(region.RegionX, region.RegionZ);
+                CityCell[] cityCellArray = this._world.Landscape.RegionOf(region.RegionX, region.RegionZ);
                 CityCell[] cityCellArray1 = expected[index++];
                 if (cityCellArray == null ? cityCellArray1 != null : cityCellArray1 == null || !cityCellArray.AsSpan().SequenceEqual((ReadOnlySpan<CityCell>)cityCellArray1))
                     return false;

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using ValteTor.Core.Network;
 
 namespace ValteTor.Core;
 
@@ -1194,8 +1193,8 @@ public sealed partial class Simulation
                         }
                     }
                 }
-                else if (view.Kind is CircuitDeviceKind.Blower
-                         or CircuitDeviceKind.SandCannon
+                else if (view.Kind is CircuitDeviceKind.BombLauncher
+                         or CircuitDeviceKind.RocketPad
                          or CircuitDeviceKind.FireworkLauncher)
                 {
                     UpdateDeviceLaunch(state, rising, simulate, dt);

@@ -28,6 +28,8 @@ public sealed partial class Simulation
         public Action<Simulation> Setup;
         public bool Latched;
         public bool AbsoluteProgress;
+        /// <summary>Whether the quest is finished; the same as Done.</summary>
+        public bool Completed => Done;
     }
 
     public readonly struct QuestCatalogEntry
@@ -49,6 +51,21 @@ public sealed partial class Simulation
             Hint = hint;
         }
     }
+    /// <summary>
+    /// The album treasures. Each is placed per world from the seed and its index, in the kind of
+    /// spot it names.
+    /// </summary>
+    public static readonly TreasureDef[] Treasures =
+    [
+        new("kroon", "Gouden kroon", "👑", TreasureSpot.Peak, "Klim naar de hoogste top in de buurt."),
+        new("schelp", "Parelschelp", "🐚", TreasureSpot.Seabed, "Duik naar de bodem van de zee."),
+        new("gouden-ei", "Gouden ei", "🥚", TreasureSpot.Tree, "Kijk hoog in een boom, in een nestje."),
+        new("munt", "Oude munt", "🪙", TreasureSpot.Buried, "Hij ligt onder de grond: graaf maar!"),
+        new("kompas", "Kompas", "🧭", TreasureSpot.Surface, "Hij ligt ergens op het land, tussen het gras."),
+        new("kristal", "Regenboogkristal", "💎", TreasureSpot.Buried, "Graaf in droog land naar het glinsteren."),
+        new("sleutel", "Zilveren sleutel", "🗝️", TreasureSpot.Surface, "Zoek op open land in de wijde omgeving."),
+        new("sterrensteen", "Sterrensteen", "⭐", TreasureSpot.Peak, "Hoog op een berg vang je de sterren."),
+    ];
     public readonly struct PointOfInterest
     {
         public readonly string Name;
@@ -59,6 +76,10 @@ public sealed partial class Simulation
         /// A remote slot of -1 is the default when none is given.
         /// </summary>
         public PointOfInterest(string name, Vector3 pos, PoiKind kind, int remoteSlot = -1) { Name = name; Pos = pos; Kind = kind; RemoteSlot = remoteSlot; }
+        /// <summary>The shown name; the same as Name.</summary>
+        public string Label => Name;
+        public float X => Pos.X;
+        public float Z => Pos.Z;
     }
     sealed partial class PlacementTransaction : IBlockSink
     {

@@ -199,13 +199,6 @@ public sealed partial class Simulation
         public int Sequence;
     }
 
-    private enum NearbyFruitKind
-    {
-        None,
-        Fruit,
-        Bakery
-    }
-
     private sealed record CakeUndoProof(
         BlockType Cake,
         BlockType Replacement,

@@ -124,7 +124,7 @@ public sealed partial class Simulation
         /// Defaults to the shared AttractionShapeWork dictionary, so every shape that doesn't
         /// assign its own Cells reads and writes the same cells.
         /// </summary>
-        public Dictionary<(int, int, int), BlockType> Cells = AttractionShapeWork;
+        public Dictionary<(int x, int y, int z), BlockType> Cells = AttractionShapeWork;
         /// <summary>
         /// Bounds start inverted so the first Set always replaces them. While nothing has been set,
         /// MinX &gt; MaxX marks the shape as empty.

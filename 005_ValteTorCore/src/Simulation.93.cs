@@ -41,6 +41,8 @@ public sealed partial class Simulation
         Shrug,
         Surprise,
         Boos,
+        Walk,
+        Run,
     }
 
     private enum NearbyFruitKind
@@ -67,6 +69,21 @@ public sealed partial class Simulation
         Ballon,
         Propeller,
         Zwemband,
+        None = Geen,
+        Backpack = Rugzak,
+        Wings = Vleugels,
+        Horns = Hoorntjes,
+        Tail = Staart,
+        Antenna = Antenne,
+        Scarf = Sjaal,
+        Sword = ZwaardOpRug,
+        Balloon = Ballon,
+        SwimRing = Zwemband,
+        Bats = 11,
+        Pon,
+        AviatorGoggles,
+        Crown,
+        SideBags,
     }
 
     /// <summary>
@@ -83,6 +100,22 @@ public sealed partial class Simulation
         Goal,
         Player,
         Nature,
+        Ally,
+        Team,
+        Exit,
+        Landmark,
+        Climb,
+        Skate,
+        HasBoard,
+        BoardFigure,
+        BoardSeat,
+        BoardGame,
+        Play,
+        Visit,
+        Plane,
+        Discover,
+        Coop,
+        Activity,
     }
 
     private enum TownLifeAction

@@ -85,7 +85,7 @@ public sealed partial class Simulation
     int _buildContestLastRewardedRound;
     public const float CakeBiteCooldown = 0.3f;
     float _cakeClock;
-    (int, int, int, BlockType, BlockType, byte)? _currentCakeBite;
+    (int X, int Y, int Z, BlockType Before, BlockType After, byte LocalSlot)? _currentCakeBite;
     int _deviceSettingsHash;
     int _nextCircuitSettingSequence;
     ulong _circuitSettingsFingerprint;
@@ -153,6 +153,10 @@ public sealed partial class Simulation
     const float CityPavingLift = 0.2f;
     const float CityStreetPavement = 1.5f;
     const string CityHillPart = "3031";
+    /// <summary>
+    /// The hill plates under a building take the grass top colour of the land.
+    /// </summary>
+    const int CityHillColour = 28;
     const float CityHillCourse = 0.2f;
     const int CityHillMostCourses = 60;
     const float CityFootingMost = 3f;
@@ -831,6 +835,9 @@ public sealed partial class Simulation
 
     public int WelcomePage;
 
+    /// <summary>The welcome screen page play resumes on; the same value as WelcomePage.</summary>
+    public int WelcomeResumePage { get => WelcomePage; set => WelcomePage = value; }
+
     public int StoryStage;
     public int StoryTransitions;
     float _storyClock;
@@ -841,6 +848,17 @@ public sealed partial class Simulation
     public bool BlockBookOpen;
     public int BlockBookFilter;
     public int BlockBookPage;
+    /// <summary>The materials page the build book's UI shows.</summary>
+    public int BuildBookMaterialsPage;
+    /// <summary>The game whose rules the games screen's UI shows.</summary>
+    public int SelectedGame;
+    /// <summary>
+    /// Label of the button that resumes play on the open screen, as the UI sets it; null when no
+    /// screen offers one.
+    /// </summary>
+    public string? ExplicitResumeAction;
+    /// <summary>What must hold once that button has been pressed; null when nothing is checked.</summary>
+    public Func<Simulation, bool>? ExplicitResumeActionState;
     public bool AdventureBookOpen;
 
     public bool BuildAssistEnabled;
@@ -1707,4 +1725,291 @@ public sealed partial class Simulation
 
     const int WorldFloorRescueReach = 48;
     const int WorldMapTravelInterval = 500;
+
+    /// <summary>
+    /// Length of the per-slot arrays of the local split-screen players: slots 1 to 4 index them
+    /// directly, so entry 0 stays unused.
+    /// </summary>
+    public const int MaxLocalPlayers = 5;
+    /// <summary>
+    /// Pieces on a chess board at the start of a game.
+    /// </summary>
+    public const int ChessPieceCount = 32;
+    /// <summary>
+    /// Figures the hunt can place, one count per figure in the encounter ledger; a version 1 hunt
+    /// layout holds only the sixteen official homes.
+    /// </summary>
+    public const int FindableFigureCount = FigureCatalog.TotalCount;
+    public const int OfficialFigureHomeCount = FigureCatalog.DisneyCount;
+    /// <summary>
+    /// One figure-action slot per world figure, indexed by the figure's index.
+    /// </summary>
+    const int MaxFigureActionSlots = FigureCatalog.TotalCount;
+    /// <summary>
+    /// Seconds between two notes of the shared Simon tune, the same pace as the solo tune.
+    /// </summary>
+    const float PhotoFadeSeconds = 0.65f;
+    /// <summary>
+    /// Rest angle of a driver's arm; the reach towards the grip is subtracted from it.
+    /// </summary>
+    public const float RealTownDriverArmRest = 0f;
+    /// <summary>
+    /// Driver seats as fractions of the vehicle: X along its length, Y across it, Z up its height.
+    /// </summary>
+    public static readonly Vector3 RealTownCarSeat = new(0.05f, 0.2f, 0.3f);
+    public static readonly Vector3 RealTownBusSeat = new(0.38f, 0.25f, 0.35f);
+    public static readonly Vector3 RealTownScooterSeat = new(-0.05f, 0f, 0.45f);
+
+    /// <summary>
+    /// Signal reach in metres that a sensor or switch can be set to; the stored setting is the
+    /// index, and index 1 is the default.
+    /// </summary>
+    public static readonly int[] SignalRanges = [4, 8, 16, 32];
+    /// <summary>
+    /// Waits in seconds that a Vertrager can be set to.
+    /// </summary>
+    public static readonly int[] DelaySeconds = [1, 2, 3, 5, 10];
+    /// <summary>
+    /// Blocks that a Bouwer can be set to place.
+    /// </summary>
+    public static readonly BlockType[] BuilderBlocks =
+    [
+        BlockType.Stone, BlockType.Cobblestone, BlockType.OakPlanks, BlockType.Bricks, BlockType.Glass,
+        BlockType.Sand, BlockType.Dirt, BlockType.WoolWhite, BlockType.WoolRed, BlockType.WoolBlue,
+    ];
+    /// <summary>
+    /// Loose building blocks that score in the build contest; houses and machines do not.
+    /// </summary>
+    static readonly HashSet<BlockType> ContestBlocks =
+    [
+        BlockType.Grass, BlockType.Dirt, BlockType.Stone, BlockType.Cobblestone, BlockType.Sand, BlockType.Snow,
+        BlockType.Ice, BlockType.OakLog, BlockType.OakPlanks, BlockType.Leaves, BlockType.Glass, BlockType.Bricks,
+        BlockType.StoneBricks, BlockType.Marble, BlockType.WoolWhite, BlockType.WoolRed, BlockType.WoolOrange,
+        BlockType.WoolYellow, BlockType.WoolGreen, BlockType.WoolBlue, BlockType.WoolPurple, BlockType.WoolPink,
+        BlockType.Gold, BlockType.Diamond, BlockType.Emerald, BlockType.Ruby, BlockType.Rainbow, BlockType.Cloud,
+        BlockType.CandyRed, BlockType.CandyBlue, BlockType.Chocolate, BlockType.Hay,
+    ];
+    static readonly BlockType[] QuestFlowerBlocks = [BlockType.FlowerRed, BlockType.FlowerYellow, BlockType.FlowerBlue, BlockType.FlowerPink];
+    static readonly BlockType[] QuestGemBlocks = [BlockType.Gold, BlockType.Diamond, BlockType.Emerald, BlockType.Ruby];
+
+    /// <summary>
+    /// Eight note frequencies of the circuit music box; its progress picks one of the eight.
+    /// </summary>
+    static readonly float[] DeviceMelody = [523.25f, 587.33f, 659.25f, 523.25f, 659.25f, 783.99f, 659.25f, 523.25f];
+    /// <summary>
+    /// The music box furniture tune and the names of its notes, one play per note.
+    /// </summary>
+    static readonly float[] FurnitureMelody = [523.25f, 523.25f, 783.99f, 783.99f, 880f, 880f, 783.99f];
+    static readonly string[] FurnitureNoteNames = ["do", "do", "sol", "sol", "la", "la", "sol"];
+    /// <summary>
+    /// Simon pads: orange, green and blue, low to high.
+    /// </summary>
+    readonly float[] _simonHz = [392f, 523.25f, 659.25f];
+    readonly BlockType[] _simonPadType = [BlockType.WoolOrange, BlockType.WoolGreen, BlockType.WoolBlue];
+
+    static readonly float[] AnimalShooRadii = [4f, 8f, 12f, 16f];
+    /// <summary>
+    /// Distance factors and extra heading turns tried, in order, when a mini-game point is placed;
+    /// the first of each is the plain choice.
+    /// </summary>
+    static readonly float[] MiniGameRingFactors = [1f, 0.75f, 1.25f, 0.5f, 1.5f];
+    static readonly float[] MiniGameHeadingTurns = [0f, MathF.PI / 4f, -MathF.PI / 4f, MathF.PI / 2f, -MathF.PI / 2f, MathF.PI];
+    static readonly int[] ChessPromotionPieces = [ChessGame.Queen, ChessGame.Knight, ChessGame.Rook, ChessGame.Bishop];
+    static readonly BoardGameKind[] BoardKinds = [BoardGameKind.Draughts, BoardGameKind.FourInRow];
+
+    static readonly Tile[] PartyPalette = [Tile.WoolRed, Tile.WoolOrange, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple, Tile.WoolPink, Tile.Gold];
+    static readonly Tile[] RainbowPalette = [Tile.WoolRed, Tile.WoolOrange, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple];
+    static readonly Tile[] ConfettiTiles = [Tile.WoolRed, Tile.WoolYellow, Tile.WoolBlue, Tile.WoolGreen, Tile.WoolPink, Tile.Confetti];
+    static readonly Tile[] ConfettiPalette = [Tile.Confetti, Tile.WoolRed, Tile.WoolYellow, Tile.WoolBlue, Tile.WoolGreen, Tile.WoolPink, Tile.WoolPurple];
+    static readonly Tile[] FireworkTiles = [Tile.WoolRed, Tile.WoolYellow, Tile.WoolBlue, Tile.WoolGreen, Tile.WoolPurple, Tile.Gold, Tile.Star];
+    static readonly Tile[] BirthdayPalette = [Tile.WoolPink, Tile.WoolYellow, Tile.WoolBlue, Tile.Confetti, Tile.Star, Tile.Hartjes];
+    static readonly Tile[] BombPalette = [Tile.WoolOrange, Tile.WoolRed, Tile.WoolYellow, Tile.Stone, Tile.Cobble];
+    static readonly Tile[] CakeFwPalette = [Tile.CakeTop, Tile.CandyRed, Tile.CandyBlue, Tile.WoolPink, Tile.WoolYellow, Tile.Star];
+    static readonly Tile[] CandyPalette = [Tile.CandyRed, Tile.CandyBlue, Tile.CandyCane, Tile.Lollipop, Tile.Chocolate, Tile.Suikerspin];
+    static readonly Tile[] CrystalPalette = [Tile.Amethyst, Tile.Diamond, Tile.Saffier, Tile.Emerald, Tile.Ruby];
+    static readonly Tile[] TallGrassPalette = [Tile.TallGrass, Tile.GrassTop, Tile.Leaves];
+    static readonly Tile[] GlassShards = [Tile.Glass, Tile.WoolWhite];
+    static readonly Tile[] IceShards = [Tile.Ice, Tile.SnowTop];
+    static readonly Tile[] DriverColours = [Tile.WoolRed, Tile.WoolBlue, Tile.WoolGreen, Tile.WoolYellow, Tile.WoolOrange, Tile.WoolPurple, Tile.WoolPink, Tile.WoolWhite];
+
+    static readonly string[] PetNames = ["Snuffie", "Bobbie", "Pluis", "Flip", "Moos", "Kiki", "Dribbel", "Toffee", "Sproet", "Bolletje"];
+    static readonly string[] CheerWords = ["Hoera!", "Super!", "Top gedaan!", "Geweldig!", "Wauw!", "Knap hoor!"];
+    static readonly string[] GoWords = ["🏁 START!", "🏁 GO GO GO!", "🏁 Daar gaan we!", "🏁 Rennen maar!"];
+    static readonly string[] FriendsGirls = ["Mia", "Olivia", "Andrea", "Emma", "Stephanie"];
+    static readonly string[] TownBooks =
+    [
+        "Je leest over een ridder die bang was in het donker. Hij nam gewoon een lantaarn mee!",
+        "Je leest een boek over de zee: een walvis is zo lang als drie bussen.",
+        "Je leest een sprookje over een draak die liever taart bakt dan vuur spuwt.",
+        "Je leest een strip over een robot die leert fietsen. Hij valt heel vaak!",
+        "Je leest over de ruimte: op de maan weeg je bijna niks.",
+    ];
+    static readonly string[] ToverHouses = ["Griffoendor", "Huffelpuf", "Ravenklauw", "Zwadderich"];
+    /// <summary>
+    /// Errands: who asks, what to bring, the model of the building it goes to and its name.
+    /// </summary>
+    static readonly (string, string, string, string)[] TownErrands =
+    [
+        ("postbode Kees", "deze brief", "10224", "het stadhuis"),
+        ("kok Pierre", "de boodschappentas", "10182", "het café op de hoek"),
+        ("Linda", "het konijnenvoer", "10218", "de dierenwinkel"),
+        ("Mila", "de geleende boeken", "10270", "de boekwinkel"),
+        ("monteur Stijn", "de gereedschapskist", "10264", "de garage"),
+    ];
+
+    static readonly string[] WalkerLines =
+    [
+        "Wat een mooie dag om door de stad te lopen!",
+        "Ik ga even naar de winkelstraat. Heb jij iets nodig?",
+        "Zag je die grote trein net? Tuuut!",
+    ];
+    static readonly string[] KidLines =
+    [
+        "Doe je mee tikkertje? Jij bent hem!",
+        "Ik heb vandaag een tien voor rekenen!",
+        "Mijn fiets heeft een nieuwe bel. Tring tring!",
+    ];
+    static readonly string[] OldLines =
+    [
+        "Vroeger stond hier alleen een weiland, weet je dat?",
+        "Ik loop elke dag een rondje, dat houdt me fit.",
+        "Wat een drukte in de stad vandaag!",
+    ];
+    static readonly string[] PlayKidLines =
+    [
+        "Kijk mij eens gaan!",
+        "Nog één keer, nog één keer!",
+        "Wie het eerst bij de glijbaan is!",
+    ];
+    static readonly string[] SitterLines =
+    [
+        "Ik zit hier even lekker in het zonnetje.",
+        "Van hieruit zie ik iedereen voorbijkomen.",
+        "Even uitrusten, mijn voeten doen pijn van het winkelen.",
+    ];
+    static readonly string[] KidSitterLines =
+    [
+        "Ik wacht op mijn moeder, ze is in de winkel.",
+        "Ik eet mijn boterham op. Met hagelslag!",
+        "Ik tel de duiven. Al twaalf!",
+    ];
+    static readonly string[] OldSitterLines =
+    [
+        "Ik voer straks de eendjes, ik heb oud brood bij me.",
+        "Op dit bankje zit ik al veertig jaar.",
+        "Mijn kleinkinderen komen vanmiddag langs.",
+    ];
+
+    static readonly TownStory[] KidStories =
+    [
+        new("gaat naar de speeltuin", "Ik ga naar de speeltuin. Ik durf al van de hoge glijbaan!", "Daarna haal ik een ijsje bij ijsjesman Mario."),
+        new("zoekt zijn vriendje", "Ik zoek mijn vriendje. We zouden samen voetballen op het plein.", "Misschien is hij al bij de fontein."),
+    ];
+    static readonly TownStory[] OldStories =
+    [
+        new("maakt een wandeling", "Ik maak mijn middagwandeling, langs de winkels en terug.", "Thuis zet ik een lekker kopje thee."),
+        new("gaat naar de markt", "Ik haal verse groenten bij de groenteboer. Zijn tomaten zijn de beste!", "Vanavond maak ik soep voor de hele familie."),
+    ];
+    static readonly TownStory[] HomeStories =
+    [
+        new("gaat naar huis", "Ik ga naar huis, mijn kat wacht vast al op eten.", "Vanavond kijk ik een film op de bank."),
+        new("haalt de post", "Ik kijk of er post is. Ik wacht op een kaart van mijn zus!", "Daarna werk ik nog even in de tuin."),
+    ];
+    static readonly TownStory[] ParkStories =
+    [
+        new("maakt een rondje door het park", "Ik loop een rondje door het park. De bloemen staan zo mooi!", "Straks voer ik de eendjes bij de vijver."),
+        new("zoekt een plekje om te picknicken", "Ik zoek een zonnig plekje voor mijn picknick.", "Ik heb aardbeien en limonade meegenomen."),
+    ];
+    static readonly TownStory[] HighStories =
+    [
+        new("gaat winkelen", "Ik ga winkelen in de winkelstraat. Ik zoek nieuwe schoenen!", "Daarna drink ik koffie op het terras."),
+        new("gaat naar zijn werk", "Ik loop naar mijn werk. Vandaag hebben we een grote vergadering.", "Na het werk ga ik sporten."),
+    ];
+
+    /// <summary>
+    /// Legacy mini-game venues, in their row order: id, label and whether a partner is needed.
+    /// </summary>
+    static readonly (string id, string label, bool partnerNeeded)[] LegacyVenueKinds =
+    [
+        ("parcours", "Parcours", false), ("top", "Naar de top", false), ("collect", "Verzamelrace", false),
+        ("king", "Koning van de heuvel", false), ("sprint", "Sterrensprint", false), ("leaf", "Blaadjes vangen", false),
+        ("balloon", "Ballonnen knallen", false), ("hop", "Hinkelpad", false), ("firefly", "Glimwormjacht", false),
+        ("treasure", "Schattenjacht", false), ("simon", "Muziekstenen", false), ("coop", "Samen verzamelen", true),
+        ("race", "Wedloop", true), ("hide", "Verstoppertje", true), ("build", "Bouwwedstrijd", true),
+        ("tag", "Tikkertje", true), ("switches", "Schakelaars samen", true),
+    ];
+    /// <summary>
+    /// Ready-made bridge models that the city builder places whole.
+    /// </summary>
+    static readonly string[] CityReadyBridges = ["town-brug", "piratenbrug"];
+    /// <summary>
+    /// Train models the rail tool can put on a line; the first is the default.
+    /// </summary>
+    static readonly string[] CityTrainModels = ["town-park-treintje", "40138", "winter-trein", "tover-trein"];
+    /// <summary>
+    /// Designed spots of a story mission's objects in front of its venue: X along the step
+    /// direction, Y along the right axis.
+    /// </summary>
+    static readonly Vector2[] StoryObjectOffsets =
+    [
+        new(0f, 0f), new(2.5f, 0f), new(-2.5f, 0f), new(0f, 2.5f), new(2.5f, 2.5f),
+        new(-2.5f, 2.5f), new(5f, 0f), new(-5f, 0f), new(0f, 5f),
+    ];
+    /// <summary>
+    /// Shirt colours offered in the character editor, in the order of its labels (pink first,
+    /// the default).
+    /// </summary>
+    public static readonly Tile[] PlayerColorOptions =
+    [
+        Tile.WoolPink, Tile.WoolRed, Tile.WoolOrange, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple,
+        Tile.WoolWhite, Tile.Rainbow, Tile.Gold, Tile.Diamond, Tile.Emerald, Tile.Ruby, Tile.CandyRed, Tile.CandyBlue,
+        Tile.Chocolate,
+    ];
+    /// <summary>Skin tones: very light, light, pink, yellow, brown and dark.</summary>
+    public static readonly Tile[] PlayerSkinOptions = [Tile.Marble, Tile.Sand, Tile.WoolPink, Tile.WoolYellow, Tile.Kurk, Tile.Chocolate];
+    /// <summary>Hair: none (bald), brown, blond, red, blue, purple, pink and white.</summary>
+    public static readonly Tile?[] PlayerHairOptions =
+        [null, Tile.Chocolate, Tile.WoolYellow, Tile.WoolRed, Tile.WoolBlue, Tile.WoolPurple, Tile.WoolPink, Tile.WoolWhite];
+    /// <summary>Eyes: black, blue, green, brown, purple, gold, red and emerald.</summary>
+    public static readonly Tile[] PlayerEyesOptions =
+        [Tile.Stone, Tile.WoolBlue, Tile.WoolGreen, Tile.Chocolate, Tile.WoolPurple, Tile.Gold, Tile.WoolRed, Tile.Emerald];
+    /// <summary>Hats: none, gold, star, red, straw, diamond, emerald and rainbow.</summary>
+    public static readonly Tile?[] PlayerHatOptions =
+        [null, Tile.Gold, Tile.Star, Tile.WoolRed, Tile.HayTop, Tile.Diamond, Tile.Emerald, Tile.Rainbow];
+    /// <summary>Glasses: none, glass, diamond, sunglasses, gold and ruby.</summary>
+    public static readonly Tile?[] PlayerAccessoryOptions = [null, Tile.Glass, Tile.Diamond, Tile.Slate, Tile.Gold, Tile.Ruby];
+    /// <summary>Capes: none, red, blue, purple, rainbow, green, gold and pink.</summary>
+    public static readonly Tile?[] PlayerCapeOptions =
+        [null, Tile.WoolRed, Tile.WoolBlue, Tile.WoolPurple, Tile.Rainbow, Tile.WoolGreen, Tile.Gold, Tile.WoolPink];
+    /// <summary>The extra shapes a player can pick, with their editor labels.</summary>
+    public static readonly (PlayerExtra Kind, string Label)[] PlayerExtraOptions =
+    [
+        (PlayerExtra.Geen, "Geen"), (PlayerExtra.Rugzak, "Rugzak"), (PlayerExtra.Vleugels, "Vleugels"),
+        (PlayerExtra.Hoorntjes, "Hoorntjes"), (PlayerExtra.Staart, "Staart"), (PlayerExtra.Antenne, "Antenne"),
+        (PlayerExtra.Sjaal, "Sjaal"), (PlayerExtra.ZwaardOpRug, "Zwaard op je rug"), (PlayerExtra.Ballon, "Ballon"),
+        (PlayerExtra.Propeller, "Propeller"), (PlayerExtra.Zwemband, "Zwemband"),
+    ];
+    /// <summary>Colours the extra shape can take; red is the default.</summary>
+    public static readonly Tile[] PlayerExtraTileOptions =
+    [
+        Tile.WoolRed, Tile.WoolOrange, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple,
+        Tile.WoolPink, Tile.WoolWhite, Tile.Gold, Tile.Diamond, Tile.Rainbow, Tile.Chocolate,
+    ];
+    /// <summary>The figure styles offered in the character editor.</summary>
+    public static readonly (PlayerFigureStyle Style, string Label)[] FigureStyleOptions =
+    [
+        (PlayerFigureStyle.Minifigure, "Minifiguur"), (PlayerFigureStyle.Friends, "Friends-figuur"),
+    ];
+    /// <summary>Action targets listed per page of the games screen, one keyboard row each (1–6).</summary>
+    public const int ActionTargetRowsPerPage = 6;
+    /// <summary>Longest arrival hint of an action target row, "Bij aankomst: " included.</summary>
+    public const int ActionTargetArrivalHintMaxLength = 80;
+    /// <summary>Longest travel-time line of an action target row.</summary>
+    public const int ActionTargetEtaLineMaxLength = 16;
+    /// <summary>Longest priority label of an action target row.</summary>
+    public const int ActionTargetPriorityLabelMaxLength = 16;
+    /// <summary>Longest reason line of an action target row.</summary>
+    public const int ActionTargetReasonLineMaxLength = 32;
+    /// <summary>Longest list hint line of an action target row.</summary>
+    public const int ActionTargetListHintLineMaxLength = 72;
 }

@@ -1,20 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using ValteTor.Core.Blocks;
-using ValteTor.Core.World;
 
 namespace ValteTor.Core;
 
 public sealed partial class Simulation
 {
-    private readonly partial struct AmbientLifeRoute : IEquatable<AmbientLifeRoute>
+    private readonly partial record struct AmbientLifeRoute : IEquatable<AmbientLifeRoute>
     {
-        /// <summary>
-        /// Delegates to Equals so == and Equals always agree.
-        /// </summary>
-        public static bool operator ==(AmbientLifeRoute left, AmbientLifeRoute right) => left.Equals(right);
-
         public override int GetHashCode()
         {
             // The multiplier is applied before each field is added, so field order matters.
@@ -22,34 +15,32 @@ public sealed partial class Simulation
             // This hash must cover exactly the fields Equals compares, or equal routes could land
             // in different buckets.
             const int factor = -1521134295;
-            int hash = EqualityComparer<string>.Default.GetHashCode(cwm);
-            hash = hash * factor + EqualityComparer<AmbientLifeKind>.Default.GetHashCode(cwn);
-            hash = hash * factor + EqualityComparer<Vector3>.Default.GetHashCode(cwo);
-            hash = hash * factor + EqualityComparer<Vector3>.Default.GetHashCode(cwp);
-            hash = hash * factor + EqualityComparer<float>.Default.GetHashCode(cwq);
-            hash = hash * factor + EqualityComparer<AmbientLifeActivity>.Default.GetHashCode(cwr);
-            hash = hash * factor + EqualityComparer<AmbientLifeActivity>.Default.GetHashCode(cws);
-            hash = hash * factor + EqualityComparer<Tile>.Default.GetHashCode(cwt);
-            hash = hash * factor + EqualityComparer<float>.Default.GetHashCode(cwu);
+            int hash = EqualityComparer<string>.Default.GetHashCode(Key);
+            hash = hash * factor + EqualityComparer<AmbientLifeKind>.Default.GetHashCode(Kind);
+            hash = hash * factor + EqualityComparer<Vector3>.Default.GetHashCode(A);
+            hash = hash * factor + EqualityComparer<Vector3>.Default.GetHashCode(B);
+            hash = hash * factor + EqualityComparer<float>.Default.GetHashCode(Phase);
+            hash = hash * factor + EqualityComparer<AmbientLifeActivity>.Default.GetHashCode(StopA);
+            hash = hash * factor + EqualityComparer<AmbientLifeActivity>.Default.GetHashCode(StopB);
+            hash = hash * factor + EqualityComparer<Tile>.Default.GetHashCode(Colour);
+            hash = hash * factor + EqualityComparer<float>.Default.GetHashCode(FacingYaw);
             return hash;
         }
-
-        public override bool Equals(object obj) => obj is AmbientLifeRoute other && Equals(other);
 
         public bool Equals(AmbientLifeRoute other)
         {
             // EqualityComparer<float> treats NaN as equal to NaN, unlike the == operator. A route
             // with a NaN value therefore still equals itself and can be found again in a set or
             // dictionary.
-            return EqualityComparer<string>.Default.Equals(cwm, other.cwm)
-                && EqualityComparer<AmbientLifeKind>.Default.Equals(cwn, other.cwn)
-                && EqualityComparer<Vector3>.Default.Equals(cwo, other.cwo)
-                && EqualityComparer<Vector3>.Default.Equals(cwp, other.cwp)
-                && EqualityComparer<float>.Default.Equals(cwq, other.cwq)
-                && EqualityComparer<AmbientLifeActivity>.Default.Equals(cwr, other.cwr)
-                && EqualityComparer<AmbientLifeActivity>.Default.Equals(cws, other.cws)
-                && EqualityComparer<Tile>.Default.Equals(cwt, other.cwt)
-                && EqualityComparer<float>.Default.Equals(cwu, other.cwu);
+            return EqualityComparer<string>.Default.Equals(Key, other.Key)
+                && EqualityComparer<AmbientLifeKind>.Default.Equals(Kind, other.Kind)
+                && EqualityComparer<Vector3>.Default.Equals(A, other.A)
+                && EqualityComparer<Vector3>.Default.Equals(B, other.B)
+                && EqualityComparer<float>.Default.Equals(Phase, other.Phase)
+                && EqualityComparer<AmbientLifeActivity>.Default.Equals(StopA, other.StopA)
+                && EqualityComparer<AmbientLifeActivity>.Default.Equals(StopB, other.StopB)
+                && EqualityComparer<Tile>.Default.Equals(Colour, other.Colour)
+                && EqualityComparer<float>.Default.Equals(FacingYaw, other.FacingYaw);
         }
 
         public void Deconstruct(out string Key, out AmbientLifeKind Kind, out Vector3 A, out Vector3 B, out float Phase, out AmbientLifeActivity StopA, out AmbientLifeActivity StopB, out Tile Colour, out float FacingYaw)
@@ -293,7 +284,7 @@ public sealed partial class Simulation
             // The blocking reason is computed before the restore, while the spot still shows what
             // occupies it now. If the check returns null, a generic message is used instead. The
             // error is only read when the restore fails.
-            error = sim.World.PlacedTownSetBlocked(_set.Model, _set.Position, _set.QuarterTurns, allowLand: true) ?? "Hier staat nu iets anders.";
+            error = sim.World.PlacedTownSetBlocked(_set.Model, _set.Position, _set.QuarterTurns, true) ?? "Hier staat nu iets anders.";
             if (!sim.World.RestorePlacedTownSet(_set))
             {
                 return false;

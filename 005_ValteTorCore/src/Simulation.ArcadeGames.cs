@@ -459,7 +459,7 @@ public sealed partial class Simulation
         _arcadeProgress = _arcade.Phase == ArcadeRoundPhase.Countdown ? $"{MiniGameLabel} · start over {Math.Max(1, (int)MathF.Ceiling(_arcade.Countdown))}"
             : _arcade.Phase == ArcadeRoundPhase.Finished ? _arcadeResult
             : _arcade.Kind == ArcadeGameKind.LaneRunner
-                ? $"Sterrenrunner · {new string('♥', _arcade.Hearts)} · {_arcade.Score} punten · {_arcade.Stars} sterren · {Math.Max(0, (int)ArcadeRound.LaneRunnerTimeLimit - (int)_arcade.Elapsed)} s"
+                ? $"Sterrenrunner · {new string('♥', _arcade.Hearts)} · {_arcade.Score} punten · {_arcade.Stars} sterren · {Math.Max(0, (int)ArcadeRound.RunnerSeconds - (int)_arcade.Elapsed)} s"
                 : $"Karttijdrit · ronde {Math.Min(3, _arcade.CompletedLaps + 1)}/3 · poort {_arcade.NextCheckpoint + 1}/8 · {_arcade.Score} punten · {_arcade.Elapsed:0.0} s · {MathF.Abs(_arcade.Speed) * 3.6f:0} km/u" + (_arcade.Speed < -0.1f ? " · achteruit" : "");
         if (_arcade.Phase == ArcadeRoundPhase.Playing && _arcade.HitSeconds > 0f)
             _arcadeProgress += " · BOTSING! " + (_arcade.Kind == ArcadeGameKind.LaneRunner ? $"−1 hart · afgeremd" : "−25 punten · afgeremd");

@@ -285,7 +285,7 @@ public sealed partial class Simulation
         var note = new Vector3(x + bite.X, World.CakeCarryBaseHeightAt(x, y, z) + SeatedHipOffset, z + bite.Z);
         for (int i = 0; i < 9; i++)
             Spawn(note, new Vector3((Rnd() - .5f) * 1.8f, 0.6f + Rnd(), (Rnd() - .5f) * 1.8f), .6f, .055f,
-                i % 3 == 0 ? Tile.Note : Tile.HeartP);
+                i % 3 == 0 ? Tile.NotepadCTile : Tile.Hartjes);
         LastNoteHz = 523.25f; NoteHits++;
         int remaining = CakeEating.Portions(after);
         LastCraft = block == BlockType.Cupcake

@@ -59,7 +59,7 @@ public sealed partial class Simulation
             if (_circuitDevices.TryGetValue(key, out var existing) &&
                 existing.View.Kind == kind && existing.View.Rotation == rotation &&
                 existing.View.Span == anchorSpan) continue;
-            bool source = CircuitSignalAt(cell.X, cell.Y, cell.Z).LoadedFullSource;
+            bool source = CircuitSignalAt(cell.X, cell.Y, cell.Z).Powered;
             // Linear mechanisms with a full source start extended; restored progress below
             // overrides this.
             float progress = IsLinearMechanism(kind) && source ? 1f : 0f;
@@ -67,10 +67,10 @@ public sealed partial class Simulation
                 restored.Setting == raw && DeviceProgressRestorable(kind))
                 progress = restored.Progress;
             var view = new CircuitDeviceView(cell.X, cell.Y, cell.Z, kind, rotation,
-                anchorSpan, source, false, progress);
+                anchorSpan, source, false, progress, 0);
             // A platform lift that would trap players snaps to the nearer end; if that is still
             // blocked, it keeps its progress and is marked blocked.
-            if (!DevicePlayersClear(view) && kind == CircuitDeviceKind.Liftplateau)
+            if (!DevicePlayersClear(view) && kind == CircuitDeviceKind.Elevator)
             {
                 var half = view with
                 {
@@ -130,7 +130,7 @@ public sealed partial class Simulation
             error = "het ankervak is bezet"; return false;
         }
         const int requestedSpan = 2;
-        var candidate = new CircuitDeviceView(x, y, z, kind, rotation, requestedSpan, false);
+        var candidate = new CircuitDeviceView(x, y, z, kind, rotation, requestedSpan, false, false, 0f, 0);
         if (!DevicePlacementClear(candidate, TownUndoBase, out error)) return false;
         World.Set(x, y, z, BlockType.CircuitDevice);
         // A new device is always stored with span index 0 in its setting, while the placement

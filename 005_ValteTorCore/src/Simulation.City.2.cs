@@ -60,8 +60,8 @@ public sealed partial class Simulation
             var land = World.Landscape;
             if (land != null
                 ? (!land.InBuildArea(min.X, min.Z) || !land.InBuildArea(max.X - 0.01f, max.Z - 0.01f))
-                : World.SpaceBodyAt(min.X, min.Z) != SpaceBodyKind.City
-                    || World.SpaceBodyAt(max.X, max.Z) != SpaceBodyKind.City)
+                : World.SpaceBodyAt(min.X, min.Z) != SpaceBody.Earth
+                    || World.SpaceBodyAt(max.X, max.Z) != SpaceBody.Earth)
                 reason = "Dit ligt buiten je bouwgebied.";
             else if (World.OverlapsRealTown(new Vector3(min.X, ground + 0.06f, min.Z),
                          new Vector3(max.X, ground + 2f, max.Z)))
@@ -371,7 +371,7 @@ public sealed partial class Simulation
     private static bool CityIsTownRoad(in BrickPartPlacement part)
         => CityIsTownLand(part) && part.PartId != CityHillPart;
     internal static float CityPartTop(in BrickPartPlacement part)
-        => part.ModelOrigin.Y + part.Definition.BodyHeightWorld;
+        => part.ModelOrigin.Y + (float)part.Definition.BodyHeightWorld;
     private List<BrickPartPlacement> CityTownLandIn(int cx, int cz)
     {
         var fresh = new List<BrickPartPlacement>();
@@ -468,7 +468,7 @@ public sealed partial class Simulation
             }
         if (down.Count > 0)
         {
-            foreach (var chunk in down.Select(part => new BrickPartEdit(part.Id))
+            foreach (var chunk in down.Select(part => new BrickPartEdit(part.Id, null))
                 .Chunk(4096))
             {
                 // Removal runs in chunks of 4096. A failure stops the stroke before the parts are
@@ -535,7 +535,7 @@ public sealed partial class Simulation
     {
         var (min, max) = part.Bounds;
         if (min.X < 0 || min.Z < 0 || max.X >= World.SizeX || max.Z >= World.SizeZ
-            || World.SpaceBodyAt(min.X, min.Z) != SpaceBodyKind.City) return false;
+            || World.SpaceBodyAt(min.X, min.Z) != SpaceBody.Earth) return false;
         if (PartWaterOverlaps(new Vector3(min.X, min.Y - 0.2f, min.Z),
             new Vector3(max.X, max.Y, max.Z))) return false;
         // The box is shrunk a little, so a part that only touches a building's face does not count

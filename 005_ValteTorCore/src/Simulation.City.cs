@@ -84,10 +84,9 @@ public sealed partial class Simulation
         var cells = new Dictionary<(int, int), List<int>>();
         for (var i = 0; i < parts.Count; i++)
         {
-            var part = parts[i];
             // Ids come from list position plus one, so each part carries a distinct nonzero id
             // while it is compared.
-            part.Id = i + 1;
+            var part = parts[i] with { Id = i + 1 };
             var (min, max) = part.Bounds;
             for (var x = (int)MathF.Floor(min.X / 2f); x <= (int)MathF.Floor(max.X / 2f); x++)
             {
@@ -103,8 +102,7 @@ public sealed partial class Simulation
                         {
                             continue;
                         }
-                        var other = parts[j];
-                        other.Id = j + 1;
+                        var other = parts[j] with { Id = j + 1 };
                         if (BrickPartCollision.PartsOverlap(part, other))
                         {
                             return false;

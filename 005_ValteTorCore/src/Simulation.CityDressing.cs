@@ -19,6 +19,8 @@ public sealed partial class Simulation
         var current = World.Roads.Roads.ToDictionary(r => r.Id);
         // Ids 126 to 137 must all exist. Only 126 to 129 are compared.
         if (Enumerable.Range(126, 12).Any(id => !current.ContainsKey(id))) return false;
+        // Scene points are given relative to the farm's centre.
+        Vector2 P(float x, float z) => new(farm.Position.X + x, farm.Position.Z + z);
         Vector2[] trail = [P(-61, -25), P(61, -25), P(61, 32), P(-61, 32)];
         int matched = 0;
         for (int i = 0; i < 4; i++)
@@ -60,6 +62,8 @@ public sealed partial class Simulation
         if (side.Kind != CityRoadKind.Country || side.Shape != CityRoadShape.Curve || side.Green) return false;
         const int o = DressingMaximumCells;
         Vector2 destination = new(o - 328, o - 402);
+        // Scene points are given relative to the farm's centre.
+        Vector2 P(float x, float z) => new(farm.Position.X + x, farm.Position.Z + z);
         Vector2[] trail = [P(-61, -25), P(61, -25), P(61, 32), P(-61, 32)];
         Vector2 connection = P(88, -25), halfway = new(destination.X, connection.Y);
         var generated = new[]

@@ -83,9 +83,9 @@ public sealed partial class Simulation
             // Every ground tile touched by a sample square is collected so generated forest there
             // is also checked, not only stored scenery.
             foreach (var item in samples)
-                for (int z = (int)MathF.Floor((item.Center.Y - item.Half) / HighRocketGroundPrefetchMargin), maxZ = (int)MathF.Floor((item.Center.Y + item.Half) / HighRocketGroundPrefetchMargin);
+                for (int z = (int)MathF.Floor((item.Point.Y - item.Reach) / HighRocketGroundPrefetchMargin), maxZ = (int)MathF.Floor((item.Point.Y + item.Reach) / HighRocketGroundPrefetchMargin);
                      z <= maxZ; z++)
-                    for (int x = (int)MathF.Floor((item.Center.X - item.Half) / HighRocketGroundPrefetchMargin), maxX = (int)MathF.Floor((item.Center.X + item.Half) / HighRocketGroundPrefetchMargin);
+                    for (int x = (int)MathF.Floor((item.Point.X - item.Reach) / HighRocketGroundPrefetchMargin), maxX = (int)MathF.Floor((item.Point.X + item.Reach) / HighRocketGroundPrefetchMargin);
                          x <= maxX; x++) tiles.Add((x, z));
             var generatedProps = new List<CityProp>();
             foreach (var tile in tiles) landscape.CollectForest(tile.Item1, tile.Item2, generatedProps);
@@ -95,7 +95,7 @@ public sealed partial class Simulation
             {
                 // The 0.4 margin widens each sample square beyond the road half width to cover the
                 // kerb.
-                CheckedPoint = item.Center; var p = item.Center; float half = item.Half + 0.4f;
+                CheckedPoint = item.Point; var p = item.Point; float half = item.Reach + 0.4f;
                 CityCell c = landscape.Cell((int)p.X, (int)p.Y);
                 var min = new Vector3(p.X - half, c.Height + 0.05f, p.Y - half);
                 var max = new Vector3(p.X + half, c.Height + 4.8f, p.Y + half);
@@ -103,9 +103,9 @@ public sealed partial class Simulation
                     return Block("De weg vraagt droge vrije grond binnen de bouwgrens.", out error);
                 // Height jumps are compared only between consecutive samples of the same road; the
                 // first sample of a new road starts fresh.
-                if (lastRoad == item.Road && Math.Abs(c.Height - lastHeight) > 2)
+                if (lastRoad == item.RoadId && Math.Abs(c.Height - lastHeight) > 2)
                     return Block("De weg zou hier te steil of ongelijk worden; er wordt geen grond afgevlakt.", out error);
-                lastRoad = item.Road; lastHeight = c.Height;
+                lastRoad = item.RoadId; lastHeight = c.Height;
                 for (float z = min.Z; z <= max.Z; z += 2)
                     for (float x = min.X; x <= max.X; x += 2)
                     {
@@ -153,9 +153,9 @@ public sealed partial class Simulation
                     // A nearby road blocks unless the original network already covered this point
                     // or a proposed junction joins it to this road.
                     if (near && originalCoverage.Lift(p.X, p.Y) <= 0 &&
-                        !proposed.Junctions.Any(j => Vector2.Distance(j.P, p) < half + stroke.HalfAll + 3 &&
+                        !proposed.Junctions.Any(j => Vector2.Distance(j.Node, p) < half + stroke.HalfAll + 3 &&
                             j.Arms.Any(a => proposed.Strokes[a.Stroke].Road.Id == stroke.Road.Id) &&
-                            j.Arms.Any(a => proposed.Strokes[a.Stroke].Road.Id == item.Road)))
+                            j.Arms.Any(a => proposed.Strokes[a.Stroke].Road.Id == item.RoadId)))
                         return Block("Een andere weg ligt te dicht bij de nieuwe vorm.", out error);
                 }
                 // Player numbers run from 1 to LocalPlayers inclusive.
@@ -165,7 +165,7 @@ public sealed partial class Simulation
                     Vector3 local = sim.LocalPlayer(i).Position; var runtime = sim.Planetary;
                     // With the planetary runtime, a player counts only when their position maps
                     // back to the earth moon body.
-                    if (runtime is not null && (!runtime.Legacy.TryToOriginal(runtime.Actor(i).Position, out local, out var bodyNow) || bodyNow != SpaceBody.EarthMoon)) continue;
+                    if (runtime is not null && (!runtime.Legacy.TryToOriginal(runtime.Actor(i).Position, out local, out var bodyNow) || bodyNow != SpaceBody.Earth)) continue;
                     if (Math.Abs(local.X - p.X) < half + 2 && Math.Abs(local.Z - p.Y) < half + 2)
                         return Block("Ga eerst met alle spelers van de weg af.", out error);
                 }

@@ -114,7 +114,7 @@ public sealed partial class Simulation
     {
         var landscape = World.Landscape;
         if (landscape is not null ? !landscape.InBuildArea(point.X, point.Z)
-            : World.SpaceBodyAt(point.X, point.Z) != RealTownSpaceKind.Land) return "Dit ligt buiten je bouwgebied.";
+            : World.SpaceBodyAt(point.X, point.Z) != SpaceBody.Earth) return "Dit ligt buiten je bouwgebied.";
         if (World.Works?.DeckAt(point.X, point.Z) is not null) return null;
         return World.PartsTerrainSource.HasWater((int)MathF.Floor(point.X), (int)MathF.Floor(point.Z))
             ? "Hier is water. Spoor gaat alleen over een brug over het water."
@@ -297,7 +297,7 @@ public sealed partial class Simulation
         if (Vector2.Distance(cursor, target) >= 4f && !CityWorks.PlanTrack(cursor, heading, target, kinds, out start8, out plan.Miss))
             return "Dit punt is te dichtbij voor een bocht van echt spoor. Kies een punt verder weg.";
         // The lead pieces go in front, as they are laid before the planned part.
-        for (var i = 0; i < lead; i++) kinds.Insert(0, (byte)CityTrackStyle.Straight);
+        for (var i = 0; i < lead; i++) kinds.Insert(0, (byte)0); // kind 0 is straight track
         if (kinds.Count == 0) return "Dit punt is te dichtbij voor een stuk spoor. Kies een punt verder weg.";
         plan.Heading = start8;
         plan.Kinds = [.. kinds];
@@ -325,7 +325,7 @@ public sealed partial class Simulation
             var z = point.Y;
             if (landscape is not null ? !landscape.InBuildArea(x, z)
                 : x < 2 || z < 2 || x >= World.SizeX - 2 || z >= World.SizeZ - 2
-                    || World.SpaceBodyAt(x, z) != RealTownSpaceKind.Land)
+                    || World.SpaceBodyAt(x, z) != SpaceBody.Earth)
                 return "Dit ligt buiten je bouwgebied.";
             if (i == 0 && hand.RailLine != 0)
             {

@@ -14,7 +14,7 @@ public sealed partial class Simulation
         }
 
         // Verstop-bezweringen alleen in de open wereld (ruimte/weddenschap kennen ze niet).
-        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBodyKind.None)
+        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBody.Earth)
         {
             return;
         }
@@ -168,7 +168,7 @@ public sealed partial class Simulation
                 Vector3 wPos = startPos + dir * (i * 1.4f);
                 Vector3 wVel = dir * 6f;
                 // Mix van taart en goud
-                Spawn(wPos, wVel, 2.0f, CakeBiteCooldown, i % 3 == 0 ? Tile.Cake : Tile.Gold);
+                Spawn(wPos, wVel, 2.0f, CakeBiteCooldown, i % 3 == 0 ? Tile.CakeTop : Tile.Gold);
             }
             FlyingPizzaSightings += 1;
             RecordAmbientMessage("🍕✈️ Vliegende pizza spotted! (zeldzaam!)");
@@ -356,7 +356,7 @@ public sealed partial class Simulation
             {
                 Spawn(pos + new Vector3(0f, -0.4f, 0f),
                     new Vector3((Rnd() - 0.5f) * 1.5f, -3f - Rnd() * 2f, (Rnd() - 0.5f) * 1.5f),
-                    0.6f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.Fire : Tile.Gold);
+                    0.6f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.WoolOrange : Tile.Gold);
             }
             if (Rnd() < BoatFoamEvery)
             {
@@ -551,7 +551,7 @@ public sealed partial class Simulation
 
     private void ButterflyStorm()
     {
-        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBodyKind.None) { return; }
+        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBody.Earth) { return; }
     Model? vModel = _vlinderModel;
         if (vModel == null) return;
         Vector3 forward = Camera.FlatForward;
@@ -571,7 +571,7 @@ public sealed partial class Simulation
 
     private void AnimalParade()
     {
-        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBodyKind.None) { return; }
+        if (World.SpaceBodyAt(Player.Position.X, Player.Position.Z) != SpaceBody.Earth) { return; }
         var walkers = _groundWalkers;
         if (walkers.Count == 0) return;
         Model model = walkers[(int)(Rnd() * walkers.Count) % walkers.Count];
@@ -753,6 +753,25 @@ public sealed partial class Simulation
     /// Welk neerzet-blok hoort bij een ontdekt recept? Minecraft-bouwtrots: hoe meer
     /// je combineert, hoe meer moois kan erin. Eerlijke spiegel (nooit willekeurig).
     /// </summary>
+    /// <summary>
+    /// Crafted items that can be placed, by recipe name, with the block each one puts down.
+    /// </summary>
+    static readonly Dictionary<string, BlockType> _craftedPlaceMap = new(StringComparer.Ordinal)
+    {
+        ["Tafel"] = BlockType.Tafel, ["Stoel"] = BlockType.Stoel, ["Kruk"] = BlockType.Kruk, ["Kast"] = BlockType.Kast,
+        ["Oven"] = BlockType.Oven, ["Muziekdoos"] = BlockType.Muziekdoos, ["Bed"] = BlockType.BedHoofd, ["Bank"] = BlockType.Bank,
+        ["Troon"] = BlockType.Troon, ["Schommelstoel"] = BlockType.Schommelstoel, ["Zitzak"] = BlockType.Zitzak,
+        ["Picknicktafel"] = BlockType.Picknicktafel, ["Kroonluchter"] = BlockType.Kroonluchter, ["Vloerlamp"] = BlockType.Vloerlamp,
+        ["Nachtlampje"] = BlockType.Nachtlampje, ["Vuurkorf"] = BlockType.Vuurkorf, ["Koelkast"] = BlockType.Koelkast,
+        ["Fornuis"] = BlockType.Fornuis, ["Aquarium"] = BlockType.Aquarium, ["Fontein"] = BlockType.Fontein,
+        ["Plantenbak"] = BlockType.Plantenbak, ["Moestuinbak"] = BlockType.Moestuinbak, ["Vogelverschrikker"] = BlockType.Vogelverschrikker,
+        ["Vogelhuisje"] = BlockType.Vogelhuisje, ["Schoolbord"] = BlockType.Schoolbord, ["Spiegel"] = BlockType.Spiegel,
+        ["Schilderij"] = BlockType.Schilderij, ["Staandeklok"] = BlockType.Staandeklok, ["Sterrentrofee"] = BlockType.Sterrentrofee,
+        ["Regenboogkristal"] = BlockType.Regenboogkristal, ["Feestlampion"] = BlockType.Feestlampion, ["Koffiehoek"] = BlockType.Koffiehoek,
+        ["Zandbak"] = BlockType.Zandbak, ["Schommel"] = BlockType.Schommel, ["Vogelbadje"] = BlockType.Vogelbadje,
+        ["Barbecue"] = BlockType.Barbecue, ["Telescoop"] = BlockType.Telescoop,
+    };
+
     public static BlockType? CraftedPlaceBlock(int craftId)
     {
         string name = RecipeBook.NameOf(craftId);

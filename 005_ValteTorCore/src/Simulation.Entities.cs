@@ -81,7 +81,7 @@ public sealed partial class Simulation {
             }
             bool permanentHere = IsPersistentAnimal(e) || Models.IsWorldFigure(e.Model);
             if (!e.Tamed && !permanentHere && distSq > despawnSq) {
-                var t = e.HasPrimary ? (Tile)e.Primary : Tile.Gras;
+                var t = e.HasPrimary ? (Tile)e.Primary : Tile.GrassTop;
                 for (int p = 0; p < 4; p++) {
                     float a2 = Rnd() * MathF.PI * 2;
                     Spawn(e.Pos + new Vector3(0f, 0.6f * e.Scale, 0f), new Vector3(MathF.Cos(a2) * 0.6f, 0.4f, MathF.Sin(a2) * 0.6f), 0.5f, 0.10f, t);
@@ -209,7 +209,7 @@ public sealed partial class Simulation {
                     for (int porch = 0; porch < 6; porch++) {
                         float a2 = porch / 6f * MathF.PI * 2f + Rnd() * 0.4f, rr = 1.4f + Rnd() * 0.6f;
                         var glowPos = new Vector3(wx + 0.5f + MathF.Cos(a2) * rr, wy + 0.4f + Rnd() * 0.25f, wz + 0.5f + MathF.Sin(a2) * rr);
-                        Spawn(glowPos, new Vector3(0f, 0.15f, 0f), 1.8f, FirstPersonEyeRise, porch % 2 == 0 ? Tile.Sneeuw : Tile.Haar);
+                        Spawn(glowPos, new Vector3(0f, 0.15f, 0f), 1.8f, FirstPersonEyeRise, porch % 2 == 0 ? Tile.SnowFlake : Tile.Cloud);
                     }
                 }
                 // The cap counts lamps, not particles; each lamp can emit up to 13 particles.
@@ -254,7 +254,7 @@ public sealed partial class Simulation {
                 if (Rnd() > 0.35f) continue; // stochastic
                 var pos = new Vector3(wx + 0.5f + (Rnd() - 0.5f) * CakeBiteCooldown, wy + SwimLeanAngle, wz + 0.5f + (Rnd() - 0.5f) * CakeBiteCooldown);
                 var vel = new Vector3((Rnd() - 0.5f) * 0.15f, 0.35f + Rnd() * 0.15f, (Rnd() - 0.5f) * 0.15f);
-                Spawn(pos, vel, StoryMissionReceiverTop, 0.07f, bt == BlockType.Kist || bt == BlockType.Kast ? Tile.WoolBrown : Tile.Gold);
+                Spawn(pos, vel, StoryMissionReceiverTop, 0.07f, bt == BlockType.Kist || bt == BlockType.Kast ? Tile.KistSide : Tile.Gold);
                 emitted++;
             }
         }

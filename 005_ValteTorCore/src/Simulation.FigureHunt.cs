@@ -64,7 +64,7 @@ public sealed partial class Simulation
 
     /// <summary>Whether one of the hidden teeth has been found.</summary>
     public bool IsFigureFound(int index)
-        => index is >= 0 and < FiguresTotal && (FigureFoundMask & (1UL << index)) != 0;
+        => index is >= 0 and < FindableFigureCount && (FigureFoundMask & (1UL << index)) != 0;
 
     /// <summary>
     /// The hunt owns the shared waypoint only while the waypoint still sits within 0.1 of the
@@ -99,7 +99,7 @@ public sealed partial class Simulation
     // A plain description, never a coordinate.
     public string FigureHint(int index)
         => FigureAppearanceHint(index) +
-           (index is >= 0 and < FiguresTotal
+           (index is >= 0 and < FindableFigureCount
                 ? " Zoek in " + FigureSearchAreaName(index) + "."
                 : "");
 
@@ -393,9 +393,9 @@ public sealed partial class Simulation
     {
         foreach (var series in FigureCatalog.Series) {
             if (!FigureSeriesComplete(series.Series)) continue;
-            // The series with Teeth16 keeps its own fixed achievement id, and the other series use
-            // ids built from the series id.
-            var achievement = series.Series == FigureSeriesId.Teeth16
+            // The sixteen Disney figures keep their own fixed achievement id, and the other series
+            // use ids built from the series id.
+            var achievement = series.Series == FigureSeries.Disney
                 ? "figuren16" : "figuren_" + series.Id;
             var wasAchieved = Achieved.Contains(achievement);
             GrantAchievement(achievement,
@@ -438,8 +438,8 @@ public sealed partial class Simulation
         // -1..FiguresTotal-1, or whose mask has bits above FiguresTotal. The sequence must equal
         // the number of set bits, and a last index must point at a set bit. With mask 0b1011 the
         // sequence has to be 3.
-        if (sequence is < 0 or > FiguresTotal ||
-            lastIndex is < -1 or >= FiguresTotal ||
+        if (sequence is < 0 or > FindableFigureCount ||
+            lastIndex is < -1 or >= FindableFigureCount ||
             (mask & ~((1UL << FiguresTotal) - 1UL)) != 0 ||
             lastSlot is < 0 or > 256 ||
             sequence != BitOperations.PopCount(mask) ||

@@ -379,6 +379,7 @@ public sealed partial class Simulation
 
     void CaptureFigureEncounterVisitors()
     {
+        void AddVisitor(int peer, int local, Vector3 position) => AddFigureVisitor(peer, local, position);
         _figureEncounterVisitors.Clear();
         _figureEncounterActiveVisitors.Clear();
         for (int i = 1; i <= Math.Clamp(LocalPlayers, 1, 4); i++)
@@ -727,6 +728,8 @@ public sealed partial class Simulation
         snapshot.FigureEncounterLastIndex = _lastFigureEncounterIndex;
         snapshot.FigureEncounterLastFinderSlot = _lastFigureEncounterFinderSlot;
         snapshot.FigureVisitorEncounters.Clear();
+        var scope = new SnapshotScope { snapshot = snapshot };
+        void AddVisitorState(int peer, int local, string identity) => AddVisitorEncounter(peer, local, identity, ref scope);
         for (int local = 1; local <= Math.Clamp(LocalPlayers, 1, 4); ++local)
             if (IsLocalPlayerActive(local))
                 AddVisitorState(1, local, FigureVisitorIdentity);

@@ -378,7 +378,7 @@ public sealed partial class Simulation
                 if (railNearby) continue;
                 BlockType under = World.Get(x, top - 1, z);
                 if (under is not (BlockType.Grass or BlockType.Path or BlockType.OakPlanks or
-                    BlockType.WoodPlanks or BlockType.Gravel))
+                    BlockType.Grind))
                     continue;
                 if (kind == BlockType.FruitBakkerij &&
                     !FruitNearAnyTrainStop(new Vector3(x + .5f, top + .5f, z + .5f),

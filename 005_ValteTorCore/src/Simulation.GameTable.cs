@@ -170,7 +170,7 @@ public sealed partial class Simulation
         Camera = _boardReturnCamera;
         Camera.Eye = Player.Eye;
         Target = default;
-        Planetary?.AdoptCompatibilityPose(1, allowPresentation: true);
+        Planetary?.AdoptCompatibilityPose(1, true);
         TouchBoardGame();
         LastCraft = "Je bent van tafel. Je kunt weer door de LEGO-stad lopen.";
     }
@@ -379,7 +379,7 @@ public sealed partial class Simulation
         Player.Position = _boardReturn;
         Player.Velocity = Vector3.Zero;
         Target = default;
-        Planetary?.AdoptCompatibilityPose(1, allowPresentation: true);
+        Planetary?.AdoptCompatibilityPose(1, true);
     }
 
     int BoardCellAtAim()

@@ -82,12 +82,12 @@ public sealed partial class Simulation
             // The pending input batch binds this remote local to exactly one reported position.
             // A mismatch means the change is not attributable to this report.
             var bound = _validatedFigureSeekers.FirstOrDefault(player =>
-                player.Owner == peerSlot && player.Local == local);
+                player.Peer == peerSlot && player.LocalSlot == local);
             // A default entry from FirstOrDefault has an owner that differs from peerSlot, so no
             // bound report means no score.
-            if (bound.Owner != peerSlot) return;
+            if (bound.Peer != peerSlot) return;
             // The validated batch position replaces the position sent with the change.
-            actor = bound.Position;
+            actor = bound.Pos;
         }
         else if (local > 1)
         {

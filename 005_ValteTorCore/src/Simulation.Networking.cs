@@ -77,7 +77,7 @@ public static class LanWorldAuthority
             && !simulation.CanRemoveBuildableTransport(Simulation.PackPos(requested.X, requested.Y, requested.Z), out _))
         {
             authoritative = new NetBlockDelta(requested.X, requested.Y,
-                requested.Z, LocalTransport.BuildFootTile);
+                requested.Z, BlockType.CircuitDevice);
             return true;
         }
         authoritative = new NetBlockDelta(requested.X, requested.Y, requested.Z, requested.Block);

@@ -37,7 +37,6 @@ public sealed partial class Simulation
 
     static System.Numerics.Vector3[] TransportRailPath(CircuitDeviceView view) => [.. CircuitDevices.RailPath(view, 12)];
 
-    record struct RailPort(int X, int Y, int Z);
     static RailPort TransportPort(CircuitDeviceView view, int port)
     {
         // Port 0 is two cells behind the piece's origin. Port 1 is two cells ahead, or two cells

@@ -335,10 +335,10 @@ public sealed partial class Simulation
             long key = PackPos(x, y, z);
             var inv = new System.Collections.Generic.Dictionary<int, int>
             {
-                [(int)BlockType.Light] = 3,
+                [(int)BlockType.Lamp] = 3,
                 [(int)BlockType.Water] = 1,
                 [(int)BlockType.Cake] = 1,
-                [(int)BlockType.Flower] = 5,
+                [(int)BlockType.FlowerRed] = 5,
             };
             ChestInventories[key] = inv;
             TreasureChestPos = new Vector3(x + 0.5f, y, z + 0.5f);
@@ -475,7 +475,7 @@ public sealed partial class Simulation
         && m.Name != "RegenboogEenhoorn" && !IsVehicle(m) && m.Behavior != Behavior.Fly && m.Behavior != Behavior.Swim;
 
     /// <summary>Zorgt dat er genoeg ongetemde diersoorten in de buurt zijn voor de temmen-opdracht.</summary>
-    private void SetupAnimalTamingMission(int desiredSpecies, bool requireNewSpecies)
+    private void SetupAnimalTamingMission(int desiredSpecies, bool requireNewSpecies = false)
     {
         // Clamped to at least 1. Without requireNewSpecies, a single untamed animal is always
         // enough.

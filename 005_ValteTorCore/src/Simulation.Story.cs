@@ -173,7 +173,7 @@ public sealed partial class Simulation
             // where it was.
             if (!AnchorBoat(ref boat.Pos, boat.Kind)) continue;
             DockedBoats[i] = boat;
-            CarryBoatDeckPassengers(previous, boat.Pos, boat.Yaw, boat.Yaw, boat.Kind);
+            CarryBoatDeckPassengers(previous, boat.Pos, boat.Yaw, boat.Yaw, boat.Kind, null);
         }
     }
 

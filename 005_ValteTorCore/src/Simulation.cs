@@ -1,4 +1,4 @@
-using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.IO; using System.IO.Compression; using System.Linq; using System.Numerics; using System.Text; using System.Threading; using ValteTor.Core.IO; namespace ValteTor.Core;
+using System; using System.Collections.Concurrent; using System.Collections.Generic; using System.IO; using System.IO.Compression; using System.Linq; using System.Numerics; using System.Text; using System.Threading; namespace ValteTor.Core;
 public sealed partial class Simulation
 {
   void MoveFlyingVehicleWithoutTerrainSnap(int index,ref Vector3 position,ref Vector3 velocity,float dt,float maxHeight)
@@ -10,7 +10,7 @@ public sealed partial class Simulation
     var hull=FlyingVehicleHull(index);
     bool hasChart=TryVehicleSurfaceChart(position,out var chart);
     float yaw=FlyingVehicleYaw(index);
-    if(hasChart&&!SurfaceChartVehicleFits(chart,position,yaw,hull,usePresentation:true))
+    if(hasChart&&!SurfaceChartVehicleFits(chart,position,yaw,hull,height:true))
     {velocity=Vector3.Zero;SurfaceChartVehicleBoundary(chart);return;}
     // With no chart, if the hull is above the world's top body height, it moves freely. Only the
     // 16..16368 horizontal bounds and maxHeight apply, and each clamped axis loses its velocity.
@@ -37,7 +37,7 @@ public sealed partial class Simulation
       // candidate is valid. This allows level turns to lift off and prevents an
       // obstacle from making the climb command disappear entirely.
       var horizontal=position+new Vector3(stepDelta.X,0,stepDelta.Z);
-      bool horizontalOk=!hasChart||SurfaceChartVehicleFits(chart,horizontal,yaw,hull,usePresentation:true);
+      bool horizontalOk=!hasChart||SurfaceChartVehicleFits(chart,horizontal,yaw,hull,height:true);
       if(!horizontalOk)SurfaceChartVehicleBoundary(chart);
       if(horizontalOk&&FlyingVehicleHullIsClear(index,horizontal))position=horizontal;
       else {velocity.X=velocity.Z=0;stepDelta.X=stepDelta.Z=0;}
@@ -54,7 +54,7 @@ public sealed partial class Simulation
       else
       {
         var vertical=position;vertical.Y=verticalTarget;
-        bool verticalOk=!hasChart||SurfaceChartVehicleFits(chart,vertical,yaw,hull,usePresentation:true);
+        bool verticalOk=!hasChart||SurfaceChartVehicleFits(chart,vertical,yaw,hull,height:true);
         if(!verticalOk)SurfaceChartVehicleBoundary(chart);
         if(verticalOk&&FlyingVehicleHullIsClear(index,vertical))position=vertical;
         else {velocity.Y=0;stepDelta.Y=0;}
@@ -170,7 +170,7 @@ bool TryFindFlyingVehicleLandingSite(int index,Vector3 desired,out Vector3 best,
     var candidate=new Vector3(cx+dx+.5f,0,cz+dz+.5f);
     if(!World.InBounds(cx+dx,0,cz+dz))continue;
     // Test only cheap horizontal containment before grounding each candidate.
-    if(hasChart&&!SurfaceChartVehicleFits(chart,candidate,yaw,hull,usePresentation:false))continue;
+    if(hasChart&&!SurfaceChartVehicleFits(chart,candidate,yaw,hull,height:false))continue;
     if(nearby is Vector3 actor){var d=new Vector2(candidate.X,candidate.Z)-new Vector2(actor.X,actor.Z);
       // When nearby is given, candidates more than 8 blocks horizontally from it (64 squared) are
       // dropped.
@@ -193,7 +193,7 @@ bool TryFindFlyingVehicleLandingSite(int index,Vector3 desired,out Vector3 best,
     // The hull is placed so its underside sits on the highest floor under its footprint. A floor
     // of 0 means no support, and the check below rejects it.
     candidate.Y=floor-hull.MinY;
-    if(hasChart&&!SurfaceChartVehicleFits(chart,candidate,yaw,hull,usePresentation:true))continue;
+    if(hasChart&&!SurfaceChartVehicleFits(chart,candidate,yaw,hull,height:true))continue;
     if(floor>0&&IsSafeStandingPosition(new Vector3(candidate.X,floor,candidate.Z))&&FlyingVehicleHullIsClear(index,candidate)&&TryFlyingVehicleDismountSpot(index,candidate,out _)
         &&FlyingVehicleHasDryLaunchColumn(index,candidate,floor))
     {
@@ -523,6 +523,10 @@ internal bool TryRetainFreshSaveLoadWorld()
 /// and gets an empty string.
 /// </summary>
 static string FriendsStationSite(byte station)=>station is >=14 and <=28?FriendsActivityIds[station-14]:"";
+/// <summary>
+/// The friends lot of each station from 14 to 28, in station order.
+/// </summary>
+static readonly string[] FriendsActivityIds=["friendsbakery","friendsvet","friendsmarket","friendsmusic","friendspool","friendsanimals","friendscamp","friendscafe","friendsgarden","friendsmarina","friendslibrary","friendscinema","friendshotel","friendsbeach","friendsworkshop"];
 bool FriendsEditionStation(byte station)=>station<14||Edition==WorldEdition.Parts;
 string FriendsActivityHint(byte station)=>BrickWorldSets.Find(FriendsStationSite(station))?.Instruction??"";
 

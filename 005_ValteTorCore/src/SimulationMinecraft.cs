@@ -1,6 +1,4 @@
 using System.Numerics;
-using ValteTor.Core.Content;
-using ValteTor.Core.Minecraft;
 
 namespace ValteTor.Core;
 
@@ -51,7 +49,7 @@ public sealed partial class Simulation
                 int wx = (int)wp.X, wz = (int)wp.Z;
                 if (World.InBounds(wx, 0, wz))
                     Spawn(new Vector3(wp.X, wp.Y + 0.5f + Rnd() * 0.4f,
-                        wp.Z), new Vector3(0, 0.7f, 0), 1.2f, 0.1f, Rnd() < 0.5f ? Tile.WoolYellow : Tile.Glowstone);
+                        wp.Z), new Vector3(0, 0.7f, 0), 1.2f, 0.1f, Rnd() < 0.5f ? Tile.WoolYellow : Tile.LampAanTile);
             }
         }
         // Rescue the pet by reaching it.
@@ -102,7 +100,7 @@ public sealed partial class Simulation
         // A tall column of sparkles marks the pet while it waits to be rescued.
         if (CaveRescuePet != null && CaveRescueCompleted == 0 && Rnd() < 0.4f)
             Spawn(CaveRescuePet.Pos + new Vector3((Rnd() - 0.5f) * 0.3f, Rnd() * 12f, (Rnd() - 0.5f) * 0.3f),
-                new Vector3(0, 1, 0), 1.6f, 0.10f, Rnd() < 0.5f ? Tile.Torch : Tile.Lantern);
+                new Vector3(0, 1, 0), 1.6f, 0.10f, Rnd() < 0.5f ? Tile.LampAanTile : Tile.Lantern);
         // Quest steps: drifting sparkles mark the nearest matching flower / sapling / gem.
         if (HasActiveQuest("Verzamel 4 bloem-kleuren"))
         {
@@ -125,7 +123,7 @@ public sealed partial class Simulation
             if (s.HasValue && Rnd() < 0.25f)
                 Spawn(s.Value + new Vector3((Rnd() - 0.5f) * 0.45f, 0.2f + Rnd() * 1f,
                     (Rnd() - 0.5f) * 0.45f), new Vector3(0, 0.6f,
-                    0), 0.9f, 0.09f, Rnd() < 0.5f ? Tile.Leaves : Tile.Oak);
+                    0), 0.9f, 0.09f, Rnd() < 0.5f ? Tile.Leaves : Tile.LogSide);
         }
         if (HasActiveQuest("Verzamel alle 4 edelstenen"))
         {
@@ -220,7 +218,7 @@ public sealed partial class Simulation
             if (tick != b.BeepCount && tick >= 0) { b.BeepCount = tick; BombTicks++; }
             if (Rnd() < 0.7f)
                 Spawn(b.Pos + new Vector3(0, 0.7f, 0), new Vector3((Rnd() - 0.5f) * 0.3f, 0.6f + Rnd() * 0.4f,
-                    (Rnd() - 0.5f) * 0.3f), 0.4f, 0.1f, b.Fuse < 1 ? Tile.Redstone : Tile.Fire);
+                    (Rnd() - 0.5f) * 0.3f), 0.4f, 0.1f, b.Fuse < 1 ? Tile.WoolRed : Tile.WoolOrange);
             if (b.Fuse <= 0f)
             {
                 var pal = BombPalette;

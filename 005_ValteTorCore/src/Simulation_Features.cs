@@ -299,7 +299,7 @@ public sealed partial class Simulation {
         if (finisherOnThisComputer) { Stars += 3; ScoreGlow = 1.5f; }
         for (int i = 0; i < 24; i++) {
             float a = Rnd() * 6.2831855f;
-            Spawn(RaceFinish + new Vector3(0, 1.2f, 0), new Vector3(MathF.Cos(a) * 3f, 4f + Rnd() * 2.5f, MathF.Sin(a) * 3f), 1.3f, 0.2f, (i & 1) == 0 ? Tile.Gold : Tile.Pink);
+            Spawn(RaceFinish + new Vector3(0, 1.2f, 0), new Vector3(MathF.Cos(a) * 3f, 4f + Rnd() * 2.5f, MathF.Sin(a) * 3f), 1.3f, 0.2f, (i & 1) == 0 ? Tile.Gold : Tile.WoolPink);
         }
         RememberLegacyMiniGameResult("race", LastCraft);
     }

@@ -111,7 +111,7 @@ public static partial class Models
         CarFace(.395f, .91f, .444f, Tile.Terracotta);
         foreach (var side in new[] { -1f, 1f })
         {
-            CharacterRound(side * .285f, .62f, .801f, .21f, .2f, .05f);
+            CharacterRound(side * .285f, .62f, .801f, .21f, .2f, .05f, Tile.WoolWhite);
             B(side * .43f, .88f, -.11f, .03f, .26f, .56f, Tile.Slate);
             B(side * .447f, .88f, -.11f, .024f, .19f, .47f, Tile.Klei);
         }
@@ -150,7 +150,7 @@ public static partial class Models
         CarSmile(.51f, 1.061f, .600f);
         foreach (var side in new[] { -1f, 1f })
         {
-            CharacterRound(side * .42f, .735f, 1.05f, .20f, .19f, .046f);
+            CharacterRound(side * .42f, .735f, 1.05f, .20f, .19f, .046f, Tile.WoolWhite);
             // Three side panels step .49 back from z .45, to -.04 and -.53.
             for (var i = 0; i < 3; ++i)
                 B(side * .565f, 1.12f, .45f - i * .49f, .026f, .34f, .34f,
@@ -304,10 +304,10 @@ public readonly struct ModelBox
     public readonly Vector3 JointPivot;
 
     /// <summary>
-    /// Motion defaults to None and Joint to Automatic; the pivots default to the zero vector when
-    /// left out.
+    /// Leg and primary default to false, motion to None and joint to Automatic; the pivots default
+    /// to the zero vector when left out.
     /// </summary>
-    public ModelBox(Vector3 min, Vector3 max, Tile tile, bool leg, bool primary,
+    public ModelBox(Vector3 min, Vector3 max, Tile tile, bool leg = false, bool primary = false,
         ModelMotion motion = ModelMotion.None, Vector3 motionPivot = default,
         ModelJoint joint = ModelJoint.Automatic, Vector3 jointPivot = default)
     {

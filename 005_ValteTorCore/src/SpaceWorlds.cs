@@ -37,7 +37,7 @@ public readonly record struct WorldAttractionSite(
     int X,
     int BaseY,
     int Z,
-    int QuarterTurns);
+    int QuarterTurns = 0);
 
 public static class SpaceWorlds
 {

@@ -342,7 +342,7 @@ public sealed partial class BrickPartsTerrainSource
             // The site coordinates and the doubled local position both feed the hash, so trees at
             // the same local spot on different sets still differ.
             uint h=Hash(s.X*3+(int)Math.Round(x*2),s.Z*5+(int)Math.Round(z*2));
-            PlantTree(s,x,bottom,z,new TreeSpec(h%3==0?TreeKind.Willow:TreeKind.Oak,h,height>=8?1:0,true));
+            PlantTree(s,x,bottom,z,new TreeSpec(h%3==0?TreeKind.Willow:TreeKind.LeafOak,h,height>=8?1:0,true));
             return;
         }
         for(int i=0;i<height;i++)IconPart(s,"3062b",Bark,x,bottom+i*.6,z);

@@ -11,8 +11,6 @@ namespace ValteTor.Core;
 /// </summary>
 public static partial class StructureRegistry
 {
-    public static readonly List<Structure> All = new();
-
     // Vaste plekken om structuren in te planten.
     private static readonly (int X, int Z)[] AttractionSpiral = {
         (-2,-2),(-1,-2),(0,-2),(1,-2),(2,-2),(2,-1),(2,0),(2,1),(2,2),
@@ -507,6 +505,7 @@ public static partial class StructureRegistry
             S(w,x-3,y-1,z+5,BlockType.Water); S(w,x-4,y-1,z+5,BlockType.Water);
         });
         Add("Groot Kasteel", BlockType.StoneBricks, (w,x,y,z) => {
+            var ctx = new BuildContext { w = w, x = x, y = y, z = z };
             // The floor heights used below: the first storey floor is at y+7 and the second at
             // y+14.
             int L1=7, L2=14;
@@ -567,23 +566,23 @@ public static partial class StructureRegistry
             Box(w,x-8,y+L2+1,z+6,x-7,y+L2+1,z+8,BlockType.WoolRed); S(w,x-8,y+L2+2,z+8,BlockType.WoolWhite);
             for(int dx=2;dx<=10;dx++)S(w,x+dx,y+3,z-12+1,BlockType.Bookshelf);
             // begane grond
-            bzq(5,-6,0,BlockType.WoolRed,w:w,xc:x,yc:y,zc:z);bzr(8,-8,0,BlockType.Lantern,w:w,xc:x,yc:y,zc:z);
+            PlaceTableCloth(5,-6,0,BlockType.WoolRed, ref ctx);PlaceGardenTree(8,-8,0,BlockType.Lantern, ref ctx);
             S(w,x+3,y+1,z+9,BlockType.Kist);S(w,x+5,y+1,z+9,BlockType.Kist);
             // A purple carpet at y+8 runs from z-7 to z-1 along x, on top of the first floor.
-            bzr(-7,-7,0,BlockType.FlowerPink,w:w,xc:x,yc:y,zc:z);for(int pz=-7;pz<=-1;pz++)S(w,x,y+L1+1,z+pz,BlockType.WoolPurple);
+            PlaceGardenTree(-7,-7,0,BlockType.FlowerPink, ref ctx);for(int pz=-7;pz<=-1;pz++)S(w,x,y+L1+1,z+pz,BlockType.WoolPurple);
             // eerste verdieping
-            bzq(-6,5,L1,BlockType.WoolBlue,w:w,xc:x,yc:y,zc:z);bzr(-6,5,L1,BlockType.Cake,w:w,xc:x,yc:y,zc:z);
-            S(w,x+5,y+L1+1,z+6,BlockType.Donut);S(w,x+5,y+L1+1,z+8,BlockType.CandyBlue);bzr(9,9,L1,BlockType.FlowerYellow,w:w,xc:x,yc:y,zc:z);
+            PlaceTableCloth(-6,5,L1,BlockType.WoolBlue, ref ctx);PlaceGardenTree(-6,5,L1,BlockType.Cake, ref ctx);
+            S(w,x+5,y+L1+1,z+6,BlockType.Donut);S(w,x+5,y+L1+1,z+8,BlockType.CandyBlue);PlaceGardenTree(9,9,L1,BlockType.FlowerYellow, ref ctx);
             // tweede verdieping
-            bzq(5,6,L2,BlockType.WoolPink,w:w,xc:x,yc:y,zc:z);bzr(-6,8,L2,BlockType.Lantern,w:w,xc:x,yc:y,zc:z);
-            for(int pz=3;pz<=8;pz++)S(w,x+12-1,y+L2+1,z+pz,BlockType.Bookshelf);bzr(-4,-6,L2,BlockType.Lantern,w:w,xc:x,yc:y,zc:z);S(w,x+4,y+L2+1,z-8,BlockType.Kist);
+            PlaceTableCloth(5,6,L2,BlockType.WoolPink, ref ctx);PlaceGardenTree(-6,8,L2,BlockType.Lantern, ref ctx);
+            for(int pz=3;pz<=8;pz++)S(w,x+12-1,y+L2+1,z+pz,BlockType.Bookshelf);PlaceGardenTree(-4,-6,L2,BlockType.Lantern, ref ctx);S(w,x+4,y+L2+1,z-8,BlockType.Kist);
             foreach(var h in new[]{0,L1,L2})
             {
                 S(w,x-3,y+h+3,z+3,BlockType.Lantern); S(w,x+3,y+h+3,z-3,BlockType.Lantern);
             }
             // This Lift is directly below the one-block hole left in the y+7 floor at (x, z+4).
             S(w,x,y,z+4,BlockType.Lift);
-            bzs(x+7,0,z+7,w:w,xc:x,yc:y,zc:z); bzs(x-7,L2,z-7,w:w,xc:x,yc:y,zc:z);
+            BuildStoneHut(x+7,0,z+7, ref ctx); BuildStoneHut(x-7,L2,z-7, ref ctx);
             // torens
             Plate(w,x,y+20,z,11,BlockType.StoneBricks);
             foreach(var(dx,dz)in new[]{(-12,-12),(12,-12),(-12,12),(12,12)})

@@ -7,9 +7,9 @@ public static partial class StructureRegistry
   private static void RegisterCurvedBuildings()
   {
     Add("Ronde vuurtoren", BlockType.Bricks, BuildRoundLighthouse);
-    Add("Sterrenkoepel", BlockType.Sandstone, BuildStarDome);
-    Add("Achthoekig paviljoen", BlockType.BirchPlanks, BuildOctagonalPavilion);
-    Add("Paddenstoelenhuis", BlockType.RoodMos, BuildMushroomHouse);
+    Add("Sterrenkoepel", BlockType.Zandsteen, BuildStarDome);
+    Add("Achthoekig paviljoen", BlockType.Berken, BuildOctagonalPavilion);
+    Add("Paddenstoelenhuis", BlockType.MushroomRed, BuildMushroomHouse);
     Add("Booghal", BlockType.Marble, BuildArchHall);
     Add("L-vormige werkplaats", BlockType.OakPlanks, BuildLWorkshop);
   }
@@ -344,9 +344,9 @@ public static partial class StructureRegistry
     Add("Eiffeltoren", BlockType.Marble, BuildAttractionEiffelTower);
     Add("Skigebied", BlockType.Grass, BuildAttractionSkiArea);
     Add("Pretpark", BlockType.StoneBricks, BuildAttractionThemePark);
-    Add("Avonturenzwembad", BlockType.Zand, BuildAttractionPool);
+    Add("Avonturenzwembad", BlockType.Sand, BuildAttractionPool);
     Add("Avonturenstation", BlockType.Zandsteen, BuildAttractionStation);
-    Add("Picknickpark", BlockType.Hooi, BuildAttractionPicnicPark);
+    Add("Picknickpark", BlockType.Hay, BuildAttractionPicnicPark);
   }
 
   private static void AttractionSite(IBlockSink w, int x, int y, int z, int rx, int rz, int top, BlockType floor)

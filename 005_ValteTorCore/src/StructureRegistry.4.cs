@@ -228,4 +228,8 @@ public readonly struct StructInfo
 {
     public readonly int Height, Radius;
     public StructInfo(int h, int r) { Height = h; Radius = r; }
+    /// <summary>How close other spawns and arrivals must stay, an interior point for escorts and the side the entrance faces.</summary>
+    public int Clearance { get; init; }
+    public (int X, int Z) Inner1 { get; init; }
+    public int EntranceFacing { get; init; }
 }

@@ -44,28 +44,17 @@ public static partial class StructureRegistry
         new() { Clearance = 34, Inner1 = (0, 10),  EntranceFacing = 3 }, // 35 bubble garden
     };
 
-    /// <summary>
-    /// Attraction positions around spawn, tried in order.
-    /// </summary>
-    private static readonly (int X, int Z)[] AttractionSpiral =
-    {
-        (0, -170), (-170, 0), (170, 0), (0, 170), (-140, -140), (140, -140), (-140, 140), (140, 140), (0, -215),
-        (-215, 0), (215, 0), (0, 215), (210, 45), (215, 85), (210, -45), (215, -85), (-84, -160), (110, 190),
-        (-300, -45), (300, -45), (-45, 300), (45, -300), (300, 45), (-300, 45), (45, 300), (-45, -300), (270, 170),
-        (-270, 170), (270, -170), (-270, -170), (170, 270), (-170, 270), (170, -270), (-170, -270)
-    };
-
     // ----- attractions: bold, simple LEGO-style shapes from flat bricks -----
 
     private static void RegisterBrickActivityStructures()
     {
         Add("LEGO Helikopterhaven", BlockType.Grind, BuildBrickHeliport);
-        Add("LEGO Skihelling", BlockType.Dierbrick, BuildBrickSkiSlope);
-        Add("LEGO Race- en botsautopark", BlockType.Muurgras, BuildBrickRacePark);
+        Add("LEGO Skihelling", BlockType.Snow, BuildBrickSkiSlope);
+        Add("LEGO Race- en botsautopark", BlockType.Leisteen, BuildBrickRacePark);
         Add("LEGO Winkelstraat", BlockType.WoolPurple, BuildBrickShoppingStreet);
         Add("LEGO Feestdisco", BlockType.Grind, BuildBrickDisco);
-        Add("LEGO Bowlingbaan", BlockType.RodeSteen, BuildBrickBowling);
-        Add("LEGO Boogschietpark", BlockType.Dierquartz, BuildBrickArchery);
+        Add("LEGO Bowlingbaan", BlockType.Bricks, BuildBrickBowling);
+        Add("LEGO Boogschietpark", BlockType.Marble, BuildBrickArchery);
     }
 
     private static void BrickActivityBenches(IBlockSink w, int x, int y, int z)
@@ -387,14 +376,14 @@ public static partial class StructureRegistry
 
     private static void RegisterBrickEditionStructures()
     {
-        Add("LEGO Home Alone-speelhuis", BlockType.ZandSteen, BuildBrickPlayHouse);
+        Add("LEGO Home Alone-speelhuis", BlockType.Zandsteen, BuildBrickPlayHouse);
         Add("LEGO Pretpark", BlockType.WoolPurple, BuildBrickThemePark);
-        Add("LEGO Schaatswereld", BlockType.Spons, BuildBrickIceWorld);
+        Add("LEGO Schaatswereld", BlockType.Ice, BuildBrickIceWorld);
         Add("LEGO Luchthaven", BlockType.Grind, BuildBrickAirport);
-        Add("LEGO Brandweerkazerne", BlockType.Muurgras, BuildBrickFireStation);
+        Add("LEGO Brandweerkazerne", BlockType.WoolRed, BuildBrickFireStation);
         Add("LEGO Politiebureau", BlockType.Grind, BuildBrickPoliceStation);
         Add("LEGO Treinstation", BlockType.WoolPurple, BuildBrickRailStation);
-        Add("LEGO Ruimtebasis", BlockType.Dierbrick, BuildBrickSpaceBase);
+        Add("LEGO Ruimtebasis", BlockType.Sterrenhemel, BuildBrickSpaceBase);
         // The activity and friends-world registrations run after this method's own additions.
         RegisterBrickActivityStructures();
         RegisterFriendsWorldStructures();

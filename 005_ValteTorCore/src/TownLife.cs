@@ -23,7 +23,33 @@ public enum TownLifeRole
     Goal,
     Ball,
     Robber,
-    Officer
+    Officer,
+    Loiterer,
+    Child,
+    Watcher,
+    Vehicle,
+    Uncle,
+    TrafficLight,
+    Toddler,
+    Shopper,
+    Rider,
+    PostPerson,
+    GuitarGirl,
+    GuitarBoy,
+    Guard,
+    Going,
+    GardenPerson,
+    Cyclist,
+    Conversation,
+    Citizen,
+    BigGirl,
+    Adult,
+    Resident,
+    Visitor,
+    Worker,
+    Holiday,
+    Bell,
+    Trio
 }
 
 /// <summary>
@@ -54,7 +80,8 @@ public enum TownStoryAction : byte
     Photograph,
     Talk,
     Dance,
-    Repair
+    Repair,
+    Wipe
 }
 
 public enum TownStoryEffect : byte

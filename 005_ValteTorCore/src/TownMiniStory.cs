@@ -1,12 +1,6 @@
 namespace ValteTor.Core;
 
 /// <summary>
-/// Values are implicit integers in declaration order, so inserting a member renumbers every later
-/// one.
-/// </summary>
-public enum TownMiniStoryPrimitive { Move, Face, Use, Stand, Maintain }
-
-/// <summary>
 /// Omitted optional arguments give Target Station, a zero duration and an empty Prop, so a step
 /// built from only Kind and Action gets these values.
 /// </summary>

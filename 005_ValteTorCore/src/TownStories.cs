@@ -135,15 +135,3 @@ public static class TownStoryWire
         if(!Valid(result))throw new InvalidDataException("Invalid town story snapshot");return result;
     }
 }
-
-public sealed class WorldBackupInfo
-{
-    public string Id { get; internal set; }
-    public DateTimeOffset CreatedUtc { get; internal set; }
-    public WorldBackupReason Reason { get; internal set; }
-    public int Seed { get; internal set; }
-    public int WorldHeight { get; internal set; }
-    public long SizeBytes { get; internal set; }
-    public bool IsValid { get; internal set; }
-    public string ValidationError { get; internal set; }
-}

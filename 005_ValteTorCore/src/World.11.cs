@@ -203,7 +203,7 @@ public sealed partial class World : IBlockSink
         // negated onto x and going onto z.
         var offset = new Vector3(-eye.Y, eye.Z, eye.X);
         anchor = new AircraftPilotAnchor(
-            car.Heli ? AircraftPilot.Helicopter : AircraftPilot.Lego, new Vector3(car.Centre.X, car.Y, car.Centre.Y),
+            car.Heli ? 0 : 5, new Vector3(car.Centre.X, car.Y, car.Centre.Y),
             MathF.Atan2(car.Forward.X, car.Forward.Y), car.Pitch, car.Roll)
         {
             PilotOffsetOverride = offset - new Vector3(0f, 1.05f, 0.3f),

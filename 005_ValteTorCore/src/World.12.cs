@@ -477,7 +477,7 @@ public sealed partial class World : IBlockSink
         float circuitLength = LoopLength(street, circuitLane);
         float street7t = float.NaN;
         // If the station stands on the fire's street, a fair way before the fire, the truck starts from home.
-        var home = RealTownVehicleHome(building, truckV).At;
+        var home = RealTownVehicleHome(building, truckV).Centre;
         float homeD = NearestLoopDistance(street, circuitLane, home, out float homeGap);
         bool intoView = homeGap < 14f;
         if (intoView)

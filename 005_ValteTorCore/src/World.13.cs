@@ -296,7 +296,37 @@ public sealed partial class World : IBlockSink
   // Every people lane's stroke, the ordinary town's and each opt-in story's.
   public static IEnumerable<Vector2[]> LifeLanePaths => LifeLaneLinesAll.Select(lane => lane.Item5);
 
-  static IEnumerable<(string Job, bool Loop, float Speed, float Width, Vector2[] Stroke)> LifeLaneLinesWithFriends
+  /// <summary>
+  /// The stretches of a lane people walk: each leg of the path (plan coordinates, closed when
+  /// wrap) sampled every metre in world space, cut wherever the sample is wet, as straight world
+  /// segments at ground level.
+  /// </summary>
+  public static IEnumerable<(Vector3 Start, Vector3 End)> LivedLaneSegments(Vector2[] path, bool wrap, Func<Vector3, bool> wet)
+  {
+    int legs = path.Length < 2 ? 0 : wrap ? path.Length : path.Length - 1;
+    for (int leg = 0; leg < legs; leg++)
+    {
+      Vector2 a = path[leg], b = path[(leg + 1) % path.Length];
+      int steps = Math.Max(1, (int)MathF.Ceiling(Vector2.Distance(a, b)));
+      Vector3? start = null, last = null;
+      for (int s = 0; s <= steps; s++)
+      {
+        var at = Vector2.Lerp(a, b, s / (float)steps);
+        var point = new Vector3(at.X + BrickRealTownPlan.OriginX, BrickRealTownPlan.GroundY, at.Y + BrickRealTownPlan.OriginZ);
+        if (wet(point))
+        {
+          if (start is { } from && last is { } to && from != to) yield return (from, to);
+          start = last = null;
+          continue;
+        }
+        start ??= point;
+        last = point;
+      }
+      if (start is { } first && last is { } end && first != end) yield return (first, end);
+    }
+  }
+
+  static IEnumerable<(string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke)> LifeLaneLinesWithFriends
   {
     get
     {
@@ -310,7 +340,7 @@ public sealed partial class World : IBlockSink
     }
   }
 
-  static IEnumerable<(string Job, bool Loop, float Speed, float Width, Vector2[] Stroke)> LifeLaneLinesAll
+  static IEnumerable<(string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke)> LifeLaneLinesAll
   {
     get
     {

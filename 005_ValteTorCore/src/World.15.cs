@@ -20,11 +20,11 @@ public sealed partial class World : IBlockSink
             var dense = new List<Vector2>();
             // A loop also walks its closing edge from the last point back to the first; an open
             // line stops at its last point.
-            int edges = line.l ? line.p.Length : line.p.Length - 1;
+            int edges = line.Loop ? line.Stroke.Length : line.Stroke.Length - 1;
             for (int k = 0; k < edges; k++)
             {
-                var a = line.p[k];
-                var b = line.p[(k + 1) % line.p.Length];
+                var a = line.Stroke[k];
+                var b = line.Stroke[(k + 1) % line.Stroke.Length];
                 float d2 = Vector2.Distance(a, b);
                 // Resamples each edge at about half-metre spacing, at least one step. A 2.2 long
                 // edge gives 4 steps of 0.55; the end point is left to the next edge.
@@ -32,7 +32,7 @@ public sealed partial class World : IBlockSink
                 for (int i = 0; i < steps; i++) dense.Add(Vector2.Lerp(a, b, i / (float)steps));
             }
             // An open line's final point is never emitted by the edge loop, so it is added here.
-            if (!line.l) dense.Add(line.p[^1]);
+            if (!line.Loop) dense.Add(line.Stroke[^1]);
             int count = dense.Count;
             var w = new Vector2[count];
             var y = new float[count];
@@ -40,19 +40,20 @@ public sealed partial class World : IBlockSink
             var usableCell = new bool[count];
             var cells = new List<int>[count];
             // A line without a traffic height gathers boxes around 41.
-            float trafficY = float.IsNaN(line.d) ? 41f : line.d;
+            float trafficY = float.IsNaN(line.Deck) ? 41f : line.Deck;
             // Each sample's candidate boxes are gathered once with the extra traffic gap, so every
             // later clearance test only scans this short list.
-            for (int i = 0; i < count; i++) cells[i] = LifeBoxesNear(dense[i], line.r + TrafficGap, trafficY);
+            for (int i = 0; i < count; i++) cells[i] = LifeBoxesNear(dense[i], line.Reach + TrafficGap, trafficY);
             float curveAllowance = 0f;
             const float side = 0.5f;
             // Sideways shifts are tried in RideEyeAhead steps out to the line's reach on either
             // side of the sample.
-            int arcAhead = (int)MathF.Round(line.r / RideEyeAhead);
+            int arcAhead = (int)MathF.Round(line.Reach / RideEyeAhead);
             for (int i = 0; i < count; i++)
             {
                 var center = dense[i];
-                var forward = LaneDirection(dense, i, line);
+                var authority = new RtMillRoadAuthority { line = line }; var body = new RtRoadBody { count = count };
+                var forward = SideNormal(dense, i, ref authority, ref body);
                 float standingY = float.NaN;
                 float best = float.MaxValue;
                 for (int k = -arcAhead; k <= arcAhead; k++)
@@ -65,7 +66,7 @@ public sealed partial class World : IBlockSink
                     float cost = MathF.Abs(arc - curveAllowance) + 0.3f * MathF.Abs(arc);
                     if (cost >= best) continue;
                     var at = center + forward * arc;
-                    if (!LifeClearIn(cells[i], at, LifeGround(cells[i], at, line.d), posts, LaneRadius)) continue;
+                    if (!LifeClearIn(cells[i], at, LifeGround(cells[i], at, line.Deck), posts, LaneRadius)) continue;
                     standingY = arc;
                     best = cost;
                 }
@@ -75,12 +76,12 @@ public sealed partial class World : IBlockSink
                 if (float.IsNaN(standingY))
                 {
                     w[i] = center;
-                    y[i] = LifeGround(cells[i], center, line.d);
+                    y[i] = LifeGround(cells[i], center, line.Deck);
                     continue;
                 }
 
                 w[i] = center + forward * standingY;
-                y[i] = LifeGround(cells[i], w[i], line.d);
+                y[i] = LifeGround(cells[i], w[i], line.Deck);
                 usableCell[i] = true;
                 // Later samples measure their cost against this shift, which is what makes the
                 // choice follow the lane.
@@ -99,7 +100,7 @@ public sealed partial class World : IBlockSink
                 // least one.
                 for (int offset = -3; offset <= 3; offset++)
                 {
-                    int candidate = line.l ? (i + offset + count) % count : i + offset;
+                    int candidate = line.Loop ? (i + offset + count) % count : i + offset;
                     if (candidate < 0 || candidate >= count || !usableCell[candidate]) continue;
                     accepted += w[candidate];
                     ++acceptedWeight;
@@ -114,7 +115,7 @@ public sealed partial class World : IBlockSink
             // its own next link.
             for (int i = 0; i < count; i++)
             {
-                int next = line.l ? (i + 1) % count : i + 1;
+                int next = line.Loop ? (i + 1) % count : i + 1;
                 if (next >= count || !usableCell[i] || !usableCell[next]) continue;
                 if (!LifeClearSegmentIn(cells[i], s[i], s[next], y[i], y[next], posts, LaneRadius))
                     usableCell[next] = false;
@@ -123,13 +124,14 @@ public sealed partial class World : IBlockSink
             {
                 if (!usableCell[i]) continue;
                 float sideAllowance = 0f;
-                int previous = line.l ? (i + count - 1) % count : i - 1;
-                int following = line.l ? (i + 1) % count : i + 1;
+                int previous = line.Loop ? (i + count - 1) % count : i - 1;
+                int following = line.Loop ? (i + 1) % count : i + 1;
                 var sideSegments = new List<(int a, int b, Vector2 dir)>();
+                var smooth = new RtRoadBody { smooth = s, count = count }; var rail = new FillRoadSideRail { sideSegments = sideSegments };
                 // Only links whose both ends are usable count toward side room; a sample with no
                 // usable neighbours keeps full side room up to the limit.
-                if (previous >= 0 && usableCell[previous]) AddSideSegment(previous, i, ref s, ref sideSegments);
-                if (following < count && usableCell[following]) AddSideSegment(i, following, ref s, ref sideSegments);
+                if (previous >= 0 && usableCell[previous]) AddSideSegment(previous, i, ref smooth, ref rail);
+                if (following < count && usableCell[following]) AddSideSegment(i, following, ref smooth, ref rail);
                 // Widens in RideEyeAhead steps up to half a metre while every adjoining link,
                 // shifted both ways, stays clear. Room is the last width that passed, zero if the
                 // first failed.
@@ -153,7 +155,7 @@ public sealed partial class World : IBlockSink
             var runs = new List<(int a, int b)>();
             // A fully usable loop is one run whose end equals the point count, the marker that
             // makes the lane a loop below.
-            if (line.l && Array.TrueForAll(usableCell, (bool val) => val)) runs.Add((0, w.Length));
+            if (line.Loop && Array.TrueForAll(usableCell, (bool val) => val)) runs.Add((0, w.Length));
             else
             {
                 int c = 0;
@@ -176,8 +178,8 @@ public sealed partial class World : IBlockSink
         // sample becomes an open lane of runs.
         lanes.Add(new LifeLane
             {
-                Name = line.n,
-                Loop = line.l && runs.Count == 1 && runs[0].b == w.Length,
+                Name = line.Job,
+                Loop = line.Loop && runs.Count == 1 && runs[0].b == w.Length,
                 Points = s, Y = y, Room = room, Runs = runs.ToArray()
             });
                     }
@@ -411,7 +413,7 @@ public sealed partial class World : IBlockSink
         var lane = w.Lane;
         var run = lane.Runs[w.Run];
         // Run indices are samples; halving gives the run's ends as distances along the lane.
-        float a = run.a * 0.5f, b = run.b * 0.5f;
+        float a = run.Start * 0.5f, b = run.End * 0.5f;
         var current = LanePoint(lane, w.S, out var forward, out float room);
         forward *= w.Dir;
         // A person standing in the corridor just ahead makes him hold; after a while he turns back.

@@ -448,6 +448,31 @@ public sealed partial class World : IBlockSink
         EnsureRealTownLife();
         foreach (LifeGoalState state in _lifeGoals) yield return state.Body.Index;
     }
+    /// <summary>Whether a town-life actor is one of the Friends (a "vriend-" job).</summary>
+    public bool IsTownFriend(int index)
+    {
+        EnsureRealTownLife();
+        return index >= 0 && index < _life.Count && IsFriend(_life[index]);
+    }
+    /// <summary>Whether a town-life actor carries a goal that follows a route.</summary>
+    public bool IsTownLifeGoal(int index)
+    {
+        EnsureRealTownLife();
+        return index >= 0 && index < _life.Count && _lifeGoalOf.TryGetValue(_life[index], out LifeGoalState? state)
+            && state.Goal.Route is { Length: > 0 };
+    }
+    /// <summary>Per town-life actor: dancing now, along with the song or in a concert.</summary>
+    public bool[] Grooves
+    {
+        get
+        {
+            EnsureRealTownLife();
+            var grooves = new bool[_life.Count];
+            for (int i = 0; i < grooves.Length; i++)
+                grooves[i] = !_life[i].Hidden && ((_life[i].Flags & 4) != 0 || _life[i].Dance > 0);
+            return grooves;
+        }
+    }
     public int TownLifeGoalShown(int index)
     {
         EnsureRealTownLife();
@@ -578,7 +603,7 @@ public sealed partial class World : IBlockSink
         _lifeAgendas.Clear();
         foreach (LifeActor actor in _life)
         {
-            if (actor.Info.Role != TownShared.ActorRole.Standing || actor.Lane is not LifeLane lane) continue;
+            if (actor.Info.Role != TownLifeRole.Walker || actor.Lane is not LifeLane lane) continue;
             (int runStart, int runEnd) = lane.Runs[actor.Run];
             float start = runStart * 0.5f;
             float end = runEnd * 0.5f;

@@ -225,7 +225,7 @@ public sealed partial class World : IBlockSink
             7 => "ruiter", _ => "bestuurder"
         };
         var home = RealTownVehicleHomePose(building, metadata);
-        var feet = new Vector3(home.Centre.X, home.Y, home.Centre.Y);
+        var feet = new Vector3(home.Centre.X, home.Floor, home.Centre.Y);
         var destination = feet;
         var station = ResidentStation(buildings[building].Model, feet);
         var state = "wacht bij het geparkeerde voertuig";
@@ -243,7 +243,7 @@ public sealed partial class World : IBlockSink
                 task = "Een bezoeker gebruikt mijn voertuig. Ik wacht hier op de stoep.";
                 reason = "Als het voertuig vrij is en er niemand meer dichtbij staat, neem ik mijn route weer over.";
             }
-            else if (_visits.TryGetValue(traffic, out var visit) && visit.State != Visit.Waiting)
+            else if (_visits.TryGetValue(traffic, out var visit) && visit.State != Visit.None)
             {
                 // Door ids pack the building as door / 1024; an out-of-range building falls back
                 // to a generic shop name.
@@ -493,7 +493,7 @@ public sealed partial class World : IBlockSink
         => (building % 997 * 37 + figure) % 997;
     public double RealTownResidentClock => _lifeClock;
 
-    public static (Vector2 Offset, float Yaw, bool Moving) RealTownResidentStrollPose(
+    public static (Vector2 Position, float Yaw, bool Moving) RealTownResidentStrollPose(
         int figure, Vector2[]? corners, float homeYaw, double seconds)
     {
         static double Length(Vector2 a, Vector2 b) => Math.Sqrt(

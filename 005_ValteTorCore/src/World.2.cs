@@ -423,6 +423,9 @@ public sealed partial class World : IBlockSink
         }
     }
 
+    /// <summary>Marks every loaded chunk for meshing again, for a setting that changes how chunks mesh.</summary>
+    public void InvalidateAllMeshes() => PartGenerationChanged();
+
     private void PartChanged(BrickPartChange change)
     {
         void touch(BrickPartPlacement? value)

@@ -91,7 +91,7 @@ public sealed partial class World : IBlockSink
             return true;
         }
 
-        if (ride.Mode == TownRide.Gondola)
+        if (ride.Mode == RealTownRide.Cable)
         {
             if (!TryCableRideExit(ride, on, out feet))
             {
@@ -104,7 +104,7 @@ public sealed partial class World : IBlockSink
 
         // A ride with a fixed exit, or failing that its entrance, always lets riders off there
         // rather than beside their car. Gondolas were already handled above.
-        if ((ride.Exit ?? ride.Entrance) is { } exit && ride.Mode != TownRide.Gondola)
+        if ((ride.Exit ?? ride.Entrance) is { } exit && ride.Mode != RealTownRide.Cable)
         {
             if (!TrySafeTownExit(exit, 1.5f, 1.5f, out feet))
             {
@@ -145,7 +145,7 @@ public sealed partial class World : IBlockSink
         // clearance; false when neither side is clear.
         TrackCarPose(ride, on.Train, on.Car, out var centre, out var tangent, out _);
         var side = Vector3.Normalize(new Vector3(tangent.Z, 0, -tangent.X));
-        var clearance = ride.Mode == TownRide.Gondola ? 2.1f : 1.9f;
+        var clearance = ride.Mode == RealTownRide.Cable ? 2.1f : 1.9f;
         foreach (var sign in new float[] { 1f, -1f })
         {
             var candidate = centre + side * sign * clearance;
@@ -232,7 +232,7 @@ public sealed partial class World : IBlockSink
 
         // The cable car waits wherever its passengers asked it to; every other
         // ride stops at named stations, where its rider has to be.
-        return ride.Mode != TownRide.Gondola || AtStop(ride, train.Distance - train.Offsets[on.Car], out _);
+        return ride.Mode != RealTownRide.Cable || AtStop(ride, train.Distance - train.Offsets[on.Car], out _);
     }
 
     /// <summary>
@@ -377,7 +377,7 @@ public sealed partial class World : IBlockSink
             }
             else
             {
-                if (ride.Mode == TownRide.Gondola)
+                if (ride.Mode == RealTownRide.Cable)
                 {
                     var near = false;
                     foreach (var stop in ride.Stops)
@@ -407,7 +407,7 @@ public sealed partial class World : IBlockSink
 
                     // Level rides and the monorail run at their own cruise speed;
                     // every other ride is reckoned at a walking pace of six.
-                    var leads = ride.Level || ride.Mode == TownRide.Monorail;
+                    var leads = ride.Level || ride.Mode == RealTownRide.Monorail;
                     var cruise = leads ? ride.Ride.Speed > 0 ? ride.Ride.Speed : RideCruise(ride.Model) : 6f;
                     seconds = float.MaxValue;
                     foreach (var train in ride.Trains)
@@ -506,7 +506,7 @@ public sealed partial class World : IBlockSink
     /// <summary>Whether one of the real town's own rides is the gondola.</summary>
     public bool IsOnCableRide(int rider)
     {
-        return RiderOf(rider, out var ride) is not null && ride.Mode == TownRide.Gondola;
+        return RiderOf(rider, out var ride) is not null && ride.Mode == RealTownRide.Cable;
     }
 
     /// <summary>How many robbers the player has caught.</summary>

@@ -18,7 +18,7 @@ public sealed partial class World : IBlockSink
     void Flee(LifeActor a, float dt, ReadOnlySpan<TownLifePerson> people)
     {
         a.Flags = 0;
-        Lane lane = a.Lane;
+        LifeLane lane = a.Lane;
         (int s0, int s1) = lane.Runs[a.Run];
         float from = s0 * 0.5f, to = s1 * 0.5f;
         // Lane positions wrap on loops and clamp to the run's ends otherwise. For example, with a

@@ -212,6 +212,7 @@ public sealed partial class World : IBlockSink
     /// <summary>Whether a bridge street's loop runs along z rather than x.</summary>
     private static bool StreetAlongZ(int street)
     {
+        if (street >= 0 && street < TownStreetLines.Length) return StreetLineAlongZ(TownStreetLines[street]);
         return street >= BrickRealTownPlan.BridgeStreetIndex(0)
             && BrickRealTownPlan.BridgeStreetAlongZ(street
                 - BrickRealTownPlan.BridgeStreetIndex(0));
@@ -463,7 +464,7 @@ public sealed partial class World : IBlockSink
 
     /// <summary>Position and unit heading at a distance along a street's
     /// loop, relative to the town origin.</summary>
-    public static (Vector2 position, Vector2 heading) RealTownLoopPose(int street, float lane, float distance)
+    public static (Vector2 At, Vector2 Forward) RealTownLoopPose(int street, float lane, float distance)
     {
         (Vector2 position, Vector2 heading) = LoopPoseAlongX(street, lane, distance);
         if (!StreetAlongZ(street))
@@ -557,7 +558,7 @@ public sealed partial class World : IBlockSink
             _cars.Add(new RealTownCar(car.Building, car.Vehicle,
                 new Vector3(car.Centre.X, car.Y + car.Heave, car.Centre.Y),
                 MathF.Atan2(car.Forward.X, car.Forward.Y), car.Air >= 0 ? 0f : car.Distance, RiderAway(car),
-                car.Pitch, car.Roll));
+                car.Pitch, car.Roll) { Speed = car.Speed });
             // Sticks are published only for aircraft that someone is piloting.
             if (car.Flies && car.Pilot > 0)
             {

@@ -721,4 +721,16 @@ public sealed partial class World : IBlockSink
 
     internal readonly partial record struct ImportedTrainPassenger(
         int Local, string Model, int Train, int Car, int Seat, bool Moved, bool Outside);
+
+    private struct RtMillRoadAuthority { public (string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke) line; }
+    private struct RtRoadBody { public Vector2[] smooth; public int count; }
+    private struct FillRoadSideRail { public List<(int a, int b, Vector2 dir)> sideSegments; }
+    private struct BuildingTravelerSearch
+    {
+        public Vector3 feet;
+        public float best, bestBehindGlass;
+        public RealTownResidentPurpose? nearest, behindGlass;
+    }
+    private struct RideReader { public BinaryReader reader; }
+    private struct RouteLane { public LifeLane lane; public float from, to; }
 }

@@ -81,15 +81,14 @@ public sealed partial class World : IBlockSink
 
     public readonly record struct CityBoat(int Id, float X, float Y, float Z);
 
-    internal readonly partial struct ImportedTrainPassenger : IEquatable<ImportedTrainPassenger>
+    internal readonly partial record struct ImportedTrainPassenger : IEquatable<ImportedTrainPassenger>
     {
         /// <summary>
         /// Combines all seven fields with multiplier -1521134295, matching the field set Equals
         /// compares, so equal passengers hash equally.
         /// </summary>
-        public override int GetHashCode() => ((((((((EqualityComparer<int>.Default.GetHashCode(exj) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(exk)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(exl)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(exm)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(exn)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(exo)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(exp);
-        public override bool Equals(object obj) => obj is ImportedTrainPassenger passenger && Equals(passenger);
-        public bool Equals(ImportedTrainPassenger other) => EqualityComparer<int>.Default.Equals(exj, other.exj) && EqualityComparer<string>.Default.Equals(exk, other.exk) && EqualityComparer<int>.Default.Equals(exl, other.exl) && EqualityComparer<int>.Default.Equals(exm, other.exm) && EqualityComparer<int>.Default.Equals(exn, other.exn) && EqualityComparer<bool>.Default.Equals(exo, other.exo) && EqualityComparer<bool>.Default.Equals(exp, other.exp);
+        public override int GetHashCode() => ((((((((EqualityComparer<int>.Default.GetHashCode(Local) * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Model)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(Train)) * -1521134295) + EqualityComparer<int>.Default.GetHashCode(Car)) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(Seat)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(Moved)) * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(Outside);
+        public bool Equals(ImportedTrainPassenger other) => EqualityComparer<int>.Default.Equals(Local, other.Local) && EqualityComparer<string>.Default.Equals(Model, other.Model) && EqualityComparer<int>.Default.Equals(Train, other.Train) && EqualityComparer<int>.Default.Equals(Car, other.Car) && EqualityComparer<int>.Default.Equals(Seat, other.Seat) && EqualityComparer<bool>.Default.Equals(Moved, other.Moved) && EqualityComparer<bool>.Default.Equals(Outside, other.Outside);
         public void Deconstruct(out int Local, out string Model, out int Train, out int Car, out int Seat, out bool Moved, out bool Outside)
         {
             Local = this.Local;

@@ -150,7 +150,13 @@ public sealed partial class World : IBlockSink
         /// Indices at or above _static refer to boxes added later, kept in _placed and stored from
         /// zero there.
         /// </summary>
-        public TownBox this[int index] { set => _placed[index - _static] = value; }
+        public TownBox this[int index]
+        {
+            get => index < _static
+                ? (Volatile.Read(ref _pages[index >> PageShift]) ?? Make(index >> PageShift))[index & PageMask]
+                : _placed[index - _static];
+            set => _placed[index - _static] = value;
+        }
         public void Add(TownBox box) => _placed.Add(box);
         public void RemoveRange(int index, int count) => _placed.RemoveRange(index - _static, count);
 

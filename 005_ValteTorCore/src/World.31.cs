@@ -126,7 +126,7 @@ public sealed partial class World : IBlockSink
         public Vector2[] Points;
         public float[] Y;
         public float[] Room;
-        public (int,int)[] Runs;
+        public (int Start, int End)[] Runs;
         /// <summary>
         /// Lane length counts half a unit per point. A loop also counts the closing step back to
         /// the first point, so a loop of 6 points is 3.0 long and an open lane of 6 points is 2.5.

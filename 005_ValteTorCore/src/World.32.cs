@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Numerics;
-using ValteTor.Core.Net;
-using ValteTor.Core.Utility;
 
 namespace ValteTor.Core;
 

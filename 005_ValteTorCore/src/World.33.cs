@@ -1,6 +1,4 @@
 using System.Numerics;
-using Phobos.RouteGuide;
-using ValteTor.Core.TUIT;
 
 namespace ValteTor.Core;
 
@@ -8,6 +6,7 @@ public sealed partial class World : IBlockSink
 {
     private readonly partial record struct ShoppingResident
     {
+        private readonly bool fer = Worker;
         public bool Worker { get => fer; init => fer = value; }
 
         /// <summary>
@@ -59,8 +58,8 @@ public sealed partial class World : IBlockSink
         public int StrollTries;
         public Vector3 StrollGoal;
         public bool StrollFound;
-        public TownStoryStage Stage = TownStoryStage.Arrive;
-        public TownStoryAction Action = TownStoryAction.WalkingForward;
+        public TownStoryStage Stage = TownStoryStage.Ready;
+        public TownStoryAction Action = TownStoryAction.Walk;
     }
 
     private sealed class MiniConcertRequest
@@ -77,7 +76,7 @@ public sealed partial class World : IBlockSink
     {
         public MiniStoryState Owner = null!;
         public int Index;
-        public TownStoryPropPhase Phase = TownStoryPropPhase.Carrying;
+        public TownStoryPropPhase Phase = TownStoryPropPhase.Held;
         public Vector3 Anchor;
         public double Started, Ends, PlacementRetryAt;
     }
@@ -110,7 +109,7 @@ public sealed partial class World : IBlockSink
         public (int Model, Vector3 Offset, float Radius)[] Wheels { get; init; } = [];
         public int RiderColour { get; init; }
         public RealTownDriverSeat DriverSeat { get; init; } = null!;
-        public (Vector3 Low, Vector3 High)[] AircraftPartBounds { get; init; } = [];
+        public (Vector3 Min, Vector3 Max)[] AircraftPartBounds { get; init; } = [];
         /// <summary>
         /// Horizontal axis at right angles to Forward, e.g. a forward of (0, 1) gives (1, 0, 0).
         /// </summary>

@@ -18,7 +18,11 @@ public sealed partial class World : IBlockSink
         float Rolled = 0f,
         bool RiderAway = false,
         float Pitch = 0f,
-        float Roll = 0f);
+        float Roll = 0f)
+    {
+        /// <summary>How fast the car drives along its street, in metres per second.</summary>
+        public float Speed { get; init; }
+    }
 
     private sealed class TownTraffic
     {

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static ValteTor.CityStructureLayout;
 
 namespace ValteTor.Core;
 
@@ -125,7 +124,7 @@ public sealed partial class World : IBlockSink
         }
         for (int i = 0; i < roster.Length && i < poses.Length && i < MaximumTownStoryPosesPerView; i++)
         {
-            if (poses[i].Kind != PropVehicle)
+            if (poses[i].Kind != RealTownVehicle.Life)
             {
                 continue;
             }
@@ -136,7 +135,7 @@ public sealed partial class World : IBlockSink
             switch (roster[i].Role)
             {
                 // Playground walkers are not added to _lifeWalkers and fall through to _lifeFixed.
-                case TownLifeRole.Walker when roster[i].Job != TownLifeJob.Playground:
+                case TownLifeRole.Walker when roster[i].Job != "speeltuin":
                     fol._lifeWalkers.Add(actor);
                     break;
                 case TownLifeRole.Dog:

@@ -91,8 +91,7 @@ public sealed partial class World : IBlockSink
         && (s.LastNearTick == _miniTick || s.Life != null
             || MiniUses(BrickRealTownPlan.MiniStories[s.Story]) > 0);
     private static bool MiniLabelActive(MiniStoryState s) => s.Stage
-        is >= TownStoryStage.MopState and <= TownStoryStage.MopPristine
-            or >= TownStoryStage.BrushState and <= TownStoryStage.SaltMeasured;
+        is TownStoryStage.Working or TownStoryStage.Performance;
 
     /// <summary>Streams the continuity of occupants already in a rendered area without
     /// exposing the mutable Mini agents themselves. Lines are "s|id|story|action|active|text";

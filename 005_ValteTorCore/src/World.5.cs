@@ -70,7 +70,7 @@ public sealed partial class World : IBlockSink
     private int _townFireLast=-1;
     private readonly Dictionary<string,Vector3> _townFireRoofs=new Dictionary<string,Vector3>();
     private readonly List<LifeActor> _fireWatchers=new List<LifeActor>();
-    private readonly List<(float Distance,LifeActor Walker)> _watchNewcomers=new List<(float,LifeActor)>();
+    private readonly List<(float Far,LifeActor Who)> _watchNewcomers=new List<(float,LifeActor)>();
     private readonly List<Vector3> _watchSpots=new List<Vector3>();
     private readonly List<bool> _watchSpotTaken=new List<bool>();
     private int _watchFireSeen=-1;
@@ -104,7 +104,7 @@ public sealed partial class World : IBlockSink
     private readonly float[] _lifeBalloonYaw=new float[5];
     private readonly List<LifeGoalState> _lifeGoals=new List<LifeGoalState>();
     private readonly Dictionary<LifeActor,LifeGoalState> _lifeGoalOf=new Dictionary<LifeActor,LifeGoalState>();
-    private readonly List<(int A,int B)> _footballPlayers=new List<(int,int)>();
+    private readonly List<(int Group,int Slot)> _footballPlayers=new List<(int,int)>();
     private readonly List<(int See,int Path)> _fetchesDone=new List<(int,int)>();
     private readonly Dictionary<(int Path,int Cell),List<LifeGoalState>> _goalQueues=new Dictionary<(int,int),List<LifeGoalState>>();
     private readonly Dictionary<LifeActor,LifeAgenda> _lifeAgendas=new Dictionary<LifeActor,LifeAgenda>();
@@ -112,7 +112,7 @@ public sealed partial class World : IBlockSink
     private readonly Queue<(int Pole,int Rider)> _liftArrivals=new Queue<(int,int)>();
     private readonly List<LifeActor> _moonWalkers=new List<LifeActor>();
     private readonly List<LifeActor> _ninjagoWalkers=new List<LifeActor>();
-    private readonly List<(PlacedTownSet Set,CityModelVariants.Recipe Recipe,RealTownDoor[] Doors,float Width)> _placedDoorEntries=new List<(PlacedTownSet,CityModelVariants.Recipe,RealTownDoor[],float)>();
+    private readonly List<(PlacedTownSet Set,CityModelVariants.Recipe Recipe,RealTownDoor[] Doors,float Extent)> _placedDoorEntries=new List<(PlacedTownSet,CityModelVariants.Recipe,RealTownDoor[],float)>();
     private int _placedDoorsRevision=-1;
     private int _placedDoorsInstall=-1;
     private float[] _placedDoorX=Array.Empty<float>();

@@ -20,6 +20,22 @@ for(int lx=0;lx<MostAreaFrames;lx++)for(int lz=0;lz<MostAreaFrames;lz++){int wx=
 return true;
 }
 internal bool HasExplicitCellEdit(int x,int y,int z)=>_edits.TryGetValue(Key(x>>4,z>>4),out var edits)&&edits.ContainsKey(LocalIdx(x&15,y,z&15));
+/// <summary>
+/// The highest edited cell of column (x, z) that holds a solid block, with that block as surface.
+/// Without a solid edit in the column the result is -1 with Air. Only recorded edits count;
+/// generated terrain is not looked at.
+/// </summary>
+public int EditedTopSolid(int x,int z,out BlockType surface){
+surface=BlockType.Air;
+if(!_edits.TryGetValue(Key(x>>4,z>>4),out var edits))return -1;
+for(int y=Height-1;y>=0;y--){if(edits.TryGetValue(LocalIdx(x&15,y,z&15),out byte block)&&BlockRegistry.IsSolid((BlockType)block)){surface=(BlockType)block;return y;}}
+return -1;
+}
+/// <summary>
+/// Called between the pieces of long one-off work, such as building every part mesh, so a host
+/// like the browser can collect garbage or yield there. Null when the host needs no such point.
+/// </summary>
+public static Action? LongWorkSafePoint;
 static void ReadRealTownAircraftBounds(BinaryReader reader,Dictionary<string,RealTownVehicle[]> vehicles,bool modern){
 // Every bound value must be finite and within 1000 local metres.
 float Next(){float v=reader.ReadSingle();if(!float.IsFinite(v)||MathF.Abs(v)>1000f)throw new InvalidDataException("Aircraft bounds are not finite local metres.");return v;}
@@ -39,11 +55,11 @@ if(reader.BaseStream.ReadByte()!=-1)throw new InvalidDataException("Unexpected b
 }
 static void EnsureCircuit(){
     if(_circuit!=null)return;const int samples=12;int n=CircuitWaypoints.Length;
-    Vector3 P(int i){var q=CircuitWaypoints[((i%n)+n)%n];return new Vector3(q.X,q.Y,q.Z);}
+    Vector3 P(int i){var q=CircuitWaypoints[((i%n)+n)%n];return new Vector3(q.X,0,q.Z);}
     var points=new Vector3[n*samples];var speeds=new float[points.Length];var waits=new float[points.Length];
     // This is a Catmull-Rom spline through the wrapped waypoints with 12 samples per segment,
     // clamped to Y 0 and above; only a segment's first sample carries the waypoint wait.
-    for(int s=0;s<n;s++)for(int k=0;k<samples;k++){float u=k/12f,u2=u*u,u3=u2*u;Vector3 p0=P(s-1),p1=P(s),p2=P(s+1),p3=P(s+2);var point=0.5f*(2*p1+(-p0+p2)*u+(2*p0-5*p1+4*p2-p3)*u2+(-p0+3*p1-3*p2+p3)*u3);point.Y=MathF.Max(0,point.Y);points[s*samples+k]=point;speeds[s*samples+k]=CircuitWaypoints[s].Speed+(CircuitWaypoints[(s+1)%n].Speed-CircuitWaypoints[s].Speed)*u;waits[s*samples+k]=k==0?CircuitWaypoints[s].Wait:0;}
+    for(int s=0;s<n;s++)for(int k=0;k<samples;k++){float u=k/12f,u2=u*u,u3=u2*u;Vector3 p0=P(s-1),p1=P(s),p2=P(s+1),p3=P(s+2);var point=0.5f*(2*p1+(-p0+p2)*u+(2*p0-5*p1+4*p2-p3)*u2+(-p0+3*p1-3*p2+p3)*u3);point.Y=MathF.Max(0,point.Y);points[s*samples+k]=point;speeds[s*samples+k]=CircuitWaypoints[s].Cruise+(CircuitWaypoints[(s+1)%n].Cruise-CircuitWaypoints[s].Cruise)*u;waits[s*samples+k]=k==0?CircuitWaypoints[s].Wait:0;}
     var along=new float[points.Length+1];
     // The last arc-length entry closes the loop back to sample 0, so along has one more entry than
     // points.

@@ -328,7 +328,7 @@ public sealed partial class World : IBlockSink
         if (_townBoxes.Count == 0) return best;
         // A transit whose start cannot be projected onto the legacy geometry
         // cannot be queried — bail out cleanly.
-        if (!legacy.TryToOriginal(start, out var startPoint, out var startBody) || startBody is not SpaceBody.WorldEast) return best;
+        if (!legacy.TryToOriginal(start, out var startPoint, out var startBody) || startBody is not SpaceBody.Earth) return best;
         var endPoint = startPoint + legacy.ToLocalDirection(startPoint, end - start).ToVector3();
         // Half a unit on top of the radius widens the bin search beyond the sphere's reach.
         float pad = (float)radius + .5f;
@@ -379,7 +379,7 @@ public sealed partial class World : IBlockSink
                         bestFraction = enter;
                         // The hit point is interpolated in global coordinates and the normal
                         // turned back into the global frame.
-                        bestHit = new(true, SpaceBody.WorldEast, start + (end - start) * enter, PlanetVector.From(Vector3.Transform(normal, originOrientation)), enter);
+                        bestHit = new(true, SpaceBody.Earth, start + (end - start) * enter, PlanetVector.From(Vector3.Transform(normal, originOrientation)), enter);
                     }
         return bestHit;
     }

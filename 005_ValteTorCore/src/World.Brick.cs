@@ -195,7 +195,7 @@ public sealed partial class Simulation
                 pose = SampleAmbientLife(route, clock);
                 if (authored.Kind == AmbientLifeKind.Person && Edition == WorldEdition.Parts)
                 {
-                    pose = AvoidAmbientPlayers(pose, route); pose.Solid = pose.Activity != AmbientLifeActivity.Sitting;
+                    pose = AvoidAmbientPlayers(pose, route); pose = pose with { Solid = pose.Activity != AmbientLifeActivity.Sitting };
                 }
                 if (authored.Kind == AmbientLifeKind.SkiChair && Edition == WorldEdition.Parts)
                     pose = pose with { HasPassenger = AmbientWrap(clock + authored.Phase, 80f) < WaterWildlifeRadius };
@@ -276,6 +276,7 @@ public sealed partial class Simulation
 
     private void BuildAmbientLife()
     {
+        var ambient = new SlopeScope();
         _ambientLifeRoutes.Clear();
         // Ground route caches are keyed by route key, and keys are reused across builds, so stale
         // entries must be cleared with the routes.
@@ -315,15 +316,15 @@ public sealed partial class Simulation
             // Street activity cycles with period 4 and job activity with period 3, so neighbouring
             // stops differ; every fourth street figure and every third job figure sits and gets a
             // bench.
-            var activity = stop % 4 switch { 0 => AmbientLifeActivity.Waving, 1 => AmbientLifeActivity.Shopping, 2 => AmbientLifeActivity.Sweeping, _ => AmbientLifeActivity.Sitting };
-            AddRoute($"street:{id}", AmbientLifeKind.Person, centre - inward * 10f, centre - inward * 4f, stop * 4.7f, activity, AmbientLifeActivity.Waving, facing);
+            var activity = (stop % 4) switch { 0 => AmbientLifeActivity.Waving, 1 => AmbientLifeActivity.Shopping, 2 => AmbientLifeActivity.Sweeping, _ => AmbientLifeActivity.Sitting };
+            AddAmbientRoute($"street:{id}", AmbientLifeKind.Person, centre - inward * 10f, centre - inward * 4f, stop * 4.7f, activity, AmbientLifeActivity.Waving, facing, c: ref ambient);
             if (activity == AmbientLifeActivity.Sitting)
-                AddRoute("bench:street:" + id, AmbientLifeKind.Bench, centre - inward * 10f, centre - inward * 10f, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, facing);
-            var job = stop % 3 switch { 0 => AmbientLifeActivity.Shopping, 1 => AmbientLifeActivity.Sitting, _ => AmbientLifeActivity.Sweeping };
+                AddAmbientRoute("bench:street:" + id, AmbientLifeKind.Bench, centre - inward * 10f, centre - inward * 10f, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, facing, c: ref ambient);
+            var job = (stop % 3) switch { 0 => AmbientLifeActivity.Shopping, 1 => AmbientLifeActivity.Sitting, _ => AmbientLifeActivity.Sweeping };
             var jobPoint = site.Id == "station" ? centre + inward * 3 + lateral * .5f : centre + inward * 8 + lateral * 1.5f;
-            AddRoute("job:" + id, AmbientLifeKind.Person, jobPoint, jobPoint, stop * 6.3f, job, job, facing);
+            AddAmbientRoute("job:" + id, AmbientLifeKind.Person, jobPoint, jobPoint, stop * 6.3f, job, job, facing, c: ref ambient);
             if (job == AmbientLifeActivity.Sitting)
-                AddRoute("bench:job:" + id, AmbientLifeKind.Bench, jobPoint, jobPoint, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, facing);
+                AddAmbientRoute("bench:job:" + id, AmbientLifeKind.Bench, jobPoint, jobPoint, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, facing, c: ref ambient);
             stop++;
         }
         // With no matching landmark, one walker is placed near spawn so the world is never empty
@@ -331,43 +332,44 @@ public sealed partial class Simulation
         if (stop == 0)
         {
             var p = SpawnPos + new Vector3(6, 0, 6);
-            AddRoute("street:home", AmbientLifeKind.Person, p, p + new Vector3(8, 0, 0), 0, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping);
+            AddAmbientRoute("street:home", AmbientLifeKind.Person, p, p + new Vector3(8, 0, 0), 0, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping, c: ref ambient);
         }
         var airport = airportSite is { } a ? new Vector3(a.X, a.BaseY, a.Z) : SpawnPos;
-        AddRoute("air:1", AmbientLifeKind.Airplane, airport + new Vector3(-220, 110, -160), airport + new Vector3(220, 110, 160), 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
-        AddRoute("air:2", AmbientLifeKind.Airplane, airport + new Vector3(-270, 145, -190), airport + new Vector3(270, 145, 190), 39, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+        AddAmbientRoute("air:1", AmbientLifeKind.Airplane, airport + new Vector3(-220, 110, -160), airport + new Vector3(220, 110, 160), 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
+        AddAmbientRoute("air:2", AmbientLifeKind.Airplane, airport + new Vector3(-270, 145, -190), airport + new Vector3(270, 145, 190), 39, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         var helipad = helipadSite is { } h ? new Vector3(h.X, h.BaseY, h.Z) : airport + new Vector3(-45, 0, 20);
-        AddRoute("air:helicopter", AmbientLifeKind.Helicopter, helipad + new Vector3(-38, LandscapeOpsMaximumRadius, -28), helipad + new Vector3(38, LandscapeOpsMaximumRadius, 28), 13, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+        AddAmbientRoute("air:helicopter", AmbientLifeKind.Helicopter, helipad + new Vector3(-38, LandscapeOpsMaximumRadius, -28), helipad + new Vector3(38, LandscapeOpsMaximumRadius, 28), 13, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         if (legacy)
         {
-            AddRoute("air:3", AmbientLifeKind.Airplane, airport + new Vector3(-160, 78, -95), airport + new Vector3(RocketCruiseSpeed, 78, 95), 67, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+            AddAmbientRoute("air:3", AmbientLifeKind.Airplane, airport + new Vector3(-160, 78, -95), airport + new Vector3(RocketCruiseSpeed, 78, 95), 67, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
             var fireSite = _worldAttractions.Find(s => s.Id == "brickfire");
             // A site record with a null Id is treated as not found; the rescue route then circles
             // 48 above the helipad instead.
             var rescuePad = fireSite is { Id: not null } ? new Vector3(fireSite.X, fireSite.BaseY + 48, fireSite.Z) : helipad + Vector3.UnitY * 48;
-            AddRoute("air:rescue-helicopter", AmbientLifeKind.Helicopter, rescuePad + new Vector3(-60, 0, -40), rescuePad + new Vector3(60, 0, 40), 37, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+            AddAmbientRoute("air:rescue-helicopter", AmbientLifeKind.Helicopter, rescuePad + new Vector3(-60, 0, -40), rescuePad + new Vector3(60, 0, 40), 37, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         }
         if (skiSite is { } slope)
         {
             var cycle = Edition == WorldEdition.Parts ? IndyBoulderSeconds : 6.4f;
-            var bottom = RealTerrain(slope, 6f, cycle, ChessPartnerRange); var top = RealTerrain(slope, 6f, cycle + 13f, -20f);
-            AddRoute("ski:rig", AmbientLifeKind.SkiLift, bottom, top, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+            ambient.slope = slope; var bottom = SlopePoint(6f, cycle, ChessPartnerRange, ref ambient); var top = SlopePoint(6f, cycle + 13f, -20f, ref ambient);
+            AddAmbientRoute("ski:rig", AmbientLifeKind.SkiLift, bottom, top, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
             var seats = legacy ? 6 : 4;
             // Chairs are spaced evenly over the 80-second loop, e.g. six seats start 13.33 seconds
             // apart.
-            for (var i = 0; i < seats; i++) AddRoute("ski:chair:" + i, AmbientLifeKind.SkiChair, bottom, top, i * 80f / seats, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking);
+            for (var i = 0; i < seats; i++) AddAmbientRoute("ski:chair:" + i, AmbientLifeKind.SkiChair, bottom, top, i * 80f / seats, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
             // Skiers share the chair phases, so each skier has the same offset as its chair.
             if (Edition == WorldEdition.Parts)
-                for (var i = 0; i < seats; i++) AddRoute("ski:skier:" + i, AmbientLifeKind.Skier, bottom, top, i * 80f / seats, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, slope.QuarterTurns * MathF.PI * .5f);
+                for (var i = 0; i < seats; i++) AddAmbientRoute("ski:skier:" + i, AmbientLifeKind.Skier, bottom, top, i * 80f / seats, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, slope.QuarterTurns * MathF.PI * .5f, c: ref ambient);
         }
         if (Edition == WorldEdition.Parts)
         {
-            AddRoute("air:balloon", AmbientLifeKind.Balloon, airport + new Vector3(-68, 26, -45), airport + new Vector3(68, 26, 45), 9, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, 0);
+            AddAmbientRoute("air:balloon", AmbientLifeKind.Balloon, airport + new Vector3(-68, 26, -45), airport + new Vector3(68, 26, 45), 9, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, 0, c: ref ambient);
             foreach (var park in _worldAttractions)
                 if (park.Id == "brickpark")
                 {
-                    AddRoute("fair:visitor", AmbientLifeKind.Person, FairPath(park, -12f, RestSeconds), FairPath(park, -19f, RestSeconds), 18f, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping, park.QuarterTurns * MathF.PI * .5f);
-                    AddRoute("fair:caretaker", AmbientLifeKind.Person, FairPath(park, 14f, CityPointerPiece), FairPath(park, 20f, CityPointerPiece), 29f, AmbientLifeActivity.Sweeping, AmbientLifeActivity.Waving, park.QuarterTurns * MathF.PI * .5f);
+                    var fair = new ParkScope { park = park };
+                    AddAmbientRoute("fair:visitor", AmbientLifeKind.Person, ParkPoint(-12f, RestSeconds, ref fair), ParkPoint(-19f, RestSeconds, ref fair), 18f, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
+                    AddAmbientRoute("fair:caretaker", AmbientLifeKind.Person, ParkPoint(14f, CityPointerPiece, ref fair), ParkPoint(20f, CityPointerPiece, ref fair), 29f, AmbientLifeActivity.Sweeping, AmbientLifeActivity.Waving, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
                     break;
                 }
             if (PartsLayoutVersion >= 7)
@@ -380,7 +382,7 @@ public sealed partial class Simulation
                     // 5.3.
                     if (groundSquare++ >= 6) break;
                     var spawn = building.Depth * .5f + 3f;
-                    AddRoute("square:" + building.Id, AmbientLifeKind.Person, building.ToWorld(-3f, 1.2f - building.BaseLift, spawn), building.ToWorld(3f, 1.2f - building.BaseLift, spawn), groundSquare * 5.3f, (groundSquare % 2) == 0 ? AmbientLifeActivity.Shopping : AmbientLifeActivity.Walking, AmbientLifeActivity.Waving, building.QuarterTurns * MathF.PI * .5f);
+                    AddAmbientRoute("square:" + building.Id, AmbientLifeKind.Person, building.ToWorld(-3f, (float)(1.2f - building.BaseLift), spawn), building.ToWorld(3f, (float)(1.2f - building.BaseLift), spawn), groundSquare * 5.3f, (groundSquare % 2) == 0 ? AmbientLifeActivity.Shopping : AmbientLifeActivity.Walking, AmbientLifeActivity.Waving, building.QuarterTurns * MathF.PI * .5f, c: ref ambient);
                 }
             }
         }

@@ -162,9 +162,9 @@ public sealed unsafe partial class World
             a.Talk = 0; a.LookAt = gong;
             // Only ninja wardens dance the full time and are reported as starts; other wardens
             // dance for 60 percent of it, and everyone else nearby just turns to the gong.
-            if (a.Info.Job == "ninja-ninja" && (TownSceneRole)a.Info.Role == TownSceneRole.LocationWarden)
+            if (a.Info.Job == "ninja-ninja" && a.Info.Role == TownLifeRole.Guard)
             { a.Dance = seconds; starts.Add(a.At); }
-            else if ((TownSceneRole)a.Info.Role == TownSceneRole.LocationWarden)
+            else if (a.Info.Role == TownLifeRole.Guard)
                 a.Dance = seconds * 0.6f;
         }
         return starts;

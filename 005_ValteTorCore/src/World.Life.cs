@@ -158,7 +158,7 @@ namespace ValteTor.Core {
             // While crumbs are down, birds may also stand in the ring about 7.6 m from
             // TrafficCell.
             if (_lifeFeedTimer <= 0f && MathF.Abs(dTraffic - 7.6f) < LiftDoorSeconds) return false; // this ring is open only while there are crumbs
-            foreach (var post in LifePosts()) if (System.Numerics.Vector2.Distance(local, post.At) < post.Clear + 0.25f) return false;
+            foreach (var post in LifePosts()) if (System.Numerics.Vector2.Distance(local, post.At) < post.Radius + 0.25f) return false;
             return true;
         }
         private void ScarePigeons(LifeActor scared, System.Numerics.Vector3 from) {
@@ -387,6 +387,8 @@ namespace ValteTor.Core {
             return string.Join("; ", parts);
         }
         public float TownLifeActorFacing(int index) { EnsureRealTownLife(); return index < 0 || index >= _life.Count ? 0f : _life[index].Facing; }
+        /// <summary>Who a town life actor is: its roster entry (name, role, lane, job).</summary>
+        public bool TryGetTownLifeActor(int index, out TownLifeActor actor) { EnsureRealTownLife(); actor = index < 0 || index >= _life.Count ? default : _life[index].Info; return index >= 0 && index < _life.Count; }
         // V43: is a feet spot free of the known furniture sets?
         public bool TownLifeClearOfSets(System.Numerics.Vector3 feet) {
             EnsureRealTownColliders();

@@ -382,9 +382,9 @@ public sealed partial class World
     }
     private Dictionary<long, MiniStoryState> MiniPreviousRoster(int count)
     {
-        // Rebuilds the older, half-sized roster: actors passing atm come first, then order by
+        // Rebuilds the older, half-sized roster: actors with a mini story come first, then order by
         // seeded hash, and key breaks ties so the pick is deterministic.
-        var old = _miniHumans.Take(count).OrderBy(s => !atm(s) ? 1 : 0).ThenBy(s => MiniHash(s.Id.Key, Seed, 0)).ThenBy(s => s.Id.Key).Take(count / 2).ToDictionary(s => s.Id.Key, s => new MiniStoryState { Id = s.Id, Source = s.Source, Life = s.Life, Dog = s.Dog, Props = s.Props, Home = s.Home, At = s.Home, Capabilities = s.Capabilities, Job = s.Job, District = s.District, Route = s.Route, Along = s.Along, RideHipHeight = s.RideHipHeight, Door = s.Door, Companion = s.Companion });
+        var old = _miniHumans.Take(count).OrderBy(s => !MiniStory(s) ? 1 : 0).ThenBy(s => MiniHash(s.Id.Key, Seed, 0)).ThenBy(s => s.Id.Key).Take(count / 2).ToDictionary(s => s.Id.Key, s => new MiniStoryState { Id = s.Id, Source = s.Source, Life = s.Life, Dog = s.Dog, Props = s.Props, Home = s.Home, At = s.Home, Capabilities = s.Capabilities, Job = s.Job, District = s.District, Route = s.Route, Along = s.Along, RideHipHeight = s.RideHipHeight, Door = s.Door, Companion = s.Companion });
         foreach (var s in old.Values)
         {
             BindMiniRide(s);

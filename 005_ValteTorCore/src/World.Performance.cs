@@ -21,7 +21,7 @@ public sealed partial class World : IBlockSink
                 cell = queue.IndexOf(state.Id.Key);
             if (_miniProps.TryGetValue(state.Id.Key, out MiniProp[]? props))
                 foreach (MiniProp prop in props)
-                    if (prop.Phase != MiniPropPhase.Hidden) committed++;
+                    if (prop.Phase != TownStoryPropPhase.Held) committed++;
             output.Add(new TownStoryRoutineState(state.Id, state.Story, state.Step, state.Cycle,
                 state.Stage, state.Action, state.At, state.Home, state.Visible, state.Entered,
                 state.Blocked, state.PhysicalReady, state.LastNearTick == _miniTick, state.Started,

@@ -12,7 +12,7 @@ public sealed partial class World
         eye = target = default;
         RideRider? seated = RiderOf(rider, out RideState ride);
         // A rider on nothing, or in a cable gondola, gets no ride camera from here.
-        if (seated == null || ride.Mode == (int)RealTownRideMode.Cable)
+        if (seated == null || ride.Mode == RealTownRide.Cable)
         {
             return false;
         }
@@ -222,12 +222,12 @@ public sealed partial class World
             int building = placement.Building;
             string model = placement.Model;
             // Vehicle-mode rides and models with no trains are not built here.
-            if (!rides.TryGetValue(model, out RealTownRide ride) || ride.Trains.Length == 0 || ride.Mode == (int)RealTownRideMode.Vehicle)
+            if (!rides.TryGetValue(model, out RealTownRide ride) || ride.Trains.Length == 0 || ride.Mode == RealTownRide.Vehicle)
             {
                 continue;
             }
             ride = ConstrainRealTownRideHeadroom(model, ride);
-            bool shuttle = ride.Mode == (int)RealTownRideMode.Shuttle;
+            bool shuttle = ride.Mode == RealTownRide.Shuttle;
             BrickRealTownPlan.ImportedTrainDefinition? imported = ImportedDefinition(model, ride);
             // A looping or shuttle-less ride needs at least eight path points; an open imported
             // line can do with fewer because it is posed from its own path.
@@ -289,7 +289,7 @@ public sealed partial class World
             }
             // Only a track ride that climbs at least 1.5 metres is smoothed; a level ride keeps
             // its authored corners.
-            if (ride.Mode == (int)RealTownRideMode.Track && highest - lowest >= 1.5f)
+            if (ride.Mode == RealTownRide.Coaster && highest - lowest >= 1.5f)
             {
                 if (HasCoasterRailGuides(path, model))
                 {
@@ -331,7 +331,7 @@ public sealed partial class World
                     // The trip closes where it starts. If the head has not yet crossed the loop's seam,
                     // a later car's wrapped position is on the opposite side of the whole lap.
                     // Keep that car at the boarding point.
-                    if (behind > state.Length / 2f && ride.Mode != (int)RealTownRideMode.Cable)
+                    if (behind > state.Length / 2f && ride.Mode != RealTownRide.Cable)
                     {
                         behind = 0f;
                     }
@@ -529,7 +529,7 @@ public sealed partial class World
                 AdvanceMotionRide(ride, dt);
                 continue;
             }
-            if (ride.Mode == (int)RealTownRideMode.Cable)
+            if (ride.Mode == RealTownRide.Cable)
             {
                 AdvanceCable(ride, dt);
                 continue;
@@ -594,7 +594,7 @@ public sealed partial class World
                 }
                 // The clamp keeps even a steep climb moving at 1 m/s and caps the speed at 15 m/s.
                 train.Speed = Math.Clamp(train.Speed, 1f, 15f);
-                if (ride.Level || ride.Mode == (int)RealTownRideMode.Circular)
+                if (ride.Level || ride.Mode == RealTownRide.Cruise)
                 {
                     train.Speed = ride.Ride.Speed > 0f ? MathF.Max(train.Speed, ride.Ride.Speed) : LevelRideSpeed(ride.Model, train.Speed, dt);
                 }

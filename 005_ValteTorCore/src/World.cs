@@ -48,25 +48,14 @@ public sealed partial class World : IBlockSink
     /// <summary>
     /// The two seats are half a turn apart on the wheel: the second angle is the first plus pi.
     /// </summary>
-    private static readonly ImportedSeat[] ImportedSeats =
-    {
-        new(CityOwnModels.FerrisWheel, 0.30f, MathF.Tau / 12f, 0.72f),
-        new(CityOwnModels.FerrisWheel, 2.44f,
-            MathF.Tau / 12f + MathF.PI, 0.72f)
-    };
+    private static readonly ImportedSeat[] ImportedSeats = [];
     private const float ImportedHullHeight = 3.2f;
 
     #endregion
 
     #region Cranes
 
-    private static readonly ImportedCrane[] ImportedCranes =
-    {
-        new(CityOwnModels.HarborCrane, new(3.763f, 4.8f, 0f),
-            1.67f, MathF.PI),
-        new(CityOwnModels.ConstructionCrane, new(8.44f, 8.0f, -4.6f),
-            2.3f, 0f)
-    };
+    private static readonly ImportedCrane[] ImportedCranes = [];
 
     private const float CraneRailSpeed = 2.5f;
     private const float CraneSlewRate = 0.5f;
@@ -82,7 +71,7 @@ public sealed partial class World : IBlockSink
     public const int MaximumLaunchPlaceText = 48;
     internal const float ShipHalfWidth = 1.7f;
     internal const float ShipHeight = 6.6f;
-    private (float Latitude, float Longitude)? _launchPlace;
+    private (float X, float Z)? _launchPlace;
 
     private static readonly Vector2[] LivingLoadOffsets =
     [
@@ -167,6 +156,13 @@ public sealed partial class World : IBlockSink
     #region Town colliders
 
     private static long _townBoxPagesMade;
+    /// <summary>
+    /// Town box pages built so far by every world in this process, counting a page again each time
+    /// it is rebuilt after eviction.
+    /// </summary>
+    public static long TownBoxPagesMade => Interlocked.Read(ref _townBoxPagesMade);
+    /// <summary>Town box pages of this world that are held in memory now.</summary>
+    public int TownBoxPagesHeld => _townBoxes?.PagesHeld ?? 0;
     private static Dictionary<string, float>? _doorExtents;
     private float[]? _doorExtentOf;
     private object? _doorExtentPlan;
@@ -256,12 +252,7 @@ public sealed partial class World : IBlockSink
     private int _townFireCount;
     public const float TownFireFirst = 75f; // first home flare-up, once the town is in
     public const float TownFireReach = 30f;
-    private static readonly Dictionary<string, string> TownFireNames = new()
-    {
-        [CityOwnModels.Station] = CityOwnModels.FireTruck,
-        [CityOwnModels.AmericanStation] = CityOwnModels.AmericanFireTruck,
-        [CityOwnModels.BigStation] = CityOwnModels.BigFireTruck
-    };
+    private static readonly Dictionary<string, string> TownFireNames = new();
 
     #endregion
 
@@ -344,7 +335,7 @@ public sealed partial class World : IBlockSink
     private const float LifeRadius = 0.3f, LaneRadius = 0.33f;
 
     private List<LifeLane>? _lifeLanes;
-    private static readonly (string, bool, float First, float Step, Vector2[] Overrides)[] LaneLines;
+    private static readonly (string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke)[] LaneLines = [];
 
     private static readonly Vector2[] SquareBenches = { new(175f, -117f), new(197f, -147f) };
     private List<Vector2> _lifePigeonSpots;
@@ -404,16 +395,10 @@ public sealed partial class World : IBlockSink
     #region Living-world simulation
 
     /// <summary>
-    /// Built lazily on first access. A repeated (Scene, Target) pair among the residents makes
-    /// ToDictionary throw at that point.
+    /// Built lazily on first access from the living residents' table, keyed by model and shirt.
     /// </summary>
     private static readonly Lazy<IReadOnlyDictionary<(string Scene, int Target),
-        LivingResident>> LivingResidentData = new(static () => TownLivingWorld
-        .Residents.Where(world => world.Scene == RealTownScene.Key)
-        .ToDictionary(
-            world => (world.Scene, world.Target),
-            world => new LivingResident(world.DisplayName,
-                world.Traits, world.Likes)));
+        LivingResident>> LivingResidentData = new(BuildLivingResidentData);
     private uint _moonRandom;
     private uint _ninjagoRandom;
     public const int PlacedTownSetBase = 2_000_000;
@@ -430,7 +415,7 @@ public sealed partial class World : IBlockSink
     /// <summary>
     /// A zero-size box at the origin.
     /// </summary>
-    private static readonly TownBox DeadTownBox = new(Vector3.Zero, Vector3.Zero);
+    private static readonly TownBox DeadTownBox = new(-1, Vector3.Zero, Vector3.Zero, -1);
 
     #endregion
 
@@ -478,18 +463,8 @@ public sealed partial class World : IBlockSink
     private const float RideMaxSpeed = 15f, RideStationWait = 7f;
     private const float RideMinGap = 18f, RideLevelSpeed = 2.2f, RideCableWait = 8f;
     private const float RideBoardReach = 5f;
-    private static readonly RealTownRideWords SeatWords = new()
-    {
-        Seats = 4,
-        Trains = new[] { "Barrel1", "Barrel2", "Barrel3", "Barrel4", "squarePiece" },
-        Spacing = 0.5f, StationCells = new[] { 1, 3, 5 },
-        Tracks = new[]
-        {
-            "LOOP_R15", "LOOP_R15", "LOOP_C1", "LOOP_R15", "LOOP_R15", "LOOP_L15",
-            "LOOP_R15", "LOOP_R5", "CLIMB", "CLIMB2", "CLIMB3", "CLIMB4", "CLIMB5",
-            "CLIMB6", "CLIMB7", "CLIMB8", "LIFT", "DROP", "CLIMB9", "CLIMB"
-        }
-    };
+    private static readonly RealTownRideWords SeatWords = new("🪑", "Bankje", "Op het bankje! Even uitrusten", "bank");
+
     private int _ridesBuiltSignature;
     private const float RideLoopSpacing = 0.5f, RideLoopSigma = 1.5f;
     #endregion
@@ -532,12 +507,11 @@ public sealed partial class World : IBlockSink
     public const float TownRobberDawdle = 1.8f;
 
     public const float TownOfficerPace = 3f;
-    private static readonly (string Robber, string Guard, string CellModel)[] TownRobberyPlaces =
+    private static readonly (string Model, string Exit, string Into)[] TownRobberyPlaces =
     {
-        (BrickRealTownPlan.RobberBus, BrickRealTownPlan.GuardBus, CityOwnModels.TrainBarrel),
-        (BrickRealTownPlan.RobberTown, BrickRealTownPlan.GuardTown,
-            CityOwnModels.RobberWagon),
-        (BrickRealTownPlan.RobberTruck, BrickRealTownPlan.GuardTruck, CityOwnModels.RobberWagon)
+        ("ijs", "de ijscokar", "de ijsjes"),
+        ("harryset-76417", "de bank van Gringotts", "de gouden munten"),
+        ("vrienden-surfwinkel", "de surfwinkel", "een surfplank")
     };
     private const int RobberFree = 0, RobberFleeing = 1, RobberCaught = 2, RobberJailed = 3;
     private int _robberyCount;
@@ -589,37 +563,19 @@ public sealed partial class World : IBlockSink
     private const float MiniCell = 32f;
     private const string MiniFallbackStory = "detail-visitor";
     private static readonly int MiniFallbackIndex =
-        TownMiniStories.IndexOf(MiniFallbackStory);
+        Array.FindIndex(BrickRealTownPlan.MiniStories, story => story.Id == MiniFallbackStory);
     /// <summary>
-    /// A placement whose source index is n collects the shapes whose SourceIndex is n + 1. Tasks
-    /// that end up with no shapes are dropped. With no atlas available the result is an empty
-    /// array.
+    /// Every atlas area by name with its shapes, for naming the district a figure lives in. Areas
+    /// without shapes are left out.
     /// </summary>
     private static readonly Lazy<(string Scope, BrickWorldAtlas.Shape[] Shapes)[]> MiniAtlas = new(static () =>
-    {
-        BrickWorldAtlas? scene = BrickWorldAtlasSource.GetIfAvailable();
-        if (scene is null) return Array.Empty<(string, BrickWorldAtlas.Shape[])>();
-        return scene.Tasks
-            .Where(item => item.Placement is { Authored: true, SourceIndex.HasValue: true })
-            .Select(item =>
-            {
-                int identity = item.Placement!.SourceIndex!.Value;
-                return (
-                    item.Placement.Placement.Source.Scope,
-                    scene.Shapes.Where(shape => shape.SourceIndex == identity + 1).ToArray());
-            })
-            .Where(item => item.Item2.Length > 0).ToArray();
-    });
+        BrickWorldAtlas.Areas
+            .Select(area => (area.Id, BrickWorldAtlas.Shapes(area).ToArray()))
+            .Where(item => item.Item2.Length > 0).ToArray());
     /// <summary>
-    /// ToDictionary throws if two bindings share a scope and index. Building happens lazily on
-    /// first use, so that throw would surface there.
+    /// One merged binding per model and torso, built lazily on first use.
     /// </summary>
-    private static readonly Lazy<Dictionary<(string Scope, int Source), TownMiniStoryBinding>> MiniBindings = new(static () =>
-    {
-        BrickWorldAtlas.Shape[] atlas = BrickWorldAtlasSource.GetIfAvailable()?.Shapes ?? Array.Empty<BrickWorldAtlas.Shape>();
-        return TownMiniStoryBindings.Build(atlas)
-            .ToDictionary(item => (item.Scope, item.Index), item => item);
-    });
+    private static readonly Lazy<Dictionary<(string Scope, int Source), TownMiniStoryBinding>> MiniBindings = new(static () => new ol().flv());
     private MiniConcertRequest _miniConcertRequest;
     private bool _miniRequestedMusicPlaying;
     private const int MiniBlockedTries = 3;
@@ -629,7 +585,7 @@ public sealed partial class World : IBlockSink
     private const float MiniStrollFarthest = 4.5f;
     private const float MiniStrollSpeed = 0.75f;
     private const float MiniStrollStep = 0.45f;
-    private static readonly (string Invariant, float X, float Z, float Before) MiniHelicopterPadBeforeItsMove =
+    private static readonly (string Model, float X, float Z, float Level) MiniHelicopterPadBeforeItsMove =
         ("Helicopter", 290.5f, 110.5f, 7f);
     private uint _toverRandom;
 
@@ -638,20 +594,16 @@ public sealed partial class World : IBlockSink
     #region Toy-story roster
 
     /// <summary>
-    /// The same lazy build as the living residents, filtered to the toy-story room. A duplicate key
-    /// throws on first use.
+    /// The same lazy build as the living residents, from the toy-story residents' table.
     /// </summary>
     private static readonly Lazy<IReadOnlyDictionary<(string Scene, int Target), ToyStoryResident>> ToyStoryResidentData =
-        new(static () => TownLivingWorld.Residents
-            .Where(world => world.Scene == ToyStoryRoom.Key)
-            .ToDictionary(world => (world.Scene, world.Target), world => new ToyStoryResident(
-                world.DisplayName, world.Traits, world.Likes)));
+        new(BuildToyStoryResidentData);
 
     #endregion
 
     #region Street lanes
 
-    private static readonly (float X0, float Z0, float X1, float Z1, float Transit)[] AirRoutes =
+    private static readonly (float X0, float Z0, float X1, float Z1, float Transit)[] AirRouteLines =
     {
         (122f, -105f, 178f, -15f, 21f),
         (118f, -105f, 178f, -15f, 20f),
@@ -661,11 +613,15 @@ public sealed partial class World : IBlockSink
         (90f, 196f, 130f, 132f, 25f),
     };
 
+    /// <summary>Each air route as the circle its aircraft fly round.</summary>
+    private static readonly (float CentreX, float CentreZ, float Radius, float Height, float Speed)[] AirRoutes =
+        [.. AirRouteLines.Select(AirRouteCircle)];
+
     #endregion
 
     #region Local traffic
 
-    private static readonly (float X0, float Z0, float X1, float Z1, float Heading)[] TownStreets =
+    private static readonly (float X0, float Z0, float X1, float Z1, float Heading)[] TownStreetLines =
     {
         (16f, -351f, 16f, 336f, MathF.PI),
         (68f, -351f, 68f, 51f, MathF.PI),
@@ -675,11 +631,15 @@ public sealed partial class World : IBlockSink
         (312f, 70f, 311f, 231f, MathF.PI)
     };
 
+    /// <summary>Each town street as the loop its traffic drives round it.</summary>
+    private static readonly (float West, float East, float SouthZ, float SouthLane, float WalkLane)[] TownStreets =
+        Array.ConvertAll(TownStreetLines, StreetLoop);
+
     /// <summary>
     /// The first street with X0 below 24 is index 0 (X0 16). That makes StrandStreet 0 and
     /// RiverEastStreet 1.
     /// </summary>
-    private static readonly int StrandStreet = Array.FindIndex(TownStreets,
+    private static readonly int StrandStreet = Array.FindIndex(TownStreetLines,
         item => item.X0 < 24f);
 
     private const int FirstDistrictStreet = 5;
@@ -722,18 +682,8 @@ public sealed partial class World : IBlockSink
 
     #region Map arrivals
 
-    private static readonly (string Folder, float X, float Z, SpaceBody Body)[] WorldMapArrivals =
-    {
-        ("the-sun", -58f, 8f, SpaceBody.Sun),
-        ("mercury", 92f, 8f, SpaceBody.Empty),
-        ("venus", 298f, 8f, SpaceBody.Venus),
-        ("earth", 136f, 64f, SpaceBody.Empty),
-        ("mars", -58f, 116f, SpaceBody.Mars),
-        ("jupiter", 92f, 116f, SpaceBody.Jupiter),
-        ("saturn", 298f, 116f, SpaceBody.Saturn),
-        ("uranus", 136f, 178f, SpaceBody.Empty),
-        ("neptune", 92f, 178f, SpaceBody.Neptune)
-    };
+    private static readonly (string Id, float X, float Z, SpaceBody Body)[] WorldMapArrivals = BuildWorldMapArrivals();
+
 
     #endregion
 

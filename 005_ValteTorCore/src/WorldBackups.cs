@@ -7,7 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace ValteTor.Core;
 
-public enum WorldBackupReason : byte { Automatic = 0, Manual = 1, BeforeRestore = 2, SessionStart = 3 }
+public enum WorldBackupReason : byte { Automatic = 0, Manual = 1, BeforeRestore = 2, SessionStart = 3,
+    Timer = Automatic, Ordinary = Automatic, Session = SessionStart, AppStart = SessionStart }
 public sealed class WorldBackupInfo { public string Id { get; set; } = ""; public DateTimeOffset CreatedUtc { get; set; } public long SizeBytes { get; set; } public int Seed { get; set; } public int WorldHeight { get; set; } public WorldBackupReason Reason { get; set; } public bool IsValid { get; set; } public string? ValidationError { get; set; } }
 
 /// <summary>

@@ -14,7 +14,7 @@ public sealed partial class World : IBlockSink
     {
         /// <summary>Type 2 is a non-stop aerial tramway; Type 3 is the Harry Potter style moving-
         /// scenery sim. Older generated rides with unset modes default to gravity.</summary>
-        public const int Coaster = 0, Cruise = 1, Cable = 2, Motion = 3, Lift = 4;
+        public const int Coaster = 0, Cruise = 1, Cable = 2, Motion = 3, Lift = 4, Shuttle = 5, Vehicle = 6, Monorail = 7;
         /// <summary>
         /// Holds one of the Coaster, Cruise, Cable, Motion or Lift constants above; an unset value
         /// reads as 0, which is Coaster.

@@ -53,7 +53,7 @@ public sealed class DistantSkirt : DistantTerrainMesh, IDisposable
         ChunkGen gen, World.EditedTopsSnapshot snap, float x, float z, float nearSkip)
     {
         UseAtlas(_gd.Atlas);
-        var md = BuildMesh(gen, snap, x, z, nearSkip, withFeatures: false);
+        var md = BuildMesh(gen, snap, x, z, nearSkip, includeNearTerrain: false);
         var tUp = Stopwatch.StartNew();
         var v = md.Opaque.ToArray();
         var i = md.OpaqueIdx.ToArray();

@@ -1,5 +1,5 @@
 using System.Numerics;
-using RealTownPack;
+using static ValteTor.Render.RealTownPack;
 
 namespace ValteTor.Render;
 

@@ -90,7 +90,7 @@ public static class NativeCityLifeCatalog
                 joints[index] = (kind, Vector3.Transform(figure.Joints[kind].Pivot, normalize), Vector3.Normalize(Vector3.TransformNormal(kind == 0 ? up : right, normalize)));
         var rig = pack.WalkingRig(model, figure);
         // Parts without a joint get kind -1 so the joint array stays aligned with the part array.
-        return Data(id, model.Id, [.. indices.Select(i => { var p = model.Instances[i]; p.Transform *= normalize; return p; })], [.. indices.SelectMany(i => joints.TryGetValue(i, out var r) ? (float[])[r.Kind, r.Pivot.X, r.Pivot.Y, r.Pivot.Z, r.Axis.X, r.Axis.Y, r.Axis.Z, 0] : (float[])[-1, 0, 0, 0, 0, 0, 0, 0])], [rig.Height, rig.SoleForward, rig.Stride, rig.MinForward, rig.MaxForward, rig.PitchSign, rig.RestLeftArm, rig.RestRightArm]);
+        return Data(id, model.Id, [.. indices.Select(i => { var p = model.Instances[i]; return p with { Transform = p.Transform * normalize }; })], [.. indices.SelectMany(i => joints.TryGetValue(i, out var r) ? (float[])[r.Kind, r.Pivot.X, r.Pivot.Y, r.Pivot.Z, r.Axis.X, r.Axis.Y, r.Axis.Z, 0] : (float[])[-1, 0, 0, 0, 0, 0, 0, 0])], [rig.Height, rig.SoleForward, rig.Stride, rig.MinForward, rig.MaxForward, rig.PitchSign, rig.RestLeftArm, rig.RestRightArm]);
     }
 
     /// <summary>Genuine native people standing upright for the spectator crowd.</summary>
@@ -143,15 +143,15 @@ public static class NativeCityLifeCatalog
                 if (cars.Count >= 5) break;
                 var model = pack.Models[candidate.Key];
                 var v = candidate.v;
-                var move = v.Move(Vector3.Zero);
-                var wheel = v.Wheels.ToDictionary(w => w.Index);
+                var move = v.Move(Vector3.Zero, 0f);
+                var wheel = v.Wheels.ToDictionary(w => w.Model);
                 var indices = v.Instances.Where(i => i >= 0 && i < model.Instances.Length).ToArray();
-                var data = Data($"traffic-{cars.Count}", candidate.Key, [.. indices.Select(i => { var p = model.Instances[i]; p.Transform *= move; return p; })], [.. indices.SelectMany(i =>
+                var data = Data($"traffic-{cars.Count}", candidate.Key, [.. indices.Select(i => { var p = model.Instances[i]; return p with { Transform = p.Transform * move }; })], [.. indices.SelectMany(i =>
                 {
                     // Only wheels with a usable radius become kind-5 spinning joints; every other
                     // part is static.
                     if (!wheel.TryGetValue(i, out var w) || w.Radius <= .01f) return (float[])[-1, 0, 0, 0, 0, 0, 0, 0];
-                    var pivot = Vector3.Transform(w.Pivot, move);
+                    var pivot = Vector3.Transform(w.Offset, move);
                     var axle = Vector3.Normalize(Vector3.TransformNormal(v.HomeAxle, move));
                     return (float[])[5, pivot.X, pivot.Y, pivot.Z, axle.X, axle.Y, axle.Z, w.Radius];
                 })], []);
@@ -173,7 +173,7 @@ public static class NativeCityLifeCatalog
             // Sets are still recorded after the 128-resident cap so the scene layout stays
             // complete.
             if (residents.Count >= 128 || !pack.Models.TryGetValue(source, out var model)) continue;
-            var mirrored = CityModelVariants.TryParse(set.Model, ref recipe) && recipe.Mirrored;
+            var mirrored = CityModelVariants.TryParse(set.Model, out recipe) && recipe.Mirrored;
             // The order is mirror in local space, then quarter-turn rotation, then translation to
             // the lot; mirroring after rotating would flip across the wrong axis on turned lots.
             var move = (mirrored ? Matrix4x4.CreateScale(-1, 1, 1) : Matrix4x4.Identity) * Matrix4x4.CreateRotationY(-set.QuarterTurns * MathF.PI * .5f) * Matrix4x4.CreateTranslation(set.Position);

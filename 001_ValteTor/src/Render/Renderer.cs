@@ -2,13 +2,10 @@ using System.Runtime.InteropServices;
 using System.Numerics;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using Vortice.DXGI.DebugTools;
 using static Vortice.Direct3D11.D3D11;
 using static Vortice.DXGI.DXGI;
-using RealTownPack;
 using ValteTor.Common;
 using ValteTor.Core;
-using ValteTor.Core.Graphics;
 
 namespace ValteTor.Render;
 

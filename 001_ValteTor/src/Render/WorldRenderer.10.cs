@@ -245,7 +245,7 @@ public sealed partial class WorldRenderer : IDisposable
         bool pointerMode, bool minimapVisible)
     {
         if (!minimapVisible) return rect;
-        var map = MinimapHudRect(viewportW, viewportH, pointerMode);
+        (float x0, float y0, float x1, float y1) map = MinimapHudRect(viewportW, viewportH, pointerMode);
         // Only an actual overlap with the minimap changes the rect.
         if (rect.x0 >= map.x1 || rect.x1 <= map.x0 || rect.y0 >= map.y1 || rect.y1 <= map.y0)
             return rect;
@@ -386,10 +386,10 @@ public sealed partial class WorldRenderer : IDisposable
         cam.FovY = MathF.PI * 2f / 9f;
         _gd.UpdateFrameCB(new FrameCB { ViewProj = cam.View * cam.Proj((float)w / h), CamPos = new Vector4(cam.Eye, 1f), Fog = Vector4.Zero });
         _entScratch.Clear();
-        EmitFullCharacter3D(Vector3.Zero, player.Yaw, Optional(player.ColorTile) ?? Tile.JasBlauw, Optional(player.HatTile),
-                            Optional(player.SkinTile) ?? Tile.LegoHuid, Optional(player.HairTile), Optional(player.EyeTile) ?? Tile.Oog,
+        EmitFullCharacter3D(Vector3.Zero, player.Yaw, Optional(player.ColorTile) ?? Tile.WoolBlue, Optional(player.HatTile),
+                            Optional(player.SkinTile) ?? Tile.Sand, Optional(player.HairTile), Optional(player.EyeTile) ?? Tile.Stone,
                             Optional(player.AccessoryTile), Optional(player.CapeTile), Simulation.Emote.None, (Simulation.PlayerExtra)player.ExtraKind,
-                            Optional(player.ExtraTile) ?? Tile.Savanne, false, sim.FigureStyleFor(sim.EditingPlayerSlot));
+                            Optional(player.ExtraTile) ?? Tile.HayTop, false, sim.FigureStyleFor(sim.EditingPlayerSlot));
         EnsureEnt(_entScratch.Count);
         // 44 is the world vertex stride and must match WorldLayout.
         UploadList(_entVb, _entScratch, _entCap, 44);

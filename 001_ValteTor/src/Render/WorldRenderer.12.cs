@@ -1,21 +1,8 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
 using ValteTor.Core;
-using ValteTor.Core.Audio;
 using ValteTor.Common;
 using ValteTor.Common.Browser;
-using ValteTor.Core.Dialogue;
-using ValteTor.Core.RealMedia;
-using ValteTor.Core.Rag;
-using ValteTor.Core.Roles;
-using ValteTor.Core.Runtime;
-using ValteTor.Core.Systems;
-using ValteTor.Core.Temporal;
-using ValteTor.Render.Settings;
-using ValteTor.Render.Simd;
-using ValteTor.Render.Theme;
-using ValteTor.Render.Ui;
-using ValteTor.Render.Audio;
 using Vortice.Direct3D11;
 using DxOb = Vortice.Direct3D11.ID3D11Buffer;
 
@@ -23,6 +10,9 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer : IDisposable
 {
+    /// <summary>Pin slot of the planetary simulation's own view; local viewers count from 1.</summary>
+    private const int PlanetarySimulationViewerId = 0;
+
     /// <summary>Selects native surfaces for up to four of the nearest unoccluded
     /// level-1 placed buildings whose profile matches. At most one new surface is
     /// loaded per call, evicting unpinned surfaces to stay within the GPU budget.
@@ -45,7 +35,7 @@ public sealed partial class WorldRenderer : IDisposable
         // Every viewer's pins except this one and the planetary simulation viewer's are dropped,
         // so stale viewers can't keep surfaces from eviction.
         foreach (var otherViewer in _nativeSurfacePins.Keys
-                     .Where(key => key != PlanetarySimulationViewerId)
+                     .Where(key => key != viewer && key != PlanetarySimulationViewerId)
                      .ToArray())
             _nativeSurfacePins.Remove(otherViewer);
         // Native surfaces are used only at graphics preset 2 or higher with a large enough LOD
@@ -185,8 +175,8 @@ public sealed partial class WorldRenderer : IDisposable
         var removed = new HashSet<int>(sim.World.RemovedRealTownParts.Select(value => unchecked((int)value)));
         // Nearest to the plan origin first, ordered by squared distance from the building centre.
         foreach (int id in Enumerable.Range(0, _townPlan.Length)
-                                     .OrderBy(index => _townPlan[index].CentreX * _townPlan[index].CentreX
-                                         + _townPlan[index].CentreZ * _townPlan[index].CentreZ))
+                                     .OrderBy(index => _townPlan[index].X * _townPlan[index].X
+                                         + _townPlan[index].Z * _townPlan[index].Z))
         {
             var building = _townPlan[id];
             if (_nativeSurfaceDraws.Count >= 4 || _townLevels[id] != 1 || _townOccluded[id]
@@ -549,17 +539,13 @@ public sealed partial class WorldRenderer : IDisposable
     /// degrees; the other fields are fixed values.
     /// </summary>
     private BrowserDisplayPreferences PlanetDisplay(Simulation sim) => new(
-        ViewDistanceChunks: global::System.Math.Clamp(sim.ViewDistanceChunks, 3, 28),
-        HorizonMode: 1,
-        FieldOfViewDegrees: (int)MathF.Round(sim.Camera.FovY * 180f / MathF.PI),
-        Brightness: 100, Saturation: 100,
-        Atlas: _gd.Atlas.Cols == 8 ? 0 : 1,
+        ViewDistance: global::System.Math.Clamp(sim.ViewDistanceChunks, 3, 28),
+        Sensitivity: 1,
+        FovDeg: (int)MathF.Round(sim.Camera.FovY * 180f / MathF.PI),
+        UiScalePct: 100, RenderScalePct: 100,
+        TextureQuality: _gd.Atlas.UpscaleFactor,
         GraphicsPreset: sim.GraphicsPresetSel,
-        AutoQuality: false, HighContrast: sim.HighContrastUi,
-        LightEffects: ChunkMesher.LightEffectsEnabled,
-        DistantTerrain: sim.DistantTerrain,
-        PartsEnabled: true, StudsEnabled: true, BlendEnabled: true, GlassEnabled: true,
-        Music: 60,
-        SoundEffects: 100,
-        ProceduralPartGeometryCache: false);
+        AutoViewDistance: false, HighContrastUi: sim.HighContrastUi,
+        LightEffectsEnabled: ChunkMesher.LightEffectsEnabled,
+        DistantTerrain: sim.DistantTerrain);
 }

@@ -9,8 +9,6 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using Buffer = Vortice.Direct3D11.Buffer;
-using Range = Vortice.Mathematics.Range;
 
 namespace ValteTor.Render;
 
@@ -29,7 +27,7 @@ public sealed partial class WorldRenderer : IDisposable
             _planetViewportWidth / (double)_planetViewportHeight,
             detail);
         bool groundProjection = globeProjection.Enabled &&
-            sim.Edition == WorldEdition.Spaceship &&
+            sim.Edition == WorldEdition.Parts &&
             sim.World.CustomLandscape;
         // When a planetary runtime is present, it must accept the ground projection. A rejection
         // is treated as fatal rather than drawing with stale settings.
@@ -101,6 +99,7 @@ public sealed partial class WorldRenderer : IDisposable
             if (LastPlanetaryPendingChunks == 0 && (!includeDistant ||
                 LastPlanetaryPendingDistantRegions == 0)) break;
         }
+        PreparationProgress?.Invoke("planetary prewarm");
     }
     public void PrewarmActiveWorld(Simulation sim)
     {
@@ -240,12 +239,12 @@ public sealed partial class WorldRenderer : IDisposable
         var presentation = NativeWorldPresentation.Current;
         float fogDensity = atmosphere?.FogDensity ?? 0;
         float[] fogColor = atmosphere?.FogColor ?? sky;
-        bool visibleSpace = sim.Edition == WorldEdition.Spaceship &&
+        bool visibleSpace = sim.Edition == WorldEdition.Parts &&
             presentation.Enabled &&
             atmosphere is not null && atmosphere.Space <= .01f &&
             !atmosphere.Submerged &&
             sim.Planetary.Universe.NearestBody(planetActor.Position).Id ==
-                SpaceBody.Origin;
+                SpaceBody.Earth;
         // Visible space replaces the fog density and colour with the presentation horizon tint,
         // based on sun height and wetness.
         if (visibleSpace)
@@ -268,10 +267,10 @@ public sealed partial class WorldRenderer : IDisposable
             var fog = _christmasProfile.Winter(new Vector3(fogColor[0], fogColor[1], fogColor[2]), _christmasProfile.WinterFog);
             fogColor = new[] { fog.X, fog.Y, fog.Z };
         }
-        if (sim.Edition == WorldEdition.Spaceship && atmosphere is not null &&
+        if (sim.Edition == WorldEdition.Parts && atmosphere is not null &&
             !atmosphere.Submerged &&
             sim.Planetary.Universe.NearestBody(planetActor.ViewEye).Id ==
-                SpaceBody.Origin)
+                SpaceBody.Earth)
             fogDensity = NativeWorldPresentation.PhotoDensity(fogDensity, _postFocusHint,
                 NativePhotoMode || sim.CityEngaged);
         NativeAtmosphereSpace = atmosphere?.Space ?? 0;
@@ -304,7 +303,7 @@ public sealed partial class WorldRenderer : IDisposable
             atmosphere?.Space ?? 0,
             atmosphere?.DayLight ?? 1,
             atmosphere is not null && atmosphere.Weather is
-                1 or 2 && sim.Edition == WorldEdition.Spaceship
+                1 or 2 && sim.Edition == WorldEdition.Parts
                     ? System.Math.Clamp(atmosphere.Strength, 0, 1) : 0);
         float detail = float.IsFinite(RealTownLodBias)
             ? NativeCinematicDetail.Bias(
@@ -399,7 +398,7 @@ public sealed partial class WorldRenderer : IDisposable
                 distance < 200000f
                 ? new Vector4(fogColor[0], fogColor[1], fogColor[2], fogDensity)
                 : Vector4.Zero;
-            fc.Extra.W = mesh.GroundQuads && _gd.Atlas.Edition == WorldEdition.Spaceship
+            fc.Extra.W = mesh.GroundQuads && _gd.Atlas.Edition == WorldEdition.Parts
                 ? 1 : 0;
             BindPlanetCoverage(mesh.Anchor,
                 mesh.LandQuads is not null || mesh.GroundPage,
@@ -458,7 +457,7 @@ public sealed partial class WorldRenderer : IDisposable
         }
         DrawRealTown(sim, proj, origin,
             planetActor.ViewEye, ref fc,
-            partsPass: false, applyPlanetTransform: local);
+            blend: false, localViewer: local);
         DrawPlanetParts(partView, proj, origin, planetActor.ViewEye, fogColor, fogDensity, ref fc, far: false);
         IssuePlanetOcclusion(proj, camera.Eye, ref fc,
             new Viewport(vx, vy, width, height));
@@ -505,7 +504,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (PlanetaryDrawNearBlend)
             DrawRealTown(sim, proj, origin,
                 planetActor.ViewEye, ref fc,
-                partsPass: true, applyPlanetTransform: 1);
+                blend: true, localViewer: 1);
         DrawChurchLight(origin, planetActor.ViewEye, proj, ref fc);
         fc.ViewProj = proj; fc.CamPos = new Vector4(camera.Eye, atmosphere?.WorldLight ?? 1);
         _gd.UpdateFrameCB(in fc);
@@ -514,9 +513,9 @@ public sealed partial class WorldRenderer : IDisposable
         DrawPlanetDynamic();
         if (PlanetaryDrawClouds)
         {
-            bool linearClouds = _gd.Atlas.Edition == WorldEdition.Spaceship;
+            bool linearClouds = _gd.Atlas.Edition == WorldEdition.Parts;
             _planetVertices.Clear();
-            UnpackPlanetQuads(game.CloudQuads, _planetVertices, cloud: true,
+            UnpackPlanetQuads(game.CloudQuads, _planetVertices, signedDistanceClouds: true,
                 game.CloudOffset.Length == 3
                     ? new Vector3(game.CloudOffset[0], game.CloudOffset[1],
                         game.CloudOffset[2])

@@ -10,7 +10,6 @@ using ValteTor.Core;
 using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
-using Vortice.DirectX;
 using Vortice.DXGI;
 using D3D11 = Vortice.Direct3D11.D3D11;
 using DXFormat = Vortice.DXGI.Format;
@@ -23,7 +22,7 @@ public sealed partial class WorldRenderer : System.IDisposable
     // Keeps aim and trains in one command set. Draw parts; the cylindrical presentation supplies the earth.
     void DrawPlanetaryAim(Simulation sim, int local, PlanetVector origin)
     {
-        if (sim.Edition == WorldEdition.BrickByBrick)
+        if (sim.Edition == WorldEdition.Parts)
         { DrawBrickPartTarget(sim, local, origin); return; }
         var hit = sim.PlanetaryAim(local);
         if (!hit.Hit) return;
@@ -42,7 +41,7 @@ public sealed partial class WorldRenderer : System.IDisposable
         var ctx = _gd.Ctx;
         if (crack >= 0)
         {
-            _gd.Atlas.GetUV(Tile.Break0 + crack, out float u0, out float v0, out float u1, out float v1);
+            _gd.Atlas.GetUV(Tile.CrackStage1 + crack, out float u0, out float v0, out float u1, out float v1);
             _planetVertices.Clear();
             for (int f = 0; f < 6; ++f)
             {
@@ -88,7 +87,7 @@ public sealed partial class WorldRenderer : System.IDisposable
         if (entry.IndexCount == 0 && entry.StudSource == null && entry.StudPatches.Length == 0) return;
         var ctx = _gd.Ctx;
         frame.ViewProj = Matrix4x4.CreateTranslation(entry.Anchor.RelativeTo(origin)) * viewProjection;
-        BindSunLighting(entry.Anchor, true, !entry.Far, depthLocal: true);
+        BindSunLighting(entry.Anchor, true, !entry.Far, surface: true);
         BindNativePresentation(entry.Anchor.RelativeTo(_townAnchor) + _townCentre,
             !entry.Far || entry.GroundQuads || entry.GroundPage, false, entry.Far, entry.GroundPage);
         frame.CamPos = new Vector4(eye.RelativeTo(entry.Anchor), frame.CamPos.W);
@@ -107,7 +106,7 @@ public sealed partial class WorldRenderer : System.IDisposable
                 float restore = frame.Extra.W;
                 // Extra.W is switched for the stud-free draw and restored right after, so later
                 // draws in the frame see the caller's value.
-                frame.Extra.W = _gd.Atlas.Edition == WorldEdition.BrickByBrick ? 1f : 0f;
+                frame.Extra.W = _gd.Atlas.Edition == WorldEdition.Parts ? 1f : 0f;
                 _gd.UpdateFrameCB(in frame);
                 int end = entry.GroundStudStart + entry.GroundStudCount;
                 if (entry.GroundStudStart > 0) ctx.DrawIndexed((uint)entry.GroundStudStart, 0, 0);
@@ -126,10 +125,10 @@ public sealed partial class WorldRenderer : System.IDisposable
         }
         float studRestore = frame.Extra.W;
         bool studs = EnsurePlanetStuds(entry, eye);
-        // In the BrickByBrick edition a chunk that has stud data but no stud mesh this frame is
+        // In the Parts edition a chunk that has stud data but no stud mesh this frame is
         // drawn with Extra.W = 1; the original value is put back once after the draws.
         if ((entry.StudSource != null || entry.StudPatches.Length > 0) && !studs
-            && _gd.Atlas.Edition == WorldEdition.BrickByBrick)
+            && _gd.Atlas.Edition == WorldEdition.Parts)
         { frame.Extra.W = 1; _gd.UpdateFrameCB(in frame); LastPlanetaryStudFreeChunks++; }
         if (entry.IndexCount > 0) ctx.DrawIndexed((uint)entry.IndexCount, 0, 0);
         if (studs)
@@ -285,7 +284,7 @@ public sealed partial class WorldRenderer : System.IDisposable
     void UnpackPlanetQuads(float[] data, List<Vertex> output, bool signedDistanceClouds = false,
         Vector3 drift = default)
     {
-        bool cloudDistanceField = signedDistanceClouds && _gd.Atlas!.Edition == WorldEdition.BrickByBrick;
+        bool cloudDistanceField = signedDistanceClouds && _gd.Atlas!.Edition == WorldEdition.Parts;
         // Quads use the same 15-float stride: two half-extents, an offset added to one corner, the
         // centre, the tile, the light and the local light.
         for (int o = 0; o + 14 < data.Length; o += 15)
@@ -306,7 +305,7 @@ public sealed partial class WorldRenderer : System.IDisposable
                 if (NativeOpaqueWhite(tile) || ground) { LastNativeCloudQuadsSkipped++; continue; }
             }
             _gd.Atlas!.GetUV(tile, out float u0, out float v0, out float u1, out float v1);
-            bool nativeFormula = cloudDistanceField && tile == Tile.Denim;
+            bool nativeFormula = cloudDistanceField && tile == Tile.Cloud;
             if (nativeFormula)
             {
                 // Denim UVs are shrunk by 1/32 of the tile on every side, and those vertices get
@@ -383,9 +382,9 @@ void PSPlanetDepth(PSIn i) { DiscardPlanetCoverage(i); PSDepth(i); }
         _planetCoverage = coverage;
         if (_planetCoveragePs == null)
         {
-            _planetCoverageDepthPs = CompilePS("PSPlanetDepth");
-            _planetCoveragePs = CompilePS("PSPlanet");
-            _planetCoverageBlendPs = CompilePS("PSPlanetBlend");
+            _planetCoverageDepthPs = CompileCoverageShader("PSPlanetDepth");
+            _planetCoveragePs = CompileCoverageShader("PSPlanet");
+            _planetCoverageBlendPs = CompileCoverageShader("PSPlanetBlend");
             // 80 bytes holds the five float4 values of the PlanetCoverage cbuffer.
             _planetCoverageBuffer = _gd.Device.CreateBuffer(new BufferDescription(80,
                 BindFlags.ConstantBuffer, ResourceUsage.Default));
@@ -464,7 +463,7 @@ void PSPlanetDepth(PSIn i) { DiscardPlanetCoverage(i); PSDepth(i); }
             constants.RoadBox=_nativeRoadMask.Box;
             constants.RoadInfo=new(_nativeRoadMask.Width,_nativeRoadMask.Height,1,0);
         }
-        _gd.Ctx.UpdateSubresource(_planetCoverageBuffer!, 0, null, (nint)(&constants));
+        _gd.Ctx.UpdateSubresource(_planetCoverageBuffer!, 0, null, (nint)(&constants), 0, 0);
     }
 
     void DisposePlanetCoverage()

@@ -71,7 +71,7 @@ namespace ValteTor.Render
                         continue;
                     var prototype = batch.Prototype;
                     ctx.IASetVertexBuffer(0, prototype.VertexBuffer, 44, 0);
-                    ctx.IASetVertexBuffer(1, batch.InstanceBuffer, PlanetPartInstance.Size, 0);
+                    ctx.IASetVertexBuffer(1, batch.InstanceBuffer, PlanetPartInstance.Stride, 0);
                     ctx.IASetIndexBuffer(prototype.IndexBuffer, Format.R32_UInt, 0);
                     ctx.DrawIndexedInstanced((uint)prototype.IndexCount, (uint)batch.Count, 0, 0, 0);
                     LastPlanetaryOccluderDrawCalls++;
@@ -341,7 +341,7 @@ namespace ValteTor.Render
         public int LastPlanetaryPartDrawCalls { get; private set; }
         public int LastPlanetaryPartPrototypes => _planetPartPrototypes.Count;
         public long PlanetaryPartPrototypeGpuBytes => _planetPartPrototypes.Values.Sum(p => p.Bytes);
-        public long PlanetaryPartInstanceGpuBytes => _planetPartViews.Values.Sum(p => p.Batches.Sum(b => b.Count * (long)PlanetPartInstance.Size));
+        public long PlanetaryPartInstanceGpuBytes => _planetPartViews.Values.Sum(p => p.Batches.Sum(b => b.Count * (long)PlanetPartInstance.Stride));
         public long PlanetaryDistantComponentGpuBytes => _planetGpu.Where(p => p.Key.StartsWith("planet:parts:horizon:", StringComparison.Ordinal))
                 .Sum(p => p.Value.BufferBytes) + PlanetaryPartPrototypeGpuBytes + PlanetaryPartInstanceGpuBytes;
         internal static string PlanetPartShaderSource => Shaders.World + @"

@@ -65,7 +65,7 @@ public sealed partial class WorldRenderer : IDisposable {
 				batches.Add(new PlanetPartBatch
 				{
 					Prototype = prototype, InstanceBuffer = instanceBuffer, Count = instances.Length,
-					Atmospheric = group.Key.Atmospheric, Far = group.Key.Far, Colour = group.Key.Colour, Min = bounds.Min, Max = bounds.Max
+					Atmospheric = group.Key.Atmospheric, Far = group.Key.Far, Colour = group.Key.Colour, Min = bounds.Minimum, Max = bounds.Maximum
 				});
 			}
 			view.Batches = [.. batches];
@@ -175,7 +175,7 @@ public sealed partial class WorldRenderer : IDisposable {
 		_planetPartLayout?.Dispose(); _planetPartLayout = null;
 		DisposePlanetOcclusion();
 		DisposeRealTown();
-		_townVs?.Dispose(); _townVs = null; _townPs?.Dispose(); _townPs = null; _townLayout?.Dispose(); _townLayout = null;
+		_townVs?.Dispose(); _townVs = null; _townPs?.Dispose(); _townPs = null; _townLayout?.Dispose(); _townLayout = null; _townConstants?.Dispose(); _townConstants = null;
 	}
 	/// <summary>
 	/// Each quad vertex takes 15 floats, with its position at offsets 9 to 11. Positions are moved
@@ -387,12 +387,12 @@ public sealed partial class WorldRenderer : IDisposable {
 		if (FinishingPass && budget)
 		{
 			var bloom = NativePostProcessing.BloomSize(width, height, _postBloomQuality);
-			EnsurePostTarget(ref _postBloomA, bloom.W, bloom.H);
-			EnsurePostTarget(ref _postBloomB, bloom.W, bloom.H);
+			EnsurePostTarget(ref _postBloomA, bloom.Width, bloom.Height);
+			EnsurePostTarget(ref _postBloomB, bloom.Width, bloom.Height);
 			NativePostPass("PSBloom", _postBloomA);
-			_post.Frame.Z = 1f / bloom.W; _post.Frame.W = 0;
+			_post.Frame.Z = 1f / bloom.Width; _post.Frame.W = 0;
 			NativePostPass("PSBlur", _postBloomB, _postBloomA.Resource);
-			_post.Frame.Z = 0; _post.Frame.W = 1f / bloom.H;
+			_post.Frame.Z = 0; _post.Frame.W = 1f / bloom.Height;
 			NativePostPass("PSBlur", _postBloomA, _postBloomB.Resource);
 			LastNativeBloomPasses = 3;
 			// The bloom strength is indexed by _postBloomQuality, which ConfigureNativePost clamps

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Numerics;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace ValteTor.Render
 {
@@ -172,7 +173,7 @@ namespace ValteTor.Render
         /// <summary>Distance cull for the authored catalog layer; it fades at 150 world units.</summary>
         private void DrawRealTown(Simulation sim, Matrix4x4 viewProjection, PlanetVector origin, PlanetVector eye, ref FrameCB frame, bool blend, int localViewer = 1)
         {
-            float graphicsLodBias = float.IsFinite(RealTownLodBias) ? NativeCinematicDetail.Bias(RealTownLodBias, NativePhotoMode) : (sim.GraphicsPresetSel == GraphicsPresetId.FpsUltra ? 2f : 1f);
+            float graphicsLodBias = float.IsFinite(RealTownLodBias) ? NativeCinematicDetail.Bias(RealTownLodBias, NativePhotoMode) : (sim.GraphicsPresetSel == 3 ? 2f : 1f);
             // A change of bias alters every level band, so both layers are marked to repack.
             if (graphicsLodBias != _townLodBias) { _townLodBias = graphicsLodBias; _townPackDirty = true; if (_townPlaced != null) _townPlaced.PackDirty = true; }
             if (!blend)
@@ -188,7 +189,7 @@ namespace ValteTor.Render
             // The distance is measured from the town footprint rather than its centre, so the
             // check stays cheap for large towns. On Earth it is also lowered by each placed set's
             // centre, within a 100-unit radius.
-            float distance = _townBody == SpaceBody.SteelBall ? MathF.Max(0, MathF.Max(MathF.Abs(centre.X), MathF.Abs(centre.Z)) - PlanetPartCellSize) : BrickRealTownPlan.DistanceLocal(centre.X, centre.Z);
+            float distance = _townBody == SpaceBody.Moon ? MathF.Max(0, MathF.Max(MathF.Abs(centre.X), MathF.Abs(centre.Z)) - PlanetPartCellSize) : BrickRealTownPlan.DistanceLocal(centre.X, centre.Z);
             if (_townBody == SpaceBody.Earth) foreach (var placedCentre in _townPlacedCentres) { var local = new Vector2(centre.X - (placedCentre.X - _townCentre.X), centre.Z - (placedCentre.Z - _townCentre.Z)); distance = MathF.Min(distance, MathF.Max(0f, local.Length() - 100f)); }
             // Height only counts above 40 units.
             if (MathF.Sqrt(distance * distance + MathF.Max(0, centre.Y - 40) * MathF.Max(0, centre.Y - 40)) > RealTownDrawDistance * _townLodBias) return;

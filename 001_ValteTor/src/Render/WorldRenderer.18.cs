@@ -7,7 +7,6 @@ using Vortice.Direct3D11.Shader;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using static Vortice.Direct3D11.D3D11;
-using static Vortice.Direct3D.D3DCompiler;
 using ValteTor.Common;
 using ValteTor.Core;
 using Color = Vortice.Mathematics.Color;

@@ -78,7 +78,7 @@ public sealed partial class WorldRenderer : IDisposable
     private static Matrix4x4 StoryPropBlend(Matrix4x4 held, Matrix4x4 placed, TownStoryPropPhase phase, float progress) {
         var time = phase switch {
             TownStoryPropPhase.Placed => 1,
-            TownStoryPropPhase.Lifting => progress,
+            TownStoryPropPhase.Fetching => progress,
             TownStoryPropPhase.Placing => 1 - progress,
             _ => 0,
         };
@@ -216,6 +216,7 @@ public sealed partial class WorldRenderer : IDisposable
         _partGhostProfiles.Clear();
         _partGhostKey = default;
         _partGhostCount = 0;
+        PreparationProgress?.Invoke("edition " + WorldEditions.Name(edition));
     }
 
     private SceneGeometryWriter SharedScene {
@@ -235,8 +236,8 @@ public sealed partial class WorldRenderer : IDisposable
         if (_skyGradientVs is not null || _skyGradientFailed)
             return;
         try {
-            _skyGradientVs = _gd.Device.CreateVertexShader(Compile("VS", "vs_4_0"));
-            _skyGradientPs = _gd.Device.CreatePixelShader(Compile("PS", "ps_4_0"));
+            _skyGradientVs = _gd.Device.CreateVertexShader(CompileSkyGradient("VS", "vs_4_0"));
+            _skyGradientPs = _gd.Device.CreatePixelShader(CompileSkyGradient("PS", "ps_4_0"));
             _skyGradientConstants = _gd.Device.CreateBuffer(new BufferDescription(
                 (uint)Marshal.SizeOf<SkyGradientConstants>(), BindFlags.ConstantBuffer, ResourceUsage.Default));
         }
@@ -303,7 +304,7 @@ public sealed partial class WorldRenderer : IDisposable
         context.OMSetBlendState(_gd.BlendOpaque);
         context.VSSetShader(_skyGradientVs);
         context.PSSetShader(_skyGradientPs);
-        context.UpdateSubresource(_skyGradientConstants, 0, null, (nint)(&constants));
+        context.UpdateSubresource(_skyGradientConstants, 0, null, (nint)(&constants), 0, 0);
         context.PSSetConstantBuffer(3, _skyGradientConstants);
         // Three hardware-generated vertices; no per-frame buffer allocation.
         context.Draw(3, 0);
@@ -365,8 +366,8 @@ public sealed partial class WorldRenderer : IDisposable
             var pitch = MathF.Asin(Math.Clamp(-Vector3.Dot(
                 NativeSunLighting.Direction(forward), NativeSunLighting.Direction(up)), -1, 1));
             var frame = NativeSunLighting.PhotoFrame(_postFocusHint, pitch, fov, aspect, sim.GraphicsPresetSel);
-            if (frame.Radius > 0) {
-                budget = budget with { Radius = frame.Radius };
+            if (frame.Distance > 0) {
+                budget = budget with { Radius = frame.Distance };
                 LastSunFocusShift = frame.Shift;
             }
         }

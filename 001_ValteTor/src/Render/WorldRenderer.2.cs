@@ -7,7 +7,6 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.DXGI.Debug;
-using Vortice.Direct3D.Compilers;
 using ValteTor.Core;
 
 namespace ValteTor.Render;
@@ -190,7 +189,7 @@ public sealed partial class WorldRenderer : IDisposable
         bool shaderReady = false;
         for (int slot = 0; slot < 2; slot++)
         {
-            ArcadeGameKind kind = slot == 0 ? ArcadeGameKind.Runner
+            ArcadeGameKind kind = slot == 0 ? ArcadeGameKind.LaneRunner
                 : ArcadeGameKind.KartTimeTrial;
             Vector3 origin = sim.ArcadeArenaOrigin(kind);
             Vector3 station = slot == 0 ? sim.ArcadeRunnerStation

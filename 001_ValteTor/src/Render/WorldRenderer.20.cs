@@ -71,7 +71,7 @@ public sealed partial class WorldRenderer : IDisposable
             DepthBias = 32, SlopeScaledDepthBias = 1.0f, DepthBiasClamp = 0.0002f
         });
         d.PSSetShaderResource(2, null); // depth target cannot be depth-output and shader input together
-        d.OMSetRenderTargets(null, view.Depth);
+        d.OMSetRenderTargets((ID3D11RenderTargetView)null!, view.Depth);
         d.RSSetViewport(0, 0, budget.Size, budget.Size, 0, 1);
         d.ClearDepthStencilView(view.Depth, DepthStencilClearFlags.Depth, 1, 0);
         d.IASetInputLayout(_gd.WorldLayout); d.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
@@ -115,7 +115,7 @@ public sealed partial class WorldRenderer : IDisposable
         }
         // The depth target is unbound before BindSunLighting puts the same map back on pixel
         // shader slot 2.
-        d.OMSetRenderTargets(null, null);
+        d.OMSetRenderTargets((ID3D11RenderTargetView)null!, null);
         d.IASetVertexBuffer(1, null, 0, 0);
         d.IASetInputLayout(_gd.WorldLayout); d.VSSetShader(_gd.WorldVS);
         view.Ready = true; view.World = sim.World; view.Origin = origin; view.Eye = eye;
@@ -273,7 +273,7 @@ public sealed partial class WorldRenderer : IDisposable
         for (int source = 0; source < _townShellOf.Length; source++) {
             // Only sources with a shell, shown as real blocks, not occluded and not already seeded
             // as surface buildings are kept.
-            if (_townShellOf[source] >= 0 && _townLevels[source] == (int)BrickRealTownPlan.Representation.RealBlocks
+            if (_townShellOf[source] >= 0 && _townLevels[source] == (byte)RealTownDetail.Body
                 && !_townOccluded[source] && !_nativeSeededSurfaceBuildings.Contains(source)) {
                 // The shell index is the source's base shell plus its level offset.
                 keys.Add(_townShellOf[source] + TownShellLevel(source));
@@ -375,9 +375,9 @@ public sealed partial class WorldRenderer : IDisposable
         void Box(Vector3 center, Vector3 size, Tile tile) => EmitBoxAA(_partScratch, position + (center - size * .5f) * scale, position + (center + size * .5f) * scale, tile, 1);
         // The vertex count is measured as the growth of the scratch buffer across the six boxes.
         int before = _partScratch.Count;
-        Box(Vector3.Zero, new Vector3(.72f, .42f, .52f), Tile.GoldOre); Box(new Vector3(0, .24f, 0), new Vector3(.78f, .12f, .58f), Tile.Column);
-        Box(new Vector3(-.23f, .02f, 0), new Vector3(.065f, .46f, .56f), Tile.PlanetRock); Box(new Vector3(.23f, .02f, 0), new Vector3(.065f, .46f, .56f), Tile.PlanetRock);
-        Box(new Vector3(0, .06f, .28f), new Vector3(.12f, .16f, .045f), Tile.PlanetRock); Box(new Vector3(0, .39f, 0), new Vector3(.11f, .11f, .11f), Tile.QwPanel);
+        Box(Vector3.Zero, new Vector3(.72f, .42f, .52f), Tile.KistSide); Box(new Vector3(0, .24f, 0), new Vector3(.78f, .12f, .58f), Tile.KistTop);
+        Box(new Vector3(-.23f, .02f, 0), new Vector3(.065f, .46f, .56f), Tile.Gold); Box(new Vector3(.23f, .02f, 0), new Vector3(.065f, .46f, .56f), Tile.Gold);
+        Box(new Vector3(0, .06f, .28f), new Vector3(.12f, .16f, .045f), Tile.Gold); Box(new Vector3(0, .39f, 0), new Vector3(.11f, .11f, .11f), Tile.Diamond);
         LastTreasureMarkerCount++; LastTreasureMarkerVertexCount += _partScratch.Count - before;
     }
 
@@ -387,9 +387,9 @@ public sealed partial class WorldRenderer : IDisposable
         (float Left, float Bottom, float Right, float Top) finderRect = default) {
         // The panel's top starts at the collection hint's top and is lowered below the mobile
         // controls and any visible interaction or finder panel, each less the reach height.
-        float reserved = CollectionHintHudRect(imgW, imgH, viewportW, viewportH).Top;
+        float reserved = CollectionHintHudRect(imgW, imgH, viewportW, viewportH).y1;
         float reachHeight = RideCarReach * UiCanvasScale / Math.Max(1, viewportH);
-        reserved = Math.Min(reserved, HudControlRects(viewportW, viewportH, pointerMode).Mobile.Bottom - reachHeight);
+        reserved = Math.Min(reserved, HudControlRects(viewportW, viewportH, pointerMode).controls.y0 - reachHeight);
         // An empty rectangle, with Right not above Left, is treated as absent and does not
         // constrain the panel.
         if (interactionRect.Right > interactionRect.Left) { reserved = Math.Min(reserved, interactionRect.Bottom - reachHeight); }

@@ -6,7 +6,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using ValteTor.Core;
-using ValteTor.Core.Simulation;
+using static ValteTor.Core.Simulation;
 using Vortice.Direct3D11.Shader;
 using System.Linq;
 
@@ -68,10 +68,10 @@ public sealed partial class WorldRenderer : IDisposable
     private static readonly float MaximumPartSpan =
         (float)BrickPartCatalog.Parts.Max(p => Math.Max(p.BodyWidthWorld, p.BodyDepthWorld));
 
-    private static readonly Tile[] AuroraPalette = { Tile.PellaliaGreen, Tile.TelvatecRed, Tile.QuavizoYellow, Tile.TalvotorPurple };
+    private static readonly Tile[] AuroraPalette = { Tile.WoolGreen, Tile.WoolRed, Tile.WoolYellow, Tile.WoolPurple };
 
     private static readonly float[] FaceLit = { 1f, 0.55f, 0.88f, 0.82f, 0.76f, 0.7f };
-    private static readonly Tile[] SlotColors = { Tile.PlayerBlue, Tile.TelvatecRed, Tile.PellaliaGreen, Tile.GrandmaGold, Tile.QuavizoYellow, Tile.TalvotorPurple };
+    private static readonly Tile[] SlotColors = { Tile.WoolBlue, Tile.WoolRed, Tile.WoolGreen, Tile.Gold, Tile.WoolYellow, Tile.WoolPurple };
     private static readonly Vector4[] SlotMarkColors =
     {
         new(1f, 0.3f, 0.3f, 1f), new(0.3f, 0.5f, 1f, 1f), new(0.3f, 1f, 0.4f, 1f),
@@ -331,7 +331,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         Vector3 c = inBoat ? new Vector3(drawPos.X, drawPos.Y + 0.85f, drawPos.Z) : new Vector3(pos.X, office + 0.02f, pos.Z);
         Vector3 hx = new(0.3f, 0, 0), hz = new(0, 0, 0.3f);
         float u0, v0, u1, v1;
-        _gd.Atlas.GetUV(Tile.CircleShadow, out u0, out v0, out u1, out v1);
+        _gd.Atlas.GetUV(Tile.EntityShadow, out u0, out v0, out u1, out v1);
         // No ground shadow while seated in an aircraft. Otherwise two triangles form a 0.6 × 0.6
         // quad centred on c.
         if (!seatedAircraft)

@@ -331,6 +331,10 @@ public sealed partial class WorldRenderer : IDisposable
         {
             _pose = new FigureActionPose(entity, state);
         }
+
+        public void Joint(ModelBox box, out Quaternion rotation, out Vector3 translation) => _pose.Joint(box, out rotation, out translation);
+
+        public Vector3 Transform(Vector3 point, Quaternion rotation, Vector3 translation) => _pose.Transform(point, rotation, translation);
     }
 
     private sealed class NativeSurfaceGpu : IDisposable

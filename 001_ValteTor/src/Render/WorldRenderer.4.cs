@@ -4,11 +4,8 @@ using Vortice.Direct3D;
 using Vortice.DXGI;
 using Vortice.Direct3D11;
 using ValteTor.Common.Browser;
-using ValteTor.Common.Interior;
-using ValteTor.Common.Simulation;
 using ValteTor.Core;
-using ValteTor.Core.Simulation;
-using NativeChristmas = ValteTor.Core.ChristmasSeason;
+using static ValteTor.Core.Simulation;
 
 namespace ValteTor.Render;
 
@@ -80,7 +77,7 @@ public sealed partial class WorldRenderer : IDisposable
     int _mmPx = int.MinValue, _mmPz = int.MinValue, _mmZoom = -1;
     readonly List<Vertex> _skyScratch = new();
     readonly List<Vertex> _cloudScratch = new();
-    readonly List<(float d, Gpu g)> _drawList = new();
+    readonly List<(float Dist, Gpu G)> _drawList = new();
     readonly Vector4[] _frustum = new Vector4[4];
     public readonly List<string> LastNearSkips = new();   // near chunks the build budget made us skip (diagnostic only)
     public readonly List<string> RemeshLog = new();       // running trace: when/why each chunk was (re)built, and what faulted
@@ -106,7 +103,7 @@ public sealed partial class WorldRenderer : IDisposable
     /// Rebuilt every frame from the chunks that are dirty and have no mesh yet. The float is the
     /// distance used to order builds.
     /// </summary>
-    readonly List<(float d, Chunk c, Gpu g)> _build = new();   // unbuilt Dirty-chunk queue, reused every frame
+    readonly List<(float D2, Chunk c, Gpu g)> _build = new();   // unbuilt Dirty-chunk queue, reused every frame
     readonly List<Chunk> _dead = new();                        // GC list for evicted chunks, reused likewise
     bool _lastLightEffectsEnabled = ChunkMesher.LightEffectsEnabled;
     readonly List<Vertex> _crackScratch = new();
@@ -129,8 +126,8 @@ public sealed partial class WorldRenderer : IDisposable
     readonly Queue<int> _selectedHandPreviewOrder = new();
     string _lastSelectedHandName = "";
     readonly List<Vertex> _glowVertices = new();
-    readonly List<(Vector3 c, Vector3 rgb, float range, int priority, int order)> _townLamps = new();
-    readonly List<(float d, int i)> _townLampOrder = new();
+    readonly List<(Vector3 Centre, Vector3 Light, float Ground, int Building, int Instance)> _townLamps = new();
+    readonly List<(float Distance, int Index)> _townLampOrder = new();
     /// <summary>
     /// Held weakly so that a world that is no longer in use can still be collected. When the target
     /// is gone, the native models are treated as belonging to a different world.
@@ -165,7 +162,7 @@ public sealed partial class WorldRenderer : IDisposable
     /// Results can then be read oldest first.
     /// </summary>
     readonly Queue<OcclusionState> _occlusionInFlight = new();   // the same state objects, in issue order
-    readonly List<(OcclusionKey Key, Vector3 Center, Vector3 Aim)> _occlusionCandidates = new();
+    readonly List<(OcclusionKey Key, Vector3 Minimum, Vector3 Maximum)> _occlusionCandidates = new();
     readonly List<(int Id, float Eff)> _occlusionAsked = new();
     readonly List<Vector3> _occlusionVertices = new();
     readonly Dictionary<(int Identity, int Kind, bool Low), PlanetPartPrototype> _planetPartPrototypes = new();
@@ -227,6 +224,10 @@ public sealed partial class WorldRenderer : IDisposable
     public float[] RealTownShellLevelDistances { get; set; } = { 200f, 480f };
     public float RealTownLodBias { get; set; } = float.NaN;
     float _townLodBias = 1f;
+    /// <summary>The real-town level-of-detail factor the last frame used.</summary>
+    public float ActiveRealTownLodBias => _townLodBias;
+    /// <summary>Called with a stage name as each preparation step ends: a new world edition, a planetary prewarm.</summary>
+    public Action<string>? PreparationProgress { get; set; }
     public bool RealTownCulling { get; set; } = true;
     public float RealTownDrawDistance { get; set; } = 1400f;
     int[] _townFigureStamp = Array.Empty<int>();

@@ -147,7 +147,7 @@ public sealed partial class WorldRenderer : IDisposable
 
     public void Render(IRenderSurface s, Simulation sim, bool hud)
     {
-        RenderPass(s, sim, hud, 0, 0, s.Width, s.Height, viewOnly: true, finalize: true);
+        RenderPass(s, sim, hud, 0, 0, s.Width, s.Height, clearTarget: true, isPrimaryViewport: true);
         if (hud && sim.LocalPlayers >= 2) RenderModalOverlay(s, sim);
         s.Present();
     }

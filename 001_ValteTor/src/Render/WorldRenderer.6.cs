@@ -6,16 +6,6 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using ValteTor.Core;
-using static ValteTor.Common.GameCore;
-using static ValteTor.Common.AppStrings;
-using static ValteTor.Common.FontHelpers;
-using static ValteTor.Core.ExplosiveProfiles;
-using static ValteTor.Core.NuclearItemProfiles;
-using static ValteTor.Core.ExplosiveInteractions;
-using static ValteTor.Core.NuclearSatchelProfiles;
-using static ValteTor.Core.CharacterEditorFlow;
-using static ValteTor.Core.CharacterCatalog;
-using static ValteTor.Core.ModViolationStatus;
 
 namespace ValteTor.Render;
 
@@ -385,12 +375,12 @@ public sealed partial class WorldRenderer : IDisposable
         {
             var (csx, csy, sex, sey) = CompassStatusHudRect(
                 _compassStatusW, _compassStatusH, vw, vh);
-            if (sim.PointerMode && sim.HudMenuRectNdc.X1 > sim.HudMenuRectNdc.X0)
+            if (sim.PointerMode && sim.HudMenuRectNdc.Item3 > sim.HudMenuRectNdc.Item1)
             {
                 // The compass card is shifted left only by the amount it would overlap the menu
                 // rectangle plus a gap. The Max with 0 stops it moving right when there is no
                 // overlap, and Math.Max(1, vw) guards against a zero-width viewport.
-                float fieldsShift = Math.Max(0f, sex - sim.HudMenuRectNdc.X0 +
+                float fieldsShift = Math.Max(0f, sex - sim.HudMenuRectNdc.Item1 +
                     RideCarReach * UiCanvasScale / Math.Max(1, vw));
                 csx -= fieldsShift;
                 sex -= fieldsShift;
@@ -461,26 +451,26 @@ public sealed partial class WorldRenderer : IDisposable
         if (_cleanFrame) hud = fullSemanticHud;
         if (isPrimaryViewport && hud && !modalUi)
         {
-            var menuRect = sim.PointerMode ? sim.HudMenuRectNdc : _menuChipNdc;
+            (float X0, float Y0, float X1, float Y1) menuRect = sim.PointerMode ? sim.HudMenuRectNdc : _menuChipNdc;
             if (_menuBtnSrv is not null && menuRect.X1 > menuRect.X0)
                 DrawCornerOverlay(s, _menuBtnSrv, menuRect.X0, menuRect.Y0,
                     menuRect.X1 - menuRect.X0, menuRect.Y1 - menuRect.Y0);
             if (sim.PointerMode && _resumeBtnSrv is not null && !_cleanFrame)
             {
-                var rr = sim.ResumeRectNdc;
+                (float X0, float Y0, float X1, float Y1) rr = sim.ResumeRectNdc;
                 DrawCornerOverlay(
                     s, _resumeBtnSrv, rr.X0, rr.Y0, rr.X1 - rr.X0, rr.Y1 - rr.Y0);
             }
             // Knopf fuer die Fahrzeugsuche.
             if (_vehicleBtnSrv is not null && !_cleanFrame)
             {
-                var vr = VehicleFinderToggleHudRect(vw, vh, sim.PointerMode);
+                (float X0, float Y0, float X1, float Y1) vr = VehicleFinderToggleHudRect(vw, vh, sim.PointerMode);
                 DrawCornerOverlay(s, _vehicleBtnSrv, vr.X0, vr.Y0,
                     vr.X1 - vr.X0, vr.Y1 - vr.Y0);
             }
             if (QualityWindowVisible && _qwSrv is not null && !_cleanFrame)
             {
-                var qr = QualityWindowHudRect(vw, vh, sim.PointerMode);
+                (float X0, float Y0, float X1, float Y1) qr = QualityWindowHudRect(vw, vh, sim.PointerMode);
                 QualityWindowRectNdc = qr;
                 DrawCornerOverlay(s, _qwSrv, qr.X0, qr.Y0,
                     qr.X1 - qr.X0, qr.Y1 - qr.Y0);
@@ -545,7 +535,7 @@ public sealed partial class WorldRenderer : IDisposable
             !BrickActivityHudVisible(sim, activePlayer) && _intSrv is not null &&
             (!string.IsNullOrEmpty(sim.InteractHint) || sim.NearbyFigureActionIndex >= 0 || hitPromptVisible))
         {
-            var intRect = InteractHintHudRect(
+            (float X0, float Y0, float X1, float Y1) intRect = InteractHintHudRect(
                 _intW, _intH, vw, vh, sim.PointerMode,
                 !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen,
                 LastScoreRectNdc, vehicleFinderRectNdc);
@@ -581,7 +571,7 @@ public sealed partial class WorldRenderer : IDisposable
                 !sim.VehicleFinderOpen && !compassStatusVisible &&
                 (!sim.LastCraftVisible || _msgSrv is null))
             {
-                var collectionRect = collectionStatusVisible
+                (float X0, float Y0, float X1, float Y1) collectionRect = collectionStatusVisible
                     ? TreasureStatusHudRect(
                         _collectionHintW, _collectionHintH, vw, vh, sim.PointerMode,
                         !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen,
@@ -616,7 +606,7 @@ public sealed partial class WorldRenderer : IDisposable
             LastMessageRectNdc = default;
         if (isPrimaryViewport && hud && !modalUi && sim.LastCraftVisible && _msgSrv is not null)
         {
-            var collectionRect = CollectionStatusRect(vw, vh);
+            (float X0, float Y0, float X1, float Y1) collectionRect = CollectionStatusRect(vw, vh);
             // The message toast is placed above the lowest of the collection rectangle, the
             // treasure or compass card and the activity HUD, with one gap each. A zero-width
             // rectangle means that card wasn't drawn and is ignored.
@@ -627,12 +617,12 @@ public sealed partial class WorldRenderer : IDisposable
                         RideCarReach * UiCanvasScale / Math.Max(1, vh))
                 : collectionRect.Y1;
             if (LastActivityHudPlayer > 0 &&
-                LastActivityHudRectNdc.X1 > LastActivityHudRectNdc.X0)
+                LastActivityHudRectNdc.Right > LastActivityHudRectNdc.Left)
                 stackedMessageTop = Math.Min(
                     stackedMessageTop,
-                    LastActivityHudRectNdc.Y0 -
+                    LastActivityHudRectNdc.Top -
                         RideCarReach * UiCanvasScale / Math.Max(1, vh));
-            var msgRect = MessageToastHudRect(
+            (float X0, float Y0, float X1, float Y1) msgRect = MessageToastHudRect(
                 _msgW, _msgH, vw, vh, stackedMessageTop, sim.PointerMode,
                 !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen);
             DrawCornerOverlay(s, _msgSrv,

@@ -4,6 +4,7 @@ using ValteTor.Core;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using static Vortice.Direct3D11.D3D11;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace ValteTor.Render;
 
@@ -26,7 +27,7 @@ public sealed partial class WorldRenderer : IDisposable
         // allocates again.
         _entCap = Math.Max(verts, 600);
         _entVb = _gd.Device.CreateBuffer(
-            new BufferDescription((uint)(_entCap * VertexLayout.SizeBytes), BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+            new BufferDescription((uint)(_entCap * Vertex.Stride), BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
     }
     /// <summary>
     /// Shared grow-only helper. A request of 1000 vertices gives a capacity of 1500, and small
@@ -99,8 +100,8 @@ public sealed partial class WorldRenderer : IDisposable
     private void EmitFullCharacter3D(Vector3 pos, float yaw,
         Tile bodyColor, Tile? hat, Tile skin, Tile? hair, Tile eyes,
         Tile? accessory, Tile? cape, Simulation.Emote emote,
-        Simulation.PlayerExtra extra = 0, Tile extraTile = Tile.Unknown, bool seated = false,
-        PlayerFigureStyle figureStyle = PlayerFigureStyle.Default) =>
+        Simulation.PlayerExtra extra = 0, Tile extraTile = default, bool seated = false,
+        PlayerFigureStyle figureStyle = PlayerFigureStyle.Minifigure) =>
         EmitPlayerCharacter3D(pos, yaw, bodyColor, hat, skin, hair, eyes, accessory, cape,
             emote, extra, extraTile, seated, crouching: false, boatPilot: seated, figureStyle: figureStyle);
     private void EmitPlayerCharacter3D(Vector3 pos, float yaw,
@@ -108,7 +109,7 @@ public sealed partial class WorldRenderer : IDisposable
         Tile? accessory, Tile? cape, Simulation.Emote emote, Simulation.PlayerExtra extra, Tile extraTile,
         bool seated, bool crouching, float footLift = 0f, bool boatPilot = false,
         Matrix4x4? authoredRoot = null, PlayerAirPose flip = default, PlayerLocomotionPose locomotion = default,
-        PlayerFigureStyle figureStyle = PlayerFigureStyle.Default, bool carrying = false)
+        PlayerFigureStyle figureStyle = PlayerFigureStyle.Minifigure, bool carrying = false)
     {
         // Vertex counts below are the growth of _entScratch across the shared call, so all
         // emission must finish before the counts are read.
@@ -181,7 +182,7 @@ public sealed partial class WorldRenderer : IDisposable
         Tile bodyColor, Tile? hat, Tile skin, Tile? hair, Tile eyes,
         Tile? accessory, Tile? cape, Simulation.Emote emote)
     {
-        Tile shorts = Tile.DarkWood, shoe = Tile.SurfaceAlt;
+        Tile shorts = Tile.Chocolate, shoe = Tile.Slate;
 
         // --- Walk / idle animation (de-synchronized via the world position) ---
         float bobT = Environment.TickCount * 0.005f + pos.X * 0.7f + pos.Z * 0.3f;
@@ -244,11 +245,11 @@ public sealed partial class WorldRenderer : IDisposable
         EmitBillboard(_entScratch, new Vector3(pos.X, faceY, faceZ) + right * 0.06f - fwd * 0.04f, right, Vector3.UnitY, 0.04f, 0.04f, eyes, 1f);
 
         // Pupils
-        EmitBillboard(_entScratch, new Vector3(pos.X, faceY, faceZ) + right * -0.06f - fwd * 0.045f, right, Vector3.UnitY, 0.02f, 0.02f, Tile.DarkWood, 1f);
-        EmitBillboard(_entScratch, new Vector3(pos.X, faceY, faceZ) + right * 0.06f - fwd * 0.045f, right, Vector3.UnitY, 0.02f, 0.02f, Tile.DarkWood, 1f);
+        EmitBillboard(_entScratch, new Vector3(pos.X, faceY, faceZ) + right * -0.06f - fwd * 0.045f, right, Vector3.UnitY, 0.02f, 0.02f, Tile.Chocolate, 1f);
+        EmitBillboard(_entScratch, new Vector3(pos.X, faceY, faceZ) + right * 0.06f - fwd * 0.045f, right, Vector3.UnitY, 0.02f, 0.02f, Tile.Chocolate, 1f);
 
         // Mouth
-        EmitBillboard(_entScratch, new Vector3(pos.X, faceY - 0.08f, faceZ) - fwd * 0.03f, right, Vector3.UnitY, 0.05f, 0.012f, Tile.DarkWood, 1f);
+        EmitBillboard(_entScratch, new Vector3(pos.X, faceY - 0.08f, faceZ) - fwd * 0.03f, right, Vector3.UnitY, 0.05f, 0.012f, Tile.Chocolate, 1f);
 
         // --- Hair panel at the top of the head ---
         if (hair != null)
@@ -276,7 +277,7 @@ public sealed partial class WorldRenderer : IDisposable
     }
     private void EmitSpeechBubble(List<Vertex> v, Vector3 center, Vector3 right, Vector3 up, Vector3 fwd, Tile statusTile)
     {
-        EmitBillboard(v, center, right, up, 0.32f, 0.26f, Tile.BubbleWood, 1f);
+        EmitBillboard(v, center, right, up, 0.32f, 0.26f, Tile.Cloud, 1f);
         EmitBillboard(v, center - fwd * 0.05f, right, up, 0.16f, 0.16f, statusTile, 1f);
     }
     /// <summary>Writes the 6 faces of an axis-aligned box (min..max, y up) directly into `v`.
@@ -304,7 +305,7 @@ public sealed partial class WorldRenderer : IDisposable
             float angle = i * (MathF.PI / 6f);
             float x = pos.X + MathF.Cos(angle) * 0.62f;
             float z = pos.Z + MathF.Sin(angle) * 0.62f;
-            EmitBoxAA(_entScratch, new Vector3(x - 0.065f, y, z - 0.065f), new Vector3(x + 0.065f, y + 0.025f, z + 0.065f), Tile.PlayerPin, 0.85f);
+            EmitBoxAA(_entScratch, new Vector3(x - 0.065f, y, z - 0.065f), new Vector3(x + 0.065f, y + 0.025f, z + 0.065f), Tile.Ruby, 0.85f);
         }
         LanGroundMarkerCount++;
         // Each box is 36 vertices, so the ring adds 432.

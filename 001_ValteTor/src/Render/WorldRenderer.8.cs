@@ -58,7 +58,7 @@ public sealed partial class WorldRenderer : IDisposable
         var ctx = _gd.Ctx;
         ctx.PSSetShader(_gd.WorldPSBlend); ctx.OMSetDepthStencilState(NativeDepthReadOnly); ctx.OMSetBlendState(_gd.BlendAlpha);
         ctx.IASetVertexBuffer(0, _cloudVb, Vertex.Stride);
-        bool ownsMappedTexture = sim.Edition == WorldEdition.Maydyn;
+        bool ownsMappedTexture = sim.Edition == WorldEdition.Brick;
         if (ownsMappedTexture) ctx.PSSetSampler(0, _gd.LinearSampler);
         ctx.Draw((uint)need, 0);
         if (ownsMappedTexture) ctx.PSSetSampler(0, _gd.PointSampler);
@@ -85,7 +85,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             // Particles within 4 units of the eye are skipped, because 4 squared is 16.
             if ((p.Pos - eye).LengthSquared() < 16) continue;
-            bool cake = p.Tile == Tile.Cake; var t = cake ? Tile.CakeSlice : p.Tile;
+            bool cake = p.Tile == Tile.CakeTop; var t = cake ? Tile.CakeSide : p.Tile;
             // A cake particle is drawn as a slice tile at 1.6 times its size. For example, a
             // particle of size 0.25 becomes a 0.4 billboard.
             float s = cake ? p.Size * 1.6f : p.Size;
@@ -93,12 +93,12 @@ public sealed partial class WorldRenderer : IDisposable
             if (p.Flat) EmitBillboard(_partScratch, p.Pos, Vector3.UnitX, Vector3.UnitZ, s, s, t, 1f);
             else EmitBillboard(_partScratch, p.Pos, right, up, s, s, t, p.Lift > 0 ? 2f : 1f);
         }
-        if (hasGift) EmitBillboard(_partScratch, giftPos, right, up, 0.55f, 0.55f, Tile.Gift, 1f);
+        if (hasGift) EmitBillboard(_partScratch, giftPos, right, up, 0.55f, 0.55f, Tile.GiftBox, 1f);
         if (rocket)
         {
-            EmitBillboard(_partScratch, rPos + new Vector3(0, 0.3f, 0), right, up, 0.3f, 0.55f, Tile.Firework, 1f);
-            EmitBillboard(_partScratch, rPos + new Vector3(0, 1.0f, 0), right, up, 0.22f, 0.30f, Tile.Flame, 1f);
-            EmitBillboard(_partScratch, rPos + new Vector3(0, 1.4f, 0), right, up, 0.10f, 0.18f, Tile.Spark, 1f);
+            EmitBillboard(_partScratch, rPos + new Vector3(0, 0.3f, 0), right, up, 0.3f, 0.55f, Tile.Confetti, 1f);
+            EmitBillboard(_partScratch, rPos + new Vector3(0, 1.0f, 0), right, up, 0.22f, 0.30f, Tile.LampAanTile, 1f);
+            EmitBillboard(_partScratch, rPos + new Vector3(0, 1.4f, 0), right, up, 0.10f, 0.18f, Tile.Star, 1f);
         }
         // Treasure chests are authored 3-D objects. Separate them so the chest receives the
         // same opaque, depth-tested treatment as blocks, while the billboards around them are blended.
@@ -131,8 +131,8 @@ public sealed partial class WorldRenderer : IDisposable
             // tiles. It is topped by a larger tile at height 16.
             for (int i = 0; i < 20; i++)
                 EmitBillboard(_partScratch, r + new Vector3(0, i * 0.8f, 0), right, up, 0.5f, 0.5f,
-                              (i & 1) == 0 ? Tile.Solid : Tile.Firework, 1f);
-            EmitBillboard(_partScratch, r + new Vector3(0, 16f, 0), right, up, 1.3f, 1.3f, Tile.Treasure, 1f);
+                              (i & 1) == 0 ? Tile.WoolWhite : Tile.Confetti, 1f);
+            EmitBillboard(_partScratch, r + new Vector3(0, 16f, 0), right, up, 1.3f, 1.3f, Tile.KistFront, 1f);
         }
 
         int need = _partScratch.Count;
@@ -182,13 +182,13 @@ public sealed partial class WorldRenderer : IDisposable
     private void DrawCrackOverlay(Simulation sim, int splitPlayerIndex = 0)
     {
         // The brick edition draws no crack decals.
-        if (sim.Edition == WorldEdition.Maydyn) return;
+        if (sim.Edition == WorldEdition.Brick) return;
         var h = splitPlayerIndex switch { 2 => sim.Target2, 3 => sim.Target3, 4 => sim.Target4, _ => sim.Target };
         if (!h.Hit) return;
         int stage = Simulation.CrackStage(sim.MiningProgressFor(splitPlayerIndex));
         // A negative stage means mining has not progressed far enough to show a crack.
         if (stage < 0) return;
-        _gd.Atlas.GetUV((Tile)(Tile.Crack0 + stage), out float u0, out float v0, out float u1, out float v1);
+        _gd.Atlas.GetUV((Tile)(Tile.CrackStage1 + stage), out float u0, out float v0, out float u1, out float v1);
         float x0 = h.X, x1 = h.X + 1, y0 = h.Y, y1 = h.Y + 1, z0 = h.Z, z1 = h.Z + 1;
         var v = _crackScratch; v.Clear();
         // Each face is pushed 0.003 out from the block so the decal is not z-fighting with the
@@ -217,7 +217,7 @@ public sealed partial class WorldRenderer : IDisposable
     private void DrawHighlight(Simulation sim, int splitPlayerIndex = 0)
     {
         if (sim.ArcadeActive || sim.BoardGameActive) return;
-        if (sim.Edition == WorldEdition.Maydyn)
+        if (sim.Edition == WorldEdition.Brick)
         {
             DrawBrickPartTarget(sim, splitPlayerIndex, null);
             return;
@@ -348,7 +348,7 @@ public sealed partial class WorldRenderer : IDisposable
         else if (!EmitSelectedItemInHand(sim, playerIndex, basePos, right, side, tilt))
         {
             var corner = _corner;
-            Vector3 lo = Vector3.Zero, hi = Vector3.One; if (CakeEating.IsCake(sel)) CakeEating.TryBounds(sel, ref lo, ref hi);
+            Vector3 lo = Vector3.Zero, hi = Vector3.One; if (CakeEating.IsCake(sel)) CakeEating.TryBounds(sel, out lo, out hi);
             for (int i = 0; i < 8; i++)
             {
                 Vector3 c = new((i & 4) != 0 ? hi.X : lo.X, (i & 2) != 0 ? hi.Y : lo.Y, (i & 1) != 0 ? hi.Z : lo.Z);
@@ -357,17 +357,17 @@ public sealed partial class WorldRenderer : IDisposable
                 corner[i] = basePos + right * c.X + side * c.Y + tilt * c.Z;
             }
             var pl = playerIndex switch { 2 => sim.Selected2, 3 => sim.Selected3, 4 => sim.Selected4, _ => sim.Selected };
-            EmitBoxFromCorners(_handScratch, CakeEating.IsCake(sel) ? Tile.SideCake : pl.Icon, 1f);
+            EmitBoxFromCorners(_handScratch, CakeEating.IsCake(sel) ? Tile.CakeSide : pl.Icon, 1f);
         }
         // LastHandCakeVertices is updated only while something is carried, so otherwise it keeps
         // its previous value.
         if (sel != BlockType.Air) LastHandCakeVertices = _handScratch.Count;
-        if (sim.EditionRules.ActorStyle == ActorVisualStyle.StudMinifigure) AppendMinifigureHand(basePos, right, side, tilt);
+        if (sim.EditionRules.ActorStyle == ActorVisualStyle.BrickMinifigure) AppendMinifigureHand(basePos, right, side, tilt);
         int need = _handScratch.Count;
         EnsureBuf(ref _handVb, ref _handCap, need, Vertex.Stride, 64);
         UploadList(_handVb, _handScratch, _handCap, Vertex.Stride);
         var ctx = _gd.Ctx;
-        bool translucentMouse = sim.Edition == WorldEdition.Maydyn
+        bool translucentMouse = sim.Edition == WorldEdition.Brick
                                 && !CakeEating.IsCake(sel)
                                 && sim.GetPartSelection(playerIndex >= 1 && playerIndex <= 4 ? playerIndex : 1).Colour == 40;
         ctx.PSSetShader(translucentMouse ? _gd.WorldPSBlend : _gd.WorldPSOpaque);

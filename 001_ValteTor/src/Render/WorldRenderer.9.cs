@@ -149,19 +149,12 @@ public sealed partial class WorldRenderer : IDisposable
         // color-coded by whether it aims at a door or another interactable block.
         var target = splitPlayer switch { 2 => sim.Target2, 3 => sim.Target3, 4 => sim.Target4, _ => sim.Target };
         int hotbarIndex = splitPlayer switch { 2 => sim.HotbarIndex2, 3 => sim.HotbarIndex3, 4 => sim.HotbarIndex4, _ => sim.HotbarIndex };
-        // Despite the name, this tests the aimed block, not the held item; doors, fridges, sinks
-        // and the other listed blocks all count.
+        // Despite the name, this tests the aimed block, not the held item; every block the
+        // simulation lets the player use (doors, fridges, sinks and the like) counts.
         bool holdingDoorAtTarget = false;
         if (target.Hit)
         {
-            var tb = sim.World.Get(target.X, target.Y, target.Z);
-            holdingDoorAtTarget = tb == BlockType.OakDoorClosed || tb == BlockType.OakDoorOpen
-                || tb == BlockType.SpruceDoorClosed || tb == BlockType.SpruceDoorOpen
-                || tb == BlockType.GlassDoorClosed || tb == BlockType.GlassDoorOpen
-                || tb == BlockType.CaneRattan || tb == BlockType.Ventilator || tb == BlockType.OceanIslandFurnace
-                || tb == BlockType.OakFridge || tb == BlockType.SpruceFridge
-                || tb == BlockType.OakCookingShelf || tb == BlockType.SpruceCookingShelf
-                || tb == BlockType.OakSink || tb == BlockType.GraniteMixer;
+            holdingDoorAtTarget = sim.IsInteractiveTarget(target.X, target.Y, target.Z);
         }
 
         // crosshair
@@ -222,10 +215,10 @@ public sealed partial class WorldRenderer : IDisposable
             }
         }
 
-        if (sim.Edition == WorldEdition.Reservoir)
+        if (!WorldEditions.IsValid(sim.Edition))
         {
-            // In this edition no hotbar is drawn, so the clickable rects are zeroed to keep clicks
-            // from hitting stale areas from an earlier frame.
+            // An edition this version does not know draws no hotbar, so the clickable rects are
+            // zeroed to keep clicks from hitting stale areas from an earlier frame.
             if (isPrimaryViewport) sim.HotbarRectNdc = default;
             if (isPrimaryViewport) sim.HotbarBlocksTabRectNdc = default;
             if (isPrimaryViewport) sim.HotbarStructuresTabRectNdc = default;
@@ -296,10 +289,10 @@ public sealed partial class WorldRenderer : IDisposable
                 // Category 5 always shows the iron door icon; an empty category falls back to the
                 // closed oak door.
                 Tile tabIcon = c == 5
-                    ? Tile.IronDoor
+                    ? Tile.StoneBricks
                     : (catItems.Count > 0
                         ? ValteTor.Core.PlaceableRegistry.All[catItems[0]].Icon
-                        : Tile.OakDoorClosed);
+                        : Tile.Planks);
                 Vector4 tabColor = c switch
                 {
                     0 => new Vector4(0.54f, 0.88f, 0.51f, 1f),
@@ -358,7 +351,7 @@ public sealed partial class WorldRenderer : IDisposable
                 Vector4 col = new(1f, 0.62f, 0.95f, 1f);
                 // Arrow color follows the kind of the active action target.
                 ValteTor.Core.Simulation.PointOfInterest activeTarget = default;
-                if (sim.TryGetActiveActionTarget(ref activeTarget))
+                if (sim.TryGetActiveActionTarget(out activeTarget))
                 {
                     switch (activeTarget.Kind)
                     {

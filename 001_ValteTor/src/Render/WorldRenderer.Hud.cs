@@ -15,14 +15,14 @@ public sealed partial class WorldRenderer : IDisposable
         // Pixel margins are turned into clip-space fractions by dividing by the viewport size.
         // Math.Max(1, ...) keeps a zero-sized viewport from dividing by zero. mmAspect scales the
         // width so the map stays square on screen.
-        float mmTop = buttonRect.Top - RideCarReach * UiCanvasScale / Math.Max(1, viewportH), mmHalf = ConeSpread, mmAspect = (float)Math.Max(1, viewportH) / Math.Max(1, viewportW);
+        float mmTop = buttonRect.y0 - RideCarReach * UiCanvasScale / Math.Max(1, viewportH), mmHalf = ConeSpread, mmAspect = (float)Math.Max(1, viewportH) / Math.Max(1, viewportW);
         float mmRight = 1f - RideCarReach * UiCanvasScale / Math.Max(1, viewportW);
         return (mmRight - mmHalf * mmAspect, mmTop - mmHalf, mmRight, mmTop);
     }
 
     public static (float Left, float Top, float Right, float Bottom) VehicleFinderToggleHudRect(int viewportW, int viewportH, bool pointerMode)
     {
-        (float Left, float Top, float Right, float Bottom) buttonRect = HudControlRects(viewportW, viewportH, pointerMode).ButtonRect;
+        (float Left, float Top, float Right, float Bottom) buttonRect = HudControlRects(viewportW, viewportH, pointerMode).controls;
         // The 12-unit gap is scaled by UiCanvasScale and divided by the viewport width, the same
         // way the minimap margins are.
         float gapToMinimap = 12f * UiCanvasScale / Math.Max(1, viewportW);
@@ -79,12 +79,12 @@ public sealed partial class WorldRenderer : IDisposable
                             BlockType.Grass => new Vector4(0.45f, RealTownSmallPart, 0.3f, 1f),
                             BlockType.Path => new Vector4(0.92f, 0.85f, 0.55f, 1f),
                             BlockType.Water => new Vector4(0.3f, 0.55f, 0.92f, 1f),
-                            BlockType.Stone or BlockType.Cobblestone or BlockType.StoneBlock => new Vector4(0.55f, 0.55f, 0.58f, 1f),
-                            BlockType.Wood or BlockType.Sand => new Vector4(0.55f, EntityLodFarFrac, 0.28f, 1f),
+                            BlockType.Stone or BlockType.Cobblestone or BlockType.StoneBricks => new Vector4(0.55f, 0.55f, 0.58f, 1f),
+                            BlockType.OakPlanks or BlockType.Sand => new Vector4(0.55f, EntityLodFarFrac, 0.28f, 1f),
                             BlockType.Cactus => new Vector4(0.95f, 0.95f, 1f, 1f),
                             BlockType.Ice => new Vector4(RealTownSmallPart, 0.9f, 1f, 1f),
-                            BlockType.Farmland => new Vector4(0.55f, 0.35f, 0.2f, 1f),
-                            BlockType.CobblestoneBlue => new Vector4(0.3f, 0.65f, 0.3f, 1f),
+                            BlockType.Dirt => new Vector4(0.55f, 0.35f, 0.2f, 1f),
+                            BlockType.Leaves => new Vector4(0.3f, 0.65f, 0.3f, 1f),
                             BlockType.Air => new Vector4(0.12f, TownViewMargin, 0.28f, 1f),
                             _ => new Vector4(0.65f, 0.65f, 0.7f, 1f),
                         };
@@ -225,6 +225,28 @@ public sealed partial class WorldRenderer : IDisposable
         v.Add(new HudVertex(new Vector2(x0, y0), new Vector2(u0, v1), c));
         v.Add(new HudVertex(new Vector2(x1, y1), new Vector2(u1, v0), c));
         v.Add(new HudVertex(new Vector2(x1, y0), new Vector2(u1, v1), c));
+    }
+
+    /// <summary>AddQuadUV with the UV rect packed as (u0, v0, u1, v1).</summary>
+    static void QuadUv(List<HudVertex> v, float x0, float y0, float x1, float y1, Vector4 uv, Vector4 c)
+        => AddQuadUV(v, x0, y0, x1, y1, uv.X, uv.Y, uv.Z, uv.W, c);
+
+    /// <summary>The atlas rect of the icon drawn for a minimap marker kind (see MinimapVehicleMarkerKind
+    /// and MinimapNatureMarkerKind); unknown kinds show a star.</summary>
+    Vector4 MinimapMarkerUv(int kind)
+    {
+        Tile icon = kind switch
+        {
+            1 or 17 => Tile.Sign, 2 => Tile.VentilatorTopTile, 3 => Tile.Moon, 4 => Tile.Balloon, 5 => Tile.Sailboat,
+            6 => Tile.BandOostTile, 8 => Tile.GiftBox, 9 => Tile.Lantern, 10 => Tile.Koper, 11 => Tile.SnowFlake,
+            12 => Tile.BalloonYellow, 13 => Tile.Ice, 14 => Tile.Bricks, 15 => Tile.FlowerRed, 16 => Tile.Cobble,
+            18 => Tile.BalloonRed, 19 => Tile.LampAanTile, 20 => Tile.Sterrenhemel, 21 => Tile.Marble, 22 => Tile.MushroomRed,
+            23 => Tile.Bookshelf, 24 => Tile.WerkbankTop, 25 => Tile.LampTile, 26 => Tile.CupcakeTop, 27 => Tile.Confetti,
+            28 => Tile.BeachBall, 29 => Tile.DrukplaatTile, 30 => Tile.Puppy, 31 => Tile.Popcorn,
+            _ => Tile.Star,
+        };
+        _gd.Atlas.GetUV(icon, out float u0, out float v0, out float u1, out float v1);
+        return new Vector4(u0, v0, u1, v1);
     }
 
     public void Dispose()

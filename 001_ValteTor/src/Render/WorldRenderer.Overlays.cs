@@ -113,7 +113,7 @@ public sealed partial class WorldRenderer : IDisposable
         Vector3 eye = default; SpaceBody body = default;
         // The eye must map back to an original position on Earth; any other body leaves the
         // current maps as they are.
-        if (!sim.Planetary.Legacy.TryToOriginal(viewEye, ref eye, ref body) || body != SpaceBody.Earth) return;
+        if (!sim.Planetary.Legacy.TryToOriginal(viewEye, out eye, out body) || body != SpaceBody.Earth) return;
         long version = 0;
         // Folds the versions of every planet that has land quads into one hash, so a change to any
         // of them causes a rebuild.

@@ -4,7 +4,6 @@ using System.Numerics;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using ValteTor.Core;
-using ValteTor.Common.Serialization;
 using Vortice.Mathematics;
 using SharpGen.Runtime;
 using Vortice.D3DCompiler;
@@ -90,7 +89,7 @@ public sealed partial class WorldRenderer : IDisposable
             var actor = _cinematicActors[i];
             // The centre height comes from the caller, so the test follows the caller's eye height
             // instead of a fixed body height.
-            var centre = planetary.Legacy.ToGlobal(SpaceBody.Overworld, actor.Position + centreHome + Vector3.UnitY * centreHeight).RelativeTo(_townAnchor);
+            var centre = planetary.Legacy.ToGlobal(SpaceBody.Earth, actor.Position + centreHome + Vector3.UnitY * centreHeight).RelativeTo(_townAnchor);
             if (!cameraClearance.Blocks(centre - eye, CinematicModelReach(actor.Model))) continue;
             (cleared ??= new bool[_cinematicActors.Length])[i] = true;
             LastCameraClearedActors++;
@@ -197,7 +196,7 @@ public sealed partial class WorldRenderer : IDisposable
         var lights = _envLights is not null ? _envLights != "0" : sim.ChristmasLights;
         var settings = new Settings { ChristmasMode = mode, ChristmasSnow = snow, ChristmasLights = lights };
         _christmasProfile = profile;
-        _christmasState = profile.Resolve(settings, sim.GraphicsPresetSel, incognito: false, DateTime.Now);
+        _christmasState = profile.Resolve(settings, sim.GraphicsPresetSel, economy: false, DateTime.Now);
     }
 
     private void EnsureSnowShaders()
@@ -207,8 +206,8 @@ public sealed partial class WorldRenderer : IDisposable
         if (_snowVs is not null || _snowFailed) return;
         try
         {
-            _snowVs = _gd.Device.CreateVertexShader(ng("VSSnow", "vs_4_0"));
-            _snowPs = _gd.Device.CreatePixelShader(ng("PSSnow", "ps_4_0"));
+            _snowVs = _gd.Device.CreateVertexShader(CompileChristmasSnowShader("VSSnow", "vs_4_0"));
+            _snowPs = _gd.Device.CreatePixelShader(CompileChristmasSnowShader("PSSnow", "ps_4_0"));
             // Created only if missing, and kept even when a shader fails, since the constants also
             // feed the cover.
             _christmasConstants ??= _gd.Device.CreateBuffer(new BufferDescription(
@@ -276,7 +275,7 @@ public sealed partial class WorldRenderer : IDisposable
         };
         // The constants are copied from the stack by pointer, so the struct's layout must match
         // the buffer in slot 6 of the shader.
-        _gd.Ctx.UpdateSubresource(_christmasConstants, 0, null, (nint)(&constants));
+        _gd.Ctx.UpdateSubresource(_christmasConstants, 0, null, (nint)(&constants), 0, 0);
         _gd.Ctx.VSSetConstantBuffer(6, _christmasConstants);
         _gd.Ctx.PSSetConstantBuffer(6, _christmasConstants);
         _christmasBound = true;

@@ -9,7 +9,6 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using ValteTor.Core;
 using ValteTor.Common.Browser;
-using static ValteTor.Core.Math3;
 using Buf = Vortice.Direct3D11.ID3D11Buffer;
 using System.Buffers.Binary;
 using System.IO.Compression;
@@ -514,7 +513,7 @@ public sealed partial class WorldRenderer : IDisposable
             return;
 
         (float Left, float Top, float Right, float Bottom) rect = InteractHintHudRect(_activityW[player], _activityH[player], vw, vh,
-            showWordmark: false, mapBottom: !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen);
+            pointerMode: false, minimapVisible: !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen);
         DrawCornerOverlay(surface, _activitySrv[player],
             rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);
         // The player and rectangle are published only after a draw, so readers see exactly the
@@ -607,11 +606,11 @@ public sealed partial class WorldRenderer : IDisposable
         try
         {
             _antialiasingVs = _gd.Device.CreateVertexShader(
-                ShaderCompileHelper.Compile(AntialiasingShader.ShaderSource, "VS", "vs_4_0"), null);
+                CompileAntialiasingShader("VS", "vs_4_0"), null);
             // Compiled from the same shader source as the vertex stage, with the entry point "PS"
             // and the ps_4_0 profile.
             _antialiasingPs = _gd.Device.CreatePixelShader(
-                ShaderCompileHelper.Compile(AntialiasingShader.ShaderSource, "PS", "ps_4_0"), null);
+                CompileAntialiasingShader("PS", "ps_4_0"), null);
             // A 48-byte constant buffer is three 16-byte registers. Default usage with no CPU
             // access means it is filled with UpdateSubresource, not mapped.
             _antialiasingConstants = _gd.Device.CreateBuffer(new BufferDescription(48,

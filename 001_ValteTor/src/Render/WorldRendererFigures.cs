@@ -124,7 +124,7 @@ public sealed partial class WorldRenderer
                 : new Vector3(pos.X, localSupportY + 0.02f, pos.Z);
             var shp = new Vector3(0.30f, 0, 0);
             var shf = new Vector3(0, 0, 0.30f);
-            _gd.Atlas.GetUV(Tile.SquareShadow, out float shU0, out float shV0, out float shU1, out float shV1);
+            _gd.Atlas.GetUV(Tile.EntityShadow, out float shU0, out float shV0, out float shU1, out float shV1);
             // Aircraft pilots get no ground shadow because their body is in the air with the
             // aircraft.
             if (!aircraftPilot)
@@ -156,13 +156,13 @@ public sealed partial class WorldRenderer
             float localSitDY = player.Sitting && !aircraftPilot ? MathF.Max(0f, localSupportY - pos.Y) : 0f;
             EmitPlayerCharacter3D(localRenderPos, bodyYaw, color, hat, skin, hair, eyes, accessory, cape,
                 emote, slot == 1 ? sim.PlayerExtraKind : Simulation.PlayerExtra.None,
-                sim.PlayerExtraTile, sitting: aircraftPilot || boatScenePilot || player.Sitting || burrowed,
-                sleeping: !aircraftPilot && player.Crouching, localSitDY, seatedPanel: boatScenePilot,
-                aircraftFrame: aircraftPilot ? aircraftPilotAnchor.PilotFrame : null,
-                poseOverride: aircraftPilot || boatScenePilot ? default : sim.LocalPlayerAirPose(slot),
-                vehicleLocomotion: sim.LocalPlayerLocomotion(slot),
+                sim.PlayerExtraTile, seated: aircraftPilot || boatScenePilot || player.Sitting || burrowed,
+                crouching: !aircraftPilot && player.Crouching, localSitDY, boatPilot: boatScenePilot,
+                authoredRoot: aircraftPilot ? aircraftPilotAnchor.PilotFrame : null,
+                flip: aircraftPilot || boatScenePilot ? default : sim.LocalPlayerAirPose(slot),
+                locomotion: sim.LocalPlayerLocomotion(slot),
                 figureStyle: sim.FigureStyleFor(slot),
-                cargoBackpack: sim.StoryMissionCarrying(slot) && sim.StoryMissionCargoVisible(slot));
+                carrying: sim.StoryMissionCarrying(slot) && sim.StoryMissionCargoVisible(slot));
             if (boatScenePilot)
             {
                 // This accumulates across slots, so several boat pilots in one frame add together.
@@ -193,7 +193,7 @@ public sealed partial class WorldRenderer
         LastBoatPilotGeometryVertices = 0;
         LastSittingPlayerGeometryVertices = LastCrouchingPlayerGeometryVertices = 0;
         LastPlayerAvatarVertexStart = LastPlayerAvatarVertexCount = 0;
-        _gd.Atlas.GetUV(Tile.SquareShadow, out float entU0, out float entV0, out float entU1, out float entV1);
+        _gd.Atlas.GetUV(Tile.EntityShadow, out float entU0, out float entV0, out float entU1, out float entV1);
         _shadowScratch.Clear();
         Vector3 cameraRight = sim.Camera.Right;
         // The same 1 to 4 clamp as the local-player code picks which player's camera clearance
@@ -252,7 +252,7 @@ public sealed partial class WorldRenderer
             if (sim.EditionRules.ShowThoughtBubbles && entity.Tamed && sim.PetHasCrown(entity))
             {
                 Vector3 crownPos = entity.Pos + new Vector3(0f, 1.6f * entity.Scale + OcclusionMove, 0f);
-                EmitBillboard(_entScratch, crownPos, cameraRight, Vector3.UnitY, 0.14f, 0.14f, Tile.ChallengeRing, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, crownPos, cameraRight, Vector3.UnitY, 0.14f, 0.14f, Tile.Gold, 1.0f, 0.0f);
             }
             // Beyond lodDistance only boxes of at least 12% of the largest box volume are drawn.
             // Beyond twice that distance the threshold is EntityLodFarFrac of it.
@@ -320,7 +320,7 @@ public sealed partial class WorldRenderer
                     Vector3 rc = new(remote.Pos.X, supportY + 0.06f, remote.Pos.Z);
                     Vector3 rp = new(0.30f, 0f, 0f);
                     Vector3 rf = new(0f, 0f, 0.30f);
-                    _gd.Atlas.GetUV(Tile.SquareShadow, out float rU0, out float rV0, out float rU1, out float rV1);
+                    _gd.Atlas.GetUV(Tile.EntityShadow, out float rU0, out float rV0, out float rU1, out float rV1);
                     _shadowScratch.Add(new Vertex(rc - rp - rf, new Vector2(rU0, rV1), TownViewMargin));
                     _shadowScratch.Add(new Vertex(rc - rp + rf, new Vector2(rU0, rV0), TownViewMargin));
                     _shadowScratch.Add(new Vertex(rc + rp + rf, new Vector2(rU1, rV0), TownViewMargin));
@@ -332,8 +332,8 @@ public sealed partial class WorldRenderer
                 // Missing colour falls back to the slot palette. Slot 1 takes entry 0, and higher
                 // slots wrap around the palette length.
                 Tile colorTile = DrawTile(remote.ColorTile) ?? palette[(remote.Slot - 1) % palette.Length];
-                Tile skinTile = DrawTile(remote.SkinTile) ?? Tile.HandClosed;
-                Tile eyeTile = DrawTile(remote.EyeTile) ?? Tile.HandOpen;
+                Tile skinTile = DrawTile(remote.SkinTile) ?? Tile.Sand;
+                Tile eyeTile = DrawTile(remote.EyeTile) ?? Tile.Stone;
                 float sitDY = remote.Sitting && !aircraftPilot ? MathF.Max(0f, supportY - remote.Pos.Y) : 0f;
                 // Remote aircraft pilots use the anchor's yaw and no air-pose override. Other
                 // remote players use the yaw from their snapshot.
@@ -342,12 +342,12 @@ public sealed partial class WorldRenderer
                     DrawTile(remote.HairTile), eyeTile, DrawTile(remote.AccessoryTile),
                     DrawTile(remote.CapeTile),
                     (Simulation.Emote)remote.EmoteId, (Simulation.PlayerExtra)remote.ExtraKind,
-                    DrawTile(remote.ExtraTile) ?? Tile.StrikedBlock,
-                    sitting: aircraftPilot || remote.Sitting,
-                    sleeping: !aircraftPilot && remote.Crouching,
-                    sitDY, seatedPanel: false,
-                    aircraftFrame: aircraftPilot ? remotePilotAnchor.PilotFrame : null,
-                    vehicleLocomotion: aircraftPilot
+                    DrawTile(remote.ExtraTile) ?? Tile.Slate,
+                    seated: aircraftPilot || remote.Sitting,
+                    crouching: !aircraftPilot && remote.Crouching,
+                    sitDY, boatPilot: false,
+                    authoredRoot: aircraftPilot ? remotePilotAnchor.PilotFrame : null,
+                    locomotion: aircraftPilot
                         ? default
                         : sim.RemotePlayerLocomotion(remote));
             }
@@ -421,7 +421,7 @@ public sealed partial class WorldRenderer
                 {
                     float ring = seg / 12f * (MathF.Tau);
                     Vector3 post2 = center + (right * MathF.Cos(ring) + up * MathF.Sin(ring)) * radius;
-                    EmitMiniBoxAt(post2, post, Tile.ChallengeRing);
+                    EmitMiniBoxAt(post2, post, Tile.Gold);
                 }
             }
         }
@@ -434,7 +434,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - sp);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - sp)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, sp, right, Vector3.UnitY, 1.30f, 1.30f, Tile.Sparkle, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, sp, right, Vector3.UnitY, 1.30f, 1.30f, Tile.Star, 1.0f, 0.0f);
             }
         }
 
@@ -453,7 +453,7 @@ public sealed partial class WorldRenderer
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - g)) : Vector3.UnitX;
                 // Even and odd indices alternate the two gem tiles. The bob phase is offset by 0.7
                 // per gem so neighbours do not bob in step.
-                Tile tile = (gi & 1) == 0 ? Tile.GreenEmerald : Tile.BlueEmerald;
+                Tile tile = (gi & 1) == 0 ? Tile.Emerald : Tile.Saffier;
                 float off = MathF.Sin(_cloudTime * 2.4f + gi * 0.7f) * 0.16f;
                 EmitBillboard(_entScratch, g + new Vector3(0f, off, 0f), right, Vector3.UnitY, 1.1f * slow, 1.1f * slow, tile, 1.0f, 0.0f);
             }
@@ -481,9 +481,9 @@ public sealed partial class WorldRenderer
             Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                 ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - p)) : Vector3.UnitX;
             // Completed: StrikedWhiteBlock. Current: pulsing, raised DiamondOre. Upcoming: StrikedBlock.
-            Tile tile = isCompleted ? Tile.StrikedWhiteBlock
-                : isCurrent ? Tile.DiamondOre
-                : Tile.StrikedBlock;
+            Tile tile = isCompleted ? Tile.WoolWhite
+                : isCurrent ? Tile.Diamond
+                : Tile.Slate;
             float scale = isCurrent ? (2f * slow) : 1.2f;
             float bob = isCurrent ? (1f + ease) : EntityLodFarFrac;
             EmitBillboard(_entScratch, p + new Vector3(0f, bob, 0f), right, Vector3.UnitY, scale, scale, tile, 1.0f, 0.0f);
@@ -500,7 +500,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - goal);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - goal)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, goal + new Vector3(0f, ease, 0f), right, Vector3.UnitY, 2.4f * slow, 2.4f * slow, Tile.ChallengeRing, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, goal + new Vector3(0f, ease, 0f), right, Vector3.UnitY, 2.4f * slow, 2.4f * slow, Tile.Gold, 1.0f, 0.0f);
             }
         }
         // Collect-race items — two alternating tiles.
@@ -514,7 +514,7 @@ public sealed partial class WorldRenderer
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - g)) : Vector3.UnitX;
                 float bob = MathF.Sin(_cloudTime * 2.4f + ii * 0.7f) * 0.16f;
-                Tile kind = (ii & 1) == 0 ? Tile.GreenEmerald : Tile.RedEmerald;
+                Tile kind = (ii & 1) == 0 ? Tile.Emerald : Tile.Ruby;
                 EmitBillboard(_entScratch, g + new Vector3(0f, bob, 0f), right, Vector3.UnitY, 1.1f * slow, 1.1f * slow, kind, 1.0f, 0.0f);
             }
         }
@@ -534,7 +534,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - p);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - p)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, p, right, Vector3.UnitY, 1.0f, 1.0f, Tile.DiamondOre, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, p, right, Vector3.UnitY, 1.0f, 1.0f, Tile.Diamond, 1.0f, 0.0f);
             }
             if (sim.HideSeekHintTarget.HasValue)
             {
@@ -545,7 +545,7 @@ public sealed partial class WorldRenderer
                     Vector3 normal = Vector3.Normalize(eye - ht);
                     Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                         ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - ht)) : Vector3.UnitX;
-                    EmitBillboard(_entScratch, ht, right, Vector3.UnitY, 1.8f, 1.8f, Tile.StrikedBlock, 1.0f, 0.0f);
+                    EmitBillboard(_entScratch, ht, right, Vector3.UnitY, 1.8f, 1.8f, Tile.Slate, 1.0f, 0.0f);
                 }
             }
         }
@@ -559,7 +559,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - lv);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - lv)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, lv, right, Vector3.UnitY, 0.8f, 0.8f, Tile.DeepBrownChip, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, lv, right, Vector3.UnitY, 0.8f, 0.8f, Tile.Chocolate, 1.0f, 0.0f);
             }
         }
         // Pop-the-Balloons — colour-banded targets.
@@ -574,7 +574,7 @@ public sealed partial class WorldRenderer
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - bp)) : Vector3.UnitX;
                 // Balloons cycle through three tiles by index modulo 3.
                 int band = i % 3;
-                Tile t = band == 0 ? Tile.Fork : band == 1 ? Tile.Spoon : Tile.Bowl;
+                Tile t = band == 0 ? Tile.Koper : band == 1 ? Tile.Marble : Tile.WoolWhite;
                 EmitBillboard(_entScratch, bp, right, Vector3.UnitY, DecorativeFlockNearMeters, 2.0f, t, 1.0f, 0.0f);
             }
         }
@@ -589,7 +589,7 @@ public sealed partial class WorldRenderer
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - hp)) : Vector3.UnitX;
                 float scale = (i == sim.HopIndex) ? 1.7f : 1.0f;
-                EmitBillboard(_entScratch, hp + new Vector3(0f, 0.10f, 0f), right, Vector3.UnitY, scale, scale, Tile.Sparkle, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, hp + new Vector3(0f, 0.10f, 0f), right, Vector3.UnitY, scale, scale, Tile.Star, 1.0f, 0.0f);
             }
         }
         // Fireflies — small billboards.
@@ -601,7 +601,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - fv);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - fv)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, fv, right, Vector3.UnitY, 0.70f, 0.70f, Tile.Sparkle, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, fv, right, Vector3.UnitY, 0.70f, 0.70f, Tile.Star, 1.0f, 0.0f);
             }
         }
         // Treasure island marker above the hidden island position.
@@ -613,7 +613,7 @@ public sealed partial class WorldRenderer
                 Vector3 normal = Vector3.Normalize(eye - t);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
                     ? Vector3.Normalize(Vector3.Cross(Vector3.UnitY, eye - t)) : Vector3.UnitX;
-                EmitBillboard(_entScratch, t + new Vector3(0f, 2.5f, 0f), right, Vector3.UnitY, 0.8f, 0.8f, Tile.Sparkle, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, t + new Vector3(0f, 2.5f, 0f), right, Vector3.UnitY, 0.8f, 0.8f, Tile.Star, 1.0f, 0.0f);
             }
         }
         EmitDecorativeBoats(sim, eye);
@@ -634,7 +634,7 @@ public sealed partial class WorldRenderer
                     sim.BoatYaw,
                     Simulation.BoatKindScale(sim.BoatKind),
                     sim.BoatKind,
-                    freeDockMoored: false);
+                    distant: false);
                 // Recorded only when drawn. When hidden or out of range it stays at the zero set
                 // at the start.
                 LastRideableBoatGeometryVertices = _entScratch.Count - boatStart;
@@ -648,7 +648,7 @@ public sealed partial class WorldRenderer
                 d.Yaw,
                 Simulation.BoatKindScale(d.Kind),
                 d.Kind,
-                freeDockMoored: false);
+                distant: false);
         }
         DrawFruitLogistics(sim, eye, fwd, far);
         if (sim.TrainCartAlive)
@@ -712,7 +712,7 @@ public sealed partial class WorldRenderer
                 // Sky rings lie in the world XY plane with radius 2, so unlike challenge rings
                 // they do not turn toward the viewer.
                 Vector3 p = sr + new Vector3(MathF.Cos(a) * 2f, MathF.Sin(a) * 2f, 0f);
-                EmitMiniBoxAt(p, 0.30f, Tile.ChallengeRing);
+                EmitMiniBoxAt(p, 0.30f, Tile.Gold);
             }
         }
 
@@ -734,7 +734,7 @@ public sealed partial class WorldRenderer
                     EmitSpeechBubble(_entScratch,
                         hp + new Vector3(0f, 1.0f, 0f),
                         cameraRight, Vector3.UnitY,
-                        fwd, Tile.Sparkle);
+                        fwd, Tile.Star);
                 }
             }
         }

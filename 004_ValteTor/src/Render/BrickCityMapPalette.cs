@@ -10,7 +10,7 @@ public static class BrickCityMapPalette
     {
         // Out stays default whenever false is returned.
         colour = default;
-        if (world.Edition != WorldEdition.BrickParts
+        if (world.Edition != WorldEdition.Parts
             || world.PartsTerrainSource is not { } source) return false;
         int id = world.SpaceBodyAt(x, z) switch
         {

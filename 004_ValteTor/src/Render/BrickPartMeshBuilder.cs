@@ -39,8 +39,8 @@ public static class BrickPartMeshBuilder
         // Part and colour are checked before any edition branch, so imported builds also refuse
         // unsupported colours.
         if (!part.SupportsColour(colour)) throw new ArgumentException($"Unverified part/colour combination: {partId}/{colour}.", nameof(colour));
-        // The imported edition builds from part models and skips all procedural shapes below.
-        if (atlas.Edition == WorldEdition.LdrawCatalog) return BuildImported(atlas, partId, colour, studs, surfaceDetail);
+        // The Parts edition builds from part models and skips all procedural shapes below.
+        if (atlas.Edition == WorldEdition.Parts) return BuildImported(atlas, partId, colour, studs, surfaceDetail);
         // MaxY rounds up the body height plus 0.1 for studs, and the stud part counts only when
         // the part has top studs.
         var mesh = new MeshData { MaxY = (int)Math.Ceiling(part.BodyHeightWorld + (studs && part.TopStudCount > 0 ? 0.1 : 0)) };
@@ -83,7 +83,7 @@ public static class BrickPartMeshBuilder
                 }
             }
         }
-        else if (part.Shape == BrickPartShape.ArchedBeam)
+        else if (part.Shape == BrickPartShape.Arch)
         {
             // Twelve longitudinal strips sample the exact circular soffit with no diagonal fallback faces.
             Box(mesh, atlas, tile, new Vector3(-hx, 0, -hz), new Vector3(-0.5f, h, hz));
@@ -103,11 +103,11 @@ public static class BrickPartMeshBuilder
                 Quad(mesh, atlas, tile, new Vector3(z0, h, -hz), new Vector3(z0, h, hz), new Vector3(z1, h, hz), new Vector3(z1, h, -hz), 1.0f);
             }
         }
-        else if (part.Shape is BrickPartShape.RectangularPlate or BrickPartShape.CatalogueTile or BrickPartShape.ThinSpacer)
+        else if (part.Shape is BrickPartShape.Brick or BrickPartShape.Tile or BrickPartShape.Plate)
         {
-            // Surface-textured boxes are used only in the imported edition with surface detail on,
+            // Surface-textured boxes are used only in the Parts edition with surface detail on,
             // and never for colour 40; every other case uses a plain box.
-            if (surfaceDetail && atlas.Edition == WorldEdition.LdrawCatalog && colour != 40)
+            if (surfaceDetail && atlas.Edition == WorldEdition.Parts && colour != 40)
                 EmitCatalogueBoxSurface(mesh, atlas, tile, hx, h, hz);
             else
                 Box(mesh, atlas, tile, new Vector3(-hx, 0, -hz), new Vector3(hx, h, hz));
@@ -203,10 +203,11 @@ public static class BrickPartMeshBuilder
     {
         int colour = BrickPalette.ColourForTile(tile);
         var mesh = new MeshData();
-        foreach (BrickCellPart part in BrickPartCatalog.LegacyCellStack(colour))
+        var stack = BrickPartCatalog.LegacyCellStack(colour);
+        foreach (BrickCellPart part in stack)
         {
-            // Studs appear only on layers whose base plate asks for them.
-            MeshData brick = Build(atlas, part.Part.PartId, colour, studs && part.BasePlate == TileStudMode.WithStuds, surfaceDetail: true);
+            // Studs appear only on the top layer; each lower layer is covered by the one above.
+            MeshData brick = Build(atlas, part.Part.PartId, colour, studs && ReferenceEquals(part, stack[^1]), surfaceDetail: true);
             // Each layer sits at the cell centre in X and Z and at its own base height.
             Append(mesh, brick, Matrix4x4.CreateTranslation(0.5f, (float)part.BaseHeightWorld, 0.5f));
         }
@@ -254,7 +255,7 @@ public static class BrickPartMeshBuilder
 
     public static void EmitStud(MeshData mesh, TextureAtlas atlas, Tile tile, Vector3 baseCentre, float light = 1, float localLight = 0)
     {
-        if (atlas.Edition == WorldEdition.LdrawCatalog) { EmitImportedStud(mesh, atlas, tile, baseCentre, light, localLight); return; }
+        if (atlas.Edition == WorldEdition.Parts) { EmitImportedStud(mesh, atlas, tile, baseCentre, light, localLight); return; }
         const float radius = 0.15f, height = 0.10f;
         Vector3 top = baseCentre + new Vector3(0, height, 0);
         // Each segment adds one side quad and one triangle of the top cap; the cap has no separate
@@ -327,7 +328,7 @@ public static class BrickPartMeshBuilder
         BrickPartGeometry? geometry = part.Geometry;
         if (geometry is null) return false;
 
-        if (part.Shape == BrickPartShape.FlexibleFabric)
+        if (part.Shape == BrickPartShape.Panel)
         {
             // Fabric is an open frame built from thin boxes, with a back panel, two sides and a
             // bottom and top rail; its size is fixed and ignores the part's measured size.
@@ -564,7 +565,7 @@ public static class BrickPartMeshBuilder
         BrickPartDefinition? part = actor ? null : BrickPartCatalog.GetPart(partId);
         // Parts that carry their own measured geometry are never treated as rectangular, even when
         // their shape is a plate, tile or spacer.
-        bool rectangularBody = part?.Geometry is null && part?.Shape is BrickPartShape.RectangularPlate or BrickPartShape.CatalogueTile or BrickPartShape.ThinSpacer;
+        bool rectangularBody = part?.Geometry is null && part?.Shape is BrickPartShape.Brick or BrickPartShape.Tile or BrickPartShape.Plate;
         // Rectangular bodies split their triangles into those on the outer box
         // faces or top, and the remaining interior triangles.
         bool ExteriorRectanglePlane(int at)

@@ -272,7 +272,7 @@ public static class BrickPartTerrainMeshBuilder
 
         // Batching has to run after every part has filled the grid, because its covered test reads
         // the cell one plate under each body, and that cell may belong to a later part.
-        if (atlas.Edition == WorldEdition.BrickCityTwo)
+        if (atlas.Edition == WorldEdition.Parts)
             BatchCoveredImportedBodies(
                 scratch,
                 parts,
@@ -348,7 +348,7 @@ public static class BrickPartTerrainMeshBuilder
             if (part.Colour == HiddenColour ||
                 part.SubPlateY != 0 ||
                 definition.Geometry is not null ||
-                definition.Shape is not (>= BrickPartShape.Standard and <= BrickPartShape.SmallPlate)) continue;
+                definition.Shape is not (>= BrickPartShape.Brick and <= BrickPartShape.Tile)) continue;
             int plate = part.PlateY + (plateOffset?.Invoke(part) ?? 0);
             minimum = Math.Min(minimum, plate);
             // The upper bound is the first plate above the body, so the grid height covers plate
@@ -395,11 +395,11 @@ public static class BrickPartTerrainMeshBuilder
 
             int plate = part.PlateY + (plateOffset?.Invoke(part) ?? 0);
             if (part.SubPlateY == 0 && definition.Geometry is null && definition.Shape is
-                    >= BrickPartShape.Standard and <= BrickPartShape.SmallPlate)
+                    >= BrickPartShape.Brick and <= BrickPartShape.Tile)
             {
                 // The block lookup divides studs by 2 and plates by 5: one block is two studs wide
                 // and five plates tall. Plate 12 is block row 2.
-                float emission = world.Get(part.StudX / 2, part.PlateY / 5, part.StudZ / 2) == BlockType.EngineMainframeTerritoryOne
+                float emission = world.Get(part.StudX / 2, part.PlateY / 5, part.StudZ / 2) == BlockType.Gloeiblok
                     ? 1f
                     : 0f;
                 // Non-collidable ground paint never enters the cell grid. It goes straight into
@@ -428,7 +428,7 @@ public static class BrickPartTerrainMeshBuilder
                 // Detailed skyline parts are tagged with a negative owner so their cells still
                 // block neighbouring faces while the part itself is drawn as a model.
                 int owner = 0;
-                bool detailed = atlas.Edition == WorldEdition.BrickCityTwo && DetailedSurface(world, part);
+                bool detailed = atlas.Edition == WorldEdition.Parts && DetailedSurface(world, part);
                 if (detailed)
                 {
                     // Owner tags count down from -1 for imported index 0, so Owner 0 keeps meaning
@@ -626,7 +626,7 @@ public static class BrickPartTerrainMeshBuilder
                 !importedTerrain &&
                 part.SubPlateY == 0 &&
                 definition.Geometry is null &&
-                definition.Shape is >= BrickPartShape.Standard and <= BrickPartShape.SmallPlate)
+                definition.Shape is >= BrickPartShape.Brick and <= BrickPartShape.Tile)
                 continue;
 
             // Each part is emitted only by the region that owns its stream chunk. This keeps a
@@ -642,7 +642,7 @@ public static class BrickPartTerrainMeshBuilder
                     Vector3.UnitY * (float)(definition.BodyHeightWorld * 0.5));
             if (importedTerrain &&
                 world.Get(part.StudX / 2, part.PlateY / 5, part.StudZ / 2)
-                    == BlockType.EngineMainframeTerritoryOne)
+                    == BlockType.Gloeiblok)
                 localLight = 1;
             if (part.RoadPaintBaseColour != 0)
             {

@@ -41,7 +41,7 @@ public static class BrickSceneTemplates
         // These vehicle kinds are built elsewhere. Balloon comes here only when expandedBalloon is
         // false, so the Balloon case below serves the compact form.
         if (kind is BrickSceneKind.Plane or BrickSceneKind.Boat or BrickSceneKind.Helicopter
-                or >= BrickSceneKind.SchoolBus and <= BrickSceneKind.PodRacer
+                or >= BrickSceneKind.Bus and <= BrickSceneKind.Rover
             || kind is BrickSceneKind.Balloon && expandedBalloon)
         {
             BrickVehicleTemplates.Emit(kind, root, primary, phase, emit, expandedAircraft: expandedAircraft);
@@ -72,17 +72,17 @@ public static class BrickSceneTemplates
                         // the right side, to 2.35 rad at full blend.
                         arm = activity.Motion switch
                         {
-                            FigureActionMotion.Launch or FigureActionMotion.Fly =>
+                            FigureActionMotion.Jump or FigureActionMotion.Fly =>
                                 side > 0 ? 2.35f * activity.Blend + act * 0.25f : side * act * 0.4f,
-                            FigureActionMotion.Glide =>
+                            FigureActionMotion.Flap =>
                                 side * activity.FlightWingOpen * 1.2f,
-                            FigureActionMotion.Soar =>
+                            FigureActionMotion.HeroPose =>
                                 side * 0.8f * activity.Blend,
                             _ => side * act * 0.4f
                         };
                         // Sitting-type motions fold the calf to about -1.1 rad regardless of gait.
-                        if (activity.Motion is FigureActionMotion.Sit
-                            or FigureActionMotion.MusicDrive or FigureActionMotion.HelmHold)
+                        if (activity.Motion is FigureActionMotion.CarRev
+                            or FigureActionMotion.CarHorn or FigureActionMotion.CarTurn)
                             calf = -1.1f * activity.Blend + act * 0.15f;
                     }
 
@@ -97,7 +97,7 @@ public static class BrickSceneTemplates
                     At(Peg, 24, side * 0.75f, 0.4f, 0, joint: leg);
                 }
                 At(Roof, primary, 0, 0.6f, 0); At(Stud, 24, 0, 1.2f, 0);
-                if (action is { } posed && posed.Motion == FigureActionMotion.Glide)
+                if (action is { } posed && posed.Motion == FigureActionMotion.Flap)
                     foreach (int side in new[] { -1, 1 })
                         At(Plate, 1, side * 1.25f, 1.1f, -0.35f, rz: side * (MathF.PI / 2 - posed.FlightWingOpen * 1.45f));
                 break;

@@ -27,7 +27,7 @@ public static class ChunkMesher
     public static MeshData BuildItemPreview(BlockType block, TextureAtlas atlas)
     {
         // Cake previews for this edition skip the brick-part path below.
-        if (atlas.Edition == WorldEdition.FruitCakeStudio && CakeEating.IsCake(block))
+        if (atlas.Edition == WorldEdition.Parts && CakeEating.IsCake(block))
         {
             var fruit = new MeshData();
             FruitCakeMesh.Emit(fruit, atlas, block, new Vector3(0f, 0f, 0f), 1f, 0f);
@@ -37,11 +37,11 @@ public static class ChunkMesher
         // Brick-part editions preview every remaining block as a single legacy cell of its top
         // tile.
         if (WorldEditions.UsesBrickParts(atlas.Edition))
-            return Render.BrickPartMeshBuilder.BuildLegacyCell(atlas, BlockRegistry.Get(block).Top, border: true);
+            return Render.BrickPartMeshBuilder.BuildLegacyCell(atlas, BlockRegistry.Get(block).Top);
 
         var m = new MeshData { MaxY = 1 };
         var def = BlockRegistry.Get(block);
-        if (def.Render == RenderKind.None) return m;
+        if (def.Render == RenderKind.Air) return m;
 
         // This check is needed for other editions because the brick-part return above only covers
         // brick-part editions.
@@ -62,16 +62,16 @@ public static class ChunkMesher
             for (int a = 0; a < 2; a++) for (int b = 0; b < 2; b++)
             {
                 float ox = 0.04f + a * 0.92f, oz = 0.04f + b * 0.92f;
-                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, 0.5f, ox, oz, 1.0f, 0.055f, 0.055f, atlas, Tile.Metal, 0.95f);
-                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, ox, 0.5f, oz, 0.055f, 1.0f, 0.055f, atlas, Tile.Metal, 0.95f);
-                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, ox, oz, 0.5f, 0.055f, 0.055f, 1.0f, atlas, Tile.Metal, 0.95f);
+                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, 0.5f, ox, oz, 1.0f, 0.055f, 0.055f, atlas, Tile.BrickModel30, 0.95f);
+                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, ox, 0.5f, oz, 0.055f, 1.0f, 0.055f, atlas, Tile.BrickModel30, 0.95f);
+                EmitSubBox(m.Opaque, m.OpaqueIdx, 0, 0, 0, ox, oz, 0.5f, 0.055f, 0.055f, 1.0f, atlas, Tile.BrickModel30, 0.95f);
             }
             return m;
         }
 
         // Blocks that are not cakes are expected to leave bmin and bmax unchanged, yet both start
         // at zero. The six faces are drawn from these bounds.
-        CakeEating.TryBounds(block, ref bmin, ref bmax);
+        CakeEating.TryBounds(block, out bmin, out bmax);
         for (int face = 0; face < 6; face++)
             EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, Face[face], localLightFactor: 0f);
         return m;
@@ -102,7 +102,7 @@ public static class ChunkMesher
         {
             // Part worlds use their own builder. When no display override is set, the global flag
             // decides.
-            return BrickPartTerrainMeshBuilder.Build(w, c, atlas, compactBrickStuds, displayLighting: _displayLighting ?? LightEffectsEnabled);
+            return BrickPartTerrainMeshBuilder.Build(w, c, atlas, compactBrickStuds, lighting: _displayLighting ?? LightEffectsEnabled);
         }
 
         var m = new MeshData { CompactBrickStuds = compactBrickStuds };
@@ -237,7 +237,7 @@ public static class ChunkMesher
                 if (FruitLogistics.IsAnchor(blk)) continue;
                 if (distGates != null && y < distGates[x * 16 + z]) continue;
                 var def = BlockRegistry.Get(blk);
-                if (def.Render == RenderKind.None) continue;
+                if (def.Render == RenderKind.Air) continue;
 
                 int wx = ox + x, wy = y, wz = oz + z;
                 float factor = 1f;
@@ -292,7 +292,7 @@ public static class ChunkMesher
                     // faces at the world floor are culled, and at or above the chunk height counts
                     // as air. The +1 offsets skip the one-block border, so x or z of -1 or 16 read
                     // the neighbour border cells.
-                    BlockType n = yy < 0 ? BlockType.Bedrock : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + D[i][2] + 1) * yPad + x + D[i][0] + 1]);
+                    BlockType n = yy < 0 ? BlockType.Stone : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + D[i][2] + 1) * yPad + x + D[i][0] + 1]);
 
                     // Transparent blocks hide a face only against the same block type or an opaque
                     // cube, so water next to glass still draws. Opaque blocks hide only against
@@ -382,7 +382,7 @@ public static class ChunkMesher
         return (uint)(q ^ (q >>> 15));
     }
 
-    private static readonly Tile[] ChristmasBulbTiles = { Tile.Blue, Tile.Yellow, Tile.Green, Tile.Red, Tile.Orange, Tile.White };
+    private static readonly Tile[] ChristmasBulbTiles = { Tile.BrickModel01, Tile.BrickModel14, Tile.BrickModel02, Tile.BrickModel04, Tile.BrickModel20, Tile.BrickModel15 };
 
     // Small glowing bulbs on a hashed subset of leaf blocks with air above.
     static void EmitChristmasDecorations(MeshData m, TextureAtlas atlas, int ox, int oz, int scanTop, byte[] pad)
@@ -602,23 +602,23 @@ public static class ChunkMesher
     {
         // Light variants are mapped to their model block first, so both states use one model.
         b = CircuitBlocks.LightModel(b);
-        return b == BlockType.Allium || b == BlockType.Peony
-            || b == BlockType.Daisy || b == BlockType.Sunflower || b == BlockType.Mushroom
+        return b == BlockType.FlowerRed || b == BlockType.FlowerYellow
+            || b == BlockType.FlowerBlue || b == BlockType.FlowerPink || b == BlockType.MushroomRed
             || b == BlockType.Unicorn || b == BlockType.Star
             || b == BlockType.Balloon || b == BlockType.Lollipop || b == BlockType.CandyCane
-            || b == BlockType.BlossomTree
-            || b == BlockType.Bunny || b == BlockType.Fox
-            || b == BlockType.Bear || b == BlockType.Penguin
-            || b == BlockType.Snowman || b == BlockType.Cardinal
+            || b == BlockType.ButterflyBush
+            || b == BlockType.Bunny || b == BlockType.Cat
+            || b == BlockType.Puppy || b == BlockType.Penguin
+            || b == BlockType.Snowman || b == BlockType.Bird
             || b == BlockType.TeddyBear
-            || b == BlockType.PedestalDark || b == BlockType.PedestalLight
-            || b == BlockType.Trapdoor || b == BlockType.TrapdoorOpen
-            || b == BlockType.Armchair || b == BlockType.Table
-            || b == BlockType.Wardrobe || b == BlockType.Oven
-            || b == BlockType.Fireplace || b == BlockType.Counter
-            || b == BlockType.Bed || b == BlockType.BedFoot || b == BlockType.Sofa
-            || b == BlockType.Present || b == BlockType.Throne
-            || (b >= BlockType.Stool && b <= BlockType.CookieJar);
+            || b == BlockType.Knop || b == BlockType.KnopIngedrukt
+            || b == BlockType.Luik || b == BlockType.LuikOpen
+            || b == BlockType.Stoel || b == BlockType.Tafel
+            || b == BlockType.Kast || b == BlockType.Oven
+            || b == BlockType.OvenAan || b == BlockType.Muziekdoos
+            || b == BlockType.BedHoofd || b == BlockType.BedVoet || b == BlockType.Bank
+            || b == BlockType.Verrassingssteen || b == BlockType.Troon
+            || (b >= BlockType.Kruk && b <= BlockType.Koffiehoek);
     }
 
     static void EmitSubBox(List<Vertex> v, List<uint> idx, int X, int Y, int Z,
@@ -660,46 +660,46 @@ public static class ChunkMesher
         b = CircuitBlocks.LightModel(b);
         float L = (0.95f + Emissive(def)) * lightFactor;
         void S(float cx, float cy, float cz, float sx, float sy, float sz, Tile t) =>
-            EmitSubBox(v, idx, X, Y, Z, cx, cy, cz, sx, sy, sz, atlas, lightOff && t == Tile.Candle ? Tile.UnlitCandle : t, L);
+            EmitSubBox(v, idx, X, Y, Z, cx, cy, cz, sx, sy, sz, atlas, lightOff && t == Tile.LampAanTile ? Tile.LampTile : t, L);
         // Vertices from start onward belong to this block and are the only ones relit below.
         int start = v.Count;
 
         switch (b)
         {
-            case BlockType.Allium:
-                EmitFlower(S, Tile.AlliumPetal, Tile.Yellow);
+            case BlockType.FlowerRed:
+                EmitFlower(S, Tile.WoolRed, Tile.BrickModel14);
                 break;
-            case BlockType.Peony:
-                EmitFlower(S, Tile.PeonyPetal, Tile.Orange);
+            case BlockType.FlowerYellow:
+                EmitFlower(S, Tile.WoolYellow, Tile.BrickModel20);
                 break;
-            case BlockType.Daisy:
-                EmitFlower(S, Tile.DaisyPetal, Tile.White);
+            case BlockType.FlowerBlue:
+                EmitFlower(S, Tile.WoolBlue, Tile.BrickModel15);
                 break;
-            case BlockType.Sunflower:
-                EmitFlower(S, Tile.SunflowerPetal, Tile.Gold);
+            case BlockType.FlowerPink:
+                EmitFlower(S, Tile.WoolPink, Tile.Gold);
                 break;
-            case BlockType.Mushroom:
-                S(.5f, .2f, .5f, .16f, .4f, .16f, Tile.White);
-                S(.5f, .55f, .5f, .6f, .2f, .6f, Tile.Crimson);
-                S(.5f, .65f, .5f, .3f, .1f, .3f, Tile.Crimson);
-                S(.3f, .6f, .5f, .1f, .1f, .1f, Tile.White);
-                S(.7f, .6f, .5f, .1f, .1f, .1f, Tile.White);
-                S(.5f, .6f, .3f, .1f, .1f, .1f, Tile.White);
-                S(.5f, .6f, .7f, .1f, .1f, .1f, Tile.White);
+            case BlockType.MushroomRed:
+                S(.5f, .2f, .5f, .16f, .4f, .16f, Tile.BrickModel15);
+                S(.5f, .55f, .5f, .6f, .2f, .6f, Tile.BrickModel56);
+                S(.5f, .65f, .5f, .3f, .1f, .3f, Tile.BrickModel56);
+                S(.3f, .6f, .5f, .1f, .1f, .1f, Tile.BrickModel15);
+                S(.7f, .6f, .5f, .1f, .1f, .1f, Tile.BrickModel15);
+                S(.5f, .6f, .3f, .1f, .1f, .1f, Tile.BrickModel15);
+                S(.5f, .6f, .7f, .1f, .1f, .1f, Tile.BrickModel15);
                 break;
             case BlockType.Unicorn:
-                S(.35f, .1f, .35f, .1f, .2f, .1f, Tile.White);
-                S(.65f, .1f, .35f, .1f, .2f, .1f, Tile.White);
-                S(.35f, .1f, .65f, .1f, .2f, .1f, Tile.White);
-                S(.65f, .1f, .65f, .1f, .2f, .1f, Tile.White);
-                S(.5f, .3f, .5f, .36f, .2f, .4f, Tile.White);
-                S(.5f, .5f, .65f, .18f, .22f, .16f, Tile.White);
-                S(.5f, .6f, .75f, .16f, .16f, .2f, Tile.White);
+                S(.35f, .1f, .35f, .1f, .2f, .1f, Tile.BrickModel15);
+                S(.65f, .1f, .35f, .1f, .2f, .1f, Tile.BrickModel15);
+                S(.35f, .1f, .65f, .1f, .2f, .1f, Tile.BrickModel15);
+                S(.65f, .1f, .65f, .1f, .2f, .1f, Tile.BrickModel15);
+                S(.5f, .3f, .5f, .36f, .2f, .4f, Tile.BrickModel15);
+                S(.5f, .5f, .65f, .18f, .22f, .16f, Tile.BrickModel15);
+                S(.5f, .6f, .75f, .16f, .16f, .2f, Tile.BrickModel15);
                 S(.5f, .74f, .78f, .06f, .14f, .06f, Tile.Gold);
-                S(.5f, .62f, .62f, .1f, .14f, .06f, Tile.Gray);
-                S(.5f, .36f, .3f, .06f, .2f, .06f, Tile.Gray);
-                S(.42f, .62f, .84f, .04f, .04f, .02f, Tile.Black);
-                S(.58f, .62f, .84f, .04f, .04f, .02f, Tile.Black);
+                S(.5f, .62f, .62f, .1f, .14f, .06f, Tile.BrickModel07);
+                S(.5f, .36f, .3f, .06f, .2f, .06f, Tile.BrickModel07);
+                S(.42f, .62f, .84f, .04f, .04f, .02f, Tile.BrickModel00);
+                S(.58f, .62f, .84f, .04f, .04f, .02f, Tile.BrickModel00);
                 break;
             case BlockType.Star:
                 S(.5f, .5f, .5f, .3f, .3f, .3f, Tile.Star);
@@ -709,12 +709,12 @@ public static class ChunkMesher
                 S(.78f, .5f, .5f, .2f, .12f, .12f, Tile.Star);
                 break;
             case BlockType.Balloon:
-                S(.5f, .05f, .5f, .03f, .1f, .03f, Tile.White);
+                S(.5f, .05f, .5f, .03f, .1f, .03f, Tile.BrickModel15);
                 S(.5f, .65f, .5f, .5f, .5f, .5f, Tile.Balloon);
                 S(.5f, .3f, .5f, .1f, .06f, .1f, Tile.Balloon);
                 break;
             case BlockType.Lollipop:
-                S(.5f, .2f, .5f, .06f, .4f, .06f, Tile.White);
+                S(.5f, .2f, .5f, .06f, .4f, .06f, Tile.BrickModel15);
                 S(.5f, .65f, .5f, .4f, .4f, .1f, Tile.Lollipop);
                 break;
             case BlockType.CandyCane:
@@ -722,471 +722,471 @@ public static class ChunkMesher
                 S(.4f, .7f, .5f, .2f, .1f, .1f, Tile.CandyCane);
                 S(.3f, .6f, .5f, .1f, .2f, .1f, Tile.CandyCane);
                 break;
-            case BlockType.BlossomTree:
-                S(.5f, .15f, .5f, .1f, .3f, .1f, Tile.Bark);
-                S(.5f, .5f, .5f, .5f, .4f, .5f, Tile.DarkGreen);
-                S(.5f, .7f, .5f, .3f, .2f, .3f, Tile.Pink);
+            case BlockType.ButterflyBush:
+                S(.5f, .15f, .5f, .1f, .3f, .1f, Tile.LogSide);
+                S(.5f, .5f, .5f, .5f, .4f, .5f, Tile.BrickModel53);
+                S(.5f, .7f, .5f, .3f, .2f, .3f, Tile.BrickModel13);
                 break;
             case BlockType.Bunny:
-                EmitMiniAnimal(S, Tile.White, Tile.Pink, true);
+                EmitMiniAnimal(S, Tile.BrickModel15, Tile.BrickModel13, true);
                 break;
-            case BlockType.Fox:
-                EmitMiniAnimal(S, Tile.Orange, Tile.White, true);
+            case BlockType.Cat:
+                EmitMiniAnimal(S, Tile.BrickModel20, Tile.BrickModel15, true);
                 break;
-            case BlockType.Bear:
-                EmitMiniAnimal(S, Tile.Tan, Tile.Pink, true);
+            case BlockType.Puppy:
+                EmitMiniAnimal(S, Tile.BrickModel18, Tile.BrickModel13, true);
                 break;
             case BlockType.Penguin:
-                S(.5f, .12f, .5f, .2f, .24f, .2f, Tile.Black);
-                S(.5f, .12f, .58f, .14f, .2f, .06f, Tile.White);
-                S(.5f, .36f, .5f, .18f, .14f, .18f, Tile.Black);
-                S(.5f, .34f, .62f, .06f, .04f, .06f, Tile.Orange);
-                S(.44f, .4f, .62f, .03f, .03f, .02f, Tile.White);
-                S(.56f, .4f, .62f, .03f, .03f, .02f, Tile.White);
+                S(.5f, .12f, .5f, .2f, .24f, .2f, Tile.BrickModel00);
+                S(.5f, .12f, .58f, .14f, .2f, .06f, Tile.BrickModel15);
+                S(.5f, .36f, .5f, .18f, .14f, .18f, Tile.BrickModel00);
+                S(.5f, .34f, .62f, .06f, .04f, .06f, Tile.BrickModel20);
+                S(.44f, .4f, .62f, .03f, .03f, .02f, Tile.BrickModel15);
+                S(.56f, .4f, .62f, .03f, .03f, .02f, Tile.BrickModel15);
                 break;
             case BlockType.Snowman:
-                S(.5f, .18f, .5f, .36f, .36f, .36f, Tile.Snow);
-                S(.5f, .5f, .5f, .28f, .28f, .28f, Tile.Snow);
-                S(.5f, .74f, .5f, .22f, .22f, .22f, Tile.Snow);
-                S(.5f, .74f, .62f, .04f, .04f, .06f, Tile.Orange);
-                S(.44f, .78f, .62f, .03f, .03f, .02f, Tile.Black);
-                S(.56f, .78f, .62f, .03f, .03f, .02f, Tile.Black);
+                S(.5f, .18f, .5f, .36f, .36f, .36f, Tile.SnowTop);
+                S(.5f, .5f, .5f, .28f, .28f, .28f, Tile.SnowTop);
+                S(.5f, .74f, .5f, .22f, .22f, .22f, Tile.SnowTop);
+                S(.5f, .74f, .62f, .04f, .04f, .06f, Tile.BrickModel20);
+                S(.44f, .78f, .62f, .03f, .03f, .02f, Tile.BrickModel00);
+                S(.56f, .78f, .62f, .03f, .03f, .02f, Tile.BrickModel00);
                 break;
-            case BlockType.Cardinal:
-                S(.5f, .3f, .5f, .18f, .16f, .2f, Tile.Red);
-                S(.5f, .46f, .58f, .14f, .12f, .1f, Tile.Red);
-                S(.5f, .44f, .66f, .05f, .04f, .06f, Tile.Yellow);
-                S(.3f, .3f, .5f, .08f, .1f, .16f, Tile.Red);
-                S(.7f, .3f, .5f, .08f, .1f, .16f, Tile.Red);
-                S(.5f, .3f, .34f, .04f, .04f, .1f, Tile.Red);
+            case BlockType.Bird:
+                S(.5f, .3f, .5f, .18f, .16f, .2f, Tile.BrickModel04);
+                S(.5f, .46f, .58f, .14f, .12f, .1f, Tile.BrickModel04);
+                S(.5f, .44f, .66f, .05f, .04f, .06f, Tile.BrickModel14);
+                S(.3f, .3f, .5f, .08f, .1f, .16f, Tile.BrickModel04);
+                S(.7f, .3f, .5f, .08f, .1f, .16f, Tile.BrickModel04);
+                S(.5f, .3f, .34f, .04f, .04f, .1f, Tile.BrickModel04);
                 break;
             case BlockType.TeddyBear:
-                S(.5f, .3f, .5f, .34f, .36f, .3f, Tile.Tan);
-                S(.5f, .6f, .55f, .26f, .22f, .24f, Tile.Tan);
+                S(.5f, .3f, .5f, .34f, .36f, .3f, Tile.BrickModel18);
+                S(.5f, .6f, .55f, .26f, .22f, .24f, Tile.BrickModel18);
                 S(.5f, .62f, .68f, .12f, .1f, .06f, Tile.Chocolate);
-                S(.32f, .74f, .55f, .08f, .08f, .06f, Tile.Tan);
-                S(.68f, .74f, .55f, .08f, .08f, .06f, Tile.Tan);
-                S(.5f, .32f, .68f, .18f, .2f, .04f, Tile.Pink);
-                S(.43f, .65f, .68f, .03f, .03f, .02f, Tile.Black);
-                S(.57f, .65f, .68f, .03f, .03f, .02f, Tile.Black);
+                S(.32f, .74f, .55f, .08f, .08f, .06f, Tile.BrickModel18);
+                S(.68f, .74f, .55f, .08f, .08f, .06f, Tile.BrickModel18);
+                S(.5f, .32f, .68f, .18f, .2f, .04f, Tile.BrickModel13);
+                S(.43f, .65f, .68f, .03f, .03f, .02f, Tile.BrickModel00);
+                S(.57f, .65f, .68f, .03f, .03f, .02f, Tile.BrickModel00);
                 break;
-            case BlockType.PedestalDark: case BlockType.PedestalLight:
-                bool pale = b == BlockType.PedestalLight;
-                S(.5f, .045f, .5f, .58f, .09f, .58f, Tile.DarkWood);
+            case BlockType.Knop: case BlockType.KnopIngedrukt:
+                bool pale = b == BlockType.KnopIngedrukt;
+                S(.5f, .045f, .5f, .58f, .09f, .58f, Tile.SparSide);
                 S(.5f, pale ? .095f : .145f, .5f, .24f, pale ? .08f : .18f, .24f,
-                    pale ? Tile.PedestalLightTop : Tile.PedestalDarkTop);
+                    pale ? Tile.Marble : Tile.Slate);
                 break;
-            case BlockType.Trapdoor:
+            case BlockType.Luik:
                 S(.5f, .1f, .5f, .94f, .18f, .94f, Tile.Planks);
-                S(.5f, .2f, .25f, .84f, .07f, .08f, Tile.LightPlanks);
-                S(.5f, .2f, .75f, .84f, .07f, .08f, Tile.LightPlanks);
+                S(.5f, .2f, .25f, .84f, .07f, .08f, Tile.Planks);
+                S(.5f, .2f, .75f, .84f, .07f, .08f, Tile.Planks);
                 S(.5f, .235f, .5f, .12f, .05f, .12f, Tile.Gold);
                 break;
-            case BlockType.TrapdoorOpen:
+            case BlockType.LuikOpen:
                 S(.5f, .5f, .09f, .94f, .94f, .16f, Tile.Planks);
-                S(.5f, .27f, .19f, .84f, .08f, .06f, Tile.LightPlanks);
-                S(.5f, .73f, .19f, .84f, .08f, .06f, Tile.LightPlanks);
+                S(.5f, .27f, .19f, .84f, .08f, .06f, Tile.Planks);
+                S(.5f, .73f, .19f, .84f, .08f, .06f, Tile.Planks);
                 S(.5f, .5f, .2f, .12f, .12f, .05f, Tile.Gold);
                 break;
-            case BlockType.Door:
+            case BlockType.Deur:
                 S(.5f, .5f, .08f, .94f, .98f, .14f, Tile.Planks);
-                S(.5f, .72f, .17f, .62f, .28f, .04f, Tile.PaintedWood);
-                S(.5f, .28f, .17f, .62f, .28f, .04f, Tile.PaintedWood);
+                S(.5f, .72f, .17f, .62f, .28f, .04f, Tile.BrickModel35);
+                S(.5f, .28f, .17f, .62f, .28f, .04f, Tile.BrickModel35);
                 S(.82f, .5f, .18f, .08f, .08f, .06f, Tile.Gold);
                 break;
-            case BlockType.DoorSide:
+            case BlockType.DeurOpen:
                 S(.08f, .5f, .5f, .14f, .98f, .94f, Tile.Planks);
-                S(.17f, .72f, .5f, .04f, .28f, .62f, Tile.PaintedWood);
-                S(.17f, .28f, .5f, .04f, .28f, .62f, Tile.PaintedWood);
+                S(.17f, .72f, .5f, .04f, .28f, .62f, Tile.BrickModel35);
+                S(.17f, .28f, .5f, .04f, .28f, .62f, Tile.BrickModel35);
                 S(.18f, .5f, .82f, .06f, .08f, .08f, Tile.Gold);
                 break;
-            case BlockType.Armchair:
-                S(.28f, .22f, .3f, .1f, .44f, .1f, Tile.LightPlanks);
-                S(.72f, .22f, .3f, .1f, .44f, .1f, Tile.LightPlanks);
-                S(.28f, .22f, .7f, .1f, .44f, .1f, Tile.LightPlanks);
-                S(.72f, .22f, .7f, .1f, .44f, .1f, Tile.LightPlanks);
-                S(.5f, .48f, .5f, .64f, .16f, .64f, Tile.Red);
+            case BlockType.Stoel:
+                S(.28f, .22f, .3f, .1f, .44f, .1f, Tile.Planks);
+                S(.72f, .22f, .3f, .1f, .44f, .1f, Tile.Planks);
+                S(.28f, .22f, .7f, .1f, .44f, .1f, Tile.Planks);
+                S(.72f, .22f, .7f, .1f, .44f, .1f, Tile.Planks);
+                S(.5f, .48f, .5f, .64f, .16f, .64f, Tile.BrickModel04);
                 S(.5f, .75f, .25f, .68f, .46f, .12f, Tile.Planks);
-                S(.5f, .76f, .34f, .52f, .28f, .08f, Tile.Red);
+                S(.5f, .76f, .34f, .52f, .28f, .08f, Tile.BrickModel04);
                 break;
-            case BlockType.Table:
-                S(.22f, .4f, .22f, .12f, .8f, .12f, Tile.LightPlanks);
-                S(.78f, .4f, .22f, .12f, .8f, .12f, Tile.LightPlanks);
-                S(.22f, .4f, .78f, .12f, .8f, .12f, Tile.LightPlanks);
-                S(.78f, .4f, .78f, .12f, .8f, .12f, Tile.LightPlanks);
+            case BlockType.Tafel:
+                S(.22f, .4f, .22f, .12f, .8f, .12f, Tile.Planks);
+                S(.78f, .4f, .22f, .12f, .8f, .12f, Tile.Planks);
+                S(.22f, .4f, .78f, .12f, .8f, .12f, Tile.Planks);
+                S(.78f, .4f, .78f, .12f, .8f, .12f, Tile.Planks);
                 S(.5f, .9f, .5f, .98f, .2f, .98f, Tile.Planks);
                 break;
-            case BlockType.Wardrobe:
-                S(.5f, .49f, .5f, .88f, .98f, .76f, Tile.PaintedWood);
+            case BlockType.Kast:
+                S(.5f, .49f, .5f, .88f, .98f, .76f, Tile.BrickModel35);
                 S(.29f, .54f, .895f, .38f, .72f, .05f, Tile.Planks);
                 S(.71f, .54f, .895f, .38f, .72f, .05f, Tile.Planks);
                 S(.44f, .54f, .93f, .07f, .07f, .05f, Tile.Gold);
                 S(.56f, .54f, .93f, .07f, .07f, .05f, Tile.Gold);
-                S(.5f, .08f, .5f, .96f, .12f, .84f, Tile.LightPlanks);
+                S(.5f, .08f, .5f, .96f, .12f, .84f, Tile.Planks);
                 break;
-            case BlockType.Oven: case BlockType.Fireplace:
-                bool fire = b == BlockType.Fireplace;
-                S(.5f, .45f, .5f, .90f, .88f, .84f, Tile.DarkWood);
-                S(.5f, .91f, .5f, .96f, .12f, .90f, Tile.Countertop);
-                S(.5f, .46f, .94f, .62f, .48f, .05f, fire ? Tile.Brick : Tile.Black);
+            case BlockType.Oven: case BlockType.OvenAan:
+                bool fire = b == BlockType.OvenAan;
+                S(.5f, .45f, .5f, .90f, .88f, .84f, Tile.SparSide);
+                S(.5f, .91f, .5f, .96f, .12f, .90f, Tile.Marble);
+                S(.5f, .46f, .94f, .62f, .48f, .05f, fire ? Tile.Bricks : Tile.BrickModel00);
                 S(.32f, .78f, .94f, .09f, .09f, .04f, Tile.Gold);
                 S(.5f, .78f, .94f, .09f, .09f, .04f, Tile.Gold);
                 S(.68f, .78f, .94f, .09f, .09f, .04f, Tile.Gold);
-                if (fire) S(.5f, .46f, .975f, .44f, .3f, .03f, Tile.Orange);
+                if (fire) S(.5f, .46f, .975f, .44f, .3f, .03f, Tile.BrickModel20);
                 break;
-            case BlockType.Counter:
-                S(.5f, .27f, .5f, .76f, .54f, .7f, Tile.LightPlanks);
+            case BlockType.Muziekdoos:
+                S(.5f, .27f, .5f, .76f, .54f, .7f, Tile.Planks);
                 S(.5f, .57f, .45f, .82f, .12f, .74f, Tile.Marble);
-                S(.3f, .66f, .38f, .1f, .12f, .1f, Tile.Blue);
-                S(.5f, .66f, .38f, .1f, .20f, .1f, Tile.Yellow);
-                S(.7f, .66f, .38f, .1f, .28f, .1f, Tile.Red);
+                S(.3f, .66f, .38f, .1f, .12f, .1f, Tile.BrickModel01);
+                S(.5f, .66f, .38f, .1f, .20f, .1f, Tile.BrickModel14);
+                S(.7f, .66f, .38f, .1f, .28f, .1f, Tile.BrickModel04);
                 S(.94f, .37f, .5f, .12f, .08f, .12f, Tile.Gold);
                 break;
-            case BlockType.Stool:
+            case BlockType.Kruk:
                 S(.5f, .42f, .5f, .44f, .08f, .44f, Tile.Planks);
-                S(.32f, .19f, .32f, .07f, .38f, .07f, Tile.DarkPlanks);
-                S(.68f, .19f, .32f, .07f, .38f, .07f, Tile.DarkPlanks);
-                S(.32f, .19f, .68f, .07f, .38f, .07f, Tile.DarkPlanks);
-                S(.68f, .19f, .68f, .07f, .38f, .07f, Tile.DarkPlanks);
+                S(.32f, .19f, .32f, .07f, .38f, .07f, Tile.MahonieSide);
+                S(.68f, .19f, .32f, .07f, .38f, .07f, Tile.MahonieSide);
+                S(.32f, .19f, .68f, .07f, .38f, .07f, Tile.MahonieSide);
+                S(.68f, .19f, .68f, .07f, .38f, .07f, Tile.MahonieSide);
                 break;
-            case BlockType.RockingChair:
-                S(.5f, .34f, .52f, .54f, .09f, .50f, Tile.LightPlanks);
-                S(.5f, .62f, .20f, .54f, .62f, .09f, Tile.LightPlanks);
-                S(.24f, .08f, .5f, .06f, .16f, .70f, Tile.LightPlanks);
-                S(.76f, .08f, .5f, .06f, .16f, .70f, Tile.LightPlanks);
+            case BlockType.Schommelstoel:
+                S(.5f, .34f, .52f, .54f, .09f, .50f, Tile.Planks);
+                S(.5f, .62f, .20f, .54f, .62f, .09f, Tile.Planks);
+                S(.24f, .08f, .5f, .06f, .16f, .70f, Tile.Planks);
+                S(.76f, .08f, .5f, .06f, .16f, .70f, Tile.Planks);
                 break;
-            case BlockType.Bench:
-                S(.5f, .3f, .5f, .80f, .1f, .56f, Tile.Yellow);
-                S(.1f, .55f, .5f, .07f, .6f, .07f, Tile.DarkPlanks);
-                S(.9f, .55f, .5f, .07f, .6f, .07f, Tile.DarkPlanks);
+            case BlockType.Hangmat:
+                S(.5f, .3f, .5f, .80f, .1f, .56f, Tile.BrickModel14);
+                S(.1f, .55f, .5f, .07f, .6f, .07f, Tile.MahonieSide);
+                S(.9f, .55f, .5f, .07f, .6f, .07f, Tile.MahonieSide);
                 break;
-            case BlockType.Ottoman:
-                S(.5f, .2f, .5f, .74f, .40f, .74f, Tile.DarkGreen);
-                S(.5f, .42f, .56f, .56f, .16f, .52f, Tile.Pink);
+            case BlockType.Zitzak:
+                S(.5f, .2f, .5f, .74f, .40f, .74f, Tile.BrickModel53);
+                S(.5f, .42f, .56f, .56f, .16f, .52f, Tile.BrickModel13);
                 break;
-            case BlockType.PicnicTable:
+            case BlockType.Picknicktafel:
                 S(.5f, .52f, .5f, .92f, .09f, .62f, Tile.Planks);
                 S(.5f, .24f, .14f, .86f, .08f, .16f, Tile.Planks);
                 S(.5f, .24f, .86f, .86f, .08f, .16f, Tile.Planks);
-                S(.18f, .24f, .5f, .07f, .48f, .07f, Tile.DarkPlanks);
-                S(.82f, .24f, .5f, .07f, .48f, .07f, Tile.DarkPlanks);
+                S(.18f, .24f, .5f, .07f, .48f, .07f, Tile.MahonieSide);
+                S(.82f, .24f, .5f, .07f, .48f, .07f, Tile.MahonieSide);
                 break;
-            case BlockType.Chandelier:
+            case BlockType.Kroonluchter:
                 S(.5f, .88f, .5f, .06f, .24f, .06f, Tile.Gold);
                 S(.5f, .70f, .5f, .56f, .08f, .56f, Tile.Gold);
-                S(.28f, .60f, .5f, .10f, .14f, .10f, Tile.Candle);
-                S(.72f, .60f, .5f, .10f, .14f, .10f, Tile.Candle);
-                S(.5f, .60f, .28f, .10f, .14f, .10f, Tile.Candle);
-                S(.5f, .60f, .72f, .10f, .14f, .10f, Tile.Candle);
+                S(.28f, .60f, .5f, .10f, .14f, .10f, Tile.LampAanTile);
+                S(.72f, .60f, .5f, .10f, .14f, .10f, Tile.LampAanTile);
+                S(.5f, .60f, .28f, .10f, .14f, .10f, Tile.LampAanTile);
+                S(.5f, .60f, .72f, .10f, .14f, .10f, Tile.LampAanTile);
                 break;
-            case BlockType.LampPost:
-                S(.5f, .05f, .5f, .36f, .1f, .36f, Tile.Black);
-                S(.5f, .45f, .5f, .07f, .7f, .07f, Tile.Black);
-                S(.5f, .88f, .5f, .40f, .24f, .40f, Tile.Candle);
+            case BlockType.Vloerlamp:
+                S(.5f, .05f, .5f, .36f, .1f, .36f, Tile.BrickModel00);
+                S(.5f, .45f, .5f, .07f, .7f, .07f, Tile.BrickModel00);
+                S(.5f, .88f, .5f, .40f, .24f, .40f, Tile.LampAanTile);
                 break;
-            case BlockType.Cupcake:
-                S(.5f, .1f, .5f, .26f, .2f, .26f, Tile.White);
-                S(.5f, .3f, .5f, .34f, .22f, .34f, Tile.Pink);
+            case BlockType.Nachtlampje:
+                S(.5f, .1f, .5f, .26f, .2f, .26f, Tile.BrickModel15);
+                S(.5f, .3f, .5f, .34f, .22f, .34f, Tile.BrickModel13);
                 break;
-            case BlockType.Candelabra:
+            case BlockType.Kaarsenstandaard:
                 S(.5f, .06f, .5f, .28f, .12f, .28f, Tile.Gold);
                 S(.5f, .30f, .5f, .07f, .40f, .07f, Tile.Gold);
-                S(.38f, .58f, .5f, .07f, .20f, .07f, Tile.White);
-                S(.62f, .58f, .5f, .07f, .20f, .07f, Tile.White);
-                S(.5f, .64f, .5f, .07f, .24f, .07f, Tile.White);
+                S(.38f, .58f, .5f, .07f, .20f, .07f, Tile.BrickModel15);
+                S(.62f, .58f, .5f, .07f, .20f, .07f, Tile.BrickModel15);
+                S(.5f, .64f, .5f, .07f, .24f, .07f, Tile.BrickModel15);
                 break;
-            case BlockType.Pot:
-                S(.5f, .14f, .5f, .58f, .28f, .58f, Tile.Black);
-                S(.5f, .36f, .5f, .40f, .20f, .40f, Tile.Crimson);
+            case BlockType.Vuurkorf:
+                S(.5f, .14f, .5f, .58f, .28f, .58f, Tile.BrickModel00);
+                S(.5f, .36f, .5f, .40f, .20f, .40f, Tile.BrickModel56);
                 break;
-            case BlockType.Fridge:
-                S(.5f, .48f, .5f, .66f, .94f, .60f, Tile.White);
-                S(.5f, .60f, .19f, .06f, .4f, .04f, Tile.Black);
+            case BlockType.Koelkast:
+                S(.5f, .48f, .5f, .66f, .94f, .60f, Tile.BrickModel15);
+                S(.5f, .60f, .19f, .06f, .4f, .04f, Tile.BrickModel00);
                 break;
-            case BlockType.Stove:
-                S(.5f, .32f, .5f, .76f, .64f, .68f, Tile.DarkWood);
-                S(.34f, .66f, .38f, .20f, .05f, .20f, Tile.Black);
-                S(.66f, .66f, .38f, .20f, .05f, .20f, Tile.Black);
+            case BlockType.Fornuis:
+                S(.5f, .32f, .5f, .76f, .64f, .68f, Tile.SparSide);
+                S(.34f, .66f, .38f, .20f, .05f, .20f, Tile.BrickModel00);
+                S(.66f, .66f, .38f, .20f, .05f, .20f, Tile.BrickModel00);
                 break;
-            case BlockType.Toaster:
-                S(.5f, .20f, .5f, .44f, .36f, .3f, Tile.Steel);
-                S(.4f, .42f, .5f, .10f, .12f, .2f, Tile.Tan);
-                S(.6f, .42f, .5f, .10f, .12f, .2f, Tile.Tan);
+            case BlockType.Broodrooster:
+                S(.5f, .20f, .5f, .44f, .36f, .3f, Tile.BrickModel31);
+                S(.4f, .42f, .5f, .10f, .12f, .2f, Tile.BrickModel18);
+                S(.6f, .42f, .5f, .10f, .12f, .2f, Tile.BrickModel18);
                 break;
-            case BlockType.Kettle:
-                S(.5f, .24f, .5f, .34f, .44f, .34f, Tile.Metal);
-                S(.74f, .3f, .5f, .12f, .06f, .06f, Tile.Black);
+            case BlockType.Waterkoker:
+                S(.5f, .24f, .5f, .34f, .44f, .34f, Tile.BrickModel30);
+                S(.74f, .3f, .5f, .12f, .06f, .06f, Tile.BrickModel00);
                 break;
-            case BlockType.Sink:
-                S(.5f, .28f, .5f, .78f, .52f, .62f, Tile.Porcelain);
-                S(.5f, .52f, .5f, .54f, .08f, .42f, Tile.Metal);
-                S(.5f, .66f, .24f, .05f, .22f, .05f, Tile.Black);
+            case BlockType.Gootsteen:
+                S(.5f, .28f, .5f, .78f, .52f, .62f, Tile.Marble);
+                S(.5f, .52f, .5f, .54f, .08f, .42f, Tile.BrickModel30);
+                S(.5f, .66f, .24f, .05f, .22f, .05f, Tile.BrickModel00);
                 break;
-            case BlockType.Swing:
-                S(.12f, .5f, .5f, .08f, .98f, .08f, Tile.DarkPlanks);
-                S(.88f, .5f, .5f, .08f, .98f, .08f, Tile.DarkPlanks);
-                S(.5f, .96f, .5f, .86f, .08f, .08f, Tile.DarkPlanks);
+            case BlockType.Schommel:
+                S(.12f, .5f, .5f, .08f, .98f, .08f, Tile.MahonieSide);
+                S(.88f, .5f, .5f, .08f, .98f, .08f, Tile.MahonieSide);
+                S(.5f, .96f, .5f, .86f, .08f, .08f, Tile.MahonieSide);
                 S(.5f, .34f, .5f, .34f, .06f, .2f, Tile.Planks);
                 break;
-            case BlockType.DeskLamp:
-                S(.22f, .5f, .5f, .1f, .96f, .1f, Tile.Red);
-                S(.56f, .42f, .5f, .6f, .1f, .34f, Tile.Red);
-                S(.86f, .12f, .5f, .24f, .2f, .3f, Tile.Yellow);
+            case BlockType.Glijbaan:
+                S(.22f, .5f, .5f, .1f, .96f, .1f, Tile.BrickModel04);
+                S(.56f, .42f, .5f, .6f, .1f, .34f, Tile.BrickModel04);
+                S(.86f, .12f, .5f, .24f, .2f, .3f, Tile.BrickModel14);
                 break;
-            case BlockType.Tray:
+            case BlockType.Zandbak:
                 S(.5f, .1f, .5f, .94f, .18f, .94f, Tile.Chocolate);
                 S(.5f, .22f, .04f, .94f, .14f, .08f, Tile.Planks);
                 S(.5f, .22f, .96f, .94f, .14f, .08f, Tile.Planks);
                 break;
-            case BlockType.Goal:
-                S(.08f, .44f, .5f, .07f, .86f, .07f, Tile.White);
-                S(.92f, .44f, .5f, .07f, .86f, .07f, Tile.White);
-                S(.5f, .86f, .5f, .9f, .07f, .07f, Tile.White);
+            case BlockType.Voetbaldoel:
+                S(.08f, .44f, .5f, .07f, .86f, .07f, Tile.BrickModel15);
+                S(.92f, .44f, .5f, .07f, .86f, .07f, Tile.BrickModel15);
+                S(.5f, .86f, .5f, .9f, .07f, .07f, Tile.BrickModel15);
                 break;
-            case BlockType.Painting:
-                S(.5f, .6f, .1f, .56f, .56f, .08f, Tile.Blue);
-                S(.5f, .6f, .15f, .2f, .2f, .03f, Tile.White);
+            case BlockType.Dartbord:
+                S(.5f, .6f, .1f, .56f, .56f, .08f, Tile.BrickModel01);
+                S(.5f, .6f, .15f, .2f, .2f, .03f, Tile.BrickModel15);
                 break;
-            case BlockType.Computer:
-                S(.5f, .28f, .5f, .56f, .56f, .84f, Tile.Plastic);
-                S(.5f, .72f, .2f, .56f, .34f, .1f, Tile.Screen);
+            case BlockType.Flipperkast:
+                S(.5f, .28f, .5f, .56f, .56f, .84f, Tile.BrickModel15);
+                S(.5f, .72f, .2f, .56f, .34f, .1f, Tile.Slate);
                 break;
-            case BlockType.PoolTable:
-                S(.5f, .4f, .5f, .86f, .1f, .6f, Tile.Green);
-                S(.2f, .2f, .24f, .08f, .4f, .08f, Tile.DarkPlanks);
-                S(.8f, .2f, .24f, .08f, .4f, .08f, Tile.DarkPlanks);
-                S(.2f, .2f, .76f, .08f, .4f, .08f, Tile.DarkPlanks);
-                S(.8f, .2f, .76f, .08f, .4f, .08f, Tile.DarkPlanks);
-                S(.5f, .5f, .3f, .94f, .05f, .05f, Tile.Black);
-                S(.5f, .5f, .7f, .94f, .05f, .05f, Tile.Black);
+            case BlockType.Tafelvoetbal:
+                S(.5f, .4f, .5f, .86f, .1f, .6f, Tile.BrickModel02);
+                S(.2f, .2f, .24f, .08f, .4f, .08f, Tile.MahonieSide);
+                S(.8f, .2f, .24f, .08f, .4f, .08f, Tile.MahonieSide);
+                S(.2f, .2f, .76f, .08f, .4f, .08f, Tile.MahonieSide);
+                S(.8f, .2f, .76f, .08f, .4f, .08f, Tile.MahonieSide);
+                S(.5f, .5f, .3f, .94f, .05f, .05f, Tile.BrickModel00);
+                S(.5f, .5f, .7f, .94f, .05f, .05f, Tile.BrickModel00);
                 break;
-            case BlockType.Jukebox:
-                S(.5f, .32f, .5f, .7f, .64f, .5f, Tile.Pink);
-                S(.5f, .72f, .5f, .78f, .2f, .58f, Tile.Crimson);
-                S(.5f, .2f, .24f, .16f, .3f, .04f, Tile.Tan);
+            case BlockType.Poppenhuis:
+                S(.5f, .32f, .5f, .7f, .64f, .5f, Tile.BrickModel13);
+                S(.5f, .72f, .5f, .78f, .2f, .58f, Tile.BrickModel56);
+                S(.5f, .2f, .24f, .16f, .3f, .04f, Tile.BrickModel18);
                 break;
-            case BlockType.SideTable:
+            case BlockType.Bordspel:
                 S(.5f, .36f, .5f, .62f, .06f, .62f, Tile.Planks);
-                S(.5f, .41f, .5f, .5f, .04f, .5f, Tile.Tablecloth);
-                S(.34f, .2f, .34f, .06f, .32f, .06f, Tile.DarkPlanks);
-                S(.66f, .2f, .66f, .06f, .32f, .06f, Tile.DarkPlanks);
+                S(.5f, .41f, .5f, .5f, .04f, .5f, Tile.WoolWhite);
+                S(.34f, .2f, .34f, .06f, .32f, .06f, Tile.MahonieSide);
+                S(.66f, .2f, .66f, .06f, .32f, .06f, Tile.MahonieSide);
                 break;
-            case BlockType.CoffeeTable:
-                S(.5f, .26f, .5f, .84f, .08f, .84f, Tile.Red);
-                S(.14f, .12f, .14f, .07f, .24f, .07f, Tile.Black);
-                S(.86f, .12f, .14f, .07f, .24f, .07f, Tile.Black);
-                S(.14f, .12f, .86f, .07f, .24f, .07f, Tile.Black);
-                S(.86f, .12f, .86f, .07f, .24f, .07f, Tile.Black);
+            case BlockType.Trampolinetje:
+                S(.5f, .26f, .5f, .84f, .08f, .84f, Tile.BrickModel04);
+                S(.14f, .12f, .14f, .07f, .24f, .07f, Tile.BrickModel00);
+                S(.86f, .12f, .14f, .07f, .24f, .07f, Tile.BrickModel00);
+                S(.14f, .12f, .86f, .07f, .24f, .07f, Tile.BrickModel00);
+                S(.86f, .12f, .86f, .07f, .24f, .07f, Tile.BrickModel00);
                 break;
-            case BlockType.Television:
-                S(.5f, .58f, .08f, .72f, .52f, .06f, Tile.LightPlanks);
-                S(.5f, .58f, .13f, .58f, .38f, .03f, Tile.Gray);
+            case BlockType.Schilderij:
+                S(.5f, .58f, .08f, .72f, .52f, .06f, Tile.Planks);
+                S(.5f, .58f, .13f, .58f, .38f, .03f, Tile.BrickModel07);
                 break;
-            case BlockType.Mirror:
+            case BlockType.Spiegel:
                 S(.5f, .56f, .08f, .46f, .86f, .06f, Tile.Gold);
                 S(.5f, .56f, .13f, .36f, .74f, .03f, Tile.Glass);
                 break;
-            case BlockType.PottedPlant:
+            case BlockType.Plantenbak:
                 S(.5f, .16f, .5f, .52f, .32f, .52f, Tile.Terracotta);
-                S(.5f, .50f, .5f, .44f, .40f, .44f, Tile.Bark);
-                S(.5f, .72f, .5f, .16f, .16f, .16f, Tile.AlliumPetal);
+                S(.5f, .50f, .5f, .44f, .40f, .44f, Tile.LogSide);
+                S(.5f, .72f, .5f, .16f, .16f, .16f, Tile.WoolPurple);
                 break;
-            case BlockType.GrandfatherClock:
-                S(.5f, .46f, .5f, .34f, .92f, .28f, Tile.LightPlanks);
-                S(.5f, .8f, .35f, .24f, .24f, .04f, Tile.White);
+            case BlockType.Staandeklok:
+                S(.5f, .46f, .5f, .34f, .92f, .28f, Tile.Planks);
+                S(.5f, .8f, .35f, .24f, .24f, .04f, Tile.BrickModel15);
                 break;
             case BlockType.Aquarium:
                 S(.5f, .36f, .5f, .78f, .66f, .52f, Tile.Glass);
                 S(.5f, .32f, .5f, .7f, .52f, .44f, Tile.Water);
-                S(.5f, .07f, .5f, .8f, .14f, .54f, Tile.LightPlanks);
-                S(.38f, .34f, .5f, .1f, .06f, .06f, Tile.Orange);
+                S(.5f, .07f, .5f, .8f, .14f, .54f, Tile.Planks);
+                S(.38f, .34f, .5f, .1f, .06f, .06f, Tile.BrickModel20);
                 break;
-            case BlockType.LayerCake:
-                S(.5f, .14f, .5f, .28f, .28f, .24f, Tile.Red);
-                S(.5f, .34f, .5f, .22f, .16f, .20f, Tile.Pink);
-                S(.5f, .5f, .5f, .24f, .22f, .24f, Tile.Blue);
+            case BlockType.Tuinkabouter:
+                S(.5f, .14f, .5f, .28f, .28f, .24f, Tile.BrickModel04);
+                S(.5f, .34f, .5f, .22f, .16f, .20f, Tile.BrickModel13);
+                S(.5f, .5f, .5f, .24f, .22f, .24f, Tile.BrickModel01);
                 break;
-            case BlockType.Birdbath:
-                S(.5f, .14f, .5f, .16f, .28f, .16f, Tile.Black);
-                S(.5f, .34f, .5f, .62f, .12f, .62f, Tile.Metal);
+            case BlockType.Vogelbadje:
+                S(.5f, .14f, .5f, .16f, .28f, .16f, Tile.BrickModel00);
+                S(.5f, .34f, .5f, .62f, .12f, .62f, Tile.BrickModel30);
                 S(.5f, .40f, .5f, .50f, .05f, .50f, Tile.Water);
                 break;
-            case BlockType.Birdhouse:
-                S(.5f, .4f, .5f, .10f, .8f, .10f, Tile.DarkPlanks);
+            case BlockType.Vogelhuisje:
+                S(.5f, .4f, .5f, .10f, .8f, .10f, Tile.MahonieSide);
                 S(.5f, .78f, .5f, .40f, .34f, .36f, Tile.Planks);
-                S(.5f, .96f, .5f, .46f, .14f, .42f, Tile.Crimson);
-                S(.5f, .78f, .32f, .12f, .12f, .04f, Tile.Tan);
+                S(.5f, .96f, .5f, .46f, .14f, .42f, Tile.BrickModel56);
+                S(.5f, .78f, .32f, .12f, .12f, .04f, Tile.BrickModel18);
                 break;
-            case BlockType.Sundial:
-                S(.5f, .3f, .5f, .09f, .6f, .09f, Tile.DarkPlanks);
+            case BlockType.Vogelvoedertafel:
+                S(.5f, .3f, .5f, .09f, .6f, .09f, Tile.MahonieSide);
                 S(.5f, .62f, .5f, .6f, .06f, .6f, Tile.Planks);
-                S(.5f, .68f, .5f, .3f, .08f, .3f, Tile.Bronze);
+                S(.5f, .68f, .5f, .3f, .08f, .3f, Tile.Koper);
                 break;
-            case BlockType.Fountain:
-                S(.5f, .1f, .5f, .88f, .2f, .88f, Tile.Metal);
+            case BlockType.Fontein:
+                S(.5f, .1f, .5f, .88f, .2f, .88f, Tile.BrickModel30);
                 S(.5f, .16f, .5f, .7f, .1f, .7f, Tile.Water);
-                S(.5f, .42f, .5f, .14f, .44f, .14f, Tile.Metal);
+                S(.5f, .42f, .5f, .14f, .44f, .14f, Tile.BrickModel30);
                 S(.5f, .66f, .5f, .34f, .08f, .34f, Tile.Water);
                 break;
-            case BlockType.Signpost:
-                S(.5f, .4f, .5f, .1f, .8f, .1f, Tile.DarkPlanks);
-                S(.5f, .8f, .42f, .7f, .1f, .06f, Tile.White);
-                S(.5f, .8f, .42f, .1f, .7f, .06f, Tile.White);
+            case BlockType.Windmolentje:
+                S(.5f, .4f, .5f, .1f, .8f, .1f, Tile.MahonieSide);
+                S(.5f, .8f, .42f, .7f, .1f, .06f, Tile.BrickModel15);
+                S(.5f, .8f, .42f, .1f, .7f, .06f, Tile.BrickModel15);
                 break;
-            case BlockType.Scarecrow:
-                S(.5f, .4f, .5f, .09f, .8f, .09f, Tile.DarkPlanks);
-                S(.5f, .62f, .5f, .80f, .08f, .08f, Tile.DarkPlanks);
-                S(.5f, .62f, .5f, .34f, .34f, .24f, Tile.Straw);
-                S(.5f, .86f, .5f, .26f, .22f, .22f, Tile.Burlap);
+            case BlockType.Vogelverschrikker:
+                S(.5f, .4f, .5f, .09f, .8f, .09f, Tile.MahonieSide);
+                S(.5f, .62f, .5f, .80f, .08f, .08f, Tile.MahonieSide);
+                S(.5f, .62f, .5f, .34f, .34f, .24f, Tile.HayTop);
+                S(.5f, .86f, .5f, .26f, .22f, .22f, Tile.HaySide);
                 break;
-            case BlockType.Fence:
+            case BlockType.Tuinhek:
                 S(.14f, .34f, .5f, .1f, .68f, .1f, Tile.Planks);
                 S(.86f, .34f, .5f, .1f, .68f, .1f, Tile.Planks);
                 S(.5f, .52f, .5f, .9f, .08f, .06f, Tile.Planks);
                 S(.5f, .28f, .5f, .9f, .08f, .06f, Tile.Planks);
                 break;
-            case BlockType.Wheelbarrow:
-                S(.5f, .32f, .5f, .52f, .28f, .66f, Tile.Steel);
-                S(.5f, .12f, .16f, .14f, .24f, .14f, Tile.Black);
-                S(.3f, .16f, .86f, .06f, .06f, .30f, Tile.DarkPlanks);
-                S(.7f, .16f, .86f, .06f, .06f, .30f, Tile.DarkPlanks);
+            case BlockType.Kruiwagen:
+                S(.5f, .32f, .5f, .52f, .28f, .66f, Tile.BrickModel31);
+                S(.5f, .12f, .16f, .14f, .24f, .14f, Tile.BrickModel00);
+                S(.3f, .16f, .86f, .06f, .06f, .30f, Tile.MahonieSide);
+                S(.7f, .16f, .86f, .06f, .06f, .30f, Tile.MahonieSide);
                 break;
-            case BlockType.Ladder:
-                S(.26f, .5f, .5f, .07f, 1f, .07f, Tile.DarkPlanks);
-                S(.74f, .5f, .5f, .07f, 1f, .07f, Tile.DarkPlanks);
-                S(.5f, .24f, .5f, .52f, .06f, .05f, Tile.DarkPlanks);
-                S(.5f, .52f, .5f, .52f, .06f, .05f, Tile.DarkPlanks);
-                S(.5f, .8f, .5f, .52f, .06f, .05f, Tile.DarkPlanks);
+            case BlockType.Tuinladder:
+                S(.26f, .5f, .5f, .07f, 1f, .07f, Tile.MahonieSide);
+                S(.74f, .5f, .5f, .07f, 1f, .07f, Tile.MahonieSide);
+                S(.5f, .24f, .5f, .52f, .06f, .05f, Tile.MahonieSide);
+                S(.5f, .52f, .5f, .52f, .06f, .05f, Tile.MahonieSide);
+                S(.5f, .8f, .5f, .52f, .06f, .05f, Tile.MahonieSide);
                 break;
-            case BlockType.Flag:
-                S(.5f, .5f, .5f, .08f, 1f, .08f, Tile.White);
-                S(.68f, .84f, .5f, .3f, .24f, .04f, Tile.Blue);
+            case BlockType.Vlaggenmast:
+                S(.5f, .5f, .5f, .08f, 1f, .08f, Tile.BrickModel15);
+                S(.68f, .84f, .5f, .3f, .24f, .04f, Tile.BrickModel01);
                 break;
-            case BlockType.Tent:
-                S(.5f, .24f, .5f, .86f, .48f, .74f, Tile.Green);
-                S(.5f, .58f, .5f, .3f, .3f, .78f, Tile.Green);
-                S(.5f, .2f, .1f, .28f, .36f, .05f, Tile.Tan);
+            case BlockType.Tentje:
+                S(.5f, .24f, .5f, .86f, .48f, .74f, Tile.BrickModel02);
+                S(.5f, .58f, .5f, .3f, .3f, .78f, Tile.BrickModel02);
+                S(.5f, .2f, .1f, .28f, .36f, .05f, Tile.BrickModel18);
                 break;
-            case BlockType.Manger:
-                S(.5f, .14f, .5f, .94f, .28f, .94f, Tile.Hay);
+            case BlockType.Moestuinbak:
+                S(.5f, .14f, .5f, .94f, .28f, .94f, Tile.HaySide);
                 S(.5f, .3f, .04f, .94f, .16f, .08f, Tile.Planks);
                 S(.5f, .3f, .96f, .94f, .16f, .08f, Tile.Planks);
-                S(.3f, .36f, .4f, .14f, .18f, .14f, Tile.Bark);
-                S(.7f, .36f, .62f, .14f, .18f, .14f, Tile.Bark);
+                S(.3f, .36f, .4f, .14f, .18f, .14f, Tile.LogSide);
+                S(.7f, .36f, .62f, .14f, .18f, .14f, Tile.LogSide);
                 break;
-            case BlockType.Clothesline:
-                S(.1f, .5f, .5f, .07f, 1f, .07f, Tile.DarkPlanks);
-                S(.9f, .5f, .5f, .07f, 1f, .07f, Tile.DarkPlanks);
-                S(.5f, .88f, .5f, .9f, .03f, .03f, Tile.White);
-                S(.34f, .74f, .5f, .2f, .26f, .03f, Tile.Pink);
-                S(.64f, .74f, .5f, .2f, .26f, .03f, Tile.Red);
+            case BlockType.Waslijn:
+                S(.1f, .5f, .5f, .07f, 1f, .07f, Tile.MahonieSide);
+                S(.9f, .5f, .5f, .07f, 1f, .07f, Tile.MahonieSide);
+                S(.5f, .88f, .5f, .9f, .03f, .03f, Tile.BrickModel15);
+                S(.34f, .74f, .5f, .2f, .26f, .03f, Tile.BrickModel13);
+                S(.64f, .74f, .5f, .2f, .26f, .03f, Tile.BrickModel04);
                 break;
             case BlockType.Barbecue:
-                S(.5f, .16f, .5f, .14f, .32f, .14f, Tile.Black);
-                S(.5f, .42f, .5f, .66f, .24f, .66f, Tile.Black);
-                S(.5f, .54f, .5f, .58f, .05f, .58f, Tile.Crimson);
-                S(.5f, .6f, .5f, .62f, .04f, .62f, Tile.Steel);
+                S(.5f, .16f, .5f, .14f, .32f, .14f, Tile.BrickModel00);
+                S(.5f, .42f, .5f, .66f, .24f, .66f, Tile.BrickModel00);
+                S(.5f, .54f, .5f, .58f, .05f, .58f, Tile.BrickModel56);
+                S(.5f, .6f, .5f, .62f, .04f, .62f, Tile.BrickModel31);
                 break;
-            case BlockType.Bookshelf:
+            case BlockType.Boekenplank:
                 S(.5f, .46f, .16f, .9f, .08f, .28f, Tile.Planks);
-                S(.34f, .62f, .16f, .34f, .26f, .2f, Tile.Books);
-                S(.68f, .6f, .16f, .26f, .22f, .2f, Tile.Books);
+                S(.34f, .62f, .16f, .34f, .26f, .2f, Tile.Bookshelf);
+                S(.68f, .6f, .16f, .26f, .22f, .2f, Tile.Bookshelf);
                 break;
-            case BlockType.WallClock:
+            case BlockType.Wandkompas:
                 S(.5f, .62f, .09f, .42f, .42f, .06f, Tile.Gold);
-                S(.5f, .62f, .14f, .28f, .28f, .03f, Tile.White);
+                S(.5f, .62f, .14f, .28f, .28f, .03f, Tile.BrickModel15);
                 break;
-            case BlockType.TrashCan:
-                S(.5f, .24f, .5f, .46f, .48f, .46f, Tile.Black);
-                S(.5f, .5f, .5f, .52f, .06f, .52f, Tile.Black);
+            case BlockType.Prullenbak:
+                S(.5f, .24f, .5f, .46f, .48f, .46f, Tile.BrickModel00);
+                S(.5f, .5f, .5f, .52f, .06f, .52f, Tile.BrickModel00);
                 break;
-            case BlockType.CoatRack:
-                S(.5f, .5f, .1f, .86f, .08f, .06f, Tile.LightPlanks);
+            case BlockType.Kapstok:
+                S(.5f, .5f, .1f, .86f, .08f, .06f, Tile.Planks);
                 S(.24f, .42f, .16f, .05f, .14f, .1f, Tile.Gold);
                 S(.5f, .42f, .16f, .05f, .14f, .1f, Tile.Gold);
                 S(.76f, .42f, .16f, .05f, .14f, .1f, Tile.Gold);
                 break;
-            case BlockType.Shelf:
+            case BlockType.Schoenenrek:
                 S(.5f, .14f, .5f, .86f, .06f, .44f, Tile.Planks);
                 S(.5f, .34f, .5f, .86f, .06f, .44f, Tile.Planks);
-                S(.3f, .22f, .5f, .2f, .1f, .3f, Tile.Tan);
+                S(.3f, .22f, .5f, .2f, .1f, .3f, Tile.BrickModel18);
                 break;
-            case BlockType.ToyBox:
-                S(.5f, .24f, .5f, .8f, .44f, .6f, Tile.Yellow);
-                S(.5f, .5f, .5f, .84f, .1f, .64f, Tile.Blue);
-                S(.36f, .6f, .5f, .16f, .16f, .16f, Tile.Purple);
+            case BlockType.Speelgoedkist:
+                S(.5f, .24f, .5f, .8f, .44f, .6f, Tile.BrickModel14);
+                S(.5f, .5f, .5f, .84f, .1f, .64f, Tile.BrickModel01);
+                S(.36f, .6f, .5f, .16f, .16f, .16f, Tile.BrickModel19);
                 break;
-            case BlockType.Easel:
-                S(.5f, .06f, .5f, .3f, .1f, .3f, Tile.Black);
-                S(.5f, .4f, .5f, .06f, .6f, .06f, Tile.Black);
-                S(.5f, .74f, .42f, .5f, .34f, .06f, Tile.White);
+            case BlockType.Muziekstandaard:
+                S(.5f, .06f, .5f, .3f, .1f, .3f, Tile.BrickModel00);
+                S(.5f, .4f, .5f, .06f, .6f, .06f, Tile.BrickModel00);
+                S(.5f, .74f, .42f, .5f, .34f, .06f, Tile.BrickModel15);
                 break;
-            case BlockType.Bucket:
-                S(.5f, .24f, .5f, .48f, .4f, .48f, Tile.Crimson);
-                S(.5f, .46f, .5f, .52f, .06f, .52f, Tile.White);
+            case BlockType.Trommeltje:
+                S(.5f, .24f, .5f, .48f, .4f, .48f, Tile.BrickModel56);
+                S(.5f, .46f, .5f, .52f, .06f, .52f, Tile.BrickModel15);
                 break;
-            case BlockType.Tripod:
-                S(.5f, .14f, .5f, .1f, .28f, .1f, Tile.Black);
-                S(.34f, .2f, .34f, .06f, .36f, .06f, Tile.Black);
-                S(.66f, .2f, .66f, .06f, .36f, .06f, Tile.Black);
-                S(.5f, .56f, .5f, .16f, .52f, .16f, Tile.Black);
+            case BlockType.Telescoop:
+                S(.5f, .14f, .5f, .1f, .28f, .1f, Tile.BrickModel00);
+                S(.34f, .2f, .34f, .06f, .36f, .06f, Tile.BrickModel00);
+                S(.66f, .2f, .66f, .06f, .36f, .06f, Tile.BrickModel00);
+                S(.5f, .56f, .5f, .16f, .52f, .16f, Tile.BrickModel00);
                 break;
-            case BlockType.Globe:
-                S(.5f, .1f, .5f, .26f, .16f, .26f, Tile.LightPlanks);
-                S(.5f, .46f, .5f, .5f, .5f, .5f, Tile.Red);
+            case BlockType.Wereldbol:
+                S(.5f, .1f, .5f, .26f, .16f, .26f, Tile.Planks);
+                S(.5f, .46f, .5f, .5f, .5f, .5f, Tile.BrickModel04);
                 break;
-            case BlockType.Noticeboard:
-                S(.5f, .6f, .1f, .9f, .66f, .06f, Tile.LightPlanks);
-                S(.5f, .6f, .15f, .8f, .54f, .03f, Tile.Tablecloth);
+            case BlockType.Schoolbord:
+                S(.5f, .6f, .1f, .9f, .66f, .06f, Tile.Planks);
+                S(.5f, .6f, .15f, .8f, .54f, .03f, Tile.WoolWhite);
                 break;
-            case BlockType.Desk:
+            case BlockType.Tekentafel:
                 S(.5f, .44f, .5f, .8f, .07f, .56f, Tile.Planks);
-                S(.22f, .2f, .3f, .07f, .4f, .07f, Tile.DarkPlanks);
-                S(.78f, .2f, .7f, .07f, .4f, .07f, Tile.DarkPlanks);
-                S(.5f, .5f, .5f, .30f, .04f, .24f, Tile.White);
+                S(.22f, .2f, .3f, .07f, .4f, .07f, Tile.MahonieSide);
+                S(.78f, .2f, .7f, .07f, .4f, .07f, Tile.MahonieSide);
+                S(.5f, .5f, .5f, .30f, .04f, .24f, Tile.BrickModel15);
                 break;
-            case BlockType.JewelryBox:
-                S(.5f, .28f, .5f, .5f, .44f, .4f, Tile.Pink);
+            case BlockType.Spaarpot:
+                S(.5f, .28f, .5f, .5f, .44f, .4f, Tile.BrickModel13);
                 S(.5f, .52f, .5f, .16f, .05f, .1f, Tile.Gold);
                 break;
-            case BlockType.Whiteboard:
-                S(.5f, .4f, .14f, .44f, .4f, .06f, Tile.LightPlanks);
-                S(.5f, .4f, .19f, .34f, .3f, .03f, Tile.White);
+            case BlockType.Fotolijstje:
+                S(.5f, .4f, .14f, .44f, .4f, .06f, Tile.Planks);
+                S(.5f, .4f, .19f, .34f, .3f, .03f, Tile.BrickModel15);
                 break;
-            case BlockType.Plaque:
+            case BlockType.Deurbel:
                 S(.5f, .62f, .1f, .22f, .22f, .08f, Tile.Gold);
-                S(.5f, .62f, .16f, .1f, .1f, .04f, Tile.White);
+                S(.5f, .62f, .16f, .1f, .1f, .04f, Tile.BrickModel15);
                 break;
-            case BlockType.TowelRail:
-                S(.5f, .58f, .1f, .54f, .14f, .05f, Tile.Steel);
+            case BlockType.Sleutelrek:
+                S(.5f, .58f, .1f, .54f, .14f, .05f, Tile.BrickModel31);
                 S(.36f, .46f, .13f, .05f, .14f, .04f, Tile.Gold);
                 S(.64f, .46f, .13f, .05f, .14f, .04f, Tile.Gold);
                 break;
-            case BlockType.Mailbox:
+            case BlockType.Postvakje:
                 S(.5f, .44f, .14f, .56f, .3f, .14f, Tile.Planks);
-                S(.5f, .58f, .2f, .3f, .1f, .04f, Tile.White);
+                S(.5f, .58f, .2f, .3f, .1f, .04f, Tile.BrickModel15);
                 break;
-            case BlockType.RubberDuck:
-                S(.5f, .14f, .5f, .34f, .24f, .42f, Tile.Yellow);
-                S(.5f, .32f, .36f, .2f, .18f, .18f, Tile.Yellow);
-                S(.5f, .3f, .24f, .10f, .06f, .08f, Tile.Orange);
+            case BlockType.Badeend:
+                S(.5f, .14f, .5f, .34f, .24f, .42f, Tile.BrickModel14);
+                S(.5f, .32f, .36f, .2f, .18f, .18f, Tile.BrickModel14);
+                S(.5f, .3f, .24f, .10f, .06f, .08f, Tile.BrickModel20);
                 break;
-            case BlockType.Basket:
-                S(.5f, .22f, .5f, .6f, .44f, .5f, Tile.Straw);
-                S(.5f, .46f, .5f, .5f, .1f, .4f, Tile.White);
+            case BlockType.Wasmand:
+                S(.5f, .22f, .5f, .6f, .44f, .5f, Tile.HayTop);
+                S(.5f, .46f, .5f, .5f, .1f, .4f, Tile.BrickModel15);
                 break;
-            case BlockType.CookieJar:
-                S(.5f, .28f, .5f, .56f, .52f, .44f, Tile.Tan);
-                S(.5f, .58f, .5f, .24f, .14f, .24f, Tile.Metal);
+            case BlockType.Koffiehoek:
+                S(.5f, .28f, .5f, .56f, .52f, .44f, Tile.BrickModel18);
+                S(.5f, .58f, .5f, .24f, .14f, .24f, Tile.BrickModel30);
                 break;
-            case BlockType.Present:
-                S(.5f, .26f, .5f, .84f, .44f, .84f, Tile.PaintedWood);
-                S(.5f, .52f, .5f, .88f, .1f, .88f, Tile.PaintedTrim);
+            case BlockType.Verrassingssteen:
+                S(.5f, .26f, .5f, .84f, .44f, .84f, Tile.BrickModel35);
+                S(.5f, .52f, .5f, .88f, .1f, .88f, Tile.WoolWhite);
                 S(.5f, .44f, .06f, .2f, .14f, .06f, Tile.Gold);
                 break;
-            case BlockType.Throne:
+            case BlockType.Troon:
                 S(.5f, .3f, .5f, .68f, .14f, .68f, Tile.Gold);
-                S(.5f, .38f, .5f, .54f, .06f, .54f, Tile.Blue);
+                S(.5f, .38f, .5f, .54f, .06f, .54f, Tile.BrickModel01);
                 S(.5f, .66f, .14f, .68f, .86f, .12f, Tile.Gold);
                 S(.5f, .98f, .14f, .3f, .12f, .14f, Tile.Star);
                 S(.16f, .12f, .18f, .1f, .24f, .1f, Tile.Gold);
@@ -1194,27 +1194,27 @@ public static class ChunkMesher
                 S(.16f, .12f, .82f, .1f, .24f, .1f, Tile.Gold);
                 S(.84f, .12f, .82f, .1f, .24f, .1f, Tile.Gold);
                 break;
-            case BlockType.Bed:
-                S(.5f, .24f, .52f, .96f, .34f, .94f, Tile.Pink);
-                S(.5f, .46f, .52f, .82f, .18f, .7f, Tile.White);
-                S(.5f, .67f, .08f, .96f, .66f, .12f, Tile.LightPlanks);
-                S(.1f, .12f, .12f, .1f, .24f, .1f, Tile.LightPlanks);
-                S(.9f, .12f, .12f, .1f, .24f, .1f, Tile.LightPlanks);
+            case BlockType.BedHoofd:
+                S(.5f, .24f, .52f, .96f, .34f, .94f, Tile.BrickModel13);
+                S(.5f, .46f, .52f, .82f, .18f, .7f, Tile.BrickModel15);
+                S(.5f, .67f, .08f, .96f, .66f, .12f, Tile.Planks);
+                S(.1f, .12f, .12f, .1f, .24f, .1f, Tile.Planks);
+                S(.9f, .12f, .12f, .1f, .24f, .1f, Tile.Planks);
                 break;
-            case BlockType.BedFoot:
-                S(.5f, .24f, .5f, .96f, .34f, .98f, Tile.Pink);
-                S(.5f, .43f, .48f, .92f, .1f, .88f, Tile.Quilt);
-                S(.1f, .12f, .88f, .1f, .24f, .1f, Tile.LightPlanks);
-                S(.9f, .12f, .88f, .1f, .24f, .1f, Tile.LightPlanks);
+            case BlockType.BedVoet:
+                S(.5f, .24f, .5f, .96f, .34f, .98f, Tile.BrickModel13);
+                S(.5f, .43f, .48f, .92f, .1f, .88f, Tile.WoolPink);
+                S(.1f, .12f, .88f, .1f, .24f, .1f, Tile.Planks);
+                S(.9f, .12f, .88f, .1f, .24f, .1f, Tile.Planks);
                 break;
-            case BlockType.Sofa:
-                S(.5f, .2f, .52f, .92f, .4f, .78f, Tile.LightPlanks);
-                S(.5f, .49f, .55f, .78f, .22f, .68f, Tile.DarkGreen);
-                S(.5f, .76f, .2f, .92f, .48f, .16f, Tile.DarkGreen);
-                S(.09f, .6f, .53f, .16f, .52f, .76f, Tile.DarkGreen);
-                S(.91f, .6f, .53f, .16f, .52f, .76f, Tile.DarkGreen);
-                S(.32f, .57f, .58f, .28f, .18f, .5f, Tile.Pink);
-                S(.68f, .57f, .58f, .28f, .18f, .5f, Tile.Red);
+            case BlockType.Bank:
+                S(.5f, .2f, .52f, .92f, .4f, .78f, Tile.Planks);
+                S(.5f, .49f, .55f, .78f, .22f, .68f, Tile.BrickModel53);
+                S(.5f, .76f, .2f, .92f, .48f, .16f, Tile.BrickModel53);
+                S(.09f, .6f, .53f, .16f, .52f, .76f, Tile.BrickModel53);
+                S(.91f, .6f, .53f, .16f, .52f, .76f, Tile.BrickModel53);
+                S(.32f, .57f, .58f, .28f, .18f, .5f, Tile.BrickModel13);
+                S(.68f, .57f, .58f, .28f, .18f, .5f, Tile.BrickModel04);
                 break;
             default:
                 // Blocks without a box model fall back to crossed planes at full light factor.
@@ -1235,13 +1235,13 @@ public static class ChunkMesher
     // Stem, centre, four petals and a leaf.
     static void EmitFlower(EmitFn S, Tile petalTile, Tile centerTile)
     {
-        S(.5f, .3f, .5f, .08f, .5f, .08f, Tile.Green);
+        S(.5f, .3f, .5f, .08f, .5f, .08f, Tile.BrickModel02);
         S(.5f, .65f, .5f, .12f, .1f, .12f, centerTile);
         S(.3f, .65f, .5f, .12f, .1f, .12f, petalTile);
         S(.7f, .65f, .5f, .12f, .1f, .12f, petalTile);
         S(.5f, .65f, .3f, .12f, .1f, .12f, petalTile);
         S(.5f, .65f, .7f, .12f, .1f, .12f, petalTile);
-        S(.3f, .40f, .5f, .10f, .04f, .12f, Tile.Green);
+        S(.3f, .40f, .5f, .10f, .04f, .12f, Tile.BrickModel02);
     }
 
     // Small four-legged animal.
@@ -1254,8 +1254,8 @@ public static class ChunkMesher
         S(.5f, .26f, .5f, .28f, .22f, .36f, body);
         S(.5f, .4f, .62f, .22f, .2f, .18f, body);
         S(.5f, .3f, .3f, .08f, .08f, .1f, body);
-        S(.42f, .42f, .72f, .04f, .04f, .02f, Tile.Black);
-        S(.58f, .42f, .72f, .04f, .04f, .02f, Tile.Black);
+        S(.42f, .42f, .72f, .04f, .04f, .02f, Tile.BrickModel00);
+        S(.58f, .42f, .72f, .04f, .04f, .02f, Tile.BrickModel00);
         S(.5f, .36f, .72f, .04f, .04f, .02f, accent);
         if (hasEars)
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using ValteTor.Core;
-using ValteTor.Core.World;
+using static ValteTor.Core.World;
 
 namespace ValteTor.Render;
 
@@ -92,7 +92,7 @@ public class DistantTerrainMesh {
         else if (h <= 35) { tile = Tile.Sand; y = h + 0.5f; water = false; }
         else if (h >= 67) { tile = Tile.Stone; y = h + 0.5f; water = false; }
         else if (h >= 62) { tile = Tile.Gravel; y = h + 0.5f; water = false; }
-        else { tile = Tile.Grass; y = h + 0.5f; water = false; }
+        else { tile = Tile.GrassTop; y = h + 0.5f; water = false; }
     }
 
     public static Tile RepresentativeCellTile(int h00, int h10, int h01, int h11) {
@@ -125,9 +125,9 @@ public class DistantTerrainMesh {
         var verts = new List<Vertex>(40_000);
         var idx = new List<uint>(240_000);
         // Landmark, tree and scatter proxies come only when the viewer is on Earth. Edit proxies
-        // need only a non-Horizon edition.
+        // need only a non-Parts edition.
         var spawnLand = gen.GetSpaceBodyAt((int)centerX, (int)centerZ) == SpaceBody.Earth;
-        var nhNear = gen.Edition != WorldEdition.Horizon;
+        var nhNear = gen.Edition != WorldEdition.Parts;
 
         float prevR = 0f; MaterialTransitionCellCount = 0;
         // Rings wholly inside 0.8 times nearSkip are skipped. The first drawn ring starts at that
@@ -233,7 +233,7 @@ public class DistantTerrainMesh {
                 var h = gen.GroundAt(wx, wz);
                 // Apply frozen world edits so the distant ring matches what the player sees up close.
                 if (snap is not null) {
-                    var snapH = snap.Top(wx, wz, ref topBlock);
+                    var snapH = snap.Top(wx, wz, out topBlock);
                     // An edit replaces the generated height only when it is at most 8 blocks
                     // lower. Raised edits always win, and Top returning a negative value leaves
                     // the generated height.
@@ -255,9 +255,9 @@ public class DistantTerrainMesh {
                 var wh = grid[zi * ng + xi];
                 Classify(wh, out var tile, out var y, out var water);
                 // Shared source calibration for far Parts terrain.
-                var farParts = !water && gen.Edition == WorldEdition.Horizon
+                var farParts = !water && gen.Edition == WorldEdition.Parts
                     && gen.PartsLayoutVersion >= 9
-                    && (tile == Tile.Grass || tile == Tile.Gravel || tile == Tile.Stone);
+                    && (tile == Tile.GrassTop || tile == Tile.Gravel || tile == Tile.Stone);
                 if (farParts)
                     tile = BlockRegistry.Get(BrickPartsTerrainSource.FarBlock(wx, wz, wh - 1)).Top;
                 // Any non-Earth column overrides the Earth bands and the parts calibration:
@@ -276,7 +276,7 @@ public class DistantTerrainMesh {
                 var shade = water ? 0.85f : System.Math.Clamp(0.92f + relief, 0.55f, 1.05f);
                 // The near mesh multiplies grass by forest density; mirror it on the
                 // finer rings (step < 96), raised gradually beyond 200 blocks.
-                if (gen.Edition != WorldEdition.Horizon && tile == Tile.Grass && step < 96) {
+                if (gen.Edition != WorldEdition.Parts && tile == Tile.GrassTop && step < 96) {
                     var density = gen.ForestDensityAt(wx, wz);
                     shade *= System.Math.Clamp(1.10f - 0.62f * density, 0.40f, 1.10f);
                     // Position hash reduced to 10 bits and scaled to 0..1, so the forest lift

@@ -5,17 +5,17 @@ namespace ValteTor.Render;
 
 /// Procedural mesh for a fruit cake: a round plate, the remaining portions as icing and sponge layers
 /// with cut walls, and a cherry with stem and leaf on every portion.
-internal static class FruitCakeMesh
+public static class FruitCakeMesh
 {
     private static readonly Vector3 SunDirection = Vector3.Normalize(new(-0.4f, 1.0f, -0.25f));
     private static readonly (float height, Tile tile)[] Layers =
     {
-        (0.16f, Tile.Sponge), (0.195f, Tile.CreamIcing), (0.22f, Tile.Strawberry),
-        (0.32f, Tile.Sponge), (0.355f, Tile.CreamIcing), (0.38f, Tile.Strawberry),
-        (0.43f, Tile.CreamIcing),
+        (0.16f, Tile.CakeSide), (0.195f, Tile.CakeTop), (0.22f, Tile.AardbeiSide),
+        (0.32f, Tile.CakeSide), (0.355f, Tile.CakeTop), (0.38f, Tile.AardbeiSide),
+        (0.43f, Tile.CakeTop),
     };
 
-    internal static void Emit(MeshData mesh, TextureAtlas atlas, BlockType cake, Vector3 origin,
+    public static void Emit(MeshData mesh, TextureAtlas atlas, BlockType cake, Vector3 origin,
         float worldLight, float localLight)
     {
         const float IcingTop = 0.43f, PlateRadius = 0.48f;
@@ -66,10 +66,10 @@ internal static class FruitCakeMesh
         {
             float a0 = stage * step, a1 = (stage + 1) * step;
             var edgeOutward = new Vector3(MathF.Cos((a0 + a1) * .5f), 0f, MathF.Sin((a0 + a1) * .5f));
-            Triangle(Center(.042f), Point(a0, PlateRadius, .042f), Point(a1, PlateRadius, .042f), Tile.Icing, Vector3.UnitY);
-            Triangle(Center(.01f), Point(a0, PlateRadius, .01f), Point(a1, PlateRadius, .01f), Tile.Icing, -Vector3.UnitY);
+            Triangle(Center(.042f), Point(a0, PlateRadius, .042f), Point(a1, PlateRadius, .042f), Tile.CakeTop, Vector3.UnitY);
+            Triangle(Center(.01f), Point(a0, PlateRadius, .01f), Point(a1, PlateRadius, .01f), Tile.CakeTop, -Vector3.UnitY);
             Quad(Point(a0, PlateRadius, .01f), Point(a0, PlateRadius, .042f), Point(a1, PlateRadius, .042f),
-                 Point(a1, PlateRadius, .01f), Tile.Plate, edgeOutward);
+                 Point(a1, PlateRadius, .01f), Tile.Marble, edgeOutward);
         }
         // Only the remaining portions get sponge and icing, covering the angles from 0 to portions
         // × 60 degrees.
@@ -85,8 +85,8 @@ internal static class FruitCakeMesh
                 Quad(Point(a0, IcingTop, top), Point(a0, IcingTop, height), Point(a1, IcingTop, height), Point(a1, IcingTop, top), tile, sideOutward);
                 top = height;
             }
-            Triangle(Center(IcingTop), Point(a0, IcingTop, IcingTop), Point(a1, IcingTop, IcingTop), Tile.CreamIcing, Vector3.UnitY);
-            Triangle(Center(.05f), Point(a0, IcingTop, .05f), Point(a1, IcingTop, .05f), Tile.Sponge, -Vector3.UnitY);
+            Triangle(Center(IcingTop), Point(a0, IcingTop, IcingTop), Point(a1, IcingTop, IcingTop), Tile.CakeTop, Vector3.UnitY);
+            Triangle(Center(.05f), Point(a0, IcingTop, .05f), Point(a1, IcingTop, .05f), Tile.CakeSide, -Vector3.UnitY);
         }
         // Cut walls are only needed when a gap exists. Wall 0 closes the face at angle 0, and wall
         // 1 closes the face at the far end of the last portion.
@@ -120,8 +120,8 @@ internal static class FruitCakeMesh
                 var q0 = cherry + new Vector3(MathF.Cos(a0) * .042f, .04f, MathF.Sin(a0) * .042f);
                 var q1 = cherry + new Vector3(MathF.Cos(a1) * .042f, .04f, MathF.Sin(a1) * .042f);
                 var outward = new Vector3(MathF.Cos((a0 + a1) * .5f), .4f, MathF.Sin((a0 + a1) * .5f));
-                Quad(p0, q0, q1, p1, Tile.CreamIcing, outward);
-                Triangle(q0, cherry + new Vector3(0f, .06f, 0f), q1, Tile.CreamIcing, Vector3.UnitY);
+                Quad(p0, q0, q1, p1, Tile.CakeTop, outward);
+                Triangle(q0, cherry + new Vector3(0f, .06f, 0f), q1, Tile.CakeTop, Vector3.UnitY);
             }
             var stem = cherry + new Vector3(0f, .081f, 0f);
             for (int side = 0; side < 4; side++)
@@ -132,8 +132,8 @@ internal static class FruitCakeMesh
                 var bend = new Vector3(MathF.Cos((a0 + a1) * .5f), .4f, MathF.Sin((a0 + a1) * .5f));
                 // The apex is at absolute height 0.55, not at a fixed offset above the stem, so
                 // the stem length follows the cherry's height.
-                Triangle(s0, stem + new Vector3(0f, .55f - stem.Y, 0f), s1, Tile.Strawberry, bend);
-                Triangle(s0, stem - new Vector3(0f, .026f, 0f), s1, Tile.Strawberry, bend * new Vector3(1f, -1f, 1f));
+                Triangle(s0, stem + new Vector3(0f, .55f - stem.Y, 0f), s1, Tile.AardbeiSide, bend);
+                Triangle(s0, stem - new Vector3(0f, .026f, 0f), s1, Tile.AardbeiSide, bend * new Vector3(1f, -1f, 1f));
             }
             var leaf = cherry + new Vector3(.032f, .103f, 0f);
             var tip = leaf + new Vector3(.036f, .007f, 0f);
@@ -141,12 +141,12 @@ internal static class FruitCakeMesh
             var inner = leaf + new Vector3(0f, 0f, .019f);
             var outer = leaf - new Vector3(0f, 0f, .019f);
             var centerVein = leaf + new Vector3(0f, .008f, 0f);
-            Triangle(notch, inner, centerVein, Tile.Leaf, Vector3.UnitY);
-            Triangle(inner, tip, centerVein, Tile.Leaf, Vector3.UnitY);
-            Triangle(tip, outer, centerVein, Tile.Leaf, Vector3.UnitY);
-            Triangle(outer, notch, centerVein, Tile.Leaf, Vector3.UnitY);
-            Triangle(notch, tip, inner, Tile.Leaf, -Vector3.UnitY);
-            Triangle(notch, outer, tip, Tile.Leaf, -Vector3.UnitY);
+            Triangle(notch, inner, centerVein, Tile.Leaves, Vector3.UnitY);
+            Triangle(inner, tip, centerVein, Tile.Leaves, Vector3.UnitY);
+            Triangle(tip, outer, centerVein, Tile.Leaves, Vector3.UnitY);
+            Triangle(outer, notch, centerVein, Tile.Leaves, Vector3.UnitY);
+            Triangle(notch, tip, inner, Tile.Leaves, -Vector3.UnitY);
+            Triangle(notch, outer, tip, Tile.Leaves, -Vector3.UnitY);
             // The thin strip along each internal portion boundary marks the cut lines on the
             // icing. It is skipped for portion 0, whose edge is the cut wall or the seam at angle
             // 0.
@@ -158,7 +158,7 @@ internal static class FruitCakeMesh
                 // surface.
                 var bottom = Point(angle, .075f, IcingTop + .0008f);
                 var top = Point(angle, .395f, IcingTop + .0008f);
-                Quad(bottom - across, top - across, top + across, bottom + across, Tile.Sponge, Vector3.UnitY);
+                Quad(bottom - across, top - across, top + across, bottom + across, Tile.CakeSide, Vector3.UnitY);
             }
         }
     }

@@ -19,7 +19,7 @@ public static class ItemPreviewMesh
         var vertices = new List<Vertex>();
         var writer = new SceneGeometryWriter(atlas, vertices, null, null);
         void Strip(float x, float z, float sx, float sz) =>
-            writer.Box(new(x, .321f, z), new(sx, .018f, sz), Tile.Sandstone, 1f, 0f);
+            writer.Box(new(x, .321f, z), new(sx, .018f, sz), Tile.Zandsteen, 1f, 0f);
 
         if (IsBuildPlan(selected))
         {

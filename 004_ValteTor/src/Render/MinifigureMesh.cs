@@ -228,7 +228,7 @@ public static class MinifigureMesh
     public static MeshData Hand(TextureAtlas atlas)
     {
         // This edition uses the imported claw model as-is, without the drawn arm stub.
-        if (atlas.Edition == WorldEdition.Castaway)
+        if (atlas.Edition == WorldEdition.Parts)
         {
             return Imported(atlas, MinifigurePart.Claw, Tile.Sand);
         }
@@ -260,9 +260,9 @@ public static class MinifigureMesh
 
     public static Tile FriendsColour(Tile tile) => tile switch
     {
-        Tile.BlueBright => Tile.Blue,
-        Tile.Orange => Tile.SunYellow,
-        Tile.OrangeRed => Tile.BrickRed,
+        Tile.BrickModel48 => Tile.BrickModel01,
+        Tile.BrickModel20 => Tile.BrickModel50,
+        Tile.BrickModel64 => Tile.BrickModel62,
         _ => tile
     };
 
@@ -273,7 +273,7 @@ public static class MinifigureMesh
             MinifigurePart.FriendsHead or MinifigurePart.FriendsLeftArm or MinifigurePart.FriendsRightArm => Simulation.PlayerSkinOptions,
             MinifigurePart.FriendsTorso => Simulation.PlayerColorOptions,
             MinifigurePart.FriendsHair => Simulation.PlayerHairOptions.Where(t => t.HasValue).Select(t => t!.Value).ToArray(),
-            _ => new[] { Tile.Brown }
+            _ => new[] { Tile.BrickModel06 }
         })
         .Select(FriendsColour).Select(CanonicalTile).Distinct();
 

@@ -150,7 +150,7 @@ public static class PlanetaryMeshBuilder
                         BlockDef def = BlockRegistry.Get(type);
                         // Empty, cross-shaped and cake cells get key 0 so the mesher skips them;
                         // cross plants and cakes are emitted in the earlier pass.
-                        if (def.Render == RenderKind.None || def.Render == RenderKind.Cross ||
+                        if (def.Render == RenderKind.Air || def.Render == RenderKind.Cross ||
                             CakeEating.IsCake(type)) { mask[b * ChunkSize + a] = 0; continue; }
                         BlockType other = cells[At(x + 1 + outward.dx, y + 1 + outward.dy,
                                                    z + 1 + outward.dz)];
@@ -161,7 +161,7 @@ public static class PlanetaryMeshBuilder
                         // cells, are culled so no inner surfaces show.
                         bool exposed = !BlockRegistry.IsOpaqueCube(other) &&
                             !(blend && other == type) &&
-                            !(type == BlockType.OakLeaves && other == BlockType.OakLeaves);
+                            !(type == BlockType.Leaves && other == BlockType.Leaves);
                         if (!exposed) { mask[b * ChunkSize + a] = 0; continue; }
                         // Top, bottom and side tiles are chosen from how closely the face normal
                         // matches the planet's radial direction at the cell centre, not from world

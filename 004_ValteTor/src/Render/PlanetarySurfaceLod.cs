@@ -105,6 +105,22 @@ public static partial class PlanetarySurfaceLod
         return known;
     }
 
+    /// <summary>
+    /// The build as steps: the body's sample cache is first dropped if the surface changed or it
+    /// grew past its cap (larger for fine builds), then the quadtree is refined and emitted. Ultra
+    /// own-city budgets refine coasts further. Runs lazily, so each step happens under the caller's
+    /// sample lock.
+    /// </summary>
+    private static IEnumerable<MeshData?> BuildSteps(PlanetaryUniverse universe, SpaceBody id,
+        PlanetVector viewerLocal, TextureAtlas atlas, int maxLeafPatches, double fineness,
+        PlanetarySurfaceView? view, SurfaceSamples known)
+    {
+        known.Fresh(universe.SurfaceRevision, fineness > 1 ? MaximumFineSurfaceSamples : MaximumSurfaceSamples);
+        bool ultra = maxLeafPatches >= MaximumUltraOwnCityLeafPatches;
+        foreach (MeshData? step in BuildKnowing(universe, id, viewerLocal, atlas, maxLeafPatches, fineness, known, view, ultra))
+            yield return step;
+    }
+
     /// <summary>Refines the quadtree by priority, probes water, then emits
     /// every leaf, yielding null between bounded batches and the finished
     /// mesh last.</summary>
@@ -117,7 +133,7 @@ public static partial class PlanetarySurfaceLod
         var corners = known.Corners;
         // Shoreline refinement applies only to Valkara with an imported grid, and only when a view
         // asks for it, either by its own flag or in ultra mode.
-        ShorelineSamples? shoreline = view != null && (ultra || view.RefineShores) && id == SpaceBody.Valkara &&
+        ShorelineSamples? shoreline = view != null && (ultra || view.RefineShores) && id == SpaceBody.Earth &&
             universe.ImportedSurfaceGridOffset != null ? Shoreline(universe) : null;
         // PriorityQueue dequeues the smallest priority first, so importance is stored negated and
         // the most important leaf comes out first.
@@ -259,7 +275,7 @@ public static partial class PlanetarySurfaceLod
             // Near the top of face 0 on Valkara, corners snap to the own grid's voxel tops, so the
             // far mesh lines up with the loaded terrain. Elsewhere they sit 1.75 below the sampled
             // radius.
-            if (id == SpaceBody.Valkara && face == 0 && universe.ImportedSurfaceGridOffset is Vector2 offset &&
+            if (id == SpaceBody.Earth && face == 0 && universe.ImportedSurfaceGridOffset is Vector2 offset &&
                 corner.Direction.Y > 0.999)
             {
                 var cell = GridPoint(corner.Direction, offset);
@@ -372,7 +388,7 @@ public static partial class PlanetarySurfaceLod
             GroundLeaf? ground = Ground(universe, id, face, x, y, depth);
             // Own cells are depth-20 leaves on face 0 with imported ground. They are drawn as a
             // flat voxel top at the centre's height.
-            bool ownCell = id == SpaceBody.Valkara && ground != null && depth == MaximumDepth && face == 0;
+            bool ownCell = id == SpaceBody.Earth && ground != null && depth == MaximumDepth && face == 0;
             Vector2 ownOffset = universe.ImportedSurfaceGridOffset ?? Vector2.Zero;
             double ownHeight = 0;
 
@@ -435,7 +451,7 @@ public static partial class PlanetarySurfaceLod
             Vector3 originalA = a, originalB = b, originalC = c, originalD = d;
             bool flatOwnWater = false;
             // A uniform water leaf on the own grid lies flat at its water level.
-            if (face == 0 && id == SpaceBody.Valkara && universe.ImportedSurfaceGridOffset != null &&
+            if (face == 0 && id == SpaceBody.Earth && universe.ImportedSurfaceGridOffset != null &&
                 ground != null && ground.Cells == null && ground.Common == Water &&
                 OwnWaterLevel(da) is double level && OwnWaterLevel(db) == level && OwnWaterLevel(dc) == level &&
                 OwnWaterLevel(dd) == level && OwnWaterLevel(centre) == level)
@@ -726,7 +742,7 @@ public static partial class PlanetarySurfaceLod
     }
 
     private static bool HasOwnSurfaceGrid(PlanetaryUniverse universe, SpaceBody id, int face,
-        PlanetVector direction) => id == SpaceBody.Valkara && face == 0 && direction.Y > 0.999 &&
+        PlanetVector direction) => id == SpaceBody.Earth && face == 0 && direction.Y > 0.999 &&
         universe.ImportedSurfaceGridOffset != null;
 
     private static Vector3 SurfaceSampleDirection(PlanetaryUniverse universe, SpaceBody id, int face, PlanetVector direction)
@@ -997,7 +1013,7 @@ public static partial class PlanetarySurfaceLod
     {
         var probe = new WaterProbeContext { id = id, universe = universe, level = universe.ImportedSurfaceWaterLevel };
         // Water exists only on Valkara with an imported water level.
-        if (probe.level == null || probe.id != SpaceBody.Valkara) yield break;
+        if (probe.level == null || probe.id != SpaceBody.Earth) yield break;
         probe.cache = WaterCaches.GetValue(probe.universe, _ => new WaterCache());
         long revision = probe.universe.ImportedSurfaceWaterRevision?.Invoke() ?? probe.universe.SurfaceRevision;
         if (probe.cache.Revision != revision || probe.cache.Source != probe.level ||
@@ -1307,6 +1323,10 @@ public static partial class PlanetarySurfaceLod
             return LevelOf(water, s, t, k) == level;
         }
 
+        // Skirt and EmitCoastRise capture this and are called only after it is set.
+        var drySide = ground != null ? dryTile : BlockRegistry.Get(waterFloor).Side;
+        var bankSide = ground != null ? Water : BlockRegistry.Get(BlockType.Dirt).Side;
+
         void EmitCoastRise(int i, int j, int di, int dj)
         {
             for (int s = 0; s < k; s++)
@@ -1351,9 +1371,6 @@ public static partial class PlanetarySurfaceLod
         }
         Greedy();
 
-        // Skirt and EmitCoastRise capture this and are called only after it is set.
-        var drySide = ground != null ? dryTile : BlockRegistry.Get(waterFloor).Side;
-        var bankSide = ground != null ? Water : BlockRegistry.Get(BlockType.Dirt).Side;
 
         void Skirt(int i, int j, int di, int dj, int edge, (Vector3 A, Vector3 B) join, ReadOnlySpan<Vector3> actualEdge)
         {

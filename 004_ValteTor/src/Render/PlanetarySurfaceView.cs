@@ -35,5 +35,47 @@ namespace ValteTor.Render
         /// Negative ranges clamp to zero; NaN or infinity fall back to 256.
         /// </summary>
         private readonly double heightRange = double.IsFinite(terrainHeightRange) ? Math.Max(0.0, terrainHeightRange) : 256.0;
+
+        /// <summary>
+        /// Identity of this view for mesh caching: the eye on a 32-unit grid, the forward in steps
+        /// of 1/16, the two refinement switches, and the viewport height with the field of view in
+        /// tenths of a degree. Views with equal keys refine the surface alike.
+        /// </summary>
+        public (long, long, long, int, int, int, int, (int, int)) Key =>
+            ((long)Math.Floor(Eye.X / 32.0), (long)Math.Floor(Eye.Y / 32.0), (long)Math.Floor(Eye.Z / 32.0),
+                (int)Math.Round(Forward.X * 16.0), (int)Math.Round(Forward.Y * 16.0), (int)Math.Round(Forward.Z * 16.0),
+                (ProtectOverestimatedSurface ? 1 : 0) | (RefineShores ? 2 : 0),
+                (Settings.ViewportHeight, (int)Math.Round(Settings.VerticalFovDegrees * 10.0)));
+
+        /// <summary>
+        /// Whether a patch of the given width around a surface point can be on screen: its bounding
+        /// sphere, widened by the terrain height range, must not lie wholly behind the eye or
+        /// outside the side or top planes of the view.
+        /// </summary>
+        public bool Sees(PlanetVector point, double width)
+        {
+            var offset = point - Eye;
+            double radius = width * 0.75 + heightRange;
+            double depth = PlanetVector.Dot(offset, Forward);
+            if (depth < -radius) return false;
+            double across = Math.Abs(PlanetVector.Dot(offset, right));
+            double along = Math.Abs(PlanetVector.Dot(offset, Up));
+            double ahead = Math.Max(depth, 0.0);
+            return across <= ahead * tanX + radius * Math.Sqrt(1.0 + tanX * tanX)
+                && along <= ahead * tanY + radius * Math.Sqrt(1.0 + tanY * tanY);
+        }
+
+        /// <summary>
+        /// How strongly a patch with this much relief asks to be split: its relief in screen pixels
+        /// over the allowed pixel error, so a patch at the error limit scores 1. Relief beyond the
+        /// relief range scores nothing, and points behind the eye count at the width as distance.
+        /// </summary>
+        public double ReliefImportance(double relief, PlanetVector point, double width)
+        {
+            double distance = PlanetVector.Distance(point, Eye);
+            if (distance > Settings.ReliefRangeMetres + width) return 0.0;
+            double pixels = relief * projection / Math.Max(distance, Math.Max(width, 1.0));
+            return pixels / Settings.ReliefErrorPixels;
+        }
     }
 }

@@ -687,6 +687,8 @@ public sealed class RealTownPack
 
 
     public const float ControlStickTilt = 0.35f;
+    /// <summary>Floats per projected land quad: two half axes, a lift, a centre, tile, light and local light.</summary>
+    public const int ShellQuadStride = 15;
     public const uint Inherit = 16u;
     /// <summary>How much of a figure's leg swing a doll's leg keeps.</summary>
     public const float DollLegSwing = 0.45f;
@@ -884,22 +886,22 @@ public sealed class RealTownPack
             float distance, float speed, FigureWalkingRig rig)
     {
         float swing = MathF.Sin(seconds * 2.6f), twitch = MathF.Sin(seconds * 7);
-        if (action is TownStoryAction.Walk or TownStoryAction.Jog or TownStoryAction.Fall)
+        if (action is TownStoryAction.Walk or TownStoryAction.Enter or TownStoryAction.Board)
             return FigurePose(figure, false, seconds, false, true, 0, doll, distance, speed, rig);
         return action switch
         {
-            TownStoryAction.Turn => (0, 0, .15f * swing, 0, 0),
-            TownStoryAction.ControlLever => (0, .3f + ControlStickTilt * swing, .3f + ControlStickTilt * swing, 0, 0),
-            TownStoryAction.Point => (0, .2f, .9f + .08f * swing, 0, 0),
-            TownStoryAction.Raise => (0, .8f, .8f, 0, 0),
-            TownStoryAction.Shade => (.15f * MathF.Sin(seconds * 2), .12f, .22f * MathF.Sin(seconds * 15), 0, 0),
+            TownStoryAction.Inspect => (0, 0, .15f * swing, 0, 0),
+            TownStoryAction.Ride => (0, .3f + ControlStickTilt * swing, .3f + ControlStickTilt * swing, 0, 0),
+            TownStoryAction.Talk => (0, .2f, .9f + .08f * swing, 0, 0),
+            TownStoryAction.Dance => (0, .8f, .8f, 0, 0),
+            TownStoryAction.Sweep => (.15f * MathF.Sin(seconds * 2), .12f, .22f * MathF.Sin(seconds * 15), 0, 0),
             TownStoryAction.Wave => (0, 0, 2.55f + .25f * twitch, 0, 0),
-            TownStoryAction.Umbrella or TownStoryAction.Fish => (0, .3f, 1.1f + .2f * swing, 0, 0),
+            TownStoryAction.Water or TownStoryAction.Fish => (0, .3f, 1.1f + .2f * swing, 0, 0),
             TownStoryAction.Wash => (.1f, .1f, .8f + .12f * swing, 0, 0),
-            TownStoryAction.Phone => (0, 1.4f, 1.4f, 0, 0),
-            TownStoryAction.Load => (0, .1f, .8f + .15f * swing, 0, 0),
-            TownStoryAction.Mend => (.25f * swing, 1.5f + twitch, 1.5f - twitch, .18f * twitch, -.18f * twitch),
-            TownStoryAction.Look => (0, .25f, .25f, 1.35f, 1.35f),
+            TownStoryAction.Photograph => (0, 1.4f, 1.4f, 0, 0),
+            TownStoryAction.Carry => (0, .1f, .8f + .15f * swing, 0, 0),
+            TownStoryAction.Repair => (.25f * swing, 1.5f + twitch, 1.5f - twitch, .18f * twitch, -.18f * twitch),
+            TownStoryAction.Sit => (0, .25f, .25f, 1.35f, 1.35f),
             TownStoryAction.Rest => (0, rig.RestLeftArm, rig.RestRightArm, 0, 0),
             _ => (0, 0, 0, 0, 0)
         };

@@ -19,13 +19,13 @@ public readonly record struct SceneAtmosphere(
     /// modulates on it sees the same value.</summary>
     public float Overcast { get; init; }
 
-    /// <summary>0..1 rain/snow strength. Only the HD edition has weather; while it rains
+    /// <summary>0..1 rain/snow strength. Only the Parts edition has weather; while it rains
     /// or snows this is the weather strength, otherwise (and in every other edition) 0.</summary>
     public static float Wetness(Simulation sim)
     {
-        // Every edition other than HD yields 0, which leaves the fog multiplier at exactly 1 and
+        // Every edition other than Parts yields 0, which leaves the fog multiplier at exactly 1 and
         // Overcast at 0.
-        if (sim.Edition != Core.WorldEdition.Hd2026) return 0f;
+        if (sim.Edition != Core.WorldEdition.Parts) return 0f;
         var w = sim.Weather.State;
         if (w != Core.Weather.Kind.Rain && w != Core.Weather.Kind.Snow) return 0f;
         return Math.Clamp(sim.Weather.Strength, 0f, 1f);
@@ -60,7 +60,7 @@ public readonly record struct SceneAtmosphere(
             case SpaceBody.Moon: return 0.00015f;
             // On the sun only the 0.001 floor applies. A far plane of 200 gives 0.00425, which is
             // kept as it is.
-            case SpaceBody.Sun: return MathF.Max(0.001f, density);
+            case SpaceBody.Mars: return MathF.Max(0.001f, density);
         }
 
         // Rain/snow: thicker fog, up to 1.9x at full wetness.
@@ -91,7 +91,7 @@ public readonly record struct SceneAtmosphere(
                 return new SceneAtmosphere(
                     new Vector3(0.008f, 0.010f, 0.025f), new Vector3(0.025f, 0.027f, 0.045f),
                     0.92f, sunDir, sim.Time.MoonDir(), 1f, 1f, 1f, false);
-            case Core.SpaceBody.Sun:
+            case Core.SpaceBody.Mars:
                 // On the sun: a warm amber sky and fog that fade toward near-black as the
                 // camera climbs toward space (the fog at a slower rate).
                 float sunSpace = SpaceFactor(altitudeOverride ?? sim.Camera.Eye.Y);
@@ -106,11 +106,11 @@ public readonly record struct SceneAtmosphere(
         // How close the sun is to the horizon: 1 right at it, 0 once it is well above or below.
         float sunness = 1f - Math.Min(1f, Math.Abs(sunDir.Y) * 3.5f);
 
-        // The HD edition builds its own sky gradient from the sun's height instead of the
+        // The Parts edition builds its own sky gradient from the sun's height instead of the
         // day cycle's sky color, and tints it toward gray-blue in wet weather.
-        if (sim.Edition == WorldEdition.Hd2026)
+        if (sim.Edition == WorldEdition.Parts)
         {
-            // The HD sky is driven by sunDir.Y alone. It reaches the full day blue at 0.45, while
+            // The Parts sky is driven by sunDir.Y alone. It reaches the full day blue at 0.45, while
             // the warm colour sits right at the horizon.
             float hueT = sunDir.Y;
             var day = new Vector3(0.36f, 0.70f, 0.98f);

@@ -9,7 +9,7 @@ public sealed partial class SceneGeometryWriter
     {
         if (BrickEdition)
         {
-            EmitBrickScene(BrickSceneKind.Helicopter, pos, yaw, pitch, roll, Tile.Red, false, 1f, false, -1f);
+            EmitBrickScene(BrickSceneKind.Helicopter, pos, yaw, pitch, roll, Tile.BrickModel04, false, 1f, false, -1f);
             return;
         }
 
@@ -20,13 +20,13 @@ public sealed partial class SceneGeometryWriter
         var attitude = Matrix4x4.CreateRotationZ(roll) * Matrix4x4.CreateRotationX(-pitch);
         float ox = pos.X, oy = pos.Y, oz = pos.Z;
 
-        BlockBox(0f, .3f, .1f, 1.2f, .95f, 1.2f, Tile.Blue);
-        BlockBox(0f, .5f, .1f, .9f, .4f, .9f, Tile.Blue);
+        BlockBox(0f, .3f, .1f, 1.2f, .95f, 1.2f, Tile.BrickModel01);
+        BlockBox(0f, .5f, .1f, .9f, .4f, .9f, Tile.BrickModel01);
         BlockBox(0f, .35f, .55f, .8f, .4f, .1f, Tile.Glass);
         BlockBox(-.55f, .35f, .2f, .06f, .4f, .5f, Tile.Glass);
         BlockBox(.55f, .35f, .2f, .06f, .4f, .5f, Tile.Glass);
-        BlockBox(0f, .35f, -.95f, .18f, .18f, 1.4f, Tile.Blue);
-        BlockBox(0f, .55f, -1.55f, .12f, .4f, .1f, Tile.Red);
+        BlockBox(0f, .35f, -.95f, .18f, .18f, 1.4f, Tile.BrickModel01);
+        BlockBox(0f, .55f, -1.55f, .12f, .4f, .1f, Tile.BrickModel04);
         BlockBox(-.4f, -.25f, .1f, .1f, .08f, 1.1f, Tile.Stone);
         BlockBox(.4f, -.25f, .1f, .1f, .08f, 1.1f, Tile.Stone);
         BlockBox(-.4f, -.1f, .5f, .1f, .3f, .08f, Tile.Stone);
@@ -42,14 +42,14 @@ public sealed partial class SceneGeometryWriter
         // The second blade is a quarter turn ahead and 0.05 higher, so the two blades read as a
         // cross and do not z-fight.
         BlockBox(0f, .95f, 0f, 2.4f, .05f, .1f, Tile.Stone, rotor + MathF.PI * .5f);
-        BlockBox(0f, .92f, 0f, .18f, .12f, .18f, Tile.Black);
+        BlockBox(0f, .92f, 0f, .18f, .12f, .18f, Tile.BrickModel00);
 
         float tailSpin = TimeSeconds * 100f;
         BlockBox(-.15f, .45f, -1.55f, .04f, .5f, .05f, Tile.Stone, tailSpin, true);
         BlockBox(-.15f, .45f, -1.55f, .04f, .5f, .05f, Tile.Stone, tailSpin + MathF.PI * .5f, true);
 
-        BlockBox(0f, .5f, .2f, .12f, .12f, .12f, Tile.Lamp);
-        BlockBox(0f, .58f, .2f, .13f, .04f, .13f, Tile.Yellow);
+        BlockBox(0f, .5f, .2f, .12f, .12f, .12f, Tile.LampAanTile);
+        BlockBox(0f, .58f, .2f, .13f, .04f, .13f, Tile.BrickModel14);
 
         void BlockBox(float cx, float cy, float cz, float sx, float sy, float sz, Tile tile,
             float spin = 0f, bool tail = false)
@@ -89,7 +89,7 @@ public sealed partial class SceneGeometryWriter
     {
         if (BrickEdition)
         {
-            EmitBrickScene(BrickSceneKind.Rocket, pos, yaw, -pitch, 0f, Tile.Red, false, legs, firing, dust);
+            EmitBrickScene(BrickSceneKind.Rocket, pos, yaw, -pitch, 0f, Tile.BrickModel04, false, legs, firing, dust);
             return;
         }
 
@@ -113,30 +113,30 @@ public sealed partial class SceneGeometryWriter
             AddBoxCorners(tile, 1f, 0f);
         }
 
-        Box(0f, 1.2f, 0f, .6f, 1.8f, .6f, Tile.White);
-        Box(0f, .7f, 0f, .65f, .12f, .65f, Tile.Red);
-        Box(0f, 1.7f, 0f, .65f, .12f, .65f, Tile.Red);
-        Box(0f, 2.25f, 0f, .5f, .2f, .5f, Tile.White);
-        Box(0f, 2.45f, 0f, .35f, .2f, .35f, Tile.Red);
-        Box(0f, 2.62f, 0f, .2f, .16f, .2f, Tile.Red);
+        Box(0f, 1.2f, 0f, .6f, 1.8f, .6f, Tile.BrickModel15);
+        Box(0f, .7f, 0f, .65f, .12f, .65f, Tile.BrickModel04);
+        Box(0f, 1.7f, 0f, .65f, .12f, .65f, Tile.BrickModel04);
+        Box(0f, 2.25f, 0f, .5f, .2f, .5f, Tile.BrickModel15);
+        Box(0f, 2.45f, 0f, .35f, .2f, .35f, Tile.BrickModel04);
+        Box(0f, 2.62f, 0f, .2f, .16f, .2f, Tile.BrickModel04);
         Box(0f, 1.3f, .3f, .2f, .2f, .05f, Tile.Glass);
 
         // The legs, the stone foot, the flame and the dust ignore legs and dust outside brick
         // mode, because the legs are always drawn fully extended.
         float legY = .3f;
-        Box(.4f, legY, 0f, .18f, .45f, .1f, Tile.Red);
-        Box(-.4f, legY, 0f, .18f, .45f, .1f, Tile.Red);
-        Box(0f, legY, .4f, .1f, .45f, .18f, Tile.Red);
-        Box(0f, legY, -.4f, .1f, .45f, .18f, Tile.Red);
+        Box(.4f, legY, 0f, .18f, .45f, .1f, Tile.BrickModel04);
+        Box(-.4f, legY, 0f, .18f, .45f, .1f, Tile.BrickModel04);
+        Box(0f, legY, .4f, .1f, .45f, .18f, Tile.BrickModel04);
+        Box(0f, legY, -.4f, .1f, .45f, .18f, Tile.BrickModel04);
         Box(0f, .1f, 0f, .42f, .18f, .42f, Tile.Stone);
 
         // The flame boxes hang below y = 0, shrinking and going Orange → Yellow → Red from top to
         // bottom. Nothing is drawn when the rocket is not firing.
         if (firing)
         {
-            Box(0f, -.1f, 0f, .5f, .3f, .5f, Tile.Orange);
-            Box(0f, -.3f, 0f, .4f, .25f, .4f, Tile.Yellow);
-            Box(0f, -.5f, 0f, .3f, .2f, .3f, Tile.Red);
+            Box(0f, -.1f, 0f, .5f, .3f, .5f, Tile.BrickModel20);
+            Box(0f, -.3f, 0f, .4f, .25f, .4f, Tile.BrickModel14);
+            Box(0f, -.5f, 0f, .3f, .2f, .3f, Tile.BrickModel04);
         }
     }
 
@@ -169,13 +169,13 @@ public sealed partial class SceneGeometryWriter
             AddBoxCorners(tile, 1f, 0f);
         }
 
-        Box(0f, 2.5f, 0f, .8f, .4f, .8f, Tile.Purple);
-        Box(0f, 2.85f, 0f, 1.3f, .5f, 1.3f, Tile.Blue);
-        Box(0f, 3.3f, 0f, 1.7f, .5f, 1.7f, Tile.Green);
-        Box(0f, 3.75f, 0f, 1.7f, .5f, 1.7f, Tile.Yellow);
-        Box(0f, 4.2f, 0f, 1.4f, .4f, 1.4f, Tile.Orange);
-        Box(0f, 4.55f, 0f, .9f, .3f, .9f, Tile.Red);
-        Box(0f, 4.78f, 0f, .4f, .16f, .4f, Tile.Pink);
+        Box(0f, 2.5f, 0f, .8f, .4f, .8f, Tile.BrickModel19);
+        Box(0f, 2.85f, 0f, 1.3f, .5f, 1.3f, Tile.BrickModel01);
+        Box(0f, 3.3f, 0f, 1.7f, .5f, 1.7f, Tile.BrickModel02);
+        Box(0f, 3.75f, 0f, 1.7f, .5f, 1.7f, Tile.BrickModel14);
+        Box(0f, 4.2f, 0f, 1.4f, .4f, 1.4f, Tile.BrickModel20);
+        Box(0f, 4.55f, 0f, .9f, .3f, .9f, Tile.BrickModel04);
+        Box(0f, 4.78f, 0f, .4f, .16f, .4f, Tile.BrickModel13);
 
         Box(-.35f, 1.7f, -.35f, .04f, .8f, .04f, Tile.Stone);
         Box(.35f, 1.7f, -.35f, .04f, .8f, .04f, Tile.Stone);
@@ -187,7 +187,7 @@ public sealed partial class SceneGeometryWriter
         Box(.4f, 1.1f, 0f, .08f, .5f, .9f, Tile.Planks);
         Box(0f, 1.1f, -.4f, .9f, .5f, .08f, Tile.Planks);
         Box(0f, 1.1f, .4f, .9f, .5f, .08f, Tile.Planks);
-        Box(0f, 1.38f, 0f, .96f, .05f, .96f, Tile.Black);
+        Box(0f, 1.38f, 0f, .96f, .05f, .96f, Tile.BrickModel00);
     }
 
     public static Vector3 BoatPilotRenderPosition(Vector3 boatPos, float yaw, int kind)

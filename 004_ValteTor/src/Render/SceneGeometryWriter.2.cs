@@ -19,9 +19,9 @@ public sealed partial class SceneGeometryWriter
                 seated, crouching, authoredRoot, tuck, locomotion, carrying);
             return;
         }
-        if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.Friends)
+        if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.BrickMinifigure)
         {
-            EmitMinifigure3D(pos, yaw, MinifigureMesh.FriendsColour(bodyColor), Tile.Brick, Own(hair), Own(hat), seated, crouching,
+            EmitMinifigure3D(pos, yaw, MinifigureMesh.FriendsColour(bodyColor), Tile.Bricks, Own(hair), Own(hat), seated, crouching,
                 TimeSeconds * 4f, true, emote, -1, null, false, 1f, authoredRoot, extra, MinifigureMesh.FriendsColour(extraTile),
                 Own(cape), null, null, tuck, locomotion, 1.4f, carrying);
             return;
@@ -40,7 +40,7 @@ public sealed partial class SceneGeometryWriter
         bool posed = posture.Crouching || posture.Sitting;
         // Offsetting the phase by position keeps nearby players out of step in their animations.
         float phase = TimeSeconds * 4f + pos.X * 0.7f + pos.Z * 0.3f;
-        bool dancing = !seated && !crouching && (emote == Simulation.Emote.Dance || emote == Simulation.Emote.Hop);
+        bool dancing = !seated && !crouching && emote == Simulation.Emote.Dance;
         // Locomotion joints apply only while upright and not dancing; otherwise every joint value
         // is zero.
         var joints = seated || crouching || dancing
@@ -55,13 +55,13 @@ public sealed partial class SceneGeometryWriter
         switch (emote)
         {
             case Simulation.Emote.Wave: rightArm = 2.65f + MathF.Sin(phase * 2.1f) * 0.35f; break;
-            case Simulation.Emote.Cheer: leftArm = 2.45f; rightArm = -2.45f; break;
-            case Simulation.Emote.Point: rightArm = 2.35f; break;
-            case Simulation.Emote.Salute: rightArm = 2.25f + MathF.Sin(phase * 1.8f) * 0.25f; break;
-            case Simulation.Emote.Chop: rightArm = MathF.Sin(phase * 2.8f) * 1.55f; break;
-            case Simulation.Emote.Hug: leftArm = 1.15f; rightArm = -1.15f; break;
-            case Simulation.Emote.Celebrate: leftArm = 2.5f; rightArm = -2.5f; break;
-            case Simulation.Emote.Clap: leftArm = 0.75f; rightArm = -0.75f; break;
+            case Simulation.Emote.Surprise: leftArm = 2.45f; rightArm = -2.45f; break;
+            case Simulation.Emote.Magic: rightArm = 2.35f; break;
+            case Simulation.Emote.Shrug: rightArm = 2.25f + MathF.Sin(phase * 1.8f) * 0.25f; break;
+            case Simulation.Emote.Sword: rightArm = MathF.Sin(phase * 2.8f) * 1.55f; break;
+            case Simulation.Emote.Heart: leftArm = 1.15f; rightArm = -1.15f; break;
+            case Simulation.Emote.Laugh: leftArm = 2.5f; rightArm = -2.5f; break;
+            case Simulation.Emote.Cry: leftArm = 0.75f; rightArm = -0.75f; break;
         }
         // Carrying overrides any emote arm pose, but seating and posture below override carrying
         // in turn.
@@ -88,13 +88,12 @@ public sealed partial class SceneGeometryWriter
             rightArm += (TuckArm - rightArm) * tuck;
             swing *= 1f - tuck;
             legPitch *= 1f - tuck;
-            joints.LegRoll *= 1f - tuck;
-            joints.ArmRoll *= 1f - tuck;
+            joints = joints with { LegRoll = joints.LegRoll * (1f - tuck), ArmRoll = joints.ArmRoll * (1f - tuck) };
         }
         float bounce = dancing ? MathF.Abs(MathF.Sin(phase * 1.5f)) * 0.2f : 0f;
         float capeSway = posed ? 0f : MathF.Sin(phase * 1.2f) * 0.15f;
         float yawCos = MathF.Cos(yaw), yawSin = MathF.Sin(yaw);
-        Tile pants = Tile.Coal, shoes = Tile.Sand;
+        Tile pants = Tile.Slate, shoes = Tile.Sand;
         var root = new Vector3(pos.X, pos.Y + bounce, pos.Z);
         if (posed)
         {
@@ -163,7 +162,7 @@ public sealed partial class SceneGeometryWriter
                 Part(0f, 1.02f, -0.42f, 0.14f, 0.14f, 0.14f, extraTile, -legPitch * 1.2f, 1f, -0.14f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Antenna:
-                Part(0f, 1.82f, 0f, 0.03f, 0.16f, 0.03f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
+                Part(0f, 1.82f, 0f, 0.03f, 0.16f, 0.03f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
                 Part(0f, 1.94f, 0f, 0.09f, 0.09f, 0.09f, extraTile, 0f, 0f, 0f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Scarf:
@@ -175,11 +174,11 @@ public sealed partial class SceneGeometryWriter
                 Part(0f, 1.4f, -0.15f, 0.12f, 0.05f, 0.05f, extraTile, 0f, 0f, 0f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Balloon:
-                Part(0.16f, 1.9f, 0f, 0.02f, 0.34f, 0.02f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
+                Part(0.16f, 1.9f, 0f, 0.02f, 0.34f, 0.02f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
                 Part(0.16f, 2.18f, 0f, 0.22f, 0.26f, 0.22f, extraTile, 0f, 0f, 0f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Propeller:
-                Part(0f, 1.8f, 0f, 0.05f, 0.14f, 0.05f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
+                Part(0f, 1.8f, 0f, 0.05f, 0.14f, 0.05f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
                 // The two crossed blades spin at three times the animation phase about the post at
                 // height 1.92.
                 Part(0f, 1.92f, 0f, 0.46f, 0.05f, 0.09f, extraTile, phase * 3f, 1.92f, 0f, true, 0f, 0f);
@@ -197,14 +196,14 @@ public sealed partial class SceneGeometryWriter
         Part(-0.2f, 0.82f, 0f, 0.1f, 0.06f, 0.14f, skin, leftArm, 1.35f, 0f, true, -joints.ArmRoll, -0.2f);
         Part(0.2f, 0.82f, 0f, 0.1f, 0.06f, 0.14f, skin, rightArm, 1.35f, 0f, true, joints.ArmRoll, 0.2f);
         // The tool shares the right arm's pitch and pivot, so it moves with the chopping hand.
-        if (emote == Simulation.Emote.Chop)
-            Part(0.2f, 0.48f, 0f, 0.06f, 0.56f, 0.08f, Tile.Iron, rightArm, 1.35f, 0f, true, 0f, 0f);
+        if (emote == Simulation.Emote.Sword)
+            Part(0.2f, 0.48f, 0f, 0.06f, 0.56f, 0.08f, Tile.BrickModel07, rightArm, 1.35f, 0f, true, 0f, 0f);
         Part(0f, 1.55f, 0f, 0.32f, 0.32f, 0.3f, skin, 0f, 0f, 0f, true, 0f, 0f);
         Part(-0.08f, 1.6f, 0.16f, 0.06f, 0.06f, 0.04f, eyes, 0f, 0f, 0f, true, 0f, 0f);
         Part(0.08f, 1.6f, 0.16f, 0.06f, 0.06f, 0.04f, eyes, 0f, 0f, 0f, true, 0f, 0f);
-        Part(-0.08f, 1.6f, 0.18f, 0.04f, 0.04f, 0.02f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
-        Part(0.08f, 1.6f, 0.18f, 0.04f, 0.04f, 0.02f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
-        Part(0f, 1.47f, 0.16f, 0.08f, 0.02f, 0.02f, Tile.Coal, 0f, 0f, 0f, true, 0f, 0f);
+        Part(-0.08f, 1.6f, 0.18f, 0.04f, 0.04f, 0.02f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
+        Part(0.08f, 1.6f, 0.18f, 0.04f, 0.04f, 0.02f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
+        Part(0f, 1.47f, 0.16f, 0.08f, 0.02f, 0.02f, Tile.Slate, 0f, 0f, 0f, true, 0f, 0f);
         Part(0f, 1.52f, 0.16f, 0.04f, 0.06f, 0.04f, skin, 0f, 0f, 0f, true, 0f, 0f);
         if (hair.HasValue)
             Part(0f, 1.75f, 0f, 0.34f, 0.1f, 0.32f, hair.Value, 0f, 0f, 0f, true, 0f, 0f);
@@ -267,45 +266,45 @@ public sealed partial class SceneGeometryWriter
     public void EmitBoardGameTable(BoardGameKind kind, Vector3 origin)
     {
         float top = 1.05f;
-        BoardBox(origin + new Vector3(0, top - 0.09f, 0), new Vector3(3.65f, 0.18f, 3.65f), Tile.Plank);
-        BoardBox(origin + new Vector3(0, top - 0.205f, 0), new Vector3(3.4f, 0.09f, 3.4f), Tile.Brick);
+        BoardBox(origin + new Vector3(0, top - 0.09f, 0), new Vector3(3.65f, 0.18f, 3.65f), Tile.Planks);
+        BoardBox(origin + new Vector3(0, top - 0.205f, 0), new Vector3(3.4f, 0.09f, 3.4f), Tile.Bricks);
         for (int sx = -1; sx <= 1; sx += 2) for (int sz = -1; sz <= 1; sz += 2)
-            BoardBox(origin + new Vector3(sx * 1.4f, (top - 0.2f) * 0.5f, sz * 1.4f), new Vector3(0.22f, top - 0.2f, 0.22f), Tile.DarkPlank);
+            BoardBox(origin + new Vector3(sx * 1.4f, (top - 0.2f) * 0.5f, sz * 1.4f), new Vector3(0.22f, top - 0.2f, 0.22f), Tile.MahonieSide);
         for (int side = -1; side <= 1; side += 2)
         {
-            BoardBox(origin + new Vector3(0, 0.5f, side * 2.25f), new Vector3(2.2f, 0.15f, 0.5f), Tile.Plank);
+            BoardBox(origin + new Vector3(0, 0.5f, side * 2.25f), new Vector3(2.2f, 0.15f, 0.5f), Tile.Planks);
             for (int sx = -1; sx <= 1; sx += 2)
-                BoardBox(origin + new Vector3(sx * 0.8f, 0.22f, side * 2.25f), new Vector3(0.15f, 0.44f, 0.3f), Tile.DarkPlank);
+                BoardBox(origin + new Vector3(sx * 0.8f, 0.22f, side * 2.25f), new Vector3(0.15f, 0.44f, 0.3f), Tile.MahonieSide);
         }
         // The host sits on the bench at z -2.25, and the shirt colour tells the two games apart.
         EmitMinifigure3D(origin + new Vector3(0, 0.48f, -2.25f), 0f,
-            kind == BoardGameKind.PebbleDraughts ? Tile.LeafBlue : Tile.Brick, Tile.DarkPlank, Tile.Sand,
+            kind == BoardGameKind.Draughts ? Tile.BrickModel51 : Tile.Bricks, Tile.MahonieSide, Tile.Sand,
             null, true, false, 0f, false, Simulation.Emote.None, -1, null, false, 1f, null,
-            Simulation.PlayerExtra.None, Tile.LeafRed, null, null, null, 0f, null, 1.4f, false);
-        BoardBox(origin + new Vector3(-1.65f, top + 0.09f, -1.5f), new Vector3(0.16f, 0.18f, 0.16f), Tile.Brick);
-        BoardDisc(origin + new Vector3(-1.65f, top + 0.185f, -1.5f), 0.085f, 0.025f, Tile.Leaf);
-        BoardBox(origin + new Vector3(1.65f, top + 0.08f, -1.5f), new Vector3(0.2f, 0.16f, 0.2f), Tile.Plank);
-        BoardBox(origin + new Vector3(1.65f, top + 0.23f, -1.5f), new Vector3(0.24f, 0.24f, 0.24f), Tile.LeafBlue);
-        if (kind == BoardGameKind.PebbleDraughts)
+            Simulation.PlayerExtra.None, Tile.BrickModel56, null, null, null, 0f, null, 1.4f, false);
+        BoardBox(origin + new Vector3(-1.65f, top + 0.09f, -1.5f), new Vector3(0.16f, 0.18f, 0.16f), Tile.Bricks);
+        BoardDisc(origin + new Vector3(-1.65f, top + 0.185f, -1.5f), 0.085f, 0.025f, Tile.Leaves);
+        BoardBox(origin + new Vector3(1.65f, top + 0.08f, -1.5f), new Vector3(0.2f, 0.16f, 0.2f), Tile.Planks);
+        BoardBox(origin + new Vector3(1.65f, top + 0.23f, -1.5f), new Vector3(0.24f, 0.24f, 0.24f), Tile.BrickModel51);
+        if (kind == BoardGameKind.Draughts)
         {
             // The 10×10 board uses 0.32 spacing centred on the origin, so the centres run from
             // -1.44 to 1.44; columns run against X.
             for (int r = 0; r < 10; r++) for (int c = 0; c < 10; c++)
                 BoardBox(origin + new Vector3((4.5f - c) * 0.32f, top + 0.018f, (r - 4.5f) * 0.32f), new Vector3(0.318f, 0.036f, 0.318f),
-                    (r + c) % 2 == 1 ? Tile.DarkPlank : Tile.Birch);
-            BoardDisc(origin + new Vector3(1.65f, top + 0.04f, 1.5f), 0.13f, 0.065f, Tile.Leaf);
+                    (r + c) % 2 == 1 ? Tile.MahonieSide : Tile.BerkenSide);
+            BoardDisc(origin + new Vector3(1.65f, top + 0.04f, 1.5f), 0.13f, 0.065f, Tile.Leaves);
             BoardDisc(origin + new Vector3(1.65f, top + 0.105f, 1.5f), 0.13f, 0.04f, Tile.Gold);
             return;
         }
-        BoardBox(origin + new Vector3(0, top + 0.025f, -0.25f), new Vector3(2.65f, 0.05f, 0.7f), Tile.Brick);
+        BoardBox(origin + new Vector3(0, top + 0.025f, -0.25f), new Vector3(2.65f, 0.05f, 0.7f), Tile.Bricks);
         // Eight uprights at 0.32 spacing bound the seven columns, and seven rails bound six rows,
         // which matches the 42 cells.
         for (int col = 0; col <= 7; col++)
-            BoardBox(origin + new Vector3((col - 3.5f) * 0.32f, top + 1.13f, -0.25f), new Vector3(0.055f, 2.15f, 0.16f), Tile.Brick);
+            BoardBox(origin + new Vector3((col - 3.5f) * 0.32f, top + 1.13f, -0.25f), new Vector3(0.055f, 2.15f, 0.16f), Tile.Bricks);
         for (int row = 0; row <= 6; row++)
-            BoardBox(origin + new Vector3(0, top + 0.02f + row * 0.32f, -0.25f), new Vector3(2.3f, 0.045f, 0.16f), Tile.Brick);
+            BoardBox(origin + new Vector3(0, top + 0.02f + row * 0.32f, -0.25f), new Vector3(2.3f, 0.045f, 0.16f), Tile.Bricks);
         for (int side = -1; side <= 1; side += 2)
-            BoardBox(origin + new Vector3(side * 1.28f, top + 1.06f, -0.25f), new Vector3(0.15f, 2.3f, 0.32f), Tile.Brick);
+            BoardBox(origin + new Vector3(side * 1.28f, top + 1.06f, -0.25f), new Vector3(0.15f, 2.3f, 0.32f), Tile.Bricks);
     }
 
     /// <summary>Chunky, state-derived pieces and cursor: every value is from the
@@ -315,7 +314,7 @@ public sealed partial class SceneGeometryWriter
         // Selection, cursor and targets are drawn only on the table whose game is the active one;
         // pieces are drawn either way.
         var live = sim.BoardGameActive && sim.BoardGameKind == kind;
-        if (kind == BoardGameKind.PebbleDraughts)
+        if (kind == BoardGameKind.Draughts)
         {
             var board = sim.Draughts?.Cells;
             for (int index = 0; index < 100; index++)
@@ -331,16 +330,16 @@ public sealed partial class SceneGeometryWriter
                 var at = BoardGameVenuePlan.CellWorld(kind, index);
                 if (piece != 0)
                 {
-                    BoardDisc(at + Vector3.UnitY * 0.015f, 0.128f, 0.065f, piece > 0 ? Tile.Leaf : Tile.Sand);
-                    BoardDisc(at + Vector3.UnitY * 0.08f, 0.083f, 0.025f, piece > 0 ? Tile.Leaf : Tile.Sand);
+                    BoardDisc(at + Vector3.UnitY * 0.015f, 0.128f, 0.065f, piece > 0 ? Tile.Leaves : Tile.Sand);
+                    BoardDisc(at + Vector3.UnitY * 0.08f, 0.083f, 0.025f, piece > 0 ? Tile.Leaves : Tile.Sand);
                     // A magnitude of 2 marks a crowned piece, which gets a third gold disc on top
                     // whatever its side.
                     if (Math.Abs(piece) == 2) BoardDisc(at + Vector3.UnitY * 0.108f, 0.105f, 0.045f, Tile.Gold);
                 }
                 if (live)
                 {
-                    if (index == sim.BoardGameSelection) BoardOutline(at, Tile.LeafBlue, 0.032f);
-                    if (index == sim.BoardGameCursor) BoardOutline(at + Vector3.UnitY * 0.012f, Tile.Brick, 0.023f);
+                    if (index == sim.BoardGameSelection) BoardOutline(at, Tile.BrickModel51, 0.032f);
+                    if (index == sim.BoardGameCursor) BoardOutline(at + Vector3.UnitY * 0.012f, Tile.Bricks, 0.023f);
                     // The scan stops at the first match, so a duplicate legal target still draws
                     // only one marker.
                     foreach (var target in sim.BoardGameLegalTargets) if (index == target)
@@ -359,7 +358,7 @@ public sealed partial class SceneGeometryWriter
             int piece = sim.FourInRow?.Cells[index] ?? 0;
             if (piece != 0)
                 BoardDisc(BoardGameVenuePlan.CellWorld(kind, index) + new Vector3(0, 0, 0.06f),
-                    0.13f, 0.085f, piece == 1 ? Tile.LeafRed : Tile.LeafYellow, upright: true);
+                    0.13f, 0.085f, piece == 1 ? Tile.BrickModel56 : Tile.BrickModel50, upright: true);
         }
         if (live)
         {
@@ -367,7 +366,7 @@ public sealed partial class SceneGeometryWriter
             // The cursor is a column number; column 3 sits at x 0 and each step moves 0.32 the
             // other way, so cursor 0 gives x 0.96 and cursor 6 gives -0.96.
             var marker = origin + new Vector3((3 - sim.BoardGameCursor) * 0.32f, 3.32f, -0.25f);
-            BoardDisc(marker, 0.13f, 0.07f, Tile.LeafRed, upright: true);
+            BoardDisc(marker, 0.13f, 0.07f, Tile.BrickModel56, upright: true);
             BoardBox(marker + new Vector3(0, 0.3f, 0), new Vector3(0.1f, 0.2f, 0.1f), Tile.Gold);
         }
     }
@@ -385,7 +384,7 @@ public sealed partial class SceneGeometryWriter
     {
         // No tables or pieces are drawn unless the simulation has permanent arenas.
         if (!sim.HasPermanentArcadeArenas) return;
-        foreach (var kind in new[] { BoardGameKind.PebbleDraughts, BoardGameKind.FourInRow })
+        foreach (var kind in new[] { BoardGameKind.Draughts, BoardGameKind.FourInRow })
         {
             var origin = BoardGameVenuePlan.Origin(kind);
             // Tables are cut off at 65 units even when the view distance is larger; comparing

@@ -92,10 +92,10 @@ public sealed partial class SceneGeometryWriter
 
     /// <summary>Emits a brick scene template at the given pose in the eye-relative scene.</summary>
     public void EmitBrickScene(BrickSceneKind kind, Vector3 position, float yaw = 0f, float pitch = 0f,
-        float roll = 0f, Tile colour = Tile.GoldApple, bool seated = false, float legs = 1f, bool firing = false, float dust = -1f)
+        float roll = 0f, Tile colour = Tile.Gold, bool seated = false, float legs = 1f, bool firing = false, float dust = -1f)
         => BrickSceneTemplates.Emit(kind, BrickSceneTemplates.Pose(position, yaw, pitch, roll),
             BrickPalette.ColourForTile(colour), TimeSeconds * 6f, _brickEmit ??= EmitBrickPart, seated,
-            legacy: _atlas.Edition == WorldEdition.Brick, legs: legs, firing: firing, dust: dust);
+            expandedAircraft: _atlas.Edition != WorldEdition.Brick, legs: legs, firing: firing, dust: dust);
 
     /// <summary>Rebuilds the current box corners as layers of real bricks and plates.</summary>
     private void EmitBrickBoxAssembly(Tile tile)
@@ -200,30 +200,30 @@ public sealed partial class SceneGeometryWriter
                 bool done = stage < sim.CoopSwitchStage;
                 bool current = stage == sim.CoopSwitchStage;
                 bool occupied = current && (side == 0 ? sim.CoopSwitchOrangeOccupied : sim.CoopSwitchBlueOccupied);
-                Tile padTile = done ? Tile.LimeWool : side == 0 ? Tile.OrangeWool : Tile.BlueWool;
+                Tile padTile = done ? Tile.WoolGreen : side == 0 ? Tile.WoolOrange : Tile.WoolBlue;
                 float padLight = current ? 1.25f : 0.7f;
                 Box(pad + new Vector3(0f, 0.035f, 0f), new Vector3(2.5f, 0.07f, 2.5f), padTile, padLight);
-                Box(pad + new Vector3(0f, 0.85f, 1.35f), new Vector3(0.1f, 1.7f, 0.1f), Tile.Cobblestone, 0.8f);
+                Box(pad + new Vector3(0f, 0.85f, 1.35f), new Vector3(0.1f, 1.7f, 0.1f), Tile.Cobble, 0.8f);
                 Box(pad + new Vector3(0f, 1.6f, 1.35f), new Vector3(1.2f, 0.35f, 0.18f), padTile, padLight);
                 // A stage shows stage + 1 markers, centred on the sign at a spacing of 0.28.
                 for (int marker = 0; marker <= stage; marker++)
                     Box(pad + new Vector3((marker - stage * 0.5f) * 0.28f, 1.6f, 1.46f), new Vector3(0.16f, 0.16f, 0.04f),
-                        Tile.DeepPurpleCrystal, 1.3f);
+                        Tile.Amethyst, 1.3f);
                 if (done || occupied)
                 {
-                    Box(pad + new Vector3(-1.13f, 0.1f, 0f), new Vector3(0.12f, 0.09f, 2.35f), Tile.LimeWool, 1.4f);
-                    Box(pad + new Vector3(1.13f, 0.1f, 0f), new Vector3(0.12f, 0.09f, 2.35f), Tile.LimeWool, 1.4f);
+                    Box(pad + new Vector3(-1.13f, 0.1f, 0f), new Vector3(0.12f, 0.09f, 2.35f), Tile.WoolGreen, 1.4f);
+                    Box(pad + new Vector3(1.13f, 0.1f, 0f), new Vector3(0.12f, 0.09f, 2.35f), Tile.WoolGreen, 1.4f);
                 }
                 if (current)
                 {
                     // The hold value is normalised so that 3 fills the bar.
                     float hold = Math.Clamp(sim.CoopSwitchHold / 3f, 0f, 1f);
-                    Box(pad + new Vector3(0f, 2.02f, 1.35f), new Vector3(1.4f, 0.13f, 0.15f), Tile.Cobblestone, 0.8f);
+                    Box(pad + new Vector3(0f, 2.02f, 1.35f), new Vector3(1.4f, 0.13f, 0.15f), Tile.Cobble, 0.8f);
                     // The bar stays anchored at the left edge, -0.7. For example, hold 0.5 gives a
                     // centre of -0.35 and a width of 0.7, spanning -0.7 to 0.
                     if (hold > 0.001f)
                         Box(pad + new Vector3(-0.7f + 0.7f * hold, 2.02f, 1.46f), new Vector3(1.4f * hold, 0.1f, 0.06f),
-                            Tile.LimeWool, 1.5f);
+                            Tile.WoolGreen, 1.5f);
                 }
             }
         }
@@ -231,7 +231,7 @@ public sealed partial class SceneGeometryWriter
         if (Vector3.DistanceSquared(finish, eye) > far * far) return;
         // A stage value of 3 means all three stages are passed, and the ring turns gold.
         bool complete = sim.CoopSwitchStage == 3;
-        Tile ringTile = complete ? Tile.GoldBlock : Tile.Cobblestone;
+        Tile ringTile = complete ? Tile.Gold : Tile.Cobble;
         // The ring is 24 blocks on a radius of 3.5, one every 15 degrees.
         for (int n = 0; n < 24; n++)
         {
@@ -301,7 +301,7 @@ public sealed partial class SceneGeometryWriter
             var idx = FaceIdx[face];
             float lit = FaceLit[face] * light;
             void Emit(int corner, float u, float v) => _vertices.Add(new Vertex(_corner[corner],
-                new Vector2(u, v), lit, localLight));
+                new Vector2(u, v), lit, default, localLight));
             // Each face is two triangles sharing corners idx[0] and idx[2], making 6 vertices per
             // face and 36 per box.
             Emit(idx[0], u0, v1); Emit(idx[1], u0, v0); Emit(idx[2], u1, v0);
@@ -414,10 +414,10 @@ public sealed partial class SceneGeometryWriter
             AddBoxCorners(tile);
         }
         void FaceBox(Vector3 center, Vector3 size, Tile tile) => BodyBox(center, size, tile, headXf);
-        Add(MinifigurePart.FriendsLeftLeg, Tile.BlueWool, leftLegXf);
-        Add(MinifigurePart.FriendsRightLeg, Tile.BlueWool, rightLegXf);
-        Add(MinifigurePart.FriendsWaist, Tile.BlueWool, si);
-        Add(MinifigurePart.FriendsHips, Tile.BlueWool, si);
+        Add(MinifigurePart.FriendsLeftLeg, Tile.WoolBlue, leftLegXf);
+        Add(MinifigurePart.FriendsRightLeg, Tile.WoolBlue, rightLegXf);
+        Add(MinifigurePart.FriendsWaist, Tile.WoolBlue, si);
+        Add(MinifigurePart.FriendsHips, Tile.WoolBlue, si);
         Add(MinifigurePart.FriendsTorso, body, bodyXf);
         Add(MinifigurePart.FriendsHead, skin, headXf);
         if (hair is Tile hairTile) Add(MinifigurePart.FriendsHair, hairTile, headXf);
@@ -431,9 +431,9 @@ public sealed partial class SceneGeometryWriter
             if (seated) pitch = -0.75f;
             if (crouching) pitch = -0.5f;
             if (emote == Simulation.Emote.Wave && sign == 1) roll = -2.2f + MathF.Sin(t * 1.8f) * 0.18f;
-            if (emote is Simulation.Emote.Cheer or Simulation.Emote.ThumbsUp)
+            if (emote is Simulation.Emote.Surprise or Simulation.Emote.ThumbsUp)
             { pitch = sign * MathF.Sin(t) * 0.8f; roll = sign * 0.4f; }
-            if (emote is Simulation.Emote.Clap or Simulation.Emote.Sit) roll = -sign * 2.1f;
+            if (emote is Simulation.Emote.Cry or Simulation.Emote.Sleep) roll = -sign * 2.1f;
             if (!seated && !crouching && tuck > 0f) { pitch += (TuckArm - pitch) * tuck; roll *= 1f - tuck; }
             if (carrying) { pitch = -1.3f; roll = 0f; }
             var armXf = JointXf(origin, pitch, roll);
@@ -443,14 +443,14 @@ public sealed partial class SceneGeometryWriter
         }
         foreach (int sign in new[] { -1, 1 })
         {
-            FaceBox(new(sign * 0.077f, 1.423f, 0.155f), new(0.16f, 0.025f, 0.215f), Tile.DeepPurpleCrystal);
+            FaceBox(new(sign * 0.077f, 1.423f, 0.155f), new(0.16f, 0.025f, 0.215f), Tile.Amethyst);
             FaceBox(new(sign * 0.077f, 1.422f, 0.16f), new(0.085f, 0.025f, 0.13f), eyes);
-            FaceBox(new(sign * 0.072f, 1.437f, 0.166f), new(0.028f, 0.02f, 0.04f), Tile.DeepPurpleCrystal);
+            FaceBox(new(sign * 0.072f, 1.437f, 0.166f), new(0.028f, 0.02f, 0.04f), Tile.Amethyst);
         }
-        EmitFriendsBox(MinifigurePart.Smile, Tile.Lava, new(0f, 1.322f, 0.17f), new(0.6f, 0.45f, 1f), headXf);
-        BodyBox(new(0f, 1.274f, 0.09f), new(0.17f, 0.025f, 0.018f), Tile.DeepPurpleCrystal, bodyXf);
+        EmitFriendsBox(MinifigurePart.Smile, Tile.BrickModel71, new(0f, 1.322f, 0.17f), new(0.6f, 0.45f, 1f), headXf);
+        BodyBox(new(0f, 1.274f, 0.09f), new(0.17f, 0.025f, 0.018f), Tile.Amethyst, bodyXf);
         foreach (float y in new[] { 1.1f, 1.2f })
-            BodyBox(new(0f, y, 0.084f), new(0.022f, 0.022f, 0.015f), Tile.DeepPurpleCrystal, bodyXf);
+            BodyBox(new(0f, y, 0.084f), new(0.022f, 0.022f, 0.015f), Tile.Amethyst, bodyXf);
         if (accessory is Tile accessoryTile)
             BodyBox(new(0f, 1.425f, 0.174f), new(0.285f, 0.025f, 0.018f), accessoryTile, headXf);
         if (hat is Tile hatTile)
@@ -467,7 +467,7 @@ public sealed partial class SceneGeometryWriter
                 BodyBox(new(sign * 0.42f, 1.15f, -0.2f), new(0.4f, 0.27f, 0.07f), extraTile, bodyXf);
         if (extra == Simulation.PlayerExtra.Crown)
             foreach (int sign in new[] { -1, 1 })
-                EmitFriendsBox(MinifigurePart.Stud, Tile.DeepPurpleCrystal, new(sign * 0.14f, 1.78f, 0f), new(0.5f, 1.4f, 0.5f), headXf);
+                EmitFriendsBox(MinifigurePart.Stud, Tile.Amethyst, new(sign * 0.14f, 1.78f, 0f), new(0.5f, 1.4f, 0.5f), headXf);
         // Scale comes before translation, so size stretches the unit part mesh about its own
         // origin before it is placed at centre.
         void EmitFriendsBox(MinifigurePart part, Tile tile, Vector3 center, Vector3 size, Matrix4x4 xf) =>
@@ -485,7 +485,7 @@ public sealed partial class SceneGeometryWriter
     private void FruitBox(Vector3 center, Vector3 size, Tile tile, float light = 1f) =>
         Box(center, size, tile, light, 0f);
 
-    private void EmitBoxFromCorners(List<Vertex> a, Tile tile, float light)
+    private void EmitBoxFromCorners(List<Vertex> a, Tile tile, float light = 1f)
     {
         // All eight corners are copied first because the slots are overwritten in place and the
         // originals are still needed.

@@ -19,15 +19,11 @@ public sealed partial class SceneGeometryWriter
     {
         // The square-minifigure edition replaces the whole wizard. It returns before the paint
         // scope opens.
-        if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.SquareMinifigure)
+        if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.BrickMinifigure)
         {
-            EmitMinifigure3D(pos, yaw, Tile.TelvatecCloak, Tile.TelvatecCloath, Tile.BlueLed,
-                             accessoryTile: null, chess: false, seedOwner: false, time: TimeSeconds * 4f,
-                             nightMode: false, emote: Emote.None, emoteSlot: -1, actionPose: null,
-                             ownTrail: false, ownTrailAlpha: 0.35f, torsoShear: null,
-                             playerExtra: PlayerExtra.AviatorGoggles,
-                             playerAccent: Tile.RallyRed, tile: null, skinTone: null, hairTone: null,
-                             zOffset: 0f, playerLocomotion: null);
+            EmitMinifigure3D(pos, yaw, Tile.BrickModel19, Tile.BrickModel41, Tile.BrickModel48,
+                             phase: TimeSeconds * 4f, emote: Emote.None, figure: -1, action: null,
+                             extra: PlayerExtra.AviatorGoggles, extraTile: Tile.BrickModel04, locomotion: null);
             return;
         }
         using ActorGeometryScope paintScope = new(this);
@@ -51,28 +47,28 @@ public sealed partial class SceneGeometryWriter
         // This check comes after the paint scope opens, so brick output is still wrapped by it.
         if (BrickEdition && !_ordinaryActorGeometry)
         {
-            EmitBrickScene(BrickSceneKind.Person, pos, yaw, 0f, 0f, Tile.BlueLed,
+            EmitBrickScene(BrickSceneKind.Person, pos, yaw, 0f, 0f, Tile.BrickModel48,
                            false, 1f, false, -1);
             return;
         }
         // Robe + boots
-        Box(0f, 0.1f, 0f, 0.16f, 0.2f, 0.1f, Tile.TelvatecCloak);
-        Box(-0.04f, -0.06f, 0f, 0.05f, 0.08f, 0.05f, Tile.TelvatecCloath);
-        Box(0.04f, -0.06f, 0f, 0.05f, 0.08f, 0.05f, Tile.TelvatecCloath);
-        Box(0f, 0.32f, 0f, 0.16f, 0.16f, 0.16f, Tile.SteelBot);              // head
-        Box(0f, 0.42f, 0f, 0.18f, 0.06f, 0.18f, Tile.BlueLed);
-        Box(-0.04f, 0.34f, 0.08f, 0.025f, 0.025f, 0.02f, Tile.TelvatecEye);         // eyes
-        Box(0.04f, 0.34f, 0.08f, 0.025f, 0.025f, 0.02f, Tile.TelvatecEye);
-        Box(0f, 0.28f, 0.085f, 0.03f, 0.012f, 0.015f, Tile.WhiteLed);    // frown
+        Box(0f, 0.1f, 0f, 0.16f, 0.2f, 0.1f, Tile.BrickModel19);
+        Box(-0.04f, -0.06f, 0f, 0.05f, 0.08f, 0.05f, Tile.BrickModel41);
+        Box(0.04f, -0.06f, 0f, 0.05f, 0.08f, 0.05f, Tile.BrickModel41);
+        Box(0f, 0.32f, 0f, 0.16f, 0.16f, 0.16f, Tile.BrickModel31);              // head
+        Box(0f, 0.42f, 0f, 0.18f, 0.06f, 0.18f, Tile.BrickModel48);
+        Box(-0.04f, 0.34f, 0.08f, 0.025f, 0.025f, 0.02f, Tile.LampAanTile);         // eyes
+        Box(0.04f, 0.34f, 0.08f, 0.025f, 0.025f, 0.02f, Tile.LampAanTile);
+        Box(0f, 0.28f, 0.085f, 0.03f, 0.012f, 0.015f, Tile.LampAanTile);    // frown
         // wingFlap 0 puts the cape at z -0.02 and wingFlap 1 puts it at +0.02, so the flap moves
         // the cape along Z only.
         float r = -0.02f + wingFlap * 0.04f;
-        Box(-0.13f, 0.2f, r, 0.1f, 0.18f, 0.02f, Tile.TelvatecCape);                         // cape wings
-        Box(0.13f, 0.2f, r, 0.1f, 0.18f, 0.02f, Tile.TelvatecCape);
-        Box(-0.1f, 0.16f, 0f, 0.04f, 0.14f, 0.06f, Tile.TelvatecCloak);                       // arms
-        Box(0.1f, 0.16f, 0f, 0.04f, 0.14f, 0.06f, Tile.TelvatecCloak);
-        Box(0f, 0.6f, 0f, 0.03f, 0.16f, 0.03f, Tile.TelvatecStaff);                      // staff
-        Box(0f, 0.72f, 0f, 0.1f, 0.1f, 0.1f, Tile.TelvatecCrystal);                     // crystal
+        Box(-0.13f, 0.2f, r, 0.1f, 0.18f, 0.02f, Tile.BrickModel41);                         // cape wings
+        Box(0.13f, 0.2f, r, 0.1f, 0.18f, 0.02f, Tile.BrickModel41);
+        Box(-0.1f, 0.16f, 0f, 0.04f, 0.14f, 0.06f, Tile.BrickModel19);                       // arms
+        Box(0.1f, 0.16f, 0f, 0.04f, 0.14f, 0.06f, Tile.BrickModel19);
+        Box(0f, 0.6f, 0f, 0.03f, 0.16f, 0.03f, Tile.MahonieSide);                      // staff
+        Box(0f, 0.72f, 0f, 0.1f, 0.1f, 0.1f, Tile.Amethyst);                     // crystal
     }
 
     public void EmitKingHillMarker(Simulation sim, Vector3 eye, float far)
@@ -82,9 +78,9 @@ public sealed partial class SceneGeometryWriter
         // Thirty-two bars on a radius of 4, each turned by its own angle. The circumference is
         // about 25.1, so each .785 span holds a .67 bar and leaves small gaps.
         for (int i = 0; i < 32; i++)
-        { float a = i * MathF.PI * 2f / 32f; ArcadeBox(floor + new Vector3(MathF.Sin(a) * 4f, 0.035f, MathF.Cos(a) * 4f), new Vector3(.67f, .06f, .12f), Tile.Grave, a, 0f); }
-        Vector3 crown = floor + Vector3.UnitY * 3.4f; ArcadeBox(crown, new Vector3(.8f, .16f, .2f), Tile.Grave, 0f, 0f);
-        for (int i = -1; i <= 1; i++) ArcadeBox(crown + new Vector3(i * .28f, .19f, 0f), new Vector3(.12f, .3f + (i == 0 ? .12f : 0f), .2f), Tile.Grave, 0f, 0f);
+        { float a = i * MathF.PI * 2f / 32f; ArcadeBox(floor + new Vector3(MathF.Sin(a) * 4f, 0.035f, MathF.Cos(a) * 4f), new Vector3(.67f, .06f, .12f), Tile.StoneBricks, a, 0f); }
+        Vector3 crown = floor + Vector3.UnitY * 3.4f; ArcadeBox(crown, new Vector3(.8f, .16f, .2f), Tile.StoneBricks, 0f, 0f);
+        for (int i = -1; i <= 1; i++) ArcadeBox(crown + new Vector3(i * .28f, .19f, 0f), new Vector3(.12f, .3f + (i == 0 ? .12f : 0f), .2f), Tile.StoneBricks, 0f, 0f);
     }
 
     public void EmitChessDecor()
@@ -92,20 +88,20 @@ public sealed partial class SceneGeometryWriter
         Vector3 o = ChessVenuePlan.Origin;
         float floor = 41.705f;
         foreach ((int cell, float x, Tile body, Tile fit, Tile cloth) in new[] {
-            (0, .5f, Tile.WhiteLed, Tile.TelvatecPurple, Tile.TelvatecMat),
-            (0, 1.5f, Tile.TelvatecGlow, Tile.Gold, Tile.BlueLed),
-            (1, 1f, Tile.Gold, Tile.TelvatecPurple, Tile.RallyRed) })
+            (0, .5f, Tile.LampAanTile, Tile.BrickModel19, Tile.BrickModel00),
+            (0, 1.5f, Tile.LampAanTile, Tile.Gold, Tile.BrickModel48),
+            (1, 1f, Tile.Gold, Tile.BrickModel19, Tile.BrickModel04) })
         {
             Vector3 p = new(BrickRealTownPlan.OriginX + -50 + BrickPartsTerrainSource.ChessBenchX[cell] + x + .5f,
                             floor, BrickRealTownPlan.OriginZ + -80 + 10 + .5f);
-            EmitMinifigure3D(p, MathF.PI, body, fit, cloth, chess: true);
+            EmitMinifigure3D(p, MathF.PI, body, fit, cloth, seated: true);
         }
         Vector3 fin = o + new Vector3(-4, 0, 11.6f);
-        BoardBox(fin + new Vector3(0, .7f, 0), new Vector3(.16f, 1.4f, .16f), Tile.TelvatecPurple, 0);
+        BoardBox(fin + new Vector3(0, .7f, 0), new Vector3(.16f, 1.4f, .16f), Tile.BrickModel19, 0);
         BoardBox(fin + new Vector3(0, 1.75f, 0), new Vector3(1.9f, 1, .14f), Tile.Gold, 0);
         // Builds a 4x4 checker: n % 4 is the column, offset -.3 to +.3, and n / 4 is the row,
         // rising from 1.45 to 2.05. Colours alternate on column plus row parity.
-        for (int n = 0; n < 16; n++) BoardBox(fin + new Vector3((n % 4 - 1.5f) * .2f, 1.45f + n / 4 * .2f, 0), new Vector3(.2f, .2f, .2f), (n % 4 + n / 4) % 2 == 0 ? Tile.RallyRed : Tile.TelvatecPurple, 0);
+        for (int n = 0; n < 16; n++) BoardBox(fin + new Vector3((n % 4 - 1.5f) * .2f, 1.45f + n / 4 * .2f, 0), new Vector3(.2f, .2f, .2f), (n % 4 + n / 4) % 2 == 0 ? Tile.BrickModel04 : Tile.BrickModel19, 0);
     }
 
     public void EmitChessPieces(Simulation sim)
@@ -135,18 +131,18 @@ public sealed partial class SceneGeometryWriter
         // Marks stay visible after a decided game even once life-size play has stopped.
         if (sim.ChessBoard is not { } b || !sim.LifeSizeChessActive && b.Winner == 0) return;
         BoardPartGroup?.Invoke("marks");
-        if (b.LastMove is { } m) { BoardCellCorners(ChessVenuePlan.CellWorld(m.From), 2, Tile.BlueLed); BoardCellCorners(ChessVenuePlan.CellWorld(m.To), 2, Tile.BlueLed); }
-        if (b.CheckedKing >= 0) BoardCellOutline(ChessVenuePlan.CellWorld(b.CheckedKing), 2, Tile.WhiteLed, .16f);
+        if (b.LastMove is { } m) { BoardCellCorners(ChessVenuePlan.CellWorld(m.From), 2, Tile.BrickModel48); BoardCellCorners(ChessVenuePlan.CellWorld(m.To), 2, Tile.BrickModel48); }
+        if (b.CheckedKing >= 0) BoardCellOutline(ChessVenuePlan.CellWorld(b.CheckedKing), 2, Tile.LampAanTile, .16f);
         if (sim.ChessHeldFrom >= 0)
         {
-            BoardCellOutline(ChessVenuePlan.CellWorld(sim.ChessHeldFrom), 2, Tile.TelvatecGlow, .12f);
+            BoardCellOutline(ChessVenuePlan.CellWorld(sim.ChessHeldFrom), 2, Tile.LampAanTile, .12f);
             foreach (int t in sim.ChessLegalTargets)
             {
                 Vector3 at = ChessVenuePlan.CellWorld(t);
                 // An occupied target is a capture and gets an outline; an empty target gets a
                 // floor disc.
-                if (b.Cells[t] != 0) BoardCellOutline(at, 2, Tile.WhiteLed, .12f);
-                else BoardDisc(at + Vector3.UnitY * .015f, .42f, .04f, Tile.Grave);
+                if (b.Cells[t] != 0) BoardCellOutline(at, 2, Tile.LampAanTile, .12f);
+                else BoardDisc(at + Vector3.UnitY * .015f, .42f, .04f, Tile.StoneBricks);
             }
         }
     }

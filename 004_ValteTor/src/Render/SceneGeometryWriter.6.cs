@@ -2,7 +2,7 @@ using System;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using ValteTor.Core;
-using ValteTor.Core.Simulation;
+using static ValteTor.Core.Simulation;
 
 namespace ValteTor.Render;
 
@@ -16,7 +16,7 @@ public sealed partial class SceneGeometryWriter
         float phase = 0, bool moving = true, Emote emote = Emote.None, int figure = -1,
         FigureActionPose? action = null,
         bool distant = false, float scale = 1, Matrix4x4? authoredRoot = null,
-        PlayerExtra extra = PlayerExtra.None, Tile extraTile = Tile.Axe,
+        PlayerExtra extra = PlayerExtra.None, Tile extraTile = Tile.BrickModel30,
         Tile? cape = null, float? armPitch = null,
         float? legPitch = null, float tuck = 0f,
         PlayerLocomotionPose? locomotion = null, float locomotionStride = 1.4f,
@@ -30,18 +30,18 @@ public sealed partial class SceneGeometryWriter
         ctx.crouching = crouching;
         ctx.owner = this;
         ctx.distant = distant;
-        ctx.imported = _atlas.Edition == WorldEdition.ScreenCorrectV2;
+        ctx.imported = _atlas.Edition == WorldEdition.Parts;
 
         // Figure ids pick the hand and head colour; unlisted ids, including the default -1, get
         // normal skin.
         var armColor = figure switch
         {
-            5 or 7 or 16 or >= 22 and <= 25 => Tile.StarGold,
-            6 or 15 => Tile.SantaSuit,
-            14 => Tile.ChefHat,
-            >= 17 and <= 20 => Tile.GolfCap,
-            21 => Tile.MinifigureSkinDk,
-            _ => Tile.MinifigureSkin,
+            5 or 7 or 16 or >= 22 and <= 25 => Tile.Gold,
+            6 or 15 => Tile.BrickModel56,
+            14 => Tile.BrickModel15,
+            >= 17 and <= 20 => Tile.BrickModel32,
+            21 => Tile.BrickModel36,
+            _ => Tile.BrickModel14,
         };
 
         float walk = moving ? MathF.Sin(phase) : 0f;
@@ -55,7 +55,7 @@ public sealed partial class SceneGeometryWriter
         // The procedural swing is used when no locomotion pose is given, or when a dance or walk
         // emote runs without carrying; otherwise the captured pitch applies. With phase 0 or a
         // stopped figure, walk is 0 and legs hang straight.
-        float legSwing = locomotion is null || !carrying && emote is Emote.Dance or Emote.Walk
+        float legSwing = locomotion is null || !carrying && emote is Emote.Dance or Emote.Boos
       ? walk * 0.34f
       : lj.LegPitch;
 
@@ -80,7 +80,7 @@ public sealed partial class SceneGeometryWriter
                 // Dance and walk emotes replace the captured leg pitch with the procedural swing
                 // unless carrying, matching the leg loop below so the lift and the drawn legs
                 // agree.
-                if (!carrying && emote is Emote.Dance or Emote.Walk) walkLegPitch = walkLeg * legSwing;
+                if (!carrying && emote is Emote.Dance or Emote.Boos) walkLegPitch = walkLeg * legSwing;
                 walkLegPitch += walkLeg * actionTwitch * .18f;
                 float walkLegRoll = walkLeg < 0 ? lj.LeftLegRoll : lj.RightLegRoll;
                 // The heel reach differs by swing direction: a positive pitch uses 0.2008,
@@ -101,7 +101,7 @@ public sealed partial class SceneGeometryWriter
             // Must use the same test as the ground lift above; if the two differ, the feet float
             // or sink.
             bool authored = locomotion is not null &&
-                (carrying || emote is not (Emote.Dance or Emote.Walk));
+                (carrying || emote is not (Emote.Dance or Emote.Boos));
             float leg = authored ? s < 0 ? lj.LeftLegPitch : lj.RightLegPitch : s * legSwing;
             leg += s * actionTwitch * 0.18f;
             // Procedural arms counter-swing the leg at 90 percent, for example a leg pitch of 0.34
@@ -121,20 +121,20 @@ public sealed partial class SceneGeometryWriter
                 leg = ctx.imported ? -1.5707964f : 0f; armX = -1f;
             }
             // Pointing: the right arm goes up and sways.
-            if (s == 1 && emote == Emote.Point)  armZ = -2.2f + MathF.Sin(phase * 1.8f) * 0.18f;
+            if (s == 1 && emote == Emote.Magic)  armZ = -2.2f + MathF.Sin(phase * 1.8f) * 0.18f;
             // These emotes run after the seated and action overrides, so they win over them, but
             // tuck and carrying below still apply on top.
-            if (emote is Emote.Dance or Emote.Walk) { armX = s * MathF.Sin(phase) * 0.8f; armZ = s * 0.4f; }
-            if (emote is Emote.Cheer or Emote.Monument) armZ = -s * 2.1f;
+            if (emote is Emote.Dance or Emote.Boos) { armX = s * MathF.Sin(phase) * 0.8f; armZ = s * 0.4f; }
+            if (emote is Emote.Surprise or Emote.ThumbsUp) armZ = -s * 2.1f;
             if (action is { } weaponGesture)
             {
-                if (weaponGesture.Motion is FigureActionMotion.Point or
-                    FigureActionMotion.MeleeSlash && s == 1)
+                if (weaponGesture.Motion is FigureActionMotion.Salute or
+                    FigureActionMotion.Magic && s == 1)
                     armZ = -2.2f * weaponGesture.Blend + actionTwitch * .2f;
-                if (weaponGesture.Motion == FigureActionMotion.GlideSpread)
+                if (weaponGesture.Motion == FigureActionMotion.Flap)
                     armZ = s * weaponGesture.FlightWingOpen * 1.1f;
-                if (weaponGesture.Motion is FigureActionMotion.SpinHook or
-                    FigureActionMotion.Grapple or FigureActionMotion.Teleport)
+                if (weaponGesture.Motion is FigureActionMotion.Spin or
+                    FigureActionMotion.Lasso or FigureActionMotion.HeroPose)
                     armX = -1.2f * weaponGesture.Blend;
             }
             // Tuck lerps toward the flat pose; for example tuck 0.5 puts the leg halfway to
@@ -161,16 +161,16 @@ public sealed partial class SceneGeometryWriter
                 var legPose = JointPose(new Vector3(hipX, hipPivot, 0),
                         leg, legZ) *
                     Matrix4x4.CreateTranslation(0, hh - hipPivot, 0);
-                EmitMinifigureBox(s == 1 ? MinifigurePart.RightLeg : MinifigurePart.LeftLeg, pants,
+                EmitMinifigureBox(s == 1 ? MinifigurePart.RightLeg : MinifigurePart.Leg, pants,
                     new Vector3(hipX, 0f, 0), Vector3.One, legPose,
                     false, false, ref ctx);
 
                 var shoulder = new Vector3(s * .27760318f, 1.12455f, 0);
                 var armPose = JointPose(shoulder, armX, armZ);
-                EmitMinifigureBox(s == 1 ? MinifigurePart.RightArm : MinifigurePart.LeftArm,
+                EmitMinifigureBox(s == 1 ? MinifigurePart.RightArm : MinifigurePart.Arm,
                     body, shoulder, Vector3.One, armPose, true, false, ref ctx);
                 // The hand shares the arm's pose so it follows the shoulder rotation.
-                EmitMinifigureBox(s == 1 ? MinifigurePart.RightHand : MinifigurePart.LeftHand,
+                EmitMinifigureBox(s == 1 ? MinifigurePart.RightClaw : MinifigurePart.Claw,
                     armColor,
                     shoulder + MinifigureMesh.ImportedWristOffset(s), Vector3.One, armPose,
                     true, false, ref ctx);
@@ -209,7 +209,7 @@ public sealed partial class SceneGeometryWriter
         {
             // The waist follows the hip height so it drops with seated and crouched legs.
             float headY = seated ? .6571f : crouching ? .39420003f : .714f;
-            EmitMinifigureBox(MinifigurePart.Waist, pants,
+            EmitMinifigureBox(MinifigurePart.Hip, pants,
                 new Vector3(0, headY, 0), Vector3.One, null, false, false, ref ctx);
             EmitMinifigureBox(MinifigurePart.Head, armColor,
                 new Vector3(0, 1.2852f, 0),
@@ -217,12 +217,12 @@ public sealed partial class SceneGeometryWriter
         }
         else
         {
-            EmitMinifigureBox(MinifigurePart.Cylinder, armColor,
+            EmitMinifigureBox(MinifigurePart.Stud, armColor,
                 new Vector3(0, 1.28f, 0), new Vector3(1, 1.55f, 1), null,
                 true, false, ref ctx);
             EmitMinifigureBox(MinifigurePart.Head, armColor,
                 new Vector3(0, 1.38f, 0), Vector3.One, null, true, true, ref ctx);
-            EmitMinifigureBox(MinifigurePart.Cylinder, armColor,
+            EmitMinifigureBox(MinifigurePart.Stud, armColor,
                 new Vector3(0, 1.72f, 0), Vector3.One, null, true, true, ref ctx);
         }
         // Face prints, belt and buttons are skipped for distant figures.
@@ -236,26 +236,26 @@ public sealed partial class SceneGeometryWriter
                 // 0.0095.
                 EmitAxisFlat(new Vector3(s * .078f, 1.585f,
                         ctx.imported ? MathF.Sqrt(.0477632f) + .0095f : .218f),
-                    new Vector3(.043f, .051f, .015f), Tile.PrintBlack,
+                    new Vector3(.043f, .051f, .015f), Tile.BrickModel00,
                     true, null, ref ctx);
             }
-            EmitMinifigureBox(MinifigurePart.Mouth, Tile.PrintBlack,
+            EmitMinifigureBox(MinifigurePart.Smile, Tile.BrickModel00,
                 new Vector3(0, 1.515f, headZ), Vector3.One,
                 null, true, true, ref ctx);
             EmitAxisFlat(new Vector3(0, .86f, ctx.imported ? .182f : .157f),
-                new Vector3(.4f, .035f, .015f), Tile.PrintBlack, false, null, ref ctx);
+                new Vector3(.4f, .035f, .015f), Tile.BrickModel00, false, null, ref ctx);
             foreach (float ly in new[] { 1.04f, 1.16f })
                 EmitAxisFlat(new Vector3(0, ly, ctx.imported ? .182f : .158f),
-                    new Vector3(.024f, .024f, .015f), Tile.StarGold, false, null, ref ctx);
+                    new Vector3(.024f, .024f, .015f), Tile.Gold, false, null, ref ctx);
         }
         // Classic figures draw accessories as head parts because there is no separate accessory
         // part.
-        var accessoryPart = ctx.imported ? MinifigurePart.Accessory : MinifigurePart.Head;
+        var accessoryPart = ctx.imported ? MinifigurePart.CostumeRound : MinifigurePart.Head;
         // An explicit hat always wins over the figure's default head cover.
         var headCover = hat;
         if (headCover is null)
-            headCover = figure switch { 8 => Tile.ChefHat, 7 => Tile.SantaSuit,
-                0 => Tile.GolfCap, _ => null };
+            headCover = figure switch { 8 => Tile.BrickModel15, 7 => Tile.BrickModel56,
+                0 => Tile.BrickModel32, _ => null };
         if (hair is { } hairTile)
         {
             EmitMinifigureBox(accessoryPart, hairTile,
@@ -288,7 +288,7 @@ public sealed partial class SceneGeometryWriter
         if (figure is 2 or 3 or 10 or 19 or 20)
             foreach (int shoulder in new[] { -1, 1 })
                 EmitMinifigureBox(accessoryPart,
-                    figure is 2 or 3 ? Tile.PrintBlack : armColor,
+                    figure is 2 or 3 ? Tile.BrickModel00 : armColor,
                     new Vector3(shoulder * .25f, 1.74f, -.01f),
                     new Vector3(.63f, .22f, .63f), JointPose(
                         new Vector3(shoulder * .25f, 1.74f, -.01f), MathF.PI * .5f, 0),
@@ -302,16 +302,16 @@ public sealed partial class SceneGeometryWriter
         if (figure == 3)
         {
             EmitAxisFlat(new Vector3(.15f, 1.84f, .07f), new Vector3(.26f, .12f, .07f),
-                Tile.Axe, true, null, ref ctx);
+                Tile.BrickModel30, true, null, ref ctx);
             EmitAxisFlat(new Vector3(-.02f, 1.84f, .07f),
-                new Vector3(.16f, .16f, .07f), Tile.Axe, true, null, ref ctx);
+                new Vector3(.16f, .16f, .07f), Tile.BrickModel30, true, null, ref ctx);
         }
         if (figure == 1)
         {
             EmitAxisFlat(new Vector3(0, 1.18f, .17f), new Vector3(.42f, .17f, .07f),
-                Tile.ChefHat, false, null, ref ctx);
+                Tile.BrickModel15, false, null, ref ctx);
             EmitAxisFlat(new Vector3(0, 1.36f, -.03f), new Vector3(.51f, .1f, .34f),
-                Tile.ReviewerCape, false, null, ref ctx);
+                Tile.BrickModel19, false, null, ref ctx);
             // Without an action the wings stay folded: spread 0 rotates each wing a quarter turn
             // in about z, and spread 1 leaves it flat and open.
             float spread = action is { } flightPose ? flightPose.FlightWingOpen : 0f;
@@ -320,32 +320,32 @@ public sealed partial class SceneGeometryWriter
                 var wing = JointPose(new Vector3(hand * .27f, 1.2f, -.22f),
                     0, (hand * (1f - spread)) * MathF.PI * .5f);
                 EmitAxisFlat(new Vector3(hand * .64f, 1.2f, -.22f),
-                    new Vector3(.76f, .15f, .1f), Tile.StarGold, false, wing, ref ctx);
+                    new Vector3(.76f, .15f, .1f), Tile.Gold, false, wing, ref ctx);
                 EmitAxisFlat(new Vector3(hand * .95f, 1.2f, -.215f),
-                    new Vector3(.15f, .17f, .12f), Tile.Axe, false, wing, ref ctx);
+                    new Vector3(.15f, .17f, .12f), Tile.BrickModel30, false, wing, ref ctx);
             }
         }
         if (figure == 14)
         {
             EmitAxisFlat(new Vector3(0, 1.60f, .23f), new Vector3(.23f, .18f, .03f),
-                Tile.StarGold, true, null, ref ctx);
+                Tile.Gold, true, null, ref ctx);
             EmitAxisFlat(new Vector3(0, 1.60f, .25f), new Vector3(.08f, .12f, .02f),
-                Tile.PrintBlack, true, null, ref ctx);
+                Tile.BrickModel00, true, null, ref ctx);
         }
         if (figure is 5 or 7)
             EmitAxisFlat(new Vector3(0, 1.53f, .3f),
                 new Vector3(figure == 7 ? .22f : .07f, .07f, .2f),
-                Tile.NoseRed, true, null, ref ctx);
+                Tile.BrickModel04, true, null, ref ctx);
         if (figure is 6 or 8 or 9 or 18)
             foreach (int hand in new[] { -1, 1 })
                 EmitMinifigureBox(accessoryPart,
-                    figure == 6 ? Tile.SantaSuit : Tile.PrintBlack,
+                    figure == 6 ? Tile.BrickModel56 : Tile.BrickModel00,
                     new Vector3(hand * .27f, 1.5f, -.05f),
                     new Vector3(.35f, 1.1f, .45f), null, true, true, ref ctx);
         // A backpack extra draws the same two gold cylinders as figure 15.
         if (figure == 15 || extra == PlayerExtra.Backpack)
             foreach (int shoulder in new[] { -1, 1 })
-                EmitMinifigureBox(MinifigurePart.Cylinder, Tile.StarGold,
+                EmitMinifigureBox(MinifigurePart.Stud, Tile.Gold,
                     new Vector3(shoulder * .19f, 1.73f, 0),
                     new Vector3(.6f, 2, .6f), null, true, true, ref ctx);
         if (extra == PlayerExtra.Bats)

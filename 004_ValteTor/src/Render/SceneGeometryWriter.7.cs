@@ -27,7 +27,7 @@ namespace ValteTor.Render
                     e.Pos, e.Yaw, 0f, 0f);
                 BrickSceneTemplates.Emit(transportPart, pose,
                     24, e.Phase, _brickEmit ??= EmitBrickPart,
-                    blocky: false, moving: e.Moving);
+                    moving: e.Moving);
                 return _entScratch.Count - start;
             }
             // Figure indices 26 and above are treated as animals and emit a single rideable-animal
@@ -38,60 +38,60 @@ namespace ValteTor.Render
                 // of their largest box.
                 Tile animalTile =
                     e.HasPrimary ? e.Primary :
-                    e.Model.Boxes.Length == 0 ? Tile.PatternR :
+                    e.Model.Boxes.Length == 0 ? Tile.BrickModel04 :
                     e.Model.Boxes.MaxBy(box =>
                     {
                         Vector3 sz = box.Max - box.Min;
                         return sz.X * sz.Y * sz.Z;
                     }).Tile;
-                int animal = (int)BrickSceneKind.RideableAnimal;
+                int animal = (int)BrickSceneKind.Quadruped;
                 Matrix4x4 pose = BrickSceneTemplates.Pose(
                     e.Pos, e.Yaw, 0f, 0f);
                 BrickSceneTemplates.Emit((BrickSceneKind)animal, pose,
                     BrickPalette.ColourForTile(animalTile), e.Phase,
                     _brickEmit ??= EmitBrickPart,
-                    blocky: false, moving: e.Moving);
+                    moving: e.Moving);
                 return _entScratch.Count - start;
             }
             Tile primary;
             switch (figure)
             {
-                case 0: primary = Tile.Cyan; break;
-                case 1: case 5: primary = Tile.PatternB; break;
-                case 2: primary = Tile.Pattern3; break;
-                case 3: case 11: case 13: case 20: case 25: primary = Tile.PatternR; break;
-                case 4: case 6: case 7: case 15: case 21: case 22: case 24: primary = Tile.PatternO; break;
-                case 8: case 16: primary = Tile.PatternC; break;
-                case 9: case 10: case 17: case 19: case 23: primary = Tile.Cyan; break;
-                case 12: primary = Tile.Pattern2; break;
-                case 14: primary = Tile.PatternA; break;
+                case 0: primary = Tile.BrickModel11; break;
+                case 1: case 5: primary = Tile.BrickModel01; break;
+                case 2: primary = Tile.BrickModel19; break;
+                case 3: case 11: case 13: case 20: case 25: primary = Tile.BrickModel04; break;
+                case 4: case 6: case 7: case 15: case 21: case 22: case 24: primary = Tile.BrickModel20; break;
+                case 8: case 16: primary = Tile.BrickModel43; break;
+                case 9: case 10: case 17: case 19: case 23: primary = Tile.BrickModel11; break;
+                case 12: primary = Tile.BrickModel05; break;
+                case 14: primary = Tile.BrickModel38; break;
                 // This covers index -1 and unlisted indices 18 and 26+. The entity's own primary
                 // is used when it has one.
-                default: primary = e.HasPrimary ? e.Primary : Tile.PatternO; break;
+                default: primary = e.HasPrimary ? e.Primary : Tile.BrickModel20; break;
             }
             Tile secondary;
             switch (figure)
             {
-                case 1: case 5: case 7: secondary = Tile.PatternB; break;
-                case 2: case 3: case 20: case 25: secondary = Tile.PatternR; break;
-                case 12: secondary = Tile.Pattern2; break;
-                case 14: secondary = Tile.PatternA; break;
-                default: secondary = Tile.PatternO; break;
+                case 1: case 5: case 7: secondary = Tile.BrickModel01; break;
+                case 2: case 3: case 20: case 25: secondary = Tile.BrickModel04; break;
+                case 12: secondary = Tile.BrickModel05; break;
+                case 14: secondary = Tile.BrickModel38; break;
+                default: secondary = Tile.BrickModel20; break;
             }
             Tile? reflection = figure switch
             {
-                4 or 12 => Tile.Cyan,
-                11 => Tile.PatternR,
-                13 => Tile.PatternD,
+                4 or 12 => Tile.BrickModel11,
+                11 => Tile.BrickModel04,
+                13 => Tile.BrickModel08,
                 _ => null
             };
             // The model height is normalised against 1.8 and clamped to 0.65–2.5. A 3.6-high model
             // at scale 1 gives 2.0. A 0.9-high model gives 0.5, which clamps to 0.65. The
-            // Netherlands edition then multiplies the result by a further 1.4005603.
+            // Parts edition then multiplies the result by a further 1.4005603.
             float scale = System.Math.Clamp(
                 (e.Model.Boxes.Length == 0 ? 1.8f : HighestTop(e.Model.Boxes) * e.Scale) / 1.8f,
                 0.65f, 2.5f) *
-                (_atlas.Edition == WorldEdition.TheNetherlands ? 1.4005603f : 1f);
+                (_atlas.Edition == WorldEdition.Parts ? 1.4005603f : 1f);
             FigureActionPose? actionPose = state == null
                 ? null
                 : new FigureActionPose(e, state.Value);
@@ -106,12 +106,12 @@ namespace ValteTor.Render
                 default, false, false, e.Phase, e.Moving && e.Model.Animated,
                 e.DanceTimer > 0f ? Simulation.Emote.Dance : Simulation.Emote.None,
                 figure, actionPose, distant, 1f, entityMatrix, Simulation.PlayerExtra.None,
-                Tile.PatternR, figure is 4 or 12 ? primary : null,
+                Tile.BrickModel04, figure is 4 or 12 ? primary : null,
                 e.Working
                     ? .2f + .45f * MathF.Sin(e.Phase)
                     : null,
                 null, 0f,
-                e.Model.Behavior == Behavior.Player &&
+                e.Model.Behavior == Behavior.Walk &&
                     e.DanceTimer <= 0f
                         ? new PlayerLocomotionPose(e.Phase,
                             e.Moving && !e.Working ? 4.5f : 0f,
@@ -144,7 +144,7 @@ namespace ValteTor.Render
             // Editions that style actors from minifigure data bypass the brick and box paths
             // entirely.
             if (GameEditionRules.For(_atlas.Edition).ActorStyle ==
-                ActorVisualStyle.MinifigureData)
+                ActorVisualStyle.BrickMinifigure)
                 return EmitMinifigureEntity(e, lod, action);
             using var _actor = new ActorGeometryScope(this);
             // Under the brick edition, non-ordinary actors emit through the brick layout templates.
@@ -155,14 +155,14 @@ namespace ValteTor.Render
                 // the fish and carpet behaviours. Workers and non-buildable animals fall back to
                 // the minifigure layout.
                 int brickKind = e.Model.Name.Contains("rijdend", StringComparison.Ordinal)
-                    ? (int)BrickSceneKind.RideableAnimal
-                    : e.Model.Behavior == Behavior.Fish
+                    ? (int)BrickSceneKind.Quadruped
+                    : e.Model.Behavior == Behavior.Swim
                     ? (int)BrickSceneKind.Fish
-                    : e.Model.Behavior == Behavior.FlyingCarpet
-                    ? (int)BrickSceneKind.Carpet
+                    : e.Model.Behavior == Behavior.Fly
+                    ? (int)BrickSceneKind.Bird
                     : e.Model.Worker || !Models.IsBuildableAnimal(e.Model)
-                    ? (int)BrickSceneKind.Minifigure
-                    : (int)BrickSceneKind.BuildableAnimal;
+                    ? (int)BrickSceneKind.Person
+                    : (int)BrickSceneKind.Quadruped;
                 Matrix4x4 brickPose = BrickSceneTemplates.Pose(
                     e.Pos, e.Yaw, 0f, 0f);
                 FigureActionPose? brickAction = null;
@@ -179,7 +179,7 @@ namespace ValteTor.Render
                 BrickSceneTemplates.Emit((BrickSceneKind)brickKind, brickPose,
                     BrickPalette.ColourForTile(e.Primary), e.Phase,
                     _brickEmit ??= EmitBrickPart,
-                    blocky: false, moving: e.Moving && e.Model.Animated,
+                    moving: e.Moving && e.Model.Animated,
                     action: brickAction);
                 return _entScratch.Count - brickStart;
             }
@@ -198,7 +198,7 @@ namespace ValteTor.Render
             {
                 // In LOD mode, only static non-leg boxes smaller than the volume threshold are
                 // culled. Legs and moving boxes are always kept.
-                if (lod && !box.Leg && box.Motion == ModelMotion.Static)
+                if (lod && !box.Leg && box.Motion == ModelMotion.None)
                 {
                     Vector3 size = box.Max - box.Min;
                     if (size.X * size.Y * size.Z < lodMinVol) continue;
@@ -216,8 +216,8 @@ namespace ValteTor.Render
                 Quaternion jointRotation = animate ? ModelAnimation.Rotation(box, e.Phase) : Quaternion.Identity;
                 Quaternion actionRotation = Quaternion.Identity;
                 Vector3 actionOffset = Vector3.Zero;
-                if (hasAction) pose.Joint(box, ref actionRotation, ref actionOffset);
-                if (animate && box.Leg && box.Motion == ModelMotion.Static)
+                if (hasAction) pose.Joint(box, out actionRotation, out actionOffset);
+                if (animate && box.Leg && box.Motion == ModelMotion.None)
                 {
                     // Adding π for negative X and for negative Z makes diagonal legs share a phase
                     // and adjacent legs alternate. For example, front-left is offset by π from
@@ -238,7 +238,7 @@ namespace ValteTor.Render
                     float x = ((i & 4) == 0 ? bottom.X : top.X) * modelScale;
                     float y = ((i & 2) == 0 ? bottom.Y : top.Y) * modelScale;
                     float z = ((i & 1) == 0 ? bottom.Z : top.Z) * modelScale;
-                    if (box.Motion != ModelMotion.Static)
+                    if (box.Motion != ModelMotion.None)
                     {
                         // Moving boxes use the untransformed corner and are scaled afterwards,
                         // rather than reusing the scaled x, y and z above.
@@ -290,7 +290,7 @@ namespace ValteTor.Render
             Vector3 offset = default;
             foreach (ModelBox box in pose.Props)
             {
-                pose.Joint(box, ref rotation, ref offset);
+                pose.Joint(box, out rotation, out offset);
                 float sin = MathF.Sin(entity.Yaw), cos = MathF.Cos(entity.Yaw);
                 for (int c = 0; c < 8; c++)
                 {
@@ -334,9 +334,9 @@ namespace ValteTor.Render
                 if (Vector3.DistanceSquared(c, eye) > far * far) continue;
                 Tile tile = pad switch
                 {
-                    0 => BrickEdition ? Tile.DarkBlue : Tile.PatternC,
-                    1 => Tile.PatternA,
-                    _ => Tile.PatternO
+                    0 => BrickEdition ? Tile.BrickModel52 : Tile.BrickModel43,
+                    1 => Tile.BrickModel38,
+                    _ => Tile.BrickModel20
                 };
                 // A pad is lit only while it is the flashed pad and the flash timer is still
                 // running.
@@ -344,15 +344,15 @@ namespace ValteTor.Render
                     sim.SharedSimonFlashTimer > 0f;
                 Box(c + Vector3.UnitY * .05f, new Vector3(1.8f, .1f, 1.8f), tile,
                     flash ? 1.8f : .85f);
-                Box(c + new Vector3(0, .65f, .98f), new Vector3(.1f, 1.3f, .1f), Tile.Pattern3, .9f);
+                Box(c + new Vector3(0, .65f, .98f), new Vector3(.1f, 1.3f, .1f), Tile.BrickModel19, .9f);
                 Box(c + new Vector3(0, 1.3f, .98f), new Vector3(1.2f, .4f, .15f), tile, flash ? 1.8f : .85f);
                 // Pad n gets n+1 markers centred on the sign, with one on each face. For pad 2 the
                 // X offsets are -0.28, 0 and 0.28.
                 for (int i = 0; i <= pad; i++)
                 for (int side = -1; side <= 1; side += 2)
                     Box(c + new Vector3((i - pad * .5f) * .28f, 1.3f, .98f + side * .1f),
-                        new Vector3(.16f, .16f, .05f), Tile.PatternB, 1.3f);
-                if (flash) Box(c + Vector3.UnitY * .18f, new Vector3(1.4f, .14f, 1.4f), Tile.PatternG, 1.9f);
+                        new Vector3(.16f, .16f, .05f), Tile.BrickModel01, 1.3f);
+                if (flash) Box(c + Vector3.UnitY * .18f, new Vector3(1.4f, .14f, 1.4f), Tile.BrickModel02, 1.9f);
             }
         }
 

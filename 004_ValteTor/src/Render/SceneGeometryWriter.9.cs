@@ -10,16 +10,16 @@ public sealed partial class SceneGeometryWriter
     /// </summary>
     public void EmitThemeParkRideRider3D(Simulation sim, int seat)
     {
-        // Maps a stored appearance byte to a tile, or to null when it is the "none" marker or lies
-        // at or above the retired-appearance limit, so the callers below fall back to defaults.
-        Tile? T(byte value) => value == PlayerCharacterSelection.None || value >= Simulation.RetiredAppearanceFallbackMinimum ? null : (Tile)value;
-        if (BrickEdition && GameEditionRules.For(_atlas.Edition).ActorStyle != ActorVisualStyle.KnownMinifigure)
+        // Maps a stored appearance byte to a tile, or to null when it is the "none" marker (255) or
+        // lies outside the atlas, so the callers below fall back to defaults.
+        Tile? T(byte value) => value == byte.MaxValue || value >= (int)Tile.Count ? null : (Tile)value;
+        if (BrickEdition && GameEditionRules.For(_atlas.Edition).ActorStyle != ActorVisualStyle.BrickMinifigure)
         {
             // Editions without minifigure actors draw an occupied seat as a brick person.
             ThemeParkRideOwner remote = sim.ThemeParkRideSeatOwner(seat);
             // The brick person is only drawn when the seat has a peer; the seat position comes
             // from the seat but yaw and pitch come from the whole ride.
-            if (remote.Peer > 0) EmitBrickScene(BrickSceneKind.Person, sim.GetThemeParkRideSeatPosition(seat), sim.ThemeParkRideYaw, sim.ThemeParkRidePitch, 0f, Tile.Mill, true);
+            if (remote.Peer > 0) EmitBrickScene(BrickSceneKind.Person, sim.GetThemeParkRideSeatPosition(seat), sim.ThemeParkRideYaw, sim.ThemeParkRidePitch, 0f, Tile.BrickModel07, true);
             return;
         }
         ThemeParkRideOwner owner = sim.ThemeParkRideSeatOwner(seat);
@@ -39,7 +39,7 @@ public sealed partial class SceneGeometryWriter
                 _ => (sim.PlayerColor, sim.PlayerHat, sim.PlayerSkin, sim.PlayerHair, sim.PlayerEyes, sim.PlayerAccessory, sim.PlayerCape)
             };
             // Only the first local player's companion is drawn.
-            EmitPlayerCharacter3D(System.Numerics.Vector3.Zero, 0f, color, hat, skin, hair, eyes, accessory, cape, Simulation.Emote.None, owner.Local == 1 ? sim.PlayerExtraKind : Simulation.PlayerExtra.None, sim.PlayerExtraTile);
+            EmitPlayerCharacter3D(System.Numerics.Vector3.Zero, 0f, color, hat, skin, hair, eyes, accessory, cape, Simulation.Emote.None, owner.Local == 1 ? sim.PlayerExtraKind : Simulation.PlayerExtra.None, sim.PlayerExtraTile, true, false);
         }
         else
         {
@@ -54,11 +54,11 @@ public sealed partial class SceneGeometryWriter
             // defaults with no hat, hair, accessory or cape.
             bool adopted = current.Slot > 0 || current.PeerSlot > 0;
             EmitPlayerCharacter3D(System.Numerics.Vector3.Zero, 0f, adopted ? T(current.ColorTile) ?? Tile.Gold : Tile.Gold,
-                adopted ? T(current.HatTile) : null, adopted ? T(current.SkinTile) ?? Tile.Tan : Tile.Tan,
-                adopted ? T(current.HairTile) : null, adopted ? T(current.EyeTile) ?? Tile.Eye : Tile.Eye,
+                adopted ? T(current.HatTile) : null, adopted ? T(current.SkinTile) ?? Tile.BrickModel18 : Tile.BrickModel18,
+                adopted ? T(current.HairTile) : null, adopted ? T(current.EyeTile) ?? Tile.BrickModel00 : Tile.BrickModel00,
                 adopted ? T(current.AccessoryTile) : null, adopted ? T(current.CapeTile) : null, Simulation.Emote.None,
                 adopted ? (Simulation.PlayerExtra)current.ExtraKind : Simulation.PlayerExtra.None,
-                adopted ? T(current.ExtraTile) ?? Tile.Mouse : Tile.Mouse);
+                adopted ? T(current.ExtraTile) ?? Tile.BrickModel07 : Tile.BrickModel07, true, false);
         }
         // The character was emitted at the origin with zero yaw, and this step places it;
         // firstVertex and firstBox must be taken before that emission, or earlier geometry would
@@ -103,10 +103,10 @@ public sealed partial class SceneGeometryWriter
     /// </summary>
     public void EmitBoat3D(Vector3 pos, float yaw, float scale = 1f, int kind = 1, bool distant = false)
     {
-        // The plain Bricks edition uses the brick vehicle template, lifted half a unit, with the
+        // The Brick edition uses the brick vehicle template, lifted half a unit, with the
         // boat kind passed through and an animation phase of six times the clock; other brick
         // editions use the generic brick boat scene.
-        if (_atlas.Edition == WorldEdition.Bricks) { BrickVehicleTemplates.Emit(BrickSceneKind.Boat, BrickSceneTemplates.Pose(pos + Vector3.UnitY * 0.5f, yaw, 0f, 0f), 1, TimeSeconds * 6f, _brickEmit ??= EmitBrickPart, kind, false); return; }
+        if (_atlas.Edition == WorldEdition.Brick) { BrickVehicleTemplates.Emit(BrickSceneKind.Boat, BrickSceneTemplates.Pose(pos + Vector3.UnitY * 0.5f, yaw, 0f, 0f), 1, TimeSeconds * 6f, _brickEmit ??= EmitBrickPart, kind, false); return; }
         if (BrickEdition) { EmitBrickScene(BrickSceneKind.Boat, pos, yaw, 0f, 0f); return; }
         float cy = MathF.Cos(yaw), sy = MathF.Sin(yaw);
         // The hull sits half a unit above pos and is raised by a further 0.085 per unit of scale,
@@ -131,7 +131,7 @@ public sealed partial class SceneGeometryWriter
         }
         void SailTriangle(Vector3 a, Vector3 b, Vector3 c)
         {
-            _atlas.GetUV(Tile.Sail, out float u0, out float v0, out float u1, out float v1);
+            _atlas.GetUV(Tile.WoolWhite, out float u0, out float v0, out float u1, out float v1);
             a = Point(a); b = Point(b); c = Point(c);
             _entScratch.Add(new Vertex(a, new Vector2(u0, v0))); _entScratch.Add(new Vertex(b, new Vector2(u0, v1))); _entScratch.Add(new Vertex(c, new Vector2(u1, v1)));
             // Each sail is emitted twice with reversed winding so it shows from both sides; the
@@ -140,14 +140,14 @@ public sealed partial class SceneGeometryWriter
         }
 
         // The hull, deck and keel are shared by every boat.
-        Box(0f, 0f, -0.08f, 1.22f, 0.34f, 1.66f, Tile.Boat);
-        Box(0f, -0.02f, 0.88f, 0.72f, 0.3f, 0.48f, Tile.Boat);
-        Box(0f, 0.01f, -0.93f, 1.03f, 0.32f, 0.34f, Tile.Boat);
+        Box(0f, 0f, -0.08f, 1.22f, 0.34f, 1.66f, Tile.SparSide);
+        Box(0f, -0.02f, 0.88f, 0.72f, 0.3f, 0.48f, Tile.SparSide);
+        Box(0f, 0.01f, -0.93f, 1.03f, 0.32f, 0.34f, Tile.SparSide);
         // Distant boats skip the side rails.
         if (!distant)
         {
-            Box(-0.57f, 0.2f, -0.08f, 0.1f, 0.16f, 1.62f, Tile.Plank);
-            Box(0.57f, 0.2f, -0.08f, 0.1f, 0.16f, 1.62f, Tile.Plank);
+            Box(-0.57f, 0.2f, -0.08f, 0.1f, 0.16f, 1.62f, Tile.Planks);
+            Box(0.57f, 0.2f, -0.08f, 0.1f, 0.16f, 1.62f, Tile.Planks);
         }
 
         // Kind 0 is the rowing boat, kinds 1 and 4 share the sailing model, kind 2 is the cabin
@@ -155,17 +155,17 @@ public sealed partial class SceneGeometryWriter
         switch (kind)
         {
             case 0: // rowing boat: thwarts across the hull width and oars
-                Box(0f, 0.19f, -0.34f, 0.95f, 0.09f, 0.24f, Tile.Boat);
-                Box(0f, 0.19f, 0.32f, 0.95f, 0.09f, 0.24f, Tile.Boat);
-                Box(-0.94f, 0.2f, 0.02f, 0.76f, 0.045f, 0.1f, Tile.Plank);
-                Box(0.94f, 0.2f, 0.02f, 0.76f, 0.045f, 0.1f, Tile.Plank);
+                Box(0f, 0.19f, -0.34f, 0.95f, 0.09f, 0.24f, Tile.SparSide);
+                Box(0f, 0.19f, 0.32f, 0.95f, 0.09f, 0.24f, Tile.SparSide);
+                Box(-0.94f, 0.2f, 0.02f, 0.76f, 0.045f, 0.1f, Tile.Planks);
+                Box(0.94f, 0.2f, 0.02f, 0.76f, 0.045f, 0.1f, Tile.Planks);
                 break;
             // Sailing boat: deck, mast, boom and sails.
             case 1:
             case 4:
                 // A distant sailing boat drops the deck and boom and keeps a single sail.
-                if (!distant) Box(0f, 0.24f, -0.24f, 0.88f, 0.09f, 0.88f, Tile.Boat);
-                Box(0f, 1.18f, -0.1f, 0.09f, 2.18f, 0.09f, Tile.Plank);
+                if (!distant) Box(0f, 0.24f, -0.24f, 0.88f, 0.09f, 0.88f, Tile.SparSide);
+                Box(0f, 1.18f, -0.1f, 0.09f, 2.18f, 0.09f, Tile.Planks);
                 if (distant)
                 {
                     // The single distant sail runs straight from the masthead to the stern corner
@@ -173,30 +173,30 @@ public sealed partial class SceneGeometryWriter
                     SailTriangle(new Vector3(0f, 2.24f, -0.1f), new Vector3(0f, 0.5f, -0.1f), new Vector3(0.22f, 0.5f, -1.46f));
                     break;
                 }
-                Box(0f, 0.5f, -0.79f, 0.07f, 0.07f, 1.38f, Tile.Plank);
+                Box(0f, 0.5f, -0.79f, 0.07f, 0.07f, 1.38f, Tile.Planks);
                 SailTriangle(new Vector3(0f, 2.24f, -0.1f), new Vector3(0f, 0.5f, -0.1f), new Vector3(-0.3f, 0.5f, -0.82f));
                 SailTriangle(new Vector3(0f, 2.24f, -0.1f), new Vector3(-0.3f, 0.5f, -0.82f), new Vector3(0.22f, 0.5f, -1.46f));
                 SailTriangle(new Vector3(0f, 1.8f, 0.2f), new Vector3(0f, 0.5f, 0.22f), new Vector3(0.28f, 0.5f, 0.98f));
                 break;
             case 2: // cabin boat: deck, windowed cabin, roof and mast
-                Box(0f, 0.22f, 0f, 1.02f, 0.08f, 1.6f, Tile.Boat);
-                Box(0f, 0.52f, -0.38f, 0.86f, 0.55f, 0.65f, Tile.Sail);
-                Box(0f, 0.57f, -0.02f, 0.62f, 0.22f, 0.05f, Tile.SailGlass);
-                Box(-0.44f, 0.57f, -0.38f, 0.04f, 0.22f, 0.43f, Tile.SailGlass);
-                Box(0.44f, 0.57f, -0.38f, 0.04f, 0.22f, 0.43f, Tile.SailGlass);
-                Box(0f, 0.83f, -0.38f, 0.96f, 0.08f, 0.78f, Tile.Rail);
-                Box(0f, 0.92f, 0.43f, 0.08f, 1.2f, 0.08f, Tile.Plank);
-                Box(0f, 1.43f, 0.18f, 0.08f, 0.07f, 0.62f, Tile.Plank);
+                Box(0f, 0.22f, 0f, 1.02f, 0.08f, 1.6f, Tile.SparSide);
+                Box(0f, 0.52f, -0.38f, 0.86f, 0.55f, 0.65f, Tile.WoolWhite);
+                Box(0f, 0.57f, -0.02f, 0.62f, 0.22f, 0.05f, Tile.BrickGlass);
+                Box(-0.44f, 0.57f, -0.38f, 0.04f, 0.22f, 0.43f, Tile.BrickGlass);
+                Box(0.44f, 0.57f, -0.38f, 0.04f, 0.22f, 0.43f, Tile.BrickGlass);
+                Box(0f, 0.83f, -0.38f, 0.96f, 0.08f, 0.78f, Tile.BrickModel31);
+                Box(0f, 0.92f, 0.43f, 0.08f, 1.2f, 0.08f, Tile.Planks);
+                Box(0f, 1.43f, 0.18f, 0.08f, 0.07f, 0.62f, Tile.Planks);
                 break;
             default: // yacht: cabin, glazing and trim
-                Box(0f, 0.24f, 0f, 1.17f, 0.1f, 1.82f, Tile.Boat);
-                Box(0f, 0.57f, -0.18f, 0.94f, 0.57f, 1.16f, Tile.Sail);
-                Box(0f, 0.92f, -0.18f, 1.02f, 0.1f, 1.28f, Tile.Mouse);
-                Box(-0.49f, 0.63f, -0.18f, 0.04f, 0.2f, 0.82f, Tile.SailGlass);
-                Box(0.49f, 0.63f, -0.18f, 0.04f, 0.2f, 0.82f, Tile.SailGlass);
-                Box(0f, 0.63f, 0.42f, 0.68f, 0.2f, 0.04f, Tile.SailGlass);
-                Box(-0.54f, 0.38f, 0.71f, 0.06f, 0.34f, 0.38f, Tile.Plank);
-                Box(0.54f, 0.38f, 0.71f, 0.06f, 0.34f, 0.38f, Tile.Plank);
+                Box(0f, 0.24f, 0f, 1.17f, 0.1f, 1.82f, Tile.SparSide);
+                Box(0f, 0.57f, -0.18f, 0.94f, 0.57f, 1.16f, Tile.WoolWhite);
+                Box(0f, 0.92f, -0.18f, 1.02f, 0.1f, 1.28f, Tile.BrickModel07);
+                Box(-0.49f, 0.63f, -0.18f, 0.04f, 0.2f, 0.82f, Tile.BrickGlass);
+                Box(0.49f, 0.63f, -0.18f, 0.04f, 0.2f, 0.82f, Tile.BrickGlass);
+                Box(0f, 0.63f, 0.42f, 0.68f, 0.2f, 0.04f, Tile.BrickGlass);
+                Box(-0.54f, 0.38f, 0.71f, 0.06f, 0.34f, 0.38f, Tile.Planks);
+                Box(0.54f, 0.38f, 0.71f, 0.06f, 0.34f, 0.38f, Tile.Planks);
                 break;
         }
     }
@@ -216,19 +216,19 @@ public sealed partial class SceneGeometryWriter
             }
             AddBoxCorners(tile);
         }
-        Box(0f, 0.2f, 0f, 0.8f, 0.5f, 1.2f, Tile.Mouse);
+        Box(0f, 0.2f, 0f, 0.8f, 0.5f, 1.2f, Tile.BrickModel07);
         // The roof width uses the shared FlipPivotHeight constant rather than a literal.
-        Box(0f, 0.55f, 0f, FlipPivotHeight, 0.1f, 1.3f, Tile.Mill);
-        Box(-0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.SailGlass);
-        Box(0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.SailGlass);
-        Box(0f, 0.75f, 0.4f, 0.18f, 0.3f, 0.18f, Tile.Eye);
+        Box(0f, 0.55f, 0f, FlipPivotHeight, 0.1f, 1.3f, Tile.BrickModel07);
+        Box(-0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.BrickGlass);
+        Box(0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.BrickGlass);
+        Box(0f, 0.75f, 0.4f, 0.18f, 0.3f, 0.18f, Tile.BrickModel00);
         // On the cart's own track the wheels sit at ±0.4 instead of ±0.35.
         float wOffset = ownTrack ? 0.4f : 0.35f;
-        Box(-wOffset, -0.1f, 0.4f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(wOffset, -0.1f, 0.4f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(-wOffset, -0.1f, -0.4f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(wOffset, -0.1f, -0.4f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(0f, 0.1f, 0.65f, 0.45f, 0.18f, 0.1f, Tile.Wool);
+        Box(-wOffset, -0.1f, 0.4f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(wOffset, -0.1f, 0.4f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(-wOffset, -0.1f, -0.4f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(wOffset, -0.1f, -0.4f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(0f, 0.1f, 0.65f, 0.45f, 0.18f, 0.1f, Tile.WoolWhite);
     }
 
     public void EmitRails(Simulation sim)
@@ -276,15 +276,15 @@ public sealed partial class SceneGeometryWriter
             // offset half the 0.62 gauge along it.
             float cy = MathF.Cos(yaw), sy = -MathF.Sin(yaw);
             Vector3 center = mid + new Vector3(0f, 0.14f, 0f);
-            OBox(center + new Vector3(cy * 0.62f * 0.5f, 0f, sy * 0.62f * 0.5f), yaw, pitch, 0.11f, 0.11f, segLen, Tile.Iron);
-            OBox(center - new Vector3(cy * 0.62f * 0.5f, 0f, sy * 0.62f * 0.5f), yaw, pitch, 0.11f, 0.11f, segLen, Tile.Iron);
+            OBox(center + new Vector3(cy * 0.62f * 0.5f, 0f, sy * 0.62f * 0.5f), yaw, pitch, 0.11f, 0.11f, segLen, Tile.BrickModel07);
+            OBox(center - new Vector3(cy * 0.62f * 0.5f, 0f, sy * 0.62f * 0.5f), yaw, pitch, 0.11f, 0.11f, segLen, Tile.BrickModel07);
             // One sleeper per 1.3 units, at least one; since k runs to nSleep inclusive there is
             // also a sleeper at each end, so a 4-unit segment gets 3 + 1 = 4.
             int nSleep = Math.Max(1, (int)(segLen / 1.3f));
             for (int k = 0; k <= nSleep; k++)
             {
                 Vector3 sp = Vector3.Lerp(a, b, k / (float)nSleep) + new Vector3(0f, 0.06f, 0f);
-                OBox(sp, yaw, pitch, 0.84f, 0.07f, 0.2f, Tile.Plank);
+                OBox(sp, yaw, pitch, 0.84f, 0.07f, 0.2f, Tile.Planks);
             }
         }
     }
@@ -321,13 +321,13 @@ public sealed partial class SceneGeometryWriter
             }
             AddBoxCorners(tile);
         }
-        Tile body = tier >= 2 ? Tile.Steel : Tile.Sail;
-        Tile wing = tier >= 2 ? Tile.Wool : Tile.Mouse;
+        Tile body = tier >= 2 ? Tile.BrickModel31 : Tile.WoolWhite;
+        Tile wing = tier >= 2 ? Tile.WoolWhite : Tile.BrickModel07;
         Box(0f, 0f, 0f, 0.6f, 0.5f, 1.6f, body);          // fuselage
         Box(0f, 0f, 0.95f, 0.4f, 0.35f, 0.3f, body);      // nose cone
         // Upgraded aircraft carry a stripe along the central spine.
-        if (tier >= 1) Box(0f, 0.05f, 0f, 0.62f, 0.06f, 1.6f, Tile.Mill);
-        Box(0f, 0.3f, 0.2f, 0.4f, 0.2f, 0.55f, Tile.SailGlass);    // canopy
+        if (tier >= 1) Box(0f, 0.05f, 0f, 0.62f, 0.06f, 1.6f, Tile.BrickModel07);
+        Box(0f, 0.3f, 0.2f, 0.4f, 0.2f, 0.55f, Tile.BrickGlass);    // canopy
         Box(-0.85f, 0.05f, 0f, 1.1f, 0.1f, 0.65f, wing);  // left wing
         Box(0.85f, 0.05f, 0f, 1.1f, 0.1f, 0.65f, wing);   // right wing
         // Upgraded aircraft get a taller tail fin.
@@ -340,15 +340,15 @@ public sealed partial class SceneGeometryWriter
         // The two blades are opposite each other, 0.4 across at phase zero, turning at 40 radians
         // per second.
         float off = MathF.Sin(prop) * 0.6f;
-        Box(MathF.Cos(prop) * 0.4f, off, 1.18f, 0.05f, 0.55f, 0.05f, Tile.Eye);
-        Box(-MathF.Cos(prop) * 0.4f, -off, 1.18f, 0.05f, 0.55f, 0.05f, Tile.Eye);
-        Box(0f, 0f, 1.2f, 0.08f, 0.08f, 0.08f, Tile.Wool); // spinner hub
+        Box(MathF.Cos(prop) * 0.4f, off, 1.18f, 0.05f, 0.55f, 0.05f, Tile.BrickModel00);
+        Box(-MathF.Cos(prop) * 0.4f, -off, 1.18f, 0.05f, 0.55f, 0.05f, Tile.BrickModel00);
+        Box(0f, 0f, 1.2f, 0.08f, 0.08f, 0.08f, Tile.WoolWhite); // spinner hub
         // Landing gear
-        Box(-0.3f, -0.4f, 0.3f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(0.3f, -0.4f, 0.3f, 0.18f, 0.18f, 0.18f, Tile.Eye);
-        Box(0f, -0.4f, -0.45f, 0.18f, 0.18f, 0.18f, Tile.Eye);
+        Box(-0.3f, -0.4f, 0.3f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(0.3f, -0.4f, 0.3f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
+        Box(0f, -0.4f, -0.45f, 0.18f, 0.18f, 0.18f, Tile.BrickModel00);
         // Pilot
-        Box(0f, 0.34f, 0.15f, 0.12f, 0.12f, 0.12f, Tile.Tan); // pilot head
-        Box(0f, 0.42f, 0.15f, 0.13f, 0.04f, 0.13f, Tile.Mill);  // helmet
+        Box(0f, 0.34f, 0.15f, 0.12f, 0.12f, 0.12f, Tile.BrickModel18); // pilot head
+        Box(0f, 0.42f, 0.15f, 0.13f, 0.04f, 0.13f, Tile.BrickModel07);  // helmet
     }
 }

@@ -8,32 +8,32 @@ public sealed partial class SceneGeometryWriter
     public void EmitArcadeArena(ArcadeGameKind kind, Vector3 origin, float arenaYaw = 0f)
     {
         using var _ = new ArcadePlacement(this, origin, arenaYaw);
-        if (kind == ArcadeGameKind.Runner)
+        if (kind == ArcadeGameKind.LaneRunner)
         {
-            ArcadeBox(origin + new Vector3(0, -.3f, 43), new Vector3(12, .6f, 116), Tile.BlueBrick, 0, 0);
+            ArcadeBox(origin + new Vector3(0, -.3f, 43), new Vector3(12, .6f, 116), Tile.BrickEarthBlue, 0, 0);
             for (int lane = -1; lane <= 1; lane++)
-                ArcadeBox(origin + new Vector3(lane * 3.2f, -.032f, 43), new Vector3(3, .08f, 116), Tile.BlackBrick, 0, 0);
+                ArcadeBox(origin + new Vector3(lane * 3.2f, -.032f, 43), new Vector3(3, .08f, 116), Tile.BrickModel00, 0, 0);
             for (int i = 0; i < ArcadeVenuePlan.RunnerRails.Count; i++)
             {
                 var rail = ArcadeVenuePlan.RunnerRails[i];
-                ArcadeBox(origin + rail.Position, rail.Size, i % 2 == 0 ? Tile.TealBrick : Tile.YellowBrick, rail.Yaw, 0);
+                ArcadeBox(origin + rail.Position, rail.Size, i % 2 == 0 ? Tile.BrickTeal : Tile.BrickModel14, rail.Yaw, 0);
             }
             ArcadeBox(origin + new Vector3(0, -.012f, -9), new Vector3(10, .04f, 10), Tile.Stone, 0, 0);
-            ArcadeBox(origin + new Vector3(0, .04f, 0), new Vector3(10, .08f, .45f), Tile.TealBrick, 0, 0);
+            ArcadeBox(origin + new Vector3(0, .04f, 0), new Vector3(10, .08f, .45f), Tile.BrickTeal, 0, 0);
             ArcadeGate(origin + new Vector3(0, 0, -2), 10, 0, false);
             for (int row = 0; row < 3; row++)
                 for (int i = 0; i <= row; i++)
-                    ArcadeBox(origin + new Vector3((row - 1) * 3.2f + (i - row * .5f) * .35f, .055f, -1), new Vector3(.22f, .06f, .4f), Tile.YellowBrick, 0, 0);
+                    ArcadeBox(origin + new Vector3((row - 1) * 3.2f + (i - row * .5f) * .35f, .055f, -1), new Vector3(.22f, .06f, .4f), Tile.BrickModel14, 0, 0);
             for (int side = -1; side <= 1; side += 2)
                 for (int z = 7; z <= 23; z += 16)
                 {
                     ArcadeBox(origin + new Vector3(side * 5.4f, .12f, z), new Vector3(.7f, .24f, 2.1f), Tile.Planks, 0, 0);
-                    ArcadeBox(origin + new Vector3(side * 5.4f, .36f, z), new Vector3(.6f, .4f, 2), Tile.GrayBrick, 0, 0);
+                    ArcadeBox(origin + new Vector3(side * 5.4f, .36f, z), new Vector3(.6f, .4f, 2), Tile.BrickDarkStone, 0, 0);
                 }
         }
-        else if (kind == ArcadeGameKind.Kart)
+        else if (kind == ArcadeGameKind.KartTimeTrial)
         {
-            ArcadeBox(origin + new Vector3(0, -.35f, 0), new Vector3(44, .7f, 30), Tile.GrayBrick, 0, 0);
+            ArcadeBox(origin + new Vector3(0, -.35f, 0), new Vector3(44, .7f, 30), Tile.BrickDarkStone, 0, 0);
             for (int i = 0; i < 8; i++)
             {
                 var from = ArcadeRound.Course[i];
@@ -42,33 +42,33 @@ public sealed partial class SceneGeometryWriter
                 // Atan2 of x over z gives the yaw that turns the box's length along the segment;
                 // the extra unit of length overlaps neighbouring pieces so corners show no gaps.
                 float segmentYaw = MathF.Atan2(span.X, span.Z);
-                ArcadeBox(origin + (from + to) * .5f + new Vector3(0, -.017f, 0), new Vector3(8.6f, .05f, span.Length() + 1), Tile.BlackBrick, segmentYaw, 0);
+                ArcadeBox(origin + (from + to) * .5f + new Vector3(0, -.017f, 0), new Vector3(8.6f, .05f, span.Length() + 1), Tile.BrickModel00, segmentYaw, 0);
             }
             for (int i = 0; i < ArcadeRound.KartBarriers.Count; i++)
             {
                 var barrier = ArcadeRound.KartBarriers[i];
-                ArcadeBox(origin + barrier.Position, barrier.Size, i % 2 == 0 ? Tile.CrossBrick : Tile.TealBrick, barrier.Yaw, 0);
+                ArcadeBox(origin + barrier.Position, barrier.Size, i % 2 == 0 ? Tile.BrickMediumAzure : Tile.BrickTeal, barrier.Yaw, 0);
             }
             foreach (var obstacle in ArcadeRound.KartObstacles)
             {
-                ArcadeBox(origin + obstacle.Position, obstacle.Size, Tile.RedBrick, obstacle.Yaw, 0);
+                ArcadeBox(origin + obstacle.Position, obstacle.Size, Tile.BrickDarkRed, obstacle.Yaw, 0);
                 ArcadeBox(origin + obstacle.Position + Vector3.UnitY * (obstacle.Size.Y * .3f),
-                    new Vector3(obstacle.Size.X + .01f, .14f, obstacle.Size.Z + .01f), Tile.TealBrick, obstacle.Yaw, 0);
+                    new Vector3(obstacle.Size.X + .01f, .14f, obstacle.Size.Z + .01f), Tile.BrickTeal, obstacle.Yaw, 0);
             }
             // The start line and gate face the direction of the first course segment.
             var start = ArcadeRound.Course[1] - ArcadeRound.Course[0];
             float startYaw = MathF.Atan2(start.X, start.Z);
-            ArcadeBox(origin + ArcadeRound.Course[0] + Vector3.UnitY * .045f, new Vector3(7, .08f, .8f), Tile.TealBrick, startYaw, 0);
+            ArcadeBox(origin + ArcadeRound.Course[0] + Vector3.UnitY * .045f, new Vector3(7, .08f, .8f), Tile.BrickTeal, startYaw, 0);
             ArcadeGate(origin + ArcadeRound.Course[0], 8.6f, startYaw, true);
             for (int i = -1; i <= 1; i++)
                 ArcadeBox(origin + new Vector3(i * 1.25f, .2f + (i == 0 ? .18f : 0), 0), new Vector3(1.15f, i == 0 ? .76f : .4f, 1.6f),
-                    i == 0 ? Tile.YellowBrick : Tile.BlueBrick, 0, 0);
+                    i == 0 ? Tile.BrickModel14 : Tile.BrickEarthBlue, 0, 0);
             for (int side = -1; side <= 1; side += 2)
             {
                 ArcadeBox(origin + new Vector3(side * 7, .45f, 0), new Vector3(.8f, .2f, 3), Tile.Planks, 0, 0);
-                ArcadeBox(origin + new Vector3(side * 7, .22f, 0), new Vector3(.4f, .44f, 2), Tile.BlackBrick, 0, 0);
-                ArcadeBox(origin + new Vector3(side * 4, 1.8f, 0), new Vector3(.12f, 3.6f, .12f), Tile.TealBrick, 0, 0);
-                ArcadeBox(origin + new Vector3(side * 4 + .45f, 3.3f, 0), new Vector3(.9f, .5f, .06f), Tile.YellowBrick, 0, 0);
+                ArcadeBox(origin + new Vector3(side * 7, .22f, 0), new Vector3(.4f, .44f, 2), Tile.BrickModel00, 0, 0);
+                ArcadeBox(origin + new Vector3(side * 4, 1.8f, 0), new Vector3(.12f, 3.6f, .12f), Tile.BrickTeal, 0, 0);
+                ArcadeBox(origin + new Vector3(side * 4 + .45f, 3.3f, 0), new Vector3(.9f, .5f, .06f), Tile.BrickModel14, 0, 0);
             }
         }
     }
@@ -79,12 +79,12 @@ public sealed partial class SceneGeometryWriter
         if (arcade is null) return;
         var origin = sim.ArcadeOrigin;
         using var _ = new ArcadePlacement(this, origin, sim.ArcadeArenaYaw(arcade.Kind));
-        if (arcade.Kind == ArcadeGameKind.Runner)
+        if (arcade.Kind == ArcadeGameKind.LaneRunner)
         {
             ArcadePartGroup?.Invoke("arcade:road");
             for (int i = 0; i < 14; i++)
                 for (int side = -1; side <= 1; side += 2)
-                    ArcadeBox(origin + new Vector3(side * 1.6f, .035f, i * 8 - arcade.Distance % 8f), new Vector3(.14f, .07f, 2.8f), Tile.TealBrick, 0, 0);
+                    ArcadeBox(origin + new Vector3(side * 1.6f, .035f, i * 8 - arcade.Distance % 8f), new Vector3(.14f, .07f, 2.8f), Tile.BrickTeal, 0, 0);
             for (int i = 0; i < 24; i++)
             {
                 var obstacle = arcade.Obstacles[i];
@@ -108,7 +108,7 @@ public sealed partial class SceneGeometryWriter
             }
             ArcadePartGroup?.Invoke("arcade:hearts");
             for (int i = 0; i < arcade.Hearts; i++)
-                ArcadeBox(origin + new Vector3(-1 + i, .15f, -1.3f), new Vector3(.65f, .2f, .65f), Tile.PinkBrick, 0, 0);
+                ArcadeBox(origin + new Vector3(-1 + i, .15f, -1.3f), new Vector3(.65f, .2f, .65f), Tile.BrickPink, 0, 0);
         }
         else
         {
@@ -123,24 +123,24 @@ public sealed partial class SceneGeometryWriter
                 // units to each side of the track centre.
                 var across = new Vector3(along.Z, 0, -along.X);
                 float gateYaw = MathF.Atan2(along.X, along.Z);
-                var tile = i == arcade.NextCheckpoint ? Tile.YellowBrick : Tile.BlueBrick;
+                var tile = i == arcade.NextCheckpoint ? Tile.BrickModel14 : Tile.BrickEarthBlue;
                 for (int side = -1; side <= 1; side += 2)
                     ArcadeBox(gate + across * (side * 4) + new Vector3(0, 1.8f, 0), new Vector3(.25f, 3.6f, .25f), tile, gateYaw, 0);
                 if (i == arcade.NextCheckpoint)
                 {
                     ArcadeBox(gate + new Vector3(0, 3.6f, 0), new Vector3(8.25f, .25f, .25f), tile, gateYaw, 0);
-                    ArcadeBox(gate + new Vector3(0, 2.9f, 0), new Vector3(.65f, .65f, .22f), Tile.YellowBrick, gateYaw, 0);
+                    ArcadeBox(gate + new Vector3(0, 2.9f, 0), new Vector3(.65f, .65f, .22f), Tile.BrickModel14, gateYaw, 0);
                 }
             }
             var kart = origin + arcade.Position;
             float yaw = arcade.Yaw;
             var right = new Vector3(MathF.Cos(yaw), 0, -MathF.Sin(yaw));
             ArcadePartGroup?.Invoke("arcade:kart");
-            ArcadeBox(kart + new Vector3(0, .38f, 0), new Vector3(1.4f, .35f, 2), Tile.BlueBrick, yaw, 0);
-            ArcadeBox(kart + arcade.Forward * .85f + new Vector3(0, .6f, 0), new Vector3(1.2f, .35f, .45f), Tile.YellowBrick, yaw, 0);
+            ArcadeBox(kart + new Vector3(0, .38f, 0), new Vector3(1.4f, .35f, 2), Tile.BrickEarthBlue, yaw, 0);
+            ArcadeBox(kart + arcade.Forward * .85f + new Vector3(0, .6f, 0), new Vector3(1.2f, .35f, .45f), Tile.BrickModel14, yaw, 0);
             for (int side = -1; side <= 1; side += 2)
                 for (int end = -1; end <= 1; end += 2)
-                    ArcadeBox(kart + right * (side * .8f) + arcade.Forward * (end * .65f) + new Vector3(0, .25f, 0), new Vector3(.35f, .5f, .5f), Tile.BlackBrick, yaw, 0);
+                    ArcadeBox(kart + right * (side * .8f) + arcade.Forward * (end * .65f) + new Vector3(0, .25f, 0), new Vector3(.35f, .5f, .5f), Tile.BrickModel00, yaw, 0);
         }
         if (arcade.HitSeconds > 0)
         {
@@ -151,7 +151,7 @@ public sealed partial class SceneGeometryWriter
                 // above 0.6 it stays at 0.5.
                 float u = i * MathF.Tau / 8f, e = .5f + (1f - MathF.Min(1f, arcade.HitSeconds / .6f)) * .8f;
                 ArcadeBox(origin + arcade.HitPosition + new Vector3(MathF.Sin(u) * e, .75f + MathF.Cos(u) * e * .4f, MathF.Cos(u) * e),
-                    new Vector3(.16f), (i % 2 == 0 ? Tile.CrossBrick : Tile.RedBrick), u, 0);
+                    new Vector3(.16f), (i % 2 == 0 ? Tile.BrickMediumAzure : Tile.BrickDarkRed), u, 0);
             }
         }
         if (arcade.PickupSeconds > 0)
@@ -168,9 +168,9 @@ public sealed partial class SceneGeometryWriter
     {
         // The showcase appears only while no game is running and the runner arena is within the
         // draw distance, capped at 70.
-        if (!sim.ArcadeActive && ArcadeArenaNear(ArcadeGameKind.Runner, sim.ArcadeArenaOrigin(ArcadeGameKind.Runner), eye, MathF.Min(far, 70f),
-                sim.ArcadeArenaYaw(ArcadeGameKind.Runner)))
-            EmitArcadeShowcase(sim.ArcadeArenaOrigin(ArcadeGameKind.Runner), sim.ArcadeArenaYaw(ArcadeGameKind.Runner));
+        if (!sim.ArcadeActive && ArcadeArenaNear(ArcadeGameKind.LaneRunner, sim.ArcadeArenaOrigin(ArcadeGameKind.LaneRunner), eye, MathF.Min(far, 70f),
+                sim.ArcadeArenaYaw(ArcadeGameKind.LaneRunner)))
+            EmitArcadeShowcase(sim.ArcadeArenaOrigin(ArcadeGameKind.LaneRunner), sim.ArcadeArenaYaw(ArcadeGameKind.LaneRunner));
     }
 
 
@@ -180,11 +180,40 @@ public sealed partial class SceneGeometryWriter
         ArcadeRunnerObstacle(origin + new Vector3(-3.2f, 0, 20)); ArcadeRunnerObstacle(origin + new Vector3(3.2f, 0, 38));
         for (int i = 0; i < 4; i++) ArcadeStar(origin + new Vector3(0, 1.15f, 12 + i * 8), .35f, 1f);
     }
+    /// <summary>
+    /// The start post of an arcade game at its station: a pad, a kiosk behind the start point and
+    /// a sign with the game's name and the best score so far. Players come from local -Z, where
+    /// EmitArcadeApproach lays the path, so the sign faces that way. A temporary station (arena
+    /// not permanent) also gets two cones that mark it as a pop-up start.
+    /// </summary>
+    public void EmitArcadeStation(ArcadeGameKind kind, Vector3 station, int bestScore, float yaw = 0f, bool temporary = false)
+    {
+        using var _ = new ArcadePlacement(this, station, yaw);
+        bool kart = kind == ArcadeGameKind.KartTimeTrial;
+        Tile accent = kart ? Tile.BrickMediumAzure : Tile.BrickTeal;
+        ArcadeBox(station + new Vector3(0, -.02f, 0), new Vector3(2.8f, .08f, 2.8f), Tile.StoneBricks, 0, 0);
+        ArcadeBox(station + new Vector3(0, .55f, 1.1f), new Vector3(1.2f, 1.1f, .6f), accent, 0, 0);
+        ArcadeBox(station + new Vector3(0, 1.12f, 1.1f), new Vector3(1.3f, .06f, .7f), Tile.BrickModel14, 0, 0);
+        for (int side = -1; side <= 1; side += 2)
+            ArcadeBox(station + new Vector3(side * .8f, 1.5f, 1.25f), new Vector3(.12f, 3f, .12f), Tile.LogSide, 0, 0);
+        ArcadeBox(station + new Vector3(0, 2.45f, 1.25f), new Vector3(1.9f, 1.1f, .12f), Tile.LogSide, 0, 0);
+        // The name sits in the upper half of the board and the record below it, both just in front
+        // of the board face so they do not share its surface.
+        ArcadeLabel(station + new Vector3(0, 2.72f, 1.16f), kart ? "KART" : "STER", 0, .1f);
+        ArcadeLabel(station + new Vector3(0, 2.2f, 1.16f), Math.Max(0, bestScore).ToString(System.Globalization.CultureInfo.InvariantCulture), 0, .09f);
+        if (temporary)
+            for (int side = -1; side <= 1; side += 2)
+            {
+                ArcadeBox(station + new Vector3(side * 1.2f, .25f, -1.2f), new Vector3(.36f, .5f, .36f), Tile.BrickOrange, 0, 0);
+                ArcadeBox(station + new Vector3(side * 1.2f, .28f, -1.2f), new Vector3(.38f, .1f, .38f), Tile.StoneBricks, 0, 0);
+            }
+    }
+
     public void EmitArcadeApproach(ArcadeGameKind kind, Vector3 station)
     {
-        float length = kind == ArcadeGameKind.Runner ? 8f : 3f;
-        ArcadeBox(station + new Vector3(0, -.04f, -length * .5f), new Vector3(2.4f, .06f, length), Tile.OrangeBrick, 0, 0);
-        for (int side = -1; side <= 1; side += 2) ArcadeBox(station + new Vector3(side * 1.35f, -.02f, -length * .5f), new Vector3(.16f, .08f, length), Tile.TealBrick, 0, 0);
+        float length = kind == ArcadeGameKind.LaneRunner ? 8f : 3f;
+        ArcadeBox(station + new Vector3(0, -.04f, -length * .5f), new Vector3(2.4f, .06f, length), Tile.BrickOrange, 0, 0);
+        for (int side = -1; side <= 1; side += 2) ArcadeBox(station + new Vector3(side * 1.35f, -.02f, -length * .5f), new Vector3(.16f, .08f, length), Tile.BrickTeal, 0, 0);
     }
 
     /// <summary>
@@ -239,7 +268,7 @@ public sealed partial class SceneGeometryWriter
         // append the flip to each world transform; the flip is multiplied last so it acts after
         // the part's own placement.
         if (minifigures != null) MinifigureInstance = (name, world) => minifigures(name, world * flip);
-        if (bricks != null) BrickInstance = part => bricks(part with { Transform = part.Transform * flip });
+        if (bricks != null) BrickInstance = part => bricks(part with { Pose = part.Pose * flip });
         try
         {
             // The authored root is passed as null here because the flip path is only reached when

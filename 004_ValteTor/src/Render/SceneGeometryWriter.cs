@@ -1,6 +1,6 @@
 using System.Numerics;
 using ValteTor.Core;
-using ValteTor.Core.Simulation;
+using static ValteTor.Core.Simulation;
 
 namespace ValteTor.Render;
 
@@ -49,21 +49,21 @@ public sealed partial class SceneGeometryWriter
 			switch (pose.Kind)
 			{
 				case AmbientLifeKind.Airplane:
-					if (_atlas.Edition == WorldEdition.BrickRunner) AmbientAircraft(pose, BrickSceneKind.Plane, 5);
+					if (_atlas.Edition == WorldEdition.Parts) AmbientAircraft(pose, BrickSceneKind.Plane, 5);
 					else EmitAirplane3D(pose.Position, pose.Yaw, 1, pose.Pitch, pose.Roll);
 					break;
 				case AmbientLifeKind.Helicopter:
-					if (_atlas.Edition == WorldEdition.BrickRunner) AmbientAircraft(pose, BrickSceneKind.Helicopter, 0);
+					if (_atlas.Edition == WorldEdition.Parts) AmbientAircraft(pose, BrickSceneKind.Helicopter, 0);
 					else EmitHelicopter3D(pose.Position, pose.Yaw, 0f, 0f);
 					break;
 				case AmbientLifeKind.Balloon:
-					if (_atlas.Edition == WorldEdition.BrickRunner)
+					if (_atlas.Edition == WorldEdition.Parts)
 					{
 						var balloonFrame = BrickSceneTemplates.Pose(pose.Position, pose.Yaw, pose.Pitch, pose.Roll);
 						BrickVehicleTemplates.Emit(
 							BrickSceneKind.Balloon, balloonFrame, 21,
 							pose.Phase * 6f, _brickEmit ??= EmitBrickPart, 1, false);
-						EmitMinifigure3D(default, 0, pose.Colour, Tile.Wood, Tile.Skin, null,
+						EmitMinifigure3D(default, 0, pose.Colour, Tile.LogSide, Tile.BrickModel35, null,
 							false, false, 0f, false, Emote.None, -1, null, false, 1f,
 							Matrix4x4.CreateTranslation(0, 0.3f, 0) * balloonFrame,
 							PlayerExtra.None, Tile.Ice, null, null, null, 0f, null, 1.4f, false);
@@ -97,10 +97,10 @@ public sealed partial class SceneGeometryWriter
 					{
 						// Brick towers drop 3.4 below each anchor; box towers both reach 5.3 below
 						// the start, so the far tower tracks the start's height, not its own.
-						float footY = _atlas.Edition == WorldEdition.BrickRunner ? anchor.Y - 3.4f : pose.Position.Y - 5.3f;
+						float footY = _atlas.Edition == WorldEdition.Parts ? anchor.Y - 3.4f : pose.Position.Y - 5.3f;
 						Vector3 foot = anchor + side * .5f;
 						Beam(new Vector3(foot.X, footY, foot.Z), foot, Tile.Cobble, .5f);
-						Beam(anchor - side * .25f, anchor + side * 1.25f, Tile.Wood, .4f);
+						Beam(anchor - side * .25f, anchor + side * 1.25f, Tile.LogSide, .4f);
 					}
 					break;
 			}
@@ -114,7 +114,7 @@ public sealed partial class SceneGeometryWriter
 		BrickVehicleTemplates.Emit(
 			kind, frame, BrickPalette.ColourForTile(pose.Colour),
 			pose.Phase * 6f, _brickEmit ??= EmitBrickPart, 1, true);
-		EmitMinifigure3D(default, 0, pose.Colour, Tile.Wood, Tile.Skin, null,
+		EmitMinifigure3D(default, 0, pose.Colour, Tile.LogSide, Tile.BrickModel35, null,
 			true, false, 0f, false, Emote.None, -1, null, false, 1f,
 			Matrix4x4.CreateTranslation(BrickAircraftProfile.PilotOffset(vehicle)) * frame,
 			PlayerExtra.None, Tile.Ice, null, null, null, 0f, null, 1.4f, false);
@@ -123,7 +123,7 @@ public sealed partial class SceneGeometryWriter
 	void AmbientSkis(AmbientLifePose pose)
 	{
 		// Skis exist only as brick parts; other editions draw the skier with no skis.
-		if (_atlas.Edition != WorldEdition.BrickRunner) return;
+		if (_atlas.Edition != WorldEdition.Parts) return;
 		var frame = BrickSceneTemplates.Pose(pose.Position, pose.Yaw, pose.Pitch, pose.Roll);
 		void Part(string id, int colour, Matrix4x4 local)
 		{
@@ -148,18 +148,18 @@ public sealed partial class SceneGeometryWriter
 	{
 		bool seated = chair || pose.Activity == AmbientLifeActivity.Sitting;
 		Emote emote = pose.Activity == AmbientLifeActivity.Waving ? Emote.Wave : Emote.None;
-		if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.BrickFigure)
+		if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.BrickMinifigure)
 		{
 			var frame = pose.Position;
 			float yaw = pose.Yaw;
 			var colour = pose.Colour;
-			// Only standing figures or drivers in the BrickRunner edition are scaled up;
+			// Only standing figures or drivers in the Parts edition are scaled up;
 			// passengers in other brick editions keep unit size.
-			bool flyingSeat = (!seated || pose.Driver) && _atlas.Edition == WorldEdition.BrickRunner;
+			bool flyingSeat = (!seated || pose.Driver) && _atlas.Edition == WorldEdition.Parts;
 			var mount = Matrix4x4.Identity;
 			if (flyingSeat) mount = mount * Matrix4x4.CreateScale(1.4005603f);
 			mount = mount * BrickSceneTemplates.Pose(pose.Position, pose.Yaw, pose.Pitch, pose.Roll);
-			EmitMinifigure3D(frame, yaw, colour, Tile.Wood, Tile.Skin, null,
+			EmitMinifigure3D(frame, yaw, colour, Tile.LogSide, Tile.BrickModel35, null,
 				seated, false, pose.Phase * 4f,
 				pose.Moving && !chair, emote, -1, null, false, 1f, mount,
 				PlayerExtra.None, Tile.Ice, null, pose.Driver ? pose.ArmPitch : null,
@@ -174,14 +174,14 @@ public sealed partial class SceneGeometryWriter
 			// at 0 so it holds still.
 			TimeSeconds = pose.Moving || emote == Emote.Wave ? pose.Phase : 0;
 			EmitPlayerCharacter3D(pose.Position, pose.Yaw, pose.Colour,
-				null, Tile.Hair, Tile.Skin, Tile.Dirt, null, null,
-				emote, PlayerExtra.None, Tile.CobbleLight, seated, false, 0f, false, null,
+				null, Tile.BrickModel54, Tile.BrickModel35, Tile.Dirt, null, null,
+				emote, PlayerExtra.None, Tile.StoneBricks, seated, false, 0f, false, null,
 				0f, 0f, 0f, pose.Moving && !chair ? new PlayerLocomotionPose(((pose.WalkingPhase ?? pose.Phase) * 2) / 1.4f, 1, new Vector2(MathF.Sin(pose.Yaw), MathF.Cos(pose.Yaw))) : default);
 		}
 		if (pose.Activity == AmbientLifeActivity.Painting)
 		{
-			LocalBox(pose, new Vector3(.48f, .47f, .18f), new Vector3(.35f, .42f, .26f), Tile.Chest);
-			LocalBox(pose, new Vector3(.48f, .73f, .18f), new Vector3(.15f, .15f, .08f), Tile.Skin);
+			LocalBox(pose, new Vector3(.48f, .47f, .18f), new Vector3(.35f, .42f, .26f), Tile.KistSide);
+			LocalBox(pose, new Vector3(.48f, .73f, .18f), new Vector3(.15f, .15f, .08f), Tile.BrickModel35);
 		}
 		if (pose.Activity == AmbientLifeActivity.Conducting)
 		{
@@ -191,8 +191,8 @@ public sealed partial class SceneGeometryWriter
 			var toWorld = Matrix4x4.CreateRotationY(pose.Yaw) *
 				Matrix4x4.CreateTranslation(pose.Position);
 			Beam(Vector3.Transform(new Vector3(.4f, .95f, .2f), toWorld),
-				Vector3.Transform(new Vector3(.4f + stroke, .12f, .65f), toWorld), Tile.Skin, .08f);
-			LocalBox(pose, new Vector3(.4f + stroke, .1f, .65f), new Vector3(.5f, .2f, .25f), Tile.Chest);
+				Vector3.Transform(new Vector3(.4f + stroke, .12f, .65f), toWorld), Tile.BrickModel35, .08f);
+			LocalBox(pose, new Vector3(.4f + stroke, .1f, .65f), new Vector3(.5f, .2f, .25f), Tile.KistSide);
 		}
 	}
 
@@ -294,7 +294,7 @@ public sealed partial class SceneGeometryWriter
 		Vector3 local = Vector3.Transform(eye - origin, Matrix4x4.CreateRotationY(-yaw));
 		// Kart arenas are a long strip running from -15 to 101 along local Z; other games use a 44
 		// by 30 footprint.
-		Vector3 nearest = kind == ArcadeGameKind.Kart
+		Vector3 nearest = kind == ArcadeGameKind.KartTimeTrial
 			? Vector3.Clamp(local, new(-6, -1, -15), new(6, 7, 101))
 			: Vector3.Clamp(local, new(-22, -1, -15), new(22, 7, 15));
 		// Visible when the eye lies within min(far, 160) of the nearest point of the arena box; an
@@ -305,7 +305,7 @@ public sealed partial class SceneGeometryWriter
 
 	void ArcadeStar(Vector3 at, float spin, float scale = 1)
 	{
-		ArcadeBox(at, new Vector3(.45f, .45f, .16f) * scale, Tile.Chest, spin);
+		ArcadeBox(at, new Vector3(.45f, .45f, .16f) * scale, Tile.KistSide, spin);
 		for (int point = 0; point < 5; point++)
 		{
 			// Five points at 72° steps, each arm rolled by its own angle so it points outward from
@@ -314,7 +314,7 @@ public sealed partial class SceneGeometryWriter
 			var local = Vector3.Transform(new Vector3(MathF.Sin(angle), MathF.Cos(angle),
 				0) * .31f, Matrix4x4.CreateRotationY(spin));
 			ArcadeBox(at + local * scale, new Vector3(.22f, .53f, .16f) * scale,
-				Tile.Chest, spin, -angle);
+				Tile.KistSide, spin, -angle);
 		}
 	}
 
@@ -322,10 +322,10 @@ public sealed partial class SceneGeometryWriter
 	{
 		ArcadeBox(at + Vector3.UnitY * .85f, new Vector3(1.65f, 1.7f, 1.2f), Tile.Ice);
 		ArcadeBox(at + new Vector3(0, 1.02f, -.6f), new Vector3(1.4f, .22f, .025f),
-			Tile.CobbleLight);
+			Tile.StoneBricks);
 	}
 
-	void ArcadeLabel(Vector3 at, string label, float yaw = 0)
+	void ArcadeLabel(Vector3 at, string label, float yaw = 0, float pixel = .16f)
 	{
 		Vector3 across = new(MathF.Cos(yaw), 0, -MathF.Sin(yaw));
 		for (int letter = 0; letter < label.Length; letter++)
@@ -340,14 +340,24 @@ public sealed partial class SceneGeometryWriter
 				'R' => 0b110_101_110_101_101,
 				'K' => 0b101_101_110_101_101,
 				'A' => 0b010_101_111_101_101,
+				'0' => 0b111_101_101_101_111,
+				'1' => 0b010_110_010_010_111,
+				'2' => 0b111_001_111_100_111,
+				'3' => 0b111_001_111_001_111,
+				'4' => 0b101_101_111_001_001,
+				'5' => 0b111_100_111_001_111,
+				'6' => 0b111_100_111_101_111,
+				'7' => 0b111_001_001_001_001,
+				'8' => 0b111_101_111_101_111,
+				'9' => 0b111_101_111_001_111,
 				_ => 0
 			};
 			for (int row = 0; row < 5; row++)
 				for (int column = 0; column < 3; column++)
 					if ((bits & (1 << (14 - row * 3 - column))) != 0)
-						ArcadeBox(at + across * ((letter * 4 + column - (label.Length * 4 - 2) * .5f) * .16f) +
-							Vector3.UnitY * ((2 - row) * .16f),
-							new Vector3(.13f, .13f, .06f), Tile.CobbleLight, yaw);
+						ArcadeBox(at + across * ((letter * 4 + column - (label.Length * 4 - 2) * .5f) * pixel) +
+							Vector3.UnitY * ((2 - row) * pixel),
+							new Vector3(pixel * .8125f, pixel * .8125f, .06f), Tile.StoneBricks, yaw);
 		}
 	}
 
@@ -358,19 +368,19 @@ public sealed partial class SceneGeometryWriter
 		for (int side = -1; side <= 1; side += 2)
 		{
 			ArcadeBox(at + across * (side * width * .5f) + Vector3.UnitY * 2.7f,
-				new Vector3(.38f, 5.4f, .38f), Tile.Wood, yaw);
+				new Vector3(.38f, 5.4f, .38f), Tile.LogSide, yaw);
 			ArcadeBox(at + across * (side * width * .5f) + Vector3.UnitY * .18f,
-				new Vector3(.9f, .36f, .9f), Tile.CobbleLight, yaw);
+				new Vector3(.9f, .36f, .9f), Tile.StoneBricks, yaw);
 		}
 		ArcadeBox(at + Vector3.UnitY * 5.35f, new Vector3(width + .5f, .4f, .5f),
-			Tile.Chest, yaw);
-		ArcadeBox(at + Vector3.UnitY * 6, new Vector3(3.2f, 1.05f, .35f), Tile.Wood, yaw);
+			Tile.KistSide, yaw);
+		ArcadeBox(at + Vector3.UnitY * 6, new Vector3(3.2f, 1.05f, .35f), Tile.LogSide, yaw);
 		// The sign text sits just in front of the board face, offset against depth so it does not
 		// share the board's surface.
 		ArcadeLabel(at + Vector3.UnitY * 6 - depth * .21f, kart ? "KART" : "STER", yaw);
 		// Eight alternating stripes .5 apart, centred on the gate: offsets run from -1.75 to 1.75.
 		for (int stripe = 0; stripe < 8; stripe++)
 			ArcadeBox(at + across * ((stripe - 3.5f) * .5f) + Vector3.UnitY * 5.35f - depth * .26f,
-				new Vector3(.48f, .28f, .025f), stripe % 2 == 0 ? Tile.CobbleLight : Tile.Cobble, yaw);
+				new Vector3(.48f, .28f, .025f), stripe % 2 == 0 ? Tile.StoneBricks : Tile.Cobble, yaw);
 	}
 }

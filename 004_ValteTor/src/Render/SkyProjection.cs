@@ -12,7 +12,7 @@ public static class SpaceSkyProjection
     /// beyond the terrain edge.
     /// </summary>
     public readonly static float TerrainHandoffDistance=1024f*MathF.Sqrt(2)+64;
-    public static float WorldRadius(SpaceBody body)=>1024f*(body==SpaceBody.Terran?.75f:body==SpaceBody.Nebula?.875f:1);
+    public static float WorldRadius(SpaceBody body)=>1024f*(body==SpaceBody.Moon?.75f:body==SpaceBody.Mars?.875f:1);
     /// <summary>
     /// A destination fades in from 450 to 2250 units and becomes playable by 1050. Other bodies
     /// always appear but only play once they are 900 past the terrain handoff horizontally.

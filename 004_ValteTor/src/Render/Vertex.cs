@@ -10,9 +10,9 @@ public struct Vertex
     public Vector4 AtlasRect;
     public float LocalLight;
     /// <summary>
-    /// AtlasRect defaults to zero and LocalLight to 0 when they are not supplied.
+    /// AtlasRect defaults to zero, LocalLight to 0 and Light to 1 when they are not supplied.
     /// </summary>
-    public Vertex(Vector3 p, Vector2 uv, float l) { Pos = p; UV = uv; Light = l; AtlasRect = default; LocalLight = 0f; }
+    public Vertex(Vector3 p, Vector2 uv, float l = 1f) { Pos = p; UV = uv; Light = l; AtlasRect = default; LocalLight = 0f; }
     public Vertex(Vector3 p, Vector2 uv, float l, Vector4 rect) { Pos = p; UV = uv; Light = l; AtlasRect = rect; LocalLight = 0f; }
     public Vertex(Vector3 p, Vector2 uv, float l, Vector4 rect, float localLight) { Pos = p; UV = uv; Light = l; AtlasRect = rect; LocalLight = localLight; }
     /// <summary>

@@ -3,7 +3,6 @@ using System.Numerics;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ValteTor.Core;
-using ValteTor.Core.Network.LegacyCoopProtocol;
 
 namespace ValteTor.Common.Browser;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using ValteTor.Core;
-using ValteTor.Core.World;
 
 namespace ValteTor.Common.Browser;
 
@@ -36,7 +35,7 @@ public static class BrowserCityLightCapture
     {
         var strength = GlowStrength(daylight);
         if (strength <= 0 ||
-            sim.Edition != WorldEdition.OwnCity ||
+            sim.Edition != WorldEdition.Parts ||
             sim.World.PartsTerrainSource is not { } source) return [];
         // Lamps are capped at MaximumGlows by this stack buffer. Fires are counted separately
         // within 220 units, a wider radius than GlowRange.
@@ -101,7 +100,7 @@ public static class BrowserCityLightCapture
         Simulation sim, Vector3 originalEye, float daylight, int quality, bool enabled,
         Func<Vector3, Vector3>? transform = null)
     {
-        if (sim.Edition != WorldEdition.OwnCity ||
+        if (sim.Edition != WorldEdition.Parts ||
             sim.World.PartsTerrainSource is not { } source ||
             BrickCityLight.DynamicBudget(quality, enabled) == 0) return [];
         // At most 8 dynamic lights fit in this buffer, and each one packs 8 floats: position,

@@ -2,9 +2,9 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ValteTor.Core;
 using static ValteTor.Core.Models;
-using static ValteTor.Core.ChessBoard;
 using static ValteTor.Core.Simulation;
 
 namespace ValteTor.Common.Browser;
@@ -210,6 +210,40 @@ public sealed partial class BrowserGameSession
     }
 
     /// <summary>
+    /// Core texts name the keys of a player's lane on the shared desktop keyboard, for example
+    /// "Num 9" to interact for player 2. In the browser every local player steers their own actor
+    /// with the standard controls, so a lane's interact, place and crouch keys are replaced by
+    /// player 1's. Only whole key names are replaced: a lane key such as "M" inside a word stays.
+    /// </summary>
+    private string BrowserKeys(string? text, int local)
+    {
+        if (string.IsNullOrEmpty(text)) return "";
+        if (local is < 2 or > SplitControls.MaxPlayers) return text;
+        text = ReplaceKey(text, SplitControls.InteractKeyFor(local), SplitControls.InteractKeyFor(1));
+        text = ReplaceKey(text, SplitControls.PlaceKeyFor(local), SplitControls.PlaceKeyFor(1));
+        return ReplaceKey(text, SplitControls.CrouchKeyFor(local), SplitControls.CrouchKeyFor(1));
+
+        static string ReplaceKey(string text, string laneKey, string browserKey)
+            => laneKey.Length == 0 || !text.Contains(laneKey, StringComparison.Ordinal) ? text
+                : Regex.Replace(text, @"(?<![\p{L}\p{N}])" + Regex.Escape(laneKey) + @"(?![\p{L}\p{N}])", browserKey.Replace("$", "$$"));
+    }
+
+    /// <summary>
+    /// BrowserKeys for the interaction hint, cached while the hint text, the local player and the
+    /// number of local players stay the same, because the hint is sent with every frame.
+    /// </summary>
+    private string BrowserHint(string? source, int local)
+    {
+        int players = _engine?.LocalPlayers ?? 1;
+        if (string.Equals(source, _browserHintSource, StringComparison.Ordinal) && local == _browserHintLocal && players == _browserHintPlayers)
+            return _browserHint;
+        _browserHintSource = source;
+        _browserHintLocal = local;
+        _browserHintPlayers = players;
+        return _browserHint = BrowserKeys(source, local);
+    }
+
+    /// <summary>
     /// Ids inside the crafting item table use its names. Any other id, such as a crafted result
     /// from 1000 up, goes through the recipe book.
     /// </summary>
@@ -225,9 +259,9 @@ public sealed partial class BrowserGameSession
         bool starFlash = arcade.PickupSeconds > 0;
         string message = hurting ? arcade.LastHit switch
           {
-              ArcadeHitKind.Obstacle => "Botsing! Je raakt een hindernis.",
-              ArcadeHitKind.Barrier => "Boem! Tegen de vangrail. Rem en stuur terug.",
-              ArcadeHitKind.RoadBlock => "Botsing met een wegversperring!",
+              ArcadeHitKind.RunnerObstacle => "Botsing! Je raakt een hindernis.",
+              ArcadeHitKind.KartBarrier => "Boem! Tegen de vangrail. Rem en stuur terug.",
+              ArcadeHitKind.KartObstacle => "Botsing met een wegversperring!",
               _ => "Botsing!"
           }
         : starFlash ? "Ster gevangen! +10 punten" : "";
@@ -273,8 +307,8 @@ public sealed partial class BrowserGameSession
         // blocks respectively. Every other block gets an empty list.
         string[] options = block switch
         {
-            BlockType.DetectorSensor => [.. DelaySeconds.Select(n => $"{n} seconden")],
-            BlockType.ArmedFurnace => [.. BuilderBlocks.Select(b => BlockRegistry.Get(b).Name)],
+            BlockType.Vertrager => [.. DelaySeconds.Select(n => $"{n} seconden")],
+            BlockType.Bouwer => [.. BuilderBlocks.Select(b => BlockRegistry.Get(b).Name)],
             _ => [],
         };
         string inactiveReason = CircuitReachable() ? "" : "Richt dichtbij op het apparaat om het in te stellen.";

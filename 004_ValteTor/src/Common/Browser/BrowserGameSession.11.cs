@@ -119,10 +119,10 @@ public sealed partial class BrowserGameSession
     public string ViewWater(int fineId, int coarseId)
     {
         Simulation? engine = _engine;
-        // Live water is only reported for a single local player in a non-shared authentic world
+        // Live water is only reported for a single local player in a non-shared Parts world
         // that uses layout version 0 and is not in city mode. In every other case the empty string
         // tells the browser to send nothing.
-        if (engine is null || SharedRoom || fineId < 0 || coarseId < 0 || engine.Edition != WorldEdition.Authentic ||
+        if (engine is null || SharedRoom || fineId < 0 || coarseId < 0 || engine.Edition != WorldEdition.Parts ||
             engine.LocalPlayers != 1 || engine.CityEngaged || engine.World.PartsLayoutVersion != 0)
         {
             return "";
@@ -337,8 +337,8 @@ public sealed partial class BrowserGameSession
             _ = terrain.AuthoredSkylineBuildings;
         }
 
-        // The town steps apply only to authentic worlds with layout version 9 or later.
-        bool town = _engine.Edition == WorldEdition.Authentic && world.PartsLayoutVersion >= 9;
+        // The town steps apply only to Parts worlds with layout version 9 or later.
+        bool town = _engine.Edition == WorldEdition.Parts && world.PartsLayoutVersion >= 9;
         if (town)
         {
             yield return "De mensen in de straten zetten…";
@@ -367,7 +367,7 @@ public sealed partial class BrowserGameSession
     
     private string _browserMenu = "";
     
-    private readonly List<(int Slot, string Name, string Modified, string Summary)> _backups = [];
+    private readonly List<(int Id, string Name, string Created, string Save)> _backups = [];
 
     private float _brickSetsAt = float.NegativeInfinity;
 
@@ -411,9 +411,9 @@ public sealed partial class BrowserGameSession
 
     private readonly Simulation.PointOfInterest[][] _presentedMapTargets = new Simulation.PointOfInterest[5][];
 
-    private readonly Dictionary<int, (Simulation Engine, int X, int Z, int Version, long Revision, SpaceBody Space, BrowserMapTerrain Terrain)> _mapTerrainCache = [];
+    private readonly Dictionary<int, (Simulation World, int X, int Z, int Range, long Revision, SpaceBody Body, BrowserMapTerrain Terrain)> _mapTerrainCache = [];
 
-    private readonly (bool Mounted, int Version)?[] _physicalMapGoals = new (bool Mounted, int Version)?[5];
+    private readonly (bool Local, int Index)?[] _physicalMapGoals = new (bool Local, int Index)?[5];
 
     private readonly Dictionary<bool, PlanetaryVisualCapture> _planetaryCaptures = [];
 

@@ -48,21 +48,8 @@ public sealed partial class BrowserGameSession
         public BrowserVisualCapture VisualCapture;
         public readonly Dictionary<int, BrowserItemPreview> Previews = new();
 
-        public DisplayState(WorldEdition edition = WorldEdition.ValteTor) => Atlas = new TextureAtlas(1, edition);
+        public DisplayState(WorldEdition edition = WorldEdition.Classic) => Atlas = new TextureAtlas(1, edition);
     }
-
-    private sealed partial record DistantTerrainState(
-        World World,
-        TextureAtlas Atlas,
-        Vector2 Center,
-        float Far,
-        int Edits,
-        int Places,
-        int Breaks,
-        ulong TopsFingerprint,
-        SpaceBody Body,
-        string SpaceProfile,
-        BrowserChunkMesh Mesh);
 
     /// <summary>
     /// Holds the engine and the timing and column counts taken when a stream diagnostic starts, so

@@ -11,16 +11,6 @@ namespace ValteTor.Common.Browser;
 
 public sealed partial class BrowserGameSession
 {
-    private Simulation _engine = null!;
-    private DistantEditedTops? _distantEditedTops;
-    private World? _distantTerrainWorld;
-    private int _distantTerrainVersion;
-    private readonly Dictionary<int, DistantTerrainState> _distantTerrain = [];
-    private readonly List<Vector3> _gardenSpots = [];
-    private static readonly BrowserChunkMesh EmptyDistantTerrain = new(0, 0, 0, 0, [], [], [], []);
-    private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> BrowserMapIcons =
-        new(StringComparer.Ordinal);
-
     /// <summary>
     /// Packs the garden round state for the browser. Returns null when no round is running. A side
     /// below 0 means the player is not playing and only watching.
@@ -133,13 +123,13 @@ public sealed partial class BrowserGameSession
         else if (
             !sim.AnyMiniGameActive
             && VehicleForLocal(local) is "" or "train"
-            && sim.FruitInteractionHint(local, treeOnly: true) is not null
+            && sim.FruitInteractionHint(local, requireLook: false) is not null
         )
         {
             // Browserspelers hebben hun camera in de voorkant van de auto. Trek vruchten voor een geparkeerde
             // auto dus ook handmatig; het automatische oogsten rijdt de camera expres achteruit om de achterkant
             // van elke boom te keuren.
-            sim.TryUseNearbyFruit(local, treeOnly: true);
+            sim.TryUseNearbyFruit(local, requireLook: false);
             consumed = true;
         }
         else if (target.Hit && sim.IsInteractiveTarget(target.X, target.Y, target.Z))

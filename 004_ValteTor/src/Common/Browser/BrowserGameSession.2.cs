@@ -8,7 +8,6 @@ using System.Linq;
 using System.Numerics;
 using System.Text.Json;
 using ValteTor.Core;
-using ValteTor.Core.World;
 using ValteTor.Render;
 
 /// <summary>Browser-clock session around the deterministic C# simulation.</summary>
@@ -32,11 +31,11 @@ public sealed partial class BrowserGameSession {
 			// as -1 and the pet name as empty.
 			var companionEntity = companion.Earliest;
 			var status = model.Behavior switch {
-				Behavior.Flier => "Vliegt rond",
-				Behavior.Swimmer => "Zwemt in water",
-				Behavior.Climber => "Klimt",
-				Behavior.Burrower => "Graaft",
-				Behavior.Hopper => "Huppelt",
+				Behavior.Fly => "Vliegt rond",
+				Behavior.Swim => "Zwemt in water",
+				Behavior.Climb => "Klimt",
+				Behavior.Dig => "Graaft",
+				Behavior.Hop => "Huppelt",
 				_ => "Loopt rond"
 			};
 			animals[i] = new BrowserAnimal(i, model.Name, model.Name,
@@ -201,10 +200,10 @@ public sealed partial class BrowserGameSession {
 		// Category stepping runs before item stepping, so a category jump lands first and the
 		// combined scroll then moves within the result.
 		int selected = Available(input.HotbarIndex) ? input.HotbarIndex : previousSelection;
-		selected = StepAvailable(selected, Math.Clamp(input.CategoryScroll, -6, 6), routeToPart: true);
+		selected = StepAvailable(selected, Math.Clamp(input.CategoryScroll, -6, 6), category: true);
 		// Scroll and colour scroll are added in long so the sum cannot overflow before clamping.
 		// For example, 7 + 5 clamps to 8.
-		selected = StepAvailable(selected, (int)Math.Clamp((long)input.Scroll + input.ColourScroll, -8L, 8L), routeToPart: false);
+		selected = StepAvailable(selected, (int)Math.Clamp((long)input.Scroll + input.ColourScroll, -8L, 8L), category: false);
 		if (Available(input.HotbarIndex) || input.Scroll != 0 || input.CategoryScroll != 0 || input.ColourScroll != 0)
 			this._engine.ResumeBuilding(this._engine.CurrentLocalUiSlot);
 		// -1 means no change to the hotbar selection.
@@ -246,7 +245,7 @@ public sealed partial class BrowserGameSession {
 		}
 		var key = (partId, colour);
 		if (_partPreviews.TryGetValue(key, out var ready)) return ready;
-		var mesh = BrickPartMeshBuilder.Build(_atlas, partId, colour, protruding: true, visibleConnectors: true);
+		var mesh = BrickPartMeshBuilder.Build(_atlas, partId, colour, studs: true, surfaceDetail: true);
 		var preview = new BrowserItemPreview(definition.Name, "part", BrickPartMeshBuilder.AssetKey(partId, colour), 0,
 			Flatten(mesh.Opaque), mesh.OpaqueIdx.ToArray(), Flatten(mesh.Blend), mesh.BlendIdx.ToArray());
 		// Once 64 previews are cached, the first key enumerated is dropped before the new one is

@@ -148,6 +148,29 @@ using (var writer = new Utf8JsonWriter(stream))
 return Encoding.UTF8.GetString(stream.GetBuffer(), 0, (int)stream.Length);
 }
 
+/// <summary>
+/// The JSON reply of DeclareCityOwnScene. A null id is written as JSON null, for a probe or a
+/// refused declaration.
+/// </summary>
+private static string Dress(bool ok, string message, bool changed, string? id, int boxes, int unparked)
+{
+    using var stream = new MemoryStream();
+    using (var writer = new Utf8JsonWriter(stream))
+    {
+        writer.WriteStartObject();
+        writer.WriteBoolean("ok", ok);
+        writer.WriteBoolean("changed", changed);
+        writer.WriteString("message", message);
+        if (id is null) writer.WriteNull("id");
+        else writer.WriteString("id", id);
+        writer.WriteNumber("boxes", boxes);
+        writer.WriteNumber("unparked", unparked);
+        writer.WriteEndObject();
+    }
+    // GetBuffer may be longer than the data written, so decoding stops at stream.Length.
+    return Encoding.UTF8.GetString(stream.GetBuffer(), 0, (int)stream.Length);
+}
+
 /// <summary>Declares one owner scene definition with its boxes and optional family.</summary>
 public string DeclareCityOwnScene(string? json)
 {

@@ -104,7 +104,7 @@ public sealed partial class BrowserGameSession
         int seed,
         int height = 256,
         int viewRadius = 3,
-        WorldEdition edition = WorldEdition.Standard,
+        WorldEdition edition = WorldEdition.Classic,
         int partsLayoutVersion = 9)
     {
         InitializeCore(seed, height, viewRadius, edition, partsLayoutVersion);
@@ -117,7 +117,7 @@ public sealed partial class BrowserGameSession
         int viewRadius,
         WorldEdition edition,
         int partsLayoutVersion = 9,
-        CityLandscapeTemplate landscape = CityLandscapeTemplate.Baseline)
+        CityLandscapeTemplate landscape = CityLandscapeTemplate.Flat)
     {
         foreach (var _ in InitializeCoreSteps(seed, height, viewRadius, edition, partsLayoutVersion, landscape))
         {
@@ -139,7 +139,7 @@ public sealed partial class BrowserGameSession
         bool keepLayout = false,
         CityLandscapeTemplate? ownCity = null)
     {
-        foreach (var _ in PrepareNewSteps(seed, edition, keepLayout, ownCity))
+        foreach (var _ in StartNew(seed, edition, keepLayout, ownCity))
         {
         }
     }
@@ -172,22 +172,22 @@ public sealed partial class BrowserGameSession
             throw new InvalidOperationException("Start eerst een FunCraft-wereld.");
     }
 
-    private static float Bounded(float value, float limit)
+    private static float Bounded(float value, float limit = 1f)
         => float.IsFinite(value) ? Math.Clamp(value, -limit, limit) : 0f;
 
     private static float[] Point(Vector3 p) => new[] { p.X, p.Y, p.Z };
 
-    public static bool IsAvailableInBrowser(int index, WorldEdition edition = WorldEdition.Standard)
+    public static bool IsAvailableInBrowser(int index, WorldEdition edition = WorldEdition.Classic)
     {
         if (index < 0 || index >= PlaceableRegistry.All.Count) return false;
         if (!GameEditionRules.For(edition).AllowVoxelPrefabs) return false;
         if (!BrickEditionPlaceables.AvailableInEdition(index, edition)) return false;
         var it = PlaceableRegistry.All[index];
         return it.IsDevice || it.IsStructure || it.IsAnimal ||
-            BlockRegistry.Get(it.Block).Render != RenderKind.Empty;
+            BlockRegistry.Get(it.Block).Render != RenderKind.Air;
     }
     private bool Available(int index) => IsAvailableInBrowser(index, _engine!.Edition);
-    private static int FirstAvailable(WorldEdition edition = WorldEdition.Standard)
+    private static int FirstAvailable(WorldEdition edition = WorldEdition.Classic)
     {
         for (int i = 0; i < PlaceableRegistry.All.Count; i++) if (IsAvailableInBrowser(i, edition)) return i;
         return 0;
@@ -281,7 +281,7 @@ public sealed partial class BrowserGameSession
         ApplyCityInput(input, elapsed);
         // With an overlay open, queued physical input is merged only if it is not idle, so menus
         // still receive actions without movement leaking through.
-        MergeQueuedBrowserPhysicalInput(local: 1, ref frame, allowIfIdle: !overlay);
+        MergeQueuedBrowserPhysicalInput(local: 1, ref frame, !overlay);
 
         int steps = SimulationSteps(elapsed);
         // Splits the elapsed time evenly across substeps; for example, 0.05 s over 3 steps gives
@@ -289,7 +289,7 @@ public sealed partial class BrowserGameSession
         substepSeconds = elapsed / steps;
         float normal = elapsed <= 0f
             ? 0f
-            : GameFramePolicy.SimulationDelta(substepSeconds, paused: overlay, boardGamePaused: false);
+            : GameFramePolicy.SimulationDelta(substepSeconds, localInteractionPaused: overlay, lanActive: false);
         float advanced = 0f;
         PrepareBrowserWorldUse(ref frame, local: 1);
         WithBrowserDisplay(local: 1, () =>
@@ -341,16 +341,16 @@ public sealed partial class BrowserGameSession
         {
             float bakeryOnlyDelta = GameFramePolicy.BakeryMenuDelta(
                 elapsed,
-                brickPartsActive: true,
-                presentationPaused: _paused,
+                focused: true,
+                explicitPause: _paused,
                 fruitStorageOpen: _engine.FruitStorageOpen,
-                boardGameActive: false);
+                lanActive: false);
             _engine.AdvancePausedFruitStorage(bakeryOnlyDelta);
         }
         // Backups advance by simulated time actually applied, not by wall-clock time, so pauses do
         // not count.
         AdvanceBrowserBackups(advanced);
-        ApplyFigureKey(input);
+        ApplyFigureKey(input, 1);
 
         _lastAdvanceMilliseconds = ElapsedMilliseconds(startedAt);
         _lastAdvanceLoadMilliseconds = Math.Max(0d, world.TotalColumnLoadMilliseconds - loadStart);
@@ -448,7 +448,7 @@ public sealed partial class BrowserGameSession
         }
         _assets = new BrowserAssets(_atlas.Width, _atlas.Height, _atlas.Pixels, tiles, items,
             models.Values.ToArray(), (string[])PlaceableRegistry.HotbarCategoryNames.Clone())
-        { Visuals = BrowserVisualAssets.Create(_atlas, freshOceanArt: true),
+        { Visuals = BrowserVisualAssets.Create(_atlas),
             Edition = WorldEditions.Name(_engine!.Edition),
             BrickParts = WorldEditions.UsesBrickParts(_engine!.Edition)
             ? BrickPartCatalog.Parts.Select(p => new BrowserBrickPart(

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Text;
 using ValteTor.Core;
-using ValteTor.Common.Ui;
 using ValteTor.Render;
 
 namespace ValteTor.Common.Browser;
@@ -217,8 +216,8 @@ public sealed partial class BrowserGameSession
         var up=PlanetaryUniverse.Body(SpaceBody.Moon).Up(site);
         // The ship is placed along the surface normal, 1.05 above the requested height. Its
         // velocity points straight down at the given speed.
-        var snapshot=ship.Snapshot;snapshot.Position=site+up*(height+1.05);
-        snapshot.Velocity=-up*(double)speed;snapshot.Orientation=ContinuousPlanetaryFlight.Upright(up);snapshot.Landed=false;
+        var snapshot=ship.Snapshot with{Position=site+up*(height+1.05),
+        Velocity=-up*(double)speed,Orientation=ContinuousPlanetaryFlight.Upright(up),Landed=false};
         var restored=ship.Restore(snapshot);flight.SyncCompatibility(1);return restored;
     }
     public string DebugTownPeople()

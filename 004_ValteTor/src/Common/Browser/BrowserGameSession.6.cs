@@ -4,9 +4,6 @@ namespace ValteTor.Common.Browser;
 
 public sealed partial class BrowserGameSession
 {
-    public bool SharedRoom { get; set; }
-    private TextureAtlas _atlas { get; }
-
     /// <summary>
     /// Rebuilds a local player's display caches. With assets set, the atlas is rebuilt at the
     /// current texture quality and the cached asset record is copied with the new atlas size and
@@ -174,6 +171,13 @@ public sealed partial class BrowserGameSession
         InvalidateBrowserUi();
         return true;
     }
+
+    /// <summary>
+    /// An on/off display setting: the text is "Aan" or "Uit" and the number 1 or 0, like the
+    /// toggles of the game settings.
+    /// </summary>
+    private static BrowserSetting rs(string id, string name, bool on, string reason = "") =>
+        new(id, name, on ? "Aan" : "Uit", on ? 1 : 0, true, reason);
 
     /// <summary>
     /// Builds the settings list shown in the UI. The sensitivity and preset labels index fixed

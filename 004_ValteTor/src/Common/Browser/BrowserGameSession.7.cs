@@ -166,7 +166,7 @@ public sealed partial class BrowserGameSession
     {
         var runtime = _engine.Planetary;
         // Without a planetary runtime the map lies flat on X/Z around the player.
-        if (runtime is null) return (PlanetVector.UnitX, PlanetVector.UnitZ, PlanetVector.From(_engine.LocalPlayer(local).Position), SpaceBody.LaRegionator);
+        if (runtime is null) return (PlanetVector.UnitX, PlanetVector.UnitZ, PlanetVector.From(_engine.LocalPlayer(local).Position), SpaceBody.Earth);
         var actor = runtime.Actor(local);
         var body = runtime.Universe.NearestBody(actor.Position);
         var up = body.Up(actor.Position);
@@ -234,7 +234,7 @@ public sealed partial class BrowserGameSession
                 // absolute ground levels. Only differences between neighbours are used for
                 // shading.
                 heights[cell] = runtime.Universe.VisibleSurfaceRadius(basis.Body, direction) - body.Radius;
-                if (_engine.Edition == WorldEdition.TelvatecReimaginedEighty &&
+                if (_engine.Edition == WorldEdition.Parts &&
                     runtime.Legacy.TryToOriginal(body.Center + direction * (body.Radius + heights[cell]), out var cellPoint, out _))
                 {
                     mapCellX = (int)MathF.Floor(cellPoint.X);
@@ -246,7 +246,7 @@ public sealed partial class BrowserGameSession
             {
                 int cellX = (int)Math.Floor(center.X + east), cellZ = (int)Math.Floor(center.Z + north);
                 mapCellX = cellX; mapCellZ = cellZ;
-                landmark = _engine.Edition == WorldEdition.TelvatecReimaginedEighty;
+                landmark = _engine.Edition == WorldEdition.Parts;
                 // Arithmetic shift and mask split a block coordinate into a 16-wide chunk and a
                 // local offset, negative coordinates included: −1 gives chunk −1, offset 15.
                 var chunk = _engine.World.ChunkAt(cellX >> 4, cellZ >> 4);
@@ -271,14 +271,14 @@ public sealed partial class BrowserGameSession
                 palette[cell] = landmarkColour;
                 continue;
             }
-                palette[cell] = material switch
+                palette[cell] = ((byte R, byte G, byte B))(material switch
                 {
                     BlockType.Water => (58, 124, 164), BlockType.Grass => (92, 139, 76), BlockType.Dirt => (138, 105, 71),
-                    BlockType.Sand => (199, 181, 128), BlockType.Stone => (221, 231, 226), BlockType.Lava => (128, 135, 132),
-                    BlockType.Basalt => (105, 111, 117), BlockType.Granite => (205, 178, 113), BlockType.Rust => (167, 97, 69),
-                    BlockType.Ice => (139, 207, 222), BlockType.Snow => (232, 225, 208), BlockType.BrickRed => (65, 99, 190),
-                    _ => basis.Body == SpaceBody.Marsora ? (167, 97, 69) : (141, 145, 132)
-                };
+                    BlockType.Sand => (199, 181, 128), BlockType.Stone => (221, 231, 226), BlockType.Grind => (128, 135, 132),
+                    BlockType.Leisteen => (105, 111, 117), BlockType.Zandsteen => (205, 178, 113), BlockType.Terracotta => (167, 97, 69),
+                    BlockType.Ice => (139, 207, 222), BlockType.Snow => (232, 225, 208), BlockType.WoolBlue => (65, 99, 190),
+                    _ => basis.Body == SpaceBody.Mars ? (167, 97, 69) : (141, 145, 132)
+                });
         }
         var rgba = new byte[size * size * 4];
         for (int z = 0; z < size; z++) for (int x = 0; x < size; x++)
@@ -331,19 +331,17 @@ public sealed partial class BrowserGameSession
         bool project = CurrentBrowserMenu() == "map" || _engine.MinimapOpen && _engine.HudMinimapEnabled && !_engine.HudEssentialsMode;
         // Without a planetary runtime, markers keep the target order and report a distance of 0.
         // Map offsets are computed only while the map or the minimap is visible.
-        if (runtime is null) return targets.Select((poi, index) => { var b=new BrowserMapMarker(index,poi.Name,poi.Kind.ToString(),Point(poi.Pos),0,!_physicalMapGoals[local].HasValue && _engine.IsActiveActionTarget(poi),_engine.ActionTargetListHintLine(poi)){Key=BrowserMapTargetKey(poi),Icon=BrowserMapIcon(poi.Name,poi.Kind.ToString()),MapOffset=project?MapOffset(poi.Pos):default,GameId=_engine.GameIdForVenueName(poi.Name)}; return b; }).ToArray();
+        var basis = BrowserMapBasis(local);
+        if (runtime is null) return targets.Select((poi, index) => { var b=new BrowserMapMarker(index,poi.Name,poi.Kind.ToString(),Point(poi.Pos),0,!_physicalMapGoals[local].HasValue && _engine.IsActiveActionTarget(poi),_engine.ActionTargetListHintLine(poi)){Key=BrowserMapTargetKey(poi),Icon=BrowserMapIcon(poi.Name,poi.Kind.ToString()),MapOffset=MapOffset(PlanetVector.From(poi.Pos)),GameId=_engine.GameIdForVenueName(poi.Name)}; return b; }).ToArray();
         var actor = runtime.Actor(local);
         var items = new List<BrowserMapMarker>();
         Simulation.PointOfInterest? preview = _engine.TryGetRecommendedActionTarget(0, out var recommended) ? recommended : null;
-        var basis = BrowserMapBasis(local);
         for (int index = 0; index < targets.Count; index++)
         {
             var poi = targets[index];
-            // Race targets never appear on the planetary map.
-            if (poi.Kind == Simulation.PoiKind.Race) continue;
             // The Raket mission is announced as each spaceship's own marker;
             // duplicating it at the original spawn would lead only one of them.
-            if (poi.Kind == Simulation.PoiKind.Spaceship && (poi.Name == "Raket" || poi.Name.StartsWith("Raket ", StringComparison.Ordinal))) continue;
+            if (poi.Kind == Simulation.PoiKind.Vehicle && (poi.Name == "Raket" || poi.Name.StartsWith("Raket ", StringComparison.Ordinal))) continue;
             var global = runtime.OriginalToGlobal(poi.Pos);
             var selectedBody = runtime.Universe.NearestBody(global);
             var body = selectedBody.Name;
@@ -374,10 +372,21 @@ public sealed partial class BrowserGameSession
         {
             // The body is chosen by nearness to the marker position, not to the viewer.
             var body = runtime.Universe.NearestBody(position).Name;
-            var offset = MapOffset(position);
-            items.Add(new BrowserMapMarker(index, name, player ? "Player" : "Spaceship", new(offset.X, offset.Z),
-                (int)Math.Min(int.MaxValue, PlanetVector.Distance(position, actor.Position)), false, detail, Key: PhysicalMapKey(player, index))
-            { MapOffset = offset, Body = body });
+            // The marker stands at the original-world position when the legacy mapping can convert
+            // it, otherwise at the raw global position.
+            var shown = runtime.Legacy.TryToOriginal(position, out Vector3 original, out _) ? original : position.ToVector3();
+            items.Add(new BrowserMapMarker(index, name, player ? "Player" : "Spaceship", Point(shown),
+                (int)Math.Min(int.MaxValue, PlanetVector.Distance(position, actor.Position)), _physicalMapGoals[local] == (player, index), detail)
+            { Key = PhysicalMapKey(player, index), MapOffset = MapOffset(position), Body = body });
+        }
+
+        // The offset is the position relative to the map centre, projected onto the map's right
+        // and up axes. It is null while neither the map nor the minimap is visible.
+        float[] MapOffset(PlanetVector position)
+        {
+            if (!project) return null;
+            var relative = position - basis.Center;
+            return new[] { (float)PlanetVector.Dot(relative, basis.Right), (float)PlanetVector.Dot(relative, basis.Up) };
         }
     }
 }

@@ -1,11 +1,12 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.IO.Compression;
 using System.Numerics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using ValteTor.Core;
+using ValteTor.Render;
 using static ValteTor.Core.Simulation;
-using Block = ValteTor.Core.BlockId;
 
 namespace ValteTor.Common.Browser;
 
@@ -81,12 +82,12 @@ public sealed partial class BrowserGameSession
         } : -1;
         if (vehicle >= 0) return scope + "|vehicle|" + vehicle;
         var slotKey = $"{scope}|{(int)point.Kind}|{point.RemoteSlot}|{point.Name}";
-        // These kinds are identified by slot and name alone, so the key stays the same while they
-        // move. All other points also include their exact position, written with round-trip
-        // formatting using the invariant culture.
-        if (point.Kind is PoiKind.Player or PoiKind.Rocket or PoiKind.Worldcup or PoiKind.Food ||
-            (point.Kind == PoiKind.Community && point.RemoteSlot > 0) ||
-            (point.Kind == PoiKind.NpcGroup && point.Name == "Panda's zoeken"))
+        // Players, the numbered rockets and the roaming pandas are identified by slot and name
+        // alone, so the key stays the same while they move. All other points also include their
+        // exact position, written with round-trip formatting using the invariant culture.
+        if (point.Kind == PoiKind.Player ||
+            (point.Kind == PoiKind.Vehicle && point.Name.StartsWith("Raket ", StringComparison.Ordinal)) ||
+            (point.Kind == PoiKind.Goal && point.Name == "Panda's zoeken"))
             return slotKey;
         return slotKey + "|" + point.Pos.X.ToString("R", CultureInfo.InvariantCulture) + "|" +
             point.Pos.Y.ToString("R", CultureInfo.InvariantCulture) + "|" + point.Pos.Z.ToString("R", CultureInfo.InvariantCulture);
@@ -130,7 +131,7 @@ public sealed partial class BrowserGameSession
         }
         // The goal is chosen only if exactly one current target has this key. Zero or several
         // matches are refused.
-        var matches = _engine.GetActionTargets().Where(point => BrowserMapTargetKey(point) == key).Take(2).ToArray();
+        var matches = _engine.GetActionTargets(-1).Where(point => BrowserMapTargetKey(point) == key).Take(2).ToArray();
         return matches.Length == 1 ? _engine.ChoosePointOfInterest(matches[0]) : RefuseBrowserGoal();
     }
 
@@ -140,19 +141,19 @@ public sealed partial class BrowserGameSession
         return false;
     }
 
-    public BrowserFrame InitializeRound(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.RoundWorld, int partsLayoutVersion = 9)
+    public BrowserFrame InitializeRound(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.Parts, int partsLayoutVersion = 9)
     {
         InitializeRoundState(seed, height, viewRadius, edition, partsLayoutVersion);
         return CaptureForLocal();
     }
 
-    public void InitializeRoundState(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.RoundWorld, int partsLayoutVersion = 9, CityLandscapeTemplate landscape = CityLandscapeTemplate.ParkPlaza)
+    public void InitializeRoundState(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.Parts, int partsLayoutVersion = 9, CityLandscapeTemplate landscape = CityLandscapeTemplate.ParkPlaza)
     {
         // The steps are lazy, so they must be enumerated fully to run.
         foreach (var _ in InitializeRoundSteps(seed, height, viewRadius, edition, partsLayoutVersion, landscape)) { }
     }
 
-    public IEnumerable<string> InitializeRoundSteps(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.RoundWorld, int partsLayoutVersion = 9, CityLandscapeTemplate landscape = CityLandscapeTemplate.ParkPlaza)
+    public IEnumerable<string> InitializeRoundSteps(int seed, int height = 256, int viewRadius = 3, WorldEdition edition = WorldEdition.Parts, int partsLayoutVersion = 9, CityLandscapeTemplate landscape = CityLandscapeTemplate.ParkPlaza)
     {
         foreach (var message in InitializeCoreSteps(seed, height, viewRadius, edition, partsLayoutVersion, landscape))
             yield return message;
@@ -319,7 +320,7 @@ public sealed partial class BrowserGameSession
     {
         // Identical text is stored only once, so repeated conversion of the same world adds no
         // extra backups.
-        if (_backups.Exists(b => b.Text == text)) return;
+        if (_backups.Exists(b => b.Save == text)) return;
         // Only the first preserved flat world gets the original name; later ones get a distinct
         // name so the trim rule keeps just that first one.
         var name = _backups.Exists(b => b.Name == OriginalFlatBackupName)
@@ -333,7 +334,7 @@ public sealed partial class BrowserGameSession
         // Backups are trimmed oldest-first until at most 6 remain and their text, counted at two
         // bytes per char, fits in 48 MiB (50331648 bytes). The original flat backup is never
         // removed, so the loop stops once only it remains, even if it alone is over the limit.
-        while (_backups.Count > 6 || _backups.Sum(b => (long)b.Text.Length * 2) > 50331648L)
+        while (_backups.Count > 6 || _backups.Sum(b => (long)b.Save.Length * 2) > 50331648L)
         {
             var removable = _backups.FindIndex(b => b.Name != OriginalFlatBackupName);
             if (removable < 0) break;
@@ -532,5 +533,281 @@ public sealed partial class BrowserGameSession
     {
         AdvancePlayers(inputs, deltaSeconds);
         return CaptureForLocal();
+    }
+
+    /// <summary>
+    /// The whole frame for one local player: camera and body state, the aimed block and the
+    /// selection, counters, the open storage, inventory, nearby animals and fruit, the chunk keys of
+    /// the interest area, the interface and the scene visuals. Runs inside ForLocalUi, so the
+    /// engine's shared camera, target, hotbar and hints belong to this player. A round world then
+    /// replaces the scene part with its planetary capture.
+    /// </summary>
+    private BrowserFrame Capture(int local)
+    {
+        var sim = _engine!;
+        long started = Stopwatch.GetTimestamp();
+        var captureWorld = sim.World;
+        double loadStart = captureWorld.TotalColumnLoadMilliseconds;
+        var player = sim.LocalPlayer(local);
+        var camera = sim.Camera;
+        var display = DisplayFor(local);
+        int interestRadius = BrowserInterestRadius();
+        var target = sim.Target;
+        // A crack stage of 0 to 3 picks one of the four crack tiles from 154 on.
+        float mining = target.Hit ? sim.MiningProgressFor(local) : 0f;
+        int crackStage = mining > 0f ? CrackStage(mining) : -1;
+        var heldCake = sim.CakeCarryBlockForLocal(local);
+        bool carryingCake = CakeEating.IsCake(heldCake);
+        var storage = CaptureStorage(local);
+        var frame = new BrowserFrame
+        {
+            GardenMeter = GardenMeterFor(sim, local),
+            EmptyHands = sim.EmptyHandsForLocal(local),
+            Edition = WorldEditions.Name(sim.Edition),
+            PartsLayoutVersion = sim.PartsLayoutVersion,
+            AllowOrdinaryAnimals = sim.EditionRules.AllowOrdinaryAnimals,
+            BrickSets = CaptureBrickSets(sim),
+            BrickActivityHint = BrowserKeys(sim.BrickActivityHint(local), local),
+            PartSelection = CapturePartSelection(local),
+            PartChoices = CapturePartChoices(local),
+            PartTarget = CapturePartTarget(local),
+            PartPrefabSelection = CapturePartPrefabSelection(local),
+            PartPrefabTarget = CapturePartPrefabTarget(local),
+            TownSetSelection = CaptureTownSetSelection(local),
+            TownSetTarget = CaptureTownSetTarget(local),
+            Seed = sim.World.Seed,
+            Height = sim.World.Height,
+            Position = Point(player.Position),
+            Eye = Point(camera.Eye),
+            PlayerEye = Point(player.Eye),
+            Yaw = camera.Yaw,
+            Pitch = camera.Pitch,
+            Roll = camera.Roll,
+            Fov = camera.FovY,
+            TimeDay = sim.Time.Day,
+            Flying = player.Flying,
+            Swimming = player.Swimming,
+            AirJump = player.Air.Stage,
+            OwnFigure = sim.SeesOwnFigure(local),
+            FootThirdPerson = sim.FootThirdPersonFor(local),
+            MissionCarrying = sim.StoryMissionCarrying(local),
+            Crouching = player.Crouching,
+            Sitting = player.Sitting,
+            Paused = _paused,
+            Blindfold = sim.HideSeekPreparingForLocal(local),
+            RidingAnimal = sim.IsLocalPetMounted(local),
+            MountName = sim.GetLocalPetMount(local)?.Model.Name ?? "",
+            Vehicle = VehicleForLocal(local),
+            Target = new BrowserTarget(target.Hit, target.X, target.Y, target.Z,
+                target.X + target.NX, target.Y + target.NY, target.Z + target.NZ,
+                target.Hit ? (int)target.Block : 0, target.Hit ? BlockRegistry.Get(target.Block).Name : "")
+            {
+                Interactive = target.Hit && sim.IsInteractiveTarget(target.X, target.Y, target.Z),
+                MiningProgress = mining,
+                MiningTile = crackStage >= 0 ? 154 + crackStage : -1
+            },
+            Selection = CaptureSelection(sim),
+            HeldCake = carryingCake ? (int)heldCake : 0,
+            HeldCakePortions = carryingCake ? CakeEating.Portions(heldCake) : 0,
+            Message = sim.LastCraftVisible ? BrowserKeys(sim.LastCraft, local) : "",
+            Hint = BrowserHint(sim.InteractHint, local),
+            Door = sim.World.RealTownDoorRevision,
+            PlaceCount = sim.PlaceCount,
+            BreakCount = sim.BreakCount,
+            UndoAvailable = sim.Planetary is null ? sim.BuildUndoAvailable : sim.PlanetaryBuildUndoAvailable(local),
+            FruitCollected = sim.FruitCollected,
+            FruitEaten = sim.FruitEaten,
+            CakesBaked = sim.FruitCakesBaked,
+            CakeBites = sim.CakeBites,
+            Stars = sim.Stars,
+            StorageKind = storage.Kind,
+            StorageName = storage.Name,
+            StorageFruit = storage.Fruit,
+            Bakery = storage.Bakery,
+            StorageActions = storage.Actions,
+            CanTakeCake = storage.Actions.Any(action => action.Command == nameof(BrowserStorageAction.TakeCake) && action.Enabled),
+            ReadyCakePortions = storage.Bakery is { Valid: true } bakery && CakeEating.IsFruitCake(bakery.OutputBlock)
+                ? CakeEating.Portions(bakery.OutputBlock) : 0,
+            Inventory = sim.Inventory
+                .Where(stack => ValidInventoryId(stack.Key) && stack.Value > 0)
+                .OrderBy(stack => stack.Key)
+                .Select(stack =>
+                {
+                    var reason = FruitLogistics.IsFruit(stack.Key) ? sim.FruitEatingUnavailableReason(stack.Key, local) ?? "" : "";
+                    return new BrowserInventoryItem(stack.Key, InventoryName(stack.Key), stack.Value)
+                    {
+                        CanEat = FruitLogistics.IsFruit(stack.Key) && reason.Length == 0,
+                        Reason = reason
+                    };
+                })
+                .ToArray(),
+            Entities = CaptureEntities(local, interestRadius * 16f + 28f),
+            // Fruit is sent within 48 units of the player (2304 is 48 squared).
+            Fruits = sim.FruitViews
+                .Where(fruit => Vector3.DistanceSquared(fruit.Position, player.Position) <= 2304f)
+                .Select(fruit => new BrowserFruitPose(fruit.Id, fruit.ItemId, Point(fruit.Position), fruit.Scale, fruit.Ripe, fruit.Falling, fruit.Grounded))
+                .ToArray(),
+            ChunkKeys = CaptureChunkKeys(),
+            LastLoadSucceeded = _lastLoadSucceeded,
+            LocalSlot = local,
+            Ui = CaptureTimedUi(local),
+            GameVisuals = CaptureTimedLegacyVisuals(local),
+            Display = DisplayPreferences(local),
+            CameraFar = interestRadius * 16f + 28f,
+            InterestRadius = interestRadius,
+            BaseFovDeg = display.FovDeg,
+            // The far horizon is drawn only on a flat world with distant terrain switched on.
+            DistantHorizon = sim.Planetary is null && sim.DistantTerrain && sim.Gen is not null ? DistantTerrainMesh.Horizon : 0f,
+            HandSwing = sim.HandSwing
+        };
+        long planetaryStart = Stopwatch.GetTimestamp();
+        frame = CapturePlanetary(frame, local);
+        _lastPlanetaryMilliseconds[local] = sim.Planetary is null ? 0 : ElapsedMilliseconds(planetaryStart);
+        _lastCaptureMilliseconds[local] = ElapsedMilliseconds(started);
+        // Columns loaded while capturing (for example by the planetary capture) count as capture
+        // load time.
+        _lastCaptureLoadMilliseconds[local] = Math.Max(0d, captureWorld.TotalColumnLoadMilliseconds - loadStart);
+        return frame;
+    }
+
+    /// <summary>
+    /// The hotbar entry in hand, described the same way as its catalogue item in the assets.
+    /// </summary>
+    private static BrowserSelection CaptureSelection(Simulation sim)
+    {
+        int index = sim.HotbarIndex;
+        if (index < 0 || index >= PlaceableRegistry.All.Count) return new BrowserSelection(-1, "", -1, "", "", 0, -1);
+        var item = PlaceableRegistry.All[index];
+        int category = PlaceableRegistry.HotbarCategoryOf(index);
+        return new BrowserSelection(index, sim.EditionPlaceableName(item), category,
+            PlaceableRegistry.HotbarCategoryNames[category], Kind(item), (int)item.Block, (int)item.Icon);
+    }
+
+    /// <summary>
+    /// Poses of the animals and figures within radius of the player, at most as many as
+    /// _captureNearby holds, nearest first. Every entity keeps one id for as long as it exists, so
+    /// the client can follow it between frames; ids of entities that left the world are dropped.
+    /// </summary>
+    private BrowserEntityPose[] CaptureEntities(int local, float radius)
+    {
+        var sim = _engine!;
+        var entities = sim.Entities;
+        var centre = sim.LocalPlayer(local).Position;
+        float radiusSquared = radius * radius;
+        bool ordinaryAnimals = sim.EditionRules.AllowOrdinaryAnimals;
+        int count = 0, farthest = -1;
+        _captureAliveEntities.Clear();
+        for (int i = 0; i < entities.Count; i++)
+        {
+            var entity = entities[i];
+            _captureAliveEntities.Add(entity);
+            if (!ordinaryAnimals && GameEditionRules.IsOrdinaryAnimal(entity.Model)) continue;
+            float distance = Vector3.DistanceSquared(entity.Pos, centre);
+            if (!(distance <= radiusSquared)) continue;
+            // A non-negative float orders like its bit pattern, so the squared distance in the high
+            // half and the list index in the low half sort nearest first.
+            long packed = ((long)BitConverter.SingleToInt32Bits(distance) << 32) | (uint)i;
+            if (count < _captureNearby.Length)
+            {
+                _captureNearby[count++] = packed;
+                continue;
+            }
+            // The buffer is full: the new entity replaces the farthest one if it is nearer.
+            if (farthest < 0)
+            {
+                farthest = 0;
+                for (int k = 1; k < count; k++) if (_captureNearby[k] > _captureNearby[farthest]) farthest = k;
+            }
+            if (packed >= _captureNearby[farthest]) continue;
+            _captureNearby[farthest] = packed;
+            farthest = -1;
+        }
+        Array.Sort(_captureNearby, 0, count);
+
+        _captureRemovedEntities.Clear();
+        foreach (var known in _entityIds.Keys)
+            if (!_captureAliveEntities.Contains(known)) _captureRemovedEntities.Add(known);
+        foreach (var gone in _captureRemovedEntities) _entityIds.Remove(gone);
+        _captureRemovedEntities.Clear();
+        _captureAliveEntities.Clear();
+
+        var poses = new BrowserEntityPose[count];
+        for (int k = 0; k < count; k++)
+        {
+            var entity = entities[(int)(uint)_captureNearby[k]];
+            if (!_entityIds.TryGetValue(entity, out int id)) _entityIds.Add(entity, id = ++_nextEntityId);
+            poses[k] = new BrowserEntityPose(id, entity.Model.Name, Point(entity.Pos), entity.Yaw, entity.Scale,
+                entity.Phase, entity.Moving, entity.HasPrimary ? (int)entity.Primary : -1, entity.Tamed);
+        }
+        return poses;
+    }
+
+    private readonly record struct StorageView(
+        string Kind, string Name, int[] Fruit, FruitBakeryWorkflow? Bakery, BrowserStorageButton[] Actions);
+
+    /// <summary>
+    /// The open chest or fruit storage with the buttons of the desktop fruit panel. Kind is
+    /// "chest", "bakery" or "train", or empty when nothing is open. Fruit holds the stored count of
+    /// the four fruits, item 20 to 23. The button commands are BrowserStorageAction names.
+    /// </summary>
+    private StorageView CaptureStorage(int local)
+    {
+        var sim = _engine!;
+        if (!sim.ChestOpen) return new StorageView("", "", new int[4], null, []);
+        sim.ChestInventories.TryGetValue(sim.ChestPosKey, out var chest);
+        var fruit = new int[4];
+        for (int i = 0; i < fruit.Length; i++) fruit[i] = chest?.GetValueOrDefault(20 + i) ?? 0;
+        if (!sim.FruitStorageOpen) return new StorageView("chest", sim.OpenStorageName ?? "", fruit, null, []);
+
+        bool train = sim.ChestPosKey == Simulation.TrainFruitChestKey;
+        var workflow = sim.GetFruitBakeryWorkflow(sim.ChestPos.X, sim.ChestPos.Y, sim.ChestPos.Z, local);
+        // The train chest is usable only while the train stands still (at most 0.5 per second)
+        // and the player is within 4.5 units (20.25 squared); the oven follows the workflow's
+        // own reach rules.
+        bool trainStopped = sim.TrainCartAlive && float.IsFinite(sim.TrainCartSpeed) && MathF.Abs(sim.TrainCartSpeed) <= 0.5f;
+        bool atTrain = train && trainStopped &&
+            Vector3.DistanceSquared(sim.LocalPlayer(local).Position + new Vector3(0f, 0.8f, 0f), sim.TrainCartPos) <= 20.25f;
+        bool canManage = train ? atTrain : workflow.CanAccess;
+        string access = train ? (!trainStopped ? "Stop eerst de trein" : "Kom dichterbij") : workflow.AccessReason;
+
+        var actions = new List<BrowserStorageButton>();
+        for (int i = 0; i < 4; i++)
+        {
+            int item = 20 + i;
+            int carried = sim.Inventory.GetValueOrDefault(item), stored = fruit[i];
+            string name = CraftingDb.ItemNames[item];
+            bool deposit = canManage && carried > 0 && stored < 9999;
+            actions.Add(new(nameof(BrowserStorageAction.DepositOne), item, $"{name} ×{carried} →", deposit,
+                deposit ? "" : !canManage ? access : carried <= 0 ? "Je tas is leeg" : "Opslag is vol"));
+            actions.Add(new(nameof(BrowserStorageAction.EatFruit), item, "Eet 1", carried > 0, carried > 0 ? "" : "Geen fruit"));
+            bool withdraw = canManage && stored > 0 && carried < 9999;
+            actions.Add(new(nameof(BrowserStorageAction.WithdrawOne), item, $"← {name} ×{stored}", withdraw,
+                withdraw ? "" : !canManage ? access : stored <= 0 ? "Opslag is leeg" : "Je tas is vol"));
+        }
+        bool hasCarried = Enumerable.Range(20, 4).Any(item => sim.Inventory.GetValueOrDefault(item) > 0);
+        bool hasStored = fruit.Any(count => count > 0);
+        actions.Add(new(nameof(BrowserStorageAction.DepositAll), 0, "Fruit uit mijn tas opslaan", canManage && hasCarried,
+            canManage && hasCarried ? "" : !canManage ? access : "Geen fruit om op te slaan"));
+        actions.Add(new(nameof(BrowserStorageAction.WithdrawAll), 0, "Fruit uit de opslag meenemen", canManage && hasStored,
+            canManage && hasStored ? "" : !canManage ? access : "Geen fruit om mee te nemen"));
+        if (!train)
+        {
+            actions.Add(new(nameof(BrowserStorageAction.DeliverTrain), 0, "Lading uit trein lossen", workflow.CanDeliver,
+                workflow.CanDeliver ? "" : workflow.DeliverReason));
+            if (CakeEating.IsFruitCake(workflow.OutputBlock))
+            {
+                // Taking the cake needs reach, free hands and no pickup still waiting for the host.
+                bool carrying = sim.HasCarriedCake(local), waiting = sim.CakeCarryAwaitingHost(local);
+                bool canTake = workflow.CanAccess && !carrying && !waiting;
+                actions.Add(new(nameof(BrowserStorageAction.TakeCake), 0, "Taart meenemen", canTake,
+                    canTake ? "" : carrying ? "Zet je gedragen taart eerst neer" : !workflow.CanAccess ? "Kom dichterbij met vrij zicht" : "Wacht op de host", true));
+            }
+            else
+            {
+                actions.Add(new(nameof(BrowserStorageAction.Bake), 0, "Taart bakken · 3 fruit", workflow.CanBake,
+                    workflow.CanBake ? "" : workflow.BakeReason, true));
+            }
+        }
+        return new StorageView(train ? "train" : "bakery", sim.OpenStorageName ?? "", fruit, train ? null : workflow, actions.ToArray());
     }
 }

@@ -241,7 +241,7 @@ public sealed partial class BrowserGameSession
 		if (engine.InTownVehicleFor(local))
 		{
 			bool flying = false;
-			if (engine.World.IsFlyingRealTownVehicle(local, ref flying))
+			if (engine.World.IsFlyingRealTownVehicle(local, out flying))
 				return engine.World.IsRealTownHelicopter(local) ? "town-helicopter" : "town-plane";
 			if (engine.World.IsRidingRealTownHorse(local)) return "town-horse";
 			if (engine.World.IsSailingRealTownVehicle(local)) return "town-boat";
@@ -322,7 +322,7 @@ public sealed partial class BrowserGameSession
 	{
 		RequireEngine();
 		Vector3 min = default, max = default;
-		if (SharedRoom || !World.TryGetRealTownModelBounds(model, ref min, ref max)) return false;
+		if (SharedRoom || !World.TryGetRealTownModelBounds(model, out min, out max)) return false;
 		World world = _engine.World;
 		World.PlacedTownSet source = world.PlacedTownSets.FirstOrDefault(set => set.Model == beside);
 		if (source.Model == null) return false;
@@ -372,7 +372,7 @@ public sealed partial class BrowserGameSession
 			.Append(",\"shared\":").Append(SharedRoom ? "true" : "false");
 		Vector3 vehicle = default;
 		float yaw = 0, extraA = 0, extraB = 0;
-		if (world.PartWorld != null && world.TryGetDrivenRealTownVehicle(1, ref vehicle, ref yaw, ref extraA, ref extraB))
+		if (world.PartWorld != null && world.TryGetDrivenRealTownVehicle(1, out vehicle, out yaw, out extraA, out extraB))
 		{
 			int building = -1, stock = -1;
 			foreach (World.RealTownCar car in world.RealTownCars)
@@ -462,5 +462,5 @@ public sealed partial class BrowserGameSession
 		return result;
 	}
 
-	BrowserUi BuildUi(int local) => BuildUiWithCachedBooks(local);
+	BrowserUi BuildUi(int local) => BuildUiWithCachedBooks(local, null);
 }

@@ -106,7 +106,7 @@ public sealed partial class BrowserGameSession
             // index to the bounds of CircuitDevices.Spans, so out-of-range browser values are
             // pulled in rather than rejected.
             case BrowserCommand.CircuitDeviceSetting: return a>=0&&a<38&&CircuitReachable()&&g.TrySetCircuitDeviceSettings((CircuitDeviceKind)(byte)a,Math.Clamp(v,0,3),Math.Clamp(action.Secondary,0,CircuitDevices.Spans.Length-1));
-            case BrowserCommand.CircuitWire: int wire=PlaceableRegistry.IndexOfBlock(BlockType.RedWire); return wire>=0&&g.SelectFromBlockBook(wire);
+            case BrowserCommand.CircuitWire: int wire=PlaceableRegistry.IndexOfBlock(BlockType.Signaalblok); return wire>=0&&g.SelectFromBlockBook(wire);
             // A chest slot holds at most 9999; fruit storage is exempt from this cap. The check
             // runs before the deposit so a full slot leaves the item in the bag.
             case BrowserCommand.DepositOne: if(!ValidInventoryId(a)||!ChestTransferAllowed())return false; if(!g.FruitStorageOpen&&g.ChestInventories[g.ChestPosKey].GetValueOrDefault(a)>=9999){g.LastCraft="Dit vak van de kist is vol. Je grondstof blijft in je tas.";return false;} g.ChestDepositOne(a); return true;
@@ -167,7 +167,7 @@ public sealed partial class BrowserGameSession
                 // squared distance).
                 if(!g.ChatOpen||a<0||a>=g.ChatOptions.Length||string.IsNullOrEmpty(g.ChatOptions[a])||g.ChatNpcEntity==null||!g.Entities.Contains(g.ChatNpcEntity)||V3.DistanceSquared(g.Player.Position,g.ChatNpcEntity.Pos)>64f)return false;
                 string line=g.ChatOptions[a]; var reply=BrowserNpcDialogue.Reply(g.ChatNpcName,line);
-                g.ChatLastPlayerLine=line; g.ChatLastReply=reply.text; g.ChatWaitingForLlm=false; g.ChatExchangeCount++;
+                g.ChatLastPlayerLine=line; g.ChatLastReply=reply.reply; g.ChatWaitingForLlm=false; g.ChatExchangeCount++;
                 g.ApplyChatAction(reply.action); g.ChatDirty=true; return true;
             case BrowserCommand.CreateBackup: CreateBrowserBackup("Handmatig herstelpunt"); return true;
             case BrowserCommand.RestoreBackup:
@@ -220,7 +220,7 @@ public sealed partial class BrowserGameSession
         // Chunks are 16 wide: x>>4 and z>>4 pick the chunk, and &15 gives the local column, so
         // x=37 is chunk 2, column 5.
         var chestChunk=g.World.InBounds(g.ChestPos.X,g.ChestPos.Y,g.ChestPos.Z)?g.World.ChunkAt(g.ChestPos.X>>4,g.ChestPos.Z>>4):null;
-        bool chestBlockStillPresent=chestChunk!=null&&chestChunk.GetLocal(g.ChestPos.X&15,g.ChestPos.Y,g.ChestPos.Z&15) is BlockType.Chest or BlockType.FruitCrate;
+        bool chestBlockStillPresent=chestChunk!=null&&chestChunk.GetLocal(g.ChestPos.X&15,g.ChestPos.Y,g.ChestPos.Z&15) is BlockType.Kist or BlockType.Kast;
         if(!chestBlockStillPresent||!g.ChestInventories.ContainsKey(g.ChestPosKey))return false;
         var chestCenter=new V3(g.ChestPos.X+.5f,g.ChestPos.Y+.5f,g.ChestPos.Z+.5f); var delta=chestCenter-g.Player.Eye;
         // Reach is widened by one to allow for measuring from the eye to the block centre; the

@@ -207,7 +207,7 @@ public sealed partial class BrowserGameSession
                 tiles.Select((tile, i) => new BrowserAvatarOption(i, labels[i], tile is { } value ? (int)value : -1)).ToArray()));
         }
 
-        var vertices = new List<float>(1024);
+        var vertices = new List<Vertex>(1024);
         List<BrowserVisualMeshPose> minifigures = [];
         var writer = new SceneGeometryWriter(_atlas, vertices: vertices)
         {
@@ -226,9 +226,9 @@ public sealed partial class BrowserGameSession
             AvatarValue(local, 3)!.Value, AvatarValue(local, 5),
             AvatarValue(local, 6), emote, local == 1 ? sim.PlayerExtraKind : default,
             sim.PlayerExtraTile, false, false, 0, false,
-            gender: sim.FigureStyleFor(local));
+            figureStyle: sim.FigureStyleFor(local));
         return new BrowserAvatar(sim.LocalPlayerName(local), parts.ToArray(),
-            AvatarEmoteNames.Select((name, i) => new BrowserAvatarOption(i, name, -1)).ToArray(), vertices.ToArray())
+            AvatarEmoteNames.Select((name, i) => new BrowserAvatarOption(i, name, -1)).ToArray(), Flatten(vertices))
         {
             Minifigures = minifigures.ToArray()
         };
@@ -379,7 +379,7 @@ public sealed partial class BrowserGameSession
                         // applying their immediate offline pose back into the
                         // continent would fight the hidden orbital runtime.
                         if ((body.ArcadeActive || body.BoardGameActive) && p == 1)
-                            planet.AdoptCompatibilityPose(p, preservePlanetaryAngle: true);
+                            planet.AdoptCompatibilityPose(p, preserveCamera: true);
                         else
                             planet.AdoptCompatibilityAction(p);
                     }

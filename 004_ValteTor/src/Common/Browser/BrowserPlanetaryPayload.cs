@@ -6,34 +6,34 @@ public sealed record BrowserPlanetaryVisuals
     /// Each property is written to JSON under its own name, so renaming one changes the wire format
     /// the browser reads.
     /// </summary>
-    public int PendingDistantRegions { get; init; }
+    public int PendingDistantRegions { get; set; }
     /// <summary>
     /// Origin stays double while the camera vectors are float, so the two keep different precision.
     /// </summary>
     public double[] Origin { get; init; } = [];
-    public float[] Eye { get; init; } = [];
-    public float[] Forward { get; init; } = [];
-    public float[] Up { get; init; } = [];
-    public float[] SurfaceUp { get; init; } = [];
+    public float[] Eye { get; set; } = [];
+    public float[] Forward { get; set; } = [];
+    public float[] Up { get; set; } = [];
+    public float[] SurfaceUp { get; set; } = [];
     /// <summary>
     /// Left out of the JSON when null; an empty status is still written.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
-    public BrowserDistantComponentStatus? DistantComponents { get; init; }
+    public BrowserDistantComponentStatus? DistantComponents { get; set; }
     /// <summary>
     /// The default far plane of 2.5e7 applies whenever a sender does not set Far.
     /// </summary>
-    public float Far { get; init; } = 2.5e7f;
-    public int CameraMode { get; init; }
-    public BrowserPlanetaryCoverage? Coverage { get; init; }
-    public int PendingChunks { get; init; }
+    public float Far { get; set; } = 2.5e7f;
+    public int CameraMode { get; set; }
+    public BrowserPlanetaryCoverage? Coverage { get; set; }
+    public int PendingChunks { get; set; }
     /// <summary>
     /// Arrays default to empty, never null, so they are written as [] rather than left out.
     /// </summary>
-    public BrowserPlanetaryMesh[] Meshes { get; init; } = [];
-    public string[] Keys { get; init; } = [];
+    public BrowserPlanetaryMesh[] Meshes { get; set; } = [];
+    public string[] Keys { get; set; } = [];
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
-    public BrowserRealTown? RealTown { get; init; }
+    public BrowserRealTown? RealTown { get; set; }
 }
 
 /// <summary>The finite streamed Earth model.</summary>

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ValteTor.Adventure;
-using ValteTor.Core.World;
 using ValteTor.Render;
 
 namespace ValteTor.Common.Browser;

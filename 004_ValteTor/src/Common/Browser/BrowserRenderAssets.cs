@@ -24,7 +24,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
         var meshes = new List<BrowserVisualMesh>();
         var brickAliases = new List<BrowserBrickPrototypeAlias>();
 
-        if (GameEditionRules.For(atlas.Edition).ActorStyle == ActorVisualStyle.Minifigure)
+        if (GameEditionRules.For(atlas.Edition).ActorStyle == ActorVisualStyle.BrickMinifigure)
         {
             var hand = MinifigureMesh.Hand(atlas);
             meshes.Add(new BrowserVisualMesh(
@@ -48,9 +48,9 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
                     {
                         continue;
                     }
-                    // Outlined figure geometry only applies in the Friends edition; elsewhere both
+                    // Outlined figure geometry only applies in the Parts edition; elsewhere both
                     // loop passes request the unoutlined variant under the outlined flag.
-                    bool figureOutlined = atlas.Edition == WorldEdition.Friends && outlined;
+                    bool figureOutlined = atlas.Edition == WorldEdition.Parts && outlined;
                     // Imported-geometry parts are skipped for outlined figures.
                     if (figureOutlined && MinifigureMesh.UsesImportedGeometry(kind))
                     {
@@ -150,7 +150,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
             MeshData terrain = new();
             // Built once at the origin with unit size; the client expands it at every top anchor.
             BrickPartMeshBuilder.EmitTerrainStuds(
-                terrain, atlas, Tile.ClassicSurfaceStud,
+                terrain, atlas, Tile.BrickModel15,
                 0, 0, 0, 1, 1, 1f, 0f);
             meshes.Add(new BrowserVisualMesh(
                 "brick:terrain-studs",
@@ -170,7 +170,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
                     string key = BrickPartMeshBuilder.AssetKey(part.PartId, colour.LegoColourId);
                     // Aliases start only after one paid colour was built, so the first allowed
                     // colour of a part is always a real mesh.
-                    if (compactBrickColours && atlas.Edition == WorldEdition.Friends &&
+                    if (compactBrickColours && atlas.Edition == WorldEdition.Parts &&
                         colour.LegoColourId != 40 && paidSource is not null)
                     {
                         // No SourceTile is set, so these aliases keep the default of -1.
@@ -222,7 +222,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
                 }
             }
         }
-        foreach (BlockType block in new[] { BlockType.Grass, BlockType.Flower, BlockType.TallGrass, BlockType.Water })
+        foreach (BlockType block in new[] { BlockType.Grass, BlockType.FlowerRed, BlockType.TallGrass, BlockType.Water })
         {
             for (int lod = 0; lod < 2; lod++)
             {

@@ -65,7 +65,7 @@ public sealed record BrowserMapMarker(
     /// The default of an empty string, not null, keeps aggregate route and reach rows
     /// distinguishable from single-game beacons by comparing against "" alone.
     /// </summary>
-    public string GameId { get; init; } = "";
+    public string GameId { get; set; } = "";
     /// <summary>
     /// Defaults to an empty string so a marker built from the positional constructor alone still
     /// serializes every text field as a string.
@@ -75,7 +75,7 @@ public sealed record BrowserMapMarker(
     /// When left empty, no generic icon key is supplied and the renderer has only Kind to pick a
     /// sprite from.
     /// </summary>
-    public string Icon { get; init; } = "";
+    public string Icon { get; set; } = "";
     /// <summary>
     /// MapOffset has no initializer, so it is null unless set; readers must treat a null offset as
     /// no adjustment rather than index it.

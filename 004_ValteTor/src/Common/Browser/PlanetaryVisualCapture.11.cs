@@ -46,7 +46,7 @@ public sealed partial class PlanetaryVisualCapture
             // A mandatory region may only be evicted once its exact chunks cover it, and the
             // region passed as keep is always spared.
             foreach (var pair in cll._partHorizon)
-                if (!held.Contains(pair.Key) && (!mandatory.Contains(pair.Key) || clv(pair.Key)) && !(keep.HasValue && pair.Key.Prototype == keep.Value.Prototype && pair.Key.Gal == keep.Value.Gal)) evictable.Add(pair.Key);
+                if (!held.Contains(pair.Key) && (!mandatory.Contains(pair.Key) || clv(pair.Key)) && !(keep.HasValue && pair.Key.Item1 == keep.Value.Prototype && pair.Key.Item2 == keep.Value.Gal)) evictable.Add(pair.Key);
             // Evict authored-only results first, then by last use.
             var evictableAuthored = evictable.Select(c => cll._partHorizon[c].AuthoredOnly).ToArray();
             var evictableUsed = evictable.Select(c => cll._partHorizon[c].Used).ToArray();
@@ -122,6 +122,11 @@ public sealed partial class PlanetaryVisualCapture
         public (MeshData Mesh, PlanetVector Anchor) built;
         internal (int Prototype,int Gal) cmi(int i)=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1]);
     }
+    private IEnumerable<int> LegacyColumnSteps(RegionBuild build, Simulation sim, PlanetaryRuntime runtime, ChunkAddress address, bool lighting)
+        => new js(-2) { cnb = this, cnd = build, cna = sim, cne = runtime, cmz = address, cnc = lighting };
+    private IEnumerable<int> PartHorizonRegionSteps(RegionBuild build, World world, PlanetaryRuntime runtime, SpaceBody body, int x, int z,
+        bool lighting, bool authoredOnly, bool indexed, bool sliced)
+        => new jt(-2) { cnr = this, cny = build, cnt = world, cnq = runtime, cnn = body, cno = x, cnp = z, cnu = lighting, cns = authoredOnly, cnx = indexed, cnv = sliced };
     private sealed class js : System.Collections.Generic.IEnumerable<int>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<int>, System.Collections.IEnumerator, System.IDisposable
     {
         private int state;

@@ -32,7 +32,7 @@ public sealed partial class PlanetaryVisualCapture
         // The skyline applies only on Terra, below an altitude of 2048, with distant terrain
         // enabled and both part sources present; otherwise any running region job is abandoned.
         if (!display.DistantTerrain || sim.World.PartsTerrainSource is not { } source || sim.World.PartWorld is not { } parts
-            || !runtime.Legacy.TryToOriginal(eye, ref original, ref body) || body != SpaceBody.Terra || runtime.Universe.Altitude(eye) > 2048.0)
+            || !runtime.Legacy.TryToOriginal(eye, out original, out body) || body != SpaceBody.Earth || runtime.Universe.Altitude(eye) > 2048.0)
         { AbandonRegionJob(); return; }
         long workingBudget = DistantComponentBudgetForLayout(sim.PartsLayoutVersion);
         // The building index is rebuilt only when the part revision changes, so edits appear as
@@ -40,12 +40,12 @@ public sealed partial class PlanetaryVisualCapture
         if (_partHorizonIndexRevision != parts.Revision || _skylineBuildings is null)
         {
             var buildings = source.AuthoredSkylineBuildings.ToList();
-            foreach ((int cx, int cz) in parts.EditedChunks.Select(address => (address.X, address.Z)).Distinct())
+            foreach ((int cx, int cz) in parts.EditedChunks.Select(address => (address.ChunkX, address.ChunkZ)).Distinct())
             {
                 // Each edited chunk covers 32 units in X and Z and 608 in height; chunk (2, -1)
                 // queries from (64, 0, -32) to (96, 608, 0).
                 int baseX = cx * 32, baseZ = cz * 32;
-                BrickPartPlacement[] edited = [.. parts.QueryParts(new(baseX, 0, baseZ), new(baseX + 32, 608, baseZ + 32)).Where(placement => placement.Enabled)];
+                BrickPartPlacement[] edited = [.. parts.QueryParts(new(baseX, 0, baseZ), new(baseX + 32, 608, baseZ + 32)).Where(placement => placement.Collidable)];
                 // Chunks whose placements are all disabled add no building, which avoids bounds
                 // seeded from an empty array.
                 if (edited.Length == 0) continue;
@@ -57,7 +57,7 @@ public sealed partial class PlanetaryVisualCapture
             _skylineBuildings = buildings; _partHorizonIndexRevision = parts.Revision; _partHorizonRegions.Clear();
             // Regions are pairs of chunks; floor division keeps negative chunks correct, so chunk
             // -1 maps to region -1, not 0.
-            foreach (var chunk in source.AuthoredChunks.Concat(parts.EditedChunks)) _partHorizonRegions.Add(((int)Math.Floor(chunk.X / 2.0), (int)Math.Floor(chunk.Z / 2.0)));
+            foreach (var chunk in source.AuthoredChunks.Concat(parts.EditedChunks)) _partHorizonRegions.Add(((int)Math.Floor(chunk.Item1 / 2.0), (int)Math.Floor(chunk.Item2 / 2.0)));
             // A fixed 16 by 16 block of regions around 256 is always indexed for detail, whatever
             // has been authored or edited.
             const int centre = 256; for (int x = centre - 8; x < centre + 8; x++) for (int z = centre - 8; z < centre + 8; z++) _partHorizonRegions.Add((x, z));
@@ -84,15 +84,16 @@ public sealed partial class PlanetaryVisualCapture
         // degrees; at FOV 90, tan is 1 and the angle is atan(4)+0.1, about 1.43 rad.
         double tan = Math.Tan(Math.Clamp(display.FovDeg, 45, 110) * Math.PI / 360.0), angularRadius = Math.Atan(tan * 4.0) + 0.1;
         float cone = (float)Math.Cos(Math.Min(Math.PI / 2, angularRadius));
+        var skyline = new ji { cll = this, original = original, forward = forward, cone = cone, workingBudget = workingBudget, local = local, viewer = viewer, body = body, sim = sim, parts = parts };
         // Selection is reused only when source, eye, forward, FOV, radius and both revisions match
         // exactly; any float difference rebuilds it.
         if (!_skylineSelections.TryGetValue(local, out var selection) || selection.Source != _skylineBuildings || selection.Eye != original || selection.Forward != forward || selection.Fov != display.FovDeg || selection.Radius != radius || selection.Parts != parts.Revision || selection.World != sim.World.EditRevision)
         {
             var candidates = new List<BrickAuthoredSkylineBuilding>(_skylineBuildings.Count); var nearness = new List<float>(_skylineBuildings.Count);
-            foreach (var building in _skylineBuildings) if (CanUseSkylineImpostor(building)) { candidates.Add(building); nearness.Add(Vector3.DistanceSquared(original, Vector3.Clamp(original, building.Min, building.Max))); }
+            foreach (var building in _skylineBuildings) if (skyline.clp(building)) { candidates.Add(building); nearness.Add(Vector3.DistanceSquared(original, Vector3.Clamp(original, building.Min, building.Max))); }
             // StableOrder keeps input order for ties. Buildings whose centres differ along forward
             // compare equal only when that offset is zero; otherwise score, then nearness, decide.
-            int[] order = StableOrder(candidates.Count, (a, b) => { float d = MathF.Abs(Vector3.Dot(candidates[b].Center - candidates[a].Center, forward)); if (d != 0) return d.CompareTo(0f); int score = candidates[a].Score.CompareTo(candidates[b].Score); return score != 0 ? score : nearness[a].CompareTo(nearness[b]); });
+            int[] order = StableOrder(candidates.Count, (a, b) => { float d = MathF.Abs(Vector3.Dot(SkylineCentre(candidates[b]) - SkylineCentre(candidates[a]), forward)); if (d != 0) return d.CompareTo(0f); int score = SkylineScore(candidates[a]).CompareTo(SkylineScore(candidates[b])); return score != 0 ? score : nearness[a].CompareTo(nearness[b]); });
             var sorted = new BrickAuthoredSkylineBuilding[order.Length]; for (int i = 0; i < order.Length; i++) sorted[i] = candidates[order[i]];
             // Set capacities come from last call's sizes in _skylineSizes to limit rehashing.
             var requiredRegions = new HashSet<(int, int)>(_skylineSizes.Item1, CellComparer.Instance);
@@ -124,6 +125,7 @@ public sealed partial class PlanetaryVisualCapture
         if (!_skylineCompactions.TryGetValue(local, out var compact)) _skylineCompactions[local] = compact = new(CellComparer.Instance);
         if (!_skylineDetailDeferred.TryGetValue(local, out var deferredDetails)) _skylineDetailDeferred[local] = deferredDetails = new(CellComparer.Instance);
         if (!_skylineBackgroundDeferred.TryGetValue(local, out var deferred)) _skylineBackgroundDeferred[local] = deferred = new(CellComparer.Instance);
+        skyline.mandatory = mandatory; skyline.compact = compact;
         // A changed view drops compaction and both deferral sets, letting regions deferred under
         // the old view be tried again.
         if (viewChanged) { compact.Clear(); deferredDetails.Clear(); deferred.Clear(); }
@@ -141,17 +143,17 @@ public sealed partial class PlanetaryVisualCapture
         {
             var region = (slice.X, slice.Z);
             // touched makes each region be visited once even when several buildings share it.
-            if (!touched.Add(region) || ShouldOmitFromHorizon(region)) continue;
+            if (!touched.Add(region) || skyline.clv(region)) continue;
             if (!mandatory.Contains(region) && deferred.Contains(region)) continue;
             // New entries start with Stamp long.MinValue so the first comparison always schedules
             // a build.
             if (!_partHorizon.TryGetValue(region, out var entry)) _partHorizon[region] = entry = new() { Stamp = long.MinValue, AuthoredOnly = true };
-            long stamp = BuildingStamp(region, entry);
+            long stamp = skyline.clw(region, entry);
             bool authoredOnly = compact.Contains(region) || entry.AuthoredOnly;
             if ((entry.Stamp != stamp || compact.Contains(region)) && LastBuiltPartHorizonRegions < changedLimit
                 && TryBuildOrReuseRegion(sim, runtime, body, region, display.LightEffectsEnabled, authoredOnly, stamp, out var built))
             {
-                StoreHorizon(region, entry, built, stamp, authoredOnly);
+                skyline.cly(region, entry, built, stamp, authoredOnly);
                 // When the last compact region finishes, deferrals for every viewer are cleared so
                 // they can compete for the budget again.
                 if (compact.Remove(region) && compact.Count == 0)
@@ -172,7 +174,7 @@ public sealed partial class PlanetaryVisualCapture
             foreach (var slice in building.Regions)
             {
                 var address = (slice.X, slice.Z);
-                if (!active.Contains(address) && !ShouldOmitFromHorizon(address)) active.Add(address);
+                if (!active.Contains(address) && !skyline.clv(address)) active.Add(address);
             }
             bool waiting = false;
             // Non-settled buildings wait on background-deferred regions; settled ones never do, so
@@ -206,7 +208,7 @@ public sealed partial class PlanetaryVisualCapture
                 }
             }
         }
-        if (overflow.Count > 0 && compact.Count == 0) EnsureFixedSkylineCoverage();
+        if (overflow.Count > 0 && compact.Count == 0) skyline.cls();
         pending.UnionWith(compact);
         // Detail regions are considered only once every authored region is ready and nothing has
         // overflowed.
@@ -217,29 +219,29 @@ public sealed partial class PlanetaryVisualCapture
             foreach (var address in _partHorizonRegions) { float distance = Vector2.DistanceSquared(new((address.Item1 * 32) + 16, (address.Item2 * 32) + 16), new(original.X, original.Z)); if (distance <= (float)detailClear * detailClear) { ordered.Add(address); detailNearness.Add(distance); } }
             int[] detailOrder = StableOrder(ordered.Count, (a, b) => detailNearness[a].CompareTo(detailNearness[b]));
             foreach (int detailIndex in detailOrder) { var address = ordered[detailIndex];
-                if (ShouldOmitFromHorizon(address)) continue;
+                if (skyline.clv(address)) continue;
                 if (pending.Count > 0 || overflow.Count > 0) break;
                 if (deferredDetails.Contains(address) || deferred.Contains(address)) { LastPartHorizonDetailDeferrals++; continue; }
                 if (!_partHorizon.TryGetValue(address, out var entry)) _partHorizon[address] = entry = new() { Stamp = long.MinValue };
-                long stamp = BuildingStamp(address, entry);
+                long stamp = skyline.clw(address, entry);
                 if ((entry.AuthoredOnly || entry.Stamp != stamp) && LastBuiltPartHorizonRegions < changedLimit)
                 {
                     if (!TryBuildOrReuseRegion(sim, runtime, body, address, display.LightEffectsEnabled, false, stamp, out var built)) { pending.Add(address); continue; }
                     // The estimate uses 44 bytes per opaque vertex, 4 per index and 76 per brick
                     // object, with 8 floats per object.
-                    long builtBytes = built.Data.Opaque.Count * 44L + built.Data.OpaqueIdx.Count * 4L + (built.Data.BrickObjects.Count / 8) * 76L;
+                    long builtBytes = built.Mesh.Opaque.Count * 44L + built.Mesh.OpaqueIdx.Count * 4L + (built.Mesh.BrickObjects.Count / 8) * 76L;
                     long estimatedTransition = builtBytes;
                     // The first two floats of each 8-float object give its prototype key.
-                    var neededBodies = built.Data.BrickObjects.Where((_, i) => i % 8 == 0).Select((f, i) => ((int)Math.Round(f), (int)Math.Round(built.Data.BrickObjects[i * 8 + 1]))).Distinct().ToArray();
-                    foreach (var proto in neededBodies) if (!installed.Contains(proto)) estimatedTransition += BodyBytes(proto);
+                    var neededBodies = built.Mesh.BrickObjects.Where((_, i) => i % 8 == 0).Select((f, i) => ((int)Math.Round(f), (int)Math.Round(built.Mesh.BrickObjects[i * 8 + 1]))).Distinct().ToArray();
+                    foreach (var proto in neededBodies) if (!installed.Contains(proto)) estimatedTransition += skyline.clx(proto);
                     long reusable = state.Active.Contains(address) ? entry.Bytes : 0;
                     long transitionDelta = estimatedTransition - (entry.Mesh is null ? 0 : entry.Bytes);
-                    bool affordable = activeImpostorBytes + estimatedTransition - reusable <= workingBudget && EnsureCacheBudget(address, builtBytes, neededBodies);
-                    if (affordable) EnforcePartHorizonBudget(transitionDelta, address);
+                    bool affordable = activeImpostorBytes + estimatedTransition - reusable <= workingBudget && skyline.clu(address, builtBytes, neededBodies);
+                    if (affordable) skyline.clt(transitionDelta, address);
                     // A build that does not fit is still counted in LastBuiltPartHorizonRegions,
                     // which prevents the view from being recorded as settled in this call.
                     if (affordable && _partHorizonBytes + transitionDelta <= workingBudget)
-                    { StoreHorizon(address, entry, built, stamp, false); activeImpostorBytes += estimatedTransition - reusable; installed.UnionWith(neededBodies); state.Active.Add(address); }
+                    { skyline.cly(address, entry, built, stamp, false); activeImpostorBytes += estimatedTransition - reusable; installed.UnionWith(neededBodies); state.Active.Add(address); }
                     else { deferredDetails.Add(address); LastBuiltPartHorizonRegions++; LastPartHorizonDetailDeferrals++; }
                 }
                 else if (entry.Mesh is null || entry.Stamp != stamp) pending.Add(address);
@@ -258,11 +260,11 @@ public sealed partial class PlanetaryVisualCapture
         LastPartHorizonOverflowRegions = overflow.Count;
         LastPartHorizonBackgroundDeferrals = 0;
         foreach (var address in deferred)
-            if (required.Contains(address) && !mandatory.Contains(address) && !ShouldOmitFromHorizon(address)) LastPartHorizonBackgroundDeferrals++;
+            if (required.Contains(address) && !mandatory.Contains(address) && !skyline.clv(address)) LastPartHorizonBackgroundDeferrals++;
         pending.UnionWith(overflow);
         LastPendingPartHorizonRegions = pending.Count;
         // A final pass with zero delta trims the cache after this call's additions.
-        EnforcePartHorizonBudget(0, null);
+        skyline.clt(0, null);
         // A view is remembered only when nothing is pending, compacting or built in this call, so
         // the cached result is complete.
         if (pending.Count == 0 && compact.Count == 0 && LastBuiltPartHorizonRegions == 0)
@@ -272,4 +274,20 @@ public sealed partial class PlanetaryVisualCapture
         _skylineViewStamps[local] = (viewStamp.Item1, viewStamp.Item2, radius, parts.Revision, sim.World.EditRevision, _partHorizonBytes);
         _skylineSizes = (required.Count, mandatory.Count, detailMatchesSnapshot.Count, pending.Count, touched.Count, installed.Count);
     }
+
+    /// <summary>
+    /// Buildings from the authored city keep their look; a building made from edited chunks may
+    /// still change, so only authored ones are mandatory and count as authored buildings.
+    /// </summary>
+    private static bool IsSettledSkylineTexture(BrickAuthoredSkylineBuilding building) =>
+        !building.Id.StartsWith("edited:", StringComparison.Ordinal);
+
+    private static Vector3 SkylineCentre(BrickAuthoredSkylineBuilding building) => (building.Min + building.Max) * .5f;
+
+    /// <summary>
+    /// Named buildings score 0 and the anonymous leftovers ("authored:X:Z") 1, so a lower score
+    /// sorts first and named buildings win ties, as in the candidate order of the region steps.
+    /// </summary>
+    private static int SkylineScore(BrickAuthoredSkylineBuilding building) =>
+        building.Id.StartsWith("authored:", StringComparison.Ordinal) ? 1 : 0;
 }

@@ -246,7 +246,7 @@ namespace ValteTor.Common.Browser
         readonly Dictionary<int, (object World, (int X, int Z)[] Regions, int Frames, int Streamed, long Eye)> _skylineSettled = new();
         readonly Dictionary<int, (HashSet<(int X, int Z)> Near, HashSet<(int X, int Z)> All)> _skylineViewRegions = new();
         readonly Dictionary<int, SkylineSelection> _skylineSelections = new();
-        readonly Dictionary<BuiltRegionKey, (MeshData Mesh, PlanetVector Origin, long Bytes, long Revision)> _builtRegions
+        readonly Dictionary<BuiltRegionKey, (MeshData Mesh, PlanetVector Anchor, long Bytes, long Stamp)> _builtRegions
             = new(BuiltRegionKeyComparer.Instance);
         /// <summary>
         /// -1 and the other -1 revisions mean nothing captured yet, so the first comparison always

@@ -87,7 +87,7 @@ public sealed partial class PlanetaryVisualCapture
                     budget = FarMeshEconomy.Budget(budget, display.GraphicsPreset);
                 var relative = eye - body.Center;
                 PlanetarySurfaceView? ground = null;
-                if (index == 0 && body.Id == SpaceBody.Ground && sim.World.CustomLandscape
+                if (index == 0 && body.Id == SpaceBody.Earth && sim.World.CustomLandscape
                     && runtime.GroundPresentation.Enabled)
                 {
                     var pose = viewPose
@@ -464,14 +464,14 @@ public sealed partial class PlanetaryVisualCapture
         value.Eye = Relative(viewPose?.Item1 ?? sim.PlanetaryViewEye(actor, local), viewer.Origin);
         value.Forward = Vector(viewPose?.Item2 ?? actor.ViewForward); value.Up = Vector(viewPose?.Item3 ?? actor.ViewUp);
         var actorBody = runtime.Universe.NearestBody(actor.Position); value.SurfaceUp = Vector(actorBody.Up(actor.Position));
-        value.DistantComponents = sim.Edition != WorldEdition.PartsCity ? null
+        value.DistantComponents = sim.Edition != WorldEdition.Parts ? null
             : new BrowserDistantComponentStatus(DistantComponentBudgetForLayout(sim.PartsLayoutVersion),
                 LastActivePartHorizonBytes, LastVisibleAuthoredBuildings,
                 LastCompleteAuthoredBuildings, LastPartHorizonOverflowRegions,
                 LastPartHorizonDetailDeferrals) { BackgroundDeferrals = LastPartHorizonBackgroundDeferrals };
         value.Far = 25000000; value.CameraMode = actor.Mounted ? actor.Cockpit ? 1 : 2 : 0;
         value.Coverage = coverage; value.PendingChunks = pending;
-        value.PendingDistantRegions = sim.Edition == WorldEdition.PartsCity ? LastPendingPartHorizonRegions : 0;
+        value.PendingDistantRegions = sim.Edition == WorldEdition.Parts ? LastPendingPartHorizonRegions : 0;
         value.Meshes = visible.ToArray(); value.Keys = keys.ToArray();
         value.RealTown = RealTownVisual(sim, runtime, native.Id, local);
         return new PlanetaryCapture(value, updated);

@@ -1,7 +1,5 @@
 using System.Numerics;
 using ValteTor.Core;
-using ValteTor.Core.World;
-using ValteTor.Gameplay;
 using ValteTor.Render;
 
 namespace ValteTor.Common.Browser;
@@ -105,7 +103,7 @@ public sealed partial class PlanetaryVisualCapture
             // the same pose. A rocket seen for the first time counts as unchanged only if it is
             // already landed.
             bool poseUnchanged=_rocketLastPose.TryGetValue(i,out var previousPose)
-                ?previousPose.P==position&&previousPose.Q==orientation:rocket.Landed;
+                ?previousPose.Position==position&&previousPose.Rotation==orientation:rocket.Landed;
             _rocketLastPose[i]=(position,orientation);
             if(rocket.Thrusting)continue;
             // Moving rockets and those still raising dust are drawn elsewhere and get no cached

@@ -75,7 +75,7 @@ public sealed partial class PlanetaryVisualCapture
         PlanetarySurfaceChart chart = default;
         // The box reaches one block past each face of the 16-block chunk (start at -1, size 18),
         // so a chart that only touches a border still counts.
-        if (world.TryGetOverlappingSurfaceChart(address.Body, address.X * 16 - 1, address.Y * 16 - 1, address.Z * 16 - 1, 18, 18, 18, ref chart))
+        if (world.TryGetOverlappingSurfaceChart(address.Body, address.X * 16 - 1, address.Y * 16 - 1, address.Z * 16 - 1, 18, 18, 18, out chart))
         {
             var center = PlanetaryUniverse.Body(address.Body).Center + new PlanetVector(address.X * 16 + 8, address.Y * 16 + 8, address.Z * 16 + 8);
             Vector3 original = chart.ToOriginal(center);
@@ -197,7 +197,7 @@ public sealed partial class PlanetaryVisualCapture
         return result;
     }
 
-    private (Quaternion Orientation, PlanetVector Anchor) OriginalFrame(Simulation sim, PlanetaryRuntime runtime, Vector3 position)
+    private (Quaternion Rotation, PlanetVector Position) OriginalFrame(Simulation sim, PlanetaryRuntime runtime, Vector3 position)
     {
         // Positions with a zero or non-finite component skip the cache and are computed fresh each
         // time.

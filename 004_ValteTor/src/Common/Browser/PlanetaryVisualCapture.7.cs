@@ -189,7 +189,7 @@ public sealed partial class PlanetaryVisualCapture
                 // The ground is searched from 0.2 above the figure, down for up to 3. The shadow
                 // quad sits 0.025 above the hit so it does not z-fight with the ground.
                 PlanetRayHit ground=runtime.Universe.Raycast(rider.Position+normal*.2,-normal,3,false);
-                if(ground.Hit)AddQuad(quads,(ground.Point+normal*.025).RelativeTo(origin),pitchedUp.ToVector3()*.3f,forward.ToVector3()*.3f,Tile.LegacyStuds,.18f,0);
+                if(ground.Hit)AddQuad(quads,(ground.Point+normal*.025).RelativeTo(origin),pitchedUp.ToVector3()*.3f,forward.ToVector3()*.3f,Tile.EntityShadow,.18f,0);
             }
         }
         foreach(NetRemotePlayer remote in sim.RemotePlayers)
@@ -279,5 +279,39 @@ public sealed partial class PlanetaryVisualCapture
         // vehicle counts from the flat frame apply only when the actor is compatible with the flat
         // scene.
         return legacy with {BoxTransforms=boxes.ToArray(),TriangleVertices=triangles.ToArray(),Sprites=[],OrientedSpriteQuads=quads.ToArray(),Meshes=reuseStableVisuals?stableMeshes.End(meshes):meshes.ToArray(),BoxGroups=groups.ToArray(),SkyQuads=sky.ToArray(),CloudQuads=_cloudsArray,CloudOffset=cloudOffset,Atmosphere=browserAtmosphere,CityLights=cityLights,LampGlows=lampGlows,EntityCount=actor.IsLegacyCompatible?legacy.EntityCount:0,VehicleCount=(actor.IsLegacyCompatible?legacy.VehicleCount:0)+independentRockets,AvatarCount=avatars};
+
+        // Drops what the writer produced since the last flush.
+        void FlushWriter(){_newBoxes.Clear();_newTriangles.Clear();_newMinifigures.Clear();}
+        // The writer drew around zero in the figure's own frame; its boxes, triangles and
+        // minifigure instances are turned by the rotation and moved to the position, relative to
+        // the viewer origin, and the instances are tagged with the owner's key.
+        void AddTransformedCoreVisuals(Quaternion rotation,PlanetVector position,string key)
+        {
+            Vector3 at=position.RelativeTo(origin);
+            for(int offset=0;offset+14<_newBoxes.Count;offset+=15)
+                AddRotatedBox(boxes,_newBoxes,offset,rotation,at+Vector3.Transform(From(_newBoxes,offset+9),rotation));
+            foreach(Vertex vertex in _newTriangles)
+            {
+                Vector3 p=at+Vector3.Transform(vertex.Pos,rotation);
+                triangles.Add(p.X);triangles.Add(p.Y);triangles.Add(p.Z);triangles.Add(vertex.UV.X);triangles.Add(vertex.UV.Y);triangles.Add(vertex.Light);
+                triangles.Add(vertex.AtlasRect.X);triangles.Add(vertex.AtlasRect.Y);triangles.Add(vertex.AtlasRect.Z);triangles.Add(vertex.AtlasRect.W);triangles.Add(vertex.LocalLight);
+            }
+            Matrix4x4 frame=Matrix4x4.CreateFromQuaternion(rotation)*Matrix4x4.CreateTranslation(at);
+            foreach((string mesh,Matrix4x4 pose) in _newMinifigures)
+            {
+                Matrix4x4 world=pose*frame;
+                meshes.Add(new(mesh,new[]{world.M11,world.M12,world.M13,world.M21,world.M22,world.M23,world.M31,world.M32,world.M33,world.M41,world.M42,world.M43}){Key=key});
+            }
+            FlushWriter();
+        }
+        // City lights and lamp glows are captured in original space and placed on the planet
+        // relative to the viewer origin.
+        Vector3 AddCityLightBillboard(Vector3 original,PlanetVector at)=>runtime.OriginalToGlobal(original).RelativeTo(at);
+        Vector3 AddCityLampGlow(Vector3 original,PlanetVector at)=>runtime.OriginalToGlobal(original).RelativeTo(at);
     }
+
+    /// <summary>A local appearance tile; 255 means none.</summary>
+    private static Tile? OptionalTile(byte tile)=>tile==byte.MaxValue?null:(Tile)tile;
+    /// <summary>A peer's appearance tile; anything outside the atlas, 255 included, means none.</summary>
+    private static Tile? OptionalPeerTile(byte tile)=>tile<(int)Tile.Count?(Tile)tile:null;
 }

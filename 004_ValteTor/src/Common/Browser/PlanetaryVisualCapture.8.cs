@@ -42,7 +42,7 @@ public sealed partial class PlanetaryVisualCapture
         store.Active.Clear();
         Vector3 observerOriginal = default; SpaceBody observerBody = default;
         if (!display.DistantTerrain || sim.World.PartWorld == null || sim.World.PartsTerrainSource == null
-            || !runtime.Legacy.TryToOriginal(eye, ref observerOriginal, ref observerBody) || observerBody != SpaceBody.WorldSurface) return;
+            || !runtime.Legacy.TryToOriginal(eye, out observerOriginal, out observerBody) || observerBody != SpaceBody.Earth) return;
         double observerAltitude = runtime.Universe.Altitude(eye); if (observerAltitude > 2048) return;
         var partsWorld = sim.World.PartWorld;
         if (_partHorizonIndexRevision != partsWorld.Revision)

@@ -23,7 +23,6 @@ public sealed partial class PlanetaryVisualCapture
       /// folded in by XOR-ing its low and high halves.
       /// </summary>
       public int GetHashCode(BuiltRegionKey k)=>(k.X*92821^k.Z)*4+(k.Authored?2:0)+(k.Lighting?1:0)^(int)k.Stamp^(int)(k.Stamp>>32); }
-    private sealed class RegionJob { public BuiltRegionKey Key; public RegionBuild Build; public IEnumerator<int> Steps; }
     private readonly record struct HorizonVertexKey(int X,int Y,int Z,int U,int V,int Light,int R0,int R1,int R2,int R3,int Emission)
     { public static HorizonVertexKey Of(Vertex v)=>new(B(v.Pos.X),B(v.Pos.Y),B(v.Pos.Z),B(v.UV.X),B(v.UV.Y),B(v.Light),B(v.AtlasRect.X),B(v.AtlasRect.Y),B(v.AtlasRect.Z),B(v.AtlasRect.W),B(v.LocalLight));
       private static int B(float v)=>BitConverter.SingleToInt32Bits(v); }

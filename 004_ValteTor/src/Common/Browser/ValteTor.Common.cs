@@ -12,5 +12,5 @@ namespace ValteTor.Common.Browser
     /// </summary>
     public sealed record BrowserRecipe(int Id,string Name,int IngredientA,int IngredientB,bool Discovered,int Count,bool CanCraft,string Reason,int PlaceBlock,int IconTile){public string IngredientAName{get;init;}="";public string IngredientBName{get;init;}="";public int OwnedA{get;init;}public int OwnedB{get;init;}}
     public sealed record BrowserStat(string Name,string Value);
-    public sealed record BrowserSetting(string Id,string Name,string Value,int Number,bool Enabled,string Reason);
+    public sealed record BrowserSetting(string Id,string Name,string Value,int Number,bool Enabled,string Reason="");
 }

@@ -1,0 +1,14 @@
+using System.Numerics;
+using ValteTor.Core;
+
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct cu
+    {
+        public CityWaterMap map;
+        public int side;
+        public float[] distances;
+    }
+}

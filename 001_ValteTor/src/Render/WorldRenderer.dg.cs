@@ -1,0 +1,11 @@
+using ValteTor.Core;
+
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct dg
+    {
+        public TownStoryFigurePose pose;
+    }
+}

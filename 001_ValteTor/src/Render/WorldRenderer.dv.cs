@@ -1,0 +1,13 @@
+using System.Numerics;
+using ValteTor.Core;
+
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct dv
+    {
+        public Vector3 eye;
+        public float far;
+    }
+}

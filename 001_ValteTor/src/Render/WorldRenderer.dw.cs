@@ -1,0 +1,15 @@
+using System.Numerics;
+using ValteTor.Core;
+
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct dw
+    {
+        public Vector3 eye;
+        public Simulation sim;
+        public int playerIndex;
+        public float far;
+    }
+}

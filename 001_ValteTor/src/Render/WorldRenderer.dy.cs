@@ -1,0 +1,11 @@
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct dy
+    {
+        public float cosA, sinA;
+        public float ccx, ccy;
+        public float tip, armL, armSpread, shaftLen;
+    }
+}

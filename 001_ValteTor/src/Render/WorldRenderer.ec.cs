@@ -1,0 +1,9 @@
+namespace ValteTor.Render;
+
+public sealed partial class WorldRenderer
+{
+    private struct ec
+    {
+        public float mx0, my0, sw, sh;
+    }
+}

@@ -1,0 +1,13 @@
+using ValteTor.Core;
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct CakeScene
+    {
+        public Simulation sim;
+        public WorldRenderer renderer;
+    }
+}

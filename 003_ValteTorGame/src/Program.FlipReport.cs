@@ -1,0 +1,14 @@
+using System.Text;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct FlipReport
+    {
+        public int checks;
+        public int failures;
+        public StringBuilder report;
+        public string directory;
+    }
+}

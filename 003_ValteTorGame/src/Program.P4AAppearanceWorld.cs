@@ -1,0 +1,18 @@
+using System.Numerics;
+using System.Reflection;
+using ValteTor.Core;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct P4AAppearanceWorld
+    {
+        public Simulation host;
+        public Simulation guest;
+        public Vector3 chair;
+        public Vector3 far;
+        public MethodInfo readSnapshot;
+        public MethodInfo writeSnapshot;
+    }
+}

@@ -1,0 +1,14 @@
+using ValteTor.Core;
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct P4AMultiplayer
+    {
+        public Simulation sim;
+        public WorldRenderer renderer;
+        public OffscreenSurface surface;
+    }
+}

@@ -1,0 +1,13 @@
+using System.Numerics;
+using ValteTor.Core;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct P4RailStruct
+    {
+        public Vector3 origin;
+        public BrickRealTownPlan.Building building;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct TownLifeRidingStateMachine
+    {
+        public string id;
+    }
+}

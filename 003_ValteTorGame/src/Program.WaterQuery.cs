@@ -1,0 +1,11 @@
+using ValteTor.Core;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct WaterQuery
+    {
+        public BrickPartsTerrainSource source;
+    }
+}

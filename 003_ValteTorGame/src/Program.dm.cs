@@ -1,0 +1,17 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct dm
+    {
+        public int checks;
+        public int failures;
+        public StringBuilder report;
+        public int tcpFrames;
+        public int movementFrames;
+        public Stopwatch clock;
+    }
+}

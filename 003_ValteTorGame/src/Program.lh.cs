@@ -1,0 +1,13 @@
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct lh
+    {
+        public WorldRenderer renderer;
+        public OffscreenSurface surface;
+        public int ordinal;
+    }
+}

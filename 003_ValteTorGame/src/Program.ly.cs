@@ -1,0 +1,9 @@
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct ly
+    {
+        public string scope;
+    }
+}

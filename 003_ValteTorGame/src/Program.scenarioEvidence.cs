@@ -1,0 +1,12 @@
+using ValteTor.Render;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct scenarioEvidence
+    {
+        public OffscreenSurface surface;
+        public string folder;
+    }
+}

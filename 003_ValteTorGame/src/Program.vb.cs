@@ -1,0 +1,15 @@
+using System.Text;
+using ValteTor.Core;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct vb
+    {
+        public StringBuilder report;
+        public int failures;
+        public string directory;
+        public Simulation sim;
+    }
+}

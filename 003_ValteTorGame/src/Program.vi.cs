@@ -1,0 +1,11 @@
+using System.Drawing;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct vi
+    {
+        public Graphics g;
+    }
+}

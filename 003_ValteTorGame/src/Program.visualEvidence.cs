@@ -1,0 +1,13 @@
+using System.Text;
+
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct visualEvidence
+    {
+        public int checks;
+        public int failures;
+        public StringBuilder report;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct zl
+    {
+        public int flyingVehicle;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct zv
+    {
+        public (string Name, int LogicalWidth, int LogicalHeight, int Width, int Height) profile;
+    }
+}

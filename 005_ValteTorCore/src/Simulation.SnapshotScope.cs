@@ -1,0 +1,13 @@
+using System.Numerics;
+using System.Runtime.InteropServices;
+
+namespace ValteTor.Core;
+
+public sealed partial class Simulation
+{
+    [StructLayout(LayoutKind.Auto)]
+    private struct SnapshotScope
+    {
+        public NetSnapshot snapshot;
+    }
+}
