@@ -69,11 +69,11 @@ internal static partial class Program
             for (int y = 0; y < sim.World.Height; y++)
             {
                 // A flat, solid ground: no tree, vegetation, window or other plot prop interferes.
-                sim.World.Set(x, y, z, y < 39 ? BlockType.Stone : y == 39 ? BlockType.Ground : BlockType.Air);
+                sim.World.Set(x, y, z, y < 39 ? BlockType.Stone : y == 39 ? BlockType.Grass : BlockType.Air);
             }
 
             // The cake sits at y 41, on top of this block at y 40.
-            sim.World.Set(DeskX, 40, DeskZ, BlockType.CakeDelivery);
+            sim.World.Set(DeskX, 40, DeskZ, BlockType.Tafel);
 
             var graphics = new GraphicsDevice(new TextureAtlas(), software: false);
             try
@@ -115,7 +115,7 @@ internal static partial class Program
                             string name = cake == BlockType.FruitCake ? "fruittaart" : "taart";
                             if (cake == BlockType.FruitCake)
                             {
-                                sim.World.Set(DeskX, 40, DeskZ - 1, BlockType.FruitPie);
+                                sim.World.Set(DeskX, 40, DeskZ - 1, BlockType.FruitBakkerij);
                                 // Three fruits of item 0x14 are exactly what the bake consumes;
                                 // the check after baking expects this slot to be back at zero.
                                 sim.Inventory[0x14] = 3;
@@ -578,14 +578,14 @@ internal static partial class Program
     }
 
     /// <summary>
-    /// Eties worlds and players without a carried cake use the normal or crafted panels; only a
+    /// Brick-part worlds and players without a carried cake use the normal or crafted panels; only a
     /// carried cake gets the cake panel built here.
     /// </summary>
     private static byte[] BuildPlayerSelectedItemHudImage(Simulation sim, Placeable selected, int selectedIndex,
         int player, out int outW, out int outH, bool compact = false)
     {
         var carried = sim.CakeCarryBlockForLocal(player);
-        if (sim.Edition == WorldEdition.Eties && carried == BlockType.Air)
+        if (WorldEditions.UsesBrickParts(sim.Edition) && carried == BlockType.Air)
         {
             return BuildPartSelectedHud(sim, player, compact, out outW, out outH);
         }

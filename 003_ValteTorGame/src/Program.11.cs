@@ -15,7 +15,7 @@ internal static partial class Program
             return compact
                 ? SplitControls.PlaceKeyFor(player) + ": hal bouwen · loop binnen"
                 : SplitControls.PlaceKeyFor(player) + ": hal bouwen · Loop binnen naar de oven · Bouw eigen spoor bij de losplaats";
-        if (selected.IsBlock && selected.Block == BlockType.FruitFactory)
+        if (selected.IsBlock && selected.Block == BlockType.FruitBakkerij)
             return compact
                 ? SplitControls.PlaceKeyFor(player) + ": oven bouwen · 3 fruit = taart"
                 : SplitControls.PlaceKeyFor(player) + ": compacte oven bouwen · Kijk naar de oven: opslag · 3 fruit = taart";
@@ -27,7 +27,7 @@ internal static partial class Program
         // For transport kinds, only FruitTrain gets the ride key. All other transport kinds are
         // treated as rail.
         if (selected.IsDevice && CircuitDevices.IsTransport(selected.DeviceKind))
-            return selected.DeviceKind == CircuitDeviceKind.FruitTrain
+            return selected.DeviceKind == CircuitDeviceKind.FreightTrain
                 ? compact
                     ? SplitControls.PlaceKeyFor(player) + ": bouwen · " + SplitControls.InteractKeyFor(player) + ": rijden"
                     : SplitControls.PlaceKeyFor(player) + ": trein met kist bouwen · Verbind eigen rails · " + SplitControls.InteractKeyFor(player) + ": rijden"
@@ -52,8 +52,8 @@ internal static partial class Program
         if (CircuitDevices.IsTransport(device.Kind))
             return device.Kind switch
             {
-                CircuitDeviceKind.CornerTrackNw => "Rijspoor · achter en rechts verbonden",
-                CircuitDeviceKind.FruitTrain => "Eigen trein · X om in te stappen",
+                CircuitDeviceKind.RailCorner => "Rijspoor · achter en rechts verbonden",
+                CircuitDeviceKind.FreightTrain => "Eigen trein · X om in te stappen",
                 _ => "Rijspoor · achter en voor verbonden"
             };
         if (device.Blocked)
@@ -61,20 +61,20 @@ internal static partial class Program
             // A blocked device still shows whether it is on (AAN) or off (UIT) in front of the
             // reason.
             string route = device.Powered ? "AAN · " : "UIT · ";
-            string reason = device.Kind == CircuitDeviceKind.WaterElevator ? "water nodig"
-                : device.Kind == CircuitDeviceKind.CircuitPump ? "uitlaat vol of geblokkeerd"
-                : device.Kind == CircuitDeviceKind.DrainPump ? "geen water of route geblokkeerd"
+            string reason = device.Kind == CircuitDeviceKind.BubbleLift ? "water nodig"
+                : device.Kind == CircuitDeviceKind.WaterPump ? "uitlaat vol of geblokkeerd"
+                : device.Kind == CircuitDeviceKind.Drain ? "geen water of route geblokkeerd"
                 : device.Kind == CircuitDeviceKind.Magnet ? "opvangvak vol"
                 : CircuitDevices.IsFactory(device.Kind) ? "uitvoer vol of geblokkeerd"
                 : "route geblokkeerd";
             return route + reason;
         }
-        if (device.Kind is CircuitDeviceKind.Bomb or CircuitDeviceKind.Rocket or CircuitDeviceKind.FireworkCannon)
+        if (device.Kind is CircuitDeviceKind.BombLauncher or CircuitDeviceKind.RocketPad or CircuitDeviceKind.FireworkLauncher)
             return device.Phase switch
             {
                 1 => "Aftellen · " + Math.Max(1, (int)MathF.Ceiling((1f - device.Progress) * 2f)) + " s",
-                2 => device.Kind == CircuitDeviceKind.Bomb ? "Bom onderweg"
-                    : device.Kind == CircuitDeviceKind.FireworkCannon ? "Vuurwerk omhoog" : "Stijgt op",
+                2 => device.Kind == CircuitDeviceKind.BombLauncher ? "Bom onderweg"
+                    : device.Kind == CircuitDeviceKind.FireworkLauncher ? "Vuurwerk omhoog" : "Stijgt op",
                 3 => "Keert terug",
                 4 => "Herlaadt",
                 _ => device.Powered ? "AAN · wacht op nieuw signaal" : "UIT · klaar voor vertrek"
@@ -98,42 +98,42 @@ internal static partial class Program
     private static string CircuitDeviceShortAction(CircuitDeviceKind kind)
         => kind switch
         {
-            CircuitDeviceKind.Door or CircuitDeviceKind.Gate or CircuitDeviceKind.Lamp or CircuitDeviceKind.Arch
+            CircuitDeviceKind.Door or CircuitDeviceKind.Portcullis or CircuitDeviceKind.FloorHatch or CircuitDeviceKind.SecretBookshelf
                 => "Schakelaar: openen / sluiten",
-            CircuitDeviceKind.Bridge => "Schakelaar: brug omlaag / omhoog",
-            CircuitDeviceKind.LiftBridge => "Schakelaar: brug uit / in",
-            CircuitDeviceKind.Lift => "Schakelaar: lift omhoog / omlaag",
-            CircuitDeviceKind.Platform => "Schakelaar: platform laten bewegen",
-            CircuitDeviceKind.Turntable => "Schakelaar: platform laten draaien",
-            CircuitDeviceKind.Trapdoor => "Schakelaar: vloer openen / sluiten",
+            CircuitDeviceKind.Drawbridge => "Schakelaar: brug omlaag / omhoog",
+            CircuitDeviceKind.RetractableBridge => "Schakelaar: brug uit / in",
+            CircuitDeviceKind.Elevator => "Schakelaar: lift omhoog / omlaag",
+            CircuitDeviceKind.MovingPlatform => "Schakelaar: platform laten bewegen",
+            CircuitDeviceKind.RotatingPlatform => "Schakelaar: platform laten draaien",
+            CircuitDeviceKind.TrapFloor => "Schakelaar: vloer openen / sluiten",
             CircuitDeviceKind.Conveyor => "Schakelaar: rollen / stoppen",
-            CircuitDeviceKind.Bomb => "UIT → AAN: één bom afvuren",
-            CircuitDeviceKind.Rocket => "UIT → AAN: raketshow starten",
-            CircuitDeviceKind.FireworkCannon => "UIT → AAN: vuurwerk afvuren",
-            CircuitDeviceKind.TeleportPad => "AAN: stap op een gekoppelde plaat",
-            CircuitDeviceKind.CircuitPump => "Schakelaar: water pompen",
-            CircuitDeviceKind.DrainPump => "Schakelaar: water afvoeren",
-            CircuitDeviceKind.WaterElevator => "Schakelaar: omhoog in het water",
+            CircuitDeviceKind.BombLauncher => "UIT → AAN: één bom afvuren",
+            CircuitDeviceKind.RocketPad => "UIT → AAN: raketshow starten",
+            CircuitDeviceKind.FireworkLauncher => "UIT → AAN: vuurwerk afvuren",
+            CircuitDeviceKind.Teleporter => "AAN: stap op een gekoppelde plaat",
+            CircuitDeviceKind.WaterPump => "Schakelaar: water pompen",
+            CircuitDeviceKind.Drain => "Schakelaar: water afvoeren",
+            CircuitDeviceKind.BubbleLift => "Schakelaar: omhoog in het water",
             CircuitDeviceKind.Magnet => "Schakelaar: koper / goud aantrekken",
-            CircuitDeviceKind.Siren => "Schakelaar: alarm aan / uit",
+            CircuitDeviceKind.Alarm => "Schakelaar: alarm aan / uit",
             CircuitDeviceKind.Beacon => "Schakelaar: baken aan / uit",
-            CircuitDeviceKind.Jukebox => "Schakelaar: muziek aan / uit",
-            CircuitDeviceKind.Confetti => "Schakelaar: confetti aan / uit",
+            CircuitDeviceKind.MusicBox => "Schakelaar: muziek aan / uit",
+            CircuitDeviceKind.ConfettiCannon => "Schakelaar: confetti aan / uit",
             CircuitDeviceKind.Piston => "Schakelaar: duwen / stoppen",
-            CircuitDeviceKind.Fan or CircuitDeviceKind.SteamVent => "Schakelaar: blazen / stoppen",
-            CircuitDeviceKind.Launcher => "Schakelaar: springen aan / uit",
-            CircuitDeviceKind.Vacuum => "Schakelaar: gevallen fruit verzamelen",
-            CircuitDeviceKind.FruitCrusher => "Schakelaar: fruit uit kist invoeren",
-            CircuitDeviceKind.WatermelonSorter => "Schakelaar: watermeloenen apart sorteren",
-            CircuitDeviceKind.FruitElevator => "Schakelaar: fruit omhoog vervoeren",
-            CircuitDeviceKind.FruitJuicer => "Schakelaar: mengen en taart bakken",
+            CircuitDeviceKind.Fan or CircuitDeviceKind.WindTunnel => "Schakelaar: blazen / stoppen",
+            CircuitDeviceKind.Springboard => "Schakelaar: springen aan / uit",
+            CircuitDeviceKind.FruitCollector => "Schakelaar: gevallen fruit verzamelen",
+            CircuitDeviceKind.FruitFeeder => "Schakelaar: fruit uit kist invoeren",
+            CircuitDeviceKind.FruitSorter => "Schakelaar: watermeloenen apart sorteren",
+            CircuitDeviceKind.FruitLift => "Schakelaar: fruit omhoog vervoeren",
+            CircuitDeviceKind.FruitMixer => "Schakelaar: mengen en taart bakken",
             CircuitDeviceKind.FruitPress => "Schakelaar: persen en doorvoeren",
             CircuitDeviceKind.FruitPacker => "Schakelaar: fruit in kist verpakken",
-            CircuitDeviceKind.FruitBelt => "Schakelaar: treinkist laden / lossen",
-            CircuitDeviceKind.Straight
+            CircuitDeviceKind.TrainLoader => "Schakelaar: treinkist laden / lossen",
+            CircuitDeviceKind.RailStraight
                 => "Verbind railankers op 4 vakken afstand",
-            CircuitDeviceKind.CornerTrackNw => "Bocht: achter → rechts · Shift+rechtsklik: draaien",
-            CircuitDeviceKind.FruitTrain => "X: instappen · W/S: rijden · rechtsklik: treinkist",
+            CircuitDeviceKind.RailCorner => "Bocht: achter → rechts · Shift+rechtsklik: draaien",
+            CircuitDeviceKind.FreightTrain => "X: instappen · W/S: rijden · rechtsklik: treinkist",
             _ => "Schakelaar: aan / uit"
         };
 
@@ -141,21 +141,21 @@ internal static partial class Program
     {
         // Rails are matched before the broader checks below, because the later branches would
         // otherwise give them machine texts.
-        if (kind is CircuitDeviceKind.Straight or CircuitDeviceKind.CornerTrackNw)
+        if (kind is CircuitDeviceKind.RailStraight or CircuitDeviceKind.RailCorner)
             return "Leg de volgende rail op het aangegeven ankervak, op dezelfde hoogte. Bouw een vlakke ondergrond en laat ruimte naast en boven het spoor.";
-        if (kind == CircuitDeviceKind.FruitTrain)
+        if (kind == CircuitDeviceKind.FreightTrain)
             return "Stap met X in en rijd met W/S. Een open spoor stopt bij het eindpunt; S rijdt terug. Je treinkist en lading rijden mee. Er kan één eigen vrachttrein actief zijn.";
-        if (kind is CircuitDeviceKind.Bomb or CircuitDeviceKind.Rocket or CircuitDeviceKind.FireworkCannon)
+        if (kind is CircuitDeviceKind.BombLauncher or CircuitDeviceKind.RocketPad or CircuitDeviceKind.FireworkLauncher)
             return "Elke keer opnieuw: zet eerst UIT en daarna AAN. Het apparaat wacht na gebruik even voor het weer klaar is.";
-        if (kind is CircuitDeviceKind.Door or CircuitDeviceKind.Gate or CircuitDeviceKind.Lamp or CircuitDeviceKind.Arch or CircuitDeviceKind.Trapdoor)
+        if (kind is CircuitDeviceKind.Door or CircuitDeviceKind.Portcullis or CircuitDeviceKind.FloorHatch or CircuitDeviceKind.SecretBookshelf or CircuitDeviceKind.TrapFloor)
             return "UIT sluit de doorgang. Zit een speler of blok in de weg? Dan wacht de machine tot de route vrij is.";
-        if (kind is CircuitDeviceKind.Bridge or CircuitDeviceKind.LiftBridge)
+        if (kind is CircuitDeviceKind.Drawbridge or CircuitDeviceKind.RetractableBridge)
             return "UIT wacht zolang iemand op het dek staat. Zodra iedereen eraf is, gaat de brug vanzelf terug naar zijn beginstand.";
-        if (kind is CircuitDeviceKind.Lift or CircuitDeviceKind.Platform)
+        if (kind is CircuitDeviceKind.Elevator or CircuitDeviceKind.MovingPlatform)
             return "UIT brengt de machine terug naar zijn beginstand. Een geblokkeerde route wordt niet doorgeduwd.";
-        if (kind == CircuitDeviceKind.TeleportPad)
+        if (kind == CircuitDeviceKind.Teleporter)
             return "Bouw twee teleportplaten en zet beide AAN. Stap op een plaat om te reizen. UIT maakt de plaat inactief.";
-        if (kind == CircuitDeviceKind.Turntable)
+        if (kind == CircuitDeviceKind.RotatingPlatform)
             return "UIT stopt het draaien. Spelers op het dek draaien mee wanneer de schijf AAN staat.";
         if (kind == CircuitDeviceKind.Piston)
             return "UIT trekt de kop terug. Een muur of een speler zonder uitweg stopt de beweging.";
@@ -169,19 +169,19 @@ internal static partial class Program
     private static string CircuitDeviceBlockedExplanation(CircuitDeviceKind kind)
         => kind switch
         {
-            CircuitDeviceKind.Straight or CircuitDeviceKind.CornerTrackNw or CircuitDeviceKind.FruitTrain
+            CircuitDeviceKind.RailStraight or CircuitDeviceKind.RailCorner or CircuitDeviceKind.FreightTrain
                 => "Verbind de aansluitvakken van je rails op dezelfde hoogte. Houd het spoor en de ruimte voor de trein vrij en bouw een vlakke ondergrond.",
-            CircuitDeviceKind.WaterElevator
+            CircuitDeviceKind.BubbleLift
                 => "Deze lift heeft water boven zijn voet nodig. Plaats hem onder water om zwemmers omhoog te tillen.",
-            CircuitDeviceKind.CircuitPump
+            CircuitDeviceKind.WaterPump
                 => "De strook voor de uitlaat is vol of afgesloten. Maak een leeg vak vrij of kies een andere richting.",
-            CircuitDeviceKind.DrainPump
+            CircuitDeviceKind.Drain
                 => "Er is geen bereikbaar water om af te voeren. Kies een strook met water en maak de route vrij.",
             CircuitDeviceKind.Magnet
                 => "Maak het opvangvak boven de magneet leeg. Dan kan hij weer koper of goud aantrekken.",
-            CircuitDeviceKind.Rocket
+            CircuitDeviceKind.RocketPad
                 => "De raket wacht bij een blokkade. Maak zijn route vrij; daarna vliegt of landt hij verder.",
-            CircuitDeviceKind.Bridge or CircuitDeviceKind.LiftBridge
+            CircuitDeviceKind.Drawbridge or CircuitDeviceKind.RetractableBridge
                 => "Staat iemand op het dek? De brug wacht tot iedereen eraf is. Maak ook de bewegingsroute vrij van spelers en blokken.",
             _ when CircuitDevices.IsFactory(kind)
                 => "Controleer de gele uitvoer. Maak de route vrij of leeg de kist. Zet een kist of fruitfabriek op het aangegeven vak om fruit op te slaan.",
@@ -288,14 +288,14 @@ internal static partial class Program
         bool transport = CircuitDevices.IsTransport(device.Kind);
         // The train shows the simulation's buildable-transport status instead of the per-device
         // text.
-        string status = device.Kind == CircuitDeviceKind.FruitTrain ? sim.BuildableTransportStatus() : CircuitDeviceStatus(device);
+        string status = device.Kind == CircuitDeviceKind.FreightTrain ? sim.BuildableTransportStatus() : CircuitDeviceStatus(device);
         // The missing-source note is added only for an unpowered machine that needs a switch.
         // Transport kinds never get it, because rails and the train need no switch.
         if (!transport && !device.Powered && !sim.CircuitDeviceHasController(device.X, device.Y, device.Z))
             status += " · geen bron in bereik";
         // The rocket's flight progress is added as a percentage, clamped to 0–100, but only while
         // it is not in phase 0.
-        if (device.Kind == CircuitDeviceKind.Rocket && device.Phase != 0)
+        if (device.Kind == CircuitDeviceKind.RocketPad && device.Phase != 0)
             status += " · " + Math.Clamp((int)MathF.Round(device.Progress * 100), 0, 100) + "%";
         PanelText(g, status, 34, 232, w - 68, 22, true, false, 44, true);
         PanelText(g, device.Blocked ? CircuitDeviceBlockedExplanation(device.Kind) : definition.Description,
@@ -317,20 +317,20 @@ internal static partial class Program
         // Despite the name, this is true for all transport kinds and for factories other than
         // Vacuum and FruitElevator. Those two keep the adjustable length row, and Vacuum also
         // keeps its own label.
-        bool bridgeOrPlatform = transport || (CircuitDevices.IsFactory(device.Kind) && device.Kind is not (CircuitDeviceKind.Vacuum or CircuitDeviceKind.FruitElevator));
+        bool bridgeOrPlatform = transport || (CircuitDevices.IsFactory(device.Kind) && device.Kind is not (CircuitDeviceKind.FruitCollector or CircuitDeviceKind.FruitLift));
         // Only non-transport, non-production kinds without an adjustable span end up here. They
         // show a fixed-size hint instead of length buttons.
         bool fixedSpan = !bridgeOrPlatform && !CircuitDeviceHasAdjustableSpan(device.Kind);
         // This chain is checked in order, so the specific kinds win over the broader transport,
         // production and fixed-size labels below them. For example, FruitElevator gets
         // "Lifthoogte" before the factory check can apply.
-        string lengthLabel = device.Kind == CircuitDeviceKind.Lift || device.Kind == CircuitDeviceKind.FruitElevator ? "Lifthoogte"
-            : device.Kind == CircuitDeviceKind.Rocket ? "Vlieghoogte boven het platform"
-            : device.Kind == CircuitDeviceKind.FireworkCannon ? "Vuurwerkhoogte boven het kanon"
-            : device.Kind == CircuitDeviceKind.Bomb ? "Afstand van het schot"
+        string lengthLabel = device.Kind == CircuitDeviceKind.Elevator || device.Kind == CircuitDeviceKind.FruitLift ? "Lifthoogte"
+            : device.Kind == CircuitDeviceKind.RocketPad ? "Vlieghoogte boven het platform"
+            : device.Kind == CircuitDeviceKind.FireworkLauncher ? "Vuurwerkhoogte boven het kanon"
+            : device.Kind == CircuitDeviceKind.BombLauncher ? "Afstand van het schot"
             : device.Kind == CircuitDeviceKind.Fan ? "Hoogte van de luchtstroom"
-            : device.Kind == CircuitDeviceKind.WaterElevator ? "Hoogte van de bellenstroom"
-            : device.Kind == CircuitDeviceKind.Vacuum ? "Zoekbereik voor gevallen fruit"
+            : device.Kind == CircuitDeviceKind.BubbleLift ? "Hoogte van de bellenstroom"
+            : device.Kind == CircuitDeviceKind.FruitCollector ? "Zoekbereik voor gevallen fruit"
             : transport ? "Je eigen spoor verbinden"
             : bridgeOrPlatform ? "De productielijn bedienen"
             : fixedSpan ? "Bediening" : "Lengte / afstand";
@@ -360,8 +360,8 @@ internal static partial class Program
                 // Rockets scale the table by 4, while bombs and firework cannons use entry*2+4, so
                 // entry 1 shows as 4 meter and 6 meter respectively. Every other kind shows the
                 // entry unchanged.
-                int length = device.Kind == CircuitDeviceKind.Rocket ? CircuitDeviceLengths[i] * 4
-                    : device.Kind is CircuitDeviceKind.Bomb or CircuitDeviceKind.FireworkCannon ? CircuitDeviceLengths[i] * 2 + 4
+                int length = device.Kind == CircuitDeviceKind.RocketPad ? CircuitDeviceLengths[i] * 4
+                    : device.Kind is CircuitDeviceKind.BombLauncher or CircuitDeviceKind.FireworkLauncher ? CircuitDeviceLengths[i] * 2 + 4
                     : CircuitDeviceLengths[i];
                 // The button label shows the derived length, but selection compares device.Span
                 // with the raw table entry, and TrySetDeviceSpan gets the index. Example: entry 3
@@ -383,10 +383,10 @@ internal static partial class Program
             // pieces it is forward.
             var origin = CircuitDevices.Origin(device);
             var back = -CircuitDevices.Forward(device);
-            var right = device.Kind == CircuitDeviceKind.CornerTrackNw
+            var right = device.Kind == CircuitDeviceKind.RailCorner
                 ? CircuitDevices.Rotate(Vector3.UnitX, device.Rotation)
                 : CircuitDevices.Forward(device);
-            string turn = device.Kind == CircuitDeviceKind.CornerTrackNw ? "rechts" : "voor";
+            string turn = device.Kind == CircuitDeviceKind.RailCorner ? "rechts" : "voor";
             PanelText(g, $"Aansluiting achter {FormatGridPosition(origin + back * 2)} · {turn} {FormatGridPosition(origin + right * 2)}\n" +
                 $"Volgende railankers: {FormatGridPosition(origin + back * 4)} of {FormatGridPosition(origin + right * 4)}.",
                 34, 526, w - 68, 16, true, false, 62);
@@ -398,7 +398,7 @@ internal static partial class Program
             // The sorter uses 21 for its extra watermelon exit.
             var output = CircuitDevices.FactoryOutput(device, 20);
             string ports = "Groen achter: invoer " + FormatPosition(input) + " · Geel voor: uitvoer " + FormatPosition(output);
-            if (device.Kind == CircuitDeviceKind.WatermelonSorter)
+            if (device.Kind == CircuitDeviceKind.FruitSorter)
                 ports += "\nWatermeloenen: uitgang rechts " + FormatPosition(CircuitDevices.FactoryOutput(device, 21)) + ".";
             else
                 ports += "\nPlaats hier een kist, fruitfabriek of de aansluiting van de volgende machine.";

@@ -34,17 +34,17 @@ namespace ValteTor.Game
             {
                 // Off and on variants are named explicitly; any other adjustable-range block is
                 // reported as automatic.
-                text += (type == BlockType.SpotlightOff || type == BlockType.MovingPlatformOff || type == BlockType.ButtonOff)
+                text += (type == BlockType.Schakelaar || type == BlockType.Drukplaat || type == BlockType.Knop)
                     ? " · UIT"
-                    : ((type == BlockType.SpotlightOn || type == BlockType.MovingPlatformOn || type == BlockType.ButtonActive) ? " · AAN" : " · automatisch");
+                    : ((type == BlockType.SchakelaarAan || type == BlockType.DrukplaatIngedrukt || type == BlockType.KnopIngedrukt) ? " · AAN" : " · automatisch");
                 // Range comes from the block position, not its type, so two blocks of one type can
                 // show different metres.
                 text += $" · {sim.SourceRange(sim.Target.X, sim.Target.Y, sim.Target.Z)} m";
-                hint = type is BlockType.SpotlightOff or BlockType.SpotlightOn
+                hint = type is BlockType.Schakelaar or BlockType.SchakelaarAan
                     ? "Rechtsklik: aan / uit · Shift+rechtsklik: bereik"
-                    : type is BlockType.MovingPlatformOff or BlockType.MovingPlatformOn
+                    : type is BlockType.Drukplaat or BlockType.DrukplaatIngedrukt
                     ? "Stap erop: signaal · Shift+rechtsklik: bereik"
-                    : type is BlockType.ButtonOff or BlockType.ButtonActive
+                    : type is BlockType.Knop or BlockType.KnopIngedrukt
                     ? "Rechtsklik: kort signaal · Shift+rechtsklik: bereik"
                     : "Rechtsklik: bereik instellen · Werkt rondom, ook omhoog";
             }

@@ -40,12 +40,12 @@ internal static partial class Program
                 sim.World.Set(bix,biy,big,biy<39?BlockType.Stone:biy==39?BlockType.Grass:BlockType.Air);
             sim.Player.Spawn(new Vector3(200.5f,40,197.5f));
             //  One switch and two lamps on different floors.
-            sim.World.Set(200,41,200,BlockType.CircuitSwitch);
-            sim.World.Set(204,41,200,BlockType.CircuitLight);
+            sim.World.Set(200,41,200,BlockType.Schakelaar);
+            sim.World.Set(204,41,200,BlockType.Lamp);
             // The second lamp sits 18 blocks higher and 40 blocks away: out of reach of the 8 m
             // range set later, but inside the 64 m castle range, so the controlled count goes from
             // one lamp to two.
-            sim.World.Set(240,59,200,BlockType.CircuitLight);
+            sim.World.Set(240,59,200,BlockType.Lamp);
             var observer=Camera.Default;
             observer.Eye=new Vector3(222,62,234);
             //  Aim between the switch and the lamps.
@@ -72,8 +72,21 @@ internal static partial class Program
                 using var surface=new OffscreenSurface(device,profile.Item2,profile.Item3);
                 // Prewarm before each capture so chunks changed by the block edits are rebuilt and
                 // the picture shows the current world.
+                // Renders the observer's view with the HUD and any open screen (twice, cloud time
+                // pinned), saves it as name.png and returns the frame as BGRA bytes, the order the
+                // pixel checks below read.
                 byte[] Capture(string name)
-                {renderer.Prewarm(sim.World,observer.Eye,observer.Far);return surface.CaptureBgra(outPath:Path.Combine(folderForProfile,name+".png"));}
+                {
+                    renderer.Prewarm(sim.World,observer.Eye,observer.Far);
+                    var gameCamera=sim.Camera;sim.Camera=observer;
+                    try{for(int pass=0;pass<2;pass++){renderer.SetCloudTimeForHarness(40f);renderer.RenderPass(surface,sim,true,0,0,profile.Item2,profile.Item3,true,true);}}
+                    finally{sim.Camera=gameCamera;}
+                    var rgba=surface.Capture();
+                    SaveRgbaAsPng(rgba,profile.Item2,profile.Item3,Path.Combine(folderForProfile,name+".png"));
+                    var bgra=(byte[])rgba.Clone();
+                    for(int p=0;p+3<bgra.Length;p+=4)(bgra[p],bgra[p+2])=(bgra[p+2],bgra[p]);
+                    return bgra;
+                }
                 byte[] CapturePanel(string name,out byte[] screen)
                 {var panel=BuildActiveScreenImage(sim,settings,out int panelWidth,out int panelHeight);SetActiveScreenImage(renderer,UiRouter.Active(sim),panel,panelWidth,panelHeight);screen=Capture(name);return panel;}
                 renderer.Prewarm(sim.World,observer.Eye,observer.Far);
@@ -99,13 +112,13 @@ internal static partial class Program
                 AssertSmoke(sim.GetCircuitControlledCount(200,41,200)==2,profile.Item1+"/count-includes-far-upper-floor-lamp",ref checks,ref failures);
                 AssertSmoke(PixelNear(castleScreen,profile.Item2,profile.Item3,castlePanel,1000,760,new System.Drawing.Rectangle(32,458,936,145)),profile.Item1+"/count-and-multiple-floor-explanation-visible",ref checks,ref failures);
                 //  The menu switch changes the loaded lamps immediately.
-                AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Zet aan")&&sim.World.Get(204,41,200)==BlockType.CircuitLightOn&&sim.World.Get(240,59,200)==BlockType.CircuitLightOn,profile.Item1+"/menu-switch-turns-on-both-floor-levels-immediately",ref checks,ref failures);
+                AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Zet aan")&&sim.World.Get(204,41,200)==BlockType.LampAan&&sim.World.Get(240,59,200)==BlockType.LampAan,profile.Item1+"/menu-switch-turns-on-both-floor-levels-immediately",ref checks,ref failures);
                 CapturePanel("schakelaar-kasteel-aan",out _);
                 AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Sluiten")&&UiRouter.Active(sim)==ScreenId.None,profile.Item1+"/close-returns-to-game",ref checks,ref failures);
                 var lampOnGame=Capture("kasteel-lampen-aan");
                 sim.TryOpenCircuitSettings(200,41,200);
                 CapturePanel("schakelaar-kasteel-uitzetten",out _);
-                AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Zet uit")&&sim.World.Get(204,41,200)==BlockType.CircuitLight&&sim.World.Get(240,59,200)==BlockType.CircuitLight,profile.Item1+"/menu-switch-turns-off-far-lamp-immediately",ref checks,ref failures);
+                AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Zet uit")&&sim.World.Get(204,41,200)==BlockType.Lamp&&sim.World.Get(240,59,200)==BlockType.Lamp,profile.Item1+"/menu-switch-turns-off-far-lamp-immediately",ref checks,ref failures);
                 CapturePanel("schakelaar-kasteel-uit",out _);
                 ClickCircuitSettingsButton(sim,settings,"Sluiten");
                 var lampOffGame=Capture("kasteel-lampen-uit");
@@ -119,7 +132,7 @@ internal static partial class Program
                 AssertSmoke(lampDifferent>80,profile.Item1+"/actual-rendered-world-changes-between-light-on-off",ref checks,ref failures);
                 //  Furniture lights share the same path: switching off must
                 //  remove their emission and switching on must relight them.
-                sim.World.Set(202,41,205,BlockType.FurnitureChandelierLit);
+                sim.World.Set(202,41,205,BlockType.Kroonluchter);
                 // The switch is removed so the chandelier menu does not link to the switch, and it
                 // is put back at 200,41,200 once the removed-builder check is done.
                 sim.World.Set(200,41,200,BlockType.Air);
@@ -133,7 +146,7 @@ internal static partial class Program
                 sim.World.Set(202,41,205,BlockType.Air);
                 //  Builder machine: its choices, a saved selection and the
                 //  note shown once the builder is removed.
-                sim.World.Set(201,41,202,BlockType.Builder);
+                sim.World.Set(201,41,202,BlockType.Bouwer);
                 sim.TryOpenCircuitSettings(201,41,202);
                 var builderMenu=CapturePanel("bouwer-keuzemenu",out var builderScreen);
                 AssertSmoke(PixelNear(builderScreen,profile.Item2,profile.Item3,builderMenu,1000,760,new Rectangle(32,248,936,140)),profile.Item1+"/builder-all-eight-choices-visible",ref checks,ref failures);
@@ -145,7 +158,7 @@ internal static partial class Program
                 var removedLocal=CapturePanel("apparaat-verwijderd",out var removedScreen);
                 AssertSmoke(PixelNear(removedScreen,profile.Item2,profile.Item3,removedLocal,1000,760,new Rectangle(32,132,936,170)),profile.Item1+"/removed-device-explanation-visible",ref checks,ref failures);
                 AssertSmoke(ClickCircuitSettingsButton(sim,settings,"Terug naar het spel")&&UiRouter.Active(sim)==ScreenId.None,profile.Item1+"/removed-device-menu-remains-closable",ref checks,ref failures);
-                sim.World.Set(200,41,200,BlockType.CircuitSwitch);
+                sim.World.Set(200,41,200,BlockType.Schakelaar);
                 //  The help page for switches must be rendered.
                 sim.HelpOpen=true;SetHelpSection(sim,0,3);
                 var helpImage=BuildHelpImage(0,1000,HelpHeight(0),out int hw,out int hh,sim);
@@ -186,7 +199,7 @@ internal static partial class Program
 
                 //  Place a real device and exercise every catalogue entry.
                 string placeReason=null;
-                bool placed=sim.TryPlaceCircuitDevice(CircuitDeviceKind.Detector,220,41,200,0,out placeReason);
+                bool placed=sim.TryPlaceCircuitDevice(CircuitDeviceKind.Alarm,220,41,200,0,out placeReason);
                 AssertSmoke(placed,profile.Item1+"/real-device-fixture-placed-"+placeReason,ref checks,ref failures);
                 // Everything after this works on the device at 220,41,200, so a failed placement
                 // ends the run through the outer catch rather than stacking up follow-on failures.
@@ -226,7 +239,7 @@ internal static partial class Program
                     CapturePanel("apparaat-"+definition.Kind,out _);
                     //  The length control is only shown where it has an effect.
                     if(CircuitDevices.IsFactory(definition.Kind))
-                    {bool meter=_infoButtons.Any(b=>b.Label=="2 meter");AssertSmoke(meter==(definition.Kind is CircuitDeviceKind.Grabber or CircuitDeviceKind.Fruitlift),profile.Item1+"/factory-dimension-controls-only-shown-when-they-have-an-effect-"+definition.Kind,ref checks,ref failures);}
+                    {bool meter=_infoButtons.Any(b=>b.Label=="2 meter");AssertSmoke(meter==(definition.Kind is CircuitDeviceKind.FruitCollector or CircuitDeviceKind.FruitLift),profile.Item1+"/factory-dimension-controls-only-shown-when-they-have-an-effect-"+definition.Kind,ref checks,ref failures);}
                     //  Device texts must fit their boxes without clipping.
                     using(var measure=new System.Drawing.Bitmap(1000,760))
                     using(var graphics=System.Drawing.Graphics.FromImage(measure))
@@ -244,7 +257,7 @@ internal static partial class Program
                     // Transport devices get a right-click hint and a drive or rotate instruction;
                     // the boat says ride, the other devices a switch hint and a settings
                     // instruction.
-                    AssertSmoke(!CircuitDevices.IsTransport(definition.Kind)?buildHint?.Contains("Schakelaar",StringComparison.Ordinal)==true&&instruction?.Contains("instellen",StringComparison.Ordinal)==true:buildHint?.Contains("Rechtsklik",StringComparison.Ordinal)==true&&instruction?.Contains(definition.Kind==CircuitDeviceKind.Boat?"rijden":"draaien",StringComparison.Ordinal)==true,profile.Item1+"/selected-device-has-persistent-build-help-"+definition.Kind,ref checks,ref failures);
+                    AssertSmoke(!CircuitDevices.IsTransport(definition.Kind)?buildHint?.Contains("Schakelaar",StringComparison.Ordinal)==true&&instruction?.Contains("instellen",StringComparison.Ordinal)==true:buildHint?.Contains("Rechtsklik",StringComparison.Ordinal)==true&&instruction?.Contains(definition.Kind==CircuitDeviceKind.FreightTrain?"rijden":"draaien",StringComparison.Ordinal)==true,profile.Item1+"/selected-device-has-persistent-build-help-"+definition.Kind,ref checks,ref failures);
                 }
                 //  Direction buttons change the saved rotation.
                 for(int direction=0;direction<4;direction++)
@@ -265,7 +278,7 @@ internal static partial class Program
                     CapturePanel("apparaat-lifthoogte-blad-"+(CircuitDevicePanel(sim).Page+1),out _);
                 }
                 AssertSmoke(CircuitDevicePanel(sim).Page==liftPage,profile.Item1+"/fruit-lift-page-reached-through-real-controls",ref checks,ref failures);
-                AssertSmoke(ClickCircuitSettingsButton(sim,settings,CircuitDevices.Definition(CircuitDeviceKind.Fruitlift).Name),profile.Item1+"/choose-real-fruit-lift-for-height-controls",ref checks,ref failures);
+                AssertSmoke(ClickCircuitSettingsButton(sim,settings,CircuitDevices.Definition(CircuitDeviceKind.FruitLift).Name),profile.Item1+"/choose-real-fruit-lift-for-height-controls",ref checks,ref failures);
                 CapturePanel("apparaat-lifthoogte",out _);
                 for(int height=0;height<CircuitDeviceLengths.Length;height++)
                 {
@@ -320,15 +333,15 @@ internal static partial class Program
                 var rocketPhases=new[]{"UIT · klaar voor vertrek","Aftellen · 2 s","Stijgt op","Keert terug","Herlaadt"};
                 AssertSmoke(Enumerable.Range(0,5).All(phase=>RocketStatusMatchesPhase(statused,rocketPhases,phase)),profile.Item1+"/all-five-rocket-phase-labels-match-state",ref checks,ref failures);
                 view=statused;
-                view=view with{Kind=CircuitDeviceKind.Rocket,Powered=false,Blocked=false,Phase=2};
+                view=view with{Kind=CircuitDeviceKind.RocketPad,Powered=false,Blocked=false,Phase=2};
                 // A rocket in phase 2 still shows its running cycle even though the power is off.
                 bool countdown=CircuitDeviceStatus(view)=="Bom onderweg";
                 view=statused;
-                view=view with{Kind=CircuitDeviceKind.Cannon,Powered=false,Blocked=false,Phase=4};
+                view=view with{Kind=CircuitDeviceKind.BombLauncher,Powered=false,Blocked=false,Phase=4};
                 bool liveCycle=CircuitDeviceStatus(view)=="Herlaadt";
                 AssertSmoke(countdown&&liveCycle,profile.Item1+"/launchers-display-active-cycle-after-switch-off",ref checks,ref failures);
                 //  The device hint persists without a transient interact text.
-                sim.Target=new RayHit{Hit=true,X=220,Y=41,Z=200,Block=BlockType.CircuitDetector};
+                sim.Target=new RayHit{Hit=true,X=220,Y=41,Z=200,Block=BlockType.Bewegingsmelder};
                 sim.InteractHint="";
                 var deviceHint=CircuitSettingsHintLabel(sim);
                 AssertSmoke(deviceHint?.Contains(CircuitDevices.Definitions[(int)statused.Kind].Name,StringComparison.Ordinal)==true&&deviceHint.Contains("Shift+rechtsklik",StringComparison.Ordinal),profile.Item1+"/device-hud-context-persists-without-transient-interact-text",ref checks,ref failures);
@@ -359,7 +372,7 @@ internal static partial class Program
                 // Switch guest mode off before the next checks so they run in local play again.
                 sim.LanClientActive=false;
                 //  The held device shows its build help, compact and full.
-                sim.HotbarIndex=PlaceableRegistry.All.FindIndex(placeable=>placeable.Device==statused.Kind);
+                sim.HotbarIndex=PlaceableRegistry.All.FindIndex(placeable=>placeable.IsDevice&&placeable.DeviceKind==statused.Kind);
                 foreach(bool compact in new[]{false,true})
                 {
                     var selectedImage=BuildSelectedItemHudImage(sim.Selected,sim.HotbarIndex,1,out int selectedW,out int selectedH,compact);
@@ -458,6 +471,6 @@ internal static partial class Program
 
     /// <summary>The status of the device shown as a rocket in the given phase starts with that phase's label.</summary>
     static bool RocketStatusMatchesPhase(CircuitDeviceView device, string[] labels, int phase) =>
-        CircuitDeviceStatus(device with { Kind = CircuitDeviceKind.Rocket, Phase = phase, Powered = false, Blocked = false })
+        CircuitDeviceStatus(device with { Kind = CircuitDeviceKind.RocketPad, Phase = phase, Powered = false, Blocked = false })
             .StartsWith(labels[phase], StringComparison.Ordinal);
 }

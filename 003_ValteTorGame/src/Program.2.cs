@@ -85,7 +85,7 @@ internal static partial class Program {
             client.Connect("127.0.0.1", server.BoundPort, guest.PlayerName);
             // Waits up to 3000 ms for both ends to agree on guest slot 2; if that times out, the
             // failure is recorded and the run continues with later checks likely failing.
-            Check(SpinWait.SpinUntil(() => server.GuestSlot == 2 && client.GuestSlot == 2, 3000), "tcp/real-host-and-guest-connect", ref checks, ref failures, report);
+            Check(SpinWait.SpinUntil(() => server.ConnectedCount == 1 && client.MySlot == 2, 3000), "tcp/real-host-and-guest-connect", ref checks, ref failures, report);
             host.SetLanRaceRole(true, false, 1);
             guest.SetLanRaceRole(false, true, client.MySlot);
             // Clears the shared counters and per-run probe state after the connection is made, so
@@ -372,7 +372,7 @@ internal static partial class Program {
             // Closing the client drops the real TCP connection; the server must then clear
             // GuestSlot to 0 within 3 seconds.
             client.Dispose();
-			Check(SpinWait.SpinUntil(() => server.GuestSlot == 0, 3000), "lifecycle/real-peer-disconnects", ref checks, ref failures, report);
+			Check(SpinWait.SpinUntil(() => server.ConnectedCount == 0, 3000), "lifecycle/real-peer-disconnects", ref checks, ref failures, report);
             // Removes the peer's remembered figures, so the host sees no partner while it keeps
             // updating alone.
             host.SyncClientFigureFinders([]); host.RemotePlayers.Clear();

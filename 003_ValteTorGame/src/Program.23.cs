@@ -273,7 +273,7 @@ namespace ValteTor.Game { internal static partial class Program {
     static System.Drawing.Bitmap BlockBookTileIcon(Tile t){
         if(_bookIconCache.TryGetValue(t,out var cached))return cached;
         // The atlas is created lazily on first use and then shared by all icons.
-        _bookIconAtlas??=new TextureAtlas(1,WorldEdition.Free);
+        _bookIconAtlas??=new TextureAtlas(1,WorldEdition.Classic);
         int idx=(int)t;if(idx<0||idx>=250){_bookIconCache[t]=null;return null;}
         const int ts=16;
         // Tiles are laid out row by row in 16-pixel cells. For example, with 16 columns, tile 18

@@ -50,6 +50,33 @@ internal static partial class Program
         bool worldIdentitySynced,
         IReadOnlyList<(float Time, float LocalY, float RemoteY)> samples)
     {
+        static bool IsFinite(float value) => float.IsFinite(value);
+
+        // A measured number for the evidence text: two decimals, invariant culture; "-" when it
+        // was never measured.
+        static string EvidenceNumber(float value) =>
+            float.IsFinite(value) ? value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "-";
+
+        // One player's height over time as a line in the plot: time 0..maxT across, minY..maxY
+        // up; samples after maxT and unmeasured heights are left out, and every sample gets a dot.
+        static void DrawSeries(System.Drawing.Graphics graph, IReadOnlyList<(float Time, float LocalY, float RemoteY)> series,
+            System.Drawing.Rectangle plot, float maxT, float minY, float maxY, bool local, System.Drawing.Pen pen)
+        {
+            var points = new List<System.Drawing.PointF>();
+            float span = MathF.Max(0.001f, maxY - minY);
+            foreach (var sample in series)
+            {
+                float value = local ? sample.LocalY : sample.RemoteY;
+                if (!float.IsFinite(value) || !float.IsFinite(sample.Time) || sample.Time < 0f || sample.Time > maxT) continue;
+                float x = plot.Left + sample.Time / MathF.Max(0.001f, maxT) * plot.Width;
+                float y = plot.Bottom - System.Math.Clamp((value - minY) / span, 0f, 1f) * plot.Height;
+                points.Add(new System.Drawing.PointF(x, y));
+            }
+            if (points.Count >= 2) graph.DrawLines(pen, points.ToArray());
+            using var dot = new System.Drawing.SolidBrush(pen.Color);
+            foreach (var point in points) graph.FillEllipse(dot, point.X - 2.5f, point.Y - 2.5f, 5f, 5f);
+        }
+
         void DrawEventLine(
             System.Drawing.Graphics graph,
             System.Drawing.Rectangle plot,

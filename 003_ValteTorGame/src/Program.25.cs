@@ -85,14 +85,14 @@ internal static partial class Program
                     if (sim.LocalPlayers == 2) {
                         // This is the only pass with first: true, so it has to run before the
                         // other viewports.
-                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, 0, halfY, sw, sh - halfY, false, 2);
                     } else if (sim.LocalPlayers == 3) {
-                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, 0, halfY, halfX, sh - halfY, false, 2);
                         RenderAs(sim.Camera3, sim.Target3, halfX, halfY, sw - halfX, sh - halfY, false, 3);
                     } else {
-                        rend.RenderPass(surf, sim, true, 0, 0, halfX, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, halfX, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, halfX, 0, sw - halfX, halfY, false, 2);
                         RenderAs(sim.Camera3, sim.Target3, 0, halfY, halfX, sh - halfY, false, 3);
                         RenderAs(sim.Camera4, sim.Target4, halfX, halfY, sw - halfX, sh - halfY, false, 4);
@@ -123,14 +123,14 @@ internal static partial class Program
                     var savedC = sim.Camera; var savedT = sim.Target;
                     void RenderAs(Camera cam, RayHit target, int vx, int vy, int vw, int vh, bool first, int playerIdx) { sim.Camera = cam; sim.Target = target; rend.RenderPass(surf, sim, true, vx, vy, vw, vh, first, false, playerIdx); sim.Camera = savedC; sim.Target = savedT; }
                     if (sim.LocalPlayers == 2) {
-                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, 0, halfY, sw, sh - halfY, false, 2);
                     } else if (sim.LocalPlayers == 3) {
-                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, sw, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, 0, halfY, halfX, sh - halfY, false, 2);
                         RenderAs(sim.Camera3, sim.Target3, halfX, halfY, sw - halfX, sh - halfY, false, 3);
                     } else {
-                        rend.RenderPass(surf, sim, true, 0, 0, halfX, halfY, first: true, skyOnly: true, skyCameraPlayer: 1);
+                        rend.RenderPass(surf, sim, true, 0, 0, halfX, halfY, clearTarget: true, isPrimaryViewport: true, splitPlayerIndex: 1);
                         RenderAs(sim.Camera2, sim.Target2, halfX, 0, sw - halfX, halfY, false, 2);
                         RenderAs(sim.Camera3, sim.Target3, 0, halfY, halfX, sh - halfY, false, 3);
                         RenderAs(sim.Camera4, sim.Target4, halfX, halfY, sw - halfX, sh - halfY, false, 4);
@@ -215,7 +215,7 @@ internal static partial class Program
     /// <summary>A fixed, clear-weather town world for the access audit.</summary>
     static Simulation NewAccessAuditWorld() {
         // A fixed seed and settings make runs comparable with each other.
-        var sim = new Simulation(94071, 256, 4, null, WorldEdition.RealTown) {
+        var sim = new Simulation(94071, 256, 4, null, WorldEdition.Parts) {
             WelcomeOpen = false,
             DistantTerrain = false,
             DiscoveryHelperEnabled = false,
@@ -236,7 +236,7 @@ internal static partial class Program
     static int RunDriveAudit(string argument) {
         SetConsoleUtf8BestEffort();
         string filter = argument.Contains('=') ? argument[(argument.IndexOf('=') + 1)..] : "";
-        var sim = new Simulation(94071, 256, 4, null, WorldEdition.RealTown) {
+        var sim = new Simulation(94071, 256, 4, null, WorldEdition.Parts) {
             WelcomeOpen = false,
             DistantTerrain = false,
             DiscoveryHelperEnabled = false,
@@ -249,10 +249,10 @@ internal static partial class Program
         float Drive(float throttle) {
             Vector3 start = default, end = default;
             float a = 0f, b = 0f, c = 0f;
-            world.TryGetDrivenRealTownVehicle(1, ref start, ref a, ref b, ref c);
+            world.TryGetDrivenRealTownVehicle(1, out start, out a, out b, out c);
             for (int step = 0; step < 90; step++) world.DriveRealTownVehicle(1, throttle, 0f, 1f / 30f, 0f);
             for (int step = 0; step < 30; step++) world.DriveRealTownVehicle(1, 0f, 0f, 1f / 30f, 0f);
-            world.TryGetDrivenRealTownVehicle(1, ref end, ref c, ref b, ref a);
+            world.TryGetDrivenRealTownVehicle(1, out end, out c, out b, out a);
             return Vector2.Distance(new Vector2(start.X, start.Z), new Vector2(end.X, end.Z));
         }
 
@@ -287,7 +287,7 @@ internal static partial class Program
                 taken++;
                 Vector3 startPos = default;
                 float s1 = 0f, s2 = 0f, s3 = 0f;
-                world.TryGetDrivenRealTownVehicle(1, ref startPos, ref s1, ref s2, ref s3);
+                world.TryGetDrivenRealTownVehicle(1, out startPos, out s1, out s2, out s3);
                 bool moved = world.LastTakenVehicleMoved;
                 // A vehicle the take call had to move counts as walled in; its drive starts from
                 // the new spot.
@@ -313,7 +313,7 @@ internal static partial class Program
                     (diagnosis.Length > 0 ? " (" + diagnosis + ")" : ""));
                 // The vehicle is left before the next one is taken, because every take and drive
                 // reuses slot 1.
-                world.LeaveRealTownVehicle(1, new Vector3(0.3f, 1.8f, 0.3f), ref exitPos, ref leaveNote);
+                world.LeaveRealTownVehicle(1, new Vector3(0.3f, 1.8f, 0.3f), out exitPos, out leaveNote);
             }
         }
         Console.WriteLine($"DRIVE AUDIT: {taken} parked vehicles, {stuck} stuck both ways, {walledIn} walled in and started from a free spot");

@@ -46,12 +46,12 @@ static partial class Program
                 sim.ResetCircuitRuntime(); sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked=true; sim.Time.Day=.77f;
                 // Clears x 200..274, z 198..244 down to a single floor layer at y=40, so every
                 // block above it was placed by this test.
-                sim.World.EnsureArea(200,198,274,244); for(int z=198;z<=244;z++)for(int x=200;x<=274;x++)for(int y=40;y<sim.World.Height;y++)sim.World.Set(x,y,z,y==40?BlockType.BedrockMantle:BlockType.Air);
+                sim.World.EnsureArea(200,198,274,244); for(int z=198;z<=244;z++)for(int x=200;x<=274;x++)for(int y=40;y<sim.World.Height;y++)sim.World.Set(x,y,z,y==40?BlockType.Stone:BlockType.Air);
                 sim.Player.Spawn(new Vector3(202f,41f,200f)); sim.Player.Flying=true; var settings=new Settings();
                 WorldRenderer.SetUiViewportContext(profile.Item2,profile.Item3,profile.Item2,profile.Item3,profile.Item4); WorldRenderer.UiScale=1f;
                 using var surface=new OffscreenSurface(d3,profile.Item2,profile.Item3);
                 float updateSeconds=0f;
-                var devices=new[]{CircuitDeviceKind.FruitCollector,CircuitDeviceKind.FruitFeeder,CircuitDeviceKind.FruitSorter,CircuitDeviceKind.FruitLift,CircuitDeviceKind.FruitMixer,CircuitDeviceKind.FruitPress,CircuitDeviceKind.FruitPacker,CircuitDeviceKind.FruitTrainLoader};
+                var devices=new[]{CircuitDeviceKind.FruitCollector,CircuitDeviceKind.FruitFeeder,CircuitDeviceKind.FruitSorter,CircuitDeviceKind.FruitLift,CircuitDeviceKind.FruitMixer,CircuitDeviceKind.FruitPress,CircuitDeviceKind.FruitPacker,CircuitDeviceKind.TrainLoader};
                 for(int i=0;i<devices.Length;i++)
                 {
                     // Machines sit 8 blocks apart along x, starting at 208. For example, index 4
@@ -61,23 +61,23 @@ static partial class Program
                     // Only machines that take fruit from an input chest get a feeder at z=204 fed
                     // by a chest at z=202. The feeder and train loader take their chest at z=206,
                     // directly behind them.
-                    if(k!=CircuitDeviceKind.FruitCollector&&k!=CircuitDeviceKind.FruitFeeder&&k!=CircuitDeviceKind.FruitTrainLoader)
+                    if(k!=CircuitDeviceKind.FruitCollector&&k!=CircuitDeviceKind.FruitFeeder&&k!=CircuitDeviceKind.TrainLoader)
                     {
-                        PlaceBlock(sim,x,41,204,Placeable.FromDevice(CircuitDeviceKind.FruitFeeder),renderer,profile,ref state); PlaceBlock(sim,x,41,202,new Placeable(BlockType.Chest),renderer,profile,ref state);
+                        PlaceBlock(sim,x,41,204,Placeable.FromDevice(CircuitDeviceKind.FruitFeeder),renderer,profile,ref state); PlaceBlock(sim,x,41,202,new Placeable(BlockType.Kist),renderer,profile,ref state);
                     }
-                    else if(k==CircuitDeviceKind.FruitFeeder||k==CircuitDeviceKind.FruitTrainLoader)PlaceBlock(sim,x,41,206,new Placeable(BlockType.Chest),renderer,profile,ref state);
+                    else if(k==CircuitDeviceKind.FruitFeeder||k==CircuitDeviceKind.TrainLoader)PlaceBlock(sim,x,41,206,new Placeable(BlockType.Kist),renderer,profile,ref state);
                     // The lift's output chest sits two blocks up, on top of two leaf blocks, so a
                     // delivery there shows the fruit really rose. The mixer gets a pie crust
                     // instead of an output chest to bake onto.
-                    if(k==CircuitDeviceKind.FruitLift){PlaceBlock(sim,x,41,210,new Placeable(BlockType.Leaves),renderer,profile,ref state);PlaceBlock(sim,x,42,210,new Placeable(BlockType.Leaves),renderer,profile,ref state);PlaceBlock(sim,x,43,210,new Placeable(BlockType.Chest),renderer,profile,ref state);}
-                    else if(k!=CircuitDeviceKind.FruitTrainLoader) PlaceBlock(sim, x, 41, 210, new Placeable(k==CircuitDeviceKind.FruitMixer ? BlockType.PieCrust : BlockType.Chest),renderer,profile,ref state);
+                    if(k==CircuitDeviceKind.FruitLift){PlaceBlock(sim,x,41,210,new Placeable(BlockType.Leaves),renderer,profile,ref state);PlaceBlock(sim,x,42,210,new Placeable(BlockType.Leaves),renderer,profile,ref state);PlaceBlock(sim,x,43,210,new Placeable(BlockType.Kist),renderer,profile,ref state);}
+                    else if(k!=CircuitDeviceKind.TrainLoader) PlaceBlock(sim, x, 41, 210, new Placeable(k==CircuitDeviceKind.FruitMixer ? BlockType.FruitBakkerij : BlockType.Kist),renderer,profile,ref state);
                     // The sorter has a second output chest at x+2, which receives the fruit type
                     // sent to the right.
-                    if(k==CircuitDeviceKind.FruitSorter)PlaceBlock(sim, x+2, 41, 208, new Placeable(BlockType.Chest),renderer,profile,ref state);
+                    if(k==CircuitDeviceKind.FruitSorter)PlaceBlock(sim, x+2, 41, 208, new Placeable(BlockType.Kist),renderer,profile,ref state);
                     CaptureDeviceSettings(sim,surface,settings,folder,x,41,208,"01-settings-" + k,renderer,profile,ref state);
                 }
-                PlaceBlock(sim,267,41,208,Placeable.FromDevice(CircuitDeviceKind.TrainStation),renderer,profile,ref state);
-                PlaceBlock(sim,240,41,220,new Placeable(BlockType.SwitchOff),renderer,profile,ref state);
+                PlaceBlock(sim,267,41,208,Placeable.FromDevice(CircuitDeviceKind.FreightTrain),renderer,profile,ref state);
+                PlaceBlock(sim,240,41,220,new Placeable(BlockType.Schakelaar),renderer,profile,ref state);
                 Check(RightClickBlock(sim,240,41,220,true,profile,ref state) && sim.CircuitSettingsOpen,Id(profile,"normal-switch-settings-open"),ref state);
                 // Picking the 64 m range is what lets one switch at (240,220) reach machines from
                 // x=208 to the station at x=267.
@@ -87,8 +87,8 @@ static partial class Program
                 ClickUiText(sim,surface,settings,"Sluiten",renderer,profile,ref state);
                 // This crop sits next to the collector at x=208, so its fruit can fall naturally
                 // into the collector's reach.
-                PlaceBlock(sim,206,41,208,new Placeable(BlockType.Wheat),renderer,profile,ref state);
-                var marks=new[]{BlockType.Wheat,BlockType.Corn,BlockType.Tomato,BlockType.Pepper};
+                PlaceBlock(sim,206,41,208,new Placeable(BlockType.Appelboom),renderer,profile,ref state);
+                var marks=new[]{BlockType.Appelboom,BlockType.Sinaasappelboom,BlockType.Aardbeiplant,BlockType.Meloenplant};
                 for(int i=0;i<marks.Length;i++)PlaceBlock(sim,216+i*6,41,236,new Placeable(marks[i]),renderer,profile,ref state);
                 AimCamera(sim,new Vector3(224f,42f,232f),new Vector3(224f,42f,236f));
                 CaptureScreenshot(sim,surface,settings,folder,"03-self-built-orchard-growing",renderer,profile,ref state);
@@ -147,13 +147,13 @@ static partial class Program
                 LoadInputChest(sim,surface,settings,256,202,[-1],renderer,profile,ref state);
                 LoadInputChest(sim,surface,settings,264,206,[-1],renderer,profile,ref state);
                 Check(sim.CaptureCircuitDevices().Where(v=>CircuitDevices.IsFactory(v.Kind)).All(v=>!v.Powered),Id(profile,"self-built-machines-remain-off-before-switch-use"),ref state);
-                Check(RightClickBlock(sim,240,41,220,false,profile,ref state) && sim.World.Get(240,41,220)==BlockType.SwitchOn,Id(profile,"normal-world-rightclick-turns-factory-switch-on"),ref state);
+                Check(RightClickBlock(sim,240,41,220,false,profile,ref state) && sim.World.Get(240,41,220)==BlockType.SchakelaarAan,Id(profile,"normal-world-rightclick-turns-factory-switch-on"),ref state);
                 AimCamera(sim,new Vector3(226f,42f,200f),new Vector3(224f,41.6f,208f));
                 AdvanceTime(sim,ref updateSeconds,1f,null);
                 CaptureScreenshot(sim,surface,settings,folder,"05-picked-fruit-starts-through-real-machines",renderer,profile,ref state);
                 LogFactoryState(sim,"running-first-second",profile,ref state);
                 Check(sim.FruitViews.Any(f=>f.Grounded && f.Position.Z<213f) && sim.CaptureCircuitDevices().Where(v=>CircuitDevices.IsFactory(v.Kind)).All(v=>v.Powered),Id(profile,"switch-produces-visible-real-fruit-on-all-active-lines"),ref state);
-                Check(RightClickBlock(sim,240,41,220,false,profile,ref state) && sim.World.Get(240,41,220)==BlockType.SwitchOff,Id(profile,"normal-world-rightclick-stops-the-whole-factory"),ref state);
+                Check(RightClickBlock(sim,240,41,220,false,profile,ref state) && sim.World.Get(240,41,220)==BlockType.Schakelaar,Id(profile,"normal-world-rightclick-stops-the-whole-factory"),ref state);
                 // 0.3 s is given for the circuit update to see the switch turn off before the
                 // machines are checked.
                 AdvanceTime(sim,ref updateSeconds,0.3f,null);

@@ -64,7 +64,7 @@ static partial class Program
             _inAppUpdater = null;
             _updateCancellation = null;
             _updateUiProbeSnapshot = null;
-            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Nations), false);
+            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Classic), false);
             using var renderer = new WorldRenderer(device)
             {
                 ShowFirstPersonHand = false,
@@ -111,6 +111,69 @@ static partial class Program
             // Each tuple is name, width, height and DPI; the 5K profile uses 192 DPI, double the
             // 96 of Full HD.
             var profiles = new[] { ("fullhd", 1920, 1080, 96), ("5k", 5120, 2880, 192) };
+
+            // The player's camera looks from their eyes at the point.
+            void LookAt(Vector3 point)
+            {
+                var look = point - sim.Player.Eye;
+                sim.Camera.Eye = sim.Player.Eye;
+                sim.Camera.Yaw = MathF.Atan2(look.X, look.Z);
+                sim.Camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+            }
+
+            // Walks up to the figure the ordinary way: the player is put on one of sixteen spots
+            // 2.8 m around it where they can stand, looks at it and plays one frame; true when
+            // the figure's own count for this player then equals the expected count.
+            bool MeetFigureNaturally(int figure, int expectedCount)
+            {
+                for (int attempt = 0; attempt < 16; attempt++)
+                {
+                    var actor = sim.FigureEntity(figure);
+                    if (actor is null) return false;
+                    float angle = attempt * MathF.PI / 8f;
+                    sim.Player.Spawn(actor.Pos + new Vector3(MathF.Cos(angle) * 2.8f, 0f, MathF.Sin(angle) * 2.8f));
+                    sim.Player.Flying = false;
+                    LookAt(actor.Pos + Vector3.UnitY);
+                    if (!sim.Player.CanStand(sim.World)) continue;
+                    sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f);
+                    if (sim.FigureEncounterCountForLocal(figure, -1) == expectedCount) return true;
+                }
+                return false;
+            }
+
+            // A photo of where a series' figures live: a camera 14 m back and 9 m up from the
+            // middle of the series' figures looks at them; saved as 08-series-figuren.png. The
+            // check is that every figure of the series is on this player's card and that the
+            // renderer really drew figures there.
+            void CaptureBeachRowBoardwalk(Simulation world, FigureSeriesDefinition series, Action<bool, string> check)
+            {
+                var actors = Enumerable.Range(series.Start, series.Count).Select(world.FigureEntity).Where(e => e is not null).ToArray();
+                if (actors.Length == 0) { check(false, $"natural-series/{series.Id}/figures-in-the-world"); return; }
+                var middle = actors.Aggregate(Vector3.Zero, (sum, e) => sum + e!.Pos) / actors.Length;
+                var view = Camera.Default;
+                view.Far = 96f;
+                view.Eye = middle + new Vector3(0f, 9f, -14f);
+                var look = middle + Vector3.UnitY - view.Eye;
+                view.Yaw = MathF.Atan2(look.X, look.Z);
+                view.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
+                var saved = world.Camera;
+                using var photo = new OffscreenSurface(device, 1920, 1080);
+                world.Camera = view;
+                try
+                {
+                    WorldRenderer.SetUiViewportContext(1920, 1080, 1920, 1080, 96);
+                    renderer.Prewarm(world.World, view.Eye, view.Far);
+                    for (int pass = 0; pass < 2; pass++)
+                    {
+                        renderer.SetCloudTimeForHarness(40f);
+                        renderer.RenderPass(photo, world, false, 0, 0, 1920, 1080, true, true);
+                    }
+                }
+                finally { world.Camera = saved; }
+                SaveRgbaAsPng(photo.Capture(), 1920, 1080, Path.Combine(directory, "08-" + series.Id + "-figuren.png"));
+                check(Enumerable.Range(series.Start, series.Count).All(i => world.IsFigureFoundForLocal(i, -1)) && renderer.EntityDrawCandidateCount > 0,
+                    $"natural-series/{series.Id}/all-met-and-drawn-where-they-live ({renderer.EntityDrawCandidateCount} drawn)");
+            }
             foreach (var profile in profiles)
             {
                 string folderProfile = Path.Combine(directory, profile.Item1);
@@ -118,6 +181,52 @@ static partial class Program
                 var surface = new OffscreenSurface(device, profile.Item2, profile.Item3);
                 try
                 {
+                    // Builds the open screen and every HUD picture the player sees, then draws the
+                    // frame into this profile's surface (twice, cloud time pinned).
+                    void Render()
+                    {
+                        if (UiRouter.Active(sim) != ScreenId.None)
+                        {
+                            var screen = BuildActiveScreenImage(sim, settings, out int w, out int h);
+                            SetActiveScreenImage(renderer, UiRouter.Active(sim), screen, w, h);
+                        }
+                        if (sim.HasFigureTarget)
+                            renderer.SetCompassStatusImage(BuildFigureNavigationImage(sim, out int nw, out int nh), nw, nh);
+                        var hint = BuildCollectionHintImage(sim, out int hw, out int hh);
+                        if (hint != null) renderer.SetCollectionHintImage(hint, hw, hh);
+                        renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
+                        for (int pass = 0; pass < 2; pass++)
+                        {
+                            renderer.SetCloudTimeForHarness(40f);
+                            renderer.RenderPass(surface, sim, true, 0, 0, profile.Item2, profile.Item3, true, true);
+                        }
+                    }
+
+                    // Clicks the open screen's button with this label where the window shows it:
+                    // its centre is mapped to window pixels and back through the screen's hit test,
+                    // and only a hit on that button is invoked.
+                    bool ClickHudLabel(string label)
+                    {
+                        var active = UiRouter.Active(sim);
+                        if (!PickActiveScreenButtons(sim, out var buttons, out int imageW, out int imageH) || buttons == null || imageW <= 0 || imageH <= 0) return false;
+                        var button = buttons.FirstOrDefault(b => b.Label == label && b.OnClick != null);
+                        if (button == null) return false;
+                        var bounds = MenuScreenBounds(active, imageW, imageH, profile.Item2, profile.Item3);
+                        int px = bounds.Left + (int)((button.Rect.Left + button.Rect.Width / 2f) * bounds.Width / imageW);
+                        int py = bounds.Top + (int)((button.Rect.Top + button.Rect.Height / 2f) * bounds.Height / imageH);
+                        if (!MenuPointToOverlay(sim, px, py, imageW, imageH, profile.Item2, profile.Item3, out int ox, out int oy)) return false;
+                        if (!ReferenceEquals(buttons.FirstOrDefault(b => b.Rect.Contains(ox, oy)), button)) return false;
+                        UiRouter.InvokeButton(sim, settings, button);
+                        return true;
+                    }
+
+                    // Draws the current frame and saves it as name.png in the profile's folder.
+                    void Capture(string name, (string, int, int, int) shotProfile, OffscreenSurface target)
+                    {
+                        Render();
+                        SaveRgbaAsPng(target.Capture(), shotProfile.Item2, shotProfile.Item3, Path.Combine(directory, shotProfile.Item1, name + ".png"));
+                    }
+
                     WorldRenderer.SetUiViewportContext(profile.Item2, profile.Item3, profile.Item2, profile.Item3,
                         profile.Item4);
                     WorldRenderer.UiScale = 1f;
@@ -287,7 +396,7 @@ static partial class Program
                         {
                             sim.World.Set(x, yy, z, yy == 79 ? BlockType.Grass : BlockType.Air);
                         }
-                sim.World.Set(220, 80, 220, BlockType.Birthday7);
+                sim.World.Set(220, 80, 220, BlockType.Cake);
                 sim.BuildAssistEnabled = false;
                 sim.SelectedCraftedId = -1;
                 // The player stands three blocks south of the cake at the same height and looks at
@@ -296,7 +405,7 @@ static partial class Program
                 sim.Player.Flying = false;
                 LookAt(new Vector3(220.5f, 80.4f, 220.5f));
                 var castAtCake = VoxelRay.Cast(sim.World, sim.Camera.Eye, sim.Camera.Forward, sim.Reach);
-                Check(castAtCake.Hit && castAtCake.Block == BlockType.Birthday7,
+                Check(castAtCake.Hit && castAtCake.Block == BlockType.Cake,
                     $"{profile.Item1}/normal-camera-really-aims-at-cake");
                 // The place count is kept to show that right-clicking the cake eats it instead of
                 // placing a block next to it.
@@ -331,14 +440,14 @@ static partial class Program
                     $"{profile.Item1}/remaining-cake-parts-and-eating-button-explained");
                 renderer.SetInteractHintImage(
                     BuildInteractHintImage(sim.InteractHint, 900, 80, out int chipW, out int chipH, false, false,
-                        customLabel: eatHint),
+                        cakeHintLabel: eatHint),
                     chipW, chipH);
                 renderer.SetSelectedItemImage(1,
                     BuildSelectedItemHudImage(sim.Selected, sim.HotbarIndex, 1,
                         out chipW, out chipH),
                     chipW, chipH);
                 renderer.SetMessageImage(BuildMessageToastImage(sim.LastCraft, out chipW, out chipH), chipW, chipH,
-                    warning: false);
+                    fromModal: false);
                 renderer.Prewarm(sim.World, sim.Camera.Eye, sim.Camera.Far);
                 renderer.RenderPass(surface, sim, true, 0, 0, profile.Item2, profile.Item3, true, true, 0);
                 SaveRgbaAsPng(surface.Capture(), profile.Item2, profile.Item3,

@@ -31,13 +31,13 @@ private static int RunFigureActionsRenderSmoke(string outputDirectory)
                 try
                 {
                         var scene = new FigureActionSmokeScene();
-                        using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.ThreeDee), software: false);
+                        using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Classic), software: false);
                         var renderer = new WorldRenderer(device) { FarBoats = false, ShowFirstPersonHand = false };
                         scene.renderer = renderer;
                         try
                         {
                                 check(!device.IsWarp, "hardware-d3d11", ref runner);
-                                scene.sim = new Simulation(20261012, 96, 1, null, WorldEdition.ThreeDee, 9, CityLandscapeTemplate.Actueel) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
+                                scene.sim = new Simulation(20261012, 96, 1, null, WorldEdition.Classic, 9, CityLandscapeTemplate.Actueel) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
                                 AuditAllesDicht(scene.sim);
                                 scene.sim.Entities.Clear(); scene.sim.DockedBoats.Clear(); scene.sim.SkyRings.Clear();
                                 scene.sim.AirplaneAlive = scene.sim.HelicopterAlive = scene.sim.RocketAlive = scene.sim.BalloonAlive = scene.sim.TrainCartAlive = scene.sim.BoatAlive = false;

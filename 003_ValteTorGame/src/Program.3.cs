@@ -36,7 +36,7 @@ internal static partial class Program
             // Real LEGO ride/pad bodies must exist before the arcade speaks of a
             // real venue. No synthetic square markers or fixed scene recordings.
             if (!ValteTor.Render.RealTownPack.InstallColliders()) throw new InvalidOperationException("Real LEGO town metadata unavailable.");
-            var sim = new Simulation(94071, 128, 2, null, WorldEdition.Nexus, 9, CityLandscapeTemplate.Arcadepolis)
+            var sim = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Arcadepolis)
             {
                 WelcomeOpen = false
             };
@@ -45,7 +45,7 @@ internal static partial class Program
             sim.Time.Day = 0.5f;
             sim.Weather.ForceState(Weather.Kind.Clear);
             sim.Weather.Locked = true;
-            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Nexus), false);
+            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts), false);
             using var renderer = new WorldRenderer(device) { FarBoats = false };
             using var output = new OffscreenSurface(device, 1280, 720);
             // Runs only catalogue fixtures 17 and 18. Fixture 18 uses the classic figure and walks
@@ -97,7 +97,7 @@ internal static partial class Program
                 renderer.SetActivityHudImage(1, BuildActivityHudImage(sim, 1,
                     out int hudWidth, out int hudHeight), hudWidth, hudHeight);
                 renderer.PrepareWorldEdition(sim);
-                renderer.PrewarmPlanetary(sim, null, dockedBoat: false);
+                renderer.PrewarmPlanetary(sim, null, includeDistant: false);
                 // Three passes are rendered before capture so that prewarmed and streamed
                 // resources show up in the saved frame.
                 for (int i = 0; i < 3; i++)
@@ -405,5 +405,22 @@ internal static partial class Program
                 200L, "harness", 0.58f, 96, true, true);
         for (int frame = 0; frame < frames; frame++)
             harness.sim.Update(input, GameFramePolicy.SimulationDelta(1f / 60f, false, false));
+    }
+
+    /// <summary>
+    /// Renders the boat scene as the simulation's camera sees it, with or without the HUD (twice,
+    /// cloud time pinned), saves it as name.png in the scene's folder and returns the RGBA frame.
+    /// </summary>
+    private static byte[] CaptureBoatShot(string name, bool hud, ref BoatSmokeCounters counters, ref BoatSmokeScene scene)
+    {
+        scene.renderer.Prewarm(scene.sim.World, scene.sim.Camera.Eye, scene.sim.Camera.Far);
+        for (int pass = 0; pass < 2; pass++)
+        {
+            scene.renderer.SetCloudTimeForHarness(40f);
+            scene.renderer.RenderPass(scene.surface, scene.sim, hud, 0, 0, counters.width, counters.height, true, true);
+        }
+        var pixels = scene.surface.Capture();
+        SaveRgbaAsPng(pixels, counters.width, counters.height, Path.Combine(scene.directory, name + ".png"));
+        return pixels;
     }
 }

@@ -36,7 +36,7 @@ internal static partial class Program
         {
             // Hardware D3D11 is requested, but a WARP fallback is still reported and counted as a
             // failed check below rather than aborting the run.
-            using var device = new GraphicsDevice(new ValteTor.Core.TextureAtlas(1, ValteTor.Core.WorldEdition.Normal), false);
+            using var device = new GraphicsDevice(new ValteTor.Core.TextureAtlas(1, ValteTor.Core.WorldEdition.Classic), false);
             using var renderer = new WorldRenderer(device) { FarBoats = false, ShowFirstPersonHand = false };
             report.AppendLine("device=" + (device.IsWarp ? "WARP" : "HardwareD3D11"));
             Check(!device.IsWarp, "hardware-d3d11", ref checks, ref failures);
@@ -48,7 +48,7 @@ internal static partial class Program
                 var profileFolder = Path.Combine(folder, name); Directory.CreateDirectory(profileFolder);
                 // A fresh simulation per profile keeps found state, actions and timers from one
                 // profile out of the next.
-                var sim = new ValteTor.Core.Simulation(20261007, 96, 3, edition: ValteTor.Core.WorldEdition.Normal)
+                var sim = new ValteTor.Core.Simulation(20261007, 96, 3, edition: ValteTor.Core.WorldEdition.Classic)
                 { WelcomeOpen = false, DistantTerrain = false };
                 AuditAllesDicht(sim);
                 // All entities, docked boats and vehicles are removed so only the spawned figures
@@ -566,7 +566,7 @@ internal static partial class Program
                 // The guest is a separate one-player simulation. Snapshots from the host are
                 // applied to it to test shared found state.
                 var host = sim;
-                sim = new ValteTor.Core.Simulation(20261007, 96, 1, edition: ValteTor.Core.WorldEdition.Normal)
+                sim = new ValteTor.Core.Simulation(20261007, 96, 1, edition: ValteTor.Core.WorldEdition.Classic)
                 { WelcomeOpen = false, DistantTerrain = false, HudEssentialsMode = true, HudControlsHintEnabled = false };
                 sim.SetLanRaceRole(false, true, 2, 0L);
                 sim.Player.Spawn(new Vector3(198.5f, 40f, 188.5f));

@@ -48,8 +48,8 @@ namespace ValteTor.Game {
             renderer.SetBlockBookImage(hallBook, bookW, bookH);
             var factoryChoices = BuildBookCatalog(7);
             check(factoryChoices.Count > 0 && IsFruitFactoryHall(PlaceableRegistry.All[factoryChoices[0]]), "walk-in-hall-is-first-factory-choice");
-            check(factoryChoices.Any(i => PlaceableRegistry.All[i].IsBlock && PlaceableRegistry.All[i].Block == BlockType.FruitBakery), "compact-oven-remains-available");
-            check(BuildBookDisplayName(new Placeable(BlockType.FruitBakery), WorldEdition.HemelDecoratie) == "Taartoven · compact", "compact-oven-is-named-clearly");
+            check(factoryChoices.Any(i => PlaceableRegistry.All[i].IsBlock && PlaceableRegistry.All[i].Block == BlockType.FruitBakkerij), "compact-oven-remains-available");
+            check(BuildBookDisplayName(new Placeable(BlockType.FruitBakkerij), WorldEdition.Classic) == "Taartoven · compact", "compact-oven-is-named-clearly");
             var hallButton = _infoButtons.FirstOrDefault(button => button.Label == "Fruitfabriekhal");
             check(hallButton != null, "hall-card-on-first-page");
             // The explanation is measured at the card's 15 pt emoji font on a bitmap the size of
@@ -79,12 +79,12 @@ namespace ValteTor.Game {
             sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 1f / 60f);
             // One undo entry shows that the whole hall was placed as a single action.
             check(sim.BuildUndoAvailable == 1 && sim.BuildUndoLastLabel == "Fruitfabriekhal", "ordinary-place-input-builds-complete-hall-as-one-action");
-            check(sim.World.Get(207, 41, 208) == BlockType.FruitBakery && sim.FruitBakeryViews.Count == 1, "player-built-hall-contains-one-real-functional-oven");
+            check(sim.World.Get(207, 41, 208) == BlockType.FruitBakkerij && sim.FruitBakeryViews.Count == 1, "player-built-hall-contains-one-real-functional-oven");
             // The oven's output cell must stay air at this point, because the cake is later
             // expected to appear in that same cell.
             check(sim.World.Get(207, 42, 209) == BlockType.Air, "oven-output-is-free-inside-hall");
             int hallHotbarW, hallHotbarH;
-            byte[] hallHotbar = BuildSelectedItemHudImage(sim.Selected, sim.HotbarIndex, 1, out hallHotbarW, out hallHotbarH, false, WorldEdition.HemelDecoratie);
+            byte[] hallHotbar = BuildSelectedItemHudImage(sim.Selected, sim.HotbarIndex, 1, out hallHotbarW, out hallHotbarH, false, WorldEdition.Classic);
             renderer.SetSelectedItemImage(1, hallHotbar, hallHotbarW, hallHotbarH);
             var hallNearScene = ReviewFrame(device, renderer, surface, width, height, settings, folder, "02-zelfgebouwde-fabriek-en-losplaats");
             check(renderer.LastFruitBakeryCount == 1, "real-oven-visible-in-native-hall-scene");

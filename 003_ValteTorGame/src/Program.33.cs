@@ -57,8 +57,8 @@ namespace ValteTor.Game
 
                     var anchors = new[]
                     {
-                        (0,0,BlockType.Appelboom), (5,0,BlockType.Sinaasappelboom), (0,5,BlockType.Aardbeiplant), (5,5,BlockType.Druivenstruik),
-                        (12,8,BlockType.Bessenstruik),
+                        (0,0,BlockType.Appelboom), (5,0,BlockType.Sinaasappelboom), (0,5,BlockType.Aardbeiplant), (5,5,BlockType.Meloenplant),
+                        (12,8,BlockType.FruitBakkerij),
                     };
                     // The anchors are offsets from (208, 41, 208). For example (12, 8) puts the
                     // berry bush at (220, 41, 216). Each site must be registered, or no fruit
@@ -239,7 +239,7 @@ namespace ValteTor.Game
                     sim.UpdateFruitLogistics(4f);
                     // After the other 4 s, a cake block appears at (220, 42, 217). Storage drops
                     // from 11 to 8, so one cake uses three fruit.
-                    Check($"{profile.Item1}/three-picked-fruits-become-one-real-world-cake", sim.World.Get(220,42,217)==BlockType.Fruittaart && sim.FruitCakesBaked==1 && sim.FruitBakeryViews.Single().StoredFruit==8, ref checks, ref failures, report);
+                    Check($"{profile.Item1}/three-picked-fruits-become-one-real-world-cake", sim.World.Get(220,42,217)==BlockType.FruitCake && sim.FruitCakesBaked==1 && sim.FruitBakeryViews.Single().StoredFruit==8, ref checks, ref failures, report);
                     byte[] cake = Capture(root, "12-taart-klaar", true, rgr, profile, sim, surface, camera);
                     Check($"{profile.Item1}/fresh-cake-really-appears-on-factory-counter", DifferentPixels(baking,cake,FruitCenterScreenRegion(new Vector3(220,41.9f,217),new Vector3(221,43,218),camera,profile), profile)>40, ref checks, ref failures, report);
                     sim.Player.Spawn(new Vector3(220.5f,41,219));
@@ -273,14 +273,14 @@ namespace ValteTor.Game
                         // Each fruit card must select the block it grows on: apple to apple tree,
                         // orange to orange tree, strawberry to strawberry plant, and grape to
                         // grape vine.
-                        BlockType expected = item == (int)BlockType.Appel ? BlockType.Appelboom : item == (int)BlockType.Sinaasappel ? BlockType.Sinaasappelboom : item == (int)BlockType.Aardbei ? BlockType.Aardbeiplant : BlockType.Druivenstruik;
+                        BlockType expected = item == (int)BlockType.Appel ? BlockType.Appelboom : item == (int)BlockType.Sinaasappel ? BlockType.Sinaasappelboom : item == (int)BlockType.Aardbei ? BlockType.Aardbeiplant : BlockType.Meloenplant;
                         Check($"{profile.Item1}/actual-fruit-card-selects-its-growing-tree-or-plant/{CraftingDb.ItemNames[item]}", !sim.BlockBookOpen && sim.Selected.IsBlock && sim.Selected.Block == expected, ref checks, ref failures, report);
                     }
 
                     // Every remaining fruit item has a real, working card too: you can place/select each
                     // growing host or the berry bush, and ordinary buildable product cards do the same.
                     var catalog = BuildBookCatalog(2, default(WorldEdition));
-                    foreach (BlockType anchor in new[] {BlockType.Appelboom,BlockType.Sinaasappelboom,BlockType.Aardbeiplant,BlockType.Druivenstruik,BlockType.Bessenstruik})
+                    foreach (BlockType anchor in new[] {BlockType.Appelboom,BlockType.Sinaasappelboom,BlockType.Aardbeiplant,BlockType.Meloenplant,BlockType.FruitBakkerij})
                     {
                         sim.BlockBookOpen=true;sim.BlockBookFilter=2;
                         // The index is into the catalog list. It maps to a PlaceableRegistry

@@ -37,7 +37,7 @@ internal static partial class Program
 
         try
         {
-            var sim = new Simulation(94071, 128, 1, null, WorldEdition.Core, 9, CityLandscapeTemplate.None)
+            var sim = new Simulation(94071, 128, 1, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Flat)
             {
                 DistantTerrain = false,
                 DiscoveryHelperEnabled = false
@@ -61,7 +61,7 @@ internal static partial class Program
             sim.Weather.Locked = true;
             sim.Time.Day = 0.4f;
 
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), software: false);
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts), software: false);
             // Large enough that the smallest parts remain legible even if a future
             // headless target disables the renderer's favourable high-resolution bias.
             using var surface = new OffscreenSurface(graphics, 1600, 1000);
@@ -166,7 +166,7 @@ internal static partial class Program
 
             // The same ordinary button command on a tabletop and a much larger core
             // model, both on the round world.
-            sim = new Simulation(94071, 256, 1, null, WorldEdition.Core, 9, CityLandscapeTemplate.None)
+            sim = new Simulation(94071, 256, 1, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Flat)
             {
                 DistantTerrain = false,
                 DiscoveryHelperEnabled = false
@@ -334,7 +334,7 @@ internal static partial class Program
 
         try
         {
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Core), software: false);
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Parts), software: false);
             using var surface = new OffscreenSurface(graphics, 1280, 720);
             using var renderer = new WorldRenderer(graphics)
             {
@@ -347,7 +347,7 @@ internal static partial class Program
             WorldRenderer.UiScale = 1f;
 
             // Core edition already contains all verified traditional sets.
-            var sim = new Simulation(94071, 128, 1, null, WorldEdition.Core, 9, CityLandscapeTemplate.None)
+            var sim = new Simulation(94071, 128, 1, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Flat)
             {
                 WelcomeOpen = false,
                 DistantTerrain = false,
@@ -360,7 +360,7 @@ internal static partial class Program
             sim.Weather.Locked = true;
             sim.Time.Day = 0.35f;
             Record(sim.World.PartWorld != null &&
-                sim.Edition == WorldEdition.Core,
+                sim.Edition == WorldEdition.Parts,
                 "fresh-world/actual-component-storage", ref checks, ref failures);
             // The test fails if the catalogue shrinks, but still passes if it grows.
             Record(BrickPartCatalog.Parts.Count >= 44,

@@ -60,7 +60,7 @@ internal static partial class Program
             Check(typeof(BrickPartMeshBuilder).Assembly.GetManifestResourceNames().Count(name => name.EndsWith(".fldmesh", StringComparison.Ordinal)) >= 54, "models/real-imported-LDraw-component-and-minifigure-resources-present");
             Check(typeof(Program).Assembly.GetManifestResourceNames().Any(name => name.Replace('\\', '/').Equals("FunCraft.LDrawCredits/index.html", StringComparison.Ordinal)), "models/offline-author-and-license-credits-embedded-in-this-exe");
             var settings = new Settings { ViewDistance = 6, AutoViewDistance = false };
-            using var device = new GraphicsDevice(new TextureAtlas(settings.TextureQuality, WorldEdition.BrickCraft), false);
+            using var device = new GraphicsDevice(new TextureAtlas(settings.TextureQuality, WorldEdition.Parts), false);
             using var surface = new OffscreenSurface(device, 1920, 1080);
             using var renderer = new WorldRenderer(device) { ShowFirstPersonHand = false };
             report.AppendLine("D3D11=" + (device.IsWarp ? "WARP" : "hardware") + "; complete-city visual acceptance, not an FPS benchmark.");
@@ -69,7 +69,7 @@ internal static partial class Program
             WorldRenderer.UiScale = 1f;
             // The seed and layout version are fixed so that every camera position and lot offset
             // below points at the same generated city on every run.
-            var sim = new Simulation(94071, 128, 6, null, WorldEdition.BrickCraft, 9);
+            var sim = new Simulation(94071, 128, 6, null, WorldEdition.Parts, 9);
             ApplyPersistentSettingsToSim(sim, settings);
             AuditAllesDicht(sim);
             sim.SetViewDistance(6);
@@ -79,7 +79,7 @@ internal static partial class Program
             sim.Weather.Locked = true;
             sim.Time.Day = 0.5f;
             sim.EnablePlanetaryRoundWorld();
-            Check(sim.Edition == WorldEdition.BrickCraft && sim.PartsLayoutVersion == 9 && sim.World.PartWorld != null, "world/fresh-real-component-city");
+            Check(sim.Edition == WorldEdition.Parts && sim.PartsLayoutVersion == 9 && sim.World.PartWorld != null, "world/fresh-real-component-city");
             Check(sim.WorldAttractions.Count == 30, "world/all-thirty-activities-remain-in-the-same-world");
             foreach (var lot in BrickCityPlan.LotsForLayout(sim.PartsLayoutVersion))
             {

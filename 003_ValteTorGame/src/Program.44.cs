@@ -55,7 +55,7 @@ internal static partial class Program
         void Teleport(Vector3 p, float yaw)
         {
             sim.Player.Position = p;
-            sim.Player.Yaw = yaw;
+            sim.Camera.Yaw = yaw;
             sim.Player.Velocity = Vector3.Zero;
         }
         Vector3 Here() => sim.Player.Position;
@@ -84,11 +84,10 @@ internal static partial class Program
         {
             var shop = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Model == "10218");
             var at = BrickRealTownPlan.WorldPosition(BrickRealTownPlan.Buildings[shop]);
-            // Several leaves share this name. The one whose centre has the smallest |x| + |z|
-            // (halving both does not change the order) is the one closest to the model origin, and
-            // it is the leaf the rest of this block works on. If no leaf has this name, First
-            // throws.
-            var leaf = Enumerable.Range(0, doors.Length).Where(i => doors[i].Name == "dichtst bij de voorgevel").OrderBy(i =>
+            // The leaf whose centre has the smallest |x| + |z| (halving both does not change the
+            // order) is the one closest to the model origin, the front door, and it is the leaf the
+            // rest of this block works on.
+            var leaf = Enumerable.Range(0, doors.Length).OrderBy(i =>
             {
                 var g = (doors[i].Min + doors[i].Max) * 0.5f;
                 return MathF.Abs(0.5f * g.X) + MathF.Abs(0.5f * g.Z);
@@ -153,7 +152,7 @@ internal static partial class Program
         // is a building with the Ground role. A negative owner means no building and is skipped.
         var floorLayered = World.RealTownModelBoxOwners != null
             && World.RealTownModelBoxOwners.TryGetValue("10218", out var owners)
-            && Enumerable.Distinct(owners).Any(o => o >= 0 && BrickRealTownPlan.Buildings[o].Role == BrickRealTownPlan.Role.Ground);
+            && Enumerable.Distinct(owners).Any(o => o >= 0 && o < BrickRealTownPlan.Buildings.Length && BrickRealTownPlan.Buildings[o].Role == BrickRealTownPlan.Role.Ground);
         Fail(floorLayered, "edit/the Pet Shop's baseplate is a ground plate that stays");
         StandAtShopFront(-0.3f, 0f);
         var wall = sim.TownAim(LocalPlayer);
@@ -176,7 +175,7 @@ internal static partial class Program
         var station = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Role == BrickRealTownPlan.Role.FireStation);
         var engines = World.RealTownModelVehicles != null && World.RealTownModelVehicles.TryGetValue("10197", out var engineKinds)
             ? engineKinds : null;
-        var engine = engines == null ? -1 : Array.FindIndex(engines, v => v.Kind == "firetruck_comp");
+        var engine = engines == null || station < 0 ? -1 : Array.FindIndex(engines, v => World.RealTownVehicleName(station, v) == "de brandweerauto");
         Fail(engine >= 0, $"drive/the fire station has a parked fire engine");
         if (engine >= 0)
         {
@@ -348,7 +347,7 @@ internal static partial class Program
         // from its stand, and the airport's own plane is flown by the player.
         {
             var plane = Enumerable.Select(sim.World.RealTownCars, car => (Car: car, Kind: World.RealTownVehicleOf(car)))
-                .FirstOrDefault(o => o.Kind != null && o.Kind.Drive == DriveMode.Flying);
+                .FirstOrDefault(o => o.Kind != null && o.Kind.Flies);
             Fail(plane.Kind != null, "airport/a plane waits on the runway");
             if (plane.Kind != null)
             {
@@ -420,7 +419,7 @@ internal static partial class Program
             // This indexer throws if the model is missing. It is only reached when an Airport
             // building exists, and it assumes the vehicle table is filled for that model.
             var fleet = aerodrome < 0 ? null : World.RealTownModelVehicles["10159"];
-            var mine = fleet == null ? -1 : Array.FindIndex(fleet, v => v.Drive == DriveMode.Flying);
+            var mine = fleet == null ? -1 : Array.FindIndex(fleet, v => v.Flies);
             Fail(mine >= 0, "airport/the City Airport has its plane");
             if (mine >= 0)
             {
@@ -483,7 +482,7 @@ internal static partial class Program
         {
             var world = sim.World;
             var bus = Enumerable.Select(world.RealTownCars, car => (Car: car, Kind: World.RealTownVehicleOf(car)))
-                .FirstOrDefault(o => o.Kind != null && o.Kind.Model == "10188");
+                .FirstOrDefault(o => o.Kind != null && BrickRealTownPlan.Buildings[o.Car.Building].Model == "10188");
             Fail(bus.Kind != null, "bus/a bus drives the residential street");
             if (bus.Kind != null)
             {
@@ -536,7 +535,7 @@ internal static partial class Program
         {
             var world = sim.World;
             var boat = Enumerable.Select(world.RealTownCars, car => (Car: car, Kind: World.RealTownVehicleOf(car)))
-                .FirstOrDefault(o => o.Kind != null && o.Kind.Model == World.RealTownBoatModel);
+                .FirstOrDefault(o => o.Kind != null && BrickRealTownPlan.Buildings[o.Car.Building].Model == World.RealTownBoatModel);
             Fail(boat.Kind != null, $"river/a boat sails the river");
             if (boat.Kind != null)
             {
@@ -657,7 +656,7 @@ internal static partial class Program
                 var index = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Model == model);
                 var kinds = index < 0 || World.RealTownModelVehicles == null || !World.RealTownModelVehicles.TryGetValue(model, out var listed)
                     ? null : listed;
-                var engineIndex = kinds == null ? -1 : Array.FindIndex(kinds, v => v.Kind == "firetruck_comp");
+                var engineIndex = kinds == null ? -1 : Array.FindIndex(kinds, v => World.RealTownVehicleName(index, v) == "de brandweerauto");
                 Fail(engineIndex >= 0 && World.RealTownVehicleName(index, kinds![engineIndex]) == "de brandweerauto",
                     $"fire/{model} has a parked fire engine");
             }
@@ -711,7 +710,7 @@ internal static partial class Program
             var actors = world.TownLifeActorCount;
             Fail(actors >= 70, $"life/{actors} street-life actors");
             Console.WriteLine($"  (lanes: {world.TownLifeLaneSummary()})");
-            var townsfolk = Enumerable.Range(0, actors).Where(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Person).ToArray();
+            var townsfolk = Enumerable.Range(0, actors).Where(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Walker).ToArray();
             var positions = townsfolk.Select(i => world.TownLifeActorState(i).Item2).ToArray();
             var travelled = new float[townsfolk.Length];
             var inSets = 0;
@@ -748,7 +747,7 @@ internal static partial class Program
                 "life/every actor has a pose for the renderers");
 
             var chatter = Enumerable.Range(0, actors).FirstOrDefault(i =>
-                world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Person && !world.TownLifeActorState(i).Item3, -1);
+                world.TownLifeActorState(i).Item1.Role == TownLifeRole.Walker && !world.TownLifeActorState(i).Item3, -1);
             if (chatter >= 0)
             {
                 StandBy(chatter, 1.5f, 0f);
@@ -804,7 +803,7 @@ internal static partial class Program
                 StandBy(balloons, 1.4f, 0f);
                 sim.Update(new FrameInput { MountToggle = true }, FixedStep);
                 for (var i = 0; i < 10; i++) sim.Update(new FrameInput(), FixedStep);
-                var balloon = Enumerable.Range(0, actors).First(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Balloon);
+                var balloon = Enumerable.Range(0, actors).First(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Balloon);
                 var held = world.TownLifeActorState(balloon).Item2;
                 Fail(world.HasTownBalloon(LocalPlayer) && Vector3.Distance(held, sim.Player.Position + new Vector3(0f, 1.35f, 0f)) < 1f,
                     $"life/a balloon floats above your hand ({sim.LastCraft})");
@@ -818,7 +817,7 @@ internal static partial class Program
                     $"life/X lets it go and it floats up (hint '{hint}', {loose.Y - sim.Player.Position.Y:0} m)");
             }
 
-            var dog = Enumerable.Range(0, actors).FirstOrDefault(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Dog, -1);
+            var dog = Enumerable.Range(0, actors).FirstOrDefault(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Dog, -1);
             if (dog >= 0)
             {
                 StandBy(dog, 1.3f, MathF.PI / 2);
@@ -826,7 +825,7 @@ internal static partial class Program
                 Fail(sim.LastCraft.StartsWith("🐶"), $"life/patting a dog ({sim.LastCraft})");
             }
 
-            var pigeon = Enumerable.Range(0, actors).First(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Pigeon);
+            var pigeon = Enumerable.Range(0, actors).First(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Pigeon);
             // Any flying pigeons are left to land first, so the flutter seen below can only come
             // from the runner moving 6 m/s toward the perch.
             for (var i = 0; i < 200 && world.TownPigeonsFlying > 0; i++) world.UpdateRealTownLife(0.1f, [], 0.45f);
@@ -840,7 +839,7 @@ internal static partial class Program
             var crumbsHint = sim.InteractHint;
             sim.Update(new FrameInput { MountToggle = true }, FixedStep);
             for (var i = 0; i < 300; i++) sim.Update(new FrameInput(), FixedStep);
-            var flock = Enumerable.Range(0, actors).Count(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Pigeon
+            var flock = Enumerable.Range(0, actors).Count(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Pigeon
                 && Vector3.Distance(world.TownLifeActorState(i).Item2, sim.Player.Position) < 3f);
             Fail(flock >= 3, $"life/breadcrumbs bring {flock} pigeons round you (hint '{crumbsHint}')");
 
@@ -855,7 +854,7 @@ internal static partial class Program
                     BrickRealTownPlan.GroundAt(x, BrickRealTownPlan.Shore(x) - 2.5f) + 1.1f,
                     BrickRealTownPlan.OriginZ + BrickRealTownPlan.Shore(x) - 2.5f);
                 var nearest = Enumerable.Range(0, actors)
-                    .Where(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Person)
+                    .Where(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Walker)
                     .Select(i => Vector3.Distance(world.TownLifeActorState(i).Item2, spot))
                     .DefaultIfEmpty(99f).Min();
                 if (nearest > clearest)
@@ -946,7 +945,7 @@ internal static partial class Program
             // street height.
             Fail(!sim.OnTownRide && sim.Player.Position.X - BrickRealTownPlan.OriginX > -9.56f && MathF.Abs(sim.Player.Position.Y - 41.2f) < 0.5f,
                 $"play/and slides down to its foot in {frames / 30f:0.0} s ({sim.LastCraft})");
-            var children = Enumerable.Range(0, actors).Where(i => world.TownLifeActorState(i).Item1.Kind == TownLifeKind.Child).ToArray();
+            var children = Enumerable.Range(0, actors).Where(i => world.TownLifeActorState(i).Item1.Role == TownLifeRole.Child).ToArray();
             var childSteps = 0;
             var highest = 0f;
             var lowest = 99f;
@@ -990,7 +989,7 @@ internal static partial class Program
         {
             var shop = Array.FindIndex(BrickRealTownPlan.Buildings, b => b.Model == "10218");
             var shopAt = BrickRealTownPlan.WorldPosition(BrickRealTownPlan.Buildings[shop]);
-            var leaf = Enumerable.Range(0, shopDoors.Length).Where(i => shopDoors[i].Name == "dichtst bij de voorgevel").OrderBy(i =>
+            var leaf = Enumerable.Range(0, shopDoors.Length).OrderBy(i =>
             {
                 var g = (shopDoors[i].Min + shopDoors[i].Max) * 0.5f;
                 return MathF.Abs(0.5f * g.X) + MathF.Abs(0.5f * g.Z);

@@ -34,7 +34,7 @@ internal static partial class Program
             WorldRenderer.UiScale = 1;
 
             var classic = new Simulation(94071, 128, 1, null) { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
-            var brick = new Simulation(94071, 128, 1, null, WorldEdition.BrickHouses) { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
+            var brick = new Simulation(94071, 128, 1, null, WorldEdition.Brick) { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };
             foreach (var sim in new[] { classic, brick }) { AuditAllesDicht(sim); sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.35f; sim.SetViewDistance(1); }
             var pos = classic.SpawnPos; classic.Player.Spawn(pos);
             // Every check is one line of the report; a failed one is counted.
@@ -80,7 +80,7 @@ internal static partial class Program
             // All three renderer caches are read by reflection on private field names, so renaming
             // any of those fields makes this check throw instead of failing quietly.
             Check(CacheCount(renderer, "_mesh") == 0 && CacheCount(renderer, "_planetGpu") == 0 && CacheCount(renderer, "_selectedHandPreviews") == 0, "switch-to-brick/clears-world-planet-hand-caches");
-            Check(brick.WorldAttractions.Count == BrickWorldSets.ForEdition(WorldEdition.BrickHouses).Count && brick.WorldAttractions.All(s => BrickWorldSets.Find(s.Id) is not null), "brick/all-real-play-sites");
+            Check(brick.WorldAttractions.Count == BrickWorldSets.ForEdition(WorldEdition.Brick).Count && brick.WorldAttractions.All(s => BrickWorldSets.Find(s.Id) is not null), "brick/all-real-play-sites");
             var assets = ValteTor.Common.Browser.BrowserVisualAssets.Create(device.Atlas);
             // A catalogued part reaches the shared browser assets as real geometry: at least one
             // of its documented colours has a mesh with whole triangles and finite vertices.
@@ -138,7 +138,7 @@ internal static partial class Program
             // 44 parts that is (44 + 15) / 16 = 3, so the guide starts on page 3.
             int firstParts = (BrickPartCatalog.Parts.Count + 15) / 16;
             // Each guide page holds four play sites, so (sets + 3) / 4 pages are visited.
-            for (int page = firstParts; page < firstParts + (BrickWorldSets.ForEdition(WorldEdition.BrickHouses).Count + 3) / 4; page++)
+            for (int page = firstParts; page < firstParts + (BrickWorldSets.ForEdition(WorldEdition.Brick).Count + 3) / 4; page++)
             {
                 brick.BlockBookOpen = true; brick.SetBlockBookFilter(5); brick.BlockBookPage = page;
                 bytes = BuildBlockBookImage(brick, 1100, BlockBookHeight(), out width, out height);
@@ -149,7 +149,7 @@ internal static partial class Program
                 if (follow is null) { }
                 else { follow.OnClick?.Invoke(brick, new Settings()); }
                 // The follow button is expected to pick the first of the four sites on its page.
-                var expected = BrickWorldSets.ForEdition(WorldEdition.BrickHouses)[(page - firstParts) * 4];
+                var expected = BrickWorldSets.ForEdition(WorldEdition.Brick)[(page - firstParts) * 4];
                 // Closing the book and adding a matching point of interest at the rounded site
                 // position shows the callback reached the simulation, not just the page layout.
                 Check(!brick.BlockBookOpen && brick.GetPointsOfInterest().Any(p => p.Label == expected.Pretty && (int)MathF.Round(p.X) == expected.X && (int)MathF.Round(p.Z) == expected.Z),

@@ -470,7 +470,7 @@ internal static partial class Program
                 toward = new Vector3(toward.Z, 0, -toward.X);
             // Riders are shot from 1.8, the mayor from 5 and everyone else from 3.6; the eye sits
             // at 0.45 of that distance up and looks at 0.32 of it up.
-            float far = actor.Role is TownLifeRole.Bicycle or TownLifeRole.Ski or TownLifeRole.Sleigh ? 1.8f
+            float far = actor.Role is TownLifeRole.Cyclist or TownLifeRole.Ski or TownLifeRole.Sleigh ? 1.8f
                 : actor.Role == TownLifeRole.Mayor ? 5 : 3.6f;
             var eye = pos + toward * far + new Vector3(0, far * 0.45f, 0);
             if (act == "wave") world.TalkToTownLife(a, eye);

@@ -18,7 +18,7 @@ static partial class Program
         Directory.CreateDirectory(directory);
         // Auto view distance is off, so the fixed distance of 6 holds for every run.
         var settings = new Settings { ViewDistance = 6, AutoViewDistance = false };
-        using var device = new GraphicsDevice(new TextureAtlas(settings.TextureQuality, WorldEdition.Friends), false);
+        using var device = new GraphicsDevice(new TextureAtlas(settings.TextureQuality, WorldEdition.Parts), false);
         using var surface = new OffscreenSurface(device, width, height);
         using var renderer = new WorldRenderer(device) { ShowFirstPersonHand = false };
         Console.WriteLine($"D3D11={(device.IsWarp ? "WARP" : "hardware")}; adapter=" +
@@ -29,7 +29,7 @@ static partial class Program
         WorldRenderer.UiScale = 1f;
 
         var sim = new Simulation(94071,
-            128, 6, null, WorldEdition.Friends, 9);
+            128, 6, null, WorldEdition.Parts, 9);
         Program.ApplyPersistentSettingsToSim(sim, settings);
         AuditAllesDicht(sim);
         sim.SetViewDistance(6);

@@ -65,7 +65,7 @@ internal static partial class Program
             !only.StartsWith("town", StringComparison.OrdinalIgnoreCase);
 
         using GraphicsDevice device = new(
-            new TextureAtlas(settings.TextureQuality, WorldEdition.Planet));
+            new TextureAtlas(settings.TextureQuality, WorldEdition.Classic));
         // Reference plates render offscreen at the requested resolution.
         using OffscreenSurface surface = new(device, width, height);
         using WorldRenderer renderer = new(device)
@@ -113,7 +113,7 @@ internal static partial class Program
             94071,
             128,
             6,
-            edition: WorldEdition.Planet,
+            edition: WorldEdition.Classic,
             terrainTemplateIndex: 9,
             cityTemplate: CityLandscapeTemplate.Dense);
         // Every look plate must mirror the settings the game actually

@@ -66,7 +66,7 @@ internal static partial class Program
         {
             // One device and renderer serve both resolution profiles, while each profile gets its
             // own simulation and surface.
-            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Minecraft147));
+            using var device = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Classic));
             using var renderer = new WorldRenderer(device) { ShowFirstPersonHand = false, FarBoats = false };
             // A software WARP device counts as a failure, because the screenshots are meant to
             // come from a hardware path.
@@ -148,14 +148,14 @@ internal static partial class Program
                 // The route is laid as a station, two straights, a corner, then two straights
                 // turned with rotation 1. That makes six rails along z at x 208 and then along x
                 // at z 220, and the far end is left open on purpose.
-                SelectTransportPiece(CircuitDeviceKind.TrainStation, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
+                SelectTransportPiece(CircuitDeviceKind.FreightTrain, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(208, 208, 0, sim, profile.Item1, ref report, ref checks, ref failures);
-                SelectTransportPiece(CircuitDeviceKind.Track, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
+                SelectTransportPiece(CircuitDeviceKind.RailStraight, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(208, 212, 0, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(208, 216, 0, sim, profile.Item1, ref report, ref checks, ref failures);
-                SelectTransportPiece(CircuitDeviceKind.TrackCorner, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
+                SelectTransportPiece(CircuitDeviceKind.RailCorner, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(208, 220, 0, sim, profile.Item1, ref report, ref checks, ref failures);
-                SelectTransportPiece(CircuitDeviceKind.Track, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
+                SelectTransportPiece(CircuitDeviceKind.RailStraight, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(212, 220, 1, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(216, 220, 1, sim, profile.Item1, ref report, ref checks, ref failures);
                 // The player is moved off the route before the open-route check and the render, so
@@ -226,18 +226,18 @@ internal static partial class Program
 
                 sim.Player.Spawn(new Vector3(198, 41, 201));
                 sim.Player.Flying = true;
-                SelectTransportPiece(CircuitDeviceKind.TrainUnloader, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
+                SelectTransportPiece(CircuitDeviceKind.TrainLoader, renderer, sim, profile.Item1, ref report, ref checks, ref failures);
                 PlaceTransportPiece(216, 223, 0, sim, profile.Item1, ref report, ref checks, ref failures);
                 // The bakery is placed and registered beside the unloader at 216, 223, so the
                 // unloaded fruit has a place to go.
-                sim.World.Set(216, 41, 225, BlockType.McBakery); sim.RegisterFruitSite(216, 41, 225);
+                sim.World.Set(216, 41, 225, BlockType.FruitBakkerij); sim.RegisterFruitSite(216, 41, 225);
                 // The brick wall with a glass row and the stone roof at y 45 make a small building
                 // around the bakery for the screenshot.
                 for (int level = 41; level < 45; level++)
                 {
                     for (int x = 214; x <= 218; x++)
                     {
-                        sim.World.Set(x, level, 228, level == 43 ? BlockType.Glass : BlockType.Brick);
+                        sim.World.Set(x, level, 228, level == 43 ? BlockType.Glass : BlockType.Bricks);
                     }
                 }
                 for (int x = 214; x <= 218; x++)
@@ -249,7 +249,7 @@ internal static partial class Program
                 }
                 // A powered track block with range 12 acts as the trigger that sends the train to
                 // the unloader.
-                sim.World.Set(212, 41, 224, BlockType.Track); sim.TrySetCircuitRange(212, 41, 224, 12);
+                sim.World.Set(212, 41, 224, BlockType.Schakelaar); sim.TrySetCircuitRange(212, 41, 224, 12);
                 sim.TrySetSwitchPower(212, 41, 224, true);
                 sim.Player.Spawn(new Vector3(198, 41, 201));
                 sim.Player.Flying = false;
@@ -261,7 +261,7 @@ internal static partial class Program
                 RenderPair("05-eigen-fabriek-trein-lost-en-taart-gebakken", renderer, sim, observer, surface, settings, profile.Item1, folder);
                 // All three apples leaving the cargo and exactly one cake appearing on top of the
                 // bakery shows that the unloader and bakery work together with no extra cake.
-                Check(sim.TrainFruitCargo.GetValueOrDefault(20) == 0 && sim.FruitCakesBaked == 1 && sim.World.Get(216, 42, 226) == BlockType.McCakeChocolate,
+                Check(sim.TrainFruitCargo.GetValueOrDefault(20) == 0 && sim.FruitCakesBaked == 1 && sim.World.Get(216, 42, 226) == BlockType.FruitCake,
                     $"{profile.Item1}/self-built-transport-unloads-three-real-apples-and-bakes-exactly-one-cake");
                 Check(sim.TryOpenCircuitSettings(208, 41, 208), $"{profile.Item1}/own-track-settings-open");
                 var settingsImage = BuildCircuitSettingsImage(sim, 1000, 760,
@@ -360,7 +360,7 @@ internal static partial class Program
             observer.Yaw = MathF.Atan2(look.X, look.Z);
             observer.Pitch = MathF.Atan2(look.Y, new Vector2(look.X, look.Z).Length());
             observer.Far = 54f;
-            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Minecraft147));
+            using var graphics = new GraphicsDevice(new TextureAtlas(1, WorldEdition.Classic));
             using var renderer = new WorldRenderer(graphics) { ShowFirstPersonHand = false, FarBoats = false };
             Check(!graphics.IsWarp, "hardware-d3d11");
             var profiles = new[] { ("fullhd", 1920, 1080, 96), ("5k", 5120, 2880, 192) };

@@ -39,13 +39,13 @@ internal static partial class Program
         // fall inside it.
         for (int z = cz - 12; z <= cz + 12; z++) for (int x = cx - 12; x <= cx + 14; x++) for (int y = 0; y < sim.World.Height; y++) sim.World.Set(x, y, z, y < 37 ? BlockType.Stone : y == 37 ? BlockType.Grass : BlockType.Air);
         // The cake appears at (cx, cy, cz), so the ore block under it gives it support.
-        sim.World.Set(cx, cy - 1, cz, BlockType.IronOre);
-        sim.World.Set(cx + 5, cy - 1, cz, BlockType.Table);
-        sim.World.Set(cx, cy - 1, cz - 1, BlockType.Chest);
+        sim.World.Set(cx, cy - 1, cz, BlockType.Stone);
+        sim.World.Set(cx + 5, cy - 1, cz, BlockType.Tafel);
+        sim.World.Set(cx, cy - 1, cz - 1, BlockType.Kist);
         sim.Player.Spawn(new System.Numerics.Vector3(cx + 0.5f, 40f, cz - 2.5f)); sim.Player.Flying = false;
         // Selecting lava makes a stray placement visible as a wrong block, so the checks can tell
         // a cake action from building.
-        sim.HotbarIndex = PlaceableRegistry.IndexOfBlock(BlockType.Lava); sim.Inventory[BuildBookMaterialsPerPage] = 3;
+        sim.HotbarIndex = PlaceableRegistry.IndexOfBlock(BlockType.Gold); sim.Inventory[BuildBookMaterialsPerPage] = 3;
         check(sim.TryOpenFruitBakery(cx, cy - 1, cz - 1, 1), "real-factory-opens");
         sim.ChestDepositAll();
         check(sim.TryStartFruitBake(cx, cy - 1, cz - 1, 1), "three-fruits-start-real-bake");
@@ -61,18 +61,18 @@ internal static partial class Program
         sim.Update(new FrameInput { HotbarSet = -1 }, 0.31f);
         check(sim.TryEatCake(cx, cy, cz, 1), "second-real-bite");
         sim.Update(new FrameInput { HotbarSet = -1 }, 0.31f);
-        Focus(new System.Numerics.Vector3(cx, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten2), 1);
+        Focus(new System.Numerics.Vector3(cx, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCake4), 1);
         check(CakeContextHintLabel(sim, 1)?.Contains("Shift+rechtsklik: meenemen", StringComparison.Ordinal) == true, "factory-cake-explains-real-pickup-gesture");
         // After two bites the whole rest must move to the hand as FruitCakeBitten2, leaving air
         // behind.
-        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: true) && sim.World.Get(cx, cy, cz) == BlockType.Air && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCakeBitten2,
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: true) && sim.World.Get(cx, cy, cz) == BlockType.Air && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCake4,
             "actual-Shift-rightclick-picks-up-exact-four-point-cake");
         Shot("01-vier-punten-in-je-hand", 1, false);
 
         var before = sim.Player.Position;
         Focus(sim.Player.Eye + System.Numerics.Vector3.UnitZ * 10f, 1);
         for (int i = 0; i < 45; i++) sim.Update(new FrameInput { HotbarSet = -1, MoveS = 1f }, 1 / 60f);
-        check(System.Numerics.Vector3.Distance(before, sim.Player.Position) > 2f && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCakeBitten2,
+        check(System.Numerics.Vector3.Distance(before, sim.Player.Position) > 2f && sim.CakeCarryBlockForLocal(1) == BlockType.FruitCake4,
             "ordinary-walking-carries-same-cake-without-regrowing-it");
         Shot("02-lopen-met-de-taart", 1, false);
 
@@ -80,22 +80,22 @@ internal static partial class Program
         // space above the tabletop.
         Focus(new(cx + 5.5f, cy - 0.01f, cz + 0.5f), 1);
         check(sim.Target.Hit && sim.Target.NX == cx + 5 && sim.Target.NY == cy && sim.Target.NZ == cz, "ordinary-ray-selects-free-tabletop");
-        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten2 && !sim.HasCarriedCake(1), "ordinary-rightclick-places-carried-four-point-cake-before-building");
-        var tableMesh = ChunkMesher.BuildItemPreview(BlockType.Table, device.Atlas); var placedMesh = ChunkMesher.BuildItemPreview(BlockType.FruitCakeBitten2, device.Atlas);
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCake4 && !sim.HasCarriedCake(1), "ordinary-rightclick-places-carried-four-point-cake-before-building");
+        var tableMesh = ChunkMesher.BuildItemPreview(BlockType.Tafel, device.Atlas); var placedMesh = ChunkMesher.BuildItemPreview(BlockType.FruitCake4, device.Atlas);
         // The table's top face sits at 1.0 and the cake plate starts at 0.01, so they are 0.01
         // apart.
         check(MathF.Abs(tableMesh.Opaque.Max(v => v.Pos.Y) - 1.0f) < 1e-5f && MathF.Abs(placedMesh.Opaque.Min(v => v.Pos.Y) - 0.01f) < 1e-5f,
             "real-tabletop-meets-cake-plate-with-only-one-centimetre-render-clearance");
-        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten2), 1);
+        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCake4), 1);
         Shot("03-neergezet-op-andere-tafel", 1, false);
-        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten3,
+        check(TryHandleWorldUseClick(sim, adjusting: false, cakePickupModifier: false) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCake3,
             "placed-cake-still-eats-one-point-at-a-time");
-        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten3), 1); Shot("04-na-volgende-hap", 1, false);
+        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCake3), 1); Shot("04-na-volgende-hap", 1, false);
         sim.Update(new FrameInput { HotbarSet = -1 }, 0.31f);
-        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCakeBitten3), 1);
+        Focus(new System.Numerics.Vector3(cx + 5, cy, cz) + CakeEating.BiteTarget(BlockType.FruitCake3), 1);
         // Shift here goes through the adjust route and must still eat a bite rather than pick the
         // cake up.
-        check(TryHandleWorldUseClick(sim, adjusting: true, cakePickupModifier: false) && !sim.HasCarriedCake(1) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCakeBitten4,
+        check(TryHandleWorldUseClick(sim, adjusting: true, cakePickupModifier: false) && !sim.HasCarriedCake(1) && sim.World.Get(cx + 5, cy, cz) == BlockType.FruitCake2,
             "Ctrl-adjusting-route-does-not-become-Shift-pickup");
 
         // Each further local player picks up a cake with their own input.
@@ -106,8 +106,8 @@ internal static partial class Program
             p.Spawn(new(px + 0.5f, 40f, cz - 2.5f)); p.Flying = false;
             // Each player gets a different bite stage so the check proves the exact remaining cake
             // is carried.
-            var freshCake = id == 3 ? BlockType.FruitCakeBitten3 : id == 4 ? BlockType.FruitCakeBitten5 : BlockType.FruitCakeBitten1;
-            sim.World.Set(px, cy - 1, cz, BlockType.IronOre); sim.World.Set(px, cy, cz, freshCake);
+            var freshCake = id == 3 ? BlockType.FruitCake3 : id == 4 ? BlockType.FruitCake1 : BlockType.FruitCake5;
+            sim.World.Set(px, cy - 1, cz, BlockType.Stone); sim.World.Set(px, cy, cz, freshCake);
             // A frame with the modifiers held but no click runs first, so the hint shows the
             // player's own pickup key before the click.
             var hold = new FrameInput { HotbarSet = -1, Sprint = id == 2, Crouch = true };

@@ -18,6 +18,8 @@ public static partial class BrickRealTownPlan
     public readonly record struct Building(string Model, float X, float Z, int QuarterTurns = 0)
     {
         public float Level { get; init; }
+        /// <summary>What the placement is for, read from its model.</summary>
+        public Role Role => RoleOf(Model);
     }
     public readonly record struct Region(string Id, BrickCityPlan.Bounds Bounds, int Ground, int Colour);
     /// <summary>

@@ -143,22 +143,30 @@ public static partial class BrickRealTownPlan
     public static int ToverwereldRegion => Array.FindIndex(Regions, r => r.Id == "toverwereld");
     public static int WinterRegion => Array.FindIndex(Regions, r => r.Id == "winterdorp");
 
-    // ----- district lists this plan holds no placements for -----
+    // ----- district lists whose placements are not in this commit -----
+    // The published slots stay numbered as the code pins them: blank (retired) placements stand
+    // for the missing ones, 288 before the mountain helicopter (slot 402), 8 before the police car
+    // (slot 576) and 214 before the first Disney set (slot 1377). Those two vehicles are the
+    // placements the corrections in BuildResolvedBuildings state for their slots.
 
+    static Building[] Blanks(int count) => [.. Enumerable.Repeat(new Building("", 0, 0), count)];
     static readonly Building[] TownCore = [];
     static Building[] TownChurch() => [];
     static Building[] BusinessDistrict() => [];
     static Building[] TownLife() => [];
     static Building[] WildWest() => [];
-    static Building[] BergdorpMore() => [];
+    // Data not in this commit: 288 blanks, then the helicopter of CorrectMountainHelicopterPad.
+    static Building[] BergdorpMore() => [.. Blanks(288), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
     static Building[] VolcanoResort() => [];
-    static Building[] VehiclesMore() => [];
+    // Data not in this commit: 8 blanks, then the police car of CorrectFireStationParking.
+    static Building[] VehiclesMore() => [.. Blanks(8), new("veh-7236", 768, -208, 0)];
     static Building[] AccessPieces() => [];
     static Building[] ConnectionsMore() => [];
     static Building[] ToverwereldMore() => [];
     static Building[] Bridge() => [];
     static Building[] Wijken() => [];
-    static Building[] Wegwijzers() => [];
+    // Data not in this commit: 214 blanks, so that the Disney sets start at slot 1377.
+    static Building[] Wegwijzers() => Blanks(214);
     static Building[] ToyStoryMore() => [];
     static Building[] ToyStoryConnections() => [];
     static Region[] ToyStoryRegions() => [];

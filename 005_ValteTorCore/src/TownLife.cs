@@ -49,7 +49,10 @@ public enum TownLifeRole
     Worker,
     Holiday,
     Bell,
-    Trio
+    Trio,
+    Ski,
+    Sleigh,
+    Mayor
 }
 
 /// <summary>

@@ -256,7 +256,7 @@ public static class MinifigureMesh
     }
 
     public static bool IsFriendsPart(MinifigurePart part) =>
-        part is >= MinifigurePart.FriendsHips and <= MinifigurePart.FriendsHair;
+        part is >= MinifigurePart.FriendsTorso and <= MinifigurePart.FriendsHair;
 
     public static Tile FriendsColour(Tile tile) => tile switch
     {
