@@ -236,7 +236,7 @@ static partial class Program
                     sim.Player.Flying = true;
                     AuditAllesDicht(sim);
                     OpenFigureAlbum(sim);
-                    SelectFigureAlbumSeries(sim, FigureSeries.Codingfamilie);
+                    SelectFigureAlbumSeries(sim, FigureSeries.Disney);
                     Render();
                     Check(ClickHudLabel(Models.WorldFigureNames[firstOverallFigure]),
                         $"{profile.Item1}/select-real-generated-figure-card");
@@ -302,7 +302,7 @@ static partial class Program
                                           $"status={updateResult.Status}");
                         // Passes on either up-to-date or available, since the server result is not
                         // fixed, but the reported version must parse.
-                        Check(updateResult.Phase is FunCraftUpdatePhase.UpToDate or FunCraftUpdatePhase.Available &&
+                        Check(updateResult.Phase is FunCraftUpdatePhase.Current or FunCraftUpdatePhase.Available &&
                               Version.TryParse(updateResult.AvailableVersion, out _),
                             "manual-updates-real-public-version-check-completes-without-download");
                         var updatePage = BuildPauseImage(sim, 1100, PauseHeight(sim), out int updateW, out int updateH);
@@ -374,7 +374,7 @@ static partial class Program
                     profile.Item4);
                 AuditAllesDicht(sim);
                 OpenFigureAlbum(sim);
-                SelectFigureAlbumSeries(sim, FigureSeries.Codingfamilie);
+                SelectFigureAlbumSeries(sim, FigureSeries.Disney);
                 PanelStates.GetOrCreateValue(sim).FigureSelection = firstOverallFigure;
                 var collection = BuildCollectionImage(sim, 1010, 760, out int collectionW, out int collectionH);
                 renderer.SetCollectionImage(collection, collectionW, collectionH);

@@ -37,7 +37,7 @@ private static int RunFigureActionsRenderSmoke(string outputDirectory)
                         try
                         {
                                 check(!device.IsWarp, "hardware-d3d11", ref runner);
-                                scene.sim = new Simulation(20261012, 96, 1, null, WorldEdition.Classic, 9, CityLandscapeTemplate.Actueel) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
+                                scene.sim = new Simulation(20261012, 96, 1, null, WorldEdition.Classic, 9, CityLandscapeTemplate.Flat) { WelcomeOpen = false, DistantTerrain = false, HudControlsHintEnabled = false, DiscoveryHelperEnabled = false };
                                 AuditAllesDicht(scene.sim);
                                 scene.sim.Entities.Clear(); scene.sim.DockedBoats.Clear(); scene.sim.SkyRings.Clear();
                                 scene.sim.AirplaneAlive = scene.sim.HelicopterAlive = scene.sim.RocketAlive = scene.sim.BalloonAlive = scene.sim.TrainCartAlive = scene.sim.BoatAlive = false;
@@ -268,7 +268,7 @@ private static int RunFigureActionsRenderSmoke(string outputDirectory)
                                                 // so the next series starts from the same state.
                                                 check(scene.sim.RestoreLocalFigureEncounterSave(SaveCounts(new int[38]), 1), profile.Item1 + "/" + series.Id + "/restore-independent-p1-card", ref runner);
                                         }
-                                        scene.sim.LocalPlayers = 1; AuditAllesDicht(scene.sim); scene.sim.SelectFigureSeries(FigureSeries.Actueel);
+                                        scene.sim.LocalPlayers = 1; AuditAllesDicht(scene.sim); scene.sim.SelectFigureSeries(FigureSeries.Disney);
                                         scene.sim.Entities.Clear(); scene.sim.Entities.Add(buzz); scene.PlaceFigure(buzz, true);
                                         check(scene.sim.RestoreLocalFigureEncounterSave(SaveCounts(Enumerable.Repeat(1, 38)), 1), profile.Item1 + "/repeat-toast-known-personal-card-fixture", ref runner);
                                         update.Invoke(scene.sim, new object[] { 1f / 60f });

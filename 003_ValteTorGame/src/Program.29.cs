@@ -324,7 +324,7 @@ internal static partial class Program
                             bool drove = Vector3.Distance(startPos, car.Pos) > 2f
                                 && car.Moving
                                 && car.Phase > startPhase
-                                && car.Model.Boxes.Any(box => box.Motion == ModelMotion.Wheel)
+                                && car.Model.Boxes.Any(box => box.Motion == ModelMotion.WheelSpin)
                                 && sim.FigureCarSpeed(localPlayer) > 5f;
                             Check(drove & groundSafe & cameraSafe, prefix + "/W-drives-grounded-car-with-real-wheel-phase-and-safe-camera");
 

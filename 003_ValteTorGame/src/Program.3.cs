@@ -36,7 +36,7 @@ internal static partial class Program
             // Real LEGO ride/pad bodies must exist before the arcade speaks of a
             // real venue. No synthetic square markers or fixed scene recordings.
             if (!ValteTor.Render.RealTownPack.InstallColliders()) throw new InvalidOperationException("Real LEGO town metadata unavailable.");
-            var sim = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9, CityLandscapeTemplate.Arcadepolis)
+            var sim = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9, CityLandscapeTemplate.ParkPlaza)
             {
                 WelcomeOpen = false
             };
@@ -53,7 +53,7 @@ internal static partial class Program
             for (int fixture = 17; fixture < 19; fixture++)
             {
                 sim.SetLocalPlayers(1);
-                sim.SetPlayerFigureStyle(1, fixture == 18 ? PlayerFigureStyle.Classic : PlayerFigureStyle.Basepoot);
+                sim.SetPlayerFigureStyle(1, fixture == 18 ? PlayerFigureStyle.Minifigure : PlayerFigureStyle.Friends);
                 sim.EndActiveMiniGames();
                 sim.GamesOpen = true;
                 sim.GamesTab = 1;
@@ -151,7 +151,7 @@ internal static partial class Program
             // resolves.
             scene.directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
             Directory.CreateDirectory(scene.directory);
-            scene.sim = new Simulation(20261007, 96, 3, null, WorldEdition.Classic, 9, CityLandscapeTemplate.Arcadepolis)
+            scene.sim = new Simulation(20261007, 96, 3, null, WorldEdition.Classic, 9, CityLandscapeTemplate.ParkPlaza)
             {
                 WelcomeOpen = false,
                 DistantTerrain = false
@@ -394,15 +394,12 @@ internal static partial class Program
     }
 
     /// <summary>
-    /// Clears the welcome screen and sets a server status once if none exists, then advances a
-    /// fixed 1/60 s step with no pause for the given number of frames.
+    /// Clears the welcome screen, then advances a fixed 1/60 s step with no pause for the given
+    /// number of frames.
     /// </summary>
     private static void StepBoatScene(FrameInput input, int frames, ref BoatSmokeScene harness)
     {
         harness.sim.WelcomeOpen = false;
-        if (harness.sim.ServerStatus == null)
-            harness.sim.UpdateServerStatus("lokaal · schip vaart · SmokeAccount · 8 blokjes reikwijdte",
-                200L, "harness", 0.58f, 96, true, true);
         for (int frame = 0; frame < frames; frame++)
             harness.sim.Update(input, GameFramePolicy.SimulationDelta(1f / 60f, false, false));
     }

@@ -109,7 +109,7 @@ internal static partial class Program
             }
         }
 
-        bool Aloft() => world.IsRealTownVehicleAirborne(1);
+        bool Aloft() => world.IsFlyingRealTownVehicle(1, out bool airborne) && airborne;
 
         void Shot(string shotName)
         {
@@ -162,8 +162,8 @@ internal static partial class Program
 
             World.RealTownCar Car() => world.RealTownCars.First(c => c.Building == b && c.Vehicle == v);
 
-            bool CanBoard() => world.TryGetRealTownVehicleInReach(sim.Player.Position, out var nearBuilding,
-                out var nearVehicle) && nearBuilding == b && nearVehicle == v;
+            bool CanBoard() => world.TryFindDrivableRealTownVehicle(sim.Player.Position, out var nearBuilding,
+                out var nearVehicle, out _) && nearBuilding == b && nearVehicle == v;
 
             // A car with building -1 stands for "not on the road", so `placed.Building == b` tells
             // a placed vehicle from one still on its plot.
@@ -215,7 +215,7 @@ internal static partial class Program
             }
             // Counts as high once it is more than 10 above the driver height. It then stands
             // further out from the side and keeps flying while it waits.
-            bool high = here.Y > BrickRealTownPlan.DriverY + 10f;
+            bool high = here.Y > BrickRealTownPlan.GroundY + 10f;
             if (high && placed.Building == b)
             {
                 // High up it is already under way: its turn is followed on by a plane's or a
@@ -308,7 +308,7 @@ internal static partial class Program
             Frames(60, heli ? new FrameInput { MoveF = 1f } : new FrameInput());
             world.TryGetDrivenRealTownVehicle(1, out var gone, out _, out _, out var speed);
             Console.WriteLine($"fly look {request}: {gone.Y - onTheGround.Y:0.0} m over where " +
-                $"it was taken, {gone.Y - BrickRealTownPlan.DriverY:0.0} m up, {speed:0.0} m/s");
+                $"it was taken, {gone.Y - BrickRealTownPlan.GroundY:0.0} m up, {speed:0.0} m/s");
             sim.CockpitView = false;
             Frames(1, new FrameInput());
             gameShot(name + "-chase");
@@ -370,7 +370,7 @@ internal static partial class Program
             {
                 world.TryGetDrivenRealTownVehicle(1, out var stuck, out _, out _, out var stuckSpeed);
                 Console.WriteLine($"fly look {request}: still aboard ('{sim.LastCraft}', " +
-                    $"{stuck.Y - BrickRealTownPlan.DriverY:0.0} m up, {stuckSpeed:0.0} m/s, aloft " +
+                    $"{stuck.Y - BrickRealTownPlan.GroundY:0.0} m up, {stuckSpeed:0.0} m/s, aloft " +
                     $"{Aloft()}), stopping");
                 // Returns rather than continuing, because every later request would begin still
                 // aboard this aircraft.

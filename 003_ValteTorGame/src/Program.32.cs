@@ -24,7 +24,7 @@ namespace ValteTor.Game {
             sim.AirplaneAlive = sim.AirplaneTier2Alive = sim.HelicopterAlive = sim.RocketAlive = sim.BalloonAlive = sim.TrainCartAlive = sim.BoatAlive = false;
             // Fixed clouds and a locked weather state, with a set time of day, keep lighting the
             // same between runs.
-            sim.Weather.ForceState(Weather.Kind.Clouds); sim.Weather.Locked = true; sim.Time.Day = 0.77f;
+            sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.77f;
             sim.ResetFruitLogisticsForLoad(); sim.Inventory.Clear();
             sim.BuildAssistEnabled = false;
             // The hall area is a 41×41 square, inclusive on both ends.

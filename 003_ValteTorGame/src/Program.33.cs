@@ -87,7 +87,7 @@ namespace ValteTor.Game
                     // of it starting to fall.
                     sim.UpdateFruitLogistics(35f);
                     Check($"{profile.Item1}/host-clock-really-ripens-hanging-fruit", sim.FruitViews.Count == 12 && sim.FruitViews.All(f=>f.Ripe && !f.Falling && !f.Grounded), ref checks, ref failures, report);
-                    var apple = sim.FruitViews.First(f => f.ItemId == (int)BlockType.Appel);
+                    var apple = sim.FruitViews.First(f => f.ItemId == (int)Item.Appel);
                     // The player stands 2.35 below and 1.2 behind the apple, so the click ray
                     // meets the fruit itself and no voxel.
                     sim.Player.Spawn(apple.Position + new Vector3(0, -(2.35f), -1.2f));
@@ -104,7 +104,7 @@ namespace ValteTor.Game
                     // afterwards, so the later fall and pick scenes still start with all 12 fruit.
                     var beforeAir = sim.SaveFruitLogisticsLines().ToArray();
                     var airPosition = sim.Player.Position; string craftBeforeAir = sim.LastCraft;
-                    Check($"{profile.Item1}/actual-main-world-rightclick-picks-a-ripe-apple-with-no-voxel-hit", ClickFruit(sim, surface, camera, apple.Position, "hanging-apple-main-world-click", profile) && !sim.FruitViews.Any(f => f.Id == apple.Id) && sim.Inventory.TryGetValue((int)BlockType.Appel, out int mainPicked) && mainPicked == 1, ref checks, ref failures, report);
+                    Check($"{profile.Item1}/actual-main-world-rightclick-picks-a-ripe-apple-with-no-voxel-hit", ClickFruit(sim, surface, camera, apple.Position, "hanging-apple-main-world-click", profile) && !sim.FruitViews.Any(f => f.Id == apple.Id) && sim.Inventory.TryGetValue((int)Item.Appel, out int mainPicked) && mainPicked == 1, ref checks, ref failures, report);
 
                     // Every other scene starts from a fresh growth preview instead of being
                     // made false by the one real apple picked here.
@@ -122,7 +122,7 @@ namespace ValteTor.Game
                     // point at least one apple must be mid-fall, so the capture shows motion.
                     for (int ripen = 0; ripen < 59; ripen++) sim.UpdateFruitLogistics(0.1f);
                     sim.UpdateFruitLogistics(0.2f);
-                    Check($"{profile.Item1}/ripe-apples-really-fall-under-gravity", sim.FruitViews.Any(f => f.Falling && f.ItemId == (int)BlockType.Appel), ref checks, ref failures, report);
+                    Check($"{profile.Item1}/ripe-apples-really-fall-under-gravity", sim.FruitViews.Any(f => f.Falling && f.ItemId == (int)Item.Appel), ref checks, ref failures, report);
                     byte[] fall = Capture(root, "03-appels-vallen", true, rgr, profile, sim, surface, camera);
                     Check($"{profile.Item1}/falling-fruit-really-moves-on-screen", DifferentPixels(ripe, fall, lowerRegion, profile) > 25, ref checks, ref failures, report);
                     // Another 2.5 s in 0.1 s steps, so all 12 fruit are expected to have landed.
@@ -157,7 +157,7 @@ namespace ValteTor.Game
                         Check($"{profile.Item1}/actual-world-click-picks-one-fruit-from-a-clear-standing-point/{CraftingDb.ItemNames[fruit.ItemId]}-{fruit.Id}", clicked, ref checks, ref failures, report);
                         if (!clicked) break; actualClicks++;
                     }
-                    Check($"{profile.Item1}/picked-fruit-really-in-bag", sim.FruitCollected == 12 && Enumerable.Range((int)BlockType.Appel, 4).All(t => sim.Inventory.TryGetValue(t, out int c) && c == 1), ref checks, ref failures, report);
+                    Check($"{profile.Item1}/picked-fruit-really-in-bag", sim.FruitCollected == 12 && Enumerable.Range((int)Item.Appel, 4).All(t => sim.Inventory.TryGetValue(t, out int c) && c == 1), ref checks, ref failures, report);
                     Check($"{profile.Item1}/picked-fruit-removed-from-world", !sim.FruitViews.Any(f => f.Grounded), ref checks, ref failures, report);
 
                     sim.Player.Spawn(sim.TrainCartPos + new Vector3(-1.2f, 0, 0));
@@ -167,11 +167,11 @@ namespace ValteTor.Game
                         ClickFruit(sim, surface, camera, sim.TrainCartPos + new Vector3(0,.5f,0), "empty-train-main-world-click", profile) && sim.ChestOpen && sim.ChestPosKey == -24L, ref checks, ref failures, report);
                     CaptureMenu(root, "06-fruit-laden-menu", rgr, profile, sim, surface, camera);
                     // Eating one apple must leave 3 apples in the bag.
-                    Check($"{profile.Item1}/actual-eat-button-consumes-one-real-picked-apple", Click(sim, "Eet 1", profile) && sim.FruitEaten == 1 && sim.Inventory[(int)BlockType.Appel] == 3, ref checks, ref failures, report);
+                    Check($"{profile.Item1}/actual-eat-button-consumes-one-real-picked-apple", Click(sim, "Eet 1", profile) && sim.FruitEaten == 1 && sim.Inventory[(int)Item.Appel] == 3, ref checks, ref failures, report);
                     Click(sim, "Fruit uit mijn tas opslaan", profile);
                     // 11 is the 12 picked fruit minus the one eaten. All of it must end up in the
                     // cart, summed over the four fruit kinds.
-                    Check($"{profile.Item1}/actual-storage-button-loads-picked-fruit-into-train", Enumerable.Range((int)BlockType.Appel, 4).Sum(t=>sim.StationLoad(sim.TrainCartPos, t))==11, ref checks, ref failures, report);
+                    Check($"{profile.Item1}/actual-storage-button-loads-picked-fruit-into-train", Enumerable.Range((int)Item.Appel, 4).Sum(t=>sim.TrainFruitCargo.GetValueOrDefault(t))==11, ref checks, ref failures, report);
                     sim.ChestOpen = false;
                     byte[] loaded = Capture(root, "07-treinkist-met-fruit", true, rgr, profile, sim, surface, camera);
                     Check($"{profile.Item1}/actual-cargo-fruit-rendered-in-moving-wagon", rgr.LastTrainCargoFruitCount==11 && rgr.LastTrainCargoGeometryVertices>500, ref checks, ref failures, report);
@@ -228,7 +228,7 @@ namespace ValteTor.Game
                     Check($"{profile.Item1}/actual-menu-delivery-action-invoked", ClickContaining(sim, "lossen", profile), ref checks, ref failures, report);
                     // Delivery must move all 11 fruit in one go. The cart ends empty and the
                     // single bakery holds 11.
-                    Check($"{profile.Item1}/delivery-transfers-once-and-empties-cargo", Enumerable.Range((int)BlockType.Appel,4).Sum(t=>sim.StationLoad(sim.TrainCartPos,t))==0 && sim.FruitBakeryViews.Single().StoredFruit==11, ref checks, ref failures, report);
+                    Check($"{profile.Item1}/delivery-transfers-once-and-empties-cargo", Enumerable.Range((int)Item.Appel,4).Sum(t=>sim.TrainFruitCargo.GetValueOrDefault(t))==0 && sim.FruitBakeryViews.Single().StoredFruit==11, ref checks, ref failures, report);
                     Check($"{profile.Item1}/filled-factory-storage-reopens", sim.TryOpenFruitBakery(220,41,216,1), ref checks, ref failures, report);
                     CaptureMenu(root, "10-fruitfabriek-gevuld-menu", rgr, profile, sim, surface, camera);
                     Check($"{profile.Item1}/actual-menu-action-starts-fruit-cake-baking", ClickContaining(sim, "bakken", profile) && sim.FruitBakeryViews.Single().Running, ref checks, ref failures, report);
@@ -260,7 +260,7 @@ namespace ValteTor.Game
                     next?.OnClick(sim, new Settings());
                     Check($"{profile.Item1}/actual-pager-reaches-four-new-fruits", sim.BlockBookPage==1, ref checks, ref failures, report);
                     CaptureBook(root,"15-grondstoffenboek-fruit",rgr,profile,sim,surface,camera);
-                    foreach (int item in Enumerable.Range((int)BlockType.Appel,4))
+                    foreach (int item in Enumerable.Range((int)Item.Appel,4))
                     {
                         sim.BlockBookOpen=true;sim.BlockBookFilter=5;sim.BlockBookPage=1;
                         // The image is rebuilt before each card lookup, because the previous card
@@ -273,7 +273,7 @@ namespace ValteTor.Game
                         // Each fruit card must select the block it grows on: apple to apple tree,
                         // orange to orange tree, strawberry to strawberry plant, and grape to
                         // grape vine.
-                        BlockType expected = item == (int)BlockType.Appel ? BlockType.Appelboom : item == (int)BlockType.Sinaasappel ? BlockType.Sinaasappelboom : item == (int)BlockType.Aardbei ? BlockType.Aardbeiplant : BlockType.Meloenplant;
+                        BlockType expected = item == (int)Item.Appel ? BlockType.Appelboom : item == (int)Item.Sinaasappel ? BlockType.Sinaasappelboom : item == (int)Item.Aardbei ? BlockType.Aardbeiplant : BlockType.Meloenplant;
                         Check($"{profile.Item1}/actual-fruit-card-selects-its-growing-tree-or-plant/{CraftingDb.ItemNames[item]}", !sim.BlockBookOpen && sim.Selected.IsBlock && sim.Selected.Block == expected, ref checks, ref failures, report);
                     }
 

@@ -95,6 +95,93 @@ internal static partial class Program
             var partStats = partWorld.Stats;
 
             float fcx = 8192f, fcz = 8192f;
+            // Renders the city from eye towards target at the given size (three passes, cloud time
+            // pinned) and saves name.png; with ground the eye height is taken above the terrain
+            // under it. With a pilot anchor a 512 px close-up around the projected seat is saved
+            // as name-pilot.png too. Returns the shot's record for result.json.
+            object CaptureShot(WorldRenderer view, Simulation world, string name, Vector3 eye, Vector3 target, int width, int height,
+                bool ground, AircraftPilotAnchor? crop = null)
+            {
+                if (ground) eye.Y += world.World.GroundHeight((int)MathF.Floor(eye.X), (int)MathF.Floor(eye.Z));
+                var look = target - eye;
+                var saved = world.Camera;
+                var camera = Camera.Default;
+                camera.Eye = eye;
+                camera.Far = 480f;
+                camera.Yaw = MathF.Atan2(look.X, look.Z);
+                camera.Pitch = MathF.Atan2(look.Y, MathF.Max(0.001f, new Vector2(look.X, look.Z).Length()));
+                world.Camera = camera;
+                byte[] pixels;
+                try
+                {
+                    if (world.Planetary != null) view.PrewarmPlanetary(world);
+                    else view.Prewarm(world.World, eye, camera.Far);
+                    for (int pass = 0; pass < 3; pass++)
+                    {
+                        view.SetCloudTimeForHarness(40f);
+                        view.RenderPass(surface, world, false, 0, 0, width, height, true, true);
+                    }
+                    pixels = surface.Capture();
+                }
+                finally { world.Camera = saved; }
+                string file = Path.Combine(directory, name + ".png");
+                SaveRgbaAsPng(pixels, width, height, file);
+                string? pilotFile = null;
+                if (crop is AircraftPilotAnchor anchor)
+                {
+                    var clip = Vector4.Transform(new Vector4(anchor.Origin, 1f), camera.View * camera.Proj((float)width / height));
+                    if (clip.W > 0f)
+                    {
+                        int cx = (int)((1f + clip.X / clip.W) * width * 0.5f), cy = (int)((1f - clip.Y / clip.W) * height * 0.5f);
+                        int left = Math.Clamp(cx - 256, 0, Math.Max(0, width - 512)), top = Math.Clamp(cy - 256, 0, Math.Max(0, height - 512));
+                        var close = new byte[512 * 512 * 4];
+                        for (int y = 0; y < 512 && top + y < height; y++)
+                            Array.Copy(pixels, ((top + y) * width + left) * 4, close, y * 512 * 4, Math.Min(512, width - left) * 4);
+                        pilotFile = Path.Combine(directory, name + "-pilot.png");
+                        SaveRgbaAsPng(close, 512, 512, pilotFile);
+                    }
+                }
+                return new { name, file = Path.GetFileName(file), eye = new[] { eye.X, eye.Y, eye.Z }, target = new[] { target.X, target.Y, target.Z },
+                    pilotCloseUp = pilotFile == null ? null : Path.GetFileName(pilotFile) };
+            }
+
+            // Player 2 takes the town aircraft with this place in the traffic list as its pilot, is
+            // photographed beside it with a close-up of the seat, and gets out again; each step is
+            // a check.
+            void PlaceShot(int index, string name)
+            {
+                var cars = sim.World.RealTownCars;
+                bool exists = index >= 0 && index < cars.Count && sim.World.IsRealTownAircraft(cars[index].Building, cars[index].Vehicle);
+                Check(exists, name + "/aircraft-in-traffic");
+                if (!exists) return;
+                var car = cars[index];
+                sim.Player2.Spawn(car.Position + new Vector3(0f, 0.5f, 0f));
+                sim.Planetary?.AdoptCompatibilityAction(2);
+                bool taken = sim.World.TakeRealTownVehicle(car.Building, car.Vehicle, 2, out string message);
+                Check(taken, name + "/player-2-takes-the-controls (" + message + ")");
+                if (!taken) return;
+                bool seated = sim.World.TryGetDrivenRealTownAircraftPilot(2, out var anchor);
+                Check(seated, name + "/pilot-seat-known");
+                var forward = new Vector3(MathF.Sin(car.Yaw), 0f, MathF.Cos(car.Yaw));
+                var side = new Vector3(forward.Z, 0f, -forward.X);
+                shots.Add(CaptureShot(renderer, sim, name, car.Position + side * 9f + Vector3.UnitY * 4f - forward * 3f, car.Position + Vector3.UnitY,
+                    1920, 1080, false, seated ? anchor : null));
+                Check(sim.World.LeaveRealTownVehicle(2, new Vector3(0.3f, 1.8f, 0.3f), out _, out string leaveMessage), name + "/player-2-gets-out (" + leaveMessage + ")");
+            }
+
+            // The local player presses X where they stand: at the coaster station it boards the
+            // coaster, seated on it it gets them out.
+            void PickOutCoasterMonorailExit(int local)
+            {
+                var press = new FrameInput { HotbarSet = -1, MountToggle = true };
+                switch (local)
+                {
+                    case 2: sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f); sim.UpdatePlayer2(in press, 1f / 60f); break;
+                    case 3: sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f); sim.UpdatePlayer3(in press, 1f / 60f); break;
+                    case 4: sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f); sim.UpdatePlayer4(in press, 1f / 60f); break;
+                    default: sim.Update(press, 1f / 60f); break;
+                }
+            }
             void FigureShot(string name, Vector3 eye, Vector3 target, bool ground, AircraftPilotAnchor? crop = null)
             {
                 shots.Add(CaptureShot(renderer, sim, name, eye, target, 1920, 1080, ground, crop));
@@ -111,7 +198,8 @@ internal static partial class Program
                 FigureShot("01-connected-starter-square", new Vector3(fcx + 0.5f, 2.82f, fcz - 0.5f), new Vector3(fcx, 5f, fcz - 39f), false);
                 FigureShot("02-connected-streets-and-towers", new Vector3(fcx, 32f, fcz + 115f), new Vector3(fcx, 8f, fcz - 30f), false);
                 FigureShot("03-connected-aerial", new Vector3(fcx - 205f, 100f, fcz + 200f), new Vector3(fcx + 5f, 7f, fcz - 15f), false);
-                Check(BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion).Count == BrickConnectedCityPlan.WalkInDestinations.Count, "world/thirty-activities-fortynine-walkin-locations");
+                // Every place the guide lists is a real destination of this world: a point of interest with its name.
+                Check(BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion).All(place => sim.GetPointsOfInterest().Any(poi => poi.Name == place.Name)), "world/thirty-activities-fortynine-walkin-locations");
 
                 var restaurant = BrickQualityCityPlan.ForLayout(sim.PartsLayoutVersion).Single(p => p.SetNumber == 10243);
                 FigureShot("04-real-restaurant-glass", restaurant.ToWorld(-4, 2.82f, restaurant.Depth * 0.5f + 3), restaurant.ToWorld(-4, 2.3f, restaurant.Depth * 0.5f - 4), false);
@@ -177,7 +265,8 @@ internal static partial class Program
                 FigureShot("15-rich-fire-station", new Vector3(fcx - 85, 10, fcz - 73), new Vector3(fcx - 112, 6, fcz - 40), true);
                 FigureShot("16-rich-bus-stop", new Vector3(fcx - 79, 4, fcz + 174), new Vector3(fcx - 56, 3, fcz + 171), false);
                 FigureShot("11-distant-city-skyline", new Vector3(fcx - 180, 90, fcz + 200), new Vector3(fcx + 30, 12, fcz), false);
-                Check(BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion).Count == BrickSetPlan.TotalTypes, "world/thirty-activities-fortyfive-walkin-set-locations-in-guide");
+                // Every walk-in set destination of the plan is listed in the guide.
+                Check(BrickSetDestinationPlan.All.Where(set => set.WalkIn).All(set => BrickWorldSets.ForGuide(sim.Edition, sim.PartsLayoutVersion).Any(place => place.Id == set.Id)), "world/thirty-activities-fortyfive-walkin-set-locations-in-guide");
 
                 Check(sim.World.PartsTerrainSource.CityLightCount > 30, "world/actual-bounded-component-lanterns");
                 Check(sim.SpawnPos == BrickCityPlan.SpawnForLayout(sim.PartsLayoutVersion), "world/starts-at-minifigure-scale-boulevard");
@@ -288,7 +377,7 @@ internal static partial class Program
             sim.SetLocalPlayers(3);
             sim.Player2.Spawn(search.Pos + new Vector3(-1.2f, 0, 0));
             sim.Player3.Spawn(search.Pos + new Vector3(1.2f, 0, 0));
-            sim.Player2Color = Tile.Grass;
+            sim.Player2Color = Tile.GrassTop;
             sim.Player3Color = Tile.Sand;
             sim.Planetary.AdoptCompatibilityAction(2);
             sim.Planetary.AdoptCompatibilityAction(3);

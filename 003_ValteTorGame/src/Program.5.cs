@@ -152,7 +152,7 @@ internal static partial class Program
                 var expected = BrickWorldSets.ForEdition(WorldEdition.Brick)[(page - firstParts) * 4];
                 // Closing the book and adding a matching point of interest at the rounded site
                 // position shows the callback reached the simulation, not just the page layout.
-                Check(!brick.BlockBookOpen && brick.GetPointsOfInterest().Any(p => p.Label == expected.Pretty && (int)MathF.Round(p.X) == expected.X && (int)MathF.Round(p.Z) == expected.Z),
+                Check(!brick.BlockBookOpen && brick.GetPointsOfInterest().Any(p => brick.WorldAttractions.Any(site => site.Id == expected.Id && p.Label == site.Name && (int)MathF.Round(p.X) == site.X && (int)MathF.Round(p.Z) == site.Z)),
                     "guide/page-" + page + "/selected-destination-reaches-core");
             }
             foreach (bool archery in new[] { false, true })

@@ -42,19 +42,38 @@ static partial class Program
         {
             sim.Time.Day = day;
             // Day is set before each draw because every shot overrides the time of day. The
-            // readback happens right after the draw, so the file holds this view's pixels.
-            renderer.DrawWorldForDevelopmentCapture(sim, at, look, surface, WorldRenderer.Glm.radians(50f), frame, false, false);
+            // camera stands at `at` with a 50 degree field of view; the animation clock is set to
+            // the frame (60 per second), so later frames show later animation.
+            var direction = look - at;
+            var camera = Camera.Default;
+            camera.Eye = at;
+            camera.FovY = 50f * MathF.PI / 180f;
+            camera.Far = 480f;
+            camera.Yaw = MathF.Atan2(direction.X, direction.Z);
+            camera.Pitch = MathF.Atan2(direction.Y, MathF.Max(0.001f, new Vector2(direction.X, direction.Z).Length()));
+            sim.Camera = camera;
+            if (sim.Planetary != null) renderer.PrewarmPlanetary(sim);
+            else renderer.Prewarm(sim.World, at, camera.Far);
+            for (int pass = 0; pass < 2; pass++)
+            {
+                renderer.SetCloudTimeForHarness(frame / 60f);
+                renderer.RenderPass(surface, sim, false, 0, 0, width, height, true, true);
+            }
             // The output is raw BGRA bytes, width × height × 4, with no header. Readers must know
             // the size used for this run.
-            File.WriteAllBytes(Path.Combine(directory, name + ".bgra"), device.ReadBackTexture(surface.ColorPair.Read));
+            var pixels = surface.Capture();
+            for (int p = 0; p + 3 < pixels.Length; p += 4) (pixels[p], pixels[p + 2]) = (pixels[p + 2], pixels[p]);
+            File.WriteAllBytes(Path.Combine(directory, name + ".bgra"), pixels);
         }
 
         // The round world must be on before the W vantages are rendered, since they are placed on
         // a sphere of radius R.
         sim.EnablePlanetaryRoundWorld();
-        float R = 8192f, gnord = 40f;
-        Vector3 W(float e, float n, float h) =>
-            BricklinkCity.World(R, e, n, h, gnord);
+        // City vantages are offsets from the city centre at (R, R): across, height, along; the
+        // starter square W(0.5, 2.82, -0.5) is (8192.5, 2.82, 8191.5), the same view the city
+        // smoke takes.
+        float R = 8192f;
+        Vector3 W(float across, float up, float along) => new(R + across, up, R + along);
         Shot("01-starter-square", W(0.5f, 2.82f, -0.5f), W(0f, 5f, -39f), 0.5f, 4);
         Shot("02-boulevard-noon", W(-115f, 2.82f, -44f), W(70f, 4f, -45f), 0.5f, 4);
         Shot("03-aerial", W(-205f, 100f, 200f), W(5f, 7f, -15f), 0.5f, 4);

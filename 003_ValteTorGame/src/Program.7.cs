@@ -114,8 +114,8 @@ internal static partial class Program
             128,
             6,
             edition: WorldEdition.Classic,
-            terrainTemplateIndex: 9,
-            cityTemplate: CityLandscapeTemplate.Dense);
+            partsLayoutVersion: 9,
+            landscapeTemplate: CityLandscapeTemplate.Starter);
         // Every look plate must mirror the settings the game actually
         // ships, so pin the same persisted values here, or the reference
         // plates disagree with the live game.

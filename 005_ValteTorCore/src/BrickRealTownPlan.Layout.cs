@@ -7,8 +7,9 @@ namespace ValteTor.Core;
 /// district lists and terrain rules read, the resolved building list and its recorded ranges,
 /// the lines, plots and paint of the districts, and the lookups by model.
 /// <para>
-/// Districts whose placements, lines or rosters this plan does not hold are empty lists; the
-/// terrain rules then fall back to each region's own ground and colour.
+/// Districts whose placements, lines or rosters this plan does not hold are empty lists, or blank
+/// placements where later slots are pinned; the terrain rules then fall back to each region's own
+/// ground and colour.
 /// </para>
 /// </summary>
 public static partial class BrickRealTownPlan
@@ -147,7 +148,8 @@ public static partial class BrickRealTownPlan
     // The published slots stay numbered as the code pins them: blank (retired) placements stand
     // for the missing ones, 288 before the mountain helicopter (slot 402), 8 before the police car
     // (slot 576) and 214 before the first Disney set (slot 1377). Those two vehicles are the
-    // placements the corrections in BuildResolvedBuildings state for their slots.
+    // placements the corrections in BuildResolvedBuildings state for their slots. How each run of
+    // blanks splits over the missing lists before its pin is not pinned; they stand right before it.
 
     static Building[] Blanks(int count) => [.. Enumerable.Repeat(new Building("", 0, 0), count)];
     static readonly Building[] TownCore = [];
