@@ -55,10 +55,10 @@ public sealed partial class BrickPartsTerrainSource
 
 	const int IndyFoundationX = -1436, IndyFoundationZ = -72, IndyFoundationColumns = 3, IndyFoundationRows = 5;
 	const int IndyFoundationStudWidth = 24, IndyFoundationStudDepth = 12, IndyFoundationPlate = 169;
-	static readonly int[] RainbowBands = [21, 24, 23, 28, 194, 222, 324];
-	static readonly (string shape, int w, int l)[] BrickFill = [("3010", 4, 2), ("3010", 3, 2), ("3010", 2, 1), ("3004", 2, 1), ("3005", 1, 1)];
-	static readonly (string shape, int w, int l)[] TallFill = [("3001", 2, 4), ("3001", 2, 2), ("3001", 2, 1), ("3001", 1, 1), ("3005", 1, 1)];
-	static readonly (string shape, int w, int l)[] PlateFill = [("3034", 2, 8), ("3034", 2, 6), ("3034", 2, 4), ("3034", 2, 3), ("3623", 2, 2), ("3623", 1, 2), ("3024", 1, 1)];
+	static readonly int[] RainbowBands = [21, 24, 23, 28, 194, 1, 26];
+	static readonly (string shape, int w, int l)[] BrickFill = [("3001", 4, 2), ("3002", 3, 2), ("4216", 2, 1), ("3004", 2, 1), ("3005", 1, 1)];
+	static readonly (string shape, int w, int l)[] TallFill = [("30144", 4, 2), ("30145", 2, 2), ("14716", 1, 1)];
+	static readonly (string shape, int w, int l)[] PlateFill = [("3034", 8, 2), ("3795", 6, 2), ("3020", 4, 2), ("3021", 3, 2), ("3022", 2, 2), ("3023", 2, 1), ("3024", 1, 1)];
 
 	const float FaceZ0 = -234, FaceZ1 = -340;
 	static readonly float SkiRunLength = RunLength(BrickRealTownPlan.SkiRun);
