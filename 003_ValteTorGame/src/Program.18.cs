@@ -907,11 +907,15 @@ namespace ValteTor.Game
                         {
                             var built = new Simulation(worldSeed, worldHeight, 6, loadProg.Set, worldEdition, partsLayoutVersion);
                             string loadedSave = null;
-                            // The local save, when there is one, is loaded into the fresh world.
-                            if (SaveGame.TryLoad(built, SaveGame.DefaultPath, out loadedSave))
+                            // Load only when no LAN host snapshot bundle exists;
+                            // otherwise the host save remains the sole authority.
+                            if (!SaveGame.HasLanHostSnapshotBundle()
+                                && SaveGame.TryLoad(built, SaveGame.DefaultPath, out loadedSave))
                                 Log($"loaded save ({SaveGame.DefaultPath}, score {built.Score})");
                             else if (loadedSave != null)
                                 Log($"save fout: {loadedSave}");
+                            // When a LAN host snapshot exists, the freshly generated world is
+                            // returned without loading the local save.
                             return built;
                         });
                         // Keep UI/input alive while the simulation completes. Its

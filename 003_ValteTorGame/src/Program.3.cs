@@ -394,12 +394,15 @@ internal static partial class Program
     }
 
     /// <summary>
-    /// Clears the welcome screen, then advances a fixed 1/60 s step with no pause for the given
-    /// number of frames.
+    /// Clears the welcome screen and sets a server status once if none exists, then advances a
+    /// fixed 1/60 s step with no pause for the given number of frames.
     /// </summary>
     private static void StepBoatScene(FrameInput input, int frames, ref BoatSmokeScene harness)
     {
         harness.sim.WelcomeOpen = false;
+        if (harness.sim.ServerStatus == null)
+            harness.sim.UpdateServerStatus("lokaal · schip vaart · SmokeAccount · 8 blokjes reikwijdte",
+                200L, "harness", 0.58f, 96, true, true);
         for (int frame = 0; frame < frames; frame++)
             harness.sim.Update(input, GameFramePolicy.SimulationDelta(1f / 60f, false, false));
     }

@@ -101,6 +101,8 @@ namespace ValteTor.Game
                 // Unhook the idle handler first so it stops running against the world while it is
                 // saved.
                 Application.Idle -= onIdle;
+                // A LAN client holds the host's world, which only the host keeps.
+                if (session.sim.LanClientActive) return;
                 if (SaveGame.TrySave(session.sim, SaveGame.DefaultPath, out string error))
                 {
                     Log("voortgang opgeslagen");

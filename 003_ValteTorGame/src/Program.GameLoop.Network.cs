@@ -109,7 +109,8 @@ internal static partial class Program
     /// Host side of one frame: takes every peer's input into the world, then sends the world back
     /// fifteen times a second.
     /// </summary>
-    private static List<NetRemotePlayer> HostApplyPeerInputs(Simulation sim, List<(int slot, string name, NetInput input)> inputs)
+    private static List<NetRemotePlayer> HostApplyPeerInputs(Simulation sim, List<(int slot, string name, NetInput input)> inputs,
+        Dictionary<int, int> appliedEntityActions = null)
     {
         sim.SyncClientFigureFinders(inputs);
         sim.SyncClientFigureActions(inputs);
@@ -138,8 +139,14 @@ internal static partial class Program
             sim.ApplyNetworkFruitActions(peer, slot);
             sim.ApplyNetworkCakeCarryActions(peer, slot);
             if (peer.MiniGameRequest.HasValue) sim.HandleNetworkMiniGameRequest(slot, peer.MiniGameRequest.Value);
-            // Kind 16 carries a co-op start pressed on the peer's side.
-            if ((peer.EntityActionKind & 16) != 0) sim.StartCoopCollectFromNetwork();
+            // A peer's world action (tame, pet party, shoo, bed, co-op start) is carried out here;
+            // the latest input repeats it, so each sequence counts once per slot.
+            if (peer.EntityActionKind != 0 && (appliedEntityActions == null
+                || !appliedEntityActions.TryGetValue(slot, out int seen) || seen != peer.EntityActionSequence))
+            {
+                if (appliedEntityActions != null) appliedEntityActions[slot] = peer.EntityActionSequence;
+                sim.ApplyNetworkEntityAction(peer.EntityActionId, peer.EntityActionKind, peer.Pos, peer.EntityActionValue, slot);
+            }
         }
         return players;
     }
@@ -170,11 +177,14 @@ internal static partial class Program
 
     private sealed partial class GameLoop
     {
+        /// <summary>Seconds the pending world action still rides along with this peer's inputs.</summary>
+        private double entityActionHold;
+
         private void HostNetwork(float dt)
         {
             if (!sim.LanHostActive) sim.SetLanRaceRole(true, false, 1, netServer.ConnectionGeneration);
             var inputs = netServer.ReadAllInputs();
-            var players = HostApplyPeerInputs(sim, inputs);
+            var players = HostApplyPeerInputs(sim, inputs, appliedEntityActionSequences);
             remotePlayerSmoother.SetTargets(players);
             sim.RemotePlayers.Clear();
             sim.RemotePlayers.AddRange(remotePlayerSmoother.Update(dt));
@@ -201,8 +211,48 @@ internal static partial class Program
             }
         }
 
-        private void ClientNetwork(float dt)
+        /// <summary>
+        /// The world actions of this frame that only the host can carry out, because it runs the
+        /// animals and the shared night: taming the nearest free animal, a party that sets the pets
+        /// dancing, shooing animals away, going to bed. The newest one rides along with the inputs
+        /// under one sequence for half a second, since the host reads only each peer's latest input.
+        /// </summary>
+        private void QueueEntityAction(in FrameInput input)
         {
+            byte kind = 0, value = 0;
+            int target = 0;
+            // Animals are the host's once it steers them; until then the local world handles them.
+            bool hostAnimals = sim.NetworkEntitiesControlled;
+            if (input.Tame && hostAnimals)
+            {
+                float best = float.MaxValue;
+                foreach (var e in sim.Entities)
+                {
+                    if (e?.Model == null || e.NetworkId <= 0 || e.Tamed || e.Stationary || !e.Model.Animated
+                        || e.Model.Worker || e.Model.Name == "Kind" || Models.IsWorldFigure(e.Model)) continue;
+                    float d = Vector3.DistanceSquared(e.Pos, sim.Player.Position);
+                    if (d < best) { best = d; target = e.NetworkId; }
+                }
+                if (target > 0) kind |= 1;
+            }
+            if (input.Party && hostAnimals) kind |= 2;
+            if (input.ShooAnimals && hostAnimals)
+            {
+                kind |= 4;
+                value = Simulation.EncodeAnimalShooRadius(input.ShooAnimalsRadius > 0f ? input.ShooAnimalsRadius : sim.SelectedAnimalShooRadius);
+            }
+            if (input.Sleep) kind |= 8;
+            if (kind == 0) return;
+            pendingEntityActionSequence = pendingEntityActionSequence % 0x3FFFFFFF + 1;
+            pendingEntityActionId = target;
+            pendingEntityActionKind = kind;
+            pendingEntityActionValue = value;
+            entityActionHold = 0.5;
+        }
+
+        private void ClientNetwork(float dt, in FrameInput input)
+        {
+            QueueEntityAction(input);
             if (netClient.ConnectionGeneration != lastNetConnectionGeneration)
             {
                 // A (re)connection starts with a fresh world sync and no stale peers.
@@ -220,7 +270,19 @@ internal static partial class Program
                 clientBlockChangesOverflowed = false;
             }
             if (netClient.Connected)
-                netClient.SendInput(BuildLanInput(sim, clientBlockChanges, pendingEntityActionSequence++));
+            {
+                // Once the hold is over, every input gets a fresh sequence and no action.
+                if ((entityActionHold -= dt) < 0)
+                {
+                    pendingEntityActionSequence = pendingEntityActionSequence % 0x3FFFFFFF + 1;
+                    pendingEntityActionId = pendingEntityActionKind = pendingEntityActionValue = 0;
+                }
+                var lanInput = BuildLanInput(sim, clientBlockChanges, pendingEntityActionSequence);
+                lanInput.EntityActionId = pendingEntityActionId;
+                lanInput.EntityActionKind = pendingEntityActionKind;
+                lanInput.EntityActionValue = pendingEntityActionValue;
+                netClient.SendInput(lanInput);
+            }
             var snapshot = netClient.ConsumeLatest();
             if (snapshot != null)
             {

@@ -59,6 +59,8 @@ internal static partial class Program
         private bool settingsWereOpen;
         private double autosaveClock;
         private (int X, int Y) lastPointer;
+        /// <summary>The left button was down at the last pointer frame, so a held button clicks once.</summary>
+        private bool pointerButtonWasDown;
 
         /// <summary>
         /// One frame of the game: input, the simulation, the network, the requests made through
@@ -114,7 +116,7 @@ internal static partial class Program
 
             UpdateDemoPoppetjes(dt);
             if (netServer != null) HostNetwork(dt);
-            else if (netClient != null) ClientNetwork(dt);
+            else if (netClient != null) ClientNetwork(dt, input);
             HandleLanRequests();
             if (input.QuickSave) QuickSave();
             if (input.QuickLoad) QuickLoad();
@@ -383,8 +385,8 @@ internal static partial class Program
             lastPointer = (x, y);
             menuPointer = new Point(x, y);
             menuPointerKnown = true;
-            bool click = Down(VK_LB) && !menuBtnPointerMode;
-            menuBtnPointerMode = Down(VK_LB);
+            bool click = Down(VK_LB) && !pointerButtonWasDown;
+            pointerButtonWasDown = Down(VK_LB);
             if (UiRouter.Active(sim) != ScreenId.None)
             {
                 if (!PickActiveScreenButtons(sim, out var buttons, out int imgW, out int imgH)) return 0;
@@ -509,12 +511,12 @@ internal static partial class Program
             if (sim.WorldReseedRequest != prevReseedReq)
             {
                 prevReseedReq = sim.WorldReseedRequest;
-                StartNewWorld(Environment.TickCount & 0x7FFFFFFF, "nieuwe wereld");
+                StartNewWorld(Environment.TickCount & 0x7FFFFFFF, "nieuwe wereld", sim.NewWorldEditionRequested);
             }
             if (sim.ResetRequested)
             {
                 sim.ResetRequested = false;
-                StartNewWorld(sim.WorldSeed, "voortgang gewist");
+                StartNewWorld(sim.WorldSeed, "voortgang gewist", sim.Edition);
             }
             // Leaving the settings screen keeps whatever was changed there.
             if (settingsWereOpen && !sim.SettingsOpen) save = true;
@@ -529,10 +531,11 @@ internal static partial class Program
         }
 
         /// <summary>
-        /// Throws the current world away and builds a fresh one: a new seed for "new world", the
-        /// same seed when the progress is reset. The old save is kept as a backup first.
+        /// Throws the current world away and builds a fresh one: a new seed (and the edition picked
+        /// for it) for "new world", the same seed when the progress is reset. The old save is kept
+        /// as a backup first.
         /// </summary>
-        private void StartNewWorld(int newSeed, string reason)
+        private void StartNewWorld(int newSeed, string reason, WorldEdition edition)
         {
             Log($"{reason}: seed {newSeed}");
             SaveGame.BackupIfExists(SaveGame.DefaultPath, "voor-nieuwe-wereld");
@@ -540,7 +543,7 @@ internal static partial class Program
             catch (Exception ex) { Log("save delete failed: " + ex.Message); }
             form.Text = "FunCraft - een nieuwe wereld wordt gemaakt, even geduld...";
             string name = sim.PlayerName;
-            var next = new Simulation(newSeed, sim.World.Height, 6, null, sim.Edition);
+            var next = new Simulation(newSeed, sim.World.Height, 6, null, edition);
             next.PlayerName = name;
             ApplyPersistentSettingsToSim(next, settings);
             next.SetViewDistance(settings.ViewDistance);
@@ -588,6 +591,8 @@ internal static partial class Program
 
         private void QuickSave()
         {
+            // A client plays the host's world; only the host keeps it.
+            if (netClient != null) { sim.LastCraft = "Opslaan doet de host tijdens samen spelen"; return; }
             if (SaveGame.TrySave(sim, SaveGame.DefaultPath, out string error))
             {
                 sim.LastCraft = "💾 Opgeslagen!";

@@ -11,7 +11,8 @@ internal static partial class Program
     /// <summary>
     /// --lan-server-headless: hosts the world on the port for the given seconds without a window,
     /// plays the host's player (one jump, one placed block) and records what the peers send.
-    /// With --lan-save-file the world is loaded from and saved to that file, every
+    /// With --lan-save-file (or, for --lan-autosave-seconds alone, the LAN host snapshot bundle in
+    /// the data folder) the world is loaded from and saved to that file, every
     /// --lan-autosave-seconds and at the end. Exit code 0 when a peer was seen jumping and the
     /// memory stayed flat.
     /// </summary>
@@ -20,6 +21,9 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         var probe = new HeadlessMemoryProbe();
         var sim = new Simulation(seed, 96, 1) { PlayerName = "Host" };
+        // Autosaving without a save file of its own keeps the world as the data folder's LAN host
+        // snapshot bundle.
+        if (saveFile == null && autosaveSeconds > 0) saveFile = SaveGame.LanHostSnapshotBundlePath;
         if (saveFile != null && File.Exists(saveFile))
             Console.WriteLine(SaveGame.TryLoad(sim, saveFile, out string loadError)
                 ? "[lan-server] save loaded: " + saveFile
@@ -49,7 +53,8 @@ internal static partial class Program
             server.BroadcastWithWorldSync(snapshot, sim.World);
             run.Snapshots++;
             run.Observe(t, players.Count > 0 ? players[0] : null);
-            if (players.Count > 0) run.RemoteSlot = players[0].Slot;
+            // Only a peer on this same world is let in, so a seen peer confirms the identity.
+            if (players.Count > 0) { run.RemoteSlot = players[0].Slot; run.WorldIdentitySynced = true; }
             if (saveFile != null && t >= nextAutosave)
             {
                 nextAutosave += autosaveSeconds;
@@ -64,7 +69,8 @@ internal static partial class Program
             else Console.WriteLine("[lan-server] save failed: " + saveError);
             Console.WriteLine($"[lan-server] saves={saves} file={saveFile}");
         }
-        run.WorldIdentitySynced = run.EnvironmentSynced = true;
+        // The host is the source of the clock and weather that every snapshot carries.
+        run.EnvironmentSynced = run.Snapshots > 0;
         bool memoryOk = probe.Report("server", clock.Elapsed.TotalSeconds);
         bool evidenceOk = run.WriteEvidence(evidenceDir, port, seconds, 1);
         bool ok = run.RemoteSeen && memoryOk && evidenceOk;

@@ -20,6 +20,15 @@ public static class SaveGame
 
     public static bool HasUsableSave(string path) => LooksLikeUsableSave(path);
 
+    /// <summary>
+    /// The world a headless LAN host keeps in the data folder when it autosaves without a save
+    /// file of its own. While it (or its backup) exists, that host's world is the authority here,
+    /// so the game leaves the local save unloaded at start.
+    /// </summary>
+    public static string LanHostSnapshotBundlePath => AppPaths.DataFile("valtetor-lan-host.txt");
+    public static bool HasLanHostSnapshotBundle() =>
+        File.Exists(LanHostSnapshotBundlePath) || File.Exists(AutomaticBackupPath(LanHostSnapshotBundlePath));
+
     // Conservative save content check. It intentionally validates only the
     // minimum identity needed for a normal world load, without discarding old
     // optional keys.

@@ -1409,11 +1409,12 @@ public sealed partial class Simulation
     bool _receivedFigureEncounterState;
     bool _figureEncounterHostRole = false;
     /// <summary>
-    /// Starts at -1 before any finder is recorded, as does _lastFigureUniqueFinderSlot.
+    /// Starts at 0 before any finder is recorded, as does _lastFigureUniqueFinderSlot: the
+    /// snapshot rules and every reset give "no finder" as slot 0.
     /// </summary>
-    int _lastFigureEncounterFinderSlot = -1;
+    int _lastFigureEncounterFinderSlot = 0;
     int _lastFigureEncounterCount;
-    int _lastFigureUniqueFinderSlot = -1;
+    int _lastFigureUniqueFinderSlot = 0;
 
     bool _lastFigureEncounterEventWasLocal;
     int _landActorPlayerObstacleCount;
