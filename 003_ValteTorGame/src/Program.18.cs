@@ -276,7 +276,7 @@ namespace ValteTor.Game
             int width = 1024, height = 640;
 
             // persistent settings & progress
-            var settings = Settings.Load(Settings.DefaultPath);
+            settings = Settings.Load(Settings.DefaultPath);
             // The seed comes from the saved settings unless --seed overrides it.
             int seed = settings.Seed;
             // selftest holds the number of frames to run; 0 means the self-test is off. splitTest

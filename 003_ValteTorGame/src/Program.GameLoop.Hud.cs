@@ -9,7 +9,7 @@ internal static partial class Program
     private sealed partial class GameLoop
     {
         private ScreenId lastOverlayScreen;
-        private double overlayClock, selectedHudClock;
+        private double overlayClock;
         private int lastHintSignature;
 
         /// <summary>
@@ -20,7 +20,8 @@ internal static partial class Program
         {
             KitUpdateHud(rend, sim, settings);
             UpdateActivityHud(sim, rend, previousActivityHud);
-            UpdateSelectedItems(dt);
+            UpdateSelectedItems();
+            UpdateSplitLabels(dt);
             UpdateScore();
             UpdateCraftFx();
             UpdateMessage();
@@ -31,29 +32,38 @@ internal static partial class Program
             if (frame % 600 == 0) tipIndex = (tipIndex + 1) % tips.Length;
         }
 
-        private void UpdateSelectedItems(float dt)
+        private void UpdateSelectedItems()
         {
-            selectedHudClock += dt;
-            bool refresh = selectedHudClock >= 0.5;
-            if (refresh) selectedHudClock = 0;
             int viewportH = sim.LocalPlayers >= 2 ? surf.Height / 2 : surf.Height;
             bool compact = WorldRenderer.LogicalUiHeight(viewportH) < 800f;
             for (int player = 1; player <= Math.Clamp(sim.LocalPlayers, 1, 4); player++)
             {
                 int index = player switch { 2 => sim.HotbarIndex2, 3 => sim.HotbarIndex3, 4 => sim.HotbarIndex4, _ => sim.HotbarIndex };
                 var cake = sim.CakeCarryBlockForLocal(player);
+                bool cakePending = sim.CakeCarryAwaitingHost(player);
                 int crafted = player == 1 ? sim.SelectedCraftedId : -1;
+                int craftedCount = player == 1 ? sim.SelectedCraftedCount : 0;
+                var part = sim.GetPartSelection(player);
+                var prefab = sim.SelectedBrickPrefab(player);
+                var townSet = sim.SelectedTownSet(player);
                 // The picture follows the chosen item, the world's kind of bricks, the room it
-                // has, a carried cake and a crafted item; brick-part choices change inside one
-                // slot, so those are refreshed twice a second.
-                if (!refresh && selectedHudIndices[player] == index && selectedHudEditions[player] == sim.Edition
+                // has, the brick part, model or town set chosen inside one slot, a carried cake
+                // and a crafted item.
+                if (selectedHudIndices[player] == index && selectedHudEditions[player] == sim.Edition
                     && selectedHudCompactModes[player] == compact && selectedHudCakeStates[player] == cake
-                    && selectedHudCraftedStates[player] == crafted) continue;
+                    && selectedHudCakePendingStates[player] == cakePending && selectedHudCraftedStates[player] == crafted
+                    && selectedHudCraftedCounts[player] == craftedCount && selectedHudPartStates[player] == part
+                    && selectedHudPrefabStates[player] == prefab && selectedHudTownSetStates[player] == townSet) continue;
                 selectedHudIndices[player] = index;
                 selectedHudEditions[player] = sim.Edition;
                 selectedHudCompactModes[player] = compact;
                 selectedHudCakeStates[player] = cake;
+                selectedHudCakePendingStates[player] = cakePending;
                 selectedHudCraftedStates[player] = crafted;
+                selectedHudCraftedCounts[player] = craftedCount;
+                selectedHudPartStates[player] = part;
+                selectedHudPrefabStates[player] = prefab;
+                selectedHudTownSetStates[player] = townSet;
                 var image = BuildPlayerSelectedItemHudImage(sim, PlaceableRegistry.All[index], index, player, out int w, out int h, compact);
                 if (image != null) rend.SetSelectedItemImage(player, image, w, h);
             }
@@ -117,20 +127,26 @@ internal static partial class Program
         private void UpdateInteractHint()
         {
             string boarding = BoardableVehicleLabel(sim);
+            string figure = NearbyFigureActionLabel(sim, 1);
             string circuit = CircuitSettingsHintLabel(sim);
             string cake = CakeContextHintLabel(sim);
+            string fruit = FruitContextHintLabel(sim);
             var rocket = PrimaryRocketDestination(sim);
             bool boat = sim.CanBoardBoatNow;
-            int signature = HashCode.Combine(sim.InteractHintVersion, sim.InteractHint, boat, boarding, circuit, cake, rocket);
-            if (signature == lastHintSignature && lastInteractHintVersion == sim.InteractHintVersion) return;
+            // The cake and fruit prompts count down on their own, so they are compared with the text.
+            int signature = HashCode.Combine(sim.InteractHint, cake, fruit);
+            if (signature == lastHintSignature && lastInteractHintVersion == sim.InteractHintVersion
+                && boat == lastBoatPromptVisible && boarding == lastBoardingVehicleLabel && figure == lastFigureActionLabel
+                && circuit == lastCircuitSettingsLabel && Nullable.Equals(rocket, lastRocketDestinationButtons)) return;
             lastHintSignature = signature;
             lastInteractHintVersion = sim.InteractHintVersion;
             lastBoatPromptVisible = boat;
             lastBoardingVehicleLabel = boarding;
+            lastFigureActionLabel = figure;
             lastCircuitSettingsLabel = circuit;
             lastRocketDestinationButtons = rocket;
             var image = BuildInteractHintImage(sim.InteractHint, 900, P, out int w, out int h, boat,
-                sim.AnyMiniGameActive || sim.Player.Swimming, boarding, lastFigureActionLabel, circuit, cake, null, rocket);
+                sim.AnyMiniGameActive || sim.Player.Swimming, boarding, figure, circuit, cake, fruit, rocket);
             rend.SetInteractHintImage(image, w, h);
         }
 
@@ -176,6 +192,29 @@ internal static partial class Program
             if (string.IsNullOrEmpty(name) || meters < 0) return;
             var compass = BuildCompassStatusImage(name, meters, out int cw, out int ch, instruction);
             if (compass != null) rend.SetCompassStatusImage(compass, cw, ch);
+        }
+
+        /// <summary>
+        /// The labels of players 2 to 4 name their own keys for what they do now: rebuilt when a
+        /// split player takes or leaves a vehicle or changes posture or cake, and four times a
+        /// second while one steers (speed, height and distance move).
+        /// </summary>
+        private void UpdateSplitLabels(float dt)
+        {
+            if (sim.LocalPlayers < 2) return;
+            splitVehicleHudClock += dt;
+            int owners = sim.PlaneSplitDriver | sim.BoatSplitDriver << 3 | sim.TrainSplitDriver << 6 | sim.HeliSplitDriver << 9
+                | sim.RocketSplitDriver << 12 | sim.BalloonSplitDriver << 15;
+            for (int player = 2; player <= 4 && sim.Planetary != null; player++)
+                if (sim.Planetary.Actor(player).Mounted) owners |= 1 << (16 + player);
+            int posture = SplitPostureHudState(sim);
+            if (owners == lastSplitVehicleOwners && posture == lastSplitPostureHudState
+                && (owners == 0 || splitVehicleHudClock < 0.25)) return;
+            splitVehicleHudClock = 0;
+            lastSplitVehicleOwners = owners;
+            lastSplitPostureHudState = posture;
+            for (int player = 2; player <= 4; player++)
+                rend.SetSplitLabelImage(player, BuildSplitLabelImage(player, out int w, out int h, sim), w, h);
         }
 
         private void UpdateVehicleFinder()

@@ -183,6 +183,16 @@ internal static partial class Program
         private void HostNetwork(float dt)
         {
             if (!sim.LanHostActive) sim.SetLanRaceRole(true, false, 1, netServer.ConnectionGeneration);
+            if (!firewallAutoEnsured)
+            {
+                // Once a session the host asks for its firewall rule, when that is missing.
+                firewallAutoEnsured = true;
+                if (!FirewallLanRuleExists(sim.LanPort))
+                {
+                    sim.LanStatus = RequestFirewallAllowFromGame(sim.LanPort);
+                    sim.LanLobbyDirty = true;
+                }
+            }
             var inputs = netServer.ReadAllInputs();
             var players = HostApplyPeerInputs(sim, inputs, appliedEntityActionSequences);
             remotePlayerSmoother.SetTargets(players);
@@ -260,6 +270,13 @@ internal static partial class Program
                 lanWorldIdentityConfirmed = false;
                 lanWorldSyncRemaining = -1;
                 lanRemotePlayersStale = true;
+            }
+            if (netClient.ConnectionGeneration != lastAttractionConnectionGeneration)
+            {
+                // Attractions and ride seats belong to one connection: a new one takes the host's again.
+                lastAttractionConnectionGeneration = netClient.ConnectionGeneration;
+                sim.ResetNetworkWorldAttractions();
+                sim.ResetNetworkThemeParkRide();
             }
             if (netClient.MySlot != lastLanClientSlot) { lastLanClientSlot = netClient.MySlot; lanRemotePlayersStale = true; }
             if (!sim.LanClientActive || lanRemotePlayersStale)

@@ -57,10 +57,6 @@ internal static partial class Program
         /// <summary>A photo was taken this frame; the simulation hears it with the next input.</summary>
         private bool photoTaken;
         private bool settingsWereOpen;
-        private double autosaveClock;
-        private (int X, int Y) lastPointer;
-        /// <summary>The left button was down at the last pointer frame, so a held button clicks once.</summary>
-        private bool pointerButtonWasDown;
 
         /// <summary>
         /// One frame of the game: input, the simulation, the network, the requests made through
@@ -130,7 +126,7 @@ internal static partial class Program
             long renderStart = Stopwatch.GetTimestamp();
             RenderFrame();
             PerformanceTitle(form, rend, renderStart);
-            Autosave(dt);
+            Autosave();
         }
 
         // ---------------------------------------------------------------- input
@@ -179,12 +175,13 @@ internal static partial class Program
             }
             if (!rb) rbHold = 0;
             if (lb) lbHold++; else lbHold = 0;
-            lbEdge = lb; rbEdge = rb; mbEdge = mb;
+            rbEdge = rb; mbEdge = mb;
 
             LocalPlayerInput.ApplyBuildingWheel(ref input, -wheel, control, leftShift, sim.Edition == WorldEdition.Parts);
             LocalPlayerInput.ApplyGardenMouseHold(ref input, sim.GardenGameActive, lb && world);
 
-            // Number keys pick a hotbar slot; with '+' held they play an emote instead.
+            // Number keys pick a hotbar slot; with '+' held they play an emote instead, and 1 to 3
+            // belong to a found figure in view. In the rocket they also choose the destination.
             bool emoteKey = Down(VK_OEM_PLUS);
             for (int digit = 0; digit <= 9; digit++)
             {
@@ -192,9 +189,12 @@ internal static partial class Program
                 if (down && !prevDigit[digit])
                 {
                     if (emoteKey && !menu) sim.DoEmote((Simulation.Emote)(digit == 0 ? 10 : digit));
+                    else if (TryHandleNearbyFigureActionKey(sim, digit, 1)) { }
                     else if (digit > 0) input.HotbarNumberKey = digit;
                 }
                 prevDigit[digit] = down;
+                if (Edge('0' + digit, ref rocketDestinationPrev[digit]))
+                    input.RocketDestinationSelect = LocalPlayerInput.RocketDestinationFromDigit(digit);
             }
             emotePlusPrev = emoteKey;
 
@@ -214,6 +214,10 @@ internal static partial class Program
             if (Edge(M, ref mPrev) && Mine(M)) input.ToggleMinimap = true;
             if (Edge(K, ref colKeyPrev) && Mine(K)) { sim.CollectionOpen = !sim.CollectionOpen; sim.CollectionDirty = true; }
             if (Edge(VK_OEM_3, ref backtickPrev)) input.ToggleBlockBook = true;
+            if (Edge(VK_OEM_5, ref backslashPrev)) input.TreasureMap = true;
+            // [ and ] zoom the mini-map, and on the games screen they step through its filters.
+            if (Edge(VK_OEM_4, ref obracketPrev) && (!menu || sim.GamesOpen)) input.MinimapZoom = 1;
+            if (Edge(VK_OEM_6, ref cbracketPrev) && (!menu || sim.GamesOpen)) input.MinimapZoom = -1;
             if (Edge(VK_F7, ref f7Prev)) input.ToggleBestiary = true;
             if (Edge(VK_F8, ref f8Prev)) input.ToggleAchievements = true;
             if (Edge(VK_F11, ref f11Prev)) input.TogglePhotoGallery = true;
@@ -381,12 +385,12 @@ internal static partial class Program
             var client = form.PointerClient;
             var (px, py) = UiRouter.ClientToSurfacePointer(client.X, client.Y, form.ClientSize.Width, form.ClientSize.Height, surf.Width, surf.Height);
             int x = (int)px, y = (int)py;
-            bool moved = !menuPointerKnown || (x, y) != lastPointer;
-            lastPointer = (x, y);
+            bool moved = !menuPointerKnown || x != menuPointer.X || y != menuPointer.Y;
             menuPointer = new Point(x, y);
             menuPointerKnown = true;
-            bool click = Down(VK_LB) && !pointerButtonWasDown;
-            pointerButtonWasDown = Down(VK_LB);
+            // A held button clicks once.
+            bool click = Down(VK_LB) && !lbEdge;
+            lbEdge = Down(VK_LB);
             if (UiRouter.Active(sim) != ScreenId.None)
             {
                 if (!PickActiveScreenButtons(sim, out var buttons, out int imgW, out int imgH)) return 0;
@@ -622,13 +626,12 @@ internal static partial class Program
         }
 
         /// <summary>Saves the world every two minutes while it is being played.</summary>
-        private void Autosave(float dt)
+        private void Autosave()
         {
-            autosaveClock += dt;
-            if (autosaveClock < 120 || netClient != null) return;
-            autosaveClock = 0;
-            if (SaveGame.TrySave(sim, SaveGame.DefaultPath, out string error)) lastSave = totalElapsed;
-            else Log("autosave failed: " + error);
+            // Two minutes after the last save, quick or automatic; a failed try waits as long.
+            if (totalElapsed - lastSave < 120 || netClient != null) return;
+            lastSave = totalElapsed;
+            if (!SaveGame.TrySave(sim, SaveGame.DefaultPath, out string error)) Log("autosave failed: " + error);
         }
 
         /// <summary>Renders the current view off screen and keeps it as a photo in the photo book.</summary>
