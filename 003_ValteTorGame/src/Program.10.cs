@@ -405,29 +405,9 @@ internal static partial class Program
                         // frame: more than 15 of them, 75% within 55 per channel (5x5 neighbourhood).
                         bool SnapshotMatches(byte[] frame, byte[] image, int imageW, int imageH, (float X0, float Y0, float X1, float Y1) rect, Rectangle text, string label)
                         {
-                            int width = profile.Item2, height = profile.Item3, expected = 0, matched = 0;
-                            for (int y = text.Top + 1; y < text.Bottom && y < imageH; y += 2)
-                                for (int x = text.Left + 1; x < text.Right && x < imageW; x += 2)
-                                {
-                                    int p = (y * imageW + x) * 4;
-                                    int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
-                                    if (image[p + 3] < 240 || low < 125 || high < 165) continue;
-                                    expected++;
-                                    int sx = (int)((rect.X0 + 1f) * width / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * width / (2f * imageW));
-                                    int sy = (int)((1f - rect.Y1) * height / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * height / (2f * imageH));
-                                    bool found = false;
-                                    for (int dy = -2; dy <= 2 && !found; dy++)
-                                        for (int dx = -2; dx <= 2 && !found; dx++)
-                                        {
-                                            int fx = sx + dx, fy = sy + dy;
-                                            if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
-                                            int q = (fy * width + fx) * 4;
-                                            found = Math.Abs(frame[q] - image[p]) <= 55 && Math.Abs(frame[q + 1] - image[p + 1]) <= 55 && Math.Abs(frame[q + 2] - image[p + 2]) <= 55;
-                                        }
-                                    if (found) matched++;
-                                }
-                            report.AppendLine($"{profile.Item1}/{label}: glyphs {matched}/{expected}");
-                            return expected > 15 && matched >= expected * 0.75f;
+                            bool shown = ShowsImageRegion(frame, image, imageW, imageH, rect, text, profile.Item2, profile.Item3);
+                            report.AppendLine($"{profile.Item1}/{label}: glyphs {(shown ? "readable" : "not readable")}");
+                            return shown;
                         }
                     }
                 }

@@ -241,6 +241,12 @@ namespace ValteTor.Game {
         private static bool ShowsImageRegion(byte[] scene, byte[] image, int imageW, int imageH, (float X0, float Y0, float X1, float Y1) rect, Rectangle region)
         {
             var (width, height) = _reviewFrameSize;
+            return ShowsImageRegion(scene, image, imageW, imageH, rect, region, width, height);
+        }
+
+        /// <summary>The same test against a frame of the given size.</summary>
+        private static bool ShowsImageRegion(byte[] scene, byte[] image, int imageW, int imageH, (float X0, float Y0, float X1, float Y1) rect, Rectangle region, int width, int height)
+        {
             if (width <= 0 || height <= 0 || scene.Length < width * height * 4) return false;
             int expected = 0, matched = 0;
             for (int y = region.Top + 1; y < region.Bottom && y < imageH; y += 2)

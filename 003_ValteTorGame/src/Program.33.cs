@@ -496,30 +496,7 @@ namespace ValteTor.Game
             // through the hint's NDC rectangle; more than 15 of them, 75% found within 55 per channel.
             static bool FruitFactoryMessageIsActuallyReadable(byte[] frame, byte[] image, int imageW, int imageH,
                 (float X0, float Y0, float X1, float Y1) rect, Rectangle region, (string, int, int, int) profile)
-            {
-                int width = profile.Item2, height = profile.Item3, expected = 0, matched = 0;
-                for (int y = region.Top + 1; y < region.Bottom && y < imageH; y += 2)
-                    for (int x = region.Left + 1; x < region.Right && x < imageW; x += 2)
-                    {
-                        int p = (y * imageW + x) * 4;
-                        int low = Math.Min(image[p], Math.Min(image[p + 1], image[p + 2])), high = Math.Max(image[p], Math.Max(image[p + 1], image[p + 2]));
-                        if (image[p + 3] < 240 || low < 125 || high < 165) continue;
-                        expected++;
-                        int sx = (int)((rect.X0 + 1f) * width / 2f + (x + 0.5f) * (rect.X1 - rect.X0) * width / (2f * imageW));
-                        int sy = (int)((1f - rect.Y1) * height / 2f + (y + 0.5f) * (rect.Y1 - rect.Y0) * height / (2f * imageH));
-                        bool found = false;
-                        for (int dy = -2; dy <= 2 && !found; dy++)
-                            for (int dx = -2; dx <= 2 && !found; dx++)
-                            {
-                                int fx = sx + dx, fy = sy + dy;
-                                if (fx < 0 || fy < 0 || fx >= width || fy >= height) continue;
-                                int q = (fy * width + fx) * 4;
-                                found = Math.Abs(frame[q] - image[p]) <= 55 && Math.Abs(frame[q + 1] - image[p + 1]) <= 55 && Math.Abs(frame[q + 2] - image[p + 2]) <= 55;
-                            }
-                        if (found) matched++;
-                    }
-                return expected > 15 && matched >= expected * 0.75f;
-            }
+                => ShowsImageRegion(frame, image, imageW, imageH, rect, region, profile.Item2, profile.Item3);
         }
     
 }
