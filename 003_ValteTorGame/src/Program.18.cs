@@ -903,21 +903,8 @@ namespace ValteTor.Game
                         LoadProgress loadProg = new LoadProgress();
                         // The world is built off the UI thread, so the loading bar can keep
                         // updating. loadProg is the bridge between the worker and the UI.
-                        var buildTask = Task.Run(() =>
-                        {
-                            var built = new Simulation(worldSeed, worldHeight, 6, loadProg.Set, worldEdition, partsLayoutVersion);
-                            string loadedSave = null;
-                            // Load only when no LAN host snapshot bundle exists;
-                            // otherwise the host save remains the sole authority.
-                            if (!SaveGame.HasLanHostSnapshotBundle()
-                                && SaveGame.TryLoad(built, SaveGame.DefaultPath, out loadedSave))
-                                Log($"loaded save ({SaveGame.DefaultPath}, score {built.Score})");
-                            else if (loadedSave != null)
-                                Log($"save fout: {loadedSave}");
-                            // When a LAN host snapshot exists, the freshly generated world is
-                            // returned without loading the local save.
-                            return built;
-                        });
+                        var buildTask = Task.Run(new WorldLoad { loadProg = loadProg, worldSeed = worldSeed, worldHeight = worldHeight,
+                            worldEdition = worldEdition, partsLayoutVersion = partsLayoutVersion, session = this }.BuildWorld);
                         // Keep UI/input alive while the simulation completes. Its
                         // callback advances toward each completed phase; the visual
                         // value deliberately cannot pass the actual phase fraction.
@@ -1128,6 +1115,9 @@ namespace ValteTor.Game
                             // After the process has given up, any remaining idle events do
                             // nothing.
                             if (fatal) return;
+                            // Idle is raised once per empty queue: frames run on until a message
+                            // waits, which Windows Forms handles before raising Idle again.
+                            while (!fatal && !form.IsDisposed && !MessagePending())
                             try
                             {
                                 while (clock.Elapsed.TotalSeconds - last < 1.0 / 60.0) Thread.Sleep(1);  // 60 Hz

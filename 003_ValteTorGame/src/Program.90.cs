@@ -74,12 +74,14 @@ namespace ValteTor.Game
                     (f, m) => loadProg.Set(f, m), worldEdition, partsLayoutVersion, default(CityLandscapeTemplate));
                 loadProg.Set(0.4f, "Jouw opgeslagen wereld terughalen...");
                 world.FigureVisitorIdentity = session.settings.FigureVisitorIdentity;
-                // A load is tried when either the main file or its .bak copy exists. A failed load
+                // A load is tried when either the main file or its .bak copy exists, and no LAN host
+                // snapshot bundle does (the host save is then the sole authority). A failed load
                 // throws instead of going on with a fresh world.
-                if (File.Exists(SaveGame.DefaultPath) || File.Exists(SaveGame.DefaultPath + ".bak"))
+                if (!SaveGame.HasLanHostSnapshotBundle() && (File.Exists(SaveGame.DefaultPath) || File.Exists(SaveGame.DefaultPath + ".bak")))
                 {
                     if (!SaveGame.TryLoad(world, SaveGame.DefaultPath, out string error))
                         throw new IOException("Opgeslagen wereld kon niet worden geladen: " + error);
+                    Log($"loaded save ({SaveGame.DefaultPath}, score {world.Score})");
                 }
                 // These settings are applied after the save is loaded, so they hold for the loaded
                 // world.

@@ -229,8 +229,8 @@ internal static partial class Program
             {
                 menuBtnBuiltOnce = true;
                 menuBtnPointerMode = sim.PointerMode;
-                rend.SetMenuButtonImage(BuildHudMenuUpdateImage(sim.PointerMode, out int mw, out int mh), mw, mh);
-                rend.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out mw, out mh), mw, mh);
+                // The menu button's place holds the top bar from hud.json (KitUpdateHud).
+                rend.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out int mw, out int mh), mw, mh);
             }
             if (!sim.VehicleFinderOpen)
             {

@@ -97,6 +97,7 @@ internal static partial class Program
             }
             else if (sim.PointerMode)
                 LocalPlayerInput.SuppressGameplayForFreePointer(ref input, clickedDestination);
+            AskChosenChatOption();
             LocalPlayerInput.RouteRocketNavigation(ref input, ref second, ref third, ref fourth, LocalPlayerInput.RocketNavigationPilot(sim));
 
             // An open screen holds the world still (a LAN session keeps running); the oven behind
@@ -127,6 +128,28 @@ internal static partial class Program
             RenderFrame();
             PerformanceTitle(form, rend, renderStart);
             Autosave();
+            StepAutoViewDistance(dt);
+        }
+
+        /// <summary>Auto view distance: the nearest the view has been stepped in (MaxView: not stepped in).</summary>
+        private int autoViewCap = Settings.MaxView;
+
+        /// <summary>
+        /// While auto view distance is on, the frame rate measured each second steps the view one
+        /// chunk in below 45 fps and one back out, up to the chosen distance, from 55 fps; after a
+        /// step the cooldown gives the new distance three seconds. Off, the chosen distance holds.
+        /// </summary>
+        private void StepAutoViewDistance(float dt)
+        {
+            fpsFrames++;
+            if ((fpsClock += dt) >= 1) { fps = (int)Math.Round(fpsFrames / fpsClock); fpsFrames = 0; fpsClock = 0; }
+            if ((avdCooldown -= dt) > 0) return;
+            int chosen = settings.ViewDistance, view = Math.Min(autoViewCap, chosen);
+            int next = !settings.AutoViewDistance ? chosen : fps < 45 ? Math.Max(Settings.MinView, view - 1) : fps >= 55 ? view + 1 : view;
+            autoViewCap = next >= chosen ? Settings.MaxView : next;
+            if (Math.Min(next, chosen) == view) return;
+            sim.SetViewDistance(Math.Min(next, chosen));
+            avdCooldown = 3;
         }
 
         // ---------------------------------------------------------------- input
@@ -189,6 +212,7 @@ internal static partial class Program
                 if (down && !prevDigit[digit])
                 {
                     if (emoteKey && !menu) sim.DoEmote((Simulation.Emote)(digit == 0 ? 10 : digit));
+                    else if (sim.ChatOpen && digit is >= 1 and <= 4) { if (!sim.ChatWaitingForLlm) sim.ChatPendingAction = "select:" + (digit - 1); }
                     else if (TryHandleNearbyFigureActionKey(sim, digit, 1)) { }
                     else if (digit > 0) input.HotbarNumberKey = digit;
                 }
@@ -405,6 +429,7 @@ internal static partial class Program
             if (!click) return 0;
             // Outside a menu: the HUD buttons, then a click in the world takes the mouse back.
             var (ndcX, ndcY, _) = UiRouter.MapPointer(sim, px, py, surf.Width, surf.Height);
+            if (KitHudClick(rend, sim, settings, ndcX, ndcY)) return 0;
             if (TryOpenUpdatesFromHud(sim, ndcX, ndcY)) return 0;
             var menuRect = sim.HudMenuRectNdc;
             if (menuRect.Item3 > menuRect.Item1 && ndcX >= menuRect.Item1 && ndcX <= menuRect.Item3
@@ -450,6 +475,21 @@ internal static partial class Program
             int activated = menuNavigation.Update(UiRouter.NavigationContext(sim), menuButtonBounds, keys);
             if (menuNavigation.PageDelta != 0) UiRouter.NavigatePage(sim, settings, buttons, menuNavigation.PageDelta);
             else if (activated >= 0 && activated < buttons.Count) UiRouter.InvokeButton(sim, settings, buttons[activated]);
+        }
+
+        /// <summary>
+        /// The chat option chosen (clicked, or its key 1 to 4) becomes the player's line; the chat
+        /// waits while an <see cref="NpcChatRequest"/> asks the NPC for its reply.
+        /// </summary>
+        private void AskChosenChatOption()
+        {
+            if (sim.ChatPendingAction is not { } pending || !pending.StartsWith("select:")) return;
+            sim.ChatPendingAction = null;
+            string line = sim.ChatOptions.ElementAtOrDefault(int.TryParse(pending.AsSpan(7), out int index) ? index : -1);
+            if (!sim.ChatOpen || string.IsNullOrWhiteSpace(line)) return;
+            sim.ChatLastPlayerLine = line;
+            sim.ChatWaitingForLlm = sim.ChatDirty = true;
+            _ = new NpcChatRequest { capturedSim = sim, npcName = sim.ChatNpcName, playerLine = line, reqToken = ++sim.ChatRequestToken }.AskAsync();
         }
 
         // ---------------------------------------------------------------- requests
