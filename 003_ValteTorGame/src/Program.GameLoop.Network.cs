@@ -85,6 +85,7 @@ internal static partial class Program
             EntityActionSequence = sequence,
             FigureVisitorIdentity = sim.FigureVisitorIdentity,
             MiniGameRequest = sim.CaptureNetworkMiniGameRequest(),
+            ChessInput = sim.CaptureNetworkChessInput(),
         };
         if (edits != null && edits.Count > 0)
         {
@@ -118,6 +119,10 @@ internal static partial class Program
         sim.SyncClientAnimalBuildRequests(inputs);
         sim.SyncClientBrickActivities(inputs);
         sim.SyncNetworkCakeCarryPeers(inputs);
+        sim.SyncClientVehicles(inputs);
+        sim.SyncClientSeating(inputs);
+        sim.SyncClientThemeParkRide(inputs);
+        sim.SyncClientPartEditor(inputs);
         sim.ForgetInactiveCircuitPeers(inputs);
         var players = new List<NetRemotePlayer>();
         foreach (var (slot, name, peer) in inputs)
@@ -133,12 +138,16 @@ internal static partial class Program
                 EmoteId = peer.EmoteId, ExtraKind = peer.ExtraKind, ExtraTile = peer.ExtraTile,
                 Crouching = peer.Crouching, Sitting = peer.Sitting,
             });
-            if (peer.BlockDeltas != null)
-                foreach (var delta in peer.BlockDeltas) sim.ApplyNetworkBlockDelta(delta);
+            // The host checks a peer's edits; what it accepts, and its corrections, go through the
+            // world's change hook into the queue that the next snapshots carry to every player.
+            var accepted = new List<NetBlockDelta>();
+            LanWorldAuthority.ApplyClientBlockDeltas(sim, peer.BlockDeltas, accepted, peer.Pos, slot, peer.LocalFigureFinders);
+            foreach (var delta in accepted) sim.World.OnBlockChanged?.Invoke(delta.X, delta.Y, delta.Z, delta.Block);
             sim.ApplyNetworkCircuitSettings(peer, peer.Pos, slot);
             sim.ApplyNetworkFruitActions(peer, slot);
             sim.ApplyNetworkCakeCarryActions(peer, slot);
             if (peer.MiniGameRequest.HasValue) sim.HandleNetworkMiniGameRequest(slot, peer.MiniGameRequest.Value);
+            if (peer.ChessInput is { } chess) sim.HandleNetworkChessInput(slot, chess);
             // A peer's world action (tame, pet party, shoo, bed, co-op start) is carried out here;
             // the latest input repeats it, so each sequence counts once per slot.
             if (peer.EntityActionKind != 0 && (appliedEntityActions == null
@@ -163,8 +172,7 @@ internal static partial class Program
         snapshot.ApplyPartWorld(sim);
         snapshot.ApplyFigureActions(sim);
         snapshot.ApplyFigureCars(sim);
-        snapshot.ApplyFigureEncounters(sim);
-        snapshot.ApplyFigureHunt(sim);
+        snapshot.ApplyFigures(sim);
         snapshot.ApplySeating(sim);
         snapshot.ApplyThemeParkRide(sim);
         snapshot.ApplyVehicles(sim);

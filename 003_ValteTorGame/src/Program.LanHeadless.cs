@@ -20,20 +20,33 @@ internal static partial class Program
     {
         SetConsoleUtf8BestEffort();
         var probe = new HeadlessMemoryProbe();
-        var sim = new Simulation(seed, 96, 1) { PlayerName = "Host" };
         // Autosaving without a save file of its own keeps the world as the data folder's LAN host
         // snapshot bundle.
         if (saveFile == null && autosaveSeconds > 0) saveFile = SaveGame.LanHostSnapshotBundlePath;
-        if (saveFile != null && File.Exists(saveFile))
-            Console.WriteLine(SaveGame.TryLoad(sim, saveFile, out string loadError)
-                ? "[lan-server] save loaded: " + saveFile
-                : "[lan-server] save not loaded: " + loadError);
+        // A save brings its own world, as at the window's start: seed, height and edition come
+        // from the file. A file without a seed is no save.
+        int? savedSeed = saveFile != null ? SaveGame.PeekSeed(saveFile) : null;
+        var edition = savedSeed.HasValue ? SaveGame.PeekWorldEdition(saveFile) ?? WorldEdition.Classic : WorldEdition.Classic;
+        var sim = new Simulation(savedSeed ?? seed, savedSeed.HasValue ? SaveGame.PeekWorldHeight(saveFile) ?? 256 : 96, 1, null, edition,
+            edition == WorldEdition.Parts ? SaveGame.PeekLanHostPartsLayoutVersion(saveFile) ?? 9 : 9) { PlayerName = "Host" };
+        if (saveFile != null && (savedSeed.HasValue || File.Exists(saveFile)))
+        {
+            string loadError = "no seed, not a save";
+            if (savedSeed.HasValue && SaveGame.TryLoad(sim, saveFile, out loadError))
+                Console.WriteLine("[lan-server] save loaded: " + saveFile);
+            else
+            {
+                // A file that did not load is left as it is: no autosave writes this world over it.
+                Console.WriteLine($"[lan-server] save not loaded, left unwritten: {loadError}");
+                saveFile = null;
+            }
+        }
         var edits = new PendingBlockDeltaQueue();
         sim.World.OnBlockChanged = (x, y, z, block) => edits.TryEnqueue(new NetBlockDelta(x, y, z, block));
         sim.SetLanRaceRole(true, false, 1);
         using var server = new NetServer(port);
         server.Start();
-        Console.WriteLine($"[lan-server] {server.Status} port={server.BoundPort} seed={seed} duration={seconds}s");
+        Console.WriteLine($"[lan-server] {server.Status} port={server.BoundPort} seed={sim.World.Seed} duration={seconds}s");
 
         var run = new LanHeadlessRun("server", sim);
         var clock = Stopwatch.StartNew();
