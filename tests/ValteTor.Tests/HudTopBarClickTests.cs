@@ -1,0 +1,48 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using ValteTor.Core;
+using ValteTor.Game;
+using ValteTor.Render;
+using ValteTor.Ui;
+using Xunit;
+
+namespace ValteTor.Tests;
+
+/// <summary>The HUD top bar from hud.json, as the window's pointer handling routes clicks to it (KitHudClick).</summary>
+[Collection(ProcessStateCollection.Name)]
+public class HudTopBarClickTests
+{
+    // KitUpdateHud lays the bar out, then paints it (GDI+) and uploads it (Direct3D), which this
+    // host lacks, so it stops there on a renderer with no device; the bar it laid out stays. Its
+    // size and place on screen are then set as the rest of KitUpdateHud and the render pass set
+    // them. A click at a button's centre runs that button, and Pause stays shut.
+    [Fact]
+    public void ClickOnABarButton_RunsItsAction_AndOpensNoPause()
+    {
+        var sim = new Simulation(20240519, 256, 3) { PointerMode = true };
+        var settings = new Settings();
+        var rend = (WorldRenderer)RuntimeHelpers.GetUninitializedObject(typeof(WorldRenderer));
+        Record.Exception(() => Program.KitUpdateHud(rend, sim, settings));
+        var bar = (UiLayoutResult)typeof(Program).GetField("_kitBarLayout", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var logical = WorldRenderer.HudBarLogicalSize;
+        WorldRenderer.HudBarLogicalSize = (bar.Width, bar.Height);
+        sim.HudMenuRectNdc = WorldRenderer.HudControlRects(1920, 1080, true).controls;
+        var (left, bottom, right, top) = sim.HudMenuRectNdc;
+        bool Click(string command)
+        {
+            var r = bar.Buttons.Single(b => b.Command == command).Rect;
+            float x = left + (r.X + r.Width / 2f) / bar.Width * (right - left);
+            float y = top - (r.Y + r.Height / 2f) / bar.Height * (top - bottom);
+            return Program.KitHudClick(rend, sim, settings, x, y);
+        }
+        try
+        {
+            Assert.True(Click("camera.toggle"));
+            Assert.True(sim.FootThirdPersonFor(1));
+            Assert.True(Click("screen.games"));
+            Assert.True(sim.GamesOpen);
+            Assert.False(sim.PauseOpen);
+        }
+        finally { WorldRenderer.HudBarLogicalSize = logical; }
+    }
+}
