@@ -563,13 +563,13 @@ internal static partial class Program
     /// <summary>
     /// Writes to CrashReportPath and overwrites any earlier report. The data directory is created
     /// first, so a first run can still write one. Errors from the directory or the file write are
-    /// not caught here and reach the caller.
+    /// not caught here and reach the caller. A real crash (synthetic false) carries no synthetic marker.
     /// </summary>
     private static void WriteSyntheticCrashReport(
         string title,
         string commandLine,
         string error,
-        IEnumerable<string>? extra = null)
+        IEnumerable<string>? extra = null, bool synthetic = true)
     {
         Directory.CreateDirectory(AppPaths.DataDirectory);
         var suppressionWerResult = "";
@@ -595,6 +595,7 @@ internal static partial class Program
             "windowsCrashDialogSuppressionWerResult=" + suppressionWerResult,
             "error=" + error
         };
+        if (!synthetic) lines.Remove("syntheticCrash=1");
         // Extra lines go after "error=" so that the fixed header fields keep their positions.
         if (extra != null)
         {

@@ -1146,6 +1146,7 @@ namespace ValteTor.Game
                                 menuNavigation = new MenuNavigationState();
                                 // After five faults the game stops and exits, rather than faulting
                                 // on every frame.
+                                if (errCount >= 5) try { WriteSyntheticCrashReport("FRAME FAULT", string.Join(" ", args), ex.GetType().FullName + ": " + ex.Message, synthetic: false); } catch { }
                                 if (errCount >= 5) { fatal = true; Log("te veel fouten — opgegeven, zodat het desktop veilig blijft"); try { System.Windows.Forms.Application.Exit(); } catch { } }
                             }
                         });
@@ -1184,6 +1185,7 @@ namespace ValteTor.Game
                 // network start error. The full exception goes to the log.
                 Log("FATAL: " + ex);
                 fatalMsg = "FunCraft fout:\n\n" + ex.Message;
+                try { WriteSyntheticCrashReport("FATAL MAIN", string.Join(" ", args), ex.GetType().FullName + ": " + ex.Message, synthetic: false); } catch { }
             }
             // The message box runs after every resource has been disposed. A failure to show it is
             // ignored, so shutdown still completes.

@@ -253,6 +253,7 @@ internal static partial class Program
         }
         Console.WriteLine($"play bench: settled after {count} ticks{(rest < 30 ? " (not settled)" : "")}");
         string[]? only = Environment.GetEnvironmentVariable("FUNCRAFT_PLAY_ONLY")?.Split(',');
+        bench.only = only;
         // Phases always run in this order, and each one mixes its name into the hash, so skipping
         // a phase with FUNCRAFT_PLAY_ONLY changes the checksum.
         Phase("stand", i => still);
@@ -269,6 +270,8 @@ internal static partial class Program
 
         void Phase(string name, Func<int, BrowserInput> input)
         {
+            // Without -check the timed runner measures each phase; only check mode hashes frames.
+            if (!check) { bench.fge(name, input); return; }
             if (only is not null && !only.Contains(name)) return;
             hash.AppendData(System.Text.Encoding.UTF8.GetBytes(name));
             for (int i = 0; i < ticks; i++)

@@ -125,6 +125,8 @@ internal static partial class Program
             var manifest = ParseKeyValueBytes(ReadZipEntryBytes(zip, "manifest.txt"));
             bool manifestOk = manifest.TryGetValue("format", out string format) && format == "functest-support-v1";
             string Recorded(string key) => manifest.TryGetValue(key, out string value) ? value : "none";
+            // A picture matches only when the manifest records its hash and the zip holds it.
+            bool Matches(string key, string sha) => sha != "none" && Recorded(key) == sha;
             (byte[] Bytes, string Sha) Entry(string name)
             {
                 byte[] bytes = ReadZipEntryBytes(zip, name);
@@ -145,12 +147,11 @@ internal static partial class Program
             bool keyboardOk = new[] { "Rows", "Page", "Filter", "Hud", "Recommended", "Nearest", "Cycle", "Clear" }
                 .All(part => Ok(action, "actionTargetKeyboard" + part + "Status"));
 
-            PrintSupportBundleFlagLines(
-                visualMatch: Recorded("visualContactSheetSha256") == visual.Sha,
-                uiMatch: Recorded("uiSamplesContactSheetSha256") == ui.Sha,
-                hudEssentialsMatch: Recorded("uiSamplesHudEssentialsSha256") == essentials.Sha,
-                hudCompactMatch: Recorded("uiSamplesHudCompactSha256") == compact.Sha,
-                hudSmartHintsMatch: Recorded("uiSamplesHudSmartHintsSha256") == smart.Sha,
+            bool visualMatch = Matches("visualContactSheetSha256", visual.Sha), uiMatch = Matches("uiSamplesContactSheetSha256", ui.Sha),
+                hudEssentialsMatch = Matches("uiSamplesHudEssentialsSha256", essentials.Sha),
+                hudCompactMatch = Matches("uiSamplesHudCompactSha256", compact.Sha),
+                hudSmartHintsMatch = Matches("uiSamplesHudSmartHintsSha256", smart.Sha);
+            PrintSupportBundleFlagLines(visualMatch, uiMatch, hudEssentialsMatch, hudCompactMatch, hudSmartHintsMatch,
                 visualReportSha: Recorded("visualContactSheetSha256"), visualZipSha: visual.Sha,
                 uiReportSha: Recorded("uiSamplesContactSheetSha256"), uiZipSha: ui.Sha,
                 hudEssentialsReportSha: Recorded("uiSamplesHudEssentialsSha256"), hudEssentialsZipSha: essentials.Sha,
@@ -185,7 +186,8 @@ internal static partial class Program
                 hudOnePointerOk: Ok(hud, "hudActionTargetOnePointerStatus"),
                 hudKeyboardOk: Ok(hud, "hudActionTargetKeyboardStatus"));
 
-            bool valid = manifestOk && zip.GetEntry("README.txt") != null && visual.Bytes.Length > 0 && ui.Bytes.Length > 0;
+            bool valid = manifestOk && zip.GetEntry("README.txt") != null && visual.Bytes.Length > 0 && ui.Bytes.Length > 0
+                && visualMatch && uiMatch && hudEssentialsMatch && hudCompactMatch && hudSmartHintsMatch;
             Console.WriteLine("supportBundleBytes=" + new FileInfo(path).Length);
             Console.WriteLine("supportBundleSha256=" + HashFileSha256Safe(path));
             Console.WriteLine("supportBundleEntries=" + zip.Entries.Count);

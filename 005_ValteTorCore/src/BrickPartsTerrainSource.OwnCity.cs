@@ -27,7 +27,7 @@ public sealed partial class BrickPartsTerrainSource
             // Brick rows are 3 plates tall, as in the published land: at least 3, more to reach
             // below the lowest neighbour's top, at most 20.
             int riseBlocks = Math.Clamp((top - 1 - ((lowest + 1) * 5 - 9) + 2) / 3, 3, 20);
-            int wall = OwnCityWallColour(cell.Ground);
+            int wall = LayoutColour(BrickPartCatalog.GetPart("3001"), OwnCityWallColour(cell.Ground));
             for (int riseBlock = 1; riseBlock <= riseBlocks; riseBlock++)
                 for (int lz = 0; lz < 2; lz++)
                     parts.Add(new(0, "3001", wall, px, top - 1 - riseBlock * 3, pz + lz * 2));

@@ -46,9 +46,8 @@ public sealed partial class BrickPartsTerrainSource
 	public const float CanyonLakeRadius = 26f;
 	static readonly (int y, int block)[] CanyonStrata =
 	[
-		(92, Apple), (72, Apple), (54, Apple), (38, Apple), (20, Apple),
-		(108, 5), (86, 5), (66, 5), (48, 5), (28, 5),
-		(56, 194), (40, 194),
+		(20, Apple), (28, 5), (38, Apple), (40, 194), (48, 5), (54, Apple),
+		(56, 194), (66, 5), (72, Apple), (86, 5), (92, Apple), (108, 5),
 	];
 	static readonly Noise CanyonNoise = new(950_233);
 	static readonly (float x0, float z0, float x1, float z1) CanyonRoadBox = RoadBox();

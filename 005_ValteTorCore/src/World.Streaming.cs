@@ -76,13 +76,15 @@ public sealed partial class World : IBlockSink
 
     /// <summary>
     /// The first free layer above the ground of block column (x, z): the top solid block's y plus
-    /// one, 0 when the column holds no solid block. The column is loaded when it is not yet.
+    /// one, 0 when the column holds no solid block. The column is loaded when it is not yet. A parts
+    /// world's ground is parts, not blocks: there the generated surface counts too.
     /// </summary>
     public int GroundHeight(int x, int z)
     {
         if (!InBounds(x, 0, z)) return 0;
         var chunk = ChunkAt(x >> 4, z >> 4) ?? Load(x >> 4, z >> 4);
-        return chunk?.GroundLocal(x & 15, z & 15) ?? 0;
+        int ground = chunk?.GroundLocal(x & 15, z & 15) ?? 0;
+        return Edition == WorldEdition.Parts && _gen is ChunkGen gen ? Math.Max(ground, gen.GroundAt(x, z)) : ground;
     }
 
     /// <summary>Whether the loaded block at (x, y, z) is solid; unloaded and outside cells read as air.</summary>

@@ -154,7 +154,7 @@ public class ProgramCliTests
     }
 
     /// <summary>A support bundle as --support-bundle writes it: README, contact sheets and a manifest with their hashes.</summary>
-    static string Bundle(byte[] visual, byte[] ui, string recordedUiSha, bool readme)
+    internal static string Bundle(byte[] visual, byte[] ui, string recordedUiSha, bool readme, bool hud = true)
     {
         string path = Path.Combine(Path.GetTempPath(), $"valtetor-support-{Guid.NewGuid():N}.zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -162,8 +162,16 @@ public class ProgramCliTests
         if (readme) Add("README.txt", "FunCraft supportpakket"u8.ToArray());
         Add("visual/visualguard-contact-sheet.png", visual);
         Add("ui-samples/ui-contact-sheet.png", ui);
+        string hudShas = "";
+        // --support-bundle always adds the three HUD pictures with their hashes.
+        if (hud)
+            foreach (var (file, key) in new[] { ("hud-essentials", "HudEssentials"), ("hud-compact", "HudCompact"), ("hud-smart-hints", "HudSmartHints") })
+            {
+                Add($"ui-samples/{file}.png", System.Text.Encoding.UTF8.GetBytes(file));
+                hudShas += $"uiSamples{key}Sha256={Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(file)))}\n";
+            }
         Add("manifest.txt", System.Text.Encoding.UTF8.GetBytes(
-            $"format=functest-support-v1\nvisualContactSheetSha256={Convert.ToHexStringLower(SHA256.HashData(visual))}\nuiSamplesContactSheetSha256={recordedUiSha}\n"));
+            $"format=functest-support-v1\nvisualContactSheetSha256={Convert.ToHexStringLower(SHA256.HashData(visual))}\nuiSamplesContactSheetSha256={recordedUiSha}\n" + hudShas));
         return path;
     }
 

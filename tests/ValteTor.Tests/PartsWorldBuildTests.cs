@@ -1,0 +1,36 @@
+using ValteTor.Core;
+using Xunit;
+
+namespace ValteTor.Tests;
+
+/// <summary>Parts worlds that Main's tools build: the own city, the salto-look world and the town's vehicles.</summary>
+public class PartsWorldBuildTests
+{
+    // --own-city-render-smoke builds this own city: its side walls are 3001 bricks, which the part
+    // catalogue holds only in the layout's colours, so the world fails to build with a raw colour.
+    [Fact]
+    public void OwnCityPartsWorld_Builds()
+    {
+        Assert.Null(Record.Exception(() => new Simulation(94071, 128, 3, null, WorldEdition.Parts, 0, CityLandscapeTemplate.Hills)));
+    }
+
+    // --salto-look=DIR;parts builds this world; its figure hunt reads the Grand Canyon's chunks,
+    // whose walls must stay within the part world's chunk bound.
+    [Fact]
+    public void SaltoLookPartsWorld_BuildsWithinTheChunkBound()
+    {
+        Assert.Null(Record.Exception(() => new Simulation(20261024, 256, 1, edition: WorldEdition.Parts)));
+    }
+
+    // --real-town-survey's world: the helicopter is set one block above World.GroundHeight, which
+    // in a parts world is the parts ground, not the empty voxel column.
+    [Fact]
+    public void PartsWorldHelicopter_StandsOnThePartsGround()
+    {
+        var sim = new Simulation(94071, 128, 4, null, WorldEdition.Parts, 9);
+        var at = sim.HelicopterPos;
+        int surface = sim.World.PartsTerrainSource!.SurfaceBlock((int)at.X, (int)at.Z);
+        Assert.Equal(surface + 1, sim.World.GroundHeight((int)at.X, (int)at.Z));
+        Assert.Equal(surface + 2f, at.Y);
+    }
+}
