@@ -398,9 +398,8 @@ public sealed partial class BrickPartsTerrainSource
             if (top < ChessBenchZ) continue;
             // The lowest of the four neighbours two blocks away sets how deep the side wall must
             // go to meet them.
-            int n = Math.Min(
-                Math.Min(LegacySurfaceBlock(x - 2, z), LegacySurfaceBlock(x + 2, z)),
-                Math.Min(LegacySurfaceBlock(x, z - 2), LegacySurfaceBlock(x, z + 2)));
+            int w = LegacySurfaceBlock(x - 2, z), e = LegacySurfaceBlock(x + 2, z), north = LegacySurfaceBlock(x, z - 2), south = LegacySurfaceBlock(x, z + 2);
+            int n = Math.Min(Math.Min(w, e), Math.Min(north, south));
             // Brick rows are 3 plates tall. There are always at least 3, and more as needed to
             // reach below the lowest neighbour's top.
             int riseBlocks = Math.Max(3, (top - 1 - ((n + 1) * 5 - 9) + 2) / 3);
@@ -432,9 +431,12 @@ public sealed partial class BrickPartsTerrainSource
                 if (pristineCanyon && top - 1 - riseBlock * 3 + 3 > (n + 1) * 5)
                 {
                     int pristine = CanyonStrataColour((top - 1 - riseBlock * 3) / 5);
+                    // As in the cliff support below row 40, a quarter whose two outer neighbours
+                    // both stand above the row is hidden and left out.
                     for (int lx = 0; lx < 2; lx++)
                     for (int lz = 0; lz < 2; lz++)
-                        parts.Add(new(0, "3003", pristine, px + lx * 2, top - 1 - riseBlock * 3, pz + lz * 2));
+                        if (top - 1 - riseBlock * 3 + 3 > (Math.Min(lx == 0 ? w : e, lz == 0 ? north : south) + 1) * 5)
+                            parts.Add(new(0, "3003", pristine, px + lx * 2, top - 1 - riseBlock * 3, pz + lz * 2));
                     continue;
                 }
                 if (realCanyon && riseBlock <= 6 && top - 1 - riseBlock * 3 + 3 > (n + 1) * 5)

@@ -22,6 +22,15 @@ public class PartsWorldBuildTests
         Assert.Null(Record.Exception(() => new Simulation(20261024, 256, 1, edition: WorldEdition.Parts)));
     }
 
+    // The Grand Canyon's head, a 56-block cliff at the same place in every parts world: its
+    // hidden quarters must be left out for this chunk to stay within the bound.
+    [Fact]
+    public void GrandCanyonHeadChunk_BuildsWithinTheChunkBound()
+    {
+        var sim = new Simulation(94071, 256, 1, edition: WorldEdition.Parts);
+        Assert.InRange(sim.World.PartWorld!.GeneratedChunk(410, 516).Count, 1, BrickPartWorld.MaximumPartsPerChunk);
+    }
+
     // --real-town-survey's world: the helicopter is set one block above World.GroundHeight, which
     // in a parts world is the parts ground, not the empty voxel column.
     [Fact]
