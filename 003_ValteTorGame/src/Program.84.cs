@@ -95,10 +95,11 @@ internal static partial class Program
                 (int Cell, int Pass) Side(float f)
                 {
                     int c = g.CellAt(center.X + normal.X * f, center.Z + normal.Z * f);
-                    // A cell counts as a doorway step only if the open pass reached it straight
-                    // from the cell that the shut pass reached it from: Reached holds the
-                    // predecessor index plus one, and 0 means unreached.
-                    return (c, c < 0 || shut.Reached[c] == 0 ? -1 : open.Reached[c] == shut.Reached[c] - 1 ? c : -1);
+                    // A side is the floor of its cell at the door's sill, in the shut and in the
+                    // open pass; each pass numbers its floors from the cell's FStart, and -1 means
+                    // no floor there.
+                    int Sill(Pass pass) { for (int i = c < 0 ? 0 : pass.FStart[c]; c >= 0 && i < pass.FStart[c] + pass.FCount[c]; i++) if (MathF.Abs(pass.FY[i] - wMin.Y) <= 0.6f) return i; return -1; }
+                    return (Sill(shut), Sill(open));
                 }
                 var a = Side(1f); var z = Side(-1f);
                 // A side is outside when the shut pass reaches its cell, i.e. the walker got there
@@ -176,7 +177,7 @@ internal static partial class Program
                 var coveredEdges = new HashSet<int>();
                 foreach (var (d, path, normal, center) in reachable)
                 {
-                    var walked = FollowPath(Simplify(path.Select(c => g.Centre(c, open.FY[c])).ToList()), b, d);
+                    var walked = FollowPath(Simplify(path.Select(c => g.Centre(open.FCell[c], open.FY[c])).ToList()), b, d);
                     // Measures how far the walker ended past the door centre along the inward
                     // direction; 0.6 m or more counts as having got through.
                     var outward = Vector2.Dot(new Vector2(walked.stopped.X - center.X, walked.stopped.Z - center.Z), -new Vector2(normal.X, normal.Z));
@@ -228,7 +229,7 @@ internal static partial class Program
                         var pick = PathTo(g, room, i => roomFloors.Contains((room.FCell[i], MathF.Round(room.FY[i], 2))), 0.45f);
                         if (pick is not null)
                         {
-                            var alt = FollowPath(Simplify(pick.Select(c => g.Centre(c, room.FY[c])).ToList()), b, -1);
+                            var alt = FollowPath(Simplify(pick.Select(c => g.Centre(room.FCell[c], room.FY[c])).ToList()), b, -1);
                             // The second path replaces the first only if it does better.
                             if (alt.arrived || alt.hard) endOn = alt;
                         }

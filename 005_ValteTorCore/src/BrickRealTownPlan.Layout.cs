@@ -146,19 +146,25 @@ public static partial class BrickRealTownPlan
 
     // ----- district lists whose placements are not in this commit -----
     // The published slots stay numbered as the code pins them: blank (retired) placements stand
-    // for the missing ones, 288 before the mountain helicopter (slot 402), 8 before the police car
+    // for the missing ones, 283 before the mountain helicopter (slot 402), 8 before the police car
     // (slot 576) and 214 before the first Disney set (slot 1377). Those two vehicles are the
     // placements the corrections in BuildResolvedBuildings state for their slots. How each run of
     // blanks splits over the missing lists before its pin is not pinned; they stand right before it.
 
     static Building[] Blanks(int count) => [.. Enumerable.Repeat(new Building("", 0, 0), count)];
-    static readonly Building[] TownCore = [];
+    // The town core's shops the town jobs look up by model: the pet shop in the south row and
+    // turned in the north row, the fire station, the restaurant and the bus.
+    static readonly Building[] TownCore =
+    [
+        new("10218", -20, 9.5f), new("10197", -3, 9.5f),
+        new("10218", 18, -9.5f, 2), new("10243", -4, -9.5f, 2), new("10188", -44, -9.5f, 2),
+    ];
     static Building[] TownChurch() => [];
     static Building[] BusinessDistrict() => [];
     static Building[] TownLife() => [];
     static Building[] WildWest() => [];
-    // Data not in this commit: 288 blanks, then the helicopter of CorrectMountainHelicopterPad.
-    static Building[] BergdorpMore() => [.. Blanks(288), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
+    // Data not in this commit: 283 blanks, then the helicopter of CorrectMountainHelicopterPad.
+    static Building[] BergdorpMore() => [.. Blanks(283), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
     static Building[] VolcanoResort() => [];
     // Data not in this commit: 8 blanks, then the police car of CorrectFireStationParking.
     static Building[] VehiclesMore() => [.. Blanks(8), new("veh-7236", 768, -208, 0)];
@@ -394,8 +400,13 @@ public static partial class BrickRealTownPlan
     public const string MuseumLifeModel = "wijk-museum-leven";
     public const string MoonLifeModel = "maan-leven";
 
-    public static readonly TownLifeActor[] StreetLifeFolk = [];
-    public static readonly TownLifeActor[] StreetLifeAnimals = [];
+    /// <summary>The square's street-life folk the town jobs look up by name, and a pigeon.</summary>
+    public static readonly TownLifeActor[] StreetLifeFolk =
+    [
+        new("muzikant Jan", TownLifeRole.Musician, X: 56f, Z: -10f),
+        new("ijsjesman Mario", TownLifeRole.IceCream, X: 60.5f, Z: 13f),
+    ];
+    public static readonly TownLifeActor[] StreetLifeAnimals = [new("duif", TownLifeRole.Pigeon)];
     public static readonly TownLifeActor[] StreetLifeBalloons = [];
     public static readonly TownLifeActor[] FriendsLife = [];
     public static readonly TownLifeActor[] FriendsExtraLife = [];

@@ -46,6 +46,10 @@ public sealed partial class World : IBlockSink
         RealTownModelBoxOwners = pieces.Owners;
         RealTownModelDoors = pieces.Doors;
         RealTownModelBoxes = pieces.Boxes;
+        // How far each model's doors reach from its origin on x or z, the radius the door search
+        // looks within.
+        _doorExtents = pieces.Doors.ToDictionary(p => p.Key, p => p.Value.Aggregate(0f, (reach, d) =>
+            MathF.Max(reach, MathF.Max(MathF.Max(MathF.Abs(d.Min.X), MathF.Abs(d.Max.X)), MathF.Max(MathF.Abs(d.Min.Z), MathF.Abs(d.Max.Z))))), StringComparer.Ordinal);
         // Bumping the install counter makes every world rebuild its town boxes on next use.
         _townInstall++;
     }

@@ -187,7 +187,7 @@ public sealed partial class World : IBlockSink
     private static HashSet<int>? _sweepSeen;
 
     private static readonly Lazy<IReadOnlyDictionary<(string Scene, int Target),
-        DisneyHistoryResident>> HistoryResidentData;
+        DisneyHistoryResident>> HistoryResidentData = new(BuildHistoryResidentData);
 
     #endregion
 
