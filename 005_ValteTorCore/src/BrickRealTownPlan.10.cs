@@ -5,7 +5,7 @@ namespace ValteTor.Core;
 
 public static partial class BrickRealTownPlan
 {
-    public sealed partial record ImportedTrainDefinition(string Model, string Name, string Family, string Leader, bool ClosedLoop, Vector3[] Track, float MinTravel, float MaxTravel, Vector3 Entrance, Vector3 Exit, ImportedTrainCar[] Cars, float Speed = 2f, float Dwell = 7f);
+    public sealed partial record ImportedTrainDefinition;
     public sealed record ImportedTrainCar(string SourceReference, int[] Instances, Vector3 Centre, Vector3 Forward, ImportedTrainSeat[] Seats)
     {
         public float Radius { get; init; }

@@ -27,8 +27,8 @@ public static partial class BrickRealTownPlan
         public required Vector3 Entrance { get; init; }
         public required Vector3 Exit { get; init; }
         public required ImportedTrainCar[] Cars { get; init; }
-        public required float Speed { get; init; }
-        public required float Dwell { get; init; }
+        public float Speed { get; init; } = 2f;
+        public float Dwell { get; init; } = 7f;
     }
 
     public readonly record struct TownLandmark(string Area, TownLandmarkKind Kind, int X, int Z, int Turns, int Size)

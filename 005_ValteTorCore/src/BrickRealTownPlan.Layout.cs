@@ -146,7 +146,7 @@ public static partial class BrickRealTownPlan
 
     // ----- district lists whose placements are not in this commit -----
     // The published slots stay numbered as the code pins them: blank (retired) placements stand
-    // for the missing ones, 283 before the mountain helicopter (slot 402), 8 before the police car
+    // for the missing ones, 283 before the mountain helicopter (slot 402), 6 before the police car
     // (slot 576) and 214 before the first Disney set (slot 1377). Those two vehicles are the
     // placements the corrections in BuildResolvedBuildings state for their slots. How each run of
     // blanks splits over the missing lists before its pin is not pinned; they stand right before it.
@@ -166,8 +166,10 @@ public static partial class BrickRealTownPlan
     // Data not in this commit: 283 blanks, then the helicopter of CorrectMountainHelicopterPad.
     static Building[] BergdorpMore() => [.. Blanks(283), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
     static Building[] VolcanoResort() => [];
-    // Data not in this commit: 8 blanks, then the police car of CorrectFireStationParking.
-    static Building[] VehiclesMore() => [.. Blanks(8), new("veh-7236", 768, -208, 0)];
+    // Data not in this commit: the bus and the car of the joins' drives, 6 blanks, then the police
+    // car of CorrectFireStationParking.
+    static Building[] VehiclesMore() =>
+        [new("veh-bus-geel", 820, -232), new("veh-havenrand-pendel", 30, 222), .. Blanks(6), new("veh-7236", 768, -208, 0)];
     static Building[] AccessPieces() => [];
     static Building[] ConnectionsMore() => [];
     static Building[] ToverwereldMore() => [];
@@ -222,7 +224,17 @@ public static partial class BrickRealTownPlan
     public static readonly (float X, float Z, bool Tall)[] ToyStoryForestTrees = [];
     public static readonly (float X, float Z)[] ToyStoryForestShrubs = [];
     public static readonly ToyStoryGardenFeature[] ToyStoryDiscoveryGardens = [];
-    public static readonly ImportedTrainDefinition[] ImportedTrains = [];
+    /// <summary>The imported trains: the Horizon Express, its one car round the loop of its ride.</summary>
+    public static readonly ImportedTrainDefinition[] ImportedTrains =
+    [
+        new()
+        {
+            Model = "library-10233-1", Name = "Horizon Express", Family = "library-10233-1", Leader = "library-10233-1",
+            ClosedLoop = true, MinTravel = 0f, MaxTravel = 0f, Entrance = default, Exit = default, Speed = 3f,
+            Track = [new(-20, .9f, -6), new(0, .9f, -6), new(20, .9f, -6), new(26, .9f, 0), new(20, .9f, 6), new(0, .9f, 6), new(-20, .9f, 6), new(-26, .9f, 0)],
+            Cars = [new("library-10233-1", [1], new(0, .9f, -6), Vector3.UnitX, [new(new(0, 1.4f, -6), Vector3.UnitX, 0f, 0f, 1, false)])],
+        },
+    ];
 
     /// <summary>The town streets laid on the bridge, from one end to the other.</summary>
     static readonly (float X0, float Z0, float X1, float Z1)[] BridgeStreets = [];
@@ -381,9 +393,11 @@ public static partial class BrickRealTownPlan
     /// <summary>Whether a model drives on a town street of its own, and at what pace.</summary>
     public static bool TryVehicleTraffic(string model, out int street, out float pace)
     {
-        street = -1;
+        // The joins' bus keeps to the avenue by Sprookjesland's driveways, their car to the City
+        // street at the top of the Havenweg.
+        street = model switch { "veh-bus-geel" => 6, "veh-havenrand-pendel" => 7, _ => -1 };
         pace = 1f;
-        return false;
+        return street >= 0;
     }
 
     // ----- town life -----
