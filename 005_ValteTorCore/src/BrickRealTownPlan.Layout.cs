@@ -393,7 +393,7 @@ public static partial class BrickRealTownPlan
     /// <summary>Whether a model drives on a town street of its own, and at what pace.</summary>
     public static bool TryVehicleTraffic(string model, out int street, out float pace)
     {
-        // The joins' bus keeps to the avenue by Sprookjesland's driveways, their car to the City
+        // The joins' bus keeps to the street by Sprookjesland's driveways, their car to the City
         // street at the top of the Havenweg.
         street = model switch { "veh-bus-geel" => 6, "veh-havenrand-pendel" => 7, _ => -1 };
         pace = 1f;

@@ -629,7 +629,7 @@ public sealed partial class World : IBlockSink
         (210f, -301f, 438f, -301f, -MathF.PI / 2f),
         (210f, 87f, 438f, 87f, MathF.PI / 2f),
         (312f, 70f, 311f, 231f, MathF.PI),
-        // Placeholder district streets that the plan sends the joins' traffic to: the avenue by
+        // Placeholder district streets that the plan sends the joins' traffic to: the street by
         // Sprookjesland's driveways and the City street at the top of the Havenweg.
         (790f, -223.5f, 855f, -223.5f, MathF.PI / 2f),
         (0f, 215.8f, 52f, 215.8f, MathF.PI / 2f)
