@@ -9,7 +9,8 @@ internal static partial class Program
     /// The host's picture of its world for the peers: identity, clock and weather, every player,
     /// the block edits since the last picture and each shared activity.
     /// </summary>
-    private static NetSnapshot BuildLanSnapshot(Simulation sim, PendingBlockDeltaQueue edits)
+    private static NetSnapshot BuildLanSnapshot(Simulation sim, PendingBlockDeltaQueue edits,
+        IReadOnlyList<(int, string, NetInput)> inputs = null)
     {
         var snapshot = new NetSnapshot
         {
@@ -30,7 +31,22 @@ internal static partial class Program
             HasEnvironmentState = true,
             HasEntityState = true,
             EntityStates = sim.CaptureEntityStates(),
+            HasCompetitionState = true,
+            RaceRoundId = sim.RaceRoundId,
+            RaceActive = sim.RaceActive,
+            RaceStart = sim.RaceStart,
+            RaceFinish = sim.RaceFinish,
+            RaceCountdown = sim.RaceCountdown,
+            RaceElapsed = sim.RaceElapsed,
+            RaceWinner = sim.RaceWinner,
+            HasCoopState = true,
+            CoopActive = sim.CoopChallengeActive,
+            CoopGoal = sim.CoopGoal,
+            CoopCollected = sim.CoopCollected,
+            CoopTimer = sim.CoopTimer,
+            CoopWon = sim.CoopWon,
         };
+        snapshot.CoopGems.AddRange(sim.CoopGems);
         snapshot.Players.Add(new NetRemotePlayer
         {
             Slot = 1, PeerSlot = 1, LocalSlot = 1, Name = sim.PlayerName,
@@ -50,6 +66,7 @@ internal static partial class Program
         sim.CaptureVehicles(snapshot);
         sim.CaptureWorldAttractions(snapshot);
         sim.CaptureSeating(snapshot);
+        sim.PopulatePlayerPosture(snapshot, inputs);
         sim.CaptureFigureActions(snapshot);
         sim.CaptureFigureCars(snapshot);
         sim.CaptureFigureEncounters(snapshot);
@@ -84,6 +101,7 @@ internal static partial class Program
             HasWorldEdition = true,
             EntityActionSequence = sequence,
             FigureVisitorIdentity = sim.FigureVisitorIdentity,
+            LocalFigureFinders = sim.CaptureLocalFigureFinders(),
             MiniGameRequest = sim.CaptureNetworkMiniGameRequest(),
             ChessInput = sim.CaptureNetworkChessInput(),
         };
@@ -216,7 +234,7 @@ internal static partial class Program
             if (snapshotClock >= LanSnapshotIntervalSeconds)
             {
                 snapshotClock = 0;
-                netServer.BroadcastWithWorldSync(BuildLanSnapshot(sim, blockChanges), sim.World);
+                netServer.BroadcastWithWorldSync(BuildLanSnapshot(sim, blockChanges, inputs), sim.World);
             }
             lanStatusClock += dt;
             int connected = netServer.ConnectedCount;

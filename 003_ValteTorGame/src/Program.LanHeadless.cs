@@ -61,7 +61,7 @@ internal static partial class Program
             sim.RemotePlayers.AddRange(players);
             run.PeersSeen = Math.Max(run.PeersSeen, inputs.Count);
             sim.Update(run.Step(t, sim), 1f / LanHeadlessHz);
-            var snapshot = BuildLanSnapshot(sim, edits);
+            var snapshot = BuildLanSnapshot(sim, edits, inputs);
             run.BlockDeltas += snapshot.BlockDeltas.Count;
             server.BroadcastWithWorldSync(snapshot, sim.World);
             run.Snapshots++;

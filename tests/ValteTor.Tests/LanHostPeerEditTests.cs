@@ -1,3 +1,4 @@
+using System.Numerics;
 using System.Reflection;
 using ValteTor.Core;
 using Xunit;
@@ -35,9 +36,32 @@ public class LanHostPeerEditTests
         Call("HostApplyPeerInputs", sim, new List<(int, string, NetInput)> { (2, "Anna", input) }, null);
 
         Assert.Equal((BlockType.Diamond, BlockType.Air), (sim.World.Get(bx, by, bz), sim.World.Get(bx + 1, by, bz)));
-        var snapshot = (NetSnapshot)Call("BuildLanSnapshot", sim, edits)!;
+        var snapshot = (NetSnapshot)Call("BuildLanSnapshot", sim, edits, null)!;
         Assert.Equal([(bx, by, bz, BlockType.Diamond), (bx + 1, by, bz, BlockType.Air)],
             snapshot.BlockDeltas.Select(d => (d.X, d.Y, d.Z, d.Block)));
+    }
+
+    // A guest with two players: its input carries its second player, whom the host's snapshot
+    // lists beside the guest, with the race that the host started for all of them; the guest
+    // takes the race from that snapshot.
+    [Fact]
+    public void HostSnapshot_CarriesAGuestsSecondPlayerAndTheRace()
+    {
+        var host = new Simulation(20240519, 96, 1) { PlayerName = "Host" };
+        host.SetLanRaceRole(true, false, 1);
+        var guest = new Simulation(20240519, 96, 1);
+        guest.SetLocalPlayers(2);
+        guest.SetLanRaceRole(false, true, 2);
+        guest.Player2.Position = guest.Player.Position + Vector3.UnitX;
+        var inputs = new List<(int, string, NetInput)> { (2, "Anna", (NetInput)Call("BuildLanInput", guest, null, 1)!) };
+        host.RemotePlayers.AddRange((List<NetRemotePlayer>)Call("HostApplyPeerInputs", host, inputs, null)!);
+        host.StartRace();
+
+        var snapshot = (NetSnapshot)Call("BuildLanSnapshot", host, null, inputs)!;
+        Assert.Equal(["Host", "Anna", "Anna · P2"], snapshot.Players.Select(p => p.Name));
+        Assert.Equal((true, host.RaceRoundId), (snapshot.RaceActive, snapshot.RaceRoundId));
+        Call("ClientApplySnapshot", guest, snapshot, 2);
+        Assert.True(guest.RaceActive);
     }
 
     // --lan-server-headless on a save of another seed builds that save's world and writes it back
