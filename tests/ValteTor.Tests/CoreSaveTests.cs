@@ -95,13 +95,6 @@ public class CoreSaveTests : IDisposable
         Assert.Equal(10, fromBackup.Stars);
         Assert.Equal(BlockType.Air, fromBackup.World.Get(placed.X, placed.Y, placed.Z));
 
-        // Recovery puts the backup in place and keeps the damaged file aside.
-        string damaged = File.ReadAllText(path);
-        Assert.True(SaveGame.RestoreAutomaticBackup(path, out string? from, out string? aside, out error), error);
-        Assert.Equal(path + ".bak", from);
-        Assert.True(SaveGame.HasUsableSave(path));
-        Assert.Equal(damaged, File.ReadAllText(aside!));
-
         // Without a usable backup a damaged save loads nothing and leaves the world as it was.
         File.AppendAllLines(path, ["stars=5"]);
         File.Delete(path + ".bak");

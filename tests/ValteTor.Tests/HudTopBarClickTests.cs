@@ -8,7 +8,11 @@ using Xunit;
 
 namespace ValteTor.Tests;
 
-/// <summary>The HUD top bar from hud.json, as the window's pointer handling routes clicks to it (KitHudClick).</summary>
+/// <summary>
+/// The HUD top bar from hud.json, through KitHudClick, which the window's pointer handling
+/// (GameLoop.HandlePointer) calls for a click outside the menus; the handling itself reads the
+/// WinForms window and the keys from user32, which this host lacks.
+/// </summary>
 [Collection(ProcessStateCollection.Name)]
 public class HudTopBarClickTests
 {

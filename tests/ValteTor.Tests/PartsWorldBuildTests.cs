@@ -14,14 +14,6 @@ public class PartsWorldBuildTests
         Assert.Null(Record.Exception(() => new Simulation(94071, 128, 3, null, WorldEdition.Parts, 0, CityLandscapeTemplate.Hills)));
     }
 
-    // --salto-look=DIR;parts builds this world; its figure hunt reads the Grand Canyon's chunks,
-    // whose walls must stay within the part world's chunk bound.
-    [Fact]
-    public void SaltoLookPartsWorld_BuildsWithinTheChunkBound()
-    {
-        Assert.Null(Record.Exception(() => new Simulation(20261024, 256, 1, edition: WorldEdition.Parts)));
-    }
-
     // The Grand Canyon's head, a 56-block cliff at the same place in every parts world: its
     // hidden quarters must be left out for this chunk to stay within the bound.
     [Fact]

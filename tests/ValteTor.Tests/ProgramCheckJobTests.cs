@@ -55,19 +55,6 @@ public class ProgramCheckJobTests
         finally { Directory.Delete(folder, true); File.Delete(blocker); }
     }
 
-    // --list-settings-profiles: each recommended profile is one of the listed names and comes
-    // with its own description.
-    [Fact]
-    public void ListSettingsProfiles_RecommendedAreListedAndDescribed()
-    {
-        var listed = Cli("PrintSettingsProfilesCli");
-        var names = listed.Lines["settingsProfiles"].Split(',');
-        var recommended = listed.Lines["settingsProfileRecommended"].Split(',');
-        Assert.Subset(names.ToHashSet(), recommended.ToHashSet());
-        var descriptions = recommended.Select(name => listed.Lines[$"settingsProfileDescription[{name}]"]).ToList();
-        Assert.Equal(recommended.Length, descriptions.Distinct().Count());
-    }
-
     // --widget-status on the default HUD warns and names a profile; with that profile applied
     // the status is OK, and the report file holds what was printed.
     [Fact]

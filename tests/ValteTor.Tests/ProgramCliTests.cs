@@ -54,7 +54,8 @@ public class ProgramCliTests
 
     // --settings-profile=NAME: an unknown name fails with 15 and leaves the file alone; a known one
     // (trimmed, any case) is saved, after the old file was copied aside. Every name the tool lists
-    // as a choice must be one that it accepts.
+    // as a choice must be one that it accepts; --list-settings-profiles recommends only such names,
+    // each with a description of its own.
     [Fact]
     public void SettingsProfile_UnknownFailsUntouched_KnownIsSavedWithBackup()
     {
@@ -80,6 +81,10 @@ public class ProgramCliTests
             Assert.True(new Settings().ApplyProfile(name), $"listed profile {name} is refused");
             Assert.NotEqual(Settings.ProfileDescription("turbo"), Settings.ProfileDescription(name));
         });
+        var listed = Cli("PrintSettingsProfilesCli");
+        var recommended = listed.Lines["settingsProfileRecommended"].Split(',');
+        Assert.Subset(bad.Lines["settingsProfiles"].Split(',').ToHashSet(), recommended.ToHashSet());
+        Assert.Equal(recommended.Length, recommended.Select(name => listed.Lines[$"settingsProfileDescription[{name}]"]).Distinct().Count());
     }
 
     // --backup-data then --restore-backup=FILE: the restore puts back the settings and the save
@@ -154,7 +159,7 @@ public class ProgramCliTests
     }
 
     /// <summary>A support bundle as --support-bundle writes it: README, contact sheets and a manifest with their hashes.</summary>
-    internal static string Bundle(byte[] visual, byte[] ui, string recordedUiSha, bool readme, bool hud = true)
+    static string Bundle(byte[] visual, byte[] ui, string recordedUiSha, bool readme, bool hud = true)
     {
         string path = Path.Combine(Path.GetTempPath(), $"valtetor-support-{Guid.NewGuid():N}.zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -176,7 +181,8 @@ public class ProgramCliTests
     }
 
     // --verify-support-bundle=FILE: a bundle whose pictures match the hashes in its manifest is
-    // valid, and the picture's size is read from its PNG header; a changed picture is flagged; a
+    // valid, and the picture's size is read from its PNG header; a changed picture is flagged and
+    // makes the bundle invalid; a picture missing together with its hash matches nothing; a
     // bundle without its README warns; a file that is no zip fails with 16.
     [Fact]
     public void VerifySupportBundle_ChecksPicturesAgainstTheManifest()
@@ -187,6 +193,7 @@ public class ProgramCliTests
         string good = Bundle(png, ui, uiSha, readme: true);
         string changed = Bundle(png, "another picture"u8.ToArray(), uiSha, readme: true);
         string incomplete = Bundle(png, ui, uiSha, readme: false);
+        string bare = Bundle(png, ui, uiSha, readme: true, hud: false);
         string broken = Path.Combine(Path.GetTempPath(), $"broken-{Guid.NewGuid():N}.zip");
         File.WriteAllText(broken, "not a zip");
         try
@@ -197,7 +204,11 @@ public class ProgramCliTests
             Assert.Equal("1280x720", ok.Lines["supportBundleVisualContactSheetDimensions"]);
 
             var tampered = Cli("PrintVerifySupportBundleCli", changed);
-            Assert.Equal(("1", "0"), (tampered.Lines["supportBundleVisualContactSheetSha256MatchesReport"], tampered.Lines["supportBundleUiSamplesContactSheetSha256MatchesReport"]));
+            Assert.Equal(("1", "0", "0"), (tampered.Lines["supportBundleVisualContactSheetSha256MatchesReport"],
+                tampered.Lines["supportBundleUiSamplesContactSheetSha256MatchesReport"], tampered.Lines["supportBundleValid"]));
+
+            var missing = Cli("PrintVerifySupportBundleCli", bare);
+            Assert.Equal(("0", "0"), (missing.Lines["supportBundleUiSamplesHudCompactSha256MatchesReport"], missing.Lines["supportBundleValid"]));
 
             var warn = Cli("PrintVerifySupportBundleCli", incomplete);
             Assert.Equal((0, "0", "WARN"), (warn.Code, warn.Lines["supportBundleValid"], warn.Lines["supportBundleStatus"]));
@@ -206,6 +217,6 @@ public class ProgramCliTests
             Assert.Equal((16, "FAIL"), (unreadable.Code, unreadable.Lines["supportBundleStatus"]));
             Assert.True(unreadable.Lines.ContainsKey("supportBundleError"));
         }
-        finally { foreach (var file in new[] { good, changed, incomplete, broken }) File.Delete(file); }
+        finally { foreach (var file in new[] { good, changed, incomplete, bare, broken }) File.Delete(file); }
     }
 }

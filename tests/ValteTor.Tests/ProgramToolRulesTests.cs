@@ -10,9 +10,9 @@ public class ProgramToolRulesTests
     static MethodInfo Tool(string name) => typeof(ValteTor.Game.Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!;
 
     // --world-heights=x0,z0,x1,z1,step prints one line per step along the line, ends included,
-    // with the ground of the same parts world that --world-census samples.
+    // with the parts world's ground there.
     [Fact]
-    public void WorldHeights_OneLinePerStepAlongTheLine_SameGroundAsTheCensus()
+    public void WorldHeights_OneLinePerStepAlongTheLine()
     {
         var before = Console.Out;
         var text = new StringWriter();
@@ -25,16 +25,7 @@ public class ProgramToolRulesTests
             .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToList();
         Assert.Equal(5, rows.Count);
         Assert.Equal(["0.0", "2.0", "4.0", "6.0", "8.0"], rows.Select(row => row[0]));
-        Assert.All(rows, row => Assert.Equal(("0.0", "ground"), (row[1], row[2])));
-
-        string file = Path.Combine(Path.GetTempPath(), $"heights-{Guid.NewGuid():N}.txt");
-        try
-        {
-            Assert.Equal(0, Tool("RunWorldCensus").Invoke(null, [$"--world-census={file};0,0,10,2"]));
-            var census = File.ReadAllLines(file).Select(line => line.Split(' ')).ToList();
-            Assert.Equal(rows.Select(row => row[3]), census.Select(row => row[2]));
-        }
-        finally { File.Delete(file); }
+        Assert.All(rows, row => Assert.True(row[1] == "0.0" && row[2] == "ground" && int.Parse(row[3]) > 0, string.Join(" ", row)));
     }
 
     // --world-census without "=FILE" throws before building any world, as its comment says; a

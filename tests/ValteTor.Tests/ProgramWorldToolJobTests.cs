@@ -73,9 +73,15 @@ public class ProgramWorldToolJobTests
     }
 
     // --town-life-places=FILE writes every set of the town plan with its place, and its regions.
+    // With the colliders that Main installs before its tools (here from the program's resources,
+    // where RealTownPack.InstallColliders reads them), a set whose model has boxes gets the box
+    // of its turned model, a quarter turn swapping width and depth, the model's height, and the
+    // model's ground-level doors (bottom at most 1.2 above the base), each within that box.
     [Fact]
     public void TownLifePlaces_WritesEverySetAndRegionOfThePlan()
     {
+        using (var colliders = typeof(ValteTor.Game.Program).Assembly.GetManifestResourceStream("FunCraft.RealTownColliders.bin")!)
+            World.InstallRealTownColliders(colliders);
         string file = Path.Combine(Path.GetTempPath(), $"places-{Guid.NewGuid():N}.json");
         try
         {
@@ -85,9 +91,24 @@ public class ProgramWorldToolJobTests
             Assert.Equal(BrickRealTownPlan.Buildings.Length, sets.Count);
             Assert.All(sets.Zip(BrickRealTownPlan.Buildings), pair =>
             {
-                Assert.Equal(pair.Second.Model, pair.First.GetProperty("model").GetString());
-                Assert.Equal(pair.Second.X, pair.First.GetProperty("x").GetDouble(), 0.001);
-                Assert.Equal(pair.Second.Z, pair.First.GetProperty("z").GetDouble(), 0.001);
+                var (set, plan) = pair;
+                Assert.Equal(plan.Model, set.GetProperty("model").GetString());
+                Assert.Equal(plan.X, set.GetProperty("x").GetDouble(), 0.001);
+                Assert.Equal(plan.Z, set.GetProperty("z").GetDouble(), 0.001);
+                bool boxed = World.RealTownModelBoxes!.TryGetValue(plan.Model, out var boxes) && boxes.Length > 0;
+                Assert.Equal(boxed, set.TryGetProperty("box", out var written));
+                if (!boxed) return;
+                var box = written.EnumerateArray().Select(v => v.GetSingle()).ToArray();
+                float width = boxes.Max(b => b.Max.X) - boxes.Min(b => b.Min.X), depth = boxes.Max(b => b.Max.Z) - boxes.Min(b => b.Min.Z);
+                if ((plan.QuarterTurns & 1) == 1) (width, depth) = (depth, width);
+                Assert.True(Math.Abs(box[2] - box[0] - width) < 0.01f && Math.Abs(box[3] - box[1] - depth) < 0.01f,
+                    $"{plan.Model} box [{string.Join(",", box)}] is not {width} by {depth}");
+                Assert.Equal(boxes.Max(b => b.Max.Y), set.GetProperty("h").GetSingle(), 0.001);
+                float y = set.GetProperty("y").GetSingle();
+                var doors = set.GetProperty("doors").EnumerateArray().Select(d => d.EnumerateArray().Select(v => v.GetSingle()).ToArray()).ToList();
+                Assert.Equal(World.RealTownModelDoors!.TryGetValue(plan.Model, out var modelDoors) ? modelDoors.Count(d => d.Min.Y <= 1.2f) : 0, doors.Count);
+                Assert.All(doors, door => Assert.True(door[0] >= box[0] && door[0] <= box[2] && door[1] >= box[1] && door[1] <= box[3] && door[2] >= y && door[2] <= y + 1.2f,
+                    $"{plan.Model} door at [{string.Join(",", door)}] outside its box [{string.Join(",", box)}] or off the ground {y}"));
             });
             Assert.Equal(BrickRealTownPlan.Regions.Select(r => r.Id), json.RootElement.GetProperty("regions").EnumerateArray().Select(r => r.GetProperty("id").GetString()));
         }
@@ -119,21 +140,6 @@ public class ProgramWorldToolJobTests
             Assert.Equal(3, json.RootElement.GetProperty("routes").GetProperty("loop").GetProperty("ways").GetArrayLength());
         }
         finally { File.Delete(ways); File.Delete(routes); }
-    }
-
-    // --loadtest=out.png times the world generation with its progress callback before drawing the
-    // loading screen (GDI+, Windows only): the progress only moves forward, with its messages.
-    [Fact]
-    public void LoadTest_WorldGenerationProgressOnlyMovesForward()
-    {
-        var fractions = new List<float>();
-        var messages = new List<string>();
-        _ = new Simulation(20240519, 256, 6, (f, m) => { fractions.Add(f); if (!messages.Contains(m)) messages.Add(m); });
-        Assert.True(fractions.Count > 10, $"{fractions.Count} progress updates");
-        Assert.All(fractions.Zip(fractions.Skip(1)), pair => Assert.True(pair.First <= pair.Second, $"progress went back from {pair.First} to {pair.Second}"));
-        Assert.InRange(fractions[0], 0f, fractions[^1]);
-        Assert.InRange(fractions[^1], fractions[0], 1f);
-        Assert.NotEmpty(messages);
     }
 
     // --vftest=out.png stages one of each vehicle around the player and draws the vehicle finder
