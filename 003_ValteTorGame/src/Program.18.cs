@@ -1105,6 +1105,8 @@ namespace ValteTor.Game
                         // The fatal flag starts false. Once it is set, the idle handler stops
                         // running frames.
                         clock = Stopwatch.StartNew(); last = 0; fatal = false;
+                        // The frame loop hands the start's arguments on to the update installer.
+                        this.args = args;
                         form.CaptureMouse();
                         // idle-driven frames; per-frame logic in Loop
                         EventHandler onIdle = null;   // captured below for self-unhook on close

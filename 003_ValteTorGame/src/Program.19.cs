@@ -54,6 +54,19 @@ static partial class Program
         sim.ChristmasLights = settings.ChristmasLights;
     }
 
+    /// <summary>
+    /// The settings page's rows that it sets on the simulation only (sound, music, the discovery
+    /// helper, the compass and the HUD rows), carried into the settings that are saved, as
+    /// ApplyPersistentSettingsToSim reads them back at the next start.
+    /// </summary>
+    static void KeepSettingsRows(Simulation sim, Settings settings)
+    {
+        (settings.SoundEnabled, settings.MusicEnabled, settings.DiscoveryHelperEnabled, settings.CompassEnabled, settings.HudEssentialsMode) =
+            (sim.SoundEnabled, sim.MusicEnabled, sim.DiscoveryHelperEnabled, sim.CompassEnabled, sim.HudEssentialsMode);
+        (settings.HudInventoryEnabled, settings.HudQuestTrackerEnabled, settings.HudMinimapEnabled, settings.HudScoreBadgeEnabled, settings.HudControlsHintEnabled) =
+            (sim.HudInventoryEnabled, sim.HudQuestTrackerEnabled, sim.HudMinimapEnabled, sim.HudScoreBadgeEnabled, sim.HudControlsHintEnabled);
+    }
+
     /// <summary>Keeps only printable ASCII; other whitespace becomes a space.</summary>
     static string TitleAscii(string text)
     {

@@ -543,19 +543,19 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
 
     for (int p = 0; p < 4; p++)
     {
-        sim.SettingsPage = p;
+        _kitSettingsPage = p;
         // An audit location is a tuple of page, section and action index; the loop below reads
         // these as Item1 to Item3.
         SetSettingsAuditLocation(sim, (p, 0, 0));
-        byte[] px = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outH, out tc.outW);
+        byte[] px = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
         Console.WriteLine($"Settings p{p}: {_settingsButtons.Count} buttons");
         // Each of the four settings pages must have at least five buttons.
         if (_settingsButtons.Count < 5) { Console.WriteLine($"  FAIL: te weinig knoppen!"); tc.failures++; }
         CheckSettingsButtonActions($"Settings p{p}", _settingsButtons, ref tc);
         CheckGamepadNavigation($"Settings p{p}", _settingsButtons, false, ref tc);
         CheckGamepadActionGridNavigation($"Settings p{p}", _settingsButtons, true, ref tc);
-        int sampleW = 1100;
-        int sampleH = SettingsHeight(sim);
+        int sampleW = tc.outW;
+        int sampleH = tc.outH;
         Save(px, sampleW, sampleH, $"settings-p{p}", ref tc);
     }
 
@@ -581,11 +581,11 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     // Pagina 2 kan ook de HUD/navigatie/audio-varianten tonen.
     sim.SettingsPage = 2;
     sim.SettingsActionsSection = 1;
-    byte[] pxHud = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outH, out tc.outW);
+    byte[] pxHud = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
     CheckSettingsButtonActions("Settings p2 HUD", _settingsButtons, ref tc);
     CheckGamepadNavigation("Settings p2 HUD", _settingsButtons, true, ref tc);
     CheckGamepadActionGridNavigation("Settings p2 HUD", _settingsButtons, true, ref tc);
-    Save(pxHud, 1100, SettingsHeight(sim), "settings-p2-hud", ref tc);
+    Save(pxHud, tc.outW, tc.outH, "settings-p2-hud", ref tc);
     sim.SettingsActionsSection = 0;
 
     // High-contrast Settings.
@@ -596,11 +596,11 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     CheckSettingsButtonActions("Settings hoog-contrast p1", _settingsButtons, ref tc);
     CheckGamepadNavigation("Settings hoog-contrast p1", _settingsButtons, false, ref tc);
     CheckGamepadActionGridNavigation("Settings hoog-contrast p1", _settingsButtons, true, ref tc);
-    Save(pxHCSettings, 1100, SettingsHeight(sim), "Settings hoog-contrast p1", ref tc);
+    Save(pxHCSettings, tc.outW, tc.outH, "Settings hoog-contrast p1", ref tc);
     set.HighContrastUi = oldHC;
 
-    byte[] pxPause = BuildPauseImage(sim, 1100, PauseHeight(sim), out tc.outH, out tc.outW);
-    Save(pxPause, 1100, PauseHeight(sim), "pause", ref tc);
+    byte[] pxPause = BuildPauseImage(sim, 1100, PauseHeight(sim), out tc.outW, out tc.outH);
+    Save(pxPause, tc.outW, tc.outH, "pause", ref tc);
 
     for (int p = 1; p <= 5; p++)
     {

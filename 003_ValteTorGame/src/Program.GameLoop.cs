@@ -114,18 +114,28 @@ internal static partial class Program
             UpdateDemoPoppetjes(dt);
             if (netServer != null) HostNetwork(dt);
             else if (netClient != null) ClientNetwork(dt, input);
+            // The round world's own LAN session: made for the host or a connected client, dropped
+            // with the connection, and run each frame.
+            EnsurePlanetaryLan(sim, netServer, netClient);
+            sim.Planetary?.NativeLan?.Tick(dt);
             HandleLanRequests();
             if (input.QuickSave) QuickSave();
             if (input.QuickLoad) QuickLoad();
             HandleSimRequests();
             if (form.IsDisposed) return;
+            // The Updates page's install: once the world is saved and the installer has started,
+            // the window closes.
+            if (PumpInAppUpdates(sim, args)) { form.Close(); return; }
             HandleWorldBackups(dt);
             liveCityLife?.Update(sim, rend, simDt);
             PlaySounds(dt);
             UpdateHud(dt);
 
             long renderStart = Stopwatch.GetTimestamp();
+            rend.SoftEdgesEnabled = settings.SoftEdgesEnabled;
             RenderFrame();
+            // A new version started by the installer says that it shows its first frame.
+            SignalInAppUpdateReady(args);
             PerformanceTitle(form, rend, renderStart);
             Autosave();
             StepAutoViewDistance(dt);
@@ -562,8 +572,9 @@ internal static partial class Program
                 sim.ResetRequested = false;
                 StartNewWorld(sim.WorldSeed, "voortgang gewist", sim.Edition);
             }
-            // Leaving the settings screen keeps whatever was changed there.
-            if (settingsWereOpen && !sim.SettingsOpen) save = true;
+            // Leaving the settings screen keeps whatever was changed there, the rows that it sets
+            // on the simulation too.
+            if (settingsWereOpen && !sim.SettingsOpen) { save = true; KeepSettingsRows(sim, settings); }
             settingsWereOpen = sim.SettingsOpen;
             if (save) settings.Save(Settings.DefaultPath);
             if (sim.QuitRequested)
@@ -586,13 +597,7 @@ internal static partial class Program
             try { if (File.Exists(SaveGame.DefaultPath)) File.Delete(SaveGame.DefaultPath); }
             catch (Exception ex) { Log("save delete failed: " + ex.Message); }
             form.Text = "FunCraft - een nieuwe wereld wordt gemaakt, even geduld...";
-            string name = sim.PlayerName;
-            var next = new Simulation(newSeed, sim.World.Height, 6, null, edition);
-            next.PlayerName = name;
-            ApplyPersistentSettingsToSim(next, settings);
-            next.SetViewDistance(settings.ViewDistance);
-            next.LanPort = sim.LanPort;
-            sim = next;
+            sim = NewWorld(newSeed, edition);
             settings.Seed = currentSeed = sim.WorldSeed;
             settings.Save(Settings.DefaultPath);
             ResetCounters(sim);
@@ -604,6 +609,19 @@ internal static partial class Program
             lastScoreShown = lastCraftFxVersion = lastInteractHintVersion = -1;
             form.Text = "FunCraft";
             sim.LastCraft = $"🌈 Een nieuwe wereld! Veel plezier {sim.PlayerName}!";
+        }
+
+        /// <summary>
+        /// The fresh world for the same player, built as WorldLoad.BuildWorld builds the start
+        /// world: round, with the saved settings.
+        /// </summary>
+        private Simulation NewWorld(int newSeed, WorldEdition edition)
+        {
+            var next = new Simulation(newSeed, sim.World.Height, 6, null, edition) { PlayerName = sim.PlayerName, LanPort = sim.LanPort };
+            next.EnablePlanetaryRoundWorld();
+            ApplyPersistentSettingsToSim(next, settings);
+            next.SetViewDistance(settings.ViewDistance);
+            return next;
         }
 
         /// <summary>
