@@ -579,7 +579,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     tc.failures += CheckFocusedSettingsActions(seed, hgt, viewDist, set);
 
     // Pagina 2 kan ook de HUD/navigatie/audio-varianten tonen.
-    sim.SettingsPage = 2;
+    _kitSettingsPage = 2;
     sim.SettingsActionsSection = 1;
     byte[] pxHud = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
     CheckSettingsButtonActions("Settings p2 HUD", _settingsButtons, ref tc);
@@ -591,7 +591,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     // High-contrast Settings.
     bool oldHC = set.HighContrastUi;
     set.HighContrastUi = true;
-    sim.SettingsPage = 1;
+    _kitSettingsPage = 1;
     byte[] pxHCSettings = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
     CheckSettingsButtonActions("Settings hoog-contrast p1", _settingsButtons, ref tc);
     CheckGamepadNavigation("Settings hoog-contrast p1", _settingsButtons, false, ref tc);
