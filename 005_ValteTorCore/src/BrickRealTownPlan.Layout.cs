@@ -146,25 +146,28 @@ public static partial class BrickRealTownPlan
 
     // ----- district lists whose placements are not in this commit -----
     // The published slots stay numbered as the code pins them: blank (retired) placements stand
-    // for the missing ones, 283 before the mountain helicopter (slot 402), 6 before the police car
-    // (slot 576) and 214 before the first Disney set (slot 1377). Those two vehicles are the
+    // for the missing ones, 280 before the mountain helicopter (slot 402), 6 before the police car
+    // (slot 576) and 213 before the first Disney set (slot 1377). Those two vehicles are the
     // placements the corrections in BuildResolvedBuildings state for their slots. How each run of
     // blanks splits over the missing lists before its pin is not pinned; they stand right before it.
 
     static Building[] Blanks(int count) => [.. Enumerable.Repeat(new Building("", 0, 0), count)];
     // The town core's shops the town jobs look up by model: the pet shop in the south row and
-    // turned in the north row, the fire station, the restaurant and the bus.
+    // turned in the north row, the fire station, the restaurant and the bus; the story missions'
+    // venues there: the cinema beside the fire station, the town hall on the market square and
+    // the airport terminal, its front door on the walk from the town.
     static readonly Building[] TownCore =
     [
         new("10218", -20, 9.5f), new("10197", -3, 9.5f),
         new("10218", 18, -9.5f, 2), new("10243", -4, -9.5f, 2), new("10188", -44, -9.5f, 2),
+        new("10232", 14, 9.5f), new("10224", 64, 18), new("10159", -30, -127, 2),
     ];
     static Building[] TownChurch() => [];
     static Building[] BusinessDistrict() => [];
     static Building[] TownLife() => [];
     static Building[] WildWest() => [];
-    // Data not in this commit: 283 blanks, then the helicopter of CorrectMountainHelicopterPad.
-    static Building[] BergdorpMore() => [.. Blanks(283), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
+    // Data not in this commit: 280 blanks, then the helicopter of CorrectMountainHelicopterPad.
+    static Building[] BergdorpMore() => [.. Blanks(280), new("7903", 230.9f, -425.599f, 0) { Level = 101.2f }];
     static Building[] VolcanoResort() => [];
     // Data not in this commit: the bus and the car of the joins' drives, 6 blanks, then the police
     // car of CorrectFireStationParking.
@@ -174,12 +177,23 @@ public static partial class BrickRealTownPlan
     static Building[] ConnectionsMore() => [];
     static Building[] ToverwereldMore() => [];
     static Building[] Bridge() => [];
-    static Building[] Wijken() => [];
-    // Data not in this commit: 214 blanks, so that the Disney sets start at slot 1377.
-    static Building[] Wegwijzers() => Blanks(214);
+    // The National Museum of the story missions, in the museum quarter.
+    static Building[] Wijken() => [new("wijk-nationaal-museum", 595, 685)];
+    // Data not in this commit: 213 blanks, so that the Disney sets start at slot 1377.
+    static Building[] Wegwijzers() => Blanks(213);
     static Building[] ToyStoryMore() => [];
     static Building[] ToyStoryConnections() => [];
-    static Region[] ToyStoryRegions() => [];
+    /// <summary>
+    /// The Toy Story district's terrace, on the Harry Potter terrace's ground; the strip along the
+    /// boulevard (z 340) joining that terrace on the west, and the strip from the Disney sets' edge
+    /// (z -32) up to it, whose ground the terrain ramps from 40 to 44.
+    /// </summary>
+    static Region[] ToyStoryRegions() =>
+    [
+        new("toystory-main", ToyStoryBounds, 44, 28),
+        new("toystory-hogwarts-connection", new BrickCityPlan.Bounds(1850, 332, 1920, 348), 44, 28),
+        new("toystory-disney-connection", new BrickCityPlan.Bounds(2064, -32, 2096, 200), 40, 28),
+    ];
 
     // ----- lines, plots and paint (local blocks) -----
 
@@ -414,11 +428,16 @@ public static partial class BrickRealTownPlan
     public const string MuseumLifeModel = "wijk-museum-leven";
     public const string MoonLifeModel = "maan-leven";
 
-    /// <summary>The square's street-life folk the town jobs look up by name, and a pigeon.</summary>
+    /// <summary>
+    /// The square's street-life folk the town jobs look up by name, and a pigeon. Data not in this
+    /// commit: 38 blank folk, dogs that nobody walks and so stay out of sight, so that the musician
+    /// is pose 39 of the street life, where the square's concert story looks for him.
+    /// </summary>
     public static readonly TownLifeActor[] StreetLifeFolk =
     [
-        new("muzikant Jan", TownLifeRole.Musician, X: 56f, Z: -10f),
         new("ijsjesman Mario", TownLifeRole.IceCream, X: 60.5f, Z: 13f),
+        .. Enumerable.Repeat(new TownLifeActor("", TownLifeRole.Dog), 38),
+        new("muzikant Jan", TownLifeRole.Musician, X: 56f, Z: -10f),
     ];
     public static readonly TownLifeActor[] StreetLifeAnimals = [new("duif", TownLifeRole.Pigeon)];
     public static readonly TownLifeActor[] StreetLifeBalloons = [];
