@@ -154,13 +154,13 @@ public static partial class BrickRealTownPlan
     static Building[] Blanks(int count) => [.. Enumerable.Repeat(new Building("", 0, 0), count)];
     // The town core's shops the town jobs look up by model: the pet shop in the south row and
     // turned in the north row, the fire station, the restaurant and the bus; the story missions'
-    // venues there: the cinema and the town hall on from the pet shop in the south row, and the
-    // airport terminal, its front door on the walk from the town.
+    // venues there: the town hall beside the fire station and the cinema beside the pet shop in
+    // the south row, and the airport terminal, its front door on the walk from the town.
     static readonly Building[] TownCore =
     [
         new("10218", -20, 9.5f), new("10197", -3, 9.5f),
         new("10218", 18, -9.5f, 2), new("10243", -4, -9.5f, 2), new("10188", -44, -9.5f, 2),
-        new("10232", -37, 9.5f), new("10224", -54, 9.5f), new("10159", -30, -127, 2),
+        new("10232", -37, 9.5f), new("10224", 14, 9.5f), new("10159", -30, -127, 2),
     ];
     static Building[] TownChurch() => [];
     static Building[] BusinessDistrict() => [];
