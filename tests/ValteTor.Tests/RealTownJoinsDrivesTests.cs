@@ -13,9 +13,7 @@ public class RealTownJoinsDrivesTests
     [Fact]
     public void JoinsSmokeDrivesTheBusAndTheCarAcrossTheJoins()
     {
-        var game = typeof(ValteTor.Game.Program).Assembly;
-        using (var colliders = game.GetManifestResourceStream("FunCraft.RealTownColliders.bin")!) World.InstallRealTownColliders(colliders);
-        using (var vehicles = game.GetManifestResourceStream("FunCraft.RealTownVehicles.bin")!) World.InstallRealTownVehicles(vehicles);
+        RealTownPlanOnShippedDataTests.InstallShippedTown();
 
         var run = typeof(ValteTor.Game.Program).GetMethod("RunRealTownSmoke", BindingFlags.NonPublic | BindingFlags.Static)!;
         var before = Console.Out;

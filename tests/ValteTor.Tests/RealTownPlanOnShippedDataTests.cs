@@ -9,7 +9,7 @@ public class RealTownPlanOnShippedDataTests
 {
     // The shipped colliders, vehicles and residents, installed from the program's own resources
     // as Main does at start.
-    static void InstallShippedTown()
+    internal static void InstallShippedTown()
     {
         var game = typeof(ValteTor.Game.Program).Assembly;
         using (var colliders = game.GetManifestResourceStream("FunCraft.RealTownColliders.bin")!) World.InstallRealTownColliders(colliders);

@@ -14,9 +14,7 @@ public class TownJobsOnShippedDataTests
     [Fact]
     public void DoorAuditEntersThePetShops_DriveAuditDrivesTheParkedVehicles()
     {
-        var game = typeof(ValteTor.Game.Program).Assembly;
-        using (var colliders = game.GetManifestResourceStream("FunCraft.RealTownColliders.bin")!) World.InstallRealTownColliders(colliders);
-        using (var vehicles = game.GetManifestResourceStream("FunCraft.RealTownVehicles.bin")!) World.InstallRealTownVehicles(vehicles);
+        RealTownPlanOnShippedDataTests.InstallShippedTown();
 
         var (doors, doorReport) = Run("RunDoorAudit", "--door-audit=10218", new[] { "--door-audit=10218" });
         Assert.Equal(0, doors);
