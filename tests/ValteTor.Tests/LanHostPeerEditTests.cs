@@ -41,31 +41,51 @@ public class LanHostPeerEditTests
             snapshot.BlockDeltas.Select(d => (d.X, d.Y, d.Z, d.Block)));
     }
 
-    // A guest with two players: its input carries its second player, whom the host's snapshot
-    // lists beside the guest, with the race that the host started for all of them; the guest
-    // takes the race from that snapshot.
+    // A guest with two players joins the window's host over loopback: the host's step lists the
+    // guest's second player beside it and carries the race, then the co-op round, that the host
+    // started to the guest, which takes each from the snapshot.
     [Fact]
-    public void HostSnapshot_CarriesAGuestsSecondPlayerAndTheRace()
+    public void HostStep_CarriesAGuestsSecondPlayerTheRaceAndTheCoopRound()
     {
         var host = new Simulation(20240519, 96, 1) { PlayerName = "Host" };
-        host.SetLanRaceRole(true, false, 1);
+        using var server = new NetServer(0);
+        server.Start();
+        var loopType = typeof(ValteTor.Game.Program).GetNestedType("GameLoop", BindingFlags.NonPublic)!;
+        object loop = Activator.CreateInstance(loopType, true)!;
+        foreach (var (field, value) in new (string, object)[] { ("sim", host), ("netServer", server),
+            ("remotePlayerSmoother", new RemotePlayerSmoother()), ("appliedEntityActionSequences", new Dictionary<int, int>()) })
+            loopType.GetField(field)!.SetValue(loop, value);
+        using var client = new NetClient();
+        client.Connect("127.0.0.1", server.BoundPort, "Anna");
         var guest = new Simulation(20240519, 96, 1);
         guest.SetLocalPlayers(2);
-        guest.SetLanRaceRole(false, true, 2);
+        guest.SetLanRaceRole(false, true, client.MySlot);
         guest.Player2.Position = guest.Player.Position + Vector3.UnitX;
-        var inputs = new List<(int, string, NetInput)> { (2, "Anna", (NetInput)Call("BuildLanInput", guest, null, 1)!) };
-        host.RemotePlayers.AddRange((List<NetRemotePlayer>)Call("HostApplyPeerInputs", host, inputs, null)!);
-        host.StartRace();
+        Assert.True(client.SendInput((NetInput)Call("BuildLanInput", guest, null, 1)!));
+        NetProtocolTests.WaitUntil(() => server.ReadAllInputs().Count == 1, "the guest's input");
+        NetSnapshot Step()
+        {
+            loopType.GetMethod("HostNetwork", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(loop, [1f]);
+            NetSnapshot? snapshot = null;
+            NetProtocolTests.WaitUntil(() => (snapshot = client.ConsumeLatest()) != null, "the host's snapshot");
+            Call("ClientApplySnapshot", guest, snapshot, client.MySlot);
+            return snapshot!;
+        }
 
-        var snapshot = (NetSnapshot)Call("BuildLanSnapshot", host, null, inputs)!;
-        Assert.Equal(["Host", "Anna", "Anna · P2"], snapshot.Players.Select(p => p.Name));
-        Assert.Equal((true, host.RaceRoundId), (snapshot.RaceActive, snapshot.RaceRoundId));
-        Call("ClientApplySnapshot", guest, snapshot, 2);
-        Assert.True(guest.RaceActive);
+        Assert.Equal(["Host", "Anna", "Anna · P2"], Step().Players.Select(p => p.Name));
+        host.StartRace();
+        Step();
+        Assert.Equal((true, host.RaceRoundId), (guest.RaceActive, guest.RaceRoundId));
+        host.StartCoopCollect();
+        Step();
+        Assert.Equal((true, host.CoopGoal), (guest.CoopChallengeActive, guest.CoopGoal));
+        Assert.NotEmpty(guest.CoopGems);
+        Assert.Equal(host.CoopGems, guest.CoopGems);
     }
 
-    // --lan-server-headless on a save of another seed builds that save's world and writes it back
-    // under its own seed; a file that is no save is neither loaded nor written over.
+    // --lan-server-headless on a save of another seed builds that save's world, lets in a guest
+    // with two players on that world and lists both, and writes the world back under its own
+    // seed; a file that is no save is neither loaded nor written over.
     [Fact]
     public void HeadlessHost_KeepsTheSeedOfItsSave()
     {
@@ -74,7 +94,28 @@ public class LanHostPeerEditTests
         {
             Assert.True(SaveGame.TrySave(new Simulation(12345, 96, 1), save, out _));
             var written = File.GetLastWriteTimeUtc(save);
-            Call("LanServerHeadless", 0, 1, 20240519, null, save, 0);
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var hosting = Task.Run(() => Call("LanServerHeadless", port, 2, 20240519, null, save, 0));
+            var guest = new Simulation(12345, 96, 1);
+            guest.SetLocalPlayers(2);
+            using var client = new NetClient();
+            var names = new HashSet<string>();
+            while (!hosting.IsCompleted)
+            {
+                if (!client.Connected) client.Connect("127.0.0.1", port, "Anna");
+                else
+                {
+                    if (!guest.LanClientActive) guest.SetLanRaceRole(false, true, client.MySlot);
+                    client.SendInput((NetInput)Call("BuildLanInput", guest, null, 1)!);
+                }
+                names.UnionWith(client.ConsumeLatest()?.Players.Select(p => p.Name) ?? []);
+                Thread.Sleep(20);
+            }
+            hosting.Wait();
+            Assert.Contains("Anna · P2", names);
             Assert.NotEqual(written, File.GetLastWriteTimeUtc(save));
             Assert.Equal(12345, SaveGame.PeekSeed(save));
 

@@ -8,7 +8,7 @@ namespace ValteTor.Tests;
 /// <summary>The LAN protocol over a real loopback connection: NetClient to NetServer and back, as the game joins them.</summary>
 public class NetProtocolTests
 {
-    private static void WaitUntil(Func<bool> condition, string what)
+    internal static void WaitUntil(Func<bool> condition, string what)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!condition())

@@ -54,8 +54,8 @@ public class ProgramCliTests
 
     // --settings-profile=NAME: an unknown name fails with 15 and leaves the file alone; a known one
     // (trimmed, any case) is saved, after the old file was copied aside. Every name the tool lists
-    // as a choice must be one that it accepts; --list-settings-profiles recommends only such names,
-    // each with a description of its own.
+    // as a choice must be one that it accepts; --list-settings-profiles recommends only names of
+    // its own list, each with a description of its own.
     [Fact]
     public void SettingsProfile_UnknownFailsUntouched_KnownIsSavedWithBackup()
     {
@@ -83,7 +83,7 @@ public class ProgramCliTests
         });
         var listed = Cli("PrintSettingsProfilesCli");
         var recommended = listed.Lines["settingsProfileRecommended"].Split(',');
-        Assert.Subset(bad.Lines["settingsProfiles"].Split(',').ToHashSet(), recommended.ToHashSet());
+        Assert.Subset(listed.Lines["settingsProfiles"].Split(',').ToHashSet(), recommended.ToHashSet());
         Assert.Equal(recommended.Length, recommended.Select(name => listed.Lines[$"settingsProfileDescription[{name}]"]).Distinct().Count());
     }
 
