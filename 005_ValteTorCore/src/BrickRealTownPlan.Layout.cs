@@ -155,12 +155,13 @@ public static partial class BrickRealTownPlan
     // The town core's shops the town jobs look up by model: the pet shop in the south row and
     // turned in the north row, the fire station, the restaurant and the bus; the story missions'
     // venues there: the town hall beside the fire station and the cinema beside the pet shop in
-    // the south row, and the airport terminal, its front door on the walk from the town.
+    // the south row, and the airport terminal, its front door on the walk from the town, east of
+    // the Friends hotel's parts site, whose walls would shut that door and hold its mission.
     static readonly Building[] TownCore =
     [
         new("10218", -20, 9.5f), new("10197", -3, 9.5f),
         new("10218", 18, -9.5f, 2), new("10243", -4, -9.5f, 2), new("10188", -44, -9.5f, 2),
-        new("10232", -37, 9.5f), new("10224", 14, 9.5f), new("10159", -30, -127, 2),
+        new("10232", -37, 9.5f), new("10224", 14, 9.5f), new("10159", -18, -127, 2),
     ];
     static Building[] TownChurch() => [];
     static Building[] BusinessDistrict() => [];
@@ -430,13 +431,13 @@ public static partial class BrickRealTownPlan
 
     /// <summary>
     /// The square's street-life folk the town jobs look up by name, and a pigeon. Data not in this
-    /// commit: 38 blank folk, dogs that nobody walks and so stay out of sight, so that the musician
-    /// is pose 39 of the street life, where the square's concert story looks for him.
+    /// commit: 38 blank folk, balloons that no seller hands out and so stay out of sight, so that
+    /// the musician is pose 39 of the street life, where the square's concert story looks for him.
     /// </summary>
     public static readonly TownLifeActor[] StreetLifeFolk =
     [
         new("ijsjesman Mario", TownLifeRole.IceCream, X: 60.5f, Z: 13f),
-        .. Enumerable.Repeat(new TownLifeActor("", TownLifeRole.Dog), 38),
+        .. Enumerable.Repeat(new TownLifeActor("", TownLifeRole.Balloon), 38),
         new("muzikant Jan", TownLifeRole.Musician, X: 56f, Z: -10f),
     ];
     public static readonly TownLifeActor[] StreetLifeAnimals = [new("duif", TownLifeRole.Pigeon)];
