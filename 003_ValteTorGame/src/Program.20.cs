@@ -543,6 +543,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
 
     for (int p = 0; p < 4; p++)
     {
+        sim.SettingsPage = p;
         _kitSettingsPage = p;
         // An audit location is a tuple of page, section and action index; the loop below reads
         // these as Item1 to Item3.
@@ -579,7 +580,8 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     tc.failures += CheckFocusedSettingsActions(seed, hgt, viewDist, set);
 
     // Pagina 2 kan ook de HUD/navigatie/audio-varianten tonen.
-    _kitSettingsPage = 2;
+    sim.SettingsPage = 2;
+    _kitSettingsPage = Math.Max(0, Kit.Settings.Pages.ToList().FindIndex(page => page.Id == "hud"));
     sim.SettingsActionsSection = 1;
     byte[] pxHud = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
     CheckSettingsButtonActions("Settings p2 HUD", _settingsButtons, ref tc);
@@ -590,7 +592,10 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
 
     // High-contrast Settings.
     bool oldHC = set.HighContrastUi;
+    bool oldSimHC = sim.HighContrastUi;
     set.HighContrastUi = true;
+    sim.HighContrastUi = true;
+    sim.SettingsPage = 1;
     _kitSettingsPage = 1;
     byte[] pxHCSettings = BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outW, out tc.outH);
     CheckSettingsButtonActions("Settings hoog-contrast p1", _settingsButtons, ref tc);
@@ -598,6 +603,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     CheckGamepadActionGridNavigation("Settings hoog-contrast p1", _settingsButtons, true, ref tc);
     Save(pxHCSettings, tc.outW, tc.outH, "Settings hoog-contrast p1", ref tc);
     set.HighContrastUi = oldHC;
+    sim.HighContrastUi = oldSimHC;
 
     byte[] pxPause = BuildPauseImage(sim, 1100, PauseHeight(sim), out tc.outW, out tc.outH);
     Save(pxPause, tc.outW, tc.outH, "pause", ref tc);
@@ -1453,6 +1459,7 @@ static int ButtonCoverageTest(int seed, int hgt, int viewDist, bool saveSamples 
     for (int p = 0; p < 3; p++)
     {
         sim.SettingsPage = p;
+        _kitSettingsPage = p;
         BuildSettingsImage(sim, seed, set, 1100, SettingsHeight(sim), out tc.outH, out tc.outW);
         foreach (var b in _settingsButtons)
         {

@@ -204,6 +204,7 @@ internal static partial class Program
     {
         var panel = PanelStates.GetOrCreateValue(sim);
         int originalPage = sim.SettingsPage;
+        int originalKitPage = _kitSettingsPage;
         int originalSection = sim.SettingsActionsSection;
         int originalActions = panel.ActionsPage;
         // The sections array is cloned because the audit writes into panel.SettingsSections. The
@@ -256,6 +257,7 @@ internal static partial class Program
         finally
         {
             sim.SettingsPage = originalPage;
+            _kitSettingsPage = originalKitPage;
             sim.SettingsActionsSection = originalSection;
             panel.ActionsPage = originalActions;
             Array.Copy(originalSections, panel.SettingsSections, originalSections.Length);
@@ -269,6 +271,7 @@ internal static partial class Program
     {
         var panel = PanelStates.GetOrCreateValue(sim);
         sim.SettingsPage = location.Page;
+        _kitSettingsPage = location.Page;
         // Each page keeps its own selected section, so only this page's slot is overwritten.
         panel.SettingsSections[location.Page] = location.Section;
         // Page 2 also mirrors its section into sim.SettingsActionsSection, which the other pages
