@@ -355,16 +355,19 @@ public static class UiLayout
             result.Boxes.Add(new UiBox { Kind = UiBoxKind.Hint, Text = data.Hud.Quality.Intro, Rect = new UiRect(padding, y, width - 2 * padding, 18) });
             y += 26;
         }
-        foreach (var row in data.Hud.Quality.Rows.Where(r => ctx.Shows(r.When)))
+        var shown = data.Hud.Quality.Rows.Where(r => ctx.Shows(r.When)).ToList();
+        bool open = false;
+        foreach (var row in shown)
         {
             if (row.Kind == UiRowKind.Action)
             {
                 // Twee knoppen naast elkaar met dezelfde hoogte.
-                int index = data.Hud.Quality.Rows.ToList().IndexOf(row);
+                int index = shown.IndexOf(row);
                 // When paired, y does not advance, so the next action row is drawn on the same
                 // line.
-                bool paired = index + 1 < data.Hud.Quality.Rows.Count && data.Hud.Quality.Rows[index + 1].Kind == UiRowKind.Action && row.Columns == 2;
-                bool second = index > 0 && data.Hud.Quality.Rows[index - 1].Kind == UiRowKind.Action && row.Columns == 2;
+                bool second = open && row.Columns == 2;
+                bool paired = !second && index + 1 < shown.Count && shown[index + 1].Kind == UiRowKind.Action && shown[index + 1].Columns == 2 && row.Columns == 2;
+                open = paired;
                 // Two half-width buttons with a gap between them fill the inner width exactly.
                 int half = row.Columns == 2 ? (width - 2 * padding - gap) / 2 : width - 2 * padding;
                 result.Boxes.Add(new UiBox { Kind = UiBoxKind.Action, Id = row.Id, Text = row.Label, Command = row.Command, Rect = new UiRect(padding + (second ? half + gap : 0), y, half, 40) });
