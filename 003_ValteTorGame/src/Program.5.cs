@@ -172,7 +172,7 @@ internal static partial class Program
                 brick.Player.Spawn(standing); brick.Player.Flying = false; brick.Camera.Eye = brick.Player.Eye;
                 // The camera faces back along the site's local Z axis, turned in steps of a
                 // quarter circle to match the site rotation.
-                brick.Camera.Yaw = MathF.PI + site.QuarterTurns * MathF.PI * 0.5f;
+                brick.Camera.Yaw = MathF.PI - site.QuarterTurns * MathF.PI * 0.5f;
                 brick.Camera.Pitch = archery ? 0.04f : 0.0f;
                 string station = archery ? "archery" : "bowling";
                 Check(brick.BrickActivityHint(1).Contains(archery ? "Boogschieten" : "Bowling"), station + "/contextual-x-hint");

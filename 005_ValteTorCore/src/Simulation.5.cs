@@ -257,5 +257,5 @@ public sealed partial class Simulation
 		}
         RefreshBrickProjectileViews();
 	}
-    private void StartBrickSkier(int local, WorldAttractionSite site) { var player = LocalPlayer(local); player.Spawn(BrickWorldPoint(site, new Vector3(-5, CityPointerPiece - 9, -18))); player.OnGround = true; player.Flying = false; var camera = LocalCamera(local); camera.Yaw = site.QuarterTurns * MathF.PI * .5f; camera.Pitch = -.2f; camera.Eye = player.Eye; WriteThemeParkRideCamera(local, camera); Planetary?.AdoptCompatibilityAction(local); }
+    private void StartBrickSkier(int local, WorldAttractionSite site) { var player = LocalPlayer(local); player.Spawn(BrickWorldPoint(site, new Vector3(-5, CityPointerPiece - 9, -18))); player.OnGround = true; player.Flying = false; var camera = LocalCamera(local); camera.Yaw = -site.QuarterTurns * MathF.PI * .5f; camera.Pitch = -.2f; camera.Eye = player.Eye; WriteThemeParkRideCamera(local, camera); Planetary?.AdoptCompatibilityAction(local); }
 }
