@@ -271,7 +271,8 @@ internal static partial class Program
         TownGoalCheck("toerist Pierre", "a photo for a tourist", 5, () => sim.PhotosTaken > photos);
         TownGoalCheck("visser Gerrit", "a fish on the angler's rod", 180, () => sim.FishCaught > fish);
         TownGoalCheck("schilder Vincent", "sitting for the painter", 180, () => sim.TownTreats > treats);
-        TownGoalCheck("bakker Henk", "a roll from the baker", 5, () => sim.TownTreats > treats);
+        int rolls = sim.TownTreats;
+        TownGoalCheck("bakker Henk", "a roll from the baker", 5, () => sim.TownTreats > rolls);
         // Those two pass on the talk alone, with no counter to watch.
         TownGoalCheck("ridder Walter", "knighted at the castle", 5, () => true);
         TownGoalCheck("boer Teun", "feeding the farmer's hens", 5, () => true);
