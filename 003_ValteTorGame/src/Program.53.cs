@@ -228,7 +228,7 @@ static partial class Program
             if (saved.Count != 6) failures.Add($"Expected six real-stage captures, found {saved.Count}");
             if (!walkDoorCrossed) failures.Add("Lars and Max did not cross actual doorway");
             // ok is false under the WARP software renderer even when no failures were recorded.
-            File.WriteAllText(Path.Combine(directory, "native-story-visual-qa.json"), JsonSerializer.Serialize(new { ok = !device.IsWarp, seed = 94071, distinctRealMeshes = RealTownPack.Shared.Models.Count, decisionMetrics = world.TownStoryMetrics, captures = records, failures, authority = "Actual World clock/poses and published FTF/FTR mesh ownership; observer camera only. No injected NPC poses." }, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true }));
+            File.WriteAllText(Path.Combine(directory, "native-story-visual-qa.json"), JsonSerializer.Serialize(new { ok = !device.IsWarp && failures.Count == 0, seed = 94071, distinctRealMeshes = RealTownPack.Shared.Models.Count, decisionMetrics = world.TownStoryMetrics, captures = records, failures, authority = "Actual World clock/poses and published FTF/FTR mesh ownership; observer camera only. No injected NPC poses." }, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true }));
             return failures.Count == 0 ? 0 : 1;
             void Save(string label, object mini, Vector3? outside = null, Vector3? inside = null)
             {
