@@ -163,6 +163,7 @@ namespace ValteTor.Game
             // If the stored percent is not among the render scale steps, IndexOf gives -1 and this
             // falls back to the first step.
             sim.RenderScaleSel = Math.Max(0, Array.IndexOf(Settings.RenderScaleSteps, previous.Item2));
+            st.ViewDistance = previous.Item3;
             st.AutoViewDistance = previous.Item4;
             sim.PauseDirty = sim.SettingsDirty = true;
         }
