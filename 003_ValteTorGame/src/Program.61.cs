@@ -365,7 +365,7 @@ internal static partial class Program
 		// The range is 1-based. With 14 chapters, page 2 shows "hoofdstukken 7–12".
 		PanelText(g, $"Blad {pagination.Page + 1} / {pagination.Pages} · hoofdstukken {pagination.Start + 1}–{pagination.Start + pagination.Count}", 446, 620, w - 478, 16, false, true, 32, true);
 		// Move is followed by Slice, so the stored page is always the one Slice settles on.
-		void Pager(int x, int delta, string text) => DrawButton(g, x, 646, 214, 50, text, false, (s, _) => { var memory = AdventurePanels.GetOrCreateValue(s); memory.Page = UiPagination.Move(memory.Page, delta, chapters.Count, 6); memory.Page = UiPagination.Slice(chapters.Count, memory.Page, 6).Page; s.AdventureBookDirty = true; }, 22);
+		void Pager(int x, int delta, string text) => DrawButton(g, x, 620, 214, 50, text, false, (s, _) => { var memory = AdventurePanels.GetOrCreateValue(s); memory.Page = UiPagination.Move(memory.Page, delta, chapters.Count, 6); memory.Page = UiPagination.Slice(chapters.Count, memory.Page, 6).Page; s.AdventureBookDirty = true; }, 22);
 
 		// Four links with 12 px gaps share the width minus 100 px. At w = 1010 each is 227 px
 		// wide.
