@@ -442,8 +442,8 @@ internal static partial class Program
             {
                 gfp(ref scene, ref screen);
             }
-            // Four players form a 2x2 grid with half width. Two or three players keep full width
-            // and only halve the height.
+            // Four players form a 2x2 grid with half width. With two or three players the first
+            // view keeps full width and only halves the height.
             vw = ((sim.LocalPlayers == 4) ? (screen.profile.Item2 / 2) : screen.profile.Item2);
             vh = ((sim.LocalPlayers >= 2) ? (screen.profile.Item3 / 2) : screen.profile.Item3);
             int pass = 0;
@@ -491,9 +491,11 @@ internal static partial class Program
                             3 => sim.Target4,
                             _ => target,
                         };
-                        // Viewport origin: for example, with 4 players, i = 3 gives (vw, vh). Only
-                        // the first viewport gets both leading flags.
-                        scene.renderer.RenderPass(surface, sim, hud, i % columns * vw, i / columns * vh, vw, vh, i == 0, i == 0, i + 1);
+                        // Viewport origin: for example, with 4 players, i = 3 gives (vw, vh). With 3,
+                        // players 2 and 3 share the bottom row, as in the game window. Only the first
+                        // viewport gets both leading flags.
+                        bool lower = sim.LocalPlayers == 3 && i > 0;
+                        scene.renderer.RenderPass(surface, sim, hud, lower ? (i - 1) * vw / 2 : i % columns * vw, lower ? vh : i / columns * vh, lower ? vw / 2 : vw, vh, i == 0, i == 0, i + 1);
                     }
                 }
                 finally

@@ -662,13 +662,15 @@ internal static partial class Program
 
     /// <summary>
     /// The pixel rectangle of a local player's view in a frame of width by height: one player gets
-    /// the whole frame, four players a 2x2 grid, two or three players half-height rows.
+    /// the whole frame, four players a 2x2 grid, two players half-height rows, and three players
+    /// as in the game window: player 1 across the top half, players 2 and 3 side by side below.
     /// </summary>
     private static Rectangle LocalViewport(Simulation sim, int width, int height, int localPlayer)
     {
-        int columns = sim.LocalPlayers == 4 ? 2 : 1;
+        bool lower = sim.LocalPlayers == 3 && localPlayer > 1;
+        int columns = sim.LocalPlayers == 4 || lower ? 2 : 1;
         int viewH = sim.LocalPlayers >= 2 ? height / 2 : height;
-        int slot = Math.Clamp(localPlayer, 1, 4) - 1;
+        int slot = Math.Clamp(localPlayer, 1, 4) - (lower ? 0 : 1);
         return new Rectangle(slot % columns * width / columns, slot / columns * viewH, width / columns, viewH);
     }
 

@@ -452,11 +452,6 @@ static partial class Program
             {
                 Camera mainCamera = scenario.sim.Camera;
                 RayHit mainTarget = scenario.sim.Target;
-                // Four players get a 2x2 grid. Two or three get a single column of half-height
-                // rows.
-                int cols = scenario.sim.LocalPlayers == 4 ? 2 : 1;
-                int viewportWidth = profile.Item2 / cols;
-                int viewportHeight = profile.Item3 / 2;
                 // The main camera and target are swapped per viewport, and finally puts them back
                 // even if a pass throws.
                 try
@@ -479,8 +474,9 @@ static partial class Program
                         };
                         // Only the first viewport clears the backdrop and depth capture, so later
                         // viewports draw over it without erasing earlier ones.
-                        scenario.renderer.RenderPass(a.surface, scenario.sim, hud, slot % cols * viewportWidth,
-                            slot / cols * viewportHeight, viewportWidth, viewportHeight, clearTarget: slot == 0,
+                        System.Drawing.Rectangle view = ViewportFor(slot + 1);
+                        scenario.renderer.RenderPass(a.surface, scenario.sim, hud, view.X,
+                            view.Y, view.Width, view.Height, clearTarget: slot == 0,
                             isPrimaryViewport: slot == 0, splitPlayerIndex: slot + 1);
                     }
                 }
@@ -526,11 +522,16 @@ static partial class Program
 
         internal System.Drawing.Rectangle ViewportFor(int slot)
         {
-            int cols = scenario.sim.LocalPlayers == 4 ? 2 : 1;
-            // This must match the layout in Capture, with slots numbered from 1. A single player
-            // gets the full frame.
-            return new((slot - 1) % cols * profile.Item2 / cols,
-                       (slot - 1) / cols * (scenario.sim.LocalPlayers >= 2 ? profile.Item3 / 2 : profile.Item3),
+            // As in the game window: four players get a 2x2 grid and two a single column of
+            // half-height rows; with three, the first spans the top row and the other two share the
+            // bottom row.
+            bool lower = scenario.sim.LocalPlayers == 3 && slot > 1;
+            int cols = scenario.sim.LocalPlayers == 4 || lower ? 2 : 1;
+            int cell = lower ? slot : slot - 1;
+            // Capture draws each slot here, with slots numbered from 1. A single player gets the
+            // full frame.
+            return new(cell % cols * profile.Item2 / cols,
+                       cell / cols * (scenario.sim.LocalPlayers >= 2 ? profile.Item3 / 2 : profile.Item3),
                        profile.Item2 / cols, scenario.sim.LocalPlayers >= 2 ? profile.Item3 / 2 : profile.Item3);
         }
 
