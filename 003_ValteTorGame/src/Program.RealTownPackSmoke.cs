@@ -140,13 +140,13 @@ internal static partial class Program
         int leo = Friend("Leo");
         if (leo >= 0)
         {
-            place(world.TownLifeActorState(leo).Item2 + new Vector3(3f, 0f, 3f), 0f);
+            place(world.TownLifeActorState(leo).Item2 + new Vector3(1.5f, 0f, 1.5f), 0f);
             // The hint is read before the interact frame because the update can replace it.
             string noted = sim.InteractHint;
-            world.TryFindTownLifeActor(sim.Player.Position, 2.4f, out int talker,
-                                       out TownLifeActor said);
+            bool found = world.TryFindTownLifeActor(sim.Player.Position, 2.4f, out int talker,
+                                                    out TownLifeActor said);
             sim.Update(new FrameInput { MountToggle = true }, Dt);
-            check(noted.Contains("Praten")
+            check(found && noted.Contains("Praten")
                   && sim.LastCraft.StartsWith($"💬 {said.Name}:")
                   && said.Job.StartsWith("vriend-", StringComparison.Ordinal),
                   $"friends/X has a chat with {said.Name} ('{sim.LastCraft}')");
