@@ -448,6 +448,8 @@ public string ApplyCityRoadEdits(string? json)
                 root.GetProperty("key").GetString()!, replacements, support,
                 hasWorldToken ? worldTokenJson.GetString()! : null),
             requestDigest);
+        if (report.Changed)
+            InvalidateBrowserUi();
     }
     catch (Exception exception) when (exception is JsonException or FormatException or InvalidOperationException or OverflowException or ArgumentException)
     {
