@@ -269,7 +269,8 @@ public sealed partial class PlanetaryVisualCapture
                         physical.Add((candidate,new(candidate.Body,x,y,z)));
         }
         return NativeCoverageColumns(PlanetaryUniverse.Body(viewer.Center.Body).Center,axis,physical.Select(p=>
-            (p.Physical.X,p.Physical.Z,p.Physical.Y,_chunks.TryGetValue(p.Origin,out ChunkEntry? entry)&&entry.Version>0&&Received(entry,viewer))));
+            (axis==0?p.Physical.Y:p.Physical.X,axis==2?p.Physical.Y:p.Physical.Z,axis==0?p.Physical.X:axis==1?p.Physical.Y:p.Physical.Z,
+             _chunks.TryGetValue(p.Origin,out ChunkEntry? entry)&&entry.Version>0&&Received(entry,viewer))));
     }
     internal static BrowserPlanetaryCoverage? NativeCoverageColumns(PlanetVector bodyCenter,int axis,
         IEnumerable<(int X,int Z,int Y,bool Received)> physical)
