@@ -87,7 +87,7 @@ public sealed partial class PlanetaryVisualCapture
             // are ordered by angular offset from the view heading, then by distance to the focus
             // point, then by coordinates so ties order deterministically.
             store.Candidates = _partHorizonRegions.Where(c => { long dx = c.Item1 * 32L + 16 - ex, dz = c.Item2 * 32L + 16 - ez; return Math.Max(Math.Abs(dx), Math.Abs(dz)) <= distance; })
-                .OrderBy(c => Math.Atan2(Math.Abs(Math.Atan2((c.Item1 * 32 + 16) - ex, (c.Item2 * 32 + 16) - ez) - Math.Atan2(fx, fz)), 1))
+                .OrderBy(c => Math.Atan2(Math.Abs(Math.IEEERemainder(Math.Atan2((c.Item1 * 32 + 16) - ex, (c.Item2 * 32 + 16) - ez) - Math.Atan2(fx, fz), Math.PI * 2)), 1))
                 .ThenBy(c => { double dx = c.Item1 * 32 + 16 - ex - fx * focus, dz = c.Item2 * 32 + 16 - ez - fz * focus; return dx * dx + dz * dz; })
                 .ThenBy(c => c.Item1).ThenBy(c => c.Item2).ToArray();
         }
