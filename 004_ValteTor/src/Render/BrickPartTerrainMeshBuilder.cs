@@ -748,7 +748,7 @@ public static class BrickPartTerrainMeshBuilder
         {
             // The cache key uses the base road colour, not part.Colour, so stacks recoloured to
             // different bases do not share a mesh.
-            var stackKey = (part.PartId, (int)part.RoadPaintBaseColour);
+            var stackKey = (part.PartId, -1 - (int)part.RoadPaintBaseColour);
             if (!prototypes.TryGetValue(stackKey, out var stackBase))
             {
                 stackBase = BrickPartMeshBuilder.Build(atlas, part.PartId, part.Colour, false, true);
