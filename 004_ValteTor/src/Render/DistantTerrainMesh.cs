@@ -616,10 +616,11 @@ public class DistantTerrainMesh {
         var uv = new Vector2((u0 + u1) * 0.5f, (v0 + v1) * 0.5f);
         var b = verts.Count;
         Quad(0, 1, 2, 3); Quad(4, 5, 6, 7);
+        Quad(3, 2, 1, 0); Quad(7, 6, 5, 4);
 
         void Quad(int a, int bb, int cc, int dd) {
             idx.Add((uint)(b + a)); idx.Add((uint)(b + bb)); idx.Add((uint)(b + cc));
-            // Each quad has one winding and no back face.
+            // Each call adds one winding; the reversed calls above add the back faces.
             idx.Add((uint)(b + cc)); idx.Add((uint)(b + dd)); idx.Add((uint)(b + a));
         }
         verts.Add(new Vertex(new Vector3(x - half, y0, z), uv, 0.88f));
@@ -652,6 +653,6 @@ public class DistantTerrainMesh {
         verts.Add(new Vertex(new Vector3(x0, y1, z1), uv, 1.00f));
         // Top and four sides only. There is no bottom face, and each side winds from bottom to top
         // corners.
-        Quad(4, 5, 6, 7); Quad(0, 1, 5, 4); Quad(3, 2, 6, 7); Quad(1, 2, 6, 5); Quad(0, 3, 7, 4);
+        Quad(4, 7, 6, 5); Quad(1, 0, 4, 5); Quad(3, 2, 6, 7); Quad(2, 1, 5, 6); Quad(0, 3, 7, 4);
     }
 }
