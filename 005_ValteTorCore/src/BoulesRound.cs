@@ -211,7 +211,7 @@ public sealed class BoulesRound : GardenRound
         int next = _boules.Count == 0 ? _starter : 1 - holder;
         // With no live boule (all knocked out), the other side throws if it has boules left, or
         // else the same side throws again.
-        if (holder < 0) next = _left[1 - Turn] > 0 ? 1 - Turn : Turn;
+        if (holder < 0 && _boules.Count > 0) next = _left[1 - Turn] > 0 ? 1 - Turn : Turn;
         // A side with no boules left hands the turn back, so the side with boules throws all of
         // them.
         if (_left[next] == 0) next = 1 - next;
