@@ -969,7 +969,8 @@ namespace ValteTor.Core
                 if (ordinal >= generated.Length) return false;
                 part = generated[ordinal];
             }
-            else if (!Valid(part, false) || part.Id >= _nextId || _placed.ContainsKey(part.Id))
+            else if (!Valid(part, false) || part.Id >= _nextId || _placed.ContainsKey(part.Id) ||
+                     _placed.Count + _removed.Count >= MaximumEdits)
                 return false;
             var bounds = part.Bounds;
             foreach (var other in QueryParts(bounds.Min, bounds.Max))
@@ -1017,11 +1018,17 @@ namespace ValteTor.Core
         {
             error = "Er is nog geen componentbouwactie om ongedaan te maken.";
             if (!_undo.TryPeek(out var edits)) return false;
+            int count = _placed.Count + _removed.Count;
             // Refuse the whole action before changing anything if any restore position
             // is now blocked.
             foreach (var edit in edits)
             {
-                if (edit.Part is not { } old) continue;
+                if (edit.Part is not { } old)
+                {
+                    if (_placed.ContainsKey(edit.Id)) count--;
+                    continue;
+                }
+                count += edit.Id > 0 ? 1 : -1;
                 // Only restores can be blocked; undoing a placement just removes it. All checks
                 // run before Pop, so a refusal leaves the undo entry in place.
                 if (TryGet(edit.Id, out _))
@@ -1037,6 +1044,11 @@ namespace ValteTor.Core
                         error = "De oude plek is inmiddels bezet.";
                         return false;
                     }
+            }
+            if (count > MaximumEdits)
+            {
+                error = "Er is niet genoeg opslag om de hele bouwactie terug te zetten.";
+                return false;
             }
             _undo.Pop();
             foreach (var edit in edits)
