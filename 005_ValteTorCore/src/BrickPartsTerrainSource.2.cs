@@ -24,13 +24,13 @@ public sealed partial class BrickPartsTerrainSource
         if (!figure && !run || _world.SpaceBodyAt(x, z) != SpaceBody.Earth) return original;
         // The figure pad is capped at 78 and also kept below the world height minus the foundation
         // depth.
-        if (figure) return Math.Min(_world.Height - IndyFoundationStudDepth, 78);
+        if (figure) return Math.Min(original, Math.Min(_world.Height - IndyFoundationStudDepth, 78));
         // Within 7 of the run polyline the height falls linearly from 100 at its start to 40 at
         // its full length. For example, halfway along gives 100 - 30 = 70, before the world-height
         // cap.
         return !(BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.SkiRun, dx, dz, out float along) < 7.0f) ? original :
-            Math.Min(_world.Height - IndyFoundationStudDepth,
-                (int)MathF.Round(100f - 60f * along / AuthoredSkiRunLength));
+            Math.Min(original, Math.Min(_world.Height - IndyFoundationStudDepth,
+                (int)MathF.Round(100f - 60f * along / AuthoredSkiRunLength)));
     }
     /// <summary>
     /// Coarse chunk test that must cover every column AuthoredFigureGround can change. The margins
@@ -160,7 +160,7 @@ public sealed partial class BrickPartsTerrainSource
                     // bricks.
                     if (stratum == 194)
                     {
-                        if (y + 3 > (lowest + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z, 1, 0));
+                        if (y + 3 > (w + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z, 1, 0));
                         if (y + 3 > (e + 1) * 5) parts.Add(new(0, "3010", 194, x + 3, y, z, 1, 0));
                         if (y + 3 > (north + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z, 0, 0));
                         if (y + 3 > (south + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z + 3, 0, 0));
@@ -179,7 +179,7 @@ public sealed partial class BrickPartsTerrainSource
                     // before single 3003 bricks fill what is left.
                     if (stratum == 21) for (int pair = 0; pair < 2; pair++)
                     {
-                        int both = 1 << pair * 2 | 1 << 2 + pair;
+                        int both = 1 << pair | 1 << 2 + pair;
                         if ((mask & both) == both) { parts.Add(new BrickPartPlacement(0, "3001", Apple, x, y, z + pair * 2, 0)); mask &= ~both; }
                     }
                     for (int pair = 0; pair < 2; pair++)
