@@ -54,7 +54,7 @@ public sealed partial class BrickPartsTerrainSource
         if (!_cityLightChunks.TryGetValue((x, z), out var list)) return;
         // The id comes from the lamp's ordinal offset by the baseline, and each lamp is also
         // indexed by that id for bounds lookups.
-        foreach (var light in list) { light.Id = BrickPartWorld.GeneratedId(x, z, baseline + light.Ordinal); _cityLightIds[light.Id] = light; }
+        foreach (var light in list) { if (light.Scenery) continue; light.Id = BrickPartWorld.GeneratedId(x, z, baseline + light.Ordinal); _cityLightIds[light.Id] = light; }
     }
 
     /// <summary>A compact black street lamp; its yellow head is a registered
