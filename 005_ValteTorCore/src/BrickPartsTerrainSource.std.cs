@@ -82,7 +82,7 @@ public sealed partial class BrickPartsTerrainSource
       foreach(int x in new[]{-2,2})for(int i=0;i<4;i++)IconPart(s,"3005",1,x,1.2+i*.6,8);
       // The side mullions from level 1 upward repeat what the ground-floor loop sets at 1.2.
       for(int level=1;level<p.Storeys;level++)
-      { double y=1.2+level*3.2;foreach(double x in new[]{-2,2.5})for(int i=0;i<4;i++)IconPart(s,"3005",1,x,y+i*.6,8);for(int x=-2;x<3;x++)IconPart(s,"3004",1,x,y+2.4,8);}
+      { double y=1.2+level*3.2;foreach(double x in new[]{-2,2})for(int i=0;i<4;i++)IconPart(s,"3005",1,x,y+i*.6,8);for(int x=-2;x<3;x++)IconPart(s,"3004",1,x,y+2.4,8);}
     }
     private void ShowcaseShopFloor(WorldAttractionSite s,BrickShowcaseLot p,double top,bool stairHole)
     { var r=p.Room;for(double x=r.X+1;x<r.X+r.Width-1;x+=.5)for(double z=r.Z+1;z<r.Z+r.Depth-1;z+=.5)if(!stairHole||x>=r.X+2.5||z+.25<=r.StairFront-8||z+.25>=r.StairFront)IconPart(s,"3024",1,x,top-.2,z);}
