@@ -1060,7 +1060,7 @@ public sealed class Entity
     private void UpdateHop(World w, float dt)
     {
         if (!WanderOnDryGround(w, dt, 7f)) return;
-        int groundY = SupportSurfaceNear(w, (int)MathF.Floor(Pos.X), (int)MathF.Floor(Pos.Z), Pos.Y);
+        float groundY = SupportSurfaceNearExact(w, Pos.X, Pos.Z, Pos.Y);
         // The hop lift is the positive half of the gait sine, up to .45. It is dropped when it
         // would push the body into something.
         float bounce = Moving ? MathF.Max(0f, MathF.Sin(Phase) * 0.45f) : 0f;
