@@ -28,7 +28,11 @@ namespace ValteTor.Core
             _covered = new bool[_halfX * 2, _halfZ * 2];
         }
 
-        public void Clear() => Parts.Clear();
+        public void Clear()
+        {
+            Parts.Clear();
+            Array.Clear(_covered, 0, _covered.Length);
+        }
 
         public void Part(string id, int colour, float x, float y, float z, float yaw = 0, float rx = 0, float rz = 0)
         {
