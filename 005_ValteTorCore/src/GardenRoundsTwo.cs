@@ -299,6 +299,7 @@ public sealed class TowerRound : GardenRound
     private readonly List<Block?[]> _layers = new();
     private Block? _pulled;
     private float _pull;
+    private bool _holding;
     /// <summary>De wiebelmeter: loopt op tijdens het trekken en zakt weer als je
     /// loslaat.</summary>
     private float _wobble;
@@ -429,6 +430,7 @@ public sealed class TowerRound : GardenRound
     protected override bool HoldTick(int side, Vector3 feet, Vector2 aim, float dt)
     {
         if (_pulled == null) return false;
+        _holding = true;
         // A full pull takes BlockLength seconds of holding, 1.5 s.
         _pull += dt / BlockLength;
         // Een strak blok onder veel gewicht laat de toren sneller wiebelen; elke
@@ -445,13 +447,14 @@ public sealed class TowerRound : GardenRound
 
     protected override void HoldEnd(int side)
     {
+        _holding = false;
         if (_pulled != null) Say("Rustig aan: de toren komt tot rust. Houd vast om verder te trekken.", 1.6f);
     }
 
     private void FinishPull(int side)
     {
         var block = _pulled!;
-        _pulled = null; _pull = 0;
+        _pulled = null; _pull = 0; _holding = false;
         _layers[block.Layer][block.Slot] = null;
         // A full top layer first gets a new empty layer above it, so the pulled block always has a
         // place.
@@ -559,7 +562,7 @@ public sealed class TowerRound : GardenRound
             return;
         }
         // Loslaten laat alles weer bedaren.
-        if (_pulled == null || Charging) _wobble = Math.Max(0, _wobble - .28f * dt);
+        if (_pulled == null || !_holding) _wobble = Math.Max(0, _wobble - .28f * dt);
         if (!Idle && ShowAim && !Finished)
         {
             var a = FeetLocal + Vector3.UnitY * 1.74f;
