@@ -188,6 +188,9 @@ public sealed partial class NetClient : IDisposable {
                     // Any message other than snapshot, planetary snapshot or Bye is treated as a
                     // protocol error; Bye ends the loop normally.
                     if (msg != NetMsg.Bye) throw new InvalidDataException($"onverwacht hostbericht {(byte)msg}");
+                    Status = string.IsNullOrWhiteSpace(_terminalStatus) ? "verbinding verbroken" : _terminalStatus;
+                    _running = false; try { _tcp?.Close(); } catch { }
+                    _sendSignal.Set();
                     break;
                 }
                 var s=NetIO.ReadSnapshot(r);
