@@ -158,7 +158,14 @@ namespace ValteTor.Core
                     }
                     // The Welcome is written on the accept thread before the send thread exists,
                     // so nothing else writes to the stream at the same time.
-                    NetIO.WriteMsg(conn.Writer, NetMsg.Welcome, w => { w.Write(conn.Slot); w.Write(45); });
+                    try { NetIO.WriteMsg(conn.Writer, NetMsg.Welcome, w => { w.Write(conn.Slot); w.Write(45); }); }
+                    catch
+                    {
+                        conn.Disconnected = true;
+                        try { tcp.Close(); } catch { }
+                        lock (_lock) _conns.Remove(conn);
+                        continue;
+                    }
                     conn.SendThread = new Thread(() => SendLoop(conn)) { IsBackground = true, Name = $"EC-NetServer-Send{conn.Slot}" };
                     conn.SendThread.Start();
                     var readThread = new Thread(() => ClientLoop(conn)) { IsBackground = true, Name = $"EC-NetServer-Slot{conn.Slot}" };
