@@ -597,8 +597,8 @@ public sealed class PlanetaryRuntime
         if (actor.Mounted) return;
         var player = _simulation.LocalPlayer(slot);
         if (!Finite(player.Position)) return;
-        bool charted = _simulation.World.TryGetSurfaceChart(actor.CompatibilityPosition.X,
-            actor.CompatibilityPosition.Z, out var chart);
+        bool charted = _simulation.World.TryGetSurfaceChart(player.Position.X,
+            player.Position.Z, out var chart);
         // Inside a surface chart, the flat position maps through the chart. Otherwise it maps
         // through the Earth legacy mapping.
         var feet = charted ? chart.ToGlobal(player.Position) : Legacy.ToGlobal(player.Position);
