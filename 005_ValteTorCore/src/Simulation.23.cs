@@ -149,6 +149,7 @@ public sealed partial class Simulation
             {
                 if (EvidenceFrontage(option.Pts, float.MaxValue) && ClearOfLiveTown(option.Pts))
                 {
+                    links.Add(option.Pts);
                     reached.Add(gateId);
                     connected = true;
                     break;
