@@ -283,7 +283,7 @@ public sealed partial class Simulation
         // sky rings challenge
         if (!wasAirplaneOnGround && AirplanePos.Y > 25)
         {
-            if (SkyRings.Count == 0)
+            if (SkyRings.Count == 0 && _skyRingRespawnTimer <= 0)
                 SpawnSkyRingChallenge();
             
             // The loop runs backwards so RemoveAt does not skip the next ring.
