@@ -368,7 +368,7 @@ namespace ValteTor.Core
             float groundFeet=World.GroundHeight(x,z)+0.5f;
             // Each vehicle is set down 8 blocks away in its own direction, so they do not land on
             // each other or on the player.
-            if(AirplaneAlive && High(AirplanePos)) { AirplanePos=new Vector3(p.X+8,groundFeet,p.Z);
+            if(AirplaneAlive && VehicleLocalOwner(5)==0 && !VehicleIsRemotelyOccupied(5) && High(AirplanePos)) { AirplanePos=new Vector3(p.X+8,groundFeet,p.Z);
                 AirplaneVelocity=Vector3.Zero;ResetAircraftControls(5);AirplanePitch=AirplaneRoll=0; }
             // Vehicles owned by a local player or occupied by a remote player are left alone.
             if(HelicopterAlive && VehicleLocalOwner(0)==0 && !VehicleIsRemotelyOccupied(0) && High(HelicopterPos)) PlaceFlyingVehicleNear(0,new Vector3(p.X-8,groundFeet,p.Z),p);
