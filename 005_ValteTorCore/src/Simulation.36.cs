@@ -24,7 +24,7 @@ public sealed partial class Simulation
         int recalled = 0;
 
         // Airplane: don't steal the player's own flying plane from under them.
-        if (AirplaneAlive && !InAirplane && PlaneSplitDriver == 0)
+        if (AirplaneAlive && !InAirplane && PlaneSplitDriver == 0 && !VehicleIsRemotelyOccupied(5))
         {
             // The airplane is set directly rather than through PlaceFlyingVehicleNear, so it is
             // counted as recalled every time it qualifies.
