@@ -346,7 +346,8 @@ public sealed partial class Simulation {
                 if (!ownHostState) ApplyLocalSeatPose(local, seat);
                 else PlayerByIndex(local).SetSeatedPose(seat.Pos, seat.Yaw);
             } else {
-                NetSeatState former = previous.FirstOrDefault(old => old.Local == local);
+                NetSeatState former = previous.FirstOrDefault(
+                    old => old.Peer == LanLocalSlot && old.Local == local);
                 if (former.Peer > 0) {
                     Player player = PlayerByIndex(local);
                     player.ClearSeatedPose();
