@@ -447,9 +447,14 @@ public sealed partial class Simulation
                 input.BrickActivityInputSequence <= 0) continue;
             if (TryFigureVisitorIdentity(input.FigureVisitorIdentity, out string registeredIdentity)) _brickActivityPeerIdentities[peer] = registeredIdentity;
             _brickActivityPeerSamples.TryGetValue(peer, out int previousSample);
-            // Older samples are ignored. An equal sample still updates ski progress but cannot
+            // Older samples are ignored, but the peer's actors stay seen so the sweep below keeps
+            // their replies and ski runs. An equal sample still updates ski progress but cannot
             // trigger a new action, because freshnessUpdated stays false.
-            if (input.BrickActivityInputSequence < previousSample) continue;
+            if (input.BrickActivityInputSequence < previousSample)
+            {
+                foreach ((int Peer, int Local) actor in _brickActivityReplies.Keys) if (actor.Peer == peer) actors.Add(actor);
+                continue;
+            }
             bool freshnessUpdated = input.BrickActivityInputSequence > previousSample;
             _brickActivityPeerSamples[peer] = input.BrickActivityInputSequence;
             int seenLocals = 0;

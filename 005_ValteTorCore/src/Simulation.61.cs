@@ -471,9 +471,17 @@ public sealed partial class Simulation
                 peer.Input.FigureCarInputs == null || peer.Input.FigureCarInputs.Count > 4)
                 continue;
             _figureCarPeerSamples.TryGetValue(peer.Peer, out var currentSample);
-            // A sample older than the last one is ignored. An equal sample may still carry
+            // A sample older than the last one is ignored, but the peer's pilots and replies stay
+            // seen so the release sweep below keeps them. An equal sample may still carry
             // actions, but it does not refresh the pilot's movement input.
-            if (peer.Input.FigureCarInputSequence < currentSample) continue;
+            if (peer.Input.FigureCarInputSequence < currentSample)
+            {
+                foreach (var remotePilot in _figureCarPilots.Values)
+                    if (remotePilot.Peer == peer.Peer) seenActors.Add((remotePilot.Peer, remotePilot.Local));
+                foreach (var replyKey in _figureCarReplies.Keys)
+                    if (replyKey.Peer == peer.Peer) seenActors.Add(replyKey);
+                continue;
+            }
             var sampleFresh = peer.Input.FigureCarInputSequence > currentSample;
             _figureCarPeerSamples[peer.Peer] = peer.Input.FigureCarInputSequence;
             var localSeen = new HashSet<int>();

@@ -539,7 +539,15 @@ public sealed partial class Simulation
             // pilot input; only strictly newer input is applied.
             bool fresher = !_vehicleInputSequences.TryGetValue(received.Peer, out int previousSequence)
                            || peerSequence > previousSequence;
-            if (peerSequence < previousSequence) continue;
+            if (peerSequence < previousSequence)
+            {
+                foreach (NetworkPilot remotePilot in _remoteVehiclePilots)
+                    if (remotePilot != null && remotePilot.Peer == received.Peer)
+                        seen.Add((remotePilot.Peer, remotePilot.Local));
+                foreach (var replyKey in _vehicleReplies.Keys)
+                    if (replyKey.Item1 == received.Peer) seen.Add(replyKey);
+                continue;
+            }
             _vehicleInputSequences[received.Peer] = peerSequence;
             int actorMask = 0;
             foreach (NetVehicleInput command in received.Input.VehicleInputs)
