@@ -65,7 +65,7 @@ public sealed partial class Simulation
             var (low, high) = bridge.Box;
             if (!CityRayBox(origin, direction, low, high, out var enter, out var leave) || enter >= nearest) continue;
             // The deck is searched in half-metre steps. The first sample at or below the deck,
-            // plus 0.05, returns at once.
+            // plus 0.05, takes the point and ends the search of this bridge.
             for (var step = enter; step <= MathF.Min(leave, nearest); step += 0.5f)
             {
                 var sample = origin + direction * step;
@@ -73,7 +73,8 @@ public sealed partial class Simulation
                 {
                     point = new Vector3(sample.X, deck, sample.Z);
                     nearest = step;
-                    return true;
+                    ground = true;
+                    break;
                 }
             }
         }
