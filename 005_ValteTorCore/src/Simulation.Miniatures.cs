@@ -26,7 +26,7 @@ public sealed partial class Simulation
         return Vector3.DistanceSquared(eye, closest) <= Reach * Reach &&
                !CakeEating.Overlaps(next, x, y, z,
                    feet + new Vector3(-0.3f, 0.02f, -0.3f),
-                   feet + new Vector3(CakeBiteCooldown, 1.78f, CakeBiteCooldown));
+                   feet + new Vector3(Player.HalfW, 1.78f, Player.HalfW));
     }
 
     private void AddContestCell(int id, int x, int y, int z)
@@ -154,7 +154,7 @@ public sealed partial class Simulation
         // earns nothing.
         if (Vector3.DistanceSquared(eye, Vector3.Clamp(eye, min, max)) > Reach * Reach ||
             BrickPartCollision.Overlaps(part, feet + new Vector3(-0.3f, 0.02f, -0.3f),
-                feet + new Vector3(CakeBiteCooldown, 1.78f, CakeBiteCooldown), true)) return;
+                feet + new Vector3(Player.HalfW, 1.78f, Player.HalfW), true)) return;
         // Each part cell earns a point only once.
         if (_buildContestScoredPartCells.Add((part.StudX, part.PlateY, part.StudZ, part.SubPlateY)))
             AddBuildContestPoint(participant);
