@@ -70,10 +70,17 @@ public static class LanWorldAuthority
         if ((CakeEating.IsPartialCake(requested.Block) || CakeEating.IsFruitCake(requested.Block))
             && requested.CakeLocalSlot == 0 && !simulation.HasNetworkCakeUndoProof(peerSlot, requested))
             return false;
+        // The prior block is read before applying, so the circuit check, the undo proof and contest
+        // records see the state that was replaced.
+        if (!world.TryGetKnownBlock(requested.X, requested.Y, requested.Z, out var existing))
+        {
+            world.Load(requested.X >> 4, requested.Z >> 4);
+            existing = world.Get(requested.X, requested.Y, requested.Z);
+        }
         // Replacing a circuit device that cannot be removed is refused by answering with the build
         // foot tile instead of the requested block.
         if (requested.Block != BlockType.CircuitDevice
-            && world.Get(requested.X, requested.Y, requested.Z) == BlockType.CircuitDevice
+            && existing == BlockType.CircuitDevice
             && !simulation.CanRemoveBuildableTransport(Simulation.PackPos(requested.X, requested.Y, requested.Z), out _))
         {
             authoritative = new NetBlockDelta(requested.X, requested.Y,
@@ -81,13 +88,6 @@ public static class LanWorldAuthority
             return true;
         }
         authoritative = new NetBlockDelta(requested.X, requested.Y, requested.Z, requested.Block);
-        // The prior block is read before applying, so the undo proof and contest records see the
-        // state that was replaced.
-        if (!world.TryGetKnownBlock(requested.X, requested.Y, requested.Z, out var existing))
-        {
-            world.Load(requested.X >> 4, requested.Z >> 4);
-            existing = world.Get(requested.X, requested.Y, requested.Z);
-        }
         applied = simulation.ApplyNetworkBlockDelta(authoritative);
         if (applied)
         {
