@@ -342,7 +342,8 @@ public sealed partial class Simulation {
         // Stale packets are dropped. A round older than ours is ignored, and an active packet for
         // a round already seen closed is ignored too, so a late "active" message cannot reopen a
         // finished race.
-        if (roundId < RaceRoundId || (active && roundId > 0 && roundId <= _closedNetworkRaceRoundId))
+        if ((roundId < RaceRoundId && (roundId > 0 || active || winner != 0)) ||
+            (active && roundId > 0 && roundId <= _closedNetworkRaceRoundId))
             return false;
         // Round 0, inactive, with no winner is the host's reset message. It releases network
         // control and changes nothing else.
