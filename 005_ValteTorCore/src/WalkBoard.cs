@@ -202,7 +202,8 @@ public readonly record struct WalkBoard(
         for (var column = column0; column <= column1; column++)
         {
             var cell = row * Columns + column;
-            if (height(cell) <= 0f)
+            var topY = height(cell);
+            if (topY <= 0f || min.Y >= Origin.Y + topY - 0.00001f)
                 continue;
             var target = CellWorld(cell);
             // The extra 0.02 puts the body clear of the round, so the next Overlaps test is false
