@@ -438,7 +438,7 @@ public sealed partial class World : IBlockSink
             var (start, end) = actor.Lane.Runs[actor.Run];
             // The halving places the start on half the chosen arc length, so walkers begin in the
             // nearer half of the run's span.
-            actor.S = (start + (end - start) * LifeHash(i * 13 + 5)) * 0.5f;
+            actor.S = start + (end - start) * LifeHash(i * 13 + 5) * 0.5f;
             actor.Dir = LifeHash(i * 13 + 6) < 0.5f ? 1 : -1;
             actor.Speed = info.Job == "jogger" ? 2.6f
               : info.Old ? 0.78f + 0.12f * LifeHash(i * 5)
