@@ -77,7 +77,7 @@ public sealed partial class World : IBlockSink
         // Each frame is written as six comma-separated integers and frames are joined with ';',
         // the same form the setter reads.
         get => _areaFrames.Length == 0 ? null : string.Join(";", Array.ConvertAll(_areaFrames, f =>
-            string.Join(",", f.X0, f.Z0, f.X1, f.Z1, f.ShiftX, f.ShiftZ)));
+            FormattableString.Invariant($"{f.X0},{f.Z0},{f.X1},{f.Z1},{f.ShiftX},{f.ShiftZ}")));
         set
         {
             // Parsing is all or nothing. Text over 1024 characters, a wrong field count, too many
