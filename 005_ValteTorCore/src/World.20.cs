@@ -165,9 +165,11 @@ public sealed partial class World : IBlockSink
         {
             // a mover seat turns with the arm, its rider included
             EnsurePosed(ride);
-            // The mover index here is t * 8 + c. This assumes at most eight cars per train, while
-            // MoverPose counts cars continuously across trains.
-            Matrix4x4 pose = ride.Movers[t * 8 + c];
+            // The mover index counts cars continuously across trains, the same way MoverPose
+            // does.
+            int index = c;
+            for (int i = 0; i < t; i++) index += ride.Ride.Trains[i].Length;
+            Matrix4x4 pose = ride.Movers[index];
             at = BrickPartPlacement.Rotate(Vector3.Transform(seat.At, pose), ride.Quarter) + ride.Origin;
             facing = BrickPartPlacement.Rotate(Vector3.TransformNormal(seat.Facing, pose), ride.Quarter);
             up = BrickPartPlacement.Rotate(Vector3.TransformNormal(Vector3.UnitY, pose), ride.Quarter);
