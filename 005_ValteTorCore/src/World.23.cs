@@ -472,6 +472,7 @@ public sealed partial class World : IBlockSink
         EnsureRealTownRides();
         var start = state.Route.Length > 1 ? state.Route[^1] : state.At;
         var best = TrafficCell;
+        var needsRoute = state.Route.Length < 2;
         foreach (var ride in _rides)
         {
             if (ride.Entrance is not { } entrance || MathF.Abs(entrance.Y - start.Y) > TrafficGap) continue;
@@ -487,7 +488,7 @@ public sealed partial class World : IBlockSink
             state.Capabilities |= TownMiniStoryCapability.Ride;
             // A figure that has no route gets a straight two-point walk to the nearest such
             // entrance. Each closer entrance overwrites it.
-            if (state.Route.Length < 2)
+            if (needsRoute)
             {
                 state.Route = [start, entrance];
                 state.Along = [0, Vector3.Distance(start, entrance)];
