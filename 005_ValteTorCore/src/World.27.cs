@@ -84,7 +84,7 @@ public sealed partial class World : IBlockSink {
         foreach (var car in _traffic) {
             // The small tolerance lets a roof exactly at maximumY count. Cars no higher than the
             // current best are skipped before the more costly overlap test.
-            if (car.Air >= 0 || RealTownRoadY + car.Height > maximumY + .0001f || RealTownRoadY + car.Height < minimumY
+            if (car.Air >= 0 || car.Crane != null || RealTownRoadY + car.Height > maximumY + .0001f || RealTownRoadY + car.Height < minimumY
                 || best is { } supported && supported >= RealTownRoadY + car.Height) continue;
             if (RectsOverlap(car.Centre, car.Forward, car.HalfLength, car.HalfWidth,
                     xz, new(0, 1), (max.Y - min.Y) * .5f, (max.X - min.X) * .5f)) best = RealTownRoadY + car.Height;
