@@ -166,7 +166,6 @@ public sealed partial class World : IBlockSink
             {
                 var existing = _pages[page];
                 if (existing is not null) return existing;
-                TownBox[]? evicted = null;
                 // Evict only when one more 4096-box page would pass MaximumTownBoxesInMemory and
                 // at least one page is held, so a single page is always allowed even under a tiny
                 // limit.
@@ -176,15 +175,14 @@ public sealed partial class World : IBlockSink
                     // The page with the smallest use stamp is the least recently built one, since
                     // stamps come from the ever-growing _clock.
                     for (int p = 0; p < _pages.Length; p++) if (_pages[p] is not null && (victim < 0 || _used[p] < _used[victim])) victim = p;
-                    evicted = _pages[victim];
                     // The slot is cleared with a volatile write so a reader checking _pages sees
-                    // the eviction before the array is refilled for another page.
+                    // the eviction and builds the page again.
                     Volatile.Write(ref _pages[victim], null);
                     PagesHeld--;
                 }
-                // The evicted array is reused as is, so slots past the fill end may keep old
-                // boxes; readers must stop at the page's box count.
-                var boxes = evicted ?? new TownBox[PageSize];
+                // Each page gets a fresh array, so an evicted one stays intact for any reader
+                // still holding it; readers must stop at the page's box count.
+                var boxes = new TownBox[PageSize];
                 Fill(page, boxes);
                 Volatile.Write(ref _pages[page], boxes);
                 PagesHeld++;
