@@ -208,7 +208,7 @@ public sealed partial class World : IBlockSink
         key = -1; open = false; distance = float.PositiveInfinity; var doors = RealTownModelDoors;
         if (doors is null || PartWorld is null || PartsLayoutVersion < 9 && !CustomLandscape) return false;
         if (!NearRealTown(feet - new Vector3(reach), feet + new Vector3(reach))) return false;
-        var plan = BrickRealTownPlan.Buildings; float best = reach;
+        BrickRealTownPlan.Building[] plan = CustomLandscape ? [] : BrickRealTownPlan.Buildings; float best = reach;
         var extents = _doorExtentOf;
         if (extents is null || _doorExtentPlan is not BrickRealTownPlan.Building[] cachedPlan || cachedPlan != plan || _doorExtentInstall != _townInstall)
         {
