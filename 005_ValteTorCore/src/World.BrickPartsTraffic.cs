@@ -159,7 +159,7 @@ public sealed partial class World
                 car.Y = attemptedY;
             else { car.AirVelocity.Y = 0; airStep.Y = 0; }
         }
-        car.Speed = new Vector2(car.AirVelocity.X, car.AirVelocity.Z).Length(); car.Climb = car.AirVelocity.Y;
+        car.Speed = MathF.CopySign(new Vector2(car.AirVelocity.X, car.AirVelocity.Z).Length(), car.Speed); car.Climb = car.AirVelocity.Y;
         car.Distance += car.Speed * dt;
         // Every successful update republishes the cars and bumps the revision, so observers see
         // the new pose.
