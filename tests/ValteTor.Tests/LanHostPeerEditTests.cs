@@ -83,6 +83,25 @@ public class LanHostPeerEditTests
         Assert.Equal(host.CoopGems, guest.CoopGems);
     }
 
+    // A guest whose player stands while the host's player sits on a stool keeps its place from
+    // snapshot to snapshot: the host's seat, with the same local index, is not the guest's own.
+    [Fact]
+    public void GuestStanding_StaysPutWhileTheHostSits()
+    {
+        var guest = new Simulation(20240519, 96, 1);
+        guest.SetLanRaceRole(false, true, 2);
+        var feet = guest.Player.Position;
+        int x = (int)MathF.Floor(feet.X) + 6, y = (int)MathF.Floor(feet.Y), z = (int)MathF.Floor(feet.Z);
+        Assert.True(Simulation.TryGetSeatPose(x, y, z, BlockType.Kruk, 0, out var pose, out float yaw));
+        for (int sequence = 1; sequence <= 2; sequence++)
+        {
+            var snapshot = new NetSnapshot { HasSeating = true, SeatingSequence = sequence };
+            snapshot.Seats.Add(new NetSeatState(1, 1, x, y, z, BlockType.Kruk, 0, pose, yaw));
+            Assert.True(guest.ApplyNetworkSeating(snapshot));
+            Assert.Equal(feet, guest.Player.Position);
+        }
+    }
+
     // --lan-server-headless on a save of another seed builds that save's world, lets in a guest
     // with two players on that world and lists both, and writes the world back under its own
     // seed; a file that is no save is neither loaded nor written over.
