@@ -102,6 +102,20 @@ public class LanHostPeerEditTests
         }
     }
 
+    // A guest that joins a restarted host, which has run no race yet, takes the host's round-0
+    // reset and ends the race that its former host left running.
+    [Fact]
+    public void Guest_TakesTheResetOfAHostWithoutARace()
+    {
+        var guest = new Simulation(20240519, 96, 1);
+        guest.SetLanRaceRole(false, true, 2);
+        var start = guest.Player.Position;
+        Assert.True(guest.ApplyNetworkRaceState(3, true, start, start + new Vector3(0f, 0f, 45f), 0f, 5f, 0, "", 2));
+        Assert.True(guest.RaceActive);
+        Assert.True(guest.ApplyNetworkRaceState(0, false, Vector3.Zero, Vector3.Zero, 0f, 0f, 0, "", 2));
+        Assert.Equal((false, false, 0), (guest.RaceActive, guest.RaceNetworkControlled, guest.RaceRoundId));
+    }
+
     // --lan-server-headless on a save of another seed builds that save's world, lets in a guest
     // with two players on that world and lists both, and writes the world back under its own
     // seed; a file that is no save is neither loaded nor written over.
