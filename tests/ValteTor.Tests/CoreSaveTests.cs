@@ -73,6 +73,23 @@ public class CoreSaveTests : IDisposable
         Assert.Empty(File.ReadLines(path).Where(l => l.StartsWith("b=")).Except(File.ReadLines(again)));
     }
 
+    // A custom city's area frames are saved as the "cityFrames=" text; a negative shift must read
+    // back under a culture whose minus sign is not the hyphen.
+    [Fact]
+    public void AreaFramesWithNegativeShift_ReadBackUnderASwedishCulture()
+    {
+        var before = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+        try
+        {
+            var world = new World(Seed, 256) { AreaFramesText = "0,0,64,64,-8,-16" };
+            world.AreaFramesText = world.AreaFramesText;
+            var frame = Assert.Single(world.AreaFrames);
+            Assert.Equal((-8, -16), (frame.ShiftX, frame.ShiftZ));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = before; }
+    }
+
     // A save that fails its checksum is never read; the automatic ".bak" that the previous save left is.
     [Fact]
     public void DamagedSave_IsRefusedAndTheAutomaticBackupIsUsed()
