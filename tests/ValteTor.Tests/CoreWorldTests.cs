@@ -22,4 +22,24 @@ public class CoreWorldTests
         while (ground > 0 && !BlockRegistry.IsSolid(sim.World.Get(x, ground, z))) ground--;
         Assert.True(ground > 0, "no solid ground under the player");
     }
+
+    // A player put back at the spawn from a Moon surface chart (as a teleport or a menu does) is
+    // adopted into the round world at the spawn's own Earth spot, not through the chart left.
+    [Fact]
+    public void PoseAdoptedAfterLeavingAChart_LandsAtTheFlatPositionsEarthSpot()
+    {
+        var sim = new Simulation(20240519, 256, 6);
+        sim.EnablePlanetaryRoundWorld();
+        var planetary = sim.Planetary!;
+        var moon = PlanetaryUniverse.Body(SpaceBody.Moon);
+        Assert.True(sim.World.TryReserveSurfaceChart(SpaceBody.Moon, moon.Center + new PlanetVector(0, moon.Radius, 0), out var chart));
+        var home = sim.Player.Position;
+        sim.Player.Position = new Vector3(chart.CenterX + .5f, 100, chart.CenterZ + .5f);
+        planetary.AdoptCompatibilityPose(1);
+        Assert.True(sim.World.TryGetSurfaceChart(planetary.Actor(1).CompatibilityPosition.X, planetary.Actor(1).CompatibilityPosition.Z, out _));
+
+        sim.Player.Position = home;
+        planetary.AdoptCompatibilityPose(1);
+        Assert.True(PlanetVector.Distance(planetary.Legacy.ToGlobal(home), planetary.Actor(1).Position) < .01);
+    }
 }
