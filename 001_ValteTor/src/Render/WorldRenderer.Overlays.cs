@@ -137,12 +137,12 @@ public sealed partial class WorldRenderer : IDisposable
             {
                 var q = gpu.LandQuads; if (q == null) continue;
                 var planet = gpu.Anchor.RelativeTo(planetRoot);
-                // Each land quad takes 15 floats: centre, two half axes, a base position, then the
-                // tile id at offset 12. A partial trailing quad is skipped.
+                // Each land quad takes 15 floats: side at 0, across at 3, lift at 6, centre at 9,
+                // then the tile id at offset 12. A partial trailing quad is skipped.
                 for (int i = 0; i + 14 < q.Length; i += 15)
                 {
                     // Quads whose height is more than 30000 from the eye are left out of the map.
-                    var centre=F(q,i);var hx=F(q,i+3);var hz=F(q,i+6);var normal=F(q,i+9)+planet;if(MathF.Abs(normal.Y-eye.Y)>30000)continue;
+                    var side=F(q,i);var across=F(q,i+3);var lift=F(q,i+6);var centre=F(q,i+9)+planet;if(MathF.Abs(centre.Y-eye.Y)>30000)continue;
                     Tile tile = (Tile)q[i+12];_gd.Atlas.GetUV(tile,out var u0,out var v0,out var u1,out var v1);
                     // The colour comes from the single atlas texel at the centre of the tile's UV
                     // rectangle, not from an average over the tile.
@@ -156,7 +156,7 @@ public sealed partial class WorldRenderer : IDisposable
                     if(tile==BrickPalette.TileForColour(141))
                     { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int the=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
                       r=(byte)(px[the]*.55f+r*.45f);g=(byte)(px[the+1]*.55f+g*.45f);b=(byte)(px[the+2]*.55f+b*.45f); }
-                    var v0w=normal-centre-hx;var v1w=normal-centre+hx;var v2w=normal+centre+hx+hz;var v3w=normal+centre-hx;
+                    var v0w=centre-side-across;var v1w=centre-side+across;var v2w=centre+side+across+lift;var v3w=centre+side-across;
                     NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v2w,v3w,r,g,b);
                 }
             }
