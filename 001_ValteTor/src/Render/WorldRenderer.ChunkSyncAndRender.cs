@@ -131,7 +131,7 @@ public sealed partial class WorldRenderer : IDisposable
             }
             // With vehicles present, derive the conservative footprint from meshed geometry,
             // not fixed dimensions, so a vessel cannot pop while the chunk around it remains visible.
-            s.Center = new Vector3(c.OriginX + 8, c.Height * EntityLodFarFrac, c.OriginZ + 8);
+            s.Center = new Vector3(c.OriginX + 8, c.Height * 0.4f, c.OriginZ + 8);
             s.HalfXZ = w.PartWorld == null ? new Vector2(12f, 12f) : ChunkHorizontalHalfExtents(mesh, s.Center);
             s.TopY = mesh.MaxY;
             s.Lod = s.PendingLod;

@@ -503,7 +503,7 @@ public sealed partial class WorldRenderer : IDisposable
                 var toward = eye - place; float range = MathF.Max(toward.Length(), 1e-3f);
                 // Each glow disc is moved toward the eye, at most half the distance, so it stays
                 // in front of nearby geometry.
-                var anchor = place + toward / range * MathF.Min(radius * EntityLodFarFrac, range * .5f);
+                var anchor = place + toward / range * MathF.Min(radius * .4f, range * .5f);
                 AddChurchDisc(_churchGlowVertices, anchor, radius * (.95f + OcclusionStillMove * pulse), 5,
                     ChurchLighting.CandleColour * (power * pulse * strength), eye);
             }

@@ -104,7 +104,7 @@ public sealed partial class WorldRenderer : IDisposable
             Vector4 basket = new(0.39f, 0.19f, 0.065f, 0.96f);
             Vector4 rope = new(TownViewMargin, 0.12f, 0.08f, 0.94f);
             AddQuad(v, -0.72f, -1.00f, 0.72f, -0.76f, basket);
-            AddQuad(v, -0.73f, -0.78f, 0.73f, -0.72f, new(0.7f, EntityLodFarFrac, 0.12f, 0.98f));
+            AddQuad(v, -0.73f, -0.78f, 0.73f, -0.72f, new(0.7f, 0.4f, 0.12f, 0.98f));
             AddQuad(v, -0.68f, -0.76f, -0.63f, 0.72f, rope);
             AddQuad(v, 0.63f, -0.76f, 0.68f, 0.72f, rope);
         }

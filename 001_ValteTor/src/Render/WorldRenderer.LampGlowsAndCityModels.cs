@@ -99,9 +99,9 @@ public sealed partial class WorldRenderer : IDisposable
             Quad(plane - right * size - up * size, plane + right * size - up * size, plane + right * size + up * size, plane - right * size + up * size,
                 new Vector4(plane, size), colour, 0);
             var length = down.Length();
-            // Cones shorter than EntityLodFarFrac are skipped entirely rather than drawn as a
+            // Cones shorter than 0.4 are skipped entirely rather than drawn as a
             // sliver.
-            if (length < EntityLodFarFrac) return;     // a short cone lies within the plane already
+            if (length < 0.4f) return;     // a short cone lies within the plane already
             var axis = down / length;
             var tip = z + down;
             var toCamera = eye - (z + tip) * 0.5f;

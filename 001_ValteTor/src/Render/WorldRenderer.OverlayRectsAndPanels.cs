@@ -98,7 +98,7 @@ public sealed partial class WorldRenderer : IDisposable
                                                      float maxFracW = 0.5f, float maxFracH = 0.5f)
     {
         // Fallback size used when any dimension is zero or negative.
-        if (screenW <= 0 || screenH <= 0 || imgW <= 0 || imgH <= 0) return (EntityLodFarFrac, 0.2f);
+        if (screenW <= 0 || screenH <= 0 || imgW <= 0 || imgH <= 0) return (0.4f, 0.2f);
         float scale = EffectiveUiScale;
         float maxW = screenW * maxFracW;
         float maxH = screenH * maxFracH;
@@ -173,7 +173,7 @@ public sealed partial class WorldRenderer : IDisposable
         float logicalH = LogicalUiHeight(screenH);
         // Smaller logical screens lift the hint lower, toward the centre, so it keeps clear of
         // other top HUD items.
-        float top = logicalH < 500f ? 0.16f : logicalH < 800f ? 0.30f : EntityLodFarFrac;
+        float top = logicalH < 500f ? 0.16f : logicalH < 800f ? 0.30f : 0.4f;
         return (-ndcW * 0.5f, top, ndcW * 0.5f, MathF.Min(0.98f, top + ndcH));
     }
 
@@ -201,7 +201,7 @@ public sealed partial class WorldRenderer : IDisposable
         bool minimapVisible, (float x0, float y0, float x1, float y1) scoreRect = default,
         (float x0, float y0, float x1, float y1) finderRect = default)
     {
-        (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH, maxFracW: 0.96f, maxFracH: EntityLodFarFrac);
+        (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH, maxFracW: 0.96f, maxFracH: 0.4f);
         var (controls, _) = HudControlRects(viewportW, viewportH, pointerMode);
         // Placed below the control bar with a scaled pixel gap, but never higher than 0.78.
         float top = Math.Min(0.78f, controls.y0 - WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH));
@@ -263,9 +263,9 @@ public sealed partial class WorldRenderer : IDisposable
     public static (float x0, float y0, float x1, float y1) CompassStatusHudRect(
         int imgW, int imgH, int screenW, int screenH)
     {
-        var (ndcW, ndcH) = CornerNdc(imgW, imgH, screenW, screenH, maxFracW: EntityLodFarFrac, maxFracH: 0.1f);
+        var (ndcW, ndcH) = CornerNdc(imgW, imgH, screenW, screenH, maxFracW: 0.4f, maxFracH: 0.1f);
         float logicalH = LogicalUiHeight(screenH);
-        float top = logicalH < 300f ? EntityLodFarFrac : logicalH < 500f ? 0.48f : 0.55f;
+        float top = logicalH < 300f ? 0.4f : logicalH < 500f ? 0.48f : 0.55f;
         return (-ndcW * 0.5f, top, ndcW * 0.5f, MathF.Min(0.76f, top + ndcH));
     }
 

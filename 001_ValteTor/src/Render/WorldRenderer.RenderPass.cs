@@ -406,7 +406,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             var (spw, sph) = CornerNdc(
                 _splitW[splitPlayerIndex], _splitH[splitPlayerIndex], vw, vh,
-                0.95f, sim.RocketSplitDriver == splitPlayerIndex ? EntityLodFarFrac : TownViewMargin);
+                0.95f, sim.RocketSplitDriver == splitPlayerIndex ? 0.4f : 0.18f);
             DrawCornerOverlay(s, _splitSrv[splitPlayerIndex], -0.98f, 0.98f - sph, spw, sph);
         }
         if (isPrimaryViewport)
@@ -505,7 +505,7 @@ public sealed partial class WorldRenderer : IDisposable
                 _intSrv is not null && (!string.IsNullOrEmpty(sim.InteractHint) ||
                                         sim.NearbyFigureActionIndex >= 0 ||
                                         hitPromptVisible)
-                    ? CornerNdc(_intW, _intH, vw, vh, 0.96f, EntityLodFarFrac).Item2
+                    ? CornerNdc(_intW, _intH, vw, vh, 0.96f, 0.4f).Item2
                     : 0f;
             if ((sim.TreasureFoundVisible || sim.LastFigureFoundTimer > 0f ||
                  (sim.HasAlbumTreasureTarget || sim.HasFigureTarget) &&
