@@ -71,11 +71,11 @@ public sealed partial class WorldRenderer : IDisposable
             Vector4 fuselage = new(0.72f, 0.08f, 0.09f, 0.94f);
             AddQuad(v, -1.00f, -1.00f, -0.56f, -0.80f, fuselage);
             AddQuad(v, 0.56f, -1.00f, 1.00f, -0.80f, fuselage);
-            AddQuad(v, -0.54f, -0.88f, 0.54f, -0.79f, new(0.12f, 0.14f, TownViewMargin, 0.98f));
+            AddQuad(v, -0.54f, -0.88f, 0.54f, -0.79f, new(0.12f, 0.14f, 0.18f, 0.98f));
             AddQuad(v, -0.31f, -0.79f, -0.27f, 0.35f, glow);
             AddQuad(v, 0.27f, -0.79f, 0.31f, 0.35f, glow);
             AddQuad(v, -0.09f, -0.91f, -0.03f, -0.85f, new(0.2f, 1f, 0.35f, 1f));
-            AddQuad(v, 0.03f, -0.91f, 0.09f, -0.85f, new(1f, TownViewMargin + 0.54f, TownViewMargin, 1f));
+            AddQuad(v, 0.03f, -0.91f, 0.09f, -0.85f, new(1f, 0.18f + 0.54f, 0.18f, 1f));
             return;
         }
         if (heli)
@@ -102,7 +102,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (balloon)
         {
             Vector4 basket = new(0.39f, 0.19f, 0.065f, 0.96f);
-            Vector4 rope = new(TownViewMargin, 0.12f, 0.08f, 0.94f);
+            Vector4 rope = new(0.18f, 0.12f, 0.08f, 0.94f);
             AddQuad(v, -0.72f, -1.00f, 0.72f, -0.76f, basket);
             AddQuad(v, -0.73f, -0.78f, 0.73f, -0.72f, new(0.7f, 0.4f, 0.12f, 0.98f));
             AddQuad(v, -0.68f, -0.76f, -0.63f, 0.72f, rope);
@@ -191,7 +191,7 @@ public sealed partial class WorldRenderer : IDisposable
                 invTop = MinimapHudRect(viewportW, viewportH, sim.PointerMode).Item2 - RideCarReach * UiCanvasScale / Math.Max(1, viewportH);
                 if (sim.LocalPlayers == 1 && _mapLegendSrv is not null)
                 {
-                    float legendH = CornerNdc(_mapLegendW, _mapLegendH, viewportW, viewportH, 0.28f, TownViewMargin).Item2;
+                    float legendH = CornerNdc(_mapLegendW, _mapLegendH, viewportW, viewportH, 0.28f, 0.18f).Item2;
                     invTop -= legendH + 32f * UiCanvasScale / Math.Max(1, viewportH);
                 }
             }
@@ -254,7 +254,7 @@ public sealed partial class WorldRenderer : IDisposable
                 if (active)
                 {
                     float bw = 0.013f;
-                    AddQuad(v, tl - bw / aspect, tb - bw, tl + tileW + bw / aspect, tb + sz + bw, new Vector4(1.0f, 0.8f, ConeSpread, 1f));
+                    AddQuad(v, tl - bw / aspect, tb - bw, tl + tileW + bw / aspect, tb + sz + bw, new Vector4(1.0f, 0.8f, 0.42f, 1f));
                     // Inner fill is 0.004 smaller than the outer frame, leaving a thin coloured
                     // ring.
                     AddQuad(v, tl - (bw-0.004f) / aspect, tb - (bw-0.004f), tl + tileW + (bw-0.004f) / aspect, tb + sz + (bw-0.004f), new Vector4(0.16f, 0.18f, 0.30f, 1f));
@@ -342,7 +342,7 @@ public sealed partial class WorldRenderer : IDisposable
             {
                 // Near an album treasure the arrow points straight up or down by height instead of
                 // by bearing, since horizontal direction is unreliable that close.
-                float relA = sim.WaypointFollowAlbumTreasure && wd <= DecorativeFlockNearMeters
+                float relA = sim.WaypointFollowAlbumTreasure && wd <= 1.5f
                     ? (wpv.Y >= playerPos.Y ? 0f : MathF.PI)
                     : MathF.Atan2(wdx, wdz) - sim.Camera.Yaw;
                 float cosA = MathF.Cos(relA), sinA = MathF.Sin(relA);

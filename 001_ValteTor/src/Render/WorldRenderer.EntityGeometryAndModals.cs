@@ -272,7 +272,7 @@ public sealed partial class WorldRenderer : IDisposable
                 ? MathF.Sin(Environment.TickCount * 0.012f) * 0.15f
                 : 0f;
             // Walk and Run make the bubble sway sideways; other emotes only bounce it.
-            EmitBillboard(_entScratch, new Vector3(pos.X + swayX, pos.Y + 2.15f + bounce, pos.Z) - fwd * 0.05f, right, Vector3.UnitY, TownViewMargin, TownViewMargin, iconTile, 1f);
+            EmitBillboard(_entScratch, new Vector3(pos.X + swayX, pos.Y + 2.15f + bounce, pos.Z) - fwd * 0.05f, right, Vector3.UnitY, 0.18f, 0.18f, iconTile, 1f);
         }
     }
     private void EmitSpeechBubble(List<Vertex> v, Vector3 center, Vector3 right, Vector3 up, Vector3 fwd, Tile statusTile)

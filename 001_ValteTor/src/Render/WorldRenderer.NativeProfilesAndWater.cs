@@ -42,7 +42,7 @@ public sealed partial class WorldRenderer : IDisposable
         // bias, and only while the world's placed sets line up one-to-one with the layer's slots.
         if (catalogue is not null
             && sim.GraphicsPresetSel >= 2
-            && _townLodBias >= DecorativeFlockNearMeters
+            && _townLodBias >= 1.5f
             && sim.World.PlacedTownSets.Count == layer.Levels.Length)
         {
             var opaque = 0;
@@ -155,7 +155,7 @@ public sealed partial class WorldRenderer : IDisposable
     {
         var catalogue = NativeGeometry();
         if (catalogue is null || sim.GraphicsPresetSel < 2
-            || _townLodBias < DecorativeFlockNearMeters || _townPlan.Length == 0)
+            || _townLodBias < 1.5f || _townPlan.Length == 0)
             return;
         // Without a placed layer this method owns the selection, so it resets what the placed pass
         // would have reset; with a layer it adds to the placed draws and their triangle total.

@@ -115,7 +115,7 @@ public sealed partial class WorldRenderer : IDisposable
         // SelectedCategoryPixelRect uses the same 80 px threshold, so the two must change
         // together.
         var (ndcW, ndcH) = imgH <= 80
-            ? CornerNdc(imgW, imgH, screenW, screenH, maxFracW: RealTownSmallPart, maxFracH: 0.19f)
+            ? CornerNdc(imgW, imgH, screenW, screenH, maxFracW: 0.75f, maxFracH: 0.19f)
             : CornerNdc(imgW, imgH, screenW, screenH, maxFracW: 0.7f, maxFracH: 0.12f);
         // Horizontally centred with its bottom fixed at -0.82 NDC; the top is capped at 0.98 so a
         // tall image cannot run off the screen.
@@ -235,7 +235,7 @@ public sealed partial class WorldRenderer : IDisposable
         int imgW, int imgH, int viewportW, int viewportH, float top, bool pointerMode,
         bool minimapVisible)
     {
-        (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH, maxFracW: 0.62f, maxFracH: TownViewMargin);
+        (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH, maxFracW: 0.62f, maxFracH: 0.18f);
         var rect = (-ndcW / 2f, top - ndcH, ndcW / 2f, top);
         return FitHudBesideMinimap(rect, viewportW, viewportH, pointerMode, minimapVisible);
     }
@@ -526,7 +526,7 @@ public sealed partial class WorldRenderer : IDisposable
         // canvas factors.
         float userScale = EffectiveUiScale / UiBaseScale;
         float pixelW = Math.Min(viewportW * RideSeatRadius, HudBarLogicalSize.Item1 * userScale);
-        float pixelH = Math.Min(viewportH * TownViewMargin, HudBarLogicalSize.Item2 * userScale);
+        float pixelH = Math.Min(viewportH * 0.18f, HudBarLogicalSize.Item2 * userScale);
         float ndcW = pixelW * 2f / Math.Max(1, viewportW);
         float ndcH = pixelH * 2f / Math.Max(1, viewportH);
         // The bar is pinned to the top-right corner with a scaled RideCarReach pixel margin.

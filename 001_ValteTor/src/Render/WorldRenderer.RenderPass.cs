@@ -60,7 +60,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             _cloudTime += 0f;
             float kAngle = (float)(_cloudTime * 1000.0 % 6.2831f);
-            float kx = MathF.Sin(kAngle * 17.3f) * sim.CamShake * TownViewMargin;
+            float kx = MathF.Sin(kAngle * 17.3f) * sim.CamShake * 0.18f;
             float ky = MathF.Cos(kAngle * 21.7f) * sim.CamShake * 0.1f;
             float kz = MathF.Sin(kAngle * 13.1f) * sim.CamShake * 0.12f;
             viewCamera.Eye = new Vector3(viewCamera.Eye.X + kx, viewCamera.Eye.Y + ky, viewCamera.Eye.Z + kz);
@@ -392,7 +392,7 @@ public sealed partial class WorldRenderer : IDisposable
             LogicalUiHeight(vh) >= 500f && _mapLegendSrv is not null)
         {
             var (legw, legh) = CornerNdc(
-                _mapLegendW, _mapLegendH, vw, vh, 0.28f, TownViewMargin);
+                _mapLegendW, _mapLegendH, vw, vh, 0.28f, 0.18f);
             var (mx0, my0, mx1, _) = MinimapHudRect(
                 vw, vh, sim.PointerMode);
             DrawCornerOverlay(

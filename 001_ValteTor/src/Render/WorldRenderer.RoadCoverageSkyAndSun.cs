@@ -288,7 +288,7 @@ public sealed partial class WorldRenderer : IDisposable
             Up = new Vector4(up * tan, 0),
             Forward = new Vector4(forward, 0),
             SunDir = new Vector4(sunDirection, Math.Clamp(sun.W * dayLight * (1f - space * 2f)
-                * (1f - RealTownSmallPart * overcast), 0f, 1f)),
+                * (1f - 0.75f * overcast), 0f, 1f)),
             WorldUp = new Vector4(Vector3.Normalize(worldUp), 0),
             Horizon = new Vector4(horizon, 1),
             Zenith = new Vector4(zenith, 1),

@@ -336,12 +336,12 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         // quad centred on c.
         if (!seatedAircraft)
         {
-            _shadowScratch.Add(new Vertex(c - hx - hz, new Vector2(u0, v1), TownViewMargin));
-            _shadowScratch.Add(new Vertex(c - hx + hz, new Vector2(u0, v0), TownViewMargin));
-            _shadowScratch.Add(new Vertex(c + hx + hz, new Vector2(u1, v0), TownViewMargin));
-            _shadowScratch.Add(new Vertex(c - hx - hz, new Vector2(u0, v1), TownViewMargin));
-            _shadowScratch.Add(new Vertex(c + hx + hz, new Vector2(u1, v0), TownViewMargin));
-            _shadowScratch.Add(new Vertex(c + hx - hz, new Vector2(u1, v1), TownViewMargin));
+            _shadowScratch.Add(new Vertex(c - hx - hz, new Vector2(u0, v1), 0.18f));
+            _shadowScratch.Add(new Vertex(c - hx + hz, new Vector2(u0, v0), 0.18f));
+            _shadowScratch.Add(new Vertex(c + hx + hz, new Vector2(u1, v0), 0.18f));
+            _shadowScratch.Add(new Vertex(c - hx - hz, new Vector2(u0, v1), 0.18f));
+            _shadowScratch.Add(new Vertex(c + hx + hz, new Vector2(u1, v0), 0.18f));
+            _shadowScratch.Add(new Vertex(c + hx - hz, new Vector2(u1, v1), 0.18f));
         }
 
         // Facing the eye in XZ is the fallback yaw, used only when no vehicle, mount, seat or
