@@ -188,7 +188,7 @@ public sealed partial class WorldRenderer : IDisposable
             {
                 // Moves the column below the minimap; only the primary viewport draws the minimap,
                 // so others keep the fixed top of 0.52.
-                invTop = MinimapHudRect(viewportW, viewportH, sim.PointerMode).Item2 - RideCarReach * UiCanvasScale / Math.Max(1, viewportH);
+                invTop = MinimapHudRect(viewportW, viewportH, sim.PointerMode).Item2 - 16f * UiCanvasScale / Math.Max(1, viewportH);
                 if (sim.LocalPlayers == 1 && _mapLegendSrv is not null)
                 {
                     float legendH = CornerNdc(_mapLegendW, _mapLegendH, viewportW, viewportH, 0.28f, 0.18f).Item2;

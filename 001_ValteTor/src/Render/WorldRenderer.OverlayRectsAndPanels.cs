@@ -183,7 +183,7 @@ public sealed partial class WorldRenderer : IDisposable
         float interactionHeight = 0f)
     {
         // Sit directly above the selected-category HUD.
-        float gap = (WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale) / Math.Max(1, viewportH);
+        float gap = (16f * WorldRenderer.UiCanvasScale) / Math.Max(1, viewportH);
         // With no selected rect (default, where x1 equals x0) the finder sits on the fixed -0.8
         // baseline instead.
         float bottom = selectedItemRect.x1 > selectedItemRect.x0 ? selectedItemRect.y1 + gap : -0.8f;
@@ -192,7 +192,7 @@ public sealed partial class WorldRenderer : IDisposable
         // 2-unit range; clamping keeps the panel usable when space is tight.
         float maxFrac = Math.Clamp((0.9f - bottom) / 2f, 0.1f, 0.7f);
         (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH,
-            WorldRenderer.RideSeatRadius, maxFrac);
+            0.6f, maxFrac);
         return (-0.97f, 0.9f - ndcH, -0.97f + ndcW, 0.9f);
     }
 
@@ -204,7 +204,7 @@ public sealed partial class WorldRenderer : IDisposable
         (float ndcW, float ndcH) = CornerNdc(imgW, imgH, viewportW, viewportH, maxFracW: 0.96f, maxFracH: 0.4f);
         var (controls, _) = HudControlRects(viewportW, viewportH, pointerMode);
         // Placed below the control bar with a scaled pixel gap, but never higher than 0.78.
-        float top = Math.Min(0.78f, controls.y0 - WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH));
+        float top = Math.Min(0.78f, controls.y0 - 16f * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH));
         var rect = FitHudBesideMinimap((-ndcW / 2f, top - ndcH, ndcW / 2f, top),
                                        viewportW, viewportH, pointerMode, minimapVisible);
         // On overlap with the score panel the hint is pushed down past the score's top by a gap,
@@ -212,7 +212,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (scoreRect.x1 > scoreRect.x0 && rect.x0 < scoreRect.x1 && rect.x1 > scoreRect.x0 &&
             rect.y0 < scoreRect.y1 && rect.y1 > scoreRect.y0)
         {
-            float clearance = rect.y1 - scoreRect.y0 + WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH);
+            float clearance = rect.y1 - scoreRect.y0 + 16f * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH);
             rect.y0 -= clearance;
             rect.y1 -= clearance;
             rect = FitHudBesideMinimap(rect, viewportW, viewportH, pointerMode, minimapVisible);
@@ -222,7 +222,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (finderRect.x1 > finderRect.x0 && rect.x0 < finderRect.x1 && rect.x1 > finderRect.x0 &&
             rect.y0 < finderRect.y1 && rect.y1 > finderRect.y0)
         {
-            float gap = WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH);
+            float gap = 16f * WorldRenderer.UiCanvasScale / Math.Max(1, viewportH);
             float left = -ndcW / 2f;
             float bottom2 = finderRect.y0 - gap;
             rect = FitHudBesideMinimap((left, bottom2 - ndcH, left + ndcW, bottom2),
@@ -249,7 +249,7 @@ public sealed partial class WorldRenderer : IDisposable
         // Only an actual overlap with the minimap changes the rect.
         if (rect.x0 >= map.x1 || rect.x1 <= map.x0 || rect.y0 >= map.y1 || rect.y1 <= map.y0)
             return rect;
-        float gap = WorldRenderer.RideCarReach * WorldRenderer.UiCanvasScale / Math.Max(1, viewportW);
+        float gap = 16f * WorldRenderer.UiCanvasScale / Math.Max(1, viewportW);
         float right = map.x0 - gap;
         float availableWidth = rect.x1 - rect.x0;
         // Shrinks to the width available between the left screen edge (-0.98) and the minimap's
@@ -525,13 +525,13 @@ public sealed partial class WorldRenderer : IDisposable
         // Removes the base scale so the bar is sized from its logical size times only the user and
         // canvas factors.
         float userScale = EffectiveUiScale / UiBaseScale;
-        float pixelW = Math.Min(viewportW * RideSeatRadius, HudBarLogicalSize.Item1 * userScale);
+        float pixelW = Math.Min(viewportW * 0.6f, HudBarLogicalSize.Item1 * userScale);
         float pixelH = Math.Min(viewportH * 0.18f, HudBarLogicalSize.Item2 * userScale);
         float ndcW = pixelW * 2f / Math.Max(1, viewportW);
         float ndcH = pixelH * 2f / Math.Max(1, viewportH);
-        // The bar is pinned to the top-right corner with a scaled RideCarReach pixel margin.
-        float left = 1f - RideCarReach * UiCanvasScale / Math.Max(1, viewportW) - ndcW;
-        float top = 1f - RideCarReach * UiCanvasScale / Math.Max(1, viewportH);
+        // The bar is pinned to the top-right corner with a scaled 16-pixel margin.
+        float left = 1f - 16f * UiCanvasScale / Math.Max(1, viewportW) - ndcW;
+        float top = 1f - 16f * UiCanvasScale / Math.Max(1, viewportH);
         (float x0, float y0, float x1, float y1) bar = (left, top - ndcH, left + ndcW, top);
         // In pointer mode the controls move one bar height plus 12 scaled pixels lower, and the
         // top slot goes to the pointer bar.

@@ -503,10 +503,10 @@ public sealed partial class WorldRenderer : IDisposable
             return false;
         _townStoryAssignedFigures.Add(index);
         // The hip falls back from joint 3 to joint 4, then to the joint 0 pivot lowered by
-        // RideSeatRadius, whichever first has instances.
+        // 0.6, whichever first has instances.
         Vector3 hip = figure.Joints[3].Instances.Length != 0 ? figure.Joints[3].Pivot
             : figure.Joints[4].Instances.Length != 0 ? figure.Joints[4].Pivot
-            : figure.Joints[0].Pivot - Vector3.UnitY * RideSeatRadius;
+            : figure.Joints[0].Pivot - Vector3.UnitY * 0.6f;
         Vector3 home = figure.StrollCorners != null ? figure.StrollFeet : hip - Vector3.UnitY * 0.8f;
         // A resident home listed for this model and ordinal takes precedence over the home derived
         // from the figure.

@@ -54,7 +54,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             // Secondary views use a scaled far distance with a floor of 60, so a small factor or a
             // short base range still leaves 60 blocks visible.
-            viewCamera.Far = MathF.Max(60f, viewCamera.Far * RideSeatRadius);
+            viewCamera.Far = MathF.Max(60f, viewCamera.Far * 0.6f);
         }
         if (!sim.ReducedMotion && sim.CamShake > 0.01f)
         {
@@ -381,7 +381,7 @@ public sealed partial class WorldRenderer : IDisposable
                 // rectangle plus a gap. The Max with 0 stops it moving right when there is no
                 // overlap, and Math.Max(1, vw) guards against a zero-width viewport.
                 float fieldsShift = Math.Max(0f, sex - sim.HudMenuRectNdc.Item1 +
-                    RideCarReach * UiCanvasScale / Math.Max(1, vw));
+                    16f * UiCanvasScale / Math.Max(1, vw));
                 csx -= fieldsShift;
                 sex -= fieldsShift;
             }
@@ -418,7 +418,7 @@ public sealed partial class WorldRenderer : IDisposable
             bool compactScore = LogicalUiHeight(vh) < 500f && _scoreCompactSrv is not null;
             var (scw, sch) = compactScore
                 ? CornerNdc(_scoreCompactW, _scoreCompactH, vw, vh, 0.3f, 0.12f)
-                : CornerNdc(_scoreW, _scoreH, vw, vh, RideSeatRadius, 0.3f);
+                : CornerNdc(_scoreW, _scoreH, vw, vh, 0.6f, 0.3f);
             DrawCornerOverlay(s, compactScore ? _scoreCompactSrv : _scoreSrv,
                 -0.98f, 0.98f - sch, scw, sch);
             LastScoreRectNdc = (-0.98f, 0.98f - sch, -0.98f + scw, 0.98f);
@@ -437,7 +437,7 @@ public sealed partial class WorldRenderer : IDisposable
                 bool compactQuest = LogicalUiHeight(vh) < 700f && _qhCompactSrv is not null;
                 var (q0w, q0h) = compactQuest
                     ? CornerNdc(_qhCompactW, _qhCompactH, vw, vh, 0.48f, 0.14f)
-                    : CornerNdc(_qhW, _qhH, vw, vh, RideSeatRadius, 0.5f);
+                    : CornerNdc(_qhW, _qhH, vw, vh, 0.6f, 0.5f);
                 float qTop = compactQuest ? -0.4f : -0.34f;
                 DrawCornerOverlay(s, compactQuest ? _qhCompactSrv : _qhSrv,
                     -0.98f, qTop, q0w, q0h);
@@ -521,7 +521,7 @@ public sealed partial class WorldRenderer : IDisposable
                     : _compassStatusH;
                 vehicleFinderBaseY +=
                     CornerNdc(statusW, statusH, vw, vh, 0.8f, 0.16f).Item2 +
-                    RideCarReach * UiCanvasScale / Math.Max(1, vh);
+                    16f * UiCanvasScale / Math.Max(1, vh);
             }
             vehicleFinderRectNdc = VehicleFinderHudRect(
                 _vfW, _vfH, vw, vh, selectedRectNdc, vehicleFinderBaseY);
@@ -599,7 +599,7 @@ public sealed partial class WorldRenderer : IDisposable
                 vehicleFinderRectNdc.Item4 - vehicleFinderRectNdc.Item2);
         if (isPrimaryViewport && hud && !modalUi && sim.CraftFxVisible && _craftFxSrv is not null)
         {
-            var (crw, crh) = CornerNdc(_craftFxW, _craftFxH, vw, vh, RideSeatRadius, 0.5f);
+            var (crw, crh) = CornerNdc(_craftFxW, _craftFxH, vw, vh, 0.6f, 0.5f);
             DrawCornerOverlay(s, _craftFxSrv, -crw * 0.5f, 0.3f, crw, crh);
         }
         if (isPrimaryViewport)
@@ -614,14 +614,14 @@ public sealed partial class WorldRenderer : IDisposable
                 ? Math.Min(
                     collectionRect.Y1,
                     lastTreasureStatusRectNdc.Y0 -
-                        RideCarReach * UiCanvasScale / Math.Max(1, vh))
+                        16f * UiCanvasScale / Math.Max(1, vh))
                 : collectionRect.Y1;
             if (LastActivityHudPlayer > 0 &&
                 LastActivityHudRectNdc.Right > LastActivityHudRectNdc.Left)
                 stackedMessageTop = Math.Min(
                     stackedMessageTop,
                     LastActivityHudRectNdc.Top -
-                        RideCarReach * UiCanvasScale / Math.Max(1, vh));
+                        16f * UiCanvasScale / Math.Max(1, vh));
             (float X0, float Y0, float X1, float Y1) msgRect = MessageToastHudRect(
                 _msgW, _msgH, vw, vh, stackedMessageTop, sim.PointerMode,
                 !sim.HudEssentialsMode && sim.HudMinimapEnabled && sim.MinimapOpen);

@@ -388,7 +388,7 @@ public sealed partial class WorldRenderer : IDisposable
         // The panel's top starts at the collection hint's top and is lowered below the mobile
         // controls and any visible interaction or finder panel, each less the reach height.
         float reserved = CollectionHintHudRect(imgW, imgH, viewportW, viewportH).y1;
-        float reachHeight = RideCarReach * UiCanvasScale / Math.Max(1, viewportH);
+        float reachHeight = 16f * UiCanvasScale / Math.Max(1, viewportH);
         reserved = Math.Min(reserved, HudControlRects(viewportW, viewportH, pointerMode).controls.y0 - reachHeight);
         // An empty rectangle, with Right not above Left, is treated as absent and does not
         // constrain the panel.
