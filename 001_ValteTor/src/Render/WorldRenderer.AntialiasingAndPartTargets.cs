@@ -430,8 +430,8 @@ public sealed partial class WorldRenderer : IDisposable
     {
         var definition = BrickPartPrefabCatalog.Find(selection.Id);
         var preview = BrickPrefabHandVertices(definition);
-        var size = new Vector3(definition.WidthStuds * OcclusionNear,
-            definition.HeightPlates * 0.1f, definition.DepthStuds * OcclusionNear);
+        var size = new Vector3(definition.WidthStuds * 0.25f,
+            definition.HeightPlates * 0.1f, definition.DepthStuds * 0.25f);
         // Plates count 0.2 and studs 0.5 toward the largest span. For example, 4 studs wide gives
         // a span of 2 and a scale of 0.14.
         float scale = 0.28f / MathF.Max(1f, MathF.Max(definition.HeightPlates * 0.2f,

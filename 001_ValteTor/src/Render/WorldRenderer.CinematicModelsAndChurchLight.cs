@@ -457,7 +457,7 @@ public sealed partial class WorldRenderer : IDisposable
             axis /= length;
             // Motes loop along the beam; dividing by length gives a steady world speed regardless
             // of beam length.
-            float t = Fract(s.X + time * (OcclusionStillMove + .08f * s.Y) / length);
+            float t = Fract(s.X + time * (.05f + .08f * s.Y) / length);
             // The tiny x offset keeps the cross product nonzero for a vertical beam, so Normalize
             // never divides by zero.
             var across = Vector3.Normalize(Vector3.Cross(axis, Vector3.UnitY) + new Vector3(1e-4f, 0, 0));
@@ -496,7 +496,7 @@ public sealed partial class WorldRenderer : IDisposable
             var place = Vector3.Transform(church.Candles[i], church.Place);
             float seed = ChurchLighting.Hash(i, 9);
             float pulse = 1f + .1f * MathF.Sin(time * 9f + seed * 40f) + .08f * MathF.Sin(time * 14.3f + seed * 17f)
-                + OcclusionStillMove * MathF.Sin(time * 23.1f + seed * 5f);
+                + .05f * MathF.Sin(time * 23.1f + seed * 5f);
             foreach (var (relRadius, power) in CandleDiscs)
             {
                 float radius = relRadius;
@@ -504,7 +504,7 @@ public sealed partial class WorldRenderer : IDisposable
                 // Each glow disc is moved toward the eye, at most half the distance, so it stays
                 // in front of nearby geometry.
                 var anchor = place + toward / range * MathF.Min(radius * .4f, range * .5f);
-                AddChurchDisc(_churchGlowVertices, anchor, radius * (.95f + OcclusionStillMove * pulse), 5,
+                AddChurchDisc(_churchGlowVertices, anchor, radius * (.95f + .05f * pulse), 5,
                     ChurchLighting.CandleColour * (power * pulse * strength), eye);
             }
         }

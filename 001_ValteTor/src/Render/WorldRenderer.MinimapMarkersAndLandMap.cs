@@ -390,9 +390,9 @@ public sealed partial class WorldRenderer : IDisposable
                 var p3 = center + side - across;
                 // Both triangles share the p0–p2 diagonal and cover the quad as p0,p1,p2 and
                 // p0,p2,p3 with the same colour.
-                NativeLandRaster.Triangle(colour, slope, NativeCinematicMaximumModels, originX, originZ, span, p0, p1,
+                NativeLandRaster.Triangle(colour, slope, 512, originX, originZ, span, p0, p1,
                     p2, red, green, blue);
-                NativeLandRaster.Triangle(colour, slope, NativeCinematicMaximumModels, originX, originZ, span, p0, p2,
+                NativeLandRaster.Triangle(colour, slope, 512, originX, originZ, span, p0, p2,
                     p3, red, green, blue);
             }
         }

@@ -54,10 +54,10 @@ public sealed partial class WorldRenderer : IDisposable
 
     public static float UiCanvasScale => UiDisplayScale * UiPresentationScale;
     /// <summary>
-    /// A UiScale that is not finite or not above OcclusionStillMove falls back to 1, so a bad
+    /// A UiScale that is not finite or not above 0.05 falls back to 1, so a bad
     /// setting cannot shrink or break the UI.
     /// </summary>
-    public static float EffectiveUiScale => UiBaseScale * (float.IsFinite(UiScale) && UiScale > OcclusionStillMove ? UiScale : 1f) * UiCanvasScale;
+    public static float EffectiveUiScale => UiBaseScale * (float.IsFinite(UiScale) && UiScale > 0.05f ? UiScale : 1f) * UiCanvasScale;
 
     public static void SetUiViewportContext(int clientW, int clientH, int surfaceW, int surfaceH, int deviceDpi)
     {
@@ -349,9 +349,9 @@ public sealed partial class WorldRenderer : IDisposable
     private void DrawCharacterPreviewPanel(IRenderSurface s, Simulation sim)
     {
         if (sim.CharacterPreviewPlayer is not { } player) return;
-        // 255 and values at or above HandPreviewLimit mean no tile; the caller then uses a default
+        // 255 and values at or above 250 mean no tile; the caller then uses a default
         // where one is given.
-        Tile? Optional(byte value) => value == 255 || value >= HandPreviewLimit ? null : (Tile)value;
+        Tile? Optional(byte value) => value == 255 || value >= 250 ? null : (Tile)value;
         RectangleF formRect = CharacterEditorRect(_charEdW, _charEdH, s.Width, s.Height);
         int formRight = (int)((formRect.Right + 1f) * 0.5f * s.Width)
                       + (int)MathF.Round(18f * UiCanvasScale);

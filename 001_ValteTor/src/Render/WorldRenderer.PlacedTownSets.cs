@@ -413,7 +413,7 @@ public sealed partial class WorldRenderer : IDisposable
             return "";
         Vector3 eye = _townPackedEye;
         StringBuilder report = new();
-        float[] limits = [10f, 20f, 30f, 45f, 60f, TownLampRange, 140f, float.MaxValue];
+        float[] limits = [10f, 20f, 30f, 45f, 60f, 90f, 140f, float.MaxValue];
         var partBodies = new long[limits.Length];
         var studs = new Dictionary<int, long>();
         var costliest = new List<(int Batch, long Cost)>();

@@ -220,7 +220,7 @@ public sealed partial class WorldRenderer : System.IDisposable
     {
         if (_planetVertices.Count == 0) return;
         EnsureBuf(ref _planetDynamic, ref _planetDynamicCapacity, _planetVertices.Count, 44,
-            NativeCinematicMaximumActors);
+            1024);
         UploadList(_planetDynamic!, _planetVertices, _planetDynamicCapacity, 44);
         _gd.Ctx.IASetVertexBuffer(0, _planetDynamic!, 44);
         _gd.Ctx.Draw((uint)_planetVertices.Count, 0);

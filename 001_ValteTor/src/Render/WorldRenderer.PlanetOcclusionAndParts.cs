@@ -251,7 +251,7 @@ namespace ValteTor.Render
                     _occlusionVertices.Add(new Vector3((corner & 1) != 0 ? candidate.Maximum.X : candidate.Minimum.X,
                         (corner & 2) != 0 ? candidate.Maximum.Y : candidate.Minimum.Y,
                         (corner & 4) != 0 ? candidate.Maximum.Z : candidate.Minimum.Z));
-            EnsureBuf(ref _occlusionBoxes, ref _occlusionBoxCapacity, _occlusionVertices.Count, 12, NativeCinematicMaximumActors);
+            EnsureBuf(ref _occlusionBoxes, ref _occlusionBoxCapacity, _occlusionVertices.Count, 12, 1024);
             UploadList(_occlusionBoxes!, _occlusionVertices, _occlusionBoxCapacity, 12);
             // Boxes are tested with the near view-projection, the one used for the depth they are
             // tested against.

@@ -346,8 +346,8 @@ public sealed partial class WorldRenderer : IDisposable {
 		// Half-resolution depth targets are tried only when full resolution goes over the budget.
 		// If even half resolution is too large, depth of field, ambient occlusion and bloom are
 		// all skipped.
-		bool halfDepth = NativePostProcessing.WorkingBytes(width, height, false) > NativeSurfaceBudget;
-		bool budget = NativePostProcessing.WorkingBytes(width, height, halfDepth) <= NativeSurfaceBudget;
+		bool halfDepth = NativePostProcessing.WorkingBytes(width, height, false) > NativePostProcessing.MaximumWorkingBytes;
+		bool budget = NativePostProcessing.WorkingBytes(width, height, halfDepth) <= NativePostProcessing.MaximumWorkingBytes;
 		NativePostFallbackReason = budget ? halfDepth ? "bounded-half-depth" : "none" : "depth-target-budget";
 		if ((_postWantsAo || _postWantsDof) && budget)
 		{

@@ -295,7 +295,7 @@ public sealed partial class WorldRenderer : IDisposable
         camera.Eye = sim.PlanetaryViewEye(planetActor, local).RelativeTo(origin);
         camera.UseExplicitBasis = true; camera.ExplicitForward = (planetActor.ViewForward).ToVector3();
         camera.ExplicitUp = (planetActor.ViewUp).ToVector3();
-        camera.Near = OcclusionStillMove;
+        camera.Near = 0.05f;
         // The height is clamped to at least 1 so that a zero-height viewport cannot divide by
         // zero.
         float aspect = (float)width / Math.Max(1, height);

@@ -189,7 +189,7 @@ namespace ValteTor.Render
             // The distance is measured from the town footprint rather than its centre, so the
             // check stays cheap for large towns. On Earth it is also lowered by each placed set's
             // centre, within a 100-unit radius.
-            float distance = _townBody == SpaceBody.Moon ? MathF.Max(0, MathF.Max(MathF.Abs(centre.X), MathF.Abs(centre.Z)) - PlanetPartCellSize) : BrickRealTownPlan.DistanceLocal(centre.X, centre.Z);
+            float distance = _townBody == SpaceBody.Moon ? MathF.Max(0, MathF.Max(MathF.Abs(centre.X), MathF.Abs(centre.Z)) - 128f) : BrickRealTownPlan.DistanceLocal(centre.X, centre.Z);
             if (_townBody == SpaceBody.Earth) foreach (var placedCentre in _townPlacedCentres) { var local = new Vector2(centre.X - (placedCentre.X - _townCentre.X), centre.Z - (placedCentre.Z - _townCentre.Z)); distance = MathF.Min(distance, MathF.Max(0f, local.Length() - 100f)); }
             // Height only counts above 40 units.
             if (MathF.Sqrt(distance * distance + MathF.Max(0, centre.Y - 40) * MathF.Max(0, centre.Y - 40)) > RealTownDrawDistance * _townLodBias) return;

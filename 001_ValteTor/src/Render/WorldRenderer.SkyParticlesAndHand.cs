@@ -136,7 +136,7 @@ public sealed partial class WorldRenderer : IDisposable
         }
 
         int need = _partScratch.Count;
-        EnsureBuf(ref _partVb, ref _partCap, need, Vertex.Stride, NativeCinematicMaximumActors);
+        EnsureBuf(ref _partVb, ref _partCap, need, Vertex.Stride, 1024);
         UploadList(_partVb, _partScratch, _partCap, Vertex.Stride);
         var ctx = _gd.Ctx;
         ctx.IASetVertexBuffer(0, _partVb, Vertex.Stride);

@@ -294,10 +294,10 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
     }
 
     /// <summary>
-    /// Byte 255 and values at or above HandPreviewLimit both mean no tile.
+    /// Byte 255 and values at or above 250 both mean no tile.
     /// </summary>
     internal static Tile? TileFromByte(byte b) =>
-        b == 255 || b >= HandPreviewLimit ? null : (Tile)b;
+        b == 255 || b >= 250 ? null : (Tile)b;
 
     private void DrawPlayerFigure(Vector3 pos, Tile color, Tile? hat, Tile skin, Tile? hair, Tile eyes, Tile? accessory,
         Tile? cape, Emote emote, int slot, ref dw frame)
@@ -433,5 +433,5 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
     }
 
     internal static Tile? OptionalTile(byte value) =>
-        value == 255 || value >= HandPreviewLimit ? null : (Tile?)value;
+        value == 255 || value >= 250 ? null : (Tile?)value;
 }
