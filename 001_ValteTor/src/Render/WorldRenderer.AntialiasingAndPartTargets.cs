@@ -222,7 +222,7 @@ public sealed partial class WorldRenderer : IDisposable
                 _arcadeArenaCounts[slot] = vertices.Count;
                 var data = vertices.ToArray();
                 _arcadeArenaVbs[slot] = _gd.Device.CreateBuffer(data, new BufferDescription(
-                    (uint)(data.Length * 44), BindFlags.VertexBuffer));
+                    (uint)(data.Length * Vertex.Stride), BindFlags.VertexBuffer));
                 // The showcase belongs to slot 0 and is rebuilt together with it. It exists only
                 // for permanent arenas, and no buffer is made when it is empty, since a zero-byte
                 // buffer cannot be created.
@@ -235,7 +235,7 @@ public sealed partial class WorldRenderer : IDisposable
                     _arcadeShowcaseVertices = vertices.Count;
                     data = vertices.ToArray();
                     if (data.Length > 0) _arcadeShowcaseVb = _gd.Device.CreateBuffer(data, new BufferDescription(
-                        (uint)(data.Length * 44), BindFlags.VertexBuffer));
+                        (uint)(data.Length * Vertex.Stride), BindFlags.VertexBuffer));
                 }
                 _arcadeArenaOrigins[slot] = origin; _arcadeArenaStations[slot] = station;
                 _arcadeArenaScores[slot] = score; _arcadeArenaYaws[slot] = yaw;
@@ -250,13 +250,13 @@ public sealed partial class WorldRenderer : IDisposable
                 ctx.RSSetState(_gd.RasterNoCull);
                 shaderReady = true;
             }
-            ctx.IASetVertexBuffer(0, _arcadeArenaVbs[slot]!, 44);
+            ctx.IASetVertexBuffer(0, _arcadeArenaVbs[slot]!, Vertex.Stride);
             ctx.Draw((uint)_arcadeArenaCounts[slot], 0);
             LastDrawCalls++;
             // The showcase is hidden while an arcade game is running.
             if (slot == 0 && !sim.ArcadeActive && _arcadeShowcaseVb != null)
             {
-                ctx.IASetVertexBuffer(0, _arcadeShowcaseVb, 44);
+                ctx.IASetVertexBuffer(0, _arcadeShowcaseVb, Vertex.Stride);
                 ctx.Draw((uint)_arcadeShowcaseVertices, 0);
                 LastDrawCalls++;
             }

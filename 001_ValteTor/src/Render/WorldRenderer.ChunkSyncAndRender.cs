@@ -123,11 +123,11 @@ public sealed partial class WorldRenderer : IDisposable
             if (mesh.OpaqueIdx.Count > 0)
             {
                 // 44 is the byte stride of one Vertex.
-                var vts = mesh.Opaque.ToArray(); s.VbO = Vb(vts, vts.Length * 44); s.IbO = Ib(mesh.OpaqueIdx.ToArray()); s.CountO = mesh.OpaqueIdx.Count;
+                var vts = mesh.Opaque.ToArray(); s.VbO = Vb(vts, vts.Length * Vertex.Stride); s.IbO = Ib(mesh.OpaqueIdx.ToArray()); s.CountO = mesh.OpaqueIdx.Count;
             }
             if (mesh.BlendIdx.Count > 0)
             {
-                var vts = mesh.Blend.ToArray(); s.VbB = Vb(vts, vts.Length * 44); s.IbB = Ib(mesh.BlendIdx.ToArray()); s.CountB = mesh.BlendIdx.Count;
+                var vts = mesh.Blend.ToArray(); s.VbB = Vb(vts, vts.Length * Vertex.Stride); s.IbB = Ib(mesh.BlendIdx.ToArray()); s.CountB = mesh.BlendIdx.Count;
             }
             // With vehicles present, derive the conservative footprint from meshed geometry,
             // not fixed dimensions, so a vessel cannot pop while the chunk around it remains visible.

@@ -293,11 +293,11 @@ public sealed partial class WorldRenderer : IDisposable
                 if (church.PatchesDirty || church.PatchBuffer == null)
                 {
                     EnsureBuf(ref church.PatchBuffer, ref church.PatchCapacity,
-                        church.Patches.Count, 44, 1024);
-                    UploadList(church.PatchBuffer!, church.Patches, church.PatchCapacity, 44);
+                        church.Patches.Count, Vertex.Stride, 1024);
+                    UploadList(church.PatchBuffer!, church.Patches, church.PatchCapacity, Vertex.Stride);
                     church.PatchesDirty = false;
                 }
-                context.IASetVertexBuffer(0, church.PatchBuffer, 44, 0);
+                context.IASetVertexBuffer(0, church.PatchBuffer, Vertex.Stride, 0);
                 context.Draw((uint)church.Patches.Count, 0);
             }
             DrawChurchList(_churchDayVertices, ref _churchDayBuffer, ref _churchDayCapacity);
@@ -323,9 +323,9 @@ public sealed partial class WorldRenderer : IDisposable
     private void DrawChurchList(List<Vertex> vertices, ref Buffer? buffer, ref int capacity)
     {
         if (vertices.Count == 0) return;
-        EnsureBuf(ref buffer, ref capacity, vertices.Count, 44, 512);
-        UploadList(buffer!, vertices, capacity, 44);
-        _gd.Ctx.IASetVertexBuffer(0, buffer, 44, 0);
+        EnsureBuf(ref buffer, ref capacity, vertices.Count, Vertex.Stride, 512);
+        UploadList(buffer!, vertices, capacity, Vertex.Stride);
+        _gd.Ctx.IASetVertexBuffer(0, buffer, Vertex.Stride, 0);
         _gd.Ctx.Draw((uint)vertices.Count, 0);
     }
 

@@ -20,7 +20,7 @@ public sealed partial class WorldRenderer : IDisposable
         _shadowCap = System.Math.Max(verts, 256);
         // The 44-byte stride must match the shadow vertex layout; a mismatch would misread every
         // vertex after the first.
-        _shadowVb = _gd.Device.CreateBuffer(new BufferDescription((uint)(_shadowCap * 44),
+        _shadowVb = _gd.Device.CreateBuffer(new BufferDescription((uint)(_shadowCap * Vertex.Stride),
             BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
     }
 

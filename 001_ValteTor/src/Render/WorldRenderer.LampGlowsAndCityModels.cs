@@ -191,8 +191,8 @@ public sealed partial class WorldRenderer : IDisposable
         if (_glowVertices.Count == 0) return;
         EnsureGlowShader();
         var ctx = _gd.Ctx;
-        EnsureBuf(ref _glowBuffer, ref _glowCapacity, _glowVertices.Count, 44, 1024);
-        UploadList(_glowBuffer!, _glowVertices, _glowCapacity, 44);
+        EnsureBuf(ref _glowBuffer, ref _glowCapacity, _glowVertices.Count, Vertex.Stride, 1024);
+        UploadList(_glowBuffer!, _glowVertices, _glowCapacity, Vertex.Stride);
         ctx.IASetInputLayout(_glowLayout);
         ctx.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
         ctx.RSSetState(_gd.RasterNoCull);
@@ -202,7 +202,7 @@ public sealed partial class WorldRenderer : IDisposable
         // clip one another.
         ctx.OMSetDepthStencilState(NativeDepthReadOnly, 0);
         ctx.OMSetBlendState(_glowBlend);
-        ctx.IASetVertexBuffer(0, _glowBuffer, 44, 0);
+        ctx.IASetVertexBuffer(0, _glowBuffer, Vertex.Stride, 0);
         ctx.Draw((uint)_glowVertices.Count, 0);
         // The world layout, shaders and alpha blend are restored afterwards because later world
         // drawing expects them.

@@ -254,7 +254,7 @@ public sealed partial class WorldRenderer : IDisposable
             var count = blend ? gpu.GlassCount : gpu.OpaqueCount;
             if (count == 0)
                 continue;
-            context.IASetVertexBuffer(0, gpu.Vertices, 44);
+            context.IASetVertexBuffer(0, gpu.Vertices, Vertex.Stride);
             context.IASetVertexBuffer(2, gpu.Normals, 12);
             context.IASetIndexBuffer(blend ? gpu.Glass : gpu.Opaque, global::Vortice.DXGI.Format.R32_UInt, 0);
             context.DrawIndexedInstanced((uint)count, 1, 0, 0, (uint)slot);

@@ -392,9 +392,9 @@ public sealed partial class WorldRenderer : IDisposable
                             Optional(player.ExtraTile) ?? Tile.HayTop, false, sim.FigureStyleFor(sim.EditingPlayerSlot));
         EnsureEnt(_entScratch.Count);
         // 44 is the world vertex stride and must match WorldLayout.
-        UploadList(_entVb, _entScratch, _entCap, 44);
+        UploadList(_entVb, _entScratch, _entCap, Vertex.Stride);
         ctx.IASetInputLayout(_gd.WorldLayout); ctx.IASetPrimitiveTopology(D3D.PrimitiveTopology.TriangleList);
-        ctx.IASetVertexBuffer(0, _entVb, 44, 0); ctx.VSSetShader(_gd.WorldVS);
+        ctx.IASetVertexBuffer(0, _entVb, Vertex.Stride, 0); ctx.VSSetShader(_gd.WorldVS);
         ctx.VSSetConstantBuffer(0, _gd.FrameCBuf);
         ctx.PSSetConstantBuffer(0, _gd.FrameCBuf); ctx.PSSetShader(_gd.WorldPSOpaque);
         ctx.PSSetSampler(0, _gd.PointSampler); ctx.PSSetShaderResource(0, _gd.AtlasSrv);

@@ -219,13 +219,13 @@ public sealed partial class WorldRenderer : IDisposable
                 // The strides used here are 44 bytes per Vertex and 12 per normal (one Vector3);
                 // the instance buffer below uses 64 bytes, matching the strides set in
                 // DrawPlacedTownSets.
-                layer.Vertices = Vb(vertices.ToArray(), vertices.Count * 44);
+                layer.Vertices = Vb(vertices.ToArray(), vertices.Count * Vertex.Stride);
                 layer.Indices = Ib(indices.ToArray());
                 layer.Normals = Vb(normals.ToArray(), normals.Count * 12);
             }
             if (blendVertices.Count > 0)
             {
-                layer.BlendVertices = Vb(blendVertices.ToArray(), blendVertices.Count * 44);
+                layer.BlendVertices = Vb(blendVertices.ToArray(), blendVertices.Count * Vertex.Stride);
                 layer.BlendIndices = Ib(blendIndices.ToArray());
                 layer.BlendNormals = Vb(blendNormals.ToArray(), blendNormals.Count * 12);
             }
@@ -275,7 +275,7 @@ public sealed partial class WorldRenderer : IDisposable
                     foreach (int index in TownBoxIndices)
                         boxIndices.Add(baseVertex + (uint)index);
                 }
-                layer.Shadows.Add((Vb(boxVertices.ToArray(), boxVertices.Count * 44),
+                layer.Shadows.Add((Vb(boxVertices.ToArray(), boxVertices.Count * Vertex.Stride),
                     Ib(boxIndices.ToArray()), boxIndices.Count, boundsMinimum, boundsMaximum));
             }
         }
@@ -363,7 +363,7 @@ public sealed partial class WorldRenderer : IDisposable
                 own = batch.Own;
                 ID3D11Buffer? vb = own ? blend ? layer.BlendVertices : layer.Vertices
                     : blend ? _townBlendVertices : _townVertices;
-                context.IASetVertexBuffer(0, vb, 44, 0);
+                context.IASetVertexBuffer(0, vb, Vertex.Stride, 0);
                 context.IASetVertexBuffer(2, own ? blend ? layer.BlendNormals : layer.Normals
                     : blend ? _townBlendNormals : _townNormals, 12, 0);
                 context.IASetIndexBuffer(own ? blend ? layer.BlendIndices : layer.Indices
@@ -375,7 +375,7 @@ public sealed partial class WorldRenderer : IDisposable
         // expect.
         if (own)
         {
-            context.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, 44, 0);
+            context.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0);
             context.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0);
             context.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0);
         }

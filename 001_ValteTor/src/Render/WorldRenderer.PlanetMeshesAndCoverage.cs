@@ -92,7 +92,7 @@ public sealed partial class WorldRenderer : System.IDisposable
             !entry.Far || entry.GroundQuads || entry.GroundPage, false, entry.Far, entry.GroundPage);
         frame.CamPos = new Vector4(eye.RelativeTo(entry.Anchor), frame.CamPos.W);
         _gd.UpdateFrameCB(in frame);
-        ctx.IASetVertexBuffer(0, entry.VertexBuffer, 44);
+        ctx.IASetVertexBuffer(0, entry.VertexBuffer, Vertex.Stride);
         ctx.IASetIndexBuffer(entry.IndexBuffer, DXFormat.R32_UInt, 0);
         if (!entry.Far && entry.GroundStudCount > 0 && PlanetaryGroundStudDistance > 0)
         {
@@ -136,7 +136,7 @@ public sealed partial class WorldRenderer : System.IDisposable
             // Studs are bound with the second presentation flag set, unlike the terrain bind
             // above, and use their own vertex and index buffers.
             BindNativePresentation(entry.Anchor.RelativeTo(_townAnchor) + _townCentre, true, true);
-            ctx.IASetVertexBuffer(0, entry.StudVertexBuffer!, 44);
+            ctx.IASetVertexBuffer(0, entry.StudVertexBuffer!, Vertex.Stride);
             ctx.IASetIndexBuffer(entry.StudIndexBuffer, DXFormat.R32_UInt, 0);
             ctx.DrawIndexed((uint)entry.StudIndexCount, 0, 0);
             LastPlanetaryTriangles += entry.StudIndexCount / 3; LastDrawCalls++;
@@ -207,10 +207,10 @@ public sealed partial class WorldRenderer : System.IDisposable
         if (indices.Length == 0) return false;
         try
         {
-            entry.StudVertexBuffer = this.Vb(vertices, vertices.Length * 44);
+            entry.StudVertexBuffer = this.Vb(vertices, vertices.Length * Vertex.Stride);
             entry.StudIndexBuffer = Ib(indices);
             entry.StudIndexCount = indices.Length;
-            entry.StudBufferBytes = (long)vertices.Length * 44 + (long)indices.Length * 4;
+            entry.StudBufferBytes = (long)vertices.Length * Vertex.Stride + (long)indices.Length * 4;
             return true;
         }
         catch { entry.ReleaseStuds(); throw; }
@@ -219,10 +219,10 @@ public sealed partial class WorldRenderer : System.IDisposable
     void DrawPlanetDynamic()
     {
         if (_planetVertices.Count == 0) return;
-        EnsureBuf(ref _planetDynamic, ref _planetDynamicCapacity, _planetVertices.Count, 44,
+        EnsureBuf(ref _planetDynamic, ref _planetDynamicCapacity, _planetVertices.Count, Vertex.Stride,
             1024);
-        UploadList(_planetDynamic!, _planetVertices, _planetDynamicCapacity, 44);
-        _gd.Ctx.IASetVertexBuffer(0, _planetDynamic!, 44);
+        UploadList(_planetDynamic!, _planetVertices, _planetDynamicCapacity, Vertex.Stride);
+        _gd.Ctx.IASetVertexBuffer(0, _planetDynamic!, Vertex.Stride);
         _gd.Ctx.Draw((uint)_planetVertices.Count, 0);
     }
 

@@ -70,7 +70,7 @@ namespace ValteTor.Render
                     if (!batch.Far || !PlanetOccluderInView(batch.Min, batch.Max, frame.ViewProj) || PlanetHidden(batch))
                         continue;
                     var prototype = batch.Prototype;
-                    ctx.IASetVertexBuffer(0, prototype.VertexBuffer, 44, 0);
+                    ctx.IASetVertexBuffer(0, prototype.VertexBuffer, Vertex.Stride, 0);
                     ctx.IASetVertexBuffer(1, batch.InstanceBuffer, PlanetPartInstance.Stride, 0);
                     ctx.IASetIndexBuffer(prototype.IndexBuffer, Format.R32_UInt, 0);
                     ctx.DrawIndexedInstanced((uint)prototype.IndexCount, (uint)batch.Count, 0, 0, 0);
@@ -436,7 +436,7 @@ PSIn VSPlanetPart(VSPartIn i) {
             foreach (var vertex in vertices) { prototype.Min = Vector3.Min(prototype.Min, vertex.Pos); prototype.Max = Vector3.Max(prototype.Max, vertex.Pos); }
             try
             {
-                prototype.VertexBuffer = Vb(vertices, vertices.Length * 44);
+                prototype.VertexBuffer = Vb(vertices, vertices.Length * Vertex.Stride);
                 prototype.IndexBuffer = Ib(indices);
                 _planetPartPrototypes.Add(key, prototype);
                 return prototype;

@@ -150,7 +150,7 @@ public sealed partial class WorldRenderer : IDisposable {
 			_gd.UpdateFrameCB(in frame);
 			// The vertex stride is 44 bytes and the instance stride is 24 bytes; both must match
 			// PlanetPartLayout.
-			c.IASetVertexBuffer(0, prototype.VertexBuffer, 44, 0);
+			c.IASetVertexBuffer(0, prototype.VertexBuffer, Vertex.Stride, 0);
 			c.IASetVertexBuffer(1, batch.InstanceBuffer, 24, 0);
 			c.IASetIndexBuffer(prototype.IndexBuffer, Format.R32_UInt, 0);
 			c.DrawIndexedInstanced((uint)prototype.IndexCount, (uint)batch.Count, 0, 0, 0);

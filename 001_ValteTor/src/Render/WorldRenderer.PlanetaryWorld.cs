@@ -201,7 +201,7 @@ public sealed partial class WorldRenderer : IDisposable
             // its buffer null rather than creating a zero-size buffer.
             try
             {
-                gpu.VertexBuffer = vertices.Length == 0 ? null : Vb(vertices, vertices.Length * 44);
+                gpu.VertexBuffer = vertices.Length == 0 ? null : Vb(vertices, vertices.Length * Vertex.Stride);
                 gpu.IndexBuffer = indices.Length == 0 ? null : Ib(indices);
                 _planetGpu.Add(mesh.Key, gpu);
             }

@@ -220,7 +220,7 @@ namespace ValteTor.Render
             if (!blend) ctx.PSSetShader(_townPs);
             // Slot 0 holds the geometry with a 44-byte stride, slot 1 the 64-byte instances and
             // slot 2 the 12-byte normals.
-            ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, 44, 0);
+            ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0);
             ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0);
             ctx.IASetVertexBuffer(1, _townInstances, 64, 0);
             ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0);
@@ -239,7 +239,7 @@ namespace ValteTor.Render
                     if (_townShellOf[i] >= 0 && _townLevels[i] == (byte)RealTownDetail.Body && !_townOccluded[i] && !_nativeSeededSurfaceBuildings.Contains(i))
                     {
                         var shell = _townShells[_townShellOf[i] + TownShellLevel(i)]; EnsureTownShell(shell); if (shell.IndexCount == 0) continue;
-                        ctx.IASetVertexBuffer(0, shell.Vertices, 44, 0);
+                        ctx.IASetVertexBuffer(0, shell.Vertices, Vertex.Stride, 0);
                         // A stride of 0 makes every vertex read the same normal.
                         ctx.IASetVertexBuffer(2, _townShellZeroNormal, 0, 0);
                         ctx.IASetIndexBuffer(shell.Indices, Format.R32_UInt, 0);
@@ -247,7 +247,7 @@ namespace ValteTor.Render
                     }
                 }
             }
-            if (_townFigureInstances != null) { ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, 44, 0); ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0); ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0); ctx.IASetVertexBuffer(1, _townFigureInstances, 64, 0); foreach (var batch in _townFigureBatches) { if (blend) { TownDraw(batch.BlendIndexCount, batch.DrawCount, batch.BlendStartIndex, batch.BlendBaseVertex, batch.DrawStart, 2); TownDraw(batch.LodBlendIndexCount, batch.DrawLod, batch.LodBlendStartIndex, batch.LodBlendBaseVertex, batch.DrawStart + batch.DrawCount, 2); } else { TownDraw(batch.IndexCount, batch.DrawCount, batch.StartIndex, batch.BaseVertex, batch.DrawStart, 2); TownDraw(batch.LodIndexCount, batch.DrawLod, batch.LodStartIndex, batch.LodBaseVertex, batch.DrawStart + batch.DrawCount, 2); } } if (!blend) TownDraw(_townStandIn.IndexCount, _townStandIn.DrawCount, _townStandIn.StartIndex, _townStandIn.BaseVertex, _townStandIn.DrawStart, 2); }
+            if (_townFigureInstances != null) { ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0); ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0); ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0); ctx.IASetVertexBuffer(1, _townFigureInstances, 64, 0); foreach (var batch in _townFigureBatches) { if (blend) { TownDraw(batch.BlendIndexCount, batch.DrawCount, batch.BlendStartIndex, batch.BlendBaseVertex, batch.DrawStart, 2); TownDraw(batch.LodBlendIndexCount, batch.DrawLod, batch.LodBlendStartIndex, batch.LodBlendBaseVertex, batch.DrawStart + batch.DrawCount, 2); } else { TownDraw(batch.IndexCount, batch.DrawCount, batch.StartIndex, batch.BaseVertex, batch.DrawStart, 2); TownDraw(batch.LodIndexCount, batch.DrawLod, batch.LodStartIndex, batch.LodBaseVertex, batch.DrawStart + batch.DrawCount, 2); } } if (!blend) TownDraw(_townStandIn.IndexCount, _townStandIn.DrawCount, _townStandIn.StartIndex, _townStandIn.BaseVertex, _townStandIn.DrawStart, 2); }
             DrawNativeCinematicActors(blend);
             // Unbind the instance and normal slots and restore the world pipeline, so later world
             // draws do not read town buffers.

@@ -261,7 +261,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             var g = _drawList[i].G;
             if (g.CountO == 0) continue;
-            ctx.IASetVertexBuffer(0, g.VbO, 44, 0);
+            ctx.IASetVertexBuffer(0, g.VbO, Vertex.Stride, 0);
             ctx.IASetIndexBuffer(g.IbO, Format.R32_UInt, 0);
             if (SplitDrawsForHarness && g.CountO >= 6)
             {
@@ -295,7 +295,7 @@ public sealed partial class WorldRenderer : IDisposable
         {
             var g = _drawList[i].G;
             if (g.CountB == 0) continue;
-            ctx.IASetVertexBuffer(0, g.VbB, 44, 0);
+            ctx.IASetVertexBuffer(0, g.VbB, Vertex.Stride, 0);
             ctx.IASetIndexBuffer(g.IbB, Format.R32_UInt, 0);
             ctx.DrawIndexed((uint)g.CountB, 0, 0);
             LastDrawCalls++;

@@ -312,7 +312,7 @@ public sealed partial class WorldRenderer : IDisposable
         // A shell with no quads uploads nothing and stays without vertices.
         if (indices.Length == 0) { return; }
         try {
-            shell.Vertices = Vb(vertices, vertices.Length * 44); shell.Indices = Ib(indices); shell.IndexCount = indices.Length;
+            shell.Vertices = Vb(vertices, vertices.Length * Vertex.Stride); shell.Indices = Ib(indices); shell.IndexCount = indices.Length;
             shell.GpuBytes = vertices.Length * 44L + indices.Length * sizeof(uint);
             _townShellZeroNormal ??= Vb(new[] { Vector3.Zero }, 12);
         } catch { shell.Release(); throw; }
