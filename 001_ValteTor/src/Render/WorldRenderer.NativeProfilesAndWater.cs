@@ -247,7 +247,7 @@ public sealed partial class WorldRenderer : IDisposable
         var context = _gd.Ctx;
         // Slot 1 holds the per-instance matrices at a 64-byte stride, and the draw's start
         // instance picks this building's matrix.
-        context.IASetVertexBuffer(1, _nativeSurfaceInstances!, 64);
+        context.IASetVertexBuffer(1, _nativeSurfaceInstances!, TownInstance.Stride);
         for (var slot = 0; slot < _nativeSurfaceDraws.Count; slot++)
         {
             var gpu = _nativeSurfaceDraws[slot].Surface;

@@ -233,7 +233,7 @@ public sealed partial class WorldRenderer : IDisposable
             // repacked and uploaded whenever the view or visibility changes.
             if (layer.Data.Length > 0)
                 layer.Instances = _gd.Device.CreateBuffer(new BufferDescription(
-                    (uint)(layer.Data.Length * 64), BindFlags.VertexBuffer, ResourceUsage.Dynamic,
+                    (uint)(layer.Data.Length * TownInstance.Stride), BindFlags.VertexBuffer, ResourceUsage.Dynamic,
                     CpuAccessFlags.Write, ResourceOptionFlags.None, 0));
             // Shadow casters are built per building from the model's coarse boxes rather than from
             // the full mesh; each building gets its own vertex and index buffers.
@@ -348,7 +348,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (layer == null || layer.VisibleCount == 0 || layer.Instances == null)
             return;
         ID3D11DeviceContext context = _gd.Ctx;
-        context.IASetVertexBuffer(1, layer.Instances, 64, 0);
+        context.IASetVertexBuffer(1, layer.Instances, TownInstance.Stride, 0);
         bool own = false;
         foreach (TownBatch batch in layer.Batches)
         {

@@ -58,7 +58,7 @@ public sealed partial class WorldRenderer : IDisposable {
 				var bounds = PlanetPartInstanceBounds(prototype.Min, prototype.Max, instances);
 				// Each instance is 24 bytes in the buffer, which matches the stride bound to slot
 				// 1 in DrawPlanetParts.
-				var instanceBuffer = Vb(instances, instances.Length * 24);
+				var instanceBuffer = Vb(instances, instances.Length * PlanetPartInstance.Stride);
 				// The reference is taken only after the instance buffer exists, so a failed batch
 				// never holds a count on the prototype.
 				prototype.References++;
@@ -151,7 +151,7 @@ public sealed partial class WorldRenderer : IDisposable {
 			// The vertex stride is 44 bytes and the instance stride is 24 bytes; both must match
 			// PlanetPartLayout.
 			c.IASetVertexBuffer(0, prototype.VertexBuffer, Vertex.Stride, 0);
-			c.IASetVertexBuffer(1, batch.InstanceBuffer, 24, 0);
+			c.IASetVertexBuffer(1, batch.InstanceBuffer, PlanetPartInstance.Stride, 0);
 			c.IASetIndexBuffer(prototype.IndexBuffer, Format.R32_UInt, 0);
 			c.DrawIndexedInstanced((uint)prototype.IndexCount, (uint)batch.Count, 0, 0, 0);
 			LastPlanetaryPartInstances += batch.Count;

@@ -222,7 +222,7 @@ namespace ValteTor.Render
             // slot 2 the 12-byte normals.
             ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0);
             ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0);
-            ctx.IASetVertexBuffer(1, _townInstances, 64, 0);
+            ctx.IASetVertexBuffer(1, _townInstances, TownInstance.Stride, 0);
             ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0);
             foreach (var batch in _townBatches) DrawTownBatch(batch, blend);
             DrawPlacedTownSets(blend);
@@ -230,7 +230,7 @@ namespace ValteTor.Render
             if (!blend && _townShellInstances != null)
             {
                 RetainVisibleTownShells(sim, localViewer);
-                ctx.IASetVertexBuffer(1, _townShellInstances, 64, 0);
+                ctx.IASetVertexBuffer(1, _townShellInstances, TownInstance.Stride, 0);
                 for (int i = 0; i < _townShellOf.Length; i++)
                 {
                     // A body-level building with a shell is drawn here as a single shell copy. Its
@@ -247,7 +247,7 @@ namespace ValteTor.Render
                     }
                 }
             }
-            if (_townFigureInstances != null) { ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0); ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0); ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0); ctx.IASetVertexBuffer(1, _townFigureInstances, 64, 0); foreach (var batch in _townFigureBatches) { if (blend) { TownDraw(batch.BlendIndexCount, batch.DrawCount, batch.BlendStartIndex, batch.BlendBaseVertex, batch.DrawStart, 2); TownDraw(batch.LodBlendIndexCount, batch.DrawLod, batch.LodBlendStartIndex, batch.LodBlendBaseVertex, batch.DrawStart + batch.DrawCount, 2); } else { TownDraw(batch.IndexCount, batch.DrawCount, batch.StartIndex, batch.BaseVertex, batch.DrawStart, 2); TownDraw(batch.LodIndexCount, batch.DrawLod, batch.LodStartIndex, batch.LodBaseVertex, batch.DrawStart + batch.DrawCount, 2); } } if (!blend) TownDraw(_townStandIn.IndexCount, _townStandIn.DrawCount, _townStandIn.StartIndex, _townStandIn.BaseVertex, _townStandIn.DrawStart, 2); }
+            if (_townFigureInstances != null) { ctx.IASetVertexBuffer(0, blend ? _townBlendVertices : _townVertices, Vertex.Stride, 0); ctx.IASetVertexBuffer(2, blend ? _townBlendNormals : _townNormals, 12, 0); ctx.IASetIndexBuffer(blend ? _townBlendIndices : _townIndices, Format.R32_UInt, 0); ctx.IASetVertexBuffer(1, _townFigureInstances, TownInstance.Stride, 0); foreach (var batch in _townFigureBatches) { if (blend) { TownDraw(batch.BlendIndexCount, batch.DrawCount, batch.BlendStartIndex, batch.BlendBaseVertex, batch.DrawStart, 2); TownDraw(batch.LodBlendIndexCount, batch.DrawLod, batch.LodBlendStartIndex, batch.LodBlendBaseVertex, batch.DrawStart + batch.DrawCount, 2); } else { TownDraw(batch.IndexCount, batch.DrawCount, batch.StartIndex, batch.BaseVertex, batch.DrawStart, 2); TownDraw(batch.LodIndexCount, batch.DrawLod, batch.LodStartIndex, batch.LodBaseVertex, batch.DrawStart + batch.DrawCount, 2); } } if (!blend) TownDraw(_townStandIn.IndexCount, _townStandIn.DrawCount, _townStandIn.StartIndex, _townStandIn.BaseVertex, _townStandIn.DrawStart, 2); }
             DrawNativeCinematicActors(blend);
             // Unbind the instance and normal slots and restore the world pipeline, so later world
             // draws do not read town buffers.
