@@ -1,5 +1,0 @@
-namespace ValteTor.Render;
-
-public sealed partial class SceneGeometryWriter
-{
-}
