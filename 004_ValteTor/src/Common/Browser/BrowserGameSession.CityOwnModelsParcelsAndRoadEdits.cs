@@ -23,7 +23,7 @@ if (_engine == null || SharedRoom)
     return OwnColliderJson(OwnColliderFailure("Eigen modelvormen zijn alleen lokaal beschikbaar."));
 // The character count is tested first as a cheap bound, and the UTF-8 byte count then catches
 // multi-byte text that stays under the character limit but grows past 1 MiB.
-if (string.IsNullOrEmpty(json) || json.Length > 1024 * 1024 || Encoding.UTF8.GetByteCount(json) > 1024 * 1024)
+if (string.IsNullOrEmpty(json) || json.Length > OwnColliderMaximumJsonBytes || Encoding.UTF8.GetByteCount(json) > OwnColliderMaximumJsonBytes)
     return OwnColliderJson(Fail("Het bestand met eigen modelvormen is leeg of te groot."));
 try
 {
@@ -205,7 +205,7 @@ try
             throw new FormatException();
         family = familyElement.GetString();
     }
-    var boxesElement = DressingArray(root, "boxes", 1024);
+    var boxesElement = DressingArray(root, "boxes", CityOwnModels.MaximumDeclaredBoxes);
     var boxes = new List<(Vector3 Min, Vector3 Max)>(boxesElement.GetArrayLength());
     foreach (var row in boxesElement.EnumerateArray())
     {
@@ -261,7 +261,7 @@ CityParcelPrepReport Fail(string error) => new(false, false, false, error, 0, 0,
 CityParcelPrepReport report;
 if (_engine == null || SharedRoom)
     report = Fail("Terreinvoorbereiding werkt alleen in je eigen lokale stad.");
-else if (string.IsNullOrEmpty(json) || json.Length > RoadEditsMaximumJsonBytes || Encoding.UTF8.GetByteCount(json) > RoadEditsMaximumJsonBytes)
+else if (string.IsNullOrEmpty(json) || json.Length > 16_384 || Encoding.UTF8.GetByteCount(json) > 16_384)
     report = Fail("Dit terreinbestand is leeg of te groot.");
 else
 {
@@ -469,10 +469,10 @@ private static float RoadEditNumber(JsonElement row, string name)
 }
 private static CityRoad ReadRoadEdit(JsonElement row)
 {
-    // Road coordinates are stored as whole half-units shifted by RoadEditsMaximumJsonBytes, so a
+    // Road coordinates are stored as whole half-units shifted by 16384, so a
     // negative input still yields a positive int; for example x = -1.5 becomes
-    // RoadEditsMaximumJsonBytes - 3.
-    int Coordinate(string name) => RoadEditsMaximumJsonBytes + (int)(RoadEditNumber(row, name) * 2f);
+    // 16384 - 3.
+    int Coordinate(string name) => 16384 + (int)(RoadEditNumber(row, name) * 2f);
     DressingKeys(row, "id", "kind", "shape", "x0", "z0", "x1", "z1", "bendX", "bendZ", "green");
     if (!CityRoadNames.TryParse(row.GetProperty("kind").GetString(), out CityRoadKind kind) ||
         !CityRoadNames.TryParse(row.GetProperty("shape").GetString(), out CityRoadShape shape) ||

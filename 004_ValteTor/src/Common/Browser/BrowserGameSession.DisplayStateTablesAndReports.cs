@@ -256,21 +256,22 @@ public sealed partial class BrowserGameSession
         => new(false, false, false, text, 0, 0);
 
     /// <summary>
-    /// The checked context turns an int overflow into an OverflowException instead of a wrapped row
-    /// count. The float-to-int cast truncates toward zero, so a value of 2.4 adds 4 rows, not 5.
+    /// A road coordinate in whole half-units shifted by 16384, as ReadRoadEdit stores it. The
+    /// checked context turns an int overflow into an OverflowException instead of a wrapped
+    /// coordinate. The float-to-int cast truncates toward zero, so a value of 2.4 gives 16388.
     /// </summary>
     private static int RequiredRows(string name, ref CityRoadBuildRequest request)
-        => checked(RoadEditsMaximumJsonBytes + (int)(RoadEditNumber(request.row, name) * 2f));
+        => checked(16384 + (int)(RoadEditNumber(request.row, name) * 2f));
 
     internal static CityRoadEditReport CityRoadEditFailure(string text)
         => new(false, false, false, text, 0);
 
     /// <summary>
-    /// Same budget rule as RequiredRows, applied to an edit request: the byte maximum plus twice
-    /// the row value, with an overflow check.
+    /// The same road coordinate for an edit request: 16384 plus twice the value, with an
+    /// overflow check.
     /// </summary>
     private static int RowsForCount(string name, ref CityRoadEditRequest request)
-        => checked(RoadEditsMaximumJsonBytes + (int)(RoadEditNumber(request.row, name) * 2f));
+        => checked(16384 + (int)(RoadEditNumber(request.row, name) * 2f));
 
     internal static CityTerrainFeatureReport CityTerrainFeatureFailure(string message)
         => new(false, false, false, message, 0, 0, 0);

@@ -308,7 +308,7 @@ public sealed partial class BrowserGameSession
             Target = Point(toDestination.ToVector3()), Distance = (float)runtime.DestinationDistance(displayedDestination, rocket.Position),
             Bearing = bearing, HeadingError = bearing, PitchError = headingToDestination, Alignment = alignment,
             SurfaceAltitude = altitude, VerticalSpeed = (float)PlanetVector.Dot(rocket.Velocity, current.Up(rocket.Position)), Landed = rocket.Landed,
-            Celebration = rocket.Landed && rocket.Time - rocket.TouchdownTime < 5 && rocket.LastFlightSeconds >= 3 ? runtime.LandingMessage(rocket) : "",
+            Celebration = rocket.Landed && rocket.Time - rocket.TouchdownTime < CelebrationSeconds && rocket.LastFlightSeconds >= 3 ? runtime.LandingMessage(rocket) : "",
             Phase = rocket.Landed ? "Geland"
                 : altitude < 80 && !rocket.Thrusting ? "Landen: laat het gas los, de raket zakt zacht · S/F remt extra"
                 : current.Id == displayedDestination && altitude < 3000 ? (landingSiteKnown ? "Naderen: volg de pijl naar het landingsplatform van Maanbasis Beta, rem en daal" : "Naderen: rem, kantel omlaag en daal tot onder 80 m")

@@ -17,8 +17,8 @@ public sealed partial class BrowserGameSession
         // Both the character count and the UTF-8 byte count are checked against the same limit.
         // The cheap length test rejects most oversized input first. The byte count catches
         // multi-byte text that is short in characters but long in bytes.
-        if (string.IsNullOrEmpty(json) || json.Length > RoadEditsMaximumJsonBytes
-            || System.Text.Encoding.UTF8.GetByteCount(json) > RoadEditsMaximumJsonBytes)
+        if (string.IsNullOrEmpty(json) || json.Length > 16_384
+            || System.Text.Encoding.UTF8.GetByteCount(json) > 16_384)
             return TerrainFeaturesJson(Fail("Dit bergbestand is leeg of te groot."));
         CityTerrainFeatureReport report;
         try
