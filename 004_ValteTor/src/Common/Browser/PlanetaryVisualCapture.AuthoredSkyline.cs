@@ -136,7 +136,7 @@ public sealed partial class PlanetaryVisualCapture
         var overflow = new HashSet<(int, int)>(CellComparer.Instance);
         // Only one region is built per call while near chunks are being built or sent, or when a
         // frame time budget is set; otherwise two.
-        int changedLimit = LastBuiltChunks > 0 || LastSentNearChunks > 0 ? 1 : 2;
+        int changedLimit = LastBuiltChunks > 0 || LastSentNearChunks > 0 ? 1 : PartHorizonRegionsPerCapture;
         if (SkylineFrameBudgetMilliseconds > 0) changedLimit = 1;
         var touched = new HashSet<(int, int)>(_skylineSizes.Item5, CellComparer.Instance);
         foreach (var building in visibleCandidates) foreach (var slice in building.Regions)
@@ -215,7 +215,7 @@ public sealed partial class PlanetaryVisualCapture
         if (pending.Count == 0 && overflow.Count == 0)
         {
             // The detail radius is clamped to 320..768 units; region centres are region*32+16.
-            var ordered = new List<(int,int)>(_partHorizonRegions.Count); var detailNearness = new List<float>(_partHorizonRegions.Count); int detailClear = Math.Clamp(radius * NearBacklogForFullQuota + 192, 320, 768);
+            var ordered = new List<(int,int)>(_partHorizonRegions.Count); var detailNearness = new List<float>(_partHorizonRegions.Count); int detailClear = Math.Clamp(radius * 24 + 192, 320, 768);
             foreach (var address in _partHorizonRegions) { float distance = Vector2.DistanceSquared(new((address.Item1 * 32) + 16, (address.Item2 * 32) + 16), new(original.X, original.Z)); if (distance <= (float)detailClear * detailClear) { ordered.Add(address); detailNearness.Add(distance); } }
             int[] detailOrder = StableOrder(ordered.Count, (a, b) => detailNearness[a].CompareTo(detailNearness[b]));
             foreach (int detailIndex in detailOrder) { var address = ordered[detailIndex];

@@ -79,7 +79,7 @@ public sealed partial class PlanetaryVisualCapture
                     runtime.GroundPresentation.Enabled, display.GraphicsPreset);
                 // Only budgets at or above the own-city level get double surface resolution.
                 if (budget >= OwnCityFarPatchBudget)
-                    resolution = 2.0;
+                    resolution = OwnCityFarDetail;
                 // Time-sliced far building needs both a positive frame budget and paging to be
                 // enabled. Otherwise the mesh is rebuilt synchronously within this call.
                 bool timedFar = SkylineFrameBudgetMilliseconds > 0 && PageFarMesh;
@@ -227,7 +227,7 @@ public sealed partial class PlanetaryVisualCapture
                     < verticalRadius * 16 + sim.World.Height + 64 + (chart.Half > 0 ? chart.Extent : 0);
                 // The moon base chart limits the near radius to 3 chunks.
                 if (liftedChart && sim.World.MoonBaseChart is { } moonBaseChart && chart == moonBaseChart)
-                    verticalRadius = Math.Min(verticalRadius, 3);
+                    verticalRadius = Math.Min(verticalRadius, MoonBaseNearTerrainRadius);
                 bool legacyCity = actor.IsLegacyCompatible
                     && runtime.Legacy.TryToOriginal(eye, out originalEye, out var originalBody)
                     && originalBody == native.Id && originalEye.Y >= 2.12;
@@ -331,15 +331,15 @@ public sealed partial class PlanetaryVisualCapture
                     SetActiveCandidates(viewer, local);
                 }
                 // A backlog above the threshold allows two new builds per frame instead of one.
-                int desired = viewer.PendingNear > NearBacklogForFullQuota ? 2 : 1;
+                int desired = viewer.PendingNear > NearBacklogForFullQuota ? NewChunksPerCapture : 1;
                 bool graphicsTimed = SkylineFrameBudgetMilliseconds > 0;
                 bool spendTimeSlice = false;
                 long nearSliceStarted = 0;
                 if (graphicsTimed)
                 {
-                    desired = 2;
+                    desired = NewChunksPerCapture;
                     nearSliceStarted = Stopwatch.GetTimestamp()
-                        + (long)(SkylineFrameBudgetMilliseconds * (viewer.PendingNear > NearBacklogForFullQuota ? 3 : 1)
+                        + (long)(SkylineFrameBudgetMilliseconds * (viewer.PendingNear > NearBacklogForFullQuota ? NearBacklogSliceFactor : 1)
                             * NearMeshEconomy.SliceFraction(display.GraphicsPreset) * Stopwatch.Frequency / 1000);
                 }
                 foreach (var c in viewer.Candidates)

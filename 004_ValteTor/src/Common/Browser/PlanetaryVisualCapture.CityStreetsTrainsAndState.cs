@@ -149,7 +149,7 @@ namespace ValteTor.Common.Browser
                         var piece = line.Pieces[start + i];
                         var (height, tilt) = line.PieceHeight(start + i);
                         var at = runtime.Legacy.ToGlobal(SpaceBody.Earth,
-                            new Vector3(piece.Origin.X, height + 0.196f, piece.Origin.Y)).RelativeTo(_realTownAnchor);
+                            new Vector3(piece.Origin.X, height + CityRailLine.OriginUp, piece.Origin.Y)).RelativeTo(_realTownAnchor);
                         if (i == 0)
                         {
                             originX = at.X;
@@ -316,7 +316,7 @@ namespace ValteTor.Common.Browser
             };
         }
         public PlanetaryVisualCapture(TextureAtlas atlas, bool compactBrickStuds = false)
-            : this(atlas, compactBrickStuds, 64L << 20, 32L << 20) { }
+            : this(atlas, compactBrickStuds, NearCacheByteBudget, PartHorizonByteBudget) { }
         public bool ProtectGroundOverestimates { get; set; }
         /// <summary>
         /// _nextVersion is static and incremented atomically, so versions are unique across all

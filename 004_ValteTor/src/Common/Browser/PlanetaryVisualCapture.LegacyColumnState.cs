@@ -7,8 +7,9 @@ namespace ValteTor.Common.Browser;
 public sealed partial class PlanetaryVisualCapture
 {
     /// <summary>
-    /// State of one legacy column build (see js): the column's world origin, its chart when it has
-    /// one, its offset from the planet centre and the smallest curvature drop across it.
+    /// State of one legacy column build (see LegacyColumnSteps): the column's world origin, its
+    /// chart when it has one, its offset from the planet centre and the smallest curvature drop
+    /// across it.
     /// </summary>
     private sealed class iw
     {

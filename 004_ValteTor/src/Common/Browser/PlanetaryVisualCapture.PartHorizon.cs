@@ -61,7 +61,7 @@ public sealed partial class PlanetaryVisualCapture
         }
         var center = ((int)Math.Floor(observerOriginal.X / 32f), (int)Math.Floor(observerOriginal.Z / 32f));
         // Search radius grows with the near radius and is clamped to 320..768 world units.
-        int distance = Math.Clamp(radius * NearBacklogForFullQuota + 192, 320, 768);
+        int distance = Math.Clamp(radius * 24 + 192, 320, 768);
         var viewPose = sim.CityViewPose(runtime, local); PlanetVector facing = viewPose?.Item2 ?? runtime.Actor(local).ViewForward;
         // Heading quantizes the horizontal view direction into 128 sectors (about 2.8 degrees
         // each); a near-vertical view gives -1, so looking straight down does not flicker between
@@ -109,7 +109,7 @@ public sealed partial class PlanetaryVisualCapture
                 // Uncached regions are created only while the near field is fully built and sent
                 // and fewer than two regions were built this frame; the rest are counted as
                 // pending and retried on later frames.
-                if (!nearCurrent || LastBuiltPartHorizonRegions >= 2) { LastPendingPartHorizonRegions++; continue; }
+                if (!nearCurrent || LastBuiltPartHorizonRegions >= PartHorizonRegionsPerCapture) { LastPendingPartHorizonRegions++; continue; }
                 _partHorizon[cell] = entry = new() { Stamp = long.MinValue };
             }
             long stamp = entry.ObservedStamp;
@@ -124,7 +124,7 @@ public sealed partial class PlanetaryVisualCapture
             }
             // The rebuild quota is two regions per frame and only applies once near chunks are
             // settled, so distant meshes never compete with near terrain for build time.
-            if (entry.Stamp != stamp && nearCurrent && LastBuiltPartHorizonRegions < 2)
+            if (entry.Stamp != stamp && nearCurrent && LastBuiltPartHorizonRegions < PartHorizonRegionsPerCapture)
             {
                 var (regionMesh, anchor) = BuildPartHorizonRegion(sim.World, runtime, observerBody, cell.Item1, cell.Item2, display.LightEffectsEnabled);
                 // Old prototype references are released before the new list is counted, so a

@@ -5,8 +5,9 @@ namespace ValteTor.Common.Browser;
 public sealed partial class PlanetaryVisualCapture
 {
     /// <summary>
-    /// State of one part-horizon region build (see jt): the region's world origin, its offset from
-    /// the planet centre, the drop at that origin and the drops already looked up.
+    /// State of one part-horizon region build (see PartHorizonRegionSteps): the region's world
+    /// origin, its offset from the planet centre, the drop at that origin and the drops already
+    /// looked up.
     /// </summary>
     private sealed class jh
     {

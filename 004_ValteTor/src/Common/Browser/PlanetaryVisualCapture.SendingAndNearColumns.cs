@@ -149,7 +149,7 @@ public sealed partial class PlanetaryVisualCapture
     {
         // Keeps at most two spare buffers and refuses any over 8 MiB reserved, so one huge mesh
         // cannot stay pinned in memory.
-        if (_spareMeshes.Count >= 2 || mesh.ReservedBytes > 8L * 1024 * 1024) return;
+        if (_spareMeshes.Count >= 2 || mesh.ReservedBytes > SpareMeshBytes) return;
         mesh.Reset();
         _spareMeshes.Push(mesh);
     }

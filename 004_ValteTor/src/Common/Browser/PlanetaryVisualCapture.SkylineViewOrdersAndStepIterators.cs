@@ -25,7 +25,7 @@ public sealed partial class PlanetaryVisualCapture
         /// any cone up to 1.0 passes.
         /// </summary>
         internal bool clp(BrickAuthoredSkylineBuilding b)
-        { var near = Vector3.Clamp(original, b.Min, b.Max); if (Vector3.DistanceSquared(original, near) > 1152f * 1152f) return false; var toward = (b.Min + b.Max) * .5f - original; float radius = (b.Max - b.Min).Length() * .5f; return toward.LengthSquared() < 192f * 192f || Vector3.Dot(toward, forward) + radius >= toward.Length() * cone; }
+        { var near = Vector3.Clamp(original, b.Min, b.Max); if (Vector3.DistanceSquared(original, near) > AuthoredSkylineDistance * AuthoredSkylineDistance) return false; var toward = (b.Min + b.Max) * .5f - original; float radius = (b.Max - b.Min).Length() * .5f; return toward.LengthSquared() < 192f * 192f || Vector3.Dot(toward, forward) + radius >= toward.Length() * cone; }
         internal bool clq((int Prototype,int Gal) c) => !clv(c);
         /// <summary>
         /// A region still needs a horizon build unless it is mandatory, not yet covered by exact
