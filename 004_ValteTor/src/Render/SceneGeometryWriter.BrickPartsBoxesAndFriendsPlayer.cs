@@ -353,9 +353,10 @@ public sealed partial class SceneGeometryWriter
         // angles below.
         var joints = seated || crouching
             ? new PlayerLocomotionJoints()
-            : PlayerLocomotion.Joints(locomotion, yaw, 0.71099997f, 0.009f, 2f, -0.01925f, 0.01925f);
+            : PlayerLocomotion.Joints(locomotion, yaw, MinifigureMesh.FriendsHip, MinifigureMesh.FriendsSoleForward,
+                PlayerLocomotion.FriendsStrideLength, -MinifigureMesh.FriendsSoleRight, MinifigureMesh.FriendsSoleRight);
         float t = TimeSeconds * 4f;
-        float legY = 0.71099997f;
+        float legY = MinifigureMesh.FriendsHip;
         Matrix4x4 root = authoredRoot ?? BrickSceneTemplates.Pose(position, yaw, 0f, 0f);
         float leftLegPitch = joints.LeftLegPitch, rightLegPitch = joints.RightLegPitch;
         float leftLegRoll = joints.LeftLegRoll, rightLegRoll = joints.RightLegRoll;
@@ -379,8 +380,10 @@ public sealed partial class SceneGeometryWriter
         if (!seated && !crouching)
         {
             foreach (float sideX in new[] { -1f, 1f })
-                foreach (float ox in sideX < 0 ? new[] { -0.2835f, -0.015f } : new[] { 0.015f, 0.2835f })
-                    foreach (float oz in new[] { -0.2085f, 0.1455f })
+                foreach (float ox in sideX < 0
+                    ? new[] { -MinifigureMesh.FriendsFootOuter, -MinifigureMesh.FriendsFootInner }
+                    : new[] { MinifigureMesh.FriendsFootInner, MinifigureMesh.FriendsFootOuter })
+                    foreach (float oz in new[] { MinifigureMesh.FriendsFootHeel, MinifigureMesh.FriendsFootToe })
                     {
                         var sole = sideX < 0 ? leftLegXf : rightLegXf;
                         clearance = MathF.Max(clearance, -Vector3.Transform(new(ox, 0f, oz), sole).Y);
@@ -456,7 +459,7 @@ public sealed partial class SceneGeometryWriter
         if (hat is Tile hatTile)
         {
             EmitFriendsBox(MinifigurePart.CostumeRound, hatTile, new(0f, 1.73f, 0f), new(1.45f, 0.1f, 1.3f), headXf);
-            EmitFriendsBox(MinifigurePart.CostumeRound, hatTile, new(0f, 1.75f, 0f), new(FlipPivotHeight, 0.45f, FlipPivotHeight), headXf);
+            EmitFriendsBox(MinifigurePart.CostumeRound, hatTile, new(0f, 1.75f, 0f), new(0.9f, 0.45f, 0.9f), headXf);
         }
         if (cape is Tile capeTile)
             BodyBox(new(0f, 1.08f, -0.22f), new(0.43f, 0.7f, 0.045f), capeTile, bodyXf);

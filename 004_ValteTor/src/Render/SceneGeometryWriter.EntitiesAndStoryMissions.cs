@@ -18,9 +18,9 @@ namespace ValteTor.Render
                 int transportIndex = CityTransportCatalog.IndexOf(e.Model);
                 // Catalogue positions 39 and 40 get dedicated templates, and every other transport
                 // uses the bus layout.
-                BrickSceneKind transportPart = transportIndex == 39
+                BrickSceneKind transportPart = transportIndex == CityTransportCatalog.FireEngineIndex
                     ? BrickSceneKind.FireEngine
-                    : transportIndex == 40
+                    : transportIndex == CityTransportCatalog.RoverIndex
                         ? BrickSceneKind.Rover
                         : BrickSceneKind.Bus;
                 Matrix4x4 pose = BrickSceneTemplates.Pose(
@@ -91,7 +91,7 @@ namespace ValteTor.Render
             float scale = System.Math.Clamp(
                 (e.Model.Boxes.Length == 0 ? 1.8f : HighestTop(e.Model.Boxes) * e.Scale) / 1.8f,
                 0.65f, 2.5f) *
-                (_atlas.Edition == WorldEdition.Parts ? 1.4005603f : 1f);
+                (_atlas.Edition == WorldEdition.Parts ? MinifigureMesh.TownsfolkScale : 1f);
             FigureActionPose? actionPose = state == null
                 ? null
                 : new FigureActionPose(e, state.Value);

@@ -49,7 +49,7 @@ public sealed partial class SceneGeometryWriter
         // roll) while the figure is standing or walking; seated and crouching
         // figures keep the procedural pose.
         var lj = locomotion is { } lp && !seated && !crouching
-            ? PlayerLocomotion.Joints(lp, yaw, 0.49980003f, 0.022312492f,
+            ? PlayerLocomotion.Joints(lp, yaw, MinifigureMesh.ImportedLegPivot, 0.022312492f,
                 locomotionStride, 0f, 0f)
             : default;
         // The procedural swing is used when no locomotion pose is given, or when a dance or walk
@@ -85,12 +85,12 @@ public sealed partial class SceneGeometryWriter
                 float walkLegRoll = walkLeg < 0 ? lj.LeftLegRoll : lj.RightLegRoll;
                 // The heel reach differs by swing direction: a positive pitch uses 0.2008,
                 // otherwise 0.1562.
-                float heel = walkLegPitch >= 0 ? 0.20081249f : 0.1561875f;
+                float heel = walkLegPitch >= 0 ? MinifigureMesh.ImportedFootFront : MinifigureMesh.ImportedFootHeel;
                 walkingFloor = MathF.Max(walkingFloor,
                     heel * MathF.Abs(MathF.Sin(walkLegPitch)) *
                         MathF.Cos(walkLegRoll) +
-                    0.16065f * MathF.Abs(MathF.Sin(walkLegRoll)) -
-                    0.49980003f * (1 - MathF.Cos(walkLegPitch) * MathF.Cos(walkLegRoll)));
+                    MinifigureMesh.ImportedFootHalfWidth * MathF.Abs(MathF.Sin(walkLegRoll)) -
+                    MinifigureMesh.ImportedLegPivot * (1 - MathF.Cos(walkLegPitch) * MathF.Cos(walkLegRoll)));
             }
             // The lift is applied before the root so it moves along world up after scale and yaw,
             // not along the posed figure's axes.
@@ -152,8 +152,8 @@ public sealed partial class SceneGeometryWriter
 
             if (ctx.imported)
             {
-                float hipX = s * .18296249f;
-                float hipPivot = .49980003f;
+                float hipX = s * MinifigureMesh.ImportedLegX;
+                float hipPivot = MinifigureMesh.ImportedLegPivot;
                 // The leg rotates about the standing hip pivot, then shifts by the offset to the
                 // seated or crouched hip height, so the rotation centre stays the same in all
                 // poses.
@@ -165,7 +165,7 @@ public sealed partial class SceneGeometryWriter
                     new Vector3(hipX, 0f, 0), Vector3.One, legPose,
                     false, false, ref ctx);
 
-                var shoulder = new Vector3(s * .27760318f, 1.12455f, 0);
+                var shoulder = new Vector3(s * MinifigureMesh.ImportedShoulderX, MinifigureMesh.ImportedShoulderY, 0);
                 var armPose = JointPose(shoulder, armX, armZ);
                 EmitMinifigureBox(s == 1 ? MinifigurePart.RightArm : MinifigurePart.Arm,
                     body, shoulder, Vector3.One, armPose, true, false, ref ctx);
@@ -208,11 +208,11 @@ public sealed partial class SceneGeometryWriter
         if (ctx.imported)
         {
             // The waist follows the hip height so it drops with seated and crouched legs.
-            float headY = seated ? .6571f : crouching ? .39420003f : .714f;
+            float headY = seated ? .6571f : crouching ? .39420003f : MinifigureMesh.ImportedHipOrigin;
             EmitMinifigureBox(MinifigurePart.Hip, pants,
                 new Vector3(0, headY, 0), Vector3.One, null, false, false, ref ctx);
             EmitMinifigureBox(MinifigurePart.Head, armColor,
-                new Vector3(0, 1.2852f, 0),
+                new Vector3(0, MinifigureMesh.ImportedTorsoOrigin, 0),
                 Vector3.One, null, true, true, ref ctx);
         }
         else

@@ -217,8 +217,7 @@ public sealed partial class SceneGeometryWriter
             AddBoxCorners(tile);
         }
         Box(0f, 0.2f, 0f, 0.8f, 0.5f, 1.2f, Tile.BrickModel07);
-        // The roof width uses the shared FlipPivotHeight constant rather than a literal.
-        Box(0f, 0.55f, 0f, FlipPivotHeight, 0.1f, 1.3f, Tile.BrickModel07);
+        Box(0f, 0.55f, 0f, 0.9f, 0.1f, 1.3f, Tile.BrickModel07);
         Box(-0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.BrickGlass);
         Box(0.4f, 0.3f, 0f, 0.04f, 0.2f, 0.7f, Tile.BrickGlass);
         Box(0f, 0.75f, 0.4f, 0.18f, 0.3f, 0.18f, Tile.BrickModel00);

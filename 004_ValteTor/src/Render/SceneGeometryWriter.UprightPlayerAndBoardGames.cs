@@ -145,10 +145,10 @@ public sealed partial class SceneGeometryWriter
                 Part(0f, 1.3f, -0.17f, 0.1f, 0.05f, 0.06f, extraTile, 0f, 0f, 0f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Wings:
-                Part(-0.32f, 1.34f, -0.16f, 0.3f, 0.3f, 0.03f, extraTile, swing * FlipPivotHeight, 1.4f, -0.16f, true, 0f, 0f);
-                Part(0.32f, 1.34f, -0.16f, 0.3f, 0.3f, 0.03f, extraTile, -swing * FlipPivotHeight, 1.4f, -0.16f, true, 0f, 0f);
-                Part(-0.26f, 1.06f, -0.16f, 0.18f, 0.26f, 0.03f, extraTile, swing * FlipPivotHeight, 1.4f, -0.16f, true, 0f, 0f);
-                Part(0.26f, 1.06f, -0.16f, 0.18f, 0.26f, 0.03f, extraTile, -swing * FlipPivotHeight, 1.4f, -0.16f, true, 0f, 0f);
+                Part(-0.32f, 1.34f, -0.16f, 0.3f, 0.3f, 0.03f, extraTile, swing * 0.9f, 1.4f, -0.16f, true, 0f, 0f);
+                Part(0.32f, 1.34f, -0.16f, 0.3f, 0.3f, 0.03f, extraTile, -swing * 0.9f, 1.4f, -0.16f, true, 0f, 0f);
+                Part(-0.26f, 1.06f, -0.16f, 0.18f, 0.26f, 0.03f, extraTile, swing * 0.9f, 1.4f, -0.16f, true, 0f, 0f);
+                Part(0.26f, 1.06f, -0.16f, 0.18f, 0.26f, 0.03f, extraTile, -swing * 0.9f, 1.4f, -0.16f, true, 0f, 0f);
                 break;
             case Simulation.PlayerExtra.Horns:
                 Part(-0.11f, 1.78f, 0f, 0.08f, 0.14f, 0.08f, extraTile, 0f, 0f, 0f, true, 0f, 0f);
