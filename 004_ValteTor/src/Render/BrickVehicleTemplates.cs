@@ -66,14 +66,14 @@ public static class BrickVehicleTemplates
             // through three values, so segments 0, 3 and 6 share a colour.
             for (var i = 0; i < 8; i++)
             {
-                const float RX = 1, RZ = 3; const float ANG = MathF.PI / 4;
+                const float RX = 1; const float ANG = MathF.PI / 4;
                 var a = i * ANG;
                 var band = new[] { 21, 24, 23 }[i % 3];
                 // Ring captures the current angle a. Each call places one segment at the given
                 // radius and height, with its tilt changing from bottom to crown.
                 void Ring(float radius, float y, float tilt)
                     => Vector3U("3020", band, MathF.Sin(a) * radius, y, MathF.Cos(a) * radius, a, tilt);
-                Ring(RX, RZ, MathF.PI * 0.7f);
+                Ring(RX, 3f, MathF.PI * 0.7f);
                 Ring(1.45f, 3.8f, MathF.PI * 0.6f);
                 Ring(1.45f, 4.75f, MathF.PI * 0.4f);
                 Ring(RX, 5.55f, MathF.PI * 0.3f);

@@ -92,8 +92,8 @@ public sealed partial class SceneGeometryWriter
             (0, 1.5f, Tile.LampAanTile, Tile.Gold, Tile.BrickModel48),
             (1, 1f, Tile.Gold, Tile.BrickModel19, Tile.BrickModel04) })
         {
-            Vector3 p = new(BrickRealTownPlan.OriginX + -50 + BrickPartsTerrainSource.ChessBenchX[cell] + x + .5f,
-                            floor, BrickRealTownPlan.OriginZ + -80 + 10 + .5f);
+            Vector3 p = new(BrickRealTownPlan.OriginX + ChessVenuePlan.LocalX + BrickPartsTerrainSource.ChessBenchX[cell] + x + .5f,
+                            floor, BrickRealTownPlan.OriginZ + ChessVenuePlan.LocalZ + BrickPartsTerrainSource.ChessBenchZ + .5f);
             EmitMinifigure3D(p, MathF.PI, body, fit, cloth, seated: true);
         }
         Vector3 fin = o + new Vector3(-4, 0, 11.6f);
