@@ -301,7 +301,7 @@ public sealed partial class BrowserGameSession
                 .Append((coordinate.Y - 41f).ToString("0.###", rows.culture)).Append('|')
                 .Append((coordinate.Z - BrickRealTownPlan.OriginZ).ToString("0.###", rows.culture));
         }
-        // Every row ends in '\n'. Ln strips newlines from the text fields, so this is the only
+        // Every row ends in '\n'. The text fields have their newlines stripped, so this is the only
         // line break in a row.
         rows.lines.Append('\n');
     }
