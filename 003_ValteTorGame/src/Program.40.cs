@@ -30,7 +30,7 @@ internal static partial class Program
                 // mapping leave their slot out, and every per-slot request for that slot is
                 // filtered out below.
                 if (sim.Planetary.Legacy.TryToOriginal(actor.Position, out Vector3 original, out SpaceBody _))
-                    positions[(int)actor.Id.Local] = original;
+                    positions[actor.Id.Local] = original;
             }
             // A peer with no mappable actor sends nothing this tick.
             if (positions.Count == 0) continue;
@@ -278,7 +278,7 @@ internal static partial class Program
             {
                 Step(input(i));
             }
-            Console.WriteLine((string)$"play bench phase {name}: sha256 {Convert.ToHexString(hash.GetCurrentHash()).Substring(0, 16)}");
+            Console.WriteLine($"play bench phase {name}: sha256 {Convert.ToHexString(hash.GetCurrentHash()).Substring(0, 16)}");
         }
     }
 }

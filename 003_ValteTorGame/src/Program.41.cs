@@ -197,7 +197,7 @@ internal static partial class Program
                         // Player two's crouch input first goes through its own modifier mapping,
                         // so that player's real binding path is what gets tested.
                         if (pose == "crouching") { var crouch = new FrameInput { Crouch = true }; if (slot == 2) LocalPlayerInput.ApplyPlayerTwoModifier(ref crouch, true, false, false); Step(slot, crouch); }
-                        else if (pose == "sitting") { int chairMount = slot; Step(chairMount, new FrameInput()); Prime(slot); int chairSeat = slot; Step(chairSeat, new FrameInput { MountToggle = true }); }
+                        else if (pose == "sitting") { Step(slot, new FrameInput()); Prime(slot); Step(slot, new FrameInput { MountToggle = true }); }
                         CheckResult(body.Crouching == (pose == "crouching") && body.Sitting == (pose == "sitting") && host.IsLocalPlayerSeated(slot) == (pose == "sitting"), $"{profile.Item1}/p{slot}/real-input-{pose}");
                         bool fpv = Vector3.Distance(LocalCamera(host, slot).Eye, body.Eye) < .01f && MathF.Abs(body.Eye.Y - body.Position.Y - body.EyeHeight) < .001f;
                         CheckResult(fpv, $"{profile.Item1}/p{slot}/{pose}/own-camera-follows-real-eye-height={body.EyeHeight}");
@@ -275,7 +275,7 @@ internal static partial class Program
                     var eye = body.Position; Prime(slot);
                     Step(slot, new FrameInput { LookYaw = .35f });
                     CheckResult(body.Sitting && body.Position == eye && MathF.Abs(body.SeatedYaw) < .001f, $"{profile.Item1}/p{slot}/sitting-look-does-not-turn-body-or-drift-off-chair");
-                    int chairDismount = slot; Step(chairDismount, new FrameInput { MountToggle = true });
+                    Step(slot, new FrameInput { MountToggle = true });
                     CheckResult(!body.Sitting && !host.IsLocalPlayerSeated(slot) && body.CanStand(host.World) && body.Position.Y >= 39.99f, $"{profile.Item1}/p{slot}/real-X-stands-safely-beside-chair");
                     // Each player is moved 2 units apart along X near the far point, so earlier
                     // bodies stay out of the next slot's captures.
@@ -286,7 +286,7 @@ internal static partial class Program
                 foreach (var blockForChair in new[] { BlockType.Stone, BlockType.Bricks, BlockType.OakLog, BlockType.Water, BlockType.Gloeiblok })
                 {
                     host.World.Set(200, 40, 200, blockForChair); guest.World.Set(200, 40, 200, blockForChair);
-                    host.Player2.Spawn(hintBoatOrigin); Prime(2); int chairLow = 2; Step(chairLow, new FrameInput { MountToggle = true });
+                    host.Player2.Spawn(hintBoatOrigin); Prime(2); Step(2, new FrameInput { MountToggle = true });
                     CheckResult(host.Player2.Sitting && host.IsLocalPlayerSeated(2), $"{profile.Item1}/low-seat-{blockForChair}/real-interact-key-acquires-seat");
                     var lowLocal = RenderWorld(host, 1, IoPath.Combine(profileDirectory, $"{blockForChair}-sitting-feet.png"), false).Item2;
                     float lowShoeBottom = SeatedShoeBottom(lowLocal);
@@ -297,11 +297,11 @@ internal static partial class Program
                     float lowLanShoeBottom = SeatedShoeBottom(lowLan);
                     CheckResult(actual.Sitting && lowLan.Length == lowLocal.Length && lowLan.Length > 500 && lowLan.Zip(lowLocal, Vector3.Distance).Max() < .002f, $"{profile.Item1}/low-seat-{blockForChair}/actual-LAN-body-and-shoes-match-local-seat");
                     CheckResult(actual.Sitting && lowLan.Length > 500 && lowLan.Min(p => p.Y) >= 39.985f && MathF.Abs(lowLanShoeBottom - 40) <= .015f, $"{profile.Item1}/low-seat-{blockForChair}/actual-LAN-shoes-rest-on-support-floor={lowLanShoeBottom}");
-                    int chairCleanup = 2; Step(chairCleanup, new FrameInput { MountToggle = true }); host.Player2.Spawn(far);
+                    Step(2, new FrameInput { MountToggle = true }); host.Player2.Spawn(far);
                 }
                 // Puts the chair back at the chair cell for the hint checks.
                 host.World.Set(200, 40, 200, BlockType.Stoel); guest.World.Set(200, 40, 200, BlockType.Stoel);
-                host.Player.Spawn(hintBoatOrigin); Prime(1); int chairMountOne = 1; Step(chairMountOne, new FrameInput());
+                host.Player.Spawn(hintBoatOrigin); Prime(1); Step(1, new FrameInput());
                 // A boat is placed 9 units away so that the chair hint has to win over the boat
                 // hint.
                 host.BoatAlive = true; host.BoatPos = chair + Vector3.UnitX * 9;
@@ -309,7 +309,7 @@ internal static partial class Program
                 CheckResult(host.SeatInteractionHint(1).Contains("X: zitten") && host.InteractHint.Contains("X: zitten") && BoardableVehicleLabel(host) is null, $"{profile.Item1}/near-chair-X-hint-priority-over-boat-nine-metres-away");
                 foreach (bool sittingHint in new[] { false, true })
                 {
-                    if (sittingHint) { Prime(1); int chairInteractHint = 1; Step(chairInteractHint, new FrameInput { MountToggle = true }); }
+                    if (sittingHint) { Prime(1); Step(1, new FrameInput { MountToggle = true }); }
                     updateInteractHint.Invoke(host, null);
                     var hintPixels = BuildInteractHintImage(host.InteractHint, 900, 80, out int hintWidth, out int hintHeight);
                     renderer.SetInteractHintImage(hintPixels, hintWidth, hintHeight);
@@ -318,7 +318,7 @@ internal static partial class Program
                 }
                 // Clears this profile's state, including remote players, so the next profile
                 // starts from the same scene.
-                int chairMountCleanup = 1; Step(chairMountCleanup, new FrameInput { MountToggle = true }); host.Player.Spawn(far); host.BoatAlive = false; guest.RemotePlayers.Clear();
+                Step(1, new FrameInput { MountToggle = true }); host.Player.Spawn(far); host.BoatAlive = false; guest.RemotePlayers.Clear();
             }
             foreach (string group in new[] { "local", "lan" })
             {

@@ -504,7 +504,7 @@ internal static partial class Program
             {
                 if (onlyVehicle >= 0 && v != onlyVehicle) continue;
                 // Block entries of the fleet are skipped and get no driver plates.
-                if (fleet[v].Kind == (byte)VehicleKind.RealTownBlock) continue;
+                if (fleet[v].Kind == VehicleKind.RealTownBlock) continue;
                 RealTownCar car = sim.World.RealTownCars.FirstOrDefault(
                     c => c.Building == building && c.Vehicle == v);
                 Vector3 cidle;
