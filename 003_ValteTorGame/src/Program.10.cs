@@ -132,7 +132,7 @@ internal static partial class Program
                                     RenderFrame();
                                 }
                                 Enu(sim.World.Get(DeskX, 41, DeskZ) == BlockType.FruitCake &&
-                                    sim.Inventory.GetValueOrDefault(0x14) == 0,
+                                    sim.Inventory.GetValueOrDefault((int)Item.Appel) == 0,
                                     $"{profile.Item1}/bakery-produces-unique-six-piece-fruit-cake");
                                 Enu(!PlaceableRegistry.All.Any(item =>
                                         item.IsBlock && CakeEating.IsFruitCake(item.Block)),

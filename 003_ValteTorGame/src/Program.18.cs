@@ -41,7 +41,7 @@ namespace ValteTor.Game
                 // "--play-bench-check" also starts with "--play-bench", so it lands in this same
                 // branch and only switches on the check flag. It reads its seconds value the same
                 // way.
-                if (maintenanceArg.StartsWith("--play-bench", StringComparison.OrdinalIgnoreCase)) { int playSeconds = maintenanceArg.Contains("=") ? (int.TryParse(maintenanceArg.Substring(maintenanceArg.IndexOf("=") + 1, maintenanceArg.Length - maintenanceArg.IndexOf("=") - 1), out var parsedPlaySeconds) ? parsedPlaySeconds : CharacterEditorWidth) : CharacterEditorWidth; Environment.ExitCode = RunPlayBench(playSeconds, maintenanceArg.StartsWith("--play-bench-check", StringComparison.OrdinalIgnoreCase)); return; }
+                if (maintenanceArg.StartsWith("--play-bench", StringComparison.OrdinalIgnoreCase)) { int playSeconds = maintenanceArg.Contains("=") ? (int.TryParse(maintenanceArg.Substring(maintenanceArg.IndexOf("=") + 1, maintenanceArg.Length - maintenanceArg.IndexOf("=") - 1), out var parsedPlaySeconds) ? parsedPlaySeconds : 600) : 600; Environment.ExitCode = RunPlayBench(playSeconds, maintenanceArg.StartsWith("--play-bench-check", StringComparison.OrdinalIgnoreCase)); return; }
                 if (maintenanceArg.Equals("--real-town-smoke", StringComparison.OrdinalIgnoreCase)
                     || maintenanceArg.Equals("--real-town-smoke-joins", StringComparison.OrdinalIgnoreCase)) { Environment.ExitCode = RunRealTownSmoke(maintenanceArg.Equals("--real-town-smoke-joins", StringComparison.OrdinalIgnoreCase)); return; }
                 // This tool scans all of args again for its "--look-*" companions, so they may
@@ -71,7 +71,7 @@ namespace ValteTor.Game
                         else if (referenceArg.StartsWith("--look-day=", StringComparison.OrdinalIgnoreCase)) referenceEye = float.Parse(referenceArg.Substring("--look-day=".Length), CultureInfo.InvariantCulture);
                     }
                     // The text after "=" is passed through as is; this branch does not check it.
-                    Environment.ExitCode = RunBrickReference(maintenanceArg.Substring("--brick-reference=".Length), referenceWidth, referenceHeight, referenceDay, referenceEye, referenceWeather, K);
+                    Environment.ExitCode = RunBrickReference(maintenanceArg.Substring("--brick-reference=".Length), referenceWidth, referenceHeight, referenceDay, referenceEye, referenceWeather, 75);
                     return;
                 }
                 // This uses the same "--look-size" and "--look-only" parsing as the reference
@@ -449,7 +449,7 @@ namespace ValteTor.Game
                 else if (a.StartsWith("--lan-autosave-seconds=")) { if (int.TryParse(a.Substring("--lan-autosave-seconds=".Length), out int autosave)) lanAutosaveSeconds = Math.Clamp(autosave, 0, 300); }
                 else if (a == "--lan-require-reconnect") lanExpectedReconnects = Math.Max(1, lanExpectedReconnects);
                 else if (a.StartsWith("--lan-expected-reconnects=") && int.TryParse(a.Substring("--lan-expected-reconnects=".Length), out int expectedReconnects))
-                    lanExpectedReconnects = Math.Clamp(expectedReconnects, 0, BuildBookMaterialsPerPage);
+                    lanExpectedReconnects = Math.Clamp(expectedReconnects, 0, 20);
             }
             // Command-line overrides are written into settings first, so every tool below and the
             // game itself see the same seed and a clamped view distance.
@@ -1050,8 +1050,8 @@ namespace ValteTor.Game
                         flyEdge = lbEdge = rbEdge = mbEdge = pgUpPrev = pgDnPrev = pPrev = cPrev = iPrev = oPrev = tPrev = jPrev = false; tHeld = 0; rPrev = bPrev = nPrev = f1Prev = f2Prev = f3Prev = mPrev = xPrev = yPrev = vPrev = qPrev = false;
                         gamesRecommendedPrev = gamesNearestPrev = gamesCyclePrev = gamesClearPrev = false;
                         mountCdFrames = 0;
-                        // The frame counter starts at the value of the constant, not at zero.
-                        gUpFrames = VK_NUMPAD3;
+                        // The snowball frame counter starts at 99, not at zero, so the first throw needs no wait.
+                        gUpFrames = 99;
                         homePrev = f5Prev = f9Prev = lPrev = uPrev = f4Prev = f6Prev = hPrev = zPrev = f7Prev = f8Prev = insertPrev = semicolonPrev = tabPrev = f10Prev = f11Prev = f12Prev = backtickPrev = obracketPrev = cbracketPrev = commaPrev = periodPrev = periodPaintPrev = lbrkPrev = rbrkPrev = false;
                         menuNavigation = new MenuNavigationState(); menuButtonBounds = new List<MenuBounds>();
                         menuPointer = default; menuPointerKnown = false;

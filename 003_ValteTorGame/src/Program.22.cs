@@ -92,7 +92,7 @@ static partial class Program
                 using var format = new StringFormat { FormatFlags = StringFormatFlags.NoWrap };
                 // Rows are a fixed 32px apart to match the height computed above. NoWrap keeps
                 // each line in its own 30px row.
-                g.DrawString(Kort(g, rocketHintLines[i], rfitted, w - VK_HOME), rfitted, rb, new RectangleF(18, 6 + i * 32, w - 36, 30), format);
+                g.DrawString(Kort(g, rocketHintLines[i], rfitted, w - 36), rfitted, rb, new RectangleF(18, 6 + i * 32, w - 36, 30), format);
             }
             // Destination buttons are drawn only in the rocket branch, into the 104px added to the
             // height.

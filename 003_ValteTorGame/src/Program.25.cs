@@ -33,7 +33,7 @@ internal static partial class Program
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             // The form must exist, be shown and have pumped its messages before the swap chain is
             // built, because the surface takes its handle and current client size.
-            using var form = new GameForm(960, CharacterEditorWidth);
+            using var form = new GameForm(960, 600);
             form.Show();
             Application.DoEvents();
 
@@ -59,7 +59,7 @@ internal static partial class Program
                 // Rest: a hotbar scroll, a block place and a jump at fixed frames.
                 if (i < 40) input.LookYaw = 0.03f;
                 else if (i < 110) input.MoveF = 1f;
-                else if (i == VK_F9) input.HotbarScroll = 5;
+                else if (i == 120) input.HotbarScroll = 5;
                 else if (i == 130) input.Place = true;
                 else if (i == 150) input.Jump = true;
 
@@ -111,7 +111,7 @@ internal static partial class Program
             // The timed loop repeats the same pipeline with idle input, so the figure reflects
             // rendering and simulation cost rather than scripted actions.
             int timedFrames = 0;
-            for (int i = 0; i < VK_F9; i++) {
+            for (int i = 0; i < 120; i++) {
                 Application.DoEvents();
                 FrameInput input = new() { HotbarSet = -1 };
                 sim.Update(input, dt);

@@ -178,13 +178,13 @@ internal static partial class Program
                         int greyMatches = 0;
                         int colourMatches = 0;
                         RectangleF modalRect = CenterRect(1010, 760, profile.Width, profile.Height);
-                        // Cards sit on a 4-column grid, 239 pixels apart horizontally and P apart
+                        // Cards sit on a 4-column grid, 239 pixels apart horizontally and 80 apart
                         // vertically, starting at (41, 223) inside the album. Card 5, for example,
-                        // is at (280, 223 + P).
+                        // is at (280, 303).
                         for (int card = 0; card < series.Count; card++)
                         {
                             int cardX = 41 + card % 4 * 239;
-                            int cardY = 223 + card / 4 * P;
+                            int cardY = 223 + card / 4 * 80;
                             int changed = 0;
                             int opaque = 0;
                             int grey = 0;
@@ -331,11 +331,11 @@ internal static partial class Program
                             float yawBefore = car.Yaw;
                             // Adding sideways input while moving should turn the car by more than
                             // 0.15 radians of yaw.
-                            for (int frame = 0; frame < BuildBookMaterialsPerPage; frame++)
+                            for (int frame = 0; frame < 20; frame++)
                                 StepLocalPlayer(sim, settings, localPlayer, new FrameInput { HotbarSet = -1, MoveF = 1f, MoveS = 0.6f });
                             Check(MathF.Abs(car.Yaw - yawBefore) > 0.15f && LocalCameraIsSafe(sim, localPlayer), prefix + "/D-steers-moving-car");
 
-                            renderer.SetInteractHintImage(BuildInteractHintImage(sim.InteractHint, 900, P, out int hintWidth, out int hintHeight, false, false, null, null, null, null, null, default(SpaceBody?)), hintWidth, hintHeight);
+                            renderer.SetInteractHintImage(BuildInteractHintImage(sim.InteractHint, 900, 80, out int hintWidth, out int hintHeight, false, false, null, null, null, null, null, default(SpaceBody?)), hintWidth, hintHeight);
                             Camera driverCamera = LocalCamera(sim, localPlayer);
                             renderer.Prewarm(sim.World, driverCamera.Eye, driverCamera.Far);
                             renderer.ShowFirstPersonHand = true;
@@ -415,8 +415,8 @@ internal static partial class Program
                             int exitChanges = CountChangedPixels(exitWithHand, exitWithoutHand, sim, profile.Width, profile.Height, localPlayer, exitBounds);
                             report.AppendLine(prefix + "/exited-hand-pixel-probe: bounds=" + exitBounds + ", hand changes=" + exitChanges);
                             // After exiting, the hand must show again, changing more than
-                            // BuildBookMaterialsPerPage pixels inside its area.
-                            Check(exitBounds.Width > 0 && exitBounds.Height > 0 && exitChanges > BuildBookMaterialsPerPage, prefix + "/native-hand-returns-after-exiting");
+                            // 20 pixels inside its area.
+                            Check(exitBounds.Width > 0 && exitBounds.Height > 0 && exitChanges > 20, prefix + "/native-hand-returns-after-exiting");
                         }
                         finally
                         {
@@ -508,7 +508,7 @@ internal static partial class Program
                     if (index == 0 || index == 16 || index == 26)
                     {
                         string boardLabel = FigureCatalog.IsDriveable(index) ? BoardableVehicleLabel(sim) : null;
-                        byte[] hintImage = BuildInteractHintImage("", 900, P, out int hintWidth, out int hintHeight, false, false, boardLabel, actionLabel, null, null, null, default(SpaceBody?));
+                        byte[] hintImage = BuildInteractHintImage("", 900, 80, out int hintWidth, out int hintHeight, false, false, boardLabel, actionLabel, null, null, null, default(SpaceBody?));
                         renderer.SetInteractHintImage(hintImage, hintWidth, hintHeight);
                         typeof(Simulation).GetMethod("UpdateInteractHint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(sim, null);
                         byte[] hintFrame = CaptureSmokeFrame(renderer, sim, surface, folder, "keys-" + FigureCatalog.GetSeriesForFigure(index).Id, true);
@@ -521,9 +521,9 @@ internal static partial class Program
                         {
                             int glyphPixels = 0;
                             int matchedPixels = 0;
-                            // Bright pixels in hint rows 45..F of each 21-pixel-wide key slot
+                            // Bright pixels in hint rows 45..69 of each 21-pixel-wide key slot
                             // count as glyph pixels.
-                            for (int hy = 45; hy < F; hy++)
+                            for (int hy = 45; hy < 70; hy++)
                             {
                                 for (int hx = 22 + key * keyStride; hx < 43 + key * keyStride; hx++)
                                 {

@@ -190,7 +190,7 @@ internal static partial class Program
                     int actualPixels = ChangedModelPixels(gaitBytes, empty, measureRect, false);
                     Check(clip.W > 0 && actualPixels > 100, prefix + "/visible-3d-pixels=" + actualPixels,
                         ref checks, ref failures);
-                    Check(changed > BuildBookMaterialsPerPage, prefix + "/actual-walking-animation-pixels=" + changed,
+                    Check(changed > 20, prefix + "/actual-walking-animation-pixels=" + changed,
                         ref checks, ref failures);
                     // The portrait is 43 by 58 pixels, the same size as the album card portrait
                     // checked later.
@@ -273,7 +273,7 @@ internal static partial class Program
                         // Card origins follow a 4-column grid with 239-pixel columns, plus a
                         // 9-pixel inset to reach the portrait area.
                         int cardX = 32 + (i % 4) * 239 + 9;
-                        int cardY = 214 + (i / 4) * P + 9;
+                        int cardY = 214 + (i / 4) * 80 + 9;
                         using var portrait = new Bitmap(43, 58);
                         using (var g = Graphics.FromImage(portrait))
                             DrawFigurePortrait(g, figures[i].Model, new Rectangle(0, 0, 43, 58), false);
@@ -395,7 +395,7 @@ internal static partial class Program
                     var home = sim.Player.Position;
                     var advanceNavigation = typeof(ValteTor.Core.Simulation).GetMethod("AdvanceFigureHuntNavigation", BindingFlags.Instance | BindingFlags.NonPublic)!;
                     var updateWaypoint = typeof(ValteTor.Core.Simulation).GetMethod("UpdateFigureWaypoint", BindingFlags.Instance | BindingFlags.NonPublic)!;
-                    using (var measureBitmap = new Bitmap(560, L))
+                    using (var measureBitmap = new Bitmap(560, 76))
                     using (var measureGraphics = Graphics.FromImage(measureBitmap))
                     using (var measureFont = new Font("Segoe UI", 11.5f, FontStyle.Bold))
                     {
@@ -667,7 +667,7 @@ internal static partial class Program
                     sim.Player.Spawn(figures[1].Pos + new Vector3(12f, 0f, 0f));
                     // Updates are repeated at 1-second steps from 12 blocks away, letting
                     // encounter timers settle before approaching.
-                    for (int repeat = 0; repeat < BuildBookMaterialsPerPage; repeat++)
+                    for (int repeat = 0; repeat < 20; repeat++)
                         updateFigures.Invoke(sim, new object[] { 1f });
                     sim.Player.Spawn(figures[1].Pos + new Vector3(2f, 0f, 0f));
                     AimAt(sim.Player.Eye, figures[1].Pos + Vector3.UnitY * 1.2f);
@@ -684,7 +684,7 @@ internal static partial class Program
                     sim.PointerMode = pointerAfterTab;
                     var greetingFrame = RenderCurrentScene("p" + players + "-near-Buzz-passive-greeting", true);
                     var hintRect = renderer.LastInteractHintRectNdc;
-                    var hintImage = BuildInteractHintImage(sim.InteractHint, 900, P, out int hintW, out int hintH, false, false, null,
+                    var hintImage = BuildInteractHintImage(sim.InteractHint, 900, 80, out int hintW, out int hintH, false, false, null,
                         NearbyFigureActionLabel(sim, 1), null, null, null, null);
                     var (greetMatched, greetExpected) = MatchProjectedPixels(greetingFrame, hintImage, hintW, hintH, new Rectangle(18, 8, 864, 62), hintRect, true, null, false);
                     Check(!pointerAfterTab && !sim.PointerMode && IsVisibleRect(hintRect) && greetExpected > 30 && greetMatched >= greetExpected * 0.75f
@@ -787,7 +787,7 @@ internal static partial class Program
                         advanceActions.Invoke(sim, new object[] { 0.8f });
                         var pose = RenderCurrentScene("action-" + i + "-" + action + "-" + figures[i].Model.Name.Replace(' ', '-'), false);
                         int changed = ChangedModelPixels(before, pose, poseRect, false);
-                        Check(renderer.EntityDrawCandidateCount == 1 && changed > BuildBookMaterialsPerPage,
+                        Check(renderer.EntityDrawCandidateCount == 1 && changed > 20,
                             name + "/native-action-pose/" + figures[i].Model.Name + "/" + sim.FigureActionLabel(i, action) + "-changed-model-pixels=" + changed, ref checks, ref failures);
                     }
                     if (i == 1 && action == 0)
@@ -851,7 +851,7 @@ internal static partial class Program
                         renderer.SetSelectedItemImage(player, image, w, h);
                         if (player == 1) { selectedW = w; selectedH = h; }
                     }
-                    renderer.SetInteractHintImage(BuildInteractHintImage(sim.InteractHint, 900, P, out w, out h, sim.CanBoardBoatNow,
+                    renderer.SetInteractHintImage(BuildInteractHintImage(sim.InteractHint, 900, 80, out w, out h, sim.CanBoardBoatNow,
                         sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim), NearbyFigureActionLabel(sim, 1)), w, h);
                     if (sim.HasFigureTarget)
                         renderer.SetCompassStatusImage(BuildFigureNavigationImage(sim, out w, out h), w, h);
@@ -1088,7 +1088,7 @@ internal static partial class Program
                         using var expectedPortrait = new Bitmap(43, 58);
                         using (var g = Graphics.FromImage(expectedPortrait))
                             DrawFigurePortrait(g, ValteTor.Core.Models.WorldFigures[figure], new Rectangle(0, 0, 43, 58), found);
-                        int cardX = 32 + card % 4 * 239 + 9, cardY = 214 + card / 4 * P + 9, pixels = 0, same = 0;
+                        int cardX = 32 + card % 4 * 239 + 9, cardY = 214 + card / 4 * 80 + 9, pixels = 0, same = 0;
                         for (int y = 0; y < 58; y++)
                             for (int x = 0; x < 43; x++)
                             {
@@ -1131,7 +1131,7 @@ internal static partial class Program
                     string detail = "";
                     if (hintExpected)
                     {
-                        var hintImage = BuildInteractHintImage(sim.InteractHint, 900, P, out int hintW, out int hintH, sim.CanBoardBoatNow,
+                        var hintImage = BuildInteractHintImage(sim.InteractHint, 900, 80, out int hintW, out int hintH, sim.CanBoardBoatNow,
                             sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim), NearbyFigureActionLabel(sim, 1));
                         var (hm, he) = MatchProjectedPixels(frame, hintImage, hintW, hintH, new Rectangle(18, 6, hintW - 36, hintH - 12), hintRect, true, null, false);
                         hintOk = IsVisibleRect(hintRect) && he > 30 && hm >= he * 0.75f;

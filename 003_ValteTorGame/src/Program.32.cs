@@ -12,7 +12,7 @@ using Rectangle = System.Drawing.Rectangle;
 namespace ValteTor.Game {
     internal static partial class Program {
         private static void ReviewFruitFactoryHall(GraphicsDevice device, WorldRenderer renderer, OffscreenSurface surface, int width, int height, string folder, string profile, Action<bool, string> check) {
-            var sim = new Simulation(20261025, VK_NUMPAD0, 1);
+            var sim = new Simulation(20261025, 96, 1);
             var settings = new Settings();
             AuditAllesDicht(sim);
             // Welcome screens, far terrain and helpers are turned off so screenshots show only the
@@ -119,11 +119,11 @@ namespace ValteTor.Game {
             }
             check(TryHandleWorldUseClick(sim, false) && sim.FruitStorageOpen, "ordinary-rightclick-opens-real-oven-inside-hall");
             // Three fruits match the "3 fruit" cost on the bake button used below.
-            sim.Inventory[20] = 3;
+            sim.Inventory[(int)Item.Appel] = 3;
             var ovenPanel = BuildChestImage(sim, 1100, ChestHeight(), out int panelWidth, out int panelHeight);
             renderer.SetChestImage(ovenPanel, panelWidth, panelHeight);
             var ovenScene = ReviewFrame(device, renderer, surface, width, height, settings, folder, "04-ovenopslag", true, false);
-            check(ShowsImageRegion(ovenScene, ovenPanel, panelWidth, panelHeight, new Rectangle(32, BuildBookMaterialsPerPage, panelWidth - 64, 100)), "oven-panel-title-and-fruit-instructions-visible");
+            check(ShowsImageRegion(ovenScene, ovenPanel, panelWidth, panelHeight, new Rectangle(32, 20, panelWidth - 64, 100)), "oven-panel-title-and-fruit-instructions-visible");
             check(_chestButtons.All(ButtonFitsScreen), "oven-actions-fit-screen");
             check(ClickUiButton("Fruit uit mijn tas opslaan"), "real-storage-action-deposits-three-fruits");
             // The panel is built again after the deposit so the button list and image show the
@@ -176,7 +176,7 @@ namespace ValteTor.Game {
                 if (contextHint)
                 {
                     string? cake = CakeContextHintLabel(sim, 1), fruit = FruitContextHintLabel(sim, 1), circuit = CircuitSettingsHintLabel(sim);
-                    var hint = BuildInteractHintImage("", 900, P, out int hintW, out int hintH, false, false, null, null, circuit, cake, fruit);
+                    var hint = BuildInteractHintImage("", 900, 80, out int hintW, out int hintH, false, false, null, null, circuit, cake, fruit);
                     view.SetInteractHintImage(hint, hintW, hintH);
                 }
                 sim.Camera = observation;

@@ -212,9 +212,9 @@ namespace ValteTor.Game
                     byte[] pointerFree = Capture(root, "09a-fabriek-Tab-vrije-muis", true, rgr, profile, sim, surface, camera);
                     // The hint is rendered again on the CPU here. The two rectangles later compare
                     // the instruction text and the action button against the GPU capture.
-                    var fabrikBericht = BuildInteractHintImage(string.Empty, 900, P, out int bericht_w, out int bericht_h, false, false, null, null, null, null, hint, null);
+                    var fabrikBericht = BuildInteractHintImage(string.Empty, 900, 80, out int bericht_w, out int bericht_h, false, false, null, null, null, null, hint, null);
                     var berichtRect = rgr.LastInteractHintRectNdc;
-                    Check($"{profile.Item1}/actual-GPU-rightclick-and-Tab-instructions-and-action-readable", FruitFactoryMessageIsActuallyReadable(pointerFree,fabrikBericht,bericht_w,bericht_h,berichtRect,new Rectangle(22,40,620,VK_PGDN),profile) && FruitFactoryMessageIsActuallyReadable(pointerFree,fabrikBericht,bericht_w,bericht_h,berichtRect,new Rectangle(665,10,222,60),profile), ref checks, ref failures, report);
+                    Check($"{profile.Item1}/actual-GPU-rightclick-and-Tab-instructions-and-action-readable", FruitFactoryMessageIsActuallyReadable(pointerFree,fabrikBericht,bericht_w,bericht_h,berichtRect,new Rectangle(22,40,620,34),profile) && FruitFactoryMessageIsActuallyReadable(pointerFree,fabrikBericht,bericht_w,bericht_h,berichtRect,new Rectangle(665,10,222,60),profile), ref checks, ref failures, report);
                     // The hotspot is taken 86% of the way across the hint rect and at its vertical
                     // middle, converted from NDC to pixels. For example, on 1920 wide an NDC x of
                     // 0.5 gives (0.5+1)*960 = 1440. Y is flipped because NDC grows upward.
@@ -367,7 +367,7 @@ namespace ValteTor.Game
                     if (selected != null) renderer.SetSelectedItemImage(1, selected, sw, sh);
                     string? cake = CakeContextHintLabel(sim, 1), fruit = FruitContextHintLabel(sim, 1), circuit = CircuitSettingsHintLabel(sim);
                     bool prompt = cake != null || fruit != null || circuit != null;
-                    var hint = BuildInteractHintImage(prompt ? string.Empty : sim.InteractHint, 900, P, out int hw, out int hh, false, false, null, null, circuit, cake, fruit, null);
+                    var hint = BuildInteractHintImage(prompt ? string.Empty : sim.InteractHint, 900, 80, out int hw, out int hh, false, false, null, null, circuit, cake, fruit, null);
                     renderer.SetInteractHintImage(hint, hw, hh);
                     if (sim.LastCraftVisible) renderer.SetMessageImage(BuildMessageToastImage(sim.LastCraft, out int mw, out int mh), mw, mh, UiRouter.MessageAboveModal(sim));
                     else renderer.ClearMessageImage();

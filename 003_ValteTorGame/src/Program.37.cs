@@ -29,20 +29,20 @@ internal static partial class Program
             // Both simulations share the same seed and parameters, so host and guest build the
             // same world and spawn around the same arena centre.
             renderedGame.settings = new Settings(); var sim = renderedGame.sim = new Simulation(20261012, 96, 1, null, WorldEdition.Classic, 9, default); var guest = renderedGame.guest = new Simulation(20261012, 96, 1, null, WorldEdition.Classic, 9, default); int cx = renderedGame.cx = (int)MathF.Floor(sim.SpawnPos.X), cz = renderedGame.cz = (int)MathF.Floor(sim.SpawnPos.Z);
-            result.report.AppendLine("method=offscreen native D3D11; simulated FrameInput and mapped menu pixels; actual loopback TCP"); result.report.AppendLine($"fixture=flat dry arena centered at {cx},{46},{cz}, radius {L}; avatar staging translations and obstacle fixtures are declared; no scores/winners are injected.");
+            result.report.AppendLine("method=offscreen native D3D11; simulated FrameInput and mapped menu pixels; actual loopback TCP"); result.report.AppendLine($"fixture=flat dry arena centered at {cx},{46},{cz}, radius {LaneProbeCollisionRadius}; avatar staging translations and obstacle fixtures are declared; no scores/winners are injected.");
             renderedGame.PrepareArena(sim); renderedGame.PrepareArena(guest); renderedGame.ResetLocalPlayers(2);
             renderedGame.StartFromCatalog(sim,"tag",null); result.Check(sim.TagActive && sim.TaggerId==1,
                 "local/tag/starts-with-distinct-roles"); renderedGame.Capture(sim,true,"01-local-tikkertje-rollen",true); renderedGame.FinishCountdown();
             bdw(sim, 1, new Vector3(cx+.7f,46,cz+.5f), false); bdw(sim, 2, new Vector3(cx+2.3f,46,cz+.5f), false);
             // With the wall fixture between two players who stand 1.6 apart, idle frames must
             // produce no tag pass.
-            renderedGame.SetObstacle(sim,true,true); for(int i=0;i<BuildBookMaterialsPerPage;i++) renderedGame.Step(bds(), bds()); result.Check(sim.TagPasses == 0, "local/tag/wall-blocks-contact");
-            renderedGame.SetObstacle(sim,false,true); renderedGame.MoveUntil(1, sim.Player2.Position, renderedGame.HasTagPass, VK_F9); result.Check(sim.TaggerId==VK_NUMPAD6,
-                "local/tag/contact-swaps-tagger"); for (int i = 0; i < BuildBookMaterialsPerPage; i++) renderedGame.Step(bds(), bds()); result.Check(sim.TagPasses == 1 && sim.TagCooldown>0,"local/tag/cooldown-stops-instant-tag-back");
+            renderedGame.SetObstacle(sim,true,true); for(int i=0;i<20;i++) renderedGame.Step(bds(), bds()); result.Check(sim.TagPasses == 0, "local/tag/wall-blocks-contact");
+            renderedGame.SetObstacle(sim,false,true); renderedGame.MoveUntil(1, sim.Player2.Position, renderedGame.HasTagPass, 120); result.Check(sim.TaggerId==Simulation.MiniGameParticipantId(1, 2),
+                "local/tag/contact-swaps-tagger"); for (int i = 0; i < 20; i++) renderedGame.Step(bds(), bds()); result.Check(sim.TagPasses == 1 && sim.TagCooldown>0,"local/tag/cooldown-stops-instant-tag-back");
             renderedGame.Capture(sim,true,"02-local-tikkertje-wissel-en-rust",true);
             // Restart while visibly cooling down: all round progress must clear,
             // yet the just-tagged player remains the new tagger.
-            OpenActiveGameInstructions(sim); renderedGame.ClickMenuButton(sim,"↻ Lopend spel opnieuw"); result.Check(sim.TagActive&&sim.TagPasses==0&&sim.TaggerId==VK_NUMPAD6,
+            OpenActiveGameInstructions(sim); renderedGame.ClickMenuButton(sim,"↻ Lopend spel opnieuw"); result.Check(sim.TagActive&&sim.TagPasses==0&&sim.TaggerId==Simulation.MiniGameParticipantId(1, 2),
                 "local/tag/restart-resets-and-rotates-role");
             OpenActiveGameInstructions(sim); renderedGame.ClickMenuButton(sim,"Stop lopend spel"); result.Check(!sim.AnyMiniGameActive,"local/tag/stop-clears-round");
             renderedGame.ResetLocalPlayers(2); bdw(sim, 2, new Vector3(cx+.5f,46,cz+8.5f), false); renderedGame.SetObstacle(sim,true,false); renderedGame.StartFromCatalog(sim,"hide",null);
@@ -50,13 +50,13 @@ internal static partial class Program
             renderedGame.Capture(sim,true,"03-local-verstoppen-eigen-uitleg",true);
             // During preparation, forward movement and yaw input must move the player less than
             // 0.02 on X/Z and turn the camera less than 0.02, and nobody may be found yet.
-            for(int i=0;i<BuildBookMaterialsPerPage;i++) renderedGame.Step(new FrameInput{HotbarSet=-1,MoveF=1f,LookYaw=.1f}, bds()); result.Check(Vector2.Distance(new Vector2(hiddenRenderer.X,hiddenRenderer.Z),new Vector2(sim.Player.Position.X,sim.Player.Position.Z))<.02f && MathF.Abs(sim.Camera.Yaw-hiddenYaw)<.02f && sim.HideSeekFound==0,
+            for(int i=0;i<20;i++) renderedGame.Step(new FrameInput{HotbarSet=-1,MoveF=1f,LookYaw=.1f}, bds()); result.Check(Vector2.Distance(new Vector2(hiddenRenderer.X,hiddenRenderer.Z),new Vector2(sim.Player.Position.X,sim.Player.Position.Z))<.02f && MathF.Abs(sim.Camera.Yaw-hiddenYaw)<.02f && sim.HideSeekFound==0,
                 "local/hide/preparation-blinds-locks-and-does-not-find");
             renderedGame.FinishCountdown();
-            for (int i = 0; i < P; i++) renderedGame.Step(bds(), bds()); result.Check(sim.HideSeekFound==0 && sim.HideSeekActive, "local/hide/opaque-wall-blocks-three-second-find");
+            for (int i = 0; i < 80; i++) renderedGame.Step(bds(), bds()); result.Check(sim.HideSeekFound==0 && sim.HideSeekActive, "local/hide/opaque-wall-blocks-three-second-find");
             // With the wall removed the hider is in plain sight, so the round must end with
-            // exactly one find within U frames.
-            renderedGame.SetObstacle(sim,false,false); for(int i=0;i<U && sim.HideSeekActive;i++) renderedGame.Step(bds(), bds()); result.Check(!sim.HideSeekActive && sim.HideSeekFound==1, "local/hide/visible-player-found-after-three-seconds");
+            // exactly one find within 85 frames.
+            renderedGame.SetObstacle(sim,false,false); for(int i=0;i<85 && sim.HideSeekActive;i++) renderedGame.Step(bds(), bds()); result.Check(!sim.HideSeekActive && sim.HideSeekFound==1, "local/hide/visible-player-found-after-three-seconds");
             foreach (var catalogId in new[]{"race","coop","parcours","top","collect","king"}) {
                 renderedGame.ResetLocalPlayers(2);
                 renderedGame.StartFromCatalog(sim,catalogId,null); result.Check(sim.ActiveMiniGameId==catalogId,
@@ -71,10 +71,10 @@ internal static partial class Program
                     for(int i=0;sim.KingActive&&i<1300;i++) renderedGame.Step(bds(), bds());
                 } else { for(int i=0;sim.AnyMiniGameActive && i++<3000;) { var target=sim.MiniGameTargetForLocal(2); if(!target.HasValue) break; renderedGame.Step(bds(), JumpTo(sim, 2, target.Value)); } }
                 // Race numbers its winner 2 directly, while the other games report a participant
-                // id, which is why they are compared against VK_NUMPAD6 here and against
-                // MiniGameParticipantId over TCP.
+                // id, which is why they are compared against host player 2's participant id here
+                // and against the guest's MiniGameParticipantId over TCP.
                 result.Check(!sim.AnyMiniGameActive,
-                    "local/normal-input-completes/"+catalogId); int winner=catalogId switch{"race"=>sim.RaceWinner,"parcours"=>sim.ParcoursWinnerId,"top"=>sim.TopRaceWinnerId,"collect"=>sim.CollectRaceWinnerId,"king"=>sim.KingWinnerId,_=>0}; result.Check(catalogId is "coop" ? sim.CoopWon : winner == (catalogId is "race" ? 2 : VK_NUMPAD6),
+                    "local/normal-input-completes/"+catalogId); int winner=catalogId switch{"race"=>sim.RaceWinner,"parcours"=>sim.ParcoursWinnerId,"top"=>sim.TopRaceWinnerId,"collect"=>sim.CollectRaceWinnerId,"king"=>sim.KingWinnerId,_=>0}; result.Check(catalogId is "coop" ? sim.CoopWon : winner == (catalogId is "race" ? 2 : Simulation.MiniGameParticipantId(1, 2)),
                     "local/P2-can-win-or-complete/"+catalogId);
             } renderedGame.ResetLocalPlayers(2); renderedGame.StartFromCatalog(sim,"build",null); renderedGame.FinishCountdown();
             // Player p places p stone blocks: the camera is aimed at the block centre (yaw from
@@ -143,13 +143,13 @@ internal static partial class Program
             bdw(sim, 1, new Vector3(cx+.7f,46,cz+.5f), false);
             bdw(guest, 1, new Vector3(cx+2.3f,46,cz+.5f), false);
             renderedGame.SetObstacle(sim,true,true); renderedGame.SetObstacle(guest,true,true);
-            for(int i=0;i<BuildBookMaterialsPerPage;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.TagPasses==0 && guest.TaggerId==opening,"tcp/tag/wall-blocks-and-roles-match");
+            for(int i=0;i<20;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.TagPasses==0 && guest.TaggerId==opening,"tcp/tag/wall-blocks-and-roles-match");
             // Only the current tagger walks toward the other peer, and each side uses its own
             // simulation's view of the opponent's position. The loop stops on the first pass so
             // the cooldown check below starts right after the swap.
-            renderedGame.SetObstacle(sim,false,true); renderedGame.SetObstacle(guest,false,true); for(int i=0;sim.TagPasses==0&&i<P;i++) renderedGame.TcpFrame(opening==1?JumpTo(sim, 1, guest.Player.Position):bds(), opening!=1 ?JumpTo(guest, 1, sim.Player.Position):bds()); result.Check(sim.TagPasses==1 && guest.TaggerId==sim.TaggerId && sim.TaggerId!=opening,
+            renderedGame.SetObstacle(sim,false,true); renderedGame.SetObstacle(guest,false,true); for(int i=0;sim.TagPasses==0&&i<80;i++) renderedGame.TcpFrame(opening==1?JumpTo(sim, 1, guest.Player.Position):bds(), opening!=1 ?JumpTo(guest, 1, sim.Player.Position):bds()); result.Check(sim.TagPasses==1 && guest.TaggerId==sim.TaggerId && sim.TaggerId!=opening,
                 "tcp/tag/actual-contact-synchronized-role-swap");
-            for(int i=0;i<BuildBookMaterialsPerPage;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.TagPasses==1 && sim.TagCooldown>0,
+            for(int i=0;i<20;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.TagPasses==1 && sim.TagCooldown>0,
                 "tcp/tag/cooldown-prevents-tag-back");
             renderedGame.Capture(sim,false,"07-LAN-host-tikkertje",true);
             renderedGame.Capture(guest,false,"07-LAN-gast-tikkertje",true);
@@ -160,8 +160,8 @@ internal static partial class Program
             // Both sides must agree on the seeker, and exactly one of the two local players is in
             // preparation.
             result.Check(sim.HideSeekSeekerId==guest.HideSeekSeekerId && sim.HideSeekPreparingForLocal(1)!=guest.HideSeekPreparingForLocal(1),
-                "tcp/hide/exactly-one-seeker-with-shared-preparation"); while(sim.GameCountdown>0) renderedGame.TcpFrame(bds(), bds()); for(int i=0;i<P;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.HideSeekFound==0 && guest.HideSeekFound==0,
-                "tcp/hide/wall-protects-hider-on-both-screens"); renderedGame.SetObstacle(sim,false,false); renderedGame.SetObstacle(guest,false,false); for(int i=0;sim.HideSeekActive&&i<U;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(!sim.HideSeekActive && !guest.HideSeekActive && sim.HideSeekFound==1 && guest.HideSeekFound==1,"tcp/hide/three-second-visible-find-shares-result");
+                "tcp/hide/exactly-one-seeker-with-shared-preparation"); while(sim.GameCountdown>0) renderedGame.TcpFrame(bds(), bds()); for(int i=0;i<80;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(sim.HideSeekFound==0 && guest.HideSeekFound==0,
+                "tcp/hide/wall-protects-hider-on-both-screens"); renderedGame.SetObstacle(sim,false,false); renderedGame.SetObstacle(guest,false,false); for(int i=0;sim.HideSeekActive&&i<85;i++) renderedGame.TcpFrame(bds(), bds()); result.Check(!sim.HideSeekActive && !guest.HideSeekActive && sim.HideSeekFound==1 && guest.HideSeekFound==1,"tcp/hide/three-second-visible-find-shares-result");
             renderedGame.StartTcpGame("tag");
             // Stars are recorded after the tag round starts, so any reward handed out on
             // disconnect would show up as a difference.

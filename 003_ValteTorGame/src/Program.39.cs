@@ -66,7 +66,7 @@ internal static partial class Program
             // headless target disables the renderer's favourable high-resolution bias.
             using var surface = new OffscreenSurface(graphics, 1600, 1000);
             using var renderer = new WorldRenderer(graphics) { ShowFirstPersonHand = true, FarBoats = false };
-            WorldRenderer.SetUiViewportContext(1600, 1000, 1600, 1000, VK_NUMPAD0);
+            WorldRenderer.SetUiViewportContext(1600, 1000, 1600, 1000, 96);
             WorldRenderer.UiScale = 1f;
             // A WARP device is refused at creation, and this check also records in the report
             // whether real hardware rendered the shots.
@@ -343,7 +343,7 @@ internal static partial class Program
             report.AppendLine("D3D11=" + (graphics.IsWarp ? "WARP" : "hardware") +
                 "; visual acceptance, not an FPS benchmark.");
 
-            WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, VK_NUMPAD0);
+            WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, 96);
             WorldRenderer.UiScale = 1f;
 
             // Core edition already contains all verified traditional sets.

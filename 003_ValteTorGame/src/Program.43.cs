@@ -167,9 +167,8 @@ internal static partial class Program
                     // wrap still reads as about 0.5 rad rather than near 2π.
                     var turnedBy = MathF.IEEERemainder(sim.Camera.Yaw - before, MathF.Tau);
                     var downhill = feet();
-                    // BuildBookMaterialsPerPage is used here only as the number of frames to walk
-                    // forward.
-                    for (int i = 0; i < BuildBookMaterialsPerPage; i++) sim.Update(new FrameInput { MoveF = 1 }, 1f / 30);
+                    // Twenty frames of walking forward.
+                    for (int i = 0; i < 20; i++) sim.Update(new FrameInput { MoveF = 1 }, 1f / 30);
                     var walked = feet() - downhill;
                     // The walk heading uses Atan2(X, Z), so yaw is taken as measured from +Z
                     // toward +X; the difference is wrapped the same way before comparing.
@@ -184,7 +183,7 @@ internal static partial class Program
         {
             // The swing is not a registered ride, so it is reached by a fixed offset from the
             // district origin.
-            Vector3 at = new Vector3(BrickRealTownPlan.OriginX + U, 41.6f, BrickRealTownPlan.OriginZ - 84.6f);
+            Vector3 at = new Vector3(BrickRealTownPlan.OriginX + 85, 41.6f, BrickRealTownPlan.OriginZ - 84.6f);
             place(at, MathF.PI);
             bool boarded = stand(out string hint);
             check(boarded && hint.Contains("Schommel"), $"ride/the playground's swing: X beside it sits on it ({sim.LastCraft}) hint '{hint}'");

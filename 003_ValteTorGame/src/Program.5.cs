@@ -30,7 +30,7 @@ internal static partial class Program
             using var renderer = new WorldRenderer(device) { FarBoats = false, ShowFirstPersonHand = false };
             adapter = device.IsWarp ? "WARP" : "hardware";
             report.AppendLine("D3D11=" + adapter + "; this is functional visual QA, not an FPS benchmark.");
-            WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, VK_NUMPAD0);
+            WorldRenderer.SetUiViewportContext(1280, 720, 1280, 720, 96);
             WorldRenderer.UiScale = 1;
 
             var classic = new Simulation(94071, 128, 1, null) { WelcomeOpen = false, DistantTerrain = false, DiscoveryHelperEnabled = false, HudControlsHintEnabled = false };

@@ -177,13 +177,13 @@ internal static partial class Program
                 sim.Player.Flying = false;
                 // Slot 20 holds the apples. The same id is read back from the cargo and, at the
                 // end, from the unloader.
-                sim.Inventory[20] = 3;
+                sim.Inventory[(int)Item.Appel] = 3;
                 Check(sim.TryOpenTrainFruitChest(1), $"{profile.Item1}/own-train-load-chest-opens");
                 var chestImage = BuildFruitStorageImage(sim, 1100, 800, out int chestWidth, out int chestHeight);
                 renderer.SetChestImage(chestImage, chestWidth, chestHeight);
                 RenderPair("03-eigen-treinkist", renderer, sim, observer, surface, settings, profile.Item1, folder);
                 Check(ClickChestButton("Fruit uit mijn tas opslaan", sim, profile.Item1, ref report, ref checks, ref failures) &&
-                        sim.TrainFruitCargo.GetValueOrDefault(20) == 3,
+                        sim.TrainFruitCargo.GetValueOrDefault((int)Item.Appel) == 3,
                     $"{profile.Item1}/real-three-apples-loaded-into-own-train");
                 UiRouter.ResumeGameplay(sim);
 
@@ -261,7 +261,7 @@ internal static partial class Program
                 RenderPair("05-eigen-fabriek-trein-lost-en-taart-gebakken", renderer, sim, observer, surface, settings, profile.Item1, folder);
                 // All three apples leaving the cargo and exactly one cake appearing on top of the
                 // bakery shows that the unloader and bakery work together with no extra cake.
-                Check(sim.TrainFruitCargo.GetValueOrDefault(20) == 0 && sim.FruitCakesBaked == 1 && sim.World.Get(216, 42, 226) == BlockType.FruitCake,
+                Check(sim.TrainFruitCargo.GetValueOrDefault((int)Item.Appel) == 0 && sim.FruitCakesBaked == 1 && sim.World.Get(216, 42, 226) == BlockType.FruitCake,
                     $"{profile.Item1}/self-built-transport-unloads-three-real-apples-and-bakes-exactly-one-cake");
                 Check(sim.TryOpenCircuitSettings(208, 41, 208), $"{profile.Item1}/own-track-settings-open");
                 var settingsImage = BuildCircuitSettingsImage(sim, 1000, 760,

@@ -43,9 +43,9 @@ internal static partial class Program
         sim.World.Set(cx + 5, cy - 1, cz, BlockType.Tafel);
         sim.World.Set(cx, cy - 1, cz - 1, BlockType.Kist);
         sim.Player.Spawn(new System.Numerics.Vector3(cx + 0.5f, 40f, cz - 2.5f)); sim.Player.Flying = false;
-        // Selecting lava makes a stray placement visible as a wrong block, so the checks can tell
+        // Selecting gold makes a stray placement visible as a wrong block, so the checks can tell
         // a cake action from building.
-        sim.HotbarIndex = PlaceableRegistry.IndexOfBlock(BlockType.Gold); sim.Inventory[BuildBookMaterialsPerPage] = 3;
+        sim.HotbarIndex = PlaceableRegistry.IndexOfBlock(BlockType.Gold); sim.Inventory[(int)Item.Appel] = 3;
         check(sim.TryOpenFruitBakery(cx, cy - 1, cz - 1, 1), "real-factory-opens");
         sim.ChestDepositAll();
         check(sim.TryStartFruitBake(cx, cy - 1, cz - 1, 1), "three-fruits-start-real-bake");
