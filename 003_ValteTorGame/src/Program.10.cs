@@ -29,7 +29,7 @@ internal static partial class Program
         int failures = 0;
 
         // Every check is one line of the report; a failed one is counted.
-        void Enu(bool ok, string label)
+        void Check(bool ok, string label)
         {
             checks++;
             if (!ok) failures++;
@@ -83,7 +83,7 @@ internal static partial class Program
                 {
                     // Counted as a check, so a software (WARP) device makes the run report FAIL
                     // even if every other check passes.
-                    Enu(!graphics.IsWarp, "hardware-d3d11");
+                    Check(!graphics.IsWarp, "hardware-d3d11");
 
                     var profiles = new[]
                     {
@@ -119,9 +119,9 @@ internal static partial class Program
                                 // Three fruits of item 0x14 are exactly what the bake consumes;
                                 // the check after baking expects this slot to be back at zero.
                                 sim.Inventory[0x14] = 3;
-                                Enu(sim.TryOpenFruitBakery(DeskX, 40, DeskZ - 1), $"{profile.Item1}/bakery-opens-with-real-action");
+                                Check(sim.TryOpenFruitBakery(DeskX, 40, DeskZ - 1), $"{profile.Item1}/bakery-opens-with-real-action");
                                 sim.ChestDepositAll();
-                                Enu(sim.TryStartFruitBake(DeskX, 40, DeskZ - 1), $"{profile.Item1}/three-real-fruits-start-baking");
+                                Check(sim.TryStartFruitBake(DeskX, 40, DeskZ - 1), $"{profile.Item1}/three-real-fruits-start-baking");
                                 // The chest must be closed, or the following frames are spent in
                                 // the bakery UI instead of the world.
                                 sim.ChestOpen = false;
@@ -131,10 +131,10 @@ internal static partial class Program
                                 {
                                     RenderFrame();
                                 }
-                                Enu(sim.World.Get(DeskX, 41, DeskZ) == BlockType.FruitCake &&
+                                Check(sim.World.Get(DeskX, 41, DeskZ) == BlockType.FruitCake &&
                                     sim.Inventory.GetValueOrDefault((int)Item.Appel) == 0,
                                     $"{profile.Item1}/bakery-produces-unique-six-piece-fruit-cake");
-                                Enu(!PlaceableRegistry.All.Any(item =>
+                                Check(!PlaceableRegistry.All.Any(item =>
                                         item.IsBlock && CakeEating.IsFruitCake(item.Block)),
                                     $"{profile.Item1}/baked-cake-is-not-a-free-build-item");
                                 sim.World.Set(DeskX, 40, DeskZ - 1, BlockType.Air);
@@ -152,20 +152,20 @@ internal static partial class Program
                             {
                                 var block = sim.World.Get(DeskX, 41, DeskZ);
                                 string step = $"{profile.Item1}/{name}-{remaining}";
-                                Enu(CakeEating.Portions(block) == remaining, $"{step}/real-world-remaining-portions");
+                                Check(CakeEating.Portions(block) == remaining, $"{step}/real-world-remaining-portions");
                                 // With no portions left there is no block to hint at, so the hint
                                 // is skipped.
                                 string actionHint = remaining > 0 ? sim.InteractBlockHint(DeskX, 41, DeskZ) : "";
                                 if (remaining > 0)
                                 {
-                                    Enu(actionHint.Contains("Rechtsklik", StringComparison.Ordinal) &&
+                                    Check(actionHint.Contains("Rechtsklik", StringComparison.Ordinal) &&
                                         actionHint.Contains(remaining.ToString(), StringComparison.Ordinal),
                                         $"{step}/real-eating-action-and-count-hint: {actionHint}");
                                     // Player 1's input phase is stepped before reading the context
                                     // label, so the label reflects the current portion count.
                                     StepHeldGameplayInputPhase(1);
                                     var persistentContext = CakeContextHintLabel(sim);
-                                    Enu(persistentContext is not null &&
+                                    Check(persistentContext is not null &&
                                         persistentContext.Contains(remaining + " ", StringComparison.Ordinal) &&
                                         persistentContext.Contains("Rechtsklik: hapje eten", StringComparison.Ordinal),
                                         $"{step}/persistent-context-updates-remaining-count");
@@ -176,7 +176,7 @@ internal static partial class Program
                                     int changed = CountChangedPixels(previousSnapshot, snapshot);
                                     // More than 50 differing pixels between successive snapshots
                                     // counts as a visible bite.
-                                    Enu(changed > 50, $"{step}/actual-cake-pixels-change: {changed}");
+                                    Check(changed > 50, $"{step}/actual-cake-pixels-change: {changed}");
                                 }
 
                                 previousSnapshot = snapshot;
@@ -193,20 +193,20 @@ internal static partial class Program
                                 sim.Camera.Yaw = MathF.Atan2(toNextBite.X, toNextBite.Z);
                                 sim.Camera.Pitch = MathF.Atan2(toNextBite.Y, new Vector2(toNextBite.X, toNextBite.Z).Length());
                                 sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 1f / 60f);
-                                Enu(sim.World.Get(DeskX, 41, DeskZ) == CakeEating.NextBite(block),
+                                Check(sim.World.Get(DeskX, 41, DeskZ) == CakeEating.NextBite(block),
                                     $"{step}/ordinary-input-eats-one-portion");
                                 // After the bite from `remaining`, the total is 7 − remaining
                                 // bites above the start; for example, from 6 left it is one more.
-                                Enu(sim.CakeBites == startBites + (7 - remaining),
+                                Check(sim.CakeBites == startBites + (7 - remaining),
                                     $"{step}/bite-count-increases-once");
                                 // An immediate second attempt must fail, which shows a held key
                                 // cannot eat two portions back to back.
-                                Enu(!sim.TryEatCake(DeskX, 41, DeskZ),
+                                Check(!sim.TryEatCake(DeskX, 41, DeskZ),
                                     $"{step}/held-key-cannot-consume-next-bite-immediately");
                                 RenderFrame();
                             }
 
-                            Enu(sim.World.Get(DeskX, 41, DeskZ) == BlockType.Air &&
+                            Check(sim.World.Get(DeskX, 41, DeskZ) == BlockType.Air &&
                                 !sim.TryEatCake(DeskX, 41, DeskZ),
                                 $"{profile.Item1}/last-slice-disappears-and-cannot-be-eaten-again");
                         }
@@ -214,14 +214,14 @@ internal static partial class Program
                         sim.World.Set(DeskX, 41, DeskZ, BlockType.Cupcake);
                         RenderFrame();
                         string? cupcakeHint = sim.InteractBlockHint(DeskX, 41, DeskZ);
-                        Enu(cupcakeHint.Contains("Rechtsklik", StringComparison.Ordinal),
+                        Check(cupcakeHint.Contains("Rechtsklik", StringComparison.Ordinal),
                             $"{profile.Item1}/cupcake-has-real-eating-hint: {cupcakeHint}");
                         byte[] cupcakeBeforeEating = CaptureSnapshot("cupcake-eetbaar", 1);
-                        Enu(sim.TryEatCake(DeskX, 41, DeskZ) && sim.World.Get(DeskX, 41, DeskZ) == BlockType.Air,
+                        Check(sim.TryEatCake(DeskX, 41, DeskZ) && sim.World.Get(DeskX, 41, DeskZ) == BlockType.Air,
                             $"{profile.Item1}/cupcake-eaten-in-one-real-bite");
                         RenderFrame();
                         byte[] cupcakeAfterEating = CaptureSnapshot("cupcake-opgegeten", 1);
-                        Enu(CountChangedPixels(cupcakeBeforeEating, cupcakeAfterEating) > 50,
+                        Check(CountChangedPixels(cupcakeBeforeEating, cupcakeAfterEating) > 50,
                             $"{profile.Item1}/cupcake-really-disappears-on-screen");
 
                         foreach (var carryBlock in new[] { BlockType.Cake, BlockType.Cupcake, BlockType.FruitCake })
@@ -234,7 +234,7 @@ internal static partial class Program
                                 item.IsBlock && item.Block == carryBlock);
                             // Only decorative cakes appear in the placeable registry; the baked
                             // fruit cake must have no index, so -1 is expected for it.
-                            Enu((sim.HotbarIndex >= 0) == !CakeEating.IsFruitCake(carryBlock),
+                            Check((sim.HotbarIndex >= 0) == !CakeEating.IsFruitCake(carryBlock),
                                 $"{profile.Item1}/{name}/only-decorative-cake-is-freely-buildable");
                             if (sim.HotbarIndex < 0)
                             {
@@ -249,7 +249,7 @@ internal static partial class Program
                                 foreach (bool compact in new[] { false, true })
                                 {
                                     string? split = CircuitSelectedDeviceBuildHint(sim.Selected, compact);
-                                    Enu(split?.Contains("Rechtsklik", StringComparison.Ordinal) == true &&
+                                    Check(split?.Contains("Rechtsklik", StringComparison.Ordinal) == true &&
                                         split.Contains(compact ? "eten" : "hapje eten", StringComparison.Ordinal),
                                         $"{profile.Item1}/{name}/selected-hint-explains-building-and-eating-{compact}");
                                     byte[] help = BuildSelectedItemHudImage(
@@ -262,7 +262,7 @@ internal static partial class Program
                                     // for the compact and full layouts, compared against the
                                     // screen capture.
                                     var textRect = compact ? new Rectangle(9, 2, 390, 18) : new Rectangle(14, 64, 672, 20);
-                                    Enu(SnapshotMatches(snapshot, help, hw, hh, rect, textRect, label),
+                                    Check(SnapshotMatches(snapshot, help, hw, hh, rect, textRect, label),
                                         $"{profile.Item1}/{label}/selected-build-and-eat-help-really-visible");
                                 }
                             }
@@ -285,7 +285,7 @@ internal static partial class Program
                                 // shows.
                                 string key = player == 2 ? "Num ." : player == 3 ? "P" : "B";
                                 var hints = SplitControlLines(player, sim);
-                                Enu(hints.Item1.Contains(name == "fruittaart" ? "Gebakken fruittaart" :
+                                Check(hints.Item1.Contains(name == "fruittaart" ? "Gebakken fruittaart" :
                                             name == "taart" ? "Taart" : "Cupcake", StringComparison.Ordinal) &&
                                     hints.Item1.Contains((CakeEating.Portions(carryBlock) + " "), StringComparison.Ordinal) &&
                                     hints.Item2.Contains(key + ": hapje eten", StringComparison.Ordinal) &&
@@ -301,7 +301,7 @@ internal static partial class Program
                                     // Both lines must fit in the panel width minus 32 pixels of
                                     // padding at these font sizes, so they are not cut off with an
                                     // ellipsis.
-                                    Enu(panelGraphics.MeasureString(hints.Item1, title).Width <= iw - 32 &&
+                                    Check(panelGraphics.MeasureString(hints.Item1, title).Width <= iw - 32 &&
                                         panelGraphics.MeasureString(hints.Item2, body).Width <= iw - 32,
                                         $"{profile.Item1}/{name}/p{player}/food-instructions-fit-without-ellipsis");
                                 }
@@ -311,7 +311,7 @@ internal static partial class Program
                                 // The panel's NDC size at this resolution yields the top-left
                                 // quad, from (-0.98, 0.98 − height) to (-0.98 + width, 0.98).
                                 var (xAspect, yAspect) = WorldRenderer.CornerNdc(iw, ih, profile.Item2, profile.Item3, 0.95f, 0.18f);
-                                Enu(SnapshotMatches(shot, panel, iw, ih, (-0.98f, 0.98f - yAspect, -0.98f + xAspect, 0.98f),
+                                Check(SnapshotMatches(shot, panel, iw, ih, (-0.98f, 0.98f - yAspect, -0.98f + xAspect, 0.98f),
                                         new Rectangle(16, 34, iw - 32, 26), label),
                                     $"{profile.Item1}/{label}/own-eating-key-really-readable-on-screen");
                             }
@@ -320,7 +320,7 @@ internal static partial class Program
                             sim.LocalPlayers = 1;
                         }
 
-                        ReviewCakeCarry(graphics, renderer, surface, profile.Item2, profile.Item3, folder, profile.Item1, Enu);
+                        ReviewCakeCarry(graphics, renderer, surface, profile.Item2, profile.Item3, folder, profile.Item1, Check);
 
                         // One coarse step of the world (a third of a second, so the 8 s bake is
                         // done within 28 of them and an eating pause has passed), then a frame

@@ -126,7 +126,7 @@ internal static partial class Program
             if (!world.TryGetRealTownRide(id, out int bld, out Vector3 at, out _)) { check(false, $"ride/{id} is a ride"); continue; }
             place(at + new Vector3(0, 0.4f, 0), 0);
             string hint = "";
-            bool boarded = stand(out hint);
+            bool boarded = TryBoard(out hint);
             check(boarded, $"ride/{id}: X at its entrance boards ({sim.LastCraft}) hint '{hint}'");
             if (!boarded) continue;
             {
@@ -150,7 +150,7 @@ internal static partial class Program
                     world.TryGetRealTownRideEyes(1, out head, out _, out _);
                     check(Vector3.Distance(sim.Camera.Eye, head) < 0.05f && !sim.WatchedOnTownRide(1), $"ride/{id}: C again: back on the seat ('{sim.LastCraft}')");
                 }
-                var (span, maxUp, elapsed) = see(150);
+                var (span, maxUp, elapsed) = RideAndMeasure(150);
                 check(span > minSpan, $"ride/{id}: it carries its rider ({span:0.0} m from the seat's start, {maxUp:0.0} m up)");
                 var end = feet();
                 var offward = Vector2.Distance(new Vector2(end.X, end.Z), new Vector2(at.X, at.Z));
@@ -185,11 +185,11 @@ internal static partial class Program
             // district origin.
             Vector3 at = new Vector3(BrickRealTownPlan.OriginX + 85, 41.6f, BrickRealTownPlan.OriginZ - 84.6f);
             place(at, MathF.PI);
-            bool boarded = stand(out string hint);
+            bool boarded = TryBoard(out string hint);
             check(boarded && hint.Contains("Schommel"), $"ride/the playground's swing: X beside it sits on it ({sim.LastCraft}) hint '{hint}'");
             if (boarded)
             {
-                var (swing, _, after) = see(60);
+                var (swing, _, after) = RideAndMeasure(60);
                 var endAndComebacks = feet();
                 // The swing is checked against y 41, the ground level that goes with the 41.6 used
                 // to place the player.
@@ -230,15 +230,15 @@ internal static partial class Program
                 // From the foot of the steps up onto the bottom platform.
                 place(TownPoint(parkX + 2, parkZ + 27), MathF.PI);
                 for (int i = 0; i < 10; i++) sim.Update(new FrameInput(), 1f / 30);
-                // Each toward call places the player at the point and then walks forward, so each
-                // step starts from a fixed position and not from where the last walk ended.
-                var lower = toward(parkX + 2, parkZ + 8, 12);
-                toward(parkX + 2, parkZ + 5.2f, 4);
-                toward(parkX + 3.2f, parkZ + 5.2f, 4);
-                toward(parkX + 3.2f, parkZ + 2.6f, 4);
-                var up = toward(parkX + 1.6f, parkZ + 1.4f, 4);
+                // Each WalkToward call places the player at the point and then walks forward, so
+                // each step starts from a fixed position and not from where the last walk ended.
+                var lower = WalkToward(parkX + 2, parkZ + 8, 12);
+                WalkToward(parkX + 2, parkZ + 5.2f, 4);
+                WalkToward(parkX + 3.2f, parkZ + 5.2f, 4);
+                WalkToward(parkX + 3.2f, parkZ + 2.6f, 4);
+                var up = WalkToward(parkX + 1.6f, parkZ + 1.4f, 4);
                 check(up.Y > parkEnd.Y - 1, $"cable car/up the steps onto the bottom platform (at {LocalText(up + new Vector3(BrickRealTownPlan.OriginX, 0, BrickRealTownPlan.OriginZ))}, walkway {lower.Y:0.0})");
-                bool gotOn = stand(out string atFoot);
+                bool gotOn = TryBoard(out string atFoot);
                 check(gotOn, $"cable car/X on the bottom platform boards a gondola ({sim.LastCraft}) hint '{atFoot}'");
                 if (!gotOn)
                 {
@@ -247,14 +247,14 @@ internal static partial class Program
                 }
                 if (gotOn)
                 {
-                    var (_, maxUp, secondsUp) = see(240);
+                    var (_, maxUp, secondsUp) = RideAndMeasure(240);
                     var there = feet();
                     check(!sim.OnTownRide && there.Y > peak.Y - 1.5f && maxUp > 40, $"cable car/up to Het Bergdorp in {secondsUp:0} s, out on the top platform (y {there.Y:0.0}, {sim.LastCraft})");
-                    gotOn = stand(out atFoot);
+                    gotOn = TryBoard(out atFoot);
                     check(gotOn, $"cable car/X on the top platform boards a gondola down ({sim.LastCraft}) hint '{atFoot}'");
                     if (gotOn)
                     {
-                        (_, _, secondsUp) = see(240);
+                        (_, _, secondsUp) = RideAndMeasure(240);
                         there = feet();
                         check(!sim.OnTownRide && MathF.Abs(there.Y - parkEnd.Y) < 1.5f, $"cable car/down to the theme park in {secondsUp:0} s (y {there.Y:0.0}, {sim.LastCraft})");
                     }
@@ -266,11 +266,11 @@ internal static partial class Program
             place(TownPoint(-32, -121), MathF.PI);
             for (int i = 0; i < 10; i++) sim.Update(new FrameInput(), 1f / 30);
             {
-                var inDoor = toward(-32, -130, 8);
+                var inDoor = WalkToward(-32, -130, 8);
                 check(inDoor.Z < -127, $"airport/through the terminal's front door into the hall (z {inDoor.Z:0.0})");
-                toward(-32, -143, 10);
-                toward(-44, -145, 8);
-                var acrossHall = toward(-44, -151.5f, 10);
+                WalkToward(-32, -143, 10);
+                WalkToward(-44, -145, 8);
+                var acrossHall = WalkToward(-44, -151.5f, 10);
                 check(acrossHall.Z < -149.5f, $"airport/across the hall and out through Gate A onto the apron (at {acrossHall.X:0.0}, {acrossHall.Z:0.0})");
                 string flying = "";
                 bool aboard = false;
@@ -293,7 +293,7 @@ internal static partial class Program
                 check(aboard, $"airport/at Gate A X boards the plane ({sim.LastCraft}){(flying != "" ? $" after '{flying}'" : "")}");
                 if (aboard)
                 {
-                    var (_, maxUp, elapsed) = see(420);
+                    var (_, maxUp, elapsed) = RideAndMeasure(420);
                     var landed = feet();
                     // The landing is compared with the Gate A point the walk ended on, allowing a
                     // 3 m radius.
@@ -305,14 +305,14 @@ internal static partial class Program
         return;
 
         // Walk to a point in the district and report where the feet end up, relative to the district's origin.
-        Vector3 toward(float x, float z, float frames)
+        Vector3 WalkToward(float x, float z, float frames)
         {
             place(TownPoint(x, z), MathF.PI);
             for (int i = 0; i < frames; i++) sim.Update(new FrameInput { MoveF = 1 }, 1f / 30);
             return feet() - new Vector3(BrickRealTownPlan.OriginX, 0, BrickRealTownPlan.OriginZ);
         }
         // Ride until the rider is off or a cap is reached: how far they got from the start, how high, and how long it took.
-        (float span, float maxUp, float elapsed) see(int limit)
+        (float span, float maxUp, float elapsed) RideAndMeasure(int limit)
         {
             // A rider without a seat has nothing to measure, so all three results are zero and
             // every span or height check against them fails.
@@ -333,7 +333,7 @@ internal static partial class Program
             }
             return (span, maxUp, t);
         }
-        bool stand(out string hint)
+        bool TryBoard(out string hint)
         {
             for (int i = 0; i < 6; i++) sim.Update(new FrameInput(), 1f / 30);
             hint = sim.InteractHint;

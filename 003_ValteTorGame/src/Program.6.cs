@@ -70,34 +70,34 @@ static partial class Program
         // a sphere of radius R.
         sim.EnablePlanetaryRoundWorld();
         // City vantages are offsets from the city centre at (R, R): across, height, along; the
-        // starter square W(0.5, 2.82, -0.5) is (8192.5, 2.82, 8191.5), the same view the city
-        // smoke takes.
+        // starter square at offset (0.5, 2.82, -0.5) is (8192.5, 2.82, 8191.5), the same view the
+        // city smoke takes.
         float R = 8192f;
-        Vector3 W(float across, float up, float along) => new(R + across, up, R + along);
-        Shot("01-starter-square", W(0.5f, 2.82f, -0.5f), W(0f, 5f, -39f), 0.5f, 4);
-        Shot("02-boulevard-noon", W(-115f, 2.82f, -44f), W(70f, 4f, -45f), 0.5f, 4);
-        Shot("03-aerial", W(-205f, 100f, 200f), W(5f, 7f, -15f), 0.5f, 4);
-        Shot("04-street-low", W(-7f, 2.82f, -4f), W(-17f, 2.2f, -14f), 0.5f, 4);
-        Shot("05-canyon", W(-385f, 33f, 180f), W(-300f, 4f, 170f), 0.5f, 4);
+        Vector3 CityPoint(float across, float up, float along) => new(R + across, up, R + along);
+        Shot("01-starter-square", CityPoint(0.5f, 2.82f, -0.5f), CityPoint(0f, 5f, -39f), 0.5f, 4);
+        Shot("02-boulevard-noon", CityPoint(-115f, 2.82f, -44f), CityPoint(70f, 4f, -45f), 0.5f, 4);
+        Shot("03-aerial", CityPoint(-205f, 100f, 200f), CityPoint(5f, 7f, -15f), 0.5f, 4);
+        Shot("04-street-low", CityPoint(-7f, 2.82f, -4f), CityPoint(-17f, 2.2f, -14f), 0.5f, 4);
+        Shot("05-canyon", CityPoint(-385f, 33f, 180f), CityPoint(-300f, 4f, 170f), 0.5f, 4);
         // Mountain ranges at each compass edge.
-        Shot("15-mountains-east", W(300f, 7f, 0f), W(520f, 40f, 0f), 0.5f, 4);
-        Shot("15-mountains-west", W(-370f, 7f, -100f), W(-560f, 40f, -100f), 0.5f, 4);
-        Shot("15-mountains-north", W(0f, 7f, -250f), W(0f, 40f, -460f), 0.5f, 4);
-        Shot("15-mountains-south", W(0f, 7f, 250f), W(0f, 40f, 460f), 0.5f, 4);
-        Shot("17-country-high", W(-250f, 45f, 260f), W(-420f, 25f, 380f), 0.5f, 4);
-        Shot("17-country-low", W(260f, 16f, -180f), W(400f, 20f, -300f), 0.5f, 4);
-        Shot("06-dusk-boulevard", W(-115f, 2.82f, -44f), W(70f, 4f, -45f), 0.76f, 4);
-        Shot("07-night-lanterns", W(-7f, 2.82f, -4f), W(-17f, 1f, -14f), 0.9f, 4);
-        Shot("08-golden-square", W(0.5f, 2.82f, -0.5f), W(0f, 5f, -39f), 0.73f, 4);
+        Shot("15-mountains-east", CityPoint(300f, 7f, 0f), CityPoint(520f, 40f, 0f), 0.5f, 4);
+        Shot("15-mountains-west", CityPoint(-370f, 7f, -100f), CityPoint(-560f, 40f, -100f), 0.5f, 4);
+        Shot("15-mountains-north", CityPoint(0f, 7f, -250f), CityPoint(0f, 40f, -460f), 0.5f, 4);
+        Shot("15-mountains-south", CityPoint(0f, 7f, 250f), CityPoint(0f, 40f, 460f), 0.5f, 4);
+        Shot("17-country-high", CityPoint(-250f, 45f, 260f), CityPoint(-420f, 25f, 380f), 0.5f, 4);
+        Shot("17-country-low", CityPoint(260f, 16f, -180f), CityPoint(400f, 20f, -300f), 0.5f, 4);
+        Shot("06-dusk-boulevard", CityPoint(-115f, 2.82f, -44f), CityPoint(70f, 4f, -45f), 0.76f, 4);
+        Shot("07-night-lanterns", CityPoint(-7f, 2.82f, -4f), CityPoint(-17f, 1f, -14f), 0.9f, 4);
+        Shot("08-golden-square", CityPoint(0.5f, 2.82f, -0.5f), CityPoint(0f, 5f, -39f), 0.73f, 4);
         // This uses the same camera and time as 07, but frame 180 instead of 4, so frame-driven
         // animation shows at a later point.
-        Shot("09-night-glints", W(-7f, 2.82f, -4f), W(-17f, 2.2f, -14f), 0.9f, 180);
-        Shot("16-townhall-roof", W(0.5f, 14f, -4f), W(0f, 10f, -44f), 0.5f, 4);
-        Shot("16-townhall-side", W(34f, 8f, -30f), W(0f, 8f, -44f), 0.5f, 4);
+        Shot("09-night-glints", CityPoint(-7f, 2.82f, -4f), CityPoint(-17f, 2.2f, -14f), 0.9f, 180);
+        Shot("16-townhall-roof", CityPoint(0.5f, 14f, -4f), CityPoint(0f, 10f, -44f), 0.5f, 4);
+        Shot("16-townhall-side", CityPoint(34f, 8f, -30f), CityPoint(0f, 8f, -44f), 0.5f, 4);
         // Facade close-ups.
-        Shot("12-facade-left", W(-92f, 3.2f, -36f), W(-96f, 6f, -66f), 0.5f, 4);
-        Shot("13-facade-right", W(-20f, 3.2f, -36f), W(-26f, 6f, -66f), 0.5f, 4);
-        Shot("14-facade-high", W(-70f, 14f, -20f), W(-100f, 8f, -75f), 0.5f, 4);
+        Shot("12-facade-left", CityPoint(-92f, 3.2f, -36f), CityPoint(-96f, 6f, -66f), 0.5f, 4);
+        Shot("13-facade-right", CityPoint(-20f, 3.2f, -36f), CityPoint(-26f, 6f, -66f), 0.5f, 4);
+        Shot("14-facade-high", CityPoint(-70f, 14f, -20f), CityPoint(-100f, 8f, -75f), 0.5f, 4);
         // Single throws unless exactly one site has the id "brickpark".
         var park = sim.WorldAttractions.Single(s => s.Id == "brickpark");
         // Site-local vantages through the production integer placement.

@@ -209,22 +209,22 @@ internal static partial class Program
         const int CloseSquare = 700, CloseForest = 800, CloseBridge = 900, CloseVillage = 1000;
 
         // ====== GROUP A: stacking, line and integrity ======
-        Capture("ref1-stack-square", E(CloseSquare, -3f, 2.8f, 24f), E(CloseSquare, 0f, 9f, 0f));
+        Capture("ref1-stack-square", ReferencePoint(CloseSquare, -3f, 2.8f, 24f), ReferencePoint(CloseSquare, 0f, 9f, 0f));
 
         // ====== GROUP B: painted look and palette ======
-        Capture("ref2-cherry-and-shop", E(CloseSquare, -8f, 2.8f, 13f), E(CloseSquare, -14f, 8f, 6f));
-        Capture("ref3-fir-forest", E(CloseForest, 2f, 4.5f, 10f), E(CloseForest, 0f, 8f, -20f));
-        Capture("ref4-bridge", E(CloseBridge, -30f, 2.2f, 20f), E(CloseBridge, 10f, 5f, -4f));
-        Capture("ref5-village", E(CloseVillage, -6f, 2.8f, 26f), E(CloseVillage, 6f, 6f, -12f));
+        Capture("ref2-cherry-and-shop", ReferencePoint(CloseSquare, -8f, 2.8f, 13f), ReferencePoint(CloseSquare, -14f, 8f, 6f));
+        Capture("ref3-fir-forest", ReferencePoint(CloseForest, 2f, 4.5f, 10f), ReferencePoint(CloseForest, 0f, 8f, -20f));
+        Capture("ref4-bridge", ReferencePoint(CloseBridge, -30f, 2.2f, 20f), ReferencePoint(CloseBridge, 10f, 5f, -4f));
+        Capture("ref5-village", ReferencePoint(CloseVillage, -6f, 2.8f, 26f), ReferencePoint(CloseVillage, 6f, 6f, -12f));
 
         // ====== GROUP C: the tree plates ======
         const int CloseTrees = 1450;
         const int TreeRow = 600;
-        Capture("trees-g1-town", E(CloseTrees, 0f, 3.4f, TreeRow + 64), E(CloseTrees, 0f, 4.6f, TreeRow + 44));
-        Capture("trees-g2-country", E(CloseTrees, 0f, 3.4f, TreeRow + 24), E(CloseTrees, 0f, 4.6f, TreeRow + 4));
-        Capture("trees-g3-other", E(CloseTrees, 0f, 3f, TreeRow - 16), E(CloseTrees, 0f, 3.4f, TreeRow - 36));
-        Capture("trees-g4-close", E(CloseTrees, -13f, 3.2f, TreeRow + 53), E(CloseTrees, -12f, 5.2f, TreeRow + 44));
-        Capture("trees-g5-above", E(CloseTrees, -4f, 15f, TreeRow + 60), E(CloseTrees, -4f, 3f, TreeRow + 44));
+        Capture("trees-g1-town", ReferencePoint(CloseTrees, 0f, 3.4f, TreeRow + 64), ReferencePoint(CloseTrees, 0f, 4.6f, TreeRow + 44));
+        Capture("trees-g2-country", ReferencePoint(CloseTrees, 0f, 3.4f, TreeRow + 24), ReferencePoint(CloseTrees, 0f, 4.6f, TreeRow + 4));
+        Capture("trees-g3-other", ReferencePoint(CloseTrees, 0f, 3f, TreeRow - 16), ReferencePoint(CloseTrees, 0f, 3.4f, TreeRow - 36));
+        Capture("trees-g4-close", ReferencePoint(CloseTrees, -13f, 3.2f, TreeRow + 53), ReferencePoint(CloseTrees, -12f, 5.2f, TreeRow + 44));
+        Capture("trees-g5-above", ReferencePoint(CloseTrees, -4f, 15f, TreeRow + 60), ReferencePoint(CloseTrees, -4f, 3f, TreeRow + 44));
 
         // ====== HERO AREA: the same cameras, with the real model set placed
         // in the town when the hero scenes are selected.
@@ -261,41 +261,41 @@ internal static partial class Program
 
         // ====== GROUP D: the hero area ======
         Capture("ref6-hero-pavement",
-            E(CloseHero, -9f, 3f, 7.4f), E(CloseHero, 8f, 4.4f, 10.6f));
+            ReferencePoint(CloseHero, -9f, 3f, 7.4f), ReferencePoint(CloseHero, 8f, 4.4f, 10.6f));
         Capture("ref7-hero-across",
-            E(CloseHero, -9f, 3.1f, -7f), E(CloseHero, 0f, 5.2f, 11f));
+            ReferencePoint(CloseHero, -9f, 3.1f, -7f), ReferencePoint(CloseHero, 0f, 5.2f, 11f));
         Capture("ref8-hero-street",
-            E(CloseHero, -34f, 3.2f, -1f), E(CloseHero, 0f, 4.2f, 4f));
+            ReferencePoint(CloseHero, -34f, 3.2f, -1f), ReferencePoint(CloseHero, 0f, 4.2f, 4f));
         Capture("ref9-hero-tree",
-            E(CloseHero, 2f, 3f, -4f), E(CloseHero, -8f, 6.5f, -14f));
+            ReferencePoint(CloseHero, 2f, 3f, -4f), ReferencePoint(CloseHero, -8f, 6.5f, -14f));
         Capture("ref10-hero-facade",
-            E(CloseHero, 3f, 4f, 1f), E(CloseHero, 3f, 5.2f, 11f));
+            ReferencePoint(CloseHero, 3f, 4f, 1f), ReferencePoint(CloseHero, 3f, 5.2f, 11f));
         Capture("ref11-hero-cherry",
-            E(CloseHero, 2f, 3f, -5f), E(CloseHero, 14f, 6.2f, -13.5f));
+            ReferencePoint(CloseHero, 2f, 3f, -5f), ReferencePoint(CloseHero, 14f, 6.2f, -13.5f));
 
         // ====== GROUP E: the plates of the real model set ======
-        Capture("ref12-hero-realset", E(CloseHero, 17f, 3.1f, -8f), E(CloseHero, 21.5f, 8.5f, 16f));
-        Capture("ref13-hero-both", E(CloseHero, 1f, 3.4f, -10f), E(CloseHero, 11f, 6.5f, 14f));
-        Capture("ref14-hero-realset-pavement", E(CloseHero, 36f, 3f, 7.2f),
-            E(CloseHero, 18f, 5.5f, 11f));
+        Capture("ref12-hero-realset", ReferencePoint(CloseHero, 17f, 3.1f, -8f), ReferencePoint(CloseHero, 21.5f, 8.5f, 16f));
+        Capture("ref13-hero-both", ReferencePoint(CloseHero, 1f, 3.4f, -10f), ReferencePoint(CloseHero, 11f, 6.5f, 14f));
+        Capture("ref14-hero-realset-pavement", ReferencePoint(CloseHero, 36f, 3f, 7.2f),
+            ReferencePoint(CloseHero, 18f, 5.5f, 11f));
 
         // ====== GROUP F: new-town street views ======
         Capture("town1-high-street",
-            E(CloseNewTown, -70f, 3f, -2f), E(CloseNewTown, 40f, 6f, 0f));
+            ReferencePoint(CloseNewTown, -70f, 3f, -2f), ReferencePoint(CloseNewTown, 40f, 6f, 0f));
         Capture("town2-square",
-            E(CloseNewTown, 50f, 3.2f, -12f), E(CloseNewTown, 88f, 10f, 2f));
+            ReferencePoint(CloseNewTown, 50f, 3.2f, -12f), ReferencePoint(CloseNewTown, 88f, 10f, 2f));
         Capture("town8-square-back",
-            E(CloseNewTown, 76f, 3.2f, 10f), E(CloseNewTown, 30f, 6f, -6f));
+            ReferencePoint(CloseNewTown, 76f, 3.2f, 10f), ReferencePoint(CloseNewTown, 30f, 6f, -6f));
         Capture("town3-pavement",
-            E(CloseNewTown, -30f, 3f, 6.4f), E(CloseNewTown, 10f, 6f, 12f));
+            ReferencePoint(CloseNewTown, -30f, 3f, 6.4f), ReferencePoint(CloseNewTown, 10f, 6f, 12f));
         Capture("town4-aerial",
-            E(CloseNewTown, -90f, 40f, 60f), E(CloseNewTown, 20f, 4f, 0f));
+            ReferencePoint(CloseNewTown, -90f, 40f, 60f), ReferencePoint(CloseNewTown, 20f, 4f, 0f));
         Capture("town5-north-row",
-            E(CloseNewTown, 10f, 3.2f, 3f), E(CloseNewTown, -20f, 9f, -14f));
+            ReferencePoint(CloseNewTown, 10f, 3.2f, 3f), ReferencePoint(CloseNewTown, -20f, 9f, -14f));
         Capture("town6-houses",
-            E(CloseNewTown, -60f, 3.4f, 37f), E(CloseNewTown, -20f, 5f, 52f));
+            ReferencePoint(CloseNewTown, -60f, 3.4f, 37f), ReferencePoint(CloseNewTown, -20f, 5f, 52f));
         Capture("town7-houses-aerial",
-            E(CloseNewTown, -40f, 22f, 20f), E(CloseNewTown, -10f, 3f, 56f));
+            ReferencePoint(CloseNewTown, -40f, 22f, 20f), ReferencePoint(CloseNewTown, -10f, 3f, 56f));
         // Extra town scenes from FUNCRAFT_LOOK_EXTRA: "name:eyex,eyey,eyez:tgtx,tgty,tgtz"
         foreach (string spec in (Environment.GetEnvironmentVariable("FUNCRAFT_LOOK_EXTRA") ?? "")
                      .Split(';', StringSplitOptions.RemoveEmptyEntries))
@@ -312,7 +312,7 @@ internal static partial class Program
             var tgt = ParseVector(parts[2]);
             // Extra scenes are offset by CloseNewTown, so their coordinates are relative to the
             // new town.
-            Capture("town-" + parts[0], E(CloseNewTown, eye[0], eye[1], eye[2]), E(CloseNewTown, tgt[0], tgt[1], tgt[2]));
+            Capture("town-" + parts[0], ReferencePoint(CloseNewTown, eye[0], eye[1], eye[2]), ReferencePoint(CloseNewTown, tgt[0], tgt[1], tgt[2]));
         }
 
         // ====== GROUP G: the moon port world ======
@@ -562,7 +562,7 @@ internal static partial class Program
 
         // A point of a reference block: close is the block's distance east of the town origin,
         // x and z are offsets from it and y the height above the town base.
-        Vector3 E(int close, float x, float y, float z) => new(townOrigin + close + x, townBase + y, townOrigin + z);
+        Vector3 ReferencePoint(int close, float x, float y, float z) => new(townOrigin + close + x, townBase + y, townOrigin + z);
 
         // A point of the moon port, as an offset from the moon base centre.
         Vector3 MoonEye(float x, float y, float z) => BrickRealTownPlan.MoonBaseCentre + new Vector3(x, y, z);
