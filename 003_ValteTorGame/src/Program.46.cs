@@ -37,8 +37,8 @@ internal static partial class Program
                 BrickRealTownPlan.OriginX + (int)yLand + 24, BrickRealTownPlan.OriginZ + (int)zLand + 24);
             // Starts half a block above ground, facing the second point, then lets 20 frames pass
             // so the player can land before walking.
-            System.Numerics.Vector3 at0 = bfv(path[0], y0 + 0.5f);
-            place(at0, bfw(at0, bfv(path[1], y0)));
+            System.Numerics.Vector3 at0 = TownPathPoint(path[0], y0 + 0.5f);
+            place(at0, HeadingTowards(at0, TownPathPoint(path[1], y0)));
             for (int frames = 0; frames < 20; frames++)
                 sim.Update(default, 1f / 30f);
             // The sign of the yaw response is measured once, on the first path, and reused for
@@ -59,18 +59,18 @@ internal static partial class Program
             int aimed = 1, stepsHere = 0, unmoved = 0;
             bool reached = false;
             var last = sim.Player.Position;
-            System.Numerics.Vector3 destination = bfv(path[^1], 0);
+            System.Numerics.Vector3 destination = TownPathPoint(path[^1], 0);
             float highest = sim.Player.Position.Y;
             for (int step = 0; step < steps && !reached; step++)
             {
                 var d = sim.Player.Position;
-                while (aimed < path.Length - 1 && XZ(d, bfv(path[aimed], 0)) < 1.2f) aimed++;
+                while (aimed < path.Length - 1 && XZ(d, TownPathPoint(path[aimed], 0)) < 1.2f) aimed++;
                 if (XZ(d, destination) < 1.2f)
                 {
                     reached = true;
                     break;
                 }
-                var diff = Wrap(bfw(d, bfv(path[aimed], 0)) - sim.Camera.Yaw);
+                var diff = Wrap(HeadingTowards(d, TownPathPoint(path[aimed], 0)) - sim.Camera.Yaw);
                 // Forward is smoothest; the turn happens in place, never while walking.
                 sim.Update(new FrameInput { MoveF = MathF.Abs(diff) < .7f ? 1 : 0, LookYaw = System.Math.Clamp(diff, -.6f, .6f) * turn,
                     Jump = sim.Player.Swimming }, 1f / 30f);
@@ -115,10 +115,10 @@ internal static partial class Program
             return MathF.Sqrt((vh.X - vk.X) * (vh.X - vk.X) + (vh.Z - vk.Z) * (vh.Z - vk.Z));
         }
         // A path point, relative to the town origin, at height y.
-        static System.Numerics.Vector3 bfv((float, float) point, float y) =>
+        static System.Numerics.Vector3 TownPathPoint((float, float) point, float y) =>
             new(BrickRealTownPlan.OriginX + point.Item1, y, BrickRealTownPlan.OriginZ + point.Item2);
         // The yaw that faces from a towards b, measured from +Z towards +X.
-        static float bfw(System.Numerics.Vector3 a, System.Numerics.Vector3 b) => LaneHeading(a, b);
+        static float HeadingTowards(System.Numerics.Vector3 a, System.Numerics.Vector3 b) => LaneHeading(a, b);
         // Each ride: installed, running round its track, boardable, and carrying the rider.
         var world = sim.World;
         foreach (string model in new[] {

@@ -26,7 +26,7 @@ static partial class Program
         // buttons left over from the previous page.
         _pauseButtons.Clear();
         // Points the shared target list at the pause buttons so DrawButton, PauseActionCard and
-        // bio all register into _pauseButtons.
+        // AddActionCard all register into _pauseButtons.
         _knopDoel = _pauseButtons;
         _pauseImgW = w; _pauseImgH = h;
 
@@ -101,21 +101,21 @@ static partial class Program
             int[] toon = new[] { 0, 4, 9, 10 };
             if (sim.AnyMiniGameActive)
             {
-                bio("Lopend spel: " + SafeUiText(sim.MiniGameLabel), sim.MiniGameInstruction, Open((s) => OpenActiveGameInstructions(s)), false, true);
-                bio("Doorgaan met spel", "Sluit dit menu en speel verder.", (s, _) => ResumeActivityFromMenu(s), false, false);
+                AddActionCard("Lopend spel: " + SafeUiText(sim.MiniGameLabel), sim.MiniGameInstruction, Open((s) => OpenActiveGameInstructions(s)), false, true);
+                AddActionCard("Doorgaan met spel", "Sluit dit menu en speel verder.", (s, _) => ResumeActivityFromMenu(s), false, false);
                 // On a LAN client the host owns the round, so restart and stop are replaced by
                 // informational cards.
                 if (MiniGameControlledByHost(sim))
                 {
-                    bio("De host beheert de ronde", "Vraag de host om dit LAN-spel opnieuw te starten of te stoppen.", Open((s) => OpenActiveGameInstructions(s)), false, false);
-                    bio("Samen spelen", "Bekijk wie er meedoet en lees de LAN-hulp.", Open((s) => { s.LanLobbyOpen = true; s.LanLobbyDirty = true; }), false, false);
+                    AddActionCard("De host beheert de ronde", "Vraag de host om dit LAN-spel opnieuw te starten of te stoppen.", Open((s) => OpenActiveGameInstructions(s)), false, false);
+                    AddActionCard("Samen spelen", "Bekijk wie er meedoet en lees de LAN-hulp.", Open((s) => { s.LanLobbyOpen = true; s.LanLobbyDirty = true; }), false, false);
                 }
                 else
                 {
                     // Only resumes when the restart reports success; otherwise the menu stays
                     // open.
-                    bio("Lopend spel opnieuw", "Begin een verse ronde van hetzelfde spel.", (s, _) => { if (s.RestartActiveMiniGame()) { ResumeActivityFromMenu(s); } }, false, false);
-                    bio("Stop lopend spel", "Stop deze ronde. Je kunt later een nieuw spel starten.", (s, _) => { StopMiniGameFromMenu(s); ResumeActivityFromMenu(s); }, false, false);
+                    AddActionCard("Lopend spel opnieuw", "Begin een verse ronde van hetzelfde spel.", (s, _) => { if (s.RestartActiveMiniGame()) { ResumeActivityFromMenu(s); } }, false, false);
+                    AddActionCard("Stop lopend spel", "Stop deze ronde. Je kunt later een nieuw spel starten.", (s, _) => { StopMiniGameFromMenu(s); ResumeActivityFromMenu(s); }, false, false);
                 }
             }
             else
@@ -126,45 +126,45 @@ static partial class Program
                         var spel = spelen[idx];
                         // Preselects the game and opens the catalogue on the page that contains
                         // it, six games per page (index 9 → page 1).
-                        bio(SafeUiText(spel.Item1), spel.Item2, Open((s) => { GameCatalogStates.GetOrCreateValue(s).Selected = idx; s.GamesTab = 1; s.GamesPage = idx / 6; s.OpenGamesFromPause(1, false, 6); }), false, false);
+                        AddActionCard(SafeUiText(spel.Item1), spel.Item2, Open((s) => { GameCatalogStates.GetOrCreateValue(s).Selected = idx; s.GamesTab = 1; s.GamesPage = idx / 6; s.OpenGamesFromPause(1, false, 6); }), false, false);
                     }
             }
-            bio($"Alle {spelen.Count} spelletjes", "Catalogus, spelregels, records en spellen voor meerdere spelers.", Open((s) => { s.GamesTab = 1; s.GamesPage = 0; s.OpenGamesFromPause(1, false, 6); }), false, true);
-            bio(BuildPauseGamesButtonLabel(sim), "Doelen en opdrachten: kies waar de pijl je heen brengt.", Open((s) => { s.GamesTab = 0; s.OpenGamesFromPause(1, true, 6); }), false, false);
-            if (sim.EditionRules.AllowOrdinaryAnimals) { bio("Dieren bouwen", "Kies een echte diersoort en zet hem in je wereld.", Open((s) => s.OpenBestiaryFromPause(1)), false, false); }
-            else { bio("LEGO-themagebieden", "Kies een gebied en volg je eigen pijl.", Open((s) => OpenPartDistricts(s)), false, false); }
-            bio("LAN samen spelen", "Speel op meerdere computers in dezelfde wereld.", Open((s) => { s.RefreshLanStatus(NetServer.GetLocalIPs()); s.LanLobbyOpen = true; s.LanLobbyDirty = true; }), false, false);
+            AddActionCard($"Alle {spelen.Count} spelletjes", "Catalogus, spelregels, records en spellen voor meerdere spelers.", Open((s) => { s.GamesTab = 1; s.GamesPage = 0; s.OpenGamesFromPause(1, false, 6); }), false, true);
+            AddActionCard(BuildPauseGamesButtonLabel(sim), "Doelen en opdrachten: kies waar de pijl je heen brengt.", Open((s) => { s.GamesTab = 0; s.OpenGamesFromPause(1, true, 6); }), false, false);
+            if (sim.EditionRules.AllowOrdinaryAnimals) { AddActionCard("Dieren bouwen", "Kies een echte diersoort en zet hem in je wereld.", Open((s) => s.OpenBestiaryFromPause(1)), false, false); }
+            else { AddActionCard("LEGO-themagebieden", "Kies een gebied en volg je eigen pijl.", Open((s) => OpenPartDistricts(s)), false, false); }
+            AddActionCard("LAN samen spelen", "Speel op meerdere computers in dezelfde wereld.", Open((s) => { s.RefreshLanStatus(NetServer.GetLocalIPs()); s.LanLobbyOpen = true; s.LanLobbyDirty = true; }), false, false);
         }
         else if (sim.PausePage == 2)
         {
-            bio("Recepten bekijken", "Ontdek combinaties en maak iets aan de werkbank.", Open((s) => { s.RecipesOpen = true; s.RecipesDirty = true; }), false, false);
-            bio("Grondstoffenboek", "Alle materialen en bouwkeuzes. Je keuze blijft in beeld.", Open((s) => { s.SetBlockBookFilter(5); s.BlockBookOpen = true; }), false, false);
-            bio("Schattenalbum", "Zoek verborgen schatten en verzamel alle stickers.", Open((s) => { PanelStates.GetOrCreateValue(s).FigureAlbum = false; s.CollectionOpen = true; s.CollectionDirty = true; }), false, true);
-            bio("Figuren vinden", $"{FigureCatalog.Series.Count} spaarkaarten · 38 figuren. Ieder zoekt zelf in jullie gezamenlijke wereld.", Open((s) => OpenFigureAlbum(s)), false, false);
-            bio("Pijl: " + sim.ActiveArrowLabel + " →", "Klik om het doel van je pijl te wisselen.", (s, _) => { s.CycleArrowTargetSimple(); s.PauseDirty = true; }, false, false);
-            bio("Mijn opdrachten", "Bekijk je lopende opdrachten, voortgang en volgende stap.", Open((s) => { s.QuestsOpen = true; s.QuestsDirty = true; }), false, false);
+            AddActionCard("Recepten bekijken", "Ontdek combinaties en maak iets aan de werkbank.", Open((s) => { s.RecipesOpen = true; s.RecipesDirty = true; }), false, false);
+            AddActionCard("Grondstoffenboek", "Alle materialen en bouwkeuzes. Je keuze blijft in beeld.", Open((s) => { s.SetBlockBookFilter(5); s.BlockBookOpen = true; }), false, false);
+            AddActionCard("Schattenalbum", "Zoek verborgen schatten en verzamel alle stickers.", Open((s) => { PanelStates.GetOrCreateValue(s).FigureAlbum = false; s.CollectionOpen = true; s.CollectionDirty = true; }), false, true);
+            AddActionCard("Figuren vinden", $"{FigureCatalog.Series.Count} spaarkaarten · 38 figuren. Ieder zoekt zelf in jullie gezamenlijke wereld.", Open((s) => OpenFigureAlbum(s)), false, false);
+            AddActionCard("Pijl: " + sim.ActiveArrowLabel + " →", "Klik om het doel van je pijl te wisselen.", (s, _) => { s.CycleArrowTargetSimple(); s.PauseDirty = true; }, false, false);
+            AddActionCard("Mijn opdrachten", "Bekijk je lopende opdrachten, voortgang en volgende stap.", Open((s) => { s.QuestsOpen = true; s.QuestsDirty = true; }), false, false);
             // Goes to confirmation page 5 instead of rerolling straight away, because quest
             // progress is lost.
-            bio("Nieuwe opdrachten", "Vervang de huidige reeks. Je bevestigt dit eerst.", (s, _) => { s.PausePage = 5; s.PauseDirty = true; }, false, false);
-            bio("Statistieken", "Bekijk je ontdekkingen, foto's en voortgang.", Open((s) => { s.StatsOpen = true; s.StatsDirty = true; }), false, false);
+            AddActionCard("Nieuwe opdrachten", "Vervang de huidige reeks. Je bevestigt dit eerst.", (s, _) => { s.PausePage = 5; s.PauseDirty = true; }, false, false);
+            AddActionCard("Statistieken", "Bekijk je ontdekkingen, foto's en voortgang.", Open((s) => { s.StatsOpen = true; s.StatsDirty = true; }), false, false);
         }
         else if (sim.PausePage == 3)
         {
-            bio("Nieuwe editie: " + WorldEditionLabel(sim.NewWorldEditionRequested), "Nu: " + CurrentWorldEditionLabel(sim) + " · klik om de nieuwe editie te kiezen.", (s, _) => { CycleNewWorldEdition(s); s.PauseDirty = true; }, false, false);
+            AddActionCard("Nieuwe editie: " + WorldEditionLabel(sim.NewWorldEditionRequested), "Nu: " + CurrentWorldEditionLabel(sim) + " · klik om de nieuwe editie te kiezen.", (s, _) => { CycleNewWorldEdition(s); s.PauseDirty = true; }, false, false);
             // Creates the world only on the second click; the highlight shows while
             // NewWorldConfirmTimer is running.
-            bio(sim.NewWorldConfirmTimer > 0f ? "BEVESTIG: nieuwe wereld" : "Nieuwe wereld starten", sim.NewWorldEditionRequested == WorldEdition.Parts ? "Nieuwe stad met straten, winkels en huizen · klik twee keer. Laden behoudt je bewaarde wereld." : WorldEditionLabel(sim.NewWorldEditionRequested) + " · klik twee keer voor een nieuwe kaart.", (s, _) => s.RequestNewWorld(), sim.NewWorldConfirmTimer > 0f, false);
-            bio(sim.ResetConfirmTimer > 0f ? "BEVESTIG: opnieuw" : "Deze wereld opnieuw", "Klik twee keer om dezelfde kaart opnieuw te starten.", (s, _) => s.ActionResetProgress++, sim.ResetConfirmTimer > 0f, false);
+            AddActionCard(sim.NewWorldConfirmTimer > 0f ? "BEVESTIG: nieuwe wereld" : "Nieuwe wereld starten", sim.NewWorldEditionRequested == WorldEdition.Parts ? "Nieuwe stad met straten, winkels en huizen · klik twee keer. Laden behoudt je bewaarde wereld." : WorldEditionLabel(sim.NewWorldEditionRequested) + " · klik twee keer voor een nieuwe kaart.", (s, _) => s.RequestNewWorld(), sim.NewWorldConfirmTimer > 0f, false);
+            AddActionCard(sim.ResetConfirmTimer > 0f ? "BEVESTIG: opnieuw" : "Deze wereld opnieuw", "Klik twee keer om dezelfde kaart opnieuw te starten.", (s, _) => s.ActionResetProgress++, sim.ResetConfirmTimer > 0f, false);
             // Cycles 1 → 2 → 3 → 4 → 1 local players.
-            bio($"Splitscreen: {sim.LocalPlayers} speler(s)", "Eén, twee, drie of vier spelers op één scherm.", Resume((s) => SetPanelLocalPlayers(s, s.LocalPlayers % 4 + 1)), false, false);
-            bio("Terug naar startpunt", "Ga terug naar je startplek.", Resume((s) => s.HomeWarpRequest++), false, false);
-            bio("Wereld nu opslaan", "Bewaar de wereld en je voortgang.", Resume((s) => s.ActionQuickSave++), false, true);
-            bio("Wereldback-ups", "Elke 15 minuten bewaren. Zet een eerdere wereld terug.", (s, _) => OpenWorldBackupsPage(s), false, false);
-            bio("Water wegpompen (7m)", "Haal water weg in een cirkel om je heen.", Resume((s) => s.PumpNearbyWater(7)), false, false);
-            bio($"Straal: {sim.SelectedAnimalShooRadius:0}m", "Kies hoe ver dieren uit de buurt worden gestuurd.", (s, _) => { s.CycleAnimalShooRadius(); s.PauseDirty = true; }, false, false);
-            bio($"Dieren weg ({sim.CountShooableAnimals(sim.SelectedAnimalShooRadius)})", "Stuur nabije dieren naar een vrije plek buiten de cirkel.", Resume((s) => s.ActionShooAnimals++), false, false);
-            bio("Karakter aanpassen", "Pas kleding, kleuren en je uiterlijk aan.", Open((s) => { s.CharacterEditorOpen = true; s.CharacterEditorDirty = true; }), false, false);
-            bio(sim.FootThirdPersonFor(1) ? "Zie jezelf lopen: aan" : "Zie jezelf lopen: uit",
+            AddActionCard($"Splitscreen: {sim.LocalPlayers} speler(s)", "Eén, twee, drie of vier spelers op één scherm.", Resume((s) => SetPanelLocalPlayers(s, s.LocalPlayers % 4 + 1)), false, false);
+            AddActionCard("Terug naar startpunt", "Ga terug naar je startplek.", Resume((s) => s.HomeWarpRequest++), false, false);
+            AddActionCard("Wereld nu opslaan", "Bewaar de wereld en je voortgang.", Resume((s) => s.ActionQuickSave++), false, true);
+            AddActionCard("Wereldback-ups", "Elke 15 minuten bewaren. Zet een eerdere wereld terug.", (s, _) => OpenWorldBackupsPage(s), false, false);
+            AddActionCard("Water wegpompen (7m)", "Haal water weg in een cirkel om je heen.", Resume((s) => s.PumpNearbyWater(7)), false, false);
+            AddActionCard($"Straal: {sim.SelectedAnimalShooRadius:0}m", "Kies hoe ver dieren uit de buurt worden gestuurd.", (s, _) => { s.CycleAnimalShooRadius(); s.PauseDirty = true; }, false, false);
+            AddActionCard($"Dieren weg ({sim.CountShooableAnimals(sim.SelectedAnimalShooRadius)})", "Stuur nabije dieren naar een vrije plek buiten de cirkel.", Resume((s) => s.ActionShooAnimals++), false, false);
+            AddActionCard("Karakter aanpassen", "Pas kleding, kleuren en je uiterlijk aan.", Open((s) => { s.CharacterEditorOpen = true; s.CharacterEditorDirty = true; }), false, false);
+            AddActionCard(sim.FootThirdPersonFor(1) ? "Zie jezelf lopen: aan" : "Zie jezelf lopen: uit",
                 "De camera achter je, ook met C. Afstand en stand: Instellingen, Camera.",
                 (s, st) => { FootCameraPreference.SetThirdPerson(st, s, !s.FootThirdPersonFor(1)); st.Save(Settings.DefaultPath); s.PauseDirty = true; },
                 sim.FootThirdPersonFor(1), false);
@@ -172,19 +172,19 @@ static partial class Program
         else if (sim.PausePage == 5)
         {
             // Both choices return to page 2, the page that asked for confirmation.
-            bio("Bewaar mijn opdrachten", "Ga terug en speel verder met je huidige voortgang.", (s, _) => { s.PausePage = 2; s.PauseDirty = true; }, false, true);
-            bio("Vervang opdrachten", "Begin een verse reeks; de huidige opdrachtvoortgang vervalt.", Resume((s) => { s.RerollQuests(); s.PausePage = 2; }), false, false);
+            AddActionCard("Bewaar mijn opdrachten", "Ga terug en speel verder met je huidige voortgang.", (s, _) => { s.PausePage = 2; s.PauseDirty = true; }, false, true);
+            AddActionCard("Vervang opdrachten", "Begin een verse reeks; de huidige opdrachtvoortgang vervalt.", Resume((s) => { s.RerollQuests(); s.PausePage = 2; }), false, false);
         }
         else
         {
-            bio(BuildPauseHudCycleLabel(sim), "Alles zien, compact, of alleen wat je nu nodig hebt.", (s, st) => { ApplyPauseHudCycleProfile(s, st); s.PauseDirty = true; }, false, false);
+            AddActionCard(BuildPauseHudCycleLabel(sim), "Alles zien, compact, of alleen wat je nu nodig hebt.", (s, st) => { ApplyPauseHudCycleProfile(s, st); s.PauseDirty = true; }, false, false);
             // Flips the setting and the renderer flag together, then rebuilds every mesh so
             // existing chunks pick up the change; World may be null.
-            bio(ChunkMesher.LightEffectsEnabled ? "Lichteffecten: aan" : "Lichteffecten: uit", "Schaduw en gloed van lampen. Uit is sneller.", (s, st) => { st.LightEffectsEnabled = !st.LightEffectsEnabled; ChunkMesher.LightEffectsEnabled = st.LightEffectsEnabled; s.World?.InvalidateAllMeshes(); s.PauseDirty = true; s.SettingsDirty = true; }, false, false);
-            bio("Instellingen openen", "Beeld, geluid, besturing en schermhulpjes.", Open((s) => { s.SettingsOpen = true; s.SettingsDirty = true; }), false, true);
-            bio("Spel bijwerken", "Zoek zelf naar een nieuwe versie op spel-updates.example.", (s, _) => OpenUpdatesPage(s), false, false);
-            bio("Hulp / uitleg", "Bekijk de besturing en alle dingen die je kunt doen.", Open((s) => { s.HelpOpen = true; s.HelpDirty = true; }), false, false);
-            bio("Spel afsluiten", "Stop het spel. Je wereld is al opgeslagen.", Resume((s) => s.QuitRequested = true), false, false);
+            AddActionCard(ChunkMesher.LightEffectsEnabled ? "Lichteffecten: aan" : "Lichteffecten: uit", "Schaduw en gloed van lampen. Uit is sneller.", (s, st) => { st.LightEffectsEnabled = !st.LightEffectsEnabled; ChunkMesher.LightEffectsEnabled = st.LightEffectsEnabled; s.World?.InvalidateAllMeshes(); s.PauseDirty = true; s.SettingsDirty = true; }, false, false);
+            AddActionCard("Instellingen openen", "Beeld, geluid, besturing en schermhulpjes.", Open((s) => { s.SettingsOpen = true; s.SettingsDirty = true; }), false, true);
+            AddActionCard("Spel bijwerken", "Zoek zelf naar een nieuwe versie op spel-updates.example.", (s, _) => OpenUpdatesPage(s), false, false);
+            AddActionCard("Hulp / uitleg", "Bekijk de besturing en alle dingen die je kunt doen.", Open((s) => { s.HelpOpen = true; s.HelpDirty = true; }), false, false);
+            AddActionCard("Spel afsluiten", "Stop het spel. Je wereld is al opgeslagen.", Resume((s) => s.QuitRequested = true), false, false);
         }
 
         PanelText(g, "Pijltjes / Tab kiezen · Enter openen · Esc terug · Sluiten = verder spelen", margin + 2, h - 46, w - margin * 2 - 4, 15f, false, true, 32, true);
@@ -194,7 +194,7 @@ static partial class Program
 
         // One action card per call: cards fill two columns left to right below the title, then
         // wrap to a new row.
-        void bio(string name, string detail, Action<Simulation, Settings> action, bool selected, bool preferred)
+        void AddActionCard(string name, string detail, Action<Simulation, Settings> action, bool selected, bool preferred)
         {
             PauseActionCard(g, margin + cardIndex % 2 * (colW + gap), 146 + cardIndex / 2 * (cardH + gap), colW, cardH, name, detail, action, selected, preferred);
             cardIndex++;

@@ -176,8 +176,8 @@ static partial class Program
             var panel = MenuScreenBounds(ScreenId.Chest, cw, ch, a.width, a.height);
             bcu(panel.Left >= 0 && panel.Top >= 0 && panel.Right <= a.width && panel.Bottom <= a.height, name + "/panel-fits-monitor", ref a);
             var rect = CenterRect(cw, ch, a.width, a.height);
-            // This tuple is in the same order as bcw's (L, B, R, T) parameter, so CenterRect must
-            // already be giving normalized device coordinates.
+            // This tuple is in the same order as TextReadableOnScreen's (L, B, R, T) parameter, so
+            // CenterRect must already be giving normalized device coordinates.
             var spatial = (rect.Left, rect.Top, rect.Right, rect.Bottom);
             // The intro and status rows.
             bcu(bcw(captured, chest!, cw, ch, spatial, new System.Drawing.Rectangle(32, 20, cw - 64, 100), ref a), name + "/header-and-instructions-readable", ref a);

@@ -495,11 +495,11 @@ internal static partial class Program
             parts = null;
 
             // The first pass only counts cell slots so Span and Next can be sized once; both
-            // passes must use the same bqt call, or the second pass writes past the arrays.
+            // passes must use the same CoveredCells call, or the second pass writes past the arrays.
             var slots = 0;
             foreach (var box in boxes)
             {
-                if (bqt(box, out var fromX, out var toX, out var fromZ, out var toZ, ref area) && toX >= fromX && toZ >= fromZ)
+                if (CoveredCells(box, out var fromX, out var toX, out var fromZ, out var toZ, ref area) && toX >= fromX && toZ >= fromZ)
                     slots = checked(slots + (toX - fromX + 1) * (toZ - fromZ + 1));
             }
 
@@ -511,7 +511,7 @@ internal static partial class Program
             {
                 var box = boxes[s];
                 area.g.Spans[s] = (box.Lo.Y, box.Hi.Y, box.Ref);
-                if (!bqt(box, out var fromX, out var toX, out var fromZ, out var toZ, ref area)) continue;
+                if (!CoveredCells(box, out var fromX, out var toX, out var fromZ, out var toZ, ref area)) continue;
                 for (var z = fromZ; z <= toZ; z++)
                 {
                     for (var x = fromX; x <= toX; x++)
@@ -603,7 +603,7 @@ internal static partial class Program
 
             // The cells whose centres a box covers once it is widened by the body's radius,
             // clamped to the grid; false when the widened box misses the grid.
-            static bool bqt((Vector3 Lo, Vector3 Hi, int Ref) box, out int fromX, out int toX, out int fromZ, out int toZ, ref abm area)
+            static bool CoveredCells((Vector3 Lo, Vector3 Hi, int Ref) box, out int fromX, out int toX, out int fromZ, out int toZ, ref abm area)
             {
                 fromX = Math.Max(0, (int)MathF.Ceiling((box.Lo.X - Radius - area.g.X0) / Cell - 0.5f));
                 toX = Math.Min(area.g.NX - 1, (int)MathF.Floor((box.Hi.X + Radius - area.g.X0) / Cell - 0.5f));
