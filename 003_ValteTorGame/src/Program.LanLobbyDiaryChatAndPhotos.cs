@@ -30,25 +30,25 @@ namespace ValteTor.Game
             PanelBackground(g, w, h);
             InfoPanelHeader(g, sim, w, "Samen spelen", "Open een wereld of sluit aan bij iemand op hetzelfde netwerk.");
 
-            void EmptyPlayersCard(int top, int height) => FillRoundedRect(g, HudGlass, VK_SPACE, top, w - VK_SPACE * 2, height, 16);
-            void BackToGameButton(int top) => DrawButton(g, VK_SPACE, top, w - VK_SPACE * 2, VK_SPACE, "Terug naar het spel", false, (sim2, _) => UiRouter.ResumeGameplay(sim2), 19f);
+            void EmptyPlayersCard(int top, int height) => FillRoundedRect(g, HudGlass, 32, top, w - 32 * 2, height, 16);
+            void BackToGameButton(int top) => DrawButton(g, 32, top, w - 32 * 2, 32, "Terug naar het spel", false, (sim2, _) => UiRouter.ResumeGameplay(sim2), 19f);
 
             var s = LanPanelStates.GetOrCreateValue(sim);
             bool connected = sim.LanHostActive || sim.LanClientActive;
             int remoteCount = sim.RemotePlayers?.Count ?? 0;
             string playerName = NetworkPlayerName.Normalize(sim.PlayerName, "Telvatec");
             // Three tabs share the width between the side margins with two 12-pixel gaps.
-            int tabWidth = (w - (VK_SPACE * 2 + 12 * 2)) / 3;
+            int tabWidth = (w - (32 * 2 + 12 * 2)) / 3;
             string[] tabs = ["Wie spelen er?", "Verbinding & hulp", "Samen doen"];
             for (int tab = 0; tab < tabs.Length; tab++)
             {
                 // Copies the loop variable so each tab's click handler keeps its own index.
                 int tabIndex = tab;
-                DrawButton(g, VK_SPACE + tab * (tabWidth + 12), VK_F9, tabWidth, 56,
+                DrawButton(g, 32 + tab * (tabWidth + 12), 120, tabWidth, 56,
                         tabs[tab], s.Tab == tab, (sim2, _) => SetLanTab(sim2, tabIndex), 18f);
             }
 
-            HudPanel(g, VK_SPACE, 196, w - VK_SPACE * 2, 106, connected ? Color.FromArgb(255, 0x7A, 0xE2, 0x96) : HudAccent, 14);
+            HudPanel(g, 32, 196, w - 32 * 2, 106, connected ? Color.FromArgb(255, 0x7A, 0xE2, 0x96) : HudAccent, 14);
             string summary = !connected
                 ? "Je speelt nu alleen."
                 : remoteCount > 0
@@ -56,17 +56,17 @@ namespace ValteTor.Game
                     : sim.LanHostActive
                         ? "Jouw wereld staat open. De ander kan aansluiten."
                         : "Verbonden. De wereld wordt opgehaald.";
-            PanelText(g, summary, 16 + VK_SPACE, 208, w - 96, 22f, true, false, 38, true);
+            PanelText(g, summary, 16 + 32, 208, w - 96, 22f, true, false, 38, true);
             PanelText(g, connected ? sim.LanStatus : "Kies hieronder welke pc de wereld opent en welke pc erbij komt.",
-                      50, 252, w - 100, 17f, false, true, VK_HOME, true);
+                      50, 252, w - 100, 17f, false, true, 36, true);
 
             if (s.Tab == 0)
             {
                 if (remoteCount == 0)
                 {
-                    EmptyPlayersCard(322, VK_F11);
+                    EmptyPlayersCard(322, 122);
                     PanelText(g, $"Jij bent {playerName}. Zodra iemand aansluit, kun je hier een pijl naar die speler kiezen.",
-                              16 + VK_SPACE, 474, w - 96, 18f, false, true, 72, false);
+                              16 + 32, 474, w - 96, 18f, false, true, 72, false);
                 }
                 else
                 {
@@ -83,8 +83,8 @@ namespace ValteTor.Game
                         int y = 322 + slot * 96;
                         string who = string.IsNullOrWhiteSpace(player.Name) ? "Speler " + managedSlot : player.Name;
                         int meters = (int)MathF.Round(Vector3.Distance(sim.Player.Position, player.Pos));
-                        HudPanel(g, VK_SPACE, y, w - VK_SPACE * 2, 86, Color.FromArgb(180, 0x7A, 0xE2, 0x96), 12);
-                        PanelText(g, who, 16 + VK_SPACE, y + 8, w - 426, 21f, true, false, 34, true);
+                        HudPanel(g, 32, y, w - 32 * 2, 86, Color.FromArgb(180, 0x7A, 0xE2, 0x96), 12);
+                        PanelText(g, who, 16 + 32, y + 8, w - 426, 21f, true, false, 34, true);
                         PanelText(g, $"{meters} meter van je vandaan · speler {managedSlot}", 16 + 34, y + 45,
                                   w - 430, 17f, false, true, 30, true);
                         using var arrowFont = new Font(EmojiFontFamily, 18, FontStyle.Bold);
@@ -114,46 +114,46 @@ namespace ValteTor.Game
             else if (s.Tab == 1)
             {
                 string[] ips = NetServer.GetLocalIPs();
-                PanelText(g, "Jouw joincode · geef deze aan de andere pc", 16 + VK_SPACE, 322, w - 96, 18f, true, false, 0, false);
-                PanelText(g, sim.LanLocalIpSummary(ips), 16 + VK_SPACE, 370, w - 16 * 2 - VK_SPACE * 2, 22f, false, false, 42, true);
+                PanelText(g, "Jouw joincode · geef deze aan de andere pc", 16 + 32, 322, w - 96, 18f, true, false, 0, false);
+                PanelText(g, sim.LanLocalIpSummary(ips), 16 + 32, 370, w - 16 * 2 - 32 * 2, 22f, false, false, 42, true);
 
                 int actionWidth = (w - 76) / 2;
-                DrawButton(g, VK_SPACE, 430, actionWidth, 60, "Ik open mijn wereld", false, (sim, _) => sim.RequestLanHost(), 18f);
+                DrawButton(g, 32, 430, actionWidth, 60, "Ik open mijn wereld", false, (sim, _) => sim.RequestLanHost(), 18f);
                 DrawButton(g, 44 + actionWidth, 430, actionWidth, 60, "Ik kom erbij · automatisch zoeken", false,
                            (sim, _) => sim.RequestLanDiscoverHost(), 18f);
                 int thirdRowWidth = (w - 88) / 3;
-                DrawButton(g, VK_SPACE, 512, thirdRowWidth, 60, "Ander IP typen", false, (sim, _) => sim.RequestLanJoinAddressPrompt(), 18f);
+                DrawButton(g, 32, 512, thirdRowWidth, 60, "Ander IP typen", false, (sim, _) => sim.RequestLanJoinAddressPrompt(), 18f);
                 DrawButton(g, 44 + thirdRowWidth, 512, thirdRowWidth, 60, "Firewall toestaan", false, (sim, _) => sim.RequestLanFirewall(), 18f);
                 // The same button stops a running LAN session or otherwise arms hosting to test
                 // this PC, checked again when clicked.
                 DrawButton(g, 56 + thirdRowWidth * 2, 512, thirdRowWidth, 60, connected ? "LAN stoppen" : "Deze pc testen", false,
                            (sim, _) => { if (sim.LanHostActive || sim.LanClientActive) sim.RequestLanStop(); else sim.RequestLanHostArmed(); }, 18f);
-                DrawButton(g, VK_SPACE, 592, actionWidth, 60, "Joincode kopiëren", false, (sim, _) => sim.RequestLanCopyJoinCode(), 18f);
+                DrawButton(g, 32, 592, actionWidth, 60, "Joincode kopiëren", false, (sim, _) => sim.RequestLanCopyJoinCode(), 18f);
                 DrawButton(g, 44 + actionWidth, 592, actionWidth, 60, "Mijn naam wijzigen", false, (sim, _) => sim.RequestLanNamePrompt(), 18f);
 
                 string extraAddress = sim.LanExtraAddressLine(ips);
                 PanelText(g, string.IsNullOrWhiteSpace(extraAddress)
                               ? "Zoeken lukt niet? Typ de joincode van de eerste pc bij Ander IP typen."
                               : extraAddress,
-                          16 + VK_SPACE, 676, w - 16 * 2 - VK_SPACE * 2, 17f, false, true, 54, false);
+                          16 + 32, 676, w - 16 * 2 - 32 * 2, 17f, false, true, 54, false);
             }
             else
             {
                 int cardWidth = (w - 76) / 2;
-                ActivityCard(g, VK_SPACE, 322, cardWidth, VK_F11, "Zwaaien", "Je poppetje zwaait naar de andere speler.", "Klik om te zwaaien",
+                ActivityCard(g, 32, 322, cardWidth, 122, "Zwaaien", "Je poppetje zwaait naar de andere speler.", "Klik om te zwaaien",
                              false, false, (sim, _) =>
                              {
                                  sim.DoEmote(Simulation.Emote.Wave);
                                  UiRouter.ResumeGameplay(sim);
                                  sim.LanLobbyDirty = true;
                              });
-                ActivityCard(g, 44 + cardWidth, 322, cardWidth, VK_F11, "Gek doen", "Doe een grappig dansje of sprongetje.", "Klik voor een verrassing", false, false,
+                ActivityCard(g, 44 + cardWidth, 322, cardWidth, 122, "Gek doen", "Doe een grappig dansje of sprongetje.", "Klik voor een verrassing", false, false,
                              (sim, _) => { sim.DoNextSillyLanEmote(); UiRouter.ResumeGameplay(sim); sim.LanLobbyDirty = true; });
-                ActivityCard(g, VK_SPACE, 464, cardWidth, VK_F11, "Poppetje aanpassen", "Kies je kleuren, kleren, haar en hoed.", "Open het poppetjesmenu", false, false,
+                ActivityCard(g, 32, 464, cardWidth, 122, "Poppetje aanpassen", "Kies je kleuren, kleren, haar en hoed.", "Open het poppetjesmenu", false, false,
                              (sim, _) => { sim.LanLobbyOpen = false; sim.CharacterEditorOpen = true; sim.CharacterEditorDirty = true; sim.LanLobbyDirty = true; });
                 // Switches from the lobby straight to the games menu on its second tab, first
                 // page.
-                ActivityCard(g, 44 + cardWidth, 464, cardWidth, VK_F11, "Spelletjes met vrienden", "Bekijk welke spelletjes je met twee spelers kunt doen.", "Open het spelletjesmenu", false, false,
+                ActivityCard(g, 44 + cardWidth, 464, cardWidth, 122, "Spelletjes met vrienden", "Bekijk welke spelletjes je met twee spelers kunt doen.", "Open het spelletjesmenu", false, false,
                              (sim, _) => { sim.LanLobbyOpen = false; sim.OpenGames(true, 6); sim.GamesTab = 1; sim.GamesPage = 0; });
                 BackToGameButton(636);
             }
@@ -263,7 +263,7 @@ namespace ValteTor.Game
             int total = sim.Diary.Count;
             if (total == 0)
             {
-                HudPanel(g, VK_SPACE, 138, w - VK_SPACE * 2, 314, HudAccent, 16);
+                HudPanel(g, 32, 138, w - 32 * 2, 314, HudAccent, 16);
                 PanelText(g, "Je eerste herinnering komt hier", 16 + 38, 166, w - 108, 26f, true, false, 0, false);
                 PanelText(g, "Slaap 's nachts met N om je dag op te schrijven. Overdag kun je op een wolblok dutten.",
                   16 + 38, 230, w - 108, 21f, false, false, 108, false);
@@ -289,11 +289,11 @@ namespace ValteTor.Game
                     s.SelectedDiary = selected;
                     s.DiaryText = selectedEntry;
                 }
-                (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(total, s.DiaryPage, 6);
+                (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(total, s.DiaryPage, DiaryEntriesPerPage);
                 s.DiaryPage = slice.Page;
-                int historyWidth = 294, detailX = 344, detailWidth = w - detailX - VK_SPACE;
-                PanelText(g, $"{total} herinneringen", VK_SPACE, 138, historyWidth, 21f, true, false, 38, false);
-                PanelText(g, "Nieuwste bovenaan", VK_PGDN, 181, historyWidth, 17f, false, true, VK_PGDN, false);
+                int historyWidth = 294, detailX = 344, detailWidth = w - detailX - 32;
+                PanelText(g, $"{total} herinneringen", 32, 138, historyWidth, 21f, true, false, 38, false);
+                PanelText(g, "Nieuwste bovenaan", 34, 181, historyWidth, 17f, false, true, 34, false);
                 for (int row = 0; row < slice.Shown; row++)
                 {
                     // Maps the display row back to a diary index, newest first: row 0 on page 0 is
@@ -305,15 +305,15 @@ namespace ValteTor.Game
                     // short and not at position 0; otherwise it falls back to a numbered label.
                     string day = marker > 0 && marker < 48 ? entryText[..marker] : "Herinnering " + (entry + 1);
                     int y = 224 + row * 62;
-                    DrawButton(g, VK_SPACE, y, historyWidth, 52, day, entry == selected, (simulation, _) => simulation.SelectDiaryEntry(entry), 19f);
+                    DrawButton(g, 32, y, historyWidth, 52, day, entry == selected, (simulation, _) => simulation.SelectDiaryEntry(entry), 19f);
                     // Focuses the selected entry, or the first row when the selected entry is on
                     // another page, so keyboard focus always lands on a visible button.
                     _infoButtons[^1].DefaultFocus = entry == selected || (row == 0 && (total - 1 - selected) / 6 != slice.Page);
                 }
-                MemoryPager(g, VK_SPACE, 620, historyWidth, slice.Page, slice.Pages, (simulation, delta) =>
+                MemoryPager(g, 32, 620, historyWidth, slice.Page, slice.Pages, (simulation, delta) =>
                 {
                     MemoryPanelState state = MemoryPanels.GetOrCreateValue(simulation);
-                    state.DiaryPage = UiPagination.Move(state.DiaryPage, delta, simulation.Diary.Count, 6);
+                    state.DiaryPage = UiPagination.Move(state.DiaryPage, delta, simulation.Diary.Count, DiaryEntriesPerPage);
                     simulation.DiaryDirty = true;
                 }, "← Nieuwer", "Ouder →");
 
@@ -335,7 +335,7 @@ namespace ValteTor.Game
                 }, "← Vorige", "Volgende →");
             }
 
-            PanelText(g, "Tab / pijltjes kiezen · Enter openen · Esc terug · Sluiten = spelen", VK_PGDN, h - 48, w - 68, 17f, false, true, VK_PGDN, false);
+            PanelText(g, "Tab / pijltjes kiezen · Enter openen · Esc terug · Sluiten = spelen", 34, h - 48, w - 68, 17f, false, true, 34, false);
             return EindInfoScherm(ScreenId.Diary, img, w, h);
         }
 
@@ -351,7 +351,7 @@ namespace ValteTor.Game
             string speaker = string.IsNullOrWhiteSpace(sim.ChatNpcName) ? "Mannetje" : sim.ChatNpcName;
             InfoPanelHeader(g, sim, w, "Praten", "Gesprek met " + speaker + ". Kies wat je wilt zeggen.");
             var s = MemoryPanels.GetOrCreateValue(sim);
-            HudPanel(g, VK_SPACE, 130, w - VK_SPACE * 2, 224, HudAccent, 14);
+            HudPanel(g, 32, 130, w - 32 * 2, 224, HudAccent, 14);
             PanelText(g, sim.ChatWaitingForLlm ? speaker + " denkt na…" : speaker + " zegt", 50, 142, w - 100, 20f, true, false, 38, true);
             string replyDisplay = sim.ChatWaitingForLlm
                 ? string.IsNullOrEmpty(sim.ChatLastPlayerLine)
@@ -384,21 +384,21 @@ namespace ValteTor.Game
             (int Page, int Pages, int First, int Shown) slice = UiPagination.Slice(options.Count, s.ChatOptionsPage, 4);
             s.ChatOptionsPage = slice.Page;
             PanelText(g, sim.ChatWaitingForLlm ? "Je kunt weer kiezen zodra het antwoord er is." : "Wat wil je zeggen? Klik een keuze of druk op het cijfer.",
-              VK_PGDN, 370, w - 68, 18f, false, true, VK_HOME, false);
+              34, 370, w - 68, 18f, false, true, 36, false);
             if (options.Count == 0)
                 PanelText(g, sim.ChatWaitingForLlm ? "Het gesprek komt zo weer op gang." : "Er zijn nu geen gesprekskeuzes. Je kunt terug naar het spel.",
-                  50, 432, w - 100, 21f, false, false, VK_DECIMAL, false);
+                  50, 432, w - 100, 21f, false, false, 110, false);
             for (int row = 0; row < slice.Shown; row++)
             {
                 var option = options[slice.First + row];
                 int y = 414 + row * 66;
-                HudPanel(g, VK_SPACE, y, w - 64, 58, sim.ChatWaitingForLlm ? HudMuted : HudAccent, 12);
+                HudPanel(g, 32, y, w - 64, 58, sim.ChatWaitingForLlm ? HudMuted : HudAccent, 12);
                 // Only the first four original options get a digit label; the rest show a bullet.
                 string key = option.Index < 4 ? (option.Index + 1).ToString() : "•";
-                PanelText(g, key, 16 + 32, y + 13, 40, 19f, !sim.ChatWaitingForLlm, false, VK_SPACE, false);
+                PanelText(g, key, 16 + 32, y + 13, 40, 19f, !sim.ChatWaitingForLlm, false, 32, false);
                 PanelText(g, option.Text, 98, y + 4, w - 148, 18f, false, sim.ChatWaitingForLlm, 52, false);
                 _infoButtons.Add(new UiButton {
-                    Rect = new Rectangle(VK_SPACE, y, w - 64, 58),
+                    Rect = new Rectangle(32, y, w - 64, 58),
                     Label = "Optie" + (option.Index + 1),
                     LabelFontPt = 18f,
                     DefaultFocus = row == 0 && !sim.ChatWaitingForLlm,
@@ -407,7 +407,7 @@ namespace ValteTor.Game
             }
             // The pager and the footer hint share the bottom area, so only one of them is drawn.
             if (slice.Pages > 1)
-                MemoryPager(g, VK_SPACE, 686, w - VK_SPACE * 2, slice.Page, slice.Pages, (simulation, delta) =>
+                MemoryPager(g, 32, 686, w - 32 * 2, slice.Page, slice.Pages, (simulation, delta) =>
                 {
                     MemoryPanelState state = MemoryPanels.GetOrCreateValue(simulation);
                     state.ChatOptionsPage = UiPagination.Move(state.ChatOptionsPage, delta, options.Count, 4);
@@ -415,7 +415,7 @@ namespace ValteTor.Game
                 }, "← Vorige", "Volgende →");
             else
                 PanelText(g, "Esc terug · Sluiten = spelen · Tijdens een antwoord wacht je even met kiezen.",
-                  VK_PGDN, h - 48, w - 68, 17f, false, true, VK_PGDN, false);
+                  34, h - 48, w - 68, 17f, false, true, 34, false);
             return EindInfoScherm(ScreenId.Chat, img, w, h);
         }
         #endregion

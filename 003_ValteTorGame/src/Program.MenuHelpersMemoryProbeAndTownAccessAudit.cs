@@ -102,10 +102,10 @@ internal static partial class Program
 
     private static void AdventurePageButton(int x, string label, int delta, ref vi scope)
     {
-        DrawButton(scope.g, x, 610, VK_OEM_3, 48, label, false, (s, _) =>
+        DrawButton(scope.g, x, 610, 192, 48, label, false, (s, _) =>
         {
             var state = AdventurePanels.GetOrCreateValue(s);
-            state.Page = UiPagination.Move(state.Page, delta, AdventureBook.Build(s).Count, 6);
+            state.Page = UiPagination.Move(state.Page, delta, AdventureBook.Build(s).Count, AdventureCardsPerPage);
             s.AdventureBookDirty = true;
         }, 18f);
         // This relies on DrawButton having just appended the button to _infoButtons.

@@ -23,8 +23,8 @@ internal static partial class Program
 		g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 		if (sim is not null) InfoPanelHeader(g, sim, w, "Mijn fotoboek", "Druk P tijdens het spelen voor een foto. Klik hier op een foto om hem groot te zien.");
 		else {
-			PanelText(g, "Mijn fotoboek", VK_SPACE, 20, w - 360, 28, true);
-			PanelText(g, "Druk P tijdens het spelen voor een foto. Klik een foto om hem groot te zien.", VK_PGDN, N, w - D, 17, false, true);
+			PanelText(g, "Mijn fotoboek", 32, 20, w - 360, 28, true);
+			PanelText(g, "Druk P tijdens het spelen voor een foto. Klik een foto om hem groot te zien.", 34, 78, w - 68, 17, false, true);
 			DrawButton(g, w - 300, 26, 130, 56, "← Terug", false, (s, _) => UiRouter.BackActive(s), 18);
 			DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false, (s, _) => UiRouter.ResumeGameplay(s), 18);
 		}
@@ -38,52 +38,52 @@ internal static partial class Program
 		if (selected >= 0)
 		{
 			DrawMemoryPhoto(g, photos[selected], new Rectangle(32, 132, w - 64, 466));
-			PanelText(g, Path.GetFileNameWithoutExtension(photos[selected]), VK_PGDN, 611, w - D, 20, false, false, VK_UP, true);
+			PanelText(g, Path.GetFileNameWithoutExtension(photos[selected]), 34, 611, w - 68, 20, false, false, 38, true);
 			// Three equal buttons share the width minus 88 px. At w = 1010 each one is 307 px
 			// wide.
-			int buttonWidth = (w - 0x58) / 3;
+			int buttonWidth = (w - 88) / 3;
 			// The index wraps at both ends. With 5 photos, "previous" from index 0 gives (0 - 1 +
 			// 5) % 5 = 4, and "next" from 4 gives 0.
-			DrawButton(g, VK_SPACE, 660, buttonWidth, 56, "← Vorige foto", false, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photos[(selected - 1 + photos.Length) % photos.Length]; s.PhotoGalleryDirty = true; }, 18);
-			DrawButton(g, 0x2C + buttonWidth, 660, buttonWidth, 56, "Alle foto's", true, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = null; s.PhotoGalleryDirty = true; }, 18);
+			DrawButton(g, 32, 660, buttonWidth, 56, "← Vorige foto", false, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photos[(selected - 1 + photos.Length) % photos.Length]; s.PhotoGalleryDirty = true; }, 18);
+			DrawButton(g, 44 + buttonWidth, 660, buttonWidth, 56, "Alle foto's", true, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = null; s.PhotoGalleryDirty = true; }, 18);
 			_infoButtons[^1].DefaultFocus = true;
-			DrawButton(g, 0x38 + buttonWidth * 2, 660, buttonWidth, 56, "Volgende foto →", false, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photos[(selected + 1) % photos.Length]; s.PhotoGalleryDirty = true; }, 18);
+			DrawButton(g, 56 + buttonWidth * 2, 660, buttonWidth, 56, "Volgende foto →", false, (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photos[(selected + 1) % photos.Length]; s.PhotoGalleryDirty = true; }, 18);
 		}
 		else if (photos.Length == 0)
 		{
-			HudPanel(g, VK_SPACE, 138, w - 64, 312, HudAccent, 16);
-			PanelText(g, "Hier komt jouw avontuur in beeld", 0x36, 162, w - 108, 26, true);
-			PanelText(g, "Kijk naar iets moois en druk op P. Je foto's verschijnen vanzelf in dit boek.", 0x36, 0xE6, w - 108, 22, false, false, 108);
-			DrawButton(g, 0x36, 366, w - 108, 62, "Terug naar het spel om een foto te maken", true, (s, _) => UiRouter.ResumeGameplay(s), 19);
+			HudPanel(g, 32, 138, w - 64, 312, HudAccent, 16);
+			PanelText(g, "Hier komt jouw avontuur in beeld", 54, 162, w - 108, 26, true);
+			PanelText(g, "Kijk naar iets moois en druk op P. Je foto's verschijnen vanzelf in dit boek.", 54, 230, w - 108, 22, false, false, 108);
+			DrawButton(g, 54, 366, w - 108, 62, "Terug naar het spel om een foto te maken", true, (s, _) => UiRouter.ResumeGameplay(s), 19);
 		}
 		else
 		{
 			// The slice's page is stored rather than `pagina`, so later Move calls start from the
 			// page that was actually drawn.
-			(int Page, int Pages, int Start, int Count) page = UiPagination.Slice(photos.Length, pagina, 6); if (sim is not null) sim.PhotoPage = page.Page;
-			int columnWidth = (w - 0x58) / 3;
+			(int Page, int Pages, int Start, int Count) page = UiPagination.Slice(photos.Length, pagina, PhotosPerPage); if (sim is not null) sim.PhotoPage = page.Page;
+			int columnWidth = (w - 88) / 3;
 			for (int row = 0; row < page.Count; row++)
 			{
 				// The loop runs over grid cells in a 3-column layout. Cell 4 lands in column 1 of
 				// the second row, at y = 136 + 234 = 370.
-				string photo = photos[page.Start + row]; int x = VK_SPACE + row % 3 * (columnWidth + 12), y = 136 + row / 3 * 234;
-				HudPanel(g, x, y, columnWidth, VK_OEM_7, HudAccent, 12);
-				DrawMemoryPhoto(g, photo, new Rectangle(x + 10, y + 10, columnWidth - BuildBookMaterialsPerPage, 152));
+				string photo = photos[page.Start + row]; int x = 32 + row % 3 * (columnWidth + 12), y = 136 + row / 3 * 234;
+				HudPanel(g, x, y, columnWidth, 222, HudAccent, 12);
+				DrawMemoryPhoto(g, photo, new Rectangle(x + 10, y + 10, columnWidth - 20, 152));
 				// Any failure while reading the timestamp falls back to the label "Foto" instead
 				// of aborting the page.
 				string stamp; try { stamp = File.GetLastWriteTime(photo).ToString("d MMM yyyy · HH:mm"); } catch { stamp = "Foto"; }
-				PanelText(g, stamp, x + 12, y + 172, columnWidth - 24, 17, false, false, 0x24, true);
+				PanelText(g, stamp, x + 12, y + 172, columnWidth - 24, 17, false, false, 36, true);
 				// The handler captures this iteration's `photo`, so each button opens its own
 				// file. The label numbers are 1-based over all photos, not per page.
-				_infoButtons.Add(new UiButton { Rect = new Rectangle(x, y, columnWidth, VK_OEM_7), Label = "Foto " + (page.Start + row + 1), LabelFontPt = 18, DefaultFocus = row == 0, OnClick = (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photo; s.PhotoGalleryDirty = true; } });
+				_infoButtons.Add(new UiButton { Rect = new Rectangle(x, y, columnWidth, 222), Label = "Foto " + (page.Start + row + 1), LabelFontPt = 18, DefaultFocus = row == 0, OnClick = (s, _) => { MemoryPanels.GetOrCreateValue(s).SelectedPhoto = photo; s.PhotoGalleryDirty = true; } });
 			}
-			MemoryPager(g, VK_SPACE, 640, w - 64, page.Page, page.Pages, (s, delta) => { s.PhotoPage = UiPagination.Move(s.PhotoPage, delta, photos.Length, 6); s.PhotoGalleryDirty = true; }, "← Vorige", "Volgende →");
+			MemoryPager(g, 32, 640, w - 64, page.Page, page.Pages, (s, delta) => { s.PhotoPage = UiPagination.Move(s.PhotoPage, delta, photos.Length, PhotosPerPage); s.PhotoGalleryDirty = true; }, "← Vorige", "Volgende →");
 			// The count shares its band with the pager, so it is drawn only when there is at most
 			// one page.
-			if (page.Pages <= 1) PanelText(g, photos.Length == 1 ? "1 foto gemaakt" : photos.Length + " foto's gemaakt", VK_PGDN, 0x28C, w - D, 20, false, true, VK_HOME);
+			if (page.Pages <= 1) PanelText(g, photos.Length == 1 ? "1 foto gemaakt" : photos.Length + " foto's gemaakt", 34, 652, w - 68, 20, false, true, 36);
 		}
 		// The footer hint appears only when no single photo is open.
-		if (selected < 0) PanelText(g, "F11 opent je fotoboek · Esc terug · Sluiten = spelen", VK_PGDN, h - 48, w - D, 17, false, true, VK_PGDN);
+		if (selected < 0) PanelText(g, "F11 opent je fotoboek · Esc terug · Sluiten = spelen", 34, h - 48, w - 68, 17, false, true, 34);
 		return EindInfoScherm(ScreenId.PhotoGallery, b, w, h);
 	}
 	private static int CheckExplicitResumeActions(int seed, Settings settings)
@@ -194,9 +194,9 @@ internal static partial class Program
 		// The catalog shows 6 entries per page. A missing entry falls back to page 0, and the
 		// check then fails through `action >= 0`.
 		sim.GamesPage = Math.Max(0, action) / 6;
-		byte[] before = BuildGamesImage(sim, BuildBookMaterialsPerPage + 980, GamesHeight(), out _, out _);
+		byte[] before = BuildGamesImage(sim, 1000, GamesHeight(), out _, out _);
 		Check("full-set-refusal", action >= 0 && FindAndClick("Maak 1 foto") && UiRouter.Active(sim) == ScreenId.Games && QuestsUnchanged() && sim.LastCraft.Contains("3 lopende opdrachten", StringComparison.Ordinal));
-		byte[] after = BuildGamesImage(sim, BuildBookMaterialsPerPage + 980, GamesHeight(), out _, out _);
+		byte[] after = BuildGamesImage(sim, 1000, GamesHeight(), out _, out _);
 		int changedPixels = 0;
 		for (int y = 204; y < 310; ++y)
 			for (int x = 32; x < 968; ++x)
@@ -204,7 +204,7 @@ internal static partial class Program
 				// The offset assumes the buffer is packed at 4 bytes per pixel with rows as wide
 				// as the rendered image. A pixel counts as changed when any of its first three
 				// channels moves by more than 38.
-				int offset = (y * (BuildBookMaterialsPerPage + 980) + x) * 4;
+				int offset = (y * (1000) + x) * 4;
 				if (Math.Abs(after[offset] - before[offset]) > 38 || Math.Abs(after[offset + 1] - before[offset + 1]) > 38 || Math.Abs(after[offset + 2] - before[offset + 2]) > 38)
 					++changedPixels;
 			}
@@ -214,9 +214,9 @@ internal static partial class Program
 		// The back and close buttons must end above y 204, where the refusal band starts.
 		foreach (var button in _infoButtons.Where(button => button.Label is "← Terug" or "Sluiten")) refusalVisible &= button.Rect.Bottom < 204;
 		Check("inline-refusal", refusalVisible);
-		using (var textBitmap = new Bitmap(BuildBookMaterialsPerPage + 980, GamesHeight()))
+		using (var textBitmap = new Bitmap(1000, GamesHeight()))
 		using (var textG = Graphics.FromImage(textBitmap)) using (var smallFont = new Font(EmojiFontFamily, 15f))
-			Check("inline-text-fit", textG.MeasureString(sim.GamesChoiceFailureMessage, smallFont, 656).Height <= BuildBookMaterialsPerPage * 3f);
+			Check("inline-text-fit", textG.MeasureString(sim.GamesChoiceFailureMessage, smallFont, 656).Height <= 20 * 3f);
 		UiRouter.BackActive(sim);
 		Check("catalog-back", UiRouter.Active(sim) == ScreenId.Quests && QuestsUnchanged());
 		UiRouter.BackActive(sim);
@@ -337,35 +337,35 @@ internal static partial class Program
 		int completed = AdventureBook.CompletedCount(sim);
 		// With zero chapters the book never counts as finished.
 		bool finished = completed >= chapters.Count && chapters.Count > 0;
-		HudPanel(g, VK_SPACE, 118, w - 64, 72, HudAccent, 12);
+		HudPanel(g, 32, 118, w - 64, 72, HudAccent, 12);
 		PanelText(g, $"{completed} / {chapters.Count} hoofdstukken klaar", 48, 128, w - 450, 24, true, false, 42, true);
 		PanelText(g, $"{sim.Score} beloningspunten", w - 372, 142, 324, 17, false, true, 32, true);
 
-		HudPanel(g, VK_SPACE, 204, w - 64, 84, finished ? Color.FromArgb(220, 0x84, 0xDF, 0x9A) : HudAccent, 12);
+		HudPanel(g, 32, 204, w - 64, 84, finished ? Color.FromArgb(220, 0x84, 0xDF, 0x9A) : HudAccent, 12);
 		var next = AdventureBook.NextChapter(sim);
-		PanelText(g, next is not null ? "Volgende stap: " + next.Value.Title : "Je hele verhaal is compleet!", 48, 214, w - 428, 18, true, false, 0x22, true);
+		PanelText(g, next is not null ? "Volgende stap: " + next.Value.Title : "Je hele verhaal is compleet!", 48, 214, w - 428, 18, true, false, 34, true);
 		PanelText(g, next is not null ? next.Value.Detail : "Kies zelf een nieuw avontuur of bekijk je statistieken.", 48, 250, w - 428, 15, false, true, 32, true);
 		// The suggestion runs after gameplay has resumed.
-		DrawButton(g, w - 346, 0xDC, 298, 52, AdventureBook.SuggestedActionLabel(sim), true, (s, _) => { ResumeActivityFromMenu(s); s.PerformAdventureBookSuggestion(); s.AdventureBookDirty = true; }, 18);
+		DrawButton(g, w - 346, 220, 298, 52, AdventureBook.SuggestedActionLabel(sim), true, (s, _) => { ResumeActivityFromMenu(s); s.PerformAdventureBookSuggestion(); s.AdventureBookDirty = true; }, 18);
 		_infoButtons[^1].DefaultFocus = true;
 
-		(int Page, int Pages, int Start, int Count) pagination = UiPagination.Slice(chapters.Count, AdventurePanels.GetOrCreateValue(sim).Page, 6);
+		(int Page, int Pages, int Start, int Count) pagination = UiPagination.Slice(chapters.Count, AdventurePanels.GetOrCreateValue(sim).Page, AdventureCardsPerPage);
 		AdventurePanels.GetOrCreateValue(sim).Page = pagination.Page;
-		int columnWidth = (w - 0x58) / 3;
+		int columnWidth = (w - 88) / 3;
 		for (int i = 0; i < pagination.Count; ++i)
 		{
 			var chapter = chapters[pagination.Start + i];
-			int x = VK_SPACE + i % 3 * (columnWidth + 12), y = 304 + i / 3 * 150;
+			int x = 32 + i % 3 * (columnWidth + 12), y = 304 + i / 3 * 150;
 			HudPanel(g, x, y, columnWidth, 138, chapter.Done ? Color.FromArgb(0xE6, 0x84, 0xDF, 0x9A) : HudAccent, 12);
-			PanelText(g, $"{pagination.Start + i + 1}. {chapter.Title}", x + 14, y + 9, columnWidth - 28, 18, true, false, 0x22, true);
+			PanelText(g, $"{pagination.Start + i + 1}. {chapter.Title}", x + 14, y + 9, columnWidth - 28, 18, true, false, 34, true);
 			PanelText(g, chapter.Detail, x + 14, y + 47, columnWidth - 28, 15, false, true, 56);
 			PanelText(g, (chapter.Done ? "✓ Klaar · " : "") + AdventureBook.ProgressLine(chapter), x + 14, y + 104, columnWidth - 28, 15, false, !chapter.Done, 32, true);
 		}
-		Pager(VK_SPACE, -1, "← Vorige"); Pager(236, 1, "Volgende →");
+		Pager(32, -1, "← Vorige"); Pager(236, 1, "Volgende →");
 		// The range is 1-based. With 14 chapters, page 2 shows "hoofdstukken 7–12".
 		PanelText(g, $"Blad {pagination.Page + 1} / {pagination.Pages} · hoofdstukken {pagination.Start + 1}–{pagination.Start + pagination.Count}", 446, 620, w - 478, 16, false, true, 32, true);
 		// Move is followed by Slice, so the stored page is always the one Slice settles on.
-		void Pager(int x, int delta, string text) => DrawButton(g, x, 620, 214, 50, text, false, (s, _) => { var memory = AdventurePanels.GetOrCreateValue(s); memory.Page = UiPagination.Move(memory.Page, delta, chapters.Count, 6); memory.Page = UiPagination.Slice(chapters.Count, memory.Page, 6).Page; s.AdventureBookDirty = true; }, 22);
+		void Pager(int x, int delta, string text) => DrawButton(g, x, 620, 214, 50, text, false, (s, _) => { var memory = AdventurePanels.GetOrCreateValue(s); memory.Page = UiPagination.Move(memory.Page, delta, chapters.Count, AdventureCardsPerPage); memory.Page = UiPagination.Slice(chapters.Count, memory.Page, AdventureCardsPerPage).Page; s.AdventureBookDirty = true; }, 22);
 
 		// Four links with 12 px gaps share the width minus 100 px. At w = 1010 each is 227 px
 		// wide.
@@ -380,9 +380,9 @@ internal static partial class Program
 		for (int i = 0; i < links.Length; i++)
 		{
 			// `link` is a fresh local on each iteration, so each button keeps its own action.
-			var link = links[i]; DrawButton(g, VK_SPACE + i * (columns + 12), 678, columns, 50, link.Item1, false, (s, _) => link.Item2(s), 17);
+			var link = links[i]; DrawButton(g, 32 + i * (columns + 12), 678, columns, 50, link.Item1, false, (s, _) => link.Item2(s), 17);
 		}
-		PanelText(g, "Scroll / PageUp / PageDown bladeren · Esc terug · Sluiten = verder spelen", VK_PGDN, 730, w - D, 14, false, true, 0x1C, true);
+		PanelText(g, "Scroll / PageUp / PageDown bladeren · Esc terug · Sluiten = verder spelen", 34, 730, w - 68, 14, false, true, 28, true);
 		return EindInfoScherm(ScreenId.AdventureBook, b, w, h);
 	}
 }
