@@ -32,8 +32,8 @@ namespace ValteTor.Game; static partial class Program {
             // Editions without ordinary live animals keep the Bestiary available but describe LEGO play spaces instead.
             if (!sim.EditionRules.AllowOrdinaryAnimals) {
                 InfoPanelHeader(g, sim, w, "LEGO-speelgebouwen", "Deze editie heeft geen gewone levende dieren of dierenspawner.");
-                PanelText(g, "Dierenopvang en kliniek zijn speelgebouwen. Ontdek de gebieden of bouw zelf met echte LEGO-onderdelen.", VK_PGDN, 140, w - 68, 20, false, false, 120, false);
-                DrawButton(g, VK_SPACE, 290, w - 0x40, 0x3A, "Bekijk LEGO-themagebieden →", true, (s, _) => OpenPartDistricts(s), BuildBookMaterialsPerPage);
+                PanelText(g, "Dierenopvang en kliniek zijn speelgebouwen. Ontdek de gebieden of bouw zelf met echte LEGO-onderdelen.", 34, 140, w - 68, 20, false, false, 120, false);
+                DrawButton(g, 32, 290, w - 64, 58, "Bekijk LEGO-themagebieden →", true, (s, _) => OpenPartDistricts(s), 20);
                 return EindInfoScherm(ScreenId.Bestiary, img, w, h);
             }
             InfoPanelHeader(g, sim, w, "Dierenboek", "Ontmoet levende dieren en bouw je eigen dieren in de wereld.");
@@ -45,18 +45,18 @@ namespace ValteTor.Game; static partial class Program {
             int owned = 0;
             foreach (var e in sim.Entities)
                 if (e?.Tamed == true) owned++;
-            HudPanel(g, VK_SPACE, VK_F7, w - 0x40, 72, HudAccent);
-            PanelText(g, $"{discovered.Count} / {totalAnimals} ontdekt", 0x30, 0x80, (w - 100) / 2, 24, true, false, 42, false);
+            HudPanel(g, 32, 118, w - 64, 72, HudAccent);
+            PanelText(g, $"{discovered.Count} / {totalAnimals} ontdekt", 48, 128, (w - 100) / 2, 24, true, false, 42, false);
             // Max keeps the remaining count from going negative if Encountered somehow holds more
             // matching names than the total.
-            PanelText(g, $"{owned} huisdier{(owned == 1 ? "" : "en")} · {Math.Max(0, totalAnimals - discovered.Count)} nog te vinden", w / 2, 0x8E, w / 2 - 48, 17, false, true, VK_SPACE, true);
-            HudPanel(g, VK_SPACE, 0xCC, w - 0x40, 150, Color.FromArgb(220, 140, 218, 132));
+            PanelText(g, $"{owned} huisdier{(owned == 1 ? "" : "en")} · {Math.Max(0, totalAnimals - discovered.Count)} nog te vinden", w / 2, 142, w / 2 - 48, 17, false, true, 32, true);
+            HudPanel(g, 32, 204, w - 64, 150, Color.FromArgb(220, 140, 218, 132));
             var buildable = sim.SelectedBuildableAnimal;
-            PanelText(g, "DIERENBOUWER", 0x30, 0xD6, 0x258, 15, false, true, 24, false);
+            PanelText(g, "DIERENBOUWER", 48, 214, 600, 15, false, true, 24, false);
             PanelText(g,
                 buildable is null ? "Geen diersoort beschikbaar"
                     : $"{buildable.Name} · {sim.AnimalBuilderIndex + 1}/{sim.BuildableAnimalModels.Count}",
-                0x30, 0xF0, w - 0x19A, 22, true, false, VK_DOWN, true);
+                48, 240, w - 410, 22, true, false, 40, true);
             string animalHint = buildable is null ? "Kies een soort in het bouwboek."
                 : Models.HabitatOf(buildable) switch {
                     AnimalHabitat.Air => "Vliegend dier: richt naar een vrije plek op land.",
@@ -73,8 +73,8 @@ namespace ValteTor.Game; static partial class Program {
             // Feedback is shown only for the species it was produced for, so cycling to another
             // species falls back to the habitat hint.
             if (builderFeedback.Index == sim.AnimalBuilderIndex && !string.IsNullOrEmpty(builderFeedback.Message)) animalHint = builderFeedback.Message;
-            PanelText(g, animalHint, 0x30, 0x116, w - VK_NUMPAD4, 16, false, true, 28, true);
-            DrawButton(g, w - 346, 226, 0x12A, 0x36, "Alle soorten kiezen", false, (s, _) => {
+            PanelText(g, animalHint, 48, 278, w - 100, 16, false, true, 28, true);
+            DrawButton(g, w - 346, 226, 298, 54, "Alle soorten kiezen", false, (s, _) => {
                 s.BestiaryOpen = false;
                 s.SetBlockBookFilter(6);
                 s.BlockBookOpen = true;
@@ -82,8 +82,8 @@ namespace ValteTor.Game; static partial class Program {
             int buildButtonW = (w - 96) / 3;
             // Cycling clears the stored message so an old failure reason does not reappear for a
             // different species.
-            DrawButton(g, 44, 0x132, buildButtonW, 0x2C, "← Vorige soort", false, (s, _) => { s.CycleBuildableAnimal(-1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
-            DrawButton(g, 56 + buildButtonW, 0x132, buildButtonW, 0x2C, "Dier bouwen", true, (s, _) => {
+            DrawButton(g, 44, 306, buildButtonW, 44, "← Vorige soort", false, (s, _) => { s.CycleBuildableAnimal(-1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
+            DrawButton(g, 56 + buildButtonW, 306, buildButtonW, 44, "Dier bouwen", true, (s, _) => {
                 if (s.TryBuildSelectedAnimal(out var _, out var message)) UiRouter.ResumeGameplay(s);
                 else {
                     s.LastCraft = message;
@@ -99,17 +99,17 @@ namespace ValteTor.Game; static partial class Program {
             // Marks the most recently added button, "Dier bouwen", as the default focus; this must
             // stay directly after that DrawButton call.
             _infoButtons[_infoButtons.Count - 1].DefaultFocus = true;
-            DrawButton(g, 68 + buildButtonW * 2, 0x132, buildButtonW, 0x2C, "Volgende soort →", false, (s, _) => { s.CycleBuildableAnimal(1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
+            DrawButton(g, 68 + buildButtonW * 2, 306, buildButtonW, 44, "Volgende soort →", false, (s, _) => { s.CycleBuildableAnimal(1); AnimalBuilderMessages.GetOrCreateValue(s).Message = null; s.BestiaryDirty = true; }, 18);
             // Slice clamps the stored page, and writing it back keeps later Move calls starting
             // from a valid page; six cards fit as two rows of three.
-            (int Page, int PageCount, int FirstVisible, int Count) page = UiPagination.Slice(discovered.Count, sim.BestiaryPage, 6);
+            (int Page, int PageCount, int FirstVisible, int Count) page = UiPagination.Slice(discovered.Count, sim.BestiaryPage, BestiaryCardsPerPage);
             sim.BestiaryPage = page.Page;
-            PanelText(g, $"Ontdekte dieren · blad {page.Page + 1} / {page.PageCount}", VK_PGDN, 0x170, w - 68, 18, true, false, VK_PGDN, false);
+            PanelText(g, $"Ontdekte dieren · blad {page.Page + 1} / {page.PageCount}", 34, 368, w - 68, 18, true, false, 34, false);
             int bestiaryCardW = (w - 88) / 3;
             for (int index = 0; index < page.Count; index++) {
                 var model = discovered[page.FirstVisible + index];
-                // Cards wrap every three: index 4 sits in column 1, row 1, at y 0x19A + 90.
-                int cardX = VK_SPACE + (index % 3) * (bestiaryCardW + 12), cardY = 0x19A + (index / 3) * 90;
+                // Cards wrap every three: index 4 sits in column 1, row 1, at y 410 + 90.
+                int cardX = 32 + (index % 3) * (bestiaryCardW + 12), cardY = 410 + (index / 3) * 90;
                 Entity? tamedPet = null;
                 int tamedPetLevel = -1;
                 // Among several tamed animals of the same species, the card shows the one with the
@@ -137,30 +137,30 @@ namespace ValteTor.Game; static partial class Program {
                     Behavior.Hop => "Huppelt",
                     _ => "Loopt rond"
                 };
-                PanelText(g, info, cardX + 14, cardY + 44, bestiaryCardW - 28, 15, false, true, VK_SPACE, true);
+                PanelText(g, info, cardX + 14, cardY + 44, bestiaryCardW - 28, 15, false, true, 32, true);
             }
             if (discovered.Count == 0) {
-                HudPanel(g, VK_SPACE, 0x19A, w - 0x40, 166, HudAccent);
-                PanelText(g, "Loop eropuit en ontmoet je eerste dier", 50, 0x1AE, w - 100, 22, true, false, 0, false);
-                PanelText(g, "Dieren die je tegenkomt verschijnen vanzelf in dit boek. Je kunt hierboven ook dieren bouwen: ze lopen, vliegen of zwemmen echt rond.", 50, 0x1E8, w - 100, 18, false, true, J, false);
+                HudPanel(g, 32, 410, w - 64, 166, HudAccent);
+                PanelText(g, "Loop eropuit en ontmoet je eerste dier", 50, 430, w - 100, 22, true, false, 0, false);
+                PanelText(g, "Dieren die je tegenkomt verschijnen vanzelf in dit boek. Je kunt hierboven ook dieren bouwen: ze lopen, vliegen of zwemmen echt rond.", 50, 488, w - 100, 18, false, true, 74, false);
             }
             void Page(int x, string label, int delta) {
                 // The click handler recounts the discoveries from the session it is given rather
                 // than reusing the discovered list captured at draw time.
-                DrawButton(g, x, 594, 0xC0, 48, label, false, (s, _) => { s.BestiaryPage = UiPagination.Move(s.BestiaryPage, delta, BestiaryDiscoveredCount(s), 6); s.BestiaryDirty = true; }, 18);
+                DrawButton(g, x, 594, 192, 48, label, false, (s, _) => { s.BestiaryPage = UiPagination.Move(s.BestiaryPage, delta, BestiaryDiscoveredCount(s), BestiaryCardsPerPage); s.BestiaryDirty = true; }, 18);
                 _infoButtons[_infoButtons.Count - 1].PageDelta = delta;
             }
-            Page(VK_SPACE, "← Vorige", -1);
+            Page(32, "← Vorige", -1);
             Page(236, "Volgende →", 1);
             // With five discoveries on page 1 of 6-per-page, this reads "1–5 van 5".
             string pageSummary = discovered.Count == 0 ? "Nog geen dieren ontdekt" : $"{page.FirstVisible + 1}–{page.FirstVisible + page.Count} van {discovered.Count} ontdekte dieren";
-            PanelText(g, pageSummary, 0x1BE, 0x25C, w - 478, 16, false, true, VK_SPACE, true);
+            PanelText(g, pageSummary, 446, 604, w - 478, 16, false, true, 32, true);
             // Four or more local players have no key of their own for taming, so they are pointed
             // to the help menu action.
             PanelText(g, sim.LocalPlayers >= 4 ? "Temmen: kies in Hulp → Wat kan ik doen? de actie Dier temmen." :
-                "Temmen: ga naar een dier en druk op T. Geef je vriend aandacht om de band te versterken.", VK_PGDN, 0x284, w - 68, 15, false, true, VK_SPACE, true);
-            AddPlayScreenTabs(g, w, 0x2A6, "🐾 Dieren");
-            PanelText(g, "Scroll / PageUp / PageDown bladeren · Esc terug · Sluiten = verder spelen", VK_PGDN, 0x2DA, w - 68, 14, false, true, 28, true);
+                "Temmen: ga naar een dier en druk op T. Geef je vriend aandacht om de band te versterken.", 34, 644, w - 68, 15, false, true, 32, true);
+            AddPlayScreenTabs(g, w, 678, "🐾 Dieren");
+            PanelText(g, "Scroll / PageUp / PageDown bladeren · Esc terug · Sluiten = verder spelen", 34, 730, w - 68, 14, false, true, 28, true);
             return EindInfoScherm(ScreenId.Bestiary, img, w, h);
         }
     }
@@ -288,9 +288,9 @@ namespace ValteTor.Game; static partial class Program {
     /// Handlers receive delta -1 or +1 and are responsible for clamping and redrawing.
     /// </summary>
     static void ProgressPager(Graphics g, int w, int y, int page, int pageCount, Action<Simulation, int> move) {
-        DrawPageButton(g, VK_SPACE, y, VK_OEM_5, 54, "← Vorige pagina", false, (s, _) => move(s, -1), -1);
-        DrawPageButton(g, w - 252, y, VK_OEM_5, 54, "Volgende pagina →", false, (s, _) => move(s, 1), 1);
-        PanelText(g, $"Pagina {page + 1} van {pageCount}", w / 2 - 180, y + 0xC, 360, 17, false, true, VK_SPACE, true);
+        DrawPageButton(g, 32, y, 220, 54, "← Vorige pagina", false, (s, _) => move(s, -1), -1);
+        DrawPageButton(g, w - 252, y, 220, 54, "Volgende pagina →", false, (s, _) => move(s, 1), 1);
+        PanelText(g, $"Pagina {page + 1} van {pageCount}", w / 2 - 180, y + 12, 360, 17, false, true, 32, true);
     }
 
     static byte[] BuildStatsImage(Simulation sim, int w, int h, out int outW, out int outH) {
@@ -312,7 +312,7 @@ namespace ValteTor.Game; static partial class Program {
             for (int ti = 0; ti < tabs.Length; ti++) {
                 // Copies the loop variable so each button's handler keeps its own tab index.
                 int tab = ti;
-                DrawButton(g, VK_SPACE + ti * (tabW + 12), VK_F9, tabW, 56, tabs[ti], panel.StatsTab == tab,
+                DrawButton(g, 32 + ti * (tabW + 12), 120, tabW, 56, tabs[ti], panel.StatsTab == tab,
                     (s, _) => { var state = PanelStates.GetOrCreateValue(s); state.StatsTab = tab; state.StatsPage = 0; s.StatsDirty = true; }, 18);
             }
             var counters = ProgressCounters(sim);
@@ -337,7 +337,7 @@ namespace ValteTor.Game; static partial class Program {
                 for (int index = 0; index < page.Count; index++) {
                     // With two columns, index 3 lands in column 1, row 1, at y 198 + 134.
                     var collection = collections[page.FirstVisible + index]; // Local copy for the delegated button.
-                    ActivityCard(g, VK_SPACE + (index % 2) * (collectionW + 12), 198 + (index / 2) * 134, collectionW, VK_F11,
+                    ActivityCard(g, 32 + (index % 2) * (collectionW + 12), 198 + (index / 2) * 134, collectionW, 122,
                         collection.Item1 + " · " + collection.Item2, collection.Item3, "Klik om te bekijken", false, false,
                         (s, _) => { s.StatsOpen = false; collection.Item4(s); });
                 }
@@ -359,10 +359,10 @@ namespace ValteTor.Game; static partial class Program {
                 for (int index = 0; index < page.Count; index++) {
                     var counter = counters[page.FirstVisible + index];
                     // Three columns: index 7 lands in column 1, row 2, at y 198 + 196.
-                    int x = VK_SPACE + (index % 3) * (counterW + 12), y = 198 + (index / 3) * 98;
+                    int x = 32 + (index % 3) * (counterW + 12), y = 198 + (index / 3) * 98;
                     HudPanel(g, x, y, counterW, 88, HudAccent);
                     PanelText(g, counter.Item2, x + 16, y + 5, counterW - 32, 24, true, false, 42, true);
-                    PanelText(g, counter.Item1, x + 16, y + 48, counterW - 32, 16, false, true, VK_PGDN, true);
+                    PanelText(g, counter.Item1, x + 16, y + 48, counterW - 32, 16, false, true, 34, true);
                 }
                 // The pager is only drawn when there is more than one page.
                 if (page.PageCount > 1) ProgressPager(g, w, 610, page.Page, page.PageCount, (s, delta) =>

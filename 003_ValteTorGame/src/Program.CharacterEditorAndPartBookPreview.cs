@@ -26,22 +26,22 @@ static partial class Program
         using var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using var g = Graphics.FromImage(bmp);
         PanelBackground(g, w, h);
-        PanelText(g, "Mijn karakter", 28, 16, w - 56, 22, true, false, VK_HOME, true);
+        PanelText(g, "Mijn karakter", 28, 16, w - 56, 22, true, false, 36, true);
         // Figuurstijl
         PanelText(g, "Figuur: LEGO minifiguur of LEGO Friends", 30, 52, w - 60, 15, false, true, 22, true);
         PlayerFigureStyle figStyle = sim.FigureStyleFor(sim.EditingPlayerSlot);
-        DrawButton(g, 28, J, (w - D) / 2, 44, "LEGO minifiguur",
-            figStyle == PlayerFigureStyle.Minifigure, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Minifigure), VK_CTRL);
-        DrawButton(g, w / 2 + 6, J, (w - D) / 2, 44, "LEGO Friends",
-            figStyle == PlayerFigureStyle.Friends, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Friends), VK_CTRL);
-        int l = (w - P) / 4;
+        DrawButton(g, 28, 74, (w - 68) / 2, 44, "LEGO minifiguur",
+            figStyle == PlayerFigureStyle.Minifigure, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Minifigure), 17);
+        DrawButton(g, w / 2 + 6, 74, (w - 68) / 2, 44, "LEGO Friends",
+            figStyle == PlayerFigureStyle.Friends, (s, _) => s.SetPlayerFigureStyle(s.EditingPlayerSlot, PlayerFigureStyle.Friends), 17);
+        int l = (w - 80) / 4;
         // Spelerkeuzes
         for (int iSlot = 1; iSlot <= 4; iSlot++)
         {
             // Copying to a local gives each lambda its own slot. Capturing iSlot would leave every
             // button holding the loop's final value, 5.
             int slot = iSlot;
-            DrawButton(g, 28 + (iSlot - 1) * (l + 8), 0x84, l, 48, $"Speler {iSlot}", sim.EditingPlayerSlot == iSlot, (s, _) => { s.EditingPlayerSlot = slot; s.CharacterEditorDirty = true; }, VK_CTRL);
+            DrawButton(g, 28 + (iSlot - 1) * (l + 8), 132, l, 48, $"Speler {iSlot}", sim.EditingPlayerSlot == iSlot, (s, _) => { s.EditingPlayerSlot = slot; s.CharacterEditorDirty = true; }, 17);
         }
         var state = PanelStates.GetOrCreateValue(sim);
         string[] partNames = { "T-shirt", "Huid", "Haar", "Ogen", "Hoed", "Bril", "Cape", "Extra's", "Looks" };
@@ -67,20 +67,20 @@ static partial class Program
         }
         else if (part == AppearancePart.Extra)
         {
-            DrawButton(g, 28, 390, (w - D) / 2, 56, "Vorm", !state.ExtraColors, (s, _) => { PanelStates.GetOrCreateValue(s).ExtraColors = false; s.CharacterEditorDirty = true; }, 18);
-            DrawButton(g, w / 2 + 6, 390, (w - D) / 2, 56, "Kleur", state.ExtraColors, (s, _) => { PanelStates.GetOrCreateValue(s).ExtraColors = true; s.CharacterEditorDirty = true; }, 18);
+            DrawButton(g, 28, 390, (w - 68) / 2, 56, "Vorm", !state.ExtraColors, (s, _) => { PanelStates.GetOrCreateValue(s).ExtraColors = false; s.CharacterEditorDirty = true; }, 18);
+            DrawButton(g, w / 2 + 6, 390, (w - 68) / 2, 56, "Kleur", state.ExtraColors, (s, _) => { PanelStates.GetOrCreateValue(s).ExtraColors = true; s.CharacterEditorDirty = true; }, 18);
             var extras = Simulation.PlayerExtraOptions;
             if (!state.ExtraColors)
             {
                 // Choosing a shape also marks settings dirty, unlike the other editor buttons.
-                for (int i = 0; i < extras.Length; i++) { var (kind, label) = extras[i]; DrawButton(g, 28 + (i % 3) * ((w - P) / 3 + 12), 466 + (i / 3) * D, (w - P) / 3, 56, label, sim.PlayerExtraKind == kind, (s, _) => { s.PlayerExtraKind = kind; s.CharacterEditorDirty = s.SettingsDirty = true; }, 16); }
+                for (int i = 0; i < extras.Length; i++) { var (kind, label) = extras[i]; DrawButton(g, 28 + (i % 3) * ((w - 80) / 3 + 12), 466 + (i / 3) * 68, (w - 80) / 3, 56, label, sim.PlayerExtraKind == kind, (s, _) => { s.PlayerExtraKind = kind; s.CharacterEditorDirty = s.SettingsDirty = true; }, 16); }
             }
             if (state.ExtraColors)
             {
                 PanelText(g, sim.PlayerExtraKind == Simulation.PlayerExtra.None ? "Kies eerst een vorm om de kleur te zien."
                     : "Kies een kleur voor je extra.", 30, 466, w - 60, 18, false, true, 0, false);
                 var colors = Simulation.PlayerExtraTileOptions;
-                for (int i = 0; i < colors.Length; i++) AppearanceSwatch(g, sim, AppearancePart.Extra, colors[i], "", 28 + (i % 4) * (l + 8), 554 + (i / 4) * T, l, H);
+                for (int i = 0; i < colors.Length; i++) AppearanceSwatch(g, sim, AppearancePart.Extra, colors[i], "", 28 + (i % 4) * (l + 8), 554 + (i / 4) * 84, l, 72);
             }
         }
         else
@@ -110,9 +110,9 @@ static partial class Program
             };
             // Alle edelstenen blijven als swatch op de editor; er wordt niets weggehaald.
             for (int i = 0; i < options.Length; i++)
-                AppearanceSwatch(g, sim, part, options[i], labels[i], 28 + (i % 4) * (l + 8), 438 + (i / 4) * H, l, 64);
+                AppearanceSwatch(g, sim, part, options[i], labels[i], 28 + (i % 4) * (l + 8), 438 + (i / 4) * 72, l, 64);
         }
-        int buttonY = h - D;
+        int buttonY = h - 68;
         DrawButton(g, 28, buttonY, 240, 56, "← Terug", false, (s, _) => UiRouter.BackActive(s), 18);
         DrawButton(g, w - 268, buttonY, 240, 56, "Klaar", false, (s, _) => UiRouter.ResumeGameplay(s), 18);
         return BitmapToRgba(bmp, w, h);
@@ -160,10 +160,10 @@ static partial class Program
         var mesh = BrickPartMeshBuilder.Build(_partBookAtlas, part.PartId, colour, true, true);
         var triangles = new List<(Vector2[] Points, float Depth, float Light)>();
         float minX = float.PositiveInfinity, maxX = float.NegativeInfinity, minY = float.PositiveInfinity, maxY = float.NegativeInfinity;
-        // For colour VK_DOWN the blend mesh is used. That path also gets a checkered backdrop, 56
-        // alpha fill and thin outlines.
-        var vertices = colour == VK_DOWN ? mesh.Blend : mesh.Opaque;
-        var indices = colour == VK_DOWN ? mesh.BlendIdx : mesh.OpaqueIdx;
+        // For colour 40, clear glass, the blend mesh is used. That path also gets a checkered
+        // backdrop, 56 alpha fill and thin outlines.
+        var vertices = colour == 40 ? mesh.Blend : mesh.Opaque;
+        var indices = colour == 40 ? mesh.BlendIdx : mesh.OpaqueIdx;
         for (int i = 0; i < indices.Count; i += 3)
         {
             var points = new Vector2[3]; float depth = 0f, light = 0f;
@@ -182,7 +182,7 @@ static partial class Program
         var bmp = new Bitmap(160, 112, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using var g = Graphics.FromImage(bmp);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        if (colour == VK_DOWN) for (int x = 0; x < 160; x += 12) for (int z = 0; z < 112; z += 12) using (var brush = new SolidBrush(((x / 12 + z / 12) & 1) == 0 ? Color.FromArgb(37, 68, 62) : Color.FromArgb(49, 83, 76))) g.FillRectangle(brush, x, z, 12, 12);
+        if (colour == 40) for (int x = 0; x < 160; x += 12) for (int z = 0; z < 112; z += 12) using (var brush = new SolidBrush(((x / 12 + z / 12) & 1) == 0 ? Color.FromArgb(37, 68, 62) : Color.FromArgb(49, 83, 76))) g.FillRectangle(brush, x, z, 12, 12);
         // This fits the projected bounds into 144×96, which leaves an 8 px margin in the 160×112
         // bitmap. For example, an extent of 3 × 2 gives min(48, 48), a scale of 48. The 0.01 floor
         // avoids dividing by zero when an extent is flat.
@@ -196,11 +196,11 @@ static partial class Program
             // so Channel clamps again: 250 × 1.08 = 270 becomes 255.
             float shade = Math.Clamp(tri.Light, 0.42f, 1.08f);
             int Channel(int value) => Math.Clamp((int)(value * shade), 0, 255);
-            using var brush = new SolidBrush(Color.FromArgb(colour == VK_DOWN ? 56 : 255, Channel((rgb >> 16) & 255), Channel((rgb >> 8) & 255), Channel(rgb & 255)));
+            using var brush = new SolidBrush(Color.FromArgb(colour == 40 ? 56 : 255, Channel((rgb >> 16) & 255), Channel((rgb >> 8) & 255), Channel(rgb & 255)));
             // The bounds centre is moved to the bitmap centre (80, 56) before scaling.
             var points = tri.Points.Select(p => new PointF(80 + (p.X - (minX + maxX) * 0.5f) * scale, 56 + (p.Y - (minY + maxY) * 0.5f) * scale)).ToArray();
             g.FillPolygon(brush, points);
-            if (colour == VK_DOWN) using (var pen = new Pen(Color.FromArgb(100, 216, 249, 236), 0.5f)) g.DrawPolygon(pen, points);
+            if (colour == 40) using (var pen = new Pen(Color.FromArgb(100, 216, 249, 236), 0.5f)) g.DrawPolygon(pen, points);
         }
         // The cache is capped at 96 entries, and the check runs before inserting, so the count
         // never exceeds 96. The first key the dictionary enumerates is disposed and removed. The

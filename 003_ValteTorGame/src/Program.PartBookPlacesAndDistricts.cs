@@ -44,7 +44,7 @@ internal static partial class Program
         RecipeText(g, "Bouwboek · losse onderdelen", 32, 20, w - 360, 48, 29, true, false, true, false);
         RecipeText(g,
             $"Alle {BrickPartCatalog.Parts.Count} beschikbare onderdelen · zoeken op naam, nummer, maat of kleur.",
-            34, 72, w - D, 30, 16, false, true, false, false);
+            34, 72, w - 68, 30, 16, false, true, false, false);
         DrawButton(g, w - 300, 26, 130, 56, "← Terug", false,
             (s, _) => UiRouter.BackActive(s), 18);
         DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false,
@@ -173,7 +173,7 @@ internal static partial class Program
         }, 17);
         RecipeText(g, $"{filtered.Length} van {BrickPartCatalog.Parts.Count} onderdelen · blad {state.PartBookPage + 1}/{pages}",
             216, 710, w - 432, 32, 17, false, true, false, true);
-        RecipeText(g, "Rechtsklik: plaatsen · F3: draaien · Ctrl+Z: ongedaan", 34, 762, w - D, 28, 16, false, true, false, false);
+        RecipeText(g, "Rechtsklik: plaatsen · F3: draaien · Ctrl+Z: ongedaan", 34, 762, w - 68, 28, 16, false, true, false, false);
         RecipeText(g, "Scroll: onderdeel · Ctrl+scroll: groep · Shift+scroll: kleur", 34, 800, w - 390, 28, 14, false, true, false, false);
         DrawButton(g, w - 340, 792, 308, 36, "LDraw · auteurs & licenties ↗", false,
             (s, _) => OpenLDrawCredits(s), 14);
@@ -233,7 +233,7 @@ internal static partial class Program
         RecipeText(g, string.IsNullOrEmpty(activeTarget.Name)
                 ? "Kies een plek: iedere speler heeft een eigen doelpijl en afstand."
                 : $"Jouw doel: {activeTarget.Name} · {sim.ActionTargetDistanceMeters(activeTarget)} m",
-            34, 78, w - D, 40, 17, false, true, false, true);
+            34, 78, w - 68, 40, 17, false, true, false, true);
         DrawButton(g, w - 300, 26, 130, 56, "← Bouwboek", false,
             (s, _) => { PanelStates.GetOrCreateValue(s).PartBookPlaces = false; s.BlockBookDirty = true; }, 15);
         DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false,
@@ -319,7 +319,7 @@ internal static partial class Program
             }, 17);
         // The passport total counts all sets of the edition, not only the sets listed by ForGuide.
         RecipeText(g, $"Paspoort {sim.BrickPassportCount}/{BrickWorldSets.ForEdition(sim.Edition).Count} speelplekken · inloopgebouwen geven geen stempel. Jouw doelpijl blijft persoonlijk.",
-            34, 772, w - D, 42, 16, false, true, false, false);
+            34, 772, w - 68, 42, 16, false, true, false, false);
 
         return EindInfoScherm(ScreenId.BlockBook, img, w, h);
     }
@@ -354,7 +354,7 @@ internal static partial class Program
         int pages = Math.Max(1, (districts.Count + 5) / 6);
         state.PartBookDistrictPage = Math.Clamp(state.PartBookDistrictPage, 0, pages - 1);
         RecipeText(g, "LEGO-themagebieden", 32, 20, w - 360, 52, 30, true, false, true, false);
-        RecipeText(g, "Kies je gebied. Je persoonlijke doelpijl helpt je erheen; de kaart toont dezelfde plekken.", 34, 78, w - D, 40, 17, false, true, false, false);
+        RecipeText(g, "Kies je gebied. Je persoonlijke doelpijl helpt je erheen; de kaart toont dezelfde plekken.", 34, 78, w - 68, 40, 17, false, true, false, false);
         DrawButton(g, w - 300, 26, 130, 56, "← Speelplekken", false, (s, _) =>
         { PanelStates.GetOrCreateValue(s).PartBookDistricts = false; s.BlockBookDirty = true; }, 14);
         DrawButton(g, w - 158, 26, 126, 56, "Sluiten", false,

@@ -52,8 +52,8 @@ static partial class Program
         // The old Parts layout overrides every page's subtitle, so the hint to build the new city
         // stays in view wherever the player is.
         if (sim.Edition == WorldEdition.Parts && sim.PartsLayoutVersion == 1) { subtitle = "Bewaarde oude indeling · kies Mijn wereld → Nieuwe wereld → LEGO-stad voor de nieuwe stad. Laden behoudt deze kaart."; }
-        PanelText(g, title, VK_SPACE, 20, w - 360, 30f, true, false, 0, false);
-        PanelText(g, subtitle, VK_PGDN, 78, w - 68, 17f, false, true, 54, false);
+        PanelText(g, title, 32, 20, w - 360, 30f, true, false, 0, false);
+        PanelText(g, subtitle, 34, 78, w - 68, 17f, false, true, 54, false);
 
         // The root page has nothing to go back to, so only sub-pages get a back button.
         if (sim.PausePage != 0)
