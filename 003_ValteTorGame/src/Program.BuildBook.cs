@@ -118,7 +118,7 @@ internal static partial class Program
         else
         {
             var keuzes = BuildBookCatalog(sim.BlockBookFilter, sim.Edition);
-            const int perPagina = 12;
+            const int perPagina = BuildBookCardsPerPage;
             // At least one page, so an empty filter result still shows "Blad 1 / 1".
             aantalPaginas = Math.Max(1, (keuzes.Count + perPagina - 1) / perPagina);
             sim.BlockBookPage = Math.Clamp(sim.BlockBookPage, 0, aantalPaginas - 1);

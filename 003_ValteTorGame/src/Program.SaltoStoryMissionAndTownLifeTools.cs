@@ -40,7 +40,7 @@ static partial class Program
             sim.Entities.Clear(); sim.DockedBoats.Clear(); sim.SkyRings.Clear();
             sim.AirplaneAlive = sim.HelicopterAlive = sim.RocketAlive = sim.BalloonAlive = sim.TrainCartAlive = sim.BoatAlive = false;
             sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = .45f;
-            sim.PlayerColor = (Tile)BuildBookMaterialsPerPage; sim.PlayerHair = Tile.Gold; sim.PlayerHat = null; sim.PlayerCape = Tile.LogSide;
+            sim.PlayerColor = Tile.WoolRed; sim.PlayerHair = Tile.Gold; sim.PlayerHat = null; sim.PlayerCape = Tile.LogSide;
             if (!parts)
             {
                 sim.World.EnsureArea(170, 170, 236, 236);

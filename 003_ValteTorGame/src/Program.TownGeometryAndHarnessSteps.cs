@@ -210,7 +210,7 @@ internal static partial class Program
             // Filter 5 is the materials page, counted from item names or a fixed 16 for brick
             // editions instead of from the catalog.
             bool mats=s.BlockBookFilter==5;int count=mats?(WorldEditions.UsesBrickParts(s.Edition)?16:CraftingDb.ItemNames.Length):BuildBookCatalog(s.BlockBookFilter,s.Edition).Count;
-            int size=mats?BuildBookMaterialsPerPage:12;
+            int size=mats?BuildBookMaterialsPerPage:BuildBookCardsPerPage;
             // Brick editions page by tabs: 16 parts per tab plus 4 sets per tab, rounded up; 40
             // parts and 5 sets give 3 + 2 = 5 pages.
             int brickTabs=mats&&WorldEditions.UsesBrickParts(s.Edition)?(BrickPartCatalog.Parts.Count+15)/16+(BrickWorldSets.ForEdition(s.Edition).Count+3)/4:0;

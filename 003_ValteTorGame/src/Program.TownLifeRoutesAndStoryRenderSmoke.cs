@@ -189,7 +189,7 @@ static partial class Program
             using var device = new GraphicsDevice(new TextureAtlas(upscaleFactor: 1, WorldEdition.Parts), false);
             using var renderer = new WorldRenderer(device) { ShowFirstPersonHand = false, FarBoats = false };
             using var surface = new OffscreenSurface(device, 1600, 1000);
-            SetUiViewportContext(1600, 1000, 1600, 1000, VK_NUMPAD0); UiScale = 1f;
+            SetUiViewportContext(1600, 1000, 1600, 1000, 96); UiScale = 1f;
             var saved = new HashSet<string>();
             var walkDoorCrossed = false; Vector3? wheelEnd = null;
             // 3600 ticks of 0.1 s bound the run at six simulated minutes.

@@ -202,11 +202,11 @@ internal static partial class Program
                         byte[] afterRefusal = surface.Capture();
                         // Offsets are in panel pixels inside the 1000-wide panel centred on the
                         // surface. The first region (y 204, height 310) must change by more than
-                        // 100 pixels. The header strip (y from BuildBookMaterialsPerPage, height
-                        // 100) must not change at all.
+                        // 100 pixels. The header strip (y from 20, height 100) must not change
+                        // at all.
                         var refusalPanel = CenterRect(1000, GamesHeight(), size.physicalWidth, size.physicalHeight);
                         int changedPixels = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 1000, GamesHeight(), 32, 204, 968, 310);
-                        int headerChanges = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 1000, GamesHeight(), 32, BuildBookMaterialsPerPage, 968, 100);
+                        int headerChanges = CountChangedPixels(beforeRefusal, afterRefusal, size.physicalWidth, size.physicalHeight, refusalPanel, 1000, GamesHeight(), 32, 20, 968, 100);
                         bool refusalOk = refused && simulation.GamesOpen && simulation.Quests.Count == 3 && changedPixels > 100 && headerChanges == 0 && !UiRouter.MessageAboveModal(simulation);
                         if (!refusalOk) failures++;
                         string refusalLine = $"quest-full-set-refusal-{size.physicalWidth}x{size.physicalHeight}: {(refusalOk ? "OK" : "FAIL")} changedPixels={changedPixels} headerChanges={headerChanges} players=4";
@@ -398,7 +398,7 @@ internal static partial class Program
                         simulation.PointerMode = simulation.PointerVisible = false;
                         simulation.HoveredButtonRectNdc = (0, 0, 0, 0);
                         simulation.InteractHint = "⛵ Boot · [X] Instappen";
-                        renderer.SetInteractHintImage(BuildInteractHintImage(simulation.InteractHint, 900, P, out imageW, out imageH, true, false), imageW, imageH);
+                        renderer.SetInteractHintImage(BuildInteractHintImage(simulation.InteractHint, 900, 80, out imageW, out imageH, true, false), imageW, imageH);
                         simulation.LastCraft = "Boot gevonden. Druk X om in te stappen.";
                         renderer.SetMessageImage(BuildMessageToastImage(simulation.LastCraft, out imageW, out imageH), imageW, imageH, false);
                         CaptureHud("boat-prompt");
@@ -422,7 +422,7 @@ internal static partial class Program
                         {
                             run();
                             simulation.InteractHint = simulation.MiniGameProgressText + "\n" + simulation.MiniGameInstruction + " · F1 uitleg";
-                            renderer.SetInteractHintImage(BuildInteractHintImage(simulation.InteractHint, 900, P, out imageW, out imageH, true, true), imageW, imageH);
+                            renderer.SetInteractHintImage(BuildInteractHintImage(simulation.InteractHint, 900, 80, out imageW, out imageH, true, true), imageW, imageH);
                             // All four players get activity HUD images, so the split layout has
                             // one for every viewport.
                             for (int player = 1; player <= 4; player++)

@@ -33,7 +33,7 @@ internal static partial class Program
         var previousProbe = _updateUiProbeSnapshot;
         try
         {
-            var sim = new Simulation(20261007, VK_NUMPAD0, 1)
+            var sim = new Simulation(20261007, 96, 1)
             {
                 WelcomeOpen = false,
                 DistantTerrain = false
@@ -68,7 +68,7 @@ internal static partial class Program
             Check(!device.IsWarp, "hardware-d3d");
             renderer.SetMenuButtonImage(BuildHudMenuUpdateImage(true, out int menuW, out int menuH), menuW, menuH);
             renderer.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out int resumeW, out int resumeH), resumeW, resumeH);
-            var profiles = new[] { ("fullhd", 1920, 1080, VK_NUMPAD0), ("5k", 5120, 2880, VK_OEM_3) };
+            var profiles = new[] { ("fullhd", 1920, 1080, 96), ("5k", 5120, 2880, 192) };
             foreach (var profile in profiles)
             {
                 WorldRenderer.SetUiViewportContext(profile.Item2, profile.Item3,
@@ -214,7 +214,7 @@ internal static partial class Program
             _updateUiProbeSnapshot = previousProbe;
             // Resets the static viewport context, so later code does not render with this test's
             // resolution.
-            WorldRenderer.SetUiViewportContext(0, 0, 0, 0, VK_NUMPAD0);
+            WorldRenderer.SetUiViewportContext(0, 0, 0, 0, 96);
             WorldRenderer.UiScale = 1f;
         }
         report.AppendLine($"checks={checks}; failures={failures}; networking=none; installation=none");
