@@ -219,16 +219,16 @@ internal static partial class Program
         }
         void MarkBox(float x0, float z0, float x1, float z1)
         {
-            var minX = Math.Max(0, (int)MathF.Floor((x0 - WebMapX0) / 4f));
-            var maxX = Math.Min(cols - 1, (int)MathF.Floor((x1 - WebMapX0) / 4f));
-            var minZ = Math.Max(0, (int)MathF.Floor((z0 - WebMapZ0) / 4f));
-            var maxZ = Math.Min(rows - 1, (int)MathF.Floor((z1 - WebMapZ0) / 4f));
+            var minX = Math.Max(0, (int)MathF.Floor((x0 - WebMapX0) / WebMapCell));
+            var maxX = Math.Min(cols - 1, (int)MathF.Floor((x1 - WebMapX0) / WebMapCell));
+            var minZ = Math.Max(0, (int)MathF.Floor((z0 - WebMapZ0) / WebMapCell));
+            var maxZ = Math.Min(rows - 1, (int)MathF.Floor((z1 - WebMapZ0) / WebMapCell));
             for (var gz = minZ; gz <= maxZ; gz++)
                 for (var gx = minX; gx <= maxX; gx++)
                     road[gz * cols + gx] = true;
         }
         var roads = BrickCompactCityPlan.Roads.ToArray();
-        const float gridScale = 4f;
+        const float gridScale = WebMapCell;
         for (var gz = 0; gz < rows; gz++)
             for (var gx = 0; gx < cols; gx++)
             {
@@ -257,12 +257,12 @@ internal static partial class Program
         // Merge the grid cells into one rectangle per row, extended down while
         // every cell beneath matches, so a long avenue stays a handful of boxes
         // in the atlas instead of hundreds of cells.
-        var roadBoxes = MergeCells(road, cols, rows, (int)gridScale);
+        var roadBoxes = MergeCells(road, cols, rows, WebMapCell);
 
         // Water, sand and ice come from the parts terrain source, so sampling its
         // surface gives exactly the blocks the world holds. One bit per 8 m cell
         // keeps the atlas file small.
-        const int cell = 8;
+        const int cell = WebMapWaterCell;
         var waterCols = (int)((WebMapX1 - WebMapX0) / cell);
         var waterRows = (int)((WebMapZ1 - WebMapZ0) / cell);
         var wet = new bool[waterCols * waterRows];

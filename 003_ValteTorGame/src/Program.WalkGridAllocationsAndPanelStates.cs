@@ -153,8 +153,8 @@ internal static partial class Program
             _x0 = minX;
             _z0 = minZ;
             // Ceiling keeps partial cells. For example, a span of 10.2 gives 21 columns.
-            _w = (int)Math.Ceiling((maxX - minX) / 0.5f);
-            _h = (int)Math.Ceiling((maxZ - minZ) / 0.5f);
+            _w = (int)Math.Ceiling((maxX - minX) / Cell);
+            _h = (int)Math.Ceiling((maxZ - minZ) / Cell);
             _state = new sbyte[_w * _h];
             _feet = new float[_w * _h];
             _cost = new float[_w * _h];
@@ -163,9 +163,9 @@ internal static partial class Program
         /// <summary>
         /// Centre of the cell. Column 3 with _x0 = 0 gives 0 + 3.5 * 0.5 = 1.75.
         /// </summary>
-        public float X(int c) => _x0 + ((float)(c % _w) + 0.5f) * 0.5f;
+        public float X(int c) => _x0 + (c % _w + 0.5f) * Cell;
 
-        public float Z(int c) => _z0 + ((float)(c / _w) + 0.5f) * 0.5f;
+        public float Z(int c) => _z0 + (c / _w + 0.5f) * Cell;
 
         public Vector3 Point(int c)
         {
@@ -205,7 +205,7 @@ internal static partial class Program
         /// Out-of-range points are clamped to the nearest edge cell, so this never returns an
         /// invalid index.
         /// </summary>
-        private int CellAt(Vector2 local) => Math.Clamp((int)Math.Floor((local.X - _x0) / 0.5f), 0, _w - 1) + Math.Clamp((int)Math.Floor((local.Y - _z0) / 0.5f), 0, _h - 1) * _w;
+        private int CellAt(Vector2 local) => Math.Clamp((int)Math.Floor((local.X - _x0) / Cell), 0, _w - 1) + Math.Clamp((int)Math.Floor((local.Y - _z0) / Cell), 0, _h - 1) * _w;
 
         public bool Stands(int c) => Walkable(c);
 
@@ -435,9 +435,9 @@ internal static partial class Program
                             if (Walkable(num7) && (j == 0 || i == 0 || (Walkable(num4 * _w + num5) && Walkable(num6 * _w + num3))) && !(Math.Abs(_feet[num7] - _feet[element]) > 1.05f))
                             {
                                 float num10 = (j != 0 && i != 0) ? 1.4142f : 1f;
-                                // Step cost is length times half a cell times the mean of the two
-                                // cell costs, plus a flat 3 for steps higher than 0.65.
-                                float num11 = num2 + (num10 * 0.5f * 0.5f * (CostOf(element) + CostOf(num7)) + ((!(Math.Abs(_feet[num7] - _feet[element]) > 0.65f)) ? 0 : 3));
+                                // Step cost is length in cells times the cell size times the mean of
+                                // the two cell costs, plus a flat 3 for steps higher than 0.65.
+                                float num11 = num2 + (num10 * Cell * 0.5f * (CostOf(element) + CostOf(num7)) + ((!(Math.Abs(_feet[num7] - _feet[element]) > 0.65f)) ? 0 : 3));
                                 if (!dictionary.TryGetValue(num7, out var value2) || value2 > num11)
                                 {
                                     dictionary[num7] = num11;
@@ -466,7 +466,7 @@ internal static partial class Program
             bool num3 = _cost[a] >= 4f || _cost[b] >= 4f;
             for (int i = 1; i < num2; i++)
             {
-                float num4 = (float)i / (float)num2;
+                float num4 = (float)i / num2;
                 Vector2 local = Vector2.Lerp(vector, vector2, num4);
                 int num5 = CellAt(local);
                 if (!Walkable(num5))
