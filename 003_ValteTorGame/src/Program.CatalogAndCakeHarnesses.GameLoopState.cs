@@ -101,10 +101,10 @@ private sealed partial class NetworkCatalogHarness
 
     internal void CaptureProfiles(Simulation sim, bool split, string file, bool bothProfiles, ref HarnessReport a)
     {
-        foreach ((string label, int width, int height, int capture, OffscreenSurface surface) in new (string, int, int, int, OffscreenSurface)[]
+        foreach ((string label, int width, int height, int dpi, OffscreenSurface surface) in new (string, int, int, int, OffscreenSurface)[]
         {
-            ("fullhd", 1920, 1080, VK_NUMPAD0, fullhd),
-            ("5k", 5120, 2880, VK_OEM_3, fivek)
+            ("fullhd", 1920, 1080, 96, fullhd),
+            ("5k", 5120, 2880, 192, fivek)
         })
         {
             // Without bothProfiles only the 1920×1080 capture runs; the 5120×2880 surface is
@@ -118,7 +118,7 @@ private sealed partial class NetworkCatalogHarness
             BeginCapture(ref a);
             string directory = Path.Combine(a.directory, label);
             Directory.CreateDirectory(directory);
-            WorldRenderer.SetUiViewportContext(width, height, width, height, capture);
+            WorldRenderer.SetUiViewportContext(width, height, width, height, dpi);
             WorldRenderer.UiScale = 1f;
             // Camera and target are saved because the portrait loop overwrites sim.Camera and
             // sim.Target with the second seat's view; both are restored after the loop.
@@ -306,12 +306,12 @@ private sealed partial class NetworkCatalogHarness
         guest.Update(new FrameInput { HotbarSet = -1, ToggleGames = true }, 0f);
         if (!guest.GamesOpen)
         {
-            guest.OpenGames(false, 6);
+            guest.OpenGames(false, GamesCatalogPageSize);
         }
         Press(guest, "Spelletjes starten", ref a);
         int wanted = Array.IndexOf(GameCatalogIds, id);
         // The catalog shows six games per page; index 13 is on page 2.
-        int page = wanted / 6;
+        int page = wanted / GamesCatalogPageSize;
         // At most five page presses are tried, so a page button that never moves cannot loop
         // forever; the check below records the failure.
         for (int guard = 0; guest.GamesPage != page && guard < 5; guard++)
@@ -597,7 +597,7 @@ private sealed class CakeHintHarness
         // A hint name must exist exactly when the block at (208, 41, 208) is edible.
         Record(name is not null == CakeEating.IsEdible(a.sim.World.Get(208, 41, 208)),
             $"{b.profile.Name}/{file}/context-follows-actual-ray-target-and-current-world");
-        byte[] overlay = BuildInteractHintImage("", 900, P,
+        byte[] overlay = BuildInteractHintImage("", 900, 80,
             out int overlayWidth, out int overlayHeight, cakeHintLabel: name);
         a.renderer.SetInteractHintImage(overlay, overlayWidth, overlayHeight);
         a.renderer.Prewarm(a.sim.World, c.observer.Eye, c.observer.Far);
@@ -616,7 +616,7 @@ private sealed class CakeHintHarness
             // transient hint text stays empty.
             Record(a.sim.InteractHint.Length == 0 && rect.Item3 > rect.Item1 && rect.Item4 > rect.Item2,
                 $"{b.profile.Name}/{file}/persistent-hint-really-drawn-without-transient-text");
-            Record(GlyphsMatch(pixels, overlay, overlayWidth, overlayHeight, rect, new Rectangle(22, 7, 620, B), file, ref b),
+            Record(GlyphsMatch(pixels, overlay, overlayWidth, overlayHeight, rect, new Rectangle(22, 7, 620, 66), file, ref b),
                 $"{b.profile.Name}/{file}/readable-cake-name-count-and-own-action");
             Record(GlyphsMatch(pixels, overlay, overlayWidth, overlayHeight, rect, new Rectangle(665, 10, 222, 60), file + "/eat-chip", ref b),
                 $"{b.profile.Name}/{file}/HAPJE-ETEN-chip-readable");

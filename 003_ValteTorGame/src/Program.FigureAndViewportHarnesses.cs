@@ -210,7 +210,7 @@ static partial class Program
             buzz.Model.Boxes[i].Joint is ModelJoint.LeftWing or ModelJoint.RightWing;
 
         internal Vector3[] WingVertices(Vector3[] mesh) =>
-            wingBoxes.SelectMany(i => mesh.Skip(i * VK_HOME).Take(VK_HOME)).ToArray();
+            wingBoxes.SelectMany(i => mesh.Skip(i * 36).Take(36)).ToArray();
 
         internal float WingSpan(Vector3[] mesh)
         {
@@ -240,10 +240,10 @@ static partial class Program
             Vector3[] expectedCorners = EQ.Range(0, 8)
                 .Select(corner => pose.WorldPoint(buzzHarness.buzz, box, FigureActionPose.Corner(box, corner)))
                 .ToArray();
-            Vector3[] vertices = frame.Item2.Skip(i * VK_HOME).Take(VK_HOME).ToArray();
+            Vector3[] vertices = frame.Item2.Skip(i * 36).Take(36).ToArray();
             // Each of the box's vertices must lie within 1e-3 units of some posed corner. A box
-            // with fewer than VK_HOME vertices fails.
-            return vertices.Length == VK_HOME && vertices.All(vertex =>
+            // with fewer than 36 vertices fails.
+            return vertices.Length == 36 && vertices.All(vertex =>
                 expectedCorners.Any(expected => Vector3.DistanceSquared(expected, vertex) < 1e-06f));
         }
     }
@@ -308,7 +308,7 @@ static partial class Program
         }
 
         internal bool MatchesCell(int cell) =>
-            MatchesNative(new System.Drawing.Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * P, 155, VK_ESC));
+            MatchesNative(new System.Drawing.Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * 80, 155, 27));
     }
 
     private sealed class FigureScenarioHarness

@@ -446,7 +446,7 @@ internal static partial class Program
         {
             if (caption != null)
             {
-                a.renderer.SetInteractHintImage(Program.BuildInteractHintImage("", 900, P,
+                a.renderer.SetInteractHintImage(Program.BuildInteractHintImage("", 900, 80,
                     out int hw, out int hh, false, false, null, null, caption),
                     hw, hh);
             }
@@ -540,9 +540,9 @@ internal static partial class Program
             sim.Entities.Clear();
             for (int x = 193; x <= 228; x++)
             {
-                for (int z = VK_OEM_3; z <= 228; z++)
+                for (int z = 192; z <= 228; z++)
                 {
-                    for (int y = 35; y <= G; y++)
+                    for (int y = 35; y <= 71; y++)
                     {
                         // The loop variable x is passed as the Z coordinate and z as X; the ground
                         // is grass below 41 and air at 41 and above.
@@ -590,7 +590,7 @@ internal static partial class Program
                 ref a);
             // Twelve cards per page; a missing block (-1) falls back to page 0, and that case is
             // already recorded as a failure above.
-            sim.BlockBookPage = Math.Max(0, catalogIndex) / 12;
+            sim.BlockBookPage = Math.Max(0, catalogIndex) / Program.BuildBookCardsPerPage;
             byte[] book = Program.BuildBlockBookImage(sim, 1100,
                 Program.BlockBookHeight(),
                 out int bw, out int bh);

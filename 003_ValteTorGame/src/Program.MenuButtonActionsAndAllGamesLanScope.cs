@@ -188,13 +188,13 @@ internal static partial class Program
             sim.DockedBoats.Clear();
             sim.ChallengeRings.Clear();
             sim.SkyRings.Clear();
-            // Loads the square from cx - L to cx + L on both axes before writing, so every Set
-            // below lands in a generated area.
-            sim.World.EnsureArea(cx - L, cz - L, cx + L, cz + L);
+            // Loads the square within LaneProbeCollisionRadius of (cx, cz) on both axes before
+            // writing, so every Set below lands in a generated area.
+            sim.World.EnsureArea(cx - LaneProbeCollisionRadius, cz - LaneProbeCollisionRadius, cx + LaneProbeCollisionRadius, cz + LaneProbeCollisionRadius);
             // Each column of that square gets one Stone layer at floor - 1 and Air from floor up
             // to the world height. Both peers then start from the same flat ground.
-            for (int z = cz - L; z <= cz + L; z++)
-                for (int x = cx - L; x <= cx + L; x++)
+            for (int z = cz - LaneProbeCollisionRadius; z <= cz + LaneProbeCollisionRadius; z++)
+                for (int x = cx - LaneProbeCollisionRadius; x <= cx + LaneProbeCollisionRadius; x++)
                     for (int y = floor - 1; y < sim.World.Height; y++)
                         sim.World.Set(x, y, z, y == floor - 1 ? BlockType.Stone : BlockType.Air);
         }
@@ -222,7 +222,7 @@ internal static partial class Program
             var snapshot = new NetSnapshot
             {
                 HasWorldIdentity = true,
-                ProtocolVersion = 45,
+                ProtocolVersion = NetProtocol.CurrentVersion,
                 WorldSeed = host.World.Seed,
                 WorldHeight = host.World.Height,
                 WorldBaselineFingerprint = host.World.GeneratedBaselineFingerprint,
@@ -333,7 +333,7 @@ internal static partial class Program
                 LocalFigureFinders = guest.CaptureLocalFigureFinders(),
                 BlockDeltas = edits,
                 HasWorldIdentity = true,
-                ProtocolVersion = 45,
+                ProtocolVersion = NetProtocol.CurrentVersion,
                 WorldSeed = guest.World.Seed,
                 WorldBaselineFingerprint = guest.World.GeneratedBaselineFingerprint,
                 EntityActionSequence = ++sequence,

@@ -44,7 +44,7 @@ namespace ValteTor.Game
                     scope + "/real-settings-ray", ref state);
                 bdm(TryHandleWorldUseClick(sim, true, false) && sim.CircuitSettingsOpen,
                     scope + "/normal-shift-click-opens-settings", ref state);
-                byte[] image = BuildCircuitSettingsImage(sim, 1000, 760, out int width, out int height);
+                byte[] image = BuildCircuitSettingsImage(sim, CircuitSettingsWidth, CircuitSettingsHeight, out int width, out int height);
                 view.renderer.SetCircuitSettingsImage(image, width, height);
                 fdq(name, null, ref view, ref capture);
             }
@@ -55,7 +55,7 @@ namespace ValteTor.Game
                 OpenCircuitSettings(bx, bz, name, scope, ref state, ref view, ref capture);
                 bdm(fdr("Klein · 4 m", scope, ref state, ref capture) && sim.SourceRange(bx, 41, bz) == 4,
                     scope + "/real-range-button-sets-four-meter-reach", ref state);
-                byte[] image = BuildCircuitSettingsImage(sim, 1000, 760, out int width, out int height);
+                byte[] image = BuildCircuitSettingsImage(sim, CircuitSettingsWidth, CircuitSettingsHeight, out int width, out int height);
                 view.renderer.SetCircuitSettingsImage(image, width, height);
                 fdq(name + "-4-meter", null, ref view, ref capture);
                 bdm(fdr("Sluiten", scope, ref state, ref capture) && !sim.CircuitSettingsOpen,
@@ -84,9 +84,8 @@ namespace ValteTor.Game
                     && sim.Target.X == 208 && sim.Target.Y == 41 && sim.Target.Z == 208
                     && TryHandleWorldUseClick(sim, false, false);
                 bdm(clicked, step.scope + "/normal-world-click-switches-" + (on ? "on" : "off"), ref state);
-                // B is the block expected when the switch is on and A when it is off, compared as
-                // raw bytes.
-                bdm((byte)sim.World.Get(208, 41, 208) == (on ? B : A),
+                // The switch block reads SchakelaarAan when on and Schakelaar when off.
+                bdm(sim.World.Get(208, 41, 208) == (on ? BlockType.SchakelaarAan : BlockType.Schakelaar),
                     step.scope + "/actual-switch-state-" + on, ref state);
             }
         }
@@ -177,10 +176,10 @@ namespace ValteTor.Game
                 world.ChallengeRings.Clear();
                 world.SkyRings.Clear();
                 // The area is made to exist before the loop writes blocks into the whole square.
-                world.World.EnsureArea(cx - L, cz - L, cx + L, cz + L);
-                for (int z = cz - L; z <= cz + L; z++)
+                world.World.EnsureArea(cx - LaneProbeCollisionRadius, cz - LaneProbeCollisionRadius, cx + LaneProbeCollisionRadius, cz + LaneProbeCollisionRadius);
+                for (int z = cz - LaneProbeCollisionRadius; z <= cz + LaneProbeCollisionRadius; z++)
                 {
-                    for (int x = cx - L; x <= cx + L; x++)
+                    for (int x = cx - LaneProbeCollisionRadius; x <= cx + LaneProbeCollisionRadius; x++)
                     {
                         // Everything from height 45 up is cleared and layer 45 is set to stone.
                         // Players placed at Y 46 therefore stand on the floor with open air above.
@@ -266,13 +265,13 @@ namespace ValteTor.Game
                 world.Update(new FrameInput { HotbarSet = -1, ToggleGames = true }, 0f);
                 if (!world.GamesOpen)
                 {
-                    world.OpenGames(false, 6);
+                    world.OpenGames(false, GamesCatalogPageSize);
                 }
                 ClickMenuButton(world, "Spelletjes starten");
                 int index = Array.IndexOf(GameCatalogIds, id);
                 log.Check(index >= 0, "catalog/game-exists/" + id);
                 // The catalog shows six games per page, so for example index 13 is on page 2.
-                int page = index / 6;
+                int page = index / GamesCatalogPageSize;
                 // Paging stops after five clicks, so a page that never shows up ends in the
                 // visible-page failure instead of an endless loop.
                 for (int tries = 0; world.GamesPage != page && tries < 5; tries++)
@@ -451,7 +450,7 @@ namespace ValteTor.Game
                 var snapshot = new NetSnapshot
                 {
                     HasWorldIdentity = true,
-                    ProtocolVersion = 45,
+                    ProtocolVersion = NetProtocol.CurrentVersion,
                     WorldSeed = sim.World.Seed,
                     WorldHeight = sim.World.Height,
                     WorldBaselineFingerprint = sim.World.GeneratedBaselineFingerprint,
@@ -513,7 +512,7 @@ namespace ValteTor.Game
                     CamYaw = guest.Camera.Yaw,
                     CamPitch = guest.Camera.Pitch,
                     HasWorldIdentity = true,
-                    ProtocolVersion = 45,
+                    ProtocolVersion = NetProtocol.CurrentVersion,
                     WorldSeed = guest.World.Seed,
                     WorldBaselineFingerprint = guest.World.GeneratedBaselineFingerprint,
                     EntityActionSequence = ++sequence,

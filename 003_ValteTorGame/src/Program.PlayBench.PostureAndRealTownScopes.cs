@@ -238,9 +238,8 @@ namespace ValteTor.Game
                 // row 0 is the top. For example, on an 800-wide profile, NDC x = 0 maps to 400.
                 Vector2[] pixels = mesh.Concat(new[] { v.chair + new Vector3(-0.6f, 0, -0.6f), v.chair + new Vector3(0.6f, 1.4f, 0.6f) })
                     .Select(vertex => Vector4.Transform(new Vector4(vertex, 1), vp)).Select(clip => new Vector2((1 + clip.X / clip.W) * profile.W / 2, (1 - clip.Y / clip.W) * profile.H / 2)).ToArray();
-                // The margin grows with the profile height but never drops below
-                // BuildBookMaterialsPerPage.
-                int margin = Math.Max(BuildBookMaterialsPerPage, profile.H / VK_DOWN);
+                // The margin is a 40th of the profile height but never drops below 20 pixels.
+                int margin = Math.Max(20, profile.H / 40);
                 return Rectangle.FromLTRB((int)pixels.Min(p => p.X) - margin, (int)pixels.Min(p => p.Y) - margin, (int)pixels.Max(p => p.X) + margin, (int)pixels.Max(p => p.Y) + margin);
             }
 
@@ -384,14 +383,14 @@ namespace ValteTor.Game
             internal bool fhb(World.RealTownCar c)
             {
                 World.RealTownVehicle vehicle = fgu(c);
-                // Matches an airborne kind-3 vehicle that is not parked, is not a balloon model,
+                // Matches an airborne helicopter that is not parked, is not a balloon model,
                 // and is above height 56.
-                return vehicle != null && vehicle.Kind == 3 && !vehicle.Parked && !BrickRealTownPlan.Buildings[c.Building].Model.StartsWith("veh-ballon", StringComparison.Ordinal) && c.Position.Y > 56;
+                return vehicle != null && vehicle.Kind == World.RealTownVehicle.Helicopter && !vehicle.Parked && !BrickRealTownPlan.Buildings[c.Building].Model.StartsWith("veh-ballon", StringComparison.Ordinal) && c.Position.Y > 56;
             }
 
             internal bool fhc(World.RealTownCar c)
             {
-                return plan[c.Building].Model == "3181" && fgu(c)?.Kind == 2;
+                return plan[c.Building].Model == "3181" && fgu(c)?.Kind == World.RealTownVehicle.Plane;
             }
 
             internal bool fhd()

@@ -216,7 +216,7 @@ internal static partial class Program {
                 int srcH;
                 // A bright hint image is built only when a fruit hint exists; otherwise a 1x1
                 // transparent image clears any hint left from an earlier shot.
-                byte[] pixels = Program.BuildInteractHintImage("", 900, P, out srcW, out srcH, false, false, null, null, null, null, text);
+                byte[] pixels = Program.BuildInteractHintImage("", 900, 80, out srcW, out srcH, false, false, null, null, null, null, text);
                 renderer.SetInteractHintImage(pixels, srcW, srcH);
             }
             sim.InteractHint = "";
@@ -485,7 +485,7 @@ internal static partial class Program {
             sim.InteractHint = text ?? "";
             int srcW;
             int srcH;
-            byte[] pixels = Program.BuildInteractHintImage("", 900, P, out srcW, out srcH, false, false, null, null, null, null, text);
+            byte[] pixels = Program.BuildInteractHintImage("", 900, 80, out srcW, out srcH, false, false, null, null, null, null, text);
             a.renderer.SetInteractHintImage(pixels, srcW, srcH);
             sim.Camera = this.camera;
             a.renderer.Prewarm(sim.World, this.camera.Eye, this.camera.Far);
@@ -570,8 +570,8 @@ internal static partial class Program {
             }
             results.Check(num == 4, b.profile.Item1 + "/" + file + "/actual-storage-panel-fits-all-four-edges");
             // The storage title and instructions band runs from x=32 across outW-64 pixels, from
-            // the BuildBookMaterialsPerPage row with a height of P.
-            results.Check(results.GlyphsReadable(screen, image, outW, outH, (rectangleF.Left, rectangleF.Top, rectangleF.Right, rectangleF.Bottom), new Rectangle(32, BuildBookMaterialsPerPage, outW - 64, P), ref b), b.profile.Item1 + "/" + file + "/real-storage-title-and-instructions-readable");
+            // row 20 with a height of 80.
+            results.Check(results.GlyphsReadable(screen, image, outW, outH, (rectangleF.Left, rectangleF.Top, rectangleF.Right, rectangleF.Bottom), new Rectangle(32, 20, outW - 64, 80), ref b), b.profile.Item1 + "/" + file + "/real-storage-title-and-instructions-readable");
             foreach (UiButton chestButton in Program._chestButtons)
             {
                 results.Check(chestButton.Rect.Left >= 0 && chestButton.Rect.Top >= 0 && chestButton.Rect.Right <= outW && chestButton.Rect.Bottom <= outH, b.profile.Item1 + "/" + file + "/button-contained/" + chestButton.Label);
@@ -593,9 +593,9 @@ internal static partial class Program {
             a.renderer.SetBlockBookImage(pixels, outW, outH);
             byte[] screen = Shoot(file, hint: true, ref a, ref b);
             RectangleF rectangleF = Program.CenterRect(outW, outH, b.profile.Item2, b.profile.Item3);
-            // The book card text band starts at y=292 and has a height of T; pagination is checked
+            // The book card text band starts at y=292 and has a height of 84; pagination is checked
             // separately at y=644 with a height of 56.
-            results.Check(results.GlyphsReadable(screen, pixels, outW, outH, (rectangleF.Left, rectangleF.Top, rectangleF.Right, rectangleF.Bottom), new Rectangle(32, 292, outW - 64, T), ref b), b.profile.Item1 + "/" + file + "/real-book-card-glyphs-readable");
+            results.Check(results.GlyphsReadable(screen, pixels, outW, outH, (rectangleF.Left, rectangleF.Top, rectangleF.Right, rectangleF.Bottom), new Rectangle(32, 292, outW - 64, 84), ref b), b.profile.Item1 + "/" + file + "/real-book-card-glyphs-readable");
             results.Check(results.GlyphsReadable(screen, pixels, outW, outH, (rectangleF.Left, rectangleF.Top, rectangleF.Right, rectangleF.Bottom), new Rectangle(32, 644, outW - 64, 56), ref b), b.profile.Item1 + "/" + file + "/actual-book-pagination-readable");
             foreach (UiButton infoButton in Program._infoButtons)
             {

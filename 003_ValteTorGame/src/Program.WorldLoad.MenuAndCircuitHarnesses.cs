@@ -508,7 +508,7 @@ namespace ValteTor.Game
             internal byte[] RenderCircuitSettings(string file, out byte[] rendered, ref CircuitHarness a, ref CircuitProfile b)
             {
                 UiRouter.EnforceExclusive(a.sim);
-                byte[] image = BuildCircuitSettingsImage(a.sim, 1000, 760, out int w, out int h);
+                byte[] image = BuildCircuitSettingsImage(a.sim, CircuitSettingsWidth, CircuitSettingsHeight, out int w, out int h);
                 a.renderer.SetCircuitSettingsImage(image, w, h);
                 rendered = RenderShot(file, ref a, ref b);
                 return image;
@@ -718,7 +718,7 @@ namespace ValteTor.Game
                 int index = Array.IndexOf(GameCatalogIds, "switches");
                 // The catalog shows six games per page. For index 13, "Meer spellen →" is clicked
                 // twice. "switches" must be in GameCatalogIds.
-                for (int page = 0; page < index / 6; page++)
+                for (int page = 0; page < index / GamesCatalogPageSize; page++)
                 {
                     // The image is rebuilt before each click so the button list matches the page
                     // being shown.
