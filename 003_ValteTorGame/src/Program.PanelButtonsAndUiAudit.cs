@@ -502,7 +502,7 @@ internal static partial class Program
             // test wrapping and paging of long text.
             if (sim.Diary.Count == 0) for (int i = 0; i < 12; i++) sim.AppendDiaryEntry();
             sim.Diary[0] = "Dag 1: " + string.Concat(Enumerable.Repeat(
-                "We vonden een schat, bouwden een huis en gingen met onze dierenvrienden varen. ", BuildBookMaterialsPerPage));
+                "We vonden een schat, bouwden een huis en gingen met onze dierenvrienden varen. ", 20));
             sim.SelectDiaryEntry(0);
         }
 
@@ -680,7 +680,7 @@ internal static partial class Program
                 int actual = (y * a.size.Item3 + x) * 4;
                 int page = (py * imageW + px) * 4;
                 if (Enumerable.Range(0, 3).Max(c =>
-                        Math.Abs(pixels[actual + c] - bitmap[page + c])) <= VK_UP) edges++;
+                        Math.Abs(pixels[actual + c] - bitmap[page + c])) <= 38) edges++;
             }
             // The keyboard target has to carry the focus border.
             bool focus = button == null ||

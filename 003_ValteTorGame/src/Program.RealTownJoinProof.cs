@@ -25,7 +25,7 @@ internal static partial class Program
             // the ground rather than spawning inside it.
             var start = RoutePoint(points[0], startY + 0.5f);
             place(start, RouteHeading(start, RoutePoint(points[1], startY)));
-            for (var i = 0; i < BuildBookMaterialsPerPage; i++) sim.Update(new(), 1f / 30f);
+            for (var i = 0; i < 20; i++) sim.Update(new(), 1f / 30f);
             // Each case reads the camera's own response to a turn instead of assuming one.
             if (yawSign == 0)
             {
@@ -40,7 +40,7 @@ internal static partial class Program
             for (var i = 1; i < points.Length; i++) length += Vector2.Distance(new(points[i - 1].x, points[i - 1].z), new(points[i].x, points[i].z));
             // The frame budget is the route length at 4.5 m/s, 30 frames per second, with 80%
             // slack; a 420 m route gets 5040 frames before the added constant.
-            var frames = (int)(length / 4.5f * 30f * 1.8f) + K;
+            var frames = (int)(length / 4.5f * 30f * 1.8f) + 75;
             var target = 1;
             var parted = 0;
             var strafes = 0;

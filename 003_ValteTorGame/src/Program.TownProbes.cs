@@ -162,8 +162,8 @@ internal static partial class Program
             Console.WriteLine($"--- {label}: weather {sim.Weather.State}, particle samples (per second, 90 s):");
             foreach (KeyValuePair<string, int> pair in counts.OrderByDescending(p => p.Value))
                 Console.WriteLine($"   {pair.Key}: {pair.Value}   e.g. {examples[pair.Key]}");
-            // Output is capped at BuildBookMaterialsPerPage messages.
-            foreach (string message in messages.Take(BuildBookMaterialsPerPage))
+            // Output is capped at 20 messages.
+            foreach (string message in messages.Take(20))
                 Console.WriteLine("   message: " + message);
         }
     }
@@ -597,7 +597,7 @@ internal static partial class Program
             RealTownPack.FigureGroup arm = figure.Joints[2];
             Matrix4x4 torso = model.Instances[299].Transform;
             Vector3 axis = Vector3.Normalize(new Vector3(torso.M11, torso.M12, torso.M13));
-            World.RealTownVehicle vehicle = World.RealTownModelVehicles["town-life-stad"][VK_ESC];
+            World.RealTownVehicle vehicle = World.RealTownModelVehicles["town-life-stad"][27];
             Matrix4x4 move = RealTownPack.StoryMove(vehicle.Centre, new Vector3(vehicle.Forward.X, 0f, vehicle.Forward.Y), Vector3.UnitY, pose.WorldFoot, pose.Forward, pose.Up);
             BrickRealTownPlan.Building building = BrickRealTownPlan.Buildings.First(b => b.Model == "10246");
             RealTownPack.Instance pane = pack.Models["10246"].Instances[815];

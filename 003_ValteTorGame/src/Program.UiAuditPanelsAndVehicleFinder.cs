@@ -40,7 +40,7 @@ internal static partial class Program
                     // Both buffers are assumed to be tightly packed RGBA with a row stride of the
                     // viewport width.
                     int index = ((y * view.size.Item3) + x) * 4;
-                    if (Math.Abs(afterRefusal[index] - beforeRefusal[index]) > VK_UP || Math.Abs(afterRefusal[index + 1] - beforeRefusal[index + 1]) > VK_UP || Math.Abs(afterRefusal[index + 2] - beforeRefusal[index + 2]) > VK_UP)
+                    if (Math.Abs(afterRefusal[index] - beforeRefusal[index]) > 38 || Math.Abs(afterRefusal[index + 1] - beforeRefusal[index + 1]) > 38 || Math.Abs(afterRefusal[index + 2] - beforeRefusal[index + 2]) > 38)
                     {
                         changed++;
                     }
@@ -209,7 +209,6 @@ internal static partial class Program
             byte[] pixels = surface.Capture();
             int w = view.size.Item3;
             int h = view.size.Item4;
-            string profileDirectory = this.profileDirectory;
             // The file name encodes the layout and resolution, for example
             // "pause-split4-1920x1080.png", so captures of different sizes do not overwrite each
             // other.
@@ -396,7 +395,7 @@ internal static partial class Program
             scene.renderer.SetResumeButtonImage(BuildHudButtonImage("▶ Doorgaan", null, true, 200, 52, out width, out height), width, height);
             toggle = BuildVehicleFinderToggleImage(sim.VehicleFinderOpen, sim.LocalPlayers, out width, out height);
             scene.renderer.SetVehicleFinderButtonImage(toggle, width, height);
-            scene.renderer.SetScoreImage(BuildScoreBadgeImage(sim.Score, 0f, 0, 360, VK_F9, out width, out height), width, height);
+            scene.renderer.SetScoreImage(BuildScoreBadgeImage(sim.Score, 0f, 0, 360, 120, out width, out height), width, height);
             scene.renderer.SetCompactScoreImage(BuildCompactScoreImage(sim.Score, out width, out height), width, height);
             scene.renderer.SetQuestTrackerImage(BuildQuestsTrackerImage(sim, 460, QuestTrackerHeight(sim), out width, out height), width, height);
             scene.renderer.SetCompactQuestTrackerImage(BuildCompactQuestTrackerImage(sim, out width, out height), width, height);
@@ -416,7 +415,7 @@ internal static partial class Program
                     sh = height;
                 }
             }
-            interaction = BuildInteractHintImage(sim.InteractHint, 900, P, out width, out height, sim.CanBoardBoatNow, sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim));
+            interaction = BuildInteractHintImage(sim.InteractHint, 900, 80, out width, out height, sim.CanBoardBoatNow, sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim));
             scene.renderer.SetInteractHintImage(interaction, width, height);
             if (sim.HasFigureTarget)
             {
@@ -576,10 +575,10 @@ internal static partial class Program
             // The finder is pushed up by the interact hint's height when a hint is shown. It is
             // pushed further by the compass height plus a 16 px scaled gap when a figure target is
             // tracked and the compass is on.
-            float offset = (string.IsNullOrEmpty(sim.InteractHint) ? 0f : WorldRenderer.CornerNdc(900, P, vw, vh, 0.96f, 0.4f).Item2);
+            float offset = (string.IsNullOrEmpty(sim.InteractHint) ? 0f : WorldRenderer.CornerNdc(900, 80, vw, vh, 0.96f, 0.4f).Item2);
             if (sim.HasFigureTarget && sim.CompassEnabled)
             {
-                offset += WorldRenderer.CornerNdc(560, L, vw, vh, 0.8f, 0.16f).Item2 + 16f * WorldRenderer.UiCanvasScale / (float)vh;
+                offset += WorldRenderer.CornerNdc(560, 76, vw, vh, 0.8f, 0.16f).Item2 + 16f * WorldRenderer.UiCanvasScale / (float)vh;
             }
             return WorldRenderer.VehicleFinderHudRect(fw, fh, vw, vh, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh), offset);
         }
@@ -597,9 +596,9 @@ internal static partial class Program
             // which fails the 12 px threshold.
             float detailPixels = 15.333333f * (finderRect.Item4 - finderRect.Item2) * (float)vh / (float)(2 * fh) / WorldRenderer.UiCanvasScale;
             RecordCheck(detailPixels >= 12f, prefix + "/readable-detail-pixels=" + detailPixels.ToString("F2"), ref results);
-            gfs(pixels, finder, fw, fh, new Rectangle(18, 10, fw - VK_HOME, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
-            gfs(pixels, finder, fw, fh, new Rectangle(22, Z, fw - VK_NUMPAD4, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
-            gfs(pixels, finder, fw, fh, new Rectangle(BuildBookMaterialsPerPage, fh - 55, fw - VK_DOWN, VK_INSERT), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
+            gfs(pixels, finder, fw, fh, new Rectangle(18, 10, fw - 36, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
+            gfs(pixels, finder, fw, fh, new Rectangle(22, 90, fw - 100, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
+            gfs(pixels, finder, fw, fh, new Rectangle(20, fh - 55, fw - 40, 45), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
             // Adjacent pairs must be ordered by full 3D distance. An empty or single-row list
             // passes.
             RecordCheck(rows.Zip(rows.Skip(1), (VehicleFinderRow h, VehicleFinderRow i) => Vector3.DistanceSquared(sim.Player.Position, h.Position) <= Vector3.DistanceSquared(sim.Player.Position, i.Position)).All((bool x) => x), prefix + "/nearest-first-full-3d-distance", ref results);
@@ -625,8 +624,8 @@ internal static partial class Program
             RecordCheck(OnScreen(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
             // The two bands check the first and second text lines of the 900-wide hint image
             // separately.
-            gfs(pixels, interaction, 900, P, new Rectangle(18, 3, 864, VK_LEFT), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
-            gfs(pixels, interaction, 900, P, new Rectangle(18, 43, 864, VK_PGDN), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-descent-stop-and-camera-controls", ref results, ref screen);
+            gfs(pixels, interaction, 900, 80, new Rectangle(18, 3, 864, 37), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
+            gfs(pixels, interaction, 900, 80, new Rectangle(18, 43, 864, 34), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-descent-stop-and-camera-controls", ref results, ref screen);
         }
 
         internal bool gfx(VehicleFinderRow r)
