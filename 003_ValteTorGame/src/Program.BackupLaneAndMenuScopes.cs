@@ -23,7 +23,7 @@ internal static partial class Program
             // A restore left pending from an earlier screen would change what this capture shows.
             session.CancelRestore();
             arrange();
-            var image = BuildPauseImage(sim, 1100, PauseHeight(sim), out var imageWidth, out var imageHeight);
+            var image = BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out var imageWidth, out var imageHeight);
             renderer.SetPauseImage(image, imageWidth, imageHeight);
             var buttons = _pauseButtons.ToArray();
             RecordBackupCheck(scope.profile.Item1 + "/" + name + "-buttons-in-bounds",

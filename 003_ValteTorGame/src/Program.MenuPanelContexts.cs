@@ -236,7 +236,7 @@ internal static partial class Program
 
         internal void PaintHelp()
         {
-            BuildHelpImage(0, 1000, HelpHeight(0), out _, out _, sim);
+            BuildHelpImage(0, HelpWidth, HelpHeight(0), out _, out _, sim);
         }
 
         internal void OpenHelpSection()
@@ -247,7 +247,7 @@ internal static partial class Program
 
         internal void PaintHelpSection()
         {
-            BuildHelpImage(1, 1000, HelpHeight(1), out _, out _, sim);
+            BuildHelpImage(1, HelpWidth, HelpHeight(1), out _, out _, sim);
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ internal static partial class Program
 
         internal void PaintPause()
         {
-            BuildPauseImage(sim, 1100, PauseHeight(sim), out _, out _);
+            BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out _, out _);
         }
 
         internal void OpenGames()
@@ -288,7 +288,7 @@ internal static partial class Program
 
         internal void PaintSettings()
         {
-            BuildSettingsImage(sim, seed, settings, 1100, SettingsHeight(sim), out _, out _);
+            BuildSettingsImage(sim, seed, settings, SettingsWidth, SettingsHeight(sim), out _, out _);
         }
 
         internal bool FlyAppliedFromSettings(Simulation s)
@@ -394,7 +394,7 @@ internal static partial class Program
 
         internal void PaintPause()
         {
-            BuildPauseImage(sim, 1100, PauseHeight(sim), out _, out _);
+            BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out _, out _);
         }
 
         internal bool IsOriginal(Simulation.Quest quest)

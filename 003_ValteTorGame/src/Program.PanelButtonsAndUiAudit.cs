@@ -747,43 +747,43 @@ internal static partial class Program
         }
         internal byte[] gcz()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim),
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
                 out ow, out oh);
         }
 
         internal byte[] gda()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim),
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
                 out ow, out oh);
         }
 
         internal byte[] gdb()
         {
             return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                1100, SettingsHeight(gcq.sim), out ow, out oh);
+                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdc()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim),
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
                 out ow, out oh);
         }
 
         internal byte[] gdd()
         {
             return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                1100, SettingsHeight(gcq.sim), out ow, out oh);
+                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gde()
         {
             return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                1100, SettingsHeight(gcq.sim), out ow, out oh);
+                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdf()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim),
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
                 out ow, out oh);
         }
 
@@ -815,7 +815,7 @@ internal static partial class Program
         }
         internal byte[] gdh()
         {
-            return BuildHelpImage(0, 1000, HelpHeight(0), out ow, out oh,
+            return BuildHelpImage(0, HelpWidth, HelpHeight(0), out ow, out oh,
                 gcq.sim);
         }
 

@@ -61,7 +61,7 @@ internal static partial class Program
 
         internal byte[] gdn()
         {
-            return BuildStatsImage(gcq.sim, 1100, 760, out ow, out oh);
+            return BuildStatsImage(gcq.sim, ProgressWidth, ProgressHeight, out ow, out oh);
         }
 
         internal byte[] gdo()
@@ -96,27 +96,27 @@ internal static partial class Program
 
         internal byte[] gdu()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdv()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdw()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdx()
         {
-            return BuildPauseImage(gcq.sim, 1100, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gdy()
         {
-            return BuildBestiaryImage(gcq.sim, 1100, BestiaryHeight(gcq.sim, 1100), out ow, out oh);
+            return BuildBestiaryImage(gcq.sim, BestiaryWidth, BestiaryHeight(gcq.sim, BestiaryWidth), out ow, out oh);
         }
 
         internal byte[] gdz()
@@ -126,12 +126,12 @@ internal static partial class Program
 
         internal byte[] gea()
         {
-            return BuildAdventureBookImage(gcq.sim, 1100, AdventureBookHeight(), out ow, out oh);
+            return BuildAdventureBookImage(gcq.sim, AdventureBookWidth, AdventureBookHeight(), out ow, out oh);
         }
 
         internal byte[] geb()
         {
-            return BuildLanLobbyImage(gcq.sim, 1100, LanLobbyHeight(gcq.sim), out ow, out oh);
+            return BuildLanLobbyImage(gcq.sim, LanLobbyWidth, LanLobbyHeight(gcq.sim), out ow, out oh);
         }
 
         internal byte[] gec()
@@ -712,7 +712,7 @@ internal static partial class Program
         {
             // Rebuilding the pause image discards the size outputs. It is called only for its side
             // effects on the panel state.
-            BuildPauseImage(sim, 1100, PauseHeight(sim), out var _, out var _);
+            BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out var _, out var _);
         }
 
         internal bool ggs(string label)
