@@ -59,8 +59,8 @@ public sealed partial class Simulation
                 // within 25 blocks on the ground plane.
                 if (dx * dx + dz * dz > 625) continue;
                 for (int g = 0; g < 5; g++)
-                    Spawn(e.Pos + new Vector3(0, StoryMissionReceiverTop + Rnd() * CakeBiteCooldown, 0),
-                        new Vector3((Rnd() - 0.5f) * 0.6f, BoatFoamEvery + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * 0.6f), 0.9f, 0.1f, Tile.WoolWhite);
+                    Spawn(e.Pos + new Vector3(0, StoryMissionReceiverTop + Rnd() * 0.3f, 0),
+                        new Vector3((Rnd() - 0.5f) * 0.6f, BoatFoamEvery + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.6f), 0.9f, 0.1f, Tile.WoolWhite);
                 HondBlaffen++;
                 RecordAmbientMessage("🐕 Woef! De hond blaft naar de maan");
                 break;
@@ -82,8 +82,8 @@ public sealed partial class Simulation
                 // acts here as a radius squared.
                 if (dx * dx + dz * dz > WaterWildlifeRadius) continue;
                 for (int g = 0; g < 3; g++)
-                    Spawn(e.Pos + new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 1f, (Rnd() - 0.5f) * CakeBiteCooldown),
-                        new Vector3(0, 0.5f + Rnd() * CakeBiteCooldown, 0), 1.0f, 0.1f, Tile.WoolPink);
+                    Spawn(e.Pos + new Vector3((Rnd() - 0.5f) * 0.3f, 1f, (Rnd() - 0.5f) * 0.3f),
+                        new Vector3(0, 0.5f + Rnd() * 0.3f, 0), 1.0f, 0.1f, Tile.WoolPink);
                 KatPurrs++;
                 break;
             }
@@ -193,7 +193,7 @@ public sealed partial class Simulation
                     for (int i = 0; i < 14; i++)
                     {
                         float a = Rnd() * 6.2831855f;
-                        Spawn(tc, new Vector3(MathF.Cos(a) * 1.4f, 0.2f + Rnd() * CakeBiteCooldown, MathF.Sin(a) * 1.4f),
+                        Spawn(tc, new Vector3(MathF.Cos(a) * 1.4f, 0.2f + Rnd() * 0.3f, MathF.Sin(a) * 1.4f),
                             2.2f, 0.1f, leafCols[(int)(Rnd() * leafCols.Length) % leafCols.Length]);
                     }
                     TreeShakeEvents++;
@@ -216,7 +216,7 @@ public sealed partial class Simulation
             if (Rnd() < 0.25f)
             {
                 Spawn(e.Pos + new Vector3(0, 1.4f * e.Scale + 0.2f, 0),
-                    new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 0.4f, (Rnd() - 0.5f) * CakeBiteCooldown), 0.6f, 0.1f, Tile.WoolPink);
+                    new Vector3((Rnd() - 0.5f) * 0.3f, 0.4f, (Rnd() - 0.5f) * 0.3f), 0.6f, 0.1f, Tile.WoolPink);
                 PetRibbons++;
             }
         }
@@ -300,7 +300,7 @@ public sealed partial class Simulation
                 if (dx * dx + dz * dz > 144) continue;
                 for (int g = 0; g < 4; g++)
                     Spawn(e.Pos + new Vector3(0, 0.6f, 0),
-                        new Vector3((Rnd() - 0.5f) * 0.5f, 0.5f + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * 0.5f), BoatFoamEvery, 0.09f, Tile.WoolWhite);
+                        new Vector3((Rnd() - 0.5f) * 0.5f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.5f), BoatFoamEvery, 0.09f, Tile.WoolWhite);
                 KipKlucks++;
                 break;
             }
@@ -356,7 +356,7 @@ public sealed partial class Simulation
         }
 
         // 🌧\uFE0F Regendruppels op kop.
-        if (Weather.State == Weather.Kind.Rain && Weather.Strength > CakeBiteCooldown)
+        if (Weather.State == Weather.Kind.Rain && Weather.Strength > 0.3f)
         {
             _rainHeadTimer -= dt;
             if (_rainHeadTimer <= 0)
@@ -409,7 +409,7 @@ public sealed partial class Simulation
                 if (!World.InBounds(cx, cy, cz) || World.Get(cx, cy, cz) != BlockType.Cake) continue;
                 var cc = new Vector3(cx + 0.5f, cy + BoatFoamEvery, cz + 0.5f);
                 for (int i = 0; i < 3; i++)
-                    Spawn(cc, new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 0.5f + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * CakeBiteCooldown), StoryMissionReceiverTop, 0.1f, Tile.Star);
+                    Spawn(cc, new Vector3((Rnd() - 0.5f) * 0.3f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f), StoryMissionReceiverTop, 0.1f, Tile.Star);
                 CakeGlows++;
                 break;
             }
@@ -446,7 +446,7 @@ public sealed partial class Simulation
             float a = Rnd() * 6.2831855f;
             float dist = 10f + Rnd() * 20;
             var cp = Player.Position + new Vector3(MathF.Cos(a) * dist, 22f + Rnd() * 8f, MathF.Sin(a) * dist);
-            Spawn(cp, new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 0.05f, (Rnd() - 0.5f) * CakeBiteCooldown),
+            Spawn(cp, new Vector3((Rnd() - 0.5f) * 0.3f, 0.05f, (Rnd() - 0.5f) * 0.3f),
                 VergeOverhangHeight, SeatedHipOffset, Rnd() < 0.5f ? Tile.WoolRed : Tile.WoolOrange);
             SunsetClouds++;
         }
@@ -478,7 +478,7 @@ public sealed partial class Simulation
             _adelaarTimer -= dt;
             // Eagles start only when night is below the threshold; otherwise they retry every 30
             // s.
-            if (_adelaarTimer <= 0 && Time.Night() < CakeBiteCooldown)
+            if (_adelaarTimer <= 0 && Time.Night() < 0.3f)
             {
                 _adelaarTimer = 280f + Rnd() * CoopSwitchTimeLimit;
                 // Starts at angle 0 of the circle (+20 on X), matching where the orbit formula
@@ -538,7 +538,7 @@ public sealed partial class Simulation
                 float ang = i / 40f * 6.2831855f * 4;
                 float h = i / 40f * 12f;
                 var sp = tp + new Vector3(MathF.Cos(ang) * (1 + h * 0.15f), h, MathF.Sin(ang) * (1 + h * 0.15f));
-                Spawn(sp, new Vector3(MathF.Cos(ang + 1.57f) * StoryMissionReceiverTop, CakeBiteCooldown, MathF.Sin(ang + 1.57f) * StoryMissionReceiverTop),
+                Spawn(sp, new Vector3(MathF.Cos(ang + 1.57f) * StoryMissionReceiverTop, 0.3f, MathF.Sin(ang + 1.57f) * StoryMissionReceiverTop),
                     2.5f, StoryMissionBatteryBase, Tile.Sand);
             }
             DistantTornados++;
@@ -546,14 +546,14 @@ public sealed partial class Simulation
         }
 
         // 🌈 Regenboog's-nachts stap-spoor (alleen 's nachts lopen).
-        if (walking && Time.Night() > 0.45f && Rnd() < CakeBiteCooldown)
+        if (walking && Time.Night() > 0.45f && Rnd() < 0.3f)
         {
             Tile[] rainbow = RainbowPalette;
             // Double modulo keeps the index in 0..6 even when X+Z is negative; for example -3
             // gives ((-3 % 7)+7)%7 = 4.
             int idx = ((int)(Player.Position.X + Player.Position.Z) % 7 + 7) % 7;
             Spawn(Player.Position + new Vector3(0, 0.1f, 0),
-                new Vector3((Rnd() - 0.5f) * 0.4f, CakeBiteCooldown, (Rnd() - 0.5f) * 0.4f), 0.6f, 0.1f, rainbow[idx]);
+                new Vector3((Rnd() - 0.5f) * 0.4f, 0.3f, (Rnd() - 0.5f) * 0.4f), 0.6f, 0.1f, rainbow[idx]);
             NightRainbowSteps++;
         }
 
@@ -647,7 +647,7 @@ public sealed partial class Simulation
                 if (dx * dx + dz * dz > 625) continue;
                 for (int g = 0; g < 3; g++)
                     Spawn(e.Pos + new Vector3(0, -0.2f, 0),
-                        new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, -0.4f, (Rnd() - 0.5f) * CakeBiteCooldown), 1.4f, 0.12f, Tile.FlowerPink);
+                        new Vector3((Rnd() - 0.5f) * 0.3f, -0.4f, (Rnd() - 0.5f) * 0.3f), 1.4f, 0.12f, Tile.FlowerPink);
                 VogelFlowerPicks++;
                 break;
             }

@@ -474,7 +474,7 @@ public sealed partial class Simulation
         // position.
         CarryBoatDeckPassengers(previousBoatPos, BoatPos, previousYaw, boatPilot);
         boatPilot.Position = BoatPos; boatPilot.Velocity = Vector3.Zero; boatPilot.Flying = false; boatPilot.Swimming = false;
-        if (BoatVelocity.Length() > 1f && Rnd() < 0.4f) Spawn(BoatPos - forward * 1.2f + new Vector3(0,0.5f,0), new Vector3((Rnd()-0.5f)*0.4f, CakeBiteCooldown, (Rnd()-0.5f)*0.4f), StoryMissionReceiverTop, 0.10f, Tile.WoolBlue);
+        if (BoatVelocity.Length() > 1f && Rnd() < 0.4f) Spawn(BoatPos - forward * 1.2f + new Vector3(0,0.5f,0), new Vector3((Rnd()-0.5f)*0.4f, 0.3f, (Rnd()-0.5f)*0.4f), StoryMissionReceiverTop, 0.10f, Tile.WoolBlue);
     }
 
     private void UpdateTrainCart(FrameInput inp, float dt, int splitPilot = 0)
@@ -524,7 +524,7 @@ public sealed partial class Simulation
         var trainPilot = VehiclePilot(splitPilot);
         trainPilot.Position = TrainCartPos; trainPilot.Velocity = Vector3.Zero; trainPilot.Flying = false;
         if (MathF.Abs(TrainCartSpeed) > 0.5f && Rnd() < 0.5f)
-            Spawn(TrainCartPos + new Vector3((Rnd()-0.5f)*0.6f, 0.4f, (Rnd()-0.5f)*0.6f), new Vector3((Rnd()-0.5f)*CakeBiteCooldown, 0.4f, (Rnd()-0.5f)*CakeBiteCooldown), 1f, 0.10f, Tile.Cloud);
+            Spawn(TrainCartPos + new Vector3((Rnd()-0.5f)*0.6f, 0.4f, (Rnd()-0.5f)*0.6f), new Vector3((Rnd()-0.5f)*0.3f, 0.4f, (Rnd()-0.5f)*0.3f), 1f, 0.10f, Tile.Cloud);
     }
 
     private void UpdateHelicopter(FrameInput inp, float dt, int splitPilot = 0)
@@ -555,14 +555,14 @@ public sealed partial class Simulation
         if (_updatingNetworkPilot == null)
         {
             // Network pilots skip this, so only local split-screen cameras are banked.
-            if (splitPilot == 2) Camera2.Roll = HelicopterRoll * CakeBiteCooldown; else if (splitPilot == 3) Camera3.Roll = HelicopterRoll * CakeBiteCooldown; else if (splitPilot == 4) Camera4.Roll = HelicopterRoll * CakeBiteCooldown; else Camera.Roll = HelicopterRoll * CakeBiteCooldown;
+            if (splitPilot == 2) Camera2.Roll = HelicopterRoll * 0.3f; else if (splitPilot == 3) Camera3.Roll = HelicopterRoll * 0.3f; else if (splitPilot == 4) Camera4.Roll = HelicopterRoll * 0.3f; else Camera.Roll = HelicopterRoll * 0.3f;
         }
         float hdx = HelicopterPos.X - _helicopterPrevPos.X, hdy = HelicopterPos.Y - _helicopterPrevPos.Y, hdz = HelicopterPos.Z - _helicopterPrevPos.Z;
         HelicopterDistance += MathF.Sqrt(hdx*hdx + hdy*hdy + hdz*hdz); _helicopterPrevPos = HelicopterPos;
         // Keep the pilot attached to the helicopter.
         var helicopterPilot = VehiclePilot(splitPilot);
         helicopterPilot.Position = HelicopterPos; helicopterPilot.Velocity = Vector3.Zero; helicopterPilot.Flying = false;
-        if (HelicopterPos.Y > 2f && Rnd() < CakeBiteCooldown)
+        if (HelicopterPos.Y > 2f && Rnd() < 0.3f)
             Spawn(HelicopterPos + new Vector3((Rnd()-0.5f)*StoryMissionReceiverTop, -1.2f, (Rnd()-0.5f)*StoryMissionReceiverTop), new Vector3((Rnd()-0.5f)*1f, -0.5f, (Rnd()-0.5f)*1f), 0.6f, 0.10f, Tile.Cloud);
     }
 }

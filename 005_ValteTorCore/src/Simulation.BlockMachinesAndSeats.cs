@@ -316,7 +316,7 @@ public sealed partial class Simulation
                              : underFoot == BlockType.NotepadE ? 329.63f : 392f;
                     LastNoteHz = hz; NoteHits++; _noteCooldown = 0.25f; _lastNotePad = padKey;
                     Spawn(new Vector3(bx + 0.5f, byy + 0.4f, bz + 0.5f),
-                        new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 1.2f + Rnd() * 0.4f, (Rnd() - 0.5f) * CakeBiteCooldown),
+                        new Vector3((Rnd() - 0.5f) * 0.3f, 1.2f + Rnd() * 0.4f, (Rnd() - 0.5f) * 0.3f),
                         StoryMissionReceiverTop, 0.1f, Tile.Star);
                 }
                 MachineKicks++; break;
@@ -337,7 +337,7 @@ public sealed partial class Simulation
                 {
                     // The push is 5.5 at one block of air gap and 4 at four blocks.
                     Player.Velocity.Y = MathF.Max(Player.Velocity.Y, 6f - k * 0.5f);
-                    if (Rnd() < CakeBiteCooldown) Spawn(new Vector3(bx + 0.5f, byy - 0.4f + Rnd() * 1f, bz + 0.5f),
+                    if (Rnd() < 0.3f) Spawn(new Vector3(bx + 0.5f, byy - 0.4f + Rnd() * 1f, bz + 0.5f),
                         new Vector3(0f, 1.2f, 0f), 0.4f, 0.06f, Tile.Cloud);
                     break;
                 }

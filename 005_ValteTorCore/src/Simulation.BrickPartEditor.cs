@@ -184,13 +184,13 @@ public sealed partial class Simulation
             if (IsLocalPlayerActive(i))
             {
                 var p = LocalPlayer(i); var q = p.Position;
-                if (BrickPartCollision.Overlaps(part, new(q.X - CakeBiteCooldown, q.Y, q.Z - CakeBiteCooldown), new(q.X + CakeBiteCooldown, q.Y + p.BodyHeight, q.Z + CakeBiteCooldown), true))
+                if (BrickPartCollision.Overlaps(part, new(q.X - Player.HalfW, q.Y, q.Z - Player.HalfW), new(q.X + Player.HalfW, q.Y + p.BodyHeight, q.Z + Player.HalfW), true))
                     return true;
             }
         foreach (var m in RemotePlayers)
         {
             const float ghostBody = 1.8f; var q = m.Pos;
-            if (BrickPartCollision.Overlaps(part, new(q.X - CakeBiteCooldown, q.Y, q.Z - CakeBiteCooldown), new(q.X + CakeBiteCooldown, q.Y + ghostBody, q.Z + CakeBiteCooldown), true))
+            if (BrickPartCollision.Overlaps(part, new(q.X - Player.HalfW, q.Y, q.Z - Player.HalfW), new(q.X + Player.HalfW, q.Y + ghostBody, q.Z + Player.HalfW), true))
                 return true;
         }
         return false;

@@ -109,7 +109,7 @@ public bool RotateBrickPrefab(int local=1)
   return false;
  }
  bool TrySupportedPartExit(Vector3 expected,float below,float above,out Vector3 feet){
-  feet=expected;if(World.PartWorld==null)return false;var support=World.PartSupportHeight(new Vector2(expected.X-Simulation.CakeBiteCooldown,expected.Z-Simulation.CakeBiteCooldown),new Vector2(expected.X+Simulation.CakeBiteCooldown,expected.Z+Simulation.CakeBiteCooldown),expected.Y+above,MathF.Max(0,expected.Y-below));
+  feet=expected;if(World.PartWorld==null)return false;var support=World.PartSupportHeight(new Vector2(expected.X-Player.HalfW,expected.Z-Player.HalfW),new Vector2(expected.X+Player.HalfW,expected.Z+Player.HalfW),expected.Y+above,MathF.Max(0,expected.Y-below));
   if(support==null)return false;feet.Y=support.Value;return IsSafeStandingPosition(feet);
  }
  float PartVehicleSurface(Vector3 position,float yaw,FlyingHull hull,float maximumY,out bool water){
@@ -192,7 +192,7 @@ public bool RotateBrickPrefab(int local=1)
   FlyingVehicleGridBounds(origin,yaw,AirplaneParkingHull,out int minX,out int maxX,out int minZ,out int maxZ);
   for(int cellZ=minZ;cellZ<=maxZ;cellZ++)for(int cellX=minX;cellX<=maxX;cellX++)if(FlyingVehicleCellOverlaps(origin,yaw,AirplaneParkingHull,cellX,cellZ)){
        var cellSupport=World.PartSupportHeight(new(cellX+.15f,cellZ+.15f),new(cellX+.85f,cellZ+.85f),supportY+ViewBobRise,MathF.Max(0,supportY-.35f));
-       if(cellSupport==null||supportY-cellSupport.Value>Simulation.CakeBiteCooldown)return false;
+       if(cellSupport==null||supportY-cellSupport.Value>0.3f)return false;
       }
   Vector3 parkedVehicle=origin;Vector3 feet;FlyingHull? parkedExit=null;if(Edition==WorldEdition.Parts)parkedExit=AirplaneParkedHull;
   if(!TryPartVehicleDismount(parkedVehicle,out feet,parkedExit,yaw))return false;parked=origin;return true;

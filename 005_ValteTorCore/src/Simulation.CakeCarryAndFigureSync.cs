@@ -131,7 +131,7 @@ public sealed partial class Simulation
     }
 
     /// <summary>
-    /// The box around each validated seeker is widened sideways by CakeBiteCooldown and is 1.8
+    /// The box around each validated seeker is widened sideways by Player.HalfW and is 1.8
     /// tall, so a cake cannot be placed inside a standing figure.
     /// </summary>
     private bool CakeCarryOverlapsNetworkActor(int x, int y, int z, BlockType cake)
@@ -139,8 +139,8 @@ public sealed partial class Simulation
         if (!CakeEating.IsCake(cake)) return false;
         foreach (var seeker in _validatedFigureSeekers)
         {
-            var origin = seeker.Pos - new Vector3(CakeBiteCooldown, 0, CakeBiteCooldown);
-            var max = seeker.Pos + new Vector3(CakeBiteCooldown, 1.8f, CakeBiteCooldown);
+            var origin = seeker.Pos - new Vector3(Player.HalfW, 0, Player.HalfW);
+            var max = seeker.Pos + new Vector3(Player.HalfW, 1.8f, Player.HalfW);
             if (CakeEating.Overlaps(cake, x, y, z, origin, max)) return true;
         }
         return false;

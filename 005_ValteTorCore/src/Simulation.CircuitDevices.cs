@@ -423,11 +423,11 @@ public sealed partial class Simulation
         return World.DeviceBoxesOverlap(
             box.Min,
             box.Max,
-            feet - new Vector3(CakeBiteCooldown, 0, CakeBiteCooldown),
+            feet - new Vector3(Player.HalfW, 0, Player.HalfW),
             feet + new Vector3(
-                CakeBiteCooldown,
+                Player.HalfW,
                 height,
-                CakeBiteCooldown));
+                Player.HalfW));
     }
 
     private bool DevicePlayersClear(CircuitDeviceView view)
@@ -470,13 +470,13 @@ public sealed partial class Simulation
 
     private bool DeviceBodyClear(Vector3 feet, float height, long ignoredKey)
     {
-        Vector3 min = feet - new Vector3(CakeBiteCooldown, 0, CakeBiteCooldown);
+        Vector3 min = feet - new Vector3(Player.HalfW, 0, Player.HalfW);
         // The top is lowered by 0.001 so a body exactly touching a ceiling block above does not
         // count as overlapping it.
         Vector3 max = feet + new Vector3(
-            CakeBiteCooldown,
+            Player.HalfW,
             height - 0.001F,
-            CakeBiteCooldown);
+            Player.HalfW);
         // The body must lie within the world box of 16384 by World.Height by 16384 and overlap no
         // solid terrain or other device.
         return min.X >= 0

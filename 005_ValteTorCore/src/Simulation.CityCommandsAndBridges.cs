@@ -354,8 +354,8 @@ public sealed partial class Simulation
         {
             // Too far, or steeper than a bridge may climb: the answer is a line at most, and it
             // changes nothing. The colour across it is the guidance (2026-08-03).
-            hand.Path.Add(new Vector3(start.X, start.Y + CakeBiteCooldown, start.Z));
-            hand.Path.Add(new Vector3(end.X, end.Y + CakeBiteCooldown, end.Z));
+            hand.Path.Add(new Vector3(start.X, start.Y + 0.3f, start.Z));
+            hand.Path.Add(new Vector3(end.X, end.Y + 0.3f, end.Z));
             return new CityGhost("bridge", label, false, plan.Reason, 0, start,
                 Vector3.Min(start, end) - new Vector3(4f, 0.2f, 4f),
                 Vector3.Max(start, end) + new Vector3(4f, 1f, 4f));

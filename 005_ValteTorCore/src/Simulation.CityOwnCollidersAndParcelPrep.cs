@@ -216,11 +216,11 @@ public sealed partial class Simulation {
                 } else {
                     position=LocalPlayer(player).Position;
                 }
-                // The player's footprint is padded horizontally by CakeBiteCooldown and shrunk by
+                // The player's footprint is padded horizontally by Player.HalfW and shrunk by
                 // 1e-3 at feet and head, so merely standing on or under a box does not count as
                 // being trapped.
-                Vector3 low=new(position.X-CakeBiteCooldown,position.Y+1e-3f,position.Z-CakeBiteCooldown);
-                Vector3 high=new(position.X+CakeBiteCooldown,position.Y+height-1e-3f,position.Z+CakeBiteCooldown);
+                Vector3 low=new(position.X-Player.HalfW,position.Y+1e-3f,position.Z-Player.HalfW);
+                Vector3 high=new(position.X+Player.HalfW,position.Y+height-1e-3f,position.Z+Player.HalfW);
                 if (proposedWorld.Any(box=>low.X<box.Item2.X && high.X>box.Item1.X && low.Y<box.Item2.Y &&
                         high.Y>box.Item1.Y && low.Z<box.Item2.Z && high.Z>box.Item1.Z) ||
                     OverlapsRemoved(low,high)) {

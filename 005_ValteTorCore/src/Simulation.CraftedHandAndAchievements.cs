@@ -373,11 +373,11 @@ public sealed partial class Simulation
         // Non-solid blocks can overlap the player freely.
         if (!BlockRegistry.IsSolid(b)) return false;
         var p = Player.Position;
-        // The body box spreads CakeBiteCooldown on each side in X and Z and is 1.8 high from the
+        // The body box spreads Player.HalfW on each side in X and Z and is 1.8 high from the
         // feet.
-        float pRight = p.X - CakeBiteCooldown, pLeft = p.X + CakeBiteCooldown;
+        float pRight = p.X - Player.HalfW, pLeft = p.X + Player.HalfW;
         float pFeet = p.Y, pHead = p.Y + 1.8f;
-        float pFront = p.Z - CakeBiteCooldown, pBack = p.Z + CakeBiteCooldown;
+        float pFront = p.Z - Player.HalfW, pBack = p.Z + Player.HalfW;
         return ValteTor.Core.CakeEating.Overlaps(b, bx, by, bz, new Vector3(pRight, pFeet, pFront), new Vector3(pLeft, pHead, pBack));
     }
 
@@ -444,8 +444,8 @@ public sealed partial class Simulation
         foreach (var env in envelopes)
         {
             bool PlayerOverlap(Vector3 feet, float height) =>
-                feet.X + CakeBiteCooldown > env.Min.X && feet.X - CakeBiteCooldown < env.Max.X &&
-                feet.Z + CakeBiteCooldown > env.Min.Z && feet.Z - CakeBiteCooldown < env.Max.Z &&
+                feet.X + Player.HalfW > env.Min.X && feet.X - Player.HalfW < env.Max.X &&
+                feet.Z + Player.HalfW > env.Min.Z && feet.Z - Player.HalfW < env.Max.Z &&
                 feet.Y + height > env.Min.Y && feet.Y < env.Max.Y;
             // The envelope must lie fully inside the world and must not cross another device; `me`
             // is excluded so the device does not collide with itself.

@@ -122,7 +122,7 @@ public sealed partial class Simulation {
 		// Each frame adds at most 0.2 seconds of dwell, so one long frame cannot satisfy the dwell
 		// threshold by itself.
 		_figureGreetingDwell.TryGetValue(key, out float dwell); _figureGreetingDwell[key] = dwell += Math.Min(dt, .2f);
-		if (dwell < CakeBiteCooldown || _figureActionCooldowns[index] > 0f || _figureGreetingCooldowns[index] > 0f) return;
+		if (dwell < 0.3f || _figureActionCooldowns[index] > 0f || _figureGreetingCooldowns[index] > 0f) return;
 		// Turn the figure toward the player when that pose is safe; otherwise it greets in place if its current pose is safe.
 		float towardPlayer = MathF.Atan2(-toFigure.X, -toFigure.Z);
 		if (figure.IsGroundPoseSafe(World, figure.Pos, towardPlayer, 4) && figure.PlayerSpaceIsClear(figure.Pos, towardPlayer, figure.Pos, figure.Yaw)) figure.Yaw = towardPlayer;

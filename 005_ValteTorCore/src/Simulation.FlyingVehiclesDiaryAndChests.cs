@@ -242,10 +242,10 @@ public sealed partial class Simulation
         if (_updatingNetworkPilot == null)
             switch (splitPilot)
             {
-                case 2: Camera2.Roll = AirplaneRoll * CakeBiteCooldown; break;
-                case 3: Camera3.Roll = AirplaneRoll * CakeBiteCooldown; break;
-                case 4: Camera4.Roll = AirplaneRoll * CakeBiteCooldown; break;
-                default: Camera.Roll = AirplaneRoll * CakeBiteCooldown; break;
+                case 2: Camera2.Roll = AirplaneRoll * 0.3f; break;
+                case 3: Camera3.Roll = AirplaneRoll * 0.3f; break;
+                case 4: Camera4.Roll = AirplaneRoll * 0.3f; break;
+                default: Camera.Roll = AirplaneRoll * 0.3f; break;
             }
 
         float speed = AirplaneSpeed;
@@ -334,7 +334,7 @@ public sealed partial class Simulation
             if (AirplaneTier >= 2)
             {
                 var colors = new[] { Tile.WoolRed, Tile.WoolOrange, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple, Tile.WoolPink };
-                Spawn(tailEnd, -AirplaneVelocity * CakeBiteCooldown, 1.1f, .13f, colors[(int)(Rnd() * colors.Length) % colors.Length]);
+                Spawn(tailEnd, -AirplaneVelocity * 0.3f, 1.1f, .13f, colors[(int)(Rnd() * colors.Length) % colors.Length]);
             }
         }
     }

@@ -24,14 +24,14 @@ public sealed partial class Simulation
             if (view.Kind == CircuitDeviceKind.FruitLift)
             {
                 if (MathF.Abs(local.X) <= .65f && local.Z >= -2.1f && local.Z <= 2.1f &&
-                    local.Y >= CakeBiteCooldown + half - .1f &&
-                    local.Y <= view.Span + CakeBiteCooldown + half + .1f) return true;
+                    local.Y >= 0.3f + half - .1f &&
+                    local.Y <= view.Span + 0.3f + half + .1f) return true;
                 continue;
             }
             if (MathF.Abs(local.X) <= .65f && local.Z >= -2.1f && local.Z <= 2.1f ||
                 view.Kind == CircuitDeviceKind.FruitSorter && fruit.Item == 21 &&
                 local.X >= 0f && local.X <= 2.1f && MathF.Abs(local.Z) <= .65f)
-                if (MathF.Abs(local.Y - (CakeBiteCooldown + half)) <= .1f) return true;
+                if (MathF.Abs(local.Y - (0.3f + half)) <= .1f) return true;
         }
         return false;
     }
@@ -48,13 +48,13 @@ public sealed partial class Simulation
                 ? MathF.Abs(local.X) <= .8f && local.Z >= -.94f && local.Z <= view.Span + .94f
                 : MathF.Abs(local.X) <= .8f && MathF.Abs(local.Z) <= 1.4f;
             if (!inside) continue;
-            float top = view.Y + CakeBiteCooldown + half;
+            float top = view.Y + 0.3f + half;
             // The surface counts only if the fruit crossed it this step, from at most 0.05 above
             // oldY down to nextY. With several devices the highest surface wins.
             if (top <= oldY + .05f && top >= nextY) best = MathF.Max(best, top);
             if (view.Kind != CircuitDeviceKind.FruitLift) continue;
             // A lift offers a second landing surface at its upper end, Span above the base one.
-            top = view.Y + view.Span + CakeBiteCooldown + half;
+            top = view.Y + view.Span + 0.3f + half;
             if (top <= oldY + .05f && top >= nextY) best = MathF.Max(best, top);
         }
         // best stays negative infinity when no surface lies in the fall window, so the fruit keeps
@@ -210,7 +210,7 @@ public sealed partial class Simulation
                 if (MathF.Abs(local.X) <= StoryMissionReceiverTop &&
                     local.Z >= -1.02f &&
                     local.Z < view.Span + 1 - .01f &&
-                    MathF.Abs(local.Y - (CakeBiteCooldown + FruitLogistics.FullScale(fruit.Item))) <= .4f)
+                    MathF.Abs(local.Y - (0.3f + FruitLogistics.FullScale(fruit.Item))) <= .4f)
                     _factoryFruitIds.Add(fruit.Id);
             }
             foreach (int id in _factoryFruitIds)
@@ -221,11 +221,11 @@ public sealed partial class Simulation
                 // The belt speed is 1.8 units per second along local Z, stopping at the end, Span
                 // + 1.
                 local.Z = MathF.Min(view.Span + 1, local.Z + 1.8f * dt);
-                local.Y = CakeBiteCooldown + FruitLogistics.FullScale(fruit.Item);
+                local.Y = 0.3f + FruitLogistics.FullScale(fruit.Item);
                 Vector3 destination = CircuitDevices.Origin(view) + CircuitDevices.Rotate(local, view.Rotation);
                 // Fruit sitting below the belt surface is being lifted on, so the device's own
                 // geometry is ignored for that move.
-                bool lift = fruit.Pos.Y < view.Y + CakeBiteCooldown + FruitLogistics.FullScale(fruit.Item) - .1f;
+                bool lift = fruit.Pos.Y < view.Y + 0.3f + FruitLogistics.FullScale(fruit.Item) - .1f;
                 if (!FactoryRouteClear(view, fruit.Pos, destination, fruit.Item, false, lift)) blocked = true;
                 else { fruit.Pos = destination; fruit.Velocity = 0; _factoryMovedFruit.Add(id); moved = true; }
             }
@@ -248,7 +248,7 @@ public sealed partial class Simulation
             if (!fruit.Grounded || _factoryMovedFruit.Contains(fruit.Id)) continue;
             Vector3 local = CircuitDevices.Rotate(
                 fruit.Pos - CircuitDevices.Origin(view), (4 - view.Rotation) & 3);
-            float groundedY = CakeBiteCooldown + FruitLogistics.FullScale(fruit.Item);
+            float groundedY = 0.3f + FruitLogistics.FullScale(fruit.Item);
             bool sameLevel = view.Kind == CircuitDeviceKind.FruitLift
                 ? local.Y >= groundedY - .4f && local.Y <= groundedY + view.Span + .15f
                 : MathF.Abs(local.Y - groundedY) <= .4f;
@@ -276,7 +276,7 @@ public sealed partial class Simulation
                 if (!FactoryOutputAvailable(view, fruit.Item, packer)) { blocked = true; continue; }
                 Vector3 local = CircuitDevices.Rotate(
                     fruit.Pos - CircuitDevices.Origin(view), (4 - view.Rotation) & 3);
-                float machineY = CakeBiteCooldown + FruitLogistics.FullScale(fruit.Item);
+                float machineY = 0.3f + FruitLogistics.FullScale(fruit.Item);
                 float step = 1.8f * dt;
                 Vector3 target;
                 // The lift path runs to the centre first, then up by Span, then 2 units forward
@@ -336,7 +336,7 @@ public sealed partial class Simulation
                 // reports itself blocked.
                 if (_fruitDrops.Count >= 512 || _nextFruitId >= int.MaxValue - 1 ||
                     !FactoryOutputAvailable(view, item)) { blocked = true; return false; }
-                Vector3 spawn = mouth + new Vector3(0, CakeBiteCooldown + FruitLogistics.FullScale(item), 0);
+                Vector3 spawn = mouth + new Vector3(0, 0.3f + FruitLogistics.FullScale(item), 0);
                 if (!FactoryRouteClear(view, spawn, spawn, item))
                 { blocked = true; return false; }
                 int id = _nextFruitId++;
@@ -367,7 +367,7 @@ public sealed partial class Simulation
         }
         if (target is null) return false;
         if (!FactoryOutputAvailable(view, target.Item)) { blocked = true; return false; }
-        Vector3 lifted = mouth + new Vector3(0, CakeBiteCooldown + FruitLogistics.FullScale(target.Item), 0);
+        Vector3 lifted = mouth + new Vector3(0, 0.3f + FruitLogistics.FullScale(target.Item), 0);
         // First rises straight up at the fruit's own spot, then moves across to the mouth. Both
         // legs must be clear.
         Vector3 truckArrival = new(

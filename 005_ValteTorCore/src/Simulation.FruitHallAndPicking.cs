@@ -180,10 +180,10 @@ public sealed partial class Simulation
         // every cell lies there.
         int minX = int.MaxValue, maxX = int.MinValue, minZ = int.MaxValue, maxZ = int.MinValue, maxY = y;
         // This tests a player box against the hall bounds. The X/Z sides are widened by
-        // CakeBiteCooldown, and the max bounds add 1 because each cell spans [c, c+1).
+        // Player.HalfW, and the max bounds add 1 because each cell spans [c, c+1).
         bool InBuilding(Vector3 feet, float height) =>
-            feet.X + CakeBiteCooldown > minX && feet.X - CakeBiteCooldown < maxX + 1 &&
-            feet.Z + CakeBiteCooldown > minZ && feet.Z - CakeBiteCooldown < maxZ + 1 &&
+            feet.X + Player.HalfW > minX && feet.X - Player.HalfW < maxX + 1 &&
+            feet.Z + Player.HalfW > minZ && feet.Z - Player.HalfW < maxZ + 1 &&
             feet.Y + height > y && feet.Y < maxY + 1;
         foreach (var cell in plan.Cells)
         {

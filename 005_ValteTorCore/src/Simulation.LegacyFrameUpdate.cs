@@ -63,7 +63,7 @@ namespace ValteTor.Core;
                     SleepFade = 1f;
                     // The day is set directly and DayNumber is raised by hand. The guard flag
                     // stops this from repeating on every frame of the hold phase.
-                    if (!_sleepDayBumped) { Time.Day = CakeBiteCooldown; DayNumber++; _sleepDayBumped = true; }
+                    if (!_sleepDayBumped) { Time.Day = 0.3f; DayNumber++; _sleepDayBumped = true; }
                 }
                 else if (_sleepClock < FootCameraMinDistance)
                     SleepFade = MathF.Max(0f, 1f - (_sleepClock - StoryMissionReceiverTop) / StoryMissionReceiverTop);
@@ -923,7 +923,7 @@ namespace ValteTor.Core;
                         for (int placePuffIndex = 0; placePuffIndex < 4; placePuffIndex++)
                         {
                             float puffAngle = Rnd() * MathF.PI * 2;
-                            Spawn(tileBurstFrom, new Vector3(MathF.Cos(puffAngle) * 0.5f, CakeBiteCooldown, MathF.Sin(puffAngle) * 0.5f), 0.4f, FirstPersonEyeRise, placedTopTile);
+                            Spawn(tileBurstFrom, new Vector3(MathF.Cos(puffAngle) * 0.5f, 0.3f, MathF.Sin(puffAngle) * 0.5f), 0.4f, FirstPersonEyeRise, placedTopTile);
                         }
                         BlockPlacePuffs++;
                         // Dyed-wool rainbow bonus: place wool next to at least two other wool colours 🌈
@@ -1237,7 +1237,7 @@ namespace ValteTor.Core;
                         // Gift items are added at once. The falling gift box is only a visual
                         // effect.
                         var p = new Vector3(Player.Position.X + MathF.Cos(a)*dist, Player.Position.Y + LandscapeOpsMaximumRadius + Rnd()*6f, Player.Position.Z + MathF.Sin(a)*dist);
-                        Spawn(p, new Vector3(0, -2.0f, 0), 1f, CakeBiteCooldown, Tile.GiftBox);
+                        Spawn(p, new Vector3(0, -2.0f, 0), 1f, 0.3f, Tile.GiftBox);
                         int bx = (int)MathF.Floor(p.X), bz = (int)MathF.Floor(p.Z);
                         int gy = World.GroundHeight(bx, bz);
                         int kind = (int)(Rnd() * 20) % 20;
@@ -1405,16 +1405,16 @@ namespace ValteTor.Core;
             // Wizard wand: sparkles around your hands
             if (fantasySky && MagicWand && Rnd() < 0.5f)
             {
-                var wpos = Camera.Eye + Camera.Forward*0.6f + Camera.Right*CakeBiteCooldown - new Vector3(0,CakeBiteCooldown,0);
-                Spawn(wpos + new Vector3((Rnd()-0.5f)*0.25f,(Rnd()-0.5f)*0.25f,(Rnd()-0.5f)*0.25f), new Vector3(0,CakeBiteCooldown,0), 0.6f, 0.14f, Tile.Star);
+                var wpos = Camera.Eye + Camera.Forward*0.6f + Camera.Right*0.3f - new Vector3(0,0.3f,0);
+                Spawn(wpos + new Vector3((Rnd()-0.5f)*0.25f,(Rnd()-0.5f)*0.25f,(Rnd()-0.5f)*0.25f), new Vector3(0,0.3f,0), 0.6f, 0.14f, Tile.Star);
                 if (Rnd()<0.4f) Spawn(wpos, new Vector3(0,0.2f,0), 0.5f, 0.10f, Tile.Gold);
             }
             // Sleeping: cozy ZZZ puffs drifting up from your head
-            if (EditionRules.ShowThoughtBubbles && SleepFade > 0.2f && Rnd() < CakeBiteCooldown)
+            if (EditionRules.ShowThoughtBubbles && SleepFade > 0.2f && Rnd() < 0.3f)
             {
                 var head = Player.Position + new Vector3(0,1.8f,0);
-                Spawn(head, new Vector3(0.4f+Rnd()*CakeBiteCooldown, 0.6f+Rnd()*CakeBiteCooldown, 0), 1.2f, StoryMissionBatteryBase, Tile.WoolWhite);
-                Spawn(head, new Vector3(0.4f+Rnd()*CakeBiteCooldown, 0.6f+Rnd()*CakeBiteCooldown, 0), 1.2f, 0.10f, Tile.WoolBlue);
+                Spawn(head, new Vector3(0.4f+Rnd()*0.3f, 0.6f+Rnd()*0.3f, 0), 1.2f, StoryMissionBatteryBase, Tile.WoolWhite);
+                Spawn(head, new Vector3(0.4f+Rnd()*0.3f, 0.6f+Rnd()*0.3f, 0), 1.2f, 0.10f, Tile.WoolBlue);
             }
             // Sprint dust: puffs of the ground you just ran over
             if (inp.Sprint && !Player.Flying && Player.OnGround && (inp.MoveF != 0 || inp.MoveS != 0))
@@ -1579,7 +1579,7 @@ namespace ValteTor.Core;
                     if (ddx*ddx+ddz*ddz > 1.4f*1.4f)
                     {
                         _petPrintLastPos[e] = e.Pos;
-                        Spawn(e.Pos + new Vector3(0,0.05f,0), new Vector3((Rnd()-0.5f)*CakeBiteCooldown,0.1f,(Rnd()-0.5f)*CakeBiteCooldown), 0.6f, 0.07f, Tile.Chocolate);
+                        Spawn(e.Pos + new Vector3(0,0.05f,0), new Vector3((Rnd()-0.5f)*0.3f,0.1f,(Rnd()-0.5f)*0.3f), 0.6f, 0.07f, Tile.Chocolate);
                         PetPrints++;
                     }
                 }
@@ -1629,7 +1629,7 @@ namespace ValteTor.Core;
                     _bubbleTimer = StoryMissionBatteryBase;
                     int swimBubbles = 2 + (int)(Rnd()*3);
                     for (int i=0;i<swimBubbles;i++)
-                        Spawn(Player.Position + new Vector3((Rnd()-0.5f)*0.5f,0.4f+Rnd()*0.4f,(Rnd()-0.5f)*0.5f), new Vector3((Rnd()-0.5f)*CakeBiteCooldown,1.4f,(Rnd()-0.5f)*CakeBiteCooldown), 1.2f, 0.10f, Tile.WoolBlue);
+                        Spawn(Player.Position + new Vector3((Rnd()-0.5f)*0.5f,0.4f+Rnd()*0.4f,(Rnd()-0.5f)*0.5f), new Vector3((Rnd()-0.5f)*0.3f,1.4f,(Rnd()-0.5f)*0.3f), 1.2f, 0.10f, Tile.WoolBlue);
                 }
             }
 
@@ -1651,7 +1651,7 @@ namespace ValteTor.Core;
                     {
                         var dir = toPlayer / attractDist;
                         float strength = 1f + Rnd() * MathF.Min(8f, attractDist * 0.5f);
-                        var spawnFrom = attractFrom + dir * strength + new Vector3(0f, CakeBiteCooldown, 0f);
+                        var spawnFrom = attractFrom + dir * strength + new Vector3(0f, 0.3f, 0f);
                         Spawn(spawnFrom, dir * FootCameraMinDistance + new Vector3(0f, 0.4f, 0f), SeatedHipOffset, 0.12f, Tile.Gold);
                     }
                 }
@@ -1661,7 +1661,7 @@ namespace ValteTor.Core;
                 {
                     Stars += 3; SparkleBurst(sp + new Vector3(0.5f,1f,0.5f));
                     var snap = Player.Position + new Vector3(0,1.2f,0);
-                    for (int i=0;i<16;i++){ float a=i/HighRocketGroundPrefetchMargin*MathF.PI*2; Spawn(snap + new Vector3(MathF.Cos(a)*1.5f,0,MathF.Sin(a)*1.5f), new Vector3(MathF.Cos(a)*CakeBiteCooldown,0.6f,MathF.Sin(a)*CakeBiteCooldown), 1.2f, 0.13f, i%2==0?Tile.Star:Tile.Gold); }
+                    for (int i=0;i<16;i++){ float a=i/HighRocketGroundPrefetchMargin*MathF.PI*2; Spawn(snap + new Vector3(MathF.Cos(a)*1.5f,0,MathF.Sin(a)*1.5f), new Vector3(MathF.Cos(a)*0.3f,0.6f,MathF.Sin(a)*0.3f), 1.2f, 0.13f, i%2==0?Tile.Star:Tile.Gold); }
                     WishRingsFlashed++;
                     LastCraft = "⭐ Wens-ster gevonden! +3 ⭐";
                     // The star block is removed both when it is collected and when it times out,
@@ -1680,7 +1680,7 @@ namespace ValteTor.Core;
                 _wishStarTimer -= dt;
                 // A wish star is attempted every 80 s at night. A failed ground check waits for
                 // the next attempt.
-                if (_wishStarTimer <= 0f && Time.Night() > CakeBiteCooldown)
+                if (_wishStarTimer <= 0f && Time.Night() > 0.3f)
                 {
                     _wishStarTimer = 80f;
                     float wa = Rnd() * MathF.PI * 2f, wd = 10f + Rnd() * 15f;
@@ -1714,7 +1714,7 @@ namespace ValteTor.Core;
                 var f = _wishFlowerPos.Value;
                 if (Rnd() < BoatFoamEvery)
                 {
-                    Spawn(f + new Vector3(0.5f, 0.6f + Rnd()*1.1f, 0.5f), new Vector3((Rnd()-0.5f)*CakeBiteCooldown, CakeBiteCooldown + Rnd()*CakeBiteCooldown, (Rnd()-0.5f)*CakeBiteCooldown), 1f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
+                    Spawn(f + new Vector3(0.5f, 0.6f + Rnd()*1.1f, 0.5f), new Vector3((Rnd()-0.5f)*0.3f, 0.3f + Rnd()*0.3f, (Rnd()-0.5f)*0.3f), 1f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
                 }
                 float fdx2 = f.X+0.5f-Player.Position.X, fdz2=f.Z+0.5f-Player.Position.Z;
                 if (fdx2*fdx2+fdz2*fdz2<2.5f*2.5f)
@@ -1913,7 +1913,7 @@ namespace ValteTor.Core;
             _seasonalParticleTimer -= dt;
                 // Seasonal particles need sky overhead and daylight, with a new one every 6 to 12
                 // s.
-                if (EditionRules.AllowFantasySkyEffects && _seasonalParticleTimer <= 0f && IsPlayerUnderSky() && Time.Night() < CakeBiteCooldown)
+                if (EditionRules.AllowFantasySkyEffects && _seasonalParticleTimer <= 0f && IsPlayerUnderSky() && Time.Night() < 0.3f)
             {
                 _seasonalParticleTimer = 6f + Rnd() * 6f;
                 var sparkleTile = SeasonalAmbientTile();
@@ -1934,7 +1934,7 @@ namespace ValteTor.Core;
                         life = CoopSwitchFinishRadius;
                         break;
                     default:  // Winter: slow white snowflakes
-                        spawnVel = new Vector3((Rnd()-0.5f)*CakeBiteCooldown, -0.4f, (Rnd()-0.5f)*CakeBiteCooldown);
+                        spawnVel = new Vector3((Rnd()-0.5f)*0.3f, -0.4f, (Rnd()-0.5f)*0.3f);
                         life = 4f;
                         break;
                 }
@@ -1963,7 +1963,7 @@ namespace ValteTor.Core;
                             for (int ci = 0; ci < 5; ci++)
                             {
                                 float ca = ci/ 5f * MathF.PI * 2f;
-                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*CakeBiteCooldown, MathF.Sin(ca)*1.5f), FootCameraMinDistance, FootCameraClearance, Tile.WoolPink);
+                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*0.3f, MathF.Sin(ca)*1.5f), FootCameraMinDistance, FootCameraClearance, Tile.WoolPink);
                             }
                             // Rozenpad: een hartje trekt van jou naar je knuffel toe
                             for (int h = 0; h < 3; h++)
@@ -2002,7 +2002,7 @@ namespace ValteTor.Core;
                         Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*1.0f, 0.9f+Rnd()*0.6f, (Rnd()-0.5f)*1.0f), 1.4f, 0.14f, Tile.WoolBlue);
                     }
                     if (lvl >= 3) {
-                        Spawn(petHeartPos + new Vector3(0, 0.5f, 0), new Vector3(0, CakeBiteCooldown, 0), 1.8f, 0.32f, Tile.FlowerRed);
+                        Spawn(petHeartPos + new Vector3(0, 0.5f, 0), new Vector3(0, 0.3f, 0), 1.8f, 0.32f, Tile.FlowerRed);
                         for (int h = 0; h < 4; h++) { float ha = h/ 4f * MathF.PI * 2f; Spawn(petHeartPos, new Vector3(MathF.Cos(ha)*1.2f, 1.1f, MathF.Sin(ha)*1.2f), FootCameraMinDistance, 0.16f, Tile.Gold); }
                     }
                 }
@@ -2065,8 +2065,8 @@ namespace ValteTor.Core;
                     float lat = (i/LandscapeOpsMaximumRadius)*2f - 1f;
                     var arm = new Vector3(-boreal.Z, 0, boreal.X);
                     var borealWant = borealCurtain + arm * (lat * ChessPartnerRange) + new Vector3(0, MathF.Sin(lat*1.5f) * FootCameraMinDistance, 0);
-                    var borealPush = new Vector3((Rnd()-0.5f)*CakeBiteCooldown, 0.05f + Rnd()*0.15f, (Rnd()-0.5f)*CakeBiteCooldown);
-                    Spawn(borealWant, borealPush, VergeOverhangHeight, CakeBiteCooldown, auroraTile[i%auroraTile.Length]);
+                    var borealPush = new Vector3((Rnd()-0.5f)*0.3f, 0.05f + Rnd()*0.15f, (Rnd()-0.5f)*0.3f);
+                    Spawn(borealWant, borealPush, VergeOverhangHeight, 0.3f, auroraTile[i%auroraTile.Length]);
                 }
             }
             // UFO: alleen laat in de nacht
@@ -2179,7 +2179,7 @@ namespace ValteTor.Core;
 
             // Zomer-bijenzwerm op de Aarde: 6 bijen om de speler heen
         if ((int)World.SpaceBodyAt(Player.Position.X, Player.Position.Z)==(byte)SpaceBody.Earth)
-            if (Time.SeasonNow==Season.Summer && Time.Night()<CakeBiteCooldown)
+            if (Time.SeasonNow==Season.Summer && Time.Night()<0.3f)
             {
                 _beeSwarmTimer -= dt;
                 if (_beeSwarmTimer<=0f)
@@ -2270,8 +2270,8 @@ namespace ValteTor.Core;
                     if (ex*ex+ez*ez>RestSeconds) continue;
                     Stars++;
                     EggsLaid++;
-                    var eggTop = e.Pos + new Vector3(0,CakeBiteCooldown,0);
-                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*StoryMissionReceiverTop,StoryMissionReceiverTop+Rnd()*CakeBiteCooldown,MathF.Sin(a)*StoryMissionReceiverTop),BoatFoamEvery,0.12f,Tile.WoolWhite); }
+                    var eggTop = e.Pos + new Vector3(0,0.3f,0);
+                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*StoryMissionReceiverTop,StoryMissionReceiverTop+Rnd()*0.3f,MathF.Sin(a)*StoryMissionReceiverTop),BoatFoamEvery,0.12f,Tile.WoolWhite); }
                     LastCraft = "🥚 Een ei van de kip! +1 ⭐";
                     // Break limits it to one egg per check.
                     _eggTimer = CityMapLargestBuilding + Rnd()*60f;

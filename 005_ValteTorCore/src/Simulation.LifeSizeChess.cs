@@ -236,10 +236,10 @@ public sealed partial class Simulation
         var moving = _chess.Cells[from];
         _chessHands.Release();
         if (!_chess.TryPlay(from, to, promotion)) { RefreshChessTargets(); TouchChess(); return false; }
-        // The glide starts at the player's feet lifted by CakeBiteCooldown, so the piece leaves
+        // The glide starts at the player's feet lifted by 0.3, so the piece leaves
         // from where it was carried.
         ChessAfterMove(moving,
-            feet + Vector3.UnitY * CakeBiteCooldown, FootCameraClearance);
+            feet + Vector3.UnitY * 0.3f, FootCameraClearance);
         return true;
     }
 
@@ -397,7 +397,7 @@ public sealed partial class Simulation
             || MathF.Abs(player.Position.Z - ChessVenuePlan.Origin.Z) > 9f
             || player.Flying || GameVenueActorBusy(slot))
             return;
-        if (World.ChessPieceEscape(player.Position, CakeBiteCooldown) is not { } escaped) return;
+        if (World.ChessPieceEscape(player.Position, Player.HalfW) is not { } escaped) return;
         player.Position = escaped;
         player.Velocity.X = player.Velocity.Z = 0;
         Planetary?.AdoptCompatibilityPose(slot, true);

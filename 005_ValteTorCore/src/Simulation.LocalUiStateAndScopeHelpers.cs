@@ -70,14 +70,14 @@ public sealed partial class Simulation
     private BrickPartPrefabBuildTarget FailPrefabTarget(string reason, [Optional] Vector3 point, ref PrefabAimScope a) { if (a.local >= 1 && a.local <= 4) _brickPrefabCaches[a.local - 1] = null; return new BrickPartPrefabBuildTarget(false, point, reason, 0, 0, 0, 0, a.turn, point, point, 0L); }
     private bool TrySurfaceExit(int dx, int dz, out Vector3 result, ref SurfaceExitScope a)
     {
-        // The exit cell must keep a CakeBiteCooldown margin inside the 0..16384 world square on
+        // The exit cell must keep a Player.HalfW margin inside the 0..16384 world square on
         // both axes, otherwise the footprint probe below would reach outside the map.
         result = default; float x = a.bx + dx + 0.5f, z = a.bz + dz + 0.5f;
-        if (x - CakeBiteCooldown < 0f || z - CakeBiteCooldown < 0f || x + CakeBiteCooldown >= 16384f || z + CakeBiteCooldown >= 16384f) return false;
+        if (x - Player.HalfW < 0f || z - Player.HalfW < 0f || x + Player.HalfW >= 16384f || z + Player.HalfW >= 16384f) return false;
         if (!SurfaceChartSearchCellFits(a.vehicle, (int)MathF.Floor(x), (int)MathF.Floor(z))) return false;
         // Support is searched from just above the vehicle floor down to 1.5 units below it,
         // clamped at zero, so an exit onto a far lower ledge or a roof above is refused.
-        float? h = World.PartSupportHeight(new Vector2(x - CakeBiteCooldown, z - CakeBiteCooldown), new Vector2(x + CakeBiteCooldown, z + CakeBiteCooldown), a.vehicle.Y + .2f, MathF.Max(0, a.vehicle.Y - 1.5f));
+        float? h = World.PartSupportHeight(new Vector2(x - Player.HalfW, z - Player.HalfW), new Vector2(x + Player.HalfW, z + Player.HalfW), a.vehicle.Y + .2f, MathF.Max(0, a.vehicle.Y - 1.5f));
         if (!h.HasValue) return false; result = new(x, h.Value, z);
         if (a.avoidHull is { } hull)
         {
@@ -88,7 +88,7 @@ public sealed partial class Simulation
             float localX = dx2 * c - dz2 * s, localZ = dx2 * s + dz2 * c;
             // The square footprint's half size grows with the rotation; at a 45 degree yaw,
             // |c|+|s| is about 1.41, so a 0.3 half footprint widens to about 0.42.
-            float halfX = CakeBiteCooldown * (MathF.Abs(c) + MathF.Abs(s));
+            float halfX = Player.HalfW * (MathF.Abs(c) + MathF.Abs(s));
             // A standing figure is taken as 1.8 tall; the exit is refused if that column overlaps
             // the widened hull both across the floor and in height.
             if (MathF.Abs(localX) < hull.HalfWidth + halfX && localZ > hull.MinZ - halfX && localZ < hull.MaxZ + halfX && result.Y + 1.8f > a.vehicle.Y + hull.MinY && result.Y < a.vehicle.Y + hull.MaxY) return false;
@@ -156,7 +156,7 @@ public sealed partial class Simulation
         // changing.
         if (profile != null) a.snapshot.FigureVisitorEncounters.Add(new NetFigureVisitorEncounterState(peer, local, profile.Mask, (int[])profile.Counts.Clone(), profile.Sequence, profile.LastIndex, profile.LastWorldSequence));
     }
-    private static bool OverlapsBite(Vector3 feet, float height, ref BiteScope a) { return CakeEating.Overlaps(a.before, a.x, a.y, a.z, feet - new Vector3(CakeBiteCooldown, 0f, CakeBiteCooldown), feet + new Vector3(CakeBiteCooldown, height, CakeBiteCooldown)); }
+    private static bool OverlapsBite(Vector3 feet, float height, ref BiteScope a) { return CakeEating.Overlaps(a.before, a.x, a.y, a.z, feet - new Vector3(Player.HalfW, 0f, Player.HalfW), feet + new Vector3(Player.HalfW, height, Player.HalfW)); }
     internal static CityRoadBuildReport RoadBuildFailure(string text) { return new CityRoadBuildReport(false, false, false, text, 0, 0); }
     private int PoiChoiceBlock(PointOfInterest poi) { if (poi.Kind == PoiKind.Visit) return 1; if (poi.Kind == PoiKind.Quest && IsQuestCatalogTitle(poi.Name) && !HasActiveQuest(poi.Name)) return 2; if (GameVenueRefusesChoice(poi)) return 3; return 0; }
     internal static bool TryParseVector(string value, out Vector3 p)

@@ -174,12 +174,12 @@ public sealed partial class Simulation
         // The pad half-width doubles as a border margin, so the whole footprint must lie inside
         // the world before part geometry is queried. NaN or negative limits are rejected.
         if (!float.IsFinite(feetY) || !float.IsFinite(limit) || limit < 0 ||
-            x < CakeBiteCooldown || z < CakeBiteCooldown || x + CakeBiteCooldown > World.SizeX ||
-            z + CakeBiteCooldown > World.SizeZ)
+            x < Player.HalfW || z < Player.HalfW || x + Player.HalfW > World.SizeX ||
+            z + Player.HalfW > World.SizeZ)
             return false;
         var xz = new Vector2(x, z);
-        var minimum = xz - new Vector2(CakeBiteCooldown);
-        var maximum = xz + new Vector2(CakeBiteCooldown);
+        var minimum = xz - new Vector2(Player.HalfW);
+        var maximum = xz + new Vector2(Player.HalfW);
         // The support is searched from at most 1.05 above the feet, about a step, down to the full
         // limit below. This way a tall overhang cannot count as the floor.
         float? top = World.PartSupportHeight(

@@ -194,7 +194,7 @@ public sealed partial class Simulation
         // ---- fairy dust before dawn and at dusk ----
         var night = Time.Day < 0.09f || Time.Day > 0.46f && Time.Day < SeatedHipOffset;
         if ((EditionRules.AllowFantasySkyEffects && night) && outside &&
-            Rnd() < CakeBiteCooldown)
+            Rnd() < 0.3f)
         {
             var ang = Rnd() * MathF.PI * 2;
             var rad = 2f + Rnd() * ChessPartnerRange;

@@ -476,8 +476,8 @@ public sealed partial class Simulation
                 from.X + (Rnd() - 0.5f) * 8f,
                 from.Y + 22f,
                 from.Z + (Rnd() - 0.5f) * 8f);
-            TopGoal.X = Math.Clamp(TopGoal.X, CakeBiteCooldown, World.SizeX - CakeBiteCooldown);
-            TopGoal.Z = Math.Clamp(TopGoal.Z, CakeBiteCooldown, World.SizeZ - CakeBiteCooldown);
+            TopGoal.X = Math.Clamp(TopGoal.X, 0.3f, World.SizeX - 0.3f);
+            TopGoal.Z = Math.Clamp(TopGoal.Z, 0.3f, World.SizeZ - 0.3f);
             TopGoal.Y = Math.Clamp(TopGoal.Y, 1f, World.Height - 1.8f);
             TopRaceActive = true;
             TopRaceWinnerId = 0;

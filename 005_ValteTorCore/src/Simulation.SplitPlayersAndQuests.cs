@@ -202,8 +202,8 @@ public sealed partial class Simulation
         {
             if (!IsLocalPlayerActive(local)) continue;
             Vector3 p = PlayerByIndex(local).Position;
-            if (p.X + CakeBiteCooldown > x && p.X - CakeBiteCooldown < x + 1 &&
-                p.Z + CakeBiteCooldown > z && p.Z - CakeBiteCooldown < z + 1 &&
+            if (p.X + Player.HalfW > x && p.X - Player.HalfW < x + 1 &&
+                p.Z + Player.HalfW > z && p.Z - Player.HalfW < z + 1 &&
                 p.Y + 1.8f > y && p.Y < y + 1) return true;
         }
         return false;
@@ -711,8 +711,8 @@ public sealed partial class Simulation
         Vector3 p = Player2.Position;
         // A horizontal half-width around the player's feet is tested against the unit cell;
         // touching edges do not count as overlap.
-        if (p.X + CakeBiteCooldown <= x || p.X - CakeBiteCooldown >= x + 1) return false;
-        if (p.Z + CakeBiteCooldown <= z || p.Z - CakeBiteCooldown >= z + 1) return false;
+        if (p.X + Player.HalfW <= x || p.X - Player.HalfW >= x + 1) return false;
+        if (p.Z + Player.HalfW <= z || p.Z - Player.HalfW >= z + 1) return false;
         // The body spans 1.8 units upward from the position.
         if (p.Y + 1.8f <= y || p.Y >= y + 1) return false;
         return true;

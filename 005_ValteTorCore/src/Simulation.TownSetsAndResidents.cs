@@ -228,10 +228,10 @@ public sealed partial class Simulation
 
     private bool BoxTrapsPlayer(Vector3 min, Vector3 max)
     {
-        // The footprint is grown by CakeBiteCooldown on each horizontal side, and vertically a
+        // The footprint is grown by Player.HalfW on each horizontal side, and vertically a
         // player overlaps when any part of their body height falls inside the box.
-        bool Overlaps(Vector3 p, float height) => p.X + CakeBiteCooldown > min.X && p.X - CakeBiteCooldown < max.X
-            && p.Z + CakeBiteCooldown > min.Z && p.Z - CakeBiteCooldown < max.Z
+        bool Overlaps(Vector3 p, float height) => p.X + Player.HalfW > min.X && p.X - Player.HalfW < max.X
+            && p.Z + Player.HalfW > min.Z && p.Z - Player.HalfW < max.Z
             && p.Y + height > min.Y && p.Y < max.Y;
         for (int index = 1; index <= LocalPlayers; index++)
             if (IsLocalPlayerActive(index)) { Player local = LocalPlayer(index); if (Overlaps(local.Position, local.BodyHeight)) return true; }

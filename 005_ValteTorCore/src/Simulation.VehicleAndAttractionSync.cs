@@ -27,8 +27,8 @@ namespace ValteTor.Core
             pilot.Flying = pilot.Swimming = false;
             // Only the plane and the helicopter tilt the camera. NaN marks any other vehicle,
             // which leaves the roll alone.
-            float roll = index == (int)NetVehicleKind.Plane ? AirplaneRoll * CakeBiteCooldown
-                       : index == (int)NetVehicleKind.Helicopter ? HelicopterRoll * CakeBiteCooldown
+            float roll = index == (int)NetVehicleKind.Plane ? AirplaneRoll * 0.3f
+                       : index == (int)NetVehicleKind.Helicopter ? HelicopterRoll * 0.3f
                        : float.NaN;
             if (float.IsNaN(roll)) return;
             switch (local)
