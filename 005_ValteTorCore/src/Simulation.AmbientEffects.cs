@@ -59,7 +59,7 @@ public sealed partial class Simulation
                 // within 25 blocks on the ground plane.
                 if (dx * dx + dz * dz > 625) continue;
                 for (int g = 0; g < 5; g++)
-                    Spawn(e.Pos + new Vector3(0, StoryMissionReceiverTop + Rnd() * 0.3f, 0),
+                    Spawn(e.Pos + new Vector3(0, 0.8f + Rnd() * 0.3f, 0),
                         new Vector3((Rnd() - 0.5f) * 0.6f, BoatFoamEvery + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.6f), 0.9f, 0.1f, Tile.WoolWhite);
                 HondBlaffen++;
                 RecordAmbientMessage("🐕 Woef! De hond blaft naar de maan");
@@ -346,7 +346,7 @@ public sealed partial class Simulation
                     // Eight evenly spaced points on a ring; adding 1.57 (about π/2) to the angle
                     // gives a tangential velocity, which makes the swirl.
                     float ang = i / 8f * 6.2831855f;
-                    Spawn(tc + new Vector3(MathF.Cos(ang) * StoryMissionReceiverTop, 0, MathF.Sin(ang) * StoryMissionReceiverTop),
+                    Spawn(tc + new Vector3(MathF.Cos(ang) * 0.8f, 0, MathF.Sin(ang) * 0.8f),
                         new Vector3(MathF.Cos(ang + 1.57f) * 1.0f, 0.2f, MathF.Sin(ang + 1.57f) * 1.0f),
                         1.4f, FirstPersonEyeRise, Tile.WoolGreen);
                 }
@@ -409,7 +409,7 @@ public sealed partial class Simulation
                 if (!World.InBounds(cx, cy, cz) || World.Get(cx, cy, cz) != BlockType.Cake) continue;
                 var cc = new Vector3(cx + 0.5f, cy + BoatFoamEvery, cz + 0.5f);
                 for (int i = 0; i < 3; i++)
-                    Spawn(cc, new Vector3((Rnd() - 0.5f) * 0.3f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f), StoryMissionReceiverTop, 0.1f, Tile.Star);
+                    Spawn(cc, new Vector3((Rnd() - 0.5f) * 0.3f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f), 0.8f, 0.1f, Tile.Star);
                 CakeGlows++;
                 break;
             }
@@ -538,7 +538,7 @@ public sealed partial class Simulation
                 float ang = i / 40f * 6.2831855f * 4;
                 float h = i / 40f * 12f;
                 var sp = tp + new Vector3(MathF.Cos(ang) * (1 + h * 0.15f), h, MathF.Sin(ang) * (1 + h * 0.15f));
-                Spawn(sp, new Vector3(MathF.Cos(ang + 1.57f) * StoryMissionReceiverTop, 0.3f, MathF.Sin(ang + 1.57f) * StoryMissionReceiverTop),
+                Spawn(sp, new Vector3(MathF.Cos(ang + 1.57f) * 0.8f, 0.3f, MathF.Sin(ang + 1.57f) * 0.8f),
                     2.5f, StoryMissionBatteryBase, Tile.Sand);
             }
             DistantTornados++;

@@ -474,7 +474,7 @@ public sealed partial class Simulation
         // position.
         CarryBoatDeckPassengers(previousBoatPos, BoatPos, previousYaw, boatPilot);
         boatPilot.Position = BoatPos; boatPilot.Velocity = Vector3.Zero; boatPilot.Flying = false; boatPilot.Swimming = false;
-        if (BoatVelocity.Length() > 1f && Rnd() < 0.4f) Spawn(BoatPos - forward * 1.2f + new Vector3(0,0.5f,0), new Vector3((Rnd()-0.5f)*0.4f, 0.3f, (Rnd()-0.5f)*0.4f), StoryMissionReceiverTop, 0.10f, Tile.WoolBlue);
+        if (BoatVelocity.Length() > 1f && Rnd() < 0.4f) Spawn(BoatPos - forward * 1.2f + new Vector3(0,0.5f,0), new Vector3((Rnd()-0.5f)*0.4f, 0.3f, (Rnd()-0.5f)*0.4f), 0.8f, 0.10f, Tile.WoolBlue);
     }
 
     private void UpdateTrainCart(FrameInput inp, float dt, int splitPilot = 0)
@@ -563,6 +563,6 @@ public sealed partial class Simulation
         var helicopterPilot = VehiclePilot(splitPilot);
         helicopterPilot.Position = HelicopterPos; helicopterPilot.Velocity = Vector3.Zero; helicopterPilot.Flying = false;
         if (HelicopterPos.Y > 2f && Rnd() < 0.3f)
-            Spawn(HelicopterPos + new Vector3((Rnd()-0.5f)*StoryMissionReceiverTop, -1.2f, (Rnd()-0.5f)*StoryMissionReceiverTop), new Vector3((Rnd()-0.5f)*1f, -0.5f, (Rnd()-0.5f)*1f), 0.6f, 0.10f, Tile.Cloud);
+            Spawn(HelicopterPos + new Vector3((Rnd()-0.5f)*0.8f, -1.2f, (Rnd()-0.5f)*0.8f), new Vector3((Rnd()-0.5f)*1f, -0.5f, (Rnd()-0.5f)*1f), 0.6f, 0.10f, Tile.Cloud);
     }
 }

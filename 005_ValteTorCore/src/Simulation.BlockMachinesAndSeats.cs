@@ -317,7 +317,7 @@ public sealed partial class Simulation
                     LastNoteHz = hz; NoteHits++; _noteCooldown = 0.25f; _lastNotePad = padKey;
                     Spawn(new Vector3(bx + 0.5f, byy + 0.4f, bz + 0.5f),
                         new Vector3((Rnd() - 0.5f) * 0.3f, 1.2f + Rnd() * 0.4f, (Rnd() - 0.5f) * 0.3f),
-                        StoryMissionReceiverTop, 0.1f, Tile.Star);
+                        0.8f, 0.1f, Tile.Star);
                 }
                 MachineKicks++; break;
         }
@@ -484,7 +484,7 @@ public sealed partial class Simulation
         // After the last note, the play count is a multiple of the melody length, so a party
         // starts once per full cycle.
         if (MusicBoxPlays % FurnitureMelody.Length == 0)
-            StartDanceParty(new Vector3(x + 0.5f, y + StoryMissionReceiverTop, z + 0.5f));
+            StartDanceParty(new Vector3(x + 0.5f, y + 0.8f, z + 0.5f));
         return true;
     }
 

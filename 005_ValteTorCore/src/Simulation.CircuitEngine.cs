@@ -313,7 +313,7 @@ namespace ValteTor.Core
                     _delayTimers[key] = MathF.Max(0f, _delayTimers[key] - dt);
 
                 _circuitPulseClock += dt;
-                float pulsePeriod = StoryMissionReceiverTop;
+                float pulsePeriod = 0.8f;
                 // A loop rather than a single check, so a dt longer than one period flips the
                 // blinker once per elapsed period.
                 while (_circuitPulseClock >= pulsePeriod)

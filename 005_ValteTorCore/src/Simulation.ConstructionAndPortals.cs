@@ -522,7 +522,7 @@ public sealed partial class Simulation
             foreach (var portal in new[] { MagicPortalA.Value, MagicPortalB.Value })
             {
                 if (Vector3.DistanceSquared(portal, Player.Position) > 42f * 42f) continue;
-                Spawn(portal + new Vector3((Rnd() - 0.5f) * 1.2f, StoryMissionReceiverTop + Rnd() * 3.2f, (Rnd() - 0.5f) * 0.35f),
+                Spawn(portal + new Vector3((Rnd() - 0.5f) * 1.2f, 0.8f + Rnd() * 3.2f, (Rnd() - 0.5f) * 0.35f),
                     new Vector3(0, 0.35f, 0), 1.1f, 0.11f, RainbowPalette[(int)(Rnd() * RainbowPalette.Length) % RainbowPalette.Length]);
             }
         }

@@ -276,7 +276,7 @@ public sealed partial class Simulation
                     SnowballEntityHits++;
                     Stars++;
                     target.Pos += new Vector3(0f, 0.4f, 0f);   // slight knock
-                    SparkleBurst(target.Pos + new Vector3(0f, StoryMissionReceiverTop, 0f));
+                    SparkleBurst(target.Pos + new Vector3(0f, 0.8f, 0f));
                     if (target.Tamed)
                     {
                         PetFeedings++;

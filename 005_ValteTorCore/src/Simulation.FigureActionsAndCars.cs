@@ -539,7 +539,7 @@ namespace ValteTor.Core
                 return;
             }
             Vector3 target = car.Pos + Vector3.UnitY * 1.2f;
-            camera.Eye = target - camera.Forward * 6f + Vector3.UnitY * StoryMissionReceiverTop;
+            camera.Eye = target - camera.Forward * 6f + Vector3.UnitY * 0.8f;
         }
 
         private void FollowFigureCar(int local, float dt, in FrameInput frame)

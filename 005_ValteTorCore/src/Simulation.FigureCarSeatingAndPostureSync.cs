@@ -220,7 +220,7 @@ public sealed partial class Simulation {
                     accepted = AcquireSeat(peer, remote.LocalSlot, remote.Pos,
                         remote.X, remote.Y, remote.Z, out NetSeatState state,
                         remote.Crouching
-                            ? StoryMissionReceiverTop
+                            ? 0.8f
                             : 1.74f);
                     if (accepted) pos = state.Pos;
                 }

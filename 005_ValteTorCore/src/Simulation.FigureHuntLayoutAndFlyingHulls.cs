@@ -187,7 +187,7 @@ public sealed partial class Simulation
         if (figure.Moving)
             figure.Phase += dt * 9f * figure.PhaseSpeed;
         else
-            _figureRoamTimers[index] = Math.Min(_figureRoamTimers[index], StoryMissionReceiverTop);
+            _figureRoamTimers[index] = Math.Min(_figureRoamTimers[index], 0.8f);
         figure.AdvanceGroundWalkingPhase(World, start, phaseBefore, dt);
     }
 

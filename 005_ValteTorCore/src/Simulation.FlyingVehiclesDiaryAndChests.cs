@@ -326,7 +326,7 @@ public sealed partial class Simulation
         {
             Vector3 tailEnd = AirplanePos - fwd * 1.4f + new Vector3(0, -.2f, 0);
             Spawn(tailEnd, -AirplaneVelocity * .2f + new Vector3((Rnd() - .5f) * .5f, 0, (Rnd() - .5f) * .5f),
-                  StoryMissionReceiverTop, .12f, Rnd() < .5f ? Tile.WoolWhite : Tile.Stone);
+                  0.8f, .12f, Rnd() < .5f ? Tile.WoolWhite : Tile.Stone);
             if (AirplaneTier >= 1)
             {
                 Spawn(tailEnd, -AirplaneVelocity * .2f, 0.7f, .1f, Tile.Gold);

@@ -207,7 +207,7 @@ public sealed partial class Simulation
                 if (!fruit.Grounded || _factoryMovedFruit.Contains(fruit.Id)) continue;
                 Vector3 local = CircuitDevices.Rotate(
                     fruit.Pos - CircuitDevices.Origin(view), (4 - view.Rotation) & 3);
-                if (MathF.Abs(local.X) <= StoryMissionReceiverTop &&
+                if (MathF.Abs(local.X) <= 0.8f &&
                     local.Z >= -1.02f &&
                     local.Z < view.Span + 1 - .01f &&
                     MathF.Abs(local.Y - (0.3f + FruitLogistics.FullScale(fruit.Item))) <= .4f)

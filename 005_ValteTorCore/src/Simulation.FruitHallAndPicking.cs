@@ -299,9 +299,9 @@ public sealed partial class Simulation
     private bool FruitLocalSlot(int slot) => IsLocalPlayerActive(slot);
     private static bool FruitFinite(Vector3 p) => float.IsFinite(p.X) && float.IsFinite(p.Y) && float.IsFinite(p.Z);
     private bool FruitActorWithin(Vector3 feet, Vector3 target, float distance) =>
-        FruitFinite(feet) && Vector3.DistanceSquared(feet + new Vector3(0f, StoryMissionReceiverTop, 0f), target) <= distance * distance;
+        FruitFinite(feet) && Vector3.DistanceSquared(feet + new Vector3(0f, 0.8f, 0f), target) <= distance * distance;
     private static float FruitDistanceSquared(Vector3 target, Vector3 feet) =>
-        Vector3.DistanceSquared(feet + new Vector3(0f, StoryMissionReceiverTop, 0f), target);
+        Vector3.DistanceSquared(feet + new Vector3(0f, 0.8f, 0f), target);
 
     /// <summary>
     /// Puts three fruit of one kind in the pick-up basket at a cell, unless fruit still lies there
@@ -472,7 +472,7 @@ public sealed partial class Simulation
         _fruitBakeryViews.Clear();
         foreach (var fruit in _fruitDrops.Values)
             _fruitViews.Add(new FruitView(fruit.Id, fruit.Item, fruit.Pos,
-                FruitLogistics.FullScale(fruit.Item) * (0.2f + StoryMissionReceiverTop * Math.Clamp(fruit.Age / GardenLeaveDistance, 0f, 1f)),
+                FruitLogistics.FullScale(fruit.Item) * (0.2f + 0.8f * Math.Clamp(fruit.Age / GardenLeaveDistance, 0f, 1f)),
                 fruit.Age >= GardenLeaveDistance, fruit.Falling, fruit.Grounded));
         foreach (var site in _fruitSites.Values)
             _fruitSiteViews.Add(new FruitSiteView(site.X, site.Y, site.Z, site.Block));
@@ -609,8 +609,8 @@ public sealed partial class Simulation
         {
             // Unripe and falling fruit are skipped, while hanging ripe and grounded fruit qualify.
             if (f.Age < GardenLeaveDistance || f.Falling) continue;
-            if (requireLook && !FruitLooksAt(localSlot, f.Pos, StoryMissionReceiverTop)) continue;
-            float d = Vector3.DistanceSquared(feet + new Vector3(0, StoryMissionReceiverTop, 0), f.Pos);
+            if (requireLook && !FruitLooksAt(localSlot, f.Pos, 0.8f)) continue;
+            float d = Vector3.DistanceSquared(feet + new Vector3(0, 0.8f, 0), f.Pos);
             // The cheap distance compare runs before the ray-cast sight check.
             if (d < bestD && FruitSightLine(feet, f.Pos, radius, PlayerByIndex(localSlot).Eye)) { bestD = d; best = f.Id; }
         }

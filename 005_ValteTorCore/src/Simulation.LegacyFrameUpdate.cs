@@ -46,27 +46,27 @@ namespace ValteTor.Core;
             // Gaan slapen: verblijf de nacht
             if (_sleeping)
             {
-                // Sleeping runs in three phases: fade to black up to BoatFoamEvery, hold from
-                // there to StoryMissionReceiverTop, then fade back in up to FootCameraMinDistance.
+                // Sleeping runs in three phases: fade to black up to 0.7, hold from
+                // there to 0.8, then fade back in up to 1.6.
                 _sleepClock += dt;
-                if (_sleepClock < BoatFoamEvery)
+                if (_sleepClock < 0.7f)
                 {
                     // Min keeps the fade at or below 1 as the clock nears the end of the first
                     // phase.
-                    SleepFade = MathF.Min(1f, _sleepClock / BoatFoamEvery);
+                    SleepFade = MathF.Min(1f, _sleepClock / 0.7f);
                     // The day bump flag is cleared during the fade-in so that each sleep advances
                     // the day exactly once in the hold phase.
                     _sleepDayBumped = false;
                 }
-                else if (_sleepClock < StoryMissionReceiverTop)
+                else if (_sleepClock < 0.8f)
                 {
                     SleepFade = 1f;
                     // The day is set directly and DayNumber is raised by hand. The guard flag
                     // stops this from repeating on every frame of the hold phase.
                     if (!_sleepDayBumped) { Time.Day = 0.3f; DayNumber++; _sleepDayBumped = true; }
                 }
-                else if (_sleepClock < FootCameraMinDistance)
-                    SleepFade = MathF.Max(0f, 1f - (_sleepClock - StoryMissionReceiverTop) / StoryMissionReceiverTop);
+                else if (_sleepClock < 1.6f)
+                    SleepFade = MathF.Max(0f, 1f - (_sleepClock - 0.8f) / 0.8f);
                 else
                 { _sleeping = false; SleepFade = 0f; _sleepClock = 0; NightsSlept++; }
             }
@@ -122,7 +122,7 @@ namespace ValteTor.Core;
                 {
                     Stars += 5;
                     LastCraft = $"🎂🎉 VERJAARDAG van dag {DayNumber}! +5 ⭐ extra!";
-                    CamShake = MathF.Max(CamShake, StoryMissionReceiverTop);
+                    CamShake = MathF.Max(CamShake, 0.8f);
                     FanfareEvents++;
                     var birthdayTile = BirthdayPalette;
                     var bFollow = Player.Position + new Vector3(0, 1.4f, 0);
@@ -131,7 +131,7 @@ namespace ValteTor.Core;
                         float ba = Rnd() * MathF.PI * 2f, bv = Rnd();
                         var bv3 = new Vector3(MathF.Cos(ba) * 4.0f, 3f + Rnd() * 4f, MathF.Sin(ba) * 4.0f);
                         // The modulo keeps the index in range even if Rnd() returns exactly 1.
-                        Spawn(bFollow, bv3, FootCameraMinDistance + Rnd() * StoryMissionReceiverTop, 0.2f, birthdayTile[(int)(Rnd()*birthdayTile.Length) % birthdayTile.Length]);
+                        Spawn(bFollow, bv3, FootCameraMinDistance + Rnd() * 0.8f, 0.2f, birthdayTile[(int)(Rnd()*birthdayTile.Length) % birthdayTile.Length]);
                     }
                 }
             }
@@ -329,7 +329,7 @@ namespace ValteTor.Core;
                         {
                             float a = Rnd() * MathF.PI * 2;
                             var bounceTile = cloudBounce ? (i % 2 == 0 ? Tile.Cloud : Tile.WoolWhite) : BlockRegistry.Get(under).Top;
-                            Spawn(Player.Position + new Vector3(0, 0.05f, 0), new Vector3(MathF.Cos(a) * (cloudBounce ? 3f : 2f), cloudBounce ? 2.4f : FootCameraMinDistance, MathF.Sin(a) * (cloudBounce ? 3f : 2f)), cloudBounce ? StoryMissionReceiverTop : 0.5f, 0.14f, bounceTile);
+                            Spawn(Player.Position + new Vector3(0, 0.05f, 0), new Vector3(MathF.Cos(a) * (cloudBounce ? 3f : 2f), cloudBounce ? 2.4f : FootCameraMinDistance, MathF.Sin(a) * (cloudBounce ? 3f : 2f)), cloudBounce ? 0.8f : 0.5f, 0.14f, bounceTile);
                         }
                         if (cloudBounce) { LastCraft = "☁️ MEGA-bounce op een wolk!"; FanfareEvents++; }
                     }
@@ -384,7 +384,7 @@ namespace ValteTor.Core;
             }
             else if (InTrain)
             {
-                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = TrainCartPos + f * 0.15f + new Vector3(0, StoryMissionReceiverTop, 0); }
+                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = TrainCartPos + f * 0.15f + new Vector3(0, 0.8f, 0); }
                 else { var f = -Camera.FlatForward; Camera.Eye = TrainCartPos + f * 3f + new Vector3(0, 1.8f, 0); }
             }
             else if (InHelicopter)
@@ -398,7 +398,7 @@ namespace ValteTor.Core;
             }
             else if (InRocket)
             {
-                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = RocketPos + f * 0.2f + new Vector3(0, StoryMissionReceiverTop, 0); }
+                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = RocketPos + f * 0.2f + new Vector3(0, 0.8f, 0); }
                 else { var f = -Camera.FlatForward; Camera.Eye = RocketPos + f * 6f + new Vector3(0, 2.5f, 0); }
             }
             else if (InBalloon)
@@ -599,7 +599,7 @@ namespace ValteTor.Core;
                     {
                         float a = Rnd() * MathF.PI * 2;
                         var v = new Vector3(MathF.Cos(a) * 2f, 2.5f + Rnd() * 1.5f, MathF.Sin(a) * 2f);
-                        Spawn(cp, v, StoryMissionReceiverTop, 0.14f, Tile.Star);
+                        Spawn(cp, v, 0.8f, 0.14f, Tile.Star);
                     }
                     AddItem((int)(Rnd() * 20) % 20);
                     MineSurprises++; LastCraft = "✨ Verrassing! Er ploft iets uit het blok!";
@@ -636,7 +636,7 @@ namespace ValteTor.Core;
                     {
                         LuckyPennyFinds++; Stars++;
                         var sp = new Vector3(Target.X+0.5f, Target.Y+0.6f, Target.Z+0.5f);
-                        for (int i=0;i<8;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*StoryMissionReceiverTop, 1.5f+Rnd()*0.4f, MathF.Sin(a)*StoryMissionReceiverTop), 0.9f, 0.12f, Tile.Gold); }
+                        for (int i=0;i<8;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*0.8f, 1.5f+Rnd()*0.4f, MathF.Sin(a)*0.8f), 0.9f, 0.12f, Tile.Gold); }
                         LastCraft = "🪙 Geluksmuntje! +1 ⭐";
                     }
                 }
@@ -655,7 +655,7 @@ namespace ValteTor.Core;
                             // used.
                             Rnd();
                             var v=new Vector3(MathF.Cos(a)*4f, 3f+Rnd()*3f, MathF.Sin(a)*4f);
-                            Spawn(sp, v, 1.8f+Rnd()*StoryMissionReceiverTop, StoryMissionBatteryBase, all[i%all.Length]);
+                            Spawn(sp, v, 1.8f+Rnd()*0.8f, StoryMissionBatteryBase, all[i%all.Length]);
                         }
                         LastCraft = "💎✨ EPIC Edelsteen-geode! +3 ⭐"; CamShake = MathF.Max(CamShake, 0.6f);
                     }
@@ -668,7 +668,7 @@ namespace ValteTor.Core;
                     for (int i = 0; i < 16; i++)
                     {
                         float a = Rnd() * MathF.PI * 2f;
-                        Spawn(sp, new Vector3(MathF.Cos(a)*2f, 1.5f+Rnd()*StoryMissionReceiverTop, MathF.Sin(a)*2f), 1.0f, 0.13f, i%2==0?Tile.Gold:Tile.Star);
+                        Spawn(sp, new Vector3(MathF.Cos(a)*2f, 1.5f+Rnd()*0.8f, MathF.Sin(a)*2f), 1.0f, 0.13f, i%2==0?Tile.Gold:Tile.Star);
                     }
                     var rainbow = new[]{Tile.WoolRed,Tile.WoolOrange,Tile.WoolYellow,Tile.WoolGreen,Tile.WoolBlue,Tile.WoolPurple,Tile.WoolPink,Tile.Gold};
                     for (int i = 0; i < 8; i++)
@@ -1030,7 +1030,7 @@ namespace ValteTor.Core;
                 Player.Position = _exitSpot; Player.Velocity = Vector3.Zero;
                 Player.Flying = false;
                 LastCraft = "🚁 Uitgestapt uit helikopter!";
-                SparkleBurst(_exitSpot + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(_exitSpot + new Vector3(0, 0.8f, 0));
             }
             else if (InRocket)
             {
@@ -1039,7 +1039,7 @@ namespace ValteTor.Core;
                 Player.Position = _exitSpot; Player.Velocity = Vector3.Zero;
                 Player.Flying = false;
                 LastCraft = "🚀 Uitgestapt uit raket!";
-                SparkleBurst(_exitSpot + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(_exitSpot + new Vector3(0, 0.8f, 0));
             }
             else if (InBalloon)
             {
@@ -1048,19 +1048,19 @@ namespace ValteTor.Core;
                 Player.Position = _exitSpot; Player.Velocity = Vector3.Zero;
                 Player.Flying = false;
                 LastCraft = "🎈 Uitgestapt uit luchtballon!";
-                SparkleBurst(_exitSpot + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(_exitSpot + new Vector3(0, 0.8f, 0));
             }
             else if (InTrain)
             {
                 InTrain = false; TrainCartSpeed = 0; Player.Position = SafeDismountSpot(TrainCartPos, 1); Player.Velocity = Vector3.Zero;
                 LastCraft = "🚂 Uitgestapt uit treintje!";
-                SparkleBurst(TrainCartPos + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(TrainCartPos + new Vector3(0, 0.8f, 0));
             }
             else if (InBoat)
             {
                 InBoat = false; BoatVelocity = Vector3.Zero; var exitBoat = SafeBoatDismountSpot(); Player.Position = exitBoat; Player.Velocity = Vector3.Zero;
                 LastCraft = "⛵ Uitgestapt uit de boot!";
-                SparkleBurst(exitBoat + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(exitBoat + new Vector3(0, 0.8f, 0));
             }
             else if (InAirplane)
             {
@@ -1069,7 +1069,7 @@ namespace ValteTor.Core;
                 Player.Position = _exitSpot; Player.Velocity = Vector3.Zero;
                 Player.Flying = false;
                 LastCraft = "🛬 Uitgestapt uit het vliegtuig!";
-                SparkleBurst(_exitSpot + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(_exitSpot + new Vector3(0, 0.8f, 0));
             }
             else
             {
@@ -1107,13 +1107,13 @@ namespace ValteTor.Core;
                     SwitchToNearestBoat(Player.Position);
                     InBoat = true; Camera.Yaw = BoatYaw; Camera.Pitch = -0.18f; MountedIndex = -1; BoatTrips++;
                     LastCraft = "⛵ In de " + BoatKindName(BoatKind) + "! WASD = varen · X = uitstappen";
-                    SparkleBurst(BoatPos + new Vector3(0, StoryMissionReceiverTop, 0));
+                    SparkleBurst(BoatPos + new Vector3(0, 0.8f, 0));
                 }
                 else if (kind == 4)
                 {
                     InTrain = true; MountedIndex = -1; TrainTrips++;
                     LastCraft = "🚂 In het treintje! W = vooruit · S = achteruit · X = uitstappen";
-                    SparkleBurst(TrainCartPos + new Vector3(0, StoryMissionReceiverTop, 0));
+                    SparkleBurst(TrainCartPos + new Vector3(0, 0.8f, 0));
                 }
                 else if (kind == 5)
                 {
@@ -1393,7 +1393,7 @@ namespace ValteTor.Core;
             {
                 var jp = RainbowPalette;
                 var back = Player.Position - Camera.FlatForward*BoatFoamEvery + new Vector3(0,0.6f,0);
-                Spawn(back + new Vector3((Rnd()-0.5f)*0.4f,0,(Rnd()-0.5f)*0.4f), new Vector3(0,-0.4f,0), StoryMissionReceiverTop, 0.16f, jp[(int)(Rnd()*jp.Length)%jp.Length]);
+                Spawn(back + new Vector3((Rnd()-0.5f)*0.4f,0,(Rnd()-0.5f)*0.4f), new Vector3(0,-0.4f,0), 0.8f, 0.16f, jp[(int)(Rnd()*jp.Length)%jp.Length]);
             }
             if (fantasySky && Time.Night() > 0.45f && Player.Position.Y >= 30f && Rnd() < 0.15f)
             {
@@ -1438,7 +1438,7 @@ namespace ValteTor.Core;
                 var colors = new[]{Tile.WoolRed,Tile.WoolOrange,Tile.WoolYellow,Tile.WoolGreen,Tile.WoolBlue,Tile.WoolPurple,Tile.WoolPink};
                 Tile col = colors[RainbowSprintIdx]; RainbowSprintIdx = (RainbowSprintIdx+1) % colors.Length;
                 var sp = Player.Position + new Vector3((Rnd()-0.5f)*0.4f,0.6f+Rnd()*0.4f,(Rnd()-0.5f)*0.4f);
-                Spawn(sp, new Vector3((Rnd()-0.5f)*0.6f,StoryMissionReceiverTop,(Rnd()-0.5f)*0.6f), 0.9f, 0.14f, col);
+                Spawn(sp, new Vector3((Rnd()-0.5f)*0.6f,0.8f,(Rnd()-0.5f)*0.6f), 0.9f, 0.14f, col);
             }
             // Gravel path: crouch-walk on grass with a path block selected → turn it into PATH blocks
             if (inp.Crouch && !Player.Flying && Player.OnGround && Selected.Block == BlockType.Path && (inp.MoveF != 0 || inp.MoveS != 0))
@@ -1698,7 +1698,7 @@ namespace ValteTor.Core;
                             for (int i = 0; i < 16; i++)
                             {
                                 float srAngle = Rnd() * MathF.PI * 2f;
-                                Spawn(splashCenter, new Vector3(MathF.Cos(srAngle) * 2.4f, 2f + Rnd() * 1f, MathF.Sin(srAngle) * 2.4f), StoryMissionReceiverTop, 0.13f, i % 2 == 0 ? Tile.WoolBlue : Tile.WoolWhite);
+                                Spawn(splashCenter, new Vector3(MathF.Cos(srAngle) * 2.4f, 2f + Rnd() * 1f, MathF.Sin(srAngle) * 2.4f), 0.8f, 0.13f, i % 2 == 0 ? Tile.WoolBlue : Tile.WoolWhite);
                             }
                             RecordAmbientMessage("🌊⭐ Wens-ster plonsde in het water!");
                         }
@@ -1930,7 +1930,7 @@ namespace ValteTor.Core;
                         life = 3f;
                         break;
                     case Season.Autumn:  // colored leaf flurries
-                        spawnVel = new Vector3((Rnd()-0.5f)*StoryMissionReceiverTop, -0.5f, (Rnd()-0.5f)*StoryMissionReceiverTop);
+                        spawnVel = new Vector3((Rnd()-0.5f)*0.8f, -0.5f, (Rnd()-0.5f)*0.8f);
                         life = CoopSwitchFinishRadius;
                         break;
                     default:  // Winter: slow white snowflakes
@@ -1994,9 +1994,9 @@ namespace ValteTor.Core;
                     int lvl = PetFriendshipLevel(e);
                     // Vriendschapsniveaus
                     var petHeartPos = e.Pos + new Vector3(0, e.Scale*1.2f+0.2f, 0);
-                    Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*0.5f, StoryMissionReceiverTop+Rnd()*0.4f, (Rnd()-0.5f)*0.5f), 1.0f, 0.16f, Tile.WoolPink);
-                    Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*0.5f, StoryMissionReceiverTop+Rnd()*0.4f, (Rnd()-0.5f)*0.5f), 1.0f, 0.12f, Tile.FlowerRed);
-                    if (lvl >= 1) Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*StoryMissionReceiverTop, 1.0f+Rnd()*0.5f, (Rnd()-0.5f)*StoryMissionReceiverTop), 1.2f, 0.20f, Tile.WoolPink);
+                    Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*0.5f, 0.8f+Rnd()*0.4f, (Rnd()-0.5f)*0.5f), 1.0f, 0.16f, Tile.WoolPink);
+                    Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*0.5f, 0.8f+Rnd()*0.4f, (Rnd()-0.5f)*0.5f), 1.0f, 0.12f, Tile.FlowerRed);
+                    if (lvl >= 1) Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*0.8f, 1.0f+Rnd()*0.5f, (Rnd()-0.5f)*0.8f), 1.2f, 0.20f, Tile.WoolPink);
                     if (lvl >= 2) {
                         Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*1.0f, 0.9f+Rnd()*0.6f, (Rnd()-0.5f)*1.0f), 1.4f, 0.14f, Tile.WoolYellow);
                         Spawn(petHeartPos, new Vector3((Rnd()-0.5f)*1.0f, 0.9f+Rnd()*0.6f, (Rnd()-0.5f)*1.0f), 1.4f, 0.14f, Tile.WoolBlue);
@@ -2030,14 +2030,14 @@ namespace ValteTor.Core;
                     // Every tame friend dances with a sparkle above it.
                     {
                         e.DanceTimer = 6f;
-                        SparkleBurst(e.Pos + new Vector3(0, StoryMissionReceiverTop, 0));
+                        SparkleBurst(e.Pos + new Vector3(0, 0.8f, 0));
                         dancers++;
                     }
                 }
                 LastCraft = dancers <= 0
                     ? "🎂 Verjaardagsfeestje! +1 ⭐"
                     : $"🎂 Verjaardagsfeestje! Jij + {dancers} vriendje{(dancers == 1 ? "" : "s")}  +1 ⭐";
-                CamShake = MathF.Max(CamShake, StoryMissionReceiverTop);
+                CamShake = MathF.Max(CamShake, 0.8f);
                 var fwPalette = new[]{Tile.FlowerRed, Tile.FlowerYellow, Tile.FlowerBlue, Tile.FlowerPink};
                 for (int i = 0; i < DressingMaximumBuildings; i++)
                 {
@@ -2110,7 +2110,7 @@ namespace ValteTor.Core;
                 // A comet caught here also marks the quest as changed, so the quest panels
                 // refresh.
                 _cometLife -= dt; _cometPos += _cometVel * dt;
-                for (int i=0;i<3;i++){ var off=new Vector3((Rnd()-0.5f)*0.4f,(Rnd()-0.5f)*0.4f,(Rnd()-0.5f)*0.4f); Spawn(_cometPos+off,Vector3.Zero,1f,0.45f,Tile.Star); Spawn(_cometPos+off,Vector3.Zero,1f,0.35f,Tile.Gold); Spawn(_cometPos+off,Vector3.Zero,StoryMissionReceiverTop,0.25f,Tile.WoolOrange); }
+                for (int i=0;i<3;i++){ var off=new Vector3((Rnd()-0.5f)*0.4f,(Rnd()-0.5f)*0.4f,(Rnd()-0.5f)*0.4f); Spawn(_cometPos+off,Vector3.Zero,1f,0.45f,Tile.Star); Spawn(_cometPos+off,Vector3.Zero,1f,0.35f,Tile.Gold); Spawn(_cometPos+off,Vector3.Zero,0.8f,0.25f,Tile.WoolOrange); }
                 float cdx = _cometPos.X - Player.Position.X, cdy = _cometPos.Y - Player.Position.Y, cdz = _cometPos.Z - Player.Position.Z;
                 if (cdx*cdx+cdy*cdy+cdz*cdz < 3*3) { FallingStarsCaught++; Stars += 2; LastCraft = "⭐ Je hebt een vallende ster gevangen! +2 ⭐"; SparkleBurst(_cometPos); _cometLife = 0; }
                 if (cometQuestActive && _cometLife <= 0f) { QuestsDirty = true; GamesDirty = true; }
@@ -2132,7 +2132,7 @@ namespace ValteTor.Core;
                 if (_cometTimer <= 0f && Time.Night() > 0.4f)
                 {
                     _cometTimer = 360f + Rnd()*240f;
-                    _cometLife = 2.5f + Rnd()*StoryMissionReceiverTop;
+                    _cometLife = 2.5f + Rnd()*0.8f;
                     float ca=Rnd()*MathF.PI*2f;
                     var cdir = new Vector3(MathF.Cos(ca), 0, MathF.Sin(ca));
                     _cometPos = Player.Position + new Vector3(0, 40, 0) - cdir*SpawnRing;
@@ -2249,7 +2249,7 @@ namespace ValteTor.Core;
                     for (int ki=0; ki<12; ki++)
                     {
                         float a = Rnd()*MathF.PI*2f;
-                        var v = new Vector3(MathF.Cos(a)*StoryMissionReceiverTop, 1.0f+Rnd()*0.6f, MathF.Sin(a)*StoryMissionReceiverTop);
+                        var v = new Vector3(MathF.Cos(a)*0.8f, 1.0f+Rnd()*0.6f, MathF.Sin(a)*0.8f);
                         Spawn(midp, v, 1.0f, 0.16f, ki%2==0?Tile.WoolPink:Tile.FlowerRed);
                     }
                     LastCraft = "💖 Knuffel met " + e.Model.Name + "! +1 ⭐";
@@ -2271,7 +2271,7 @@ namespace ValteTor.Core;
                     Stars++;
                     EggsLaid++;
                     var eggTop = e.Pos + new Vector3(0,0.3f,0);
-                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*StoryMissionReceiverTop,StoryMissionReceiverTop+Rnd()*0.3f,MathF.Sin(a)*StoryMissionReceiverTop),BoatFoamEvery,0.12f,Tile.WoolWhite); }
+                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*0.8f,0.8f+Rnd()*0.3f,MathF.Sin(a)*0.8f),BoatFoamEvery,0.12f,Tile.WoolWhite); }
                     LastCraft = "🥚 Een ei van de kip! +1 ⭐";
                     // Break limits it to one egg per check.
                     _eggTimer = CityMapLargestBuilding + Rnd()*60f;
@@ -2288,7 +2288,7 @@ namespace ValteTor.Core;
                     float ex=e.Pos.X - Player.Position.X, ez=e.Pos.Z - Player.Position.Z;
                     if (ex*ex+ez*ez>7f*7f) continue;
                     AcornDrops++;
-                    var ap = e.Pos + new Vector3((Rnd()-0.5f)*1f, StoryMissionReceiverTop, (Rnd()-0.5f)*1f);
+                    var ap = e.Pos + new Vector3((Rnd()-0.5f)*1f, 0.8f, (Rnd()-0.5f)*1f);
                     for (int ai=0;ai<4;ai++) Spawn(ap, new Vector3((Rnd()-0.5f)*0.4f,0.2f,(Rnd()-0.5f)*0.4f),1.4f,0.10f,Tile.Chocolate);
                     _acornTimer = 60f + Rnd()*60f;
                     break;
@@ -2329,7 +2329,7 @@ namespace ValteTor.Core;
                     Stars++;
                     HoneyDrops++;
                     var hp = Player.Position + new Vector3(0,1.4f,0);
-                    for (int hi=0;hi<14;hi++){ float a=Rnd()*MathF.PI*2f; Spawn(hp, new Vector3(MathF.Cos(a)*1.4f,1.4f+Rnd()*0.5f,MathF.Sin(a)*1.4f),StoryMissionReceiverTop,0.13f,hi%3==0?Tile.WoolYellow:Tile.Gold); }
+                    for (int hi=0;hi<14;hi++){ float a=Rnd()*MathF.PI*2f; Spawn(hp, new Vector3(MathF.Cos(a)*1.4f,1.4f+Rnd()*0.5f,MathF.Sin(a)*1.4f),0.8f,0.13f,hi%3==0?Tile.WoolYellow:Tile.Gold); }
                     LastCraft = "🍯 Honingpot van de bijen! +1 ⭐";
                     _honeyCooldown = RestSeconds;
                     break;
@@ -2389,7 +2389,7 @@ namespace ValteTor.Core;
                     float dist=2f+Rnd()*20f;
                     float height=Player.Position.Y + ChessPartnerRange + Rnd()*6f;
                     var cpos = new Vector3(Player.Position.X+MathF.Cos(a)*dist, height, Player.Position.Z+MathF.Sin(a)*dist);
-                    float cvx=(Rnd()-0.5f)*StoryMissionReceiverTop, cvy=-1.6f-Rnd()*0.6f, cvz=(Rnd()-0.5f)*StoryMissionReceiverTop;
+                    float cvx=(Rnd()-0.5f)*0.8f, cvy=-1.6f-Rnd()*0.6f, cvz=(Rnd()-0.5f)*0.8f;
                     Tile ct = confetti[(int)(Rnd()*confetti.Length)%confetti.Length];
                     // Only every third confetti piece is spawned, but Rnd() is still called for
                     // all 80.
@@ -2435,7 +2435,7 @@ namespace ValteTor.Core;
                     if (st>=4)
                     {
                         Stars+=3;
-                        SparkleBurst(cp+new Vector3(0.5f,StoryMissionReceiverTop,0.5f));
+                        SparkleBurst(cp+new Vector3(0.5f,0.8f,0.5f));
                         LastCraft="🎃 Pompoen geoogst! +3 ⭐";
                         _crops.RemoveAt(ci);
                         continue;
@@ -2501,7 +2501,7 @@ namespace ValteTor.Core;
                     for (int wpIndex = 0, wpCount = 14; wpIndex < wpCount; wpIndex++)
                     {
                         float wa = (float)wpIndex / wpCount * MathF.PI*2f;
-                        var wd = new Vector3(MathF.Cos(wa)*2.4f, 2.2f+Rnd()*StoryMissionReceiverTop, MathF.Sin(wa)*2.4f);
+                        var wd = new Vector3(MathF.Cos(wa)*2.4f, 2.2f+Rnd()*0.8f, MathF.Sin(wa)*2.4f);
                         Spawn(Player.Position + new Vector3(0,0.4f,0), wd, SeatedHipOffset, 0.12f, wpIndex%2==0?Tile.WoolBlue:Tile.WoolWhite);
                     }
                     RecordAmbientMessage("💦 Plons!");

@@ -521,7 +521,7 @@ public sealed partial class Simulation
         LastCraft = "🎥 Zitplaats-camera: hier is te weinig ruimte om het hele toestel van buiten te bekijken.";
         return TryGetLocalAircraftPilot(1, out var pilot)
             ? pilot.Eye
-            : pos + System.Numerics.Vector3.UnitY * StoryMissionReceiverTop;
+            : pos + System.Numerics.Vector3.UnitY * 0.8f;
     }
 
     /// <summary>

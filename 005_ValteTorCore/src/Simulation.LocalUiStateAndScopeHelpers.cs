@@ -179,10 +179,10 @@ public sealed partial class Simulation
     }
     /// <summary>
     /// With requireLook, the score is mostly the angle away from the camera forward and lightly the
-    /// squared distance; otherwise it is the squared distance to a point StoryMissionReceiverTop
+    /// squared distance; otherwise it is the squared distance to a point 0.8
     /// above the feet.
     /// </summary>
-    private static float AimScore(Vector3 point, ref AimScope a) { var d = point - a.player.Eye; return a.requireLook && d.LengthSquared() > .001f ? 1 - Vector3.Dot(Vector3.Normalize(d), a.camera.Forward) + d.LengthSquared() * .0001f : Vector3.DistanceSquared(a.feet + new Vector3(0, StoryMissionReceiverTop, 0), point); }
+    private static float AimScore(Vector3 point, ref AimScope a) { var d = point - a.player.Eye; return a.requireLook && d.LengthSquared() > .001f ? 1 - Vector3.Dot(Vector3.Normalize(d), a.camera.Forward) + d.LengthSquared() * .0001f : Vector3.DistanceSquared(a.feet + new Vector3(0, 0.8f, 0), point); }
     private bool TryStandFloor(int y, out float floor, ref StandScope a)
     {
         // Two free blocks are needed above the ground, so y plus 2 must stay below World.Height.

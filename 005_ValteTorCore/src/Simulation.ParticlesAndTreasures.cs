@@ -29,7 +29,7 @@ public sealed partial class Simulation
                     // Four halo points a quarter turn apart, with the starting angle shifted by
                     // the player's X position.
                     var halo = k / 4f * MathF.PI * 2 + (float)Player.Position.X * BoatFoamEvery;
-                    Spawn(Player.Position + new Vector3(MathF.Cos(halo) * 1.2f, StoryMissionReceiverTop + (Rnd() - 0.5f) * 0.4f, MathF.Sin(halo) * 1.2f),
+                    Spawn(Player.Position + new Vector3(MathF.Cos(halo) * 1.2f, 0.8f + (Rnd() - 0.5f) * 0.4f, MathF.Sin(halo) * 1.2f),
                         new Vector3(0, 0.2f, 0), 0.5f, 0.1f, Tile.Star);
                 }
             }

@@ -395,7 +395,7 @@ public sealed partial class Simulation
         {
             // Hop pads remain ordered; any one player can advance the shared trail.
             if (SharedActivityProgress < positions.Count &&
-                SharedActivityTouch(positions[SharedActivityProgress], 1.1f, StoryMissionReceiverTop))
+                SharedActivityTouch(positions[SharedActivityProgress], 1.1f, 0.8f))
             {
                 SharedActivityProgress++;
                 HopIndex = SharedActivityProgress;
@@ -616,7 +616,7 @@ public sealed partial class Simulation
         {
             _treasureSparkleCd = 0.35f;
             Spawn(TreasureHuntPos + Vector3.UnitY * 0.4f,
-                Vector3.UnitY, StoryMissionReceiverTop, 0.1f, Tile.Gold);
+                Vector3.UnitY, 0.8f, 0.1f, Tile.Gold);
         }
     }
 

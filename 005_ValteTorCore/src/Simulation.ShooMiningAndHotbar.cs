@@ -449,7 +449,7 @@ public sealed partial class Simulation
             if (below == BlockType.Air || below == BlockType.Water) continue;
             World.Set(nx, cy, nz, flower);
             extra++;
-            Spawn(new Vector3(nx + 0.5f, cy + 0.3f, nz + 0.5f), new Vector3(0, 0.5f, 0), StoryMissionReceiverTop, 0.1f, Tile.WoolPink);
+            Spawn(new Vector3(nx + 0.5f, cy + 0.3f, nz + 0.5f), new Vector3(0, 0.5f, 0), 0.8f, 0.1f, Tile.WoolPink);
         }
         if (extra > 0) LastCraft = $"🌸 Bouquet! {extra} extra bloemen gegroeid";
     }

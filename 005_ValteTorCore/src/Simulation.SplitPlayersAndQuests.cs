@@ -323,7 +323,7 @@ public sealed partial class Simulation
                 p.Velocity  = Vector3.Zero;
                 p.Flying    = false;
                 LastCraft   = $"🛬 Speler {idx} is uitgestapt!";
-                SparkleBurst(standAt + new Vector3(0, StoryMissionReceiverTop, 0));
+                SparkleBurst(standAt + new Vector3(0, 0.8f, 0));
             }
             else
             {
@@ -379,7 +379,7 @@ public sealed partial class Simulation
                     ref var cam = ref (idx == 2 ? ref Camera2 : ref idx == 3 ? ref Camera3 : ref Camera4);
                     cam.Yaw = BoatYaw; cam.Pitch = -0.18f;
                     LastCraft = $"⛵ Speler {idx} in de boot! Voor/achter = varen · zijwaarts = sturen";
-                    SparkleBurst(BoatPos + new Vector3(0, StoryMissionReceiverTop, 0));
+                    SparkleBurst(BoatPos + new Vector3(0, 0.8f, 0));
                     FanfareEvents++;
                 }
                 else if (nearest == 4)
@@ -387,7 +387,7 @@ public sealed partial class Simulation
                     TrainSplitDriver = idx;
                     TrainTrips++;
                     LastCraft = $"🚂 Speler {idx} in het treintje! Voor/achter = rijden";
-                    SparkleBurst(TrainCartPos + new Vector3(0, StoryMissionReceiverTop, 0));
+                    SparkleBurst(TrainCartPos + new Vector3(0, 0.8f, 0));
                     FanfareEvents++;
                 }
                 else if (nearest == 1)
@@ -481,7 +481,7 @@ public sealed partial class Simulation
             riderPos = TrainCartPos;
             riderYaw = TrainCartYaw;
             eyeF     = 0.15f;
-            eyeUp    = StoryMissionReceiverTop;
+            eyeUp    = 0.8f;
         }
         else if (RocketSplitDriver == idx)
         {
@@ -521,7 +521,7 @@ public sealed partial class Simulation
         AircraftPilotAnchor splitAircraftPilot;
         // An aircraft pilot anchor, when present, gives the exact cockpit eye. Otherwise the eye
         // is offset along the flat forward and up; for the train that is 0.15 forward plus
-        // StoryMissionReceiverTop upward.
+        // 0.8 upward.
         cam2.Eye = TryGetLocalAircraftPilot(idx, out splitAircraftPilot)
             ? splitAircraftPilot.Eye
             : riderPos + cam2.FlatForward * eyeF + new Vector3(0, eyeUp, 0);

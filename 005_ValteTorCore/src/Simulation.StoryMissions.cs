@@ -160,7 +160,7 @@ public sealed partial class Simulation
                     if (s.Stage >= 4 && (s.Held != 0 || StoryMissionCargoVisible(1)))
                     {
                         var treasure = s.Held == 0 ? StoryHand()
-                            : s.Stage >= 6 ? at[6] + Vector3.UnitY * StoryMissionReceiverTop
+                            : s.Stage >= 6 ? at[6] + Vector3.UnitY * 0.8f
                             : at[5] + Vector3.UnitY * .35f;
                         AddStoryVisual(output, eye, far, s, 10, "treasure", treasure, true, s.Held == 0, s.Stage >= 6, 0f, 0f);
                     }
@@ -421,8 +421,8 @@ public sealed partial class Simulation
                 // only rises when both worlds are clear for the step plus a 0.1 margin above its
                 // top, so a roof or overhang stops it in place without ending the flight.
                 float step = Math.Min(CityPointerPiece - s.Flight, dt * 3f);
-                var town = World.RaycastRealTown(tip + Vector3.UnitY * StoryMissionReceiverTop, Vector3.UnitY, step + .1f);
-                var part = World.PartWorld?.Raycast(tip + Vector3.UnitY * StoryMissionReceiverTop, Vector3.UnitY, step + .1f);
+                var town = World.RaycastRealTown(tip + Vector3.UnitY * 0.8f, Vector3.UnitY, step + .1f);
+                var part = World.PartWorld?.Raycast(tip + Vector3.UnitY * 0.8f, Vector3.UnitY, step + .1f);
                 if (!town.Hit && part?.Hit != true) s.Flight += step;
                 // The stage advances once the rocket has flown 12 units, even if it keeps climbing
                 // afterwards; the visual uses the same 12 as its success state.
@@ -480,12 +480,12 @@ public sealed partial class Simulation
             front = float.MaxValue;
             foreach (var box in boxes) front = MathF.Min(front, box.Item1.Z);
             guide = BrickRealTownPlan.WorldPosition(building)
-                + BrickPartPlacement.Rotate(new Vector3(0f, StoryMissionReceiverTop, front - 4f), building.QuarterTurns);
+                + BrickPartPlacement.Rotate(new Vector3(0f, 0.8f, front - 4f), building.QuarterTurns);
             _storyMissionGuides[d.Id] = guide;
             return guide;
         }
         return BrickRealTownPlan.WorldPosition(building)
-            + BrickPartPlacement.Rotate(new Vector3(0f, StoryMissionReceiverTop, front - 4f), building.QuarterTurns);
+            + BrickPartPlacement.Rotate(new Vector3(0f, 0.8f, front - 4f), building.QuarterTurns);
     }
 
     private Vector3 StoryMissionGuide(string title)

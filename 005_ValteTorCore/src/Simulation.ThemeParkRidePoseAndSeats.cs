@@ -178,7 +178,7 @@ namespace ValteTor.Core
             // The feet are turned back into ride-local space with the inverse quarter turn, so the
             // platform box (X -6..6, Z 12..17) can be tested axis-aligned.
             var local = RotateRideVector(feet - new System.Numerics.Vector3(site.X + .5f, site.BaseY, site.Z + .5f), -site.QuarterTurns);
-            return local.X is >= -6 and <= 6 && local.Z is >= 12 and <= 17 && MathF.Abs(local.Y - 1.3f) <= StoryMissionReceiverTop;
+            return local.X is >= -6 and <= 6 && local.Z is >= 12 and <= 17 && MathF.Abs(local.Y - 1.3f) <= 0.8f;
         }
         private bool ClearThemeParkRideBoarding(System.Numerics.Vector3 feet) => NearThemeParkRideBoarding(feet) && (World.PartWorld == null || SafeThemeParkRideExit(feet));
         public bool CanMountThemeParkRide(int local)

@@ -314,10 +314,10 @@ public sealed partial class Simulation
         if (local == 1 && _goalTask == "football" && World.TownBallAtPlayer(PlayerByIndex(local).Position, out _))
             return "⚽ De bal!  ·  [X] Schop hem terug";
         var time = Time.Day - MathF.Floor(Time.Day);
-        // Museum exhibits walk only early in the day or after StoryMissionReceiverTop; otherwise
+        // Museum exhibits walk only early in the day or after 0.8; otherwise
         // they stand still.
         var doing = DoingHint(goal.Activity == "exhibit"
-            ? (time < 0.23f || time > StoryMissionReceiverTop ? "loopt door het museum!" : "staat stil op zijn sokkel")
+            ? (time < 0.23f || time > 0.8f ? "loopt door het museum!" : "staat stil op zijn sokkel")
             : goal.Kind == "bus" && World.TryGetTownLifePurpose(index, out var purpose) ? purpose.Doing : GoalDoing(goal, kicks, moving));
         // While a task is running, no invitation is shown.
         if (local == 1 && _goalTask is not null)

@@ -161,7 +161,7 @@ public sealed partial class Simulation
                 // Distance grows with groundY but never drops below 6. For example, groundY 4
                 // gives 8.8 units behind the target.
                 float distance = MathF.Max(6f, groundY * 2.2f);
-                camera.Eye = target - forward * distance + Vector3.UnitY * StoryMissionReceiverTop;
+                camera.Eye = target - forward * distance + Vector3.UnitY * 0.8f;
             }
         }
 
