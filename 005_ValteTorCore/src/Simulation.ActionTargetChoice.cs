@@ -264,7 +264,7 @@ public sealed partial class Simulation
         if (IsPendingQuestChoice(poi)) return "Kies";
         int meters = ActionTargetDistanceMeters(poi);
         if (meters <= 12) return "Nu doen";
-        if (meters <= DressingMaximumBuildings) return "Dichtbij";
+        if (meters <= 40) return "Dichtbij";
         if (meters >= 160) return "Verderop";
         return poi.Kind switch {
             PoiKind.MiniGame or PoiKind.Quest or PoiKind.Nature => "Actie",

@@ -530,11 +530,10 @@ public sealed partial class Simulation
             // player.
             int gy = World.GroundHeight((int)tp.X, (int)tp.Z);
             tp.Y = gy;
-            for (int i = 0; i < DressingMaximumBuildings; i++)
+            for (int i = 0; i < 40; i++)
             {
                 // Forty particles make four turns (angle i/40·2π·4) rising to 12 blocks, with the
-                // radius widening from 1 to 2.8. The fractions use 40 directly, so the shape only
-                // lines up when DressingMaximumBuildings is 40.
+                // radius widening from 1 to 2.8.
                 float ang = i / 40f * 6.2831855f * 4;
                 float h = i / 40f * 12f;
                 var sp = tp + new Vector3(MathF.Cos(ang) * (1 + h * 0.15f), h, MathF.Sin(ang) * (1 + h * 0.15f));

@@ -26,7 +26,7 @@ public sealed partial class Simulation
     public Entity? CityBus => CityTransportEnabled
         ? Entities.Find(entity => CityTransportCatalog.IsBus(entity.Model))
         : null;
-    public bool IsCityBus(int index) => CityTransportEnabled && index == 38;
+    public bool IsCityBus(int index) => CityTransportEnabled && index == CityTransportCatalog.BusIndex;
     public bool ExpandedCityTransportEnabled => Edition == WorldEdition.Parts
         && (PartsLayoutVersion >= 4 || World.CustomLandscape);
     /// <summary>
@@ -34,7 +34,7 @@ public sealed partial class Simulation
     /// needs the expanded layout.
     /// </summary>
     public bool IsCityTransport(int index) => CityTransportCatalog.IsTransportIndex(index)
-        && CityTransportEnabled && (index == 38 || ExpandedCityTransportEnabled);
+        && CityTransportEnabled && (index == CityTransportCatalog.BusIndex || ExpandedCityTransportEnabled);
     public Entity? CityTransport(int index) => IsCityTransport(index)
         ? Entities.Find(entity => ReferenceEquals(
             entity.Model, CityTransportCatalog.ModelFor(index)))
@@ -49,7 +49,7 @@ public sealed partial class Simulation
     /// 38 base figures, plus 1 for the bus and 2 for the expanded transports, so 41 when both are
     /// on.
     /// </summary>
-    int DriveableCarLimit => 38 + (CityTransportEnabled ? 1 : 0) + (ExpandedCityTransportEnabled ? 2 : 0);
+    int DriveableCarLimit => FigureCatalog.TotalCount + (CityTransportEnabled ? 1 : 0) + (ExpandedCityTransportEnabled ? 2 : 0);
 
     Vector3 FigureCarDriverPosition(int index, Entity entity)
     {
@@ -59,8 +59,8 @@ public sealed partial class Simulation
         // sits centred.
         Vector3 local = index switch
         {
-            38 => new Vector3(-0.35f, 0.65f, 1.75f),
-            39 => new(0, 0.65f, 1.05f),
+            CityTransportCatalog.BusIndex => new Vector3(-0.35f, 0.65f, 1.75f),
+            CityTransportCatalog.FireEngineIndex => new(0, 0.65f, 1.05f),
             _ => new(0, 0.35f, 0.35f),
         };
         return entity.Pos + Vector3.Transform(local, Matrix4x4.CreateRotationY(entity.Yaw));
@@ -76,14 +76,14 @@ public sealed partial class Simulation
             : new Vector3(8133.5f, 41.1f, 8360.5f);
         // The area is loaded before placement so that ground snapping sees real terrain.
         World.EnsureArea((int)bus.X - 5, (int)bus.Z - 5, (int)bus.X + 5, (int)bus.Z + 5);
-        Place(38, bus);
+        Place(CityTransportCatalog.BusIndex, bus);
         if (ExpandedCityTransportEnabled)
         {
             if (RocketAlive) PlaceFlyingVehicleNear(1,
                 PartsLayoutVersion >= 8 ? SpaceAt(-17.5f, 1.2f, -8.5f) : new Vector3(8342.5f, 41.2f, 7728.5f), null);
-            Place(39,
+            Place(CityTransportCatalog.FireEngineIndex,
                 PartsLayoutVersion >= 8 ? SiteFront("brickfire", -7, 20.5f) : new Vector3(8121.5f, 41.1f, 7765.5f));
-            Place(DressingMaximumBuildings,
+            Place(CityTransportCatalog.RoverIndex,
                 PartsLayoutVersion >= 8 ? SpaceAt(0.5f, 1.1f, 32.5f) : new Vector3(8360.5f, 41.1f, 7769.5f));
             if (BalloonAlive && PlaceFlyingVehicleNear(2,
                 PartsLayoutVersion >= 8 ? SpaceAt(-43.5f, 1.1f, 55.5f) : new Vector3(8316.5f, 41.1f, 7792.5f), null)) _balloonPrevPos = BalloonPos;
@@ -96,7 +96,7 @@ public sealed partial class Simulation
             // The bus seed leaves out the index term, so its seed is the same as before the
             // expanded vehicles were added.
             var vehicle = new Entity(origin, CityTransportCatalog.ModelFor(index),
-                World.Seed ^ 0x425553 ^ (index == 38 ? 0 : index), true)
+                World.Seed ^ 0x425553 ^ (index == CityTransportCatalog.BusIndex ? 0 : index), true)
             { Yaw = MathF.PI / 2 };
             vehicle.SnapGroundedEntityToSurface(World);
             // A vehicle whose pose is not safe is silently not added. CityTransport(index) then

@@ -450,7 +450,7 @@ namespace ValteTor.Core;
                 LastCraft = $"🎉 {(Stars/25)*25} sterren! Geweldig gedaan!";
                 TriggerFireworks(4);
                 var sparkTile = PartyPalette;
-                for (int i = 0; i < DressingMaximumBuildings; i++)
+                for (int i = 0; i < 40; i++)
                 {
                     float a = Rnd() * MathF.PI * 2f;
                     Spawn(Player.Position + new Vector3(0, FootCameraMinDistance, 0), new Vector3(MathF.Cos(a) * 3f, 3f + Rnd() * 3f, MathF.Sin(a) * 3f), 2.2f, 0.2f, sparkTile[(int)(Rnd() * sparkTile.Length) % sparkTile.Length]);
@@ -648,7 +648,7 @@ namespace ValteTor.Core;
                         CrystalGeodeBursts++; Stars += 3;
                         var sp = new Vector3(Target.X+0.5f, Target.Y+0.5f, Target.Z+0.5f);
                         var all = new[]{Tile.Diamond,Tile.Emerald,Tile.Ruby,Tile.Gold,Tile.Star};
-                        for (int i=0;i<DressingMaximumBuildings;i++)
+                        for (int i=0;i<40;i++)
                         {
                             float a=Rnd()*MathF.PI*2;
                             // This Rnd() call only advances the random sequence. Its value is not
@@ -1773,7 +1773,7 @@ namespace ValteTor.Core;
                 {
                     Stars += 3; LastCraft = "🗺️✨ Schat gevonden! +3 ⭐";
                     var burstFrom = treasure + new Vector3(0, 1f, 0);
-                    for (int i = 0; i < DressingMaximumBuildings; i++)
+                    for (int i = 0; i < 40; i++)
                     {
                         float a = Rnd() * MathF.PI * 2f;
                         Spawn(burstFrom, new Vector3(MathF.Cos(a) * 3.2f, 2.5f + Rnd() * 1.5f, MathF.Sin(a) * 3.2f), 1.8f, 0.2f, i % 3 == 0 ? Tile.Gold : i % 3 == 1 ? Tile.Diamond : Tile.Star);
@@ -2039,7 +2039,7 @@ namespace ValteTor.Core;
                     : $"🎂 Verjaardagsfeestje! Jij + {dancers} vriendje{(dancers == 1 ? "" : "s")}  +1 ⭐";
                 CamShake = MathF.Max(CamShake, 0.8f);
                 var fwPalette = new[]{Tile.FlowerRed, Tile.FlowerYellow, Tile.FlowerBlue, Tile.FlowerPink};
-                for (int i = 0; i < DressingMaximumBuildings; i++)
+                for (int i = 0; i < 40; i++)
                 {
                     float a = Rnd()*MathF.PI*2f, dist = 1+Rnd()*5f;
                     var fp = Player.Position + new Vector3(MathF.Cos(a)*dist, 6+Rnd()*4, MathF.Sin(a)*dist);

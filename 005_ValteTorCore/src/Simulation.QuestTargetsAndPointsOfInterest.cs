@@ -565,7 +565,7 @@ public sealed partial class Simulation
             if (TryFindNearestAmbientBoat(Player.Position, 240f, out AmbientBoat ambientBoat, out _))
                 list.Add(new PointOfInterest("Oceaanzeilboot", ambientBoat.Pos, PoiKind.Vehicle));
             if (TrainCartAlive) list.Add(new PointOfInterest("Treintje", TrainCartPos, PoiKind.Vehicle));
-            foreach (int ptype in new[] { 38, 39, DressingMaximumBuildings })
+            foreach (int ptype in new[] { CityTransportCatalog.BusIndex, CityTransportCatalog.FireEngineIndex, CityTransportCatalog.RoverIndex })
             {
                 var pe = CityTransport(ptype);
                 if (pe != null) list.Add(new PointOfInterest(pe.Model.Name, pe.Pos, PoiKind.Vehicle));

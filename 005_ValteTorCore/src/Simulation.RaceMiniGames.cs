@@ -540,9 +540,8 @@ public sealed partial class Simulation
                 return;
             }
             EndActiveMiniGames();
-            // The item count is clamped from below to 6 and from above by
-            // DressingMaximumBuildings.
-            items = Math.Clamp(items, 6, DressingMaximumBuildings);
+            // The item count is clamped from below to 6 and from above to 40.
+            items = Math.Clamp(items, 6, 40);
             CollectRaceItems.Clear();
             _collectRaceScore.Clear();
             CollectRaceActive = true;

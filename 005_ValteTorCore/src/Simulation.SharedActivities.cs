@@ -494,7 +494,7 @@ public sealed partial class Simulation
 
     private void SharedActivityBlip(System.Numerics.Vector3 point)
     {
-        LastNoteHz = 523.25f + (SharedActivityProgress % 8) * DressingMaximumBuildings;
+        LastNoteHz = 523.25f + (SharedActivityProgress % 8) * 40;
         NoteHits++;
         for (var p = 0; p < 6; p++)
         {

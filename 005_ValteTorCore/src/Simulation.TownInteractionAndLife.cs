@@ -238,7 +238,7 @@ public sealed partial class Simulation
                 LastCraft = $"{spot.Emoji} {spot.Thing}";
                 PlayMelody(new float[] { 261.63f, 329.63f, 392f, 523.25f, 659.25f, 783.99f, 1046.5f });
                 var launch = World.RealTownSpotAt(spotIndex);
-                Puff(launch.At, DressingMaximumBuildings, true);
+                Puff(launch.At, 40, true);
                 break;
             case "idol":
                 IndyIdol(spotIndex, at);

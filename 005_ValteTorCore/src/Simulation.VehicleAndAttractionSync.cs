@@ -489,14 +489,14 @@ namespace ValteTor.Core
         {
             // A rover is only placed in a self-built landscape, never on a LAN client, and only
             // once.
-            if (!World.CustomLandscape || LanClientActive || CityTransport(DressingMaximumBuildings) != null) return;
+            if (!World.CustomLandscape || LanClientActive || CityTransport(CityTransportCatalog.RoverIndex) != null) return;
             var spawn = Gen.Spawn();
             if (!World.CityStandingSpot(spawn.X + 5f, spawn.Z - 9f, out var site)) return;
             World.EnsureArea((int)site.X - 5, (int)site.Z - 5, (int)site.X + 5, (int)site.Z + 5);
-            // The seed mixes the world seed with the building count, so the same city gets the
+            // The seed mixes the world seed with the rover index, so the same city gets the
             // same rover.
             var rover = new Entity(site, CityTransportCatalog.RoverModel,
-                World.Seed ^ 0x425553 ^ DressingMaximumBuildings, true) { Yaw = MathF.PI / 2f, TerrainClearance = 1.05f };
+                World.Seed ^ 0x425553 ^ CityTransportCatalog.RoverIndex, true) { Yaw = MathF.PI / 2f, TerrainClearance = 1.05f };
             SeatOwnCityCar(rover);
             Entities.Add(rover);
         }
