@@ -78,9 +78,9 @@ public sealed partial class Simulation
             {
                 if (e.Model == null || e.Model.Name != "Kat") continue;
                 float dx = e.Pos.X - Player.Position.X, dz = e.Pos.Z - Player.Position.Z;
-                // The cat range is compared against a squared distance, so WaterWildlifeRadius
-                // acts here as a radius squared.
-                if (dx * dx + dz * dz > WaterWildlifeRadius) continue;
+                // The cat range is compared against a squared distance, so 36 is a radius of 6
+                // squared.
+                if (dx * dx + dz * dz > 36f) continue;
                 for (int g = 0; g < 3; g++)
                     Spawn(e.Pos + new Vector3((Rnd() - 0.5f) * 0.3f, 1f, (Rnd() - 0.5f) * 0.3f),
                         new Vector3(0, 0.5f + Rnd() * 0.3f, 0), 1.0f, 0.1f, Tile.WoolPink);
@@ -272,9 +272,9 @@ public sealed partial class Simulation
             {
                 if (e.Model == null || e.Model.Name != "Bij") continue;
                 float dx = e.Pos.X - Player.Position.X, dz = e.Pos.Z - Player.Position.Z;
-                // Bees are counted within the squared range RestSeconds; three or more are needed
+                // Bees are counted within the squared range 25; three or more are needed
                 // for the aura around the player.
-                if (dx * dx + dz * dz < RestSeconds) beeNearby++;
+                if (dx * dx + dz * dz < 25f) beeNearby++;
             }
             if (beeNearby >= 3)
             {
@@ -495,7 +495,7 @@ public sealed partial class Simulation
         _iceTwigTimer -= dt;
         if (_iceTwigTimer <= 0 && Time.SeasonNow == Season.Winter)
         {
-            _iceTwigTimer = 30f + Rnd() * RestSeconds;
+            _iceTwigTimer = 30f + Rnd() * 25f;
             for (int attempt = 0; attempt < 6; attempt++)
             {
                 int tx = (int)(Player.Position.X + (Rnd() - 0.5f) * CityPointerPiece);
@@ -517,7 +517,7 @@ public sealed partial class Simulation
                 }
             }
         }
-        else if (_iceTwigTimer <= 0) _iceTwigTimer = RestSeconds;
+        else if (_iceTwigTimer <= 0) _iceTwigTimer = 25f;
 
         // 🌪\uFE0F Verre tornado (zeldzaam).
         _distantTornadoTimer -= dt;

@@ -339,7 +339,7 @@ public sealed partial class Simulation
                 if (!BoatSpawnSiteIsClear(pos, yaw, kinds[kindIndex])) continue;
                 bool nearExisting = false;
                 foreach (var docked in DockedBoats)
-                    if (Vector3.DistanceSquared(docked.Pos, pos) < RestSeconds) { nearExisting = true; break; }
+                    if (Vector3.DistanceSquared(docked.Pos, pos) < 25f) { nearExisting = true; break; }
                 if (nearExisting) continue;
                 DockedBoats.Add(new DockedBoat { Pos = pos, Yaw = yaw, Kind = kinds[kindIndex] });
                 kindIndex++;

@@ -364,8 +364,8 @@ public sealed partial class Simulation
 
             float x = target.Pos.X - actorPosition.X;
             float z = target.Pos.Z - actorPosition.Z;
-            // The horizontal squared distance is compared directly against WaterWildlifeRadius.
-            if (x * x + z * z > WaterWildlifeRadius) return false;
+            // The horizontal squared distance is compared against 36, a radius of 6.
+            if (x * x + z * z > 36f) return false;
             if (!target.Tamed)
             {
                 target.Tamed = true;

@@ -105,12 +105,12 @@ public sealed partial class Simulation {
 		// to 2; peer is capped at 256 and slot at 4 so the fields never overlap, e.g. figure 2,
 		// peer 5, slot 1 gives 0x20029.
 		long key = ((long)index << 16) | ((long)peer << 3) | (uint)localSlot;
-		bool currentPresence = HorizontalDistanceSquared(position, figure.Pos) <= RestSeconds && MathF.Abs(position.Y - figure.Pos.Y) <= 2.5f;
+		bool currentPresence = HorizontalDistanceSquared(position, figure.Pos) <= 25f && MathF.Abs(position.Y - figure.Pos.Y) <= 2.5f;
 		if (_figureGreetingVisitAnchors.TryGetValue(key, out var visit)) {
 			// Once the seeker has moved beyond the anchor radius the visit is ready for a fresh
 			// greeting; until then a nearby but absent seeker still counts as present so its
 			// greeted state is not expired.
-			bool visitReady = visit.VisitReady || Vector3.DistanceSquared(position, visit.Feet) > RestSeconds; if (visitReady != visit.VisitReady) _figureGreetingVisitAnchors[key] = (visit.Feet, visitReady);
+			bool visitReady = visit.VisitReady || Vector3.DistanceSquared(position, visit.Feet) > 25f; if (visitReady != visit.VisitReady) _figureGreetingVisitAnchors[key] = (visit.Feet, visitReady);
 			if (!currentPresence && !visitReady) { _figurePresentEncounters.Add(key); return; }
 		}
 		if (!currentPresence) return;

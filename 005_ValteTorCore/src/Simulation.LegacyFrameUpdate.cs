@@ -271,10 +271,9 @@ namespace ValteTor.Core;
                     float fground = World.InBounds(fpx, 0, fpz) ? World.GroundHeight(fpx, fpz) : 0f;
                     float fel = MathF.Max(0f, Player.Position.Y - fground);
                     // Fly speed grows with height above ground and is capped: horizontal speed is
-                    // 2 + min(10, h / ChessPartnerRange) and vertical speed is 1 + min(4, h /
-                    // RestSeconds).
-                    flySpeed = 2f + MathF.Min(10f, fel / ChessPartnerRange);
-                    flyVert  = 1f + MathF.Min(4f, fel / RestSeconds);
+                    // 2 + min(10, h / 18) and vertical speed is 1 + min(4, h / 25).
+                    flySpeed = 2f + MathF.Min(10f, fel / 18f);
+                    flyVert  = 1f + MathF.Min(4f, fel / 25f);
                 }
                 // The speed boost applies only while its timer runs. When it expires the timer is
                 // snapped to 0 so it cannot go negative.
@@ -1988,9 +1987,9 @@ namespace ValteTor.Core;
                 {
                     if (!e.Tamed) continue;
                     float ex = e.Pos.X - ppos.X, ez = e.Pos.Z - ppos.Z;
-                    // Only pets within the RestSeconds radius get hearts. It is compared against
-                    // the squared distance.
-                    if (ex*ex+ez*ez > RestSeconds) continue;
+                    // Only pets within a radius of 5 get hearts: 25 is compared against the
+                    // squared distance.
+                    if (ex*ex+ez*ez > 25f) continue;
                     int lvl = PetFriendshipLevel(e);
                     // Vriendschapsniveaus
                     var petHeartPos = e.Pos + new Vector3(0, e.Scale*1.2f+0.2f, 0);
@@ -2054,7 +2053,7 @@ namespace ValteTor.Core;
             _auroraTimer -= dt;
             if (EditionRules.AllowFantasySkyEffects && _auroraTimer <= 0f && Time.Night() > BoatFoamEvery && IsPlayerUnderSky())
             {
-                _auroraTimer = RestSeconds + Rnd()*GardenLeaveDistance;
+                _auroraTimer = 25f + Rnd()*GardenLeaveDistance;
                 AuroraEvents++;
                 var auroraTile = new[]{Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple, Tile.Emerald};
                 float fwd = Rnd() * MathF.PI * 2f;
@@ -2221,7 +2220,7 @@ namespace ValteTor.Core;
                         FishJumps++;
                         // The timer is reset only after a jump, and break limits it to one fish
                         // per check.
-                        _fishJumpTimer = RestSeconds + Rnd()*30f;
+                        _fishJumpTimer = 25f + Rnd()*30f;
                         break;
                     }
                 }
@@ -2267,7 +2266,7 @@ namespace ValteTor.Core;
                 {
                     if (e.Model==null || e.Model.Name!="Kip") continue;
                     float ex=e.Pos.X - Player.Position.X, ez=e.Pos.Z - Player.Position.Z;
-                    if (ex*ex+ez*ez>RestSeconds) continue;
+                    if (ex*ex+ez*ez>25f) continue;
                     Stars++;
                     EggsLaid++;
                     var eggTop = e.Pos + new Vector3(0,0.3f,0);
@@ -2331,7 +2330,7 @@ namespace ValteTor.Core;
                     var hp = Player.Position + new Vector3(0,1.4f,0);
                     for (int hi=0;hi<14;hi++){ float a=Rnd()*MathF.PI*2f; Spawn(hp, new Vector3(MathF.Cos(a)*1.4f,1.4f+Rnd()*0.5f,MathF.Sin(a)*1.4f),0.8f,0.13f,hi%3==0?Tile.WoolYellow:Tile.Gold); }
                     LastCraft = "🍯 Honingpot van de bijen! +1 ⭐";
-                    _honeyCooldown = RestSeconds;
+                    _honeyCooldown = 25f;
                     break;
                 }
             }
@@ -2340,7 +2339,7 @@ namespace ValteTor.Core;
             _fishSchoolTimer -= dt;
             if (_fishSchoolTimer <= 0f && (int)World.SpaceBodyAt(Player.Position.X, Player.Position.Z)==(byte)SpaceBody.Earth)
             {
-                _fishSchoolTimer = 40f + Rnd()*RestSeconds;
+                _fishSchoolTimer = 40f + Rnd()*25f;
                 int px = (int)MathF.Floor(Player.Position.X), pz = (int)MathF.Floor(Player.Position.Z);
                 bool fishFound = false;
                 int bestFishX = px, bestFishZ = pz;

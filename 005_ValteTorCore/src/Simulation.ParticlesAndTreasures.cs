@@ -505,9 +505,9 @@ public sealed partial class Simulation
             // No instant souvenirs right at the spawn point.
             var dxs = p.X - SpawnPos.X;
             var dzs = p.Z - SpawnPos.Z;
-            // Compares squared distance from spawn against RestSeconds, so the threshold is in
+            // Compares squared distance from spawn against 25, so the threshold is in
             // squared blocks.
-            if (dxs * dxs + dzs * dzs < RestSeconds) continue;
+            if (dxs * dxs + dzs * dzs < 25f) continue;
             for (var i = 0; i < Treasures.Length; i++)
             {
                 if (TreasuresCollected.Contains(Treasures[i].Id)) continue;

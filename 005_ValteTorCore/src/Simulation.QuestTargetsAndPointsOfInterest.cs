@@ -353,7 +353,7 @@ public sealed partial class Simulation
             {
                 for (int k = 0; k < 36; k++)
                 {
-                    float a = k / WaterWildlifeRadius * (MathF.PI * 2f);
+                    float a = k / 36f * (MathF.PI * 2f);
                     int x = bx + (int)(MathF.Cos(a) * r), z = bz + (int)(MathF.Sin(a) * r);
                     if (!World.InBounds(x, 0, z)) continue;
                     int top = World.GroundHeight(x, z);
