@@ -183,8 +183,8 @@ public sealed partial class Simulation
             // nothing spawns until the next interval.
             for (int attempt = 0; attempt < 8; attempt++)
             {
-                int tx = (int)(Player.Position.X + (Rnd() - 0.5f) * CityPointerPiece);
-                int tz = (int)(Player.Position.Z + (Rnd() - 0.5f) * CityPointerPiece);
+                int tx = (int)(Player.Position.X + (Rnd() - 0.5f) * 24f);
+                int tz = (int)(Player.Position.Z + (Rnd() - 0.5f) * 24f);
                 int ty = (int)(Player.Position.Y + 2 + Rnd() * 8);
                 if (World.InBounds(tx, ty, tz) && World.Get(tx, ty, tz) == BlockType.Leaves)
                 {
@@ -401,8 +401,8 @@ public sealed partial class Simulation
             _cakeGlowTimer = 3f;
             for (int attempt = 0; attempt < 4; attempt++)
             {
-                int cx = (int)(Player.Position.X + (Rnd() - 0.5f) * CityPointerPiece);
-                int cz = (int)(Player.Position.Z + (Rnd() - 0.5f) * CityPointerPiece);
+                int cx = (int)(Player.Position.X + (Rnd() - 0.5f) * 24f);
+                int cz = (int)(Player.Position.Z + (Rnd() - 0.5f) * 24f);
                 // Only checks the block directly on top of the ground column, so cake placed
                 // elsewhere in the column never glows.
                 int cy = World.GroundHeight(cx, cz) + 1;
@@ -498,8 +498,8 @@ public sealed partial class Simulation
             _iceTwigTimer = 30f + Rnd() * 25f;
             for (int attempt = 0; attempt < 6; attempt++)
             {
-                int tx = (int)(Player.Position.X + (Rnd() - 0.5f) * CityPointerPiece);
-                int tz = (int)(Player.Position.Z + (Rnd() - 0.5f) * CityPointerPiece);
+                int tx = (int)(Player.Position.X + (Rnd() - 0.5f) * 24f);
+                int tz = (int)(Player.Position.Z + (Rnd() - 0.5f) * 24f);
                 int ty = (int)(Player.Position.Y + 2 + Rnd() * 6);
                 // In winter looks for an oak log 2–8 blocks above the player, up to 6 tries.
                 if (World.InBounds(tx, ty, tz) && World.Get(tx, ty, tz) == BlockType.OakLog)
@@ -564,7 +564,7 @@ public sealed partial class Simulation
         {
             _vogelVTimer = CoopSwitchTimeLimit + Rnd() * 120f;
             float a = Rnd() * 6.2831855f;
-            var vp = Player.Position + new Vector3(MathF.Cos(a) * CityPointerPiece, 14f, MathF.Sin(a) * CityPointerPiece);
+            var vp = Player.Position + new Vector3(MathF.Cos(a) * 24f, 14f, MathF.Sin(a) * 24f);
             for (int i = 0; i < 5; i++)
             {
                 // Index 0 leads; odd and even indices alternate right and left, rank 1,1,2,2
@@ -603,7 +603,7 @@ public sealed partial class Simulation
             for (int i = 0; i < 3; i++)
             {
                 float a = i / 3f * 6.2831855f;
-                var gp = Player.Position + new Vector3(MathF.Cos(a) * 8f, CityPointerPiece, MathF.Sin(a) * 8f);
+                var gp = Player.Position + new Vector3(MathF.Cos(a) * 8f, 24f, MathF.Sin(a) * 8f);
                 if (i == 0)
                 {
                     _giftFall = gp;

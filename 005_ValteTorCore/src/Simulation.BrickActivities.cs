@@ -28,7 +28,7 @@ public sealed partial class Simulation
         >= 1 and <= 3 => new Vector3((station - 2) * 8, 1, 12),
         >= 4 and <= 6 => new Vector3((station - 5) * CityRailMostRoadSamples, 1, 9),
         >= 7 and <= CityRailMostRoadSamples => new Vector3(station <= 8 ? -8 : 8, 1, station % 2 == 1 ? 4 : -12),
-        11 => new Vector3(0, 1, 9), 12 => new Vector3(5, CityPointerPiece - 10, -19),
+        11 => new Vector3(0, 1, 9), 12 => new Vector3(5, 14, -19),
         >= 14 and <= 28 => new Vector3(0, 1, 9), _ => Vector3.Zero
     };
     private static Vector3 BrickWorldPoint(WorldAttractionSite site, Vector3 p) =>
@@ -199,7 +199,7 @@ public sealed partial class Simulation
             else { var center = new Vector3(floor.X + .5f, floor.Y, floor.Z + .5f); if (_fruitDrops.Values.Any(f => Vector3.DistanceSquared(f.Pos, center) < 1.5f * 1.5f)) { LastCraft = "Raap eerst het fruit van de afhaalmand op. Daarna kun je opnieuw bestellen."; return false; } if (_fruitDrops.Count + 3 > 512 || _nextFruitId > int.MaxValue - 3) return false; for (var slot = 0; slot < 3; slot++) { var id = _nextFruitId++; _fruitDrops[id] = new FruitState { Id = id, Item = (byte)(station == 8 ? 20 : 21), Slot = slot, Site = 0, Pos = new Vector3(floor.X + .25f + slot * .25f, floor.Y + FruitLogistics.FullScale((byte)(station == 8 ? 20 : 21)), floor.Z + .5f), Age = GardenLeaveDistance, Grounded = true }; } RefreshFruitViews(); }
             SetBrickResult(station, 1, 1, station % 2 == 1 ? "Taart klaar · rechtsklik eten · Shift+rechtsklik meenemen" : "Drie vruchten klaar · loop naar de mand om ze op te rapen"); LastCraft = _brickActivityResults[station].Message; return true;
         }
-        if (station == 11) { _brickDiscoRemaining = CityPointerPiece; _brickDiscoBeat = 0; StartDanceParty(BrickWorldPoint(site, new Vector3(0, 1, -3))); SetBrickResult(11, 1, 1, "Disco gestart"); return true; }
+        if (station == 11) { _brickDiscoRemaining = 24f; _brickDiscoBeat = 0; StartDanceParty(BrickWorldPoint(site, new Vector3(0, 1, -3))); SetBrickResult(11, 1, 1, "Disco gestart"); return true; }
         // Every peer gets a course record, but only the host's own player (peer 1) is teleported
         // here.
         if (station == 12) { var course = new BrickCourse { Active = true }; _brickSkiers[(peer, local)] = course; if (peer == 1) StartBrickSkier(local, site); LastCraft = "Slalom gestart! A/D sturen, volg de drie poorten naar de finish."; return true; }
@@ -257,5 +257,5 @@ public sealed partial class Simulation
 		}
         RefreshBrickProjectileViews();
 	}
-    private void StartBrickSkier(int local, WorldAttractionSite site) { var player = LocalPlayer(local); player.Spawn(BrickWorldPoint(site, new Vector3(-5, CityPointerPiece - 9, -18))); player.OnGround = true; player.Flying = false; var camera = LocalCamera(local); camera.Yaw = -site.QuarterTurns * MathF.PI * .5f; camera.Pitch = -.2f; camera.Eye = player.Eye; WriteThemeParkRideCamera(local, camera); Planetary?.AdoptCompatibilityAction(local); }
+    private void StartBrickSkier(int local, WorldAttractionSite site) { var player = LocalPlayer(local); player.Spawn(BrickWorldPoint(site, new Vector3(-5, 15, -18))); player.OnGround = true; player.Flying = false; var camera = LocalCamera(local); camera.Yaw = -site.QuarterTurns * MathF.PI * .5f; camera.Pitch = -.2f; camera.Eye = player.Eye; WriteThemeParkRideCamera(local, camera); Planetary?.AdoptCompatibilityAction(local); }
 }

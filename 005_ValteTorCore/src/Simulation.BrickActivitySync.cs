@@ -43,7 +43,7 @@ public sealed partial class Simulation
         if (!LanClientActive || !WorldEditions.UsesBrickParts(Edition) || snapshot is null ||
             !snapshot.HasBrickActivities || !snapshot.MatchesWorld(World) ||
             snapshot.BrickActivityRevision <= _brickActivityReceivedRevision ||
-            !float.IsFinite(snapshot.BrickDiscoRemaining) || snapshot.BrickDiscoRemaining < 0 || snapshot.BrickDiscoRemaining > CityPointerPiece ||
+            !float.IsFinite(snapshot.BrickDiscoRemaining) || snapshot.BrickDiscoRemaining < 0 || snapshot.BrickDiscoRemaining > 24f ||
             snapshot.BrickActivityProjectiles.Count > 12 || snapshot.BrickActivityResults.Count > 27 ||
             snapshot.BrickBumperHits < 0 || snapshot.BrickBumperHits > 999_999 || snapshot.BrickRaceLaps < 0 || snapshot.BrickRaceLaps > 999_999 ||
             snapshot.BrickSkiersActive < 0 || snapshot.BrickSkiersActive > 1024 || snapshot.BrickActivityReplies.Count > 1024)

@@ -859,9 +859,8 @@ namespace ValteTor.Core;
                 int px = (int)MathF.Floor(Player.Position.X), pz = (int)MathF.Floor(Player.Position.Z);
                 int gy = World.InBounds(px, 0, pz) ? World.GroundHeight(px, pz) : 0;
                 float gap = Player.Position.Y - gy;
-                // Extra view chunks start above HighRocketGroundPrefetchMargin of height, one per
-                // CityPointerPiece, up to 3.
-                int bonus = (int)MathF.Max(0, MathF.Min(3, (gap - HighRocketGroundPrefetchMargin) / CityPointerPiece));
+                // Extra view chunks start above 16 of height, one per 24, up to 3.
+                int bonus = (int)MathF.Max(0, MathF.Min(3, (gap - 16f) / 24f));
                 int desired = Math.Clamp(_baseViewChunks + bonus, _baseViewChunks, _baseViewChunks + 3);
                 // View chunks are reapplied only when the target changes, so nothing is rebuilt on
                 // every frame.
@@ -2311,7 +2310,7 @@ namespace ValteTor.Core;
                         Entities.Add(new Entity(bp,_vlinderModel,_rng+i*19));
                     }
                     BloemenVlinders++;
-                    _flowerButterflyTimer = 28f + Rnd()*CityPointerPiece;
+                    _flowerButterflyTimer = 28f + Rnd()*24f;
                 }
             }
 
@@ -2415,7 +2414,7 @@ namespace ValteTor.Core;
                 {
                     float a=Rnd()*MathF.PI*2f;
                     var dir=new Vector3(MathF.Cos(a),0,MathF.Sin(a));
-                    var p=Player.Position+new Vector3(0, CityPointerPiece+Rnd()*8f, 0)-dir*30f;
+                    var p=Player.Position+new Vector3(0, 24f+Rnd()*8f, 0)-dir*30f;
                     Spawn(p,dir*22f+new Vector3(0,-6,0),FootCameraMinDistance,0.2f, Tile.Star);
                     Spawn(p+dir*1.5f,dir*22f+new Vector3(0,-6,0),1.4f,0.16f, Tile.Gold);
                 }

@@ -218,7 +218,7 @@ public sealed partial class Simulation
             {
                 for (int k = 0; k < FigureCarFreeSpotReach; k++)
                 {
-                    float a = k / CityPointerPiece * (MathF.PI * 2f);
+                    float a = k / 24f * (MathF.PI * 2f);
                     int x = ox + (int)(MathF.Cos(a) * r), z = oz + (int)(MathF.Sin(a) * r);
                     if (TryWaterSurface(x, z, out int wtS)) return new Vector3(x + 0.5f, wtS + 0.5f, z + 0.5f);
                 }

@@ -620,7 +620,7 @@ public sealed partial class Simulation
         }
     }
 
-    private static string SharedTreasureBand(float distance) => distance > CityPointerPiece
+    private static string SharedTreasureBand(float distance) => distance > 24f
         ? "ijskoud"
         : (distance > 15f ? "koud" : (distance > 8f ? "lauw" : (distance > 4f ? "warm" : "heet! Zoek de glinstering")));
 

@@ -148,13 +148,13 @@ public sealed partial class Simulation
     /// </summary>
     public static byte EncodeAnimalShooRadius(float radius) =>
         radius <= 9f ? (byte)1 :
-        radius <= ChessPartnerRange ? (byte)0 :
-        radius <= LandscapeOpsMaximumRadius ? (byte)2 : (byte)3;
+        radius <= 18f ? (byte)0 :
+        radius <= 32f ? (byte)2 : (byte)3;
 
     public static float DecodeAnimalShooRadius(byte code) => code switch
     {
         1 => 6f,
-        2 => CityPointerPiece,
+        2 => 24f,
         3 => 40f,
         _ => 12f
     };

@@ -227,7 +227,7 @@ public sealed partial class Simulation
             if (!float.IsFinite(save.Fluid) || save.Fluid < 0 ||
                 save.Fluid > (save.Id == 5 ? 6 : save.Id == 6 ? 3 : 0) ||
                 !float.IsFinite(save.Heat) || save.Heat is < 0 or > 1 ||
-                !float.IsFinite(save.Flight) || save.Flight is < 0 or > CityPointerPiece ||
+                !float.IsFinite(save.Flight) || save.Flight is < 0 or > 24f ||
                 !float.IsFinite(save.Lid) || save.Lid is < 0 or > 1)
                 return false;
             foreach (var water in save.Water)

@@ -116,7 +116,7 @@ public sealed partial class Simulation
                     {
                         AddStoryVisual(output, eye, far, s, 7, "pump", at[7], s.Mask == 7, false, s.Launched, 0f, 0f);
                         AddStoryVisual(output, eye, far, s, 8, "rocket", at[8] + Vector3.UnitY * s.Flight,
-                            s.Launched && s.Flight < CityPointerPiece, false, s.Flight >= 12f, s.Flight / CityPointerPiece, 0f);
+                            s.Launched && s.Flight < 24f, false, s.Flight >= 12f, s.Flight / 24f, 0f);
                     }
                     break;
                 case 3:
@@ -414,13 +414,13 @@ public sealed partial class Simulation
                     StartStoryConcert();
             }
             if (s.Definition.Id == 7 && s.Stage >= 4) s.Lid = Math.Min(1f, s.Lid + dt * 1.5f);
-            if (s.Definition.Id == 8 && s.Launched && s.Flight < CityPointerPiece)
+            if (s.Definition.Id == 8 && s.Launched && s.Flight < 24f)
             {
                 var tip = s.Anchors[8] + Vector3.UnitY * s.Flight;
-                // The rocket climbs at most 3 units per second and never past CityPointerPiece; it
+                // The rocket climbs at most 3 units per second and never past 24; it
                 // only rises when both worlds are clear for the step plus a 0.1 margin above its
                 // top, so a roof or overhang stops it in place without ending the flight.
-                float step = Math.Min(CityPointerPiece - s.Flight, dt * 3f);
+                float step = Math.Min(24f - s.Flight, dt * 3f);
                 var town = World.RaycastRealTown(tip + Vector3.UnitY * 0.8f, Vector3.UnitY, step + .1f);
                 var part = World.PartWorld?.Raycast(tip + Vector3.UnitY * 0.8f, Vector3.UnitY, step + .1f);
                 if (!town.Hit && part?.Hit != true) s.Flight += step;
