@@ -60,7 +60,7 @@ public sealed partial class Simulation
                 if (dx * dx + dz * dz > 625) continue;
                 for (int g = 0; g < 5; g++)
                     Spawn(e.Pos + new Vector3(0, 0.8f + Rnd() * 0.3f, 0),
-                        new Vector3((Rnd() - 0.5f) * 0.6f, BoatFoamEvery + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.6f), 0.9f, 0.1f, Tile.WoolWhite);
+                        new Vector3((Rnd() - 0.5f) * 0.6f, 0.7f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.6f), 0.9f, 0.1f, Tile.WoolWhite);
                 HondBlaffen++;
                 RecordAmbientMessage("🐕 Woef! De hond blaft naar de maan");
                 break;
@@ -282,7 +282,7 @@ public sealed partial class Simulation
                 {
                     float a = Rnd() * 6.2831855f;
                     Spawn(Player.Position + new Vector3(MathF.Cos(a) * 1.5f, 1f + Rnd() * 0.6f, MathF.Sin(a) * 1.5f),
-                        new Vector3(0, 0.1f, 0), BoatFoamEvery, 0.07f, Tile.WoolYellow);
+                        new Vector3(0, 0.1f, 0), 0.7f, 0.07f, Tile.WoolYellow);
                 }
                 BeeBuzzAuras++;
             }
@@ -300,7 +300,7 @@ public sealed partial class Simulation
                 if (dx * dx + dz * dz > 144) continue;
                 for (int g = 0; g < 4; g++)
                     Spawn(e.Pos + new Vector3(0, 0.6f, 0),
-                        new Vector3((Rnd() - 0.5f) * 0.5f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.5f), BoatFoamEvery, 0.09f, Tile.WoolWhite);
+                        new Vector3((Rnd() - 0.5f) * 0.5f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.5f), 0.7f, 0.09f, Tile.WoolWhite);
                 KipKlucks++;
                 break;
             }
@@ -407,7 +407,7 @@ public sealed partial class Simulation
                 // elsewhere in the column never glows.
                 int cy = World.GroundHeight(cx, cz) + 1;
                 if (!World.InBounds(cx, cy, cz) || World.Get(cx, cy, cz) != BlockType.Cake) continue;
-                var cc = new Vector3(cx + 0.5f, cy + BoatFoamEvery, cz + 0.5f);
+                var cc = new Vector3(cx + 0.5f, cy + 0.7f, cz + 0.5f);
                 for (int i = 0; i < 3; i++)
                     Spawn(cc, new Vector3((Rnd() - 0.5f) * 0.3f, 0.5f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f), 0.8f, 0.1f, Tile.Star);
                 CakeGlows++;

@@ -255,7 +255,7 @@ public sealed partial class Simulation
                 {
                     float ang = Rnd() * MathF.PI * 2f, up = Rnd() * MathF.PI;
                     var vel = new Vector3(MathF.Cos(ang) * 2.6f, MathF.Sin(up) * 3.0f, MathF.Sin(ang) * 2.6f);
-                    Spawn(b.Pos, vel, BoatFoamEvery, 0.14f, Tile.SnowTop);
+                    Spawn(b.Pos, vel, 0.7f, 0.14f, Tile.SnowTop);
                 }
                 SnowballImpacts++;
                 // FLOURISH: splatting into a flower patch makes bouquets bloom around it

@@ -528,15 +528,15 @@ public sealed partial class Simulation
 
     private void FlyingVehicleParkingBounds(int index, Vector3 position, out int x0, out int x1, out int z0, out int z1)
     {
-        // Index 1 parks on a fixed square of half-size BoatFoamEvery. Its cells are tested against
+        // Index 1 parks on a fixed square of half-size 0.7. Its cells are tested against
         // a 0.7 radius instead of its hull.
         if (index != 1)
         {
             FlyingVehicleGridBounds(position, FlyingVehicleYaw(index), FlyingVehicleHull(index), out x0, out x1, out z0, out z1);
             return;
         }
-        x0 = (int)MathF.Floor(position.X - BoatFoamEvery); x1 = (int)MathF.Floor(position.X + BoatFoamEvery);
-        z0 = (int)MathF.Floor(position.Z - BoatFoamEvery); z1 = (int)MathF.Floor(position.Z + BoatFoamEvery);
+        x0 = (int)MathF.Floor(position.X - 0.7f); x1 = (int)MathF.Floor(position.X + 0.7f);
+        z0 = (int)MathF.Floor(position.Z - 0.7f); z1 = (int)MathF.Floor(position.Z + 0.7f);
     }
 
     private bool FlyingVehicleParkingCellOverlaps(int index, Vector3 position, int x, int z)

@@ -199,7 +199,7 @@ public sealed partial class Simulation
         var start = AirplanePos + fwd * 20;
         for (int i = 0; i < 5; i++)
         {
-            float h = MathF.Sin(i * BoatFoamEvery) * 4;
+            float h = MathF.Sin(i * 0.7f) * 4;
             
             SkyRings.Add(start + fwd * (i * 14) + new Vector3(0, h, 0));
         }

@@ -185,7 +185,7 @@ public sealed partial class Simulation
                 Vector3 c = new(MathF.Cos(a) * MathF.Cos(y), MathF.Sin(y) * 0.9f, MathF.Sin(a) * MathF.Cos(y));
                 SpawnFx(pos + c * 0.65f, Vector3.Zero, 0.06f, 0.32f, i % 3 == 0 ? Tile.Bricks : Tile.Stone, 11f);
             }
-            if (FxRand() < 0.5f) SpawnFx(pos - Vector3.UnitY * BoatFoamEvery, new Vector3((FxRand() - 0.5f) * 1.2f, 0.6f + FxRand(), (FxRand() - 0.5f) * 1.2f), 1.2f, 0.22f + FxRand() * 0.12f, Tile.Sand, 9f);
+            if (FxRand() < 0.5f) SpawnFx(pos - Vector3.UnitY * 0.7f, new Vector3((FxRand() - 0.5f) * 1.2f, 0.6f + FxRand(), (FxRand() - 0.5f) * 1.2f), 1.2f, 0.22f + FxRand() * 0.12f, Tile.Sand, 9f);
             return;
         }
         // Reset to idle before the landing effects, so the landing runs exactly once and the idol

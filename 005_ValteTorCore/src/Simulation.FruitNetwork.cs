@@ -574,7 +574,7 @@ public sealed partial class Simulation
             // Tracked ovens whose world block has changed are skipped, not removed.
             if (World.Get(bakery.X, bakery.Y, bakery.Z) != BlockType.FruitBakkerij)
                 continue;
-            if (requireLook && !FruitLooksAt(localSlot, bakery.Center, BoatFoamEvery)) continue;
+            if (requireLook && !FruitLooksAt(localSlot, bakery.Center, 0.7f)) continue;
             if (!FruitBlockVisible(feet, bakery.X, bakery.Y, bakery.Z, player.Eye)) continue;
             float distance = FruitDistanceSquared(bakery.Center, feet);
             if (distance >= bestDistance) continue;
@@ -585,7 +585,7 @@ public sealed partial class Simulation
         Vector3 cart = TrainCartPos + new Vector3(0f, 0.5f, 0f);
         if (TrainCartAlive && FruitFinite(TrainCartPos) && float.IsFinite(TrainCartSpeed) &&
             FruitActorWithin(feet, TrainCartPos, VergeOverhangHeight) &&
-            (!requireLook || FruitLooksAt(localSlot, cart, BoatFoamEvery)) &&
+            (!requireLook || FruitLooksAt(localSlot, cart, 0.7f)) &&
             FruitSightLine(feet, cart, VergeOverhangHeight, player.Eye) &&
             FruitDistanceSquared(cart, feet) < bestDistance)
             best = new NearbyFruitTarget(NearbyFruitKind.Train, 0);

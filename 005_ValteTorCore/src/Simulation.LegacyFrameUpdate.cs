@@ -402,8 +402,8 @@ namespace ValteTor.Core;
             }
             else if (InBalloon)
             {
-                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = BalloonPos + f * 0.1f + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : BoatFoamEvery, 0); }
-                else { var f = -Camera.FlatForward; Camera.Eye = BalloonPos + f * CoopSwitchFinishRadius + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : BoatFoamEvery, 0); }
+                if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = BalloonPos + f * 0.1f + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : 0.7f, 0); }
+                else { var f = -Camera.FlatForward; Camera.Eye = BalloonPos + f * CoopSwitchFinishRadius + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : 0.7f, 0); }
             }
             else Camera.Eye = Player.Eye;
             }
@@ -519,7 +519,7 @@ namespace ValteTor.Core;
                         float pitch = MathF.PI * (0.1f + Rnd() * 0.45f);  // ronde regenboog-vuurwerk 🎆
                         float sp = 5.5f + Rnd() * CoopSwitchFinishRadius;
                         var v = new Vector3(MathF.Cos(a) * MathF.Cos(pitch) * sp, MathF.Sin(pitch) * sp + 1.5f, MathF.Sin(a) * MathF.Cos(pitch) * sp);
-                        Spawn(cp, v, 1.4f + Rnd() * BoatFoamEvery, StoryMissionBatteryBase, cpParticle[(int)(Rnd()*cpParticle.Length) % cpParticle.Length]);
+                        Spawn(cp, v, 1.4f + Rnd() * 0.7f, StoryMissionBatteryBase, cpParticle[(int)(Rnd()*cpParticle.Length) % cpParticle.Length]);
                     }
                     LastCraft = "🎆 Taart-vuurwerk!"; CamShake = MathF.Max(CamShake, 0.4f);
                 }
@@ -593,7 +593,7 @@ namespace ValteTor.Core;
                 // Rare surprise on any break: pop out an extra goody!
                 if (broken != BlockType.Air && Rnd() < 0.05f)
                 {
-                    var cp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
+                    var cp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                     for (int i = 0; i < CityRailMostRoadSamples; i++)
                     {
                         float a = Rnd() * MathF.PI * 2;
@@ -614,7 +614,7 @@ namespace ValteTor.Core;
                     if (nearWater && Rnd() < FirstPersonEyeRise)
                     {
                         Stars += 2; ShellsFound++;
-                        var sp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
+                        var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                         for (int i=0;i<12;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*1.2f, 1.4f+Rnd()*0.4f, MathF.Sin(a)*1.2f), 1.0f, 0.13f, i%2==0?Tile.WoolPink:Tile.WoolWhite); }
                         LastCraft = "🐚 Een schelp gevonden! +2 ⭐";
                     }
@@ -623,7 +623,7 @@ namespace ValteTor.Core;
                 if (broken == BlockType.Stone && Rnd() < 0.005f)
                 {
                     FossilsFound++; Stars += 2;
-                    var sp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
+                    var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                     var FossilPalette = new[]{Tile.WoolWhite, Tile.Sand, Tile.WoolWhite};
                     for (int i=0;i<14;i++){ var a=Rnd()*MathF.PI*2; Spawn(sp, new Vector3(MathF.Cos(a)*1.4f, 1.2f+Rnd()*0.6f, MathF.Sin(a)*1.4f), 1.4f, 0.15f, FossilPalette[i%FossilPalette.Length]); }
                     LastCraft = "🦴 Dino-bot gevonden! +2 ⭐";
@@ -701,7 +701,7 @@ namespace ValteTor.Core;
                 if (broken == BlockType.Sand && Rnd() < 0.05f)
                 {
                     Stars++; SandFlowers++;
-                    var sp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
+                    var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                     var sandBouquet = new[]{Tile.FlowerYellow, Tile.FlowerRed, Tile.FlowerPink};
                     for (int i=0; i<CityRailMostRoadSamples; i++)
                     {
@@ -722,7 +722,7 @@ namespace ValteTor.Core;
                     if (Rnd() < 0.10f)
                     {
                         Stars++; FlowerBonuses++;
-                        var sp = new Vector3(Target.X+0.5f, Target.Y+BoatFoamEvery, Target.Z+0.5f);
+                        var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                         SparkleBurst(sp);
                         string[] surprises = {"🍓 Lekker fruitje gevonden! +1 ⭐","🍯 Honing in de bloem! +1 ⭐","🌷 Zaadje van de bloem! +1 ⭐","🦋 Een verstopte verrassing! +1 ⭐"};
                         LastCraft = surprises[(int)(Rnd()*surprises.Length) % surprises.Length];
@@ -1328,7 +1328,7 @@ namespace ValteTor.Core;
                     float ga = Rnd() * MathF.PI * 2f;
                     float gr = 0.5f + Rnd() * 0.4f;
                     var gp = Player.Position + new Vector3(MathF.Cos(ga)*gr, -0.2f - Rnd()*0.15f, MathF.Sin(ga)*gr);
-                    Spawn(gp, new Vector3(0, -0.2f, 0), BoatFoamEvery, 0.10f, Rnd()<0.5f ? Tile.WoolWhite : Tile.Cloud);
+                    Spawn(gp, new Vector3(0, -0.2f, 0), 0.7f, 0.10f, Rnd()<0.5f ? Tile.WoolWhite : Tile.Cloud);
                 }
             }
             // Walking on wool kicks up little tufts
@@ -1363,7 +1363,7 @@ namespace ValteTor.Core;
                     {
                         TallGrassRustles++;
                         var tg = TallGrassPalette;
-                        Spawn(Player.Position + new Vector3(0, 0.5f, 0), new Vector3((Rnd()-0.5f)*1.2f, BoatFoamEvery + Rnd()*0.4f, (Rnd()-0.5f)*1.2f), 0.45f, 0.10f, tg[(int)(Rnd()*tg.Length)%tg.Length]);
+                        Spawn(Player.Position + new Vector3(0, 0.5f, 0), new Vector3((Rnd()-0.5f)*1.2f, 0.7f + Rnd()*0.4f, (Rnd()-0.5f)*1.2f), 0.45f, 0.10f, tg[(int)(Rnd()*tg.Length)%tg.Length]);
                     }
                 }
             }
@@ -1374,7 +1374,7 @@ namespace ValteTor.Core;
                 if (inp.Sprint) {
                     SprintJumpTrails++;
                     var fwd = Camera.FlatForward;
-                    for (int i=0;i<CityRailMostRoadSamples;i++){ Spawn(Player.Position + fwd*(i*0.25f) + new Vector3(0,0.2f+i*0.1f,0), new Vector3(0,0.4f,0), BoatFoamEvery, 0.10f, Tile.Star); }
+                    for (int i=0;i<CityRailMostRoadSamples;i++){ Spawn(Player.Position + fwd*(i*0.25f) + new Vector3(0,0.2f+i*0.1f,0), new Vector3(0,0.4f,0), 0.7f, 0.10f, Tile.Star); }
                 }
                 // Stargazer: jump while a shooting star is visible → extra star bonus!
                 if (_shootingStarLife > 0 && _stargazerLookSec >= 0)
@@ -1390,7 +1390,7 @@ namespace ValteTor.Core;
             if (fantasySky && Player.Flying && Rnd() < 0.45f)
             {
                 var jp = RainbowPalette;
-                var back = Player.Position - Camera.FlatForward*BoatFoamEvery + new Vector3(0,0.6f,0);
+                var back = Player.Position - Camera.FlatForward*0.7f + new Vector3(0,0.6f,0);
                 Spawn(back + new Vector3((Rnd()-0.5f)*0.4f,0,(Rnd()-0.5f)*0.4f), new Vector3(0,-0.4f,0), 0.8f, 0.16f, jp[(int)(Rnd()*jp.Length)%jp.Length]);
             }
             if (fantasySky && Time.Night() > 0.45f && Player.Position.Y >= 30f && Rnd() < 0.15f)
@@ -1431,7 +1431,7 @@ namespace ValteTor.Core;
             }
             // Rainbow sprint: wool rainbow trail cycling colors while sprinting
             _sprintHoldClock = (inp.Sprint && !Player.Flying && Player.OnGround && (inp.MoveF != 0 || inp.MoveS != 0)) ? _sprintHoldClock + dt : 0f;
-            if (_sprintHoldClock >= 3.0f && Rnd() < BoatFoamEvery)
+            if (_sprintHoldClock >= 3.0f && Rnd() < 0.7f)
             {
                 var colors = new[]{Tile.WoolRed,Tile.WoolOrange,Tile.WoolYellow,Tile.WoolGreen,Tile.WoolBlue,Tile.WoolPurple,Tile.WoolPink};
                 Tile col = colors[RainbowSprintIdx]; RainbowSprintIdx = (RainbowSprintIdx+1) % colors.Length;
@@ -1547,7 +1547,7 @@ namespace ValteTor.Core;
             CamShake = ReducedMotion ? 0f : MathF.Max(0, CamShake - dt * 2.4f);
             LightningFlash = MathF.Max(0, LightningFlash - dt * 4.0f);
             // Thunderstorm: while it rains, occasionally a lightning strike
-            if (Weather.State == Weather.Kind.Rain && Weather.Strength > BoatFoamEvery)
+            if (Weather.State == Weather.Kind.Rain && Weather.Strength > 0.7f)
             {
                 _lightningTimer -= dt;
                 if (_lightningTimer <= 0f)
@@ -1710,7 +1710,7 @@ namespace ValteTor.Core;
             {
                 _wishFlowerTimer -= dt;
                 var f = _wishFlowerPos.Value;
-                if (Rnd() < BoatFoamEvery)
+                if (Rnd() < 0.7f)
                 {
                     Spawn(f + new Vector3(0.5f, 0.6f + Rnd()*1.1f, 0.5f), new Vector3((Rnd()-0.5f)*0.3f, 0.3f + Rnd()*0.3f, (Rnd()-0.5f)*0.3f), 1f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
                 }
@@ -2050,7 +2050,7 @@ namespace ValteTor.Core;
             UpdateMoreEffects(dt);
             // Noorderlicht — 's nachts boven je
             _auroraTimer -= dt;
-            if (EditionRules.AllowFantasySkyEffects && _auroraTimer <= 0f && Time.Night() > BoatFoamEvery && IsPlayerUnderSky())
+            if (EditionRules.AllowFantasySkyEffects && _auroraTimer <= 0f && Time.Night() > 0.7f && IsPlayerUnderSky())
             {
                 _auroraTimer = 25f + Rnd()*GardenLeaveDistance;
                 AuroraEvents++;
@@ -2269,7 +2269,7 @@ namespace ValteTor.Core;
                     Stars++;
                     EggsLaid++;
                     var eggTop = e.Pos + new Vector3(0,0.3f,0);
-                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*0.8f,0.8f+Rnd()*0.3f,MathF.Sin(a)*0.8f),BoatFoamEvery,0.12f,Tile.WoolWhite); }
+                    for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*0.8f,0.8f+Rnd()*0.3f,MathF.Sin(a)*0.8f),0.7f,0.12f,Tile.WoolWhite); }
                     LastCraft = "🥚 Een ei van de kip! +1 ⭐";
                     // Break limits it to one egg per check.
                     _eggTimer = CityMapLargestBuilding + Rnd()*60f;
@@ -2456,8 +2456,8 @@ namespace ValteTor.Core;
                     float ex=e.Pos.X-pp.X,ez=e.Pos.Z-pp.Z;
                     if (ex*ex+ez*ez>CityMapLargestBuilding) continue;
                     var bp=e.Pos+new Vector3(0,1.95f*e.Scale,0);
-                    Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,BoatFoamEvery,(Rnd()-0.5f)*0.4f),BoatFoamEvery,0.13f,Tile.WoolPink);
-                    Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,BoatFoamEvery,(Rnd()-0.5f)*0.4f),BoatFoamEvery,0.13f,Tile.WoolWhite);
+                    Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,0.7f,(Rnd()-0.5f)*0.4f),0.7f,0.13f,Tile.WoolPink);
+                    Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,0.7f,(Rnd()-0.5f)*0.4f),0.7f,0.13f,Tile.WoolWhite);
                 }
             }
 

@@ -71,7 +71,7 @@ public sealed partial class Simulation
         _chessHands.Reset();
         _chessCaptured.Clear();
         _chessThinking = false;
-        _chessComputerDelay = BoatFoamEvery;
+        _chessComputerDelay = 0.7f;
         _chessPromotionFrom = _chessPromotionTo = -1;
         _chessPromotionIndex = 0;
         _chessTargets = [];
@@ -252,7 +252,7 @@ public sealed partial class Simulation
 
         ChessStartMoveVisuals(moving, move, glideFrom, duration);
         _chessThinking = false;
-        _chessComputerDelay = BoatFoamEvery;
+        _chessComputerDelay = 0.7f;
         RefreshChessTargets();
         TouchChess();
         LastNoteHz = _chess.InCheck ? 660 : 392;

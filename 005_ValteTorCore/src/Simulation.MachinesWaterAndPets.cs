@@ -380,7 +380,7 @@ public sealed partial class Simulation
                     // The splash direction keeps turning by 1.3 radians per splash using the
                     // running splash count, so splashes fan out instead of piling up.
                     float a = WaterSplashes * 1.3f % (MathF.PI * 2f);
-                    Spawn(at, new Vector3(MathF.Cos(a) * 0.5f, BoatFoamEvery, MathF.Sin(a) * 0.5f), 0.5f, 0.09f,
+                    Spawn(at, new Vector3(MathF.Cos(a) * 0.5f, 0.7f, MathF.Sin(a) * 0.5f), 0.5f, 0.09f,
                         splashes % 2 == 0 ? Tile.Water : Tile.RainDrop);
                     WaterSplashes++;
                     splashes++;

@@ -28,7 +28,7 @@ public sealed partial class Simulation
                 {
                     // Four halo points a quarter turn apart, with the starting angle shifted by
                     // the player's X position.
-                    var halo = k / 4f * MathF.PI * 2 + (float)Player.Position.X * BoatFoamEvery;
+                    var halo = k / 4f * MathF.PI * 2 + (float)Player.Position.X * 0.7f;
                     Spawn(Player.Position + new Vector3(MathF.Cos(halo) * 1.2f, 0.8f + (Rnd() - 0.5f) * 0.4f, MathF.Sin(halo) * 1.2f),
                         new Vector3(0, 0.2f, 0), 0.5f, 0.1f, Tile.Star);
                 }
@@ -52,7 +52,7 @@ public sealed partial class Simulation
                 // Pets within 14 blocks horizontally are skipped; squared distances are compared
                 // to avoid a square root.
                 if (dxp * dxp + dzp * dzp < 14f * 14f) continue; // already at their side
-                Spawn(at, drift, BoatFoamEvery, 0.1f, Tile.Star);
+                Spawn(at, drift, 0.7f, 0.1f, Tile.Star);
             }
         }
 
@@ -88,7 +88,7 @@ public sealed partial class Simulation
 
             // When it rains near a pond or the sea the drops throw little
             // ripple rings on the water.
-            if (!snowing && Rnd() < BoatFoamEvery)
+            if (!snowing && Rnd() < 0.7f)
             {
                 var ang = Rnd() * MathF.PI * 2;
                 var rad = 2f + Rnd() * HighRocketGroundPrefetchMargin; // right at his feet, on the water
@@ -116,7 +116,7 @@ public sealed partial class Simulation
             if (World.InBounds(wx, surf, wz) && World.Get(wx, surf, wz) == BlockType.Water)
             {
                 Spawn(new Vector3(wx + 0.5f, surf + 1f, wz + 0.5f),
-                    new Vector3((Rnd() - 0.5f) * 0.2f, BoatFoamEvery + Rnd() * 0.4f, (Rnd() - 0.5f) * 0.2f),
+                    new Vector3((Rnd() - 0.5f) * 0.2f, 0.7f + Rnd() * 0.4f, (Rnd() - 0.5f) * 0.2f),
                     1.6f, 0.22f, Tile.Cloud); // cool white mist, drifting up off the ice
                 WaterSteamPuffs++;
             }

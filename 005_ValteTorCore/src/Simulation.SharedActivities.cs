@@ -275,7 +275,7 @@ public sealed partial class Simulation
         SimonActive = true;
         SimonInInput = false;
         _simonInputIdx = _simonPlayIdx = 0;
-        _simonTimer = BoatFoamEvery;
+        _simonTimer = 0.7f;
         _simonOverall = 120f;
         FanfareEvents++;
     }

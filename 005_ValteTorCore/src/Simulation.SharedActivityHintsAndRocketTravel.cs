@@ -625,7 +625,7 @@ public sealed partial class Simulation
                 s.FlowTarget = 3 + i;
                 // Each bed takes at most what it still needs to reach 1, so no water is spent on a
                 // bed that is already full.
-                float lift = MathF.Min(MathF.Min(s.Fluid, dt * BoatFoamEvery), 1f - s.Water[i]);
+                float lift = MathF.Min(MathF.Min(s.Fluid, dt * 0.7f), 1f - s.Water[i]);
                 s.Fluid -= lift; s.Water[i] += lift;
                 // The check uses 0.999 to absorb float rounding; the value is then snapped to
                 // exactly 1.

@@ -594,7 +594,7 @@ public sealed partial class Simulation
         {
             float h = (Rnd() - 0.5f) * 3f, v = (Rnd() - 0.5f) * 3f;
             float up = 1.4f + Rnd() * 2f;
-            var o = new Vector3(x + 0.15f + Rnd() * BoatFoamEvery, y + 0.2f + Rnd() * 0.6f, z + 0.15f + Rnd() * BoatFoamEvery);
+            var o = new Vector3(x + 0.15f + Rnd() * 0.7f, y + 0.2f + Rnd() * 0.6f, z + 0.15f + Rnd() * 0.7f);
             Spawn(o, new Vector3(h, up, v), 0.4f, 0.09f, def.Side);
         }
         // Shake only ever grows here. An existing stronger shake is kept.

@@ -503,7 +503,7 @@ public sealed partial class Simulation
             riderPos = BalloonPilotPosition;
             riderYaw = BalloonYaw;
             eyeF     = 0.1f;
-            eyeUp    = ExpandedCityTransportEnabled ? 1.5f : BoatFoamEvery;
+            eyeUp    = ExpandedCityTransportEnabled ? 1.5f : 0.7f;
         }
         else
             return false;

@@ -371,7 +371,7 @@ public sealed partial class Simulation
         var friends = style == PlayerFigureStyle.Friends;
         const float shared = 0.714f;
         var joints = PlayerLocomotion.Joints(motion, yaw,
-            friends ? 0.711f : BoatFoamEvery * shared, friends ? 0.009f : 0.5f / 16f * shared,
+            friends ? 0.711f : 0.7f * shared, friends ? 0.009f : 0.5f / 16f * shared,
             friends ? 2f : 1.4f, friends ? -0.01925f : 0f, friends ? 0.01925f : 0f);
         // Lift starts at negative infinity so the max over both feet wins; a non-finite result
         // falls back to 0.
@@ -407,7 +407,7 @@ public sealed partial class Simulation
                     ? 0.28125f * shared
                     : 0.21875f * shared;
                 lift = MathF.Max(lift, sole * MathF.Abs(MathF.Sin(pitch)) * MathF.Cos(roll) +
-                    0.225f * shared * MathF.Abs(MathF.Sin(roll)) - BoatFoamEvery * shared *
+                    0.225f * shared * MathF.Abs(MathF.Sin(roll)) - 0.7f * shared *
                     (1 - MathF.Cos(pitch) * MathF.Cos(roll)));
             }
         }
