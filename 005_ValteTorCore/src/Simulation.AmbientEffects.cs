@@ -128,9 +128,9 @@ public sealed partial class Simulation
         else if (_stargazerLookSec < 0) _stargazerLookSec += dt;
 
         // 🎇 Combo-megaklimmax.
-        if (_comboCount >= CityRailMostRoadSamples && _comboCount / CityRailMostRoadSamples > _lastComboMega)
+        if (_comboCount >= 10 && _comboCount / 10 > _lastComboMega)
         {
-            _lastComboMega = _comboCount / CityRailMostRoadSamples;
+            _lastComboMega = _comboCount / 10;
             Stars += 2;
             ComboMegaBursts++;
             // Max keeps any stronger shake that is already running.

@@ -184,7 +184,7 @@ public sealed partial class Simulation
                  + (Discovered.Count * 3)
                  + (Encountered.Count * 2)
                  + (UniqueAnimalsTamedCount * 5)
-                 + (Achieved.Count * CityRailMostRoadSamples)
+                 + (Achieved.Count * 10)
                  + FishCaught + PhotosTaken + (TreasuresCollected.Count * 4);
         }
     }

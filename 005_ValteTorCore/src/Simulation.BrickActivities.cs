@@ -21,13 +21,13 @@ public sealed partial class Simulation
     }
     private static string BrickStationSite(byte station)
         => station >= 1 && station <= 3 ? "brickbowling" : station >= 4 && station <= 6 ? "brickarchery"
-            : station >= 7 && station <= CityRailMostRoadSamples ? "brickshops" :
+            : station >= 7 && station <= 10 ? "brickshops" :
             station switch { 11 => "brickdisco", 12 => "brickski", _ => FriendsStationSite(station) };
     private static Vector3 BrickStationLocal(byte station) => station switch
     {
         >= 1 and <= 3 => new Vector3((station - 2) * 8, 1, 12),
-        >= 4 and <= 6 => new Vector3((station - 5) * CityRailMostRoadSamples, 1, 9),
-        >= 7 and <= CityRailMostRoadSamples => new Vector3(station <= 8 ? -8 : 8, 1, station % 2 == 1 ? 4 : -12),
+        >= 4 and <= 6 => new Vector3((station - 5) * 10, 1, 9),
+        >= 7 and <= 10 => new Vector3(station <= 8 ? -8 : 8, 1, station % 2 == 1 ? 4 : -12),
         11 => new Vector3(0, 1, 9), 12 => new Vector3(5, 14, -19),
         >= 14 and <= 28 => new Vector3(0, 1, 9), _ => Vector3.Zero
     };
@@ -133,7 +133,7 @@ public sealed partial class Simulation
         {
             >= 1 and <= 3 => $"Bowlingbaan {station} · kijk naar de kegels, mik links/rechts · X werpen · volgende X zet kegels terug{result}",
             >= 4 and <= 6 => "Boogschieten · mik met het kruisje op de gekleurde roos · X schiet · kijk iets omhoog voor de boog" + result,
-            >= 7 and <= CityRailMostRoadSamples => "Proefwinkel · X: " + (station % 2 == 1 ? "een echte taart op de balie" : "fruit in de afhaalmand") + " · gratis · neem eerst je bestelling mee" + result,
+            >= 7 and <= 10 => "Proefwinkel · X: " + (station % 2 == 1 ? "een echte taart op de balie" : "fruit in de afhaalmand") + " · gratis · neem eerst je bestelling mee" + result,
             11 => "Disco · X: start muziek en dans · loop op de gekleurde dansvloer · vrienden dansen mee",
             12 => "Ski-slalom · X: start bovenaan · A/D sturen · volg de drie gele poorten · X stopt",
             >= 14 => FriendsActivityHint(station) + result,
@@ -247,13 +247,13 @@ public sealed partial class Simulation
                 var hitDistance = Vector3.Distance(old, shot.Position) + .01f; var hitRay = TryBrickActivityRay(site, old, shot.Position - old, hitDistance, out var target); if (!hitRay) finished = true;
                 // Only hits in the target plane near z -11 score; rings at .8/1.6/2.4/3.3 from the
                 // bullseye at height 3.5 give 10/6/3/1 points.
-                if (hitRay && target.Hit) { finished = true; var local = BrickLocalPoint(site, new Vector3(target.X + .5f, target.Y + .5f, target.Z + .5f)); if (MathF.Abs(local.Z + 11) < 1.1f) { var distance = Vector2.Distance(new Vector2(local.X, local.Y), new Vector2((shot.Lane - 5) * CityRailMostRoadSamples, 3.5f)); score = distance < .8f ? 10 : distance < 1.6f ? 6 : distance < 2.4f ? 3 : distance < 3.3f ? 1 : 0; } }
+                if (hitRay && target.Hit) { finished = true; var local = BrickLocalPoint(site, new Vector3(target.X + .5f, target.Y + .5f, target.Z + .5f)); if (MathF.Abs(local.Z + 11) < 1.1f) { var distance = Vector2.Distance(new Vector2(local.X, local.Y), new Vector2((shot.Lane - 5) * 10, 3.5f)); score = distance < .8f ? 10 : distance < 1.6f ? 6 : distance < 2.4f ? 3 : distance < 3.3f ? 1 : 0; } }
                 if (shot.Age > 3 || p.Y < 0 || MathF.Abs(p.X) > 24 || p.Z < -15) finished = true;
             }
             }
             // A finished bowling lane is marked so the next X there resets the pins instead of
             // throwing.
-            if (finished) { var message = shot.Kind == 1 ? $"Baan {shot.Lane}: {score}/10 kegels{(score == CityRailMostRoadSamples ? " · strike!" : "")}" : $"Doel {shot.Lane - 3}: {score}/10 punten{(score == CityRailMostRoadSamples ? " · roos!" : "")}"; SetBrickResult(shot.Lane, score, CityRailMostRoadSamples, message); if (shot.Kind == 1) _brickBowlingNeedsReset.Add(shot.Lane); LastCraft = message; _brickShots.Remove(shot); }
+            if (finished) { var message = shot.Kind == 1 ? $"Baan {shot.Lane}: {score}/10 kegels{(score == 10 ? " · strike!" : "")}" : $"Doel {shot.Lane - 3}: {score}/10 punten{(score == 10 ? " · roos!" : "")}"; SetBrickResult(shot.Lane, score, 10, message); if (shot.Kind == 1) _brickBowlingNeedsReset.Add(shot.Lane); LastCraft = message; _brickShots.Remove(shot); }
 		}
         RefreshBrickProjectileViews();
 	}

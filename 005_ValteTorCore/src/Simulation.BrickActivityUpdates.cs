@@ -35,8 +35,8 @@ public sealed partial class Simulation
         course.Elapsed += dt;
         var point = BrickLocalPoint(site, player.Position);
         // Gates must be passed in order. Gate n counts only once the skier is beyond Z = -10 + n ×
-        // CityRailMostRoadSamples, inside the corridor from X -12 to 2.
-        if (course.Gate < 3 && point.Z >= -10 + course.Gate * CityRailMostRoadSamples && point.X >= -12 && point.X <= 2) course.Gate++;
+        // 10, inside the corridor from X -12 to 2.
+        if (course.Gate < 3 && point.Z >= -10 + course.Gate * 10 && point.X >= -12 && point.X <= 2) course.Gate++;
         if (point.Z >= HighRocketGroundPrefetchMargin) {
             course.Active = false;
             bool clear = course.Gate == 3;
@@ -193,7 +193,7 @@ public sealed partial class Simulation
         if (key!="brickactivityscore") return false; var fields=value.Split('|'); if(fields.Length!=4) return true;
         // A score is accepted only when every field is in range and the best value is at least the
         // score. Stations 3 and below with attempts get a bowling reset on load.
-        if (byte.TryParse(fields[0],out var station)&&station>=(byte)BrickStation.BowlingLane1&&station<=28&&station!=(byte)BrickStation.SkiStop&&FriendsEditionStation(station)&&int.TryParse(fields[1],out int attempts)&&attempts>=0&&attempts<=999999&&int.TryParse(fields[2],out int score)&&score>=0&&score<=CityRailMostRoadSamples&&int.TryParse(fields[3],out int pins)&&pins>=score&&pins<=CityRailMostRoadSamples){_brickActivityResults[station]=new(station,attempts,score,pins,$"Beste score {pins} · {attempts} pogingen");if(station<=3&&attempts>0)_brickBowlingNeedsReset.Add(station);}return true;
+        if (byte.TryParse(fields[0],out var station)&&station>=(byte)BrickStation.BowlingLane1&&station<=28&&station!=(byte)BrickStation.SkiStop&&FriendsEditionStation(station)&&int.TryParse(fields[1],out int attempts)&&attempts>=0&&attempts<=999999&&int.TryParse(fields[2],out int score)&&score>=0&&score<=10&&int.TryParse(fields[3],out int pins)&&pins>=score&&pins<=10){_brickActivityResults[station]=new(station,attempts,score,pins,$"Beste score {pins} · {attempts} pogingen");if(station<=3&&attempts>0)_brickBowlingNeedsReset.Add(station);}return true;
     }
     /// <summary>
     /// Every wheel contact must return a surface height above zero for the plane to count as

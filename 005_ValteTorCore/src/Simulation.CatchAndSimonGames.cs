@@ -60,7 +60,7 @@ public sealed partial class Simulation
                 // catch plays 523.25 and the 9th plays 563.25.
                 LeafCaught++; Stars++; LastNoteHz = 523.25f + LeafCaught % 8 * 40f; NoteHits++;
                 LastCraft = $"🍃 Blaadje {LeafCaught}/{LeafTotal}!";
-                for (int k = 0; k < CityRailMostRoadSamples; k++)
+                for (int k = 0; k < 10; k++)
                 {
                     float a = Rnd() * MathF.PI * 2f;
                     Spawn(pp + new Vector3(0f, 1f, 0f),
@@ -139,7 +139,7 @@ public sealed partial class Simulation
                 PopBalloons.RemoveAt(i); _balloonVel.RemoveAt(i); _balloonCeilings.RemoveAt(i);
                 BalloonsPopped++; Stars++; LastNoteHz = 523.25f + BalloonsPopped % 8 * 40f; NoteHits++;
                 LastCraft = $"🎈 Ballon {BalloonsPopped}/{BalloonPopTotal}!";
-                for (int k = 0; k < CityRailMostRoadSamples; k++)
+                for (int k = 0; k < 10; k++)
                 {
                     float a = Rnd() * MathF.PI * 2f;
                     // The modulo keeps the palette index in range even when Rnd() returns a value

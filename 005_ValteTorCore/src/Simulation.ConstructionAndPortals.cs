@@ -117,7 +117,7 @@ public sealed partial class Simulation
             SpawnLandmarkAt(spawn, 15, -35,  "Bakkerij");
             SpawnLandmarkAt(spawn, -35, 15,  "Speeltuin");
             SpawnLandmarkAt(spawn, 35, -55,  "Sterrentoren");
-            SpawnLandmarkAt(spawn, -70, CityRailMostRoadSamples,  "Markt");
+            SpawnLandmarkAt(spawn, -70, 10,  "Markt");
             SpawnLandmarkAt(spawn, 75, 75,  "Snoepkasteel");
         }
 

@@ -321,15 +321,14 @@ public sealed partial class Simulation
     void CheckAchievements()
     {
         if (Stars >= 1) GrantAchievement("star1", "Eerste ster!");
-        // The threshold is the constant CityRailMostRoadSamples, not a literal; the same constant
-        // is used by the other "10" achievements and the double-jump burst.
-        if (Stars >= CityRailMostRoadSamples) GrantAchievement("star10", "Tien sterren verzameld!");
+        // The other "10" achievements and the double-jump burst use the same count of 10.
+        if (Stars >= 10) GrantAchievement("star10", "Tien sterren verzameld!");
         if (Stars >= 50) GrantAchievement("star50", "Vijftig sterren! Ster-kampioen!");
         if (PlaceCount >= 1) GrantAchievement("place1", "Eerste blok geplaatst!");
         if (PlaceCount >= 100) GrantAchievement("place100", "Honderd blokken bouwer!");
         if (BreakCount >= 1) GrantAchievement("break1", "Eerste blok weggehaald!");
         if (CraftCount >= 1) GrantAchievement("craft1", "Eerste keer gecombineerd!");
-        if (CraftCount >= CityRailMostRoadSamples) GrantAchievement("craft10", "Tien recepten geprobeerd!");
+        if (CraftCount >= 10) GrantAchievement("craft10", "Tien recepten geprobeerd!");
         if (Discovered.Count >= 20) GrantAchievement("disc20", "Twintig verschillende recepten!");
         if (Discovered.Count >= 100) GrantAchievement("disc100", "Honderd recepten ontdekt!");
         // Companionship
@@ -353,12 +352,12 @@ public sealed partial class Simulation
         if (StoryStage >= 5) GrantAchievement("story5", "Verhaal compleet — wat een avontuur!");
         if (Waypoint.HasValue) GrantAchievement("wp1", "Eerste markering geplaatst!");
         if (DayNumber >= 3) GrantAchievement("day3", "Drie dagen overleefd! (En wat een rust...)");
-        if (SnowballsThrown >= CityRailMostRoadSamples) GrantAchievement("snow10", "Tien sneeuwballen gegooid!");
+        if (SnowballsThrown >= 10) GrantAchievement("snow10", "Tien sneeuwballen gegooid!");
         if (SnowballsThrown >= 50) GrantAchievement("snow50", "Vijftig sneeuwballen! Vrolijke schutter!");
         if (FishCaught >= 1) GrantAchievement("fish1", "Eerste visje gevangen!");
-        if (FishCaught >= CityRailMostRoadSamples) GrantAchievement("fish10", "Tien visjes — meester-visser!");
+        if (FishCaught >= 10) GrantAchievement("fish10", "Tien visjes — meester-visser!");
         if (PhotosTaken >= 1) GrantAchievement("photo1", "Eerste foto gemaakt!");
-        if (PhotosTaken >= CityRailMostRoadSamples) GrantAchievement("photo10", "Tien foto's gemaakt!");
+        if (PhotosTaken >= 10) GrantAchievement("photo10", "Tien foto's gemaakt!");
         if (DistanceWalked >= 500f) GrantAchievement("dist500", "Vijfhonderd meter gelopen!");
         if (Encountered.Count >= 20) GrantAchievement("zoo20", "Twintig diersoorten gespot!");
         if (HousesBuilt >= 1) GrantAchievement("house1", "Eerste huisje gebouwd!");
@@ -529,7 +528,7 @@ public sealed partial class Simulation
         _seenDoubleJumps[slot - 1] = dj;
         DoubleJumpEvents++;
         // burst of sparkles under the player
-        for (int k = 0; k < CityRailMostRoadSamples; k++)
+        for (int k = 0; k < 10; k++)
         {
             // Even spread of 2π/10 per step plus up to 0.4 rad of random offset.
             float ang = k * (MathF.PI * 2f / 10f) + Rnd() * 0.4f;

@@ -458,8 +458,8 @@ namespace ValteTor.Core
             // not turn. Reversing inverts the steering.
             float oldYaw = entity.Yaw, targetYaw = oldYaw + steering * Math.Clamp(pilot.Speed / 5f, -1f, 1f) * 1.4f * dt;
             // Load the area around the car before movement and collision decisions query it.
-            World.EnsureArea((int)entity.Pos.X - CityRailMostRoadSamples, (int)entity.Pos.Z - CityRailMostRoadSamples,
-                (int)entity.Pos.X + CityRailMostRoadSamples, (int)entity.Pos.Z + CityRailMostRoadSamples);
+            World.EnsureArea((int)entity.Pos.X - 10, (int)entity.Pos.Z - 10,
+                (int)entity.Pos.X + 10, (int)entity.Pos.Z + 10);
             // Other players' avatars, other drivers and validated remote seekers block the car.
             var avatars = new List<Vector3>();
             for (int p = 1; p <= LocalPlayers; p++) if (pilot.Peer != 1 || pilot.Local != p) avatars.Add(PlayerByIndex(p).Position);

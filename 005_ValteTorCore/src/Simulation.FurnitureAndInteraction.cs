@@ -34,7 +34,7 @@ public sealed partial class Simulation
                 // cases, which always report true.
                 return TryToggleCircuitLight(x, y, z);
             case BlockType.Vuurkorf:
-                for (int i = 0; i < CityRailMostRoadSamples; i++) Spawn(pos, new Vector3((Rnd()-.5f)*.5f,1.2f+Rnd(),(Rnd()-.5f)*.5f), 1.2f, .1f, Tile.CandyRed);
+                for (int i = 0; i < 10; i++) Spawn(pos, new Vector3((Rnd()-.5f)*.5f,1.2f+Rnd(),(Rnd()-.5f)*.5f), 1.2f, .1f, Tile.CandyRed);
                 LastNoteHz = 220;
                 NoteHits++;
                 LastFurnitureAction = "vuur";

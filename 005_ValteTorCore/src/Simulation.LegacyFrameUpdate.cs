@@ -594,7 +594,7 @@ namespace ValteTor.Core;
                 if (broken != BlockType.Air && Rnd() < 0.05f)
                 {
                     var cp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
-                    for (int i = 0; i < CityRailMostRoadSamples; i++)
+                    for (int i = 0; i < 10; i++)
                     {
                         float a = Rnd() * MathF.PI * 2;
                         var v = new Vector3(MathF.Cos(a) * 2f, 2.5f + Rnd() * 1.5f, MathF.Sin(a) * 2f);
@@ -686,9 +686,9 @@ namespace ValteTor.Core;
                 if (broken == BlockType.Stone)
                 {
                     _miningStreakStone++;
-                    // A streak of CityRailMostRoadSamples stones in a row earns the bonus and then
+                    // A streak of 10 stones in a row earns the bonus and then
                     // starts over. Breaking any other block resets the streak.
-                    if (_miningStreakStone >= CityRailMostRoadSamples)
+                    if (_miningStreakStone >= 10)
                     {
                         Stars += 2; MiningStreaks++;
                         SparkleBurst(Player.Position + new Vector3(0, 1.4f, 0));
@@ -703,7 +703,7 @@ namespace ValteTor.Core;
                     Stars++; SandFlowers++;
                     var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
                     var sandBouquet = new[]{Tile.FlowerYellow, Tile.FlowerRed, Tile.FlowerPink};
-                    for (int i=0; i<CityRailMostRoadSamples; i++)
+                    for (int i=0; i<10; i++)
                     {
                         float a = Rnd() * MathF.PI * 2;
                         var v = new Vector3(MathF.Cos(a) * 1.4f, 1.4f + Rnd() * 0.5f, MathF.Sin(a) * 1.4f);
@@ -841,7 +841,7 @@ namespace ValteTor.Core;
                     if (dx*dx+dz*dz < 18f*18f)  // alleen vieren als je dichtbij staat
                     {
                         var center = spos + new Vector3(0.5f, 1.0f, 0.5f);
-                        for (int sj = 0; sj < CityRailMostRoadSamples; sj++)
+                        for (int sj = 0; sj < 10; sj++)
                         {
                             float a = sj/ 10f * MathF.PI * 2f;
                             Spawn(center, new Vector3(MathF.Cos(a)*1.2f, 1.4f + Rnd()*0.6f, MathF.Sin(a)*1.2f), 1.1f, 0.16f, sj%2==0?Tile.Leaves:Tile.WoolOrange);
@@ -1374,7 +1374,7 @@ namespace ValteTor.Core;
                 if (inp.Sprint) {
                     SprintJumpTrails++;
                     var fwd = Camera.FlatForward;
-                    for (int i=0;i<CityRailMostRoadSamples;i++){ Spawn(Player.Position + fwd*(i*0.25f) + new Vector3(0,0.2f+i*0.1f,0), new Vector3(0,0.4f,0), 0.7f, 0.10f, Tile.Star); }
+                    for (int i=0;i<10;i++){ Spawn(Player.Position + fwd*(i*0.25f) + new Vector3(0,0.2f+i*0.1f,0), new Vector3(0,0.4f,0), 0.7f, 0.10f, Tile.Star); }
                 }
                 // Stargazer: jump while a shooting star is visible → extra star bonus!
                 if (_shootingStarLife > 0 && _stargazerLookSec >= 0)
@@ -2210,7 +2210,7 @@ namespace ValteTor.Core;
                     if (TryWaterSurface(ix, iz, out int topY))
                     {
                         var fishPos = new Vector3(e.Pos.X, topY+1.05f, e.Pos.Z);
-                        for (int fi=0;fi<CityRailMostRoadSamples;fi++)
+                        for (int fi=0;fi<10;fi++)
                         {
                             float a=Rnd()*MathF.PI*2f;
                             Spawn(fishPos, new Vector3(MathF.Cos(a)*1.2f,1.4f+Rnd()*0.4f,MathF.Sin(a)*1.2f), 0.6f,0.10f,fi%2==0?Tile.WoolBlue:Tile.WoolWhite);

@@ -281,7 +281,7 @@ public sealed partial class Simulation
         int px = (int)MathF.Floor(Player.Position.X), py = (int)MathF.Floor(Player.Position.Y), pz = (int)MathF.Floor(Player.Position.Z);
         int removed = 0;
         int r2 = radius * radius;
-        int vertical = Math.Min(CityRailMostRoadSamples, radius + 2);
+        int vertical = Math.Min(10, radius + 2);
         for (int y = Math.Max(0, py - vertical); y <= Math.Min(World.Height - 1, py + vertical); y++)
             for (int dx = -radius; dx <= radius; dx++)
                 for (int dz = -radius; dz <= radius; dz++)

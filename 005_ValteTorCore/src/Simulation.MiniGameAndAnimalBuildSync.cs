@@ -471,7 +471,7 @@ public sealed partial class Simulation
                     {
                         Vector3 local = BrickLocalPoint(site.Value, raw.Position);
                         // A gate is counted at most once per sample, up to 3 gates.
-                        if (skier.Gate < 3 && local.Z >= -10 + skier.Gate * CityRailMostRoadSamples && local.X >= -12 && local.X <= 2) skier.Gate++;
+                        if (skier.Gate < 3 && local.Z >= -10 + skier.Gate * 10 && local.X >= -12 && local.X <= 2) skier.Gate++;
                         if (local.Z >= HighRocketGroundPrefetchMargin) { skier.Active = false; SetBrickResult((byte)BrickStation.Ski, skier.Gate, 3, $"Slalom: {skier.Gate}/3 poorten"); }
                         if (local.X < -15 || local.X > 5 || local.Z < -24) skier.Active = false;
                     }

@@ -1020,7 +1020,7 @@ public sealed partial class Simulation
         public int NextLeafSize()
         {
             // The bonus from LeafCompletions is capped at 5.
-            return CityRailMostRoadSamples + Math.Min(5, LeafCompletions);
+            return 10 + Math.Min(5, LeafCompletions);
         }
 
     }

@@ -18,7 +18,7 @@ public sealed partial class Simulation
         // Finished missions are dropped before the three-slot limit is checked, so they do not
         // block new ones. The loop only clears missions whose completed bit is set.
         if (_storyMissions is not null)
-            for (var completedMission = 0; completedMission < CityRailMostRoadSamples; completedMission++)
+            for (var completedMission = 0; completedMission < 10; completedMission++)
                 if ((_storyMissionCompleted & (1 << completedMission)) != 0) _storyMissions.Remove(completedMission);
         if ((_storyMissions?.Count ?? 0) >= 3)
         {

@@ -199,12 +199,12 @@ public sealed partial class Simulation
             case "music":
                 LastCraft = spot.Emoji + " " + spot.Thing;
                 PlayMelody(new float[] { 523.25f, 587.33f, 659.25f, 698.46f, 783.99f, 880, 987.77f, 1046.5f });
-                Sparkle(at, CityRailMostRoadSamples);
+                Sparkle(at, 10);
                 break;
             case "fun":
                 LastCraft = spot.Emoji + " " + spot.Thing;
                 PlayMelody(new float[] { 587.33f, 783.99f, 987.77f });
-                Sparkle(at, CityRailMostRoadSamples);
+                Sparkle(at, 10);
                 break;
             case "book":
                 LastCraft = spot.Emoji + " " + TownBooks[(k + spotIndex) % TownBooks.Length];

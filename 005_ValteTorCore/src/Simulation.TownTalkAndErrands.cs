@@ -392,7 +392,7 @@ public sealed partial class Simulation
                         : $"🐕 {name}: {pet} is de bal nog aan het halen. Even wachten!";
                 case "photo":
                     PlayMelody([1046.5f, 1318.51f]);
-                    Sparkle(at, CityRailMostRoadSamples);
+                    Sparkle(at, 10);
                     PhotosTaken++;
                     return RewardTownGoal(name, "photo", $"📷 Klik! Wat een mooie foto van {name} bij {place}!");
                 case "paint":
