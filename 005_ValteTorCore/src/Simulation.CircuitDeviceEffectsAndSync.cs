@@ -59,8 +59,8 @@ public sealed partial class Simulation
                     World.EnsureArea(Math.Max(0, (int)position.X - 4), Math.Max(0, (int)position.Z - 4), Math.Min(16383, (int)position.X + 4), Math.Min(16383, (int)position.Z + 4));
                     Queue<long> cells = new(); cells.Enqueue(PackPos((int)MathF.Floor(position.X), (int)MathF.Floor(position.Y), (int)MathF.Floor(position.Z))); int blown = 0;
                     // The post-increment cap on blown limits a chain of explosions to
-                    // DressingMaximumCells cells, however many cells Explode keeps queueing.
-                    while (cells.Count > 0 && blown++ < DressingMaximumCells) { UnpackPos(cells.Dequeue(), out int bx, out int by, out int bz); Explode(bx, by, bz, cells); }
+                    // 8192 cells, however many cells Explode keeps queueing.
+                    while (cells.Count > 0 && blown++ < 8192) { UnpackPos(cells.Dequeue(), out int bx, out int by, out int bz); Explode(bx, by, bz, cells); }
                     CircuitDeviceBombsLaunched++;
                 }
             }

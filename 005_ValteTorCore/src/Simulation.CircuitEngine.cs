@@ -991,11 +991,11 @@ namespace ValteTor.Core
             if (World.Landscape != null)
             {
                 // Keep the focus inside the landscape's build radius.
-                int outer = DressingMaximumCells
+                int outer = CityLandscape.Centre
                     - World.Landscape.BuildRadius;
                 // The focus is kept in a square of 2 × BuildRadius centred on
-                // DressingMaximumCells, minus an 8-block margin.
-                int far = DressingMaximumCells
+                // CityLandscape.Centre, minus an 8-block margin.
+                int far = CityLandscape.Centre
                     + World.Landscape.BuildRadius;
                 camera.ClampFocus(outer + 8f, outer + 8f,
                     far - 8f, far - 8f);

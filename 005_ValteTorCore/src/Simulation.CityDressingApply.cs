@@ -21,7 +21,7 @@ public sealed partial class Simulation
             int x = cell.X + dx, z = cell.Z + dz;
             int neighbour = candidate.TryGetValue((x, z), out var covered)
                 ? covered.Height
-                : land.Cell(x + DressingMaximumCells, z + DressingMaximumCells).Height;
+                : land.Cell(x + CityLandscape.Centre, z + CityLandscape.Centre).Height;
             if (Math.Abs(neighbour - cell.Height) > 4) return true;
         }
         return false;
@@ -74,16 +74,16 @@ public sealed partial class Simulation
                     cells.Count > DressingMaximumCells)
                     return Fail("Een kustcel is ongeldig, dubbel, buiten de bouwgrens of binnen de beschermde stadsrand.");
                 // Addition binds tighter than the shift, so this is (cell.X +
-                // DressingMaximumCells) >> 4: the offset coordinate floored to a 16-unit region.
+                // CityLandscape.Centre) >> 4: the offset coordinate floored to a 16-unit region.
                 // The quiet check below then tests that region's whole square, converted back to
                 // recipe coordinates, not just the two-unit cell.
-                int sourceRegionX = cell.X + DressingMaximumCells >> 4;
-                int sourceRegionZ = cell.Z + DressingMaximumCells >> 4;
+                int sourceRegionX = cell.X + CityLandscape.Centre >> 4;
+                int sourceRegionZ = cell.Z + CityLandscape.Centre >> 4;
                 if (!DressingOutsideQuiet(
-                    sourceRegionX * 16 - DressingMaximumCells,
-                    sourceRegionZ * 16 - DressingMaximumCells,
-                    (sourceRegionX + 1) * 16 - DressingMaximumCells,
-                    (sourceRegionZ + 1) * 16 - DressingMaximumCells))
+                    sourceRegionX * 16 - CityLandscape.Centre,
+                    sourceRegionZ * 16 - CityLandscape.Centre,
+                    (sourceRegionX + 1) * 16 - CityLandscape.Centre,
+                    (sourceRegionZ + 1) * 16 - CityLandscape.Centre))
                     return Fail("Een kustperceel raakt een beschermde stadsregio.");
             }
         }
@@ -143,7 +143,7 @@ public sealed partial class Simulation
             string? patchReason = null;
             foreach (var cell in patch.Cells)
             {
-                int sampleX = cell.X + DressingMaximumCells, sampleZ = cell.Z + DressingMaximumCells;
+                int sampleX = cell.X + CityLandscape.Centre, sampleZ = cell.Z + CityLandscape.Centre;
                 patchReason = DressingTerrainRegionBlocked(
                     sampleX >> 4, sampleZ >> 4, protectedRegions);
                 if (patchReason is not null) break;
@@ -209,8 +209,8 @@ public sealed partial class Simulation
                     // Cells use even coordinates, so halving the offset position is exact. For
                     // example, offset positions 4 and 6 become edit cells 2 and 3. Set returning
                     // false means that cell needs no change, and it does not count as changed.
-                    if (edit.Set(cell.X + DressingMaximumCells >> 1,
-                        cell.Z + DressingMaximumCells >> 1, cell.Height,
+                    if (edit.Set(cell.X + CityLandscape.Centre >> 1,
+                        cell.Z + CityLandscape.Centre >> 1, cell.Height,
                         cell.Ground, cell.Water))
                         cellsInPatch++;
                 }
@@ -265,7 +265,7 @@ public sealed partial class Simulation
                 // The kind was already parsed successfully during validation, so the result can be
                 // ignored here. The same holds for the verge items below.
                 CityProps.TryParse(item.Kind, out var kind);
-                var prop = CityPropAt(item.X + DressingMaximumCells, item.Z + DressingMaximumCells,
+                var prop = CityPropAt(item.X + CityLandscape.Centre, item.Z + CityLandscape.Centre,
                     kind, (byte)item.Variant, item.Turns);
                 string? objectReason = DressingPropBlocked(prop, protectedRegions);
                 if (objectReason is null && World.Scenery.TryAdd(prop, out var added, out objectReason))
@@ -277,7 +277,7 @@ public sealed partial class Simulation
             {
                 var item = recipe.Verge![i];
                 CityProps.TryParse(item.Kind, out var kind);
-                var prop = CityPropAt(item.X + DressingMaximumCells, item.Z + DressingMaximumCells,
+                var prop = CityPropAt(item.X + CityLandscape.Centre, item.Z + CityLandscape.Centre,
                     kind, (byte)item.Variant, item.Turns);
                 string? objectReason = DressingVergeBlocked(prop, protectedRegions);
                 if (objectReason is null && World.Scenery.TryAdd(prop, out var added, out objectReason))
@@ -305,8 +305,8 @@ public sealed partial class Simulation
                 var rotatedMax = BrickPartPlacement.Rotate(sourceMax, item.Turns);
                 var min = Vector3.Min(rotatedMin, rotatedMax);
                 var max = Vector3.Max(rotatedMin, rotatedMax);
-                float targetX = item.X + DressingMaximumCells;
-                float targetZ = item.Z + DressingMaximumCells;
+                float targetX = item.X + CityLandscape.Centre;
+                float targetZ = item.Z + CityLandscape.Centre;
                 int localMin = int.MaxValue, localMax = int.MinValue;
                 string? buildingReason = null;
                 // Ground is sampled every 2 units across the rotated footprint. Floor and Ceiling
@@ -333,8 +333,8 @@ public sealed partial class Simulation
                 // Only the church may stand inside the quiet area. Volcano pieces must keep their
                 // whole box outside it.
                 if (item.Model != "town-church" &&
-                    !DressingOutsideQuiet(min.X - DressingMaximumCells, min.Z - DressingMaximumCells,
-                                          max.X - DressingMaximumCells, max.Z - DressingMaximumCells))
+                    !DressingOutsideQuiet(min.X - CityLandscape.Centre, min.Z - CityLandscape.Centre,
+                                          max.X - CityLandscape.Centre, max.Z - CityLandscape.Centre))
                     buildingReason = "Vulkaandetails moeten buiten de beschermde stad blijven.";
                 // A later reason overwrites an earlier one. Player regions take priority over the
                 // quiet-area message, and the ??= checks below run only when nothing is blocking

@@ -73,7 +73,7 @@ public sealed partial class Simulation
         var rotatedB = BrickPartPlacement.Rotate(localMax, p.Turns);
         var modelMin = Vector3.Min(rotatedA, rotatedB);
         var modelMax = Vector3.Max(rotatedA, rotatedB);
-        float tileX = p.X + DressingMaximumCells, tileZ = p.Z + DressingMaximumCells;
+        float tileX = p.X + CityLandscape.Centre, tileZ = p.Z + CityLandscape.Centre;
         var landscape = World.Landscape;
         int terrainMin = int.MaxValue, terrainMax = int.MinValue;
         // Samples every second layout cell across the rotated footprint. Leaving the build area,

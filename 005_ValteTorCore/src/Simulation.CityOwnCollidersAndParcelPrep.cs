@@ -372,7 +372,7 @@ public sealed partial class Simulation {
     }
 
     private static bool ParcelPrepBody((Vector3 min,Vector3 max) body,HashSet<(int,int)> cells) {
-        int margin=DressingMaximumCells;
+        int margin=CityLandscape.Centre;
         // Cell keys are offset by the margin and snapped down to even coordinates to match the
         // 2-unit grid.
         for (int z=(int)MathF.Floor((body.min.Z-margin)/2)*2;z<body.max.Z-margin;z+=2) {
@@ -392,7 +392,7 @@ public sealed partial class Simulation {
     }
 
     private bool ParcelPrepRoadCell(int x,int z) {
-        int margin=DressingMaximumCells;
+        int margin=CityLandscape.Centre;
         // The road sample box extends half a unit beyond the cell on each side, so roads running
         // just past its edge also block it.
         return World.Roads.RoadIn(new(margin+x-0.5f,margin+z-0.5f),new(margin+x+2.5f,margin+z+2.5f)) ||
@@ -406,7 +406,7 @@ public sealed partial class Simulation {
         // The authored regions are captured once for all cells instead of being recomputed per
         // cell.
         HashSet<(int,int)> owned=DressingAuthoredRegions(World.PartWorld.CaptureSave().Edits);
-        int margin=DressingMaximumCells;
+        int margin=CityLandscape.Centre;
         foreach ((int x,int z) in cells) {
             var min=new Vector3(margin+x,0,margin+z);
             // The column runs from ground to the full world height, so anything above the cell

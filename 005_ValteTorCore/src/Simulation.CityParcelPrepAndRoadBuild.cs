@@ -56,7 +56,7 @@ public sealed partial class Simulation
         if (request.WorldToken != World.CityEditToken || request.ExpectedTerrainRevision != land.Revision ||
             request.ExpectedScene != ParcelPrepScene()) return Fail("De wereld, grond of inrichting is intussen gewijzigd; lees de actuele toestand opnieuw.");
 
-        const int center = DressingMaximumCells;
+        const int center = CityLandscape.Centre;
         var terminalCell = land.Cell(center + road.X0, center + road.Z0);
         // The corridor must start at the exact height of the existing road cell, so the existing
         // road is never lowered or raised.

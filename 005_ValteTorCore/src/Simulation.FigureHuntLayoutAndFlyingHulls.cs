@@ -284,7 +284,7 @@ public sealed partial class Simulation
         // The network session is reset first, so every failure path below falls back to a freshly
         // initialised hunt instead of a partial one.
         ResetFigureHuntNetworkSession();
-        if (string.IsNullOrEmpty(saved) || saved.Length > DressingMaximumCells) { InitialiseFigureHunt(Player.Position); return false; }
+        if (string.IsNullOrEmpty(saved) || saved.Length > 8192) { InitialiseFigureHunt(Player.Position); return false; }
         var parts = saved.Split('|');
         if (parts.Length != 4 || !int.TryParse(parts[0], out int version) || !TryParseVector(parts[1], out Vector3 origin) ||
             !ulong.TryParse(parts[2], out ulong placed))

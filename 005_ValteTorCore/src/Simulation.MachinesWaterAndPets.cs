@@ -180,9 +180,9 @@ public sealed partial class Simulation
             queue.Enqueue(k);
         }
         int guard = 0;
-        // The guard caps explosions per update at DressingMaximumCells, so a huge field of lit
+        // The guard caps explosions per update at 8192, so a huge field of lit
         // bombs cannot stall the frame; any keys still queued when the cap is hit are dropped.
-        while (queue.Count > 0 && guard++ < DressingMaximumCells)
+        while (queue.Count > 0 && guard++ < 8192)
         {
             var key = queue.Dequeue();
             UnpackPos(key, out int cx, out int cy, out int cz);
@@ -353,8 +353,8 @@ public sealed partial class Simulation
 
         int cells = 0;
         int splashes = 0;
-        // The number of wet cells per recompute is capped by DressingMaximumCells.
-        while (_waterFrontier.Count > 0 && cells < DressingMaximumCells)
+        // The number of wet cells per recompute is capped at 8192.
+        while (_waterFrontier.Count > 0 && cells < 8192)
         {
             long key = _waterFrontier.Dequeue();
             int level = _waterLevel[key];

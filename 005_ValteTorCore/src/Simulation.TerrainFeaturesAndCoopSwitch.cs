@@ -43,10 +43,10 @@ public sealed partial class Simulation
             {
                 total++;
                 bool occupied = protectedRegions.Contains(region);
-                // Water is sampled only inside this window around DressingMaximumCells. Outside
+                // Water is sampled only inside this window around CityLandscape.Centre. Outside
                 // it, only the protected-region set can block a region.
-                if (!occupied && Math.Abs(region.X * 16 - DressingMaximumCells) < 1232 &&
-                    Math.Abs(region.Z * 16 - DressingMaximumCells) < 1232)
+                if (!occupied && Math.Abs(region.X * 16 - CityLandscape.Centre) < 1232 &&
+                    Math.Abs(region.Z * 16 - CityLandscape.Centre) < 1232)
                 {
                     // Every second cell is sampled, which gives 8 × 8 = 64 baseline probes per
                     // 16-cell region. The loops stop at the first wet sample.
