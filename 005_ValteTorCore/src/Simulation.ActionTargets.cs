@@ -81,7 +81,7 @@ namespace ValteTor.Core
             if (EditionRules.AllowOrdinaryAnimals && WaterLifeCenter.HasValue)
                 points.Add(new PointOfInterest(
                     "Vissen kijken bij het meer",
-                    WaterLifeCenter.Value + new Vector3(0, HighRocketGroundPrefetchMargin, 0),
+                    WaterLifeCenter.Value + new Vector3(0, 16f, 0),
                     PoiKind.Nature));
 
             // The active magic portal gets its own row.

@@ -505,9 +505,8 @@ public sealed partial class Simulation
         for (int radius = 4; radius <= 512 && attempts < 96; radius += radius < 32 ? 4 : 16)
             for (int step = 0; step < 16; step++)
             {
-                // The divisor is HighRocketGroundPrefetchMargin, not the 16 steps per ring, so the
-                // angles cover a full turn only when the two are equal.
-                float angle = step * MathF.PI * 2 / HighRocketGroundPrefetchMargin;
+                // The 16 steps per ring cover a full turn.
+                float angle = step * MathF.PI * 2 / 16f;
                 int ax = cx + (int)MathF.Round(MathF.Sin(angle) * radius);
                 int az = cz + (int)MathF.Round(MathF.Cos(angle) * radius);
                 if (hasVehicleChart
@@ -544,7 +543,7 @@ public sealed partial class Simulation
         for (int radius = 0; radius <= 28; radius += 4)
         for (int step = 0; step < 16; step++)
         {
-            float angle = step * MathF.PI * 2 / HighRocketGroundPrefetchMargin;
+            float angle = step * MathF.PI * 2 / 16f;
             if (TryAirplaneParkingSite(fx + (int)MathF.Round(MathF.Sin(angle) * radius), fz + (int)MathF.Round(MathF.Cos(angle) * radius), yaw, out parked)) return true;
         }
         parked = desired; return false;

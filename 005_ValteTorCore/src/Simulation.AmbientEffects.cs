@@ -37,7 +37,7 @@ public sealed partial class Simulation
             // The step particle starts 0.05 above the feet so it does not spawn inside the ground
             // block.
             Spawn(Player.Position + new Vector3(0, 0.05f, 0),
-                new Vector3((Rnd() - 0.5f) * 0.5f, StoryMissionBatteryBase, (Rnd() - 0.5f) * 0.5f), 0.4f, 0.07f, step);
+                new Vector3((Rnd() - 0.5f) * 0.5f, 0.18f, (Rnd() - 0.5f) * 0.5f), 0.4f, 0.07f, step);
             SeasonFootsteps++;
         }
 
@@ -143,7 +143,7 @@ public sealed partial class Simulation
                 // 6.2831855 is 2π, so the angle covers a full circle.
                 float a = Rnd() * 6.2831855f;
                 Spawn(mc, new Vector3(MathF.Cos(a) * 3, 2f + Rnd() * 2.5f, MathF.Sin(a) * 3),
-                    1.4f + Rnd() * 0.4f, StoryMissionBatteryBase, palMega[i % palMega.Length]);
+                    1.4f + Rnd() * 0.4f, 0.18f, palMega[i % palMega.Length]);
             }
             LastCraft = $"🎇 MEGA Combo {_comboCount}! +2 ⭐";
         }
@@ -423,7 +423,7 @@ public sealed partial class Simulation
             for (int attempt = 0; attempt < 4; attempt++)
             {
                 float a = Rnd() * 6.2831855f;
-                float dist = 4f + Rnd() * HighRocketGroundPrefetchMargin;
+                float dist = 4f + Rnd() * 16f;
                 int wx = (int)MathF.Floor(Player.Position.X + MathF.Cos(a) * dist);
                 int wz = (int)MathF.Floor(Player.Position.Z + MathF.Sin(a) * dist);
                 // Water is only looked for at fixed height 34, and the ripple is placed just above
@@ -464,7 +464,7 @@ public sealed partial class Simulation
                 float radius = 20f;
                 _adelaarPos = Player.Position + new Vector3(MathF.Cos(t * 0.5f) * radius, 22f, MathF.Sin(t * 0.5f) * radius);
                 if (Rnd() < 0.6f)
-                    Spawn(_adelaarPos.Value, new Vector3(0, -0.3f, 0), 1.5f, StoryMissionBatteryBase, Tile.WoolWhite);
+                    Spawn(_adelaarPos.Value, new Vector3(0, -0.3f, 0), 1.5f, 0.18f, Tile.WoolWhite);
                 Spawn(_adelaarPos.Value, Vector3.Zero, 1.2f, FootCameraClearance, Tile.Chocolate);
             }
             else
@@ -538,7 +538,7 @@ public sealed partial class Simulation
                 float h = i / 40f * 12f;
                 var sp = tp + new Vector3(MathF.Cos(ang) * (1 + h * 0.15f), h, MathF.Sin(ang) * (1 + h * 0.15f));
                 Spawn(sp, new Vector3(MathF.Cos(ang + 1.57f) * 0.8f, 0.3f, MathF.Sin(ang + 1.57f) * 0.8f),
-                    2.5f, StoryMissionBatteryBase, Tile.Sand);
+                    2.5f, 0.18f, Tile.Sand);
             }
             DistantTornados++;
             RecordAmbientMessage("🌪\uFE0F Verre tornado in de verte!");

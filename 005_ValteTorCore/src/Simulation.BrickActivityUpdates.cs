@@ -37,7 +37,7 @@ public sealed partial class Simulation
         // Gates must be passed in order. Gate n counts only once the skier is beyond Z = -10 + n ×
         // 10, inside the corridor from X -12 to 2.
         if (course.Gate < 3 && point.Z >= -10 + course.Gate * 10 && point.X >= -12 && point.X <= 2) course.Gate++;
-        if (point.Z >= HighRocketGroundPrefetchMargin) {
+        if (point.Z >= 16f) {
             course.Active = false;
             bool clear = course.Gate == 3;
             // A Best of zero means no run has been recorded yet, so the first finish is taken as

@@ -385,7 +385,7 @@ public sealed partial class Simulation
                 // Request kinds: 1 places, 2 removes and 3 undoes.
                 if (LanClientActive) QueuePartEditorRequest(local, 3, default, 0, cam);
                 else UndoPartBuilding(local);
-                _partToolCooldown[local - 1] = StoryMissionBatteryBase;
+                _partToolCooldown[local - 1] = 0.18f;
             }
             else if (input.Break && realTownAim.Hit && actionReady)
             {
@@ -401,7 +401,7 @@ public sealed partial class Simulation
                     PushPartUndo(local, new BrickPartEdit(TownUndoBase + World.TownPartKey(realTownAim.Building, realTownAim.Instance), null));
                     BreakCount++; LastCraft = "Stukje uit het gebouw gehaald · Ctrl+Z: terugzetten";
                 }
-                _partToolCooldown[local - 1] = StoryMissionBatteryBase;
+                _partToolCooldown[local - 1] = 0.18f;
             }
             else if (input.Break && aim.Hit && actionReady)
             {
@@ -414,14 +414,14 @@ public sealed partial class Simulation
                 }
                 else if (World.PartsTerrainSource?.IsLandscapePart(aim.PartId) == true) LastCraft = "Dit is je landschap. Verander het met Bouwen.";
                 else if (aim.PartId < 0) LastCraft = "Dit is de onderste laag van de ondergrond: dieper graven kan hier niet.";
-                _partToolCooldown[local - 1] = StoryMissionBatteryBase;
+                _partToolCooldown[local - 1] = 0.18f;
             }
             else if (input.Place && actionReady)
             {
                 var selectedTownSet = SelectedTownSet(local);
-                if (selectedTownSet.Model != null) { TryPlaceTownSet(local, out _); _partToolCooldown[local - 1] = StoryMissionBatteryBase; }
+                if (selectedTownSet.Model != null) { TryPlaceTownSet(local, out _); _partToolCooldown[local - 1] = 0.18f; }
                 // A selected building model outranks a loose part.
-                else if (!string.IsNullOrEmpty(SelectedBrickPrefab(local).Id)) { TryPlaceBrickPrefab(local, out _); _partToolCooldown[local - 1] = StoryMissionBatteryBase; }
+                else if (!string.IsNullOrEmpty(SelectedBrickPrefab(local).Id)) { TryPlaceBrickPrefab(local, out _); _partToolCooldown[local - 1] = 0.18f; }
             else
             {
                 var s = GetPartSelection(local);
@@ -443,7 +443,7 @@ public sealed partial class Simulation
                     LastCraft = placed.Definition.Name + " geplaatst · F3 draaien · Ctrl+Z ongedaan";
                 }
                 else LastCraft = result;
-                _partToolCooldown[local - 1] = StoryMissionBatteryBase;
+                _partToolCooldown[local - 1] = 0.18f;
             }
             }
         }

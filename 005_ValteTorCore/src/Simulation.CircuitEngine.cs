@@ -260,7 +260,7 @@ namespace ValteTor.Core
                 // The constant is compared against a squared distance, so it acts as a squared
                 // radius.
                 if (dx * dx + dy * dy + dz * dz
-                    <= HighRocketGroundPrefetchMargin) return true;
+                    <= 16f) return true;
             }
             return false;
         }

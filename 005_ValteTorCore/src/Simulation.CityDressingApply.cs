@@ -414,8 +414,8 @@ public sealed partial class Simulation
                 var (lower, upper)=part.Bounds;
                 // Region indices are clamped to 448 through 575, so only that band of regions can
                 // be marked.
-                for (int gz=Math.Max((int)MathF.Floor(lower.Z/HighRocketGroundPrefetchMargin), 448);gz<=Math.Min((int)MathF.Floor(upper.Z/HighRocketGroundPrefetchMargin), 575);gz++)
-                for (int gx=Math.Max((int)MathF.Floor(lower.X/HighRocketGroundPrefetchMargin), 448);gx<=Math.Min((int)MathF.Floor(upper.X/HighRocketGroundPrefetchMargin), 575);gx++)regions.Add((gx,gz));
+                for (int gz=Math.Max((int)MathF.Floor(lower.Z/16f), 448);gz<=Math.Min((int)MathF.Floor(upper.Z/16f), 575);gz++)
+                for (int gx=Math.Max((int)MathF.Floor(lower.X/16f), 448);gx<=Math.Min((int)MathF.Floor(upper.X/16f), 575);gx++)regions.Add((gx,gz));
             }
             else if(BrickPartWorld.TryGeneratedAddress(edit.Id,out int generatedX,out int generatedZ,out _))
                 regions.Add((generatedX, generatedZ));
@@ -431,8 +431,8 @@ public sealed partial class Simulation
     {
         // Both ends are floored and both are inclusive, so a box that touches a region's edge
         // still tests that region.
-        for (int gz = (int)MathF.Floor(min.Z / HighRocketGroundPrefetchMargin); gz <= (int)MathF.Floor(max.Z / HighRocketGroundPrefetchMargin); gz++)
-            for (int gx = (int)MathF.Floor(min.X / HighRocketGroundPrefetchMargin); gx <= (int)MathF.Floor(max.X / HighRocketGroundPrefetchMargin); gx++)
+        for (int gz = (int)MathF.Floor(min.Z / 16f); gz <= (int)MathF.Floor(max.Z / 16f); gz++)
+            for (int gx = (int)MathF.Floor(min.X / 16f); gx <= (int)MathF.Floor(max.X / 16f); gx++)
                 if (authored.Contains((gx, gz))) return true;
         return false;
     }
@@ -441,7 +441,7 @@ public sealed partial class Simulation
     {
         var land = World.Landscape;
         float minimumX = regionX * 16, minimumZ = regionZ * 16;
-        float maximumX = minimumX + HighRocketGroundPrefetchMargin, maximumZ = minimumZ + HighRocketGroundPrefetchMargin;
+        float maximumX = minimumX + 16f, maximumZ = minimumZ + 16f;
         // A region the city has already reshaped, or one the player has touched, is never
         // overwritten.
         if (land.RegionOf(regionX, regionZ) is not null ||
@@ -490,10 +490,10 @@ public sealed partial class Simulation
         var forest = new List<CityProp>();
         // Forest is collected from every region within five units of the box. It is filtered more
         // tightly to three units below.
-        for (int gz = (int)MathF.Floor((min.Z - 5) / HighRocketGroundPrefetchMargin);
-            gz <= (int)MathF.Floor((max.Z + 5) / HighRocketGroundPrefetchMargin); gz++)
-        for (int gx = (int)MathF.Floor((min.X - 5) / HighRocketGroundPrefetchMargin);
-            gx <= (int)MathF.Floor((max.X + 5) / HighRocketGroundPrefetchMargin); gx++)
+        for (int gz = (int)MathF.Floor((min.Z - 5) / 16f);
+            gz <= (int)MathF.Floor((max.Z + 5) / 16f); gz++)
+        for (int gx = (int)MathF.Floor((min.X - 5) / 16f);
+            gx <= (int)MathF.Floor((max.X + 5) / 16f); gx++)
             land.CollectForest(gx, gz, forest);
         // Forest positions are in studs, and halving converts them to world units.
         return forest.Any(p => p.StudX * .5f >= min.X - 3 && p.StudX * .5f <= max.X + 3 &&

@@ -367,10 +367,10 @@ public sealed partial class Simulation
             }
         }
         var landscape = new List<CityProp>();
-        int firstH = (int)MathF.Floor((min.Z - 3) / HighRocketGroundPrefetchMargin);
-        int lastH = (int)MathF.Floor((max.Z + 3) / HighRocketGroundPrefetchMargin);
-        int firstX = (int)MathF.Floor((min.X - 3) / HighRocketGroundPrefetchMargin);
-        int lastX = (int)MathF.Floor((max.X + 3) / HighRocketGroundPrefetchMargin);
+        int firstH = (int)MathF.Floor((min.Z - 3) / 16f);
+        int lastH = (int)MathF.Floor((max.Z + 3) / 16f);
+        int firstX = (int)MathF.Floor((min.X - 3) / 16f);
+        int lastX = (int)MathF.Floor((max.X + 3) / 16f);
         for (int gz = firstH; gz <= lastH; gz++)
             for (int gx = firstX; gx <= lastX; gx++)
                 World.Landscape.CollectForest(gx, gz, landscape);

@@ -234,7 +234,7 @@ public sealed partial class Simulation
             // frame.
             b.Vel.Y -= 9f * dt;
             b.Life -= dt;
-            Spawn(b.Pos, Vector3.Zero, StoryMissionBatteryBase, 0.16f, Tile.SnowTop);
+            Spawn(b.Pos, Vector3.Zero, 0.18f, 0.16f, Tile.SnowTop);
             int bx = (int)MathF.Floor(b.Pos.X), by = (int)MathF.Floor(b.Pos.Y), bz = (int)MathF.Floor(b.Pos.Z);
             // Running out of life counts as a hit, so an expired snowball still splashes and is
             // removed.

@@ -80,7 +80,7 @@ public sealed partial class Simulation
                 // otherwise a sink rate scaled by altitude and held between 1.2 and 7.
                 float terminal = flatLanding ? 1.4f
                     : existingAltitude < 3 ? -0.65f
-                    : -MathF.Min(7, MathF.Max(1.2f, existingAltitude * StoryMissionBatteryBase));
+                    : -MathF.Min(7, MathF.Max(1.2f, existingAltitude * 0.18f));
                 // The blend factor is capped at 1, so a large dt lands exactly on the target
                 // instead of overshooting it.
                 RocketVelocity.Y = Mathx.Lerp(RocketVelocity.Y, terminal, MathF.Min(1, dt * 3.0f));

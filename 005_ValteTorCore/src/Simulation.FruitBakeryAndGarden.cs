@@ -595,7 +595,7 @@ public sealed partial class Simulation
         // The ground disk is loaded unless the actor is a mounted legacy-compatible actor high
         // above the world top plus margin.
         return !actor.Mounted || !actor.IsLegacyCompatible || !float.IsFinite(actor.CompatibilityPosition.Y) ||
-               actor.CompatibilityPosition.Y <= World.Height + HighRocketGroundPrefetchMargin;
+               actor.CompatibilityPosition.Y <= World.Height + 16f;
     }
 
     internal void BeginImportedTrainLoad()

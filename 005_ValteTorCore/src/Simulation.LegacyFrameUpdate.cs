@@ -519,7 +519,7 @@ namespace ValteTor.Core;
                         float pitch = MathF.PI * (0.1f + Rnd() * 0.45f);  // ronde regenboog-vuurwerk 🎆
                         float sp = 5.5f + Rnd() * CoopSwitchFinishRadius;
                         var v = new Vector3(MathF.Cos(a) * MathF.Cos(pitch) * sp, MathF.Sin(pitch) * sp + 1.5f, MathF.Sin(a) * MathF.Cos(pitch) * sp);
-                        Spawn(cp, v, 1.4f + Rnd() * 0.7f, StoryMissionBatteryBase, cpParticle[(int)(Rnd()*cpParticle.Length) % cpParticle.Length]);
+                        Spawn(cp, v, 1.4f + Rnd() * 0.7f, 0.18f, cpParticle[(int)(Rnd()*cpParticle.Length) % cpParticle.Length]);
                     }
                     LastCraft = "🎆 Taart-vuurwerk!"; CamShake = MathF.Max(CamShake, 0.4f);
                 }
@@ -654,7 +654,7 @@ namespace ValteTor.Core;
                             // used.
                             Rnd();
                             var v=new Vector3(MathF.Cos(a)*4f, 3f+Rnd()*3f, MathF.Sin(a)*4f);
-                            Spawn(sp, v, 1.8f+Rnd()*0.8f, StoryMissionBatteryBase, all[i%all.Length]);
+                            Spawn(sp, v, 1.8f+Rnd()*0.8f, 0.18f, all[i%all.Length]);
                         }
                         LastCraft = "💎✨ EPIC Edelsteen-geode! +3 ⭐"; CamShake = MathF.Max(CamShake, 0.6f);
                     }
@@ -673,7 +673,7 @@ namespace ValteTor.Core;
                     for (int i = 0; i < 8; i++)
                     {
                         float a = i / 8f * MathF.PI * 2;
-                        Spawn(sp, new Vector3(MathF.Cos(a)*3f, 1.0f, MathF.Sin(a)*3f), 1.8f, StoryMissionBatteryBase, rainbow[i]);
+                        Spawn(sp, new Vector3(MathF.Cos(a)*3f, 1.0f, MathF.Sin(a)*3f), 1.8f, 0.18f, rainbow[i]);
                     }
                     for (int i=0; i<12; i++)
                     {
@@ -1177,7 +1177,7 @@ namespace ValteTor.Core;
             {
                 var hp = HuntTarget.Value;
                 // The treasure marker sparkles on about 35% of frames.
-                if (Rnd() < 0.35f) Spawn(hp, new Vector3((Rnd()-0.5f)*1.4f, 1f+Rnd()*1.5f, (Rnd()-0.5f)*1.4f), 0.9f, StoryMissionBatteryBase, Tile.Star);
+                if (Rnd() < 0.35f) Spawn(hp, new Vector3((Rnd()-0.5f)*1.4f, 1f+Rnd()*1.5f, (Rnd()-0.5f)*1.4f), 0.9f, 0.18f, Tile.Star);
                 // Any active local player within 3 blocks claims the hunt.
                 if (AnyActiveLocalPlayerNear(hp, 3f))
                 {
@@ -1210,7 +1210,7 @@ namespace ValteTor.Core;
                     LastCraft = "🐟 Beet! Haal binnen (L)!";
                 }
                 // bobber splash
-                if (Rnd() < StoryMissionBatteryBase) Spawn(BobberPos, new Vector3((Rnd()-0.5f)*0.4f, FishBiting ? 0.15f : 0.4f, (Rnd()-0.5f)*0.4f), 0.6f, 0.10f, FishBiting ? Tile.Star : Tile.WoolWhite);
+                if (Rnd() < 0.18f) Spawn(BobberPos, new Vector3((Rnd()-0.5f)*0.4f, FishBiting ? 0.15f : 0.4f, (Rnd()-0.5f)*0.4f), 0.6f, 0.10f, FishBiting ? Tile.Star : Tile.WoolWhite);
             }
 
             DispatchUiPaint(inp);
@@ -1268,7 +1268,7 @@ namespace ValteTor.Core;
                     {
                         float ang = Rnd() * MathF.PI * 2f, rad = Rnd() * 14f;
                         var p = new Vector3(Player.Position.X + MathF.Cos(ang)*rad, Player.Position.Y + 14f + Rnd()*4f, Player.Position.Z + MathF.Sin(ang)*rad);
-                        Spawn(p, new Vector3((Rnd()-0.5f)*0.6f, -2.5f - Rnd()*1.5f, (Rnd()-0.5f)*0.6f), 2.5f, StoryMissionBatteryBase, candyTile[(int)(Rnd()*candyTile.Length)%candyTile.Length]);
+                        Spawn(p, new Vector3((Rnd()-0.5f)*0.6f, -2.5f - Rnd()*1.5f, (Rnd()-0.5f)*0.6f), 2.5f, 0.18f, candyTile[(int)(Rnd()*candyTile.Length)%candyTile.Length]);
                     }
                 }
                 UpdateGiftDrop(dt);
@@ -1297,7 +1297,7 @@ namespace ValteTor.Core;
                 for (int ri=0;ri<cfg;ri++)
                 {
                     float ra = Rnd()*MathF.PI*2f, rr = Rnd()*ChessPartnerRange;
-                    Spawn(new Vector3(Player.Position.X+MathF.Cos(ra)*rr, Player.Position.Y+HighRocketGroundPrefetchMargin+Rnd()*4f, Player.Position.Z+MathF.Sin(ra)*rr), new Vector3((Rnd()-0.5f)*0.6f,-2.4f,(Rnd()-0.5f)*0.6f), 2f, 0.16f, rp[(int)(Rnd()*rp.Length)%rp.Length]);
+                    Spawn(new Vector3(Player.Position.X+MathF.Cos(ra)*rr, Player.Position.Y+16f+Rnd()*4f, Player.Position.Z+MathF.Sin(ra)*rr), new Vector3((Rnd()-0.5f)*0.6f,-2.4f,(Rnd()-0.5f)*0.6f), 2f, 0.16f, rp[(int)(Rnd()*rp.Length)%rp.Length]);
                 }
             }
             // Rainbow weather: a soft rainbow footprint glow trails you as you walk while it is showing.
@@ -1411,7 +1411,7 @@ namespace ValteTor.Core;
             if (EditionRules.ShowThoughtBubbles && SleepFade > 0.2f && Rnd() < 0.3f)
             {
                 var head = Player.Position + new Vector3(0,1.8f,0);
-                Spawn(head, new Vector3(0.4f+Rnd()*0.3f, 0.6f+Rnd()*0.3f, 0), 1.2f, StoryMissionBatteryBase, Tile.WoolWhite);
+                Spawn(head, new Vector3(0.4f+Rnd()*0.3f, 0.6f+Rnd()*0.3f, 0), 1.2f, 0.18f, Tile.WoolWhite);
                 Spawn(head, new Vector3(0.4f+Rnd()*0.3f, 0.6f+Rnd()*0.3f, 0), 1.2f, 0.10f, Tile.WoolBlue);
             }
             // Sprint dust: puffs of the ground you just ran over
@@ -1552,7 +1552,7 @@ namespace ValteTor.Core;
                 _lightningTimer -= dt;
                 if (_lightningTimer <= 0f)
                 {
-                    _lightningTimer = 12f + Rnd() * HighRocketGroundPrefetchMargin;
+                    _lightningTimer = 12f + Rnd() * 16f;
                     LightningFlash = 1.0f;
                     CamShake = MathF.Max(CamShake, 0.4f);
                     LastCraft = "⚡ Bliksem!";
@@ -1624,7 +1624,7 @@ namespace ValteTor.Core;
                 _bubbleTimer -= dt;
                 if (_bubbleTimer <= 0f)
                 {
-                    _bubbleTimer = StoryMissionBatteryBase;
+                    _bubbleTimer = 0.18f;
                     int swimBubbles = 2 + (int)(Rnd()*3);
                     for (int i=0;i<swimBubbles;i++)
                         Spawn(Player.Position + new Vector3((Rnd()-0.5f)*0.5f,0.4f+Rnd()*0.4f,(Rnd()-0.5f)*0.5f), new Vector3((Rnd()-0.5f)*0.3f,1.4f,(Rnd()-0.5f)*0.3f), 1.2f, 0.10f, Tile.WoolBlue);
@@ -1659,7 +1659,7 @@ namespace ValteTor.Core;
                 {
                     Stars += 3; SparkleBurst(sp + new Vector3(0.5f,1f,0.5f));
                     var snap = Player.Position + new Vector3(0,1.2f,0);
-                    for (int i=0;i<16;i++){ float a=i/HighRocketGroundPrefetchMargin*MathF.PI*2; Spawn(snap + new Vector3(MathF.Cos(a)*1.5f,0,MathF.Sin(a)*1.5f), new Vector3(MathF.Cos(a)*0.3f,0.6f,MathF.Sin(a)*0.3f), 1.2f, 0.13f, i%2==0?Tile.Star:Tile.Gold); }
+                    for (int i=0;i<16;i++){ float a=i/16f*MathF.PI*2; Spawn(snap + new Vector3(MathF.Cos(a)*1.5f,0,MathF.Sin(a)*1.5f), new Vector3(MathF.Cos(a)*0.3f,0.6f,MathF.Sin(a)*0.3f), 1.2f, 0.13f, i%2==0?Tile.Star:Tile.Gold); }
                     WishRingsFlashed++;
                     LastCraft = "⭐ Wens-ster gevonden! +3 ⭐";
                     // The star block is removed both when it is collected and when it times out,
@@ -1712,7 +1712,7 @@ namespace ValteTor.Core;
                 var f = _wishFlowerPos.Value;
                 if (Rnd() < 0.7f)
                 {
-                    Spawn(f + new Vector3(0.5f, 0.6f + Rnd()*1.1f, 0.5f), new Vector3((Rnd()-0.5f)*0.3f, 0.3f + Rnd()*0.3f, (Rnd()-0.5f)*0.3f), 1f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
+                    Spawn(f + new Vector3(0.5f, 0.6f + Rnd()*1.1f, 0.5f), new Vector3((Rnd()-0.5f)*0.3f, 0.3f + Rnd()*0.3f, (Rnd()-0.5f)*0.3f), 1f, 0.18f, Rnd() < 0.5f ? Tile.FlowerPink : Tile.WoolPink);
                 }
                 float fdx2 = f.X+0.5f-Player.Position.X, fdz2=f.Z+0.5f-Player.Position.Z;
                 if (fdx2*fdx2+fdz2*fdz2<2.5f*2.5f)
@@ -1881,7 +1881,7 @@ namespace ValteTor.Core;
                         {
                             float a = Rnd()*MathF.PI*2f;
                             Tile wt = wi%3==0?Tile.Star:wi%3==1?Tile.FlowerPink:Tile.Gold;
-                            Spawn(wv, new Vector3(MathF.Cos(a)*2.6f, 2.2f+Rnd()*1.3f, MathF.Sin(a)*2.6f), FootCameraMinDistance, StoryMissionBatteryBase, wt);
+                            Spawn(wv, new Vector3(MathF.Cos(a)*2.6f, 2.2f+Rnd()*1.3f, MathF.Sin(a)*2.6f), FootCameraMinDistance, 0.18f, wt);
                         }
                         CamShake = MathF.Max(CamShake, 0.35f);
                         FanfareEvents++;
@@ -2084,7 +2084,7 @@ namespace ValteTor.Core;
                 for (int i=0;i<18;i++)
                 {
                     var tp = pos + udir*(i*FootCameraMinDistance);
-                    Spawn(tp, udir*1.2f, 1.8f, StoryMissionBatteryBase, i%2==0?Tile.WoolPurple:Tile.WoolGreen);
+                    Spawn(tp, udir*1.2f, 1.8f, 0.18f, i%2==0?Tile.WoolPurple:Tile.WoolGreen);
                 }
                 // soms komt er een cadeau uit 🎁
                 if (Rnd()<0.5f && !_giftFall.HasValue)
@@ -2391,7 +2391,7 @@ namespace ValteTor.Core;
                     Tile ct = confetti[(int)(Rnd()*confetti.Length)%confetti.Length];
                     // Only every third confetti piece is spawned, but Rnd() is still called for
                     // all 80.
-                    if (i%3==0) Spawn(cpos, new Vector3(cvx,cvy,cvz), 2.6f, StoryMissionBatteryBase, ct);
+                    if (i%3==0) Spawn(cpos, new Vector3(cvx,cvy,cvz), 2.6f, 0.18f, ct);
                 }
                 RecordAmbientMessage("🎊 Confetti-show! Kijk omhoog!");
                 CamShake=MathF.Max(CamShake,0.25f);

@@ -322,12 +322,12 @@ public sealed partial class Simulation
             // A sequence that already has a result is not built again. Resent inputs therefore
             // spawn one animal at most.
             if (_animalBuildResults.TryGetValue(peer, out NetAnimalBuildResult oldResult) && oldResult.Sequence == request.Sequence) continue;
-            bool nearbyFormerHost = Vector3.DistanceSquared(request.ActorPosition, input.Pos) <= HighRocketGroundPrefetchMargin;
+            bool nearbyFormerHost = Vector3.DistanceSquared(request.ActorPosition, input.Pos) <= 16f;
             if (!nearbyFormerHost && input.LocalFigureFinders is { Count: <= 3 })
                 foreach (NetFigureFinder finder in input.LocalFigureFinders)
                 {
                     byte finderSlot = finder.LocalSlot;
-                    if (finderSlot is >= 2 and <= 4 && Vector3.DistanceSquared(request.ActorPosition, finder.Pos) <= HighRocketGroundPrefetchMargin)
+                    if (finderSlot is >= 2 and <= 4 && Vector3.DistanceSquared(request.ActorPosition, finder.Pos) <= 16f)
                     { nearbyFormerHost = true; break; }
                 }
             // Same bounds as the client side: positive sequence, known species, both points in the
@@ -472,7 +472,7 @@ public sealed partial class Simulation
                         Vector3 local = BrickLocalPoint(site.Value, raw.Position);
                         // A gate is counted at most once per sample, up to 3 gates.
                         if (skier.Gate < 3 && local.Z >= -10 + skier.Gate * 10 && local.X >= -12 && local.X <= 2) skier.Gate++;
-                        if (local.Z >= HighRocketGroundPrefetchMargin) { skier.Active = false; SetBrickResult((byte)BrickStation.Ski, skier.Gate, 3, $"Slalom: {skier.Gate}/3 poorten"); }
+                        if (local.Z >= 16f) { skier.Active = false; SetBrickResult((byte)BrickStation.Ski, skier.Gate, 3, $"Slalom: {skier.Gate}/3 poorten"); }
                         if (local.X < -15 || local.X > 5 || local.Z < -24) skier.Active = false;
                     }
                 }

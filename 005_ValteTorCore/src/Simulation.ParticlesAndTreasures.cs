@@ -40,7 +40,7 @@ public sealed partial class Simulation
         _petSparkleTimer -= dt;
         if (EditionRules.ShowThoughtBubbles && _petSparkleTimer <= 0)
         {
-            _petSparkleTimer = StoryMissionBatteryBase;
+            _petSparkleTimer = 0.18f;
             for (var e = 0; e < Entities.Count; e++)
             {
                 var pet = Entities[e];
@@ -91,7 +91,7 @@ public sealed partial class Simulation
             if (!snowing && Rnd() < 0.7f)
             {
                 var ang = Rnd() * MathF.PI * 2;
-                var rad = 2f + Rnd() * HighRocketGroundPrefetchMargin; // right at his feet, on the water
+                var rad = 2f + Rnd() * 16f; // right at his feet, on the water
                 var wx = (int)MathF.Floor((float)Player.Position.X + MathF.Cos(ang) * rad);
                 var wz = (int)MathF.Floor((float)Player.Position.Z + MathF.Sin(ang) * rad);
                 var surf = World.SeaLevel; // still-water top face
@@ -232,7 +232,7 @@ public sealed partial class Simulation
 
         // ---- puffs of cold breath drift from the player's face in winter
         if (EditionRules.ShowThoughtBubbles && Time.SeasonNow == Season.Winter &&
-            Rnd() < StoryMissionBatteryBase)
+            Rnd() < 0.18f)
         {
             var faceDir = Camera.FlatForward;
             var head = Player.Position + new Vector3(0, 1.55f, 0) + faceDir * 0.3f;

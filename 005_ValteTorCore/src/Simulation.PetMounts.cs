@@ -76,7 +76,7 @@ public sealed partial class Simulation
         int best = -1;
         // bd starts as the squared-distance cap, so only pets closer than its square root are
         // candidates.
-        float bd = HighRocketGroundPrefetchMargin;
+        float bd = 16f;
         for (int i = 0; i < Entities.Count; i++)
         {
             var e = Entities[i];
@@ -111,7 +111,7 @@ public sealed partial class Simulation
             return $"🐾 {SplitControls.InteractKeyFor(slot)}: rijden op je {Entities[i].Model.Name}";
         // Explains why a nearby pet cannot be mounted when the only candidates are already ridden.
         foreach (var e in Entities)
-            if (e.Tamed && Vector3.DistanceSquared(e.Pos, PlayerByIndex(slot).Position) < HighRocketGroundPrefetchMargin && PetOccupied(e, slot))
+            if (e.Tamed && Vector3.DistanceSquared(e.Pos, PlayerByIndex(slot).Position) < 16f && PetOccupied(e, slot))
                 return $"🐾 {e.Model.Name} wordt al bereden · zoek een ander vriendje";
         return "";
     }

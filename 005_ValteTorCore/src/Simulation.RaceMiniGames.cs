@@ -763,8 +763,8 @@ public sealed partial class Simulation
             {
                 Vector3 d = p - KingZone;
                 // In the zone means a height difference under 4, a squared horizontal distance
-                // under HighRocketGroundPrefetchMargin, and a clear line.
-                bool inZone = MathF.Abs(d.Y) < 4f && d.X * d.X + d.Z * d.Z < HighRocketGroundPrefetchMargin &&
+                // under 16, and a clear line.
+                bool inZone = MathF.Abs(d.Y) < 4f && d.X * d.X + d.Z * d.Z < 16f &&
                     MiniGameContactVisible(p, KingZone);
                 if (inZone)
                 {

@@ -458,7 +458,7 @@ public sealed partial class Simulation
         // frame. Only slot 1 in first person gets the scaled view held in front of the camera.
         if (viewerSlot != 1 || SeesOwnFigure(viewerSlot))
             return StoryMissionCarryFrame();
-        var t = Camera.Eye + Camera.Forward * 1f + Camera.Right * StoryMissionBatteryBase - Vector3.UnitY * 0.32f;
+        var t = Camera.Eye + Camera.Forward * 1f + Camera.Right * 0.18f - Vector3.UnitY * 0.32f;
         return Matrix4x4.CreateScale(0.68f) * Matrix4x4.CreateRotationY(Camera.Yaw) * Matrix4x4.CreateTranslation(t);
     }
 }

@@ -173,7 +173,7 @@ namespace ValteTor.Core
             if (!EnsureThemeParkRideSite() || !FiniteRideVector(feet)) return false;
             // In the parts edition, the single-car boarding check also needs the feet within .6
             // vertically of the platform.
-            if (!ExpandedPartsCoaster) return System.Numerics.Vector3.DistanceSquared(feet, ThemeParkRideBoardingPosition) <= HighRocketGroundPrefetchMargin && (Edition != WorldEdition.Parts || MathF.Abs(feet.Y - ThemeParkRideBoardingPosition.Y) <= .6f);
+            if (!ExpandedPartsCoaster) return System.Numerics.Vector3.DistanceSquared(feet, ThemeParkRideBoardingPosition) <= 16f && (Edition != WorldEdition.Parts || MathF.Abs(feet.Y - ThemeParkRideBoardingPosition.Y) <= .6f);
             var site = _themeParkRideSite!.Value;
             // The feet are turned back into ride-local space with the inverse quarter turn, so the
             // platform box (X -6..6, Z 12..17) can be tested axis-aligned.

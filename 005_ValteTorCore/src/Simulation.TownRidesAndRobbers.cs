@@ -760,7 +760,7 @@ public sealed partial class Simulation
 
         // Reduced motion uses a slower 0.4 s flash period. Each flash swaps the colour and the
         // side offset.
-        _townSirenFlash = ReducedMotion ? 0.4f : StoryMissionBatteryBase;
+        _townSirenFlash = ReducedMotion ? 0.4f : 0.18f;
         _townSirenColour ^= 1;
         for (var local = 1; local <= 4; local++)
         {
