@@ -458,7 +458,7 @@ public sealed partial class Simulation
             _adelaarAge += dt;
             // While active the eagle circles the current player position at radius 20 and height
             // 22, one turn every 4π (about 12.6) seconds of age.
-            if (_adelaarAge < ChessPartnerRange)
+            if (_adelaarAge < 18f)
             {
                 float t = _adelaarAge;
                 float radius = 20f;
@@ -510,7 +510,7 @@ public sealed partial class Simulation
                     {
                         float ang = Rnd() * 6.2831855f;
                         Spawn(tp + new Vector3(MathF.Cos(ang) * SeatedHipOffset, Rnd() * 0.5f, MathF.Sin(ang) * SeatedHipOffset),
-                            new Vector3(0, -0.1f, 0), FootCameraMinDistance, 0.1f, Tile.Diamond);
+                            new Vector3(0, -0.1f, 0), 1.6f, 0.1f, Tile.Diamond);
                     }
                     IceTwigs++;
                     break;
@@ -571,7 +571,7 @@ public sealed partial class Simulation
                 // pushing each pair further back and higher, which forms a V.
                 int side = i % 2 == 0 ? 1 : -1;
                 int rank = (i + 1) / 2;
-                var offs = new Vector3(side * rank * 1.2f, rank * 0.4f, -rank * FootCameraMinDistance);
+                var offs = new Vector3(side * rank * 1.2f, rank * 0.4f, -rank * 1.6f);
                 // These are real entities added to Entities, not particles, so unlike everything
                 // else here they persist after the effect.
                 Entities.Add(new Entity(vp + offs, _vogelModel, _rng + i * 41, false));

@@ -252,7 +252,7 @@ public sealed partial class Simulation
             // Lantern glow is checked every 0.1 s. At most 32 city lights are gathered into a
             // stack buffer, and only the first 12 are used.
             _brickFxLantern=.1f;Span<BrickCityLight> lights=stackalloc BrickCityLight[32];
-            int found=brickFxSource.CollectCityLights(eye-new Vector3(34,ChessPartnerRange,34),eye+new Vector3(34,ChessPartnerRange,34),lights);
+            int found=brickFxSource.CollectCityLights(eye-new Vector3(34,18f,34),eye+new Vector3(34,18f,34),lights);
             // Strength rises linearly from 0 at night 0.25 to 1 at night 0.70. At 0.475 it is 0.5,
             // which gives each light a 19% chance per tick.
             float amount=Math.Clamp((night-.25f)/.45f,0,1);
@@ -260,7 +260,7 @@ public sealed partial class Simulation
             {
                 if(FxRand()>.38f*amount)continue;
                 var p=lights[i].Position;
-                SpawnFx(p+new Vector3((FxRand()-.5f)*.5f,-.15f+FxRand()*0.3f,(FxRand()-.5f)*.5f),new Vector3((FxRand()-.5f)*.35f,.45f+FxRand()*.4f,(FxRand()-.5f)*.35f),2.2f+FxRand()*FootCameraMinDistance,.1f+FxRand()*.07f,FxRand()<0.3f?Tile.LampAanTile:Tile.WoolYellow,10.2f);
+                SpawnFx(p+new Vector3((FxRand()-.5f)*.5f,-.15f+FxRand()*0.3f,(FxRand()-.5f)*.5f),new Vector3((FxRand()-.5f)*.35f,.45f+FxRand()*.4f,(FxRand()-.5f)*.35f),2.2f+FxRand()*1.6f,.1f+FxRand()*.07f,FxRand()<0.3f?Tile.LampAanTile:Tile.WoolYellow,10.2f);
             }
         }
         _brickFxTrail-=dt;

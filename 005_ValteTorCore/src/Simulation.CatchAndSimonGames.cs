@@ -350,8 +350,8 @@ public sealed partial class Simulation
         for (int attempt = 0; attempt < 16; attempt++)
         {
             float ang = Rnd() * MathF.PI * 2f;
-            // The treasure is placed at ChessPartnerRange plus up to 10, with 16 random tries.
-            float radius = ChessPartnerRange + Rnd() * 10f;
+            // The treasure is placed at 18 plus up to 10, with 16 random tries.
+            float radius = 18f + Rnd() * 10f;
             float tryX = Player.Position.X + MathF.Cos(ang) * radius;
             float tryZ = Player.Position.Z + MathF.Sin(ang) * radius;
             int x = (int)MathF.Floor(tryX), z = (int)MathF.Floor(tryZ);

@@ -171,8 +171,8 @@ public sealed partial class Simulation
                     var opening = World.FlatPoint(center, southSide * 61, LandscapeOpsMaximumRadius);
                     var page = new[] { firstCorner, bridgeCorner, distantCorner, opening };
                     // A side is only bridged if the whole four-point outline fits within
-                    // ChessPartnerRange and avoids the live town.
-                    if (!EvidenceFrontage(page, ChessPartnerRange) || !ClearOfLiveTown(page)) continue;
+                    // 18 and avoids the live town.
+                    if (!EvidenceFrontage(page, 18f) || !ClearOfLiveTown(page)) continue;
                     reached.Add(firstGate);
                     reached.Add(secondGate);
                     break;

@@ -294,8 +294,8 @@ public sealed partial class Simulation {
 			} else if (createdFigure) {
 				// A newly created figure that cannot go into its search area falls back near the
 				// centre, then near the spawn; if both fail it is left out of the world.
-				if (!TryFindFigureFloor(figure, center.X, center.Z, FigureCarFreeSpotReach, center, out target, ChessPartnerRange) &&
-					!TryFindFigureFloor(figure, SpawnPos.X, SpawnPos.Z, FigureCarFreeSpotReach, SpawnPos, out target, ChessPartnerRange)) continue;
+				if (!TryFindFigureFloor(figure, center.X, center.Z, FigureCarFreeSpotReach, center, out target, 18f) &&
+					!TryFindFigureFloor(figure, SpawnPos.X, SpawnPos.Z, FigureCarFreeSpotReach, SpawnPos, out target, 18f)) continue;
 				figure.Pos = target;
 				_figureHomes[index] = target;
 			} else _figureHomes[index] ??= figure.Pos;

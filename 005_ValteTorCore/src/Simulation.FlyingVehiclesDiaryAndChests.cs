@@ -228,7 +228,7 @@ public sealed partial class Simulation
         FixedWingDynamics.Advance(ref AirplaneYaw, ref AirplanePitch, ref AirplaneRoll, ref AirplaneVelocity,
             ref _airplaneThrottle, ref _airplaneEngine, ref _airplanePitchRate, ref _airplaneRollRate,
             inp.Throttle, pitchIn, inp.MoveS, wasAirplaneOnGround, dt,
-            ChessPartnerRange * speedBoost * 1.5f, 27);
+            18f * speedBoost * 1.5f, 27);
 
         // If the hull does not fit the surface chart, only yaw is restored. Pitch, roll and
         // velocity keep this frame's values.
@@ -268,8 +268,8 @@ public sealed partial class Simulation
         ap2_p.Flying = false;
 
         // turbulence camera shake at turbo speed
-        if (_updatingNetworkPilot == null && speed > ChessPartnerRange)
-            CamShake = MathF.Max(CamShake, (speed - ChessPartnerRange) * 0.02f);
+        if (_updatingNetworkPilot == null && speed > 18f)
+            CamShake = MathF.Max(CamShake, (speed - 18f) * 0.02f);
         // contrails (cloud puffs behind the wings)
         if (speed > 20 && Rnd() < .5f)
         {
@@ -321,7 +321,7 @@ public sealed partial class Simulation
         _airplanePrevPos = AirplanePos;
 
         // contrails
-        float speedFactor = MathF.Min(1, AirplaneSpeed / (ChessPartnerRange * speedBoost * 1.5f));
+        float speedFactor = MathF.Min(1, AirplaneSpeed / (18f * speedBoost * 1.5f));
         if (speedFactor > .1f && Rnd() < .6f * speedFactor)
         {
             Vector3 tailEnd = AirplanePos - fwd * 1.4f + new Vector3(0, -.2f, 0);

@@ -154,7 +154,7 @@ public sealed partial class Simulation
                 LastCraft = type == BlockType.Vogelbadje ? "🐦 De vogeltjes komen een badje nemen!" : "🐦 De vogeltjes komen eten. Wat een gefladder!";
                 return true;
             case BlockType.Fontein:
-                for (int i = 0; i < 14; i++) Spawn(pos, new Vector3((Rnd()-.5f)*.5f, FootCameraMinDistance + Rnd(),(Rnd()-.5f)*.5f), FootCameraMinDistance, .07f, Tile.Water);
+                for (int i = 0; i < 14; i++) Spawn(pos, new Vector3((Rnd()-.5f)*.5f, 1.6f + Rnd(),(Rnd()-.5f)*.5f), 1.6f, .07f, Tile.Water);
                 LastNoteHz = 520;
                 NoteHits++;
                 LastFurnitureAction = "fontein";

@@ -131,7 +131,7 @@ namespace ValteTor.Core;
                         float ba = Rnd() * MathF.PI * 2f, bv = Rnd();
                         var bv3 = new Vector3(MathF.Cos(ba) * 4.0f, 3f + Rnd() * 4f, MathF.Sin(ba) * 4.0f);
                         // The modulo keeps the index in range even if Rnd() returns exactly 1.
-                        Spawn(bFollow, bv3, FootCameraMinDistance + Rnd() * 0.8f, 0.2f, birthdayTile[(int)(Rnd()*birthdayTile.Length) % birthdayTile.Length]);
+                        Spawn(bFollow, bv3, 1.6f + Rnd() * 0.8f, 0.2f, birthdayTile[(int)(Rnd()*birthdayTile.Length) % birthdayTile.Length]);
                     }
                 }
             }
@@ -277,7 +277,7 @@ namespace ValteTor.Core;
                 }
                 // The speed boost applies only while its timer runs. When it expires the timer is
                 // snapped to 0 so it cannot go negative.
-                if (SpeedBoostTimer > 0f) { SpeedBoostTimer -= dt; Player.SpeedBoost = FootCameraMinDistance; }
+                if (SpeedBoostTimer > 0f) { SpeedBoostTimer -= dt; Player.SpeedBoost = 1.6f; }
                 else { SpeedBoostTimer = 0; Player.SpeedBoost = 1f; }
                 // The position before movement is kept so that boat-deck support can measure how
                 // far the player moved across the deck.
@@ -328,7 +328,7 @@ namespace ValteTor.Core;
                         {
                             float a = Rnd() * MathF.PI * 2;
                             var bounceTile = cloudBounce ? (i % 2 == 0 ? Tile.Cloud : Tile.WoolWhite) : BlockRegistry.Get(under).Top;
-                            Spawn(Player.Position + new Vector3(0, 0.05f, 0), new Vector3(MathF.Cos(a) * (cloudBounce ? 3f : 2f), cloudBounce ? 2.4f : FootCameraMinDistance, MathF.Sin(a) * (cloudBounce ? 3f : 2f)), cloudBounce ? 0.8f : 0.5f, 0.14f, bounceTile);
+                            Spawn(Player.Position + new Vector3(0, 0.05f, 0), new Vector3(MathF.Cos(a) * (cloudBounce ? 3f : 2f), cloudBounce ? 2.4f : 1.6f, MathF.Sin(a) * (cloudBounce ? 3f : 2f)), cloudBounce ? 0.8f : 0.5f, 0.14f, bounceTile);
                         }
                         if (cloudBounce) { LastCraft = "☁️ MEGA-bounce op een wolk!"; FanfareEvents++; }
                     }
@@ -452,7 +452,7 @@ namespace ValteTor.Core;
                 for (int i = 0; i < 40; i++)
                 {
                     float a = Rnd() * MathF.PI * 2f;
-                    Spawn(Player.Position + new Vector3(0, FootCameraMinDistance, 0), new Vector3(MathF.Cos(a) * 3f, 3f + Rnd() * 3f, MathF.Sin(a) * 3f), 2.2f, 0.2f, sparkTile[(int)(Rnd() * sparkTile.Length) % sparkTile.Length]);
+                    Spawn(Player.Position + new Vector3(0, 1.6f, 0), new Vector3(MathF.Cos(a) * 3f, 3f + Rnd() * 3f, MathF.Sin(a) * 3f), 2.2f, 0.2f, sparkTile[(int)(Rnd() * sparkTile.Length) % sparkTile.Length]);
                 }
             }
             // Pick the targeted block into the hotbar.
@@ -579,7 +579,7 @@ namespace ValteTor.Core;
                     for (int i = 0; i < 6; i++)
                     {
                         var v = new Vector3((Rnd()-0.5f)*1.2f, 0.2f + Rnd()*0.4f, (Rnd()-0.5f)*1.2f);
-                        Spawn(cp + new Vector3((Rnd()-0.5f)*0.5f,0,(Rnd()-0.5f)*0.5f), v, FootCameraMinDistance, 0.12f, leaf[(int)(Rnd()*leaf.Length)%leaf.Length]);
+                        Spawn(cp + new Vector3((Rnd()-0.5f)*0.5f,0,(Rnd()-0.5f)*0.5f), v, 1.6f, 0.12f, leaf[(int)(Rnd()*leaf.Length)%leaf.Length]);
                     }
                 }
                 // Glas/ijs splinteren
@@ -677,7 +677,7 @@ namespace ValteTor.Core;
                     }
                     for (int i=0; i<12; i++)
                     {
-                        Spawn(sp+new Vector3((Rnd()-0.5f)*0.4f,0.2f+i*0.25f,(Rnd()-0.5f)*0.4f), new Vector3(0,1.2f,0), FootCameraMinDistance, 0.12f, rainbow[i%rainbow.Length]);
+                        Spawn(sp+new Vector3((Rnd()-0.5f)*0.4f,0.2f+i*0.25f,(Rnd()-0.5f)*0.4f), new Vector3(0,1.2f,0), 1.6f, 0.12f, rainbow[i%rainbow.Length]);
                     }
                     Stars++; CamShake = MathF.Max(CamShake, 0.35f);
                     LastCraft = "🌟✨ EPIC Geluksvondst! +1 ⭐";
@@ -1296,7 +1296,7 @@ namespace ValteTor.Core;
                 int cfg = 5 + (int)(Rnd()*4);
                 for (int ri=0;ri<cfg;ri++)
                 {
-                    float ra = Rnd()*MathF.PI*2f, rr = Rnd()*ChessPartnerRange;
+                    float ra = Rnd()*MathF.PI*2f, rr = Rnd()*18f;
                     Spawn(new Vector3(Player.Position.X+MathF.Cos(ra)*rr, Player.Position.Y+16f+Rnd()*4f, Player.Position.Z+MathF.Sin(ra)*rr), new Vector3((Rnd()-0.5f)*0.6f,-2.4f,(Rnd()-0.5f)*0.6f), 2f, 0.16f, rp[(int)(Rnd()*rp.Length)%rp.Length]);
                 }
             }
@@ -1650,7 +1650,7 @@ namespace ValteTor.Core;
                         var dir = toPlayer / attractDist;
                         float strength = 1f + Rnd() * MathF.Min(8f, attractDist * 0.5f);
                         var spawnFrom = attractFrom + dir * strength + new Vector3(0f, 0.3f, 0f);
-                        Spawn(spawnFrom, dir * FootCameraMinDistance + new Vector3(0f, 0.4f, 0f), SeatedHipOffset, 0.12f, Tile.Gold);
+                        Spawn(spawnFrom, dir * 1.6f + new Vector3(0f, 0.4f, 0f), SeatedHipOffset, 0.12f, Tile.Gold);
                     }
                 }
                 // Reached it, or it timed out
@@ -1881,7 +1881,7 @@ namespace ValteTor.Core;
                         {
                             float a = Rnd()*MathF.PI*2f;
                             Tile wt = wi%3==0?Tile.Star:wi%3==1?Tile.FlowerPink:Tile.Gold;
-                            Spawn(wv, new Vector3(MathF.Cos(a)*2.6f, 2.2f+Rnd()*1.3f, MathF.Sin(a)*2.6f), FootCameraMinDistance, 0.18f, wt);
+                            Spawn(wv, new Vector3(MathF.Cos(a)*2.6f, 2.2f+Rnd()*1.3f, MathF.Sin(a)*2.6f), 1.6f, 0.18f, wt);
                         }
                         CamShake = MathF.Max(CamShake, 0.35f);
                         FanfareEvents++;
@@ -1961,7 +1961,7 @@ namespace ValteTor.Core;
                             for (int ci = 0; ci < 5; ci++)
                             {
                                 float ca = ci/ 5f * MathF.PI * 2f;
-                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*0.3f, MathF.Sin(ca)*1.5f), FootCameraMinDistance, FootCameraClearance, Tile.WoolPink);
+                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*0.3f, MathF.Sin(ca)*1.5f), 1.6f, FootCameraClearance, Tile.WoolPink);
                             }
                             // Rozenpad: een hartje trekt van jou naar je knuffel toe
                             for (int h = 0; h < 3; h++)
@@ -2001,7 +2001,7 @@ namespace ValteTor.Core;
                     }
                     if (lvl >= 3) {
                         Spawn(petHeartPos + new Vector3(0, 0.5f, 0), new Vector3(0, 0.3f, 0), 1.8f, 0.32f, Tile.FlowerRed);
-                        for (int h = 0; h < 4; h++) { float ha = h/ 4f * MathF.PI * 2f; Spawn(petHeartPos, new Vector3(MathF.Cos(ha)*1.2f, 1.1f, MathF.Sin(ha)*1.2f), FootCameraMinDistance, 0.16f, Tile.Gold); }
+                        for (int h = 0; h < 4; h++) { float ha = h/ 4f * MathF.PI * 2f; Spawn(petHeartPos, new Vector3(MathF.Cos(ha)*1.2f, 1.1f, MathF.Sin(ha)*1.2f), 1.6f, 0.16f, Tile.Gold); }
                     }
                 }
             }
@@ -2020,7 +2020,7 @@ namespace ValteTor.Core;
                 {
                     float a = Rnd()*MathF.PI*2f;
                     var partVel = new Vector3(MathF.Cos(a)*CityUnderRoom, 3f+Rnd()*CityUnderRoom, MathF.Sin(a)*CityUnderRoom);
-                    Spawn(center, partVel, FootCameraMinDistance+Rnd()*0.9f, FootCameraClearance, bdayTiles[(int)(Rnd()*bdayTiles.Length)%bdayTiles.Length]);
+                    Spawn(center, partVel, 1.6f+Rnd()*0.9f, FootCameraClearance, bdayTiles[(int)(Rnd()*bdayTiles.Length)%bdayTiles.Length]);
                 }
                 int dancers = 0;
                 foreach (var e in Entities) { if (e == null || !e.Tamed) continue;    // tame friends only
@@ -2062,7 +2062,7 @@ namespace ValteTor.Core;
                 {
                     float lat = (i/LandscapeOpsMaximumRadius)*2f - 1f;
                     var arm = new Vector3(-boreal.Z, 0, boreal.X);
-                    var borealWant = borealCurtain + arm * (lat * ChessPartnerRange) + new Vector3(0, MathF.Sin(lat*1.5f) * FootCameraMinDistance, 0);
+                    var borealWant = borealCurtain + arm * (lat * 18f) + new Vector3(0, MathF.Sin(lat*1.5f) * 1.6f, 0);
                     var borealPush = new Vector3((Rnd()-0.5f)*0.3f, 0.05f + Rnd()*0.15f, (Rnd()-0.5f)*0.3f);
                     Spawn(borealWant, borealPush, VergeOverhangHeight, 0.3f, auroraTile[i%auroraTile.Length]);
                 }
@@ -2075,7 +2075,7 @@ namespace ValteTor.Core;
                 _ufoTimer = 360f + Rnd()*240f;
                 float ua = Rnd()*MathF.PI*2f;
                 var udir = new Vector3(MathF.Cos(ua),0,MathF.Sin(ua));
-                var pos = Player.Position + new Vector3(0,14+Rnd()*4,0) - udir*ChessPartnerRange;
+                var pos = Player.Position + new Vector3(0,14+Rnd()*4,0) - udir*18f;
                 var ufoEnt = new Entity(pos, _ufoModel, _rng+777, false);
                 Entities.Add(ufoEnt);
                 UfoFlyovers++;
@@ -2083,7 +2083,7 @@ namespace ValteTor.Core;
                 // vliegend spoor
                 for (int i=0;i<18;i++)
                 {
-                    var tp = pos + udir*(i*FootCameraMinDistance);
+                    var tp = pos + udir*(i*1.6f);
                     Spawn(tp, udir*1.2f, 1.8f, 0.18f, i%2==0?Tile.WoolPurple:Tile.WoolGreen);
                 }
                 // soms komt er een cadeau uit 🎁
@@ -2153,7 +2153,7 @@ namespace ValteTor.Core;
                     var nhome = Vector3.Normalize(toHome);
                     var from = Player.Position + new Vector3(0,1.4f,0);
                     for (int i=0;i<5;i++)
-                        Spawn(from + nhome*(i*1.4f) + new Vector3(0,0.2f,0), nhome*FootCameraMinDistance + new Vector3(0,0.4f,0), 0.5f, 0.1f, Tile.Gold);
+                        Spawn(from + nhome*(i*1.4f) + new Vector3(0,0.2f,0), nhome*1.6f + new Vector3(0,0.4f,0), 0.5f, 0.1f, Tile.Gold);
                 }
             }
             // 🧭 Live waypoint arrow while a waypoint is set and still far away
@@ -2169,7 +2169,7 @@ namespace ValteTor.Core;
                     var from = Player.Position + new Vector3(0,1.4f,0);
                     var rainbowTiles = RainbowPalette;
                     for (int i=0;i<5;i++)
-                        Spawn(from + nwp*(i*1.4f) + new Vector3(0,0.25f,0), nwp*FootCameraMinDistance + new Vector3(0,0.4f,0), SeatedHipOffset, 0.11f, rainbowTiles[i%rainbowTiles.Length]);
+                        Spawn(from + nwp*(i*1.4f) + new Vector3(0,0.25f,0), nwp*1.6f + new Vector3(0,0.4f,0), SeatedHipOffset, 0.11f, rainbowTiles[i%rainbowTiles.Length]);
                     WaypointTrails++;
                 }
             }
@@ -2385,7 +2385,7 @@ namespace ValteTor.Core;
                 {
                     float a=Rnd()*MathF.PI*2f;
                     float dist=2f+Rnd()*20f;
-                    float height=Player.Position.Y + ChessPartnerRange + Rnd()*6f;
+                    float height=Player.Position.Y + 18f + Rnd()*6f;
                     var cpos = new Vector3(Player.Position.X+MathF.Cos(a)*dist, height, Player.Position.Z+MathF.Sin(a)*dist);
                     float cvx=(Rnd()-0.5f)*0.8f, cvy=-1.6f-Rnd()*0.6f, cvz=(Rnd()-0.5f)*0.8f;
                     Tile ct = confetti[(int)(Rnd()*confetti.Length)%confetti.Length];
@@ -2415,7 +2415,7 @@ namespace ValteTor.Core;
                     float a=Rnd()*MathF.PI*2f;
                     var dir=new Vector3(MathF.Cos(a),0,MathF.Sin(a));
                     var p=Player.Position+new Vector3(0, 24f+Rnd()*8f, 0)-dir*30f;
-                    Spawn(p,dir*22f+new Vector3(0,-6,0),FootCameraMinDistance,0.2f, Tile.Star);
+                    Spawn(p,dir*22f+new Vector3(0,-6,0),1.6f,0.2f, Tile.Star);
                     Spawn(p+dir*1.5f,dir*22f+new Vector3(0,-6,0),1.4f,0.16f, Tile.Gold);
                 }
             }

@@ -26,16 +26,16 @@ public sealed partial class Simulation
         public string FocusedQuest;
         public FigureSeries Series;
     }
-    private static Vector3 LoweredFramePoint(float x, float y, float z, ref LoweredFrame a) { return a.low + a.right * (x - 6f) - a.forward * (z - ChessPartnerRange) + Vector3.UnitY * (y - 1.2f); }
+    private static Vector3 LoweredFramePoint(float x, float y, float z, ref LoweredFrame a) { return a.low + a.right * (x - 6f) - a.forward * (z - 18f) + Vector3.UnitY * (y - 1.2f); }
     internal static float FlatDistance(Vector3 a, Vector3 b) { return Vector2.Distance(new Vector2(a.X, a.Z), new Vector2(b.X, b.Z)); }
     private static void NudgeFromFeet(Vector3 feet, ref FeetNudge a)
     {
-        // Feet on a different floor, more than FootCameraMinDistance above or below the pose,
+        // Feet on a different floor, more than 1.6 above or below the pose,
         // never nudge it.
-        if (MathF.Abs(feet.Y - a.pose.Position.Y) > FootCameraMinDistance) return;
+        if (MathF.Abs(feet.Y - a.pose.Position.Y) > 1.6f) return;
         Vector3 delta = feet - a.pose.Position; delta.Y = 0f;
         float m = delta.Length();
-        if (m >= FootCameraMinDistance) return;
+        if (m >= 1.6f) return;
         // The push goes away from the side the feet are on, and its depth eases from full at 0.5
         // units to nothing at 1.6 units, by way of AmbientEase.
         float d = (Vector3.Dot(delta, a.right) >= 0f ? -1 : 1) * VergeDepth * (1f - AmbientEase((m - 0.5f) / 1.1f));

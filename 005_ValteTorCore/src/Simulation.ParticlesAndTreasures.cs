@@ -197,7 +197,7 @@ public sealed partial class Simulation
             Rnd() < 0.3f)
         {
             var ang = Rnd() * MathF.PI * 2;
-            var rad = 2f + Rnd() * ChessPartnerRange;
+            var rad = 2f + Rnd() * 18f;
             var at = new Vector3((float)(Player.Position.X + MathF.Cos(ang) * rad),
                 (float)(Player.Position.Y + 0.4f + Rnd() * 1.2f),
                 (float)(Player.Position.Z + MathF.Sin(ang) * rad));

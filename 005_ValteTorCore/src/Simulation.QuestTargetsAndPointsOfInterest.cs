@@ -68,7 +68,7 @@ public sealed partial class Simulation
                         float floor = i < _leafFloor.Count ? _leafFloor[i] : p.Y;
                         // Fall speed is floored at 0.2 so a leaf that is hovering or rising cannot
                         // cause a division by zero or a negative time.
-                        float fall = i < _leafVel.Count ? MathF.Max(0.2f, -_leafVel[i].Y) : FootCameraMinDistance;
+                        float fall = i < _leafVel.Count ? MathF.Max(0.2f, -_leafVel[i].Y) : 1.6f;
                         float verticalTime = MathF.Max(0, leaf.Y - floor) / fall;
                         // A leaf counts as reachable when the player can get under it no later
                         // than 0.15 after it lands; among reachable leaves the one landing soonest

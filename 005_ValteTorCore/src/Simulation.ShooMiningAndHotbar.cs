@@ -222,7 +222,7 @@ public sealed partial class Simulation
         }
         // Tamed pets are held back for at least this long so they do not follow right back into
         // the circle. A longer wait that is already running is kept.
-        if (movedTame) PetWaitTimer = MathF.Max(PetWaitTimer, ChessPartnerRange);
+        if (movedTame) PetWaitTimer = MathF.Max(PetWaitTimer, 18f);
         // This counts every attempt, including ones that moved nothing.
         AnimalShoos++;
         string shooResult;
@@ -401,7 +401,7 @@ public sealed partial class Simulation
     /// <summary>Tier van het eigen vliegtuig: 1 vanaf 5 vluchten, 2 vanaf 15.</summary>
     public int AirplaneTier => AirplaneFlights >= 15 ? 2 : AirplaneFlights >= 5 ? 1 : 0;
     /// <summary>Snelheidsfactor per tier.</summary>
-    public float AirplaneSpeedBoost => AirplaneTier == 2 ? FootCameraMinDistance : (AirplaneTier == 1 ? CoopSwitchPadRadius : 1f);
+    public float AirplaneSpeedBoost => AirplaneTier == 2 ? 1.6f : (AirplaneTier == 1 ? CoopSwitchPadRadius : 1f);
 
     // ── Camera blend helper ─────────────────────────────────────────────────
     /// <summary>True during the chase-cam boarding slide-in.</summary>

@@ -250,7 +250,7 @@ public sealed partial class Simulation
                 // Only the horizontal distance counts, so height differences don't make you fall
                 // behind.
                 var gap = Vector2.Distance(new Vector2(actorPosition.X, actorPosition.Z), new Vector2(feet.X, feet.Z));
-                if (gap > ChessPartnerRange)
+                if (gap > 18f)
                 {
                     // Time out of range adds up, and after more than 6 seconds away the walk stops
                     // without a star. Coming back in range resets it.
