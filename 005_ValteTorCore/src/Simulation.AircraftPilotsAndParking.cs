@@ -146,7 +146,7 @@ public sealed partial class Simulation
         }
     }
     /// <summary>True once the belly is back on the ground.</summary>
-    public bool AirplaneOnGround => AirplaneAlive && AirplaneAltitudeAboveGround <= FirstPersonEyeRise;
+    public bool AirplaneOnGround => AirplaneAlive && AirplaneAltitudeAboveGround <= 0.08f;
     /// <summary>True while a grounded, non-rolling aircraft can safely be left from its snapped cockpit position.</summary>
     public bool AirplaneCanExitSafely
         => AirplaneOnGround && AirplaneSpeed <= 2f
@@ -256,8 +256,8 @@ public sealed partial class Simulation
 
         float cos = MathF.Cos(yaw), sin = MathF.Sin(yaw);
         // Block occupancy of the classic airframe, tested against ordinary terrain and structures.
-        float extentX = 1.42f * MathF.Abs(cos) + CoopSwitchPadRadius * MathF.Abs(sin);
-        float extentZ = 1.42f * MathF.Abs(sin) + CoopSwitchPadRadius * MathF.Abs(cos);
+        float extentX = 1.42f * MathF.Abs(cos) + 1.25f * MathF.Abs(sin);
+        float extentZ = 1.42f * MathF.Abs(sin) + 1.25f * MathF.Abs(cos);
         // Half the diagonal of a unit cell at this angle widens the test, so a cell that only
         // partly overlaps still counts.
         float shapeRadius = 0.5f * (MathF.Abs(cos) + MathF.Abs(sin));
@@ -266,12 +266,12 @@ public sealed partial class Simulation
         {
             float localX = x + 0.5f - position.X, localZ = z + 0.5f - position.Z;
             if (MathF.Abs(localX * cos - localZ * sin) < 1.42f + shapeRadius
-                && MathF.Abs(localX * sin + localZ * cos) < CoopSwitchPadRadius + shapeRadius)
+                && MathF.Abs(localX * sin + localZ * cos) < 1.25f + shapeRadius)
             {
-                // Rows from just below the centre up to VergeDepth above it are tested; any solid
+                // Rows from just below the centre up to 0.75 above it are tested; any solid
                 // block blocks the hull.
                 for (int y = (int)MathF.Floor(position.Y - 0.49f);
-                     y <= (int)MathF.Floor(position.Y + VergeDepth); y++)
+                     y <= (int)MathF.Floor(position.Y + 0.75f); y++)
                     if (World.IsSolid(x, y, z)) return false;
             }
         }
@@ -326,7 +326,7 @@ public sealed partial class Simulation
             float nextY = MathF.Min(maxHeight, MathF.Max(ground, AirplanePos.Y + piece.Y));
             // When already low, ordinary downward flight must not create a visible
             // mid-air drop during one frame which is then repaired to the ground.
-            if (AirplanePos.Y - ground <= FirstPersonEyeRise && piece.Y <= 0f)
+            if (AirplanePos.Y - ground <= 0.08f && piece.Y <= 0f)
                 nextY = ground;
             // A rise of more than 0.6 in one step would climb a cliff; vertical motion stops and
             // the loop goes on to the next step.
@@ -421,7 +421,7 @@ public sealed partial class Simulation
 
     private FlyingHull AirplaneParkedHull => Edition == WorldEdition.Parts
         ? AircraftHull(5, 0f, 0f)
-        : new FlyingHull(1.42f, -1.25f, CoopSwitchPadRadius, -0.49f, 0.75f);
+        : new FlyingHull(1.42f, -1.25f, 1.25f, -0.49f, 0.75f);
 
     /// <summary>Hull the aircraft flies on: for part aircraft it follows the current pitch and
     /// roll; otherwise it is the parked hull.</summary>

@@ -23,7 +23,7 @@ public sealed partial class Simulation
         bool walking = !Player.Flying && Player.OnGround && Player.Velocity.LengthSquared() > 0.5f;
 
         // 🍁👣 Seizoen-voetstappen: andere kleur per seizoen.
-        if (walking && Rnd() < FirstPersonEyeRise)
+        if (walking && Rnd() < 0.08f)
         {
             // Autumn picks leaves or planks at even odds per step; any season other than the three
             // listed falls back to sand.
@@ -233,7 +233,7 @@ public sealed partial class Simulation
                 float dx = e.Pos.X - Player.Position.X, dz = e.Pos.Z - Player.Position.Z;
                 if (dx * dx + dz * dz > 900) continue;
                 Spawn(e.Pos + new Vector3((Rnd() - 0.5f) * 0.4f, -0.2f, (Rnd() - 0.5f) * 0.4f),
-                    new Vector3((Rnd() - 0.5f) * 0.2f, -0.5f, (Rnd() - 0.5f) * 0.2f), 2.0f, FirstPersonEyeRise, Tile.WoolWhite);
+                    new Vector3((Rnd() - 0.5f) * 0.2f, -0.5f, (Rnd() - 0.5f) * 0.2f), 2.0f, 0.08f, Tile.WoolWhite);
                 VogelFeatherTrails++;
                 break;
             }
@@ -331,7 +331,7 @@ public sealed partial class Simulation
         _treeSwirlTimer -= dt;
         if (_treeSwirlTimer <= 0)
         {
-            _treeSwirlTimer = GardenLeaveDistance + Rnd() * 30f;
+            _treeSwirlTimer = 35f + Rnd() * 30f;
             for (int attempt = 0; attempt < 6; attempt++)
             {
                 // Probes a 22-block-wide square 4–8 blocks above the player for leaves, up to 6
@@ -348,7 +348,7 @@ public sealed partial class Simulation
                     float ang = i / 8f * 6.2831855f;
                     Spawn(tc + new Vector3(MathF.Cos(ang) * 0.8f, 0, MathF.Sin(ang) * 0.8f),
                         new Vector3(MathF.Cos(ang + 1.57f) * 1.0f, 0.2f, MathF.Sin(ang + 1.57f) * 1.0f),
-                        1.4f, FirstPersonEyeRise, Tile.WoolGreen);
+                        1.4f, 0.08f, Tile.WoolGreen);
                 }
                 TreeSwirls++;
                 break;

@@ -163,7 +163,7 @@ public sealed partial class Simulation
         var site = BrickActivitySite(BrickStationSite(station))!.Value;
         var cell = BrickSiteCell(site, (int)BrickStationLocal(station).X, (int)BrickStationLocal(station).Y, (int)BrickStationLocal(station).Z);
         World.SetKnownCircuitBlock(cell.X, cell.Y, cell.Z, BlockType.KnopIngedrukt);
-        _buttonTimers[PackPos(cell.X, cell.Y, cell.Z)] = CoopSwitchPadRadius;
+        _buttonTimers[PackPos(cell.X, cell.Y, cell.Z)] = 1.25f;
         FurnitureInteractions++;
         // Stations 14 and up go to the friends activities after the shared button press.
         if (station >= 14) return TryFriendsActivityAction(peer, local, station, site);
@@ -196,7 +196,7 @@ public sealed partial class Simulation
             // The counter cell must be empty, so a new order never overwrites an uncollected one.
             if (!TryBrickActivityBlock(site, floor.X, floor.Y, floor.Z, out var current) || current != BlockType.Air) { LastCraft = "Neem eerst de bestelling op de balie mee; je nieuwe bestelling blijft bewaard."; return false; }
             if (station % 2 == 1) SetBrickActivityBlock(site, floor.X, floor.Y, floor.Z, BlockType.FruitCake);
-            else { var center = new Vector3(floor.X + .5f, floor.Y, floor.Z + .5f); if (_fruitDrops.Values.Any(f => Vector3.DistanceSquared(f.Pos, center) < 1.5f * 1.5f)) { LastCraft = "Raap eerst het fruit van de afhaalmand op. Daarna kun je opnieuw bestellen."; return false; } if (_fruitDrops.Count + 3 > 512 || _nextFruitId > int.MaxValue - 3) return false; for (var slot = 0; slot < 3; slot++) { var id = _nextFruitId++; _fruitDrops[id] = new FruitState { Id = id, Item = (byte)(station == 8 ? 20 : 21), Slot = slot, Site = 0, Pos = new Vector3(floor.X + .25f + slot * .25f, floor.Y + FruitLogistics.FullScale((byte)(station == 8 ? 20 : 21)), floor.Z + .5f), Age = GardenLeaveDistance, Grounded = true }; } RefreshFruitViews(); }
+            else { var center = new Vector3(floor.X + .5f, floor.Y, floor.Z + .5f); if (_fruitDrops.Values.Any(f => Vector3.DistanceSquared(f.Pos, center) < 1.5f * 1.5f)) { LastCraft = "Raap eerst het fruit van de afhaalmand op. Daarna kun je opnieuw bestellen."; return false; } if (_fruitDrops.Count + 3 > 512 || _nextFruitId > int.MaxValue - 3) return false; for (var slot = 0; slot < 3; slot++) { var id = _nextFruitId++; _fruitDrops[id] = new FruitState { Id = id, Item = (byte)(station == 8 ? 20 : 21), Slot = slot, Site = 0, Pos = new Vector3(floor.X + .25f + slot * .25f, floor.Y + FruitLogistics.FullScale((byte)(station == 8 ? 20 : 21)), floor.Z + .5f), Age = FruitLogistics.GrowSeconds, Grounded = true }; } RefreshFruitViews(); }
             SetBrickResult(station, 1, 1, station % 2 == 1 ? "Taart klaar · rechtsklik eten · Shift+rechtsklik meenemen" : "Drie vruchten klaar · loop naar de mand om ze op te rapen"); LastCraft = _brickActivityResults[station].Message; return true;
         }
         if (station == 11) { _brickDiscoRemaining = 24f; _brickDiscoBeat = 0; StartDanceParty(BrickWorldPoint(site, new Vector3(0, 1, -3))); SetBrickResult(11, 1, 1, "Disco gestart"); return true; }

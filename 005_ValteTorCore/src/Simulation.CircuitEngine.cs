@@ -365,7 +365,7 @@ namespace ValteTor.Core
                 // a save, starts its countdown here.
                 if (block == BlockType.KnopIngedrukt
                     && !_buttonTimers.ContainsKey(key))
-                    _buttonTimers[key] = CoopSwitchPadRadius;
+                    _buttonTimers[key] = 1.25f;
                 bool emitter = block == BlockType.SchakelaarAan ||
                     block == BlockType.DrukplaatIngedrukt ||
                     block == BlockType.KnopIngedrukt ||

@@ -239,7 +239,7 @@ public sealed partial class Simulation
                 // X is scaled by 64 and the depth by 8 (the square root of 64), so the pad is a
                 // wide, shallow ellipse. For example, local (32, forecourtZ) gives 0.5.
                 float ellipse = MathF.Sqrt(local.X * local.X / (64f * 64f) + (local.Y - forecourtZ) * (local.Y - forecourtZ) / 64f);
-                if (ellipse >= CoopSwitchPadRadius) continue;
+                if (ellipse >= 1.25f) continue;
                 var stud = World.Landscape.CellAt(x, z);
                 if (stud.Water > stud.Height || !World.Landscape.InBuildArea(target.X, target.Y)
                     || World.Roads.Network.RoadAt(target.X, target.Y, out _)) continue;

@@ -482,12 +482,12 @@ public sealed partial class Simulation
     private static (float Major, float Minor) CityPropSize(CityPropKind kind) => kind switch
     {
         CityPropKind.Bush => (1, 1.5f),
-        CityPropKind.RockLarge => (CoopSwitchPadRadius, 1.5f),
+        CityPropKind.RockLarge => (1.25f, 1.5f),
         CityPropKind.Lantern => (0.5f, CoopSwitchFinishRadius),
         CityPropKind.FenceWood or CityPropKind.FenceWhite or CityPropKind.Hedge or CityPropKind.Bench
-            => (1, CoopSwitchPadRadius),
+            => (1, 1.25f),
         _ when (byte)kind <= 8 => (1.5f, 5f),
-        _ => (0.5f, VergeDepth)
+        _ => (0.5f, 0.75f)
     };
 
     private static float CityPropSpacing(CityPropKind kind) => kind switch

@@ -71,7 +71,7 @@ public sealed partial class Simulation {
 	}
 	public bool FigureTargetIsExact => HasFigureTarget && _figureTargetRevealed;
 	public bool FigureSearchArrowVisible => !HasFigureTarget || _figureSearchArrowCycle < 5f;
-	public float FigureSearchArrowSecondsRemaining => HasFigureTarget ? (_figureSearchArrowCycle < 5f ? 5f : GardenLeaveDistance) - _figureSearchArrowCycle : 0f;
+	public float FigureSearchArrowSecondsRemaining => HasFigureTarget ? (_figureSearchArrowCycle < 5f ? 5f : 35f) - _figureSearchArrowCycle : 0f;
 	public bool FigureSearchDistanceVisible => HasFigureTarget && _figureSearchDistanceCycle < 15f;
 	public string FigureTargetDistanceText => !FigureSearchDistanceVisible ? "" : !FigureTargetIsExact ? "ca. " + FigureTargetMeters + " m naar zoekgebied" : FigureTargetMeters + " m";
 	void UpdateFigureGreetings(float dt) {
@@ -257,7 +257,7 @@ public sealed partial class Simulation {
 		// hunt.
 		if (OwnsFigureWaypoint && FigureEncounterCountForLocal(_followFigureIndex) > _figureTargetEncounterCount) { StopFigureHunt(); return; }
 		if (!HasFigureTarget) return;
-		if (float.IsFinite(dt) && dt > 0f) { _figureSearchArrowCycle = (_figureSearchArrowCycle + dt) % GardenLeaveDistance; _figureSearchDistanceCycle = (_figureSearchDistanceCycle + dt) % 30f; }
+		if (float.IsFinite(dt) && dt > 0f) { _figureSearchArrowCycle = (_figureSearchArrowCycle + dt) % 35f; _figureSearchDistanceCycle = (_figureSearchDistanceCycle + dt) % 30f; }
 		if (!_figureTargetRevealed && FigureEntity(_followFigureIndex) is Entity target && HorizontalDistanceSquared(Player.Position, target.Pos) <= CityFreeJumpReach) {
 			_figureTargetRevealed = true; FigureCollectionDirty = CollectionDirty = true;
 		}

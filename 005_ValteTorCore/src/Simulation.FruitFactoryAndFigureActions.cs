@@ -343,7 +343,7 @@ public sealed partial class Simulation
                 _fruitDrops[id] = new FruitState
                 {
                     Id = id, Item = item, Site = PackPos(view.X, view.Y, view.Z), Slot = 0,
-                    Pos = spawn, Age = GardenLeaveDistance, Grounded = true,
+                    Pos = spawn, Age = FruitLogistics.GrowSeconds, Grounded = true,
                 };
                 // The chest loses one fruit only after the spawn point is confirmed clear.
                 storage[item] = count - 1;

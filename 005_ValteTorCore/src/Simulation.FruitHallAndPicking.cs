@@ -319,7 +319,7 @@ public sealed partial class Simulation
         for (var slot = 0; slot < 3; slot++)
         {
             var id = _nextFruitId++;
-            _fruitDrops[id] = new FruitState { Id = id, Item = item, Slot = slot, Site = 0, Pos = new Vector3(basket.X + .25f + slot * .25f, basket.Y + FruitLogistics.FullScale(item), basket.Z + .5f), Age = GardenLeaveDistance, Grounded = true };
+            _fruitDrops[id] = new FruitState { Id = id, Item = item, Slot = slot, Site = 0, Pos = new Vector3(basket.X + .25f + slot * .25f, basket.Y + FruitLogistics.FullScale(item), basket.Z + .5f), Age = FruitLogistics.GrowSeconds, Grounded = true };
         }
         RefreshFruitViews();
         return true;
@@ -419,7 +419,7 @@ public sealed partial class Simulation
             {
                 fruit.Falling = true;
                 // Fruit knocked loose is treated as ripe, so it can be picked up once it lands.
-                fruit.Age = MathF.Max(fruit.Age, GardenLeaveDistance);
+                fruit.Age = MathF.Max(fruit.Age, FruitLogistics.GrowSeconds);
             }
         }
     }
@@ -472,8 +472,8 @@ public sealed partial class Simulation
         _fruitBakeryViews.Clear();
         foreach (var fruit in _fruitDrops.Values)
             _fruitViews.Add(new FruitView(fruit.Id, fruit.Item, fruit.Pos,
-                FruitLogistics.FullScale(fruit.Item) * (0.2f + 0.8f * Math.Clamp(fruit.Age / GardenLeaveDistance, 0f, 1f)),
-                fruit.Age >= GardenLeaveDistance, fruit.Falling, fruit.Grounded));
+                FruitLogistics.FullScale(fruit.Item) * (0.2f + 0.8f * Math.Clamp(fruit.Age / FruitLogistics.GrowSeconds, 0f, 1f)),
+                fruit.Age >= FruitLogistics.GrowSeconds, fruit.Falling, fruit.Grounded));
         foreach (var site in _fruitSites.Values)
             _fruitSiteViews.Add(new FruitSiteView(site.X, site.Y, site.Z, site.Block));
         foreach (var bakery in _fruitBakeries.Values)
@@ -530,7 +530,7 @@ public sealed partial class Simulation
                     fruit.Pos = hangSite.Center + FruitLogistics.HangingOffset(hangSite.Block, fruit.Slot);
                     continue;
                 }
-                fruit.Age = MathF.Max(fruit.Age, GardenLeaveDistance);
+                fruit.Age = MathF.Max(fruit.Age, FruitLogistics.GrowSeconds);
                 fruit.Falling = true;
             }
             if (fruit.Grounded)
@@ -608,7 +608,7 @@ public sealed partial class Simulation
         foreach (var f in _fruitDrops.Values)
         {
             // Unripe and falling fruit are skipped, while hanging ripe and grounded fruit qualify.
-            if (f.Age < GardenLeaveDistance || f.Falling) continue;
+            if (f.Age < FruitLogistics.GrowSeconds || f.Falling) continue;
             if (requireLook && !FruitLooksAt(localSlot, f.Pos, 0.8f)) continue;
             float d = Vector3.DistanceSquared(feet + new Vector3(0, 0.8f, 0), f.Pos);
             // The cheap distance compare runs before the ray-cast sight check.
@@ -631,7 +631,7 @@ public sealed partial class Simulation
                                         Vector3 eye)
     {
         if (LanClientActive || inventory == null || !_fruitDrops.TryGetValue(id, out var f) ||
-            f.Falling || f.Age < GardenLeaveDistance || !FruitSightLine(feet, f.Pos, CoopSwitchFinishRadius, eye)) return false;
+            f.Falling || f.Age < FruitLogistics.GrowSeconds || !FruitSightLine(feet, f.Pos, CoopSwitchFinishRadius, eye)) return false;
         int count = inventory.TryGetValue(f.Item, out var existing) ? existing : 0;
         // A full or corrupt stack refuses the pickup, and the fruit stays in the world.
         if (count < 0 || count >= MaxStack) return false;

@@ -66,7 +66,7 @@ public sealed partial class Simulation
                     dropVelocity < -18f || dropVelocity > 0f || !TryLineInt(9, out int dropFalling) ||
                     dropFalling is < 0 or > 1 || !TryLineInt(10, out int dropGrounded) ||
                     dropGrounded is < 0 or > 1 || dropFalling + dropGrounded > 1 ||
-                    ((dropFalling == 1 || dropGrounded == 1) && dropAge < GardenLeaveDistance))
+                    ((dropFalling == 1 || dropGrounded == 1) && dropAge < FruitLogistics.GrowSeconds))
                     return false;
                 _fruitDrops[dropId] = new FruitState
                 {

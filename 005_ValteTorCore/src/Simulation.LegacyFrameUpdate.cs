@@ -391,7 +391,7 @@ namespace ValteTor.Core;
                 if (CockpitView)
                 {
                     var f = Camera.FlatForward;
-                    Camera.Eye = TryGetLocalAircraftPilot(1, out var pilot) ? pilot.Eye : HelicopterPos + f * VergeDepth + new Vector3(0, 0.42f, 0);
+                    Camera.Eye = TryGetLocalAircraftPilot(1, out var pilot) ? pilot.Eye : HelicopterPos + f * 0.75f + new Vector3(0, 0.42f, 0);
                 }
                 else Camera.Eye = AircraftChaseCameraEye(ref Camera, 0);
             }
@@ -611,7 +611,7 @@ namespace ValteTor.Core;
                     // at the same height and the block itself.
                     for (int sx=-1;sx<=1&&!nearWater;sx++) for (int sz=-1;sz<=1&&!nearWater;sz++)
                         if (World.InBounds(Target.X+sx,Target.Y,Target.Z+sz) && World.Get(Target.X+sx,Target.Y,Target.Z+sz)==BlockType.Water) nearWater=true;
-                    if (nearWater && Rnd() < FirstPersonEyeRise)
+                    if (nearWater && Rnd() < 0.08f)
                     {
                         Stars += 2; ShellsFound++;
                         var sp = new Vector3(Target.X+0.5f, Target.Y+0.7f, Target.Z+0.5f);
@@ -921,7 +921,7 @@ namespace ValteTor.Core;
                         for (int placePuffIndex = 0; placePuffIndex < 4; placePuffIndex++)
                         {
                             float puffAngle = Rnd() * MathF.PI * 2;
-                            Spawn(tileBurstFrom, new Vector3(MathF.Cos(puffAngle) * 0.5f, 0.3f, MathF.Sin(puffAngle) * 0.5f), 0.4f, FirstPersonEyeRise, placedTopTile);
+                            Spawn(tileBurstFrom, new Vector3(MathF.Cos(puffAngle) * 0.5f, 0.3f, MathF.Sin(puffAngle) * 0.5f), 0.4f, 0.08f, placedTopTile);
                         }
                         BlockPlacePuffs++;
                         // Dyed-wool rainbow bonus: place wool next to at least two other wool colours 🌈
@@ -1345,7 +1345,7 @@ namespace ValteTor.Core;
                             if (fb >= BlockType.WoolWhite && fb <= BlockType.WoolPink)
                             {
                                 Tile fTile = BlockRegistry.Get(fb).Top;
-                                Spawn(Player.Position + new Vector3(0, FirstPersonEyeRise, 0), new Vector3((Rnd()-0.5f)*1.0f, 0.6f, (Rnd()-0.5f)*1.0f), 0.35f, 0.10f, fTile);
+                                Spawn(Player.Position + new Vector3(0, 0.08f, 0), new Vector3((Rnd()-0.5f)*1.0f, 0.6f, (Rnd()-0.5f)*1.0f), 0.35f, 0.10f, fTile);
                             }
                         }
                     }
@@ -2052,7 +2052,7 @@ namespace ValteTor.Core;
             _auroraTimer -= dt;
             if (EditionRules.AllowFantasySkyEffects && _auroraTimer <= 0f && Time.Night() > 0.7f && IsPlayerUnderSky())
             {
-                _auroraTimer = 25f + Rnd()*GardenLeaveDistance;
+                _auroraTimer = 25f + Rnd()*35f;
                 AuroraEvents++;
                 var auroraTile = new[]{Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPurple, Tile.Emerald};
                 float fwd = Rnd() * MathF.PI * 2f;

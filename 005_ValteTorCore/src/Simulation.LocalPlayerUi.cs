@@ -511,8 +511,8 @@ public sealed partial class Simulation
         var bounds = (Edition != default(WorldEdition))
             ? BrickAircraftProfile.Bounds(vehicle, pitch, roll)
             : RotateCameraBounds(vehicle == 0
-                  ? new BrickAircraftBounds(new(-1.26f, -0.30f, -1.85f), new(1.26f, 1.03f, CoopSwitchPadRadius))
-                  : new BrickAircraftBounds(new(-1.42f, -0.49f, -0.86f), new(1.42f, 0.88f, CoopSwitchPadRadius)),
+                  ? new BrickAircraftBounds(new(-1.26f, -0.30f, -1.85f), new(1.26f, 1.03f, 1.25f))
+                  : new BrickAircraftBounds(new(-1.42f, -0.49f, -0.86f), new(1.42f, 0.88f, 1.25f)),
                 pitch, roll);
         if (TryAircraftChaseCameraEye(ref camera, pos, yaw, bounds, out var eye)) return eye;
         // No outside view fits, so the camera switches to the seat view, and the child is told

@@ -38,7 +38,7 @@ public sealed partial class Simulation
         if (m >= 1.6f) return;
         // The push goes away from the side the feet are on, and its depth eases from full at 0.5
         // units to nothing at 1.6 units, by way of AmbientEase.
-        float d = (Vector3.Dot(delta, a.right) >= 0f ? -1 : 1) * VergeDepth * (1f - AmbientEase((m - 0.5f) / 1.1f));
+        float d = (Vector3.Dot(delta, a.right) >= 0f ? -1 : 1) * 0.75f * (1f - AmbientEase((m - 0.5f) / 1.1f));
         // Only the strongest push among all feet is kept, so several nearby figures do not stack
         // their displacements.
         if (MathF.Abs(d) > MathF.Abs(a.displacement)) a.displacement = d;

@@ -155,7 +155,7 @@ namespace ValteTor.Core
                 // This is the Chebyshev distance from the anchor cell's centre, which matches the
                 // square footprint used by TryFindSafeBuildExit.
                 float horizontal=MathF.Max(MathF.Abs(pl.Position.X-(anchorX+.5f)),MathF.Abs(pl.Position.Z-(anchorZ+.5f)));
-                bool footprintNeedsExit=horizontal<=footprintRadius+VergeDepth;
+                bool footprintNeedsExit=horizontal<=footprintRadius+0.75f;
                 bool bodyStillFits=PlayerBodyIsClear(pl.Position);
                 // Players whose body is clear and who are outside the built volume are left where
                 // they are.
@@ -441,8 +441,8 @@ namespace ValteTor.Core
                 if(bestD<float.MaxValue)return best;
             }
             // When no land is found, eight points at the hull's sides, ends and corners are tried
-            // in water, pushed VergeDepth beyond the hull.
-            float hw=0.61f*BoatKindScale(BoatKind)+VergeDepth,hl=1.1f*BoatKindScale(BoatKind)+VergeDepth;
+            // in water, pushed 0.75 beyond the hull.
+            float hw=0.61f*BoatKindScale(BoatKind)+0.75f,hl=1.1f*BoatKindScale(BoatKind)+0.75f;
             float cy=MathF.Cos(BoatYaw),sy=MathF.Sin(BoatYaw);
             Vector3 right=new Vector3(cy,0,-sy),fwd=new Vector3(sy,0,cy);
             Span<Vector3> spotOffsets=stackalloc Vector3[8]{
@@ -478,8 +478,8 @@ namespace ValteTor.Core
             void Carry(Player passenger,int local)
             {
                 // The pilot is moved by the vehicle itself, so it is skipped. Only grounded riders
-                // within FirstPersonEyeRise of the deck surface count as standing on it.
-                if(passenger==pilot||!passenger.OnGround||MathF.Abs(passenger.Position.Y-deckY)>FirstPersonEyeRise)return;
+                // within 0.08 of the deck surface count as standing on it.
+                if(passenger==pilot||!passenger.OnGround||MathF.Abs(passenger.Position.Y-deckY)>0.08f)return;
                 float dx=passenger.Position.X-before.X,dz=passenger.Position.Z-before.Z;
                 // Rotates the offset into the deck's frame by the old yaw. Lines 412-415 rotate it
                 // back out by the new yaw, so a rider keeps the same spot on the deck while it
@@ -518,11 +518,11 @@ namespace ValteTor.Core
                 if(MathF.Abs(localX)>profile.halfWidth||MathF.Abs(localZ)>profile.halfLength)return false;
                 float deckY=pos.Y+0.5f+profile.surfaceOffset;
                 float maximumDrownedPlayerLift=p.Swimming&&climb?1.8f:SwimLeanAngle;
-                if(p.Swimming&&previous.Y<deckY-FirstPersonEyeRise&&!climb)return false;
+                if(p.Swimming&&previous.Y<deckY-0.08f&&!climb)return false;
                 // A rider below the deck by more than the allowed lift is not snapped up. The 1.8
                 // lift, one body height, applies only when a swimmer is climbing out.
                 if(previous.Y<deckY-maximumDrownedPlayerLift
-                    ||p.Position.Y>deckY+FirstPersonEyeRise)return false;
+                    ||p.Position.Y>deckY+0.08f)return false;
                 // The snap is refused if the body would not fit at deck height, so the deck never
                 // lifts a player into a ceiling.
                 if(!sim.PlayerBodyIsClear(new Vector3(p.Position.X,deckY,p.Position.Z)))return false;

@@ -609,7 +609,7 @@ public sealed partial class Simulation
             if (!StoryAim(s.Anchors[3])) return;
             s.FlowTarget = 3;
             // The drain is capped at the water left, so the fluid never goes below zero.
-            float drain = MathF.Min(s.Fluid, dt * VergeDepth);
+            float drain = MathF.Min(s.Fluid, dt * 0.75f);
             s.Fluid -= drain;
             s.Heat = MathF.Max(0f, s.Heat - drain * .4f);
             if (s.Heat <= .001f)

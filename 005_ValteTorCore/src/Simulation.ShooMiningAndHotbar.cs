@@ -401,7 +401,7 @@ public sealed partial class Simulation
     /// <summary>Tier van het eigen vliegtuig: 1 vanaf 5 vluchten, 2 vanaf 15.</summary>
     public int AirplaneTier => AirplaneFlights >= 15 ? 2 : AirplaneFlights >= 5 ? 1 : 0;
     /// <summary>Snelheidsfactor per tier.</summary>
-    public float AirplaneSpeedBoost => AirplaneTier == 2 ? 1.6f : (AirplaneTier == 1 ? CoopSwitchPadRadius : 1f);
+    public float AirplaneSpeedBoost => AirplaneTier == 2 ? 1.6f : (AirplaneTier == 1 ? 1.25f : 1f);
 
     // ── Camera blend helper ─────────────────────────────────────────────────
     /// <summary>True during the chase-cam boarding slide-in.</summary>
@@ -598,7 +598,7 @@ public sealed partial class Simulation
             Spawn(o, new Vector3(h, up, v), 0.4f, 0.09f, def.Side);
         }
         // Shake only ever grows here. An existing stronger shake is kept.
-        CamShake = MathF.Max(CamShake, FirstPersonEyeRise + 0.03f * stage);
+        CamShake = MathF.Max(CamShake, 0.08f + 0.03f * stage);
     }
 
     /// <summary>

@@ -500,11 +500,11 @@ public sealed partial class Simulation
         for (int attempt = 0; attempt < 49; attempt++)
         {
             // Attempt 0 probes the desired spot itself, then attempts 1–48 walk six rings of eight
-            // directions, 45° apart, each ring one CoopSwitchPadRadius further out; attempt 9, for
+            // directions, 45° apart, each ring 1.25 further out; attempt 9, for
             // example, is ring 2 at angle 0.
             int ring = attempt == 0 ? 0 : 1 + (attempt - 1) / 8;
             float angle = (attempt == 0 ? 0 : (attempt - 1) % 8) * MathF.PI * .25f;
-            float x = desired.X + MathF.Cos(angle) * ring * CoopSwitchPadRadius, z = desired.Z + MathF.Sin(angle) * ring * CoopSwitchPadRadius;
+            float x = desired.X + MathF.Cos(angle) * ring * 1.25f, z = desired.Z + MathF.Sin(angle) * ring * 1.25f;
             var min = new Vector2(x - .28f, z - .28f); var max = new Vector2(x + .28f, z + .28f);
             // The support surface is the higher of the town and part-world heights, searched from
             // 1.3 above to 2 below the desired height; a missing or absent hit becomes negative

@@ -213,7 +213,7 @@ public sealed partial class Simulation
         Array.Fill(floors, float.PositiveInfinity);
         // Three clearance values are simulated, and each block keeps the lowest corner of any run.
         // The table is therefore the most conservative of the three.
-        foreach (float clearance in new[] { 1f, CoopSwitchPadRadius, 1.6f })
+        foreach (float clearance in new[] { 1f, 1.25f, 1.6f })
         {
             float speed = 0f, pitch = 0f, roll = 0f, yaw = 0f, yawVelocity = 0f, elevatorCommand = 0f, rudderCommand = 0f;
             var velocity = Vector3.Zero;
@@ -330,7 +330,7 @@ public sealed partial class Simulation
 
         // Only a parked pose, half a block above the surface within eye-rise tolerance, is considered.
         if (MathF.Abs(position.Y - AirplaneSurfaceBelowAtYaw(position, yaw) - 0.5f) >
-            FirstPersonEyeRise)
+            0.08f)
             return false;
 
         return !TryAirplaneParkingSite(x, z, yaw, out _) || !ClassicAirplaneDepartureIsClear(position, yaw);

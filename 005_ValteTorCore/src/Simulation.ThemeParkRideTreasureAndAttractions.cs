@@ -412,7 +412,7 @@ public sealed partial class Simulation
         if (ViewBobVehicle(slot)) { _viewBobAmount[slot] = 0f; return; }
         bool vergeOverhang = HeadBobEnabled && !ReducedMotion && p.OnGround && !p.Flying && !p.Swimming
             && !p.Sitting && speed > .5f;
-        float target = vergeOverhang ? Math.Clamp(speed / VergeOverhangHeight, 0f, CoopSwitchPadRadius) : 0f;
+        float target = vergeOverhang ? Math.Clamp(speed / VergeOverhangHeight, 0f, 1.25f) : 0f;
         // The bob builds up at rate 5 and fades at rate 7. The exponential makes the smoothing the
         // same at any frame rate.
         float rate = target > _viewBobAmount[slot] ? 5f : 7f;

@@ -29,11 +29,11 @@ public sealed partial class Simulation
         {
             if (float.IsFinite(lookYaw))
             {
-                // Each frame's yaw step is limited to ±VergeDepth, and the running total is
+                // Each frame's yaw step is limited to ±0.75, and the running total is
                 // wrapped into [-π, π] by IEEERemainder with 2π. This keeps the total bounded over
                 // long rides.
                 _townRideOrbitYaw[local] = MathF.IEEERemainder(
-                    _townRideOrbitYaw[local] + Math.Clamp(lookYaw, -VergeDepth, VergeDepth), 6.2831855f);
+                    _townRideOrbitYaw[local] + Math.Clamp(lookYaw, -0.75f, 0.75f), 6.2831855f);
             }
 
             if (float.IsFinite(lookPitch))
@@ -41,7 +41,7 @@ public sealed partial class Simulation
                 // Pitch is first limited to ±2.4 rad here. It is clamped again below, relative to
                 // the base view angle.
                 _townRideOrbitPitch[local] = Math.Clamp(
-                    _townRideOrbitPitch[local] + Math.Clamp(lookPitch, -VergeDepth, VergeDepth), -2.4f, 2.4f);
+                    _townRideOrbitPitch[local] + Math.Clamp(lookPitch, -0.75f, 0.75f), -2.4f, 2.4f);
             }
         }
 
@@ -680,7 +680,7 @@ public sealed partial class Simulation
         if (align || _townRideWasOutside[local])
         {
             drive.Yaw = faceYaw;
-            drive.Pitch = faceBasePitch - FirstPersonEyeRise;
+            drive.Pitch = faceBasePitch - 0.08f;
         }
         else
         {

@@ -294,7 +294,7 @@ public sealed partial class Simulation
             LastCraft = $"🎉 Bezorgd! {char.ToUpperInvariant(e.Item4[0])}{e.Item4[1..]} is heel blij met {e.Item2}. Dank je wel! +1 ⭐";
             PlayMelody([523.25f, 659.25f, 783.99f, 1046.5f, 783.99f, 1046.5f]);
             for (var i = 0; i < 40; i++)
-                SpawnFx(at + new Vector3(0, 1.6f, 0), new Vector3((FxRand() - 0.5f) * 5f, 3f + FxRand() * 4f, (FxRand() - 0.5f) * 5f), 2.2f + FxRand(), 0.13f + FxRand() * FirstPersonEyeRise, ConfettiTiles[i % ConfettiTiles.Length], 7f, false);
+                SpawnFx(at + new Vector3(0, 1.6f, 0), new Vector3((FxRand() - 0.5f) * 5f, 3f + FxRand() * 4f, (FxRand() - 0.5f) * 5f), 2.2f + FxRand(), 0.13f + FxRand() * 0.08f, ConfettiTiles[i % ConfettiTiles.Length], 7f, false);
             break;
         }
     }

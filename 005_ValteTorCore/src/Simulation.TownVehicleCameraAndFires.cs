@@ -191,7 +191,7 @@ public sealed partial class Simulation
                 float drop = _splashPeak[local] - pos.Y;
                 if (drop > 1.2f && !AnyOverlayOpen)
                 {
-                    Vector3 at = new(pos.X, GardenLeaveDistance, pos.Z);
+                    Vector3 at = new(pos.X, 35f, pos.Z);
                     // Particle count grows by 3 per unit of drop and is capped at 48. For example,
                     // a 5-unit drop gives 27 particles, and any drop of 12 or more gives 48.
                     int count = Math.Min(48, 12 + (int)(drop * 3));
@@ -311,7 +311,7 @@ public sealed partial class Simulation
     {
         clock -= dt;
         if (clock > 0 || AnyOverlayOpen) return;
-        clock = ReducedMotion ? FirstPersonEyeRise : ViewBobRise;
+        clock = ReducedMotion ? 0.08f : ViewBobRise;
         Vector3 horizontal = new(target.X - nozzle.X, 0, target.Z - nozzle.Z);
         // The distance is at least 1, which avoids dividing by zero when the target is right above
         // the nozzle.
