@@ -178,7 +178,7 @@ public sealed partial class Simulation
         _treeShakeTimer -= dt;
         if (_treeShakeTimer <= 0)
         {
-            _treeShakeTimer = CityMapLargestBuilding + Rnd() * 80f;
+            _treeShakeTimer = 100f + Rnd() * 80f;
             // Up to 8 random probes for a leaf block 2–10 blocks above the player; if none hit,
             // nothing spawns until the next interval.
             for (int attempt = 0; attempt < 8; attempt++)

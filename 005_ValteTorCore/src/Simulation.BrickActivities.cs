@@ -57,7 +57,7 @@ public sealed partial class Simulation
         hit = default;
         // Non-finite input, a negative or oversized distance, or a near-zero direction is rejected
         // before Normalize can produce NaN.
-        if (!FiniteRideVector(origin) || !FiniteRideVector(direction) || !float.IsFinite(distance) || distance < 0 || distance > CityMapLargestBuilding || direction.LengthSquared() < 1e-6f) return false;
+        if (!FiniteRideVector(origin) || !FiniteRideVector(direction) || !float.IsFinite(distance) || distance < 0 || distance > 100f || direction.LengthSquared() < 1e-6f) return false;
         direction = Vector3.Normalize(direction);
         int x = (int)MathF.Floor(origin.X), y = (int)MathF.Floor(origin.Y), z = (int)MathF.Floor(origin.Z);
         int stepX = Math.Sign(direction.X), stepY = Math.Sign(direction.Y), stepZ = Math.Sign(direction.Z);

@@ -263,7 +263,7 @@ public sealed partial class Simulation
         if (batch.Length==1 && IsTownUndo(batch[0]))
         {
             long value=batch[0].Id-TownUndoBase;
-            World.RestoreRealTownPart((int)(value>>FigureCarFreeSpotReach),(int)(value&0xffffffL));
+            World.RestoreRealTownPart((int)(value>>24),(int)(value&0xffffffL));
             stack.Pop();LastCraft="Het stuk zit weer in het gebouw.";return true;
         }
         // A town set entry is popped only when undoing it succeeds, so a failed undo can be

@@ -376,7 +376,7 @@ public sealed partial class Simulation
             for (int attempt = 0; !foundSpot && attempt < 32; attempt++)
             {
                 // The last resort walks around a circle of radius 20 for up to 32 angles.
-                float angle = attempt * MathF.PI * 2f / LandscapeOpsMaximumRadius;
+                float angle = attempt * MathF.PI * 2f / 32f;
                 tx = Player.Position.X + MathF.Cos(angle) * 20f;
                 tz = Player.Position.Z + MathF.Sin(angle) * 20f;
                 foundSpot = TryMiniGameSurfaceAt((int)MathF.Floor(tx), (int)MathF.Floor(tz),

@@ -164,7 +164,7 @@ public sealed partial class Simulation
             // teleport doesn't lock the others out.
             var cooldownKey = (owner, slot);
             bool aboveDevice = player.OnGround && SupportedByDevice(view, player.Position);
-            if (view.Kind == CircuitDeviceKind.Conveyor && aboveDevice) MoveDevicePlayer(player, forward * CoopSwitchFinishRadius * dt, owner);
+            if (view.Kind == CircuitDeviceKind.Conveyor && aboveDevice) MoveDevicePlayer(player, forward * 3.5f * dt, owner);
             else if (view.Kind == CircuitDeviceKind.Springboard && aboveDevice && !_devicePlayerCooldowns.ContainsKey(cooldownKey)) { player.Velocity.Y = MathF.Max(player.Velocity.Y, 18f); player.OnGround = false; _devicePlayerCooldowns[cooldownKey] = .5f; }
             else if (view.Kind == CircuitDeviceKind.Fan && MathF.Abs(local.X) < .58f && MathF.Abs(local.Z) < .58f && local.Y >= .248f && local.Y <= view.Span + 1f) { if (DeviceAirColumnClear(view, player.Position, false)) player.Velocity.Y = MathF.Max(player.Velocity.Y, 8.5f); }
             else if (view.Kind == CircuitDeviceKind.BubbleLift && player.Swimming && MathF.Abs(local.X) < .58f && MathF.Abs(local.Z) < .58f && local.Y >= 0 && local.Y <= view.Span + 1f) { if (DeviceAirColumnClear(view, player.Position, true)) player.Velocity.Y = MathF.Max(player.Velocity.Y, 9f); }

@@ -42,7 +42,7 @@ public sealed partial class Simulation
         var corners = new[]
         {
             World.FlatPoint(center, -61f, -25f), World.FlatPoint(center, 61f, -25f),
-            World.FlatPoint(center, 61f, LandscapeOpsMaximumRadius), World.FlatPoint(center, -61f, LandscapeOpsMaximumRadius),
+            World.FlatPoint(center, 61f, 32f), World.FlatPoint(center, -61f, 32f),
         };
         for (int i = 0; i < 4; i++)
         {
@@ -88,7 +88,7 @@ public sealed partial class Simulation
 
         var candidates = new List<(int Gate, float Cost, Vector2[] Pts)>();
         foreach (int s in new[] { -1, 1 })
-            foreach (float z in new[] { -25f, LandscapeOpsMaximumRadius })
+            foreach (float z in new[] { -25f, 32f })
             {
                 // The -25 row gives gates 0 (west) and 1 (east), and the other row gives 3 and 2.
                 // This matches the indices of the corners array.
@@ -167,8 +167,8 @@ public sealed partial class Simulation
                 {
                     var firstCorner = World.FlatPoint(center, southSide * 61, -25f);
                     var bridgeCorner = World.FlatPoint(center, southSide * gateZ, -25f);
-                    var distantCorner = World.FlatPoint(center, southSide * gateZ, LandscapeOpsMaximumRadius);
-                    var opening = World.FlatPoint(center, southSide * 61, LandscapeOpsMaximumRadius);
+                    var distantCorner = World.FlatPoint(center, southSide * gateZ, 32f);
+                    var opening = World.FlatPoint(center, southSide * 61, 32f);
                     var page = new[] { firstCorner, bridgeCorner, distantCorner, opening };
                     // A side is only bridged if the whole four-point outline fits within
                     // 18 and avoids the live town.
@@ -202,10 +202,10 @@ public sealed partial class Simulation
             // Frontage cells get a tiny positive distance so the check below does not skip them.
             // They end up almost at plot level and are grassed.
             if (pavedFrontage) distance = 0.001f;
-            if (distance <= 0f || distance >= LandscapeOpsMaximumRadius) continue;
+            if (distance <= 0f || distance >= 32f) continue;
             var stud = World.Landscape.CellAt(x, z);
             if (stud.Water > stud.Height || !World.Landscape.InBuildArea(target.X, target.Y)) continue;
-            float amount = distance / LandscapeOpsMaximumRadius;
+            float amount = distance / 32f;
             // Smoothstep easing keeps the reshaped ground from kinking at either end. For example,
             // 0.25 becomes 0.15625 and 0.5 stays 0.5.
             amount = amount * amount * (3f - 2f * amount);
@@ -350,7 +350,7 @@ public sealed partial class Simulation
             float span = 0f;
             foreach (var point in paved) span += DistanceToFarmscape(point);
             if (span > maximumDirect) return false;
-            var direct = CityStudRoute(new[] { World.FlatPoint(center, 61, -25), World.FlatPoint(center, 104, -25), World.FlatPoint(center, 104, LandscapeOpsMaximumRadius) });
+            var direct = CityStudRoute(new[] { World.FlatPoint(center, 61, -25), World.FlatPoint(center, 104, -25), World.FlatPoint(center, 104, 32f) });
             return TryReachOpen(direct[^1], out var distances)
                 && distances.TryGetValue(ArmIndex(direct[0]), out float sealed0) && Math.Abs(sealed0 - DistanceToFarmscape(direct[0])) < 0.01f
                 && distances.TryGetValue(ArmIndex(direct[1]), out float sealed1) && sealed1 < DistanceToFarmscape(direct[1])

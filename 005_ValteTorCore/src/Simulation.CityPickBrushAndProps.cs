@@ -40,8 +40,8 @@ public sealed partial class Simulation
             search.Stamp = stamp;
             search.Tried.Clear();
             // The grid step is half the smaller footprint side, rounded up to a multiple of 4 and
-            // kept within 8 to LandscapeOpsMaximumRadius. A 20-wide side gives ceil(20/8)*4 = 12.
-            search.Step = Math.Clamp(MathF.Ceiling(MathF.Min(size.X, size.Z) / 8f) * 4f, 8f, LandscapeOpsMaximumRadius);
+            // kept within 8 to 32. A 20-wide side gives ceil(20/8)*4 = 12.
+            search.Step = Math.Clamp(MathF.Ceiling(MathF.Min(size.X, size.Z) / 8f) * 4f, 8f, 32f);
             CityFreeCentre(search, city.GhostPoint);
         }
         else if (!city.FreeJumping
@@ -483,7 +483,7 @@ public sealed partial class Simulation
     {
         CityPropKind.Bush => (1, 1.5f),
         CityPropKind.RockLarge => (1.25f, 1.5f),
-        CityPropKind.Lantern => (0.5f, CoopSwitchFinishRadius),
+        CityPropKind.Lantern => (0.5f, 3.5f),
         CityPropKind.FenceWood or CityPropKind.FenceWhite or CityPropKind.Hedge or CityPropKind.Bench
             => (1, 1.25f),
         _ when (byte)kind <= 8 => (1.5f, 5f),
@@ -493,7 +493,7 @@ public sealed partial class Simulation
     private static float CityPropSpacing(CityPropKind kind) => kind switch
     {
         CityPropKind.Bush or CityPropKind.RockLarge => 2,
-        _ when (byte)kind <= 8 => CoopSwitchFinishRadius,
+        _ when (byte)kind <= 8 => 3.5f,
         _ => 1
     };
 

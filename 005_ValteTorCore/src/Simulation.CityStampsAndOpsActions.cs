@@ -457,10 +457,10 @@ public sealed partial class Simulation
             {
                 foreach (World.PlacedTownSet building in this._sets)
                 {
-                    // A removed real town part whose key, shifted right by FigureCarFreeSpotReach,
+                    // A removed real town part whose key, shifted right by 24,
                     // equals this building means the player has taken parts off it. Undo refuses
                     // so it does not delete a building that was changed.
-                    if (Enumerable.Any<long>((IEnumerable<long>)this._world.RemovedRealTownParts, (Func<long, bool>)(key => key >> FigureCarFreeSpotReach == building.Building)))
+                    if (Enumerable.Any<long>((IEnumerable<long>)this._world.RemovedRealTownParts, (Func<long, bool>)(key => key >> 24 == building.Building)))
                     {
                         error = "Een toegevoegd gebouw is intussen verbouwd.";
                         return false;

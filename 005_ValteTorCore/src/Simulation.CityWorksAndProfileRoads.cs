@@ -59,7 +59,7 @@ public sealed partial class Simulation
         // point, any bridge under the same ray is ignored.
         if (CityRailPointer(out Vector3 point))
         {
-            CityRailLine? line = works.LineNear(point.X, point.Z, CoopSwitchFinishRadius);
+            CityRailLine? line = works.LineNear(point.X, point.Z, 3.5f);
             if (line != null) { kind = "rail"; id = line.Id; return true; }
         }
         float best = float.MaxValue;

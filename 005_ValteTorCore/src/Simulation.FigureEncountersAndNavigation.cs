@@ -235,7 +235,7 @@ public sealed partial class Simulation {
 		if (index < 0 || index >= FiguresTotal) return "";
 		var series = FigureCatalog.GetSeriesForFigure(index);
 		Vector3 offset = FigureHomePosition(index) - FigureSeriesOrigin(series.Series);
-		string lateral = offset.Z < -100 ? "noord" : offset.Z > CityMapLargestBuilding ? "zuid" : ""; string longitudinal = offset.X < -100 ? "west" : offset.X > CityMapLargestBuilding ? "oost" : "";
+		string lateral = offset.Z < -100 ? "noord" : offset.Z > 100f ? "zuid" : ""; string longitudinal = offset.X < -100 ? "west" : offset.X > 100f ? "oost" : "";
 		string block = lateral + longitudinal; if (block.Length == 0) block = "rond het kamp";
 		return $"zoekgebied {block} · vak {(char)('A' + index % 4)}{index / 4 + 1}";
 	}
@@ -294,8 +294,8 @@ public sealed partial class Simulation {
 			} else if (createdFigure) {
 				// A newly created figure that cannot go into its search area falls back near the
 				// centre, then near the spawn; if both fail it is left out of the world.
-				if (!TryFindFigureFloor(figure, center.X, center.Z, FigureCarFreeSpotReach, center, out target, 18f) &&
-					!TryFindFigureFloor(figure, SpawnPos.X, SpawnPos.Z, FigureCarFreeSpotReach, SpawnPos, out target, 18f)) continue;
+				if (!TryFindFigureFloor(figure, center.X, center.Z, 24, center, out target, 18f) &&
+					!TryFindFigureFloor(figure, SpawnPos.X, SpawnPos.Z, 24, SpawnPos, out target, 18f)) continue;
 				figure.Pos = target;
 				_figureHomes[index] = target;
 			} else _figureHomes[index] ??= figure.Pos;

@@ -313,7 +313,7 @@ public sealed partial class Simulation
         => !HasFigureTarget ? "" : $"{_followFigureIndex}|{(_visitFigureTarget ? 1 : 0)}|{(_figureTargetRevealed ? 1 : 0)}";
     public bool RestoreFigureHuntSelection(string? saved)
     {
-        if (string.IsNullOrEmpty(saved) || saved.Length > FigureCarFreeSpotReach) return false;
+        if (string.IsNullOrEmpty(saved) || saved.Length > 24) return false;
         var parts = saved.Split('|');
         if (parts.Length != 3 || !int.TryParse(parts[0], out int target) || target < 0 || target >= FiguresTotal ||
             parts[1] is not ("0" or "1") || parts[2] is not ("0" or "1") ||

@@ -534,9 +534,9 @@ public sealed partial class Simulation
         // The charge is shown only to the side that is charging. Hold-style rounds show their
         // power to everyone.
         string charge = garden.Charging && garden.SideOf(slot) == garden.ChargingSeat
-            ? $" · kracht {garden.Power * CityMapLargestBuilding:0}%"
+            ? $" · kracht {garden.Power * 100f:0}%"
             : garden.Style == GardenActionStyle.Hold && garden.Power > 0
-                ? $" · wiebel {garden.Power * CityMapLargestBuilding:0}%" : "";
+                ? $" · wiebel {garden.Power * 100f:0}%" : "";
         return garden.Name + " · " + garden.Score + charge;
     }
     /// <summary>One direct sentence for this participant's controls and aim.</summary>

@@ -146,7 +146,7 @@ public sealed partial class Simulation
                     SetBrickActivityBlock(site, cell.Item1, cell.Item2, cell.Item3, opening ? BlockType.DeurOpen : BlockType.Deur);
                 }
                 RequestCircuitRefresh();
-                message = (station == FigureCarFreeSpotReach ? "Geheime boekendoorgang" : station == CityTubePlates ? "Doorgang naar de pier" : "Kamerdeur") + (opening ? " geopend" : " gesloten");
+                message = (station == 24 ? "Geheime boekendoorgang" : station == 23 ? "Doorgang naar de pier" : "Kamerdeur") + (opening ? " geopend" : " gesloten");
                 break;
             }
             case 28:
@@ -631,7 +631,7 @@ public sealed partial class Simulation
                                         Vector3 eye)
     {
         if (LanClientActive || inventory == null || !_fruitDrops.TryGetValue(id, out var f) ||
-            f.Falling || f.Age < FruitLogistics.GrowSeconds || !FruitSightLine(feet, f.Pos, CoopSwitchFinishRadius, eye)) return false;
+            f.Falling || f.Age < FruitLogistics.GrowSeconds || !FruitSightLine(feet, f.Pos, 3.5f, eye)) return false;
         int count = inventory.TryGetValue(f.Item, out var existing) ? existing : 0;
         // A full or corrupt stack refuses the pickup, and the fruit stays in the world.
         if (count < 0 || count >= MaxStack) return false;

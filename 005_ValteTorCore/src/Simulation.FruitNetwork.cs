@@ -565,7 +565,7 @@ public sealed partial class Simulation
                 return new NearbyFruitTarget(NearbyFruitKind.Bakery, 0, target);
         }
         int fruit = NearestFruitId(localSlot,
-            CoopSwitchFinishRadius, requireLook);
+            3.5f, requireLook);
         if (fruit > 0) return new NearbyFruitTarget(NearbyFruitKind.Fruit, fruit);
         NearbyFruitTarget best = default;
         float bestDistance = float.PositiveInfinity;

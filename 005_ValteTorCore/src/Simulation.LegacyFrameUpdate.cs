@@ -403,7 +403,7 @@ namespace ValteTor.Core;
             else if (InBalloon)
             {
                 if (CockpitView) { var f = Camera.FlatForward; Camera.Eye = BalloonPos + f * 0.1f + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : 0.7f, 0); }
-                else { var f = -Camera.FlatForward; Camera.Eye = BalloonPos + f * CoopSwitchFinishRadius + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : 0.7f, 0); }
+                else { var f = -Camera.FlatForward; Camera.Eye = BalloonPos + f * 3.5f + new Vector3(0, ExpandedCityTransportEnabled ? 1.8f : 0.7f, 0); }
             }
             else Camera.Eye = Player.Eye;
             }
@@ -517,7 +517,7 @@ namespace ValteTor.Core;
                     {
                         float a = Rnd() * MathF.PI * 2f;
                         float pitch = MathF.PI * (0.1f + Rnd() * 0.45f);  // ronde regenboog-vuurwerk 🎆
-                        float sp = 5.5f + Rnd() * CoopSwitchFinishRadius;
+                        float sp = 5.5f + Rnd() * 3.5f;
                         var v = new Vector3(MathF.Cos(a) * MathF.Cos(pitch) * sp, MathF.Sin(pitch) * sp + 1.5f, MathF.Sin(a) * MathF.Cos(pitch) * sp);
                         Spawn(cp, v, 1.4f + Rnd() * 0.7f, 0.18f, cpParticle[(int)(Rnd()*cpParticle.Length) % cpParticle.Length]);
                     }
@@ -549,7 +549,7 @@ namespace ValteTor.Core;
                 {
                     var cp = new Vector3(Target.X+0.5f, Target.Y+0.5f, Target.Z+0.5f);
                     var tw = broken switch { BlockType.Gold=>Tile.Gold, BlockType.Diamond=>Tile.Diamond, BlockType.Emerald=>Tile.Emerald, _=>Tile.Ruby };
-                    for (int i = 0; i < FigureCarFreeSpotReach; i++)
+                    for (int i = 0; i < 24; i++)
                     {
                         float a = Rnd() * MathF.PI * 2f, pitch = MathF.PI*(0.1f+Rnd()*0.4f), sp = 3.0f + Rnd() * 2.5f;
                         var v = new Vector3(MathF.Cos(a) * MathF.Cos(pitch) * sp, MathF.Sin(pitch) * sp, MathF.Sin(a) * MathF.Cos(pitch) * sp);
@@ -1228,13 +1228,13 @@ namespace ValteTor.Core;
                 _treasureRainTimer -= dt;
                 if (_treasureRainTimer <= 0f && IsPlayerUnderSky())
                 {
-                    _treasureRainTimer = CityFreeShownReach + Rnd() * CityMapLargestBuilding;
+                    _treasureRainTimer = CityFreeShownReach + Rnd() * 100f;
                     for (int i = 0; i < 3; i++)
                     {
                         float a = Rnd()*MathF.PI*2f, dist = 8f+Rnd()*22f;
                         // Gift items are added at once. The falling gift box is only a visual
                         // effect.
-                        var p = new Vector3(Player.Position.X + MathF.Cos(a)*dist, Player.Position.Y + LandscapeOpsMaximumRadius + Rnd()*6f, Player.Position.Z + MathF.Sin(a)*dist);
+                        var p = new Vector3(Player.Position.X + MathF.Cos(a)*dist, Player.Position.Y + 32f + Rnd()*6f, Player.Position.Z + MathF.Sin(a)*dist);
                         Spawn(p, new Vector3(0, -2.0f, 0), 1f, 0.3f, Tile.GiftBox);
                         int bx = (int)MathF.Floor(p.X), bz = (int)MathF.Floor(p.Z);
                         int gy = World.GroundHeight(bx, bz);
@@ -1921,7 +1921,7 @@ namespace ValteTor.Core;
                 {
                     case Season.Spring:  // cherry blossoms drift down and sideways
                         spawnVel = new Vector3((Rnd()-0.5f)*0.4f, -0.3f, (Rnd()-0.5f)*0.4f);
-                        life = CoopSwitchFinishRadius;
+                        life = 3.5f;
                         break;
                     case Season.Summer:  // warm sparkles drift up
                         spawnVel = new Vector3((Rnd()-0.5f)*0.2f, 0.4f, (Rnd()-0.5f)*0.2f);
@@ -1929,7 +1929,7 @@ namespace ValteTor.Core;
                         break;
                     case Season.Autumn:  // colored leaf flurries
                         spawnVel = new Vector3((Rnd()-0.5f)*0.8f, -0.5f, (Rnd()-0.5f)*0.8f);
-                        life = CoopSwitchFinishRadius;
+                        life = 3.5f;
                         break;
                     default:  // Winter: slow white snowflakes
                         spawnVel = new Vector3((Rnd()-0.5f)*0.3f, -0.4f, (Rnd()-0.5f)*0.3f);
@@ -2060,7 +2060,7 @@ namespace ValteTor.Core;
                 var borealCurtain = Player.Position + new Vector3(0, 22, 0) + boreal * 4f;
                 for (int i = 0; i < 32; i++)
                 {
-                    float lat = (i/LandscapeOpsMaximumRadius)*2f - 1f;
+                    float lat = (i/32f)*2f - 1f;
                     var arm = new Vector3(-boreal.Z, 0, boreal.X);
                     var borealWant = borealCurtain + arm * (lat * 18f) + new Vector3(0, MathF.Sin(lat*1.5f) * 1.6f, 0);
                     var borealPush = new Vector3((Rnd()-0.5f)*0.3f, 0.05f + Rnd()*0.15f, (Rnd()-0.5f)*0.3f);
@@ -2163,7 +2163,7 @@ namespace ValteTor.Core;
                 _waypointArrowTimer = 4f;
                 var wp = Waypoint.Value;
                 var toWp = new Vector3(wp.X - Player.Position.X, 0, wp.Z - Player.Position.Z);
-                if (toWp.LengthSquared() > CityMapLargestBuilding)
+                if (toWp.LengthSquared() > 100f)
                 {
                     var nwp = Vector3.Normalize(toWp);
                     var from = Player.Position + new Vector3(0,1.4f,0);
@@ -2272,7 +2272,7 @@ namespace ValteTor.Core;
                     for (int ei=0;ei<8;ei++){ float a=Rnd()*MathF.PI*2f; Spawn(eggTop, new Vector3(MathF.Cos(a)*0.8f,0.8f+Rnd()*0.3f,MathF.Sin(a)*0.8f),0.7f,0.12f,Tile.WoolWhite); }
                     LastCraft = "🥚 Een ei van de kip! +1 ⭐";
                     // Break limits it to one egg per check.
-                    _eggTimer = CityMapLargestBuilding + Rnd()*60f;
+                    _eggTimer = 100f + Rnd()*60f;
                     break;
                 }
             }
@@ -2343,7 +2343,7 @@ namespace ValteTor.Core;
                 bool fishFound = false;
                 int bestFishX = px, bestFishZ = pz;
                 float fishAngle = Rnd()*MathF.PI*2f;
-                for (int fr = 2; fr <= FigureCarFreeSpotReach && !fishFound; fr+=2)
+                for (int fr = 2; fr <= 24 && !fishFound; fr+=2)
                 {
                     for (int sa=0;sa<12;sa++)
                     {
@@ -2454,7 +2454,7 @@ namespace ValteTor.Core;
                 {
                     if (!e.Model.Worker || !e.Working) continue;
                     float ex=e.Pos.X-pp.X,ez=e.Pos.Z-pp.Z;
-                    if (ex*ex+ez*ez>CityMapLargestBuilding) continue;
+                    if (ex*ex+ez*ez>100f) continue;
                     var bp=e.Pos+new Vector3(0,1.95f*e.Scale,0);
                     Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,0.7f,(Rnd()-0.5f)*0.4f),0.7f,0.13f,Tile.WoolPink);
                     Spawn(bp,new Vector3((Rnd()-0.5f)*0.4f,0.7f,(Rnd()-0.5f)*0.4f),0.7f,0.13f,Tile.WoolWhite);

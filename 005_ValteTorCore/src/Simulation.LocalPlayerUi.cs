@@ -134,7 +134,7 @@ public sealed partial class Simulation
             case "treasure": StartTreasureHunt(); break;
             case "simon": StartSimon(NextSimonSize()); break;
             // The goal grows with the number of local players: 9 for one player and 18 for four.
-            case "coop": StartCoopCollect(6 + 3 * System.Math.Max(1, LocalPlayers), CityMapLargestBuilding); break;
+            case "coop": StartCoopCollect(6 + 3 * System.Math.Max(1, LocalPlayers), 100f); break;
             case "race": StartRace(); break;
             case "hide": StartHideSeek(150f); break;
             case "build": StartBuildContest(); break;

@@ -315,7 +315,7 @@ public sealed partial class Simulation
             pads.Clear();
             for (int index = 0; index < 3; index++)
             {
-                var desired = origin + heading * 5f + side * ((index - 1) * CoopSwitchFinishRadius);
+                var desired = origin + heading * 5f + side * ((index - 1) * 3.5f);
                 if (!TryMiniGameFloorNear(desired.X, desired.Z, origin.Y, out var floor, pads) ||
                     !MiniGameWalkableLine(origin, floor)) break;
                 pads.Add(floor);
@@ -539,7 +539,7 @@ public sealed partial class Simulation
                 case "firefly": StartFireflyHunt(NextFireflySize()); break;
                 case "treasure": StartTreasureHunt(); break;
                 case "simon": StartSimon(NextSimonSize()); break;
-                case "coop": StartCoopCollect(12, CityMapLargestBuilding); break;
+                case "coop": StartCoopCollect(12, 100f); break;
                 case "race": StartRace(); break;
                 case "hide": StartHideSeek(150f); break;
                 case "build": StartBuildContest(); break;

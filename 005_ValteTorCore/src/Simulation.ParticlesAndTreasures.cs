@@ -469,7 +469,7 @@ public sealed partial class Simulation
                 case TreasureSpot.Buried:
                     // Two hash bits add 0-3, so the treasure lies 3 to 6 blocks below the ground
                     // height.
-                    y = ground - (3 + ((hash >> FigureCarFreeSpotReach) & 3)); // buried 3-6 blocks under the grass
+                    y = ground - (3 + ((hash >> 24) & 3)); // buried 3-6 blocks under the grass
                     break;
                 case TreasureSpot.Tree:
                     y = branchY >= 0 ? branchY + 0.5f : ground + 6f; // nest at the top of the trunk

@@ -216,7 +216,7 @@ public sealed partial class Simulation
             // the smallest ring that has any.
             for (int r = 4; r <= 32; r += 2)
             {
-                for (int k = 0; k < FigureCarFreeSpotReach; k++)
+                for (int k = 0; k < 24; k++)
                 {
                     float a = k / 24f * (MathF.PI * 2f);
                     int x = ox + (int)(MathF.Cos(a) * r), z = oz + (int)(MathF.Sin(a) * r);
@@ -279,7 +279,7 @@ public sealed partial class Simulation
             {
                 for (int k = 0; k < 32; k++)
                 {
-                    float a = k / LandscapeOpsMaximumRadius * (MathF.PI * 2f);
+                    float a = k / 32f * (MathF.PI * 2f);
                     int x = bx + (int)(MathF.Cos(a) * r), z = bz + (int)(MathF.Sin(a) * r);
                     if (!World.InBounds(x, 0, z)) continue;
                     int top = World.GroundHeight(x, z);

@@ -404,7 +404,7 @@ public sealed partial class Simulation
                 Vector3 d = ParcoursCheckpoints[prog] - p;
                 // Only the next checkpoint in order can be taken. The horizontal radius is 3,
                 // since 9 is 3 squared.
-                if (MathF.Abs(d.Y) < CoopSwitchFinishRadius && d.X * d.X + d.Z * d.Z < 9f &&
+                if (MathF.Abs(d.Y) < 3.5f && d.X * d.X + d.Z * d.Z < 9f &&
                     MiniGameContactVisible(p, ParcoursCheckpoints[prog]))
                 {
                     prog++;
@@ -960,7 +960,7 @@ public sealed partial class Simulation
             int players = RacerCount();
             // The goal grows by 3 per player and is at least 9. Two players give 12.
             StartCoopCollect(6 + 3 * Math.Max(1, players),
-                CityMapLargestBuilding);
+                100f);
             return CoopChallengeActive;
         }
 

@@ -222,7 +222,7 @@ public sealed partial class Simulation
         var navigation = CaptureRocketNavigation();
         string resources = "Raket · " + SpaceWorlds.Name(location) + " · doel " + SpaceWorlds.Name(RocketSelectedDestination);
         if (RocketTravelInProgress)
-            return $"{resources} · {RocketJourneyFraction * CityMapLargestBuilding:0}%\nRuimtereis bezig · je bouwsels en vrienden blijven in hun wereld.";
+            return $"{resources} · {RocketJourneyFraction * 100f:0}%\nRuimtereis bezig · je bouwsels en vrienden blijven in hun wereld.";
         string attitude = $"{navigation.SurfaceAltitude:0} m boven grond · {RocketVelocity.Length():0} m/s · neus {RocketPitch * 180f / MathF.PI:0}°";
         if (navigation.Landed)
             return resources + " · geland\n[1/2/3] doelmarker · W/R opstijgen · [X] uitstappen · [C] camera" + (_rocketLandingThrottleLatched ? "\nLaat W/R los en druk opnieuw voor een nieuwe start." : "");

@@ -129,7 +129,7 @@ public sealed partial class Simulation
     }
 
     private static string[] StoryVisualKeys(int id) =>
-        Enumerable.Range(0, FigureCarFreeSpotReach).Select(i => $"quest:{id}:{i}").ToArray();
+        Enumerable.Range(0, 24).Select(i => $"quest:{id}:{i}").ToArray();
 
     private Vector3? StoryMissionTarget(string title)
     {

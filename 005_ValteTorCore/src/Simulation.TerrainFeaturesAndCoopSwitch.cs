@@ -300,7 +300,7 @@ public sealed partial class Simulation
                 int sampleZ = z + (int)MathF.Round(forwardZ * forward - forwardX * side);
                 if (!World.InBounds(sampleX, 0, sampleZ)) return false;
                 int sampleFloor = Gen.GroundAt(sampleX, sampleZ);
-                if (forward <= FigureCarFreeSpotReach ? sampleFloor != floor
+                if (forward <= 24 ? sampleFloor != floor
                     : sampleFloor > ClassicAirplaneDepartureFloor(floor, forward - 2)) return false;
             }
         return true;

@@ -194,7 +194,7 @@ public sealed partial class Simulation
             case "show":
                 LastCraft = spot.Emoji + " " + spot.Thing;
                 PlayMelody(new float[] { 523.25f, 659.25f, 783.99f, 659.25f, 783.99f, 1046.5f });
-                Confetti(at, FigureCarFreeSpotReach);
+                Confetti(at, 24);
                 break;
             case "music":
                 LastCraft = spot.Emoji + " " + spot.Thing;
@@ -251,7 +251,7 @@ public sealed partial class Simulation
             case "stars":
                 LastCraft = $"{spot.Emoji} {spot.Thing}";
                 PlayMelody(new float[] { 1046.5f, 1318.51f, 1567.98f, 2093f });
-                for (var i = 0; i < FigureCarFreeSpotReach; i++)
+                for (var i = 0; i < 24; i++)
                     SpawnFx(at + new Vector3((FxRand() - 0.5f) * 6f,2f + FxRand() * 2.5f,(FxRand() - 0.5f) * 6f),
                         new Vector3(0, 0.15f, 0), 2.5f + FxRand(), 0.1f + FxRand() * 0.06f, Tile.Star, 10f);
                 break;
@@ -265,7 +265,7 @@ public sealed partial class Simulation
             case "fountain":
                 LastCraft = "⛲ Je gooit een muntje in de fontein... plons! Doe een wens. ✨";
                 PlayMelody(new float[] { 783.99f, 987.77f, 1174.66f });
-                Splash(World.RealTownSpotAt(spotIndex).At, FigureCarFreeSpotReach);
+                Splash(World.RealTownSpotAt(spotIndex).At, 24);
                 break;
             case "sandcastle":
                 var zand = spotIndex;

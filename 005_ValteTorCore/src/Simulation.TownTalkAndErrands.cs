@@ -367,9 +367,9 @@ public sealed partial class Simulation
                         : $"💬 {name}: Loop je mee naar {place}? Gezellig!";
                 case "fish":
                     StartGoalTask("fish", index);
-                    // The bite comes after a random wait between CoopSwitchFinishRadius and two
+                    // The bite comes after a random wait between 3.5 and two
                     // seconds more.
-                    _goalTaskTimer = CoopSwitchFinishRadius + 2f * FxRand();
+                    _goalTaskTimer = 3.5f + 2f * FxRand();
                     return "🎣 " + name + ": Hier, hou de hengel maar vast. Sssst... even wachten op een beet...";
                 case "farm":
                     PlayMelody([523.25f, 587.33f, 523.25f]);
