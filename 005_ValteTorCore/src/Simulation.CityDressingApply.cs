@@ -420,7 +420,7 @@ public sealed partial class Simulation
             else if(BrickPartWorld.TryGeneratedAddress(edit.Id,out int generatedX,out int generatedZ,out _))
                 regions.Add((generatedX, generatedZ));
         }
-        var edited = new List<(int X, int Z, int E, byte G)>();
+        var edited = new List<(int X, int Y, int Z, byte Block)>();
         World.CollectEdits(edited);
         // Edit coordinates are converted to 16-unit regions with the same shift the terrain check
         // uses.
