@@ -258,7 +258,7 @@ public sealed partial class Simulation
                 // on top of a grounded bird.
                 if (e.Pos.Y - gy < 2f) continue;
                 var sp = new Vector3(e.Pos.X + (Rnd() - 0.5f) * 0.1f, gy + 0.06f, e.Pos.Z + (Rnd() - 0.5f) * 0.1f);
-                Spawn(sp, Vector3.Zero, 0.5f, FootCameraClearance, Tile.Cobble);
+                Spawn(sp, Vector3.Zero, 0.5f, 0.22f, Tile.Cobble);
             }
         }
 
@@ -465,7 +465,7 @@ public sealed partial class Simulation
                 _adelaarPos = Player.Position + new Vector3(MathF.Cos(t * 0.5f) * radius, 22f, MathF.Sin(t * 0.5f) * radius);
                 if (Rnd() < 0.6f)
                     Spawn(_adelaarPos.Value, new Vector3(0, -0.3f, 0), 1.5f, 0.18f, Tile.WoolWhite);
-                Spawn(_adelaarPos.Value, Vector3.Zero, 1.2f, FootCameraClearance, Tile.Chocolate);
+                Spawn(_adelaarPos.Value, Vector3.Zero, 1.2f, 0.22f, Tile.Chocolate);
             }
             else
             {

@@ -113,7 +113,7 @@ public sealed partial class Simulation
         // unchecked lets the multiply wrap on overflow instead of throwing. Unlike
         // string.GetHashCode, which is randomized per process, this gives the same value on every
         // run, so seeds built from it repeat. A null name hashes like an empty one and returns 17.
-        for (int i = 0; i < value.Length; i++) h = unchecked(h * CityPortalPlates + value[i]);
+        for (int i = 0; i < value.Length; i++) h = unchecked(h * 31 + value[i]);
         return h;
     }
 

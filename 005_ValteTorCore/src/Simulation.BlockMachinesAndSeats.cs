@@ -86,7 +86,7 @@ public sealed partial class Simulation
             ? new[] { 523.25f, 659.25f, 783.99f, 1046.5f }     // C-E-G-C
             : new[] { 659.25f, 880.00f });                     // E-A arpeggio
         Tile[] palette = PartyPalette;
-        int puffs = jackpot ? CityDeckColour : 12;
+        int puffs = jackpot ? 26 : 12;
         for (int i = 0; i < puffs; i++)
         {
             float a = Rnd() * MathF.PI * 2f;

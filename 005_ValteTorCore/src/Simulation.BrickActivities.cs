@@ -9,7 +9,7 @@ public sealed partial class Simulation
     /// Skiers are keyed by (peer slot, local player); off LAN the peer is 1.
     /// </summary>
     public bool IsBrickSkiing(int local = 1) => _brickSkiers.TryGetValue((LanClientActive ? LanLocalSlot : 1, local), out var course) && course.Active;
-    public bool IsBrickActivityCar(int index) => WorldEditions.UsesBrickParts(Edition) && index >= CityDeckColour && index < 32 && _worldAttractions.Any(s => s.Id == "brickrace");
+    public bool IsBrickActivityCar(int index) => WorldEditions.UsesBrickParts(Edition) && index >= FigureCatalog.CarsStart && index < 32 && _worldAttractions.Any(s => s.Id == "brickrace");
     /// <summary>
     /// Indexes 30 and 31 are the bumper cars among the activity cars.
     /// </summary>

@@ -108,8 +108,8 @@ public sealed partial class Simulation
             for (int i = 0; i < 6; i++)
             {
                 // The six activity cars sit at consecutive figure indices starting at
-                // CityDeckColour. Cars that are missing or occupied are left alone.
-                int index = CityDeckColour + i;
+                // FigureCatalog.CarsStart. Cars that are missing or occupied are left alone.
+                int index = FigureCatalog.CarsStart + i;
                 var entity = FigureEntity(index);
                 if (entity is null || IsFigureCarOccupied(index)) continue;
                 entity.Pos = BrickWorldPoint(race, i < 4 ? new(-16 + i * 4, 1, 15) : new(20, 1, i == 4 ? -4 : 4));

@@ -239,12 +239,12 @@ public sealed partial class Simulation
     private void PushPartUndoBatch(int local, BrickPartEdit[] edits)
     {
         var stack = _partUndo[local - 1] ??= new Stack<BrickPartEdit[]>();
-        // When the history reaches 32 entries, only the newest CityPortalPlates are kept. Take
+        // When the history reaches 32 entries, only the newest 31 are kept. Take
         // enumerates from the top of the stack, so Reverse restores the push order before the
         // entries are pushed again.
         if (stack.Count >= 32)
         {
-            BrickPartEdit[][] keep = stack.Take(CityPortalPlates).Reverse().ToArray();
+            BrickPartEdit[][] keep = stack.Take(31).Reverse().ToArray();
             stack.Clear();
             foreach (var old in keep) stack.Push(old);
         }

@@ -105,7 +105,7 @@ public bool RotateBrickPrefab(int local=1)
    !World.PartWorld.OverlapsAabb(b.min+new Vector3(.001f),b.max-new Vector3(.001f));
  }
  bool PartWaterOverlaps(Vector3 min,Vector3 max){
-  foreach(var p in World.PartWorld.QueryParts(min,max))if(p.Collidable==false&&p.PartId=="3022"&&p.Colour==Simulation.CityTubePlates)return true;
+  foreach(var p in World.PartWorld.QueryParts(min,max))if(p.Collidable==false&&p.PartId=="3022"&&p.Colour==23)return true;
   return false;
  }
  bool TrySupportedPartExit(Vector3 expected,float below,float above,out Vector3 feet){
@@ -115,7 +115,7 @@ public bool RotateBrickPrefab(int local=1)
  float PartVehicleSurface(Vector3 position,float yaw,FlyingHull hull,float maximumY,out bool water){
   var bounds=PartVehicleBounds(position,yaw,hull);var min=new Vector2(bounds.min.X,bounds.min.Z);var max=new Vector2(bounds.max.X,bounds.max.Z);
   maximumY=Math.Clamp(maximumY,0f,PartWorldMaximumBodyY);var support=World.PartSupportHeight(min,max,maximumY,0f)??0;water=false;
-  foreach(var p in World.PartWorld.QueryParts(new(min.X,0,min.Y),new(max.X,maximumY+.001f,max.Y)))if(p.Collidable==false&&p.PartId=="3022"&&p.Colour==CityTubePlates){
+  foreach(var p in World.PartWorld.QueryParts(new(min.X,0,min.Y),new(max.X,maximumY+.001f,max.Y)))if(p.Collidable==false&&p.PartId=="3022"&&p.Colour==23){
    var y=p.ModelOrigin.Y+(float)p.Definition.BodyHeightWorld;if(y<=maximumY+.001f&&y>=support){support=y;water=true;}
   }
   return support;

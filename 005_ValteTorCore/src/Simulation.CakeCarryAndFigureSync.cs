@@ -580,7 +580,7 @@ public sealed partial class Simulation
         snapshot!.HasFigureCars = true;
         snapshot.FigureCars.Clear();
         snapshot.FigureCarReplies.Clear();
-        for (var i = CityDeckColour; i < DriveableCarLimit; i++)
+        for (var i = FigureCatalog.CarsStart; i < DriveableCarLimit; i++)
         {
             // The figure slot is retained across car/walk modes and after a
             // remote pilot ejects or abandons the car. Replicate every live slot,

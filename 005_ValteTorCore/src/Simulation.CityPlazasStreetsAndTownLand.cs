@@ -288,7 +288,7 @@ public sealed partial class Simulation
         var steps = new List<CityAction> { road };
         // The seed depends on the world and on the road's end points, so the same street gives the
         // same layout again.
-        var seed = World.Seed * CityPortalPlates + (int)start.X * 131 + (int)start.Z * 137
+        var seed = World.Seed * 31 + (int)start.X * 131 + (int)start.Z * 137
             + (int)end.X * 139 + (int)end.Z * 149 + state.StreetStyle.Length;
         var built = CityBuildStreetWall(line, state.StreetStyle, 1, seed, steps)
             + CityBuildStreetWall(line, state.StreetStyle, -1, seed + 1, steps);

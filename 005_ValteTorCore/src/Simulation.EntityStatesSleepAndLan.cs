@@ -344,8 +344,8 @@ public sealed partial class Simulation
     {
         const byte Tame = 1, Dance = 2, Shoo = 4, Sleep = 8, CoopCollect = 16;
         // Each action kind is a bit flag, so one message can combine several actions. Kinds above
-        // CityPortalPlates and values above 3 are rejected before anything is applied.
-        if (actionKind == 0 || actionKind > CityPortalPlates || actionValue > 3 || entityId < 0 ||
+        // 31 and values above 3 are rejected before anything is applied.
+        if (actionKind == 0 || actionKind > 31 || actionValue > 3 || entityId < 0 ||
             !float.IsFinite(actorPosition.X) || !float.IsFinite(actorPosition.Y) ||
             !float.IsFinite(actorPosition.Z)) return false;
 

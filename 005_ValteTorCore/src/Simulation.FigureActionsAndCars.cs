@@ -351,7 +351,7 @@ namespace ValteTor.Core
             // 20.25 is 4.5 m squared, the largest boarding reach.
             float nearest = 20.25f;
             // Pick the nearest found, activity or town-transport car within reach and in sight.
-            for (int i = CityDeckColour; i < DriveableCarLimit; i++)
+            for (int i = FigureCatalog.CarsStart; i < DriveableCarLimit; i++)
             {
                 if (!IsFigureFound(i) && !IsBrickActivityCar(i) && !IsCityTransport(i)) continue;
                 if (IsFigureCarOccupied(i)) continue; // One driver per car.

@@ -130,7 +130,7 @@ public sealed partial class Simulation {
 		// The greeting kind is mixed from the world seed, figure index and action sequence so it
 		// varies per figure and per action yet repeats for the same inputs; the result is always
 		// 0, 1 or 2.
-		int seed = WorldSeed + index * 7919 + FigureActionSequence * CityPortalPlates; seed = unchecked((seed ^ (int)((uint)seed >> 16)) * unchecked((int)0x7FEB352D)); seed = unchecked((seed ^ (int)((uint)seed >> 15)) * unchecked((int)0x846CA68B)); int kind = (int)((uint)(seed ^ (int)((uint)seed >> 16)) % 3);
+		int seed = WorldSeed + index * 7919 + FigureActionSequence * 31; seed = unchecked((seed ^ (int)((uint)seed >> 16)) * unchecked((int)0x7FEB352D)); seed = unchecked((seed ^ (int)((uint)seed >> 15)) * unchecked((int)0x846CA68B)); int kind = (int)((uint)(seed ^ (int)((uint)seed >> 16)) % 3);
 		// If the chosen kind cannot start, the other two kinds are tried in turn; only a started
 		// action marks the visit greeted and sets the 20 second per-figure cooldown.
 		for (int attempt = 0; attempt < 3; attempt++) if (TryStartFigureAction(index, (kind + attempt) % 3, position, peer == 0 ? localSlot : peer, out _)) { MarkFigureVisitGreeted(key, position); _figureGreetingCooldowns[index] = 20f; return; }

@@ -78,7 +78,7 @@ public sealed partial class Simulation
         Dictionary<int, int> from = deposit ? Inventory : chest;
         Dictionary<int, int> to = deposit ? chest : Inventory;
         int moved = 0;
-        for (int item = 20; item <= CityTubePlates; item++)
+        for (int item = 20; item <= 23; item++)
         {
             // Moves no more than the source holds and the target still has room for below
             // MaxStack. Negative counts are treated as zero.
@@ -143,7 +143,7 @@ public sealed partial class Simulation
         // Delivery needs at least one fruit type with cargo. Its oven stock must also be below
         // MaxStack for that type. Both counts are clamped to 0..MaxStack, so bad stored values
         // can't block or allow delivery.
-        for (int item = 20; item <= CityTubePlates; item++)
+        for (int item = 20; item <= 23; item++)
         {
             int loaded = TrainFruitCargo.TryGetValue(item, out int count)
                 ? Math.Clamp(count, 0, MaxStack) : 0;
@@ -348,7 +348,7 @@ public sealed partial class Simulation
     {
         EndActiveMiniGames();
         _garden = GardenRounds.Create(venue,
-            World.Seed * CityPortalPlates + ++_gardenRoundsStarted * 7919);
+            World.Seed * 31 + ++_gardenRoundsStarted * 7919);
         _garden.SeatSlots[0] = first;
         if (second != 0) _garden.SeatSecondHuman(second);
         _gardenRewarded = false;

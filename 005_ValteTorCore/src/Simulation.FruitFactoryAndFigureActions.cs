@@ -151,7 +151,7 @@ public sealed partial class Simulation
         if (FruitTotal(storage) < 3) return;
         Array.Clear(bakery.Ingredients);
         int need = 3;
-        for (int item = 20; item <= CityTubePlates; item++)
+        for (int item = 20; item <= 23; item++)
         {
             int available = storage.TryGetValue(item, out int count)
                 ? Math.Clamp(count, 0, MaxStack) : 0;

@@ -42,7 +42,7 @@ public sealed partial class Simulation
                     // item 20 and 5 of item 21, item 20 drops to 0 and item 21 to 3. Every id in
                     // the range gets an entry written, even when it is zero.
                     int remaining = 3;
-                    for (int item = 20; item <= CityTubePlates; item++)
+                    for (int item = 20; item <= 23; item++)
                     {
                         int take = Math.Min(remaining, bag.GetValueOrDefault(item));
                         bag[item] = bag.GetValueOrDefault(item) - take;
@@ -393,7 +393,7 @@ public sealed partial class Simulation
     private static int FruitTotal(Dictionary<int, int> inventory)
     {
         int total = 0;
-        for (int item = 20; item <= CityTubePlates; item++)
+        for (int item = 20; item <= 23; item++)
             if (inventory.TryGetValue(item, out int count)) total += Math.Clamp(count, 0, MaxStack);
         return total;
     }

@@ -112,7 +112,7 @@ namespace ValteTor.Core;
                         var off = new Vector3(side * row * 1.4f, row * 0.6f, -row * 1.8f);
                         // Each bird gets its own seed offset so the five birds do not move in
                         // lockstep.
-                        Entities.Add(new Entity(flockTop + off, _vogelModel, _rng + fi * CityTubePlates, false));
+                        Entities.Add(new Entity(flockTop + off, _vogelModel, _rng + fi * 23, false));
                     }
                     BirdFlocks++;
                 }
@@ -587,7 +587,7 @@ namespace ValteTor.Core;
                 {
                     var cp = new Vector3(Target.X+0.5f, Target.Y+0.5f, Target.Z+0.5f);
                     ShatterBurst(broken, cp);
-                    CamShake = MathF.Max(CamShake, FootCameraClearance);
+                    CamShake = MathF.Max(CamShake, 0.22f);
                     LastCraft = broken == BlockType.Ice ? "🧊 Knisper! IJs versplintert" : "🔨 Kling! Glas versplintert";
                 }
                 // Rare surprise on any break: pop out an extra goody!
@@ -1137,7 +1137,7 @@ namespace ValteTor.Core;
                         for (int i = 0; i < 30; i++)
                         {
                             float a = Rnd() * MathF.PI * 2f;
-                            Spawn(AirplanePos + new Vector3(0, 0.5f, 0), new Vector3(MathF.Cos(a) * 3f, 2f + Rnd() * 2f, MathF.Sin(a) * 3f), 2f, FootCameraClearance, airUpgradeTile[(int)(Rnd() * airUpgradeTile.Length) % airUpgradeTile.Length]);
+                            Spawn(AirplanePos + new Vector3(0, 0.5f, 0), new Vector3(MathF.Cos(a) * 3f, 2f + Rnd() * 2f, MathF.Sin(a) * 3f), 2f, 0.22f, airUpgradeTile[(int)(Rnd() * airUpgradeTile.Length) % airUpgradeTile.Length]);
                         }
                     }
                 }
@@ -1961,7 +1961,7 @@ namespace ValteTor.Core;
                             for (int ci = 0; ci < 5; ci++)
                             {
                                 float ca = ci/ 5f * MathF.PI * 2f;
-                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*0.3f, MathF.Sin(ca)*1.5f), 1.6f, FootCameraClearance, Tile.WoolPink);
+                                Spawn(petCuddlePos, new Vector3(MathF.Cos(ca)*1.5f, 1.0f+Rnd()*0.3f, MathF.Sin(ca)*1.5f), 1.6f, 0.22f, Tile.WoolPink);
                             }
                             // Rozenpad: een hartje trekt van jou naar je knuffel toe
                             for (int h = 0; h < 3; h++)
@@ -2020,7 +2020,7 @@ namespace ValteTor.Core;
                 {
                     float a = Rnd()*MathF.PI*2f;
                     var partVel = new Vector3(MathF.Cos(a)*CityUnderRoom, 3f+Rnd()*CityUnderRoom, MathF.Sin(a)*CityUnderRoom);
-                    Spawn(center, partVel, 1.6f+Rnd()*0.9f, FootCameraClearance, bdayTiles[(int)(Rnd()*bdayTiles.Length)%bdayTiles.Length]);
+                    Spawn(center, partVel, 1.6f+Rnd()*0.9f, 0.22f, bdayTiles[(int)(Rnd()*bdayTiles.Length)%bdayTiles.Length]);
                 }
                 int dancers = 0;
                 foreach (var e in Entities) { if (e == null || !e.Tamed) continue;    // tame friends only
@@ -2041,7 +2041,7 @@ namespace ValteTor.Core;
                 {
                     float a = Rnd()*MathF.PI*2f, dist = 1+Rnd()*5f;
                     var fp = Player.Position + new Vector3(MathF.Cos(a)*dist, 6+Rnd()*4, MathF.Sin(a)*dist);
-                    Spawn(fp, new Vector3((Rnd()-0.5f)*0.6f, -0.8f-Rnd()*0.4f,(Rnd()-0.5f)*0.6f), 5f, FootCameraClearance, fwPalette[i%fwPalette.Length]);
+                    Spawn(fp, new Vector3((Rnd()-0.5f)*0.6f, -0.8f-Rnd()*0.4f,(Rnd()-0.5f)*0.6f), 5f, 0.22f, fwPalette[i%fwPalette.Length]);
                 }
             }
 

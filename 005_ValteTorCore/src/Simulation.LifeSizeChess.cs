@@ -239,7 +239,7 @@ public sealed partial class Simulation
         // The glide starts at the player's feet lifted by 0.3, so the piece leaves
         // from where it was carried.
         ChessAfterMove(moving,
-            feet + Vector3.UnitY * 0.3f, FootCameraClearance);
+            feet + Vector3.UnitY * 0.3f, 0.22f);
         return true;
     }
 
@@ -586,7 +586,7 @@ public sealed partial class Simulation
                 var move = new ChessMove(state.LastMoveFrom, state.LastMoveTo, (sbyte)state.LastPromotion,
                     -1, Math.Abs(previousPiece) == 6 && Math.Abs(state.LastMoveTo - state.LastMoveFrom) == 2, false);
                 ChessStartMoveVisuals(previousPiece, move, ChessVenuePlan.CellWorld(move.From),
-                    ChessBlackId == 0 && previousPiece < 0 ? 1.3f : FootCameraClearance);
+                    ChessBlackId == 0 && previousPiece < 0 ? 1.3f : 0.22f);
             }
         }
         _chessHands.SetHeld(state.HeldFrom, state.HeldBy);

@@ -52,11 +52,11 @@ public sealed partial class Simulation
 
     private static void PushRemotePartUndoBatch(Stack<BrickPartEdit[]> stack, BrickPartEdit[] edits)
     {
-        // At 32 entries the stack is rebuilt with only the newest CityPortalPlates batches; Take
+        // At 32 entries the stack is rebuilt with only the newest 31 batches; Take
         // reads top first, so Reverse restores push order.
         if (stack.Count >= 32)
         {
-            var newest = stack.Take(CityPortalPlates).Reverse().ToArray();
+            var newest = stack.Take(31).Reverse().ToArray();
             stack.Clear();
             foreach (var item in newest) stack.Push(item);
         }

@@ -776,7 +776,7 @@ public sealed partial class Simulation
             {
                 SpawnFx(siren + new Vector3(tint + (FxRand() - 0.5f) * 0.15f, FxRand() * 0.1f,
                         (FxRand() - 0.5f) * 0.15f), new Vector3(0f, 0.4f, 0f),
-                    0.2f, FootCameraClearance,
+                    0.2f, 0.22f,
                     _townSirenColour == 0 ? Tile.WoolBlue : Tile.FlowerRed, 0f, false);
             }
         }

@@ -369,7 +369,7 @@ public sealed partial class Simulation
             // Returning here also skips the rest of the method, but nothing follows, so only the
             // light flash waits.
             if (_brigadeLights > 0f) return;
-            _brigadeLights = ReducedMotion ? 0.5f : FootCameraClearance;
+            _brigadeLights = ReducedMotion ? 0.5f : 0.22f;
             Vector3 ahead = new(MathF.Sin(yaw), 0, MathF.Cos(yaw));
             // This is a horizontal vector at right angles to the heading. The lights alternate
             // between the left and right side, one flash per timer period.
