@@ -48,7 +48,7 @@ public sealed partial class Simulation
         // begins.
         if (_hondBlafTimer <= 0 && Time.Night() > 0.4f)
         {
-            _hondBlafTimer = SpawnRing + Rnd() * 50f;
+            _hondBlafTimer = 70f + Rnd() * 50f;
             // Only the first dog within 25 blocks (625 is 25 squared, horizontal distance only)
             // barks; the break stops the scan after one dog, so at most one burst per firing.
             foreach (var e in Entities)
@@ -155,7 +155,7 @@ public sealed partial class Simulation
         _balloonSwarmTimer -= dt;
         if (_balloonSwarmTimer <= 0)
         {
-            _balloonSwarmTimer = 240f + Rnd() * CoopSwitchTimeLimit;
+            _balloonSwarmTimer = 240f + Rnd() * 180f;
             Tile[] cols = { Tile.WoolRed, Tile.WoolYellow, Tile.WoolGreen, Tile.WoolBlue, Tile.WoolPink, Tile.WoolPurple };
             // Balloons start one block above the ground under the player, not at the player's own
             // height.
@@ -438,16 +438,16 @@ public sealed partial class Simulation
 
         // ☁️ Zonsondergang-wolkjes hog (alleen rond ondergang).
         _sunsetCloudTimer -= dt;
-        // Sunset window is Time.Day between 0.46 and SeatedHipOffset; outside it the timer is held
+        // Sunset window is Time.Day between 0.46 and 0.55; outside it the timer is held
         // at 2 s.
-        if (_sunsetCloudTimer <= 0 && Time.Day > 0.46f && Time.Day < SeatedHipOffset)
+        if (_sunsetCloudTimer <= 0 && Time.Day > 0.46f && Time.Day < 0.55f)
         {
             _sunsetCloudTimer = 0.5f;
             float a = Rnd() * 6.2831855f;
             float dist = 10f + Rnd() * 20;
             var cp = Player.Position + new Vector3(MathF.Cos(a) * dist, 22f + Rnd() * 8f, MathF.Sin(a) * dist);
             Spawn(cp, new Vector3((Rnd() - 0.5f) * 0.3f, 0.05f, (Rnd() - 0.5f) * 0.3f),
-                VergeOverhangHeight, SeatedHipOffset, Rnd() < 0.5f ? Tile.WoolRed : Tile.WoolOrange);
+                4.5f, 0.55f, Rnd() < 0.5f ? Tile.WoolRed : Tile.WoolOrange);
             SunsetClouds++;
         }
         else if (_sunsetCloudTimer <= 0) _sunsetCloudTimer = 2f;
@@ -480,7 +480,7 @@ public sealed partial class Simulation
             // s.
             if (_adelaarTimer <= 0 && Time.Night() < 0.3f)
             {
-                _adelaarTimer = 280f + Rnd() * CoopSwitchTimeLimit;
+                _adelaarTimer = 280f + Rnd() * 180f;
                 // Starts at angle 0 of the circle (+20 on X), matching where the orbit formula
                 // places it at age 0.
                 _adelaarPos = Player.Position + new Vector3(20f, 22f, 0);
@@ -509,7 +509,7 @@ public sealed partial class Simulation
                     for (int i = 0; i < 5; i++)
                     {
                         float ang = Rnd() * 6.2831855f;
-                        Spawn(tp + new Vector3(MathF.Cos(ang) * SeatedHipOffset, Rnd() * 0.5f, MathF.Sin(ang) * SeatedHipOffset),
+                        Spawn(tp + new Vector3(MathF.Cos(ang) * 0.55f, Rnd() * 0.5f, MathF.Sin(ang) * 0.55f),
                             new Vector3(0, -0.1f, 0), 1.6f, 0.1f, Tile.Diamond);
                     }
                     IceTwigs++;
@@ -525,8 +525,8 @@ public sealed partial class Simulation
         {
             _distantTornadoTimer = 360f + Rnd() * 240f;
             float a = Rnd() * 6.2831855f;
-            var tp = Player.Position + new Vector3(MathF.Cos(a) * SpawnRing, 0, MathF.Sin(a) * SpawnRing);
-            // The tornado sits on the ground at its own column, SpawnRing blocks away from the
+            var tp = Player.Position + new Vector3(MathF.Cos(a) * 70f, 0, MathF.Sin(a) * 70f);
+            // The tornado sits on the ground at its own column, 70 blocks away from the
             // player.
             int gy = World.GroundHeight((int)tp.X, (int)tp.Z);
             tp.Y = gy;
@@ -562,7 +562,7 @@ public sealed partial class Simulation
         // it fires at the first moment the condition holds.
         if (_vogelVTimer <= 0 && _vogelModel != null && Time.Night() < 0.4f)
         {
-            _vogelVTimer = CoopSwitchTimeLimit + Rnd() * 120f;
+            _vogelVTimer = 180f + Rnd() * 120f;
             float a = Rnd() * 6.2831855f;
             var vp = Player.Position + new Vector3(MathF.Cos(a) * 24f, 14f, MathF.Sin(a) * 24f);
             for (int i = 0; i < 5; i++)

@@ -302,7 +302,7 @@ public sealed partial class Simulation
                 }
                 MachineKicks++; break;
             case BlockType.Lift:
-                Player.Velocity.Y = MathF.Max(Player.Velocity.Y, VergeOverhangHeight);
+                Player.Velocity.Y = MathF.Max(Player.Velocity.Y, 4.5f);
                 MachineKicks++; break;
             case BlockType.NotepadC:
             case BlockType.NotepadE:
@@ -354,7 +354,7 @@ public sealed partial class Simulation
                 BlockType c = World.Get(bx, byy - 1 - k, bz);
                 if (c == BlockType.Lift)
                 {
-                    Player.Velocity.Y = MathF.Max(Player.Velocity.Y, VergeOverhangHeight);
+                    Player.Velocity.Y = MathF.Max(Player.Velocity.Y, 4.5f);
                     break;
                 }
                 if (c != BlockType.Air) break;

@@ -296,7 +296,7 @@ public sealed partial class Simulation
                     // over a sphere. Every third spark uses the second colour.
                     float y=FxRand()*2-1,a=FxRand()*MathF.PI*2,r=MathF.Sqrt(MathF.Max(0,1-y*y));
                     var direction=new Vector3(r*MathF.Cos(a),y,r*MathF.Sin(a));
-                    SpawnFx(at,direction*(TownRobberCarReach+FxRand()*3),1.5f+FxRand()*0.7f,RealTownDriverShoulderRise+FxRand()*.14f,i%3==0?second:color,8.5f);
+                    SpawnFx(at,direction*(6.5f+FxRand()*3),1.5f+FxRand()*0.7f,0.24f+FxRand()*.14f,i%3==0?second:color,8.5f);
                 }
             }
         }

@@ -146,7 +146,7 @@ public sealed partial class Simulation
         // On top faces the height rounds up, with a small tolerance, so the part never sinks into
         // the surface. Each plate has 8 sub steps, and baseY and sub split the value, so 19 gives
         // plate 2, sub 3.
-        int subPlateY = hit.Normal.Y > .5f ? (int)MathF.Ceiling(origin / ViewBobRise - .05f) : (int)MathF.Round(origin / ViewBobRise);
+        int subPlateY = hit.Normal.Y > .5f ? (int)MathF.Ceiling(origin / 0.025f - .05f) : (int)MathF.Round(origin / 0.025f);
         if (subPlateY < 0) return invalid("Onder de bodem kun je niet bouwen.");
         int baseY = subPlateY / 8;
         byte sub = (byte)(subPlateY % 8);
@@ -220,7 +220,7 @@ public sealed partial class Simulation
         else if (hit.Normal.Y < -.45f) origin -= (float)part.BodyHeightWorld;
         else if (Math.Abs(hit.Normal.X) >= Math.Abs(hit.Normal.Z)) baseStud = hit.Normal.X > 0 ? neighbour.StudX + neighbour.WidthStuds : neighbour.StudX - w;
         else baseStudZ = hit.Normal.Z > 0 ? neighbour.StudZ + neighbour.DepthStuds : neighbour.StudZ - d;
-        int subPlateY = (int)MathF.Round(origin / ViewBobRise);
+        int subPlateY = (int)MathF.Round(origin / 0.025f);
         if (subPlateY < 0) return invalid("Onder de bodem kun je niet bouwen.");
         int baseY = subPlateY / 8;
         byte sub = (byte)(subPlateY % 8);

@@ -48,7 +48,7 @@ public bool RotateBrickPrefab(int local=1)
    reference=referenceBase.ModelOrigin.Y+(float)referenceBase.Definition.BodyHeightWorld;
   int wx=(turn&1)==0?d.WidthStuds:d.DepthStuds,wz=(turn&1)==0?d.DepthStuds:d.WidthStuds;
   int x=(int)MathF.Round(hit.X*2f-(wx*0.5f)),z=(int)MathF.Round(hit.Z*2f-(wz*0.5f));
-  int targetHeight=(int)MathF.Ceiling((reference/ViewBobRise)-0.05f);
+  int targetHeight=(int)MathF.Ceiling((reference/0.025f)-0.05f);
   if(targetHeight<0)return PrefabBad("Onder de bodem kun je niet bouwen.",hit);
   int y=targetHeight/8;byte sub=(byte)(targetHeight%8);
   var c=local>=1&&local<=4?_brickPrefabCaches[local-1]:null;
@@ -62,7 +62,7 @@ public bool RotateBrickPrefab(int local=1)
    if(local>=1&&local<=4)_brickPrefabCaches[local-1]=c;
   }
   var result=c.Error;if(result==null&&c.Parts.Any(PartTrapsPlayer))result="Hier staat iemand. Kies een bouwplek naast jullie.";
-  return new(result==null,new Vector3(x*0.5f,targetHeight*ViewBobRise,z*0.5f),result??$"Plaats heel bouwmodel: {d.Name} · {d.PartCount} onderdelen · F3 draaien",x,y,z,sub,turn,c.Min,c.Max,useTown?0:part.PartId);
+  return new(result==null,new Vector3(x*0.5f,targetHeight*0.025f,z*0.5f),result??$"Plaats heel bouwmodel: {d.Name} · {d.PartCount} onderdelen · F3 draaien",x,y,z,sub,turn,c.Min,c.Max,useTown?0:part.PartId);
  }
  string ValidatePrefabParts(BrickPartPlacement[] parts,Vector3 min,Vector3 max,float referenceY)
  {
@@ -191,7 +191,7 @@ public bool RotateBrickPrefab(int local=1)
   if(!PartVehicleHullIsClear(origin,yaw,AirplaneParkingHull)||!PartLaunchColumnIsClear(origin,yaw,AirplaneParkingHull,supportY))return false;
   FlyingVehicleGridBounds(origin,yaw,AirplaneParkingHull,out int minX,out int maxX,out int minZ,out int maxZ);
   for(int cellZ=minZ;cellZ<=maxZ;cellZ++)for(int cellX=minX;cellX<=maxX;cellX++)if(FlyingVehicleCellOverlaps(origin,yaw,AirplaneParkingHull,cellX,cellZ)){
-       var cellSupport=World.PartSupportHeight(new(cellX+.15f,cellZ+.15f),new(cellX+.85f,cellZ+.85f),supportY+ViewBobRise,MathF.Max(0,supportY-.35f));
+       var cellSupport=World.PartSupportHeight(new(cellX+.15f,cellZ+.15f),new(cellX+.85f,cellZ+.85f),supportY+0.025f,MathF.Max(0,supportY-.35f));
        if(cellSupport==null||supportY-cellSupport.Value>0.3f)return false;
       }
   Vector3 parkedVehicle=origin;Vector3 feet;FlyingHull? parkedExit=null;if(Edition==WorldEdition.Parts)parkedExit=AirplaneParkedHull;

@@ -584,9 +584,9 @@ public sealed partial class Simulation
         // The cart is aimed at half a block above its base.
         Vector3 cart = TrainCartPos + new Vector3(0f, 0.5f, 0f);
         if (TrainCartAlive && FruitFinite(TrainCartPos) && float.IsFinite(TrainCartSpeed) &&
-            FruitActorWithin(feet, TrainCartPos, VergeOverhangHeight) &&
+            FruitActorWithin(feet, TrainCartPos, 4.5f) &&
             (!requireLook || FruitLooksAt(localSlot, cart, 0.7f)) &&
-            FruitSightLine(feet, cart, VergeOverhangHeight, player.Eye) &&
+            FruitSightLine(feet, cart, 4.5f, player.Eye) &&
             FruitDistanceSquared(cart, feet) < bestDistance)
             best = new NearbyFruitTarget(NearbyFruitKind.Train, 0);
         return best;

@@ -1317,7 +1317,7 @@ namespace ValteTor.Core;
             if (fantasySky && !Player.Flying && !Player.OnGround && Player.Velocity.Y > -2f && Player.Position.Y >= 30f && Rnd() < 0.28f)
             {
                 var ep = Player.Position + new Vector3((Rnd()-0.5f)*0.25f, 0.1f+Rnd()*0.2f, (Rnd()-0.5f)*0.25f);
-                Spawn(ep, new Vector3((Rnd()-0.5f)*0.4f,-0.4f,(Rnd()-0.5f)*0.4f), SeatedHipOffset, 0.07f, Rnd()<0.5f ? Tile.Star : Tile.WoolYellow);
+                Spawn(ep, new Vector3((Rnd()-0.5f)*0.4f,-0.4f,(Rnd()-0.5f)*0.4f), 0.55f, 0.07f, Rnd()<0.5f ? Tile.Star : Tile.WoolYellow);
             }
             // Glide trail (wool gliders)
             if (Player.Gliding)
@@ -1650,7 +1650,7 @@ namespace ValteTor.Core;
                         var dir = toPlayer / attractDist;
                         float strength = 1f + Rnd() * MathF.Min(8f, attractDist * 0.5f);
                         var spawnFrom = attractFrom + dir * strength + new Vector3(0f, 0.3f, 0f);
-                        Spawn(spawnFrom, dir * 1.6f + new Vector3(0f, 0.4f, 0f), SeatedHipOffset, 0.12f, Tile.Gold);
+                        Spawn(spawnFrom, dir * 1.6f + new Vector3(0f, 0.4f, 0f), 0.55f, 0.12f, Tile.Gold);
                     }
                 }
                 // Reached it, or it timed out
@@ -2064,13 +2064,13 @@ namespace ValteTor.Core;
                     var arm = new Vector3(-boreal.Z, 0, boreal.X);
                     var borealWant = borealCurtain + arm * (lat * 18f) + new Vector3(0, MathF.Sin(lat*1.5f) * 1.6f, 0);
                     var borealPush = new Vector3((Rnd()-0.5f)*0.3f, 0.05f + Rnd()*0.15f, (Rnd()-0.5f)*0.3f);
-                    Spawn(borealWant, borealPush, VergeOverhangHeight, 0.3f, auroraTile[i%auroraTile.Length]);
+                    Spawn(borealWant, borealPush, 4.5f, 0.3f, auroraTile[i%auroraTile.Length]);
                 }
             }
             // UFO: alleen laat in de nacht
             _ufoTimer -= dt;
             // The UFO needs a late night and a loaded model. Otherwise it waits another 30 s.
-            if (!WorldEditions.UsesBrickParts(Edition) && _ufoTimer <= 0f && Time.Night() > SeatedHipOffset && _ufoModel!=null)
+            if (!WorldEditions.UsesBrickParts(Edition) && _ufoTimer <= 0f && Time.Night() > 0.55f && _ufoModel!=null)
             {
                 _ufoTimer = 360f + Rnd()*240f;
                 float ua = Rnd()*MathF.PI*2f;
@@ -2133,7 +2133,7 @@ namespace ValteTor.Core;
                     _cometLife = 2.5f + Rnd()*0.8f;
                     float ca=Rnd()*MathF.PI*2f;
                     var cdir = new Vector3(MathF.Cos(ca), 0, MathF.Sin(ca));
-                    _cometPos = Player.Position + new Vector3(0, 40, 0) - cdir*SpawnRing;
+                    _cometPos = Player.Position + new Vector3(0, 40, 0) - cdir*70f;
                     _cometVel = cdir*55f + new Vector3(0,-8,0);
                     CometEvents++;
                     RecordAmbientMessage("☄️ Komeet! Een enorme staart in de lucht!");
@@ -2169,7 +2169,7 @@ namespace ValteTor.Core;
                     var from = Player.Position + new Vector3(0,1.4f,0);
                     var rainbowTiles = RainbowPalette;
                     for (int i=0;i<5;i++)
-                        Spawn(from + nwp*(i*1.4f) + new Vector3(0,0.25f,0), nwp*1.6f + new Vector3(0,0.4f,0), SeatedHipOffset, 0.11f, rainbowTiles[i%rainbowTiles.Length]);
+                        Spawn(from + nwp*(i*1.4f) + new Vector3(0,0.25f,0), nwp*1.6f + new Vector3(0,0.4f,0), 0.55f, 0.11f, rainbowTiles[i%rainbowTiles.Length]);
                     WaypointTrails++;
                 }
             }
@@ -2379,7 +2379,7 @@ namespace ValteTor.Core;
             _confettiShowTimer -= dt;
             if (EditionRules.AllowFantasySkyEffects && _confettiShowTimer <= 0f)
             {
-                _confettiShowTimer = 300f+Rnd()*CoopSwitchTimeLimit;
+                _confettiShowTimer = 300f+Rnd()*180f;
                 var confetti = ConfettiPalette;
                 for (int i=0;i<80;i++)
                 {
@@ -2500,7 +2500,7 @@ namespace ValteTor.Core;
                     {
                         float wa = (float)wpIndex / wpCount * MathF.PI*2f;
                         var wd = new Vector3(MathF.Cos(wa)*2.4f, 2.2f+Rnd()*0.8f, MathF.Sin(wa)*2.4f);
-                        Spawn(Player.Position + new Vector3(0,0.4f,0), wd, SeatedHipOffset, 0.12f, wpIndex%2==0?Tile.WoolBlue:Tile.WoolWhite);
+                        Spawn(Player.Position + new Vector3(0,0.4f,0), wd, 0.55f, 0.12f, wpIndex%2==0?Tile.WoolBlue:Tile.WoolWhite);
                     }
                     RecordAmbientMessage("💦 Plons!");
                 }

@@ -375,7 +375,7 @@ public sealed partial class Simulation
         {
             var kind = LegacyVenueKinds[index];
             var p = HasPermanentArcadeArenas
-                ? new Vector3(BrickRealTownPlan.OriginX + 174 + TownRobberCarReach * index, 41.2f, BrickRealTownPlan.OriginZ - 44)
+                ? new Vector3(BrickRealTownPlan.OriginX + 174 + 6.5f * index, 41.2f, BrickRealTownPlan.OriginZ - 44)
                 : new Vector3(origin.X + (index % 6 - 2) * 5, origin.Y, origin.Z + 10 + index / 6 * 5);
             if (!HasPermanentArcadeArenas) p.Y = Gen.GroundAt((int)p.X, (int)p.Z);
             venues.Add(new GameVenue(kind.id, kind.label + " · startplek",
@@ -407,7 +407,7 @@ public sealed partial class Simulation
         {
             // Keep the converted central square clear and use the same
             // north-side arcade row as the legacy venues.
-            float localX = 174f + TownRobberCarReach * i, localZ = -44;
+            float localX = 174f + 6.5f * i, localZ = -44;
             // Venues whose arena slot has no area frame are skipped, so the framed list can be
             // shorter than LegacyVenueKinds.
             if (!World.TryAreaFrame(localX, localZ, out var frame)) continue;

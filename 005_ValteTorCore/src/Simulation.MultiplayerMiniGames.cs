@@ -394,9 +394,9 @@ public sealed partial class Simulation
         TagActive = true;
         TaggerId = tagger;
         TagPasses = TagWinnerId = 0;
-        // The duration is clamped to between 30 s and CoopSwitchTimeLimit. A NaN or infinite value
+        // The duration is clamped to between 30 s and 180 s. A NaN or infinite value
         // falls back to 90 s.
-        TagTimer = float.IsFinite(seconds) ? Math.Clamp(seconds, 30f, CoopSwitchTimeLimit) : 90f;
+        TagTimer = float.IsFinite(seconds) ? Math.Clamp(seconds, 30f, 180f) : 90f;
         TagCooldown = 0f;
         _tagSurvival.Clear();
         BeginGameCountdown(); BeginMultiplayerMiniGame(NetMiniGameKind.Tag);

@@ -192,7 +192,7 @@ public sealed partial class Simulation
         }
 
         // ---- fairy dust before dawn and at dusk ----
-        var night = Time.Day < 0.09f || Time.Day > 0.46f && Time.Day < SeatedHipOffset;
+        var night = Time.Day < 0.09f || Time.Day > 0.46f && Time.Day < 0.55f;
         if ((EditionRules.AllowFantasySkyEffects && night) && outside &&
             Rnd() < 0.3f)
         {
@@ -219,7 +219,7 @@ public sealed partial class Simulation
         }
 
         // ---- warm firefly lights glow up after sunset ----
-        if (EditionRules.AllowFantasySkyEffects && Time.Night() > SeatedHipOffset &&
+        if (EditionRules.AllowFantasySkyEffects && Time.Night() > 0.55f &&
             Player.Position.Y >= 30 && Rnd() < 0.22f)
         {
             var ang = Rnd() * MathF.PI * 2;
@@ -359,8 +359,8 @@ public sealed partial class Simulation
         var hash = (uint)(WorldSeed * (long)2654435761) ^ (uint)((index + 1) * (long)40503);
         // The low 16 bits pick the angle: 0 maps to 0 rad and 65535 maps to a full turn.
         var ang = (hash & 0xffff) / 65535f * MathF.PI * 2;
-        // Bits 16-23 pick the distance: 0 gives SpawnRing and 255 gives SpawnRing + 210.
-        var dist = SpawnRing + ((hash >> 16) & 0xff) / 255f * 210f; // 70–280 blocks out
+        // Bits 16-23 pick the distance: 0 gives 70 and 255 gives 70 + 210.
+        var dist = 70f + ((hash >> 16) & 0xff) / 255f * 210f; // 70–280 blocks out
         var fx = (float)SpawnPos.X;
         var fz = (float)SpawnPos.Z;
         var x = (int)(fx + MathF.Cos(ang) * dist);

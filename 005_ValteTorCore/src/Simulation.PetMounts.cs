@@ -189,7 +189,7 @@ public sealed partial class Simulation
         float throttle = float.IsFinite(input.MoveF) ? Math.Clamp(input.MoveF, -1f, 1f) : 0f;
         // A throttle of 0 never tries to move, and flyers and swimmers never walk.
         pet.Moving = throttle != 0f && pet.Model.Behavior != Behavior.Fly && pet.Model.Behavior != Behavior.Swim &&
-                     pet.TryMoveOnDryGround(World, cam.FlatForward * (VergeOverhangHeight * throttle * dt),
+                     pet.TryMoveOnDryGround(World, cam.FlatForward * (4.5f * throttle * dt),
                                             2f, 4f, false, false);
         var mountedEye = pet.Pos + Vector3.UnitY * 1.2f;
         // A move that would jam the rider's head into blocks is undone entirely, including the

@@ -62,7 +62,7 @@ public sealed partial class Simulation
                         // Distance the player still has to cover, less a 2.4 reach margin; being
                         // within 2.4 in the XZ plane counts as zero.
                         float horizontal = MathF.Max(0, MathF.Sqrt(dx * dx + dz * dz) - 2.4f);
-                        float horizontalTime = horizontal / VergeOverhangHeight;
+                        float horizontalTime = horizontal / 4.5f;
                         // Without a recorded floor for this leaf, the player's own height stands
                         // in as the landing height.
                         float floor = i < _leafFloor.Count ? _leafFloor[i] : p.Y;

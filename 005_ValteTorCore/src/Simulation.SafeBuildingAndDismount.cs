@@ -43,10 +43,10 @@ namespace ValteTor.Core
             if (!PlayerBodyIsClear(feet)) return false;
             if (World.PartWorld != null)
             {
-                var support = World.PartSupportHeight(new Vector2(feet.X-0.3f,feet.Z-0.3f),new Vector2(feet.X+0.3f,feet.Z+0.3f),feet.Y+ViewBobRise,MathF.Max(0f,feet.Y-0.13f));
-                // Support must lie within ViewBobRise of the feet, and the body box, extended 0.02
+                var support = World.PartSupportHeight(new Vector2(feet.X-0.3f,feet.Z-0.3f),new Vector2(feet.X+0.3f,feet.Z+0.3f),feet.Y+0.025f,MathF.Max(0f,feet.Y-0.13f));
+                // Support must lie within 0.025 of the feet, and the body box, extended 0.02
                 // below the feet, must not touch water.
-                return support.HasValue && MathF.Abs(support.Value-feet.Y)<=ViewBobRise && !PartWaterOverlaps(feet-new Vector3(0.3f,.02f,0.3f),feet+new Vector3(0.3f,1.8f,0.3f));
+                return support.HasValue && MathF.Abs(support.Value-feet.Y)<=0.025f && !PartWaterOverlaps(feet-new Vector3(0.3f,.02f,0.3f),feet+new Vector3(0.3f,1.8f,0.3f));
             }
             int x=(int)MathF.Floor(feet.X),y=(int)MathF.Floor(feet.Y),z=(int)MathF.Floor(feet.Z);
             // y must be above 0 because the block at y-1 is the floor being tested.

@@ -410,9 +410,9 @@ public sealed partial class Simulation
         if (!float.IsFinite(step) || step > 2f) step = 0f;
         float speed = dt > 0.0001f ? step / dt : 0f;
         if (ViewBobVehicle(slot)) { _viewBobAmount[slot] = 0f; return; }
-        bool vergeOverhang = HeadBobEnabled && !ReducedMotion && p.OnGround && !p.Flying && !p.Swimming
+        bool bobbing = HeadBobEnabled && !ReducedMotion && p.OnGround && !p.Flying && !p.Swimming
             && !p.Sitting && speed > .5f;
-        float target = vergeOverhang ? Math.Clamp(speed / VergeOverhangHeight, 0f, 1.25f) : 0f;
+        float target = bobbing ? Math.Clamp(speed / 4.5f, 0f, 1.25f) : 0f;
         // The bob builds up at rate 5 and fades at rate 7. The exponential makes the smoothing the
         // same at any frame rate.
         float rate = target > _viewBobAmount[slot] ? 5f : 7f;
@@ -420,7 +420,7 @@ public sealed partial class Simulation
         if (_viewBobAmount[slot] < .001f && target == 0f) _viewBobAmount[slot] = 0f;
         // The phase advances π/2 per unit walked and wraps at 2π. The vertical part uses 2·phase,
         // so it bobs twice per sideways sway.
-        if (vergeOverhang) _viewBobPhase[slot] = (_viewBobPhase[slot] + step / 2f * MathF.PI) % (2 * MathF.PI);
+        if (bobbing) _viewBobPhase[slot] = (_viewBobPhase[slot] + step / 2f * MathF.PI) % (2 * MathF.PI);
     }
 
     /// <summary>Smoothed bob offset (vertical, lateral) applied to LocalPlayer's view.</summary>

@@ -272,14 +272,14 @@ public sealed partial class Simulation
                 max = Vector3.Max(max, local);
             }
 
-            // The test box is grown by RealTownDriverShoulderRise on every side. An eye inside it
+            // The test box is grown by 0.24 on every side. An eye inside it
             // is raised to just above the top, so hulls later in the array can still lift it
             // further.
-            if (eye.X >= min.X - RealTownDriverShoulderRise && eye.X <= max.X + RealTownDriverShoulderRise &&
-                eye.Z >= min.Z - RealTownDriverShoulderRise && eye.Z <= max.Z + RealTownDriverShoulderRise &&
-                eye.Y >= min.Y - RealTownDriverShoulderRise && eye.Y <= max.Y + RealTownDriverShoulderRise)
+            if (eye.X >= min.X - 0.24f && eye.X <= max.X + 0.24f &&
+                eye.Z >= min.Z - 0.24f && eye.Z <= max.Z + 0.24f &&
+                eye.Y >= min.Y - 0.24f && eye.Y <= max.Y + 0.24f)
             {
-                var minimumRise = max.Y + RealTownDriverShoulderRise + 0.01f;
+                var minimumRise = max.Y + 0.24f + 0.01f;
                 eye.Y = minimumRise;
             }
         }

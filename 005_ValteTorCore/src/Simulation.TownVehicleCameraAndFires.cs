@@ -311,7 +311,7 @@ public sealed partial class Simulation
     {
         clock -= dt;
         if (clock > 0 || AnyOverlayOpen) return;
-        clock = ReducedMotion ? 0.08f : ViewBobRise;
+        clock = ReducedMotion ? 0.08f : 0.025f;
         Vector3 horizontal = new(target.X - nozzle.X, 0, target.Z - nozzle.Z);
         // The distance is at least 1, which avoids dividing by zero when the target is right above
         // the nozzle.
