@@ -245,7 +245,7 @@ public sealed partial class Simulation
         if (meters <= 12) return "nu dichtbij";
         // At about 4 m/s, 200 m is 50 s; short trips are never shown as under 5 s.
         int seconds = Math.Max(5, (int)MathF.Round(meters / 4f));
-        if (seconds < CityHillMostCourses) return "ca. " + seconds + " sec";
+        if (seconds < 60) return "ca. " + seconds + " sec";
         // Rounded up, so 61 s reads as "ca. 2 min".
         int minutes = Math.Max(1, (int)MathF.Ceiling(seconds / 60f));
         return "ca. " + minutes + " min";

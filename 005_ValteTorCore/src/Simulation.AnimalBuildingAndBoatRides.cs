@@ -550,7 +550,7 @@ public sealed partial class Simulation
                 SurfaceChartVehicleBoundary(planetaryHelicopter);
             HelicopterYaw = yaw; HelicopterPitch = pitch; HelicopterRoll = roll; _helicopterYawRate = 0;
         }
-        MoveFlyingVehicleWithoutTerrainSnap(0, ref HelicopterPos, ref HelicopterVelocity, dt, CityFreeShownReach);
+        MoveFlyingVehicleWithoutTerrainSnap(0, ref HelicopterPos, ref HelicopterVelocity, dt, 200f);
         // Bank the pilot's camera with the helicopter.
         if (_updatingNetworkPilot == null)
         {

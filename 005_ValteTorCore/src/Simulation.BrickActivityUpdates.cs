@@ -268,9 +268,9 @@ public sealed partial class Simulation
         // list, so it sees whatever poses the last trail tick found.
         if(_brickFxTrail<=0){_brickFxTrail=.14f;_brickFxPoses.Clear();CollectAmbientLife(eye,260f,_brickFxPoses);
             foreach(var p in _brickFxPoses){var back=new Vector3(-MathF.Sin(p.Yaw),0,-MathF.Cos(p.Yaw));switch(p.Kind){
-            case AmbientLifeKind.Airplane:if(p.Moving)SpawnFx(p.Position+back*3.2f,back*.6f+new Vector3(0,.15f,0),CityUnderRoom,1.05f+FxRand()*.5f,Tile.Cloud,11);break;
+            case AmbientLifeKind.Airplane:if(p.Moving)SpawnFx(p.Position+back*3.2f,back*.6f+new Vector3(0,.15f,0),3.6f,1.05f+FxRand()*.5f,Tile.Cloud,11);break;
             case AmbientLifeKind.Helicopter:if(p.Moving)SpawnFx(p.Position+back*1.8f+new Vector3(0,0.3f,0),back*.5f,2.6f,0.75f+FxRand()*.4f,Tile.Cloud,11);break;
-            case AmbientLifeKind.Balloon:for(int i=0;i<3;i++)SpawnFx(p.Position+new Vector3((FxRand()-.5f)*.4f,IndyBoulderSeconds,(FxRand()-.5f)*.4f),new Vector3((FxRand()-.5f)*.6f,1.4f+FxRand()*1.2f,(FxRand()-.5f)*.6f),0.8f+FxRand()*.5f,.14f+FxRand()*.1f,FxRand()<.5f?Tile.LampAanTile:Tile.WoolYellow,9);break;
+            case AmbientLifeKind.Balloon:for(int i=0;i<3;i++)SpawnFx(p.Position+new Vector3((FxRand()-.5f)*.4f,3.4f,(FxRand()-.5f)*.4f),new Vector3((FxRand()-.5f)*.6f,1.4f+FxRand()*1.2f,(FxRand()-.5f)*.6f),0.8f+FxRand()*.5f,.14f+FxRand()*.1f,FxRand()<.5f?Tile.LampAanTile:Tile.WoolYellow,9);break;
             case AmbientLifeKind.Skier:if(p.Moving)for(int i=0;i<2;i++)SpawnFx(p.Position+back*.6f+new Vector3(0,.15f,0),new Vector3((FxRand()-.5f)*1.2f,0.8f+FxRand()*0.8f,(FxRand()-.5f)*1.2f)+back*0.8f,1.1f,0.3f+FxRand()*.2f,Tile.SnowTop,9.5f);break;}}
         }
         _brickFxCoaster-=dt;

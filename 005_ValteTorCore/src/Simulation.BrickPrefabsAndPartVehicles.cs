@@ -121,7 +121,7 @@ public bool RotateBrickPrefab(int local=1)
   return support;
  }
  bool PartLaunchColumnIsClear(Vector3 position,float yaw,FlyingHull hull,float ground){
-  var b=PartVehicleBounds(position,yaw,hull);var min=new Vector3(b.min.X,ground+ViewBobSway,b.min.Z);var max=new Vector3(b.max.X,PartWorldMaximumBodyY+1,b.max.Z);
+  var b=PartVehicleBounds(position,yaw,hull);var min=new Vector3(b.min.X,ground+0.012f,b.min.Z);var max=new Vector3(b.max.X,PartWorldMaximumBodyY+1,b.max.Z);
   return !World.PartWorld.OverlapsAabb(min,max)&&!PartWaterOverlaps(min-new Vector3(0,.03f,0),max);
  }
  /// <summary>

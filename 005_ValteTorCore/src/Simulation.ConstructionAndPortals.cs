@@ -112,8 +112,8 @@ public sealed partial class Simulation
             SpawnLandmarkAt(spawn, -50, -50, "Groot Kasteel");
             SpawnLandmarkAt(spawn, -55, 30,  "Huisje");
             SpawnLandmarkAt(spawn, 50, 45, "Wolkenpaleis");
-            SpawnLandmarkAt(spawn, -25, CityHillMostCourses, "Snoephuisje");
-            SpawnLandmarkAt(spawn, CityHillMostCourses, -20, "Eenhoornpaleis");
+            SpawnLandmarkAt(spawn, -25, 60, "Snoephuisje");
+            SpawnLandmarkAt(spawn, 60, -20, "Eenhoornpaleis");
             SpawnLandmarkAt(spawn, 15, -35,  "Bakkerij");
             SpawnLandmarkAt(spawn, -35, 15,  "Speeltuin");
             SpawnLandmarkAt(spawn, 35, -55,  "Sterrentoren");

@@ -250,7 +250,7 @@ public sealed partial class Simulation {
 	void StartFigureNavigation(bool visit, int index) {
 		_figureSearchArrowCycle = 0; _figureSearchDistanceCycle = 0;
 		_figureTargetEncounterCount = FigureEncounterCountForLocal(index); Entity? figure = FigureEntity(index);
-		_figureTargetRevealed = figure is not null && HorizontalDistanceSquared(Player.Position, figure.Pos) <= CityFreeJumpReach;
+		_figureTargetRevealed = figure is not null && HorizontalDistanceSquared(Player.Position, figure.Pos) <= 1600f;
 	}
 	void AdvanceFigureHuntNavigation(float dt) {
 		// Finding the followed figure again, seen as a higher local count than at start, ends the
@@ -258,7 +258,7 @@ public sealed partial class Simulation {
 		if (OwnsFigureWaypoint && FigureEncounterCountForLocal(_followFigureIndex) > _figureTargetEncounterCount) { StopFigureHunt(); return; }
 		if (!HasFigureTarget) return;
 		if (float.IsFinite(dt) && dt > 0f) { _figureSearchArrowCycle = (_figureSearchArrowCycle + dt) % 35f; _figureSearchDistanceCycle = (_figureSearchDistanceCycle + dt) % 30f; }
-		if (!_figureTargetRevealed && FigureEntity(_followFigureIndex) is Entity target && HorizontalDistanceSquared(Player.Position, target.Pos) <= CityFreeJumpReach) {
+		if (!_figureTargetRevealed && FigureEntity(_followFigureIndex) is Entity target && HorizontalDistanceSquared(Player.Position, target.Pos) <= 1600f) {
 			_figureTargetRevealed = true; FigureCollectionDirty = CollectionDirty = true;
 		}
 	}

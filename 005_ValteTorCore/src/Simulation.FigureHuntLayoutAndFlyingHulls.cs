@@ -384,7 +384,7 @@ public sealed partial class Simulation
     {
         0 => Edition == WorldEdition.Parts
             ? AircraftHull(0, HelicopterPitch, HelicopterRoll)
-            : TiltFlyingHull(new(1.25f, -1.25f - .4f, 1.25f, -.29f, CityRailLandStep),
+            : TiltFlyingHull(new(1.25f, -1.25f - .4f, 1.25f, -.29f, 1.01f),
                 HelicopterPitch, HelicopterRoll),
         1 => RocketFlyingHull(RocketPitch),
         2 when ExpandedCityTransportEnabled => new(2.1f, -2.1f, 2.1f, 0f, 6.3f),

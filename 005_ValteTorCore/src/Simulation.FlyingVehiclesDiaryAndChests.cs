@@ -215,7 +215,7 @@ public sealed partial class Simulation
         float speedBoost = AirplaneSpeedBoost;
         float maxSpeed = AirplaneTier switch
         {
-            1 => CityFreeShownReach,
+            1 => 200f,
             2 => 250,
             _ => 150,
         };

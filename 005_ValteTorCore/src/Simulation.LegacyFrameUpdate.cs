@@ -318,7 +318,7 @@ namespace ValteTor.Core;
                     if (woollenBounce | snowBounce | cloudBounce)
                     {
                         // The bounce strength order is cloud 13.5 above snow above wool 9.6.
-                        float bounceVel = cloudBounce ? 13.5f : snowBounce ? ThemeParkRideTravelSpeed : 9.6f;
+                        float bounceVel = cloudBounce ? 13.5f : snowBounce ? 7.5f : 9.6f;
                         Player.Velocity.Y = bounceVel;
                         Player.Air.Bounced();
                         TrampolineCharged = true;
@@ -1221,14 +1221,14 @@ namespace ValteTor.Core;
                 _butterflyClock -= dt;
                 if (_butterflyClock <= 0f)
                 {
-                    _butterflyClock = CityPointerAboveGround + Rnd() * 60f;
+                    _butterflyClock = 110f + Rnd() * 60f;
                     ButterflyStorm();
                 }
                 // Now and then gift boxes rain down while you stand under open sky.
                 _treasureRainTimer -= dt;
                 if (_treasureRainTimer <= 0f && IsPlayerUnderSky())
                 {
-                    _treasureRainTimer = CityFreeShownReach + Rnd() * 100f;
+                    _treasureRainTimer = 200f + Rnd() * 100f;
                     for (int i = 0; i < 3; i++)
                     {
                         float a = Rnd()*MathF.PI*2f, dist = 8f+Rnd()*22f;
@@ -1600,7 +1600,7 @@ namespace ValteTor.Core;
                     // flying.
                     if (!e.Tamed || e.Model.Behavior == Behavior.Swim) continue;  // water companions stay put
                     float ddx = e.Pos.X - Player.Position.X, ddz = e.Pos.Z - Player.Position.Z;
-                    if (ddx*ddx+ddz*ddz <= CityFreeJumpReach) continue;
+                    if (ddx*ddx+ddz*ddz <= 1600f) continue;
                     float ra = Rnd() * MathF.PI * 2f;
                     float rx = Player.Position.X + MathF.Cos(ra) * 4f, rz = Player.Position.Z + MathF.Sin(ra) * 4f;
                     // The recall succeeds only if a floor is found about 4 blocks from the player.
@@ -2019,7 +2019,7 @@ namespace ValteTor.Core;
                 for (int b = 0; b < 80; b++)
                 {
                     float a = Rnd()*MathF.PI*2f;
-                    var partVel = new Vector3(MathF.Cos(a)*CityUnderRoom, 3f+Rnd()*CityUnderRoom, MathF.Sin(a)*CityUnderRoom);
+                    var partVel = new Vector3(MathF.Cos(a)*3.6f, 3f+Rnd()*3.6f, MathF.Sin(a)*3.6f);
                     Spawn(center, partVel, 1.6f+Rnd()*0.9f, 0.22f, bdayTiles[(int)(Rnd()*bdayTiles.Length)%bdayTiles.Length]);
                 }
                 int dancers = 0;
@@ -2147,7 +2147,7 @@ namespace ValteTor.Core;
             {
                 _homeArrowTimer = 6f;
                 var toHome = new Vector3(SpawnPos.X - Player.Position.X, 0, SpawnPos.Z - Player.Position.Z);
-                if (toHome.LengthSquared() > CityFreeJumpReach)
+                if (toHome.LengthSquared() > 1600f)
                 {
                     HomeTrailPulses++;
                     var nhome = Vector3.Normalize(toHome);

@@ -190,7 +190,7 @@ public sealed partial class Simulation
 
         // Cells run 0 to 63; -1 means nothing is aimed at, as when the aim ray misses the board.
         if (kind != ChessInputKind.Act || cell < 0 || cell >= 64) return false;
-        if (!ChessVenuePlan.Board.InReach(feet, cell, IndyBoulderSeconds))
+        if (!ChessVenuePlan.Board.InReach(feet, cell, 3.4f))
         {
             LastCraft = "Loop dichterbij: je staat te ver van dit veld.";
             return false;

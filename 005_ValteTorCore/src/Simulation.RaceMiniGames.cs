@@ -81,7 +81,7 @@ public sealed partial class Simulation
                     int nowInt = (int)held;
                     if (nowInt > before && nowInt < 3)
                     {
-                        LastNoteHz = 523.25f + nowInt * RocketCruiseSpeed;
+                        LastNoteHz = 523.25f + nowInt * 160f;
                         NoteHits++;
                         LastCraft = nowInt >= 2 ? "🔍 Bijna! Blijf kijken…" : "🔍 Iemand in beeld — blijf kijken!";
                     }

@@ -517,7 +517,7 @@ namespace ValteTor.Core
                 float localX=dx*cyaw-dz*syaw,localZ=dx*syaw+dz*cyaw;
                 if(MathF.Abs(localX)>profile.halfWidth||MathF.Abs(localZ)>profile.halfLength)return false;
                 float deckY=pos.Y+0.5f+profile.surfaceOffset;
-                float maximumDrownedPlayerLift=p.Swimming&&climb?1.8f:SwimLeanAngle;
+                float maximumDrownedPlayerLift=p.Swimming&&climb?1.8f:1.15f;
                 if(p.Swimming&&previous.Y<deckY-0.08f&&!climb)return false;
                 // A rider below the deck by more than the allowed lift is not snapped up. The 1.8
                 // lift, one body height, applies only when a swimmer is climbing out.

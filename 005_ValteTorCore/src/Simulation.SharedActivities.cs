@@ -432,7 +432,7 @@ public sealed partial class Simulation
                     var floor = _sharedActivityFloors[i] + 0.4f;
                     var ceiling = MathF.Min(
                         _sharedActivityCeilings[i],
-                        floor + IndyBoulderSeconds);
+                        floor + 3.4f);
                     // Fireflies bounce inside a 12-by-12 box centred where the round started, and
                     // between floor plus 0.4 and a capped ceiling.
                     if (position.X < _sharedActivityCenter.X - 6f || position.X > _sharedActivityCenter.X + 6f) velocity.X = -velocity.X;
@@ -532,7 +532,7 @@ public sealed partial class Simulation
                 if (_simonPlayIdx < SimonSeq.Count)
                 {
                     FlashSharedSimon(SimonSeq[_simonPlayIdx++]);
-                    _simonTimer = PhotoFadeSeconds;
+                    _simonTimer = 0.65f;
                 }
                 else { SimonInInput = true; _simonInputIdx = 0; _sharedSimonCooldown = 0.3f; }
             }

@@ -251,7 +251,7 @@ public sealed partial class Simulation
             if (save.Id == 3
                 ? anchors[0].X < BrickRealTownPlan.OriginX - 100 || anchors[0].X > BrickRealTownPlan.OriginX + 1200 ||
                     anchors[0].Z < BrickRealTownPlan.OriginZ - 100 || anchors[0].Z > BrickRealTownPlan.OriginZ + 1200
-                : Vector3.DistanceSquared(anchors[0], front) > CityFreeJumpReach)
+                : Vector3.DistanceSquared(anchors[0], front) > 1600f)
                 return false;
             // Every other anchor must lie within 55 units of the first (55 squared is 3025).
             // Mission 9 is exempt because its anchors sit on three separate neighbouring

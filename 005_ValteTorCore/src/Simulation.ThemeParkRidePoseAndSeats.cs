@@ -152,7 +152,7 @@ namespace ValteTor.Core
             if (seat is < 0 or > 3) throw new ArgumentOutOfRangeException(nameof(seat));
             // Single car: even seats sit on the left (-.52) and odd seats on the right. Seats 0-1
             // are in the front row and 2-3 in the back row (-.62 along forward).
-            if (!ExpandedPartsCoaster) return ThemeParkRideCartPosition + ThemeParkRideUp * 0.22f + ThemeParkRideRight * (seat % 2 == 0 ? -.52f : .52f) + ThemeParkRideForward * (seat < 2 ? CityOpeningZoom : -.62f);
+            if (!ExpandedPartsCoaster) return ThemeParkRideCartPosition + ThemeParkRideUp * 0.22f + ThemeParkRideRight * (seat % 2 == 0 ? -.52f : .52f) + ThemeParkRideForward * (seat < 2 ? .62f : -.62f);
             ThemeParkRideSeatFrame(seat, out var os, out _, out var or, out var ou);
             return os + ou * .35f + or * (seat % 2 == 0 ? -.52f : .52f);
         }

@@ -43,10 +43,10 @@ public sealed partial class Simulation
         // as the thanker.
         LastCraft = $"🎉 Hebbes! {char.ToUpperInvariant(captured.Name[0])}{captured.Name[1..]}: \"{speech}\" {loot} gaat terug naar {captured.Place}. {name}: \"Dank je wel, held!\" ⭐ ({caught} {(caught==1?"boef":"boeven")} gevangen)";
         PlayMelody([523.25f, 659.25f, 783.99f, 1046.5f, 783.99f, 1046.5f]);
-        // Confetti count is CityHillMostCourses; tiles cycle with i % ConfettiTiles.Length, so
+        // Confetti count is 60; tiles cycle with i % ConfettiTiles.Length, so
         // fewer tiles than particles just repeat colours, but an empty ConfettiTiles array would
         // throw on the modulo.
-        for (var i = 0; i < CityHillMostCourses; i++) SpawnFx(captured.At + new System.Numerics.Vector3(0, 1.6f, 0), new System.Numerics.Vector3((FxRand() - .5f) * 6, 3f + FxRand() * 5f, (FxRand() - .5f) * 6), 2.5f + FxRand(), .14f + FxRand() * 0.08f, ConfettiTiles[i % ConfettiTiles.Length], 7, false);
+        for (var i = 0; i < 60; i++) SpawnFx(captured.At + new System.Numerics.Vector3(0, 1.6f, 0), new System.Numerics.Vector3((FxRand() - .5f) * 6, 3f + FxRand() * 5f, (FxRand() - .5f) * 6), 2.5f + FxRand(), .14f + FxRand() * 0.08f, ConfettiTiles[i % ConfettiTiles.Length], 7, false);
         // Cheers townspeople around the catch point, with a radius of 18.
         World.CheerTownLife(captured.At, 18f);
         return true;

@@ -334,7 +334,7 @@ public sealed partial class Simulation
     private void CheerTownFireOut(Vector3 at)
     {
         PlayMelody([523.25f, 659.25f, 783.99f, 1046.50f]);
-        for (int i = 0; i < CityHillMostCourses; i++)
+        for (int i = 0; i < 60; i++)
             SpawnFx(at + new Vector3(0, 1f, 0),
                 new Vector3((FxRand() - 0.5f) * 6f, 3f + FxRand() * 5f, (FxRand() - 0.5f) * 6f),
                 2.5f + FxRand(), 0.14f + FxRand() * 0.08f, ConfettiTiles[i % ConfettiTiles.Length], 7f, false);
