@@ -382,7 +382,7 @@ public sealed partial class Simulation
                     request.Sequence <= current.Sequence &&
                     !(current.Sequence == int.MaxValue && request.Sequence == 1))
                     continue;
-                var valid = request.FigureIndex is >= 0 and < 38 &&
+                var valid = request.FigureIndex is >= 0 and < FigureCatalog.TotalCount &&
                             request.ActionIndex is >= 0 and < 3 &&
                             request.LocalSlot is >= 1 and <= 4 &&
                             FigureActionActorInWorld(request.ActorPosition) &&

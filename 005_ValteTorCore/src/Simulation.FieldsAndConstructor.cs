@@ -684,11 +684,11 @@ public sealed partial class Simulation
     /// These five arrays all have length 38 and are read with the same figure index. Keep their
     /// lengths equal.
     /// </summary>
-    private readonly float[] _figureGreetingCooldowns = new float[38];
-    private readonly Vector3?[] _figureHomes = new Vector3?[38];
-    private readonly Vector3?[] _figureRoamTargets = new Vector3?[38];
-    private readonly float[] _figureRoamTimers = new float[38];
-    private readonly int[] _figureRoamRandom = new int[38];
+    private readonly float[] _figureGreetingCooldowns = new float[FigureCatalog.TotalCount];
+    private readonly Vector3?[] _figureHomes = new Vector3?[FigureCatalog.TotalCount];
+    private readonly Vector3?[] _figureRoamTargets = new Vector3?[FigureCatalog.TotalCount];
+    private readonly float[] _figureRoamTimers = new float[FigureCatalog.TotalCount];
+    private readonly int[] _figureRoamRandom = new int[FigureCatalog.TotalCount];
 
     public bool SaltoCamera = true;
     /// <summary>

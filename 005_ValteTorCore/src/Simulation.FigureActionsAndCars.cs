@@ -71,7 +71,7 @@ namespace ValteTor.Core
             // A snapshot is rejected whole when its sequence is negative, it holds more than 38
             // states, or it is older than the last one applied. An equal sequence is accepted
             // again, so a resent packet is still merged.
-            if (sequence < 0 || states == null || states.Count > 38
+            if (sequence < 0 || states == null || states.Count > MaxFigureActionSlots
                 || (_receivedFigureActionState && sequence < _figureActionSequence))
                 return false;
             // Validate the complete snapshot before mutating anything.

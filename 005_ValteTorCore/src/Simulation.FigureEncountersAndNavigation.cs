@@ -27,8 +27,8 @@ public sealed partial class Simulation {
 		counts = null!; mask = 0; if (saved is null || saved.Length > 1024) return false;
 		// Exactly 38 comma-separated values are required, one per figure; the mask gets bit n for
 		// each figure with a non-zero count.
-		string[] values = saved.Split(','); if (values.Length != 38) return false;
-		int[] parsed = new int[38];
+		string[] values = saved.Split(','); if (values.Length != FigureCatalog.TotalCount) return false;
+		int[] parsed = new int[FigureCatalog.TotalCount];
 		for (int figure = 0; figure < parsed.Length; figure++) {
 			if (!int.TryParse(values[figure], NumberStyles.None, CultureInfo.InvariantCulture, out parsed[figure]) || parsed[figure] > MaximumFigureEncounterCount) return false;
 			if (parsed[figure] > 0) mask |= 1UL << figure;
@@ -51,7 +51,7 @@ public sealed partial class Simulation {
 		string[] parts = saved.Split('|');
 		if (parts.Length != 3 || parts[0] != "1" || !TryFigureVisitorIdentity(parts[1], out string savedIdentity)) return false;
 		string[] records = parts[2].Length == 0 ? [] : parts[2].Split(';'); if (records.Length > 1024) return false;
-		var restored = new Dictionary<(string Identity, int Slot), FigureVisitorProgress>(); var total = new long[38];
+		var restored = new Dictionary<(string Identity, int Slot), FigureVisitorProgress>(); var total = new long[FigureCatalog.TotalCount];
 		foreach (string record in records) {
 			string[] fields = record.Split(':');
 			if (fields.Length != 3 || !TryFigureVisitorIdentity(fields[0], out string identity) || !int.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out int slot) ||
@@ -165,7 +165,7 @@ public sealed partial class Simulation {
 		static float distance(Vector3 a, Vector3 b) => MathF.Sqrt(HorizontalDistanceSquared(a, b));
 		// Greedy nearest-neighbour ordering of the unfound figures in the selected series,
 		// starting at the player; the bit mask relies on figure indices staying below 64.
-		Span<int> route = stackalloc int[38]; int length = 0; ulong remaining = 0;
+		Span<int> route = stackalloc int[FigureCatalog.TotalCount]; int length = 0; ulong remaining = 0;
 		var series = FigureCatalog.GetSeries(SelectedFigureSeries);
 		for (int i = series.Start; i < series.Start + series.Count; i++)
 			if (i != excludedFigure && !IsFigureFoundForLocal(i) && FigureEntity(i) is not null) remaining |= 1UL << i;

@@ -80,7 +80,7 @@ public sealed partial class Simulation
         /// <summary>
         /// Fixed size 38; indexes read from this array must stay in 0..37.
         /// </summary>
-        public readonly int[] Counts = new int[38];
+        public readonly int[] Counts = new int[FigureCatalog.TotalCount];
 
         public ulong Mask;
 

@@ -206,7 +206,7 @@ public sealed partial class Simulation
         // Version 1 layouts allow at most 16 homes with indices below 16. Version 2 layouts allow
         // 38 homes with indices below FiguresTotal.
         if (state is null || state.Version is < 1 or > 2 || state.Homes is null ||
-            state.Homes.Count > (state.Version == 1 ? 16 : 38) || !ValidFigureSeeker(state.Origin) || state.Origin.Y < 0 || state.Origin.Y >= World.Height) return false;
+            state.Homes.Count > (state.Version == 1 ? 16 : FigureCatalog.TotalCount) || !ValidFigureSeeker(state.Origin) || state.Origin.Y < 0 || state.Origin.Y >= World.Height) return false;
         ulong acceptedLayout = 0;
         foreach (var home in state.Homes)
         {
