@@ -140,7 +140,7 @@ public sealed partial class Simulation
         foreach (var seeker in _validatedFigureSeekers)
         {
             var origin = seeker.Pos - new Vector3(Player.HalfW, 0, Player.HalfW);
-            var max = seeker.Pos + new Vector3(Player.HalfW, 1.8f, Player.HalfW);
+            var max = seeker.Pos + new Vector3(Player.HalfW, Player.Height, Player.HalfW);
             if (CakeEating.Overlaps(cake, x, y, z, origin, max)) return true;
         }
         return false;

@@ -375,7 +375,7 @@ public sealed partial class Simulation
         // The body box spreads Player.HalfW on each side in X and Z and is 1.8 high from the
         // feet.
         float pRight = p.X - Player.HalfW, pLeft = p.X + Player.HalfW;
-        float pFeet = p.Y, pHead = p.Y + 1.8f;
+        float pFeet = p.Y, pHead = p.Y + Player.Height;
         float pFront = p.Z - Player.HalfW, pBack = p.Z + Player.HalfW;
         return ValteTor.Core.CakeEating.Overlaps(b, bx, by, bz, new Vector3(pRight, pFeet, pFront), new Vector3(pLeft, pHead, pBack));
     }

@@ -91,7 +91,7 @@ public sealed partial class Simulation
             float halfX = Player.HalfW * (MathF.Abs(c) + MathF.Abs(s));
             // A standing figure is taken as 1.8 tall; the exit is refused if that column overlaps
             // the widened hull both across the floor and in height.
-            if (MathF.Abs(localX) < hull.HalfWidth + halfX && localZ > hull.MinZ - halfX && localZ < hull.MaxZ + halfX && result.Y + 1.8f > a.vehicle.Y + hull.MinY && result.Y < a.vehicle.Y + hull.MaxY) return false;
+            if (MathF.Abs(localX) < hull.HalfWidth + halfX && localZ > hull.MinZ - halfX && localZ < hull.MaxZ + halfX && result.Y + Player.Height > a.vehicle.Y + hull.MinY && result.Y < a.vehicle.Y + hull.MaxY) return false;
         }
         return SurfaceChartExitFits(a.vehicle, result) && IsSafeStandingPosition(result);
     }

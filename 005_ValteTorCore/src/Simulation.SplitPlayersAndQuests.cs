@@ -204,7 +204,7 @@ public sealed partial class Simulation
             Vector3 p = PlayerByIndex(local).Position;
             if (p.X + Player.HalfW > x && p.X - Player.HalfW < x + 1 &&
                 p.Z + Player.HalfW > z && p.Z - Player.HalfW < z + 1 &&
-                p.Y + 1.8f > y && p.Y < y + 1) return true;
+                p.Y + Player.Height > y && p.Y < y + 1) return true;
         }
         return false;
     }
@@ -714,7 +714,7 @@ public sealed partial class Simulation
         if (p.X + Player.HalfW <= x || p.X - Player.HalfW >= x + 1) return false;
         if (p.Z + Player.HalfW <= z || p.Z - Player.HalfW >= z + 1) return false;
         // The body spans 1.8 units upward from the position.
-        if (p.Y + 1.8f <= y || p.Y >= y + 1) return false;
+        if (p.Y + Player.Height <= y || p.Y >= y + 1) return false;
         return true;
     }
 
