@@ -68,9 +68,9 @@ public sealed partial class World : IBlockSink {
             if (MathF.Abs(v.Centre.X - x) > reach || MathF.Abs(v.Centre.Y - z) > reach) {
                 continue;
             }
-            // The id combines the building and vehicle as building * MaximumTownStoryPosesPerView
+            // The id combines the building and vehicle as building * 64
             // + vehicle.
-            into.Add(new CityBoat(v.Building * MaximumTownStoryPosesPerView + v.Vehicle,
+            into.Add(new CityBoat(v.Building * 64 + v.Vehicle,
                                   v.Centre.X, v.Y, v.Centre.Y));
         }
         // Sorting only happens when there are more boats than most. A shorter list keeps traffic
@@ -261,8 +261,8 @@ public sealed partial class World : IBlockSink {
 
     /// <summary>Alle kolommen die de doos raakt als gewijzigd markeren.</summary>
     internal void TouchArea(Vector3 min, Vector3 max) {
-        for (int cx = (int)MathF.Floor(min.X / ResidentCell); cx <= (int)MathF.Floor(max.X / ResidentCell); cx++) {
-            for (int cz = (int)MathF.Floor(min.Z / ResidentCell); cz <= (int)MathF.Floor(max.Z / ResidentCell); cz++) {
+        for (int cx = (int)MathF.Floor(min.X / Chunk.SX); cx <= (int)MathF.Floor(max.X / Chunk.SX); cx++) {
+            for (int cz = (int)MathF.Floor(min.Z / Chunk.SX); cz <= (int)MathF.Floor(max.Z / Chunk.SX); cz++) {
                 Touch(cx, cz);
             }
         }
@@ -375,10 +375,10 @@ public sealed partial class World : IBlockSink {
         // A column counts as outer when its extent lies wholly outside 7136 to 9248 in world units
         // on X or Z.
         static bool Outer(int x, int z) =>
-            x * MostAreaFrames + MostAreaFrames <= 7136
-            || x * MostAreaFrames >= 9248
-            || z * MostAreaFrames + MostAreaFrames <= 7136
-            || z * MostAreaFrames >= 9248;
+            x * Chunk.SX + Chunk.SX <= 7136
+            || x * Chunk.SX >= 9248
+            || z * Chunk.SX + Chunk.SX <= 7136
+            || z * Chunk.SX >= 9248;
         List<(int CX, int CZ)> changed = new();
         foreach (Chunk column in _chunks.Values) {
             if (Outer(column.CX, column.CZ)) {
@@ -433,10 +433,10 @@ public sealed partial class World : IBlockSink {
                 }
             }
         }
-        for (int reach = MiniStrollTries; reach <= MaximumTownStoryPosesPerView; reach += 4) {
-            for (int i = 0; i < MostAreaFrames; i++) {
-                // The angle step is 2π / ResidentCell, and the radius grows by 4 each round.
-                float a = i * (MathF.PI * 2) / ResidentCell;
+        for (int reach = 12; reach <= 64; reach += 4) {
+            for (int i = 0; i < 16; i++) {
+                // The angle step is 2π / 16, and the radius grows by 4 each round.
+                float a = i * (MathF.PI * 2) / 16f;
                 float px = x + MathF.Cos(a) * reach, pz = z + MathF.Sin(a) * reach;
                 if (TryStandingSpotOnFloor(px, pz, body, .3f, 1.8f, CityAddedLandTop(px, pz), out feet)) {
                     return true;
@@ -445,11 +445,11 @@ public sealed partial class World : IBlockSink {
         }
         int wx = (int)MathF.Floor(x), wz = (int)MathF.Floor(z);
         if (WorldMapWaterAt(x, z)) {
-            // On water the feet rest on the ground or just under the water top by TrafficGap,
+            // On water the feet rest on the ground or just under the water top by 1.2,
             // whichever is higher.
             feet = new Vector3(x,
                                Math.Max(PartsTerrainSource.GroundTop(wx, wz),
-                                        PartsTerrainSource.WaterLayer(wx, wz) + 1f - TrafficGap),
+                                        PartsTerrainSource.WaterLayer(wx, wz) + 1f - 1.2f),
                                z);
             return true;
         }

@@ -120,7 +120,7 @@ public sealed partial class World : IBlockSink
             foreach (Vector2 step in new[] { new Vector2(0f, -1.6f), new Vector2(0f, 1.6f), new Vector2(-1.6f, 0f), new Vector2(1.6f, 0f) })
             {
                 Vector2 spot = car.Centre + forward * (foot.X + step.X) + side * (foot.Y + step.Y);
-                if (TrySafeTownExit(new Vector3(spot.X, car.Y + crane.FloorOffset, spot.Y), TrafficGap, TrafficGap, half, out feet, TrafficGap))
+                if (TrySafeTownExit(new Vector3(spot.X, car.Y + crane.FloorOffset, spot.Y), 1.2f, 1.2f, half, out feet, 1.2f))
                     return true;
             }
         }
@@ -391,12 +391,12 @@ public sealed partial class World : IBlockSink
         }
         float remaining = MathF.Max(0f, target - train.Distance);
         float topSpeed = MathF.Max(0.5f, definition.Speed);
-        float brake = HorseBack * dt;
+        float brake = 0.9f * dt;
         // This is the highest speed that can still come to rest within the remaining distance at a
         // deceleration of 0.9. The brake term makes up for the one step of lag. Example: with
         // remaining 5 and no brake term, √9 = 3.
         float allowed = MathF.Min(topSpeed, MathF.Sqrt(1.8f * remaining + brake * brake) - brake);
-        train.Speed = MathF.Min(allowed, train.Speed + HorseBack * dt);
+        train.Speed = MathF.Min(allowed, train.Speed + 0.9f * dt);
         // A step of at least 0.05 units per second keeps a train that is standing still creeping
         // forward to the stop.
         float step = MathF.Max(0.05f, train.Speed) * dt;
@@ -587,9 +587,9 @@ public sealed partial class World : IBlockSink
                 target = stop;
             }
         }
-        float brake = HorseBack * dt;
+        float brake = 0.9f * dt;
         float allowed = MathF.Min(3f, MathF.Sqrt(1.8f * remaining + brake * brake) - brake);
-        train.Speed = MathF.Min(allowed, train.Speed + HorseBack * dt);
+        train.Speed = MathF.Min(allowed, train.Speed + 0.9f * dt);
         float step = MathF.Max(0.05f, train.Speed) * dt;
         foreach (var rider in ride.Riders)
             rider.Moved = true;
@@ -691,9 +691,9 @@ public sealed partial class World : IBlockSink
             float x = original.X + offset.X;
             float z = original.Z + offset.Y;
             if (BrickWorldAtlas.AreaAtLocal(x - BrickRealTownPlan.OriginX, z - BrickRealTownPlan.OriginZ)?.Id != area) continue;
-            if (!TryWorldMapStandingSpot(x, z, SpaceBody.Earth, PlaneWindowSeat, 1.8f, out var spot)) continue;
-            Vector3 low = spot - new Vector3(PlaneWindowSeat, 0f, PlaneWindowSeat);
-            Vector3 high = spot + new Vector3(PlaneWindowSeat, 1.8f - 0.001f, PlaneWindowSeat);
+            if (!TryWorldMapStandingSpot(x, z, SpaceBody.Earth, 0.55f, 1.8f, out var spot)) continue;
+            Vector3 low = spot - new Vector3(0.55f, 0f, 0.55f);
+            Vector3 high = spot + new Vector3(0.55f, 1.8f - 0.001f, 0.55f);
             // long.MinValue is passed as the owner, so circuit devices of any owner block the
             // spot.
             if (IntersectsCircuitDevices(low, high, long.MinValue)) continue;

@@ -281,9 +281,9 @@ public sealed partial class World : IBlockSink
         {
             hips = ground + forward * placedSeat.Hips.X + side * placedSeat.Hips.Y
                  + Vector3.UnitY * placedSeat.Hips.Z;
-            // The seat is set below the hips by one of two drops: HorseBack for the posture 1
-            // pose, PlaneWindowSeat otherwise.
-            seat = hips.Value - Vector3.UnitY * (placedSeat.Posture == 1 ? HorseBack : PlaneWindowSeat);
+            // The seat is set below the hips by one of two drops: 0.9 for the posture 1
+            // pose, 0.55 otherwise.
+            seat = hips.Value - Vector3.UnitY * (placedSeat.Posture == 1 ? 0.9f : 0.55f);
         }
         else if (car.Boat)
             seat = ground + Vector3.UnitY * MathF.Min(0.35f, car.Height * 0.2f) - forward * 0.2f;
@@ -317,9 +317,9 @@ public sealed partial class World : IBlockSink
         // the seat.
         eye = (hips.HasValue ? hips.Value + Vector3.UnitY * RealTownDriverEyeOverHips
                              : seat + Vector3.UnitY * RealTownSeatEyeUp) + forward * 0.3f;
-        // A boat's eye is never lower than its BusWindowTurn share of the hull height, so a low
+        // A boat's eye is never lower than its 0.4 share of the hull height, so a low
         // seat still sees over the side.
-        if (car.Boat) eye.Y = MathF.Max(eye.Y, ground.Y + car.Height * BusWindowTurn);
+        if (car.Boat) eye.Y = MathF.Max(eye.Y, ground.Y + car.Height * 0.4f);
         var model = BrickRealTownPlan.Buildings[car.Building].Model;
         eye.Y += model switch
         {
@@ -452,11 +452,11 @@ public sealed partial class World : IBlockSink
                 ? MathF.Sign(car.Centre.X - (BrickRealTownPlan.OriginX + kerb.Item3))
                 : MathF.Sign(car.Centre.Y - (BrickRealTownPlan.OriginZ + kerb.Item3));
             if (side == 0f) side = 1;
-            // The waiting spot lies half a car's width plus SlideSeconds out to that side, 0.2 m
+            // The waiting spot lies half a car's width plus 1.1 out to that side, 0.2 m
             // above the car.
             var ease = car.Centre + (alongZ
-                ? new Vector2(side * (car.HalfWidth + SlideSeconds), 0f)
-                : new Vector2(0f, side * (car.HalfWidth + SlideSeconds)));
+                ? new Vector2(side * (car.HalfWidth + 1.1f), 0f)
+                : new Vector2(0f, side * (car.HalfWidth + 1.1f)));
             car.Waiting = new Vector3(ease.X, car.Y + 0.2f, ease.Y);
             car.HasWaiting = true;
             car.Taken = true;

@@ -96,7 +96,7 @@ public sealed partial class World : IBlockSink
   public float RealTownHorseSaddle(int pilot)
   {
     if (PilotCar(pilot) is not { } car) return 0;
-    return Math.Clamp(car.Height * HorseSaddleShare, HorseBack, 2.2f);
+    return Math.Clamp(car.Height * HorseSaddleShare, 0.9f, 2.2f);
   }
 
   HorseGait HorseGaitOf(TownTraffic car)
@@ -212,7 +212,7 @@ public sealed partial class World : IBlockSink
   bool HorseBlocked(TownTraffic car, Vector2 centre, Vector2 forward, float y)
   {
     var side = new Vector2(forward.Y, -forward.X);
-    var halfWidth = MathF.Min(car.HalfWidth, HorseBack);
+    var halfWidth = MathF.Min(car.HalfWidth, 0.9f);
     // A long body is tested as a row of boxes along its length.
     var steps = Math.Max(1, (int)MathF.Ceiling(car.HalfLength / MathF.Max(0.4f, halfWidth)));
     var stepSize = car.HalfLength / steps;
@@ -241,7 +241,7 @@ public sealed partial class World : IBlockSink
   {
     // The current position is passed as the start, so an overlap already present lets the horse
     // keep moving when the move eases it out.
-    return EasesOut(car, MathF.Min(car.HalfWidth, HorseBack), HorseStep, MathF.Max(1.55f, car.Height),
+    return EasesOut(car, MathF.Min(car.HalfWidth, 0.9f), HorseStep, MathF.Max(1.55f, car.Height),
                     true, car.Centre, car.Forward, y, centre, forward, y);
   }
 
@@ -428,7 +428,7 @@ public sealed partial class World : IBlockSink
           break;
         default:
           if (actor.Info.Role is TownLifeRole.Walker && !actor.Info.Kid && !actor.Info.Old && (actor.Flags & 1) != 0 && actor.Watch == 0)
-            actor.At.Y += .05f * MathF.Abs(MathF.Sin(actor.Walked * MathF.PI / CrossSeconds));
+            actor.At.Y += .05f * MathF.Abs(MathF.Sin(actor.Walked * MathF.PI / 0.7f));
           break;
       }
       if (actor.Info.Role == TownLifeRole.Sitter && actor.Info.Job != "vriend-cafe")
@@ -544,17 +544,17 @@ public sealed partial class World : IBlockSink
     {
       var slots = new List<(int From, int To)>();
       // Null, empty or overlong input leaves no ride slots.
-      if (!string.IsNullOrEmpty(value) && value.Length <= MaximumTownStoryLabels)
+      if (!string.IsNullOrEmpty(value) && value.Length <= 256)
       {
         foreach (var range in value.Split(','))
         {
           var ends = range.Split('-');
           // Each part must be two plain unsigned integers with from ≤ to < 4096, and the count is
-          // capped by MostAreaFrames.
+          // capped at 16.
           if (ends.Length != 2
               || !int.TryParse(ends[0], NumberStyles.None, CultureInfo.InvariantCulture, out var from)
               || !int.TryParse(ends[1], NumberStyles.None, CultureInfo.InvariantCulture, out var to)
-              || from > to || to >= 4096 || slots.Count >= MostAreaFrames)
+              || from > to || to >= 4096 || slots.Count >= 16)
           {
             slots.Clear();
             break;
@@ -571,11 +571,11 @@ public sealed partial class World : IBlockSink
   {
     var building = key >> 6;
     // Keys outside the placed-set building range pass through unchanged.
-    if (building < PlacedTownSetBase || building >= PlacedTownSetBase + 4096) return key;
+    if (building < PlacedTownSetBase || building >= PlacedTownSetBase + MaximumPlacedTownSets) return key;
     // Placed-set buildings are numbered after the first 4096 renderer slots; the low six bits of
     // the key are the pose within the building. For example, building PlacedTownSetBase + 2 with
-    // pose 5 maps to (4096 + 2) * MaximumTownStoryPosesPerView + 5.
-    return (4096 + building - PlacedTownSetBase) * MaximumTownStoryPosesPerView + (key & 63);
+    // pose 5 maps to (4096 + 2) * 64 + 5.
+    return (PlacedRideRendererBase + building - PlacedTownSetBase) * 64 + (key & 63);
   }
 
   internal string TownModelOf(int building)

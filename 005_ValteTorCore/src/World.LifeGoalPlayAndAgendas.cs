@@ -45,8 +45,8 @@ public sealed partial class World : IBlockSink
                 bus.Hidden = true;
                 state.Timer += dt;
                 // The rider leaves the bus once it has held for 3 s near the leave point. The
-                // TownRobberJailTime timeout still lets them out if the bus never comes.
-                if ((busArrived && state.Timer > 3f && Vector2.Distance(bus2nd.Centre, new Vector2(leave.X, leave.Z)) < bus2nd.HalfLength + 4f) || state.Timer > TownRobberJailTime)
+                // 240 s timeout still lets them out if the bus never comes.
+                if ((busArrived && state.Timer > 3f && Vector2.Distance(bus2nd.Centre, new Vector2(leave.X, leave.Z)) < bus2nd.HalfLength + 4f) || state.Timer > 240f)
                 {
                     state.Stage = 4;
                     bus.Hidden = false;
@@ -59,13 +59,13 @@ public sealed partial class World : IBlockSink
                 Vector3 to = enter - bus.At;
                 to.Y = 0;
                 float remaining = to.Length();
-                if (remaining < RideEyeAhead)
+                if (remaining < 0.1f)
                 {
                     state.Stage = 0;
                     bus.Hidden = true;
-                    // The away time is TownReturnSeconds plus up to 25 s, so riders on different
+                    // The away time is 20 s plus up to 25 s, so riders on different
                     // routes drift out of step.
-                    state.Timer = TownReturnSeconds + 25f * LifeRandom();
+                    state.Timer = 20f + 25f * LifeRandom();
                     return;
                 }
                 float gain = MathF.Min(remaining, state.Speed * dt);
@@ -142,7 +142,7 @@ public sealed partial class World : IBlockSink
             {
                 ball.From = shown.At;
                 ball.To = new Vector3(human.Feet.X, human.Feet.Y + 0.05f, human.Feet.Z);
-                ball.T = 0; ball.Duration = SlideSeconds; ball.Arc = CrossSeconds; ball.Holder = null; ball.Kicks++;
+                ball.T = 0; ball.Duration = 1.1f; ball.Arc = 0.7f; ball.Holder = null; ball.Kicks++;
                 return;
             }
         }
@@ -152,12 +152,12 @@ public sealed partial class World : IBlockSink
         do target = feet[(int)(LifeRandom() * feet.Count) % feet.Count]; while (feet.Count > 1 && target.Body == ball.Holder);
         ball.From = shown.At;
         ball.To = BallFeet(target.Body);
-        ball.T = 0; ball.Duration = 1f + BusWindowTurn * LifeRandom();
-        ball.Arc = 0.3f + LiftDoorSeconds * LifeRandom();
+        ball.T = 0; ball.Duration = 1f + 0.4f * LifeRandom();
+        ball.Arc = 0.3f + 0.8f * LifeRandom();
         ball.Holder = target.Body;
         // The next pass waits for the flight to end plus a short pause of 0.6 s and up to
-        // LiftDoorSeconds more.
-        ball.Timer = ball.Duration + 0.6f + LiftDoorSeconds * LifeRandom();
+        // 0.8 s more.
+        ball.Timer = ball.Duration + 0.6f + 0.8f * LifeRandom();
         ball.Kicks++;
     }
     /// <summary>
@@ -181,7 +181,7 @@ public sealed partial class World : IBlockSink
             case 0:
                 // Idle dogs trot to the owner's right side: (cos, -sin) is the right of the (sin,
                 // cos) forward vector.
-                Vector3 side = owner.At + new Vector3(MathF.Cos(owner.Facing), 0, -MathF.Sin(owner.Facing)) * (dog.Goal.Activity == "dino" ? HorseDrop : LiftDoorSeconds);
+                Vector3 side = owner.At + new Vector3(MathF.Cos(owner.Facing), 0, -MathF.Sin(owner.Facing)) * (dog.Goal.Activity == "dino" ? 3.5f : 0.8f);
                 MoveDog(shown, side, 3f, dt);
                 if (ball is not null) ball.Body.At = BallFeet(owner);
                 dog.Timer -= dt;
@@ -210,7 +210,7 @@ public sealed partial class World : IBlockSink
                 break;
             default:
                 if (ball is not null) ball.Body.At = shown.At + new Vector3(MathF.Sin(shown.Facing), 0.35f, MathF.Cos(shown.Facing)) * 0.35f;
-                if (MoveDog(shown, dog.ReturnTo, 4f, dt) < HorseBack)
+                if (MoveDog(shown, dog.ReturnTo, 4f, dt) < 0.9f)
                 {
                     // Thrower -1 marks the owner's own automatic throws, so only throws made
                     // through ThrowTownBall are reported as fetches.
@@ -248,9 +248,9 @@ public sealed partial class World : IBlockSink
     {
         if (PartsTerrainSource is not { } source) return fallback;
         // The column's support starts one block above the top surface block. Part supports are
-        // then searched within about HorseBack above it and 0.6 below.
+        // then searched within about 0.9 above it and 0.6 below.
         float support = source.SurfaceBlock((int)MathF.Floor(x), (int)MathF.Floor(z)) + 1;
-        return PartWorld?.SupportHeight(new Vector2(x - 0.2f, z - 0.2f), new Vector2(x + 0.2f, z + 0.2f), support + HorseBack, support - 0.6f) ?? support;
+        return PartWorld?.SupportHeight(new Vector2(x - 0.2f, z - 0.2f), new Vector2(x + 0.2f, z + 0.2f), support + 0.9f, support - 0.6f) ?? support;
     }
     private LifeGoalState? BallOf(LifeGoalState dog)
     {
@@ -321,20 +321,20 @@ public sealed partial class World : IBlockSink
         float left = to.Length();
         if (left > 0.05f)
         {
-            float step = MathF.Min(left, HorseBack * dt);
+            float step = MathF.Min(left, 0.9f * dt);
             shown.At += to / left * step;
             shown.At.Y = want.Y;
             shown.Flags |= 1;
         }
         shown.Facing = TurnAngle(shown.Facing, MathF.Atan2(state.Points[0].X - state.Points[^1].X, state.Points[0].Z - state.Points[^1].Z), dt * 3f);
-        if (place == 0 && left < RideEyeAhead)
+        if (place == 0 && left < 0.1f)
         {
             state.Timer -= dt;
             // The head of the queue waits 15 to 25 s per member; LifeHash gives each index its own
             // fixed wait.
             if (state.Timer <= -15f - 10f * LifeHash(shown.Index))
             {
-                state.Timer = 25f + TownReturnSeconds * LifeRandom();
+                state.Timer = 25f + 20f * LifeRandom();
                 state.Inside = true;
                 shown.Hidden = true;
                 // Moving to the end shifts every other member one spot forward on the next update.
@@ -379,7 +379,7 @@ public sealed partial class World : IBlockSink
             if (state.PassBy > 0)
             {
                 state.PassBy -= dt;
-                if (RoomOnTheRight(state)) state.DodgeTarget = HorseBack;
+                if (RoomOnTheRight(state)) state.DodgeTarget = 0.9f;
             }
         }
         for (int a = 0; a < _lifeGoals.Count; a++)
@@ -421,13 +421,13 @@ public sealed partial class World : IBlockSink
     private bool RoomOnTheRight(LifeGoalState state)
     {
         if (state.RoomTimer > 0) return state.Room;
-        state.RoomTimer = BusWindowTurn;
+        state.RoomTimer = 0.4f;
         LifeActor body = state.Shown;
         Vector2 right = new(MathF.Cos(body.Facing), -MathF.Sin(body.Facing));
         Vector2 plan = new(state.OnRoute.X - BrickRealTownPlan.OriginX, state.OnRoute.Z - BrickRealTownPlan.OriginZ);
-        // Room on the right is cached for BusWindowTurn seconds. Both 0.5 m and HorseBack to the
+        // Room on the right is cached for 0.4 seconds. Both 0.5 m and 0.9 m to the
         // right have to be clear.
-        return state.Room = LifeClear(plan + right * 0.5f, state.OnRoute.Y, NoPosts, 0.3f) && LifeClear(plan + right * HorseBack, state.OnRoute.Y, NoPosts, 0.3f);
+        return state.Room = LifeClear(plan + right * 0.5f, state.OnRoute.Y, NoPosts, 0.3f) && LifeClear(plan + right * 0.9f, state.OnRoute.Y, NoPosts, 0.3f);
     }
     public bool TryGetTownLifeGoal(int index, out TownLifeGoal goal, out int stage, out bool carrying, out int stop)
     {
@@ -547,8 +547,8 @@ public sealed partial class World : IBlockSink
             LifeGoalState target = feetPoints[(int)(LifeRandom() * feetPoints.Count) % feetPoints.Count];
             state.From = state.Body.At;
             state.To = BallFeet(target.Body);
-            state.T = 0; state.Duration = SlideSeconds; state.Arc = HorseBack; state.Holder = target.Body;
-            state.Timer = state.Duration + LiftDoorSeconds;
+            state.T = 0; state.Duration = 1.1f; state.Arc = 0.9f; state.Holder = target.Body;
+            state.Timer = state.Duration + 0.8f;
             state.Kicks++;
             return true;
         }
@@ -608,13 +608,13 @@ public sealed partial class World : IBlockSink
             float start = runStart * 0.5f;
             float end = runEnd * 0.5f;
             // The inset is capped at 1 m. Runs shorter than 2 m get no agenda.
-            float inset = MathF.Min(1f, (end - start) * CabWall);
+            float inset = MathF.Min(1f, (end - start) * 0.12f);
             if (end - start < 2f) continue;
             var agenda = new LifeAgenda { A = start + inset, B = end - inset };
             if (lane.Loop)
             {
                 // Loop lanes place the two points half a lane apart, offset by a per-actor hash.
-                agenda.A = lane.Length * (RideEyeAhead + 0.2f * LifeHash(actor.Index * 31 + 5));
+                agenda.A = lane.Length * (0.1f + 0.2f * LifeHash(actor.Index * 31 + 5));
                 agenda.B = (agenda.A + lane.Length * 0.5f) % lane.Length;
             }
             agenda.Target = actor.Dir > 0 ? agenda.B : agenda.A;

@@ -180,7 +180,7 @@ public sealed partial class World : IBlockSink
                 if (pick < 0.25f)                // at home, base hidden
                 {
                     state.Stage = 0;
-                    state.Timer = TownReturnSeconds * LifeHash(serial * 13 + 22);
+                    state.Timer = 20f * LifeHash(serial * 13 + 22);
                     actor.Hidden = true;
                     state.Inside = true;
                     state.NextStop = FirstStopAhead(state);
@@ -382,7 +382,7 @@ public sealed partial class World : IBlockSink
             float along = Vector2.Dot(to, ahead);
             // Someone counts as ahead when they are less than 1.3 m in front, within the side
             // limit, and within 1.5 m in height.
-            if (along > 0f && along < 1.3f && MathF.Abs(to.X * ahead.Y - to.Y * ahead.X) < MiniStrollSpeed
+            if (along > 0f && along < 1.3f && MathF.Abs(to.X * ahead.Y - to.Y * ahead.X) < 0.75f
                 && MathF.Abs(person.Feet.Y - actor.At.Y) < 1.5f)
                 return true;
         }

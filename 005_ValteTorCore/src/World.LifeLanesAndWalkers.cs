@@ -46,9 +46,9 @@ public sealed partial class World : IBlockSink
             for (int i = 0; i < count; i++) cells[i] = LifeBoxesNear(dense[i], line.Reach + TrafficGap, trafficY);
             float curveAllowance = 0f;
             const float side = 0.5f;
-            // Sideways shifts are tried in RideEyeAhead steps out to the line's reach on either
+            // Sideways shifts are tried in 0.1 steps out to the line's reach on either
             // side of the sample.
-            int arcAhead = (int)MathF.Round(line.Reach / RideEyeAhead);
+            int arcAhead = (int)MathF.Round(line.Reach / 0.1f);
             for (int i = 0; i < count; i++)
             {
                 var center = dense[i];
@@ -58,7 +58,7 @@ public sealed partial class World : IBlockSink
                 float best = float.MaxValue;
                 for (int k = -arcAhead; k <= arcAhead; k++)
                 {
-                    float arc = k * RideEyeAhead;
+                    float arc = k * 0.1f;
                     // Cost favours staying close to the previous sample's shift, plus a smaller
                     // pull back to zero, so the lane drifts smoothly around obstacles instead of
                     // jumping. Trying k in order with a strict improvement keeps the first of
@@ -132,10 +132,10 @@ public sealed partial class World : IBlockSink
                 // usable neighbours keeps full side room up to the limit.
                 if (previous >= 0 && usableCell[previous]) AddSideSegment(previous, i, ref smooth, ref rail);
                 if (following < count && usableCell[following]) AddSideSegment(i, following, ref smooth, ref rail);
-                // Widens in RideEyeAhead steps up to half a metre while every adjoining link,
+                // Widens in 0.1 steps up to half a metre while every adjoining link,
                 // shifted both ways, stays clear. Room is the last width that passed, zero if the
                 // first failed.
-                for (float arc = RideEyeAhead; arc <= side; arc += RideEyeAhead)
+                for (float arc = 0.1f; arc <= side; arc += 0.1f)
                 {
                     bool widens = true;
                     foreach (var span in sideSegments)
@@ -223,7 +223,7 @@ public sealed partial class World : IBlockSink
     {
         float x = local.X + BrickRealTownPlan.OriginX, z = local.Y + BrickRealTownPlan.OriginZ;
         var low = new Vector3(x - reach, ground - 1f, z - reach);
-        var high = new Vector3(x + reach, ground + HorseDrop, z + reach);
+        var high = new Vector3(x + reach, ground + 3.5f, z + reach);
         var result = new List<int>();
         if (!NearRealTown(low, high)) return result;
         // Unlike the exact tests, touching edges are inclusive here, so the gathered list errs
@@ -288,7 +288,7 @@ public sealed partial class World : IBlockSink
         foreach (var bench in SquareBenches)
         {
             var low = new Vector3(BrickRealTownPlan.OriginX + bench.X - 0.5f - radius, float.NegativeInfinity, BrickRealTownPlan.OriginZ + bench.Y - 1.25f - radius);
-            var high = new Vector3(BrickRealTownPlan.OriginX + bench.X + HorseDrop + radius, float.PositiveInfinity, BrickRealTownPlan.OriginZ + bench.Y + 1.5f + radius);
+            var high = new Vector3(BrickRealTownPlan.OriginX + bench.X + 3.5f + radius, float.PositiveInfinity, BrickRealTownPlan.OriginZ + bench.Y + 1.5f + radius);
             if (SegmentTouches(fromPoint, toPoint, low, high)) return false;
         }
         foreach (var i in boxes)
@@ -363,7 +363,7 @@ public sealed partial class World : IBlockSink
         // A zero, negative or non-finite frame is ignored, and a long one is capped so a stall
         // cannot move anyone through a wall.
         if (!float.IsFinite(dt) || dt <= 0f) return;
-        dt = MathF.Min(dt, RideEyeAhead);
+        dt = MathF.Min(dt, 0.1f);
         _lifeClock += dt;
         // On the first frame people are passed as empty, so everyone settles into the right state
         // for the hour even with a player nearby.
@@ -417,13 +417,13 @@ public sealed partial class World : IBlockSink
         var current = LanePoint(lane, w.S, out var forward, out float room);
         forward *= w.Dir;
         // A person standing in the corridor just ahead makes him hold; after a while he turns back.
-        const float reach = 1.3f, halfWidth = MiniStrollSpeed;
+        const float reach = 1.3f, halfWidth = 0.75f;
         bool personAhead = false;
         foreach (var p in people)
         {
             var offset = new Vector2(p.Feet.X - current.X, p.Feet.Z - current.Z);
             float ahead = Vector2.Dot(offset, forward);
-            // The test corridor runs 1.3 ahead and MiniStrollSpeed to each side, within 1.5 in
+            // The test corridor runs 1.3 ahead and 0.75 to each side, within 1.5 in
             // height.
             if (ahead > 0f && ahead < reach && MathF.Abs(offset.X * forward.Y - offset.Y * forward.X) < halfWidth &&
                 MathF.Abs(p.Feet.Y - current.Y) < 1.5f) { personAhead = true; break; }
@@ -431,7 +431,7 @@ public sealed partial class World : IBlockSink
         bool blocked = personAhead;
         if (!blocked)
         {
-            var nowStep = current + new Vector3(forward.X, 0f, forward.Y) * MiniStrollSpeed;
+            var nowStep = current + new Vector3(forward.X, 0f, forward.Y) * 0.75f;
             blocked = OverlapsRealTownTraffic(nowStep + new Vector3(-0.3f, 0.3f, -0.3f), nowStep + new Vector3(0.3f, 1.8f, 0.3f));
         }
         if (blocked)
@@ -499,7 +499,7 @@ public sealed partial class World : IBlockSink
         float allowedSide = MathF.Min(w.Side, room);
         var pos = point + new Vector3(side.X, 0, side.Y) * allowedSide;
         // Kids and joggers bob while moving, cycling by distance walked rather than time.
-        if ((w.Flags & 1) != 0 && (w.Info.Kid || w.Info.Job == "jogger")) pos.Y += 0.05f * MathF.Abs(MathF.Sin(w.Walked * MathF.PI / (w.Info.Kid ? PlaneWindowSeat : SlideSeconds)));
+        if ((w.Flags & 1) != 0 && (w.Info.Kid || w.Info.Job == "jogger")) pos.Y += 0.05f * MathF.Abs(MathF.Sin(w.Walked * MathF.PI / (w.Info.Kid ? 0.55f : 1.1f)));
         if (w.Dance > 0 && w.Info.Kid) pos.Y += 0.12f * MathF.Abs(MathF.Sin(_lifeClock * 7f));
         w.At = pos;
         if (!keepFacing)
@@ -552,6 +552,6 @@ public sealed partial class World : IBlockSink
         else dog.Facing = TurnAngle(dog.Facing, owner.Facing, dt * 2f);
         // The dog always stands at its owner's height, so it needs no ground lookup of its own.
         dog.At.Y = owner.At.Y;
-        if (dog.Hop > 0) { dog.At.Y += 0.35f * MathF.Abs(MathF.Sin(dog.Hop * MathF.PI * 2f)); dog.Facing += dt * MathF.Tau * LiftDoorSeconds; }
+        if (dog.Hop > 0) { dog.At.Y += 0.35f * MathF.Abs(MathF.Sin(dog.Hop * MathF.PI * 2f)); dog.Facing += dt * MathF.Tau * 0.8f; }
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class World : IBlockSink
     /// </summary>
     public bool TryRestoreSpaceRegions(string text)
     {
-        if (text == null || text.Length > MaximumTownStoryLabels)
+        if (text == null || text.Length > 256)
         {
             return false;
         }
@@ -72,7 +72,7 @@ public sealed partial class World : IBlockSink
                         !ParseSpaceInt(fields[1], out var originX) ||
                         !ParseSpaceInt(fields[2], out var originZ) ||
                         !SpaceWorlds.IsDestination((SpaceBody)rawBody) ||
-                        originX % MostAreaFrames != 0 || originZ % MostAreaFrames != 0 ||
+                        originX % Chunk.SX != 0 || originZ % Chunk.SX != 0 ||
                         originX < 1024 ||
                         originX > 15360 ||
                         originZ < 1024 ||
@@ -383,10 +383,10 @@ public sealed partial class World : IBlockSink
         ("stadsstrand", 134.0f, 82.0f, SpaceBody.Earth),
         ("haven", 112.0f, 196.0f, SpaceBody.Earth),
         ("speelstad", -460.0f, 0.0f, SpaceBody.Earth),
-        ("wildwest", -980.0f, TownReturnSeconds, SpaceBody.Earth),
+        ("wildwest", -980.0f, 20.0f, SpaceBody.Earth),
         ("grandcanyon", -1330.0f, 250.0f, SpaceBody.Earth),
         ("avonturenkloof", -1408.0f, -11.5f, SpaceBody.Earth),
-        ("route66", -1040.0f, TrafficCell, SpaceBody.Earth),
+        ("route66", -1040.0f, 64.0f, SpaceBody.Earth),
         ("wetenschapspark", -136.0f, 325.0f, SpaceBody.Earth),
         ("vulkaan", -636.0f, -480.0f, SpaceBody.Earth),
         ("ridderburcht", 69.0f, 450.0f, SpaceBody.Earth),
@@ -451,7 +451,7 @@ public sealed partial class World : IBlockSink
             return false;
         }
         if (!float.IsFinite(halfWidth) || !float.IsFinite(bodyHeight) ||
-            halfWidth < RideEyeAhead || halfWidth > MiniStrollSpeed ||
+            halfWidth < 0.1f || halfWidth > 0.75f ||
             bodyHeight < 0.5f ||
             bodyHeight > 3f)
         {

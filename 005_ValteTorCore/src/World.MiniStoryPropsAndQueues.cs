@@ -117,7 +117,7 @@ public sealed partial class World : IBlockSink
         if (!TownStoriesAuthoritative || !float.IsFinite(seconds) || seconds <= 0) return true;
         var request = _miniConcertRequest;
         if (request is null || !ReferenceEquals(request.State, state))
-            _miniConcertRequest = request = new() { State = state, Seconds = Math.Clamp(seconds, .1f, TownReturnSeconds), Expires = _miniSeconds + 64 };
+            _miniConcertRequest = request = new() { State = state, Seconds = Math.Clamp(seconds, .1f, 20f), Expires = _miniSeconds + 64 };
         // The request starts at once only when the current Performance has at least the requested
         // seconds left. Otherwise UpdateMiniConcerts starts it at a later play window.
         if (!request.Playing && state.Action == TownStoryAction.PlayMusic && state.Due - _miniSeconds >= request.Seconds) StartRequestedMiniConcert(request);
@@ -167,9 +167,9 @@ public sealed partial class World : IBlockSink
             s.Action = station switch { First => TownStoryAction.PlayMusic, Bow => TownStoryAction.Bow, Break => TownStoryAction.Rest, _ => TownStoryAction.Wave };
             s.Started = started;
             // Each station's length matches the bounds above (20, 4 and 8 s), except Break, which
-            // uses MiniStrollTries and not the 12 s gap, so Due may not line up with the next
+            // takes 12 s, so Due may not line up with the next
             // station.
-            s.Due = started + (station switch { First => 20, Bow => 4, Break => MiniStrollTries, _ => 8 });
+            s.Due = started + (station switch { First => 20, Bow => 4, Break => 12, _ => 8 });
             s.Visible = true;
             MiniConcertProp(s, station, started);
             // A requested concert only runs inside a Performance station with enough time left.
@@ -325,7 +325,7 @@ public sealed partial class World : IBlockSink
                     var sMin = pivot - new Vector3(clearance.X, 0, clearance.Y);
                     var sMax = pivot + new Vector3(clearance.X, height, clearance.Y);
                     var wall = Vector2.Abs(new Vector2(state.At.X - pivot.X, state.At.Z - pivot.Z)) - clearance;
-                    if (wall.X < BusWindowTurn && wall.Y < BusWindowTurn) continue;
+                    if (wall.X < 0.4f && wall.Y < 0.4f) continue;
                     if (Vector3.DistanceSquared(pivot, state.At) <= 2.25f && !OverlapsPartGeometry(sMin + Vector3.UnitY * .015f, sMax)) { free = true; break; }
                 }
                 if (!free) return false;
@@ -381,14 +381,14 @@ public sealed partial class World : IBlockSink
             ? Math.Clamp((float)((_miniSeconds - prop.Started) / Math.Max(.001, prop.Ends - prop.Started)), 0, 1) : 1, -1);
 
     /// <summary>Returns the nearest loose props per view, at most sixteen each.</summary>
-    public void CaptureTownStoryProps(ReadOnlySpan<Vector3> viewers, List<TownStoryPropPose> output, int maxPerView = MostAreaFrames)
+    public void CaptureTownStoryProps(ReadOnlySpan<Vector3> viewers, List<TownStoryPropPose> output, int maxPerView = 16)
     {
         ArgumentNullException.ThrowIfNull(output);
         output.Clear();
         EnsureTownMiniStories();
         // The output limit is the per-view cap times the number of views, up to four. It also
         // applies to replica props on the non-authoritative path.
-        int limit = Math.Clamp(maxPerView, 1, MostAreaFrames) * Math.Min(4, viewers.Length);
+        int limit = Math.Clamp(maxPerView, 1, 16) * Math.Min(MaximumTownStoryViews, viewers.Length);
         if (!TownStoriesAuthoritative)
         {
             foreach (var pose in _miniReplicaProps)
@@ -412,7 +412,7 @@ public sealed partial class World : IBlockSink
                 // The priority is the negated distance, so the min-queue drops the farthest prop
                 // first and keeps the nearest ones. Ties are broken by key and then by index.
                 picks.Enqueue(prop, (-distance, -prop.Owner.Id.Key, -prop.Index));
-                if (picks.Count > Math.Clamp(maxPerView, 1, MostAreaFrames)) picks.Dequeue();
+                if (picks.Count > Math.Clamp(maxPerView, 1, 16)) picks.Dequeue();
             }
             while (picks.TryDequeue(out var prop, out _))
                 if (_miniCapturedProps.Add((prop.Owner.Id.Key, prop.Index))) output.Add(MiniPropPose(prop));
@@ -471,11 +471,11 @@ public sealed partial class World : IBlockSink
             || state.RideHipHeight < .30f || state.RideHipHeight > 3f) return;
         EnsureRealTownRides();
         var start = state.Route.Length > 1 ? state.Route[^1] : state.At;
-        var best = TrafficCell;
+        var best = 64f;
         var needsRoute = state.Route.Length < 2;
         foreach (var ride in _rides)
         {
-            if (ride.Entrance is not { } entrance || MathF.Abs(entrance.Y - start.Y) > TrafficGap) continue;
+            if (ride.Entrance is not { } entrance || MathF.Abs(entrance.Y - start.Y) > 1.2f) continue;
             var distance = Vector3.DistanceSquared(entrance, start);
             if (distance >= best) continue;
             bool free = false;

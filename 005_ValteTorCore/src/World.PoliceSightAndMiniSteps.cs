@@ -141,7 +141,7 @@ public sealed partial class World : IBlockSink
             if (p.Hidden) continue;
             // Each officer has a fixed gap behind the trail's end. The gaps are smaller once the
             // robber is caught, and they grow per officer so the officers line up.
-            float distance = caught ? 1.1f + HorseBack * i : 2.4f + 1.4f * i;
+            float distance = caught ? 1.1f + 0.9f * i : 2.4f + 1.4f * i;
             float target = MathF.Max(0, length - distance);
             p.Talk = MathF.Max(0, p.Talk - dt);
             // The 0.05 tolerance stops an officer creeping forever toward its target.
@@ -454,8 +454,8 @@ public sealed partial class World : IBlockSink
         Vector3 delta = to - from;
         float length = delta.Length();
         if (length < .01f) return true;
-        // Legs longer than HorseGravity are refused without casting.
-        if (length > HorseGravity) return false;
+        // Legs longer than 12 are refused without casting.
+        if (length > 12f) return false;
         Vector3 direction = delta / length;
         Vector3 side = Vector3.Cross(Vector3.UnitY, direction);
         side = side.LengthSquared() > .01f ? Vector3.Normalize(side) * .24f : Vector3.UnitX * .24f;
@@ -502,7 +502,7 @@ public sealed partial class World : IBlockSink
                 // of the door.
                 Vector3 normal = portal.Normal *
                     (Vector3.Dot(origin - portal.Centre, portal.Normal) >= 0 ? 1 : -1);
-                Vector3 outside = portal.Floor + normal * HorseStep;
+                Vector3 outside = portal.Floor + normal * 1.15f;
                 Vector3 inside = portal.Floor - normal * 1.3f;
                 // Rays ignore the door's own building and parts, so the door does not block its
                 // own path.

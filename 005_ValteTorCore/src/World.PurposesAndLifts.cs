@@ -711,7 +711,7 @@ public sealed partial class World : IBlockSink
                 if (min.Y >= p + 3f || max.Y <= p)
                     continue;
                 // Where the car stands with its doors open, the gate leaves the doorway free.
-                if (l.At == stop && l.Door > CrossSeconds)
+                if (l.At == stop && l.Door > 0.7f)
                 {
                     if (LiftBoxOverlaps(l, p, -1.6f, -0.5f, 1.5f, GateTo, 0, 3f, min, max)
                         || LiftBoxOverlaps(l, p, 0.5f, 1.6f, 1.5f, GateTo, 0, 3f, min, max))

@@ -213,9 +213,9 @@ public sealed partial class World : IBlockSink
         if (extents is null || _doorExtentPlan is not BrickRealTownPlan.Building[] cachedPlan || cachedPlan != plan || _doorExtentInstall != _townInstall)
         {
             extents = new float[plan.Length];
-            // Models without a door extent fall back to HorseGravity as their search radius; the
+            // Models without a door extent fall back to 12 as their search radius; the
             // table is cached per plan and install.
-            for (int i = 0; i < plan.Length; i++) extents[i] = _doorExtents.TryGetValue(plan[i].Model, out float radius) ? radius : HorseGravity;
+            for (int i = 0; i < plan.Length; i++) extents[i] = _doorExtents.TryGetValue(plan[i].Model, out float radius) ? radius : 12f;
             _doorExtentOf = extents; _doorExtentPlan = plan; _doorExtentInstall = _townInstall;
         }
         for (int b = 0; PartsLayoutVersion >= 9 && b < plan.Length; b++)

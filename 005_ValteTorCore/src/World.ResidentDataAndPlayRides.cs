@@ -292,8 +292,8 @@ public sealed partial class World : IBlockSink
                     {
                         var (routeCentreX, routeCentreZ, routeRadius, routeAltitude, routeAngle) = AirRoutes[traffic.Air];
                         // Distance is converted to an angle on the circle; adding
-                        // TownReturnSeconds aims the destination a little ahead along the route.
-                        var angle = (traffic.Distance + TownReturnSeconds) / routeRadius;
+                        // 20 aims the destination a little ahead along the route.
+                        var angle = (traffic.Distance + 20f) / routeRadius;
                         destination = new Vector3(BrickRealTownPlan.OriginX + routeCentreX + MathF.Cos(angle) * routeRadius,
                             41f + routeAltitude, BrickRealTownPlan.OriginZ + routeCentreZ + MathF.Sin(angle) * routeRadius);
                     }
@@ -409,7 +409,7 @@ public sealed partial class World : IBlockSink
                 int xmlResidents = Count(1024);
                 // The resident total is capped across all models, not per model.
                 seen += xmlResidents;
-                if (seen > MaximumTownStoryStates)
+                if (seen > 20_000)
                     throw new System.IO.InvalidDataException(
                         "Too many residents.");
                 var residents = new RealTownResident[xmlResidents];
@@ -429,7 +429,7 @@ public sealed partial class World : IBlockSink
                     for (int group = 0; group < 5; group++)
                     {
                         groups[group] = V();
-                        counts[group] = Count(MaximumTownStoryLabels);
+                        counts[group] = Count(256);
                         for (int j = 0; j < counts[group]; j++)
                             parts.Add(Index());
                     }

@@ -36,8 +36,8 @@ public sealed partial class World : IBlockSink
             var forward = new Vector3(bus.Forward.X, 0, bus.Forward.Y);
             var right = new Vector3(forward.Z, 0, -forward.X);
             // The exit sits 1.3 blocks past the bus's flank and is moved along its length by
-            // BusWindowTurn of the half length, toward the door side.
-            var clear = new Vector3(bus.Centre.X, bus.Y, bus.Centre.Y) + right * (bus.HalfWidth + 1.3f) + forward * (bus.HalfLength * BusWindowTurn);
+            // 0.4 of the half length, toward the door side.
+            var clear = new Vector3(bus.Centre.X, bus.Y, bus.Centre.Y) + right * (bus.HalfWidth + 1.3f) + forward * (bus.HalfLength * 0.4f);
             if (!TrySafeTownExit(clear, 1.4f, 1.5f, out feet))
             {
                 return false;
@@ -115,7 +115,7 @@ public sealed partial class World : IBlockSink
             return true;
         }
 
-        // Motion rides put the rider behind their seat, HorseBack blocks back along the seat's
+        // Motion rides put the rider behind their seat, 0.9 blocks back along the seat's
         // facing; a seat index out of range falls back to the ride's origin facing +Z.
         if (ride.Motion)
         {
@@ -131,7 +131,7 @@ public sealed partial class World : IBlockSink
             // A facing that is nearly vertical has no usable ground heading, so +Z is used instead
             // of normalizing a near-zero vector.
             heading = heading.LengthSquared() > 0.0001f ? Vector3.Normalize(heading) : Vector3.UnitZ;
-            var exitPosition = p + heading * HorseBack;
+            var exitPosition = p + heading * 0.9f;
             if (!TrySafeTownExit(exitPosition, 0.5f, 1.5f, out feet))
             {
                 return false;

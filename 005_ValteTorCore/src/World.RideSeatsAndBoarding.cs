@@ -45,8 +45,8 @@ public sealed partial class World : IBlockSink
                 // at both ends, so the lift starts and stops without a jump.
                 if (u < 0.5f) { float k = u / 0.5f; s = k * k * (3f - 2f * k); }
                 else if (u < 0.62f) s = 1f;
-                else if (u < CrossSeconds) { float k = (u - 0.62f) / 0.08f; s = 1f - k * k; }
-                else if (u < 0.78f) { float k = (u - CrossSeconds) / 0.08f; s = CabWall * MathF.Sin(MathF.PI * k); }
+                else if (u < 0.7f) { float k = (u - 0.62f) / 0.08f; s = 1f - k * k; }
+                else if (u < 0.78f) { float k = (u - 0.7f) / 0.08f; s = 0.12f * MathF.Sin(MathF.PI * k); }
                 else s = 0f;
                 // When s = 1 the mover sits at the lowered height, and when s = 0 at the loaded
                 // height. The later branches bring it back to the loaded height by the end.
@@ -219,7 +219,7 @@ public sealed partial class World : IBlockSink
         SeatFrame(state, ride.Train, ride.Car, seats[ride.Seat], out seat, out _, out _);
         // The key gives each building a block of story-pose slots. Ride seats start at offset 32,
         // and each train takes eight car slots.
-        key = state.Building * MaximumTownStoryPosesPerView + 32 + ride.Train * 8 + ride.Car;
+        key = state.Building * 64 + 32 + ride.Train * 8 + ride.Car;
         return true;
     }
 
@@ -251,7 +251,7 @@ public sealed partial class World : IBlockSink
         if (!TryGetRealTownRideSeat(rider, out Vector3 planeEye, out forward, out _)) return false;
         forward.Y = 0;
         forward = forward.LengthSquared() > 1e-6f ? Vector3.Normalize(forward) : Vector3.UnitZ;
-        eye = planeEye + Vector3.UnitY * (PlaneWindowSeat + (IsPlanePassenger(rider) ? 1.05f : RideEyeUp)) + forward * RideEyeAhead;
+        eye = planeEye + Vector3.UnitY * (0.55f + (IsPlanePassenger(rider) ? 1.05f : RideEyeUp)) + forward * RideEyeAhead;
         int plane = _planePassengers.IndexOf(rider);
         if (plane >= 0)
         {
@@ -530,9 +530,9 @@ public sealed partial class World : IBlockSink
         {
             RealTownRideSeat s = seats[ride.Seat];
             SeatPose(state, ride.Train, ride.Car, s, out seat, out forward);
-            // The reported seat is lowered by PlaneWindowSeat, the same amount
+            // The reported seat is lowered by 0.55, the same amount
             // TryGetRealTownRideEyes adds back on the way to the eye.
-            seat -= Vector3.UnitY * PlaneWindowSeat;
+            seat -= Vector3.UnitY * 0.55f;
             if (forward.LengthSquared() < 1e-6f) forward = Vector3.UnitZ;
             return true;
         }

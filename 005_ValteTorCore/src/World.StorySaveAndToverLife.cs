@@ -285,7 +285,7 @@ public sealed partial class World : IBlockSink
                 float hold = Reader.ReadSingle();
                 float moved = Reader.ReadSingle();
                 var carriage = ride.Trains[Train];
-                if (!float.IsFinite(distance) || MathF.Abs(distance) > 1e9f || !float.IsFinite(speed) || MathF.Abs(speed) > TownRobberyFirst
+                if (!float.IsFinite(distance) || MathF.Abs(distance) > 1e9f || !float.IsFinite(speed) || MathF.Abs(speed) > 100f
                         || !float.IsFinite(hold) || hold < 0f || hold > 3600f || !float.IsFinite(moved) || MathF.Abs(moved) > 1e9f) {
                     throw new InvalidDataException("Invalid saved train");
                 }

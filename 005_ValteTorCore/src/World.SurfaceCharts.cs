@@ -74,13 +74,13 @@ public sealed partial class World : IBlockSink
             * Matrix4x4.CreateRotationY(MathF.Atan2(car.Forward.X, car.Forward.Y));
         Vector3 pivot = new(car.Centre.X, car.Y, car.Centre.Y);
         // Candidates are tried in order: left side, right side, behind, ahead. The sides sit 0.6
-        // past the clearance and the ends sit CrossSeconds past the half length.
+        // past the clearance and the ends sit 0.7 past the half length.
         Vector2[] candidates = [-right * (clearance + .6f), right * (clearance + .6f),
-            -car.Forward * (car.HalfLength + CrossSeconds), car.Forward * (car.HalfLength + CrossSeconds)];
+            -car.Forward * (car.HalfLength + 0.7f), car.Forward * (car.HalfLength + 0.7f)];
         foreach (Vector2 offset in candidates)
         {
             Vector2 xz = car.Centre + offset;
-            if (!TrySafeTownExit(new(xz.X, car.Y, xz.Y), .65f, 4, half, out Vector3 source, TrafficGap)) continue;
+            if (!TrySafeTownExit(new(xz.X, car.Y, xz.Y), .65f, 4, half, out Vector3 source, 1.2f)) continue;
             // The exit box is lifted 0.03 off the feet so that the ground under the spot does not
             // count as an overlap.
             Vector3 mn = source + new Vector3(-half.X, .03f, -half.Z), mx = source + half;
@@ -187,8 +187,8 @@ public sealed partial class World : IBlockSink
         int stepX = Math.Sign(originalDirection.X), stepZ = Math.Sign(originalDirection.Z);
         // DDA setup: the parametric distance to the first cell wall on each axis. Infinity on an
         // axis means the ray never crosses it.
-        double nextX = stepX == 0 ? double.PositiveInfinity : ((stepX > 0 ? (cellX + 1) * MostAreaFrames : cellX * MostAreaFrames) - o.X) / originalDirection.X;
-        double nextZ = stepZ == 0 ? double.PositiveInfinity : ((stepZ > 0 ? (cellZ + 1) * MostAreaFrames : cellZ * MostAreaFrames) - o.Z) / originalDirection.Z;
+        double nextX = stepX == 0 ? double.PositiveInfinity : ((stepX > 0 ? (cellX + 1) * ResidentCell : cellX * ResidentCell) - o.X) / originalDirection.X;
+        double nextZ = stepZ == 0 ? double.PositiveInfinity : ((stepZ > 0 ? (cellZ + 1) * ResidentCell : cellZ * ResidentCell) - o.Z) / originalDirection.Z;
         double deltaX = stepX == 0 ? double.PositiveInfinity : ResidentCell / Math.Abs(originalDirection.X);
         double deltaZ = stepZ == 0 ? double.PositiveInfinity : ResidentCell / Math.Abs(originalDirection.Z);
         // At most 2048 cells are walked, so rays that are very long or degenerate still end.
@@ -394,7 +394,7 @@ public sealed partial class World : IBlockSink
                     }
                 if (!edited && PartWorld is not null) foreach ((int ecx, int ecz) in PartWorld.EditedChunks)
                     {
-                        if (candidate.Contains(ecx * MostAreaFrames, ecz * MostAreaFrames)) { edited = true; break; }
+                        if (candidate.Contains(ecx * Chunk.SX, ecz * Chunk.SX)) { edited = true; break; }
                     }
                 if (edited) continue;
                 _surfaceCharts.Add(candidate);

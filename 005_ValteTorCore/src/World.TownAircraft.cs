@@ -16,7 +16,7 @@ if(!TryGetSurfaceChart(chunk.OriginX,chunk.OriginZ,out var chart))return false;
 _nativeChartTerrain??=new PlanetaryUniverse(Seed);
 // Columns with a chart ground height become stone below it, snow at it and air above; all others
 // use generated terrain.
-for(int lx=0;lx<MostAreaFrames;lx++)for(int lz=0;lz<MostAreaFrames;lz++){int wx=chunk.OriginX+lx,wz=chunk.OriginZ+lz;if(chart.Half>0&&TryGetSurfaceChartGround(wx,wz,out int cg)){for(int y=0;y<Height;y++)chunk.SetLocal(lx,y,lz,y<cg?BlockType.Stone:y==cg?BlockType.Snow:BlockType.Air);}else for(int y=0;y<Height;y++)chunk.SetLocal(lx,y,lz,_nativeChartTerrain.NonImportedGeneratedCell(chart.ToCell(wx,y,wz)));}
+for(int lx=0;lx<Chunk.SX;lx++)for(int lz=0;lz<Chunk.SX;lz++){int wx=chunk.OriginX+lx,wz=chunk.OriginZ+lz;if(chart.Half>0&&TryGetSurfaceChartGround(wx,wz,out int cg)){for(int y=0;y<Height;y++)chunk.SetLocal(lx,y,lz,y<cg?BlockType.Stone:y==cg?BlockType.Snow:BlockType.Air);}else for(int y=0;y<Height;y++)chunk.SetLocal(lx,y,lz,_nativeChartTerrain.NonImportedGeneratedCell(chart.ToCell(wx,y,wz)));}
 return true;
 }
 internal bool HasExplicitCellEdit(int x,int y,int z)=>_edits.TryGetValue(Key(x>>4,z>>4),out var edits)&&edits.ContainsKey(LocalIdx(x&15,y,z&15));
@@ -116,7 +116,7 @@ static Vector3 CircuitPose(float distance,out Vector3 forward,out float speed,ou
         if(_aircraftCollisionProfiles.TryGetValue(key,out var cached))return cached;
         // The cache is cleared outright once it reaches the limit rather than evicting single
         // entries.
-        if(_aircraftCollisionProfiles.Count>=MaximumTownStoryPosesPerView)_aircraftCollisionProfiles.Clear();
+        if(_aircraftCollisionProfiles.Count>=64)_aircraftCollisionProfiles.Clear();
         if(RealTownTrafficVehicles==null||!RealTownTrafficVehicles.TryGetValue(model,out var cars)||car.Vehicle>=cars.Length){_aircraftCollisionProfiles[key]=null;return null;}
         var real=cars[car.Vehicle];
         (Vector3 Min,Vector3 Max)[] records=real.AircraftPartBounds;

@@ -206,9 +206,9 @@ public sealed partial class World : IBlockSink
     {
         var a = new Vector2(from.X - BrickRealTownPlan.OriginX, from.Z - BrickRealTownPlan.OriginZ);
         var b = new Vector2(to.X - BrickRealTownPlan.OriginX, to.Z - BrickRealTownPlan.OriginZ);
-        // The way is checked at points BusWindowTurn apart, and always at least once at the far
+        // The way is checked at points 0.4 apart, and always at least once at the far
         // end.
-        int steps = Math.Max(1, (int)MathF.Ceiling(Vector2.Distance(a, b) / BusWindowTurn));
+        int steps = Math.Max(1, (int)MathF.Ceiling(Vector2.Distance(a, b) / 0.4f));
         for (int s = 1; s <= steps; s++)
             if (!LifeClear(Vector2.Lerp(a, b, s / (float)steps), from.Y, _watchPosts!, 0.3f)) return false;
         return true;
@@ -252,11 +252,11 @@ public sealed partial class World : IBlockSink
                 if (fireIndex < 0) { _brigadeStage = 3; _brigadeTravelled = 0f; _brigadeStuck = 0f; break; }   // put out on the way
                 // The truck stops to hose either when it reaches the fire's point along the loop,
                 // or when it has been stuck long enough within 30 m of the fire.
-                if (_brigadeLeft <= 0.02f || (_brigadeStuck > HorseGravity && Vector2.Distance(car.Centre, new Vector2(_townFires[fireIndex].Position.X, _townFires[fireIndex].Position.Z)) < 30f))
+                if (_brigadeLeft <= 0.02f || (_brigadeStuck > 12f && Vector2.Distance(car.Centre, new Vector2(_townFires[fireIndex].Position.X, _townFires[fireIndex].Position.Z)) < 30f))
                 { car.Speed = 0f; _brigadeStage = 2; _brigadeTimer = 0f; break; }
                 // The speed limit falls with the distance left, capped at 7. For example, with
-                // 1.75 m left, sqrt(7 * 1.75) = 3.5, plus BusWindowTurn.
-                DriveBrigade(car, dt, people, MathF.Min(7f, MathF.Sqrt(7f * _brigadeLeft) + BusWindowTurn));
+                // 1.75 m left, sqrt(7 * 1.75) = 3.5, plus 0.4.
+                DriveBrigade(car, dt, people, MathF.Min(7f, MathF.Sqrt(7f * _brigadeLeft) + 0.4f));
                 break;
             case 2:   // hosing — the water cools the fire after two and a half seconds
                 car.Speed = 0f;
@@ -280,8 +280,8 @@ public sealed partial class World : IBlockSink
             case 3:   // driving away, and off the road once nobody is near
                 DriveBrigade(car, dt, people, 5.25f);
                 // The truck leaves the road only when nobody sees it go: after 25 m of driving
-                // with nobody within BoatSwellReach, or after 15 s stuck with nobody within 25 m.
-                if ((_brigadeTravelled > 25f && NobodyNear(car.Centre, people, BoatSwellReach)) || (_brigadeStuck > 15f && NobodyNear(car.Centre, people, 25f)))
+                // with nobody within 70 m, or after 15 s stuck with nobody within 25 m.
+                if ((_brigadeTravelled > 25f && NobodyNear(car.Centre, people, 70f)) || (_brigadeStuck > 15f && NobodyNear(car.Centre, people, 25f)))
                 { EndBrigade(); return result; }
                 break;
         }
@@ -324,13 +324,13 @@ public sealed partial class World : IBlockSink
         float clearAhead = BrigadeRoadAhead(car, people, !ghost);
         float target = MathF.Min(limit, Pace(clearAhead));
         // The truck swerves when traffic holds it under 60% of its limit but the road would be
-        // open if only people and taken cars counted. After TrafficGap seconds of that it ignores
+        // open if only people and taken cars counted. After 1.2 seconds of that it ignores
         // the other traffic for 4 s.
         var swerving = !ghost && target < limit * 0.6f && Pace(BrigadeRoadAhead(car, people, false)) >= limit * 0.6f;
         if (swerving)
         {
             car.Idle += dt;
-            if (car.Idle > TrafficGap)
+            if (car.Idle > 1.2f)
             {
                 _brigadeGhost = 4f;
                 car.Idle = 0f;
@@ -339,7 +339,7 @@ public sealed partial class World : IBlockSink
         else car.Idle = 0f;
         // It brakes at up to 8 m/s² but speeds up at only 2.5 m/s².
         car.Speed = target < car.Speed ? MathF.Max(target, car.Speed - 8f * dt) : MathF.Min(target, car.Speed + 2.5f * dt);
-        if (car.Speed < RideEyeAhead) _brigadeStuck += dt; else _brigadeStuck = 0f;
+        if (car.Speed < 0.1f) _brigadeStuck += dt; else _brigadeStuck = 0f;
         float move = car.Speed * dt;
         // On the way in, the step is clipped to the distance left, so _brigadeLeft never goes
         // below zero and the truck does not pass the fire.
@@ -352,9 +352,9 @@ public sealed partial class World : IBlockSink
         // would undo it.
         Place(car);   // then eased across the lane to pass
 
-        // The truck eases back to the lane line for the last HorseGravity metres before the fire,
+        // The truck eases back to the lane line for the last 12 metres before the fire,
         // and whenever it is not ignoring traffic. It moves at most 1.5 m per second across.
-        float targetSwerve = _brigadeGhost > 0f && (_brigadeStage != 1 || _brigadeLeft > HorseGravity) ? car.Lane : 0f;
+        float targetSwerve = _brigadeGhost > 0f && (_brigadeStage != 1 || _brigadeLeft > 12f) ? car.Lane : 0f;
         _brigadeSwerve = Math.Clamp(targetSwerve, _brigadeSwerve - 1.5f * dt, _brigadeSwerve + 1.5f * dt);
         var sideways = new Vector2(-car.Forward.Y, car.Forward.X) * _brigadeSwerve;
         car.Centre += sideways;
@@ -485,7 +485,7 @@ public sealed partial class World : IBlockSink
             // This is how far along the loop the fire lies ahead of the station. A station right
             // by the fire, or too far back, does not start from home.
             float up = LoopMod(fireDistance - homeD, circuitLength);
-            if (up > 8f && up < TownStoryViewDistance) street7t = homeD;
+            if (up > 8f && up < 110f) street7t = homeD;
         }
         if (float.IsNaN(street7t))
         {
@@ -557,10 +557,10 @@ public sealed partial class World : IBlockSink
         for (int i = 0; i < _townFires.Count; i++)
         {
             var f = _townFires[i];
-            // Heat only climbs during the first 15 seconds of a fire's age, by dt * CrossSeconds /
+            // Heat only climbs during the first 15 seconds of a fire's age, by dt * 0.7 /
             // 15 each frame, and never above 1. After that it holds where it is until water lowers
             // it.
-            _townFires[i] = f with { Age = f.Age + dt, Heat = f.Age < 15f ? MathF.Min(1f, f.Heat + dt * CrossSeconds / 15f) : f.Heat };
+            _townFires[i] = f with { Age = f.Age + dt, Heat = f.Age < 15f ? MathF.Min(1f, f.Heat + dt * 0.7f / 15f) : f.Heat };
         }
 
         // The town's own timer: only while someone is in the town, and never while one burns.
@@ -696,9 +696,9 @@ public sealed partial class World : IBlockSink
         if (!RealTownModelVehicles.TryGetValue(b.Model, out var fleet) || car.Vehicle >= fleet.Length) return false;
         if (!RealTownVehicleName(car.Building, fleet[car.Vehicle]).Contains("brandweer")) return false;   // the brigade's, whichever real fire engine it is
         forward = new Vector3(car.Forward.X, 0f, car.Forward.Y);
-        // The nozzle sits on the roof, pushed forward from the middle by BusWindowTurn times the
+        // The nozzle sits on the roof, pushed forward from the middle by 0.4 times the
         // half-length.
-        nozzle = new Vector3(car.Centre.X, car.Y + car.Height, car.Centre.Y) + forward * (car.HalfLength * BusWindowTurn);
+        nozzle = new Vector3(car.Centre.X, car.Y + car.Height, car.Centre.Y) + forward * (car.HalfLength * 0.4f);
         return true;
     }
 }

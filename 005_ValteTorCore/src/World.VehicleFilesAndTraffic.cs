@@ -109,7 +109,7 @@ public sealed partial class World : IBlockSink
             {
                 string name = Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadUInt16()));
                 int count = checked((int)reader.ReadUInt32());
-                if (count < 0 || count > MaximumTownStoryLabels)
+                if (count < 0 || count > 256)
                 {
                     throw new InvalidDataException("Vehicle count out of range.");
                 }
@@ -145,7 +145,7 @@ public sealed partial class World : IBlockSink
                     if (posed)
                     {
                         int count2 = checked((int)reader.ReadUInt32());
-                        if (count2 < 0 || count2 > MaximumTownStoryPosesPerView)
+                        if (count2 < 0 || count2 > 64)
                         {
                             throw new InvalidDataException("Vehicle wheel count out of range.");
                         }
@@ -320,7 +320,7 @@ public sealed partial class World : IBlockSink
                         HalfWidth = model.Size.Z * 0.5f,
                         Height = model.Size.Y,
                         Cruise = (route == 0 ? 15f : 7f)
-                            * (HorseBack + 0.2f * Hash01(building * 31 + vehicle)),
+                            * (0.9f + 0.2f * Hash01(building * 31 + vehicle)),
                         Speed = route == 0 ? 15f : 7f,
                         Flies = true,
                         Heli = model.Kind == 3
@@ -330,7 +330,7 @@ public sealed partial class World : IBlockSink
 
                 if (model.Sails)
                 {
-                    float draught = Math.Clamp(model.Size.Y * 0.15f, BusWindowTurn, 1.4f);
+                    float draught = Math.Clamp(model.Size.Y * 0.15f, 0.4f, 1.4f);
 
                     // Strand boats keep to the Strand; the rest to the river
                     // west or east of x = 150.
@@ -348,7 +348,7 @@ public sealed partial class World : IBlockSink
                         Height = model.Size.Y,
                         Cruise = 3.2f * (0.85f + 0.3f * Hash01(building * 31 + vehicle)),
                         Speed = 3f,
-                        Y = TownFireWatchReach - draught
+                        Y = 35f - draught
                     });
                     continue;
                 }
@@ -378,8 +378,8 @@ public sealed partial class World : IBlockSink
                     }
                 }
 
-                float cruise = (model.Kind == 1 ? TownFireCheerSeconds : model.Kind == 4 ? 3.2f : onFoot ? 3.4f : 4.2f)
-                    * (HorseBack + 0.2f * Hash01(building * 31 + vehicle));
+                float cruise = (model.Kind == 1 ? 2.6f : model.Kind == 4 ? 3.2f : onFoot ? 3.4f : 4.2f)
+                    * (0.9f + 0.2f * Hash01(building * 31 + vehicle));
 
                 // A registry entry may send a model to a town street of its
                 // own, at its own pace.
@@ -392,10 +392,10 @@ public sealed partial class World : IBlockSink
                     cruise *= pace;
                 }
 
-                // The lane is at least half the vehicle's width plus RideEyeAhead, so wide
+                // The lane is at least half the vehicle's width plus 0.1, so wide
                 // vehicles turn outside the street's lane.
                 float lane = MathF.Max(onFoot ? TownStreets[street].WalkLane
-                    : TownStreets[street].SouthLane, model.Size.Z * 0.5f + RideEyeAhead);
+                    : TownStreets[street].SouthLane, model.Size.Z * 0.5f + 0.1f);
                 _traffic.Add(new TownTraffic
                 {
                     Building = building,
@@ -539,8 +539,8 @@ public sealed partial class World : IBlockSink
             car.Centre = new Vector2((float)BrickRealTownPlan.OriginX + cx + radius * MathF.Sin(angle),
                 (float)BrickRealTownPlan.OriginZ + cz + radius * MathF.Cos(angle));
             car.Forward = new Vector2(MathF.Cos(angle), -MathF.Sin(angle)) * speed;
-            // Route 1 bobs by TrafficGap as it flies.
-            car.Y = 41f + height + (car.Air == 1 ? TrafficGap * MathF.Sin(car.Distance * 0.05f) : 0f);
+            // Route 1 bobs by 1.2 as it flies.
+            car.Y = 41f + height + (car.Air == 1 ? 1.2f * MathF.Sin(car.Distance * 0.05f) : 0f);
             return;
         }
 
@@ -633,7 +633,7 @@ public sealed partial class World : IBlockSink
         }
 
         // Long frames are clamped.
-        dt = MathF.Min(dt, RideEyeAhead);
+        dt = MathF.Min(dt, 0.1f);
         NotePeopleNearStand(people);
 
         IndexTrafficCells();
@@ -694,7 +694,7 @@ public sealed partial class World : IBlockSink
             if (car.Bus && car.Street == 1)
             {
                 // Slow down toward the next stop.
-                target = MathF.Min(target, MathF.Max(LiftDoorSeconds, BusStopAhead(car) * 0.45f));
+                target = MathF.Min(target, MathF.Max(0.8f, BusStopAhead(car) * 0.45f));
             }
 
             // Braking at 8 per second is much faster than speeding up at 1.6 per second.
@@ -1045,13 +1045,13 @@ public sealed partial class World : IBlockSink
     /// when someone is near, stopped when someone is very close.</summary>
     private static float AircraftPace(TownTraffic car, ReadOnlySpan<Vector3> people)
     {
-        float halfBand = car.HalfLength + (car.Heli ? MostAreaFrames : 30);
-        float stopBand = car.HalfLength + HorseDrop;
+        float halfBand = car.HalfLength + (car.Heli ? 16 : 30);
+        float stopBand = car.HalfLength + 3.5f;
         float level = car.Y + car.Height * .5f;
         float pace = car.Cruise;
         foreach (Vector3 body in people)
         {
-            if (MathF.Abs(body.Y - level) >= HorseGravity)
+            if (MathF.Abs(body.Y - level) >= 12f)
             {
                 continue;
             }

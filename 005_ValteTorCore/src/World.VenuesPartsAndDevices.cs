@@ -450,10 +450,10 @@ public sealed partial class World : IBlockSink
             terrain.TryCityLightBounds(change.Id, out var lightMin, out var lightMax))
         {
             _partWorld!.InvalidateCityLightArea(lightMin, lightMax);
-            var minCell = (int)MathF.Floor(lightMin.X / ResidentCell);
-            var maxCell = (int)MathF.Floor(lightMax.X / ResidentCell);
-            var minCellZ = (int)MathF.Floor(lightMin.Z / ResidentCell);
-            var maxCellZ = (int)MathF.Floor(lightMax.Z / ResidentCell);
+            var minCell = (int)MathF.Floor(lightMin.X / Chunk.SX);
+            var maxCell = (int)MathF.Floor(lightMax.X / Chunk.SX);
+            var minCellZ = (int)MathF.Floor(lightMin.Z / Chunk.SX);
+            var maxCellZ = (int)MathF.Floor(lightMax.Z / Chunk.SX);
             for (var cx = minCell; cx <= maxCell; cx++)
                 for (var cz = minCellZ; cz <= maxCellZ; cz++)
                     Touch(cx, cz);

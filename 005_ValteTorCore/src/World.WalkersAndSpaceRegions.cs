@@ -28,10 +28,10 @@ public sealed partial class World : IBlockSink {
 
     bool InRealTownArea(float minX, float minZ, float maxX, float maxZ) {
         var area = BrickRealTownPlan.Area; float ox = BrickRealTownPlan.OriginX, oz = BrickRealTownPlan.OriginZ;
-        // Padded by HorseGravity on every side, so boxes just outside the plan still count. Always
+        // Padded by 12 on every side, so boxes just outside the plan still count. Always
         // false when PartWorld is null.
-        return PartWorld != null && maxX >= ox + area.MinX - HorseGravity && minX <= ox + area.MaxX + HorseGravity
-            && maxZ >= oz + area.MinZ - HorseGravity && minZ <= oz + area.MaxZ + HorseGravity;
+        return PartWorld != null && maxX >= ox + area.MinX - 12f && minX <= ox + area.MaxX + 12f
+            && maxZ >= oz + area.MinZ - 12f && minZ <= oz + area.MaxZ + 12f;
     }
 
     bool OverlapsRealTownTraffic(Vector3 min, Vector3 max) {
@@ -99,9 +99,9 @@ public sealed partial class World : IBlockSink {
     }
     static float LevelRideSpeed(string model, float speed, float dt) {
         float cruise = RideCruise(model);
-        // The result is never below 2.2. Above that it rises by at most TrafficGap*dt per step, up
-        // to cruise. Example: cruise 5, speed 2.2, TrafficGap*dt 0.5 gives 2.7.
-        return cruise <= 2.2f ? MathF.Max(speed, 2.2f) : MathF.Max(speed, MathF.Min(cruise, MathF.Max(2.2f, speed) + TrafficGap * dt));
+        // The result is never below 2.2. Above that it rises by at most 1.2*dt per step, up
+        // to cruise. Example: cruise 5, speed 2.2, 1.2*dt 0.5 gives 2.7.
+        return cruise <= 2.2f ? MathF.Max(speed, 2.2f) : MathF.Max(speed, MathF.Min(cruise, MathF.Max(2.2f, speed) + 1.2f * dt));
     }
     static float RideCruise(string model)
         => _rideCruise.GetOrAdd(model ?? "", key => BrickRealTownPlan.VehicleRide(key) is { } ride ? ride.Cruise : 2.2f);
@@ -119,9 +119,9 @@ public sealed partial class World : IBlockSink {
         if (doors != null) for (int b = 0; b < buildings.Length; b++)
             if (doors.TryGetValue(buildings[b].Model, out var parts)) for (int p = 0; p < parts.Length && p < 1024; p++) {
                 var part = parts[p];
-                // Only parts starting at or below TrafficGap count, which keeps to the ground
+                // Only parts starting at or below 1.2 count, which keeps to the ground
                 // floor.
-                if (part.Min.Y > TrafficGap) continue;
+                if (part.Min.Y > 1.2f) continue;
                 var c = BrickPartPlacement.Rotate(part.Min, buildings[b].QuarterTurns);
                 var d = BrickPartPlacement.Rotate(part.Max, buildings[b].QuarterTurns);
                 var min = Vector3.Min(c, d) + BrickRealTownPlan.WorldPosition(buildings[b]); var max = Vector3.Max(c, d) + BrickRealTownPlan.WorldPosition(buildings[b]);
@@ -134,9 +134,9 @@ public sealed partial class World : IBlockSink {
                 // street length and the turn, running back from the end. This gives both sides one
                 // increasing loop distance.
                 float roadX = facing < 0 ? x - s.Item1 : centre + spur + (s.Item2 - x);
-                // The car stops TrafficGap back from the door towards the road. The walker's
+                // The car stops 1.2 back from the door towards the road. The walker's
                 // target sits 1.4 inside it.
-                var stop = new Vector3(centroid.X, min.Y, centroid.Z - facing * TrafficGap);
+                var stop = new Vector3(centroid.X, min.Y, centroid.Z - facing * 1.2f);
                 var front = new Vector3(centroid.X, min.Y, centroid.Z + facing * 1.4f);
                 list.Add(new(roadX, b * 1024 + p, stop, front, facing));
             }
@@ -148,21 +148,21 @@ public sealed partial class World : IBlockSink {
     float VisitSpeedLimit(TownTraffic car, float dt, ReadOnlySpan<Vector3> people) {
         if (car.Air >= 0 || car.Bus || car.Boat) return float.MaxValue;
         if (!_visits.TryGetValue(car, out var visit))
-            _visits[car] = visit = new() { NextVisit = HorseHomeSeconds + 120f * Hash01(car.Building * 131 + car.Vehicle) };
+            _visits[car] = visit = new() { NextVisit = 60f + 120f * Hash01(car.Building * 131 + car.Vehicle) };
         switch (visit.State) {
             case Visit.None:
                 visit.NextVisit -= dt;
                 if (visit.NextVisit > 0) return float.MaxValue;
                 var stops = ShopStopsFor(car.Street, car.Lane);
                 float loop = LoopLength(car.Street, car.Lane);
-                visit.NextVisit = HorseGravity; // re-consider shortly; None again if nothing is due
+                visit.NextVisit = 12f; // re-consider shortly; None again if nothing is due
                 foreach (var stop in stops) {
                     // Forward distance on the loop, wrapped into [0, loop). Example: loop 100, car
                     // 95, stop 5: -90 % 100 is -90, +100 gives 10, and %100 leaves 10.
                     float ahead = ((stop.Distance - car.Distance) % loop + loop) % loop;
-                    // Stops under 14 ahead are too close to brake for. Stops beyond BoatSwellReach
+                    // Stops under 14 ahead are too close to brake for. Stops beyond 70
                     // are left for a later check.
-                    if (ahead >= 14f && ahead <= BoatSwellReach) {
+                    if (ahead >= 14f && ahead <= 70f) {
                         visit.Stop = stop; visit.StopAt = car.Distance + ahead; visit.State = Visit.Stopping; break;
                     }
                 }
