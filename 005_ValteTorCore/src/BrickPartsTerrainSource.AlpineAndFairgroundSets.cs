@@ -33,7 +33,7 @@ public sealed partial class BrickPartsTerrainSource
                 Part(s, "3023", 26, x, sy + 1.2, ty, 1);
             }
             for (int x = -5; x < 4; x++)
-            for (int z = 7; z < ChessBenchZ; z++)
+            for (int z = 7; z < 10; z++)
                 Part(s, "3022", Bark, x, 5.2, z);
             foreach (int x in new[] { -6, 3 }) for (int row = 0; row < 7; row++)
                 Part(s, "3062b", Bark, x, 1 + row * 0.6, 9);
@@ -185,7 +185,7 @@ public sealed partial class BrickPartsTerrainSource
             foreach (int x in new[] { -27, 27 }) Part(s, "3068b", 194, x, .8, z);
         // Fills the promenade again over a span fixed by two constants; where it overlaps the
         // earlier strip, tiles are placed twice.
-        for (int x = RockRelief; x <= SnowRelief; x++)
+        for (int x = 50; x <= 80; x++)
             for (int z = 27; z < 31; z++) Part(s, "3068b", 194, x, .8, z);
         foreach (int x in new[] { -47, -26, 26, 48 })
         {
@@ -194,7 +194,7 @@ public sealed partial class BrickPartsTerrainSource
             Part(s, "3003", 24, x - .5, 6.6, 28.5);
             Part(s, "3037", 26, x - 1, 7.2, 28.5);
         }
-        foreach (int x in new[] { -49, 49 }) foreach (int z in new[] { -29, ChessBenchZ })
+        foreach (int x in new[] { -49, 49 }) foreach (int z in new[] { -29, 10 })
         {
             CityTree(s, x, z, false);
             Part(s, "3003", 1, x - 1, 1, z + 2); Part(s, "2423", 28, x - 1, 1.6, z + 2); Part(s, "6141", Apple, x - .5, 1.8, z + 2.5);
@@ -298,7 +298,7 @@ public sealed partial class BrickPartsTerrainSource
         // Turntable, centre column and canopy poles.
         for (int x = -11; x <= 11; x++) for (int z = -11; z <= 11; z++)
             if (x*x+z*z<=112) Part(s, "3068b", (Math.Abs(x)+Math.Abs(z))%2==0 ? 1 : 23, x, 1, z);
-        for (int y = 0; y < IndyFoundationStudDepth; y++) Part(s, "3003", 1, 0, 1.2+y*.6,0);
+        for (int y = 0; y < 12; y++) Part(s, "3003", 1, 0, 1.2+y*.6,0);
         foreach (var p in new[] { (-7,-6), (7,-6), (-7,6), (7,6) })
             for (int y = 0; y < 9; y++) Part(s, "3062b", Bark, p.Item1, 1.2+y*.6, p.Item2);
         // Stepped roof of slopes.

@@ -24,12 +24,12 @@ public sealed partial class BrickPartsTerrainSource
         if (!figure && !run || _world.SpaceBodyAt(x, z) != SpaceBody.Earth) return original;
         // The figure pad is capped at 78 and also kept below the world height minus the foundation
         // depth.
-        if (figure) return Math.Min(original, Math.Min(_world.Height - IndyFoundationStudDepth, 78));
+        if (figure) return Math.Min(original, Math.Min(_world.Height - 12, 78));
         // Within 7 of the run polyline the height falls linearly from 100 at its start to 40 at
         // its full length. For example, halfway along gives 100 - 30 = 70, before the world-height
         // cap.
         return !(BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.SkiRun, dx, dz, out float along) < 7.0f) ? original :
-            Math.Min(original, Math.Min(_world.Height - IndyFoundationStudDepth,
+            Math.Min(original, Math.Min(_world.Height - 12,
                 (int)MathF.Round(100f - 60f * along / AuthoredSkiRunLength)));
     }
     /// <summary>
@@ -418,7 +418,7 @@ public sealed partial class BrickPartsTerrainSource
             int zOffset = z == 42 && x == -105 ? 44 : z;
             int aisleOffset = x == -35 || x == 105 ? 2 : 0;
             var home = new WorldAttractionSite("cityhouse" + p9House++, "Straathuis", Vector3.Zero, Centre + zOffset, 40,
-                Centre + x + (aisleOffset == 0 ? IndyFoundationStudDepth : -12), aisleOffset);
+                Centre + x + (aisleOffset == 0 ? 12 : -12), aisleOffset);
             if (_world.PartsLayoutVersion >= 7)
                 QualityInfillBuilding(home, p9House - 1, zOffset == 44 ? 3 : 5);
             else

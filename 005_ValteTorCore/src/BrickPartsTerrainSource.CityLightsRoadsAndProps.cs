@@ -375,10 +375,10 @@ public sealed partial class BrickPartsTerrainSource
                     if (CityProps.IsTree(prop.Kind) &&
                         _world.InAuthoredScenePlot(prop.StudX * 0.5f, prop.StudZ * 0.5f))
                         continue;
-                    // Props farther than ChessBenchZ studs outside this 32-stud chunk are skipped
+                    // Props farther than 10 studs outside this 32-stud chunk are skipped
                     // without being emitted.
-                    if (prop.StudX < minX - ChessBenchZ || prop.StudX >= minX + 32 + ChessBenchZ ||
-                        prop.StudZ < minZ - ChessBenchZ || prop.StudZ >= minZ + 32 + ChessBenchZ)
+                    if (prop.StudX < minX - 10 || prop.StudX >= minX + 32 + 10 ||
+                        prop.StudZ < minZ - 10 || prop.StudZ >= minZ + 32 + 10)
                         continue;
                     scratch ??= new List<BrickPartPlacement>();
                     scratch.Clear();

@@ -400,7 +400,7 @@ public sealed partial class BrickPartsTerrainSource
         var hub = new WorldAttractionSite("hub", "Bouwplein", default, Centre, 40, Centre, 0);
         // The deck is tiled in 2-block steps over a 16 by 12 area.
         for (int x = -8; x < 8; x += 2) for (int z = -6; z < 6; z += 2) Part(hub, "3031", 5, x, 1.8, z);
-        for (int x = -8; x <= 6; x += 14) for (int z = -6; z <= 4; z += ChessBenchZ)
+        for (int x = -8; x <= 6; x += 14) for (int z = -6; z <= 4; z += 10)
                 for (int y = 0; y < 6; y++)
                     Part(hub, "3062b", 194, x, 2 + y * 0.6, z);
         for (int x = -8; x < 8; x += 4) for (int z = -6; z < 6; z += 3) Part(hub, "3036", 1, x, 5.6, z);

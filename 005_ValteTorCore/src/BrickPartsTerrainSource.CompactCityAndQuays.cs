@@ -289,8 +289,8 @@ public sealed partial class BrickPartsTerrainSource
         }
         if(distance>=oceanNow)return null;
         // Scales the drop below 40 by distance/oceanNow; e.g. ground 30, ratio .5 gives
-        // ScienceSides-5.
-        return (int)MathF.Round(ScienceSides+(ground-40)*distance/oceanNow);
+        // 35.
+        return (int)MathF.Round(40f+(ground-40)*distance/oceanNow);
     }
 
     static float QuayBank(float lx)=>190-BrickRealTownPlan.CountryWaterDistance(lx,190);
@@ -331,13 +331,13 @@ public sealed partial class BrickPartsTerrainSource
             // fading out by Half+9. Later ways blend over earlier ones, so way order matters.
             target+=(py-target)*(1-Smooth(w.Half+1,w.Half+9,d));work=true;
         }
-        if(lx>=330&&lx<805&&lz>=50&&lz<BrickRealTownPlan.HarbourRoadZ(lx)&&target>ScienceSides)
-            {target=ScienceSides;work=true;}
+        if(lx>=330&&lx<805&&lz>=50&&lz<BrickRealTownPlan.HarbourRoadZ(lx)&&target>40f)
+            {target=40f;work=true;}
         if(lx>=798&&lx<822&&lz>=-70&&lz<52)
         {
             // Full clamp north of -40, easing in from -70.
             float keep=lz>=-40?1:Smooth(-70,-40,lz);
-            target+=(ScienceSides-target)*keep;work=true;
+            target+=(40f-target)*keep;work=true;
         }
         var quay=QuayAt(lx,lz);
         if(quay!=null){target+=(quay.Value.ColourId-target)*quay.Value.Keep;work=true;}
@@ -345,16 +345,16 @@ public sealed partial class BrickPartsTerrainSource
         {
             // Eases in from QuayTop to 206 and fades out over the last 6 units on x toward 542.
             float keep=Smooth(QuayTop,206,lz)*(1-Smooth(536,542,lx));
-            if(keep>0){target+=(ScienceSides-target)*keep;work=true;}
+            if(keep>0){target+=(40f-target)*keep;work=true;}
         }
         if(lx>=261&&lx<275&&lz>=736&&lz<746){target=37;work=true;}
 
         if(lx>=-110&&lx<-96&&lz>=104&&lz<192)
         {
             int g=BrickRealTownPlan.GroundAt(-95.5f,lz);
-            // Ramps from ScienceSides at lx -110 to the ground at lx -96 sampled just east, and
+            // Ramps from 40 at lx -110 to the ground at lx -96 sampled just east, and
             // eases in over the first 8 units of z from 104.
-            if(g<40){target=ScienceSides+(g-40)*(lx+110)/14*Math.Clamp((lz-104)/8,0,1);work=true;}
+            if(g<40){target=40f+(g-40)*(lx+110)/14*Math.Clamp((lz-104)/8,0,1);work=true;}
         }
         // Null means no rule touched this column, so the caller keeps its own height.
         if(!work)return null;

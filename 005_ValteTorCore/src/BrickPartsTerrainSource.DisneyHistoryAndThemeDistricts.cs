@@ -238,7 +238,7 @@ public sealed partial class BrickPartsTerrainSource
             var site = new WorldAttractionSite($"western{k++}",
                 "Western", new Vector3(),
                 Centre + offset, 40, 8119 + side * 26, facing);
-            Floor(site, -11, -12, 11, IndyFoundationStudDepth, 5, 1.0);
+            Floor(site, -11, -12, 11, 12, 5, 1.0);
             CityWalls(site, -10, -12, 10, 10, Bark, 7, 1.0, true, int.MinValue, false);
             Floor(site, -11, -13, 11, 11, 5, 5.4);
             CityWalls(site, -10, -12, 10, 10, 5, 5, 5.4, false, int.MinValue, false);
@@ -322,7 +322,7 @@ public sealed partial class BrickPartsTerrainSource
         foreach (int outer in new[] { -38, 37 })
         for (int a = -40; a < 40; a += 2)
         {
-            for (int b = 0; b < IndyFoundationStudDepth; b++)
+            for (int b = 0; b < 12; b++)
                 CityWallBrick(site, 194, a, 1.0 + b * 0.6, outer, 0);
             Part(site, "3020", 194, a, 8.2, outer - 1, 0, null, null, 0);
             // Merlons on every other 2-stud step, at a & 3 == 0. The side walls use a & 3 == 1
@@ -336,7 +336,7 @@ public sealed partial class BrickPartsTerrainSource
             // Leaves a 12-stud gap in the west wall for the gate. The gate posts and lintel below
             // frame it.
             if (side == -40 && Math.Abs(a) < 6) continue; // gate
-            for (int b = 0; b < IndyFoundationStudDepth; b++)
+            for (int b = 0; b < 12; b++)
                 CityWallBrick(site, 194, side, 1.0 + b * 0.6, a, 1);
             Part(site, "3020", 194, side - 1, 8.2, a, 1, null, null, 0);
             if ((a & 3) == 1)

@@ -56,13 +56,13 @@ public sealed partial class BrickPartsTerrainSource
         foreach (int x in new[] { 4, 6 })
             Pillar(s, x, 9, 5, 1);
         Part(s, "3659", 1, 4, 4, 9);
-        // The three layers at x = 5 keep the SnowRelief collision type, which sets the cell
+        // The three layers at x = 5 keep the door (Deur) collision type, which sets the cell
         // between the door posts apart from the rest of the site.
         for (int height = 1; height <= 3; height++)
         {
-            Part(s, "3003", 322, 5, height, 9, bound: (BlockType)SnowRelief);
-            Part(s, "3022", 1, 5, height + 0.6, 9, bound: (BlockType)SnowRelief);
-            Part(s, "3022", 1, 5, height + 0.8, 9, bound: (BlockType)SnowRelief);
+            Part(s, "3003", 322, 5, height, 9, bound: BlockType.Deur);
+            Part(s, "3022", 1, 5, height + 0.6, 9, bound: BlockType.Deur);
+            Part(s, "3022", 1, 5, height + 0.8, 9, bound: BlockType.Deur);
         }
     }
 
@@ -436,7 +436,7 @@ public sealed partial class BrickPartsTerrainSource
                 // front and back ends at |z + 9| = 10, and diagonal corners where the two values
                 // add up to 22.
                 if ((ax == 16 && dz <= 6) ||
-                    (dz == 10 && ax <= IndyFoundationStudDepth) ||
+                    (dz == 10 && ax <= 12) ||
                     ax + dz == 22)
                 {
                     if (z == 1 && ax < 4)
@@ -511,12 +511,12 @@ public sealed partial class BrickPartsTerrainSource
         FriendsHeart(s, 0, 4, 6.4);
         FriendsDoor(s);
         // The door tiles here are four quarter-cell bricks on each of three layers, colours in a
-        // checker pattern, using the same SnowRelief collision as FriendsDoor.
+        // checker pattern, using the same door (Deur) collision as FriendsDoor.
         for (int height = 1; height <= 3; height++)
             foreach (double x in new[] { 0, 0.5 })
                 foreach (double z in new[] { 0, 0.5 })
                     Part(s, "3005", x == z ? Apple : 24, 5 + x, height, 9 + z,
-                        bound: (BlockType)SnowRelief);
+                        bound: BlockType.Deur);
         FriendsTable(s, -10, 0);
         FriendsTable(s, 8, 0);
     }

@@ -8,13 +8,13 @@ public sealed partial class BrickPartsTerrainSource
     {
         IconStoreys(s, p.MainRoom, 28, 28);
         IconRoof(s, -7, -9, 14, 16, 10.8, 26);
-        var filigree = new BrickIconicRoom(6, -6, 6, ChessBenchZ, 2);
+        var filigree = new BrickIconicRoom(6, -6, 6, 10, 2);
         IconStoreys(s, filigree, 28, 28);
         IconRoof(s, 5, -7, 8, 12, 7.6, 26);
 
         // The corner posts are two columns of 19 stacked bricks, 0.6 apart.
         for (int column = 0; column < 19; column++)
-        foreach (int x in new[] { 8, ChessBenchZ })
+        foreach (int x in new[] { 8, 10 })
         {
             IconPart(s, "3003", 28, x, 1.2 + column * 0.6, -7);
         }
@@ -65,7 +65,7 @@ public sealed partial class BrickPartsTerrainSource
 
     private void IconFishing(WorldAttractionSite s, BrickIconicSet p)
     {
-        IconFloor(s, -9, -11, 18, ChessBenchZ, 1.2, Bark);
+        IconFloor(s, -9, -11, 18, 10, 1.2, Bark);
 
         BrickIconicRoom open = new BrickIconicRoom(-7, -9, 14, 14, 1);
 
@@ -73,7 +73,7 @@ public sealed partial class BrickPartsTerrainSource
         IconRoomWalls(s, open, 1.2, 28, door: true);
         IconRoof(s, -8, -10, 16, 16, 4.4, 26);
         IconStoreys(s, p.MainRoom, 28, 28);
-        IconRoof(s, 7, -10, ChessBenchZ, 14, 7.6, 26);
+        IconRoof(s, 7, -10, 10, 14, 7.6, 26);
         for (int column = -8; column < 7; column += 3)
         for (int rail = 0; rail < 4; rail++)
             IconPart(s, "3062b", Bark, column, 1.2 + rail * 0.6, 8);
@@ -107,7 +107,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         float lx = x - BrickRealTownPlan.OriginX + 0.5f, lz = z - BrickRealTownPlan.OriginZ + 0.5f;
         if (!NearIndy(lx, lz)) return null;
-        const int floor = CanyonBanks;
+        const int floor = 36;
         if (lx >= -1402 && lx < -1391.5f && MathF.Abs(lz + 10) < 3.5f)
         {
             // The landing ramp rises linearly from floor height to 40 over 10.5 units. At u=0.5 it
@@ -129,10 +129,10 @@ public sealed partial class BrickPartsTerrainSource
     private static int? IndyColour(int x, int z, int ground)
     {
         float lx = x - BrickRealTownPlan.OriginX + 0.5f, lz = z - BrickRealTownPlan.OriginZ + 0.5f;
-        if (!NearIndy(lx, lz) || ground < CanyonBanks) return null;
+        if (!NearIndy(lx, lz) || ground < 36) return null;
         bool landing = lx >= -1402 && lx < -1391.5f && MathF.Abs(lz + 10) < 3.5f;
         // Reused height slots elsewhere are never authored as Indy dirt/floors.
-        if (!landing && (ground != CanyonBanks || IndyOutside(lx, lz) > 0)) return null;
+        if (!landing && (ground != 36 || IndyOutside(lx, lz) > 0)) return null;
         var strip = BrickRealTownPlan.IndyStrip;
         if (landing || lx >= strip.Item1 && lx < strip.Item3 && lz >= strip.Item2 && lz < strip.Item4)
             return Bark;
@@ -157,11 +157,11 @@ public sealed partial class BrickPartsTerrainSource
         int x0 = (BrickRealTownPlan.OriginX + IndyFoundationX) * 2, z0 = (BrickRealTownPlan.OriginZ + IndyFoundationZ) * 2;
         int chunkX0 = chunkX * 32, chunkZ0 = chunkZ * 32;
         // The whole foundation footprint is rejected early when it misses this 32-stud chunk.
-        if (chunkX0 > x0 + 2 * 24 || chunkX0 + 32 <= x0 || chunkZ0 > z0 + 4 * IndyFoundationStudDepth || chunkZ0 + 32 <= z0) return;
-        for (int column = 0; column < 3; column++)
-        for (int row = 0; row < 5; row++)
+        if (chunkX0 > x0 + 2 * IndyFoundationStudWidth || chunkX0 + 32 <= x0 || chunkZ0 > z0 + 4 * IndyFoundationStudDepth || chunkZ0 + 32 <= z0) return;
+        for (int column = 0; column < IndyFoundationColumns; column++)
+        for (int row = 0; row < IndyFoundationRows; row++)
         {
-            int x = x0 + column * 24, z = z0 + row * IndyFoundationStudDepth;
+            int x = x0 + column * IndyFoundationStudWidth, z = z0 + row * IndyFoundationStudDepth;
             // Each plate is emitted only by the chunk that holds its corner stud, so a plate
             // overlapping a chunk edge is never added twice.
             if (BrickPartWorld.ChunkOfStud(x) != chunkX || BrickPartWorld.ChunkOfStud(z) != chunkZ) continue;
@@ -177,11 +177,11 @@ public sealed partial class BrickPartsTerrainSource
     public bool CanRemoveTerrainPart(BrickPartPlacement part) =>
         !(_ownCity != null && part.Id < 0) && (_scenerySuffix.Count == 0 || !IsLandscapePart(part.Id)) && (_world.PartsLayoutVersion < 9
         || part.Id >= 0 || part.PartId != "30072" || part.Colour != Bark || part.PlateY != IndyFoundationPlate || part.SubPlateY != 0 || part.QuarterTurns != 0 || part.FineTurns != 0
-        || (part.StudX - (BrickRealTownPlan.OriginX + IndyFoundationX) * 2) is < 0 or >= 3 * 24 || (part.StudZ - (BrickRealTownPlan.OriginZ + IndyFoundationZ) * 2) is < 0 or >= 5 * IndyFoundationStudDepth
-        || ((part.StudX - (BrickRealTownPlan.OriginX + IndyFoundationX) * 2) % 24) != 0 || ((part.StudZ - (BrickRealTownPlan.OriginZ + IndyFoundationZ) * 2) % IndyFoundationStudDepth) != 0);
+        || (part.StudX - (BrickRealTownPlan.OriginX + IndyFoundationX) * 2) is < 0 or >= IndyFoundationColumns * IndyFoundationStudWidth || (part.StudZ - (BrickRealTownPlan.OriginZ + IndyFoundationZ) * 2) is < 0 or >= IndyFoundationRows * IndyFoundationStudDepth
+        || ((part.StudX - (BrickRealTownPlan.OriginX + IndyFoundationX) * 2) % IndyFoundationStudWidth) != 0 || ((part.StudZ - (BrickRealTownPlan.OriginZ + IndyFoundationZ) * 2) % IndyFoundationStudDepth) != 0);
     int JungleSurfaceBlock(int x, int z, int original)
     {
-        return BrickRealTownPlan.JungleEnvelope(x - BrickRealTownPlan.OriginX + .5f, z - BrickRealTownPlan.OriginZ + .5f, ScienceSides)
+        return BrickRealTownPlan.JungleEnvelope(x - BrickRealTownPlan.OriginX + .5f, z - BrickRealTownPlan.OriginZ + .5f, 40f)
            && _world.PartsLayoutVersion >= 9 && _world.SpaceBodyAt(x, z) == SpaceBody.Earth
             ? BrickRealTownPlan.JungleGround(x - BrickRealTownPlan.OriginX + .5f, z - BrickRealTownPlan.OriginZ + .5f, original)
             : original;
@@ -223,10 +223,10 @@ public sealed partial class BrickPartsTerrainSource
         bool changed = false, generatedChanged = false;
         // A 10x10 grid of 2-stud cells gives the 8x8 columns a one-cell border, so each column can
         // read its neighbours and skirt height without any bounds checks.
-        var target = new int[ChessBenchZ, ChessBenchZ];
-        var occupied = new int[ChessBenchZ, ChessBenchZ];
-        for (int lx = 0; lx < ChessBenchZ; lx++)
-        for (int lz = 0; lz < ChessBenchZ; lz++)
+        var target = new int[10, 10];
+        var occupied = new int[10, 10];
+        for (int lx = 0; lx < 10; lx++)
+        for (int lz = 0; lz < 10; lz++)
         {
             int x = x0 / 2 + (lx - 1) * 2, z = z0 / 2 + (lz - 1) * 2;
             target[lx, lz] = PublishedV28SurfaceBlock(x, z);

@@ -47,7 +47,7 @@ public sealed partial class BrickPartsTerrainSource
             // Cottages are 14 apart. The terrace runs from 0 to the far edge of the last plot,
             // count * 14 - 4.
             double grup = i * 14;
-            int w = ChessBenchZ + i % 2 * 2, d = 8 + i % 3 * 2;
+            int w = 10 + i % 2 * 2, d = 8 + i % 3 * 2;
             LRoom(f, grup, 0, w, d, 1, roof[i % roof.Length].Item1, true);
             LBlock(f, grup, 0, grup + w, d, 4.6, .6, Bark, false);
             LRoom(f, grup, 0, w, d, 5.2, roof[i % roof.Length].Item1, false); // the room on the level above
@@ -249,13 +249,13 @@ public sealed partial class BrickPartsTerrainSource
         // roll is 0 at FaceZ0 and reaches 1 at 106 units south of it. At roll 0.5 the face stands
         // about 60 * 0.5^1.6 ≈ 19.8 above the shelf.
         float roll = Math.Clamp((FaceZ0 - z) / 106f, 0f, 1f);
-        return ScienceSides + 60f * MathF.Pow(roll, 1.6f);
+        return 40f + 60f * MathF.Pow(roll, 1.6f);
     }
 
     /// <summary>How strongly an x coordinate belongs to the mountain landform (0 outside, 1 over the range), smoothed at both ends.</summary>
     private static float FaceWeight(float x)
     {
-        float west = x < ScienceSides ? Math.Clamp((x - 0f) / ScienceSides, 0f, 1f) : Math.Clamp((290f - x) / ScienceSides, 0f, 1f);
+        float west = x < 40f ? Math.Clamp((x - 0f) / 40f, 0f, 1f) : Math.Clamp((290f - x) / 40f, 0f, 1f);
         // This is a smoothstep of the linear ramp, so the weight has no slope at either end of the
         // range.
         return west * west * (3f - 2f * west);
@@ -274,7 +274,7 @@ public sealed partial class BrickPartsTerrainSource
         float rx = x - BrickRealTownPlan.OriginX + .5f, rz = z - BrickRealTownPlan.OriginZ + .5f;
         float s = ground;
         bool placed = false;
-        if (rx > -140 && rx < HillsideFade && rz > 250 && rz < 500) // castle hill: a moat ring cut around it, fading out to the north; the bridge deck caps the ground below it
+        if (rx > -140 && rx < 200f && rz > 250 && rz < 500) // castle hill: a moat ring cut around it, fading out to the north; the bridge deck caps the ground below it
         {
             float di = BrickRealTownPlan.CastleHillDistance(rx, rz);
             if (di > 0 && di < 62)
@@ -316,7 +316,7 @@ public sealed partial class BrickPartsTerrainSource
                 float diag = 100f - 60f * along / SkiRunLength;
                 s += (diag - s) * (1f - Smooth(7f, 13f, skiDist)); placed = true;
             }
-            if (MathF.Abs(rx - 144) <= 10 && rz >= -258) { s = ScienceSides; placed = true; } // the landing deck
+            if (MathF.Abs(rx - 144) <= 10 && rz >= -258) { s = 40f; placed = true; } // the landing deck
             foreach (var (pz, py) in BrickRealTownPlan.CableCarPylons)
                 if (MathF.Abs(rx - 144) <= 3.5f && MathF.Abs(rz - pz) <= 3.5f) { s = py; placed = true; }
         }
@@ -328,7 +328,7 @@ public sealed partial class BrickPartsTerrainSource
             if (dist < 12)
             {
                 float blend = Smooth(5, 12, dist);
-                s += (ScienceSides - s) * (1 - blend);
+                s += (40f - s) * (1 - blend);
                 placed = true;
             }
         }
@@ -349,12 +349,12 @@ public sealed partial class BrickPartsTerrainSource
         if (rx > 960 && rx < 1070 && rz > -30 && rz < 120)
         {
             float along, dist = BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.ForestTrail, rx, rz, out along);
-            if (dist < 8) { s += (ScienceSides + 4 * along / TrailLength - s) * (1 - Smooth(1.8f, 8, dist)); placed = true; }
+            if (dist < 8) { s += (40f + 4 * along / TrailLength - s) * (1 - Smooth(1.8f, 8, dist)); placed = true; }
             float wdist = BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.ForestCreek, rx, rz, out float creekAlong);
             if (wdist < 14)
             {
                 float floor = wdist < 2.5f ? 33 : wdist < 4 ? 34 : 34 + (wdist - 4) * 1.6f;
-                float canyon = Math.Clamp((CanyonMouthZ - creekAlong) / CanyonMouthZ, 0f, 1f);
+                float canyon = Math.Clamp((20f - creekAlong) / 20f, 0f, 1f);
                 floor += canyon * 12; if (floor < s) { s = floor; placed = true; }
             }
         }
@@ -371,13 +371,13 @@ public sealed partial class BrickPartsTerrainSource
         if (ground < 34) return default(System.Nullable<int>); // low ground keeps its materials
         float rx = x - BrickRealTownPlan.OriginX + .5f, rz = z - BrickRealTownPlan.OriginZ + .5f;
 
-        if (rx >= 73.5f && rx < 79.5f && rz >= ScienceRise && rz < 268) { return new System.Nullable<int>(194); }
+        if (rx >= 73.5f && rx < 79.5f && rz >= 220f && rz < 268) { return new System.Nullable<int>(194); }
 
         // Castle quarter: the streets, a square and the low hill ground.
-        if (rx > -140 && rx < HillsideFade && rz > 250 && rz < 500)
+        if (rx > -140 && rx < 200f && rz > 250 && rz < 500)
         {
             foreach (var (a, b, c, d) in CastleStreets) if (rx >= a && rx < c && rz >= b && rz < d) return new System.Nullable<int>(194);
-            if (rx >= ScienceSides && rx < 76 && rz >= 390 && rz < 416) return new System.Nullable<int>(5);
+            if (rx >= 40f && rx < 76 && rz >= 390 && rz < 416) return new System.Nullable<int>(5);
             if (BrickRealTownPlan.CastleHillDistance(rx, rz) > 0 && ground <= 35) return new System.Nullable<int>(5);
         }
         // Mountain: the ski run, the landing deck, the high pad and the upper face.
@@ -417,7 +417,7 @@ public sealed partial class BrickPartsTerrainSource
     {
         float rx = x - BrickRealTownPlan.OriginX + .5f, rz = z - BrickRealTownPlan.OriginZ + .5f;
         float d;
-        if (rx > -140 && rx < HillsideFade && rz > 250 && rz < 500)
+        if (rx > -140 && rx < 200f && rz > 250 && rz < 500)
         {
             d = BrickRealTownPlan.CastleHillDistance(rx, rz);
             if (d > 0 && d < 50) return true;
@@ -467,7 +467,7 @@ public sealed partial class BrickPartsTerrainSource
         // height is kept, with no step.
         float blend = distance / 48f;
         blend = blend * blend * (3f - 2f * blend);
-        return (int)MathF.Round(ScienceSides + (original - 40) * blend);
+        return (int)MathF.Round(40f + (original - 40) * blend);
     }
 
     /// <summary>True for chunks within 48 (plus a 2 margin) of the new district regions.</summary>

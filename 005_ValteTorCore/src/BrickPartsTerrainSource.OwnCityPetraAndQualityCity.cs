@@ -148,21 +148,21 @@ public sealed partial class BrickPartsTerrainSource
 
     private static bool InPetraBay(float lx, float lz)
         => lx >= -1163 && lx < -1133 && lz >= -6 && lz < 18
-        || lx >= -1172 && lx < -1124 && lz >= 18 && lz < ScienceSides;
+        || lx >= -1172 && lx < -1124 && lz >= 18 && lz < 40f;
 
     private static int? PetraGround(int x, int z, int ground)
     {
         float lx = x - BrickRealTownPlan.OriginX + .5f, lz = z - BrickRealTownPlan.OriginZ + .5f;
-        // Inside the bay the ground is capped at CanyonBanks, and outside the bay null means the
+        // Inside the bay the ground is capped at 36, and outside the bay null means the
         // ground is left as it is.
-        return InPetraBay(lx, lz) ? Math.Min(ground, CanyonBanks) : null;
+        return InPetraBay(lx, lz) ? Math.Min(ground, 36) : null;
     }
     private static int? PetraColour(int x, int z, int ground)
     {
         float lx = x - BrickRealTownPlan.OriginX + .5f, lz = z - BrickRealTownPlan.OriginZ + .5f;
-        // Only ground that reaches CanyonBanks is coloured. Bay ground that PetraGround has capped
-        // to CanyonBanks still qualifies.
-        return ground >= CanyonBanks && InPetraBay(lx, lz) ? 5 : null;
+        // Only ground that reaches 36 is coloured. Bay ground that PetraGround has capped
+        // to 36 still qualifies.
+        return ground >= 36 && InPetraBay(lx, lz) ? 5 : null;
     }
 
     /// <summary>The quality buildings of the layout's plan, and the square on older layouts.</summary>
@@ -178,8 +178,8 @@ public sealed partial class BrickPartsTerrainSource
     private void QualityFloor(WorldAttractionSite s, int x0, int z0, int x1, int z1, double top, bool stairHole, int colour = 5)
     {
         // The stair hole is three studs wide on the low-x side and stops one stud short of the
-        // back edge. Its depth is set by ChessBenchZ.
-        bool Hole(int x, int z) => stairHole && x < x0 + 3 && z >= z1 - ChessBenchZ && z < z1 - 1;
+        // back edge. It begins 10 studs in from that edge.
+        bool Hole(int x, int z) => stairHole && x < x0 + 3 && z >= z1 - 10 && z < z1 - 1;
         for (int x = x0; x < x1; x += 2)
             for (int z = z0; z < z1; z += 2)
             {

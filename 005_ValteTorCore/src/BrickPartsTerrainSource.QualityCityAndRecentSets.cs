@@ -260,7 +260,7 @@ public sealed partial class BrickPartsTerrainSource
 		{
 			// Upper floors get either a table or a bed, depending on style, and then a shared
 			// white cabinet; the ground-floor layouts below are skipped.
-			if (p.Style == 0 || p.Style is 2 or 3 or ChessBenchZ)
+			if (p.Style == 0 || p.Style is 2 or 3 or 10)
 				IconTable(s, 0, y, -hd + 3, Bark);
 			else IconBed(s, 0, y, -hd + 3);
 			IconPart(s, "3003", 1, 2, y, hd - 4, 0);
@@ -322,7 +322,7 @@ public sealed partial class BrickPartsTerrainSource
 				IconPart(s, "3003", p.Style == 4 ? 222 : Apple, hw - 3, y, z, 0);
 				IconPart(s, "3004", 1, hw - 3, y + 0.6, z + 0.5, 0);
 			}
-			if (p.Style == ChessBenchZ)
+			if (p.Style == 10)
 				for (int h = 0; h < 4; h++)
 					for (int x = 1; x < 4; x++)
 						IconPart(s, "3003", 194, x, y + h * 0.6, -hd + 1, 0);
@@ -458,10 +458,10 @@ public sealed partial class BrickPartsTerrainSource
 		}
 		// The style is picked cyclically by index through this twelve-entry table; the modulus
 		// used must not exceed 12, or the lookup goes out of range.
-		int style = new[] { 3, 1, 7, 2, 8, 9, 6, ChessBenchZ, 1, 1, 7, 3 }[
-			index % IndyFoundationStudDepth];
-		// The front colour is chosen by style; styles not listed, including any that share a value
-		// with ChessBenchZ and are not matched, use Apple.
+		int style = new[] { 3, 1, 7, 2, 8, 9, 6, 10, 1, 1, 7, 3 }[
+			index % 12];
+		// The front colour is chosen by style; styles not listed, such as 6 and 9,
+		// use Apple.
 		int front = style switch
 		{
 			1 => 28, 2 => 322, 3 => 5,
@@ -483,7 +483,7 @@ public sealed partial class BrickPartsTerrainSource
 		// The roof extends one stud past the room on every side as an overhang.
 		IconRoof(s, b.X - 1, b.Z - 1, b.Width + 2, b.Depth + 2, 7.6, Apple);
 		IconFloor(s, -10, 6, 16, 10, 1.2, 1);
-		foreach (int x in new[] { -10, -6, 6, ChessBenchZ, 14 })
+		foreach (int x in new[] { -10, -6, 6, 10, 14 })
 		{
 			for (int h = 0; h < 4; h++)
 				IconPart(s, "3062b", 1, x, 1.2 + h * 0.6, 8, 0);
@@ -540,7 +540,7 @@ public sealed partial class BrickPartsTerrainSource
 			IconPart(s, "3020", 23, x - 0.5, 1, 5.5, 0);
 		}
 		RecentMagicPalm(s, -15, 12, 1.2, 12);
-		RecentMagicPalm(s, 16, 11, 1.2, ChessBenchZ);
+		RecentMagicPalm(s, 16, 11, 1.2, 10);
 		for (int z = 11; z < 20; z++)
 			foreach (int x in new[] { -14, 13 })
 				IconPart(s, "3022", 5, x, 1, z, 0);
@@ -552,9 +552,9 @@ public sealed partial class BrickPartsTerrainSource
 		IconStoreys(s, b, 5, 5, false);
 		RecentMagicHipRoof(s, -9, -13, 18, 20, 10.8, 23, 5);
 		RecentMagicCastleTower(s, -12, -10, 12.6, 3);
-		RecentMagicCastleTower(s, ChessBenchZ, -10, 10.8, 3);
+		RecentMagicCastleTower(s, 10, -10, 10.8, 3);
 		RecentMagicCastleTower(s, -12, 4, 8.4, 2);
-		RecentMagicCastleTower(s, ChessBenchZ, 4, 9.6, 2);
+		RecentMagicCastleTower(s, 10, 4, 9.6, 2);
 		RecentMagicCone(s, 0, -7, 2.5, 13.8, 23, 6);
 		IconPart(s, "3070b", 24, 0, 17.6, -7, 0);
 		foreach (int x in new[] { -7, 6 })

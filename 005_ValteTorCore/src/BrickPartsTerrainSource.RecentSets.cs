@@ -12,8 +12,8 @@ public sealed partial class BrickPartsTerrainSource
         {
             // Layouts from version 9 on hand the palm to PlantTree. The seed comes from the site
             // origin offset by x*3 and z*5, so each palm spot on a site always gets the same seed.
-            // The flag is 1 only once the trunk is at least IndyFoundationStudDepth courses tall.
-            PlantTree(site, x, bottom, z, new TreeSpec(TreeKind.Palm, Hash(site.X + x * 3, site.Z + z * 5), courses >= IndyFoundationStudDepth ? 1 : 0, true, 0, -1));
+            // The flag is 1 only once the trunk is at least 12 courses tall.
+            PlantTree(site, x, bottom, z, new TreeSpec(TreeKind.Palm, Hash(site.X + x * 3, site.Z + z * 5), courses >= 12 ? 1 : 0, true, 0, -1));
             return;
         }
         // Older layouts build the palm brick by brick. Each trunk course is 0.6 high, so the crown

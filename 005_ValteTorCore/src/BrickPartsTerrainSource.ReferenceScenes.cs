@@ -249,7 +249,7 @@ public sealed partial class BrickPartsTerrainSource
         }
 
         // Striped column, lamps and three towers.
-        for (var layer = 0; layer < ChessBenchZ; layer++)
+        for (var layer = 0; layer < 10; layer++)
         {
             Part(s, "3941", layer % 2 == 0 ? 1 : Apple, -30, 1 + layer * 0.6, -26);
         }
@@ -598,7 +598,7 @@ public sealed partial class BrickPartsTerrainSource
         Centred(s, "3022", 1, 10, Y(7), 10);
 
         // Checkered floor inside the shop.
-        for (var column = -10; column < ChessBenchZ; column++)
+        for (var column = -10; column < 10; column++)
             for (var student = 11; student < 15; student++)
                 Part(s, "3068b", (column + student) % 2 == 0 ? 1 : 194, column + 0.5, 1.2, student + 0.5);
 

@@ -13,7 +13,7 @@ public sealed partial class BrickPartsTerrainSource
     private void BuildTownStreets(WorldAttractionSite s)
     {
         // The promenade, tiled along its whole length.
-        for (var x = IndyFoundationZ; x < 48; x++)
+        for (var x = -72; x < 48; x++)
         {
             for (var z = -4; z <= 4; z++)
                 if (z != 0) Part(s, "3068b", 26, x + .5, 1, z);
@@ -36,7 +36,7 @@ public sealed partial class BrickPartsTerrainSource
         }
 
         // The plaza, with a ring of tiles around the fountain.
-        for (var x = 48; x < SnowRelief; ++x)
+        for (var x = 48; x < 80; ++x)
         for (var z = -16; z < 16; ++z)
         {
             var dx = x + .5 - 64;
@@ -66,7 +66,7 @@ public sealed partial class BrickPartsTerrainSource
         StreetLampHero(s, 52, -4, +1);
         StreetLampHero(s, 76, +3, -1);
 
-        for (var x = IndyFoundationZ; x < PlatformCell; ++x)
+        for (var x = -72; x < 200; ++x)
         {
             for (var z = -3; z <= 3; ++z)
                 Part(s, "3068b", 26, x + .5, 1, 40 + z);
@@ -488,7 +488,7 @@ public sealed partial class BrickPartsTerrainSource
         {
             RichSteppedGable(s, 0, p.Z1, p.Roof, 1, 7);
             RichPitchedCap(s, 0, -4, p.Roof + .2, 26,
-                IndyFoundationStudDepth, 3);
+                12, 3);
             return;
         }
         if (p.Style == 8)

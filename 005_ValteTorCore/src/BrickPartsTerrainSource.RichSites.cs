@@ -25,7 +25,7 @@ public sealed partial class BrickPartsTerrainSource
 				for (int r = 1; r <= 3; r++) for (int d = 0; d < 4; d++) Part(s, "3022", floor == 0 ? 23 : Apple, wx + r, y + .4, p.Z0 + 4 + d);
 				for (int r = 1; r <= 3; r++) Part(s, "3003", 1, wx + r, y + .6, p.Z0 + 4);
 			}
-			RichTable(s, cx, ChessBenchZ, y);
+			RichTable(s, cx, 10, y);
 		}
 		else if (p.Style is 2 or 3)
 		{
@@ -52,7 +52,7 @@ public sealed partial class BrickPartsTerrainSource
 					for (int k = 0; k < 4; k++) Part(s, "3005", (k + floor) % 2 == 0 ? Apple : 24, x + k * .5, y + .2 + i * .8, stoolZ);
 				}
 			}
-			foreach (int x in new[] { -6, 4 }) RichTable(s, x, IndyFoundationStudDepth, y);
+			foreach (int x in new[] { -6, 4 }) RichTable(s, x, 12, y);
 			foreach (int x in new[] { -7, 6 })
 				for (int z = -5; z < 4; z += 3) Part(s, "3005", 1, x, y, z);
 		}
@@ -297,7 +297,7 @@ public sealed partial class BrickPartsTerrainSource
 	{
 		int firstWallColour = s.Id == "brickfire" ? Apple : 23;
 		foreach (int x in new[] { -14, -8, -3, 3, 9, 15 })
-			for (int z = IndyFoundationStudDepth; z <= 16; z++)
+			for (int z = 12; z <= 16; z++)
 				Part(s, "3022", 24, x, .8, z);
 		foreach (int x in new[] { -20, 20 })
 		{

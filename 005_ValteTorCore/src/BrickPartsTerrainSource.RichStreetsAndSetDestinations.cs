@@ -21,7 +21,7 @@ public sealed partial class BrickPartsTerrainSource
         }
         // Snow-topped winter firs keep their growth tip where real fir trees do.
         foreach (var x in new[] { -23, 20 })
-            foreach (var z in new[] { -22, -5, ChessBenchZ })
+            foreach (var z in new[] { -22, -5, 10 })
                 RichSnowTree(s, x, z);
         RichKiosk(s, -24, 19, Apple, true);
         RichBench(s, -23, 17);
@@ -30,7 +30,7 @@ public sealed partial class BrickPartsTerrainSource
         {
             var h = z < 0 ? 14d : 1d;
             var deck = z < 0 ? 20.8d : 7.8d;
-            foreach (var x in new[] { 3, ChessBenchZ })
+            foreach (var x in new[] { 3, 10 })
                 Pillar(s, x, z, (int)Math.Round((deck - h) / 0.6d), 194, h);
             for (var x = 3; x <= 10; x++)
                 Part(s, "3022", 1, x, deck, z);
@@ -83,7 +83,7 @@ public sealed partial class BrickPartsTerrainSource
         RichBench(s, -21, 7);
         foreach (var x in new[] { -20, 19 })
             RichSnowTree(s, x, -21);
-        foreach (var x in new[] { -10, 0, ChessBenchZ })
+        foreach (var x in new[] { -10, 0, 10 })
             for (var z = -14; z < 12; z++)
                 Part(s, "3068b", 1, x, 0.8d, z);
     }
@@ -262,9 +262,9 @@ public sealed partial class BrickPartsTerrainSource
         // The product is 0 on the west and east borders and reaches 1 once p is ScienceSides
         // inside both, so the cut fades out at the sides.
         float edge = Math.Clamp((p - ScienceWest) / ScienceSides, 0, 1) * Math.Clamp((ScienceEast - p) / ScienceSides, 0, 1);
-        float local = ScienceSides + (ground - 40) * t;
+        float local = 40f + (ground - 40) * t;
         // With edge 0 the terrain keeps ground; with edge 1 it takes local, e.g. ground 60 at t =
-        // 1 gives ScienceSides + 20.
+        // 1 gives 60.
         return (int)MathF.Round(ground - (ground - local) * edge);
     }
     // North-south science avenues beside the road: x = -700 and x = -188.
@@ -298,7 +298,7 @@ public sealed partial class BrickPartsTerrainSource
         SetAlpineLodge(SetLocalSite(s, "ski-hire", -30, 19, 3), false, 28);
         SetSnowMountain(s);
         // The raise lifts the refuge to stand on the mountain instead of at the base height.
-        SetAlpineLodge(SetLocalSite(s, "summit-refuge", 0, -43, 0, IndyFoundationStudDepth), false, Apple);
+        SetAlpineLodge(SetLocalSite(s, "summit-refuge", 0, -43, 0, 12), false, Apple);
         for (var z = -37; z <= -24; z++)
         {
             // From z = -28 the deck climbs 0.2 per row, reaching 13.8 at z = -24; rows further

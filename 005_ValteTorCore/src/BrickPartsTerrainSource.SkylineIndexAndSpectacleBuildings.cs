@@ -177,7 +177,7 @@ public sealed partial class BrickPartsTerrainSource
         Part(s,id,colour,x,y,z,turn);
     }
     private static bool SetInside(BrickSpectacleBuilding p,double x,double z)
-        =>p.Style!=7&&p.Style!=ChessBenchZ||x+z<p.HalfWidth+p.HalfDepth-4;
+        =>p.Style!=7&&p.Style!=10||x+z<p.HalfWidth+p.HalfDepth-4;
     private static bool SetStairOpening(BrickSpectacleBuilding p,double x,double z)
         => x>=p.StairX && x<p.StairX+3 && z>p.StairFront-6 && z<p.StairFront;
     private void SetFloor(WorldAttractionSite s,BrickSpectacleBuilding p,double top,bool stairHole,bool atrium=false)
@@ -192,7 +192,7 @@ public sealed partial class BrickPartsTerrainSource
             // pattern, alternating by the parity of x+z.
             if(top<1.3&&(p.Style==1||p.Style==3||p.Style==4))
                 SetPart(s,"3068b",(x+z&1)==0?1:26,x,top-.2,z);
-            else SetPart(s,"3022",p.Style==3||p.Style==ChessBenchZ?194:5,x,top-.2,z);
+            else SetPart(s,"3022",p.Style==3||p.Style==10?194:5,x,top-.2,z);
         }
     }
     private void SetWalls(WorldAttractionSite s,BrickSpectacleBuilding p,double bottom,bool ground)
@@ -221,7 +221,7 @@ public sealed partial class BrickPartsTerrainSource
             }
             // The diagonal front wall of the cut corner is solid only in the bottom and top rows
             // and at its two ends, leaving a glazed opening between them.
-            if(p.Style==7||p.Style==ChessBenchZ)for(int i=0;i<4;i++)
+            if(p.Style==7||p.Style==10)for(int i=0;i<4;i++)
             {
                 if(r!=0&&r!=4&&i!=0&&i!=3)continue;
                 SetPart(s,"3003",p.Colour,hw-4+i,y,hd-1-i);
@@ -362,7 +362,7 @@ public sealed partial class BrickPartsTerrainSource
     }
     private void SetMuseumCurator(WorldAttractionSite s)
     {
-        for(int i=0;i<5;i++)for(int x=4;x<ChessBenchZ;x++)
+        for(int i=0;i<5;i++)for(int x=4;x<10;x++)
         {
             SetPart(s,"3003",5,x,7.6+i*.6,-6);
             if(x<6||x>=8||i>=4)SetPart(s,"3003",5,x,7.6+i*.6,-1);
@@ -372,11 +372,11 @@ public sealed partial class BrickPartsTerrainSource
             SetPart(s,"3003",5,4,7.6+i*.6,z);
             SetPart(s,"3003",5,9,7.6+i*.6,z);
         }
-        for(int x=4;x<ChessBenchZ;x++)for(int z=-6;z<0;z++)SetPart(s,"3022",1,x,10.6,z);
+        for(int x=4;x<10;x++)for(int z=-6;z<0;z++)SetPart(s,"3022",1,x,10.6,z);
         SetTable(s,4.5,7.6,-5);
-        // The museum columns stand ChessBenchZ rounds tall at 0.6 each, starting on the ground
+        // The museum columns stand 10 rounds tall at 0.6 each, starting on the ground
         // floor.
-        foreach(int column in new[]{-10,-6,-3,2,5,9})for(int i=0;i<ChessBenchZ;i++)
+        foreach(int column in new[]{-10,-6,-3,2,5,9})for(int i=0;i<10;i++)
             SetPart(s,"3062b",1,column,1.2+i*.6,8);
     }
     private void SetShelf(WorldAttractionSite s,double x,double y,double z)

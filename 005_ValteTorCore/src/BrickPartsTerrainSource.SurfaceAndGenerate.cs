@@ -176,13 +176,13 @@ public sealed partial class BrickPartsTerrainSource
                             }
                             if (GrandCanyonGround(x, z, groundY) is { } grandGround)
                             {
-                                // Raised features are capped so a foundation of
-                                // IndyFoundationStudDepth still fits under the world height.
-                                groundY = Math.Min(_world.Height - IndyFoundationStudDepth, grandGround);
+                                // Raised features are capped so they stay
+                                // 12 below the world height.
+                                groundY = Math.Min(_world.Height - 12, grandGround);
                             }
                             if (NewAreasGround(x, z, groundY) is { } newAreasGround)
                             {
-                                groundY = Math.Min(_world.Height - IndyFoundationStudDepth, newAreasGround);
+                                groundY = Math.Min(_world.Height - 12, newAreasGround);
                             }
                             if (LakeMoreGround(x, z, groundY) is { } lakeGround)
                             {
@@ -198,7 +198,7 @@ public sealed partial class BrickPartsTerrainSource
                             }
                             if (VolcanoGround(x, z, groundY) is { } volcanoGround)
                             {
-                                groundY = Math.Min(_world.Height - IndyFoundationStudDepth, volcanoGround);
+                                groundY = Math.Min(_world.Height - 12, volcanoGround);
                             }
                             if (PetraGround(x, z, groundY) is { } petraGround)
                             {
@@ -213,7 +213,7 @@ public sealed partial class BrickPartsTerrainSource
                         }
                         // Layout version 8 uses only the edge-scaled noise; the -10 offset lets
                         // the ground dip below 40 near the city.
-                        return 40 + (int)((outer * CanyonMouthZ - 10f) * Math.Min(1f, edge / 96f));
+                        return 40 + (int)((outer * 20f - 10f) * Math.Min(1f, edge / 96f));
                     }
                     return BrickCompactCityPlan.GroundAt(x, z);
                 }
@@ -252,7 +252,7 @@ public sealed partial class BrickPartsTerrainSource
                 if (dx * dx + dz * dz < 518400.0) return 40;
                 float outer2 = _noise.Fractal(
                     (int)Math.Floor(x / 2.0) * 2 + 1903, (int)Math.Floor(z / 2.0) * 2 - 3371, 2, 0.0017f, 2f);
-                return 30 + (int)(outer2 * CanyonMouthZ);
+                return 30 + (int)(outer2 * 20f);
             default: return 54 + (int)(_noise.Fractal(x, z, 2, 0.003f, 2f) * 6);
         }
     }
@@ -333,7 +333,7 @@ public sealed partial class BrickPartsTerrainSource
         // give full height once 48 beyond that.
         height *= Math.Clamp((PlatformDistance(x, z) - 8) / 48f, 0, 1);
         height *= Math.Clamp((BrickRealTownPlan.PublishedTerrainDistanceWorld(x, z) - 4) / 48f, 0, 1);
-        return Math.Min(_world.Height - IndyFoundationStudDepth, 40 + (int)Math.Round(height));
+        return Math.Min(_world.Height - 12, 40 + (int)Math.Round(height));
     }
 
     public bool HasWater(int x, int z)
@@ -374,7 +374,7 @@ public sealed partial class BrickPartsTerrainSource
             AppendCityRoads(stage, chunkX, chunkZ, 0);
             return stage;
         }
-        var parts = new List<BrickPartPlacement>(ReferenceTreesZ);
+        var parts = new List<BrickPartPlacement>(600);
         bool shapedSource = NearNewDistrictChunk(chunkX, chunkZ);
         bool historySource = NearDisneyHistoryChunk(chunkX, chunkZ);
         bool figureSource = NearAuthoredFigureGroundChunk(chunkX, chunkZ);
@@ -395,7 +395,7 @@ public sealed partial class BrickPartsTerrainSource
             // Each block is 5 plates tall, so the top is in plate units; a surface block of 40
             // gives 205.
             int top = (surfaceBlock + 1) * 5;
-            if (top < ChessBenchZ) continue;
+            if (top < 10) continue;
             // The lowest of the four neighbours two blocks away sets how deep the side wall must
             // go to meet them.
             int w = LegacySurfaceBlock(x - 2, z), e = LegacySurfaceBlock(x + 2, z), north = LegacySurfaceBlock(x, z - 2), south = LegacySurfaceBlock(x, z + 2);

@@ -130,9 +130,9 @@ public sealed partial class BrickPartsTerrainSource
                 ToyStoryTree(s,x,z,n++%3==0,tall);
             foreach (var (x,z) in BrickRealTownPlan.ToyStoryForestShrubs) ToyStoryShrub(s,x,z);
 
-            ToyStoryMesa(s,2285,365,8,7,IndyFoundationStudDepth); ToyStoryMesa(s,2300,399,6,5,8);
+            ToyStoryMesa(s,2285,365,8,7,12); ToyStoryMesa(s,2300,399,6,5,8);
             ToyStoryMesa(s,2491,291,6,5,13);
-            ToyStoryMesa(s,1928,458,5,IndyFoundationStudDepth,6,true); ToyStoryMesa(s,2508,526,5,IndyFoundationStudDepth,5,true);
+            ToyStoryMesa(s,1928,458,5,12,6,true); ToyStoryMesa(s,2508,526,5,12,5,true);
             foreach (var (x,z,h) in new[]{(2266,387,5),(2303,350,7),(2479,313,6),(2502,366,5),(2410,296,4)})
                 ToyStoryCactus(s,x,z,h);
 

@@ -80,9 +80,9 @@ public sealed partial class BrickPartsTerrainSource
             var onArm = BrickRealTownPlan.PolylineDistance(BrickRealTownPlan.ResortRoad, lx, lz, out var run);
             if (onArm < 46f)
             {
-                // The road climbs 38 above ScienceSides over its full length; run is clamped so
+                // The road climbs 38 above 40 over its full length; run is clamped so
                 // that points past either end keep the end height.
-                var arm = ScienceSides + 38f * Math.Clamp(run / ResortRoadLength, 0f, 1f);
+                var arm = 40f + 38f * Math.Clamp(run / ResortRoadLength, 0f, 1f);
                 h = onArm < 5f ? arm : arm + (h - arm) * VolcanoSmooth(5f, 46f, onArm);
                 changed = true;
             }
@@ -268,9 +268,9 @@ public sealed partial class BrickPartsTerrainSource
         if (MathF.Abs(lx - 560f) < 4f && lz > -482f && lz < -390f) return null;
         var lh = unchecked((uint)(wx * 73856093 ^ wz * 19349663));
         lh ^= lh >> 13; lh *= 1274126177u; lh ^= lh >> 16;
-        // Snow spreads past the area by CanyonMouthZ, plus up to 5 from a sine wave, plus up to 7
+        // Snow spreads past the area by 20, plus up to 5 from a sine wave, plus up to 7
         // from the hash. It only lands on ground of 48 or higher.
-        var termination = CanyonMouthZ + 5f * MathF.Abs(MathF.Sin(lx * .11f + lz * .05f)) + (lh & 7u);
+        var termination = 20f + 5f * MathF.Abs(MathF.Sin(lx * .11f + lz * .05f)) + (lh & 7u);
         return outside < termination && ground >= 48 ? 1 : null;
     }
     private static int? WinterRiser(int wx, int wz)
