@@ -34,7 +34,7 @@ public static partial class BrickRealTownPlan
             new("cultuur-speelgoedwinkel", 536f, -134f, 0) { Level = level },
             new("cultuur-winkels-west", 476f, -95f, 0) { Level = level },
             new("cultuur-winkels-oost", 656f, -95f, 0) { Level = level },
-            new("cultuur-wegen-west", ToverInletZ, -20f, 0) { Level = level },
+            new("cultuur-wegen-west", 340f, -20f, 0) { Level = level },
             new("cultuur-wegen-oost", 680f, -20f, 0) { Level = level },
             new("cultuur-promenade-west", 468f, -112f, 0) { Level = level },
             new("cultuur-promenade-oost", 684f, -112f, 0) { Level = level },
@@ -72,13 +72,11 @@ public static partial class BrickRealTownPlan
     }
 
     /// <summary>
-    /// The region takes PublishedTerrainRegionCount as its fourth argument. Its index therefore
-    /// follows right after the published terrain regions, and it stays correct only while that
-    /// count matches the published set.
+    /// One trial region, at ground 40 in colour 28.
     /// </summary>
     private static Region[] DisneyHistoryRegions() =>
     [
-        new("disney-history-trial",new(2250,-432,2666,-192),40,PublishedTerrainRegionCount)
+        new("disney-history-trial",new(2250,-432,2666,-192),40,28)
     ];
 
     private static BrickCityPlan.Bounds[] DisneyHistoryLagoons() => [];

@@ -16,20 +16,20 @@ public static partial class BrickRealTownPlan
         new("vrienden-winkels", 307.5f, 317) { Level = 40.604f },
         new("vrienden-huizen", 205, 282) { Level = 40.604f },
         new("vrienden-dierenkliniek", 257.5f, 283.5f) { Level = 40.604f },
-        new("vrienden-school", 196, CastleBridgeZ1) { Level = 40.604f },
+        new("vrienden-school", 196, 330f) { Level = 40.604f },
         new("vrienden-manege", 198, 372) { Level = 40.604f },
         new("vrienden-waterpark", 308, 360) { Level = 40.604f },
         new("vrienden-boomhut", 252, 412) { Level = 40.604f },
         new("vrienden-park", 311.5f, 282) { Level = 40.604f },
         // Two separate beach venues: the hut's own strand and the surf access.
         OnBeach("vrienden-strandhuis", 230, 14, 11, 9),
-        OnBeach("vrienden-surfwinkel", 285, BoulevardEase, 9, 8),
+        OnBeach("vrienden-surfwinkel", 285, 12f, 9, 8),
         OnBeach("30100", 252, 6.6f, 5.4f, 4f),
         new("30105", 300, 289),
         new("3930", 299.5f, 277, 1),
         new("3934", 225, 438),
         new("3938", 250, 371),
-        new("3186", CityStreetZ, 385),
+        new("3186", 150f, 385),
         new("3935", 273, 246, 1),
         new(FriendsLifeModel, 250, 330) { Level = 17.0f },
         new("vrienden-bos", 250, 420) { Level = 40.604f },
@@ -112,7 +112,7 @@ public static partial class BrickRealTownPlan
         new("harryset-76408", 1390, 492) { Level = 44.604f },
         new("harryset-76391", 1670, 535) { Level = 44.604f },
         new("harryset-76393", 1740, 535) { Level = 44.604f },
-        new("harryset-boulevard-pad", 1580, ToverInletZ) { Level = 44.604f },
+        new("harryset-boulevard-pad", 1580, 340f) { Level = 44.604f },
         new("harryset-burrow-garden", 1390, 323) { Level = 44.604f },
     ];
 
@@ -171,7 +171,7 @@ public static partial class BrickRealTownPlan
         new("overgang-bloemen", -615.95f, 397) { Level = 40.404f },
         new("overgang-rustplek", -608.35f, 392.8f) { Level = 40.604f },
         new("overgang-kersen", 172.75f, 317.5f) { Level = 40.604f },
-        new("overgang-bloemen", 172.75f, CastleBridgeZ1) { Level = 40.404f },
+        new("overgang-bloemen", 172.75f, 330f) { Level = 40.404f },
         new("overgang-rustplek", 172.75f, 338.5f) { Level = 40.604f },
         new("overgang-kersen", 357.5f, 754.5f) { Level = 40.604f },
         new("overgang-bloemen", 357.5f, 763) { Level = 40.404f },
@@ -216,7 +216,7 @@ public static partial class BrickRealTownPlan
     private static int? HarbourDockGround(float x, float z) =>
         x < HarbourDock.MinX || x >= HarbourDock.MaxX || z < HarbourDock.MinZ || z >= HarbourDock.MaxZ
         ? null
-        : z < VolcanoRim ? 31 : z < 172 ? 35 : IndyFloor;
+        : z < 140f ? 31 : z < 172 ? 35 : 37;
     /// <summary>
     /// A stair along the harbour path: one block higher every eight blocks of z, from 37;
     /// null outside the stair.
@@ -417,7 +417,7 @@ public static partial class BrickRealTownPlan
         {
             var pathDistance = WayDistance(way, x, z, out var level);
             // The lookout bridge's centre span does not reprofile the ground below it.
-            if (way.Id == "lookout-bridge" && z >= 122 && z <= BridgeX) continue;
+            if (way.Id == "lookout-bridge" && z >= 122 && z <= 160f) continue;
             // The flat core extends 1.4 blocks past the path's half-width, and the verge blends
             // over the next 14 blocks.
             var core = way.Half + 1.4f;
@@ -438,7 +438,7 @@ public static partial class BrickRealTownPlan
         // The creek channel stays deep.
         if (creek < 3.8f) value = MathF.Min(value, 33);
         // The west lake pool.
-        if (x is >= 1371 and <= 1380 && z is >= LakeRadius and <= 95) value = 34;
+        if (x is >= 1371 and <= 1380 && z is >= 62f and <= 95) value = 34;
         // The same rink blend as on the outside branch, so the interior and the margin meet the
         // pad alike.
         if (rink < 24) value = MathF.Max(value, original + (value - original) * (rink - WinterPadBlend) / 14f);

@@ -12,8 +12,8 @@ public static partial class BrickRealTownPlan
     /// </summary>
     static Building[] LakeMore() =>
     [
-        new("meer-haven-boulevard", 900, TerraceY) { Level = 40.604f },
-        new("meer-haven-voortuinen", 900, PetraZ1) { Level = 40.604f },
+        new("meer-haven-boulevard", 900, 44f) { Level = 40.604f },
+        new("meer-haven-voortuinen", 900, 30f) { Level = 40.604f },
         new("meer-haven-plein", 870, -12) { Level = 40.604f },
         new("meer-haven-speeltuin", LakeX, -28) { Level = 39.204f },
         new("meer-haven-camping", 963, -14) { Level = 40.604f },
@@ -39,9 +39,9 @@ public static partial class BrickRealTownPlan
         new("meer-bos-vijver", 1079, 176.5f) { Level = 44.604f },
         new("meer-bos-kabouters", 1070, 110) { Level = 44.604f },
         new("meer-bos-houthakker", 1167, 202) { Level = 44.604f },
-        new("meer-bos-picknick", 1135, VolcanoCraterFloor) { Level = 44.604f },
+        new("meer-bos-picknick", 1135, 150f) { Level = 44.604f },
         new("meer-6402", 852, 41.5f),
-        new("meer-6350", 870, GroundY),
+        new("meer-6350", 870, 40.604f),
         new("meer-6370", 838, -34, 2),
         new("meer-6360", 858.5f, -35, 2),
         new("meer-31038", 878, -33, 2),
@@ -55,18 +55,18 @@ public static partial class BrickRealTownPlan
         new("meer-316", 961.5f, 80) { Level = 33.67f },
         new("6601", 874.5f, 49.6f, 2),
         new("meer-3178", 868, 92, 1) { Level = HarbourDockLevel },
-        new("meer-6286", 982, RiverNorth) { Level = 33 },
+        new("meer-6286", 982, 170f) { Level = 33 },
         new("meer-6245", 903.5f, 128) { Level = WaterY },
         new("meer-30472", 922, 161.5f) { Level = WaterY },
-        new("meer-6552", 1152, 49.5f, 2) { Level = ToyStoryFloor },
-        new("meer-60059", 1177, 211, 1) { Level = ToyStoryFloor },
-        new("meer-6592", ToverLakeX, 191, 0) { Level = ToyStoryFloor },
-        new("meer-3674", 1110.5f, 47.5f, 2) { Level = ToyStoryFloor },
-        new("meer-3654", 1184.5f, 66, 2) { Level = ToyStoryFloor },
-        new("meer-41072", 1082f, 132.5f) { Level = ToyStoryFloor },
-        new("meer-41071", 1143.5f, 109, 3) { Level = ToyStoryFloor },
-        new("meer-30259", 1117.5f, 139.5f) { Level = ToyStoryFloor },
-        new("meer-30210", 1075, 93.5f) { Level = ToyStoryFloor },
+        new("meer-6552", 1152, 49.5f, 2) { Level = 44.604f },
+        new("meer-60059", 1177, 211, 1) { Level = 44.604f },
+        new("meer-6592", ToverLakeX, 191, 0) { Level = 44.604f },
+        new("meer-3674", 1110.5f, 47.5f, 2) { Level = 44.604f },
+        new("meer-3654", 1184.5f, 66, 2) { Level = 44.604f },
+        new("meer-41072", 1082f, 132.5f) { Level = 44.604f },
+        new("meer-41071", 1143.5f, 109, 3) { Level = 44.604f },
+        new("meer-30259", 1117.5f, 139.5f) { Level = 44.604f },
+        new("meer-30210", 1075, 93.5f) { Level = 44.604f },
         new("meer-cruiseschip", 975, 84) { Level = 27.604f },
         new("meer-bos-klimbos", 1203f, 195f) { Level = 44.604f },
     ];
@@ -306,7 +306,7 @@ public static partial class BrickRealTownPlan
         Pose(1498, "harryset-76417", 1528, 408, 3, 44.604f);
         Pose(1499, "harryset-76405", 1575, 555, 0, 44.604f);
         Pose(1500, "harryset-76457", 1620, 500, 2, 44.604f);
-        Pose(1501, "harryset-75980", 1380, 350, 1, ToyStoryFloor);
+        Pose(1501, "harryset-75980", 1380, 350, 1, 44.604f);
         Pose(1502, "harryset-76453", 1620, 340, 2, 44.604f);
         Pose(1503, "harryset-76408", 1390, 452, 1, 44.604f);
         Pose(1504, "harryset-76391", 1648, 465, 0, 44.604f);

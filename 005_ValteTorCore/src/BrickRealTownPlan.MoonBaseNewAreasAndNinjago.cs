@@ -64,8 +64,8 @@ public static partial class BrickRealTownPlan
     }
 
     /// <summary>
-    /// Several coordinates reuse named constants (NinjagoGongX, BridgeX, CityFrom, RiverMiddle) as
-    /// positions, so changing those constants also moves these buildings.
+    /// The castle and lake buildings stand at offsets from CastleBridgeX and LakeX, so moving
+    /// either constant moves them too.
     /// </summary>
     private static Building[] NewAreas()
     {
@@ -76,7 +76,7 @@ public static partial class BrickRealTownPlan
 
             // Castle hill decorative landscape.
             new Building("6035", CastleBridgeX - 10.4f, 340f, 0){Level=53}, new Building("21325", CastleBridgeX - 36.4f, 360f, 2){Level=53}, new Building("6067", CastleBridgeX - 68.4f, 364f, 2){Level=53},
-            new Building("6040", CastleBridgeX - 94.4f, 368f, 2){Level=53}, new Building("6041", CastleBridgeX - 112.4f, NinjagoGongX, 2){Level=53}, new Building("10176", CastleBridgeX - 51.4f, 432f, 0){Level=53},
+            new Building("6040", CastleBridgeX - 94.4f, 368f, 2){Level=53}, new Building("6041", CastleBridgeX - 112.4f, 380f, 2){Level=53}, new Building("10176", CastleBridgeX - 51.4f, 432f, 0){Level=53},
             new Building("6080", CastleBridgeX + 13.6f, 438f, 0){Level=53}, new Building("6085", CastleBridgeX - 114.4f, 420f, 1){Level=53}, new Building("6073", CastleBridgeX + 31.6f, 400f, 3){Level=53},
             new Building("6061", CastleBridgeX - 80.4f, 404f, 0){Level=53}, new Building("6021", CastleBridgeX - 18.4f, 404f, 0){Level=53}, new Building("6022", CastleBridgeX + 15.6f, 381f, 1){Level=53},
             new Building("6030", CastleBridgeX - 96.4f, 436f, 1){Level=53},
@@ -87,7 +87,7 @@ public static partial class BrickRealTownPlan
             new Building("area-cablecar", CableCarX, -298f, 0) { Level = 40.604f },
 
             // Mountain avenue and its decorative pads.
-            new Building("31025",125,-395,1){Level=101}, new Building("349",CityStreetZ,-380,3){Level=101}, new Building("561412",171,-386,0){Level=101},
+            new Building("31025",125,-395,1){Level=101}, new Building("349",150f,-380,3){Level=101}, new Building("561412",171,-386,0){Level=101},
             new Building("30027",178,-394,0){Level=101}, new Building("60083",196,-361,1){Level=101},
 
             // Mountain village and ski run.
@@ -98,7 +98,7 @@ public static partial class BrickRealTownPlan
             new Building("6279", 934f, 140f, 0){Level=36},
             new Building("6235", LakeX - 14, 124f, 0){Level=36},
             new Building("1713", LakeX + 16, 120f, 3){Level=36},
-            new Building("6232", LakeX - 14, BridgeX, 1){Level=36},
+            new Building("6232", LakeX - 14, 160f, 1){Level=36},
             new Building("6285", LakeX - 36, 118f, 0){Level=33},
 
             // Pirate lake & its island (Barracuda Bay)
@@ -109,7 +109,7 @@ public static partial class BrickRealTownPlan
             new Building("area-harbour-road-2", 640f, 74f, 0) { Level = 40.604f },
             new Building("area-harbour-road-3", 880f, 32f, 0) { Level = 40.604f },
 
-            new Building("364",LakeX,-2,2), new Building("31048",1000-35,-18,3), new Building("3660",1000-132,BoulevardEase,2), new Building("6365",1000-108,WinterPadBlend,2), new Building("5766",1000-158,6,2),
+            new Building("364",LakeX,-2,2), new Building("31048",1000-35,-18,3), new Building("3660",1000-132,12f,2), new Building("6365",1000-108,10f,2), new Building("5766",1000-158,6,2),
 
             // Haven
             new Building("area-harbour", LakeX, 60f, 0) { Level = 27.604f },
@@ -124,13 +124,13 @@ public static partial class BrickRealTownPlan
             new Building("area-forest-trail", 1014f, 36f, 0) { Level = 33.604f },
 
             // Toy Story: on the stone field.
-            new Building("41075", 1108f, 128f, 0) { Level = ToyStoryFloor },
-            new Building("6071", 1172f, 82f, 0) { Level = ToyStoryFloor },
-            new Building("6066", 1182f, 176f, 0) { Level = ToyStoryFloor },
-            new Building("6054", 1090f, CityFrom, 0) { Level = ToyStoryFloor },
+            new Building("41075", 1108f, 128f, 0) { Level = 44.604f },
+            new Building("6071", 1172f, 82f, 0) { Level = 44.604f },
+            new Building("6066", 1182f, 176f, 0) { Level = 44.604f },
+            new Building("6054", 1090f, 198f, 0) { Level = 44.604f },
 
             // Forest
-            new Building("area-forest", 1130f, RiverMiddle, 0) { Level = 44.604f },
+            new Building("area-forest", 1130f, 137f, 0) { Level = 44.604f },
         ];
     }
 
@@ -218,8 +218,8 @@ public static partial class BrickRealTownPlan
         new Building("ninjago-haven", 460f, 668f, 0) { Level = 34.004f },
         new Building("ninjago-bounty", 452f, 700f, 0) { Level = 33.604f },
 
-        new Building("ninjago-bruggen", 380f, StrandBayX0, 0){Level=37.604f},
-        new Building("ninjago-grachten",380,StrandBayX0,0){Level=34.004f},
+        new Building("ninjago-bruggen", 380f, 600f, 0){Level=37.604f},
+        new Building("ninjago-grachten",380,600f,0){Level=34.004f},
 
         new Building("ninjago-groen",380,610,0){Level=37.604f},
 

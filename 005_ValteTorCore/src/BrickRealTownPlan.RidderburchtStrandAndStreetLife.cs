@@ -30,7 +30,7 @@ public static partial class BrickRealTownPlan
         new("disneyset-43283", 1502f, 568f, 0) { Level = 44.404f },
         new("ww-6769", 2400f, 276f, 2) { Level = ToyStoryFloor },
         new("disneyset-43304", 2194f, 274f, 2) { Level = 44.404f },
-        new("3185", 2070f, ToverInletZ, 2) { Level = ToyStoryFloor },
+        new("3185", 2070f, 340f, 2) { Level = ToyStoryFloor },
         new("21318", 2002f, 282f, 1) { Level = ToyStoryFloor },
         new("disneyset-43302", 2220f, 406f, 0) { Level = 44.404f },
         new("disneyset-21351", 2276f, 584f, 0) { Level = 44.404f },
@@ -93,14 +93,14 @@ public static partial class BrickRealTownPlan
         new("rb-1680", -46f, 349.5f, 0) { Level = 53f },
         new("rb-1974-3", 114f, 444.5f, 1) { Level = 53f },
         new("rb-9469", -3f, 341f, 0) { Level = 53f },
-        new("rb-30210", IndySouth, 446f, 1) { Level = 53f },
+        new("rb-30210", -300f, 446f, 1) { Level = 53f },
         new("rb-6102", 18.5f, 403f, 1) { Level = 53f },
     ];
 
     private static Building[] RoadsMore() =>
     [
         // Concrete/matte ground for manual roads.
-        new("town-weg-west", -100f, StrandBayCorner, 0) { Level = 40.604f },
+        new("town-weg-west", -100f, 24f, 0) { Level = 40.604f },
         new("town-weg-city", -95f, 217.5f, 0) { Level = 40.604f },
         new("town-weg-strand", -111f, 90f, 0) { Level = 36.204f },
         new("town-weg-zuidwest", -109f, -116.5f, 0) { Level = 40.604f },
@@ -109,7 +109,7 @@ public static partial class BrickRealTownPlan
         new("town-weg-oostweg", 192f, 29f, 0) { Level = 40.604f },
         new("town-weg-zakenwijk", 520f, CityStreetZ, 0) { Level = 40.604f },
         new("town-weg-ww-noord", -861.5f, 90.5f, 0) { Level = 40.604f },
-        new("town-weg-ww-parkeren", -862f, LavaNotchBearing, 0) { Level = 40.604f },
+        new("town-weg-ww-parkeren", -862f, 60f, 0) { Level = 40.604f },
         new("town-weg-ww-zuid", -861.5f, -119.5f, 0) { Level = 40.604f },
         new("town-weg-ww-lus", -862.5f, -204f, 0) { Level = 40.604f },
     ];
@@ -164,7 +164,7 @@ public static partial class BrickRealTownPlan
 
         new("science-museum", -668f, 346f, 0) { Level = 40.604f },
         new("science-planetarium", -617f, 350f, 0) { Level = 40.604f },
-        new("science-observatory", -656f, ToverLakeZ, 0) { Level = 40.604f },
+        new("science-observatory", -656f, 380f, 0) { Level = 40.604f },
         new("science-tvtower", -600f, 414f, 0) { Level = 40.604f },
         new("space-saturn-pad", -476f, 410f, 0) { Level = 40.604f },
         new("space-mission-control", -554f, 343f, 0) { Level = 40.604f },
@@ -176,7 +176,7 @@ public static partial class BrickRealTownPlan
         new("science-brickfactory", -258f, 345f, 0) { Level = 40.604f },
         new("science-chocolate", -217f, 344f, 0) { Level = 40.604f },
         new("science-carfactory", -156f, 351f, 0) { Level = 40.604f },
-        new("science-recycling", -253f, ToverLakeZ, 0) { Level = 40.604f },
+        new("science-recycling", -253f, 380f, 0) { Level = 40.604f },
 
         // Official Space child models.
         new("space-21309", -476f, 410f, 0) { Level = 45.4f },
@@ -187,7 +187,7 @@ public static partial class BrickRealTownPlan
         new("space-6346", -507f, 378f, 1) { Level = PlayFloorY },
         new("science-70814", -340f, 410f, 0) { Level = PlayFloorY },
         new("science-6949", -304f, 412f, 0) { Level = PlayFloorY },
-        new("science-6951", CableCarTopZ, 386f, 0) { Level = PlayFloorY },
+        new("science-6951", -258f, 386f, 0) { Level = PlayFloorY },
         new("science-6889", -322f, 384f, 0) { Level = PlayFloorY },
         new("science-5764", -300f, 386f, 0) { Level = PlayFloorY },
         new("science-40413", -312f, 343f, 0) { Level = PlayFloorY },
@@ -204,7 +204,7 @@ public static partial class BrickRealTownPlan
         new("science-6753", -156f, 412f, 1) { Level = PlayFloorY },
         new("science-7991", -242f, 410f, 0) { Level = PlayFloorY },
 
-        new("science-6661", -591f, ToverLakeZ, 1),
+        new("science-6661", -591f, 380f, 1),
     ];
 
     private static Building[] ShoppingCenter() =>
@@ -232,10 +232,10 @@ public static partial class BrickRealTownPlan
         : _strandRegion;
 
     /// <summary>
-    /// The shoreline wiggles around StrandBayShore with amplitude PlayRoundaboutRadius and a
+    /// The shoreline wiggles around StrandBayShore with amplitude 6 and a
     /// wavelength of about 2π / 0.09, roughly 70 studs.
     /// </summary>
-    public static float StrandShore(float x) => StrandBayShore + PlayRoundaboutRadius * MathF.Sin(x * 0.09f);
+    public static float StrandShore(float x) => StrandBayShore + 6f * MathF.Sin(x * 0.09f);
 
     /// <summary>
     /// Signed distance from (x, z) to a rectangle with corners rounded by radius r: negative
@@ -278,14 +278,14 @@ public static partial class BrickRealTownPlan
         foreach (var p in StrandPools)
             if (x >= p.X0 && x < p.X1 && z >= p.Z0 && z < p.Z1)
                 return p.X0 == 712f && p.Z0 == 284f
-                    ? z < p.Z0 + 6f ? 33 : z < p.Z0 + BoulevardEase ? PublishedV7TerrainRegionCount : p.Floor
+                    ? z < p.Z0 + 6f ? 33 : z < p.Z0 + 12f ? 32 : p.Floor
                     : p.Floor;
         // The lazy river is the band inside the outer rounded box but outside the inner one:
         // negative distance means inside, so outer < 0 and inner >= 0 selects the ring only.
         var (ox0, oz0, ox1, oz1, orad) = StrandLazyOuter;
         var (ix0, iz0, ix1, iz1, irad) = StrandLazyInner;
         if (RoundBox(x, z, ox0, oz0, ox1, oz1, orad) < 0 && RoundBox(x, z, ix0, iz0, ix1, iz1, irad) >= 0)
-            return PublishedV7TerrainRegionCount;
+            return 32;
         return null;
     }
 
@@ -368,7 +368,7 @@ public static partial class BrickRealTownPlan
     [
         new("strand-boulevard", 694f, 247f, 0) { Level = 34.604f },
         new("strand-strand", 696f, 222f, 0) { Level = 33.654f },
-        new("strand-pier", 733f, CityFrom, 0) { Level = 31.604f },
+        new("strand-pier", 733f, 198f, 0) { Level = 31.604f },
         new("strand-jachthaven", 612f, 191f, 0) { Level = 31.004f },
         new("strand-vuurtoren", 801f, 192f, 0) { Level = 34.604f },
 
@@ -443,7 +443,7 @@ public static partial class BrickRealTownPlan
         new(StreetLifeBalloonModel, 64f, 0f, 0) { Level = 17f },
 
         new("town-life-square", IceCreamCartX, 13f, 0) { Level = 41.4f },
-        new("town-life-playground", IndyRampZ, 27.25f, 0) { Level = GroundY },
+        new("town-life-playground", 120f, 27.25f, 0) { Level = GroundY },
     ];
 
     private static Building[] StreetLifeMore() =>
@@ -455,13 +455,13 @@ public static partial class BrickRealTownPlan
     private static Building[] ThemeParkMore() =>
     [
         // Theme park promenades, stalls, queues and attractions.
-        new("town-park-promenade-noord", CableCarX, -100f, 0),
-        new("town-park-promenade-zuid", CableCarX, -190f, 0),
+        new("town-park-promenade-noord", 144f, -100f, 0),
+        new("town-park-promenade-zuid", 144f, -190f, 0),
         new("town-park-kraampjes-noord", 155.319f, -90.8f, 0),
         new("town-park-kraampjes-zuid", 155.208f, -116.4f, 0),
         new("town-park-fontein", 143.968f, -141.738f, 0),
-        new("town-park-ingang", CableCarX, -73f, 0),
-        new("town-park-spelletjes", HarbourTo, -80f, 0),
+        new("town-park-ingang", 144f, -73f, 0),
+        new("town-park-spelletjes", 188f, -80f, 0),
         new("town-park-smulplein", 122f, -80f, 0),
         new("town-park-speeltuin", 90f, -80f, 0),
         new("town-park-wachtrij-achtbaan", 134.4f, -123f, 0),
