@@ -14,7 +14,7 @@ internal static partial class NetIO
         int settingCount = reader.ReadInt32();
         // The length check also reserves four bytes for the conveyor count that follows, so that
         // read cannot run past the end after the settings loop.
-        if (settingCount is < 0 or > MaxClaimedBoatKeys ||
+        if (settingCount is < 0 or > 32768 ||
             reader.BaseStream.Length - reader.BaseStream.Position < settingCount * CircuitSettingBytes + sizeof(int))
             throw new InvalidDataException("bad circuit setting count or length");
         // Each list may hold at most one entry per block position; the set is cleared between
@@ -31,7 +31,7 @@ internal static partial class NetIO
         int conveyorCount = reader.ReadInt32();
         // As with settings, four extra bytes are reserved for the device count that follows; each
         // conveyor is three Int32 coordinates and one direction byte, 13 bytes.
-        if (conveyorCount is < 0 or > MaxClaimedBoatKeys ||
+        if (conveyorCount is < 0 or > 32768 ||
             reader.BaseStream.Length - reader.BaseStream.Position < conveyorCount * (sizeof(int) * 3 + sizeof(byte)) + sizeof(int))
             throw new InvalidDataException("bad circuit conveyor count or length");
         occupied.Clear();
@@ -46,7 +46,7 @@ internal static partial class NetIO
         }
 
         int deviceCount = reader.ReadInt32();
-        if (deviceCount is < 0 or > MaxVehicleTrackPoints ||
+        if (deviceCount is < 0 or > 2048 ||
             reader.BaseStream.Length - reader.BaseStream.Position < deviceCount * CircuitDeviceBytes)
             throw new InvalidDataException("bad circuit device count or length");
         occupied.Clear();

@@ -504,7 +504,7 @@ internal static partial class NetIO
         {
             return;
         }
-        if (n.FruitRequests.Count > SnapshotPlayerExtendedBytes)
+        if (n.FruitRequests.Count > 32)
         {
             throw new InvalidDataException("too many fruit requests");
         }
@@ -545,7 +545,7 @@ internal static partial class NetIO
         }
         int count = r.ReadByte();
         // The writer never emits an empty list, so a zero count here is malformed.
-        if (count is < 1 or > SnapshotPlayerExtendedBytes || r.BaseStream.Length - r.BaseStream.Position < count * SnapshotPlayerBaseBytes)
+        if (count is < 1 or > 32 || r.BaseStream.Length - r.BaseStream.Position < count * 26)
         {
             throw new InvalidDataException("invalid fruit request length");
         }
@@ -589,7 +589,7 @@ internal static partial class NetIO
         {
             return;
         }
-        if (n.FruitState.Count > 2800 || n.FruitBags.Count > MaxSnapshotEntities)
+        if (n.FruitState.Count > 2800 || n.FruitBags.Count > 128)
         {
             throw new InvalidDataException("too much fruit state");
         }
@@ -656,7 +656,7 @@ internal static partial class NetIO
             n.FruitState.Add(new KeyValuePair<string, string>(key, value));
         }
         count = r.ReadInt32();
-        if (count < 0 || count > MaxSnapshotEntities)
+        if (count < 0 || count > 128)
         {
             throw new InvalidDataException("invalid fruit bag count");
         }
@@ -692,8 +692,8 @@ internal static partial class NetIO
         {
             return;
         }
-        // Cell -1 is allowed and travels as a signed byte. The upper bound is MaxSnapshotCoopGems.
-        if (chess.Sequence <= 0 || chess.Cell is < -1 or >= MaxSnapshotCoopGems
+        // Cell -1 is allowed and travels as a signed byte. The upper bound is 64.
+        if (chess.Sequence <= 0 || chess.Cell is < -1 or >= 64
             || chess.Kind is < ChessInputKind.Act or > ChessInputKind.PutBack)
         {
             throw new InvalidDataException("invalid chess input");
@@ -719,7 +719,7 @@ internal static partial class NetIO
         // The kind byte is cast without a check, so the range test below is what rejects unknown
         // values.
         var chess = new NetChessInput(reader.ReadInt32(), reader.ReadSByte(), (ChessInputKind)reader.ReadByte());
-        if (chess.Sequence <= 0 || chess.Cell is < -1 or >= MaxSnapshotCoopGems
+        if (chess.Sequence <= 0 || chess.Cell is < -1 or >= 64
             || chess.Kind is < ChessInputKind.Act or > ChessInputKind.PutBack)
         {
             throw new InvalidDataException("invalid chess input");

@@ -23,19 +23,19 @@ internal static partial class NetIO
         float.IsFinite(state.Timer) && state.Timer is >= -1f and <= 1000f &&
         float.IsFinite(state.Radius) && state.Radius is >= 0f and <= 100f &&
         float.IsFinite(state.Cooldown) && state.Cooldown is >= 0f and <= 10f &&
-        state.Total is >= 0 and <= MaxSnapshotPlayers &&
+        state.Total is >= 0 and <= 256 &&
         state.Found >= 0 && state.Found <= state.Total &&
         IsFinitePose(state.Center, 0f, 0f) && IsFinitePose(state.Goal, 0f, 0f) &&
         (!state.Hint.HasValue || IsFinitePose(state.Hint.Value, 0f, 0f)) &&
         state.Result is not null && state.Result.Length <= 500 &&
-        state.Targets is not null && state.Targets.Count <= MaxSnapshotCoopGems &&
+        state.Targets is not null && state.Targets.Count <= 64 &&
         state.Participants is not null && state.Participants.Count <= MaxSnapshotPlayers &&
         state.Targets.All(value => IsFinitePose(value, 0f, 0f)) &&
         state.Participants.Select(participant => participant.Id).Distinct().Count() == state.Participants.Count &&
         state.Participants.All(participant =>
             participant.Id is > 0 and <= 2027 &&
             float.IsFinite(participant.Score) && participant.Score is >= 0f and <= 10000f &&
-            participant.Progress is >= 0 and <= MaxSnapshotCoopGems);
+            participant.Progress is >= 0 and <= 64);
 
     /// <summary>
     /// Writes nothing when there is no mini-game, matching the reader, which treats a missing
@@ -67,7 +67,7 @@ internal static partial class NetIO
         writer.Write(state.Hint.HasValue);
         if (state.Hint.HasValue) WriteMiniGameVector(writer, state.Hint.Value);
         writer.Write(state.Result);
-        // The count fits a byte because ValidMiniGameState limits Targets to MaxSnapshotCoopGems.
+        // The count fits a byte because ValidMiniGameState limits Targets to 64.
         writer.Write((byte)state.Targets.Count);
         foreach (Vector3 target in state.Targets) WriteMiniGameVector(writer, target);
         writer.Write((ushort)state.Participants.Count);
@@ -127,7 +127,7 @@ internal static partial class NetIO
         if (reader.ReadBoolean()) state.Hint = ReadMiniGameVector(reader);
         state.Result = ReadBoundedUtf8(reader, 500, "multiplayer game result");
         int count = reader.ReadByte();
-        if (count > MaxSnapshotCoopGems) throw new InvalidDataException("too many multiplayer game targets");
+        if (count > 64) throw new InvalidDataException("too many multiplayer game targets");
         for (int index = 0; index < count; ++index) state.Targets.Add(ReadMiniGameVector(reader));
         count = reader.ReadUInt16();
         if (count > MaxSnapshotPlayers) throw new InvalidDataException("too many multiplayer game players");
@@ -321,7 +321,7 @@ internal static partial class NetIO
 
     internal static void WritePlanetaryInput(BinaryWriter w, NetPlanetaryInput input)
     {
-        if (input.Actors.Count > 4 || input.Edits.Count > MaxDockedVehicleStates)
+        if (input.Actors.Count > 4 || input.Edits.Count > 4096)
             throw new InvalidDataException("planet input limit");
         WriteWorldEdition(w, PlanetaryInputEditionMarker, input.Edition, input.PartsLayoutVersion);
         w.Write(input.Seed); w.Write(input.Baseline); w.Write(input.JoinMask);
@@ -359,7 +359,7 @@ internal static partial class NetIO
             input.Actors.Add(actor);
         }
         actors = r.ReadInt32();
-        if (actors is < 0 or > MaxDockedVehicleStates)
+        if (actors is < 0 or > 4096)
             throw new InvalidDataException("planet edit request limit");
         for (int i = 0; i < actors; ++i)
         {
@@ -376,14 +376,14 @@ internal static partial class NetIO
 
     internal static void WritePlanetarySnapshot(BinaryWriter w, NetPlanetarySnapshot s)
     {
-        if (s.Actors.Count > MaxSnapshotPlayers || s.Occupants.Count > MaxSnapshotPlayers || s.Edits.Count > MaxDockedVehicleStates)
+        if (s.Actors.Count > MaxSnapshotPlayers || s.Occupants.Count > MaxSnapshotPlayers || s.Edits.Count > 4096)
             throw new InvalidDataException("planet snapshot limit");
         WriteWorldEdition(w, PlanetarySnapshotEditionMarker, s.Edition, s.PartsLayoutVersion);
         // The region text has the same limit checked here before writing, and "v1|" is used when
         // no text is set.
-        if ((s.SpaceRegions?.Length ?? 0) > MaxSnapshotPlayers)
+        if ((s.SpaceRegions?.Length ?? 0) > 256)
             throw new InvalidDataException("planet region profile limit");
-        WriteRocketSpaceText(w, s.SpaceRegions ?? "v1|", MaxSnapshotPlayers);
+        WriteRocketSpaceText(w, s.SpaceRegions ?? "v1|", 256);
         w.Write(s.Seed); w.Write(s.Baseline);
         WritePlanetVector(w, s.Rocket.Position); WritePlanetVector(w, s.Rocket.Velocity);
         WritePlanetQuaternion(w, s.Rocket.Orientation);
@@ -423,7 +423,7 @@ internal static partial class NetIO
     internal static NetPlanetarySnapshot ReadPlanetarySnapshot(BinaryReader r)
     {
         var edition = ReadPlanetaryEdition(r, PlanetarySnapshotEditionMarker, out int partsLayoutVersion);
-        string spaceRegions = ReadRocketSpaceText(r, MaxSnapshotPlayers);
+        string spaceRegions = ReadRocketSpaceText(r, 256);
         var s = new NetPlanetarySnapshot
         {
             SpaceRegions = spaceRegions,
@@ -498,7 +498,7 @@ internal static partial class NetIO
         }
         s.ResetEdits = r.ReadBoolean(); s.EditAck = r.ReadInt32(); s.EditRemaining = r.ReadInt32();
         int edits = r.ReadInt32();
-        if (s.EditAck < 0 || s.EditRemaining < 0 || edits < 0 || edits > MaxDockedVehicleStates)
+        if (s.EditAck < 0 || s.EditRemaining < 0 || edits < 0 || edits > 4096)
             throw new InvalidDataException("planet edit batch limit");
         for (int i = 0; i < edits; ++i) s.Edits.Add(new(ReadPlanetCell(r), ReadPlanetBlock(r)));
         s.TownStories = ReadTownStories(r);

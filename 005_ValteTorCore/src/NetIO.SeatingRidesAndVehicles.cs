@@ -277,9 +277,9 @@ internal static partial class NetIO
             // The remaining-length check runs before any target is read, so a corrupt count fails
             // at once instead of partway through the loop. The extra ushort is for the peer count
             // that follows the targets.
-            if (targetCount > SnapshotPlayerExtendedBytes ||
+            if (targetCount > 32 ||
                 reader.BaseStream.Length - reader.BaseStream.Position <
-                    (long)targetCount * SnapshotPlayerExtendedBytes + sizeof(ushort))
+                    (long)targetCount * 32 + sizeof(ushort))
                 throw new InvalidDataException("invalid shared activity target count");
             for (int index = 0; index < targetCount; index++)
                 state.Targets.Add(new NetSharedActivityTarget(

@@ -17,13 +17,13 @@ internal static partial class NetIO
         // The length check runs before the loop so a huge count cannot trigger millions of reads.
         // It assumes 13 bytes per delta: three Int32 coordinates plus what ReadBlockType consumes.
         // The Int64 cast keeps the product from wrapping.
-        if (deltaCount < 0 || deltaCount > MaxSnapshotBlockDeltas || br.BaseStream.Position + (Int64)deltaCount * 13 > br.BaseStream.Length) throw new InvalidDataException($"bad snapshot block-delta count {deltaCount}");
+        if (deltaCount < 0 || deltaCount > MaxSnapshotBlockDeltas || br.BaseStream.Position + (Int64)deltaCount * SnapshotBlockDeltaBytes > br.BaseStream.Length) throw new InvalidDataException($"bad snapshot block-delta count {deltaCount}");
         for (Int32 i = 0; i < deltaCount; i++) s.BlockDeltas.Add(new NetBlockDelta(br.ReadInt32(), br.ReadInt32(), br.ReadInt32(), ReadBlockType(br)));
         Int32 n = br.ReadInt32();
         Int64 remaining = br.BaseStream.Length - br.BaseStream.Position;
         // Each player needs at least 26 bytes: a 4-byte slot, a 12-byte position, 4-byte yaw and
         // pitch, and two tile bytes. The count is bounded first, so n * 26 stays within Int32.
-        if (n < 0 || n > MaxSnapshotPlayers || remaining < n * 26) throw new InvalidDataException($"bad snapshot player count {n}");
+        if (n < 0 || n > MaxSnapshotPlayers || remaining < n * SnapshotPlayerBaseBytes) throw new InvalidDataException($"bad snapshot player count {n}");
         // Whether the six appearance bytes are present is decided for the whole list from the
         // remaining length, not per player. All players in one snapshot therefore share one
         // layout.
@@ -137,7 +137,7 @@ internal static partial class NetIO
             }
             // A remaining edit count may never exceed the total. A total of 0 with 0 remaining is
             // valid.
-            if (s.ProtocolVersion <= 0 || s.WorldHeight <= 0 || s.WorldHeight > MaxDockedVehicleStates || s.WorldEditSyncTotal < 0 || s.WorldEditSyncRemaining < 0 || s.WorldEditSyncRemaining > s.WorldEditSyncTotal)
+            if (s.ProtocolVersion <= 0 || s.WorldHeight <= 0 || s.WorldHeight > 4096 || s.WorldEditSyncTotal < 0 || s.WorldEditSyncRemaining < 0 || s.WorldEditSyncRemaining > s.WorldEditSyncTotal)
                 throw new InvalidDataException("bad snapshot world identity");
             s.HasWorldIdentity = true;
         }

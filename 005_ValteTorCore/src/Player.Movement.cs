@@ -243,11 +243,11 @@ public sealed class Player
         }
         else if (Crouching && CanStand(w)) { AutoCrouched = Crouching = false; }
 
-        // An auto-crouch moves at WalkSpeed * CrouchEyeH (4.5 * 0.8 = 3.6); a chosen crouch moves
+        // An auto-crouch moves at WalkSpeed * 0.8 (4.5 * 0.8 = 3.6); a chosen crouch moves
         // at 4.5 * 0.45 = 2.025, each scaled by SpeedBoost.
         float speed = Flying ? (sprint ? FlySpeed * flyBoost : FlySpeed)
             : Swimming ? (sprint ? 4.2f : 3.2f) * SpeedBoost
-            : Crouching ? WalkSpeed * (AutoCrouched ? CrouchEyeH : 0.45f) * SpeedBoost : (sprint ? SprintSpeed : WalkSpeed) * SpeedBoost;
+            : Crouching ? WalkSpeed * (AutoCrouched ? 0.8f : 0.45f) * SpeedBoost : (sprint ? SprintSpeed : WalkSpeed) * SpeedBoost;
         var wish = wishDir; wish.Y = 0;
         if (wish.LengthSquared() > 1e-4f) wish = Vector3.Normalize(wish);
 
@@ -301,9 +301,9 @@ public sealed class Player
                 if (!OnGround && jump && Velocity.Y < 0)
                 {
                     Gliding = true;
-                    // Gliding falls with gravity scaled by HalfW (0.3) and is capped at 3.5
+                    // Gliding falls with gravity scaled by 0.3 and is capped at 3.5
                     // downward.
-                    Velocity.Y -= Gravity * gravityScale * HalfW * dt;
+                    Velocity.Y -= Gravity * gravityScale * 0.3f * dt;
                     if (Velocity.Y < -3.5f) Velocity.Y = -3.5f;
                 }
                 else Velocity.Y -= Gravity * gravityScale * dt;
