@@ -276,12 +276,12 @@ public sealed class CityRoads
             // taken off and the new layer's are added: 3000 generated, 400 before and 900 after
             // gives 3500.
             var generated = _world.PartWorld.GeneratedChunk(cx, cz).Count;
-            if (generated + WorstPartsPerChunk <= 4096)
+            if (generated + WorstPartsPerChunk <= BrickPartWorld.MaximumPartsPerChunk)
                 continue;
             // Over a chunk that is already dense, the change must fit once its
             // parts before and after are counted.
             if (generated - before.CountParts(source, cx, cz) + after.CountParts(source, cx, cz)
-                > 4096)
+                > BrickPartWorld.MaximumPartsPerChunk)
                 return false;
         }
         return true;

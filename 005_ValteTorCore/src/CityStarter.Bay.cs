@@ -65,10 +65,10 @@ public static partial class CityStarter
         {
             var du = at.X - BaySkylineU;
             var dv = at.Y - BaySkylineV;
-            // The height drops .72 per unit from the skyline centre, with BridgeWidth as its
+            // The height drops .72 per unit from the skyline centre, with 20 as its
             // floor, plus noise of ±8. For example, a point 50 away gets 118 - 36 = 82 before
             // noise.
-            return System.MathF.Max(BridgeWidth, 118f - 0.72f * System.MathF.Sqrt(du * du + dv * dv))
+            return System.MathF.Max(20f, 118f - 0.72f * System.MathF.Sqrt(du * du + dv * dv))
                 + (_noise.Fractal(at.X, at.Y, 2, 0.03f, 2f, 0.5f) - 0.5f) * 16f;
         }
 
@@ -148,7 +148,7 @@ public static partial class CityStarter
             Mark("beach-props", 1, 76f, 366f, CityStarterDistrict.Resort);
             foreach (var w in new[] { _beach1, _beach2, _beachCross })
                 foreach (var side in new[] { 1, -1 })
-                    Front(w, side, BayHomes, CityStarterDistrict.Beach, 8f, float.MaxValue, 2f, 8f, BridgeWidth,
+                    Front(w, side, BayHomes, CityStarterDistrict.Beach, 8f, float.MaxValue, 2f, 8f, 20f,
                         null, 14f, 8f, .55f, .5f);
             _room = int.MaxValue;
         }
@@ -156,7 +156,7 @@ public static partial class CityStarter
         // The photographer's plot, south-east of the bay.
         private void PhotoPlace()
         {
-            // The plot's own extent offsets the corner, so its footprint starts at (8024, 8460).
+            // Adding the plot's own extent to the corner puts the set's origin at (8024, 8460).
             if (!Extent("foto-plek", 0, out var a, out _)
                 || !Put("foto-plek", 0, 8024f + a.X, 8460f + a.Z, CityStarterDistrict.Leisure, null, null, false, 0f))
                 _plan.Refused.Add("foto-plek");
@@ -176,7 +176,7 @@ public static partial class CityStarter
             foreach (var side in new[] { 1, -1 })
                 Front(_farmRoad, side, new[] { ("7637", 1), ("resort-boerderij", 1), ("wijk-golfclub", 1),
                     ("veh-manege", 1), ("meer-haven-camping", 1), ("castle-more-farm", 1) },
-                    CityStarterDistrict.Countryside, 8f, float.MaxValue, 4f, 8f, 120f, null, 10f, BridgeWidth, 0f, 0f);
+                    CityStarterDistrict.Countryside, 8f, float.MaxValue, 4f, 8f, 120f, null, 10f, 20f, 0f, 0f);
 
             foreach (var (wx, wz) in new[] { (-480f, -420f), (-430f, -480f), (-560f, -400f), (-220f, -560f), (-140f, -600f),
                     (-60f, -560f), (40f, -600f), (140f, -620f), (240f, -560f), (330f, -520f), (-760f, -340f), (-700f, -400f),

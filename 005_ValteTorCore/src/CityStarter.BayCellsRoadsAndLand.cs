@@ -451,7 +451,7 @@ public static partial class CityStarter
                 }
             }
             Quay(2, -172, 60, -146);
-            Quay(212f, PhotoU, 300f, -156);
+            Quay(212f, -168f, 300f, -156);
             Deepen(-143f, -289, -121, -149, CanalBed);
             // These two paved strips at BridgeLevel are written last, so the bridge ends are not
             // undone by the quay passes above.

@@ -96,13 +96,13 @@ public static partial class CityStarter
                 false, null, 36);
             this._north1 = this.Road(CityRoadKind.Street, -40, -316, 30, -336, -6, -314,
                 false, 36, 36);
-            this._inner0 = this.Road(CityRoadKind.Street, -128, 46, -4, 70, -66, HarbourBed,
+            this._inner0 = this.Road(CityRoadKind.Street, -128, 46, -4, 70, -66, 26,
                 false, null, null);
             this._inner1b = this.Road(CityRoadKind.Street, -87, 117, -26, 125, -56, 140,
                 false, null, null);
             this._inner2b = this.Road(CityRoadKind.Street, 130, 22, 121, 172, 152, 100,
                 false, null, null);
-            this._inner3 = this.Road(CityRoadKind.Street, 61, 167, 54, 233, 66, RoomForThePlayer,
+            this._inner3 = this.Road(CityRoadKind.Street, 61, 167, 54, 233, 66, 200,
                 false, null, null);
             this._inner6 = this.Road(CityRoadKind.Street, 54, 233, 9, 287, 40, 264,
                 false, null, null);

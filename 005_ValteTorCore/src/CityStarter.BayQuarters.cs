@@ -250,10 +250,10 @@ public static partial class CityStarter
 
             PutStop("wijk-metro", 3, -157f, 533f, CityStarterDistrict.Canals);
 
-            Wall(_inner1, 1, CanalHouses, CityStarterDistrict.Canals, 10f, BridgeWidth,
+            Wall(_inner1, 1, CanalHouses, CityStarterDistrict.Canals, 10f, 20f,
                 CanalWarm, CanalCool);
 
-            Wall(_outer1a, -1, CanalHouses, CityStarterDistrict.Canals, 10f, BridgeWidth,
+            Wall(_outer1a, -1, CanalHouses, CityStarterDistrict.Canals, 10f, 20f,
                 CanalWarm, CanalCool);
 
             Wall(_dam, -1, CanalHouses, CityStarterDistrict.Canals,
@@ -317,18 +317,18 @@ public static partial class CityStarter
         private void Works()
         {
             // Middle: the working harbour.
-            _room = HarbourBed;
+            _room = 26;
             foreach (var way in new[] { _works2, _works3, _works1 })
                 foreach (var a in new[] { 1, -1 })
                     Front(way, a,
                         WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
-                        spareGap: BridgeWidth);
+                        spareGap: 20f);
 
             _room = HarbourH;
             foreach (var way in new[] { _works4 })
                 foreach (var a in new[] { 1, -1 })
                     Front(way, a, WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
-                        spareGap: BridgeWidth);
+                        spareGap: 20f);
         }
 
         private void HillQuarter()
@@ -606,7 +606,7 @@ public static partial class CityStarter
             if (u > 40f && u < 262f && v > 500f && v < 816f) return true;
             if (Old(-430f, 70f, 84f, 172f) < 1f) return true;
             if (Old(-50f, -326f, 96f, 40f) < 1f) return true;
-            if (Old(BridgeV1, -470f, 60f, 90f) < 1f) return true;
+            if (Old(-150f, -470f, 60f, 90f) < 1f) return true;
             if (u > -500f && u < 60f && v > 736f && v < 880f) return true;
 
             // The garden finish is set before the test, so a false result still leaves finish as
