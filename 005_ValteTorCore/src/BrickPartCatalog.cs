@@ -21,9 +21,9 @@ public static class BrickPartCatalog
     public const double StudHeightWorld = 0.1;
     public const double SlopeLowLipHeightWorld = 0.1;
     /// <summary>
-    /// Half a stud in world units: 4 mm / 8 mm = 0.5.
+    /// The depth of a slope's ramp in world units: one stud, 0.5.
     /// </summary>
-    public const double SlopeRampDepthWorld = 4.0 / StudPitchMillimetres;
+    public const double SlopeRampDepthWorld = WorldUnitsPerStud;
 
     private const string Basic = "https://www.lego.com/en-us/pick-and-build/pick-a-brick?elementGroup=EG00020&includeOutOfStock=true&perPage=200";
     private const string WhiteBricks = "https://www.lego.com/fr-ca/pick-and-build/pick-a-brick?elementGroup=EG00029&includeOutOfStock=true&perPage=200";

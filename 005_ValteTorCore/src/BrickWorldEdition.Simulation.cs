@@ -36,7 +36,7 @@ public sealed partial class Simulation
             }
             if (site.Id == "brickspace" && RocketAlive)
             {
-                var control = BrickSiteCell(site, CityRailMostRoadSamples, 1, -12);
+                var control = BrickSiteCell(site, 10, 1, -12);
                 PlaceFlyingVehicleNear(1, new Vector3(
                     control.Item1 + 0.5f, control.Item2, control.Item3 + 0.5f));
             }
@@ -78,8 +78,8 @@ public sealed partial class Simulation
         if (Edition != WorldEdition.Parts || PartsLayoutVersion < 2) return;
         foreach (var district in BrickThemeDistricts.ForLayout(PartsLayoutVersion))
             list.Add(new PointOfInterest(district.Name,
-                new Vector3(DressingMaximumCells + district.X, 41f,
-                    DressingMaximumCells + district.Z), PoiKind.Nature, -1));
+                new Vector3(BrickPartsTerrainSource.Centre + district.X, 41f,
+                    BrickPartsTerrainSource.Centre + district.Z), PoiKind.Nature, -1));
         if (PartsLayoutVersion >= 4)
             foreach (var building in BrickSpectacleBuildingPlan.ForLayout(PartsLayoutVersion))
                 list.Add(new PointOfInterest(building.Name, building.Entrance, PoiKind.Nature, -1));
