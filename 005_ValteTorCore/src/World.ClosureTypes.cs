@@ -68,7 +68,7 @@ public sealed partial class World : IBlockSink
     }
         internal void fmh(HashSet<long> values, ref pd a)
     {
-        // The predicate here uses key >> 24 for the building, while fmg uses key / 1024, so the
+        // The predicate here uses key >> 24 for the building, while IsSetDoor uses key / 1024, so the
         // two treat keys in different layouts.
         var rows = values.Where(key => key >> 24 == @set.Building).OrderBy(key => key).ToArray();
         // The count is written before the rows, and rows are sorted so the same set always writes
