@@ -113,7 +113,7 @@ public sealed partial class World : IBlockSink
         public World fol;
         /// <summary>
         /// Does nothing when the model has no building in the plan or no vehicle poses; actors
-        /// beyond the roster, the poses or MaximumTownStoryPosesPerView are dropped.
+        /// beyond the roster, the poses or the first 64 are dropped.
         /// </summary>
         internal void fom(string model, TownLifeActor[] roster)
     {
@@ -122,7 +122,7 @@ public sealed partial class World : IBlockSink
         {
             return;
         }
-        for (int i = 0; i < roster.Length && i < poses.Length && i < MaximumTownStoryPosesPerView; i++)
+        for (int i = 0; i < roster.Length && i < poses.Length && i < 64; i++)
         {
             if (poses[i].Kind != RealTownVehicle.Life)
             {

@@ -292,18 +292,18 @@ public sealed partial class World : IBlockSink
         if (ride < 0 && BusAtStop(out TownTraffic bus)
             && Vector2.Distance(bus.Centre, new Vector2(feet.X, feet.Z)) < bus.HalfLength + 2.5f
             && MathF.Abs(bus.Y - feet.Y) < 2.0f && _busPassengers.Count < 6)
-        { ride = -3; train = 0; }
+        { ride = BusRide; train = 0; }
         if (ride < 0 && PlaneAtStand(out TownTraffic plane)
             && Vector2.Distance(new Vector2(BrickRealTownPlan.OriginX + GateExitX, BrickRealTownPlan.OriginZ + GateExitZ),
                                 new Vector2(feet.X, feet.Z)) < 6f
             && MathF.Abs(plane.Y - feet.Y) < 2.5f && _planePassengers.Count < 4)
-        { ride = -2; train = 0; }
+        { ride = PlaneRide; train = 0; }
         if (ride == -1)
         {
             EnsureRealTownLife();
             if (TryFindPlayRide(feet, out int play)) { ride = play; train = 0; }
         }
-        if (ride == -1 && TryFindTownSeat(feet, out int seat)) { ride = -6; train = seat; }
+        if (ride == -1 && TryFindTownSeat(feet, out int seat)) { ride = SeatRide; train = seat; }
         return ride != -1;
     }
 
@@ -429,16 +429,16 @@ public sealed partial class World : IBlockSink
     {
         if (IsRidingRealTownRide(rider)) return false;
         // -4 and -5 are play rides, and -6 is a town seat whose index arrives in train.
-        if (ride is >= -5 and <= -4) return BoardPlayRide(ride, rider);
-        if (ride == -6) return SitOnTownSeat(train, rider);
-        if (ride == -2)
+        if (ride is >= PlaySlide and <= PlayRoundabout) return BoardPlayRide(ride, rider);
+        if (ride == SeatRide) return SitOnTownSeat(train, rider);
+        if (ride == PlaneRide)
         {
             if (!PlaneAtStand(out TownTraffic plane) || _planePassengers.Count >= 4) return false;
             _planePassengers.Add(rider);
             plane.Hold = 5f;
             return true;
         }
-        if (ride == -3)
+        if (ride == BusRide)
         {
             if (!BusAtStop(out TownTraffic bus) || _busPassengers.Count >= 6) return false;
             _busPassengers.Add(rider);
