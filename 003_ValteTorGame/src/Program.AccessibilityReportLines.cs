@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct aaf
+    private struct AccessibilityReportLines
     {
         public List<string> widgetLines;
         public string[] actionLines;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct xa
+    private struct ActionCardGrid
     {
         public Graphics g;
         public int cardIndex;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct vi
+    private struct AdventurePagerScope
     {
         public Graphics g;
     }

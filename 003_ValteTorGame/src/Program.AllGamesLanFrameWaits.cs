@@ -6,9 +6,9 @@ internal static partial class Program
 {
     /// <summary>The two waits of one lock-step TCP frame: the host reading this frame's guest input,
     /// then the guest reading the snapshot the host broadcast.</summary>
-    private sealed class dp
+    private sealed class AllGamesLanFrameWaits
     {
-        public dn enk;
+        public AllGamesLanScope playtest;
         public List<(int, string, NetInput)> batch;
         public NetSnapshot received;
 
@@ -16,15 +16,15 @@ internal static partial class Program
         /// Ready once the host's inputs hold the guest's slot with the sequence number just sent, so
         /// a stale batch from an earlier frame is never taken.
         /// </summary>
-        internal bool enl()
+        internal bool ReadCurrentBatch()
         {
-            var inputs = enk.server.ReadAllInputs();
-            if (!inputs.Any(peer => peer.Item1 == enk.client.MySlot && peer.Item3.EntityActionSequence == enk.sequence))
+            var inputs = playtest.server.ReadAllInputs();
+            if (!inputs.Any(peer => peer.Item1 == playtest.client.MySlot && peer.Item3.EntityActionSequence == playtest.sequence))
                 return false;
             batch = inputs;
             return true;
         }
 
-        internal bool enm() => (received = enk.client.ConsumeLatest()) != null;
+        internal bool ReceiveSnapshot() => (received = playtest.client.ConsumeLatest()) != null;
     }
 }

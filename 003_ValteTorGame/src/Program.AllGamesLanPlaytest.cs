@@ -13,7 +13,7 @@ using ValteTor.Render;
 namespace ValteTor.Game {
 internal static partial class Program {
     /// <summary>Half the side of the flat, dry arena the LAN probes play on, in blocks.</summary>
-    private const int LaneProbeCollisionRadius = 76;
+    private const int PlaytestArenaRadius = 76;
 
     /// <summary>
     /// Runs two simulations joined by a loopback TCP server and client, plays every shared
@@ -58,7 +58,7 @@ internal static partial class Program {
             cx = (int)MathF.Floor(host.SpawnPos.X); cz = (int)MathF.Floor(host.SpawnPos.Z);
             floor = (int)MathF.Floor(host.GetGameVenues()[0].Position.Y);
             report.AppendLine("method=offscreen native D3D11; ordinary simulated FrameInput at 0.1s; two simulations over real loopback TCP; host P1 and guest P1/P2.");
-            report.AppendLine($"fixture=flat dry arena {cx},{floor},{cz}, radius {LaneProbeCollisionRadius}; avatar staging is explicit; no scores, progress, timers or winners are injected. Treasure uses a declared host-position oracle solely to drive the test avatar; the guest UI must not reveal it.");
+            report.AppendLine($"fixture=flat dry arena {cx},{floor},{cz}, radius {PlaytestArenaRadius}; avatar staging is explicit; no scores, progress, timers or winners are injected. Treasure uses a declared host-position oracle solely to drive the test avatar; the guest UI must not reveal it.");
             report.AppendLine("coverage=all 17 guest catalog requests and shared start/state; full Build and seven shared activities here. The companion multiplayer-workflow and coop-switch probes verify the other nine complete play routes.");
             Emotes(host, 1); Emotes(guest, 2);
             var hostEdits = new List<NetBlockDelta>(); var guestEdits = new List<NetBlockDelta>(); bool captureGuestEdits = false;
@@ -415,7 +415,7 @@ internal static partial class Program {
                 sim.AirplaneAlive = sim.AirplaneTier2Alive = sim.HelicopterAlive = sim.RocketAlive = false;
                 sim.BalloonAlive = sim.BoatAlive = sim.TrainCartAlive = false;
                 sim.DockedBoats.Clear(); sim.ChallengeRings.Clear(); sim.SkyRings.Clear();
-                int r = LaneProbeCollisionRadius;
+                int r = PlaytestArenaRadius;
                 sim.World.EnsureArea(cx - r, cz - r, cx + r, cz + r);
                 for (int z = cz - r; z <= cz + r; z++)
                     for (int x = cx - r; x <= cx + r; x++)
@@ -424,18 +424,18 @@ internal static partial class Program {
             }
 
             // Puts a local player on its feet at a spot, level and facing +Z.
-            void Stage(Simulation sim, int local, Vector3 feet, bool flying) => bdw(sim, local, feet, flying);
+            void Stage(Simulation sim, int local, Vector3 feet, bool flying) => RespawnLocalPlayer(sim, local, feet, flying);
 
             // Ordinary walking input for one local player: the view turns to the target and the
             // player walks forward, jumping up steps and flying up when the target is higher.
             FrameInput InputAtTarget(Simulation sim, int local, Vector3 target)
             {
-                var player = bdt(sim, local);
-                var camera = bdu(sim, local);
+                var player = LocalPlayerOf(sim, local);
+                var camera = CameraOfLocal(sim, local);
                 var delta = target - player.Position;
                 camera.Yaw = MathF.Atan2(delta.X, delta.Z);
                 camera.Pitch = 0f;
-                bdv(sim, local, camera);
+                SetCameraOfLocal(sim, local, camera);
                 float flat = new Vector2(delta.X, delta.Z).Length();
                 return new FrameInput { HotbarSet = -1, MoveF = flat > 0.2f ? 1f : 0f, Jump = delta.Y > 0.6f };
             }
@@ -627,7 +627,7 @@ internal static partial class Program {
                 {
                     try
                     {
-                        var camera = bdu(sim, local);
+                        var camera = CameraOfLocal(sim, local);
                         renderer.Prewarm(sim.World, camera.Eye, camera.Far);
                         renderer.SetCloudTimeForHarness(40f);
                         renderer.RenderPass(surface, sim, true, 0, 0, surface.Width, surface.Height, hud, hud, local);
@@ -643,9 +643,9 @@ internal static partial class Program {
             void PlaceBuildBlock(Simulation sim, int local, int x, int z, ref int failures)
             {
                 Stage(sim, local, new Vector3(x + 0.5f, floor, z - 1.5f), false);
-                var camera = bdu(sim, local);
-                bcs(ref camera, camera.Eye, new Vector3(x + 0.5f, floor - 0.01f, z + 0.5f));
-                bdv(sim, local, camera);
+                var camera = CameraOfLocal(sim, local);
+                PointCameraAt(ref camera, camera.Eye, new Vector3(x + 0.5f, floor - 0.01f, z + 0.5f));
+                SetCameraOfLocal(sim, local, camera);
                 var place = new FrameInput { HotbarSet = stone, Place = true };
                 if (ReferenceEquals(sim, host)) RunNetworkStep(place, Idle(), Idle(), null, false, ref failures);
                 else if (local == 2) RunNetworkStep(Idle(), Idle(), place, null, false, ref failures);

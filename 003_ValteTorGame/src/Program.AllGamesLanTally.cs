@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct dm
+    private struct AllGamesLanTally
     {
         public int checks;
         public int failures;

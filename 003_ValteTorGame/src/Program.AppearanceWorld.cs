@@ -6,7 +6,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4AAppearanceWorld
+    private struct AppearanceWorld
     {
         public Simulation host;
         public Simulation guest;

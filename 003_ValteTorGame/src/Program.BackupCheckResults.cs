@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zr
+    private struct BackupCheckResults
     {
         public int checks;
         public int failures;

@@ -13,7 +13,7 @@ internal static partial class Program
         public WorldBackupInfo chosen;
         public List<WorldBackupInfo> fixtures;
 
-        internal void CaptureScreen(string name, Action arrange, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(1)] int players, ref zr tally, ref zv scope, ref zw output)
+        internal void CaptureScreen(string name, Action arrange, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(1)] int players, ref BackupCheckResults tally, ref BackupScreenProfile scope, ref BackupScreenOutput output)
         {
             AuditAllesDicht(sim);
             sim.SetLanRaceRole(false, false, 1, 0L);
@@ -212,7 +212,7 @@ internal static partial class Program
         }
     }
 
-    private static void azc(bool ok, string name, ref aan tally)
+    private static void RecordMenuClickCheck(bool ok, string name, ref MenuClickTally tally)
     {
         tally.checks++;
         if (!ok) tally.failures++;
@@ -264,12 +264,12 @@ internal static partial class Program
             sim.Time.Day = 0.5f;
         }
 
-        internal bool ClickButton(string label, ScreenId expectedScreen, ref aan tally, ref aap scope)
+        internal bool ClickButton(string label, ScreenId expectedScreen, ref MenuClickTally tally, ref MenuClickProfile scope)
         {
             var button = PickActiveScreenButtons(sim, out var buttons, out var overlayWidth, out var overlayHeight)
                 ? buttons.FirstOrDefault(candidate => candidate.Label == label)
                 : null;
-            azc(button != null && UiRouter.Active(sim) == expectedScreen, scope.profile.Item1 + "/registered-visible-button-" + label, ref tally);
+            RecordMenuClickCheck(button != null && UiRouter.Active(sim) == expectedScreen, scope.profile.Item1 + "/registered-visible-button-" + label, ref tally);
             if (button == null)
                 return false;
             var bounds = MenuScreenBounds(expectedScreen, overlayWidth, overlayHeight, scope.profile.Item2, scope.profile.Item3);
@@ -282,7 +282,7 @@ internal static partial class Program
                 : null;
             // The click must map back to the same button, not just any button, so hit testing and
             // layout are checked together.
-            azc(ReferenceEquals(hit, button), scope.profile.Item1 + "/actual-click-coordinate-" + label, ref tally);
+            RecordMenuClickCheck(ReferenceEquals(hit, button), scope.profile.Item1 + "/actual-click-coordinate-" + label, ref tally);
             if (hit == null)
                 return false;
             UiRouter.InvokeButton(sim, settings, hit);
@@ -298,7 +298,7 @@ internal static partial class Program
         public int bh;
         public MenuClickScene scene;
 
-        internal byte[] Capture(string name, ref aap scope)
+        internal byte[] Capture(string name, ref MenuClickProfile scope)
         {
             scene.sim.Camera = scene.observer;
             // Two passes at a fixed cloud time, so that state built up by the first pass is

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zw
+    private struct BackupScreenOutput
     {
         public string profileDirectory;
         public OffscreenSurface surface;

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zv
+    private struct BackupScreenProfile
     {
         public (string Name, int LogicalWidth, int LogicalHeight, int Width, int Height) profile;
     }

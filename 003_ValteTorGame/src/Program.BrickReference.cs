@@ -573,7 +573,7 @@ internal static partial class Program
         {
             if (!Wants(name)) return;
             var camera = sim.Camera;
-            bcs(ref camera, eye, target);
+            PointCameraAt(ref camera, eye, target);
             sim.Camera = camera;
             RenderPlate(name);
         }

@@ -74,7 +74,7 @@ private sealed partial class NetworkCatalogHarness
         var players = HostApplyPeerInputs(host, wait.batch);
         host.RemotePlayers.Clear();
         host.RemotePlayers.AddRange(players);
-        host.Update(bds(), 0.05f);
+        host.Update(NeutralInput(), 0.05f);
         server.Broadcast(BuildLanSnapshot(host, null));
         if (!SpinWait.SpinUntil(wait.ReceiveSnapshot, 1500))
         {
@@ -287,9 +287,9 @@ private sealed partial class NetworkCatalogHarness
         AuditAllesDicht(guest);
         // The guest's first seat is placed 55 blocks away on both axes so later venue checks start
         // from a known spot away from the host.
-        bdw(host, 1, new Vector3(cx + .5f, floor, cz + .5f), false);
-        bdw(guest, 1, new Vector3(cx + 55, floor, cz + 55), false);
-        bdw(guest, 2, new Vector3(cx + 8.5f, floor, cz + .5f), false);
+        RespawnLocalPlayer(host, 1, new Vector3(cx + .5f, floor, cz + .5f), false);
+        RespawnLocalPlayer(guest, 1, new Vector3(cx + 55, floor, cz + 55), false);
+        RespawnLocalPlayer(guest, 2, new Vector3(cx + 8.5f, floor, cz + .5f), false);
         // Sync runs after the teleports so both sides see the stopped state before the check.
         Sync(ref a);
         Check(!host.AnyMiniGameActive && !guest.AnyMiniGameActive, "lifecycle/host-stop-clears-both", ref a);
@@ -336,15 +336,15 @@ private sealed partial class NetworkCatalogHarness
         Vector3 beforeHost = host.Player.Position, beforeGuest = guest.Player.Position, beforeSeat = guest.Player2.Position;
         // All three seats are placed at the venue so the mount input below starts the game there;
         // positions are restored afterwards so the next row starts from where this one did.
-        bdw(guest, 1, expected, false);
+        RespawnLocalPlayer(guest, 1, expected, false);
         // Occupy the venue with both guest seats and the host.
-        bdw(guest, 2, expected + Vector3.UnitX * 2f, false);
-        bdw(host, 1, expected + Vector3.UnitZ * 2f, false);
+        RespawnLocalPlayer(guest, 2, expected + Vector3.UnitX * 2f, false);
+        RespawnLocalPlayer(host, 1, expected + Vector3.UnitZ * 2f, false);
         Sync(ref a);
         guest.Update(new FrameInput { HotbarSet = -1, MountToggle = true }, .1f);
-        bdw(guest, 1, beforeGuest, false);
-        bdw(guest, 2, beforeSeat, false);
-        bdw(host, 1, beforeHost, false);
+        RespawnLocalPlayer(guest, 1, beforeGuest, false);
+        RespawnLocalPlayer(guest, 2, beforeSeat, false);
+        RespawnLocalPlayer(host, 1, beforeHost, false);
         // The request is read after the positions are restored; the guest must not start the game
         // locally, only ask the host.
         NetMiniGameRequest? request = guest.CaptureNetworkMiniGameRequest();
@@ -374,7 +374,7 @@ private sealed partial class NetworkCatalogHarness
         while (new Vector2(guest.Player2.Position.X - target.X,
             guest.Player2.Position.Z - target.Z).Length() > tolerance && guard++ < limit)
         {
-            Advance(bds(), bds(), JumpTo(guest, 2, target), null, false, ref a);
+            Advance(NeutralInput(), NeutralInput(), JumpTo(guest, 2, target), null, false, ref a);
         }
         // guard is one past limit only when the walk ran out of steps, so this fails exactly then.
         Check(guard <= limit, "guest-P2/ordinary-walking-reaches-target/" + probe, ref a);
@@ -389,8 +389,8 @@ private sealed partial class NetworkCatalogHarness
     {
         // The seat stands three blocks up and 2.5 blocks before the block's centre, so the view
         // looks down onto the target's top face.
-        bdw(sim, local, new Vector3(x + .5f, floor + 3, z - 2.5f), true);
-        Camera view = bdu(sim, local);
+        RespawnLocalPlayer(sim, local, new Vector3(x + .5f, floor + 3, z - 2.5f), true);
+        Camera view = CameraOfLocal(sim, local);
         Vector3 direction = new Vector3(x + .5f, floor - .5f, z + .5f) - view.Eye;
         // Yaw uses atan2(X, Z) and pitch uses atan2(rise, horizontal distance), aiming the ray at
         // the centre of the block below (floor - .5).
@@ -399,12 +399,12 @@ private sealed partial class NetworkCatalogHarness
         FrameInput q;
         Vector2 horizontal = new Vector2(direction.X, direction.Z);
         view.Pitch = MathF.Atan2(rise, horizontal.Length());
-        bdv(sim, local, view);
+        SetCameraOfLocal(sim, local, view);
         q = new FrameInput { HotbarSet = stone, Place = true };
         // Only the chosen seat gets the place input; the other two seats get empty input this
         // frame.
-        Advance(sim == host ? q : bds(),
-            sim == guest && local == 1 ? q : bds(), sim == guest && local == 2 ? q : bds(), null, false, ref a);
+        Advance(sim == host ? q : NeutralInput(),
+            sim == guest && local == 1 ? q : NeutralInput(), sim == guest && local == 2 ? q : NeutralInput(), null, false, ref a);
         // Three syncs give the host time to accept the edit and send it back to the guest before
         // both worlds are checked.
         for (int frame = 0; frame < 3; frame++)
@@ -493,12 +493,12 @@ private sealed class SimonFlashRecorder
 /// </summary>
 private static void PrepareCakeScene(int player, ref CakeScene a)
 {
-    var body = bdt(a.sim, player);
+    var body = LocalPlayerOf(a.sim, player);
     body.Spawn(new Vector3(208.5f, 41f, 206.3f));
     body.Flying = false;
-    var view = bdu(a.sim, player);
-    bcs(ref view, body.Eye, new Vector3(208.5f, 41.4f, 208.5f));
-    bdv(a.sim, player, view);
+    var view = CameraOfLocal(a.sim, player);
+    PointCameraAt(ref view, body.Eye, new Vector3(208.5f, 41.4f, 208.5f));
+    SetCameraOfLocal(a.sim, player, view);
     if (player == 1)
         a.sim.Target = VoxelRay.Cast(a.sim.World, view.Eye, view.Forward, a.sim.Reach);
     else

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zb
+    private struct CheckResults
     {
         public int checks;
         public int failures;

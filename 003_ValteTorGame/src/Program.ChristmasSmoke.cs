@@ -37,7 +37,7 @@ internal static partial class Program
             sim.Weather.ForceState(Weather.Kind.Snow);
             sim.Weather.Locked = true;
             sim.Time.Day = day;
-            var shots = new we { sim = sim, renderer = renderer, surface = surface, width = width, height = height, directory = directory, only = only ?? "" };
+            var shots = new TownAreaCapture { sim = sim, renderer = renderer, surface = surface, width = width, height = height, directory = directory, only = only ?? "" };
             // Area, file name, eye and the point looked at, in town coordinates.
             var cameras = new (string Area, string Name, Vector3 Eye, Vector3 Look)[]
             {
@@ -48,10 +48,10 @@ internal static partial class Program
             };
             foreach (var view in cameras)
             {
-                if (!shots.fxh(view.Area)) continue;
+                if (!shots.WantsArea(view.Area)) continue;
                 ArrangeCamera(sim, view.Eye, view.Look);
                 sim.Time.Day = day;
-                shots.fxi(view.Name);
+                shots.Capture(view.Name);
                 views++;
                 bool dressed = renderer.ChristmasActive && (!sim.ChristmasLights || renderer.LastChristmasBulbs > 0);
                 if (!dressed) failures++;

@@ -18,7 +18,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var state = new lr { report = new StringBuilder() };
+        var state = new MachineCheckTally { report = new StringBuilder() };
         try
         {
             const int width = 1600, height = 900;
@@ -35,32 +35,32 @@ internal static partial class Program
             sim.Weather.Locked = true;
             sim.Time.Day = 0.5f;
             var observer = Camera.Default with { Far = 64f };
-            bcs(ref observer, new Vector3(201f, 47f, 201f), new Vector3(208.5f, 41.5f, 208.5f));
-            var builder = new lu { sim = sim, observer = observer, surface = surface, folder = directory, settings = settings };
+            PointCameraAt(ref observer, new Vector3(201f, 47f, 201f), new Vector3(208.5f, 41.5f, 208.5f));
+            var builder = new MachineFieldScope { sim = sim, observer = observer, surface = surface, folder = directory, settings = settings };
             var shots = new CircuitShotHarness { surface = surface, folder = directory };
             var harness = new CircuitHarness { sim = sim, renderer = renderer, observer = observer };
             var profile = new CircuitProfile { profile = ("wide", width, height) };
             foreach (var kind in Enum.GetValues<CircuitDeviceKind>())
             {
                 string scope = "device/" + kind;
-                builder.fdu(kind, scope, ref state);
+                builder.BuildDevice(kind, scope, ref state);
                 if (!sim.TryGetCircuitDevice(208, 41, 208, out var built) || built.Kind != kind) continue;
                 shots.statusDevice = built;
                 shots.RenderShot("device-" + kind, ref harness, ref profile);
                 bool opened = sim.TryOpenCircuitSettings(208, 41, 208) && sim.CircuitSettingsOpen;
-                bdm(opened, scope + "/settings-open", ref state);
+                RecordMachineCheck(opened, scope + "/settings-open", ref state);
                 if (!opened) continue;
                 var image = shots.RenderCircuitSettings("settings-" + kind, out _, ref harness, ref profile);
-                bdm(image.Length == CircuitSettingsWidth * CircuitSettingsHeight * 4, scope + "/settings-image", ref state);
-                bdm(_infoButtons.Count > 0 && _infoButtons.All(b => b.Rect.Left >= 0 && b.Rect.Top >= 0
+                RecordMachineCheck(image.Length == CircuitSettingsWidth * CircuitSettingsHeight * 4, scope + "/settings-image", ref state);
+                RecordMachineCheck(_infoButtons.Count > 0 && _infoButtons.All(b => b.Rect.Left >= 0 && b.Rect.Top >= 0
                     && b.Rect.Right <= CircuitSettingsWidth && b.Rect.Bottom <= CircuitSettingsHeight), scope + "/settings-buttons-inside", ref state);
-                bdm(!string.IsNullOrWhiteSpace(CircuitDeviceStatus(built)), scope + "/status-text", ref state);
+                RecordMachineCheck(!string.IsNullOrWhiteSpace(CircuitDeviceStatus(built)), scope + "/status-text", ref state);
                 UiRouter.ResumeGameplay(sim);
             }
         }
         catch (Exception ex)
         {
-            bdm(false, "no-exception: " + ex.Message, ref state);
+            RecordMachineCheck(false, "no-exception: " + ex.Message, ref state);
         }
         state.report.AppendLine($"circuitDevicesRender checks={state.checks} failures={state.failures}");
         File.WriteAllText(Path.Combine(directory, "report.txt"), state.report.ToString());

@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4AMultiplayer
+    private struct DrillScene
     {
         public Simulation sim;
         public WorldRenderer renderer;

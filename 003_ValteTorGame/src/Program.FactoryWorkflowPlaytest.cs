@@ -244,7 +244,7 @@ static partial class Program
     {
         sim.Player.Spawn(feet);
         var camera = sim.Camera;
-        bcs(ref camera, sim.Player.Eye, target);
+        PointCameraAt(ref camera, sim.Player.Eye, target);
         sim.Camera = camera;
         sim.Target = VoxelRay.Cast(sim.World, sim.Player.Eye, camera.Forward, sim.Reach);
     }

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ia
+    private struct FigureActionsTally
     {
         public int checks;
         public int failures;

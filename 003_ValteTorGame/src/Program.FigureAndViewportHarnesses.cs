@@ -20,7 +20,7 @@ namespace ValteTor.Game;
 
 static partial class Program
 {
-    private static void requireTrue(bool ok, string label, ref visualEvidence a)
+    private static void RecordVisualCheck(bool ok, string label, ref VisualEvidence a)
     {
         a.checks++;
         if (!ok) a.failures++;
@@ -61,14 +61,14 @@ static partial class Program
         /// </summary>
         internal void SettleActions() => Advance(EQ.DefaultIfEmpty(EQ.Select(sim.CaptureFigureActionStates(), action => action.Remaining), 0f).Max() + 1f);
 
-        internal void RestoreEncounters(int[] worldCounts, int[] localCounts, [Optional, DefaultParameterValue(1)] int localSlot, ref visualEvidence a)
+        internal void RestoreEncounters(int[] worldCounts, int[] localCounts, [Optional, DefaultParameterValue(1)] int localSlot, ref VisualEvidence a)
         {
             // Restores the collection save from a fixed decimal string before the encounter counts
             // are restored.
             sim.RestoreFigureCollectionSave(274877906943ul.ToString(CL.InvariantCulture));
-            requireTrue(sim.RestoreFigureEncounterSave(
-                $"1|{EQ.Sum(worldCounts)}|{bch(worldCounts)}"), "fixture/world-encounter-counts", ref a);
-            requireTrue(sim.RestoreLocalFigureEncounterSave(bch(localCounts), localSlot),
+            RecordVisualCheck(sim.RestoreFigureEncounterSave(
+                $"1|{EQ.Sum(worldCounts)}|{JoinCounts(worldCounts)}"), "fixture/world-encounter-counts", ref a);
+            RecordVisualCheck(sim.RestoreLocalFigureEncounterSave(JoinCounts(localCounts), localSlot),
                 $"fixture/p{localSlot}-encounter-counts", ref a);
         }
         internal void FrameActor(Entity actor, bool flight = false)
@@ -439,7 +439,7 @@ static partial class Program
         public ValueTuple<string, int, int, int> profile;
         public FigureScenarioHarness scenario;
 
-        internal byte[] Capture(string name, [Optional, DefaultParameterValue(true)] bool hud, ref scenarioEvidence a)
+        internal byte[] Capture(string name, [Optional, DefaultParameterValue(true)] bool hud, ref ScenarioEvidence a)
         {
             for (int pass = 0; pass < 2; pass++)
             {
@@ -592,13 +592,13 @@ static partial class Program
             for (int x = bounds.Left; x < bounds.Right; x++)
             {
                 int p = (y * profile.Item2 + x) * 4;
-                if (bci(rendered, empty, p)) changed++;
+                if (PixelsDiffer(rendered, empty, p)) changed++;
             }
             return changed;
         }
 
         internal void SaveHandProbe(byte[] rendered, byte[] empty, int slot, System.Drawing.Rectangle hand, string name,
-            ref scenarioEvidence a)
+            ref ScenarioEvidence a)
         {
             System.Drawing.Rectangle viewport = ViewportFor(slot);
             byte[] marked = (byte[])rendered.Clone();
@@ -606,7 +606,7 @@ static partial class Program
             for (int x = viewport.Left; x < viewport.Right; x++)
             {
                 int p = (y * profile.Item2 + x) * 4;
-                if (bci(rendered, empty, p))
+                if (PixelsDiffer(rendered, empty, p))
                 {
                     // Changed pixels are painted red. The hand rectangle's border is drawn cyan
                     // after that, so it stays visible on top.

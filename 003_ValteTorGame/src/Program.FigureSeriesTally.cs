@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ix
+    private struct FigureSeriesTally
     {
         public int checks;
         public int failures;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct jn
+    private struct FiguresRenderTally
     {
         public int checks;
         public int failures;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct kf
+    private struct FlightLookScope
     {
         public Simulation sim;
     }

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct kp
+    private struct FruitSceneProfile
     {
         public (string Name, int Width, int Height) profile;
     }

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct kn
+    private struct FruitSceneView
     {
         public WorldRenderer renderer;
     }

@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct la
+    private struct FruitWorkflowFrame
     {
         public Action<bool, string> check;
         public string profile;

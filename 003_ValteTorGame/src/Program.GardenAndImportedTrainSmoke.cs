@@ -237,15 +237,15 @@ internal static partial class Program
             if (moving.Count == 0 || moving.Any(i => (uint)i >= cad.Instances.Length)) throw new InvalidOperationException("Invalid original car ownership.");
             var fixedSources = FixedSources(modelId, spec.Family, moving);
             ulong fixedBefore = FixedHash(fixedSources), sourceBefore = SourceHash(cad);
-            var scene = new lj { sim = sim, world = world, pack = pack, cad = cad, source = source, spec = spec, building = building, partnerBuilding = -1 };
-            var receipt = new lg { directory = run.directory, json = run.json }; var frames = new lh { renderer = renderer, surface = surface };
-            World.RealTownRideCarPose[] Orders() => scene.fcv();
-            Vector3 At(Vector3 target) => scene.fcy(target);
-            void Act(bool x, bool c) => scene.fcu(x, c);
-            ulong FrameHash(World.RealTownRideCarPose[] cars) => scene.fdf(cars);
-            object TestObserverState() => scene.fdd();
-            object OutsideObserverState() => scene.fda(ref receipt, ref frames);
-            string WriteObserverFrame(string tag) => scene.fcz(tag, ref receipt, ref frames);
+            var scene = new ImportedTrainRideScene { sim = sim, world = world, pack = pack, cad = cad, source = source, spec = spec, building = building, partnerBuilding = -1 };
+            var receipt = new ImportedTrainReceipt { directory = run.directory, json = run.json }; var frames = new ImportedTrainFrames { renderer = renderer, surface = surface };
+            World.RealTownRideCarPose[] Orders() => scene.Orders();
+            Vector3 At(Vector3 target) => scene.StandNear(target);
+            void Act(bool x, bool c) => scene.Act(x, c);
+            ulong FrameHash(World.RealTownRideCarPose[] cars) => scene.FrameHash(cars);
+            object TestObserverState() => scene.TestObserverState();
+            object OutsideObserverState() => scene.OutsideObserverState(ref receipt, ref frames);
+            string WriteObserverFrame(string tag) => scene.WriteObserverFrame(tag, ref receipt, ref frames);
             var first = Orders()[0];
             var stationWorld = At(stationAt);
             var frontOpenRail = first.Position + Vector3.UnitY;
@@ -290,7 +290,7 @@ internal static partial class Program
             // seat has to travel at least 0.75 m: PUSH-GREEN-NO.
             string partner = modelId == "library-10020-1" ? "library-10022-1" : modelId == "library-10022-1" ? "library-10020-1" : null;
             int partnerBuilding = partner == null ? -1 : Array.FindIndex(BrickRealTownPlan.Buildings, item => item.Model == partner);
-            scene.fcn = (modelId, partner); scene.partnerBuilding = partnerBuilding;
+            scene.modelPair = (modelId, partner); scene.partnerBuilding = partnerBuilding;
             Vector3? partnerStation = partnerBuilding < 0 ? null : world.RealTownRideCars.First(c => c.Building == partnerBuilding).Position;
             var observerBefore = TestObserverState();
             Vector3 seatBaseline = seatedAt;
@@ -389,16 +389,16 @@ internal static partial class Program
 
     private static void WriteEvidence(ref ImportedTrainSmokeRun run)
     {
-        var receipt = new lg { directory = run.directory, json = run.json, complete = run.complete, failures = run.failures,
+        var receipt = new ImportedTrainReceipt { directory = run.directory, json = run.json, complete = run.complete, failures = run.failures,
             subjects = new List<object>(run.subjects), evidence = run.evidence };
-        bdd(ref receipt);
+        WriteImportedTrainReceipt(ref receipt);
     }
 
     private static ImportedTrainSmokeFixedSource[] FixedSources(string model, string family, HashSet<int> moving)
     {
         var pack = RealTownPack.Shared; var result = new System.Collections.Generic.List<ImportedTrainSmokeFixedSource>();
-        var state = new lk { pack = pack, result = result };
-        void AddFixedSource(string id, HashSet<int> skip) => bde(id, skip, ref state);
+        var state = new ImportedTrainFixedSourceScan { pack = pack, result = result };
+        void AddFixedSource(string id, HashSet<int> skip) => AddImportedTrainFixedSource(id, skip, ref state);
         AddFixedSource(model, moving);
         // These families get one shared scenery rail; santa-fe gets its railway and station. The
         // train model itself is always added first, so result is never empty after that call.
@@ -435,9 +435,9 @@ internal static partial class Program
     private static void Mix(ref ulong hash, int index, RealTownPack.Instance instance, Matrix4x4 m)
     {
         // The instance index is hashed too, so swapping two identical instances changes the hash.
-        bdf(ref hash, (uint)index); bdf(ref hash, (uint)instance.Part); bdf(ref hash, instance.Colour);
-        bdg(ref hash, m.M11); bdg(ref hash, m.M12); bdg(ref hash, m.M13); bdg(ref hash, m.M21);
-        bdg(ref hash, m.M22); bdg(ref hash, m.M23); bdg(ref hash, m.M31); bdg(ref hash, m.M32);
-        bdg(ref hash, m.M33); bdg(ref hash, m.M41); bdg(ref hash, m.M42); bdg(ref hash, m.M43);
+        FnvMix(ref hash, (uint)index); FnvMix(ref hash, (uint)instance.Part); FnvMix(ref hash, instance.Colour);
+        FnvMixFloatBits(ref hash, m.M11); FnvMixFloatBits(ref hash, m.M12); FnvMixFloatBits(ref hash, m.M13); FnvMixFloatBits(ref hash, m.M21);
+        FnvMixFloatBits(ref hash, m.M22); FnvMixFloatBits(ref hash, m.M23); FnvMixFloatBits(ref hash, m.M31); FnvMixFloatBits(ref hash, m.M32);
+        FnvMixFloatBits(ref hash, m.M33); FnvMixFloatBits(ref hash, m.M41); FnvMixFloatBits(ref hash, m.M42); FnvMixFloatBits(ref hash, m.M43);
     }
 }

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4AGate
+    private struct GateLog
     {
         public int checks;
         public int failures;

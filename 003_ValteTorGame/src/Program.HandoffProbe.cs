@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4FRelativeHandoff
+    private struct HandoffProbe
     {
         public Simulation sim;
     }

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct mb
+    private struct HeldMemoryOwner
     {
         public string owner;
         public Type type;

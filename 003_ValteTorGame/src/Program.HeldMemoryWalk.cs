@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ma
+    private struct HeldMemoryWalk
     {
         public Dictionary<Type, (int Size, FieldInfo[] NodeFields)> layouts;
         public Stack<(object, string)> stack;

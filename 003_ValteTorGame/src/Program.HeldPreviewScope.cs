@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct lm
+    private struct HeldPreviewScope
     {
         public Action<bool, string> check;
         public string profile;

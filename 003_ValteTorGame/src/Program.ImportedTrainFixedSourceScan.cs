@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct lk
+    private struct ImportedTrainFixedSourceScan
     {
         public RealTownPack pack;
         public List<ImportedTrainSmokeFixedSource> result;

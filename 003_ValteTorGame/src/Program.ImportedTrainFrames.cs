@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct lh
+    private struct ImportedTrainFrames
     {
         public WorldRenderer renderer;
         public OffscreenSurface surface;

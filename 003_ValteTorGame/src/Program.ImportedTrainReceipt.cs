@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct lg
+    private struct ImportedTrainReceipt
     {
         public string directory;
         public JsonSerializerOptions json;

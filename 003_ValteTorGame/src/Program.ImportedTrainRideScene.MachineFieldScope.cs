@@ -16,7 +16,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private sealed partial class lj
+    private sealed partial class ImportedTrainRideScene
     {
         public Simulation sim;
         public World world;
@@ -25,39 +25,39 @@ internal static partial class Program
         public World.RealTownRide source;
         public World.RealTownRideCar carSource;
         public BrickRealTownPlan.ImportedTrainDefinition spec;
-        public (string modelId, string partner) fcn;
+        public (string modelId, string partner) modelPair;
         public int building;
         public int partnerBuilding;
         public int carIndex;
         public int seatIndex;
 
-        internal bool fcs(World.RealTownRideCarPose c)
+        internal bool IsPartnerStationCar(World.RealTownRideCarPose c)
         { return c.Building == partnerBuilding; }
 
-        internal bool fct(World.RealTownRideCarPose c)
+        internal bool IsPartnerCarriage(World.RealTownRideCarPose c)
         { return c.Building == partnerBuilding; }
 
-        internal void fcu(bool x = false, bool c = false)
+        internal void Act(bool x = false, bool c = false)
         {
             sim.Update(
                 new FrameInput { HotbarSet = -1, MountToggle = x, CycleCameraView = c },
                 .1f);
         }
 
-        internal World.RealTownRideCarPose[] fcv()
+        internal World.RealTownRideCarPose[] Orders()
         {
             return world.RealTownRideCars.Where(p => p.Building == building).OrderBy(p => p.Train)
 .ThenBy(p => p.Car).ToArray();
         }
 
-        internal float? fcx(Vector3 at, float above, float below)
+        internal float? SupportHeight(Vector3 at, float above, float below)
         {
             return world.PartSupportHeight(
                 new Vector2(at.X - .3f, at.Z - .3f), new Vector2(at.X + .3f, at.Z + .3f),
                 at.Y + above, at.Y - below);
         }
 
-        internal Vector3 fcy(Vector3 target)
+        internal Vector3 StandNear(Vector3 target)
         {
             // Searches rings of radius 0, 0.45, 0.9 and 1.35 around the target, using one sample
             // at the centre and 12 evenly spaced angles on each outer ring, and returns the first
@@ -69,7 +69,7 @@ internal static partial class Program
                     float angle = a * MathF.PI * 2 / 12;
                     var at = target + new Vector3(MathF.Cos(angle) * r * .45f, 0,
                         MathF.Sin(angle) * r * .45f);
-                    var support = fcx(at, 1.1f, 1.5f);
+                    var support = SupportHeight(at, 1.1f, 1.5f);
                     if (support == null)
                     {
                         continue;
@@ -90,7 +90,7 @@ internal static partial class Program
             throw new InvalidOperationException("No measured supported, clear station observer at " + target);
         }
 
-        internal string fcz(string tag, ref Program.lg a, ref Program.lh b)
+        internal string WriteObserverFrame(string tag, ref Program.ImportedTrainReceipt a, ref Program.ImportedTrainFrames b)
         {
             b.renderer.PrepareWorldEdition(sim);
             b.renderer.SetCloudTimeForHarness(40);
@@ -105,12 +105,12 @@ internal static partial class Program
                 throw new InvalidOperationException("No production source CAD instances rendered.");
             }
             // The pre-increment numbers files from 01 upward within one run.
-            string name = $"{++b.ordinal:00}-{fcn.modelId}-{tag}.png";
+            string name = $"{++b.ordinal:00}-{modelPair.modelId}-{tag}.png";
             Program.SaveRgbaAsPng(b.surface.Capture(), 1280, 720, System.IO.Path.Combine(a.directory, name));
             return name;
         }
 
-        internal object fda(ref Program.lg a, ref Program.lh b)
+        internal object OutsideObserverState(ref Program.ImportedTrainReceipt a, ref Program.ImportedTrainFrames b)
         {
             var capture = (PlanetaryVisualCapture)typeof(WorldRenderer)
                 .GetField("_planetCapture", System.Reflection.BindingFlags.Instance |
@@ -169,7 +169,7 @@ internal static partial class Program
                     throw new InvalidOperationException(
                         "Submitted avatar centre cannot be projected to its source town frame.");
                 }
-                var found = fdc(wPos);
+                var found = ViewBlockerAt(wPos);
                 if (found == null)
                 {
                     screenRejected++;
@@ -182,7 +182,7 @@ internal static partial class Program
                     "No seated player geometry in the actual outside native draw capture.");
             }
             // Single throws unless exactly one car in train 0 has the selected index.
-            var mine = fcv().Single(p => p.Train == 0 && p.Car == carIndex);
+            var mine = Orders().Single(p => p.Train == 0 && p.Car == carIndex);
             Matrix4x4.Invert(Program.Move(carSource, mine), out var inv);
             var lo = new Vector3(float.PositiveInfinity);
             var hi = new Vector3(float.NegativeInfinity);
@@ -227,7 +227,7 @@ internal static partial class Program
                 viewerBlockRejections = screenRejected == 0, samples = diagnostics };
             // The diagnostics are written before the checks below, so the JSON exists even when
             // the test throws.
-            File.WriteAllText(System.IO.Path.Combine(a.directory, fcn.modelId + "-outside-visibility.json"),
+            File.WriteAllText(System.IO.Path.Combine(a.directory, modelPair.modelId + "-outside-visibility.json"),
                 JsonSerializer.Serialize(result, a.json));
             if (diagnostics.Count == 0)
             {
@@ -244,15 +244,15 @@ internal static partial class Program
             return result;
         }
 
-        internal bool fdb(World.RealTownRideCarPose p)
+        internal bool IsRiddenCar(World.RealTownRideCarPose p)
         { return p.Train == 0 && p.Car == carIndex; }
 
-        internal object? fdc(Vector3 target)
+        internal object? ViewBlockerAt(Vector3 target)
         {
             // Starting best at 1 keeps only hits along the segment from the eye to the target,
             // measured as a fraction of its length.
             float best = 1; object? q = null;
-            foreach (var p in fcv())
+            foreach (var p in Orders())
             {
                 var car = source.Trains[p.Train][p.Car];
                 Matrix4x4.Invert(Program.Move(car, p), out var m);
@@ -308,13 +308,13 @@ internal static partial class Program
             return q;
         }
 
-        internal object fdd()
+        internal object TestObserverState()
         {
             if (!world.TryGetRealTownRideEyes(1, out var seat, out var look, out var sitEye))
             {
                 throw new InvalidOperationException("No production rider eye.");
             }
-            var mine = fcv().Single(c => c.Train == 0 && c.Car == carIndex);
+            var mine = Orders().Single(c => c.Train == 0 && c.Car == carIndex);
             if (!Matrix4x4.Invert(Program.Move(carSource, mine),
                 out var inv))
             {
@@ -377,10 +377,10 @@ internal static partial class Program
                 headOwnerDistance = sim.CockpitView ? Vector3.Distance(sim.Camera.Eye, seat) : (float?)null };
         }
 
-        internal bool fde(World.RealTownRideCarPose c)
+        internal bool IsSeatCar(World.RealTownRideCarPose c)
         { return c.Train == 0 && c.Car == carIndex; }
 
-        internal ulong fdf(World.RealTownRideCarPose[] cars)
+        internal ulong FrameHash(World.RealTownRideCarPose[] cars)
         {
             // This is the 64-bit FNV-1a offset basis; the result depends on the order of the cars
             // and of their instances.
@@ -396,7 +396,7 @@ internal static partial class Program
         }
     }
 
-    private sealed partial class lu
+    private sealed partial class MachineFieldScope
     {
         public Simulation sim;
         public Camera observer;
@@ -404,13 +404,13 @@ internal static partial class Program
         public OffscreenSurface surface;
         public string folder;
         public Settings settings;
-        public System.Func<Simulation.PointOfInterest, bool> fdl;
-        internal CircuitDeviceView fdm()
+        public System.Func<Simulation.PointOfInterest, bool> receiverBeaconFilter;
+        internal CircuitDeviceView ReceiverDevice()
         {
             return sim.CaptureCircuitDevices().Single(v => v.X == 208 && v.Y == 41 && v.Z == 208);
         }
 
-        internal void fdn(Vector3 feet, bool flying = false)
+        internal void PlacePlayer(Vector3 feet, bool flying = false)
         {
             sim.Player.Spawn(feet);
             sim.Player.Flying = flying;
@@ -420,7 +420,7 @@ internal static partial class Program
             sim.Camera.Pitch = 0;
         }
 
-        internal void fdo(float seconds, float forward = 0)
+        internal void RunSeconds(float seconds, float forward = 0)
         {
             // Converts seconds into 60 Hz steps with rounding up; for example 0.5 s gives 30
             // updates.
@@ -430,7 +430,7 @@ internal static partial class Program
             }
         }
 
-        internal void fdp(Vector3 point)
+        internal void AimAt(Vector3 point)
         {
             sim.Camera.Eye = sim.Player.Eye;
             var delta = point - sim.Camera.Eye;
@@ -440,9 +440,9 @@ internal static partial class Program
                 sim.Reach);
         }
 
-        internal byte[] fdq(string name,
+        internal byte[] CaptureShot(string name,
             [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] string caption,
-            ref Program.ls a, ref Program.lt b)
+            ref Program.MachineView a, ref Program.MachineCaptureProfile b)
         {
             if (caption != null)
             {
@@ -464,11 +464,11 @@ internal static partial class Program
             return pixels;
         }
 
-        internal bool fdr(string label, string scope, ref Program.lr a, ref Program.lt b)
+        internal bool ClickScreenButton(string label, string scope, ref Program.MachineCheckTally a, ref Program.MachineCaptureProfile b)
         {
             var button = Program.PickActiveScreenButtons(sim, out var buttons, out int sw, out int sh)
                 ? buttons.FirstOrDefault(c => c.Label == label) : null;
-            Program.bdm(button != null, scope + "/visible-button/" + label, ref a);
+            Program.RecordMachineCheck(button != null, scope + "/visible-button/" + label, ref a);
             if (button == null)
             {
                 return false;
@@ -482,7 +482,7 @@ internal static partial class Program
                 out int ox, out int oy) ? buttons!.FirstOrDefault(c => c.Rect.Contains(ox, oy)) : null;
             // Passes only when the overlay hit test at that exact pixel resolves back to the same
             // button instance.
-            Program.bdm(ReferenceEquals(button, hit), scope + "/actual-screen-coordinate/" + label, ref a);
+            Program.RecordMachineCheck(ReferenceEquals(button, hit), scope + "/actual-screen-coordinate/" + label, ref a);
             if (hit == null)
             {
                 return false;
@@ -491,12 +491,12 @@ internal static partial class Program
             return true;
         }
 
-        internal void fds(bool on, string scope, ref Program.lr a)
+        internal void SetSwitch(bool on, string scope, ref Program.MachineCheckTally a)
         {
             var p = sim.Player.Position;
             var v = sim.Player.Velocity;
             bool f = sim.Player.Flying;
-            fdp(new Vector3(205.5f, 41.5f, 206.5f));
+            AimAt(new Vector3(205.5f, 41.5f, 206.5f));
             // If the ray from the current spot does not reach the switch block, the player is
             // moved to a fixed flying viewpoint, and the original position, flight state and
             // velocity are restored afterwards.
@@ -504,34 +504,34 @@ internal static partial class Program
                 sim.Target.Z != 206;
             if (moved)
             {
-                fdn(new Vector3(205.5f, 41f, 204.5f), true);
-                fdp(new Vector3(205.5f, 41.5f, 206.5f));
+                PlacePlayer(new Vector3(205.5f, 41f, 204.5f), true);
+                AimAt(new Vector3(205.5f, 41.5f, 206.5f));
             }
-            Program.bdm(sim.Target.Hit && sim.Target.X == 205 && sim.Target.Y == 41 &&
+            Program.RecordMachineCheck(sim.Target.Hit && sim.Target.X == 205 && sim.Target.Y == 41 &&
                 sim.Target.Z == 206, scope + "/real-switch-ray", ref a);
             // Clicks only when the block state differs from the requested one, so a repeated call
             // does not toggle it back.
             if ((sim.World.Get(205, 41, 206) == SchakelaarAan) != on)
             {
-                Program.bdm(Program.TryHandleWorldUseClick(sim, false, false), scope + "/normal-rightclick-switch", ref a);
+                Program.RecordMachineCheck(Program.TryHandleWorldUseClick(sim, false, false), scope + "/normal-rightclick-switch", ref a);
             }
             // Waits up to 18 frames (0.3 s) for the receiver to take on the new power state.
-            for (int i = 0; i < 18 && fdm().Powered != on; i++)
+            for (int i = 0; i < 18 && ReceiverDevice().Powered != on; i++)
             {
                 sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60);
             }
-            Program.bdm(sim.World.Get(205, 41, 206) == (on ? SchakelaarAan : Schakelaar),
+            Program.RecordMachineCheck(sim.World.Get(205, 41, 206) == (on ? SchakelaarAan : Schakelaar),
                 scope + "/switch-really-" + (on ? "on" : "off"), ref a);
-            Program.bdm(fdm().Powered == on, scope + "/receiver-follows-switch-within-one-normal-scan/" +
-                Program.CircuitDeviceStatus(fdm()), ref a);
+            Program.RecordMachineCheck(ReceiverDevice().Powered == on, scope + "/receiver-follows-switch-within-one-normal-scan/" +
+                Program.CircuitDeviceStatus(ReceiverDevice()), ref a);
             if (moved)
             {
-                fdn(p, f);
+                PlacePlayer(p, f);
                 sim.Player.Velocity = v;
             }
         }
 
-        internal void fdt()
+        internal void ClearField()
         {
             UiRouter.ResumeGameplay(sim);
             sim.MachineSettings.Clear();
@@ -552,10 +552,10 @@ internal static partial class Program
             }
         }
 
-        internal void fdu(CircuitDeviceKind kind, string scope, ref Program.lr a)
+        internal void BuildDevice(CircuitDeviceKind kind, string scope, ref Program.MachineCheckTally a)
         {
-            fdt();
-            fdn(new Vector3(208.5f, 44, 208.5f), true);
+            ClearField();
+            PlacePlayer(new Vector3(208.5f, 44, 208.5f), true);
             sim.HotbarIndex = PlaceableRegistry.All.FindIndex(p => p.IsDevice && p.DeviceKind == kind);
             sim.BuildRotation = 0;
             // Pitch is set after the spawn, which resets it to zero.
@@ -563,22 +563,22 @@ internal static partial class Program
             var down = VoxelRay.Cast(sim.World, sim.Camera.Eye, sim.Camera.Forward, sim.Reach);
             // The ray must hit with its adjacent cell at 208,41,208, the spot where the device is
             // expected to appear.
-            Program.bdm(down.Hit && down.NX == 208 && down.NY == 41 && down.NZ == 208, scope +
+            Program.RecordMachineCheck(down.Hit && down.NX == 208 && down.NY == 41 && down.NZ == 208, scope +
                 "/real-ground-build-target", ref a);
             sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 1f / 60);
-            Program.bdm(sim.TryGetCircuitDevice(208, 41, 208, out var built) && built.Kind == kind, scope +
+            Program.RecordMachineCheck(sim.TryGetCircuitDevice(208, 41, 208, out var built) && built.Kind == kind, scope +
                 "/normal-rightclick-build/" + sim.LastCraft, ref a);
             sim.World.Set(205, 41, 206, Schakelaar);
-            Program.bdm(sim.TrySetCircuitRange(205, 41, 206, 18), scope + "/real-switch-range", ref a);
+            Program.RecordMachineCheck(sim.TrySetCircuitRange(205, 41, 206, 18), scope + "/real-switch-range", ref a);
             sim.RequestCircuitRefresh();
         }
 
-        internal bool fdv(Simulation.PointOfInterest p)
+        internal bool IsReceiverBeacon(Simulation.PointOfInterest p)
         {
-            return p.Name == "Lichtbaken" && Vector3.Distance(p.Pos, CircuitDevices.Origin(fdm())) < .01f;
+            return p.Name == "Lichtbaken" && Vector3.Distance(p.Pos, CircuitDevices.Origin(ReceiverDevice())) < .01f;
         }
 
-        internal void fdw(BlockType block, string scope, ref Program.lr a, ref Program.ls b, ref Program.lt c)
+        internal void PickFromBlockBook(BlockType block, string scope, ref Program.MachineCheckTally a, ref Program.MachineView b, ref Program.MachineCaptureProfile c)
         {
             UiRouter.ResumeGameplay(sim);
             sim.Update(new FrameInput { ToggleBlockBook = true, HotbarSet = -1 }, 1 / 60f);
@@ -586,7 +586,7 @@ internal static partial class Program
             int catalogIndex = Program.BuildBookCatalog(2, sim.Edition)
                 .FindIndex(i => PlaceableRegistry.All[i].IsBlock &&
                     PlaceableRegistry.All[i].Block == block);
-            Program.bdm(catalogIndex >= 0, scope + "/real-interactive-book-contains/" + block,
+            Program.RecordMachineCheck(catalogIndex >= 0, scope + "/real-interactive-book-contains/" + block,
                 ref a);
             // Twelve cards per page; a missing block (-1) falls back to page 0, and that case is
             // already recorded as a failure above.
@@ -595,9 +595,9 @@ internal static partial class Program
                 Program.BlockBookHeight(),
                 out int bw, out int bh);
             b.renderer.SetBlockBookImage(book, bw, bh);
-            fdq("automation-book-" + block, null, ref b, ref c);
+            CaptureShot("automation-book-" + block, null, ref b, ref c);
             string card = Program.BuildBookDisplayName(new Placeable(block), sim.Edition);
-            Program.bdm(fdr(card, scope, ref a, ref c) && sim.Selected.IsBlock &&
+            Program.RecordMachineCheck(ClickScreenButton(card, scope, ref a, ref c) && sim.Selected.IsBlock &&
                 sim.Selected.Block == block, scope + "/real-book-card-selects/" + card, ref a);
         }
     }

@@ -323,7 +323,7 @@ namespace ValteTor.Game
         private static bool KitClickFirst(ValteTor.Ui.UiLayoutResult layout, (float L, float T, float R, float B) rect, List<UiButton> buttons,
             float ndcX, float ndcY, Simulation sim, Settings st)
         {
-            var scope = new uj { ndcX = ndcX, ndcY = ndcY, sim = sim, st = st };
+            var scope = new KitClickScope { ndcX = ndcX, ndcY = ndcY, sim = sim, st = st };
             return HandleKitLayoutClick(layout, rect, buttons, ref scope);
         }
         internal static bool KitHudClick(WorldRenderer rend, Simulation sim, Settings st, float ndcX, float ndcY) {

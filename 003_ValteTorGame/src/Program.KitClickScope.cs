@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct uj
+    private struct KitClickScope
     {
         public float ndcX;
         public float ndcY;

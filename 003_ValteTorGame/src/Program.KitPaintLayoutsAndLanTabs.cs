@@ -43,7 +43,7 @@ internal static partial class Program
         using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap, LineAlignment = StringAlignment.Center };
         using var formatCenter = new StringFormat(format) { Alignment = StringAlignment.Center };
         using var formatEllipsis = new StringFormat { Trimming = StringTrimming.EllipsisWord, LineAlignment = StringAlignment.Near };
-        var scope = new uk { g = graphics, accent = accent, tile = tile, radius = radius };
+        var scope = new KitPaintScope { g = graphics, accent = accent, tile = tile, radius = radius };
         foreach (var box in layout.Boxes)
         {
             // When a label delegate is given, it decides the text for every box; box.Text is used

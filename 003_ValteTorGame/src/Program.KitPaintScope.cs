@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct uk
+    private struct KitPaintScope
     {
         public Graphics g;
         public Color accent;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct lr
+    private struct MachineCheckTally
     {
         public int checks;
         public int failures;

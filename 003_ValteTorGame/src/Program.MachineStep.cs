@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ly
+    private struct MachineStep
     {
         public string scope;
     }

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ls
+    private struct MachineView
     {
         public WorldRenderer renderer;
     }

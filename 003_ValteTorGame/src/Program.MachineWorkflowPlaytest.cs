@@ -19,7 +19,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var state = new lr { report = new StringBuilder() };
+        var state = new MachineCheckTally { report = new StringBuilder() };
         try
         {
             const int width = 1920, height = 1080;
@@ -35,39 +35,39 @@ internal static partial class Program
             sim.Weather.ForceState(Weather.Kind.Clear);
             sim.Weather.Locked = true;
             var observer = Camera.Default with { Far = 64f };
-            bcs(ref observer, new Vector3(200f, 50f, 196f), new Vector3(208f, 41f, 208f));
-            var machine = new lu { sim = sim, observer = observer, surface = surface, folder = directory, settings = settings };
-            var view = new ls { renderer = renderer };
-            var capture = new lt { profile = ("fullhd", width, height) };
-            machine.fdt();
+            PointCameraAt(ref observer, new Vector3(200f, 50f, 196f), new Vector3(208f, 41f, 208f));
+            var machine = new MachineFieldScope { sim = sim, observer = observer, surface = surface, folder = directory, settings = settings };
+            var view = new MachineView { renderer = renderer };
+            var capture = new MachineCaptureProfile { profile = ("fullhd", width, height) };
+            machine.ClearField();
 
             // A switch and a lamp three blocks apart, both built from the book.
             machine.BuildOnGround(BlockType.Schakelaar, 208, 208, "machine/switch", ref state, ref view, ref capture);
             machine.BuildOnGround(BlockType.Lamp, 211, 208, "machine/lamp", ref state, ref view, ref capture);
             machine.CheckFourMeterRange(208, 208, "machine-switch-settings", "machine/switch", ref state, ref view, ref capture);
-            var step = new ly { scope = "machine" };
+            var step = new MachineStep { scope = "machine" };
             machine.ClickSwitch(true, ref state, ref step);
-            machine.fdo(0.3f);
-            bdm(machine.IsLit(211, 208), "machine/lamp-follows-switch-on", ref state);
-            machine.fdq("machine-lamp-on", "De schakelaar zet de lamp aan", ref view, ref capture);
+            machine.RunSeconds(0.3f);
+            RecordMachineCheck(machine.IsLit(211, 208), "machine/lamp-follows-switch-on", ref state);
+            machine.CaptureShot("machine-lamp-on", "De schakelaar zet de lamp aan", ref view, ref capture);
             machine.ClickSwitch(false, ref state, ref step);
-            machine.fdo(0.3f);
-            bdm(!machine.IsLit(211, 208), "machine/lamp-follows-switch-off", ref state);
-            machine.fdq("machine-lamp-off", null, ref view, ref capture);
+            machine.RunSeconds(0.3f);
+            RecordMachineCheck(!machine.IsLit(211, 208), "machine/lamp-follows-switch-off", ref state);
+            machine.CaptureShot("machine-lamp-off", null, ref view, ref capture);
 
             // Devices built on the cleared field answer a switch in range.
             foreach (var kind in new[] { CircuitDeviceKind.Door, CircuitDeviceKind.Beacon, CircuitDeviceKind.Fan })
             {
                 string scope = "device/" + kind;
-                machine.fdu(kind, scope, ref state);
-                machine.fds(true, scope, ref state);
-                machine.fdq("device-" + kind + "-on", null, ref view, ref capture);
-                machine.fds(false, scope, ref state);
+                machine.BuildDevice(kind, scope, ref state);
+                machine.SetSwitch(true, scope, ref state);
+                machine.CaptureShot("device-" + kind + "-on", null, ref view, ref capture);
+                machine.SetSwitch(false, scope, ref state);
             }
         }
         catch (Exception ex)
         {
-            bdm(false, "no-exception: " + ex.Message, ref state);
+            RecordMachineCheck(false, "no-exception: " + ex.Message, ref state);
         }
         state.report.AppendLine($"machineWorkflow checks={state.checks} failures={state.failures}");
         File.WriteAllText(Path.Combine(directory, "report.txt"), state.report.ToString());

@@ -19,7 +19,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var audit = new xy { report = new StringBuilder(), settings = new Settings() };
+        var audit = new UiAuditRun { report = new StringBuilder(), settings = new Settings() };
         try
         {
             using var device = new GraphicsDevice(new TextureAtlas(), false);
@@ -41,17 +41,17 @@ internal static partial class Program
                 WorldRenderer.UiScale = 1f;
                 string profileDirectory = Path.Combine(directory, size.Item1);
                 Directory.CreateDirectory(profileDirectory);
-                var panels = new yb { surface = surface, profileDirectory = profileDirectory, photos = photos, gcq = audit };
-                var view = new xz { size = size };
+                var panels = new UiAuditProfile { surface = surface, profileDirectory = profileDirectory, photos = photos, audit = audit };
+                var view = new UiAuditView { size = size };
                 foreach (bool split in new[] { false, true })
                 {
                     long before = GC.GetTotalMemory(true);
                     for (int round = 0; round < 3; round++)
                     {
-                        panels.gcx("menu-memories", () => { sim.PauseOpen = true; sim.PausePage = 2; }, panels.gdu, 1100, PauseHeight(sim), renderer.SetPauseImage, split, false, ref view);
-                        panels.gcx("photo-book", panels.gef, panels.gee, 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, split, false, ref view);
-                        panels.gcx("diary", () => sim.DiaryOpen = true, panels.gec, 1000, DiaryHeight(sim), renderer.SetDiaryImage, split, false, ref view);
-                        panels.gcx("adventure-book", () => sim.AdventureBookOpen = true, panels.gea, 1100, AdventureBookHeight(), renderer.SetAdventureBookImage, split, false, ref view);
+                        panels.AuditPanel("menu-memories", () => { sim.PauseOpen = true; sim.PausePage = 2; }, panels.PausePanel, 1100, PauseHeight(sim), renderer.SetPauseImage, split, false, ref view);
+                        panels.AuditPanel("photo-book", panels.SelectFirstPhoto, panels.PhotosPanel, 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, split, false, ref view);
+                        panels.AuditPanel("diary", () => sim.DiaryOpen = true, panels.DiaryPanel, 1000, DiaryHeight(sim), renderer.SetDiaryImage, split, false, ref view);
+                        panels.AuditPanel("adventure-book", () => sim.AdventureBookOpen = true, panels.AdventurePanel, 1100, AdventureBookHeight(), renderer.SetAdventureBookImage, split, false, ref view);
                     }
                     AuditAllesDicht(sim);
                     long growth = GC.GetTotalMemory(true) - before;

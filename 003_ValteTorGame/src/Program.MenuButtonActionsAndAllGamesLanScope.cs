@@ -9,7 +9,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private static void axz(bool ok, string name, ref dm a)
+    private static void CheckAllGamesLan(bool ok, string name, ref AllGamesLanTally a)
     {
         a.checks++; if (!ok) a.failures++;
         a.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
@@ -19,21 +19,21 @@ internal static partial class Program
     /// Every TCP frame checks the proof's time budget first, so a stuck proof aborts at 175 s
     /// instead of hanging.
     /// </summary>
-    private static void aya(ref dm a)
+    private static void EnsureAllGamesLanBudget(ref AllGamesLanTally a)
     {
         if (a.clock.Elapsed.TotalSeconds > 175d)
             throw new System.TimeoutException("The bounded LAN proof exceeded 175 seconds.");
     }
 
-    private static FrameInput ayb() => new() { HotbarSet = -1 };
+    private static FrameInput IdleLanFrameInput() => new() { HotbarSet = -1 };
 
-    private sealed partial class dl
+    private sealed partial class MenuButtonActions
     {
-        public static readonly dl bsu = new();
+        public static readonly MenuButtonActions Instance = new();
 
-        internal (int, int, int) dco(NetBlockDelta delta) => (delta.X, delta.Y, delta.Z);
+        internal (int, int, int) DeltaCell(NetBlockDelta delta) => (delta.X, delta.Y, delta.Z);
 
-        internal void eef(Simulation s, ValteTor.Core.Settings st, int i)
+        internal void StepViewDistance(Simulation s, ValteTor.Core.Settings st, int i)
         {
             // Steps view distance by one: i == 0 lowers it and any other value raises it. The
             // result stays within 3..28, so a press at either end leaves it unchanged. Clamping,
@@ -43,58 +43,58 @@ internal static partial class Program
             st.Save(ValteTor.Core.Settings.DefaultPath);
         }
 
-        internal bool eeg(int a) => false;
-        internal void eeh(Simulation s, ValteTor.Core.Settings a, int i)
+        internal bool NoTimeShiftSelected(int a) => false;
+        internal void ShiftTime(Simulation s, ValteTor.Core.Settings a, int i)
         {
             if (i == 0) ++s.ActionTimeShiftBack;
             else ++s.ActionTimeShiftFwd;
         }
 
-        internal void eei(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMount; UiRouter.ResumeGameplay(s); }
-        internal void eej(Simulation s, ValteTor.Core.Settings a) { ++s.ActionTame; UiRouter.ResumeGameplay(s); }
-        internal void eek(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHouse; UiRouter.ResumeGameplay(s); }
-        internal void eel(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFish; UiRouter.ResumeGameplay(s); }
-        internal void eem(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSnowball; UiRouter.ResumeGameplay(s); }
-        internal void een(Simulation s, ValteTor.Core.Settings a) { ++s.ActionParty; UiRouter.ResumeGameplay(s); }
-        internal void eeo(Simulation s, ValteTor.Core.Settings a) { ++s.ActionPhoto; UiRouter.ResumeGameplay(s); }
-        internal void eep(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFly; UiRouter.ResumeGameplay(s); }
-        internal void eeq(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMagicWand; UiRouter.ResumeGameplay(s); }
+        internal void Mount(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMount; UiRouter.ResumeGameplay(s); }
+        internal void Tame(Simulation s, ValteTor.Core.Settings a) { ++s.ActionTame; UiRouter.ResumeGameplay(s); }
+        internal void BuildHouse(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHouse; UiRouter.ResumeGameplay(s); }
+        internal void Fish(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFish; UiRouter.ResumeGameplay(s); }
+        internal void ThrowSnowball(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSnowball; UiRouter.ResumeGameplay(s); }
+        internal void StartParty(Simulation s, ValteTor.Core.Settings a) { ++s.ActionParty; UiRouter.ResumeGameplay(s); }
+        internal void TakePhoto(Simulation s, ValteTor.Core.Settings a) { ++s.ActionPhoto; UiRouter.ResumeGameplay(s); }
+        internal void Fly(Simulation s, ValteTor.Core.Settings a) { ++s.ActionFly; UiRouter.ResumeGameplay(s); }
+        internal void UseMagicWand(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMagicWand; UiRouter.ResumeGameplay(s); }
         /// <summary>
         /// Menu pages like this one open a panel and mark it dirty without resuming play. The
         /// action entries instead bump a counter and return to the game.
         /// </summary>
-        internal void eer(Simulation s, ValteTor.Core.Settings a) { s.GamesOpen = true; s.GamesDirty = true; }
-        internal void ees(Simulation s, ValteTor.Core.Settings a) { s.BlockBookOpen = true; s.SetBlockBookFilter(5); }
-        internal void eet(Simulation s, ValteTor.Core.Settings a) { s.CollectionOpen = true; s.CollectionDirty = true; }
-        internal void eeu(Simulation s, ValteTor.Core.Settings a) { ++s.ActionWaypoint; UiRouter.ResumeGameplay(s); }
-        internal void eev(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSleep; UiRouter.ResumeGameplay(s); }
-        internal void eew(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHunt; UiRouter.ResumeGameplay(s); }
-        internal void eex(Simulation s, ValteTor.Core.Settings a) { ++s.ActionCraft; UiRouter.ResumeGameplay(s); }
-        internal void eey(Simulation s, ValteTor.Core.Settings a) { s.RecipesOpen = true; s.RecipesDirty = true; }
-        internal void eez(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimap; UiRouter.ResumeGameplay(s); }
-        internal void efa(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomIn; UiRouter.ResumeGameplay(s); }
-        internal void efb(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomOut; UiRouter.ResumeGameplay(s); }
-        internal bool efc(int a) => false;
-        internal void efd(Simulation s, ValteTor.Core.Settings st) => Program.ApplyPanelProfile(s, st, "photo-mode");
-        internal void efe(Simulation s) => s.HudQuestTrackerEnabled = !s.HudQuestTrackerEnabled;
-        internal void eff(Simulation s) => s.HudMinimapEnabled = !s.HudMinimapEnabled;
-        internal void efg(Simulation s) => s.HudScoreBadgeEnabled = !s.HudScoreBadgeEnabled;
-        internal void efh(Simulation s) => s.HudControlsHintEnabled = !s.HudControlsHintEnabled;
-        internal void efi(Simulation s) => s.HudInventoryEnabled = !s.HudInventoryEnabled;
-        internal void efj(Simulation s) => s.CompassEnabled = !s.CompassEnabled;
-        internal void efk(Simulation s, ValteTor.Core.Settings a) { s.CharacterEditorOpen = true; s.CharacterEditorDirty = true; }
-        internal void efl(Simulation s, ValteTor.Core.Settings a) => s.DiscoveryHelperEnabled = !s.DiscoveryHelperEnabled;
+        internal void OpenGamesPanel(Simulation s, ValteTor.Core.Settings a) { s.GamesOpen = true; s.GamesDirty = true; }
+        internal void OpenMaterialsBook(Simulation s, ValteTor.Core.Settings a) { s.BlockBookOpen = true; s.SetBlockBookFilter(5); }
+        internal void OpenCollectionPanel(Simulation s, ValteTor.Core.Settings a) { s.CollectionOpen = true; s.CollectionDirty = true; }
+        internal void SetWaypoint(Simulation s, ValteTor.Core.Settings a) { ++s.ActionWaypoint; UiRouter.ResumeGameplay(s); }
+        internal void Sleep(Simulation s, ValteTor.Core.Settings a) { ++s.ActionSleep; UiRouter.ResumeGameplay(s); }
+        internal void Hunt(Simulation s, ValteTor.Core.Settings a) { ++s.ActionHunt; UiRouter.ResumeGameplay(s); }
+        internal void Craft(Simulation s, ValteTor.Core.Settings a) { ++s.ActionCraft; UiRouter.ResumeGameplay(s); }
+        internal void OpenRecipesPanel(Simulation s, ValteTor.Core.Settings a) { s.RecipesOpen = true; s.RecipesDirty = true; }
+        internal void ToggleMinimap(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimap; UiRouter.ResumeGameplay(s); }
+        internal void ZoomMinimapIn(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomIn; UiRouter.ResumeGameplay(s); }
+        internal void ZoomMinimapOut(Simulation s, ValteTor.Core.Settings a) { ++s.ActionMinimapZoomOut; UiRouter.ResumeGameplay(s); }
+        internal bool NoChoiceSelected(int a) => false;
+        internal void ApplyPhotoModeProfile(Simulation s, ValteTor.Core.Settings st) => Program.ApplyPanelProfile(s, st, "photo-mode");
+        internal void ToggleQuestTracker(Simulation s) => s.HudQuestTrackerEnabled = !s.HudQuestTrackerEnabled;
+        internal void ToggleHudMinimap(Simulation s) => s.HudMinimapEnabled = !s.HudMinimapEnabled;
+        internal void ToggleScoreBadge(Simulation s) => s.HudScoreBadgeEnabled = !s.HudScoreBadgeEnabled;
+        internal void ToggleControlsHint(Simulation s) => s.HudControlsHintEnabled = !s.HudControlsHintEnabled;
+        internal void ToggleInventory(Simulation s) => s.HudInventoryEnabled = !s.HudInventoryEnabled;
+        internal void ToggleCompass(Simulation s) => s.CompassEnabled = !s.CompassEnabled;
+        internal void OpenCharacterEditor(Simulation s, ValteTor.Core.Settings a) { s.CharacterEditorOpen = true; s.CharacterEditorDirty = true; }
+        internal void ToggleDiscoveryHelper(Simulation s, ValteTor.Core.Settings a) => s.DiscoveryHelperEnabled = !s.DiscoveryHelperEnabled;
         /// <summary>
         /// Leaves the places view of the part book and marks the book for redraw.
         /// </summary>
-        internal void egc(Simulation s, ValteTor.Core.Settings a) { Program.PanelStates.GetOrCreateValue(s).PartBookPlaces = false; s.BlockBookDirty = true; }
-        internal void egd(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
-        internal void ege(Simulation s, ValteTor.Core.Settings a) => Program.OpenPartDistricts(s);
-        internal bool egf(ValteTor.Core.BrickWorldSet set) => set.Id.StartsWith("friends", System.StringComparison.Ordinal);
+        internal void LeavePartBookPlaces(Simulation s, ValteTor.Core.Settings a) { Program.PanelStates.GetOrCreateValue(s).PartBookPlaces = false; s.BlockBookDirty = true; }
+        internal void ResumeFromPartBook(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
+        internal void ShowPartDistricts(Simulation s, ValteTor.Core.Settings a) => Program.OpenPartDistricts(s);
+        internal bool IsFriendsSet(ValteTor.Core.BrickWorldSet set) => set.Id.StartsWith("friends", System.StringComparison.Ordinal);
         /// <summary>
         /// Goes back one page of places in the part book.
         /// </summary>
-        internal void egg(Simulation s, ValteTor.Core.Settings a)
+        internal void PreviousPartBookPlacePage(Simulation s, ValteTor.Core.Settings a)
         {
             // Place-Seite zurueck
             Program.PanelState ps = Program.PanelStates.GetOrCreateValue(s);
@@ -103,35 +103,35 @@ internal static partial class Program
             s.BlockBookDirty = true;
         }
 
-        internal void eiz(Simulation s, ValteTor.Core.Settings a)
+        internal void GoBack(Simulation s, ValteTor.Core.Settings a)
         {
             UiRouter.BackActive(s);
         }
 
-        internal void eja(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
-        internal void ejb(Simulation s, ValteTor.Core.Settings a) => Program.RecipeSelectFilter(s, 0, 0);
-        internal void ejc(Simulation s, ValteTor.Core.Settings a) => Program.RecipeTakeWorkbench(s);
-        internal void ejd(Simulation s, ValteTor.Core.Settings a) => Program.RecipeOpenMaterials(s);
+        internal void ResumeFromRecipes(Simulation s, ValteTor.Core.Settings a) => UiRouter.ResumeGameplay(s);
+        internal void ShowAllRecipes(Simulation s, ValteTor.Core.Settings a) => Program.RecipeSelectFilter(s, 0, 0);
+        internal void TakeRecipeWorkbench(Simulation s, ValteTor.Core.Settings a) => Program.RecipeTakeWorkbench(s);
+        internal void OpenRecipeMaterials(Simulation s, ValteTor.Core.Settings a) => Program.RecipeOpenMaterials(s);
         /// <summary>
         /// Pause and settings menus report the size of their own backing image.
         /// </summary>
-        internal (int Width, int Height) ejg() => (Program._pauseImgW, Program._pauseImgH);
-        internal (int Width, int Height) ejh() => (Program._pauseImgW, Program._pauseImgH);
-        internal (int Width, int Height) eji() => (Program._settingsImgW, Program._settingsImgH);
-        internal (int Width, int Height) ejj() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) KitMenuImageSize() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) KitWorldMapsImageSize() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) KitSettingsImageSize() => (Program._settingsImgW, Program._settingsImgH);
+        internal (int Width, int Height) ChristmasMenuImageSize() => (Program._pauseImgW, Program._pauseImgH);
 
-        internal (int Width, int Height) ejl() => (Program._settingsImgW, Program._settingsImgH);
+        internal (int Width, int Height) ChristmasSettingsImageSize() => (Program._settingsImgW, Program._settingsImgH);
 
-        internal (int Width, int Height) ejm() => (Program._settingsImgW, Program._settingsImgH);
+        internal (int Width, int Height) SplitSettingsImageSize() => (Program._settingsImgW, Program._settingsImgH);
 
-        internal (int Width, int Height) ejn() => (Program._pauseImgW, Program._pauseImgH);
+        internal (int Width, int Height) SplitMenuImageSize() => (Program._pauseImgW, Program._pauseImgH);
 
-        internal void ejo() { }
-        internal int ejp(Simulation s) => s.PlaceCount;
-        internal bool eld(ValteTor.Core.BrickRealTownPlan.Building building) => building.Model == "veh-manege";
+        internal void DoNothing() { }
+        internal int CountPlaces(Simulation s) => s.PlaceCount;
+        internal bool IsManegeBuilding(ValteTor.Core.BrickRealTownPlan.Building building) => building.Model == "veh-manege";
     }
 
-    private sealed partial class dn
+    private sealed partial class AllGamesLanScope
     {
         public int cx;
         public int cz;
@@ -159,16 +159,16 @@ internal static partial class Program
         public OffscreenSurface fivek;
         public HashSet<int> capturedPages;
         public int stone;
-        public System.Func<(int, string, NetInput), bool> emk;
-        public System.Func<NetBlockDelta, bool> eml;
-        public System.Func<(int, int, int), bool> emm;
-        public System.Func<(int, string, NetInput), bool> emn;
+        public System.Func<(int, string, NetInput), bool> currentPeerFilter;
+        public System.Func<NetBlockDelta, bool> freshBuildFilter;
+        public System.Func<(int, int, int), bool> stoneCellFilter;
+        public System.Func<(int, string, NetInput), bool> peerFilter;
 
         /// <summary>
         /// Strips the simulation to a fixed state so network frames are repeatable: no weather
         /// change, noon, no entities, quests, vehicles or rings.
         /// </summary>
-        internal void emo(Simulation sim, int players)
+        internal void FlattenArena(Simulation sim, int players)
         {
             Program.AuditAllesDicht(sim);
             sim.SetLocalPlayers(players);
@@ -190,22 +190,22 @@ internal static partial class Program
             sim.SkyRings.Clear();
             // Loads the square within LaneProbeCollisionRadius of (cx, cz) on both axes before
             // writing, so every Set below lands in a generated area.
-            sim.World.EnsureArea(cx - LaneProbeCollisionRadius, cz - LaneProbeCollisionRadius, cx + LaneProbeCollisionRadius, cz + LaneProbeCollisionRadius);
+            sim.World.EnsureArea(cx - PlaytestArenaRadius, cz - PlaytestArenaRadius, cx + PlaytestArenaRadius, cz + PlaytestArenaRadius);
             // Each column of that square gets one Stone layer at floor - 1 and Air from floor up
             // to the world height. Both peers then start from the same flat ground.
-            for (int z = cz - LaneProbeCollisionRadius; z <= cz + LaneProbeCollisionRadius; z++)
-                for (int x = cx - LaneProbeCollisionRadius; x <= cx + LaneProbeCollisionRadius; x++)
+            for (int z = cz - PlaytestArenaRadius; z <= cz + PlaytestArenaRadius; z++)
+                for (int x = cx - PlaytestArenaRadius; x <= cx + PlaytestArenaRadius; x++)
                     for (int y = floor - 1; y < sim.World.Height; y++)
                         sim.World.Set(x, y, z, y == floor - 1 ? BlockType.Stone : BlockType.Air);
         }
 
-        internal void emp(int x, int y, int z, BlockType block) => hostEdits.Add(new NetBlockDelta(x, y, z, block));
+        internal void RecordHostEdit(int x, int y, int z, BlockType block) => hostEdits.Add(new NetBlockDelta(x, y, z, block));
 
         /// <summary>
         /// Only records edits made while emt is running the guest update. Edits from any other
         /// source are ignored.
         /// </summary>
-        internal void emq(int x, int y, int z, BlockType block)
+        internal void RecordGuestEdit(int x, int y, int z, BlockType block)
         {
             if (captureGuestEdits)
                 guestEdits.Add(guest.CreateLocalBlockDelta(x, y, z, block));
@@ -215,9 +215,9 @@ internal static partial class Program
         /// Ready when the guest has a slot of 2 or more, because the host player holds slot 1, and
         /// the server sees exactly one connection.
         /// </summary>
-        internal bool emr() => client.Connected && client.MySlot >= 2 && server.ConnectedCount == 1;
+        internal bool GuestJoined() => client.Connected && client.MySlot >= 2 && server.ConnectedCount == 1;
 
-        internal NetSnapshot ems()
+        internal NetSnapshot HostSnapshot()
         {
             var snapshot = new NetSnapshot
             {
@@ -293,14 +293,14 @@ internal static partial class Program
         /// Runs one lock-step TCP frame in this order: guest update, input send, host apply, host
         /// update, snapshot broadcast, guest apply. Either wait throws IOException after 1500 ms.
         /// </summary>
-        internal void emt(FrameInput hostInput, FrameInput guestInput, FrameInput guest2Input,
+        internal void RunNetworkStep(FrameInput hostInput, FrameInput guestInput, FrameInput guest2Input,
             [System.Runtime.InteropServices.Optional] NetMiniGameRequest? replayRequest,
             [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool replayBuild,
-            ref Program.dm state)
+            ref Program.AllGamesLanTally state)
         {
-            var waits = new Program.dp();
-            waits.enk = this;
-            Program.aya(ref state);
+            var waits = new Program.AllGamesLanFrameWaits();
+            waits.playtest = this;
+            Program.EnsureAllGamesLanBudget(ref state);
 
             int starsBefore = guest.Stars;
             // The capture flag is on only around the two guest updates, so guestEdits holds
@@ -345,7 +345,7 @@ internal static partial class Program
             // The batch is reset first so the wait only succeeds on input that arrived for this
             // frame.
             waits.batch = null;
-            if (!SpinWait.SpinUntil(waits.enl, 1500))
+            if (!SpinWait.SpinUntil(waits.ReadCurrentBatch, 1500))
                 throw new IOException("TCP host did not receive the current frame.");
             currentPeerInputs = waits.batch;
             host.SyncClientFigureFinders(waits.batch);
@@ -372,14 +372,14 @@ internal static partial class Program
                 // Build cells are chosen before the deltas are applied, because emv needs the cell
                 // still Air or Water. Distinct stops one cell from counting twice.
                 var buildCells = (peerInput.BlockDeltas ?? new List<NetBlockDelta>())
-                    .Where(emv)
-                    .Select(Program.dl.bsu.dco)
+                    .Where(IsFreshBuildPlacement)
+                    .Select(Program.MenuButtonActions.Instance.DeltaCell)
                     .Distinct()
                     .ToArray();
                 acceptedEdits += LanWorldAuthority.ApplyClientBlockDeltas(host, peerInput.BlockDeltas, hostEdits,
                     peerInput.Pos, peerSlot, peerInput.LocalFigureFinders);
                 // After apply, only chosen cells that now hold Stone count as accepted placements.
-                acceptedBuildPlacements += buildCells.Count(emw);
+                acceptedBuildPlacements += buildCells.Count(HoldsStone);
 
                 // The build is only remembered on normal frames, so a replay resends the original
                 // delta and not itself.
@@ -394,18 +394,18 @@ internal static partial class Program
             // The host updates after the peer edits and requests are applied, so the snapshot
             // carries this frame's results.
             host.Update(hostInput, 0.1f);
-            server.Broadcast(ems());
+            server.Broadcast(HostSnapshot());
 
             // Cleared so the wait only succeeds on the snapshot broadcast just above.
             waits.received = null;
-            if (!SpinWait.SpinUntil(waits.enm, 1500))
+            if (!SpinWait.SpinUntil(waits.ReceiveSnapshot, 1500))
                 throw new IOException("TCP guest did not receive the current snapshot.");
             guest.RemotePlayers.Clear();
             // Records whether the guest's own P2 came back with its peer slot and " · P2" name.
             // Entries with the guest's own peer slot are then left out of its remote players, so
             // it does not draw itself.
-            guestOwnSecondaryMetadata = waits.received.Players.Any(emx);
-            guest.RemotePlayers.AddRange(waits.received.Players.Where(emy));
+            guestOwnSecondaryMetadata = waits.received.Players.Any(IsOwnSecondPlayer);
+            guest.RemotePlayers.AddRange(waits.received.Players.Where(IsFromOtherPeer));
             waits.received.ApplyBlockDeltas(guest);
 
             // Stars are re-baselined here so snapshot rewards are measured apart from the ambient
@@ -428,7 +428,7 @@ internal static partial class Program
         /// A delta counts as a build placement only with a nonzero build slot, the host's current
         /// mini-game round and Stone. The target cell must still be Air or Water.
         /// </summary>
-        internal bool emv(NetBlockDelta delta)
+        internal bool IsFreshBuildPlacement(NetBlockDelta delta)
         {
             if (delta.BuildLocalSlot == 0 || delta.BuildRoundId != host.MultiplayerMiniGameRoundId || delta.Block != BlockType.Stone)
                 return false;
@@ -436,22 +436,22 @@ internal static partial class Program
             return existing == BlockType.Air || existing == BlockType.Water;
         }
 
-        internal bool emw((int, int, int) cell) => host.World.Get(cell.Item1, cell.Item2, cell.Item3) == BlockType.Stone;
+        internal bool HoldsStone((int, int, int) cell) => host.World.Get(cell.Item1, cell.Item2, cell.Item3) == BlockType.Stone;
 
-        internal bool emx(NetRemotePlayer player) =>
+        internal bool IsOwnSecondPlayer(NetRemotePlayer player) =>
             player.PeerSlot == client.MySlot && player.LocalSlot == 2 && player.Name == guest.PlayerName + " · P2";
 
-        internal bool emy(NetRemotePlayer player) => player.PeerSlot != client.MySlot;
+        internal bool IsFromOtherPeer(NetRemotePlayer player) => player.PeerSlot != client.MySlot;
 
         /// <summary>
         /// A frame where none of the three players gives input.
         /// </summary>
-        internal void emz(ref Program.dm state)
+        internal void IdleNetworkStep(ref Program.AllGamesLanTally state)
         {
-            emt(Program.ayb(), Program.ayb(), Program.ayb(), null, false, ref state);
+            RunNetworkStep(Program.IdleLanFrameInput(), Program.IdleLanFrameInput(), Program.IdleLanFrameInput(), null, false, ref state);
         }
 
-        internal void ena(Simulation sim)
+        internal void PaintGamesMenu(Simulation sim)
         {
             UiRouter.EnforceExclusive(sim);
             var image = Program.BuildGamesImage(sim, 1000, Program.GamesHeight(), out int width, out int height);
@@ -463,15 +463,15 @@ internal static partial class Program
         /// screen pixels and back, then clicks it. Returns false if the button is not visible or
         /// the mapped point hits nothing.
         /// </summary>
-        internal bool enb(Simulation sim, string label, ref Program.dm state)
+        internal bool ClickMenuButtonAtPixel(Simulation sim, string label, ref Program.AllGamesLanTally state)
         {
             // A fixed 1920x1080 viewport at 96 DPI makes the mapping the same on every run.
             WorldRenderer.SetUiViewportContext(1920, 1080, 1920, 1080, 96);
-            ena(sim);
+            PaintGamesMenu(sim);
             UiButton? target = Program.PickActiveScreenButtons(sim, out List<UiButton> buttons, out int menuWidth, out int menuHeight)
                 ? buttons.FirstOrDefault(button => button.Label == label)
                 : null;
-            Program.axz(target != null, "menu/visible/" + label, ref state);
+            Program.CheckAllGamesLan(target != null, "menu/visible/" + label, ref state);
             if (target == null)
                 return false;
 
@@ -486,7 +486,7 @@ internal static partial class Program
                 : null;
             // Passes only if the pixel maps back to the same button object, not just one with the
             // same label.
-            Program.axz(ReferenceEquals(target, hit), "menu/pixel-mapping/" + label, ref state);
+            Program.CheckAllGamesLan(ReferenceEquals(target, hit), "menu/pixel-mapping/" + label, ref state);
             if (hit == null)
                 return false;
 

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct aan
+    private struct MenuClickTally
     {
         public int checks;
         public int failures;

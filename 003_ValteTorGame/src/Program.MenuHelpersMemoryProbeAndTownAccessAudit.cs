@@ -32,7 +32,7 @@ internal static partial class Program
         public int Z;
     }
 
-    private static bool HandleKitLayoutClick(UiLayoutResult layout, (float L, float T, float R, float B) rect, List<UiButton> buttons, ref uj scope)
+    private static bool HandleKitLayoutClick(UiLayoutResult layout, (float L, float T, float R, float B) rect, List<UiButton> buttons, ref KitClickScope scope)
     {
         // A zero-width or inverted rect is rejected before the division below.
         if (layout is null || rect.R <= rect.L || scope.ndcX < rect.L || scope.ndcX > rect.R ||
@@ -51,13 +51,13 @@ internal static partial class Program
         return true;
     }
 
-    private static void DrawKitText(string value, Font font, Color colour, UiRect rect, StringFormat format, ref uk scope)
+    private static void DrawKitText(string value, Font font, Color colour, UiRect rect, StringFormat format, ref KitPaintScope scope)
     {
         using var brush = new SolidBrush(colour);
         scope.g.DrawString(SafeUiText(value), font, brush, new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), format);
     }
 
-    private static void DrawKitBox(UiBox box, Color border, bool filled, ref uk scope)
+    private static void DrawKitBox(UiBox box, Color border, bool filled, ref KitPaintScope scope)
     {
         var fill = filled ? KitWithAlpha(scope.accent, 40) : scope.tile;
         if (!box.Enabled) fill = KitWithAlpha(fill, fill.A / 2);
@@ -65,7 +65,7 @@ internal static partial class Program
         DrawRoundedRect(scope.g, border, filled ? 2 : 1, box.Rect.X, box.Rect.Y, box.Rect.Width, box.Rect.Height, scope.radius);
     }
 
-    private static void RecordMenuCheck(bool success, string label, ref vb scope)
+    private static void RecordMenuCheck(bool success, string label, ref MenuShotScope scope)
     {
         scope.report.AppendLine(label + "=" + (success ? "OK" : "FAIL"));
         if (!success) scope.failures++;
@@ -83,7 +83,7 @@ internal static partial class Program
         return ok;
     }
 
-    private static void SaveMenuShot(string name, byte[] rgba, ref vb scope)
+    private static void SaveMenuShot(string name, byte[] rgba, ref MenuShotScope scope)
     {
         // The shot is written at 1000x760 first, then read back and redrawn into 1280x720 and
         // 960x540 letterboxed copies.
@@ -100,7 +100,7 @@ internal static partial class Program
         }
     }
 
-    private static void AdventurePageButton(int x, string label, int delta, ref vi scope)
+    private static void AdventurePageButton(int x, string label, int delta, ref AdventurePagerScope scope)
     {
         DrawButton(scope.g, x, 610, 192, 48, label, false, (s, _) =>
         {
@@ -119,7 +119,7 @@ internal static partial class Program
     }
 
     private static void ActionCard(string name, string detail, Action<Simulation, Settings> action,
-        [Optional, DefaultParameterValue(false)] bool selected, [Optional, DefaultParameterValue(false)] bool preferred, ref xa scope)
+        [Optional, DefaultParameterValue(false)] bool selected, [Optional, DefaultParameterValue(false)] bool preferred, ref ActionCardGrid scope)
     {
         // Cards fill two columns left to right, then wrap to a new row below.
         var x = 32 + scope.cardIndex % 2 * (scope.cardWidth + 12);
@@ -128,14 +128,14 @@ internal static partial class Program
         PauseActionCard(scope.g, x, y, scope.cardWidth, scope.cardHeight, name, detail, action, selected, preferred);
     }
 
-    private static (int X, int Y) SelectedToScreen(float x, float y, ref ya scope)
+    private static (int X, int Y) SelectedToScreen(float x, float y, ref UiAuditHud scope)
     {
         var ndcX = 1f + scope.selectedRect.L + x / scope.selectedW * (scope.selectedRect.R - scope.selectedRect.L);
         var ndcY = 1f - scope.selectedRect.B + y / scope.selectedH * (scope.selectedRect.B - scope.selectedRect.T);
         return ((int)MathF.Round(ndcX * scope.viewportW / 2f), (int)MathF.Round(ndcY * scope.viewportH / 2f));
     }
 
-    private static void RecordCheck(bool ok, string name, ref zb scope)
+    private static void RecordCheck(bool ok, string name, ref CheckResults scope)
     {
         scope.checks++;
         if (!ok) scope.failures++;
@@ -150,7 +150,7 @@ internal static partial class Program
         float.IsFinite(r.Left + r.Top + r.Right + r.Bottom) && r.Left >= -1f && r.Top >= -1f &&
         r.Right <= 1f && r.Bottom <= 1f && r.Right > r.Left && r.Bottom > r.Top;
 
-    private static void RecordBackupCheck(string name, bool ok, ref zr scope)
+    private static void RecordBackupCheck(string name, bool ok, ref BackupCheckResults scope)
     {
         scope.checks++;
         if (!ok) scope.failures++;
@@ -164,7 +164,7 @@ internal static partial class Program
         return ReportValueOr(VisualCheckReportPath, key, fallback);
     }
 
-    private static string WidgetStatusValue(string key, [Optional, DefaultParameterValue("unknown")] string fallback, ref aaf scope)
+    private static string WidgetStatusValue(string key, [Optional, DefaultParameterValue("unknown")] string fallback, ref AccessibilityReportLines scope)
     {
         // The value from the cached lines is only the fallback; the report file is read for the
         // key first.
@@ -172,7 +172,7 @@ internal static partial class Program
         return ReportValueOr(AccessibilityWidgetStatusReportPath, key, value);
     }
 
-    private static string ActionTargetValue(string key, [Optional, DefaultParameterValue("unknown")] string fallback, ref aaf scope)
+    private static string ActionTargetValue(string key, [Optional, DefaultParameterValue("unknown")] string fallback, ref AccessibilityReportLines scope)
     {
         var value = ReportValueFromLines(scope.actionLines, key, fallback);
         return ReportValueOr(ActionTargetReportPath, key, value);
@@ -441,7 +441,7 @@ internal static partial class Program
 
         private Grid BuildGrid(int building)
         {
-            abm area = default;
+            GridArea area = default;
             var buildings = BrickRealTownPlan.Buildings;
             var (lo, hi) = _bounds[building];
             area.g = new Grid { Building = building, Base = BrickRealTownPlan.WorldPosition(buildings[building]).Y };
@@ -603,7 +603,7 @@ internal static partial class Program
 
             // The cells whose centres a box covers once it is widened by the body's radius,
             // clamped to the grid; false when the widened box misses the grid.
-            static bool CoveredCells((Vector3 Lo, Vector3 Hi, int Ref) box, out int fromX, out int toX, out int fromZ, out int toZ, ref abm area)
+            static bool CoveredCells((Vector3 Lo, Vector3 Hi, int Ref) box, out int fromX, out int toX, out int fromZ, out int toZ, ref GridArea area)
             {
                 fromX = Math.Max(0, (int)MathF.Ceiling((box.Lo.X - Radius - area.g.X0) / Cell - 0.5f));
                 toX = Math.Min(area.g.NX - 1, (int)MathF.Floor((box.Hi.X + Radius - area.g.X0) / Cell - 0.5f));
@@ -615,7 +615,7 @@ internal static partial class Program
         }
 
         /// <summary>The grid being built and its far edges, shared with the box rasteriser.</summary>
-        private struct abm
+        private struct GridArea
         {
             public Grid g;
             public float x1, z1;

@@ -699,8 +699,8 @@ internal static partial class Program
     private sealed partial class LookHarness
     {
         public string fireModel;
-        public float c;
-        public float b;
+        public float townOrigin;
+        public float townBase;
         public string only;
         public Simulation sim;
         public Settings settings;
@@ -718,7 +718,7 @@ internal static partial class Program
 
         internal Vector3 ScenePoint(float scene, float x, float y, float z)
         {
-            return new Vector3(c + scene + x, b + y, c + z);
+            return new Vector3(townOrigin + scene + x, townBase + y, townOrigin + z);
         }
 
         /// <summary>

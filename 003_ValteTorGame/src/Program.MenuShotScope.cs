@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct vb
+    private struct MenuShotScope
     {
         public StringBuilder report;
         public int failures;

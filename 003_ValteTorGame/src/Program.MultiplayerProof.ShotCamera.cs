@@ -12,53 +12,53 @@ namespace ValteTor.Game
 {
     internal static partial class Program
     {
-        private sealed partial class lu
+        private sealed partial class MachineFieldScope
         {
             // Builds a block on the ground by looking straight down and right-clicking.
             internal void BuildOnGround(BlockType block, int bx, int bz, string scope,
-                ref lr state, ref ls view, ref lt capture)
+                ref MachineCheckTally state, ref MachineView view, ref MachineCaptureProfile capture)
             {
-                fdw(block, scope, ref state, ref view, ref capture);
-                fdn(new Vector3(bx + 0.5f, 44f, bz + 0.5f), true);
+                PickFromBlockBook(block, scope, ref state, ref view, ref capture);
+                PlacePlayer(new Vector3(bx + 0.5f, 44f, bz + 0.5f), true);
                 // Looking straight down makes the ray hit the ground top, and the placement cell
                 // then sits at Y 41 in the same column.
                 sim.Camera.Pitch = -MathF.PI / 2f;
                 RayHit hit = VoxelRay.Cast(sim.World, sim.Camera.Eye, sim.Camera.Forward, sim.Reach);
-                bdm(hit.Hit && hit.NX == bx && hit.NY == 41 && hit.NZ == bz,
+                RecordMachineCheck(hit.Hit && hit.NX == bx && hit.NY == 41 && hit.NZ == bz,
                     scope + "/real-ground-build-target/" + block, ref state);
                 // A single 1/60 s update with Place set is the actual right-click build.
                 sim.Update(new FrameInput { HotbarSet = -1, Place = true }, 0.016666668f);
-                bdm(sim.World.Get(bx, 41, bz) == block,
+                RecordMachineCheck(sim.World.Get(bx, 41, bz) == block,
                     scope + "/actual-rightclick-build/" + block, ref state);
             }
 
             // Aims at a circuit block and opens its settings with a shift click.
             internal void OpenCircuitSettings(int bx, int bz, string name, string scope,
-                ref lr state, ref ls view, ref lt capture)
+                ref MachineCheckTally state, ref MachineView view, ref MachineCaptureProfile capture)
             {
                 // The viewer stands two blocks south of the block at eye height 41 and then aims
                 // at the block's centre, so the ray meets its face.
-                fdn(new Vector3(bx + 0.5f, 41f, bz - 2), true);
-                fdp(new Vector3(bx + 0.5f, 41.5f, bz + 0.5f));
-                bdm(sim.Target.Hit && sim.Target.X == bx && sim.Target.Y == 41 && sim.Target.Z == bz,
+                PlacePlayer(new Vector3(bx + 0.5f, 41f, bz - 2), true);
+                AimAt(new Vector3(bx + 0.5f, 41.5f, bz + 0.5f));
+                RecordMachineCheck(sim.Target.Hit && sim.Target.X == bx && sim.Target.Y == 41 && sim.Target.Z == bz,
                     scope + "/real-settings-ray", ref state);
-                bdm(TryHandleWorldUseClick(sim, true, false) && sim.CircuitSettingsOpen,
+                RecordMachineCheck(TryHandleWorldUseClick(sim, true, false) && sim.CircuitSettingsOpen,
                     scope + "/normal-shift-click-opens-settings", ref state);
                 byte[] image = BuildCircuitSettingsImage(sim, CircuitSettingsWidth, CircuitSettingsHeight, out int width, out int height);
                 view.renderer.SetCircuitSettingsImage(image, width, height);
-                fdq(name, null, ref view, ref capture);
+                CaptureShot(name, null, ref view, ref capture);
             }
 
             internal void CheckFourMeterRange(int bx, int bz, string name, string scope,
-                ref lr state, ref ls view, ref lt capture)
+                ref MachineCheckTally state, ref MachineView view, ref MachineCaptureProfile capture)
             {
                 OpenCircuitSettings(bx, bz, name, scope, ref state, ref view, ref capture);
-                bdm(fdr("Klein · 4 m", scope, ref state, ref capture) && sim.SourceRange(bx, 41, bz) == 4,
+                RecordMachineCheck(ClickScreenButton("Klein · 4 m", scope, ref state, ref capture) && sim.SourceRange(bx, 41, bz) == 4,
                     scope + "/real-range-button-sets-four-meter-reach", ref state);
                 byte[] image = BuildCircuitSettingsImage(sim, CircuitSettingsWidth, CircuitSettingsHeight, out int width, out int height);
                 view.renderer.SetCircuitSettingsImage(image, width, height);
-                fdq(name + "-4-meter", null, ref view, ref capture);
-                bdm(fdr("Sluiten", scope, ref state, ref capture) && !sim.CircuitSettingsOpen,
+                CaptureShot(name + "-4-meter", null, ref view, ref capture);
+                RecordMachineCheck(ClickScreenButton("Sluiten", scope, ref state, ref capture) && !sim.CircuitSettingsOpen,
                     scope + "/settings-close-to-playing", ref state);
             }
 
@@ -66,7 +66,7 @@ namespace ValteTor.Game
             {
                 sim.Camera.Eye = sim.Player.Eye;
                 sim.Camera.Yaw = sim.Camera.Pitch = 0f;
-                fdo(seconds, forward);
+                RunSeconds(seconds, forward);
             }
 
             internal bool IsLit(int bx, int bz)
@@ -77,15 +77,15 @@ namespace ValteTor.Game
             }
 
             // Clicks the switch at 208/41/208 like a player would.
-            internal void ClickSwitch(bool on, ref lr state, ref ly step)
+            internal void ClickSwitch(bool on, ref MachineCheckTally state, ref MachineStep step)
             {
-                fdp(new Vector3(208.5f, 41.5f, 208.5f));
+                AimAt(new Vector3(208.5f, 41.5f, 208.5f));
                 bool clicked = sim.Target.Hit
                     && sim.Target.X == 208 && sim.Target.Y == 41 && sim.Target.Z == 208
                     && TryHandleWorldUseClick(sim, false, false);
-                bdm(clicked, step.scope + "/normal-world-click-switches-" + (on ? "on" : "off"), ref state);
+                RecordMachineCheck(clicked, step.scope + "/normal-world-click-switches-" + (on ? "on" : "off"), ref state);
                 // The switch block reads SchakelaarAan when on and Schakelaar when off.
-                bdm(sim.World.Get(208, 41, 208) == (on ? BlockType.SchakelaarAan : BlockType.Schakelaar),
+                RecordMachineCheck(sim.World.Get(208, 41, 208) == (on ? BlockType.SchakelaarAan : BlockType.Schakelaar),
                     step.scope + "/actual-switch-state-" + on, ref state);
             }
         }
@@ -176,10 +176,10 @@ namespace ValteTor.Game
                 world.ChallengeRings.Clear();
                 world.SkyRings.Clear();
                 // The area is made to exist before the loop writes blocks into the whole square.
-                world.World.EnsureArea(cx - LaneProbeCollisionRadius, cz - LaneProbeCollisionRadius, cx + LaneProbeCollisionRadius, cz + LaneProbeCollisionRadius);
-                for (int z = cz - LaneProbeCollisionRadius; z <= cz + LaneProbeCollisionRadius; z++)
+                world.World.EnsureArea(cx - PlaytestArenaRadius, cz - PlaytestArenaRadius, cx + PlaytestArenaRadius, cz + PlaytestArenaRadius);
+                for (int z = cz - PlaytestArenaRadius; z <= cz + PlaytestArenaRadius; z++)
                 {
-                    for (int x = cx - LaneProbeCollisionRadius; x <= cx + LaneProbeCollisionRadius; x++)
+                    for (int x = cx - PlaytestArenaRadius; x <= cx + PlaytestArenaRadius; x++)
                     {
                         // Everything from height 45 up is cleared and layer 45 is set to stone.
                         // Players placed at Y 46 therefore stand on the floor with open air above.
@@ -197,8 +197,8 @@ namespace ValteTor.Game
                 sim.EndActiveMiniGames();
                 AuditAllesDicht(sim);
                 sim.SetLocalPlayers(players);
-                bdw(sim, 1, new Vector3(cx + 0.5f, 46f, cz + 0.5f), false);
-                bdw(sim, 2, new Vector3(cx + 8.5f, 46f, cz + 0.5f), false);
+                RespawnLocalPlayer(sim, 1, new Vector3(cx + 0.5f, 46f, cz + 0.5f), false);
+                RespawnLocalPlayer(sim, 2, new Vector3(cx + 8.5f, 46f, cz + 0.5f), false);
             }
 
             internal void Step(FrameInput primary, FrameInput secondary)
@@ -288,19 +288,19 @@ namespace ValteTor.Game
                 venue.Y = 46f;
                 // Both players return to their starting positions after the mount press at the
                 // venue. This proves that walking away does not undo the start.
-                Vector3[] home = { bdt(world, 1).Position, bdt(world, 2).Position };
-                bdw(world, 1, venue, false);
+                Vector3[] home = { LocalPlayerOf(world, 1).Position, LocalPlayerOf(world, 2).Position };
+                RespawnLocalPlayer(world, 1, venue, false);
                 if (world.LocalPlayers >= 2)
                 {
-                    bdw(world, 2, venue + Vector3.UnitX * 2f, false);
+                    RespawnLocalPlayer(world, 2, venue + Vector3.UnitX * 2f, false);
                 }
                 atVenue?.Invoke(venue);
                 // The mount toggle at the venue is the action that starts the game there.
                 world.Update(new FrameInput { HotbarSet = -1, MountToggle = true }, 0.05f);
-                bdw(world, 1, home[0], false);
+                RespawnLocalPlayer(world, 1, home[0], false);
                 if (world.LocalPlayers >= 2)
                 {
-                    bdw(world, 2, home[1], false);
+                    RespawnLocalPlayer(world, 2, home[1], false);
                 }
             }
 
@@ -336,7 +336,7 @@ namespace ValteTor.Game
                         // restored after the loop, so the caller's view is left as it was.
                         world.Camera = player == 2 ? world.Camera2 : camera;
                         world.Target = player == 2 ? world.Target2 : target;
-                        world.Camera.Eye = bdt(world, player).Eye;
+                        world.Camera.Eye = LocalPlayerOf(world, player).Eye;
                         world.Camera.Far = 85f;
                         renderer.Prewarm(world.World, world.Camera.Eye, world.Camera.Far);
                         int viewHeight = split ? height / 2 : height;
@@ -368,7 +368,7 @@ namespace ValteTor.Game
                 // Stepping stops after 400 frames (20 s at 0.05 s) even if a countdown never ends.
                 while ((sim.GameCountdown > 0f || sim.RaceCountdown > 0f) && sim.AnyMiniGameActive && frames++ < 400)
                 {
-                    Step(bds(), bds());
+                    Step(NeutralInput(), NeutralInput());
                 }
                 log.Check(sim.GameCountdown <= 0f && (!sim.RaceActive || sim.RaceCountdown <= 0f),
                     "local/countdown-completes");
@@ -382,7 +382,7 @@ namespace ValteTor.Game
                 while (!until() && frames++ < limit)
                 {
                     FrameInput input = JumpTo(sim, local, target);
-                    Step(local == 1 ? input : bds(), local == 2 ? input : bds());
+                    Step(local == 1 ? input : NeutralInput(), local == 2 ? input : NeutralInput());
                 }
                 log.Check(until(), "local/ordinary-movement-reaches-goal/P" + local);
             }
@@ -635,9 +635,9 @@ namespace ValteTor.Game
                 }
                 AuditAllesDicht(sim);
                 AuditAllesDicht(guest);
-                bdw(sim, 1, new Vector3(cx + 0.5f, 46f, cz + 0.5f), false);
-                bdw(guest, 1, new Vector3(cx + 8.5f, 46f, cz + 0.5f), false);
-                TcpFrame(bds(), bds());
+                RespawnLocalPlayer(sim, 1, new Vector3(cx + 0.5f, 46f, cz + 0.5f), false);
+                RespawnLocalPlayer(guest, 1, new Vector3(cx + 8.5f, 46f, cz + 0.5f), false);
+                TcpFrame(NeutralInput(), NeutralInput());
             }
 
             // The guest asks for a game from the catalog; only the host may actually start it.
@@ -654,16 +654,16 @@ namespace ValteTor.Game
                     {
                         return;
                     }
-                    bdw(sim, 1, at + Vector3.UnitZ * 2f, false);
-                    TcpFrame(bds(), bds());
+                    RespawnLocalPlayer(sim, 1, at + Vector3.UnitZ * 2f, false);
+                    TcpFrame(NeutralInput(), NeutralInput());
                 });
-                bdw(sim, 1, hostHome, false);
+                RespawnLocalPlayer(sim, 1, hostHome, false);
                 // A guest request alone must not start a local round on the guest; only the host's
                 // snapshot may do that.
                 log.Check(id == "coop" || !guest.AnyMiniGameActive, "tcp/request-does-not-start-local-round/" + id);
                 // This extra frame carries the host's started round back to the guest before both
                 // sides are compared.
-                TcpFrame(bds(), bds());
+                TcpFrame(NeutralInput(), NeutralInput());
                 log.Check(sim.ActiveMiniGameId == id && guest.ActiveMiniGameId == id,
                     "tcp/actual-host-start-and-guest-state/" + id);
                 log.Check(!guest.CanManageActiveMiniGame, "tcp/guest-cannot-restart-host-round/" + id);
@@ -675,7 +675,7 @@ namespace ValteTor.Game
             }
         }
 
-        private static void bek(bool ok, string name, ref mn shots)
+        private static void RecordShotCheck(bool ok, string name, ref ShotCameraReport shots)
         {
             shots.checks++;
             if (!ok) shots.failures++;
@@ -704,7 +704,7 @@ namespace ValteTor.Game
             }
 
             // Renders a 1280x720 shot, saves it and records its draw statistics and pixel hash.
-            internal void Shoot(string name, bool hud, ref mn shots)
+            internal void Shoot(string name, bool hud, ref ShotCameraReport shots)
             {
                 renderer.PrepareWorldEdition(sim);
                 renderer.PrewarmActiveWorld(sim);
@@ -723,8 +723,8 @@ namespace ValteTor.Game
                 {
                     colours.Add(pixels[i] | (uint)pixels[i + 1] << 8 | (uint)pixels[i + 2] << 16);
                 }
-                bek(colours.Count > 24, name + "/nonempty-rendered-pixels", ref shots);
-                shots.shots.Add(new bj<string, string, int, int, long, string, string, string>(
+                RecordShotCheck(colours.Count > 24, name + "/nonempty-rendered-pixels", ref shots);
+                shots.shots.Add(new ProofShotRecord<string, string, int, int, long, string, string, string>(
                     name, name + ".png", renderer.LastDrawCalls, renderer.LastDrawnChunks, renderer.LastDrawnIdxO,
                     renderer.LastHandItemName, renderer.LastPartGhostId,
                     Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pixels)).ToLowerInvariant()));
@@ -742,7 +742,7 @@ namespace ValteTor.Game
             }
         }
 
-        private sealed partial class mq
+        private sealed partial class PlanetaryLegacySlotFilter
         {
             public Dictionary<int, Vector3> positions;
 

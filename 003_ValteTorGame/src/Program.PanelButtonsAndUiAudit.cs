@@ -13,7 +13,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private sealed partial class we
+    private sealed partial class TownAreaCapture
     {
         public Simulation sim;
         public WorldRenderer renderer;
@@ -23,7 +23,7 @@ internal static partial class Program
         public string directory;
         public string only;
 
-        internal bool fxh(string area)
+        internal bool WantsArea(string area)
         {
             // An empty filter lets every area through; otherwise a match in either direction
             // counts, so "town" matches "towncenter" and the other way round.
@@ -32,7 +32,7 @@ internal static partial class Program
                 only.Contains(area, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal void fxi(string name)
+        internal void Capture(string name)
         {
             // Here the filter is a list of names split on '|', and the capture runs if any of them
             // appears in the name.
@@ -63,13 +63,13 @@ internal static partial class Program
         }
     }
 
-    private sealed class wv
+    private sealed class PartPlacesFilter
     {
         public Simulation sim;
         public PanelState state;
         public int pages;
 
-        internal bool fyb(BrickWorldSet set)
+        internal bool IsIconicPlace(BrickWorldSet set)
         {
             // Each newer plan counts only when PartsLayoutVersion has reached it: recent sets from
             // 6, city and destination sets from 7, compact sets from 8.
@@ -79,14 +79,14 @@ internal static partial class Program
                  BrickQualityCityPlan.TryFind(set.Id, out _));
         }
 
-        internal bool fyc(BrickWorldSet set)
+        internal bool IsRecentPlace(BrickWorldSet set)
         {
             return sim.PartsLayoutVersion >= 6 && BrickRecentSetPlan.TryFind(set.Id, out _);
         }
 
-        internal bool fyd(BrickWorldSet set)
+        internal bool IsSetBuildingPlace(BrickWorldSet set)
         {
-            return fyc(set) || fyb(set) ||
+            return IsRecentPlace(set) || IsIconicPlace(set) ||
                 BrickSpectacleBuildingPlan.TryFind(set.Id, out _) ||
                 (sim.PartsLayoutVersion >= 7 &&
                  BrickSetDestinationPlan.TryFind(set.Id, out BrickSetDestination destination) &&
@@ -96,29 +96,29 @@ internal static partial class Program
                   set.Id == "compact-canyon"));
         }
 
-        internal bool fye(BrickWorldSet set)
+        internal bool MatchesGroup(BrickWorldSet set)
         {
             // Groups 2 and 4 are what is left over: 2 is the wider set minus the two featured
             // groups, and 4 is everything in neither that set nor bin; 0 and any unknown group
             // show all sets.
             return state.PartBookPlaceGroup switch
             {
-                1 => fyb(set),
-                2 => fyd(set) && !fyb(set) && !fyc(set),
+                1 => IsIconicPlace(set),
+                2 => IsSetBuildingPlace(set) && !IsIconicPlace(set) && !IsRecentPlace(set),
                 3 => Program.IsFriendsSet(set),
-                4 => !fyd(set) && !Program.IsFriendsSet(set),
-                5 => fyc(set),
+                4 => !IsSetBuildingPlace(set) && !Program.IsFriendsSet(set),
+                5 => IsRecentPlace(set),
                 6 => set.Id.StartsWith("quality", StringComparison.Ordinal),
                 _ => true,
             };
         }
 
-        internal bool fyf(BrickWorldSet set)
+        internal bool IsOtherSetBuilding(BrickWorldSet set)
         {
-            return fyd(set) && !fyb(set) && !fyc(set);
+            return IsSetBuildingPlace(set) && !IsIconicPlace(set) && !IsRecentPlace(set);
         }
 
-        internal void fyg(Simulation s, Settings a)
+        internal void NextPage(Simulation s, Settings a)
         {
             PanelState p = PanelStates.GetOrCreateValue(s);
             // The page stops at the last page instead of wrapping; this assumes pages is at least
@@ -129,10 +129,10 @@ internal static partial class Program
 
     }
 
-    private sealed class ww
+    private sealed class PartPlacesGroupButton
     {
         public int id;
-        internal void fyh(Simulation s, Settings a)
+        internal void Select(Simulation s, Settings a)
         {
             PanelState p = PanelStates.GetOrCreateValue(s);
             p.PartBookPlaceGroup = id;
@@ -144,17 +144,17 @@ internal static partial class Program
 
     }
 
-    private sealed class wx
+    private sealed class PartPlacesSetButton
     {
         public BrickWorldSet set;
         public string id;
 
-        internal bool fyi(Simulation.PointOfInterest p)
+        internal bool IsSetPoint(Simulation.PointOfInterest p)
         {
             return p.Name == set.Name;
         }
 
-        internal void fyj(Simulation s, Settings a)
+        internal void Follow(Simulation s, Settings a)
         {
             BrickWorldSet set = BrickWorldSets.Find(id);
             if (set == null) return;
@@ -174,10 +174,10 @@ internal static partial class Program
 
     }
 
-    private sealed class xr
+    private sealed class RecipeOrder
     {
         public Simulation sim;
-        internal int fzj(int left, int right)
+        internal int Compare(int left, int right)
         {
             // Discovered recipes sort before undiscovered ones: comparing right to left reverses
             // the bool order, where false comes before true; ties fall back to case-insensitive
@@ -190,13 +190,13 @@ internal static partial class Program
 
     }
 
-    private sealed class xs
+    private sealed class RecipePanelScope
     {
         public Graphics g;
         public int pagerY;
-        public Item a;
-        public Item b;
-        internal void fzk(int x, string label, int delta)
+        public Item first;
+        public Item second;
+        internal void PagerButton(int x, string label, int delta)
         {
             DrawButton(g, x, pagerY, 170, 56, label, false, (s, _) =>
             {
@@ -218,30 +218,30 @@ internal static partial class Program
 
     }
 
-    private sealed class xt
+    private sealed class RecipeFilterButton
     {
         public int filter;
-        internal void fzl(Simulation s, Settings a)
+        internal void Select(Simulation s, Settings a)
         {
             RecipeSelectFilter(s, filter, null);
         }
 
     }
 
-    private sealed class xu
+    private sealed class RecipeGroupButton
     {
         public int group;
-        internal void fzm(Simulation s, Settings a)
+        internal void Select(Simulation s, Settings a)
         {
             RecipeSelectFilter(s, null, group);
         }
 
     }
 
-    private sealed class xv
+    private sealed class RecipeRowButton
     {
         public int recipe;
-        internal void fzn(Simulation s, Settings a)
+        internal void Select(Simulation s, Settings a)
         {
             RecipePanelStates.GetOrCreateValue(s).Selected = recipe;
             s.RecipesDirty = true;
@@ -249,11 +249,11 @@ internal static partial class Program
 
     }
 
-    private sealed class xx
+    private sealed class RecipeActionButton
     {
         public int selected;
-        public xs fzp;
-        internal void fzq(Simulation s, Settings a)
+        public RecipePanelScope panel;
+        internal void Activate(Simulation s, Settings a)
         {
             RecipePanelState p = RecipePanelStates.GetOrCreateValue(s);
             // For a recipe that has not been discovered, the first press only reveals its hint and
@@ -275,8 +275,8 @@ internal static partial class Program
                 RecipeOpenMaterials(s);
                 return;
             }
-            s.CraftPickerA = (int)fzp.a;
-            s.CraftPickerB = (int)fzp.b;
+            s.CraftPickerA = (int)panel.first;
+            s.CraftPickerB = (int)panel.second;
             s.RecipesOpen = false;
             s.CraftPickerOpen = true;
             s.CraftPickerDirty = true;
@@ -284,67 +284,67 @@ internal static partial class Program
 
     }
 
-    private sealed class xy
+    private sealed class UiAuditRun
     {
         public Simulation sim;
         public WorldRenderer renderer;
         public int failures;
         public System.Text.StringBuilder report;
         public Settings settings;
-        public Action fzr;
-        public Action fzs;
-        public Action fzt;
-        public Action fzu;
-        public Action fzv;
-        public Action fzw;
-        public Func<bool> fzx;
-        public Action fzy;
-        public Func<bool> fzz;
-        public Action gaa;
-        public Func<bool> gab;
-        public Action gac;
-        public Func<bool> gad;
-        public Action gae;
-        public Action gaf;
-        public Action gag;
-        public Action gah;
-        public Action gai;
-        public Action gaj;
-        public Action gak;
-        public Action gal;
-        public Action gam;
-        public Action gan;
-        public Action gao;
-        public Action gap;
-        public Action gaq;
-        public Action gar;
-        public Action gas;
-        public Action gat;
-        public Action gau;
-        public Action gav;
-        public Action gaw;
-        public Action gax;
-        public Action gay;
-        public Action gaz;
-        public Action gba;
-        public Action gbb;
-        public Action gbc;
-        internal void gbd()
+        public Action openKitMenu;
+        public Action openKitWorldMaps;
+        public Action openChristmasMenu;
+        public Action openChristmasSettings;
+        public Action openSplitSettings;
+        public Action openSplitMenu;
+        public Func<bool> hudBarDrawn;
+        public Action enterPointerMode;
+        public Func<bool> hudMenuDrawn;
+        public Action showQualityWindow;
+        public Func<bool> qualityWindowDrawn;
+        public Action enableCleanScreen;
+        public Func<bool> cleanScreenBarDrawn;
+        public Action openHelpPanel;
+        public Action openGamesPanel;
+        public Action openAlbumPanel;
+        public Action openProgressPanel;
+        public Action openQuestsPanel;
+        public Action openMilestonesPanel;
+        public Action openRecipesPanel;
+        public Action openBuildBookPanel;
+        public Action openCraftPickerPanel;
+        public Action openChestPanel;
+        public Action openPausePlaying;
+        public Action openPauseLan;
+        public Action openPauseWorld;
+        public Action openAnimalsPanel;
+        public Action openWelcomePanel;
+        public Action openAdventurePanel;
+        public Action openLanPanel;
+        public Action openDiaryPanel;
+        public Action openChatPanel;
+        public Action openPhotosPanel;
+        public Action openCharacterStudio;
+        public Action openCharacterLooks;
+        public Action startSimonGame;
+        public Action startTreasureGame;
+        public Action startCollectGame;
+        internal void OpenKitMenu()
         {
             sim.PauseOpen = true; sim.PausePage = 0; sim.PauseDirty = true;
         }
 
-        internal void gbe()
+        internal void OpenKitWorldMaps()
         {
             sim.PauseOpen = true; sim.PausePage = 8; sim.PauseDirty = true;
         }
 
-        internal void gbf()
+        internal void OpenChristmasMenu()
         {
             sim.PauseOpen = true; sim.PausePage = 0; sim.PauseDirty = true;
         }
 
-        internal void gbg()
+        internal void OpenChristmasSettings()
         {
             sim.SettingsOpen = true;
             // FindIndex returns -1 when there is no "view" page, and Math.Max turns that into the
@@ -353,99 +353,99 @@ internal static partial class Program
             sim.SettingsDirty = true;
         }
 
-        internal void gbh()
+        internal void OpenSplitSettings()
         {
             sim.SettingsOpen = true;
             _kitSettingsPage = 0;
             sim.SettingsDirty = true;
         }
 
-        internal void gbi()
+        internal void OpenSplitMenu()
         {
             sim.PauseOpen = true; sim.PausePage = 0; sim.PauseDirty = true;
         }
 
-        internal bool gbj()
+        internal bool HudBarDrawn()
         {
             return WorldRenderer.HudBarLogicalSize.Item1 > 180 && !renderer.CleanScreen;
         }
 
-        internal void gbk()
+        internal void EnterPointerMode()
         {
             sim.PointerMode = true;
         }
 
-        internal bool gbl()
+        internal bool HudMenuDrawn()
         {
             return sim.HudMenuRectNdc.Item3 > sim.HudMenuRectNdc.Item1;
         }
 
-        internal void gbm()
+        internal void ShowQualityWindow()
         {
             sim.PointerMode = true; settings.QualityWindowShown = true;
         }
 
-        internal bool gbn()
+        internal bool QualityWindowDrawn()
         {
             return renderer.QualityWindowRectNdc.Item3 > renderer.QualityWindowRectNdc.Item1;
         }
 
-        internal void gbo()
+        internal void EnableCleanScreen()
         {
             settings.CleanScreen = true;
         }
 
-        internal bool gbp()
+        internal bool CleanScreenBarDrawn()
         {
             return renderer.CleanScreen && WorldRenderer.HudBarLogicalSize.Item1 == 56;
         }
 
-        internal void gbq()
+        internal void OpenHelpPanel()
         {
             sim.HelpOpen = true; SetHelpSection(sim, 0, 0);
         }
 
-        internal void gbr()
+        internal void OpenGamesPanel()
         {
             sim.GamesOpen = true; sim.GamesTab = 1; sim.GamesPage = 0;
         }
 
-        internal void gbs()
+        internal void OpenAlbumPanel()
         {
             sim.CollectionOpen = true;
         }
 
-        internal void gbt()
+        internal void OpenProgressPanel()
         {
             sim.StatsOpen = true; PanelStates.GetOrCreateValue(sim).StatsTab = 2;
         }
 
-        internal void gbu()
+        internal void OpenQuestsPanel()
         {
             sim.QuestsOpen = true;
         }
 
-        internal void gbv()
+        internal void OpenMilestonesPanel()
         {
             sim.AchievementsOpen = true;
         }
 
-        internal void gbw()
+        internal void OpenRecipesPanel()
         {
             sim.RecipesOpen = true;
         }
 
-        internal void gbx()
+        internal void OpenBuildBookPanel()
         {
             sim.BlockBookOpen = true; sim.BlockBookFilter = 6; sim.BlockBookPage = 0;
         }
 
-        internal void gby()
+        internal void OpenCraftPickerPanel()
         {
             sim.CraftPickerOpen = true; sim.CraftPickerA = 0; sim.CraftPickerB = 0;
         }
 
-        internal void gbz()
+        internal void OpenChestPanel()
         {
             sim.ChestOpen = true; sim.ChestPosKey = 123;
             // The chest gets a copy of the player's inventory, so the chest panel has content and
@@ -454,38 +454,38 @@ internal static partial class Program
             PanelStates.GetOrCreateValue(sim).ChestPage = 2;
         }
 
-        internal void gca()
+        internal void OpenPausePlaying()
         {
             sim.PauseOpen = true; sim.PausePage = 1;
         }
 
-        internal void gcb()
+        internal void OpenPauseLan()
         {
             sim.PauseOpen = true; sim.PausePage = 0;
         }
 
-        internal void gcc()
+        internal void OpenPauseWorld()
         {
             sim.PauseOpen = true; sim.PausePage = 3;
         }
 
-        internal void gcd()
+        internal void OpenAnimalsPanel()
         {
             sim.BestiaryOpen = true;
             foreach (Model m in Models.WildlifeAnimals.Take(8)) sim.Encountered.Add(m.Name);
         }
 
-        internal void gce()
+        internal void OpenWelcomePanel()
         {
             sim.WelcomeOpen = true; sim.WelcomePage = 0;
         }
 
-        internal void gcf()
+        internal void OpenAdventurePanel()
         {
             sim.AdventureBookOpen = true;
         }
 
-        internal void gcg()
+        internal void OpenLanPanel()
         {
             sim.LanLobbyOpen = true; sim.LanHostActive = true;
             sim.RemotePlayers = new List<NetRemotePlayer>
@@ -495,7 +495,7 @@ internal static partial class Program
             };
         }
 
-        internal void gch()
+        internal void OpenDiaryPanel()
         {
             sim.DiaryOpen = true;
             // The diary is filled only when it is empty; entry 0 is then made long on purpose, to
@@ -506,7 +506,7 @@ internal static partial class Program
             sim.SelectDiaryEntry(0);
         }
 
-        internal void gci()
+        internal void OpenChatPanel()
         {
             sim.ChatOpen = true; sim.ChatNpcName = "Bakker Bob";
             sim.ChatOptions =
@@ -520,19 +520,19 @@ internal static partial class Program
                                 "schatten en nemen we de boot naar de overkant.";
         }
 
-        internal void gcj()
+        internal void OpenPhotosPanel()
         {
             sim.PhotoGalleryOpen = true;
             MemoryPanels.GetOrCreateValue(sim).SelectedPhoto = null;
         }
 
-        internal void gck()
+        internal void OpenCharacterStudio()
         {
             sim.CharacterEditorOpen = true; sim.CharacterPreviewYaw = 3.8f;
             UpdateCharacterPreview(sim, 0);
         }
 
-        internal void gcl()
+        internal void OpenCharacterLooks()
         {
             sim.CharacterEditorOpen = true; sim.CharacterPreviewYaw = 3.8f;
             PanelStates.GetOrCreateValue(sim).AppearancePart = 8;
@@ -540,7 +540,7 @@ internal static partial class Program
             UpdateCharacterPreview(sim, 0);
         }
 
-        internal void gcm(bool ok, string label, ref xz a)
+        internal void CheckHud(bool ok, string label, ref UiAuditView a)
         {
             // HUD check results add to the same failure count as the panel checks.
             if (!ok) failures++;
@@ -549,85 +549,85 @@ internal static partial class Program
             Console.WriteLine(line);
         }
 
-        internal void gcn()
+        internal void StartSimonGame()
         {
             sim.StartSimon(3);
         }
 
-        internal void gco()
+        internal void StartTreasureGame()
         {
             sim.StartTreasureHunt();
         }
 
-        internal void gcp()
+        internal void StartCollectGame()
         {
             sim.StartCollectRace(18);
         }
     }
 
-    private sealed partial class yb
+    private sealed partial class UiAuditProfile
     {
         public OffscreenSurface surface;
         public string profileDirectory;
-        public int ow;
-        public int oh;
+        public int imageW;
+        public int imageH;
         public RectangleF refusalPanel;
         public byte[] afterRefusal;
         public byte[] beforeRefusal;
         public string[] photos;
-        public xy gcq;
-        public Func<byte[]> gcr;
-        public Func<byte[]> gcs;
-        public Func<byte[]> gct;
-        public Func<byte[]> gcu;
-        public Func<byte[]> gcv;
+        public UiAuditRun audit;
+        public Func<byte[]> kitMenuPanel;
+        public Func<byte[]> kitWorldMapsPanel;
+        public Func<byte[]> kitSettingsPanel;
+        public Func<byte[]> gameRulesPanel;
+        public Func<byte[]> pauseQuestsPanel;
         // Renders the frame once for one player, or split across all four.
-        internal void gcw(bool split, ref xz a)
+        internal void RenderGameplay(bool split, ref UiAuditView a)
         {
             // LocalPlayers is set even for the single view, because later report lines read it and
             // the layout depends on it.
-            gcq.sim.LocalPlayers = split ? 4 : 1;
+            audit.sim.LocalPlayers = split ? 4 : 1;
             // In split screen each player gets one quarter: player 0 top left, 1 top right, 2
             // bottom left, 3 bottom right, using (player % 2, player / 2) as the column and row.
             int subW = a.size.Item3 / 2, subH = a.size.Item4 / 2;
             if (!split)
             {
-                gcq.renderer.RenderPass(surface, gcq.sim, true, 0, 0, a.size.Item3, a.size.Item4,
+                audit.renderer.RenderPass(surface, audit.sim, true, 0, 0, a.size.Item3, a.size.Item4,
                     true, true, 0);
                 return;
             }
             // The primary camera and target are swapped out for each player's view; the finally
             // block puts them back even when a render pass throws, so the simulation never keeps
             // another player's camera.
-            Camera primary = gcq.sim.Camera;
-            RayHit primaryTarget = gcq.sim.Target;
+            Camera primary = audit.sim.Camera;
+            RayHit primaryTarget = audit.sim.Target;
             try
             {
                 for (int player = 0; player < 4; player++)
                 {
-                    gcq.sim.Camera = player switch { 1 => gcq.sim.Camera2, 2 => gcq.sim.Camera3, 3 => gcq.sim.Camera4, _ => primary };
-                    gcq.sim.Target = player switch { 1 => gcq.sim.Target2, 2 => gcq.sim.Target3, 3 => gcq.sim.Target4, _ => primaryTarget };
+                    audit.sim.Camera = player switch { 1 => audit.sim.Camera2, 2 => audit.sim.Camera3, 3 => audit.sim.Camera4, _ => primary };
+                    audit.sim.Target = player switch { 1 => audit.sim.Target2, 2 => audit.sim.Target3, 3 => audit.sim.Target4, _ => primaryTarget };
                     // Only player 0's pass gets true for the two flags, so whatever they stand for
                     // happens once per frame and not once per quarter; the last argument is the
                     // player number counting from 1.
-                    gcq.renderer.RenderPass(surface, gcq.sim, true,
+                    audit.renderer.RenderPass(surface, audit.sim, true,
                         (player % 2) * subW, (player / 2) * subH, subW, subH,
                         player == 0, player == 0, player + 1);
                 }
             }
-            finally { gcq.sim.Camera = primary; gcq.sim.Target = primaryTarget; }
+            finally { audit.sim.Camera = primary; audit.sim.Target = primaryTarget; }
             // The modal panel is drawn once over the whole split frame after all four views, so it
             // is not cut into quarters.
-            gcq.renderer.RenderModalOverlay(surface, gcq.sim);
+            audit.renderer.RenderModalOverlay(surface, audit.sim);
         }
-        internal void gcx(string name, Action open, Func<byte[]> build,
+        internal void AuditPanel(string name, Action open, Func<byte[]> build,
             int imageW, int imageH, Action<byte[], int, int> upload,
             [Optional, DefaultParameterValue(false)] bool split,
-            [Optional, DefaultParameterValue(false)] bool editor, ref xz a)
+            [Optional, DefaultParameterValue(false)] bool editor, ref UiAuditView a)
         {
             // Every panel is closed before the next one opens, so one panel left open cannot
             // appear in another panel's capture.
-            AuditAllesDicht(gcq.sim);
+            AuditAllesDicht(audit.sim);
             open();
             byte[] bitmap = build();
             upload(bitmap, imageW, imageH);
@@ -639,16 +639,16 @@ internal static partial class Program
                 a.size.Item3, a.size.Item4) : CenterRect(imageW, imageH, a.size.Item3, a.size.Item4);
             // The pointer is hidden so that only the keyboard focus border shows on the hovered
             // button and the focus check judges that border alone.
-            gcq.sim.PointerVisible = false;
+            audit.sim.PointerVisible = false;
             // The focus rectangle goes from bitmap pixels to NDC; bitmap y runs downward, so
             // Rect.Bottom feeds the lower NDC edge through imageH - Bottom and Rect.Top feeds the
             // upper one.
-            gcq.sim.HoveredButtonRectNdc = button == null ? default :
+            audit.sim.HoveredButtonRectNdc = button == null ? default :
                 (panel.Left + button.Rect.Left * panel.Width / imageW,
                  panel.Top + (imageH - button.Rect.Bottom) * panel.Height / imageH,
                  panel.Left + button.Rect.Right * panel.Width / imageW,
                  panel.Top + (imageH - button.Rect.Top) * panel.Height / imageH);
-            gcw(split, ref a);
+            RenderGameplay(split, ref a);
             byte[] pixels = surface.Capture();
             string capture = $"{name}-{a.size.Item3}x{a.size.Item4}.png";
             SaveRgbaAsPng(pixels, a.size.Item3, a.size.Item4,
@@ -685,25 +685,25 @@ internal static partial class Program
             // The keyboard target has to carry the focus border.
             bool focus = button == null ||
                 HasFocusBorder(pixels, a.size.Item3, a.size.Item4,
-                gcq.sim.HoveredButtonRectNdc);
+                audit.sim.HoveredButtonRectNdc);
             bool ok = edges == 4 && focus;
-            if (!ok) gcq.failures++;
-            gcq.report.AppendLine($"{capture}: {(ok ? "OK" : "FAIL")} " +
-                $"panelEdges={edges}/4 focus={focus} players={gcq.sim.LocalPlayers}");
+            if (!ok) audit.failures++;
+            audit.report.AppendLine($"{capture}: {(ok ? "OK" : "FAIL")} " +
+                $"panelEdges={edges}/4 focus={focus} players={audit.sim.LocalPlayers}");
             // The last non-empty report line is the one just appended; splitting on NewLine with
             // RemoveEmptyEntries skips the trailing newline that AppendLine leaves.
-            string[] lines = gcq.report.ToString().Split(Environment.NewLine,
+            string[] lines = audit.report.ToString().Split(Environment.NewLine,
                 StringSplitOptions.RemoveEmptyEntries);
             Console.WriteLine(lines[^1]);
         }
         // A control surface made of a panel and buttons on it: every button
         // has to lie inside the panel the player is shown, and no two buttons
         // may overlap.
-        internal void gcy(string name, Action open, Func<byte[]> build,
+        internal void AuditControls(string name, Action open, Func<byte[]> build,
             Action<byte[], int, int> upload, Func<(int, int)> size2,
-            [Optional, DefaultParameterValue(false)] bool split, ref xz a)
+            [Optional, DefaultParameterValue(false)] bool split, ref UiAuditView a)
         {
-            AuditAllesDicht(gcq.sim);
+            AuditAllesDicht(audit.sim);
             open();
             byte[] bitmap = build();
             var (iw, ih) = size2();
@@ -711,13 +711,13 @@ internal static partial class Program
             List<UiButton> buttons = _knopDoel;
             RectangleF panel = CenterRect(iw, ih, a.size.Item3, a.size.Item4);
             UiButton keyboardTarget = buttons?.FirstOrDefault(button => button.DefaultFocus) ?? buttons?.FirstOrDefault();
-            gcq.sim.PointerVisible = false;
-            gcq.sim.HoveredButtonRectNdc = keyboardTarget == null ? default :
+            audit.sim.PointerVisible = false;
+            audit.sim.HoveredButtonRectNdc = keyboardTarget == null ? default :
                 (panel.Left + keyboardTarget.Rect.Left * panel.Width / iw,
                  panel.Top + (ih - keyboardTarget.Rect.Bottom) * panel.Height / ih,
                  panel.Left + keyboardTarget.Rect.Right * panel.Width / iw,
                  panel.Top + (ih - keyboardTarget.Rect.Top) * panel.Height / ih);
-            gcw(split, ref a);
+            RenderGameplay(split, ref a);
             byte[] pixels = surface.Capture();
             string capture = $"{name}-{a.size.Item3}x{a.size.Item4}.png";
             SaveRgbaAsPng(pixels, a.size.Item3, a.size.Item4, Path.Combine(profileDirectory, capture));
@@ -734,95 +734,95 @@ internal static partial class Program
                     for (int j = i + 1; j < buttons.Count; j++)
                         if (buttons[i].Rect.IntersectsWith(buttons[j].Rect)) apart = false;
             bool focus = keyboardTarget == null || HasFocusBorder(pixels, a.size.Item3, a.size.Item4,
-                gcq.sim.HoveredButtonRectNdc);
+                audit.sim.HoveredButtonRectNdc);
             // A panel with no buttons fails here even though inside and apart are then trivially
             // true, because a control surface must offer at least one button.
             bool ok = inside && apart && focus && (buttons?.Count ?? 0) > 0;
-            if (!ok) gcq.failures++;
-            gcq.report.AppendLine($"{capture}: {(ok ? "OK" : "FAIL")} " +
+            if (!ok) audit.failures++;
+            audit.report.AppendLine($"{capture}: {(ok ? "OK" : "FAIL")} " +
                 $"buttons={buttons?.Count} inside={inside} apart={apart} focus={focus} panel={iw}x{ih}");
-            string[] lines = gcq.report.ToString().Split(Environment.NewLine,
+            string[] lines = audit.report.ToString().Split(Environment.NewLine,
                 StringSplitOptions.RemoveEmptyEntries);
             Console.WriteLine(lines[^1]);
         }
-        internal byte[] gcz()
+        internal byte[] KitMenuPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
-                out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim),
+                out imageW, out imageH);
         }
 
-        internal byte[] gda()
+        internal byte[] KitWorldMapsPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
-                out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim),
+                out imageW, out imageH);
         }
 
-        internal byte[] gdb()
+        internal byte[] KitSettingsPanel()
         {
-            return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
+            return BuildSettingsImage(audit.sim, audit.sim.WorldSeed, audit.settings,
+                SettingsWidth, SettingsHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdc()
+        internal byte[] ChristmasMenuPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
-                out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim),
+                out imageW, out imageH);
         }
 
-        internal byte[] gdd()
+        internal byte[] ChristmasSettingsPanel()
         {
-            return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
+            return BuildSettingsImage(audit.sim, audit.sim.WorldSeed, audit.settings,
+                SettingsWidth, SettingsHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gde()
+        internal byte[] SplitSettingsPanel()
         {
-            return BuildSettingsImage(gcq.sim, gcq.sim.WorldSeed, gcq.settings,
-                SettingsWidth, SettingsHeight(gcq.sim), out ow, out oh);
+            return BuildSettingsImage(audit.sim, audit.sim.WorldSeed, audit.settings,
+                SettingsWidth, SettingsHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdf()
+        internal byte[] SplitMenuPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim),
-                out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim),
+                out imageW, out imageH);
         }
 
-        internal void gdg(string name, Action setup, Func<bool> proof, ref xz a)
+        internal void AuditHud(string name, Action setup, Func<bool> proof, ref UiAuditView a)
         {
-            AuditAllesDicht(gcq.sim);
+            AuditAllesDicht(audit.sim);
             // Pointer mode, clean screen and the quality window are reset before each setup, so
             // each HUD check starts from the same base and switches on only what it tests.
-            gcq.sim.PointerMode = false; gcq.settings.CleanScreen = false;
-            gcq.settings.QualityWindowShown = false;
+            audit.sim.PointerMode = false; audit.settings.CleanScreen = false;
+            audit.settings.QualityWindowShown = false;
             // Clearing the cached bar and quality keys forces the HUD to rebuild instead of
             // reusing the layout from the previous check.
             _kitBarKey = _kitQualityKey = "";
-            gcq.sim.HoveredButtonRectNdc = default;
+            audit.sim.HoveredButtonRectNdc = default;
             setup();
             // The HUD is updated both before and after the render: the first pass lays the bar out
             // for the new setup, and the second takes in sizes the render itself produced, which
             // the proof then reads.
-            KitUpdateHud(gcq.renderer, gcq.sim, gcq.settings);
-            gcw(false, ref a);
-            KitUpdateHud(gcq.renderer, gcq.sim, gcq.settings);
+            KitUpdateHud(audit.renderer, audit.sim, audit.settings);
+            RenderGameplay(false, ref a);
+            KitUpdateHud(audit.renderer, audit.sim, audit.settings);
             byte[] framebuffer = surface.Capture();
             string file = $"{name}-{a.size.Item3}x{a.size.Item4}.png"; SaveRgbaAsPng(framebuffer, a.size.Item3, a.size.Item4, Path.Combine(profileDirectory, file));
             bool ok = proof();
-            if (!ok) gcq.failures++;
-            gcq.report.AppendLine($"{file}: {(ok ? "OK" : "FAIL")} bar={WorldRenderer.HudBarLogicalSize.Item1}x{WorldRenderer.HudBarLogicalSize.Item2} quality={gcq.renderer.QualityWindowRectNdc} clean={gcq.renderer.CleanScreen}");
-            string[] lines = gcq.report.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            if (!ok) audit.failures++;
+            audit.report.AppendLine($"{file}: {(ok ? "OK" : "FAIL")} bar={WorldRenderer.HudBarLogicalSize.Item1}x{WorldRenderer.HudBarLogicalSize.Item2} quality={audit.renderer.QualityWindowRectNdc} clean={audit.renderer.CleanScreen}");
+            string[] lines = audit.report.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
             Console.WriteLine(lines[^1]);
         }
-        internal byte[] gdh()
+        internal byte[] HelpPanel()
         {
-            return BuildHelpImage(0, HelpWidth, HelpHeight(0), out ow, out oh,
-                gcq.sim);
+            return BuildHelpImage(0, HelpWidth, HelpHeight(0), out imageW, out imageH,
+                audit.sim);
         }
 
-        internal byte[] gdi()
+        internal byte[] GamesPanel()
         {
-            return BuildGamesImage(gcq.sim, 1000, GamesHeight(),
-                out ow, out oh);
+            return BuildGamesImage(audit.sim, 1000, GamesHeight(),
+                out imageW, out imageH);
         }
     }
 }

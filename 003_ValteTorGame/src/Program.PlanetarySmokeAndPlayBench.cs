@@ -242,7 +242,7 @@ internal static partial class Program
                 : null;
         var json = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
         var still = new BrowserInput { DeltaSeconds = 1f / 60f };
-        var bench = new mt { session = session, check = check, json = json, hash = hash, restHash = restHash, trace = trace, traced = traced, ticks = ticks, still = still };
+        var bench = new PlayBench { session = session, check = check, json = json, hash = hash, restHash = restHash, trace = trace, traced = traced, ticks = ticks, still = still };
         int rest = 0, count = 0;
         // Idles until distant regions have stayed at zero pending for 30 ticks in a row, up to
         // 6000 ticks; these ticks are hashed into the main hash as well.
@@ -266,12 +266,12 @@ internal static partial class Program
         if (check) Console.WriteLine("play bench checksum " + Convert.ToHexString(hash.GetCurrentHash())[..16] + " rest " + Convert.ToHexString(restHash.GetCurrentHash())[..16]);
         return 0;
 
-        BrowserFrame Step(BrowserInput input) => bench.fgd(input);
+        BrowserFrame Step(BrowserInput input) => bench.Step(input);
 
         void Phase(string name, Func<int, BrowserInput> input)
         {
             // Without -check the timed runner measures each phase; only check mode hashes frames.
-            if (!check) { bench.fge(name, input); return; }
+            if (!check) { bench.TimePhase(name, input); return; }
             if (only is not null && !only.Contains(name)) return;
             hash.AppendData(System.Text.Encoding.UTF8.GetBytes(name));
             for (int i = 0; i < ticks; i++)

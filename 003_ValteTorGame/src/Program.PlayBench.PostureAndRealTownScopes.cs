@@ -19,37 +19,37 @@ namespace ValteTor.Game
 {
     internal static partial class Program
     {
-        private sealed partial class mq
+        private sealed partial class PlanetaryLegacySlotFilter
         {
-            internal bool ffv(NetSeatInput c)
+            internal bool HasSeatingSlot(NetSeatInput c)
             {
                 // Accepts the input only when its local slot already has an entry in positions;
                 // inputs from unknown slots are filtered out.
                 return positions.ContainsKey(c.LocalSlot);
             }
 
-            internal bool ffw(NetFigureCarInput c)
+            internal bool HasFigureCarSlot(NetFigureCarInput c)
             {
                 return positions.ContainsKey(c.LocalSlot);
             }
 
-            internal bool ffx(NetBrickActivityInput c)
+            internal bool HasBrickActivitySlot(NetBrickActivityInput c)
             {
                 // Local is cast to int because positions is keyed by int slot.
                 return positions.ContainsKey((int)c.Local);
             }
 
-            internal bool ffy(NetPartEditorInput c)
+            internal bool HasPartEditorSlot(NetPartEditorInput c)
             {
                 return positions.ContainsKey((int)c.Local);
             }
 
-            internal bool ffz(NetFruitRequest c)
+            internal bool HasFruitSlot(NetFruitRequest c)
             {
                 return positions.ContainsKey((int)c.LocalSlot);
             }
 
-            internal bool fga(NetCakeCarryRequest c)
+            internal bool HasCakeCarrySlot(NetCakeCarryRequest c)
             {
                 return positions.ContainsKey((int)c.LocalSlot);
             }
@@ -58,7 +58,7 @@ namespace ValteTor.Game
             /// A delta may name up to two slots. Zero in either slot means "not set" and passes, so
             /// a delta with neither slot set is always accepted.
             /// </summary>
-            internal bool fgb(NetBlockDelta c)
+            internal bool HasBlockDeltaSlots(NetBlockDelta c)
             {
                 if (c.BuildLocalSlot == 0 || positions.ContainsKey((int)c.BuildLocalSlot))
                 {
@@ -74,11 +74,11 @@ namespace ValteTor.Game
             }
         }
 
-        private sealed class mr
+        private sealed class PlanetaryLegacyActorMatch
         {
             public KeyValuePair<int, Vector3> actor;
 
-            public mr()
+            public PlanetaryLegacyActorMatch()
             {
             }
 
@@ -86,13 +86,13 @@ namespace ValteTor.Game
             /// Matches a finder against the captured actor by local slot only; the actor's position
             /// is not compared.
             /// </summary>
-            internal bool fgc(NetFigureFinder p)
+            internal bool IsActorFinder(NetFigureFinder p)
             {
                 return p.LocalSlot == actor.Key;
             }
         }
 
-        private sealed class mt
+        private sealed class PlayBench
         {
             public BrowserGameSession session;
             public bool check;
@@ -109,7 +109,7 @@ namespace ValteTor.Game
             /// Ticks the session once. When check is on, it folds the frame into the running hashes
             /// so two runs can be compared tick by tick.
             /// </summary>
-            internal BrowserFrame fgd(BrowserInput input)
+            internal BrowserFrame Step(BrowserInput input)
             {
                 BrowserFrame result = session.Tick(input);
                 if (check)
@@ -144,7 +144,7 @@ namespace ValteTor.Game
             /// Runs the named scenario for ticks frames and prints per-tick averages. When only is
             /// non-null, any name not listed there is skipped.
             /// </summary>
-            internal void fge(string name, Func<int, BrowserInput> input)
+            internal void TimePhase(string name, Func<int, BrowserInput> input)
             {
                 if (only != null && Array.IndexOf(only, name) < 0)
                     return;
@@ -155,7 +155,7 @@ namespace ValteTor.Game
                 // infinity, and last stays null.
                 for (int i = 0; i < ticks; i++)
                 {
-                    last = fgd(input(i));
+                    last = Step(input(i));
                     // Diagnostics are taken for one tick at a time, so summing and dividing by
                     // ticks gives mean milliseconds per tick.
                     var diag = session.CapturePerformanceDiagnostics(1);
@@ -172,33 +172,33 @@ namespace ValteTor.Game
                     $"  pending {planet?.PendingDistantRegions} active {distant?.ActiveBytes / 1048576.0:0.0}/{distant?.ByteBudget / 1048576.0:0.0} MB overflow {distant?.OverflowRegions} buildings {distant?.CompleteBuildings}/{distant?.VisibleBuildings}");
             }
 
-            internal BrowserInput fgf(int _)
+            internal BrowserInput StandInput(int _)
             {
                 return still;
             }
 
-            internal BrowserInput fgg(int _)
+            internal BrowserInput StandAfterInput(int _)
             {
                 return still;
             }
         }
 
-        private sealed class mw
+        private sealed class PostureTileScope
         {
             public int pose;
-            public Program.ne fgh;
+            public Program.PostureSheetScope sheet;
 
             /// <summary>
             /// A capture tuple matches only when group, slot and the pose at index pose all agree;
             /// pose must be a valid index into fgh.poses.
             /// </summary>
-            internal bool fgi((string Group, int Slot, string Pose, string Size, Rectangle Rect) v)
+            internal bool IsTileCapture((string Group, int Slot, string Pose, string Size, Rectangle Rect) v)
             {
-                return v.Group == fgh.group && v.Slot == fgh.slot && v.Pose == fgh.poses[pose];
+                return v.Group == sheet.group && v.Slot == sheet.slot && v.Pose == sheet.poses[pose];
             }
         }
 
-        private sealed class mx
+        private sealed class PostureProfileScope
         {
             public (string Name, int W, int H, int Scale) profile;
 
@@ -206,7 +206,7 @@ namespace ValteTor.Game
             /// Points the camera at the observer, renders, and returns the screen bytes together
             /// with the player avatar's vertex positions from the last pass.
             /// </summary>
-            internal (byte[] Screen, Vector3[] Mesh) fgj(Simulation sim, int viewSlot, [Optional, DefaultParameterValue(null)] string path, [Optional, DefaultParameterValue(false)] bool hud, ref Program.mv v, ref Program.my c)
+            internal (byte[] Screen, Vector3[] Mesh) RenderWorld(Simulation sim, int viewSlot, [Optional, DefaultParameterValue(null)] string path, [Optional, DefaultParameterValue(false)] bool hud, ref Program.SeatedAvatarScene v, ref Program.SeatedAvatarView c)
             {
                 sim.Camera = c.observer;
                 // The pass runs twice with the cloud time pinned to 40 each time, so the captured
@@ -231,7 +231,7 @@ namespace ValteTor.Game
             /// bounds by a margin. The rectangle then covers the seated figure even when the mesh
             /// is empty.
             /// </summary>
-            internal Rectangle fgk(Vector3[] mesh, ref Program.mv v, ref Program.my c)
+            internal Rectangle VisibleFigureBounds(Vector3[] mesh, ref Program.SeatedAvatarScene v, ref Program.SeatedAvatarView c)
             {
                 Matrix4x4 vp = c.observer.View * c.observer.Proj((float)profile.W / profile.H);
                 // Clip to screen: x = (1 + X/W)·W/2 and y = (1 − Y/W)·H/2, with y flipped so that
@@ -247,7 +247,7 @@ namespace ValteTor.Game
             /// Checks that bright texels of source inside area show up on screen where rect places
             /// them. Every second pixel in each axis is sampled to save time.
             /// </summary>
-            internal bool fgm(byte[] screen, byte[] source, int width, int height, (float X1, float Y1, float X2, float Y2) rect, Rectangle area)
+            internal bool VisibleHudText(byte[] screen, byte[] source, int width, int height, (float X1, float Y1, float X2, float Y2) rect, Rectangle area)
             {
                 int bright = 0, matched = 0;
                 for (int y = area.Top; y < area.Bottom; y += 2)
@@ -289,26 +289,26 @@ namespace ValteTor.Game
             }
         }
 
-        private sealed class nd
+        private sealed class PostureSlotScope
         {
             public int slot;
-            public Func<NetRemotePlayer, bool> fgr;
+            public Func<NetRemotePlayer, bool> hostSlotFilter;
 
-            internal bool fgs(NetRemotePlayer p)
+            internal bool IsHostSlotPlayer(NetRemotePlayer p)
             {
                 // Only players from peer slot 1 whose local slot equals slot match.
                 return p.PeerSlot == 1 && p.LocalSlot == slot;
             }
         }
 
-        private sealed class ne
+        private sealed class PostureSheetScope
         {
             public string group;
             public string[] poses;
             public int slot;
         }
 
-        private sealed class nj
+        private sealed class RealTownFlightScope
         {
             public IReadOnlyDictionary<string, World.RealTownVehicle[]> models;
             public BrickRealTownPlan.Building[] plan;
@@ -318,7 +318,7 @@ namespace ValteTor.Game
             public World.RealTownCar jet;
             public Vector2 stand;
 
-            internal World.RealTownVehicle fgu(World.RealTownCar car)
+            internal World.RealTownVehicle VehicleOf(World.RealTownCar car)
             {
                 World.RealTownVehicle[] all;
                 // Returns null when the building's model has no entry or the vehicle index is past
@@ -326,34 +326,34 @@ namespace ValteTor.Game
                 return models.TryGetValue(plan[car.Building].Model, out all) && car.Vehicle < all.Length ? all[car.Vehicle] : null;
             }
 
-            internal void fgv(int count, FrameInput input)
+            internal void StepFrames(int count, FrameInput input)
             {
                 for (int i = 0; i < count; i++)
                     sim.Update(input, 1f / 30);
             }
 
-            internal World.RealTownCar fgw(int building, int vehicle)
+            internal World.RealTownCar CarOf(int building, int vehicle)
             {
                 // When nothing matches, a car with building and vehicle −1 is returned, so callers
                 // can read Position without a null check.
                 return world.RealTownCars.FirstOrDefault(c => c.Building == building && c.Vehicle == vehicle, new World.RealTownCar(-1, -1, default, 0, 0, false, 0, 0));
             }
 
-            internal bool fgx()
+            internal bool OnFlight()
             {
                 // True only when the query succeeds and reports flying.
                 return world.IsFlyingRealTownVehicle(1, out bool flying) && flying;
             }
 
-            internal Vector3 fgy(out float speed)
+            internal Vector3 FlightPosition(out float speed)
             {
                 world.TryGetDrivenRealTownVehicle(1, out Vector3 position, out _, out _, out speed);
                 return position;
             }
 
-            internal float fgz()
+            internal float Airspeed()
             {
-                fgy(out float speed);
+                FlightPosition(out float speed);
                 return speed;
             }
 
@@ -362,47 +362,47 @@ namespace ValteTor.Game
             /// to the cockpit. The seat is read again after each step because the vehicle moves
             /// between frames.
             /// </summary>
-            internal void fha(string what)
+            internal void CheckCameraCycle(string what)
             {
-                fgv(1, default);
+                StepFrames(1, default);
                 world.TryGetRealTownVehicleSeat(1, out _, out Vector3 seat, out _);
                 float atSeat = Vector3.Distance(sim.Camera.Eye, seat);
                 // Within 5 cm of the seat's eye point counts as being in the seat.
                 check(sim.CockpitView && atSeat < 0.05f && sim.TownVehicleCockpitFor(1), $"fly/{what}: the view is from the pilot's seat ({atSeat:0.00} m from its eyes, '{sim.LastCraft}')");
-                fgv(1, new FrameInput { CycleCameraView = true });
+                StepFrames(1, new FrameInput { CycleCameraView = true });
                 world.TryGetRealTownVehicleSeat(1, out Vector3 chair, out _, out _);
                 float rear = Vector3.Distance(sim.Camera.Eye, chair);
                 // The chase view must sit more than 4 m from the seat.
                 check(!sim.CockpitView && rear > 4 && !sim.TownVehicleCockpitFor(1), $"fly/{what}: C, the camera behind it ({rear:0.0} m from the seat, '{sim.LastCraft}')");
-                fgv(1, new FrameInput { CycleCameraView = true });
+                StepFrames(1, new FrameInput { CycleCameraView = true });
                 world.TryGetRealTownVehicleSeat(1, out _, out seat, out _);
                 atSeat = Vector3.Distance(sim.Camera.Eye, seat);
                 check(sim.CockpitView && atSeat < 0.05f, $"fly/{what}: C again, back in the pilot's seat ({atSeat:0.00} m from its eyes, '{sim.LastCraft}')");
             }
 
-            internal bool fhb(World.RealTownCar c)
+            internal bool IsRoundingHelicopter(World.RealTownCar c)
             {
-                World.RealTownVehicle vehicle = fgu(c);
+                World.RealTownVehicle vehicle = VehicleOf(c);
                 // Matches an airborne helicopter that is not parked, is not a balloon model,
                 // and is above height 56.
                 return vehicle != null && vehicle.Kind == World.RealTownVehicle.Helicopter && !vehicle.Parked && !BrickRealTownPlan.Buildings[c.Building].Model.StartsWith("veh-ballon", StringComparison.Ordinal) && c.Position.Y > 56;
             }
 
-            internal bool fhc(World.RealTownCar c)
+            internal bool IsPassengerPlane(World.RealTownCar c)
             {
-                return plan[c.Building].Model == "3181" && fgu(c)?.Kind == World.RealTownVehicle.Plane;
+                return plan[c.Building].Model == "3181" && VehicleOf(c)?.Kind == World.RealTownVehicle.Plane;
             }
 
-            internal bool fhd()
+            internal bool JetAtStand()
             {
-                World.RealTownCar away = fgw(jet.Building, jet.Vehicle);
+                World.RealTownCar away = CarOf(jet.Building, jet.Vehicle);
                 // The plane has returned when it is within 3 m of stand on the ground plane and
                 // the return timer reads zero.
                 return Vector2.Distance(new Vector2(away.Position.X, away.Position.Z), stand) < 3 && world.PlaneBackInSeconds() == 0;
             }
         }
 
-        private sealed class nl
+        private sealed class RealTownLiftScope
         {
             public World world;
             public Simulation sim;
@@ -411,7 +411,7 @@ namespace ValteTor.Game
             /// Returns the index of the first lift whose building has the model, or −1 when none
             /// does.
             /// </summary>
-            internal int fhf(string model)
+            internal int ByModel(string model)
             {
                 for (int i = 0; i < world.RealTownLiftCount; i++)
                     if (BrickRealTownPlan.Buildings[world.RealTownLiftAt(i).Item1].Model == model)
@@ -419,57 +419,57 @@ namespace ValteTor.Game
                 return -1;
             }
 
-            internal bool fhg(string t)
+            internal bool LacksLift(string t)
             {
-                return fhf(t) < 0;
+                return ByModel(t) < 0;
             }
 
-            internal void fhh(int n, bool x = false, float forward = 0)
+            internal void Step(int n, bool x = false, float forward = 0)
             {
                 for (int i = 0; i < n; i++)
                     sim.Update(new FrameInput { MountToggle = x && i == 0, MoveF = forward }, 1f / 30);
             }
         }
 
-        private sealed class nn
+        private sealed class SignWordScope
         {
             public string word;
 
-            internal bool fhi(World.TownSpot s)
+            internal bool IsSignWithWord(World.TownSpot s)
             {
                 return s.Kind == "sign" && s.Text == word;
             }
         }
 
-        private sealed class no
+        private sealed class WheelRideScope
         {
             public int wheel;
-            public Func<World.RealTownRideCarPose, bool> fhj;
+            public Func<World.RealTownRideCarPose, bool> wheelCarFilter;
 
-            internal bool fhk(World.RealTownRideCarPose c)
+            internal bool IsWheelCar(World.RealTownRideCarPose c)
             {
                 return c.Building == wheel;
             }
         }
 
-        private sealed class np
+        private sealed class CableRideScope
         {
             public int cable;
 
-            internal bool fhl(World.RealTownRideCarPose c)
+            internal bool IsCableCar(World.RealTownRideCarPose c)
             {
                 return c.Building == cable;
             }
         }
 
-        private sealed class nq
+        private sealed class RealTownSmokeScope
         {
             public int failures;
             public Simulation sim;
             public World.RealTownDoor[] doors;
             public World.RealTownDoor[] shopDoors;
 
-            internal void fhm(bool passed, string label)
+            internal void Fail(bool passed, string label)
             {
                 // Failures are counted, so any FAIL line leaves failures non-zero.
                 if (!passed)
@@ -477,7 +477,7 @@ namespace ValteTor.Game
                 Console.WriteLine(label + ": " + (passed ? "OK" : "FAIL"));
             }
 
-            internal Vector3 fhn()
+            internal Vector3 Feet()
             {
                 var feet = sim.Planetary.Actor(1).Walker.Feet;
                 // Feet are mapped back to the original frame. If the mapping fails, the result is
@@ -490,7 +490,7 @@ namespace ValteTor.Game
             /// the planetary compatibility state for actor 1 and loads a square 128 units wide
             /// around the point.
             /// </summary>
-            internal void fho(Vector3 at, float yaw)
+            internal void Place(Vector3 at, float yaw)
             {
                 sim.Player.Spawn(at);
                 sim.Player.Flying = false;
@@ -505,128 +505,128 @@ namespace ValteTor.Game
                 sim.World.EnsureArea((int)at.X - Half, (int)at.Z - Half, (int)at.X + Half, (int)at.Z + Half);
             }
 
-            internal Vector3 fhp(float x, float z, float yaw)
+            internal Vector3 Walk(float x, float z, float yaw)
             {
                 // x and z are offsets from the town origin, and height 41.5 is fixed. The arrival
                 // point is returned in the same offset frame.
                 Vector3 at = new(BrickRealTownPlan.OriginX + x, 41.5f, BrickRealTownPlan.OriginZ + z);
-                fho(at, yaw);
+                Place(at, yaw);
                 // The player settles for 1 s and then walks forward for 5 s at 30 fps.
                 for (int i = 0; i < 30; i++)
                     sim.Update(default, 1f / 30);
                 for (int i = 0; i < 150; i++)
                     sim.Update(new FrameInput { MoveF = 1 }, 1f / 30);
-                Vector3 arrived = fhn();
+                Vector3 arrived = Feet();
                 arrived.X -= BrickRealTownPlan.OriginX;
                 arrived.Z -= BrickRealTownPlan.OriginZ;
                 return arrived;
             }
 
-            internal bool fhq(int i)
+            internal bool DoorReachesFloor(int i)
             {
                 // A door whose Min.Y is below 0.6 reaches the floor.
                 return doors[i].Min.Y < 0.6f;
             }
 
-            internal float fhr(int i)
+            internal float DoorZ(int i)
             {
                 return doors[i].Min.Z;
             }
 
-            internal bool fhs(int i)
+            internal bool ShopDoorReachesFloor(int i)
             {
                 return shopDoors[i].Min.Y < 0.6f;
             }
 
-            internal float fht(int i)
+            internal float ShopDoorZ(int i)
             {
                 return shopDoors[i].Min.Z;
             }
         }
 
-        private sealed class nr
+        private sealed class PetShopAimScope
         {
             public Vector3 at;
             public int pet;
-            public Program.nq fhu;
+            public Program.RealTownSmokeScope smoke;
 
-            internal void fhv(float pitch, float yaw = 0)
+            internal void Aim(float pitch, float yaw = 0)
             {
                 // The spawn resets the camera, so pitch is set afterwards and the compatibility
                 // action is adopted again before the 10 settle frames.
-                fhu.fho(at, yaw);
-                var look = fhu.sim.Camera;
+                smoke.Place(at, yaw);
+                var look = smoke.sim.Camera;
                 look.Pitch = pitch;
-                fhu.sim.Camera = look;
-                fhu.sim.Planetary.AdoptCompatibilityAction(1);
+                smoke.sim.Camera = look;
+                smoke.sim.Planetary.AdoptCompatibilityAction(1);
                 for (int i = 0; i < 10; i++)
-                    fhu.sim.Update(default, 1f / 30);
+                    smoke.sim.Update(default, 1f / 30);
             }
 
-            internal bool fhw(int instance)
+            internal bool IsPetShopGroundPlate(int instance)
             {
-                return fhu.sim.World.IsRealTownGroundPlate(pet, instance);
+                return smoke.sim.World.IsRealTownGroundPlate(pet, instance);
             }
         }
 
-        private sealed class ns
+        private sealed class StationCarScope
         {
             public int station;
 
-            internal bool fhx(World.RealTownCar c)
+            internal bool IsStationCar(World.RealTownCar c)
             {
                 return c.Building == station;
             }
         }
 
-        private sealed class nt
+        private sealed class ModelNameScope
         {
             public string model;
 
-            internal bool fhy(BrickRealTownPlan.Building x)
+            internal bool HasModel(BrickRealTownPlan.Building x)
             {
                 return x.Model == model;
             }
         }
 
-        private sealed class nu
+        private sealed class WalkerRideScope
         {
             public int sawWalker;
-            public Func<World.RealTownWalker, bool> fhz;
-            public Func<World.RealTownCar, bool> fia;
+            public Func<World.RealTownWalker, bool> otherWalkerFilter;
+            public Func<World.RealTownCar, bool> walkerCarFilter;
 
-            internal bool fib(World.RealTownWalker w)
+            internal bool IsOtherWalker(World.RealTownWalker w)
             {
                 // The key is Building·64 + Vehicle, which assumes fewer than 64 vehicles per
                 // building. For example, building 3 with vehicle 5 gives key 197.
                 return w.Building * 64 + w.Vehicle != sawWalker;
             }
 
-            internal bool fic(World.RealTownCar c)
+            internal bool IsSeenWalkerAway(World.RealTownCar c)
             {
                 return c.Building * 64 + c.Vehicle == sawWalker && c.RiderAway;
             }
         }
 
-        private sealed class nv
+        private sealed class TownLifeScope
         {
             public int actors;
             public World world;
-            public Program.nq fid;
-            public Func<int, bool> fie;
+            public Program.RealTownSmokeScope smoke;
+            public Func<int, bool> actorFilter;
 
-            internal int fif(string name)
+            internal int ActorNamed(string name)
             {
                 // Returns the first actor with that name, or −1 when none has it.
                 return Enumerable.Range(0, actors).FirstOrDefault(i => world.TownLifeActorState(i).Item1.Name == name, -1);
             }
 
-            internal bool fig(int i)
+            internal bool IsResident(int i)
             {
                 return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Resident;
             }
 
-            internal Vector3 fih(int i)
+            internal Vector3 ActorPosition(int i)
             {
                 return world.TownLifeActorState(i).Item2;
             }
@@ -636,7 +636,7 @@ namespace ValteTor.Game
             /// tried, 22.5° apart starting from the actor's facing plus side, at 1×, 0.8× and 1.25×
             /// the distance.
             /// </summary>
-            internal void fii(int index, float distance, float side = 0)
+            internal void StandNearActor(int index, float distance, float side = 0)
             {
                 Vector3 position = world.TownLifeActorState(index).Item2, away = position, blockedAway = position;
                 bool found = false, fallback = false;
@@ -672,12 +672,12 @@ namespace ValteTor.Game
                 Vector3 offset = position - away;
                 // The player is raised 0.3 units and turned to face the actor; Atan2(x, z) matches
                 // the sin/cos yaw convention used above.
-                fid.fho(away + new Vector3(0, .3f, 0), MathF.Atan2(offset.X, offset.Z));
+                smoke.Place(away + new Vector3(0, .3f, 0), MathF.Atan2(offset.X, offset.Z));
                 for (int i = 0; i < 3; i++)
-                    fid.sim.Update(default, 1f / 30);
+                    smoke.sim.Update(default, 1f / 30);
             }
 
-            internal bool fij(int i)
+            internal bool IsFreeResidentOrVisitor(int i)
             {
                 var state = world.TownLifeActorState(i);
                 // Because is binds tighter than &&, this reads as role in {Resident, Visitor},
@@ -686,61 +686,61 @@ namespace ValteTor.Game
                 return (state.Item1.Role is global::ValteTor.Core.TownLifeRole.Resident or global::ValteTor.Core.TownLifeRole.Visitor) && state.Item1.Lane is "" or "square" && !Simulation.IsTownErrandGiver(state.Item1.Name) && !world.TownLifeActorState(i).Item3 && !world.TryFindDrivableRealTownVehicle(world.TownLifeActorState(i).Item2, out _, out _, out _);
             }
 
-            internal bool fik(int i)
+            internal bool IsDancing(int i)
             {
                 // Tests bit 2, value 4, of the actor's flags.
                 return (world.TownLifeActorState(i).Item4 & 4) != 0;
             }
 
-            internal bool fil(int i)
+            internal bool IsOnHoliday(int i)
             {
                 return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Holiday;
             }
 
-            internal bool fim(int i)
+            internal bool IsStandingWorker(int i)
             {
                 var state = world.TownLifeActorState(i);
                 return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Worker && !state.Item3;
             }
 
-            internal bool fin(int i)
+            internal bool IsWatcher(int i)
             {
                 return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Watcher;
             }
 
-            internal bool fio(int i)
+            internal bool IsNearbyWatcher(int i)
             {
                 var state = world.TownLifeActorState(i);
                 // Matches a watcher within 3.5 units of the player.
-                return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Watcher && Vector3.Distance(state.Item2, fid.sim.Player.Position) < 3.5f;
+                return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Watcher && Vector3.Distance(state.Item2, smoke.sim.Player.Position) < 3.5f;
             }
 
-            internal bool fip(int i)
+            internal bool IsBellRinger(int i)
             {
                 return world.TownLifeActorState(i).Item1.Role == global::ValteTor.Core.TownLifeRole.Bell;
             }
 
-            internal bool fiq(int i)
+            internal bool IsSeated(int i)
             {
                 return world.TownLifeActorState(i).Item3;
             }
 
-            internal bool fir(int i)
+            internal bool IsNotSeated(int i)
             {
                 return !world.TownLifeActorState(i).Item3;
             }
 
-            internal bool fis(int i)
+            internal bool IsSittingTrio(int i)
             {
                 var state = world.TownLifeActorState(i);
                 return state.Item1.Role == global::ValteTor.Core.TownLifeRole.Trio && state.Item1.Job == "sit";
             }
         }
 
-        private sealed partial class nx
+        private sealed partial class ActorSpotScope
         {
             public Vector3 spot;
-            public Program.nv fiv;
+            public Program.TownLifeScope townLife;
         }
     }
 }

@@ -178,8 +178,8 @@ internal static partial class Program
                 }
                 bool VisibleHudTextOverHudBackground(byte[] pixels, byte[] source, int iw, int ih, (float L, float B, float R, float T) rect, SdRect region)
                 {
-                    var frame = new la { width = profile.Item2, height = profile.Item3 };
-                    return bcw(pixels, source, iw, ih, rect, region, ref frame);
+                    var frame = new FruitWorkflowFrame { width = profile.Item2, height = profile.Item3 };
+                    return TextReadableOnScreen(pixels, source, iw, ih, rect, region, ref frame);
                 }
                 // An image of the scene with no posed body, used as the baseline for ActorChanges.
                 var empty = RenderWorld(host, 1, null, false).Item1;

@@ -16,15 +16,15 @@ internal static partial class Program
 {
     internal static FrameInput JumpTo(Simulation world, int local, Vector3 target)
     {
-        Vector3 offset = target - bdt(world, local).Position;
-        Camera camera = bdu(world, local);
+        Vector3 offset = target - LocalPlayerOf(world, local).Position;
+        Camera camera = CameraOfLocal(world, local);
         // IEEERemainder by 2π wraps the yaw difference into [-π, π], so the returned turn is the
         // shortest rotation; a raw difference could ask for nearly a full spin the wrong way.
         float turn = MathF.IEEERemainder(MathF.Atan2(offset.X, offset.Z) - camera.Yaw, MathF.PI * 2f);
         // Forward motion stops within 0.25 blocks horizontally; vertical steering only applies
         // while flying, with a 0.35 dead band so the body does not oscillate around the target
         // height.
-        return new FrameInput { HotbarSet = -1, LookYaw = turn, MoveF = new Vector2(offset.X, offset.Z).Length() > .25f ? 1 : 0, Jump = bdt(world, local).Flying && offset.Y > .35f, Crouch = bdt(world, local).Flying && offset.Y < -.35f };
+        return new FrameInput { HotbarSet = -1, LookYaw = turn, MoveF = new Vector2(offset.X, offset.Z).Length() > .25f ? 1 : 0, Jump = LocalPlayerOf(world, local).Flying && offset.Y > .35f, Crouch = LocalPlayerOf(world, local).Flying && offset.Y < -.35f };
     }
     static void Check(bool passed, string label, ref Options options) { if (!passed) options.failures++; string line = label + ": " + (passed ? "OK" : "FAIL"); Console.WriteLine(line); options.report.AppendLine(line); }
     static int RenderView(Simulation world, string name, bool hud, ref Options options, ref Resources resources)
@@ -67,7 +67,7 @@ internal static partial class Program
         Check(resources.renderer.RealTownPrototypeCount == 0, name + "/no-plan-buildings-in-the-layer", ref options);
         Check(resources.renderer.LastRealTownInstances > 0 && resources.renderer.LastRealTownTriangles > 0, name + "/placed-set-drawn", ref options);
     }
-    static Vector3 P4AStationFeet(ref Resources state)
+    static Vector3 StationFeet(ref Resources state)
     {
         PlanetVector planet = state.sim.Planetary.Actor(1).Walker.Feet;
         Vector3 original = default;
@@ -78,14 +78,14 @@ internal static partial class Program
             : original;
     }
 
-    static void AuditShot(bool ok, string name, string detail, ref P4AShotReport report) { report.checks.Add(new { name, ok, detail }); if (!ok) report.failures++; Console.WriteLine(name + ": " + ok + " " + detail); }
-    static void DrillCamera(Vector3 eye, Vector3 target, ref P4AMultiplayer state)
+    static void AuditShot(bool ok, string name, string detail, ref ShotAuditReport report) { report.checks.Add(new { name, ok, detail }); if (!ok) report.failures++; Console.WriteLine(name + ": " + ok + " " + detail); }
+    static void DrillCamera(Vector3 eye, Vector3 target, ref DrillScene state)
     {
         Vector3 offset = target - eye;
         Camera camera = Camera.Default; camera.Eye = eye; camera.Yaw = MathF.Atan2(offset.X, offset.Z); camera.Pitch = MathF.Atan2(offset.Y, new Vector2(offset.X, offset.Z).Length()); camera.Far = 80;
         state.sim.Camera = camera;
     }
-    static void DrillPlayer(float distance, ref P4AMultiplayer state)
+    static void DrillPlayer(float distance, ref DrillScene state)
     {
         AuditAllesDicht(state.sim);
         state.sim.Player.Spawn(new(208, 20.1f, 218));
@@ -93,17 +93,17 @@ internal static partial class Program
         DrillCamera(state.sim.Player.Eye, new(208, 20.1f, 218 - distance), ref state);
         state.sim.Planetary?.AdoptCompatibilityAction(1);
     }
-    static void SettleDrill(FrameInput input, ref P4AMultiplayer state) { input.HotbarSet = -1; state.sim.Update(input, 0.2f); }
-    static void ProofRender(string name, ref P4AShotReport options, ref P4AMultiplayer state)
+    static void SettleDrill(FrameInput input, ref DrillScene state) { input.HotbarSet = -1; state.sim.Update(input, 0.2f); }
+    static void ProofRender(string name, ref ShotAuditReport options, ref DrillScene state)
     {
         state.renderer.PrepareWorldEdition(state.sim); state.renderer.PrewarmActiveWorld(state.sim);
         state.renderer.SetCloudTimeForHarness(40f);
         for (int pass = 0; pass < 2; pass++) state.renderer.RenderPass(state.surface, state.sim, false, 0, 0, 1600, 1000, true, true, 0);
         SaveRgbaAsPng(state.surface.Capture(), 1600, 1000, Path.Combine(options.directory, name + ".png"));
     }
-    static void Check(bool ok, string label, ref P4ACheckState options) { options.checks++; if (!ok) options.failures++; string line = label + ": " + (ok ? "OK" : "FAIL"); Console.WriteLine(line); options.report.AppendLine(line); }
-    static void Gate(bool ok, string name, ref P4AGate options) { options.checks++; if (!ok) options.failures++; options.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL")); Console.WriteLine(name + ": " + (ok ? "OK" : "FAIL")); }
-    static void Assert(bool ok, string label, ref P4AAppearanceGate gate) { gate.checks++; if (!ok) gate.failures++; gate.report.AppendLine(label + ": " + (ok ? "OK" : "FAIL")); }
+    static void Check(bool ok, string label, ref CheckLog options) { options.checks++; if (!ok) options.failures++; string line = label + ": " + (ok ? "OK" : "FAIL"); Console.WriteLine(line); options.report.AppendLine(line); }
+    static void Gate(bool ok, string name, ref GateLog options) { options.checks++; if (!ok) options.failures++; options.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL")); Console.WriteLine(name + ": " + (ok ? "OK" : "FAIL")); }
+    static void Assert(bool ok, string label, ref AppearanceChecks gate) { gate.checks++; if (!ok) gate.failures++; gate.report.AppendLine(label + ": " + (ok ? "OK" : "FAIL")); }
     internal static Player PlayerForSlot(Simulation sim, int slot) => slot switch { 2 => sim.Player2, 3 => sim.Player3, 4 => sim.Player4, _ => sim.Player };
     internal static Camera CameraForSlot(Simulation sim, int slot) => slot switch { 2 => sim.Camera2, 3 => sim.Camera3, 4 => sim.Camera4, _ => sim.Camera };
     internal static void SetCameraForSlot(Simulation sim, int slot, Camera camera) { switch (slot) { case 2: sim.Camera2 = camera; break; case 3: sim.Camera3 = camera; break; case 4: sim.Camera4 = camera; break; default: sim.Camera = camera; break; } }
@@ -115,7 +115,7 @@ internal static partial class Program
         sim.WelcomeOpen = sim.DistantTerrain = sim.DiscoveryHelperEnabled = false;
         sim.HudControlsHintEnabled = false; sim.HudEssentialsMode = true; sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.5f;
     }
-    static void PreparePermutationWorld(Simulation sim, ref P4AAppearanceWorld state)
+    static void PreparePermutationWorld(Simulation sim, ref AppearanceWorld state)
     {
         ClearRemoteSpectators(sim);
         sim.World.EnsureArea(184, 184, 218, 218);
@@ -133,7 +133,7 @@ internal static partial class Program
         sim.PlayerEyes = sim.Player2Eyes = sim.Player3Eyes = sim.Player4Eyes = Tile.Stone;
         sim.PlayerExtraKind = 0; sim.ActiveEmote = sim.Player2ActiveEmote = sim.Player3ActiveEmote = sim.Player4ActiveEmote = 0;
     }
-    static void MoveGuest(int slot, FrameInput input, ref P4AAppearanceWorld state)
+    static void MoveGuest(int slot, FrameInput input, ref AppearanceWorld state)
     {
         input.HotbarSet = -1;
         // Slots 2–4 use their own update paths taking the input by reference; any other slot falls
@@ -143,7 +143,7 @@ internal static partial class Program
         // permutations differ only by player state.
         state.host.Entities.Clear(); state.host.Particles.Clear(); state.host.Time.Day = .5f;
     }
-    static void Seat(int slot, ref P4AAppearanceWorld state)
+    static void Seat(int slot, ref AppearanceWorld state)
     {
         Camera camera = CameraForSlot(state.host, slot);
         Vector3 offset = state.chair + Vector3.UnitY * .6f - PlayerForSlot(state.host, slot).Eye;
@@ -151,7 +151,7 @@ internal static partial class Program
         camera.Pitch = MathF.Atan2(offset.Y, new Vector2(offset.X, offset.Z).Length());
         SetCameraForSlot(state.host, slot, camera);
     }
-    static NetSnapshot Decode(int slot, float yaw, ref P4AAppearanceGate gate, ref P4AAppearanceWorld state)
+    static NetSnapshot Decode(int slot, float yaw, ref AppearanceChecks gate, ref AppearanceWorld state)
     {
         Camera camera = CameraForSlot(state.host, slot); camera.Yaw = yaw; SetCameraForSlot(state.host, slot, camera);
         NetSnapshot snapshot = new() { TimeDay = .5f, DayNumber = 1 };
@@ -194,7 +194,7 @@ internal static partial class Program
             ? mesh.Skip(72).Take(36).Concat(mesh.Skip(180).Take(36)).Min(p => p.Y)
             : float.NaN;
     }
-    static Vector3 P4FStationFeet(ref P4FRelativeHandoff state)
+    static Vector3 StationFeet(ref HandoffProbe state)
     {
         PlanetVector planet = state.sim.Planetary.Actor(1).Walker.Feet;
         Vector3 original = default;
@@ -204,7 +204,7 @@ internal static partial class Program
             : original;
     }
 
-    static void P4FTeleport(Vector3 at, float yaw, ref P4FRelativeHandoff state)
+    static void StandAt(Vector3 at, float yaw, ref HandoffProbe state)
     {
         state.sim.Player.Spawn(at);
         state.sim.Player.Flying = false;
@@ -219,7 +219,7 @@ internal static partial class Program
         state.sim.World.EnsureArea((int)at.X - fixtureRadiusBlocks, (int)at.Z - fixtureRadiusBlocks, (int)at.X + fixtureRadiusBlocks, (int)at.Z + fixtureRadiusBlocks);
     }
 
-    static (float Along, float Rise, Vector3 Final, Vector2 Along2D) P4FWalkProbe(Vector3 start, Vector3 target, int frames, ref P4FRelativeHandoff state)
+    static (float Along, float Rise, Vector3 Final, Vector2 Along2D) WalkProbe(Vector3 start, Vector3 target, int frames, ref HandoffProbe state)
     {
         Vector2 offset = new(target.X - start.X, target.Z - start.Z);
         float span = offset.Length();
@@ -227,7 +227,7 @@ internal static partial class Program
         // components, which then poison the yaw and every dot product below.
         offset /= span;
 
-        P4FTeleport(start, MathF.Atan2(offset.X, offset.Y), ref state);
+        StandAt(start, MathF.Atan2(offset.X, offset.Y), ref state);
         // Eight idle frames let the body land and settle after the teleport, so the measured walk
         // starts from rest rather than mid-fall.
         for (int settle = 0; settle < 8; ++settle) state.sim.Update(new FrameInput(), 1f / 30f);
@@ -237,7 +237,7 @@ internal static partial class Program
         for (int step = 0; step < frames; ++step)
         {
             state.sim.Update(new FrameInput { MoveF = 1 }, 1f / 30f);
-            Vector3 feet = P4FStationFeet(ref state);
+            Vector3 feet = StationFeet(ref state);
             // NaN from P4FStationFeet means the planetary position could not be mapped back to
             // legacy coordinates; the probe stops instead of recording garbage.
             if (float.IsNaN(feet.X)) break;
@@ -250,7 +250,7 @@ internal static partial class Program
         return (along, rise, previous, offset);
     }
 
-    static string P4FRealTownBoxes((float Along, float Rise, Vector3 Final, Vector2 Along2D) walk, ref P4FRelativeHandoff state)
+    static string RealTownBoxesAhead((float Along, float Rise, Vector3 Final, Vector2 Along2D) walk, ref HandoffProbe state)
     {
         // The probe box sits 0.3 blocks ahead of the last feet position along the walk direction:
         // 0.6 wide, from 0.05 above the feet to 0.95 above, roughly the lower body that would meet
@@ -262,9 +262,9 @@ internal static partial class Program
         return hits.Count == 0 ? "nothing (floor gap or edge)" : string.Join(" | ", hits.Take(3).Select(box => $"box {box.Max.X - box.Min.X:0.00}x{box.Max.Y - box.Min.Y:0.00}x{box.Max.Z - box.Min.Z:0.00} m, {box.Min.Y - 41f:0.0}..{box.Max.Y - 41f:0.0} m up"));
     }
 
-    static Vector3 P4GWorld(Vector3 local, ref P4RailStruct state) => state.origin + BrickPartPlacement.Rotate(local, state.building.QuarterTurns);
+    static Vector3 BuildingToWorld(Vector3 local, ref RailBuildingFrame state) => state.origin + BrickPartPlacement.Rotate(local, state.building.QuarterTurns);
 
-    static Vector3 P4HStanding(float side, ref P4RailWalk state)
+    static Vector3 StandingPoint(float side, ref RailStandingSpan state)
     {
         // The standing point lies 0.6 beyond the structure's edge on the chosen side, 0.05 above
         // its floor, centred on the other axis.
@@ -275,7 +275,7 @@ internal static partial class Program
 
     internal static string TownCell(Vector3 p) => "(" + (p.X - BrickRealTownPlan.OriginX).ToString("0") + "," + (p.Z - BrickRealTownPlan.OriginZ).ToString("0") + ")";
 
-    static bool P4IClimbToBoard(out string hint, ref P4RailRide state)
+    static bool ClimbToBoard(out string hint, ref RailRideProbe state)
     {
         hint = "";
         for (int tick = 0; tick < 30 * 150; ++tick)
@@ -287,7 +287,7 @@ internal static partial class Program
         return false;
     }
 
-    static (float Reach, float Swing, float Seconds) P4IRideSpan(int seconds, ref P4RailRide state)
+    static (float Reach, float Swing, float Seconds) RideSpan(int seconds, ref RailRideProbe state)
     {
         state.world.TryGetRealTownRideSeat(1, out Vector3 start, out _, out _);
         float reach = 0f, swing = 0f; int tick = 0;
@@ -309,7 +309,7 @@ internal static partial class Program
 
     internal static string RailFrame(Vector3 p) => "(" + (p.X - BrickRealTownPlan.OriginX).ToString("0.0") + ", " + p.Y.ToString("0.0") + ", " + (p.Z - BrickRealTownPlan.OriginZ).ToString("0.0") + ")";
 
-    static Vector3 P4JWalk(float x, float z, float seconds, ref P4RailRide state)
+    static Vector3 WalkToTownPoint(float x, float z, float seconds, ref RailRideProbe state)
     {
         Vector3 target = RailTown(x, z); float frames = 30f * seconds;
         for (int tick = 0; tick < frames; ++tick)
@@ -326,7 +326,7 @@ internal static partial class Program
         Vector3 at = state.feet(); at.X -= BrickRealTownPlan.OriginX; at.Z -= BrickRealTownPlan.OriginZ; return at;
     }
 
-    internal static Simulation P4JWorld()
+    internal static Simulation MountainValleyRoundWorld()
     {
         Simulation sim = new(94071, 128, 4, null, WorldEdition.Classic, 9, CityLandscapeTemplate.MountainValley)
         {

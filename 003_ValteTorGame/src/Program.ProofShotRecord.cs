@@ -7,6 +7,6 @@ internal static partial class Program
     /// PNG, the draw calls and chunks of the frame, the indices drawn, what the hand held, the
     /// part ghost shown and the SHA-256 of the pixels.
     /// </summary>
-    private sealed record bj<TName, TFile, TDraws, TChunks, TIndices, THand, TGhost, TSha>(
+    private sealed record ProofShotRecord<TName, TFile, TDraws, TChunks, TIndices, THand, TGhost, TSha>(
         TName Name, TFile File, TDraws DrawCalls, TChunks Chunks, TIndices Indices, THand HandItem, TGhost PartGhost, TSha Sha256);
 }

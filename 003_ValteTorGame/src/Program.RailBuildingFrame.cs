@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4RailStruct
+    private struct RailBuildingFrame
     {
         public Vector3 origin;
         public BrickRealTownPlan.Building building;

@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4RailRide
+    private struct RailRideProbe
     {
         public Simulation sim;
         public World world;

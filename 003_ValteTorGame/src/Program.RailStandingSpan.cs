@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4RailWalk
+    private struct RailStandingSpan
     {
         public bool alongX;
         public Vector3 min;

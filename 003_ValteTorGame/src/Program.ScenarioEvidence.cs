@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct scenarioEvidence
+    private struct ScenarioEvidence
     {
         public OffscreenSurface surface;
         public string folder;

@@ -6,7 +6,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct mv
+    private struct SeatedAvatarScene
     {
         public Vector3 chair;
         public FieldInfo meshField;

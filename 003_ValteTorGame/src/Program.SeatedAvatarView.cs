@@ -5,7 +5,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct my
+    private struct SeatedAvatarView
     {
         public Camera observer;
         public OffscreenSurface surface;

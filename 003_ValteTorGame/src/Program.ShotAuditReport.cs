@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct P4AShotReport
+    private struct ShotAuditReport
     {
         public string directory;
         public List<object> checks;

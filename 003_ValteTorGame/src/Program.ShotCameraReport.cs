@@ -4,10 +4,10 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct mn
+    private struct ShotCameraReport
     {
         public string directory;
-        public List<bj<string, string, int, int, long, string, string, string>> shots;
+        public List<ProofShotRecord<string, string, int, int, long, string, string, string>> shots;
         public int checks;
         public int failures;
         public StringBuilder report;

@@ -10,36 +10,36 @@ namespace ValteTor.Game;
 
 static partial class Program
 {
-    static void bcg(bool ok, string name, ref ia a)
+    static void TallyCheck(bool ok, string name, ref FigureActionsTally a)
     {
         a.checks++; if (!ok) a.failures++;
         a.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
     }
-    static string bch(System.Collections.Generic.IEnumerable<int> counts) => string.Join(",", counts);
+    static string JoinCounts(System.Collections.Generic.IEnumerable<int> counts) => string.Join(",", counts);
     /// <summary>
     /// True when the summed RGB difference at byte offset p exceeds 40; p must be the first byte of
     /// an RGBA pixel, and alpha is ignored.
     /// </summary>
-    static bool bci(byte[] a, byte[] b, int p) => Math.Abs(a[p] - b[p]) + Math.Abs(a[p + 1] - b[p + 1]) + Math.Abs(a[p + 2] - b[p + 2]) > 40;
+    static bool PixelsDiffer(byte[] a, byte[] b, int p) => Math.Abs(a[p] - b[p]) + Math.Abs(a[p + 1] - b[p + 1]) + Math.Abs(a[p + 2] - b[p + 2]) > 40;
     /// <summary>
     /// Counts pixels that differ between a and b where at least one of them also differs from the
     /// empty frame, so changes confined to the background are not counted. All three arrays must be
     /// RGBA and the same length.
     /// </summary>
-    static int bcj(byte[] a, byte[] b, byte[] empty)
+    static int ChangedActorPixels(byte[] a, byte[] b, byte[] empty)
     {
         var c = 0;
         for (var i = 0; i < a.Length; i += 4)
-            if ((bci(a, empty, i) || bci(b, empty, i)) && bci(a, b, i)) c++;
+            if ((PixelsDiffer(a, empty, i) || PixelsDiffer(b, empty, i)) && PixelsDiffer(a, b, i)) c++;
         return c;
     }
     /// <summary>
     /// Largest per-point distance between paired positions; Zip stops at the shorter array, and
     /// empty input yields 0 instead of letting Max throw.
     /// </summary>
-    static float bck(System.Numerics.Vector3[] before, System.Numerics.Vector3[] after)
+    static float LargestVertexMove(System.Numerics.Vector3[] before, System.Numerics.Vector3[] after)
         => System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Zip(before, after, System.Numerics.Vector3.Distance), 0).Max();
-    static void bcl(System.Collections.Generic.IReadOnlyList<(int Item, int Axis, string Action, string File, System.Drawing.Rectangle Focus)> tiles, string path, bool flight)
+    static void SaveFigureActionMontage(System.Collections.Generic.IReadOnlyList<(int Item, int Axis, string Action, string File, System.Drawing.Rectangle Focus)> tiles, string path, bool flight)
     {
         // Flight montages always use a 4x2 grid, so only the first eight tiles land inside the
         // bitmap. Otherwise rows round up, e.g. 7 tiles give (7+2)/3 = 3 rows.
@@ -69,40 +69,40 @@ static partial class Program
         }
         montage.Save(path, System.Drawing.Imaging.ImageFormat.Png);
     }
-    static void bcm(bool ok, string name, ref ix a)
+    static void TallyCheck(bool ok, string name, ref FigureSeriesTally a)
     {
         a.checks++; if (!ok) a.failures++;
         a.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
     }
-    static bool bcn(byte[] a, byte[] b, int pixel) => Math.Abs(a[pixel] - b[pixel]) + Math.Abs(a[pixel + 1] - b[pixel + 1]) + Math.Abs(a[pixel + 2] - b[pixel + 2]) > 40;
-    static void bco(bool ok, string name, ref jn a)
+    static bool PixelChanged(byte[] a, byte[] b, int pixel) => Math.Abs(a[pixel] - b[pixel]) + Math.Abs(a[pixel + 1] - b[pixel + 1]) + Math.Abs(a[pixel + 2] - b[pixel + 2]) > 40;
+    static void TallyCheck(bool ok, string name, ref FiguresRenderTally a)
     {
         a.checks++; if (!ok) a.failures++;
         a.report.AppendLine(name + ": " + (ok ? "OK" : "FAIL"));
     }
-    static bool bcp((float L, float B, float R, float T) r) =>
+    static bool NdcRectOnScreen((float L, float B, float R, float T) r) =>
         float.IsFinite(r.L + r.B + r.R + r.T) && r.R > r.L && r.T > r.B && r.L >= -1 && r.B >= -1 && r.R <= 1 && r.T <= 1;
-    static float bcq(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
-    static void bcr(int count, FrameInput input, ref kf a) { for (var i = 0; i < count; i++) a.sim.Update(input, 1f / 30f); }
-    internal static void bcs(ref global::ValteTor.Core.Camera camera, System.Numerics.Vector3 eye, System.Numerics.Vector3 target)
+    static float ParseInvariantFloat(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+    static void StepFrames(int count, FrameInput input, ref FlightLookScope a) { for (var i = 0; i < count; i++) a.sim.Update(input, 1f / 30f); }
+    internal static void PointCameraAt(ref global::ValteTor.Core.Camera camera, System.Numerics.Vector3 eye, System.Numerics.Vector3 target)
     {
         // Yaw is measured from +Z toward +X and pitch is the elevation above the horizontal plane,
         // so looking straight at the target needs no roll.
         camera.Eye = eye; var d = target - eye; camera.Yaw = MathF.Atan2(d.X, d.Z); camera.Pitch = MathF.Atan2(d.Y, new System.Numerics.Vector2(d.X, d.Z).Length());
     }
-    static int bct(byte[] before, byte[] after, System.Drawing.Rectangle region, ref kp a)
+    static int CountRegionChanges(byte[] before, byte[] after, System.Drawing.Rectangle region, ref FruitSceneProfile a)
     {
         var count = 0;
         for (var y = region.Top; y < region.Bottom; y++) for (var x = region.Left; x < region.Right; x++)
         { var p = (y * a.profile.Item2 + x) * 4; if (Math.Abs(before[p] - after[p]) + Math.Abs(before[p + 1] - after[p + 1]) + Math.Abs(before[p + 2] - after[p + 2]) > 60) count++; }
         return count;
     }
-    static void bcu(bool pass, string label, ref la a)
+    static void FruitWorkflowCheck(bool pass, string label, ref FruitWorkflowFrame a)
     {
         a.check(pass, $"{a.profile}/fruit-workflow/{label}");
     }
     /// <summary>Points the given local player's camera at a point and updates its block target.</summary>
-    static void bcv(System.Numerics.Vector3 point, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(1)] int slot, ref la a)
+    static void AimLocalPlayerAt(System.Numerics.Vector3 point, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(1)] int slot, ref FruitWorkflowFrame a)
     {
         var player = slot == 2 ? a.sim.Player2 : a.sim.Player;
         // Starts from the default camera so no earlier orientation survives; Far is set to 30 to
@@ -115,7 +115,7 @@ static partial class Program
         if (slot == 2) { a.sim.Camera2 = c; a.sim.Target2 = hit; }
         else { a.sim.Camera = c; a.sim.Target = hit; }
     }
-    static bool bcw(byte[] pixels, byte[] source, int iw, int ih, (float L, float B, float R, float T) rect, System.Drawing.Rectangle region, ref la a)
+    static bool TextReadableOnScreen(byte[] pixels, byte[] source, int iw, int ih, (float L, float B, float R, float T) rect, System.Drawing.Rectangle region, ref FruitWorkflowFrame a)
     {
         var strong = 0; var match = 0;
         // Samples every second pixel of the region in source-image coordinates; region must lie
@@ -147,7 +147,7 @@ static partial class Program
         return strong > 25 && match >= strong * .75f;
     }
     /// <summary>Renders the current view with the chest GUI or the held-item HUD, saves it and checks that it is readable.</summary>
-    static byte[] bcx(string name, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool storage, ref la a)
+    static byte[] CaptureFruitWorkflowFrame(string name, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool storage, ref FruitWorkflowFrame a)
     {
         // Build the chest GUI first, then the native HUD and hint.
         byte[]? chest = null; int cw = 0, ch = 0;
@@ -174,40 +174,40 @@ static partial class Program
         if (storage)
         {
             var panel = MenuScreenBounds(ScreenId.Chest, cw, ch, a.width, a.height);
-            bcu(panel.Left >= 0 && panel.Top >= 0 && panel.Right <= a.width && panel.Bottom <= a.height, name + "/panel-fits-monitor", ref a);
+            FruitWorkflowCheck(panel.Left >= 0 && panel.Top >= 0 && panel.Right <= a.width && panel.Bottom <= a.height, name + "/panel-fits-monitor", ref a);
             var rect = CenterRect(cw, ch, a.width, a.height);
             // This tuple is in the same order as TextReadableOnScreen's (L, B, R, T) parameter, so
             // CenterRect must already be giving normalized device coordinates.
             var spatial = (rect.Left, rect.Top, rect.Right, rect.Bottom);
             // The intro and status rows.
-            bcu(bcw(captured, chest!, cw, ch, spatial, new System.Drawing.Rectangle(32, 20, cw - 64, 100), ref a), name + "/header-and-instructions-readable", ref a);
-            bcu(bcw(captured, chest!, cw, ch, spatial, new System.Drawing.Rectangle(34, 526, cw - 68, 60), ref a), name + "/current-status-readable", ref a);
+            FruitWorkflowCheck(TextReadableOnScreen(captured, chest!, cw, ch, spatial, new System.Drawing.Rectangle(32, 20, cw - 64, 100), ref a), name + "/header-and-instructions-readable", ref a);
+            FruitWorkflowCheck(TextReadableOnScreen(captured, chest!, cw, ch, spatial, new System.Drawing.Rectangle(34, 526, cw - 68, 60), ref a), name + "/current-status-readable", ref a);
             foreach (var b in _chestButtons!)
             {
-                bcu(b.Rect.Left >= 0 && b.Rect.Top >= 0 && b.Rect.Right <= cw && b.Rect.Bottom <= ch, name + "/action-fits/" + b.Label, ref a);
+                FruitWorkflowCheck(b.Rect.Left >= 0 && b.Rect.Top >= 0 && b.Rect.Right <= cw && b.Rect.Bottom <= ch, name + "/action-fits/" + b.Label, ref a);
                 // Buttons are shrunk by 9x8 pixels so that border pixels do not count toward
                 // readability.
-                bcu(bcw(captured, chest!, cw, ch, spatial, System.Drawing.Rectangle.Inflate(b.Rect, -9, -8), ref a), name + "/action-and-reason-readable/" + b.Label, ref a);
+                FruitWorkflowCheck(TextReadableOnScreen(captured, chest!, cw, ch, spatial, System.Drawing.Rectangle.Inflate(b.Rect, -9, -8), ref a), name + "/action-and-reason-readable/" + b.Label, ref a);
             }
         }
         else if (a.sim.HasCarriedCake(1))
         {
             // More than 36 vertices means the hand model is more than one plain cube.
-            bcu(a.renderer.LastHandCakeBlock == a.sim.CakeCarryBlockForLocal(1) && a.renderer.LastHandCakeVertices > 36 && a.renderer.LastHandDepthIsolated, name + "/exact-solid-cake-in-hand", ref a);
-            bcu(bcw(captured, hud, hw, hh, WorldRenderer.SelectedItemHudRect(hw, hh, a.width, a.height), new System.Drawing.Rectangle(14, 30, hw - 28, 64), ref a), name + "/carried-cake-and-place-key-readable", ref a);
+            FruitWorkflowCheck(a.renderer.LastHandCakeBlock == a.sim.CakeCarryBlockForLocal(1) && a.renderer.LastHandCakeVertices > 36 && a.renderer.LastHandDepthIsolated, name + "/exact-solid-cake-in-hand", ref a);
+            FruitWorkflowCheck(TextReadableOnScreen(captured, hud, hw, hh, WorldRenderer.SelectedItemHudRect(hw, hh, a.width, a.height), new System.Drawing.Rectangle(14, 30, hw - 28, 64), ref a), name + "/carried-cake-and-place-key-readable", ref a);
         }
         return captured;
     }
-    static void bcz(ref la a)
+    static void RefreshChestButtons(ref FruitWorkflowFrame a)
     {
         _ = BuildChestImage(a.sim, 1100, ChestHeight(), out var chestWidth, out var chestHeight);
     }
 
-    static bool bda(string label, ref la a)
+    static bool ClickRegisteredButton(string label, ref FruitWorkflowFrame a)
     {
         // Use the exact registered handler and production screen hit-test.
         var registered = PickActiveScreenButtons(a.sim, out var registeredButtons, out var screenWidth, out var screenHeight) ? registeredButtons.FirstOrDefault(b => b.Label == label) : null;
-        bcu(registered != null, "registered/" + label, ref a);
+        FruitWorkflowCheck(registered != null, "registered/" + label, ref a);
         if (registered == null) return false;
         var panel = MenuScreenBounds(UiRouter.Active(a.sim), screenWidth, screenHeight, a.width, a.height);
         // Maps the centre of the button from menu-image space to screen space. The long cast keeps
@@ -218,15 +218,15 @@ static partial class Program
                       ? registeredButtons.FirstOrDefault(b => b.Rect.Contains(ox, oy)) : null;
         // Passes only if the real hit-test, fed the computed screen point, returns this same
         // registered button instance.
-        bcu(ReferenceEquals(clicked, registered), "actual-screen-hitbox/" + label, ref a);
+        FruitWorkflowCheck(ReferenceEquals(clicked, registered), "actual-screen-hitbox/" + label, ref a);
         // Invoked even if the hit-test missed, in which case clicked is null.
         UiRouter.InvokeButton(a.sim, a.settings, clicked);
         // False when nothing was hit or the hit button has no handler.
         return clicked?.OnClick != null;
     }
-    static FruitBakeryWorkflow bdb(ref la a) => a.sim.GetFruitBakeryWorkflow(208, 41, 208, a.sim.FruitStorageLocalSlot);
+    static FruitBakeryWorkflow CurrentFruitBakeryWorkflow(ref FruitWorkflowFrame a) => a.sim.GetFruitBakeryWorkflow(208, 41, 208, a.sim.FruitStorageLocalSlot);
     /// <summary>Steps paused frames with gameplay keys suppressed and advances the fruit storage by the menu clock.</summary>
-    static void bdc(int frames, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool explicitPause, ref la a)
+    static void StepPausedMenuFrames(int frames, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(false)] bool explicitPause, ref FruitWorkflowFrame a)
     {
         for (var i = 0; i < frames; i++)
         {
@@ -240,7 +240,7 @@ static partial class Program
             a.sim.AdvancePausedFruitStorage(GameFramePolicy.BakeryMenuDelta(1f / 60f, true, explicitPause, a.sim.FruitStorageOpen, false));
         }
     }
-    static void bdd(ref lg a)
+    static void WriteImportedTrainReceipt(ref ImportedTrainReceipt a)
     {
         // Written while running as well as at the end, so a partial run still leaves a receipt.
         // "running" takes priority over pass or fail.
@@ -256,7 +256,7 @@ static partial class Program
             failures = a.failures
         }, a.json));
     }
-    static void bde(string id, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] System.Collections.Generic.HashSet<int>? skip, ref lk a)
+    static void AddImportedTrainFixedSource(string id, [System.Runtime.InteropServices.Optional, System.Runtime.InteropServices.DefaultParameterValue(null)] System.Collections.Generic.HashSet<int>? skip, ref ImportedTrainFixedSourceScan a)
     {
         var source = System.Array.FindIndex(BrickRealTownPlan.Buildings, p => p.Model == id);
         // Skipped silently when the model is not in the building plan or not in the pack.
@@ -279,14 +279,14 @@ static partial class Program
     /// FNV-1a style mixing step: XOR in the value, then multiply by the 64-bit FNV prime, letting
     /// it wrap.
     /// </summary>
-    static void bdf(ref ulong h, uint value) { unchecked { h = (h ^ value) * 1099511628211UL; } }
+    static void FnvMix(ref ulong h, uint value) { unchecked { h = (h ^ value) * 1099511628211UL; } }
     /// <summary>
     /// Hashes the exact bit pattern, so -0 and +0, and different NaNs, hash differently.
     /// </summary>
-    static void bdg(ref ulong h, float value) => bdf(ref h, BitConverter.SingleToUInt32Bits(value));
-    static void bdh(bool passed, string label, ref lm a) => a.check(passed, a.profile + "/held-preview/" + label);
+    static void FnvMixFloatBits(ref ulong h, float value) => FnvMix(ref h, BitConverter.SingleToUInt32Bits(value));
+    static void HeldPreviewCheck(bool passed, string label, ref HeldPreviewScope a) => a.check(passed, a.profile + "/held-preview/" + label);
 
-    static byte[] bdi(bool hand, ref lm a)
+    static byte[] RenderHeldPreviewFrame(bool hand, ref HeldPreviewScope a)
     {
         a.renderer.ShowFirstPersonHand = hand;
         // Time of day is fixed so frames with and without the hand are lit the same way.
@@ -297,7 +297,7 @@ static partial class Program
         return a.surface.Capture();
     }
 
-    static bool bdj(byte[] pixels, byte[] source, int iw, int ih, ref lm a)
+    static bool HeldNameReadable(byte[] pixels, byte[] source, int iw, int ih, ref HeldPreviewScope a)
     {
         (float Left, float Bottom, float Right, float Top) hud = WorldRenderer.SelectedItemHudRect(iw, ih, a.width, a.height);
         var strong = 0; var matched = 0;
@@ -324,7 +324,7 @@ static partial class Program
         return strong > 25 && matched >= strong * .75f;
     }
 
-    static int bdk(byte[] before, byte[] after, ref lm a)
+    static int HandRegionChanges(byte[] before, byte[] after, ref HeldPreviewScope a)
     {
         var n = 0;
         // Only the lower-right region is compared, where the first-person hand is drawn.
@@ -336,34 +336,34 @@ static partial class Program
         return n;
     }
 
-    static void bdl(string file, string expectedName, int expectedVertices, bool plan, ref lm a)
+    static void CheckHeldPreview(string file, string expectedName, int expectedVertices, bool plan, ref HeldPreviewScope a)
     {
         var hotbar = BuildPlayerSelectedItemHudImage(a.sim, a.sim.Selected, a.sim.HotbarIndex, 1, out var hw, out var hh);
         a.renderer.SetSelectedItemImage(1, hotbar, hw, hh);
-        var empty = bdi(false, ref a);
+        var empty = RenderHeldPreviewFrame(false, ref a);
         // The frame without the hand must also clear the previous hand metadata, or stale values
         // would let later checks pass.
-        bdh(!a.renderer.LastHandDrawn && a.renderer.LastHandItemName == "" && a.renderer.LastHandItemVertices == 0, file + "/hidden-hand-clears-observation-metadata", ref a);
-        var held = bdi(true, ref a);
+        HeldPreviewCheck(!a.renderer.LastHandDrawn && a.renderer.LastHandItemName == "" && a.renderer.LastHandItemVertices == 0, file + "/hidden-hand-clears-observation-metadata", ref a);
+        var held = RenderHeldPreviewFrame(true, ref a);
         SaveRgbaAsPng(held, a.width, a.height, Path.Combine(a.folder, "held-" + file + ".png"));
-        bdh(a.renderer.LastHandDrawn && a.renderer.LastHandDepthIsolated && a.renderer.LastHandItemName == expectedName
+        HeldPreviewCheck(a.renderer.LastHandDrawn && a.renderer.LastHandDepthIsolated && a.renderer.LastHandItemName == expectedName
             && a.renderer.LastHandItemVertices == expectedVertices && a.renderer.LastHandItemIsBuildPlan == plan, file + "/real-selection-name-and-model-match", ref a);
-        bdh(bdk(empty, held, ref a) > 50, file + "/selected-object-really-visible-in-hand", ref a);
-        bdh(bdj(held, hotbar, hw, hh, ref a), file + "/selected-name-readable-on-native-HUD", ref a);
+        HeldPreviewCheck(HandRegionChanges(empty, held, ref a) > 50, file + "/selected-object-really-visible-in-hand", ref a);
+        HeldPreviewCheck(HeldNameReadable(held, hotbar, hw, hh, ref a), file + "/selected-name-readable-on-native-HUD", ref a);
         var count = a.renderer.LastHandPreviewCacheCount;
         // Renders a third frame to confirm that the preview cache does not grow on a repeat frame
         // and stays at 250 or fewer.
-        bdi(true, ref a);
-        bdh(a.renderer.LastHandPreviewCacheCount == count && count <= 250, file + "/repeated-frame-reuses-bounded-preview-cache", ref a);
+        RenderHeldPreviewFrame(true, ref a);
+        HeldPreviewCheck(a.renderer.LastHandPreviewCacheCount == count && count <= 250, file + "/repeated-frame-reuses-bounded-preview-cache", ref a);
     }
-    static void bdm(bool ok, string name, ref lr a)
+    static void RecordMachineCheck(bool ok, string name, ref MachineCheckTally a)
     {
         a.checks++; if (!ok) a.failures++;
         var line = name + ": " + (ok ? "OK" : "FAIL"); a.report.AppendLine(line); Console.WriteLine(line);
     }
     // True for types from the game's own assemblies.
-    static bool bdo(Type type) { var n = type.Assembly.GetName().Name; return n != null && (n.StartsWith("ValteTor", StringComparison.Ordinal) || n == "FunCraft"); }
-    static (int Size, System.Reflection.FieldInfo[] NodeFields) bdp(Type type, ref ma a)
+    static bool IsGameAssemblyType(Type type) { var n = type.Assembly.GetName().Name; return n != null && (n.StartsWith("ValteTor", StringComparison.Ordinal) || n == "FunCraft"); }
+    static (int Size, System.Reflection.FieldInfo[] NodeFields) EstimatedFieldLayout(Type type, ref HeldMemoryWalk a)
     {
         if (a.layouts.TryGetValue(type, out var cached)) return cached;
         var size = 0; var nodes = new System.Collections.Generic.List<System.Reflection.FieldInfo>();
@@ -373,37 +373,37 @@ static partial class Program
                 // Estimates a 32-bit layout: references and pointers count as 4 bytes, and no
                 // padding is added. Reference fields are the nodes to be walked.
                 var ft = field.FieldType; if (ft.IsPointer || ft.IsByRef) size += 4; else if (!ft.IsValueType) { size += 4; nodes.Add(field); }
-                else { (int Size, System.Reflection.FieldInfo[] NodeFields) child = ft.IsPrimitive || ft.IsEnum ? (System.Runtime.InteropServices.Marshal.SizeOf(ft.IsEnum ? Enum.GetUnderlyingType(ft) : ft == typeof(char) ? typeof(short) : ft == typeof(bool) ? typeof(byte) : ft), System.Array.Empty<System.Reflection.FieldInfo>()) : bdp(ft, ref a); size += child.Size; if (child.NodeFields.Length > 0) nodes.Add(field); }
+                else { (int Size, System.Reflection.FieldInfo[] NodeFields) child = ft.IsPrimitive || ft.IsEnum ? (System.Runtime.InteropServices.Marshal.SizeOf(ft.IsEnum ? Enum.GetUnderlyingType(ft) : ft == typeof(char) ? typeof(short) : ft == typeof(bool) ? typeof(byte) : ft), System.Array.Empty<System.Reflection.FieldInfo>()) : EstimatedFieldLayout(ft, ref a); size += child.Size; if (child.NodeFields.Length > 0) nodes.Add(field); }
             }
         // The result is cached per type. A struct that contains itself cannot occur, so the
         // recursion ends.
         return a.layouts[type] = (size, nodes.ToArray());
     }
-    static void bdq(object value, string owner, ref ma a)
+    static void PushReferenceFields(object value, string owner, ref HeldMemoryWalk a)
     {
-        mb item; item.owner = owner; item.type = value.GetType();
-        foreach (var field in bdp(item.type, ref a).NodeFields)
+        HeldMemoryOwner item; item.owner = owner; item.type = value.GetType();
+        foreach (var field in EstimatedFieldLayout(item.type, ref a).NodeFields)
         {
             // Fields that throw on read are skipped rather than stopping the walk.
             object? child; try { child = field.GetValue(value); } catch { continue; }
             // Structs are walked inline under the same owner. References are pushed with a label
             // for later traversal, which is how cycles avoid recursion here.
-            if (child != null) { if (field.FieldType.IsValueType) bdq(child, item.owner, ref a); else a.stack.Push((child, bdr(field, ref item))); }
+            if (child != null) { if (field.FieldType.IsValueType) PushReferenceFields(child, item.owner, ref a); else a.stack.Push((child, OwnerLabel(field, ref item))); }
         }
     }
     /// <summary>
     /// Labels a reference as Type.field only when the holder is a game class; otherwise it keeps
     /// the inherited owner.
     /// </summary>
-    static string bdr(System.Reflection.FieldInfo field, ref mb a) => !bdo(a.type) || a.type.IsValueType ? a.owner : a.type.Name + "." + field.Name;
-    static FrameInput bds() => new() { HotbarSet = -1 };
-    static ValteTor.Core.Player bdt(Simulation world, int local) => local == 2 ? world.Player2 : world.Player;
-    static Camera bdu(Simulation world, int local) => local == 2 ? world.Camera2 : world.Camera;
-    static void bdv(Simulation world, int local, Camera camera) { if (local == 2) world.Camera2 = camera; else world.Camera = camera; }
-    static void bdw(Simulation world, int local, System.Numerics.Vector3 feet, bool flying = false)
+    static string OwnerLabel(System.Reflection.FieldInfo field, ref HeldMemoryOwner a) => !IsGameAssemblyType(a.type) || a.type.IsValueType ? a.owner : a.type.Name + "." + field.Name;
+    static FrameInput NeutralInput() => new() { HotbarSet = -1 };
+    static ValteTor.Core.Player LocalPlayerOf(Simulation world, int local) => local == 2 ? world.Player2 : world.Player;
+    static Camera CameraOfLocal(Simulation world, int local) => local == 2 ? world.Camera2 : world.Camera;
+    static void SetCameraOfLocal(Simulation world, int local, Camera camera) { if (local == 2) world.Camera2 = camera; else world.Camera = camera; }
+    static void RespawnLocalPlayer(Simulation world, int local, System.Numerics.Vector3 feet, bool flying = false)
     {
         // Respawns at the given feet position and resets the view to level, facing +Z, with a far
         // plane of 85.
-        bdt(world, local).Spawn(feet); bdt(world, local).Flying = flying; var c = Camera.Default; c.Eye = bdt(world, local).Eye; c.Yaw = c.Pitch = 0f; c.Far = 85f; bdv(world, local, c);
+        LocalPlayerOf(world, local).Spawn(feet); LocalPlayerOf(world, local).Flying = flying; var c = Camera.Default; c.Eye = LocalPlayerOf(world, local).Eye; c.Yaw = c.Pitch = 0f; c.Far = 85f; SetCameraOfLocal(world, local, c);
     }
 }

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct ya
+    private struct UiAuditHud
     {
         public int selectedW;
         public int selectedH;

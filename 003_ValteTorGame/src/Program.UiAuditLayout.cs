@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct yi
+    private struct UiAuditLayout
     {
         public bool split;
     }

@@ -14,9 +14,9 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private sealed partial class yb
+    private sealed partial class UiAuditProfile
     {
-        internal (int, int) gdj(int x, int y, ref xz view)
+        internal (int, int) GamesPanelPixel(int x, int y, ref UiAuditView view)
         {
             // Maps a panel-local point to a viewport pixel. x runs 0..1000 across the panel and y
             // runs 0..GamesHeight() down it. The panel edges are NDC values, and y is flipped
@@ -26,11 +26,11 @@ internal static partial class Program
             return (Math.Clamp((int)(((1f + refusalPanel.Left) * view.size.Item3 / 2f) + ((float)x * refusalPanel.Width * (float)view.size.Item3 / 2000f)), 0, view.size.Item3 - 1), Math.Clamp((int)(((1f - refusalPanel.Bottom) * view.size.Item4 / 2f) + ((float)y * refusalPanel.Height * (float)view.size.Item4 / (float)(2 * GamesHeight()))), 0, view.size.Item4 - 1));
         }
 
-        internal int gdk(int left, int top, int right, int bottom, ref xz view)
+        internal int CountRefusalChanges(int left, int top, int right, int bottom, ref UiAuditView view)
         {
             int changed = 0;
-            var (startX, startY) = gdj(left, top, ref view);
-            var (endX, endY) = gdj(right, bottom, ref view);
+            var (startX, startY) = GamesPanelPixel(left, top, ref view);
+            var (endX, endY) = GamesPanelPixel(right, bottom, ref view);
             // The end coordinates are exclusive. If both corners clamp to the same edge, the loop
             // runs zero times and the result is 0.
             for (int y = startY; y < endY; y++)
@@ -49,128 +49,128 @@ internal static partial class Program
             return changed;
         }
 
-        internal byte[] gdl()
+        internal byte[] GameRulesPanel()
         {
-            return BuildGamesImage(gcq.sim, 1000, GamesHeight(), out ow, out oh);
+            return BuildGamesImage(audit.sim, 1000, GamesHeight(), out imageW, out imageH);
         }
 
-        internal byte[] gdm()
+        internal byte[] AlbumPanel()
         {
-            return BuildCollectionImage(gcq.sim, 1010, CollectionHeight(1010), out ow, out oh);
+            return BuildCollectionImage(audit.sim, 1010, CollectionHeight(1010), out imageW, out imageH);
         }
 
-        internal byte[] gdn()
+        internal byte[] ProgressPanel()
         {
-            return BuildStatsImage(gcq.sim, ProgressWidth, ProgressHeight, out ow, out oh);
+            return BuildStatsImage(audit.sim, ProgressWidth, ProgressHeight, out imageW, out imageH);
         }
 
-        internal byte[] gdo()
+        internal byte[] QuestsPanel()
         {
-            return BuildQuestsImage(gcq.sim, 1100, QuestsHeight(gcq.sim), out ow, out oh);
+            return BuildQuestsImage(audit.sim, 1100, QuestsHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdp()
+        internal byte[] MilestonesPanel()
         {
-            return BuildAchievementsImage(gcq.sim, 1100, AchievementsHeight(1100), out ow, out oh);
+            return BuildAchievementsImage(audit.sim, 1100, AchievementsHeight(1100), out imageW, out imageH);
         }
 
-        internal byte[] gdq()
+        internal byte[] RecipesPanel()
         {
-            return BuildRecipesImage(gcq.sim, 1200, RecipesHeight(), out ow, out oh);
+            return BuildRecipesImage(audit.sim, 1200, RecipesHeight(), out imageW, out imageH);
         }
 
-        internal byte[] gdr()
+        internal byte[] BuildBookPanel()
         {
-            return BuildBlockBookImage(gcq.sim, 1100, BlockBookHeight(), out ow, out oh);
+            return BuildBlockBookImage(audit.sim, 1100, BlockBookHeight(), out imageW, out imageH);
         }
 
-        internal byte[] gds()
+        internal byte[] CraftPickerPanel()
         {
-            return BuildCraftPickerImage(gcq.sim, 1100, CraftPickerHeight(gcq.sim), out ow, out oh);
+            return BuildCraftPickerImage(audit.sim, 1100, CraftPickerHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdt()
+        internal byte[] ChestPanel()
         {
-            return BuildChestImage(gcq.sim, 1100, ChestHeight(), out ow, out oh);
+            return BuildChestImage(audit.sim, 1100, ChestHeight(), out imageW, out imageH);
         }
 
-        internal byte[] gdu()
+        internal byte[] PausePanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdv()
+        internal byte[] PauseQuestsPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdw()
+        internal byte[] PauseLanPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdx()
+        internal byte[] PauseWorldPanel()
         {
-            return BuildPauseImage(gcq.sim, PauseWidth, PauseHeight(gcq.sim), out ow, out oh);
+            return BuildPauseImage(audit.sim, PauseWidth, PauseHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gdy()
+        internal byte[] AnimalsPanel()
         {
-            return BuildBestiaryImage(gcq.sim, BestiaryWidth, BestiaryHeight(gcq.sim, BestiaryWidth), out ow, out oh);
+            return BuildBestiaryImage(audit.sim, BestiaryWidth, BestiaryHeight(audit.sim, BestiaryWidth), out imageW, out imageH);
         }
 
-        internal byte[] gdz()
+        internal byte[] WelcomePanel()
         {
-            return BuildWelcomeImage(0, 1100, WelcomeHeight(), out ow, out oh, gcq.sim);
+            return BuildWelcomeImage(0, 1100, WelcomeHeight(), out imageW, out imageH, audit.sim);
         }
 
-        internal byte[] gea()
+        internal byte[] AdventurePanel()
         {
-            return BuildAdventureBookImage(gcq.sim, AdventureBookWidth, AdventureBookHeight(), out ow, out oh);
+            return BuildAdventureBookImage(audit.sim, AdventureBookWidth, AdventureBookHeight(), out imageW, out imageH);
         }
 
-        internal byte[] geb()
+        internal byte[] LanPanel()
         {
-            return BuildLanLobbyImage(gcq.sim, LanLobbyWidth, LanLobbyHeight(gcq.sim), out ow, out oh);
+            return BuildLanLobbyImage(audit.sim, LanLobbyWidth, LanLobbyHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gec()
+        internal byte[] DiaryPanel()
         {
-            return BuildDiaryImage(gcq.sim, 1000, DiaryHeight(gcq.sim), out ow, out oh);
+            return BuildDiaryImage(audit.sim, 1000, DiaryHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] ged()
+        internal byte[] ChatPanel()
         {
-            return BuildChatImage(gcq.sim, 1000, ChatHeight(gcq.sim), out ow, out oh);
+            return BuildChatImage(audit.sim, 1000, ChatHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gee()
+        internal byte[] PhotosPanel()
         {
-            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out ow, out oh, photos, 0, gcq.sim);
+            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out imageW, out imageH, photos, 0, audit.sim);
         }
 
-        internal void gef()
+        internal void SelectFirstPhoto()
         {
-            gcq.sim.PhotoGalleryOpen = true;
-            MemoryPanels.GetOrCreateValue(gcq.sim).SelectedPhoto = photos.FirstOrDefault();
+            audit.sim.PhotoGalleryOpen = true;
+            MemoryPanels.GetOrCreateValue(audit.sim).SelectedPhoto = photos.FirstOrDefault();
         }
 
-        internal byte[] geg()
+        internal byte[] LargePhotoPanel()
         {
-            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out ow, out oh, photos, 0, gcq.sim);
+            return BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out imageW, out imageH, photos, 0, audit.sim);
         }
 
-        internal byte[] geh()
+        internal byte[] CharacterStudioPanel()
         {
-            return BuildCharacterEditorImage(gcq.sim, CharacterEditorWidth, CharacterEditorHeight(gcq.sim), out ow, out oh);
+            return BuildCharacterEditorImage(audit.sim, CharacterEditorWidth, CharacterEditorHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal byte[] gei()
+        internal byte[] CharacterLooksPanel()
         {
-            return BuildCharacterEditorImage(gcq.sim, CharacterEditorWidth, CharacterEditorHeight(gcq.sim), out ow, out oh);
+            return BuildCharacterEditorImage(audit.sim, CharacterEditorWidth, CharacterEditorHeight(audit.sim), out imageW, out imageH);
         }
 
-        internal void gej(ref xz view, ref yi layout, ref ya hud)
+        internal void RefreshSelectedItemHud(ref UiAuditView view, ref UiAuditLayout layout, ref UiAuditHud hud)
         {
             // Players 1 to 4. Any index other than 2, 3 or 4 falls back to the first player's
             // hotbar slot.
@@ -181,31 +181,31 @@ internal static partial class Program
                 // half the viewport.
                 byte[] image = BuildSelectedItemHudImage(PlaceableRegistry.All[i switch
                 {
-                    2 => gcq.sim.HotbarIndex2,
-                    3 => gcq.sim.HotbarIndex3,
-                    4 => gcq.sim.HotbarIndex4,
-                    _ => gcq.sim.HotbarIndex,
+                    2 => audit.sim.HotbarIndex2,
+                    3 => audit.sim.HotbarIndex3,
+                    4 => audit.sim.HotbarIndex4,
+                    _ => audit.sim.HotbarIndex,
                 }], i switch
                 {
-                    2 => gcq.sim.HotbarIndex2,
-                    3 => gcq.sim.HotbarIndex3,
-                    4 => gcq.sim.HotbarIndex4,
-                    _ => gcq.sim.HotbarIndex,
-                }, i, out ow, out oh, WorldRenderer.LogicalUiHeight(layout.split ? (view.size.Item4 / 2) : view.size.Item4) < 800f, gcq.sim.Edition);
-                gcq.renderer.SetSelectedItemImage(i, image, ow, oh);
+                    2 => audit.sim.HotbarIndex2,
+                    3 => audit.sim.HotbarIndex3,
+                    4 => audit.sim.HotbarIndex4,
+                    _ => audit.sim.HotbarIndex,
+                }, i, out imageW, out imageH, WorldRenderer.LogicalUiHeight(layout.split ? (view.size.Item4 / 2) : view.size.Item4) < 800f, audit.sim.Edition);
+                audit.renderer.SetSelectedItemImage(i, image, imageW, imageH);
                 // Only player 1's image size is kept in the HUD. Later rectangle maths uses that
                 // size as the reference.
                 if (i == 1)
                 {
-                    hud.selectedW = ow;
-                    hud.selectedH = oh;
+                    hud.selectedW = imageW;
+                    hud.selectedH = imageH;
                 }
             }
         }
 
-        internal void gek(string name, ref xz view, ref yi layout)
+        internal void CaptureHud(string name, ref UiAuditView view, ref UiAuditLayout layout)
         {
-            gcw(layout.split, ref view);
+            RenderGameplay(layout.split, ref view);
             byte[] pixels = surface.Capture();
             int w = view.size.Item3;
             int h = view.size.Item4;
@@ -216,56 +216,56 @@ internal static partial class Program
         }
     }
 
-    private sealed class yf
+    private sealed class UiAuditSettingsPage
     {
         public int shown;
 
-        public yb geo;
+        public UiAuditProfile profile;
 
-        internal void gep()
+        internal void OpenSettingsPage()
         {
-            geo.gcq.sim.SettingsOpen = true;
+            profile.audit.sim.SettingsOpen = true;
             _kitSettingsPage = shown;
-            geo.gcq.sim.SettingsDirty = true;
+            profile.audit.sim.SettingsDirty = true;
         }
     }
 
-    private sealed class yg
+    private sealed class UiAuditGameRules
     {
         public int selected;
 
-        public yb geq;
+        public UiAuditProfile profile;
 
-        internal void ger()
+        internal void OpenGameRules()
         {
-            geq.gcq.sim.GamesOpen = true;
-            geq.gcq.sim.GamesTab = 1;
+            profile.audit.sim.GamesOpen = true;
+            profile.audit.sim.GamesTab = 1;
             // The catalog shows six entries per page. For example, selected = 13 lands on page 2.
-            geq.gcq.sim.GamesPage = selected / 6;
-            GameCatalogStates.GetOrCreateValue(geq.gcq.sim).Selected = selected;
+            profile.audit.sim.GamesPage = selected / 6;
+            GameCatalogStates.GetOrCreateValue(profile.audit.sim).Selected = selected;
         }
     }
 
-    private sealed class yh
+    private sealed class UiAuditPauseQuests
     {
         public int selectedPage;
 
-        public yb ges;
+        public UiAuditProfile profile;
 
-        internal void geu()
+        internal void OpenPauseQuests()
         {
-            ges.gcq.sim.PauseOpen = true;
-            ges.gcq.sim.PausePage = selectedPage;
+            profile.audit.sim.PauseOpen = true;
+            profile.audit.sim.PausePage = selectedPage;
         }
     }
 
-    private sealed class yk
+    private sealed class VehicleFinderRowList
     {
         public List<VehicleFinderRow> rows;
 
         public Simulation sim;
 
-        internal void gex(bool alive, int index, string name, Vector3 position, bool riding, bool occupied, string detail = "", float yaw = 0f, int kind = 0, bool alternate = false)
+        internal void Add(bool alive, int index, string name, Vector3 position, bool riding, bool occupied, string detail = "", float yaw = 0f, int kind = 0, bool alternate = false)
         {
             // If any coordinate is NaN or infinite, the sum is not finite, so vehicles with a bad
             // position never become rows.
@@ -277,13 +277,13 @@ internal static partial class Program
             }
         }
 
-        internal float gey(VehicleFinderRow row)
+        internal float DistanceFromPlayer(VehicleFinderRow row)
         {
             return Vector3.DistanceSquared(sim.Player.Position, row.Position);
         }
     }
 
-    private sealed class zf
+    private sealed class VehicleFinderProbe
     {
         public MethodInfo updateHint;
 
@@ -293,27 +293,27 @@ internal static partial class Program
 
         public byte[] toggle;
 
-        public int sw;
+        public int selectedW;
 
-        public int sh;
+        public int selectedH;
 
         public byte[] interaction;
 
         public byte[] finder;
 
-        public int fw;
+        public int finderW;
 
-        public int fh;
+        public int finderH;
 
-        public int vw;
+        public int viewportW;
 
-        public int vh;
+        public int viewportH;
 
         public OffscreenSurface surface;
 
         public string folder;
 
-        internal void gfn()
+        internal void RefreshHint()
         {
             updateHint.Invoke(sim, null);
         }
@@ -323,7 +323,7 @@ internal static partial class Program
         /// player: 0 helicopter, 1 rocket, 2 balloon, 3 boat, 4 train cart, 5 plane, 6 tier-2
         /// plane. Any other value leaves all of them in the distant line.
         /// </summary>
-        internal void gfo(int near = 5)
+        internal void LineUpVehicles(int near = 5)
         {
             // Clears every riding flag and split driver first, so no earlier scenario leaves a
             // player seated.
@@ -381,10 +381,10 @@ internal static partial class Program
             sim.Camera4.Eye = sim.Player4.Eye;
             sim.LastCraft = "";
             // The hint is recomputed last, so InteractHint reflects the positions set above.
-            gfn();
+            RefreshHint();
         }
 
-        internal void gfp(ref zc scene, ref ze screen)
+        internal void UploadHud(ref VehicleFinderScene scene, ref VehicleFinderScreen screen)
         {
             // Split labels exist only for players 2 to 4.
             for (int i = 2; i <= 4; i++)
@@ -411,8 +411,8 @@ internal static partial class Program
                 {
                     // Player 1's selected-item size is kept in sw and sh. The finder and hint
                     // rectangle checks are measured against it.
-                    sw = width;
-                    sh = height;
+                    selectedW = width;
+                    selectedH = height;
                 }
             }
             interaction = BuildInteractHintImage(sim.InteractHint, 900, 80, out width, out height, sim.CanBoardBoatNow, sim.AnyMiniGameActive || sim.Player.Swimming, BoardableVehicleLabel(sim));
@@ -426,8 +426,8 @@ internal static partial class Program
             // keep their last values.
             if (sim.VehicleFinderOpen)
             {
-                finder = BuildVehicleFinderImage(sim, out fw, out fh);
-                scene.renderer.SetVehicleFinderImage(finder, fw, fh);
+                finder = BuildVehicleFinderImage(sim, out finderW, out finderH);
+                scene.renderer.SetVehicleFinderImage(finder, finderW, finderH);
             }
             else
             {
@@ -435,16 +435,16 @@ internal static partial class Program
             }
         }
 
-        internal byte[] gfq([Optional][DefaultParameterValue(null)] string name, [Optional][DefaultParameterValue(true)] bool hud, ref zc scene, ref ze screen)
+        internal byte[] CaptureFrame([Optional][DefaultParameterValue(null)] string name, [Optional][DefaultParameterValue(true)] bool hud, ref VehicleFinderScene scene, ref VehicleFinderScreen screen)
         {
             if (hud)
             {
-                gfp(ref scene, ref screen);
+                UploadHud(ref scene, ref screen);
             }
             // Four players form a 2x2 grid with half width. With two or three players the first
             // view keeps full width and only halves the height.
-            vw = ((sim.LocalPlayers == 4) ? (screen.profile.Item2 / 2) : screen.profile.Item2);
-            vh = ((sim.LocalPlayers >= 2) ? (screen.profile.Item3 / 2) : screen.profile.Item3);
+            viewportW = ((sim.LocalPlayers == 4) ? (screen.profile.Item2 / 2) : screen.profile.Item2);
+            viewportH = ((sim.LocalPlayers >= 2) ? (screen.profile.Item3 / 2) : screen.profile.Item3);
             int pass = 0;
             byte[] pixels;
             while (true)
@@ -494,7 +494,7 @@ internal static partial class Program
                         // players 2 and 3 share the bottom row, as in the game window. Only the first
                         // viewport gets both leading flags.
                         bool lower = sim.LocalPlayers == 3 && i > 0;
-                        scene.renderer.RenderPass(surface, sim, hud, lower ? (i - 1) * vw / 2 : i % columns * vw, lower ? vh : i / columns * vh, lower ? vw / 2 : vw, vh, i == 0, i == 0, i + 1);
+                        scene.renderer.RenderPass(surface, sim, hud, lower ? (i - 1) * viewportW / 2 : i % columns * viewportW, lower ? viewportH : i / columns * viewportH, lower ? viewportW / 2 : viewportW, viewportH, i == 0, i == 0, i + 1);
                     }
                 }
                 finally
@@ -511,7 +511,7 @@ internal static partial class Program
             }
         }
 
-        internal (int, int) gfr(byte[] actual, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, ref ze screen)
+        internal (int, int) MatchGlyphPixels(byte[] actual, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, ref VehicleFinderScreen screen)
         {
             int matched = 0;
             int total = 0;
@@ -528,15 +528,15 @@ internal static partial class Program
                         total++;
                         // Maps the source pixel centre through the NDC rectangle into the
                         // viewport. Item1/Item3 are left/right and Item2/Item4 are bottom/top.
-                        int screenX = (int)((((rect.Item1 + 1f) * (float)vw / 2f) + ((float)j + 0.5f) * (rect.Item3 - rect.Item1) * (float)vw / (float)(2 * w)));
-                        int screenY = (int)(((1f - rect.Item4) * (float)vh / 2f) + ((float)i + 0.5f) * (rect.Item4 - rect.Item2) * (float)vh / (float)(2 * h));
+                        int screenX = (int)((((rect.Item1 + 1f) * (float)viewportW / 2f) + ((float)j + 0.5f) * (rect.Item3 - rect.Item1) * (float)viewportW / (float)(2 * w)));
+                        int screenY = (int)(((1f - rect.Item4) * (float)viewportH / 2f) + ((float)i + 0.5f) * (rect.Item4 - rect.Item2) * (float)viewportH / (float)(2 * h));
                         bool found = false;
                         // A 5x5 neighbourhood absorbs scaling and rounding offsets.
                         for (int dy = -2; dy <= 2 && !found; dy++)
                         {
                             for (int dx = -2; dx <= 2; dx++)
                             {
-                                if (screenX + dx < 0 || screenY + dy < 0 || screenX + dx >= vw || screenY + dy >= vh)
+                                if (screenX + dx < 0 || screenY + dy < 0 || screenX + dx >= viewportW || screenY + dy >= viewportH)
                                 {
                                     continue;
                                 }
@@ -562,43 +562,43 @@ internal static partial class Program
             return (matched, total);
         }
 
-        internal void gfs(byte[] pixels, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, string name, ref zb results, ref ze screen)
+        internal void CheckGlyphs(byte[] pixels, byte[] source, int w, int h, Rectangle area, ValueTuple<float, float, float, float> rect, string name, ref CheckResults results, ref VehicleFinderScreen screen)
         {
-            var (matched, total) = gfr(pixels, source, w, h, area, rect, ref screen);
+            var (matched, total) = MatchGlyphPixels(pixels, source, w, h, area, rect, ref screen);
             // Passes only with more than 30 glyph pixels and at least 75% found. For example, 40
             // sampled pixels need 30 matches.
             RecordCheck(total > 30 && (float)matched >= (float)total * 0.75f, $"{name}/glyphs={matched}/{total}", ref results);
         }
 
-        internal ValueTuple<float, float, float, float> gft()
+        internal ValueTuple<float, float, float, float> FinderRect()
         {
             // The finder is pushed up by the interact hint's height when a hint is shown. It is
             // pushed further by the compass height plus a 16 px scaled gap when a figure target is
             // tracked and the compass is on.
-            float offset = (string.IsNullOrEmpty(sim.InteractHint) ? 0f : WorldRenderer.CornerNdc(900, 80, vw, vh, 0.96f, 0.4f).Item2);
+            float offset = (string.IsNullOrEmpty(sim.InteractHint) ? 0f : WorldRenderer.CornerNdc(900, 80, viewportW, viewportH, 0.96f, 0.4f).Item2);
             if (sim.HasFigureTarget && sim.CompassEnabled)
             {
-                offset += WorldRenderer.CornerNdc(560, 76, vw, vh, 0.8f, 0.16f).Item2 + 16f * WorldRenderer.UiCanvasScale / (float)vh;
+                offset += WorldRenderer.CornerNdc(560, 76, viewportW, viewportH, 0.8f, 0.16f).Item2 + 16f * WorldRenderer.UiCanvasScale / (float)viewportH;
             }
-            return WorldRenderer.VehicleFinderHudRect(fw, fh, vw, vh, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh), offset);
+            return WorldRenderer.VehicleFinderHudRect(finderW, finderH, viewportW, viewportH, WorldRenderer.SelectedItemHudRect(selectedW, selectedH, viewportW, viewportH), offset);
         }
 
-        internal void gfu(byte[] pixels, string prefix, ref zb results, ref zc scene, ref ze screen)
+        internal void CheckFinder(byte[] pixels, string prefix, ref CheckResults results, ref VehicleFinderScene scene, ref VehicleFinderScreen screen)
         {
-            ValueTuple<float, float, float, float> finderRect = gft();
+            ValueTuple<float, float, float, float> finderRect = FinderRect();
             List<VehicleFinderRow> rows = VehicleFinderRows(sim);
             // Number of rows that fit below the 150 px of chrome, at 64 px per row. For example,
             // fh = 406 gives 4.
-            int compactRows = (fh - 150) / 64;
+            int compactRows = (finderH - 150) / 64;
             RecordCheck(OnScreen(finderRect) && !HudRectsOverlap(finderRect, scene.renderer.LastInteractHintRectNdc), prefix + "/finder-clears-X", ref results);
             // On-screen height of the 15.33 px detail text, in canvas units. For example, with a
             // scale factor of 0.5 between the finder texture and canvas units, the result is 7.67,
             // which fails the 12 px threshold.
-            float detailPixels = 15.333333f * (finderRect.Item4 - finderRect.Item2) * (float)vh / (float)(2 * fh) / WorldRenderer.UiCanvasScale;
+            float detailPixels = 15.333333f * (finderRect.Item4 - finderRect.Item2) * (float)viewportH / (float)(2 * finderH) / WorldRenderer.UiCanvasScale;
             RecordCheck(detailPixels >= 12f, prefix + "/readable-detail-pixels=" + detailPixels.ToString("F2"), ref results);
-            gfs(pixels, finder, fw, fh, new Rectangle(18, 10, fw - 36, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
-            gfs(pixels, finder, fw, fh, new Rectangle(22, 90, fw - 100, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
-            gfs(pixels, finder, fw, fh, new Rectangle(20, fh - 55, fw - 40, 45), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
+            CheckGlyphs(pixels, finder, finderW, finderH, new Rectangle(18, 10, finderW - 36, 60), finderRect, prefix + "/title-and-close-instructions", ref results, ref screen);
+            CheckGlyphs(pixels, finder, finderW, finderH, new Rectangle(22, 90, finderW - 100, 54), finderRect, prefix + "/nearest-name-metres-and-action", ref results, ref screen);
+            CheckGlyphs(pixels, finder, finderW, finderH, new Rectangle(20, finderH - 55, finderW - 40, 45), finderRect, prefix + "/direction-or-guest-footer", ref results, ref screen);
             // Adjacent pairs must be ordered by full 3D distance. An empty or single-row list
             // passes.
             RecordCheck(rows.Zip(rows.Skip(1), (VehicleFinderRow h, VehicleFinderRow i) => Vector3.DistanceSquared(sim.Player.Position, h.Position) <= Vector3.DistanceSquared(sim.Player.Position, i.Position)).All((bool x) => x), prefix + "/nearest-first-full-3d-distance", ref results);
@@ -606,11 +606,11 @@ internal static partial class Program
             RecordCheck(compactRows > 0 && compactRows <= rows.Count, prefix + "/compact-rows=" + compactRows, ref results);
         }
 
-        internal void gfw(string state, ref zb results, ref zc scene, ref ze screen, ref zj setup, ref zl flight, ref zd labels)
+        internal void CheckLandingHint(string state, ref CheckResults results, ref VehicleFinderScene scene, ref VehicleFinderScreen screen, ref VehicleFinderSetup setup, ref VehicleFinderFlight flight, ref VehicleFinderLabels labels)
         {
             // The hint is refreshed before its text is read, so it matches the current flight
             // state.
-            gfn();
+            RefreshHint();
             string[] lines = sim.InteractHint.Split('\n');
             // The hint must be exactly two lines: the exit instruction first and the camera
             // control second.
@@ -618,23 +618,23 @@ internal static partial class Program
             // When landed, the exit line must offer the safe exit. In any other state it must ask
             // to land first and must not offer the exit.
             RecordCheck((state == "landed") ? lines[0].Contains("X = veilig uitstappen") : (lines[0].Contains("Land eerst") && !lines[0].Contains("X = veilig uitstappen")), labels.flightPrefix + "/" + state + "/exit-label-matches-state", ref results);
-            byte[] pixels = gfq("p" + setup.players + "-" + labels.vehicleName + "-" + state + "-landing-hint", true, ref scene, ref screen);
+            byte[] pixels = CaptureFrame("p" + setup.players + "-" + labels.vehicleName + "-" + state + "-landing-hint", true, ref scene, ref screen);
             ValueTuple<float, float, float, float> lastInteractHintRectNdc = scene.renderer.LastInteractHintRectNdc;
             // The hint must be on screen and must not overlap player 1's selected-item box.
-            RecordCheck(OnScreen(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(sw, sh, vw, vh)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
+            RecordCheck(OnScreen(lastInteractHintRectNdc) && !HudRectsOverlap(lastInteractHintRectNdc, WorldRenderer.SelectedItemHudRect(selectedW, selectedH, viewportW, viewportH)), labels.flightPrefix + "/" + state + "/hint-on-screen-clears-selected-item", ref results);
             // The two bands check the first and second text lines of the 900-wide hint image
             // separately.
-            gfs(pixels, interaction, 900, 80, new Rectangle(18, 3, 864, 37), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
-            gfs(pixels, interaction, 900, 80, new Rectangle(18, 43, 864, 34), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-descent-stop-and-camera-controls", ref results, ref screen);
+            CheckGlyphs(pixels, interaction, 900, 80, new Rectangle(18, 3, 864, 37), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-altitude-and-exit-instruction", ref results, ref screen);
+            CheckGlyphs(pixels, interaction, 900, 80, new Rectangle(18, 43, 864, 34), lastInteractHintRectNdc, labels.flightPrefix + "/" + state + "/visible-descent-stop-and-camera-controls", ref results, ref screen);
         }
 
-        internal bool gfx(VehicleFinderRow r)
+        internal bool IsAlternateBesideOrigin(VehicleFinderRow r)
         {
             // Matches only the alternate vehicle placed exactly 3 units along X from the origin.
             return r.AlternateVehicle && r.Position == origin + new Vector3(3f, 0f, 0f);
         }
 
-        internal bool gfy(VehicleFinderRow r)
+        internal bool IsAlternateInUse(VehicleFinderRow r)
         {
             // Matches only an occupied alternate vehicle whose full-length instruction is the
             // exact "in use, wait" text.
@@ -642,45 +642,45 @@ internal static partial class Program
         }
     }
 
-    private sealed class zk
+    private sealed class BoardableRowFilter
     {
         public int selected;
 
         public List<VehicleFinderRow> rows;
 
-        public zf ggc;
+        public VehicleFinderProbe probe;
 
-        internal bool ggd(VehicleFinderRow row)
+        internal bool IsBoardable(VehicleFinderRow row)
         {
-            return VehicleFinderRowBoardable(ggc.sim, row, selected, rows);
+            return VehicleFinderRowBoardable(probe.sim, row, selected, rows);
         }
     }
 
-    private sealed class zm
+    private sealed class TownBuildingScope
     {
         public BrickRealTownPlan.Building[] plan;
 
         public int b;
 
-        internal bool ggf(string p)
+        internal bool ModelStartsWith(string p)
         {
             return plan[b].Model.StartsWith(p, StringComparison.Ordinal);
         }
     }
 
-    private sealed class zn
+    private sealed class TownVehicleScope
     {
         public int v;
 
-        public zm ggg;
+        public TownBuildingScope buildingScope;
 
-        internal bool ggh(RealTownCar c)
+        internal bool IsCar(RealTownCar c)
         {
-            return c.Building == ggg.b && c.Vehicle == v;
+            return c.Building == buildingScope.b && c.Vehicle == v;
         }
     }
 
-    private sealed partial class zs
+    private sealed partial class WorldBackupClicks
     {
         public Simulation sim;
 
@@ -694,28 +694,28 @@ internal static partial class Program
 
         public List<WorldBackupInfo> fixtures;
 
-        public Action ggk;
+        public Action selectChosenOnFirstPage;
 
-        public Action ggl;
+        public Action requestChosenRestore;
 
-        public Action ggm;
+        public Action showSecondPage;
 
-        public Action ggn;
+        public Action selectFirstFixtureOnSecondPage;
 
-        public Action ggo;
+        public Action selectChosenAsLanHost;
 
-        public Action ggp;
+        public Action selectChosenAsLanGuest;
 
-        public Action ggq;
+        public Action showFirstPage;
 
-        internal void ggr()
+        internal void RebuildPauseImage()
         {
             // Rebuilding the pause image discards the size outputs. It is called only for its side
             // effects on the panel state.
             BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out var _, out var _);
         }
 
-        internal bool ggs(string label)
+        internal bool ClickLabel(string label)
         {
             // Returns false when no button set is active or when no label matches exactly. Only
             // the first exact match is invoked.
@@ -734,7 +734,7 @@ internal static partial class Program
             return true;
         }
 
-        internal bool ggt(UiButton button)
+        internal bool IsChosenRow(UiButton button)
         {
             // The button label must begin with the chosen backup's date, compared ordinally.
             return button.Label.StartsWith(WorldBackupDate(chosen), StringComparison.Ordinal);

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct xz
+    private struct UiAuditView
     {
         public (string Name, int Dpi, int Width, int Height) size;
     }

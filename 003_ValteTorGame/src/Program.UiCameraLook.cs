@@ -18,7 +18,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var results = new zb { report = new StringBuilder() };
+        var results = new CheckResults { report = new StringBuilder() };
         try
         {
             const int width = 1920, height = 1080;

@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zl
+    private struct VehicleFinderFlight
     {
         public int flyingVehicle;
     }

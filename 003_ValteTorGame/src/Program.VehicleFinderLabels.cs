@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zd
+    private struct VehicleFinderLabels
     {
         public string flightPrefix;
         public string vehicleName;

@@ -21,7 +21,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var results = new zb { report = new StringBuilder() };
+        var results = new CheckResults { report = new StringBuilder() };
         try
         {
             using var device = new GraphicsDevice(new TextureAtlas(), false);
@@ -33,9 +33,9 @@ internal static partial class Program
             ApplyPersistentSettingsToSim(sim, new Settings());
             // A few frames let the player settle before the vehicles are lined up beside him.
             for (int i = 0; i < 4; i++) sim.Update(new FrameInput { HotbarSet = -1 }, 1f / 60f);
-            var scene = new zc { renderer = renderer };
-            var screen = new ze { profile = ("fullhd", 1920, 1080) };
-            var probe = new zf
+            var scene = new VehicleFinderScene { renderer = renderer };
+            var screen = new VehicleFinderScreen { profile = ("fullhd", 1920, 1080) };
+            var probe = new VehicleFinderProbe
             {
                 updateHint = typeof(Simulation).GetMethod("UpdateInteractHint", BindingFlags.Instance | BindingFlags.NonPublic)!,
                 sim = sim,
@@ -46,24 +46,24 @@ internal static partial class Program
             foreach (int players in new[] { 1, 2, 4 })
             {
                 sim.SetLocalPlayers(players);
-                probe.gfo(5);
+                probe.LineUpVehicles(5);
                 sim.VehicleFinderOpen = true;
-                byte[] pixels = probe.gfq($"p{players}-finder", true, ref scene, ref screen);
-                probe.gfu(pixels, $"p{players}-finder", ref results, ref scene, ref screen);
+                byte[] pixels = probe.CaptureFrame($"p{players}-finder", true, ref scene, ref screen);
+                probe.CheckFinder(pixels, $"p{players}-finder", ref results, ref scene, ref screen);
             }
 
             // Into the plane beside the player; standing on the ground it may be left at once.
             sim.SetLocalPlayers(1);
             sim.VehicleFinderOpen = false;
-            probe.gfo(5);
+            probe.LineUpVehicles(5);
             sim.Update(new FrameInput { HotbarSet = -1, MountToggle = true }, 1f / 60f);
             RecordCheck(sim.InAirplane, "plane/boarded-with-X", ref results);
             if (sim.InAirplane)
             {
-                var setup = new zj { players = 1 };
-                var flight = new zl { flyingVehicle = 5 };
-                var labels = new zd { flightPrefix = "plane", vehicleName = "vliegtuig" };
-                probe.gfw("landed", ref results, ref scene, ref screen, ref setup, ref flight, ref labels);
+                var setup = new VehicleFinderSetup { players = 1 };
+                var flight = new VehicleFinderFlight { flyingVehicle = 5 };
+                var labels = new VehicleFinderLabels { flightPrefix = "plane", vehicleName = "vliegtuig" };
+                probe.CheckLandingHint("landed", ref results, ref scene, ref screen, ref setup, ref flight, ref labels);
             }
         }
         catch (Exception ex)

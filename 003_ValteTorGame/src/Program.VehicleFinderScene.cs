@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zc
+    private struct VehicleFinderScene
     {
         public WorldRenderer renderer;
     }

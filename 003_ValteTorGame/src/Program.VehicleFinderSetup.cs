@@ -2,7 +2,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct zj
+    private struct VehicleFinderSetup
     {
         public int players;
     }

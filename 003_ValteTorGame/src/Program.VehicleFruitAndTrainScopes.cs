@@ -25,7 +25,7 @@ internal static partial class Program {
         public Action<string> gameShot;
 
         /// <summary>Runs the given number of frames at 30 per second with the same input.</summary>
-        internal void ezu(int frames, FrameInput input)
+        internal void StepFrames(int frames, FrameInput input)
         {
             input.HotbarSet = -1;
             for (int i = 0; i < frames; i++)
@@ -62,17 +62,17 @@ internal static partial class Program {
             sim.CockpitView = true;
             // One update applies the cockpit view before the camera angles are set, so the angles
             // are not overwritten by the switch.
-            ezu(1, default(FrameInput));
+            StepFrames(1, default(FrameInput));
             sim.Camera.Yaw = yaw;
             sim.Camera.Pitch = -0.12f;
-            ezu(1, default(FrameInput));
+            StepFrames(1, default(FrameInput));
             gameShot(shot + "-cockpit");
             sim.Camera.Pitch = -0.75f;
-            ezu(1, default(FrameInput));
+            StepFrames(1, default(FrameInput));
             gameShot(shot + "-cockpit-down");
             // Eight frames of forward plus sideways input turn the vehicle before the steering
             // shot.
-            ezu(8, new FrameInput
+            StepFrames(8, new FrameInput
             {
                 MoveF = 1f,
                 MoveS = 1f
@@ -80,7 +80,7 @@ internal static partial class Program {
             gameShot(shot + "-cockpit-steer");
             sim.Camera.Yaw = yaw + 1.1f;
             sim.Camera.Pitch = -0.2f;
-            ezu(1, default(FrameInput));
+            StepFrames(1, default(FrameInput));
             gameShot(shot + "-cockpit-side");
             // Leaves the camera at the first cockpit angle for later shots.
             sim.Camera.Yaw = yaw;
@@ -197,7 +197,7 @@ internal static partial class Program {
         {
             Camera camera = Camera.Default;
             camera.Far = 54f;
-            Program.bcs(ref camera, sim.Player.Eye, target);
+            Program.PointCameraAt(ref camera, sim.Player.Eye, target);
             sim.Camera = camera;
             sim.Target = VoxelRay.Cast(sim.World, sim.Player.Eye, camera.Forward, sim.Reach);
         }
@@ -382,7 +382,7 @@ internal static partial class Program {
             Console.WriteLine(text);
         }
 
-        internal bool GlyphsReadable(byte[] screen, byte[] source, int iw, int ih, (float XMin, float YMin, float XMax, float YMax) rect, Rectangle region, ref kp a)
+        internal bool GlyphsReadable(byte[] screen, byte[] source, int iw, int ih, (float XMin, float YMin, float XMax, float YMax) rect, Rectangle region, ref FruitSceneProfile a)
         {
             int num = 0;
             int num2 = 0;
@@ -476,7 +476,7 @@ internal static partial class Program {
             sim.Camera = camera;
         }
 
-        internal byte[] Shoot(string file, [Optional, DefaultParameterValue(true)] bool hint, ref kn a, ref kp b)
+        internal byte[] Shoot(string file, [Optional, DefaultParameterValue(true)] bool hint, ref FruitSceneView a, ref FruitSceneProfile b)
         {
             Camera camera = sim.Camera;
             sim.InteractHint = "";
@@ -512,7 +512,7 @@ internal static partial class Program {
             return array;
         }
 
-        internal Rectangle ScreenBounds(Vector3 min, Vector3 max, ref kp a)
+        internal Rectangle ScreenBounds(Vector3 min, Vector3 max, ref FruitSceneProfile a)
         {
             Matrix4x4 matrix4x = this.camera.View * this.camera.Proj((float)a.profile.Item2 / (float)a.profile.Item3);
             float val = float.PositiveInfinity;
@@ -539,7 +539,7 @@ internal static partial class Program {
             return Rectangle.FromLTRB(Math.Clamp((int)val, 0, a.profile.Item2), Math.Clamp((int)val2, 0, a.profile.Item3), Math.Clamp((int)MathF.Ceiling(num), 0, a.profile.Item2), Math.Clamp((int)MathF.Ceiling(num2), 0, a.profile.Item3));
         }
 
-        internal void CheckStoragePanel(string file, ref kn a, ref kp b)
+        internal void CheckStoragePanel(string file, ref FruitSceneView a, ref FruitSceneProfile b)
         {
             int outW;
             int outH;
@@ -587,7 +587,7 @@ internal static partial class Program {
             }
         }
 
-        internal void CheckBlockBook(string file, ref kn a, ref kp b)
+        internal void CheckBlockBook(string file, ref FruitSceneView a, ref FruitSceneProfile b)
         {
             byte[] pixels = Program.BuildBlockBookImage(sim, 1100, Program.BlockBookHeight(), out var outW, out var outH);
             a.renderer.SetBlockBookImage(pixels, outW, outH);
@@ -603,7 +603,7 @@ internal static partial class Program {
             }
         }
 
-        internal bool ClickStorageAction(string label, ref kp a)
+        internal bool ClickStorageAction(string label, ref FruitSceneProfile a)
         {
             UiButton uiButton = Program._chestButtons.FirstOrDefault((UiButton b) => b.Label.Equals(label, StringComparison.Ordinal));
             results.Check(uiButton != null, a.profile.Item1 + "/real-storage-action-present/" + label);
@@ -615,7 +615,7 @@ internal static partial class Program {
             return true;
         }
 
-        internal bool ClickFactoryAction(string word, ref kp a)
+        internal bool ClickFactoryAction(string word, ref FruitSceneProfile a)
         {
             UiButton uiButton = Program._chestButtons.FirstOrDefault((UiButton b) => b.Label.Contains(word, StringComparison.OrdinalIgnoreCase));
             results.Check(uiButton != null, a.profile.Item1 + "/actual-factory-menu-action-present/" + word);
@@ -627,7 +627,7 @@ internal static partial class Program {
             return true;
         }
 
-        internal bool ClickRuntimeMesh(Vector3 lookAt, string label, ref kp a)
+        internal bool ClickRuntimeMesh(Vector3 lookAt, string label, ref FruitSceneProfile a)
         {
             Camera camera = sim.Camera;
             RayHit target = sim.Target;

@@ -4,7 +4,7 @@ namespace ValteTor.Game;
 
 internal static partial class Program
 {
-    private struct visualEvidence
+    private struct VisualEvidence
     {
         public int checks;
         public int failures;

@@ -19,7 +19,7 @@ internal static partial class Program
         SetConsoleUtf8BestEffort();
         string directory = Path.GetFullPath(outputDirectory.Trim().Trim('"'));
         Directory.CreateDirectory(directory);
-        var tally = new zr { report = new StringBuilder() };
+        var tally = new BackupCheckResults { report = new StringBuilder() };
         try
         {
             string savePath = Path.Combine(directory, "fixture", "valtetor-save.txt");
@@ -50,8 +50,8 @@ internal static partial class Program
             using var surface = new OffscreenSurface(device, 1920, 1080);
             WorldRenderer.SetUiViewportContext(1920, 1080, 1920, 1080, 96);
             WorldRenderer.UiScale = 1f;
-            var scope = new zv { profile = ("fullhd", 1920, 1080, 1920, 1080) };
-            var output = new zw { profileDirectory = directory, surface = surface };
+            var scope = new BackupScreenProfile { profile = ("fullhd", 1920, 1080, 1920, 1080) };
+            var output = new BackupScreenOutput { profileDirectory = directory, surface = surface };
             var pause = new WorldBackupPauseScope { sim = sim, renderer = renderer, session = session, chosen = chosen, fixtures = fixtures };
             if (chosen != null)
             {
@@ -68,12 +68,12 @@ internal static partial class Program
                 sim.SetLanRaceRole(false, false, 1, 0L);
                 sim.LocalPlayers = 1;
                 session.Select(fixtures[0].Id);
-                var clicks = new zs { sim = sim, settings = settings, chosen = chosen, session = session, renderer = renderer, fixtures = fixtures };
+                var clicks = new WorldBackupClicks { sim = sim, settings = settings, chosen = chosen, session = session, renderer = renderer, fixtures = fixtures };
                 sim.PauseOpen = true;
                 sim.PausePage = 7;
                 WorldBackupsPages.GetOrCreateValue(sim).Page = 0;
-                clicks.ggr();
-                var row = UiRouter.TryGetActiveButtons(sim, out var buttons, out _, out _) ? buttons.FirstOrDefault(clicks.ggt) : null;
+                clicks.RebuildPauseImage();
+                var row = UiRouter.TryGetActiveButtons(sim, out var buttons, out _, out _) ? buttons.FirstOrDefault(clicks.IsChosenRow) : null;
                 if (row != null) UiRouter.InvokeButton(sim, settings, row);
                 RecordBackupCheck("row-click-selects", row != null && session.SelectedId == chosen.Id, ref tally);
 

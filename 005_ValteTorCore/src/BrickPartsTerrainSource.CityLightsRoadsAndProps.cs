@@ -563,7 +563,7 @@ public sealed partial class BrickPartsTerrainSource
     /// Returns the index of a lantern's lit head among them, else -1.</summary>
     public int EmitProp(in CityProp prop, List<BrickPartPlacement> parts)
     {
-        var np = new BrickPartsTerrainSource.np();
+        var np = new BrickPartsTerrainSource.PropStamp();
         np.parts = parts;
         np.plate = PropPlate(in prop);
         switch (prop.Kind)
@@ -591,7 +591,7 @@ public sealed partial class BrickPartsTerrainSource
                 int snowDress = _ownCity is null ? 0 :
                     (_ownCity!.Cell(prop.StudX >> 1, prop.StudZ >> 1)
                         .Ground == global::ValteTor.Core.CityGround.Snow ? 2 : 0);
-                GrowTree(new TreeEmit(np.eqy),
+                GrowTree(new TreeEmit(np.EmitTreePart),
                     new TreeSpec(kind, Hash(prop.StudX, prop.StudZ),
                         prop.Variant, false, snowDress, -1),
                     prop.StudX * 0.5, np.plate * 0.2, prop.StudZ * 0.5);
@@ -608,49 +608,49 @@ public sealed partial class BrickPartsTerrainSource
         int lampOrdinal = -1;
         switch (prop.Kind)
         {
-            case CityPropKind.FlowerRed: np.era(parts, Apple); break;
-            case CityPropKind.FlowerYellow: np.era(parts, 24); break;
-            case CityPropKind.FlowerWhite: np.era(parts, 1); break;
-            case CityPropKind.FlowerBlue: np.era(parts, 23); break;
+            case CityPropKind.FlowerRed: np.AddFlower(parts, Apple); break;
+            case CityPropKind.FlowerYellow: np.AddFlower(parts, 24); break;
+            case CityPropKind.FlowerWhite: np.AddFlower(parts, 1); break;
+            case CityPropKind.FlowerBlue: np.AddFlower(parts, 23); break;
             case CityPropKind.Grass:
                 if (np.v == 2) {
-                    np.eqz(parts, "2417", 37, -2, 0, -3, 0, false);
-                } else np.eqz(parts, "2423", np.v == 0 ? 28 : 141, -1, 0, -2, 0, false);
+                    np.Place(parts, "2417", 37, -2, 0, -3, 0, false);
+                } else np.Place(parts, "2423", np.v == 0 ? 28 : 141, -1, 0, -2, 0, false);
                 break;
             case CityPropKind.Fern:
-                np.eqz(parts, "3062b", 28, 0, 0, 0, 0, false);
-                np.eqz(parts, "2417", np.v == 0 ? 28 : np.v == 1 ? 141 : 37, -2, 3, -2, 0, false);
-                np.eqz(parts, "2423", np.v == 1 ? 28 : 141, -1, 1, -2, 1, false);
+                np.Place(parts, "3062b", 28, 0, 0, 0, 0, false);
+                np.Place(parts, "2417", np.v == 0 ? 28 : np.v == 1 ? 141 : 37, -2, 3, -2, 0, false);
+                np.Place(parts, "2423", np.v == 1 ? 28 : 141, -1, 1, -2, 1, false);
                 break;
             case CityPropKind.RockSmall:
             {
                 int rock = np.v == 0 ? 194 : np.v == 1 ? 199 : 5; // + dark bluish grey + tan
-                np.eqz(parts, "3003", rock, 0, 0, 0, 0, true);
-                np.eqz(parts, "3022", rock, 0, 3, 0, 0, true);
-                np.eqz(parts, "3004", rock, 2, 0, 0, 1, true);
+                np.Place(parts, "3003", rock, 0, 0, 0, 0, true);
+                np.Place(parts, "3022", rock, 0, 3, 0, 0, true);
+                np.Place(parts, "3004", rock, 2, 0, 0, 1, true);
                 if (np.v != 2)
-                    np.eqz(parts, "6141", 28, 0, 4, 0, 0, false);
+                    np.Place(parts, "6141", 28, 0, 4, 0, 0, false);
                 break;
             }
             case CityPropKind.RockLarge:
             {
                 int middle = np.v == 1 ? 199 : 194;
-                np.eqz(parts, "30145", 194, 0, 0, 0, 0, true);
-                np.eqz(parts, "3942c", middle, 0, 9, 0, 0, true);
-                np.eqz(parts, "3003", middle, 2, 0, 0, 0, true);
-                np.eqz(parts, "3003", middle, -2, 0, 1, 0, true);
-                np.eqz(parts, "3003", middle, 0, 0, 2, 0, true);
-                np.eqz(parts, "3003", middle, 1, 0, -2, 0, true);
-                np.eqz(parts, "3003", middle, 2, 3, 0, 0, true);
-                np.eqz(parts, "3003", middle, -2, 3, 1, 0, true);
-                if (np.v == 2) { np.eqz(parts, "3003", middle, 3, 0, 2, 0, true); np.eqz(parts, "3022", middle, 3, 3, 2, 0, true); }
+                np.Place(parts, "30145", 194, 0, 0, 0, 0, true);
+                np.Place(parts, "3942c", middle, 0, 9, 0, 0, true);
+                np.Place(parts, "3003", middle, 2, 0, 0, 0, true);
+                np.Place(parts, "3003", middle, -2, 0, 1, 0, true);
+                np.Place(parts, "3003", middle, 0, 0, 2, 0, true);
+                np.Place(parts, "3003", middle, 1, 0, -2, 0, true);
+                np.Place(parts, "3003", middle, 2, 3, 0, 0, true);
+                np.Place(parts, "3003", middle, -2, 3, 1, 0, true);
+                if (np.v == 2) { np.Place(parts, "3003", middle, 3, 0, 2, 0, true); np.Place(parts, "3022", middle, 3, 3, 2, 0, true); }
                 break;
             }
             case CityPropKind.FenceWood:
-                np.erb(parts, Bark);
+                np.AddFence(parts, Bark);
                 break;
             case CityPropKind.FenceWhite:
-                np.erb(parts, 1);
+                np.AddFence(parts, 1);
                 break;
             case CityPropKind.Hedge:
             {
@@ -658,38 +658,38 @@ public sealed partial class BrickPartsTerrainSource
                 int rows = np.v == 2 ? 3 : 2;
                 for (int tier = 0; tier < rows; tier++)
                 {
-                    np.eqz(parts, "3003", leaf, 0, tier * 3, 0, 0, true);
-                    np.eqz(parts, "3003", leaf, 2, tier * 3, 0, 0, true);
+                    np.Place(parts, "3003", leaf, 0, tier * 3, 0, 0, true);
+                    np.Place(parts, "3003", leaf, 2, tier * 3, 0, 0, true);
                 }
-                np.eqz(parts, "3022", 37, 0, rows * 3, 0, 0, true); // leaf cap
-                np.eqz(parts, "3022", np.v == 1 ? 28 : 37, 2, rows * 3, 0, 0, true);
+                np.Place(parts, "3022", 37, 0, rows * 3, 0, 0, true); // leaf cap
+                np.Place(parts, "3022", np.v == 1 ? 28 : 37, 2, rows * 3, 0, 0, true);
                 break;
             }
             case CityPropKind.Lantern:
             {
                 int post = np.v == 1 ? 194 : np.v == 2 ? 1 : 26;
-                np.eqz(parts, "3003", post, 0, 0, 0, 0, true);
-                np.eqz(parts, "4032a", 194, 0, 3, 0, 0, true);
+                np.Place(parts, "3003", post, 0, 0, 0, 0, true);
+                np.Place(parts, "4032a", 194, 0, 3, 0, 0, true);
                 for (int lever = 0; lever < 4; lever++)
-                    np.eqz(parts, "3062b", post, 0, 4 + lever * 3, 0, 0, true);
-                np.eqz(parts, "3022", post, 0, 16, 0, 0, true);
+                    np.Place(parts, "3062b", post, 0, 4 + lever * 3, 0, 0, true);
+                np.Place(parts, "3022", post, 0, 16, 0, 0, true);
                 // The count taken just before the head is emitted is the head's index, which
                 // callers use to find the lit part.
                 lampOrdinal = parts.Count;
-                np.eqz(parts, "3005", 24, 0, 17, 0, 0, true);
-                np.eqz(parts, "3068b", post, 0, 20, 0, 0, true);
-                np.eqz(parts, "6141", 1, 0, 21, 0, 0, true);
+                np.Place(parts, "3005", 24, 0, 17, 0, 0, true);
+                np.Place(parts, "3068b", post, 0, 20, 0, 0, true);
+                np.Place(parts, "6141", 1, 0, 21, 0, 0, true);
                 break;
             }
             case CityPropKind.Bench:
             {
                 int seat = np.v == 1 ? 1 : np.v == 2 ? 194 : Bark;
-                np.eqz(parts, "3003", 26, 0, 0, 0, 0, true);
-                np.eqz(parts, "3003", 26, 6, 0, 0, 0, true);
+                np.Place(parts, "3003", 26, 0, 0, 0, 0, true);
+                np.Place(parts, "3003", 26, 6, 0, 0, 0, true);
                 for (int plank = 0; plank < 4; plank++)
                 {
-                    np.eqz(parts, "3022", seat, plank * 2, 3, 0, 0, true);
-                    np.eqz(parts, "3003", seat, plank * 2, 4, 2, 0, true);
+                    np.Place(parts, "3022", seat, plank * 2, 3, 0, 0, true);
+                    np.Place(parts, "3003", seat, plank * 2, 4, 2, 0, true);
                 }
                 break;
             }

@@ -160,8 +160,8 @@ public sealed partial class BrickPartsTerrainSource
     /// <summary>Lays a tree at a stud column and plate; parts that fall outside the chunk are left out.</summary>
     private static void GrowTree(List<BrickPartPlacement> result, int chunkX, int chunkZ, int sx, int plateY, int sz, TreeSpec spec)
     {
-        var stamp = new np { parts = new List<BrickPartPlacement>() };
-        GrowTree(new TreeEmit(stamp.eqy), spec, sx * .5, plateY * .2, sz * .5);
+        var stamp = new PropStamp { parts = new List<BrickPartPlacement>() };
+        GrowTree(new TreeEmit(stamp.EmitTreePart), spec, sx * .5, plateY * .2, sz * .5);
         foreach (var part in stamp.parts)
             if (BrickPartWorld.ChunkOfStud(part.StudX) == chunkX && BrickPartWorld.ChunkOfStud(part.StudZ) == chunkZ)
                 result.Add(part);

@@ -26,20 +26,20 @@ public static partial class BrickRealTownPlan
     /// Each route is a straight two-point segment, converted to world coordinates with the current
     /// rotation and origin.
     /// </summary>
-    static void AddRoute(double u0, double v0, double u1, double v1, ref ny state) { state.routes.Add([ToWorld(u0, v0, ref state), ToWorld(u1, v1, ref state)]); }
+    static void AddRoute(double u0, double v0, double u1, double v1, ref LandmarkRoutes state) { state.routes.Add([ToWorld(u0, v0, ref state), ToWorld(u1, v1, ref state)]); }
     /// <summary>
     /// Quarter turns are taken modulo 4, so any integer, including negative ones, selects one of
     /// four rotations; for example Turns = 5 rotates like 1, mapping local (2, 3) to (-3, 2) before
     /// adding the origin X and Z.
     /// </summary>
-    static (float, float) ToWorld(double u, double v, ref ny state) { var (x, z) = (state.l.Turns & 3) switch { 1 => (-v, u), 2 => (-u, -v), 3 => (v, -u), _ => (u, v) }; return ((float)(state.l.X + x), (float)(state.l.Z + z)); }
+    static (float, float) ToWorld(double u, double v, ref LandmarkRoutes state) { var (x, z) = (state.l.Turns & 3) switch { 1 => (-v, u), 2 => (-u, -v), 3 => (v, -u), _ => (u, v) }; return ((float)(state.l.X + x), (float)(state.l.Z + z)); }
     /// <summary>
     /// Throws unless the slot is in range, not already used, published with the expected model, a
     /// living-district slot, and not a protected model; a duplicate slot fails because the set add
     /// returns false.
     /// </summary>
-    static void CheckSlot(int slot, string expected, ref oa state) { if (slot < 0 || slot >= state.published.Length || !state.used.Add(slot) || state.published[slot].Model != expected || !IsLivingDistrictSlot(slot) ||
+    static void CheckSlot(int slot, string expected, ref LivingDistrictSlots state) { if (slot < 0 || slot >= state.published.Length || !state.used.Add(slot) || state.published[slot].Model != expected || !IsLivingDistrictSlot(slot) ||
         IsProtectedToyStoryModel(expected)) throw new InvalidOperationException($"Living district layout does not match published placement {slot} ({expected})."); }
-    private struct ny { public TownLandmark l; public List<IReadOnlyList<(float X, float Z)>> routes; }
-    private struct oa { public Building[] published; public HashSet<int> used; }
+    private struct LandmarkRoutes { public TownLandmark l; public List<IReadOnlyList<(float X, float Z)>> routes; }
+    private struct LivingDistrictSlots { public Building[] published; public HashSet<int> used; }
 }

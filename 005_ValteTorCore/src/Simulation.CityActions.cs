@@ -528,7 +528,7 @@ public sealed partial class Simulation
         /// <summary>
         /// The generation of each touched set is recorded at creation, keyed by building id.
         /// </summary>
-        private readonly Dictionary<int, long> setGenerations = sets.ToDictionary(s => s.Building, s => s.Generation);
+        private readonly Dictionary<int, long> _setGenerations = sets.ToDictionary(s => s.Building, s => s.Generation);
 
         private string Blocked(Simulation sim, CityProp p, HashSet<(int, int)> authored) =>
             _verge == null || !_verge.Contains(p.Id) ? sim.DressingPropBlocked(p, authored) : sim.DressingVergeBlocked(p, authored);

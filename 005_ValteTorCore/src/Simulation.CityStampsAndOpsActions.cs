@@ -436,7 +436,7 @@ public sealed partial class Simulation
                 // With _protectBuildings set, a building that has the same model, position and turns but was
                 // removed and placed again counts as different; the generation recorded at redo
                 // must still match.
-                if (!this._world.TryGetPlacedTownSet(building.Building, out currentSet) || currentSet.Model != building.Model || currentSet.Position != building.Position || currentSet.QuarterTurns != building.QuarterTurns || this._protectBuildings && !this._world.PlacedTownSetSameIdentity(currentSet.Generation, this.setGenerations[building.Building]))
+                if (!this._world.TryGetPlacedTownSet(building.Building, out currentSet) || currentSet.Model != building.Model || currentSet.Position != building.Position || currentSet.QuarterTurns != building.QuarterTurns || this._protectBuildings && !this._world.PlacedTownSetSameIdentity(currentSet.Generation, this._setGenerations[building.Building]))
                 {
                     error = "Een toegevoegd gebouw is intussen gewijzigd.";
                     return false;
@@ -648,7 +648,7 @@ public sealed partial class Simulation
                 // The generation is stored after placement so a later undo can detect a building
                 // that was replaced with an identical one.
                 if (this._world.TryGetPlacedTownSet(building.Building, out outSet))
-                    this.setGenerations[building.Building] = outSet.Generation;
+                    this._setGenerations[building.Building] = outSet.Generation;
             }
             if (this._protectBuildings)
             {

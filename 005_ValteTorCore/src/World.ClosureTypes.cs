@@ -8,13 +8,13 @@ namespace ValteTor.Core;
 
 public sealed partial class World : IBlockSink
 {
-    private sealed partial class ol
+    private sealed partial class MiniBindingMerger
     {
         /// <summary>
         /// Merges prop bindings first, then story bindings, into one binding per (Model, Torso); a
         /// later binding wins each field it actually sets, the earlier one fills the rest.
         /// </summary>
-        internal Dictionary<(string Model, int Torso), TownMiniStoryBinding> flv()
+        internal Dictionary<(string Model, int Torso), TownMiniStoryBinding> MergeBindings()
         {
             var result = new Dictionary<(string Model, int Torso), TownMiniStoryBinding>();
             foreach (var binding in BrickRealTownPlan.MiniStoryPropBindings.Concat(BrickRealTownPlan.MiniStoryBindings))
@@ -59,14 +59,14 @@ public sealed partial class World : IBlockSink
         }
     }
 
-    private sealed class pe
+    private sealed class OwnSetKeys
     {
         public PlacedTownSet @set;
-        internal bool fmg(int key)
+        internal bool IsSetDoor(int key)
     {
         return key / 1024 == @set.Building;
     }
-        internal void fmh(HashSet<long> values, ref pd a)
+        internal void WriteParts(HashSet<long> values, ref OwnColliderWriter a)
     {
         // The predicate here uses key >> 24 for the building, while IsSetDoor uses key / 1024, so the
         // two treat keys in different layouts.
@@ -81,41 +81,41 @@ public sealed partial class World : IBlockSink
     }
     }
 
-    private sealed class pi
+    private sealed class FeetReach
     {
         public Vector3 feet;
-        public Predicate<Vector3> fmn;
-        internal bool fmo(Vector3 spot, float reach)
+        public Predicate<Vector3> near;
+        internal bool Near(Vector3 spot, float reach)
     {
         // Reach is measured flat on X and Z; the height gap must separately be under 4, so a spot
         // 3 above and 1 across at reach 5 counts as near.
         return Vector2.Distance(new Vector2(spot.X, spot.Z), new Vector2(feet.X, feet.Z)) < reach && MathF.Abs(spot.Y - feet.Y) < 4f;
     }
-        internal bool fmp(Vector3 p)
+        internal bool NearAtDefaultReach(Vector3 p)
     {
-        return fmo(p, 5f);
+        return Near(p, 5f);
     }
     }
 
-    private sealed class pn
+    private sealed class MiniRideMatch
     {
         public MiniStoryState state;
-        internal bool fmu(RideState r)
+        internal bool IsStateRide(RideState r)
     {
         return r.Building == state.RideBuilding;
     }
     }
 
-    private sealed class rf
+    private sealed class TownLifeAdder
     {
         public BrickRealTownPlan.Building[] plan;
         public IReadOnlyDictionary<string, RealTownVehicle[]> vehicles;
-        public World fol;
+        public World world;
         /// <summary>
         /// Does nothing when the model has no building in the plan or no vehicle poses; actors
         /// beyond the roster, the poses or the first 64 are dropped.
         /// </summary>
-        internal void fom(string model, TownLifeActor[] roster)
+        internal void AddLife(string model, TownLifeActor[] roster)
     {
         var index = Array.FindIndex(plan, x => x.Model == model);
         if (index < 0 || !vehicles.TryGetValue(model, out var poses))
@@ -130,43 +130,43 @@ public sealed partial class World : IBlockSink
             }
             // Index is taken from _life.Count before the add, so it equals the actor's position in
             // _life.
-            var actor = new LifeActor { Building = index, Vehicle = i, Index = fol._life.Count, Info = roster[i], HomeYaw = poses[i].HomeYaw };
-            fol._life.Add(actor);
+            var actor = new LifeActor { Building = index, Vehicle = i, Index = world._life.Count, Info = roster[i], HomeYaw = poses[i].HomeYaw };
+            world._life.Add(actor);
             switch (roster[i].Role)
             {
                 // Playground walkers are not added to _lifeWalkers and fall through to _lifeFixed.
                 case TownLifeRole.Walker when roster[i].Job != "speeltuin":
-                    fol._lifeWalkers.Add(actor);
+                    world._lifeWalkers.Add(actor);
                     break;
                 case TownLifeRole.Dog:
-                    fol._lifeDogs.Add(actor);
+                    world._lifeDogs.Add(actor);
                     break;
                 case TownLifeRole.Pigeon:
-                    fol._lifePigeons.Add(actor);
+                    world._lifePigeons.Add(actor);
                     break;
                 case TownLifeRole.Duck or TownLifeRole.Duckling:
-                    fol._lifeDucks.Add(actor);
+                    world._lifeDucks.Add(actor);
                     break;
                 case TownLifeRole.Balloon:
-                    fol._lifeBalloons.Add(actor);
+                    world._lifeBalloons.Add(actor);
                     // Balloons start hidden.
                     actor.Hidden = true;
                     break;
                 case TownLifeRole.Roundabout or TownLifeRole.SlideKid or TownLifeRole.SpinKid:
-                    fol.AddPlayActor(actor);
+                    world.AddPlayActor(actor);
                     break;
                 default:
-                    fol._lifeFixed.Add(actor);
+                    world._lifeFixed.Add(actor);
                     break;
             }
         }
     }
     }
 
-    private sealed class rg
+    private sealed class ModelMatch
     {
         public string model;
-        internal bool fon(BrickRealTownPlan.Building x)
+        internal bool IsModel(BrickRealTownPlan.Building x)
     {
         return x.Model == model;
     }
@@ -190,23 +190,23 @@ public sealed partial class World : IBlockSink
         FromDoor,
     }
 
-    private static class ok
+    private static class CachedMethodGroups
     {
-        public static Func<int, int, bool>? fgq;
-        public static Func<CityOwnModelColliderDefinition, CityOwnModelColliderDefinition>? fgr;
-        public static Func<int, float>? fgs;
-        public static Predicate<LifeActor>? fgt;
-        public static Predicate<LifeActor>? fgu;
-        public static Predicate<LifeActor>? fgv;
-        public static Predicate<LifeActor>? fgw;
-        public static Predicate<LifeActor>? fgx;
-        public static Predicate<LifeActor>? fgy;
+        public static Func<int, int, bool>? Outer;
+        public static Func<CityOwnModelColliderDefinition, CityOwnModelColliderDefinition>? CloneOwnCollider;
+        public static Func<int, float>? ChessStartHeight;
+        public static Predicate<LifeActor>? IsFriend;
+        public static Predicate<LifeActor>? IsIndy;
+        public static Predicate<LifeActor>? IsRobberActor;
+        public static Predicate<LifeActor>? IsTover;
+        public static Predicate<LifeActor>? IsMoonLife;
+        public static Predicate<LifeActor>? IsNinjagoFolk;
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct ou
+    private struct NearestPurposeSearch
     {
-        public World fmb;
+        public World world;
         public Vector3 feet;
         public float best;
         public RealTownResidentPurpose nearest;
@@ -214,12 +214,12 @@ public sealed partial class World : IBlockSink
         public RealTownResidentPurpose behindGlass;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct ow
+    private struct VehicleValueReader
     {
         public BinaryReader reader;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct pc
+    private struct FrameAxes
     {
         public Vector3 r1;
         public Vector3 r0;
@@ -229,40 +229,40 @@ public sealed partial class World : IBlockSink
         public Vector3 f0;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct pd
+    private struct OwnColliderWriter
     {
         public BinaryWriter writer;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct pm
+    private struct LaneRange
     {
         public LifeLane lane;
         public float from;
         public float to;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct rb
+    private struct ResidentValueReader
     {
         public BinaryReader reader;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct re
+    private struct RideValueReader
     {
         public BinaryReader reader;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct ri
+    private struct CityLineScope
     {
         public (string City, bool Local, float CenterX, float CenterZ, Vector2[] Points) line;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct rj
+    private struct SmoothedLine
     {
         public int count;
         public Vector2[] smooth;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct rk
+    private struct SideSegmentList
     {
         public List<(int Slot, int Kind, Vector2 Point)> sideSegments;
     }

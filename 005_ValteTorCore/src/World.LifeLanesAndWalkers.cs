@@ -52,7 +52,7 @@ public sealed partial class World : IBlockSink
             for (int i = 0; i < count; i++)
             {
                 var center = dense[i];
-                var authority = new RtMillRoadAuthority { line = line }; var body = new RtRoadBody { count = count };
+                var authority = new LifeLaneLine { line = line }; var body = new LaneSamples { count = count };
                 var forward = SideNormal(dense, i, ref authority, ref body);
                 float standingY = float.NaN;
                 float best = float.MaxValue;
@@ -127,7 +127,7 @@ public sealed partial class World : IBlockSink
                 int previous = line.Loop ? (i + count - 1) % count : i - 1;
                 int following = line.Loop ? (i + 1) % count : i + 1;
                 var sideSegments = new List<(int a, int b, Vector2 dir)>();
-                var smooth = new RtRoadBody { smooth = s, count = count }; var rail = new FillRoadSideRail { sideSegments = sideSegments };
+                var smooth = new LaneSamples { smooth = s, count = count }; var rail = new LaneSideSegments { sideSegments = sideSegments };
                 // Only links whose both ends are usable count toward side room; a sample with no
                 // usable neighbours keeps full side room up to the limit.
                 if (previous >= 0 && usableCell[previous]) AddSideSegment(previous, i, ref smooth, ref rail);

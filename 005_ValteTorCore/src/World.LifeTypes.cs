@@ -32,22 +32,22 @@ public sealed partial class World : IBlockSink
         /// that compare equal always hash alike.
         /// </summary>
         public override int GetHashCode()=>
-            (((EqualityComparer<int>.Default.GetHashCode(fav)*-1521134295
-            +EqualityComparer<string>.Default.GetHashCode(faw))*-1521134295
-            +EqualityComparer<string>.Default.GetHashCode(fax))*-1521134295
-            +EqualityComparer<Vector3>.Default.GetHashCode(fay))*-1521134295
-            +EqualityComparer<Vector3>.Default.GetHashCode(faz);
+            (((EqualityComparer<int>.Default.GetHashCode(_building)*-1521134295
+            +EqualityComparer<string>.Default.GetHashCode(_kind))*-1521134295
+            +EqualityComparer<string>.Default.GetHashCode(_text))*-1521134295
+            +EqualityComparer<Vector3>.Default.GetHashCode(_at))*-1521134295
+            +EqualityComparer<Vector3>.Default.GetHashCode(_facing);
         public override bool Equals(object? obj)=>obj is TownSpot other&&Equals(other);
         /// <summary>
         /// A spot's identity is its building, kind, text, position and facing together. Two spots
         /// at the same place with different text are distinct.
         /// </summary>
         public bool Equals(TownSpot other)=>
-            EqualityComparer<int>.Default.Equals(fav,other.fav)
-            &&EqualityComparer<string>.Default.Equals(faw,other.faw)
-            &&EqualityComparer<string>.Default.Equals(fax,other.fax)
-            &&EqualityComparer<Vector3>.Default.Equals(fay,other.fay)
-            &&EqualityComparer<Vector3>.Default.Equals(faz,other.faz);
+            EqualityComparer<int>.Default.Equals(_building,other._building)
+            &&EqualityComparer<string>.Default.Equals(_kind,other._kind)
+            &&EqualityComparer<string>.Default.Equals(_text,other._text)
+            &&EqualityComparer<Vector3>.Default.Equals(_at,other._at)
+            &&EqualityComparer<Vector3>.Default.Equals(_facing,other._facing);
         public void Deconstruct(out int Building,out string Kind,out string Text,out Vector3 At,out Vector3 Facing)
         {
             Building=this.Building;

@@ -646,8 +646,8 @@ public sealed partial class World : IBlockSink
             Hash(ref value, unchecked((byte)(bits >> shift)));
         }
     }
-    private static Vector2 SideNormal(IReadOnlyList<Vector2> line, int i, ref RtMillRoadAuthority authority,
-        ref RtRoadBody body)
+    private static Vector2 SideNormal(IReadOnlyList<Vector2> line, int i, ref LifeLaneLine authority,
+        ref LaneSamples body)
     {
         // A closed line wraps its neighbours around; an open line clamps at the ends and uses a
         // one-sided difference.
@@ -657,7 +657,7 @@ public sealed partial class World : IBlockSink
         return tangent.LengthSquared() > 1.0e-8f ? Vector2.Normalize(new(-tangent.Y, tangent.X))
             : Vector2.UnitY;
     }
-    private static void AddSideSegment(int a, int b, ref RtRoadBody body, ref FillRoadSideRail rail)
+    private static void AddSideSegment(int a, int b, ref LaneSamples body, ref LaneSideSegments rail)
     {
         var segment = body.smooth[b] - body.smooth[a];
         var normal = segment.LengthSquared() > 1.0e-8f ? Vector2.Normalize(new(-segment.Y, segment.X)) : Vector2.UnitY;
@@ -722,9 +722,9 @@ public sealed partial class World : IBlockSink
     internal readonly partial record struct ImportedTrainPassenger(
         int Local, string Model, int Train, int Car, int Seat, bool Moved, bool Outside);
 
-    private struct RtMillRoadAuthority { public (string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke) line; }
-    private struct RtRoadBody { public Vector2[] smooth; public int count; }
-    private struct FillRoadSideRail { public List<(int a, int b, Vector2 dir)> sideSegments; }
+    private struct LifeLaneLine { public (string Job, bool Loop, float Deck, float Reach, Vector2[] Stroke) line; }
+    private struct LaneSamples { public Vector2[] smooth; public int count; }
+    private struct LaneSideSegments { public List<(int a, int b, Vector2 dir)> sideSegments; }
     private struct BuildingTravelerSearch
     {
         public Vector3 feet;

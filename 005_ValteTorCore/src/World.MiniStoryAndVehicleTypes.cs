@@ -6,8 +6,8 @@ public sealed partial class World : IBlockSink
 {
     private readonly partial record struct ShoppingResident
     {
-        private readonly bool fer = Worker;
-        public bool Worker { get => fer; init => fer = value; }
+        private readonly bool _worker = Worker;
+        public bool Worker { get => _worker; init => _worker = value; }
 
         /// <summary>
         /// Lets a ShoppingResident be split into name, shop and worker flag in one assignment.

@@ -10,26 +10,26 @@ public sealed partial class World : IBlockSink
     /// </summary>
     public readonly partial struct TownSpot
     {
-        private readonly int fav;
-        private readonly string faw;
-        private readonly string fax;
-        private readonly Vector3 fay;
-        private readonly Vector3 faz;
+        private readonly int _building;
+        private readonly string _kind;
+        private readonly string _text;
+        private readonly Vector3 _at;
+        private readonly Vector3 _facing;
 
         public TownSpot(int Building, string Kind, string Text, Vector3 At, Vector3 Facing)
         {
-            fav = Building;
-            faw = Kind;
-            fax = Text;
-            fay = At;
-            faz = Facing;
+            _building = Building;
+            _kind = Kind;
+            _text = Text;
+            _at = At;
+            _facing = Facing;
         }
 
-        public int Building => fav;
-        public string Kind => faw;
-        public string Text => fax;
-        public Vector3 At => fay;
-        public Vector3 Facing => faz;
+        public int Building => _building;
+        public string Kind => _kind;
+        public string Text => _text;
+        public Vector3 At => _at;
+        public Vector3 Facing => _facing;
 
         public override string ToString()
         {

@@ -360,7 +360,7 @@ public sealed partial class World : IBlockSink
       // The seed is reset before any AddLife, so the same world seed and install give the same
       // town. Reordering the calls below changes every draw.
       _lifeRandom = 0x9E3779B9u ^ (uint)Seed;
-      System.Action<string, TownLifeActor[]> AddLife = new rf { plan = BrickRealTownPlan.Buildings, vehicles = vehicles, fol = this }.fom;
+      System.Action<string, TownLifeActor[]> AddLife = new TownLifeAdder { plan = BrickRealTownPlan.Buildings, vehicles = vehicles, world = this }.AddLife;
       AddLife("town-life-folk", BrickRealTownPlan.StreetLifeFolk);
       AddLife("town-life-animals", BrickRealTownPlan.StreetLifeAnimals);
       AddLife("town-life-balloons", BrickRealTownPlan.StreetLifeBalloons);

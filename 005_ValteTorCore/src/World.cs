@@ -575,7 +575,7 @@ public sealed partial class World : IBlockSink
     /// <summary>
     /// One merged binding per model and torso, built lazily on first use.
     /// </summary>
-    private static readonly Lazy<Dictionary<(string Scope, int Source), TownMiniStoryBinding>> MiniBindings = new(static () => new ol().flv());
+    private static readonly Lazy<Dictionary<(string Scope, int Source), TownMiniStoryBinding>> MiniBindings = new(static () => new MiniBindingMerger().MergeBindings());
     private MiniConcertRequest _miniConcertRequest;
     private bool _miniRequestedMusicPlaying;
     private const int MiniBlockedTries = 3;

@@ -4,7 +4,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct db
+    private struct AimCellScope
     {
         public Vector3 minimum;
     }

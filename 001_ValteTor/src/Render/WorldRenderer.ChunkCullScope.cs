@@ -5,7 +5,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dv
+    private struct ChunkCullScope
     {
         public Vector3 eye;
         public float far;

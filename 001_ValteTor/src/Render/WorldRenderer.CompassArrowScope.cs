@@ -2,7 +2,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dy
+    private struct CompassArrowScope
     {
         public float cosA, sinA;
         public float ccx, ccy;

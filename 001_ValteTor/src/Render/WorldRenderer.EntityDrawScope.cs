@@ -5,7 +5,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dw
+    private struct EntityDrawScope
     {
         public Vector3 eye;
         public Simulation sim;

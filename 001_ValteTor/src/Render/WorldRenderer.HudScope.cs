@@ -2,7 +2,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dx
+    private struct HudScope
     {
         public List<HudVertex> v;
         public float aspect;

@@ -5,9 +5,9 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct ed
+    private struct LandMapScope
     {
         public Vector3 eye;
-        public PlanetVector zero;
+        public PlanetVector planetRoot;
     }
 }

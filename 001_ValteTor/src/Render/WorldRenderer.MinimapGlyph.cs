@@ -2,7 +2,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct ec
+    private struct MinimapGlyph
     {
         public float mx0, my0, sw, sh;
     }

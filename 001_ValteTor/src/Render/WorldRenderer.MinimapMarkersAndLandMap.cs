@@ -15,7 +15,7 @@ public sealed partial class WorldRenderer : IDisposable
     ///     Draws one minimap marker glyph at a world position; positions outside the map are skipped unless
     ///     <paramref name="clampEdge"/> pins them to the map's edge.
     /// </summary>
-    private static void AddMinimapMarker(float wx, float wz, Vector4 c, [Optional, DefaultParameterValue(false)] bool clampEdge, [Optional, DefaultParameterValue(0)] int markerKind, [Optional, DefaultParameterValue(1.0f)] float size, ref eb frame)
+    private static void AddMinimapMarker(float wx, float wz, Vector4 c, [Optional, DefaultParameterValue(false)] bool clampEdge, [Optional, DefaultParameterValue(0)] int markerKind, [Optional, DefaultParameterValue(1.0f)] float size, ref MinimapScope frame)
     {
         // The 33 passed here sets the scale of the world-to-minimap mapping; a result in [0,1] on
         // both axes lies inside the map.
@@ -35,7 +35,7 @@ public sealed partial class WorldRenderer : IDisposable
             nx = Math.Clamp(nx, 0.04f, 0.96f);
             nz = Math.Clamp(nz, 0.04f, 0.96f);
         }
-        ec glyph;
+        MinimapGlyph glyph;
         // mx0/my0 is the glyph centre in HUD space. Every shape below gives its offsets in units
         // of one cell, scaled by sw/sh, so a size of 2 doubles the glyph without changing its
         // proportions.
@@ -299,14 +299,14 @@ public sealed partial class WorldRenderer : IDisposable
         }
     }
 
-    private static void MarkerQuad(float x0, float y0, float x1, float y1, Vector4 color, ref eb frame, ref ec glyph)
+    private static void MarkerQuad(float x0, float y0, float x1, float y1, Vector4 color, ref MinimapScope frame, ref MinimapGlyph glyph)
     {
         // The offsets are multiplied by sw/sh, so the quad corners follow the glyph scale and an
         // anisotropic cell size stretches the shape with it.
         AddQuad(frame.v, glyph.mx0 + (x0 * glyph.sw), glyph.my0 + (y0 * glyph.sh), glyph.mx0 + (x1 * glyph.sw), glyph.my0 + (y1 * glyph.sh), color);
     }
 
-    private static void MarkerTriangle(float ax, float ay, float bx, float by, float cx, float cy, Vector4 color, ref eb frame, ref ec glyph)
+    private static void MarkerTriangle(float ax, float ay, float bx, float by, float cx, float cy, Vector4 color, ref MinimapScope frame, ref MinimapGlyph glyph)
     {
         // A triangle is three loose vertices with no index buffer, so the vertex list must stay a
         // plain triangle list. All three vertices carry the same UV of (-1,-1).
@@ -315,7 +315,7 @@ public sealed partial class WorldRenderer : IDisposable
         frame.v.Add(new HudVertex(new Vector2(glyph.mx0 + (cx * glyph.sw), glyph.my0 + (cy * glyph.sh)), new Vector2(-1f, -1f), color));
     }
 
-    private NativeLandMap RasteriseLandMap(float span, ref ed view)
+    private NativeLandMap RasteriseLandMap(float span, ref LandMapScope view)
     {
         // Both origins are snapped through LandCorner with the same span, so the raster grid is
         // aligned to the span rather than to the exact eye position.
@@ -333,7 +333,7 @@ public sealed partial class WorldRenderer : IDisposable
                 continue;
             }
 
-            var legacyOffset = planet.Anchor.RelativeTo(view.zero);
+            var legacyOffset = planet.Anchor.RelativeTo(view.planetRoot);
             // Each land quad is a 15-float record: side at 0, across at 3, lift at 6, centre at 9
             // and tile id at 12. The o + 14 test ignores a trailing partial record instead of
             // reading past the array.
@@ -417,7 +417,7 @@ public sealed partial class WorldRenderer : IDisposable
         return _townDistances[i];
     }
 
-    private static bool HasMapCell(int x, int z, ref cu field)
+    private static bool HasMapCell(int x, int z, ref WaterDistanceScope field)
     {
         // Cells hold 2 bytes per map cell, and only the first byte decides whether a cell is
         // present. Any nonzero value counts as present.
@@ -429,7 +429,7 @@ public sealed partial class WorldRenderer : IDisposable
     /// neighbour and the previous row; the reverse pass reads the right neighbour and the next row.
     /// Running both passes propagates distances from every direction.
     /// </summary>
-    private static void SweepDistances(bool reverse, ref cu field)
+    private static void SweepDistances(bool reverse, ref WaterDistanceScope field)
     {
         var start = reverse ? field.side - 1 : 0;
         var end = reverse ? -1 : field.side;
@@ -471,7 +471,7 @@ public sealed partial class WorldRenderer : IDisposable
         }
     }
 
-    private static Vector3 CoverageCorner(int corner, ref db cell)
+    private static Vector3 CoverageCorner(int corner, ref AimCellScope cell)
     {
         // Bit 4 picks x, bit 2 picks y and bit 1 picks z; for example, corner 5 is minimum +
         // (1.003, -0.003, 1.003). The 0.003 margin makes the box slightly larger than the unit
@@ -518,7 +518,7 @@ public sealed partial class WorldRenderer : IDisposable
         return _townBatchOf.ContainsKey(group.Key) ? 0 : 1;
     }
 
-    private Vector3 TownDirection(Vector3 v, ref df town, ref dg rider, ref dh target)
+    private Vector3 TownDirection(Vector3 v, ref TownLegacyScope town, ref StoryPoseScope rider, ref TownTargetScope target)
     {
         // Vectors shorter than 0.001 (squared length under 1e-6) return zero, so Normalize is
         // never given a near-zero input.

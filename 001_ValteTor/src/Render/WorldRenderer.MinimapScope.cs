@@ -2,7 +2,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct eb
+    private struct MinimapScope
     {
         public int px, pz, Step;
         public List<HudVertex> v;

@@ -2,7 +2,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dz
+    private struct PointerArrowScope
     {
         public float rh, rw;
     }

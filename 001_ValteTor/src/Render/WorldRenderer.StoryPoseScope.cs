@@ -4,7 +4,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dg
+    private struct StoryPoseScope
     {
         public TownStoryFigurePose pose;
     }

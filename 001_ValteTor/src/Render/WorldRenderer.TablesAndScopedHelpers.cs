@@ -252,7 +252,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         return (wrapped + _cloudLarge) % _cloudLarge;
     }
 
-    private bool ChunkColumnVisible(Vector3 c, float topY, Vector2 halfXZ, ref dv cull)
+    private bool ChunkColumnVisible(Vector3 c, float topY, Vector2 halfXZ, ref ChunkCullScope cull)
     {
         float dx = c.X - cull.eye.X, dz = c.Z - cull.eye.Z;
         float distanceSq = dx * dx + dz * dz;
@@ -278,7 +278,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         return true;
     }
 
-    private bool EyeInsideDrivenSolid(Vector3 pos, float radius, float minY, float maxY, bool p1Driving, int splitDriver, ref dw frame)
+    private bool EyeInsideDrivenSolid(Vector3 pos, float radius, float minY, float maxY, bool p1Driving, int splitDriver, ref EntityDrawScope frame)
     {
         // The eye counts as a driver's only when it sits within 0.1 units of that player's camera.
         // Slot 1 needs p1Driving, and at most one split-screen camera from 2 to 4 is checked.
@@ -300,7 +300,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         b == 255 || b >= 250 ? null : (Tile)b;
 
     private void DrawPlayerFigure(Vector3 pos, Tile color, Tile? hat, Tile skin, Tile? hair, Tile eyes, Tile? accessory,
-        Tile? cape, Emote emote, int slot, ref dw frame)
+        Tile? cape, Emote emote, int slot, ref EntityDrawScope frame)
     {
         if (frame.sim.IsThemeParkRider(slot)) return;
         Player pl = slot switch { 2 => frame.sim.Player2, 3 => frame.sim.Player3, 4 => frame.sim.Player4, _ => frame.sim.Player };
@@ -364,7 +364,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         if (inBoat) LastBoatPilotGeometryVertices += _entScratch.Count - hs;
     }
 
-    private void AddHudIconTile(float tx, float ty, float tw, float th, Tile icon, bool active, Vector4 color, ref dx hud)
+    private void AddHudIconTile(float tx, float ty, float tw, float th, Tile icon, bool active, Vector4 color, ref HudScope hud)
     {
         _gd.Atlas.GetUV(icon, out float u0, out float v0, out float u1, out float v1);
         float rim = active ? 0.01f : 0.005f;
@@ -378,10 +378,10 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         AddQuad(hud.v, tx, ty + th - 0.006f, tx + tw, ty + th, color);
     }
 
-    private static (float Rx, float Ry) RotateLocal(float lx_, float ly_, ref dy arrow) =>
+    private static (float Rx, float Ry) RotateLocal(float lx_, float ly_, ref CompassArrowScope arrow) =>
         (lx_ * arrow.cosA + ly_ * arrow.sinA, -lx_ * arrow.sinA + ly_ * arrow.cosA);
 
-    private void AddHudSegment(float ax, float ay, float bx2, float by2, float halfW, Vector4 col, ref dx hud, ref dy arrow)
+    private void AddHudSegment(float ax, float ay, float bx2, float by2, float halfW, Vector4 col, ref HudScope hud, ref CompassArrowScope arrow)
     {
         float dx = bx2 - ax, dy = by2 - ay;
         float length = MathF.Sqrt(dx * dx + dy * dy);
@@ -398,7 +398,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         hud.v.Add(new HudVertex(new Vector2(arrow.ccx + (bx2 + px) / hud.aspect, arrow.ccy + by2 + py), new Vector2(-1, -1), col));
     }
 
-    private void AddHudArrow(float halfW, Vector4 col, ref dx hud, ref dy arrow)
+    private void AddHudArrow(float halfW, Vector4 col, ref HudScope hud, ref CompassArrowScope arrow)
     {
         (float hx, float hy) = RotateLocal(0f, arrow.tip, ref arrow);
         (float llx, float lly) = RotateLocal(-arrow.armL * arrow.armSpread, arrow.tip - arrow.armL, ref arrow);
@@ -411,7 +411,7 @@ float4 PS(float4 position:SV_POSITION):SV_TARGET
         AddHudSegment(hx, hy, sx, sy, halfW * 0.72f, col, ref hud, ref arrow);
     }
 
-    private void AddHudSteppedShape(float ox, float oy, float grow, Vector4 col, ref dx hud, ref dz shape)
+    private void AddHudSteppedShape(float ox, float oy, float grow, Vector4 col, ref HudScope hud, ref PointerArrowScope shape)
     {
         // Eleven rows rise upward from oy, each one rh tall. Half-width grows by 0.95·rw per row,
         // so row 0 is rw wide and row 10 is 10.5·rw, plus grow.

@@ -4,7 +4,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct df
+    private struct TownLegacyScope
     {
         public PlanetaryLegacyTerrain legacy;
     }

@@ -4,7 +4,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct dh
+    private struct TownTargetScope
     {
         public Vector3 at;
     }

@@ -5,7 +5,7 @@ namespace ValteTor.Render;
 
 public sealed partial class WorldRenderer
 {
-    private struct cu
+    private struct WaterDistanceScope
     {
         public CityWaterMap map;
         public int side;

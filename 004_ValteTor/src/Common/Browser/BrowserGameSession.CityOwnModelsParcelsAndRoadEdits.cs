@@ -152,7 +152,7 @@ return Encoding.UTF8.GetString(stream.GetBuffer(), 0, (int)stream.Length);
 /// The JSON reply of DeclareCityOwnScene. A null id is written as JSON null, for a probe or a
 /// refused declaration.
 /// </summary>
-private static string Dress(bool ok, string message, bool changed, string? id, int boxes, int unparked)
+private static string OwnSceneJson(bool ok, string message, bool changed, string? id, int boxes, int unparked)
 {
     using var stream = new MemoryStream();
     using (var writer = new Utf8JsonWriter(stream))
@@ -174,7 +174,7 @@ private static string Dress(bool ok, string message, bool changed, string? id, i
 /// <summary>Declares one owner scene definition with its boxes and optional family.</summary>
 public string DeclareCityOwnScene(string? json)
 {
-string Fail(string message) => Dress(false, message, false, null, 0, 0);
+string Fail(string message) => OwnSceneJson(false, message, false, null, 0, 0);
 if (string.IsNullOrEmpty(json) || json.Length > OwnSceneMaximumJsonBytes || Encoding.UTF8.GetByteCount(json) > OwnSceneMaximumJsonBytes)
     return Fail("Deze scène is leeg of te groot.");
 try
@@ -189,7 +189,7 @@ try
         DressingKeys(root, "format", "probe");
         if (probe.ValueKind != JsonValueKind.True)
             throw new FormatException();
-        return Dress(true, "Scènes kunnen uit gegevens worden gedeclareerd.", false, null, 0, 0);
+        return OwnSceneJson(true, "Scènes kunnen uit gegevens worden gedeclareerd.", false, null, 0, 0);
     }
     var hasFamily = root.TryGetProperty("family", out var familyElement);
     DressingKeys(root, hasFamily
@@ -233,7 +233,7 @@ try
     var unparked = _engine?.World?.UnparkPlacedTownSets() ?? 0;
     if (unparked > 0)
         InvalidateBrowserUi();
-    return Dress(true, changed ? "Scène gedeclareerd." : "Deze scène was al gedeclareerd.", changed, id, boxes.Count, unparked);
+    return OwnSceneJson(true, changed ? "Scène gedeclareerd." : "Deze scène was al gedeclareerd.", changed, id, boxes.Count, unparked);
 }
 catch (Exception exception) when (exception is JsonException or FormatException or InvalidOperationException or OverflowException or ArgumentException or KeyNotFoundException)
 {

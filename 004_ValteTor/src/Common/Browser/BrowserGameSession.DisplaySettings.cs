@@ -176,7 +176,7 @@ public sealed partial class BrowserGameSession
     /// An on/off display setting: the text is "Aan" or "Uit" and the number 1 or 0, like the
     /// toggles of the game settings.
     /// </summary>
-    private static BrowserSetting rs(string id, string name, bool on, string reason = "") =>
+    private static BrowserSetting OnOffSetting(string id, string name, bool on, string reason = "") =>
         new(id, name, on ? "Aan" : "Uit", on ? 1 : 0, true, reason);
 
     /// <summary>
@@ -195,17 +195,17 @@ public sealed partial class BrowserGameSession
         new("graphicsPreset", "Beeldkwaliteit", new[] { "Laag", "Normaal", "Hoog", "Ultra" }[DisplayFor(local).GraphicsPreset], DisplayFor(local).GraphicsPreset, true, "LEGO: Normaal toont zonneschaduwen; Hoog en Ultra voegen lichtstralen toe. Laag beperkt de effecten."),
         new("frameLimit", "Beeldlimiet", DisplayFor(local).FrameLimit == 0 ? "Automatisch" : DisplayFor(local).FrameLimit + " fps", DisplayFor(local).FrameLimit, true, "60 fps begrenst dubbel werk op snelle schermen. Resolutie, zichtafstand en effecten blijven gelijk. Automatisch volgt op pc het scherm en gebruikt op aanraking maximaal 60 fps."),
         new("bloomResolution", "Gloedberekening", DisplayFor(local).BloomResolutionPct + "%", DisplayFor(local).BloomResolutionPct, true, "100% behoudt de huidige gloedkwaliteit. Lager rekent alleen de lichtgloed kleiner; het wereldbeeld, tekst en randen behouden hun eigen resolutie."),
-        rs("autoViewDistance", "Automatisch zicht", DisplayFor(local).AutoViewDistance),
-        rs("contrast", "Hoog contrast", DisplayFor(local).HighContrastUi),
-        rs("lightEffects", "Licht & schaduwen", DisplayFor(local).LightEffectsEnabled,
+        OnOffSetting("autoViewDistance", "Automatisch zicht", DisplayFor(local).AutoViewDistance),
+        OnOffSetting("contrast", "Hoog contrast", DisplayFor(local).HighContrastUi),
+        OnOffSetting("lightEffects", "Licht & schaduwen", DisplayFor(local).LightEffectsEnabled,
             "Echte zonneschaduwen van LEGO-gebouwen en onderdelen, plus lampen en het kleurige licht, de lichtbundels en het stof in de kerk. Kies Normaal of hoger; Hoog en Ultra voegen lichtstralen toe."),
-        rs("distantTerrain", "Verre horizon", DisplayFor(local).DistantTerrain),
-        rs("bloom", "Lichtgloed", DisplayFor(local).BloomEnabled, "Subtiele gloed rond heldere lichtbronnen."),
-        rs("softEdges", "Zachte randen", DisplayFor(local).SoftEdgesEnabled, "Minder kartelranden. Menu's en tekst blijven scherp."),
-        rs("waterEffects", "Levendig water", DisplayFor(local).WaterEffectsEnabled, "Zachte rimpels en lichtglans op water."),
-        rs("colorGrading", "Sfeerkleuren", DisplayFor(local).ColorGradingEnabled, "Warmer licht en koelere schaduw."),
-        rs("depthOfField", "Scherptediepte", DisplayFor(local).DepthOfFieldEnabled, "Wat je recht vooruit ziet is scherp, voor- en achtergrond lopen zacht weg. Vraagt iets meer tekentijd. Op Laag staat het uit; in de bouwmodus hoort het er altijd bij."),
-        rs("minimapOpen", "Minikaart tonen", _engine.MinimapOpen),
+        OnOffSetting("distantTerrain", "Verre horizon", DisplayFor(local).DistantTerrain),
+        OnOffSetting("bloom", "Lichtgloed", DisplayFor(local).BloomEnabled, "Subtiele gloed rond heldere lichtbronnen."),
+        OnOffSetting("softEdges", "Zachte randen", DisplayFor(local).SoftEdgesEnabled, "Minder kartelranden. Menu's en tekst blijven scherp."),
+        OnOffSetting("waterEffects", "Levendig water", DisplayFor(local).WaterEffectsEnabled, "Zachte rimpels en lichtglans op water."),
+        OnOffSetting("colorGrading", "Sfeerkleuren", DisplayFor(local).ColorGradingEnabled, "Warmer licht en koelere schaduw."),
+        OnOffSetting("depthOfField", "Scherptediepte", DisplayFor(local).DepthOfFieldEnabled, "Wat je recht vooruit ziet is scherp, voor- en achtergrond lopen zacht weg. Vraagt iets meer tekentijd. Op Laag staat het uit; in de bouwmodus hoort het er altijd bij."),
+        OnOffSetting("minimapOpen", "Minikaart tonen", _engine.MinimapOpen),
         new("mapZoom", "Zoom minikaart", new[] { "Ver", "Normaal", "Dichtbij" }[Math.Clamp(_engine.MinimapZoomLevel, 0, 2)], _engine.MinimapZoomLevel, true)
     ];
 }

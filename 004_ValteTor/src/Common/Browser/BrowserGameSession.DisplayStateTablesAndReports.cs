@@ -260,7 +260,7 @@ public sealed partial class BrowserGameSession
     /// checked context turns an int overflow into an OverflowException instead of a wrapped
     /// coordinate. The float-to-int cast truncates toward zero, so a value of 2.4 gives 16388.
     /// </summary>
-    private static int RequiredRows(string name, ref CityRoadBuildRequest request)
+    private static int RoadBuildCoordinate(string name, ref CityRoadBuildRequest request)
         => checked(16384 + (int)(RoadEditNumber(request.row, name) * 2f));
 
     internal static CityRoadEditReport CityRoadEditFailure(string text)
@@ -270,7 +270,7 @@ public sealed partial class BrowserGameSession
     /// The same road coordinate for an edit request: 16384 plus twice the value, with an
     /// overflow check.
     /// </summary>
-    private static int RowsForCount(string name, ref CityRoadEditRequest request)
+    private static int RoadEditCoordinate(string name, ref CityRoadEditRequest request)
         => checked(16384 + (int)(RoadEditNumber(request.row, name) * 2f));
 
     internal static CityTerrainFeatureReport CityTerrainFeatureFailure(string message)
@@ -280,7 +280,7 @@ public sealed partial class BrowserGameSession
     /// Makes text safe for pipe-separated rows by turning '|' into '/' and newlines into spaces, so
     /// one value can never split a field or a line. A null becomes an empty field.
     /// </summary>
-    internal static string Ln(string text) => (text ?? "").Replace('|', '/').Replace('\n', ' ');
+    internal static string RowField(string text) => (text ?? "").Replace('|', '/').Replace('\n', ' ');
 
     /// <summary>
     /// Writes one figure row with twelve fields: kind, building, figure, name, doing and
@@ -290,8 +290,8 @@ public sealed partial class BrowserGameSession
     private static void Row(string kind, int building, int figure, string name, string doing, string destination, in Vector3 at, in Vector3 goal, ref FigureRows rows)
     {
         rows.lines.Append(kind).Append('|')
-            .Append(building).Append('|').Append(figure).Append('|').Append(Ln(name)).Append('|')
-            .Append(Ln(doing)).Append('|').Append(Ln(destination));
+            .Append(building).Append('|').Append(figure).Append('|').Append(RowField(name)).Append('|')
+            .Append(RowField(doing)).Append('|').Append(RowField(destination));
         // The position and the goal go through the same formatting, so both triples always use the
         // same offsets and culture.
         foreach (Vector3 coordinate in (Vector3[])[at, goal])

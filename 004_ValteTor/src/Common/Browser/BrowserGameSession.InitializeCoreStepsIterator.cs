@@ -11,49 +11,49 @@ public sealed partial class BrowserGameSession
     /// the notice that the old world is replaced, state 2 sits inside the construction steps and
     /// state 3 follows the tidy notice, after which the replaced world's memory is collected.
     /// </summary>
-    private sealed partial class gz
+    private sealed partial class InitializeCoreStepsIterator
     {
         bool IEnumerator.MoveNext()
         {
             try
             {
-                var session = cbj;
-                switch (cbf)
+                var session = gameSession;
+                switch (phase)
                 {
                     case 0:
-                        cbf = -1;
+                        phase = -1;
                         if (!WorldEditions.IsValid(edition)) throw new ArgumentOutOfRangeException(nameof(edition));
                         session._firstFrame = null;
                         session._height = Math.Clamp(height, 64, 256);
                         session._renderRadius = Math.Clamp(viewRadius, 3, 28);
                         session.DisplayFor(1).ViewDistance = session._renderRadius;
-                        cbp = session._engine is not null;
-                        if (cbp)
+                        replacingWorld = session._engine is not null;
+                        if (replacingWorld)
                         {
                             session.ReleaseReplacedWorldCaches();
-                            cbg = NewWorldNotice;
-                            cbf = 1;
+                            current = NewWorldNotice;
+                            phase = 1;
                             return true;
                         }
                         break;
                     case 1:
-                        cbf = -1;
+                        phase = -1;
                         break;
                     case 2:
-                        cbf = -3;
+                        phase = -3;
                         return NextStep();
                     case 3:
-                        cbf = -1;
+                        phase = -1;
                         GC.Collect();
                         return false;
                     default:
                         return false;
                 }
-                cbq = Simulation.BeginConstruction(
+                next = Simulation.BeginConstruction(
                     seed, session._height, session._renderRadius, edition, partsLayoutVersion,
                     out var steps, landscape);
-                cbr = steps.GetEnumerator();
-                cbf = -3;
+                constructionSteps = steps.GetEnumerator();
+                phase = -3;
                 return NextStep();
             }
             catch
@@ -64,18 +64,18 @@ public sealed partial class BrowserGameSession
         }
         private bool NextStep()
         {
-            if (cbr.MoveNext())
+            if (constructionSteps.MoveNext())
             {
-                cbg = cbr.Current;
-                cbf = 2;
+                current = constructionSteps.Current;
+                phase = 2;
                 return true;
             }
-            cbs();
-            cbr = null;
-            var session = cbj;
+            FinishSteps();
+            constructionSteps = null;
+            var session = gameSession;
             if (session._engine is null || session._engine.Edition != edition) session.ResetEditionDisplayAssets(edition);
-            Configure(cbq, true);
-            session._engine = cbq;
+            Configure(next, true);
+            session._engine = next;
             session._paused = false;
             session._lastLoadSucceeded = false;
             session.ResetRenderState();
@@ -88,25 +88,25 @@ public sealed partial class BrowserGameSession
             session._backupClock = 0;
             session.InvalidateBrowserUi();
             if (session.SharedRoom) session._engine.SetLanRaceRole(true, false, 1, 0L);
-            if (cbp && OperatingSystem.IsBrowser())
+            if (replacingWorld && OperatingSystem.IsBrowser())
             {
-                cbg = TidyNotice;
-                cbf = 3;
+                current = TidyNotice;
+                phase = 3;
                 return true;
             }
             return false;
         }
-        private void cbs()
+        private void FinishSteps()
         {
-            cbf = -1;
-            cbr?.Dispose();
+            phase = -1;
+            constructionSteps?.Dispose();
         }
         string IEnumerator<string>.Current
         {
             [DebuggerHidden]
             get
             {
-                return cbg;
+                return current;
             }
         }
         object IEnumerator.Current
@@ -114,7 +114,7 @@ public sealed partial class BrowserGameSession
             [DebuggerHidden]
             get
             {
-                return cbg;
+                return current;
             }
         }
         [DebuggerHidden]
@@ -125,25 +125,25 @@ public sealed partial class BrowserGameSession
         [DebuggerHidden]
         IEnumerator<string> IEnumerable<string>.GetEnumerator()
         {
-            gz obj;
-            if (cbf == -2 && cbh == Environment.CurrentManagedThreadId)
+            InitializeCoreStepsIterator obj;
+            if (phase == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
-                cbf = 0;
+                phase = 0;
                 obj = this;
             }
             else
             {
-                obj = new gz(0)
+                obj = new InitializeCoreStepsIterator(0)
                 {
-                    cbj = cbj
+                    gameSession = gameSession
                 };
             }
-            obj.seed = cbm;
-            obj.height = cbk;
-            obj.viewRadius = cbl;
-            obj.edition = cbi;
-            obj.partsLayoutVersion = cbn;
-            obj.landscape = cbo;
+            obj.seed = seedArgument;
+            obj.height = heightArgument;
+            obj.viewRadius = viewRadiusArgument;
+            obj.edition = editionArgument;
+            obj.partsLayoutVersion = partsLayoutVersionArgument;
+            obj.landscape = landscapeArgument;
             return obj;
         }
         [DebuggerHidden]

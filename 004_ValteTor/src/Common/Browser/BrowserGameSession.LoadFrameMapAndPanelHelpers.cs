@@ -437,43 +437,43 @@ public sealed partial class BrowserGameSession
             };
         }
     }
-    private sealed partial class gz : IEnumerable<string>, System.Collections.IEnumerable, IEnumerator<string>, System.Collections.IEnumerator, IDisposable
+    private sealed partial class InitializeCoreStepsIterator : IEnumerable<string>, System.Collections.IEnumerable, IEnumerator<string>, System.Collections.IEnumerator, IDisposable
     {
-        private int cbf;
-        private string cbg;
-        private int cbh;
+        private int phase;
+        private string current;
+        private int initialThreadId;
         private WorldEdition edition;
-        public WorldEdition cbi;
-        public BrowserGameSession cbj;
+        public WorldEdition editionArgument;
+        public BrowserGameSession gameSession;
         private int height;
-        public int cbk;
+        public int heightArgument;
         private int viewRadius;
-        public int cbl;
+        public int viewRadiusArgument;
         private int seed;
-        public int cbm;
+        public int seedArgument;
         private int partsLayoutVersion;
-        public int cbn;
+        public int partsLayoutVersionArgument;
         private CityLandscapeTemplate landscape;
-        public CityLandscapeTemplate cbo;
-        private bool cbp;
-        private Simulation cbq;
-        private IEnumerator<string> cbr;
+        public CityLandscapeTemplate landscapeArgument;
+        private bool replacingWorld;
+        private Simulation next;
+        private IEnumerator<string> constructionSteps;
         [DebuggerHidden]
-        public gz(int state)
+        public InitializeCoreStepsIterator(int state)
         {
-            cbf = state;
-            cbh = Environment.CurrentManagedThreadId;
+            phase = state;
+            initialThreadId = Environment.CurrentManagedThreadId;
         }
         [DebuggerHidden]
         void IDisposable.Dispose()
         {
-            int state = cbf;
+            int state = phase;
             // States -3 and 2 are the ones that need cleanup before the enumerator is reset to -2.
             if (state == -3 || state == 2)
-                cbs();
-            cbq = null;
-            cbr = null;
-            cbf = -2;
+                FinishSteps();
+            next = null;
+            constructionSteps = null;
+            phase = -2;
         }
     }
     private sealed class Projections

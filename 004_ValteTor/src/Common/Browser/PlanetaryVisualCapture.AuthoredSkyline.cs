@@ -84,13 +84,13 @@ public sealed partial class PlanetaryVisualCapture
         // degrees; at FOV 90, tan is 1 and the angle is atan(4)+0.1, about 1.43 rad.
         double tan = Math.Tan(Math.Clamp(display.FovDeg, 45, 110) * Math.PI / 360.0), angularRadius = Math.Atan(tan * 4.0) + 0.1;
         float cone = (float)Math.Cos(Math.Min(Math.PI / 2, angularRadius));
-        var skyline = new ji { cll = this, original = original, forward = forward, cone = cone, workingBudget = workingBudget, local = local, viewer = viewer, body = body, sim = sim, parts = parts };
+        var skyline = new SkylineView { capture = this, original = original, forward = forward, cone = cone, workingBudget = workingBudget, local = local, viewer = viewer, body = body, sim = sim, parts = parts };
         // Selection is reused only when source, eye, forward, FOV, radius and both revisions match
         // exactly; any float difference rebuilds it.
         if (!_skylineSelections.TryGetValue(local, out var selection) || selection.Source != _skylineBuildings || selection.Eye != original || selection.Forward != forward || selection.Fov != display.FovDeg || selection.Radius != radius || selection.Parts != parts.Revision || selection.World != sim.World.EditRevision)
         {
             var candidates = new List<BrickAuthoredSkylineBuilding>(_skylineBuildings.Count); var nearness = new List<float>(_skylineBuildings.Count);
-            foreach (var building in _skylineBuildings) if (skyline.clp(building)) { candidates.Add(building); nearness.Add(Vector3.DistanceSquared(original, Vector3.Clamp(original, building.Min, building.Max))); }
+            foreach (var building in _skylineBuildings) if (skyline.IsInView(building)) { candidates.Add(building); nearness.Add(Vector3.DistanceSquared(original, Vector3.Clamp(original, building.Min, building.Max))); }
             // StableOrder keeps input order for ties. Buildings whose centres differ along forward
             // compare equal only when that offset is zero; otherwise score, then nearness, decide.
             int[] order = StableOrder(candidates.Count, (a, b) => { float d = MathF.Abs(Vector3.Dot(SkylineCentre(candidates[b]) - SkylineCentre(candidates[a]), forward)); if (d != 0) return d.CompareTo(0f); int score = SkylineScore(candidates[a]).CompareTo(SkylineScore(candidates[b])); return score != 0 ? score : nearness[a].CompareTo(nearness[b]); });
@@ -143,17 +143,17 @@ public sealed partial class PlanetaryVisualCapture
         {
             var region = (slice.X, slice.Z);
             // touched makes each region be visited once even when several buildings share it.
-            if (!touched.Add(region) || skyline.clv(region)) continue;
+            if (!touched.Add(region) || skyline.IsExactlyCovered(region)) continue;
             if (!mandatory.Contains(region) && deferred.Contains(region)) continue;
             // New entries start with Stamp long.MinValue so the first comparison always schedules
             // a build.
             if (!_partHorizon.TryGetValue(region, out var entry)) _partHorizon[region] = entry = new() { Stamp = long.MinValue, AuthoredOnly = true };
-            long stamp = skyline.clw(region, entry);
+            long stamp = skyline.RegionStamp(region, entry);
             bool authoredOnly = compact.Contains(region) || entry.AuthoredOnly;
             if ((entry.Stamp != stamp || compact.Contains(region)) && LastBuiltPartHorizonRegions < changedLimit
                 && TryBuildOrReuseRegion(sim, runtime, body, region, display.LightEffectsEnabled, authoredOnly, stamp, out var built))
             {
-                skyline.cly(region, entry, built, stamp, authoredOnly);
+                skyline.StoreBuiltRegion(region, entry, built, stamp, authoredOnly);
                 // When the last compact region finishes, deferrals for every viewer are cleared so
                 // they can compete for the budget again.
                 if (compact.Remove(region) && compact.Count == 0)
@@ -174,7 +174,7 @@ public sealed partial class PlanetaryVisualCapture
             foreach (var slice in building.Regions)
             {
                 var address = (slice.X, slice.Z);
-                if (!active.Contains(address) && !skyline.clv(address)) active.Add(address);
+                if (!active.Contains(address) && !skyline.IsExactlyCovered(address)) active.Add(address);
             }
             bool waiting = false;
             // Non-settled buildings wait on background-deferred regions; settled ones never do, so
@@ -208,7 +208,7 @@ public sealed partial class PlanetaryVisualCapture
                 }
             }
         }
-        if (overflow.Count > 0 && compact.Count == 0) skyline.cls();
+        if (overflow.Count > 0 && compact.Count == 0) skyline.QueueCompaction();
         pending.UnionWith(compact);
         // Detail regions are considered only once every authored region is ready and nothing has
         // overflowed.
@@ -219,11 +219,11 @@ public sealed partial class PlanetaryVisualCapture
             foreach (var address in _partHorizonRegions) { float distance = Vector2.DistanceSquared(new((address.Item1 * 32) + 16, (address.Item2 * 32) + 16), new(original.X, original.Z)); if (distance <= (float)detailClear * detailClear) { ordered.Add(address); detailNearness.Add(distance); } }
             int[] detailOrder = StableOrder(ordered.Count, (a, b) => detailNearness[a].CompareTo(detailNearness[b]));
             foreach (int detailIndex in detailOrder) { var address = ordered[detailIndex];
-                if (skyline.clv(address)) continue;
+                if (skyline.IsExactlyCovered(address)) continue;
                 if (pending.Count > 0 || overflow.Count > 0) break;
                 if (deferredDetails.Contains(address) || deferred.Contains(address)) { LastPartHorizonDetailDeferrals++; continue; }
                 if (!_partHorizon.TryGetValue(address, out var entry)) _partHorizon[address] = entry = new() { Stamp = long.MinValue };
-                long stamp = skyline.clw(address, entry);
+                long stamp = skyline.RegionStamp(address, entry);
                 if ((entry.AuthoredOnly || entry.Stamp != stamp) && LastBuiltPartHorizonRegions < changedLimit)
                 {
                     if (!TryBuildOrReuseRegion(sim, runtime, body, address, display.LightEffectsEnabled, false, stamp, out var built)) { pending.Add(address); continue; }
@@ -233,15 +233,15 @@ public sealed partial class PlanetaryVisualCapture
                     long estimatedTransition = builtBytes;
                     // The first two floats of each 8-float object give its prototype key.
                     var neededBodies = built.Mesh.BrickObjects.Where((_, i) => i % 8 == 0).Select((f, i) => ((int)Math.Round(f), (int)Math.Round(built.Mesh.BrickObjects[i * 8 + 1]))).Distinct().ToArray();
-                    foreach (var proto in neededBodies) if (!installed.Contains(proto)) estimatedTransition += skyline.clx(proto);
+                    foreach (var proto in neededBodies) if (!installed.Contains(proto)) estimatedTransition += skyline.PartBodyBytes(proto);
                     long reusable = state.Active.Contains(address) ? entry.Bytes : 0;
                     long transitionDelta = estimatedTransition - (entry.Mesh is null ? 0 : entry.Bytes);
-                    bool affordable = activeImpostorBytes + estimatedTransition - reusable <= workingBudget && skyline.clu(address, builtBytes, neededBodies);
-                    if (affordable) skyline.clt(transitionDelta, address);
+                    bool affordable = activeImpostorBytes + estimatedTransition - reusable <= workingBudget && skyline.FitsOtherViewers(address, builtBytes, neededBodies);
+                    if (affordable) skyline.EvictToBudget(transitionDelta, address);
                     // A build that does not fit is still counted in LastBuiltPartHorizonRegions,
                     // which prevents the view from being recorded as settled in this call.
                     if (affordable && _partHorizonBytes + transitionDelta <= workingBudget)
-                    { skyline.cly(address, entry, built, stamp, false); activeImpostorBytes += estimatedTransition - reusable; installed.UnionWith(neededBodies); state.Active.Add(address); }
+                    { skyline.StoreBuiltRegion(address, entry, built, stamp, false); activeImpostorBytes += estimatedTransition - reusable; installed.UnionWith(neededBodies); state.Active.Add(address); }
                     else { deferredDetails.Add(address); LastBuiltPartHorizonRegions++; LastPartHorizonDetailDeferrals++; }
                 }
                 else if (entry.Mesh is null || entry.Stamp != stamp) pending.Add(address);
@@ -260,11 +260,11 @@ public sealed partial class PlanetaryVisualCapture
         LastPartHorizonOverflowRegions = overflow.Count;
         LastPartHorizonBackgroundDeferrals = 0;
         foreach (var address in deferred)
-            if (required.Contains(address) && !mandatory.Contains(address) && !skyline.clv(address)) LastPartHorizonBackgroundDeferrals++;
+            if (required.Contains(address) && !mandatory.Contains(address) && !skyline.IsExactlyCovered(address)) LastPartHorizonBackgroundDeferrals++;
         pending.UnionWith(overflow);
         LastPendingPartHorizonRegions = pending.Count;
         // A final pass with zero delta trims the cache after this call's additions.
-        skyline.clt(0, null);
+        skyline.EvictToBudget(0, null);
         // A view is remembered only when nothing is pending, compacting or built in this call, so
         // the cached result is complete.
         if (pending.Count == 0 && compact.Count == 0 && LastBuiltPartHorizonRegions == 0)

@@ -9,7 +9,7 @@ public sealed partial class PlanetaryVisualCapture
     /// origin, its offset from the planet centre, the drop at that origin and the drops already
     /// looked up.
     /// </summary>
-    private sealed class jh
+    private sealed class PartHorizonRegionState
     {
         public SpaceBody body;
         public int wx, wz;
@@ -20,7 +20,7 @@ public sealed partial class PlanetaryVisualCapture
         /// Plates to lower a part so it follows the curvature below the region's anchor, five
         /// plates per block of extra drop; each block column's drop is looked up once.
         /// </summary>
-        internal int clk(BrickPartPlacement part)
+        internal int PlateOffset(BrickPartPlacement part)
         {
             int x = bx + (part.StudX >> 1) - wx, z = bz + (part.StudZ >> 1) - wz;
             long key = ((long)x << 32) | (uint)z;

@@ -10,9 +10,9 @@ public sealed partial class PlanetaryVisualCapture
     /// the eye in original space and its forward, the view cone, the regions that must show and
     /// those waiting for compaction, the byte budget, and the viewer being served.
     /// </summary>
-    private sealed partial class ji
+    private sealed partial class SkylineView
     {
-        public PlanetaryVisualCapture cll;
+        public PlanetaryVisualCapture capture;
         public Vector3 original;
         public Vector3 forward;
         public float cone;

@@ -16,7 +16,7 @@ using System.Runtime.InteropServices;
 namespace ValteTor.Common.Browser;
 public sealed partial class PlanetaryVisualCapture
 {
-    private sealed partial class ji
+    private sealed partial class SkylineView
     {
         /// <summary>
         /// A building counts as visible when its nearest point lies within 1152 units of the
@@ -24,78 +24,78 @@ public sealed partial class PlanetaryVisualCapture
         /// widened by its half-diagonal. Example: centre 600 units straight ahead gives dot 600, so
         /// any cone up to 1.0 passes.
         /// </summary>
-        internal bool clp(BrickAuthoredSkylineBuilding b)
+        internal bool IsInView(BrickAuthoredSkylineBuilding b)
         { var near = Vector3.Clamp(original, b.Min, b.Max); if (Vector3.DistanceSquared(original, near) > AuthoredSkylineDistance * AuthoredSkylineDistance) return false; var toward = (b.Min + b.Max) * .5f - original; float radius = (b.Max - b.Min).Length() * .5f; return toward.LengthSquared() < 192f * 192f || Vector3.Dot(toward, forward) + radius >= toward.Length() * cone; }
-        internal bool clq((int Prototype,int Gal) c) => !clv(c);
+        internal bool IsNotExactlyCovered((int Prototype,int Gal) c) => !IsExactlyCovered(c);
         /// <summary>
         /// A region still needs a horizon build unless it is mandatory, not yet covered by exact
         /// chunks, and already has a full (non-authored-only) cached entry.
         /// </summary>
-        internal bool clr((int Prototype,int Gal) c) => !mandatory.Contains(c) || clv(c) || !cll._partHorizon.TryGetValue(c, out var stale) || stale.AuthoredOnly;
-        internal void cls()
-        { foreach (var candidate in mandatory) if (!clv(candidate) && cll._partHorizon.TryGetValue(candidate, out var existing) && existing.Mesh != null && !existing.AuthoredOnly) compact.Add(candidate); }
-        internal void clt(long extra, (int Prototype, int Gal)? keep = null)
+        internal bool CannotCompact((int Prototype,int Gal) c) => !mandatory.Contains(c) || IsExactlyCovered(c) || !capture._partHorizon.TryGetValue(c, out var stale) || stale.AuthoredOnly;
+        internal void QueueCompaction()
+        { foreach (var candidate in mandatory) if (!IsExactlyCovered(candidate) && capture._partHorizon.TryGetValue(candidate, out var existing) && existing.Mesh != null && !existing.AuthoredOnly) compact.Add(candidate); }
+        internal void EvictToBudget(long extra, (int Prototype, int Gal)? keep = null)
         {
             // Nothing is evicted while the cache, including the bytes about to be added, fits the
             // working budget and holds at most 512 regions.
-            if (cll._partHorizonBytes + extra <= workingBudget && cll._partHorizon.Count <= 512) return;
+            if (capture._partHorizonBytes + extra <= workingBudget && capture._partHorizon.Count <= 512) return;
             var held = new HashSet<(int Prototype, int Gal)>(CellComparer.Instance);
             // Regions still active in any viewer's view are never evicted, whatever their age.
-            foreach (var view in cll._partHorizonViews.Values) foreach (var c in view.Active) held.Add(c);
+            foreach (var view in capture._partHorizonViews.Values) foreach (var c in view.Active) held.Add(c);
             var evictable = new List<(int Prototype, int Gal)>();
             // A mandatory region may only be evicted once its exact chunks cover it, and the
             // region passed as keep is always spared.
-            foreach (var pair in cll._partHorizon)
-                if (!held.Contains(pair.Key) && (!mandatory.Contains(pair.Key) || clv(pair.Key)) && !(keep.HasValue && pair.Key.Item1 == keep.Value.Prototype && pair.Key.Item2 == keep.Value.Gal)) evictable.Add(pair.Key);
+            foreach (var pair in capture._partHorizon)
+                if (!held.Contains(pair.Key) && (!mandatory.Contains(pair.Key) || IsExactlyCovered(pair.Key)) && !(keep.HasValue && pair.Key.Item1 == keep.Value.Prototype && pair.Key.Item2 == keep.Value.Gal)) evictable.Add(pair.Key);
             // Evict authored-only results first, then by last use.
-            var evictableAuthored = evictable.Select(c => cll._partHorizon[c].AuthoredOnly).ToArray();
-            var evictableUsed = evictable.Select(c => cll._partHorizon[c].Used).ToArray();
+            var evictableAuthored = evictable.Select(c => capture._partHorizon[c].AuthoredOnly).ToArray();
+            var evictableUsed = evictable.Select(c => capture._partHorizon[c].Used).ToArray();
             // Sorting keys are captured into arrays before the loop because entries are removed
             // from _partHorizon while iterating. The order puts authored-only entries (true sorts
             // after false? no: false compares below true) so non-authored entries go first only if
             // false < true; the comparison is on the bool, then on Used ascending so the least
             // recently used goes earlier. The loop stops as soon as both the byte budget and the
             // 512-entry cap are met again.
-            foreach (var index in PlanetaryVisualCapture.StableOrder(evictable.Count, (x, y) => { int a = evictableAuthored[x].CompareTo(evictableAuthored[y]); return a == 0 ? evictableUsed[x].CompareTo(evictableUsed[y]) : a; })) { var c = evictable[index]; if (cll._partHorizonBytes + extra <= workingBudget && cll._partHorizon.Count <= 512) break; cll._partHorizonBytes -= cll._partHorizon[c].Bytes; cll.ReleaseBodyReferences(cll._partHorizon[c]); cll._partHorizon.Remove(c); }
+            foreach (var index in PlanetaryVisualCapture.StableOrder(evictable.Count, (x, y) => { int a = evictableAuthored[x].CompareTo(evictableAuthored[y]); return a == 0 ? evictableUsed[x].CompareTo(evictableUsed[y]) : a; })) { var c = evictable[index]; if (capture._partHorizonBytes + extra <= workingBudget && capture._partHorizon.Count <= 512) break; capture._partHorizonBytes -= capture._partHorizon[c].Bytes; capture.ReleaseBodyReferences(capture._partHorizon[c]); capture._partHorizon.Remove(c); }
         }
         /// <summary>
         /// Checks every other viewer whose active set includes this region: the region's bytes plus
         /// its neighbours' bytes plus each distinct part body's bytes, counted once, must stay
         /// within the working budget, or the build is refused.
         /// </summary>
-        internal bool clu((int Prototype,int Gal) c, long bytes, (int Prototype,int Gal)[] used)
-        { foreach (var pair in cll._partHorizonViews.Where(p => p.Key != local && p.Value.Active.Contains(c))) { long required = bytes; var networkIdentity = new HashSet<(int, int)>(used, CellComparer.Instance); foreach (var other in pair.Value.Active) { if (other == c || !cll._partHorizon.TryGetValue(other, out var record)) continue; required += record.Bytes; networkIdentity.UnionWith(record.Prototypes); } foreach (var identity in networkIdentity) required += clx(identity); if (required > workingBudget) return false; } return true; }
+        internal bool FitsOtherViewers((int Prototype,int Gal) c, long bytes, (int Prototype,int Gal)[] used)
+        { foreach (var pair in capture._partHorizonViews.Where(p => p.Key != local && p.Value.Active.Contains(c))) { long required = bytes; var networkIdentity = new HashSet<(int, int)>(used, CellComparer.Instance); foreach (var other in pair.Value.Active) { if (other == c || !capture._partHorizon.TryGetValue(other, out var record)) continue; required += record.Bytes; networkIdentity.UnionWith(record.Prototypes); } foreach (var identity in networkIdentity) required += PartBodyBytes(identity); if (required > workingBudget) return false; } return true; }
         /// <summary>
         /// A horizon region covers a 2 by 2 block of chunk groups; it is covered exactly only when
         /// all four are active candidates, have a built version above zero, and need no opaque or
         /// blend resend to this viewer.
         /// </summary>
-        internal bool clv((int Prototype,int Gal) c)
-        { for (int gx = 0; gx < 2; ++gx) for (int gz = 0; gz < 2; ++gz) { var group = new ChunkAddress(body, c.Prototype * 2 + gx, int.MinValue, c.Gal * 2 + gz); if (!viewer.ActiveCandidates.Contains(group) || !cll._chunks.TryGetValue(group, out var exact) || exact.Version <= 0 || NeedsSend(exact.Opaque, viewer) || NeedsSend(exact.Blend, viewer)) return false; } return true; }
+        internal bool IsExactlyCovered((int Prototype,int Gal) c)
+        { for (int gx = 0; gx < 2; ++gx) for (int gz = 0; gz < 2; ++gz) { var group = new ChunkAddress(body, c.Prototype * 2 + gx, int.MinValue, c.Gal * 2 + gz); if (!viewer.ActiveCandidates.Contains(group) || !capture._chunks.TryGetValue(group, out var exact) || exact.Version <= 0 || NeedsSend(exact.Opaque, viewer) || NeedsSend(exact.Blend, viewer)) return false; } return true; }
         /// <summary>
         /// The stamp is cached until either the part or world revision changes. Otherwise it is an
         /// FNV-style hash over a 4 by 4 chunk neighbourhood, one chunk beyond each side of the 2 by
         /// 2 block, so edits just outside the region also mark it stale; missing chunks hash as -1.
         /// </summary>
-        internal long clw((int Prototype, int Gal) c, PartHorizonEntry e)
+        internal long RegionStamp((int Prototype, int Gal) c, PartHorizonEntry e)
         { if (e.CheckedPartRevision == parts.Revision && e.CheckedWorldRevision == sim.World.EditRevision) return e.ObservedStamp; long stamp = 17; for(int x=-1;x<=2;++x) for(int z=-1;z<=2;++z) { stamp = (stamp ^ parts.ChunkRevision(c.Prototype*2+x,c.Gal*2+z)) * 1099511628211L; stamp = (stamp ^ (sim.World.ChunkAt(c.Prototype*2+x,c.Gal*2+z)?.MeshVersion ?? -1)) * 1099511628211L; } e.CheckedPartRevision = parts.Revision; e.CheckedWorldRevision = sim.World.EditRevision; return e.ObservedStamp = stamp; }
         /// <summary>
         /// Part body size is measured once per prototype and variant and memoised: 44 bytes per
         /// opaque vertex plus 4 per index.
         /// </summary>
-        internal long clx((int Prototype,int Gal) p)
-        { if (!cll._partBodyBytes.TryGetValue(p, out var bytes)) { var built = BrickPartMeshBuilder.Build(cll._atlas, BrickPartCatalog.Parts[p.Prototype].PartId, p.Gal, true, true); cll._partBodyBytes[p] = bytes = built.Opaque.Count * 44L + built.OpaqueIdx.Count * 4L; } return bytes; }
-        internal void cly((int Prototype, int Gal) c, PartHorizonEntry e, (MeshData Mesh, PlanetVector Anchor) built, long stamp, bool authored)
-        { long old = e.Bytes; cll.ReleaseBodyReferences(e); e.Mesh=cll.RetainMesh(e.Mesh,$"planet:parts:horizon:{c.Prototype}:{c.Gal}",built.Anchor,built.Mesh.Opaque,built.Mesh.OpaqueIdx,false,true,true,built.Mesh.BrickObjects.Count==0?null:built.Mesh.BrickObjects.ToArray());
+        internal long PartBodyBytes((int Prototype,int Gal) p)
+        { if (!capture._partBodyBytes.TryGetValue(p, out var bytes)) { var built = BrickPartMeshBuilder.Build(capture._atlas, BrickPartCatalog.Parts[p.Prototype].PartId, p.Gal, true, true); capture._partBodyBytes[p] = bytes = built.Opaque.Count * 44L + built.OpaqueIdx.Count * 4L; } return bytes; }
+        internal void StoreBuiltRegion((int Prototype, int Gal) c, PartHorizonEntry e, (MeshData Mesh, PlanetVector Anchor) built, long stamp, bool authored)
+        { long old = e.Bytes; capture.ReleaseBodyReferences(e); e.Mesh=capture.RetainMesh(e.Mesh,$"planet:parts:horizon:{c.Prototype}:{c.Gal}",built.Anchor,built.Mesh.Opaque,built.Mesh.OpaqueIdx,false,true,true,built.Mesh.BrickObjects.Count==0?null:built.Mesh.BrickObjects.ToArray());
             // BrickObjects holds 8 floats per object, with prototype and variant in the first two
             // slots.
             e.Prototypes=Enumerable.Range(0,built.Mesh.BrickObjects.Count/8).Select(i=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1])).Distinct().ToArray();
             // Shared part bodies count toward the budget only for their first user; later users
             // just raise the reference count.
-            foreach(var p in e.Prototypes){long b=clx(p);int n=cll._partBodyUsers.GetValueOrDefault(p);if(n==0)cll._partHorizonBytes+=b;cll._partBodyUsers[p]=n+1;}
-            cll._partHorizonBytes+=e.Bytes-old;e.Stamp=stamp;e.AuthoredOnly=authored;cll.LastBuiltPartHorizonRegions++; }
+            foreach(var p in e.Prototypes){long b=PartBodyBytes(p);int n=capture._partBodyUsers.GetValueOrDefault(p);if(n==0)capture._partHorizonBytes+=b;capture._partBodyUsers[p]=n+1;}
+            capture._partHorizonBytes+=e.Bytes-old;e.Stamp=stamp;e.AuthoredOnly=authored;capture.LastBuiltPartHorizonRegions++; }
     }
-    private sealed class jj
+    private sealed class SkylineCandidateOrder
     {
         public List<BrickAuthoredSkylineBuilding> candidates;
         public List<float> nearness;
@@ -103,52 +103,52 @@ public sealed partial class PlanetaryVisualCapture
         /// Non-authored candidates sort before authored ones, then nearer first, with the id as an
         /// ordinal tie-break so the order is deterministic.
         /// </summary>
-        internal int clz(int x,int y)
+        internal int Compare(int x,int y)
         { int a=candidates[x].Id.StartsWith("authored:",StringComparison.Ordinal).CompareTo(candidates[y].Id.StartsWith("authored:",StringComparison.Ordinal)); return a==0?nearness[x].CompareTo(nearness[y])==0?StringComparer.Ordinal.Compare(candidates[x].Id,candidates[y].Id):nearness[x].CompareTo(nearness[y]):a; }
     }
-    private sealed class jk { public List<float> detailNearness; public Func<int,int,int> cma; internal int cmb(int x,int y)=>detailNearness[x].CompareTo(detailNearness[y]);}
-    private sealed class jl
+    private sealed class DetailNearnessOrder { public List<float> detailNearness; public Func<int,int,int> comparison; internal int Compare(int x,int y)=>detailNearness[x].CompareTo(detailNearness[y]);}
+    private sealed class NeededBodyKeys
     {
         public (MeshData Mesh, PlanetVector Anchor) built;
-        internal (int Prototype, int Gal) cmc(float value,int i)=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1]);
+        internal (int Prototype, int Gal) BodyKey(float value,int i)=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1]);
     }
-    private sealed class jm
+    private sealed class EvictionOrder
     {
-        public List<int> evictableAuthored; public List<long> evictableUsed; public Func<int,int,int> cmd;
-        internal int cme(int x,int y){int a=evictableAuthored[x].CompareTo(evictableAuthored[y]);return a==0?evictableUsed[x].CompareTo(evictableUsed[y]):a;}
+        public List<int> evictableAuthored; public List<long> evictableUsed; public Func<int,int,int> comparison;
+        internal int Compare(int x,int y){int a=evictableAuthored[x].CompareTo(evictableAuthored[y]);return a==0?evictableUsed[x].CompareTo(evictableUsed[y]):a;}
     }
-    private sealed class jo
+    private sealed class EntryPrototypeKeys
     {
         public (MeshData Mesh, PlanetVector Anchor) built;
-        internal (int Prototype,int Gal) cmi(int i)=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1]);
+        internal (int Prototype,int Gal) PrototypeKey(int i)=>((int)built.Mesh.BrickObjects[i*8],(int)built.Mesh.BrickObjects[i*8+1]);
     }
     private IEnumerable<int> LegacyColumnSteps(RegionBuild build, Simulation sim, PlanetaryRuntime runtime, ChunkAddress address, bool lighting)
-        => new js(-2) { cnb = this, cnd = build, cna = sim, cne = runtime, cmz = address, cnc = lighting };
+        => new LegacyColumnStepsIterator(-2) { capture = this, buildArgument = build, simArgument = sim, runtimeArgument = runtime, addressArgument = address, lightingArgument = lighting };
     private IEnumerable<int> PartHorizonRegionSteps(RegionBuild build, World world, PlanetaryRuntime runtime, SpaceBody body, int x, int z,
         bool lighting, bool authoredOnly, bool indexed, bool sliced)
-        => new jt(-2) { cnr = this, cny = build, cnt = world, cnq = runtime, cnn = body, cno = x, cnp = z, cnu = lighting, cns = authoredOnly, cnx = indexed, cnv = sliced };
-    private sealed class js : System.Collections.Generic.IEnumerable<int>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<int>, System.Collections.IEnumerator, System.IDisposable
+        => new PartHorizonRegionStepsIterator(-2) { capture = this, buildArgument = build, worldArgument = world, runtimeArgument = runtime, bodyArgument = body, xArgument = x, zArgument = z, lightingArgument = lighting, authoredOnlyArgument = authoredOnly, indexedArgument = indexed, slicedArgument = sliced };
+    private sealed class LegacyColumnStepsIterator : System.Collections.Generic.IEnumerable<int>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<int>, System.Collections.IEnumerator, System.IDisposable
     {
         private int state;
         private int current;
         private int initialThreadId;
         private ChunkAddress address;
-        public ChunkAddress cmz;
+        public ChunkAddress addressArgument;
         private Simulation sim;
-        public Simulation cna;
-        public PlanetaryVisualCapture cnb;
+        public Simulation simArgument;
+        public PlanetaryVisualCapture capture;
         private bool lighting;
-        public bool cnc;
+        public bool lightingArgument;
         private RegionBuild build;
-        public RegionBuild cnd;
+        public RegionBuild buildArgument;
         private PlanetaryRuntime runtime;
-        public PlanetaryRuntime cne;
-        private iw column;
+        public PlanetaryRuntime runtimeArgument;
+        private LegacyColumnState column;
         private PlanetBody planet;
         private MeshData mesh;
         private IEnumerator<int> steps;
         [DebuggerHidden]
-        public js(int initialState)
+        public LegacyColumnStepsIterator(int initialState)
         {
             state = initialState;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -191,7 +191,7 @@ public sealed partial class PlanetaryVisualCapture
         }
         private bool BeginColumn()
         {
-            column = new iw();
+            column = new LegacyColumnState();
             column.address = address;
             column.wx = column.address.X * 16;
             column.wz = column.address.Z * 16;
@@ -200,10 +200,10 @@ public sealed partial class PlanetaryVisualCapture
             if (sim.World.TryGetSurfaceChart(column.wx, column.wz, out column.chart))
             {
                 sim.World.EnsureArea(column.wx, column.wz, column.wx, column.wz);
-                MeshData surface = ChunkMesher.BuildForDisplay(sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), cnb._atlas, lighting, 0, false);
+                MeshData surface = ChunkMesher.BuildForDisplay(sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), capture._atlas, lighting, 0, false);
                 PlanetVector anchor = column.chart.ToGlobal(new Vector3(column.wx, 0f, column.wz));
-                column.ckr(surface.Opaque);
-                column.ckr(surface.Blend);
+                column.MoveToColumnOrigin(surface.Opaque);
+                column.MoveToColumnOrigin(surface.Blend);
                 build.Mesh = surface;
                 build.Anchor = anchor;
                 return false;
@@ -230,21 +230,21 @@ public sealed partial class PlanetaryVisualCapture
             if (column.minDrop != maxDrop && sim.World.PartWorld == null)
             {
                 int top = (int)planet.Radius - maxDrop;
-                build.Mesh = PlanetaryMeshBuilder.BuildPrism(runtime.Universe, column.address.Body, column.bx, top, column.bz, sim.World.Height + maxDrop - column.minDrop, cnb._atlas, cnb._compactBrickStuds);
+                build.Mesh = PlanetaryMeshBuilder.BuildPrism(runtime.Universe, column.address.Body, column.bx, top, column.bz, sim.World.Height + maxDrop - column.minDrop, capture._atlas, capture._compactBrickStuds);
                 build.Anchor = planet.Center + new PlanetVector(column.bx, top, column.bz);
                 return false;
             }
             if (sim.World.PartWorld == null)
             {
-                mesh = ChunkMesher.BuildForDisplay(sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), cnb._atlas, lighting, 0, cnb._compactBrickStuds);
+                mesh = ChunkMesher.BuildForDisplay(sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), capture._atlas, lighting, 0, capture._compactBrickStuds);
                 return FinishColumn();
             }
-            mesh = cnb.RentMesh();
-            mesh.CompactBrickStuds = cnb._compactBrickStuds;
+            mesh = capture.RentMesh();
+            mesh.CompactBrickStuds = capture._compactBrickStuds;
             bool sloped = column.minDrop != maxDrop;
             // Sloped columns pass drop callbacks so the terrain bends with the curvature; flat
             // columns pass none.
-            steps = BrickPartTerrainMeshBuilder.ColumnSteps(mesh, sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), cnb._atlas, cnb._compactBrickStuds, sloped ? (column.ckq ?? (column.ckq = column.ckt)) : null, sloped ? new Func<int, int, int>(column.cks) : null, lighting).GetEnumerator();
+            steps = BrickPartTerrainMeshBuilder.ColumnSteps(mesh, sim.World, sim.World.ChunkAt(column.address.X, column.address.Z), capture._atlas, capture._compactBrickStuds, sloped ? (column.plateOffset ?? (column.plateOffset = column.PlateOffset)) : null, sloped ? new Func<int, int, int>(column.ColumnPlateOffset) : null, lighting).GetEnumerator();
             state = -3;
             return AdvanceColumn();
         }
@@ -298,7 +298,7 @@ public sealed partial class PlanetaryVisualCapture
         [DebuggerHidden]
         IEnumerator<int> IEnumerable<int>.GetEnumerator()
         {
-            js obj;
+            LegacyColumnStepsIterator obj;
             // The instance is reused only on first enumeration from the creating thread; otherwise
             // a fresh copy is made so two enumerations never share state.
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
@@ -308,16 +308,16 @@ public sealed partial class PlanetaryVisualCapture
             }
             else
             {
-                obj = new js(0)
+                obj = new LegacyColumnStepsIterator(0)
                 {
-                    cnb = cnb
+                    capture = capture
                 };
             }
-            obj.build = cnd;
-            obj.sim = cna;
-            obj.runtime = cne;
-            obj.address = cmz;
-            obj.lighting = cnc;
+            obj.build = buildArgument;
+            obj.sim = simArgument;
+            obj.runtime = runtimeArgument;
+            obj.address = addressArgument;
+            obj.lighting = lightingArgument;
             return obj;
         }
         [DebuggerHidden]
@@ -326,38 +326,38 @@ public sealed partial class PlanetaryVisualCapture
             return ((IEnumerable<int>)this).GetEnumerator();
         }
     }
-    private sealed class jt : System.Collections.Generic.IEnumerable<int>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<int>, System.Collections.IEnumerator, System.IDisposable
+    private sealed class PartHorizonRegionStepsIterator : System.Collections.Generic.IEnumerable<int>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<int>, System.Collections.IEnumerator, System.IDisposable
     {
         private int state;
         private int current;
         private int initialThreadId;
         private SpaceBody body;
-        public SpaceBody cnn;
+        public SpaceBody bodyArgument;
         private int x;
-        public int cno;
+        public int xArgument;
         private int z;
-        public int cnp;
+        public int zArgument;
         private PlanetaryRuntime runtime;
-        public PlanetaryRuntime cnq;
-        public PlanetaryVisualCapture cnr;
+        public PlanetaryRuntime runtimeArgument;
+        public PlanetaryVisualCapture capture;
         private bool authoredOnly;
-        public bool cns;
+        public bool authoredOnlyArgument;
         private World world;
-        public World cnt;
+        public World worldArgument;
         private bool lighting;
-        public bool cnu;
+        public bool lightingArgument;
         private bool sliced;
-        public bool cnv;
-        private jh region;
+        public bool slicedArgument;
+        private PartHorizonRegionState region;
         private bool indexed;
-        public bool cnx;
+        public bool indexedArgument;
         private RegionBuild build;
-        public RegionBuild cny;
+        public RegionBuild buildArgument;
         private PlanetVector origin;
         private MeshData mesh;
         private IEnumerator<int> steps;
         [DebuggerHidden]
-        public jt(int initialState)
+        public PartHorizonRegionStepsIterator(int initialState)
         {
             state = initialState;
             initialThreadId = Environment.CurrentManagedThreadId;
@@ -398,7 +398,7 @@ public sealed partial class PlanetaryVisualCapture
                         // after.
                         build.Mesh = mesh.ExactCopy();
                         build.Anchor = origin;
-                        cnr.ReturnMesh(mesh);
+                        capture.ReturnMesh(mesh);
                         return false;
                     default:
                         return false;
@@ -412,7 +412,7 @@ public sealed partial class PlanetaryVisualCapture
         }
         private bool BeginRegion()
         {
-            region = new jh();
+            region = new PartHorizonRegionState();
             region.body = body;
             // Regions are 32 units wide, against 16 for columns.
             region.wx = x * 32;
@@ -423,8 +423,8 @@ public sealed partial class PlanetaryVisualCapture
             region.bz = (int)planetVector.Z;
             region.baseDrop = PlanetaryLegacyTerrain.ColumnDrop(region.body, region.bx, region.bz);
             region.drops = new Dictionary<long, int>();
-            mesh = cnr.RentMesh();
-            steps = (authoredOnly ? BrickPartTerrainMeshBuilder.AuthoredSkylineRegionSteps(mesh, world, region.wx, region.wz, cnr._atlas, region.clk, lighting, sliced) : BrickPartTerrainMeshBuilder.DistantRegionSteps(mesh, world, region.wx, region.wz, cnr._atlas, region.clk, lighting, sliced)).GetEnumerator();
+            mesh = capture.RentMesh();
+            steps = (authoredOnly ? BrickPartTerrainMeshBuilder.AuthoredSkylineRegionSteps(mesh, world, region.wx, region.wz, capture._atlas, region.PlateOffset, lighting, sliced) : BrickPartTerrainMeshBuilder.DistantRegionSteps(mesh, world, region.wx, region.wz, capture._atlas, region.PlateOffset, lighting, sliced)).GetEnumerator();
             state = -3;
             return AdvanceRegion();
         }
@@ -472,7 +472,7 @@ public sealed partial class PlanetaryVisualCapture
         [DebuggerHidden]
         IEnumerator<int> IEnumerable<int>.GetEnumerator()
         {
-            jt obj;
+            PartHorizonRegionStepsIterator obj;
             if (state == -2 && initialThreadId == Environment.CurrentManagedThreadId)
             {
                 state = 0;
@@ -480,21 +480,21 @@ public sealed partial class PlanetaryVisualCapture
             }
             else
             {
-                obj = new jt(0)
+                obj = new PartHorizonRegionStepsIterator(0)
                 {
-                    cnr = cnr
+                    capture = capture
                 };
             }
-            obj.build = cny;
-            obj.world = cnt;
-            obj.runtime = cnq;
-            obj.body = cnn;
-            obj.x = cno;
-            obj.z = cnp;
-            obj.lighting = cnu;
-            obj.authoredOnly = cns;
-            obj.indexed = cnx;
-            obj.sliced = cnv;
+            obj.build = buildArgument;
+            obj.world = worldArgument;
+            obj.runtime = runtimeArgument;
+            obj.body = bodyArgument;
+            obj.x = xArgument;
+            obj.z = zArgument;
+            obj.lighting = lightingArgument;
+            obj.authoredOnly = authoredOnlyArgument;
+            obj.indexed = indexedArgument;
+            obj.sliced = slicedArgument;
             return obj;
         }
         [DebuggerHidden]
@@ -504,37 +504,37 @@ public sealed partial class PlanetaryVisualCapture
         }
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct io
+    private struct StoryFigureScope
     {
         public TownStoryFigurePose story;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct ip
+    private struct StoryFigurePlaceScope
     {
         public Vector3 at;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct iq
+    private struct StoryPropScope
     {
         public TownStoryPropPose prop;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct ir
+    private struct StoryPropPlaceScope
     {
         public Vector3 at;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct ja
+    private struct RotatedBoxScope
     {
         public List<float> result;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct jb
+    private struct QuadScope
     {
         public List<float> result;
     }
     [StructLayout(LayoutKind.Auto)]
-    private struct jc
+    private struct RotatedArrayBoxScope
     {
         public List<float> result;
     }
