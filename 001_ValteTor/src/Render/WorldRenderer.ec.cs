@@ -1,9 +1,0 @@
-namespace ValteTor.Render;
-
-public sealed partial class WorldRenderer
-{
-    private struct ec
-    {
-        public float mx0, my0, sw, sh;
-    }
-}

@@ -1,9 +1,0 @@
-namespace ValteTor.Game;
-
-internal static partial class Program
-{
-    private struct yi
-    {
-        public bool split;
-    }
-}

@@ -1,0 +1,10 @@
+namespace ValteTor.Game;
+
+internal static partial class Program
+{
+    private struct VehicleFinderLabels
+    {
+        public string flightPrefix;
+        public string vehicleName;
+    }
+}
