@@ -15,8 +15,8 @@ public sealed partial class WorldRenderer : IDisposable
         // Pixel margins are turned into clip-space fractions by dividing by the viewport size.
         // Math.Max(1, ...) keeps a zero-sized viewport from dividing by zero. mmAspect scales the
         // width so the map stays square on screen.
-        float mmTop = buttonRect.y0 - RideCarReach * UiCanvasScale / Math.Max(1, viewportH), mmHalf = ConeSpread, mmAspect = (float)Math.Max(1, viewportH) / Math.Max(1, viewportW);
-        float mmRight = 1f - RideCarReach * UiCanvasScale / Math.Max(1, viewportW);
+        float mmTop = buttonRect.y0 - 16f * UiCanvasScale / Math.Max(1, viewportH), mmHalf = 0.42f, mmAspect = (float)Math.Max(1, viewportH) / Math.Max(1, viewportW);
+        float mmRight = 1f - 16f * UiCanvasScale / Math.Max(1, viewportW);
         return (mmRight - mmHalf * mmAspect, mmTop - mmHalf, mmRight, mmTop);
     }
 
@@ -61,8 +61,8 @@ public sealed partial class WorldRenderer : IDisposable
             // earlier one. The x padding is divided by aspect so the border looks as thick
             // horizontally as vertically.
             AddQuad(_mmCache, mmL - (0.013f / aspect), mmB - 0.013f, mmRight + (0.013f / aspect), mmTop + 0.013f, new Vector4(0.086f, 0.098f, 0.165f, 0.9f));
-            AddQuad(_mmCache, mmL - (0.007f / aspect), mmB - 0.007f, mmRight + (0.007f / aspect), mmTop + 0.007f, new Vector4(1f, 0.8f, ConeSpread, 0.7f));
-            AddQuad(_mmCache, mmL, mmB, mmRight, mmTop, new Vector4(0.06f, 0.1f, TownViewMargin, 0.85f));
+            AddQuad(_mmCache, mmL - (0.007f / aspect), mmB - 0.007f, mmRight + (0.007f / aspect), mmTop + 0.007f, new Vector4(1f, 0.8f, 0.42f, 0.7f));
+            AddQuad(_mmCache, mmL, mmB, mmRight, mmTop, new Vector4(0.06f, 0.1f, 0.18f, 0.85f));
             for (int row = 0; row < 33; row++) for (int col = 0; col < 33; col++)
                 {
                     int wx = px + (col - r) * mmStep, wz = pz + (row - r) * mmStep;
@@ -76,16 +76,16 @@ public sealed partial class WorldRenderer : IDisposable
                         int gy = sim.World.GroundHeight(wx, wz);
                         c = sim.World.Get(wx, gy - 1, wz) switch
                         {
-                            BlockType.Grass => new Vector4(0.45f, RealTownSmallPart, 0.3f, 1f),
+                            BlockType.Grass => new Vector4(0.45f, 0.75f, 0.3f, 1f),
                             BlockType.Path => new Vector4(0.92f, 0.85f, 0.55f, 1f),
                             BlockType.Water => new Vector4(0.3f, 0.55f, 0.92f, 1f),
                             BlockType.Stone or BlockType.Cobblestone or BlockType.StoneBricks => new Vector4(0.55f, 0.55f, 0.58f, 1f),
-                            BlockType.OakPlanks or BlockType.Sand => new Vector4(0.55f, EntityLodFarFrac, 0.28f, 1f),
+                            BlockType.OakPlanks or BlockType.Sand => new Vector4(0.55f, 0.4f, 0.28f, 1f),
                             BlockType.Cactus => new Vector4(0.95f, 0.95f, 1f, 1f),
-                            BlockType.Ice => new Vector4(RealTownSmallPart, 0.9f, 1f, 1f),
+                            BlockType.Ice => new Vector4(0.75f, 0.9f, 1f, 1f),
                             BlockType.Dirt => new Vector4(0.55f, 0.35f, 0.2f, 1f),
                             BlockType.Leaves => new Vector4(0.3f, 0.65f, 0.3f, 1f),
-                            BlockType.Air => new Vector4(0.12f, TownViewMargin, 0.28f, 1f),
+                            BlockType.Air => new Vector4(0.12f, 0.18f, 0.28f, 1f),
                             _ => new Vector4(0.65f, 0.65f, 0.7f, 1f),
                         };
                     }
@@ -114,13 +114,13 @@ public sealed partial class WorldRenderer : IDisposable
             else { float hx = cellW * scale, hy = cellH * scale; AddQuad(v, u - hx, w - hy, u + hx, w + hy, c); }
         }
         Vector3 spawn = sim.Gen.Spawn(); Marker(spawn.X, spawn.Z, new Vector4(1f, 0.85f, 0.3f, 1f), false, 0, 1f);
-        if (sim.HuntTarget.HasValue) Marker(sim.HuntTarget.Value.X, sim.HuntTarget.Value.Z, new Vector4(1f, 1f, EntityLodFarFrac, 1f), false, 0, 1f);
-        if (sim.RainbowFlowerPos.HasValue && sim.RainbowFlowerFound == 0) Marker(sim.RainbowFlowerPos.Value.X, sim.RainbowFlowerPos.Value.Z, new Vector4(EntityLodFarFrac, 1f, 0.85f, 1f), true, 7, 0.9f);
+        if (sim.HuntTarget.HasValue) Marker(sim.HuntTarget.Value.X, sim.HuntTarget.Value.Z, new Vector4(1f, 1f, 0.4f, 1f), false, 0, 1f);
+        if (sim.RainbowFlowerPos.HasValue && sim.RainbowFlowerFound == 0) Marker(sim.RainbowFlowerPos.Value.X, sim.RainbowFlowerPos.Value.Z, new Vector4(0.4f, 1f, 0.85f, 1f), true, 7, 0.9f);
         if (sim.TreasureChestPos.HasValue && sim.TreasureChestFound == 0) Marker(sim.TreasureChestPos.Value.X, sim.TreasureChestPos.Value.Z, new Vector4(1f, 0.85f, 0.3f, 1f), true, 8, 0.9f);
         if (sim.CaveRescuePet is not null && sim.CaveRescueCompleted == 0) Marker(sim.CaveRescuePet.Pos.X, sim.CaveRescuePet.Pos.Z, new Vector4(0.5f, 0.8f, 1f, 1f), true, 7, 0.9f);
         if (sim.TrailWaypoints is not null && sim.TrailCompleted == 0 && sim.TrailNextIndex < sim.TrailWaypoints.Length) { Vector3 twp = sim.TrailWaypoints[sim.TrailNextIndex]; Marker(twp.X, twp.Z, new Vector4(1f, 0.55f, 0.85f, 1f), true, 7, 0.9f); }
         if (sim.HasWishStar && sim.WishStarPos is { } ws) Marker(ws.X, ws.Z, new Vector4(0.5f, 0.9f, 1f, 1f), false, 0, 1f);
-        foreach (var e in sim.Entities) if (e.Tamed) Marker(e.Pos.X, e.Pos.Z, new Vector4(1f, EntityLodFarFrac, 0.65f, 1f), false, 0, 0.65f);
+        foreach (var e in sim.Entities) if (e.Tamed) Marker(e.Pos.X, e.Pos.Z, new Vector4(1f, 0.4f, 0.65f, 1f), false, 0, 0.65f);
         foreach (PointOfInterest poi in sim.GetPointsOfInterest())
         {
             int markerKind;
@@ -197,7 +197,7 @@ public sealed partial class WorldRenderer : IDisposable
         if (_hudVb != null && _hudCap >= count) return;
         _hudVb?.Dispose(); _hudCap = Math.Max(count, 256);
         // 32 bytes per vertex has to match the size of HudVertex: position 8, UV 8 and colour 16.
-        _hudVb = _gd.Device.CreateBuffer(new BufferDescription((uint)(_hudCap * 32), BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
+        _hudVb = _gd.Device.CreateBuffer(new BufferDescription((uint)(_hudCap * HudVertex.Stride), BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write));
     }
 
     static void AddQuad(List<HudVertex> v,

@@ -157,7 +157,7 @@ public sealed partial class WorldRenderer : IDisposable
                     { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int the=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
                       r=(byte)(px[the]*.55f+r*.45f);g=(byte)(px[the+1]*.55f+g*.45f);b=(byte)(px[the+2]*.55f+b*.45f); }
                     var v0w=centre-side-across;var v1w=centre-side+across;var v2w=centre+side+across+lift;var v3w=centre+side-across;
-                    NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v2w,v3w,r,g,b);
+                    NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v2w,v3w,r,g,b);
                 }
             }
             var map=new NativeLandMap{X=cx,Z=cz,Span=span};try{(map.Colour,map.ColourView)=LandTexture(c,4);(map.Slope,map.SlopeView)=LandTexture(s,2);return map;}
@@ -188,7 +188,7 @@ public sealed partial class WorldRenderer : IDisposable
         ID3D11Texture2D t=_gd.Device.CreateTexture2D(new Texture2DDescription{Width=512,Height=512,MipLevels=0,ArraySize=1,Format=channels==4?Format.R8G8B8A8_UNorm:Format.R8G8_UNorm,SampleDescription=new SampleDescription(1,0),Usage=ResourceUsage.Default,BindFlags=BindFlags.ShaderResource|BindFlags.RenderTarget,MiscFlags=ResourceOptionFlags.GenerateMips});
         // Only mip 0 is uploaded from the CPU; the smaller levels are made on the GPU by
         // GenerateMips. On failure both objects are released before the exception is rethrown.
-        ID3D11ShaderResourceView v=null!;try{v=_gd.Device.CreateShaderResourceView(t);unsafe{fixed(byte*p=bytes)_gd.Ctx.UpdateSubresource(t,0,null,(nint)p,(uint)(NativeCinematicMaximumModels*channels),0);}_gd.Ctx.GenerateMips(v);return (t,v);}catch{v?.Dispose();t.Dispose();throw;}
+        ID3D11ShaderResourceView v=null!;try{v=_gd.Device.CreateShaderResourceView(t);unsafe{fixed(byte*p=bytes)_gd.Ctx.UpdateSubresource(t,0,null,(nint)p,(uint)(512*channels),0);}_gd.Ctx.GenerateMips(v);return (t,v);}catch{v?.Dispose();t.Dispose();throw;}
     }
     private void BindNativeFarLand()
     { _gd.Ctx.PSSetShaderResource(9,_nativeLandFine?.ColourView);_gd.Ctx.PSSetShaderResource(10,_nativeLandFine?.SlopeView);
@@ -255,7 +255,7 @@ public sealed partial class WorldRenderer : IDisposable
         int start=_entScratch.Count;LastFruitCount=LastFruitBakeryCount=LastFruitSiteCount=LastFruitGeometryVertices=
             LastTrainCargoGeometryVertices=LastTrainCargoFruitCount=0;
         foreach(FruitSiteView site in sim.FruitSiteViews)
-            if(Visible(site.Position+new Vector3(0,DecorativeFlockNearMeters,0),3)){EmitFruitSite3D(site,Vector3.DistanceSquared(site.Position,eye)>40*40);LastFruitSiteCount++;}
+            if(Visible(site.Position+new Vector3(0,1.5f,0),3)){EmitFruitSite3D(site,Vector3.DistanceSquared(site.Position,eye)>40*40);LastFruitSiteCount++;}
         foreach(FruitView fruit in sim.FruitViews)
             if(Visible(fruit.Position,.5f))
             {
@@ -327,7 +327,7 @@ public sealed partial class WorldRenderer : IDisposable
         float scale=cake?.32f:_lastSelectedHandIsPlan?.29f:selected.IsAnimal?.27f:.24f;
         // A cake pivots on a lower point than other items, which are centred on the middle of the
         // unit cube.
-        Vector3 preview=cake?new Vector3(.5f,OcclusionNear,.5f):new Vector3(.5f);
+        Vector3 preview=cake?new Vector3(.5f,.25f,.5f):new Vector3(.5f);
         foreach(Vertex source in values)
         {
             Vertex vertex=source;Vector3 local=(source.Pos-preview)*scale;

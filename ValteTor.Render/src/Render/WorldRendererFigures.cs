@@ -131,12 +131,12 @@ public sealed partial class WorldRenderer
             {
                 // Two triangles make a 0.6 by 0.6 quad. The winding and UVs here match the
                 // creature and remote-player shadow quads.
-                _shadowScratch.Add(new Vertex(bc - shp - shf, new Vector2(shU0, shV1), TownViewMargin));
-                _shadowScratch.Add(new Vertex(bc - shp + shf, new Vector2(shU0, shV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(bc + shp + shf, new Vector2(shU1, shV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(bc - shp - shf, new Vector2(shU0, shV1), TownViewMargin));
-                _shadowScratch.Add(new Vertex(bc + shp + shf, new Vector2(shU1, shV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(bc + shp - shf, new Vector2(shU1, shV1), TownViewMargin));
+                _shadowScratch.Add(new Vertex(bc - shp - shf, new Vector2(shU0, shV1), 0.18f));
+                _shadowScratch.Add(new Vertex(bc - shp + shf, new Vector2(shU0, shV0), 0.18f));
+                _shadowScratch.Add(new Vertex(bc + shp + shf, new Vector2(shU1, shV0), 0.18f));
+                _shadowScratch.Add(new Vertex(bc - shp - shf, new Vector2(shU0, shV1), 0.18f));
+                _shadowScratch.Add(new Vertex(bc + shp + shf, new Vector2(shU1, shV0), 0.18f));
+                _shadowScratch.Add(new Vertex(bc + shp - shf, new Vector2(shU1, shV1), 0.18f));
             }
             float dx = eye.X - pos.X, dz = eye.Z - pos.Z;
             // Yaw priority: aircraft, boat, pet mount, seat, then own-camera yaw for the
@@ -171,9 +171,9 @@ public sealed partial class WorldRenderer
             }
         };
 
-        // 255 and any id at or beyond HandPreviewLimit mean "no tile", so the caller can fall back
-        // to a default with ??.
-        Tile? DrawTile(byte id) => id == 255 || id >= HandPreviewLimit ? null : (Tile)id;
+        // 255 and any id at or beyond 250 mean "no tile", so the caller can fall back to a default
+        // with ??.
+        Tile? DrawTile(byte id) => id == 255 || id >= 250 ? null : (Tile)id;
 
         _figureActionSimulation = sim;
         List<Entity> entities = sim.Entities;
@@ -205,15 +205,15 @@ public sealed partial class WorldRenderer
         // reduced to its larger boxes beyond the LOD distance.
         foreach (Entity entity in entities)
         {
-            // The distance for level-of-detail is measured to a point RideSeatRadius above the
-            // entity's feet, not to its origin.
-            Vector3 toEntity = entity.Pos + new Vector3(0f, RideSeatRadius, 0f) - eye;
+            // The distance for level-of-detail is measured to a point 0.6 above the entity's feet,
+            // not to its origin.
+            Vector3 toEntity = entity.Pos + new Vector3(0f, 0.6f, 0f) - eye;
             float entityDistance = toEntity.Length();
             if (!SceneVisibility.EntityVisible(entity.Pos, eye, fwd, far)) continue;
             // Creatures inside the camera's clearance volume are dropped so they do not block the
             // view. The test point and radius both scale with entity.Scale.
             if (clearance.Active
-                && clearance.Blocks(entity.Pos + new Vector3(0f, EntityLodFarFrac + 0.5f * entity.Scale, 0f) - eye, EntityLodFarFrac * entity.Scale))
+                && clearance.Blocks(entity.Pos + new Vector3(0f, 0.4f + 0.5f * entity.Scale, 0f) - eye, 0.4f * entity.Scale))
             {
                 LastCameraClearedEntities++;
                 continue;
@@ -235,23 +235,23 @@ public sealed partial class WorldRenderer
                 Vector3 ec = new(entity.Pos.X, ground + 0.06f, entity.Pos.Z);
                 Vector3 ep = new(half, 0f, 0f);
                 Vector3 ef = new(0f, 0f, half);
-                _shadowScratch.Add(new Vertex(ec - ep - ef, new Vector2(entU0, entV1), TownViewMargin));
-                _shadowScratch.Add(new Vertex(ec - ep + ef, new Vector2(entU0, entV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(ec + ep + ef, new Vector2(entU1, entV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(ec - ep - ef, new Vector2(entU0, entV1), TownViewMargin));
-                _shadowScratch.Add(new Vertex(ec + ep + ef, new Vector2(entU1, entV0), TownViewMargin));
-                _shadowScratch.Add(new Vertex(ec + ep - ef, new Vector2(entU1, entV1), TownViewMargin));
+                _shadowScratch.Add(new Vertex(ec - ep - ef, new Vector2(entU0, entV1), 0.18f));
+                _shadowScratch.Add(new Vertex(ec - ep + ef, new Vector2(entU0, entV0), 0.18f));
+                _shadowScratch.Add(new Vertex(ec + ep + ef, new Vector2(entU1, entV0), 0.18f));
+                _shadowScratch.Add(new Vertex(ec - ep - ef, new Vector2(entU0, entV1), 0.18f));
+                _shadowScratch.Add(new Vertex(ec + ep + ef, new Vector2(entU1, entV0), 0.18f));
+                _shadowScratch.Add(new Vertex(ec + ep - ef, new Vector2(entU1, entV1), 0.18f));
             }
             if (sim.EditionRules.ShowThoughtBubbles && entity.Model.Worker && entity.Working)
             {
                 // The work icon and the crown use different height margins, so the two icons stack
                 // at different heights when both show.
-                Vector3 iconPos = entity.Pos + new Vector3(0f, 1.7f * entity.Scale + OcclusionNear, 0f);
+                Vector3 iconPos = entity.Pos + new Vector3(0f, 1.7f * entity.Scale + 0.25f, 0f);
                 EmitBillboard(_entScratch, iconPos, cameraRight, Vector3.UnitY, 0.16f, 0.16f, entity.Model.WorkIcon, 1.0f, 0.0f);
             }
             if (sim.EditionRules.ShowThoughtBubbles && entity.Tamed && sim.PetHasCrown(entity))
             {
-                Vector3 crownPos = entity.Pos + new Vector3(0f, 1.6f * entity.Scale + OcclusionMove, 0f);
+                Vector3 crownPos = entity.Pos + new Vector3(0f, 1.6f * entity.Scale + 0.15f, 0f);
                 EmitBillboard(_entScratch, crownPos, cameraRight, Vector3.UnitY, 0.14f, 0.14f, Tile.Gold, 1.0f, 0.0f);
             }
             // Beyond lodDistance only boxes of at least 12% of the largest box volume are drawn.
@@ -272,7 +272,7 @@ public sealed partial class WorldRenderer
                         largestVolume = volume;
                     }
                 }
-                float fraction = entityDistance > lodDistance * 2f ? EntityLodFarFrac : 0.12f;
+                float fraction = entityDistance > lodDistance * EntityLodFarMul ? EntityLodFarFrac : EntityLodDetailFrac;
                 minBoxVolume = largestVolume * fraction;
             }
             // This sums the model vertex counts reported by EmitEntityModel3D and is published as
@@ -321,12 +321,12 @@ public sealed partial class WorldRenderer
                     Vector3 rp = new(0.30f, 0f, 0f);
                     Vector3 rf = new(0f, 0f, 0.30f);
                     _gd.Atlas.GetUV(Tile.EntityShadow, out float rU0, out float rV0, out float rU1, out float rV1);
-                    _shadowScratch.Add(new Vertex(rc - rp - rf, new Vector2(rU0, rV1), TownViewMargin));
-                    _shadowScratch.Add(new Vertex(rc - rp + rf, new Vector2(rU0, rV0), TownViewMargin));
-                    _shadowScratch.Add(new Vertex(rc + rp + rf, new Vector2(rU1, rV0), TownViewMargin));
-                    _shadowScratch.Add(new Vertex(rc - rp - rf, new Vector2(rU0, rV1), TownViewMargin));
-                    _shadowScratch.Add(new Vertex(rc + rp + rf, new Vector2(rU1, rV0), TownViewMargin));
-                    _shadowScratch.Add(new Vertex(rc + rp - rf, new Vector2(rU1, rV1), TownViewMargin));
+                    _shadowScratch.Add(new Vertex(rc - rp - rf, new Vector2(rU0, rV1), 0.18f));
+                    _shadowScratch.Add(new Vertex(rc - rp + rf, new Vector2(rU0, rV0), 0.18f));
+                    _shadowScratch.Add(new Vertex(rc + rp + rf, new Vector2(rU1, rV0), 0.18f));
+                    _shadowScratch.Add(new Vertex(rc - rp - rf, new Vector2(rU0, rV1), 0.18f));
+                    _shadowScratch.Add(new Vertex(rc + rp + rf, new Vector2(rU1, rV0), 0.18f));
+                    _shadowScratch.Add(new Vertex(rc + rp - rf, new Vector2(rU1, rV1), 0.18f));
                 }
 
                 // Missing colour falls back to the slot palette. Slot 1 takes entry 0, and higher
@@ -386,7 +386,7 @@ public sealed partial class WorldRenderer
             var oc = sim.AirplanePos - eye; float od0 = oc.Length();
             // The airplane is hidden only from its driver's own camera while the eye is inside the
             // cabin cylinder. The second airplane below has no such check.
-            bool oh = HideDriverVehicle(sim.AirplanePos, DecorativeFlockNearMeters, -0.5f, 2.5f, sim.InAirplane, sim.PlaneSplitDriver);
+            bool oh = HideDriverVehicle(sim.AirplanePos, 1.5f, -0.5f, 2.5f, sim.InAirplane, sim.PlaneSplitDriver);
             if (od0 < far && !oh) EmitAirplane3D(sim.AirplanePos, sim.AirplaneYaw, sim.AirplaneTier, sim.AirplanePitch, sim.AirplaneRoll);
         }
 
@@ -415,7 +415,7 @@ public sealed partial class WorldRenderer
                     ? Vector3.Normalize(Vector3.Cross(normal, right))
                     : Vector3.UnitY;
                 // The first ring is drawn larger, with thicker posts, than the rest.
-                float radius = r == 0 ? 1.9f : DecorativeFlockNearMeters;
+                float radius = r == 0 ? 1.9f : 1.5f;
                 float post = r == 0 ? 0.34f : 0.26f;
                 for (int seg = 0; seg < 12; seg++)
                 {
@@ -441,7 +441,7 @@ public sealed partial class WorldRenderer
         // slow pulses between 0.88 and 1.12 and scales the pulsing markers. ease is the shared
         // vertical bob.
         float slow = 1.0f + MathF.Sin(_cloudTime * 3.2f) * 0.12f;
-        float ease = MathF.Sin(_cloudTime * 2f) * TownViewMargin; // soft bob
+        float ease = MathF.Sin(_cloudTime * 2f) * 0.18f; // soft bob
         if (sim.CoopGems.Count > 0)
         {
             for (int gi = 0; gi < sim.CoopGems.Count; gi++)
@@ -485,7 +485,7 @@ public sealed partial class WorldRenderer
                 : isCurrent ? Tile.Diamond
                 : Tile.Slate;
             float scale = isCurrent ? (2f * slow) : 1.2f;
-            float bob = isCurrent ? (1f + ease) : EntityLodFarFrac;
+            float bob = isCurrent ? (1f + ease) : 0.4f;
             EmitBillboard(_entScratch, p + new Vector3(0f, bob, 0f), right, Vector3.UnitY, scale, scale, tile, 1.0f, 0.0f);
         }
         // Top Race goal marker — a larger bobbing marker above the goal.
@@ -493,9 +493,9 @@ public sealed partial class WorldRenderer
         {
             Vector3 goal = sim.TopGoal;
             var go = goal - eye;
-            // The goal marker's range is far multiplied by DecorativeFlockNearMeters, not far
-            // itself, unlike most markers here.
-            if (go.Length() < far * DecorativeFlockNearMeters)
+            // The goal marker's range is 1.5 times far, not far itself, unlike most markers
+            // here.
+            if (go.Length() < far * 1.5f)
             {
                 Vector3 normal = Vector3.Normalize(eye - goal);
                 Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
@@ -540,7 +540,7 @@ public sealed partial class WorldRenderer
             {
                 Vector3 ht = sim.HideSeekHintTarget.Value + new Vector3(0f, 2.2f, 0f);
                 var ho = ht - eye;
-                if (ho.Length() < far * DecorativeFlockNearMeters)
+                if (ho.Length() < far * 1.5f)
                 {
                     Vector3 normal = Vector3.Normalize(eye - ht);
                     Vector3 right = Vector3.Cross(Vector3.UnitY, normal).Length() > 0.001f
@@ -575,7 +575,7 @@ public sealed partial class WorldRenderer
                 // Balloons cycle through three tiles by index modulo 3.
                 int band = i % 3;
                 Tile t = band == 0 ? Tile.Koper : band == 1 ? Tile.Marble : Tile.WoolWhite;
-                EmitBillboard(_entScratch, bp, right, Vector3.UnitY, DecorativeFlockNearMeters, 2.0f, t, 1.0f, 0.0f);
+                EmitBillboard(_entScratch, bp, right, Vector3.UnitY, 1.5f, 2.0f, t, 1.0f, 0.0f);
             }
         }
         // Hop on the Pads — the current pad is drawn larger.
@@ -749,13 +749,12 @@ public sealed partial class WorldRenderer
             // Soft blob shadows: alpha-blended with depth writes off, then opaque state restored.
             int shn = _shadowScratch.Count;
             EnsureShadow(shn);
-            // 44 is the Vertex stride in bytes and must match the layout used by both vertex
-            // buffers.
-            UploadList(_shadowVb, _shadowScratch, _shadowCap, 44);
+            // Vertex.Stride (44 bytes) must match the layout used by both vertex buffers.
+            UploadList(_shadowVb, _shadowScratch, _shadowCap, Vertex.Stride);
             ctx.PSSetShader(_gd.WorldPSBlend);
             ctx.OMSetDepthStencilState(NativeDepthReadOnly, 0);
             ctx.OMSetBlendState(_gd.BlendAlpha);
-            ctx.IASetVertexBuffer(0, _shadowVb, 44);
+            ctx.IASetVertexBuffer(0, _shadowVb, Vertex.Stride);
             ctx.Draw((uint)shn, 0);
             // Opaque shader, default depth and opaque blend are restored here because later draws
             // expect that state.
@@ -770,14 +769,14 @@ public sealed partial class WorldRenderer
 
         int n = _entScratch.Count;
         EnsureEnt(n);
-        UploadList(_entVb, _entScratch, _entCap, 44);
+        UploadList(_entVb, _entScratch, _entCap, Vertex.Stride);
         ctx.PSSetShader(_gd.WorldPSOpaque);
         // Mode 1 culls back faces and mode 2 disables culling. Any other value culls front faces.
         var er = EntityCullMode == 1 ? _gd.RasterBackCull
             : EntityCullMode == 2 ? _gd.RasterNoCull
             : _gd.RasterFrontCull;
         ctx.RSSetState(er);
-        ctx.IASetVertexBuffer(0, _entVb, 44);
+        ctx.IASetVertexBuffer(0, _entVb, Vertex.Stride);
         ctx.Draw((uint)n, 0);
         // After the draw, the rasterizer is left with culling off, whichever mode the entities
         // used.
