@@ -238,26 +238,26 @@ public sealed partial class WorldRenderer
         {
             if (vertices.Count > 0)
             {
-                _townVertices = Vb(vertices.ToArray(), vertices.Count * 44);
+                _townVertices = Vb(vertices.ToArray(), vertices.Count * Vertex.Stride);
                 _townIndices = Ib(indices.ToArray());
                 _townNormals = Vb(normals.ToArray(), normals.Count * 12);
             }
             if (blendVertices.Count > 0)
             {
-                _townBlendVertices = Vb(blendVertices.ToArray(), blendVertices.Count * 44);
+                _townBlendVertices = Vb(blendVertices.ToArray(), blendVertices.Count * Vertex.Stride);
                 _townBlendIndices = Ib(blendIndices.ToArray());
                 _townBlendNormals = Vb(blendNormals.ToArray(), blendNormals.Count * 12);
             }
             if (_townInstanceData.Length > 0)
-                _townInstances = _gd.Device.CreateBuffer(new BufferDescription((uint)(_townInstanceData.Length * 64),
+                _townInstances = _gd.Device.CreateBuffer(new BufferDescription((uint)(_townInstanceData.Length * TownInstance.Stride),
                     BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.None, 0));
             if (_townFigureSlots.Length > 0)
-                _townFigureInstances = _gd.Device.CreateBuffer(new BufferDescription((uint)((_townFigureSlots.Length + _townStandInData.Length) * 64),
+                _townFigureInstances = _gd.Device.CreateBuffer(new BufferDescription((uint)((_townFigureSlots.Length + _townStandInData.Length) * TownInstance.Stride),
                     BindFlags.VertexBuffer, ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.None, 0));
             // The shell pass starts each draw at the building's own index, so one placement per building.
             var shellInstances = new TownInstance[buildings];
             for (int b = 0; b < buildings; b++) shellInstances[b] = TownInstance.From(places[b], Vector2.Zero);
-            if (buildings > 0 && shells.Count > 0) _townShellInstances = Vb(shellInstances, buildings * 64);
+            if (buildings > 0 && shells.Count > 0) _townShellInstances = Vb(shellInstances, buildings * TownInstance.Stride);
             PrepareRealTownShadows(modelOf, places);
         }
         catch
@@ -438,7 +438,7 @@ public sealed partial class WorldRenderer
                 }
                 foreach (int index in TownBoxIndices) boxIndices.Add(baseVertex + (uint)index);
             }
-            _townShadowCasters.Add((Vb(boxVertices.ToArray(), boxVertices.Count * 44), Ib(boxIndices.ToArray()),
+            _townShadowCasters.Add((Vb(boxVertices.ToArray(), boxVertices.Count * Vertex.Stride), Ib(boxIndices.ToArray()),
                 boxIndices.Count, minimum, maximum));
         }
     }

@@ -298,7 +298,7 @@ public sealed partial class WorldRenderer : IDisposable
         d.VSSetShader(_snowVs); d.PSSetShader(_snowPs);
         // Capped at 8000 flakes, each six vertices; LastSnowFlakes still reports the requested
         // count, not the capped one.
-        d.Draw((uint)(Math.Min(_christmasState.Flakes, 8000) * 6), 0);
+        d.Draw((uint)(Math.Min(_christmasState.Flakes, NativeChristmas.MaximumFlakes) * 6), 0);
         // And back on the world's shaders and layout for the hands, so nothing later in the frame runs on the snow's half-state
         d.IASetInputLayout(_gd.WorldLayout);
         d.VSSetShader(_gd.WorldVS); d.PSSetShader(_gd.WorldPSBlend);
@@ -321,7 +321,7 @@ public sealed partial class WorldRenderer : IDisposable
     {
         var p = _christmasProfile;
         // The bulb budget is capped at 1500 whatever the profile asks for.
-        var budget = Math.Min(_christmasState.Bulbs, 1500);
+        var budget = Math.Min(_christmasState.Bulbs, NativeChristmas.MaximumBulbs);
         // The cached list is reused while the eye stays within 6 units of where it was built (36
         // is 6 squared) and the lamp count and budget are unchanged. A NaN _bulbsAt forces a
         // rebuild.
@@ -371,7 +371,7 @@ public sealed partial class WorldRenderer : IDisposable
             for (var k = 0; k < p.Crown; k++)
             {
                 var angle = k / (float)p.Crown * MathF.PI * 2f + i * 0.7f;
-                var point = lamps[i] + new Vector3(MathF.Cos(angle) * ConeSpread, -0.28f, MathF.Sin(angle) * ConeSpread);
+                var point = lamps[i] + new Vector3(MathF.Cos(angle) * 0.42f, -0.28f, MathF.Sin(angle) * 0.42f);
                 _christmasBulbs.Add(new ChristmasBulb(point, (i + k * 2) % p.LightColours.Length, i * 1.3f + k * 1.9f));
             }
         return _christmasBulbs;

@@ -580,7 +580,7 @@ public sealed partial class WorldRenderer : IDisposable
     public bool LastAntialiasingActive { get; private set; }
 
     /// <summary>The fixed odd-sample resolve used by the bounded native shader edge filter.</summary>
-    public int LastAntialiasingShaderSamples => LastAntialiasingActive ? 9 : 0;
+    public int LastAntialiasingShaderSamples => LastAntialiasingActive ? NativeAntialiasing.MaximumShaderSamples : 0;
 
     /// <summary>The D3D multisample count retained by the native depth and present surfaces.</summary>
     public int LastMultisampleCount => LastAntialiasingActive
