@@ -102,14 +102,14 @@ internal static class ChurchLighting
     {
         static Vector3 Centre(Vector3[] c) => (c[0] + c[1] + c[2] + c[3]) / 4f;
 
-        static string R(float x)
+        static string Halves(float x)
             => MathF.Round(x * 2, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture);
 
         static string PaneCell(Vector3 normal, Vector3 centre)
         {
             // Walls facing mostly X are split into bays along Z, others along X.
             var at = MathF.Abs(normal.X) >= MathF.Abs(normal.Z) ? centre.Z : centre.X;
-            return $"{R(normal.X)},{R(normal.Y)},{R(normal.Z)}|{(int)MathF.Floor(Vector3.Dot(centre, normal) / PlaneCell)}|{(int)MathF.Floor(at / CellAcross)}|{(int)MathF.Floor(centre.Y / CellUp)}";
+            return $"{Halves(normal.X)},{Halves(normal.Y)},{Halves(normal.Z)}|{(int)MathF.Floor(Vector3.Dot(centre, normal) / PlaneCell)}|{(int)MathF.Floor(at / CellAcross)}|{(int)MathF.Floor(centre.Y / CellUp)}";
         }
 
         static Vector3 SafeNormalize(Vector3 v)

@@ -19,13 +19,13 @@ internal sealed class NativeGeometryCatalogue
     public Dictionary<string, NativeGeometryProfile> Shells { get; } = new(StringComparer.Ordinal);
     internal static NativeGeometryCatalogue Read(Stream stream)
     {
-        static bool Hash(string? y) => y?.Length == 64 && y.All(Uri.IsHexDigit);
+        static bool IsSha256(string? text) => text?.Length == 64 && text.All(Uri.IsHexDigit);
         if (stream.Length > 64L * 1024) throw new InvalidDataException("Native profile catalogue too large.");
         using JsonDocument d = JsonDocument.Parse(stream);
         JsonElement r = d.RootElement;
         if (r.GetProperty("format").GetString() != "funcraft-native-profiles-v1") throw new InvalidDataException("Unknown native profile format.");
         string bank = r.GetProperty("sourceBankSha256").GetString() ?? "", index = r.GetProperty("sourceIndexSha256").GetString() ?? "";
-        if (!Hash(bank) || !Hash(index)) throw new InvalidDataException("Native profile source identity missing.");
+        if (!IsSha256(bank) || !IsSha256(index)) throw new InvalidDataException("Native profile source identity missing.");
         NativeGeometryCatalogue output = new() { BankHash = bank };
         JsonElement profiles = r.GetProperty("profiles");
         if (profiles.GetArrayLength() > 16) throw new InvalidDataException("Too many geometry profiles.");
@@ -35,7 +35,7 @@ internal sealed class NativeGeometryCatalogue
             // The file path is rebuilt from model and kind and compared exactly, and the model
             // name allows only ASCII letters, digits, '-' and '_', so a path cannot name another
             // location.
-            if (string.IsNullOrEmpty(model) || model.Length > 96 || model.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_') || (kind != "surface" && kind != "shell") || !Hash(sha) || x.GetProperty("sourceIndexSha256").GetString() != index || file != $"realtown/{kind}-profiles/{model}-{(kind == "surface" ? "surface" : "high")}-r1.bin") throw new InvalidDataException("Invalid geometry profile identity/path.");
+            if (string.IsNullOrEmpty(model) || model.Length > 96 || model.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_') || (kind != "surface" && kind != "shell") || !IsSha256(sha) || x.GetProperty("sourceIndexSha256").GetString() != index || file != $"realtown/{kind}-profiles/{model}-{(kind == "surface" ? "surface" : "high")}-r1.bin") throw new InvalidDataException("Invalid geometry profile identity/path.");
             int bytes = x.GetProperty("bytes").GetInt32(), sourceRows = x.GetProperty("sourceRows").GetInt32();
             if (bytes < 16 || bytes > MaximumRawBytes || sourceRows is < 1 or > 8192) throw new InvalidDataException("Invalid geometry profile bounds.");
             int vertices = kind == "surface" ? x.GetProperty("vertices").GetInt32() : 0, triangles = kind == "surface" ? x.GetProperty("triangles").GetInt32() : 0;
@@ -67,7 +67,7 @@ internal sealed class NativeGeometryCatalogue
         // form always holds a single level.
         if (magic is not (0x31485446u or 0x32485446u) || r.ReadUInt32() != 1)
             throw new InvalidDataException("Unknown optional shell format.");
-        int name = r.ReadUInt16(); if (name is < 1 or > 96 || Encoding.UTF8.GetString(r.ReadBytes(name)) != p.Model) throw new InvalidDataException("Optional shell model differs.");
+        int nameLength = r.ReadUInt16(); if (nameLength is < 1 or > 96 || Encoding.UTF8.GetString(r.ReadBytes(nameLength)) != p.Model) throw new InvalidDataException("Optional shell model differs.");
         int levels = magic == 0x32485446u ? r.ReadByte() : 1;
         if (levels is < 1 or > 3) throw new InvalidDataException("Too many optional shell levels.");
         RealTownPack.Model[] models = new RealTownPack.Model[levels];
@@ -191,12 +191,12 @@ internal sealed class NativeGroundStudMesh
             Vector3 centre = (vertices[indices[i]].Pos + vertices[indices[i + 1]].Pos + vertices[indices[i + 2]].Pos) / 3 + origin;
             // The triangle centre in world space picks a unit cell on X and Z; Y is ignored, so
             // stacked studs share a decision.
-            int cx = (int)MathF.Floor(centre.X), cy = (int)MathF.Floor(centre.Z);
-            if (!MosaicCellKept(cx, cy)) continue;
+            int cx = (int)MathF.Floor(centre.X), cz = (int)MathF.Floor(centre.Z);
+            if (!MosaicCellKept(cx, cz)) continue;
             // A second hash on half-unit cells drops about half of the triangles in kept cells,
             // making the mosaic sparser.
-            int qx = (int)MathF.Floor(centre.X * 2), qy = (int)MathF.Floor(centre.Z * 2);
-            int h = qx * 83492791 ^ (int)(qy * 2971215073L), v = (h ^ (int)((uint)h >> 13)) * 1274126177;
+            int qx = (int)MathF.Floor(centre.X * 2), qz = (int)MathF.Floor(centre.Z * 2);
+            int h = qx * 83492791 ^ (int)(qz * 2971215073L), v = (h ^ (int)((uint)h >> 13)) * 1274126177;
             if (((v ^ (int)((uint)v >> 16)) & 1) != 0) continue;
             for (int j = 0; j < 3; j++)
             {

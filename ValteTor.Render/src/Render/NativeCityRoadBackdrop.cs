@@ -119,7 +119,7 @@ internal static class NativeCityRoadBackdrop
         float dashChunk = MathF.Max(4f, length / 6000f);
         float gap = MathF.Max(5f, length / 4000f);
         Vector2 outer = swatch(0x969696u), dark = swatch(0x262B30u), country = swatch(0x646464u);
-        Vector2 Lines = swatch(0xF4F4F4u);
+        Vector2 paint = swatch(0xF4F4F4u);
         Vector2 accent = swatch(0x00852Bu);
 
         for (int r = 0; r < roads.Length; r++)
@@ -137,7 +137,7 @@ internal static class NativeCityRoadBackdrop
                 for (int side = -1; side <= 1; side += 2)
                 {
                     Band(lower, road, from, to, side * road.HalfRoad,
-                        side * (road.HalfRoad + 0.5f), 0.05f, Lines);
+                        side * (road.HalfRoad + 0.5f), 0.05f, paint);
                     if (wall > 0f)
                         Band(lower, road, from, to, side * (road.HalfRoad + 0.5f),
                             side * (road.HalfRoad + 0.5f + wall), 0.05f, accent);
@@ -159,13 +159,13 @@ internal static class NativeCityRoadBackdrop
                     // Kind 1 gets a centre line running the full period, making it solid apart
                     // from near junctions, plus dashed lines 2.5 either side of it.
                     Band(dashes, road, start, MathF.Min(start + gap, road.Length), -lineWidth * 0.5f,
-                        lineWidth * 0.5f, 0.08f, Lines);
+                        lineWidth * 0.5f, 0.08f, paint);
                     foreach (float offset in new[] { -2.5f, 2.5f })
                         Band(dashes, road, start, end, offset - lineWidth * 0.5f,
-                            offset + lineWidth * 0.5f, 0.08f, Lines);
+                            offset + lineWidth * 0.5f, 0.08f, paint);
                 }
                 else Band(dashes, road, start, end, -lineWidth * 0.5f, lineWidth * 0.5f,
-                    0.08f, Lines);
+                    0.08f, paint);
             }
         }
 
@@ -183,7 +183,7 @@ internal static class NativeCityRoadBackdrop
                 {
                     float offset = side * (n + 0.5f) * 0.5f;
                     Band(dashes, road, a, b, offset - crossingWidth * 0.5f,
-                        offset + crossingWidth * 0.5f, 0.08f, Lines);
+                        offset + crossingWidth * 0.5f, 0.08f, paint);
                 }
             }
 
@@ -199,19 +199,19 @@ internal static class NativeCityRoadBackdrop
                 while (angle <= 0) angle += MathF.Tau;
                 float y = (a.Y + b.Y) * 0.5f;
                 float upper = MathF.Min(a.Road.HalfAll - a.Road.HalfRoad, b.Road.HalfAll - b.Road.HalfRoad);
-                Road wide = a.Road.HalfRoad <= b.Road.HalfRoad ? a.Road : b.Road;
+                Road narrow = a.Road.HalfRoad <= b.Road.HalfRoad ? a.Road : b.Road;
                 // A gap wider than a half turn plus a small margin is filled with a fan round the
                 // node centre, using the narrower road's width; gaps close to a straight line are
                 // skipped.
                 if (angle > MathF.PI + 0.11f)
                 {
                     float start = aa + MathF.PI / 2f, sweep = angle - MathF.PI;
-                    Arc(lower, node.Point, y, wide.HalfRoad, wide.HalfRoad + upper, start, sweep,
+                    Arc(lower, node.Point, y, narrow.HalfRoad, narrow.HalfRoad + upper, start, sweep,
                         0.04f, outer);
-                    Arc(lower, node.Point, y, wide.HalfRoad, wide.HalfRoad + 0.5f,
-                        start, sweep, 0.05f, Lines);
-                    Arc(markings, node.Point, y, 0f, wide.HalfRoad, start, sweep, 0.06f,
-                        wide.Kind == 2 ? country : dark);
+                    Arc(lower, node.Point, y, narrow.HalfRoad, narrow.HalfRoad + 0.5f,
+                        start, sweep, 0.05f, paint);
+                    Arc(markings, node.Point, y, 0f, narrow.HalfRoad, start, sweep, 0.06f,
+                        narrow.Kind == 2 ? country : dark);
                     continue;
                 }
                 if (angle >= MathF.PI - 0.11f) continue;
@@ -243,15 +243,15 @@ internal static class NativeCityRoadBackdrop
                 Arc(lower, center, y, radius - upper, radius, st, sweep2,
                     0.04f, outer);
                 Arc(lower, center, y, radius - 0.5f, radius, st, sweep2,
-                    0.05f, Lines);
+                    0.05f, paint);
                 // Segments are roughly 1.3 units of arc long, with at least two; the road fill is
                 // a fan from the edge crossing point q to the arc.
-                int concave = Math.Max(2, (int)MathF.Ceiling(MathF.Abs(sweep2) * radius / 1.3f));
-                for (int i2 = 0; i2 < concave; i2++)
+                int steps = Math.Max(2, (int)MathF.Ceiling(MathF.Abs(sweep2) * radius / 1.3f));
+                for (int i2 = 0; i2 < steps; i2++)
                 {
                     Triangle(markings, new(q.X, y + 0.06f, q.Y),
-                        At(st + sweep2 * i2 / concave), At(st + sweep2 * (i2 + 1) / concave),
-                        wide.Kind == 2 ? country : dark);
+                        At(st + sweep2 * i2 / steps), At(st + sweep2 * (i2 + 1) / steps),
+                        narrow.Kind == 2 ? country : dark);
                 }
                 continue;
 

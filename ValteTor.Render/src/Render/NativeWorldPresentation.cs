@@ -91,11 +91,11 @@ internal sealed record NativeWorldPresentation(
         if(root.GetProperty("format").GetString()!="funcraft-presentation-v1") throw new InvalidDataException("Unknown presentation format.");
         float sun=root.GetProperty("sunHeight").GetSingle(), fog=root.GetProperty("atmosphere").GetProperty("clearFogDensity").GetSingle();
         var ground=root.GetProperty("ground");
-        double projection=ground.GetProperty("reliefErrorPixels").GetDouble();
+        double reliefError=ground.GetProperty("reliefErrorPixels").GetDouble();
         double range=ground.GetProperty("reliefRangeMetres").GetDouble();
         if(!float.IsFinite(sun)||sun<.1f||sun>1f||!float.IsFinite(fog)||fog<0f||fog>.001f)
             throw new InvalidDataException("Invalid presentation sunlight or air density.");
-        if(!double.IsFinite(projection)||projection<.5||projection>16||!double.IsFinite(range)||range<1500||range>12000)
+        if(!double.IsFinite(reliefError)||reliefError<.5||reliefError>16||!double.IsFinite(range)||range<1500||range>12000)
             throw new InvalidDataException("Invalid ground projection.");
         // A section that exists but is not an object is an error; only complete absence means
         // defaults.
@@ -106,7 +106,7 @@ internal sealed record NativeWorldPresentation(
         JsonElement tone=Section("tone"), water=Section("water"), terrain=Section("terrain");
         var road=Section("road");
         return new(root.GetProperty("enabled").GetBoolean(),sun,fog,
-            ground.GetProperty("enabled").GetBoolean(),projection,range) {
+            ground.GetProperty("enabled").GetBoolean(),reliefError,range) {
             Grade=new(Value(root,"gradeStrength",0,0,1),
                 Value(root,"warmth",0,0,.25f),Value(root,"shadowCool",0,0,.25f),
                 Value(root,"darks",0,0,.5f)),

@@ -121,8 +121,8 @@ public sealed partial class WorldRenderer : IDisposable
             if (gpu.LandQuads != null) version = version * 31 + gpu.Version;
         // The fine map covers 4096 units with its corner at X and Z, so X+2048 is its centre; a
         // rebuild is due once the eye drifts more than 512 from that centre on either axis.
-        bool centered = _nativeLandFine is null || MathF.Abs(eye.X - (_nativeLandFine.X + 2048)) > 512 || MathF.Abs(eye.Z - (_nativeLandFine.Z + 2048)) > 512;
-        if (ReferenceEquals(_nativeLandWorld, sim.World) && version == _nativeLandVersion && !centered) return;
+        bool offCentre = _nativeLandFine is null || MathF.Abs(eye.X - (_nativeLandFine.X + 2048)) > 512 || MathF.Abs(eye.Z - (_nativeLandFine.Z + 2048)) > 512;
+        if (ReferenceEquals(_nativeLandWorld, sim.World) && version == _nativeLandVersion && !offCentre) return;
         // Rebuilds are throttled to one every 1500 ms; a skipped rebuild sets NativeLandPending so
         // callers can tell the maps are stale.
         if (Environment.TickCount64 < _nativeLandNext) { NativeLandPending = true; return; }
@@ -154,8 +154,8 @@ public sealed partial class WorldRenderer : IDisposable
                     // This tile is drawn as a 55/45 blend of another tile's centre colour and its
                     // own.
                     if(tile==BrickPalette.TileForColour(141))
-                    { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int the=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
-                      r=(byte)(px[the]*.55f+r*.45f);g=(byte)(px[the+1]*.55f+g*.45f);b=(byte)(px[the+2]*.55f+b*.45f); }
+                    { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int blendTexel=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
+                      r=(byte)(px[blendTexel]*.55f+r*.45f);g=(byte)(px[blendTexel+1]*.55f+g*.45f);b=(byte)(px[blendTexel+2]*.55f+b*.45f); }
                     var v0w=centre-side-across;var v1w=centre-side+across;var v2w=centre+side+across+lift;var v3w=centre+side-across;
                     NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v2w,v3w,r,g,b);
                 }
@@ -301,26 +301,26 @@ public sealed partial class WorldRenderer : IDisposable
         if(sim.Edition==WorldEdition.Brick)return EmitBrickPartInHand(sim,playerIndex,center,right,up,forward);
         if(sim.HasCarriedCake(playerIndex))return false;
         int slot=playerIndex switch{2=>sim.HotbarIndex2,3=>sim.HotbarIndex3,4=>sim.HotbarIndex4,_=>sim.HotbarIndex};
-        Placeable selected=playerIndex switch{2=>sim.Selected2,3=>sim.Selected3,4=>sim.Selected4,_=>sim.Selected};int dense=slot;
+        Placeable selected=playerIndex switch{2=>sim.Selected2,3=>sim.Selected3,4=>sim.Selected4,_=>sim.Selected};int cacheKey=slot;
         // Only player 1 can hold a crafted item. Its cache key is -id-1000, which stays negative
         // and so never clashes with a hotbar slot key.
         if(playerIndex==1&&sim.SelectedCraftedId>=0&&sim.SelectedCraftedCount>0)
         {
             var crafted=Simulation.CraftedPlaceBlock(sim.SelectedCraftedId);
             if(crafted is null)return false;
-            selected=new Placeable(crafted.Value);dense=-sim.SelectedCraftedId-1000;_lastSelectedHandName=sim.SelectedCraftedName;
+            selected=new Placeable(crafted.Value);cacheKey=-sim.SelectedCraftedId-1000;_lastSelectedHandName=sim.SelectedCraftedName;
         }
         else _lastSelectedHandName=selected.Name;
         _lastSelectedHandIsPlan=ItemPreviewMesh.IsBuildPlan(selected);
         // Previews are cached per key, and when the limit is reached the oldest key in insertion
         // order is evicted, so the cache behaves as a FIFO. An empty mesh is not cached and draws
         // nothing.
-        if(!_selectedHandPreviews.TryGetValue(dense,out Vertex[]? values))
+        if(!_selectedHandPreviews.TryGetValue(cacheKey,out Vertex[]? values))
         {
             values=BuildHandPreview(selected,_lastSelectedHandIsPlan);
             if(values.Length==0)return false;
             while(_selectedHandPreviews.Count>=HandPreviewLimit)_selectedHandPreviews.Remove(_selectedHandPreviewOrder.Dequeue());
-            _selectedHandPreviews.Add(dense,values);_selectedHandPreviewOrder.Enqueue(dense);
+            _selectedHandPreviews.Add(cacheKey,values);_selectedHandPreviewOrder.Enqueue(cacheKey);
         }
         bool cake=selected.IsBlock&&CakeEating.IsCake(selected.Block);
         // Cake keeps a deliberate, in-world handheld size while remaining readable as a cake.
