@@ -79,11 +79,9 @@ public sealed class GraphicsDevice : IDisposable
         Atlas = atlas;
         FeatureLevel[] fl = [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0];
         ID3D11Device? dev = null; ID3D11DeviceContext? ctx = null;
-        // software: forceer WARP (geen HW-device-creatie).
-        bool forceWarp = software;
         // Hardware creation is tried only when software is false; a failed hardware attempt falls
         // through to WARP, and IsWarp is set only on that path.
-        bool hwOk = !forceWarp && D3D11.D3D11CreateDevice(null, DriverType.Hardware,
+        bool hwOk = !software && D3D11.D3D11CreateDevice(null, DriverType.Hardware,
             DeviceCreationFlags.BgraSupport, fl, out dev, out ctx).Success;
         if (!hwOk)
         {

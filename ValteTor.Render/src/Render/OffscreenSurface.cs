@@ -31,7 +31,7 @@ public sealed class OffscreenSurface : IRenderSurface, IDisposable, INativeDepth
             Format = Format.R8G8B8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.RenderTarget, CPUAccessFlags = CpuAccessFlags.None, MiscFlags = ResourceOptionFlags.None };
         _color = gd.Device.CreateTexture2D(cd);
-        Rtv = gd.Device.CreateRenderTargetView((Vortice.Direct3D11.ID3D11Resource)_color);
+        Rtv = gd.Device.CreateRenderTargetView(_color);
         // The depth copies the colour description so both have identical size and sample count,
         // which binding them together requires.
         var dd = cd;       // pixel-for-pixel with the colour target: SSAO/sun depth works here too
@@ -40,9 +40,9 @@ public sealed class OffscreenSurface : IRenderSurface, IDisposable, INativeDepth
         dd.Format = Format.R32_Typeless;
         dd.BindFlags = BindFlags.DepthStencil | BindFlags.ShaderResource;
         _depth = gd.Device.CreateTexture2D(dd);
-        Dsv = gd.Device.CreateDepthStencilView((Vortice.Direct3D11.ID3D11Resource)_depth,
+        Dsv = gd.Device.CreateDepthStencilView(_depth,
             new DepthStencilViewDescription(DepthStencilViewDimension.Texture2D, Format.D32_Float));
-        DepthResource = gd.Device.CreateShaderResourceView((Vortice.Direct3D11.ID3D11Resource)_depth,
+        DepthResource = gd.Device.CreateShaderResourceView(_depth,
             new ShaderResourceViewDescription(Vortice.Direct3D.ShaderResourceViewDimension.Texture2D, Format.R32_Float, 0, 1));
         var sd = cd; sd.Usage = ResourceUsage.Staging; sd.BindFlags = BindFlags.None; sd.CPUAccessFlags = CpuAccessFlags.Read;
         _staging = gd.Device.CreateTexture2D(sd);
@@ -58,7 +58,7 @@ public sealed class OffscreenSurface : IRenderSurface, IDisposable, INativeDepth
         // frame would be overwritten.
         if (_captureCount != 0)
             throw new InvalidOperationException("Drain queued captures before synchronous capture.");
-        _gd.Ctx.CopyResource((Vortice.Direct3D11.ID3D11Resource)_staging, (Vortice.Direct3D11.ID3D11Resource)_color);
+        _gd.Ctx.CopyResource(_staging, _color);
         var outBuf = new byte[Width*Height*4];
         ReadCapture(_staging, outBuf);
         return outBuf;
@@ -84,9 +84,7 @@ public sealed class OffscreenSurface : IRenderSurface, IDisposable, INativeDepth
             catch { second?.Dispose(); throw; }
         }
         // Writes to the slot after the oldest pending frame, wrapping modulo 2.
-        _gd.Ctx.CopyResource((Vortice.Direct3D11.ID3D11Resource)
-                                 _captureRing[(_captureRead + _captureCount) % 2],
-                             (Vortice.Direct3D11.ID3D11Resource)_color);
+        _gd.Ctx.CopyResource(_captureRing[(_captureRead + _captureCount) % 2], _color);
         _captureCount++;
     }
 

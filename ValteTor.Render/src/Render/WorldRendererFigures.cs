@@ -60,14 +60,13 @@ public sealed partial class WorldRenderer
                 return;
             }
 
-            Player pilotPlayer = slot switch
+            Player player = slot switch
             {
                 2 => sim.Player2,
                 3 => sim.Player3,
                 4 => sim.Player4,
                 _ => sim.Player
             };
-            Player player = pilotPlayer;
             // Player 1 pilots the boat through InBoat, while split players pilot it only when
             // BoatSplitDriver names their slot.
             bool boatScenePilot = slot == 1
