@@ -12,7 +12,7 @@ namespace ValteTor.Ui;
 /// </summary>
 /// <param name="Checkbox">The node displays as a checkbox whose state is Binding
 /// resolved as truthy/falsy. Read from an optional <c>"checkbox"</c> JSON field;
-/// absent (the shipped default) keeps the r023-exact flat tile — round sentinel
+/// absent (the shipped default) keeps the flat tile — round sentinel
 /// haabs items build no element, so the parser must not invent one.</param>
 public sealed record UiTile(string Id, string Icon, string Label, string Tooltip,
     string Command, string Key, IReadOnlyList<string> When,
@@ -26,7 +26,7 @@ public sealed record UiTile(string Id, string Icon, string Label, string Tooltip
 public sealed record UiGroup(string Id, string Title, int Columns, IReadOnlyList<UiTile> Tiles);
 
 /// <summary>
-/// The r023-exact radial control menu. Real stat groups ring around a central
+/// The radial control menu. Real stat groups ring around a central
 /// info circle; stats fill the sizing before actions do. This is the radial's
 /// own JSON model (<c>ui_configs/radial.json</c>): one circle at a time fits a
 /// screen, so grouping — not pagination — is what scales it. Mechanic, never
