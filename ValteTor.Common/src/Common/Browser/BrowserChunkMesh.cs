@@ -1,4 +1,5 @@
 using System;
+using ValteTor.Core;
 
 namespace ValteTor.Common.Browser;
 
@@ -21,6 +22,6 @@ public sealed record BrowserChunkMesh(
     /// <summary>
     /// Origin is chunk coordinate times 16, so X = -2 gives OriginX -32.
     /// </summary>
-    public int OriginX => X * 16;
-    public int OriginZ => Z * 16;
+    public int OriginX => X * Chunk.SX;
+    public int OriginZ => Z * Chunk.SZ;
 }

@@ -59,7 +59,7 @@ public sealed partial class BrowserGameSession
             case BrowserCommand.FigureAction:
                 // Figure ids run 0..37 and the browser sends actions as 1..3; v-1 turns that into
                 // the 0..2 index RequestFigureAction receives.
-                if(a<0||a>=38||v<1||v>3)return false;
+                if(a<0||a>=FigureCatalog.TotalCount||v<1||v>3)return false;
                 if(!g.IsFigureFoundForLocal(a,local)){g.LastCraft="Ontmoet dit figuur eerst om de acties op jouw spaarkaart te gebruiken.";return false;}
                 return ResumeBrowserFigureMenu(g.RequestFigureAction(a,v-1,out requestError,local));
             case BrowserCommand.FollowTreasure: return g.FollowAlbumTreasure(a);

@@ -111,9 +111,9 @@ namespace ValteTor.Common.Browser {
                 Redo = city.Redo.Count == 0 ? "" : city.Redo[^1].Label,
                 Water = CaptureCityWater(city, runtime, origin),
                 Stats = new BrowserCityStats(
-                    world.PlacedTownSets.Count, 4096,
-                    world.Scenery?.Count ?? 0, 32768,
-                    world.Landscape?.EditedRegions ?? 0, own ? 16 * 1024 : 0,
+                    world.PlacedTownSets.Count, World.MaximumPlacedTownSets,
+                    world.Scenery?.Count ?? 0, CityScenery.MaxProps,
+                    world.Landscape?.EditedRegions ?? 0, own ? CityLandscape.MaxRegions : 0,
                     _engine.CityBuiltBytes(), world.Works?.Bridges.Count ?? 0,
                     world.Works?.BridgeParts ?? 0, world.Works?.Lines.Count ?? 0,
                     world.Works?.Pieces ?? 0, world.Works?.Trains.Count ?? 0),
@@ -130,8 +130,8 @@ namespace ValteTor.Common.Browser {
             // The length check is done first because it is cheap. A string longer than the limit
             // cannot fit in that many UTF-8 bytes, so the full byte count runs only for shorter
             // strings.
-            if (string.IsNullOrEmpty(json) || json.Length > RoadEditsMaximumJsonBytes
-                || Encoding.UTF8.GetByteCount(json) > RoadEditsMaximumJsonBytes) {
+            if (string.IsNullOrEmpty(json) || json.Length > 16_384
+                || Encoding.UTF8.GetByteCount(json) > 16_384) {
                 return BuildingSwapsJson(Fail("Dit bestand voor gebouwkeuzes is leeg of te groot."));
             }
             CityBuildingSwapReport report;
@@ -149,7 +149,7 @@ namespace ValteTor.Common.Browser {
                 else DressingKeys(root, "format", "key", "swaps");
                 if (root.GetProperty("format").GetString()
                     != "funcraft-city-building-swaps-v1") throw new FormatException();
-                JsonElement swaps = DressingArray(root, "swaps", 8);
+                JsonElement swaps = DressingArray(root, "swaps", Simulation.MaximumCityBuildingSwaps);
                 CityBuildingSwap[] values = new CityBuildingSwap[
                     swaps.GetArrayLength()];
                 int count = 0;
@@ -213,8 +213,8 @@ namespace ValteTor.Common.Browser {
             if (_engine == null || SharedRoom) return DressingJson(Fail(
                 "Kustaanvulling is alleen beschikbaar in je eigen lokale startstad."));
             // This uses the same two-step check as the swaps file, with a fixed limit of 1 MiB.
-            if (string.IsNullOrEmpty(json) || json.Length > 1024 * 1024
-                || Encoding.UTF8.GetByteCount(json) > 1024 * 1024) {
+            if (string.IsNullOrEmpty(json) || json.Length > DressingMaximumJsonBytes
+                || Encoding.UTF8.GetByteCount(json) > DressingMaximumJsonBytes) {
                 return DressingJson(Fail("Dit kustbestand is leeg of te groot."));
             }
             CityDressingReport report;
@@ -241,19 +241,19 @@ namespace ValteTor.Common.Browser {
                 DressingKeys(root, names.ToArray());
                 if (root.GetProperty("format").GetString()
                     != "funcraft-city-dressing-v1") throw new FormatException();
-                JsonElement patchItems = DressingArray(root, "patches", 16);
-                JsonElement propItems = DressingArray(root, "props", 1536);
-                JsonElement landmarkItems = DressingArray(root, "landmarks", 4);
+                JsonElement patchItems = DressingArray(root, "patches", Simulation.DressingMaximumPatches);
+                JsonElement propItems = DressingArray(root, "props", Simulation.DressingMaximumProps);
+                JsonElement landmarkItems = DressingArray(root, "landmarks", Simulation.DressingMaximumLandmarks);
                 List<CityDressingPatch> patches = new();
                 int cellCount = 0;
                 foreach (JsonElement item in patchItems.EnumerateArray()) {
                     DressingKeys(item, "id", "cells");
-                    JsonElement cellItems = DressingArray(item, "cells", 8192);
+                    JsonElement cellItems = DressingArray(item, "cells", Simulation.DressingMaximumCells);
                     // The 8192 cap applies to all patches combined, not to each one. For example,
                     // 16 patches of 600 cells each makes 9600 and is rejected, even though every
                     // single patch is under the cap.
                     cellCount += cellItems.GetArrayLength();
-                    if (cellCount > 8192) throw new FormatException();
+                    if (cellCount > Simulation.DressingMaximumCells) throw new FormatException();
                     List<CityDressingCell> cells = new();
                     foreach (JsonElement row in cellItems.EnumerateArray()) {
                         // Each cell row is a positional array of five items. Index 3 is a ground
@@ -287,7 +287,7 @@ namespace ValteTor.Common.Browser {
                 }
                 List<CityDressingLandmark> buildings = new();
                 if (hasBuildings) {
-                    JsonElement buildingItems = DressingArray(root, "buildings", 40);
+                    JsonElement buildingItems = DressingArray(root, "buildings", Simulation.DressingMaximumBuildings);
                     foreach (JsonElement row in buildingItems.EnumerateArray()) {
                         DressingKeys(row, "model", "x", "z", "turns");
                         buildings.Add(new CityDressingLandmark(
@@ -298,7 +298,7 @@ namespace ValteTor.Common.Browser {
                 }
                 List<CityDressingVergeProp> verge = new();
                 if (hasVerge) {
-                    JsonElement vergeItems = DressingArray(root, "verge", 512);
+                    JsonElement vergeItems = DressingArray(root, "verge", Simulation.DressingMaximumVerge);
                     foreach (JsonElement row in vergeItems.EnumerateArray()) {
                         // Verge coordinates are the only fractional positions here. Non-numbers
                         // and NaN or infinity are rejected, so that only finite values reach the
@@ -319,7 +319,7 @@ namespace ValteTor.Common.Browser {
                 List<CityDressingReplacement> replacements = new();
                 List<CityDressingExpectedRoad> roads = new();
                 if (hasReplacements) {
-                    JsonElement replacementItems = DressingArray(root, "replacements", 4096);
+                    JsonElement replacementItems = DressingArray(root, "replacements", Simulation.DressingMaximumReplacements);
                     foreach (JsonElement row in replacementItems.EnumerateArray()) {
                         DressingKeys(row, "expected", "roadId", "kind", "variant");
                         JsonElement expected = row.GetProperty("expected");
@@ -339,7 +339,7 @@ namespace ValteTor.Common.Browser {
                     }
                     // Street roads are parsed only together with replacements, and each road needs
                     // all ten keys. "green" must be a JSON boolean.
-                    JsonElement roadItems = DressingArray(root, "streetRoads", 256);
+                    JsonElement roadItems = DressingArray(root, "streetRoads", Simulation.DressingMaximumStreetRoads);
                     foreach (JsonElement row in roadItems.EnumerateArray()) {
                         DressingKeys(row, "id", "kind", "shape", "x0", "z0",
                             "x1", "z1", "bendX", "bendZ", "green");
@@ -465,7 +465,7 @@ namespace ValteTor.Common.Browser {
                 writer.WriteNumber("props", report.Props);
                 // The undo label is fixed, so every landscape operation appears under the same
                 // undo name.
-                writer.WriteString("undoLabel", "verfraaid");
+                writer.WriteString("undoLabel", Simulation.LandscapeOpsLabel);
                 writer.WriteStartArray("skipped");
                 foreach (CityLandscapeOpsSkip skip in report.Skipped ?? []) {
                     writer.WriteStartObject(); writer.WriteString("id", skip.Id);

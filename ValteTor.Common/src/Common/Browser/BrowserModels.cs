@@ -1,3 +1,5 @@
+using ValteTor.Core;
+
 namespace ValteTor.Common.Browser;
 
 /// <summary>Browser geometry for one LEGO design.</summary>
@@ -63,5 +65,5 @@ public sealed record BrowserAssets(int AtlasWidth, int AtlasHeight, byte[] Atlas
     public BrowserTownSet[] TownSets { get; init; } = [];
 
     /// <summary>Overworld water tile index.</summary>
-    public int WaterTile { get; init; } = 9;
+    public int WaterTile { get; init; } = (int)Tile.Water;
 }

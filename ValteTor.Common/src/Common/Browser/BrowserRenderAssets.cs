@@ -253,7 +253,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
         float[] b = candidate.Vertices;
         // Each vertex is 11 floats as written by Flatten; a length or index-order mismatch means
         // different topology, so the candidate cannot be a recolour of the source.
-        if (a.Length != b.Length || a.Length % 11 != 0 ||
+        if (a.Length != b.Length || a.Length % BrowserChunkMesh.VertexComponents != 0 ||
             !source.Indices.AsSpan().SequenceEqual(candidate.Indices))
         {
             return false;
@@ -266,7 +266,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
         atlas.GetUV((Tile)tile, out float u0, out float v0, out float u1, out float v1);
         float colourU = (u0 + u1) * 0.5f;
         float colourV = (v0 + v1) * 0.5f;
-        for (int v = 0; v < a.Length; v += 11)
+        for (int v = 0; v < a.Length; v += BrowserChunkMesh.VertexComponents)
         {
             // A vertex with a non-zero atlas rect width or height samples its colour through
             // AtlasRect X/Y (floats 6 and 7); otherwise the colour lives in the plain UV (floats 3
@@ -277,7 +277,7 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
             bool coloured = atlasVertex
                 ? a[v + 6] == expectedU && a[v + 7] == expectedV
                 : a[v + 3] == expectedU && a[v + 4] == expectedV;
-            for (int f = 0; f < 11; f++)
+            for (int f = 0; f < BrowserChunkMesh.VertexComponents; f++)
             {
                 float expected = a[v + f];
                 if (coloured)
@@ -317,11 +317,11 @@ public sealed record BrowserVisualAssets(BrowserVisualMesh[] Meshes)
     /// </summary>
     internal static float[] Flatten(List<Vertex> vertices)
     {
-        var values = new float[vertices.Count * 11];
+        var values = new float[vertices.Count * BrowserChunkMesh.VertexComponents];
         for (int i = 0; i < vertices.Count; i++)
         {
             Vertex v = vertices[i];
-            int o = i * 11;
+            int o = i * BrowserChunkMesh.VertexComponents;
             values[o] = v.Pos.X;
             values[o + 1] = v.Pos.Y;
             values[o + 2] = v.Pos.Z;

@@ -94,7 +94,7 @@ public sealed class BrowserVisualCapture
                 int peer = remote.PeerSlot > 0 ? remote.PeerSlot : remote.Slot, peerLocal = remote.LocalSlot > 0 ? remote.LocalSlot : 1;
                 Vector3 at = pilot ? anchor.Position : remote.Pos;
                 Group($"remote:{peer}:{peerLocal}", at, () => _writer.EmitPlayerCharacter3D(at, pilot ? anchor.Yaw : remote.Yaw,
-                    (Tile?)Appearance(remote.ColorTile) ?? Tile.Gold, Appearance(remote.HatTile), Appearance(remote.SkinTile) ?? Tile.BrickModel35,
+                    Appearance(remote.ColorTile) ?? Tile.Gold, Appearance(remote.HatTile), Appearance(remote.SkinTile) ?? Tile.BrickModel35,
                     Appearance(remote.HairTile), Appearance(remote.EyeTile) ?? Tile.BrickModel00, Appearance(remote.AccessoryTile),
                     Appearance(remote.CapeTile), (Simulation.Emote)remote.EmoteId, (Simulation.PlayerExtra)remote.ExtraKind,
                     Appearance(remote.ExtraTile) ?? Tile.BrickModel07, pilot || remote.Sitting, !pilot && remote.Crouching,
@@ -313,11 +313,11 @@ public sealed class BrowserVisualCapture
         // group anchored at its position.
         void Group(string key, Vector3 anchor, Action emit)
         {
-            int box = _boxes.Count / 15, triangle = _triangles.Count;
+            int box = _boxes.Count / SceneGeometryWriter.BoxComponents, triangle = _triangles.Count;
             _owner = key;
             emit();
             _owner = "";
-            int boxes = _boxes.Count / 15 - box, triangles = _triangles.Count - triangle;
+            int boxes = _boxes.Count / SceneGeometryWriter.BoxComponents - box, triangles = _triangles.Count - triangle;
             if (boxes > 0 || triangles > 0)
                 _groups.Add(new BrowserVisualGroup(key, box, boxes, triangle, triangles) { Anchor = [anchor.X, anchor.Y, anchor.Z] });
         }
@@ -341,11 +341,11 @@ public sealed class BrowserVisualCapture
     /// <summary>Eleven floats per vertex: position, uv, light, atlas rectangle and local light.</summary>
     static float[] Flatten(List<Vertex> vertices)
     {
-        var result = new float[vertices.Count * 11];
+        var result = new float[vertices.Count * BrowserChunkMesh.VertexComponents];
         for (int i = 0; i < vertices.Count; i++)
         {
             var v = vertices[i];
-            int o = i * 11;
+            int o = i * BrowserChunkMesh.VertexComponents;
             result[o] = v.Pos.X; result[o + 1] = v.Pos.Y; result[o + 2] = v.Pos.Z;
             result[o + 3] = v.UV.X; result[o + 4] = v.UV.Y; result[o + 5] = v.Light;
             result[o + 6] = v.AtlasRect.X; result[o + 7] = v.AtlasRect.Y; result[o + 8] = v.AtlasRect.Z; result[o + 9] = v.AtlasRect.W;
