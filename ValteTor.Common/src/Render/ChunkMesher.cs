@@ -10,7 +10,7 @@ public static class ChunkMesher
     static readonly int[][] D = new[]
     { new[]{0,1,0}, new[]{0,-1,0}, new[]{0,0,1}, new[]{0,0,-1}, new[]{1,0,0}, new[]{-1,0,0} };
     /// <summary>
-    /// Brightness per face in D order: up, down, +z, -z, +x, -x.
+    /// Brightness per face in the direction order above: up, down, +z, -z, +x, -x.
     /// </summary>
     static readonly float[] Face = { 1f, .5f, .86f, .80f, .74f, .68f };
 
@@ -246,7 +246,7 @@ public static class ChunkMesher
                 // stay at full brightness and ignore local light in the factor.
                 if (skyTop < 0 || y >= skyTop)
                 {
-                    factor = 1.00f;
+                    factor = SkyLitLight;
                 }
                 else
                 {

@@ -82,11 +82,11 @@ public static class FruitCakeMesh
             // height up to this one, starting at 0.05.
             foreach (var (height, tile) in Layers)
             {
-                Quad(Point(a0, IcingTop, top), Point(a0, IcingTop, height), Point(a1, IcingTop, height), Point(a1, IcingTop, top), tile, sideOutward);
+                Quad(Point(a0, CakeEating.FruitCakeRadius, top), Point(a0, CakeEating.FruitCakeRadius, height), Point(a1, CakeEating.FruitCakeRadius, height), Point(a1, CakeEating.FruitCakeRadius, top), tile, sideOutward);
                 top = height;
             }
-            Triangle(Center(IcingTop), Point(a0, IcingTop, IcingTop), Point(a1, IcingTop, IcingTop), Tile.CakeTop, Vector3.UnitY);
-            Triangle(Center(.05f), Point(a0, IcingTop, .05f), Point(a1, IcingTop, .05f), Tile.CakeSide, -Vector3.UnitY);
+            Triangle(Center(IcingTop), Point(a0, CakeEating.FruitCakeRadius, IcingTop), Point(a1, CakeEating.FruitCakeRadius, IcingTop), Tile.CakeTop, Vector3.UnitY);
+            Triangle(Center(.05f), Point(a0, CakeEating.FruitCakeRadius, .05f), Point(a1, CakeEating.FruitCakeRadius, .05f), Tile.CakeSide, -Vector3.UnitY);
         }
         // Cut walls are only needed when a gap exists. Wall 0 closes the face at angle 0, and wall
         // 1 closes the face at the far end of the last portion.
@@ -102,7 +102,7 @@ public static class FruitCakeMesh
                 float top = .05f;
                 foreach (var (height, tile) in Layers)
                 {
-                    Quad(Center(top), Center(height), Point(angle, IcingTop, height), Point(angle, IcingTop, top), tile, outward);
+                    Quad(Center(top), Center(height), Point(angle, CakeEating.FruitCakeRadius, height), Point(angle, CakeEating.FruitCakeRadius, top), tile, outward);
                     top = height;
                 }
             }

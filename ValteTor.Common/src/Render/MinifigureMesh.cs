@@ -186,12 +186,12 @@ public static class MinifigureMesh
                 float first = s * 2 * MathF.PI / n;
                 float second = (s + 1) * 2 * MathF.PI / n;
                 // Caps: a fan at the last ring faces up at full light, and a fan at the first ring
-                // is wound the other way and lit at FriendsScale.
+                // is wound the other way and lit at 0.6.
                 int flat = ys.Length - 1;
                 BrickPartMeshBuilder.Triangle(mesh, atlas, tile, new Vector3(0, ys[flat], 0),
                     Point(second, flat), Point(first, flat), 1f);
                 BrickPartMeshBuilder.Triangle(mesh, atlas, tile, new Vector3(0, ys[0], 0),
-                    Point(first, 0), Point(second, 0), FriendsScale);
+                    Point(first, 0), Point(second, 0), .6f);
             }
         }
 

@@ -62,7 +62,7 @@ public readonly struct PlayerAvatarPose
         if (headPart) return point + new Vector3(0f, -0.82f, 0.14f);
         float rel = point.Y - 0.85f;
         // Rotates the torso forward by 0.45 rad about the hip height 0.85 in the Y–Z plane, then
-        // drops it by SeatedForwardExtent.
+        // drops it by 0.65.
         return new Vector3(point.X, 0.85f + rel * cos - point.Z * sin - SeatedForwardExtent, rel * sin + point.Z * cos);
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class SceneGeometryWriter
         {
             ArcadeBox(origin + new Vector3(0, -.3f, 43), new Vector3(12, .6f, 116), Tile.BrickEarthBlue, 0, 0);
             for (int lane = -1; lane <= 1; lane++)
-                ArcadeBox(origin + new Vector3(lane * 3.2f, -.032f, 43), new Vector3(3, .08f, 116), Tile.BrickModel00, 0, 0);
+                ArcadeBox(origin + new Vector3(lane * ArcadeRound.RunnerLaneWidth, -.032f, 43), new Vector3(3, .08f, 116), Tile.BrickModel00, 0, 0);
             for (int i = 0; i < ArcadeVenuePlan.RunnerRails.Count; i++)
             {
                 var rail = ArcadeVenuePlan.RunnerRails[i];
@@ -23,7 +23,7 @@ public sealed partial class SceneGeometryWriter
             ArcadeGate(origin + new Vector3(0, 0, -2), 10, 0, false);
             for (int row = 0; row < 3; row++)
                 for (int i = 0; i <= row; i++)
-                    ArcadeBox(origin + new Vector3((row - 1) * 3.2f + (i - row * .5f) * .35f, .055f, -1), new Vector3(.22f, .06f, .4f), Tile.BrickModel14, 0, 0);
+                    ArcadeBox(origin + new Vector3((row - 1) * ArcadeRound.RunnerLaneWidth + (i - row * .5f) * .35f, .055f, -1), new Vector3(.22f, .06f, .4f), Tile.BrickModel14, 0, 0);
             for (int side = -1; side <= 1; side += 2)
                 for (int z = 7; z <= 23; z += 16)
                 {
@@ -42,7 +42,7 @@ public sealed partial class SceneGeometryWriter
                 // Atan2 of x over z gives the yaw that turns the box's length along the segment;
                 // the extra unit of length overlaps neighbouring pieces so corners show no gaps.
                 float segmentYaw = MathF.Atan2(span.X, span.Z);
-                ArcadeBox(origin + (from + to) * .5f + new Vector3(0, -.017f, 0), new Vector3(8.6f, .05f, span.Length() + 1), Tile.BrickModel00, segmentYaw, 0);
+                ArcadeBox(origin + (from + to) * .5f + new Vector3(0, -.017f, 0), new Vector3(ArcadeRound.KartRoadWidth, .05f, span.Length() + 1), Tile.BrickModel00, segmentYaw, 0);
             }
             for (int i = 0; i < ArcadeRound.KartBarriers.Count; i++)
             {
@@ -59,7 +59,7 @@ public sealed partial class SceneGeometryWriter
             var start = ArcadeRound.Course[1] - ArcadeRound.Course[0];
             float startYaw = MathF.Atan2(start.X, start.Z);
             ArcadeBox(origin + ArcadeRound.Course[0] + Vector3.UnitY * .045f, new Vector3(7, .08f, .8f), Tile.BrickTeal, startYaw, 0);
-            ArcadeGate(origin + ArcadeRound.Course[0], 8.6f, startYaw, true);
+            ArcadeGate(origin + ArcadeRound.Course[0], ArcadeRound.KartRoadWidth, startYaw, true);
             for (int i = -1; i <= 1; i++)
                 ArcadeBox(origin + new Vector3(i * 1.25f, .2f + (i == 0 ? .18f : 0), 0), new Vector3(1.15f, i == 0 ? .76f : .4f, 1.6f),
                     i == 0 ? Tile.BrickModel14 : Tile.BrickEarthBlue, 0, 0);
@@ -85,7 +85,7 @@ public sealed partial class SceneGeometryWriter
             for (int i = 0; i < 14; i++)
                 for (int side = -1; side <= 1; side += 2)
                     ArcadeBox(origin + new Vector3(side * 1.6f, .035f, i * 8 - arcade.Distance % 8f), new Vector3(.14f, .07f, 2.8f), Tile.BrickTeal, 0, 0);
-            for (int i = 0; i < 24; i++)
+            for (int i = 0; i < ArcadeRound.RunnerObjectCapacity; i++)
             {
                 var obstacle = arcade.Obstacles[i];
                 float ahead = obstacle.Distance - arcade.Distance;
@@ -96,14 +96,14 @@ public sealed partial class SceneGeometryWriter
                     ArcadePartGroup?.Invoke(ArcadeObstacles[i]);
                     // Lanes 0, 1 and 2 map to x of -3.2, 0 and 3.2, matching the lane strips laid
                     // in the static arena.
-                    ArcadeRunnerObstacle(origin + new Vector3((obstacle.Lane - 1) * 3.2f, 0, ahead));
+                    ArcadeRunnerObstacle(origin + new Vector3((obstacle.Lane - 1) * ArcadeRound.RunnerLaneWidth, 0, ahead));
                 }
                 var star = arcade.StarsOnRoad[i];
                 ahead = star.Distance - arcade.Distance;
                 if (!star.Consumed && ahead > -7f && ahead < 99f)
                 {
                     ArcadePartGroup?.Invoke(ArcadeStars[i]);
-                    ArcadeStar(origin + new Vector3((star.Lane - 1) * 3.2f, 1.15f, ahead), arcade.RunnerStarYaw(i), 1f);
+                    ArcadeStar(origin + new Vector3((star.Lane - 1) * ArcadeRound.RunnerLaneWidth, 1.15f, ahead), arcade.RunnerStarYaw(i), 1f);
                 }
             }
             ArcadePartGroup?.Invoke("arcade:hearts");
@@ -112,7 +112,7 @@ public sealed partial class SceneGeometryWriter
         }
         else
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ArcadeRound.CheckpointCount; i++)
             {
                 ArcadePartGroup?.Invoke(ArcadeGates[i]);
                 var gate = origin + arcade.Track[i];

@@ -157,7 +157,7 @@ public sealed partial class SceneGeometryWriter
 			// passengers in other brick editions keep unit size.
 			bool flyingSeat = (!seated || pose.Driver) && _atlas.Edition == WorldEdition.Parts;
 			var mount = Matrix4x4.Identity;
-			if (flyingSeat) mount = mount * Matrix4x4.CreateScale(1.4005603f);
+			if (flyingSeat) mount = mount * Matrix4x4.CreateScale(MinifigureMesh.TownsfolkScale);
 			mount = mount * BrickSceneTemplates.Pose(pose.Position, pose.Yaw, pose.Pitch, pose.Roll);
 			EmitMinifigure3D(frame, yaw, colour, Tile.LogSide, Tile.BrickModel35, null,
 				seated, false, pose.Phase * 4f,
