@@ -451,7 +451,7 @@ public static class CircuitDeviceVisuals
                     Box(side * .79f, span * .5f + .41f, -.12f, .13f, span + .3f, .1f, Tile.BrickModel07);
                     // Five rails per unit of span. Each side has a rising chain at z -0.01 and a
                     // falling one at z -0.22, both wrapping modulo span.
-                    for (int rail = 0; rail < (int)(span * 5); rail++)
+                    for (int rail = 0; rail < span * 5; rail++)
                     {
                         float t = ((rail / 5f) + (progress * .4f)) % span;
                         Box(side * .77f, .46f + t, -.01f, .045f, .1f, .055f, Tile.BrickModel31);

@@ -401,8 +401,7 @@ public class DistantTerrainMesh {
             }
         }
 
-        var (wu0, wv0, wu1, wv1) = (0f, 0f, 0f, 0f);
-        _atlas.GetUV(Tile.Water, out wu0, out wv0, out wu1, out wv1);
+        _atlas.GetUV(Tile.Water, out var wu0, out var wv0, out var wu1, out var wv1);
         var waterUv = new Vector2((wu0 + wu1) * 0.5f, (wv0 + wv1) * 0.5f);
         var waterY = System.Math.Clamp(WaterLine, MinY, MaxY);
         for (var zi = 0; zi < cells; zi++)

@@ -53,7 +53,7 @@ public readonly struct PlayerAvatarPose
 
     public Vector3 UpperBody(Vector3 point, bool headPart)
     {
-        float pitch = 0.45f, rad = pitch, sin = MathF.Sin(rad), cos = MathF.Cos(rad);
+        float pitch = 0.45f, sin = MathF.Sin(pitch), cos = MathF.Cos(pitch);
         // Sitting only lowers points by 0.3 with no tilt; the pitch values apply to crouching
         // alone.
         if (Sitting) return point - Vector3.UnitY * 0.3f;

@@ -21,7 +21,7 @@ public sealed class SpaceDestinationSurface
             // Corners on the max edge are clamped one unit inside the region for sampling but keep
             // their true world position. An edit replaces the generated height unless it sits more
             // than 8 below it.
-            var wx=region.MinX+x*step;var wz=region.MinZ+z*step;var sx=Math.Min(wx,region.MaxX-1);var sz=Math.Min(wz,region.MaxZ-1);var y=gen.GroundAt(sx,sz);var editedY=world.EditedTopSolid(sx,sz,out var ignored);if(editedY>=0&&editedY>=y-8)y=editedY;
+            var wx=region.MinX+x*step;var wz=region.MinZ+z*step;var sx=Math.Min(wx,region.MaxX-1);var sz=Math.Min(wz,region.MaxZ-1);var y=gen.GroundAt(sx,sz);var editedY=world.EditedTopSolid(sx,sz,out _);if(editedY>=0&&editedY>=y-8)y=editedY;
             var p=new Vector3(wx,y+1,wz);Corners[z*17+x]=p;Min=Vector3.Min(Min,p);Max=Vector3.Max(Max,p);
         }
         for(var z=0;z<Cells;z++)for(var x=0;x<Cells;x++){
