@@ -155,14 +155,14 @@ public sealed partial class BrowserGameSession
 
 	void ApplySecondaryEdges(BrowserInput i, int local)
 	{
-		void apply(bool edge, BrowserCommand command)
+		void ApplyEdge(bool edge, BrowserCommand command)
 		{ if (edge) ExecuteAction(new() { Command = command }, local); }
-		apply(i.Craft, BrowserCommand.OpenMenu); if (i.Craft) OpenBrowserMenu("craft");
-		apply(i.Tame, BrowserCommand.Tame); apply(i.Untame, BrowserCommand.Untame);
-		apply(i.Whistle, BrowserCommand.Whistle); apply(i.ShooFriends, BrowserCommand.ShooFriends);
-		apply(i.Snowball, BrowserCommand.Snowball); apply(i.Party, BrowserCommand.Party);
-		apply(i.Fish, BrowserCommand.Fish); apply(i.Sleep, BrowserCommand.Sleep);
-		apply(i.WarpHome, BrowserCommand.WarpHome); apply(i.Paint, BrowserCommand.Paint);
+		ApplyEdge(i.Craft, BrowserCommand.OpenMenu); if (i.Craft) OpenBrowserMenu("craft");
+		ApplyEdge(i.Tame, BrowserCommand.Tame); ApplyEdge(i.Untame, BrowserCommand.Untame);
+		ApplyEdge(i.Whistle, BrowserCommand.Whistle); ApplyEdge(i.ShooFriends, BrowserCommand.ShooFriends);
+		ApplyEdge(i.Snowball, BrowserCommand.Snowball); ApplyEdge(i.Party, BrowserCommand.Party);
+		ApplyEdge(i.Fish, BrowserCommand.Fish); ApplyEdge(i.Sleep, BrowserCommand.Sleep);
+		ApplyEdge(i.WarpHome, BrowserCommand.WarpHome); ApplyEdge(i.Paint, BrowserCommand.Paint);
 	}
 
 	void UpdateLocalInput(int local, FrameInput input, float dt)
