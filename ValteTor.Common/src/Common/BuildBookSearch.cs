@@ -17,7 +17,7 @@ public static class BuildBookSearch
     /// Every query word must appear as a substring of the combined fields. An empty or blank query
     /// matches everything.
     /// </summary>
-    public static bool Matches(string query,params string[] fields){var h=Normalize(string.Join(" ",fields));return Normalize(query).Split(' ',StringSplitOptions.RemoveEmptyEntries).All(h.Contains);}
+    public static bool Matches(string query,params string[] fields){var haystack=Normalize(string.Join(" ",fields));return Normalize(query).Split(' ',StringSplitOptions.RemoveEmptyEntries).All(haystack.Contains);}
     public static string GroupAliases(string id)=>id switch{"stenen"=>"steen stenen blok blokken brick bricks","platen"=>"plaat platen bouwplaat plate plates baseplate","tegels"=>"tegel tegels tile tiles","rond"=>"rond ronde round schijf cilinder","natuur"=>"plant planten blad bladeren leaf leaves boom bomen tree flower bloem","daken-bogen"=>"dak daken boog bogen slope arch curved","ramen-deuren"=>"raam ramen deur deuren glas glass window door panel","techniek"=>"techniek technic as wiel wheel axle gear tandwiel","figuren-accessoires"=>"figuur figuren poppetje minifigure minidoll accessoire accessories",_=>"overig overige"};
     /// <summary>
     /// Unknown colour ids add no alias words.

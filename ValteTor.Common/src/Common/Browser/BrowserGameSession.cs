@@ -340,8 +340,8 @@ public sealed partial class BrowserGameSession
     public BrowserFrame Execute(BrowserAction action) => ExecuteForLocal(1, action);
     private bool ExecuteAction(BrowserAction action, int local)
     {
-        var body = _engine;
-        var planet = body.Planetary;
+        var sim = _engine;
+        var planet = sim.Planetary;
         // Without a planetary runtime there is nothing to keep in step, so the action runs
         // directly with no snapshot.
         if (planet is null) return ExecuteActionCore(action, local);
@@ -350,7 +350,7 @@ public sealed partial class BrowserGameSession
         var poses = new (Vector3 Position, Vector3 Velocity, bool Flying, bool Swimming, bool OnGround)[4];
         for (var p = 1; p <= 4; p++)
         {
-            var player = body.LocalPlayer(p);
+            var player = sim.LocalPlayer(p);
             poses[p - 1] = (player.Position, player.Velocity, player.Flying, player.Swimming, player.OnGround);
         }
         // Runs the action, then in the finally block compares each active local player's pose with
@@ -362,14 +362,14 @@ public sealed partial class BrowserGameSession
             // Skip the handoff if the action replaced the engine or its planetary runtime. The
             // snapshot then belongs to a different world, and adopting it would apply old poses to
             // new state.
-            if (ReferenceEquals(body, _engine) && ReferenceEquals(planet, body.Planetary))
+            if (ReferenceEquals(sim, _engine) && ReferenceEquals(planet, sim.Planetary))
             {
                 for (var p = 1; p <= 4; p++)
                 {
                     // Inactive players are skipped even when their fields differ, so only players
                     // in play are pushed into the planetary runtime.
-                    if (!body.IsLocalPlayerActive(p)) continue;
-                    var player = body.LocalPlayer(p);
+                    if (!sim.IsLocalPlayerActive(p)) continue;
+                    var player = sim.LocalPlayer(p);
                     var old = poses[p - 1];
                     if (player.Position != old.Position || player.Velocity != old.Velocity ||
                         player.Flying != old.Flying || player.Swimming != old.Swimming ||
@@ -378,7 +378,7 @@ public sealed partial class BrowserGameSession
                         // These moments freeze the game for local prompts and
                         // applying their immediate offline pose back into the
                         // continent would fight the hidden orbital runtime.
-                        if ((body.ArcadeActive || body.BoardGameActive) && p == 1)
+                        if ((sim.ArcadeActive || sim.BoardGameActive) && p == 1)
                             planet.AdoptCompatibilityPose(p, preserveCamera: true);
                         else
                             planet.AdoptCompatibilityAction(p);
