@@ -173,13 +173,13 @@ public static class BrickPartMeshBuilder
         for (int i = 0; i < part.OpaqueIdx.Count; i += 3)
         {
             // Each triangle is emitted with its last two vertices swapped, reversing its winding.
-            void add(uint index)
+            void AddPosed(uint index)
             {
                 Vertex vertex = part.Opaque[(int)index];
                 vertex.Pos = Vector3.Transform(vertex.Pos, pose);
                 target.Add(vertex);
             }
-            add(part.OpaqueIdx[i]); add(part.OpaqueIdx[i + 2]); add(part.OpaqueIdx[i + 1]);
+            AddPosed(part.OpaqueIdx[i]); AddPosed(part.OpaqueIdx[i + 2]); AddPosed(part.OpaqueIdx[i + 1]);
         }
     }
 
@@ -580,8 +580,8 @@ public static class BrickPartMeshBuilder
             // A vertex counts as on the outer box when it lies within about 2e-5 of either half
             // extent; a triangle with any such vertex, or lying wholly in the top stud band, is
             // exterior.
-            bool onRectangularFace(Vector3 p) => MathF.Abs(p.X) >= halfWidth - .00002f || MathF.Abs(p.Z) >= halfDepth - .00002f;
-            return onRectangularFace(a) || onRectangularFace(b) || onRectangularFace(c)
+            bool OnRectangularFace(Vector3 p) => MathF.Abs(p.X) >= halfWidth - .00002f || MathF.Abs(p.Z) >= halfDepth - .00002f;
+            return OnRectangularFace(a) || OnRectangularFace(b) || OnRectangularFace(c)
                 || Math.Min(a.Y, Math.Min(b.Y, c.Y)) >= height - 0.10002f;
         }
         byte RectangularFace(uint ia, uint ib, uint ic)
@@ -770,9 +770,9 @@ public static class BrickPartMeshBuilder
                     if (value > top) { top = value; topLine = line; }
                 }
                 if (top - bottom <= ProfileEpsilon || !float.IsFinite(bottom) || !float.IsFinite(top)) continue;
-                bool fold = h >= pieces.Count;
-                crossings.Add(new LeafCrossing(bottom, bottomLine, fold ? 0 : 1, fold ? 1 : 0));
-                crossings.Add(new LeafCrossing(top, topLine, fold ? 0 : -1, fold ? -1 : 0));
+                bool isHole = h >= pieces.Count;
+                crossings.Add(new LeafCrossing(bottom, bottomLine, isHole ? 0 : 1, isHole ? 1 : 0));
+                crossings.Add(new LeafCrossing(top, topLine, isHole ? 0 : -1, isHole ? -1 : 0));
             }
             crossings.Sort((a, b) => a.Z.CompareTo(b.Z));
             int piecesInside = 0, holesInside = 0;
@@ -920,8 +920,8 @@ public static class BrickPartMeshBuilder
         var tiles = new Dictionary<uint, Tile>();
         for (int triangle = 0; triangle < source.TriangleCount; triangle++)
         {
-            int base_ = triangle * 3;
-            uint ia = source.Indices[base_], ib = source.Indices[base_ + 1], ic = source.Indices[base_ + 2];
+            int first = triangle * 3;
+            uint ia = source.Indices[first], ib = source.Indices[first + 1], ic = source.Indices[first + 2];
             Vector3 normal = Vector3.Cross(source.Positions[(int)ib] - source.Positions[(int)ia], source.Positions[(int)ic] - source.Positions[(int)ia]);
             if (normal.LengthSquared() < 1.0e-16f) continue;
             // The normal is turned into world space before shading, so shade follows the placed

@@ -444,11 +444,11 @@ public static class BrickPartTerrainMeshBuilder
                         scratch.VisibleImported.Add(imported);
                 }
                 var bodyPaint = new Paint(groundColour, emission, owner);
-                int optionalTopY = plate + definition.HeightPlates;
+                int bodyTop = plate + definition.HeightPlates;
                 for (int x = Math.Max(x0 - 1, part.StudX); x < Math.Min(x1 + 1, part.StudX + part.WidthStuds); x++)
                 for (int z = Math.Max(z0 - 1, part.StudZ); z < Math.Min(z1 + 1, part.StudZ + part.DepthStuds); z++)
                 {
-                    for (int y = plate; y < optionalTopY; y++)
+                    for (int y = plate; y < bodyTop; y++)
                         cells[new(x, y, z)] = lightCount == 0 ? bodyPaint :
                             new(groundColour, MathF.Max(emission,
                                 CityLight(lights, new Vector3(
@@ -460,7 +460,7 @@ public static class BrickPartTerrainMeshBuilder
                     // cover the one-cell ring.
                     if (includeStuds && !detailed && definition.TopStudCount > 0 &&
                         x >= x0 && x < x1 && z >= z0 && z < z1)
-                        studs[new(x, optionalTopY, z)] = lightCount == 0 ? new(groundColour, emission) :
+                        studs[new(x, bodyTop, z)] = lightCount == 0 ? new(groundColour, emission) :
                             new(groundColour, MathF.Max(emission,
                                 CityLight(lights, new Vector3(
                                     x * 0.5f + 0.25f,
@@ -468,7 +468,7 @@ public static class BrickPartTerrainMeshBuilder
                                     z * 0.5f + 0.25f))));
                 }
 
-                mesh.MaxY = Math.Max(mesh.MaxY, (int)Math.Ceiling(optionalTopY * 0.2 + 0.1));
+                mesh.MaxY = Math.Max(mesh.MaxY, (int)Math.Ceiling(bodyTop * 0.2 + 0.1));
             }
         }
     }
@@ -686,8 +686,8 @@ public static class BrickPartTerrainMeshBuilder
             {
                 for (int vertex = oldOpaque; vertex < mesh.Opaque.Count; vertex++)
                 {
-                    var skinned = mesh.Opaque[vertex]; skinned.LocalLight = MathF.Max(skinned.LocalLight, localLight);
-                    mesh.Opaque[vertex] = skinned;
+                    var lit = mesh.Opaque[vertex]; lit.LocalLight = MathF.Max(lit.LocalLight, localLight);
+                    mesh.Opaque[vertex] = lit;
                 }
             }
 
@@ -802,9 +802,9 @@ public static class BrickPartTerrainMeshBuilder
                 ((style & 4) != 0 ? 0.125f : -0.125f)
             : Vector3.Zero;
         // The paint sits 0.002 above the body top so it does not z-fight with that top.
-        float z = (float)part.Definition.BodyHeightWorld + 0.002f;
-        Vector3 Point(float x, float y) =>
-            Vector3.Transform(new(x, z, y), pose) + diagonalOffset;
+        float paintY = (float)part.Definition.BodyHeightWorld + 0.002f;
+        Vector3 Point(float x, float z) =>
+            Vector3.Transform(new(x, paintY, z), pose) + diagonalOffset;
         int oldOpaque = mesh.Opaque.Count;
         BrickPartMeshBuilder.Quad(
             mesh,
@@ -817,7 +817,7 @@ public static class BrickPartTerrainMeshBuilder
             1,
             localLight);
         // The pattern origin takes the diagonal offset twice, while the quad corners take it once.
-        var patternOrigin = Vector3.Transform(new(0, z, 0), pose) + diagonalOffset * 2;
+        var patternOrigin = Vector3.Transform(new(0, paintY, 0), pose) + diagonalOffset * 2;
         var patternNormal = Vector3.TransformNormal(
             alongX ? Vector3.UnitX : Vector3.UnitZ, pose);
         for (int index = oldOpaque; index < mesh.Opaque.Count; index++)
@@ -835,7 +835,7 @@ public static class BrickPartTerrainMeshBuilder
             mesh.Opaque[index] = vertex;
         }
 
-        mesh.MaxY = Math.Max(mesh.MaxY, (int)Math.Ceiling(origin.Y + z));
+        mesh.MaxY = Math.Max(mesh.MaxY, (int)Math.Ceiling(origin.Y + paintY));
     }
 
     private static bool DetailedSurface(World world, BrickPartPlacement part)

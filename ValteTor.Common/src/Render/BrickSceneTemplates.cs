@@ -248,8 +248,8 @@ public static class BrickSceneTemplates
                 // only when articulatedCoaster is false.
                 if (articulatedCoaster)
                 {
-                    foreach (float axlept in new[] { -0.5f, 0.5f })
-                        At(Plate, 21, 0, 0, axlept);
+                    foreach (float axle in new[] { -0.5f, 0.5f })
+                        At(Plate, 21, 0, 0, axle);
                     foreach (float end in new[] { -1f, 1f })
                     {
                         At(Roof, 21, end * 0.8f, 0.2f, 0, yaw: MathF.PI / 2);

@@ -177,15 +177,15 @@ public static class ChunkMesher
             for (int cx = 0; cx < 16; cx++)
             for (int cz = 0; cz < 16; cz++)
             {
-                int sacred = skyTopY[cx * 16 + cz];
-                sacred = Math.Min(sacred, LodSkyTopAt(cx - 1, cz));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx + 1, cz));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx, cz - 1));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx, cz + 1));
+                int lowestTop = skyTopY[cx * 16 + cz];
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx - 1, cz));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx + 1, cz));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx, cz - 1));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx, cz + 1));
                 // Blocks more than six layers below the lowest top among the column and its four
                 // side neighbours are skipped. If any of those columns has no opaque cube,
                 // int.MinValue keeps the whole column.
-                distGates[cx * 16 + cz] = sacred < 0 ? int.MinValue : sacred - 6;
+                distGates[cx * 16 + cz] = lowestTop < 0 ? int.MinValue : lowestTop - 6;
             }
         }
 
@@ -241,7 +241,7 @@ public static class ChunkMesher
 
                 int wx = ox + x, wy = y, wz = oz + z;
                 float factor = 1f;
-                float localLightFactor = LightEffectsEnabled ? LightAO(x, y, z) : 0f;
+                float localLightFactor = LightEffectsEnabled ? PointLight(x, y, z) : 0f;
                 // Blocks at or above the top opaque cube, and columns with no opaque cube at all,
                 // stay at full brightness and ignore local light in the factor.
                 if (skyTop < 0 || y >= skyTop)
@@ -349,7 +349,7 @@ public static class ChunkMesher
         }
 
         // Strongest point-light contribution at a block, falling off linearly with distance, in steps of 1/5.
-        float LightAO(int lx, int ly, int lz)
+        float PointLight(int lx, int ly, int lz)
         {
             float best = 0f;
             for (int i = 0; i < lights.Count; i++)
@@ -771,10 +771,10 @@ public static class ChunkMesher
                 S(.57f, .65f, .68f, .03f, .03f, .02f, Tile.BrickModel00);
                 break;
             case BlockType.Knop: case BlockType.KnopIngedrukt:
-                bool pale = b == BlockType.KnopIngedrukt;
+                bool pressed = b == BlockType.KnopIngedrukt;
                 S(.5f, .045f, .5f, .58f, .09f, .58f, Tile.SparSide);
-                S(.5f, pale ? .095f : .145f, .5f, .24f, pale ? .08f : .18f, .24f,
-                    pale ? Tile.Marble : Tile.Slate);
+                S(.5f, pressed ? .095f : .145f, .5f, .24f, pressed ? .08f : .18f, .24f,
+                    pressed ? Tile.Marble : Tile.Slate);
                 break;
             case BlockType.Luik:
                 S(.5f, .1f, .5f, .94f, .18f, .94f, Tile.Planks);

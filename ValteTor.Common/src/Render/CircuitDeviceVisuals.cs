@@ -372,7 +372,7 @@ public static class CircuitDeviceVisuals
         // drawn dark but still follows progress.
         bool active = device.Powered && !device.Blocked;
         float glow = active ? .35f : 0;
-        Tile direction = active ? Tile.BrickModel44 : Tile.BrickModel31;
+        Tile statusTile = active ? Tile.BrickModel44 : Tile.BrickModel31;
 
         // Conveyor arrows on the input and output faces.
         FactoryArrows(CircuitDevices.FactoryInput(device), Tile.BrickModel10, false, true);
@@ -411,7 +411,7 @@ public static class CircuitDeviceVisuals
                     }
                 }
                 FactoryStatus(0, .335f, .7f);
-                FactoryIndicators(.75f);
+                FactoryWheels(.75f);
                 break;
             }
             case CircuitDeviceKind.FruitFeeder:
@@ -541,7 +541,7 @@ public static class CircuitDeviceVisuals
         }
 
         // Declared after the switch; local functions can be called before their declaration, and
-        // they capture device, phase, direction and glow.
+        // they capture device, phase, statusTile and glow.
         void Box(float x, float y, float z, float sx, float sy, float sz, Tile tile, float light = 0)
         {
             var half = new Vector3(sx * .5f, sy * .5f, sz * .5f);
@@ -555,14 +555,14 @@ public static class CircuitDeviceVisuals
             for (int i = 0; i < 3; i++)
             {
                 float up = i * .07f;
-                Box(x - up, y, z - up, .065f, .023f, .065f, direction, glow);
+                Box(x - up, y, z - up, .065f, .023f, .065f, statusTile, glow);
                 // With right, the second arm of the chevron is mirrored across the other diagonal.
-                if (i != 0) Box(x + (right ? -up : up), y, z + (right ? up : -up), .065f, .023f, .065f, direction, glow);
+                if (i != 0) Box(x + (right ? -up : up), y, z + (right ? up : -up), .065f, .023f, .065f, statusTile, glow);
             }
         }
 
         // Pair of side wheels, each a hub with eight alternating teeth.
-        void FactoryIndicators(float z, float y = .19f)
+        void FactoryWheels(float z, float y = .19f)
         {
             for (int side = -1; side <= 1; side += 2)
             {
@@ -592,7 +592,7 @@ public static class CircuitDeviceVisuals
         {
             Box(-.79f, .48f, 0, .085f, .18f, length, Tile.BrickModel31);
             Box(.79f, .48f, 0, .085f, .18f, length, Tile.BrickModel31);
-            FactoryIndicators(-.7f); FactoryIndicators(.7f);
+            FactoryWheels(-.7f); FactoryWheels(.7f);
             for (int i = 0; i <= 2; i++)
                 FactoryStatus(-.51f, .325f, -.72f + (((progress + (i / 3f)) % 1) * 1.4f));
         }

@@ -126,8 +126,8 @@ public class DistantTerrainMesh {
         var idx = new List<uint>(240_000);
         // Landmark, tree and scatter proxies come only when the viewer is on Earth. Edit proxies
         // need only a non-Parts edition.
-        var spawnLand = gen.GetSpaceBodyAt((int)centerX, (int)centerZ) == SpaceBody.Earth;
-        var nhNear = gen.Edition != WorldEdition.Parts;
+        var onEarth = gen.GetSpaceBodyAt((int)centerX, (int)centerZ) == SpaceBody.Earth;
+        var notParts = gen.Edition != WorldEdition.Parts;
 
         float prevR = 0f; MaterialTransitionCellCount = 0;
         // Rings wholly inside 0.8 times nearSkip are skipped. The first drawn ring starts at that
@@ -144,17 +144,17 @@ public class DistantTerrainMesh {
         var ringMs = phase.Elapsed.TotalMilliseconds;
         phase.Restart();
         EditProxyCount = 0;
-        if (nhNear && !DisableEditProxies) BuildEditProxies(gen, snap, centerX, centerZ, nearSkip, verts, idx);
+        if (notParts && !DisableEditProxies) BuildEditProxies(gen, snap, centerX, centerZ, nearSkip, verts, idx);
         LandmarkProxyCount = 0;
-        if (nhNear && spawnLand && !DisableLandmarkProxies)
+        if (notParts && onEarth && !DisableLandmarkProxies)
             BuildLandmarkProxies(gen, centerX, centerZ, nearSkip, verts, idx);
         var buildingMs = phase.Elapsed.TotalMilliseconds;
         phase.Restart();
         TreeProxyCount = 0;
-        if (nhNear && spawnLand && !DisableTreeProxies)
+        if (notParts && onEarth && !DisableTreeProxies)
             BuildTreeProxies(gen, centerX, centerZ, nearSkip, verts, idx);
         ScatterProxyCount = 0;
-        if (nhNear && spawnLand && !DisableScatterProxies)
+        if (notParts && onEarth && !DisableScatterProxies)
             BuildScatterProxies(gen, centerX, centerZ, nearSkip, verts, idx);
         var treeMs = phase.Elapsed.TotalMilliseconds;
         phase.Restart();
@@ -268,11 +268,11 @@ public class DistantTerrainMesh {
                     water = false;
                 }
                 tiles[zi * n + xi] = tile;
-                var center = grid[zi * ng + xi + 1];
-                var px = grid[(zi + 1) * ng + xi];
+                var nextX = grid[zi * ng + xi + 1];
+                var nextZ = grid[(zi + 1) * ng + xi];
                 // Slope shading from the neighbours at +x and +z. A rise of 5 blocks in x adds 0.3
                 // before the clamp to 0.55 to 1.05. Water always uses the flat 0.85.
-                var relief = (center - wh) * 0.06f + (px - wh) * 0.03f;
+                var relief = (nextX - wh) * 0.06f + (nextZ - wh) * 0.03f;
                 var shade = water ? 0.85f : System.Math.Clamp(0.92f + relief, 0.55f, 1.05f);
                 // The near mesh multiplies grass by forest density; mirror it on the
                 // finer rings (step < 96), raised gradually beyond 200 blocks.

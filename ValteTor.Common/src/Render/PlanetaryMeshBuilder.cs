@@ -140,9 +140,9 @@ public static class PlanetaryMeshBuilder
             int slices = face < 2 ? height : ChunkSize;
             for (int slice = 0; slice < slices; slice++)
             {
-                int uSize = face < 2 ? ChunkSize : height;
+                int bSize = face < 2 ? ChunkSize : height;
                 var outward = Neighbours[face];
-                for (int b = 0; b < uSize; b++)
+                for (int b = 0; b < bSize; b++)
                     for (int a = 0; a < ChunkSize; a++)
                     {
                         Coordinates(face, slice, a, b, out int x, out int y, out int z);
@@ -187,7 +187,7 @@ public static class PlanetaryMeshBuilder
                 // Greedy merge: widen a run along a while the key matches, then grow it along b
                 // only while each full row of that width matches. Merged cells are cleared so
                 // later scans skip them.
-                for (int b0 = 0; b0 < uSize; b0++)
+                for (int b0 = 0; b0 < bSize; b0++)
                     for (int a0 = 0; a0 < ChunkSize;)
                     {
                         uint key = mask[b0 * ChunkSize + a0];
@@ -195,7 +195,7 @@ public static class PlanetaryMeshBuilder
                         int w = 1;
                         while (a0 + w < ChunkSize && mask[b0 * ChunkSize + a0 + w] == key) w++;
                         int h = 1;
-                        while (b0 + h < uSize)
+                        while (b0 + h < bSize)
                         {
                             bool row = true;
                             for (int k = 0; k < w; k++)

@@ -1202,10 +1202,10 @@ public static partial class PlanetarySurfaceLod
                 double u = i / (double)cellsI, v = j / (double)cellsI;
                 // The weights give corners 0, 1, 2 and 3 the same roles as a, b, c and d in
                 // EmitWaterLeaf, so dry points land where the neighbour puts them.
-                double uf = (1 - u) * (1 - v), vf = (1 - u) * v, uvf = u * v, voxel = u * (1 - v);
-                Vector3 land = new((float)(c0.X*uf + c1.X*vf + c2.X*uvf + c3.X*voxel),
-                                   (float)(c0.Y*uf + c1.Y*vf + c2.Y*uvf + c3.Y*voxel),
-                                   (float)(c0.Z*uf + c1.Z*vf + c2.Z*uvf + c3.Z*voxel));
+                double w0 = (1 - u) * (1 - v), w1 = (1 - u) * v, w2 = u * v, w3 = u * (1 - v);
+                Vector3 land = new((float)(c0.X*w0 + c1.X*w1 + c2.X*w2 + c3.X*w3),
+                                   (float)(c0.Y*w0 + c1.Y*w1 + c2.Y*w2 + c3.Y*w3),
+                                   (float)(c0.Z*w0 + c1.Z*w1 + c2.Z*w2 + c3.Z*w3));
                 return dryCoastPoint != null
                     ? dryCoastPoint(Direction(face, nx * cellsI + i, ny * cellsI + j, (1 << coarse) * cellsI), land)
                     : land;

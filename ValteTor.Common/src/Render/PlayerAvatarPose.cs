@@ -34,12 +34,12 @@ public readonly struct PlayerAvatarPose
             {
                 // Foot lift is clamped to 0–0.38; the shin spans from 0.12 above the lift up to
                 // the thigh at 0.63, so its height stays at least 0.13.
-                float doffShin = Math.Clamp(footLift, 0f, 0.38f);
+                float footY = Math.Clamp(footLift, 0f, 0.38f);
                 float upperTop = 0.63f;
-                float shinTop = doffShin + 0.12f;
+                float shinTop = footY + 0.12f;
                 legs[side * 3] = new PlayerAvatarLimb(new Vector3(zCenter, upperTop, 0.22f), new Vector3(0.14f, 0.16f, 0.44f), Shoe: false);
                 legs[side * 3 + 1] = new PlayerAvatarLimb(new Vector3(zCenter, (upperTop + shinTop) * 0.5f, 0.43f), new Vector3(0.14f, upperTop - shinTop, 0.14f), Shoe: false);
-                legs[side * 3 + 2] = new PlayerAvatarLimb(new Vector3(zCenter, doffShin + 0.06f, 0.52f), new Vector3(0.16f, 0.12f, 0.22f), Shoe: true);
+                legs[side * 3 + 2] = new PlayerAvatarLimb(new Vector3(zCenter, footY + 0.06f, 0.52f), new Vector3(0.16f, 0.12f, 0.22f), Shoe: true);
             }
             else
             {

@@ -131,7 +131,7 @@ public sealed class RealTownPack
         if (bins > 64_000_000) return (quads, origin, cell);
         // What the bin saw most of — a majority vote over the cells that fall into it.
         var key = new ulong[bins];
-        var n8 = new int[bins];
+        var votes = new int[bins];
         foreach (var q in quads)
         {
             int n = q.Face >> 1, i = (n + 1) % 3, j = (n + 2) % 3;
@@ -153,9 +153,9 @@ public sealed class RealTownPack
                     // This is a Boyer–Moore majority vote. A differing key decrements the count,
                     // and at zero it takes over the bin. The count ends at zero or above, and a
                     // positive count marks the bin occupied.
-                    if (n8[id] == 0) { key[id] = idKey; n8[id] = 1; }
-                    else if (key[id] == idKey) n8[id]++;
-                    else if (--n8[id] == 0) { key[id] = idKey; n8[id] = 1; }
+                    if (votes[id] == 0) { key[id] = idKey; votes[id] = 1; }
+                    else if (key[id] == idKey) votes[id]++;
+                    else if (--votes[id] == 0) { key[id] = idKey; votes[id] = 1; }
                 }
         }
         // The bins that nothing occupies and that reach the corner bin are the outside.
@@ -177,7 +177,7 @@ public sealed class RealTownPack
                 int next = ((py * nz) + pz) * nx + px;
                 // A bin whose vote cancelled to zero counts as empty here, so the flood can pass
                 // through it.
-                if (n8[next] <= 0 && !air[next]) { air[next] = true; work[used++] = next; }
+                if (votes[next] <= 0 && !air[next]) { air[next] = true; work[used++] = next; }
             }
         }
         // And from those, one quad per run of identical bins that touch one — never a coloured bin whose
@@ -202,7 +202,7 @@ public sealed class RealTownPack
                             // Every cell of the mask is cleared before it is tested, because the
                             // map is reused from plane to plane.
                             map[b * nv[i] + a] = 0;
-                            if (n8[id] <= 0) continue;
+                            if (votes[id] <= 0) continue;
                             c[normal] = plane + step;
                             // A face is emitted only when its neighbouring bin is outside air or
                             // lies beyond the grid. The stored value is key + 1 so that 0 can mean
@@ -221,11 +221,11 @@ public sealed class RealTownPack
                             int hgt = 1; for (; b + hgt < nv[j]; hgt++)
                             {
                                 bool same = true;
-                                for (int fault = 0; fault < w; fault++) same &= map[(b + hgt) * nv[i] + a + fault] == k;
+                                for (int column = 0; column < w; column++) same &= map[(b + hgt) * nv[i] + a + column] == k;
                                 if (!same) break;
                             }
-                            for (int fault = 0; fault < hgt; fault++)
-                                for (int stripe = 0; stripe < w; stripe++) map[(b + fault) * nv[i] + a + stripe] = 0;
+                            for (int row = 0; row < hgt; row++)
+                                for (int column = 0; column < w; column++) map[(b + row) * nv[i] + a + column] = 0;
                             c[normal] = plane; c[i] = a; c[j] = b;
                             // Subtracting 1 undoes the +1 from the mask, and the colour and light
                             // are unpacked from the key layout built above.
@@ -789,10 +789,10 @@ public sealed class RealTownPack
     {
         if (figure.Torso < 0 || figure.Torso >= model.Instances.Length) return FigureWalkingRig.Default;
         var torso = model.Instances[figure.Torso].Transform;
-        var height = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, torso));
+        var upAxis = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, torso));
         var forward = Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitZ, torso));
         // A body modelled back to front swings its legs the other way, so settle the sign once, here.
-        float pitchSign = Vector3.Dot(Vector3.Cross(Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitX, torso)), height), forward) > 0 ? -1f : 1f;
+        float pitchSign = Vector3.Dot(Vector3.Cross(Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitX, torso)), upAxis), forward) > 0 ? -1f : 1f;
         // Only the first leg with usable geometry is measured, and the other leg is assumed to
         // mirror it.
         for (int j = Figure.LeftLeg; j <= Figure.RightLeg; j++)
@@ -810,12 +810,12 @@ public sealed class RealTownPack
                     // All eight corners of the part's bounding box are taken into world space. The
                     // lowest ones, within 0.001, are treated as the sole.
                     var point = Vector3.Transform(new Vector3((corner & 1) == 0 ? part.Min.X : part.Max.X, (corner & 2) == 0 ? part.Min.Y : part.Max.Y, (corner & 4) == 0 ? part.Min.Z : part.Max.Z), instance.Transform);
-                    float up = Vector3.Dot(point, height), ahead = Vector3.Dot(point - group.Pivot, forward);
+                    float up = Vector3.Dot(point, upAxis), ahead = Vector3.Dot(point - group.Pivot, forward);
                     if (up < lowest - .001f) { lowest = up; forwardSum = ahead; minimumForward = maximumForward = ahead; count = 1; }
                     else if (MathF.Abs(up - lowest) < .001f) { forwardSum += ahead; minimumForward = Math.Min(minimumForward, ahead); maximumForward = Math.Max(maximumForward, ahead); count++; }
                 }
             }
-            float measuredHeight = Vector3.Dot(group.Pivot, height) - lowest;
+            float measuredHeight = Vector3.Dot(group.Pivot, upAxis) - lowest;
             // Legs under 0.15 high, or with non-finite values, are skipped, and the other leg or
             // the default is used instead.
             if (!float.IsFinite(measuredHeight) || measuredHeight < .15f || count == 0) continue;
@@ -850,7 +850,7 @@ public sealed class RealTownPack
 
     public static float WalkingLift(float leftLeg, float rightLeg, FigureWalkingRig rig)
     {
-        float sole(float angle)
+        float Sole(float angle)
         {
             angle *= rig.PitchSign;
             return rig.Height * (1 - MathF.Cos(angle)) + MathF.Min(rig.MinForward * MathF.Sin(angle), rig.MaxForward * MathF.Sin(angle));
@@ -859,7 +859,7 @@ public sealed class RealTownPack
         if (rig.Height <= 0) rig = FigureWalkingRig.Default;
         // The lift raises the body by how far the lower sole would sink below the ground after the
         // leg rotation, and a negative sole value means the sole went under.
-        return -MathF.Min(sole(leftLeg), sole(rightLeg));
+        return -MathF.Min(Sole(leftLeg), Sole(rightLeg));
     }
 
     public static Matrix4x4 StoryMove(Vector3 sourceFoot, Vector3 sourceForward, Vector3 sourceUp, Vector3 foot, Vector3 forward, Vector3 up)

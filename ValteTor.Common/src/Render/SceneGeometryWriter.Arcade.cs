@@ -149,9 +149,9 @@ public sealed partial class SceneGeometryWriter
             {
                 // The burst spreads from radius 0.5 to 1.3 as HitSeconds falls from 0.6 to zero;
                 // above 0.6 it stays at 0.5.
-                float u = i * MathF.Tau / 8f, e = .5f + (1f - MathF.Min(1f, arcade.HitSeconds / .6f)) * .8f;
-                ArcadeBox(origin + arcade.HitPosition + new Vector3(MathF.Sin(u) * e, .75f + MathF.Cos(u) * e * .4f, MathF.Cos(u) * e),
-                    new Vector3(.16f), (i % 2 == 0 ? Tile.BrickMediumAzure : Tile.BrickDarkRed), u, 0);
+                float angle = i * MathF.Tau / 8f, spread = .5f + (1f - MathF.Min(1f, arcade.HitSeconds / .6f)) * .8f;
+                ArcadeBox(origin + arcade.HitPosition + new Vector3(MathF.Sin(angle) * spread, .75f + MathF.Cos(angle) * spread * .4f, MathF.Cos(angle) * spread),
+                    new Vector3(.16f), (i % 2 == 0 ? Tile.BrickMediumAzure : Tile.BrickDarkRed), angle, 0);
             }
         }
         if (arcade.PickupSeconds > 0)

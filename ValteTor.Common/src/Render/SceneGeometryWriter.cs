@@ -150,16 +150,16 @@ public sealed partial class SceneGeometryWriter
 		Emote emote = pose.Activity == AmbientLifeActivity.Waving ? Emote.Wave : Emote.None;
 		if (GameEditionRules.For(_atlas.Edition).ActorStyle == ActorVisualStyle.BrickMinifigure)
 		{
-			var frame = pose.Position;
+			var position = pose.Position;
 			float yaw = pose.Yaw;
 			var colour = pose.Colour;
 			// Only standing figures or drivers in the Parts edition are scaled up;
 			// passengers in other brick editions keep unit size.
-			bool flyingSeat = (!seated || pose.Driver) && _atlas.Edition == WorldEdition.Parts;
+			bool scaledUp = (!seated || pose.Driver) && _atlas.Edition == WorldEdition.Parts;
 			var mount = Matrix4x4.Identity;
-			if (flyingSeat) mount = mount * Matrix4x4.CreateScale(MinifigureMesh.TownsfolkScale);
+			if (scaledUp) mount = mount * Matrix4x4.CreateScale(MinifigureMesh.TownsfolkScale);
 			mount = mount * BrickSceneTemplates.Pose(pose.Position, pose.Yaw, pose.Pitch, pose.Roll);
-			EmitMinifigure3D(frame, yaw, colour, Tile.LogSide, Tile.BrickModel35, null,
+			EmitMinifigure3D(position, yaw, colour, Tile.LogSide, Tile.BrickModel35, null,
 				seated, false, pose.Phase * 4f,
 				pose.Moving && !chair, emote, -1, null, false, 1f, mount,
 				PlayerExtra.None, Tile.Ice, null, pose.Driver ? pose.ArmPitch : null,
