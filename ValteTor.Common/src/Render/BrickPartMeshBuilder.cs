@@ -515,7 +515,7 @@ public static class BrickPartMeshBuilder
             if (centroid.X * centroid.X + centroid.Z * centroid.Z > 0.0256f) continue;
             // A terrain stud must take its colour from the caller's tile, so any fixed-colour
             // triangle makes the import fail.
-            if (geometry.Materials[i] != 16) throw new InvalidDataException("A terrain stud unexpectedly contains a fixed surface colour.");
+            if (geometry.Materials[i] != RealTownPack.Inherit) throw new InvalidDataException("A terrain stud unexpectedly contains a fixed surface colour.");
             Vector3 normal = Vector3.Cross(geometry.Positions[(int)c] - geometry.Positions[(int)a], geometry.Positions[(int)d] - geometry.Positions[(int)a]);
             if (normal.LengthSquared() < 1.0e-16f) continue;
             normal = Vector3.Normalize(normal);
@@ -691,7 +691,7 @@ public static class BrickPartMeshBuilder
     /// </summary>
     static Tile ImportedTile(uint material, int colour, Tile? inheritedTile = null)
     {
-        if (material == 16) return inheritedTile ?? BrickPalette.TileForColour(colour);
+        if (material == RealTownPack.Inherit) return inheritedTile ?? BrickPalette.TileForColour(colour);
         if ((material & 0xFF00_0000) == 0x0200_0000)
         {
             foreach (BrickColourDefinition official in BrickPartCatalog.Colours)

@@ -1225,7 +1225,7 @@ public static class BrickPartTerrainMeshBuilder
         public readonly List<(int Dir, int Plane)> FacePlanes = [];
         public readonly Dictionary<long, int> ImportedOwners = new();
         public readonly HashSet<int> VisibleImported = [];
-        public readonly BrickCityLight[] CityLights = new BrickCityLight[32];
+        public readonly BrickCityLight[] CityLights = new BrickCityLight[BrickCityLight.MaximumPerRegion];
         private bool _sliced;
 
         public Dictionary<(int, int), Paint> Mask()

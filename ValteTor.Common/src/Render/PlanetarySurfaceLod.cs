@@ -693,11 +693,11 @@ public static partial class PlanetarySurfaceLod
         // The packed format needs plain runs of four vertices with no blended vertices.
         if (mesh.Opaque.Count % 4 != 0 || mesh.Blend.Count != 0)
             throw new ArgumentException("De verre planeet gebruikt aaneengesloten quads.", nameof(mesh));
-        var result = new float[mesh.Opaque.Count / 4 * 15];
+        var result = new float[mesh.Opaque.Count / 4 * RealTownPack.ShellQuadStride];
         void Put(int offset, Vector3 p) { result[offset] = p.X; result[offset + 1] = p.Y; result[offset + 2] = p.Z; }
-        for (int base_ = 0; base_ < mesh.Opaque.Count / 4; base_++)
+        for (int quad = 0; quad < mesh.Opaque.Count / 4; quad++)
         {
-            int v = base_ * 4, o = base_ * 15;
+            int v = quad * 4, o = quad * RealTownPack.ShellQuadStride;
             Vertex a = mesh.Opaque[v], bo = mesh.Opaque[v + 1], c = mesh.Opaque[v + 2], d = mesh.Opaque[v + 3];
             Put(o, (d.Pos - a.Pos) * 0.5f);
             Put(o + 3, (bo.Pos - a.Pos) * 0.5f);

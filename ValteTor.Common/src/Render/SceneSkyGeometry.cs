@@ -80,7 +80,7 @@ public sealed class SceneSkyGeometry
             Pillar(atmosphere.SunDirection, 1.25f);
             Pillar(atmosphere.MoonDirection, 0.55f * atmosphere.Night);
         }
-        int pillars = vertices != null ? vertices.Count - startVertices : (quads!.Count - startQuads) / 15;
+        int pillars = vertices != null ? vertices.Count - startVertices : (quads!.Count - startQuads) / RealTownPack.ShellQuadStride;
 
         // The moon disc shows whenever it is above the horizon at night or from space.
         float dark = MathF.Max(atmosphere.Night, atmosphere.Space);

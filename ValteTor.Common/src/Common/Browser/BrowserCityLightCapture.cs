@@ -105,7 +105,7 @@ public static class BrowserCityLightCapture
             BrickCityLight.DynamicBudget(quality, enabled) == 0) return [];
         // At most 8 dynamic lights fit in this buffer, and each one packs 8 floats: position,
         // radius 12, RGB and intensity.
-        Span<BrickCityLight> buffer = stackalloc BrickCityLight[8];
+        Span<BrickCityLight> buffer = stackalloc BrickCityLight[BrickCityLight.DynamicMaximum];
         var count = source.CollectDynamicCityLights(originalEye, buffer, quality, enabled);
         if (count == 0) return [];
         var intensity = BrickCityLight.DynamicIntensity(daylight);
@@ -119,7 +119,7 @@ public static class BrowserCityLightCapture
             glows[offset] = p.X;
             glows[offset + 1] = p.Y;
             glows[offset + 2] = p.Z;
-            glows[offset + 3] = 12f;
+            glows[offset + 3] = BrickCityLight.DynamicRadius;
             glows[offset + 4] = colour.X;
             glows[offset + 5] = colour.Y;
             glows[offset + 6] = colour.Z;
