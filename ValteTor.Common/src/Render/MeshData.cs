@@ -28,7 +28,7 @@ public sealed class MeshData
 
     /// <summary>Bytes reserved by the list capacities (44 bytes per vertex, 4 per index or float).</summary>
     internal long ReservedBytes =>
-        ((long)Opaque.Capacity + Blend.Capacity) * 44L
+        ((long)Opaque.Capacity + Blend.Capacity) * Vertex.Stride
         + ((long)OpaqueIdx.Capacity + BlendIdx.Capacity + BrickStuds.Capacity + BrickObjects.Capacity) * 4L;
 
     /// <summary>

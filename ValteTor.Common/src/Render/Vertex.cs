@@ -16,7 +16,7 @@ public struct Vertex
     public Vertex(Vector3 p, Vector2 uv, float l, Vector4 rect) { Pos = p; UV = uv; Light = l; AtlasRect = rect; LocalLight = 0f; }
     public Vertex(Vector3 p, Vector2 uv, float l, Vector4 rect, float localLight) { Pos = p; UV = uv; Light = l; AtlasRect = rect; LocalLight = localLight; }
     /// <summary>
-    /// Ten floats make 40 bytes, and the field order here must match the shader's vertex layout.
+    /// Eleven floats make 44 bytes, and the field order here must match the shader's vertex layout.
     /// </summary>
     public const int Stride = sizeof(float) * 3 + sizeof(float) * 2 + sizeof(float) + sizeof(float) * 4 + sizeof(float);
 }
