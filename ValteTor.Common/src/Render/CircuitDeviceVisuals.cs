@@ -372,7 +372,7 @@ public static class CircuitDeviceVisuals
         // drawn dark but still follows progress.
         bool active = device.Powered && !device.Blocked;
         float glow = active ? .35f : 0;
-        Tile direction = active ? Tile.BrickModel44 : Tile.BrickModel31;
+        Tile statusTile = active ? Tile.BrickModel44 : Tile.BrickModel31;
 
         // Conveyor arrows on the input and output faces.
         FactoryArrows(CircuitDevices.FactoryInput(device), Tile.BrickModel10, false, true);
@@ -411,7 +411,7 @@ public static class CircuitDeviceVisuals
                     }
                 }
                 FactoryStatus(0, .335f, .7f);
-                FactoryIndicators(.75f);
+                FactoryWheels(.75f);
                 break;
             }
             case CircuitDeviceKind.FruitFeeder:
@@ -451,7 +451,7 @@ public static class CircuitDeviceVisuals
                     Box(side * .79f, span * .5f + .41f, -.12f, .13f, span + .3f, .1f, Tile.BrickModel07);
                     // Five rails per unit of span. Each side has a rising chain at z -0.01 and a
                     // falling one at z -0.22, both wrapping modulo span.
-                    for (int rail = 0; rail < (int)(span * 5); rail++)
+                    for (int rail = 0; rail < span * 5; rail++)
                     {
                         float t = ((rail / 5f) + (progress * .4f)) % span;
                         Box(side * .77f, .46f + t, -.01f, .045f, .1f, .055f, Tile.BrickModel31);
@@ -541,7 +541,7 @@ public static class CircuitDeviceVisuals
         }
 
         // Declared after the switch; local functions can be called before their declaration, and
-        // they capture device, phase, direction and glow.
+        // they capture device, phase, statusTile and glow.
         void Box(float x, float y, float z, float sx, float sy, float sz, Tile tile, float light = 0)
         {
             var half = new Vector3(sx * .5f, sy * .5f, sz * .5f);
@@ -555,14 +555,14 @@ public static class CircuitDeviceVisuals
             for (int i = 0; i < 3; i++)
             {
                 float up = i * .07f;
-                Box(x - up, y, z - up, .065f, .023f, .065f, direction, glow);
+                Box(x - up, y, z - up, .065f, .023f, .065f, statusTile, glow);
                 // With right, the second arm of the chevron is mirrored across the other diagonal.
-                if (i != 0) Box(x + (right ? -up : up), y, z + (right ? up : -up), .065f, .023f, .065f, direction, glow);
+                if (i != 0) Box(x + (right ? -up : up), y, z + (right ? up : -up), .065f, .023f, .065f, statusTile, glow);
             }
         }
 
         // Pair of side wheels, each a hub with eight alternating teeth.
-        void FactoryIndicators(float z, float y = .19f)
+        void FactoryWheels(float z, float y = .19f)
         {
             for (int side = -1; side <= 1; side += 2)
             {
@@ -592,7 +592,7 @@ public static class CircuitDeviceVisuals
         {
             Box(-.79f, .48f, 0, .085f, .18f, length, Tile.BrickModel31);
             Box(.79f, .48f, 0, .085f, .18f, length, Tile.BrickModel31);
-            FactoryIndicators(-.7f); FactoryIndicators(.7f);
+            FactoryWheels(-.7f); FactoryWheels(.7f);
             for (int i = 0; i <= 2; i++)
                 FactoryStatus(-.51f, .325f, -.72f + (((progress + (i / 3f)) % 1) * 1.4f));
         }

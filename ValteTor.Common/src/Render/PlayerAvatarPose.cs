@@ -34,12 +34,12 @@ public readonly struct PlayerAvatarPose
             {
                 // Foot lift is clamped to 0–0.38; the shin spans from 0.12 above the lift up to
                 // the thigh at 0.63, so its height stays at least 0.13.
-                float doffShin = Math.Clamp(footLift, 0f, 0.38f);
+                float footY = Math.Clamp(footLift, 0f, 0.38f);
                 float upperTop = 0.63f;
-                float shinTop = doffShin + 0.12f;
+                float shinTop = footY + 0.12f;
                 legs[side * 3] = new PlayerAvatarLimb(new Vector3(zCenter, upperTop, 0.22f), new Vector3(0.14f, 0.16f, 0.44f), Shoe: false);
                 legs[side * 3 + 1] = new PlayerAvatarLimb(new Vector3(zCenter, (upperTop + shinTop) * 0.5f, 0.43f), new Vector3(0.14f, upperTop - shinTop, 0.14f), Shoe: false);
-                legs[side * 3 + 2] = new PlayerAvatarLimb(new Vector3(zCenter, doffShin + 0.06f, 0.52f), new Vector3(0.16f, 0.12f, 0.22f), Shoe: true);
+                legs[side * 3 + 2] = new PlayerAvatarLimb(new Vector3(zCenter, footY + 0.06f, 0.52f), new Vector3(0.16f, 0.12f, 0.22f), Shoe: true);
             }
             else
             {
@@ -53,7 +53,7 @@ public readonly struct PlayerAvatarPose
 
     public Vector3 UpperBody(Vector3 point, bool headPart)
     {
-        float pitch = 0.45f, rad = pitch, sin = MathF.Sin(rad), cos = MathF.Cos(rad);
+        float pitch = 0.45f, sin = MathF.Sin(pitch), cos = MathF.Cos(pitch);
         // Sitting only lowers points by 0.3 with no tilt; the pitch values apply to crouching
         // alone.
         if (Sitting) return point - Vector3.UnitY * 0.3f;
@@ -62,7 +62,7 @@ public readonly struct PlayerAvatarPose
         if (headPart) return point + new Vector3(0f, -0.82f, 0.14f);
         float rel = point.Y - 0.85f;
         // Rotates the torso forward by 0.45 rad about the hip height 0.85 in the Y–Z plane, then
-        // drops it by SeatedForwardExtent.
+        // drops it by 0.65.
         return new Vector3(point.X, 0.85f + rel * cos - point.Z * sin - SeatedForwardExtent, rel * sin + point.Z * cos);
     }
 }
