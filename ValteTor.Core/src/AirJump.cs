@@ -176,7 +176,7 @@ public sealed class AirJump
         // The flight time of a ballistic jump is 2*v/g, for example 2*7.4/20 = 0.74 s. That is
         // scaled by 0.85 to 0.629 s and clamped to [0.45, 0.9].
         double seconds = gravity > 0.01f ? 2 * riseSpeed / gravity : 1;
-        _flipDuration = Math.Clamp(seconds * 0.85, TapMax, 0.9);
+        _flipDuration = Math.Clamp(seconds * 0.85, 0.45, 0.9);
         _flipTime = 0;
         FlipAngle = 0;
     }

@@ -226,7 +226,7 @@ public sealed class ArcadeRound
         var oldYaw = Yaw;
         // Turn rate grows with speed up to 12, and it flips sign when reversing. Below 0.1 either
         // way, steering does nothing.
-        Yaw += _steering * (RunnerObstacleHalfDepth + MathF.Min(MathF.Abs(Speed), 12) * .11f) * (Speed > .1f ? 1 : Speed < -.1f ? -1 : 0) * FixedStep;
+        Yaw += _steering * (.6f + MathF.Min(MathF.Abs(Speed), 12) * .11f) * (Speed > .1f ? 1 : Speed < -.1f ? -1 : 0) * FixedStep;
         var previous = Position;
         var requested = Position + Forward * Speed * FixedStep;
         Position = requested;

@@ -274,7 +274,7 @@ namespace ValteTor.Core
         }
 
         private static long ChunkKey(int cx, int cz)
-            => ((long)cx << ChunkStuds) | (uint)cz;
+            => ((long)cx << 32) | (uint)cz;
         public int Seed { get; }
         public int MaximumCachedChunks { get; }
         public long Revision { get; private set; }
@@ -344,7 +344,7 @@ namespace ValteTor.Core
             {
                 // Undoes ChunkKey: the arithmetic shift recovers signed X and the truncating cast
                 // recovers signed Z from the low 32 bits.
-                int cx = (int)(key >> ChunkStuds), cz = (int)key;
+                int cx = (int)(key >> 32), cz = (int)key;
                 if (!affected(cx, cz)) continue;
                 _chunks.Remove(key); changed.Add((cx, cz));
             }
@@ -1005,7 +1005,7 @@ namespace ValteTor.Core
         {
             // The stack keeps at most 32 actions; the oldest is dropped by keeping the newest 31
             // and pushing them back oldest-first to restore stack order.
-            if (_undo.Count >= ChunkStuds)
+            if (_undo.Count >= 32)
             {
                 var previous = _undo.Take(31).Reverse().ToArray();
                 _undo.Clear();

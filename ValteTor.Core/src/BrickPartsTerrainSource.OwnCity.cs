@@ -20,7 +20,7 @@ public sealed partial class BrickPartsTerrainSource
             int x = px / 2, z = pz / 2;
             var cell = city.Cell(x, z);
             int top = (cell.Height + 1) * 5;
-            if (top < ChessBenchZ) continue;
+            if (top < 10) continue;
             int lowest = Math.Min(
                 Math.Min(city.Cell(x - 2, z).Height, city.Cell(x + 2, z).Height),
                 Math.Min(city.Cell(x, z - 2).Height, city.Cell(x, z + 2).Height));

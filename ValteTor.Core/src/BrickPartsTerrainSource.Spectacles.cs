@@ -483,7 +483,7 @@ public sealed partial class BrickPartsTerrainSource
                 SetPart(s, "3003", 23, x, 7.6 + row * .6, -10,
                     0);
         }
-        for (int x = 6; x < ChessBenchZ; x++)
+        for (int x = 6; x < 10; x++)
             SetPart(s, "3022", 1, x, 9.4, -10, 0);
     }
 
