@@ -93,7 +93,7 @@ public static class BrickIconicSetPlan
     /// no landmarks.
     /// </summary>
     public static IReadOnlyList<BrickIconicSet> ForLayout(int layout)
-        => layout >= 8 ? BrickCompactCityPlan.IconicSets : layout >= 5 ? All : [];
+        => layout >= BrickCityPlan.CompactLayoutVersion ? BrickCompactCityPlan.IconicSets : layout >= BrickCityPlan.IconicLayoutVersion ? All : [];
 
     public static readonly DateOnly SourcesCheckedOn = new(2026, 10, 18);
 

@@ -492,14 +492,14 @@ public sealed partial class BrickPartsTerrainSource
     /// older plans, each admitted from the version that introduced it (spectacle from 4, iconic and
     /// showcase from 5, recent from 6, quality and ski ground from 7).
     /// </summary>
-    private bool CityContainsWorld(int x, int z) => _world.PartsLayoutVersion < 8
+    private bool CityContainsWorld(int x, int z) => _world.PartsLayoutVersion < BrickCityPlan.CompactLayoutVersion
         ? (BrickCityPlan.ContainsWorld(x, z)
             || BrickThemeDistricts.ContainsWorld(x, z)
-            || _world.PartsLayoutVersion >= 4 && BrickSpectacleBuildingPlan.ContainsWorld(x, z)
-            || _world.PartsLayoutVersion >= 5 && (BrickIconicSetPlan.ContainsWorld(x, z)
+            || _world.PartsLayoutVersion >= BrickCityPlan.SpectacleLayoutVersion && BrickSpectacleBuildingPlan.ContainsWorld(x, z)
+            || _world.PartsLayoutVersion >= BrickCityPlan.IconicLayoutVersion && (BrickIconicSetPlan.ContainsWorld(x, z)
                 || BrickShowcaseCityPlan.ContainsWorld(x, z))
-            || _world.PartsLayoutVersion >= 6 && BrickRecentSetPlan.ContainsWorld(x, z)
-            || _world.PartsLayoutVersion >= 7 && (BrickQualityCityPlan.ContainsWorld(x, z)
+            || _world.PartsLayoutVersion >= BrickCityPlan.RecentLayoutVersion && BrickRecentSetPlan.ContainsWorld(x, z)
+            || _world.PartsLayoutVersion >= BrickCityPlan.QualityLayoutVersion && (BrickQualityCityPlan.ContainsWorld(x, z)
                 || QualitySkiGround(x, z)))
         : BrickCompactCityPlan.ContainsWorld(x, z);
 
@@ -513,20 +513,20 @@ public sealed partial class BrickPartsTerrainSource
     /// </summary>
     public static int CityPavingColour(int x, int z, int layoutVersion)
     {
-        if (layoutVersion >= 9) return BrickCompactCityPlan.DetailPavingColour(x, z);
-        if (layoutVersion >= 8) return BrickCompactCityPlan.PavingColour(x, z);
-        if (layoutVersion >= 7 && QualitySkiGround(x, z)) return 1;
-        if (layoutVersion >= 7
+        if (layoutVersion >= BrickCityPlan.DetailLayoutVersion) return BrickCompactCityPlan.DetailPavingColour(x, z);
+        if (layoutVersion >= BrickCityPlan.CompactLayoutVersion) return BrickCompactCityPlan.PavingColour(x, z);
+        if (layoutVersion >= BrickCityPlan.QualityLayoutVersion && QualitySkiGround(x, z)) return 1;
+        if (layoutVersion >= BrickCityPlan.QualityLayoutVersion
             && BrickQualityCityPlan.TryPavingColour(x, z, out int qualityPaving))
             return qualityPaving;
-        if (layoutVersion >= 5
+        if (layoutVersion >= BrickCityPlan.IconicLayoutVersion
             && BrickShowcaseCityPlan.TryPavingColour(x, z, out int showcasePaving))
             return showcasePaving;
-        bool recent = layoutVersion >= 6 && BrickRecentSetPlan.ContainsWorld(x, z);
-        bool iconic = layoutVersion >= 5 && BrickIconicSetPlan.ContainsWorld(x, z);
+        bool recent = layoutVersion >= BrickCityPlan.RecentLayoutVersion && BrickRecentSetPlan.ContainsWorld(x, z);
+        bool iconic = layoutVersion >= BrickCityPlan.IconicLayoutVersion && BrickIconicSetPlan.ContainsWorld(x, z);
         // Cells outside every newer plan fall back to the base paving overload, keeping older
         // layouts' colours unchanged.
-        if (!recent && !iconic && (layoutVersion < 4
+        if (!recent && !iconic && (layoutVersion < BrickCityPlan.SpectacleLayoutVersion
             || !BrickSpectacleBuildingPlan.ContainsWorld(x, z)))
             return CityPavingColour(x, z);
         // A cell in both plans uses the recent streets first, then iconic, then spectacle.

@@ -150,7 +150,7 @@ public sealed partial class BrickPartsTerrainSource
 
 	void RecordArcadeGreenery(int chunkX, int chunkZ, int first, int end, float localX, float localZ)
 	{
-		if (_world.PartsLayoutVersion < 9 || !ArcadeClearingTree(localX, localZ))
+		if (_world.PartsLayoutVersion < BrickCityPlan.DetailLayoutVersion || !ArcadeClearingTree(localX, localZ))
 			return;
 		if (!_arcadeGreenerySlots.TryGetValue((chunkX, chunkZ), out HashSet<int>? slots))
 			_arcadeGreenerySlots[(chunkX, chunkZ)] = slots = new HashSet<int>();
@@ -171,8 +171,8 @@ public sealed partial class BrickPartsTerrainSource
 		return _arcadeGreenerySlots.TryGetValue((chunkX, chunkZ), out HashSet<int>? slots) && slots.Contains(slot);
 	}
 
-	bool CityArchitecture => _world.PartsLayoutVersion >= 2;
-	bool FacadeDetail => _world.PartsLayoutVersion >= 9;
+	bool CityArchitecture => _world.PartsLayoutVersion >= BrickCityPlan.CityLayoutVersion;
+	bool FacadeDetail => _world.PartsLayoutVersion >= BrickCityPlan.DetailLayoutVersion;
 
 	static bool LightWall(int colour) => colour is 1 or 5 or 24 or 194 or 222 or 324;
 
@@ -314,7 +314,7 @@ public sealed partial class BrickPartsTerrainSource
 		Frame("3020", along, y + 1.8, wall - 0.5, 0);
 		// Glass panes exist only from layout version 7 on. The rotation faces them outward for
 		// each side.
-		if (_world.PartsLayoutVersion >= 7)
+		if (_world.PartsLayoutVersion >= BrickCityPlan.QualityLayoutVersion)
 		{
 			if (horizontal)
 				Part(s, "60581", 40, along, y, wall - 0.5, side == 0 ? 0 : 2);

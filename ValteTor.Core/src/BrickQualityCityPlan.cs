@@ -78,8 +78,8 @@ public static partial class BrickQualityCityPlan
     public static IReadOnlyList<BrickQualityCityBuilding> ForLayout(int layout) =>
         layout switch
         {
-            >= 8 => BrickCompactCityPlan.QualityBuildings,
-            >= 7 => All,
+            >= BrickCityPlan.CompactLayoutVersion => BrickCompactCityPlan.QualityBuildings,
+            >= BrickCityPlan.QualityLayoutVersion => All,
             _ => []
         };
 }

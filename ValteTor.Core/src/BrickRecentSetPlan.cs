@@ -64,7 +64,7 @@ public static class BrickRecentSetPlan
     /// 7 use All, and older layouts get an empty list.
     /// </summary>
     public static IReadOnlyList<BrickIconicSet> ForLayout(int layout)
-        => layout >= 8 ? BrickCompactCityPlan.RecentSets : layout >= 6 ? All : [];
+        => layout >= BrickCityPlan.CompactLayoutVersion ? BrickCompactCityPlan.RecentSets : layout >= BrickCityPlan.RecentLayoutVersion ? All : [];
 
     public static bool TryFind(string id, out BrickIconicSet set) => ById.TryGetValue(id, out set!);
 

@@ -73,7 +73,7 @@ public static class BrickSetDestinationPlan
     /// Destinations appear from layout 7 onward; earlier layouts get none.
     /// </summary>
     public static IReadOnlyList<BrickSetDestination> ForLayout(int layout) =>
-        layout >= 7 ? All : [];
+        layout >= BrickCityPlan.QualityLayoutVersion ? All : [];
 
     /// <summary>
     /// A linear scan with exact matching, which is fine for a handful of entries. When a duplicate

@@ -36,7 +36,7 @@ public static class BrickShowcaseCityPlan
 {
     public static BrickCityPlan.Bounds ShowcaseBounds => new(-68, -466, 68, -394);
     public static IReadOnlyList<BrickShowcaseLot> LotsForLayout(int layout) =>
-        layout < 8 ? Lots : BrickCompactCityPlan.ShowcaseLots;
+        layout < BrickCityPlan.CompactLayoutVersion ? Lots : BrickCompactCityPlan.ShowcaseLots;
     private static readonly int[] PatioXs = [-32, -6, 20, 46];
     public static IReadOnlyList<BrickShowcaseLot> Lots { get; } =
     [

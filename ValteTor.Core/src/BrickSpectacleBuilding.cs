@@ -70,8 +70,8 @@ public static class BrickSpectacleBuildingPlan
     /// <summary>The sets a world layout places.</summary>
     public static System.Collections.Generic.IReadOnlyList<BrickSpectacleBuilding> ForLayout(int layout) => layout switch
     {
-        >= 8 => BrickCompactCityPlan.SpectacleBuildings,
-        >= 4 => All,
+        >= BrickCityPlan.CompactLayoutVersion => BrickCompactCityPlan.SpectacleBuildings,
+        >= BrickCityPlan.SpectacleLayoutVersion => All,
         _ => System.Array.Empty<BrickSpectacleBuilding>()
     };
 

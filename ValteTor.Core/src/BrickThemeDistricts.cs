@@ -12,9 +12,9 @@ public static class BrickThemeDistricts
     /// including zero and negative values, gets All. Version 8 and above switch to the separate
     /// compact plan.
     /// </summary>
-    public static IReadOnlyList<BrickThemeDistrict> ForLayout(int version) => version >= 8
+    public static IReadOnlyList<BrickThemeDistrict> ForLayout(int version) => version >= BrickCityPlan.CompactLayoutVersion
         ? BrickCompactCityPlan.Districts
-        : version >= 7 ? QualityDistricts : version >= 6 ? RecentDistricts : version >= 5 ? IconicDistricts : version >= 4 ? SpectacleDistricts : All;
+        : version >= BrickCityPlan.QualityLayoutVersion ? QualityDistricts : version >= BrickCityPlan.RecentLayoutVersion ? RecentDistricts : version >= BrickCityPlan.IconicLayoutVersion ? IconicDistricts : version >= BrickCityPlan.SpectacleLayoutVersion ? SpectacleDistricts : All;
 
 
     public static IReadOnlyList<BrickThemeDistrict> All { get; } = Array.AsReadOnly(new[]

@@ -75,21 +75,21 @@ public sealed partial class Simulation
     {
         // Sights are listed only for the Parts edition with layout 2 or higher, and each later
         // layout adds its own group on top of the earlier ones.
-        if (Edition != WorldEdition.Parts || PartsLayoutVersion < 2) return;
+        if (Edition != WorldEdition.Parts || PartsLayoutVersion < BrickCityPlan.CityLayoutVersion) return;
         foreach (var district in BrickThemeDistricts.ForLayout(PartsLayoutVersion))
             list.Add(new PointOfInterest(district.Name,
                 new Vector3(BrickPartsTerrainSource.Centre + district.X, 41f,
                     BrickPartsTerrainSource.Centre + district.Z), PoiKind.Nature, -1));
-        if (PartsLayoutVersion >= 4)
+        if (PartsLayoutVersion >= BrickCityPlan.SpectacleLayoutVersion)
             foreach (var building in BrickSpectacleBuildingPlan.ForLayout(PartsLayoutVersion))
                 list.Add(new PointOfInterest(building.Name, building.Entrance, PoiKind.Nature, -1));
-        if (PartsLayoutVersion >= 5)
+        if (PartsLayoutVersion >= BrickCityPlan.IconicLayoutVersion)
             foreach (var set in BrickIconicSetPlan.ForLayout(PartsLayoutVersion))
                 list.Add(new PointOfInterest(set.Name, set.Entrance, PoiKind.Nature, -1));
-        if (PartsLayoutVersion >= 6)
+        if (PartsLayoutVersion >= BrickCityPlan.RecentLayoutVersion)
             foreach (var set in BrickRecentSetPlan.ForLayout(PartsLayoutVersion))
                 list.Add(new PointOfInterest(set.Name, set.Entrance, PoiKind.Nature, -1));
-        if (PartsLayoutVersion >= 7)
+        if (PartsLayoutVersion >= BrickCityPlan.QualityLayoutVersion)
         {
             foreach (var building in BrickQualityCityPlan.ForLayout(PartsLayoutVersion))
                 list.Add(new PointOfInterest(building.Name, building.Entrance, PoiKind.Nature, -1));
@@ -102,7 +102,7 @@ public sealed partial class Simulation
                         break;
                     }
         }
-        if (PartsLayoutVersion >= 8)
+        if (PartsLayoutVersion >= BrickCityPlan.CompactLayoutVersion)
         {
             foreach (var tower in BrickCompactCityPlan.Towers)
                 list.Add(new PointOfInterest(tower.Name, tower.Entrance, PoiKind.Nature, -1));

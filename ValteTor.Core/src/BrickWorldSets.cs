@@ -231,21 +231,21 @@ public static class BrickWorldSets
         // The checks run from the highest version down and each one uses >=. Testing a lower
         // threshold first would catch every newer layout, so new versions must be added above this
         // line. Any layout of 8 or more, including future ones, reads Compact City.
-        if (edition == WorldEdition.Parts && layoutVersion >= 8)
+        if (edition == WorldEdition.Parts && layoutVersion >= BrickCityPlan.CompactLayoutVersion)
             return CompactGuide;
         // Layout 7 only, because 8 and up returned above. QualityGuide already contains
         // RecentGuide, so it is a superset of every older guide.
-        if (edition == WorldEdition.Parts && layoutVersion >= 7)
+        if (edition == WorldEdition.Parts && layoutVersion >= BrickCityPlan.QualityLayoutVersion)
             return QualityGuide;
         // Layout 6 reads RecentGuide, which extends IconicGuide.
-        if (edition == WorldEdition.Parts && layoutVersion >= 6)
+        if (edition == WorldEdition.Parts && layoutVersion >= BrickCityPlan.RecentLayoutVersion)
             return RecentGuide;
         // Layout 5 reads IconicGuide, which extends SpectacleGuide.
-        if (edition == WorldEdition.Parts && layoutVersion >= 5)
+        if (edition == WorldEdition.Parts && layoutVersion >= BrickCityPlan.IconicLayoutVersion)
             return IconicGuide;
         // Layout 4 reads SpectacleGuide. It holds every entry of All, with the space base hint
         // replaced by the rocket directions.
-        if (edition == WorldEdition.Parts && layoutVersion >= 4)
+        if (edition == WorldEdition.Parts && layoutVersion >= BrickCityPlan.SpectacleLayoutVersion)
             return SpectacleGuide;
         // Layouts of 3 or less, including zero and negative values, fall through here. So do all
         // non-Parts editions at any layout.
