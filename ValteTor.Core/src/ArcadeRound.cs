@@ -46,7 +46,7 @@ public sealed class ArcadeRound
         new(0,0,9), new(-12,0,7), new(-17,0,0), new(-12,0,-7)
     ];
     public static IReadOnlyList<Vector3> Course { get; } = Array.AsReadOnly(KartCourse);
-    private readonly float[] _lapTimes = new float[3];
+    private readonly float[] _lapTimes = new float[KartLapCount];
     public // Presentation countdown before the authority can advance.
     float Countdown { get; private set; } = 3;
     public int Lane { get; private set; } = 1;
@@ -81,7 +81,7 @@ public sealed class ArcadeRound
     private static readonly ArcadeKartObstacle[] KartRoadSolids = MakeKartObstacles();
     public static IReadOnlyList<ArcadeKartObstacle> KartBarriers { get; } = Array.AsReadOnly(KartSideSolids);
     public static IReadOnlyList<ArcadeKartObstacle> KartObstacles { get; } = Array.AsReadOnly(KartRoadSolids);
-    public float LapTime(int lap) => lap is >= 0 and < 3 ? _lapTimes[lap] : 0;
+    public float LapTime(int lap) => lap is >= 0 and < KartLapCount ? _lapTimes[lap] : 0;
     public ArcadeRound(ArcadeGameKind kind)
     {
         if (kind is not (ArcadeGameKind.LaneRunner or ArcadeGameKind.KartTimeTrial)) throw new ArgumentOutOfRangeException(nameof(kind));
@@ -268,9 +268,9 @@ public sealed class ArcadeRound
                 Score += 500;
                 // Time bonus is 10 points per whole second under 300. It is zero once 300 has
                 // passed.
-                if (CompletedLaps == 3) { Score += (int)MathF.Max(0, 300 - Elapsed) * 10; Phase = ArcadeRoundPhase.Finished; return; }
+                if (CompletedLaps == KartLapCount) { Score += (int)MathF.Max(0, 300 - Elapsed) * 10; Phase = ArcadeRoundPhase.Finished; return; }
             }
-            NextCheckpoint = (NextCheckpoint + 1) % 8;
+            NextCheckpoint = (NextCheckpoint + 1) % CheckpointCount;
         }
         // There is a 300 second hard limit, whether or not the laps are done.
         if (Elapsed >= 300) { Elapsed = 300; Phase = ArcadeRoundPhase.Finished; }
@@ -294,7 +294,7 @@ public sealed class ArcadeRound
             var delta = end - start; var yaw = Heading(delta); var side = new Vector3(MathF.Cos(yaw), 0, -MathF.Sin(yaw));
             // There are two barriers per segment, 4.5 to each side of its midpoint. Each is 1
             // longer than the segment, so neighbours overlap at corners.
-            for (var j = 0; j < 2; j++) barriers[i*2+j] = new((start + end) * .5f + side * ((j*2-1) * 4.5f) + new Vector3(0, .2f, 0), new(.32f, .4f, delta.Length() + 1), yaw);
+            for (var j = 0; j < 2; j++) barriers[i*2+j] = new((start + end) * .5f + side * ((j*2-1) * KartBarrierOffset) + new Vector3(0, .2f, 0), new(KartBarrierThickness, .4f, delta.Length() + 1), yaw);
         }
         return barriers;
     }
@@ -342,7 +342,7 @@ public sealed class ArcadeRound
     }
 
     /// <summary>Finds the earliest contact between the kart's oriented rectangle and a static inflated box.</summary>
-    private static bool SweptBodyRectangle(Vector3 from, Vector3 to, float oldYaw, float yaw, ArcadeKartObstacle solid, out float at, out Vector2 normal, float halfWidth = .975f, float halfLength = 1.1f, bool includeInitialContact = false)
+    private static bool SweptBodyRectangle(Vector3 from, Vector3 to, float oldYaw, float yaw, ArcadeKartObstacle solid, out float at, out Vector2 normal, float halfWidth = KartHalfWidth, float halfLength = KartHalfLength, bool includeInitialContact = false)
     {
         // Interpolated-yaw SAT: the sweep uses the mean yaw, padded by how far the corners
         // can move while turning, so a fast turn cannot skip through a thin wide barrier.
@@ -394,7 +394,7 @@ public sealed class ArcadeRound
     /// <summary>Crossing of the checkpoint plane from behind to in front, within 4.5m of the checkpoint.</summary>
     public bool CrossesCheckpoint(Vector3 from, Vector3 to, int checkpoint)
     {
-        if (checkpoint is < 0 or >= 8 || !Finite(from) || !Finite(to)) return false;
+        if (checkpoint is < 0 or >= CheckpointCount || !Finite(from) || !Finite(to)) return false;
         var point = KartCourse[checkpoint];
         // The checkpoint faces along the segment that arrives from the previous waypoint. Crossing
         // counts only when moving with that direction.

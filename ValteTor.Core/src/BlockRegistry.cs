@@ -28,7 +28,7 @@ public static class BlockRegistry
     /// valid. A type whose byte value is 251 or more makes Add and Get throw
     /// IndexOutOfRangeException.
     /// </summary>
-    static readonly BlockDef[] Defs = new BlockDef[251];
+    static readonly BlockDef[] Defs = new BlockDef[(int)BlockType.Count];
     /// <summary>
     /// Public and mutable. It is filled only as a side effect of Add, so it reflects exactly the
     /// definitions registered with InHotbar set to true.

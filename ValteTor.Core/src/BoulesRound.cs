@@ -37,7 +37,7 @@ public sealed class BoulesRound : GardenRound
     /// <summary>
     /// Starts at three per side to match BoulesPerSide, and NewEnd sets both back to BoulesPerSide.
     /// </summary>
-    private readonly int[] _left = { 3, 3 };
+    private readonly int[] _left = { BoulesPerSide, BoulesPerSide };
     private readonly int[] _points = new int[2];
     private int _starter;
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class BowlingRound : GardenRound
         parts.Tiles(2, -14, 1, 24, 26);
         parts.Tiles(-3, 10, 6, 7, 194);                                     // run-up
         parts.Lawn(28);
-        parts.Part("4162", 21, 0, 0, 8, 0, 0, 0);                           // stripe across the lane
+        parts.Part("4162", 21, 0, 0, FoulZ, 0, 0, 0);                           // stripe across the lane
         for (int i = 0; i < 3; i++)                                         // stacked at the far end
             parts.Part("4217", i == 1 ? 21 : 26, 0, i * 0.6f, -14.5f, 0, 0, 0);
         parts.StartPost(3.5f, 15f, 21);

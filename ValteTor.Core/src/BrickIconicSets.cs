@@ -32,8 +32,8 @@ public sealed record BrickIconicSet(
     /// on a base height of 40.
     /// </summary>
     public Vector3 ToWorld(float x, float y, float z) =>
-        new(8192 + X + x, 40f + y,
-            8192 + Z + z);
+        new(BrickCityPlan.Centre + X + x, BrickCityPlan.GroundLevel + y,
+            BrickCityPlan.Centre + Z + z);
 
     /// <summary>
     /// The entrance at local z 26 lies inside RelativeBounds, which reach Z + 28.
@@ -182,8 +182,8 @@ public static class BrickIconicSetPlan
     /// </summary>
     public static bool ContainsWorld(int x, int z)
     {
-        int relativeX = x - 8192;
-        int relativeZ = z - 8192;
+        int relativeX = x - BrickCityPlan.Centre;
+        int relativeZ = z - BrickCityPlan.Centre;
         for (int i = 0; i < Footprints.Length; i++)
             if (Footprints[i].Contains(relativeX, relativeZ)) return true;
         for (int i = 0; i < Roads.Count; i++)
@@ -193,8 +193,8 @@ public static class BrickIconicSetPlan
 
     public static bool TryFindWorld(int x, int z, out BrickIconicSet set)
     {
-        int relativeX = x - 8192;
-        int relativeZ = z - 8192;
+        int relativeX = x - BrickCityPlan.Centre;
+        int relativeZ = z - BrickCityPlan.Centre;
         // When footprints overlap, the first set in All order wins.
         for (int i = 0; i < Footprints.Length; i++)
             if (Footprints[i].Contains(relativeX, relativeZ))

@@ -17,15 +17,15 @@ public static class BrickCompactCityPlan
         foreach (var b in Towers) if (b.Id == id) { building = b; return true; }
         building = null!; return false;
     }
-    public static Vector3 CanyonEntrance => new(7931.5f, 41.1f, 8192 + 100.5f);
+    public static Vector3 CanyonEntrance => new(7931.5f, 41.1f, BrickCityPlan.Centre + 100.5f);
     static BrickCityPlan.Street R(bool alongX, int axis, int start, int end) => new(alongX, axis, start, end);
 
     /// <summary>
     /// World coordinates are centred on 8192; every plan rectangle is in relative units, so
     /// ContainsWorld(8192, 8192) tests the city centre.
     /// </summary>
-    public static bool ContainsWorld(int x, int z) => Bounds.Contains(x - 8192, z - 8192);
-    public static bool IsCanyon(int x, int z) => CanyonBounds.Contains(x - 8192, z - 8192);
+    public static bool ContainsWorld(int x, int z) => Bounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
+    public static bool IsCanyon(int x, int z) => CanyonBounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
     public const int HarbourStairX = -32;
     /// <summary>
     /// River centre line in the canyon, swinging up to 8 blocks either side of x = -321; at z = 108
@@ -38,7 +38,7 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int GroundAt(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz))
         {
             // Horizontal distance from the river centre line.
@@ -66,7 +66,7 @@ public static class BrickCompactCityPlan
     }
     public static bool HasWater(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         // Canyon water only runs along the riverbed between rz 121 and 219; the river ends short
         // of the canyon's z edges.
         if (CanyonBounds.Contains(rx, rz)) return Math.Abs(rx - RiverX(rz)) < 4 && rz > 120 && rz < 220;
@@ -80,7 +80,7 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int DetailPavingColour(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz)) return 5;
         foreach (var road in RoadArray)
         {
@@ -131,7 +131,7 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int PavingColour(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz)) return 5;
         foreach (var road in RoadArray) if (road.Contains(rx, rz, 0))
         {

@@ -7,7 +7,7 @@ public static class BrickPalette
     /// The table is built once for tile values 0..249; ColourForTile gives white (1) for any tile
     /// outside that range.
     /// </summary>
-    private static int[] BuildTileColours() { var values = new int[250]; for (int i = 0; i < values.Length; i++) values[i] = MapTile((Tile)i); return values; }
+    private static int[] BuildTileColours() { var values = new int[(int)Tile.Count]; for (int i = 0; i < values.Length; i++) values[i] = MapTile((Tile)i); return values; }
 
     /// <summary>Approximate Studio colour for a nearby terrain colour. Unmatched terrain defaults to white.</summary>
     public static int ColourForTile(Tile tile) => (uint)(int)tile < TileColours.Length ? TileColours[(int)tile] : 1;

@@ -398,7 +398,7 @@ public static class BrickPartCatalog
         var connectors = SmallLeafConnectors();
         // Lobe radii in LDU are 10 at the base (0.25 world), 8 at the tip (0.2) and 6 elsewhere
         // (0.15). Every connector also gets a 4 LDU hole, which is 0.1 world.
-        return new BrickPartGeometry(0.2, 0.125, 0.2, .1, connectors.Select((p,i)=>new BrickLeafLobe(p.X,p.Z,(i==5?8:i==0?10:6)*.025)).ToArray(),
+        return new BrickPartGeometry(WorldUnitsPerPlate, 0.125, 0.2, .1, connectors.Select((p,i)=>new BrickLeafLobe(p.X,p.Z,(i==5?8:i==0?10:6)*.025)).ToArray(),
             new[]{B(0,-8,0,-54,8),B(0,-7,-20,-20,8),B(0,-7,20,-20,8),B(0,-28,-20,-40,8),B(0,-28,20,-40,8)},
             connectors.Select(p=>new BrickPartHole(p.X,p.Z,.1)).ToArray(), connectors,null,null,null,
             new BrickCatalogSource[]{M("2423","2020-03; centres, 3 LDU sheet, 4 LDU holes, 6/8/10 LDU lobes, 8 LDU stems","27808cbd7241d9c532cd5564dfb0e13dc7693e70665e3fa28fd2d124562009e4")});
@@ -413,7 +413,7 @@ public static class BrickPartCatalog
         var connectors = new[]{(40.0,40.0),(-40.0,40.0),(40.0,0.0),(0.0,0.0),(-40.0,0.0),(0.0,-60.0)}.Select(p=>LeafPoint(p.Item1,p.Item2,10)).ToArray();
         var lobes = points.Select(p=>LeafPoint(p.Item1,p.Item2,10)).ToArray();
         // A lobe at a connector position gets radius 0.2; any other lobe gets 0.15.
-        return new BrickPartGeometry(0.2, 0.125, 0.2,0,lobes.Select(p=>new BrickLeafLobe(p.X,p.Z,connectors.Contains(p)?.2:.15)).ToArray(),
+        return new BrickPartGeometry(WorldUnitsPerPlate, 0.125, 0.2,0,lobes.Select(p=>new BrickLeafLobe(p.X,p.Z,connectors.Contains(p)?.2:.15)).ToArray(),
             new[]{B(0,-54,0,4,8),B(0,0,-40,0,8),B(0,0,40,0,8),B(0,4,-20,24,8),B(0,4,20,24,8),B(-20,24,-20,40,8),B(20,24,20,40,8),B(-20,24,-40,40,8),B(20,24,40,40,8),B(-20,24,-40,20,8),B(20,24,40,20,8),B(0,-8,-20,-20,8),B(0,-8,20,-20,8),B(0,-28,-20,-40,8),B(0,-28,20,-40,8)},
             lobes.Select(p=>new BrickPartHole(p.X,p.Z,.1)).ToArray(), connectors,null,null,null,
             new BrickCatalogSource[]{M("2417","2025-09; 14 perforated lobes, 6 underside collars, 3 LDU sheet; no raised top studs","772846bdefcf0ed9824d6418ae4f3def39d6d1ddecb41aeeb0cfee6f14218b71")});

@@ -79,9 +79,9 @@ public readonly record struct BrickPartPlacement(
         // One stud is 0.5 world units, one plate 0.2 and one sub-plate step 0.025. For StudX 2 and
         // width 4, X is (2 + 4 * 0.5) * 0.5 = 2.0.
         return new Vector3(
-            (float)((StudX + width * 0.5) * 0.5) + FineX * FineStep,
-            (float)(PlateY * 0.2 + SubPlateY * 0.025),
-            (float)((StudZ + depth * 0.5) * 0.5) + FineZ * FineStep);
+            (float)((StudX + width * 0.5) * BrickPartCatalog.WorldUnitsPerStud) + FineX * FineStep,
+            (float)(PlateY * BrickPartCatalog.WorldUnitsPerPlate + SubPlateY * 0.025),
+            (float)((StudZ + depth * 0.5) * BrickPartCatalog.WorldUnitsPerStud) + FineZ * FineStep);
     }
 
     public Vector3 ToWorld(Vector3 local)

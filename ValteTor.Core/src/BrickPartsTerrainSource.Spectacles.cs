@@ -596,7 +596,7 @@ public sealed partial class BrickPartsTerrainSource
                 - (int)(-distance / 3.3f)));
         // The shore rises from 34 by 0.3 per cell and stops changing the ground at 24 cells out.
         return distance < 24
-            ? Math.Min(ground, 34
+            ? Math.Min(ground, BrickRealTownPlan.StrandGround
                 + (int)(distance * 0.3f)) : null;
     }
 

@@ -161,7 +161,7 @@ public sealed partial class BrickPartsTerrainSource
     private static void GrowTree(List<BrickPartPlacement> result, int chunkX, int chunkZ, int sx, int plateY, int sz, TreeSpec spec)
     {
         var stamp = new PropStamp { parts = new List<BrickPartPlacement>() };
-        GrowTree(new TreeEmit(stamp.EmitTreePart), spec, sx * .5, plateY * .2, sz * .5);
+        GrowTree(new TreeEmit(stamp.EmitTreePart), spec, sx * BrickPartCatalog.WorldUnitsPerStud, plateY * BrickPartCatalog.WorldUnitsPerPlate, sz * BrickPartCatalog.WorldUnitsPerStud);
         foreach (var part in stamp.parts)
             if (BrickPartWorld.ChunkOfStud(part.StudX) == chunkX && BrickPartWorld.ChunkOfStud(part.StudZ) == chunkZ)
                 result.Add(part);
@@ -174,8 +174,8 @@ public sealed partial class BrickPartsTerrainSource
     private static (int X, int Z)? FitTree(int chunkX, int chunkZ, int x, int z, TreeSpec spec)
     {
         int reach = (int)Math.Ceiling(CrownRadius(spec) * 2) + 1;
-        if (reach * 2 >= 32) return null;
-        int x0 = chunkX * 32, z0 = chunkZ * 32;
+        if (reach * 2 >= BrickPartWorld.ChunkStuds) return null;
+        int x0 = chunkX * BrickPartWorld.ChunkStuds, z0 = chunkZ * BrickPartWorld.ChunkStuds;
         return (Math.Clamp(x, x0 + reach, x0 + 31 - reach), Math.Clamp(z, z0 + reach, z0 + 31 - reach));
     }
 }

@@ -26,7 +26,7 @@ public sealed record BrickQualityCityBuilding(
         // Local coordinates are relative to the plan origin at 8192 on both axes, with ground at
         // height 40 raised by BaseLift.
         return BrickPartPlacement.Rotate(local, QuarterTurns) +
-            new Vector3(8192 + X + .5f, 40 + (float)BaseLift, 8192 + Z + .5f);
+            new Vector3(BrickCityPlan.Centre + X + .5f, BrickCityPlan.GroundLevel + (float)BaseLift, BrickCityPlan.Centre + Z + .5f);
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ public static partial class BrickQualityCityPlan
     // up to four steps.
     public static int GroundAt(int x, int z)
     {
-        var localZ = z - 8192;
+        var localZ = z - BrickCityPlan.Centre;
         // For example, local Z -989 lies six rows out and gives 42; from Z -995 on the height
         // stays at 44.
         return localZ >= -983 ? 40 : 40 + Math.Min(4, (-983 - localZ) / 3);
@@ -15,8 +15,8 @@ public static partial class BrickQualityCityPlan
     public static bool TryPavingColour(
         int worldX, int worldZ, out int colour)
     {
-        var localX = worldX - 8192;
-        var localZ = worldZ - 8192;
+        var localX = worldX - BrickCityPlan.Centre;
+        var localZ = worldZ - BrickCityPlan.Centre;
         // Outside the town, false is returned with the default colour; inside, unpaved ground
         // still returns true with 28.
         if (!ContainsWorld(worldX, worldZ))

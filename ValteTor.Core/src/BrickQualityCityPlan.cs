@@ -47,8 +47,8 @@ public static partial class BrickQualityCityPlan
 
     public static bool ContainsWorld(int x, int z)
     {
-        var localX = x - 8192;
-        var localZ = z - 8192;
+        var localX = x - BrickCityPlan.Centre;
+        var localZ = z - BrickCityPlan.Centre;
         // It also takes in a strip 21 cells wide centred on local X -164, reaching south past the
         // bounds to Z -794.
         return Bounds.Contains(localX, localZ) || (Math.Abs(localX + 164) <= 10 &&

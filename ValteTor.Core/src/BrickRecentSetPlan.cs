@@ -112,7 +112,7 @@ public static class BrickRecentSetPlan
     /// </summary>
     public static bool ContainsWorld(int x, int z)
     {
-        int localX = x - 8192, localZ = z - 8192;
+        int localX = x - BrickCityPlan.Centre, localZ = z - BrickCityPlan.Centre;
         for (int i = 0; i < Footprints.Length; i++) if (Footprints[i].Contains(localX, localZ)) return true;
         for (int i = 0; i < Roads.Count; i++) if (Roads[i].Contains(localX, localZ, 4)) return true;
         return false;
@@ -123,7 +123,7 @@ public static class BrickRecentSetPlan
     /// </summary>
     public static bool TryFindWorld(int x, int z, out BrickIconicSet set)
     {
-        int localX = x - 8192, localZ = z - 8192;
+        int localX = x - BrickCityPlan.Centre, localZ = z - BrickCityPlan.Centre;
         for (int i = 0; i < Footprints.Length; i++)
             if (Footprints[i].Contains(localX, localZ))
             {

@@ -64,19 +64,19 @@ public sealed class BrickPartDefinition
     public int StudX => Dimensions.StudX;
     public int StudZ => Dimensions.StudZ;
     public int HeightPlates => Dimensions.HeightPlates;
-    public double BodyWidthWorld => StudX * 0.5;
-    public double BodyDepthWorld => StudZ * 0.5;
+    public double BodyWidthWorld => StudX * BrickPartCatalog.WorldUnitsPerStud;
+    public double BodyDepthWorld => StudZ * BrickPartCatalog.WorldUnitsPerStud;
     /// <summary>
     /// Attached geometry overrides the nominal height of 0.2 world units per plate; a three-plate
     /// brick is 0.6 without geometry.
     /// </summary>
-    public double BodyHeightWorld => Geometry?.BodyHeightWorld ?? HeightPlates * 0.2;
-    public double NominalWidthMillimetres => StudX * 8;
-    public double NominalDepthMillimetres => StudZ * 8;
+    public double BodyHeightWorld => Geometry?.BodyHeightWorld ?? HeightPlates * BrickPartCatalog.WorldUnitsPerPlate;
+    public double NominalWidthMillimetres => StudX * BrickPartCatalog.StudPitchMillimetres;
+    public double NominalDepthMillimetres => StudZ * BrickPartCatalog.StudPitchMillimetres;
     /// <summary>
     /// 3.2 mm per plate, so a three-plate brick is 9.6 mm tall.
     /// </summary>
-    public double NominalHeightMillimetres => HeightPlates * 3.2;
+    public double NominalHeightMillimetres => HeightPlates * BrickPartCatalog.PlateHeightMillimetres;
     public BrickCatalogSource Source { get; }
     public IReadOnlyList<BrickPartColour> AllowedColours { get; }
     public IReadOnlyList<BrickStudPosition> TopStuds { get; }
@@ -130,8 +130,8 @@ public sealed class BrickPartDefinition
                 // Stud centres sit half a stud in from each edge and are centred on the part, at
                 // 0.5 world units per stud. For StudX = 2, X is -0.25 and 0.25.
                 studs.Add(new BrickStudPosition(
-                    (x + 0.5 - StudX / 2.0) * 0.5,
-                    (z + 0.5 - StudZ / 2.0) * 0.5));
+                    (x + 0.5 - StudX / 2.0) * BrickPartCatalog.WorldUnitsPerStud,
+                    (z + 0.5 - StudZ / 2.0) * BrickPartCatalog.WorldUnitsPerStud));
             }
         }
 
@@ -160,9 +160,9 @@ public sealed record BrickCellPart(
     BrickColourDefinition Colour,
     int BasePlate)
 {
-    public double BaseHeightWorld => BasePlate * 0.2;
+    public double BaseHeightWorld => BasePlate * BrickPartCatalog.WorldUnitsPerPlate;
     /// <summary>
     /// A part based at plate 3 with height 3 spans world heights 0.6 to 1.2.
     /// </summary>
-    public double TopHeightWorld => (BasePlate + Part.HeightPlates) * 0.2;
+    public double TopHeightWorld => (BasePlate + Part.HeightPlates) * BrickPartCatalog.WorldUnitsPerPlate;
 }

@@ -37,7 +37,7 @@ public sealed record BrickSetDestination(
             // Builds a parent site from the lot, using world y 40 and the 8192 offset. This only
             // matches a placed site when that site uses the same base height.
             BrickCityPlan.Lot lot = BrickCityPlan.Find(ParentId);
-            return EntranceFor(new(ParentId, ParentId, default, 8192 + lot.X, 40, 8192 + lot.Z, lot.QuarterTurns));
+            return EntranceFor(new(ParentId, ParentId, default, BrickCityPlan.Centre + lot.X, BrickCityPlan.GroundLevel, BrickCityPlan.Centre + lot.Z, lot.QuarterTurns));
         }
     }
 }

@@ -24,7 +24,7 @@ public sealed record BrickShowcaseLot(
     /// </summary>
     public Vector3 ToWorld(float x, float y, float z) =>
         BrickPartPlacement.Rotate(new Vector3(x - .5f, y, z - .5f), QuarterTurns) +
-        new Vector3(8192 + X + .5f, 40, 8192 + Z + .5f);
+        new Vector3(BrickCityPlan.Centre + X + .5f, BrickCityPlan.GroundLevel, BrickCityPlan.Centre + Z + .5f);
     public Vector3 Entrance => ToWorld(Room.CentreX, 1.3f, 9.5f);
     public IReadOnlyList<BrickIconicWaypoint> ExploreRoute => BrickShowcaseCityPlan.RouteFor(this);
 }
@@ -85,13 +85,13 @@ public static class BrickShowcaseCityPlan
     /// the local x in TryPavingColour.
     /// </summary>
     private static readonly float[] NorthEntries =
-        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - 8192).Concat(Lots.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - 8192)).ToArray();
+        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - BrickCityPlan.Centre).Concat(Lots.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - BrickCityPlan.Centre)).ToArray();
     private static readonly float[] SouthEntries =
-        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - 8192).Concat(Lots.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - 8192)).ToArray();
-    public static bool ContainsWorld(int x, int z) => ShowcaseBounds.Contains(x - 8192, z - 8192);
+        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - BrickCityPlan.Centre).Concat(Lots.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - BrickCityPlan.Centre)).ToArray();
+    public static bool ContainsWorld(int x, int z) => ShowcaseBounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
     public static bool TryPavingColour(int worldX, int worldZ, out int colour)
     {
-        int x = worldX - 8192, z = worldZ - 8192;
+        int x = worldX - BrickCityPlan.Centre, z = worldZ - BrickCityPlan.Centre;
         // Only two east–west bands are paved: the north band z -447..-438 and the south band z
         // -423..-412. Outside them the cell is left to other planners (false), with colour still
         // set.

@@ -38,7 +38,7 @@ public sealed record BrickSpectacleBuilding(
     public double HalfDepth => DepthStuds / 4.0;
 
     /// <summary>The real ground point under the building's centre.</summary>
-    public Vector3 WorldOrigin => new(8192 + X, 40f, 8192 + Z);
+    public Vector3 WorldOrigin => new(BrickCityPlan.Centre + X, BrickCityPlan.GroundLevel, BrickCityPlan.Centre + Z);
 
     /// <summary>Maps a building-local point (before rotation) to the world.</summary>
     public Vector3 ToWorld(float x, float y, float z)
@@ -151,8 +151,8 @@ public static class BrickSpectacleBuildingPlan
     {
         // World coordinates are shifted by the 8192 centre used in WorldOrigin to match the
         // town-relative footprints.
-        int wx = x - 8192;
-        int wz = z - 8192;
+        int wx = x - BrickCityPlan.Centre;
+        int wz = z - BrickCityPlan.Centre;
         for (var i = 0; i < Footprints.Length; i++)
             if (Footprints[i].Contains(wx, wz)) return true;
         // Roads count as occupied with a margin of 4, so ContainsWorld covers more ground than
@@ -167,8 +167,8 @@ public static class BrickSpectacleBuildingPlan
     /// </summary>
     public static bool TryFindWorld(int x, int z, out BrickSpectacleBuilding building)
     {
-        int wx = x - 8192;
-        int wz = z - 8192;
+        int wx = x - BrickCityPlan.Centre;
+        int wz = z - BrickCityPlan.Centre;
         // The first matching footprint wins if two overlap.
         for (var i = 0; i < Footprints.Length; i++)
             if (Footprints[i].Contains(wx, wz))

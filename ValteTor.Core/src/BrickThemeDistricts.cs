@@ -47,8 +47,8 @@ public static class BrickThemeDistricts
     {
         // This moves world coordinates into the frame the districts and roads use. For example,
         // world (8502, 8356) becomes (310, 164), the knights centre.
-        int dx = x - 8192;
-        int dz = z - 8192;
+        int dx = x - BrickCityPlan.Centre;
+        int dz = z - BrickCityPlan.Centre;
         // City and friends are excluded, so their areas only count where a road passes through
         // them. The 4 is the margin passed to Street.Contains.
         return All.Any(d => d.Id is not "city" and not "friends" && Math.Abs(dx - d.X) <= d.Radius && Math.Abs(dz - d.Z) <= d.Radius)

@@ -57,8 +57,8 @@ public static class BrickWorldAtlas
             var bounds = BrickCompactCityPlan.Bounds;
             // Shifts from the town plan's origin to a frame where that origin sits at 8192; with
             // an OriginX of 8000 the shift would be 192.
-            var shiftX = 8192 - BrickRealTownPlan.OriginX;
-            var shiftZ = 8192 - BrickRealTownPlan.OriginZ;
+            var shiftX = BrickCityPlan.Centre - BrickRealTownPlan.OriginX;
+            var shiftZ = BrickCityPlan.Centre - BrickRealTownPlan.OriginZ;
             // The compact city's bounds are read afresh each time this property is used, so they
             // follow the plan's current values.
             return Box(bounds.MinX + shiftX, bounds.MinZ + shiftZ,

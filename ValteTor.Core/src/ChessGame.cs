@@ -500,20 +500,20 @@ public sealed class ChessGame
             // below.
             switch (own)
             {
-                case 1:
+                case Pawn:
                     Pawn_(from, rank, file);
                     continue;
-                case 2:
+                case Knight:
                     foreach ((int dRank, int dFile) in KnightSteps)
                         Step(from, rank + dRank, file + dFile);
                     continue;
-                case 3:
+                case Bishop:
                     Slide(from, rank, file, Diagonals);
                     continue;
-                case 4:
+                case Rook:
                     Slide(from, rank, file, Lines);
                     continue;
-                case 5:
+                case Queen:
                     Slide(from, rank, file, Diagonals);
                     Slide(from, rank, file, Lines);
                     continue;
@@ -643,7 +643,7 @@ public sealed class ChessGame
     }
 
     private int _computerDepth = 2;
-    private int _computerNodes = 3600;
+    private int _computerNodes = ComputerNodeLimit;
 
     public bool PlayComputer()
     {
