@@ -14,13 +14,13 @@ public static class BlockRegistry
     /// </summary>
     static void Uit(BlockType off, BlockType on)
     {
-        BlockDef n = Get(on);
+        BlockDef lit = Get(on);
         // Gloeiblok, Lantern and Feestlampion switch all three faces to LampTile when off. Every
         // other lamp keeps its own top, side and bottom tiles and differs only by light and name.
-        Add(new BlockDef(off, n.Name + " UIT", n.Render, on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Top,
-            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Side,
-            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Bottom,
-            n.Solid, n.Selectable, 0, false));
+        Add(new BlockDef(off, lit.Name + " UIT", lit.Render, on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Top,
+            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Side,
+            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Bottom,
+            lit.Solid, lit.Selectable, 0, false));
     }
 
     /// <summary>

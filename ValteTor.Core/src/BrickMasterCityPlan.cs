@@ -85,10 +85,9 @@ public static class BrickCompactCityPlan
         foreach (var road in RoadArray)
         {
             if (!road.Contains(rx, rz, 0)) continue;
-            // along is the coordinate across the road's axis and cross runs along it; the names
-            // are swapped relative to PavingColour.
-            int along = road.AlongX ? rz : rx, cross = road.AlongX ? rx : rz;
-            int rel = along - road.Axis;
+            // across is the coordinate across the road's axis and along runs along it.
+            int across = road.AlongX ? rz : rx, along = road.AlongX ? rx : rz;
+            int rel = across - road.Axis;
             bool aligned = false, crossing = false;
             foreach (var other in RoadArray)
             {
@@ -96,7 +95,7 @@ public static class BrickCompactCityPlan
                 // crossings.
                 if (other.AlongX == road.AlongX || road.Axis < other.Start || road.Axis > other.End ||
                     other.Axis < road.Start || other.Axis > road.End) continue;
-                int d = Math.Abs(cross - other.Axis);
+                int d = Math.Abs(along - other.Axis);
                 // Within 7 of a crossing road the surface is plain; at 8–10 it becomes a striped
                 // band of alternating colours.
                 if (d <= 7) crossing = true; else if (d <= 10) aligned = true;
@@ -105,9 +104,9 @@ public static class BrickCompactCityPlan
             if (aligned) return (rel & 1) == 0 ? 1 : 26;
             // Stripes 5 off the axis: dashes 6 long with gaps of 2, using a modulo that stays
             // positive for negative coordinates.
-            if (Math.Abs(rel) == 5) return ((cross % 8 + 8) % 8) < 6 ? 1 : 26;
+            if (Math.Abs(rel) == 5) return ((along % 8 + 8) % 8) < 6 ? 1 : 26;
             // Centre line dashed 6 on, 6 off.
-            return rel == 0 && (cross % 12 + 12) % 12 < 6 ? 24 : 26;
+            return rel == 0 && (along % 12 + 12) % 12 < 6 ? 24 : 26;
         }
         // The pavement band lies 3 blocks beyond the road strip; it is checked only after no road
         // surface matched.

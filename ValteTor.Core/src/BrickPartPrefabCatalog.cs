@@ -95,16 +95,16 @@ public static class BrickPartPrefabCatalog
         var house=new Recipe();
         // The door gap only applies to wall courses below plate 13, so the upper floor has a
         // closed front.
-        bool HouseDoor(int x,int z,int cx)=>z==0&&x is>=6 and<=9 && cx<13;
+        bool HouseDoor(int x,int z,int cy)=>z==0&&x is>=6 and<=9 && cy<13;
         // Windows open courses in plate bands 4 to 9 and 18 to 23, one band per storey.
         bool Window(int x,int z,int cy)=>((z==0||z==13)&&(x is>=2 and<=4)||(x is 0 or 15)&&(z is>=5 and<=8))&&(cy is>=4 and<10 or>=18 and<24);
         house.Floor(0,0,16,14,0,1);
         // Bricks are three plates high, so four courses from plate 1 reach plate 12 and from plate
         // 15 reach plate 26, under the edge plates at 13 and 27.
-        foreach(int z0 in new[]{1,15})for(int cz=z0;cz<z0+12;cz+=3)for(int x=0;x<16;x++)for(int z=0;z<14;z++){
-            bool shell=x==0||x==15||z==0||z==13;if(!shell||HouseDoor(x,z,cz)||Window(x,z,cz))continue;house.P("3005",1,x,cz,z);
+        foreach(int y0 in new[]{1,15})for(int cy=y0;cy<y0+12;cy+=3)for(int x=0;x<16;x++)for(int z=0;z<14;z++){
+            bool shell=x==0||x==15||z==0||z==13;if(!shell||HouseDoor(x,z,cy)||Window(x,z,cy))continue;house.P("3005",1,x,cy,z);
         }
-        foreach(int cx0 in new[]{13,27})for(int x=0;x<16;x++)for(int z=0;z<14;z++)if(x==0||x==15||z==0||z==13)house.P("3024",1,x,cx0,z);
+        foreach(int edgeY in new[]{13,27})for(int x=0;x<16;x++)for(int z=0;z<14;z++)if(x==0||x==15||z==0||z==13)house.P("3024",1,x,edgeY,z);
         // The upper floor leaves a 3 by 8 stairwell above the stairs at x 11 to 13.
         house.Floor(0,0,16,14,14,1,(x,z)=>x is>=11 and<14 && z is>=2 and<10);
         house.Stairs(11,3,3,7);

@@ -77,14 +77,14 @@ public sealed partial class BrickPartsTerrainSource
         {
             for (int i = 0; i < 4; i++)
             {
-                foreach (int z in new[] { 2, 6 })
+                foreach (int x in new[] { 2, 6 })
                 {
-                    SetPart(s, "3003", 194, z, y + i * 0.6, front, 0);
+                    SetPart(s, "3003", 194, x, y + i * 0.6, front, 0);
                 }
             }
-            for (int z = 3; z < 6; z++)
+            for (int x = 3; x < 6; x++)
             {
-                SetPart(s, "3003", 194, z, y + 2.4, front, 0);
+                SetPart(s, "3003", 194, x, y + 2.4, front, 0);
             }
             for (int x = 3; x < 6; x++)
             {

@@ -224,13 +224,13 @@ public sealed partial class BrickPartsTerrainSource
 	/// accent on light walls and colour 1 otherwise. Without facade detail, every course keeps the
 	/// wall colour.
 	/// </summary>
-	int FacadeCourseColour(WorldAttractionSite s, int wall, int h, int courses, bool ground)
+	int FacadeCourseColour(WorldAttractionSite s, int wall, int course, int courses, bool ground)
 	{
 		if (!FacadeDetail)
 			return wall;
-		if (ground && h == 0)
+		if (ground && course == 0)
 			return LightWall(wall) ? 192 : 194;
-		if (h == courses - 1)
+		if (course == courses - 1)
 			return LightWall(wall) ? FacadeAccent(s, wall) : 1;
 		return wall;
 	}

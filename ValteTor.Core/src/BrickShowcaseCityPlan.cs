@@ -64,20 +64,20 @@ public static class BrickShowcaseCityPlan
     internal static IReadOnlyList<BrickIconicWaypoint> RouteFor(BrickShowcaseLot p) => Routes[p.Id];
     private static IReadOnlyList<BrickIconicWaypoint> BuildRoute(BrickShowcaseLot p)
     {
-        BrickIconicRoom r = p.Room;
-        List<BrickIconicWaypoint> w = [new("winkelentree", r.CentreX, 1.2f, r.GalleryZ)];
+        BrickIconicRoom room = p.Room;
+        List<BrickIconicWaypoint> route = [new("winkelentree", room.CentreX, 1.2f, room.GalleryZ)];
         // Each floor above the ground adds five waypoints climbing 3.2 in height, so a 3-storey
         // lot yields 1 + 2×5 = 11.
         for (int level = 0; level < p.Storeys - 1; level++)
         {
             float baseY = 1.2f + level * 3.2f;
-            w.Add(new("rechte trapvoet", r.X + 1.75f, baseY, r.GalleryZ));
-            w.Add(new("rechte trap en bovenbordes", r.X + 1.75f, baseY + 3.2f, r.StairFront - 8.6f));
-            w.Add(new("vrije zijgang", r.X + 3.25f, baseY + 3.2f, r.StairFront - 8.6f));
-            w.Add(new("voorste galerij", r.X + 3.25f, baseY + 3.2f, r.GalleryZ));
-            w.Add(new("verdiepingskamer", r.CentreX, baseY + 3.2f, r.GalleryZ));
+            route.Add(new("rechte trapvoet", room.X + 1.75f, baseY, room.GalleryZ));
+            route.Add(new("rechte trap en bovenbordes", room.X + 1.75f, baseY + 3.2f, room.StairFront - 8.6f));
+            route.Add(new("vrije zijgang", room.X + 3.25f, baseY + 3.2f, room.StairFront - 8.6f));
+            route.Add(new("voorste galerij", room.X + 3.25f, baseY + 3.2f, room.GalleryZ));
+            route.Add(new("verdiepingskamer", room.CentreX, baseY + 3.2f, room.GalleryZ));
         }
-        return Array.AsReadOnly(w.ToArray());
+        return Array.AsReadOnly(route.ToArray());
     }
 
     /// <summary>

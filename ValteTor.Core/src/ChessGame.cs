@@ -96,7 +96,7 @@ public sealed class ChessGame
         if (ranks.Length != 8)
             throw new ArgumentException("Een schaakbord heeft acht rijen.", nameof(fen));
 
-        int kings = 0, opponentKings = 0;
+        int whiteKings = 0, blackKings = 0;
         for (int band = 0; band < 8; band++)
         {
             int file = 0;
@@ -128,14 +128,14 @@ public sealed class ChessGame
                 _cells[cell] = (sbyte)(char.IsUpper(c) ? kind : -kind);
                 if (kind == King)
                 {
-                    if (char.IsUpper(c)) { kings++; _whiteKing = cell; }
-                    else { opponentKings++; _blackKing = cell; }
+                    if (char.IsUpper(c)) { whiteKings++; _whiteKing = cell; }
+                    else { blackKings++; _blackKing = cell; }
                 }
             }
             if (file != 8)
                 throw new ArgumentException("Een rij heeft acht velden.", nameof(fen));
         }
-        if (kings != 1 || opponentKings != 1)
+        if (whiteKings != 1 || blackKings != 1)
             throw new ArgumentException("Elke kleur heeft precies één koning.", nameof(fen));
 
         WhiteTurn = fields[1] switch
@@ -334,9 +334,9 @@ public sealed class ChessGame
         // position.
         foreach (ChessMove m in _legal)
             if (m.EnPassant) { key.Append((char)('0' + _enPassant)); break; }
-        string residue = key.ToString();
-        int count = _repetitions.GetValueOrDefault(residue) + 1;
-        _repetitions[residue] = count;
+        string position = key.ToString();
+        int count = _repetitions.GetValueOrDefault(position) + 1;
+        _repetitions[position] = count;
         return count;
     }
 
@@ -372,12 +372,12 @@ public sealed class ChessGame
 
         if (move.Castle)
         {
-            bool short_ = move.To > move.From;
+            bool kingside = move.To > move.From;
             // Kingside: the king lands on g, the rook comes from h (To+1) to f (To-1). Queenside:
             // the king lands on c, the rook comes from a (To-2) to d (To+1). Unmake must mirror
             // this exactly.
-            int rookFrom = short_ ? move.To + 1 : move.To - 2;
-            int rookTo = short_ ? move.To - 1 : move.To + 1;
+            int rookFrom = kingside ? move.To + 1 : move.To - 2;
+            int rookTo = kingside ? move.To - 1 : move.To + 1;
             _cells[rookTo] = _cells[rookFrom];
             _cells[rookFrom] = 0;
         }
@@ -405,9 +405,9 @@ public sealed class ChessGame
         if (move.CapturedSquare >= 0) _cells[move.CapturedSquare] = undo.Captured;
         if (move.Castle)
         {
-            bool short_ = move.To > move.From;
-            int rookFrom = short_ ? move.To + 1 : move.To - 2;
-            int rookTo = short_ ? move.To - 1 : move.To + 1;
+            bool kingside = move.To > move.From;
+            int rookFrom = kingside ? move.To + 1 : move.To - 2;
+            int rookTo = kingside ? move.To - 1 : move.To + 1;
             _cells[rookFrom] = _cells[rookTo];
             _cells[rookTo] = 0;
         }
@@ -464,7 +464,7 @@ public sealed class ChessGame
         // Queens are matched in both ray sets, so they count as both bishop and rook.
         return Rays(Diagonals, Bishop) || Rays(Lines, Rook);
 
-        bool Rays((int dRank, int dFile)[] directions, int line)
+        bool Rays((int dRank, int dFile)[] directions, int piece)
         {
             foreach ((int dRank, int dFile) in directions)
             {
@@ -475,7 +475,7 @@ public sealed class ChessGame
                     if (code != 0)
                     {
                         // The first piece met on a ray blocks it, whichever colour it is.
-                        if (code == line * sign || code == Queen * sign) return true;
+                        if (code == piece * sign || code == Queen * sign) return true;
                         break;
                     }
                     r += dRank;
@@ -501,7 +501,7 @@ public sealed class ChessGame
             switch (own)
             {
                 case Pawn:
-                    Pawn_(from, rank, file);
+                    PawnMoves(from, rank, file);
                     continue;
                 case Knight:
                     foreach ((int dRank, int dFile) in KnightSteps)
@@ -524,7 +524,7 @@ public sealed class ChessGame
             if (!capturesOnly) Castle(from);
         }
 
-        void Pawn_(int from, int rank, int file)
+        void PawnMoves(int from, int rank, int file)
         {
             int ahead = rank + sign;
             int promote = white ? 7 : 0;
@@ -540,8 +540,8 @@ public sealed class ChessGame
                     else if (!capturesOnly)
                     {
                         Try(new ChessMove(from, to));
-                        int double_ = to + 8 * sign;
-                        if (rank == start && _cells[double_] == 0) Try(new ChessMove(from, double_));
+                        int doublePush = to + 8 * sign;
+                        if (rank == start && _cells[doublePush] == 0) Try(new ChessMove(from, doublePush));
                     }
                 }
                 foreach (int df in new[] { file - 1, file + 1 })

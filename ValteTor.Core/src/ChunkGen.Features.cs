@@ -183,10 +183,10 @@ public sealed partial class ChunkGen
             for (int dj = -r; dj <= r; dj++)
             {
                 // Inner rows of a ring hold only its two side cells.
-                int di = Math.Abs(dj) == r ? 1 : Math.Max(1, 2 * r);
-                for (int dx = -r; dx <= r; dx += di)
+                int stride = Math.Abs(dj) == r ? 1 : Math.Max(1, 2 * r);
+                for (int di = -r; di <= r; di += stride)
                 {
-                    int i = ci + dx, j = cj + dj;
+                    int i = ci + di, j = cj + dj;
                     if (Mathx.Mod(i, step) != 0 || Mathx.Mod(j, step) != 0 || !TryTree(i, j, out var tree)) continue;
                     long ex = tree.X - centerX, ez = tree.Z - centerZ, d2 = ex * ex + ez * ez;
                     if (d2 < min2 || d2 >= max2) continue;
