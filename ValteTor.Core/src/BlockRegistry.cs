@@ -14,13 +14,13 @@ public static class BlockRegistry
     /// </summary>
     static void Uit(BlockType off, BlockType on)
     {
-        BlockDef n = Get(on);
+        BlockDef lit = Get(on);
         // Gloeiblok, Lantern and Feestlampion switch all three faces to LampTile when off. Every
         // other lamp keeps its own top, side and bottom tiles and differs only by light and name.
-        Add(new BlockDef(off, n.Name + " UIT", n.Render, on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Top,
-            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Side,
-            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : n.Bottom,
-            n.Solid, n.Selectable, 0, false));
+        Add(new BlockDef(off, lit.Name + " UIT", lit.Render, on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Top,
+            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Side,
+            on is BlockType.Gloeiblok or BlockType.Lantern or BlockType.Feestlampion ? Tile.LampTile : lit.Bottom,
+            lit.Solid, lit.Selectable, 0, false));
     }
 
     /// <summary>
@@ -28,7 +28,7 @@ public static class BlockRegistry
     /// valid. A type whose byte value is 251 or more makes Add and Get throw
     /// IndexOutOfRangeException.
     /// </summary>
-    static readonly BlockDef[] Defs = new BlockDef[251];
+    static readonly BlockDef[] Defs = new BlockDef[(int)BlockType.Count];
     /// <summary>
     /// Public and mutable. It is filled only as a side effect of Add, so it reflects exactly the
     /// definitions registered with InHotbar set to true.

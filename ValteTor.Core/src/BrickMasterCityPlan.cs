@@ -17,15 +17,15 @@ public static class BrickCompactCityPlan
         foreach (var b in Towers) if (b.Id == id) { building = b; return true; }
         building = null!; return false;
     }
-    public static Vector3 CanyonEntrance => new(7931.5f, 41.1f, 8192 + 100.5f);
+    public static Vector3 CanyonEntrance => new(7931.5f, 41.1f, BrickCityPlan.Centre + 100.5f);
     static BrickCityPlan.Street R(bool alongX, int axis, int start, int end) => new(alongX, axis, start, end);
 
     /// <summary>
     /// World coordinates are centred on 8192; every plan rectangle is in relative units, so
     /// ContainsWorld(8192, 8192) tests the city centre.
     /// </summary>
-    public static bool ContainsWorld(int x, int z) => Bounds.Contains(x - 8192, z - 8192);
-    public static bool IsCanyon(int x, int z) => CanyonBounds.Contains(x - 8192, z - 8192);
+    public static bool ContainsWorld(int x, int z) => Bounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
+    public static bool IsCanyon(int x, int z) => CanyonBounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
     public const int HarbourStairX = -32;
     /// <summary>
     /// River centre line in the canyon, swinging up to 8 blocks either side of x = -321; at z = 108
@@ -38,7 +38,7 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int GroundAt(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz))
         {
             // Horizontal distance from the river centre line.
@@ -66,7 +66,7 @@ public static class BrickCompactCityPlan
     }
     public static bool HasWater(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         // Canyon water only runs along the riverbed between rz 121 and 219; the river ends short
         // of the canyon's z edges.
         if (CanyonBounds.Contains(rx, rz)) return Math.Abs(rx - RiverX(rz)) < 4 && rz > 120 && rz < 220;
@@ -80,15 +80,14 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int DetailPavingColour(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz)) return 5;
         foreach (var road in RoadArray)
         {
             if (!road.Contains(rx, rz, 0)) continue;
-            // along is the coordinate across the road's axis and cross runs along it; the names
-            // are swapped relative to PavingColour.
-            int along = road.AlongX ? rz : rx, cross = road.AlongX ? rx : rz;
-            int rel = along - road.Axis;
+            // across is the coordinate across the road's axis and along runs along it.
+            int across = road.AlongX ? rz : rx, along = road.AlongX ? rx : rz;
+            int rel = across - road.Axis;
             bool aligned = false, crossing = false;
             foreach (var other in RoadArray)
             {
@@ -96,7 +95,7 @@ public static class BrickCompactCityPlan
                 // crossings.
                 if (other.AlongX == road.AlongX || road.Axis < other.Start || road.Axis > other.End ||
                     other.Axis < road.Start || other.Axis > road.End) continue;
-                int d = Math.Abs(cross - other.Axis);
+                int d = Math.Abs(along - other.Axis);
                 // Within 7 of a crossing road the surface is plain; at 8–10 it becomes a striped
                 // band of alternating colours.
                 if (d <= 7) crossing = true; else if (d <= 10) aligned = true;
@@ -105,9 +104,9 @@ public static class BrickCompactCityPlan
             if (aligned) return (rel & 1) == 0 ? 1 : 26;
             // Stripes 5 off the axis: dashes 6 long with gaps of 2, using a modulo that stays
             // positive for negative coordinates.
-            if (Math.Abs(rel) == 5) return ((cross % 8 + 8) % 8) < 6 ? 1 : 26;
+            if (Math.Abs(rel) == 5) return ((along % 8 + 8) % 8) < 6 ? 1 : 26;
             // Centre line dashed 6 on, 6 off.
-            return rel == 0 && (cross % 12 + 12) % 12 < 6 ? 24 : 26;
+            return rel == 0 && (along % 12 + 12) % 12 < 6 ? 24 : 26;
         }
         // The pavement band lies 3 blocks beyond the road strip; it is checked only after no road
         // surface matched.
@@ -131,7 +130,7 @@ public static class BrickCompactCityPlan
     /// </summary>
     public static int PavingColour(int x, int z)
     {
-        int rx = x - 8192, rz = z - 8192;
+        int rx = x - BrickCityPlan.Centre, rz = z - BrickCityPlan.Centre;
         if (CanyonBounds.Contains(rx, rz)) return 5;
         foreach (var road in RoadArray) if (road.Contains(rx, rz, 0))
         {
