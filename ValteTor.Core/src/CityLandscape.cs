@@ -410,7 +410,7 @@ public sealed class CityLandscape
     }
 
     /// <summary>Stable cross-platform summary of the visible landscape.</summary>
-    public ulong Print(int reach = (int)(MaxBuildRadius * 2.9296875f))
+    public ulong Print(int reach = 3000)
     {
         // FNV-1a 64-bit offset basis and prime, with fixed strides of 14 and 22 blocks, so the
         // result depends only on cell values and not on the platform's hashing.
@@ -718,9 +718,9 @@ public sealed class CityLandscape
         Math.Sqrt((f.X + 180) * (f.X + 180) + (f.Z + 20) * (f.Z + 20)) >=
             (760 + f.Reach + 16);
     /// <summary>
-    /// Ids are 1–64 chars; RegionCellCount is used only as the number 64 here.
+    /// Ids are 1–64 chars.
     /// </summary>
-    internal static bool TerrainId(string? s) => s is not null && s.Length is > 0 and <= RegionCellCount &&
+    internal static bool TerrainId(string? s) => s is not null && s.Length is > 0 and <= 64 &&
         s.All(c => c is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z') or (>= '0' and <= '9') or '_' or '-');
 
     internal void SetTerrainFeatures(TerrainFeatureLayer layer) { _terrainFeatures = layer; Revision++; WaterRevision++; }
@@ -779,7 +779,7 @@ public sealed class CityLandscape
             // At least one feature and at most eight, plus the header row.
             if (rows.Length is < 2 or > MaximumTerrainFeatures + 1) return false;
             string[] head = rows[0].Split('|');
-            if (head.Length != 2 || !TerrainId(head[0]) || head[1].Length != RegionCellCount ||
+            if (head.Length != 2 || !TerrainId(head[0]) || head[1].Length != 64 ||
                 !head[1].All(Uri.IsHexDigit)) return false;
             List<TerrainFeatureState> states = [];
             HashSet<string> ids = new(StringComparer.Ordinal);

@@ -56,7 +56,7 @@ public sealed class CityScenery
     internal static bool Sensible(in CityProp prop) =>
         prop.Id >= 0 && CityProps.IsValid(prop.Kind) && prop.Variant <= 2 && prop.Turn <= 3 &&
         Math.Abs((long)prop.StudX) <= 4_000_000 && Math.Abs((long)prop.StudZ) <= 4_000_000 &&
-        prop.StudX >= 0 && prop.StudZ >= 0 && prop.StudX < MaxProps && prop.StudZ < MaxProps &&
+        prop.StudX >= 0 && prop.StudZ >= 0 && prop.StudX < 32768 && prop.StudZ < 32768 &&
         prop.PlateY >= -1 && prop.PlateY <= 2936;
 
     /// <summary>Can this object be placed here? It must lie in the world and the

@@ -321,7 +321,7 @@ public static partial class CityStarter
 
             Path(-182f, -30f, -330f, -8f, -262f, -6f);
             Path(-262f, -8f, -252f, 108f, -224f, 48f);
-            Path(-186f, Inner1, -340f, 70f, -262f, 128f);
+            Path(-186f, 110f, -340f, 70f, -262f, 128f);
         }
 
         private Finish FinishAt(float u, float v)
@@ -341,7 +341,7 @@ public static partial class CityStarter
             if (Old(BaySkylineU, BaySkylineV, 150f, 142f) < 1f) return Finish.Paved;
             if (Old(-236f, 36f, 120f, 128f) < 1f) return Finish.Park;
             if (Old(36f, 12f, 186f, 160f) < 1f) return Finish.Paved;
-            if (u > GreenV0 && u < 220f && v > 120f && v < 470f) return Finish.Garden;
+            if (u > -720f && u < 220f && v > 120f && v < 470f) return Finish.Garden;
             if (u > -760f && u < -470f && v > -300f && v < 190f) return Finish.Garden;
             return Finish.None;
         }

@@ -80,7 +80,7 @@ public sealed class ContinuousPlanetaryFlight
         var position = universe.SurfacePoint(body, normal) + normal * (ColliderRadius + 0.02);
         // At most 32 pushes of 4 cm, about 1.3 m in total; if terrain still overlaps, the craft is
         // returned anyway.
-        for (int i = 0; i < MaxSubsteps &&
+        for (int i = 0; i < 32 &&
              universe.SweepSphere(position, position, ColliderRadius).Hit; i++)
             position += normal * 0.04; // bounded push out of overlapping terrain
         return new ContinuousPlanetaryFlight(
@@ -245,7 +245,7 @@ public sealed class ContinuousPlanetaryFlight
         // Limit the sink rate by altitude; while homing with distance left to
         // the pad, the last metres of descent are slowed further.
         double budget = 2 + altitude * 0.45;
-        if (homing && padDistance > 1.5 && altitude < HomingSpeed)
+        if (homing && padDistance > 1.5 && altitude < 12.0)
             budget = Math.Min(budget, Math.Max(0, altitude - 6) * 0.5);
         if (vertical < -budget)
             Velocity += up * Math.Min(-budget - vertical, BrakeAcceleration * dt);

@@ -251,7 +251,7 @@ public sealed class ContinuousPlanetaryWalker
         double altitude = PlanetVector.Distance(Feet, body.Center) - body.Radius;
         // Blend is 1 up to 600 above the surface and falls linearly to 0 at 1200; at altitude 900
         // it is 0.5.
-        double blend = Math.Clamp((FeelFadeEnd - altitude) / FeelFadeStart, 0, 1);
+        double blend = Math.Clamp((FeelFadeEnd - altitude) / (FeelFadeEnd - FeelFadeStart), 0, 1);
         if (blend <= 0) return 1;
         // Without a jump and while the ledge grip lasts, the full gravity ratio
         // applies; otherwise its square root.

@@ -44,7 +44,7 @@ public sealed class CornholeRound : GardenRound
                 parts.Part("2653", 21, end * 1.5f, 0, BoardCentreZ + side * 3, MathF.PI / 2, 0, 0);
         parts.Part("4150", 26, 0, BoardTop, HoleZ, 0, 0, 0);
         parts.Part("4162", 1, 0, 0, LineZ, 0, 0, 0);
-        parts.StartPost(4.5f, Gravity, 23);
+        parts.StartPost(4.5f, 14f, 23);
         parts.Part("3024", 21, 4.5f, 3.4f, 14.2f, 0, MathF.PI / 2, 0);
         parts.Parasol(-5.5f, 12f, 1);
         parts.Parasol(5.5f, 6f, 1);
@@ -191,9 +191,8 @@ public sealed class CornholeRound : GardenRound
                             // by.
                             if (hitMomentum > 0)
                             {
-                                // BoardTop (0.8) here serves as the share of the hitting speed
-                                // passed on along the contact line.
-                                other.V = new Vector3(n.X * hitMomentum * BoardTop, 0, n.Y * hitMomentum * BoardTop);
+                                // 0.8 of the hitting speed is passed on along the contact line.
+                                other.V = new Vector3(n.X * hitMomentum * 0.8f, 0, n.Y * hitMomentum * 0.8f);
                                 other.Sliding = true;
                                 b.V *= 0.4f;
                             }
@@ -327,7 +326,7 @@ public sealed class CornholeRound : GardenRound
         // The bags still to throw lie in a row beside the line, so you can see how many are left.
         for (int side = 0; side < 2; side++)
             for (int i = 0; i < _left[side]; i++)
-                parts.Part("3024", side == 0 ? 21 : 23, side == 0 ? -4.2f : 4.2f, 0, 9 + i * BoardTop, 0, 0, 0);
+                parts.Part("3024", side == 0 ? 21 : 23, side == 0 ? -4.2f : 4.2f, 0, LineZ + i * 0.8f, 0, 0, 0);
         if (ShowAim && !Idle)
             AimDots(parts, new Vector2(FeetLocal.X, FeetLocal.Z), AimDirection, Charging ? RangeOfPower(Power) : 10, colour: Charging ? 24 : 1);
     }

@@ -81,12 +81,12 @@ public sealed class CroquetRound : GardenRound
 
     public CroquetRound(GardenVenue venue, int seed) : base(venue, seed)
     {
-        // Walls take HoopHalf as their last argument.
         _physics.DiscBounce = 0.78f; // proper croquet balls – a hard knock sends the roquetted ball well on
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(HalfX, -HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, HalfZ), new Vector2(HalfX, HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(-HalfX, HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(HalfX, -HalfZ), new Vector2(HalfX, HalfZ), HoopHalf));
+        // The four edges of the court, each with a bounce of 0.75.
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(HalfX, -HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, HalfZ), new Vector2(HalfX, HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(-HalfX, HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(HalfX, -HalfZ), new Vector2(HalfX, HalfZ), 0.75f));
 
         _balls[0] = new GardenDisc { P = new Vector2(-1.2f, HalfZ - 2), R = BallRadius, Mass = 1, Friction = Friction, Owner = 0 };
         _balls[1] = new GardenDisc { P = new Vector2(1.2f, HalfZ - 2), R = BallRadius, Mass = 1, Friction = Friction, Owner = 1 };

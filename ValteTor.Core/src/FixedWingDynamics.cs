@@ -98,7 +98,7 @@ internal static class FixedWingDynamics
             float forward = MathF.Max(0f, Vector3.Dot(velocity, heading));
             // Lift grows with the square of forward airflow; e.g. with liftSpeed 27, full lift
             // attitude needs 27 * 0.65 ≈ 17.6 along the heading for airflow 1.
-            float airflow = forward / (liftSpeed * MaximumBank);
+            float airflow = forward / (liftSpeed * 0.65f);
             float lift = Math.Clamp(6f * airflow * airflow
                 * (liftAttitude / 0.75f) * stall, -12f, 18f);
             var bankedUp = right * MathF.Cos(roll) + Vector3.UnitY * MathF.Sin(roll);

@@ -168,9 +168,9 @@ namespace ValteTor.Core
         {
             Part("3941", 192, x, 0, z);
             Part("2417", 28, x, 0.6f, z);
-            // The two flowers sit on opposite corners, offset by ±0.3 in X and ±SignFront in Z.
-            Part("6141", flower, x + 0.3f, 0.8f, z + SignFront);
-            Part("6141", flower, x - 0.3f, 0.8f, z - SignFront);
+            // The two flowers sit on opposite corners, offset by ±0.3 in X and ±0.2 in Z.
+            Part("6141", flower, x + 0.3f, 0.8f, z + 0.2f);
+            Part("6141", flower, x - 0.3f, 0.8f, z - 0.2f);
         }
 
         // De paal bij de start: twee stokken met bovenaan een plaatje in de gevraagde kleur.

@@ -431,8 +431,8 @@ public sealed class TowerRound : GardenRound
     {
         if (_pulled == null) return false;
         _holding = true;
-        // A full pull takes BlockLength seconds of holding, 1.5 s.
-        _pull += dt / BlockLength;
+        // A full pull takes 1.5 s of holding.
+        _pull += dt / 1.5f;
         // Een strak blok onder veel gewicht laat de toren sneller wiebelen; elke
         // beurt van de computer maakt het iets erger.
         _wobble += dt * (.1f + .75f * _pulled.Tight * LoadOn(_pulled) + .12f * _computerTurns * .1f);
