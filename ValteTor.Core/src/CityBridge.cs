@@ -138,7 +138,7 @@ public sealed record CityBridge(int Id, CityBridgeKind Kind, bool AlongX,
         }
 
         // An empty feet field is allowed; an empty rows field fails the length check.
-        if (!Ints(parts[6], out int[] rows) || rows.Length is < 1 or > 256 ||
+        if (!Ints(parts[6], out int[] rows) || rows.Length is < 1 or > CityWorks.MostBridgeRows ||
             !Ints(parts[7], out int[] feet) || feet.Length > 256)
         {
             return null;

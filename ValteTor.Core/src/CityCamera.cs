@@ -86,7 +86,7 @@ public sealed class CityCamera
     {
         // Blends the full angle from the 70 degree reference lens towards the bird lens as the
         // zoom rises; at zoom 0 it stays 70, so the scale is 1.
-        float halfAngle = 70f + (birdFov - 70f) * FovBlendAt(zoom);
+        float halfAngle = ReferenceFov + (birdFov - ReferenceFov) * FovBlendAt(zoom);
         // Tangent of 35 degrees over the tangent of half the blended angle: a 40 degree lens gives
         // about 0.70 / 0.36, roughly 1.92 times the distance.
         return MathF.Tan(35f / 180f * MathF.PI) / MathF.Tan(halfAngle / 2f * MathF.PI / 180f);
@@ -187,7 +187,7 @@ public sealed class CityCamera
         get
         {
             float below = -Pitch;
-            float halfAngle = 70f + (BirdFov - 70f) * FovBlendAt(Zoom);
+            float halfAngle = ReferenceFov + (BirdFov - ReferenceFov) * FovBlendAt(Zoom);
             float up = below + halfAngle * MathF.PI / 360f;
             float atFocus = EyeDistance * MathF.Cos(below);
             // Written as a negated comparison so a NaN angle also takes the straight-down branch;

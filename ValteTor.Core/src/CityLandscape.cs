@@ -322,9 +322,9 @@ public sealed class CityLandscape
         edit.Record(rx, rz, owned);
         if (owned == null)
         {
-            owned = new CityCell[64];
+            owned = new CityCell[RegionCellCount];
             // A new region starts as a copy of the baseline, so only the written cell differs.
-            for (int i = 0; i < 64; i++) owned[i] = BaselineCell(rx * 8 + (i & 7), rz * 8 + (i >> 3));
+            for (int i = 0; i < RegionCellCount; i++) owned[i] = BaselineCell(rx * 8 + (i & 7), rz * 8 + (i >> 3));
             _regions[id] = owned;
             EditedRegions++;
         }

@@ -347,7 +347,7 @@ public static class CityOwnModels
                 HouseBox(31,58, 23,0,48, 28,9,48.6f), HouseBox(31,58, 32,0,48, 39,9,48.6f),
                 HouseBox(31,58, 28,3.2f,48, 32,9,48.6f),
                 HouseBox(31,58, 23,9,48, 39,16,68)]),
-        ["foto-plek"] =
+        [Place] =
         [
             Box(-34, 0, -46, 14, .2f, 18),
             Box(-34, 0, -30, -25.7f, 16.5f, -13.8f),
@@ -356,12 +356,12 @@ public static class CityOwnModels
             Box(-26, 0, -46, -11, 7, -42),
             Box(-23.5f, 0, 16.5f, -22.2f, 26, 17.8f),
         ],
-        ["foto-dak"] = [Box(-40, 14, -27, -26, 22, -14)],
-        ["foto-zebra"] = [Box(-4, 0, -3, 4, .3f, 3)],
-        ["foto-heg"] = [Box(-24, 0, -2, 24, 2.4f, 2), Box(-5, 0, -2, 5, 7, 2)],
-        ["foto-den"] = [Box(-.75f, 0, -.75f, .75f, 17, .75f)],
-        ["foto-bolboom"] = [Box(-.5f, 0, -.5f, .5f, 6, .5f)],
-        ["foto-laagboom"] = [Box(-.5f, 0, -.5f, .5f, 8, .5f)],
+        [Roof] = [Box(-40, 14, -27, -26, 22, -14)],
+        [Crossing] = [Box(-4, 0, -3, 4, .3f, 3)],
+        [Hedge] = [Box(-24, 0, -2, 24, 2.4f, 2), Box(-5, 0, -2, 5, 7, 2)],
+        [Den] = [Box(-.75f, 0, -.75f, .75f, 17, .75f)],
+        [Facet] = [Box(-.5f, 0, -.5f, .5f, 6, .5f)],
+        [Layered] = [Box(-.5f, 0, -.5f, .5f, 8, .5f)],
     };
 
     /// <summary>

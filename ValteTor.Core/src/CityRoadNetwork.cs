@@ -970,7 +970,7 @@ internal sealed class CityRoadNetwork
                 parts[i] = part with
                 {
                     RoadPaintStyle = (byte)(128 | style
-                        | (scratch.Surface[localZ * 33 + localX] == CountryAsphalt ? 1 : 0))
+                        | (scratch.Surface[localZ * (Studs + 1) + localX] == CountryAsphalt ? 1 : 0))
                 };
             }
         }

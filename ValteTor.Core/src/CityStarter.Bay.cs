@@ -157,9 +157,9 @@ public static partial class CityStarter
         private void PhotoPlace()
         {
             // Adding the plot's own extent to the corner puts the set's origin at (8024, 8460).
-            if (!Extent("foto-plek", 0, out var a, out _)
-                || !Put("foto-plek", 0, 8024f + a.X, 8460f + a.Z, CityStarterDistrict.Leisure, null, null, false, 0f))
-                _plan.Refused.Add("foto-plek");
+            if (!Extent(CityOwnModels.Place, 0, out var a, out _)
+                || !Put(CityOwnModels.Place, 0, 8024f + a.X, 8460f + a.Z, CityStarterDistrict.Leisure, null, null, false, 0f))
+                _plan.Refused.Add(CityOwnModels.Place);
 
             // Reserves the boxes so later placements keep out of them.
             AddBox(7952f, 8418f, 7978f, 8466f);
@@ -464,7 +464,7 @@ public static partial class CityStarter
             var bin = Bin(BrickPartWorld.ChunkOfStud(sx), BrickPartWorld.ChunkOfStud(sz));
             var inChunk = _inChunk.GetValueOrDefault(bin);
             // At most 40 props per chunk, and none once MostProps is passed.
-            if (inChunk >= 40 || _nextProp > MostProps) return false;
+            if (inChunk >= MostPropsInAChunk || _nextProp > MostProps) return false;
             _inChunk[bin] = inChunk + 1;
             // Without a given turn, a random quarter turn is picked.
             _plan.Props.Add(new CityProp(_nextProp++, kind, variant, sx, -1, sz, turn ?? (byte)Next(4)));

@@ -42,7 +42,7 @@ public static partial class CityStarter
             return false;
 
         if (!World.TryGetPlacedTownSetBox(
-            "foto-plek",
+            CityOwnModels.Place,
             new System.Numerics.Vector3(8024f, 0f, 8460f),
             0,
             out var plotMin,

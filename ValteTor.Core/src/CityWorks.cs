@@ -229,11 +229,11 @@ public sealed class CityWorks
         // The last car sits farthest back; its offset plus its half length, plus one unit of room,
         // gives the lowest point the train's front may reach, so no car hangs off the start of the
         // line.
-        return behind[^1] + train.Reach[^1] + 1f;
+        return behind[^1] + train.Reach[^1] + TrainEndRoom;
     }
 
     private static float HighLimit(CityRailLine line, CityTrain train) =>
-        MathF.Max(LowLimit(train), line.Length - train.Reach[0] - 1f);
+        MathF.Max(LowLimit(train), line.Length - train.Reach[0] - TrainEndRoom);
 
     /// <summary>
     /// True when the line is long enough for the train, with room left over
@@ -320,7 +320,7 @@ public sealed class CityWorks
                 // tilts with the rail and up stays square to forward.
                 Vector3 up = Vector3.Normalize(Vector3.UnitY - forward * Vector3.Dot(Vector3.UnitY, forward));
                 // Lifted 0.426 above the sampled track height.
-                _poses.Add(new CityTrainCarPose(id, c, at + Vector3.UnitY * 0.426f,
+                _poses.Add(new CityTrainCarPose(id, c, at + Vector3.UnitY * CityRailLine.CarBottom,
                     train.Against[c] ? -forward : forward, up));
             }
         }
@@ -366,10 +366,10 @@ public sealed class CityWorks
             // Only whole 8-unit segments are laid; the run is the target's distance along the
             // heading, rounded to segments.
             int straight = Math.Max(0, (int)MathF.Round(Vector2.Dot(to, along)
-                / 8f));
+                / CityRailLine.StraightLength));
             float runs = turns * CityRailLine.CurveLength;
-            Take(h0, Vector2.Distance(target, start + along * (straight * 8f)),
-                runs + straight * 8f, turn, turns, straight,
+            Take(h0, Vector2.Distance(target, start + along * (straight * CityRailLine.StraightLength)),
+                runs + straight * CityRailLine.StraightLength, turn, turns, straight,
                 0, 0);
             foreach (byte bend in new byte[] { 1, 2 })
             {
@@ -390,12 +390,12 @@ public sealed class CityWorks
                 float k2 = (along.X * rest.Y - along.Y * rest.X) / cross;
                 // A run that needs to go backward by more than half a segment makes no plan.
                 if (k1 < -4f || k2 < -4f) continue;
-                int first = Math.Max(0, (int)MathF.Round(k1 / 8f));
-                int second = Math.Max(0, (int)MathF.Round(k2 / 8f));
-                Vector2 turned = start + along * (first * 8f)
-                    + reach + awayFrom * (second * 8f);
+                int first = Math.Max(0, (int)MathF.Round(k1 / CityRailLine.StraightLength));
+                int second = Math.Max(0, (int)MathF.Round(k2 / CityRailLine.StraightLength));
+                Vector2 turned = start + along * (first * CityRailLine.StraightLength)
+                    + reach + awayFrom * (second * CityRailLine.StraightLength);
                 Take(h0, Vector2.Distance(target, turned),
-                    runs + (first + second) * 8f + CityRailLine.CurveLength,
+                    runs + (first + second) * CityRailLine.StraightLength + CityRailLine.CurveLength,
                     turn, turns, first, bend, second);
             }
         }

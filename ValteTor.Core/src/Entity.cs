@@ -392,7 +392,7 @@ public sealed class Entity
 
         float modelHeight = 1.8f;
         _walkingUsesWheels = CityTransportCatalog.IsTransport(model)
-            || Array.IndexOf(Models.WorldFigureNames, model.Name) >= 26;
+            || Array.IndexOf(Models.WorldFigureNames, model.Name) >= FigureCatalog.CarsStart;
         if (model.Boxes.Length != 0)
         {
             modelHeight = float.NegativeInfinity;
@@ -942,7 +942,7 @@ public sealed class Entity
         if (support == BlockType.Air || support == BlockType.Water) return;
         // Water at or above height 34 in this column, or water at the surface, leaves the entity
         // where it is.
-        if (w.Get(x, surface, z) == BlockType.Water || surface <= 34 && w.Get(x, 34, z) == BlockType.Water) return;
+        if (w.Get(x, surface, z) == BlockType.Water || surface <= ChunkGen.SeaLayer && w.Get(x, ChunkGen.SeaLayer, z) == BlockType.Water) return;
         if (Pos.Y == surface) return;
         var grounded = new Vector3(Pos.X, surface, Pos.Z);
         if (!IsGroundPoseSafe(w, grounded, Yaw) || !PlayerSpaceIsClear(grounded, Yaw, grounded, Yaw)) return;
@@ -973,7 +973,7 @@ public sealed class Entity
                     var support = w.Get(nx, ny - 1, nz);
                     if (support is BlockType.Air or BlockType.Water) continue;
                     if (w.Get(nx, ny, nz) == BlockType.Water) continue;
-                    if (ny <= 34 && w.Get(nx, 34, nz) == BlockType.Water) continue;
+                    if (ny <= ChunkGen.SeaLayer && w.Get(nx, ChunkGen.SeaLayer, nz) == BlockType.Water) continue;
 
                     var recovered = new Vector3(nx + .5f, ny, nz + .5f);
                     if (!IsGroundPoseSafe(w, recovered, Yaw) || !PlayerSpaceIsClear(recovered, Yaw, recovered, Yaw)) continue;
@@ -1089,7 +1089,7 @@ public sealed class Entity
         Pos.X = nx; Pos.Z = nz;
         // Cruises 7 blocks above the ground or above height 34, whichever is higher, and sways by
         // 1.2.
-        float flyHeight = Math.Max(w.GroundHeight((int)MathF.Floor(nx), (int)MathF.Floor(nz)), 34) + 7f + MathF.Sin(Phase * 0.5f) * 1.2f;
+        float flyHeight = Math.Max(w.GroundHeight((int)MathF.Floor(nx), (int)MathF.Floor(nz)), ChunkGen.SeaLayer) + 7f + MathF.Sin(Phase * 0.5f) * 1.2f;
         Pos.Y += (flyHeight - Pos.Y) * MathF.Min(1f, dt * 3f);
     }
 
@@ -1398,7 +1398,7 @@ public sealed class Entity
 
         // One full gait cycle covers 1.4 × _walkingScale blocks, stretched by about 1.4006 in part
         // worlds.
-        float scale = 1.4f * _walkingScale * (world.Edition == WorldEdition.Parts ? 1.4005603f : 1);
+        float scale = 1.4f * _walkingScale * (world.Edition == WorldEdition.Parts ? PlayerBody.SetFigureScale : 1);
         Phase = (phaseBefore + planarDistance * MathF.Tau / scale) % MathF.Tau;
     }
 

@@ -9,7 +9,7 @@ public static class FruitLogistics
     /// <summary>
     /// Fruit item ids are 20..23, matching the ids returned by ItemOf.
     /// </summary>
-    public static bool IsFruit(int item)=>item is >=20 and <=23;
+    public static bool IsFruit(int item)=>item is >=(int)Item.Appel and <=(int)Item.Aardbei;
     /// <summary>
     /// Relies on the enum order: every plant type must lie between Appelboom and Aardbeiplant.
     /// </summary>
@@ -18,7 +18,7 @@ public static class FruitLogistics
     /// <summary>
     /// Any block that is not a plant gives -1.
     /// </summary>
-    public static int ItemOf(BlockType block)=>block switch { BlockType.Appelboom=>20, BlockType.Meloenplant=>21, BlockType.Sinaasappelboom=>22, BlockType.Aardbeiplant=>23, _=>-1 };
+    public static int ItemOf(BlockType block)=>block switch { BlockType.Appelboom=>(int)Item.Appel, BlockType.Meloenplant=>(int)Item.Watermeloen, BlockType.Sinaasappelboom=>(int)Item.Sinaasappel, BlockType.Aardbeiplant=>(int)Item.Aardbei, _=>-1 };
     /// <summary>
     /// Fruit trees hang 4 fruits; every other block hangs 2.
     /// </summary>
@@ -34,7 +34,7 @@ public static class FruitLogistics
     /// <summary>
     /// Any item that is not 23 or 21, including -1, gets 0.23.
     /// </summary>
-    public static float FullScale(int item)=>item switch {23=>.16f,21=>.38f,_=>.23f};
+    public static float FullScale(int item)=>item switch {(int)Item.Aardbei=>.16f,(int)Item.Watermeloen=>.38f,_=>.23f};
 }
 public readonly struct FruitView(int id,int item,Vector3 position,float scale,bool ripe,bool falling,bool grounded)
 { public readonly int Id=id, ItemId=item; public readonly Vector3 Position=position; public readonly float Scale=scale; public readonly bool Ripe=ripe, Falling=falling, Grounded=grounded; }

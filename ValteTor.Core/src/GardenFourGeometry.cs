@@ -28,7 +28,7 @@ namespace ValteTor.Core
             // Adding 3.5 shifts the centre column's middle to 3.5, so each column spans ±0.6
             // around ColumnX. For example, x = 0.7 gives floor(4.08) = 4.
             var column = (int)MathF.Floor(x / ColumnPitch + 3.5f);
-            if (column < 0 || column >= 7)
+            if (column < 0 || column >= FourInRowGame.Columns)
                 return -1;
             return column;
         }
