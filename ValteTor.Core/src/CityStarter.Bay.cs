@@ -474,13 +474,11 @@ public static partial class CityStarter
         // Benches, street trees and bushes along every way but the rings.
         private void Furniture()
         {
-            var firstQuarterRoad = _firstQuarterRoad;
-
             foreach (var way in _ways)
             {
                 if (way.Road.Shape == CityRoadShape.Ring) continue;
                 var green = way.Road.Green;
-                var quartered = way.Road.Id > firstQuarterRoad;
+                var quartered = way.Road.Id > _firstQuarterRoad;
                 var seat = 0;
                 // Stations every 17 units, stopping 3 short of the way's end.
                 for (var s = 5.1000004f; s < way.Length - 3f; s += 17f)

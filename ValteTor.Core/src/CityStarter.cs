@@ -21,14 +21,13 @@ public static partial class CityStarter
         min = max = default;
         const int center = 16384;
 
-        var helper = road;
         // Id is zeroed on a copy so the comparison below ignores which id the road was loaded
         // under.
-        helper = helper with { Id = 0 };
+        var shape = road with { Id = 0 };
 
         // All control points are offsets from the same center, so the match is exact. Moving any
         // point by one unit makes this return false.
-        if (helper != new CityRoad(
+        if (shape != new CityRoad(
             0,
             CityRoadKind.Street,
             CityRoadShape.Curve,

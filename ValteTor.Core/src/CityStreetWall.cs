@@ -230,7 +230,6 @@ public static partial class CityStreetWall
         var depth = 0f;
         var footWidth = 0f;
         var footHeight = 0f;
-        var depth1 = 0f;
         var center = along + 1f;
         // The depth along the line depends on the tangent at the building's middle, and the middle
         // depends on the depth. The first pass guesses the middle one unit on, and the second uses
@@ -249,12 +248,11 @@ public static partial class CityStreetWall
             footWidth = far.X - foot.X;
             footHeight = far.Y - foot.Y;
             depth = Math.Abs(tangent.X) * footWidth + Math.Abs(tangent.Y) * footHeight;
-            depth1 = depth;
             center = along + depth * 0.5f;
         }
         // The small allowance lets a building that ends just at the line's end still be laid
         // despite float rounding.
-        if (along + depth1 > walk.Length + 0.01f) return false;
+        if (along + depth > walk.Length + 0.01f) return false;
         var kerb = walk.Point(center);
         var protrude = Math.Abs(yawAxis.X) * footWidth * 0.5f
             + Math.Abs(yawAxis.Y) * footHeight * 0.5f;
@@ -290,7 +288,7 @@ public static partial class CityStreetWall
         }
         placement = new(item.Source, position, turns, min, max);
         // The next building starts after this one's depth along the line plus the gap.
-        next = along + depth1 + options.Gap;
+        next = along + depth + options.Gap;
         return true;
     }
 
