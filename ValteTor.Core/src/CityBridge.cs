@@ -144,9 +144,9 @@ public sealed record CityBridge(int Id, CityBridgeKind Kind, bool AlongX,
             return null;
         }
 
-        foreach (int note in rows)
+        foreach (int height in rows)
         {
-            if (note is < 0 or > 3000)
+            if (height is < 0 or > 3000)
             {
                 return null;
             }

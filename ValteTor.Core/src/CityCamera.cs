@@ -86,10 +86,10 @@ public sealed class CityCamera
     {
         // Blends the full angle from the 70 degree reference lens towards the bird lens as the
         // zoom rises; at zoom 0 it stays 70, so the scale is 1.
-        float halfAngle = ReferenceFov + (birdFov - ReferenceFov) * FovBlendAt(zoom);
+        float fov = ReferenceFov + (birdFov - ReferenceFov) * FovBlendAt(zoom);
         // Tangent of 35 degrees over the tangent of half the blended angle: a 40 degree lens gives
         // about 0.70 / 0.36, roughly 1.92 times the distance.
-        return MathF.Tan(35f / 180f * MathF.PI) / MathF.Tan(halfAngle / 2f * MathF.PI / 180f);
+        return MathF.Tan(35f / 180f * MathF.PI) / MathF.Tan(fov / 2f * MathF.PI / 180f);
     }
 
     /// <summary>0 at the walk, 1 from <see cref="WalkBlendEnd"/> upwards.</summary>
@@ -187,8 +187,8 @@ public sealed class CityCamera
         get
         {
             float below = -Pitch;
-            float halfAngle = ReferenceFov + (BirdFov - ReferenceFov) * FovBlendAt(Zoom);
-            float up = below + halfAngle * MathF.PI / 360f;
+            float fov = ReferenceFov + (BirdFov - ReferenceFov) * FovBlendAt(Zoom);
+            float up = below + fov * MathF.PI / 360f;
             float atFocus = EyeDistance * MathF.Cos(below);
             // Written as a negated comparison so a NaN angle also takes the straight-down branch;
             // from about 88 degrees the tangent grows too large to be useful.
@@ -212,8 +212,8 @@ public sealed class CityCamera
         float step = MathF.PI / 4f;
         // Rounds the yaw to the nearest eighth turn so the streaming offset changes only when the
         // view swings past a compass midpoint.
-        float span = MathF.Round(Yaw / step) * step;
-        return new Vector3(MathF.Sin(span) * ahead, 0f, MathF.Cos(span) * ahead);
+        float snappedYaw = MathF.Round(Yaw / step) * step;
+        return new Vector3(MathF.Sin(snappedYaw) * ahead, 0f, MathF.Cos(snappedYaw) * ahead);
     }
 
     /// <summary>

@@ -665,10 +665,10 @@ public sealed class CityLandscape
                         bool inlandGrowth = c.Water <= c.Height && c.Height > 38 &&
                             c.Ground is CityGround.Grass or CityGround.Earth or CityGround.DarkGrass;
                         if (!inlandGrowth) continue;
-                        int local = Math.Max(Math.Abs(Cell(cx + 2, cz).Height - c.Height),
+                        int slope = Math.Max(Math.Abs(Cell(cx + 2, cz).Height - c.Height),
                             Math.Abs(Cell(cx, cz + 2).Height - c.Height));
                         // Slopes steeper than 3 blocks over 2 cells are skipped.
-                        if (local > 3) continue;
+                        if (slope > 3) continue;
                         CityProp tree = new(0, CityPropKind.TreeFir,
                             (byte)Math.Min(2, (int)(noise.Rand(rx, rz, 966 + i * 7) * 3)), wx, -1, wz, 0);
                         // The priority is negative chance, so when the queue exceeds the cap the
@@ -789,13 +789,13 @@ public sealed class CityLandscape
                 if (p.Length != 11) return false;
                 static int I(string s) => int.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
                 static double D(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
-                CityTerrainFeature mass = new(p[0], p[1], I(p[2]), I(p[3]), D(p[4]), D(p[5]), D(p[6]), D(p[7]), I(p[8]), D(p[9]));
-                if (!ValidTerrainFeature(mass) || !ids.Add(mass.Id)) return false;
-                TerrainFeatureState empty = new(mass);
+                CityTerrainFeature feature = new(p[0], p[1], I(p[2]), I(p[3]), D(p[4]), D(p[5]), D(p[6]), D(p[7]), I(p[8]), D(p[9]));
+                if (!ValidTerrainFeature(feature) || !ids.Add(feature.Id)) return false;
+                TerrainFeatureState empty = new(feature);
                 byte[] blocked = Convert.FromBase64String(p[10]);
                 // The blocked bit array must match the size computed from the feature's own reach.
                 if (blocked.Length != empty.Blocked.Length) return false;
-                states.Add(new(mass, blocked));
+                states.Add(new(feature, blocked));
             }
             SetTerrainFeatures(new TerrainFeatureLayer(head[0], head[1], states.ToArray()));
             return true;

@@ -91,10 +91,10 @@ public static class CityOwnModels
         // one before. Step 0 spans z -36.76..-36.2 and is 0.6 high. Step 24 spans z -50.2..-49.64
         // and is 7.8 high.
         var boxes = new List<(Vector3, Vector3)>(MillCorners(body));
-        for (var column = 0; column < 25; column++)
+        for (var step = 0; step < 25; step++)
         {
-            boxes.Add(Box(30.3f, 0, -36.76f - column * .56f, 32.3f, .6f + column * .3f,
-                -36.2f - column * .56f));
+            boxes.Add(Box(30.3f, 0, -36.76f - step * .56f, 32.3f, .6f + step * .3f,
+                -36.2f - step * .56f));
         }
         return [.. boxes];
     }

@@ -362,9 +362,9 @@ internal sealed class CityRoadNetwork
             if (built.Closed || (s > 0.01f && s < built.Length - 0.01f)) continue;
             foreach ((int other, float otherS) in node.Passes)
             {
-                Stroke oh = _strokes[other];
+                Stroke otherStroke = _strokes[other];
                 if (other == stroke) continue;
-                if (!oh.Closed && (otherS <= 0.01f || otherS >= oh.Length - 0.01f)) continue;
+                if (!otherStroke.Closed && (otherS <= 0.01f || otherS >= otherStroke.Length - 0.01f)) continue;
                 // An end is squared off only when another stroke passes through the node there
                 // rather than ending there, or when that other stroke is a ring. Two strokes that
                 // only meet end to end keep their rounded ends.
@@ -432,11 +432,11 @@ internal sealed class CityRoadNetwork
     private void AddArc(Node node, in Arm from, in Arm to, float gap)
     {
         Stroke a = _strokes[from.Stroke], b = _strokes[to.Stroke];
-        Stroke wide = a.HalfRoad <= b.HalfRoad ? a : b;
+        Stroke narrow = a.HalfRoad <= b.HalfRoad ? a : b;
         // The arc takes the narrower stroke's carriageway and sides, so it does not reach over the
         // narrower road's walk.
-        var arc = new Arc(node.At, wide.HalfRoad, from.Angle + MathF.PI / 2, gap - MathF.PI, wide.SideStuds * 0.5f);
-        ForChunks(node.At, wide.HalfAll + 1f, area => (area.Arcs ??= []).Add(arc));
+        var arc = new Arc(node.At, narrow.HalfRoad, from.Angle + MathF.PI / 2, gap - MathF.PI, narrow.SideStuds * 0.5f);
+        ForChunks(node.At, narrow.HalfAll + 1f, area => (area.Arcs ??= []).Add(arc));
     }
 
     /// <summary>A rounded corner between two arms meeting at less than a straight line. Gives how
@@ -1115,29 +1115,29 @@ internal sealed class CityRoadNetwork
         }
 
         CityRoad road = stroke.Road;
-        int midStud = stroke.AlongX ? Math.Min(road.X0, road.X1) : Math.Min(road.Z0, road.Z1);
+        int firstStud = stroke.AlongX ? Math.Min(road.X0, road.X1) : Math.Min(road.Z0, road.Z1);
         int endStud = stroke.AlongX ? Math.Max(road.X0, road.X1) : Math.Max(road.Z0, road.Z1);
-        int centreStud = stroke.AlongX ? road.X0 : road.Z0;
+        int startStud = stroke.AlongX ? road.X0 : road.Z0;
         int acrossCentre = stroke.AlongX ? road.Z0 : road.X0;
-        int low = Math.Max(midStud, stroke.AlongX ? ox : oz);
+        int low = Math.Max(firstStud, stroke.AlongX ? ox : oz);
         int high = Math.Min(endStud, (stroke.AlongX ? ox : oz) + Studs - 1);
-        bool dashed = road.Kind == CityRoadKind.Avenue;
+        bool avenue = road.Kind == CityRoadKind.Avenue;
 
         for (int s = low; s <= high; s++)
         {
             // Studs from the start stud times 0.5 give metres along the stroke, the units Plain is
             // kept in.
-            if (stroke.IsPlain(Math.Abs(s - centreStud) * 0.5f)) continue;
+            if (stroke.IsPlain(Math.Abs(s - startStud) * 0.5f)) continue;
             // A dash is four studs in every ten, and only where the whole of it fits.
             int phase = ((s % 10) + 10) % 10;
             int start = s - phase;
-            bool clear = phase < 4 && start >= midStud && start + 3 <= endStud
-                && !stroke.IsPlain(Math.Abs(start - centreStud) * 0.5f)
-                && !stroke.IsPlain(Math.Abs(start + 3 - centreStud) * 0.5f);
+            bool clear = phase < 4 && start >= firstStud && start + 3 <= endStud
+                && !stroke.IsPlain(Math.Abs(start - startStud) * 0.5f)
+                && !stroke.IsPlain(Math.Abs(start + 3 - startStud) * 0.5f);
             // On an avenue the centre line is painted at every stud, and the two lines five studs
             // either side only where a dash fits. On other roads only the dashes are painted.
-            if (clear || dashed) Set(s, acrossCentre);
-            if (!dashed || !clear) continue;
+            if (clear || avenue) Set(s, acrossCentre);
+            if (!avenue || !clear) continue;
             Set(s, acrossCentre - 5);
             Set(s, acrossCentre + 5);
         }
@@ -1148,14 +1148,14 @@ internal sealed class CityRoadNetwork
     {
         Stroke stroke = _strokes[crossing.Stroke];
         CityRoad road = stroke.Road;
-        int centreStud = stroke.AlongX ? road.X0 : road.Z0;
-        int direction = Math.Sign((stroke.AlongX ? road.X1 : road.Z1) - centreStud);
+        int startStud = stroke.AlongX ? road.X0 : road.Z0;
+        int direction = Math.Sign((stroke.AlongX ? road.X1 : road.Z1) - startStud);
         int acrossCentre = stroke.AlongX ? road.Z0 : road.X0;
         int halfWidth = (stroke.RoadStuds - 1) / 2;
         // Crossing distances are metres; times 2 gives studs from the start stud, in the direction
         // the road runs.
-        int start = centreStud + direction * (int)MathF.Round(crossing.From * 2);
-        int end = centreStud + direction * (int)MathF.Round(crossing.To * 2);
+        int start = startStud + direction * (int)MathF.Round(crossing.From * 2);
+        int end = startStud + direction * (int)MathF.Round(crossing.To * 2);
         for (int s = Math.Min(start, end); s < Math.Max(start, end); s++)
             for (int b = 1; b + 1 <= halfWidth; b += 3)
                 foreach (int side in stackalloc[] { -1, 1 })
@@ -1571,8 +1571,8 @@ internal sealed class CityRoadNetwork
         /// it and a dash either side along.</summary>
         private void Markings(Stroke stroke, float low, float high)
         {
-            bool dashed = stroke.Road.Kind == CityRoadKind.Avenue;
-            int piece = stroke.Road.Kind == CityRoadKind.Country ? DarkGrey : Black;
+            bool avenue = stroke.Road.Kind == CityRoadKind.Avenue;
+            int paintBase = stroke.Road.Kind == CityRoadKind.Country ? DarkGrey : Black;
             int first = (int)MathF.Floor(low / 5f) - 1, last = (int)MathF.Ceiling(high / 5f) + 1;
             for (int i = first; i <= last; i++)
             {
@@ -1584,15 +1584,15 @@ internal sealed class CityRoadNetwork
                 Vector2 normal = new(-slope.Y, slope.X);
                 float angle = MathF.Atan2(slope.Y, slope.X);
                 int plate = PlateAt(point);
-                Add(Dash, White, point, angle, plate, piece);
-                if (dashed)
+                Add(Dash, White, point, angle, plate, paintBase);
+                if (avenue)
                 {
-                    Add(Dash, White, point + normal * 2.75f, angle, plate, piece);
-                    Add(Dash, White, point - normal * 2.75f, angle, plate, piece);
+                    Add(Dash, White, point + normal * 2.75f, angle, plate, paintBase);
+                    Add(Dash, White, point - normal * 2.75f, angle, plate, paintBase);
                     foreach (float along in stackalloc[] { -1.5f, 1.5f })
                     {
                         Vector2 beside = stroke.Point(s + along);
-                        Add(Dash, White, beside, MathF.Atan2(stroke.Tangent(s + along).Y, stroke.Tangent(s + along).X), plate, piece);
+                        Add(Dash, White, beside, MathF.Atan2(stroke.Tangent(s + along).Y, stroke.Tangent(s + along).X), plate, paintBase);
                     }
                 }
             }

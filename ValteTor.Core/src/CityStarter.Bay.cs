@@ -295,10 +295,10 @@ public static partial class CityStarter
                     var now = start * (m * m) + bend * (2f * m * t) + end * (t * t);
                     // Fills in samples about every 2 units between curve points, so fast stretches
                     // leave no gaps.
-                    var steps2 = (int)(Vector2.Distance(last, now) / 2f) + 1;
-                    for (var j = 0; j <= steps2; j++)
+                    var samples = (int)(Vector2.Distance(last, now) / 2f) + 1;
+                    for (var j = 0; j <= samples; j++)
                     {
-                        var p = Vector2.Lerp(last, now, j / (float)steps2);
+                        var p = Vector2.Lerp(last, now, j / (float)samples);
                         // Stamps a 2×2 block of cells around each sample, so paths are two cells
                         // wide.
                         for (var dz = -1; dz <= 0; dz++)
@@ -326,9 +326,9 @@ public static partial class CityStarter
 
         private Finish FinishAt(float u, float v)
         {
-            float Old(float cu, float cv, float ru, float rv)
+            float EllipseDistance(float cu, float cv, float ru, float rv)
             {
-                // Old returns the normalised ellipse distance; below 1 means inside. For example,
+                // The normalised ellipse distance; below 1 means inside. For example,
                 // a point 75 east of the skyline centre gives (75/150)² = .25.
                 var du = (u - cu) / ru;
                 var dv = (v - cv) / rv;
@@ -338,9 +338,9 @@ public static partial class CityStarter
             // Checked in order, so the quarter finish and then the first matching ellipse win
             // where areas overlap.
             if (QuarterFinish(u, v, out var quarter)) return quarter;
-            if (Old(BaySkylineU, BaySkylineV, 150f, 142f) < 1f) return Finish.Paved;
-            if (Old(-236f, 36f, 120f, 128f) < 1f) return Finish.Park;
-            if (Old(36f, 12f, 186f, 160f) < 1f) return Finish.Paved;
+            if (EllipseDistance(BaySkylineU, BaySkylineV, 150f, 142f) < 1f) return Finish.Paved;
+            if (EllipseDistance(-236f, 36f, 120f, 128f) < 1f) return Finish.Park;
+            if (EllipseDistance(36f, 12f, 186f, 160f) < 1f) return Finish.Paved;
             if (u > -720f && u < 220f && v > 120f && v < 470f) return Finish.Garden;
             if (u > -760f && u < -470f && v > -300f && v < 190f) return Finish.Garden;
             return Finish.None;

@@ -136,12 +136,12 @@ public static partial class CityStreetWall
                     && (!mirrored.TryGetValue(item.Source, out var held)
                         ? random.Next(2) == 0 : !held);
                 mirrored[item.Source] = mirror;
-                var baseName = CityModelVariants.Compose(item.Source, palette, mirror);
+                var modelName = CityModelVariants.Compose(item.Source, palette, mirror);
                 // A mirrored model's footprint need not match the base's, so
                 // it is tried again with the mirrored bounds.
                 if (mirror && !Try(item, walk, options, rows, along,
                     out placement, out next, mirror)) continue;
-                rows.Add(placement with { Model = baseName });
+                rows.Add(placement with { Model = modelName });
                 item.Uses++;
                 beforeSource = previousSource;
                 previousSource = item.Source;
@@ -229,7 +229,7 @@ public static partial class CityStreetWall
         var yawAxis = default(Vector2);
         var depth = 0f;
         var footWidth = 0f;
-        var footHeight = 0f;
+        var footDepth = 0f;
         var center = along + 1f;
         // The depth along the line depends on the tangent at the building's middle, and the middle
         // depends on the depth. The first pass guesses the middle one unit on, and the second uses
@@ -246,8 +246,8 @@ public static partial class CityStreetWall
             foot = new(anchor.X, anchor.Z);
             far = new(extent.X, extent.Z);
             footWidth = far.X - foot.X;
-            footHeight = far.Y - foot.Y;
-            depth = Math.Abs(tangent.X) * footWidth + Math.Abs(tangent.Y) * footHeight;
+            footDepth = far.Y - foot.Y;
+            depth = Math.Abs(tangent.X) * footWidth + Math.Abs(tangent.Y) * footDepth;
             center = along + depth * 0.5f;
         }
         // The small allowance lets a building that ends just at the line's end still be laid
@@ -255,7 +255,7 @@ public static partial class CityStreetWall
         if (along + depth > walk.Length + 0.01f) return false;
         var kerb = walk.Point(center);
         var protrude = Math.Abs(yawAxis.X) * footWidth * 0.5f
-            + Math.Abs(yawAxis.Y) * footHeight * 0.5f;
+            + Math.Abs(yawAxis.Y) * footDepth * 0.5f;
         // The wall centre sits back from the kerb by the setback plus half the footprint across
         // the road. So the front face lies at the setback, whatever the turn.
         var wallCentre = kerb + yawAxis * (options.Setback + protrude);

@@ -235,10 +235,10 @@ public sealed class CornholeRound : GardenRound
                 var position = new Vector2(Noise(1.5f), LineZ + 0.3f);
                 var target = new Vector2(0, HoleZ + 0.8f);
                 var toward = target - position;
-                float wander = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
+                float angle = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
                 // Range is the straight distance with up to about 8% noise, so the computer
                 // overthrows or falls short at random.
-                Throw(1, position, new Vector2(MathF.Sin(wander), MathF.Cos(wander)), toward.Length() * (1 + Noise(0.08f)));
+                Throw(1, position, new Vector2(MathF.Sin(angle), MathF.Cos(angle)), toward.Length() * (1 + Noise(0.08f)));
             }
         }
     }

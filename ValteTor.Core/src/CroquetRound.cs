@@ -237,12 +237,12 @@ public sealed class CroquetRound : GardenRound
         }
         var toward = target - mine.P;
         float distance = toward.Length();
-        float wander = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
+        float angle = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
         // From v² = 2·a·d under constant friction: the speed that stops the ball distance + wish
         // away, so 2.4 rolls past the target and 0.3 stops near it. The distance is floored at
         // 0.5, and the speed is capped at 12.5, just under the fastest human strike of 12.5.
         float speed = MathF.Sqrt(2 * Friction * Math.Max(0.5f, distance + wish)) * (1 + Noise(0.08f));
-        Strike(1, new Vector2(MathF.Sin(wander), MathF.Cos(wander)), MathF.Min(speed, 12.5f));
+        Strike(1, new Vector2(MathF.Sin(angle), MathF.Cos(angle)), MathF.Min(speed, 12.5f));
     }
 
     public override string Score

@@ -124,10 +124,10 @@ public sealed class Entity
         low = new Vector3(float.MaxValue); high = new Vector3(float.MinValue);
         for (int f = 0; f < count; f++)
         {
-            var g = _footBoxes.Length == 0
+            var foot = _footBoxes.Length == 0
                 ? new ModelBox(Vector3.Zero, new(.02f, 0, .02f), Tile.GrassTop, false)
                 : _footBoxes[f];
-            RotatedBounds(position, yaw, g.Min, new(g.Max.X, g.Min.Y, g.Max.Z), out var l, out var h);
+            RotatedBounds(position, yaw, foot.Min, new(foot.Max.X, foot.Min.Y, foot.Max.Z), out var l, out var h);
             _partFootBounds[f] = (l, h);
             low = Vector3.Min(low, l); high = Vector3.Max(high, h);
         }
@@ -187,15 +187,15 @@ public sealed class Entity
                 for (int a = 0; a < 5; a++)
                 {
                     var cornerMin = foot.Min; var cornerMax = foot.Max;
-                    var x = a switch { 0 => new Vector2(cornerMin.X + .005f, cornerMin.Z + .005f),
+                    var sample = a switch { 0 => new Vector2(cornerMin.X + .005f, cornerMin.Z + .005f),
                         1 => new Vector2(cornerMax.X - .005f, cornerMin.Z + .005f),
                         2 => new Vector2(cornerMin.X + .005f, cornerMax.Z - .005f),
                         3 => new Vector2(cornerMax.X - .005f, cornerMax.Z - .005f),
                         _ => new Vector2((cornerMin.X + cornerMax.X) * .5f, (cornerMin.Z + cornerMax.Z) * .5f) };
-                    if (w.Get((int)MathF.Floor(x.X), (int)MathF.Floor(foot.Min.Y + .01f), (int)MathF.Floor(x.Y)) == BlockType.Water) return false;
-                    float? support = PartSupport(parts, x - new Vector2(.0075f), x + new Vector2(.0075f),
+                    if (w.Get((int)MathF.Floor(sample.X), (int)MathF.Floor(foot.Min.Y + .01f), (int)MathF.Floor(sample.Y)) == BlockType.Water) return false;
+                    float? support = PartSupport(parts, sample - new Vector2(.0075f), sample + new Vector2(.0075f),
                         MathF.Max(0f, foot.Min.Y - maxDrop), foot.Min.Y + .025f);
-                    if (w.RealTownStaticSupportHeight(x - new Vector2(.0075f), x + new Vector2(.0075f),
+                    if (w.RealTownStaticSupportHeight(sample - new Vector2(.0075f), sample + new Vector2(.0075f),
                         foot.Min.Y + .025f, MathF.Max(0f, foot.Min.Y - maxDrop)) is { } staticTown
                         && (support is null || staticTown > support)) support = staticTown;
                     // The .0251 bound is one ten-thousandth wider than the .025 query ceiling.
@@ -522,10 +522,10 @@ public sealed class Entity
         if (!IsFinite(position) || !float.IsFinite(yaw)) return false;
         // The chart is taken at the current position rather than the candidate. A move is then
         // rejected if the candidate leaves the chart the entity is on now.
-        if (w.TryGetSurfaceChart(Pos.X, Pos.Z, out var screenChart))
+        if (w.TryGetSurfaceChart(Pos.X, Pos.Z, out var chart))
         {
-            RotatedBounds(position, yaw, _bodyMin, _bodyMax, out var screenMin, out var screenMax);
-            if (!screenChart.Contains(screenMin, screenMax, w.Height)) return false;
+            RotatedBounds(position, yaw, _bodyMin, _bodyMax, out var chartMin, out var chartMax);
+            if (!chart.Contains(chartMin, chartMax, w.Height)) return false;
         }
         if (w.PartWorld != null && !requireWater) return PartBodyIsClear(w, position, yaw);
         RotatedBounds(position, yaw, _bodyMin, _bodyMax, out var worldMin, out var worldMax);

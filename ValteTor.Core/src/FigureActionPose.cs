@@ -77,18 +77,18 @@ public readonly struct FigureActionPose
             case FigureActionMotion.Fly:
                 // Flight motion is scaled by FlightAirborne rather than Blend, so the figure rises
                 // only while it is carried and settles back before the wings close.
-                float powerfulStroke = FlightAirborne;
+                float airborne = FlightAirborne;
                 float glide = Smooth(.32f, .72f, Progress);
                 // World-metre displacements are divided by entity.Scale because Offset is applied
                 // in model units and multiplied by Scale later in WorldPoint. With Scale 2, the
                 // 2.2 m climb becomes 1.1 model units.
                 move = new Vector3(
-                    MathF.Sin(glide * MathF.PI * 2) * 1.25f * powerfulStroke,
-                    2.2f * powerfulStroke,
-                    MathF.Sin(glide * MathF.PI * 4) * .85f * powerfulStroke) / entity.Scale;
-                yaw = MathF.Sin(glide * MathF.PI * 2) * .7f * powerfulStroke;
-                pitch = -.34f * powerfulStroke;
-                roll = -MathF.Sin(glide * MathF.PI * 2) * .22f * powerfulStroke;
+                    MathF.Sin(glide * MathF.PI * 2) * 1.25f * airborne,
+                    2.2f * airborne,
+                    MathF.Sin(glide * MathF.PI * 4) * .85f * airborne) / entity.Scale;
+                yaw = MathF.Sin(glide * MathF.PI * 2) * .7f * airborne;
+                pitch = -.34f * airborne;
+                roll = -MathF.Sin(glide * MathF.PI * 2) * .22f * airborne;
                 break;
             case FigureActionMotion.Jump:
                 // Negative half-waves are clamped to zero, so the figure only hops upward. Index

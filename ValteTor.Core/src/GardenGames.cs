@@ -687,7 +687,7 @@ namespace ValteTor.Core
                         continue;
                     }
                     float length = MathF.Sqrt(dist);
-                    Vector2 nView = d / length;
+                    Vector2 normal = d / length;
                     // A fixed disc acts as a very heavy mass, so it stays put and the other disc
                     // takes all of the push.
                     float ma = a.Fixed ? 1e6f : a.Mass;
@@ -696,14 +696,14 @@ namespace ValteTor.Core
                     float pull = (sum - length) / (ma + mb);
                     if (!a.Fixed)
                     {
-                        a.P -= nView * (pull * mb);
+                        a.P -= normal * (pull * mb);
                     }
                     if (!b.Fixed)
                     {
-                        b.P += nView * (pull * ma);
+                        b.P += normal * (pull * ma);
                     }
 
-                    float relative = Vector2.Dot(a.V - b.V, nView);
+                    float relative = Vector2.Dot(a.V - b.V, normal);
                     // Discs already moving apart are only separated, not given another impulse.
                     if (relative <= 0)
                     {
@@ -714,11 +714,11 @@ namespace ValteTor.Core
                     float impulse = (1 + DiscBounce) * relative / (1 / ma + 1 / mb);
                     if (!a.Fixed)
                     {
-                        a.V -= nView * (impulse / ma);
+                        a.V -= normal * (impulse / ma);
                     }
                     if (!b.Fixed)
                     {
-                        b.V += nView * (impulse / mb);
+                        b.V += normal * (impulse / mb);
                     }
                     OnHit?.Invoke(a, b, relative);
                 }

@@ -36,10 +36,10 @@ public sealed class SjoelenRound : GardenRound
             parts.Part("3005", 26, x, .6f, BarrierZ, 0, 0, 0);
             if (g == 4) continue;
             // The number of small markers in front of a gate equals its value.
-            int gap = GateValues[g];
+            int value = GateValues[g];
             float mid = x + GateWidth / 2;
-            for (int i = 0; i < gap; i++)
-                parts.Part("6141", 24, mid + (i - (gap - 1) / 2f) * .3f, 0, BarrierZ + 1.2f, 0, 0, 0);
+            for (int i = 0; i < value; i++)
+                parts.Part("6141", 24, mid + (i - (value - 1) / 2f) * .3f, 0, BarrierZ + 1.2f, 0, 0, 0);
             parts.Part("3623", 192, mid, 1.2f, BarrierZ, 0, 0, 0);
             if (g <= 0) continue;
             for (float z = BackZ; z < BarrierZ - .5f; z += 3)
@@ -419,8 +419,8 @@ public sealed class TowerRound : GardenRound
     protected override void HoldBegin(int side, Vector3 feet, Vector2 aim)
     {
         if (_pulled != null) return;
-        var a = feet + Vector3.UnitY * 1.74f;
-        if (!Aimed(a, AimForward, out int layer, out int slot))
+        var eye = feet + Vector3.UnitY * 1.74f;
+        if (!Aimed(eye, AimForward, out int layer, out int slot))
         { Say("Kijk naar een blok in de toren en kom dichterbij.", 3.5f); return; }
         if (!Allowed(layer, slot, out string reason)) { Say(reason, 3.5f); return; }
         _pulled = _layers[layer][slot];
@@ -565,10 +565,10 @@ public sealed class TowerRound : GardenRound
         if (_pulled == null || !_holding) _wobble = Math.Max(0, _wobble - .28f * dt);
         if (!Idle && ShowAim && !Finished)
         {
-            var a = FeetLocal + Vector3.UnitY * 1.74f;
+            var eye = FeetLocal + Vector3.UnitY * 1.74f;
             if (_pulled == null)
             {
-                if (Aimed(a, AimForward, out int layer, out int slot)) { _aimLayer = layer; _aimSlot = slot; }
+                if (Aimed(eye, AimForward, out int layer, out int slot)) { _aimLayer = layer; _aimSlot = slot; }
                 else _aimLayer = _aimSlot = -1;
             }
         }
