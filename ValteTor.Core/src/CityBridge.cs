@@ -138,15 +138,15 @@ public sealed record CityBridge(int Id, CityBridgeKind Kind, bool AlongX,
         }
 
         // An empty feet field is allowed; an empty rows field fails the length check.
-        if (!Ints(parts[6], out int[] rows) || rows.Length is < 1 or > 256 ||
+        if (!Ints(parts[6], out int[] rows) || rows.Length is < 1 or > CityWorks.MostBridgeRows ||
             !Ints(parts[7], out int[] feet) || feet.Length > 256)
         {
             return null;
         }
 
-        foreach (int note in rows)
+        foreach (int height in rows)
         {
-            if (note is < 0 or > 3000)
+            if (height is < 0 or > 3000)
             {
                 return null;
             }

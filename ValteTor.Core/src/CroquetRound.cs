@@ -81,12 +81,12 @@ public sealed class CroquetRound : GardenRound
 
     public CroquetRound(GardenVenue venue, int seed) : base(venue, seed)
     {
-        // Walls take HoopHalf as their last argument.
         _physics.DiscBounce = 0.78f; // proper croquet balls – a hard knock sends the roquetted ball well on
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(HalfX, -HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, HalfZ), new Vector2(HalfX, HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(-HalfX, HalfZ), HoopHalf));
-        _physics.Walls.Add(new GardenWall(new Vector2(HalfX, -HalfZ), new Vector2(HalfX, HalfZ), HoopHalf));
+        // The four edges of the court, each with a bounce of 0.75.
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(HalfX, -HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, HalfZ), new Vector2(HalfX, HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(-HalfX, -HalfZ), new Vector2(-HalfX, HalfZ), 0.75f));
+        _physics.Walls.Add(new GardenWall(new Vector2(HalfX, -HalfZ), new Vector2(HalfX, HalfZ), 0.75f));
 
         _balls[0] = new GardenDisc { P = new Vector2(-1.2f, HalfZ - 2), R = BallRadius, Mass = 1, Friction = Friction, Owner = 0 };
         _balls[1] = new GardenDisc { P = new Vector2(1.2f, HalfZ - 2), R = BallRadius, Mass = 1, Friction = Friction, Owner = 1 };
@@ -237,12 +237,12 @@ public sealed class CroquetRound : GardenRound
         }
         var toward = target - mine.P;
         float distance = toward.Length();
-        float wander = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
+        float angle = MathF.Atan2(toward.X, toward.Y) + Noise(0.05f);
         // From v² = 2·a·d under constant friction: the speed that stops the ball distance + wish
         // away, so 2.4 rolls past the target and 0.3 stops near it. The distance is floored at
         // 0.5, and the speed is capped at 12.5, just under the fastest human strike of 12.5.
         float speed = MathF.Sqrt(2 * Friction * Math.Max(0.5f, distance + wish)) * (1 + Noise(0.08f));
-        Strike(1, new Vector2(MathF.Sin(wander), MathF.Cos(wander)), MathF.Min(speed, 12.5f));
+        Strike(1, new Vector2(MathF.Sin(angle), MathF.Cos(angle)), MathF.Min(speed, 12.5f));
     }
 
     public override string Score
