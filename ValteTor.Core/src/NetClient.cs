@@ -133,7 +133,7 @@ public sealed partial class NetClient : IDisposable {
             int slot = ReadWelcome(welcome);
             ns.ReadTimeout = Timeout.Infinite;
             // The client sends the same protocol number that ReadWelcome requires from the host.
-            NetIO.WriteMsg(w, NetMsg.Hello, bw => { bw.Write(name ?? "speler"); bw.Write(45); });
+            NetIO.WriteMsg(w, NetMsg.Hello, bw => { bw.Write(name ?? "speler"); bw.Write(NetProtocol.CurrentVersion); });
             lock (_connectionLock) {
                 // If the socket was replaced or closed while the handshake ran, this attempt
                 // quietly gives up instead of starting workers on a stale stream.
@@ -232,8 +232,8 @@ public sealed partial class NetClient : IDisposable {
         int protocol = reader.ReadInt32();
         // Slots below 2 are rejected as invalid player numbers.
         if (slot < 2) throw new ProtocolMismatchException("host gaf een ongeldig spelersnummer");
-        if (protocol != 45)
-            throw new ProtocolMismatchException($"host gebruikt protocol {protocol}, deze build protocol {45}; gebruik dezelfde FunCraft.exe");
+        if (protocol != NetProtocol.CurrentVersion)
+            throw new ProtocolMismatchException($"host gebruikt protocol {protocol}, deze build protocol {NetProtocol.CurrentVersion}; gebruik dezelfde FunCraft.exe");
         if (reader.BaseStream.Position != reader.BaseStream.Length) throw new ProtocolMismatchException("host stuurde ongeldige extra handshakegegevens");
         return slot;
     }

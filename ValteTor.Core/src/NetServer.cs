@@ -158,7 +158,7 @@ namespace ValteTor.Core
                     }
                     // The Welcome is written on the accept thread before the send thread exists,
                     // so nothing else writes to the stream at the same time.
-                    try { NetIO.WriteMsg(conn.Writer, NetMsg.Welcome, w => { w.Write(conn.Slot); w.Write(45); }); }
+                    try { NetIO.WriteMsg(conn.Writer, NetMsg.Welcome, w => { w.Write(conn.Slot); w.Write(NetProtocol.CurrentVersion); }); }
                     catch
                     {
                         conn.Disconnected = true;
@@ -192,8 +192,8 @@ namespace ValteTor.Core
                         if (r.BaseStream.Position + sizeof(int) > r.BaseStream.Length)
                             throw new InvalidDataException("client mist protocolversie");
                         int version = r.ReadInt32();
-                        if (version != 45)
-                            throw new InvalidDataException($"clientprotocol {version}, hostprotocol {45}; gebruik dezelfde FunCraft.exe op alle computers");
+                        if (version != NetProtocol.CurrentVersion)
+                            throw new InvalidDataException($"clientprotocol {version}, hostprotocol {NetProtocol.CurrentVersion}; gebruik dezelfde FunCraft.exe op alle computers");
                         // Any trailing bytes after the version are rejected, so the handshake has
                         // exactly one accepted shape.
                         if (r.BaseStream.Position != r.BaseStream.Length)

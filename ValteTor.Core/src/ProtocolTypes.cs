@@ -202,7 +202,7 @@ public sealed class NetSnapshot
     public bool MatchesWorld(World world)
     {
         return HasWorldIdentity && world != null && world.GeneratedBaselineSealed &&
-            ProtocolVersion == 45 && WorldSeed == world.Seed && WorldHeight == world.Height &&
+            ProtocolVersion == NetProtocol.CurrentVersion && WorldSeed == world.Seed && WorldHeight == world.Height &&
             WorldBaselineFingerprint == world.GeneratedBaselineFingerprint && Edition == world.Edition &&
             !world.CustomLandscape &&
             (Edition != WorldEdition.Parts || PartsLayoutVersion == world.PartsLayoutVersion);
