@@ -234,27 +234,27 @@ namespace ValteTor.Core
                                 // Subtraction keeps the check from overflowing; a client with more
                                 // than 256 pending requests breaks the protocol and is
                                 // disconnected.
-                                if (c.PendingCakeCarryRequests.Count > 256 - inp.CakeCarryRequests.Count)
+                                if (c.PendingCakeCarryRequests.Count > NetCakeCarryRequest.MaxPending - inp.CakeCarryRequests.Count)
                                     throw new System.IO.InvalidDataException("too many pending cake carry requests");
                                 c.PendingCakeCarryRequests.AddRange(inp.CakeCarryRequests);
                             }
                             if (inp.FruitRequests != null && inp.FruitRequests.Count > 0)
                             {
-                                if (c.PendingFruitRequests.Count > 256 - inp.FruitRequests.Count)
+                                if (c.PendingFruitRequests.Count > NetFruitRequest.MaxPending - inp.FruitRequests.Count)
                                     throw new System.IO.InvalidDataException("too many pending fruit requests");
                                 c.PendingFruitRequests.AddRange(inp.FruitRequests);
                             }
                             if (inp.CircuitSettingRequests != null && inp.CircuitSettingRequests.Count > 0)
                             {
-                                if (c.PendingCircuitSettings.Count > 1024 - inp.CircuitSettingRequests.Count)
+                                if (c.PendingCircuitSettings.Count > NetCircuitSettingRequest.MaxPendingRequests - inp.CircuitSettingRequests.Count)
                                     throw new System.IO.InvalidDataException("too many pending circuit settings");
                                 c.PendingCircuitSettings.AddRange(inp.CircuitSettingRequests);
                             }
                             if (inp.BlockDeltas != null && inp.BlockDeltas.Count > 0)
                             {
-                                // Same as Conn.MaxPendingBlockDeltas; any delta that would push
-                                // the pending total past 32768 ends the connection.
-                                if (c.PendingBlockDeltas.Count > 32768 - inp.BlockDeltas.Count)
+                                // Any delta that would push the pending total past
+                                // Conn.MaxPendingBlockDeltas (32768) ends the connection.
+                                if (c.PendingBlockDeltas.Count > Conn.MaxPendingBlockDeltas - inp.BlockDeltas.Count)
                                     throw new System.IO.InvalidDataException("too many pending client block deltas");
                                 c.PendingBlockDeltas.AddRange(inp.BlockDeltas);
                             }
