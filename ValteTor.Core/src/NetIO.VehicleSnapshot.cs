@@ -28,14 +28,14 @@ internal static partial class NetIO
 
     internal static bool ValidVehicleSnapshot(NetSnapshot snapshot)
     {
-        if (snapshot.SpaceRegions?.Length > MaxSnapshotPlayers ||
+        if (snapshot.SpaceRegions?.Length > 256 ||
             snapshot.RocketSpaceFlight?.Length > 512)
             return false;
         if (snapshot.Vehicles is null || snapshot.Vehicles.Count != SharedVehicles ||
             snapshot.DockedVehicles.Count > MaxDockedVehicleStates ||
             snapshot.ClaimedBoatKeys.Count > MaxClaimedBoatKeys ||
             snapshot.VehicleTrainTrack.Count > MaxVehicleTrackPoints ||
-            snapshot.VehicleReplies.Count > 1024 || !IsFinitePose(snapshot.VehiclePlane2Pos,
+            snapshot.VehicleReplies.Count > MaxVehicleReplies || !IsFinitePose(snapshot.VehiclePlane2Pos,
                 snapshot.VehiclePlane2Yaw, 0f))
             return false;
         var seen = 0;
@@ -141,7 +141,7 @@ internal static partial class NetIO
                 (snapshot.RocketSpaceFlight is null ? 0 : 2));
             writer.Write(fields);
             if (snapshot.SpaceRegions is not null)
-                WriteRocketSpaceText(writer, snapshot.SpaceRegions, MaxSnapshotPlayers);
+                WriteRocketSpaceText(writer, snapshot.SpaceRegions, 256);
             if (snapshot.RocketSpaceFlight is not null)
                 WriteRocketSpaceText(writer, snapshot.RocketSpaceFlight, 512);
         }
@@ -191,7 +191,7 @@ internal static partial class NetIO
         if (closed > 1 || buildable > 1) throw new InvalidDataException("bad train track flags");
         snapshot.VehicleTrainTrackClosed = closed != 0;
         snapshot.VehicleHasBuildableTrain = buildable != 0;
-        var replies = ReadVehicleCount(reader, 1024);
+        var replies = ReadVehicleCount(reader, MaxVehicleReplies);
         for (var i = 0; i < replies; i++)
             snapshot.VehicleReplies.Add(new()
             {
@@ -208,7 +208,7 @@ internal static partial class NetIO
             var fields = reader.ReadByte();
             if (fields is < 1 or > 3) throw new InvalidDataException("bad rocket space snapshot fields");
             if ((fields & 1) != 0)
-                snapshot.SpaceRegions = ReadRocketSpaceText(reader, MaxSnapshotPlayers);
+                snapshot.SpaceRegions = ReadRocketSpaceText(reader, 256);
             if ((fields & 2) != 0)
                 snapshot.RocketSpaceFlight = ReadRocketSpaceText(reader, 512);
         }
@@ -291,7 +291,7 @@ internal static partial class NetIO
             if (!ValidWorldAttractionSite(site) || !ids.Add(site.Id))
                 throw new InvalidDataException("invalid world attraction site");
         writer.Write(WorldAttractionsSnapshotMarker);
-        writer.Write((byte)1);
+        writer.Write(WorldAttractionsLayout);
         // The site count goes on the wire as a single byte.
         writer.Write((byte)snapshot.WorldAttractionSites.Count);
         foreach (var site in snapshot.WorldAttractionSites)
@@ -318,7 +318,7 @@ internal static partial class NetIO
             throw new InvalidDataException("truncated world attraction header");
         var layout = reader.ReadByte();
         var count = reader.ReadByte();
-        if (layout != 1 || count > MaximumWorldAttractions ||
+        if (layout != WorldAttractionsLayout || count > MaximumWorldAttractions ||
             reader.BaseStream.Length - reader.BaseStream.Position < count * 17)
             throw new InvalidDataException("invalid world attraction layout or count");
         var sites = new System.Collections.Generic.List<NetWorldAttractionSite>(count);
@@ -351,7 +351,7 @@ internal static partial class NetIO
         writer.Write(marker);
         // New clients retain layout-1-only component snapshots too, so all
         // versioned editions can be compatibly distinguished after travel.
-        writer.Write((byte)2);
+        writer.Write(WorldEditionLayout);
         writer.Write((byte)edition);
         // Editions other than Parts always write 0 here, because the reader rejects any nonzero
         // value for them.

@@ -326,10 +326,10 @@ namespace ValteTor.Core
                 return;
             int sequence = reader.ReadInt32();
             int count = reader.ReadByte();
-            // SnapshotPlayerBaseBytes (26) happens to equal one activity entry: 1 local, 4
-            // sequence, 1 station, a 12-byte position, and 4 each for yaw and pitch.
+            // One activity entry is 26 bytes: 1 local, 4 sequence, 1 station, a 12-byte position,
+            // and 4 each for yaw and pitch.
             if (sequence <= 0 || count > 4 ||
-                reader.BaseStream.Length - reader.BaseStream.Position < count * SnapshotPlayerBaseBytes)
+                reader.BaseStream.Length - reader.BaseStream.Position < count * 26)
                 throw new InvalidDataException("bad activity input count");
             var inputs = new List<NetBrickActivityInput>(count);
             int locals = 0;
@@ -517,7 +517,7 @@ namespace ValteTor.Core
         }
         internal static bool ValidPartReply(NetPartEditorReply r) =>
             r.Peer >= 2 && r.Peer <= MaxSnapshotPlayers && r.Local >= 1 && r.Local <= 4 &&
-            r.Sequence > 0 && r.UndoCount <= SnapshotPlayerExtendedBytes &&
+            r.Sequence > 0 && r.UndoCount <= 32 &&
             r.Message is not null && r.Message.Length <= 160;
         /// <summary>
         /// Negative ids stand for generated addresses and must carry no part. Positive ids must be
@@ -527,7 +527,7 @@ namespace ValteTor.Core
         internal static bool ValidPartSave(BrickPartWorldSave? state)
         {
             if (state is null || state.Version != 1 || state.NextId <= 0L ||
-                state.Edits is null || state.Edits.Length > 65536)
+                state.Edits is null || state.Edits.Length > BrickPartWorld.MaximumEdits)
                 return false;
             var ids = new HashSet<long>();
             foreach (var edit in state.Edits)
