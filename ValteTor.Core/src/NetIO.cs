@@ -579,33 +579,33 @@ namespace ValteTor.Core
                 throw new InvalidDataException("bad part input");
             int locals = 0;
             bool claims = false;
-            foreach (var input2 in input.PartEditorInputs)
+            foreach (var entry in input.PartEditorInputs)
             {
-                if (!ValidPartEditorInput(input2) || (locals & (1 << input2.Local)) != 0)
+                if (!ValidPartEditorInput(entry) || (locals & (1 << entry.Local)) != 0)
                     throw new InvalidDataException("bad part input");
-                locals |= 1 << input2.Local;
-                claims |= input2.BuildRoundId > 0;
+                locals |= 1 << entry.Local;
+                claims |= entry.BuildRoundId > 0;
             }
             w.Write(PartInputMarker); w.Write(input.PartEditorInputSequence);
             w.Write(input.PartWorldAckRevision); w.Write((byte)input.PartEditorInputs.Count);
-            foreach (var input2 in input.PartEditorInputs)
+            foreach (var entry in input.PartEditorInputs)
             {
-                w.Write(input2.Local); w.Write(input2.Sequence); w.Write(input2.Action);
-                w.Write(input2.SupportId); WriteVector(w, input2.Position);
-                w.Write(input2.Yaw); w.Write(input2.Pitch); w.Write(input2.Crouching);
+                w.Write(entry.Local); w.Write(entry.Sequence); w.Write(entry.Action);
+                w.Write(entry.SupportId); WriteVector(w, entry.Position);
+                w.Write(entry.Yaw); w.Write(entry.Pitch); w.Write(entry.Crouching);
                 // A part payload follows only Place and SpawnPrefab actions, so the reader must
                 // branch on the action the same way.
-                if (input2.Action == (byte)PartEditAction.Place ||
-                    input2.Action == (byte)PartEditAction.SpawnPrefab)
-                    WritePart(w, input2.Part);
+                if (entry.Action == (byte)PartEditAction.Place ||
+                    entry.Action == (byte)PartEditAction.SpawnPrefab)
+                    WritePart(w, entry.Part);
             }
             // The claim section is written only when some entry has a round id. It then repeats
             // the entry count and gives one id per entry, in the same order as the entries.
             if (claims)
             {
                 w.Write(PartBuildClaimMarker); w.Write((byte)input.PartEditorInputs.Count);
-                foreach (var input2 in input.PartEditorInputs)
-                    w.Write(input2.BuildRoundId);
+                foreach (var entry in input.PartEditorInputs)
+                    w.Write(entry.BuildRoundId);
             }
         }
     }
