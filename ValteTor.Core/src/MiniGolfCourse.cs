@@ -22,7 +22,7 @@ public static class MiniGolfCourse
 	public static bool BladeBlocks(float time) => MathF.Abs(MathF.Cos(BladeAngle(time))) < 0.38f;
 
 	/// Whether a point lies on the sloping part of the course.
-	public static bool OnSlope(Vector2 p) => p.X >= 7f && p.X <= LaneTop && p.Y > -4f && p.Y < 5f;
+	public static bool OnSlope(Vector2 p) => p.X >= 7f && p.X <= 12f && p.Y > -4f && p.Y < 5f;
 
 	/// <summary>
 	/// Each hole's lane is 5 wide (X0 to X1), and the tee and cup sit on its centre line, 20 apart.

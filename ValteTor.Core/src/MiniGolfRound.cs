@@ -66,7 +66,7 @@ public sealed class MiniGolfRound : GardenRound
     /// </summary>
     private System.Numerics.Vector2 SlopeAt(System.Numerics.Vector2 p)
         => _hole == 3 && MiniGolfCourse.OnSlope(p)
-            ? new System.Numerics.Vector2(2.4f, 0f)
+            ? new System.Numerics.Vector2(MiniGolfCourse.SlopePush, 0f)
             : System.Numerics.Vector2.Zero;
 
     /// <summary>
@@ -94,10 +94,10 @@ public sealed class MiniGolfRound : GardenRound
         _physics.Walls.Clear();
         MiniGolfCourse.Hole hole = Current;
         // The course perimeter keeps every ball on the green
-        AddWall(hole.X0, -12f, hole.X1, -12f);
-        AddWall(hole.X0, 12f, hole.X1, 12f);
-        AddWall(hole.X0, -12f, hole.X0, 12f);
-        AddWall(hole.X1, -12f, hole.X1, 12f);
+        AddWall(hole.X0, MiniGolfCourse.LaneBottom, hole.X1, MiniGolfCourse.LaneBottom);
+        AddWall(hole.X0, MiniGolfCourse.LaneTop, hole.X1, MiniGolfCourse.LaneTop);
+        AddWall(hole.X0, MiniGolfCourse.LaneBottom, hole.X0, MiniGolfCourse.LaneTop);
+        AddWall(hole.X1, MiniGolfCourse.LaneBottom, hole.X1, MiniGolfCourse.LaneTop);
         foreach ((float ax, float az, float bx, float bz) in hole.Walls)
         {
             AddWall(ax, az, bx, bz);
@@ -163,7 +163,7 @@ public sealed class MiniGolfRound : GardenRound
             // and then overwritten every step.
             if (_physics.Walls.Count > 0 && _bladeIndex < 0) { _bladeIndex = _physics.Walls.Count; _physics.Walls.Add(default); }
             bool blocking = MiniGolfCourse.BladeBlocks(_clock);
-            const float pivotZ = 1.1f;
+            const float pivotZ = MiniGolfCourse.MillZ;
             // With the blade open the wall is a zero-length segment far off the course, which
             // keeps the slot index valid without removing it.
             _physics.Walls[_bladeIndex] = blocking
@@ -208,7 +208,7 @@ public sealed class MiniGolfRound : GardenRound
             float speed = ball.V.Length();
             // A ball counts as holed only within 0.45 of the cup and slower than 6; a faster ball
             // rolls over it.
-            if (to < 0.45f && speed < 6f)
+            if (to < MiniGolfCourse.CupRadius && speed < 6f)
             {
                 _holed[i] = true;
                 ball.V = System.Numerics.Vector2.Zero;
@@ -387,8 +387,8 @@ public sealed class MiniGolfRound : GardenRound
     public override void Pieces(GardenPartList parts)
     {
         // The mill blade hangs under its shaft and turns; it opens a gap
-        var (bx, bz, ba) = (2.5f, 1.1f, MiniGolfCourse.BladeAngle(_clock));
-        parts.Part("3460", 1, bx, 2.2f, bz, 0f, 0f, ba);
+        var (bx, bz, ba) = (MiniGolfCourse.MillX, MiniGolfCourse.MillZ, MiniGolfCourse.BladeAngle(_clock));
+        parts.Part("3460", 1, bx, MiniGolfCourse.MillHubY, bz, 0f, 0f, ba);
         for (int i = 0; i < 2; i++)
         {
             GardenDisc ball = _balls[i];
@@ -437,10 +437,10 @@ public sealed class MiniGolfRound : GardenRound
         parts.Lawn(194);
         foreach (MiniGolfCourse.Hole h in MiniGolfCourse.Holes)
         {
-            Wall(parts, h.X0, -12f, h.X1, -12f);
-            Wall(parts, h.X0, 12f, h.X1, 12f);
-            Wall(parts, h.X0, -12f, h.X0, 12f);
-            Wall(parts, h.X1, -12f, h.X1, 12f);
+            Wall(parts, h.X0, MiniGolfCourse.LaneBottom, h.X1, MiniGolfCourse.LaneBottom);
+            Wall(parts, h.X0, MiniGolfCourse.LaneTop, h.X1, MiniGolfCourse.LaneTop);
+            Wall(parts, h.X0, MiniGolfCourse.LaneBottom, h.X0, MiniGolfCourse.LaneTop);
+            Wall(parts, h.X1, MiniGolfCourse.LaneBottom, h.X1, MiniGolfCourse.LaneTop);
             foreach ((float ax, float az, float bx, float bz) in h.Walls)
             {
                 Wall(parts, ax, az, bx, bz);
@@ -452,8 +452,8 @@ public sealed class MiniGolfRound : GardenRound
             parts.Part("6141", 1, h.Tee.X, 0f, h.Tee.Y, 0f, 0f, 0f);
         }
         // The mill: a post either side of the blade and a shaft over the middle
-        float mx = 2.5f;
-        float mz = 1.1f;
+        float mx = MiniGolfCourse.MillX;
+        float mz = MiniGolfCourse.MillZ;
         for (int s = -1; s <= 1; s += 2)
         {
             parts.Part("14716", 1, mx + s * 1.1f, 0f, mz - 0.5f, 0f, 0f, 0f);
