@@ -31,7 +31,7 @@ public readonly record struct PlanetarySurfaceChart(
         // Center ranges keep the whole chart, center plus or minus Extent, inside 0 to 16384, and
         // every center and origin coordinate must be a multiple of 16.
         if(Body is not (SpaceBody.Earth or SpaceBody.Moon)
-           || Side is < 0 or > 5 || height is < HalfSize or > 1024
+           || Side is < 0 or > 5 || height is < 32 or > 1024
            || CenterX < Extent || CenterX > 16384 - Extent
            || CenterZ < Extent || CenterZ > 16384 - Extent
            || CenterX % 16 != 0 || CenterZ % 16 != 0 || OriginX % 16 != 0 || OriginY % 16 != 0 || OriginZ % 16 != 0) return false;
@@ -46,7 +46,7 @@ public readonly record struct PlanetarySurfaceChart(
     {
         chart = default;
         if (body is not (SpaceBody.Earth or SpaceBody.Moon) || !global.IsFinite
-            || height is < HalfSize or > 1024) return false;
+            || height is < 32 or > 1024) return false;
         PlanetVector relative = global - PlanetaryUniverse.Body(body).Center;
         if (Math.Abs(relative.Length - PlanetaryUniverse.Body(body).Radius) > 512.0 + height) return false;
         double x = relative.X, y = relative.Y, z = relative.Z;
@@ -58,7 +58,7 @@ public readonly record struct PlanetarySurfaceChart(
         PlanetVector faceSpace = unpositioned.ToLocalDirection(relative);
         // The floor sits below the surface by 16 per 32 of height, kept between 16 and height -
         // 16; height 256 gives 128.
-        int floorInset = Math.Clamp(height / HalfSize * 16, 16, height - 16);
+        int floorInset = Math.Clamp(height / 32 * 16, 16, height - 16);
         // X and Z round to the nearest 16 while Y floors to 16 before the inset, so the origin
         // passes the alignment checks in IsValid.
         PlanetVector origin = unpositioned.ToGlobalDirection(new PlanetVector(
