@@ -96,7 +96,7 @@ static class HelicopterDynamics
             velocity.Z *= horizontalLimit / speed;
         }
         // Without forward input, tiny residual drift is snapped to rest.
-        if (forward == 0 && speed < HoverLean)
+        if (forward == 0 && speed < 0.04f)
             velocity.X = velocity.Z = 0;
 
         float verticalDrag = MathF.Exp(-3.506558f * dt);

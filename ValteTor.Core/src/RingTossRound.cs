@@ -215,7 +215,7 @@ public sealed class RingTossRound : GardenRound
         r.OnPeg = peg;
         _points[r.Owner] += Pegs[peg].Value;
         // Each ring stacks a little higher on the post
-        r.P = new System.Numerics.Vector3(Pegs[peg].X, 0.3f + _stacked[peg] * PegRadius,
+        r.P = new System.Numerics.Vector3(Pegs[peg].X, 0.3f + _stacked[peg] * 0.25f,
             Pegs[peg].Z);
         _stacked[peg]++;
         Say(rim ? $"Van de rand erin! +{Pegs[peg].Value}" : $"Raak! +{Pegs[peg].Value}",
