@@ -39,7 +39,7 @@ public readonly struct Placeable
             or BlockType.Lamp
             or BlockType.Drukplaat or BlockType.BandNoord or BlockType.BandOost or BlockType.BandZuid or BlockType.BandWest or BlockType.Ventilator or BlockType.Springpad or BlockType.NotepadC or BlockType.NotepadE or BlockType.NotepadG
             or BlockType.Deur or BlockType.Lift or BlockType.Gloeiblok or BlockType.Knop or BlockType.Luik or BlockType.Stoel or BlockType.Kast or BlockType.Oven or BlockType.Muziekdoos or BlockType.Bank or BlockType.Nachtsensor or BlockType.Knippertimer or BlockType.Regensensor or BlockType.Bewegingsmelder or BlockType.Signaalblok
-            or (>= (BlockType)224 and <= (BlockType)226));
+            or (>= BlockType.Bouwer and <= BlockType.Vertrager));
 
     /// <summary>Book category for one inventory card: furniture first, then button-enabled blocks, then plain building blocks.</summary>
     public string BookGroupName => IsFurniture ? "Meubels" : IsInteractive ? "Interactief" : CategoryName;

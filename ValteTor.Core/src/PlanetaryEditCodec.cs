@@ -23,7 +23,7 @@ namespace ValteTor.Core {
                 foreach (var edit in edits) {
                     // A record is at most 17 bytes: a body byte, three deltas of up to 5 bytes
                     // each, and a block byte. Flushing here guarantees the next record fits.
-                    if (used > buffer.Length - 17) Flush();
+                    if (used > buffer.Length - RecordBytes) Flush();
                     // A change of body resets the origin, so the first record of each body stores
                     // absolute coordinates. The 255 start value forces that reset on the first
                     // record, and the decoder mirrors it.

@@ -338,7 +338,7 @@ public sealed class PlanetaryLegacyTerrain
         double? ordinary = SurfaceOffset(body, direction);
         if (ordinary == null || !HasSurfaceWater(body, direction)) return ordinary;
         double r = PlanetaryUniverse.Body(body).Radius;
-        int waterLayer = 34;
+        int waterLayer = ChunkGen.SeaLayer;
         if (_world.CustomLandscape &&
             OriginalColumn(body, (int)Math.Floor(direction.X * r),
                 (int)Math.Floor(direction.Z * r), out int x, out int z))
@@ -359,7 +359,7 @@ public sealed class PlanetaryLegacyTerrain
         // bounded body-chunk cache happens to be loaded at that edge.
         if (_world.ChunkAt(x >> 4, z >> 4) == null)
             return _gen.HasGeneratedSeaWater(x, z);
-        return _world.Get(x, 34, z) == BlockType.Water;
+        return _world.Get(x, ChunkGen.SeaLayer, z) == BlockType.Water;
     }
 
     /// <summary>While the Brick rollout is active, one point height is enough
