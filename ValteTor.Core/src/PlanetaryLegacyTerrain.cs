@@ -567,16 +567,16 @@ public sealed class PlanetaryLegacyTerrain
 
         // Every child -- including ordinary gravel, map detail and roofs -- uses
         // one-block chart CELLS.  This snap is deliberately not recipient width.
-        double cell = Math.Round(direction.X / direction.Y * r - width * .5) + (_earthX & 1);
+        double cx0 = Math.Round(direction.X / direction.Y * r - width * .5) + (_earthX & 1);
         double cz0 = Math.Round(direction.Z / direction.Y * r - width * .5) + (_earthZ & 1);
-        double cell2 = cell + width, cz1 = cz0 + width;
+        double cx1 = cx0 + width, cz1 = cz0 + width;
         double error = 0;
-        double c4 = groundAt(cell, cz0), c5 = groundAt(cell, cz1);
-        double c6 = groundAt(cell2, cz1), c7 = groundAt(cell2, cz0);
-        int minChunkX = (int)Math.Floor((cell + _earthX - 0) / 16.0);
-        int maxChunkX = (int)Math.Floor((cell2 + _earthX + 0) / 16.0);
-        int minChunkZ = (int)Math.Floor((cz0 + _earthZ - 0) / 16.0);
-        int maxChunkZ = (int)Math.Floor((cz1 + _earthZ + 0) / 16.0);
+        double c4 = groundAt(cx0, cz0), c5 = groundAt(cx0, cz1);
+        double c6 = groundAt(cx1, cz1), c7 = groundAt(cx1, cz0);
+        int minChunkX = (int)Math.Floor((cx0 + _earthX) / 16.0);
+        int maxChunkX = (int)Math.Floor((cx1 + _earthX) / 16.0);
+        int minChunkZ = (int)Math.Floor((cz0 + _earthZ) / 16.0);
+        int maxChunkZ = (int)Math.Floor((cz1 + _earthZ) / 16.0);
         for (int chunkX = minChunkX; chunkX <= maxChunkX; chunkX++)
             for (int chunkZ = minChunkZ; chunkZ <= maxChunkZ; chunkZ++)
             {
@@ -584,11 +584,11 @@ public sealed class PlanetaryLegacyTerrain
                 foreach (var support in columns)
                 {
                     double x = support.X - _earthX, z = support.Z - _earthZ;
-                    if (x < cell - 0 || x > cell2 + 0 || z < cz0 - 0 || z > cz1 + 0) continue;
+                    if (x < cx0 || x > cx1 || z < cz0 || z > cz1) continue;
                     int supportY = _gen.GroundAt((int)MathF.Floor(support.X), (int)MathF.Floor(support.Z));
                     // Supports further than 1.1 blocks from the generated ground are ignored.
                     if (Math.Abs(supportY - support.Y) > 1.1) continue;
-                    double u = Math.Clamp((x - cell) / width, 0, 1);
+                    double u = Math.Clamp((x - cx0) / width, 0, 1);
                     double v = Math.Clamp((z - cz0) / width, 0, 1);
                     // The square is split on its u = v diagonal into two triangles, and the planar
                     // shell height is interpolated within the one that holds the point.
@@ -775,7 +775,7 @@ public sealed class PlanetaryLegacyTerrain
     {
         foreach (var chart in _world.AddressCharts)
         {
-            if (!chart.TryToOriginal(cell, _world.Height, out _, out _, out int side)) continue;
+            if (!chart.TryToOriginal(cell, _world.Height, out _, out _, out _)) continue;
             // Compare like-sized cells, not a block in one chart with an
             // arbitrary number of blocks crossed to reach another chart.
             PlanetCell origin = chart.Side switch
