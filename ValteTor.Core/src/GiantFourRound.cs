@@ -168,11 +168,11 @@ public sealed class GiantFourRound(GardenVenue venue, int seed) : GardenRound(ve
 			for(int c = 0; c < 7; c++)
 			{
 				float x = GardenFourGeometry.ColumnX(c);
-				int brick = c % 2 == 0 ? 21 : 24;
-				parts.Part("4032a", brick, x, 0f, 1.5f, 0f, 0f, 0f);
-				parts.Part("6141", brick, x, 0f, -0.5f, 0f, 0f, 0f);
-				parts.Part("6141", brick, x, 0f, 3.5f, 0f, 0f, 0f);
-				parts.Part("6141", brick, x, 0f, 5.5f, 0f, 0f, 0f);
+				int colour = c % 2 == 0 ? 21 : 24;
+				parts.Part("4032a", colour, x, 0f, 1.5f, 0f, 0f, 0f);
+				parts.Part("6141", colour, x, 0f, -0.5f, 0f, 0f, 0f);
+				parts.Part("6141", colour, x, 0f, 3.5f, 0f, 0f, 0f);
+				parts.Part("6141", colour, x, 0f, 5.5f, 0f, 0f, 0f);
 			}
 			float gulleyZ = -3f;
 			float gulleyY = 0.8f;
@@ -222,8 +222,8 @@ public sealed class GiantFourRound(GardenVenue venue, int seed) : GardenRound(ve
 			if(aimed >= 0)
 			{
 				Disc(parts, GardenFourGeometry.ColumnX(aimed), 7.3f, Turn + 1);
-				int sign = Turn == 0 ? 21 : 24;
-				parts.Part("4032a", sign, GardenFourGeometry.ColumnX(aimed), 0f, 1.5f, 0f, 0f, 0f);
+				int colour = Turn == 0 ? 21 : 24;
+				parts.Part("4032a", colour, GardenFourGeometry.ColumnX(aimed), 0f, 1.5f, 0f, 0f, 0f);
 			}
 		}
 
