@@ -49,11 +49,11 @@ public sealed class PlanetaryRuntime
         var step = requested - from;
         // Fraction of the step d that reaches the boundary on its side. A zero component returns
         // 1, so it doesn't limit the scale.
-        static double Axis(double p, double d) => d > 0 ? (MaximumGlobalCoordinate - p) / d : d < 0 ? (-MaximumGlobalCoordinate - p) / d : 1;
+        static double BoundaryFraction(double p, double d) => d > 0 ? (MaximumGlobalCoordinate - p) / d : d < 0 ? (-MaximumGlobalCoordinate - p) / d : 1;
         var scale = 1.0;
-        if (Math.Abs(requested.X) > MaximumGlobalCoordinate) scale = Math.Min(scale, Axis(from.X, step.X));
-        if (Math.Abs(requested.Y) > MaximumGlobalCoordinate) scale = Math.Min(scale, Axis(from.Y, step.Y));
-        if (Math.Abs(requested.Z) > MaximumGlobalCoordinate) scale = Math.Min(scale, Axis(from.Z, step.Z));
+        if (Math.Abs(requested.X) > MaximumGlobalCoordinate) scale = Math.Min(scale, BoundaryFraction(from.X, step.X));
+        if (Math.Abs(requested.Y) > MaximumGlobalCoordinate) scale = Math.Min(scale, BoundaryFraction(from.Y, step.Y));
+        if (Math.Abs(requested.Z) > MaximumGlobalCoordinate) scale = Math.Min(scale, BoundaryFraction(from.Z, step.Z));
         // The scale is clamped to 0..1 because a start already past the boundary gives a negative
         // fraction.
         var result = from + step * Math.Clamp(scale, 0, 1);

@@ -543,11 +543,11 @@ public sealed class PlanetaryUniverse
             for (int cells = 0; cells < MaxRayCells && distance <= last; cells++)
             {
                 _rayCells++;
-                var cake = new PlanetCell(body.Id, x, y, z);
-                BlockType block = SampleCell(cake);
+                var cell = new PlanetCell(body.Id, x, y, z);
+                BlockType block = SampleCell(cell);
                 if (selectable && CakeEating.IsCake(block))
                 {
-                    PlanetaryCellFrame frame = CellFrame(cake);
+                    PlanetaryCellFrame frame = CellFrame(cell);
                     Vector3 local_cake = frame.ToLocalPoint((origin - body.Center - new PlanetVector(x, y, z)).ToVector3());
                     if (CakeEating.RayFood(block, local_cake,
                             frame.ToLocalDirection(direction.ToVector3()), out float foodDistance, out Vector3 foodNormal) &&
@@ -563,7 +563,7 @@ public sealed class PlanetaryUniverse
                                 ? new PlanetVector(Math.Sign(foodNormal.X), 0, 0)
                                 : new PlanetVector(0, 0, Math.Sign(foodNormal.Z));
                         bestDistance = foodDistance;
-                        best = new PlanetRayHit(true, cake, block,
+                        best = new PlanetRayHit(true, cell, block,
                             origin + (direction * foodDistance), faceNormal, foodDistance);
                         break;
                     }
@@ -571,7 +571,7 @@ public sealed class PlanetaryUniverse
                 else if (Solid(block) || (selectable && block != BlockType.Air && BlockRegistry.Get(block).Selectable))
                 {
                     bestDistance = distance;
-                    best = new PlanetRayHit(true, cake, block,
+                    best = new PlanetRayHit(true, cell, block,
                         origin + (direction * distance), normal, distance);
                     break;
                 }
