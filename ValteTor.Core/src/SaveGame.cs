@@ -913,8 +913,8 @@ public static class SaveGame
             // Grote bewaarkisten (inhoud behouden)
             foreach (var kv in sim.ChestInventories)
             {
-                // The entry under key -24 and empty chests are never written.
-                if (kv.Key == -24L || kv.Value.Count == 0) continue;
+                // The train's fruit chest (key -24) and empty chests are never written.
+                if (kv.Key == Simulation.TrainFruitChestKey || kv.Value.Count == 0) continue;
                 sim.UnpackPos(kv.Key, out int cx, out int cy, out int cz);
                 var parts = new List<string> { $"{cx},{cy},{cz}" };
                 foreach (var it in kv.Value)
@@ -946,9 +946,7 @@ public static class SaveGame
                 byte savedType = sim.TryGetOriginalSimonBlock(e.x, e.y, e.z, out BlockType original)
                     ? (byte)original
                     : e.type;
-                // Every block type is saved as it is; no block stands in for another here.
-                byte stableType = savedType;
-                lines.Add($"b={e.x},{e.y},{e.z},{stableType}");
+                lines.Add($"b={e.x},{e.y},{e.z},{savedType}");
             }
             // This must stay the last line added. The checksum covers every line before it, and
             // the reader treats any non-blank line after the trailer as tampering. A line appended
