@@ -1338,7 +1338,7 @@ public static class SaveGame
                     case "day": if (float.TryParse(val, NumberStyles.Float, inv, out float day) && float.IsFinite(day)) sim.Time.Day = day - MathF.Floor(day); break;
                     case "seasonclock": if (float.TryParse(val, NumberStyles.Float, inv, out float clock) && float.IsFinite(clock)) sim.Time.SeasonClock = clock; break;
                     // Day numbering starts at 1, so 0 or a negative value loads as day 1.
-                    case "daynumber": if (int.TryParse(val, out int odDay)) sim.DayNumber = Math.Max(1, odDay); break;
+                    case "daynumber": if (int.TryParse(val, out int dayNumber)) sim.DayNumber = Math.Max(1, dayNumber); break;
                     case "questscompleted": if (int.TryParse(val, out int qd)) sim.QuestsCompleted = Math.Max(0, qd); break;
                     case "danceparties": if (int.TryParse(val, out int dp)) sim.DanceParties = Math.Max(0, dp); break;
                     // Negative counts from the file load as 0.
