@@ -326,10 +326,10 @@ namespace ValteTor.Core
                 return;
             int sequence = reader.ReadInt32();
             int count = reader.ReadByte();
-            // SnapshotPlayerBaseBytes (26) happens to equal one activity entry: 1 local, 4
-            // sequence, 1 station, a 12-byte position, and 4 each for yaw and pitch.
+            // One activity entry is 26 bytes: 1 local, 4 sequence, 1 station, a 12-byte position,
+            // and 4 each for yaw and pitch.
             if (sequence <= 0 || count > 4 ||
-                reader.BaseStream.Length - reader.BaseStream.Position < count * SnapshotPlayerBaseBytes)
+                reader.BaseStream.Length - reader.BaseStream.Position < count * 26)
                 throw new InvalidDataException("bad activity input count");
             var inputs = new List<NetBrickActivityInput>(count);
             int locals = 0;
@@ -517,7 +517,7 @@ namespace ValteTor.Core
         }
         internal static bool ValidPartReply(NetPartEditorReply r) =>
             r.Peer >= 2 && r.Peer <= MaxSnapshotPlayers && r.Local >= 1 && r.Local <= 4 &&
-            r.Sequence > 0 && r.UndoCount <= SnapshotPlayerExtendedBytes &&
+            r.Sequence > 0 && r.UndoCount <= 32 &&
             r.Message is not null && r.Message.Length <= 160;
         /// <summary>
         /// Negative ids stand for generated addresses and must carry no part. Positive ids must be
@@ -527,7 +527,7 @@ namespace ValteTor.Core
         internal static bool ValidPartSave(BrickPartWorldSave? state)
         {
             if (state is null || state.Version != 1 || state.NextId <= 0L ||
-                state.Edits is null || state.Edits.Length > 65536)
+                state.Edits is null || state.Edits.Length > BrickPartWorld.MaximumEdits)
                 return false;
             var ids = new HashSet<long>();
             foreach (var edit in state.Edits)
@@ -579,33 +579,33 @@ namespace ValteTor.Core
                 throw new InvalidDataException("bad part input");
             int locals = 0;
             bool claims = false;
-            foreach (var input2 in input.PartEditorInputs)
+            foreach (var entry in input.PartEditorInputs)
             {
-                if (!ValidPartEditorInput(input2) || (locals & (1 << input2.Local)) != 0)
+                if (!ValidPartEditorInput(entry) || (locals & (1 << entry.Local)) != 0)
                     throw new InvalidDataException("bad part input");
-                locals |= 1 << input2.Local;
-                claims |= input2.BuildRoundId > 0;
+                locals |= 1 << entry.Local;
+                claims |= entry.BuildRoundId > 0;
             }
             w.Write(PartInputMarker); w.Write(input.PartEditorInputSequence);
             w.Write(input.PartWorldAckRevision); w.Write((byte)input.PartEditorInputs.Count);
-            foreach (var input2 in input.PartEditorInputs)
+            foreach (var entry in input.PartEditorInputs)
             {
-                w.Write(input2.Local); w.Write(input2.Sequence); w.Write(input2.Action);
-                w.Write(input2.SupportId); WriteVector(w, input2.Position);
-                w.Write(input2.Yaw); w.Write(input2.Pitch); w.Write(input2.Crouching);
+                w.Write(entry.Local); w.Write(entry.Sequence); w.Write(entry.Action);
+                w.Write(entry.SupportId); WriteVector(w, entry.Position);
+                w.Write(entry.Yaw); w.Write(entry.Pitch); w.Write(entry.Crouching);
                 // A part payload follows only Place and SpawnPrefab actions, so the reader must
                 // branch on the action the same way.
-                if (input2.Action == (byte)PartEditAction.Place ||
-                    input2.Action == (byte)PartEditAction.SpawnPrefab)
-                    WritePart(w, input2.Part);
+                if (entry.Action == (byte)PartEditAction.Place ||
+                    entry.Action == (byte)PartEditAction.SpawnPrefab)
+                    WritePart(w, entry.Part);
             }
             // The claim section is written only when some entry has a round id. It then repeats
             // the entry count and gives one id per entry, in the same order as the entries.
             if (claims)
             {
                 w.Write(PartBuildClaimMarker); w.Write((byte)input.PartEditorInputs.Count);
-                foreach (var input2 in input.PartEditorInputs)
-                    w.Write(input2.BuildRoundId);
+                foreach (var entry in input.PartEditorInputs)
+                    w.Write(entry.BuildRoundId);
             }
         }
     }
