@@ -140,9 +140,9 @@ public sealed partial class Simulation
         var sites=new List<WorldAttractionSite>();
         foreach(var lot in BrickCityPlan.LotsForLayout(PartsLayoutVersion))
         {
-            // Lots are shifted by DressingMaximumCells on x and z and placed at height
-            // DressingMaximumBuildings.
-            int x=DressingMaximumCells+lot.X,z=DressingMaximumCells+lot.Z,y=DressingMaximumBuildings;
+            // Lots are shifted by the city plan's centre on x and z and placed at its ground
+            // level.
+            int x=BrickCityPlan.Centre+lot.X,z=BrickCityPlan.Centre+lot.Z,y=BrickCityPlan.GroundLevel;
             var shape=GetAttractionShape(lot.Id,lot.QuarterTurns);
             if(World.InBounds(x+shape.MinX,y+shape.MinY,z+shape.MinZ)&&World.InBounds(x+shape.MaxX,y+shape.MaxY,z+shape.MaxZ))
                 sites.Add(MakeWorldAttractionSite(lot.Id,x,y,z,lot.QuarterTurns));
@@ -154,7 +154,7 @@ public sealed partial class Simulation
         foreach(var lot in BrickCityPlan.LotsForLayout(PartsLayoutVersion))
         {
             if(_worldAttractions.Any(site=>site.Id==lot.Id))continue;
-            int x=DressingMaximumCells+lot.X,z=DressingMaximumCells+lot.Z,y=DressingMaximumBuildings;
+            int x=BrickCityPlan.Centre+lot.X,z=BrickCityPlan.Centre+lot.Z,y=BrickCityPlan.GroundLevel;
             var shape=GetAttractionShape(lot.Id,lot.QuarterTurns);
             int minX=x+shape.MinX,maxX=x+shape.MaxX,minZ=z+shape.MinZ,maxZ=z+shape.MaxZ;
             // While a save is loading, a lot that overlaps any saved edit is left alone so player

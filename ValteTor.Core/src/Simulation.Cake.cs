@@ -103,7 +103,7 @@ public sealed partial class Simulation
         if (World.PartWorld != null)
         {
             // Brick parts can support the cake without a solid voxel below.
-            var baseCenter = new Vector2(x + StoryMissionBatteryBase, z + StoryMissionBatteryBase);
+            var baseCenter = new Vector2(x + 0.18f, z + 0.18f);
             return World.PartSupportHeight(baseCenter, new Vector2(x + 0.82f, z + 0.82f), y + 0.001f, y - 1.001f)
                 .HasValue;
         }
@@ -153,11 +153,11 @@ public sealed partial class Simulation
         if (!CanRestoreBuildUndoBlock(carried, BlockType.Air, x, y, z)) return false;
         // Moves the player body box by the difference between the cell floor and the dish base, so
         // the overlap test lines up with the cake's drawn height.
-        var coreEye = eye - new Vector3(0f, 1.74f, 0f);
+        var coreEye = eye - new Vector3(0f, Player.EyeH, 0f);
         var placedCore = new Vector3(0f, y - pivot, 0f);
         if (CakeEating.Overlaps(carried, x, y, z,
-                coreEye - new Vector3(CakeBiteCooldown, 0f, CakeBiteCooldown) + placedCore,
-                coreEye + new Vector3(CakeBiteCooldown, 1.8f, CakeBiteCooldown) + placedCore))
+                coreEye - new Vector3(Player.HalfW, 0f, Player.HalfW) + placedCore,
+                coreEye + new Vector3(Player.HalfW, Player.Height, Player.HalfW) + placedCore))
             return false;
         var placed = carried;
         // The set is read back; on a mismatch the cake stays in the hand.
@@ -282,7 +282,7 @@ public sealed partial class Simulation
             default: HandSwing = 1f; break;
         }
         var bite = CakeEating.BiteTarget(block);
-        var note = new Vector3(x + bite.X, World.CakeCarryBaseHeightAt(x, y, z) + SeatedHipOffset, z + bite.Z);
+        var note = new Vector3(x + bite.X, World.CakeCarryBaseHeightAt(x, y, z) + 0.55f, z + bite.Z);
         for (int i = 0; i < 9; i++)
             Spawn(note, new Vector3((Rnd() - .5f) * 1.8f, 0.6f + Rnd(), (Rnd() - .5f) * 1.8f), .6f, .055f,
                 i % 3 == 0 ? Tile.NotepadCTile : Tile.Hartjes);
@@ -312,7 +312,7 @@ public sealed partial class Simulation
             requested.Block != CakeEating.NextBite(requested.ExpectedBlock) ||
             !float.IsFinite(feet.X) || !float.IsFinite(feet.Y) || !float.IsFinite(feet.Z) ||
             !CakeVisibleFrom(requested.X, requested.Y, requested.Z, requested.ExpectedBlock,
-                feet + new Vector3(0f, 1.74f, 0f))) return false;
+                feet + new Vector3(0f, Player.EyeH, 0f))) return false;
         // Builds a distinct key for each peer and local slot, since local slots stay below 5; for
         // example peer 3, slot 2 gives 17.
         int biter = peerSlot * 5 + requested.CakeLocalSlot;

@@ -72,11 +72,11 @@ public sealed partial class Simulation
             // blocked, it keeps its progress and is marked blocked.
             if (!DevicePlayersClear(view) && kind == CircuitDeviceKind.Elevator)
             {
-                var half = view with
+                var snapped = view with
                 {
                     Progress = progress < 0.5f ? 0f : 1f
                 };
-                view = DevicePlayersClear(half) ? half : view with { Blocked = true };
+                view = DevicePlayersClear(snapped) ? snapped : view with { Blocked = true };
             }
             _circuitDevices[key] = new DeviceRuntime(view, source);
             // Restored progress is used once and then discarded.

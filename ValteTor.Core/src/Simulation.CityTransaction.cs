@@ -23,7 +23,7 @@ public sealed partial class Simulation
             var current = world.Roads.Roads.ToDictionary(r => r.Id);
             if (context.Any(r => !current.TryGetValue(r.Id, out var actual) || actual != r) ||
                 ground.Any(p => world.Landscape.CellAt(p.X, p.Z) != p.Cell)) return false;
-            // With zero or one desired road the extra piece is the whole desired road, rebuilt to
+            // With one desired road the extra piece is the whole desired road, rebuilt to
             // start at the end of the first original road; with more, every road after the first
             // is checked.
             var extras = desired.Length <= 1 ? [desired[0] with { X0 = before[0].X1, Z0 = before[0].Z1 }] : desired.Skip(1).ToArray();
@@ -60,13 +60,13 @@ public sealed partial class Simulation
             error = "De wegen, hun grond of het steunmodel zijn intussen gewijzigd; alles blijft behouden.";
             if (!ReferenceEquals(sim.World, world) || sim._city is not { Open: true } || sim.CityUnavailableReason() != null) return false;
             if (support is { } given && (!world.TryGetPlacedTownSet(given.Building, out var current) || current != given)) return false;
-            var current2 = world.Roads.Roads.ToDictionary(r => r.Id);
+            var currentRoads = world.Roads.Roads.ToDictionary(r => r.Id);
             var ids = before.Select(r => r.Id).ToHashSet();
             // The road count must equal the recorded context, so any added or removed road
             // elsewhere also invalidates the action.
-            return current2.Count == context.Length && world.Roads.Plazas.SequenceEqual(plazas) &&
-                   expected.All(r => current2.TryGetValue(r.Id, out var actual) && actual == r) &&
-                   context.Where(r => !ids.Contains(r.Id)).All(r => current2.TryGetValue(r.Id, out var actual) && actual == r) &&
+            return currentRoads.Count == context.Length && world.Roads.Plazas.SequenceEqual(plazas) &&
+                   expected.All(r => currentRoads.TryGetValue(r.Id, out var actual) && actual == r) &&
+                   context.Where(r => !ids.Contains(r.Id)).All(r => currentRoads.TryGetValue(r.Id, out var actual) && actual == r) &&
                    ground.All(p => world.Landscape.CellAt(p.X, p.Z) == p.Cell);
         }
         public bool Clear(Simulation sim, CityRoad[] desired, out string error, HashSet<CityProp>? removable = null,
@@ -83,9 +83,9 @@ public sealed partial class Simulation
             // Every ground tile touched by a sample square is collected so generated forest there
             // is also checked, not only stored scenery.
             foreach (var item in samples)
-                for (int z = (int)MathF.Floor((item.Point.Y - item.Reach) / HighRocketGroundPrefetchMargin), maxZ = (int)MathF.Floor((item.Point.Y + item.Reach) / HighRocketGroundPrefetchMargin);
+                for (int z = (int)MathF.Floor((item.Point.Y - item.Reach) / 16f), maxZ = (int)MathF.Floor((item.Point.Y + item.Reach) / 16f);
                      z <= maxZ; z++)
-                    for (int x = (int)MathF.Floor((item.Point.X - item.Reach) / HighRocketGroundPrefetchMargin), maxX = (int)MathF.Floor((item.Point.X + item.Reach) / HighRocketGroundPrefetchMargin);
+                    for (int x = (int)MathF.Floor((item.Point.X - item.Reach) / 16f), maxX = (int)MathF.Floor((item.Point.X + item.Reach) / 16f);
                          x <= maxX; x++) tiles.Add((x, z));
             var generatedProps = new List<CityProp>();
             foreach (var tile in tiles) landscape.CollectForest(tile.Item1, tile.Item2, generatedProps);

@@ -25,7 +25,7 @@ public sealed partial class Simulation
         // starting a new box would move the one in the air.
         if (_mysteryBoxTimer <= 0f && !_giftFall.HasValue)
         {
-            _mysteryBoxTimer = 240f + Rnd() * CoopSwitchTimeLimit;
+            _mysteryBoxTimer = 240f + Rnd() * 180f;
             float theta = Rnd() * MathF.PI * 2f;
             float distH = 10f + Rnd() * 14f;
             // Starts 30 above the player and 10-24 sideways; UpdateGiftDrop makes it fall and
@@ -43,7 +43,7 @@ public sealed partial class Simulation
         _singingBirdTimer -= dt;
         if (_singingBirdTimer <= 0f)
         {
-            _singingBirdTimer = RestSeconds + Rnd() * RestSeconds;
+            _singingBirdTimer = 25f + Rnd() * 25f;
             // Zoek nabijste VOGEL — 1 per burst.
             Entity? singer = null;
             // Only birds within 30 blocks horizontally can sing; distances stay squared to avoid a
@@ -62,19 +62,19 @@ public sealed partial class Simulation
             if (singer != null)
             {
                 // Burst sterretjes boven vogel.
-                for (int i = 0; i < CityRailMostRoadSamples; i++)
+                for (int i = 0; i < 10; i++)
                 {
-                    float angle = (i / 10f) * MathF.PI * 2f + Rnd() * CakeBiteCooldown;
-                    Vector3 wPos = singer.Pos + new Vector3(MathF.Cos(angle) * 0.4f, 1.3f + i * StoryMissionBatteryBase, MathF.Sin(angle) * 0.4f);
-                    Vector3 wVel = new(MathF.Cos(angle) * 0.6f, BoatFoamEvery + i * 0.05f, MathF.Sin(angle) * 0.6f);
+                    float angle = (i / 10f) * MathF.PI * 2f + Rnd() * 0.3f;
+                    Vector3 wPos = singer.Pos + new Vector3(MathF.Cos(angle) * 0.4f, 1.3f + i * 0.18f, MathF.Sin(angle) * 0.4f);
+                    Vector3 wVel = new(MathF.Cos(angle) * 0.6f, 0.7f + i * 0.05f, MathF.Sin(angle) * 0.6f);
                     Tile col = i % 4 == 0 ? Tile.WoolPink : i % 4 == 1 ? Tile.WoolBlue : i % 4 == 2 ? Tile.WoolYellow : Tile.WoolPurple;
                     Spawn(wPos, wVel, 2.2f, 0.12f, col);
                 }
-                Spawn(singer.Pos + new Vector3(0f, 1.8f, 0f), new Vector3(0f, 1.2f, 0f), 2.4f, StoryMissionBatteryBase, Tile.Gold);
+                Spawn(singer.Pos + new Vector3(0f, 1.8f, 0f), new Vector3(0f, 1.2f, 0f), 2.4f, 0.18f, Tile.Gold);
                 SingingBirdSparkles += 1;
                 // Sparkles show for any bird in range, but a star is only given when the squared
-                // distance is under WaterWildlifeRadius.
-                if (bestDist < WaterWildlifeRadius) { Stars += 1; LastCraft = "🎵🐦 Een zingende vogel! +1 ⭐"; }
+                // distance is under 36, within 6 blocks.
+                if (bestDist < 36f) { Stars += 1; LastCraft = "🎵🐦 Een zingende vogel! +1 ⭐"; }
             }
         }
 
@@ -100,7 +100,7 @@ public sealed partial class Simulation
                     {
                         float angle = (i / 8f) * MathF.PI * 2f;
                         Vector3 wPos = mushPos;
-                        Vector3 wVel = new(MathF.Cos(angle) * 1.2f, 0.6f + Rnd() * CakeBiteCooldown, MathF.Sin(angle) * 1.2f);
+                        Vector3 wVel = new(MathF.Cos(angle) * 1.2f, 0.6f + Rnd() * 0.3f, MathF.Sin(angle) * 1.2f);
                         Spawn(wPos, wVel, 1.4f, 0.1f, palette[i % palette.Length]);
                     }
                     DancingMushroomBursts += 1;
@@ -113,7 +113,7 @@ public sealed partial class Simulation
         _fairyDustTimer -= dt;
         if (_fairyDustTimer <= 0f)
         {
-            _fairyDustTimer = 150f + Rnd() * CityMapLargestBuilding;
+            _fairyDustTimer = 150f + Rnd() * 100f;
             float angle = Rnd() * MathF.PI * 2f;
             float distH = 5f + Rnd() * 8f;
             Vector3 fairyPos = Player.Position + new Vector3(
@@ -122,9 +122,9 @@ public sealed partial class Simulation
                 MathF.Sin(angle) * distH);
             for (int i = 0; i < 16; i++)
             {
-                float a = (i / HighRocketGroundPrefetchMargin) * MathF.PI * 2f;
+                float a = (i / 16f) * MathF.PI * 2f;
                 Vector3 wPos = fairyPos + new Vector3(MathF.Cos(a) * 0.5f, 0f, MathF.Sin(a) * 0.5f);
-                Vector3 wVel = new((Rnd() - 0.5f) * CakeBiteCooldown, 0.4f + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * CakeBiteCooldown);
+                Vector3 wVel = new((Rnd() - 0.5f) * 0.3f, 0.4f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f);
                 Tile stars = (i % 3 == 0) ? Tile.Star : Tile.WoolBlue;
                 Spawn(wPos, wVel, 2.5f, 0.1f, stars);
             }
@@ -135,7 +135,7 @@ public sealed partial class Simulation
         _rainbowPuddleTimer -= dt;
         if (_rainbowPuddleTimer <= 0f)
         {
-            _rainbowPuddleTimer = CityFreeShownReach + Rnd() * 120f;
+            _rainbowPuddleTimer = 200f + Rnd() * 120f;
             float angle = Rnd() * MathF.PI * 2f;
             float distH = 6f + Rnd() * 10f;
             Vector3 puddlePos = Player.Position + new Vector3(
@@ -146,9 +146,9 @@ public sealed partial class Simulation
             for (int i = 0; i < 12; i++)
             {
                 float a = (i / 12f) * MathF.PI * 2f;
-                Vector3 wPos = puddlePos + new Vector3(MathF.Cos(a) * StoryMissionReceiverTop, 0f, MathF.Sin(a) * StoryMissionReceiverTop);
+                Vector3 wPos = puddlePos + new Vector3(MathF.Cos(a) * 0.8f, 0f, MathF.Sin(a) * 0.8f);
                 Vector3 wVel = new(0f, 0.05f, 0f);
-                Spawn(wPos, wVel, CoopSwitchFinishRadius, 0.13f, rainbow[i % rainbow.Length]);
+                Spawn(wPos, wVel, 3.5f, 0.13f, rainbow[i % rainbow.Length]);
             }
             RainbowPuddleDrops += 1;
         }
@@ -168,7 +168,7 @@ public sealed partial class Simulation
                 Vector3 wPos = startPos + dir * (i * 1.4f);
                 Vector3 wVel = dir * 6f;
                 // Mix van taart en goud
-                Spawn(wPos, wVel, 2.0f, CakeBiteCooldown, i % 3 == 0 ? Tile.CakeTop : Tile.Gold);
+                Spawn(wPos, wVel, 2.0f, 0.3f, i % 3 == 0 ? Tile.CakeTop : Tile.Gold);
             }
             FlyingPizzaSightings += 1;
             RecordAmbientMessage("🍕✈️ Vliegende pizza spotted! (zeldzaam!)");
@@ -180,9 +180,9 @@ public sealed partial class Simulation
         {
             // By day, ghost footprints and shooting stars check again every 30 seconds rather than
             // waiting a whole period, so night is caught soon after it starts.
-            if (Time.Night() > CakeBiteCooldown)
+            if (Time.Night() > 0.3f)
             {
-                _ghostFootprintTimer = CoopSwitchTimeLimit + Rnd() * 120f;
+                _ghostFootprintTimer = 180f + Rnd() * 120f;
                 float angle = Rnd() * MathF.PI * 2f;
                 Vector3 dir = new(MathF.Cos(angle), 0f, MathF.Sin(angle));
                 // Spoor-markeerstuif in blauw, 8 stappen
@@ -223,7 +223,7 @@ public sealed partial class Simulation
         float circleRadius = 6f;
         float circleX = MathF.Cos(phase) * circleRadius;
         float circleZ = MathF.Sin(phase) * circleRadius;
-        float bobHeight = IndyBoulderSeconds + MathF.Sin(_helperBob) * CakeBiteCooldown;
+        float bobHeight = 3.4f + MathF.Sin(_helperBob) * 0.3f;
         Vector3 targetPos = Player.Position + new Vector3(circleX, bobHeight, circleZ);
 
         if (!DiscoveryHelperPos.HasValue)
@@ -252,7 +252,7 @@ public sealed partial class Simulation
         _discoveryHintTimer -= dt;
         if (_discoveryNextTimer <= 0f)
         {
-            _discoveryNextTimer = GardenLeaveDistance + Rnd() * RestSeconds;
+            _discoveryNextTimer = 35f + Rnd() * 25f;
             _discoveryHintTimer = 8f;
             DiscoveryHelperHint = PickDiscoveryHint();
             DiscoveryHints += 1;
@@ -308,11 +308,11 @@ public sealed partial class Simulation
         if (Rnd() < starRate && DiscoveryHelperPos.HasValue)
         {
             Spawn(
-                DiscoveryHelperPos.Value + new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, (Rnd() - 0.5f) * CakeBiteCooldown, (Rnd() - 0.5f) * CakeBiteCooldown),
-                new Vector3((Rnd() - 0.5f) * 0.4f, 0.2f + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * 0.4f),
+                DiscoveryHelperPos.Value + new Vector3((Rnd() - 0.5f) * 0.3f, (Rnd() - 0.5f) * 0.3f, (Rnd() - 0.5f) * 0.3f),
+                new Vector3((Rnd() - 0.5f) * 0.4f, 0.2f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.4f),
                 hasHint ? 1.0f : 0.6f,
                 hasHint ? 0.09f : 0.06f,
-                Rnd() < CakeBiteCooldown ? Tile.Star : (Rnd() < 0.6f ? Tile.Cloud : Tile.WoolWhite));
+                Rnd() < 0.3f ? Tile.Star : (Rnd() < 0.6f ? Tile.Cloud : Tile.WoolWhite));
         }
     }
 
@@ -356,13 +356,13 @@ public sealed partial class Simulation
             {
                 Spawn(pos + new Vector3(0f, -0.4f, 0f),
                     new Vector3((Rnd() - 0.5f) * 1.5f, -3f - Rnd() * 2f, (Rnd() - 0.5f) * 1.5f),
-                    0.6f, StoryMissionBatteryBase, Rnd() < 0.5f ? Tile.WoolOrange : Tile.Gold);
+                    0.6f, 0.18f, Rnd() < 0.5f ? Tile.WoolOrange : Tile.Gold);
             }
-            if (Rnd() < BoatFoamEvery)
+            if (Rnd() < 0.7f)
             {
                 Spawn(pos + new Vector3((Rnd() - 0.5f) * 0.4f, -0.6f, (Rnd() - 0.5f) * 0.4f),
                     new Vector3(0f, -0.2f, 0f),
-                    1.4f, FootCameraClearance, Tile.Cloud);
+                    1.4f, 0.22f, Tile.Cloud);
             }
             if (_rocketAge > 8f)
             {
@@ -379,7 +379,7 @@ public sealed partial class Simulation
                 // second gap starts after the last rocket is gone.
                 _rocketTimer = 240f + Rnd() * 120f;
                 float theta = Rnd() * MathF.PI * 2f;
-                float dist = ChessPartnerRange + Rnd() * 12f;
+                float dist = 18f + Rnd() * 12f;
                 int rx = (int)(Player.Position.X + MathF.Cos(theta) * dist);
                 int rz = (int)(Player.Position.Z + MathF.Sin(theta) * dist);
                 int ry = World.GroundHeight(rx, rz);
@@ -399,8 +399,8 @@ public sealed partial class Simulation
         {
             _shootingStarLife -= dt;
             _ssPos += _ssVel * dt;
-            Spawn(_ssPos, Vector3.Zero, 0.5f, FootCameraClearance, Tile.Star);
-            Spawn(_ssPos, Vector3.Zero, 0.5f, StoryMissionBatteryBase, Tile.Gold);
+            Spawn(_ssPos, Vector3.Zero, 0.5f, 0.22f, Tile.Star);
+            Spawn(_ssPos, Vector3.Zero, 0.5f, 0.18f, Tile.Gold);
         }
         else
         {
@@ -409,7 +409,7 @@ public sealed partial class Simulation
             {
                 if (Time.Night() > 0.4f)
                 {
-                    _shootingStarTimer = 55f + Rnd() * GardenLeaveDistance;
+                    _shootingStarTimer = 55f + Rnd() * 35f;
                     _shootingStarLife = 1.2f + Rnd() * 0.6f;
                     float sp = Rnd() * MathF.PI * 2f;
                     Vector3 d = new(MathF.Cos(sp), 0f, MathF.Sin(sp));
@@ -444,7 +444,7 @@ public sealed partial class Simulation
             {
                 Spawn(pos,
                     new Vector3((Rnd() - 0.5f) * 0.6f, 0.4f, (Rnd() - 0.5f) * 0.6f),
-                    StoryMissionReceiverTop, StoryMissionBatteryBase, Tile.Star);
+                    0.8f, 0.18f, Tile.Star);
             }
             // Lands once it is within half a block above the ground column under it; ids 0-19 are
             // materials, so each of 4-6 rewards is a random material.
@@ -546,7 +546,7 @@ public sealed partial class Simulation
         // Counts a fixed 28 placed blocks whatever the real number of blocks was.
         PlaceCount += 28;
         HousesBuilt += 1;
-        CamShake = MathF.Max(CamShake, CakeBiteCooldown);
+        CamShake = MathF.Max(CamShake, 0.3f);
     }
 
     private void ButterflyStorm()
@@ -588,7 +588,7 @@ public sealed partial class Simulation
             Entity e = new(
                 new Vector3(spawn.X + i * forward.X * 1.5f, gy, spawn.Z + i * forward.Z * 1.5f),
                 model,
-                _rng + i * CityPortalPlates,
+                _rng + i * 31,
                 false);
             e.Yaw = MathF.Atan2(forward.X, forward.Z);
             Entities.Add(e);
@@ -739,7 +739,7 @@ public sealed partial class Simulation
         CraftFxResult = RecipeBook.NameOf(craftId);
         CraftFxBrandNew = brandNew;
         CraftFxFailed = false;
-        CraftFxTime = brandNew ? 5f : CoopSwitchFinishRadius;
+        CraftFxTime = brandNew ? 5f : 3.5f;
         CraftFxVersion++;
         // Neerzetbaar → kindjes kunnen 'm IN de speelwereld zetten.
         if (CraftedPlaceBlock(craftId).HasValue)

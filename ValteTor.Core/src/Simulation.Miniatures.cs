@@ -19,13 +19,13 @@ public sealed partial class Simulation
             return false;
         // The eye sits 1.74 above the feet; reach is measured from it to the nearest point of the
         // cell's unit cube.
-        var eye = feet + Vector3.UnitY * 1.74f;
+        var eye = feet + Vector3.UnitY * Player.EyeH;
         var closest = Vector3.Clamp(eye, new Vector3(x, y, z), new Vector3(x + 1f, y + 1f, z + 1f));
         // A block that would overlap the builder's own body box does not score, so building into
         // oneself earns nothing.
         return Vector3.DistanceSquared(eye, closest) <= Reach * Reach &&
                !CakeEating.Overlaps(next, x, y, z,
-                   feet + new Vector3(-0.3f, 0.02f, -0.3f),
+                   feet + new Vector3(-Player.HalfW, 0.02f, -Player.HalfW),
                    feet + new Vector3(Player.HalfW, 1.78f, Player.HalfW));
     }
 
@@ -149,11 +149,11 @@ public sealed partial class Simulation
             !_miniGameParticipants.Contains(participant) || World.PartWorld == null || part.Id <= 0 ||
             !World.PartWorld.TryGet(part.Id, out var stored) || stored != part ||
             !float.IsFinite(feet.X) || !float.IsFinite(feet.Y) || !float.IsFinite(feet.Z)) return;
-        var eye = feet + Vector3.UnitY * 1.74f; var (min, max) = part.Bounds;
+        var eye = feet + Vector3.UnitY * Player.EyeH; var (min, max) = part.Bounds;
         // Reach is measured to the part's bounding box; a part overlapping the builder's body box
         // earns nothing.
         if (Vector3.DistanceSquared(eye, Vector3.Clamp(eye, min, max)) > Reach * Reach ||
-            BrickPartCollision.Overlaps(part, feet + new Vector3(-0.3f, 0.02f, -0.3f),
+            BrickPartCollision.Overlaps(part, feet + new Vector3(-Player.HalfW, 0.02f, -Player.HalfW),
                 feet + new Vector3(Player.HalfW, 1.78f, Player.HalfW), true)) return;
         // Each part cell earns a point only once.
         if (_buildContestScoredPartCells.Add((part.StudX, part.PlateY, part.StudZ, part.SubPlateY)))
