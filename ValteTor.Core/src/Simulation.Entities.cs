@@ -66,9 +66,9 @@ public sealed partial class Simulation {
                     cool -= dt;
                     if (cool <= 0f && e.DanceTimer <= 0f) {
                         e.DanceTimer = 1.2f;
-                        Spawn(e.Pos + new Vector3(0f, FootCameraMinDistance * e.Scale, 0f),
-                              new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 0.6f, (Rnd() - 0.5f) * CakeBiteCooldown),
-                              1.0f, StoryMissionBatteryBase, Tile.WoolYellow);
+                        Spawn(e.Pos + new Vector3(0f, 1.6f * e.Scale, 0f),
+                              new Vector3((Rnd() - 0.5f) * 0.3f, 0.6f, (Rnd() - 0.5f) * 0.3f),
+                              1.0f, 0.18f, Tile.WoolYellow);
                         // After a wave, the next one waits a random 8 to 14 seconds for this
                         // figure.
                         cool = 8f + Rnd() * 6f;
@@ -103,7 +103,7 @@ public sealed partial class Simulation {
             }
             if (e == CaveRescuePet && CaveRescueCompleted == 0) { e.Moving = false; continue; }
             bool aquaticNearby = e.RequiresContinuousSwimmingUpdates && distSq < 30.0f * 30.0f;
-            int stride = distSq < CityMapLargestBuilding || aquaticNearby ? 1 : (distSq < 30f * 30f ? 2 : 4);
+            int stride = distSq < 100f || aquaticNearby ? 1 : (distSq < 30f * 30f ? 2 : 4);
             // Entities farther away update only every second or fourth frame; mixing in the index
             // i spreads the skipped ones across frames so they don't all update together. The
             // skipped time is banked in SkippedTime and paid out on the next update.
@@ -128,17 +128,17 @@ public sealed partial class Simulation {
         int wild = Entities.Count(e => !e.Tamed && !IsPersistentAnimal(e) && !Models.IsWorldFigure(e.Model));
         // The target is 34 wild animals per active player, with at most 8 spawn tries per frame so
         // spawning is spread over several frames.
-        for (int spawnCheck = 0; activeLocal.Length > 0 && wild < 34 * activeLocal.Length && spawnCheck < 8; spawnCheck++) {
+        for (int spawnCheck = 0; activeLocal.Length > 0 && wild < EntityTarget * activeLocal.Length && spawnCheck < 8; spawnCheck++) {
             int slot = activeLocal[_wildlifeSpawnCursor % activeLocal.Length];
             // The cursor rotates through the players, so each spawn try goes to a different player
             // in turn.
             _wildlifeSpawnCursor = (_wildlifeSpawnCursor + 1) % activeLocal.Length;
             var anchor = PlayerByIndex(slot).Position;
             int wildAroundAnchor = Entities.Count(e => !e.Tamed && !IsPersistentAnimal(e) && !Models.IsWorldFigure(e.Model)
-                && (e.Pos.X - anchor.X) * (e.Pos.X - anchor.X) + (e.Pos.Z - anchor.Z) * (e.Pos.Z - anchor.Z) <= 70f * 70f);
+                && (e.Pos.X - anchor.X) * (e.Pos.X - anchor.X) + (e.Pos.Z - anchor.Z) * (e.Pos.Z - anchor.Z) <= SpawnRing * SpawnRing);
             // A player who already has 34 wild animals within 70 units gets nothing more, even if
             // the total is still below the target.
-            if (wildAroundAnchor >= 34) continue;
+            if (wildAroundAnchor >= EntityTarget) continue;
             int attempts = Entities.Count;
             TrySpawnEntity(anchor.X, anchor.Z, 28f, SpawnRing);
             // The gain is measured by the change in Entities.Count, so a try that spawns nothing
@@ -178,7 +178,6 @@ public sealed partial class Simulation {
 
         _lanternScanTimer = 0.5f; // rescan bounded voxel neighbourhood twice per second instead of every frame
         GlowSourcesEmittedLastScan = 0;
-        const int maxGlowSourcesPerScan = 12;
         // Before nightfall the scan still resets the count to 0 and restarts the half-second
         // timer, but emits nothing.
         if (Time.Night() < 0.15f) return;
@@ -198,22 +197,22 @@ public sealed partial class Simulation {
                 if (bt != BlockType.Lantern && bt != BlockType.LampAan && bt != BlockType.Gloeiblok) continue;
                 // Glow from the top of the lamp block: small star sparks (“fairy dust”)...
                 var top = new Vector3(wx + 0.5f, wy + 1f, wz + 0.5f);
-                Spawn(top, new Vector3((Rnd() - 0.5f) * CakeBiteCooldown, 0.6f + Rnd() * CakeBiteCooldown, (Rnd() - 0.5f) * CakeBiteCooldown), 0.9f, 0.16f, Tile.Star);
+                Spawn(top, new Vector3((Rnd() - 0.5f) * 0.3f, 0.6f + Rnd() * 0.3f, (Rnd() - 0.5f) * 0.3f), 0.9f, 0.16f, Tile.Star);
                 // ...plus soft warm smoke that rises in a lazy column.
                 for (int k = 0; k < 6; k++) {
                     float wobble = (Rnd() - 0.5f) * 0.15f;
                     var pos = new Vector3(wx + 0.5f + (Rnd() - 0.5f) * 0.12f, wy + 1.5f + k * 2f + wobble, wz + 0.5f + (Rnd() - 0.5f) * 0.12f);
                     Spawn(pos, new Vector3(0f, 0.4f, 0f), 1.4f, 0.10f, Tile.Gold);
                 }
-                if (Time.Night() > SeatedHipOffset) {
+                if (Time.Night() > 0.55f) {
                     for (int porch = 0; porch < 6; porch++) {
                         float a2 = porch / 6f * MathF.PI * 2f + Rnd() * 0.4f, rr = 1.4f + Rnd() * 0.6f;
                         var glowPos = new Vector3(wx + 0.5f + MathF.Cos(a2) * rr, wy + 0.4f + Rnd() * 0.25f, wz + 0.5f + MathF.Sin(a2) * rr);
-                        Spawn(glowPos, new Vector3(0f, 0.15f, 0f), 1.8f, FirstPersonEyeRise, porch % 2 == 0 ? Tile.SnowFlake : Tile.Cloud);
+                        Spawn(glowPos, new Vector3(0f, 0.15f, 0f), 1.8f, 0.08f, porch % 2 == 0 ? Tile.SnowFlake : Tile.Cloud);
                     }
                 }
                 // The cap counts lamps, not particles; each lamp can emit up to 13 particles.
-                if (++GlowSourcesEmittedLastScan >= maxGlowSourcesPerScan) return;
+                if (++GlowSourcesEmittedLastScan >= MaxGlowSourcesPerScan) return;
             }
         }
     }
@@ -227,7 +226,7 @@ public sealed partial class Simulation {
         if (!EditionRules.AllowFantasySkyEffects) return;
         _interactScanTimer -= dt;
         if (_interactScanTimer > 0f) return;
-        _interactScanTimer = StoryMissionReceiverTop;
+        _interactScanTimer = 0.8f;
         int px = (int)MathF.Floor(Player.Position.X), py = (int)MathF.Floor(Player.Position.Y), pz = (int)MathF.Floor(Player.Position.Z);
         const int R = 16;
         int emitted = 0;
@@ -252,9 +251,9 @@ public sealed partial class Simulation {
                 // Each block that qualifies sparkles with a 35% chance per scan, so the same
                 // blocks don't all flash in step.
                 if (Rnd() > 0.35f) continue; // stochastic
-                var pos = new Vector3(wx + 0.5f + (Rnd() - 0.5f) * CakeBiteCooldown, wy + SwimLeanAngle, wz + 0.5f + (Rnd() - 0.5f) * CakeBiteCooldown);
+                var pos = new Vector3(wx + 0.5f + (Rnd() - 0.5f) * 0.3f, wy + 1.15f, wz + 0.5f + (Rnd() - 0.5f) * 0.3f);
                 var vel = new Vector3((Rnd() - 0.5f) * 0.15f, 0.35f + Rnd() * 0.15f, (Rnd() - 0.5f) * 0.15f);
-                Spawn(pos, vel, StoryMissionReceiverTop, 0.07f, bt == BlockType.Kist || bt == BlockType.Kast ? Tile.KistSide : Tile.Gold);
+                Spawn(pos, vel, 0.8f, 0.07f, bt == BlockType.Kist || bt == BlockType.Kast ? Tile.KistSide : Tile.Gold);
                 emitted++;
             }
         }
@@ -383,9 +382,9 @@ public sealed partial class Simulation {
     public void StartCoopCollect(int goal = 12, float seconds = 100f) {
         if (LanClientActive) { RequestNetworkMiniGame(NetMiniGameKind.Coop); return; }
         EndActiveMiniGames();
-        // The goal is held between 3 and DressingMaximumBuildings, and the timer is never under 20
+        // The goal is held between 3 and 40, and the timer is never under 20
         // s.
-        goal = Math.Clamp(goal, 3, DressingMaximumBuildings); CoopGems.Clear(); CoopCollected = 0; CoopGoal = goal;
+        goal = Math.Clamp(goal, 3, 40); CoopGems.Clear(); CoopCollected = 0; CoopGoal = goal;
         // Participants are recorded before placement, so a refused placement still leaves
         // CoopChallengeActive true with those participants kept.
         CoopTimer = MathF.Max(20f, seconds); CoopWon = false; CoopChallengeActive = true; GatherMiniGameParticipants(_miniGameParticipantScratch);
@@ -415,7 +414,7 @@ public sealed partial class Simulation {
 
     // When other players stand close by, a small burst of hearts rises between them.
     private void UpdateTogetherMoment(float dt) {
-        // Once hearts have burst, the check waits RestSeconds before it runs again.
+        // Once hearts have burst, the check waits 25 seconds before it runs again.
         if (_togetherClock > 0f) { _togetherClock -= dt; return; }
         var myPos = Player.Position; int near = 0; var center = myPos;
         if (LocalPlayers >= 2 && Vector3.Distance(Player2.Position, myPos) < 6f) { near++; center += Player2.Position; }
@@ -426,10 +425,10 @@ public sealed partial class Simulation {
         if (near == 0) return;
         // The midpoint includes this player, hence near + 1; e.g. one partner gives the midpoint
         // between the two players.
-        _togetherClock = RestSeconds; center /= (near + 1);
+        _togetherClock = 25f; center /= (near + 1);
         for (int p = 0; p < 8; p++) {
             float a = p * (MathF.PI / 4f);
-            Spawn(center + new Vector3(0f, FootCameraMinDistance, 0f), new Vector3(MathF.Cos(a) * StoryMissionReceiverTop, 1.1f + Rnd() * 0.6f, MathF.Sin(a) * StoryMissionReceiverTop), 1.8f, 0.14f, Tile.Hartjes);
+            Spawn(center + new Vector3(0f, 1.6f, 0f), new Vector3(MathF.Cos(a) * 0.8f, 1.1f + Rnd() * 0.6f, MathF.Sin(a) * 0.8f), 1.8f, 0.14f, Tile.Hartjes);
         }
         TogetherMoments += 1;
     }
@@ -475,14 +474,14 @@ public sealed partial class Simulation {
 
     // A shared finishing beat for mini-games: fireworks, a melody and a confetti burst.
     private void GameWinBurst(bool youWon) {
-        FanfareEvents += 1; CamShake = MathF.Max(CamShake, BoatFoamEvery); TriggerFireworks(6);
+        FanfareEvents += 1; CamShake = MathF.Max(CamShake, 0.7f); TriggerFireworks(6);
         if (youWon) PlayMelody(523.25f, 659.25f, 783.99f, 1046.5f, 1046.5f);
         else PlayMelody(523.25f, 659.25f, 783.99f); // participation gets a gentler 3-note ding
         var party = PartyPalette;
         for (int p = 0; p < 30; p++) {
             float a = Rnd() * MathF.PI * 2;
             Spawn(Player.Position + new Vector3(0f, 2.2f, 0f), new Vector3(MathF.Cos(a) * 2.5f, 2.0f + Rnd() * 3f, MathF.Sin(a) * 2.5f),
-                  2.4f, StoryMissionBatteryBase, party[(int)(Rnd() * party.Length) % party.Length]);
+                  2.4f, 0.18f, party[(int)(Rnd() * party.Length) % party.Length]);
         }
         CheerNearbyPets();
         ShowPlayAgainHint();
@@ -492,7 +491,7 @@ public sealed partial class Simulation {
     private void CheckGameTimeWarning(float timer) {
         // A warning fires only when timer first drops into the 10-second band and again into the
         // 5-second band; _lastTimeWarn stops repeats within a band.
-        int warn = timer <= 0f ? -1 : timer <= 5f ? 5 : timer <= 10f ? CityRailMostRoadSamples : -1;
+        int warn = timer <= 0f ? -1 : timer <= 5f ? 5 : timer <= 10f ? 10 : -1;
         if (warn != -1 && warn != _lastTimeWarn) {
             _lastTimeWarn = warn;
             LastNoteHz = warn == 5 ? 988f : 740f; // 988 = B5 urgency, 740 = F#5 softer early warning
@@ -515,11 +514,11 @@ public sealed partial class Simulation {
             LastCraft = GoWords[_goIndex++ % GoWords.Length];
             PlayMelody(659.25f, 880f); // E5 then A5: TA-DA! GO!
             CamShake = MathF.Max(CamShake, 0.35f);                                           // reuse shake as the 'go' thump
-            SparkleBurst(Player.Position + new Vector3(0f, FootCameraMinDistance, 0f));
+            SparkleBurst(Player.Position + new Vector3(0f, 1.6f, 0f));
             var party = PartyPalette;
             for (int k = 0; k < 18; k++) {                                                   // soft confetti pop at game start
                 float a = k * (MathF.Tau / 18f);
-                Spawn(Player.Position + new Vector3(0f, 1.8f, 0f), new Vector3(MathF.Cos(a) * 2.2f, FootCameraMinDistance + Rnd() * 1.5f, MathF.Sin(a) * 2.2f),
+                Spawn(Player.Position + new Vector3(0f, 1.8f, 0f), new Vector3(MathF.Cos(a) * 2.2f, 1.6f + Rnd() * 1.5f, MathF.Sin(a) * 2.2f),
                       1.8f, 0.16f, party[k % party.Length]);
             }
             CheerNearbyPets();

@@ -65,7 +65,7 @@ public sealed partial class Simulation
             {
                 LastCraft = "🛠 Loop naar een WERKBANK om te combineren! (Plaats er een uit je inventaris)";
                 // a failed open used to silently reset the last combine panel · the result
-                // card always spells out why the bench wouldn't open (fix 523).
+                // card always spells out why the bench wouldn't open.
                 CraftFxIngredientA = ""; CraftFxIngredientB = ""; CraftFxResult = "";
                 // Bumping the version makes the result card redraw even when the same failure
                 // repeats.
@@ -124,9 +124,9 @@ public sealed partial class Simulation
             if (by >= 0 && World != null && World.InBounds(bx, by, bz))
             {
                 BlockType under = World.Get(bx, by, bz);
-                // Block ids from 17 up to the named limit count as wool, which is allowed for a
+                // Wool blocks, WoolWhite up to WoolPink, are allowed for a
                 // daytime nap.
-                if ((byte)under >= 17 && (byte)under <= FigureCarFreeSpotReach) onWool = true;
+                if (under >= BlockType.WoolWhite && under <= BlockType.WoolPink) onWool = true;
             }
             // With more than one sleeper needed, sleep is a shared request and must start from a
             // bed.
@@ -164,7 +164,7 @@ public sealed partial class Simulation
         // Adding 1 before the modulo keeps the result in [0,1) for negative steps. For example,
         // Day 0.05 with a step of -1 lands just below 1 whenever the step size is more than 0.05
         // of a day.
-        if (inp.TimeShift != 0) { Time.Day = (Time.Day + inp.TimeShift / CityPointerPiece + 1f) % 1f; SettingsDirty = true; }
+        if (inp.TimeShift != 0) { Time.Day = (Time.Day + inp.TimeShift / 24f + 1f) % 1f; SettingsDirty = true; }
     }
 
     /// <summary>Cycle the weather forecast while the settings menu is open.</summary>
@@ -184,7 +184,7 @@ public sealed partial class Simulation
         // The double modulo maps any int, including negatives, into 0..3, for example -1 → 3.
         TimeSel = (part % 4 + 4) % 4;
         // The preset table must match DispatchUiTimeCycle so both menus land on the same hours.
-        Time.Day = TimeSel switch { 0 => CakeBiteCooldown, 1 => 0.50f, 2 => 0.72f, _ => 0.90f };
+        Time.Day = TimeSel switch { 0 => 0.3f, 1 => 0.50f, 2 => 0.72f, _ => 0.90f };
         SettingsDirty = true;
     }
 
@@ -194,7 +194,7 @@ public sealed partial class Simulation
         if (SettingsOpen && inp.TimeCycle != 0)
         {
             TimeSel = (TimeSel + inp.TimeCycle + 4) % 4;
-            Time.Day = TimeSel switch { 0 => CakeBiteCooldown, 1 => 0.50f, 2 => 0.72f, _ => 0.90f };
+            Time.Day = TimeSel switch { 0 => 0.3f, 1 => 0.50f, 2 => 0.72f, _ => 0.90f };
             SettingsDirty = true;
         }
     }
@@ -217,7 +217,7 @@ public sealed partial class Simulation
         {
             // Each press steps forward only; the sign of the input is ignored.
             WeatherStrengthSel = (WeatherStrengthSel + 1) % 3;
-            Weather.StrengthMul = WeatherStrengthSel switch { 0 => 0.45f, 1 => 1f, _ => FootCameraMinDistance };
+            Weather.StrengthMul = WeatherStrengthSel switch { 0 => 0.45f, 1 => 1f, _ => 1.6f };
             LastCraft = WeatherStrengthSel == 0 ? "Weer: zacht" : WeatherStrengthSel == 1 ? "Weer: normaal" : "Weer: heel hard";
             SettingsDirty = true;
         }
@@ -229,7 +229,7 @@ public sealed partial class Simulation
         if (SettingsOpen && inp.DayLengthCycle != 0)
         {
             DayLengthSel = (DayLengthSel + 1) % 3;
-            Time.DayLength = DayLengthSel switch { 0 => CoopSwitchTimeLimit, 1 => 480f, _ => 1200f };
+            Time.DayLength = DayLengthSel switch { 0 => 180f, 1 => 480f, _ => 1200f };
             LastCraft = DayLengthSel == 0 ? "Dag-lengte: kort" : DayLengthSel == 1 ? "Dag-lengte: normaal" : "Dag-lengte: lang";
             SettingsDirty = true;
         }
@@ -250,12 +250,12 @@ public sealed partial class Simulation
     /// <summary>Make a friend — tame the nearest animal, or wave at a person.</summary>
     private void DispatchUiTame(FrameInput inp)
     {
-        // Host-only (letter 473): tamen is een origin-systeem.
+        // Host-only: tamen is een origin-systeem.
         if (!inp.Tame || NetworkEntitiesControlled) return;
         Entity? targetAnimal = null;
         // Animals and people use separate squared-distance caps and height tolerances, so a person
         // nearby does not block taming an animal.
-        float bestD = RestSeconds;
+        float bestD = 25f;
         Entity? targetNpc = null;
         float bestN = 8f * 8f;
         Vector3 here = Player.Position;
@@ -284,7 +284,7 @@ public sealed partial class Simulation
             for (int i = 0; i < 6; i++)
             {
                 float a = i / 6f * MathF.PI * 2f;
-                Spawn(hp, new Vector3(MathF.Cos(a) * 1.4f, 1f, MathF.Sin(a) * 1.4f), 1.8f, StoryMissionBatteryBase, Tile.WoolPink);
+                Spawn(hp, new Vector3(MathF.Cos(a) * 1.4f, 1f, MathF.Sin(a) * 1.4f), 1.8f, 0.18f, Tile.WoolPink);
             }
             // The first of a species overwrites the ordinary tame message and adds a star.
             if (firstOfSpecies)
@@ -298,7 +298,7 @@ public sealed partial class Simulation
                 {
                     float a = Rnd() * MathF.PI * 2f;
                     Vector3 v = new(MathF.Cos(a) * 2.6f, 2.2f + Rnd() * 1.4f, MathF.Sin(a) * 2.6f);
-                    Spawn(hp, v, FootCameraMinDistance, StoryMissionBatteryBase, ffPal[(int)(Rnd() * ffPal.Length) % ffPal.Length]);
+                    Spawn(hp, v, 1.6f, 0.18f, ffPal[(int)(Rnd() * ffPal.Length) % ffPal.Length]);
                 }
                 CamShake = MathF.Max(CamShake, 0.4f);
             }
@@ -326,10 +326,10 @@ public sealed partial class Simulation
         {
             DoEmote(Emote.Wave);
             LastCraft = "👋 Je zwaait naar " + targetNpc.Model.Name + "!";
-            SparkleBurst(Player.Position + new Vector3(0, FootCameraMinDistance, 0));
+            SparkleBurst(Player.Position + new Vector3(0, 1.6f, 0));
             targetNpc.DanceTimer = MathF.Max(targetNpc.DanceTimer, 1.5f);
-            Spawn(targetNpc.Pos + new Vector3(0, FootCameraMinDistance * targetNpc.Scale, 0),
-                new Vector3((Rnd() - 0.5f) * 0.4f, BoatFoamEvery, (Rnd() - 0.5f) * 0.4f), 1.2f, 0.2f, Tile.WoolYellow);
+            Spawn(targetNpc.Pos + new Vector3(0, 1.6f * targetNpc.Scale, 0),
+                new Vector3((Rnd() - 0.5f) * 0.4f, 0.7f, (Rnd() - 0.5f) * 0.4f), 1.2f, 0.2f, Tile.WoolYellow);
             NpcWavesBack++;
             // World figures only wave back; other people open a chat.
             if (!Models.IsWorldFigure(targetNpc.Model)) OpenChatWith(targetNpc);
@@ -345,7 +345,7 @@ public sealed partial class Simulation
             Entity? target = null;
             // The cap is compared against the squared horizontal distance; height is not checked
             // here.
-            float bestD = WaterWildlifeRadius;
+            float bestD = 36f;
             Vector3 here = Player.Position;
             foreach (var e in Entities)
             {
@@ -361,10 +361,10 @@ public sealed partial class Simulation
                 string oldname = GetPetName(target);
                 LastCraft = $"🕊️ {oldname} de {target.Model.Name} is weer vrij — dag lief vriendje!";
                 Vector3 p = target.Pos + new Vector3(0, 0.6f, 0);
-                for (int i = 0; i < CityRailMostRoadSamples; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     float a = i / 10f * MathF.PI * 2f;
-                    Spawn(p, new Vector3(MathF.Cos(a) * 1.0f, FootCameraMinDistance + Rnd() * 0.6f, MathF.Sin(a) * 1.0f), FootCameraMinDistance, 0.14f, Tile.WoolWhite);
+                    Spawn(p, new Vector3(MathF.Cos(a) * 1.0f, 1.6f + Rnd() * 0.6f, MathF.Sin(a) * 1.0f), 1.6f, 0.14f, Tile.WoolWhite);
                 }
             }
             else LastCraft = "Geen vriendje vlakbij om los te laten — loop dichter naar je dier";
@@ -374,7 +374,7 @@ public sealed partial class Simulation
     /// <summary>Shoo animals away (selected radius, host-only).</summary>
     private void DispatchUiShooAnimals(FrameInput inp)
     {
-        // Host-only (letter 473).
+        // Host-only.
         if (inp.ShooAnimals)
         {
             // A radius of 0 or less means the menu's current selection is used.
@@ -396,9 +396,9 @@ public sealed partial class Simulation
         if (inp.StartHunt && HuntTarget == null)
         {
             float a = Rnd() * MathF.PI * 2f;
-            // The target lands in a ring from 22 m out to 22 plus the margin, at a random angle,
+            // The target lands in a ring from 22 m out to 38 m, at a random angle,
             // on the ground surface there.
-            float d = 22f + Rnd() * HighRocketGroundPrefetchMargin;
+            float d = 22f + Rnd() * 16f;
             int hx = (int)(Player.Position.X + MathF.Cos(a) * d);
             int hz = (int)(Player.Position.Z + MathF.Sin(a) * d);
             int gy = World.GroundHeight(hx, hz);
@@ -418,16 +418,16 @@ public sealed partial class Simulation
             TriggerFireworks(3);
             Vector3 q = Player.Position + new Vector3(0, 1.4f, 0);
             Tile[] pt = PartyPalette; // reuse palette for sparks
-            for (int i = 0; i < CityHillMostCourses; i++)
+            for (int i = 0; i < 60; i++)
             {
                 float a = Rnd() * MathF.PI * 2f;
                 Rnd();
-                Vector3 v = new(MathF.Cos(a) * IndyBoulderSeconds, 2.6f + Rnd() * 3.2f, MathF.Sin(a) * IndyBoulderSeconds);
-                Spawn(q, v, 1.2f + Rnd() * BoatFoamEvery, 0.2f, pt[(int)(Rnd() * pt.Length) % pt.Length]);
+                Vector3 v = new(MathF.Cos(a) * 3.4f, 2.6f + Rnd() * 3.2f, MathF.Sin(a) * 3.4f);
+                Spawn(q, v, 1.2f + Rnd() * 0.7f, 0.2f, pt[(int)(Rnd() * pt.Length) % pt.Length]);
             }
             int partied = 0;
             foreach (var p in Entities)
-                if (p.Tamed) { SparkleBurst(p.Pos + new Vector3(0, StoryMissionReceiverTop, 0)); p.DanceTimer = 5f; partied++; }
+                if (p.Tamed) { SparkleBurst(p.Pos + new Vector3(0, 0.8f, 0)); p.DanceTimer = 5f; partied++; }
             LastCraft = partied <= 0 ? "🎉 Feestje! +1 ⭐" : $"🎉 Feestje! Jij + {partied} vriendje{(partied == 1 ? "" : "s")}  +1 ⭐";
             CamShake = MathF.Max(CamShake, 0.6f);
             FanfareEvents++;
@@ -464,13 +464,13 @@ public sealed partial class Simulation
                         }
                     }
                     e.DanceTimer = MathF.Max(e.DanceTimer, 1.2f);
-                    Spawn(e.Pos + new Vector3(0, 1.2f * e.Scale + CakeBiteCooldown, 0), new Vector3(0, 1.2f, 0), 1.2f, 0.2f, Tile.WoolPink);
+                    Spawn(e.Pos + new Vector3(0, 1.2f * e.Scale + 0.3f, 0), new Vector3(0, 1.2f, 0), 1.2f, 0.2f, Tile.WoolPink);
                 }
-            Vector3 c = Player.Position + new Vector3(0, FootCameraMinDistance, 0);
+            Vector3 c = Player.Position + new Vector3(0, 1.6f, 0);
             for (int i = 0; i < 8; i++)
             {
                 float a = i / 8f * MathF.PI * 2f;
-                Spawn(c, new Vector3(MathF.Cos(a) * FootCameraMinDistance, StoryMissionReceiverTop, MathF.Sin(a) * FootCameraMinDistance), 1.0f, 0.14f, (i % 2 == 0) ? Tile.WoolYellow : Tile.WoolPink);
+                Spawn(c, new Vector3(MathF.Cos(a) * 1.6f, 0.8f, MathF.Sin(a) * 1.6f), 1.0f, 0.14f, (i % 2 == 0) ? Tile.WoolYellow : Tile.WoolPink);
             }
             LastCraft = near <= 0 ? "🎶 Fluit! (nog geen huisdieren)" : $"🎶 Fluit! {near} vriendje{(near == 1 ? "" : "s")} komt naar je toe";
             PetWhistles++;
@@ -485,7 +485,7 @@ public sealed partial class Simulation
             // Always uses player 1's camera.
             Vector3 dir = Camera.Forward;
             Vector3 origin = Camera.Eye + dir * 0.5f;
-            Snowballs.Add(new Snowball(origin, dir * ChessPartnerRange + new Vector3(0f, 1.5f, 0f), 3.0f));
+            Snowballs.Add(new Snowball(origin, dir * 18f + new Vector3(0f, 1.5f, 0f), 3.0f));
             HandSwing = 1.0f;
             SnowballsThrown++;
             _snowballCd = 0.25f;
@@ -503,7 +503,7 @@ public sealed partial class Simulation
                 Vector3 forward = Camera.FlatForward;
                 // The bobber lands when cast; on dry land it sits on the ground and can still
                 // bite.
-                float dist = CoopSwitchFinishRadius + Rnd() * 2.5f;
+                float dist = 3.5f + Rnd() * 2.5f;
                 Vector3 at = Player.Position + forward * dist + new Vector3(0, 0.4f, 0);
                 int tx = (int)MathF.Floor(at.X), tz = (int)MathF.Floor(at.Z);
                 bool onWater = TryWaterSurface(tx, tz, out int wy);
