@@ -558,7 +558,7 @@ public sealed partial class Simulation
             var z = player.Position.Z;
             var currentBody = World.SpaceBodyAt(x, z);
             if (!World.TryFindStandingSpotNear(x, z, currentBody,
-                    CakeBiteCooldown, 1.8f, 48, out var spot)) continue;
+                    Player.HalfW, Player.Height, WorldFloorRescueReach, out var spot)) continue;
             player.Spawn(spot);
             player.Flying = player.Gliding = false;
             player.OnGround = true;
@@ -609,14 +609,14 @@ public sealed partial class Simulation
             return Refuse("Stap eerst veilig uit je voertuig of attractie. Daarna kun je op de kaart een bestemming kiezen.");
         var now = Environment.TickCount64;
         var previous = _worldMapTravelAttempt[local];
-        // Attempts closer than 500 ms are refused unless the stored stamp still equals
-        // TownUndoBase.
-        if (previous != TownUndoBase && now - previous < 500)
+        // Attempts closer than 500 ms are refused unless no attempt is stored yet
+        // (long.MinValue).
+        if (previous != long.MinValue && now - previous < WorldMapTravelInterval)
             return Refuse("Wacht heel even voordat je opnieuw op reis gaat.");
         _worldMapTravelAttempt[local] = now;
-        var searchFeetY = Planetary is null ? CakeBiteCooldown : 0.32f;
+        var searchHalfWidth = Planetary is null ? Player.HalfW : 0.32f;
         var arrivalSearchReady = World.TryFindWorldMapAreaArrival(
-            area.Id, searchFeetY, 1.8f, out var spot, out var body, out var why);
+            area.Id, searchHalfWidth, Player.Height, out var spot, out var body, out var why);
         // The stamp is taken again after the arrival search, so a slow search does not shorten the
         // next wait.
         _worldMapTravelAttempt[local] = Environment.TickCount64;

@@ -8,19 +8,19 @@ public sealed partial class Simulation
     {
         safe = default;
         float sin = MathF.Sin(car.Yaw), cos = MathF.Cos(car.Yaw);
-        // The footprint is the union of all model boxes, scaled and widened by CakeBiteCooldown
+        // The footprint is the union of all model boxes, scaled and widened by Player.HalfW
         // plus 0.15, so candidate feet do not touch the body.
         float footprintMinX = car.Model.Boxes.Min(box => box.Min.X) * car.Scale
-                            - CakeBiteCooldown - 0.15f;
+                            - Player.HalfW - 0.15f;
         float footprintMaxX = car.Model.Boxes.Max(box => box.Max.X) * car.Scale
-                            + CakeBiteCooldown + 0.15f;
+                            + Player.HalfW + 0.15f;
         float footprintMinZ = car.Model.Boxes.Min(box => box.Min.Z) * car.Scale
-                            - CakeBiteCooldown - 0.15f;
+                            - Player.HalfW - 0.15f;
         float footprintMaxZ = car.Model.Boxes.Max(box => box.Max.Z) * car.Scale
-                            + CakeBiteCooldown + 0.15f;
+                            + Player.HalfW + 0.15f;
         // Start just outside the side-door footprint rather than the enclosing radius.
         float first = MathF.Max(MathF.Abs(footprintMinX), MathF.Abs(footprintMaxX))
-                    + CakeBiteCooldown;
+                    + Player.HalfW;
         // Rings grow 0.5 apart out to 8. If the first ring already exceeds 8, no spot is tried and
         // the method fails.
         for (float distance = first; distance <= 8f; distance += 0.5f)
@@ -30,7 +30,7 @@ public sealed partial class Simulation
                 // Sampling starts at the side (yaw plus a quarter turn) and steps around the car.
                 float angle = car.Yaw + MathF.PI / 2f
                             + sample * (MathF.PI * 2f)
-                            / HighRocketGroundPrefetchMargin;
+                            / 16f;
                 float x = car.Pos.X + MathF.Sin(angle) * distance;
                 float z = car.Pos.Z + MathF.Cos(angle) * distance;
                 float localX = x - car.Pos.X, localZ = z - car.Pos.Z;
@@ -66,8 +66,8 @@ public sealed partial class Simulation
                     if (World.PartWorld == null)
                     {
                         // Every corner of the feet needs solid ground without water.
-                        foreach (float offsetX in new[] { -0.3f, CakeBiteCooldown })
-                            foreach (float offsetZ in new[] { -0.3f, CakeBiteCooldown })
+                        foreach (float offsetX in new[] { -Player.HalfW, Player.HalfW })
+                            foreach (float offsetZ in new[] { -Player.HalfW, Player.HalfW })
                             {
                                 int blockX = (int)MathF.Floor(x + offsetX);
                                 int blockZ = (int)MathF.Floor(z + offsetZ);
@@ -95,7 +95,7 @@ public sealed partial class Simulation
                         if (entity != car
                             && (Models.IsWorldFigure(entity.Model)
                                 || CityTransportCatalog.IsTransport(entity.Model))
-                            && Vector3.DistanceSquared(entity.Pos, candidate) < CityMapLargestBuilding
+                            && Vector3.DistanceSquared(entity.Pos, candidate) < 100f
                             && FigureBodyContainsPlayer(entity, candidate))
                             clear = false;
                     if (clear)
@@ -117,7 +117,7 @@ public sealed partial class Simulation
                        .Aggregate(Vector3.Min) * figure.Scale;
         Vector3 max = figure.Model.Boxes.Select(box => box.Max)
                        .Aggregate(Vector3.Max) * figure.Scale;
-        float headroom = 1.8f;
+        float headroom = Player.Height;
         // The vertical overlap test treats the player as 1.8 tall from the feet.
         if (feet.Y + headroom <= figure.Pos.Y + min.Y
             || feet.Y >= figure.Pos.Y + max.Y)
@@ -128,8 +128,8 @@ public sealed partial class Simulation
         // search.
         float x = relative.X * cos - relative.Z * sin;
         float z = relative.X * sin + relative.Z * cos;
-        return x > min.X - CakeBiteCooldown && x < max.X + CakeBiteCooldown
-            && z > min.Z - CakeBiteCooldown && z < max.Z + CakeBiteCooldown;
+        return x > min.X - Player.HalfW && x < max.X + Player.HalfW
+            && z > min.Z - Player.HalfW && z < max.Z + Player.HalfW;
     }
 
     void ResetFigureCars()
@@ -245,7 +245,7 @@ public sealed partial class Simulation
         var key = (identity, local);
         if (_figureVisitorProfiles.TryGetValue(key, out var profile)) return profile;
         // Profile creation stops at 1024 entries. Callers then get null and skip that visitor.
-        if (!create || _figureVisitorProfiles.Count >= 1024) return null;
+        if (!create || _figureVisitorProfiles.Count >= MaximumFigureVisitorProfiles) return null;
         return _figureVisitorProfiles[key] = new();
     }
 
@@ -411,7 +411,7 @@ public sealed partial class Simulation
         // A non-finite, zero or negative step is ignored so that the far timer never goes
         // backwards or becomes NaN.
         if (!float.IsFinite(dt) || dt <= 0f) return;
-        const float FarDistanceSq = CityFreeJumpReach;
+        const float FarDistanceSq = FigureEncounterReturnDistance * FigureEncounterReturnDistance;
         bool host = LanHostActive;
         // Visits captured under the other role are keyed by peers that no longer apply, so they
         // are dropped when hosting starts or stops.
@@ -468,7 +468,7 @@ public sealed partial class Simulation
                     // Any frame spent near the figure or the anchor resets the timer, so the 3
                     // seconds must be continuous.
                     state.FarSeconds = away ? state.FarSeconds + dt : 0f;
-                    if (state.FarSeconds >= 3f)
+                    if (state.FarSeconds >= FigureEncounterReturnSeconds)
                     {
                         state.Armed = true;
                         state.FarAnchor = position;
@@ -477,7 +477,7 @@ public sealed partial class Simulation
                 // The return must move away from the point where arming happened, the figure must
                 // be visible, and the visitor must be on foot.
                 if (!driving && state.Armed && HorizontalDistanceSquared(
-                        position, state.FarAnchor) >= RestSeconds
+                        position, state.FarAnchor) >= 25f
                     && CanSeeFigure(position, entity))
                 {
                     // Each visitor's return is recorded independently.
@@ -607,7 +607,7 @@ public sealed partial class Simulation
                 snapshot.FigureEncounterEventSequence,
                 snapshot.FigureEncounterLastIndex,
                 snapshot.FigureEncounterLastFinderSlot, worldMask)
-            || snapshot.FigureVisitorEncounters.Count > Math.Min(1024, 256 * 4)) return false;
+            || snapshot.FigureVisitorEncounters.Count > Math.Min(MaximumFigureVisitorProfiles, 256 * 4)) return false;
 
         // This set holds (peer, local slot) pairs. A second row for the same pair fails the Add.
         var peerSigned = new HashSet<(int, int)>();

@@ -11,9 +11,9 @@ public sealed partial class Simulation
     {
         if (!FruitLocalSlot(localSlot) || !TrainCartAlive || !float.IsFinite(TrainCartSpeed) ||
             MathF.Abs(TrainCartSpeed) > .5f ||
-            !FruitActorWithin(PlayerByIndex(localSlot).Position, TrainCartPos, VergeOverhangHeight) ||
+            !FruitActorWithin(PlayerByIndex(localSlot).Position, TrainCartPos, 4.5f) ||
             !FruitSightLine(PlayerByIndex(localSlot).Position, TrainCartPos + new Vector3(0, .5f, 0),
-                VergeOverhangHeight, PlayerByIndex(localSlot).Eye))
+                4.5f, PlayerByIndex(localSlot).Eye))
             return false;
         FruitStorageLocalSlot = localSlot;
         FruitCargoAlias();
@@ -79,7 +79,7 @@ public sealed partial class Simulation
         if (LanClientActive || !FruitLogistics.IsFruit(itemId) || count <= 0 ||
             count > MaxStack || inventory == null || !TrainCartAlive ||
             !float.IsFinite(TrainCartSpeed) || MathF.Abs(TrainCartSpeed) > .5f ||
-            !FruitActorWithin(feet, TrainCartPos, VergeOverhangHeight)) return false;
+            !FruitActorWithin(feet, TrainCartPos, 4.5f)) return false;
         Dictionary<int, int> source = deposit ? inventory : TrainFruitCargo;
         Dictionary<int, int> target = deposit ? TrainFruitCargo : inventory;
         int available = source.TryGetValue(itemId, out int current) ? current : 0;
@@ -156,7 +156,7 @@ public sealed partial class Simulation
         string blocked = FruitDeliverReason(bakery, chest);
         if (blocked.Length > 0) { LastCraft = blocked; return false; }
         for (int item = 20;
-             item <= CityTubePlates; item++)
+             item <= 23; item++)
         {
             int extra = TrainFruitCargo.TryGetValue(item, out int cargo)
                 ? Math.Clamp(cargo, 0, MaxStack) : 0;
@@ -208,15 +208,15 @@ public sealed partial class Simulation
             return false;
         }
         Dictionary<int, int> chest = FruitBakeryChest(bakery);
-        if (FruitTotal(chest) < 3)
+        if (FruitTotal(chest) < FruitLogistics.FruitPerCake)
         {
-            int missing = 3 - FruitTotal(chest);
+            int missing = FruitLogistics.FruitPerCake - FruitTotal(chest);
             LastCraft = $"Nog {missing} {(missing == 1 ? "vrucht" : "vruchten")} nodig. Leg fruit in de oven of los de trein.";
             return false;
         }
         Array.Clear(bakery.Ingredients);
-        int remaining = 3;
-        for (int item = 20; item <= CityTubePlates; item++)
+        int remaining = FruitLogistics.FruitPerCake;
+        for (int item = 20; item <= 23; item++)
         {
             int used = Math.Min(remaining, chest.TryGetValue(item, out int stored) ? Math.Max(0, stored) : 0);
             bakery.Ingredients[item - 20] = used;
@@ -241,10 +241,10 @@ public sealed partial class Simulation
         {
             if (!IsLocalPlayerActive(slot)) continue;
             Player actor = PlayerByIndex(slot);
-            if (actor.Position.X + CakeBiteCooldown > x &&
-                actor.Position.X - CakeBiteCooldown < x + 1 &&
-                actor.Position.Z + CakeBiteCooldown > z &&
-                actor.Position.Z - CakeBiteCooldown < z + 1 &&
+            if (actor.Position.X + Player.HalfW > x &&
+                actor.Position.X - Player.HalfW < x + 1 &&
+                actor.Position.Z + Player.HalfW > z &&
+                actor.Position.Z - Player.HalfW < z + 1 &&
                 actor.Position.Y + actor.BodyHeight > y &&
                 actor.Position.Y < y + 1) return false;
         }
@@ -252,9 +252,9 @@ public sealed partial class Simulation
             foreach (NetRemotePlayer remote in RemotePlayers)
             {
                 Vector3 pos = remote.Pos;
-                float height = remote.Sitting ? 1.5f : remote.Crouching ? .95f : 1.8f;
-                if (pos.X + CakeBiteCooldown > x && pos.X - CakeBiteCooldown < x + 1 &&
-                    pos.Z + CakeBiteCooldown > z && pos.Z - CakeBiteCooldown < z + 1 &&
+                float height = remote.Sitting ? Player.SittingHeight : remote.Crouching ? Player.CrouchHeight : Player.Height;
+                if (pos.X + Player.HalfW > x && pos.X - Player.HalfW < x + 1 &&
+                    pos.Z + Player.HalfW > z && pos.Z - Player.HalfW < z + 1 &&
                     pos.Y + height > y && pos.Y < y + 1) return false;
             }
         return true;
@@ -273,8 +273,8 @@ public sealed partial class Simulation
                 continue;
             }
             if (!bakery.Running) continue;
-            bakery.Elapsed = Math.Min(8f, bakery.Elapsed + dt);
-            if (bakery.Elapsed < 8f ||
+            bakery.Elapsed = Math.Min(FruitLogistics.BakeSeconds, bakery.Elapsed + dt);
+            if (bakery.Elapsed < FruitLogistics.BakeSeconds ||
                 !World.TryGetKnownBlock(bakery.X, bakery.Y + 1, bakery.Z + 1, out BlockType space))
                 continue;
             bakery.Blocked = !FruitOutputFree(bakery);
@@ -282,7 +282,7 @@ public sealed partial class Simulation
             Dictionary<int, int> chest = FruitBakeryChest(bakery);
             bool enough = true;
             for (int item = 20;
-                 item <= CityTubePlates; item++)
+                 item <= 23; item++)
                 if ((chest.TryGetValue(item, out int stored) ? stored : 0) <
                     bakery.Ingredients[item - 20]) enough = false;
             if (!enough)
@@ -295,7 +295,7 @@ public sealed partial class Simulation
             World.Set(bakery.X, bakery.Y + 1, bakery.Z + 1, BlockType.FruitCake);
             if (World.Get(bakery.X, bakery.Y + 1, bakery.Z + 1) != BlockType.FruitCake) continue;
             for (int item = 20;
-                 item <= CityTubePlates; item++)
+                 item <= 23; item++)
             {
                 int used = bakery.Ingredients[item - 20];
                 int stored = chest.TryGetValue(item, out int value) ? value : 0;
@@ -366,7 +366,7 @@ public sealed partial class Simulation
                     if (World.Get(x, y, z) == kind &&
                         (kind != BlockType.FruitBakkerij ||
                          FruitNearAnyTrainStop(new Vector3(x + .5f, y + .5f, z + .5f),
-                             TownRobberCarReach)))
+                             6.5f)))
                     { placed = (x, y, z); alreadyThere = true; break; }
                 if (alreadyThere) return true;
                 int top = World.GroundHeight(x, z);
@@ -382,7 +382,7 @@ public sealed partial class Simulation
                     continue;
                 if (kind == BlockType.FruitBakkerij &&
                     !FruitNearAnyTrainStop(new Vector3(x + .5f, top + .5f, z + .5f),
-                        TownRobberCarReach))
+                        6.5f))
                     continue;
                 if (World.Get(x, top, z) == kind)
                 {
@@ -420,7 +420,7 @@ public sealed partial class Simulation
                             new Vector2(x + .5f, z + .5f)) < 9) clear = false;
                 if (kind == BlockType.FruitBakkerij &&
                     !FruitNearAnyTrainStop(new Vector3(x + .5f, high + .5f, z + .5f),
-                        TownRobberCarReach)) continue;
+                        6.5f)) continue;
                 for (int cx = -1; cx <= 1 && clear; cx++)
                 for (int cz = -1; cz <= 2 && clear; cz++)
                 for (int y = -1; y <= 3; y++)
@@ -462,7 +462,7 @@ public sealed partial class Simulation
                     : $"Taart bakken · {status.SecondsRemaining} seconden";
             if (CakeEating.IsFruitCake(status.OutputBlock))
                 return $"Taart klaar · {CakeEating.Portions(status.OutputBlock)} punten · Rechtsklik: opslag en taart meenemen";
-            if (status.StoredFruit < 3)
+            if (status.StoredFruit < FruitLogistics.FruitPerCake)
                 return $"Fruitfabriek · {status.StoredFruit} van 3 vruchten · Rechtsklik: opslag · Leg fruit in de oven of los de trein";
             return "Fruitfabriek · 3 vruchten klaar · Rechtsklik: opslag en taart bakken";
         }
