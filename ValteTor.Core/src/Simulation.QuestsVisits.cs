@@ -169,8 +169,8 @@ public sealed partial class Simulation
         {
             // Trail point i is sought on a ring at radius 6, 12, 18, 24 (plus or minus 2), so the
             // trail leads outward step by step.
-            float angle = 6.0f + i * 6.0f;
-            if (!TryFindQuestSurface(angle - 2, angle + 2, 32, out int x, out int y, out int z))
+            float radius = 6.0f + i * 6.0f;
+            if (!TryFindQuestSurface(radius - 2, radius + 2, 32, out int x, out int y, out int z))
             {
                 // All or nothing: one failed point clears the whole trail, which makes
                 // QuestSetupReady report it as not ready.
@@ -228,7 +228,7 @@ public sealed partial class Simulation
         {
             for (int attempt = 0; attempt < 48; attempt++)
             {
-                if (!TryFindQuestSurface(8.0f, ChessPartnerRange, 1, out int x, out int topSolidY, out int z))
+                if (!TryFindQuestSurface(8.0f, 18f, 1, out int x, out int topSolidY, out int z))
                     continue;
                 // The cave floor sits 6 below the surface top. The 3-high air pocket spans
                 // floorY..floorY+2, and the solid roof is checked from floorY+3 up to the top.
@@ -415,7 +415,7 @@ public sealed partial class Simulation
             if (GemCollected(block)) continue;
             // Later gems lie further out: gem 0 at 8-20, gem 3 at 20-38.
             float near = 8f + i * 4f, far = 20f + i * 6f;
-            if (!TryFindQuestSurface(near, far, FigureCarFreeSpotReach, out int x, out int y, out int z)) continue;
+            if (!TryFindQuestSurface(near, far, 24, out int x, out int y, out int z)) continue;
             World.Set(x, y, z, block);
             GemQuestPositions[block] = new Vector3(x + 0.5f, y + 0.5f, z + 0.5f);
         }
@@ -465,7 +465,7 @@ public sealed partial class Simulation
             float near = 4f + q * 2f, far = 11f + q * 3f;
             // Failed rings are skipped, so fewer than five spots may be stored. Readiness needs
             // only one.
-            if (TryFindSaplingQuestSpot(near, far, FigureCarFreeSpotReach, out Vector3 pos))
+            if (TryFindSaplingQuestSpot(near, far, 24, out Vector3 pos))
                 SaplingQuestPositions.Add(pos);
         }
     }
@@ -497,7 +497,7 @@ public sealed partial class Simulation
             if (!IsTameQuestAnimalModel(model)) continue;
             if (requireNewSpecies && _uniqueTamedSpecies.Contains(model.Name)) continue;
             if (have.Contains(model.Name)) continue;
-            if (!TryFindQuestSurface(5.0f, ChessPartnerRange, 32, out int x, out int y, out int z)) continue;
+            if (!TryFindQuestSurface(5.0f, 18f, 32, out int x, out int y, out int z)) continue;
             // The seed depends on how many species are present, so each added animal gets a
             // different random stream.
             Entities.Add(new Entity(new Vector3(x + 0.5f, y, z + 0.5f), model, _rng + 900 + have.Count * 37, false));
@@ -544,7 +544,7 @@ public sealed partial class Simulation
             _cometLife = 0;
             return;
         }
-        if (!TryFindQuestSurface(8.0f, ChessPartnerRange, 48, out int x, out int surfaceY, out int z))
+        if (!TryFindQuestSurface(8.0f, 18f, 48, out int x, out int surfaceY, out int z))
         {
             _cometLife = 0;
             return;
@@ -558,8 +558,8 @@ public sealed partial class Simulation
         // The comet lives 18 seconds. QuestSetupReady treats a positive life as ready, so every
         // failure path zeroes it.
         _cometLife = 18f;
-        _questCometRetry = RestSeconds;
-        _cometTimer = CoopSwitchTimeLimit;
+        _questCometRetry = 25f;
+        _cometTimer = 180f;
         CometEvents++;
         LastCraft = "Vallende ster dichtbij! Volg de gouden staart.";
         if (HasActiveQuest("Vang een vallende ster")) { QuestsDirty = GamesDirty = true; }

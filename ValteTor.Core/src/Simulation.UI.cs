@@ -58,18 +58,18 @@ public sealed partial class Simulation
     {
         if (_ufoModel is null) { return; }
         var heading = new Vector3(1, 0, 0);
-        // The UFO starts above the player and is shifted back against its +X heading by
-        // ChessPartnerRange, so it flies in toward and over the player.
-        var ufoPosition = Player.Position + new Vector3(0, HighRocketGroundPrefetchMargin, 0) - heading * ChessPartnerRange;
+        // The UFO starts 16 above the player and is shifted back against its +X heading by
+        // 18, so it flies in toward and over the player.
+        var ufoPosition = Player.Position + new Vector3(0, 16f, 0) - heading * 18f;
         Entities.Add(new Entity(ufoPosition, _ufoModel, _rng + 777, false));
         UfoFlyovers++;
         RecordAmbientMessage("🛸 UFO! Wat is dat in de lucht?");
-        // This spawns 18 particles spaced FootCameraMinDistance apart along the heading,
+        // This spawns 18 particles spaced 1.6 apart along the heading,
         // alternating between two tiles on even and odd indices.
         for (var i = 0; i < 18; i++)
         {
-            Spawn(ufoPosition + heading * (i * FootCameraMinDistance), heading * 1.2f, 1.8f, StoryMissionBatteryBase,
-                (Tile)(i % 2 == 0 ? CityTubePlates : 25));
+            Spawn(ufoPosition + heading * (i * 1.6f), heading * 1.2f, 1.8f, 0.18f,
+                i % 2 == 0 ? Tile.WoolGreen : Tile.WoolPurple);
         }
     }
 
@@ -117,9 +117,9 @@ public sealed partial class Simulation
             || inTownVehicle
             || onTownRide;
         Entity nearest = null;
-        // nd2 holds a squared distance, so RestSeconds serves as the squared cutoff radius.
+        // nd2 holds a squared distance, so 25 serves as the squared cutoff radius of 5.
         // Comparing squares avoids a square root.
-        float nd2 = RestSeconds;
+        float nd2 = 25f;
         var pp = Player.Position;
         foreach (var e in Entities)
         {
@@ -132,7 +132,7 @@ public sealed partial class Simulation
 
         NearestInteractTarget = nearest;
 
-        var animal = "";
+        var hint = "";
         if (nearest is not null)
         {
             // Model is already non-null after the filter above, so the fallback name applies only
@@ -147,7 +147,7 @@ public sealed partial class Simulation
                 var inspect = name.Replace("-rijdend", "");
                 actions.Add("👀 kijken");
                 actions.Add("[G] Sneeuwbal");
-                animal = $"🚗 {inspect}  ·  " + string.Join("  ·  ", actions);
+                hint = $"🚗 {inspect}  ·  " + string.Join("  ·  ", actions);
             }
             else if (person)
             {
@@ -157,12 +157,12 @@ public sealed partial class Simulation
                 {
                     actions.Add("[T] Zwaai 👋");
                     actions.Add("[G] Sneeuwbal");
-                    animal = $"👤 {name}  ·  " + string.Join("  ·  ", actions);
+                    hint = $"👤 {name}  ·  " + string.Join("  ·  ", actions);
                 }
             }
             else if (nearest.Model.Behavior == Behavior.Swim)
             {
-                animal = $"🐟 {name} in het water  ·  [L] Vissen";
+                hint = $"🐟 {name} in het water  ·  [L] Vissen";
             }
             else
             {
@@ -184,9 +184,9 @@ public sealed partial class Simulation
                 if (nearest.Tamed)
                 {
                     var bond = GetPetName(nearest);
-                    animal = $"🐾 {bond} ({name})  ·  " + string.Join("  ·  ", actions);
+                    hint = $"🐾 {bond} ({name})  ·  " + string.Join("  ·  ", actions);
                 }
-                else { animal = $"🐾 {name}  ·  " + string.Join("  ·  ", actions); }
+                else { hint = $"🐾 {name}  ·  " + string.Join("  ·  ", actions); }
             }
         }
         else { InteractTargetName = ""; }
@@ -210,14 +210,14 @@ public sealed partial class Simulation
             // The branches are in priority order: a figure car beats a boardable vehicle, which
             // beats town rides, town vehicles, waits, town life, town interactions, then figure
             // greetings.
-            if (figureCarIndex >= 0) { animal = IsCityTransport(figureCarIndex) ? $"🚗 {FigureCarDisplayName(figureCarIndex)} · [X] Instappen · W/S gas en rem · C camera" : $"🚗 {FigureCarDisplayName(figureCarIndex)} · [X] Instappen en rijden · 1/2/3 figuuracties"; }
-            else if (boardHint is not null) { animal = $"{boardHint}  ·  [X] Instappen  ·  [Q] vriendjes opzij"; }
-            else if (NearBoardableTownRide(localSlot)) { animal = TownPlayRideHint(localSlot) ?? (NearBoardablePlane(localSlot) ? "✈️ Rondvlucht  ·  [X] Instappen als passagier" : NearBoardableBus(localSlot) ? "🚌 Bus  ·  [X] Instappen" : TownRideBoardHint(localSlot)); }
-            else if (NearbyTownVehicleName(localSlot) is { } townVehicle) { animal = TownVehicleHint(townVehicle); doorHint = true; }
-            else if (TownRideWaitHint(localSlot) is { } waitHint) { animal = waitHint; }
-            else if (TownLifeHint(localSlot) is { } townLifeHint && (!townLifeHint.StartsWith("📦") || TownInteractionHint(localSlot) is null)) { animal = townLifeHint; }
-            else if (TownInteractionHint(localSlot) is { } townActionHint) { animal = townActionHint; }
-            else { var actionIndex = GetNearbyFigureActionIndex(localSlot); if (actionIndex >= 0) { animal = $"★ {Models.WorldFigureNames[actionIndex]} · Kijk van dichtbij voor een begroeting"; } }
+            if (figureCarIndex >= 0) { hint = IsCityTransport(figureCarIndex) ? $"🚗 {FigureCarDisplayName(figureCarIndex)} · [X] Instappen · W/S gas en rem · C camera" : $"🚗 {FigureCarDisplayName(figureCarIndex)} · [X] Instappen en rijden · 1/2/3 figuuracties"; }
+            else if (boardHint is not null) { hint = $"{boardHint}  ·  [X] Instappen  ·  [Q] vriendjes opzij"; }
+            else if (NearBoardableTownRide(localSlot)) { hint = TownPlayRideHint(localSlot) ?? (NearBoardablePlane(localSlot) ? "✈️ Rondvlucht  ·  [X] Instappen als passagier" : NearBoardableBus(localSlot) ? "🚌 Bus  ·  [X] Instappen" : TownRideBoardHint(localSlot)); }
+            else if (NearbyTownVehicleName(localSlot) is { } townVehicle) { hint = TownVehicleHint(townVehicle); doorHint = true; }
+            else if (TownRideWaitHint(localSlot) is { } waitHint) { hint = waitHint; }
+            else if (TownLifeHint(localSlot) is { } townLifeHint && (!townLifeHint.StartsWith("📦") || TownInteractionHint(localSlot) is null)) { hint = townLifeHint; }
+            else if (TownInteractionHint(localSlot) is { } townActionHint) { hint = townActionHint; }
+            else { var actionIndex = GetNearbyFigureActionIndex(localSlot); if (actionIndex >= 0) { hint = $"★ {Models.WorldFigureNames[actionIndex]} · Kijk van dichtbij voor een begroeting"; } }
         }
 
         var door = -1;
@@ -228,29 +228,29 @@ public sealed partial class Simulation
             // The door takes over only if the current hint does not already use the interact key,
             // or the door is direct. It also never replaces a town-vehicle hint when the door
             // belongs to that nearby vehicle.
-            if ((!HintUsesInteractKey(animal) || DoorIsDirect(doorBlock, doorDistance)) && !(doorHint && World.IsRealTownVehicleDoor(doorBlock, _nearbyTownBuilding, _nearbyTownVehicle)))
+            if ((!HintUsesInteractKey(hint) || DoorIsDirect(doorBlock, doorDistance)) && !(doorHint && World.IsRealTownVehicleDoor(doorBlock, _nearbyTownBuilding, _nearbyTownVehicle)))
             {
                 door = doorBlock;
-                animal = doorIsOpen ? "🚪 Deur  ·  [X] Dichtdoen" : "🚪 Deur  ·  [X] Openen";
+                hint = doorIsOpen ? "🚪 Deur  ·  [X] Dichtdoen" : "🚪 Deur  ·  [X] Openen";
             }
         }
 
         // This chain sets only the controls line, and its first matching state wins. Rides and
         // vehicles come before menus, and the walking hint is the fallback.
         if (IsThemeParkRider(localSlot)) { ControlsHint = ThemeParkRideHint(localSlot); }
-        else if (onTownRide && World.IsOnPlayRide(localSlot)) { var playSlide = World.IsOnPlaySlide(localSlot); animal = playSlide ? "🛝 Glijbaan · wiiieee!" : "🎠 Draaimolen · rond en rond!"; ControlsHint = playSlide ? "🛝 Je glijdt naar beneden..." : "🎠 Kijk rond met de muis · X stapt eraf"; }
-        else if (onTownRide && World.IsBusPassenger(localSlot)) { animal = "🚌 Bus · rij mee door de stad"; ControlsHint = "🚌 Kijk rond met de muis · X stapt uit bij een halte"; }
-        else if (onTownRide && World.IsPlanePassenger(localSlot)) { animal = World.TryGetRealTownRideSeat(localSlot, out _, out _, out var planeLanded) && planeLanded ? "✈️ Rondvlucht · zo vertrekken we!" : "✈️ Rondvlucht · geniet van het uitzicht!"; ControlsHint = "✈️ Kijk rond met de muis · na de landing stap je uit bij Gate A"; }
-        else if (onTownRide) { var ride = TownRideRidingHints(localSlot); animal = ride.Hints; ControlsHint = ride.Controls; }
+        else if (onTownRide && World.IsOnPlayRide(localSlot)) { var playSlide = World.IsOnPlaySlide(localSlot); hint = playSlide ? "🛝 Glijbaan · wiiieee!" : "🎠 Draaimolen · rond en rond!"; ControlsHint = playSlide ? "🛝 Je glijdt naar beneden..." : "🎠 Kijk rond met de muis · X stapt eraf"; }
+        else if (onTownRide && World.IsBusPassenger(localSlot)) { hint = "🚌 Bus · rij mee door de stad"; ControlsHint = "🚌 Kijk rond met de muis · X stapt uit bij een halte"; }
+        else if (onTownRide && World.IsPlanePassenger(localSlot)) { hint = World.TryGetRealTownRideSeat(localSlot, out _, out _, out var planeLanded) && planeLanded ? "✈️ Rondvlucht · zo vertrekken we!" : "✈️ Rondvlucht · geniet van het uitzicht!"; ControlsHint = "✈️ Kijk rond met de muis · na de landing stap je uit bij Gate A"; }
+        else if (onTownRide) { var ride = TownRideRidingHints(localSlot); hint = ride.Hints; ControlsHint = ride.Controls; }
         else if (inTownVehicle)
         {
             World.TryGetDrivenRealTownVehicle(localSlot, out _, out _, out var drivenSteer, out var drivenSpeed);
-            if (World.IsFlyingRealTownVehicle(localSlot, out var flying)) { var airName = World.DrivenRealTownVehicleName(localSlot) ?? ""; var heli = World.IsRealTownHelicopter(localSlot); animal = $"{AircraftEmoji(airName)} {MathF.Abs(drivenSpeed) * CityUnderRoom:0} km/u · {(flying ? "in de lucht" : heli ? "op de grond · Spatie of R: opstijgen" : "op de grond · R gas, bij snelheid kort S/Spatie")}"; ControlsHint = heli ? "🚁 W/S kantelen voor/achter · A/D draaien · Spatie/R stijgen · Shift/F dalen · C camera · X na landen" : "✈️ R/F gas regelen · S/Spatie neus omhoog · W/Shift neus omlaag · A/D hellen/bocht · C camera · X uitstappen na landen"; }
-            else if (World.IsSailingRealTownVehicle(localSlot)) { animal = $"⛵ {MathF.Abs(drivenSpeed) * CityUnderRoom:0} km/u · X aan de kant, na stoppen"; ControlsHint = TownVehicleCockpitFor(localSlot) ? "⛵ W gas · S remmen/achteruit · A/D roer · Shift+WASD en R/F verplaatsen je hoofd · C camera · X aan de kant" : "⛵ W gas · S remmen/achteruit · A/D roer (hij draait en glijdt nog even door) · loslaten: hij vaart uit · C camera · X aan de kant"; }
-            else if (World.TryGetClosedRealTownVehicleBounds(localSlot, out _)) { animal = $"🚗 Gesloten racewagen · camera van buiten · {MathF.Abs(drivenSpeed) * CityUnderRoom:0} km/u · X uitstappen na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · muis: camera draaien · X uitstappen"; }
-            else { animal = $"🚗 {MathF.Abs(drivenSpeed) * CityUnderRoom:0} km/u · X uitstappen na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · C camera · X uitstappen"; }
+            if (World.IsFlyingRealTownVehicle(localSlot, out var flying)) { var airName = World.DrivenRealTownVehicleName(localSlot) ?? ""; var heli = World.IsRealTownHelicopter(localSlot); hint = $"{AircraftEmoji(airName)} {MathF.Abs(drivenSpeed) * 3.6f:0} km/u · {(flying ? "in de lucht" : heli ? "op de grond · Spatie of R: opstijgen" : "op de grond · R gas, bij snelheid kort S/Spatie")}"; ControlsHint = heli ? "🚁 W/S kantelen voor/achter · A/D draaien · Spatie/R stijgen · Shift/F dalen · C camera · X na landen" : "✈️ R/F gas regelen · S/Spatie neus omhoog · W/Shift neus omlaag · A/D hellen/bocht · C camera · X uitstappen na landen"; }
+            else if (World.IsSailingRealTownVehicle(localSlot)) { hint = $"⛵ {MathF.Abs(drivenSpeed) * 3.6f:0} km/u · X aan de kant, na stoppen"; ControlsHint = TownVehicleCockpitFor(localSlot) ? "⛵ W gas · S remmen/achteruit · A/D roer · Shift+WASD en R/F verplaatsen je hoofd · C camera · X aan de kant" : "⛵ W gas · S remmen/achteruit · A/D roer (hij draait en glijdt nog even door) · loslaten: hij vaart uit · C camera · X aan de kant"; }
+            else if (World.TryGetClosedRealTownVehicleBounds(localSlot, out _)) { hint = $"🚗 Gesloten racewagen · camera van buiten · {MathF.Abs(drivenSpeed) * 3.6f:0} km/u · X uitstappen na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · muis: camera draaien · X uitstappen"; }
+            else { hint = $"🚗 {MathF.Abs(drivenSpeed) * 3.6f:0} km/u · X uitstappen na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · C camera · X uitstappen"; }
         }
-        else if (inFigureCar) { animal = $"🚗 {FigureCarDisplayName(FigureCarForLocal(localSlot))} · {MathF.Abs(FigureCarSpeed(localSlot)):0} m/s · X na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · loslaten stopt · C camera · X uitstappen"; }
+        else if (inFigureCar) { hint = $"🚗 {FigureCarDisplayName(FigureCarForLocal(localSlot))} · {MathF.Abs(FigureCarSpeed(localSlot)):0} m/s · X na stoppen"; ControlsHint = "🚗 W gas · S remmen/achteruit · A/D sturen · loslaten stopt · C camera · X uitstappen"; }
         else if (inAirplane) { ControlsHint = "✈️ A/D hellen/bocht · S/Space neus omhoog · W/Shift neus omlaag · " + SplitControls.AirplaneThrottleHintFor(localSlot, LocalPlayers) + " · landen: dalen + rem · X alleen stil op grond · C=camera"; }
         else if (inBoat) { ControlsHint = $"⛵ W/S varen/remmen · loslaten stopt · {BoatCameraViewName} · {BoatCameraSwitchHint} · X uitstappen"; }
         else if (inTrain) { ControlsHint = "🚂 W vooruit · S remmen/achteruit · loslaten stopt · C camera · X parkeren/uitstappen"; }
@@ -280,7 +280,7 @@ public sealed partial class Simulation
         if (inAirplane)
         {
             // The int cast truncates, so a scaled speed of 42.9 shows as 42 km/u.
-            var speed = (int)(AirplaneSpeed * CityUnderRoom);
+            var speed = (int)(AirplaneSpeed * 3.6f);
             var altitude = (int)MathF.Round(AirplaneAltitudeAboveGround);
             var tier = AirplaneTier switch
             {
@@ -291,7 +291,7 @@ public sealed partial class Simulation
             var landing = AirplaneOnGround
                 ? AirplaneCanExitSafely ? "Geparkeerd · X veilig uitstappen" : "Op de grond · rem tot stilstand"
                 : "Landen: W/Ctrl dalen + remmen · X na stilstand";
-            animal = $"✈️ {tier} · {speed} km/u · {altitude}m · {landing}\n{SplitControls.AirplaneThrottleHintFor(localSlot, LocalPlayers)} · A/D sturen · S/Space stijgen · C camera";
+            hint = $"✈️ {tier} · {speed} km/u · {altitude}m · {landing}\n{SplitControls.AirplaneThrottleHintFor(localSlot, LocalPlayers)} · A/D sturen · S/Space stijgen · C camera";
         }
         if (AnyMiniGameActive)
         {
@@ -302,11 +302,11 @@ public sealed partial class Simulation
             var controls = PointerMode
                 ? "Klik Doorgaan om te spelen · F1 voor uitleg of stoppen"
                 : (sharedControls ? MiniGameInstruction : MiniGameInstructionForLocal(localSlot)) + " · F1 uitleg";
-            animal = $"{progress}\n{controls}";
+            hint = $"{progress}\n{controls}";
         }
-        else if (Target.Hit) { var blockHint = InteractBlockHint(Target.X, Target.Y, Target.Z); if (blockHint.Length > 0) { animal = blockHint; } }
-        if (!AnyMiniGameActive && _postGameHintTimer > 0f) { animal = "🔁 Nog een keer? Druk F1 voor de spelletjes!"; }
-        if (inBoat && !AnyMiniGameActive) { animal = $"⛵ {BoatKindName(BoatKind)} · W/S varen · A/D sturen · muis kijkt\n{BoatCameraViewName} · {BoatCameraSwitchHint} · X uitstappen"; }
+        else if (Target.Hit) { var blockHint = InteractBlockHint(Target.X, Target.Y, Target.Z); if (blockHint.Length > 0) { hint = blockHint; } }
+        if (!AnyMiniGameActive && _postGameHintTimer > 0f) { hint = "🔁 Nog een keer? Druk F1 voor de spelletjes!"; }
+        if (inBoat && !AnyMiniGameActive) { hint = $"⛵ {BoatKindName(BoatKind)} · W/S varen · A/D sturen · muis kijkt\n{BoatCameraViewName} · {BoatCameraSwitchHint} · X uitstappen"; }
         if ((inHelicopter || inRocket || inBalloon) && !AnyMiniGameActive)
         {
             var v = LocalVehicleIndex(localSlot);
@@ -317,33 +317,33 @@ public sealed partial class Simulation
                 _ => "Luchtballon"
             };
             var releaseHint = v == 1 ? "Laat W/gas los om te dalen" : "Ctrl dalen · Space stijgen";
-            animal = $"{kind} · {VehicleAltitudeAboveGround(v):0}m boven grond · {VehicleExitInstruction(v)}\n{releaseHint} · laat beweging los om te stoppen · C camera";
+            hint = $"{kind} · {VehicleAltitudeAboveGround(v):0}m boven grond · {VehicleExitInstruction(v)}\n{releaseHint} · laat beweging los om te stoppen · C camera";
         }
-        if (inRocket && !AnyMiniGameActive) { animal = RocketTravelHint(localSlot); }
-        if (inTrain && !AnyMiniGameActive) { animal = "Treintje · W rijden · S remmen/achteruit · loslaten stopt\nC camera · X parkeren en uitstappen"; }
-        if (Player.Swimming && !eligibleVehicle && !AnyMiniGameActive && !PointerMode) { animal = "🏊 WASD zwemmen · Shift sneller\nSpatie omhoog · Ctrl duiken · 2× Spatie vliegen"; }
+        if (inRocket && !AnyMiniGameActive) { hint = RocketTravelHint(localSlot); }
+        if (inTrain && !AnyMiniGameActive) { hint = "Treintje · W rijden · S remmen/achteruit · loslaten stopt\nC camera · X parkeren en uitstappen"; }
+        if (Player.Swimming && !eligibleVehicle && !AnyMiniGameActive && !PointerMode) { hint = "🏊 WASD zwemmen · Shift sneller\nSpatie omhoog · Ctrl duiken · 2× Spatie vliegen"; }
         if (Player.Crouching && !eligibleVehicle && !AnyMiniGameActive)
         {
             // While facing a door, the door prompt must win so [X] open/close is obvious.
-            if (!Player.AutoCrouched || door < 0) { animal = "Je bukt · " + SplitControls.PostureHintFor(localSlot, false, true, false, false); }
+            if (!Player.AutoCrouched || door < 0) { hint = "Je bukt · " + SplitControls.PostureHintFor(localSlot, false, true, false, false); }
         }
         var seatHint = SeatInteractionHint(localSlot);
         // During a mini-game, the seat hint is used only while sitting, and it is then appended
         // below the game instruction.
-        if (!string.IsNullOrEmpty(seatHint) && (!AnyMiniGameActive || Player.Sitting)) { animal = AnyMiniGameActive ? MiniGameInstruction + "\n" + seatHint : seatHint; }
-        if (PointerMode && !AnyMiniGameActive) { animal = "🖱️ Aanwijzen — klik de pijl (ander doel) of de hotbar · rechtsboven: groen = Doorgaan, grijs = Menu · Esc = verder spelen"; }
+        if (!string.IsNullOrEmpty(seatHint) && (!AnyMiniGameActive || Player.Sitting)) { hint = AnyMiniGameActive ? MiniGameInstruction + "\n" + seatHint : seatHint; }
+        if (PointerMode && !AnyMiniGameActive) { hint = "🖱️ Aanwijzen — klik de pijl (ander doel) of de hotbar · rechtsboven: groen = Doorgaan, grijs = Menu · Esc = verder spelen"; }
         // n = ceil(countdown - 0.2). With 3.1 s left this shows 3, and with 0.15 s left n is 0, so
         // "GO!" appears for the last 0.2 s.
-        if (AnyMiniGameActive && GameCountdown > 0f) { var n = (int)MathF.Ceiling(GameCountdown - 0.2f); var phase = n < 1 ? "🏁 GO! Zet 'm op!" : $"🏁 Klaarstaan… {n}…"; animal = $"{phase}\n{MiniGameInstruction}"; }
-        ApplyPlanetaryHints(localSlot, ref animal);
-        if (!PointerMode && ThemeParkRideHint(localSlot) is not("" or null) and var rideHint) { animal = rideHint; }
-        if (!PointerMode && BrickEditionInteractionHint(localSlot) is not("" or null) and var brickHint) { animal = brickHint; }
+        if (AnyMiniGameActive && GameCountdown > 0f) { var n = (int)MathF.Ceiling(GameCountdown - 0.2f); var phase = n < 1 ? "🏁 GO! Zet 'm op!" : $"🏁 Klaarstaan… {n}…"; hint = $"{phase}\n{MiniGameInstruction}"; }
+        ApplyPlanetaryHints(localSlot, ref hint);
+        if (!PointerMode && ThemeParkRideHint(localSlot) is not("" or null) and var rideHint) { hint = rideHint; }
+        if (!PointerMode && BrickEditionInteractionHint(localSlot) is not("" or null) and var brickHint) { hint = brickHint; }
         // The door for the X key is remembered only when the final hint is still the door prompt,
         // so any later override disables the door action. Only slots 1..4 are tracked.
-        if (localSlot is >= 1 and <= 4) { _doorForX[localSlot] = animal.StartsWith("🚪 Deur", StringComparison.Ordinal) ? door : -1; }
+        if (localSlot is >= 1 and <= 4) { _doorForX[localSlot] = hint.StartsWith("🚪 Deur", StringComparison.Ordinal) ? door : -1; }
         // The version is bumped only on a real change, so listeners can redraw on a version
         // difference.
-        if (animal != InteractHint) { InteractHint = animal; InteractHintVersion++; }
+        if (hint != InteractHint) { InteractHint = hint; InteractHintVersion++; }
     }
 
     public Tile? EntityStatus(Entity e)
