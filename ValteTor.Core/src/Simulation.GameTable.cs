@@ -29,7 +29,7 @@ public sealed partial class Simulation
         Vector3 d = feet - BoardGameOrigin(kind);
         // 9.61 is 3.1 squared: the feet must lie within a 3.1 radius of the table origin on the
         // horizontal plane, with height already checked.
-        return d.X * d.X + d.Z * d.Z <= 9.61f;
+        return d.X * d.X + d.Z * d.Z <= BoardGameTableReach * BoardGameTableReach;
     }
 
     static bool ValidBoardKind(BoardGameKind kind) =>
@@ -216,7 +216,7 @@ public sealed partial class Simulation
         BoardGameSelection = -1;
         // A legal move falls through to here: the selection clears and the computer's reply waits
         // a short delay before it plays.
-        _boardComputerDelay = SeatedHipOffset;
+        _boardComputerDelay = 0.55f;
         RefreshBoardTargets();
         FinishBoardTurn();
         return true;
@@ -248,7 +248,7 @@ public sealed partial class Simulation
                     .Where(m => BoardGameSelection < 0 || m.From == BoardGameSelection)
                     .Select(m => BoardGameSelection < 0 ? m.From : m.To)
                     .Distinct().ToArray()
-                : Enumerable.Range(0, 7)
+                : Enumerable.Range(0, FourInRowGame.Columns)
                     .Where(c => FourInRow.Cells[c] == 0).ToArray();
     }
 
@@ -309,9 +309,9 @@ public sealed partial class Simulation
         }
         else if (BoardGameHumanTurn)
         {
-            int sideways = MathF.Abs(input.MoveS) > CakeBiteCooldown ? Math.Sign(input.MoveS) : 0;
+            int sideways = MathF.Abs(input.MoveS) > 0.3f ? Math.Sign(input.MoveS) : 0;
             int depth = _boardGameKind == BoardGameKind.Draughts &&
-                        MathF.Abs(input.MoveF) > CakeBiteCooldown
+                        MathF.Abs(input.MoveF) > 0.3f
                 ? -Math.Sign(input.MoveF) : 0;
             _boardRepeat -= dt;
             // A move repeats at once when the direction changes; while a direction is held it
@@ -320,7 +320,7 @@ public sealed partial class Simulation
                 (sideways != _boardMoveX || depth != _boardMoveY || _boardRepeat <= 0))
             {
                 int width = _boardGameKind == BoardGameKind.Draughts
-                    ? CityRailMostRoadSamples : 7;
+                    ? DraughtsGame.Size : FourInRowGame.Columns;
                 int row = BoardGameCursor / width;
                 int col = BoardGameCursor % width;
                 // In four-in-a-row the row is clamped to 0, so the cursor only moves along the
@@ -359,8 +359,8 @@ public sealed partial class Simulation
         if (!BoardGameActive) return;
         Vector3 origin = BoardGameOrigin(_boardGameKind);
         Vector3 view = origin + new Vector3(
-            0, _boardGameKind == BoardGameKind.Draughts ? 4.3f : IndyBoulderSeconds,
-            IndyBoulderSeconds);
+            0, _boardGameKind == BoardGameKind.Draughts ? 4.3f : 3.4f,
+            3.4f);
         // The four-in-a-row target sits 0.95 higher than the draughts board, facing its upright
         // rack instead of the flat board.
         Vector3 target = origin + Vector3.UnitY *
@@ -398,7 +398,7 @@ public sealed partial class Simulation
         float hit = distance / alongNormal;
         if (hit < 0 || hit > 12) return -1;
         Vector3 point = eye + dir * hit;
-        int width = _boardGameKind == BoardGameKind.Draughts ? CityRailMostRoadSamples : 7;
+        int width = _boardGameKind == BoardGameKind.Draughts ? DraughtsGame.Size : FourInRowGame.Columns;
         // Cells are 0.32 wide and centred on the origin, mirrored in X because the camera faces
         // -Z. For example, with width 7 a point 0.32 left of the origin in X gives floor(1 + 3.5)
         // = column 4.
@@ -409,7 +409,7 @@ public sealed partial class Simulation
                    point.Y <= origin.Y + 1.05f + 1.92f
                 ? x : -1;
         int z = (int)MathF.Floor((point.Z - origin.Z) / 0.32f + 5);
-        return z < 0 || z >= CityRailMostRoadSamples ? -1 : z * CityRailMostRoadSamples + x;
+        return z < 0 || z >= DraughtsGame.Size ? -1 : z * DraughtsGame.Size + x;
     }
 
     /// <summary>Use the real table: near it, X starts a game against the computer.</summary>

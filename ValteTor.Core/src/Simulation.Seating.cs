@@ -285,7 +285,7 @@ public sealed partial class Simulation
         if (local is < 1 or > 4 || !IsLocalPlayerActive(local) || AnyOverlayOpen) return;
         if (IsLocalPlayerSeated(local))
         {
-            bool walking = MathF.Abs(input.MoveF) > CakeBiteCooldown || MathF.Abs(input.MoveS) > CakeBiteCooldown;
+            bool walking = MathF.Abs(input.MoveF) > 0.3f || MathF.Abs(input.MoveS) > 0.3f;
             if (input.MountToggle || input.Jump || walking) StandUpLocal(local);
             input.MountToggle = input.Jump = false;
             input.MoveF = input.MoveS = 0f;

@@ -61,8 +61,8 @@ public sealed partial class Simulation
         return BoatPos + new Vector3(
             (side * fc + bow * fs) * scale,
             Edition == WorldEdition.Parts
-                ? 0.5f + BoatDeckProfile(BoatKind).Item3 + StoryMissionReceiverTop
-                : 0.5f + (0.085f + h) * scale + StoryMissionReceiverTop,
+                ? 0.5f + BoatDeckProfile(BoatKind).Item3 + 0.8f
+                : 0.5f + (0.085f + h) * scale + 0.8f,
             (bow * fc - side * fs) * scale);
     }
 
@@ -109,7 +109,7 @@ public sealed partial class Simulation
             return false;
         }
         float bodyPosition = Edition == WorldEdition.Parts
-            ? position.Y + CakeBiteCooldown
+            ? position.Y + 0.3f
             : position.Y + 0.5f - 0.085f * BoatKindScale(kind);
         // The 0.002 nudge keeps a hull resting exactly on a block boundary from flooring into the
         // block below.
@@ -202,7 +202,7 @@ public sealed partial class Simulation
         {
             (float side, float bow, float h) = BoatDeckProfile(kind);
             float deckY = pos.Y + 0.5f + h;
-            if (MathF.Abs(position.Y - deckY) > FirstPersonEyeRise) return false;
+            if (MathF.Abs(position.Y - deckY) > 0.08f) return false;
             float dx = position.X - pos.X, dz = position.Z - pos.Z;
             float c = MathF.Cos(yaw), s = MathF.Sin(yaw);
             if (MathF.Abs(dx * c - dz * s) > side ||
@@ -269,7 +269,7 @@ public sealed partial class Simulation
         if (!World.InBounds(x, 0, z) || World.ChunkAt(x >> 4, z >> 4) is null)
             return false;
         float hull = Edition == WorldEdition.Parts
-            ? position.Y + CakeBiteCooldown
+            ? position.Y + 0.3f
             : position.Y + 0.5f - 0.085f * BoatKindScale(kind);
         // A non-finite hull height has no support.
         if (!float.IsFinite(hull)) return false;
@@ -299,7 +299,7 @@ public sealed partial class Simulation
         if (top <= 0 || top >= World.Height) return false;
 
         position.Y = Edition == WorldEdition.Parts
-            ? top - CakeBiteCooldown
+            ? top - 0.3f
             : top - 0.5f + 0.085f * BoatKindScale(kind);
         return true;
     }
