@@ -149,7 +149,7 @@ public sealed partial class Simulation
         CakeEating.TryBounds(carried, out var localMin, out var localMax);
         var dishMin = dishBase + localMin;
         var dishMax = dishBase + localMax;
-        if (World.IntersectsCircuitDevices(dishMin, dishMax, TownUndoBase)) return false;
+        if (World.IntersectsCircuitDevices(dishMin, dishMax, long.MinValue)) return false;
         if (!CanRestoreBuildUndoBlock(carried, BlockType.Air, x, y, z)) return false;
         // Moves the player body box by the difference between the cell floor and the dish base, so
         // the overlap test lines up with the cake's drawn height.

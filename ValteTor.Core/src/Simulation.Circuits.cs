@@ -131,7 +131,7 @@ public sealed partial class Simulation
         }
         const int requestedSpan = 2;
         var candidate = new CircuitDeviceView(x, y, z, kind, rotation, requestedSpan, false, false, 0f, 0);
-        if (!DevicePlacementClear(candidate, TownUndoBase, out error)) return false;
+        if (!DevicePlacementClear(candidate, long.MinValue, out error)) return false;
         World.Set(x, y, z, BlockType.CircuitDevice);
         // A new device is always stored with span index 0 in its setting, while the placement
         // check above uses span 2.

@@ -234,7 +234,7 @@ public sealed partial class Simulation
         var rows = plates.Length;
         // Pier centres fall on rows 8, 24, 40 and so on. No pier is placed within two rows of the
         // far end.
-        for (var centre = 8; centre < rows - 2; centre += 16)
+        for (var centre = 8; centre < rows - 2; centre += CityPierEveryRows)
         {
             var at = -1;
             // Searches up to 6 rows either side of the centre, nearer rows first, for two
@@ -314,12 +314,12 @@ public sealed partial class Simulation
                     id = "3004";
                     length = 2;
                 }
-                parts.Add(CityPartOn(alongX, id, 21, along, side, plate, sub, true));
+                parts.Add(CityPartOn(alongX, id, CityArchColour, along, side, plate, sub, true));
                 // A second course three plates lower is added only where it still sits on or above
                 // the land.
                 if (plate - 3 >= PlateOver(land[row]))
                 {
-                    parts.Add(CityPartOn(alongX, id, 21, along, side, plate - 3, sub, true));
+                    parts.Add(CityPartOn(alongX, id, CityArchColour, along, side, plate - 3, sub, true));
                 }
                 along += length;
                 left -= length;
@@ -396,17 +396,17 @@ public sealed partial class Simulation
                 var left = height;
                 for (; left >= 15; left -= 15)
                 {
-                    parts.Add(CityPartOn(alongX, "88393", 21, along, side, at, sub, true));
+                    parts.Add(CityPartOn(alongX, "88393", CityArchColour, along, side, at, sub, true));
                     at += 15;
                 }
                 for (; left >= 6; left -= 6)
                 {
-                    parts.Add(CityPartOn(alongX, "3245a", 21, along, side, at, sub, true));
+                    parts.Add(CityPartOn(alongX, "3245a", CityArchColour, along, side, at, sub, true));
                     at += 6;
                 }
                 for (; left >= 3; left -= 3)
                 {
-                    parts.Add(CityPartOn(alongX, "3004", 21, along, side, at, sub, true));
+                    parts.Add(CityPartOn(alongX, "3004", CityArchColour, along, side, at, sub, true));
                     at += 3;
                 }
             }

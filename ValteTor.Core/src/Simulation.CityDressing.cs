@@ -60,7 +60,7 @@ public sealed partial class Simulation
         CityRoad Road(int id, Vector2 a, Vector2 b) =>
             new(id, CityRoadKind.Country, CityRoadShape.Line, CityStud(a.X), CityStud(a.Y), CityStud(b.X), CityStud(b.Y), 0, 0, false);
         if (side.Kind != CityRoadKind.Country || side.Shape != CityRoadShape.Curve || side.Green) return false;
-        const int o = DressingMaximumCells;
+        const int o = CityLandscape.Centre;
         Vector2 destination = new(o - 328, o - 402);
         // Scene points are given relative to the farm's centre.
         Vector2 P(float x, float z) => new(farm.Position.X + x, farm.Position.Z + z);
@@ -91,14 +91,14 @@ public sealed partial class Simulation
             float t = Math.Clamp(Vector2.Dot(a, ap) / ap.LengthSquared(), 0, 1);
             return (cityLine[i - 1] + ap * t - end).LengthSquared();
         }).First();
-        // If the old end lies farther than StoryMissionReceiverTop from the city road, no junction
+        // If the old end lies farther than 0.8 from the city road, no junction
         // is made.
-        if (CityRoadNetwork.Distance(end, cityLine[segment - 1], cityLine[segment], out _) > StoryMissionReceiverTop) return false;
+        if (CityRoadNetwork.Distance(end, cityLine[segment - 1], cityLine[segment], out _) > 0.8f) return false;
         var tangent = Vector2.Normalize(cityLine[segment] - cityLine[segment - 1]);
         var forward = Vector2.Normalize(end - oldPoints[0]);
         // The connection is only repaired when the old road meets the city road close to along its
         // direction. A perpendicular meeting is left alone.
-        if (MathF.Abs(Vector2.Dot(tangent, forward)) < BoatFoamEvery) return false;
+        if (MathF.Abs(Vector2.Dot(tangent, forward)) < 0.7f) return false;
         var originalEnd = end;
         var normal = new Vector2(tangent.Y, -tangent.X);
         // The normal is flipped to point back toward the start of the old road, so a positive
@@ -222,7 +222,7 @@ public sealed partial class Simulation
             return Fail("Open Overzicht in je eigen lokale startstad om wegen aan te passen.");
         if (_city.Stroking || _city.Moving is not null || _city.MovingProp is not null || _city.RoadStart is not null)
             return Fail("Rond eerst je huidige bouwactie af.");
-        if (recipe is null || !DressingId(recipe.Key) || recipe.Roads is null || recipe.Roads.Length > 8 ||
+        if (recipe is null || !DressingId(recipe.Key) || recipe.Roads is null || recipe.Roads.Length > CityRoadEditMaximumRoads ||
             contentHash is null || contentHash.Length != 64 || !contentHash.All(Uri.IsHexDigit))
             return Fail("Dit wegenrecept is ongeldig of te groot.");
         if (recipe.Roads.Length == 0)
@@ -256,7 +256,7 @@ public sealed partial class Simulation
                 return new CityRoadEditReport(true, false, true, "Deze wegaanpassing is al toegepast.", recipe.Roads.Length);
             }
         }
-        else if (_roadEdits.Count >= 16)
+        else if (_roadEdits.Count >= RoadEditMaximumKeys)
             return Fail("Deze sessie heeft al genoeg verschillende wegenrecepten verwerkt.");
         CityRoad[] expected = recipe.Roads.Select(p => p.Expected).ToArray();
         CityRoad[] desired = recipe.Roads.Select(p => p.Desired).ToArray();
@@ -346,9 +346,9 @@ public sealed partial class Simulation
             var points = CityRoadNetwork.Flatten(in road);
             for (int i = 1; i < points.Length; i++)
             {
-                // Example: a 10-unit segment with VergeDepth 4 gives count 3, so samples fall at
-                // 0, 3.33, 6.67 and 10.
-                int count = Math.Max(1, (int)MathF.Ceiling(Vector2.Distance(points[i - 1], points[i]) / VergeDepth));
+                // Samples lie at most 0.75 apart: a 2.25-unit segment gives count 3, so samples fall at
+                // 0, 0.75, 1.5 and 2.25.
+                int count = Math.Max(1, (int)MathF.Ceiling(Vector2.Distance(points[i - 1], points[i]) / 0.75f));
                 // After the first segment, sampling starts at n = 1 so shared corner points are
                 // not yielded twice. A segment of 0 length still gives one sample because count is
                 // at least 1.

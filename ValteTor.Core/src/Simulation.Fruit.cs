@@ -234,7 +234,7 @@ public sealed partial class Simulation
         if (!World.InBounds(x, y, z) || World.Get(x, y, z) != BlockType.Air) return false;
         CakeEating.TryBounds(BlockType.FruitCake, out Vector3 min, out Vector3 max);
         Vector3 origin = new(x, y, z);
-        if (World.IntersectsCircuitDevices(origin + min, origin + max, TownUndoBase))
+        if (World.IntersectsCircuitDevices(origin + min, origin + max, long.MinValue))
             return false;
         int humans = Math.Clamp(LocalPlayers, 1, 4);
         for (int slot = 1; slot <= humans; slot++)

@@ -209,12 +209,12 @@ public sealed partial class Simulation
                 if (local > 1 && !IsLocalPlayerActive(local)) continue;
                 var position = PlayerByIndex(local).Position;
                 float dx = center.X - position.X, dz = center.Z - position.Z;
-                near = dx * dx + dz * dz <= 2.5f * 2.5f;
+                near = dx * dx + dz * dz <= DoorCloseDistance * DoorCloseDistance;
             }
             // Any player within 2.5 units horizontally resets the door's idle age to zero.
             // Otherwise the age grows by dt until it reaches 3 s.
             float age = near ? 0f : _walkedOpenDoors[key] + dt;
-            if (age < 3f)
+            if (age < DoorCloseAfter)
             {
                 _walkedOpenDoors[key] = age;
                 continue;
@@ -224,9 +224,9 @@ public sealed partial class Simulation
             {
                 if (local > 1 && !IsLocalPlayerActive(local)) continue;
                 var position = PlayerByIndex(local).Position;
-                var half = new Vector3(0.3f, 0f, 0.3f);
+                var half = new Vector3(Player.HalfW, 0f, Player.HalfW);
                 if (World.IsRealTownDoorBlocked(key, position - half,
-                    position + half + new Vector3(0f, 1.8f, 0f))) safe = false;
+                    position + half + new Vector3(0f, Player.Height, 0f))) safe = false;
             }
             // If a player's 0.6 x 1.8 body box still overlaps the doorway, or the toggle fails,
             // the age resets, so the close is retried only after another full 3 s.
@@ -292,11 +292,11 @@ public sealed partial class Simulation
     {
         var player = PlayerByIndex(local);
         if (!LocalOnFoot(local) || !World.TryFindRealTownDoor(player.Position, 2f, out int key, out bool closing)) return false;
-        var half = new Vector3(0.3f, 0f, 0.3f);
+        var half = new Vector3(Player.HalfW, 0f, Player.HalfW);
         // The toggle gets the player's 0.6 x 1.8 body box so a door is not shut on someone in the
         // doorway. The closing flag picks the message because it holds the door's state before the
         // toggle.
-        LastCraft = World.ToggleRealTownDoor(key, player.Position - half, player.Position + half + new Vector3(0f, 1.8f, 0f)) ? (closing ? "🚪 Deur dicht." : "🚪 Deur open!") : "🚪 Stap eerst uit de deuropening.";
+        LastCraft = World.ToggleRealTownDoor(key, player.Position - half, player.Position + half + new Vector3(0f, Player.Height, 0f)) ? (closing ? "🚪 Deur dicht." : "🚪 Deur open!") : "🚪 Stap eerst uit de deuropening.";
         return true;
     }
 
@@ -329,7 +329,7 @@ public sealed partial class Simulation
         var cars = World.RealTownCars;
         // Drivers and walkers together are capped at 64 poses per call, and drivers are gathered
         // first.
-        for (int index = 0; index < cars.Count && output.Count < 64; index++)
+        for (int index = 0; index < cars.Count && output.Count < MaximumAmbientLifePoses; index++)
         {
             var rider = cars[index];
             // Riders whose building or vehicle index falls outside the plan or the roster are
@@ -353,7 +353,7 @@ public sealed partial class Simulation
                 bool standing = seat.Posture == 1;
                 // A standing driver's feet sit 1 unit below the hips, a seated one's
                 // RealTownDriverSeatedHips below.
-                var feet = hips - Vector3.UnitY * (standing ? 1f : RealTownDriverSeatedHips);
+                var feet = hips - Vector3.UnitY * (standing ? RealTownDriverStandingHips : RealTownDriverSeatedHips);
                 float armPitch = RealTownDriverArmPitch(seat.Grip, seat.Hips);
                 output.Add(new AmbientLifePose(key, AmbientLifeKind.Person, feet, rider.Yaw,
                     0f, 0f, 0f, standing ? AmbientLifeActivity.Standing : AmbientLifeActivity.Sitting,
@@ -370,7 +370,7 @@ public sealed partial class Simulation
         }
         foreach (var walker in World.RealTownWalkers)
         {
-            if (output.Count >= 64) return;
+            if (output.Count >= MaximumAmbientLifePoses) return;
             if (Vector3.DistanceSquared(eye, walker.Position) > radius * radius) continue;
             // A walker's own non-zero colour wins; colour 0 falls back to the same palette hash as
             // drivers.
@@ -401,10 +401,10 @@ public sealed partial class Simulation
         PlayerByIndex(local).ClearSeatedPose();
         var camera = local switch { 2 => Camera2, 3 => Camera3, _ => Camera4 };
         camera.AddLook(input.LookYaw, input.LookPitch);
-        // The seat view sits 0.2 ahead at receiver height; the chase view sits 6 behind and 2.5
+        // The seat view sits 0.2 ahead and 0.8 up; the chase view sits 6 behind and 2.5
         // up. The camera is a copy, so it is written back along with its ray target.
         camera.Eye = _secondaryRocketCockpit[local]
-            ? RocketPos + camera.FlatForward * 0.2f + new Vector3(0f, StoryMissionReceiverTop, 0f)
+            ? RocketPos + camera.FlatForward * 0.2f + new Vector3(0f, 0.8f, 0f)
             : RocketPos - camera.FlatForward * 6f + new Vector3(0f, 2.5f, 0f);
         var target = VoxelRay.Cast(World, camera.Eye, camera.Forward, Reach);
         switch (local) { case 2: Camera2 = camera; Target2 = target; break; case 3: Camera3 = camera; Target3 = target; break; default: Camera4 = camera; Target4 = target; break; }

@@ -35,7 +35,7 @@ public sealed partial class Simulation
 
     public static bool IsTransportKind(CircuitDeviceKind kind) => kind is CircuitDeviceKind.RailStraight or CircuitDeviceKind.RailCorner or CircuitDeviceKind.FreightTrain;
 
-    static System.Numerics.Vector3[] TransportRailPath(CircuitDeviceView view) => [.. CircuitDevices.RailPath(view, 12)];
+    static System.Numerics.Vector3[] TransportRailPath(CircuitDeviceView view) => [.. CircuitDevices.RailPath(view, TransportSegments)];
 
     static RailPort TransportPort(CircuitDeviceView view, int port)
     {
@@ -172,7 +172,7 @@ public sealed partial class Simulation
                 // so the route has no zero-length legs.
                 if (route.Count > 0 && Vector3.DistanceSquared(route[^1], point) < 0.000001f) continue;
                 route.Add(point);
-                if (route.Count > 2048) { error = "dit spoor is te lang; maak een kleinere route"; return false; }
+                if (route.Count > MaxBuildableTrackPoints) { error = "dit spoor is te lang; maak een kleinere route"; return false; }
             }
             if (!links.TryGetValue((current, 1 - enterPort), out var next)) break;
             current = next.Key; enterPort = next.Port;
@@ -197,7 +197,7 @@ public sealed partial class Simulation
         var freightPieces = transport.Where(p => p.Value.Kind == CircuitDeviceKind.FreightTrain).ToArray();
         if (freightPieces.Length == 0)
         {
-            BuildableTrainRailCount = 0; _freightTrainKey = TownUndoBase; _buildableTrainBlocked = false;
+            BuildableTrainRailCount = 0; _freightTrainKey = long.MinValue; _buildableTrainBlocked = false;
             if (HasBuildableTrain)
             {
                 TrainCartSpeed = 0;
@@ -219,7 +219,7 @@ public sealed partial class Simulation
         // train is removed.
         RememberStarterTrainTrack();
         if (freightPieces.Length != 1 || !TryBuildTransportRoute(transport, freightPieces[0].Key, out var route, out bool loop, out int rails, out _))
-        { TrainCartSpeed = 0; _freightTrainKey = TownUndoBase; _buildableTrainBlocked = true; return; }
+        { TrainCartSpeed = 0; _freightTrainKey = long.MinValue; _buildableTrainBlocked = true; return; }
         bool wasTrain = HasBuildableTrain;
         var desired = TrainCartPos;
         HasBuildableTrain = true; TrainTrackClosed = loop; BuildableTrainRailCount = rails; _freightTrainKey = freightPieces[0].Key;
@@ -241,7 +241,7 @@ public sealed partial class Simulation
         _starterTrainTrack.Clear(); _starterTrainTrack.AddRange(TrainTrack);
         _transportInitialized = true;
     }
-    public void ResetBuildableTransport() { _transportSignature = null; _freightTrainKey = TownUndoBase; _buildableTrainBlocked = false; }
+    public void ResetBuildableTransport() { _transportSignature = null; _freightTrainKey = long.MinValue; _buildableTrainBlocked = false; }
 
     public void PrepareBuildableTransportLoad()
     {
@@ -316,7 +316,7 @@ public sealed partial class Simulation
     {
         if (!HasBuildableTrain) return true;
         // A buildable train with no valid freight piece recorded never moves.
-        if (_freightTrainKey == TownUndoBase
+        if (_freightTrainKey == long.MinValue
             || !_circuitDevices.TryGetValue(_freightTrainKey, out var freight) || freight.View.Kind != CircuitDeviceKind.FreightTrain) return false;
         const float half = 0.65f;
         // Sample steps are at most 0.1 units (0.65 / 6.5), so a one-unit move gives 10 steps and
@@ -330,7 +330,7 @@ public sealed partial class Simulation
             if (!World.InBounds(sampleX, floorY - 1, sampleZ) || !World.IsSolid(sampleX, floorY - 1, sampleZ)) return false;
             var minimum = position + new System.Numerics.Vector3(-half, 0.01f, -half);
             var maximum = position + new System.Numerics.Vector3(half, 1.55f, half);
-            if (World.IntersectsCircuitDevices(minimum, maximum, ignoredKey: TownUndoBase)) return false;
+            if (World.IntersectsCircuitDevices(minimum, maximum, ignoredKey: long.MinValue)) return false;
             for (int x = (int)MathF.Floor(position.X - 0.7f); x <= (int)MathF.Floor(position.X + 0.7f); x++)
                 for (int z = (int)MathF.Floor(position.Z - 0.7f); z <= (int)MathF.Floor(position.Z + 0.7f); z++)
                     for (int height = floorY; height <= (int)MathF.Floor(position.Y + 1.55f); height++)
@@ -389,7 +389,7 @@ public sealed partial class Simulation
         // Needs two participants, from splitscreen or LAN. Nothing is reset if there are fewer.
         if (_miniGameParticipantScratch.Count < 2) { LastCraft = "🏗️ Bouwwedstrijd heeft twee spelers nodig: splitscreen of LAN."; return; }
         EndActiveMiniGames(); Array.Clear(BuildScore); _buildContestScores.Clear(); _buildContestScoredCells.Clear(); _buildContestScoredPartCells.Clear();
-        BuildContestWinner = BuildContestWinnerId = 0; BuildContestTimer = 90f; BuildContestActive = true; BeginGameCountdown(); BeginMultiplayerMiniGame(NetMiniGameKind.Build);
+        BuildContestWinner = BuildContestWinnerId = 0; BuildContestTimer = BuildContestDuration; BuildContestActive = true; BeginGameCountdown(); BeginMultiplayerMiniGame(NetMiniGameKind.Build);
         foreach (int id in _miniGameParticipants) _buildContestScores[id] = 0;
         LastCraft = "🏗️ Bouwwedstrijd! Plaats in 90 seconden losse bouwblokken. Elke nieuwe plek telt één keer; huisjes en machines tellen niet.";
     }
