@@ -42,12 +42,12 @@ public sealed partial class Simulation
             // Heading follows the loop's tangent, the derivative of (sin θ·spread.X, cos
             // θ·spread.Z), so the craft faces its direction of travel.
             float aircraftYaw = MathF.Atan2(MathF.Cos(theta) * spread.X, -MathF.Sin(theta) * spread.Z);
-            // Balloons get no bank and roll by ViewBobRise, while planes and cableways roll by
-            // FirstPersonEyeRise.
+            // Balloons get no bank and roll by 0.025, while planes and cableways roll by
+            // 0.08.
             return new(route.Key, route.Kind, worldPosition, aircraftYaw,
-                route.Kind == AmbientLifeKind.Balloon ? 0f : MathF.Cos(theta * 2f) * ViewBobRise,
+                route.Kind == AmbientLifeKind.Balloon ? 0f : MathF.Cos(theta * 2f) * 0.025f,
                 MathF.Sin(theta) * (route.Kind == AmbientLifeKind.Balloon
-                    ? ViewBobRise : FirstPersonEyeRise),
+                    ? 0.025f : 0.08f),
                 clock, AmbientLifeActivity.Walking, route.Colour, true);
         }
 
@@ -210,9 +210,9 @@ public sealed partial class Simulation
     {
         // Wrapping at 140 m, a whole number of 2 m steps, keeps the double small without moving
         // the phase.
-        double route = distance % (2.0 * 70.0);
-        if (route < 0.0) route += 2.0 * 70.0;
-        return (float)(route * Math.Tau / 2.0 % Math.Tau);
+        double wrapped = distance % (2.0 * 70.0);
+        if (wrapped < 0.0) wrapped += 2.0 * 70.0;
+        return (float)(wrapped * Math.Tau / 2.0 % Math.Tau);
     }
 
     public ArcadeRound? Arcade => _arcade;
@@ -273,7 +273,7 @@ public sealed partial class Simulation
         var station = kind == ArcadeGameKind.KartTimeTrial
             ? _arcadeKartStation : _arcadeRunnerStation;
         // 5.76 is 2.4 squared, so the pad counts as reached within 2.4 units.
-        return Vector3.DistanceSquared(Player.Position, station) <= 5.76f;
+        return Vector3.DistanceSquared(Player.Position, station) <= ArcadeStationReach * ArcadeStationReach;
     }
     public bool StartLaneRunner() => StartArcadeGame(ArcadeGameKind.LaneRunner);
     public bool StartKartTimeTrial() => StartArcadeGame(ArcadeGameKind.KartTimeTrial);
@@ -572,7 +572,7 @@ public sealed partial class Simulation
         else { feet = default; camera = default; return false; }
         // A saved game holds the return position and an eye 1.74 units above it, not the pose
         // inside the round.
-        camera.Eye = feet + Vector3.UnitY * 1.74f;
+        camera.Eye = feet + Vector3.UnitY * Player.EyeH;
         return true;
     }
 

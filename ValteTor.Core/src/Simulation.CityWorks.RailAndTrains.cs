@@ -178,13 +178,13 @@ public sealed partial class Simulation
                 // start is tested second with the same strict comparison, so at an equal distance
                 // the end wins.
                 hand.RailLine = atEnd ? -found.Id : found.Id;
-                var point2 = atEnd ? found.Start : found.End;
+                var joinPoint = atEnd ? found.Start : found.End;
                 // With sixteen headings, adding 8 turns half round. Extending from the start
                 // therefore heads away from the line, opposite its start heading.
                 hand.RailHeading = atEnd ? (found.StartHeading + 8) % 16 : found.EndHeading;
                 // The height comes from the joint at the chosen end, so the extension meets the
                 // line at its own level.
-                hand.RailStart = new Vector3(point2.X, atEnd ? found.JointY[0] : found.JointY[^1], point2.Y);
+                hand.RailStart = new Vector3(joinPoint.X, atEnd ? found.JointY[0] : found.JointY[^1], joinPoint.Y);
                 return;
             }
             if (works.BridgeAt(point.X, point.Z) is { } bridge)
@@ -306,10 +306,10 @@ public sealed partial class Simulation
         if (hand.RailLine != 0 && works is not null && works.TryGetLine(Math.Abs(hand.RailLine), out var extended)) length0 = extended.Count;
         // An extended line counts its existing pieces together with the new ones against the
         // 512-piece limit.
-        if (length0 + kinds.Count > 512) return "Deze spoorlijn wordt te lang: hoogstens 512 stukken spoor.";
-        if ((works?.Pieces ?? 0) + kinds.Count > 2048) return "Je wereld heeft het maximum van 2048 stukken spoor bereikt.";
+        if (length0 + kinds.Count > CityWorks.MostLinePieces) return "Deze spoorlijn wordt te lang: hoogstens 512 stukken spoor.";
+        if ((works?.Pieces ?? 0) + kinds.Count > CityWorks.MostPieces) return "Je wereld heeft het maximum van 2048 stukken spoor bereikt.";
         // The line count limit applies only to new lines. Extensions never add a line.
-        if (hand.RailLine == 0 && (works?.Lines.Count ?? 0) >= 64) return "Er liggen al 64 spoorlijnen.";
+        if (hand.RailLine == 0 && (works?.Lines.Count ?? 0) >= CityWorks.MostLines) return "Er liggen al 64 spoorlijnen.";
 
         // Heights: a joint on a bridge deck within reach takes the deck, any other
         // joint the land under it.
@@ -377,8 +377,8 @@ public sealed partial class Simulation
             for (var dx = -1; dx <= 1; dx += 2)
             for (var dz = -1; dz <= 1; dz += 2)
                 if (World.PartStaticSupportHeight(new Vector2(x + dx * 1.2f - 0.2f, z + dz * 1.2f - 0.2f),
-                    new Vector2(x + dx * 1.2f + 0.2f, z + dz * 1.2f + 0.2f), top + 0.7f, top - 0.1f) is { } water)
-                    top = MathF.Max(top, water);
+                    new Vector2(x + dx * 1.2f + 0.2f, z + dz * 1.2f + 0.2f), top + 0.7f, top - 0.1f) is { } support)
+                    top = MathF.Max(top, support);
         return top;
     }
 
@@ -500,7 +500,7 @@ public sealed partial class Simulation
             var point = i == 0 ? plan.Candidate.Start : plan.Candidate.Pieces[i - 1].B;
             centres.Add(new Vector3(point.X, 0f, point.Y));
         }
-        var overgrown = CityClearGreenAlong(centres, VergeOverhangHeight);
+        var overgrown = CityClearGreenAlong(centres, 4.5f);
         // The land is levelled before the line is put.
         CityLandscapeUndo? graded = null;
         if (World.Landscape is { } landscape && plan.Level.Count > 0)
