@@ -531,8 +531,8 @@ namespace ValteTor.Core
             if (_kipStampedeTimer <= 0f && _kipModel != null)
             {
                 _kipStampedeTimer = 220f + Rnd() * 140f;
-                var side = Rnd() * MathF.PI * 2f;
-                var dir = new Vector3(MathF.Cos(side), 0f, MathF.Sin(side));
+                var stampedeAngle = Rnd() * MathF.PI * 2f;
+                var dir = new Vector3(MathF.Cos(stampedeAngle), 0f, MathF.Sin(stampedeAngle));
                 // The stampede starts 22 blocks behind the player. The chickens are spaced 1.4
                 // blocks apart along the direction, with a little sideways jitter.
                 var start = Player.Position - dir * 22f;

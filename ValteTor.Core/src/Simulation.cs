@@ -86,8 +86,8 @@ public bool VehicleCanExitSafely(int index)
       // surface, and down to -0.10 m is still accepted.
       float bodyUnderside=position.Y+FlyingVehicleHull(index).MinY-groundY;
       // Vehicle 1 must be practically touching the ground, within 8 mm. The other flyers may hover
-      // up to the eye-rise height.
-      float maximumGap=index==1 ? .008f : FirstPersonEyeRise;
+      // up to 0.08 m.
+      float maximumGap=index==1 ? .008f : .08f;
       if(!missingSupport&&bodyUnderside<=maximumGap&&bodyUnderside>=-.10f)
       {
         Vector3 velocity=FlyingVehicleVelocity(index);
@@ -212,11 +212,11 @@ bool PlaceFlyingVehicleNear(int index,Vector3 desired,Vector3? nearby=null)
   if(VehicleLocalOwner(index)!=0||VehicleIsRemotelyOccupied(index))return false;
   // The pitch and roll are zeroed for the search so the hull is tested level. On failure the old
   // values are put back, so a failed search changes nothing.
-  float oldR=RocketPitch,oldC=HelicopterPitch,oldBank=HelicopterRoll;
+  float oldRocketPitch=RocketPitch,oldHelicopterPitch=HelicopterPitch,oldBank=HelicopterRoll;
   if(index==1)RocketPitch=0;if(index==0)HelicopterPitch=HelicopterRoll=0;
   if(!TryFindFlyingVehicleLandingSite(index,desired,out var spot,nearby)){
-    if(index==1)RocketPitch=oldR;
-    if(index==0){HelicopterPitch=oldC;HelicopterRoll=oldBank;}
+    if(index==1)RocketPitch=oldRocketPitch;
+    if(index==0){HelicopterPitch=oldHelicopterPitch;HelicopterRoll=oldBank;}
     return false;
   }
   // Dismount recovery leaves an authoritative flyer in a stopped state on a
@@ -248,17 +248,17 @@ public string VehicleExitInstruction(int index)
       float groundY=FlyingVehicleSurfaceBelow(index,position,out bool missingSupport);
       // Near the ground but without support means water or no land, which calls for a different
       // hint than too high.
-      if(missingSupport&&position.Y+FlyingVehicleHull(index).MinY-groundY<=FirstPersonEyeRise)return "Kies droge grond om te landen en uit te stappen.";
-      if(position.Y+FlyingVehicleHull(index).MinY-groundY>FirstPersonEyeRise)return index==1
+      if(missingSupport&&position.Y+FlyingVehicleHull(index).MinY-groundY<=.08f)return "Kies droge grond om te landen en uit te stappen.";
+      if(position.Y+FlyingVehicleHull(index).MinY-groundY>.08f)return index==1
           ?"Land eerst: draai om te dalen; houd S/F vlak boven de grond voor landingshulp."
           :"Land eerst: daal tot op de grond.";
       // With a standing prompt the dismounter is placed beside the vehicle,
       // not merely at its current spot. Do not imply that it is safe to step
       // when no free spot beside the vehicle is found.
-      var start=FlyingVehicleVelocity(index);
+      var velocity=FlyingVehicleVelocity(index);
       // The spot hint applies only once the vehicle has slowed to at most 0.5 m/s; a vehicle still
       // moving gets the stop hint.
-      if(start.LengthSquared()<=.25f&&!TryFlyingVehicleDismountSpot(index,out _))return "Kies een ruimere landingsplek om veilig naast het voertuig uit te stappen.";
+      if(velocity.LengthSquared()<=.25f&&!TryFlyingVehicleDismountSpot(index,out _))return "Kies een ruimere landingsplek om veilig naast het voertuig uit te stappen.";
       return "Stop eerst met bewegen om veilig uit te stappen.";
     }
 
@@ -266,11 +266,11 @@ public string VehicleExitInstruction(int index)
 public float FootCameraDistanceFor(int slot)=>slot is >=1 and <=4?_footCameraDistances[slot]:FootCameraBack;
 /// Sets the per-player orbit distance, clamped to a usable range.
 public void SetFootCameraDistance(int slot,float metres)
-    {if(slot is>=1 and<=4)_footCameraDistances[slot]=float.IsFinite(metres)?Math.Clamp(metres,1.6f,8f):FootCameraBack;}
+    {if(slot is>=1 and<=4)_footCameraDistances[slot]=float.IsFinite(metres)?Math.Clamp(metres,FootCameraMinDistance,FootCameraMaxDistance):FootCameraBack;}
 
 public float FootCameraShoulderFor(int slot)=>slot is >=1 and <=4?_footCameraShoulders[slot]:0;
 public void SetFootCameraShoulder(int slot,float metres)
-    {if(slot is>=1 and<=4)_footCameraShoulders[slot]=float.IsFinite(metres)?Math.Clamp(metres,-1.2f,1.2f):0;}
+    {if(slot is>=1 and<=4)_footCameraShoulders[slot]=float.IsFinite(metres)?Math.Clamp(metres,-FootCameraMaxShoulder,FootCameraMaxShoulder):0;}
 
 public float FootCameraDistance{get=>FootCameraDistanceFor(1);set=>SetFootCameraDistance(1,value);}
 public float FootCameraShoulder{get=>FootCameraShoulderFor(1);set=>SetFootCameraShoulder(1,value);}
@@ -379,7 +379,7 @@ void UpdateSwimFlyLean(int slot,Player player,bool onFoot,float dt)
 public float SwimFlyLean(int slot)
 {
   if(slot<1||slot>4)return 0;
-  return _swimFlyLean[slot]*(LocalPlayer(slot).Flying?1.2f:1.15f);
+  return _swimFlyLean[slot]*(LocalPlayer(slot).Flying?FlyLeanAngle:SwimLeanAngle);
 }
 
 float FootCameraClear(int slot,out float side)
@@ -396,7 +396,7 @@ float FootCameraClear(int slot,out float side)
     {
       var eye=actor.ViewEye;
       var up=eye+actor.ViewUp*.1f;
-      var hard=planetary.Universe.SweepSphere(eye,up,.22f);
+      var hard=planetary.Universe.SweepSphere(eye,up,FootCameraClearance);
       // If the space just above the eye is blocked, the camera stays in first person.
       if(hard.Hit)return 0;
       var origin=up;
@@ -404,13 +404,13 @@ float FootCameraClear(int slot,out float side)
       {
         var lateralAxis=PlanetVector.Cross(actor.ViewUp,actor.ViewForward).Normalized;
         var lateral=planetary.Universe.SweepSphere(origin,
-          origin+lateralAxis*(MathF.Sign(shoulder)*sidesign),.22f);
+          origin+lateralAxis*(MathF.Sign(shoulder)*sidesign),FootCameraClearance);
         // The 0.1 m is taken off the hit distance, giving the sphere a margin from the surface.
         side=MathF.Sign(shoulder)*(lateral.Hit?MathF.Max(0,(float)lateral.Fraction*sidesign-.1f):sidesign);
         origin+=lateralAxis*side;
       }
       var backward=origin-actor.ViewForward*desired;
-      var shape=planetary.Universe.SweepSphere(origin,backward,.22f);
+      var shape=planetary.Universe.SweepSphere(origin,backward,FootCameraClearance);
       return shape.Hit?MathF.Max(0,(float)shape.Fraction*desired-.1f):desired;
     }
   }

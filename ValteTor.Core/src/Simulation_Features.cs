@@ -48,12 +48,12 @@ public sealed partial class Simulation {
         // A count below 1 still gives one burst.
         if (bursts < 1) bursts = 1;
         Tile[] pal = PartyPalette;
-        for (int B = 0; B < bursts; B++) {
+        for (int burst = 0; burst < bursts; burst++) {
             Vector3 burstAt = Player.Position + new Vector3((Rnd() - 0.5f) * 16f, 12f + Rnd() * 8f, (Rnd() - 0.5f) * 16f);
             // The modulo keeps the index in range even when the product reaches pal.Length.
             Tile tint = pal[(int)(Rnd() * pal.Length) % pal.Length];
             for (int i = 0; i < 20; i++) {
-                float th = Rnd() * 6.2831855f, ph = Rnd() * MathF.PI, sp = 3f + Rnd() * 2f;
+                float th = Rnd() * MathF.Tau, ph = Rnd() * MathF.PI, sp = 3f + Rnd() * 2f;
                 if (i % 2 == 0) Spawn(burstAt, new Vector3(MathF.Sin(ph) * MathF.Cos(th) * sp, MathF.Cos(ph) * sp, MathF.Sin(ph) * MathF.Sin(th) * sp), 1.4f, 0.16f, tint);
             }
         }
@@ -154,7 +154,7 @@ public sealed partial class Simulation {
         BlockType top = World.Get(x, ground - 1, z);    // de bovenste vaste tegel
         if (top != BlockType.Grass && top != BlockType.Dirt && top != BlockType.Stone && top != BlockType.Cobblestone && top != BlockType.Sand && top != BlockType.Snow && top != BlockType.Ice && top != BlockType.Path) return false;
         // Geen water IN de bodem/oppervlaktetegel en geen vaste tegels op lijf+hoofd.
-        if (World.Get(x, ground, z) == BlockType.Water || (ground <= 34 && World.Get(x, 34, z) == BlockType.Water)) return false;
+        if (World.Get(x, ground, z) == BlockType.Water || (ground <= World.SeaLevel && World.Get(x, World.SeaLevel, z) == BlockType.Water)) return false;
         return !World.IsSolid(x, ground, z) && !World.IsSolid(x, ground + 1, z);
     }
     /// <summary>Finish op de dichtstbijzijnde droge, veilige plek binnen ±16 tegels
@@ -211,11 +211,11 @@ public sealed partial class Simulation {
         RaceFinish = brickPartStart ? partFinish : FindDryRaceFinish(fx, fz, (int)MathF.Floor(RaceStart.Y - 1f));
         // Alle lokale spelers 1..N naar hun startplek.
         for (int i = LocalPlayers, n = 1; n <= i; n++) {
-            Player P = PlayerByIndex(n);
+            Player player = PlayerByIndex(n);
             // On a LAN host local players use RaceStartForLocal, so they do not take the start
             // slots of remote players.
-            if (!brickPartStart) P.Position = LanHostActive ? RaceStartForLocal(1, n) : RaceStartForSlot(n);
-            P.Velocity = Vector3.Zero;
+            if (!brickPartStart) player.Position = LanHostActive ? RaceStartForLocal(1, n) : RaceStartForSlot(n);
+            player.Velocity = Vector3.Zero;
         }
         // The round id wraps to 1, never to 0, because round 0 is the reset message that
         // ApplyNetworkRaceState treats separately.
@@ -298,7 +298,7 @@ public sealed partial class Simulation {
         LastCraft = finisherOnThisComputer ? RaceWinnerName + " wint de race. +3 sterren." : RaceWinnerName + " wint de LAN-race.";
         if (finisherOnThisComputer) { Stars += 3; ScoreGlow = 1.5f; }
         for (int i = 0; i < 24; i++) {
-            float a = Rnd() * 6.2831855f;
+            float a = Rnd() * MathF.Tau;
             Spawn(RaceFinish + new Vector3(0, 1.2f, 0), new Vector3(MathF.Cos(a) * 3f, 4f + Rnd() * 2.5f, MathF.Sin(a) * 3f), 1.3f, 0.2f, (i & 1) == 0 ? Tile.Gold : Tile.WoolPink);
         }
         RememberLegacyMiniGameResult("race", LastCraft);
@@ -321,9 +321,9 @@ public sealed partial class Simulation {
         int lastSlot = LanHostActive ? 0 : LocalPlayers;
         // Slots are checked in order, so when two players arrive in the same frame the lower slot
         // wins.
-        for (int n = 1; n <= lastSlot; n++) { Player P = PlayerByIndex(n); if (IsAtRaceFinish(P.Position)) { FinishRace(n, RaceDisplayName(n)); return; } }
+        for (int n = 1; n <= lastSlot; n++) { Player player = PlayerByIndex(n); if (IsAtRaceFinish(player.Position)) { FinishRace(n, RaceDisplayName(n)); return; } }
         // After 90 s of running, not counting the countdown, the race ends without a winner.
-        if (RaceElapsed >= 90f) { RaceActive = false; RaceWinner = 0; RaceWinnerName = ""; LastCraft = "De race is voorbij: niemand haalde de finish op tijd."; RememberLegacyMiniGameResult("race", LastCraft); }
+        if (RaceElapsed >= RaceTimeLimit) { RaceActive = false; RaceWinner = 0; RaceWinnerName = ""; LastCraft = "De race is voorbij: niemand haalde de finish op tijd."; RememberLegacyMiniGameResult("race", LastCraft); }
     }
     public bool ApplyNetworkRaceState(
         int roundId, bool active, Vector3 start, Vector3 finish, float countdown,
@@ -491,7 +491,7 @@ public sealed partial class Simulation {
                 CamShake = MathF.Max(CamShake, 0.5f);
                 Tile[] pal = PartyPalette;
                 for (int i = 0; i < 30; i++) {
-                    float a = Rnd() * 6.2831855f;
+                    float a = Rnd() * MathF.Tau;
                     Spawn(AirplaneTier2Pos + new Vector3(0, 1f, 0), new Vector3(MathF.Cos(a) * 3f, 2f + Rnd() * 2f, MathF.Sin(a) * 3f), 1.8f, 0.2f, pal[(int)(Rnd() * pal.Length) % pal.Length]);
                 }
             }
@@ -518,7 +518,7 @@ public sealed partial class Simulation {
                     Stars++;
                     LastCraft = $"🎯 Ring {ChallengeRingsPassed}/10! +1 ⭐";
                     for (int k = 0; k < 20; k++) {
-                        float a = Rnd() * 6.2831855f;
+                        float a = Rnd() * MathF.Tau;
                         Spawn(flyer, new Vector3(MathF.Cos(a) * 2f, 1.5f, MathF.Sin(a) * 2f), 1.2f, 0.18f, Tile.Gold);
                     }
                 }
@@ -534,7 +534,7 @@ public sealed partial class Simulation {
                 CamShake = MathF.Max(CamShake, 0.7f);
                 Tile[] pal = PartyPalette;
                 for (int i = 0; i < 60; i++) {
-                    float a = Rnd() * 6.2831855f;
+                    float a = Rnd() * MathF.Tau;
                     Spawn(Player.Position + new Vector3(0, 1f, 0), new Vector3(MathF.Cos(a) * 4f, 3f + Rnd() * 3f, MathF.Sin(a) * 4f), 2.2f, 0.24f, pal[(int)(Rnd() * pal.Length) % pal.Length]);
                 }
             }
@@ -555,7 +555,7 @@ public sealed partial class Simulation {
                 GrantAchievement("treasure_island", "Eiland-schat gevonden!");
                 Tile[] pal = PartyPalette;
                 for (int i = 0; i < 40; i++) {
-                    float a = Rnd() * 6.2831855f;
+                    float a = Rnd() * MathF.Tau;
                     Spawn(TreasureIslandPos.Value + new Vector3(0, 0.5f, 0), new Vector3(MathF.Cos(a) * 3f, 2.5f + Rnd() * 2f, MathF.Sin(a) * 3f), 1.8f, 0.22f, pal[(int)(Rnd() * pal.Length) % pal.Length]);
                 }
             }
@@ -573,8 +573,8 @@ public sealed partial class Simulation {
             // t runs from 0 to 1 over the ten rings. The side swing makes 1.5 waves of ±10 and the
             // height one wave of ±5. The rings lie 12 apart, 15 to 123 ahead of the player.
             float t = i / 9f;
-            float side = MathF.Sin(t * 6.2831855f * 1.5f) * 10f;
-            float lift = MathF.Sin(t * 6.2831855f) * 5f;
+            float side = MathF.Sin(t * MathF.Tau * 1.5f) * 10f;
+            float lift = MathF.Sin(t * MathF.Tau) * 5f;
             ChallengeRings.Add(origin + forward * (i * 12f) + right * side + new Vector3(0, lift, 0));
         }
         LastCraft = "🎯 Mini-game: vlieg door alle 10 GOUDEN ringen!";
