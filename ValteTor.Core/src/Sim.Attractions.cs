@@ -111,7 +111,7 @@ public sealed partial class Simulation
                 // Keeps a one-block border from every world edge.
                 if(x+shape.MinX<1||z+shape.MinZ<1||x+shape.MaxX>=World.SizeX-1||z+shape.MaxZ>=World.SizeZ-1)continue;
                 int minHeight=int.MaxValue,maxHeight=0;
-                bool allWater=true;
+                bool allDry=true;
                 // Samples about a 5×5 grid over the footprint; the step is at least 1, so narrow
                 // shapes do not loop forever.
                 for(int ox=shape.MinX;ox<=shape.MaxX;ox+=Math.Max(1,(shape.MaxX-shape.MinX)/4))
@@ -120,11 +120,11 @@ public sealed partial class Simulation
                     int h=Gen.GroundAt(x+ox,z+oz);
                     minHeight=Math.Min(minHeight,h);
                     maxHeight=Math.Max(maxHeight,h);
-                    // A site is rejected as soon as any sample is at or below height 35, despite
-                    // the flag's name. The land must also vary by no more than 8 blocks.
-                    if(h<=35)allWater=false;
+                    // A site is rejected as soon as any sample is at or below height 35. The land
+                    // must also vary by no more than 8 blocks.
+                    if(h<=35)allDry=false;
                 }
-                if(allWater&&maxHeight-minHeight<=8)
+                if(allDry&&maxHeight-minHeight<=8)
                 {
                     var site=MakeWorldAttractionSite(definition.id,x,maxHeight,z,0);
                     // Ground just in front of the site (one past MaxZ) must be within one block of

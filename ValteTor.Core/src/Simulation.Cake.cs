@@ -132,8 +132,8 @@ public sealed partial class Simulation
         World.EnsureArea(Math.Max(0, x - 1), Math.Max(0, z - 1),
             Math.Min(16383, x + 1), Math.Min(16383, z + 1));
         if (World.Get(x, y, z) != BlockType.Air || !CakeCarrySupportedAt(x, y, z)) return false;
-        float pivot = World.CakeCarryBaseHeightAt(x, y, z);
-        var dishBase = new Vector3(x, pivot, z);
+        float baseHeight = World.CakeCarryBaseHeightAt(x, y, z);
+        var dishBase = new Vector3(x, baseHeight, z);
         var held = dishBase + CakeEating.BiteTarget(carried) - eye;
         float heldDistance = held.Length();
         // A near zero distance is rejected because the ray below would have no usable direction.
@@ -154,7 +154,7 @@ public sealed partial class Simulation
         // Moves the player body box by the difference between the cell floor and the dish base, so
         // the overlap test lines up with the cake's drawn height.
         var coreEye = eye - new Vector3(0f, Player.EyeH, 0f);
-        var placedCore = new Vector3(0f, y - pivot, 0f);
+        var placedCore = new Vector3(0f, y - baseHeight, 0f);
         if (CakeEating.Overlaps(carried, x, y, z,
                 coreEye - new Vector3(Player.HalfW, 0f, Player.HalfW) + placedCore,
                 coreEye + new Vector3(Player.HalfW, Player.Height, Player.HalfW) + placedCore))

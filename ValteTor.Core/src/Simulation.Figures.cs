@@ -145,9 +145,9 @@ public sealed partial class Simulation
                 {
                     var player = PlayerByIndex(received.OwnerLocal);
                     player.ClearSeatedPose();
-                    var feet = FigureEntity(received.FigureIndex);
-                    if (feet is not null)
-                        player.Position = TryFigureCarDismountSpot(feet, out var safe)
+                    var figure = FigureEntity(received.FigureIndex);
+                    if (figure is not null)
+                        player.Position = TryFigureCarDismountSpot(figure, out var safe)
                             ? safe
                             : Gen.Spawn();
                     player.Velocity = Vector3.Zero;

@@ -75,9 +75,9 @@ public sealed partial class Simulation
             return false;
         }
 
-        var ms = Planetary;
-        if (ms is not null && (!ms.Actor(1).IsLegacyCompatible ||
-            ms.Actor(1).Mounted))
+        var planetary = Planetary;
+        if (planetary is not null && (!planetary.Actor(1).IsLegacyCompatible ||
+            planetary.Actor(1).Mounted))
         {
             LastCraft = "Stap eerst uit en ga bij de speeltafel op de grond staan.";
             return false;

@@ -304,10 +304,10 @@ public sealed partial class Simulation
     // clamped to a natural range.
     public static float RealTownDriverArmPitch(Vector3 grip, Vector3 hips)
     {
-        Vector3 paw = grip - hips, planar = new Vector3(paw.X, 0f, paw.Z);
+        Vector3 toGrip = grip - hips, planar = new Vector3(toGrip.X, 0f, toGrip.Z);
         // The arm's swing angle comes from the hip-to-grip vector, with the Z offset reduced by
         // the shoulder rise, subtracted from the rest angle and clamped to -2.1 to -0.35 radians.
-        return Math.Clamp(RealTownDriverArmRest - MathF.Atan2(planar.X, -(paw.Z - RealTownDriverShoulderRise)),
+        return Math.Clamp(RealTownDriverArmRest - MathF.Atan2(planar.X, -(toGrip.Z - RealTownDriverShoulderRise)),
             -2.1f, -0.35f);
     }
 

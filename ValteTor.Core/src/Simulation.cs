@@ -77,7 +77,7 @@ public sealed partial class Simulation
 /// land immediately beneath it for a dry, level first step.
 public bool VehicleCanExitSafely(int index)
     {
-      if(index==5)return AirplaneCanExitSafely;
+      if(index==AircraftKind.Airplane)return AirplaneCanExitSafely;
       if(index is 3 or 4)return true;
       if(index<0 || index > 2 || VehiclePosByIndex(index) is not {} position)return false;
       if(index==1&&!RocketIsUprightForLanding)return false;
@@ -101,7 +101,7 @@ public bool VehicleCanExitSafely(int index)
 /// Height above the measured surface below the occupied vehicle, in metres.
 public float VehicleAltitudeAboveGround(int index)
     {
-      if(index==5)return AirplaneAltitudeAboveGround;
+      if(index==AircraftKind.Airplane)return AirplaneAltitudeAboveGround;
       if(index<0 || index > 2 || VehiclePosByIndex(index) is not {} position)return 0;
       float groundY=FlyingVehicleSurfaceBelow(index,position,out _);
       // Never below zero, so a hull sunk into the ground reports an altitude of 0.
@@ -222,7 +222,7 @@ bool PlaceFlyingVehicleNear(int index,Vector3 desired,Vector3? nearby=null)
   // Dismount recovery leaves an authoritative flyer in a stopped state on a
   // verified support column. Do not inherit possibly unsafe residual control
   // input; the next deliberate control starts from this safe proxy.
-  if(index==0){HelicopterPos=spot;HelicopterVelocity=Vector3.Zero;HelicopterPitch=HelicopterRoll=0;ResetAircraftControls(0);_helicopterPrevPos=spot;}
+  if(index==0){HelicopterPos=spot;HelicopterVelocity=Vector3.Zero;HelicopterPitch=HelicopterRoll=0;ResetAircraftControls(AircraftKind.Helicopter);_helicopterPrevPos=spot;}
   else if(index==1){RocketPos=spot;RocketVelocity=Vector3.Zero;RocketPitch=0;RocketFiring=false;_rocketPrevPos=spot;}
   else if(index==2){BalloonPos=spot;BalloonVelocity=Vector3.Zero;_balloonPrevPos=spot;}
   return true;
@@ -241,7 +241,7 @@ public void EnsureSafeParkedFlyingVehiclePlacements()
 /// User-facing exit state for the interaction prompt; empty for parked vehicles.
 public string VehicleExitInstruction(int index)
     {
-      if(index==5)return AirplaneExitInstruction;
+      if(index==AircraftKind.Airplane)return AirplaneExitInstruction;
       if(VehicleCanExitSafely(index))return "X = veilig uitstappen";
       if(index<0 || index > 2 || VehiclePosByIndex(index) is not {} position)return "Loop naar een vrij voertuig om in te stappen.";
       if(index==1&&!RocketIsUprightForLanding)return "Zet de raket rechtop om veilig te landen; rem met S/F.";
