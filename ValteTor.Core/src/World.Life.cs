@@ -1,6 +1,6 @@
 namespace ValteTor.Core {
     public sealed partial class World {
-        // ---- V43 town folk: resting, benches, pigeons ----
+        // ---- Town folk: resting, benches, pigeons ----
 
         // Folk at rest: sitters hold their bench seats, the others turn toward talkers or the fire.
         // The flags are fully derived each pass.
@@ -12,7 +12,7 @@ namespace ValteTor.Core {
             actor.Wave = MathF.Max(0f, actor.Wave - dt);
             actor.Talk = MathF.Max(0f, actor.Talk - dt);
             actor.Dance = MathF.Max(0f, actor.Dance - dt);
-            // V43 block party: the musician plays while the music lasts.
+            // Block party: the musician plays while the music lasts.
             if (actor.Info.Role == TownLifeRole.Musician && _lifeMusic > 0f) { _lifeMusic = MathF.Max(0f, _lifeMusic - dt); actor.Flags |= TownLifeFlags.Music; }
             if (actor.Wave > 0f) actor.Flags |= TownLifeFlags.Waving;
             if (actor.Dance > 0f) actor.Flags |= TownLifeFlags.Dancing;
@@ -34,17 +34,17 @@ namespace ValteTor.Core {
                 var posts = new System.Collections.Generic.List<(System.Numerics.Vector2 At, float Clear)>(LifePosts());
                 void Try(float tx, float tz) {
                     var w = new System.Numerics.Vector2(tx + 0.3f * MathF.Sin(tz * 3.1f), tz + 0.3f * MathF.Cos(tx * 2.3f)); // wobble keeps spots off a strict grid
-                    float dTraffic = System.Numerics.Vector2.Distance(w, new(TrafficCell, 0f));
-                    if (dTraffic < ShipHeight || MathF.Abs(dTraffic - 7.6f) < SlideSeconds || InBench(w, BusWindowTurn)) return;
+                    float dCentre = System.Numerics.Vector2.Distance(w, new(64f, 0f));
+                    if (dCentre < 6.6f || MathF.Abs(dCentre - 7.6f) < 1.1f || InBench(w, 0.4f)) return;
                     if (tx > 62f && tz < -10.5f) return;
                     if (tx < 50f && MathF.Abs(tz) < 5f) return;
-                    foreach (var p in posts) if (System.Numerics.Vector2.Distance(w, p.At) < p.Clear + BusWindowTurn) return;
+                    foreach (var p in posts) if (System.Numerics.Vector2.Distance(w, p.At) < p.Clear + 0.4f) return;
                     // Spots are tested in town-local coordinates but stored in world coordinates.
                     // PigeonSpotOk subtracts the origin again.
                     spots.Add(w + new System.Numerics.Vector2(BrickRealTownPlan.OriginX, BrickRealTownPlan.OriginZ));
                 }
-                for (float tx = 49.5f; tx <= 79.5f; tx += MiniStrollSpeed)
-                    for (float tz = -14.5f; tz <= 14.5f; tz += MiniStrollSpeed)
+                for (float tx = 49.5f; tx <= 79.5f; tx += 0.75f)
+                    for (float tz = -14.5f; tz <= 14.5f; tz += 0.75f)
                         Try(tx, tz);
                 return _lifePigeonSpots = spots;
             }
@@ -82,7 +82,7 @@ namespace ValteTor.Core {
                     float d = System.Numerics.Vector2.Distance(new(p.Feet.X, p.Feet.Z), new(pigeon.At.X, pigeon.At.Z));
                     float speed = new System.Numerics.Vector2(p.Velocity.X, p.Velocity.Z).Length();
                     // Close or fast people on the same level scare the flock
-                    if (MathF.Abs(p.Feet.Y - pigeon.At.Y) <= 3f && (d < (fed ? HorseBack : 2.3f) || (d < 4.5f && speed > 3.2f))) {
+                    if (MathF.Abs(p.Feet.Y - pigeon.At.Y) <= 3f && (d < (fed ? 0.9f : 2.3f) || (d < 4.5f && speed > 3.2f))) {
                         ScarePigeons(pigeon, p.Feet);
                         // Stop checking people once this bird is scared, since it may already be
                         // flying.
@@ -123,7 +123,7 @@ namespace ValteTor.Core {
                     System.Numerics.Vector3 dest;
                     if (tl > 2.4f) {
                         // Beyond crumb range: head toward the crumbs, stopping short of them
-                        float s = MathF.Min(tl - 1.6f, tl > 6f ? 99f : LiftDoorSeconds);
+                        float s = MathF.Min(tl - 1.6f, tl > 6f ? 99f : 0.8f);
                         dest = pigeon.At + to / tl * s;
                     } else {
                         // With a rate of 99 and a step of 1, the turn snaps straight to the
@@ -153,11 +153,10 @@ namespace ValteTor.Core {
         }
         private bool PigeonSpotOk(System.Numerics.Vector2 world) {
             var local = world - new System.Numerics.Vector2(BrickRealTownPlan.OriginX, BrickRealTownPlan.OriginZ);
-            float dTraffic = System.Numerics.Vector2.Distance(local, new(TrafficCell, 0f));
-            if (local.X < 49f || local.X > 80f || local.Y < -15f || local.Y > 15f || dTraffic < 6.4f || InBench(local, 0.2f)) return false;
-            // While crumbs are down, birds may also stand in the ring about 7.6 m from
-            // TrafficCell.
-            if (_lifeFeedTimer <= 0f && MathF.Abs(dTraffic - 7.6f) < LiftDoorSeconds) return false; // this ring is open only while there are crumbs
+            float dCentre = System.Numerics.Vector2.Distance(local, new(64f, 0f));
+            if (local.X < 49f || local.X > 80f || local.Y < -15f || local.Y > 15f || dCentre < 6.4f || InBench(local, 0.2f)) return false;
+            // While crumbs are down, birds may also stand in the ring about 7.6 m from (64, 0).
+            if (_lifeFeedTimer <= 0f && MathF.Abs(dCentre - 7.6f) < 0.8f) return false; // this ring is open only while there are crumbs
             foreach (var post in LifePosts()) if (System.Numerics.Vector2.Distance(local, post.At) < post.Radius + 0.25f) return false;
             return true;
         }
@@ -166,14 +165,14 @@ namespace ValteTor.Core {
                 if (pigeon.State != 0 || System.Numerics.Vector3.DistanceSquared(pigeon.At, scared.At) > 4.5f * 4.5f) continue;
                 var spots = PigeonSpots;
                 var best = new System.Numerics.Vector2(pigeon.At.X, pigeon.At.Z); float bestScore = float.MinValue;
-                for (int i = 0; i < MostAreaFrames; i++) {
+                for (int i = 0; i < 16; i++) {
                     // The modulo keeps the index in range even if the product reaches Count. The
                     // list is never empty here, because UpdatePigeons returns early on an empty
                     // list.
                     var w = spots[(int)(LifeRandom() * spots.Count) % spots.Count];
                     float awayF = System.Numerics.Vector2.Distance(w, new(from.X, from.Z));
                     float nearPigeon = System.Numerics.Vector2.Distance(w, new(pigeon.At.X, pigeon.At.Z));
-                    float score = (awayF >= 7f ? 100f : 0f) + MathF.Min(awayF, HorseGravity) - 0.3f * MathF.Max(0f, nearPigeon - 14f); // prefer a real flight of at least 7 m
+                    float score = (awayF >= 7f ? 100f : 0f) + MathF.Min(awayF, 12f) - 0.3f * MathF.Max(0f, nearPigeon - 14f); // prefer a real flight of at least 7 m
                     if (score > bestScore) { bestScore = score; best = w; }
                 }
                 StartFlight(pigeon, new System.Numerics.Vector3(best.X, SquareY, best.Y), 2.5f + 3f * LifeRandom());
@@ -187,7 +186,7 @@ namespace ValteTor.Core {
         private void StartFlight(LifeActor pigeon, System.Numerics.Vector3 to, float arc) {
             float d = System.Numerics.Vector2.Distance(new(pigeon.At.X, pigeon.At.Z), new(to.X, to.Z));
             pigeon.State = 1; pigeon.From = pigeon.At; pigeon.To = to; pigeon.T = 0f;
-            pigeon.Duration = HorseBack + d / 5.5f; pigeon.Arc = arc + d * 0.15f;
+            pigeon.Duration = 0.9f + d / 5.5f; pigeon.Arc = arc + d * 0.15f;
         }
         public bool FeedTownPigeons(System.Numerics.Vector3 at) {
             EnsureRealTownLife();
@@ -199,7 +198,7 @@ namespace ValteTor.Core {
             _lifeFeedAt = at; _lifeFeedTimer = 25f;
             foreach (var pigeon in _lifePigeons) {
                 if (pigeon.State == 0 && System.Numerics.Vector3.DistanceSquared(pigeon.At, at) < 30f * 30f) {
-                    float a = LifeRandom() * MathF.Tau, r = SlideSeconds + 1.3f * LifeRandom();
+                    float a = LifeRandom() * MathF.Tau, r = 1.1f + 1.3f * LifeRandom();
                     var to = new System.Numerics.Vector3(at.X + r * MathF.Sin(a), SquareY, at.Z + r * MathF.Cos(a));
                     // Only birds more than 3 m from their landing spot fly. Their takeoff is
                     // staggered by up to 0.6 s.
@@ -213,7 +212,7 @@ namespace ValteTor.Core {
         }
         public int TownPigeonsFlying { get { EnsureRealTownLife(); int n = 0; foreach (var p in _lifePigeons) if (p.State != 0) n++; return n; } }
 
-        // ---- V43 duck pond ----
+        // ---- Duck pond ----
         static float DuckLoopLength => 213.42477f; // both straights plus both bends
         static System.Numerics.Vector3 DuckLoopPoint(float s, out float facing) {
             const float run = 102f, r = 1.4999999f, arc = MathF.PI * r;
@@ -221,8 +220,8 @@ namespace ValteTor.Core {
             // maps to ≈ 212.42 and s = 214 maps to ≈ 0.58.
             float period = 2 * run + 2 * arc; s = ((s % period) + period) % period;
             float x, z;
-            if (s < run) { x = DuckX0 + s; z = 3.2f; facing = MathF.PI / 2f; }
-            else if (s < run + arc) { float t = (s - run) / r; x = DuckX1 + r * MathF.Sin(t); z = 3.2f + r - r * MathF.Cos(t); facing = MathF.PI / 2f - t; }
+            if (s < run) { x = DuckX0 + s; z = DuckNear; facing = MathF.PI / 2f; }
+            else if (s < run + arc) { float t = (s - run) / r; x = DuckX1 + r * MathF.Sin(t); z = DuckNear + r - r * MathF.Cos(t); facing = MathF.PI / 2f - t; }
             else if (s < 2 * run + arc) { x = DuckX1 - (s - run - arc); z = DuckFar; facing = -MathF.PI / 2f; }
             else { float t = (s - 2 * run - arc) / r; x = DuckX0 - r * MathF.Sin(t); z = DuckFar - r + r * MathF.Cos(t); facing = -MathF.PI / 2f - t; }
             return new System.Numerics.Vector3(BrickRealTownPlan.OriginX + x, 34.94f, BrickRealTownPlan.OriginZ + (BrickRealTownPlan.Shore(x) + z));
@@ -236,7 +235,7 @@ namespace ValteTor.Core {
                 var rest = _lifeDuckVisitAt + new System.Numerics.Vector3(1.3f * MathF.Sin(t), 0f, 1.3f * MathF.Cos(t)) - mother.At; rest.Y = 0f;
                 // The step is limited to the remaining distance so the mother never overshoots.
                 // She moves faster when more than 3 m away.
-                float rl = rest.Length(); if (rl > 0.02f) { mother.At += rest / rl * MathF.Min(rl, (rl > 3f ? 1.4f : CrossSeconds) * dt); mother.Facing = TurnAngle(mother.Facing, MathF.Atan2(rest.X, rest.Z), dt * 4f); }
+                float rl = rest.Length(); if (rl > 0.02f) { mother.At += rest / rl * MathF.Min(rl, (rl > 3f ? 1.4f : 0.7f) * dt); mother.Facing = TurnAngle(mother.Facing, MathF.Atan2(rest.X, rest.Z), dt * 4f); }
                 // When the visit ends, she rejoins the loop at its nearest point, sampled every 1
                 // m.
                 if (_lifeDuckVisit <= 0f) _lifeDuckS = NearestDuckLoop(mother.At);
@@ -245,8 +244,8 @@ namespace ValteTor.Core {
                 float dist = to.Length();
                 // Farther than 0.5 m from the loop point, she swims toward it. Only once close
                 // does the loop position advance.
-                if (dist > 0.5f) { mother.At += to / dist * MathF.Min(dist, SlideSeconds * dt); mother.Facing = TurnAngle(mother.Facing, MathF.Atan2(to.X, to.Z), dt * 4f); }
-                else { _lifeDuckS += PlaneWindowSeat * dt; mother.At = DuckLoopPoint(_lifeDuckS, out aim); mother.Facing = TurnAngle(mother.Facing, aim, dt * 4f); }
+                if (dist > 0.5f) { mother.At += to / dist * MathF.Min(dist, 1.1f * dt); mother.Facing = TurnAngle(mother.Facing, MathF.Atan2(to.X, to.Z), dt * 4f); }
+                else { _lifeDuckS += 0.55f * dt; mother.At = DuckLoopPoint(_lifeDuckS, out aim); mother.Facing = TurnAngle(mother.Facing, aim, dt * 4f); }
             }
             mother.At.Y = 34.94f + 0.02f * MathF.Sin(_lifeClock * 2.1f); // swim bob
             if (_lifeDuckTrail.Count == 0 || System.Numerics.Vector3.Distance(_lifeDuckTrail[_lifeDuckTrail.Count - 1], mother.At) > 0.15f) {
@@ -270,22 +269,22 @@ namespace ValteTor.Core {
                 var child = _lifeDucks[k];
                 // Trail points are at least 0.15 m apart, so dividing a follow distance by 0.15
                 // gives at most that many entries back. Each later duckling sits a further
-                // CrossSeconds behind. The count is clamped so a short trail puts every duckling
+                // 0.7 m behind. The count is clamped so a short trail puts every duckling
                 // on its oldest point.
-                int back = System.Math.Min(_lifeDuckTrail.Count - 1, (int)((LiftDoorSeconds + CrossSeconds * (k - 1)) / 0.15f));
+                int back = System.Math.Min(_lifeDuckTrail.Count - 1, (int)((0.8f + 0.7f * (k - 1)) / 0.15f));
                 int place = System.Math.Max(0, _lifeDuckTrail.Count - 1 - back);
                 // The trail always holds at least one point here, because UpdateDucks adds the
                 // first one before calling this.
                 child.At = _lifeDuckTrail[place];
                 var ahead = _lifeDuckTrail[System.Math.Min(_lifeDuckTrail.Count - 1, place + 2)] - child.At;
                 if (ahead.X * ahead.X + ahead.Z * ahead.Z > 0.0001f) child.Facing = MathF.Atan2(ahead.X, ahead.Z);
-                child.At.Y = 34.96f + 0.015f * MathF.Sin(_lifeClock * TownFireCheerSeconds + k);
+                child.At.Y = 34.96f + 0.015f * MathF.Sin(_lifeClock * 2.6f + k);
             }
         }
         // The waterside: from 5 m ashore to 3 m out.
         public static bool AtTownWaterside(System.Numerics.Vector3 feet) {
             float x = feet.X - BrickRealTownPlan.OriginX, z = feet.Z - BrickRealTownPlan.OriginZ;
-            if (x < StandX || x > 320f) return false;
+            if (x < -40f || x > 320f) return false;
             float shore = BrickRealTownPlan.Shore(x); return z > shore - 5f && z < shore + 3f;
         }
         public bool CallTownDucks(System.Numerics.Vector3 feet) {
@@ -293,13 +292,13 @@ namespace ValteTor.Core {
             if (_lifeDucks.Count == 0 || !AtTownWaterside(feet)) return false;
             if (System.Numerics.Vector3.DistanceSquared(_lifeDucks[0].At, feet) > 70f * 70f) return false;
             float x = feet.X - BrickRealTownPlan.OriginX;
-            _lifeDuckVisitAt = new System.Numerics.Vector3(feet.X, 34.94f, BrickRealTownPlan.OriginZ + BrickRealTownPlan.Shore(x) + 3.2f);
+            _lifeDuckVisitAt = new System.Numerics.Vector3(feet.X, 34.94f, BrickRealTownPlan.OriginZ + BrickRealTownPlan.Shore(x) + DuckNear);
             _lifeDuckVisit = 22f;
             return true;
         }
         public System.Numerics.Vector3 TownDuckPosition { get { EnsureRealTownLife(); return _lifeDucks.Count > 0 ? _lifeDucks[0].At : default; } }
 
-        // V43 balloons: while one is held the walker sets the hand every frame; once released it drifts away for 30 s.
+        // Balloons: while one is held the walker sets the hand every frame; once released it drifts away for 30 s.
         public bool HasTownBalloon(int slot) { return slot >= 1 && slot <= 4 && _lifeBalloonHeld[slot]; }
         public bool GiveTownBalloon(int slot) {
             EnsureRealTownLife();
@@ -322,18 +321,18 @@ namespace ValteTor.Core {
             for (int slot = 1; slot <= 4 && slot <= _lifeBalloons.Count; slot++) {
                 var actor = _lifeBalloons[slot - 1];
                 if (_lifeBalloonHeld[slot]) {
-                    var bob = new System.Numerics.Vector3(0.06f * MathF.Sin(_lifeClock * ShipHalfWidth + slot), 0.04f * MathF.Sin(_lifeClock * 2.3f), 0.06f * MathF.Cos(_lifeClock * 1.3f + slot));
-                    actor.At = _lifeBalloonHand[slot] + bob; actor.Facing = _lifeBalloonYaw[slot] + 0.3f * MathF.Sin(_lifeClock * CrossSeconds); actor.Hidden = false;
+                    var bob = new System.Numerics.Vector3(0.06f * MathF.Sin(_lifeClock * 1.7f + slot), 0.04f * MathF.Sin(_lifeClock * 2.3f), 0.06f * MathF.Cos(_lifeClock * 1.3f + slot));
+                    actor.At = _lifeBalloonHand[slot] + bob; actor.Facing = _lifeBalloonYaw[slot] + 0.3f * MathF.Sin(_lifeClock * 0.7f); actor.Hidden = false;
                 } else if (_lifeBalloonFree[slot] > 0f) {
                     _lifeBalloonFree[slot] -= dt;
-                    actor.At += new System.Numerics.Vector3(BusWindowTurn * MathF.Sin(_lifeClock * BusWindowTurn + slot), 1.3f, 0.25f) * dt; // drifts up and away on the breeze
+                    actor.At += new System.Numerics.Vector3(0.4f * MathF.Sin(_lifeClock * 0.4f + slot), 1.3f, 0.25f) * dt; // drifts up and away on the breeze
                     // The balloon hides once its 30 s drift timer runs out.
                     actor.Facing += dt * 0.5f; actor.Hidden = _lifeBalloonFree[slot] <= 0f;
                 } else actor.Hidden = true;
             }
         }
 
-        // V43: the nearest actor one can turn to within reach.
+        // The nearest actor one can turn to within reach.
         public bool TryFindTownLifeActor(System.Numerics.Vector3 feet, float reach, out int index, out TownLifeActor actor) {
             EnsureRealTownLife(); index = -1; actor = default;
             // The prefilter box adds the 2.2 m ice cream allowance plus a small margin, so it
@@ -357,7 +356,7 @@ namespace ValteTor.Core {
             var a = _life[index]; return (a.Info, a.At, a.Hidden, a.Flags);
         }
         public int TownLifeActorCount { get { EnsureRealTownLife(); return _life.Count; } }
-        // V43: which colliders reject this feet position - tuning aid, answers "why is this spot blocked".
+        // Which colliders reject this feet position - tuning aid, answers "why is this spot blocked".
         public string TownLifeBoxesAt(System.Numerics.Vector3 feet) {
             EnsureRealTownColliders();
             var lines = new System.Collections.Generic.List<string>();
@@ -373,7 +372,7 @@ namespace ValteTor.Core {
             // Overlapping boxes are joined with " | ".
             return string.Join(" | ", lines);
         }
-        // V43: lane names, lengths and runs.
+        // Lane names, lengths and runs.
         public string TownLifeLaneSummary() {
             EnsureRealTownLife();
             var parts = new System.Collections.Generic.List<string>();
@@ -389,12 +388,12 @@ namespace ValteTor.Core {
         public float TownLifeActorFacing(int index) { EnsureRealTownLife(); return index < 0 || index >= _life.Count ? 0f : _life[index].Facing; }
         /// <summary>Who a town life actor is: its roster entry (name, role, lane, job).</summary>
         public bool TryGetTownLifeActor(int index, out TownLifeActor actor) { EnsureRealTownLife(); actor = index < 0 || index >= _life.Count ? default : _life[index].Info; return index >= 0 && index < _life.Count; }
-        // V43: is a feet spot free of the known furniture sets?
+        // Is a feet spot free of the known furniture sets?
         public bool TownLifeClearOfSets(System.Numerics.Vector3 feet) {
             EnsureRealTownColliders();
             return LifeClear(new System.Numerics.Vector2(feet.X-BrickRealTownPlan.OriginX, feet.Z-BrickRealTownPlan.OriginZ), feet.Y, new(), 0.3f);
         }
-        // V43 plaza chat: the one spoken to waves and looks at the speaker, a dog hops, and a child's dog
+        // Plaza chat: the one spoken to waves and looks at the speaker, a dog hops, and a child's dog
         // looks over too. Returns the line counter before it advances.
         public int TalkToTownLife(int index, System.Numerics.Vector3 from) {
             EnsureRealTownLife(); if (index < 0 || index >= _life.Count) return 0;
@@ -411,7 +410,7 @@ namespace ValteTor.Core {
             return actor.Line++;
         }
 
-        // V43 block party: the musician plays; a requested mini concert takes precedence, otherwise nearby folk dance.
+        // Block party: the musician plays; a requested mini concert takes precedence, otherwise nearby folk dance.
         public int PlayTownMusic(float seconds) {
             EnsureRealTownLife();
             var musician = _lifeFixed.Find(a => a.Info.Role == TownLifeRole.Musician);

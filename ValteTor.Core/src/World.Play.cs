@@ -40,7 +40,7 @@ public sealed partial class World
             return "Deze set zit niet in het modelpakket.";
         // Placed and parked sets share one pool of 4096 slots, matching the slot range checked on
         // restore and load.
-        if (_placedTownSets.Count + _parkedTownSets.Count >= 4096)
+        if (_placedTownSets.Count + _parkedTownSets.Count >= MaximumPlacedTownSets)
             return "Er staan al 4096 eigen sets. Haal er eerst een weg (Ctrl+Z).";
         // The box must lie fully inside the ground area; max uses >= so a box touching the far
         // edge is refused too.
@@ -140,7 +140,7 @@ public sealed partial class World
         }
         // Restoring never takes a new slot; it fails if the original slot is out of range or
         // taken.
-        if (set.Slot is < 0 or >= 4096
+        if (set.Slot is < 0 or >= MaximumPlacedTownSets
             || _placedTownSets.ContainsKey(set.Slot)
             || _parkedTownSets.ContainsKey(set.Slot)
             || PlacedTownSetBlocked(set.Model, set.Position, set.QuarterTurns, overGreen, tolerated) is not null)
@@ -210,10 +210,10 @@ public sealed partial class World
     {
         // Only sets built from photo models that are not present yet are parked; anything else
         // that cannot load is dropped silently.
-        if (set.Slot is < 0 or >= 4096
+        if (set.Slot is < 0 or >= MaximumPlacedTownSets
             || _placedTownSets.ContainsKey(set.Slot)
             || _parkedTownSets.ContainsKey(set.Slot)
-            || _placedTownSets.Count + _parkedTownSets.Count >= 4096
+            || _placedTownSets.Count + _parkedTownSets.Count >= MaximumPlacedTownSets
             || !CityModelVariants.TryParse(set.Model, out var recipe)
             || !recipe.Source.StartsWith("foto-", StringComparison.Ordinal)
             || CityOwnModels.Is(recipe.Source))
@@ -248,7 +248,7 @@ public sealed partial class World
 
     private bool LoadablePlacedTownSet(PlacedTownSet set)
     {
-        if (set.Slot is < 0 or >= 4096
+        if (set.Slot is < 0 or >= MaximumPlacedTownSets
             || _placedTownSets.ContainsKey(set.Slot)
             || _parkedTownSets.ContainsKey(set.Slot)
             || !CityModelVariants.TryParse(set.Model, out var recipe))
@@ -301,10 +301,10 @@ public sealed partial class World
         }
         var cells = new HashSet<(int, int)>(CellComparer.Instance);
         float margin = 5f;
-        // Every resident cell within 5 units of the box is regenerated; for example, with box X
-        // 10..20 and a cell size of 8, cells 0 through 3 are covered.
-        for (int x = (int)MathF.Floor((min.X - margin) / ResidentCell); x <= (int)MathF.Floor((max.X + margin) / ResidentCell); x++)
-            for (int z = (int)MathF.Floor((min.Z - margin) / ResidentCell); z <= (int)MathF.Floor((max.Z + margin) / ResidentCell); z++)
+        // Every generated chunk within 5 units of the box is regenerated; for example, with box X
+        // 10..20 and chunks 16 units wide, chunks 0 and 1 are covered.
+        for (int x = (int)MathF.Floor((min.X - margin) / 16f); x <= (int)MathF.Floor((max.X + margin) / 16f); x++)
+            for (int z = (int)MathF.Floor((min.Z - margin) / 16f); z <= (int)MathF.Floor((max.Z + margin) / 16f); z++)
                 cells.Add((x, z));
         PartWorld.InvalidateGeneratedChunks(cells);
     }
@@ -381,9 +381,9 @@ public sealed partial class World
                     _townDoorBoxes[door] = doorBoxes = new List<int>();
                 doorBoxes.Add(index);
             }
-            for (int x = (int)MathF.Floor(townBox.Min.X / 8f); x <= (int)MathF.Floor(townBox.Max.X / 8f); x++)
+            for (int x = (int)MathF.Floor(townBox.Min.X / TownBin); x <= (int)MathF.Floor(townBox.Max.X / TownBin); x++)
             {
-                for (int z = (int)MathF.Floor(townBox.Min.Z / 8f); z <= (int)MathF.Floor(townBox.Max.Z / 8f); z++)
+                for (int z = (int)MathF.Floor(townBox.Min.Z / TownBin); z <= (int)MathF.Floor(townBox.Max.Z / TownBin); z++)
                 {
                     // The bin key packs the 8-unit cell X into the high 32 bits and Z into the low
                     // ones; the uint cast keeps a negative Z from filling the high bits.
@@ -407,8 +407,8 @@ public sealed partial class World
         for (int i = start; i < end; i++)
         {
             var box = _townBoxes[i];
-            for (int x = (int)MathF.Floor(box.Min.X / 8f); x <= (int)MathF.Floor(box.Max.X / 8f); x++)
-                for (int z = (int)MathF.Floor(box.Min.Z / 8f); z <= (int)MathF.Floor(box.Max.Z / 8f); z++)
+            for (int x = (int)MathF.Floor(box.Min.X / TownBin); x <= (int)MathF.Floor(box.Max.X / TownBin); x++)
+                for (int z = (int)MathF.Floor(box.Min.Z / TownBin); z <= (int)MathF.Floor(box.Max.Z / TownBin); z++)
                     bins.Add(((long)x << 32) ^ (uint)z);
         }
         foreach (long bin in bins)
@@ -517,7 +517,7 @@ public sealed partial class World
         for (int i = 1; i <= 4; i++) ridden |= _onRoundabout[i];
         // The spin moves smoothly toward its target speed; the step is limited to 1 so a long
         // frame cannot overshoot.
-        _playSpin += ((ridden ? 2.1f : LiftDoorSeconds) - _playSpin) * MathF.Min(1f, dt * LiftDoorSeconds);
+        _playSpin += ((ridden ? 2.1f : 0.8f) - _playSpin) * MathF.Min(1f, dt * 0.8f);
         // Kept within one turn so the angle stays precise as time goes on.
         _playAngle = (_playAngle + _playSpin * dt) % (MathF.PI * 2f);
 
@@ -535,7 +535,7 @@ public sealed partial class World
             // angle.
             float angle = _playAngle + MathF.PI / 4f + i * MathF.PI;
             var outward = new Vector3(MathF.Sin(angle), 0f, MathF.Cos(angle));
-            actor.At = RoundaboutCentre + outward * 1.05f;
+            actor.At = RoundaboutCentre + outward * RoundaboutSeatRadius;
             actor.At.Y = RoundaboutTop;
             actor.Facing = angle;
             actor.Hidden = !actor.Out;
@@ -576,7 +576,7 @@ public sealed partial class World
                     }
                     walker.At = at;
                     walker.At.Y = RealTownRoadY + 0.07f
-                        * MathF.Abs(MathF.Sin(left * MathF.PI / PlaneWindowSeat));
+                        * MathF.Abs(MathF.Sin(left * MathF.PI / 0.55f));
                     walker.Facing = MathF.Atan2(forward.X, forward.Z);
                     walker.Flags = 1;
                     // Moves on only once the walk reaches the ladder foot; before that, at stays
@@ -586,7 +586,7 @@ public sealed partial class World
                 }
                 case 1: // de trap omhoog
                 {
-                    float u = MathF.Min(1f, r.T / 1.4f);
+                    float u = MathF.Min(1f, r.T / ClimbSeconds);
                     walker.At = LadderFoot + new Vector3(0f, 2.5999985f * u, 0f);
                     walker.Facing = MathF.PI / 2f;
                     walker.Flags = 1;
@@ -608,7 +608,7 @@ public sealed partial class World
                     float u = r.T / SlideSeconds;
                     // The rider speeds up down the slide (u squared), then eases off at the end
                     // for 0.45 s.
-                    rider.At = u < 1f ? SlidePoint(u * u) : Vector3.Lerp(SlidePoint(1f), SlideEnd + new Vector3(-0.2f, 0.2f, 0f), MathF.Min(1f, (r.T - SlideSeconds) / 0.45f));
+                    rider.At = u < 1f ? SlidePoint(u * u) : Vector3.Lerp(SlidePoint(1f), SlideEnd + new Vector3(-0.2f, 0.2f, 0f), MathF.Min(1f, (r.T - SlideSeconds) / RunOutSeconds));
                     rider.Facing = MathF.PI / 2f;
                     if (r.T >= 1.55f) { r.Stage = 4; r.T = 0f; }
                     break;
@@ -616,7 +616,7 @@ public sealed partial class World
                 default: // beneden even wachten, dan opnieuw
                     walker.At = SlideEnd;
                     walker.Facing = MathF.PI;
-                    if (r.T > BusWindowTurn) { r.Stage = 0; r.T = 0f; }
+                    if (r.T > 0.4f) { r.Stage = 0; r.T = 0f; }
                     break;
             }
             bool nowSliding = r.Stage == 3;
@@ -635,11 +635,11 @@ public sealed partial class World
         ride = 0;
         if (_lifeRoundabout is null) return false;
         // Boarding works only with the feet near road height.
-        if (MathF.Abs(feet.Y - RealTownRoadY) > TrafficGap) return false;
+        if (MathF.Abs(feet.Y - RealTownRoadY) > 1.2f) return false;
         var hub = RoundaboutCentre;
-        if (Vector2.Distance(new Vector2(feet.X, feet.Z), new Vector2(hub.X, hub.Z)) < TownFireCheerSeconds && FreeRoundaboutSeat() >= 0) { ride = -4; return true; }
+        if (Vector2.Distance(new Vector2(feet.X, feet.Z), new Vector2(hub.X, hub.Z)) < 2.6f && FreeRoundaboutSeat() >= 0) { ride = PlayRoundabout; return true; }
         var bottom = LadderFoot;
-        if (Vector2.Distance(new Vector2(feet.X, feet.Z), new Vector2(bottom.X, bottom.Z)) < ShipHalfWidth && _lifeSliders.Count > 0) { ride = -5; return true; }
+        if (Vector2.Distance(new Vector2(feet.X, feet.Z), new Vector2(bottom.X, bottom.Z)) < 1.7f && _lifeSliders.Count > 0) { ride = PlaySlide; return true; }
         return false;
     }
 
@@ -659,7 +659,7 @@ public sealed partial class World
     {
         // Riders are numbered 1 to 4 and index the per-rider arrays.
         if (rider is < 1 or > 4) return false;
-        if (ride == -4)
+        if (ride == PlayRoundabout)
         {
             int seat = FreeRoundaboutSeat();
             if (seat < 0) return false;
@@ -667,7 +667,7 @@ public sealed partial class World
             _playSeat[rider] = seat;
             return true;
         }
-        if (ride == -5)
+        if (ride == PlaySlide)
         {
             _onSlide[rider] = true;
             _playSlide[rider] = 0f;
@@ -693,7 +693,7 @@ public sealed partial class World
             float angle = _playAngle + MathF.PI * 3f / 4f + _playSeat[rider] * MathF.PI;
             var outward = new Vector3(MathF.Sin(angle), 0f, MathF.Cos(angle));
             seat = RoundaboutCentre + outward * 0.9499999f;
-            seat.Y = RoundaboutTop - PlaneWindowSeat;
+            seat.Y = RoundaboutTop - 0.55f;
             forward = outward;
             atStation = true;
             return true;
@@ -704,19 +704,19 @@ public sealed partial class World
             forward = Vector3.UnitX; // altijd dezelfde kant op
             // The slide timeline: 1.4 s up the ladder, then the walk across, then the ride down,
             // which counts as done at about 3.65 s.
-            if (u < 1.4f)
-                seat = LadderFoot + new Vector3(-0.15f, 2.5999985f * u / 1.4f, 0f);
+            if (u < ClimbSeconds)
+                seat = LadderFoot + new Vector3(-0.15f, 2.5999985f * u / ClimbSeconds, 0f);
             else if (u < 2.1f)
             {
                 var from = PlayAt(-14.400001f, 43.8f, 25.6f);
-                seat = Vector3.Lerp(from, SlidePoint(0f) - new Vector3(0.25f, 0f, 0f), (u - 1.4f) / CrossSeconds);
+                seat = Vector3.Lerp(from, SlidePoint(0f) - new Vector3(0.25f, 0f, 0f), (u - ClimbSeconds) / CrossSeconds);
             }
             else
             {
-                float t = u - 1.4f - CrossSeconds;
+                float t = u - ClimbSeconds - CrossSeconds;
                 // The ride uses t squared over 1.21, so the bottom of the slide is reached at t =
                 // 1.1.
-                seat = t < SlideSeconds ? SlidePoint(t * t / 1.21f) : Vector3.Lerp(SlidePoint(1f), SlideEnd, MathF.Min(1f, (t - SlideSeconds) / 0.45f));
+                seat = t < SlideSeconds ? SlidePoint(t * t / 1.21f) : Vector3.Lerp(SlidePoint(1f), SlideEnd, MathF.Min(1f, (t - SlideSeconds) / RunOutSeconds));
                 seat.Y -= 0.3f; // zittend op de glijbaan
             }
             atStation = PlaySlideDone(rider);
