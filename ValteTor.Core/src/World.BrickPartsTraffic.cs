@@ -26,8 +26,8 @@ public sealed partial class World
         var right = new Vector2(forward.Y, -forward.X);
         // The footprint is cut into roughly square columns along its length, so each axis-aligned
         // test box stays tight when the vehicle is rotated. For example, half-length 6 and
-        // half-width 2 (if larger than BusWindowTurn) give 3 columns of half-length 2.
-        int columns = Math.Max(1, (int)MathF.Ceiling(car.HalfLength / MathF.Max(BusWindowTurn, car.HalfWidth)));
+        // half-width 2 (if larger than 0.4) give 3 columns of half-length 2.
+        int columns = Math.Max(1, (int)MathF.Ceiling(car.HalfLength / MathF.Max(0.4f, car.HalfWidth)));
         float step = car.HalfLength / columns;
         for (int i = 0; i < columns; i++)
         {
@@ -38,7 +38,7 @@ public sealed partial class World
             // The boxes are shrunk by 0.05 on each side and start 0.45 above the base, so touching
             // neighbours and low curbs do not count as hits.
             var min = new Vector3(sample.X - hx + 0.05f, y + 0.45f, sample.Y - hz + 0.05f);
-            var max = new Vector3(sample.X + hx - 0.05f, y + MathF.Max(HorseBack, car.Height), sample.Y + hz - 0.05f);
+            var max = new Vector3(sample.X + hx - 0.05f, y + MathF.Max(0.9f, car.Height), sample.Y + hz - 0.05f);
             if (NearRealTown(min, max))
                 foreach (int index in TownCandidates(min, max))
                 {
@@ -53,7 +53,7 @@ public sealed partial class World
         // tested slice.
         foreach (var other in _traffic)
             if (other != car && other.Air < 0 && other.Y + other.Height > y + 0.45f
-                && other.Y < y + MathF.Max(HorseBack, car.Height)
+                && other.Y < y + MathF.Max(0.9f, car.Height)
                 && RectsOverlap(centre, forward, car.HalfLength, car.HalfWidth, other.Centre, other.Forward,
                     other.HalfLength, other.HalfWidth))
                 return $"vehicle b{other.Building} v{other.Vehicle}";
@@ -66,7 +66,7 @@ public sealed partial class World
         if (car == null || !car.Flies || !float.IsFinite(dt) || dt <= 0) return;
         // dt is capped so a long frame cannot teleport the aircraft; non-finite or zero dt is
         // ignored.
-        FlyAircraft(car, speed, climb, steering, MathF.Min(dt, RideEyeAhead));
+        FlyAircraft(car, speed, climb, steering, MathF.Min(dt, 0.1f));
     }
 
     private void FlyAircraft(TownTraffic car, float speed, float climb, float steering, float dt)
@@ -92,16 +92,16 @@ public sealed partial class World
         {
             // A helicopter asked to move forward while close to the ground gets a small automatic
             // climb, so it lifts off instead of scraping along.
-            if (speed != 0 && climb == 0 && gap < TrafficGap) climb = 0.5f;
+            if (speed != 0 && climb == 0 && gap < 1.2f) climb = 0.5f;
             var modelName = BrickRealTownPlan.Buildings[car.Building].Model;
             if (modelName.StartsWith("veh-ballon", StringComparison.Ordinal))
             {
                 // A balloon on the ground stays still unless it is climbing. Reverse is capped at
                 // 4 and forward at 11 units per second.
                 float target = landed && climb <= 0 ? 0 : speed < 0 ? 4 * speed : 11 * speed;
-                car.Speed = Ease(car.Speed, target, speed == 0 ? 6 : HorseDrop, dt);
+                car.Speed = Ease(car.Speed, target, speed == 0 ? 6 : 3.5f, dt);
                 car.Climb = Ease(car.Climb, climb * 4f, 8, dt);
-                yaw += steering * TrafficGap * dt; car.Pitch = car.Roll = car.YawRate = 0;
+                yaw += steering * 1.2f * dt; car.Pitch = car.Roll = car.YawRate = 0;
                 car.AirVelocity = new(MathF.Sin(yaw) * car.Speed, car.Climb, MathF.Cos(yaw) * car.Speed);
             }
             else
@@ -230,8 +230,8 @@ public sealed partial class World
         float halfWidth = car.Flies ? MathF.Max(-bounds.Min.X, bounds.Max.X) : car.HalfWidth;
         float halfLength = car.Flies ? MathF.Max(-bounds.Min.Z, bounds.Max.Z) : car.HalfLength;
         float bottom = car.Flies ? bounds.Min.Y + 0.05f : 0.45f;
-        float top = car.Flies ? bounds.Max.Y : MathF.Max(HorseBack, car.Height);
-        int columns = Math.Max(1, (int)MathF.Ceiling(halfLength / MathF.Max(BusWindowTurn, halfWidth)));
+        float top = car.Flies ? bounds.Max.Y : MathF.Max(0.9f, car.Height);
+        int columns = Math.Max(1, (int)MathF.Ceiling(halfLength / MathF.Max(0.4f, halfWidth)));
         float step = halfLength / columns;
         for (int i = 0; i < columns; i++)
         {
@@ -304,7 +304,7 @@ public sealed partial class World
 
     private bool EasesOutOfTown(TownTraffic car, Vector2 centre, Vector2 forward, float y)
     {
-        return EasesOut(car, car.HalfWidth, 0.45f, MathF.Max(HorseBack, car.Height), false,
+        return EasesOut(car, car.HalfWidth, 0.45f, MathF.Max(0.9f, car.Height), false,
             car.Centre, car.Forward, y, centre, forward, y);
     }
 
@@ -329,7 +329,7 @@ public sealed partial class World
         overlapped.Clear();
         float overlap = 0; float lowest = float.MaxValue;
         var right = new Vector2(forward.Y, -forward.X);
-        int columns = Math.Max(1, (int)MathF.Ceiling(car.HalfLength / MathF.Max(BusWindowTurn, halfWidth)));
+        int columns = Math.Max(1, (int)MathF.Ceiling(car.HalfLength / MathF.Max(0.4f, halfWidth)));
         float step = car.HalfLength / columns;
         for (int i = 0; i < columns; i++)
         {
@@ -377,7 +377,7 @@ public sealed partial class World
             // An aircraft counts as on the ground within 0.25 of the floor, or when it cannot drop
             // any lower.
             bool onGround = AircraftFloor(car.Centre, aircraftY, out float floor, out bool onWater) && aircraftY <= floor + 0.25f;
-            if (!onGround && !TownVehicleBlocked(car, car.Centre, car.Forward, car.Y - RideEyeAhead))
+            if (!onGround && !TownVehicleBlocked(car, car.Centre, car.Forward, car.Y - 0.1f))
             {
                 message = car.Heli ? "Land eerst (Shift of F omlaag), dan kun je uitstappen."
                     : "Land eerst (W omlaag), dan kun je uitstappen.";
@@ -416,10 +416,10 @@ public sealed partial class World
         var right = new Vector2(car.Forward.Y, -car.Forward.X);
         // Try both sides first, then behind and in front, placing each point just beyond the hull.
         foreach (var offset in new[] { -right * (car.HalfWidth + 0.6f), right * (car.HalfWidth + 0.6f),
-            -car.Forward * (car.HalfLength + CrossSeconds), car.Forward * (car.HalfLength + CrossSeconds) })
+            -car.Forward * (car.HalfLength + 0.7f), car.Forward * (car.HalfLength + 0.7f) })
         {
             var touch = car.Centre + offset;
-            if (TrySafeTownExit(new Vector3(touch.X, car.Y, touch.Y), 0.65f, 4f, half, out var spot, TrafficGap))
+            if (TrySafeTownExit(new Vector3(touch.X, car.Y, touch.Y), 0.65f, 4f, half, out var spot, 1.2f))
             {
                 feet = spot; car.Pilot = 0; car.Speed = 0; car.Idle = 0; PublishCars();
                 RealTownTrafficRevision++;
@@ -434,10 +434,10 @@ public sealed partial class World
     {
         feet = default;
         var right = new Vector2(car.Forward.Y, -car.Forward.X);
-        const float margin = TrafficGap;
+        const float margin = 1.2f;
         // A boat searches outward in 0.6 rings up to 4 from the hull, and allows a larger height
         // range so a dock or beach can be found.
-        for (float across = LiftDoorSeconds; across <= 4f; across += 0.6f)
+        for (float across = 0.8f; across <= 4f; across += 0.6f)
             foreach (var offset in new[] { -right * (car.HalfWidth + across), right * (car.HalfWidth + across),
                 car.Forward * (car.HalfLength + across), -car.Forward * (car.HalfLength + across) })
             {
@@ -513,7 +513,7 @@ public sealed partial class World
         if (!car.Boat) car.Y = RealTownRoadY; car.Speed = 0; Place(car);
     }
 
-    public int RealTownBrigadeStage => _brigade != null ? _brigadeStage : 0;
+    public int RealTownBrigadeStage => _brigade != null ? _brigadeStage : BrigadeIdle;
     public int RealTownBrigadeFiresPutOut { get; private set; }
 
     public bool TryGetRealTownBrigade(out int building, out int vehicle, out Vector3 position,
@@ -533,7 +533,7 @@ public sealed partial class World
         var car = _brigade;
         int fireIndex = BrigadeFireIndex();
         // Spray is reported only in stage 2, from 2.5 seconds on, while a fire is still active.
-        if (car == null || !car.Brigade || _brigadeStage != 2 || _brigadeTimer < 2.5f || fireIndex < 0)
+        if (car == null || !car.Brigade || _brigadeStage != BrigadeAtFire || _brigadeTimer < 2.5f || fireIndex < 0)
         {
             target = nozzle = default; return false;
         }

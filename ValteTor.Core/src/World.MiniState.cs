@@ -8,7 +8,7 @@ public sealed partial class World
     private bool TryReserveMiniSeat(MiniStoryState state)
     {
         if (_miniNpcSeats.ContainsKey(state.Id.Key)) return true;
-        if (_miniNpcSeats.Count >= MaximumTownStoryLabels) return false;
+        if (_miniNpcSeats.Count >= 256) return false;
         // Only the actor at the head of this ride's queue may reserve, so riders board in arrival
         // order and two actors never compete for one seat.
         if (!_miniQueues.TryGetValue(state.RideBuilding, out var ride) || ride.Count == 0 || ride[0] != state.Id.Key) return false;
@@ -27,7 +27,7 @@ public sealed partial class World
                 {
                     // On a mode 2 track ride only cars standing at a stop are offered; cars
                     // between stops are skipped.
-                    if (!home.Motion && home.Mode == 2 &&
+                    if (!home.Motion && home.Mode == RealTownRide.Cable &&
                         !AtStop(home, home.Trains[train].Distance - home.Trains[train].Offsets[car], out _)) continue;
                     var item = home.Car(train, car);
                     for (int seat = 0; seat < item.Seats.Length; seat++)
@@ -44,8 +44,8 @@ public sealed partial class World
                             Car = car, Seat = seat, From = home.Motion ? 0 : home.Trains[train].Distance, ReservedAt = _miniSeconds });
                         // Extending the wait holds the ride or train long enough for the actor to
                         // walk over; Max never shortens a hold already set.
-                        if (home.Motion) home.Wait = MathF.Max(home.Wait, HorseGravity);
-                        else if (!HoldImportedTrain(home, HorseGravity, true)) home.Trains[train].Wait = MathF.Max(home.Trains[train].Wait, HorseGravity);
+                        if (home.Motion) home.Wait = MathF.Max(home.Wait, 12f);
+                        else if (!HoldImportedTrain(home, 12f, true)) home.Trains[train].Wait = MathF.Max(home.Trains[train].Wait, 12f);
                         return true;
                     }
                 }
@@ -57,15 +57,15 @@ public sealed partial class World
         // Joining each tick keeps the actor queued; ReleaseMiniSeat is the only place the key is
         // removed.
         JoinMiniQueue(state);
-        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var tissue))
+        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var seat))
         {
             var spot = MiniQueueSpot(state);
             // The seat is reserved only once the actor is near the queue spot, so far-off actors
             // do not hold seats they cannot reach in time.
-            if (Vector3.Distance(state.At, spot) <= RideEyeAhead)
+            if (Vector3.Distance(state.At, spot) <= 0.1f)
             {
                 if (!TryReserveMiniSeat(state)) { state.Action = TownStoryAction.Wait; return false; }
-                tissue = _miniNpcSeats[state.Id.Key];
+                seat = _miniNpcSeats[state.Id.Key];
             }
             else
             {
@@ -83,12 +83,12 @@ public sealed partial class World
                 return false;
             }
         }
-        if (tissue.Committed) return true;
+        if (seat.Committed) return true;
         // A reservation lapses after 15 seconds, or when the ride starts or its train's hold ends
         // before the actor has sat down, freeing the seat for others.
-        if (_miniSeconds - tissue.ReservedAt > 15 || (tissue.Ride.Motion ?
-            tissue.Ride.Running : tissue.Ride.Trains[tissue.Train].Wait <= 0)) { ReleaseMiniSeat(state.Id.Key); return false; }
-        SeatFrame(tissue.Ride, tissue.Train, tissue.Car, tissue.Ride.Car(tissue.Train, tissue.Car).Seats[tissue.Seat], out var at, out var forward, out var up);
+        if (_miniSeconds - seat.ReservedAt > 15 || (seat.Ride.Motion ?
+            seat.Ride.Running : seat.Ride.Trains[seat.Train].Wait <= 0)) { ReleaseMiniSeat(state.Id.Key); return false; }
+        SeatFrame(seat.Ride, seat.Train, seat.Car, seat.Ride.Car(seat.Train, seat.Car).Seats[seat.Seat], out var at, out var forward, out var up);
         at -= up * state.RideHipHeight;
         var step = at - state.At; var distance2 = step.Length();
         state.Action = TownStoryAction.Board; state.Stage = TownStoryStage.Boarding;
@@ -100,60 +100,60 @@ public sealed partial class World
             MiniWalkingFacing(state, step / distance2); PutMiniCell(state); return false;
         }
         state.At = at; state.Forward = forward; state.Up = up; state.Visible = true;
-        tissue.Committed = true;
+        seat.Committed = true;
         // Leaving the queue only after sitting keeps the next actor from reserving until this one
         // has committed.
         _miniQueues[state.RideBuilding].Remove(state.Id.Key);
         // Once seated the hold is cut to at most 2.5 seconds so the ride can start soon after
         // loading.
-        if (tissue.Ride.Motion) tissue.Ride.Wait = MathF.Min(tissue.Ride.Wait, 2.5f);
-        else if (!HoldImportedTrain(tissue.Ride, 2.5f, false)) tissue.Ride.Trains[tissue.Train].Wait = MathF.Min(tissue.Ride.Trains[tissue.Train].Wait, 2.5f);
+        if (seat.Ride.Motion) seat.Ride.Wait = MathF.Min(seat.Ride.Wait, 2.5f);
+        else if (!HoldImportedTrain(seat.Ride, 2.5f, false)) seat.Ride.Trains[seat.Train].Wait = MathF.Min(seat.Ride.Trains[seat.Train].Wait, 2.5f);
         return true;
     }
 
     private void UpdateMiniRideRiders()
     {
-        foreach (var tissue in _miniNpcSeats.Values)
+        foreach (var seat in _miniNpcSeats.Values)
         {
             // Only seated riders that are not getting off are pinned to their seat; exiting riders
             // move on their own.
-            if (!tissue.Committed || tissue.Exiting || !_miniByKey.TryGetValue(tissue.Actor, out var state)) continue;
-            SeatFrame(tissue.Ride, tissue.Train, tissue.Car, tissue.Ride.Car(tissue.Train, tissue.Car).Seats[tissue.Seat], out state.At, out state.Forward, out state.Up);
+            if (!seat.Committed || seat.Exiting || !_miniByKey.TryGetValue(seat.Actor, out var state)) continue;
+            SeatFrame(seat.Ride, seat.Train, seat.Car, seat.Ride.Car(seat.Train, seat.Car).Seats[seat.Seat], out state.At, out state.Forward, out state.Up);
             state.At -= state.Up * state.RideHipHeight;
             // Moved is set once the ride runs or the train has gone more than 0.5 from its
             // boarding distance, and it is never cleared here.
-            if (tissue.Ride.Motion ? tissue.Ride.Running : MathF.Abs(tissue.Ride.Trains[tissue.Train].Distance - tissue.From) > 0.5f) tissue.Moved = true;
+            if (seat.Ride.Motion ? seat.Ride.Running : MathF.Abs(seat.Ride.Trains[seat.Train].Distance - seat.From) > 0.5f) seat.Moved = true;
             state.Visible = true; PutMiniCell(state);
         }
     }
 
     private bool MiniRideComplete(MiniStoryState state)
     {
-        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var tissue) || !tissue.Committed) return false;
-        if (tissue.Ride.Imported is { ClosedLoop: false } && !ImportedShuttleAtHome(tissue.Ride)) return false;
+        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var seat) || !seat.Committed) return false;
+        if (seat.Ride.Imported is { ClosedLoop: false } && !ImportedShuttleAtHome(seat.Ride)) return false;
         // Looped rides count as finished only when the train is back within 0.6 of the boarding
         // distance, measured around the loop.
-        if ((tissue.Ride.Mode == 2 || tissue.Ride.ImportedPlatforms is not null) &&
-            MathF.Abs(LoopDelta(tissue.Ride, tissue.From, tissue.Ride.Trains[tissue.Train].Distance)) >= 0.6f) return false;
+        if ((seat.Ride.Mode == RealTownRide.Cable || seat.Ride.ImportedPlatforms is not null) &&
+            MathF.Abs(LoopDelta(seat.Ride, seat.From, seat.Ride.Trains[seat.Train].Distance)) >= 0.6f) return false;
         // A ride with no movement yet is never complete, so riders do not step off at boarding.
-        return tissue.Moved && CanLeave(tissue.Ride, new() { Train = tissue.Train, Car = tissue.Car, Seat = tissue.Seat, From = tissue.From, Moved = tissue.Moved });
+        return seat.Moved && CanLeave(seat.Ride, new() { Train = seat.Train, Car = seat.Car, Seat = seat.Seat, From = seat.From, Moved = seat.Moved });
     }
 
     private bool LeaveMiniRide(MiniStoryState state, bool nearby)
     {
-        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var tissue)) return true;
+        if (!_miniNpcSeats.TryGetValue(state.Id.Key, out var seat)) return true;
         // Once Exiting is set the completion check is skipped, so the exit goes on even after the
         // train has moved on.
-        if (!tissue.Exiting && !MiniRideComplete(state)) return false;
-        if ((tissue.Ride.Exit ?? tissue.Ride.Entrance) is not { } exit) return false;
+        if (!seat.Exiting && !MiniRideComplete(state)) return false;
+        if ((seat.Ride.Exit ?? seat.Ride.Entrance) is not { } exit) return false;
         // The clearance test runs only on the first exit tick; after that the actor is already
         // committed to walking out.
-        if (!MiniGround(exit) || (!tissue.Exiting && !MiniClear(state.At, exit, tissue.Ride.Building, null, true))) return false;
-        tissue.Exiting = true;
+        if (!MiniGround(exit) || (!seat.Exiting && !MiniClear(state.At, exit, seat.Ride.Building, null, true))) return false;
+        seat.Exiting = true;
         // The ride is held at least 2 seconds each tick while the rider leaves, so it does not
         // move off beneath them.
-        if (tissue.Ride.Motion) tissue.Ride.Wait = MathF.Max(tissue.Ride.Wait, 2);
-        else if (!HoldImportedTrain(tissue.Ride, 2, true)) tissue.Ride.Trains[tissue.Train].Wait = MathF.Max(tissue.Ride.Trains[tissue.Train].Wait, 2);
+        if (seat.Ride.Motion) seat.Ride.Wait = MathF.Max(seat.Ride.Wait, 2);
+        else if (!HoldImportedTrain(seat.Ride, 2, true)) seat.Ride.Trains[seat.Train].Wait = MathF.Max(seat.Ride.Trains[seat.Train].Wait, 2);
         var step = exit - state.At; var distance = step.Length();
         if (distance > 0.05f && nearby)
         {
@@ -189,7 +189,7 @@ public sealed partial class World
         if (out_ && !state.StrollFound) FindMiniStroll(state);
         if (out_ && !state.StrollFound) return;
         var goal = out_ ? state.StrollGoal : state.Home;
-        // Horizontal distance drives the walk; height is blended in on line 147 in proportion, so
+        // Horizontal distance drives the walk; height is blended in below in proportion, so
         // slopes do not slow the actor.
         var delta = goal - state.At; delta.Y = 0; var distance = delta.Length();
         if (distance < 0.02f) { state.Action = step.Action; return; }
@@ -242,8 +242,8 @@ public sealed partial class World
         var z = at.Z - BrickRealTownPlan.OriginZ;
         for (int i = 0; i < TownStreets.Length; i++)
         {
-            // Street 2 and the river-east and strand streets never block a stroll.
-            if (i == 2 || i == RiverEastStreet || i == StrandStreet) continue;
+            // The river street and the river-east and strand streets never block a stroll.
+            if (i == RiverStreet || i == RiverEastStreet || i == StrandStreet) continue;
             var (min, max, position, level, half) = TownStreets[i];
             bool axisZ = StreetAlongZ(i);
             float along = axisZ ? z : x;
@@ -260,7 +260,7 @@ public sealed partial class World
         List<TownStoryFigurePose> figures = [];
         CaptureTownStoryPoses(viewers, figures, MaximumTownStoryPosesPerView);
         List<TownStoryPropPose> props = [];
-        CaptureTownStoryProps(viewers, props, MostAreaFrames);
+        CaptureTownStoryProps(viewers, props, 16);
         // Doors are sorted so that equal door sets always produce the same frame.
         return new(_miniRevision, _miniSeconds, [.. figures], [.. OpenRealTownDoors.OrderBy(x => x)],
             [.. _miniNpcSeats.Values.Select(s => new TownStorySeatState(s.Actor, s.Ride.Building, s.Train, s.Car, s.Seat,
@@ -279,7 +279,7 @@ public sealed partial class World
     private bool MiniIdentityExists(TownStoryIdentity id) => id.Building >= 0 && id.Building < BrickRealTownPlan.Buildings.Length && id.Torso is >= 0 and < 0x1000000 &&
         (id.Figure >= 0 ? _residentModels is not null && _residentModels.TryGetValue(BrickRealTownPlan.Buildings[id.Building].Model, out var r) && id.Figure < r.Length && r[id.Figure].Torso == id.Torso :
         id.Vehicle >= 0 && RealTownTrafficVehicles is not null && RealTownTrafficVehicles.TryGetValue(BrickRealTownPlan.Buildings[id.Building].Model, out var v) &&
-        id.Vehicle < v.Length && v[id.Vehicle].Kind == 6 && Array.IndexOf(v[id.Vehicle].Instances, id.Torso) >= 0);
+        id.Vehicle < v.Length && v[id.Vehicle].Kind == RealTownVehicle.Life && Array.IndexOf(v[id.Vehicle].Instances, id.Torso) >= 0);
     public bool ApplyTownStoryNetworkState(TownStoryNetworkState frame)
     {
         EnsureTownMiniStories();

@@ -40,7 +40,7 @@ public sealed partial class World
                         if (Array.IndexOf(cars[vehicle].Instances, figure.Torso) >= 0)
                             { ownedVehicle = vehicle; break; }
                 // Figures whose torso belongs to a kind-6 vehicle get no slot at all.
-                if (ownedVehicle >= 0 && cars![ownedVehicle].Kind == 6) continue;
+                if (ownedVehicle >= 0 && cars![ownedVehicle].Kind == RealTownVehicle.Life) continue;
                 var home = BrickPartPlacement.Rotate(figure.Home, plan[b].QuarterTurns) +
                            BrickRealTownPlan.WorldPosition(plan[b]);
                 var slot = new ResidentSlot { Building = b, Figure = f, Phase = RealTownResidentPhase(b, f), Of = figure, Home = home, Vehicle = ownedVehicle };
@@ -149,8 +149,8 @@ public sealed partial class World
         var eye = fromFeet + Vector3.UnitY * 1.6f;
         var delta = targetFeet + Vector3.UnitY * 1.6f - eye;
         float distance = delta.Length();
-        // Targets closer than RideEyeAhead count as visible without a ray.
-        if (distance < RideEyeAhead) return true;
+        // Targets closer than 0.1 count as visible without a ray.
+        if (distance < 0.1f) return true;
         // The ray stops 0.05 short so it does not hit the target's own parts.
         var direction = delta / distance; float maximum = distance - 0.05f;
         var blocked = throughGlass
@@ -334,14 +334,14 @@ public sealed partial class World
     {
         // Only the drop tower in mover mode is limited; every other ride is returned as the same
         // instance.
-        if (model != "town-park-valtoren" || source.Mode != 3) return source;
+        if (model != "town-park-valtoren" || source.Mode != RealTownRide.Motion) return source;
         RealTownRideCar[][]? trains = null;
         for (int train = 0; train < source.Trains.Length; train++)
             for (int car = 0; car < source.Trains[train].Length; car++)
             {
                 var mover = source.Trains[train][car];
                 var motion = mover.Motion;
-                if (motion is null || motion.Kind != 5 ||
+                if (motion is null || motion.Kind != RealTownRideMotion.Drop ||
                     motion.Params.X <= DropTowerMaximumLift) continue;
                 // Copy-on-write: the outer array and each touched train are cloned once, so the
                 // source ride and its arrays are never changed. If no car exceeds the limit, the
@@ -376,9 +376,9 @@ public sealed partial class World
             foreach (var guide in guides)
             {
                 // Vertical is zero inside the guide's height band and grows with the distance
-                // outside it; samples more than TrafficGap above or below a guide ignore it.
+                // outside it; samples more than 1.2 above or below a guide ignore it.
                 float vertical = MathF.Max(0, MathF.Max(guide.LowY - point.Y, point.Y - guide.HighY));
-                if (vertical > TrafficGap) continue;
+                if (vertical > 1.2f) continue;
                 var offset = point - guide.Origin;
                 float alignment = Vector3.Dot(offset, guide.X);
                 float lateral = Vector3.Dot(offset, guide.Z);
@@ -470,7 +470,7 @@ public sealed partial class World
             // The checked cast throws on counts of 2^31 or more, before the range limits below
             // run.
             int count = checked((int)reader.ReadUInt32());
-            if (count > MaximumTownStoryLabels) throw new InvalidDataException("Too many rides.");
+            if (count > 256) throw new InvalidDataException("Too many rides.");
             var rides = new Dictionary<string, RealTownRide>(StringComparer.Ordinal);
             for (int i = 0; i < count; i++)
             {
@@ -482,7 +482,7 @@ public sealed partial class World
                 {
                     // The trailing UInt16 is read only to skip padding.
                     mode = reader.ReadByte(); flags = reader.ReadByte(); reader.ReadUInt16();
-                    if (mode > 4) throw new InvalidDataException("Unknown ride mode.");
+                    if (mode > RealTownRide.Lift) throw new InvalidDataException("Unknown ride mode.");
                     speed = F(); run = F(); load = F(); entrance = V(); exit = V();
                 }
                 int trackLength = checked((int)reader.ReadUInt32());
@@ -493,45 +493,45 @@ public sealed partial class World
                 if (extended)
                 {
                     int stopCount = checked((int)reader.ReadUInt32());
-                    if (stopCount > MaximumTownStoryPosesPerView) throw new InvalidDataException("Too many ride stops.");
+                    if (stopCount > 64) throw new InvalidDataException("Too many ride stops.");
                     stops = new Vector3[stopCount];
                     for (int s = 0; s < stopCount; s++) stops[s] = V();
                 }
                 int trains = checked((int)reader.ReadUInt32());
-                if (trains > MostAreaFrames) throw new InvalidDataException("Too many trains.");
+                if (trains > 16) throw new InvalidDataException("Too many trains.");
                 var value = new RealTownRideCar[trains][];
                 for (int t = 0; t < trains; t++)
                 {
-                    int cars = checked((int)reader.ReadUInt32()); if (cars > MostAreaFrames) throw new InvalidDataException("Too many cars.");
+                    int cars = checked((int)reader.ReadUInt32()); if (cars > 16) throw new InvalidDataException("Too many cars.");
                     // Trains and cars may be empty; zero counts give empty arrays.
                     value[t] = new RealTownRideCar[cars];
                     for (int c = 0; c < cars; c++)
                     {
                         var centre = V(); var forward = V();
                         int parts = checked((int)reader.ReadUInt32()); if (parts > 100000) throw new InvalidDataException("Ride car too big.");
-                        var parts_ = new int[parts];
-                        for (int p = 0; p < parts; p++) parts_[p] = checked((int)reader.ReadUInt32());
+                        var instances = new int[parts];
+                        for (int p = 0; p < parts; p++) instances[p] = checked((int)reader.ReadUInt32());
                         var seats = System.Array.Empty<RealTownRideSeat>();
                         RealTownRideMotion? motion = null;
                         if (extended)
                         {
                             int seatCount = checked((int)reader.ReadUInt32());
-                            if (seatCount > MaximumTownStoryPosesPerView) throw new InvalidDataException("Too many ride seats.");
+                            if (seatCount > 64) throw new InvalidDataException("Too many ride seats.");
                             seats = new RealTownRideSeat[seatCount];
                             for (int s = 0; s < seatCount; s++)
                                 seats[s] = new RealTownRideSeat(V(), V(), F() != 0);
                             // Only mode 3 cars carry a mover record; pivot must lie in -1..31 and
                             // kind in 0..6.
-                            if (mode == 3)
+                            if (mode == RealTownRide.Motion)
                             {
                                 int pivot = reader.ReadInt32(), kind = reader.ReadByte();
                                 reader.ReadByte(); reader.ReadUInt16();
-                                if (kind > 6 || pivot is < -1 or >= 32)
+                                if (kind > RealTownRideMotion.Roam || pivot is < -1 or >= 32)
                                     throw new InvalidDataException("Ride mover out of range.");
                                 motion = new RealTownRideMotion(pivot, kind, V(), V(), V());
                             }
                         }
-                        value[t][c] = new RealTownRideCar(centre, forward, parts_) { Seats = seats, Motion = motion };
+                        value[t][c] = new RealTownRideCar(centre, forward, instances) { Seats = seats, Motion = motion };
                     }
                 }
                 // A repeated model name replaces the earlier ride. Flag bits: 1 hangs, 2 keeps the
