@@ -51,7 +51,7 @@ public sealed partial class BrickPartsTerrainSource
 
     void IconLighthouse(WorldAttractionSite s,BrickIconicSet p)
     {
-        var r=p.MainRoom; IconFloor(s,-8,-12,18,IndyFoundationStudDepth,1.2,194);
+        var r=p.MainRoom; IconFloor(s,-8,-12,18,12,1.2,194);
         // The lantern storey at index 3 gets a floor but no walls or stairs, since
         // LandmarksLantern builds its enclosure.
         for(int st=0;st<4;st++){double y=1.2+st*3.2;IconRoomFloor(s,r,y,st>0);if(st<3)IconRoomWalls(s,r,y,1,st==0,true);if(st<3)IconStairs(s,r,y);}LandmarksLantern(s);
@@ -91,7 +91,7 @@ public sealed partial class BrickPartsTerrainSource
             IconPart(s,"3941",Bark,x,1.2+i*.6,z);
         NatureBranch(s,0,1.2,-4,5,2.4,3,10); NatureBranch(s,-1,1.2,-5,-5,2.4,-1,8);
         NatureBranch(s,-1,5.6,-5,-6,7,-4,10); NatureBranch(s,1,5.6,-5,6,7,-4,10);
-        NatureBranch(s,-1,13.2,-5,-7,17.4,-5,IndyFoundationStudDepth); NatureBranch(s,1,13.2,-5,7,17.4,-5,IndyFoundationStudDepth);
+        NatureBranch(s,-1,13.2,-5,-7,17.4,-5,12); NatureBranch(s,1,13.2,-5,7,17.4,-5,12);
         NatureBranch(s,0,14.4,-5,0,18.6,-10,10); NatureBranch(s,0,14.4,-4,0,18,3,14);
         foreach(var house in new[]{new BrickIconicRoom(-8,-7,5,5),new BrickIconicRoom(3,-7,5,5),new BrickIconicRoom(-3,0,6,5)})
         {

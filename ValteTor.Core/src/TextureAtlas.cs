@@ -41,7 +41,7 @@ public sealed class TextureAtlas
     {
         // Loops over the same 250 tile slots the constructor paints. Each tile gets a single flat
         // colour that replaces the procedural art.
-        for (int i = 0; i < 250; i++)
+        for (int i = 0; i < (int)Tile.Count; i++)
         {
             // In the Parts edition only the tiles listed here and the model tiles are recoloured
             if (Edition == WorldEdition.Parts &&
@@ -120,7 +120,7 @@ public sealed class TextureAtlas
     {
         // A fixed atlas slot: 158 / 8 is row 19, and 158 % 8 is column 6. If Cols changes, this
         // index points at a different cell.
-        const int idx = 158;
+        const int idx = (int)Tile.SkyZenith;
         int col = idx % Cols, row = idx / Cols;
         for (int y = 0; y < TileSize; y++)
         {
@@ -153,7 +153,7 @@ public sealed class TextureAtlas
     {
         // A fixed atlas slot: 32 / 8 is row 4 and 32 % 8 is column 0. This must match the slot the
         // renderer samples for the cloud.
-        const int idx = 32;
+        const int idx = (int)Tile.Cloud;
         int col = idx % Cols, row = idx / Cols;
         for (int y = 0; y < TileSize; y++)
         {
@@ -199,9 +199,9 @@ public sealed class TextureAtlas
         // Values outside 1..4 are clamped rather than rejected. A factor of 0 or -3 gives 1, and 8
         // gives 4.
         UpscaleFactor = Math.Clamp(upscaleFactor, 1, 4);
-        // This fixed count also sizes _uvCache and bounds the loops in PaintBrickPalette and
-        // BuildUvCache. All four must change together.
-        int tileCount = 250;
+        // The tile count also sizes _uvCache and bounds the loops in PaintBrickPalette and
+        // BuildUvCache.
+        int tileCount = (int)Tile.Count;
         Cols = 8;
         // Ceiling division: (250 + 7) / 8 = 32 rows. The last row holds only slots 248 and 249.
         // The remaining six cells are never painted and stay transparent black.
@@ -308,14 +308,14 @@ public sealed class TextureAtlas
         u0 = _uvCache[o]; v0 = _uvCache[o + 1]; u1 = _uvCache[o + 2]; v1 = _uvCache[o + 3];
     }
 
-    private readonly float[] _uvCache = new float[250 * 4];
+    private readonly float[] _uvCache = new float[(int)Tile.Count * 4];
 
     private void BuildUvCache()
     {
         // The inset is 2 % of a tile, which is 0.32 of a base pixel. It keeps sampling away from
         // the cell border so neighbouring tiles do not leak in.
         float ins = 0.02f;
-        for (int i = 0; i < 250; i++)
+        for (int i = 0; i < (int)Tile.Count; i++)
         {
             int col = i % Cols, row = i / Cols;
             int o = i * 4;
@@ -421,17 +421,17 @@ public sealed class TextureAtlas
 
     private void Paint(Tile t)
     {
-        // A heart mask around the centre (ilg, ilh). It has two lobes one row up at dx=±1, a
+        // A heart mask around the centre (cx, cy). It has two lobes one row up at dx=±1, a
         // 5-wide row through the centre, a 3-wide row below it, and a single tip two rows down.
         // That is 12 pixels in total.
-        bool Hrt(int ile, int ilf, int ilg, int ilh) { var dx = ile - ilg; var dy = ilf - ilh; if (dy == -1 && dx is -1 or 1) return true; if (dy == 0 && dx >= -2 && dx <= 2) return true; if (dy == 1 && dx >= -1 && dx <= 1) return true; return dy == 2 && dx == 0; }
+        bool InHeart(int x, int y, int cx, int cy) { var dx = x - cx; var dy = y - cy; if (dy == -1 && dx is -1 or 1) return true; if (dy == 0 && dx >= -2 && dx <= 2) return true; if (dy == 1 && dx >= -1 && dx <= 1) return true; return dy == 2 && dx == 0; }
         int i = (int)t;
         // Captures the tile index i, so it is only valid for the tile being painted. Draws a
-        // horizontal dash of len pixels starting at (ikx, iky).
-        void Dash(int ikx, int iky, int len) { for (int ilb = 0; ilb < len; ilb++) Px(i, ikx + ilb, iky, 64, 54, 44); }
+        // horizontal dash of len pixels starting at (x, y).
+        void Dash(int x, int y, int len) { for (int k = 0; k < len; k++) Px(i, x + k, y, 64, 54, 44); }
         // A 2x2 knot missing its lower-right pixel. The corner pixel is darker than the two beside
         // it.
-        void Knot(int ilc, int ild) { Px(i, ilc, ild, 70, 40, 26); Px(i, ilc + 1, ild, 80, 46, 30); Px(i, ilc, ild + 1, 80, 46, 30); }
+        void Knot(int x, int y) { Px(i, x, y, 70, 40, 26); Px(i, x + 1, y, 80, 46, 30); Px(i, x, y + 1, 80, 46, 30); }
 
         // Model (non-cube) tiles get a flat fill in their model colour.
         if (BrickModelPalette.IsModelTile(t))
@@ -1668,12 +1668,12 @@ public sealed class TextureAtlas
                         int n = (int)((Hash(x, y, 308) - 0.5f) * 16);
                         // Five heart centres. A pixel is part of a heart if any of the masks
                         // contains it.
-                        bool ontack = Hrt(x, y, 4, 4) || Hrt(x, y, 11, 5) || Hrt(x, y, 7, 11) || Hrt(x, y, 13, 12) || Hrt(x, y, 2, 13);
-                        Px(i, x, y, Clamp(ontack ? 228 + n : 248 + n), Clamp(ontack ? 72 + n : 196 + n), Clamp(ontack ? 116 + n : 216 + n));
+                        bool inHeart = InHeart(x, y, 4, 4) || InHeart(x, y, 11, 5) || InHeart(x, y, 7, 11) || InHeart(x, y, 13, 12) || InHeart(x, y, 2, 13);
+                        Px(i, x, y, Clamp(inHeart ? 228 + n : 248 + n), Clamp(inHeart ? 72 + n : 196 + n), Clamp(inHeart ? 116 + n : 216 + n));
                     }
                 break;
             case Tile.Dobbelsteen: // dobbelsteen — die face showing five
-                float[] twx = { 4f, 11f, 4f, 11f, 7.5f }, twy = { 4f, 4f, 11f, 11f, 7.5f };
+                float[] pipX = { 4f, 11f, 4f, 11f, 7.5f }, pipY = { 4f, 4f, 11f, 11f, 7.5f };
                 for (int y = 0; y < TileSize; y++)
                     for (int x = 0; x < TileSize; x++)
                     {
@@ -1682,7 +1682,7 @@ public sealed class TextureAtlas
                         // r² ≤ 5.3 gives a disc with a radius of about 2.3 pixels.
                         for (int k = 0; k < 5; k++)                                 // 5 pips, r^2 <= 5.3
                         {
-                            float dx = x - twx[k], dy = y - twy[k];
+                            float dx = x - pipX[k], dy = y - pipY[k];
                             if (dx * dx + dy * dy <= 5.3f) { pip = true; break; }
                         }
                         if (pip) Px(i, x, y, Clamp(34 + n), Clamp(34 + n), Clamp(36 + n));      // near-black pip
@@ -1705,8 +1705,8 @@ public sealed class TextureAtlas
                         else
                         {
                             int sh = dx < -0.3f && dy < -0.3f ? 26 : 0;             // upper-left highlight
-                            int dishonor = (int)(cr * 12);                           // darker toward the kernel edge
-                            Px(i, x, y, Clamp(240 + lift + sh - dishonor), Clamp(208 + lift + sh - dishonor), Clamp(64 + lift / 2 + sh / 2 - dishonor / 2));
+                            int darken = (int)(cr * 12);                           // darker toward the kernel edge
+                            Px(i, x, y, Clamp(240 + lift + sh - darken), Clamp(208 + lift + sh - darken), Clamp(64 + lift / 2 + sh / 2 - darken / 2));
                         }
                     }
                 break;
@@ -1789,8 +1789,8 @@ public sealed class TextureAtlas
                             // Ribs are 4 columns wide. The two middle columns are lit and the two
                             // outer ones are shaded.
                             int sl = (x & 3);                                              // column within a 4px rib
-                            int catch2 = sl == 1 || sl == 2 ? 18 : -16;                    // lit rib centre, darker grooves
-                            Px(i, x, y, Clamp(46 + catch2 + n), Clamp(132 + catch2 + n), Clamp(54 + catch2 + n));  // flat cactus green
+                            int ribShade = sl == 1 || sl == 2 ? 18 : -16;                    // lit rib centre, darker grooves
+                            Px(i, x, y, Clamp(46 + ribShade + n), Clamp(132 + ribShade + n), Clamp(54 + ribShade + n));  // flat cactus green
                         }
                     }
                 break;
@@ -1808,8 +1808,8 @@ public sealed class TextureAtlas
                         else
                         {
                             int sh = dx < -0.3f && dy < -0.3f ? 40 : 0;
-                            int dishonor = (int)(cr * 14);
-                            Px(i, x, y, Clamp(120 + lift + sh - dishonor), Clamp(52 + sh - dishonor / 2), Clamp(150 + sh - dishonor));
+                            int darken = (int)(cr * 14);
+                            Px(i, x, y, Clamp(120 + lift + sh - darken), Clamp(52 + sh - darken / 2), Clamp(150 + sh - darken));
                         }
                     }
                 break;
