@@ -54,7 +54,7 @@ public static class TownStoryWire
     {
         // These limits also bound the wire counts: poses, doors, seats and rides are written as
         // ushort, music and props as byte, so 256 and 64 keep every count within its field.
-        if(state==(TownStoryNetworkState)null||state.Revision<0||!double.IsFinite(state.Seconds)||state.Seconds<0||state.Seconds>1e12||state.Poses==null||state.Poses.Length>MaximumPoses||state.OpenDoors==null||state.OpenDoors.Length>MaximumDoors||state.Seats==null||state.Seats.Length>MaximumPoses||state.Rides==null||state.Rides.Length>MaximumPoses||state.Music==null||state.Music.Length>64||state.Props==null||state.Props.Length>64)return false;
+        if(state==null||state.Revision<0||!double.IsFinite(state.Seconds)||state.Seconds<0||state.Seconds>1e12||state.Poses==null||state.Poses.Length>MaximumPoses||state.OpenDoors==null||state.OpenDoors.Length>MaximumDoors||state.Seats==null||state.Seats.Length>MaximumPoses||state.Rides==null||state.Rides.Length>MaximumPoses||state.Music==null||state.Music.Length>64||state.Props==null||state.Props.Length>64)return false;
         HashSet<long> keys=new();
         foreach(var f in state.Poses)
         {
@@ -79,7 +79,7 @@ public static class TownStoryWire
         keys.Clear();
         foreach(var r in state.Rides)
         {
-            bool bad=r==(TownStoryRideState)null||r.Building<0||!keys.Add(r.Building)||!float.IsFinite(r.Clock)||r.Clock<0||r.Clock>3600||!float.IsFinite(r.Wait)||r.Wait<0||r.Wait>3600||r.Trains==null||r.Trains.Length>32;
+            bool bad=r==null||r.Building<0||!keys.Add(r.Building)||!float.IsFinite(r.Clock)||r.Clock<0||r.Clock>3600||!float.IsFinite(r.Wait)||r.Wait<0||r.Wait>3600||r.Trains==null||r.Trains.Length>32;
             if(bad)return false;
             foreach(var t in r.Trains){if(!float.IsFinite(t.Distance)||MathF.Abs(t.Distance)>1e9||!float.IsFinite(t.Speed)||MathF.Abs(t.Speed)>100||!float.IsFinite(t.Wait)||t.Wait<0||t.Wait>3600||!float.IsFinite(t.Moved)||MathF.Abs(t.Moved)>1e9)return false;}
         }

@@ -168,7 +168,7 @@ public sealed class CityRailLine
             // Walking back swaps left and right, since a left turn driven the other way is a right
             // turn.
             var kind = _kinds[^(i + 1)];
-            kinds[i] = kind == Left ? Right : (byte)(kind == Right ? Left : Straight);
+            kinds[i] = kind == Left ? Right : kind == Right ? Left : Straight;
         }
         var heights = new float[_y.Length];
         for (var i = 0; i < heights.Length; i++)

@@ -76,7 +76,7 @@ public static class VoxelRay
                     }
                 }
                 // Air and cells that cannot be selected are walked through.
-                else if ((byte)b != 0 && BlockRegistry.Get(b).Selectable)
+                else if (b != BlockType.Air && BlockRegistry.Get(b).Selectable)
                     return new RayHit { Hit = true, X = x, Y = y, Z = z, NX = px, NY = py, NZ = pz, Block = b };
             }
             // The previous cell becomes the face neighbour for a hit in the next cell.

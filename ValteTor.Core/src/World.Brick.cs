@@ -11,20 +11,20 @@ public sealed partial class Simulation
     {
         static float Flat(Vector3 a, Vector3 z) => Vector2.Distance(new Vector2(a.X, a.Z), new Vector2(z.X, z.Z));
         pose = default;
-        // The skier loop is 80 seconds; before WaterWildlifeRadius the figure is on the chair and
+        // The skier loop is 80 seconds; before second 36 the figure is on the chair and
         // no pose is returned, which matches the chair's HasPassenger test.
         var cycle = AmbientWrap(clock + route.Phase, 80f);
-        if (cycle < WaterWildlifeRadius) return false;
+        if (cycle < 36f) return false;
 
         var axis = Vector3.Normalize(route.B - route.A);
         var forward = Vector3.Normalize(new Vector3(axis.X, 0, axis.Z));
         var right = new Vector3(-forward.Z, 0, forward.X);
         var low = route.A - new Vector3(0, 2.2f, 0);
-        Vector3 At(float at, float ax, float ay) => low + right * (at - 6f) - forward * (ay - ChessPartnerRange) + Vector3.UnitY * (ax - 1.2f);
+        Vector3 At(float at, float ax, float ay) => low + right * (at - 6f) - forward * (ay - 18f) + Vector3.UnitY * (ax - 1.2f);
         var stair = route.B - new Vector3(0, 2.2f, 0);
         var top = At(-5, 14.2f, -21f);
         var slope = At(-5, 14.2f, -19f);
-        var snow = At(-5, 1.025f, ChessPartnerRange);
+        var snow = At(-5, 1.025f, 18f);
         var toe = At(-5, 1.2f, 20.7f);
         var run = At(6, 1.2f, 20.7f);
         var stairs = Flat(stair, top) + Flat(top, slope);
@@ -38,14 +38,14 @@ public sealed partial class Simulation
         float pitch = 0, roll = 0;
         if (cycle < 42f)
         {
-            var u = (cycle - WaterWildlifeRadius) / 6f;
+            var u = (cycle - 36f) / 6f;
             var from = top;
             var to = slope;
-            if (u < StoryMissionReceiverTop) { position = Vector3.Lerp(stair, from, u / StoryMissionReceiverTop); forward = from - stair; }
-            else { position = Vector3.Lerp(from, to, (u - StoryMissionReceiverTop) / .2f); forward = to - from; }
+            if (u < .8f) { position = Vector3.Lerp(stair, from, u / .8f); forward = from - stair; }
+            else { position = Vector3.Lerp(from, to, (u - .8f) / .2f); forward = to - from; }
             // Adds the distance covered along the stair leg or the top leg, matching the Lerp
             // fractions above.
-            distance += u < StoryMissionReceiverTop ? Flat(stair, from) * u / StoryMissionReceiverTop : Flat(stair, from) + Flat(from, to) * (u - StoryMissionReceiverTop) / .2f;
+            distance += u < .8f ? Flat(stair, from) * u / .8f : Flat(stair, from) + Flat(from, to) * (u - .8f) / .2f;
             activity = AmbientLifeActivity.Walking;
         }
         else if (cycle < 68f)
@@ -54,8 +54,8 @@ public sealed partial class Simulation
             // full side-to-side turns in that time.
             var v = (cycle - 42f) / 26f;
             var z = -19f + v * 37f;
-            var cross = MathF.Sin(v * MathF.Tau * 2f) * FootCameraMinDistance;
-            position = At(-5f + cross, PartsSkiSurface(z) + ViewBobRise, z);
+            var cross = MathF.Sin(v * MathF.Tau * 2f) * 1.6f;
+            position = At(-5f + cross, PartsSkiSurface(z) + .025f, z);
             forward = -forward + right * (MathF.Cos(v * MathF.Tau * 2f) * .54f);
             activity = AmbientLifeActivity.Skiing;
             pitch = -.18f;
@@ -68,11 +68,11 @@ public sealed partial class Simulation
             var toeTown = toe;
             var runTown = run;
             if (u < .2f) { position = Vector3.Lerp(snowTown, toeTown, u / .2f); forward = toeTown - snowTown; }
-            else if (u < StoryMissionReceiverTop) { position = Vector3.Lerp(toeTown, runTown, (u - .2f) / .6f); forward = runTown - toeTown; }
-            else { position = Vector3.Lerp(runTown, low, (u - StoryMissionReceiverTop) / .2f); forward = low - runTown; }
+            else if (u < .8f) { position = Vector3.Lerp(toeTown, runTown, (u - .2f) / .6f); forward = runTown - toeTown; }
+            else { position = Vector3.Lerp(runTown, low, (u - .8f) / .2f); forward = low - runTown; }
             // Walking back starts after the whole stair distance; the three branches match the
             // three Lerp legs of 20%, 60% and 20% of the time.
-            distance += stairs + (u < .2f ? Flat(snowTown, toeTown) * u / .2f : u < StoryMissionReceiverTop ? Flat(snowTown, toeTown) + Flat(toeTown, runTown) * (u - .2f) / .6f : Flat(snowTown, toeTown) + Flat(toeTown, runTown) + Flat(runTown, low) * (u - StoryMissionReceiverTop) / .2f);
+            distance += stairs + (u < .2f ? Flat(snowTown, toeTown) * u / .2f : u < .8f ? Flat(snowTown, toeTown) + Flat(toeTown, runTown) * (u - .2f) / .6f : Flat(snowTown, toeTown) + Flat(toeTown, runTown) + Flat(runTown, low) * (u - .8f) / .2f);
             activity = AmbientLifeActivity.Walking;
         }
         else
@@ -97,7 +97,7 @@ public sealed partial class Simulation
         static float Top(int z) => z < -18 ? 14.2f : z >= 17 ? 1f : 2 + (16 - z) / 3;
         if (!float.IsFinite(localZ)) throw new ArgumentOutOfRangeException(nameof(localZ));
         if (localZ < -18) return 14.2f;
-        if (localZ >= ChessPartnerRange) return 1f;
+        if (localZ >= 18f) return 1f;
         var row = (int)MathF.Floor(localZ); var a = Top(row); var b = Top(row - 1);
         // Within a row the height eases from the higher neighbour row down to this row, so the
         // surface has no hard steps.
@@ -107,7 +107,7 @@ public sealed partial class Simulation
     private void CollectAmbientCoasterRiders(Vector3 eye, float radius, List<AmbientLifePose> output)
     {
         if (Edition != WorldEdition.Parts || !ThemeParkRideAvailable) return;
-        var reach = MathF.Min(radius, CoopSwitchTimeLimit) + 12f;
+        var reach = MathF.Min(radius, 180f) + 12f;
         if (Vector3.DistanceSquared(eye, ThemeParkRideCartPosition) > reach * reach) return;
         var moving = !ThemeParkRideAtStation;
         // Stops at 64 poses in total, sharing the cap used by the main collect loop.
@@ -130,12 +130,12 @@ public sealed partial class Simulation
         float displacement = 0;
         void Avoid(Vector3 feet)
         {
-            if (MathF.Abs(feet.Y - pose.Position.Y) > FootCameraMinDistance) return;
+            if (MathF.Abs(feet.Y - pose.Position.Y) > 1.6f) return;
             var delta = feet - pose.Position; delta.Y = 0; var distance = delta.Length();
-            if (distance >= FootCameraMinDistance) return;
+            if (distance >= 1.6f) return;
             // The figure steps away from the player's side, and the push fades as the distance
             // grows beyond 0.5; only the largest push among all players is used.
-            var side = (Vector3.Dot(delta, right) >= 0 ? -1f : 1f) * VergeDepth * (1 - AmbientEase((distance - .5f) / 1.1f));
+            var side = (Vector3.Dot(delta, right) >= 0 ? -1f : 1f) * .75f * (1 - AmbientEase((distance - .5f) / 1.1f));
             if (MathF.Abs(side) > MathF.Abs(displacement)) displacement = side;
         }
         for (var i = 1; i <= 4; i++) if (IsLocalPlayerActive(i)) Avoid(LocalPlayer(i).Position);
@@ -198,7 +198,7 @@ public sealed partial class Simulation
                     pose = AvoidAmbientPlayers(pose, route); pose = pose with { Solid = pose.Activity != AmbientLifeActivity.Sitting };
                 }
                 if (authored.Kind == AmbientLifeKind.SkiChair && Edition == WorldEdition.Parts)
-                    pose = pose with { HasPassenger = AmbientWrap(clock + authored.Phase, 80f) < WaterWildlifeRadius };
+                    pose = pose with { HasPassenger = AmbientWrap(clock + authored.Phase, 80f) < 36f };
             }
             // Ski lift poses are allowed an extra 30 instead of 5, since the lift reaches far
             // beyond its sampled position.
@@ -218,10 +218,10 @@ public sealed partial class Simulation
     private static float AmbientWrap(float value, float period) { var wrapped = value % period; return wrapped < 0 ? wrapped + period : wrapped; }
     private static float AmbientLifeReach(AmbientLifeKind kind, float radius) => kind switch
     {
-        AmbientLifeKind.Airplane => FigureGridSpacing,
+        AmbientLifeKind.Airplane => 450f,
         AmbientLifeKind.Helicopter => 260f,
         AmbientLifeKind.Balloon => 360f,
-        _ => MathF.Min(radius, CoopSwitchTimeLimit),
+        _ => MathF.Min(radius, 180f),
     };
     private void EnsureAmbientLifeRoutes()
     {
@@ -338,10 +338,10 @@ public sealed partial class Simulation
         AddAmbientRoute("air:1", AmbientLifeKind.Airplane, airport + new Vector3(-220, 110, -160), airport + new Vector3(220, 110, 160), 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         AddAmbientRoute("air:2", AmbientLifeKind.Airplane, airport + new Vector3(-270, 145, -190), airport + new Vector3(270, 145, 190), 39, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         var helipad = helipadSite is { } h ? new Vector3(h.X, h.BaseY, h.Z) : airport + new Vector3(-45, 0, 20);
-        AddAmbientRoute("air:helicopter", AmbientLifeKind.Helicopter, helipad + new Vector3(-38, LandscapeOpsMaximumRadius, -28), helipad + new Vector3(38, LandscapeOpsMaximumRadius, 28), 13, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
+        AddAmbientRoute("air:helicopter", AmbientLifeKind.Helicopter, helipad + new Vector3(-38, 32f, -28), helipad + new Vector3(38, 32f, 28), 13, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
         if (legacy)
         {
-            AddAmbientRoute("air:3", AmbientLifeKind.Airplane, airport + new Vector3(-160, 78, -95), airport + new Vector3(RocketCruiseSpeed, 78, 95), 67, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
+            AddAmbientRoute("air:3", AmbientLifeKind.Airplane, airport + new Vector3(-160, 78, -95), airport + new Vector3(160f, 78, 95), 67, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
             var fireSite = _worldAttractions.Find(s => s.Id == "brickfire");
             // A site record with a null Id is treated as not found; the rescue route then circles
             // 48 above the helipad instead.
@@ -350,8 +350,8 @@ public sealed partial class Simulation
         }
         if (skiSite is { } slope)
         {
-            var cycle = Edition == WorldEdition.Parts ? IndyBoulderSeconds : 6.4f;
-            ambient.slope = slope; var bottom = SlopePoint(6f, cycle, ChessPartnerRange, ref ambient); var top = SlopePoint(6f, cycle + 13f, -20f, ref ambient);
+            var cycle = Edition == WorldEdition.Parts ? 3.4f : 6.4f;
+            ambient.slope = slope; var bottom = SlopePoint(6f, cycle, 18f, ref ambient); var top = SlopePoint(6f, cycle + 13f, -20f, ref ambient);
             AddAmbientRoute("ski:rig", AmbientLifeKind.SkiLift, bottom, top, 0, AmbientLifeActivity.Walking, AmbientLifeActivity.Walking, c: ref ambient);
             var seats = legacy ? 6 : 4;
             // Chairs are spaced evenly over the 80-second loop, e.g. six seats start 13.33 seconds
@@ -368,8 +368,8 @@ public sealed partial class Simulation
                 if (park.Id == "brickpark")
                 {
                     var fair = new ParkScope { park = park };
-                    AddAmbientRoute("fair:visitor", AmbientLifeKind.Person, ParkPoint(-12f, RestSeconds, ref fair), ParkPoint(-19f, RestSeconds, ref fair), 18f, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
-                    AddAmbientRoute("fair:caretaker", AmbientLifeKind.Person, ParkPoint(14f, CityPointerPiece, ref fair), ParkPoint(20f, CityPointerPiece, ref fair), 29f, AmbientLifeActivity.Sweeping, AmbientLifeActivity.Waving, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
+                    AddAmbientRoute("fair:visitor", AmbientLifeKind.Person, ParkPoint(-12f, 25f, ref fair), ParkPoint(-19f, 25f, ref fair), 18f, AmbientLifeActivity.Waving, AmbientLifeActivity.Shopping, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
+                    AddAmbientRoute("fair:caretaker", AmbientLifeKind.Person, ParkPoint(14f, 24f, ref fair), ParkPoint(20f, 24f, ref fair), 29f, AmbientLifeActivity.Sweeping, AmbientLifeActivity.Waving, park.QuarterTurns * MathF.PI * .5f, c: ref ambient);
                     break;
                 }
             if (PartsLayoutVersion >= 7)
@@ -422,7 +422,7 @@ public sealed partial class Simulation
                 if (support is not { } floor) { clear = false; break; }
                 point.Y = floor;
                 var radius = Edition == WorldEdition.Parts ? .95f : .38f;
-                var feet = point + new Vector3(-radius, ViewBobRise, -radius);
+                var feet = point + new Vector3(-radius, .025f, -radius);
                 var head = point + new Vector3(radius, 1.85f, radius);
                 if (World.PartWorld != null)
                 {

@@ -98,7 +98,7 @@ public sealed unsafe partial class World
         _moonRandom = 0x2545F491u ^ (uint)Seed;
         foreach (var actor in _life) if (IsMoonLife(actor)) { actor.Wake = 0; actor.Bed = 2; }
         // Moon walker speed is scaled once at start; calling this again would scale it again.
-        foreach (var actor in _moonWalkers) actor.Speed *= LiftDoorSeconds;
+        foreach (var actor in _moonWalkers) actor.Speed *= 0.8f;
     }
     private void UpdateMoonLife(float dt, ReadOnlySpan<TownLifePerson> people)
     {
@@ -182,8 +182,8 @@ public sealed unsafe partial class World
         {
             _placedDoorEntries.Clear(); _placedDoorsRevision = PlacedTownSetRevision; _placedDoorsInstall = _townInstall;
             foreach (var set in _placedTownSets.Values)
-                if (PlacedTownDoorSource(set.Building, out var origin, out var recipe, out var doors) && doors!.Length != 0)
-                    _placedDoorEntries.Add((set, recipe, doors, _doorExtents.TryGetValue(recipe.Source, out var extent) ? extent : HorseGravity));
+                if (PlacedTownDoorSource(set.Building, out _, out var recipe, out var doors) && doors!.Length != 0)
+                    _placedDoorEntries.Add((set, recipe, doors, _doorExtents.TryGetValue(recipe.Source, out var extent) ? extent : 12f));
             int count = _placedDoorEntries.Count;
             if (_placedDoorX.Length < count) { _placedDoorX = new float[count]; _placedDoorZ = new float[count]; _placedDoorExtent = new float[count]; }
             for (int i = 0; i < count; i++)
@@ -298,7 +298,7 @@ public sealed unsafe partial class World
         if (earlier == 0) return;
         // When the origin map reaches 16384 entries it is wiped whole, so older restored
         // generations then count as their own lineage.
-        if (_placedTownSetOrigin.Count >= 16384) _placedTownSetOrigin.Clear();
+        if (_placedTownSetOrigin.Count >= MaximumPlacedTownSetOrigins) _placedTownSetOrigin.Clear();
         // Stores the root of the earlier generation rather than the earlier generation itself, so
         // chains of restores resolve to one origin in a single lookup.
         _placedTownSetOrigin[restored] = PlacedTownSetLineage(earlier);
@@ -333,7 +333,7 @@ public sealed unsafe partial class World
     /// Placed sets occupy building numbers PlacedTownSetBase up to 4095 above it; the set's
     /// dictionary key is the offset from that base.
     /// </summary>
-    public static bool IsPlacedTownSetBuilding(int building) => building >= PlacedTownSetBase && building < PlacedTownSetBase + 4096;
+    public static bool IsPlacedTownSetBuilding(int building) => building >= PlacedTownSetBase && building < PlacedTownSetBase + MaximumPlacedTownSets;
     public bool TryGetPlacedTownSet(int building, out PlacedTownSet set)
     { set = default; return IsPlacedTownSetBuilding(building) && _placedTownSets.TryGetValue(building - PlacedTownSetBase, out set); }
     private static bool ModelBoxes(string source, out (Vector3 Min, Vector3 Max)[]? boxes)

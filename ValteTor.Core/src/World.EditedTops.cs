@@ -19,7 +19,7 @@ public sealed partial class World : IBlockSink
             {
                 int ox = (int)(key >> 32) * Chunk.SX, oz = (int)(uint)key * Chunk.SZ;
                 foreach (int index in cells.Keys)
-                    columns.Add(((long)(ox + index % 16) << 32) ^ (uint)(oz + index / 16 % 16));
+                    columns.Add(((long)(ox + index % Chunk.SX) << 32) ^ (uint)(oz + index / Chunk.SX % Chunk.SZ));
             }
         }
         Collect(_edits);

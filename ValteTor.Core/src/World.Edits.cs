@@ -40,7 +40,7 @@ public sealed partial class World : IBlockSink
             cells.AddRange(edits.Keys);
             cells.Sort();
             foreach (int index in cells)
-                into.Add((ox + index % 16, index / 256, oz + index / 16 % 16, edits[index]));
+                into.Add((ox + index % Chunk.SX, index / (Chunk.SX * Chunk.SZ), oz + index / Chunk.SX % Chunk.SZ, edits[index]));
         }
     }
 
@@ -194,7 +194,7 @@ public sealed partial class World : IBlockSink
             int ox = (int)(key >> 32) * Chunk.SX, oz = (int)(uint)key * Chunk.SZ;
             foreach (int index in edits.Keys)
             {
-                long cell = CircuitKey(ox + index % 16, index / 256, oz + index / 16 % 16);
+                long cell = CircuitKey(ox + index % Chunk.SX, index / (Chunk.SX * Chunk.SZ), oz + index / Chunk.SX % Chunk.SZ);
                 if (_naturalCircuitCells.TryGetValue(cell, out var natural)) _knownCircuitCells[cell] = natural;
                 else _knownCircuitCells.Remove(cell);
             }

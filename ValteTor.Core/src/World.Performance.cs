@@ -15,17 +15,17 @@ public sealed partial class World : IBlockSink
         EnsureTownMiniStories();
         foreach (MiniStoryState state in _miniStories)
         {
-            int cell = -1, committed = 0;
+            int queuePlace = -1, committed = 0;
             bool owned = _miniNpcSeats.TryGetValue(state.Id.Key, out MiniNpcSeat seat);
             if (state.RideBuilding >= 0 && _miniQueues.TryGetValue(state.RideBuilding, out List<long>? queue))
-                cell = queue.IndexOf(state.Id.Key);
+                queuePlace = queue.IndexOf(state.Id.Key);
             if (_miniProps.TryGetValue(state.Id.Key, out MiniProp[]? props))
                 foreach (MiniProp prop in props)
                     if (prop.Phase != TownStoryPropPhase.Held) committed++;
             output.Add(new TownStoryRoutineState(state.Id, state.Story, state.Step, state.Cycle,
                 state.Stage, state.Action, state.At, state.Home, state.Visible, state.Entered,
                 state.Blocked, state.PhysicalReady, state.LastNearTick == _miniTick, state.Started,
-                state.Due, state.Door, state.RideBuilding, cell, owned, owned && seat.Committed,
+                state.Due, state.Door, state.RideBuilding, queuePlace, owned, owned && seat.Committed,
                 owned && seat.Moved, committed, state.Name, state.Job, state.District,
                 state.OwnRoutine, state.Length));
         }
@@ -81,7 +81,7 @@ public sealed partial class World : IBlockSink
 
     /// <summary>
     /// Packs the floored X cell into the high 32 bits and the floored Z cell into the low 32; the
-    /// uint cast keeps a negative Z from sign-extending over X. Example with MiniCell 8: X=-3, Z=17
+    /// uint cast keeps a negative Z from sign-extending over X. Example with MiniCell 32: X=-3, Z=70
     /// gives cells -1 and 2, key 0xFFFFFFFF_00000002.
     /// </summary>
     private static long MiniCellKey(Vector3 at) =>
@@ -172,7 +172,7 @@ public sealed partial class World : IBlockSink
                         if (Array.IndexOf(vehicleRows[row].Instances, source.Torso) < 0) continue;
                         // A torso on a vehicle row of another kind, or on a kind-6 row with no
                         // live actor, is marked -2 and skipped below.
-                        if (vehicleRows[row].Kind == 6 && lives.TryGetValue((sourceBuilding, row), out actor))
+                        if (vehicleRows[row].Kind == RealTownVehicle.Life && lives.TryGetValue((sourceBuilding, row), out actor))
                         {
                             group = row;
                             break;
@@ -258,7 +258,7 @@ public sealed partial class World : IBlockSink
                 {
                     if (state.Job.Length == 0 && binding.Job.Length > 0) state.Job = binding.Job;
                     if (state.Name.Length == 0 && binding.Name.Length > 0) state.Name = binding.Name;
-                    state.PropFloorDrop = Math.Clamp(binding.PropFloorDrop, BusWindowTurn, 1.5f);
+                    state.PropFloorDrop = Math.Clamp(binding.PropFloorDrop, 0.4f, 1.5f);
                     state.RideOutOfReach = binding.RideOutOfReach;
                     string model = plan[sourceBuilding].Model;
                     // A prop is kept only when every instance it names belongs to this figure or
@@ -290,7 +290,7 @@ public sealed partial class World : IBlockSink
                     state.Along = new float[state.Route.Length];
                     for (int point = 1; point < state.Route.Length; point++)
                         state.Along[point] = state.Along[point - 1] + Vector3.Distance(state.Route[point - 1], state.Route[point]);
-                    if (state.Length > RideEyeAhead)
+                    if (state.Length > 0.1f)
                     {
                         state.Capabilities |= TownMiniStoryCapability.LocalRoute;
                         state.S = ProjectMiniRoute(state, state.At);
@@ -502,7 +502,7 @@ public sealed partial class World : IBlockSink
         _miniPicked.Clear();
         maximum = Math.Clamp(maximum, 1, MaximumTownStoryPosesPerView);
         // Only the first four viewers are served, matching the per-view queues.
-        for (int view = 0; view < viewers.Length && view < 4; view++)
+        for (int view = 0; view < viewers.Length && view < MaximumTownStoryViews; view++)
         {
             Vector3 at = viewers[view];
             PriorityQueue<MiniStoryState, (float Distance, long Key)> picks = _miniPicks[view];
@@ -535,8 +535,8 @@ public sealed partial class World : IBlockSink
         {
             if (!visited.Add(state.Id.Key)) continue;
             float distance = Vector3.DistanceSquared(SampleMiniPosition(state), at);
-            // 12100 is 110 squared, the pose radius around each viewer.
-            if (distance > 12100f) continue;
+            // TownStoryViewDistance is the pose radius around each viewer.
+            if (distance > TownStoryViewDistance * TownStoryViewDistance) continue;
             // The priority is negated so Dequeue drops the farthest figure, keeping the nearest
             // `maximum` ones. Ties on distance drop the higher key.
             picks.Enqueue(state, (-distance, -state.Id.Key));
@@ -550,7 +550,7 @@ public sealed partial class World : IBlockSink
         output.Clear();
         EnsureTownMiniStories();
         // The total budget is the per-view cap times the number of viewers served, at most four.
-        int maximum = Math.Clamp(maxPerView, 1, MaximumTownStoryPosesPerView) * Math.Min(4, viewers.Length);
+        int maximum = Math.Clamp(maxPerView, 1, MaximumTownStoryPosesPerView) * Math.Min(MaximumTownStoryViews, viewers.Length);
         // Non-authoritative worlds only relay replicated poses, filtered by the same radius.
         if (!TownStoriesAuthoritative)
         {
@@ -559,7 +559,7 @@ public sealed partial class World : IBlockSink
                 if (output.Count >= maximum) break;
                 TownStoryFigurePose pose = MiniReplicaSeatPose(state);
                 foreach (Vector3 at in viewers)
-                    if (Vector3.DistanceSquared(pose.WorldFoot, at) < 12100f) { output.Add(pose); break; }
+                    if (Vector3.DistanceSquared(pose.WorldFoot, at) < TownStoryViewDistance * TownStoryViewDistance) { output.Add(pose); break; }
             }
             return;
         }
@@ -598,7 +598,7 @@ public sealed partial class World : IBlockSink
         dog.Hidden = !MiniShown(state);
         // Falls back to the actor's facing when the story has no usable forward. The fallback
         // dereferences Life, so it assumes a dog is only set on figures with a life actor.
-        Vector3 front = state.Forward.LengthSquared() > RideEyeAhead
+        Vector3 front = state.Forward.LengthSquared() > 0.1f
             ? state.Forward : new Vector3(MathF.Sin(state.Life!.Facing), 0, MathF.Cos(state.Life.Facing));
         Vector3 right = Vector3.Cross(Vector3.UnitY, front);
         // In a doorway the dog lines up behind the owner; otherwise it walks behind and to the
