@@ -244,13 +244,13 @@ public sealed partial class World
         {
             // The river street and the river-east and strand streets never block a stroll.
             if (i == RiverStreet || i == RiverEastStreet || i == StrandStreet) continue;
-            var (min, max, position, level, half) = TownStreets[i];
+            var (min, max, middle, driveLane, walkLane) = TownStreets[i];
             bool axisZ = StreetAlongZ(i);
             float along = axisZ ? z : x;
             float across = axisZ ? x : z;
-            // Streets are widened by their larger half-size plus 3 units on every side.
-            float margin = MathF.Max(level, half) + 3f;
-            if (along >= min - margin && along <= max + margin && MathF.Abs(across - position) < margin)
+            // Streets are widened by their farther lane plus 3 units on every side.
+            float margin = MathF.Max(driveLane, walkLane) + 3f;
+            if (along >= min - margin && along <= max + margin && MathF.Abs(across - middle) < margin)
                 return true;
         }
         return false;

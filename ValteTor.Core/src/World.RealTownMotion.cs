@@ -135,7 +135,7 @@ public sealed partial class World : IBlockSink
         var crane = car.Crane!;
         if (crane.Slews)
         {
-            car.YawRate = steering * 0.5f;
+            car.YawRate = steering * CraneSlewRate;
             float turn = car.YawRate * dt, cos = MathF.Cos(turn), sin = MathF.Sin(turn);
             car.Forward = Vector2.Normalize(new Vector2(car.Forward.X * cos - car.Forward.Y * sin, car.Forward.X * sin + car.Forward.Y * cos));
             return;

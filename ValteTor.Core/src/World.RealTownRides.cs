@@ -58,7 +58,7 @@ public sealed partial class World
             // Only a kind 1 or 2 mover whose axis is nonzero and less than half vertical gets the
             // camera out along its axis, so an upright axis does not put the eye straight
             // overhead.
-            if (motion != null && motion.Kind is 1 or 2
+            if (motion != null && motion.Kind is RealTownRideMotion.Spin or RealTownRideMotion.Swing
                 && motion.Axis.LengthSquared() > 1e-6f && MathF.Abs(Vector3.Normalize(motion.Axis).Y) < 0.5f)
             {
                 Vector3 pivot = BrickPartPlacement.Rotate(motion.Pivot, ride.Quarter) + ride.Origin;
@@ -100,9 +100,9 @@ public sealed partial class World
         TrackCarPose(ride, seated.Train, seated.Car, out _, out Vector3 ahead, out _);
         var level = new Vector3(ahead.X, 0f, ahead.Z);
         level = level.LengthSquared() > 1e-4f ? Vector3.Normalize(level) : Vector3.UnitZ;
-        float height = 3.6f;
+        float height = RideViewUp;
         // Cast up from half a metre above the seat, as far as the default camera height.
-        RealTownRayHit roof = RaycastRealTown(seat + Vector3.UnitY * 0.5f, Vector3.UnitY, 3.6f);
+        RealTownRayHit roof = RaycastRealTown(seat + Vector3.UnitY * 0.5f, Vector3.UnitY, RideViewUp);
         if (roof.Hit)
         {
             // The hit distance is measured from half a metre up, so 0.5 is added back and 0.4 is
@@ -154,7 +154,7 @@ public sealed partial class World
         // Ride index -6 is a town seat rather than a catalogue ride; an index outside the ride
         // list gets the general words.
         return TryFindBoardableRealTownRide(feet, out int ride, out _)
-            ? (ride == -6 ? SeatWords
+            ? (ride == SeatRide ? SeatWords
                 : ride >= 0 && ride < _rides.Count ? RealTownRideWordsFor(_rides[ride].Model) : RealTownRideWordsFor(""))
             : RealTownRideWordsFor("");
     }
@@ -461,7 +461,7 @@ public sealed partial class World
         float[] along = RideLoopAlong(path);
         float length = along[^1];
         // one station every half metre, and never fewer than eight
-        int stations = Math.Max(8, (int)MathF.Round(length / 0.5f));
+        int stations = Math.Max(8, (int)MathF.Round(length / RideLoopSpacing));
         float metres = length / stations;
         var dense = new Vector3[stations];
         for (int s = 0, seg = 0; s < stations; s++)
@@ -482,7 +482,7 @@ public sealed partial class World
         for (int step = -reach; step <= reach; step++)
         {
             // A Gaussian with a 1.5 metre standard deviation in distance along the loop.
-            float offset = step * metres / 1.5f;
+            float offset = step * metres / RideLoopSigma;
             weights += weight[step + reach] = MathF.Exp(-0.5f * offset * offset);
         }
         var smoothed = new Vector3[stations];
@@ -509,7 +509,7 @@ public sealed partial class World
         // pending arrivals of riders no longer on a ride are dropped
         _motionDone.RemoveAll(id => !IsRidingRealTownRide(id));
         _cableArrivals.RemoveAll(id => !IsRidingRealTownRide(id));
-        dt = MathF.Min(dt, RideEyeAhead); // a long frame (cold start, a hitch) must not jump the train or skip a station
+        dt = MathF.Min(dt, 0.1f); // a long frame (cold start, a hitch) must not jump the train or skip a station
         foreach (RideState ride in _rides)
         {
             // an open imported line runs out and back, not round a loop
@@ -545,9 +545,9 @@ public sealed partial class World
                     {
                         continue;
                     }
-                    // Leaving the station restarts from the traffic-gap speed rather than from
+                    // Leaving the station restarts from 1.2 m/s rather than from
                     // standstill.
-                    train.Speed = TrafficGap;
+                    train.Speed = 1.2f;
                 }
                 foreach (RideRider rider in ride.Riders)
                 {
@@ -583,9 +583,9 @@ public sealed partial class World
                 float toStation = ride.Length - sinceStation;
                 // A climb near either end of the lap is held at 2.4 m/s at least instead of
                 // slowing under gravity.
-                if (tangent.Y > CabWall && (sinceStation < ride.Length * 0.35f || toStation < ride.Length * 0.3f))
+                if (tangent.Y > 0.12f && (sinceStation < ride.Length * 0.35f || toStation < ride.Length * 0.3f))
                 {
-                    train.Speed = MathF.Max(train.Speed, 2.4f); // momentum must clear a climb at the entrance, or the train rolls back to the station
+                    train.Speed = MathF.Max(train.Speed, RideLift); // momentum must clear a climb at the entrance, or the train rolls back to the station
                 }
                 else
                 {
@@ -593,7 +593,7 @@ public sealed partial class World
                     train.Speed += (-9.81f * tangent.Y - 0.02f * train.Speed * train.Speed - 0.15f) * dt;
                 }
                 // The clamp keeps even a steep climb moving at 1 m/s and caps the speed at 15 m/s.
-                train.Speed = Math.Clamp(train.Speed, 1f, 15f);
+                train.Speed = Math.Clamp(train.Speed, 1f, RideMaxSpeed);
                 if (ride.Level || ride.Mode == RealTownRide.Cruise)
                 {
                     train.Speed = ride.Ride.Speed > 0f ? MathF.Max(train.Speed, ride.Ride.Speed) : LevelRideSpeed(ride.Model, train.Speed, dt);
@@ -617,7 +617,7 @@ public sealed partial class World
                     // seven seconds.
                     train.Distance = ride.Station;
                     train.Speed = 0f;
-                    train.Wait = 7f;
+                    train.Wait = RideStationWait;
                     foreach (RideRider rider in ride.Riders)
                     {
                         if (rider.Train == t && rider.Moved)
@@ -670,7 +670,7 @@ public sealed partial class World
             // The gondola moves exactly onto the stop, not past it.
             train.Distance = (train.Distance + to) % ride.Length;
             train.Speed = 0f;
-            train.Wait = ride.Ride.Load > 0f ? ride.Ride.Load : 8f;
+            train.Wait = ride.Ride.Load > 0f ? ride.Ride.Load : RideCableWait;
             // Moved is reset so NextCableStop treats this stop as the one just left.
             train.Moved = 0f;
             for (int i = ride.Riders.Count - 1; i >= 0; i--)

@@ -30,12 +30,12 @@ public sealed partial class World : IBlockSink
         // Watch state 1 means heading to the safe viewing spot, 2 means cheering for the fire
         // brigade, and 3 means walking back; only 3 targets WatchHome, all others target
         // WatchSpot.
-        if(life.Watch!=0){
+        if(life.Watch!=WatchNone){
             // Una persona que para y mira una emergencia tiene una intención
             // completa: primero observa, luego retoma su ronda.
-            bool returning=life.Watch==3;
+            bool returning=life.Watch==WatchBack;
             purpose=new(label,returning?"het punt waar de ronde werd onderbroken":"de veilige kijkplek op de stoep",
-                returning?"loopt terug naar zijn eigen ronde":life.Watch==2?"juicht voor de brandweer":"blijft op veilige afstand bij de brand",
+                returning?"loopt terug naar zijn eigen ronde":life.Watch==WatchCheer?"juicht voor de brandweer":"blijft op veilige afstand bij de brand",
                 "Bij een brand maken we ruimte voor de brandweer. Mijn gewone taak wacht even.",
                 "Daarna pak ik mijn eigen ronde weer op.",returning?life.WatchHome:life.WatchSpot,false,0);
             return true;
@@ -52,7 +52,7 @@ public sealed partial class World : IBlockSink
                 "Daarna volg ik mijn wandelmaatje weer langs hetzelfde pad terug.",ownerAt,false,0);return true;}
         // Only one robbery is active at a time: _robbing indexes _robbers, and every officer
         // describes that same thief. Stage 2 is custody, which also sets the busy flag.
-        if(info.Role==TownLifeRole.Officer&&_robbing>=0){var thief=_robbers[_robbing];bool custody=thief.Stage==2;
+        if(info.Role==TownLifeRole.Officer&&_robbing>=0){var thief=_robbers[_robbing];bool custody=thief.Stage==RobberCaught;
             purpose=new(label,thief.Runner.Info.Name,custody?"houdt de gevangen boef in het oog":"volgt het spoor van de boef",
                 "Ik volg "+thief.Runner.Info.Name+" zodat de buit terug kan naar de eigenaar.",
                 "Na de vangst wordt de boef naar een cel gebracht.",thief.Runner.At,custody,0);return true;}
@@ -60,10 +60,10 @@ public sealed partial class World : IBlockSink
         // fleeing, 2 surrendering and 3 in the cell; only stage 3 counts as busy. A robber found
         // in no entry falls through.
         if(info.Role==TownLifeRole.Robber){foreach(var r in _robbers)if(ReferenceEquals(r.Runner,life)||ReferenceEquals(r.Prisoner,life)){
-                string state=r.Stage==3?"wacht in zijn cel":r.Stage==2?"geeft zich over":r.Stage==1?"vlucht langs de stoep":"wacht buiten het boevenverhaal";
-                purpose=new(label,(r.Stage is 2 or 3)?"de gevangenis":"het einde van de vluchtroute",state,
+                string state=r.Stage==RobberJailed?"wacht in zijn cel":r.Stage==RobberCaught?"geeft zich over":r.Stage==RobberFleeing?"vlucht langs de stoep":"wacht buiten het boevenverhaal";
+                purpose=new(label,(r.Stage is RobberCaught or RobberJailed)?"de gevangenis":"het einde van de vluchtroute",state,
                     "De buit moet terug naar de eigenaar. De politie probeert mij daarom te stoppen.",
-                    "Na mijn tijd in de cel mag ik opnieuw beginnen.",life.At,r.Stage==3,0);return true;}}
+                    "Na mijn tijd in de cel mag ik opnieuw beginnen.",life.At,r.Stage==RobberJailed,0);return true;}}
         if(_lifeGoalOf.TryGetValue(life,out var goal)){
             // Bus goals need at least six points, because index 2 is the outbound target and index
             // 5 is the return target. Shorter bus goals use the generic goal text.
@@ -79,10 +79,10 @@ public sealed partial class World : IBlockSink
                     "Na mijn bezoek maak ik ook de terugreis met de bus.",goal.Points[arrived?5:2],goal.Stage==0,0);return true;}
             // Stages 0 and 4 are about home, so their place is "thuis" whatever the goal place is;
             // an empty goal place falls back to the district name.
-            bool home=goal.Stage==0||goal.Stage==4;string goalPlace=home?"thuis":goal.Goal.Place;
+            bool home=goal.Stage==GoalHome||goal.Stage==GoalBack;string goalPlace=home?"thuis":goal.Goal.Place;
             if(string.IsNullOrWhiteSpace(goalPlace))goalPlace=LifeDistrict(info);
-            string task=GoalPurposeTask(goal.Goal.Activity);string state=goal.Stage==0?"rust thuis":goal.Stage==4?"gaat terug naar huis":
-                goal.Stage==3?task+" bij "+goalPlace:goal.Stage==2?"maakt een tussenstop op weg naar "+goalPlace:"is op weg naar "+goalPlace;
+            string task=GoalPurposeTask(goal.Goal.Activity);string state=goal.Stage==GoalHome?"rust thuis":goal.Stage==GoalBack?"gaat terug naar huis":
+                goal.Stage==GoalThere?task+" bij "+goalPlace:goal.Stage==GoalStopped?"maakt een tussenstop op weg naar "+goalPlace:"is op weg naar "+goalPlace;
             // An empty point list keeps the actor's own position. Home stages target the first
             // point, all others the last point.
             var returnedAt=goal.Points.Length==0?life.At:home?goal.Points[0]:goal.Points[^1];
@@ -97,14 +97,14 @@ public sealed partial class World : IBlockSink
                 "queue"=>"Als ik aan de beurt ben, gaat mijn bezoek verder.",
                 "dog"=>"Daarna wacht ik bij mijn speelmaatje op de volgende worp.", "ski"=>"Na deze afdaling begint mijn volgende ronde op de piste.",
                 "exhibit"=>"Overdag sta ik stil; 's nachts volg ik mijn museumronde.",
-                _=>goal.Stage==0?"Daarna begint mijn volgende ronde naar "+goal.Goal.Place+".":goal.Stage==4?"Thuis rust ik uit; daarna begint mijn volgende ronde.":"Ik maak mijn taak hier af en ga daarna terug langs mijn eigen route.",};
+                _=>goal.Stage==GoalHome?"Daarna begint mijn volgende ronde naar "+goal.Goal.Place+".":goal.Stage==GoalBack?"Thuis rust ik uit; daarna begint mijn volgende ronde.":"Ik maak mijn taak hier af en ga daarna terug langs mijn eigen route.",};
             // The donut friend gets custom text: carrying the box home applies when UsingAlt is
             // set or at stage 4, and otherwise she is still fetching.
             string reason=info.Job=="vriend-donuts"?
-                (goal.UsingAlt||goal.Stage==4?"Ik heb een doos donuts gehaald bij "+goal.Goal.Place+". Nu neem ik ze mee naar huis voor mijn vriendinnen!":"Ik haal donuts bij "+goal.Goal.Place+". Daarna neem ik de doos mee terug voor mijn vriendinnen.")
+                (goal.UsingAlt||goal.Stage==GoalBack?"Ik heb een doos donuts gehaald bij "+goal.Goal.Place+". Nu neem ik ze mee naar huis voor mijn vriendinnen!":"Ik haal donuts bij "+goal.Goal.Place+". Daarna neem ik de doos mee terug voor mijn vriendinnen.")
                 :GoalPurposeReason(info,goal.Goal);
             // Busy means resting at home (stage 0) or doing the task at the goal (stage 3).
-            purpose=new(info.Name+" · "+task,goalPlace,state,reason,stop,returnedAt,(goal.Stage==0||goal.Stage==3),0);return true;}
+            purpose=new(info.Name+" · "+task,goalPlace,state,reason,stop,returnedAt,(goal.Stage==GoalHome||goal.Stage==GoalThere),0);return true;}
         if(_lifeAgendas.TryGetValue(life,out var agenda)){
             // The target position comes from the lane point at the agenda target, not from the
             // actor, so the placard shows where the actor is heading.

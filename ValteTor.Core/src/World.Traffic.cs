@@ -110,11 +110,11 @@ public sealed partial class World
                     feet.Y < actual.Y - 3f ||
                     feet.Y > actual.Y + actual.Height + 1.5f)
                     continue;
-                if (actualDistance >= 4.5f) continue;
+                if (actualDistance >= AirBoardReach) continue;
             }
             else if (MathF.Abs(feet.Y - actual.Y -
                 (actual.Crane?.FloorOffset ?? 0f)) > 2f ||
-                actualDistance >= 2.4f ||
+                actualDistance >= TownDriveReach ||
                 RiderAway(actual) && !actual.Taken)
                 continue;
             if (actualDistance >= nearest) continue;
@@ -124,7 +124,7 @@ public sealed partial class World
         }
         // Parked homes must beat a reach of 2.4 even when no moving vehicle matched. This keeps
         // the limit for parked vehicles the same as for moving ones.
-        nearest = MathF.Min(nearest, 2.4f);
+        nearest = MathF.Min(nearest, TownDriveReach);
         for (int i = 0; i < parked.Length; i++)
         {
             var home = parked[i];
