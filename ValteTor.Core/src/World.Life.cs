@@ -32,7 +32,7 @@ namespace ValteTor.Core {
                 if (_lifePigeonSpots != null) return _lifePigeonSpots;
                 var spots = new System.Collections.Generic.List<System.Numerics.Vector2>();
                 var posts = new System.Collections.Generic.List<(System.Numerics.Vector2 At, float Clear)>(LifePosts());
-                void Try(float tx, float tz) {
+                void TryAddSpot(float tx, float tz) {
                     var w = new System.Numerics.Vector2(tx + 0.3f * MathF.Sin(tz * 3.1f), tz + 0.3f * MathF.Cos(tx * 2.3f)); // wobble keeps spots off a strict grid
                     float dCentre = System.Numerics.Vector2.Distance(w, new(64f, 0f));
                     if (dCentre < 6.6f || MathF.Abs(dCentre - 7.6f) < 1.1f || InBench(w, 0.4f)) return;
@@ -45,7 +45,7 @@ namespace ValteTor.Core {
                 }
                 for (float tx = 49.5f; tx <= 79.5f; tx += 0.75f)
                     for (float tz = -14.5f; tz <= 14.5f; tz += 0.75f)
-                        Try(tx, tz);
+                        TryAddSpot(tx, tz);
                 return _lifePigeonSpots = spots;
             }
         }
