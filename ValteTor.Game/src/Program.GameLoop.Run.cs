@@ -52,8 +52,8 @@ namespace ValteTor.Game
                     // weather and time of day.
                     int referenceWidth = 1600, referenceHeight = 900;
                     // An empty value means no single-atmosphere filter is passed on.
-                    string referenceDay = "";
-                    float referenceEye = 0.31f;
+                    string referenceOnly = "";
+                    float referenceDay = 0.31f;
                     string referenceWeather = "rain";
                     foreach (string referenceArg in args)
                     {
@@ -66,12 +66,12 @@ namespace ValteTor.Game
                             string[] parts = referenceArg.Substring("--look-size=".Length).Split('x');
                             if (parts.Length == 2) { referenceWidth = int.Parse(parts[0]); referenceHeight = int.Parse(parts[1]); }
                         }
-                        else if (referenceArg.StartsWith("--look-only=", StringComparison.OrdinalIgnoreCase)) referenceDay = referenceArg.Substring("--look-only=".Length);
+                        else if (referenceArg.StartsWith("--look-only=", StringComparison.OrdinalIgnoreCase)) referenceOnly = referenceArg.Substring("--look-only=".Length);
                         else if (referenceArg.StartsWith("--look-weather=", StringComparison.OrdinalIgnoreCase)) referenceWeather = referenceArg.Substring("--look-weather=".Length);
-                        else if (referenceArg.StartsWith("--look-day=", StringComparison.OrdinalIgnoreCase)) referenceEye = float.Parse(referenceArg.Substring("--look-day=".Length), CultureInfo.InvariantCulture);
+                        else if (referenceArg.StartsWith("--look-day=", StringComparison.OrdinalIgnoreCase)) referenceDay = float.Parse(referenceArg.Substring("--look-day=".Length), CultureInfo.InvariantCulture);
                     }
                     // The text after "=" is passed through as is; this branch does not check it.
-                    Environment.ExitCode = RunBrickReference(maintenanceArg.Substring("--brick-reference=".Length), referenceWidth, referenceHeight, referenceDay, referenceEye, referenceWeather, 75);
+                    Environment.ExitCode = RunBrickReference(maintenanceArg.Substring("--brick-reference=".Length), referenceWidth, referenceHeight, referenceOnly, referenceDay, referenceWeather, 75);
                     return;
                 }
                 // This uses the same "--look-size" and "--look-only" parsing as the reference

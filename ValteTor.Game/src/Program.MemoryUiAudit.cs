@@ -48,10 +48,10 @@ internal static partial class Program
                     long before = GC.GetTotalMemory(true);
                     for (int round = 0; round < 3; round++)
                     {
-                        panels.AuditPanel("menu-memories", () => { sim.PauseOpen = true; sim.PausePage = 2; }, panels.PausePanel, 1100, PauseHeight(sim), renderer.SetPauseImage, split, false, ref view);
+                        panels.AuditPanel("menu-memories", () => { sim.PauseOpen = true; sim.PausePage = 2; }, panels.PausePanel, PauseWidth, PauseHeight(sim), renderer.SetPauseImage, split, false, ref view);
                         panels.AuditPanel("photo-book", panels.SelectFirstPhoto, panels.PhotosPanel, 1000, PhotoGalleryHeight(), renderer.SetPhotoGalleryImage, split, false, ref view);
                         panels.AuditPanel("diary", () => sim.DiaryOpen = true, panels.DiaryPanel, 1000, DiaryHeight(sim), renderer.SetDiaryImage, split, false, ref view);
-                        panels.AuditPanel("adventure-book", () => sim.AdventureBookOpen = true, panels.AdventurePanel, 1100, AdventureBookHeight(), renderer.SetAdventureBookImage, split, false, ref view);
+                        panels.AuditPanel("adventure-book", () => sim.AdventureBookOpen = true, panels.AdventurePanel, AdventureBookWidth, AdventureBookHeight(), renderer.SetAdventureBookImage, split, false, ref view);
                     }
                     AuditAllesDicht(sim);
                     long growth = GC.GetTotalMemory(true) - before;

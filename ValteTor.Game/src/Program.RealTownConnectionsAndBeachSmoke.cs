@@ -40,10 +40,10 @@ internal static partial class Program
             // falls back to +1.
             if (spin == 0f)
             {
-                float day = sim.Camera.Yaw;
+                float yawBefore = sim.Camera.Yaw;
                 sim.Update(new FrameInput { LookYaw = 0.2f }, 1.0f / 30.0f);
-                float sign = Wrap(sim.Camera.Yaw - day);
-                spin = MathF.Abs(sign) > 0.05f ? MathF.Sign(sign) : 1f;
+                float turned = Wrap(sim.Camera.Yaw - yawBefore);
+                spin = MathF.Abs(turned) > 0.05f ? MathF.Sign(turned) : 1f;
             }
             float length = 0f;
             for (int i = 1; i < path.Length; i++)
@@ -58,12 +58,12 @@ internal static partial class Program
             var goal = LocalSpawn(path[^1], 0);
             for (int i = 0; i < steps && !arrived; i++)
             {
-                var eye = sim.Player.Position;
-                while (leg < path.Length - 1 && XZ(eye, LocalSpawn(path[leg], 0)) < 1.2f) leg++;
+                var feet = sim.Player.Position;
+                while (leg < path.Length - 1 && FlatDistance(feet, LocalSpawn(path[leg], 0)) < 1.2f) leg++;
                 // Arrival compares only X and Z, so the goal's height of 0 plays no part.
-                if (XZ(eye, goal) < 1.2f) { arrived = true; break; }
+                if (FlatDistance(feet, goal) < 1.2f) { arrived = true; break; }
                 // Wrap keeps the turn within -π..π, so the player turns the short way round.
-                float yaw = Wrap(LaneHeading(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
+                float yaw = Wrap(LaneHeading(feet, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
                 sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(yaw) < 0.7f ? 1f : 0f,
@@ -91,8 +91,8 @@ internal static partial class Program
             check(arrived, $"connections/walk {id} " + (arrived ? $"end to end" : $"stopped at {gotten}, {MathF.Sqrt((at.X - goal.X) * (at.X - goal.X) + (at.Z - goal.Z) * (at.Z - goal.Z)):0} m short"));
         }
 
-        float Wrap(float day) => MathF.IEEERemainder(day, 2f * MathF.PI);
-        float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        float Wrap(float angle) => MathF.IEEERemainder(angle, 2f * MathF.PI);
+        float FlatDistance(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
         // A walk point, relative to the town origin, at height y.
         static Vector3 LocalSpawn((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);
     }
@@ -139,10 +139,10 @@ internal static partial class Program
             // The camera's spin sign, against world -X, is the rig's own; find it once.
             if (spin == 0f)
             {
-                float day = sim.Camera.Yaw;
+                float yawBefore = sim.Camera.Yaw;
                 sim.Update(new FrameInput { LookYaw = 0.2f }, 1.0f / 30.0f);
-                float sign = Wrap(sim.Camera.Yaw - day);
-                spin = MathF.Abs(sign) > 0.05f ? MathF.Sign(sign) : 1f;
+                float turned = Wrap(sim.Camera.Yaw - yawBefore);
+                spin = MathF.Abs(turned) > 0.05f ? MathF.Sign(turned) : 1f;
             }
             float length = 0f;
             for (int i = 1; i < path.Length; i++)
@@ -156,11 +156,11 @@ internal static partial class Program
             var goal = LocalSpawn(path[^1], 0);
             for (int i = 0; i < steps && !arrived; i++)
             {
-                var eye = sim.Player.Position;
+                var feet = sim.Player.Position;
                 // The bend points advance as each one is reached.
-                while (leg < path.Length - 1 && XZ(eye, LocalSpawn(path[leg], 0)) < 1.2f) leg++;
-                if (XZ(eye, goal) < 1.2f) { arrived = true; break; }
-                float yaw = Wrap(LaneHeading(eye, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
+                while (leg < path.Length - 1 && FlatDistance(feet, LocalSpawn(path[leg], 0)) < 1.2f) leg++;
+                if (FlatDistance(feet, goal) < 1.2f) { arrived = true; break; }
+                float yaw = Wrap(LaneHeading(feet, LocalSpawn(path[leg], 0)) - sim.Camera.Yaw);
                 sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(yaw) < 0.7f ? 1f : 0f,
@@ -186,8 +186,8 @@ internal static partial class Program
                 : $"stops at {at.X - BrickRealTownPlan.OriginX:0.0},{at.Z - BrickRealTownPlan.OriginZ:0.0} y {at.Y:0.0}"));
         }
 
-        float Wrap(float day) => MathF.IEEERemainder(day, 2f * MathF.PI);
-        float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        float Wrap(float angle) => MathF.IEEERemainder(angle, 2f * MathF.PI);
+        float FlatDistance(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
         // A walk point, relative to the town origin, at height y.
         static Vector3 LocalSpawn((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);
         // Whether the terrain holds water at this point, relative to the town origin.
@@ -210,9 +210,9 @@ internal static partial class Program
         foreach (string model in new[] { "strand-glijbaan-geel", "strand-glijbaan-blauw", "strand-luie-rivier" })
         {
             int index = Array.FindIndex(plan, b => b.Model == model);
-            bool free = index >= 0 && World.RealTownModelRides != null && World.RealTownModelRides.ContainsKey(model);
-            check(free, $"strand ride/{model} installed");
-            if (!free) continue;
+            bool installed = index >= 0 && World.RealTownModelRides != null && World.RealTownModelRides.ContainsKey(model);
+            check(installed, $"strand ride/{model} installed");
+            if (!installed) continue;
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)plan[index].X - 60, BrickRealTownPlan.OriginZ + (int)plan[index].Z - 60,
                 BrickRealTownPlan.OriginX + (int)plan[index].X + 60, BrickRealTownPlan.OriginZ + (int)plan[index].Z + 60);
             // Ninety seconds of the loop: how far its first car travels, and how low and high it goes.
