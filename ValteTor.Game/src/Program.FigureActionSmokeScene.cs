@@ -197,7 +197,7 @@ internal static partial class Program
 
         /// <summary>The count line of the card in this cell reached the frame.</summary>
         public bool ShowsEncounterCount(int cell) =>
-            HasReadableGlyphs(new Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * P, 155, 27));
+            HasReadableGlyphs(new Rectangle(94 + cell % 4 * 239, 257 + cell / 4 * 80, 155, 27));
     }
 
     /// <summary>Encounter counts as a save stores them: comma separated, one per figure.</summary>

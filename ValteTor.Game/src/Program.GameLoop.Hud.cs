@@ -145,7 +145,7 @@ internal static partial class Program
             lastFigureActionLabel = figure;
             lastCircuitSettingsLabel = circuit;
             lastRocketDestinationButtons = rocket;
-            var image = BuildInteractHintImage(sim.InteractHint, 900, P, out int w, out int h, boat,
+            var image = BuildInteractHintImage(sim.InteractHint, 900, 80, out int w, out int h, boat,
                 sim.AnyMiniGameActive || sim.Player.Swimming, boarding, figure, circuit, cake, fruit, rocket);
             rend.SetInteractHintImage(image, w, h);
         }

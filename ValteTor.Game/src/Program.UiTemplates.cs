@@ -33,7 +33,7 @@ internal static partial class Program
             ? "Kies een speelplek, volg de pijl en druk daar op X. F1 toont regels en bediening."
             : "Kies iets leuks. De pijl helpt je de plek te vinden.");
         int halfW = (w - 76) / 2;
-        DrawButton(g, VK_SPACE, VK_F9, halfW, 60, "Doelen in de buurt", sim.GamesTab == 0,
+        DrawButton(g, 32, 120, halfW, 60, "Doelen in de buurt", sim.GamesTab == 0,
             (s, _) =>
             {
                 // Tab changes reset paging and the choice failure only when the tab really
@@ -46,7 +46,7 @@ internal static partial class Program
                 s.GamesTab = 0;
                 s.GamesDirty = true;
             }, 18);
-        DrawButton(g, 44 + halfW, VK_F9, halfW, 60, "Spelletjes starten", sim.GamesTab == 1,
+        DrawButton(g, 44 + halfW, 120, halfW, 60, "Spelletjes starten", sim.GamesTab == 1,
             (s, _) =>
             {
                 if (s.GamesTab != 1)
@@ -74,17 +74,17 @@ internal static partial class Program
                 state.Selected = activeIndex >= firstGame && activeIndex < firstGame + countOnPage ? activeIndex : firstGame;
 
             int gameListW = (w - 88) * 3 / 5;
-            int chosenX = 44 + gameListW, chosenW = w - VK_SPACE - chosenX;
+            int chosenX = 44 + gameListW, chosenW = w - 32 - chosenX;
             for (int localIndex = 0; localIndex < countOnPage; localIndex++)
             {
                 int selected = firstGame + localIndex;
-                (string naam, string uitleg, Action<Simulation> start, bool deltaDuringLan) item = games[selected];
+                (string naam, string uitleg, Action<Simulation> start, bool samenNodig) item = games[selected];
                 string progress = selected == activeIndex ? "Nu actief · klik voor regels en bediening"
-                               : item.deltaDuringLan ? "2 spelers nodig · splitscreen of LAN"
+                               : item.samenNodig ? "2 spelers nodig · splitscreen of LAN"
                                : sim.LanClientActive || sim.LanHostActive ? "Samen via LAN · klik voor uitleg"
                                : SpelVoortgang(sim, item.naam, false);
-                ActivityCard(g, VK_SPACE, 204 + localIndex * 65, gameListW, 56, item.naam, progress, null,
-                    state.Selected == selected, item.deltaDuringLan,
+                ActivityCard(g, 32, 204 + localIndex * 65, gameListW, 56, item.naam, progress, null,
+                    state.Selected == selected, item.samenNodig,
                     (s, _) =>
                     {
                         var selectedState = GameCatalogStates.GetOrCreateValue(s);
@@ -101,7 +101,7 @@ internal static partial class Program
                     });
             }
 
-            (string naam, string uitleg, Action<Simulation> start, bool deltaDuringLan) chosen = games[state.Selected];
+            (string naam, string uitleg, Action<Simulation> start, bool samenNodig) chosen = games[state.Selected];
             bool chosenActive = state.Selected == activeIndex && sim.AnyMiniGameActive;
             // A stored start failure belongs to the game that was selected when it happened. Once
             // another game is selected, or the chosen game is already running, the old message is
@@ -114,18 +114,18 @@ internal static partial class Program
             bool otherGameDuringLan = hostControlled && !chosenActive;
             bool lanClientDuringForeignGame = sim.LanClientActive && !chosenActive;
             HudPanel(g, chosenX, 204, chosenW, 380, HudAccent);
-            PanelText(g, chosen.naam, chosenX + 16, 218, chosenW - (VK_SPACE), 19, true, false, VK_HOME, true);
-            PanelText(g, Simulation.MiniGameRules(GameCatalogIds[state.Selected]), chosenX + 16, 260, chosenW - (VK_SPACE),
+            PanelText(g, chosen.naam, chosenX + 16, 218, chosenW - 32, 19, true, false, 36, true);
+            PanelText(g, Simulation.MiniGameRules(GameCatalogIds[state.Selected]), chosenX + 16, 260, chosenW - 32,
                 GameRulesFontSize(GameCatalogIds[state.Selected]), false, false, 216);
             PanelText(g, state.StartFailure
                 ?? (chosenActive ? sim.MiniGameProgressText
                 : otherGameDuringLan ? "Speel eerst de lopende LAN-ronde uit."
                 : sim.AnyMiniGameActive ? "Stop het huidige spel voordat je naar een andere speelplek gaat."
                 : lanClientDuringForeignGame ? "Loop samen naar de speelplek. Druk daar op X om de host een ronde te vragen."
-                : chosen.deltaDuringLan ? "Neem je medespeler mee naar de speelplek; X start wanneer jullie er zijn."
+                : chosen.samenNodig ? "Neem je medespeler mee naar de speelplek; X start wanneer jullie er zijn."
                 : sim.LanHostActive ? "Verzamel bij de speelplek. Jij beheert de gezamenlijke ronde."
                 : "Volg de pijl naar de speelplek. Druk daar op X om te spelen."),
-                chosenX + 16, 478, chosenW - (VK_SPACE), 13, false, state.StartFailure == null, state.StartFailure == null ? VK_PGDN : 50, state.StartFailure == null);
+                chosenX + 16, 478, chosenW - 32, 13, false, state.StartFailure == null, state.StartFailure == null ? 34 : 50, state.StartFailure == null);
             string primary = otherGameDuringLan ? "Rond eerst de LAN-ronde af" : chosenActive ? "▶ Doorgaan met spel" : "Loop naar speelplek →";
             DrawButton(g, chosenX + 12, 530, chosenW - 24, 50, primary, true,
                 (s, _) =>
@@ -151,12 +151,12 @@ internal static partial class Program
                         ResumeActivityFromMenu(s);
                         s.GamesDirty = true;
                     }
-                }, VK_CTRL);
+                }, 17);
             // The button added last, the primary action, gets default focus, so Enter starts or
             // continues the chosen game. This depends on DrawButton appending to _infoButtons.
             _infoButtons[_infoButtons.Count - 1].DefaultFocus = true;
 
-            DrawPageButton(g, VK_SPACE, 600, 200, 56, "← Vorige spellen", false,
+            DrawPageButton(g, 32, 600, 200, 56, "← Vorige spellen", false,
                 (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, -1, games.Count, 6); s.GamesDirty = true; }, -1);
             DrawPageButton(g, w - 232, 600, 200, 56, "Meer spellen →", false,
                 (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, 1, games.Count, 6); s.GamesDirty = true; }, 1);
@@ -165,23 +165,23 @@ internal static partial class Program
             if (sim.AnyMiniGameActive)
             {
                 if (hostControlled)
-                    PanelText(g, "De host beheert herstarten en stoppen van deze LAN-ronde.", VK_PGDN, 690, w - 68, 17f, false, true);
+                    PanelText(g, "De host beheert herstarten en stoppen van deze LAN-ronde.", 34, 690, w - 68, 17f, false, true);
                 else
                 {
-                    DrawButton(g, VK_SPACE, 676, halfW, 56, "↻ Lopend spel opnieuw", false,
+                    DrawButton(g, 32, 676, halfW, 56, "↻ Lopend spel opnieuw", false,
                         (s, _) =>
                         {
                             if (s.RestartActiveMiniGame())
                                 ResumeActivityFromMenu(s);
                             s.GamesDirty = true;
-                        }, VK_CTRL);
+                        }, 17);
                     DrawButton(g, 44 + halfW, 676, halfW, 56, "Stop lopend spel", false,
-                        (s, _) => { StopMiniGameFromMenu(s); ResumeActivityFromMenu(s); }, VK_CTRL);
+                        (s, _) => { StopMiniGameFromMenu(s); ResumeActivityFromMenu(s); }, 17);
                 }
             }
             else
             {
-                DrawButton(g, VK_SPACE, 676, halfW, 56, "Samen spelen instellen", false,
+                DrawButton(g, 32, 676, halfW, 56, "Samen spelen instellen", false,
                     (s, _) =>
                     {
                         s.SettingsPage = 0;
@@ -190,9 +190,9 @@ internal static partial class Program
                         PanelStates.GetOrCreateValue(s).SettingsSections[0] = 2;
                         s.SettingsOpen = true;
                         s.SettingsDirty = true;
-                    }, VK_CTRL);
+                    }, 17);
                 DrawButton(g, 44 + halfW, 676, halfW, 56, "Schattenalbum bekijken", false,
-                    (s, _) => { s.CollectionOpen = true; s.CollectionDirty = true; }, VK_CTRL);
+                    (s, _) => { s.CollectionOpen = true; s.CollectionDirty = true; }, 17);
             }
         }
         else
@@ -200,11 +200,11 @@ internal static partial class Program
             Simulation.PointOfInterest active = default;
             bool hasActive = sim.TryGetActiveActionTarget(out active);
             bool hasChoiceFailure = !string.IsNullOrWhiteSpace(sim.GamesChoiceFailureMessage);
-            HudPanel(g, VK_SPACE, 204, w - 64, 106, hasChoiceFailure ? Color.FromArgb(255, 248, 186, 104)
+            HudPanel(g, 32, 204, w - 64, 106, hasChoiceFailure ? Color.FromArgb(255, 248, 186, 104)
                 : hasActive ? HudAccent : Color.FromArgb(120, 122, 192, 219));
             if (hasChoiceFailure)
             {
-                PanelText(g, "Keuze niet gelukt", 48, 210, w - 340, 19f, true, false, VK_HOME, true);
+                PanelText(g, "Keuze niet gelukt", 48, 210, w - 340, 19f, true, false, 36, true);
                 PanelText(g, sim.GamesChoiceFailureMessage, 50, 247, w - 344, 15f, false, false, 60);
                 // With three or more unfinished quests the button leads to the quest list instead
                 // of back to play. The check is taken at draw time and captured by the click
@@ -223,7 +223,7 @@ internal static partial class Program
                         }
                         else
                             ResumeActivityFromMenu(s);
-                    }, VK_CTRL);
+                    }, 17);
             }
             else
             {
@@ -246,8 +246,8 @@ internal static partial class Program
             {
                 // Copies the loop variable so each button's closure keeps its own filter index.
                 int filter = i;
-                DrawButton(g, VK_SPACE + i * (filterW + 12), 330, filterW, 56, filters[i], sim.GamesFilter == filter,
-                    (s, _) => s.SelectGamesFilter(filter, 6), VK_CTRL);
+                DrawButton(g, 32 + i * (filterW + 12), 330, filterW, 56, filters[i], sim.GamesFilter == filter,
+                    (s, _) => s.SelectGamesFilter(filter, 6), 17);
             }
 
             var targets = sim.GetGamesActionTargets(-1, sim.GamesFilter);
@@ -259,7 +259,7 @@ internal static partial class Program
                 bool activeCard = sim.IsActiveActionTarget(poi);
                 // Two cards per row: even local indexes go left, odd ones go right. A new row
                 // starts every 86 px, so six targets fill three rows.
-                ActivityCard(g, VK_SPACE + localIndex % 2 * (halfW + 12), 406 + localIndex / 2 * 86, halfW, 76,
+                ActivityCard(g, 32 + localIndex % 2 * (halfW + 12), 406 + localIndex / 2 * 86, halfW, 76,
                     poi.Name, $"{KindLabel(poi.Kind)} · {sim.ActionTargetLocationLine(poi)}", null, activeCard, false,
                     (s, _) =>
                     {
@@ -270,7 +270,7 @@ internal static partial class Program
             }
             if (targets.Count == 0)
                 PanelText(g, "Hier is nog geen doel. Kies Alles of start een spelletje.", 48, 430, w - 96, 22f);
-            DrawPageButton(g, VK_SPACE, 682, 200, 56, "← Vorige doelen", false,
+            DrawPageButton(g, 32, 682, 200, 56, "← Vorige doelen", false,
                 (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, -1, targets.Count, 6); s.GamesDirty = true; }, -1);
             DrawPageButton(g, w - 232, 682, 200, 56, "Meer doelen →", false,
                 (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, 1, targets.Count, 6); s.GamesDirty = true; }, 1);
@@ -329,7 +329,7 @@ internal static partial class Program
         int selection = panelState.AlbumSelection;
         var selected = Simulation.Treasures[selection];
         bool collected = sim.TreasuresCollected.Contains(selected.Id);
-        HudPanel(g, VK_SPACE, 438, w - 64, 190, HudAccent);
+        HudPanel(g, 32, 438, w - 64, 190, HudAccent);
         PanelText(g, collected ? selected.Name : $"Ontbrekende sticker {selection + 1:00}", 50, 450, w - 100, 24f, true);
         PanelText(g, collected ? "Deze sticker zit in je album! " + selected.Hint : selected.Hint, 52, 503, w - 104, 20f);
         PanelText(g, collected ? "Kies een lege stickerplek voor een nieuwe aanwijzing." : sim.TreasureGuidance(selection), 52, 572, w - 104, 18f, false, true);
@@ -352,7 +352,7 @@ internal static partial class Program
             });
         PanelButton(g, 56 + 2 * actionW, 648, actionW, "Meer spelletjes", false,
             (s, _) => { s.GamesTab = 1; s.OpenGames(true, 6); });
-        PanelText(g, "Klik een sticker · Enter kiezen · Esc terug", VK_PGDN, 726, w - 68, 16f, false, true);
+        PanelText(g, "Klik een sticker · Enter kiezen · Esc terug", 34, 726, w - 68, 16f, false, true);
         return EindInfoScherm(ScreenId.Collection, bmp, w, h);
     }
 
@@ -446,14 +446,14 @@ internal static partial class Program
                 tab.Series == series.Series, (s, _) => SelectFigureAlbumSeries(s, tab.Series), 15f);
         }
 
-        const int columns = 4, columnStride = 239, cardH = P - 6;
+        const int columns = 4, columnStride = 239, cardH = 80 - 6;
         int cardW = columnStride - 12;
         using var nameFont = new Font(EmojiFontFamily, 11f, FontStyle.Bold);
         using var countFont = new Font(EmojiFontFamily, 10f, FontStyle.Bold);
         for (int n = 0; n < series.Count; n++)
         {
             int figure = series.Start + n;
-            int x = 32 + n % columns * columnStride, y = 214 + n / columns * P;
+            int x = 32 + n % columns * columnStride, y = 214 + n / columns * 80;
             bool found = sim.IsFigureFoundForLocal(figure);
             bool chosen = figure == selection;
             FillRoundedRect(g, found ? Color.FromArgb(255, 239, 230, 204) : Color.FromArgb(255, 54, 61, 80), x, y, cardW, cardH, 10);

@@ -132,9 +132,9 @@ internal static partial class Program
                 : workflow.AccessReason;
             for (int row = 0; row < 4; row++)
             {
-                // The four fruit item ids start at BuildBookMaterialsPerPage. Rows are 78 px
+                // The four fruit item ids start at Item.Appel. Rows are 78 px
                 // apart, starting at y = 202.
-                int item = BuildBookMaterialsPerPage + row, y = 202 + row * 78;
+                int item = (int)Item.Appel + row, y = 202 + row * 78;
                 int player = sim.Inventory.GetValueOrDefault(item), store = chest?.GetValueOrDefault(item) ?? 0;
                 FruitBakeryButton($"{CraftingDb.ItemNames[item]} ×{player} →", 32, y, half - 126, 60,
                     canManage && player > 0 && store < 9999, !canManage ? accessMessage : player <= 0 ? "Je tas is leeg" : "Opslag is vol",
@@ -160,8 +160,8 @@ internal static partial class Program
             PanelText(g, status, 34, 526, w - 68, 18f, false, true, 60);
 
             // Enumerable.Range(start, 4) covers the same four fruit ids as the rows above.
-            bool hasBackpack = Enumerable.Range(BuildBookMaterialsPerPage, 4).Any(item => sim.Inventory.GetValueOrDefault(item) > 0);
-            bool hasStored = Enumerable.Range(BuildBookMaterialsPerPage, 4).Any(item =>
+            bool hasBackpack = Enumerable.Range((int)Item.Appel, 4).Any(item => sim.Inventory.GetValueOrDefault(item) > 0);
+            bool hasStored = Enumerable.Range((int)Item.Appel, 4).Any(item =>
                 chest?.GetValueOrDefault(item) > 0);
             FruitBakeryButton("Fruit uit mijn tas opslaan", 32, 596, half, 58, canManage && hasBackpack,
                 !canManage ? accessMessage : "Geen fruit om op te slaan", (s,_) => s.ChestDepositAll());
@@ -215,7 +215,7 @@ internal static partial class Program
         {
             UiButton Button(string label) => _chestButtons.FirstOrDefault(b => b.Label == label);
             // A fixed seed keeps the screenshots reproducible from run to run.
-            var sim = new Simulation(20261028, VK_NUMPAD0, 1);
+            var sim = new Simulation(20261028, 96, 1);
             var settings = new Settings();
             bool priorHand = renderer.ShowFirstPersonHand;
             renderer.ShowFirstPersonHand = true;
@@ -227,10 +227,10 @@ internal static partial class Program
             sim.AirplaneAlive = sim.AirplaneTier2Alive = sim.HelicopterAlive = sim.RocketAlive = sim.BalloonAlive = sim.TrainCartAlive = sim.BoatAlive = false;
             sim.Weather.ForceState(Weather.Kind.Clear); sim.Weather.Locked = true; sim.Time.Day = 0.77f;
             sim.ResetFruitLogisticsForLoad(); sim.Inventory.Clear();
-            sim.World.EnsureArea(196, 196, VK_OEM_7, VK_OEM_5);
+            sim.World.EnsureArea(196, 196, 222, 220);
             // This builds a flat test area: dirt below y = 40, grass at 40 and air above, so
             // nothing blocks rays or the oven counter.
-            for (int z = 196; z <= VK_OEM_5; z++) for (int x = 196; x <= VK_OEM_7; x++) for (int y = 0; y < sim.World.Height; y++)
+            for (int z = 196; z <= 220; z++) for (int x = 196; x <= 222; x++) for (int y = 0; y < sim.World.Height; y++)
                     sim.World.Set(x, y, z, y < 40 ? BlockType.Dirt : y == 40 ? BlockType.Grass : BlockType.Air);
             sim.World.Set(208, 41, 208, BlockType.FruitBakkerij); sim.RegisterFruitSite(208, 41, 208);
             sim.World.Set(213, 41, 209, BlockType.Tafel); sim.Player.Spawn(new Vector3(210, 41, 211.5f)); sim.Player.Flying = false;

@@ -84,7 +84,7 @@ internal static partial class Program
             // Walking time is the distance from the start to a point 1 m past the doorway's
             // centre, taken at 4.5 m/s and doubled, then padded by a fixed number of frames. For
             // example, 5 m out gives 6 m, so (6 / 4.5 × 30 × 2) = 80 frames plus the padding.
-            int frames = (int)((Out(start) + 1f) / 4.5f * 30f * 2f) + VK_INSERT;
+            int frames = (int)((Out(start) + 1f) / 4.5f * 30f * 2f) + 45;
             var previous = Feet();
             int stuckFrames = 0;
             string through = null;
@@ -226,7 +226,7 @@ internal static partial class Program
                     Log($"    walk f{f} local ({ToLocal(building, now).X:0.00},{now.Y - ground:0.00},{ToLocal(building, now).Z:0.00}) ground {_sim.Player.OnGround} crouch {_sim.Player.Crouching} doors open {_sim.World.OpenRealTownDoors.Count()}");
                 if (Vector3.DistanceSquared(now, previous) < 1e-6f)
                 {
-                    if (++stuckFrames >= BuildBookMaterialsPerPage)
+                    if (++stuckFrames >= 20)
                         break;
                 }
                 else stuckFrames = 0;
@@ -548,7 +548,7 @@ internal static partial class Program
                 length += Vector3.Distance(points[i - 1], points[i]);
             // Walking time allows 1.8 times the path length at 4.5 m/s, plus fixed padding. Each
             // sidestep adds 30 more frames.
-            int frames = (int)(length / 4.5f * 30f * 1.8f) + K;
+            int frames = (int)(length / 4.5f * 30f * 1.8f) + 75;
             int next = 1;
             bool hardStop = false;
             int sidesteps = 0;
