@@ -87,13 +87,13 @@ internal sealed class NativeFilmScene
         var stat=Actors(root.GetProperty("staticActors"));
         scene.StaticActors=stat;
         // The frame count includes both endpoints, so 10 s at 30 fps needs 301 frames.
-        var framesJson=root.GetProperty("frames");var hands=(int)MathF.Round(scene.Seconds*scene.Fps)+1;
+        var framesJson=root.GetProperty("frames");var frameCount=(int)MathF.Round(scene.Seconds*scene.Fps)+1;
         // hiddenParts is optional. When absent, the empty default stays.
         if(root.TryGetProperty("hiddenParts",out var hidden)){
             if(hidden.GetArrayLength()>4096)throw new InvalidDataException("Native film part mask exceeds its bound.");
             scene.HiddenParts=hidden.EnumerateArray().Select(p=>{var v=Vec(p,2,1_000_000);if(v[0]!=(int)v[0]||v[1]!=(int)v[1]||v[0]<0||v[0]>=1280||v[1]<0)throw new InvalidDataException("Invalid native film part mask.");return new NativeCinematicHiddenPart((int)v[0],(int)v[1]);}).ToArray();
         }
-        if(hands<2||hands>36001||framesJson.GetArrayLength()!=hands)throw new InvalidDataException("Native film camera path is incomplete.");
+        if(frameCount<2||frameCount>36001||framesJson.GetArrayLength()!=frameCount)throw new InvalidDataException("Native film camera path is incomplete.");
         // Frame i must sit at i/Fps within about 1 ms, so At can index by rounding alone.
         scene.Frames=framesJson.EnumerateArray().Select((f,i)=>{float time=F(f,"time",0,scene.Seconds+.001f),anim=F(f,"animation",0,7200);if(MathF.Abs(time-i/(float)scene.Fps)>.0011f)throw new InvalidDataException("Native film clock is not fixed-step.");
             var p=f.GetProperty("pose");NativeTrailerPose pose;Vector3? feet=null;

@@ -303,10 +303,10 @@ internal static class NativeRenderAudit {
 		BrickRealTownPlan.Building building = BrickRealTownPlan.Buildings.First(b => models.Contains(b.Model));
 		// The eye pitch aims from 2.9 above the ground at half the model height, across a
 		// horizontal distance of 140√2 ≈ 198 to the diagonal corner.
-		float farEye = MathF.Atan2(
+		float eyePitch = MathF.Atan2(
 			RealTownPack.Shared!.Models[building.Model].Height * .5f - 2.9f,
 			MathF.Sqrt(140 * 140 * 2));
-		var pose = new NativeTrailerPose(building.X - 140, building.Z - 140, 0, MathF.PI / 4, farEye, 25);
+		var pose = new NativeTrailerPose(building.X - 140, building.Z - 140, 0, MathF.PI / 4, eyePitch, 25);
 		Simulation sim = new(94071, 256, View, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion);
 		Configure(sim);
 		sim.EnablePlanetaryRoundWorld();
@@ -397,10 +397,10 @@ internal static class NativeRenderAudit {
 			float cathedralFloor = 41;
 			// The street feet come from the film frame first, then the street path, then a fixed
 			// eye height, with 2.9 as the last fallback.
-			float feet = Film?.At(time).Feet is { } filmFeet ? filmFeet.Y + sim.Player.EyeHeight
+			float eyeHeight = Film?.At(time).Feet is { } filmFeet ? filmFeet.Y + sim.Player.EyeHeight
 				: shot.Street is not null ? NativeTrailerTimeline.StreetFeetHeight(shot, time) + sim.Player.EyeHeight
 				: float.IsFinite(shot.EyeHeight) ? shot.EyeHeight : 2.9f;
-			eye = new Vector3(originX, cathedralFloor + feet, BrickRealTownPlan.OriginZ + z);
+			eye = new Vector3(originX, cathedralFloor + eyeHeight, BrickRealTownPlan.OriginZ + z);
 			tilt = pose.Tilt;
 			sim.CaptureStreamFocus = null;
 		}
@@ -500,7 +500,7 @@ internal static class NativeRenderAudit {
 		if (FixedDetail) {
 			renderer.BeginNativeCinematicCapture();
 			float originalStart = StartSeconds;
-			float thawRadius = 0;
+			float widestShadowRadius = 0;
 			try {
 				// Warming at the start, the last frame and the midpoint of the shot takes the
 				// largest sun shadow radius seen across the shot, so the frozen capture covers
@@ -508,12 +508,12 @@ internal static class NativeRenderAudit {
 				foreach (float value in new[] { originalStart, MathF.Max(originalStart, shot.Seconds - 1f / Fps), (originalStart + shot.Seconds) * .5f }) {
 					StartSeconds = value;
 					Warm(sim, renderer, surface, shot, farm);
-					thawRadius = Math.Max(thawRadius, renderer.SunShadowRadius);
+					widestShadowRadius = Math.Max(widestShadowRadius, renderer.SunShadowRadius);
 				}
 			} finally { StartSeconds = originalStart; }
 			// Worked example: a widest warm radius of 37 becomes 37 × 1.08 = 39.96, rounded up to
 			// a multiple of 8, so 40; a radius of 40 becomes 43.2 and rounds up to 48.
-			renderer.NativeCinematicShadowRadius = MathF.Ceiling(thawRadius * 1.08f / 8) * 8;
+			renderer.NativeCinematicShadowRadius = MathF.Ceiling(widestShadowRadius * 1.08f / 8) * 8;
 			renderer.FreezeNativeCinematicCapture();
 			// A final warm after the freeze puts the camera back at the real start time, since the
 			// probe warms left it at the midpoint.
@@ -521,11 +521,11 @@ internal static class NativeRenderAudit {
 		} else Warm(sim, renderer, surface, shot, farm);
 		// Frames run from StartSeconds to the end of the shot; a 10 s shot at 30 fps from 2 s
 		// gives round((10 − 2) × 30) = 240 frames.
-		int startFrame = (int)MathF.Round((shot.Seconds - StartSeconds) * Fps);
-		if (startFrame <= 0) throw new ArgumentException("Start time lies beyond the selected shot.");
+		int framesLeft = (int)MathF.Round((shot.Seconds - StartSeconds) * Fps);
+		if (framesLeft <= 0) throw new ArgumentException("Start time lies beyond the selected shot.");
 		// A draft renders one mid-shot frame; otherwise FrameLimit, when positive, caps the count
 		// at the frames left in the shot.
-		int count = Draft ? 1 : FrameLimit > 0 ? Math.Min(FrameLimit, startFrame) : startFrame;
+		int count = Draft ? 1 : FrameLimit > 0 ? Math.Min(FrameLimit, framesLeft) : framesLeft;
 		var frameMs = new List<double>(count);
 		var diagnostics = new List<object>();
 		var sw = Stopwatch.StartNew();
@@ -836,7 +836,7 @@ internal static class NativeRenderAudit {
 		Warm(sim, renderer, surface, view, default);
 		renderer.NativeAnimationSeconds = double.NaN;
 		var frames = new List<object>();
-		var actors = new HashSet<int>();
+		var vehicles = new HashSet<int>();
 		var walkers = new HashSet<int>();
 		var previous = new Dictionary<int, Vector3>();
 		var cpuMs = new List<double>();
@@ -853,7 +853,7 @@ internal static class NativeRenderAudit {
 				// An actor counts as moving only after it has moved more than .001 since its
 				// previous sample.
 				if (previous.TryGetValue(a.Id, out var p) && Vector3.Distance(a.Position, p) > .001f) {
-					if (a.Id >= 2000) actors.Add(a.Id);
+					if (a.Id >= 2000) vehicles.Add(a.Id);
 					else if (a.Id >= 1000) walkers.Add(a.Id);
 				}
 				previous[a.Id] = a.Position;
@@ -869,7 +869,7 @@ internal static class NativeRenderAudit {
 			writer?.Capture();
 		}
 		writer?.Flush();
-		if (actors.Count == 0 || walkers.Count == 0) throw new Exception("The ordinary controller did not move traffic and walkers.");
+		if (vehicles.Count == 0 || walkers.Count == 0) throw new Exception("The ordinary controller did not move traffic and walkers.");
 		double before = life.Clock, beforeCinematic = renderer.NativeCinematicSeconds;
 		uint beforeSignature = renderer.LastNativeCinematicJointSignature;
 		// Zero-length steps must not advance the life clock, the animation or the joint pose.
@@ -894,7 +894,7 @@ internal static class NativeRenderAudit {
 		Step(idle);
 		if (life.Rebuilds <= beforeRestart || life.SourceMasks.Contains(old))
 			throw new Exception("A removed source figure retained its old live mask.");
-		int beforeCameraMove = life.Rebuilds;
+		int beforeWorldSwitch = life.Rebuilds;
 		Simulation sim2 = new(123, 96, 3, edition: WorldEdition.Parts, partsLayoutVersion: BrickCityPlan.OwnCityLayoutVersion);
 		// Switching to an unrelated world must drop every live actor and hidden part.
 		life.Update(sim2, renderer, 1f / Fps);
@@ -905,11 +905,11 @@ internal static class NativeRenderAudit {
 		CameraAt(sim, idle, 0, default);
 		Step(idle);
 		// Reloading must give a new world instance, ready actors and a fresh rebuild.
-		if (ReferenceEquals(oldWorld, sim.World) || !life.Ready || life.Rebuilds <= beforeCameraMove)
+		if (ReferenceEquals(oldWorld, sim.World) || !life.Ready || life.Rebuilds <= beforeWorldSwitch)
 			throw new Exception("Returning to an own city did not restart live actors.");
 		File.WriteAllText(Path.Combine(Out, "native-live.result.json"), JsonSerializer.Serialize(new {
 			success = true, controller = "same NativeCityLife.Update as ordinary Program loop",
-			embeddedJavaScript = "embedded Jint, no Node/browser process", vehicleActors = actors.Count,
+			embeddedJavaScript = "embedded Jint, no Node/browser process", vehicleActors = vehicles.Count,
 			walkerActors = walkers.Count, firstActor = lane.Id, walkerMode = LiveWalker,
 			realWorkersActivateParts = true, discreteMotionRowsWithoutRebuild = true,
 			livesLockedWhilePaused = true, modelReloadReestablishesActors = true,
@@ -917,7 +917,7 @@ internal static class NativeRenderAudit {
 			averageCpuFrameMs = cpuMs.Average(), maxCpuFrameMs = cpuMs.Max(),
 			rebuilds = life.Rebuilds, frames }, Json));
 		Evidence.Add(new { shot = "live-play", frames = total, realWorkersActivateParts = true,
-			vehicleActors = actors.Count, walkerActors = walkers.Count,
+			vehicleActors = vehicles.Count, walkerActors = walkers.Count,
 			discreteMotionRowsWithoutRebuild = true, livesLockedWhilePaused = true, modelReloadReestablishesActors = true });
 	}
 

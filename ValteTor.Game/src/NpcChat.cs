@@ -104,8 +104,8 @@ public static class NpcChat{
         sb.Append("Dag-nummer: ").AppendLine(sim.DayNumber.ToString());
         sb.Append("Speler heeft ").Append(sim.Stars).AppendLine(" sterren");
         // Counts every tamed entity in the world, not only nearby ones.
-        int tacho=0; foreach(var e in sim.Entities)if(e!=null&&e.Tamed)tacho++;
-        sb.Append("Aantal getamde vriendjes: ").AppendLine(tacho.ToString());
+        int tamed=0; foreach(var e in sim.Entities)if(e!=null&&e.Tamed)tamed++;
+        sb.Append("Aantal getamde vriendjes: ").AppendLine(tamed.ToString());
         var nearby=new List<string>();
         foreach(var e in sim.Entities){
             if(e==null||e.Model==null||e.Stationary)continue;

@@ -106,7 +106,7 @@ internal static partial class Program
         }
         // The 12 m threshold over 30 s is an average of 0.4 m/s; the check below only needs three
         // quarters of the walkers to pass it, so 20 walkers need 15.
-        int fars = walked.Count(m => m > 12f);
+        int farWalkers = walked.Count(m => m > 12f);
         // Only the figures that stayed under 12 m are printed, with lane, hidden state, flags,
         // chain membership and fire watching, so a failing count shows which actors stood still
         // and why.
@@ -125,8 +125,8 @@ internal static partial class Program
                                              BrickRealTownPlan.OriginZ)})");
             }
         }
-        check(fars >= walkers.Length * 3 / 4,
-              $"friends/{fars} of {walkers.Length} walking mini-dolls went 12 m or more in 30"
+        check(farWalkers >= walkers.Length * 3 / 4,
+              $"friends/{farWalkers} of {walkers.Length} walking mini-dolls went 12 m or more in 30"
               + " s");
         // DefaultIfEmpty makes the average 0 when no walker has the bike job, so the check fails
         // instead of Average throwing on an empty sequence.
@@ -201,8 +201,8 @@ internal static partial class Program
             // Starting at 0 and then at its full length minus 2 places the goal carrier just
             // before the end of the route, so the drop happens within the 700 ticks (70 s).
             world.PutTownLifeGoalOnItsWay(carrier, 0f);
-            world.TownLifeGoalLeft(carrier, out float first);
-            world.PutTownLifeGoalOnItsWay(carrier, first - 2f); // een paar stappen voorbij
+            world.TownLifeGoalLeft(carrier, out float routeLength);
+            world.PutTownLifeGoalOnItsWay(carrier, routeLength - 2f); // een paar stappen voorbij
             bool dropped = false;
             for (int s = 0; s < 700 && !dropped; s++)
             {
@@ -244,7 +244,7 @@ internal static partial class Program
 
         // De ambulance rijdt: meer dan vijf meter van waar hij stond
         int ambulance = Array.FindIndex(plan, b => b.Model == "vrienden-ambulance");
-        Vector3[] first2 = world.RealTownCars.Where(IsAmbulance)
+        Vector3[] earlier = world.RealTownCars.Where(IsAmbulance)
             .Select(c => c.Position).ToArray();
         float driven = 0f;
         int drivenSeconds = 0;
@@ -257,8 +257,8 @@ internal static partial class Program
                 .Select(c => c.Position).ToArray();
             // Distance counts only while exactly one ambulance exists at both moments; with none
             // or several it stays 0 and the check fails.
-            driven = first2.Length == 1 && later.Length == 1
-                ? Vector3.Distance(first2[0], later[0])
+            driven = earlier.Length == 1 && later.Length == 1
+                ? Vector3.Distance(earlier[0], later[0])
                 : 0f;
             // Integer division turns ticks into whole seconds for the message, so 37 ticks report
             // 3 s.
@@ -269,8 +269,8 @@ internal static partial class Program
               + $" {drivenSeconds} s)");
 
         // De camper: precies één, geparkeerd op z'n plek
-        RealTownVehicle[] onCamp = RealTownModelVehicles is { } oc
-            && oc.TryGetValue("vrienden-camper", out RealTownVehicle[]? c2) ? c2 : [];
+        RealTownVehicle[] onCamp = RealTownModelVehicles is { } modelVehicles
+            && modelVehicles.TryGetValue("vrienden-camper", out RealTownVehicle[]? campers) ? campers : [];
         int campBuilding = Array.FindIndex(plan, b => b.Model == "vrienden-camper");
         check(campBuilding >= 0 && onCamp.Length == 1
               && onCamp[0].Kind == RealTownVehicle.Car && onCamp[0].Parked
