@@ -149,7 +149,7 @@ public sealed class AudioEngine : IDisposable
             // A lullaby: slower, softer notes the city drifting off to sleep.
             melody = Lullaby;
             // Night beats are 1.6× longer: 0.512 s, so a 4-beat lullaby note lasts about 2.05 s.
-            beat = 0.32f * (1.6f);
+            beat = BeatSeconds * 1.6f;
             vol = 0.05f;
         }
         else

@@ -60,7 +60,7 @@ internal static partial class Program
         Add(sim.HelicopterAlive, 0, "🚁 Helikopter", sim.HelicopterPos, sim.InHelicopter, sim.HeliSplitDriver != 0, "", 0f, 0, false);
         Add(sim.RocketAlive, 1, "🚀 Raket", sim.RocketPos, sim.InRocket, sim.RocketSplitDriver != 0, "", 0f, 0, false);
         Add(sim.BalloonAlive, 2, "🎈 Luchtballon", sim.BalloonPos, sim.InBalloon, sim.BalloonSplitDriver != 0, "", 0f, 0, false);
-        foreach (int index in new[] { 38, 39, 40 })
+        foreach (int index in new[] { ValteTor.Core.CityTransportCatalog.BusIndex, ValteTor.Core.CityTransportCatalog.FireEngineIndex, ValteTor.Core.CityTransportCatalog.RoverIndex })
         {
             var transport = sim.CityTransport(index);
             if (transport is not null)
@@ -222,7 +222,7 @@ internal static partial class Program
         if (session.ConfirmRestore) return;
         // Rounded up and clamped to 0–900 s, the same way as the drawn text, so the redraw
         // triggers exactly when the shown mm:ss changes.
-        int seconds = (int)Math.Clamp(Math.Ceiling(session.SecondsUntilNextBackup), 0d, 900d);
+        int seconds = (int)Math.Clamp(Math.Ceiling(session.SecondsUntilNextBackup), 0d, WorldBackupSession.IntervalSeconds);
         WorldBackupsPageState state = WorldBackupsPages.GetOrCreateValue(sim);
         // Marks the pause page dirty only once per second change, not every frame.
         if (state.LastCountdown == seconds) return;
@@ -370,17 +370,17 @@ internal static partial class Program
             }, 17f);
             if (!sim.LanClientActive)
             {
-                int seconds = (int)Math.Clamp(Math.Ceiling(session.SecondsUntilNextBackup), 0d, 900d);
+                int seconds = (int)Math.Clamp(Math.Ceiling(session.SecondsUntilNextBackup), 0d, WorldBackupSession.IntervalSeconds);
                 PanelText(g, $"Volgende na {seconds / 60:00}:{seconds % 60:00} spelen", 380, 170, w - 586, 16f, false, true, 30, true);
             }
             // Six entries per page, rounded up and at least one page; e.g. 13 entries → 3 pages.
-            int pageCount = Math.Max(1, (entries.Count + 6 - 1) / 6);
+            int pageCount = Math.Max(1, (entries.Count + WorldBackupRowsPerPage - 1) / WorldBackupRowsPerPage);
             // Clamped on every draw because entries can shrink after a refresh while the stored
             // page index stays.
             state.Page = Math.Clamp(state.Page, 0, pageCount - 1);
-            int first = state.Page * 6;
+            int first = state.Page * WorldBackupRowsPerPage;
             // The last page may hold fewer than six; with no entries the loop doesn't run.
-            for (int i = 0; i < Math.Min(6, entries.Count - first); i++)
+            for (int i = 0; i < Math.Min(WorldBackupRowsPerPage, entries.Count - first); i++)
             {
                 ValteTor.Core.WorldBackupInfo entry = entries[first + i];
                 bool selected = entry.Id == session.SelectedId;

@@ -313,7 +313,7 @@ internal static partial class Program
                     rend.SetWelcomeImage(BuildWelcomeImage(sim.WelcomePage, 1100, WelcomeHeight(), out w, out h, sim), w, h);
                     sim.WelcomeDirty = false; break;
                 case ScreenId.Pause:
-                    rend.SetPauseImage(BuildPauseImage(sim, 1100, PauseHeight(sim), out w, out h), w, h);
+                    rend.SetPauseImage(BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out w, out h), w, h);
                     sim.PauseDirty = false; break;
                 case ScreenId.PhotoGallery:
                     rend.SetPhotoGalleryImage(BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out w, out h, null, sim.PhotoPage, sim), w, h);

@@ -302,7 +302,7 @@ internal static partial class Program
     static void RecipeText(Graphics g, string text, int x, int y, int width, int height,
         float size = 18, bool bold = false, bool muted = false, bool accent = false, bool singleLine = false)
     {
-        using var font = new Font("Segoe UI Emoji", size, bold ? FontStyle.Bold : FontStyle.Regular);
+        using var font = new Font(EmojiFontFamily, size, bold ? FontStyle.Bold : FontStyle.Regular);
         using var brush = new SolidBrush(accent ? HudAccent : muted ? HudMuted : HudText);
         using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter };
         if (singleLine) format.FormatFlags |= StringFormatFlags.NoWrap;
@@ -355,7 +355,7 @@ internal static partial class Program
         }
 
         var recipes = RecipePanelCatalog(sim, state.Filter, state.Group);
-        const int perPage = 8;
+        const int perPage = RecipeCardsPerPage;
         // Ceiling division with a floor of one page, so the clamp below never gets an upper bound
         // under zero. For example, 17 recipes at 8 per page gives 3 pages, and 0 recipes gives 1.
         int pages = Math.Max(1, (recipes.Count + perPage - 1) / perPage);

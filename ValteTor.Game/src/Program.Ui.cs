@@ -72,7 +72,7 @@ internal static partial class Program
             // Slice clamps the stored page into range, and the clamped page is written back. This
             // matters when the material list shrinks after crafting: the panel should not stay on
             // a page that no longer exists.
-            (int Page, int Pages, int Start, int Count) page = UiPagination.Slice(materials.Count, state.CraftPage, 12);
+            (int Page, int Pages, int Start, int Count) page = UiPagination.Slice(materials.Count, state.CraftPage, CraftMaterialsPerPage);
             state.CraftPage = page.Page;
             // The detail column is 340 wide, right-aligned with a 32-pixel margin. For example, w
             // = 1280 gives rightX = 908 and detailX = 852, so each of the 3 material cards is (852
@@ -111,9 +111,9 @@ internal static partial class Program
             if (page.Pages > 1)
             {
                 DrawPageButton(g, 32, 596, 190, 56, "← Vorige", false,
-                    (s, _) => { var st = PanelStates.GetOrCreateValue(s); st.CraftPage = UiPagination.Move(st.CraftPage, -1, InventoryMaterials(s.Inventory).Count, 12); s.CraftPickerDirty = true; }, -1);
+                    (s, _) => { var st = PanelStates.GetOrCreateValue(s); st.CraftPage = UiPagination.Move(st.CraftPage, -1, InventoryMaterials(s.Inventory).Count, CraftMaterialsPerPage); s.CraftPickerDirty = true; }, -1);
                 DrawPageButton(g, 32 + detailX - 190, 596, 190, 56, "Meer →", false,
-                    (s, _) => { var st = PanelStates.GetOrCreateValue(s); st.CraftPage = UiPagination.Move(st.CraftPage, 1, InventoryMaterials(s.Inventory).Count, 12); s.CraftPickerDirty = true; }, 1);
+                    (s, _) => { var st = PanelStates.GetOrCreateValue(s); st.CraftPage = UiPagination.Move(st.CraftPage, 1, InventoryMaterials(s.Inventory).Count, CraftMaterialsPerPage); s.CraftPickerDirty = true; }, 1);
                 PanelText(g, $"{page.Page + 1} / {page.Pages}", 238, 607, Math.Max(80, detailX - 412), 17f, false, true, 32, false);
             }
             // Whether the pair is valid decides the accent colour, the recipe preview, the main
@@ -197,7 +197,7 @@ internal static partial class Program
             // per page; the shorter column stops early.
             (int Page, int Pages, int Start, int Count) slice = UiPagination.Slice(
                 Math.Max(myItems.Count, chestItems.Count),
-                paging.ChestPage, 6);
+                paging.ChestPage, ChestItemsPerPage);
             paging.ChestPage = slice.Page;
             const int colTop = 130, cardH = 52, cardGap = 12;
             PanelText(g, "Jouw tas  →  opslaan", leftX, colTop, colW, 21f, true, false, 40, false);
@@ -245,7 +245,7 @@ internal static partial class Program
                     // same rule as the slice: the longer of the bag and chest lists.
                     int total = Math.Max(InventoryMaterials(s.Inventory).Count,
                         s.ChestInventories.TryGetValue(s.ChestPosKey, out var c) ? InventoryMaterials(c).Count : 0);
-                    st.ChestPage = UiPagination.Move(st.ChestPage, delta, total, 6);
+                    st.ChestPage = UiPagination.Move(st.ChestPage, delta, total, ChestItemsPerPage);
                     s.ChestDirty = true;
                 });
             const int moveTop = 676;
@@ -364,7 +364,7 @@ internal static partial class Program
         "weather" => Math.Max(0, Array.IndexOf(KitWeather, sim.Weather.State)),
         "weather.lock" => sim.Weather.Locked ? 1 : 0,
         "players.local" => sim.LocalPlayers,
-        "christmas" => st.ChristmasMode == "aan" ? 2 : st.ChristmasMode == "automatisch" ? 1 : 0,
+        "christmas" => st.ChristmasMode == Settings.ChristmasOn ? 2 : st.ChristmasMode == Settings.ChristmasAutomatic ? 1 : 0,
         "christmas.snow" => Math.Clamp(st.ChristmasSnow, 0, 3),
         "christmas.lights" => st.ChristmasLights ? 1 : 0,
         _ => 0
@@ -440,7 +440,7 @@ internal static partial class Program
             case "christmas":
                 // Values of 2 or more mean "on", 1 means "automatic", and anything else means
                 // "off"; this mirrors the read in KitGet.
-                sim.ChristmasMode = st.ChristmasMode = value >= 2 ? "aan" : value == 1 ? "automatisch" : "uit";
+                sim.ChristmasMode = st.ChristmasMode = value >= 2 ? Settings.ChristmasOn : value == 1 ? Settings.ChristmasAutomatic : Settings.ChristmasOff;
                 st.Save(Settings.DefaultPath);
                 break;
             case "christmas.snow":
