@@ -63,7 +63,7 @@ internal static partial class Program
             // Slice clamps the stored page to the valid range and returns the first index and the
             // count on that page. The clamped page is written back so later page moves start from
             // a valid page.
-            var (page, pages, firstGame, countOnPage) = UiPagination.Slice(games.Count, sim.GamesPage, 6);
+            var (page, pages, firstGame, countOnPage) = UiPagination.Slice(games.Count, sim.GamesPage, GamesCatalogPageSize);
             sim.GamesPage = page;
             var state = GameCatalogStates.GetOrCreateValue(sim);
             int activeIndex = Array.IndexOf(GameCatalogIds, sim.ActiveMiniGameId);
@@ -96,7 +96,7 @@ internal static partial class Program
                         // Page is derived from the index with six games per page, so game 13
                         // (index 13) lands on page 2. This keeps the clicked card on the visible
                         // page after a redraw.
-                        s.GamesPage = selected / 6;
+                        s.GamesPage = selected / GamesCatalogPageSize;
                         s.GamesDirty = true;
                     });
             }
@@ -157,9 +157,9 @@ internal static partial class Program
             _infoButtons[_infoButtons.Count - 1].DefaultFocus = true;
 
             DrawPageButton(g, 32, 600, 200, 56, "← Vorige spellen", false,
-                (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, -1, games.Count, 6); s.GamesDirty = true; }, -1);
+                (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, -1, games.Count, GamesCatalogPageSize); s.GamesDirty = true; }, -1);
             DrawPageButton(g, w - 232, 600, 200, 56, "Meer spellen →", false,
-                (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, 1, games.Count, 6); s.GamesDirty = true; }, 1);
+                (s, _) => { s.GamesPage = UiPagination.Move(s.GamesPage, 1, games.Count, GamesCatalogPageSize); s.GamesDirty = true; }, 1);
             PanelText(g, $"{page + 1} / {pages} · {games.Count} spellen", w / 2 - 160, 612, 320, 17f, false, true);
 
             if (sim.AnyMiniGameActive)
@@ -623,7 +623,7 @@ internal static partial class Program
             // first, so the focus follows the live button list.
             for (int page = 0; page < 2; page++)
             {
-                BuildSettingsImage(sim, seed, settings, 1100, SettingsHeight(sim), out _, out _);
+                BuildSettingsImage(sim, seed, settings, SettingsWidth, SettingsHeight(sim), out _, out _);
                 var focused = _settingsButtons.Find(b => b.DefaultFocus);
                 if (focused != null) UiRouter.InvokeButton(sim, settings, focused);
                 bool[] now = Snapshot();
@@ -651,7 +651,7 @@ internal static partial class Program
         })
         {
             sim.SettingsOpen = true; sim.SettingsPage = 2; sim.SettingsActionsSection = 0; PanelStates.GetOrCreateValue(sim).ActionsPage = page;
-            BuildSettingsImage(sim, seed, settings, 1100, SettingsHeight(sim), out _, out _);
+            BuildSettingsImage(sim, seed, settings, SettingsWidth, SettingsHeight(sim), out _, out _);
             var button = _settingsButtons.Find(b => b.Label == label); int before = value();
             if (button != null) UiRouter.InvokeButton(sim, settings, button);
             // Each of these actions must raise its value by exactly one and close all screens.
@@ -661,7 +661,7 @@ internal static partial class Program
         var nestedState = PanelStates.GetOrCreateValue(sim); nestedState.SettingsSections[0] = 0;
         sim.SettingsPage = 0;
         sim.SettingsOpen = true;
-        BuildSettingsImage(sim, seed, settings, 1100, SettingsHeight(sim), out _, out _);
+        BuildSettingsImage(sim, seed, settings, SettingsWidth, SettingsHeight(sim), out _, out _);
         // Opening three more screens over the settings and then going back three times must end on
         // the settings again. The settings page and the section must stay unchanged.
         UiRouter.EnforceExclusive(sim);
@@ -755,7 +755,7 @@ internal static partial class Program
         if (active >= 0)
         {
             GameCatalogStates.GetOrCreateValue(sim).Selected = active;
-            sim.GamesPage = active / 6;
+            sim.GamesPage = active / GamesCatalogPageSize;
         }
         sim.GamesTab = 1;
         sim.GamesOpen = true;

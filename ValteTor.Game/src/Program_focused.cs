@@ -19,16 +19,16 @@ internal static partial class Program
             if (raw == null) return null;
             // The raw hint is a " · " separated list whose first part is the headline. With no
             // separator the whole string is the headline and there are no further actions.
-            int factorEnd = raw.IndexOf(" · ", StringComparison.Ordinal);
-            string prefix = factorEnd < 0 ? raw : raw[..factorEnd];
+            int headlineEnd = raw.IndexOf(" · ", StringComparison.Ordinal);
+            string prefix = headlineEnd < 0 ? raw : raw[..headlineEnd];
             // A moving-train hint replaces every other action with the stop instruction, because
             // the chest cannot be used until the train stops.
             if (raw.Contains("Stop de trein", StringComparison.Ordinal)) return prefix + "\nStop de trein om de kist te openen";
             // Parts after the headline are kept only up to the first "Rechtsklik:" part, so a
             // mouse-specific instruction never reaches a player whose own key is shown in the
             // final line.
-            string furtherActions = factorEnd < 0 ? "" :
-                string.Join(" · ", raw[(factorEnd + 3)..].Split(" · ").TakeWhile(part => !part.StartsWith("Rechtsklik:", StringComparison.Ordinal)));
+            string furtherActions = headlineEnd < 0 ? "" :
+                string.Join(" · ", raw[(headlineEnd + 3)..].Split(" · ").TakeWhile(part => !part.StartsWith("Rechtsklik:", StringComparison.Ordinal)));
             string extraActions = furtherActions.Length == 0 ? "" : furtherActions + " · ";
             // Every prompt ends with this player's own place key. Only player 1 gets the Tab hint
             // because only player 1 owns the mouse.
@@ -240,17 +240,17 @@ internal static partial class Program
             // The player is placed offset from the target point and then yaw and pitch are
             // computed toward it. The horizontal distance is floored at 0.25 to avoid a steep
             // angle right above the target.
-            void Aim(Vector3 p, int m)
+            void Aim(Vector3 p, int slot)
             {
                 sim.Player.Spawn(p - new Vector3(8, 0.8f, 12.5f));
-                // Slot m looks from its own player's eye; the ray reaches at least the aim point.
-                var eye = (m == 2 ? sim.Player2 : sim.Player).Eye;
-                var view = m == 2 ? sim.Camera2 : sim.Camera;
+                // The slot looks from its own player's eye; the ray reaches at least the aim point.
+                var eye = (slot == 2 ? sim.Player2 : sim.Player).Eye;
+                var view = slot == 2 ? sim.Camera2 : sim.Camera;
                 view.Eye = eye;
                 view.Yaw = MathF.Atan2(p.X - eye.X, p.Z - eye.Z);
                 view.Pitch = MathF.Atan2(p.Y - eye.Y, MathF.Max(0.25f, Vector2.Distance(new Vector2(eye.X, eye.Z), new Vector2(p.X, p.Z))));
                 var hit = VoxelRay.Cast(sim.World, view.Eye, view.Forward, MathF.Max(sim.Reach, Vector3.Distance(eye, p) + 1f));
-                if (m == 2) { sim.Camera2 = view; sim.Target2 = hit; } else { sim.Camera = view; sim.Target = hit; }
+                if (slot == 2) { sim.Camera2 = view; sim.Target2 = hit; } else { sim.Camera = view; sim.Target = hit; }
             }
             Aim(new Vector3(208.5f, 41.5f, 208.5f), 1);
             check(TryHandleWorldUseClick(sim) && sim.FruitStorageOpen, "rightclick-opens-real-oven-menu");
@@ -263,18 +263,18 @@ internal static partial class Program
             var chest = sim.ChestInventories[sim.ChestPosKey];
             // 9999 on both sides hits the cap, so both transfer directions for this fruit must
             // turn off.
-            sim.Inventory[20] = 9999; chest[20] = 9999; Prepare();
-            check(_chestButtons.Where(b => b.Label.Contains(CraftingDb.ItemNames[20], StringComparison.Ordinal)).All(b => b.OnClick == null), "full-bag-and-storage-disable-both-transfer-directions");
+            sim.Inventory[(int)Item.Appel] = 9999; chest[(int)Item.Appel] = 9999; Prepare();
+            check(_chestButtons.Where(b => b.Label.Contains(CraftingDb.ItemNames[(int)Item.Appel], StringComparison.Ordinal)).All(b => b.OnClick == null), "full-bag-and-storage-disable-both-transfer-directions");
             sim.Inventory.Clear(); chest.Clear();
             sim.TrainCartAlive = true; sim.TrainCartPos = new Vector3(205, 41.4f, 208); sim.TrainCartSpeed = 1f;
-            sim.TrainFruitCargo[20] = 3; Prepare();
+            sim.TrainFruitCargo[(int)Item.Appel] = 3; Prepare();
             check(Button("Lading uit trein lossen")?.OnClick == null && Model().DeliverReason.Contains("Stop de trein", StringComparison.Ordinal), "moving-train-delivery-is-disabled-with-stop-reason");
             // The cart is parked 9.5 units away, which should give the too-far reason and not the
             // stop reason.
             sim.TrainCartSpeed = 0f; sim.TrainCartPos = new Vector3(199, 41.4f, 208); Prepare();
             check(Button("Lading uit trein lossen")?.OnClick == null && Model().DeliverReason.Contains("te ver", StringComparison.Ordinal), "far-train-delivery-is-disabled-with-parking-reason");
             sim.TrainCartPos = new Vector3(205, 41.4f, 208); Prepare();
-            check(Activate("Lading uit trein lossen") && Model().StoredFruit == 3 && sim.TrainFruitCargo.GetValueOrDefault(20) == 0,
+            check(Activate("Lading uit trein lossen") && Model().StoredFruit == 3 && sim.TrainFruitCargo.GetValueOrDefault((int)Item.Appel) == 0,
                 "actual-enabled-delivery-button-loads-three-fruits-into-oven");
             Prepare(); check(Activate("Taart bakken · 3 fruit") && Model().Running && sim.FruitStorageOpen, "actual-bake-button-keeps-storage-open");
             // While any menu owns the frame, the player and all other world state remain
@@ -342,7 +342,7 @@ internal static partial class Program
             sim.SetLanRaceRole(false, true, 2);
             // This snapshot matches the local world identity so the guest accepts it, and it
             // reports an empty hand.
-            var empty = new NetSnapshot { HasWorldIdentity = true, ProtocolVersion = 45,
+            var empty = new NetSnapshot { HasWorldIdentity = true, ProtocolVersion = NetProtocol.CurrentVersion,
                 WorldSeed = sim.World.Seed, WorldHeight = sim.World.Height,
                 WorldBaselineFingerprint = sim.World.GeneratedBaselineFingerprint,
                 HasCakeCarryState = true, CakeCarryRevision = 1 };
