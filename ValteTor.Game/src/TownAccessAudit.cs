@@ -186,8 +186,8 @@ internal static partial class Program
         {
             CloseAllDoors();
             float rad = yawDegrees * MathF.PI / 180f;
-            var world = new Vector3(MathF.Sin(rad), 0f, MathF.Cos(rad));
-            var turned = BrickPartPlacement.Rotate(world, BrickRealTownPlan.Buildings[building].QuarterTurns);
+            var heading = new Vector3(MathF.Sin(rad), 0f, MathF.Cos(rad));
+            var turned = BrickPartPlacement.Rotate(heading, BrickRealTownPlan.Buildings[building].QuarterTurns);
             // The yaw is given in the building's own frame and is turned by the building's quarter
             // turns into a world heading.
             float yaw = MathF.Atan2(turned.X, turned.Z);
@@ -220,8 +220,8 @@ internal static partial class Program
                 high = MathF.Max(high, now.Y);
                 if (_sim.World.OpenRealTownDoors.Count() > openedBefore)
                     opened = true;
-                if (closed == null && ClosedDoorOverlap(now) is string inIt)
-                    closed = $"{inIt} at {ToLocal(building, now).X:0.00},{ToLocal(building, now).Z:0.00}";
+                if (closed == null && ClosedDoorOverlap(now) is string overlap)
+                    closed = $"{overlap} at {ToLocal(building, now).X:0.00},{ToLocal(building, now).Z:0.00}";
                 if (log && f % 5 == 0)
                     Log($"    walk f{f} local ({ToLocal(building, now).X:0.00},{now.Y - ground:0.00},{ToLocal(building, now).Z:0.00}) ground {_sim.Player.OnGround} crouch {_sim.Player.Crouching} doors open {_sim.World.OpenRealTownDoors.Count()}");
                 if (Vector3.DistanceSquared(now, previous) < 1e-6f)
@@ -233,10 +233,10 @@ internal static partial class Program
                 previous = now;
             }
             var after = Feet();
-            string it = BlockersAhead(after, after + turned, out _);
+            string ahead = BlockersAhead(after, after + turned, out _);
             if (log)
-                Log($"  walk from {local.X:0.00},{local.Y:0.00} yaw {yawDegrees:0}: stopped at local ({ToLocal(building, after).X:0.00},{after.Y - ground:0.00},{ToLocal(building, after).Z:0.00}), climbed {high - ground:0.00} m; ahead: {(it == "" ? "nothing" : it)}{(closed != null ? "; THROUGH a closed door: " + closed : "")}{(opened ? "; a door opened" : "")}");
-            return (after, high - ground, it, closed, opened);
+                Log($"  walk from {local.X:0.00},{local.Y:0.00} yaw {yawDegrees:0}: stopped at local ({ToLocal(building, after).X:0.00},{after.Y - ground:0.00},{ToLocal(building, after).Z:0.00}), climbed {high - ground:0.00} m; ahead: {(ahead == "" ? "nothing" : ahead)}{(closed != null ? "; THROUGH a closed door: " + closed : "")}{(opened ? "; a door opened" : "")}");
+            return (after, high - ground, ahead, closed, opened);
         }
 
         /// <summary>
@@ -426,10 +426,10 @@ internal static partial class Program
                 var a = g.Centre(p.FCell[f], p.FY[f]);
                 foreach (int o in reachedFloors.Where((_, i) => i % 3 == 0))
                 {
-                    float distance = Vector3.DistanceSquared(a, g.Centre(p.FCell[o], p.FY[o]));
-                    if (distance < best)
+                    float distanceSquared = Vector3.DistanceSquared(a, g.Centre(p.FCell[o], p.FY[o]));
+                    if (distanceSquared < best)
                     {
-                        best = distance;
+                        best = distanceSquared;
                         inside = f;
                         outside = o;
                     }

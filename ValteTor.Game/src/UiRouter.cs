@@ -23,29 +23,29 @@ public static class UiRouter
 
     static UiRouter()
     {
-        void R(ScreenId id, Func<Simulation, bool> isOpen, Action<Simulation> close)
+        void Register(ScreenId id, Func<Simulation, bool> isOpen, Action<Simulation> close)
             => _reg[id] = new Entry { IsOpen = isOpen, Close = close };
-        R(ScreenId.Welcome, s => s.WelcomeOpen, s => { s.WelcomeOpen = false; s.WelcomeDirty = true; });
-        R(ScreenId.Pause, s => s.PauseOpen, s => { s.PauseOpen = false; s.PauseDirty = true; });
-        R(ScreenId.PhotoGallery, s => s.PhotoGalleryOpen, s => { s.PhotoGalleryOpen = false; s.PhotoGalleryDirty = true; });
-        R(ScreenId.BlockBook, s => s.BlockBookOpen, s => { s.BlockBookOpen = false; s.BlockBookDirty = true; });
-        R(ScreenId.AdventureBook, s => s.AdventureBookOpen, s => { s.AdventureBookOpen = false; s.AdventureBookDirty = true; });
-        R(ScreenId.LanLobby, s => s.LanLobbyOpen, s => { s.LanLobbyOpen = false; s.LanLobbyDirty = true; });
-        R(ScreenId.Games, s => s.GamesOpen, s => { s.GamesOpen = false; s.GamesDirty = true; });
-        R(ScreenId.Achievements, s => s.AchievementsOpen, s => { s.AchievementsOpen = false; s.AchievementsDirty = true; });
-        R(ScreenId.Stats, s => s.StatsOpen, s => { s.StatsOpen = false; s.StatsDirty = true; });
-        R(ScreenId.Quests, s => s.QuestsOpen, s => { s.QuestsOpen = false; s.QuestsDirty = true; });
-        R(ScreenId.Bestiary, s => s.BestiaryOpen, s => { s.BestiaryOpen = false; s.BestiaryDirty = true; });
-        R(ScreenId.Collection, s => s.CollectionOpen, s => { s.CollectionOpen = false; s.CollectionDirty = true; });
-        R(ScreenId.Recipes, s => s.RecipesOpen, s => { s.RecipesOpen = false; s.RecipesDirty = true; });
-        R(ScreenId.Settings, s => s.SettingsOpen, s => { s.SettingsOpen = false; s.SettingsDirty = true; });
-        R(ScreenId.CircuitSettings, s => s.CircuitSettingsOpen, s => { s.CircuitSettingsOpen = false; s.CircuitSettingsDirty = true; });
-        R(ScreenId.Help, s => s.HelpOpen, s => { s.HelpOpen = false; s.HelpDirty = true; });
-        R(ScreenId.CraftPicker, s => s.CraftPickerOpen, s => { s.CraftPickerOpen = false; s.CraftPickerDirty = true; });
-        R(ScreenId.Chest, s => s.ChestOpen, s => { s.ChestOpen = false; s.ChestDirty = true; });
-        R(ScreenId.CharacterEditor, s => s.CharacterEditorOpen, s => { s.CharacterEditorOpen = false; s.CharacterEditorDirty = true; s.CharacterPreviewPlayer = null; });
-        R(ScreenId.Diary, s => s.DiaryOpen, s => { s.DiaryOpen = false; s.DiaryDirty = true; });
-        R(ScreenId.Chat, s => s.ChatOpen, s => s.CloseChat());
+        Register(ScreenId.Welcome, s => s.WelcomeOpen, s => { s.WelcomeOpen = false; s.WelcomeDirty = true; });
+        Register(ScreenId.Pause, s => s.PauseOpen, s => { s.PauseOpen = false; s.PauseDirty = true; });
+        Register(ScreenId.PhotoGallery, s => s.PhotoGalleryOpen, s => { s.PhotoGalleryOpen = false; s.PhotoGalleryDirty = true; });
+        Register(ScreenId.BlockBook, s => s.BlockBookOpen, s => { s.BlockBookOpen = false; s.BlockBookDirty = true; });
+        Register(ScreenId.AdventureBook, s => s.AdventureBookOpen, s => { s.AdventureBookOpen = false; s.AdventureBookDirty = true; });
+        Register(ScreenId.LanLobby, s => s.LanLobbyOpen, s => { s.LanLobbyOpen = false; s.LanLobbyDirty = true; });
+        Register(ScreenId.Games, s => s.GamesOpen, s => { s.GamesOpen = false; s.GamesDirty = true; });
+        Register(ScreenId.Achievements, s => s.AchievementsOpen, s => { s.AchievementsOpen = false; s.AchievementsDirty = true; });
+        Register(ScreenId.Stats, s => s.StatsOpen, s => { s.StatsOpen = false; s.StatsDirty = true; });
+        Register(ScreenId.Quests, s => s.QuestsOpen, s => { s.QuestsOpen = false; s.QuestsDirty = true; });
+        Register(ScreenId.Bestiary, s => s.BestiaryOpen, s => { s.BestiaryOpen = false; s.BestiaryDirty = true; });
+        Register(ScreenId.Collection, s => s.CollectionOpen, s => { s.CollectionOpen = false; s.CollectionDirty = true; });
+        Register(ScreenId.Recipes, s => s.RecipesOpen, s => { s.RecipesOpen = false; s.RecipesDirty = true; });
+        Register(ScreenId.Settings, s => s.SettingsOpen, s => { s.SettingsOpen = false; s.SettingsDirty = true; });
+        Register(ScreenId.CircuitSettings, s => s.CircuitSettingsOpen, s => { s.CircuitSettingsOpen = false; s.CircuitSettingsDirty = true; });
+        Register(ScreenId.Help, s => s.HelpOpen, s => { s.HelpOpen = false; s.HelpDirty = true; });
+        Register(ScreenId.CraftPicker, s => s.CraftPickerOpen, s => { s.CraftPickerOpen = false; s.CraftPickerDirty = true; });
+        Register(ScreenId.Chest, s => s.ChestOpen, s => { s.ChestOpen = false; s.ChestDirty = true; });
+        Register(ScreenId.CharacterEditor, s => s.CharacterEditorOpen, s => { s.CharacterEditorOpen = false; s.CharacterEditorDirty = true; s.CharacterPreviewPlayer = null; });
+        Register(ScreenId.Diary, s => s.DiaryOpen, s => { s.DiaryOpen = false; s.DiaryDirty = true; });
+        Register(ScreenId.Chat, s => s.ChatOpen, s => s.CloseChat());
     }
 
     /// <summary>Eerste scherm in enumvolgorde dat nu open is, of <c>ScreenId.None</c>.</summary>
