@@ -11,9 +11,9 @@ public static partial class CityStarter
     private sealed partial class BayComposer
     {
         /// <summary>How many buildings a quarter may place before the next one starts.</summary>
-        const int HarbourH = 24, MiddleH = 30, LalotWidth = 40;
+        const int HarbourRoom = 24, MiddleRoom = 30, HillRoom = 40;
         /// <summary>How far along a way the working harbour's frontages reach.</summary>
-        const float Level = 160f;
+        const float WorksReach = 160f;
         /// <summary>The photo studio's own ground, centre-relative: its plot and its two backdrop strips.</summary>
         static readonly (float X0, float Z0, float X1, float Z1)[] PhotoRoom =
             [(PhotoU, PhotoV, PhotoU + 48f, PhotoV + 48f), (-240f, 226f, -214f, 274f), (-205f, 238f, -199f, 298f)];

@@ -271,7 +271,7 @@ public static partial class CityStarter
 
         private void SouthHarbour()
         {
-            _room = HarbourH;
+            _room = HarbourRoom;
 
             foreach (var (model, series, u, v) in SouthQuayModels)
             {
@@ -321,19 +321,19 @@ public static partial class CityStarter
             foreach (var way in new[] { _works2, _works3, _works1 })
                 foreach (var a in new[] { 1, -1 })
                     Front(way, a,
-                        WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
+                        WorkSets, CityStarterDistrict.Industry, 8f, WorksReach, 2f, 3f, 120f,
                         spareGap: 20f);
 
-            _room = HarbourH;
+            _room = HarbourRoom;
             foreach (var way in new[] { _works4 })
                 foreach (var a in new[] { 1, -1 })
-                    Front(way, a, WorkSets, CityStarterDistrict.Industry, 8f, Level, 2f, 3f, 120f,
+                    Front(way, a, WorkSets, CityStarterDistrict.Industry, 8f, WorksReach, 2f, 3f, 120f,
                         spareGap: 20f);
         }
 
         private void HillQuarter()
         {
-            _room = LalotWidth;
+            _room = HillRoom;
             foreach (var way in _hill)
                 foreach (var a in new[] { 1, -1 })
                     Wall(Pieces(way), a, HillHouses, CityStarterDistrict.HillQuarter,
@@ -344,7 +344,7 @@ public static partial class CityStarter
 
         private void ParkEdge()
         {
-            _room = MiddleH;
+            _room = MiddleRoom;
 
             // The bar against the Wetering crossing.
             PutStop("wijk-metro", 1, -470f - 32f, 70f, CityStarterDistrict.ParkEdge);
@@ -387,7 +387,7 @@ public static partial class CityStarter
             foreach (var way in _slope)
                 foreach (var a in new[] { 1, -1 })
                 {
-                    _room = MiddleH;
+                    _room = MiddleRoom;
                     Wall(Pieces(way), a, HillHouses, CityStarterDistrict.HillQuarter,
                         8f, 13f, HillWarm, HillCool,
                         gap: 2f, spareGap: 5f, setback: 1.5f, maxDepth: 22f,
@@ -410,7 +410,7 @@ public static partial class CityStarter
             foreach (var way in new[] { _river1, _river2 })
                 foreach (var a in new[] { 1, -1 })
                 {
-                    _room = HarbourH;
+                    _room = HarbourRoom;
                     Wall(Pieces(way), a, ShoreHouses, CityStarterDistrict.NorthShore,
                         6f, 10f, HarbourWarm, HarbourCool,
                         gap: 1f, spareGap: 3f, setback: 1.5f, maxDepth: 18f,
@@ -426,7 +426,7 @@ public static partial class CityStarter
             foreach (var way in new[] { _inner0 })
                 foreach (var a in new[] { 1, -1 })
                 {
-                    _room = LalotWidth;
+                    _room = HillRoom;
                     Wall(Pieces(way), a, EdgeShops, CityStarterDistrict.Infill,
                         7f, 15f, CanalWarm, HarbourCool,
                         gap: 0.4f, spareGap: 0.8f, setback: 0.6f, maxDepth: 22f,
@@ -436,7 +436,7 @@ public static partial class CityStarter
             foreach (var way in new[] { _inner1b, _inner2b, _inner3, _inner4, _inner5, _inner6 })
                 foreach (var a in new[] { 1, -1 })
                 {
-                    _room = LalotWidth;
+                    _room = HillRoom;
                     Wall(Pieces(way), a, HillHouses, CityStarterDistrict.Infill,
                         8f, 13f, HillWarm, HarbourCool,
                         gap: 0.8f, spareGap: 2f, setback: 1f,
@@ -447,7 +447,7 @@ public static partial class CityStarter
                                         _beach1, _beach2, _beachCross, _farmRoad })
                 foreach (var a in new[] { 1, -1 })
                 {
-                    _room = MiddleH;
+                    _room = MiddleRoom;
                     Wall(Pieces(way), a, HillHouses, CityStarterDistrict.Infill,
                         8f, 13f, HillWarm, HillCool, spareGap: 1.5f);
                 }

@@ -76,12 +76,12 @@ namespace ValteTor.Core
 
         public override GardenActionStyle Style => GardenActionStyle.Tap;
         protected override bool Busy => _moveT < 1f;
-        int Own(int side) => side == 0 ? 1 : -1;
+        int SideSign(int side) => side == 0 ? 1 : -1;
         /// <summary>
         /// Piece signs give the owner: positive is white, side 0, and negative is black, side 1. An
         /// empty cell (0) never counts as anyone's.
         /// </summary>
-        bool IsOwn(int cell, int side) => Math.Sign(Game.Cells[cell]) == Own(side);
+        bool IsOwn(int cell, int side) => Math.Sign(Game.Cells[cell]) == SideSign(side);
         void RefreshCells()
         {
             for (var cell = 0; cell < CellCount; cell++)

@@ -99,21 +99,21 @@ public static partial class Models
 
     /// <summary>
     /// Boxes are given by centre and full size; for example centre y 0.25 with size y 0.50 spans
-    /// from 0 to 0.50. Each box is queued in _b until Take collects it.
+    /// from 0 to 0.50. Each box is queued in _boxes until Take collects it.
     /// </summary>
     static void B(float cx, float cy, float cz, float sx, float sy, float sz, Tile t, bool leg = false, bool primary = false, ModelMotion motion = ModelMotion.None, Vector3 motionPivot = default, ModelJoint joint = ModelJoint.Automatic, Vector3 jointPivot = default)
     {
         var h = new Vector3(sx, sy, sz) * 0.5f;
         var c = new Vector3(cx, cy, cz);
-        _b.Add(new ModelBox(c - h, c + h, t, leg, primary, motion, motionPivot, joint, jointPivot));
+        _boxes.Add(new ModelBox(c - h, c + h, t, leg, primary, motion, motionPivot, joint, jointPivot));
     }
 
     static ModelBox[] Take()
     {
         // Takes every box queued since the last Take and empties the buffer, so the next figure
         // starts from nothing; this must come after all of a figure's B calls.
-        var arr = _b.ToArray();
-        _b.Clear();
+        var arr = _boxes.ToArray();
+        _boxes.Clear();
         return arr;
     }
 

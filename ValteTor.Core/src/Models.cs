@@ -30,7 +30,7 @@ public static partial class Models
     /// This buffer is filled by B and read by ScaleCharacterFromFeet, so each figure's boxes must
     /// be complete before it is scaled or added.
     /// </summary>
-    private static readonly List<ModelBox> _b = [];
+    private static readonly List<ModelBox> _boxes = [];
 
     public const float MaximumFigureActionDuration = 9f;
     private static readonly IReadOnlyList<FigureActionDefinition>[] FigureActions;
@@ -138,12 +138,12 @@ public static partial class Models
     /// </summary>
     private static void ScaleCharacterFromFeet(float scale)
     {
-        for (int i = 0; i < _b.Count; i++)
+        for (int i = 0; i < _boxes.Count; i++)
         {
             // Motion and joint pivots are scaled with the geometry so limbs still rotate about
             // their scaled anchor. Left unscaled, they would swing about a point inside the
             // smaller, original figure.
-            var box = _b[i]; _b[i] = new(box.Min * scale, box.Max * scale, box.Tile, box.Leg, box.Primary, box.Motion, box.MotionPivot * scale, box.Joint, box.JointPivot * scale);
+            var box = _boxes[i]; _boxes[i] = new(box.Min * scale, box.Max * scale, box.Tile, box.Leg, box.Primary, box.Motion, box.MotionPivot * scale, box.Joint, box.JointPivot * scale);
         }
     }
     private static void RegisterWoody()

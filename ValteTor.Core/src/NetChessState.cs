@@ -19,7 +19,7 @@ public sealed class NetChessState
     /// <summary>
     /// A cell is a board square index 0 to 63, or -1 for no square.
     /// </summary>
-    private static bool Cell(int value) => value is >= -1 and < 64;
+    private static bool ValidCell(int value) => value is >= -1 and < 64;
 
     /// <summary>Accepts only states that can describe one live chess round.</summary>
     public bool IsValid()
@@ -27,8 +27,8 @@ public sealed class NetChessState
         // Ids above 2027 and the numeric bounds cap what a remote peer can inject before the state
         // is applied.
         if (RoundId < 0 || WhiteId is < 0 or > 2027 || BlackId is < 0 or > 2027 ||
-            HeldBy is < 0 or > 2027 || Winner is < 0 or > 3 || !Cell(HeldFrom) || !Cell(PromotionFrom) ||
-            !Cell(PromotionTo) || !Cell(LastMoveFrom) || !Cell(LastMoveTo) || PromotionIndex is < 0 or > 3 ||
+            HeldBy is < 0 or > 2027 || Winner is < 0 or > 3 || !ValidCell(HeldFrom) || !ValidCell(PromotionFrom) ||
+            !ValidCell(PromotionTo) || !ValidCell(LastMoveFrom) || !ValidCell(LastMoveTo) || PromotionIndex is < 0 or > 3 ||
             LastPromotion is < 0 or > 5 || Fen is null || Fen.Length > 100 ||
             (Active && (RoundId == 0 || Fen.Length == 0)) || Captured.Count > 30 || Acks.Count > 256)
             return false;

@@ -845,9 +845,9 @@ public sealed class PlanetaryRuntime
             EarthOriginZ = Legacy.EarthOriginZ,
             ActiveMask = _simulation.ActiveLocalPlayerMask,
             Pilot = RocketPilot,
-            RocketPosition = V(shared.Position),
-            RocketVelocity = V(shared.Velocity),
-            RocketOrientation = Q(shared.Orientation),
+            RocketPosition = SavedVector(shared.Position),
+            RocketVelocity = SavedVector(shared.Velocity),
+            RocketOrientation = SavedQuaternion(shared.Orientation),
             RocketLanded = shared.Landed,
             RocketBody = (int)shared.LandedBody,
             RocketTime = shared.Time,
@@ -860,9 +860,9 @@ public sealed class PlanetaryRuntime
             var snapshot = _rockets[index].Snapshot;
             state.Fleet[index] = new PlanetaryRocketSave
             {
-                Position = V(snapshot.Position),
-                Velocity = V(snapshot.Velocity),
-                Orientation = Q(snapshot.Orientation),
+                Position = SavedVector(snapshot.Position),
+                Velocity = SavedVector(snapshot.Velocity),
+                Orientation = SavedQuaternion(snapshot.Orientation),
                 Landed = snapshot.Landed,
                 Body = (int)snapshot.LandedBody,
                 Time = snapshot.Time,
@@ -876,18 +876,18 @@ public sealed class PlanetaryRuntime
             state.Actors[index] = new PlanetaryActorSave
             {
                 Slot = actor.Slot,
-                Feet = V(walker.Feet),
-                Velocity = V(walker.Velocity),
+                Feet = SavedVector(walker.Feet),
+                Velocity = SavedVector(walker.Velocity),
                 Flying = walker.Flying,
-                Up = walker.Up is { } up ? V(up) : null,
+                Up = walker.Up is { } up ? SavedVector(up) : null,
                 Swimming = walker.Swimming,
                 Grounded = walker.Grounded,
                 Mounted = actor.Mounted,
                 RocketIndex = actor.RocketIndex,
                 Cockpit = actor.Cockpit,
                 Destination = (int)actor.SelectedDestination,
-                View = Q(actor.ViewOrientation),
-                Head = Q(actor.HeadOrientation),
+                View = SavedQuaternion(actor.ViewOrientation),
+                Head = SavedQuaternion(actor.HeadOrientation),
             };
             // For slot 1 inside a mini-game, the saved pose is replaced by the simulation's return
             // spot: grounded, still, unmounted, and with no head turn.
@@ -898,17 +898,17 @@ public sealed class PlanetaryRuntime
                 if (!ValidGlobalPosition(global))
                     throw new InvalidOperationException("De veilige terugkeerplek ligt buiten het heelalbereik.");
                 var saved = state.Actors[index];
-                saved.Feet = V(global);
-                saved.Velocity = V(PlanetVector.Zero);
+                saved.Feet = SavedVector(global);
+                saved.Velocity = SavedVector(PlanetVector.Zero);
                 saved.Flying = false;
                 saved.Swimming = false;
                 saved.Mounted = false;
                 saved.Grounded = true;
                 saved.RocketIndex = -1;
-                saved.Up = V(charted ? chart.Up : Legacy.ToGlobalDirection(feet, PlanetVector.UnitY));
-                saved.View = Q(Quaternion.Normalize((charted ? chart.Rotation : Legacy.Orientation(feet)) *
+                saved.Up = SavedVector(charted ? chart.Up : Legacy.ToGlobalDirection(feet, PlanetVector.UnitY));
+                saved.View = SavedQuaternion(Quaternion.Normalize((charted ? chart.Rotation : Legacy.Orientation(feet)) *
                     Quaternion.CreateFromYawPitchRoll(camera.Yaw, -camera.Pitch, camera.Roll)));
-                saved.Head = Q(Quaternion.Identity);
+                saved.Head = SavedQuaternion(Quaternion.Identity);
             }
         }
         string json = JsonSerializer.Serialize(state, PlanetaryRuntimeJsonContext.Default.PlanetarySaveState);
@@ -1065,9 +1065,9 @@ public sealed class PlanetaryRuntime
         return true;
     }
 
-    static double[] V(PlanetVector value) => [value.X, value.Y, value.Z];
+    static double[] SavedVector(PlanetVector value) => [value.X, value.Y, value.Z];
 
-    static float[] Q(Quaternion value) => [value.X, value.Y, value.Z, value.W];
+    static float[] SavedQuaternion(Quaternion value) => [value.X, value.Y, value.Z, value.W];
 
     /// <summary>
     /// Positions are limited per axis to MaximumGlobalCoordinate. Velocities are limited in length

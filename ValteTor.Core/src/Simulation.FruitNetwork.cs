@@ -9,7 +9,7 @@ public sealed partial class Simulation
         if (key == null || value == null || value.Length > 600) return false;
         string[] p = value.Split('|');
         CultureInfo c = CultureInfo.InvariantCulture;
-        var parts = new PartsScope { p = p, ic = c };
+        var parts = new PartsScope { fields = p, culture = c };
         bool TryLineInt(int i, out int n) => TryPartInt(i, out n, ref parts);
         bool TryLineFloat(int i, out float n) => TryPartFloat(i, out n, ref parts);
         bool TryLineVector(int start, out Vector3 v) => TryPartVector(start, out v, ref parts);

@@ -168,8 +168,8 @@ public sealed partial class Simulation
         if (parts.Length != 3 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x) || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y) || !float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z)) return false;
         p = new(x, y, z); return true;
     }
-    private bool TryPartInt(int i, out int n, ref PartsScope a) { n = 0; return i < a.p.Length && int.TryParse(a.p[i], NumberStyles.Integer, a.ic, out n); }
-    private bool TryPartFloat(int i, out float n, ref PartsScope a) { n = 0f; return i < a.p.Length && float.TryParse(a.p[i], NumberStyles.Float, a.ic, out n) && float.IsFinite(n); }
+    private bool TryPartInt(int i, out int n, ref PartsScope a) { n = 0; return i < a.fields.Length && int.TryParse(a.fields[i], NumberStyles.Integer, a.culture, out n); }
+    private bool TryPartFloat(int i, out float n, ref PartsScope a) { n = 0f; return i < a.fields.Length && float.TryParse(a.fields[i], NumberStyles.Float, a.culture, out n) && float.IsFinite(n); }
     private bool TryPartVector(int start, out Vector3 v, ref PartsScope a)
     {
         v = default; if (!TryPartFloat(start, out float x, ref a) || !TryPartFloat(start + 1, out float y, ref a) || !TryPartFloat(start + 2, out float z, ref a)) return false;

@@ -9,7 +9,7 @@ public sealed partial class Simulation
     [StructLayout(LayoutKind.Auto)]
     private struct PartsScope
     {
-        public string[] p;
-        public CultureInfo ic;
+        public string[] fields;
+        public CultureInfo culture;
     }
 }

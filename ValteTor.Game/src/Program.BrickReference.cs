@@ -504,7 +504,7 @@ internal static partial class Program
             {
                 if (onlyVehicle >= 0 && v != onlyVehicle) continue;
                 // Block entries of the fleet are skipped and get no driver plates.
-                if (fleet[v].Kind == VehicleKind.RealTownBlock) continue;
+                if (fleet[v].Kind == VehicleKind.TownLife) continue;
                 RealTownCar car = sim.World.RealTownCars.FirstOrDefault(
                     c => c.Building == building && c.Vehicle == v);
                 Vector3 cidle;

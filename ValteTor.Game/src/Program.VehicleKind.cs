@@ -16,6 +16,6 @@ internal static partial class Program
         internal const int Bus = World.RealTownVehicle.Bus;
         internal const int Boat = World.RealTownVehicle.Boat;
         /// <summary>Entries of a fleet that are townsfolk models rather than vehicles with a driver.</summary>
-        internal const int RealTownBlock = World.RealTownVehicle.Life;
+        internal const int TownLife = World.RealTownVehicle.Life;
     }
 }

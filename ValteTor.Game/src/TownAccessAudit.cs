@@ -507,7 +507,7 @@ internal static partial class Program
             return a;
         }
 
-        private static float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        private static float FlatDistance(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
 
         /// <summary>
         /// Steers the player along a path of points, sidestepping a few times when stuck. The result says whether
@@ -563,11 +563,11 @@ internal static partial class Program
                 // A waypoint counts as passed within 0.45 m across the ground, or 0.2 m when it is
                 // more than 0.25 m higher, and only once the feet are within 0.25 m below it.
                 while (next < points.Count - 1
-                        && XZ(feet, points[next]) < (points[next].Y > feet.Y + 0.25f ? 0.2f : 0.45f)
+                        && FlatDistance(feet, points[next]) < (points[next].Y > feet.Y + 0.25f ? 0.2f : 0.45f)
                         && feet.Y >= points[next].Y - 0.25f)
                     next++;
                 // Arrival is within 0.5 m across the ground and 1.1 m in height.
-                if (XZ(feet, end) < 0.5f && MathF.Abs(feet.Y - end.Y) < 1.1f)
+                if (FlatDistance(feet, end) < 0.5f && MathF.Abs(feet.Y - end.Y) < 1.1f)
                 {
                     CheckDoor();
                     return (true, feet, 0f, opened, "", hardStop);
@@ -622,7 +622,7 @@ internal static partial class Program
             }
 
             var stopped = Feet();
-            float left = XZ(stopped, end);
+            float left = FlatDistance(stopped, end);
             string what = BlockersAhead(stopped, stopped + new Vector3(MathF.Sin(_sim.Camera.Yaw), 0f, MathF.Cos(_sim.Camera.Yaw)), out bool hard);
             return (false, stopped, left, opened, what == "" ? "nothing ahead (an edge, a gap or a turn)" : what, hard);
         }

@@ -7,12 +7,12 @@ namespace ValteTor.Render;
 /// <summary>Greedy-meshes a chunk against its 4 horizontal neighbours into vertex buffers.</summary>
 public static class ChunkMesher
 {
-    static readonly int[][] D = new[]
+    static readonly int[][] Neighbours = new[]
     { new[]{0,1,0}, new[]{0,-1,0}, new[]{0,0,1}, new[]{0,0,-1}, new[]{1,0,0}, new[]{-1,0,0} };
     /// <summary>
     /// Brightness per face in the direction order above: up, down, +z, -z, +x, -x.
     /// </summary>
-    static readonly float[] Face = { 1f, .5f, .86f, .80f, .74f, .68f };
+    static readonly float[] FaceLight = { 1f, .5f, .86f, .80f, .74f, .68f };
 
     const int DarkBelowY     = 30;
     public const int LightReach = 7;
@@ -73,7 +73,7 @@ public static class ChunkMesher
         // at zero. The six faces are drawn from these bounds.
         CakeEating.TryBounds(block, out bmin, out bmax);
         for (int face = 0; face < 6; face++)
-            EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, Face[face], localLightFactor: 0f);
+            EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, FaceLight[face], localLightFactor: 0f);
         return m;
     }
 
@@ -287,12 +287,12 @@ public static class ChunkMesher
                 bool blend = IsBlend(blk);
                 for (int i = 0; i < 6; i++)
                 {
-                    int yy = y + D[i][1];
+                    int yy = y + Neighbours[i][1];
                     // Neighbour lookup in the padded slab. Below y 0 counts as bedrock, so bottom
                     // faces at the world floor are culled, and at or above the chunk height counts
                     // as air. The +1 offsets skip the one-block border, so x or z of -1 or 16 read
                     // the neighbour border cells.
-                    BlockType n = yy < 0 ? BlockType.Stone : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + D[i][2] + 1) * yPad + x + D[i][0] + 1]);
+                    BlockType n = yy < 0 ? BlockType.Stone : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + Neighbours[i][2] + 1) * yPad + x + Neighbours[i][0] + 1]);
 
                     // Transparent blocks hide a face only against the same block type or an opaque
                     // cube, so water next to glass still draws. Opaque blocks hide only against
@@ -306,7 +306,7 @@ public static class ChunkMesher
                     // to 5, bit 16 the blend flag and bits 0 to 15 the tile. Shade is always above
                     // zero here (face factor at least 0.5, light at least CaveBaseLight), so a
                     // written key is never 0, which MergeAndEmit reads as an empty cell.
-                    ulong wkey = (ulong)BitConverter.SingleToUInt32Bits(((blk == BlockType.Ice ? 0.95f : Face[i]) + Emissive(def)) * factor) << 32
+                    ulong wkey = (ulong)BitConverter.SingleToUInt32Bits(((blk == BlockType.Ice ? 0.95f : FaceLight[i]) + Emissive(def)) * factor) << 32
                                | (uint)(int)MathF.Round(localLightFactor * 5f) << 17
                                | (blend ? 1UL << 16 : 0UL) | (ushort)tile;
                     // Z-facing faces (2 and 3) store x as the fastest-changing index and every

@@ -9,7 +9,7 @@ public readonly record struct PlayerAvatarLimb(Vector3 Center, Vector3 Size, boo
 public readonly struct PlayerAvatarPose
 {
     public const float SeatedHipOffset = 0.55f;
-    public const float SeatedForwardExtent = 0.65f;
+    public const float CrouchDrop = 0.65f;
     public readonly bool Crouching;
     public readonly bool Sitting;
     public readonly IReadOnlyList<PlayerAvatarLimb> Legs;
@@ -63,6 +63,6 @@ public readonly struct PlayerAvatarPose
         float rel = point.Y - 0.85f;
         // Rotates the torso forward by 0.45 rad about the hip height 0.85 in the Y–Z plane, then
         // drops it by 0.65.
-        return new Vector3(point.X, 0.85f + rel * cos - point.Z * sin - SeatedForwardExtent, rel * sin + point.Z * cos);
+        return new Vector3(point.X, 0.85f + rel * cos - point.Z * sin - CrouchDrop, rel * sin + point.Z * cos);
     }
 }
