@@ -77,8 +77,8 @@ public static class LanWorldAuthority
             world.Load(requested.X >> 4, requested.Z >> 4);
             existing = world.Get(requested.X, requested.Y, requested.Z);
         }
-        // Replacing a circuit device that cannot be removed is refused by answering with the build
-        // foot tile instead of the requested block.
+        // Replacing a circuit device that cannot be removed is refused by answering with the
+        // circuit device itself instead of the requested block.
         if (requested.Block != BlockType.CircuitDevice
             && existing == BlockType.CircuitDevice
             && !simulation.CanRemoveBuildableTransport(Simulation.PackPos(requested.X, requested.Y, requested.Z), out _))

@@ -869,7 +869,7 @@ namespace ValteTor.Game
                         catch (Exception exh) { Log("help image: " + exh.Message); }
                         // A split label is built for each player slot, 1 through 4. A failure
                         // skips the labels that come after it, but startup goes on.
-                        try { for (int sek = 1; sek <= 4; sek++) { var lp = BuildSplitLabelImage(sek, out int lw, out int lh); rend.SetSplitLabelImage(sek, lp, lw, lh); } }
+                        try { for (int slot = 1; slot <= 4; slot++) { var lp = BuildSplitLabelImage(slot, out int lw, out int lh); rend.SetSplitLabelImage(slot, lp, lw, lh); } }
                         catch (Exception exs) { Log("split label image: " + exs.Message); }
                         // A failed overlay image is only logged, so a missing picture never stops
                         // the game from starting.

@@ -64,8 +64,8 @@ internal static partial class Program
             for (int step = 0; step < steps && !reached; step++)
             {
                 var d = sim.Player.Position;
-                while (aimed < path.Length - 1 && XZ(d, TownPathPoint(path[aimed], 0)) < 1.2f) aimed++;
-                if (XZ(d, destination) < 1.2f)
+                while (aimed < path.Length - 1 && FlatDistance(d, TownPathPoint(path[aimed], 0)) < 1.2f) aimed++;
+                if (FlatDistance(d, destination) < 1.2f)
                 {
                     reached = true;
                     break;
@@ -110,7 +110,7 @@ internal static partial class Program
             // difference becomes about -0.28.
             return MathF.IEEERemainder(to, 2 * MathF.PI);
         }
-        float XZ(System.Numerics.Vector3 vh, System.Numerics.Vector3 vk)
+        float FlatDistance(System.Numerics.Vector3 vh, System.Numerics.Vector3 vk)
         {
             return MathF.Sqrt((vh.X - vk.X) * (vh.X - vk.X) + (vh.Z - vk.Z) * (vh.Z - vk.Z));
         }

@@ -72,8 +72,8 @@ internal static partial class Program
             for (int frame = 0; frame < maxFrames && !arrived; frame++)
             {
                 var here = sim.Player.Position;
-                while (leg < path.Length - 1 && XZ(here, TownPoint(path[leg], 0f, ox, oz)) < 1.2f) leg++;
-                if (XZ(here, goal) < 1.2f) { arrived = true; break; }
+                while (leg < path.Length - 1 && FlatDistance(here, TownPoint(path[leg], 0f, ox, oz)) < 1.2f) leg++;
+                if (FlatDistance(here, goal) < 1.2f) { arrived = true; break; }
                 float turn = Wrap(LaneHeading(here, TownPoint(path[leg], 0f, ox, oz)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {
@@ -111,7 +111,7 @@ internal static partial class Program
             check(arrived, $"tover/walk {to} ({length:0} m) {(arrived ? $"arrives, highest point {highest - toY:0.0} m up" : $"stops at {final.X - ox:0.0},{final.Z - oz:0.0} y {final.Y:0.0}")}");
         }
         static float Wrap(float a) => MathF.IEEERemainder(a, 2 * MathF.PI);
-        static float XZ(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
+        static float FlatDistance(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
             MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
         // A route point of the region at height y; routes are written relative to the region origin.
         static System.Numerics.Vector3 TownPoint((float X, float Z) at, float y, int ox, int oz) => new(ox + at.X, y, oz + at.Z);
@@ -256,8 +256,8 @@ internal static partial class Program
             for (int frame = 0; frame < maxFrames && !arrived; frame++)
             {
                 var here = sim.Player.Position;
-                while (leg < path.Length - 1 && XZ(here, Pt(path[leg], 0f)) < 1.2f) leg++;
-                if (XZ(here, goal) < 1.2f) { arrived = true; break; }
+                while (leg < path.Length - 1 && FlatDistance(here, Pt(path[leg], 0f)) < 1.2f) leg++;
+                if (FlatDistance(here, goal) < 1.2f) { arrived = true; break; }
                 float turn = Wrap(LaneHeading(here, Pt(path[leg], 0f)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {
@@ -287,7 +287,7 @@ internal static partial class Program
             check(arrived, $"winter/walk {to} ({length:0} m) {(arrived ? "arrives" : $"stops at {final.X - BrickRealTownPlan.OriginX:0.0},{final.Z - BrickRealTownPlan.OriginZ:0.0} y {final.Y:0.0}")}");
         }
         static float Wrap(float a) => MathF.IEEERemainder(a, 2 * MathF.PI);
-        static float XZ(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
+        static float FlatDistance(System.Numerics.Vector3 a, System.Numerics.Vector3 b) =>
             MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
         // A route point at height y; routes are written relative to the town origin.
         static System.Numerics.Vector3 Pt((float X, float Z) at, float y) => new(BrickRealTownPlan.OriginX + at.X, y, BrickRealTownPlan.OriginZ + at.Z);

@@ -300,7 +300,7 @@ namespace ValteTor.Game
             /// Heading from a to c in the XZ plane, in radians: 0 along +Z, +π/2 along +X; e.g. c
             /// one metre along +X from a gives π/2.
             /// </summary>
-            private static float Circle(Vector3 a, Vector3 c) =>
+            private static float HeadingTo(Vector3 a, Vector3 c) =>
                 MathF.Atan2(c.X - a.X, c.Z - a.Z);
         }
     }

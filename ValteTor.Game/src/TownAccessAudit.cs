@@ -525,7 +525,7 @@ internal static partial class Program
             }
 
             CloseAllDoors();
-            Place(points[0], Circle(points[0], points[Math.Min(1, points.Count - 1)]));
+            Place(points[0], HeadingTo(points[0], points[Math.Min(1, points.Count - 1)]));
             for (int i = 0; i < 6; i++)
                 _sim.Update(default, 1f / 30f);
             // This probes once which way a positive look input turns the camera. Turns under 0.05
@@ -572,7 +572,7 @@ internal static partial class Program
                     CheckDoor();
                     return (true, feet, 0f, opened, "", hardStop);
                 }
-                float turn = Wrap(Circle(feet, points[next]) - _sim.Camera.Yaw);
+                float turn = Wrap(HeadingTo(feet, points[next]) - _sim.Camera.Yaw);
                 _sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(turn) < 0.7f ? 1 : 0,
