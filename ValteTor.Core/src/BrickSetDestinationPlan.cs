@@ -37,7 +37,7 @@ public sealed record BrickSetDestination(
             // Builds a parent site from the lot, using world y 40 and the 8192 offset. This only
             // matches a placed site when that site uses the same base height.
             BrickCityPlan.Lot lot = BrickCityPlan.Find(ParentId);
-            return EntranceFor(new(ParentId, ParentId, default, 8192 + lot.X, 40, 8192 + lot.Z, lot.QuarterTurns));
+            return EntranceFor(new(ParentId, ParentId, default, BrickCityPlan.Centre + lot.X, BrickCityPlan.GroundLevel, BrickCityPlan.Centre + lot.Z, lot.QuarterTurns));
         }
     }
 }
@@ -73,7 +73,7 @@ public static class BrickSetDestinationPlan
     /// Destinations appear from layout 7 onward; earlier layouts get none.
     /// </summary>
     public static IReadOnlyList<BrickSetDestination> ForLayout(int layout) =>
-        layout >= 7 ? All : [];
+        layout >= BrickCityPlan.QualityLayoutVersion ? All : [];
 
     /// <summary>
     /// A linear scan with exact matching, which is fine for a handful of entries. When a duplicate

@@ -24,7 +24,7 @@ public sealed record BrickShowcaseLot(
     /// </summary>
     public Vector3 ToWorld(float x, float y, float z) =>
         BrickPartPlacement.Rotate(new Vector3(x - .5f, y, z - .5f), QuarterTurns) +
-        new Vector3(8192 + X + .5f, 40, 8192 + Z + .5f);
+        new Vector3(BrickCityPlan.Centre + X + .5f, BrickCityPlan.GroundLevel, BrickCityPlan.Centre + Z + .5f);
     public Vector3 Entrance => ToWorld(Room.CentreX, 1.3f, 9.5f);
     public IReadOnlyList<BrickIconicWaypoint> ExploreRoute => BrickShowcaseCityPlan.RouteFor(this);
 }
@@ -36,7 +36,7 @@ public static class BrickShowcaseCityPlan
 {
     public static BrickCityPlan.Bounds ShowcaseBounds => new(-68, -466, 68, -394);
     public static IReadOnlyList<BrickShowcaseLot> LotsForLayout(int layout) =>
-        layout < 8 ? Lots : BrickCompactCityPlan.ShowcaseLots;
+        layout < BrickCityPlan.CompactLayoutVersion ? Lots : BrickCompactCityPlan.ShowcaseLots;
     private static readonly int[] PatioXs = [-32, -6, 20, 46];
     public static IReadOnlyList<BrickShowcaseLot> Lots { get; } =
     [
@@ -64,20 +64,20 @@ public static class BrickShowcaseCityPlan
     internal static IReadOnlyList<BrickIconicWaypoint> RouteFor(BrickShowcaseLot p) => Routes[p.Id];
     private static IReadOnlyList<BrickIconicWaypoint> BuildRoute(BrickShowcaseLot p)
     {
-        BrickIconicRoom r = p.Room;
-        List<BrickIconicWaypoint> w = [new("winkelentree", r.CentreX, 1.2f, r.GalleryZ)];
+        BrickIconicRoom room = p.Room;
+        List<BrickIconicWaypoint> route = [new("winkelentree", room.CentreX, 1.2f, room.GalleryZ)];
         // Each floor above the ground adds five waypoints climbing 3.2 in height, so a 3-storey
         // lot yields 1 + 2×5 = 11.
         for (int level = 0; level < p.Storeys - 1; level++)
         {
             float baseY = 1.2f + level * 3.2f;
-            w.Add(new("rechte trapvoet", r.X + 1.75f, baseY, r.GalleryZ));
-            w.Add(new("rechte trap en bovenbordes", r.X + 1.75f, baseY + 3.2f, r.StairFront - 8.6f));
-            w.Add(new("vrije zijgang", r.X + 3.25f, baseY + 3.2f, r.StairFront - 8.6f));
-            w.Add(new("voorste galerij", r.X + 3.25f, baseY + 3.2f, r.GalleryZ));
-            w.Add(new("verdiepingskamer", r.CentreX, baseY + 3.2f, r.GalleryZ));
+            route.Add(new("rechte trapvoet", room.X + 1.75f, baseY, room.GalleryZ));
+            route.Add(new("rechte trap en bovenbordes", room.X + 1.75f, baseY + 3.2f, room.StairFront - 8.6f));
+            route.Add(new("vrije zijgang", room.X + 3.25f, baseY + 3.2f, room.StairFront - 8.6f));
+            route.Add(new("voorste galerij", room.X + 3.25f, baseY + 3.2f, room.GalleryZ));
+            route.Add(new("verdiepingskamer", room.CentreX, baseY + 3.2f, room.GalleryZ));
         }
-        return Array.AsReadOnly(w.ToArray());
+        return Array.AsReadOnly(route.ToArray());
     }
 
     /// <summary>
@@ -85,13 +85,13 @@ public static class BrickShowcaseCityPlan
     /// the local x in TryPavingColour.
     /// </summary>
     private static readonly float[] NorthEntries =
-        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - 8192).Concat(Lots.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - 8192)).ToArray();
+        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - BrickCityPlan.Centre).Concat(Lots.Where(p => p.QuarterTurns == 0).Select(p => p.Entrance.X - BrickCityPlan.Centre)).ToArray();
     private static readonly float[] SouthEntries =
-        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - 8192).Concat(Lots.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - 8192)).ToArray();
-    public static bool ContainsWorld(int x, int z) => ShowcaseBounds.Contains(x - 8192, z - 8192);
+        BrickSpectacleBuildingPlan.Buildings.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - BrickCityPlan.Centre).Concat(Lots.Where(p => p.QuarterTurns == 2).Select(p => p.Entrance.X - BrickCityPlan.Centre)).ToArray();
+    public static bool ContainsWorld(int x, int z) => ShowcaseBounds.Contains(x - BrickCityPlan.Centre, z - BrickCityPlan.Centre);
     public static bool TryPavingColour(int worldX, int worldZ, out int colour)
     {
-        int x = worldX - 8192, z = worldZ - 8192;
+        int x = worldX - BrickCityPlan.Centre, z = worldZ - BrickCityPlan.Centre;
         // Only two east–west bands are paved: the north band z -447..-438 and the south band z
         // -423..-412. Outside them the cell is left to other planners (false), with colour still
         // set.

@@ -322,9 +322,9 @@ public sealed class CityLandscape
         edit.Record(rx, rz, owned);
         if (owned == null)
         {
-            owned = new CityCell[64];
+            owned = new CityCell[RegionCellCount];
             // A new region starts as a copy of the baseline, so only the written cell differs.
-            for (int i = 0; i < 64; i++) owned[i] = BaselineCell(rx * 8 + (i & 7), rz * 8 + (i >> 3));
+            for (int i = 0; i < RegionCellCount; i++) owned[i] = BaselineCell(rx * 8 + (i & 7), rz * 8 + (i >> 3));
             _regions[id] = owned;
             EditedRegions++;
         }
@@ -410,7 +410,7 @@ public sealed class CityLandscape
     }
 
     /// <summary>Stable cross-platform summary of the visible landscape.</summary>
-    public ulong Print(int reach = (int)(MaxBuildRadius * 2.9296875f))
+    public ulong Print(int reach = 3000)
     {
         // FNV-1a 64-bit offset basis and prime, with fixed strides of 14 and 22 blocks, so the
         // result depends only on cell values and not on the platform's hashing.
@@ -665,10 +665,10 @@ public sealed class CityLandscape
                         bool inlandGrowth = c.Water <= c.Height && c.Height > 38 &&
                             c.Ground is CityGround.Grass or CityGround.Earth or CityGround.DarkGrass;
                         if (!inlandGrowth) continue;
-                        int local = Math.Max(Math.Abs(Cell(cx + 2, cz).Height - c.Height),
+                        int slope = Math.Max(Math.Abs(Cell(cx + 2, cz).Height - c.Height),
                             Math.Abs(Cell(cx, cz + 2).Height - c.Height));
                         // Slopes steeper than 3 blocks over 2 cells are skipped.
-                        if (local > 3) continue;
+                        if (slope > 3) continue;
                         CityProp tree = new(0, CityPropKind.TreeFir,
                             (byte)Math.Min(2, (int)(noise.Rand(rx, rz, 966 + i * 7) * 3)), wx, -1, wz, 0);
                         // The priority is negative chance, so when the queue exceeds the cap the
@@ -718,9 +718,9 @@ public sealed class CityLandscape
         Math.Sqrt((f.X + 180) * (f.X + 180) + (f.Z + 20) * (f.Z + 20)) >=
             (760 + f.Reach + 16);
     /// <summary>
-    /// Ids are 1–64 chars; RegionCellCount is used only as the number 64 here.
+    /// Ids are 1–64 chars.
     /// </summary>
-    internal static bool TerrainId(string? s) => s is not null && s.Length is > 0 and <= RegionCellCount &&
+    internal static bool TerrainId(string? s) => s is not null && s.Length is > 0 and <= 64 &&
         s.All(c => c is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z') or (>= '0' and <= '9') or '_' or '-');
 
     internal void SetTerrainFeatures(TerrainFeatureLayer layer) { _terrainFeatures = layer; Revision++; WaterRevision++; }
@@ -779,7 +779,7 @@ public sealed class CityLandscape
             // At least one feature and at most eight, plus the header row.
             if (rows.Length is < 2 or > MaximumTerrainFeatures + 1) return false;
             string[] head = rows[0].Split('|');
-            if (head.Length != 2 || !TerrainId(head[0]) || head[1].Length != RegionCellCount ||
+            if (head.Length != 2 || !TerrainId(head[0]) || head[1].Length != 64 ||
                 !head[1].All(Uri.IsHexDigit)) return false;
             List<TerrainFeatureState> states = [];
             HashSet<string> ids = new(StringComparer.Ordinal);
@@ -789,13 +789,13 @@ public sealed class CityLandscape
                 if (p.Length != 11) return false;
                 static int I(string s) => int.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
                 static double D(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
-                CityTerrainFeature mass = new(p[0], p[1], I(p[2]), I(p[3]), D(p[4]), D(p[5]), D(p[6]), D(p[7]), I(p[8]), D(p[9]));
-                if (!ValidTerrainFeature(mass) || !ids.Add(mass.Id)) return false;
-                TerrainFeatureState empty = new(mass);
+                CityTerrainFeature feature = new(p[0], p[1], I(p[2]), I(p[3]), D(p[4]), D(p[5]), D(p[6]), D(p[7]), I(p[8]), D(p[9]));
+                if (!ValidTerrainFeature(feature) || !ids.Add(feature.Id)) return false;
+                TerrainFeatureState empty = new(feature);
                 byte[] blocked = Convert.FromBase64String(p[10]);
                 // The blocked bit array must match the size computed from the feature's own reach.
                 if (blocked.Length != empty.Blocked.Length) return false;
-                states.Add(new(mass, blocked));
+                states.Add(new(feature, blocked));
             }
             SetTerrainFeatures(new TerrainFeatureLayer(head[0], head[1], states.ToArray()));
             return true;

@@ -157,9 +157,9 @@ public static partial class CityStarter
         private void PhotoPlace()
         {
             // Adding the plot's own extent to the corner puts the set's origin at (8024, 8460).
-            if (!Extent("foto-plek", 0, out var a, out _)
-                || !Put("foto-plek", 0, 8024f + a.X, 8460f + a.Z, CityStarterDistrict.Leisure, null, null, false, 0f))
-                _plan.Refused.Add("foto-plek");
+            if (!Extent(CityOwnModels.Place, 0, out var a, out _)
+                || !Put(CityOwnModels.Place, 0, 8024f + a.X, 8460f + a.Z, CityStarterDistrict.Leisure, null, null, false, 0f))
+                _plan.Refused.Add(CityOwnModels.Place);
 
             // Reserves the boxes so later placements keep out of them.
             AddBox(7952f, 8418f, 7978f, 8466f);
@@ -295,10 +295,10 @@ public static partial class CityStarter
                     var now = start * (m * m) + bend * (2f * m * t) + end * (t * t);
                     // Fills in samples about every 2 units between curve points, so fast stretches
                     // leave no gaps.
-                    var steps2 = (int)(Vector2.Distance(last, now) / 2f) + 1;
-                    for (var j = 0; j <= steps2; j++)
+                    var samples = (int)(Vector2.Distance(last, now) / 2f) + 1;
+                    for (var j = 0; j <= samples; j++)
                     {
-                        var p = Vector2.Lerp(last, now, j / (float)steps2);
+                        var p = Vector2.Lerp(last, now, j / (float)samples);
                         // Stamps a 2×2 block of cells around each sample, so paths are two cells
                         // wide.
                         for (var dz = -1; dz <= 0; dz++)
@@ -321,14 +321,14 @@ public static partial class CityStarter
 
             Path(-182f, -30f, -330f, -8f, -262f, -6f);
             Path(-262f, -8f, -252f, 108f, -224f, 48f);
-            Path(-186f, Inner1, -340f, 70f, -262f, 128f);
+            Path(-186f, 110f, -340f, 70f, -262f, 128f);
         }
 
         private Finish FinishAt(float u, float v)
         {
-            float Old(float cu, float cv, float ru, float rv)
+            float EllipseDistance(float cu, float cv, float ru, float rv)
             {
-                // Old returns the normalised ellipse distance; below 1 means inside. For example,
+                // The normalised ellipse distance; below 1 means inside. For example,
                 // a point 75 east of the skyline centre gives (75/150)² = .25.
                 var du = (u - cu) / ru;
                 var dv = (v - cv) / rv;
@@ -338,10 +338,10 @@ public static partial class CityStarter
             // Checked in order, so the quarter finish and then the first matching ellipse win
             // where areas overlap.
             if (QuarterFinish(u, v, out var quarter)) return quarter;
-            if (Old(BaySkylineU, BaySkylineV, 150f, 142f) < 1f) return Finish.Paved;
-            if (Old(-236f, 36f, 120f, 128f) < 1f) return Finish.Park;
-            if (Old(36f, 12f, 186f, 160f) < 1f) return Finish.Paved;
-            if (u > GreenV0 && u < 220f && v > 120f && v < 470f) return Finish.Garden;
+            if (EllipseDistance(BaySkylineU, BaySkylineV, 150f, 142f) < 1f) return Finish.Paved;
+            if (EllipseDistance(-236f, 36f, 120f, 128f) < 1f) return Finish.Park;
+            if (EllipseDistance(36f, 12f, 186f, 160f) < 1f) return Finish.Paved;
+            if (u > -720f && u < 220f && v > 120f && v < 470f) return Finish.Garden;
             if (u > -760f && u < -470f && v > -300f && v < 190f) return Finish.Garden;
             return Finish.None;
         }
@@ -464,7 +464,7 @@ public static partial class CityStarter
             var bin = Bin(BrickPartWorld.ChunkOfStud(sx), BrickPartWorld.ChunkOfStud(sz));
             var inChunk = _inChunk.GetValueOrDefault(bin);
             // At most 40 props per chunk, and none once MostProps is passed.
-            if (inChunk >= 40 || _nextProp > MostProps) return false;
+            if (inChunk >= MostPropsInAChunk || _nextProp > MostProps) return false;
             _inChunk[bin] = inChunk + 1;
             // Without a given turn, a random quarter turn is picked.
             _plan.Props.Add(new CityProp(_nextProp++, kind, variant, sx, -1, sz, turn ?? (byte)Next(4)));
@@ -474,13 +474,11 @@ public static partial class CityStarter
         // Benches, street trees and bushes along every way but the rings.
         private void Furniture()
         {
-            var firstQuarterRoad = _firstQuarterRoad;
-
             foreach (var way in _ways)
             {
                 if (way.Road.Shape == CityRoadShape.Ring) continue;
                 var green = way.Road.Green;
-                var quartered = way.Road.Id > firstQuarterRoad;
+                var quartered = way.Road.Id > _firstQuarterRoad;
                 var seat = 0;
                 // Stations every 17 units, stopping 3 short of the way's end.
                 for (var s = 5.1000004f; s < way.Length - 3f; s += 17f)

@@ -111,7 +111,7 @@ public sealed partial class Simulation
                 // Keeps a one-block border from every world edge.
                 if(x+shape.MinX<1||z+shape.MinZ<1||x+shape.MaxX>=World.SizeX-1||z+shape.MaxZ>=World.SizeZ-1)continue;
                 int minHeight=int.MaxValue,maxHeight=0;
-                bool allWater=true;
+                bool allDry=true;
                 // Samples about a 5×5 grid over the footprint; the step is at least 1, so narrow
                 // shapes do not loop forever.
                 for(int ox=shape.MinX;ox<=shape.MaxX;ox+=Math.Max(1,(shape.MaxX-shape.MinX)/4))
@@ -120,11 +120,11 @@ public sealed partial class Simulation
                     int h=Gen.GroundAt(x+ox,z+oz);
                     minHeight=Math.Min(minHeight,h);
                     maxHeight=Math.Max(maxHeight,h);
-                    // A site is rejected as soon as any sample is at or below height 35, despite
-                    // the flag's name. The land must also vary by no more than 8 blocks.
-                    if(h<=35)allWater=false;
+                    // A site is rejected as soon as any sample is at or below height 35. The land
+                    // must also vary by no more than 8 blocks.
+                    if(h<=35)allDry=false;
                 }
-                if(allWater&&maxHeight-minHeight<=8)
+                if(allDry&&maxHeight-minHeight<=8)
                 {
                     var site=MakeWorldAttractionSite(definition.id,x,maxHeight,z,0);
                     // Ground just in front of the site (one past MaxZ) must be within one block of
@@ -140,9 +140,9 @@ public sealed partial class Simulation
         var sites=new List<WorldAttractionSite>();
         foreach(var lot in BrickCityPlan.LotsForLayout(PartsLayoutVersion))
         {
-            // Lots are shifted by DressingMaximumCells on x and z and placed at height
-            // DressingMaximumBuildings.
-            int x=DressingMaximumCells+lot.X,z=DressingMaximumCells+lot.Z,y=DressingMaximumBuildings;
+            // Lots are shifted by the city plan's centre on x and z and placed at its ground
+            // level.
+            int x=BrickCityPlan.Centre+lot.X,z=BrickCityPlan.Centre+lot.Z,y=BrickCityPlan.GroundLevel;
             var shape=GetAttractionShape(lot.Id,lot.QuarterTurns);
             if(World.InBounds(x+shape.MinX,y+shape.MinY,z+shape.MinZ)&&World.InBounds(x+shape.MaxX,y+shape.MaxY,z+shape.MaxZ))
                 sites.Add(MakeWorldAttractionSite(lot.Id,x,y,z,lot.QuarterTurns));
@@ -154,7 +154,7 @@ public sealed partial class Simulation
         foreach(var lot in BrickCityPlan.LotsForLayout(PartsLayoutVersion))
         {
             if(_worldAttractions.Any(site=>site.Id==lot.Id))continue;
-            int x=DressingMaximumCells+lot.X,z=DressingMaximumCells+lot.Z,y=DressingMaximumBuildings;
+            int x=BrickCityPlan.Centre+lot.X,z=BrickCityPlan.Centre+lot.Z,y=BrickCityPlan.GroundLevel;
             var shape=GetAttractionShape(lot.Id,lot.QuarterTurns);
             int minX=x+shape.MinX,maxX=x+shape.MaxX,minZ=z+shape.MinZ,maxZ=z+shape.MaxZ;
             // While a save is loading, a lot that overlaps any saved edit is left alone so player

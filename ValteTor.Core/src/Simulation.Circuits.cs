@@ -72,11 +72,11 @@ public sealed partial class Simulation
             // blocked, it keeps its progress and is marked blocked.
             if (!DevicePlayersClear(view) && kind == CircuitDeviceKind.Elevator)
             {
-                var half = view with
+                var snapped = view with
                 {
                     Progress = progress < 0.5f ? 0f : 1f
                 };
-                view = DevicePlayersClear(half) ? half : view with { Blocked = true };
+                view = DevicePlayersClear(snapped) ? snapped : view with { Blocked = true };
             }
             _circuitDevices[key] = new DeviceRuntime(view, source);
             // Restored progress is used once and then discarded.
@@ -131,7 +131,7 @@ public sealed partial class Simulation
         }
         const int requestedSpan = 2;
         var candidate = new CircuitDeviceView(x, y, z, kind, rotation, requestedSpan, false, false, 0f, 0);
-        if (!DevicePlacementClear(candidate, TownUndoBase, out error)) return false;
+        if (!DevicePlacementClear(candidate, long.MinValue, out error)) return false;
         World.Set(x, y, z, BlockType.CircuitDevice);
         // A new device is always stored with span index 0 in its setting, while the placement
         // check above uses span 2.

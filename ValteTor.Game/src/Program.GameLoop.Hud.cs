@@ -145,7 +145,7 @@ internal static partial class Program
             lastFigureActionLabel = figure;
             lastCircuitSettingsLabel = circuit;
             lastRocketDestinationButtons = rocket;
-            var image = BuildInteractHintImage(sim.InteractHint, 900, P, out int w, out int h, boat,
+            var image = BuildInteractHintImage(sim.InteractHint, 900, 80, out int w, out int h, boat,
                 sim.AnyMiniGameActive || sim.Player.Swimming, boarding, figure, circuit, cake, fruit, rocket);
             rend.SetInteractHintImage(image, w, h);
         }
@@ -313,7 +313,7 @@ internal static partial class Program
                     rend.SetWelcomeImage(BuildWelcomeImage(sim.WelcomePage, 1100, WelcomeHeight(), out w, out h, sim), w, h);
                     sim.WelcomeDirty = false; break;
                 case ScreenId.Pause:
-                    rend.SetPauseImage(BuildPauseImage(sim, 1100, PauseHeight(sim), out w, out h), w, h);
+                    rend.SetPauseImage(BuildPauseImage(sim, PauseWidth, PauseHeight(sim), out w, out h), w, h);
                     sim.PauseDirty = false; break;
                 case ScreenId.PhotoGallery:
                     rend.SetPhotoGalleryImage(BuildPhotoGalleryImage(1000, PhotoGalleryHeight(), out w, out h, null, sim.PhotoPage, sim), w, h);

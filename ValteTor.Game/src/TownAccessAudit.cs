@@ -84,7 +84,7 @@ internal static partial class Program
             // Walking time is the distance from the start to a point 1 m past the doorway's
             // centre, taken at 4.5 m/s and doubled, then padded by a fixed number of frames. For
             // example, 5 m out gives 6 m, so (6 / 4.5 × 30 × 2) = 80 frames plus the padding.
-            int frames = (int)((Out(start) + 1f) / 4.5f * 30f * 2f) + VK_INSERT;
+            int frames = (int)((Out(start) + 1f) / 4.5f * 30f * 2f) + 45;
             var previous = Feet();
             int stuckFrames = 0;
             string through = null;
@@ -186,8 +186,8 @@ internal static partial class Program
         {
             CloseAllDoors();
             float rad = yawDegrees * MathF.PI / 180f;
-            var world = new Vector3(MathF.Sin(rad), 0f, MathF.Cos(rad));
-            var turned = BrickPartPlacement.Rotate(world, BrickRealTownPlan.Buildings[building].QuarterTurns);
+            var heading = new Vector3(MathF.Sin(rad), 0f, MathF.Cos(rad));
+            var turned = BrickPartPlacement.Rotate(heading, BrickRealTownPlan.Buildings[building].QuarterTurns);
             // The yaw is given in the building's own frame and is turned by the building's quarter
             // turns into a world heading.
             float yaw = MathF.Atan2(turned.X, turned.Z);
@@ -220,23 +220,23 @@ internal static partial class Program
                 high = MathF.Max(high, now.Y);
                 if (_sim.World.OpenRealTownDoors.Count() > openedBefore)
                     opened = true;
-                if (closed == null && ClosedDoorOverlap(now) is string inIt)
-                    closed = $"{inIt} at {ToLocal(building, now).X:0.00},{ToLocal(building, now).Z:0.00}";
+                if (closed == null && ClosedDoorOverlap(now) is string overlap)
+                    closed = $"{overlap} at {ToLocal(building, now).X:0.00},{ToLocal(building, now).Z:0.00}";
                 if (log && f % 5 == 0)
                     Log($"    walk f{f} local ({ToLocal(building, now).X:0.00},{now.Y - ground:0.00},{ToLocal(building, now).Z:0.00}) ground {_sim.Player.OnGround} crouch {_sim.Player.Crouching} doors open {_sim.World.OpenRealTownDoors.Count()}");
                 if (Vector3.DistanceSquared(now, previous) < 1e-6f)
                 {
-                    if (++stuckFrames >= BuildBookMaterialsPerPage)
+                    if (++stuckFrames >= 20)
                         break;
                 }
                 else stuckFrames = 0;
                 previous = now;
             }
             var after = Feet();
-            string it = BlockersAhead(after, after + turned, out _);
+            string ahead = BlockersAhead(after, after + turned, out _);
             if (log)
-                Log($"  walk from {local.X:0.00},{local.Y:0.00} yaw {yawDegrees:0}: stopped at local ({ToLocal(building, after).X:0.00},{after.Y - ground:0.00},{ToLocal(building, after).Z:0.00}), climbed {high - ground:0.00} m; ahead: {(it == "" ? "nothing" : it)}{(closed != null ? "; THROUGH a closed door: " + closed : "")}{(opened ? "; a door opened" : "")}");
-            return (after, high - ground, it, closed, opened);
+                Log($"  walk from {local.X:0.00},{local.Y:0.00} yaw {yawDegrees:0}: stopped at local ({ToLocal(building, after).X:0.00},{after.Y - ground:0.00},{ToLocal(building, after).Z:0.00}), climbed {high - ground:0.00} m; ahead: {(ahead == "" ? "nothing" : ahead)}{(closed != null ? "; THROUGH a closed door: " + closed : "")}{(opened ? "; a door opened" : "")}");
+            return (after, high - ground, ahead, closed, opened);
         }
 
         /// <summary>
@@ -426,10 +426,10 @@ internal static partial class Program
                 var a = g.Centre(p.FCell[f], p.FY[f]);
                 foreach (int o in reachedFloors.Where((_, i) => i % 3 == 0))
                 {
-                    float distance = Vector3.DistanceSquared(a, g.Centre(p.FCell[o], p.FY[o]));
-                    if (distance < best)
+                    float distanceSquared = Vector3.DistanceSquared(a, g.Centre(p.FCell[o], p.FY[o]));
+                    if (distanceSquared < best)
                     {
-                        best = distance;
+                        best = distanceSquared;
                         inside = f;
                         outside = o;
                     }
@@ -507,7 +507,7 @@ internal static partial class Program
             return a;
         }
 
-        private static float XZ(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
+        private static float FlatDistance(Vector3 a, Vector3 b) => MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
 
         /// <summary>
         /// Steers the player along a path of points, sidestepping a few times when stuck. The result says whether
@@ -525,7 +525,7 @@ internal static partial class Program
             }
 
             CloseAllDoors();
-            Place(points[0], Circle(points[0], points[Math.Min(1, points.Count - 1)]));
+            Place(points[0], HeadingTo(points[0], points[Math.Min(1, points.Count - 1)]));
             for (int i = 0; i < 6; i++)
                 _sim.Update(default, 1f / 30f);
             // This probes once which way a positive look input turns the camera. Turns under 0.05
@@ -548,7 +548,7 @@ internal static partial class Program
                 length += Vector3.Distance(points[i - 1], points[i]);
             // Walking time allows 1.8 times the path length at 4.5 m/s, plus fixed padding. Each
             // sidestep adds 30 more frames.
-            int frames = (int)(length / 4.5f * 30f * 1.8f) + K;
+            int frames = (int)(length / 4.5f * 30f * 1.8f) + 75;
             int next = 1;
             bool hardStop = false;
             int sidesteps = 0;
@@ -563,16 +563,16 @@ internal static partial class Program
                 // A waypoint counts as passed within 0.45 m across the ground, or 0.2 m when it is
                 // more than 0.25 m higher, and only once the feet are within 0.25 m below it.
                 while (next < points.Count - 1
-                        && XZ(feet, points[next]) < (points[next].Y > feet.Y + 0.25f ? 0.2f : 0.45f)
+                        && FlatDistance(feet, points[next]) < (points[next].Y > feet.Y + 0.25f ? 0.2f : 0.45f)
                         && feet.Y >= points[next].Y - 0.25f)
                     next++;
                 // Arrival is within 0.5 m across the ground and 1.1 m in height.
-                if (XZ(feet, end) < 0.5f && MathF.Abs(feet.Y - end.Y) < 1.1f)
+                if (FlatDistance(feet, end) < 0.5f && MathF.Abs(feet.Y - end.Y) < 1.1f)
                 {
                     CheckDoor();
                     return (true, feet, 0f, opened, "", hardStop);
                 }
-                float turn = Wrap(Circle(feet, points[next]) - _sim.Camera.Yaw);
+                float turn = Wrap(HeadingTo(feet, points[next]) - _sim.Camera.Yaw);
                 _sim.Update(new FrameInput
                 {
                     MoveF = MathF.Abs(turn) < 0.7f ? 1 : 0,
@@ -622,7 +622,7 @@ internal static partial class Program
             }
 
             var stopped = Feet();
-            float left = XZ(stopped, end);
+            float left = FlatDistance(stopped, end);
             string what = BlockersAhead(stopped, stopped + new Vector3(MathF.Sin(_sim.Camera.Yaw), 0f, MathF.Cos(_sim.Camera.Yaw)), out bool hard);
             return (false, stopped, left, opened, what == "" ? "nothing ahead (an edge, a gap or a turn)" : what, hard);
         }

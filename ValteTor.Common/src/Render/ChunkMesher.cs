@@ -7,12 +7,12 @@ namespace ValteTor.Render;
 /// <summary>Greedy-meshes a chunk against its 4 horizontal neighbours into vertex buffers.</summary>
 public static class ChunkMesher
 {
-    static readonly int[][] D = new[]
+    static readonly int[][] Neighbours = new[]
     { new[]{0,1,0}, new[]{0,-1,0}, new[]{0,0,1}, new[]{0,0,-1}, new[]{1,0,0}, new[]{-1,0,0} };
     /// <summary>
-    /// Brightness per face in D order: up, down, +z, -z, +x, -x.
+    /// Brightness per face in the direction order above: up, down, +z, -z, +x, -x.
     /// </summary>
-    static readonly float[] Face = { 1f, .5f, .86f, .80f, .74f, .68f };
+    static readonly float[] FaceLight = { 1f, .5f, .86f, .80f, .74f, .68f };
 
     const int DarkBelowY     = 30;
     public const int LightReach = 7;
@@ -73,7 +73,7 @@ public static class ChunkMesher
         // at zero. The six faces are drawn from these bounds.
         CakeEating.TryBounds(block, out bmin, out bmax);
         for (int face = 0; face < 6; face++)
-            EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, Face[face], localLightFactor: 0f);
+            EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, FaceLight[face], localLightFactor: 0f);
         return m;
     }
 
@@ -177,15 +177,15 @@ public static class ChunkMesher
             for (int cx = 0; cx < 16; cx++)
             for (int cz = 0; cz < 16; cz++)
             {
-                int sacred = skyTopY[cx * 16 + cz];
-                sacred = Math.Min(sacred, LodSkyTopAt(cx - 1, cz));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx + 1, cz));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx, cz - 1));
-                sacred = Math.Min(sacred, LodSkyTopAt(cx, cz + 1));
+                int lowestTop = skyTopY[cx * 16 + cz];
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx - 1, cz));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx + 1, cz));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx, cz - 1));
+                lowestTop = Math.Min(lowestTop, LodSkyTopAt(cx, cz + 1));
                 // Blocks more than six layers below the lowest top among the column and its four
                 // side neighbours are skipped. If any of those columns has no opaque cube,
                 // int.MinValue keeps the whole column.
-                distGates[cx * 16 + cz] = sacred < 0 ? int.MinValue : sacred - 6;
+                distGates[cx * 16 + cz] = lowestTop < 0 ? int.MinValue : lowestTop - 6;
             }
         }
 
@@ -241,12 +241,12 @@ public static class ChunkMesher
 
                 int wx = ox + x, wy = y, wz = oz + z;
                 float factor = 1f;
-                float localLightFactor = LightEffectsEnabled ? LightAO(x, y, z) : 0f;
+                float localLightFactor = LightEffectsEnabled ? PointLight(x, y, z) : 0f;
                 // Blocks at or above the top opaque cube, and columns with no opaque cube at all,
                 // stay at full brightness and ignore local light in the factor.
                 if (skyTop < 0 || y >= skyTop)
                 {
-                    factor = 1.00f;
+                    factor = SkyLitLight;
                 }
                 else
                 {
@@ -287,12 +287,12 @@ public static class ChunkMesher
                 bool blend = IsBlend(blk);
                 for (int i = 0; i < 6; i++)
                 {
-                    int yy = y + D[i][1];
+                    int yy = y + Neighbours[i][1];
                     // Neighbour lookup in the padded slab. Below y 0 counts as bedrock, so bottom
                     // faces at the world floor are culled, and at or above the chunk height counts
                     // as air. The +1 offsets skip the one-block border, so x or z of -1 or 16 read
                     // the neighbour border cells.
-                    BlockType n = yy < 0 ? BlockType.Stone : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + D[i][2] + 1) * yPad + x + D[i][0] + 1]);
+                    BlockType n = yy < 0 ? BlockType.Stone : (yy >= h ? BlockType.Air : (BlockType)pad[(yy * yPad + z + Neighbours[i][2] + 1) * yPad + x + Neighbours[i][0] + 1]);
 
                     // Transparent blocks hide a face only against the same block type or an opaque
                     // cube, so water next to glass still draws. Opaque blocks hide only against
@@ -306,7 +306,7 @@ public static class ChunkMesher
                     // to 5, bit 16 the blend flag and bits 0 to 15 the tile. Shade is always above
                     // zero here (face factor at least 0.5, light at least CaveBaseLight), so a
                     // written key is never 0, which MergeAndEmit reads as an empty cell.
-                    ulong wkey = (ulong)BitConverter.SingleToUInt32Bits(((blk == BlockType.Ice ? 0.95f : Face[i]) + Emissive(def)) * factor) << 32
+                    ulong wkey = (ulong)BitConverter.SingleToUInt32Bits(((blk == BlockType.Ice ? 0.95f : FaceLight[i]) + Emissive(def)) * factor) << 32
                                | (uint)(int)MathF.Round(localLightFactor * 5f) << 17
                                | (blend ? 1UL << 16 : 0UL) | (ushort)tile;
                     // Z-facing faces (2 and 3) store x as the fastest-changing index and every
@@ -349,7 +349,7 @@ public static class ChunkMesher
         }
 
         // Strongest point-light contribution at a block, falling off linearly with distance, in steps of 1/5.
-        float LightAO(int lx, int ly, int lz)
+        float PointLight(int lx, int ly, int lz)
         {
             float best = 0f;
             for (int i = 0; i < lights.Count; i++)
@@ -771,10 +771,10 @@ public static class ChunkMesher
                 S(.57f, .65f, .68f, .03f, .03f, .02f, Tile.BrickModel00);
                 break;
             case BlockType.Knop: case BlockType.KnopIngedrukt:
-                bool pale = b == BlockType.KnopIngedrukt;
+                bool pressed = b == BlockType.KnopIngedrukt;
                 S(.5f, .045f, .5f, .58f, .09f, .58f, Tile.SparSide);
-                S(.5f, pale ? .095f : .145f, .5f, .24f, pale ? .08f : .18f, .24f,
-                    pale ? Tile.Marble : Tile.Slate);
+                S(.5f, pressed ? .095f : .145f, .5f, .24f, pressed ? .08f : .18f, .24f,
+                    pressed ? Tile.Marble : Tile.Slate);
                 break;
             case BlockType.Luik:
                 S(.5f, .1f, .5f, .94f, .18f, .94f, Tile.Planks);

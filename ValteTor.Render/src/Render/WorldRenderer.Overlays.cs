@@ -121,8 +121,8 @@ public sealed partial class WorldRenderer : IDisposable
             if (gpu.LandQuads != null) version = version * 31 + gpu.Version;
         // The fine map covers 4096 units with its corner at X and Z, so X+2048 is its centre; a
         // rebuild is due once the eye drifts more than 512 from that centre on either axis.
-        bool centered = _nativeLandFine is null || MathF.Abs(eye.X - (_nativeLandFine.X + 2048)) > 512 || MathF.Abs(eye.Z - (_nativeLandFine.Z + 2048)) > 512;
-        if (ReferenceEquals(_nativeLandWorld, sim.World) && version == _nativeLandVersion && !centered) return;
+        bool offCentre = _nativeLandFine is null || MathF.Abs(eye.X - (_nativeLandFine.X + 2048)) > 512 || MathF.Abs(eye.Z - (_nativeLandFine.Z + 2048)) > 512;
+        if (ReferenceEquals(_nativeLandWorld, sim.World) && version == _nativeLandVersion && !offCentre) return;
         // Rebuilds are throttled to one every 1500 ms; a skipped rebuild sets NativeLandPending so
         // callers can tell the maps are stale.
         if (Environment.TickCount64 < _nativeLandNext) { NativeLandPending = true; return; }
@@ -154,10 +154,10 @@ public sealed partial class WorldRenderer : IDisposable
                     // This tile is drawn as a 55/45 blend of another tile's centre colour and its
                     // own.
                     if(tile==BrickPalette.TileForColour(141))
-                    { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int the=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
-                      r=(byte)(px[the]*.55f+r*.45f);g=(byte)(px[the+1]*.55f+g*.45f);b=(byte)(px[the+2]*.55f+b*.45f); }
+                    { _gd.Atlas.GetUV(BrickPalette.TileForColour(28),out var ru,out var rv,out var ru2,out var rv2);int blendTexel=((int)(((rv+rv2)*.5f)*_gd.Atlas.Height)*_gd.Atlas.Width+(int)(((ru+ru2)*.5f)*_gd.Atlas.Width))*4;
+                      r=(byte)(px[blendTexel]*.55f+r*.45f);g=(byte)(px[blendTexel+1]*.55f+g*.45f);b=(byte)(px[blendTexel+2]*.55f+b*.45f); }
                     var v0w=centre-side-across;var v1w=centre-side+across;var v2w=centre+side+across+lift;var v3w=centre+side-across;
-                    NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,NativeCinematicMaximumModels,cx,cz,span,v0w,v2w,v3w,r,g,b);
+                    NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v1w,v2w,r,g,b);NativeLandRaster.Triangle(c,s,512,cx,cz,span,v0w,v2w,v3w,r,g,b);
                 }
             }
             var map=new NativeLandMap{X=cx,Z=cz,Span=span};try{(map.Colour,map.ColourView)=LandTexture(c,4);(map.Slope,map.SlopeView)=LandTexture(s,2);return map;}
@@ -188,7 +188,7 @@ public sealed partial class WorldRenderer : IDisposable
         ID3D11Texture2D t=_gd.Device.CreateTexture2D(new Texture2DDescription{Width=512,Height=512,MipLevels=0,ArraySize=1,Format=channels==4?Format.R8G8B8A8_UNorm:Format.R8G8_UNorm,SampleDescription=new SampleDescription(1,0),Usage=ResourceUsage.Default,BindFlags=BindFlags.ShaderResource|BindFlags.RenderTarget,MiscFlags=ResourceOptionFlags.GenerateMips});
         // Only mip 0 is uploaded from the CPU; the smaller levels are made on the GPU by
         // GenerateMips. On failure both objects are released before the exception is rethrown.
-        ID3D11ShaderResourceView v=null!;try{v=_gd.Device.CreateShaderResourceView(t);unsafe{fixed(byte*p=bytes)_gd.Ctx.UpdateSubresource(t,0,null,(nint)p,(uint)(NativeCinematicMaximumModels*channels),0);}_gd.Ctx.GenerateMips(v);return (t,v);}catch{v?.Dispose();t.Dispose();throw;}
+        ID3D11ShaderResourceView v=null!;try{v=_gd.Device.CreateShaderResourceView(t);unsafe{fixed(byte*p=bytes)_gd.Ctx.UpdateSubresource(t,0,null,(nint)p,(uint)(512*channels),0);}_gd.Ctx.GenerateMips(v);return (t,v);}catch{v?.Dispose();t.Dispose();throw;}
     }
     private void BindNativeFarLand()
     { _gd.Ctx.PSSetShaderResource(9,_nativeLandFine?.ColourView);_gd.Ctx.PSSetShaderResource(10,_nativeLandFine?.SlopeView);
@@ -255,7 +255,7 @@ public sealed partial class WorldRenderer : IDisposable
         int start=_entScratch.Count;LastFruitCount=LastFruitBakeryCount=LastFruitSiteCount=LastFruitGeometryVertices=
             LastTrainCargoGeometryVertices=LastTrainCargoFruitCount=0;
         foreach(FruitSiteView site in sim.FruitSiteViews)
-            if(Visible(site.Position+new Vector3(0,DecorativeFlockNearMeters,0),3)){EmitFruitSite3D(site,Vector3.DistanceSquared(site.Position,eye)>40*40);LastFruitSiteCount++;}
+            if(Visible(site.Position+new Vector3(0,1.5f,0),3)){EmitFruitSite3D(site,Vector3.DistanceSquared(site.Position,eye)>40*40);LastFruitSiteCount++;}
         foreach(FruitView fruit in sim.FruitViews)
             if(Visible(fruit.Position,.5f))
             {
@@ -301,33 +301,33 @@ public sealed partial class WorldRenderer : IDisposable
         if(sim.Edition==WorldEdition.Brick)return EmitBrickPartInHand(sim,playerIndex,center,right,up,forward);
         if(sim.HasCarriedCake(playerIndex))return false;
         int slot=playerIndex switch{2=>sim.HotbarIndex2,3=>sim.HotbarIndex3,4=>sim.HotbarIndex4,_=>sim.HotbarIndex};
-        Placeable selected=playerIndex switch{2=>sim.Selected2,3=>sim.Selected3,4=>sim.Selected4,_=>sim.Selected};int dense=slot;
+        Placeable selected=playerIndex switch{2=>sim.Selected2,3=>sim.Selected3,4=>sim.Selected4,_=>sim.Selected};int cacheKey=slot;
         // Only player 1 can hold a crafted item. Its cache key is -id-1000, which stays negative
         // and so never clashes with a hotbar slot key.
         if(playerIndex==1&&sim.SelectedCraftedId>=0&&sim.SelectedCraftedCount>0)
         {
             var crafted=Simulation.CraftedPlaceBlock(sim.SelectedCraftedId);
             if(crafted is null)return false;
-            selected=new Placeable(crafted.Value);dense=-sim.SelectedCraftedId-1000;_lastSelectedHandName=sim.SelectedCraftedName;
+            selected=new Placeable(crafted.Value);cacheKey=-sim.SelectedCraftedId-1000;_lastSelectedHandName=sim.SelectedCraftedName;
         }
         else _lastSelectedHandName=selected.Name;
         _lastSelectedHandIsPlan=ItemPreviewMesh.IsBuildPlan(selected);
         // Previews are cached per key, and when the limit is reached the oldest key in insertion
         // order is evicted, so the cache behaves as a FIFO. An empty mesh is not cached and draws
         // nothing.
-        if(!_selectedHandPreviews.TryGetValue(dense,out Vertex[]? values))
+        if(!_selectedHandPreviews.TryGetValue(cacheKey,out Vertex[]? values))
         {
             values=BuildHandPreview(selected,_lastSelectedHandIsPlan);
             if(values.Length==0)return false;
             while(_selectedHandPreviews.Count>=HandPreviewLimit)_selectedHandPreviews.Remove(_selectedHandPreviewOrder.Dequeue());
-            _selectedHandPreviews.Add(dense,values);_selectedHandPreviewOrder.Enqueue(dense);
+            _selectedHandPreviews.Add(cacheKey,values);_selectedHandPreviewOrder.Enqueue(cacheKey);
         }
         bool cake=selected.IsBlock&&CakeEating.IsCake(selected.Block);
         // Cake keeps a deliberate, in-world handheld size while remaining readable as a cake.
         float scale=cake?.32f:_lastSelectedHandIsPlan?.29f:selected.IsAnimal?.27f:.24f;
         // A cake pivots on a lower point than other items, which are centred on the middle of the
         // unit cube.
-        Vector3 preview=cake?new Vector3(.5f,OcclusionNear,.5f):new Vector3(.5f);
+        Vector3 preview=cake?new Vector3(.5f,.25f,.5f):new Vector3(.5f);
         foreach(Vertex source in values)
         {
             Vertex vertex=source;Vector3 local=(source.Pos-preview)*scale;
