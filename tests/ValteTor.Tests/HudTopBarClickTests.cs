@@ -1,3 +1,4 @@
+using System.Numerics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using ValteTor.Core;
@@ -48,5 +49,17 @@ public class HudTopBarClickTests
             Assert.False(sim.PauseOpen);
         }
         finally { WorldRenderer.HudBarLogicalSize = logical; }
+    }
+
+    // A story prop being placed leaves the figure's hands at progress 0 and rests on its spot at
+    // 1; one being fetched goes the other way.
+    [Fact]
+    public void StoryProp_PlacingStartsHeld_FetchingStartsPlaced()
+    {
+        var blend = typeof(WorldRenderer).GetMethod("StoryPropBlend", BindingFlags.NonPublic | BindingFlags.Static)!;
+        float X(TownStoryPropPhase phase, float progress)
+            => ((Matrix4x4)blend.Invoke(null, [Matrix4x4.Identity, Matrix4x4.CreateTranslation(10, 0, 0), phase, progress])!).M41;
+        Assert.Equal((0f, 10f), (X(TownStoryPropPhase.Placing, 0), X(TownStoryPropPhase.Placing, 1)));
+        Assert.Equal((10f, 0f), (X(TownStoryPropPhase.Fetching, 0), X(TownStoryPropPhase.Fetching, 1)));
     }
 }

@@ -78,8 +78,8 @@ public sealed partial class WorldRenderer : IDisposable
     private static Matrix4x4 StoryPropBlend(Matrix4x4 held, Matrix4x4 placed, TownStoryPropPhase phase, float progress) {
         var time = phase switch {
             TownStoryPropPhase.Placed => 1,
-            TownStoryPropPhase.Fetching => progress,
-            TownStoryPropPhase.Placing => 1 - progress,
+            TownStoryPropPhase.Fetching => 1 - progress,
+            TownStoryPropPhase.Placing => progress,
             _ => 0,
         };
         time = Math.Clamp(time, 0, 1);
