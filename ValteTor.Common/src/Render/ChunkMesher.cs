@@ -69,8 +69,8 @@ public static class ChunkMesher
             return m;
         }
 
-        // Blocks that are not cakes are expected to leave bmin and bmax unchanged, yet both start
-        // at zero. The six faces are drawn from these bounds.
+        // TryBounds gives every block but a cake the unit box, 0 to 1. The six faces are drawn
+        // from these bounds.
         CakeEating.TryBounds(block, out bmin, out bmax);
         for (int face = 0; face < 6; face++)
             EmitCakeSliceFace(m, atlas, face, new Vector3(0f, 0f, 0f), bmin, bmax, def, FaceLight[face], localLightFactor: 0f);
