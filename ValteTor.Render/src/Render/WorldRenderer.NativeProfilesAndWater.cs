@@ -359,8 +359,8 @@ public sealed partial class WorldRenderer : IDisposable
             * (float.IsFinite(NativeFocusHint) ? NativeFocusHint : 60f);
         var revision = (sim.World.Landscape?.Revision ?? 0)
             + (sim.World.PartWorld?.GenerationRevision ?? 0);
-        // The fine map gets 2 steps per frame and the coarse map 1; the coarse one still runs when
-        // the fine one has more to do.
+        // The fine map gets 2 ms per frame and the coarse map 1, the coarse one only on frames
+        // where the fine one has no more to do.
         var more = _nativeFineWater.Step(terrain, focus.X, focus.Z, revision, 2);
         more = more || _nativeCoarseWater.Step(terrain, focus.X, focus.Z, revision, 1);
         NativeWaterPending = more;
