@@ -151,8 +151,9 @@ internal static partial class Program
             // whole track is there before it runs.
             lifeWorld.EnsureArea(ox + (int)buildings[b].X - 90, oz + (int)buildings[b].Z - 170,
                 ox + (int)buildings[b].X + 90, oz + (int)buildings[b].Z + 170);
-            // The ride is followed at the building's position, at a fixed height of 79.
-            System.Numerics.Vector3 RidePos() => new(ox + buildings[b].X, 79, oz + buildings[b].Z);
+            // The ride is followed by the first car of its first train.
+            System.Numerics.Vector3 RidePos() => lifeWorld.RealTownRideCars.Where(pose => pose.Building == b && pose.Train == 0 && pose.Car == 0)
+                .Select(pose => pose.Position).DefaultIfEmpty().First();
             var lastPos = RidePos();
             float travelled = 0f;
             // 900 steps of 0.1 s is 90 s of ride time, run without sim frames. More than 40 m of
