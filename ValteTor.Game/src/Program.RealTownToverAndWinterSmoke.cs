@@ -328,7 +328,8 @@ internal static partial class Program
             // Winter rides load 100 blocks on each side in both X and Z.
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)buildings[b].X - 100, BrickRealTownPlan.OriginZ + (int)buildings[b].Z - 100,
                 BrickRealTownPlan.OriginX + (int)buildings[b].X + 100, BrickRealTownPlan.OriginZ + (int)buildings[b].Z + 100);
-            System.Numerics.Vector3 RidePos() => new(BrickRealTownPlan.OriginX + buildings[b].X, 79, BrickRealTownPlan.OriginZ + buildings[b].Z);
+            System.Numerics.Vector3 RidePos() => workshopWorld.RealTownRideCars.Where(pose => pose.Building == b && pose.Train == 0 && pose.Car == 0)
+                .Select(pose => pose.Position).DefaultIfEmpty().First();
             var lastPos = RidePos();
             float travelled = 0f;
             for (int i = 0; i < 900; i++)
