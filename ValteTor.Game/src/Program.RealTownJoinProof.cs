@@ -55,7 +55,7 @@ internal static partial class Program
                 var at = sim.Player.Position;
                 // Advance to the next waypoint as it passes rather than chasing one that keeps receding around the bend.
                 while (target < points.Length - 1 && RouteDistance(at, RoutePoint(points[target], 0f)) < 1.2f) target++;
-                if (RouteDistance(at, finish) < 1.2f) { arrived = true; break; }
+                if (target == points.Length - 1 && RouteDistance(at, finish) < 1.2f) { arrived = true; break; }
                 var turn = RouteWrap(RouteHeading(at, RoutePoint(points[target], 0f)) - sim.Camera.Yaw);
                 sim.Update(new()
                 {

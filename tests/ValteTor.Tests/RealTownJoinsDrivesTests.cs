@@ -46,4 +46,26 @@ public class RealTownJoinsDrivesTests
         finally { World.InstallRealTownRides(installed!); }
         Assert.Contains(lines, line => line.StartsWith("ok winter ride/winter-trein runs round its track", StringComparison.Ordinal));
     }
+
+    // The serpent walk of the join proof ends where it starts: it passes only once walked round,
+    // not in the second after the player is set down on its start.
+    [Fact]
+    public void JoinProofSerpentPassesOnlyWalkedRound()
+    {
+        RealTownPlanOnShippedDataTests.InstallShippedTown();
+        var sim = new Simulation(94071, 128, 2, null, WorldEdition.Parts, 9) { WelcomeOpen = false };
+        sim.EnablePlanetaryRoundWorld();
+        float placedAt = 0f, walked = -1f;
+        bool passed = false;
+        Action<Vector3, float> place = (at, yaw) => { sim.Player.Position = at; sim.Camera.Yaw = yaw; sim.Player.Velocity = Vector3.Zero; placedAt = sim.Time.SeasonClock; };
+        Action<bool, string> check = (ok, what) =>
+        {
+            if (!what.StartsWith("joins/walk the serpent", StringComparison.Ordinal)) return;
+            (passed, walked) = (ok, sim.Time.SeasonClock - placedAt);
+            throw new OperationCanceledException();
+        };
+        var proof = typeof(ValteTor.Game.Program).GetMethod("RealTownJoinProof", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.IsType<OperationCanceledException>(Assert.Throws<TargetInvocationException>(() => proof.Invoke(null, [sim, place, check])).InnerException);
+        Assert.True(!passed || walked > 60f, $"passed after {walked:0.0} s");
+    }
 }
