@@ -151,8 +151,9 @@ internal static partial class Program
             // whole track is there before it runs.
             lifeWorld.EnsureArea(ox + (int)buildings[b].X - 90, oz + (int)buildings[b].Z - 170,
                 ox + (int)buildings[b].X + 90, oz + (int)buildings[b].Z + 170);
-            // The ride is followed at the building's position, at a fixed height of 79.
-            System.Numerics.Vector3 RidePos() => new(ox + buildings[b].X, 79, oz + buildings[b].Z);
+            // The ride is followed by the first car of its first train.
+            System.Numerics.Vector3 RidePos() => lifeWorld.RealTownRideCars.Where(pose => pose.Building == b && pose.Train == 0 && pose.Car == 0)
+                .Select(pose => pose.Position).DefaultIfEmpty().First();
             var lastPos = RidePos();
             float travelled = 0f;
             // 900 steps of 0.1 s is 90 s of ride time, run without sim frames. More than 40 m of
@@ -327,7 +328,8 @@ internal static partial class Program
             // Winter rides load 100 blocks on each side in both X and Z.
             sim.World.EnsureArea(BrickRealTownPlan.OriginX + (int)buildings[b].X - 100, BrickRealTownPlan.OriginZ + (int)buildings[b].Z - 100,
                 BrickRealTownPlan.OriginX + (int)buildings[b].X + 100, BrickRealTownPlan.OriginZ + (int)buildings[b].Z + 100);
-            System.Numerics.Vector3 RidePos() => new(BrickRealTownPlan.OriginX + buildings[b].X, 79, BrickRealTownPlan.OriginZ + buildings[b].Z);
+            System.Numerics.Vector3 RidePos() => workshopWorld.RealTownRideCars.Where(pose => pose.Building == b && pose.Train == 0 && pose.Car == 0)
+                .Select(pose => pose.Position).DefaultIfEmpty().First();
             var lastPos = RidePos();
             float travelled = 0f;
             for (int i = 0; i < 900; i++)
