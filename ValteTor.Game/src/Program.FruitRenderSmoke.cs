@@ -157,7 +157,9 @@ namespace ValteTor.Game
                         Check($"{profile.Item1}/actual-world-click-picks-one-fruit-from-a-clear-standing-point/{CraftingDb.ItemNames[fruit.ItemId]}-{fruit.Id}", clicked, ref checks, ref failures, report);
                         if (!clicked) break; actualClicks++;
                     }
-                    Check($"{profile.Item1}/picked-fruit-really-in-bag", sim.FruitCollected == 12 && Enumerable.Range((int)Item.Appel, 4).All(t => sim.Inventory.TryGetValue(t, out int c) && c == 1), ref checks, ref failures, report);
+                    // The two trees hang four fruit each and the two plants two, so the bag holds 4
+                    // apples, 4 oranges, 2 melons and 2 strawberries.
+                    Check($"{profile.Item1}/picked-fruit-really-in-bag", sim.FruitCollected == 12 && Enumerable.Range((int)Item.Appel, 4).All(t => sim.Inventory.TryGetValue(t, out int c) && c == (t is (int)Item.Appel or (int)Item.Sinaasappel ? 4 : 2)), ref checks, ref failures, report);
                     Check($"{profile.Item1}/picked-fruit-removed-from-world", !sim.FruitViews.Any(f => f.Grounded), ref checks, ref failures, report);
 
                     sim.Player.Spawn(sim.TrainCartPos + new Vector3(-1.2f, 0, 0));
