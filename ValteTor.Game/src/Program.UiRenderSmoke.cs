@@ -87,9 +87,9 @@ internal static partial class Program
                     void RenderGameplay(bool split) => DrawGameplayFrame(renderer, surface, simulation, split);
 
                     // Audit sets the scene up, builds the panel, hands it to the renderer, renders the
-                    // frame (split four ways when complete) and saves it as id.png in this profile's
-                    // folder. The panel must hold the pixels of the size it reports and fit the
-                    // surface whole; a failure counts toward the same exit code.
+                    // frame (split four ways when complete) and saves it as id-WxH.png in this
+                    // profile's folder. The panel must hold the pixels of the size it reports and
+                    // fit the surface whole; a failure counts toward the same exit code.
                     void Audit(
                         string id,
                         Action draw,
@@ -103,7 +103,7 @@ internal static partial class Program
                         var (imageW, imageH) = imageSize();
                         upload(pixels, imageW, imageH);
                         RenderGameplay(complete);
-                        SaveRgbaAsPng(surface.Capture(), size.physicalWidth, size.physicalHeight, Path.Combine(profileDirectory, id + ".png"));
+                        SaveRgbaAsPng(surface.Capture(), size.physicalWidth, size.physicalHeight, Path.Combine(profileDirectory, $"{id}-{size.physicalWidth}x{size.physicalHeight}.png"));
                         var panel = CenterRect(imageW, imageH, size.physicalWidth, size.physicalHeight);
                         Check(imageW > 0 && imageH > 0 && pixels.Length == imageW * imageH * 4 && panel.Width <= 2f && panel.Height <= 2f, id);
                     }
@@ -125,7 +125,7 @@ internal static partial class Program
                     {
                         draw();
                         RenderGameplay(false);
-                        SaveRgbaAsPng(surface.Capture(), size.physicalWidth, size.physicalHeight, Path.Combine(profileDirectory, id + ".png"));
+                        SaveRgbaAsPng(surface.Capture(), size.physicalWidth, size.physicalHeight, Path.Combine(profileDirectory, $"{id}-{size.physicalWidth}x{size.physicalHeight}.png"));
                         Check(check(), id);
                     }
 
