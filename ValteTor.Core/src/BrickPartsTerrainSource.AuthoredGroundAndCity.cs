@@ -156,14 +156,11 @@ public sealed partial class BrickPartsTerrainSource
                 {
                     int y = oldTop - d * 3;
                     int stratum = CanyonStrataColour(y / 5);
-                    // Stratum 194 is built as thin 3010 walls on each exposed face instead of full
-                    // bricks.
+                    // Stratum 194 is built as a thin 3010 wall on this side's face, where exposed,
+                    // instead of full bricks.
                     if (stratum == 194)
                     {
-                        if (y + 3 > (w + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z, 1, 0));
-                        if (y + 3 > (e + 1) * 5) parts.Add(new(0, "3010", 194, x + 3, y, z, 1, 0));
-                        if (y + 3 > (north + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z, 0, 0));
-                        if (y + 3 > (south + 1) * 5) parts.Add(new(0, "3010", 194, x, y, z + 3, 0, 0));
+                        if (y + 3 > (oldSouth + 1) * 5) parts.Add(new(0, "3010", 194, baseX, y, baseZ, alongX, 0));
                         continue;
                     }
                     int testY = oldTop - d * 3;
