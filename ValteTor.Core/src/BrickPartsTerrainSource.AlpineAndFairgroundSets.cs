@@ -176,7 +176,8 @@ public sealed partial class BrickPartsTerrainSource
         SetHedgeMaze(SetLocalSite(s, "garden-maze", 0, -43));
         foreach (int x in new[] { -39, 28 })
         {
-            SetTicketKiosk(s, x, Apple, x<0 ? Apple : 23);
+            // Each kiosk stands at z 21 to 25, just behind its bench at z 26.
+            SetTicketKiosk(s, x, 21, x<0 ? Apple : 23);
             RichBench(s, x, 26, Bark);
         }
         // Main promenade, four studs deep along z 27 to 30, across the whole fairground width.
