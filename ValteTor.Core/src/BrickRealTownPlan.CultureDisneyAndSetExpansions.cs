@@ -25,7 +25,7 @@ public static partial class BrickRealTownPlan
             new("cultuur-tvstudio", 696f, -25f, 0) { Level = level },
             new("cultuur-muziekschool", 748f, -26f, 0) { Level = level },
             new("cultuur-ziekenhuis", 690f, -141f, 0) { Level = level },
-            new("cultuur-gevangenis", 759f, BoulevardX0, 0) { Level = level },
+            new("cultuur-gevangenis", 759f, -60f, 0) { Level = level },
             new("cultuur-theater", 612f, 30f, 0) { Level = level },
             new("cultuur-bioscoop", 668f, 28f, 0) { Level = level },
             new("cultuur-colosseum", 632f, -50f, 0) { Level = level },
